@@ -1,0 +1,3148 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace App.Crypto.Support
+{
+    internal class SshClient : _rmc
+    {
+        private const string PageantWindowName = "Pageant";
+        private const int AgentMaxMessageLength = 8 * 1024;
+        private const int WmCopyData = 74;
+        private const long AgentCopyDataId = 2152616122L;
+        private const byte AgentRequestIdentities = 11;
+        private const byte AgentIdentitiesAnswer = 12;
+        private const byte AgentSignRequest = 13;
+        private const byte AgentSignResponse = 14;
+        private const int FileMapWrite = 2; // FILE_MAP_WRITE
+        private const int FileMapRead = 4; // FILE_MAP_READ
+        private const int PageReadOnly = 2; // PAGE_READONLY
+        private const int PageReadWrite = 4; // PAGE_READWRITE
+        public const int ErrorHostKeyRejected = 1030;
+        public const int ErrorHostKeyVerify = 1031;
+        public const int ErrorAuthFailed = 1032;
+        public const int ErrorChannelRequestFailed = 1033;
+        public const int ErrorGenericFailure = 1035;
+        public const int ErrorConnectFailed = 1036;
+        public const int ErrorReconnectStopped = 1037;
+        public const int ErrorKeyExchangeFailed = 1038;
+        public const int StateNone = 0;
+        public const int StateInitial = 1;
+        public const int StateGroupRequested = 2;
+        public const int StateGroupReceived = 3;
+        public const int StateKexReply = 4;
+        public const int StateKexComplete = 5;
+        public const int StateNewKeys = 6;
+        public const int StateGroupReply = 7;
+        public const int StateFailed = 8;
+        public const int HostKeyModeNone = 0;
+        public const int HostKeyModeFull = 1;
+        public const int HostKeyModeCert = 2;
+        public const int LogLevelNone = 0;
+        public const int LogLevelDebug = 5;
+        public const int OptionOff = 0;
+        public const int OptionOn = 1;
+        public const int OptionAuto = 2;
+        public const int ModeDisabled = 0;
+        public const int ModeEnabled = 1;
+        public const int PageantOff = 0;
+        public const int PageantOnly = 1;
+        public const int PageantAlways = 2;
+
+        private string _acceptedFingerprints = "";
+        private string _serverCaKey = "";
+        private string _signedSshCert = ""; //SignedSSHCert
+        private string _userName = "";
+        private string _password = "";
+        private string _passwordPrompt = "";
+        private KeyMaterial _expectedHostKey;
+        private bool _acceptAnyServerCert;
+        private KeyMaterial _serverHostKey;
+        private int _authMode = 2;
+        private bool _useNone = true;
+        private bool _doNotRepeatAuthMethods = true;
+        // Kerberos properties.
+        private string _kerberosRealm; // Kerberos Realm.
+        private bool _kerberosDelegation = true;
+
+        private bool _allowRejectedSignature;
+        private int _gssapiMechanisms;
+        private int _pageantAuth;
+        private bool _fallbackKeyboardAuth;
+        private bool _waitForServerDisconnect;
+        protected internal bool loggingOff;
+        private bool _tryAllAuthMethods;
+        private bool _fallbackPasswordAuth;
+        private bool _waitForChannelClose = true;
+
+        private int _autoReconnect;
+        private int _maxRetryCount;
+        private int _retryInterval = 5;
+        private KeyMaterial _fingerprintKey;
+        private long _nextRetryTime;
+        private int _retryAttempt;
+        private bool _reconnectActive;
+        private string _fingerprintHashAlgorithm = "SHA256";
+        bool _reconnecting;
+
+        private byte[] _gssToken;
+        private byte[] _gssServerToken;
+        private _LPA _gssContext = new _LPA();
+        private _o8c _promptHandler;
+        private _3FB _eventHandler;
+
+
+        public SshClient(object owner, object context) :
+            base(owner, (System.Net.Sockets.Socket)null, context)
+        {
+            // An owner may implement both handler interfaces, and each is stored separately.
+            if (owner is _3FB)
+            {
+                _eventHandler = (_3FB)owner;
+            }
+            if (owner is _o8c)
+            {
+                _promptHandler = (_o8c)owner;
+            }
+            InitializeDefaults();
+        }
+        private void InitializeDefaults()
+        {
+            _expectedHostKey = null;
+            _acceptAnyServerCert = false;
+
+            _acceptedFingerprints = "";
+            _serverCaKey = "";
+            _signedSshCert = "";
+            _userName = "";
+            _password = "";
+            _serverHostKey = null;
+            _passwordPrompt = "";
+
+            _authMode = 2;
+            _useNone = true;
+            _doNotRepeatAuthMethods = true;
+
+            _kerberosRealm = null;
+            _kerberosDelegation = true;
+
+            _allowRejectedSignature = false;
+            _gssapiMechanisms = 0;
+
+            _autoReconnect = 0;
+            _maxRetryCount = 0;
+            _retryInterval = 5;
+            _nextRetryTime = 0;
+            _retryAttempt = 0;
+            _reconnectActive = false;
+            _reconnecting = false;
+
+            _Y6("SSH-2.0-IPWorks SSH Client 2022");
+            _v9A = 2048;
+        }
+        public override void SetHandlers(object handler)
+        {
+            if (handler is _3FB)
+            {
+                _eventHandler = (_3FB)handler;
+            }
+            if (handler is _o8c)
+            {
+                _promptHandler = (_o8c)handler;
+            }
+            base.SetHandlers(handler);
+        }
+
+        public override void ReleaseHandlers()
+        {
+            _eventHandler = null;
+            _promptHandler = null;
+            base.ReleaseHandlers();
+        }
+        public bool IsAuthenticated()
+        {
+            return _1ob;
+        }
+
+        public int GetAutoReconnect()
+        {
+            return _autoReconnect;
+        }
+
+        public int GetMaxRetryCount()
+        {
+            return _maxRetryCount;
+        }
+
+        public int GetRetryInterval()
+        {
+            return _retryInterval;
+        }
+        public KeyMaterial GetExpectedHostKey()
+        {
+            return _expectedHostKey;
+        }
+        public bool GetAcceptAnyServerCert()
+        {
+            return _acceptAnyServerCert;
+        }
+
+
+        public string GetUserName()
+        {
+            return _userName;
+        }
+
+        public string GetPassword()
+        {
+            return _password;
+        }
+
+        public int GetAuthMode()
+        {
+            return _authMode;
+        }
+
+        public int GetGssapiMechanisms()
+        {
+            return _gssapiMechanisms;
+        }
+        public string GetServerCaKey()
+        {
+            return _serverCaKey;
+        }
+
+        public void SetAutoReconnect(int value)
+        {
+            _autoReconnect = value;
+        }
+
+        public void SetMaxRetryCount(int value)
+        {
+            _maxRetryCount = value;
+        }
+        public void SetRetryInterval(int value)
+        {
+            _retryInterval = value;
+        }
+        public void SetExpectedHostKey(KeyMaterial key)
+        {
+            _expectedHostKey = key;
+        }
+        public void SetAcceptAnyServerCert(bool value)
+        {
+            _acceptAnyServerCert = value;
+        }
+        public void SetUserName(string value)
+        {
+            _userName = value;
+        }
+
+        public void SetPassword(string value)
+        {
+            _password = value;
+        }
+
+        public void SetAuthMode(int mode)
+        {
+            // GSSAPI with MIC (mode 5) is allowed only where `EmptyData._CYB` holds.
+            if (!EmptyData._CYB() && mode == 5)
+            {
+                throw new CacheFormatException(_0QA, "GSSAPIWithMic mode is not supported on this operating system.");
+            }
+            _authMode = mode;
+        }
+
+        public void SetGssapiMechanisms(int value)
+        {
+            _gssapiMechanisms = value;
+        }
+
+        /// <summary>
+        /// A non-empty CA key puts the RSA certificate host-key algorithm at the front of the list
+        /// so it is preferred. An empty one removes it. Either way it appears at most once.
+        /// </summary>
+        public void SetServerCaKey(string caKey)
+        {
+            _serverCaKey = caKey;
+            string[] algorithms = _g4b();
+            ArrayHelpers.ObjectList list = new ArrayHelpers.ObjectList();
+            if (!TextUtilities._HVA(caKey))
+            {
+                list.Add("ssh-rsa-cert-v01@openssh.com");
+            }
+            for (int i = 0; i < algorithms.Length; i++)
+            {
+                string s = algorithms[i];
+                if (!TextUtilities._wp(s, "ssh-rsa-cert-v01@openssh.com"))
+                {
+                    list.Add(algorithms[i]);
+                }
+            }
+            algorithms = new string[list.Count];
+            for (int i = 0; i < list.Count; i++)
+            {
+                algorithms[i] = (string)list[i];
+            }
+            _SaC(algorithms);
+        }
+
+        public void SetFingerprintHashAlgorithm(string algorithm)
+        {
+            _fingerprintHashAlgorithm = algorithm;
+        }
+
+        public string GetFingerprintHashAlgorithm()
+        {
+            return _fingerprintHashAlgorithm;
+        }
+
+        public override void ResetSession()
+        {
+            // The base reset runs first, then all of this class's settings go back to their
+            // defaults.
+            base.ResetSession();
+            InitializeDefaults();
+        }
+        protected internal virtual void OnReconnected() { }
+        protected internal virtual void OnReconnectFailed(int code, string description, int attempt, int remaining) { }
+        protected internal virtual void AttemptReconnect()
+        {
+            // If the connection is already back, nothing is done.
+            if (_xbA())
+            {
+                return;
+            }
+            bool[] cancel = new bool[1];
+            // -1 means unlimited attempts (`MaxRetryCount` <= 0). Otherwise it counts the attempts
+            // left after this one. For example, max 3 on attempt 1 (`_retryAttempt` 0) gives 3 - 0
+            // - 1 = 2.
+            int remaining = GetMaxRetryCount() <= 0 ? -1 : GetMaxRetryCount() - _retryAttempt - 1;
+            OnRetryCheck(_VsB(), _h6C(), _retryAttempt + 1, remaining, GetMaxRetryCount(), GetRetryInterval(), 0, 0, cancel);
+            // A handler can cancel, which also stops all further automatic retries.
+            if (cancel[0])
+            {
+                _reconnectActive = false;
+                return;
+            }
+            lock (_U3c)
+            {
+                try
+                {
+                    ChangeConnection(true);
+                    if (_xbA())
+                    {
+                        _retryAttempt = 0;
+                        OnReconnected();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    if (!_xbA())
+                    {
+                        OnErrorRaised(CacheFormatException._xsB(ex), CacheFormatException._IiA(ex));
+                        OnReconnectFailed(CacheFormatException._xsB(ex), CacheFormatException._IiA(ex), _retryAttempt + 1, remaining);
+                    }
+                    // The error is always rethrown so `RetryReconnect` can count the failed
+                    // attempt.
+                    throw new CacheFormatException(ex);
+                }
+            }
+        }
+
+        protected internal virtual void RetryReconnect()
+        {
+            // This guards against re-entry. `HandleTimeout` can call back in while an attempt is
+            // still running.
+            if (_reconnecting)
+            {
+                return;
+            }
+
+            if (GetMaxRetryCount() > 0 && _retryAttempt >= GetMaxRetryCount())
+            {
+                return;
+            }
+            // Attempts are spaced by the interval in milliseconds from the end of the last
+            // attempt. For example, `RetryInterval` 5 waits 5000 ms.
+            if (ArrayHelpers.ByteBuffer._Atb() < _nextRetryTime)
+            {
+                return;
+            }
+            try
+            {
+                _reconnecting = true;
+                AttemptReconnect();
+                _retryAttempt = 0;
+            }
+            catch (Exception e)
+            {
+                _retryAttempt++;
+                // An error with code `_41C` ends automatic reconnection for good and resets the
+                // counter.
+                if (e is CacheFormatException && ((CacheFormatException)e)._Qo() == _41C)
+                {
+                    _reconnectActive = false;
+                    _retryAttempt = 0;
+                }
+            }
+            finally
+            {
+                if (_reconnectActive && GetMaxRetryCount() > 0 && _retryAttempt >= GetMaxRetryCount())
+                {
+                    _reconnectActive = false;
+                    if (!_xbA())
+                    {
+                        OnErrorRaised(ErrorReconnectStopped, "Reconnection attempts stopped. MaxRetryCount reached.");
+                    }
+                }
+                // The next allowed time is set after every attempt, whether it succeeded or
+                // failed.
+                _nextRetryTime = ArrayHelpers.ByteBuffer._Atb() + _retryInterval * 1000;
+                _reconnecting = false;
+            }
+        }
+
+
+        internal override void HandleTimeout(int timeout)
+        {
+            Exception ex = null;
+            try
+            {
+                base.HandleTimeout(timeout);
+            }
+            catch (Exception e)
+            {
+                ex = e;
+            }
+
+            // With reconnection active, a timeout error is reported and the connection is torn
+            // down (`_mnC`). A retry is then tried instead of rethrowing. Otherwise the error
+            // propagates.
+            if (!_reconnecting && _reconnectActive && GetAutoReconnect() > 0)
+            {
+                if (ex != null)
+                {
+                    OnErrorRaised(CacheFormatException._xsB(ex), CacheFormatException._IiA(ex));
+                    _mnC();
+                }
+                lock (_U3c)
+                {
+                    RetryReconnect();
+                }
+            }
+            else
+            {
+                if (ex != null)
+                {
+                    throw new CacheFormatException(ex);
+                }
+            }
+        }
+        protected internal override string ProcessOption(SettingAccessor setting)
+        {
+            if (setting._9Ab("UseNone"))
+            {
+                if (setting._Umc())
+                {
+                    return _useNone + "";
+                }
+                _useNone = setting._f1A();
+            }
+            else if (setting._9Ab("AcceptAnyServerCert") || setting._9Ab("SSHAcceptAnyServerHostKey"))
+            {
+                if (setting._Umc())
+                {
+                    return GetAcceptAnyServerCert() + "";
+                }
+                SetAcceptAnyServerCert(setting._f1A());
+            }
+            else if (setting._9Ab("SSHAcceptServerHostKeyFingerPrint"))
+            {
+                if (setting._Umc())
+                {
+                    return _acceptedFingerprints;
+                }
+                _acceptedFingerprints = setting._DSC();
+            }
+            else if (setting._9Ab("SSHAcceptServerCAKey"))
+            {
+                if (setting._Umc())
+                {
+                    return GetServerCaKey();
+                }
+                SetServerCaKey(setting._DSC());
+            }
+            else if (setting._9Ab("DoNotRepeatAuthMethods"))
+            {
+                if (setting._Umc())
+                {
+                    return _doNotRepeatAuthMethods + "";
+                }
+                _doNotRepeatAuthMethods = setting._f1A();
+            }
+            else if (setting._9Ab("ClientSSHVersion") || setting._9Ab("ClientSSHVersionString"))
+            {
+                if (setting._Umc())
+                {
+                    return _SJd();
+                }
+                _Y6(setting._DSC());
+            }
+            else if ((setting._9Ab("ServerSSHVersion") || setting._9Ab("ServerSSHVersionString")) && setting._Umc())
+            {
+                return GetServerVersionString();
+            }
+            else if (setting._9Ab("KerberosRealm"))
+            {
+                if (setting._Umc())
+                {
+                    return _kerberosRealm;
+                }
+                _kerberosRealm = setting._5S();
+            }
+            else if (setting._9Ab("KerberosDelegation"))
+            {
+                if (setting._Umc())
+                {
+                    return _kerberosDelegation + "";
+                }
+                _kerberosDelegation = setting._f1A();
+            }
+            else if (setting._9Ab("GSSAPIMechanisms"))
+            {
+                if (setting._Umc())
+                {
+                    return GetGssapiMechanisms() + "";
+                }
+                SetGssapiMechanisms(setting._BhC());
+            }
+            else if (setting._9Ab("KerberosCacheCredentials"))
+            {
+                if (!EmptyData._CYB())
+                {
+                    throw new CacheFormatException(_0QA, "KerberosCacheCredentials is not supported on this operating system.");
+                }
+                if (setting._Umc())
+                {
+                    return _LPA._7vb() + "";
+                }
+                _LPA._m5c(setting._f1A());
+            }
+            else if (setting._9Ab("KerberosCacheExpiration"))
+            {
+                if (!EmptyData._CYB())
+                {
+                    throw new CacheFormatException(_0QA, "KerberosCacheExpiration is not supported on this operating system.");
+                }
+                if (setting._Umc())
+                {
+                    return _LPA._jw() + "";
+                }
+                _LPA._p9A(setting._BhC());
+            }
+            else if (setting._9Ab("KerberosReleaseCachedCredentials"))
+            {
+                if (!EmptyData._CYB())
+                {
+                    throw new CacheFormatException(_0QA, "KerberosReleaseCachedCredentials is not supported on this operating system.");
+                }
+                _LPA._YId();
+            }
+            else if (setting._9Ab("PreferredDHGroupBits"))
+            {
+                if (setting._Umc())
+                {
+                    return _v9A + "";
+                }
+                _v9A = _icB._qbc(setting._BhC());
+            }
+            else if (setting._9Ab("MaxDHGroupBits"))
+            {
+                if (setting._Umc())
+                {
+                    return _cz + "";
+                }
+                _cz = _icB._JMC(setting._BhC());
+            }
+            else if (setting._9Ab("AllowRejectedSignature"))
+            {
+                if (setting._Umc())
+                {
+                    return _allowRejectedSignature + "";
+                }
+                _allowRejectedSignature = setting._f1A();
+            }
+            else if (setting._9Ab("UpdateTerminalSize") && !setting._Umc())
+            {
+                string[] parts = TextUtilities._DGA(setting._DSC(), ",");
+                // Four comma-separated values are expected: channel, width, height, pixels flag.
+                // Any other count is ignored without error. Pixels are on only when the flag
+                // compares equal to "true".
+                if (parts.Length == 4)
+                {
+                    SendWindowChange(_oFC(parts[0]), (int)TextUtilities._XRB(parts[1]), (int)TextUtilities._XRB(parts[2]), _4XA(parts[3], "true") == 0);
+                }
+            }
+            else if (setting._9Ab("SignedSSHCert"))
+            {
+                if (setting._Umc())
+                {
+                    return _signedSshCert != null ? _signedSshCert : "";
+                }
+                _signedSshCert = setting._DSC();
+            }
+            else if (setting._9Ab("SSHPubKeyAuthSigAlgorithms"))
+            {
+                if (setting._Umc())
+                {
+                    return _nHb();
+                }
+                _htA(setting._DSC());
+            }
+            else if (setting._9Ab("PasswordPrompt"))
+            {
+                if (setting._Umc())
+                {
+                    return _passwordPrompt;
+                }
+                _passwordPrompt = setting._DSC();
+            }
+            else if (setting._9Ab("AutoReconnect"))
+            {
+                if (setting._Umc())
+                {
+                    return _autoReconnect + "";
+                }
+                _autoReconnect = setting._BhC();
+            }
+            else if (setting._9Ab("MaxRetryCount"))
+            {
+                if (setting._Umc())
+                {
+                    return _maxRetryCount + "";
+                }
+                _maxRetryCount = setting._BhC();
+            }
+            else if (setting._9Ab("RetryInterval"))
+            {
+                if (setting._Umc())
+                {
+                    return _retryInterval + "";
+                }
+                _retryInterval = setting._BhC();
+            }
+            else if (setting._9Ab("SSHFingerprintHashAlgorithm"))
+            {
+                if (setting._Umc())
+                {
+                    return GetFingerprintHashAlgorithm();
+                }
+                SetFingerprintHashAlgorithm(setting._DSC());
+            }
+            else if (setting._9Ab("EnablePageantAuth"))
+            {
+                if (setting._Umc())
+                {
+                    return _pageantAuth + "";
+                }
+
+                // Enabling Pageant is rejected where `EmptyData._CYB` is false. Setting it to 0 is
+                // always allowed.
+                if (!EmptyData._CYB() && setting._BhC() != 0)
+                {
+                    throw new CacheFormatException(_0QA, "EnablePageantAuth is not supported on this operating system.");
+                }
+                _pageantAuth = setting._BhC();
+            }
+            else if (setting._9Ab("FallbackKeyboardAuth"))
+            {
+                if (setting._Umc())
+                {
+                    return _fallbackKeyboardAuth + "";
+                }
+                _fallbackKeyboardAuth = setting._f1A();
+            }
+            else if (setting._9Ab("FallbackPasswordAuth"))
+            {
+                if (setting._Umc())
+                {
+                    return _fallbackPasswordAuth + "";
+                }
+                _fallbackPasswordAuth = setting._f1A();
+            }
+            else if (setting._9Ab("WaitForServerDisconnect"))
+            {
+                if (setting._Umc())
+                {
+                    return _waitForServerDisconnect + "";
+                }
+                _waitForServerDisconnect = setting._f1A();
+            }
+            else if (setting._9Ab("WaitForChannelClose"))
+            {
+                if (setting._Umc())
+                {
+                    return _waitForChannelClose + "";
+                }
+                _waitForChannelClose = setting._f1A();
+            }
+            else if (setting._9Ab("TryAllAvailableAuthMethods"))
+            {
+                if (setting._Umc())
+                {
+                    return _tryAllAuthMethods + "";
+                }
+                _tryAllAuthMethods = setting._f1A();
+            }
+            else if (setting._9Ab("SSHFingerPrintMD5") && setting._Umc())
+            {
+                // This has a value only during `OnHostKeyVerify`. At other times the option
+                // returns an empty string.
+                if (_fingerprintKey != null)
+                {
+                    return _fingerprintKey._LrA("MD5");
+                }
+            }
+            else if (setting._9Ab("SSHFingerPrintSHA1") && setting._Umc())
+            {
+                if (_fingerprintKey != null)
+                {
+                    return _fingerprintKey._LrA("SHA1");
+                }
+            }
+            else if (setting._9Ab("SSHFingerPrintSHA256") && setting._Umc())
+            {
+                if (_fingerprintKey != null)
+                {
+                    return _fingerprintKey._LrA("SHA256");
+                }
+            }
+            else if (setting._9Ab("SendExtInfoC"))
+            {
+                if (setting._Umc())
+                {
+                    return _ve + "";
+                }
+                _ve = setting._f1A();
+            }
+            else
+            {
+                return base.ProcessOption(setting);
+            }
+            return "";
+        }
+
+        public virtual void ConnectToHost(string host, int port)
+        {
+            lock (_U3c)
+            {
+                try
+                {
+                    _hUc(host);
+                    _G2C(port);
+                    ChangeConnection(true);
+                }
+                finally
+                {
+                    // `AutoReconnect` 2 turns reconnection on even if the connect above threw, so
+                    // a failed first connect can still be retried.
+                    if (GetAutoReconnect() == 2)
+                    {
+                        _reconnectActive = true;
+                    }
+                    _Fs();
+                    AfterConnect();
+                }
+            }
+        }
+
+        public override void ChangeConnection(bool connect)
+        {
+            lock (_U3c)
+            {
+                if (connect)
+                {
+                    // A connect while connected throws instead of reconnecting.
+                    if (_xbA())
+                    {
+                        string message = "Already connected. If you want to reconnect, close the current connection first.";
+                        throw new CacheFormatException(104, message);
+                    }
+                    try
+                    {
+                        EstablishSession();
+                        _reconnectActive = true;
+                    }
+                    catch (Exception e)
+                    {
+                        // A failed session is torn down before the error is examined. An error
+                        // with code `_E1B` makes the connect start over.
+                        base.ChangeConnection(false);
+                        if (e is CacheFormatException)
+                        {
+                            if (connect && ((CacheFormatException)e)._Qo() == _E1B)
+                            {
+                                ChangeConnection(connect);
+                                return;
+                            }
+                            throw new CacheFormatException(e);
+                        }
+
+                        string text = "SSH connection failed: " + CacheFormatException._IiA(e);
+                        throw new CacheFormatException(e, ErrorConnectFailed, text);
+
+                    }
+                }
+                else
+                {
+                    if (_xbA())
+                    {
+                        BeforeDisconnect();
+                        _reconnectActive = false;
+                        loggingOff = true;
+                        try
+                        {
+                            // Each channel is closed and its errors are ignored, so one broken
+                            // channel cannot block the disconnect message.
+                            Hashtable channels = _Aab();
+                            IEnumerator keys = ThreadHelper._orC(channels);
+                            while (keys.MoveNext())
+                            {
+                                string key = (string)keys.Current;
+                                try
+                                {
+                                    ((_oW)ThreadHelper._6ed(channels, key))._CvC();
+                                }
+                                catch (Exception)
+                                {
+                                }
+                            }
+                            // The disconnect message uses reason 11 and the text "logoff".
+                            _04C(11, "logoff");
+                            bool waitForClose = _sYC && (_waitForChannelClose || _waitForServerDisconnect);
+                            try
+                            {
+                                if (waitForClose)
+                                {
+                                    _NI();
+                                }
+                                if (_waitForChannelClose)
+                                {
+                                    // With `WaitForChannelClose`, incoming traffic is processed
+                                    // until the server has closed every channel or the link drops.
+                                    while (_xbA() && ThreadHelper._Dld(channels) > 0)
+                                    {
+                                        _1wB();
+                                    }
+                                }
+                            }
+                            finally
+                            {
+                                channels.Clear();
+                                // With `WaitForServerDisconnect`, the server is left to drop the
+                                // link. Otherwise the client closes it immediately.
+                                if (_waitForServerDisconnect)
+                                {
+                                    while (_xbA())
+                                    {
+                                        _1wB();
+                                    }
+                                }
+                                else
+                                {
+                                    base.ChangeConnection(false);
+                                }
+                                if (waitForClose)
+                                {
+                                    _Fs();
+                                }
+                            }
+                        }
+                        finally
+                        {
+                            loggingOff = false;
+                        }
+                    }
+                }
+            }
+        }
+
+        private void BeforeDisconnect()
+        {
+
+        }
+        protected internal override void EstablishSession()
+        {
+            _mnC();
+            // Clearing the stored host key makes every new connection run the full acceptance
+            // checks again instead of comparing with the previous server.
+            _serverHostKey = null;
+            _CDd(EmptyData._2Bd);
+            _7Ld(true);
+            base._slb(true, true);
+            base.EstablishSession();
+            AuthenticateUser("ssh-connection");
+            _Fs();
+        }
+
+        private void AfterConnect()
+        {
+
+        }
+        public virtual void Disconnect()
+        {
+            ChangeConnection(false);
+        }
+
+        public void Shutdown()
+        {
+            _oRb();
+        }
+
+        public string OpenChannelName(string channelType)
+        {
+            _oW channel = _ABd(channelType, null);
+            return channel._lWC() + "";
+        }
+        public string OpenExtendedChannelName(string host, int port, string originHost, int originPort)
+        {
+            _oW channel = _Z9(host, port, originHost, originPort);
+            return channel._lWC() + "";
+        }
+        public void RequestPseudoTerminal(string channelId, string terminalType, int width, int height, bool usePixels, string modes)
+        {
+            SendPtyRequest(_oFC(channelId), terminalType, width, height, usePixels, modes);
+        }
+
+        public void StartChannelService(string channelId, string requestType, string parameter)
+        {
+            SendChannelRequest(_oFC(channelId), requestType, parameter);
+        }
+
+        protected internal void ResetConnectionSettings()
+        {
+            _userName = "";
+            _password = "";
+            _serverHostKey = null;
+            _authMode = 2;
+
+            _expectedHostKey = null;
+
+            _Up(0);
+            _6DB("");
+            _hUc("");
+            _G2C(22);
+            _gV(null);
+            _n2b("aes256-cbc,3des-cbc,aes256-ctr");
+            _HSc(null);
+        }
+
+        protected internal override void OpenTransportPort()
+        {
+            _QlA(22);
+        }
+
+        protected internal override string CombineAlgorithms(string[] clientAlgorithms, string[] serverAlgorithms)
+        {
+            return _rmc._fZA(clientAlgorithms, serverAlgorithms);
+        }
+        public override void SetClientDhPublic(BigIntegerValue value)
+        {
+            _JTA = value;
+        }
+
+        public override void SetServerDhPublic(BigIntegerValue value)
+        {
+            _DUb = value;
+        }
+        public override void SetSharedSecret(byte[] value)
+        {
+            _IYB = value;
+        }
+        public override void SetEcdhPublicKey(byte[] value)
+        {
+            _F4C = value;
+        }
+
+        private void ComputeSharedSecretFallback()
+        {
+            if (_icB._VNA(_UW))
+            {
+                byte[] sharedSecret = null;
+                AsnKeyBuilder serverKey = new AsnKeyBuilder(_cWc._TCd, _F4C);
+                try
+                {
+                    sharedSecret = CryptoHelper.ComputeEcdhSharedSecret(_cWc, serverKey);
+                }
+                catch (Exception ex)
+                {
+                    OnErrorRaised(ErrorKeyExchangeFailed, CacheFormatException._IiA(ex));
+                }
+                // If the computation threw, the error is reported and the secret is built from a
+                // null array.
+                _p1c = new BigIntegerValue(1, sharedSecret);
+            }
+            else
+            {
+                try {
+                    _p1c = new BigIntegerValue(1, _CGA._m1B(_DUb, _JTA, _Uwc, _ErB, _rSc));
+                }
+                catch (Exception e)
+                {
+                    throw new CacheFormatException(ErrorKeyExchangeFailed, "Diffie Hellman failed. " + e.Message);
+                }
+            }
+        }
+        public override void GenerateDhKeyPair()
+        {
+            if (EmptyData._xGC)
+            {
+                ComputeSharedSecretFallback();
+                return;
+            }
+            if (_icB._VNA(_UW) || _icB._aEc(_UW))
+            {
+                byte[] sharedSecret = null;
+                AsnKeyBuilder serverKey = new AsnKeyBuilder(_cWc._TCd, _F4C);
+                try
+                {
+                    sharedSecret = CryptoHelper.ComputeEcdhSharedSecret(_cWc, serverKey);
+                }
+                catch (Exception ex)
+                {
+                    OnErrorRaised(ErrorKeyExchangeFailed, CacheFormatException._IiA(ex));
+                }
+                _p1c = new BigIntegerValue(1, sharedSecret);
+            }
+            else
+            {
+                // Without ECDH, the shared secret is the server's public value raised to the
+                // private exponent modulo p.
+                _p1c = _DUb._UAc(_Uwc, _ErB);
+            }
+        }
+
+        public override void SetClientVersionString(string version)
+        {
+            _vK = version;
+        }
+
+        public override void SetServerVersionString(string version)
+        {
+            _GW = version;
+        }
+
+        public override string GetServerVersionString()
+        {
+            return _GW;
+        }
+
+        public override void SetServerKexInit(byte[] payload)
+        {
+            _5rb = payload;
+        }
+
+        public override void SetClientKexInit(byte[] payload)
+        {
+            _nmc = payload;
+        }
+
+        protected internal override void SendKexInitRequest(BinaryBuffer message)
+        {
+            base.SendKexInitRequest(message);
+            // Group exchange first sends its size request. ECDH sends its point. GSS key exchange
+            // sends a token together with the public value in message 30. Classic Diffie-Hellman
+            // sends e.
+            if (_icB._uqB(_UW))
+            {
+                SendGroupKexInitRequest();
+            }
+            else if (_icB._VNA(_UW))
+            {
+                SendEcdhInitRequest();
+            }
+            else if (_icB._bJB(_UW))
+            {
+                // The ECDH-based GSS variant makes its point first, because `SendEcdhInitRequest`
+                // stores it in `_IYB` without sending it.
+                byte[] publicValue = EmptyData._r9;
+                if (_icB._aEc(_UW))
+                {
+                    SendEcdhInitRequest();
+                    publicValue = _IYB;
+                }
+                else
+                {
+                    _mdc();
+                    publicValue = _GFB()._yIC();
+                }
+
+                InitializeGssKeyExchange();
+                message = _rmc._hFc(30);
+                message._WNc(_gssToken);
+                message._WNc(publicValue);
+                _AHA(message, true);
+            }
+            else
+            {
+                _mdc();
+                _TH("Sending Diffie-Hellman key exchange initialization request.");
+                message = _rmc._hFc(30);
+                message._WNc(_GFB()._yIC());
+                _AHA(message, true);
+            }
+        }
+
+        protected internal void SendGroupKexInitRequest()
+        {
+            _TH("Sending Diffie-Hellman Group key exchange initialization request.");
+            // Where `EmptyData._xGC` holds, a preferred size above 4096 bits is refused before
+            // anything is sent.
+            if (EmptyData._xGC && _v9A > 4096)
+            {
+                throw new CacheFormatException(_rbC, "The DH key size should less than or equal to 4096 bits.");
+            }
+            BinaryBuffer request = _rmc._hFc(34);
+            // The group request carries minimum 1024, then the preferred size, then the maximum.
+            request._E7B(1024);
+            request._E7B(_v9A);
+            request._E7B(_cz);
+            _AHA(request, true);
+        }
+
+        protected internal void SendEcdhInitRequest()
+        {
+            _TH("Sending ECDH key exchange initialization request.");
+            try
+            {
+                BinaryBuffer request = _rmc._hFc(30);
+                var alg = CryptoHelper.CreateAsymmetricAlgorithm("ecdh");
+                // The curve index and hash follow the algorithm: 0 with SHA-256, 1 with SHA-384, 2
+                // with SHA-512, and 5 with SHA-256 for curve25519.
+                if (_UW.Equals("ecdh-sha2-nistp256") || _UW.Equals(_icB._Ro))
+                {
+                    CryptoHelper.SetAsymmetricKeySizeForProvider(alg, 0);
+                    _y2 = CryptoHelper.CreateHashAlgorithm("SHA256");
+                }
+                else if (_UW.Equals("ecdh-sha2-nistp384"))
+                {
+                    CryptoHelper.SetAsymmetricKeySizeForProvider(alg, 1);
+                    _y2 = CryptoHelper.CreateHashAlgorithm("SHA384");
+                }
+                else if (_UW.Equals("ecdh-sha2-nistp521"))
+                {
+                    CryptoHelper.SetAsymmetricKeySizeForProvider(alg, 2);
+                    _y2 = CryptoHelper.CreateHashAlgorithm("SHA512");
+                }
+                else if (_UW.Equals("curve25519-sha256") || _UW.Equals("curve25519-sha256@libssh.org") || _UW.Equals(_icB._RUA))
+                {
+                    CryptoHelper.SetAsymmetricKeySizeForProvider(alg, 5);
+                    _y2 = CryptoHelper.CreateHashAlgorithm("SHA256");
+                }
+
+                _cWc = (AsnKeyBuilder)CryptoHelper.ExportAsymmetricKey(alg, true);
+                byte[] publicKey = EmptyData._r9;
+                if (_UW.Equals("curve25519-sha256") || _UW.Equals("curve25519-sha256@libssh.org") || _UW.Equals(_icB._RUA))
+                {
+                    // Curve25519 sends the raw public key. NIST curves send the encoded point.
+                    publicKey = _cWc._IGB;
+                }
+                else
+                {
+                    publicKey = _cWc._Qhb(false);
+                }
+                SetSharedSecret(publicKey);
+                // For a GSS exchange the point is only stored here. The GSS path sends it with its
+                // token.
+                if (!_icB._bJB(_UW))
+                {
+                    request._WNc(publicKey);
+                    _AHA(request, true);
+                }
+            }
+            catch (System.Security.Cryptography.CryptographicException e)
+            {
+                throw new CacheFormatException(ErrorKeyExchangeFailed, CacheFormatException._IiA(e));
+            }
+        }
+
+        protected internal void ProcessGroupParameters(BinaryBuffer message)
+        {
+            // The group reply holds p and then g. The private exponent is random with bits/8
+            // bytes. For example, a 2048-bit p gives 256 bytes.
+            _ErB = new BigIntegerValue(1, message._LDb());
+            _rSc = new BigIntegerValue(1, message._LDb());
+            int bits = _ErB._TYC();
+            try
+            {
+                // Only the algorithm `_icB._wnb` hashes with SHA-256. Every other group exchange
+                // uses SHA-1.
+                if (_UW.Equals(_icB._wnb))
+                {
+                    _y2 = CryptoHelper.CreateHashAlgorithm("SHA256");
+                }
+                else
+                {
+                    _y2 = CryptoHelper.CreateHashAlgorithm("SHA1");
+                }
+            }
+            catch (System.Security.Cryptography.CryptographicException e)
+            {
+                string text = "Cannot set diffie-hellman group: " + CacheFormatException._IiA(e);
+                throw new CacheFormatException(_rbC, text);
+            }
+            _1g(new BigIntegerValue(1, CryptoHelper.GenerateRandomBytes(bits / 8)));
+            _TH($"Sending Diffie-Hellman group exchange init message. Server selected safe prime with order of {bits} bits.");
+            message = _rmc._hFc(32);
+            message._WNc(_JTA._yIC());
+            _AHA(message, true);
+        }
+        protected internal void VerifyServerHostKey(BinaryBuffer message)
+        {
+            _TH("Verifying server's Diffie-Hellman key exchange response.");
+            byte[] hostKeyBlob = message._LDb();
+            _No(hostKeyBlob);
+            byte[] caKey = EmptyData._r9;
+            bool isValid = false;
+            string fp = "";
+            string md5 = "";
+            KeyMaterial host = null;
+            // The host key blob is read three ways. An OpenSSH RSA certificate is parsed and
+            // checked against its CA. When `_rmc._oMB` holds for the negotiated algorithm, the
+            // blob is loaded so subject and issuer strings exist. Any other blob is wrapped as a
+            // plain key.
+            if (TextUtilities._wp(_uIA, "ssh-rsa-cert-v01@openssh.com"))
+            {
+                Hashtable signedHostKey = ParseSignedHostKey(hostKeyBlob);
+                host = new KeyMaterial(10, (byte[])ThreadHelper._6ed(signedHostKey, "HostKey"), "", "");
+                caKey = (byte[])ThreadHelper._6ed(signedHostKey, "CAKey");
+                isValid = TextUtilities._wp("true", (string)ThreadHelper._6ed(signedHostKey, "Result"));
+            }
+            else if (_rmc._oMB(_uIA))
+            {
+                host = new KeyMaterial(hostKeyBlob);
+                fp = host._DYb();
+                md5 = host._lzb();
+            }
+            else
+            {
+                host = new KeyMaterial(10, hostKeyBlob, "", "");
+            }
+            // `_serverHostKey` is null only for the first key exchange of a session, because
+            // `EstablishSession` clears it. Only that first exchange runs the acceptance checks
+            // and the user callback. A later exchange on the same session must present the same
+            // key as the first.
+            if (_serverHostKey == null)
+            {
+                _serverHostKey = host;
+                // The decision travels in a one-element array so the checks below and the
+                // `OnHostKeyVerify` handler can all change it. It starts at
+                // `_acceptAnyServerCert`.
+                bool[] accept = new bool[]
+                {
+                    _acceptAnyServerCert
+                };
+                // A configured expected key decides the result by itself, overriding
+                // `_acceptAnyServerCert`, but only when both keys give a comparable value. If
+                // either side gives null, the earlier value stays.
+                if (_expectedHostKey != null)
+                {
+                    _jYc expectedKey = _expectedHostKey._rTb();
+                    _jYc actualKey = _serverHostKey._rTb();
+                    if (expectedKey != null && actualKey != null)
+                    {
+                        accept[0] = expectedKey.Equals(actualKey);
+                    }
+                }
+                string fingerprint = _serverHostKey._LrA(GetFingerprintHashAlgorithm());
+                // Accepted fingerprints form a comma-separated list. Each entry is compared
+                // against the server key hashed with the configured algorithm.
+                if (_acceptedFingerprints != null && _acceptedFingerprints.Length > 0)
+                {
+                    string[] accepted = TextUtilities._72B(_acceptedFingerprints, ",", true, false);
+                    if (accepted != null && accepted.Length > 0)
+                    {
+                        // The loop stops at the first match, and it never runs if the key is
+                        // already accepted.
+                        for (int i = 0; !accept[0] && i < accepted.Length; i++)
+                        {
+                            accept[0] |= TextUtilities._wp(fingerprint, accepted[i]);
+                        }
+                        if (!accept[0])
+                        {
+                            // If nothing matched, the key is hashed again with each other
+                            // supported algorithm. This lets a list entry written in a different
+                            // hash format still match. The configured algorithm is skipped because
+                            // the loop above already tried it.
+                            string[] hashAlgorithms = new string[]
+                            {
+                                    "SHA256",
+                                    "SHA1",
+                                    "MD5"
+                            };
+                            for (int j = 0; j < hashAlgorithms.Length; j++)
+                            {
+                                if (!TextUtilities._wp(hashAlgorithms[j], GetFingerprintHashAlgorithm()))
+                                {
+                                    string otherFingerprint = _serverHostKey._LrA(hashAlgorithms[j]);
+                                    for (int k = 0; !accept[0] && k < accepted.Length; k++)
+                                    {
+                                        accept[0] |= TextUtilities._wp(otherFingerprint, accepted[k]);
+                                    }
+                                    if (accept[0])
+                                    {
+                                        break;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                // A certificate host key is accepted through the CA only when no earlier rule
+                // accepted it. The certificate's signature and validity must have passed
+                // (`isValid`), a CA key must be configured, and the certificate's CA key bytes
+                // must equal the configured one.
+                if (!accept[0])
+                {
+                    if (isValid)
+                    {
+                        if (caKey.Length > 0 && !TextUtilities._HVA(_serverCaKey))
+                        {
+                            // `ParseSignedCert` returns an empty array for a malformed CA string,
+                            // so a bad setting never matches a non-empty CA key.
+                            if (TextUtilities._ehc(caKey, ParseSignedCert(_serverCaKey, null)))
+                            {
+                                accept[0] = true;
+                            }
+                        }
+                    }
+                }
+                string authKeyRawData = "";
+                // For algorithms where `_rmc._oMB` holds, the status from `KeyConverter._GuC`
+                // replaces the acceptance decided above. A status of 0 accepts and anything else
+                // rejects. An exception counts as a non-zero status.
+                if (_rmc._oMB(_uIA))
+                {
+                    string[] chainInfo = new string[1];
+                    string[] rawData = new string[1];
+                    uint status = 0;
+                    try
+                    {
+                        status = KeyConverter._GuC(_serverHostKey, new ArrayHelpers.ObjectList(), "", "", 0, "", "", chainInfo, rawData);
+                    }
+                    catch (Exception)
+                    {
+                        status = uint.MaxValue;
+                    }
+
+
+                    accept[0] = (status == 0);
+                    // Raw data from the check is passed to the callback only when it is non-empty.
+                    // Otherwise the callback gets an empty string.
+                    if (!TextUtilities._HVA(rawData[0]))
+                    {
+                        authKeyRawData = rawData[0];
+                    }
+                }
+
+                // The server key is exposed only while the callback runs. This lets the
+                // `SSHFingerPrintMD5`, `SSHFingerPrintSHA1` and `SSHFingerPrintSHA256` options
+                // return values from inside the handler. Outside it those options return an empty
+                // string.
+                _fingerprintKey = _serverHostKey;
+                OnHostKeyVerify(hostKeyBlob, fingerprint, _uIA, fp, md5, authKeyRawData, accept);
+                _fingerprintKey = null;
+                // The handler has the final say. If `accept[0]` is still false after it returns,
+                // the connection fails with `ErrorHostKeyRejected`.
+                if (!accept[0])
+                {
+                    throw new CacheFormatException(ErrorHostKeyRejected, "Server's host key has been rejected by user.");
+                }
+            }
+            else
+            {
+                // During renegotiation no callback is raised. A different key, or a key that
+                // cannot give a comparable value, aborts the session.
+                _TH("Verifying that server's host key matches original.");
+                _jYc newKey = host._rTb();
+                _jYc originalKey = _serverHostKey._rTb();
+                bool matches = false;
+                if (newKey != null && originalKey != null)
+                {
+                    matches = newKey.Equals(originalKey);
+                }
+                if (!matches)
+                {
+                    throw new CacheFormatException(ErrorHostKeyRejected, "Server's host key was different during key renegotiation.");
+                }
+                _TH("Verified server's host key matched original.");
+            }
+            // The server's ephemeral public value follows the host key in the reply. It is a raw
+            // point for ECDH and an mpint for classic Diffie-Hellman. It must be stored before the
+            // exchange hash is computed.
+            if (_icB._VNA(_UW))
+            {
+                SetEcdhPublicKey(message._LDb());
+            }
+            else
+            {
+                SetServerDhPublic(new BigIntegerValue(1, message._LDb()));
+            }
+            byte[] signature = message._LDb();
+            // The signature is read before `_5gc` runs. `_a5c` then supplies the data the
+            // signature is checked against.
+            _5gc();
+            string algorithm = _uIA;
+            if (_uIA.Equals("ssh-rsa-cert-v01@openssh.com"))
+            {
+                algorithm = "ssh-rsa";
+            }
+            // The signature is always checked against the key stored at the first exchange, even
+            // during renegotiation. The match check above has already tied the two keys together.
+            bool verified = _As(_serverHostKey, algorithm, signature, _a5c());
+            if (!verified)
+            {
+                throw new CacheFormatException(ErrorHostKeyVerify, "Cannot verify server host key.");
+            }
+            _TH("Diffie-Hellman key exchange complete. Calculating key sets.");
+            _vhd();
+            // When `_rcb` is set, `SendNewKeys` is not called from here and the key packet is left
+            // to other code.
+            if (!_rcb)
+            {
+                SendNewKeys();
+            }
+        }
+
+        protected internal override void SendNewKeys()
+        {
+            _TH("Sending new key packet to server. Setting client keys.");
+            _AHA(_rmc._hFc(21), true);
+            _HJB(_Ebb, _txC, _BKC, _Fxb, _pg, _Vcb);
+        }
+
+        protected internal override void ReceiveNewKeys()
+        {
+            _TH("Received new key packet from server. Setting server keys.");
+            _vEc(_fpc, _HW, _giC, _rRC, _3Z, _CAC);
+        }
+
+
+        private string SelectSignatureAlgorithm()
+        {
+            string separator = ",";
+            // A separator is appended so an empty or null preference still splits into a list with
+            // at least one entry. That way the loop body runs once and the key-type defaults below
+            // apply.
+            string configured = separator;
+            string preferred = _nHb();
+            if (preferred != null)
+            {
+                configured = preferred + configured;
+            }
+            string[] clientAlgorithms = TextUtilities._72B(configured, ",", true, true);
+            string[] serverAlgorithms = (_fCC.Length > 0) ? TextUtilities._72B(_fCC, ",", true, true) : null;
+            for (int i = 0; i < clientAlgorithms.Length; i++)
+            {
+                string candidate = clientAlgorithms[i].Trim();
+                if (_IQb() == 1)
+                {
+                    // For RSA keys, when the server advertised its algorithms, a SHA-2 algorithm
+                    // both sides list wins over list order. `rsa-sha2-256` is checked before
+                    // `rsa-sha2-512`.
+                    if (serverAlgorithms != null)
+                    {
+                        if (TextUtilities._DuC(clientAlgorithms, "rsa-sha2-256") && TextUtilities._DuC(serverAlgorithms, "rsa-sha2-256"))
+                        {
+                            return "rsa-sha2-256";
+                        }
+                        if (TextUtilities._DuC(clientAlgorithms, "rsa-sha2-512") && TextUtilities._DuC(serverAlgorithms, "rsa-sha2-512"))
+                        {
+                            return "rsa-sha2-512";
+                        }
+                    }
+                    // With no preference configured, each key type falls back to a fixed default.
+                    // For RSA that is `ssh-rsa`.
+                    if (TextUtilities._HVA(preferred) || TextUtilities._wp(candidate, "ssh-rsa"))
+                    {
+                        return "ssh-rsa";
+                    }
+                    if (TextUtilities._wp(candidate, "rsa-sha2-256"))
+                    {
+                        return "rsa-sha2-256";
+                    }
+                    if (TextUtilities._wp(candidate, "rsa-sha2-512"))
+                    {
+                        return "rsa-sha2-512";
+                    }
+                    if (TextUtilities._wp(candidate, "rsa-sha2-256-cert-v01@openssh.com"))
+                    {
+                        return "rsa-sha2-256-cert-v01@openssh.com";
+                    }
+                    if (TextUtilities._wp(candidate, "rsa-sha2-512-cert-v01@openssh.com"))
+                    {
+                        return "rsa-sha2-512-cert-v01@openssh.com";
+                    }
+                }
+                if (_IQb() == 2)
+                {
+                    if (TextUtilities._HVA(preferred) || TextUtilities._wp(candidate, "ssh-dss"))
+                    {
+                        return "ssh-dss";
+                    }
+                }
+                if (_IQb() == 3)
+                {
+                    if (TextUtilities._HVA(preferred) || TextUtilities._wp(candidate, "ecdsa-sha2-nistp256") || TextUtilities._wp(candidate, "ecdsa-sha2-nistp384") || TextUtilities._wp(candidate, "ecdsa-sha2-nistp521"))
+                    {
+                        // For ECDSA keys the algorithm name is not chosen here. It is read as the
+                        // first string of the key's own public blob, so the curve of the key
+                        // decides it.
+                        byte[] publicKey = _eXb(_p0b());
+                        BinaryBuffer reader = new BinaryBuffer(publicKey);
+                        return reader._uCA();
+                    }
+                }
+                if (_IQb() == 4)
+                {
+                    if (TextUtilities._HVA(preferred) || TextUtilities._wp(candidate, "ssh-ed448"))
+                    {
+                        return "ssh-ed448";
+                    }
+                }
+                if (_IQb() == 4)
+                {
+                    if (TextUtilities._HVA(preferred) || TextUtilities._wp(candidate, "ssh-ed25519"))
+                    {
+                        return "ssh-ed25519";
+                    }
+                }
+                // The `x509v3` forms are allowed only when `_i5B` is false on the key and the name
+                // appears in the preference list. An empty preference never selects them.
+                if (_IQb() == 1 && !_p0b()._i5B() && TextUtilities._wp(candidate, "x509v3-sign-rsa"))
+                {
+                    return "x509v3-sign-rsa";
+                }
+                if (_IQb() == 2 && !_p0b()._i5B() && TextUtilities._wp(candidate, "x509v3-sign-dss"))
+                {
+                    return "x509v3-sign-dss";
+                }
+            }
+            // An empty preference means no rule matched the key type. A non-empty one means none
+            // of the listed names fits the key.
+            if (TextUtilities._HVA(preferred))
+            {
+                string noAlgorithm = "Cannot find a valid client signing algorithm.";
+                throw new CacheFormatException(ErrorAuthFailed, noAlgorithm);
+            }
+            string notAvailable = "The client signing algorithm is not available: " + preferred;
+            throw new CacheFormatException(ErrorAuthFailed, notAvailable);
+        }
+
+        protected internal void AuthenticateUser(string service)
+        {
+            _hOB("ssh-userauth");
+            _TH("Authenticating user for service \"" + service + "\".");
+            BinaryBuffer request = _rmc._hFc(50);
+            request._Keb(_userName, "UTF-8");
+            request._Keb(service, "US-ASCII");
+            // The first request asks for method "none" to obtain the server's method list. When
+            // `_useNone` is off, an empty method name and a false flag are sent instead. A server
+            // can answer success to this first request, and then the loop below never runs.
+            if (_useNone)
+            {
+                request._Keb("none", "US-ASCII");
+            }
+            else
+            {
+                request._LPb("");
+                request._7K(false);
+            }
+            _TH("Requesting user's authentication mechanism list from SSH host.");
+            BinaryBuffer response;
+            string methods;
+            response = _On(request, new byte[]
+            {
+                52,
+                51
+            });
+            methods = "";
+            // A 51 reply carries the comma-separated method list. After a 52 the list is never
+            // read.
+            if (_rmc._tXA(response) != 52)
+            {
+                methods = response._uCA();
+            }
+            // Flags for methods already tried, by slot: 2 password, 3 public key, 4
+            // keyboard-interactive, 5 GSS with MIC, 7 GSS key exchange. A slot is set only when
+            // `_doNotRepeatAuthMethods` is on, except where a Pageant failure sets slot 3
+            // directly.
+            bool[] tried = new bool[8];
+            tried[0] = true;
+            IntPtr pageantWindow = IntPtr.Zero;
+            if (_pageantAuth != 0)
+            {
+                // The Pageant window is looked up once per authentication. A running agent makes
+                // public key usable even with no local key configured.
+                pageantWindow = FindWindow(PageantWindowName, PageantWindowName);
+            }
+
+            // Set once a password attempt has failed and keyboard fallback is enabled. The next
+            // password attempt then prompts the user instead of resending the stored password.
+            bool retryPassword = false;
+            while (_rmc._tXA(response) != 52)
+            {
+                string[] available = TextUtilities._DGA(methods, ",");
+                string methodName = "Anonymous";
+                request = _rmc._hFc(50);
+                request._Keb(_userName, "UTF-8");
+                request._Keb(service, "US-ASCII");
+                // Custom mode skips method selection entirely. Each server reply is handed to
+                // `OnCustomAuthentication`, and the handler's text is sent back raw. This repeats
+                // until the server sends success or failure.
+                if (GetAuthMode() == 6)
+                {
+                    _TH("Attempting custom authentication.");
+                    do
+                    {
+                        string[] customData = new string[]
+                        {
+                                _qdd(response._OXA())
+                        };
+                        OnCustomAuthentication(customData);
+                        request = new BinaryBuffer();
+                        request._E7B(0);
+                        request._IGC(0);
+                        request._mg(_liB(customData[0]));
+                        response = _On(request, EmptyData._r9);
+                    }
+                    while (_rmc._tXA(response) != 52 && _rmc._tXA(response) != 51);
+                }
+                else
+                {
+                    bool attempted = false;
+                    if (TextUtilities._DuC(available, "publickey"))
+                    {
+                        // Public key is tried only if a local key type is set, or Pageant is
+                        // forced (2), or a Pageant window exists.
+                        if (_IQb() != 0 || _pageantAuth == 2 || pageantWindow != IntPtr.Zero)
+                        {
+                            if (!tried[3])
+                            {
+                                methodName = "Public key";
+                                _TH("Attempting public key authentication.");
+                                // Pageant is used when forced, or when no local key is configured
+                                // and the agent is running. Otherwise the local key or the signed
+                                // certificate is used.
+                                if (_pageantAuth == 2 || (_IQb() == 0 && pageantWindow != IntPtr.Zero))
+                                {
+                                    _TH("PageantAuth is enabled, attempting Pageant authentication.");
+                                    try
+                                    {
+                                        response = AuthenticateWithPageant(service, response);
+                                        _TH("Pageant authentication succeeded.");
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        _TH("Pageant authentication falied: " + e.Message);
+                                        // In Pageant-only-when-forced mode (2) the failure ends
+                                        // authentication. In mode 1 public key is marked tried and
+                                        // the loop restarts with the unchanged previous response,
+                                        // which lets other methods run.
+                                        if (_pageantAuth == 2)
+                                        {
+                                            throw e;
+                                        }
+                                        if (_pageantAuth == 1)
+                                        {
+                                            tried[3] = true;
+                                            continue;
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    byte[] publicKey = EmptyData._r9;
+
+                                    string signatureAlgorithm = "";
+                                    int keyType = 0;
+                                    string hashAlg = "";
+
+                                    _jAA signer = null;
+                                    // local key which has a private key.
+                                    if (_p0b() != null && _p0b()._4lB())
+                                    {
+                                        try
+                                        {
+                                            signer = new _jAA(null, _U3c);
+                                            signer._TMb(_p0b());
+                                            keyType = _p0b()._KlA();
+                                            if (keyType == 1)
+                                            {
+                                                signatureAlgorithm = "ssh-rsa";
+                                            }
+                                            else if (keyType == 2)
+                                            {
+                                                signatureAlgorithm = "ssh-dss";
+                                            }
+                                            else if (keyType == 3)
+                                            {
+                                                // Curve parameter 0, 1 and 2 map to nistp256,
+                                                // nistp384 and nistp521, each with its matching
+                                                // SHA-2 hash. The ECDSA path signs that hash rather
+                                                // than the raw data.
+                                                int type = ((AsnKeyBuilder)KeyConverter.GetEcParameters(_p0b()))._TCd;
+                                                if (type == 0)
+                                                {
+                                                    hashAlg = "SHA256";
+                                                    signatureAlgorithm = "ecdsa-sha2-nistp256";
+                                                }
+                                                else if (type == 1)
+                                                {
+                                                    hashAlg = "SHA384";
+                                                    signatureAlgorithm = "ecdsa-sha2-nistp384";
+                                                }
+                                                else if (type == 2)
+                                                {
+                                                    hashAlg = "SHA512";
+                                                    signatureAlgorithm = "ecdsa-sha2-nistp521";
+                                                }
+                                            }
+                                            else if (keyType == 4)
+                                            {
+                                                int type = ((AsnKeyBuilder)KeyConverter.GetEdParameters(_p0b()))._TCd;
+                                                if (type == 3)
+                                                {
+                                                    signatureAlgorithm = "ssh-ed25519";
+                                                }
+                                                else if (type == 4)
+                                                {
+                                                    signatureAlgorithm = "ssh-ed448";
+                                                }
+                                            }
+                                            publicKey = _eXb(_p0b());
+                                        }
+                                        catch (Exception)
+                                        {
+                                            if (signer._wDC())
+                                            {
+                                                signer._yrb();
+                                            }
+                                            signer._pzB();
+                                            signer = null;
+                                        }
+                                    }
+
+                                    // Without a usable private key, a configured `SignedSSHCert`
+                                    // takes priority. Its algorithm name and blob come from the
+                                    // certificate text. A parse failure only logs and sends an
+                                    // empty key blob.
+                                    if (signer == null)
+                                    {
+                                        if (!TextUtilities._HVA(_signedSshCert))
+                                        {
+                                            string[] certAlgorithm = new string[1];
+
+                                            publicKey = ParseSignedCert(_signedSshCert, certAlgorithm);
+
+                                            signatureAlgorithm = certAlgorithm[0];
+                                            if (publicKey.Length == 0)
+                                            {
+                                                _TH($"Failed to parse \'SignedSSHCert\': \"{_signedSshCert}\".");
+                                            }
+                                        }
+                                        else
+                                        {
+                                            signatureAlgorithm = SelectSignatureAlgorithm();
+                                            publicKey = _qxB(signatureAlgorithm);
+                                            if (_CGd() >= 2)
+                                            {
+                                                _Zid(2, $"Selected public key signature algorithm: {signatureAlgorithm}");
+                                            }
+                                        }
+                                    }
+
+                                    // The first publickey request carries no signature (flag
+                                    // false). It only asks whether the server would accept this
+                                    // key. A 60 reply means it would, and the signed request below
+                                    // follows.
+                                    request._Keb("publickey", "US-ASCII");
+                                    request._7K(false);
+                                    request._LPb(signatureAlgorithm);
+                                    request._WNc(publicKey);
+                                    response = _On(request, new byte[]
+                                    {
+                                        60,
+                                        51,
+                                        52
+                                    });
+                                    if (_rmc._tXA(response) == 60)
+                                    {
+                                        request = _rmc._hFc(50);
+                                        request._Keb(_userName, "UTF-8");
+                                        request._Keb(service, "US-ASCII");
+                                        request._Keb("publickey", "US-ASCII");
+                                        request._7K(true);
+                                        request._LPb(signatureAlgorithm);
+                                        request._WNc(publicKey);
+                                        // The signed data is the session identifier as a string,
+                                        // followed by the request bytes from offset 5. The same
+                                        // layout is used for the Pageant signature.
+                                        BinaryBuffer signedData = new BinaryBuffer();
+                                        signedData._WNc(_sbc());
+                                        signedData._mg(request._D0A(5));
+                                        if (signer != null)
+                                        {
+                                            try
+                                            {
+                                                // local key which has a private key.
+                                                if (keyType == 1)
+                                                {
+                                                    // For RSA the signer is given the data itself. For
+                                                    // ECDSA it is given the hash computed here. Key
+                                                    // types other than 1 and 3 reach the signer with
+                                                    // neither step run here.
+                                                    signer._1cd(6);
+                                                    signer._ioC(signedData._OXA());
+                                                }
+                                                else if (keyType == 3)
+                                                {
+                                                    var dsaAlg = CryptoHelper.CreateHashAlgorithm(hashAlg);
+                                                    byte[] hashBytes = dsaAlg.ComputeHash(signedData._OXA());
+                                                    signer._1cd(4161);
+                                                    signer._ioC(hashBytes);
+
+                                                }
+                                                signer._w3B();
+                                                byte[] signBytes = signer._saC();
+                                                if (keyType == 3)
+                                                {
+                                                    // need to convert signautre format for ECDSA.
+                                                    BinaryBuffer ecdsaBlob = new BinaryBuffer();
+                                                    int sLen = signBytes.Length / 2;
+                                                    ecdsaBlob._WNc(CryptoHelper.PadLeadingZeroByte(TextUtilities._ltb(signBytes, 0, sLen)));
+                                                    ecdsaBlob._WNc(CryptoHelper.PadLeadingZeroByte(TextUtilities._ltb(signBytes, sLen, sLen)));
+                                                    signBytes = ecdsaBlob._OXA();
+                                                }
+                                                // The signature blob length covers two 4-byte length
+                                                // prefixes plus the name and the signature bytes.
+                                                // For example, "ssh-rsa" (7) with a 256-byte
+                                                // signature gives 7 + 256 + 8 = 271.
+                                                request._E7B(signatureAlgorithm.Length + signBytes.Length + 8);
+                                                request._LPb(signatureAlgorithm);
+                                                request._WNc(signBytes);
+                                            }
+                                            finally
+                                            {
+                                                if (signer._wDC())
+                                                {
+                                                    signer._yrb();
+                                                }
+                                                signer._pzB();
+                                                signer = null;
+                                            }
+                                        }
+                                        else
+                                        {
+                                            _5B(request, signedData._OXA(), signatureAlgorithm);
+                                        }
+                                        response = _On(request, new byte[]
+                                        {
+                                            52,
+                                            51
+                                        });
+                                        // With `AllowRejectedSignature` on, a failure whose last
+                                        // byte (the partial-success flag) is 0 is rewritten as a
+                                        // success message. The loop then ends as if authentication
+                                        // had succeeded.
+                                        if (_rmc._tXA(response) == 51 && _allowRejectedSignature && response._RDA(response._q2c() - 1) == 0)
+                                        {
+                                            response = _rmc._hFc(52);
+                                        }
+                                    }
+                                }
+                                if (_doNotRepeatAuthMethods)
+                                {
+                                    tried[3] = true;
+                                }
+                                attempted = true;
+                            }
+                        }
+                    }
+                    if (!attempted)
+                    {
+                        // GSS key-exchange authentication needs three things: a GSS key exchange
+                        // negotiated for this session, `EmptyData._QVb`, and `EmptyData._CYB`. The
+                        // MIC covers the session identifier, the request type 50, the user, the
+                        // service and the method name.
+                        if (EmptyData._QVb && TextUtilities._DuC(available, "gssapi-keyex") && _icB._bJB(_UW) && !tried[7] && EmptyData._CYB())
+                        {
+                            methodName = "GSS-API KeyExchange";
+                            _TH("Attempting GSS-API KeyExchange authentication.");
+                            request._Keb("gssapi-keyex", "US-ASCII");
+                            BinaryBuffer micData = new BinaryBuffer();
+                            micData._WNc(_sbc());
+                            micData._hZc(50);
+                            micData._Keb(_userName, "UTF-8");
+                            micData._Keb(service, "US-ASCII");
+                            micData._LPb("gssapi-keyex");
+                            byte[] mic = SignGssKeyExchange(micData._OXA());
+                            request._WNc(mic);
+                            response = _On(request, new byte[]
+                            {
+                                52,
+                                51,
+                                64
+                            });
+                            if (_doNotRepeatAuthMethods)
+                            {
+                                tried[7] = true;
+                            }
+                        }
+                        else if (EmptyData._QVb && TextUtilities._DuC(available, "gssapi-with-mic") && GetAuthMode() == 5 && !tried[5] && EmptyData._CYB())
+                        {
+                            methodName = "GSS-API with MIC";
+                            _TH("Attempting GSS-API with MIC authentication.");
+                            request._Keb("gssapi-with-mic", "US-ASCII");
+                            _LPA micContext = new _LPA();
+                            try
+                            {
+                                // Every configured mechanism OID is offered. A 60 reply means the
+                                // server chose one, and its OID selects the security package.
+                                string[] mechanisms = _icB._lpC(GetGssapiMechanisms());
+                                request._E7B(mechanisms.Length);
+                                for (int i = 0; i < mechanisms.Length; i++)
+                                {
+                                    Asn1Node oid = new Asn1Node();
+                                    oid._2vc(mechanisms[i]);
+                                    request._WNc(oid._ATc());
+                                }
+                                response = _On(request, new byte[]
+                                {
+                                    60,
+                                    51
+                                });
+                                if (_rmc._tXA(response) == 60)
+                                {
+                                    bool useRealm = true;
+                                    string realm = _kerberosRealm;
+                                    micContext._2gd(_icB._F7b(response._LDb()));
+                                    useRealm = micContext._GIC();
+
+                                    // The realm is looked up only when the package uses realms and
+                                    // none is configured. The lookup happens only if there is no
+                                    // principal override or a password is set. With a password,
+                                    // credentials are acquired explicitly as `user@realm`.
+                                    bool hasPassword = GetPassword() != null && GetPassword().Length > 0;
+                                    if (useRealm)
+                                    {
+                                        if (realm == null || realm.Length == 0)
+                                        {
+                                            if (_GC() == null || _GC().Length == 0 || hasPassword)
+                                            {
+                                                _TH("Looking up default Kerberos Realm.");
+                                                realm = micContext._OoA(null);
+                                            }
+                                        }
+                                    }
+                                    if (realm != null && realm.Length != 0)
+                                    {
+                                        _TH("Using Kerberos Realm '" + realm + "'.");
+                                    }
+                                    if (hasPassword)
+                                    {
+                                        micContext._4(GetUserName() + (useRealm ? "@" + realm : ""), null, GetPassword());
+                                    }
+                                    string principal = _GC();
+                                    if (useRealm)
+                                    {
+                                        // Without an override, the service principal defaults to
+                                        // `host/<server host>@<realm>`.
+                                        if (principal == null || principal.Length == 0)
+                                        {
+                                            principal = string.Concat(new string[]
+                                            {
+                                                "host/",
+                                                _VsB(),
+                                                "@",
+                                                realm
+                                            });
+                                        }
+                                    }
+                                    if (useRealm)
+                                    {
+                                        _TH("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
+                                    }
+                                    BinaryBuffer micData = new BinaryBuffer();
+                                    micData._WNc(_sbc());
+                                    micData._hZc(50);
+                                    micData._Keb(_userName, "UTF-8");
+                                    micData._Keb(service, "US-ASCII");
+                                    micData._LPb("gssapi-with-mic");
+                                    micContext._7GA(principal, false);
+                                    byte[] serverToken = null;
+                                    byte[] clientToken = null;
+                                    bool continueNeeded = true;
+                                    // Tokens are exchanged with 61 messages until the context
+                                    // needs no more rounds. A reply other than 61 stops the
+                                    // exchange early. The MIC is still computed and sent after
+                                    // that.
+                                    while (continueNeeded)
+                                    {
+                                        _TH("Calling InitializeSecurityContext." + ((serverToken != null) ? (" Server Token has " + serverToken.Length + " bytes.") : ""));
+                                        continueNeeded = micContext._McA(principal, _kerberosDelegation, false, serverToken, out clientToken);
+                                        if (continueNeeded)
+                                        {
+                                            request = _rmc._hFc(61);
+                                            request._WNc(clientToken);
+                                            response = _On(request, new byte[]
+                                            {
+                                                61,
+                                                51
+                                            });
+                                            if (_rmc._tXA(response) != 61)
+                                            {
+                                                _TH("GSSAPI-WITH-MIC authentication failed - invalid server response");
+                                                break;
+                                            }
+                                            serverToken = response._LDb();
+                                        }
+                                    }
+                                    // The final client token, if any, is sent without waiting for
+                                    // a reply. The server answers only after the MIC.
+                                    if (clientToken != null && clientToken.Length > 0)
+                                    {
+                                        request = _rmc._hFc(61);
+                                        request._WNc(clientToken);
+                                        _e0(request);
+                                    }
+                                    _TH("Authenticating with username '" + micContext._WYc() + "'.");
+                                    _TH("Signing GSSAPI MIC packet.");
+                                    byte[] mic = micContext._k4c(micData._OXA());
+                                    request = _rmc._hFc(66);
+                                    request._WNc(mic);
+                                    response = _On(request, new byte[]
+                                    {
+                                        52,
+                                        51,
+                                        64
+                                    });
+                                }
+                            }
+                            finally
+                            {
+                                // The context is released even when a step throws.
+                                micContext._oV();
+                            }
+                            if (_doNotRepeatAuthMethods)
+                            {
+                                tried[5] = true;
+                            }
+                        }
+                        else
+                        {
+                            if (TextUtilities._DuC(available, "password"))
+                            {
+                                // Password is tried when a password is stored, or when
+                                // `FallbackPasswordAuth` is on. In that case the user is prompted,
+                                // and the prompt's answer replaces `_password`, with null stored
+                                // as an empty string.
+                                if (_fallbackPasswordAuth || (_password != null && _password.Length > 0))
+                                {
+                                    if (!tried[2])
+                                    {
+                                        methodName = "Password";
+                                        _TH("Attempting password authentication.");
+                                        if (retryPassword || _fallbackPasswordAuth)
+                                        {
+                                            string[] passwordResponse = new string[] { "" };
+                                            OnInteractivePrompt("", "Please enter the password.", "Password: ", passwordResponse, true);
+                                            _password = ((passwordResponse[0] == null) ? "" : passwordResponse[0]);
+                                        }
+                                        request._Keb("password", "US-ASCII");
+                                        request._7K(false);
+                                        request._Keb(_password, "UTF-8");
+                                        response = _On(request, new byte[]
+                                        {
+                                            52,
+                                            51,
+                                            60
+                                        });
+                                        // A 60 reply to a password request is a change request.
+                                        // The old and new passwords are sent together. The stored
+                                        // password becomes the new one unless the reply is a
+                                        // failure.
+                                        if (_rmc._tXA(response) == 60)
+                                        {
+                                            _TH("SSHHost has requested that the user change their password.");
+                                            string[] newPassword = new string[] { "" };
+                                            OnInteractivePrompt("", "Please enter a new password.", "New password: ", newPassword, true);
+                                            if (newPassword[0] == null)
+                                            {
+                                                newPassword[0] = "";
+                                            }
+                                            _TH("Requesting new user password.");
+                                            request = _rmc._hFc(50);
+                                            request._Keb(_userName, "UTF-8");
+                                            request._Keb(service, "US-ASCII");
+                                            request._Keb("password", "US-ASCII");
+                                            request._7K(true);
+                                            request._Keb(_password, "UTF-8");
+                                            request._Keb(newPassword[0], "UTF-8");
+                                            response = _On(request, new byte[]
+                                            {
+                                                52,
+                                                51
+                                            });
+                                            if (_rmc._tXA(response) != 51)
+                                            {
+                                                _password = newPassword[0];
+                                            }
+                                        }
+                                        if (_doNotRepeatAuthMethods)
+                                        {
+                                            tried[2] = true;
+                                        }
+                                        attempted = true;
+                                    }
+                                }
+                            }
+                            if (!attempted)
+                            {
+                                if (TextUtilities._DuC(available, "keyboard-interactive") && !tried[4])
+                                {
+                                    methodName = "Keyboard-Interactive";
+                                    _TH("Attempting keyboard-interactive authentication.");
+                                    request._Keb("keyboard-interactive", "US-ASCII");
+                                    request._LPb("");
+                                    request._LPb("");
+                                    response = _On(request, new byte[]
+                                    {
+                                        52,
+                                        60,
+                                        51
+                                    });
+                                    // Each 60 carries a batch of prompts. All answers go back in a
+                                    // single 61 message, in prompt order, and this repeats until
+                                    // success or failure. Zero prompts still raise one call, so
+                                    // instructions are shown, and an empty 61 is sent.
+                                    while (_rmc._tXA(response) == 60)
+                                    {
+                                        string promptName = response._uCA();
+                                        string instructions = response._uCA();
+                                        // The language tag is read and skipped.
+                                        response._uCA();
+                                        int promptCount = response._4hB();
+                                        string[] answer = new string[] { "" };
+                                        request = _rmc._hFc(61);
+                                        request._E7B(promptCount);
+                                        if (promptCount == 0)
+                                        {
+                                            OnInteractivePrompt(promptName, instructions, "", answer, false);
+                                        }
+                                        else
+                                        {
+                                            for (int l = 0; l < promptCount; l++)
+                                            {
+                                                string prompt = response._uCA();
+                                                bool echo = response._0JC();
+                                                // A prompt that matches the `PasswordPrompt`
+                                                // pattern, compared lower-case, is pre-filled with
+                                                // the stored password. The handler can still change
+                                                // it. The answer is cleared before the next prompt
+                                                // so one prompt's reply is never reused for another.
+                                                if (PathMatcher._07A(prompt.ToLower(System.Globalization.CultureInfo.InvariantCulture).Trim(), _passwordPrompt.ToLower(System.Globalization.CultureInfo.InvariantCulture)))
+                                                {
+                                                    answer[0] = _password;
+                                                }
+                                                OnInteractivePrompt(promptName, instructions, prompt, answer, echo);
+                                                if (answer[0] == null)
+                                                {
+                                                    answer[0] = "";
+                                                }
+                                                request._LPb(answer[0]);
+                                                answer[0] = "";
+                                            }
+                                        }
+                                        response = _On(request, new byte[]
+                                        {
+                                            52,
+                                            60,
+                                            51
+                                        });
+                                    }
+                                    if (_doNotRepeatAuthMethods)
+                                    {
+                                        tried[4] = true;
+                                    }
+                                }
+                                else
+                                {
+                                    // No usable method is left for this round. The error lists
+                                    // what the server allows.
+                                    string noMethod = "Cannot authenticate with provided credentials. The following authentication methods are available for this user: " + methods + ".";
+                                    throw new CacheFormatException(ErrorAuthFailed, noMethod);
+                                }
+                            }
+                        }
+                    }
+                }
+                // On failure the server's new method list replaces the old one. A partial success
+                // (flag true) continues the loop directly because another method is still
+                // required.
+                if (_rmc._tXA(response) == 51)
+                {
+                    methods = response._uCA();
+                    bool partialSuccess = response._0JC();
+                    if (!partialSuccess)
+                    {
+                        // The password fallback runs once per authentication. The password slot is
+                        // reopened and the next attempt prompts the user.
+                        if (_fallbackKeyboardAuth && TextUtilities._DuC(available, "password") && tried[2] && !retryPassword)
+                        {
+                            tried[2] = false;
+                            retryPassword = true;
+                            continue;
+                        }
+
+                        if (_fallbackKeyboardAuth && TextUtilities._DuC(available, "keyboard-interactive") && !tried[4])
+                        {
+                            _TH(methodName + " authentication failed. Attemping keyboard-interactive authentication.");
+                            continue;
+                        }
+
+                        if (_fallbackPasswordAuth && TextUtilities._DuC(available, "password") && !tried[2])
+                        {
+                            _TH(methodName + " authentication failed. Attemping Password authentication.");
+                            continue;
+                        }
+
+                        // With `TryAllAvailableAuthMethods`, the loop goes on while any allowed
+                        // method is still untried and has what it needs.
+                        if (_tryAllAuthMethods && (TextUtilities._DuC(available, "password") && !tried[2] && (_password != null && _password.Length > 0) ||
+                            TextUtilities._DuC(available, "publickey") && !tried[3] && (_IQb() != 0 || _pageantAuth == 2 || pageantWindow != IntPtr.Zero) ||
+                            TextUtilities._DuC(available, "gssapi-with-mic") && !tried[5] && EmptyData._QVb && GetAuthMode() == 5 ||
+                            TextUtilities._DuC(available, "keyboard-interactive") && !tried[4]))
+                        {
+                            _TH(methodName + " authentication failed.");
+                            continue;
+                        }
+
+                        string reason = "";
+                        // After a public key failure, the error names a likely cause if the client
+                        // and server share no signature algorithm.
+                        if (methodName.Equals("Public key") && _fCC.Length > 0)
+                        {
+                            bool flagPk = false;
+                            string[] clientSigAlgs = TextUtilities._72B(_nHb(), ",", true, true);
+                            string[] serverSigAlgs = TextUtilities._72B(_fCC, ",", true, true);
+                            for (int i = 0; i < clientSigAlgs.Length; i++)
+                            {
+                                string sigAlg = clientSigAlgs[i].Trim();
+                                if (TextUtilities._DuC(serverSigAlgs, sigAlg))
+                                {
+                                    flagPk = true;
+                                    break;
+                                }
+                            }
+
+                            if (!flagPk)
+                            {
+                                reason = "no mutually supported public key signature algorithms (client: " + TextUtilities._Zpb(",", clientSigAlgs) + " server: " + _fCC + ")";
+                            }
+                        }
+
+                        string message = methodName + " authentication failed. The following authentication methods are available for this user: " + methods + ".";
+                        if (reason.Length > 0)
+                        {
+                            message = message + " Possible reason: " + reason;
+                        }
+                        _TH(message);
+                        throw new CacheFormatException(ErrorAuthFailed, message);
+                    }
+                }
+                _TH(methodName + " authentication succeeded.");
+            }
+            if (_CAC.Equals("zlib@openssh.com"))
+            {
+                _pRA();
+            }
+            _TH("Successfully authenticated user for service \"" + service + "\".");
+            _1ob = true;
+        }
+
+        protected internal void SendPtyRequest(_oW channel, string terminalType, int width, int height, bool usePixels, string modes)
+        {
+            int channelId = channel._lWC();
+            _TH($"Attempting to open {terminalType} terminal for channel [{channelId}].");
+            BinaryBuffer request = _rmc._hFc(98);
+            request._E7B(channel._TD());
+            request._LPb("pty-req");
+            request._7K(true);
+            request._LPb(terminalType);
+            // Size goes either in characters or in pixels, and the unused pair is sent as zero.
+            // For example, 80x24 in characters sends 80, 24, 0, 0. With pixels on, 640x480 sends
+            // 0, 0, 640, 480.
+            request._E7B(usePixels ? 0 : width);
+            request._E7B(usePixels ? 0 : height);
+            request._E7B(usePixels ? width : 0);
+            request._E7B(usePixels ? height : 0);
+            request._WNc(TextUtilities._iTc(modes));
+            BinaryBuffer response = _On(request, new byte[]
+            {
+                99,
+                100
+            });
+            if (_rmc._tXA(response) == 100)
+            {
+                string text = $"Could not open {terminalType} terminal for channel [{channelId}].";
+                throw new CacheFormatException(ErrorChannelRequestFailed, text);
+            }
+            _TH($"Successfully opened {terminalType} terminal for channel [{channelId}].");
+        }
+
+        protected internal void SendWindowChange(_oW channel, int width, int height, bool usePixels)
+        {
+            int channelId = channel._lWC();
+            _TH("Attempting to update terminal size for channel [" + channelId + "].");
+            BinaryBuffer request = _rmc._hFc(98);
+            request._E7B(channel._TD());
+            request._LPb("window-change");
+            // The window-change request asks for no reply (flag false), so it is sent without
+            // waiting.
+            request._7K(false);
+            request._E7B(usePixels ? 0 : width);
+            request._E7B(usePixels ? 0 : height);
+            request._E7B(usePixels ? width : 0);
+            request._E7B(usePixels ? height : 0);
+            _e0(request);
+            _TH("Successfully update terminal size for channel [" + channelId + "].");
+        }
+
+        protected internal void SendChannelRequest(_oW channel, string requestType, string parameter)
+        {
+            string text = "";
+            // The log label puts a subsystem's name before the word "subsystem". The request is
+            // sent with its real type either way.
+            if (TextUtilities._wp(requestType, "subsystem") && parameter != null && parameter.Length > 0)
+            {
+                text = text + parameter + " ";
+            }
+            text += requestType;
+            int channelId = channel._lWC();
+            _TH($"Attempting to start service \"{text}\" on channel [{channelId}].");
+            BinaryBuffer request = _rmc._hFc(98);
+            request._E7B(channel._TD());
+            request._LPb(requestType);
+            request._7K(true);
+            // The parameter is sent only when non-empty, encoded with the `_Hpc` encoding.
+            if (parameter != null && parameter.Length > 0)
+            {
+                request._Keb(parameter, _Hpc());
+            }
+            BinaryBuffer response = _On(request, new byte[]
+            {
+                99,
+                100
+            });
+            if (_rmc._tXA(response) == 100)
+            {
+                string failure = "Channel request failed: could not start \"" + text + "\".";
+                throw new CacheFormatException(ErrorChannelRequestFailed, failure);
+            }
+            _TH($"Successfully started service \"{text}\" on channel [{channelId}].");
+        }
+
+        protected internal override bool HandleUserAuthMessage(BinaryBuffer message)
+        {
+            // Until the state is 4, incoming messages belong to key exchange and are routed there.
+            if (_tHC != 4)
+            {
+                return HandleKeyExchangeMessage(message);
+            }
+            switch (_rmc._tXA(message))
+            {
+                case 53:
+                    _TH("Userauth banner: " + message._uOb("UTF-8"));
+                    break;
+                case 64:
+                    {
+                        // Message 64 carries two numbers followed by a text. It is reported as an
+                        // error but does not stop authentication by itself.
+                        string text = "(" + message._4hB() + "." + message._4hB() + ") " + message._uOb("UTF-8");
+                        OnErrorRaised(ErrorAuthFailed, text);
+                        break;
+                    }
+                default:
+                    return base.HandleUserAuthMessage(message);
+            }
+            return true;
+        }
+
+        protected internal byte[] ParseSignedCert(string certificate, string[] algorithm)
+        {
+            try
+            {
+                if (TextUtilities._HVA(certificate))
+                {
+                    return EmptyData._r9;
+                }
+                string[] parts = TextUtilities._72B(certificate, " ", true, false);
+                if (parts.Length != 3)
+                {
+                    return EmptyData._r9;
+                }
+                if (algorithm != null && algorithm.Length > 0)
+                {
+                    algorithm[0] = parts[0];
+                }
+                return TextUtilities._Y7(parts[1]);
+            }
+            catch (Exception)
+            {
+                return EmptyData._r9;
+            }
+        }
+        private void InitializeGssKeyExchange()
+        {
+            _gssContext = new _LPA();
+            bool useRealm = true;
+            string realm = _kerberosRealm;
+            _gssContext._2gd("Kerberos");
+            useRealm = _gssContext._GIC();
+
+            bool hasPassword = GetPassword() != null && GetPassword().Length > 0;
+            if (useRealm)
+            {
+                if (realm == null || realm.Length == 0)
+                {
+                    if (_GC() == null || _GC().Length == 0 || hasPassword)
+                    {
+                        _TH("Looking up default Kerberos Realm.");
+                        realm = _gssContext._OoA(null);
+                    }
+                }
+            }
+            if (realm != null && realm.Length != 0)
+            {
+                _TH("Using Kerberos Realm '" + realm + "'.");
+            }
+            if (hasPassword)
+            {
+                _gssContext._4(GetUserName() + (useRealm ? "@" + realm : ""), null, GetPassword());
+            }
+            string principal = _GC();
+            if (useRealm)
+            {
+                if (principal == null || principal.Length == 0)
+                {
+                    principal = "host/" + _VsB() + "@" + realm;
+                }
+            }
+            if (useRealm)
+            {
+                _TH("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
+            }
+            _gssContext._7GA(principal, false);
+            _gssToken = null;
+            _TH("Calling InitializeSecurityContext." + ((_gssServerToken != null) ? (" Server Token has " + _gssServerToken.Length + " bytes.") : ""));
+            _gssContext._McA(principal, _kerberosDelegation, false, _gssServerToken, out _gssToken);
+            _TH("Authenticating with username '" + _gssContext._WYc() + "'.");
+        }
+
+        private byte[] SignGssKeyExchange(byte[] data)
+        {
+            byte[] mic = null;
+
+            bool useRealm = true;
+            string realm = _kerberosRealm;
+            useRealm = _gssContext._GIC();
+
+            bool hasPassword = GetPassword() != null && GetPassword().Length > 0;
+            if (useRealm)
+            {
+                if (realm == null || realm.Length == 0)
+                {
+                    if (_GC() == null || _GC().Length == 0 || hasPassword)
+                    {
+                        _TH("Looking up default Kerberos Realm.");
+                        realm = _gssContext._OoA(null);
+                    }
+                }
+            }
+            if (realm != null && realm.Length != 0)
+            {
+                _TH("Using Kerberos Realm '" + realm + "'.");
+            }
+            if (hasPassword)
+            {
+                _gssContext._4(GetUserName() + (useRealm ? "@" + realm : ""), null, GetPassword());
+            }
+            string principal = _GC();
+            if (useRealm)
+            {
+                if (principal == null || principal.Length == 0)
+                {
+                    principal = "host/" + _VsB() + "@" + realm;
+                }
+            }
+            if (useRealm)
+            {
+                _TH("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
+            }
+            _gssContext._7GA(principal, false);
+            _TH("Calling InitializeSecurityContext." + ((_gssServerToken != null) ? (" Server Token has " + _gssServerToken.Length + " bytes.") : ""));
+            _gssContext._McA(principal, _kerberosDelegation, false, _gssServerToken, out _gssToken);
+            _TH("Authenticating with username '" + _gssContext._WYc() + "'.");
+            _TH("Signing GSSAPI MIC packet.");
+            mic = _gssContext._k4c(data);
+            return mic;
+        }
+
+        private BinaryBuffer AuthenticateWithPageant(string service, BinaryBuffer response)
+        {
+            string keyAlgorithm = "";
+            byte[] keyBlob = null;
+            byte[] publicKey = null;
+            IntPtr mapping = IntPtr.Zero;
+            IntPtr readView = IntPtr.Zero;
+            IntPtr pageantWindow = FindWindow(PageantWindowName, PageantWindowName);
+            if (pageantWindow == IntPtr.Zero)
+            {
+                throw new CacheFormatException("Pageant is not running");
+            }
+            try
+            {
+                string name = System.IO.Path.GetRandomFileName();
+                // The mapping has no file behind it (handle -1). Its random name keeps concurrent
+                // requests apart. Its size caps every message at `AgentMaxMessageLength` bytes.
+                mapping = CreateFileMapping(new IntPtr(-1), 0u, PageReadWrite, 0, AgentMaxMessageLength, name);
+                if (mapping == IntPtr.Zero)
+                {
+                    throw new CacheFormatException("Failed to CreateFileMapping.");
+                }
+                IntPtr writeView = IntPtr.Zero;
+                try
+                {
+                    writeView = MapViewOfFile(mapping, FileMapWrite, 0u, 0u, AgentMaxMessageLength);
+                    if (writeView == IntPtr.Zero)
+                    {
+                        throw new CacheFormatException("Failed to MapViewOfFile for hWrite.");
+                    }
+                    // The layout is a 4-byte big-endian length at offset 0, then the message type
+                    // byte at offset 4. The view is unmapped before sending so the agent sees the
+                    // completed write.
+                    System.Runtime.InteropServices.Marshal.WriteInt32(writeView, 0, System.Net.IPAddress.NetworkToHostOrder(8188));
+                    System.Runtime.InteropServices.Marshal.WriteByte(writeView, 4, AgentRequestIdentities);
+                }
+                finally
+                {
+                    if (writeView != IntPtr.Zero)
+                    {
+                        UnmapViewOfFile(writeView);
+                        writeView = IntPtr.Zero;
+                    }
+                }
+                _gdA copyData = default(_gdA);
+                // The identifier does not fit a 32-bit signed int, so on a 32-bit process it is
+                // cast unchecked and the bits are kept.
+                if (IntPtr.Size == 4)
+                {
+                    copyData._CJd = new IntPtr(unchecked((int)AgentCopyDataId));
+                }
+                else
+                {
+                    copyData._CJd = new IntPtr(AgentCopyDataId);
+                }
+                // The size counts the terminating null of the ANSI name.
+                copyData._cUC = name.Length + 1;
+                try
+                {
+                    copyData._zEA = System.Runtime.InteropServices.Marshal.StringToCoTaskMemAnsi(name);
+                    // `SendMessage` is synchronous, so the agent's reply is already in the mapping
+                    // when the read view is opened.
+                    SendMessage(pageantWindow, WmCopyData, IntPtr.Zero, ref copyData);
+                }
+                finally
+                {
+                    if (copyData._zEA != IntPtr.Zero)
+                    {
+                        System.Runtime.InteropServices.Marshal.FreeCoTaskMem(copyData._zEA);
+                        copyData._zEA = IntPtr.Zero;
+                    }
+                }
+                readView = MapViewOfFile(mapping, FileMapRead, 0u, 0u, AgentMaxMessageLength);
+                if (readView == IntPtr.Zero)
+                {
+                    throw new CacheFormatException("Failed to MapViewOfFile for hRead.");
+                }
+                // The reply type byte is at offset 4. The key count is at offset 5. Entries start
+                // at 9, each a length-prefixed key blob followed by a length-prefixed comment.
+                // `HostToNetworkOrder` swaps the bytes the same way as the reverse call.
+                if (System.Runtime.InteropServices.Marshal.ReadByte(readView, 4) != AgentIdentitiesAnswer)
+                {
+                    throw new CacheFormatException("No response from Pageant. Verify this application and Pageant are running under the same user account.");
+                }
+                int keyCount = System.Net.IPAddress.HostToNetworkOrder(System.Runtime.InteropServices.Marshal.ReadInt32(readView, 5));
+                if (keyCount == 0)
+                {
+                    throw new CacheFormatException("No keys are available from Pageant.");
+                }
+                int offset = 9;
+                for (int i = 0; i < keyCount; i++)
+                {
+                    int blobLength = System.Net.IPAddress.HostToNetworkOrder(System.Runtime.InteropServices.Marshal.ReadInt32(readView, offset));
+                    offset += 4;
+                    keyBlob = new byte[blobLength];
+                    for (int j = 0; j < blobLength; j++)
+                    {
+                        keyBlob[j] = System.Runtime.InteropServices.Marshal.ReadByte(readView, offset + j);
+                    }
+                    offset += blobLength;
+                    int commentLength = System.Net.IPAddress.HostToNetworkOrder(System.Runtime.InteropServices.Marshal.ReadInt32(readView, offset));
+                    offset += 4;
+                    byte[] comment = new byte[commentLength];
+                    for (int j = 0; j < commentLength; j++)
+                    {
+                        comment[j] = System.Runtime.InteropServices.Marshal.ReadByte(readView, offset + j);
+                    }
+                    offset += commentLength;
+                    TextUtilities._LqA(comment);
+                    BinaryBuffer request = new BinaryBuffer(keyBlob);
+                    keyAlgorithm = request._uCA();
+                    KeyMaterial agentKey = new KeyMaterial(99, keyBlob, "", "");
+                    publicKey = _eXb(agentKey);
+                    request = _rmc._hFc(50);
+                    request._Keb(_userName, "UTF-8");
+                    request._Keb(service, "US-ASCII");
+                    request._Keb("publickey", "US-ASCII");
+                    request._7K(false);
+                    request._LPb(keyAlgorithm);
+                    request._WNc(publicKey);
+                    // Each key gets a query without signature. The first key answered with 60 is
+                    // kept in `keyBlob` and `publicKey` for signing. If none is accepted, the
+                    // method ends with "does not contain the required key".
+                    response = _On(request, new byte[]
+                    {
+                        60,
+                        51,
+                        52
+                    });
+                    if (_rmc._tXA(response) == 60)
+                    {
+                        break;
+                    }
+                }
+            }
+            finally
+            {
+                if (readView != IntPtr.Zero)
+                {
+                    UnmapViewOfFile(readView);
+                    readView = IntPtr.Zero;
+                }
+                if (mapping != IntPtr.Zero)
+                {
+                    CloseHandle(mapping);
+                    mapping = IntPtr.Zero;
+                }
+            }
+            if (response != null)
+            {
+                if (_rmc._tXA(response) == 60)
+                {
+                    BinaryBuffer readyData = _rmc._hFc(50);
+                    readyData._Keb(_userName, "UTF-8");
+                    readyData._Keb(service, "US-ASCII");
+                    readyData._Keb("publickey", "US-ASCII");
+                    readyData._7K(true);
+                    readyData._LPb(keyAlgorithm);
+                    readyData._WNc(publicKey);
+                    BinaryBuffer signedData = new BinaryBuffer();
+                    signedData._WNc(_sbc());
+                    signedData._mg(readyData._D0A(5));
+                    byte[] dataToSign = signedData._OXA();
+                    try
+                    {
+                        string name = System.IO.Path.GetRandomFileName();
+                        mapping = CreateFileMapping(new IntPtr(-1), 0u, PageReadWrite, 0, AgentMaxMessageLength, name);
+                        if (mapping == IntPtr.Zero)
+                        {
+                            throw new CacheFormatException("Failed to CreateFileMapping.");
+                        }
+                        IntPtr writeView = IntPtr.Zero;
+                        try
+                        {
+                            writeView = MapViewOfFile(mapping, FileMapWrite, 0u, 0u, AgentMaxMessageLength);
+                            if (writeView == IntPtr.Zero)
+                            {
+                                throw new CacheFormatException("Failed to MapViewOfFile for hWrite.");
+                            }
+                            // The sign request layout is the key blob length at 5 and the blob at
+                            // 9. The data length follows at 9 + blob length and the data at 13 +
+                            // blob length. For a 51-byte blob the data length sits at 60 and the
+                            // data starts at 64.
+                            System.Runtime.InteropServices.Marshal.WriteInt32(writeView, 0, System.Net.IPAddress.NetworkToHostOrder(8188));
+                            System.Runtime.InteropServices.Marshal.WriteByte(writeView, 4, AgentSignRequest);
+                            System.Runtime.InteropServices.Marshal.WriteInt32(writeView, 5, System.Net.IPAddress.NetworkToHostOrder(keyBlob.Length));
+                            for (int i = 0; i < keyBlob.Length; i++)
+                            {
+                                System.Runtime.InteropServices.Marshal.WriteByte(writeView, 9 + i, keyBlob[i]);
+                            }
+                            System.Runtime.InteropServices.Marshal.WriteInt32(writeView, 9 + keyBlob.Length, System.Net.IPAddress.NetworkToHostOrder(dataToSign.Length));
+                            for (int i = 0; i < dataToSign.Length; i++)
+                            {
+                                System.Runtime.InteropServices.Marshal.WriteByte(writeView, 13 + keyBlob.Length + i, dataToSign[i]);
+                            }
+                        }
+                        finally
+                        {
+                            if (writeView != IntPtr.Zero)
+                            {
+                                UnmapViewOfFile(writeView);
+                                writeView = IntPtr.Zero;
+                            }
+                        }
+                        _gdA copyData;
+                        copyData = default(_gdA);
+                        if (IntPtr.Size == 4)
+                        {
+                            copyData._CJd = new IntPtr(unchecked((int)AgentCopyDataId));
+                        }
+                        else
+                        {
+                            copyData._CJd = new IntPtr(AgentCopyDataId);
+                        }
+                        copyData._cUC = name.Length + 1;
+                        try
+                        {
+                            copyData._zEA = System.Runtime.InteropServices.Marshal.StringToCoTaskMemAnsi(name);
+                            SendMessage(pageantWindow, WmCopyData, IntPtr.Zero, ref copyData);
+                        }
+                        finally
+                        {
+                            if (copyData._zEA != IntPtr.Zero)
+                            {
+                                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(copyData._zEA);
+                                copyData._zEA = IntPtr.Zero;
+                            }
+                        }
+                        readView = MapViewOfFile(mapping, FileMapRead, 0u, 0u, AgentMaxMessageLength);
+                        if (readView == IntPtr.Zero)
+                        {
+                            throw new CacheFormatException("Failed to MapViewOfFile for hRead.");
+                        }
+                        if (System.Runtime.InteropServices.Marshal.ReadByte(readView, 4) != AgentSignResponse)
+                        {
+                            throw new CacheFormatException("No response from Pageant. Verify this application and Pageant are running under the same user account.");
+                        }
+                        // The signature is length-prefixed at offset 5 with the bytes from 9. It
+                        // is added to the request as an SSH string.
+                        int signatureLength = System.Net.IPAddress.HostToNetworkOrder(System.Runtime.InteropServices.Marshal.ReadInt32(readView, 5));
+                        byte[] signature = new byte[signatureLength];
+                        for (int i = 0; i < signatureLength; i++)
+                        {
+                            signature[i] = System.Runtime.InteropServices.Marshal.ReadByte(readView, 9 + i);
+                        }
+                        readyData._WNc(signature);
+                        response = _On(readyData, new byte[]
+                        {
+                            52,
+                            51
+                        });
+                        // Any reply other than success is turned into an exception, so the
+                        // caller's Pageant error handling decides what happens next.
+                        if (_rmc._tXA(response) == 52)
+                        {
+                            return response;
+                        }
+                        throw new CacheFormatException("Sign get response SSH_MSG_USERAUTH_FAILURE.");
+                    }
+                    finally
+                    {
+                        if (readView != IntPtr.Zero)
+                        {
+                            UnmapViewOfFile(readView);
+                            readView = IntPtr.Zero;
+                        }
+                        if (mapping != IntPtr.Zero)
+                        {
+                            CloseHandle(mapping);
+                            mapping = IntPtr.Zero;
+                        }
+                    }
+                }
+            }
+            throw new CacheFormatException("Pageant does not contain the required key.");
+        }
+        private string FormatUnixTime(long seconds)
+        {
+            var epoch = new Asn1TimeCodec("19700101000000+00:00");
+            var time = epoch._AtC((int)(seconds));
+            return time._Pkd("yyyy-MM-dd HH:mm:ss");
+        }
+
+        protected internal Hashtable ParseSignedHostKey(byte[] certificate)
+        {
+            Hashtable hashtable = new Hashtable();
+            ThreadHelper._FoA(hashtable, "HostKey", certificate);
+            ThreadHelper._FoA(hashtable, "CAKey", EmptyData._r9);
+            ThreadHelper._FoA(hashtable, "Result", "True");
+            try
+            {
+                BinaryBuffer reader = new BinaryBuffer(certificate);
+                // The fields are read in certificate order: type, nonce, e, n, serial, cert type,
+                // key id, principals, then the validity window. The remaining fields are skipped
+                // up to the CA key.
+                reader._uCA();
+                reader._LDb();
+                byte[] e = reader._LDb();
+                byte[] n = reader._LDb();
+                reader._Tzc(8);
+                reader._4hB();
+                reader._uCA();
+                reader._LDb();
+                long validAfter = reader._jId();
+                long validBefore = reader._jId();
+                reader._LDb();
+                reader._LDb();
+                reader._LDb();
+                byte[] caKey = reader._LDb();
+                BinaryBuffer caReader = new BinaryBuffer(caKey);
+                caReader._uCA();
+                byte[] caExponent = caReader._LDb();
+                byte[] caModulus = caReader._LDb();
+                long now = TextUtilities._jKA();
+                // Outside the validity window the signature is not checked and "Result" is
+                // "False".
+                if (now < validAfter || now > validBefore)
+                {
+                    _TH($"The server host key is expired.(valid after: {FormatUnixTime(validAfter)}  valid before: {FormatUnixTime(validBefore)}).");
+                    ThreadHelper._FoA(hashtable, "Result", "False");
+                }
+                else
+                {
+                    int signedLength = reader._tKB();
+                    reader._wS();
+                    byte[] signedData = reader._Tzc(signedLength);
+                    byte[] signatureBlob = reader._LDb();
+                    caReader = new BinaryBuffer(signatureBlob);
+                    caReader._uCA();
+                    byte[] signature = caReader._LDb();
+                    // The CA signature is checked as RSA with SHA-1, using the CA key's exponent
+                    // and modulus.
+                    if (!CryptoHelper.VerifyData(new System.Security.Cryptography.RSAParameters
+                    {
+                        Exponent = caExponent,
+                        Modulus = caModulus
+                    }, signature, signedData, "SHA1"))
+                    {
+                        _TH("Failed to verify signed host key.");
+                        ThreadHelper._FoA(hashtable, "Result", "False");
+                    }
+                }
+                // The host key is rebuilt as a plain `ssh-rsa` blob from e and n, so later
+                // comparisons and the signature check see the inner key rather than the
+                // certificate.
+                BinaryBuffer hostKey = new BinaryBuffer();
+                hostKey._LPb("ssh-rsa");
+                hostKey._WNc(e);
+                hostKey._WNc(n);
+                ThreadHelper._FoA(hashtable, "HostKey", hostKey._OXA());
+                ThreadHelper._FoA(hashtable, "CAKey", caKey);
+
+            }
+            catch (Exception ex)
+            {
+                _TH("Failed to parse signed host key: " + CacheFormatException._IiA(ex));
+                ThreadHelper._FoA(hashtable, "Result", "False");
+            }
+            return hashtable;
+        }
+
+        private bool HandleKeyExchangeMessage(BinaryBuffer message)
+        {
+            // A state guards the group-exchange replies. 31 is valid only in state 1 and moves to
+            // 2. 33 is valid only in state 2 and moves to 3. An out-of-order message aborts.
+            if (_icB._uqB(_UW))
+            {
+                switch (_rmc._tXA(message))
+                {
+                    case 31:
+                        {
+                            if (_tHC != 1)
+                            {
+                                string text = "Received unexpected message SSH_MSG_KEX_DH_GEX_GROUP from server.";
+                                throw new CacheFormatException(_ZCC, text);
+                            }
+                            ProcessGroupParameters(message);
+                            _tHC = 2;
+                            break;
+                        }
+                    case 33:
+                        {
+                            if (_tHC != 2)
+                            {
+                                string text = "Received unexpected message SSH_MSG_KEX_DH_GEX_REPLY from server.";
+                                throw new CacheFormatException(_ZCC, text);
+                            }
+                            VerifyServerHostKey(message);
+                            _tHC = 3;
+                            break;
+                        }
+                    default:
+                        return base.HandleUserAuthMessage(message);
+                }
+            }
+            else
+            {
+                if (_icB._bJB(_UW))
+                {
+                    switch (_rmc._tXA(message))
+                    {
+                        case 31:
+                            {
+                                // The server's continue token is fed back into the context, and
+                                // the next client token is returned.
+                                _gssServerToken = message._LDb();
+                                InitializeGssKeyExchange();
+                                message = _rmc._hFc(31);
+                                message._WNc(_gssToken);
+                                _AHA(message, true);
+                                break;
+                            }
+                        case 33:
+                            {
+                                _4vA = message._LDb();
+                                break;
+                            }
+                        case 32:
+                            {
+                                if (_icB._aEc(_UW))
+                                {
+                                    SetEcdhPublicKey(message._LDb());
+                                }
+                                else
+                                {
+                                    SetServerDhPublic(new BigIntegerValue(1, message._LDb()));
+                                }
+                                message._uCA();
+                                bool hasToken = message._0JC();
+                                // A GSS reply without a final token leaves the exchange
+                                // unfinished. No keys are computed and no state changes.
+                                if (!hasToken)
+                                {
+                                    break;
+                                }
+                                _gssServerToken = message._LDb();
+                                _tHC = 3;
+                                _vhd();
+                                if (_rcb)
+                                {
+                                    break;
+                                }
+                                SendNewKeys();
+                                break;
+                            }
+                        // 34 carries two status numbers, a message and a language tag. Only the
+                        // message is reported, and it always aborts.
+                        case 34:
+                            {
+                                message._4hB();
+                                message._4hB();
+                                string errorMessage = message._uCA();
+                                message._uCA();
+                                string text = "GSS Key exchange error: " + errorMessage;
+                                throw new CacheFormatException(_ZCC, text);
+                            }
+                        default:
+                            return base.HandleUserAuthMessage(message);
+                    }
+                }
+                else
+                {
+                    switch (_rmc._tXA(message))
+                    {
+                        case 31:
+                            {
+                                if (_tHC != 1)
+                                {
+                                    string text = "Received unexpected message SSH_MSG_KEXDH_REPLY from server.";
+                                    throw new CacheFormatException(_ZCC, text);
+                                }
+                                VerifyServerHostKey(message);
+                                _tHC = 3;
+                                break;
+                            }
+                        default:
+                            return base.HandleUserAuthMessage(message);
+                    }
+                }
+            }
+            return true;
+        }
+        protected internal virtual void OnRetryCheck(string host, int port, int attempt, int remaining, int maxRetryCount, int retryInterval, int extra1, int extra2, bool[] cancel)
+        {
+        }
+
+        public override void OnDisconnectMessage(int code, string description)
+        {
+            base.OnDisconnectMessage(code, description);
+            if (_eventHandler != null)
+            {
+                _eventHandler._pTC(code, description);
+            }
+        }
+
+        public override void OnChannelData(string source, int code, string text, string detail)
+        {
+            if (_eventHandler != null)
+            {
+                _eventHandler._DwB(source, code, text);
+            }
+        }
+        public override void OnConnectionClosed(int code, string description)
+        {
+            base.OnConnectionClosed(code, description);
+            if (_eventHandler != null)
+            {
+                _eventHandler._4cB(code, description);
+            }
+            // The authenticated flag and every channel entry are cleared when the link closes.
+            _1ob = false;
+            Hashtable channels = _Aab();
+            IEnumerator keys = ThreadHelper._orC(channels);
+            while (keys.MoveNext())
+            {
+                string key = (string)keys.Current;
+                channels.Remove(key);
+            }
+        }
+
+        public override void OnErrorRaised(int code, string description)
+        {
+            if (_eventHandler != null)
+            {
+                _eventHandler._OJA(code, description);
+            }
+        }
+        protected internal override void OnChannelOpened(_oW channel)
+        {
+            if (_eventHandler != null)
+            {
+                _eventHandler._Zib(channel._lWC() + "");
+            }
+        }
+        protected internal override void OnChannelEof(_oW channel)
+        {
+            if (_eventHandler != null)
+            {
+                _eventHandler._8fB(channel._lWC() + "");
+            }
+        }
+
+        protected internal override void OnChannelDone(_oW channel)
+        {
+            if (_eventHandler != null)
+            {
+                _eventHandler._u6B(channel._lWC() + "");
+            }
+        }
+
+        protected internal override void OnChannelDataIn(_oW channel, BinaryBuffer data)
+        {
+            if (_eventHandler != null)
+            {
+                _eventHandler._2Vb(channel._nA(), data._LDb());
+            }
+        }
+
+        protected internal override void OnChannelRequest(_oW channel, string requestType, BinaryBuffer data, bool[] success)
+        {
+            if (_eventHandler != null)
+            {
+                _eventHandler._LHb(channel._nA(), requestType, data._OXA(), success);
+
+            }
+        }
+
+        protected internal override void OnExtendedData(_oW channel, string type, BinaryBuffer data)
+        {
+            if (_eventHandler != null)
+            {
+                _eventHandler._zaC(channel._nA(), type, data._OXA());
+            }
+        }
+        protected internal override void OnChannelClose(_oW channel)
+        {
+            if (_eventHandler != null)
+            {
+                _eventHandler._KLB(channel._nA());
+            }
+        }
+
+        protected internal virtual void OnCustomAuthentication(string[] data)
+        {
+            if (_promptHandler != null)
+            {
+                _promptHandler._uKb(data);
+            }
+        }
+
+        protected internal virtual void OnHostKeyVerify(byte[] hostKey, string fingerprint, string algorithm, string certSubject, string certIssuer, string rawCertData, bool[] accept)
+        {
+            if (_promptHandler != null)
+            {
+                _promptHandler._nnb(hostKey, fingerprint, algorithm, certSubject, certIssuer, rawCertData, accept);
+            }
+        }
+
+        protected internal override void OnLogMessage(string message)
+        {
+            if (_promptHandler != null)
+            {
+                _promptHandler._ToA(message);
+            }
+        }
+        public override void OnMessageReceived(int code, string description, string detail)
+        {
+            if (_promptHandler != null)
+            {
+                _promptHandler._4xA(code, description, detail);
+            }
+        }
+
+        protected internal virtual void OnInteractivePrompt(string name, string instructions, string prompt, string[] response, bool echo)
+        {
+            if (_promptHandler != null)
+            {
+                _promptHandler._EHc(name, instructions, prompt, response, echo);
+            }
+        }
+        protected internal override void OnSignatureRequest(string name, string type, byte[] data, bool[] accept)
+        {
+            if (_eventHandler != null)
+            {
+                _eventHandler._jhB(name, type, data, accept);
+            }
+        }
+        #region "Unmanaged functions"
+        [System.Runtime.InteropServices.DllImport("Kernel32")]
+        private static extern IntPtr CreateFileMapping(IntPtr hFile, uint lpAttributes, uint flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, string lpsFileMappingName);
+        [System.Runtime.InteropServices.DllImport("Kernel32")]
+        private static extern IntPtr OpenFileMapping(uint dwDesiredAccess, int bInheritHandle, string lpsFileMappingName);
+        [System.Runtime.InteropServices.DllImport("Kernel32")]
+        private static extern IntPtr MapViewOfFile(IntPtr hMapObject, uint dwDesiredAccess, uint dwFileOffsetHigh, uint dwFileOffsetLow, uint dwNumberBytesToMap);
+        [System.Runtime.InteropServices.DllImport("Kernel32")]
+        private static extern int UnmapViewOfFile(IntPtr lpBaseAddress);
+        [System.Runtime.InteropServices.DllImport("Kernel32")]
+        private static extern int CloseHandle(IntPtr hObject);
+        [System.Runtime.InteropServices.DllImport("user32")]
+        private static extern IntPtr FindWindow(string p, string p1);
+        [System.Runtime.InteropServices.DllImport("user32")]
+        private static extern IntPtr SendMessage(IntPtr hWnd, int Msg, IntPtr wParam, ref _gdA lParam);
+        #endregion
+    }
+}

@@ -1,0 +1,763 @@
+namespace Authentication {
+    using System;
+    using System.Runtime.InteropServices;
+    using nsoftware.Sys.Internal.Public;
+    using static Authentication.MemoryApi;
+
+
+    internal class SchannelHelpers {
+
+        internal static unsafe int ApplyShutdownToken(ref SecBuffer a, ref SecHandle b) {
+            SecBufferDesc c = default(SecBufferDesc);
+            uint d = 1; //SCHANNEL_SHUTDOWN = 1
+            fixed(SecBuffer* e = &a) {
+
+                // The token points at a stack local, so it is only valid while this call runs;
+                // ApplyControlToken must finish before returning.
+                a.pvBuffer = (byte*)&d;
+                a.BufferType = 2; //SECBUFFER_TOKEN
+                a.cbBuffer = 4;
+
+                c.cBuffers = 1;
+                c.pBuffers = e;
+                c.ulVersion = 0;
+
+                int ret = WinSSL.ApplyControlToken(b, ref c);
+
+                return ret;
+            }
+        }
+
+        /// <summary>
+        /// Returns the first negative status, so a failed ApplyControlToken skips building the
+        /// alert message.
+        /// </summary>
+        internal static unsafe int SendTlsAlert(ref SecBuffer a, SecHandle b, SecHandle c, uint d, bool e, bool o, uint p) {
+            SecBufferDesc s = default(SecBufferDesc);
+
+            fixed(SecBuffer* x = &a) {
+                SCHANNEL_ALERT_TOKEN y = default(SCHANNEL_ALERT_TOKEN);
+
+                y.dwTokenType = 2; //SCHANNEL_ALERT
+                y.dwAlertType = (o) ? (uint)2 : (uint)1; //FATAL : WARNING
+                y.dwAlertNumber = p;
+
+                // y lives on the stack, so the token buffer cannot outlive this method; both
+                // ApplyControlToken and the following context call use it inside the fixed block.
+                a.pvBuffer = (byte*)&y;
+                a.BufferType = 2; //SECBUFFER_TOKEN
+                a.cbBuffer = sizeof(SCHANNEL_ALERT_TOKEN);
+
+                s.cBuffers = 1;
+                s.pBuffers = x;
+                s.ulVersion = 0;
+
+                int ret = WinSSL.ApplyControlToken(c, ref s);
+                if (ret < 0) {
+                    return ret;
+                }
+
+                uint ctxrReq;
+                ulong ctxrStamp;
+
+                ctxrReq = 0;
+                ctxrStamp = 0;
+
+                // After the alert token is applied, the context call builds the alert record into
+                // s; the server side uses AcceptSecurityContext and the client side
+                // InitializeSecurityContext.
+                if(e) {
+                    ret = SecurityBase.AcceptSecurityContext(b, c, null, d, 16, null, &s, ref ctxrReq, ref ctxrStamp);
+                }
+                else {
+                    ret = SecurityBase.InitializeSecurityContext(b, c, null, d, 0, 16, null, 0, null, &s, ref ctxrReq, ref ctxrStamp);
+                }
+
+                return ret;
+            }
+        }
+
+        internal static unsafe int EncryptRecord(byte[] a, int b, int c, int d, SecHandle e) {
+            SecBufferDesc o;
+            SecBuffer[] p = new SecBuffer[4];
+
+            fixed(byte* s = a) {
+                p[0].pvBuffer = s;
+                p[0].cbBuffer = b;
+                p[0].BufferType = 7; //SECBUFFER_STREAM_HEADER
+
+                // Header, data and trailer must sit back to back in a; the caller places plaintext
+                // at offset b and leaves c bytes free after it, so a needs at least b + d + c
+                // bytes.
+                p[1].pvBuffer = s + b;
+                p[1].cbBuffer = d;
+                p[1].BufferType = 1; //SECBUFFER_DATA
+
+                p[2].pvBuffer = s + b + d;
+                p[2].cbBuffer = c;
+                p[2].BufferType = 6; //SECBUFFER_STREAM_TRAILER
+
+                // The fourth buffer is left empty for the provider to use as it needs.
+                p[3].pvBuffer = null;
+                p[3].cbBuffer = 0;
+                p[3].BufferType = 0;
+
+                o.ulVersion = 0;
+                o.cBuffers = 4;
+                fixed(SecBuffer* x = p)
+                {
+                    o.pBuffers = x;
+
+                    var ret = WinSSL.EncryptMessage(e, 0, &o, 0);
+                    if(ret < 0) {
+                        string msg = "Error encrypting data: " + CodeToString(ret);
+                        throw new NSSystemException(msg);
+                    }
+
+                    // EncryptMessage may shrink the header, data or trailer lengths, so the total
+                    // is read from the buffers after the call; with header 5, data 100 and trailer
+                    // 36 the record is 141 bytes.
+                    return (p[0].cbBuffer + p[1].cbBuffer + p[2].cbBuffer);
+                }
+
+            }
+        }
+
+        internal static unsafe int StepHandshake(SecHandle a, string b, uint c, ref uint d, ref ulong e, ref SecHandle o, byte[] p, uint s, ref SecBuffer x) {
+            SecBufferDesc y = default(SecBufferDesc);
+
+            x.pvBuffer = null;
+            x.BufferType = 2; // SECBUFFER_TOKEN
+            x.cbBuffer = 0;
+
+            fixed(SecBuffer* ai = &x) {
+
+                y.cBuffers = 1;
+                y.pBuffers = ai;
+                y.ulVersion = 0;
+
+                uint dataRep = 16; //SECURITY_NATIVE_DREP
+
+                // A new handle is used on the first call when o is null; later calls pass the same
+                // handle as both input and output context.
+                SecHandle clientctxh = (o == null) ? new SecHandle() : o;
+
+                int rc = 0;
+
+                // With no input token this is the first handshake step, and no input buffer
+                // description is passed.
+                if (p == null) {
+                    rc = SecurityBase.InitializeSecurityContext(a, o, b, c, 0, dataRep, null, 0, clientctxh, &y, ref d, ref e);
+                }
+                else {
+                    var bi0 = new SecBuffer();
+                    fixed(byte* pBuffer = p)
+                    {
+                        // The caller chooses the input buffer type through s, so the same path
+                        // serves both token and other input kinds.
+                        bi0.BufferType = s;
+                        bi0.cbBuffer = p.Length;
+                        bi0.pvBuffer = pBuffer;
+
+                        SecBufferDesc inbufs = default(SecBufferDesc);
+                        inbufs.cBuffers = 1;
+                        inbufs.pBuffers = &bi0;
+                        inbufs.ulVersion = 0;
+
+                        rc = SecurityBase.InitializeSecurityContext(a, o, b, c, 0, dataRep, &inbufs, 0, clientctxh, &y, ref d, ref e);
+                    }
+                }
+
+                // The handle is written back even when rc is an error, so callers must check rc
+                // before relying on o.
+                o = clientctxh;
+
+                return rc;
+            }
+        }
+
+        internal static unsafe IntPtr GetBufferPointer(SecBuffer a) {
+            return (IntPtr) a.pvBuffer;
+        }
+
+        internal static unsafe void FreeBuffer(SecBuffer a) {
+            SecurityBase.FreeContextBuffer(a.pvBuffer);
+        }
+
+        /// <summary>
+        /// A zero-length buffer yields an empty array and copies nothing.
+        /// </summary>
+        internal static unsafe byte[] CopyBufferBytes(SecBuffer a) {
+            byte[] ret = new byte[a.cbBuffer];
+            fixed(byte* bytes = ret)
+            {
+                NativeMethods.CopyMemory(bytes, a.pvBuffer, a.cbBuffer);
+            }
+            return ret;
+        }
+
+        internal static unsafe int NegotiateSecurityContext(byte[] inBuffer, SecBuffer[] inBufferSec, uint _fContextReq, SecHandle _cred, bool isSecureServer, int inSize, int offset, ref SecBuffer _outBuffer, ref SecHandle _clientContext, ref uint _contextAttributes, ref ulong _contextExpiration) {
+            SecBufferDesc inBufferDesc;
+            SecBufferDesc outBufferDesc;
+            int ret;
+            fixed(byte* bytes = inBuffer) {
+
+                // The token starts at offset and runs to inSize, so inSize must not be smaller
+                // than offset.
+                inBufferSec[0].pvBuffer = bytes + offset;
+                inBufferSec[0].cbBuffer = inSize - offset;
+                inBufferSec[0].BufferType = 2; //SECBUFFER_TOKEN
+
+                // The second input buffer is left empty so the provider can report unconsumed
+                // bytes as SECBUFFER_EXTRA or missing bytes there.
+                inBufferSec[1].pvBuffer = null;
+                inBufferSec[1].cbBuffer = 0;
+                inBufferSec[1].BufferType = 0; //SECBUFFER_EMPTY
+                fixed(SecBuffer* bi = inBufferSec)
+                {
+                    inBufferDesc.cBuffers = 2;
+                    inBufferDesc.pBuffers = bi;
+                    inBufferDesc.ulVersion = 0;
+
+                    // The output token is allocated by the provider; the caller frees it with
+                    // FreeBuffer after copying.
+                    _outBuffer.pvBuffer = null;
+                    _outBuffer.BufferType = 2; //SECBUFFER_TOKEN
+                    _outBuffer.cbBuffer = 0;
+
+                    fixed(SecBuffer* ob = &_outBuffer)
+                    {
+                        outBufferDesc.cBuffers = 1;
+                        outBufferDesc.pBuffers = ob;
+                        outBufferDesc.ulVersion = 0;
+
+                        SecHandle ctxh = (_clientContext == null) ? new SecHandle() : _clientContext;
+                        if (isSecureServer) {
+                            ret = SecurityBase.AcceptSecurityContext(_cred, _clientContext, &inBufferDesc, _fContextReq, 16, ctxh, &outBufferDesc, ref _contextAttributes, ref _contextExpiration);
+                        }
+                        else {
+                            ret = SecurityBase.InitializeSecurityContext(_cred, _clientContext, null, _fContextReq, 0, 16, &inBufferDesc, 0, ctxh, &outBufferDesc, ref _contextAttributes, ref _contextExpiration);
+                        }
+
+                        // The context handle is only written back once the call has filled it in,
+                        // so a failed first call leaves _clientContext unchanged.
+                        if (ctxh.dwLower != 0 || ctxh.dwUpper != 0) {
+                            _clientContext = ctxh;
+                        }
+                    }
+                }
+            }
+            return ret;
+        }
+
+        internal static unsafe void CopyExtraData(byte[] inBuffer, SecBuffer[] inBufferSec, ref int inSize) {
+            fixed(byte* bytes = inBuffer) {
+                if (inBufferSec[1].BufferType == 5 && inBufferSec[1].cbBuffer > 0) {
+                    byte* inbytes = bytes + inSize;
+                    // SECBUFFER_EXTRA holds the unconsumed tail of the input, so its bytes sit at
+                    // the end of the token buffer; they are appended at inSize, and inBuffer must
+                    // have room for cbBuffer more bytes past inSize.
+                    byte* inbytesmov = inBufferSec[0].pvBuffer + inBufferSec[0].cbBuffer - inBufferSec[1].cbBuffer;
+                    NativeMethods.CopyMemory(inbytes, inbytesmov, inBufferSec[1].cbBuffer);
+                    inSize += inBufferSec[1].cbBuffer;
+                }
+            }
+        }
+
+        internal static unsafe int QueryConnectionInfo(SecHandle a, ref SecPkgContext_ConnectionInfo b) {
+            fixed(SecPkgContext_ConnectionInfo* c = &b)
+            {
+                int ret = SecurityBase.QueryContextAttributes(a, 90, c); //SECPKG_ATTR_CONNECTION_INFO
+                return ret;
+            }
+        }
+
+        internal static unsafe int QuerySessionInfo(SecHandle a, ref SecPkgContext_SessionInfo b) {
+            fixed(SecPkgContext_SessionInfo* c = &b)
+            {
+                int ret = SecurityBase.QueryContextAttributes(a, 93, c); //SECPKG_ATTR_SESSION_INFO
+                return ret;
+            }
+        }
+
+        internal static unsafe int QueryStreamSizes(SecHandle a, ref SecPkgContext_StreamSizes b) {
+            fixed(SecPkgContext_StreamSizes* c = &b)
+            {
+                int ret = SecurityBase.QueryContextAttributes(a, 4, c); //SECPKG_ATTR_STREAM_SIZES
+                return ret;
+            }
+        }
+
+        internal static unsafe int QueryRemoteCertificate(SecHandle a, ref IntPtr b) {
+            CERT_CONTEXT* ceContext = (CERT_CONTEXT*)b;
+            // The provider writes a certificate context pointer into ceContext, and that pointer
+            // is handed back through b.
+            int ret = SecurityBase.QueryContextAttributes(a, 83, &ceContext); //SECPKG_ATTR_REMOTE_CERT_CONTEXT
+            b = (IntPtr)ceContext;
+            return ret;
+        }
+
+        internal static unsafe bool VerifyCertificateChain(string a, IntPtr b, uint c, int d, ref CERT_CHAIN_POLICY_STATUS e) {
+            SSL_EXTRA_CERT_CHAIN_POLICY_PARA ssl_extra_cert_chain_policy_para; //extended properties
+            CERT_CHAIN_POLICY_PARA cert_chain_policy_para; //global properties
+            fixed(char* str = a) {
+                ssl_extra_cert_chain_policy_para.cbSize = sizeof(SSL_EXTRA_CERT_CHAIN_POLICY_PARA);
+                ssl_extra_cert_chain_policy_para.dwAuthType = c;
+                ssl_extra_cert_chain_policy_para.fdwChecks = 0;
+                // When the high bit of d is set, the server name is left out so the chain check
+                // skips the name match; otherwise the name in a is checked.
+                ssl_extra_cert_chain_policy_para.pwszServerName = ((d & 0x80000000L) != 0) ? null : str; //CERT_CHAIN_POLICY_SSL_F_NO_COMMON_NAME_CERTIFICATE_CHECK
+                cert_chain_policy_para.cbSize = sizeof(CERT_CHAIN_POLICY_PARA);
+                cert_chain_policy_para.dwFlags = d;
+                cert_chain_policy_para.pvExtraPolicyPara = &ssl_extra_cert_chain_policy_para;
+                // The status fields are reset before the call so the values read afterwards come
+                // only from this check.
+                e.cbSize = sizeof(CERT_CHAIN_POLICY_STATUS);
+                e.dwError = 0;
+                e.lChainIndex = 0;
+                e.lElementIndex = 0;
+                e.pvExtraPolicyStatus = null;
+                fixed(CERT_CHAIN_POLICY_STATUS* policystatus = &e)
+                {
+                    // The return value only tells whether the policy check ran; the chain verdict
+                    // is in e.dwError.
+                    bool ret = CryptApi.CertVerifyCertificateChainPolicy((void*)4, //CERT_CHAIN_POLICY_SSL,
+                                        (void*)b,
+                                        &cert_chain_policy_para,
+                                        policystatus);
+                    return ret;
+                }
+            }
+        }
+
+        internal static unsafe int DecryptRecord(SecBuffer[] a, SecHandle b, byte[] c, int d, int e) {
+            SecBufferDesc f;
+            fixed (byte* bytes = c) {
+                // The whole span from d to e is passed as one data buffer; decryption happens in
+                // place and the other three buffers come back filled with header, data, trailer or
+                // extra parts.
+                a[0].pvBuffer = bytes + d;
+                a[0].cbBuffer = e - d;
+                a[0].BufferType = 1; //SECBUFFER_DATA
+
+                a[1].pvBuffer = null;
+                a[1].cbBuffer = 0;
+                a[1].BufferType = 0; //SECBUFFER_EMPTY
+
+                a[2].pvBuffer = null;
+                a[2].cbBuffer = 0;
+                a[2].BufferType = 0; //SECBUFFER_EMPTY
+
+                a[3].pvBuffer = null;
+                a[3].cbBuffer = 0;
+                a[3].BufferType = 0; //SECBUFFER_EMPTY
+
+                f.ulVersion = 0;
+                f.cBuffers = 4;
+                fixed(SecBuffer* ai = a)
+                {
+                    f.pBuffers = ai;
+                    int ret = WinSSL.DecryptMessage(b, &f, 0, null);
+                    return ret;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Decrypted data is appended at c, and any extra bytes are placed right after it, ending
+        /// at d; both copies write into a, which may overlap the source, so CopyMemory must
+        /// tolerate overlap.
+        /// </summary>
+        internal static unsafe void ExtractMessageParts(byte[] a, SecBuffer[] b, ref int c, ref int d) {
+            fixed (byte* e = a) {
+                //check if there's a buffer type SECBUFFER_DATA
+                for(int o = 1; o < b.Length; o++) {
+                    if (b[o].BufferType == 1 && (long)b[o].pvBuffer != 0) {
+                        //for data types this is a leftover
+                        //for the handshake operation this could
+                        //technically have data but this is disregarded
+                       NativeMethods.CopyMemory(e + c, b[o].pvBuffer, b[o].cbBuffer);
+                       c += b[o].cbBuffer;
+                       break;
+                    }
+                }
+
+                // Extra bytes start right after the copied plaintext, so d begins at the new value
+                // of c.
+                d = c;
+                for(int p = 1; p < b.Length; p++) {
+                    //check if there's a buffer type SECBUFFER_EXTRA
+                    if (b[p].BufferType == 5 && (long)b[p].pvBuffer != 0) {
+                        NativeMethods.CopyMemory(e + d, b[p].pvBuffer, b[p].cbBuffer);
+                        d += b[p].cbBuffer;
+                        break;
+                    }
+                }
+            }
+        }
+
+    }
+
+
+    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+    internal class NativeMethods {
+        //Platform Invoke Declarations
+        const string kernel32 = "kernel32.dll";
+        const string coredll = "coredll.dll";
+
+        internal struct OsVersionInfoEx {
+            public int StructSize; // sizeof(OSVERSIONINFOEX)
+
+            public int MajorVersion;
+            public int MinorVersion;
+            public int BuildNumber;
+            public int PlatformId;
+
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            public string ServicePackName;
+            public short ServicePackMajor;
+            public short ServicePackMinor;
+            public short SuiteMask;
+            public byte ProductType;
+            public byte Reserved;
+        }
+
+        internal struct OsVersionInfo {
+            public int OsVersionInfoSize;
+            public int MajorVersion;
+            public int MinorVersion;
+            public int BuildNumber;
+            public int PlatformId;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            public string ServicePackName;
+        }
+
+        [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+        private delegate int RtlGetVersionDelegate(ref OsVersionInfo osv);
+
+        const int FORMAT_MESSAGE_ALLOCATE_BUFFER = 0x00000100;
+        const int FORMAT_MESSAGE_IGNORE_INSERTS = 0x00000200;
+        const int FORMAT_MESSAGE_FROM_STRING = 0x00000400;
+        const int FORMAT_MESSAGE_FROM_HMODULE = 0x00000800;
+        const int FORMAT_MESSAGE_FROM_SYSTEM = 0x00001000;
+        const int FORMAT_MESSAGE_ARGUMENT_ARRAY = 0x00002000;
+        const int FORMAT_MESSAGE_MAX_WIDTH_MASK = 0x000000FF;
+
+        internal const byte MarkerOne = 1;
+        internal const byte MarkerTwo = 2;
+        internal const byte MarkerThree = 3;
+
+        [DllImport(kernel32, EntryPoint = "LoadLibrary")]
+        public static extern IntPtr LoadLibrary(string p0);
+
+        [DllImport(kernel32, EntryPoint = "GetProcAddress")]
+        public static extern IntPtr GetProcAddress(IntPtr p0, string p1);
+
+        [DllImport(kernel32, EntryPoint = "FreeLibrary")]
+        public static extern bool FreeLibrary(IntPtr p0);
+
+        [DllImport(kernel32, EntryPoint = "RtlMoveMemory")]
+        static unsafe extern int RtlMoveMemory(byte* p0, byte* p1, int p2);
+
+        [DllImport(kernel32, EntryPoint = "FileTimeToLocalFileTime")]
+        static unsafe extern bool FileTimeToLocalFileTimeNt(MYFILETIME* p0, MYFILETIME* p1);
+
+        [DllImport(coredll, EntryPoint = "FileTimeToLocalFileTime")]
+        static unsafe extern bool FileTimeToLocalFileTimeCe(MYFILETIME* p0, MYFILETIME* p1);
+
+        [DllImport(kernel32, EntryPoint = "FileTimeToSystemTime")]
+        static unsafe extern bool FileTimeToSystemTimeNt(MYFILETIME* p0, SYSTEMTIME* p1);
+
+        [DllImport(coredll, EntryPoint = "FileTimeToSystemTime")]
+        static unsafe extern bool FileTimeToSystemTimeCe(MYFILETIME* p0, SYSTEMTIME* p1);
+
+        [DllImport(kernel32, EntryPoint = "GetSystemTime")]
+        static extern bool GetSystemTimeNt(ref SYSTEMTIME p0);
+
+        [DllImport(coredll, EntryPoint = "GetSystemTime")]
+        static extern bool GetSystemTimeCe(ref SYSTEMTIME p0);
+
+        [DllImport(kernel32, EntryPoint = "SystemTimeToFileTime")]
+        static extern bool SystemTimeToFileTimeNt(ref SYSTEMTIME p0, ref MYFILETIME p1);
+
+        [DllImport(coredll, EntryPoint = "SystemTimeToFileTime")]
+        static extern bool SystemTimeToFileTimeCe(ref SYSTEMTIME p0, ref MYFILETIME p1);
+
+        [DllImport(kernel32, EntryPoint = "GetLastError")]
+        static extern int GetLastErrorNt();
+
+        [DllImport(coredll, EntryPoint = "GetLastError")]
+        static extern int GetLastErrorCe();
+
+        [DllImport(kernel32, EntryPoint = "FormatMessage", CharSet = CharSet.Auto)]
+        static extern int FormatMessageNt(int p0,
+                               IntPtr p1,
+                               int p2,
+                               int p3,
+                               ref string p4,
+                               int p5,
+                               IntPtr p6);
+
+        [DllImport(coredll, EntryPoint = "FormatMessage", CharSet = CharSet.Auto)]
+        static extern int FormatMessageCe(int p0,
+                               IntPtr p1,
+                               int p2,
+                               int p3,
+                               ref string p4,
+                               int p5,
+                               IntPtr p6);
+
+        [DllImport(kernel32, EntryPoint = "GetVersionEx")]
+        internal static extern bool GetVersionEx(ref OsVersionInfoEx p0);
+
+
+        //to check for 64-bit running under wow64 process
+        //x64 works with x86 here, but x86 requires x64
+        [DllImport(kernel32, EntryPoint = "IsWow64Process")]
+        static extern bool IsWow64Process([In] IntPtr p0, out bool p1);
+
+        /// <summary>
+        /// Index 0 is a placeholder so wMonth values 1 to 12 can index this array directly.
+        /// </summary>
+        private static string[] MonthNames = new string[]
+        {
+            "", "Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec"
+        };
+
+        internal static unsafe string FormatFileTime(MYFILETIME a, string b) {
+            SYSTEMTIME c;
+            MYFILETIME d;
+            // Either failed conversion yields an empty string rather than a throw.
+            if (!ConvertFileTimeToLocalFileTime(&a, &d)) {
+                return "";
+            }
+
+            if (!ConvertFileTimeToSystemTime(&d, &c)) {
+                return "";
+            }
+            // The format string b receives day, month name, year, hour, minute and second as
+            // arguments 0 to 5.
+            return string.Format(b,
+                c.wDay,
+                MonthNames[c.wMonth],
+                c.wYear,
+                c.wHour,
+                c.wMinute,
+                c.wSecond);
+        }
+
+        /// <summary>
+        /// RtlMoveMemory handles overlapping ranges; the byte loop used on the other platform
+        /// copies forward only.
+        /// </summary>
+        internal static unsafe int CopyMemory(byte* a, byte* b, int c) {
+            if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                return RtlMoveMemory(a, b, c);
+            }
+            else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
+                // c of zero or less copies nothing.
+                for (int i = 0; i < (int) c; i++)
+                    a[i] = b[i];
+                return 0;
+            }
+            else
+            {
+                string msg = String.Format("RtlMoveMemory not supported on current operating system ({0}).",
+                  System.Environment.OSVersion.ToString());
+                throw new SystemException(msg);
+            }
+        }
+
+        internal static unsafe bool ConvertFileTimeToLocalFileTime(MYFILETIME* a, MYFILETIME* b) {
+            if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                return FileTimeToLocalFileTimeNt(a, b);
+            }
+            else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
+                return FileTimeToLocalFileTimeCe(a, b);
+            }
+            else
+            {
+                string msg = String.Format("FileTimeToLocalFileTime not supported on current operating system ({0}).",
+                  System.Environment.OSVersion.ToString());
+                throw new SystemException(msg);
+            }
+        }
+
+        internal static unsafe bool ConvertFileTimeToSystemTime(MYFILETIME* a, SYSTEMTIME* b) {
+            if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                return FileTimeToSystemTimeNt(a, b);
+            }
+            else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
+                return FileTimeToSystemTimeCe(a, b);
+            }
+            else
+            {
+                string msg = String.Format("FileTimeToSystemTime not supported on current operating system ({0}).",
+                  System.Environment.OSVersion.ToString());
+                throw new SystemException(msg);
+            }
+        }
+
+        internal static bool TryGetSystemTime(ref SYSTEMTIME a) {
+            if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                return GetSystemTimeNt(ref a);
+            }
+            else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
+                return GetSystemTimeCe(ref a);
+            }
+            else
+            {
+                string msg = String.Format("GetSystemTime not supported on current operating system ({0}).",
+                  System.Environment.OSVersion.ToString());
+                throw new SystemException(msg);
+            }
+        }
+
+        internal static bool ConvertSystemTimeToFileTime(ref SYSTEMTIME a, ref MYFILETIME b) {
+            if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                return SystemTimeToFileTimeNt(ref a, ref b);
+            }
+            else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
+                return SystemTimeToFileTimeCe(ref a, ref b);
+            }
+            else
+            {
+                string msg = String.Format("SystemTimeToFileTime not supported on current operating system ({0}).",
+                  System.Environment.OSVersion.ToString());
+                throw new SystemException(msg);
+            }
+        }
+
+        internal static int GetLastErrorCode() {
+            if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                return GetLastErrorNt();
+            }
+            else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
+                return GetLastErrorCe();
+            }
+            else
+            {
+                string msg = String.Format("GetLastError not supported on current operating system ({0}).",
+                  System.Environment.OSVersion.ToString());
+                throw new SystemException(msg);
+            }
+        }
+
+        static int FormatMessage(int a,
+                            IntPtr b,
+                            int c, int d, ref string e, int o, IntPtr p) {
+            if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                return FormatMessageNt(a, b, c, d, ref e, o, p);
+            }
+            else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
+                return FormatMessageCe(a, b, c, d, ref e, o, p);
+            }
+            else
+            {
+                string msg = String.Format("FormatMessage not supported on current operating system ({0}).",
+                  System.Environment.OSVersion.ToString());
+                throw new SystemException(msg);
+            }
+        }
+
+        internal static string GetLastErrorMessage() {
+            int f = (FORMAT_MESSAGE_ALLOCATE_BUFFER | FORMAT_MESSAGE_IGNORE_INSERTS | FORMAT_MESSAGE_FROM_SYSTEM);
+            string sBuffer = "";
+
+            // The return value is ignored, so a failed lookup yields the empty string.
+            FormatMessage(f, IntPtr.Zero, GetLastErrorCode(), 0, ref sBuffer, 0, IntPtr.Zero);
+            return sBuffer;
+        }
+
+        internal static bool IsServerOperatingSystem() {
+            if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                OsVersionInfoEx ver = new OsVersionInfoEx();
+                ver.StructSize = Marshal.SizeOf(typeof(OsVersionInfoEx));
+
+                // If GetVersionEx fails, the system is reported as a server.
+                return ! (GetVersionEx(ref ver) && ver.ProductType == 1/*VER_NT_WORKSTATION*/);
+            }
+            else
+            {
+                string msg = String.Format("FormatMessage not supported on current operating system ({0}).",
+                  System.Environment.OSVersion.ToString());
+                throw new SystemException(msg);
+            }
+        }
+
+        internal static int GetWindowsVersionNumber() {
+            int[] v = GetWindowsVersionParts();
+            // Major goes in the high 16 bits and minor in the low 16; version 6.1 gives
+            // 0x00060001.
+            return ((v[0] << 16) | (v[1] & 0xFFFF));
+        }
+
+        internal static int[] GetWindowsVersionParts() {
+            if (System.Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                try
+                {
+                    // RtlGetVersion is tried first because it reports the actual version, whereas
+                    // GetVersionEx can report a lower one depending on the application manifest.
+                    IntPtr hModule = LoadLibrary("ntdll.dll");
+                    if (hModule != IntPtr.Zero)
+                    {
+                        IntPtr ptr = GetProcAddress(hModule, "RtlGetVersion");
+                        if (ptr != IntPtr.Zero)
+                        {
+                            RtlGetVersionDelegate osvDel = (RtlGetVersionDelegate)Marshal.GetDelegateForFunctionPointer(ptr, typeof(RtlGetVersionDelegate));
+                            OsVersionInfo osvi = new OsVersionInfo();
+
+                            // On success this returns before FreeLibrary runs, so the module
+                            // handle stays loaded.
+                            if (osvDel != null && osvDel(ref osvi) == 0)
+                                return new int[] { osvi.MajorVersion, osvi.MinorVersion, osvi.BuildNumber };
+                        }
+                        FreeLibrary(hModule);
+                    }
+                }
+                catch { }
+
+                OsVersionInfoEx ver = new OsVersionInfoEx();
+                ver.StructSize = Marshal.SizeOf(typeof(OsVersionInfoEx));
+                if (GetVersionEx(ref ver))
+                {
+                    return new int[] { ver.MajorVersion, ver.MinorVersion, ver.BuildNumber };
+                }
+                else
+                {
+                    throw new SystemException(String.Format("Failed to get Win32NT version ({0})",
+                      System.Environment.OSVersion.ToString()));
+                }
+            }
+            else
+            {
+                string msg = String.Format("FormatMessage not supported on current operating system ({0}).",
+                  System.Environment.OSVersion.ToString());
+                throw new SystemException(msg);
+            }
+        }
+
+        internal static bool Is64BitOperatingSystem() {
+            //if we are a 64-bit process, we are 64 bit
+            if (System.IntPtr.Size == 8) return true;
+            // IsWow64Process is only called on version 5.1 and later; older systems are treated as
+            // 32-bit.
+            if ((System.Environment.OSVersion.Version.Major == 5 &&
+                 System.Environment.OSVersion.Version.Minor >= 1)
+                 || System.Environment.OSVersion.Version.Major >= 6)
+            {
+                using (System.Diagnostics.Process p = System.Diagnostics.Process.GetCurrentProcess())
+                {
+                    //if we are 32-bit process, we may be 64-bit running w/WOW64
+                    bool bIsWow64;
+                    // A failed IsWow64Process call is treated as a 32-bit system.
+                    if (!IsWow64Process(p.Handle, out bIsWow64)) return false;
+                    return bIsWow64;
+                }
+            }
+            else
+                return false;
+        }
+    }
+}

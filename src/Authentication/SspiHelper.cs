@@ -1,0 +1,372 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+using System.Security;
+using nsoftware.Sys.Internal.Public;
+
+namespace Authentication {
+	[EditorBrowsable(EditorBrowsableState.Never)]
+	internal partial class SspiHelper : SecurityBase {
+/// <summary>
+/// Requests a session key from the package; queried later through GetSessionKey.
+/// </summary>
+public const uint SessionKeyFlag = 0x00010000;
+
+public const uint DelegateFlag = 0x00000001;
+public const uint StreamFlag = 0x00000800;
+public const uint MutualAuthFlag = 0x00000002;
+
+public const uint ConfidentialityFlag = 0x00000010;
+public const uint SealFlag = 0x00400000;
+
+/// <summary>
+/// Bits tested against the quality-of-protection value DecryptMessage returns; any set bit marks
+/// the message as not encrypted.
+/// </summary>
+public const uint EncryptedMessageMask = 0x80000001;
+
+/// <summary>
+/// Unlike ReleaseHandles, leaves both references holding fresh empty handles, so the next
+/// InitializeSecurityContext starts a new context on a new credential.
+/// </summary>
+internal static void ResetHandles(ref SecHandle credential, ref SecHandle context) {
+	// Cleanup incomplete or partial context
+	if (context != null)
+		SecurityBase.DeleteSecurityContext(context);
+	
+	// Allocate a new security context for use
+	context = new SecHandle();
+			
+	// Release the credential handle if it was previously resolved
+	if (credential != null)
+			SecurityBase.FreeCredentialsHandle(credential);
+		
+	// Allocate a new handle for the credential portion of the context
+	credential = new SecHandle();
+}
+
+/// <summary>
+/// Frees the native handles and nulls the references, so a second call does nothing and callers can
+/// test for null to see that nothing is held.
+/// </summary>
+internal static void ReleaseHandles(ref SecHandle credential, ref SecHandle context) {
+	if (context != null) {
+		SecurityBase.DeleteSecurityContext(context);
+		context = null;
+	}
+
+	if (credential != null)
+	{
+		SecurityBase.FreeCredentialsHandle(credential);
+		credential = null;
+	}
+}
+
+// Helper to acquire the user name for a security context
+internal static unsafe string GetContextUserName(SecHandle context) {
+	// An empty string stands for both "no context" and "query failed"; callers cannot tell them
+	// apart.
+	if (context == null) return string.Empty;
+	
+	// Setup the memory where the names will be saved
+	SecPkgContextNames names;
+	
+	// Query the security context for the names
+	int result = SecurityBase.QueryContextAttributes(context, SECPKG_ATTR.SECPKG_ATTR_NAMES, unchecked((void *)(&names)));
+	if (result != 0) return string.Empty;
+	
+	// Save a copy of the user name as a usable string
+	return Marshal.PtrToStringAnsi(names.UserName);
+}
+
+// Helper to acquire the client name for the current credentials
+internal static unsafe string GetCredentialUserName(SecHandle credential) {
+	if (credential == null) return string.Empty;
+	
+	// Setup the memory where the client name will be saved
+	SecPkgContextNames names;
+	
+	// Query the credentials for the names
+	int result = SecurityBase.QueryCredentialsAttributes(credential, SECPKG_CRED.SECPKG_CRED_ATTR_NAMES, unchecked((void *)(&names)));
+	if (result != 0) return string.Empty;
+	
+	// Save a copy of the client name as a usable string
+	return Marshal.PtrToStringAnsi(names.UserName);
+}
+
+// Helper to acquire the session key bytes from the current security context
+internal static unsafe byte[] GetSessionKey(SecHandle context) {
+	// Returns an empty array, never null, when there is no context or the query fails.
+	byte[] ret = new byte[0];
+	
+	// Request the session key byte array from the security context
+	SecPkgContextBytes key;
+	if (context != null && SecurityBase.QueryContextAttributes(context, SECPKG_ATTR.SECPKG_ATTR_SESSION_KEY, unchecked((void *)(&key))) == 0) {
+		ret = new byte[key.Length];
+		Marshal.Copy(key.Buffer, ret, 0, (int)key.Length);
+	}
+	return ret;
+
+}
+
+// This method will generate the appropriate method to return to the SSH server for further authentication
+// work, usually called multiple times until the context is completed.  This method makes use of the
+// credentials, context and other objects passed in by the caller.
+internal static byte[] NegotiateToken(string packageName, string targetName, string userName, string domain, string password, byte[] inputToken, bool useTargetName, ref SecHandle credential, ref SecHandle context, ref SecHandle channel, bool useBindings, int contextFlags) {
+	// If the credentials and context handles are null, assume that we are at the first time through, and need
+	// to initialize them.
+	if (credential == null || context == null)
+		InitializeHandles(useTargetName ? targetName : null, packageName, userName, domain, password, false, ref credential, ref context);
+
+	// An empty input token marks the first leg, with nothing from the server yet; any other length
+	// continues the exchange. A null token throws here.
+	if (inputToken.Length == 0)
+		return CreateInitialToken(targetName, ref credential, ref context, ref channel, useBindings, (uint)contextFlags);
+	else
+		return ContinueToken(targetName, inputToken, useTargetName, ref credential, ref context, ref channel, useBindings, (uint) contextFlags);
+
+}
+
+// Produces the first token of the security context, optionally bound to the channel of an existing TLS context
+private static byte[] CreateInitialToken(string targetName, ref SecHandle credential, ref SecHandle context, ref SecHandle channel, bool useBindings, uint contextFlags) {
+	SecBufferDesc outputDesc;
+	SecBuffer tokenBuffer;
+
+	uint attributes = 0;
+	ulong expiry = 0;
+	byte[] token = null;
+	
+	// Fixed 16 KB output buffer; the package writes the real token length back into cbBuffer.
+	byte[] buffer = new byte[16384];
+	
+	int hr = 0;
+	// Locks on the target name string, so a null target throws before any native call is made.
+	lock (targetName) {
+		unsafe {
+			fixed(byte * bufferPtr = buffer) {
+				tokenBuffer.pvBuffer = bufferPtr;
+				tokenBuffer.BufferType = SecurityMechanism.SECBUFFER_TOKEN;
+				tokenBuffer.cbBuffer = buffer.Length;
+				
+				outputDesc.cBuffers = 1;
+				outputDesc.pBuffers = &tokenBuffer;
+				outputDesc.ulVersion = 0;
+				
+				if (useBindings && channel != null) {
+					SecPkgContext_Bindings bindings;
+					// Retrieve the channel bindings from the existing channel
+					hr = SecurityBase.QueryContextAttributes(channel, SECPKG_ATTR.SECPKG_ATTR_ENDPOINT_BINDINGS, unchecked((void *)(&bindings)));
+					// Channel bindings are required once asked for; a failed query aborts instead
+					// of falling back to an unbound token.
+					if (hr < 0) {
+						string bindingsError = string.Format("Error querying Channel Bindings token for TLS ({0:X8}): {1}", hr, MemoryApi.GetLastErrorMessage());
+						throw new SystemException(bindingsError);
+					}
+					
+					SecBufferDesc inputDesc;
+					SecBuffer bindingsBuffer;
+					
+					inputDesc.cBuffers = 1;
+					inputDesc.pBuffers = &bindingsBuffer;
+					inputDesc.ulVersion = 0;
+
+					bindingsBuffer.BufferType = SecurityMechanism.SECBUFFER_CHANNEL_BINDINGS;
+					bindingsBuffer.cbBuffer = (int) bindings.BindingsLength;
+					bindingsBuffer.pvBuffer = (byte*)bindings.Bindings;
+					
+					hr = SecurityBase.InitializeSecurityContext(  credential,
+								null,
+								targetName,
+								contextFlags,
+								0,
+								ConfidentialityFlag, // SECURITY_NATIVE_DREP,
+								&inputDesc,
+								0,
+								context,
+								&outputDesc,
+								ref attributes,
+								ref expiry);
+				} else {
+					hr = SecurityBase.InitializeSecurityContext(  credential,
+								null,
+								targetName,
+								contextFlags,
+								0,
+								ConfidentialityFlag, // SECURITY_NATIVE_DREP,
+								null,
+								0,
+								context,
+								&outputDesc,
+								ref attributes,
+								ref expiry);
+				}
+				if (hr < 0)
+				{
+					string initError = string.Format("Could not initialize security context ({0:X8}): {1}", hr, MemoryApi.GetLastErrorMessage());
+					throw new SystemException(initError);
+				}
+				else if (hr == 0 || hr == 590610)
+				{
+					// Copy the output token to the return value
+					if (tokenBuffer.cbBuffer != 0)
+					{
+						token = new byte[tokenBuffer.cbBuffer];
+						Array.Copy(buffer, 0, token, 0, token.Length);
+					}
+				}
+			}
+		}
+	}
+	return token;
+}
+
+// gss_sign wrapper
+public static byte[] SignData(ref SecHandle context, byte[] data, int sequenceNumber) {
+	// Setup the header structure for Secur32
+	SecBufferDesc desc;
+	SecBuffer[] buffers = new SecBuffer[]{new SecBuffer(),new SecBuffer()};
+	byte[] signature = null;
+	// Signature space is preallocated at 16 KB; MakeSignature shrinks cbBuffer to the bytes it
+	// wrote.
+	byte[] buffer = new byte[16384];
+
+
+	unsafe {
+		fixed(SecBuffer* buffersPtr = buffers) {
+			fixed(byte* dataPtr = data) {
+				fixed(byte* bufferPtr = buffer) {
+					buffers[0] = new SecBuffer();
+					buffers[0].pvBuffer = dataPtr;
+					buffers[0].cbBuffer = data.Length;
+					buffers[0].BufferType = SecurityMechanism.SECBUFFER_DATA;
+
+					buffers[1] = new SecBuffer();
+					buffers[1].pvBuffer = bufferPtr;
+					buffers[1].cbBuffer = buffer.Length;
+					buffers[1].BufferType = SecurityMechanism.SECBUFFER_TOKEN;
+					
+					desc.cBuffers = 2;
+					desc.pBuffers = buffersPtr;
+					desc.ulVersion = 0;
+					
+					int result = SecurityBase.MakeSignature(context, 0, &desc, (uint)sequenceNumber);
+					if (result < 0) {
+						string message = string.Format("Error Signing Data ({0:X8}): {1}", result, MemoryApi.GetLastErrorMessage());
+						throw new SystemException(message);
+					}
+					
+					// Only the written prefix is copied out, e.g. a 28-byte signature comes from
+					// the first 28 bytes of the 16 KB buffer.
+					signature = new byte[buffers[1].cbBuffer];
+					Array.Copy(buffer, 0, signature, 0, signature.Length);
+					return signature;
+				}
+			}
+		}
+	}
+}
+
+// gss_encrypt wrapper
+public static byte[] EncryptData(SecHandle context, bool noEncrypt, byte[] data, int sequenceNumber) {
+	SecBufferDesc desc;
+	SecBuffer[] buffers = new SecBuffer[]{new SecBuffer(),new SecBuffer(),new SecBuffer()};
+	
+	byte[] header = new byte[4096];
+	// Padding is sized as large as the data so any block padding the package adds fits; unused
+	// space is trimmed by cbBuffer.
+	byte[] padding = new byte[data.Length];
+	byte[] payload = new byte[data.Length];
+	// Encryption works in place, so the caller's array is copied to keep it unchanged.
+	Array.Copy(data, payload, data.Length);
+
+	unsafe {
+		fixed(SecBuffer* buffersPtr = buffers) {
+			fixed(byte* payloadPtr = payload) {
+				fixed(byte* headerPtr = header) {
+					fixed(byte* paddingPtr = padding) {
+						buffers[0] = new SecBuffer();
+						buffers[0].pvBuffer = headerPtr;
+						buffers[0].cbBuffer = header.Length;
+						buffers[0].BufferType = SecurityMechanism.SECBUFFER_TOKEN;
+
+						buffers[1] = new SecBuffer();
+						buffers[1].pvBuffer = payloadPtr;
+						buffers[1].cbBuffer = payload.Length;
+						buffers[1].BufferType = SecurityMechanism.SECBUFFER_DATA;
+
+						buffers[2] = new SecBuffer();
+						buffers[2].pvBuffer = paddingPtr;
+						buffers[2].cbBuffer = padding.Length;
+						buffers[2].BufferType = SecurityMechanism.SECBUFFER_PADDING;
+						
+						desc.cBuffers = (uint) buffers.Length;
+						desc.pBuffers = buffersPtr;
+						desc.ulVersion = 0;
+						
+						int result = SecurityBase.EncryptMessage(context, (uint)(noEncrypt ? SecurityMechanism.KERB_WRAP_NO_ENCRYPT : 0), &desc, (uint)sequenceNumber);
+						if (result < 0) {
+							string message = string.Format("Error Encrypting Data ({0:X8}): {1}", result, MemoryApi.GetLastErrorMessage());
+							throw new SystemException(message);
+						}
+						
+						// Output is header, then ciphertext, then padding, each trimmed to its
+						// written length, e.g. 60 + 100 + 0 gives 160 bytes.
+						byte[] output = new byte[buffers[0].cbBuffer + buffers[1].cbBuffer + buffers[2].cbBuffer];
+						Array.Copy(header, output, buffers[0].cbBuffer);
+						Array.Copy(payload, 0, output, buffers[0].cbBuffer, buffers[1].cbBuffer);
+						Array.Copy(padding, 0, output, buffers[0].cbBuffer + buffers[1].cbBuffer, buffers[2].cbBuffer);
+						return output;
+					}
+				}
+			}
+		}
+	}
+}
+
+// gss_decrypt wrapper
+public static byte[] DecryptData(SecHandle context, byte[] message, int sequenceNumber, ref bool notEncrypted) {
+	SecBufferDesc desc;
+	SecBuffer[] buffers = new SecBuffer[]{new SecBuffer(),new SecBuffer()};
+
+	unsafe {
+		fixed(SecBuffer* buffersPtr = buffers) {
+			fixed(byte* messagePtr = message) {
+				buffers[0] = new SecBuffer();
+				buffers[0].pvBuffer = messagePtr;
+				buffers[0].cbBuffer = message.Length;
+				// The whole wrapped message goes in as one stream buffer; the package locates the
+				// data inside it and points buffers[1] at it, so no output array is allocated
+				// here.
+				buffers[0].BufferType = SecurityMechanism.SECBUFFER_STREAM;
+		
+				buffers[1] = new SecBuffer();
+				buffers[1].pvBuffer = null;
+				buffers[1].cbBuffer = 0;
+				buffers[1].BufferType = SecurityMechanism.SECBUFFER_DATA;
+
+				desc.cBuffers = (uint) buffers.Length;
+				desc.pBuffers = buffersPtr;
+				desc.ulVersion = 0;
+				uint qop = 0;
+				
+				int result = SecurityBase.DecryptMessage(context, &desc, (uint)sequenceNumber, ref qop);
+				if (result < 0) {
+					string error = string.Format("Error decrypting message data ({0:X8}): {1}", result, MemoryApi.GetLastErrorMessage());
+					throw new SystemException(error);
+				}
+
+				notEncrypted = (qop & (uint) EncryptedMessageMask) != 0;
+				
+				byte[] output = new byte[buffers[1].cbBuffer];
+				// Copies out of the caller's message array while it is still pinned; the pointer
+				// is not valid after this block.
+				Marshal.Copy(new IntPtr(buffers[1].pvBuffer), output, 0, buffers[1].cbBuffer);
+				return output;
+
+			}
+		}
+	}
+}
+
+	}
+}

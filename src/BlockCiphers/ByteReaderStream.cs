@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+
+namespace BlockCiphers
+{
+	/// <summary>
+	/// This is a read-only, forward-only stream built on ReadByteCore, which subclasses override.
+	/// </summary>
+	internal class ByteReaderStream : Stream
+	{
+		public override bool CanRead
+		{
+			get
+			{
+				return true;
+			}
+		}
+
+		public override bool CanSeek
+		{
+			get
+			{
+				return false;
+			}
+		}
+
+		public override bool CanWrite
+		{
+			get
+			{
+				return false;
+			}
+		}
+
+		public override void Flush()
+		{
+		}
+
+		public override long Length
+		{
+			get
+			{
+				return this.GetLength();
+			}
+		}
+
+		public override long Position
+		{
+			get
+			{
+				throw new NotSupportedException();
+			}
+			set
+			{
+				throw new NotSupportedException();
+			}
+		}
+
+		public override int Read(byte[] array, int offset, int count)
+		{
+			if (array == null)
+			{
+				throw new NullReferenceException();
+			}
+			if (offset < 0 || count < 0 || count > array.Length - offset)
+			{
+				throw new IndexOutOfRangeException();
+			}
+			if (count == 0)
+			{
+				return 0;
+			}
+
+			// The first byte is read outside the try block, so an IOException on it reaches the
+			// caller.
+			int num = this.ReadByteCore();
+			if (num == -1)
+			{
+				return -1;
+			}
+			array[offset] = (byte)num;
+			int i = 1;
+			try
+			{
+				for (; i < count; i++)
+				{
+					num = this.ReadByteCore();
+					if (num == -1)
+					{
+						break;
+					}
+					array[offset + i] = (byte)num;
+				}
+			}
+			catch (IOException)
+			{
+			}
+			return i;
+		}
+
+		public override long Seek(long offset, SeekOrigin origin)
+		{
+			throw new NotSupportedException();
+		}
+
+		public override void SetLength(long length)
+		{
+			throw new NotSupportedException();
+		}
+
+		public override void Write(byte[] b, int offset, int count)
+		{
+			throw new NotSupportedException();
+		}
+
+		/// <summary>
+		/// The base class reports length 0; subclasses supply the real length.
+		/// </summary>
+		public virtual int GetLength()
+		{
+			return 0;
+		}
+
+		public virtual int ReadByteCore()
+		{
+			return 0;
+		}
+
+		public override int ReadByte()
+		{
+			return this.ReadByteCore();
+		}
+	}
+}

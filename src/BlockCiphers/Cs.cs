@@ -1,0 +1,151 @@
+using System;
+
+namespace BlockCiphers
+{
+    /// <summary>
+    /// A forward-only, read-only stream built on ReadNextByte, where -1 marks the end. Subclasses
+    /// supply the byte source and the available count.
+    /// </summary>
+    internal class Cs : System.IO.Stream
+    {
+        public override bool CanRead
+        {
+            get
+            {
+                bool can_read = true;
+                return can_read;
+            }
+        }
+
+        public override bool CanSeek
+        {
+            get
+            {
+                bool can_seek = false;
+                return can_seek;
+            }
+        }
+
+        public override bool CanWrite
+        {
+            get
+            {
+                bool can_write = false;
+                return can_write;
+            }
+        }
+
+        public override void Flush()
+        {
+        }
+
+        public override long Length
+        {
+            get
+            {
+                // Length is the number of bytes available now, not a total size, so it can change
+                // between calls.
+                long length = GetAvailableBytes();
+                return length;
+            }
+        }
+
+        public override long Position
+        {
+            get
+            {
+                throw new System.NotSupportedException();
+            }
+            set
+            {
+                throw new System.NotSupportedException();
+            }
+        }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            int num;
+            int num2;
+
+            if( buffer == null)
+            {
+                throw new System.NullReferenceException();
+            }
+            // An out-of-range offset or count throws before any byte is read.
+            if((( offset < 0) || (count < 0)) || (count > (buffer.Length - offset)))
+            {
+                throw new System.IndexOutOfRangeException();
+            }
+            if (count == 0)
+            {
+                return 0;
+            }
+            num = ReadNextByte();
+            // If nothing is available at the start, this returns -1 rather than the 0 that Stream
+            // callers usually expect at the end.
+            if (num == -1)
+            {
+                return -1;
+            }
+            buffer[offset] = (byte)num;
+            num2 = 1;
+            // An IOException after the first byte ends the read early and returns the bytes
+            // already copied. An IOException on the first byte is not caught here.
+            try
+            {
+                while (num2 < count)
+                {
+                    num = ReadNextByte();
+                    if (num == -1)
+                    {
+                        break;
+                    }
+                    buffer[offset + num2] = (byte)num;
+                    num2++;
+                }
+            }
+            catch (System.IO.IOException)
+            {
+            }
+            return num2;
+        }
+
+        public override long Seek(long offset, System.IO.SeekOrigin origin)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public override void SetLength(long length)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        /// <summary>
+        /// The base returns 0. Subclasses override it to report what can be read without blocking.
+        /// </summary>
+        public virtual int GetAvailableBytes()
+        {
+            int available = 0;
+            return available;
+        }
+
+        public virtual int ReadNextByte()
+        {
+            // The base returns 0 and never -1, so an instance that does not override this fills
+            // every requested byte with zero.
+            int next_byte = 0;
+            return next_byte;
+        }
+
+        public override int ReadByte()
+        {
+            int number = ReadNextByte();
+            return number;
+        }
+    }
+}

@@ -1,0 +1,102 @@
+namespace BlockCiphers
+{
+    /// <summary>
+    /// Forwards every member to the wrapped stream and adds no state. It is a base for overriding
+    /// single calls.
+    /// </summary>
+    internal class Yb : System.IO.Stream
+    {
+        private System.IO.Stream _stream;
+
+        public Yb( System.IO.Stream  stream )
+        {
+            _stream = stream;
+        }
+
+        public override bool CanRead
+        {
+            get
+            {
+                return _stream.CanRead;
+            }
+        }
+
+        public override bool CanSeek
+        {
+            get
+            {
+                return _stream.CanSeek;
+            }
+        }
+
+        public override bool CanWrite
+        {
+            get
+            {
+                return _stream.CanWrite;
+            }
+        }
+
+        public override void Flush()
+        {
+            _stream.Flush();
+        }
+
+        public override long Length
+        {
+            get
+            {
+                long length = _stream.Length;
+                return length;
+            }
+        }
+
+        public override long Position
+        {
+            get
+            {
+                long position = _stream.Position;
+                return position;
+            }
+            set
+            {
+                _stream.Position = value;
+            }
+        }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            int result = _stream.Read(buffer, offset, count);
+            return result;
+        }
+
+        public override long Seek(long offset, System.IO.SeekOrigin origin)
+        {
+            long result = _stream.Seek(offset, origin);
+            return result;
+        }
+
+        public override void SetLength(long length)
+        {
+            _stream.SetLength(length);
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            _stream.Write(buffer, offset, count);
+        }
+
+        public override void Close()
+        {
+            // The inner block has no condition of its own. Unlike YF, the reference stays set
+            // after closing, so a repeated Close calls _stream.Close again.
+            base.Close();
+            {
+                if( _stream != null )
+                {
+                    _stream.Close();
+                }
+            }
+        }
+    }
+}

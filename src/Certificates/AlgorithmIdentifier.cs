@@ -1,0 +1,5 @@
+namespace Certificates {
+    internal class AlgorithmIdentifier : AlgorithmIdentifier2 {
+        public AlgorithmIdentifier() { }
+    }
+}

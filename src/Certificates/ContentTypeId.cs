@@ -1,0 +1,12 @@
+namespace Certificates
+{
+	/// <summary>
+	/// Object identifier naming a content or attribute type.
+	/// </summary>
+	internal class ContentTypeId : Asn1ObjectIdentifier
+	{
+		public ContentTypeId()
+		{
+		}
+	}
+}

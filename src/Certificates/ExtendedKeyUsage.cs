@@ -1,0 +1,32 @@
+using System;
+using FileSystem;
+
+namespace Certificates {
+    /// <summary>
+    /// SEQUENCE of object identifiers.
+    /// </summary>
+    internal class ExtendedKeyUsage : Asn1Constructed {
+        public ExtendedKeyUsage() {
+            Tag = 0x30; // Sequence+constructed(16)
+        }
+
+        /// <summary>
+        /// Every element must be an Asn1ObjectIdentifier, or encoding throws error 222.
+        /// </summary>
+        public override void WriteTo(AsnBuffer e) {
+            AsnBuffer buffer = new AsnBuffer();
+            for (int num = 0; num < Elements.Count; num++) {
+                if (!(Elements[num] is Asn1ObjectIdentifier)) {
+                    throw new CngException(222, "Type validation error in ExtKeyUsage.");
+                }
+                ((Asn1ObjectIdentifier)Elements[num]).WriteTo(buffer);
+            }
+            buffer.SetTag2(Tag);
+            e.WriteEncoded(buffer.FinishEncoding());
+        }
+
+        protected internal override Asn1Element CreateNextElement() {
+            return new Asn1ObjectIdentifier();
+        }
+    }
+}

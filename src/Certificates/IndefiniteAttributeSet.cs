@@ -1,0 +1,78 @@
+using System;
+
+namespace Certificates
+{
+	/// <summary>
+	/// Attribute SET that also keeps its raw header bytes and content.
+	/// </summary>
+	internal class IndefiniteAttributeSet : Asn1Constructed
+	{
+		public IndefiniteAttributeSet()
+		{
+			this.Tag = 49;
+		}
+
+		public override int Decode(byte[] e, int a)
+		{
+			int result = base.Decode(e, a);
+			// The header is captured once, on the first decode that reads it.
+			bool flag = this.HeaderDecoded && this.RawEncoding == null;
+			if (flag)
+			{
+				// In long-form length the low seven bits give how many length bytes follow, e.g.
+				// 0x82 means tag, 0x82 and two bytes, four header bytes in all.
+				int num = (int)(e[a + 1] & byte.MaxValue);
+				bool flag2 = (num & 128) > 0;
+				if (flag2)
+				{
+					num &= -129;
+					this.RawEncoding = new byte[2 + num];
+					for (int i = 0; i < this.RawEncoding.Length; i++)
+					{
+						this.RawEncoding[i] = e[a + i];
+					}
+				}
+				else
+				{
+					// Short-form length: the header is just the tag and one length byte.
+					this.RawEncoding = new byte[]
+					{
+						e[a],
+						e[a + 1]
+					};
+				}
+			}
+			return result;
+		}
+
+		public override void WriteTo(AsnBuffer e)
+		{
+			AsnBuffer xuc = new AsnBuffer();
+			for (int i = 0; i < this.Elements.Count; i++)
+			{
+				bool flag = !(this.Elements[i] is AttributeSequence);
+				if (flag)
+				{
+					throw new CngException(222, "Type validation error in SetOfAttributeValues.");
+				}
+				((AttributeSequence)this.Elements[i]).WriteTo(xuc);
+			}
+			xuc.SetTag2(this.Tag);
+			e.WriteEncoded(xuc.FinishEncoding());
+		}
+
+		protected internal override int DecodeContent(byte[] e, int a)
+		{
+			// The raw content is copied before the elements are decoded.
+			this.Content = ByteArrayHelper.CopyRange(e, a, this.ContentLength);
+			return base.DecodeContent(e, a);
+		}
+
+		protected internal override Asn1Element CreateNextElement()
+		{
+			return new AttributeSequence();
+		}
+
+		internal byte[] RawEncoding;
+	}
+}

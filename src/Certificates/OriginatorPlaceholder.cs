@@ -1,0 +1,8 @@
+namespace Certificates {
+    /// <summary>
+    /// Adds nothing to AlgorithmIdentifier2 and is used as a field type.
+    /// </summary>
+    internal class OriginatorPlaceholder : AlgorithmIdentifier2 {
+        public OriginatorPlaceholder() { }
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+
+namespace Certificates
+{
+	/// <summary>
+	/// SET of bag attributes; writing rejects any other element type.
+	/// </summary>
+	internal class Pkcs12AttributeSet : Asn1Constructed
+	{
+		public Pkcs12AttributeSet()
+		{
+			this.Tag = 49;
+		}
+
+		public override void WriteTo(AsnBuffer e)
+		{
+			AsnBuffer xuc = new AsnBuffer();
+			for (int i = 0; i < this.Elements.Count; i++)
+			{
+				bool flag = !(this.Elements[i] is Pkcs12Attribute);
+				if (flag)
+				{
+					throw new CngException(222, "Type validation error in PKCS12AttrSet.");
+				}
+				((Pkcs12Attribute)this.Elements[i]).WriteTo(xuc);
+			}
+			xuc.SetTag2(this.Tag);
+			e.WriteEncoded(xuc.FinishEncoding());
+		}
+
+		protected internal override Asn1Element CreateNextElement()
+		{
+			return new Pkcs12Attribute();
+		}
+	}
+}

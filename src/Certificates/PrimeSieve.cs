@@ -1,0 +1,152 @@
+using System;
+using System.Security.Cryptography;
+
+namespace Certificates {
+  /// <summary>
+  /// Sieves the arithmetic progression current + k*step up to upperBound, marking entries divisible
+  /// by small primes in windows of at most 32768 entries.
+  /// </summary>
+  internal class PrimeSieve
+  {
+
+    private const int SmallPrimeCount = 3511;
+
+    private const int LargestSmallPrime = 32719;
+
+    private const int MaxSieveSize = 0x8000;
+
+    private BigNumber current;
+
+    private BigNumber upperBound;
+
+    private BigNumber step;
+
+    private int position;
+
+    private int[] smallPrimes;
+
+    private bool[] composite;
+
+    public PrimeSieve(BigNumber start, BigNumber end, BigNumber stepSize)
+    {
+      smallPrimes = new int[SmallPrimeCount];
+      current = start;
+      upperBound = end;
+      step = stepSize;
+      position = 0;
+      BuildSmallPrimes();
+      BuildSieve();
+    }
+
+    private void BuildSmallPrimes()
+    {
+      int divisorLimit = 1;
+      int count = 0, index = 0;
+      // Slot 0 holds 1 rather than 2, so odd candidates are tested against index 1 and up. The
+      // sieve loop starts at slot 0, which gives an inverse of 0 for that slot.
+      smallPrimes[count++] = 1;
+      for (int candidate = 3; candidate <= LargestSmallPrime; candidate += 2)
+      {
+        index = 1;
+        for (; index < divisorLimit; index++)
+        {
+          if (candidate % smallPrimes[index] == 0)
+          {
+            break;
+          }
+        }
+
+        if (index == divisorLimit)
+        {
+          smallPrimes[count] = candidate;
+          // Trial division uses at most the first SmallPrimeCount/64 = 54 found primes. Every odd
+          // number up to 32719 whose smallest odd factor is above those 54 primes is still
+          // accepted.
+          divisorLimit = (SmallPrimeCount / 64) < count ? (SmallPrimeCount / 64) : count;
+          count++;
+        }
+      }
+    }
+
+    public BigNumber NextCandidate()
+    {
+      for (int index = position; index < composite.Length; index++)
+      {
+        if (!composite[index])
+        {
+          position = index;
+          break;
+        }
+      }
+
+      // Window exhausted: advance current by step times the window length, then re-sieve, or
+      // return null once past upperBound.
+      if (position == composite.Length)
+      {
+        current = current._KVA(step._kA(BigNumber._nU(composite.Length)));
+        if (current._vFA(upperBound) > 0)
+        {
+          return null;
+        }
+        else
+        {
+          position = 0;
+          BuildSieve();
+          return NextCandidate();
+        }
+      }
+      else
+      {
+        // Returns current + step*(position-1) for the unmarked slot and moves past it so the next
+        // call continues after it.
+        position++;
+        return current._KVA(step._kA(BigNumber._nU(position - 1)));
+      }
+    }
+
+    private void BuildSieve()
+    {
+      if (step.Equals(BigNumber._x2b))
+      {
+        throw new CryptographicException("m_Step should not be ZERO.");
+      }
+
+      // Window size is (upperBound - current)/step + 1, capped at MaxSieveSize.
+      int size = upperBound._oN(current)._LOB(step)._KVA(BigNumber._hBC)._vr();
+      size = size < MaxSieveSize ? size : MaxSieveSize;
+      composite = new bool[size];
+      for (int index = 0; index < SmallPrimeCount; index++)
+      {
+        // The inverse of step modulo the prime. A non-positive result (no inverse) skips that
+        // prime.
+        BigNumber inverse = step._oIc(BigNumber._nU(smallPrimes[index]));
+        MarkMultiples(composite, smallPrimes[index], current, step, inverse._vr());
+      }
+    }
+
+    private void MarkMultiples(bool[] sieve, int prime, BigNumber start, BigNumber stepSize, int stepInverse)
+    {
+      if (stepInverse > 0)
+      {
+        BigNumber remainder = start._ZnA(BigNumber._nU(prime));
+        // First index k where current + k*step is divisible by the prime: k = (-current) * step⁻¹
+        // mod prime.
+        int offset = ((prime - remainder._vr()) * stepInverse) % prime;
+        // For a start value of one 32-bit word or less, the hit may be the prime itself; that
+        // entry is skipped so the small prime is not marked composite.
+        if (((start._4v() + 31) / 32) <= 1 && start._KVA(stepSize._kA(BigNumber._nU(offset)))._vr() == prime)
+        {
+          offset += prime;
+        }
+
+        while (offset < composite.Length)
+        {
+          sieve[offset] = true;
+          offset += prime;
+        }
+      }
+    }
+
+  }
+
+}

@@ -1,0 +1,148 @@
+using System;
+
+namespace Crypto
+{
+	/// <summary>
+	/// Represents an abstract input stream.
+	/// </summary>
+	/// <remarks>
+	/// For documentation on these methods, please see the corresponding methods of the
+	/// <see cref="System.IO.FileStream"/> class.
+	/// </remarks>
+	internal class ByteSourceStream
+		: System.IO.Stream
+	{
+		/// <summary>
+		/// The stream is read-only and forward-only. Subclasses supply bytes through ReadSourceByte
+		/// and a size through ComputeLength.
+		/// </summary>
+		public override bool CanRead
+		{
+			get
+			{
+				bool result = true;
+				return result;
+			}
+		}
+		public override bool CanSeek
+		{
+			get
+			{
+				bool result = false;
+				return result;
+			}
+		}
+		public override bool CanWrite
+		{
+			get
+			{
+				bool result = false;
+				return result;
+			}
+		}
+		public override void Flush()
+		{
+		}
+		public override long Length
+		{
+			get
+			{
+				long result = this.ComputeLength();
+				return result;
+			}
+		}
+		public override long Position
+		{
+			get
+			{
+				throw new NotSupportedException();
+			}
+			set
+			{
+				throw new NotSupportedException();
+			}
+		}
+		public override int Read(byte[] array, int offset, int count)
+		{
+			int result;
+			if ((array == null))
+			{
+				throw new NullReferenceException();
+			}
+			// Follows the usual Stream argument checks, but throws NullReferenceException and
+			// IndexOutOfRangeException instead of the argument exception types.
+			if (((offset < 0 || count < 0) || (count > (array.Length - offset))))
+			{
+				throw new IndexOutOfRangeException();
+			}
+			// A zero count returns 0 without touching the source.
+			if ((count == 0))
+			{
+				result = 0;
+			}
+			else
+			{
+				int nextByte = this.ReadSourceByte();
+				if ((nextByte == -1))
+				{
+					// End of data at the first byte returns -1, not the 0 that Stream.Read
+					// normally returns.
+					result = -1;
+				}
+				else
+				{
+					array[offset] = (byte)nextByte;
+					int total = 1;
+					try
+					{
+						while ((total < count))
+						{
+							nextByte = this.ReadSourceByte();
+							if ((nextByte == -1))
+							{
+								break;
+							}
+							array[offset + total] = (byte)nextByte;
+							total++;
+						}
+					}
+					catch (System.IO.IOException)
+					{
+					}
+					result = total;
+				}
+			}
+			return result;
+		}
+		public override long Seek(long offset, System.IO.SeekOrigin origin)
+		{
+			throw new NotSupportedException();
+		}
+		public override void SetLength(long value)
+		{
+			throw new NotSupportedException();
+		}
+		public override void Write(byte[] array, int offset, int count)
+		{
+			throw new NotSupportedException();
+		}
+		public virtual int ComputeLength()
+		{
+			int result = 0;
+			return result;
+		}
+		/// <summary>
+		/// The base returns 0 and never -1, so a subclass must override this to signal end of data.
+		/// </summary>
+		public virtual int ReadSourceByte()
+		{
+			int result = 0;
+			return result;
+		}
+		public override int ReadByte()
+		{
+			int result = this.ReadSourceByte();
+			return result;
+		}
+	}
+}

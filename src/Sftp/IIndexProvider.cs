@@ -1,0 +1,10 @@
+namespace Sftp
+{
+    /// <summary>
+    /// Supplies an integer index.
+    /// </summary>
+    internal interface IIndexProvider
+    {
+        int GetIndex();
+    }
+}

@@ -1,0 +1,3806 @@
+namespace Sftp
+{
+	internal class SftpFileSession : ISshChannel, ISftpOperationListener
+	{
+		public const int TransferModeAscii = 1;
+
+		public const int ProtocolVersionTwo = 2;
+
+		public const int ProtocolVersionThree = 3;
+
+		public const string HashAlgorithmsAll = "sha256,sha224,sha384,sha512,sha1,md5";
+
+		public const string HashAlgorithmsNoMd5 = "sha256,sha224,sha384,sha512,sha1";
+
+		public const int TransferModeDefault = 1;
+
+		public int NegotiatedVersion;
+
+		private int transferMode;
+
+		private bool sending;
+
+		private bool waiting;
+
+		private bool interrupted;
+
+		private int lastStatus;
+
+		private int lastResponseId;
+
+		private int currentAction;
+
+		private SshChannel channel;
+
+		private Runtime2.IDataStream localOutputStream;
+
+		private Runtime2.IDataStream localInputStream;
+
+		private long startOffset;
+
+		private long transferredLimit;
+
+		private int maxDataSize;
+
+		private byte[] lengthBuffer;
+
+		private int lengthBytesRead;
+
+		private int packetLength;
+
+		private byte[] packetBuffer;
+
+		private int packetBytesRead;
+
+		private int receiveState;
+
+		private int requestId;
+
+		private IStringSink fileProperties;
+
+		private bool resumeSupport;
+
+		private bool allowBackslash;
+
+		private bool preserveFileTime;
+
+		private int protocolVersion = 3;
+
+		private IFileTransferEvents listener;
+
+		private bool realTimeUpload;
+
+		private long freeSpace;
+
+		private long totalSpace;
+
+		private bool resolveRemotePath = true;
+
+		private string remotePath = "";
+
+		private string remoteFile = "";
+
+		private string pendingPath = "";
+
+		private string localFile = "";
+
+		private bool ignoreFileMaskCase = true;
+
+		private SftpSession session;
+
+		private bool ignoreErrors;
+
+		private bool symLinkAttrs;
+
+		private Runtime2.ObjectList receivedPackets = new Runtime2.ObjectList();
+
+		private byte[] directoryHandle = ConnectionDefaults._IjC;
+
+		private string fileTimeFormat = "";
+
+		private CryptoException lastException;
+
+		private bool useSftpChannel;
+
+		private bool openingSession;
+
+		private bool useServerFileTime;
+
+		private Runtime2.ObjectList directoryEntries = new Runtime2.ObjectList();
+
+		private bool ignoreMkdirPathErrors;
+
+		private bool asyncTransfer = true;
+
+		private long copyLength;
+
+		private long copyWriteOffset;
+
+		private int maxOutstandingPackets = 8;
+
+		private byte[] serverEol = ConnectionDefaults._tN;
+
+		private byte[] localEol = ConnectionDefaults._pBC;
+
+		private bool checkInterrupt = true;
+
+		private int realTimeUploadAgeLimit = 1;
+
+		private Runtime2.ObjectList transferQueue = new Runtime2.ObjectList();
+
+		private IStringSink currentEntryAttributes;
+
+		private int simultaneousTransferLimit = 5;
+
+		private int realPathControlFlag = 1;
+
+		private int timeout = 2000;
+
+		private string[] ignoreEntries = new string[0];
+
+		private string fileMaskDelimiter = "";
+
+		private string excludeFileMask = "";
+
+		private string sftpServerExec = "";
+
+		private bool reconnectOnFailure = true;
+
+		private bool normalizeRemotePath = true;
+
+		private bool useFxpStat = true;
+
+		private string copyDestination = "";
+
+		public SftpFileSession(object owner, object context) : base(owner, context)
+		{
+			if (owner is IFileTransferEvents) {
+				listener = (IFileTransferEvents)owner;
+			}
+			ResetState();
+			_8u(false);
+		}
+
+		private void ResetState()
+		{
+			NegotiatedVersion = 0;
+			protocolVersion = 3;
+			transferMode = 0;
+			sending = false;
+			waiting = false;
+			interrupted = false;
+			lastStatus = 0;
+			lastResponseId = 0;
+			currentAction = 0;
+			channel = null;
+			resolveRemotePath = true;
+			ChangeDirectory("");
+			remoteFile = "";
+			pendingPath = "";
+			localFile = "";
+			ignoreFileMaskCase = true;
+			startOffset = 0L;
+			transferredLimit = 0L;
+			maxDataSize = 0;
+			freeSpace = 0L;
+			totalSpace = 0L;
+			lengthBuffer = null;
+			lengthBytesRead = 0;
+			packetLength = 0;
+			packetBuffer = null;
+			packetBytesRead = 0;
+			receivedPackets = new Runtime2.ObjectList();
+			receiveState = 0;
+			requestId = 0;
+			directoryHandle = ConnectionDefaults._IjC;
+			fileProperties = null;
+			fileTimeFormat = "";
+			directoryEntries = new Runtime2.ObjectList();
+			resumeSupport = false;
+			allowBackslash = false;
+			asyncTransfer = true;
+			preserveFileTime = false;
+			maxOutstandingPackets = 8;
+			serverEol = ConnectionDefaults._tN;
+			localEol = ConnectionDefaults._pBC;
+			realTimeUpload = false;
+			checkInterrupt = true;
+			realTimeUploadAgeLimit = 1;
+			transferQueue = new Runtime2.ObjectList();
+			simultaneousTransferLimit = 5;
+			realPathControlFlag = 1;
+			ignoreEntries = new string[0];
+			fileMaskDelimiter = "";
+			if (localOutputStream != null) {
+				try {
+					localOutputStream._ldC();
+				}
+				catch (System.IO.IOException) {
+				}
+				localOutputStream = null;
+			}
+			if (localInputStream != null) {
+				try {
+					localInputStream._ldC();
+				}
+				catch (System.IO.IOException) {
+				}
+				localInputStream = null;
+			}
+			lengthBuffer = new byte[4];
+			_h4A(true);
+			_Y9c(true);
+			SetMaxDataSize(32768);
+			_E1c("UTF-8");
+		}
+
+		public override void _I4c(object target)
+		{
+			if (target is IFileTransferEvents) {
+				listener = (IFileTransferEvents)target;
+			}
+			base._I4c(target);
+		}
+
+		public void RunAction(int action)
+		{
+			PerformAction(action);
+		}
+
+		public int GetCurrentAction()
+		{
+			return currentAction;
+		}
+
+		public void SetPendingPath(string path)
+		{
+			pendingPath = path;
+		}
+
+		public string GetPendingPath()
+		{
+			return pendingPath;
+		}
+
+		public Runtime2.ObjectList GetDirectoryEntries()
+		{
+			return directoryEntries;
+		}
+
+		public bool IsIdle()
+		{
+			return currentAction == 0;
+		}
+
+		public void SetIgnoreFileMaskCase(bool value)
+		{
+			ignoreFileMaskCase = value;
+		}
+
+		public bool GetIgnoreFileMaskCase()
+		{
+			return ignoreFileMaskCase;
+		}
+
+		public void SetMaxDataSize(int size)
+		{
+			maxDataSize = System.Math.Max(4096, System.Math.Min(size, 131072));
+			int bufferSize = System.Math.Max(maxDataSize + 256, 32768);
+			packetBuffer = new byte[bufferSize];
+		}
+
+		public int GetMaxDataSize()
+		{
+			return maxDataSize;
+		}
+
+		private string GetLocalEol()
+		{
+			return ByteUtil.DecodeText(localEol);
+		}
+
+		private void SetLocalEol(string value)
+		{
+			localEol = ByteUtil._1zB(value);
+		}
+
+		private string GetServerEol()
+		{
+			return ByteUtil.DecodeText(serverEol);
+		}
+
+		private void SetServerEol(string value)
+		{
+			serverEol = ByteUtil._1zB(value);
+		}
+
+		public void SetTransferMode(int mode)
+		{
+			if (mode != 0 && mode != 1) {
+				throw new CryptoException(202, "TransferMode must be either tmBinary or tmASCII.");
+			}
+			transferMode = mode;
+		}
+
+		public int GetTransferMode()
+		{
+			return transferMode;
+		}
+
+		public void SetResumeSupport(bool value)
+		{
+			resumeSupport = value;
+			if (session != null) {
+				session.SetOverwrite(value);
+			}
+		}
+
+		public bool GetResumeSupport()
+		{
+			return resumeSupport;
+		}
+
+		public void SetLocalFile(string path)
+		{
+			localFile = path;
+		}
+
+		public string GetLocalFile()
+		{
+			return localFile;
+		}
+
+		public void SetRemoteFile(string path)
+		{
+			if (useSftpChannel) {
+				session.SetRemoteTarget(path);
+			}
+			else {
+				remoteFile = path;
+			}
+			fileProperties = null;
+		}
+
+		public string GetRemoteFile()
+		{
+			if (useSftpChannel) {
+				return session.GetRemoteTarget();
+			}
+			return remoteFile;
+		}
+
+		public long GetStartOffset()
+		{
+			return startOffset;
+		}
+
+		public void SetStartOffset(long offset)
+		{
+			startOffset = offset;
+		}
+
+		public long GetTransferredLimit()
+		{
+			return transferredLimit;
+		}
+
+		public void SetTransferredLimit(long limit)
+		{
+			transferredLimit = limit;
+		}
+
+		public bool GetIgnoreErrors()
+		{
+			return ignoreErrors;
+		}
+
+		public void SetIgnoreErrors(bool value)
+		{
+			ignoreErrors = value;
+		}
+
+		public bool GetReconnectOnFailure()
+		{
+			return reconnectOnFailure;
+		}
+
+		public void SetReconnectOnFailure(bool value)
+		{
+			reconnectOnFailure = value;
+		}
+
+		public bool IsUsingSftpChannel()
+		{
+			return useSftpChannel;
+		}
+
+		public void SetUsingSftpChannel(bool value)
+		{
+			useSftpChannel = value;
+		}
+
+		public void SetRemotePath(string path)
+		{
+			if (useSftpChannel) {
+				session.SetCurrentDirectory(path);
+				return;
+			}
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				if (resolveRemotePath) {
+					path = CanonicalizePath(path);
+				}
+				remotePath = path;
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+		}
+
+		public void SetPendingDirectory(string path)
+		{
+			ChangeDirectory(path);
+		}
+
+		public void ChangeDirectory(string path)
+		{
+			if (useSftpChannel) {
+				session.SetCurrentDirectory(path);
+				return;
+			}
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				SetPendingPath(path);
+				PerformAction(11);
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+		}
+
+		public string GetRemotePath()
+		{
+			if (useSftpChannel) {
+				return session.GetWorkingDirectory();
+			}
+			string path;
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				path = remotePath;
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+			return path;
+		}
+
+		public void SetResolveRemotePath(bool value)
+		{
+			resolveRemotePath = value;
+		}
+
+		public bool GetResolveRemotePath()
+		{
+			return resolveRemotePath;
+		}
+
+		public void SetLastException(CryptoException exception)
+		{
+			lastException = exception;
+		}
+
+		public CryptoException GetLastException()
+		{
+			return lastException;
+		}
+
+		public void SetTimeout(int value)
+		{
+			timeout = value;
+		}
+
+		public int GetTimeout()
+		{
+			return timeout;
+		}
+
+		public long GetSentBytes()
+		{
+			if (session != null) {
+				return session.GetCacheExpiry();
+			}
+			return 0L;
+		}
+
+		public IStringSink GetCurrentFileInfo()
+		{
+			if (useSftpChannel) {
+				return session.GetCurrentEntryAttributes();
+			}
+			return currentEntryAttributes;
+		}
+
+		public override void Reset()
+		{
+			base.Reset();
+			ResetState();
+		}
+
+		public void Prepare()
+		{
+			PerformAction(2);
+		}
+
+		public void RunDownloadQueue()
+		{
+			PerformAction(5);
+		}
+
+		public void DownloadFile(string path)
+		{
+			if (useSftpChannel) {
+				session.SetRemoteTarget(path);
+				session.ResolveRealPath(false);
+			}
+			else {
+				SetPendingPath(path);
+				PerformAction(14);
+			}
+		}
+
+		public void DeleteFile(string path)
+		{
+			if (useSftpChannel) {
+				session.SetRemoteTarget(path);
+				session.OpenFileHandle(false);
+			}
+			else {
+				SetPendingPath(path);
+				PerformAction(6);
+			}
+		}
+
+		public void RunTransferQueue()
+		{
+			PerformAction(3);
+		}
+
+		public int ExecuteCommand(string directory, string file, long offset, int length, byte[] data)
+		{
+			if (session == null || openingSession) {
+				OpenSession();
+			}
+			return session.UploadBlocking(directory, file, offset, length, data);
+		}
+
+		public void SendRequest(string key)
+		{
+			if (session != null) {
+				session.RemoveCachedData(key);
+			}
+		}
+
+		public override void Cancel()
+		{
+			PerformAction(0);
+		}
+
+		public void ListDirectory()
+		{
+			if (useSftpChannel) {
+				session.OpenDirectoryHandle(false);
+			}
+			else {
+				PerformAction(8);
+			}
+		}
+
+		protected internal override void Connect()
+		{
+			if (useSftpChannel) {
+				base.Connect();
+				_3EC();
+				session = null;
+				OpenSession();
+				session.SetCurrentDirectory("");
+			}
+			else {
+				PerformAction(1);
+			}
+		}
+
+		public override void Start()
+		{
+			PerformAction(26);
+		}
+
+		public void MakeDirectory(string path)
+		{
+			if (useSftpChannel) {
+				session.CreateDirectory(path, false);
+			}
+			else {
+				SetPendingPath(path);
+				PerformAction(9);
+			}
+		}
+
+		public void RemoveDirectory(string path)
+		{
+			if (useSftpChannel) {
+				session.RemoveDirectory(path, false);
+			}
+			else {
+				SetPendingPath(path);
+				PerformAction(10);
+			}
+		}
+
+		public void RenameFile(string newName)
+		{
+			if (useSftpChannel) {
+				session.RenameFile(newName, false);
+			}
+			else {
+				SetPendingPath(newName);
+				PerformAction(7);
+			}
+		}
+
+		public void SetUploadStream(Runtime2.IDataStream stream)
+		{
+			localOutputStream = stream;
+		}
+
+		public void RunUploadQueue()
+		{
+			PerformAction(4);
+		}
+
+		public void SendFileData(string directory, string file, long offset, int length, byte[] data)
+		{
+			if (session == null || openingSession) {
+				OpenSession();
+			}
+			session.DownloadBlocking(directory, file, offset, length, data);
+		}
+
+		public void SetDownloadStream(Runtime2.IDataStream stream)
+		{
+			localInputStream = stream;
+		}
+
+		public void SetRemoteFileProperties()
+		{
+			if (useSftpChannel) {
+				session.SetFileProperties(fileProperties, false);
+			}
+			else {
+				RunAction(12);
+			}
+		}
+
+		public void EnqueueTransfer(string localName, string remoteName)
+		{
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				transferQueue.Add((object)remoteName);
+				transferQueue.Add((object)localName);
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+		}
+
+		public void ClearQueue()
+		{
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				transferQueue.Clear();
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+		}
+
+		public void FlushChannel()
+		{
+			if (session != null) {
+				session.OnClose();
+			}
+		}
+
+		public bool CheckRemoteFileExists()
+		{
+			return RemoteFileExists();
+		}
+
+		protected internal override string ProcessOption(ConfigAccessor option)
+		{
+			if (option._nsb("FileTimeFormat")) {
+				if (option._akA()) {
+					return fileTimeFormat;
+				}
+				fileTimeFormat = option._Xoc();
+			}
+			else if (option._nsb("TransferMode")) {
+				if (option._akA()) {
+					return string.Concat((object)GetTransferMode());
+				}
+				SetTransferMode(option._m7b());
+			}
+			else if (option._nsb("DisableRealPath")) {
+				if (option._akA()) {
+					return string.Concat((object)!GetResolveRemotePath());
+				}
+				SetResolveRemotePath(!option._IYb());
+			}
+			else if (option._nsb("MaxFileData")) {
+				if (option._akA()) {
+					return string.Concat((object)GetMaxDataSize());
+				}
+				SetMaxDataSize(option._m7b());
+			}
+			else if (option._nsb("ProtocolVersion")) {
+				if (option._akA()) {
+					return string.Concat((object)protocolVersion);
+				}
+				protocolVersion = option._m7b();
+			}
+			else if (option._nsb("IgnoreFileMaskCasing")) {
+				if (option._akA()) {
+					return string.Concat((object)GetIgnoreFileMaskCase());
+				}
+				SetIgnoreFileMaskCase(option._IYb());
+			}
+			else if (option._nsb("StartByte")) {
+				if (option._akA()) {
+					return string.Concat((object)GetStartOffset());
+				}
+				SetStartOffset(option._ivC());
+			}
+			else if (option._nsb("TransferredDataLimit")) {
+				if (option._akA()) {
+					return string.Concat((object)GetTransferredLimit());
+				}
+				SetTransferredLimit(option._ivC());
+			}
+			else if (option._nsb("ResetRemotePath")) {
+				if (option._akA()) {
+					return remotePath;
+				}
+				ResetRemotePath(option._Xoc());
+			}
+			else if (option._nsb("LocalEOL")) {
+				if (option._akA()) {
+					return GetLocalEol() ?? "";
+				}
+				SetLocalEol(option._Xoc());
+			}
+			else if (option._nsb("ServerEOL")) {
+				if (option._akA()) {
+					return GetServerEol() ?? "";
+				}
+				SetServerEol(option._Xoc());
+			}
+			else if (option._nsb("RealTimeUpload")) {
+				if (option._akA()) {
+					return string.Concat((object)realTimeUpload);
+				}
+				realTimeUpload = option._IYb();
+			}
+			else if (option._nsb("CheckInterrupt")) {
+				if (option._akA()) {
+					return string.Concat((object)checkInterrupt);
+				}
+				checkInterrupt = option._IYb();
+			}
+			else if (option._nsb("RealTimeUploadAgeLimit")) {
+				if (option._akA()) {
+					return string.Concat((object)realTimeUploadAgeLimit);
+				}
+				realTimeUploadAgeLimit = option._m7b();
+			}
+			else if (option._nsb("IgnoreEntries")) {
+				if (option._akA()) {
+					return ByteUtil._EoA(ignoreEntries, ",");
+				}
+				ignoreEntries = ByteUtil._pyB(option._Xoc(), ",", true, false);
+			}
+			else if (option._nsb("SimultaneousTransferLimit")) {
+				if (option._akA()) {
+					return string.Concat((object)simultaneousTransferLimit);
+				}
+				simultaneousTransferLimit = option._m7b();
+			}
+			else {
+				if (option._nsb("NegotiatedProtocolVersion") && option._akA()) {
+					return string.Concat((object)NegotiatedVersion);
+				}
+				if (option._nsb("RealPathControlFlag")) {
+					if (option._akA()) {
+						return string.Concat((object)realPathControlFlag);
+					}
+					realPathControlFlag = option._m7b();
+				}
+				else if (option._nsb("AllowBackslashInName")) {
+					if (option._akA()) {
+						return string.Concat((object)allowBackslash);
+					}
+					allowBackslash = option._IYb();
+				}
+				else {
+					if (option._nsb("ReadLink") && !option._akA()) {
+						return ReadLink(option._Xoc());
+					}
+					if (option._nsb("SendSFTPPacket") && !option._akA()) {
+						return SendRawPacket(option._Xoc());
+					}
+					if (option._nsb("AsyncTransfer")) {
+						if (option._akA()) {
+							return string.Concat((object)asyncTransfer);
+						}
+						asyncTransfer = option._IYb();
+					}
+					else if (option._nsb("PreserveFileTime")) {
+						if (option._akA()) {
+							return string.Concat((object)preserveFileTime);
+						}
+						preserveFileTime = option._IYb();
+					}
+					else if (option._nsb("MaxOutstandingPackets")) {
+						if (option._akA()) {
+							return string.Concat((object)maxOutstandingPackets);
+						}
+						maxOutstandingPackets = option._m7b();
+					}
+					else if (option._nsb("FileMaskDelimiter")) {
+						if (option._akA()) {
+							return fileMaskDelimiter;
+						}
+						fileMaskDelimiter = option._KbA();
+					}
+					else if (option._nsb("ExcludeFileMask")) {
+						if (option._akA()) {
+							return excludeFileMask;
+						}
+						excludeFileMask = option._KbA();
+					}
+					else {
+						if (option._nsb("CheckFileHash") && option._akA()) {
+							PerformAction(15);
+							return "True";
+						}
+						if (option._nsb("FreeSpace") && option._akA()) {
+							return string.Concat((object)freeSpace);
+						}
+						if (option._nsb("TotalSpace") && option._akA()) {
+							return string.Concat((object)totalSpace);
+						}
+						if (option._nsb("GetSpaceInfo") && option._akA()) {
+							if (useSftpChannel) {
+								session.GetFileSystemStatus(false);
+								freeSpace = session.GetTotalSpace();
+								totalSpace = session.GetAvailableSpace();
+							}
+							else {
+								PerformAction(16);
+							}
+						}
+						else if (option._nsb("GetSymLinkAttrs")) {
+							if (option._akA()) {
+								return string.Concat((object)symLinkAttrs);
+							}
+							if (symLinkAttrs != option._IYb()) {
+								symLinkAttrs = option._IYb();
+								fileProperties = null;
+							}
+						}
+						else if (option._nsb("NormalizeRemotePath")) {
+							if (option._akA()) {
+								return string.Concat((object)normalizeRemotePath);
+							}
+							normalizeRemotePath = option._IYb();
+						}
+						else {
+							if (option._nsb("AttrAccessTime") && option._akA()) {
+								if (currentEntryAttributes != null) {
+									return FormatTime(currentEntryAttributes._n4B);
+								}
+								return "";
+							}
+							if (option._nsb("AttrCreationTime") && option._akA()) {
+								if (currentEntryAttributes != null) {
+									return FormatTime(currentEntryAttributes._4Ed);
+								}
+								return "";
+							}
+							if (option._nsb("AttrFileType") && option._akA()) {
+								if (currentEntryAttributes != null) {
+									return string.Concat((object)currentEntryAttributes._MeC);
+								}
+								return "-1";
+							}
+							if (option._nsb("AttrGroupId") && option._akA()) {
+								if (currentEntryAttributes != null) {
+									return currentEntryAttributes._trb;
+								}
+								return "";
+							}
+							if (option._nsb("AttrLinkCount") && option._akA()) {
+								if (currentEntryAttributes != null) {
+									return string.Concat((object)currentEntryAttributes._qgc);
+								}
+								return "-1";
+							}
+							if (option._nsb("AttrOwnerId") && option._akA()) {
+								if (currentEntryAttributes != null) {
+									return currentEntryAttributes._Z7c;
+								}
+								return "";
+							}
+							if (option._nsb("AttrPermission") && option._akA()) {
+								if (currentEntryAttributes != null) {
+									return string.Concat((object)currentEntryAttributes._i9b);
+								}
+								return "-1";
+							}
+							if (option._nsb("SftpServerExec")) {
+								if (option._akA()) {
+									return sftpServerExec;
+								}
+								sftpServerExec = option._Xoc();
+							}
+							else if (option._nsb("UseFxpStat")) {
+								if (option._akA()) {
+									return string.Concat((object)useFxpStat);
+								}
+								useFxpStat = option._IYb();
+							}
+							else if (option._nsb("UseServerFileTime")) {
+								if (option._akA()) {
+									return string.Concat((object)useServerFileTime);
+								}
+								useServerFileTime = option._IYb();
+							}
+							else
+							{
+								if (option._nsb("OpenFile") && option._akA()) {
+									return ByteUtil._Y0b(OpenFileHandle(session.GetWorkingDirectory(), session.GetRemoteTarget(), true));
+								}
+								if (option._nsb("CloseFile") && !option._akA()) {
+									CloseFileHandle(ByteUtil._D1c(option._KbA()));
+								}
+								else if (option._nsb("SendFileData") && !option._akA()) {
+									byte[] data = ByteUtil._D1c(option._KbA());
+									session.DownloadBlocking(session.GetWorkingDirectory(), session.GetRemoteTarget(), startOffset, data.Length, data);
+								}
+								else if (option._nsb("UseSFTPChannel") || option._nsb("EnableDirectUpload")) {
+									if (option._akA()) {
+										return string.Concat((object)useSftpChannel);
+									}
+									useSftpChannel = option._IYb();
+								}
+								else if (option._nsb("IgnoreMkdirPathErrors")) {
+									if (option._akA()) {
+										return string.Concat((object)ignoreMkdirPathErrors);
+									}
+									ignoreMkdirPathErrors = option._IYb();
+								}
+								else if (option._nsb("CopyRemoteFile") && !option._akA()) {
+									copyDestination = option._KbA();
+									PerformAction(27);
+								}
+								else if (option._nsb("CopyRemoteData") && !option._akA()) {
+									copyLength = 0L;
+									copyWriteOffset = 0L;
+									string[] parts = ByteUtil._8YA(option._KbA(), ";", true);
+									for (int i = 0; i < parts.Length; i++) {
+										int separator = parts[i].IndexOf("=", System.StringComparison.Ordinal);
+										if (separator > 0) {
+											string key = ByteUtil._80(parts[i], 0, separator);
+											string value = ByteUtil._fyb(parts[i], separator + 1);
+											if (ByteUtil._z0C(key, "destfile")) {
+												copyDestination = value;
+											}
+											else if (ByteUtil._z0C(key, "length")) {
+												try {
+													copyLength = int.Parse(value);
+												}
+												catch (System.Exception) {
+													copyLength = 0L;
+												}
+											}
+											else if (ByteUtil._z0C(key, "writeoffset")) {
+												try {
+													copyWriteOffset = int.Parse(value);
+												}
+												catch (System.Exception) {
+													copyWriteOffset = 0L;
+												}
+											}
+										}
+									}
+									PerformAction(28);
+								}
+								else {
+									return base.ProcessOption(option);
+								}
+							}
+						}
+					}
+				}
+			}
+			return "";
+		}
+
+		public static string DescribePacket(DataBuffer packet, bool outgoing, bool dumpData, bool dumpPayload)
+		{
+			Runtime2.TextBuilder builder = new Runtime2.TextBuilder();
+			builder._X6B("[SFTP] ");
+			builder._X6B(outgoing ? "Outgoing" : "Incoming");
+			builder._X6B(" packet type ");
+			int offset = outgoing ? 4 : 0;
+			string typeName = "------";
+			int type = packet._S3A(offset) & 255;
+			builder._X6B("(" + type + ")");
+			builder._X6B((type >= 100) ? ": " : ((type >= 10) ? " : " : "  : "));
+			switch (packet._S3A(offset)) {
+			case 1:
+				typeName = "SSH_FXP_INIT";
+				break;
+			case 2:
+				typeName = "SSH_FXP_VERSION";
+				break;
+			case 3:
+				typeName = "SSH_FXP_OPEN";
+				break;
+			case 4:
+				typeName = "SSH_FXP_CLOSE";
+				break;
+			case 5:
+				typeName = "SSH_FXP_READ";
+				break;
+			case 6:
+				typeName = "SSH_FXP_WRITE";
+				break;
+			case 7:
+				typeName = "SSH_FXP_LSTAT";
+				break;
+			case 8:
+				typeName = "SSH_FXP_FSTAT";
+				break;
+			case 9:
+				typeName = "SSH_FXP_SETSTAT";
+				break;
+			case 10:
+				typeName = "SSH_FXP_FSETSTAT";
+				break;
+			case 11:
+				typeName = "SSH_FXP_OPENDIR";
+				break;
+			case 12:
+				typeName = "SSH_FXP_READDIR";
+				break;
+			case 13:
+				typeName = "SSH_FXP_REMOVE";
+				break;
+			case 14:
+				typeName = "SSH_FXP_MKDIR";
+				break;
+			case 15:
+				typeName = "SSH_FXP_RMDIR";
+				break;
+			case 16:
+				typeName = "SSH_FXP_REALPATH";
+				break;
+			case 17:
+				typeName = "SSH_FXP_STAT";
+				break;
+			case 18:
+				typeName = "SSH_FXP_RENAME";
+				break;
+			case 19:
+				typeName = "SSH_FXP_READLINK";
+				break;
+			case 20:
+				typeName = "SSH_FXP_SYMLINK";
+				break;
+			case 101:
+				typeName = "SSH_FXP_STATUS";
+				break;
+			case 102:
+				typeName = "SSH_FXP_HANDLE";
+				break;
+			case 103:
+				typeName = "SSH_FXP_DATA";
+				break;
+			case 104:
+				typeName = "SSH_FXP_NAME";
+				break;
+			case 105:
+				typeName = "SSH_FXP_ATTRS";
+				break;
+			case 200:
+				typeName = "SSH_FXP_EXTENDED";
+				break;
+			case 201:
+				typeName = "SSH_FXP_EXTENDED_REPLY";
+				break;
+			}
+			builder._X6B(typeName);
+			DataBuffer reader = new DataBuffer(packet._TdB());
+			reader._UPd(offset);
+			if (packet._S3A(offset) != 1 && packet._S3A(offset) != 2) {
+				builder._X6B(", RequestId: " + packet._CBc(offset + 1));
+			}
+			builder._X6B(", Size: " + (packet._FD() - offset));
+			long length = 0L;
+			long position = 0L;
+			byte[] handle = ConnectionDefaults._IjC;
+			switch (packet._S3A(offset)) {
+			case 5:
+				reader._X3c();
+				reader._KyA();
+				handle = reader._fKd();
+				position = reader._JZA();
+				length = reader._KyA() & 4294967295L;
+				builder._X6B(string.Concat(new object[] {
+					" (Offset=",
+					position,
+					" Len=",
+					length,
+					" Handle=",
+					ByteUtil._Y0b(handle),
+					")"
+				}));
+				break;
+			case 6:
+				reader._X3c();
+				reader._KyA();
+				handle = reader._fKd();
+				position = reader._JZA();
+				length = reader._KyA() & 4294967295L;
+				builder._X6B(string.Concat(new object[] {
+					" (Offset=",
+					position,
+					" Len=",
+					length,
+					" Handle=",
+					ByteUtil._Y0b(handle),
+					")"
+				}));
+				if (!dumpPayload) {
+					dumpData = false;
+				}
+				break;
+			case 17:
+				reader._X3c();
+				reader._KyA();
+				builder._X6B(" (Path=" + reader._4Cd("UTF-8") + ")");
+				break;
+			case 7:
+				reader._X3c();
+				reader._KyA();
+				builder._X6B(" (Path=" + reader._4Cd("UTF-8") + ")");
+				break;
+			case 103:
+				reader._X3c();
+				reader._KyA();
+				builder._X6B(" (Len=" + reader._KyA() + ")");
+				if (!dumpPayload) {
+					dumpData = false;
+				}
+				break;
+			case 102:
+				reader._X3c();
+				reader._KyA();
+				handle = reader._fKd();
+				builder._X6B(" (Handle=" + ByteUtil._Y0b(handle) + ")");
+				break;
+			case 3:
+				reader._X3c();
+				reader._KyA();
+				builder._X6B(" (Path=" + reader._4Cd("UTF-8") + ")");
+				break;
+			case 4:
+				break;
+			}
+			if (dumpData) {
+				LogBuilder dump = new LogBuilder();
+				dump._5Pb(_v5A);
+				dump._hXC(packet._SB(offset, packet._FD() - offset));
+				builder._X6B(dump._BjB());
+			}
+			return builder._OKb();
+		}
+
+		public void LogPacket(DataBuffer packet, bool outgoing)
+		{
+			if (_vGC() > 1) {
+				_Cnb(_vGC(), DescribePacket(packet, outgoing, (_vGC() > 2), _gH()), _w2B);
+			}
+		}
+
+		private void ResetRemotePath(string path)
+		{
+			remotePath = path;
+		}
+
+		private bool IsTransferInProgress()
+		{
+			bool result;
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				result = (currentAction == 3 || currentAction == 4 || currentAction == 8);
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+			return result;
+		}
+
+		internal override void Disconnect()
+		{
+			if (!_a8b()) {
+				return;
+			}
+			bool notTransferring = !IsTransferInProgress();
+			int action;
+			object lockObject = _L6c;
+			System.Threading.Monitor.Enter(lockObject);
+			try {
+				if (interrupted) {
+					return;
+				}
+				interrupted = true;
+				DictionaryHelper._h8b(_L6c);
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+			if (notTransferring) {
+				base.Disconnect();
+				_Roc(false, false);
+				return;
+			}
+			if ((object)DictionaryHelper._iXd() != (object)_i2()) {
+				action = currentAction;
+				while (currentAction == action) {
+					_6DA();
+				}
+			}
+		}
+
+		private void OpenSession()
+		{
+			int channelNumber;
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				while (openingSession) {
+					_6DA();
+				}
+				if (session != null) {
+					return;
+				}
+				openingSession = true;
+				try {
+					if (session != null) {
+						return;
+					}
+					channelNumber = _0uA;
+					while (DictionaryHelper._rYB(_Lbd, string.Concat((object)channelNumber)) != null) {
+						channelNumber = (channelNumber + 1) % _IUB();
+						if (channelNumber == _0uA) {
+							throw new CryptoException(_vZA, "No channels available.");
+						}
+					}
+					_0uA = channelNumber;
+					_w3c("Attempting to open \"session\" channel [" + channelNumber + "].");
+					session = new SftpSession(this, "session", string.Concat((object)channelNumber));
+					session._jrA(channelNumber, _wbd(), _ym());
+					DictionaryHelper._RUd(_Lbd, string.Concat((object)channelNumber), session);
+					session.SetOverwrite(resumeSupport);
+					session.SetPermissions(transferMode);
+					session.SetWindowsPaths(allowBackslash);
+					session.SetBufferSize(maxDataSize);
+					session.SetFileNameEncodingBytes(localEol);
+					session.SetMaxProtocolVersion(protocolVersion);
+					session.SetCacheRefreshMs(timeout);
+					session.SetSubsystemCommand(sftpServerExec);
+					session.NegotiateVersion(this);
+				}
+				finally {
+					openingSession = false;
+				}
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+		}
+
+		private void PerformAction(int action)
+		{
+			int previousAction = currentAction;
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				if (action == 0) {
+					Disconnect();
+					return;
+				}
+				if (currentAction != 0) {
+					throw new CryptoException(143, "Busy performing current action.");
+				}
+				switch (action) {
+				case 1:
+				case 2:
+				case 11:
+				case 26:
+					break;
+				default:
+					if (!_a8b()) {
+						if (reconnectOnFailure) {
+							RunAction(1);
+						}
+						else {
+							throw new CryptoException(_xkC, "Connection disconnected.");
+						}
+					}
+					break;
+				}
+				currentAction = action;
+				interrupted = false;
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+			_3EC();
+			lastException = null;
+			try {
+				DataBuffer request = null;
+				DataBuffer response = null;
+				string path;
+				switch (action) {
+				case 1:
+				{
+					base.Connect();
+					_3EC();
+					session = null;
+					channel = _gid("session");
+					try {
+						if (!ByteUtil._ATc(sftpServerExec)) {
+							_8Pd(channel, "exec", sftpServerExec);
+						}
+						else {
+							_8Pd(channel, "subsystem", "sftp");
+						}
+					}
+					catch (CryptoException) {
+						_w3c("Request for sftp subsystem failed; attempting fallback.");
+						_8Pd(channel, "shell", null);
+					}
+					request = SshHelpers.CreateHeaderPacket(1);
+					request._pqB(protocolVersion);
+					response = SendAndReceive(request, 2, 0, "FXP initialization");
+					int serverVersion = response._KyA();
+					NegotiatedVersion = System.Math.Min(protocolVersion, serverVersion);
+					if (NegotiatedVersion > 3) {
+						while (response._0gd() < response._FD()) {
+							string extensionName = response._hVd();
+							string extensionData = response._hVd();
+							if (extensionName.Equals("newline")) {
+								serverEol = ByteUtil._1zB(extensionData);
+								break;
+							}
+						}
+					}
+					_w3c("Negotiated SFTP protocol draft version: " + NegotiatedVersion);
+					if (resolveRemotePath) {
+						try {
+							remotePath = CanonicalizePath(AppendSeparator(remotePath));
+						}
+						catch (CryptoException ex) {
+							string message = "Could not resolve initial remote path \"" + remotePath + "\": " + ex.GetMessageText();
+							throw new CryptoException(ex.GetCode(), message);
+						}
+					}
+					break;
+				}
+				case 26:
+					base.Start();
+					break;
+				case 3:
+					if (asyncTransfer) {
+						DownloadAsync();
+					}
+					else {
+						DownloadSync();
+					}
+					break;
+				case 4:
+				case 5:
+					if (asyncTransfer) {
+						UploadAsync();
+					}
+					else {
+						UploadSync();
+					}
+					break;
+				case 14:
+					path = "";
+					if (pendingPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+						path = pendingPath;
+					}
+					else {
+						path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, pendingPath);
+					}
+					{
+						TransferJob job = null;
+						try {
+							job = OpenTransferJob(path, 0L);
+						}
+						finally {
+							if (job != null) {
+								CloseFileHandle(job.GetData());
+							}
+						}
+						break;
+					}
+				case 6:
+					path = "";
+					if (pendingPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+						path = pendingPath;
+					}
+					else {
+						path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, pendingPath);
+					}
+					request = SshHelpers.CreateHeaderPacket(13);
+					request._sfd(path, _je());
+					SendAndReceive(request, 101, 0, "File delete");
+					break;
+				case 7:
+				{
+					string targetPath = pendingPath;
+					if (!pendingPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+						targetPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, targetPath);
+					}
+					if (NegotiatedVersion == 1) {
+						string message = "Server does not support renaming (version " + NegotiatedVersion + ").";
+						throw new CryptoException(1104, message);
+					}
+					path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, remoteFile);
+					request = SshHelpers.CreateHeaderPacket(18);
+					request._sfd(path, _je());
+					request._sfd(targetPath, _je());
+					SendAndReceive(request, 101, 0, "File rename");
+					break;
+				}
+				case 8:
+					ReadDirectory();
+					break;
+				case 9:
+				{
+					string directory = null;
+					if (pendingPath.StartsWith(SftpPathConstants._J0c, System.StringComparison.Ordinal)) {
+						directory = "/";
+					}
+					else {
+						directory = remotePath;
+					}
+					string[] parts = ByteUtil._Exc(pendingPath, SftpPathConstants._J0c);
+					if (ignoreMkdirPathErrors) {
+						for (int i = 0; i < parts.Length - 1; i++) {
+							directory = SshHelpers.CombineRemotePath(allowBackslash, directory, parts[i]);
+							request = SshHelpers.CreateHeaderPacket(14);
+							request._sfd(directory, _je());
+							request._pqB(0);
+							if (NegotiatedVersion >= 4) {
+								request._vRc(2);
+							}
+							try {
+								SendAndReceive(request, 101, 0, "Make directory");
+							}
+							catch (CryptoException) {
+							}
+						}
+						directory = SshHelpers.CombineRemotePath(allowBackslash, directory, parts[parts.Length - 1]);
+						request = SshHelpers.CreateHeaderPacket(14);
+						request._sfd(directory, _je());
+						request._pqB(0);
+						if (NegotiatedVersion >= 4) {
+							request._vRc(2);
+						}
+						SendAndReceive(request, 101, 0, "Make directory");
+					}
+					else {
+						for (int i = 0; i < parts.Length; i++) {
+							directory = SshHelpers.CombineRemotePath(allowBackslash, directory, parts[i]);
+							if (!FileExistsRemote(directory)) {
+								request = SshHelpers.CreateHeaderPacket(14);
+								request._sfd(directory, _je());
+								request._pqB(0);
+								if (NegotiatedVersion >= 4) {
+									request._vRc(2);
+								}
+								SendAndReceive(request, 101, 0, "Make directory");
+							}
+						}
+					}
+					break;
+				}
+				case 10:
+					path = "";
+					if (pendingPath.StartsWith(SftpPathConstants._J0c, System.StringComparison.Ordinal)) {
+						path = pendingPath;
+					}
+					else {
+						path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, pendingPath);
+					}
+					request = SshHelpers.CreateHeaderPacket(15);
+					request._sfd(path, _je());
+					SendAndReceive(request, 101, 0, "Remove directory");
+					break;
+				case 11:
+				{
+					path = pendingPath;
+					if (path == null || path.Length == 0) {
+						path = ".";
+					}
+					if (remotePath != null && remotePath.Length > 0 && !path.Equals(".")) {
+						path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, path);
+					}
+					if (_a8b() && resolveRemotePath) {
+						path = CanonicalizePath(AppendSeparator(path));
+					}
+					remotePath = path;
+					directoryEntries.Clear();
+					break;
+				}
+				case 12:
+				{
+					if (fileProperties == null) {
+						string message = "FileAttributes must be set to a valid value before attempting to update remote file properties.";
+						throw new CryptoException(1100, message);
+					}
+					TransferJob job = null;
+					try {
+						if (session != null) {
+							session.RetryRemotePath(remotePath, remoteFile);
+						}
+						if (NegotiatedVersion >= 4) {
+							job = OpenTransferJob(remoteFile, startOffset);
+						}
+						if (job != null) {
+							request = SshHelpers.CreateHeaderPacket(10);
+							request._5NC(job.GetData());
+						}
+						else {
+							path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, remoteFile);
+							request = SshHelpers.CreateHeaderPacket(9);
+							request._sfd(path, _je());
+						}
+						fileProperties._Pl(request, NegotiatedVersion);
+						SendAndReceive(request, 101, 0, "Set file properties");
+					}
+					finally {
+						if (NegotiatedVersion >= 4 && _a8b() && job != null) {
+							CloseFileHandle(job.GetData());
+						}
+					}
+					fileProperties = QueryFileProperties(remoteFile, symLinkAttrs);
+					break;
+				}
+				case 13:
+					fileProperties = QueryFileProperties(remoteFile, symLinkAttrs);
+					break;
+				case 15:
+					CheckFileHash();
+					break;
+				case 16:
+					QuerySpaceInfo();
+					break;
+				case 27:
+					CopyRemoteFile();
+					break;
+				case 28:
+					CopyRemoteData();
+					break;
+				}
+			}
+			catch (CryptoException ex) {
+				_z1b(ex.GetCode(), ex.GetMessageText());
+				lastException = ex;
+			}
+			finally {
+				_NxB();
+				object finishLock;
+				System.Threading.Monitor.Enter(finishLock = _L6c);
+				try {
+					if (currentAction != 1) {
+						pendingPath = "";
+					}
+					currentAction = previousAction;
+					if (lastException != null && !ignoreErrors) {
+						throw lastException;
+					}
+					_fiA();
+				}
+				finally {
+					System.Threading.Monitor.Exit(finishLock);
+				}
+				if (session != null) {
+					session.OnClose();
+				}
+			}
+		}
+
+		private IStringSink QueryFileProperties(string path, bool symLink)
+		{
+			if (!path.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+				path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, path);
+			}
+			if (useFxpStat) {
+				DataBuffer statRequest = SshHelpers.CreateHeaderPacket(symLink ? (byte)7 : (byte)17);
+				statRequest._sfd(path, _je());
+				if (NegotiatedVersion >= 4) {
+					statRequest._pqB(65535);
+				}
+				return new IStringSink(SendAndReceive(statRequest, 105, 0, "Get file properties"), NegotiatedVersion);
+			}
+			OpenRemoteDirectory(remotePath);
+			bool done = false;
+			try {
+				do {
+					CheckInterrupted();
+					DataBuffer request = SshHelpers.CreateHeaderPacket(12);
+					request._5NC(directoryHandle);
+					DataBuffer response = SendAndReceive(request, 104, 1, "Read remote directory");
+					if (ISftpRequestContext._bmC(response) == 104) {
+						int count = response._KyA();
+						for (int i = 0; i < count; i++) {
+							string name = response._4Cd(_je());
+							if (NegotiatedVersion <= 3) {
+								response._4Cd(_je());
+							}
+							IStringSink attributes = new IStringSink(response, NegotiatedVersion);
+							if (name.Equals(remoteFile)) {
+								return attributes;
+							}
+						}
+					}
+					else if (ISftpRequestContext._bmC(response) == 101) {
+						done = true;
+					}
+				}
+				while (!done);
+			}
+			finally {
+				CloseRemoteDirectory();
+			}
+			return null;
+		}
+
+		private void CheckFileHash()
+		{
+			TransferJob job = null;
+			try {
+				job = OpenTransferJob(remoteFile, startOffset);
+				DataBuffer request = SshHelpers.CreateHeaderPacket(200);
+				request._sA("check-file-handle");
+				request._5NC(job.GetData());
+				request._sA(ConnectionDefaults._tD ? HashAlgorithmsNoMd5 : HashAlgorithmsAll);
+				request._bEd(0L);
+				request._bEd(0L);
+				request._pqB(0);
+				DataBuffer response = SendAndReceive(request, 201, 0, "Check file hash");
+				string algorithm = response._hVd();
+				byte[] remoteHash = response._UPd(response._2wd());
+				ByteBuffer localHash = new ByteBuffer();
+				try {
+					Runtime2.LocalFileInfo fileInfo = new Runtime2.LocalFileInfo(localFile);
+					long fileLength = fileInfo._TLA;
+					localHash._WKA(SshHelpers.ComputeFileHash(localFile, 0L, fileLength, algorithm));
+				}
+				catch (System.Exception) {
+				}
+				if (localHash._y3() == remoteHash.Length) {
+					bool match = true;
+					for (int i = 0; i < remoteHash.Length; i++) {
+						if (localHash._sQB(i) != remoteHash[i]) {
+							match = false;
+							break;
+						}
+					}
+					if (match) {
+						return;
+					}
+				}
+				throw new CryptoException(1109, "Hashes do not match. The remote file is different from the localfile.");
+			}
+			finally {
+				if (job != null) {
+					CloseFileHandle(job.GetData());
+				}
+			}
+		}
+
+		private void QuerySpaceInfo()
+		{
+			DataBuffer request = SshHelpers.CreateHeaderPacket(200);
+			request._sA("statvfs@openssh.com");
+			request._sA(remotePath);
+			DataBuffer response = new DataBuffer();
+			try {
+				response = SendAndReceive(request, 201, 0, "Statvfs");
+				long blockSize = response._JZA();
+				response._JZA();
+				long totalBlocks = response._JZA();
+				long freeBlocks = response._JZA();
+				response._JZA();
+				response._JZA();
+				response._JZA();
+				response._JZA();
+				response._JZA();
+				response._JZA();
+				response._JZA();
+				freeSpace = freeBlocks * blockSize;
+				totalSpace = totalBlocks * blockSize;
+				return;
+			}
+			catch (System.Exception ex) {
+				freeSpace = (totalSpace = 0L);
+				_z1b(ex.GetHashCode(), CryptoException.GetMessage(ex));
+			}
+			request = SshHelpers.CreateHeaderPacket(200);
+			request._sA("space-available");
+			request._sA(remotePath);
+			response = new DataBuffer();
+			try {
+				response = SendAndReceive(request, 201, 0, "Query avaliable space");
+			}
+			catch (System.Exception ex) {
+				freeSpace = (totalSpace = 0L);
+				_z1b(ex.GetHashCode(), CryptoException.GetMessage(ex));
+				return;
+			}
+			try {
+				long bytesOnDevice = response._JZA();
+				long unusedBytesOnDevice = response._JZA();
+				long bytesAvailableToUser = response._JZA();
+				long unusedBytesAvailableToUser = response._JZA();
+				response._KyA();
+				freeSpace = ((unusedBytesOnDevice > 0L) ? unusedBytesOnDevice : unusedBytesAvailableToUser);
+				totalSpace = ((bytesOnDevice > 0L) ? bytesOnDevice : bytesAvailableToUser);
+			}
+			catch (System.Exception) {
+				freeSpace = (totalSpace = 0L);
+			}
+		}
+
+		public void CopyRemoteFile()
+		{
+			string sourcePath = remoteFile;
+			if (!sourcePath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+				sourcePath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, remoteFile);
+			}
+			string destinationPath = copyDestination;
+			if (!destinationPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+				destinationPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, copyDestination);
+			}
+			DataBuffer request = SshHelpers.CreateHeaderPacket(200);
+			request._sA("copy-file");
+			request._sA(sourcePath);
+			request._sA(destinationPath);
+			request._pNd(resumeSupport);
+			SendAndReceive(request, 101, 0, "Copy remote file");
+		}
+
+		public void CopyRemoteData()
+		{
+			TransferJob sourceJob = null;
+			TransferJob destinationJob = null;
+			try {
+				string sourcePath = remoteFile;
+				if (!sourcePath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+					sourcePath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, remoteFile);
+				}
+				try {
+					currentAction = 3;
+					sourceJob = OpenTransferJob(sourcePath, 0L);
+				}
+				finally {
+					currentAction = 28;
+				}
+				string destinationPath = copyDestination;
+				if (!destinationPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+					destinationPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, copyDestination);
+				}
+				try {
+					currentAction = 4;
+					destinationJob = OpenTransferJob(destinationPath, copyWriteOffset);
+				}
+				finally {
+					currentAction = 28;
+				}
+				DataBuffer request = SshHelpers.CreateHeaderPacket(200);
+				request._sA("copy-data");
+				request._5NC(sourceJob.GetData());
+				request._bEd(startOffset);
+				request._bEd(copyLength);
+				request._5NC(destinationJob.GetData());
+				request._bEd(copyWriteOffset);
+				SendAndReceive(request, 101, 0, "Copy remote data");
+			}
+			finally {
+				if (sourceJob != null) {
+					CloseRemoteHandle(sourceJob.GetData());
+				}
+				if (destinationJob != null) {
+					CloseRemoteHandle(destinationJob.GetData());
+				}
+			}
+		}
+
+		private DataBuffer SendAndReceive(DataBuffer request, byte expectedType, int allowedStatus, string operation)
+		{
+			DataBuffer result;
+			try {
+				object lockObject;
+				System.Threading.Monitor.Enter(lockObject = _L6c);
+				try {
+					waiting = true;
+					lastStatus = 0;
+				}
+				finally {
+					System.Threading.Monitor.Exit(lockObject);
+				}
+				SendPacket(request);
+				result = ReceivePacket(expectedType, allowedStatus, requestId, operation);
+			}
+			finally {
+				object finishLock;
+				System.Threading.Monitor.Enter(finishLock = _L6c);
+				try {
+					waiting = false;
+					DictionaryHelper._h8b(_L6c);
+				}
+				finally {
+					System.Threading.Monitor.Exit(finishLock);
+				}
+			}
+			return result;
+		}
+
+		private string SendRawPacket(string packetText)
+		{
+			byte[] data = _jDC(packetText);
+			DataBuffer request = new DataBuffer();
+			request._pqB(0);
+			request._0rd(data);
+			DataBuffer response = SendAndReceive(request, 0, -1, "");
+			return _tld(response._TdB());
+		}
+
+		protected internal override bool IsReady()
+		{
+			return base.IsReady() && !_PN;
+		}
+
+		private void SendPacket(DataBuffer request)
+		{
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				while (sending) {
+					_6DA();
+				}
+				if (!sending) {
+					while (!IsReady()) {
+						_6DA();
+					}
+				}
+				sending = true;
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+			try {
+				request._wKB(0, request._FD() - 4);
+				if (request._S3A(4) != 1) {
+					request._wKB(5, requestId = requestId + 1);
+				}
+				channel.SendExtendedData(request._ozC(), 0, request._FD());
+			}
+			finally {
+				LogPacket(request, true);
+				object finishLock;
+				System.Threading.Monitor.Enter(finishLock = _L6c);
+				try {
+					sending = false;
+					DictionaryHelper._h8b(_L6c);
+				}
+				finally {
+					System.Threading.Monitor.Exit(finishLock);
+				}
+			}
+		}
+
+		protected internal DataBuffer ReceivePacket(int expectedType, int allowedStatus, int expectedId, string operation)
+		{
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				waiting = true;
+				try {
+					while (receivedPackets.Count == 0) {
+						_6DA();
+						if (!_a8b()) {
+							string message = "Encountered error while waiting for packet: server disconnected.";
+							throw new CryptoException(_DNb, message);
+						}
+					}
+				}
+				finally {
+					waiting = false;
+					DictionaryHelper._h8b(_L6c);
+				}
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+			DataBuffer packet = null;
+			packet = (DataBuffer)receivedPackets[0];
+			receivedPackets.RemoveAt(0);
+			int packetType = ISftpRequestContext._bmC(packet);
+			try {
+				if (packetType != 2) {
+					lastResponseId = packet._KyA();
+					if (lastResponseId != expectedId) {
+						string message = operation + " failed: received invalid response from server (expected response id " + expectedId + "; received " + lastResponseId + ").";
+						throw new CryptoException(_8VB, message);
+					}
+				}
+				if (allowedStatus != -1) {
+					if (packetType == 101) {
+						lastStatus = packet._KyA();
+						if (lastStatus != 0 && lastStatus != allowedStatus) {
+							string statusText = null;
+							if (NegotiatedVersion > 2) {
+								statusText = packet._4Cd(_je());
+							}
+							else {
+								statusText = SshHelpers.GetStatusMessage(lastStatus);
+							}
+							string message = operation + " failed [" + lastStatus + "]";
+							if (statusText != null && statusText.Length > 0) {
+								message = message + ": " + statusText;
+							}
+							if (!message.EndsWith(".", System.StringComparison.Ordinal)) {
+								message += ".";
+							}
+							throw new CryptoException(1103, message);
+						}
+					}
+					else if (packetType != expectedType) {
+						string message = operation + " failed: received invalid response from server (expected response type " + expectedType + "; received " + packetType + ").";
+						throw new CryptoException(_8VB, message);
+					}
+				}
+				while (channel.GetSendWindow() <= 0L) {
+					_6DA();
+				}
+			}
+			finally {
+				LogPacket(packet, false);
+			}
+			return packet;
+		}
+
+		private void CloseRemoteHandle(byte[] handle)
+		{
+			if (!_a8b()) {
+				return;
+			}
+			if (!ByteBuffer._jPc(handle, ConnectionDefaults._IjC)) {
+				DataBuffer request = SshHelpers.CreateHeaderPacket(4);
+				request._5NC(handle);
+				SendAndReceive(request, 101, 0, "Close file handle");
+			}
+		}
+
+		private void CloseJobs(Runtime2.ObjectList jobs)
+		{
+			for (int i = 0; i < jobs.Count; i++) {
+				TransferJob job = (TransferJob)jobs[i];
+				if (!job.IsClosed()) {
+					job.Close();
+				}
+				if (job.GetData() != null && job.GetData().Length > 0 && _a8b()) {
+					CloseFileHandle(job.GetData());
+				}
+			}
+		}
+
+		public void OpenRemoteDirectory(string path)
+		{
+			if (useSftpChannel) {
+				session.CanonicalizeRequest(path);
+				return;
+			}
+			DataBuffer request = SshHelpers.CreateHeaderPacket(11);
+			request._sfd(path, _je());
+			DataBuffer response = SendAndReceive(request, 102, 0, "Open remote directory");
+			directoryHandle = response._fKd();
+		}
+
+		public void CloseRemoteDirectory()
+		{
+			if (useSftpChannel) {
+				session.GetCachedHandle();
+			}
+			else {
+				CloseRemoteHandle(directoryHandle);
+				directoryHandle = ConnectionDefaults._IjC;
+			}
+		}
+
+		private void ReadDirectory()
+		{
+			directoryEntries.Clear();
+			if (remotePath == null || remotePath.Length == 0) {
+				string message = "You must set RemotePath before attempting to list the directory.";
+				throw new CryptoException(1106, message);
+			}
+			OpenRemoteDirectory(remotePath);
+			bool done = false;
+			try {
+				NotifyFileStart(1, "", remotePath);
+				do {
+					CheckInterrupted();
+					DataBuffer request = SshHelpers.CreateHeaderPacket(12);
+					request._5NC(directoryHandle);
+					DataBuffer response = SendAndReceive(request, 104, 1, "Read remote directory");
+					if (ISftpRequestContext._bmC(response) == 104) {
+						int count = response._KyA();
+						if (count == 0) {
+							_Cnb(1, "Empty directory listing packet. Aborting read remote directory.", _w2B);
+							done = true;
+						}
+						for (int i = 0; i < count; i++) {
+							string fileName = response._4Cd(_je());
+							string longName = fileName;
+							if (NegotiatedVersion <= 3) {
+								longName = response._4Cd(_je());
+							}
+							IStringSink attributes = new IStringSink(response, NegotiatedVersion);
+							currentEntryAttributes = attributes;
+							DirectoryEntryInfo entry = new DirectoryEntryInfo(longName, fileName, attributes._ViB, attributes._t0b, attributes._DqB, FormatTime(attributes._MMB));
+							bool include = ByteUtil._ATc(remoteFile) && ByteUtil._ATc(excludeFileMask);
+							if (!include) {
+								if (!ByteUtil._ATc(fileMaskDelimiter)) {
+									if (!ByteUtil._ATc(remoteFile)) {
+										string[] masks = ByteUtil._8YA(remoteFile, fileMaskDelimiter, true);
+										for (int j = 0; j < masks.Length; j++) {
+											if (FileNameMatcher._MvC(fileName, masks[j], ignoreFileMaskCase)) {
+												include = true;
+												break;
+											}
+										}
+									}
+									else {
+										include = true;
+									}
+									if (!ByteUtil._ATc(excludeFileMask)) {
+										string[] excludeMasks = ByteUtil._8YA(excludeFileMask, fileMaskDelimiter, true);
+										bool excluded = false;
+										for (int k = 0; k < excludeMasks.Length; k++) {
+											if (FileNameMatcher._MvC(fileName, excludeMasks[k], ignoreFileMaskCase)) {
+												excluded = true;
+												break;
+											}
+										}
+										if (excluded) {
+											include = false;
+										}
+									}
+								}
+								else {
+									if (!ByteUtil._ATc(remoteFile)) {
+										include = FileNameMatcher._MvC(fileName, remoteFile, ignoreFileMaskCase);
+									}
+									else {
+										include = true;
+									}
+									if (!ByteUtil._ATc(excludeFileMask)) {
+										bool excluded = FileNameMatcher._MvC(fileName, excludeFileMask, ignoreFileMaskCase);
+										if (excluded) {
+											include = false;
+										}
+									}
+								}
+							}
+							if (include) {
+								AddDirectoryEntry(entry);
+							}
+							currentEntryAttributes = null;
+						}
+					}
+					else if (ISftpRequestContext._bmC(response) == 101) {
+						done = true;
+					}
+				}
+				while (!done);
+			}
+			finally {
+				CloseRemoteDirectory();
+			}
+			NotifyFileComplete(1, "", remotePath);
+		}
+
+		public byte[] OpenFileHandle(string directory, string file, bool write)
+		{
+			if (useSftpChannel) {
+				return session.OpenHandle(directory, file, write);
+			}
+			DataBuffer request = SshHelpers.CreateOpenRequest(directory, file, write ? 4 : 3, 0L, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, _je());
+			DataBuffer response = SendAndReceive(request, 102, 0, "Open remote file");
+			return response._fKd();
+		}
+
+		private TransferJob OpenTransferJob(string path, long offset)
+		{
+			if (path.Length == 0) {
+				string message = "You must set RemoteFile before attempting a download or upload.";
+				throw new CryptoException(1107, message);
+			}
+			IStringSink attributes = null;
+			if (currentAction == 3 || (currentAction == 5 && FileExistsRemote(path))) {
+				attributes = QueryFileProperties(path, false);
+			}
+			DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, path, currentAction, offset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, _je());
+			DataBuffer response = SendAndReceive(request, 102, 0, "Open remote file");
+			TransferJob job = new TransferJob(path, response._fKd());
+			if (currentAction == 5 && attributes != null) {
+				job.SetStartByte(attributes._DqB);
+			}
+			else {
+				job.SetStartByte(offset);
+			}
+			job.elapsed = transferredLimit;
+			if (attributes != null) {
+				job.SetBytesTransferred(attributes._DqB);
+				job.SetBytesReceived(attributes._MMB);
+				job.SetChunkSize(attributes._n4B);
+				job.SetBytesSent(attributes._4Ed);
+			}
+			return job;
+		}
+
+		public void CloseFileHandle(byte[] handle)
+		{
+			if (useSftpChannel) {
+				session.CloseHandle(handle);
+				return;
+			}
+			CloseRemoteHandle(handle);
+		}
+
+		private void StartQueuedTransfers(Runtime2.ObjectList jobs)
+		{
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				while (transferQueue.Count >= 2 && jobs.Count < simultaneousTransferLimit) {
+					if (!_a8b()) {
+						string message = "Connection closed unexpectedly.";
+						throw new CryptoException(_xkC, message);
+					}
+					string remoteName = (string)transferQueue[0];
+					string localName = (string)transferQueue[1];
+					transferQueue.RemoveAt(0);
+					transferQueue.RemoveAt(0);
+					try {
+						TransferJob job = null;
+						if (currentAction == 3) {
+							job = OpenTransferJob(remoteName, 0L);
+							job.Open(localName, resumeSupport);
+							NotifyFileStart(1, job.GetFileName(), job.GetLocalFile());
+						}
+						else {
+							long[] fileLength = new long[1];
+							Runtime2.IDataStream input = null;
+							try {
+								input = TransferJob.OpenForUpload(localName, fileLength, 0L);
+								job = OpenTransferJob(remoteName, 0L);
+								job.AttachNamed(localName, input, true);
+								job.SetBytesTransferred(fileLength[0]);
+								NotifyFileStart(0, job.GetFileName(), job.GetLocalFile());
+							}
+							catch (CryptoException ex) {
+								if (input != null) {
+									try {
+										input._ldC();
+									}
+									catch (System.IO.IOException) {
+									}
+								}
+								throw ex;
+							}
+						}
+						if (job != null) {
+							jobs.Add((object)job);
+						}
+					}
+					catch (CryptoException ex) {
+						ReportFileError(ex.GetCode(), ex.GetMessageText(), localName, remoteName);
+					}
+				}
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+		}
+
+		private string ReadLink(string path)
+		{
+			if (NegotiatedVersion < 3) {
+				throw new CryptoException(1103, string.Concat((object)"Not supported for SFTP version ", (object)NegotiatedVersion));
+			}
+			DataBuffer request = SshHelpers.CreateHeaderPacket(19);
+			request._sfd(path, _je());
+			DataBuffer response = SendAndReceive(request, 104, 5, "Read link.");
+			if (lastStatus == 5) {
+				string message = "Cannot resolve symbol link \"" + path + "\": link target does not exist.";
+				throw new CryptoException(1106, message);
+			}
+			response._KyA();
+			path = response._4Cd(_je());
+			return path;
+		}
+
+		private void DownloadAsync()
+		{
+			Runtime2.ObjectList jobs = new Runtime2.ObjectList();
+			bool singleFile = false;
+			TransferJob job;
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				if (transferQueue.Count <= 0) {
+					singleFile = true;
+					job = new TransferJob(remoteFile, null);
+					job.elapsed = transferredLimit;
+					job.SetStartByte(startOffset);
+					job.SetBytesTotal(startOffset);
+					job.SetFileName(localFile);
+					job.SetLocalFile(remoteFile);
+					job.Queue._rGd(maxOutstandingPackets);
+					if (useFxpStat) {
+						job.Queue._9uc(0);
+					}
+					else {
+						job.Queue._9uc(3);
+					}
+					try {
+						if (localOutputStream != null) {
+							job.Attach(localOutputStream, _RiA);
+						}
+						else {
+							job.Open(localFile, resumeSupport);
+						}
+					}
+					catch (CryptoException ex) {
+						try {
+							job.Close();
+						}
+						catch (CryptoException) {
+						}
+						throw ex;
+					}
+					jobs.Add((object)job);
+					NotifyFileStart(1, job.GetFileName(), job.GetLocalFile());
+					startOffset = 0L;
+				}
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+			if (!_a8b()) {
+				string message = "Connection closed unexpectedly.";
+				throw new CryptoException(_xkC, message);
+			}
+			object loopLock;
+			System.Threading.Monitor.Enter(loopLock = _L6c);
+			try {
+				try {
+					while (transferQueue.Count > 0 || jobs.Count > 0) {
+						if (transferQueue.Count > 0) {
+							if (interrupted && jobs.Count == 0) {
+								break;
+							}
+							while (!interrupted && transferQueue.Count >= 2 && jobs.Count < simultaneousTransferLimit) {
+								if (!_a8b()) {
+									string message = "Connection closed unexpectedly.";
+									throw new CryptoException(_xkC, message);
+								}
+								string remoteName = (string)transferQueue[0];
+								string localName = (string)transferQueue[1];
+								transferQueue.RemoveAt(0);
+								transferQueue.RemoveAt(0);
+								try {
+									TransferJob queuedJob = new TransferJob(remoteName, null);
+									queuedJob.SetFileName(localName);
+									queuedJob.SetLocalFile(remoteName);
+									queuedJob.Queue._rGd(maxOutstandingPackets);
+									if (useFxpStat) {
+										queuedJob.Queue._9uc(0);
+									}
+									else {
+										queuedJob.Queue._9uc(3);
+									}
+									queuedJob.Open(localName, resumeSupport);
+									NotifyFileStart(1, queuedJob.GetFileName(), queuedJob.GetLocalFile());
+									if (queuedJob != null) {
+										jobs.Add((object)queuedJob);
+									}
+								}
+								catch (CryptoException ex) {
+									ReportFileError(ex.GetCode(), ex.GetMessageText(), localName, remoteName);
+								}
+							}
+						}
+						for (int i = 0; i < jobs.Count; i++)
+						{
+							if (!_a8b()) {
+								string message = "Connection closed unexpectedly.";
+								throw new CryptoException(_xkC, message);
+							}
+							job = (TransferJob)jobs[i];
+							if (job.IsClosed()) {
+								job.Queue._9uc(1);
+							}
+							else {
+								if (interrupted && !job.Queue._MlA()) {
+									if (3 < job.Queue._L6A() && job.Queue._L6A() < 6) {
+										job.Queue._9uc(6);
+									}
+									else if (job.Queue._L6A() <= 3) {
+										job.Queue._9uc(10);
+									}
+								}
+								if (job.Queue._L6A() == 0 && !job.Queue._MlA()) {
+									if (job.GetLocalFile().Length == 0) {
+										string message = "You must set RemoteFile before attempting a download or upload.";
+										throw new CryptoException(1107, message);
+									}
+									string statPath = job.GetLocalFile();
+									if (!statPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+										statPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
+									}
+									DataBuffer request = SshHelpers.CreateHeaderPacket(17);
+									request._sfd(statPath, _je());
+									if (NegotiatedVersion >= 4) {
+										request._pqB(65535);
+									}
+									SendPacket(request);
+									job.Queue._dlB(requestId);
+									job.Queue._9uc(2);
+								}
+								else if (job.Queue._L6A() == 3 && !job.Queue._MlA()) {
+									DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, job.GetLocalFile(), currentAction, startOffset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, _je());
+									SendPacket(request);
+									job.Queue._dlB(requestId);
+									job.Queue._9uc(4);
+								}
+								else if (job.Queue._L6A() == 5 && !job.Queue._MlA()) {
+									long outstanding = job.GetBytesTotal() - job.GetStartByte();
+									long readOffset = job.GetBytesTotal();
+									if ((job.GetBytesTransferred() == 0L || readOffset > job.GetBytesTransferred()) && job.Queue._mdA() == 0 || (readOffset <= job.GetBytesTransferred() && outstanding < channel.GetRemoteWindow())) {
+										DataBuffer request = SshHelpers.CreateHeaderPacket(5);
+										request._5NC(job.GetData());
+										request._bEd(readOffset);
+										if (channel.GetRemoteWindow() < outstanding + maxDataSize && outstanding < channel.GetRemoteWindow()) {
+											request._zdc(channel.GetRemoteWindow() - outstanding);
+											job.SetBytesTotal(readOffset + channel.GetRemoteWindow() - outstanding);
+										}
+										else {
+											request._pqB(maxDataSize);
+											job.SetBytesTotal(readOffset + maxDataSize);
+										}
+										SendPacket(request);
+										job.Queue._dlB(requestId);
+									}
+								}
+								else if (job.Queue._L6A() == 6 && !job.Queue._MlA()) {
+									DataBuffer request = SshHelpers.CreateHeaderPacket(4);
+									request._5NC(job.GetData());
+									SendPacket(request);
+									job.Queue._dlB(requestId);
+									job.Queue._9uc(7);
+								}
+								_6DA();
+								CryptoException error = null;
+								try {
+									if (receivedPackets.Count > 0) {
+										int nextId = requestId;
+										for (int j = 0; j < jobs.Count; j++) {
+											TransferJob candidate = (TransferJob)jobs[j];
+											if (candidate.Queue._mdA() > 0 && candidate.Queue._qbA() < nextId) {
+												job = candidate;
+												nextId = candidate.Queue._qbA();
+											}
+										}
+										if (((DataBuffer)receivedPackets[0])._CBc(1) > nextId) {
+											continue;
+										}
+										if (job.Queue._L6A() == 2) {
+											DataBuffer response = ReceivePacket(105, 0, nextId, "Get file properties");
+											job.Queue._qiC = new IStringSink(response, NegotiatedVersion);
+											job.Queue._1Sb(nextId);
+											job.Queue._9uc(3);
+										}
+										else if (job.Queue._L6A() == 4) {
+											DataBuffer response = ReceivePacket(102, 0, nextId, "Open remote file");
+											job.SetData(response._fKd());
+											if (job.Queue._qiC != null) {
+												job.SetBytesTransferred(job.Queue._qiC._DqB);
+												job.SetBytesReceived(job.Queue._qiC._MMB);
+												job.SetChunkSize(job.Queue._qiC._n4B);
+												job.SetBytesSent(job.Queue._qiC._4Ed);
+											}
+											job.Queue._1Sb(nextId);
+											job.Queue._9uc(5);
+										}
+										else if (job.Queue._L6A() == 5) {
+											DataBuffer response = null;
+											try {
+												response = ReceivePacket(103, 1, nextId, "Read remote file");
+											}
+											catch (CryptoException ex) {
+												if (lastStatus == 23 && job.GetBytesTotal() > job.GetBytesTransferred()) {
+													response = new DataBuffer();
+													response._GZA(101);
+												}
+												else {
+													throw ex;
+												}
+											}
+											job.Queue._1Sb(nextId);
+											if (ISftpRequestContext._bmC(response) == 103) {
+												bool limitReached = false;
+												byte[] data = response._fKd();
+												if (job.elapsed > 0L && (long)data.Length + job.GetResumeOffset() > job.elapsed) {
+													data = ByteUtil._f4(data, 0, (int)(job.elapsed - job.GetResumeOffset()));
+													limitReached = true;
+												}
+												job.SetStartByte(job.GetStartByte() + (long)data.Length);
+												if (job.GetStartByte() == job.GetBytesTransferred()) {
+													job.SetBytesTotal(job.GetBytesTransferred());
+												}
+												job.AddResumeOffset(data.Length);
+												Runtime2.IDataStream output = job.GetReader();
+												if (output != null) {
+													if (transferMode == 1 && SshHelpers.ArraysDiffer(localEol, serverEol)) {
+														SshHelpers.ReplaceBytes(output, data, serverEol, localEol);
+													}
+													else {
+														output._Pnd(data);
+													}
+												}
+												int percent = (job.GetBytesTransferred() != 0L) ? ((int)((double)job.GetStartByte() / (double)job.GetBytesTransferred() * 100.0)) : -1;
+												bool[] cancel = new bool[]
+												{
+													limitReached
+												};
+												NotifyTransferProgress(1, job.GetFileName(), job.GetLocalFile(), job.GetStartByte(), percent, data, cancel);
+												if (cancel[0]) {
+													job.Queue._9uc(6);
+												}
+											}
+											else if (ISftpRequestContext._bmC(response) == 101 && (lastStatus == 1 || (lastStatus == 23 && job.GetBytesTotal() > job.GetBytesTransferred()))) {
+												job.Queue._9uc(6);
+											}
+										}
+										else if (job.Queue._L6A() == 7) {
+											DataBuffer response = null;
+											try {
+												response = ReceivePacket(103, 1, nextId, "Close file handle");
+											}
+											catch (CryptoException ex) {
+												_z1b(ex.GetCode(), CryptoException.GetMessage(ex));
+												response = new DataBuffer();
+												response._GZA(101);
+											}
+											job.Queue._1Sb(nextId);
+											if (ISftpRequestContext._bmC(response) == 101 && job.Queue._mdA() == 0) {
+												job.Queue._9uc(10);
+											}
+										}
+									}
+								}
+								catch (CryptoException ex) {
+									error = ex;
+								}
+								catch (System.IO.IOException ex) {
+									string message = "Cannot write LocalFile: " + CryptoException.GetMessage(ex);
+									error = new CryptoException(_TXA, message);
+								}
+								bool finished = false;
+								if (job.Queue._L6A() == 10 || error != null) {
+									job.Close();
+									if (error != null && error.GetCode() == 1103) {
+										new Runtime2.LocalFileInfo(job.GetFileName())._bnC();
+									}
+									finished = true;
+								}
+								if (error != null) {
+									if (singleFile) {
+										throw error;
+									}
+									ReportFileError(error.GetCode(), error.GetMessageText(), job.GetFileName(), job.GetLocalFile());
+								}
+								else if (finished) {
+									NotifyFileComplete(1, job.GetFileName(), job.GetLocalFile());
+									if (preserveFileTime) {
+										SetLocalFileTimes(job.GetFileName(), job.GetBytesReceived(), job.GetChunkSize(), job.GetBytesSent());
+									}
+								}
+							}
+						}
+						int index = 0;
+						while (index < jobs.Count) {
+							TransferJob finishedJob = (TransferJob)jobs[index];
+							if (!finishedJob.IsClosed() && finishedJob.Queue._L6A() != 10 && finishedJob.Queue._L6A() != 1) {
+								index++;
+							}
+							else {
+								jobs.RemoveAt(index);
+							}
+						}
+					}
+				}
+				finally {
+					CheckInterrupted();
+					CloseJobs(jobs);
+				}
+			}
+			finally {
+				System.Threading.Monitor.Exit(loopLock);
+			}
+		}
+
+		private void DownloadSync()
+		{
+			Runtime2.ObjectList jobs = new Runtime2.ObjectList();
+			bool singleFile = false;
+			bool noQueue = false;
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				if (transferQueue.Count > 0) {
+					StartQueuedTransfers(jobs);
+				}
+				else {
+					noQueue = true;
+					singleFile = true;
+					TransferJob job = OpenTransferJob(remoteFile, startOffset);
+					job.elapsed = transferredLimit;
+					try {
+						if (localOutputStream != null) {
+							job.Attach(localOutputStream, _RiA);
+						}
+						else {
+							job.Open(localFile, resumeSupport);
+						}
+					}
+					catch (CryptoException ex) {
+						try {
+							job.Close();
+							CloseFileHandle(job.GetData());
+						}
+						catch (CryptoException) {
+						}
+						throw ex;
+					}
+					jobs.Add((object)job);
+					NotifyFileStart(1, job.GetFileName(), job.GetLocalFile());
+					startOffset = 0L;
+				}
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+			if (!_a8b()) {
+				string message = "Connection closed unexpectedly.";
+				throw new CryptoException(_xkC, message);
+			}
+			object loopLock;
+			System.Threading.Monitor.Enter(loopLock = _L6c);
+			try {
+				try {
+					while (true) {
+						bool removeClosed = false;
+						for (int i = 0; i < jobs.Count; i++)
+						{
+							if (!_a8b()) {
+								string message = "Connection closed unexpectedly.";
+								throw new CryptoException(_xkC, message);
+							}
+							CheckInterrupted();
+							_fiA();
+							TransferJob job = (TransferJob)jobs[i];
+							if (job.IsClosed()) {
+								removeClosed = true;
+							}
+							else {
+								CryptoException error = null;
+								bool finished = false;
+								try {
+									DataBuffer request = SshHelpers.CreateHeaderPacket(5);
+									request._5NC(job.GetData());
+									request._bEd(job.GetStartByte());
+									if (channel.GetRemoteWindow() < maxDataSize) {
+										request._pqB(channel.GetRemoteWindow());
+									}
+									else {
+										request._pqB(maxDataSize);
+									}
+									DataBuffer response = SendAndReceive(request, 103, 1, "Read remote file");
+									if (ISftpRequestContext._bmC(response) == 103) {
+										bool limitReached = false;
+										byte[] data = response._fKd();
+										if (job.elapsed > 0L && (long)data.Length + job.GetResumeOffset() > job.elapsed) {
+											data = ByteUtil._f4(data, 0, (int)(job.elapsed - job.GetResumeOffset()));
+											limitReached = true;
+										}
+										job.SetStartByte(job.GetStartByte() + (long)data.Length);
+										job.AddResumeOffset(data.Length);
+										Runtime2.IDataStream output = job.GetReader();
+										if (output != null) {
+											if (transferMode == 1 && SshHelpers.ArraysDiffer(localEol, serverEol)) {
+												SshHelpers.ReplaceBytes(output, data, serverEol, localEol);
+											}
+											else {
+												output._Pnd(data);
+											}
+										}
+										int percent;
+										if (job.GetBytesTransferred() == 0L) {
+											percent = -1;
+										}
+										else {
+											percent = (int)((double)job.GetStartByte() / (double)job.GetBytesTransferred() * 100.0);
+										}
+										bool[] cancel = new bool[]
+										{
+											limitReached
+										};
+										NotifyTransferProgress(1, job.GetFileName(), job.GetLocalFile(), job.GetStartByte(), percent, data, cancel);
+										finished = cancel[0];
+									}
+									else if (ISftpRequestContext._bmC(response) == 101) {
+										finished = (lastStatus == 1);
+									}
+								}
+								catch (CryptoException ex) {
+									error = ex;
+								}
+								catch (System.IO.IOException ex) {
+									string message = "Cannot write LocalFile: " + CryptoException.GetMessage(ex);
+									error = new CryptoException(_TXA, message);
+								}
+								if (finished || error != null) {
+									removeClosed = true;
+									job.Close();
+									if (error == null || error.GetCode() != 201) {
+										try {
+											CloseFileHandle(job.GetData());
+										}
+										catch (CryptoException ex) {
+											if (error == null) {
+												error = ex;
+											}
+											else {
+												ReportFileError(ex.GetCode(), "Failed to close remote file: " + ex.GetMessageText(), job.GetFileName(), job.GetLocalFile());
+											}
+										}
+									}
+								}
+								if (error != null) {
+									if (singleFile) {
+										throw error;
+									}
+									ReportFileError(error.GetCode(), error.GetMessageText(), job.GetFileName(), job.GetLocalFile());
+								}
+								else if (finished) {
+									NotifyFileComplete(1, job.GetFileName(), job.GetLocalFile());
+									if (preserveFileTime) {
+										SetLocalFileTimes(job.GetFileName(), job.GetBytesReceived(), job.GetChunkSize(), job.GetBytesSent());
+									}
+								}
+							}
+						}
+						int index = 0;
+						while (removeClosed && index < jobs.Count)
+						{
+							TransferJob closedJob = (TransferJob)jobs[index];
+							if (closedJob.IsClosed()) {
+								jobs.RemoveAt(index);
+							}
+							else {
+								index++;
+							}
+						}
+						if (!noQueue) {
+							_0EC(0);
+							StartQueuedTransfers(jobs);
+						}
+						if (jobs.Count <= 0) {
+							break;
+						}
+						singleFile = (singleFile && jobs.Count <= 1);
+					}
+				}
+				finally {
+					CloseJobs(jobs);
+				}
+			}
+			finally {
+				System.Threading.Monitor.Exit(loopLock);
+			}
+		}
+
+		private void UploadAsync()
+		{
+			Runtime2.ObjectList jobs = new Runtime2.ObjectList();
+			bool singleFile = false;
+			bool noQueue = false;
+			TransferJob job;
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				_3EC();
+				if (transferQueue.Count <= 0) {
+					singleFile = true;
+					noQueue = true;
+					long[] fileLength = new long[1];
+					Runtime2.IDataStream input = null;
+					try {
+						if (localInputStream == null) {
+							input = TransferJob.OpenForUpload(localFile, fileLength, startOffset);
+						}
+					}
+					catch (CryptoException ex) {
+						if (input != null) {
+							try {
+								input._ldC();
+							}
+							catch (System.IO.IOException) {
+							}
+						}
+						throw ex;
+					}
+					job = new TransferJob(remoteFile, null);
+					job.elapsed = transferredLimit;
+					job.SetStartByte(startOffset);
+					job.SetFileName(localFile);
+					job.SetLocalFile(remoteFile);
+					job.Queue._rGd(maxOutstandingPackets);
+					if (currentAction == 4) {
+						job.Queue._9uc(3);
+					}
+					else if (currentAction == 5) {
+						job.Queue._9uc(0);
+					}
+					try {
+						if (localInputStream != null) {
+							try {
+								if (startOffset > 0L) {
+									localInputStream._yUb(startOffset);
+								}
+							}
+							catch (System.IO.IOException) {
+								_z1b(_9mC, "Failed to skip '" + startOffset + "' bytes for upload stream.");
+							}
+							job.AttachNamed("", localInputStream, _RiA);
+							try {
+								job.SetBytesTransferred(localInputStream._63A() + ((currentAction == 4) ? startOffset : 0L));
+							}
+							catch (System.Exception) {
+							}
+						}
+						else {
+							job.AttachNamed(localFile, input, true);
+							job.SetBytesTransferred(fileLength[0] - ((currentAction == 4) ? 0L : startOffset));
+						}
+						if (currentAction == 4) {
+							job.Advance(startOffset);
+						}
+					}
+					catch (CryptoException ex) {
+						try {
+							job.Close();
+							CloseFileHandle(job.GetData());
+						}
+						catch (CryptoException) {
+						}
+						throw ex;
+					}
+					jobs.Add((object)job);
+					NotifyFileStart(0, job.GetFileName(), job.GetLocalFile());
+				}
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+			if (!_a8b()) {
+				string message = "Connection closed unexpectedly.";
+				throw new CryptoException(_xkC, message);
+			}
+			byte[] readBuffer = new byte[maxDataSize];
+			byte[] sentData = null;
+			CryptoException error = null;
+			object loopLock;
+			System.Threading.Monitor.Enter(loopLock = _L6c);
+			try {
+				try {
+					while (transferQueue.Count > 0 || jobs.Count > 0) {
+						if (transferQueue.Count > 0) {
+							if (interrupted && jobs.Count == 0) {
+								break;
+							}
+							while (!interrupted && transferQueue.Count >= 2 && jobs.Count < simultaneousTransferLimit) {
+								if (!_a8b()) {
+									string message = "Connection closed unexpectedly.";
+									throw new CryptoException(_xkC, message);
+								}
+								string remoteName = (string)transferQueue[0];
+								string localName = (string)transferQueue[1];
+								transferQueue.RemoveAt(0);
+								transferQueue.RemoveAt(0);
+								try {
+									TransferJob queuedJob = new TransferJob(remoteName, null);
+									queuedJob.SetFileName(localName);
+									queuedJob.SetLocalFile(remoteName);
+									queuedJob.Queue._rGd(maxOutstandingPackets);
+									if (currentAction == 4) {
+										queuedJob.Queue._9uc(3);
+									}
+									else if (currentAction == 5) {
+										queuedJob.Queue._9uc(0);
+									}
+									long[] queuedLength = new long[1];
+									Runtime2.IDataStream queuedInput = null;
+									try {
+										queuedInput = TransferJob.OpenForUpload(localName, queuedLength, 0L);
+										queuedJob.AttachNamed(localName, queuedInput, true);
+										queuedJob.SetBytesTransferred(queuedLength[0]);
+										NotifyFileStart(0, queuedJob.GetFileName(), queuedJob.GetLocalFile());
+									}
+									catch (CryptoException ex) {
+										if (queuedInput != null) {
+											try {
+												queuedInput._ldC();
+											}
+											catch (System.IO.IOException) {
+											}
+										}
+										throw ex;
+									}
+									if (queuedJob != null) {
+										jobs.Add((object)queuedJob);
+									}
+								}
+								catch (CryptoException ex) {
+									ReportFileError(ex.GetCode(), ex.GetMessageText(), localName, remoteName);
+								}
+							}
+						}
+						for (int i = 0; i < jobs.Count; i++)
+						{
+							if (!_a8b()) {
+								string message = "Connection closed unexpectedly.";
+								throw new CryptoException(_xkC, message);
+							}
+							job = (TransferJob)jobs[i];
+							if (job.IsClosed()) {
+								job.Queue._9uc(1);
+							}
+							else
+							{
+								error = null;
+								if (interrupted && !job.Queue._MlA()) {
+									if (3 < job.Queue._L6A() && job.Queue._L6A() < 6) {
+										job.Queue._9uc(6);
+									}
+									else if (job.Queue._L6A() <= 3) {
+										job.Queue._9uc(10);
+									}
+								}
+								if (job.Queue._L6A() == 0 && !job.Queue._MlA()) {
+									if (currentAction != 5) {
+										job.Queue._9uc(3);
+										continue;
+									}
+									if (job.GetLocalFile().Length == 0) {
+										string message = "You must set RemoteFile before attempting a download or upload.";
+										throw new CryptoException(1107, message);
+									}
+									string statPath = job.GetLocalFile();
+									if (!statPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+										statPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
+									}
+									DataBuffer request = SshHelpers.CreateHeaderPacket(17);
+									request._sfd(statPath, _je());
+									if (NegotiatedVersion >= 4) {
+										request._pqB(65535);
+									}
+									SendPacket(request);
+									job.Queue._dlB(requestId);
+									job.Queue._9uc(2);
+								}
+								else if (job.Queue._L6A() == 3 && !job.Queue._MlA()) {
+									if (job.GetLocalFile().Length == 0) {
+										string message = "You must set RemoteFile before attempting a download or upload.";
+										throw new CryptoException(1107, message);
+									}
+									DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, job.GetLocalFile(), currentAction, startOffset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, _je());
+									SendPacket(request);
+									job.Queue._dlB(requestId);
+									job.Queue._9uc(4);
+								}
+								else if (job.Queue._L6A() == 5 && !job.Queue._MlA()) {
+									if (realTimeUpload && job.GetStatus() == null) {
+										job.SetStatus(new TimeStamp().AddSeconds(realTimeUploadAgeLimit));
+									}
+									try {
+										int count = job.GetWriter()._fn(readBuffer, 0, readBuffer.Length);
+										if (count <= 0) {
+											if (realTimeUpload && job.GetStatus().CompareTo2(TimeStamp.Create()) > 0) {
+												continue;
+											}
+											if (job.Queue._mdA() == 0) {
+												job.Queue._9uc(6);
+											}
+										}
+										else {
+											DataBuffer request = SshHelpers.CreateHeaderPacket(6);
+											request._5NC(job.GetData());
+											request._bEd(job.GetStartByte());
+											if (transferMode == 1 && SshHelpers.ArraysDiffer(localEol, serverEol)) {
+												int originalCount = count;
+												sentData = SshHelpers.ReplaceBytesCopy(readBuffer, localEol, serverEol, count);
+												count = sentData.Length;
+												request._zlb(sentData, 0, count);
+												if (!realTimeUpload) {
+													job.SetBytesTransferred(job.GetBytesTransferred() + (long)(count - originalCount));
+												}
+											}
+											else {
+												request._zlb(readBuffer, 0, count);
+												sentData = new byte[count];
+												Runtime2.BufferOps._WtC(readBuffer, 0, sentData, 0, count);
+											}
+											SendPacket(request);
+											job.Queue._dlB(requestId);
+											job.SetStartByte(job.GetStartByte() + (long)count);
+											job.Advance(count);
+										}
+									}
+									catch (CryptoException ex) {
+										error = ex;
+									}
+									catch (System.IO.IOException ex) {
+										string message = "Cannot read LocalFile: " + CryptoException.GetMessage(ex);
+										error = new CryptoException(_9mC, message);
+									}
+								}
+								else if (job.Queue._L6A() == 6 && !job.Queue._MlA()) {
+									DataBuffer request = SshHelpers.CreateHeaderPacket(4);
+									request._5NC(job.GetData());
+									SendPacket(request);
+									job.Queue._dlB(requestId);
+									job.Queue._9uc(7);
+								}
+								else if (job.Queue._L6A() == 8 && !job.Queue._MlA()) {
+									DataBuffer request = CreateSetTimesPacket(job);
+									SendPacket(request);
+									job.Queue._dlB(requestId);
+									job.Queue._9uc(9);
+								}
+								_6DA();
+								try {
+									if (receivedPackets.Count > 0) {
+										int nextId = requestId;
+										for (int j = 0; j < jobs.Count; j++) {
+											TransferJob candidate = (TransferJob)jobs[j];
+											if (candidate.Queue._mdA() > 0 && candidate.Queue._qbA() < nextId) {
+												job = candidate;
+												nextId = candidate.Queue._qbA();
+											}
+										}
+										if (((DataBuffer)receivedPackets[0])._CBc(1) > nextId) {
+											continue;
+										}
+										if (job.Queue._L6A() == 2) {
+											try {
+												DataBuffer response = ReceivePacket(105, 0, nextId, "Get file properties");
+												job.Queue._qiC = new IStringSink(response, NegotiatedVersion);
+											}
+											catch (CryptoException) {
+											}
+											job.Queue._1Sb(nextId);
+											job.Queue._9uc(3);
+										}
+										else if (job.Queue._L6A() == 4) {
+											DataBuffer response = null;
+											if (noQueue) {
+												response = ReceivePacket(102, 0, nextId, "Open remote file");
+											}
+											else {
+												try {
+													response = ReceivePacket(102, 0, nextId, "Open remote file");
+												}
+												catch (CryptoException ex) {
+													if (job.GetWriter() != null) {
+														try {
+															job.GetWriter()._ldC();
+														}
+														catch (System.IO.IOException) {
+														}
+													}
+													job.Queue._1Sb(nextId);
+													job.Queue._9uc(10);
+													ReportFileError(ex.GetCode(), ex.GetMessageText(), job.GetFileName(), job.GetLocalFile());
+													continue;
+												}
+											}
+											if (error == null) {
+												job.SetData(response._fKd());
+												if (currentAction == 5 && job.Queue._qiC != null) {
+													job.SetStartByte(job.Queue._qiC._DqB);
+												}
+												job.Queue._9uc(5);
+											}
+											startOffset = 0L;
+											job.Queue._1Sb(nextId);
+										}
+										else if (job.Queue._L6A() == 5) {
+											try {
+												ReceivePacket(101, 0, nextId, "Write remote file");
+											}
+											catch (CryptoException ex) {
+												if (ex.GetCode() == 1103) {
+													job.Queue._1Sb(nextId);
+													if (job.Queue._mdA() > 0) {
+														job.Queue._rGd(job.Queue._mdA());
+														continue;
+													}
+												}
+												throw ex;
+											}
+											job.Queue._1Sb(nextId);
+											job.Queue._mhC = ((job.GetBytesTransferred() != 0L && !realTimeUpload) ? ((int)((double)job.GetPosition() / (double)job.GetBytesTransferred() * 100.0)) : -1);
+											bool[] cancel = new bool[]
+											{
+												false
+											};
+											NotifyTransferProgress(0, job.GetFileName(), job.GetLocalFile(), job.GetPosition(), job.Queue._mhC, sentData, cancel);
+											if (cancel[0]) {
+												job.Queue._9uc(6);
+											}
+											if (realTimeUpload) {
+												job.SetStatus(new TimeStamp().AddSeconds(realTimeUploadAgeLimit));
+											}
+										}
+										else if (job.Queue._L6A() == 7) {
+											DataBuffer response = ReceivePacket(103, 1, nextId, "Close file handle");
+											job.Queue._1Sb(nextId);
+											if (ISftpRequestContext._bmC(response) == 101 && job.Queue._mdA() == 0) {
+												if (preserveFileTime && !interrupted) {
+													job.Queue._9uc(8);
+												}
+												else {
+													job.Queue._9uc(10);
+												}
+											}
+										}
+										else if (job.Queue._L6A() == 9) {
+											DataBuffer response = ReceivePacket(101, 0, nextId, "Set file properties");
+											job.Queue._1Sb(nextId);
+											if (ISftpRequestContext._bmC(response) == 101 && job.Queue._mdA() == 0) {
+												job.Queue._9uc(10);
+											}
+										}
+									}
+								}
+								catch (CryptoException ex) {
+									error = ex;
+								}
+								bool finished = false;
+								if (job.Queue._L6A() == 10 || error != null) {
+									job.Close();
+									finished = true;
+								}
+								if (error != null) {
+									if (singleFile) {
+										throw error;
+									}
+									ReportFileError(error.GetCode(), error.GetMessageText(), job.GetFileName(), job.GetLocalFile());
+								}
+								else if (finished) {
+									NotifyFileComplete(1, job.GetFileName(), job.GetLocalFile());
+								}
+							}
+						}
+						int index = 0;
+						while (index < jobs.Count) {
+							TransferJob finishedJob = (TransferJob)jobs[index];
+							if (!finishedJob.IsClosed() && finishedJob.Queue._L6A() != 10 && finishedJob.Queue._L6A() != 1) {
+								index++;
+							}
+							else {
+								jobs.RemoveAt(index);
+							}
+						}
+					}
+				}
+				finally {
+					CheckInterrupted();
+					CloseJobs(jobs);
+				}
+			}
+			finally {
+				System.Threading.Monitor.Exit(loopLock);
+			}
+		}
+
+		private void UploadSync()
+		{
+			Runtime2.ObjectList jobs = new Runtime2.ObjectList();
+			bool singleFile = false;
+			Runtime2.ObjectList pendingWrites = null;
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				_3EC();
+				if (transferQueue.Count > 0) {
+					StartQueuedTransfers(jobs);
+				}
+				else {
+					pendingWrites = new Runtime2.ObjectList();
+					singleFile = true;
+					long[] fileLength = new long[1];
+					Runtime2.IDataStream input = null;
+					try {
+						if (localInputStream == null) {
+							input = TransferJob.OpenForUpload(localFile, fileLength, startOffset);
+						}
+					}
+					catch (CryptoException ex) {
+						if (input != null) {
+							try {
+								input._ldC();
+							}
+							catch (System.IO.IOException) {
+							}
+						}
+						throw ex;
+					}
+					TransferJob job = null;
+					try {
+						job = OpenTransferJob(remoteFile, startOffset);
+					}
+					catch (CryptoException ex) {
+						if (input != null) {
+							try {
+								input._ldC();
+							}
+							catch (System.IO.IOException) {
+							}
+						}
+						if (localInputStream != null && _RiA) {
+							try {
+								localInputStream._ldC();
+							}
+							catch (System.IO.IOException) {
+							}
+						}
+						throw ex;
+					}
+					try {
+						if (localInputStream != null) {
+							try {
+								if (startOffset > 0L) {
+									localInputStream._yUb(startOffset);
+								}
+							}
+							catch (System.IO.IOException) {
+								_z1b(_9mC, "Failed to skip '" + startOffset + "' bytes for upload stream.");
+							}
+							job.AttachNamed("", localInputStream, _RiA);
+							try {
+								job.SetBytesTransferred(localInputStream._63A() + ((currentAction == 4) ? startOffset : 0L));
+							}
+							catch (System.IO.IOException) {
+							}
+						}
+						else {
+							job.AttachNamed(localFile, input, true);
+							job.SetBytesTransferred(fileLength[0] - ((currentAction == 4) ? 0L : startOffset));
+						}
+						if (currentAction == 4) {
+							job.Advance(startOffset);
+						}
+					}
+					catch (CryptoException ex) {
+						try {
+							job.Close();
+							CloseFileHandle(job.GetData());
+						}
+						catch (CryptoException) {
+						}
+						throw ex;
+					}
+					jobs.Add((object)job);
+					NotifyFileStart(0, job.GetFileName(), job.GetLocalFile());
+					startOffset = 0L;
+				}
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+			if (!_a8b()) {
+				string message = "Connection closed unexpectedly.";
+				throw new CryptoException(_xkC, message);
+			}
+			object loopLock;
+			System.Threading.Monitor.Enter(loopLock = _L6c);
+			try {
+				try {
+					byte[] readBuffer = new byte[maxDataSize];
+					while (true) {
+						bool removeClosed = false;
+						for (int i = 0; i < jobs.Count; i++)
+						{
+							if (!_a8b()) {
+								string message = "Connection closed unexpectedly.";
+								throw new CryptoException(_xkC, message);
+							}
+							CheckInterrupted();
+							_fiA();
+							TransferJob job = (TransferJob)jobs[i];
+							if (job.IsClosed()) {
+								removeClosed = true;
+							}
+							else {
+								if (realTimeUpload && job.GetStatus() == null) {
+									job.SetStatus(new TimeStamp().AddSeconds(realTimeUploadAgeLimit));
+								}
+								CryptoException error = null;
+								bool finished = false;
+								byte[] sentData = null;
+								try {
+									int count = job.GetWriter()._fn(readBuffer, 0, readBuffer.Length);
+									if (count <= 0) {
+										if (realTimeUpload && job.GetStatus().CompareTo2(TimeStamp.Create()) > 0) {
+											continue;
+										}
+										finished = true;
+									}
+									if (!finished) {
+										DataBuffer request = SshHelpers.CreateHeaderPacket(6);
+										request._5NC(job.GetData());
+										request._bEd(job.GetStartByte());
+										if (transferMode == 1 && SshHelpers.ArraysDiffer(localEol, serverEol)) {
+											int originalCount = count;
+											sentData = SshHelpers.ReplaceBytesCopy(readBuffer, localEol, serverEol, count);
+											count = sentData.Length;
+											request._zlb(sentData, 0, count);
+											if (!realTimeUpload) {
+												job.SetBytesTransferred(job.GetBytesTransferred() + (long)(count - originalCount));
+											}
+										}
+										else {
+											request._zlb(readBuffer, 0, count);
+											sentData = new byte[count];
+											Runtime2.BufferOps._WtC(readBuffer, 0, sentData, 0, count);
+										}
+										lastStatus = 0;
+										if (pendingWrites != null) {
+											SendPacket(request);
+											pendingWrites.Add((object)requestId);
+											if (pendingWrites._od() > 200) {
+												_0EC(0);
+											}
+											while (receivedPackets.Count > 0) {
+												try {
+													try {
+														ReceivePacket(101, 0, (int)pendingWrites[0], "Write remote file");
+													}
+													catch (CryptoException ex) {
+														if (error == null) {
+															error = ex;
+														}
+													}
+												}
+												finally {
+													pendingWrites.RemoveAt(0);
+												}
+											}
+										}
+										else {
+											SendAndReceive(request, 101, 0, "Write remote file");
+										}
+										job.SetStartByte(job.GetStartByte() + (long)count);
+										job.Advance(count);
+										int percent = (job.GetBytesTransferred() != 0L && !realTimeUpload) ? ((int)((double)job.GetPosition() / (double)job.GetBytesTransferred() * 100.0)) : -1;
+										bool[] cancel = new bool[]
+										{
+											finished
+										};
+										NotifyTransferProgress(0, job.GetFileName(), job.GetLocalFile(), job.GetPosition(), percent, sentData, cancel);
+										finished = cancel[0];
+										if (realTimeUpload) {
+											job.SetStatus(new TimeStamp().AddSeconds(realTimeUploadAgeLimit));
+										}
+									}
+								}
+								catch (CryptoException ex) {
+									error = ex;
+								}
+								catch (System.IO.IOException ex) {
+									string message = "Cannot read LocalFile: " + CryptoException.GetMessage(ex);
+									error = new CryptoException(_9mC, message);
+								}
+								DataBuffer setTimesRequest = null;
+								if (finished || error != null) {
+									removeClosed = true;
+									if (error == null) {
+										if (finished && preserveFileTime) {
+											setTimesRequest = CreateSetTimesPacket(job);
+										}
+									}
+									job.Close();
+									try {
+										while (pendingWrites != null && pendingWrites.Count > 0) {
+											try {
+												try {
+													ReceivePacket(101, 0, (int)pendingWrites[0], "Write remote file");
+												}
+												catch (CryptoException ex) {
+													if (error == null) {
+														error = ex;
+													}
+												}
+											}
+											finally {
+												pendingWrites.RemoveAt(0);
+											}
+										}
+										pendingWrites = null;
+										CloseFileHandle(job.GetData());
+									}
+									catch (CryptoException ex) {
+										error = ex;
+									}
+								}
+								if (error != null) {
+									if (singleFile) {
+										throw error;
+									}
+									ReportFileError(error.GetCode(), error.GetMessageText(), job.GetFileName(), job.GetLocalFile());
+								}
+								else if (finished) {
+									if (setTimesRequest != null) {
+										try {
+											SendAndReceive(setTimesRequest, 101, 0, "Set file properties");
+										}
+										catch (System.Exception ex) {
+											_z1b(1100, "Failed to set remote file times. (" + CryptoException.GetMessage(ex) + ")");
+										}
+									}
+									NotifyFileComplete(1, job.GetFileName(), job.GetLocalFile());
+								}
+							}
+						}
+						int index = 0;
+						while (removeClosed && index < jobs.Count)
+						{
+							TransferJob closedJob = (TransferJob)jobs[index];
+							if (closedJob.IsClosed()) {
+								jobs.RemoveAt(index);
+							}
+							else {
+								index++;
+							}
+						}
+						if (pendingWrites == null) {
+							_0EC(0);
+							StartQueuedTransfers(jobs);
+						}
+						if (jobs.Count <= 0) {
+							break;
+						}
+						singleFile = (singleFile && jobs.Count <= 1);
+					}
+				}
+				finally {
+					CloseJobs(jobs);
+				}
+			}
+			finally {
+				System.Threading.Monitor.Exit(loopLock);
+			}
+		}
+
+		private DataBuffer CreateSetTimesPacket(TransferJob job)
+		{
+			DataBuffer request = null;
+			try {
+				if (NegotiatedVersion >= 4) {
+					request = SshHelpers.CreateHeaderPacket(10);
+					request._5NC(job.GetData());
+				}
+				else {
+					string path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
+					request = SshHelpers.CreateHeaderPacket(9);
+					request._sfd(path, _je());
+				}
+				IStringSink attributes = new IStringSink();
+				Runtime2.LocalFileInfo fileInfo = new Runtime2.LocalFileInfo(job.GetFileName());
+				attributes._ZMc(56);
+				attributes._9CA(fileInfo._aI());
+				attributes._YtB(fileInfo._Gvd());
+				attributes._T8b(fileInfo._SDc());
+				attributes._Pl(request, NegotiatedVersion);
+			}
+			catch (System.Exception ex) {
+				_z1b(1100, "Failed to set remote file times. (" + CryptoException.GetMessage(ex) + ")");
+			}
+			return request;
+		}
+
+		private void CheckInterrupted()
+		{
+			if (!checkInterrupt) {
+				return;
+			}
+			object lockObject;
+			System.Threading.Monitor.Enter(lockObject = _L6c);
+			try {
+				DictionaryHelper._iT(_L6c, 0);
+				if (interrupted) {
+					throw new CryptoException(_w9, "Interrupted.");
+				}
+			}
+			finally {
+				System.Threading.Monitor.Exit(lockObject);
+			}
+		}
+
+		private string AppendSeparator(string path)
+		{
+			if (!ByteUtil._ATc(path) && normalizeRemotePath && !path.EndsWith("/", System.StringComparison.Ordinal) && !path.EndsWith(".", System.StringComparison.Ordinal) && !path.EndsWith("..", System.StringComparison.Ordinal)) {
+				return path + "/";
+			}
+			return path;
+		}
+
+		private string CanonicalizePath(string path)
+		{
+			DataBuffer request = SshHelpers.CreateHeaderPacket(16);
+			request._sfd(path, _je());
+			if (realPathControlFlag == 2 || realPathControlFlag == 3) {
+				request._GZA((byte)realPathControlFlag);
+			}
+			DataBuffer response = SendAndReceive(request, 104, 2, "Canonicalize path");
+			if (lastStatus == 2) {
+				string message = "Cannot resolve path \"" + path + "\": path does not exist.";
+				throw new CryptoException(1106, message);
+			}
+			response._KyA();
+			path = response._4Cd(_je());
+			if (!path.EndsWith(SftpPathConstants._J0c, System.StringComparison.Ordinal)) {
+				path += SftpPathConstants._J0c;
+			}
+			return path;
+		}
+
+		public bool RemoteFileExists()
+		{
+			return FileExistsRemote(remoteFile);
+		}
+
+		public bool FileExistsRemote(string path)
+		{
+			if (!_a8b()) {
+				return false;
+			}
+			if (!path.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+				path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, path);
+			}
+			DataBuffer request = SshHelpers.CreateHeaderPacket(17);
+			request._sfd(path, _je());
+			if (NegotiatedVersion >= 4) {
+				request._pqB(0);
+			}
+			DataBuffer response = SendAndReceive(request, 105, 2, "Get file properties");
+			if (ISftpRequestContext._bmC(response) == 101) {
+				return lastStatus != 2;
+			}
+			return ISftpRequestContext._bmC(response) == 105;
+		}
+
+		public void RefreshFileProperties()
+		{
+			if (useSftpChannel) {
+				fileProperties = session.GetFileProperties(false);
+			}
+			else {
+				RunAction(13);
+			}
+		}
+
+		public long GetRemoteFileSize()
+		{
+			if (session != null) {
+				return session.GetCurrentTransferSize();
+			}
+			return -1L;
+		}
+
+		public string GetSessionId()
+		{
+			if (session != null) {
+				return session.GetCurrentFileName();
+			}
+			return "";
+		}
+
+		public IStringSink GetFileProperties()
+		{
+			if (fileProperties == null) {
+				RefreshFileProperties();
+			}
+			return fileProperties;
+		}
+
+		public void SetFileProperties(IStringSink properties)
+		{
+			fileProperties = properties;
+		}
+
+		public string FormatTime(long time)
+		{
+			return SshHelpers.FormatTimestamp(time, fileTimeFormat, "MM/dd/yyyy HH:mm:ss", useServerFileTime);
+		}
+
+		private void SetLocalFileTimes(string path, long modifiedTime, long accessedTime, long creationTime)
+		{
+			Runtime2.LocalFileInfo fileInfo = new Runtime2.LocalFileInfo(path);
+			if (modifiedTime > 0L) {
+				try {
+					fileInfo._4YA(modifiedTime);
+				}
+				catch (System.Exception) {
+					_z1b(1100, "Failed to set last modified time. (file: " + path + ")");
+				}
+			}
+			if (accessedTime > 0L) {
+				try {
+					fileInfo._pFA(accessedTime);
+				}
+				catch (System.Exception) {
+					_z1b(1100, "Failed to set last accessed time. (file: " + path + ")");
+				}
+			}
+			if (creationTime > 0L) {
+				try {
+					fileInfo._PHB(creationTime);
+				}
+				catch (System.Exception) {
+					_z1b(1100, "Failed to set creation time. (file: " + path + ")");
+				}
+			}
+		}
+
+		public override void OnStatus(int code, string message)
+		{
+			if (listener != null) {
+				listener._8Jb(code, message);
+			}
+		}
+
+		protected internal override void OnDataReceived(SshChannel source, DataBuffer data)
+		{
+			int remaining = data._KyA();
+			int count = 0;
+			while (remaining > 0) {
+				int state = receiveState;
+				if (state != 0) {
+					if (state == 1) {
+						count = System.Math.Min(remaining, packetLength - packetBytesRead);
+						data._NAC(packetBuffer, packetBytesRead, count);
+						packetBytesRead += count;
+						remaining -= count;
+						if (packetBytesRead == packetLength) {
+							DataBuffer packet = new DataBuffer(packetBuffer, 0, packetLength);
+							packet._X3c();
+							SshHelpers.InsertSorted(packet, receivedPackets);
+							lengthBytesRead = 0;
+							receiveState = 0;
+							DictionaryHelper._h8b(_L6c);
+						}
+					}
+				}
+				else {
+					count = System.Math.Min(remaining, 4 - lengthBytesRead);
+					data._NAC(lengthBuffer, lengthBytesRead, count);
+					lengthBytesRead += count;
+					remaining -= count;
+					if (lengthBytesRead >= 4) {
+						packetLength = ByteUtil._2Lb(lengthBuffer, 0);
+						if (packetLength <= 0) {
+							lengthBytesRead = 0;
+							receiveState = 0;
+							string message = "Received invalid packet length from server (" + packetLength + ").";
+							throw new CryptoException(_8VB, message);
+						}
+						if (packetLength > packetBuffer.Length) {
+							packetBuffer = new byte[packetLength];
+						}
+						packetBytesRead = 0;
+						receiveState = 1;
+					}
+				}
+			}
+		}
+
+		public override void OnPrompt(string source, int code, string message, string detail)
+		{
+			if (listener != null) {
+				listener._YQb(source, code, message);
+			}
+		}
+
+		protected internal override void OnChannelClosed(SshChannel source)
+		{
+			base.OnChannelClosed(source);
+			if (!_PNA) {
+				_Roc(false, false);
+			}
+		}
+
+		public void AddDirectoryEntry(DirectoryEntryInfo entry)
+		{
+			for (int i = 0; i < ignoreEntries.Length; i++) {
+				if (entry._3Hc().Equals(ignoreEntries[i].ToLower(System.Globalization.CultureInfo.InvariantCulture))) {
+					return;
+				}
+			}
+			directoryEntries.Add((object)entry);
+			if (listener != null) {
+				listener._Xyc(entry._Ufb(), entry._3Hc(), entry._BQ(), entry._3Cb(), entry._nmb(), entry._2Od());
+			}
+		}
+
+		public override void OnWarning(int code, string message)
+		{
+			if (listener != null) {
+				listener._Om(code, message);
+			}
+		}
+
+		public void NotifyFileComplete(int direction, string localName, string remoteName)
+		{
+			if (listener != null) {
+				listener._imb(direction, localName, remoteName);
+			}
+		}
+
+		public override void ReportError(int code, string message)
+		{
+			ReportFileError(code, message, "", "");
+		}
+
+		public void ReportFileError(int code, string message, string localName, string remoteName)
+		{
+			if (listener != null) {
+				listener._o6b(code, message, localName, remoteName);
+			}
+		}
+
+		public void NotifyFileStart(int direction, string localName, string remoteName)
+		{
+			if (listener != null) {
+				listener._mYc(direction, localName, remoteName);
+			}
+		}
+
+		public void NotifyTransferProgress(int direction, string localName, string remoteName, long position, int percent, byte[] data, bool[] cancel)
+		{
+			if (listener != null) {
+				listener._Ieb(direction, localName, remoteName, position, percent, data, cancel);
+			}
+		}
+
+		public string GetEmptyText()
+		{
+			return "";
+		}
+
+		public void HandleError(string source, int code, string message, string localName, string remoteName)
+		{
+			ReportFileError(code, message, localName, remoteName);
+		}
+
+		public void NotifyProgress(string source, int direction, string localName, string remoteName, string detail, long position, int percent, byte[] data, bool[] cancel)
+		{
+			NotifyTransferProgress(direction, localName, remoteName, position, percent, data, cancel);
+		}
+
+		public void NotifyStart(string source, int direction, string localName, string remoteName, string detail, string[] extra)
+		{
+			NotifyFileStart(direction, localName, remoteName);
+		}
+
+		public void NotifyComplete(string source, int direction, string localName, string remoteName, string detail)
+		{
+			NotifyFileComplete(direction, localName, remoteName);
+		}
+
+		public void AddEntry(string source, DirectoryEntryInfo entry)
+		{
+			AddDirectoryEntry(entry);
+		}
+
+		public void OnUnhandledDirectoryEvent(string source, int code, string first, string second, string third, string fourth)
+		{
+		}
+
+		public void OnUnhandledFileEvent(string source, int code, string first, string second, string third, string fourth)
+		{
+		}
+
+		public void OnUnhandledAttributeEvent(string source, int code, string first, string second, string third, string fourth)
+		{
+		}
+
+		public void OnUnhandledHashEvent(string source, int code, string first, string second, string third)
+		{
+		}
+
+		public void OnUnhandledSpaceEvent(string source, int code, string first, string second, string third)
+		{
+		}
+
+		public void OnUnhandledMessageEvent(string source, int code, string first, string second)
+		{
+		}
+
+		public void OnUnhandledPromptEvent(string source, int code, string first, string second)
+		{
+		}
+
+		public void OnUnhandledProgressEvent(string source, int code, string first, string second, string third)
+		{
+		}
+
+		public void OnUnhandledCompletionEvent(string source, int code, string first, string second, string third, string fourth)
+		{
+		}
+
+		public void OnUnhandledTransferEvent(string source, int code, string first, string second, string third)
+		{
+		}
+	}
+}

@@ -1,0 +1,160 @@
+namespace Sftp
+{
+	using UIntVector16 = Sftp.UIntVector16;
+	using ElementBlock5 = Sftp.ElementBlock5;
+	using ElementBlockSet5 = Sftp.ElementBlockSet5;
+	using TripleElement = Sftp.TripleElement;
+	using CompositeElement = Sftp.CompositeElement;
+	
+	/// <summary>
+	/// Static-only class, so the constructor is private.
+	/// </summary>
+	internal class SmallTableGenerator
+	{
+		public static TripleElement[] SmallTable;
+		public static int TableSize;
+		
+		private SmallTableGenerator()
+		{
+		}
+		
+		private static DualVector16 basePair = new DualVector16();
+		private static ElementBlock5 baseBlock = new ElementBlock5();
+		private static ElementBlockSet5 baseSet = new ElementBlockSet5();
+		
+		private static bool baseInitialized = false;
+		private static object baseLock = new object();
+		
+		/// <summary>
+		/// Same double-checked pattern as InitializePairs, but the pair is seeded by _IHC rather
+		/// than _EMb.
+		/// </summary>
+		public static void InitializeBase()
+		{
+			// Synchronize to make the base elements initialized only once.
+			if (!baseInitialized)
+			{
+				lock (baseLock)
+				{
+					if (!baseInitialized)
+					{
+						// Compute the precomputed elements
+						Sftp.EdwardsMath._IHC(
+								basePair);
+						Sftp.EdwardsMath._NMA(
+								ref baseBlock, basePair);
+						Sftp.EdwardsMath._4vB(
+								ref baseSet, baseBlock);
+						baseInitialized = true;
+					}
+				}
+			}
+		}
+		
+		private static object tableLock = new object();
+		
+		public static void EnsureSmallTable()
+		{
+			if (SmallTable == null || SmallTable.Length == 0)
+			{
+				// Synchronize to make table initialized only once.
+				lock (tableLock)
+				{
+					if (SmallTable == null || SmallTable.Length == 0)
+					{
+						// 1 << 5 = 32 entries.
+						TableSize = 5;
+						SmallTable = BuildSmallTable(TableSize);
+					}
+				}
+			}
+		}
+		
+		/// <summary>
+		/// Builds 1 &lt;&lt; bits entries. With bits = 0 only entry 0 is filled. Entry 1 comes from
+		/// current after _9Id combined with the base, and each later entry adds 'doubled' to the
+		/// previous one.
+		/// </summary>
+		public static TripleElement[] BuildSmallTable(int bits)
+		{
+			ElementBlockSet5 current = new ElementBlockSet5();
+			CompositeElement doubled = new CompositeElement();
+			CompositeElement composite = new CompositeElement();
+			UIntVector16 normalized = new UIntVector16();
+			int i;
+			TripleElement[] table =
+				new TripleElement[1 << bits];
+			for (i = 0; i < table.Length; i++)
+			{
+				table[i] = new TripleElement();
+			}
+			UIntVector16[] denominators =
+				new UIntVector16[1 << bits];
+			UIntVector16[] inverses =
+				new UIntVector16[1 << bits];
+			Sftp.EdwardsMath._C6A(ref current,
+							baseSet);
+			Sftp.EdwardsMath._lNd(ref composite,
+							current);
+			Sftp.EdwardsMath._5YA(
+							ref denominators[0], composite.Single);
+			Sftp.EdwardsMath._lpC(
+							ref table[0], composite.Triple);
+			if (bits > 0)
+			{
+				Sftp.EdwardsMath._9Id(current);
+				Sftp.EdwardsMath._lNd(ref doubled,
+								current);
+				Sftp.EdwardsMath._Trd(ref current,
+								composite);
+				Sftp.EdwardsMath._lNd(ref composite,
+								current);
+				Sftp.EdwardsMath._5YA(
+								ref denominators[1], composite.Single);
+				Sftp.EdwardsMath._lpC(
+								ref table[1], composite.Triple);
+				i = 2;
+				for (; i <= (1 << bits) - 1; i++)
+				{
+					Sftp.EdwardsMath._Trd(
+									ref current, doubled);
+					Sftp.EdwardsMath._lNd(ref composite,
+									current);
+					Sftp.EdwardsMath._5YA(
+									ref denominators[i], composite.Single);
+					Sftp.EdwardsMath._lpC(
+									ref table[i], composite.Triple);
+				}
+			}
+			// A single batch inversion covers every denominator; the coordinates are then scaled
+			// by these inverses below.
+			Sftp.EdwardsMath._igc(ref inverses, denominators,
+							(1 << bits));
+			for (i = 0; i <= (1 << bits) - 1; i++)
+			{
+				Sftp.EdwardsMath._Zvc(ref normalized,
+								table[i].Vector0,
+								inverses[i]);
+				Sftp.EdwardsMath._lb(ref normalized);
+				Sftp.EdwardsMath._5YA(
+								ref table[i].Vector0,
+								normalized);
+				
+				Sftp.EdwardsMath._Zvc(ref normalized,
+								table[i].Vector1,
+								inverses[i]);
+				Sftp.EdwardsMath._lb(ref normalized);
+				Sftp.EdwardsMath._5YA(
+								ref table[i].Vector1,
+								normalized);
+				
+				Sftp.EdwardsMath._Zvc(ref normalized,
+								table[i].Vector2, inverses[i]);
+				Sftp.EdwardsMath._lb(ref normalized);
+				Sftp.EdwardsMath._5YA(ref table[i].Vector2,
+								normalized);
+			}
+			return table;
+		}
+	}
+}

@@ -1,0 +1,338 @@
+namespace Sftp
+{
+	
+	internal class TableGenerator
+	{
+		/// <summary>
+		/// Filled once by EnsureTripleTable; holds null or an empty array until then.
+		/// </summary>
+		public static TripleElement[] TripleCache = null;
+		
+		public static int Rows;
+		public static int Columns;
+		public static int Limit;
+		
+		// Set once in EnsureKeyParams().
+		public static KeyParameters KeyParams = null;
+		public static uint[] ResultWords;
+		
+		private static ElementBlock5 baseBlock = new ElementBlock5();
+		
+		public static ElementBlock5[] ElementCache;
+		private static DualVector16 basePair = new DualVector16();
+		private static ElementBlockSet5 baseSet = new ElementBlockSet5();
+		
+		private static uint[] parameterWords =
+		{
+			1420278541u,3699850605u,1916432554u,3734191501u,
+			1361693039u,1001465014u,2201345046u
+		};
+		
+		private static bool pairsInitialized = false;
+		private static object pairsLock = new object();
+		
+		/// <summary>
+		/// Double-checked locking: the outer test skips the lock once the flag is set, and the
+		/// inner test stops a second thread from repeating the work. The flag is set only after all
+		/// three steps have finished.
+		/// </summary>
+		public static void InitializePairs()
+		{
+			// Synchronize to make sure the base elements are initialized only once.
+			if (!pairsInitialized)
+			{
+				lock (pairsLock)
+				{
+					if (!pairsInitialized)
+					{
+						// Compute the precomputed elements
+						Sftp.EdwardsMath._EMb(
+								basePair);
+						Sftp.EdwardsMath._NMA(
+								ref baseBlock, basePair);
+						Sftp.EdwardsMath._4vB(
+								ref baseSet, baseBlock);
+						pairsInitialized = true;
+					}
+				}
+			}
+		}
+		
+		private static object tripleLock = new object();
+		
+		/// <summary>
+		/// Size check: 8 * 4 * 14 = 448, which meets the minimum of 446 in BuildTripleTable; the
+		/// table then holds 8 &lt;&lt; 3 = 64 entries.
+		/// </summary>
+		public static void EnsureTripleTable()
+		{
+			if (TripleCache == null || TripleCache.Length == 0)
+			{
+				// Synchronize to make table initialized only once.
+				lock (tripleLock)
+				{
+					if (TripleCache == null || TripleCache.Length == 0)
+					{
+						Rows = 8;
+						Columns = 4;
+						Limit = 14;
+						TripleCache = BuildTripleTable(Rows, Columns, Limit);
+					}
+				}
+			}
+		}
+		
+		private static object elementLock = new object();
+		
+		public static void EnsureElementCache()
+		{
+			if (ElementCache == null || ElementCache.Length == 0)
+			{
+				// Synchronize to make table initialized only once.
+				lock (elementLock)
+				{
+					if (ElementCache == null || ElementCache.Length == 0)
+					{
+						ElementCache = BuildElementCache();
+					}
+				}
+			}
+		}
+		
+		/// <summary>
+		/// Returns the existing cache when there is one. Otherwise it builds 448 blocks: blocks[0]
+		/// is a copy of baseBlock, and each later block is the previous one after one more _0CB
+		/// step.
+		/// </summary>
+		public static ElementBlock5[] BuildElementCache()
+		{
+			// Re-use memory if ElementCache is already computed once.
+			if (ElementCache != null && ElementCache.Length != 0)
+			{
+				return ElementCache;
+			}
+			
+			ElementBlock5 current = new ElementBlock5();
+			Sftp.EdwardsMath._1nb(ref current, baseBlock);
+			ElementBlock5[] blocks = new ElementBlock5[448];
+			int i;
+			for (i = 0; i < blocks.Length; i++)
+			{
+				blocks[i] = new ElementBlock5();
+			}
+			Sftp.EdwardsMath._1nb(ref blocks[0], current);
+			for (i = 1; i <= (blocks.Length - 1); i++)
+			{
+				Sftp.EdwardsMath._0CB(current);
+				Sftp.EdwardsMath._1nb(ref blocks[i], current);
+			}
+			return blocks;
+		}
+		
+		private static TripleElement[] BuildTripleTable(int rows, int columns, int limit)
+		{
+			// The product must cover at least 446 positions; smaller shapes or non-positive sizes
+			// return null rather than building a partial table.
+			if (rows < 1 || columns < 1 || limit < 1 || (rows * columns * limit) < 446)
+			{
+				return null;
+			}
+			ElementBlockSet5 current = new ElementBlockSet5(),
+				accumulator = new ElementBlockSet5();
+			CompositeElement composite = new CompositeElement();
+			
+			int i, j, k, l, p;
+			UIntVector16 normalized = new UIntVector16();
+			if (KeyParams == null)
+			{
+				EnsureKeyParams();
+			}
+			Sftp.EdwardsMath._C6A(ref current, baseSet);
+			CompositeElement[] steps = new CompositeElement[(columns - 1)];
+			for (i = 0; i < steps.Length; i++)
+			{
+				steps[i] = new CompositeElement();
+			}
+			
+			// Each of the rows holds 2^(columns-1) entries, so there is one denominator and one
+			// inverse per table entry.
+			UIntVector16[] denominators = new UIntVector16[(rows << (columns - 1))];
+			UIntVector16[] inverses = new UIntVector16[(rows << (columns - 1))];
+			TripleElement[] table = new TripleElement[(rows << (columns - 1))];
+			for (i = 0; i < table.Length; i++)
+			{
+				table[i] = new TripleElement();
+			}
+			
+			for (i = 0; i < denominators.Length; i++)
+			{
+				denominators[i] = new UIntVector16();
+				inverses[i] = new UIntVector16();
+			}
+			
+			uint[] resultWords = new uint[28];
+			
+			// Word count for the bit span: 448 >> 5 = 14, plus one gives 15. Fewer than 14 words
+			// cannot hold the result that is copied below.
+			p = (((rows * columns) * limit) >> 5) + 1;
+			if (p < 14)
+			{
+				throw new System.Security.Cryptography.CryptographicException("Should not happen.");
+			}
+			uint[] words = new uint[p];
+			int allOnes = -1;
+			for (i = 0; i < p; i++)
+			{
+				words[i] = (uint) (allOnes);
+			}
+			// Adds 1 << (448 % 32) = 1 << 0 to the top word, which wraps 0xFFFFFFFF to 0.
+			words[p - 1] = words[p - 1] + (unchecked((uint) (1 << ((((rows * columns) * limit) % 32)))));
+			Sftp.EdwardsMath._Ekc(ref words, p, 0u, KeyParams);
+			int index, target;
+			// index and target are always 0 and 14 in some order, chosen by the low bit of
+			// words[0]. They select the two 14-word halves of the 28-word buffer.
+			index =
+				14 * (((int) words[0]) & 1);
+			target =
+				14 * ((~((int) words[0])) & 1);
+			for (i = 0; i <= (13); i++)
+			{
+				resultWords[(index + i)] = words[i];
+			}
+			
+			Sftp.EdwardsMath._dKC(ref resultWords, target, words, 14,
+							KeyParams.Words, KeyParams.Count, -1);
+			if (KeyParams.Mask > 0)
+			{
+				// With Offset 14 and Mask 30, this adds 1 << 30 to word target + 13, the top word
+				// of the target half.
+				i = target + KeyParams.Offset - 1;
+				resultWords[i] =
+					resultWords[i] + (unchecked((uint) (1 << ((int) (KeyParams.Mask)))));
+			}
+			
+			ResultWords = resultWords;
+			for (i = 0; i <= (rows - 1); i++)
+			{
+				for (j = 0; j <= (columns - 1); j++)
+				{
+					if (j > 0)
+					{
+						Sftp.EdwardsMath._lNd(ref composite,
+										current);
+						Sftp.EdwardsMath._Trd(
+										ref accumulator, composite);
+					}
+					else
+					{
+						Sftp.EdwardsMath._C6A(
+										ref accumulator, current);
+					}
+					// The very last position needs no further _9Id steps, so the loop stops here.
+					if (j == (columns - 1) && i == (rows - 1))
+					{
+						break;
+					}
+					Sftp.EdwardsMath._9Id(current);
+					if (j < (columns - 1))
+					{
+						Sftp.EdwardsMath._lNd(ref steps[j], current);
+					}
+					// Together with the call above, current goes through _9Id limit times for
+					// every column.
+					for (k = 0; k <= ((limit - 1) - 1); k++)
+					{
+						Sftp.EdwardsMath._9Id(current);
+					}
+				}
+				for (j = 0; j < (1 << (columns - 1)); j++)
+				{
+					// Gray-code order: consecutive j values differ in exactly one bit, so each
+					// step updates the accumulator with a single steps[k] entry.
+					index = j ^ (j >> 1);
+					// Maps index into row i's block of 2^(columns-1) slots, in reverse order: for
+					// i = 0 and index 0, l = 7.
+					l = ((((i + 1) << (columns - 1)) - 1) ^ index);
+					Sftp.EdwardsMath._lNd(ref composite, accumulator);
+					Sftp.EdwardsMath._lpC(
+									ref table[l], composite.Triple);
+					
+					Sftp.EdwardsMath._5YA(
+									ref denominators[l], composite.Single);
+					if (j < ((1 << (columns - 1)) - 1))
+					{
+						// To find the bit location of the number of loop
+						int changed =
+							((j + 1) ^ ((j + 1) >> 1) ^ index);
+						for (k = 0; changed > 1; k++)
+						{
+							changed = (int) (((uint) changed) >> 1);
+						}
+						// If the changed bit is set in the current code, the update uses _Trd;
+						// otherwise it uses _Yhc.
+						if ((index & (1 << k)) > 0)
+						{
+							Sftp.EdwardsMath._Trd(
+											ref accumulator, steps[k]);
+						}
+						else
+						{
+							Sftp.EdwardsMath._Yhc(
+											ref accumulator, steps[k]);
+						}
+					}
+				}
+			}
+			// Converts all denominators in a single batch call, then multiplies each coordinate by
+			// its entry's inverse.
+			Sftp.EdwardsMath._igc(
+							ref inverses, denominators, (rows << (columns - 1)));
+			for (i = 0; i <= (rows << (columns - 1)) - 1; i++)
+			{
+				Sftp.EdwardsMath._Zvc(ref normalized,
+								table[i].Vector0,
+								inverses[i]);
+				Sftp.EdwardsMath._lb(ref normalized);
+				Sftp.EdwardsMath._5YA(
+								ref table[i].Vector0, normalized);
+				
+				Sftp.EdwardsMath._Zvc(ref normalized,
+								table[i].Vector1,
+								inverses[i]);
+				Sftp.EdwardsMath._lb(ref normalized);
+				Sftp.EdwardsMath._5YA(
+								ref table[i].Vector1, normalized);
+				
+				Sftp.EdwardsMath._Zvc(ref normalized,
+								table[i].Vector2,
+								inverses[i]);
+				Sftp.EdwardsMath._lb(ref normalized);
+				Sftp.EdwardsMath._5YA(
+								ref table[i].Vector2, normalized);
+			}
+			// A nonzero result from _qyc on the first inverse aborts the build instead of
+			// returning a table.
+			if (Sftp.EdwardsMath._qyc(inverses[0]) != 0)
+			{
+				throw new System.Security.Cryptography.CryptographicException("Should not happen.");
+			}
+			return table;
+		}
+		
+		/// <summary>
+		/// Not locked; callers reach it from inside the table lock or at the start of a table
+		/// build.
+		/// </summary>
+		public static void EnsureKeyParams()
+		{
+			if (KeyParams == null)
+			{
+				int offset = 14;
+				uint mask = 30u;
+				int count =
+					parameterWords.Length;
+				KeyParams = new KeyParameters(offset, mask, count, parameterWords);
+			}
+		}
+	}
+}
