@@ -9,93 +9,93 @@ namespace Certificates
     /// </summary>
     internal class CipherNameTransform : SymmetricProviderBase
     {
-        public override void InitializeTransform( string algorithm, byte[] key, byte[] iv, 
+        public override void InitializeTransform( string algorithmName, byte[] key, byte[] iv, 
             bool decrypt, 
             CipherMode mode, PaddingMode padding, string options)
         {
             // Invariant culture keeps the lowering from depending on the user's locale.
-            string name = algorithm.ToLower(System.Globalization.CultureInfo.InvariantCulture);
+            string name = algorithmName.ToLower(System.Globalization.CultureInfo.InvariantCulture);
             
             if (name.Equals("aes"))
             {
-                _mnc = new AesCore();
+                algorithm = new AesCore();
             }
             else if (name.Equals("3des") || name.Equals("tripledes"))
             {
-                _mnc = new TripleDesCore();
+                algorithm = new TripleDesCore();
             }
             else if (name.Equals("des"))
             {
-                _mnc = new DesAlgorithm();
+                algorithm = new DesAlgorithm();
             }
             else if (name.Equals("rc2"))
             {
-                _mnc = new Rc2Engine();
+                algorithm = new Rc2Engine();
             }
             else if (name.Equals("cast5") || name.Equals("cast128"))
             {
-                _mnc = new Cast5Algorithm();
+                algorithm = new Cast5Algorithm();
             }
             else if (name.Equals("blowfish"))
             {
-                _mnc = new BlowfishAlgorithm();
+                algorithm = new BlowfishAlgorithm();
             }
             else if (name.Equals("twofish"))
             {
-                _mnc = new TwofishAlgorithm();
+                algorithm = new TwofishAlgorithm();
             }
             else if (name.Equals("idea"))
             {
-                _mnc = new IdeaAlgorithm();
+                algorithm = new IdeaAlgorithm();
             }
             else if (name.Equals("rc4") || name.Equals("arcfour"))
             {
-                _mnc = new KeystreamXor();
+                algorithm = new KeystreamXor();
             }
             else if (name.Equals("tea"))
             {
-                _mnc = new TeaCore();
+                algorithm = new TeaCore();
             }
             else if (name.Equals("xtea") || name.Equals("blocktea"))
             {
-                _mnc = new XteaAlgorithm();
+                algorithm = new XteaAlgorithm();
             }
             else if (name.Equals("xxtea") || name.Equals("correctedblocktea"))
             {
-                _mnc = new XxteaAlgorithm();
+                algorithm = new XxteaAlgorithm();
             }
             else if (name.Equals("rijndael"))
             {
-                _mnc = new RijndaelAlgorithm();
+                algorithm = new RijndaelAlgorithm();
             }
             else if (name.Equals("aes-gcm"))
             {
-                _mnc = new GcmMode();
+                algorithm = new GcmMode();
             }
             else if (name.Equals("aes-ccm"))
             {
-                _mnc = new CcmFormatter();
+                algorithm = new CcmFormatter();
             }
             else if (name.Equals("aes-ocb"))
             {
-                _mnc = new AesOcbAlgorithm();
+                algorithm = new AesOcbAlgorithm();
             }
             else if (name.Equals("chacha20"))
             {
-                _mnc = new Rijndael512Cipher();
+                algorithm = new Rijndael512Cipher();
             }
             else if (name.Equals("chacha20-poly1305"))
             {
-                _mnc = new AesGcmAlgorithm();
+                algorithm = new AesGcmAlgorithm();
             }
             else if (name.Equals("salsa20"))
             {
-                _mnc = new ChaCha20Algorithm();
+                algorithm = new ChaCha20Algorithm();
             }
             else
             {
                 // Unknown names throw before any option is parsed or key applied.
-                throw new CryptographicException("Could not create symmetric algorithm: \"" + algorithm + "\" not supported.");
+                throw new CryptographicException("Could not create symmetric algorithm: \"" + algorithmName + "\" not supported.");
             }
 
             int feedbackSize = 0;
@@ -127,52 +127,52 @@ namespace Certificates
                         }
                         else if (optionName._bPC( "ChaChaInitialCounter"))
                         {
-                            if (_mnc is Rijndael512Cipher)
+                            if (algorithm is Rijndael512Cipher)
                             {
-                                ((Rijndael512Cipher)_mnc).SetNonce( optionValue._avC());
+                                ((Rijndael512Cipher)algorithm).SetNonce( optionValue._avC());
                             }
-                            else if (_mnc is AesGcmAlgorithm)
+                            else if (algorithm is AesGcmAlgorithm)
                             {
-                                ((AesGcmAlgorithm)_mnc).SetTagLength( optionValue._avC());
+                                ((AesGcmAlgorithm)algorithm).SetTagLength( optionValue._avC());
                             }
                         }
                         else if (optionName._bPC( "Salsa20Algorithm"))
                         {
-                            if (_mnc is ChaCha20Algorithm)
+                            if (algorithm is ChaCha20Algorithm)
                             {
-                                ((ChaCha20Algorithm)_mnc).SetInitialCounter( optionValue._j3b());
+                                ((ChaCha20Algorithm)algorithm).SetInitialCounter( optionValue._j3b());
                             }
                         }
                         else if (optionName._bPC( "SalsaRounds"))
                         {
-                            if (_mnc is ChaCha20Algorithm)
+                            if (algorithm is ChaCha20Algorithm)
                             {
-                                ((ChaCha20Algorithm)_mnc).SetRounds( optionValue._j3b());
+                                ((ChaCha20Algorithm)algorithm).SetRounds( optionValue._j3b());
                             }
                         }
                         else if (optionName._bPC( "TeaRounds"))
                         {
-                            if (_mnc is TeaCore)
+                            if (algorithm is TeaCore)
                             {
-                                ((TeaCore)_mnc).SetRounds( optionValue._j3b());
+                                ((TeaCore)algorithm).SetRounds( optionValue._j3b());
                             }
-                            else if (_mnc is XteaAlgorithm)
+                            else if (algorithm is XteaAlgorithm)
                             {
-                                ((XteaAlgorithm)_mnc)._NIB( optionValue._j3b());
+                                ((XteaAlgorithm)algorithm)._NIB( optionValue._j3b());
                             }
                         }
                         else if (optionName._bPC( "XTEAAlgorithm"))
                         {
-                            if (_mnc is XteaAlgorithm)
+                            if (algorithm is XteaAlgorithm)
                             {
-                                ((XteaAlgorithm)_mnc)._YG( optionValue._j3b());
+                                ((XteaAlgorithm)algorithm)._YG( optionValue._j3b());
                             }
                         }
                         else if (optionName._bPC( "BlockSize"))
                         {
                             // BlockSize is set before the key and IV, so the IV is checked against
                             // the new block size.
-                            _mnc.BlockSize = optionValue._j3b();
+                            algorithm.BlockSize = optionValue._j3b();
                         }
                         else if (optionName._bPC( "FeedbackSize"))
                         {
@@ -182,48 +182,48 @@ namespace Certificates
                 }
             }
 
-            ((SymmetricAlgorithmBase)_mnc).SetKey( key);
+            ((SymmetricAlgorithmBase)algorithm).SetKey( key);
             // An empty IV leaves the algorithm's own IV unchanged.
             if (iv.Length != 0)
             {
-                ((SymmetricAlgorithmBase)_mnc).SetIV( iv);
+                ((SymmetricAlgorithmBase)algorithm).SetIV( iv);
             }
             if (feedbackSize > 0)
             {
-                _mnc.FeedbackSize = feedbackSize;
+                algorithm.FeedbackSize = feedbackSize;
             }
             // Zero or lower values for mode and padding keep the algorithm defaults.
             if (mode > 0)
             {
-                _mnc.Mode = mode;
+                algorithm.Mode = mode;
             }
             if (padding > 0)
             {
-                _mnc.Padding = padding;
+                algorithm.Padding = padding;
             }
 
             // The direction is stored so later processing knows whether the transform decrypts.
-            _o3 = decrypt;
-            if (_o3)
+            isDecryptor = decrypt;
+            if (isDecryptor)
             {
-                _K4b = _mnc.CreateDecryptor();
+                transform = algorithm.CreateDecryptor();
             }
             else
             {
-                _K4b = _mnc.CreateEncryptor();
+                transform = algorithm.CreateEncryptor();
             }
 
             // Tweak and data-unit length apply only when the created transform is an XtsTransform,
             // and only for positive values.
-            if (_K4b is XtsTransform)
+            if (transform is XtsTransform)
             {
                 if (initialTweak > 0)
                 {
-                    ((XtsTransform)_K4b).SetSectorNumber( initialTweak);
+                    ((XtsTransform)transform).SetSectorNumber( initialTweak);
                 }
                 if (dataUnitLength > 0)
                 {
-                    ((XtsTransform)_K4b).SetSectorSize( dataUnitLength);
+                    ((XtsTransform)transform).SetSectorSize( dataUnitLength);
                 }
             }
         }

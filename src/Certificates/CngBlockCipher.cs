@@ -81,7 +81,7 @@ abstract partial class CngBlockCipher : AeadAlgorithm {
 	/// A null argument keeps the value set earlier. The transform reads the IV, AAD and tag when it
 	/// is built, so set them before this call.
 	/// </summary>
-	public override IAeadTransform CreateEncryptorTransform(byte[] key, byte[] iv, byte[] authData) {
+	public override IAeadTransform CreateEncryptor(byte[] key, byte[] iv, byte[] authData) {
 		if( key != null) {
 			SetKey( key );
 		}
@@ -97,7 +97,7 @@ abstract partial class CngBlockCipher : AeadAlgorithm {
 		return new CngEncryptor( this);
 	}
 
-	public override IAeadTransform CreateDecryptorTransform(byte[] key, byte[] iv, byte[] authData, byte[] tag) {
+	public override IAeadTransform CreateDecryptor(byte[] key, byte[] iv, byte[] authData, byte[] tag) {
 		if( key != null) {
 			SetKey( key );
 		}

@@ -9,7 +9,7 @@ namespace Certificates;
 /// creating the transform. It throws on any platform other than Windows.
 /// </summary>
 class CngSymmetricProvider : SymmetricProviderBase {
-	public override void InitializeCipher(string algorithmName, byte[] key, byte[] iv, bool decrypt, CipherMode mode, PaddingMode padding, string options) {
+	public override void InitializeTransform(string algorithmName, byte[] key, byte[] iv, bool decrypt, CipherMode mode, PaddingMode padding, string options) {
 		if( !ConfigurableProvider.IsWindows() ) {
 			throw new CryptographicException( "FIPS compliant mode is only applicable on Windows." );
 		}

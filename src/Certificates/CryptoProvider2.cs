@@ -103,7 +103,7 @@ namespace Certificates
         private IRsaKeyHolder RsaImpl() { return (IRsaKeyHolder)impl; }
         private IDsaSigner DsaImpl() { return (IDsaSigner)impl; }
         private ICipherEngine EcImpl() { return (ICipherEngine)impl; }
-        private SymmetricEngine CipherImpl() { return (SymmetricEngine)impl; }
+        private SymmetricProviderBase CipherImpl() { return (SymmetricProviderBase)impl; }
         private ExtendableOutputEngine XofImpl() { return (ExtendableOutputEngine)impl; }
         private RandomNumberGenerator RandomImpl() { return (RandomNumberGenerator)impl; }
         public CryptoProvider2()
@@ -144,7 +144,7 @@ namespace Certificates
                     HashImpl().Flush();
                 }
                 else if ( algorithmId >= HmacSha1Id && algorithmId <= HmacRipemd160Id ) {
-                    MacImpl()._uIA();
+                    MacImpl().Reset();
                 }
             } catch (CryptographicException) {}
         }
@@ -317,7 +317,7 @@ namespace Certificates
         }
         public byte[] FinishKeyedHash()
         {
-            return MacImpl()._Ax();
+            return MacImpl().GetMac();
         }
         public void CreateKeyedHash(String algorithm, byte[] key)
         {
@@ -342,11 +342,11 @@ namespace Certificates
             else {
                 throw new CryptographicException("Unsupported provider.");
             }
-            MacImpl()._NGB(algorithm, key);
+            MacImpl().SetAlgorithm(algorithm, key);
         }
         public void KeyedHashBlock(byte[] data, bool isLast)
         {
-            MacImpl()._KLc(data, isLast);
+            MacImpl().MacBlock(data, isLast);
         }
         /// <summary>
         /// In FIPS mode, or with CSP, only HMAC-SHA1, HMAC-SHA256, HMAC-SHA384 and HMAC-SHA512
@@ -792,15 +792,15 @@ namespace Certificates
             else {
                 throw new CryptographicException("Unsupported provider.");
             }
-            CipherImpl()._cfB(lowered, key, iv, encrypt, mode, padding, options);
+            CipherImpl().InitializeTransform(lowered, key, iv, encrypt, mode, padding, options);
         }
         public byte[] SymmetricEncrypt(byte[] data, int offset, int count, bool isLast)
         {
-            return CipherImpl()._4Ib(data, offset, count, isLast);
+            return CipherImpl().Transform(data, offset, count, isLast);
         }
         public byte[] SymmetricDecrypt(byte[] data, int offset, int count, bool isLast)
         {
-            return CipherImpl()._3Eb(data, offset, count, isLast);
+            return CipherImpl().Transform(data, offset, count, isLast);
         }
         /// <summary>
         /// For AES-GCM on the FIPS back end, the IV must be exactly 12 bytes (the constant
@@ -811,15 +811,15 @@ namespace Certificates
             if ( CipherImpl() is SymmetricCipherFactory && algorithmId ==  AesGcmCipher && iv.Length != RijndaelCipher ) {
                 throw new CryptographicException("Invalid IV size: Windows CNG requires that the IV size for AES-GCM must be 96 bits.");
             }
-            CipherImpl()._goA(iv, count, additional);
+            CipherImpl().SetIv(iv, count, additional);
         }
         public byte[] SymmetricEncryptFinal(byte[] data, int offset, int count, bool isLast)
         {
-            return CipherImpl()._aG(data, offset, count, isLast);
+            return CipherImpl().Transform(data, offset, count, isLast);
         }
         public byte[] SymmetricDecryptFinal(byte[] data, int offset, int count, bool isLast)
         {
-            return CipherImpl()._bSA(data, offset, count, isLast);
+            return CipherImpl().Transform(data, offset, count, isLast);
         }
         /// <summary>
         /// FIPS mode allows only AES (including "aes-ccm" and "aes-ocb", which map to the same id),
@@ -990,7 +990,7 @@ namespace Certificates
         }
         public byte[] FinishExtendable()
         {
-            return XofImpl()._PEA();
+            return XofImpl().Finish();
         }
         /// <summary>
         /// Initializes with 128 as the bits argument.
@@ -1010,19 +1010,19 @@ namespace Certificates
                 impl = new ExtendableOutputEngine();
             }
             algorithmId = StreamingHashState;
-            XofImpl()._04c(data, bits);
+            XofImpl().Initialize(data, bits);
         }
         public void AbsorbData(byte[] data)
         {
-            XofImpl()._DTC(data);
+            XofImpl().Absorb(data);
         }
         public void AbsorbDataRange(byte[] data, int offset, int count)
         {
-            XofImpl()._IC(data, offset, count);
+            XofImpl().Absorb(data, offset, count);
         }
         public void AbsorbBuffer(byte[] data)
         {
-            XofImpl()._j8c(data);
+            XofImpl().Absorb(data);
         }
         /// <summary>
         /// Expects a name that is already lower-case; callers lower it first. Both the hyphenated

@@ -127,7 +127,7 @@ namespace Certificates
             /// Keys are equal only when p, q, g and y all match; differing parameters with the same
             /// y are unequal.
             /// </summary>
-            public override bool Equals8(object obj)
+            public override bool Equals(object obj)
             {
                 if (!(obj is global::DsaPublicKey))
                 {
@@ -202,7 +202,7 @@ namespace Certificates
             /// <summary>
             /// Equal only when p, q, g and the private value x all match.
             /// </summary>
-            public override bool Equals7(object obj)
+            public override bool Equals(object obj)
             {
                 if (!(obj is IStreamContext))
                 {

@@ -51,7 +51,7 @@ namespace Certificates {
         /// HMAC-SHA1 is always available. SHA-256, 384 and 512 are only created on Windows versions
         /// with major number above 5, excluding CE; elsewhere they throw.
         /// </summary>
-        public void Setup(string algorithm, byte[] key) {
+        public void SetAlgorithm(string algorithm, byte[] key) {
             hmac = null;
             string name = algorithm.ToLower();
             if (name.Equals("hmacsha1")) {
@@ -77,10 +77,10 @@ namespace Certificates {
             hmac.Initialize();
         }
 
-        public void ProcessBlock(byte[] data, bool final) {
+        public void MacBlock(byte[] data, bool final) {
             if (final) {
                 hmac.TransformFinalBlock(data, 0, data.Length);
-                // The digest is stored only on the final block; before that GetHash returns the
+                // The digest is stored only on the final block; before that GetMac returns the
                 // empty array or the previous result.
                 hash = hmac.Hash;
                 return;
@@ -92,7 +92,7 @@ namespace Certificates {
             hmac.Initialize();
         }
 
-        public byte[] GetHash() {
+        public byte[] GetMac() {
             return hash;
         }
     }

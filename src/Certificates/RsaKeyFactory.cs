@@ -118,7 +118,7 @@ namespace Certificates
             /// Equality is by modulus and public exponent, so keys built from different specs with
             /// the same numbers compare equal.
             /// </summary>
-            public override bool Equals6(object obj)
+            public override bool Equals(object obj)
             {
                 if (!(obj is global::RsaPublicKey))
                 {
@@ -172,7 +172,7 @@ namespace Certificates
             /// Equal to any ISessionContext with the same modulus and private exponent, including a
             /// CRT key.
             /// </summary>
-            public override bool Equals5(object obj)
+            public override bool Equals(object obj)
             {
                 if (!(obj is ISessionContext))
                 {
@@ -295,7 +295,7 @@ namespace Certificates
             /// All eight values must match; a key holding only the modulus and private exponent
             /// never equals a CRT key from this side.
             /// </summary>
-            public override bool Equals4(object obj)
+            public override bool Equals(object obj)
             {
                 if (!(obj is IExtendedContext))
                 {

@@ -14,11 +14,11 @@ namespace Certificates
         private static readonly Type rijndaelType = Type.GetType(
             "System.Security.Cryptography.RijndaelManaged, mscorlib, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
 
-        public override void InitializeTransform( string algorithm, byte[] key, byte[] iv, 
+        public override void InitializeTransform( string algorithmName, byte[] key, byte[] iv, 
             bool decrypt, 
             CipherMode mode, PaddingMode padding, string options)
         {
-            if (algorithm.ToLower().Equals("aes"))
+            if (algorithmName.ToLower().Equals("aes"))
             {
                 // The AES provider is tried first, then Rijndael; if both fail to resolve, an
                 // exception is thrown.
@@ -26,7 +26,7 @@ namespace Certificates
                 {
                     if (aesProviderType != null)
                     {
-                        _mnc = (SymmetricAlgorithm) Activator.CreateInstance(aesProviderType);
+                        algorithm = (SymmetricAlgorithm) Activator.CreateInstance(aesProviderType);
                     }
                     else if (rijndaelType != null)
                     {
@@ -35,17 +35,17 @@ namespace Certificates
                         // feedback is set to match.
                         rijndael.BlockSize = 128;
                         rijndael.FeedbackSize = 128;
-                        _mnc = rijndael;
+                        algorithm = rijndael;
                     }
                 }
                 else
                 {
-                    throw new CryptographicException("Could not create symmetric algorithm: \"" + algorithm + "\" not supported.");
+                    throw new CryptographicException("Could not create symmetric algorithm: \"" + algorithmName + "\" not supported.");
                 }
             }
             else
             {
-                throw new CryptographicException("Could not create symmetric algorithm: \"" + algorithm + "\" not supported.");
+                throw new CryptographicException("Could not create symmetric algorithm: \"" + algorithmName + "\" not supported.");
             }
 
             if (options.Length > 0)
@@ -62,39 +62,39 @@ namespace Certificates
 
                         if (optionName._bPC( "BlockSize"))
                         {
-                            _mnc.BlockSize = optionValue._j3b();
+                            algorithm.BlockSize = optionValue._j3b();
                         }
                         else if (optionName._bPC( "FeedbackSize"))
                         {
-                            _mnc.FeedbackSize = optionValue._j3b();
+                            algorithm.FeedbackSize = optionValue._j3b();
                         }
                     }
                 }
             }
 
             // Assigned directly, not cloned, unlike SymmetricAlgorithmBase.SetKey.
-            _mnc.Key = key;
+            algorithm.Key = key;
             if (iv.Length != 0)
             {
-                _mnc.IV = iv;
+                algorithm.IV = iv;
             }
             if (mode > 0)
             {
-                _mnc.Mode = mode;
+                algorithm.Mode = mode;
             }
             if (padding > 0)
             {
-                _mnc.Padding = padding;
+                algorithm.Padding = padding;
             }
 
-            _o3 = decrypt;
+            isDecryptor = decrypt;
             if (decrypt)
             {
-                _K4b = _mnc.CreateDecryptor();
+                transform = algorithm.CreateDecryptor();
             }
             else
             {
-                _K4b = _mnc.CreateEncryptor();
+                transform = algorithm.CreateEncryptor();
             }
         }
     }

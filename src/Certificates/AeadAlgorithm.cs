@@ -1,0 +1,92 @@
+using System.Security.Cryptography;
+
+namespace Certificates
+{
+    /// <summary>
+    /// A cipher transform that also authenticates: the encryptor yields its tag after the final
+    /// block; the decryptor is given the expected tag and checks it on the final block.
+    /// </summary>
+    internal interface IAeadTransform : ICryptoTransform
+    {
+        byte[] GetTag();
+
+        void SetTag(byte[] tag);
+    }
+
+    /// <summary>
+    /// Base of the authenticated ciphers. The IV is the nonce, whose length does not follow the block
+    /// size, so it is stored without the framework's length check. The plain CreateEncryptor and
+    /// CreateDecryptor give transforms without associated data; the decryptor's tag is set on the
+    /// transform.
+    /// </summary>
+    internal abstract class AeadAlgorithm : SymmetricAlgorithmBase
+    {
+        /// <summary>Legal tag sizes in bits.</summary>
+        protected KeySizes[] _0AB;
+
+        private int tagSize;
+
+        protected virtual bool IsValidTagSize(int size)
+        {
+            if (_0AB == null)
+            {
+                return false;
+            }
+            foreach (KeySizes sizes in _0AB)
+            {
+                if (size == sizes.MinSize || (size > sizes.MinSize && size <= sizes.MaxSize && sizes.SkipSize > 0 && (size - sizes.MinSize) % sizes.SkipSize == 0))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        /// <summary>Sets the tag size in bits.</summary>
+        public void _9eA(int bits)
+        {
+            tagSize = bits;
+        }
+
+        /// <summary>The tag size in bits.</summary>
+        public int _n4B()
+        {
+            return tagSize;
+        }
+
+        public override void SetIV(byte[] value)
+        {
+            IVValue = (byte[])value.Clone();
+        }
+
+        public override byte[] IV
+        {
+            get
+            {
+                if (IVValue == null)
+                {
+                    GenerateIV();
+                }
+                return (byte[])IVValue.Clone();
+            }
+            set
+            {
+                SetIV(value);
+            }
+        }
+
+        public abstract IAeadTransform CreateEncryptor(byte[] key, byte[] nonce, byte[] associatedData);
+
+        public abstract IAeadTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag);
+
+        public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV)
+        {
+            return CreateEncryptor(rgbKey, rgbIV, new byte[0]);
+        }
+
+        public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV)
+        {
+            return CreateDecryptor(rgbKey, rgbIV, new byte[0], null);
+        }
+    }
+}
