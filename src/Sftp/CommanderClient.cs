@@ -11,7 +11,7 @@ namespace Sftp
   /// <summary>
   /// SFTP Drive Commander class -- operates the SFTP Drive commander connection and its log
   /// </summary>
-  public class CommanderClient : CommanderBase, IDisposable
+  public partial class CommanderClient : CommanderBase, IDisposable
   {
     #region Class Implementation
 
@@ -25,12 +25,12 @@ namespace Sftp
     /// <summary>
     /// Raised when a message is logged
     /// </summary>
-    public event LogMessageHandler LogMessage;
+    public event StatusUpdateHandler LogMessage;
 
     /// <summary>
     /// Raised when data is received from the commander
     /// </summary>
-    public event DataReceivedHandler DataReceived;
+    public event Certificates.CommandReceivedHandler DataReceived;
 
     public int SessionId;
 
