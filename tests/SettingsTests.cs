@@ -1,0 +1,85 @@
+using System;
+using Microsoft.Win32;
+using Sftp;
+using Xunit;
+
+namespace Security.Tests
+{
+    // Settings kept in the registry through RegistryHelper, and the licence checks in front of the
+    // licensed features.
+    public class SettingsTests
+    {
+        [Fact]
+        public void SettingsSaveAndLoadDrivesTunnelsAndHostKeys()
+        {
+            string oldBase = RegistryHelper.GetBaseKey();
+            RegistryHelper.RootKey = Registry.CurrentUser;
+            RegistryHelper.SetBaseKey(@"SOFTWARE\SecurityTests\" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                AppSettings settings = new AppSettings();
+                ConnectionProfile drive = new ConnectionProfile(ProtocolType.SFTP);
+                drive.Name = "work";
+                drive.Host = "127.0.0.1";
+                drive.Port = 2222;
+                drive.Username = "tester";
+                drive.MountPoint = "/mnt/work";
+                drive.KeyRenegotiationThreshold = 5000000000L;
+                // DecryptValue protects (AppSettings names the pair the other way round)
+                drive.Password = settings.DecryptValue("Password", "s3cret pass");
+                settings.Drives.Add(drive);
+                TunnelProfile tunnel = new TunnelProfile();
+                tunnel.Name = "jump";
+                tunnel.SshHost = "127.0.0.1";
+                tunnel.SshPort = 22;
+                tunnel.ListenPort = 8022;
+                tunnel.ForwardHost = "intranet";
+                tunnel.ForwardPort = 22;
+                settings.Tunnels.Add(tunnel);
+                settings.SetTrustedSshHostKey("127.0.0.1:2222", "SHA256:abcdef");
+                settings.WriteSettings(true);
+
+                AppSettings loaded = new AppSettings();
+                loaded.LoadSettings();
+                Assert.Single(loaded.Drives);
+                ConnectionProfile back = loaded.Drives[0];
+                Assert.Equal("work", back.Name);
+                Assert.Equal("127.0.0.1", back.Host);
+                Assert.Equal(2222, back.Port);
+                Assert.Equal("/mnt/work", back.MountPoint);
+                Assert.Equal(5000000000L, back.KeyRenegotiationThreshold);
+                Assert.NotEqual("s3cret pass", back.Password);
+                Assert.Equal("s3cret pass", loaded.EncryptValue("Password", back.Password));
+                Assert.Single(loaded.Tunnels);
+                Assert.Equal("intranet", loaded.Tunnels[0].ForwardHost);
+                Assert.Equal(8022, loaded.Tunnels[0].ListenPort);
+                Assert.Equal("SHA256:abcdef", loaded.GetTrustedSshHostKey("127.0.0.1:2222"));
+
+                // a drive no longer in the settings is removed from the registry on save
+                loaded.Drives.Clear();
+                loaded.SaveSettings();
+                AppSettings empty = new AppSettings();
+                empty.LoadSettings();
+                Assert.Empty(empty.Drives);
+            }
+            finally
+            {
+                RegistryHelper.DeleteKey(RegistryHelper.GetBaseKey());
+                RegistryHelper.SetBaseKey(oldBase);
+                RegistryHelper.RootKey = Registry.LocalMachine;
+            }
+        }
+
+        [Fact]
+        public void UnlicensedFeaturesAreBlocked()
+        {
+            SystemUtilities.BaseLicenseState = -1;
+            SystemUtilities.MidLicenseState = -1;
+            SystemUtilities.TopLicenseState = -1;
+            foreach (string feature in SystemUtilities.AllFeatureNames)
+                Assert.True(SystemUtilities.CheckFeatureLicense(feature, false), feature);
+            Assert.False(SystemUtilities.CheckFeatureLicense("Mapping a drive", false));
+            Assert.False(RegistryHelper.HasLicense(false));
+        }
+    }
+}
