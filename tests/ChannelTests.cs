@@ -7,6 +7,7 @@ namespace Security.Tests
 {
     // The log and command channel between the service and the UI (LoggerHost.ControlClient), and
     // the window-message ids the program registers at start through the Windows-API stand-in.
+    [Collection("process-wide program state")]
     public class ChannelTests
     {
         [Fact]

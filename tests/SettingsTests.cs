@@ -7,6 +7,7 @@ namespace Security.Tests
 {
     // Settings kept in the registry through RegistryHelper, and the licence checks in front of the
     // licensed features.
+    [Collection("process-wide program state")]
     public class SettingsTests
     {
         [Fact]
@@ -18,7 +19,7 @@ namespace Security.Tests
             try
             {
                 AppSettings settings = new AppSettings();
-                ConnectionProfile drive = new ConnectionProfile(ProtocolType.SFTP);
+                ConnectionProfile drive = new ConnectionProfile(Certificates.ProtocolType2.SFTP);
                 drive.Name = "work";
                 drive.Host = "127.0.0.1";
                 drive.Port = 2222;

@@ -1,34 +1,19 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Security.Principal;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace Sftp
 {
     /// <summary>
-    /// The members of RegistryHelper that work on the settings, the drive profiles and sessions,
-    /// and the virtual-drive driver.
+    /// The members of RegistryHelper that work on the drive sessions and the virtual-drive driver,
+    /// and the registry-permission dialog.
     /// </summary>
     internal static partial class RegistryHelper
     {
-        private static AppSettings currentSettings;
-
-        /// <summary>
-        /// The settings whose values are written next; CanWriteRegistry offers to fix the registry
-        /// permissions for them.
-        /// </summary>
-        public static void SetSettings(AppSettings settings)
+        static partial void OfferRegistryAccess(AppSettings settings)
         {
-            currentSettings = settings;
-        }
-
-        public static bool CanWriteRegistry()
-        {
-            if (!RegistryWritable() && currentSettings != null)
-                EnsureWritable(currentSettings);
-            return RegistryWritable();
+            EnsureWritable(settings);
         }
 
         /// <summary>
@@ -46,56 +31,6 @@ namespace Sftp
                     RunElevated("/ModifyRegElevated", user);
                 if (!dialog.AllowModify)
                     settings.PromptForRegPermissions = false;
-            }
-        }
-
-        /// <summary>
-        /// (Re)installs the trace listener that writes the log file.
-        /// </summary>
-        public static void ApplyLogSettings(AppSettings settings)
-        {
-            RollingFileTraceListener old = traceListener;
-            traceListener = null;
-            if (old != null)
-            {
-                Trace.Listeners.Remove(old);
-                old.Close();
-            }
-            if (!settings.LogToFile || settings.LogFile.Length == 0)
-                return;
-            try
-            {
-                RollingFileTraceListener listener = new RollingFileTraceListener(settings.LogFile, settings.RotateLogDays, settings.DeleteLogDays);
-                if (settings.RotateLogSize > 0)
-                    listener.MaxSize = settings.RotateLogSize * 1024 * 1024;
-                Trace.Listeners.Add(listener);
-                traceListener = listener;
-            }
-            catch (Exception e)
-            {
-                Log(1, "Cannot write the log file " + settings.LogFile + ": " + e.Message);
-            }
-        }
-
-        /// <summary>
-        /// After the UI closed: the service's messages go to the settings' log port again.
-        /// </summary>
-        public static void ReleaseChannel(AppSettings settings)
-        {
-            CloseChannel();
-            LoggerHost.ControlClient.RemotePort = settings.LogPort;
-        }
-
-        /// <summary>
-        /// Waits, keeping the window responsive, until the drive is running or the seconds pass.
-        /// </summary>
-        public static void WaitForDrive(ConnectionProfile drive, int seconds)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (drive.Status != 1 && DateTime.Now < end)
-            {
-                Application.DoEvents();
-                Thread.Sleep(100);
             }
         }
 
