@@ -220,7 +220,7 @@ namespace Certificates
             }
             else if (algorithm is DsaAlgorithm)
             {
-                ((DsaAlgorithm)algorithm)._ixC((DSAParameters)parameters);
+                ((DsaAlgorithm)algorithm).ImportParameters((DSAParameters)parameters);
             }
             else if (algorithm is ElGamalAlgorithm)
             {
@@ -261,7 +261,7 @@ namespace Certificates
             }
             else if (algorithm is DsaAlgorithm)
             {
-                return ((DsaAlgorithm)algorithm)._1Yc(includePrivate);
+                return ((DsaAlgorithm)algorithm).ExportParameters(includePrivate);
 
             }
             else if (algorithm is ElGamalAlgorithm)
@@ -746,14 +746,14 @@ namespace Certificates
                 else
                 {
                     DsaAlgorithm managedDsa = (DsaAlgorithm)dsaAlgorithm;
-                    managedDsa._ixC((DSAParameters)key);
+                    managedDsa.ImportParameters((DSAParameters)key);
 
                     if (deterministic)
                     {
-                        managedDsa._nqc(1);
+                        managedDsa.SetSignatureFormat(1);
                     }
 
-                    return managedDsa._PBC(hash, hashName);
+                    return managedDsa.CreateSignatureWithHashName(hash, hashName);
                 }
             }
             else if (key is EcPointUtil)
@@ -905,8 +905,8 @@ namespace Certificates
                     else
                     {
                         DsaAlgorithm managedDsa = (DsaAlgorithm)dsaAlgorithm;
-                        managedDsa._ixC((DSAParameters)key);
-                        return managedDsa._EzB(hash, hashName, signature);
+                        managedDsa.ImportParameters((DSAParameters)key);
+                        return managedDsa.VerifySignatureWithHashName(hash, hashName, signature);
                     }
                 }
             }

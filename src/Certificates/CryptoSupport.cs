@@ -93,3 +93,49 @@ namespace Certificates
         }
     }
 }
+
+namespace Certificates
+{
+    /// <summary>
+    /// The two integers r (_GLB) and s (_hg) of a DSA or ECDSA signature, as big-endian bytes.
+    /// </summary>
+    internal class _8UA
+    {
+        public byte[] _GLB;
+        public byte[] _hg;
+    }
+
+    /// <summary>
+    /// The managed DSA of the provider's default set.
+    /// </summary>
+    internal class DsaAlgorithm : Sftp.ManagedDsa
+    {
+    }
+}
+
+namespace Certificates
+{
+    /// <summary>
+    /// The managed ECDSA, ECDH and EdDSA of the provider's default set, under the member names this
+    /// folder's files call it by.
+    /// </summary>
+    internal class CipherCore : Sftp.EccAlgorithm
+    {
+        public static byte[] _Jvc(byte[] privateKey, EcPointUtil peerKey, bool useCofactor) { return ComputeSharedSecret(privateKey, peerKey, useCofactor); }
+        public void _Cvb(EcPointUtil parameters) { ImportParameters(parameters); }
+        public object _XfC(bool includePrivate) { return ExportParameters(includePrivate); }
+        public void _Fc(int curveSize) { SetCurveSize(curveSize); }
+        public void SetKeySize(int curveSize) { SetCurveSize(curveSize); }
+        public void _GqA(int format) { SetSignatureFormat(format); }
+        public void SetMode(int format) { SetSignatureFormat(format); }
+        public byte[] _LmA(byte[] hash) { return SignHash(hash); }
+        public byte[] Encrypt(byte[] hash) { return SignHash(hash); }
+        public bool _jqc(byte[] hash, byte[] signature) { return VerifyHash(hash, signature); }
+        public byte[] _wUB(byte[] data) { return SignDataDefault(data); }
+        public bool _3yc(byte[] data, byte[] signature) { return VerifyData(data, signature); }
+        public byte[] Decrypt(byte[] data, bool preHashed, byte[] context) { return SignEddsa(data, preHashed, context); }
+        public bool VerifySignature(byte[] data, byte[] signature, bool preHashed, byte[] context) { return VerifyEddsa(data, signature, preHashed, context); }
+        public byte[] DeriveKey(EcPointUtil peerKey, int kdf, byte[] label, byte[] seed, byte[] extra) { return DeriveTlsKey(peerKey, kdf, label, seed, extra); }
+        public byte[] WrapKey(EcPointUtil peerKey, string hashName, byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo) { return DeriveConcatKey(peerKey, hashName, algorithmId, partyUInfo, partyVInfo, suppPubInfo, suppPrivInfo); }
+    }
+}

@@ -15,7 +15,7 @@ namespace Certificates
             // A fresh algorithm object is created on every import, so earlier ClearKey or KeySize
             // changes do not carry over.
             this.CSP = new DsaAlgorithm();
-            this.CSP.ImportKeyParameters(p);
+            this.CSP.ImportParameters(p);
             this.key = p;
         }
 
@@ -32,23 +32,23 @@ namespace Certificates
         {
             this.CSP.KeySize = bits;
 
-            return CSP.ExportParametersOrGenerate(true, false);
+            return CSP.ExportParametersWithGeneration(true, false);
         }
 
         public void ClearKey()
         {
-            CSP.ClearKeys();
+            CSP.Reset();
         }
 
         public byte[] SignData(byte[] data, string algorithm, int format)
         {
             CSP.SetSignatureFormat(format);
-            return CSP.SignByName(data, algorithm);
+            return CSP.CreateSignatureWithHashName(data, algorithm);
         }
 
         public bool VerifyData(byte[] data, byte[] signature, string algorithm)
         {
-            return CSP.VerifyByName(signature, algorithm, data);
+            return CSP.VerifySignatureWithHashName(signature, algorithm, data);
         }
 
         DsaAlgorithm CSP = new DsaAlgorithm();

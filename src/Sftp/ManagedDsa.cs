@@ -7,7 +7,7 @@ namespace Sftp
     /// <summary>
     /// Provides a managed implementation of the Digital Signature Algorithm (DSA).
     /// </summary>
-    internal class ManagedDsa : DsaBase
+    internal class ManagedDsa : DSA
     {
         /// <summary>
         /// Represents the XML signature standard format.

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Security;
 using System.Security.Cryptography;
+using Certificates;
 
 namespace App.Crypto.Support
 {
@@ -35,7 +36,7 @@ namespace App.Crypto.Support
         /// Group 1 captures the base cipher name, which is the only group CreateSymmetricAlgorithm
         /// passes on; size and mode suffixes are matched but not used there.
         /// </summary>
-        private static AlgorithmNameParser SymmetricNamePattern = new AlgorithmNameParser(@"((?:3|triple)?des|aes-gcm$|aes-ccm$|aes-ocb$|aes|rijndael|rc2|cast5|cast128|(?:blow|two)fish|rc4|chacha20-poly1305|chacha20|idea|salsa20|arcfour|(?:xx|x)?tea)((?<=aes)128|192|256)?((?<=arcfour)[128|256])?(?:(?<=(?:3|triple)des)-ede)?(?:-(cbc|ecb))?"
+        private static RegexPattern SymmetricNamePattern = new RegexPattern(@"((?:3|triple)?des|aes-gcm$|aes-ccm$|aes-ocb$|aes|rijndael|rc2|cast5|cast128|(?:blow|two)fish|rc4|chacha20-poly1305|chacha20|idea|salsa20|arcfour|(?:xx|x)?tea)((?<=aes)128|192|256)?((?<=arcfour)[128|256])?(?:(?<=(?:3|triple)des)-ede)?(?:-(cbc|ecb))?"
             , 4);
 
         /// <summary>
@@ -78,9 +79,9 @@ namespace App.Crypto.Support
         /// </summary>
         public static void SetSymmetricIv(SymmetricAlgorithm algorithm, byte[] iv)
         {
-            if (algorithm is ExtendedSymmetricAlgorithm)
+            if (algorithm is SymmetricAlgorithmBase)
             {
-                ((ExtendedSymmetricAlgorithm)algorithm)._6rA(iv);
+                ((SymmetricAlgorithmBase)algorithm).SetIV(iv);
             }
             else
             {
@@ -95,9 +96,9 @@ namespace App.Crypto.Support
 
         public static void SetSymmetricKey(SymmetricAlgorithm algorithm, byte[] key)
         {
-            if (algorithm is ExtendedSymmetricAlgorithm)
+            if (algorithm is SymmetricAlgorithmBase)
             {
-                ((ExtendedSymmetricAlgorithm)algorithm)._Y9b(key);
+                ((SymmetricAlgorithmBase)algorithm).SetKey(key);
             }
             else
             {
@@ -165,25 +166,25 @@ namespace App.Crypto.Support
             {
                 ((DSACryptoServiceProvider)algorithm).ImportParameters((DSAParameters)parameters);
             }
-            else if (algorithm is CngEcdsaAlgorithm)
+            else if (algorithm is CngECDsa)
             {
-                ((CngEcdsaAlgorithm)algorithm)._xiC((AsnKeyBuilder)parameters);
+                ((CngECDsa)algorithm).ImportKeyParameters((AsnKeyBuilder)parameters);
             }
-            else if (algorithm is ExtendedRsaAlgorithm)
+            else if (algorithm is RsaManaged)
             {
-                ((ExtendedRsaAlgorithm)algorithm).ImportParameters((RSAParameters)parameters);
+                ((RsaManaged)algorithm).ImportParameters((RSAParameters)parameters);
             }
-            else if (algorithm is ExtendedDsaAlgorithm)
+            else if (algorithm is DsaAlgorithm)
             {
-                ((ExtendedDsaAlgorithm)algorithm)._Y4C((DSAParameters)parameters);
+                ((DsaAlgorithm)algorithm).ImportParameters((DSAParameters)parameters);
             }
-            else if (algorithm is ExtendedEcdhAlgorithm)
+            else if (algorithm is ElGamalAlgorithm)
             {
-                ((ExtendedEcdhAlgorithm)algorithm)._fqb((EcPointParameters)parameters);
+                ((ElGamalAlgorithm)algorithm).ImportParameters((ElGamalParameters)parameters);
             }
-            else if(algorithm is ExtendedEcAlgorithm)
+            else if(algorithm is CipherCore)
             {
-                ((ExtendedEcAlgorithm)algorithm)._lmC((AsnKeyBuilder)parameters);
+                ((CipherCore)algorithm)._Cvb((AsnKeyBuilder)parameters);
             }
             else
             {
@@ -201,25 +202,25 @@ namespace App.Crypto.Support
             {
                 return ((DSACryptoServiceProvider)algorithm).ExportParameters(includePrivate);
             }
-            else if (algorithm is CngEcdsaAlgorithm)
+            else if (algorithm is CngECDsa)
             {
-                return ((CngEcdsaAlgorithm)algorithm)._SWb(includePrivate);
+                return ((CngECDsa)algorithm).CreateKeyCopy(includePrivate);
             }
-            else if (algorithm is ExtendedRsaAlgorithm)
+            else if (algorithm is RsaManaged)
             {
-                return ((ExtendedRsaAlgorithm)algorithm).ExportParameters(includePrivate);
+                return ((RsaManaged)algorithm).ExportParameters(includePrivate);
             }
-            else if (algorithm is ExtendedDsaAlgorithm)
+            else if (algorithm is DsaAlgorithm)
             {
-                return ((ExtendedDsaAlgorithm)algorithm)._ftc(includePrivate);
+                return ((DsaAlgorithm)algorithm).ExportParameters(includePrivate);
             }
-            else if (algorithm is ExtendedEcdhAlgorithm)
+            else if (algorithm is ElGamalAlgorithm)
             {
-                return ((ExtendedEcdhAlgorithm)algorithm)._Llb(includePrivate);
+                return ((ElGamalAlgorithm)algorithm).ExportParameters(includePrivate);
             }
-            else if (algorithm is ExtendedEcAlgorithm)
+            else if (algorithm is CipherCore)
             {
-                return ((ExtendedEcAlgorithm)algorithm)._Zjb(includePrivate);
+                return ((CipherCore)algorithm)._XfC(includePrivate);
             }
             else
             {
@@ -354,13 +355,13 @@ namespace App.Crypto.Support
 
         public static void SetAsymmetricKeySizeForProvider(AsymmetricAlgorithm algorithm, int keySize)
         {
-            if (CryptoProviderFactory._feB())
+            if (CryptoProvider.IsFipsCompliant())
             {
-                ((CngEcdsaAlgorithm)algorithm)._EfA(keySize);
+                ((CngECDsa)algorithm).SetCurve(keySize);
             }
             else
             {
-                ((ExtendedEcAlgorithm)algorithm)._hBb(keySize);
+                ((CipherCore)algorithm)._Fc(keySize);
             }
         }
 
@@ -376,10 +377,10 @@ namespace App.Crypto.Support
 
         public static SymmetricAlgorithm CreateSymmetricAlgorithm(string name)
         {
-            AlgorithmSpec spec = SymmetricNamePattern._iTb(name);
-            if (spec._kId())
+            MatchCursor spec = SymmetricNamePattern.Match(name);
+            if (spec.IsMatched())
             {
-                return CryptoProviderFactory._U4B()._Phb(spec._i7(1));
+                return CryptoProvider.GetDefaultProvider().CreateSymmetricAlgorithm(spec.GetGroupValue(1));
             }
             else
             {
@@ -389,10 +390,10 @@ namespace App.Crypto.Support
 
         public static SymmetricAlgorithm CreateSymmetricAlgorithmWithSize(string name, int providerMode)
         {
-            AlgorithmSpec spec = SymmetricNamePattern._iTb(name);
-            if (spec._kId())
+            MatchCursor spec = SymmetricNamePattern.Match(name);
+            if (spec.IsMatched())
             {
-                return CryptoProviderFactory._3n(providerMode)._Phb(spec._i7(1));
+                return CryptoProvider.CreateProvider(providerMode).CreateSymmetricAlgorithm(spec.GetGroupValue(1));
             }
             else
             {
@@ -428,7 +429,7 @@ namespace App.Crypto.Support
 
         public static RandomNumberGenerator CreateRandomGenerator()
         {
-            return CryptoProviderFactory._U4B()._dFc(CryptoConstants._fdB == 2 ? "hash_drbg" : "RNG");
+            return CryptoProvider.GetDefaultProvider().CreateRandomNumberGenerator(ConfigurableProvider.RngAlgorithm == 2 ? "hash_drbg" : "RNG");
         }
 
         /// <summary>
@@ -447,24 +448,24 @@ namespace App.Crypto.Support
             return generator;
         }
 
-        public static FallbackProvider CreateFallbackProvider(string name)
+        public static RandomSource CreateRandomSource(string name)
         {
-            return new FallbackProvider();
+            return new RandomSource();
         }
 
         public static HashAlgorithm CreateHashAlgorithm(string name)
         {
-            return CryptoProviderFactory._U4B()._ykb(name);
+            return CryptoProvider.GetDefaultProvider().CreateHashAlgorithm(name);
         }
 
         public static HashAlgorithm CreateHashAlgorithmWithSize(string name, int providerMode)
         {
-            return CryptoProviderFactory._3n(providerMode)._ykb(name);
+            return CryptoProvider.CreateProvider(providerMode).CreateHashAlgorithm(name);
         }
 
         public static HashAlgorithm CreateFipsHashAlgorithm(string name)
         {
-            return CryptoProviderFactory._U4B()._aOB(name);
+            return CryptoProvider.GetDefaultProvider().CreateTlsHashAlgorithm(name);
         }
 
         public static byte[] ComputeHashRange(string name, byte[] data, int offset, int count)
@@ -479,12 +480,12 @@ namespace App.Crypto.Support
 
         public static KeyedHashAlgorithm CreateKeyedHashAlgorithm(string name)
         {
-            return CryptoProviderFactory._U4B()._aFB(name);
+            return CryptoProvider.GetDefaultProvider().CreateKeyedHashAlgorithm(name);
         }
 
         public static KeyedHashAlgorithm CreateKeyedHashAlgorithmForMode(string name, bool strictMode)
         {
-            return CryptoProviderFactory._3n(strictMode ? 2 : 1)._aFB(name);
+            return CryptoProvider.CreateProvider(strictMode ? 2 : 1).CreateKeyedHashAlgorithm(name);
         }
 
         public static byte[] ComputeKeyedHash(string name, byte[] key, byte[] data)
@@ -501,12 +502,12 @@ namespace App.Crypto.Support
 
         public static AsymmetricAlgorithm CreateAsymmetricAlgorithm(string name)
         {
-            return CryptoProviderFactory._U4B()._3yB(name);
+            return CryptoProvider.GetDefaultProvider().CreateAsymmetricAlgorithm(name);
         }
 
         public static AsymmetricAlgorithm CreateAsymmetricAlgorithmWithSize(string name, int providerMode)
         {
-            return CryptoProviderFactory._3n(providerMode)._3yB(name);
+            return CryptoProvider.CreateProvider(providerMode).CreateAsymmetricAlgorithm(name);
         }
 
         public static byte[] GenerateRandomBytes(int count)
@@ -570,15 +571,15 @@ namespace App.Crypto.Support
                 if (ecKey._ph() && TextUtilities._HVA(hashName))
                 {
                     AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("EdDSA");
-                    if (algorithm is CngEcdsaAlgorithm)
+                    if (algorithm is CngECDsa)
                     {
                         throw new KeyFormatException("EdDSA is not available in CNG.");
                     }
                     else
                     {
-                        ExtendedEcAlgorithm ec = (ExtendedEcAlgorithm)algorithm;
-                        ec._lmC(ecKey);
-                        return ec._OtC(data);
+                        CipherCore ec = (CipherCore)algorithm;
+                        ec._Cvb(ecKey);
+                        return ec._wUB(data);
                     }
                 }
             }
@@ -618,7 +619,7 @@ namespace App.Crypto.Support
                 {
                     // In FIPS mode an RSA modulus under 2048 bits is refused for signing. Example:
                     // a 128-byte modulus is 1024 bits and throws.
-                    if (CryptoProviderFactory._feB() && ((RSAParameters)key).Modulus.Length * 8 < 2048)
+                    if (CryptoProvider.IsFipsCompliant() && ((RSAParameters)key).Modulus.Length * 8 < 2048)
                     {
                         throw new CryptographicException("Could not generate signature: FIPS mode requires that the RSA modulus size for signature generation must be 2048 bits or more, but the size is only " + (((RSAParameters)key).Modulus.Length * 8) + " bits.");
                     }
@@ -632,15 +633,15 @@ namespace App.Crypto.Support
                 }
                 else
                 {
-                    ExtendedRsaAlgorithm rsa = (ExtendedRsaAlgorithm)algorithm;
+                    RsaManaged rsa = (RsaManaged)algorithm;
                     rsa.ImportParameters((RSAParameters)key);
                     if (includeHashName)
                     {
-                        return rsa._HYB(digest, hashName, usePss, mgfHashName, saltLength);
+                        return rsa.SignByNameWithPadding(digest, hashName, usePss, mgfHashName, saltLength);
                     }
                     else
                     {
-                        return rsa._Hm(digest, usePss, mgfHashName, saltLength);
+                        return rsa.SignRawHash(digest, usePss, mgfHashName, saltLength);
                     }
                 }
             }
@@ -657,13 +658,13 @@ namespace App.Crypto.Support
                 }
                 else
                 {
-                    ExtendedDsaAlgorithm dsa = (ExtendedDsaAlgorithm)algorithm;
-                    dsa._Y4C((DSAParameters)key);
+                    DsaAlgorithm dsa = (DsaAlgorithm)algorithm;
+                    dsa.ImportParameters((DSAParameters)key);
                     if (deterministicNonce)
                     {
-                        dsa._VFb(1);
+                        dsa.SetSignatureFormat(1);
                     }
-                    return dsa._2lB(digest, hashName);
+                    return dsa.CreateSignatureWithHashName(digest, hashName);
                 }
             }
             if (key is AsnKeyBuilder)
@@ -678,25 +679,25 @@ namespace App.Crypto.Support
                 {
                     algorithm = CreateAsymmetricAlgorithm("ECDSA");
                 }
-                if (algorithm is CngEcdsaAlgorithm)
+                if (algorithm is CngECDsa)
                 {
-                    CngEcdsaAlgorithm cng = (CngEcdsaAlgorithm)algorithm;
-                    cng._xiC(ecKey);
+                    CngECDsa cng = (CngECDsa)algorithm;
+                    cng.ImportKeyParameters(ecKey);
                     if (deterministicNonce)
                     {
-                        cng._MoA(1);
+                        cng.SetMode(1);
                     }
-                    return cng._Lcd(digest);
+                    return cng.SignHashCore(digest);
                 }
                 else
                 {
-                    ExtendedEcAlgorithm ec = (ExtendedEcAlgorithm)algorithm;
-                    ec._lmC(ecKey);
+                    CipherCore ec = (CipherCore)algorithm;
+                    ec._Cvb(ecKey);
                     if (deterministicNonce)
                     {
-                        ec._QTA(1);
+                        ec._GqA(1);
                     }
-                    return ec._cnC(digest);
+                    return ec._LmA(digest);
                 }
             }
             // A null key reaches this line and throws NullReferenceException from ToString.
@@ -724,13 +725,13 @@ namespace App.Crypto.Support
                     if (ecKey._ph() && TextUtilities._HVA(hashName))
                     {
                         AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("EdDSA");
-                        if (algorithm is CngEcdsaAlgorithm)
+                        if (algorithm is CngECDsa)
                         {
                             throw new KeyFormatException("EdDSA is not available in CNG.");
                         }
-                        ExtendedEcAlgorithm ec = (ExtendedEcAlgorithm)algorithm;
-                        ec._lmC(ecKey);
-                        return ec._BcB(data, signature);
+                        CipherCore ec = (CipherCore)algorithm;
+                        ec._Cvb(ecKey);
+                        return ec._3yc(data, signature);
                     }
                 }
 
@@ -781,25 +782,25 @@ namespace App.Crypto.Support
                     }
                     else
                     {
-                        ExtendedRsaAlgorithm rsa = (ExtendedRsaAlgorithm)algorithm;
+                        RsaManaged rsa = (RsaManaged)algorithm;
                         rsa.ImportParameters((RSAParameters)key);
-                        return rsa._0FC(digest, hashName, signature, usePss, mgfHashName, saltLength, includeHashName);
+                        return rsa.VerifyByNameCore(digest, hashName, signature, usePss, mgfHashName, saltLength, includeHashName);
                     }
                 }
                 if (key is AsnKeyBuilder)
                 {
                     AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("ECDSA");
-                    if (algorithm is CngEcdsaAlgorithm)
+                    if (algorithm is CngECDsa)
                     {
-                        CngEcdsaAlgorithm cng = (CngEcdsaAlgorithm)algorithm;
-                        cng._xiC((AsnKeyBuilder)key);
-                        return cng._9pC(digest, signature);
+                        CngECDsa cng = (CngECDsa)algorithm;
+                        cng.ImportKeyParameters((AsnKeyBuilder)key);
+                        return cng.VerifyHashCore(digest, signature);
                     }
                     else
                     {
-                        ExtendedEcAlgorithm ec = (ExtendedEcAlgorithm)algorithm;
-                        ec._lmC((AsnKeyBuilder)key);
-                        return ec._Cdd(digest, signature);
+                        CipherCore ec = (CipherCore)algorithm;
+                        ec._Cvb((AsnKeyBuilder)key);
+                        return ec._jqc(digest, signature);
                     }
                 }
                 AsymmetricAlgorithm dsaAlgorithm = CreateAsymmetricAlgorithm("DSA");
@@ -816,9 +817,9 @@ namespace App.Crypto.Support
                 }
                 else
                 {
-                    ExtendedDsaAlgorithm dsa = (ExtendedDsaAlgorithm)dsaAlgorithm;
-                    dsa._Y4C((DSAParameters)key);
-                    return dsa._XUA(digest, hashName, signature);
+                    DsaAlgorithm dsa = (DsaAlgorithm)dsaAlgorithm;
+                    dsa.ImportParameters((DSAParameters)key);
+                    return dsa.VerifySignatureWithHashName(digest, hashName, signature);
                 }
             }
             catch (CryptographicException)
@@ -853,9 +854,9 @@ namespace App.Crypto.Support
                 }
                 else
                 {
-                    ExtendedRsaAlgorithm rsa = (ExtendedRsaAlgorithm)algorithm;
+                    RsaManaged rsa = (RsaManaged)algorithm;
                     rsa.ImportParameters((RSAParameters)key);
-                    return rsa._TGb(data, useOaep, label, options, hashName);
+                    return rsa.EncryptOaepOrPkcs1(data, useOaep, label, options, hashName);
                 }
             }
             else if (key is DSAParameters)
@@ -888,9 +889,9 @@ namespace App.Crypto.Support
                 }
                 else
                 {
-                    ExtendedRsaAlgorithm rsa = (ExtendedRsaAlgorithm)algorithm;
+                    RsaManaged rsa = (RsaManaged)algorithm;
                     rsa.ImportParameters((RSAParameters)key);
-                    return rsa._06B(data, useOaep, label, options, hashName);
+                    return rsa.DecryptOaepOrPkcs1(data, useOaep, label, options, hashName);
                 }
             }
             else if (key is DSAParameters)
@@ -907,19 +908,19 @@ namespace App.Crypto.Support
         /// </summary>
         public static byte[] DerivePbkdf2Key(int iterations, string hashName, byte[] password, byte[] salt, int keyLength)
         {
-            if (CryptoProviderFactory._feB())
+            if (CryptoProvider.IsFipsCompliant())
             {
                 return DeriveFipsPbkdf2Key(iterations, hashName, password, salt, keyLength);
             }
             else
             {
-                Pbkdf2Generator generator = new Pbkdf2Generator();
-                generator._jcC(hashName);
-                generator._aMc(keyLength * 8);
-                generator._GHB(password);
-                generator._fG(iterations);
-                generator._1G(salt);
-                return generator._Q0();
+                Pbkdf2KeyDeriver generator = new Pbkdf2KeyDeriver();
+                generator.SetAlgorithmName(hashName);
+                generator.SetDerivedKeyLength(keyLength * 8);
+                generator.SetPassword(password);
+                generator.SetIterationCount(iterations);
+                generator.SetSalt(salt);
+                return generator.ComputeKey();
             }
         }
 
@@ -934,9 +935,9 @@ namespace App.Crypto.Support
                 // Per NIST SP800-132 section 5.4, salt must be at least 128 bits.
                 throw new CryptographicException("Salt too short. FIPS mode requires that salt must be at least 16 bytes (128 bits), but the salt is only " + salt.Length + " bytes.");
             }
-            if (CryptoConstants._CYB())
+            if (ConfigurableProvider.IsWindows())
             {
-                return FipsPbkdf2._oBC(iterations, hashName, password, salt, keyLength);
+                return FipsPbkdf2.DeriveKeyPbkdf2(iterations, hashName, password, salt, keyLength);
             }
             else
             {
@@ -1026,32 +1027,32 @@ namespace App.Crypto.Support
             {
                 throw new CryptographicException("Not on the same curve. Should not happen.");
             }
-            if (CryptoConstants._xGC)
+            if (ConfigurableProvider.UseFipsCompliance)
             {
-                CngEcdsaAlgorithm cng = new CngEcdsaAlgorithm();
-                cng._xiC(privateKey);
-                return cng._CZA(publicKey, 99, null, null, null);
+                CngECDsa cng = new CngECDsa();
+                cng.ImportKeyParameters(privateKey);
+                return cng.DeriveKey(publicKey, 99, null, null, null);
             }
             else
             {
-                return ExtendedEcAlgorithm._wVc(privateKey._ALd(), publicKey, false);
+                return CipherCore._Jvc(privateKey._ALd(), publicKey, false);
             }
         }
 
         public static object ExportEcdhPublicKey(int keySize)
         {
             AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("ecdh");
-            if (algorithm is CngEcdsaAlgorithm)
+            if (algorithm is CngECDsa)
             {
-                CngEcdsaAlgorithm cng = (CngEcdsaAlgorithm)algorithm;
-                cng._EfA(keySize);
-                return cng._SWb(true);
+                CngECDsa cng = (CngECDsa)algorithm;
+                cng.SetCurve(keySize);
+                return cng.CreateKeyCopy(true);
             }
             else
             {
-                ExtendedEcAlgorithm ec = (ExtendedEcAlgorithm)algorithm;
-                ec._hBb(keySize);
-                return ec._Zjb(true);
+                CipherCore ec = (CipherCore)algorithm;
+                ec._Fc(keySize);
+                return ec._XfC(true);
             }
         }
 
@@ -1147,7 +1148,7 @@ namespace App.Crypto.Support
             {
                 return;
             }
-            int bits = IntegerConverter._92C(parameters);
+            int bits = CryptoProvider2.GetRsaKeySizeBits(parameters);
             parameters.Modulus = ResizeKeyBytes(bits / 8, parameters.Modulus);
             parameters.D = ResizeKeyBytes(bits / 8, parameters.D);
             // Example: for a 2048-bit key, Modulus and D become 256 bytes and P, Q, DP, DQ and
@@ -1362,15 +1363,15 @@ namespace App.Crypto.Support
             {
                 return null;
             }
-            ModularSearchState state = new ModularSearchState(lower, upper, divisor);
-            lower = state._1pC();
+            PrimeSieve state = new PrimeSieve(lower, upper, divisor);
+            lower = state.NextCandidate();
             while (lower != null)
             {
                 if (lower._cc(20))
                 {
                     return lower;
                 }
-                lower = state._1pC();
+                lower = state.NextCandidate();
             }
             return null;
         }
@@ -1422,7 +1423,7 @@ namespace App.Crypto.Support
         /// The sequence may use a long-form length of up to 4 bytes; each INTEGER must use a single
         /// short-form length byte.
         /// </summary>
-        public static bool TryParseDerSignature(byte[] data, DsaSignatureParts parts)
+        public static bool TryParseDerSignature(byte[] data, _8UA parts)
         {
             int length = (data == null) ? 0 : data.Length;
             // The smallest possible encoding is 30 len 02 01 x 02 01 y, which is 8 bytes; anything
@@ -1475,8 +1476,8 @@ namespace App.Crypto.Support
             {
                 return false;
             }
-            parts._BXC = new byte[fieldLength];
-            Array.Copy(data, position, parts._BXC, 0, fieldLength);
+            parts._GLB = new byte[fieldLength];
+            Array.Copy(data, position, parts._GLB, 0, fieldLength);
             position += fieldLength;
             // A second INTEGER tag must follow the first integer's content.
             if (position >= length)
@@ -1492,8 +1493,8 @@ namespace App.Crypto.Support
             {
                 return false;
             }
-            parts._NKC = new byte[fieldLength];
-            Array.Copy(data, position, parts._NKC, 0, fieldLength);
+            parts._hg = new byte[fieldLength];
+            Array.Copy(data, position, parts._hg, 0, fieldLength);
             return true;
         }
 

@@ -1,0 +1,141 @@
+using System;
+using System.Security.Cryptography;
+using Certificates;
+
+namespace Sftp
+{
+    /// <summary>
+    /// The crypto helper under the names this folder's files use; each member is the
+    /// Certificates.CryptoCompat helper of the same job.
+    /// </summary>
+    internal static class BigNumberHelper
+    {
+        /// <summary>Random bytes from the system generator.</summary>
+        public static byte[] _vy(int count)
+        {
+            return CryptoCompat.GenerateRandomBytes(count);
+        }
+
+        public static byte[] RandomBytes(int count)
+        {
+            return CryptoCompat.GenerateRandomBytes(count);
+        }
+
+        /// <summary>The magnitude of a non-negative number, big-endian, without a sign byte.</summary>
+        public static byte[] _6LA(BigNumber value)
+        {
+            return CryptoCompat.ToMinimalBytes(value);
+        }
+
+        /// <summary>DER SEQUENCE of the two INTEGERs r and s.</summary>
+        public static byte[] _qvA(byte[] r, byte[] s)
+        {
+            return CryptoCompat.EncodeDerSignature(r, s);
+        }
+
+        public static byte[] EncodeDerSignature(byte[] r, byte[] s)
+        {
+            return CryptoCompat.EncodeDerSignature(r, s);
+        }
+
+        public static bool DecodeDerSignature(byte[] data, _8UA parts)
+        {
+            return CryptoCompat.TryParseDerSignature(data, parts);
+        }
+
+        /// <summary>
+        /// A probable prime in [lowerBound, upperBound] congruent to baseValue modulo modulus, or
+        /// null when none is found.
+        /// </summary>
+        public static BigNumber _IQC(BigNumber lowerBound, BigNumber upperBound, BigNumber baseValue, BigNumber modulus, Random random)
+        {
+            return CryptoCompat.FindModularSquareRoot(lowerBound, upperBound, baseValue, modulus, random);
+        }
+
+        public static bool _Hy(KeySizes[] legalSizes, int keySize)
+        {
+            return CryptoCompat.IsValidKeySize(legalSizes, keySize);
+        }
+
+        public static void _A4b(KeySizes[] legalSizes)
+        {
+            CryptoCompat.ThrowInvalidKeySize(legalSizes);
+        }
+
+        /// <summary>Left-pads with zeros, or drops leading bytes, to exactly length bytes.</summary>
+        public static byte[] PadToLength(int length, byte[] data)
+        {
+            return CryptoCompat.PadOrTrimBytes(length, data);
+        }
+
+        public static void NormalizeParameters(ref DSAParameters parameters)
+        {
+            CryptoCompat.NormalizeDsaParameters(ref parameters);
+        }
+
+        public static HashAlgorithm CreateHash(string name)
+        {
+            return CryptoCompat.CreateHashAlgorithm(name);
+        }
+
+        public static KeyedHashAlgorithm CreateKeyedHash(string name)
+        {
+            return CryptoCompat.CreateKeyedHashAlgorithm(name);
+        }
+
+        public static SymmetricAlgorithm CreateSymmetric(string name)
+        {
+            return CryptoCompat.CreateSymmetricAlgorithm(name);
+        }
+
+        public static byte[] GetHash(HashAlgorithm hash)
+        {
+            return CryptoCompat.GetHashValue(hash);
+        }
+
+        public static int GetHashSize(HashAlgorithm hash)
+        {
+            return CryptoCompat.GetHashSize(hash);
+        }
+
+        public static void SetMode(SymmetricAlgorithm algorithm, CipherMode mode)
+        {
+            CryptoCompat.SetSymmetricMode(algorithm, mode);
+        }
+
+        public static void SetPadding(SymmetricAlgorithm algorithm, PaddingMode padding)
+        {
+            CryptoCompat.SetSymmetricPadding(algorithm, padding);
+        }
+
+        public static void SetKeySize(SymmetricAlgorithm algorithm, int keySize)
+        {
+            CryptoCompat.SetSymmetricKeySize(algorithm, keySize);
+        }
+
+        public static int GetKeySize(SymmetricAlgorithm algorithm)
+        {
+            return CryptoCompat.GetSymmetricKeySize(algorithm);
+        }
+
+        public static int GetBlockSize(SymmetricAlgorithm algorithm)
+        {
+            return CryptoCompat.GetBlockSize(algorithm);
+        }
+
+        public static int GetTransformBlockSize(ICryptoTransform transform)
+        {
+            return CryptoCompat.GetInputBlockSize(transform);
+        }
+    }
+}
+
+namespace Sftp
+{
+    /// <summary>
+    /// SHA-1, the hash DSA key generation (FIPS 186-2) and the default signing paths use.
+    /// </summary>
+    internal class DefaultHashAlgorithm : Certificates.Sha1Hash
+    {
+    }
+}
