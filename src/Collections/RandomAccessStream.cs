@@ -90,7 +90,7 @@ namespace Collections {
 		}
 
 		public virtual String ReadLine() {
-			Sftp.ByteBuffer sb = new Sftp.ByteBuffer();
+			global::ByteBuffer sb = new global::ByteBuffer();
 			int c = -1;
 			while ((c = stream.ReadByte()) != -1) {
 				// CR LF, a lone CR and a lone LF all end a line, and the terminator is not

@@ -4,13 +4,13 @@ using System.ComponentModel;
 namespace Native
 {
     /// <summary>
-    /// Native header whose Node pointer refers to unmanaged memory.
+    /// Native header whose pointer refers to unmanaged memory: the SSPI SecBufferDesc.
     /// </summary>
     [EditorBrowsable(EditorBrowsableState.Never)]
     internal struct DeviceHandle
     {
-        public uint Flags;
-        public uint Size;
-        public unsafe CredentialHandle* Node;
+        public uint ulVersion;
+        public uint cBuffers;
+        public unsafe SecBuffer* pBuffers;
     }
 }

@@ -3,18 +3,18 @@ using System.ComponentModel;
 namespace Native
 {
     /// <summary>
-    /// Eight consecutive shorts, which take sixteen bytes.
+    /// Eight consecutive shorts, which take sixteen bytes: the Win32 SYSTEMTIME.
     /// </summary>
     [EditorBrowsable(EditorBrowsableState.Never)]
     internal struct ShortBlock
     {
-        public short First;
-        public short Second;
-        public short Third;
-        public short Fourth;
-        public short Fifth;
-        public short Sixth;
-        public short Seventh;
-        public short Eighth;
+        public short wYear;
+        public short wMonth;
+        public short wDayOfWeek;
+        public short wDay;
+        public short wHour;
+        public short wMinute;
+        public short wSecond;
+        public short wMilliseconds;
     }
 }

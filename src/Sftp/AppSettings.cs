@@ -1,3 +1,4 @@
+using ProtocolType = Certificates.ProtocolType2;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -832,7 +832,7 @@ namespace Sftp
 			}
 			RsaSigner signer = new RsaSigner();
 			signer.ImportParameters(parameters);
-			byte[] signature = signer.Sign(certificate.TbsCertificate.Encode(), HashAlgorithmFactory.GetInstance().Create(algorithm));
+			byte[] signature = signer.Sign(certificate.TbsCertificate.Encode(), Certificates.CryptoProvider.GetDefaultProvider().CreateHashAlgorithm(algorithm));
 			// A zero byte is prepended as the BIT STRING unused-bits count when the signature's
 			// first byte is non-zero. A signature that already starts with zero is stored
 			// unchanged.

@@ -1,3 +1,4 @@
+using ProtocolType = Certificates.ProtocolType2;
 namespace Sftp
 {
     using System;

@@ -60,7 +60,7 @@ namespace Sftp
             LoggerHost.ControlClient.CommandReceived += new CommandReceivedHandler(messageFromUI);
             LoggerHost.ControlClient.Start();
             ConnectionDefaults.UseFips = _settings.UseFipsCompliantApi;
-            HashAlgorithmFactory.SetFipsMode(_settings.UseFipsCompliantApi);
+            Certificates.CryptoProvider.SetFipsMode(_settings.UseFipsCompliantApi);
 
             // Check whether the UI is running
             if (InstanceGuard.IsRunning(AppConstants.SingleInstanceName))

@@ -1,3 +1,4 @@
+using ProtocolType = Certificates.ProtocolType2;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

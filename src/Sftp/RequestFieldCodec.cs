@@ -110,7 +110,7 @@ namespace Sftp
 				{
 					// Both "s" and "m" are read as length-prefixed strings. Only the last value
 					// read is returned.
-					retData = (byte[])message.ReadString ();
+					retData = (byte[])message.ReadBlob ();
 				}
 				else if (ByteUtil.Equals (param, "i"))
 				{
@@ -166,10 +166,10 @@ namespace Sftp
 			if (ByteUtil.Equals (format, "s")) {
 				message.Write ((string)value);
 			}else if (ByteUtil.Equals (format, "sb")) {
-				message.WriteBytes (ByteUtil.Pad(8, ByteUtil.ToBytes(value)));
+				message.WriteBlob (ByteUtil.Pad(8, ByteUtil.ToBytes(value)));
 			}
 			else if (ByteUtil.Equals (format, "m")) {
-				message.WriteBytes (new BigNumber(ByteUtil.Trim(value, param), length).GetBytes());
+				message.WriteBlob (new BigNumber(ByteUtil.Trim(value, param), length).GetBytes());
 			}
 			else if (ByteUtil.Equals (format, "l")) {
 				message.Write (ByteUtil.ParseInt64 (ByteUtil.Trim(value, param), length));

@@ -964,7 +964,7 @@ namespace Sftp
         public static DataBuffer CreateDataPacket(byte[] handle, long offset, int length)
         {
             DataBuffer packet = CreateHeaderPacket(5);
-            packet.WriteBytes(handle);
+            packet.WriteBlob(handle);
             packet.WriteLong(offset);
             packet.WriteInt(length);
             return packet;
@@ -973,7 +973,7 @@ namespace Sftp
         public static DataBuffer CreateWritePacket(byte[] handle, long offset, byte[] data, int dataOffset, int count, int textMode, byte[] search, byte[] replacement)
         {
             DataBuffer packet = CreateHeaderPacket(6);
-            packet.WriteBytes(handle);
+            packet.WriteBlob(handle);
             packet.WriteLong(offset);
             if (textMode == 1 && ArraysDiffer(search, replacement))
             {
@@ -982,11 +982,11 @@ namespace Sftp
                 // correct when it is 0.
                 byte[] converted = ReplaceBytesCopy(data, search, replacement, count);
                 count = converted.Length;
-                packet.WriteBytes(converted, dataOffset, count);
+                packet.WriteBlobRange(converted, dataOffset, count);
             }
             else
             {
-                packet.WriteBytes(data, dataOffset, count);
+                packet.WriteBlobRange(data, dataOffset, count);
             }
             return packet;
         }

@@ -1,0 +1,38 @@
+namespace App.Crypto.Support
+{
+	/// <summary>
+	/// Certificates.ConfigurableProvider (component base and static defaults) under the names that
+	/// the callers in this folder use. A hook that the subclasses here override under several
+	/// names is one chain of virtual calls, so each override is reached from the base's call.
+	/// </summary>
+	internal class EmptyData : global::Certificates.ConfigurableProvider
+	{
+		protected internal EmptyData(object syncRoot) : base(syncRoot) {}
+
+		public static byte[] _r9 { get { return EmptyBytes; } }
+
+		public static string _2Bd { get { return EmptyText; } }
+
+		public static bool _xGC { get { return UseFipsCompliance; } }
+
+		public static bool _QVb { get { return UsePlatformSecurityApi; } }
+
+		public static bool _CYB() { return IsWindows(); }
+
+		protected internal object _U3c { get { return SyncRoot; } }
+
+		protected internal object _RIb { get { return SyncRoot; } }
+
+		public override string ApplyConfigProperty(string setting) { return ProcessOption(new SettingAccessor(setting)); }
+
+		protected internal virtual string ProcessOption(SettingAccessor a) { return ConfigureSetting(a); }
+
+		protected internal virtual string ConfigureSetting(SettingAccessor a) { return ApplyConfigItem(a); }
+
+		public override void OnStatus(int code, string message) { OnErrorRaised(code, message); }
+
+		public virtual void OnErrorRaised(int code, string message) { ReportError(code, message); }
+
+		public virtual void ReportError(int code, string message) { base.OnStatus(code, message); }
+	}
+}

@@ -1,0 +1,22 @@
+using System.Collections;
+
+namespace Cryptography.Internal
+{
+	/// <summary>
+	/// Certificates.PlatformUtil under the names that the callers in this folder use.
+	/// </summary>
+	internal class CollectionHelper : global::Certificates.PlatformUtil
+	{
+		public static void _Old(IDictionary d, object key, object value) { SyncedSet(d, key, value); }
+
+		public static object _tKb(IDictionary d, object key) { return SyncedGet(d, key); }
+	}
+
+	/// <summary>
+	/// The same helper under a second name.
+	/// </summary>
+	internal class ByteCopier : CollectionHelper
+	{
+		public static void Copy(byte[] src, int srcOffset, byte[] dst, int dstOffset, int count) { CopyBytes(src, srcOffset, dst, dstOffset, count); }
+	}
+}

@@ -1,0 +1,132 @@
+using System;
+using System.Runtime.InteropServices;
+
+// Windows API structures that the P/Invoke callers name by their Win32 names. Layouts follow the
+// Windows SDK headers. SYSTEMTIME, SecBufferDesc and FILETIME are joined in GlobalUsings.cs to
+// the same layouts in Native.
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct SecHandle
+{
+	public nint dwLower;
+	public nint dwUpper;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct SecBuffer
+{
+	public int cbBuffer;
+	public int BufferType;
+	public byte* pvBuffer;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct CRYPT_BLOB
+{
+	public int cbData;
+	public IntPtr pbData;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct CRYPT_BIT_BLOB
+{
+	public int cbData;
+	public IntPtr pbData;
+	public int cUnusedBits;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct CRYPT_ALGORITHM_IDENTIFIER
+{
+	public byte* pszObjId;
+	public CRYPT_BLOB Parameters;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct CERT_PUBLIC_KEY_INFO
+{
+	public CRYPT_ALGORITHM_IDENTIFIER Algorithm;
+	public CRYPT_BIT_BLOB PublicKey;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct CERT_EXTENSION
+{
+	public byte* pszObjId;
+	public int fCritical;
+	public CRYPT_BLOB Value;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct CERT_INFO
+{
+	public uint dwVersion;
+	public CRYPT_BLOB SerialNumber;
+	public CRYPT_ALGORITHM_IDENTIFIER SignatureAlgorithm;
+	public CRYPT_BLOB Issuer;
+	public MYFILETIME NotBefore;
+	public MYFILETIME NotAfter;
+	public CRYPT_BLOB Subject;
+	public CERT_PUBLIC_KEY_INFO SubjectPublicKeyInfo;
+	public CRYPT_BIT_BLOB IssuerUniqueId;
+	public CRYPT_BIT_BLOB SubjectUniqueId;
+	public uint cExtension;
+	public CERT_EXTENSION* rgExtension;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct CERT_REQUEST_INFO
+{
+	public uint dwVersion;
+	public CRYPT_BLOB Subject;
+	public CERT_PUBLIC_KEY_INFO SubjectPublicKeyInfo;
+	public uint cAttribute;
+	public void* rgAttribute;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct CERT_CONTEXT
+{
+	public int dwCertEncodingType;
+	public byte* pbCertEncoded;
+	public int cbCertEncoded;
+	public CERT_INFO* pCertInfo;
+	public IntPtr hCertStore;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct CERT_CHAIN_POLICY_STATUS
+{
+	public int cbSize;
+	public uint dwError;
+	public int lChainIndex;
+	public int lElementIndex;
+	public void* pvExtraPolicyStatus;
+}
+
+namespace Native
+{
+	[StructLayout(LayoutKind.Sequential)]
+	internal struct FileTime
+	{
+		public uint dwLowDateTime;
+		public uint dwHighDateTime;
+	}
+
+	/// <summary>
+	/// An SSPI context handle passed by reference (a class marshals as a pointer to its fields).
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	internal class ManagedHandle
+	{
+		public nint dwLower;
+		public nint dwUpper;
+	}
+
+	internal static class CryptoNative
+	{
+		internal delegate int EncryptCallback(IntPtr context, IntPtr data, IntPtr length, int final);
+
+		internal delegate bool CertEnumCallback(IntPtr systemStore, int flags, IntPtr storeInfo, IntPtr reserved, IntPtr argument);
+	}
+}

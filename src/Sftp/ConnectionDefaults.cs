@@ -1,0 +1,135 @@
+using System;
+using Certificates;
+
+namespace Sftp
+{
+	/// <summary>
+	/// Certificates.ConfigurableProvider (component base and static defaults) under the names that
+	/// the callers in this folder use. A hook that the subclasses here override under several
+	/// names is one chain of virtual calls, so each override is reached from the base's call.
+	/// </summary>
+	internal class ConnectionDefaults : ConfigurableProvider
+	{
+		protected internal ConnectionDefaults(object syncRoot) : base(syncRoot) {}
+
+		public static byte[] _IjC { get { return EmptyBytes; } }
+
+		public static byte[] EmptyByteArray { get { return EmptyBytes; } }
+
+		public static byte[] EmptyConnectionId { get { return EmptyBytes; } }
+
+		public static byte[] DefaultSendBuffer { get { return EmptyBytes; } }
+
+		public static byte[] CrlfBytes { get { return CrLfBytes; } }
+
+		public static byte[] LfBytes { get { return LineFeedBytes; } }
+
+		public static new byte[] NewLine { get { return LineFeedBytes; } }
+
+		public static byte[] DefaultFileNameEncoding { get { return NewLineBytes; } }
+
+		public static byte[] _tN { get { return NewLineBytes; } }
+
+		public static byte[] DefaultNewline { get { return CrLfBytes; } }
+
+		public static byte[] _pBC { get { return CrLfBytes; } }
+
+		public static string _6qB { get { return BackslashText; } }
+
+		public static int DefaultCipherSet { get { return OptionsDefault; } }
+
+		public static int RandomGeneratorType { get { return RngAlgorithm; } }
+
+		public static bool AllowShortKeys { get { return AllowWeakKeyLengths; } }
+
+		public static bool FipsMode { get { return UseFipsCompliance; } }
+
+		public static bool _tD { get { return UseFipsCompliance; } }
+
+		public static bool UseFips { get { return UseFipsCompliance; } set { UseFipsCompliance = value; } }
+
+		public static bool UsePlatformSsl { get { return UsePlatformSecurityApi; } set { UsePlatformSecurityApi = value; } }
+
+		public static bool UseCng { get { return UsePlatformSecurityApi; } }
+
+		public static bool _N2b { get { return UsePlatformSecurityApi; } }
+
+		public static bool IsWindowsPlatform() { return IsWindows(); }
+
+		public static bool _IL() { return IsWindows(); }
+
+		public static bool IsStoreListAvailable() { return IsWindows(); }
+
+		public static bool SkipIntermediateStores() { return IsMacOS(); }
+
+		public static bool IsMonoRuntime() { return Type.GetType("Mono.Runtime") != null; }
+
+		protected internal object SyncLock { get { return SyncRoot; } }
+
+		protected internal object _L6c { get { return SyncRoot; } }
+
+		protected internal object CloseEvent { get { return SyncRoot; } }
+
+		protected internal bool _hhA { get { return IsDisposed; } }
+
+		public void _oPd(Exception error) { SetLastError(error); }
+
+		protected internal void _fiA() { ThrowPendingErrors(); }
+
+		public void _E1c(string encoding) { SetEncoding(encoding); }
+
+		public string _je() { return GetEncoding(); }
+
+		public bool UseInternalSsl() { return IsFlagged(); }
+
+		public void SetUseInternalSsl(bool value) { SetFlag(value); }
+
+		public void SetPlatformTlsMode(int flags) { SetFlags(flags); }
+
+		public string Config(string setting) { return ApplyConfigProperty(setting); }
+
+		public override string ApplyConfigProperty(string setting) { return GetOption(new ConfigAccessor(setting)); }
+
+		protected internal virtual string GetOption(ConfigAccessor a) { return HandleOption(a); }
+
+		protected internal virtual string HandleOption(ConfigAccessor a) { return ProcessRequest(a); }
+
+		protected internal virtual string ProcessRequest(ConfigAccessor a) { return ProcessOption(a); }
+
+		protected internal virtual string ProcessOption(ConfigAccessor a) { return GetOrSetOption(a); }
+
+		protected internal virtual string GetOrSetOption(ConfigAccessor a) { return GetConfigurationOption(a); }
+
+		protected internal virtual string GetConfigurationOption(ConfigAccessor a) { return GetFeature(a); }
+
+		protected internal virtual string GetFeature(ConfigAccessor a) { return ApplyConfigItem(a); }
+
+		public override void DisposeManaged(bool disposing) { OnInterruptChanged(disposing); }
+
+		public virtual void OnInterruptChanged(bool disposing) { ClearState(disposing); }
+
+		public virtual void ClearState(bool disposing) { Dispose(disposing); }
+
+		public virtual void Dispose(bool disposing) { base.DisposeManaged(disposing); }
+
+		public override void OnStatus(int code, string message) { FireError(code, message); }
+
+		public virtual void FireError(int code, string message) { OnError(code, message); }
+
+		public virtual void OnError(int code, string message) { base.OnStatus(code, message); }
+
+		public virtual void SetGuiAvailable(bool value) { OnReset(value); }
+
+		public virtual bool IsGuiAvailable() { return IsInitialized(); }
+	}
+
+	/// <summary>
+	/// The same class under a second name, used for its empty array.
+	/// </summary>
+	internal class EmptyArrays : ConnectionDefaults
+	{
+		private EmptyArrays() : base(new object()) {}
+
+		public static byte[] Bytes { get { return EmptyBytes; } }
+	}
+}
