@@ -705,7 +705,7 @@ namespace Certificates
         /// Re-encodes the store with the current password; for type 2 it writes the file at the
         /// saved path, otherwise it replaces RawData.
         /// </summary>
-        public override void OpenConnection(String e, Int32 @as, Int32 by, Int32 @do, CertificateManager id, CertificateAttributes @if, FileSystem.ObjectList ij, String ik, Int32 il, String im, String @in)
+        public override void OpenConnection(String e, Int32 @as, Int32 by, Int32 @do, CertificateManager id, CertificateAttributes @if, Asn1Io.ChunkList ij, String ik, Int32 il, String im, String @in)
         {
             try
             {

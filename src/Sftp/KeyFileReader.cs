@@ -461,7 +461,7 @@ namespace Sftp {
 							// parse is skipped and not cached, so it is retried on the next call.
 							collection.LoadFromBytesWithPassword(ByteUtil.ReadFileBytes(text), "");
 							Runtime2.ObjectList certificates = collection.GetCertificates();
-							for (int j = 0; j < certificates.Count(); j++) {
+							for (int j = 0; j < certificates.Count; j++) {
 								CertificateData data = ((CertificateRecord)certificates.Get(j)).Data;
 								list2.Add(new CertificateHandle2(data.GetBytes()));
 							}

@@ -1,0 +1,78 @@
+using System.Text;
+
+namespace Collections
+{
+	/// <summary>
+	/// Mutable text (a StringBuilder that callers extend and read back). The Certificates folders
+	/// reach it as FileSystem.CharAccumulator / Asn1Io.TextBuilder, App.Crypto as
+	/// ArrayHelpers.TextAccumulator.
+	/// </summary>
+	internal class TextBuilder
+	{
+		private readonly StringBuilder text;
+
+		internal TextBuilder() { text = new StringBuilder(); }
+
+		internal TextBuilder(int capacity) { text = new StringBuilder(capacity); }
+
+		public TextBuilder Append(object value) { text.Append(value); return this; }
+
+		public TextBuilder AppendObject(object value) { return Append(value); }
+
+		public TextBuilder AppendValue(object value) { return Append(value); }
+
+		public TextBuilder _X6B(object value) { return Append(value); }
+
+		public TextBuilder _MAd(char value) { return Append(value); }
+
+		public int Length { get { return text.Length; } }
+
+		public int _AgB { get { return text.Length; } }
+
+		public void SetLength(int length) { text.Length = length; }
+
+		public void _PAb(int length) { text.Length = length; }
+
+		public override string ToString() { return text.ToString(); }
+
+		public string GetText() { return text.ToString(); }
+
+		public string ToText() { return text.ToString(); }
+
+		public string _OKb() { return text.ToString(); }
+	}
+}
+
+namespace FileSystem
+{
+	internal class CharAccumulator : Collections.TextBuilder
+	{
+		internal CharAccumulator() { }
+
+		internal CharAccumulator(int capacity) : base(capacity) { }
+
+		public CharAccumulator AppendChar(char value) { Append(value); return this; }
+
+		public CharAccumulator _nO(object value) { Append(value); return this; }
+
+		public string GetResult() { return ToString(); }
+
+		public string GetString() { return ToString(); }
+
+		public string _Ndb() { return ToString(); }
+	}
+
+	internal class TextBuilder : CharAccumulator { }
+}
+
+namespace ArrayHelpers
+{
+	internal class TextAccumulator : Collections.TextBuilder
+	{
+		public void _ckc(object value) { Append(value); }
+
+		public void _E2C(char value) { Append(value); }
+
+		public string _gZc() { return ToString(); }
+	}
+}
