@@ -54,6 +54,16 @@ namespace Certificates
             return tagSize;
         }
 
+        public void SetTagSize(int bits)
+        {
+            _9eA(bits);
+        }
+
+        public void SetNonce(byte[] nonce)
+        {
+            SetIV(nonce);
+        }
+
         public override void SetIV(byte[] value)
         {
             IVValue = (byte[])value.Clone();

@@ -158,14 +158,14 @@ namespace Certificates
                             }
                             else if (algorithm is XteaAlgorithm)
                             {
-                                ((XteaAlgorithm)algorithm)._NIB( optionValue._j3b());
+                                ((XteaAlgorithm)algorithm).SetScheduleLength( optionValue._j3b());
                             }
                         }
                         else if (optionName._bPC( "XTEAAlgorithm"))
                         {
                             if (algorithm is XteaAlgorithm)
                             {
-                                ((XteaAlgorithm)algorithm)._YG( optionValue._j3b());
+                                ((XteaAlgorithm)algorithm).SetSubrounds( optionValue._j3b());
                             }
                         }
                         else if (optionName._bPC( "BlockSize"))

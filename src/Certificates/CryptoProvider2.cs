@@ -867,7 +867,7 @@ namespace Certificates
         public static BigNumber[] GenerateDhKeyPair(BigNumber generator, BigNumber prime, int bits)
         {
             if ( IsFipsMode() ) {
-                return FipsBigMath._ACC(generator, prime, bits);
+                return Sftp.DiffieHellmanHelper.GenerateDhKeyPair(generator, prime, bits);
             }
             BigNumber[] _default = new BigNumber[2];
             _default[ModeZero] = new BigNumber(ModeOne, GenerateRandomBytesStatic(bits / 8));
@@ -881,7 +881,7 @@ namespace Certificates
         public static BigNumber ComputeDhSharedSecret(BigNumber peerPublic, BigNumber privateKey, BigNumber prime, BigNumber other)
         {
             if ( IsFipsMode() ) {
-                return new BigNumber(ModeOne, FipsBigMath._Od(peerPublic, privateKey, prime, other));
+                return new BigNumber(ModeOne, Sftp.DiffieHellmanHelper.DeriveAgreementSecret(peerPublic, privateKey, prime, other));
             }
             return peerPublic._GoA(privateKey, prime);
         }

@@ -1,3 +1,7 @@
+global using RandomSource = Certificates.RandomSource;
+global using IAeadTransform = Certificates.IAeadTransform;
+global using IAuthenticatedCipher = Certificates.AeadAlgorithm;
+global using SignatureParts = Certificates._8UA;
 using System;
 using System.Security.Cryptography;
 
@@ -103,6 +107,10 @@ namespace Certificates
     {
         public byte[] _GLB;
         public byte[] _hg;
+
+        public byte[] R { get { return _GLB; } set { _GLB = value; } }
+
+        public byte[] S { get { return _hg; } set { _hg = value; } }
     }
 
     /// <summary>

@@ -6,7 +6,7 @@ namespace Certificates {
     /// HMAC built from two instances of a plain hash: inner hash over key^ipad plus data, outer
     /// hash over key^opad plus the inner result.
     /// </summary>
-    internal abstract class HmacBase : KeyedHashAlgorithm {
+    internal abstract class HmacBase : KeyedHashAlgorithm, Sftp.IKeyedHash {
         /// <summary>
         /// 0x36 and 0x5C, the standard HMAC inner and outer pad bytes.
         /// </summary>
@@ -56,13 +56,13 @@ namespace Certificates {
         }
 
         /// <summary>
-        /// Block size must be set before the key, since SetKeyBytes sizes the pads from it; the
+        /// Block size must be set before the key, since SetKey sizes the pads from it; the
         /// hash must exist before the key too, since long keys are hashed first.
         /// </summary>
         protected HmacBase(string hashAlgorithm, byte[] key) {
             ConfigureBlockSize(hashAlgorithm);
             InitializeHash(hashAlgorithm);
-            SetKeyBytes(key);
+            SetKey(key);
         }
 
         public void ConfigureBlockSize(string hashAlgorithm) {
@@ -111,7 +111,7 @@ namespace Certificates {
                 return base.Key;
             }
             set {
-                SetKeyBytes(value);
+                SetKey(value);
             }
         }
 
@@ -119,7 +119,7 @@ namespace Certificates {
         /// Keys longer than a block are hashed first, e.g. a 100-byte key becomes 20 bytes with
         /// SHA-1. A null key is treated as empty. The key cannot change after data is hashed.
         /// </summary>
-        public void SetKeyBytes(byte[] key) {
+        public void SetKey(byte[] key) {
             if (hashing) {
                 throw new CryptographicException("Cannot set key once hashing has begun.");
             }

@@ -83,7 +83,7 @@ namespace Certificates {
             if ((int)padding > 0) {
                 algorithm.Padding = padding;
             }
-            decrypting = decrypt;
+            isDecryptor = decrypt;
             if (decrypt) {
                 transform = algorithm.CreateDecryptor();
             } else {

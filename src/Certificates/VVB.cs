@@ -47,13 +47,13 @@ namespace Certificates {
         /// Block and feedback sizes are 8 bytes. The 52 subkeys are expanded once per transform.
         /// </summary>
         internal IdeaEncryptor(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize) : base(iv, 8, 8, mode, padding, feedbackSize) {
-            IdeaAlgorithm.ExpandKey(key, keySchedule);
+            IdeaAlgorithm.ExpandEncryptionKey(key, keySchedule);
             supportsReuse = true;
             supportsMultipleBlocks = true;
         }
 
         protected override void TransformCurrentBlock() {
-            IdeaAlgorithm.CipherBlock(chainBlock, keySchedule);
+            IdeaAlgorithm.ProcessBlock(chainBlock, keySchedule);
         }
     }
 }

@@ -73,6 +73,15 @@ namespace Sftp
             CryptoCompat.NormalizeDsaParameters(ref parameters);
         }
 
+        /// <summary>
+        /// The hash (kdf 0-6) or keyed hash (kdf 7-11, keyed with extra) of label, secret and seed
+        /// in that order.
+        /// </summary>
+        public static byte[] DeriveKey(int kdf, byte[] label, byte[] secret, byte[] seed, byte[] extra)
+        {
+            return CryptoCompat.DeriveKeyPkcs12(kdf, label, secret, seed, extra);
+        }
+
         public static HashAlgorithm CreateHash(string name)
         {
             return CryptoCompat.CreateHashAlgorithm(name);
@@ -96,6 +105,16 @@ namespace Sftp
         public static int GetHashSize(HashAlgorithm hash)
         {
             return CryptoCompat.GetHashSize(hash);
+        }
+
+        public static byte[] GetHash(IKeyedHash mac)
+        {
+            return CryptoCompat.GetHashValue((HashAlgorithm)mac);
+        }
+
+        public static int GetHashSize(IKeyedHash mac)
+        {
+            return CryptoCompat.GetHashSize((HashAlgorithm)mac);
         }
 
         public static void SetMode(SymmetricAlgorithm algorithm, CipherMode mode)
@@ -137,5 +156,49 @@ namespace Sftp
     /// </summary>
     internal class DefaultHashAlgorithm : Certificates.Sha1Hash
     {
+    }
+}
+
+namespace Sftp
+{
+    /// <summary>
+    /// A keyed hash as the ECIES code drives it: key, blocks, final block; the built-in HMACs
+    /// implement it.
+    /// </summary>
+    internal interface IKeyedHash
+    {
+        void Initialize();
+
+        void SetKey(byte[] key);
+
+        int TransformBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset);
+
+        byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount);
+    }
+}
+
+namespace Sftp
+{
+    /// <summary>
+    /// SHAKE256 with a settable output length, as Ed448 uses it.
+    /// </summary>
+    internal class ShakeHash : Certificates.Keccak512Hash
+    {
+        public void SetOutputBits(int bits)
+        {
+            SetHashSize(bits);
+        }
+    }
+
+    /// <summary>
+    /// The TLS 1.0/1.1 pseudo-random function (HMAC-MD5 and HMAC-SHA1 over the two halves of the
+    /// secret, XORed).
+    /// </summary>
+    internal static class TlsPrf
+    {
+        public static byte[] Compute(byte[] secret, byte[] labelAndSeed, int length)
+        {
+            return Certificates.KeyDerivation.DeriveDualHash(secret, labelAndSeed, length);
+        }
     }
 }

@@ -573,7 +573,7 @@ namespace App.Crypto.Support
                     AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("EdDSA");
                     if (algorithm is CngECDsa)
                     {
-                        throw new KeyFormatException("EdDSA is not available in CNG.");
+                        throw new CacheFormatException("EdDSA is not available in CNG.");
                     }
                     else
                     {
@@ -727,7 +727,7 @@ namespace App.Crypto.Support
                         AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("EdDSA");
                         if (algorithm is CngECDsa)
                         {
-                            throw new KeyFormatException("EdDSA is not available in CNG.");
+                            throw new CacheFormatException("EdDSA is not available in CNG.");
                         }
                         CipherCore ec = (CipherCore)algorithm;
                         ec._Cvb(ecKey);
