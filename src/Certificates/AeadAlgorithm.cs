@@ -16,8 +16,8 @@ namespace Certificates
     /// <summary>
     /// Base of the authenticated ciphers. The IV is the nonce, whose length does not follow the block
     /// size, so it is stored without the framework's length check. The plain CreateEncryptor and
-    /// CreateDecryptor give transforms without associated data; the decryptor's tag is set on the
-    /// transform.
+    /// CreateDecryptor use the associated data and tag set here; a decryptor's tag can also be set
+    /// on the transform.
     /// </summary>
     internal abstract class AeadAlgorithm : SymmetricAlgorithmBase
     {
@@ -25,6 +25,8 @@ namespace Certificates
         protected KeySizes[] _0AB;
 
         private int tagSize;
+        private byte[] associatedData = new byte[0];
+        private byte[] tag;
 
         protected virtual bool IsValidTagSize(int size)
         {
@@ -59,6 +61,33 @@ namespace Certificates
             _9eA(bits);
         }
 
+        public int GetTagSize()
+        {
+            return tagSize;
+        }
+
+        /// <summary>The associated data the plain CreateEncryptor and CreateDecryptor use.</summary>
+        public void SetAuthData(byte[] data)
+        {
+            associatedData = data ?? new byte[0];
+        }
+
+        public byte[] GetAuthData()
+        {
+            return associatedData;
+        }
+
+        /// <summary>The expected tag the plain CreateDecryptor checks.</summary>
+        public void SetTag(byte[] value)
+        {
+            tag = value;
+        }
+
+        public byte[] GetTag()
+        {
+            return tag;
+        }
+
         public void SetNonce(byte[] nonce)
         {
             SetIV(nonce);
@@ -91,12 +120,12 @@ namespace Certificates
 
         public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV)
         {
-            return CreateEncryptor(rgbKey, rgbIV, new byte[0]);
+            return CreateEncryptor(rgbKey, rgbIV, associatedData);
         }
 
         public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV)
         {
-            return CreateDecryptor(rgbKey, rgbIV, new byte[0], null);
+            return CreateDecryptor(rgbKey, rgbIV, associatedData, tag);
         }
     }
 }

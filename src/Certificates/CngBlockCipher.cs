@@ -52,7 +52,7 @@ abstract partial class CngBlockCipher : AeadAlgorithm {
 		LegalKeySizesValue = new KeySizes[1] {
 			new KeySizes( 128, 256, 64)
 		};
-		LegalTagSizesValue = new KeySizes[1] {
+		_0AB = new KeySizes[1] {
 			new KeySizes( 96, 128, 8)
 		};
 		BlockSizeValue = 128;
@@ -236,6 +236,10 @@ abstract partial class CngBlockCipher : AeadAlgorithm {
 			state.SetAuthData( data );
 		}
 
+		public void SetTag(byte[] tag) {
+			state.SetTag( tag );
+		}
+
 		public bool CanReuseTransform => false;
 
 		public bool CanTransformMultipleBlocks => true;
@@ -355,7 +359,7 @@ abstract partial class CngBlockCipher : AeadAlgorithm {
 		public CngEncryptor(CngBlockCipher cipher)
 		: base( cipher.IV, cipher.BlockSize / 8, cipher.BlockSize / 8, CipherMode.CBC, PaddingMode.None, cipher.FeedbackSize ) {
 			transform = new CngTransform( cipher, true);
-			isAead = true;
+			directMode = true;
 			transform.SetBypassBuffering( cipher.GetUseSoftwareMode() );
 		}
 
@@ -372,7 +376,7 @@ abstract partial class CngBlockCipher : AeadAlgorithm {
 		}
 
 		protected override void TransformCurrentBlock() {
-			transform.TransformBlock( currentBlock, 0, currentBlock.Length, currentBlock, 0 );
+			transform.TransformBlock( chainBlock, 0, chainBlock.Length, chainBlock, 0 );
 		}
 
 		public override byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount) {
@@ -388,6 +392,10 @@ abstract partial class CngBlockCipher : AeadAlgorithm {
 		/// through ProcessAad.
 		/// </summary>
 		public void AddAuthData(byte[] data) {}
+
+		public void SetTag(byte[] tag) {
+			throw new CngException( "Encrypt cannot set tag." );
+		}
 	}
 
 	internal class CngDecryptor : CipherModeTransform, IAeadTransform {
@@ -396,7 +404,7 @@ abstract partial class CngBlockCipher : AeadAlgorithm {
 		public CngDecryptor(CngBlockCipher cipher)
 		: base( cipher.IV, cipher.BlockSize / 8, cipher.BlockSize / 8, CipherMode.CBC, PaddingMode.None, cipher.FeedbackSize ) {
 			transform = new CngTransform( cipher, false);
-			isAead = true;
+			directMode = true;
 			transform.SetBypassBuffering( cipher.GetUseSoftwareMode() );
 		}
 
@@ -413,7 +421,7 @@ abstract partial class CngBlockCipher : AeadAlgorithm {
 		}
 
 		protected override void TransformBlock2() {
-			transform.TransformBlock( currentBlock, 0, currentBlock.Length, currentBlock, 0 );
+			transform.TransformBlock( chainBlock, 0, chainBlock.Length, chainBlock, 0 );
 		}
 
 		public override byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount) {
@@ -422,6 +430,14 @@ abstract partial class CngBlockCipher : AeadAlgorithm {
 
 		public void AddAuthData(byte[] data) {
 			transform.AddAuthData( data );
+		}
+
+		public byte[] GetTag() {
+			return transform.GetTag();
+		}
+
+		public void SetTag(byte[] tag) {
+			transform.SetTag( tag );
 		}
 	}
 }
