@@ -1,7 +1,5 @@
 namespace Sftp
 {
-	using UIntVector16 = Sftp.UIntVector16;
-	using TripleElement = Sftp.TripleElement;
 	
 	/// <summary>
 	/// A TripleElement plus a separate Single value; the table builders copy Single into a

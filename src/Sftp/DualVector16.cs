@@ -1,6 +1,5 @@
 namespace Sftp
 {
-	using UIntVector16 = Sftp.UIntVector16;
 	
 	/// <summary>
 	/// Two UIntVector16 values, each freshly allocated and all zero on creation.

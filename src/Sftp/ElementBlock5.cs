@@ -1,6 +1,5 @@
 namespace Sftp
 {
-	using UIntVector16 = Sftp.UIntVector16;
 	
 	/// <summary>
 	/// Five UIntVector16 values, each freshly allocated; EdwardsMath fills them in place through

@@ -1,6 +1,5 @@
 namespace Sftp
 {
-	using UIntVector16 = Sftp.UIntVector16;
 	
 	/// <summary>
 	/// Two UIntVector16 values, each owned by this instance and initially zero.

@@ -1,7 +1,6 @@
 namespace Sftp
 {
 	
-	using IntVector10 = Sftp.IntVector10;
 	
 	/// <summary>
 	/// Four IntVector10 coordinates, each allocated fresh per instance; instances never share

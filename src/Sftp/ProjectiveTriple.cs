@@ -1,7 +1,6 @@
 namespace Sftp
 {
 	
-	using IntVector10 = Sftp.IntVector10;
 	
 	/// <summary>
 	/// Three IntVector10 coordinates, each allocated per instance so that no two triples share

@@ -1,10 +1,5 @@
 namespace Sftp
 {
-	using UIntVector16 = Sftp.UIntVector16;
-	using ElementBlock5 = Sftp.ElementBlock5;
-	using ElementBlockSet5 = Sftp.ElementBlockSet5;
-	using TripleElement = Sftp.TripleElement;
-	using CompositeElement = Sftp.CompositeElement;
 	
 	/// <summary>
 	/// Static-only class, so the constructor is private.

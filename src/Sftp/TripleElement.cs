@@ -1,6 +1,5 @@
 namespace Sftp
 {
-	using UIntVector16 = Sftp.UIntVector16;
 	
 	/// <summary>
 	/// Three UIntVector16 coordinates; this is the element type stored in the finished tables.
