@@ -235,7 +235,7 @@ namespace Certificates
 					key.KeyType = 3;
 					key.EcdsaData.CurveId = EcKeyData.GetCurveIdByName(reader.ReadStringDefault());
 					key.EcdsaData.SetPublicPoint(reader.ReadBlob());
-					key.EcdsaData.PrivateKey = EcPointUtil.DecodePrivateScalar(reader.ReadBlob(), key.EcdsaData.GetFieldSize());
+					key.EcdsaData.D = EcPointUtil.DecodePrivateScalar(reader.ReadBlob(), key.EcdsaData.GetFieldSize());
 				}
 				else if (ByteArrayHelper.StringEquals(algorithm, SshEd25519Name))
 				{
@@ -576,7 +576,7 @@ namespace Certificates
 					}
 										
 					// add the privkey
-					key.EcdsaData.PrivateKey = asn.GetChild(1).ReadBytes();
+					key.EcdsaData.D = asn.GetChild(1).ReadBytes();
 					
 					AsnBuffer curveNode = null;
 					AsnBuffer pointNode = null;

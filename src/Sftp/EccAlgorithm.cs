@@ -182,7 +182,7 @@ namespace Sftp {
                 throw new CryptographicException("Specified ECC parameters are invalid.");
             }
 
-            if (_key.PrivateKey == null) {
+            if (_key.D == null) {
                 throw new CryptographicException("Cannot sign without a private key.");
             }
 
@@ -311,7 +311,7 @@ namespace Sftp {
             CurveDomain domain = _key.GetDomain();
             byte[] orderBytes = domain.Order;
             byte[] primeBytes = domain.Prime;
-            byte[] privateKey = _key.PrivateKey;
+            byte[] privateKey = _key.D;
             byte[] aBytes = domain.A;
             byte[] bBytes = domain.B;
             byte[] gxBytes = domain.Gx;
@@ -759,7 +759,7 @@ namespace Sftp {
                 if (_encryptionAlgorithm != 2) {
                     EcCurveInfo ephemeral = EcCurveInfo.GenerateKey(_key.CurveSize);
                     _ephemeralKey = ephemeral.EncodePublicKey(false);
-                    InitializeCipher(ephemeral.PrivateKey, _key, _ephemeralKey, true, 0);
+                    InitializeCipher(ephemeral.D, _key, _ephemeralKey, true, 0);
                 }
             } else {
                 CurveDomain domain = _key.GetDomain();
@@ -1005,7 +1005,7 @@ namespace Sftp {
                     peerKey = new EcCurveInfo();
                     peerKey.CurveSize = _key.CurveSize;
                     peerKey.DecodePublicKey(_ephemeralKey);
-                    InitializeCipher(_key.PrivateKey, peerKey, _ephemeralKey, false, 0);
+                    InitializeCipher(_key.D, peerKey, _ephemeralKey, false, 0);
                 }
 
                 // The bytes after the key are stored as pending. When the key is still incomplete
@@ -1310,7 +1310,7 @@ namespace Sftp {
             EcCurveInfo ephemeral = EcCurveInfo.GenerateKey(_key.CurveSize);
             _ephemeralKey = ephemeral.EncodePublicKey(false);
             _ephemeralKeyLength = _ephemeralKey.Length;
-            byte[] keyStream = InitializeCipher(ephemeral.PrivateKey, _key, _ephemeralKey, true, length);
+            byte[] keyStream = InitializeCipher(ephemeral.D, _key, _ephemeralKey, true, length);
             int macLength = BigNumberHelper.GetHashSize(_mac) / 8;
             int totalLength = _ephemeralKeyLength + length + macLength;
             byte[] output = new byte[totalLength];
@@ -1349,7 +1349,7 @@ namespace Sftp {
             EcCurveInfo peerKey = new EcCurveInfo();
             peerKey.CurveSize = _key.CurveSize;
             peerKey.DecodePublicKey(_ephemeralKey);
-            byte[] keyStream = InitializeCipher(_key.PrivateKey, peerKey, _ephemeralKey, false, length);
+            byte[] keyStream = InitializeCipher(_key.D, peerKey, _ephemeralKey, false, length);
             byte[] output = new byte[length];
             int i;
             for (i = 0; i < length; i++) {
