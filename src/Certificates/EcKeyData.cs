@@ -92,7 +92,7 @@ namespace Certificates
 
 			// Curve values are read as positive big-endian magnitudes (sign 1), so a leading high
 			// bit is not treated as negative.
-			return new EcDomainParameters(new EcCurve(new PrimeField(new BigNumber(1, curve.P)), new BigNumber(1, curve.A), new BigNumber(1, curve.B), null), new EcPoint(new BigNumber(1, curve.Gx), new BigNumber(1, curve.Gy)), new BigNumber(1, curve.N), curve.Seed);
+			return new EcDomainParameters(new EcCurve(new PrimeField(new BigNumber(1, curve.P)), new BigNumber(1, curve.A), new BigNumber(1, curve.B), curve.Seed), new EcPoint(new BigNumber(1, curve.Gx), new BigNumber(1, curve.Gy)), new BigNumber(1, curve.N), curve.Cofactor);
 		}
 
 		public static int GetCurveIdByName(string name)

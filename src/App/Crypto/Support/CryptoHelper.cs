@@ -448,7 +448,7 @@ namespace App.Crypto.Support
             return generator;
         }
 
-        public static RandomSource CreateRandomSource(string name)
+        public static RandomSource CreateFallbackProvider(string name)
         {
             return new RandomSource();
         }
