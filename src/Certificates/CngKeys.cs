@@ -365,6 +365,23 @@ namespace Certificates
 
     partial class CngRsa
     {
+        /// <summary>
+        /// Fills in D and the CRT values of a key given by its modulus, exponent and primes: the
+        /// primes are imported as a private blob and the full private blob read back.
+        /// </summary>
+        public void CompleteParameters(ref RSAParameters parameters)
+        {
+            List<byte> blob = new List<byte>();
+            CngKeyStore.Append(blob, BCryptNative._zGc, BitConverter.GetBytes(parameters.Modulus.Length * 8),
+                BitConverter.GetBytes(parameters.Exponent.Length), BitConverter.GetBytes(parameters.Modulus.Length),
+                BitConverter.GetBytes(parameters.P.Length), BitConverter.GetBytes(parameters.Q.Length),
+                parameters.Exponent, parameters.Modulus, parameters.P, parameters.Q);
+            NCryptApi._syA(ref _keyHandle);
+            _keyHandle = CngKeyStore.ImportKey(BCryptNative._phC, blob.ToArray());
+            ReadKeyBlob(true, ref parameters);
+            _parameters = parameters;
+        }
+
         /// <summary>Takes over a key handle and reads its parameters.</summary>
         public void _QaC(IntPtr keyHandle, string keyName)
         {

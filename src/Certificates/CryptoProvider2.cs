@@ -1022,7 +1022,7 @@ namespace Certificates
         }
         public void AbsorbBuffer(byte[] data)
         {
-            XofImpl().Absorb(data);
+            XofImpl().AbsorbFinal(data);
         }
         /// <summary>
         /// Expects a name that is already lower-case; callers lower it first. Both the hyphenated

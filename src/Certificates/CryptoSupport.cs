@@ -67,33 +67,54 @@ namespace Certificates
     }
 
     /// <summary>
-    /// SHAKE extendable-output hashing: SHAKE128 for a 128-bit security level, SHAKE256 otherwise.
+    /// One-time Poly1305 authenticator over a 32-byte key: data in, then the tag of the requested
+    /// size (128 bits by default).
     /// </summary>
     internal class ExtendableOutputEngine
     {
-        private KeccakBase hash;
+        private readonly Poly1305Authenticator authenticator = new Poly1305Authenticator();
+        private int tagBits;
+        private bool finished;
 
-        public void Initialize(byte[] data, int bits)
+        public void Initialize(byte[] key, int bits)
         {
-            hash = bits == 128 ? new Shake128Hash() : new KeccakBase();
-            hash.Initialize();
-            Absorb(data);
+            authenticator.ResetState();
+            authenticator.SetKey(key);
+            tagBits = bits;
+            finished = false;
         }
 
         public void Absorb(byte[] data)
         {
-            Absorb(data, 0, data.Length);
+            authenticator.Update(data, 0, data.Length);
         }
 
         public void Absorb(byte[] data, int offset, int count)
         {
-            hash.TransformBlock(data, offset, count, null, 0);
+            authenticator.Update(data, offset, count);
+        }
+
+        /// <summary>The last data; the tag is computed after it.</summary>
+        public void AbsorbFinal(byte[] data)
+        {
+            Absorb(data);
+            authenticator.Finish();
+            finished = true;
         }
 
         public byte[] Finish()
         {
-            hash.TransformFinalBlock(new byte[0], 0, 0);
-            return hash.Hash;
+            if (!finished)
+            {
+                authenticator.Finish();
+                finished = true;
+            }
+            byte[] tag = authenticator.GetTag();
+            if (tagBits / 8 < tag.Length)
+            {
+                Array.Resize(ref tag, tagBits / 8);
+            }
+            return tag;
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Security;
 using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
+using Certificates;
 
 namespace Sftp
 {
@@ -26,39 +27,39 @@ namespace Sftp
 		/// Used for both the plain-hash calls and the symmetric-result call. It only works while a
 		/// hash (ids 23-45) is loaded.
 		/// </summary>
-		private SymmetricCipherProvider GetHashProvider()
+		private IChunkStream GetHashProvider()
 		{
-			return (SymmetricCipherProvider)this._provider;
+			return (IChunkStream)this._provider;
 		}
 
-		private HashProvider GetKeyedHashProvider()
+		private IMacComputer GetKeyedHashProvider()
 		{
-			return (HashProvider)this._provider;
+			return (IMacComputer)this._provider;
 		}
 
-		private RsaProvider GetRsaProvider()
+		private IRsaKeyHolder GetRsaProvider()
 		{
-			return (RsaProvider)this._provider;
+			return (IRsaKeyHolder)this._provider;
 		}
 
-		private IDsaSigner GetDsaSigner()
+		private Certificates.IDsaSigner GetDsaSigner()
 		{
-			return (IDsaSigner)this._provider;
+			return (Certificates.IDsaSigner)this._provider;
 		}
 
-		private EdDsaProvider GetEdDsaProvider()
+		private ICipherEngine GetEdDsaProvider()
 		{
-			return (EdDsaProvider)this._provider;
+			return (ICipherEngine)this._provider;
 		}
 
-		private SymmetricBlockProvider GetSymmetricProvider()
+		private SymmetricProviderBase GetSymmetricProvider()
 		{
-			return (SymmetricBlockProvider)this._provider;
+			return (SymmetricProviderBase)this._provider;
 		}
 
-		private Poly1305MacProvider GetPoly1305Provider()
+		private ExtendableOutputEngine GetPoly1305Provider()
 		{
-			return (Poly1305MacProvider)this._provider;
+			return (ExtendableOutputEngine)this._provider;
 		}
 
 		/// <summary>
@@ -93,14 +94,14 @@ namespace Sftp
 				bool isRsa = this._stateId == 17;
 				if (isRsa)
 				{
-					this.GetRsaProvider().Reset();
+					this.GetRsaProvider().ClearRsaKey();
 				}
 				else
 				{
 					bool isDsa = this._stateId == 18;
 					if (isDsa)
 					{
-						this.GetDsaSigner().Reset();
+						this.GetDsaSigner().ClearKey();
 					}
 					else
 					{
@@ -117,7 +118,7 @@ namespace Sftp
 							bool isHash = this._stateId >= 23 && this._stateId <= 45;
 							if (isHash)
 							{
-								this.GetHashProvider().Reset();
+								this.GetHashProvider().Flush();
 							}
 							else
 							{
@@ -143,7 +144,7 @@ namespace Sftp
 
 		public byte[] GetSymmetricResult()
 		{
-			return this.GetHashProvider().GetResult();
+			return this.GetHashProvider().ReadBytes();
 		}
 
 		/// <summary>
@@ -170,11 +171,11 @@ namespace Sftp
 			bool fipsMode = CryptoService.IsFipsMode();
 			if (fipsMode)
 			{
-				this._provider = new FipsHashProvider();
+				this._provider = new HashSelector();
 				bool useCng = provider == 1;
 				if (useCng)
 				{
-					((FipsHashProvider)this._provider).SetUseCng(true);
+					((HashSelector)this._provider).SetUseFallback(true);
 				}
 			}
 			else
@@ -182,14 +183,14 @@ namespace Sftp
 				bool useManaged = provider == 2;
 				if (useManaged)
 				{
-					this._provider = new ManagedHashProvider();
+					this._provider = new DigestWrapper();
 				}
 				else
 				{
 					bool useDefault = provider == 0;
 					if (useDefault)
 					{
-						this._provider = new CngHashProvider();
+						this._provider = new HashComputer();
 					}
 					else
 					{
@@ -197,7 +198,7 @@ namespace Sftp
 					}
 				}
 			}
-			this.GetHashProvider().Initialize(name);
+			this.GetHashProvider().WriteString(name);
 		}
 
 		/// <summary>
@@ -210,7 +211,7 @@ namespace Sftp
 
 		public void AppendHashDataRange(byte[] data, int offset, int count, bool final)
 		{
-			this.GetHashProvider().Update(data, offset, count, final);
+			this.GetHashProvider().WriteBytes(data, offset, count, final);
 		}
 
 		/// <summary>
@@ -335,7 +336,7 @@ namespace Sftp
 
 		public byte[] GetKeyedHashValue()
 		{
-			return this.GetKeyedHashProvider().GetHashValue();
+			return this.GetKeyedHashProvider().GetMac();
 		}
 
 		public void InitializeKeyedHash(string algorithm, byte[] key)
@@ -356,14 +357,14 @@ namespace Sftp
 			bool useCng = CryptoService.IsFipsMode() || provider == 2;
 			if (useCng)
 			{
-				this._provider = new CngKeyedHashProvider();
+				this._provider = new HmacWrapper();
 			}
 			else
 			{
 				bool useDefault = provider == 0;
 				if (useDefault)
 				{
-					this._provider = new ManagedKeyedHashProvider();
+					this._provider = new HmacComputer();
 				}
 				else
 				{
@@ -372,12 +373,12 @@ namespace Sftp
 			}
 			// The provider receives the caller's original algorithm string, not the lower-cased
 			// name that was validated.
-			this.GetKeyedHashProvider().Initialize(algorithm, key);
+			this.GetKeyedHashProvider().SetAlgorithm(algorithm, key);
 		}
 
 		public void AppendKeyedHashData(byte[] data, bool final)
 		{
-			this.GetKeyedHashProvider().Update(data, final);
+			this.GetKeyedHashProvider().MacBlock(data, final);
 		}
 
 		/// <summary>
@@ -431,9 +432,9 @@ namespace Sftp
 		{
 			// Provider and state are replaced before the import. If the import throws, the service
 			// is left holding an empty CNG RSA provider.
-			this._provider = new CngRsaProvider();
+			this._provider = new CngRsa();
 			this._stateId = 17;
-			((CngRsaProvider)this._provider).ImportKeyHandle(handle, name);
+			((CngRsa)this._provider)._QaC(handle, name);
 		}
 
 		/// <summary>
@@ -452,18 +453,18 @@ namespace Sftp
 				bool missingCrtValues = parameters.P != null && parameters.Q != null && (parameters.DP == null || parameters.DQ == null || parameters.InverseQ == null);
 				if (missingCrtValues)
 				{
-					this._provider = new CngRsaProvider();
+					this._provider = new CngRsa();
 				}
 				else
 				{
-					this._provider = new FipsRsaProvider();
+					this._provider = new RsaFipsEngine();
 				}
 			}
 			else
 			{
-				this._provider = new ManagedRsaProvider();
+				this._provider = new RsaAdapter();
 			}
-			this.GetRsaProvider().ImportParameters(parameters);
+			this.GetRsaProvider().ImportRsaKey(parameters);
 		}
 
 		public byte[] RsaEncrypt(byte[] data)
@@ -501,7 +502,7 @@ namespace Sftp
 					}
 				}
 			}
-			return this.GetRsaProvider().Encrypt(data, useOaep, oaepParameters, hashAlgorithm, mgfHashAlgorithm);
+			return this.GetRsaProvider().EncryptData(data, useOaep, oaepParameters, hashAlgorithm, mgfHashAlgorithm);
 		}
 
 		public byte[] RsaDecrypt(byte[] data)
@@ -535,7 +536,7 @@ namespace Sftp
 					}
 				}
 			}
-			return this.GetRsaProvider().Decrypt(data, useOaep, oaepParameters, hashAlgorithm, mgfHashAlgorithm);
+			return this.GetRsaProvider().DecryptData(data, useOaep, oaepParameters, hashAlgorithm, mgfHashAlgorithm);
 		}
 
 		/// <summary>
@@ -615,7 +616,7 @@ namespace Sftp
 					}
 				}
 			}
-			return this.GetRsaProvider().VerifyHash(hash, signature, hashAlgorithm, usePss, mgfHashAlgorithm, saltLength, strict);
+			return this.GetRsaProvider().VerifyHashSignature(hash, signature, hashAlgorithm, usePss, mgfHashAlgorithm, saltLength, strict);
 		}
 
 		/// <summary>
@@ -645,7 +646,7 @@ namespace Sftp
 		/// </summary>
 		public int GetRsaKeySize()
 		{
-			return CryptoService.GetRsaModulusBits(this.GetRsaProvider().ExportParameters());
+			return CryptoService.GetRsaModulusBits(this.GetRsaProvider().ExportRsaKey());
 		}
 
 		/// <summary>
@@ -655,7 +656,7 @@ namespace Sftp
 		/// </summary>
 		private bool EnsureCngRsa()
 		{
-			bool isCng = this._provider is CngRsaProvider;
+			bool isCng = this._provider is CngRsa;
 			bool result;
 			if (isCng)
 			{
@@ -666,10 +667,10 @@ namespace Sftp
 				bool isWindows = ConnectionDefaults.IsWindows();
 				if (isWindows)
 				{
-					CngRsaProvider cngRsa = new CngRsaProvider();
+					CngRsa cngRsa = new CngRsa();
 					// The export must include private parameters for a private key to survive the
 					// move to CNG.
-					cngRsa.ImportParameters(this.GetRsaProvider().ExportParameters());
+					cngRsa.ImportRsaKey(this.GetRsaProvider().ExportRsaKey());
 					this._provider = cngRsa;
 					result = true;
 				}
@@ -690,7 +691,7 @@ namespace Sftp
 			bool useCng = provider == 1;
 			if (useCng)
 			{
-				CngRsaProvider cngRsa = new CngRsaProvider();
+				CngRsa cngRsa = new CngRsa();
 				cngRsa.CompleteParameters(ref parameters);
 			}
 			else
@@ -705,13 +706,13 @@ namespace Sftp
 			RSAParameters result;
 			if (fipsMode)
 			{
-				FipsRsaProvider fipsRsa = new FipsRsaProvider();
-				result = fipsRsa.GenerateParameters(keySize);
+				RsaFipsEngine fipsRsa = new RsaFipsEngine();
+				result = fipsRsa.ExportRsaKeyAt(keySize);
 			}
 			else
 			{
-				ManagedRsaProvider managedRsa = new ManagedRsaProvider();
-				result = managedRsa.GenerateParameters(keySize);
+				RsaAdapter managedRsa = new RsaAdapter();
+				result = managedRsa.ExportRsaKeyAt(keySize);
 			}
 			return result;
 		}
@@ -743,13 +744,13 @@ namespace Sftp
 			this._stateId = 18;
 			if (CryptoService.IsFipsMode())
 			{
-				this._provider = new CngDsaImplementation();
+				this._provider = new CngDsaKey();
 			}
 			else
 			{
-				this._provider = new ManagedDsaProvider();
+				this._provider = new DsaAdapter();
 			}
-			this.GetDsaSigner().ImportParameters(parameters);
+			this.GetDsaSigner().ImportKey(parameters);
 		}
 
 		public byte[] DsaSignData(byte[] data, string hashAlgorithm)
@@ -811,13 +812,13 @@ namespace Sftp
 			DSAParameters result;
 			if (fipsMode)
 			{
-				CngDsaImplementation cngDsa = new CngDsaImplementation();
-				result = cngDsa.ExportPartial(keySize);
+				CngDsaKey cngDsa = new CngDsaKey();
+				result = cngDsa.ExportParametersFor(keySize);
 			}
 			else
 			{
-				ManagedDsaProvider managedDsa = new ManagedDsaProvider();
-				result = managedDsa.ExportPartial(keySize);
+				DsaAdapter managedDsa = new DsaAdapter();
+				result = managedDsa.ExportParametersFor(keySize);
 			}
 			return result;
 		}
@@ -833,9 +834,9 @@ namespace Sftp
 		/// </summary>
 		public void ImportEdDsaKeyHandleWithName(IntPtr handle, string name)
 		{
-			this._provider = new CngEdDsaProvider();
+			this._provider = new CngECDsa();
 			this._stateId = 22;
-			((CngEdDsaProvider)this._provider).ImportKeyHandle(handle, name);
+			((CngECDsa)this._provider)._fWb(handle, name);
 		}
 
 		public void ImportEdDsaParameters(EcCurveInfo parameters)
@@ -859,7 +860,7 @@ namespace Sftp
 				{
 					throw new CryptographicException("EdDSA is unsupported in FIPS mode.");
 				}
-				this._provider = new CngEdDsaProvider();
+				this._provider = new CngECDsa();
 			}
 			else
 			{
@@ -871,19 +872,19 @@ namespace Sftp
 					{
 						throw new CryptographicException("EdDSA is unsupported in CNG.");
 					}
-					this._provider = new CngEdDsaProvider();
+					this._provider = new CngECDsa();
 				}
 				else
 				{
-					this._provider = new ManagedEdDsaProvider();
+					this._provider = new AsymmetricCipherAdapter();
 				}
 			}
-			this.GetEdDsaProvider().ImportParameters(parameters);
+			this.GetEdDsaProvider().Initialize(parameters);
 		}
 
 		public EcCurveInfo ExportEdDsaParameters()
 		{
-			return this.GetEdDsaProvider().ExportParameters();
+			return this.GetEdDsaProvider().GetState();
 		}
 
 		/// <summary>
@@ -892,7 +893,7 @@ namespace Sftp
 		/// </summary>
 		public int SetEdDsaCurve(int curve)
 		{
-			return this.GetEdDsaProvider().ExportParameters().Curve = curve;
+			return this.GetEdDsaProvider().GetState().Curve = curve;
 		}
 
 		public byte[] SignEdDsaData(byte[] data)
@@ -906,13 +907,13 @@ namespace Sftp
 		/// </summary>
 		public byte[] SignEdDsaDataWithFlag(byte[] data, int flag)
 		{
-			this.GetEdDsaProvider().SetSignatureFlag(flag);
-			return this.GetEdDsaProvider().SignData(data);
+			this.GetEdDsaProvider().SetMode(flag);
+			return this.GetEdDsaProvider().Encrypt(data);
 		}
 
 		public bool VerifyEdDsaData(byte[] data, byte[] signature)
 		{
-			return this.GetEdDsaProvider().VerifyData(data, signature);
+			return this.GetEdDsaProvider().VerifyHash(data, signature);
 		}
 
 		/// <summary>
@@ -925,7 +926,7 @@ namespace Sftp
 
 		public byte[] SignEdDsaMessageWithContext(byte[] message, bool useContext, byte[] context)
 		{
-			return this.GetEdDsaProvider().SignMessage(message, useContext, context);
+			return this.GetEdDsaProvider().Decrypt(message, useContext, context);
 		}
 
 		public bool VerifyEdDsaMessage(byte[] message, byte[] signature)
@@ -935,12 +936,12 @@ namespace Sftp
 
 		public bool VerifyEdDsaMessageWithContext(byte[] message, byte[] signature, bool useContext, byte[] context)
 		{
-			return this.GetEdDsaProvider().VerifyMessage(message, signature, useContext, context);
+			return this.GetEdDsaProvider().VerifySignature(message, signature, useContext, context);
 		}
 
 		public byte[] DeriveEdDsaKeyMaterial(EcCurveInfo parameters, int curve, byte[] keyData, byte[] peerData, byte[] extraData)
 		{
-			return this.GetEdDsaProvider().DeriveKeyMaterial(parameters, curve, keyData, peerData, extraData);
+			return this.GetEdDsaProvider().DeriveKey(parameters, curve, keyData, peerData, extraData);
 		}
 
 		/// <summary>
@@ -953,7 +954,7 @@ namespace Sftp
 			{
 				hashAlgorithm = "SHA256";
 			}
-			return this.GetEdDsaProvider().SignPrehashed(parameters, hashAlgorithm, data, context, key, publicKey, extra);
+			return this.GetEdDsaProvider().WrapKey(parameters, hashAlgorithm, data, context, key, publicKey, extra);
 		}
 
 		public static EcCurveInfo CreateEdDsaParameters(int curve)
@@ -976,8 +977,8 @@ namespace Sftp
 				{
 					throw new CryptographicException("EdDSA is unsupported in FIPS mode.");
 				}
-				CngEdDsaProvider cngEdDsa = new CngEdDsaProvider();
-				result = cngEdDsa.CreateParameters(curve);
+				CngECDsa cngEdDsa = new CngECDsa();
+				result = cngEdDsa.GetStateAt(curve);
 			}
 			else
 			{
@@ -989,13 +990,13 @@ namespace Sftp
 					{
 						throw new CryptographicException("EdDSA is unsupported in CNG.");
 					}
-					CngEdDsaProvider cngEdDsa = new CngEdDsaProvider();
-					result = cngEdDsa.CreateParameters(curve);
+					CngECDsa cngEdDsa = new CngECDsa();
+					result = cngEdDsa.GetStateAt(curve);
 				}
 				else
 				{
-					ManagedEdDsaProvider managedEdDsa = new ManagedEdDsaProvider();
-					result = managedEdDsa.CreateParameters(curve);
+					AsymmetricCipherAdapter managedEdDsa = new AsymmetricCipherAdapter();
+					result = managedEdDsa.GetStateAt(curve);
 				}
 			}
 			return result;
@@ -1019,28 +1020,28 @@ namespace Sftp
 			bool fipsMode = CryptoService.IsFipsMode();
 			if (fipsMode)
 			{
-				this._provider = new CngSymmetricProvider();
+				this._provider = new SymmetricCipherFactory();
 			}
 			else
 			{
 				bool useManaged = provider == 2;
 				if (useManaged)
 				{
-					this._provider = new ManagedSymmetricProvider();
+					this._provider = new SystemCipherTransform();
 				}
 				else
 				{
 					bool useDefault = provider == 0;
 					if (useDefault)
 					{
-						this._provider = new LegacySymmetricProvider();
+						this._provider = new CipherNameTransform();
 					}
 					else
 					{
 						bool useCng = provider == 1;
 						if (useCng)
 						{
-							this._provider = new DesSymmetricProvider();
+							this._provider = new CngSymmetricProvider();
 						}
 						else
 						{
@@ -1051,17 +1052,17 @@ namespace Sftp
 			}
 			// The lower-cased name is passed on, so aliases such as "TripleDES" arrive as
 			// "tripledes".
-			this.GetSymmetricProvider().Initialize(name, key, iv, encrypt, mode, padding, options);
+			this.GetSymmetricProvider().InitializeTransform(name, key, iv, encrypt, mode, padding, options);
 		}
 
 		public byte[] EncryptSymmetricBlock(byte[] data, int offset, int count, bool final)
 		{
-			return this.GetSymmetricProvider().EncryptBlock(data, offset, count, final);
+			return this.GetSymmetricProvider().Transform(data, offset, count, final);
 		}
 
 		public byte[] DecryptSymmetricBlock(byte[] data, int offset, int count, bool final)
 		{
-			return this.GetSymmetricProvider().DecryptBlock(data, offset, count, final);
+			return this.GetSymmetricProvider().Transform(data, offset, count, final);
 		}
 
 		/// <summary>
@@ -1070,7 +1071,7 @@ namespace Sftp
 		/// </summary>
 		public void SetSymmetricIv(byte[] iv, int tagSize, byte[] associatedData)
 		{
-			bool invalidGcmIv = this.GetSymmetricProvider() is CngSymmetricProvider && this._stateId == 15 && iv.Length != 12;
+			bool invalidGcmIv = this.GetSymmetricProvider() is SymmetricCipherFactory && this._stateId == 15 && iv.Length != 12;
 			if (invalidGcmIv)
 			{
 				throw new CryptographicException("Invalid IV size: Windows CNG requires that the IV size for AES-GCM must be 96 bits.");
@@ -1080,12 +1081,12 @@ namespace Sftp
 
 		public byte[] EncryptSymmetricStream(byte[] data, int offset, int count, bool final)
 		{
-			return this.GetSymmetricProvider().EncryptStream(data, offset, count, final);
+			return this.GetSymmetricProvider().Transform(data, offset, count, final);
 		}
 
 		public byte[] DecryptSymmetricStream(byte[] data, int offset, int count, bool final)
 		{
-			return this.GetSymmetricProvider().DecryptStream(data, offset, count, final);
+			return this.GetSymmetricProvider().Transform(data, offset, count, final);
 		}
 
 		/// <summary>
@@ -1231,14 +1232,14 @@ namespace Sftp
 				bool isHashDrbg = name.Equals("hash_drbg");
 				if (isHashDrbg)
 				{
-					bool needsDrbg = this._provider == null || !(this._provider is HashDrbgProvider);
+					bool needsDrbg = this._provider == null || !(this._provider is HashDrbg);
 					if (needsDrbg)
 					{
 						// If the DRBG cannot be created, the error is swallowed and the previous
 						// provider, possibly null, stays. FillRandomBytes then writes nothing.
 						try
 						{
-							this._provider = new HashDrbgProvider();
+							this._provider = new HashDrbg();
 						}
 						catch (CryptographicException)
 						{
@@ -1344,24 +1345,24 @@ namespace Sftp
 				{
 					throw new CryptographicException("FIPS compliant PBKDF2 is supported for Windows only.");
 				}
-				result = FipsPbkdf2Provider.DeriveKey(iterations, hashAlgorithm, password, salt, keyLength);
+				result = FipsPbkdf2.DeriveKeyPbkdf2(iterations, hashAlgorithm, password, salt, keyLength);
 			}
 			else
 			{
-				Pbkdf2Generator generator = new Pbkdf2Generator();
-				generator.SetHashAlgorithm(hashAlgorithm);
-				generator.SetKeyLength(keyLength * 8);
+				Pbkdf2KeyDeriver generator = new Pbkdf2KeyDeriver();
+				generator.SetAlgorithmName(hashAlgorithm);
+				generator.SetDerivedKeyLength(keyLength * 8);
 				generator.SetPassword(password);
-				generator.SetIterations(iterations);
+				generator.SetIterationCount(iterations);
 				generator.SetSalt(salt);
-				result = generator.DeriveKey();
+				result = generator.ComputeKey();
 			}
 			return result;
 		}
 
 		public byte[] ComputePoly1305Tag()
 		{
-			return this.GetPoly1305Provider().ComputeTag();
+			return this.GetPoly1305Provider().Finish();
 		}
 
 		public void InitializePoly1305(byte[] key)
@@ -1378,7 +1379,7 @@ namespace Sftp
 			bool needsProvider = this._stateId != 53;
 			if (needsProvider)
 			{
-				this._provider = new Poly1305MacProvider();
+				this._provider = new ExtendableOutputEngine();
 			}
 			this._stateId = 53;
 			this.GetPoly1305Provider().Initialize(key, tagSize);
@@ -1386,17 +1387,17 @@ namespace Sftp
 
 		public void AppendPoly1305Data(byte[] data)
 		{
-			this.GetPoly1305Provider().Update(data);
+			this.GetPoly1305Provider().Absorb(data);
 		}
 
 		public void AppendPoly1305DataSegment(byte[] data, int offset, int count)
 		{
-			this.GetPoly1305Provider().UpdateSegment(data, offset, count);
+			this.GetPoly1305Provider().Absorb(data, offset, count);
 		}
 
 		public void FinalizePoly1305Data(byte[] data)
 		{
-			this.GetPoly1305Provider().FinalizeData(data);
+			this.GetPoly1305Provider().AbsorbFinal(data);
 		}
 
 		/// <summary>
