@@ -82,9 +82,57 @@ namespace Sftp
             return CryptoCompat.DeriveKeyPkcs12(kdf, label, secret, seed, extra);
         }
 
+        /// <summary>A hash as TLS may use it (MD5 and MD5+SHA1 included, also in FIPS mode).</summary>
         public static HashAlgorithm CreateHash(string name)
         {
+            return CryptoCompat.CreateDefaultHashAlgorithm(name);
+        }
+
+        public static HashAlgorithm CreateHashAlgorithm(string name)
+        {
             return CryptoCompat.CreateHashAlgorithm(name);
+        }
+
+        public static byte[] ComputeHash(string name, byte[] data)
+        {
+            return CryptoCompat.ComputeHash2(name, data);
+        }
+
+        public static void SetKeySize(ref AsymmetricAlgorithm algorithm, int keySize)
+        {
+            CryptoCompat.SetAsymmetricKeySize(ref algorithm, keySize);
+        }
+
+        /// <summary>RSAParameters, DSAParameters or the EC key object of the algorithm.</summary>
+        public static object ExportParameters(AsymmetricAlgorithm algorithm, bool includePrivate)
+        {
+            return CryptoCompat.ExportAsymmetricParameters(algorithm, includePrivate);
+        }
+
+        public static void NormalizeRsa(ref RSAParameters parameters)
+        {
+            CryptoCompat.NormalizeRsaParameters(ref parameters);
+        }
+
+        public static void NormalizeRsaParameters(ref RSAParameters parameters)
+        {
+            CryptoCompat.NormalizeRsaParameters(ref parameters);
+        }
+
+        public static void NormalizeDsa(ref DSAParameters parameters)
+        {
+            CryptoCompat.NormalizeDsaParameters(ref parameters);
+        }
+
+        public static void NormalizeDsaParameters(ref DSAParameters parameters)
+        {
+            CryptoCompat.NormalizeDsaParameters(ref parameters);
+        }
+
+        /// <summary>Drops one leading zero byte.</summary>
+        public static byte[] TrimLeadingZeros(byte[] data)
+        {
+            return CryptoCompat.StripLeadingZero(data);
         }
 
         public static KeyedHashAlgorithm CreateKeyedHash(string name)
