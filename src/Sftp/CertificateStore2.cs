@@ -5,7 +5,7 @@ namespace Sftp
 	using System.Security.Cryptography;
 	using System.Security.Cryptography.X509Certificates;
 
-	class CertificateStore2 : ConnectionDefaults, ICertificateProvider, IDisposable
+	partial class CertificateStore2 : ConnectionDefaults, ICertificateProvider, IDisposable
 	{
 		protected internal CertificateStore2() : base(new object()) { }
 
@@ -154,7 +154,7 @@ namespace Sftp
 			certificateInfo.SetPublicKeyAlgorithm(GetKeyAlgorithmName(found));
 			certificateInfo.SetPathLengthConstraint(GetPathLengthConstraint(found));
 			certificateInfo.SetSerialNumber(found.SerialNumber);
-			certificateInfo.SetSignatureAlgorithm(GetSignatureAlgorithm(found));
+			certificateInfo.SetKeyAlgorithm(GetSignatureAlgorithm(found));
 			certificateInfo.SetSubject(ReverseDistinguishedName(found.Subject));
 			certificateInfo.SetSubjectEncoded(KeyFileReader.EncodeBytes(found.SubjectName.RawData, true));
 			certificateInfo.SetThumbprintMD5(KeyFileReader.ComputeHashString("MD5", found.RawData));
@@ -466,7 +466,7 @@ namespace Sftp
 			{
 				byte[] pem = ByteUtil.EncodePem(this.store.Certificates[index].RawData, "CERTIFICATE");
 				CertificateHandle2 certificate = new CertificateHandle2(pem);
-				visitor.OnCertificate(pem, certificate.GetSubject(), certificate.GetIssuer(), certificate.GetSerialNumber(), certificate.GetThumbprint());
+				visitor.OnCertificate(pem, certificate.GetSubject(), certificate.GetIssuer(), certificate.GetSerialNumber(), certificate.HasPrivateKey());
 				++index;
 			}
 		}

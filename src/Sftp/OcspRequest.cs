@@ -48,7 +48,7 @@ namespace Sftp
 
         public void SetSigningCertificate(CertificateHandle2 signingCert)
         {
-            if (signingCert.IsLoaded() && signingCert.GetPrivateKey().Length <= 0)
+            if (signingCert.HasPrivateKey() && signingCert.GetPrivateKeyText().Length <= 0)
             {
                 throw new CryptoException(223, "Signing Certificate must have a private key ");
             }

@@ -1,4 +1,5 @@
 using System;
+using KeyMaterial = Sftp.CertificateHandle2;
 
 namespace App.Crypto.Support {
 internal partial class KeyConverter
