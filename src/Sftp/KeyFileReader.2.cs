@@ -802,7 +802,7 @@ namespace Sftp
 					// the BIT STRING holding the point.
 					if (stream.GetChild(0).GetChild(1).GetTag() == 48)
 					{
-						EcCurve curve = ParseEcParameters(stream.GetChild(0).GetChild(1).ReadValue());
+						EcCurve curve = ParseEcPrivateKey(stream.GetChild(0).GetChild(1).ReadValue());
 						keyStore.EcdsaKey.CurveId = EcCurveLookup.FromCurve(curve);
 					}
 					else
@@ -1002,7 +1002,7 @@ namespace Sftp
 							// the parameter is a named-curve OID.
 							if (stream.GetChild(1).GetChild(1).GetTag() == 48)
 							{
-								curve = ParseEcParameters(stream.GetChild(1).GetChild(1).ReadValue());
+								curve = ParseEcPrivateKey(stream.GetChild(1).GetChild(1).ReadValue());
 								keyStore.EcdsaKey.CurveId = EcCurveLookup.FromCurve(curve);
 							}
 							else
@@ -1042,7 +1042,7 @@ namespace Sftp
 							// a named-curve OID.
 							if ((parameters.GetTag() & 0x10) == 16)
 							{
-								curve = ParseEcParameters(parameters.ReadValue());
+								curve = ParseEcPrivateKey(parameters.ReadValue());
 								keyStore.EcdsaKey.CurveId = EcCurveLookup.FromCurve(curve);
 							}
 							else

@@ -1,0 +1,49 @@
+namespace Sftp
+{
+	/// <summary>
+	/// The key pair of a loaded key: the private key, when the store holds it, and the public key
+	/// as key objects, with the key type (1 RSA, 2 DSA, 3 ECDSA, 4 EdDSA) and size in bits.
+	/// </summary>
+	internal class KeyMaterial
+	{
+		protected internal AsymmetricKey _FK;
+		protected internal IHandleBase PublicKey;
+		protected internal int KeyType;
+		protected internal int KeySize;
+
+		public AsymmetricKey GetPrivateKey()
+		{
+			return _FK;
+		}
+
+		public AsymmetricKey _QeA()
+		{
+			return _FK;
+		}
+
+		public IHandleBase GetPublicKey()
+		{
+			return PublicKey;
+		}
+
+		public IHandleBase _wIA()
+		{
+			return PublicKey;
+		}
+
+		public int GetKeyType()
+		{
+			return KeyType;
+		}
+
+		public int GetKeySize()
+		{
+			return KeySize;
+		}
+	}
+
+	/// <summary>An RSA key pair; its private key is an RsaKey.</summary>
+	internal class PrivateKeyHolder : KeyMaterial
+	{
+	}
+}
