@@ -1,0 +1,154 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Sftp;
+using Xunit;
+
+namespace Security.Tests
+{
+    // Key files that ssh-keygen and puttygen made (tests/sshd/start.sh) and a PFX that openssl made
+    // (tests/data: "openssl req -x509 -newkey rsa:2048 -subj /CN=KeyFileTests/O=Security Tests"
+    // then "openssl pkcs12 -export -passout pass:secret"), read by the program's own key file reader.
+    public class KeyFileTests
+    {
+        static readonly string Root = FindRoot();
+        static readonly string Keys = "/tmp/security-sshd/keys";
+
+        static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "tests", "sshd", "start.sh")))
+                dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        static string KeyPath(string name)
+        {
+            string path = Path.Combine(Keys, name);
+            if (!File.Exists(path))
+                Process.Start("bash", Path.Combine(Root, "tests", "sshd", "start.sh")).WaitForExit();
+            return path;
+        }
+
+        static CryptoKeyStore Load(string name, string password)
+        {
+            var collection = new CertificateCollection();
+            collection.LoadFromBytesWithPassword(File.ReadAllBytes(KeyPath(name)), password);
+            return collection.GetActiveKey();
+        }
+
+        // The fields of the SSH public key blob in a .pub file, after the key type name.
+        static byte[][] PublicBlobFields(string name)
+        {
+            string line = File.ReadAllText(KeyPath(name + ".pub")).Split(' ')[1];
+            byte[] blob = Convert.FromBase64String(line);
+            var fields = new System.Collections.Generic.List<byte[]>();
+            for (int i = 0; i < blob.Length;)
+            {
+                int length = blob[i] << 24 | blob[i + 1] << 16 | blob[i + 2] << 8 | blob[i + 3];
+                byte[] field = new byte[length];
+                Array.Copy(blob, i + 4, field, 0, length);
+                fields.Add(field);
+                i += 4 + length;
+            }
+            fields.RemoveAt(0);
+            return fields.ToArray();
+        }
+
+        static string Hex(byte[] data)
+        {
+            int start = 0;
+            while (start < data.Length - 1 && data[start] == 0) start++;
+            return BitConverter.ToString(data, start).Replace("-", "");
+        }
+
+        // The loaded private key signs and the public key of the .pub file verifies.
+        static void AssertRsaKeyPair(CryptoKeyStore key, string publicKeyFile)
+        {
+            Assert.True(key.IsRsa());
+            Assert.True(key.HasKeyData());
+            byte[][] fields = PublicBlobFields(publicKeyFile);
+            Assert.Equal(Hex(fields[1]), Hex(key.RsaKey.Modulus));
+            var signer = new RSACryptoServiceProvider();
+            signer.ImportParameters(key.ExportRsaPrivateParameters());
+            byte[] data = Encoding.ASCII.GetBytes("key file test");
+            byte[] signature = signer.SignData(data, "SHA256");
+            var verifier = new RSACryptoServiceProvider();
+            verifier.ImportParameters(new RSAParameters { Exponent = fields[0], Modulus = fields[1] });
+            Assert.True(verifier.VerifyData(data, "SHA256", signature));
+        }
+
+        static void AssertEcdsaP256(CryptoKeyStore key, string publicKeyFile)
+        {
+            Assert.True(key.IsEcdsa());
+            Assert.True(key.HasKeyData());
+            Assert.Equal(0, key.EcdsaKey.CurveId);
+            byte[] point = PublicBlobFields(publicKeyFile)[1];
+            Assert.Equal(Hex(point), "04" + Hex(key.EcdsaKey.X) + Hex(key.EcdsaKey.Y));
+        }
+
+        static void AssertEd25519(CryptoKeyStore key, string publicKeyFile)
+        {
+            Assert.True(key.IsEdDsa());
+            Assert.Equal(3, key.EdDsaKey.CurveId);
+            Assert.Equal(32, key.EdDsaKey.PrivateKey.Length);
+            Assert.Equal(Hex(PublicBlobFields(publicKeyFile)[0]), Hex(key.EdDsaKey.PublicKey));
+        }
+
+        [Fact]
+        public void RsaKeyInOpenSshAndPemFormatLoads()
+        {
+            AssertRsaKeyPair(Load("id_rsa", ""), "id_rsa");
+            AssertRsaKeyPair(Load("id_rsa_pem", ""), "id_rsa_pem");
+        }
+
+        [Fact]
+        public void EcdsaKeyInOpenSshAndEncryptedPemFormatLoads()
+        {
+            AssertEcdsaP256(Load("id_ecdsa", ""), "id_ecdsa");
+            AssertEcdsaP256(Load("id_ecdsa_pem", "secret"), "id_ecdsa_pem");
+        }
+
+        [Fact]
+        public void Ed25519KeyPlainAndPassphraseProtectedLoads()
+        {
+            AssertEd25519(Load("id_ed25519", ""), "id_ed25519");
+            AssertEd25519(Load("id_ed25519_pass", "secret"), "id_ed25519_pass");
+        }
+
+        [Fact]
+        public void WrongPassphraseIsRefused()
+        {
+            Assert.ThrowsAny<CryptoException>(() => Load("id_ecdsa_pem", "not the passphrase"));
+            Assert.ThrowsAny<CryptoException>(() => Load("id_ed25519_pass", "not the passphrase"));
+        }
+
+        [Fact]
+        public void PuttyKeyLoads()
+        {
+            AssertRsaKeyPair(Load("id_rsa.ppk", ""), "id_rsa");
+        }
+
+        [Fact]
+        public void PfxGivesItsCertificateAndKey()
+        {
+            var collection = new CertificateCollection();
+            collection.LoadFromBytesWithPassword(File.ReadAllBytes(Path.Combine(Root, "tests", "data", "KeyFileTests.pfx")), "secret");
+            CertificateRecord record = collection.CurrentCertificate();
+            Assert.NotNull(record);
+            Assert.Contains("CN=KeyFileTests", CertificateProvider.GetSubject(record.Certificate));
+            string pem = File.ReadAllText(Path.Combine(Root, "tests", "data", "KeyFileTests.crt"));
+            string body = pem.Replace("-----BEGIN CERTIFICATE-----", "").Replace("-----END CERTIFICATE-----", "");
+            var expected = new X509Certificate2(Convert.FromBase64String(body));
+            Assert.Equal(expected.RawData, record.Certificate.GetEncoded());
+            RSAParameters publicKey = ((RSA)expected.PublicKey.Key).ExportParameters(false);
+            CryptoKeyStore key = collection.GetActiveKey();
+            Assert.True(key.IsRsa());
+            Assert.True(key.HasKeyData());
+            Assert.Equal(Hex(publicKey.Modulus), Hex(key.RsaKey.Modulus));
+        }
+    }
+}
