@@ -31,7 +31,7 @@ namespace Sftp {
 				if (!file._Ut()) throw new CryptoException(_iMA, "Could not open file ("+file._WX()+").");
 				try
 				{
-					data = KeyFileReader._MI(path);
+					data = KeyFileReader.ReadAllBytes(path);
 				}
 				catch(Exception)
 				{

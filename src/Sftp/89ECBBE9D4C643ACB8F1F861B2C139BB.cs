@@ -37,7 +37,7 @@ namespace Sftp {
 			// Type 2 means data is a file path. An unreadable or empty file, or empty data, leaves
 			// the store empty and does not throw.
 			if (type == 2) {
-				byte[] fileData = KeyFileReader._MI(ByteUtil._koB(data));
+				byte[] fileData = KeyFileReader.ReadAllBytes(ByteUtil._koB(data));
 				if (fileData == null || fileData.Length == 0) return;
 				data = fileData;
 			}
@@ -471,7 +471,7 @@ namespace Sftp {
 					BigNumber exponent2 = new BigNumber(1, rsa._tcC._nRc);
 					BigNumber coefficient = new BigNumber(1, rsa._sMc._nRc);
 					keyParameters = new RsaKeyParameters(modulus, publicExponent, privateExponent, prime1, prime2, exponent1, exponent2, coefficient);
-					factory = KeyFileReader._CRd("RSA");
+					factory = AsymmetricKeyFactory.GetInstance("RSA");
 					return factory._cAC(keyParameters);
 				}
 				else if (keyAlgorithmOid.Equals("1.2.840.10040.4.1")) {
@@ -484,7 +484,7 @@ namespace Sftp {
 					BigNumber q = new BigNumber(1, dsaParams._8rA._nRc);
 					BigNumber g = new BigNumber(1, dsaParams._Efc._nRc);
 					keyParameters = new DsaKeyParameters(privateValue, p, q, g);
-					factory = KeyFileReader._CRd("DSA");
+					factory = AsymmetricKeyFactory.GetInstance("DSA");
 					return factory._cAC(keyParameters);
 				}
 				else if (keyAlgorithmOid.Equals("1.2.840.10045.2.1")) {

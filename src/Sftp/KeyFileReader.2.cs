@@ -197,7 +197,7 @@ namespace Sftp
 		{
 			// Anything containing "PRIVATE KEY" is parsed as private; everything else is parsed as
 			// public.
-			ApplyKeyMaterial(keyStore, (!pem.Contains("PRIVATE KEY")) ? ParsePublicPem(pem) : ParsePrivatePem(pem));
+			ImportKey(keyStore, (!pem.Contains("PRIVATE KEY")) ? ParsePublicPem(pem) : ParsePrivatePem(pem));
 		}
 
 		public static void LoadPkcs8Private(CryptoKeyStore keyStore, byte[] data, bool fixPadding, bool encrypted, string password)
@@ -318,7 +318,7 @@ namespace Sftp
 				}
 				// After decryption the plaintext is an unencrypted PKCS#8 structure, so its
 				// algorithm OID picks the key type.
-				int keyType = KeyTypeFromOid(GetPrivateKeyAlgorithmOid(data));
+				int keyType = GetKeyTypeFromOid(ReadAlgorithmOid(data));
 				LoadPrivateKeyWithType(keyStore, keyType, data);
 			}
 			catch (Exception ex)
@@ -714,7 +714,7 @@ namespace Sftp
 				}
 				isPkcs8 = true;
 				der = ByteUtil.ExtractPemBody(ByteUtil.DecodeBase64(pem), "PUBLIC KEY");
-				string algorithmOid = GetPublicKeyAlgorithmOid(der);
+				string algorithmOid = ReadCurveOid(der);
 				if (algorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
 					keyStore.KeyType = 1;
@@ -748,7 +748,7 @@ namespace Sftp
 				{
 					if (isPkcs8)
 					{
-						if (!"1.2.840.113549.1.1.1".Equals(GetPublicKeyAlgorithmOid(der)))
+						if (!"1.2.840.113549.1.1.1".Equals(ReadCurveOid(der)))
 						{
 							throw new Exception("Invalid PKCS8 RSA key data.");
 						}
@@ -768,7 +768,7 @@ namespace Sftp
 				{
 					if (isPkcs8)
 					{
-						if (!"1.2.840.10040.4.1".Equals(GetPublicKeyAlgorithmOid(der)))
+						if (!"1.2.840.10040.4.1".Equals(ReadCurveOid(der)))
 						{
 							throw new Exception("Invalid PKCS8 DSA key data");
 						}
@@ -793,7 +793,7 @@ namespace Sftp
 				{
 					// The EC branch checks the OID even for the "EC PUBLIC" header, so that header
 					// must also carry the SubjectPublicKeyInfo layout.
-					if (!"1.2.840.10045.2.1".Equals(GetPublicKeyAlgorithmOid(der)))
+					if (!"1.2.840.10045.2.1".Equals(ReadCurveOid(der)))
 					{
 						throw new Exception("Invalid PKCS8 ECC key data");
 					}
@@ -862,7 +862,7 @@ namespace Sftp
 				}
 				isPkcs8 = true;
 				der = ByteUtil.ExtractPemBody(ByteUtil.DecodeBase64(pem), "PRIVATE KEY");
-				string algorithmOid = GetPrivateKeyAlgorithmOid(der);
+				string algorithmOid = ReadAlgorithmOid(der);
 				if (algorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
 					keyStore.KeyType = 1;
@@ -892,7 +892,7 @@ namespace Sftp
 		{
 			keyStore.KeyType = keyType;
 			// Parsing takes the PKCS#8 path only when an algorithm OID can be read from the data.
-			ParsePrivateKeyAsn1(keyStore, der, GetPrivateKeyAlgorithmOid(der) != "");
+			ParsePrivateKeyAsn1(keyStore, der, ReadAlgorithmOid(der) != "");
 		}
 
 		private static void ParsePrivateKeyAsn1(CryptoKeyStore keyStore, byte[] der, bool isPkcs8)
@@ -906,7 +906,7 @@ namespace Sftp
 				{
 					if (isPkcs8)
 					{
-						if (!"1.2.840.113549.1.1.1".Equals(GetPrivateKeyAlgorithmOid(der)))
+						if (!"1.2.840.113549.1.1.1".Equals(ReadAlgorithmOid(der)))
 						{
 							throw new Exception("Invalid PKCS8 RSA key data");
 						}
@@ -942,7 +942,7 @@ namespace Sftp
 				{
 					if (isPkcs8)
 					{
-						if (!"1.2.840.10040.4.1".Equals(GetPrivateKeyAlgorithmOid(der)))
+						if (!"1.2.840.10040.4.1".Equals(ReadAlgorithmOid(der)))
 						{
 							throw new Exception("Invalid PKCS8 DSA key data");
 						}
@@ -994,7 +994,7 @@ namespace Sftp
 						EcCurve curve;
 						if (isPkcs8)
 						{
-							if (!"1.2.840.10045.2.1".Equals(GetPrivateKeyAlgorithmOid(der)))
+							if (!"1.2.840.10045.2.1".Equals(ReadAlgorithmOid(der)))
 							{
 								throw new Exception("Invalid PKCS8 ECC key data");
 							}
@@ -1069,7 +1069,7 @@ namespace Sftp
 
 		public static void LoadLegacyPemKey(CryptoKeyStore keyStore, string pem)
 		{
-			ApplyKeyMaterial(keyStore, (!pem.Contains("PRIVATE KEY")) ? ParseLegacyPublicPem(pem) : ParseLegacyPrivatePem(pem));
+			ImportKey(keyStore, (!pem.Contains("PRIVATE KEY")) ? ParseLegacyPublicPem(pem) : ParseLegacyPrivatePem(pem));
 		}
 
 		public static void LoadPemKeyAuto(CryptoKeyStore keyStore, string pem)

@@ -26,8 +26,8 @@ namespace Sftp
                     case 0:
                         state = "";
                         appended = "";
-                        pos = _FfB(text, pos);
-                        pos = _1tb(text, pos, line);
+                        pos = SkipWhitespace(text, pos);
+                        pos = ReadLine(text, pos, line);
                         line[0] = line[0].Trim();
                         if (line[0].StartsWith("----", StringComparison.Ordinal)
                             && line[0].EndsWith("----", StringComparison.Ordinal))
@@ -70,11 +70,11 @@ namespace Sftp
                         break;
                     }
                     case 2:
-                        _1tb(text, pos, line);
+                        ReadLine(text, pos, line);
                         line[0] = line[0].Trim();
                         collectedRawData = new LogBuilder();
                         headers = null;
-                        if (_y2B(line[0]))
+                        if (IsBase64Line(line[0]))
                         {
                             subState = 4;
                         }
@@ -92,13 +92,13 @@ namespace Sftp
                         break;
                     case 3:
                     {
-                        pos = _1tb(text, pos, line);
+                        pos = ReadLine(text, pos, line);
                         line[0] = line[0].Trim();
                         if (line[0].Length > 0)
                         {
-                            if (!collectedRawData._R0c("\\") && _y2B(line[0]))
+                            if (!collectedRawData._R0c("\\") && IsBase64Line(line[0]))
                             {
-                                headers = _Zlc(collectedRawData._BjB());
+                                headers = ParseHeaders(collectedRawData._BjB());
                                 collectedRawData._ygB(line[0]);
                                 subState = 4;
                             }
@@ -114,7 +114,7 @@ namespace Sftp
                         }
                         else
                         {
-                            headers = _Zlc(collectedRawData._BjB());
+                            headers = ParseHeaders(collectedRawData._BjB());
                             collectedRawData._8f();
                             subState = 4;
                         }
@@ -122,9 +122,9 @@ namespace Sftp
                         break;
                     }
                     case 4:
-                        pos = _1tb(text, pos, line);
+                        pos = ReadLine(text, pos, line);
                         line[0] = line[0].Trim();
-                        if (_y2B(line[0]))
+                        if (IsBase64Line(line[0]))
                         {
                             collectedRawData._5Pb(line[0]);
                             break;
@@ -157,7 +157,7 @@ namespace Sftp
                         break;
                     }
                     case _ruC:
-                        text = _ydC(text);
+                        text = ExtractPemBody(text);
                         pos = 0;
                         len = text.Length;
                         subState = 0;
@@ -207,7 +207,7 @@ namespace Sftp
             string[] line = {""};
             while (pos < len)
             {
-                pos = _1tb(text, pos, line);
+                pos = ReadLine(text, pos, line);
                 line[0] = line[0].Trim();
                 if (line[0].Contains(":"))
                 {
@@ -223,7 +223,7 @@ namespace Sftp
                         System.String encodedKey = "";
                         for (int i = 0; i < lines; ++i)
                         {
-                            pos = _1tb(text, pos, line);
+                            pos = ReadLine(text, pos, line);
                             line[0] = line[0].Trim();
                             encodedKey += line[0];
                         }
@@ -237,7 +237,7 @@ namespace Sftp
                         System.String encodedKey = "";
                         for (int i = 0; i < lines; ++i)
                         {
-                            pos = _1tb(text, pos, line);
+                            pos = ReadLine(text, pos, line);
                             line[0] = line[0].Trim();
                             encodedKey += line[0];
                         }
@@ -361,7 +361,7 @@ namespace Sftp
                             "Input data is in file format.\r\n");
                     }
 
-                    data = _MI(s);
+                    data = ReadAllBytes(s);
                     if (isKeyFile != null)
                     {
                         isKeyFile[0] = true;
@@ -440,7 +440,7 @@ namespace Sftp
 
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.keyHandle = curKey;
-                        fileEntry.rawBytes = ByteUtil._9oA(_CpC(curKey));
+                        fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
                         store.AddEntry(fileEntry);
                     }
                     else if (tag.Equals("SSH2 PUBLIC KEY"))
@@ -453,7 +453,7 @@ namespace Sftp
 
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.keyHandle = curKey;
-                        fileEntry.rawBytes = ByteUtil._9oA(_CpC(curKey));
+                        fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
                         fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
                         store.AddEntry(fileEntry);
                     }
@@ -467,7 +467,7 @@ namespace Sftp
 
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.keyHandle = curKey;
-                        fileEntry.rawBytes = ByteUtil._9oA(_CpC(curKey));
+                        fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
                         store.AddEntry(fileEntry);
                     }
                     else if (tag.Equals(
@@ -484,7 +484,7 @@ namespace Sftp
 
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.keyHandle = curKey;
-                        fileEntry.rawBytes = ByteUtil._9oA(_CpC(curKey));
+                        fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
                         store.AddEntry(fileEntry);
                         key = curKey;
                     }
@@ -499,7 +499,7 @@ namespace Sftp
 
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.keyHandle = curKey;
-                        fileEntry.rawBytes = ByteUtil._9oA(_CpC(curKey));
+                        fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
                         fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
                         store.AddEntry(fileEntry);
                     }
@@ -530,7 +530,7 @@ namespace Sftp
 
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
-                            fileEntry.rawBytes = ByteUtil._9oA(_CpC(curKey));
+                            fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
                             store.AddEntry(fileEntry);
                             key = curKey;
                         }
@@ -546,7 +546,7 @@ namespace Sftp
 
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
-                            fileEntry.rawBytes = ByteUtil._9oA(_CpC(curKey));
+                            fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
                             store.AddEntry(fileEntry);
                             key = curKey;
                         }
@@ -562,7 +562,7 @@ namespace Sftp
 
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
-                            fileEntry.rawBytes = ByteUtil._9oA(_CpC(curKey));
+                            fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
                             store.AddEntry(fileEntry);
                             key = curKey;
                         }
@@ -578,7 +578,7 @@ namespace Sftp
 
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
-                            fileEntry.rawBytes = ByteUtil._9oA(_CpC(curKey));
+                            fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
                             fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
                             store.AddEntry(fileEntry);
                         }
@@ -594,7 +594,7 @@ namespace Sftp
 
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
-                            fileEntry.rawBytes = ByteUtil._9oA(_CpC(curKey));
+                            fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
                             fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
                             store.AddEntry(fileEntry);
                         }
@@ -610,7 +610,7 @@ namespace Sftp
 
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
-                            fileEntry.rawBytes = ByteUtil._9oA(_CpC(curKey));
+                            fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
                             fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
                             store.AddEntry(fileEntry);
                         }
@@ -639,7 +639,7 @@ namespace Sftp
                 if (tags.Count == 2 && certificate != null
                                     && key != null)
                 {
-                    byte[] pfxData = _ioC(
+                    byte[] pfxData = ExportPfx(
                         certificate._bcb._Ycc, password,
                         key, null, "2.16.840.1.101.3.4.1.42",
                         "2.16.840.1.101.3.4.1.42");
@@ -808,7 +808,7 @@ namespace Sftp
             // next try an xml keychain
             try
             {
-                _elb(byteString, listing, unknowns);
+                ParseXmlKey(byteString, listing, unknowns);
                 if (fileType != null)
                 {
                     fileType[0] = reportFileType ? BrainpoolP512Id : BrainpoolP384Id;
@@ -827,7 +827,7 @@ namespace Sftp
                 {
                     CertificateEntry2 fileEntry = new CertificateEntry2();
                     fileEntry.keyHandle = (CryptoKeyStore)unknowns[i];
-                    fileEntry.rawBytes = ByteUtil._9oA(_CpC(fileEntry.keyHandle));
+                    fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(fileEntry.keyHandle));
                     store.AddEntry(fileEntry);
                 }
 
@@ -853,7 +853,7 @@ namespace Sftp
             try
             {
                 CryptoKeyStore key = new CryptoKeyStore();
-                _sSb(key, byteString, password);
+                ImportPuttyKey(key, byteString, password);
                 if (fileType != null)
                 {
                     fileType[0] = reportFileType ? ContextTagNumberMask : BrainpoolP256Id;
@@ -861,7 +861,7 @@ namespace Sftp
 
                 CertificateEntry2 fileEntry = new CertificateEntry2();
                 fileEntry.keyHandle = key;
-                fileEntry.rawBytes = ByteUtil._9oA(_CpC(key));
+                fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(key));
                 store.AddEntry(fileEntry);
                 if (log != null)
                 {
@@ -908,7 +908,7 @@ namespace Sftp
 
                 CertificateEntry2 fileEntry = new CertificateEntry2();
                 fileEntry.keyHandle = key;
-                fileEntry.rawBytes = ByteUtil._9oA(_CpC(key));
+                fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(key));
                 store.AddEntry(fileEntry);
                 if (log != null)
                 {
@@ -956,7 +956,7 @@ namespace Sftp
 
                     CertificateEntry2 fileEntry = new CertificateEntry2();
                     fileEntry.keyHandle = key;
-                    fileEntry.rawBytes = ByteUtil._9oA(_CpC(key));
+                    fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(key));
                     string[] fragments = ByteUtil._pyB(byteString,
                         " ", true, false);
                     if (fragments.Length >= 2)
@@ -998,7 +998,7 @@ namespace Sftp
 
                 CertificateEntry2 fileEntry = new CertificateEntry2();
                 fileEntry.keyHandle = key;
-                fileEntry.rawBytes = ByteUtil._9oA(_CpC(key));
+                fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(key));
                 store.AddEntry(fileEntry);
                 if (log != null)
                 {
@@ -1032,7 +1032,7 @@ namespace Sftp
             int pos = 0;
             int len = text.Length;
             char v = ' ';
-            pos = _FfB(text, pos);
+            pos = SkipWhitespace(text, pos);
             if (pos >= len)
             {
                 return false;
@@ -1098,7 +1098,7 @@ namespace Sftp
                 break;
             }
 
-            pos = _FfB(text, pos);
+            pos = SkipWhitespace(text, pos);
             return pos >= len && valPos > 0 && valPos % 4 == 0;
         }
 
