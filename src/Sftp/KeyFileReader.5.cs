@@ -112,6 +112,255 @@ namespace Sftp {
 			return result;
 		}
 
+		/// <summary>The lock around the shared cipher objects of the key file decryptors.</summary>
+		internal static object SyncLock() {
+			return syncRoot;
+		}
+
+		/// <summary>The certificate bundles already read, by path.</summary>
+		private static CacheStore SharedCache {
+			get { return cache; }
+		}
+
+		/// <summary>The key pair of a PKCS#8 "PRIVATE KEY" (or encrypted) PEM text.</summary>
+		public static KeyMaterial ParsePrivatePem(string pem) {
+			CryptoKeyStore key = new CryptoKeyStore();
+			LoadPemPrivateKey(key, pem);
+			return CreateKeyMaterial(key, "");
+		}
+
+		/// <summary>The public key of a "PUBLIC KEY" (SubjectPublicKeyInfo) PEM text.</summary>
+		public static KeyMaterial ParsePublicPem(string pem) {
+			CryptoKeyStore key = new CryptoKeyStore();
+			LoadPublicKeyPem(key, pem);
+			return CreateKeyMaterial(key, "");
+		}
+
+		public static KeyMaterial ParseLegacyPrivatePem(string pem) {
+			return ParsePrivatePem(pem);
+		}
+
+		public static KeyMaterial ParseLegacyPublicPem(string pem) {
+			return ParsePublicPem(pem);
+		}
+
+		/// <summary>
+		/// The key as PKCS#8 PEM text: "PRIVATE KEY" when the private part is there, otherwise
+		/// "PUBLIC KEY".
+		/// </summary>
+		public static string ExportPkcs8Default(CryptoKeyStore key) {
+			if (!key.HasKeyData()) {
+				return ExportPkcs8PublicKey(key);
+			}
+			return ExportPkcs8PrivateKey(key, "");
+		}
+
+		public static string ExportPkcs8PublicKey(CryptoKeyStore key) {
+			KeyMaterial material = CreateKeyMaterial(key, "");
+			if (material == null || material.GetPublicKey() == null) {
+				throw new CryptoException(288, "Cannot export to PKCS8.");
+			}
+			return ToPemText(material.GetPublicKey().GetEncoded(), "PUBLIC KEY");
+		}
+
+		/// <summary>
+		/// The private key as PKCS#8; with a password as an "ENCRYPTED PRIVATE KEY" under PBES2
+		/// (PBKDF2 with HMAC-SHA1, 2048 iterations, DES-EDE3-CBC).
+		/// </summary>
+		public static string ExportPkcs8PrivateKey(CryptoKeyStore key, string password) {
+			KeyMaterial material = CreateKeyMaterial(key, "");
+			if (material == null || material.GetPrivateKey() == null) {
+				throw new CryptoException(288, "Cannot export to PKCS8.");
+			}
+			byte[] privateKeyInfo = material.GetPrivateKey().GetEncoded();
+			if (string.IsNullOrEmpty(password)) {
+				return ToPemText(privateKeyInfo, "PRIVATE KEY");
+			}
+			return ToPemText(EncryptPrivateKeyInfo(password, privateKeyInfo), "ENCRYPTED PRIVATE KEY");
+		}
+
+		private static byte[] EncryptPrivateKeyInfo(string password, byte[] privateKeyInfo) {
+			const int iterations = 2048;
+			byte[] salt = new byte[8];
+			byte[] iv = new byte[8];
+			using (RandomNumberGenerator random = RandomNumberGenerator.Create()) {
+				random.GetBytes(salt);
+				random.GetBytes(iv);
+			}
+			byte[] encrypted = EncryptPemPayload(privateKeyInfo, password, "DES-EDE3-CBC", salt, false, "hmacsha1", iterations, iv);
+			DerStream info = new DerStream();
+			info.BeginSequence();
+			info.BeginSequence();
+			info.WriteOidString("1.2.840.113549.1.5.13");
+			info.BeginSequence();
+			info.BeginSequence();
+			info.WriteOidString("1.2.840.113549.1.5.12");
+			info.BeginSequence();
+			info.WriteOctetString(salt);
+			info.WriteInteger(iterations);
+			info.EndSequence();
+			info.EndSequence();
+			info.BeginSequence();
+			info.WriteOidString("1.2.840.113549.3.7");
+			info.WriteOctetString(iv);
+			info.EndSequence();
+			info.EndSequence();
+			info.EndSequence();
+			info.WriteOctetString(encrypted);
+			info.EndSequence();
+			return info.GetEncoded();
+		}
+
+		/// <summary>
+		/// Reads a PuTTY key file (.ppk, versions 1 to 3). A version 3 file encrypted with
+		/// aes256-cbc takes its key and IV from Argon2 over the passphrase.
+		/// </summary>
+		public static void ImportPuttyKey(CryptoKeyStore key, string text, string password) {
+			System.Collections.Hashtable headers = new System.Collections.Hashtable();
+			System.Collections.Hashtable sections = new System.Collections.Hashtable();
+			if (!ParsePuttyKeyFile(text, headers, sections)) {
+				throw new CryptoException(271, "Cannot open certificate store: PPK encoding method is unknown.");
+			}
+			string encryption = (string)headers["Encryption"];
+			string publicText = (string)sections["Public"];
+			string privateText = (string)sections["Private"];
+			byte[] derivedKey = null;
+			if (headers.ContainsKey("PuTTY-User-Key-File-3") && "aes256-cbc".Equals(encryption, StringComparison.OrdinalIgnoreCase)) {
+				if (ConnectionDefaults.FipsMode) {
+					throw new CryptoException(4001, Ppk3FipsUnsupportedMessage);
+				}
+				try {
+					Certificates.Argon2Hasher hasher = new Certificates.Argon2Hasher();
+					hasher.SetVariantByName((string)headers["Key-Derivation"]);
+					hasher.SetMemoryCost(int.Parse((string)headers["Argon2-Memory"], CultureInfo.InvariantCulture));
+					hasher.SetPasses(int.Parse((string)headers["Argon2-Passes"], CultureInfo.InvariantCulture));
+					hasher.SetParallelism(int.Parse((string)headers["Argon2-Parallelism"], CultureInfo.InvariantCulture));
+					hasher.SetSalt(HexToBytes((string)headers["Argon2-Salt"]));
+					byte[] passwordBytes = Encoding.UTF8.GetBytes(password);
+					derivedKey = hasher.DeriveKey(passwordBytes, 0, passwordBytes.Length);
+				}
+				catch (Exception) {
+					throw new CryptoException(280, WrongPasswordError);
+				}
+			}
+			DataBuffer privateBuffer = new DataBuffer(DecryptAes256Payload(Convert.FromBase64String(privateText), derivedKey, password, encryption));
+			DataBuffer publicBuffer = new DataBuffer(Convert.FromBase64String(publicText));
+			string algorithm;
+			try {
+				algorithm = publicBuffer.ReadString();
+			}
+			catch (Exception ex) {
+				throw new CryptoException(ex, 271, "Cannot open certificate store: Unknown key structure. Please verify that the PEM data is correctly encoded.");
+			}
+			try {
+				if (algorithm.Equals(RsaKeyType, StringComparison.OrdinalIgnoreCase)) {
+					key.KeyType = 1;
+					RSAParameters rsa = new RSAParameters();
+					rsa.Exponent = publicBuffer.ReadBytes();
+					rsa.Modulus = publicBuffer.ReadBytes();
+					// The private section holds d, p, q and q^-1 mod p.
+					rsa.D = privateBuffer.ReadBytes();
+					rsa.P = privateBuffer.ReadBytes();
+					rsa.Q = privateBuffer.ReadBytes();
+					rsa.InverseQ = privateBuffer.ReadBytes();
+					key.RsaKey = rsa;
+				}
+				else if (algorithm.Equals(DsaKeyType, StringComparison.OrdinalIgnoreCase)) {
+					key.KeyType = 2;
+					DSAParameters dsa = new DSAParameters();
+					dsa.P = publicBuffer.ReadBytes();
+					dsa.Q = publicBuffer.ReadBytes();
+					dsa.G = publicBuffer.ReadBytes();
+					dsa.Y = publicBuffer.ReadBytes();
+					dsa.X = privateBuffer.ReadBytes();
+					key.DsaKey = dsa;
+				}
+				else if (algorithm.Equals(Ed25519KeyType, StringComparison.OrdinalIgnoreCase) || algorithm.Equals(Ed448KeyType, StringComparison.OrdinalIgnoreCase)) {
+					key.KeyType = 4;
+					key.EdDsaKey.CurveId = algorithm.Equals(Ed25519KeyType, StringComparison.OrdinalIgnoreCase) ? 3 : 4;
+					key.EdDsaKey.PublicKey = publicBuffer.ReadBytes();
+					key.EdDsaKey.PrivateKey = privateBuffer.ReadBytes();
+				}
+				else if (algorithm.Equals(EcdsaP256KeyType, StringComparison.OrdinalIgnoreCase) || algorithm.Equals(EcdsaP384KeyType, StringComparison.OrdinalIgnoreCase) || algorithm.Equals(EcdsaP521KeyType, StringComparison.OrdinalIgnoreCase)) {
+					key.KeyType = 3;
+					key.EcdsaKey.CurveId = EcCurveLookup.FromName(publicBuffer.ReadString());
+					key.EcdsaKey.SetPublicPoint(publicBuffer.ReadBytes());
+					key.EcdsaKey.D = privateBuffer.ReadBytes();
+				}
+				else {
+					throw new CryptoException(271, "Cannot open certificate store: Unrecognized SSH public key algorithm.");
+				}
+			}
+			catch (CryptoException ex) {
+				if (ex.GetCode() == 271) {
+					throw;
+				}
+				throw new CryptoException(280, WrongPasswordError);
+			}
+			catch (Exception) {
+				throw new CryptoException(280, WrongPasswordError);
+			}
+		}
+
+		/// <summary>
+		/// The key and IV of an encrypted OpenSSH private key: bcrypt_pbkdf (as OpenSSH defines
+		/// it) over the passphrase and salt, 48 bytes whose first key.Length bytes are the key and
+		/// whose bytes from 32 on are the IV. Any other KDF name leaves both as they are.
+		/// </summary>
+		public static void DeriveOpenSshKey(string password, string kdfName, byte[] salt, int rounds, byte[] key, byte[] iv) {
+			if (!"bcrypt".Equals(kdfName, StringComparison.OrdinalIgnoreCase)) {
+				return;
+			}
+			if (ConnectionDefaults.FipsMode) {
+				throw new CryptoException(4001, "OpenSSH formatted keys are not supported in FIPS compliance mode.");
+			}
+			const int length = 48;
+			byte[] derived = new byte[length];
+			byte[] output = new byte[32];
+			byte[] temp = new byte[32];
+			// Each 32-byte block contributes every stride-th byte of the result.
+			int stride = (length + 31) / 32;
+			int amount = (length + stride - 1) / stride;
+			HashAlgorithm sha = BigNumberHelper.CreateHash("SHA512");
+			byte[] passwordBytes = Encoding.UTF8.GetBytes(password);
+			sha.Initialize();
+			sha.TransformFinalBlock(passwordBytes, 0, passwordBytes.Length);
+			byte[] passwordHash = BigNumberHelper.GetHash(sha);
+			byte[] countSalt = new byte[salt.Length + 4];
+			Array.Copy(salt, countSalt, salt.Length);
+			int remaining = length;
+			for (int counter = 1; remaining > 0; counter++) {
+				countSalt[salt.Length] = (byte)(counter >> 24);
+				countSalt[salt.Length + 1] = (byte)(counter >> 16);
+				countSalt[salt.Length + 2] = (byte)(counter >> 8);
+				countSalt[salt.Length + 3] = (byte)counter;
+				sha.Initialize();
+				sha.TransformFinalBlock(countSalt, 0, countSalt.Length);
+				Certificates.BlowfishAlgorithm.BcryptHash(passwordHash, BigNumberHelper.GetHash(sha), output);
+				Array.Copy(output, temp, temp.Length);
+				for (int round = 1; round < rounds; round++) {
+					sha.Initialize();
+					sha.TransformFinalBlock(temp, 0, temp.Length);
+					Certificates.BlowfishAlgorithm.BcryptHash(passwordHash, BigNumberHelper.GetHash(sha), temp);
+					for (int j = 0; j < output.Length; j++) {
+						output[j] ^= temp[j];
+					}
+				}
+				int written = Math.Min(amount, remaining);
+				for (int i = 0; i < written; i++) {
+					int destination = i * stride + (counter - 1);
+					if (destination >= length) {
+						written = i;
+						break;
+					}
+					derived[destination] = output[i];
+				}
+				remaining -= written;
+			}
+			Array.Copy(derived, 0, key, 0, key.Length);
+			Array.Copy(derived, 32, iv, 0, iv.Length);
+		}
+
 		public static KeyMaterial _7IC(CryptoKeyStore key, string provider) {
 			return CreateKeyMaterial(key, provider);
 		}
