@@ -1,6 +1,7 @@
 namespace Sftp {
     using System;
     using System.Collections;
+    using System.Collections.Generic;
 
     /// <summary>
     ///     Base of the generic ASN.1 values in phhprzvg.cs: one BER element with its tag and raw
@@ -49,6 +50,16 @@ namespace Sftp {
                 return (string)OidNames[oid];
             }
         }
+
+        /// <summary>Whether an optional value is there (and so is written).</summary>
+        internal bool Present = true;
+
+        internal bool IsSet {
+            get { return Present; }
+            set { Present = value; }
+        }
+
+        public void SetPresent(bool present) { Present = present; }
 
         internal int Tag {
             get { return _Bk; }
@@ -130,6 +141,43 @@ namespace Sftp {
             byte[] result = new byte[endOffset - startOffset];
             Array.Copy(data, startOffset, result, 0, result.Length);
             return result;
+        }
+
+        /// <summary>
+        /// The encoded elements (tag, length and content each) that one after another make up a
+        /// constructed value's content.
+        /// </summary>
+        internal static List<byte[]> SplitElements(byte[] content) {
+            List<byte[]> elements = new List<byte[]>();
+            int offset = 0;
+            while (offset < content.Length) {
+                int start = offset;
+                if ((content[offset] & 31) == 31) throw new CryptoException(305, "Unsupported version.");
+                offset++;
+                if (offset >= content.Length) throw new CryptoException(446, "Error decoding.");
+                int length = content[offset++];
+                if ((length & 128) != 0) {
+                    int count = length & 127;
+                    if (count == 0 || count > 4 || offset + count > content.Length) throw new CryptoException(446, "Error decoding.");
+                    length = 0;
+                    for (int i = 0; i < count; i++) length = (length << 8) | content[offset++];
+                }
+                if (length < 0 || offset + length > content.Length) throw new CryptoException(446, "Error decoding.");
+                offset += length;
+                byte[] element = new byte[offset - start];
+                Array.Copy(content, start, element, 0, element.Length);
+                elements.Add(element);
+            }
+            return elements;
+        }
+
+        /// <summary>Any one element, keeping the tag it was read with.</summary>
+        internal static Asn1Value DecodeAny(byte[] element) {
+            Asn1Value value = new Asn1Value();
+            value._05(false);
+            value.Decode(element);
+            value._33c();
+            return value;
         }
 
         private int DecodeHeader(byte[] data, int offset) {

@@ -448,7 +448,7 @@ namespace Sftp {
 			return ToPemText(material.GetPublicKey().GetEncoded(), "PUBLIC KEY");
 		}
 
-		private static string ToPemText(byte[] der, string label) {
+		internal static string ToPemText(byte[] der, string label) {
 			string body = Convert.ToBase64String(der);
 			StringBuilder text = new StringBuilder();
 			text.Append("-----BEGIN ").Append(label).Append("-----\r\n");

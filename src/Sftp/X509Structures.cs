@@ -1,0 +1,472 @@
+namespace Sftp
+{
+	using System;
+	using System.Collections.Generic;
+	using Collections;
+
+	/// <summary>The certificate version INTEGER, 0 for v1 to 2 for v3.</summary>
+	internal class X509Version : AsnInteger
+	{
+		internal int Number
+		{
+			get { return Value; }
+			set { Value = value; }
+		}
+	}
+
+	/// <summary>The [0] EXPLICIT version of a TBSCertificate; absent means v1.</summary>
+	internal class VersionAsn : AsnExplicit
+	{
+		public VersionAsn()
+		{
+			Value = new X509Version();
+		}
+
+		internal int Content
+		{
+			get { return ((X509Version)Value).Number; }
+			set { ((X509Version)Value).Number = value; }
+		}
+	}
+
+	/// <summary>UTCTime or GeneralizedTime, its text also reached as Text and Time.</summary>
+	internal class AsnTimeValue : AsnUtcTime
+	{
+		internal string Text
+		{
+			get { return TimeText; }
+			set { TimeText = value; }
+		}
+
+		internal string Time
+		{
+			get { return TimeText; }
+			set { TimeText = value; }
+		}
+	}
+
+	internal class ValidityAsn : AsnStructure
+	{
+		internal AsnTimeValue NotBefore = new AsnTimeValue();
+		internal AsnTimeValue NotAfter = new AsnTimeValue();
+
+		protected internal override void ReadFields(List<byte[]> elements)
+		{
+			NotBefore.Decode(elements[0]);
+			NotAfter.Decode(elements[1]);
+		}
+
+		protected internal override void WriteFields(DerStream stream)
+		{
+			NotBefore.Encode(stream);
+			NotAfter.Encode(stream);
+		}
+	}
+
+	/// <summary>A distinguished name, kept as its DER encoding.</summary>
+	internal class NameAsn : Asn1Value
+	{
+		internal global::ByteBuffer Name = new global::ByteBuffer();
+
+		public NameAsn()
+		{
+			_Bk = 48;
+		}
+
+		internal global::ByteBuffer RawData
+		{
+			get { return Name; }
+			set { Name = value; }
+		}
+
+		internal global::ByteBuffer _P4b
+		{
+			get { return Name; }
+			set { Name = value; }
+		}
+
+		protected internal override void ReadContent()
+		{
+			DerStream encoding = new DerStream();
+			encoding.WriteContentWithTag(_nRc, _Bk);
+			Name = new global::ByteBuffer(encoding.GetEncoded());
+		}
+
+		public override void Encode(DerStream stream)
+		{
+			stream.WriteRawBytes(Name.Encode());
+		}
+	}
+
+	/// <summary>SubjectPublicKeyInfo: the algorithm and the key bits (first byte: unused bits).</summary>
+	internal class PublicKeyInfoAsn : AsnStructure
+	{
+		internal AlgorithmIdentifierAsn Algorithm = new AlgorithmIdentifierAsn();
+		internal AsnBitString PublicKey = new AsnBitString();
+
+		internal AsnBitString KeyBits
+		{
+			get { return PublicKey; }
+			set { PublicKey = value; }
+		}
+
+		protected internal override void ReadFields(List<byte[]> elements)
+		{
+			Algorithm.Decode(elements[0]);
+			PublicKey.Decode(elements[1]);
+		}
+
+		protected internal override void WriteFields(DerStream stream)
+		{
+			Algorithm.Encode(stream);
+			PublicKey.Encode(stream);
+		}
+	}
+
+	/// <summary>TBSCertificate (RFC 5280 4.1).</summary>
+	internal class TbsCertificateAsn : AsnStructure
+	{
+		internal VersionAsn Version = new VersionAsn();
+		internal AsnRawInteger SerialNumber = new AsnRawInteger();
+		internal AlgorithmIdentifierAsn Signature = new AlgorithmIdentifierAsn();
+		internal NameAsn Issuer = new NameAsn();
+		internal ValidityAsn Validity = new ValidityAsn();
+		internal NameAsn Subject = new NameAsn();
+		internal PublicKeyInfoAsn PublicKeyInfo = new PublicKeyInfoAsn();
+		internal Asn1Value IssuerUniqueId = new Asn1Value();
+		internal Asn1Value SubjectUniqueId = new Asn1Value();
+		/// <summary>[3] EXPLICIT Extensions; its content is the encoded SEQUENCE OF Extension.</summary>
+		internal Asn1Value Extensions = new Asn1Value();
+
+		public TbsCertificateAsn()
+		{
+			IssuerUniqueId.Present = false;
+			SubjectUniqueId.Present = false;
+			Extensions._Bk = 0xa3;
+			Extensions.Present = false;
+		}
+
+		internal PublicKeyInfoAsn SubjectPublicKeyInfo
+		{
+			get { return PublicKeyInfo; }
+			set { PublicKeyInfo = value; }
+		}
+
+		internal Asn1Value KeyUsage
+		{
+			get { return Extensions; }
+			set { Extensions = value; }
+		}
+
+		internal NameAsn _D7A
+		{
+			get { return Subject; }
+		}
+
+		internal NameAsn _89c
+		{
+			get { return Issuer; }
+		}
+
+		internal PublicKeyInfoAsn _J
+		{
+			get { return PublicKeyInfo; }
+		}
+
+		protected internal override void ReadFields(List<byte[]> elements)
+		{
+			int i = 0;
+			if ((elements[0][0] & 0xff) == 0xa0)
+			{
+				Version.DecodeAs(elements[i++], new X509Version());
+			}
+			SerialNumber.Decode(elements[i++]);
+			Signature.Decode(elements[i++]);
+			Issuer.Decode(elements[i++]);
+			Validity.Decode(elements[i++]);
+			Subject.Decode(elements[i++]);
+			PublicKeyInfo.Decode(elements[i++]);
+			for (; i < elements.Count; i++)
+			{
+				int tag = elements[i][0] & 0xdf;
+				if (tag == 0x81)
+				{
+					IssuerUniqueId = DecodeAny(elements[i]);
+				}
+				else if (tag == 0x82)
+				{
+					SubjectUniqueId = DecodeAny(elements[i]);
+				}
+				else if (tag == 0x83)
+				{
+					Extensions = DecodeAny(elements[i]);
+				}
+			}
+		}
+
+		protected internal override void WriteFields(DerStream stream)
+		{
+			if (Version.Content != 0)
+			{
+				Version.Encode(stream);
+			}
+			SerialNumber.Encode(stream);
+			Signature.Encode(stream);
+			Issuer.Encode(stream);
+			Validity.Encode(stream);
+			Subject.Encode(stream);
+			PublicKeyInfo.Encode(stream);
+			foreach (Asn1Value optional in new Asn1Value[] { IssuerUniqueId, SubjectUniqueId, Extensions })
+			{
+				if (optional.Present)
+				{
+					optional.Encode(stream);
+				}
+			}
+		}
+	}
+
+	/// <summary>An X.509 certificate: the signed body, the signature algorithm and value.</summary>
+	internal class CertificateAsn : AsnStructure
+	{
+		internal TbsCertificateAsn TbsCertificate = new TbsCertificateAsn();
+		internal AlgorithmIdentifierAsn SignatureAlgorithm = new AlgorithmIdentifierAsn();
+		internal AsnBitString SignatureValue = new AsnBitString();
+
+		internal TbsCertificateAsn Tbs
+		{
+			get { return TbsCertificate; }
+		}
+
+		internal TbsCertificateAsn _i5A
+		{
+			get { return TbsCertificate; }
+		}
+
+		public byte[] GetEncoded()
+		{
+			return Encode();
+		}
+
+		public void _lwd(byte[] data)
+		{
+			Decode(data);
+		}
+
+		protected internal override void ReadFields(List<byte[]> elements)
+		{
+			TbsCertificate.Decode(elements[0]);
+			SignatureAlgorithm.Decode(elements[1]);
+			SignatureValue.Decode(elements[2]);
+		}
+
+		protected internal override void WriteFields(DerStream stream)
+		{
+			TbsCertificate.Encode(stream);
+			SignatureAlgorithm.Encode(stream);
+			SignatureValue.Encode(stream);
+		}
+	}
+
+	/// <summary>A certificate as read from a file or store, with the bytes it was read from.</summary>
+	internal class CertificateData
+	{
+		internal CertificateAsn Structure = new CertificateAsn();
+		private byte[] encoded;
+
+		internal CertificateAsn Asn
+		{
+			get { return Structure; }
+			set { Structure = value; encoded = null; }
+		}
+
+		internal CertificateAsn _Ycc
+		{
+			get { return Structure; }
+			set { Structure = value; encoded = null; }
+		}
+
+		public void Decode(byte[] data)
+		{
+			Structure = new CertificateAsn();
+			Structure.Decode(data);
+			encoded = (byte[])data.Clone();
+		}
+
+		/// <summary>The DER certificate: the bytes read, or the structure encoded.</summary>
+		public byte[] GetEncoded()
+		{
+			return encoded != null ? (byte[])encoded.Clone() : Structure.Encode();
+		}
+
+		public byte[] GetBytes()
+		{
+			return GetEncoded();
+		}
+	}
+
+	/// <summary>A certificate with its public key as a key store.</summary>
+	internal class CertificateRecord
+	{
+		internal CertificateData Certificate;
+		internal CryptoKeyStore PublicKey = new CryptoKeyStore();
+
+		public CertificateRecord(CertificateData certificate)
+		{
+			Certificate = certificate;
+			KeyFileReader.LoadPublicKeyPem(PublicKey, KeyFileReader.ToPemText(certificate.Structure.TbsCertificate.PublicKeyInfo.Encode(), "PUBLIC KEY"));
+		}
+
+		public CertificateRecord(byte[] encoded) : this(DecodeCertificate(encoded))
+		{
+		}
+
+		private static CertificateData DecodeCertificate(byte[] encoded)
+		{
+			CertificateData certificate = new CertificateData();
+			certificate.Decode(encoded);
+			return certificate;
+		}
+
+		internal CertificateData Data
+		{
+			get { return Certificate; }
+		}
+
+		internal CertificateData Subject
+		{
+			get { return Certificate; }
+		}
+
+		internal CertificateData _bcb
+		{
+			get { return Certificate; }
+		}
+
+		/// <summary>The basic constraints extension (2.5.29.19) of the certificate.</summary>
+		internal BasicConstraintsValue BasicConstraints
+		{
+			get { return new BasicConstraintsValue(Certificate.Structure.TbsCertificate.Extensions); }
+		}
+	}
+
+	/// <summary>BasicConstraints: whether the subject is a CA and its path length limit.</summary>
+	internal class BasicConstraintsValue
+	{
+		private readonly bool isCa;
+		private readonly int pathLength;
+
+		internal BasicConstraintsValue(Asn1Value extensions)
+		{
+			if (!extensions.Present || extensions._nRc.Length == 0)
+			{
+				return;
+			}
+			AsnReader2 list = new AsnReader2();
+			list.SetData(extensions._nRc);
+			for (int i = 0; i < list.Count(); i++)
+			{
+				RequestEntry extension = (RequestEntry)list.Get(i);
+				if (extension.ExtensionId.Oid != "2.5.29.19")
+				{
+					continue;
+				}
+				List<byte[]> fields = SplitContent(extension.ExtensionValue._nRc);
+				foreach (byte[] field in fields)
+				{
+					if (field[0] == 1)
+					{
+						AsnBooleanValue flag = new AsnBooleanValue();
+						flag.Decode(field);
+						isCa = flag.Value;
+					}
+					else if (field[0] == 2)
+					{
+						AsnInteger limit = new AsnInteger();
+						limit.Decode(field);
+						pathLength = limit.Value;
+					}
+				}
+			}
+		}
+
+		private static List<byte[]> SplitContent(byte[] sequence)
+		{
+			Asn1Value value = Asn1Value.DecodeAny(sequence);
+			return Asn1Value.SplitElements(value._nRc);
+		}
+
+		public bool IsCertificateAuthority()
+		{
+			return isCa;
+		}
+
+		public int GetPathLength()
+		{
+			return pathLength;
+		}
+	}
+
+	/// <summary>A BOOLEAN.</summary>
+	internal class AsnBooleanValue : Asn1Value
+	{
+		internal new bool Value;
+
+		public AsnBooleanValue()
+		{
+			_Bk = 1;
+		}
+
+		protected internal override void ReadContent()
+		{
+			Value = _nRc.Length > 0 && _nRc[0] != 0;
+		}
+
+		public override void Encode(DerStream stream)
+		{
+			stream.WriteBooleanWithTag(Value, _Bk);
+		}
+	}
+
+	/// <summary>Extension: the extension id, whether it is critical, and its value octets.</summary>
+	internal class RequestEntry : AsnStructure
+	{
+		internal AsnOidValue ExtensionId = new AsnOidValue();
+		internal AsnBooleanValue Critical = new AsnBooleanValue();
+		internal AsnOctetString ExtensionValue = new AsnOctetString();
+
+		protected internal override void ReadFields(List<byte[]> elements)
+		{
+			ExtensionId.Decode(elements[0]);
+			int i = 1;
+			if (elements.Count > 2)
+			{
+				Critical.Decode(elements[i++]);
+			}
+			ExtensionValue.Decode(elements[i]);
+		}
+
+		protected internal override void WriteFields(DerStream stream)
+		{
+			ExtensionId.Encode(stream);
+			if (Critical.Value)
+			{
+				Critical.Encode(stream);
+			}
+			ExtensionValue.Encode(stream);
+		}
+	}
+
+	/// <summary>Extensions: a SEQUENCE OF Extension.</summary>
+	internal class AsnReader2 : AsnList
+	{
+		public AsnReader2() : base(48) { }
+
+		protected internal override Asn1Value CreateItem() { return new RequestEntry(); }
+
+		public void SetData(byte[] encoded)
+		{
+			Decode(encoded);
+		}
+	}
+}
