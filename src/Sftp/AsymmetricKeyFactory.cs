@@ -153,6 +153,7 @@ namespace Sftp
 		public BigNumber GetDP() { return dp; }
 		public BigNumber GetDQ() { return dq; }
 		public BigNumber GetInverseQ() { return inverseQ; }
+		public BigNumber GetQInv() { return inverseQ; }
 		public string GetAlgorithm() { return "RSA"; }
 
 		/// <summary>PKCS#8 with the PKCS#1 RSAPrivateKey; absent CRT values are written as 0.</summary>

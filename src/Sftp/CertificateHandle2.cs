@@ -673,6 +673,32 @@ namespace Sftp
 			}
 		}
 
+		/// <summary>
+		/// The certificates and keys of this certificate's file or blob; for a system store the
+		/// store's PKCS#12 export under the store password. Anything else cannot be exported.
+		/// </summary>
+		public CertificateCollection GetKeyContainer()
+		{
+			if (pfxStore == null)
+			{
+				pfxStore = new CertificateCollection();
+				if (store is CertificateStore2)
+				{
+					try
+					{
+						pfxStore.LoadFromBytesWithPassword(store.GetKeyBlob(storePassword), storePassword);
+						pfxStore.SelectBySubject(subject);
+						return pfxStore;
+					}
+					catch (Exception)
+					{
+					}
+				}
+				throw new CryptoException(0x120, "Cannot export certificate.");
+			}
+			return pfxStore;
+		}
+
 		/// <summary>Every certificate of the same file or blob, this one included.</summary>
 		public CertificateHandle2[] GetStoreCertificates()
 		{

@@ -279,7 +279,7 @@ namespace Sftp
                 SignerInfo df = new SignerInfo();
 
 
-                CryptoKeyStore pk = singingCertificate.GetKeyContainer().GetKeyStore();
+                CryptoKeyStore pk = singingCertificate.GetKeyContainer().GetActiveKey();
                 byte[] result = KeyFileReader.Sign(Data, "SHA1", pk, df);
 
 

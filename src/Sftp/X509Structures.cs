@@ -22,10 +22,11 @@ namespace Sftp
 			Value = new X509Version();
 		}
 
-		internal int Content
+		/// <summary>The version INTEGER itself.</summary>
+		internal AsnInteger Content
 		{
-			get { return ((X509Version)Value).Number; }
-			set { ((X509Version)Value).Number = value; }
+			get { return (AsnInteger)Value; }
+			set { Value = value; }
 		}
 	}
 
@@ -83,6 +84,12 @@ namespace Sftp
 		{
 			get { return Name; }
 			set { Name = value; }
+		}
+
+		/// <summary>The DER encoding of the name.</summary>
+		internal byte[] Encoded
+		{
+			get { return Name.Encode(); }
 		}
 
 		protected internal override void ReadContent()
@@ -206,7 +213,7 @@ namespace Sftp
 
 		protected internal override void WriteFields(DerStream stream)
 		{
-			if (Version.Content != 0)
+			if (Version.Content.Value != 0)
 			{
 				Version.Encode(stream);
 			}
@@ -239,6 +246,11 @@ namespace Sftp
 		}
 
 		internal TbsCertificateAsn _i5A
+		{
+			get { return TbsCertificate; }
+		}
+
+		internal TbsCertificateAsn Info
 		{
 			get { return TbsCertificate; }
 		}
@@ -286,6 +298,11 @@ namespace Sftp
 			set { Structure = value; encoded = null; }
 		}
 
+		internal CertificateAsn Certificate
+		{
+			get { return Structure; }
+		}
+
 		public void Decode(byte[] data)
 		{
 			Structure = new CertificateAsn();
@@ -300,6 +317,11 @@ namespace Sftp
 		}
 
 		public byte[] GetBytes()
+		{
+			return GetEncoded();
+		}
+
+		public byte[] _ro()
 		{
 			return GetEncoded();
 		}
@@ -339,6 +361,11 @@ namespace Sftp
 		}
 
 		internal CertificateData _bcb
+		{
+			get { return Certificate; }
+		}
+
+		internal CertificateData Content
 		{
 			get { return Certificate; }
 		}
