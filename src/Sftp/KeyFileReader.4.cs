@@ -35,7 +35,7 @@ namespace Sftp
                             if (pos == text.Length)
                             {
                                 pos = 0;
-                                subState = _ruC;
+                                subState = MaxRetries;
                                 break;
                             }
 
@@ -156,7 +156,7 @@ namespace Sftp
                         endMarker = "Invalid end: " + t;
                         break;
                     }
-                    case _ruC:
+                    case MaxRetries:
                         text = ExtractPemBody(text);
                         pos = 0;
                         len = text.Length;

@@ -373,6 +373,11 @@ namespace Sftp
 			}
 		}
 
+		public byte[] GetEncoded()
+		{
+			return Encode();
+		}
+
 		protected internal override void WriteFields(DerStream stream)
 		{
 			ContentType.Encode(stream);

@@ -370,6 +370,17 @@ namespace Sftp
 			get { return Certificate; }
 		}
 
+		/// <summary>The DER certificate.</summary>
+		public byte[] GetEncoded()
+		{
+			return Certificate.GetEncoded();
+		}
+
+		public byte[] _VPB()
+		{
+			return Certificate.GetEncoded();
+		}
+
 		/// <summary>The basic constraints extension (2.5.29.19) of the certificate.</summary>
 		internal BasicConstraintsValue BasicConstraints
 		{
@@ -495,5 +506,23 @@ namespace Sftp
 		{
 			Decode(encoded);
 		}
+	}
+}
+
+/// <summary>A certificate chain encoded as a SEQUENCE OF Certificate.</summary>
+internal class CertificateCollection : Sftp.AsnList
+{
+	public CertificateCollection() : base(48) { }
+
+	protected internal override Sftp.Asn1Value CreateItem() { return new Sftp.CertificateAsn(); }
+
+	internal Collections.ObjectList Certificates
+	{
+		get { return Items; }
+	}
+
+	public byte[] GetEncoded()
+	{
+		return Encode();
 	}
 }
