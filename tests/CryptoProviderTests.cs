@@ -175,5 +175,23 @@ namespace Security.Tests
                 Assert.False(CryptoHelper.VerifyData(publicKey, signature, data, "SHA256"));
             }
         }
-    }
+
+        [Fact]
+        public void DsaSignatureIsTheRawPairTheFrameworkVerifies()
+        {
+            // ssh-dss carries r and s as 40 raw bytes; the managed DSA behind the provider must
+            // produce them in that form and agree with the framework's DSA.
+            using (var framework = new DSACryptoServiceProvider(1024))
+            {
+                byte[] data = Encoding.ASCII.GetBytes("ssh-dss user key signature");
+                byte[] signature = CryptoHelper.SignData(framework.ExportParameters(true), data, "SHA1");
+                Assert.Equal(40, signature.Length);
+                Assert.True(framework.VerifyData(data, signature));
+                DSAParameters publicKey = framework.ExportParameters(false);
+                Assert.True(CryptoHelper.VerifyData(publicKey, framework.SignData(data), data, "SHA1"));
+                signature[1] ^= 1;
+                Assert.False(CryptoHelper.VerifyData(publicKey, signature, data, "SHA1"));
+            }
+        }
+}
 }
