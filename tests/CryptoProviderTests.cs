@@ -193,5 +193,5 @@ namespace Security.Tests
                 Assert.False(CryptoHelper.VerifyData(publicKey, signature, data, "SHA1"));
             }
         }
-}
+    }
 }
