@@ -99,6 +99,9 @@ namespace Security.Tests
             byte[] iv = Hex("0001020304050607");
             byte[] cbc = Run(CryptoHelper.CreateCipherTransform("3des", key, iv, CipherMode.CBC, PaddingMode.None, 0, true), plain);
             Assert.Equal(ToHex(plain), ToHex(Run(CryptoHelper.CreateCipherTransform("3des", key, iv, CipherMode.CBC, PaddingMode.None, 0, false), cbc)));
+            // 3des-ctr: the decryptor runs the cipher forward over the counter.
+            byte[] ctr = Run(CryptoHelper.CreateCipherTransform("3des", key, iv, (CipherMode)6, PaddingMode.None, 0, true), plain);
+            Assert.Equal(ToHex(plain), ToHex(Run(CryptoHelper.CreateCipherTransform("3des", key, iv, (CipherMode)6, PaddingMode.None, 0, false), ctr)));
         }
 
         [Fact]

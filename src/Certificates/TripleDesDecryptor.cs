@@ -35,9 +35,9 @@ namespace Certificates {
 
     protected override void TransformBlock2()
     {
-      // In CFB and OFB the keystream comes from forward encryption, so decryption runs EncryptCore
-      // here.
-      if (cipherMode == System.Security.Cryptography.CipherMode.CFB || cipherMode == System.Security.Cryptography.CipherMode.OFB)
+      // In CFB, OFB and CTR (mode 6) the keystream comes from forward encryption, so decryption
+      // runs EncryptCore here.
+      if (cipherMode == System.Security.Cryptography.CipherMode.CFB || cipherMode == System.Security.Cryptography.CipherMode.OFB || cipherMode == (System.Security.Cryptography.CipherMode)6)
       {
         TripleDesCore.EncryptCore(chainBlock, firstKeySchedule, secondKeySchedule, thirdKeySchedule);
       }
