@@ -64,6 +64,41 @@ namespace Sftp
 
 		public static bool IsMonoRuntime() { return Type.GetType("Mono.Runtime") != null; }
 
+		public static string Crlf { get { return CrLfText; } }
+
+		public const int UnsupportedOperationError = ErrorNotSupported;
+
+		public const int _w9 = 114;
+
+		public const int FileOpenError = 303;
+
+		public const int _iMA = 303;
+
+		public const int StreamReadError = 304;
+
+		public const int _TXA = 305;
+
+		protected internal CryptoException lastError { get { return LastError; } }
+
+		protected internal CngException _vud { get { return PendingError; } set { PendingError = value; } }
+
+		/// <summary>
+		/// Raises the error event for an error that does not end the current call.
+		/// </summary>
+		public void ReportError(Exception error) { FireError(CryptoException.GetErrorCode(error), CryptoException.GetMessage(error)); }
+
+		/// <summary>
+		/// Events queued for the master thread; the components that queue any run them here.
+		/// </summary>
+		protected internal virtual void ProcessQueuedEvents() {}
+
+		/// <summary>
+		/// The object that subscribes to the component's events.
+		/// </summary>
+		public virtual void SetSubscriber(object subscriber) { Subscriber = subscriber; }
+
+		protected internal object Subscriber;
+
 		protected internal object SyncLock { get { return SyncRoot; } }
 
 		protected internal object _L6c { get { return SyncRoot; } }

@@ -14,6 +14,8 @@ namespace Sftp
 
 		internal DataBuffer(int size) : base(size) {}
 
+		internal DataBuffer(int size, bool isExpandable) : base(size, isExpandable) {}
+
 		internal DataBuffer(byte[] buffer, int offset, int count) : base(buffer, offset, count) {}
 
 		protected internal override IntegerConverter CreateConverter() { return new BigEndianConverter(); }

@@ -4,9 +4,10 @@ namespace App.Crypto.Support
 {
 	/// <summary>
 	/// The SSH wire buffer, Certificates.ByteBuffer3, under the names that the callers in this
-	/// folder use. Its integers are in network byte order.
+	/// folder use. Its integers are in network byte order. It is Sftp.DataBuffer too, so that the
+	/// one SSH transport hands the same messages to the callers of both folders.
 	/// </summary>
-	internal class BinaryBuffer : ByteBuffer3
+	internal class BinaryBuffer : global::Sftp.DataBuffer
 	{
 		internal BinaryBuffer() {}
 

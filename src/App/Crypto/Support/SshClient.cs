@@ -1,4 +1,5 @@
 using System;
+using KeyMaterial = Sftp.CertificateHandle2;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,49 @@
+using KeyMaterial = Sftp.CertificateHandle2;
+
+namespace App.Crypto.Support
+{
+	/// <summary>
+	/// Signs with a key that stays in the platform's key store (a system certificate store or a
+	/// smart card), for public-key login with such a key. This platform has no such store, so
+	/// taking a key fails and SshClient signs with the key itself instead (_rmc._5B).
+	/// </summary>
+	internal class _jAA
+	{
+		private KeyMaterial key;
+		private int hashAlgorithm;
+		private byte[] input = new byte[0];
+		private byte[] signature = new byte[0];
+		private bool busy;
+
+		public _jAA(object owner, object syncRoot)
+		{
+		}
+
+		public void _TMb(KeyMaterial value)
+		{
+			throw new CacheFormatException(_rmc._0QA, "Signing through the platform key store is not available on this platform.");
+		}
+
+		public void _1cd(int algorithm) { hashAlgorithm = algorithm; }
+
+		public void _ioC(byte[] data) { input = data ?? new byte[0]; }
+
+		public void _w3B()
+		{
+			throw new CacheFormatException(_rmc._0QA, "Signing through the platform key store is not available on this platform.");
+		}
+
+		public byte[] _saC() { return signature; }
+
+		public bool _wDC() { return busy; }
+
+		public void _yrb() { busy = false; }
+
+		public void _pzB()
+		{
+			key = null;
+			input = new byte[0];
+			signature = new byte[0];
+		}
+	}
+}

@@ -1,0 +1,29 @@
+namespace App.Crypto.Support
+{
+	/// <summary>
+	/// An SSH channel (Sftp.SshChannel) under the names that SshClient uses.
+	/// </summary>
+	internal class _oW : Sftp.SshChannel
+	{
+		internal _oW(Sftp.ISftpRequestContext host, string channelType, string channelData) : base(host, channelType, channelData)
+		{
+		}
+
+		/// <summary>
+		/// Our channel number.
+		/// </summary>
+		public int _lWC() { return GetLocalWindowSize(); }
+
+		/// <summary>
+		/// Our channel number as the id the events and the channel table use.
+		/// </summary>
+		public string _nA() { return "" + GetLocalWindowSize(); }
+
+		/// <summary>
+		/// The server's channel number, which the messages we send are addressed to.
+		/// </summary>
+		public int _TD() { return GetChannelNumber(); }
+
+		public void _CvC() { SendClose(); }
+	}
+}

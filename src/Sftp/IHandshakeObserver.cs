@@ -1,0 +1,15 @@
+namespace Sftp
+{
+	/// <summary>
+	/// Receives what a TLS handshake reports: the server certificate for a decision, the end of
+	/// the handshake and log lines.
+	/// </summary>
+	internal interface IHandshakeObserver
+	{
+		void CertificateCheck(byte[] certEncoded, string certSubject, string certIssuer, string certStatus, bool[] accept);
+
+		void HandshakeComplete(CryptoException error);
+
+		void LogMessage(string message);
+	}
+}
