@@ -80,6 +80,12 @@ namespace Sftp
 
 		protected internal CryptoException lastError { get { return LastError; } }
 
+		/// <summary>
+		/// The TLS provider flags (bit 0 internal TLS, bit 1 TLS 1.3, bit 3 the provider choice),
+		/// which UseInternalSsl and SetPlatformTlsMode read and set.
+		/// </summary>
+		protected internal int sslFlags { get { return Flags; } set { Flags = value; } }
+
 		protected internal CngException _vud { get { return PendingError; } set { PendingError = value; } }
 
 		/// <summary>

@@ -194,6 +194,10 @@ namespace Sftp
 
         public int GetSendBufferSize() { return sendBufferSize; }
 
+        public int GetReceiveBufferSize() { return inBufferSize; }
+
+        public void SetReceiveBufferSize(int value) { inBufferSize = value; ApplyOptions(); }
+
         public void SetSendBufferSize(int value) { sendBufferSize = value; ApplyOptions(); }
 
         public long GetMaxTransferRate() { return maxTransferRate; }
