@@ -13,7 +13,7 @@ namespace Certificates
 			return this.MemberwiseClone();
 		}
 
-		public override bool Equals3(object value)
+		public virtual bool Equals3(object value)
 		{
 			return base.Equals(value);
 		}

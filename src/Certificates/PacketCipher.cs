@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using SessionContext = Sftp.ISftpRequestContext;
 
 namespace Certificates; 
 
@@ -93,9 +94,9 @@ class PacketCipher : ICryptoTransform, System.IDisposable
 					packetLength = ByteArrayHelper.ToInt32(input, inputOffset, 4);
 				}
 				int tagBytes = _cipher.GetTagSize() / 8;
-				// Bounds the length so 4 + length + tag cannot exceed Array.MaxLength. For
-				// example, a 16-byte tag allows up to MaxLength - 20.
-				if (packetLength < 0 || packetLength > System.Array.MaxLength - 4 - tagBytes)
+				// Bounds the length so 4 + length + tag cannot exceed the largest byte array
+				// (0x7FFFFFC7). For example, a 16-byte tag allows up to that less 20.
+				if (packetLength < 0 || packetLength > 0x7FFFFFC7 - 4 - tagBytes)
 				{
 					throw new CngException(1014, "Invalid packet.");
 				}
@@ -144,13 +145,13 @@ class PacketCipher : ICryptoTransform, System.IDisposable
 			IAeadTransform transform = null;
 			if (_encrypt)
 			{
-				_cipher.SetAssociatedData(lengthBytes);
+				_cipher.SetAuthData(lengthBytes);
 				_cipher.SetNonce(nonce);
 				transform = (IAeadTransform)_cipher.CreateEncryptor();
 			}
 			else
 			{
-				_cipher.SetAssociatedData(lengthBytes);
+				_cipher.SetAuthData(lengthBytes);
 				_cipher.SetNonce(nonce);
 				var tag = new byte[tagLength];
 				Asn1Io.ArrayHelper.CopyArray(packet, packetLength - tagLength, tag, 0, tagLength);

@@ -12,7 +12,7 @@ namespace Sftp
 	/// Each subclass overrides the same hook under its own name, so every hook calls the next
 	/// name down, and the transport's events reach all of them.
 	/// </summary>
-	internal class ISshChannel : SshClient
+	internal class ISshChannel : App.Crypto.Support.SshClient
 	{
 		public const int ErrorInterrupted = _w9;
 		public const int ErrorLocalFile = 303;

@@ -1,5 +1,6 @@
 using System;
 using KeyMaterial = Sftp.CertificateHandle2;
+using _jYc = Sftp.IHandleBase;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
