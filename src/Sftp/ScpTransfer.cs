@@ -158,7 +158,7 @@ namespace Sftp
 
         public override void Abort() { RunAction(ActionNone); }
 
-        internal override void Disconnect() { RunAction(ActionDisconnect); }
+        protected internal override void Disconnect() { RunAction(ActionDisconnect); }
 
         public void SetDownloadStream(Runtime2.IDataStream stream) { _downloadStream = stream; }
 
