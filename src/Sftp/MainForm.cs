@@ -11,6 +11,7 @@ using System.Windows.Forms;
 using System.Resources;
 using System.ServiceProcess;
 using Microsoft.Win32;
+using ConflictDialog = App.Crypto.Support.ConflictedFilesForm;
 
 namespace Sftp
 {
@@ -1782,7 +1783,7 @@ namespace Sftp
 
         private void aboutToolStripMenuItem_Click(object sender, System.EventArgs e)
         {
-            HelpDialog.ShowAbout();
+            Certificates.AboutLauncher.OpenAboutPage();
         }
 
         private void menuItemChinese_Click(object sender, System.EventArgs e)
