@@ -13,7 +13,7 @@ namespace App.Crypto.Support
 
         public static string DecodeFileName(string cacheName)
         {
-            return Certificates.FolderUtil.ToRemotePath(cacheName);
+            return global::Certificates.FolderUtil.ToRemotePath(cacheName);
         }
     }
 }
