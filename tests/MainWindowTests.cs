@@ -193,6 +193,10 @@ namespace Security.Tests
         public void StartStopsAtTheMissingLicence()
         {
             SaveDrives("work");
+            // the driver installed as /installdriver does it, so that Start gets past the driver check
+            string cab = Path.GetTempFileName();
+            new App.Certificates.VirtualDriveComponent(ByteUtil.ToText(RegistryHelper.RuntimeKey)).CopyDriveData(cab, AppConstants.ProductIdentifier, "", 65538, 2);
+            File.Delete(cab);
             using (DialogDriver dialogs = new DialogDriver())
             using (MainForm form = OpenMainWindow())
             {
