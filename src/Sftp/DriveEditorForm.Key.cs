@@ -14,7 +14,7 @@ namespace Sftp
             {
             }
 
-            public KeyMaterial Key
+            public App.Crypto.Support.KeyMaterial Key
             {
                 get { return CurrentKey; }
             }
@@ -27,7 +27,7 @@ namespace Sftp
                 dialog.SelectKeyFileTab();
                 if (dialog.ShowDialog(this) == DialogResult.OK && dialog.Key != null)
                 {
-                    KeyMaterial key = dialog.Key;
+                    App.Crypto.Support.KeyMaterial key = dialog.Key;
                     txtKey.Text = CertificateSelectorForm.BytesToString(key.GetStore());
                     txtPassword.Text = key.GetStorePassword();
                     certStoreType = key.GetStoreType();
