@@ -9,6 +9,9 @@ using System.IO;
 using System.Resources;
 using System.Text;
 using System.Windows.Forms;
+using KeyStoreSession = Sftp.WindowsImpersonator;
+using PfxPasswordDialog = Sftp.PasswordPromptForm;
+using WindowsUserDialog = Sftp.LogonCredentialsForm;
 
 namespace App.Crypto.Support
 {
@@ -1867,11 +1870,11 @@ namespace App.Crypto.Support
 			{
 				WindowsUserDialog dialog = new WindowsUserDialog( );
 
-				dialog.SetResources( Resources );
+				dialog.ApplyResources( Resources );
 
 				if( dialog.ShowDialog( this ) == DialogResult.OK )
 				{
-					_session.Impersonate( dialog.UserName, dialog.Password );
+					_session.Impersonate( dialog.Username, dialog.Password );
 
 					RefreshUserStore( );
 				}
