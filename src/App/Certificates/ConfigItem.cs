@@ -2,6 +2,7 @@ using System;
 using Sftp;
 using Collections;
 using System.ComponentModel;
+using ProviderException = App.Certificates.VirtualDriveException;
 
 namespace App.Certificates
 {
