@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using DriveBase = Certificates.RemoteDrive;
 
 namespace Certificates
 {
@@ -40,10 +41,10 @@ namespace Certificates
         /// </summary>
         public const int AbortErrorCode = 1000;
 
-        public CacheDrive(DriveContext context, SessionProfile profile) : base(context, profile)
+        public CacheDrive(DriveContext context, Sftp.ConnectionProfile profile) : base(context, profile)
         {
-            if (Profile.Properties.ContainsKey("KeyboardPassword"))
-            { Profile.Properties.Remove("KeyboardPassword"); }
+            if (Profile.Values.ContainsKey("KeyboardPassword"))
+            { Profile.Values.Remove("KeyboardPassword"); }
             // The cap is sized to the most transfer callbacks that can run at once. For example, 2
             // upload files * 3 threads + 4 download files * 2 threads gives 14 threads.
             int maxThreads = (profile.CacheConcurrentUploadFilesMax * profile.CacheConcurrentUploadThreadsPerFile + profile.CacheConcurrentDownloadFilesMax * profile.CacheConcurrentDownloadThreadsPerFile);
@@ -959,7 +960,7 @@ namespace Certificates
                 if (ex.Message.Contains("PreconditionFailed") || ex.Message.Contains("Precondition Failed"))
                 { file.Revision = 1; }
 
-                if (ex is CngException cngException && cngException.GetErrorCode() == CacheDrive.AbortErrorCode)
+                if (ex is CngException cngException && cngException.GetCode() == CacheDrive.AbortErrorCode)
                 {
                     LogFileInfo(GetRelativePath(file.DataPath), "Canceling file uploading");
                 }
@@ -1305,7 +1306,7 @@ namespace Certificates
             }
             catch (Exception ex)
             {
-                if (ex is CngException && ((CngException)ex).GetErrorCode() == AbortErrorCode)
+                if (ex is CngException && ((CngException)ex).GetCode() == AbortErrorCode)
                 {
                     LogFileInfo(GetRelativePath(request.OwnerFile.DataPath), "Canceled file upload");
                 }

@@ -1,0 +1,48 @@
+using System;
+
+namespace Certificates
+{
+	/// <summary>
+	/// What the drive of one profile and its worker connections share: the program's settings, the
+	/// profile's stored secrets in the clear, and the decision on the server's host key.
+	/// </summary>
+	class DriveContext
+	{
+		public readonly Sftp.AppSettings Settings;
+		public readonly string Password;
+		public readonly string CertStorePassword;
+		public readonly string SecurityKeyPin;
+
+		/// <summary>
+		/// Asked (host:port, fingerprint) when the server's key is not the trusted one; it may store
+		/// the key and answers whether to go on. Without it such a key is refused.
+		/// </summary>
+		public Func<string, string, bool> ConfirmHostKey;
+
+		/// <summary>Set once a connection has refused the server's host key.</summary>
+		public bool HostKeyRejected;
+
+		public DriveContext(Sftp.AppSettings settings, Sftp.ConnectionProfile profile)
+		{
+			Settings = settings;
+			// The profile keeps these protected; EncryptValue is the call that unprotects them.
+			Password = settings.EncryptValue("Password", profile.Password);
+			CertStorePassword = settings.EncryptValue("CertStorePassword", profile.CertStorePassword);
+			SecurityKeyPin = settings.EncryptValue("SecurityKeyPIN", profile.SecurityKeyPin);
+		}
+
+		/// <summary>
+		/// A trusted key of host:port (the stored value lists the keys accepted, comma-separated)
+		/// accepts at once; any other goes to ConfirmHostKey.
+		/// </summary>
+		public bool AcceptHostKey(string hostPort, string fingerprint)
+		{
+			if (Array.IndexOf(Settings.GetTrustedSshHostKey(hostPort).Split(','), fingerprint) >= 0)
+				return true;
+			bool accepted = ConfirmHostKey != null && ConfirmHostKey(hostPort, fingerprint);
+			if (!accepted)
+				HostKeyRejected = true;
+			return accepted;
+		}
+	}
+}

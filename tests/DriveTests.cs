@@ -1,0 +1,173 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using App.Certificates;
+using Sftp;
+using Xunit;
+
+namespace Security.Tests
+{
+    // A drive profile mounted by DriveSession on the local openssh-server (tests/sshd/start.sh), with
+    // the driver stand-in sending the requests a driver sends for each file operation.
+    [Collection("process-wide program state")]
+    public class DriveTests
+    {
+        const string Share = "/home/sftptest/share";
+        static readonly string Root = FindRoot();
+
+        static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "tests", "sshd", "start.sh")))
+                dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        static void Run(string file, string arguments)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+            }
+        }
+
+        // The server's host-key fingerprints as ssh-keygen shows them, comma-separated as the
+        // settings list accepted keys.
+        static string HostKeyFingerprints()
+        {
+            var prints = new StringBuilder();
+            foreach (string key in Directory.GetFiles("/tmp/security-sshd/keys", "host_*.pub"))
+            {
+                var info = new ProcessStartInfo("ssh-keygen", "-lf " + key) { UseShellExecute = false, RedirectStandardOutput = true };
+                using (Process process = Process.Start(info))
+                    prints.Append(prints.Length > 0 ? "," : "").Append(process.StandardOutput.ReadToEnd().Split(' ')[1]);
+            }
+            return prints.ToString();
+        }
+
+        // A fresh folder of the test user on the server, the drive's RemoteRoot.
+        static string RemoteFolder()
+        {
+            Run("bash", Path.Combine(Root, "tests", "sshd", "start.sh"));
+            string folder = Path.Combine(Share, "drive-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "hello world");
+            Run("chown", "-R sftptest: " + folder);
+            return folder;
+        }
+
+        static DriveSession Mount(string remote, bool cache, string trustedKeys, out VirtualDriveCore driver, out VirtualDriveComponent component)
+        {
+            string cab = Path.GetTempFileName();
+            new VirtualDriveComponent("").CopyDriveData(cab, AppConstants.ProductIdentifier, "", 65538, 2);
+            File.Delete(cab);
+            AppSettings settings = new AppSettings();
+            settings.SetTrustedSshHostKey("127.0.0.1:2222", trustedKeys);
+            ConnectionProfile profile = new ConnectionProfile(Certificates.ProtocolType2.SFTP);
+            profile.Name = "drive test";
+            profile.Host = "127.0.0.1";
+            profile.Port = 2222;
+            profile.Username = "sftptest";
+            profile.Password = settings.DecryptValue("Password", "sftptest-pass");
+            profile.RemoteRoot = remote;
+            profile.DriveType = AppSettings.DriveType_Folder;
+            profile.MountPoint = Path.Combine(Path.GetTempPath(), "mount-" + Guid.NewGuid().ToString("N"));
+            profile.CacheEnable = cache;
+            profile.CacheDirectory = Path.Combine(Path.GetTempPath(), "cache-" + Guid.NewGuid().ToString("N"));
+            DriveSession session = new DriveSession(settings, profile);
+            driver = null;
+            component = null;
+            if (!session.Mount())
+                return session;
+            BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+            component = (VirtualDriveComponent)typeof(DriveSession).GetField("component", field).GetValue(session);
+            driver = (VirtualDriveCore)typeof(VirtualDriveComponent).GetField("core", field).GetValue(component);
+            Assert.Contains(profile.MountPoint, component.MountPoints);
+            return session;
+        }
+
+        [Fact]
+        public void MountedDriveListsReadsWritesRenamesAndDeletesOnTheServer()
+        {
+            string remote = RemoteFolder();
+            try
+            {
+                VirtualDriveCore driver;
+                VirtualDriveComponent component;
+                DriveSession session = Mount(remote, false, HostKeyFingerprints(), out driver, out component);
+                Assert.True(session.IsMounted());
+
+                var entries = driver.List("\\", "*");
+                Assert.Equal(2, entries.Count);
+                Assert.Contains(entries, e => e.Name == "a.txt" && e.Size == 11 && !e.IsDirectory);
+                Assert.Contains(entries, e => e.Name == "sub" && e.IsDirectory);
+                Assert.Equal("world", Encoding.ASCII.GetString(driver.Read("\\a.txt", 6, 100)));
+
+                driver.Write("\\new.txt", 0, Encoding.ASCII.GetBytes("written through the drive"), true);
+                Assert.Equal("written through the drive", File.ReadAllText(Path.Combine(remote, "new.txt")));
+                Assert.Equal(25, driver.GetFileInfo("\\new.txt").Size);
+
+                driver.Rename("\\new.txt", "\\sub\\moved.txt");
+                Assert.True(File.Exists(Path.Combine(remote, "sub", "moved.txt")));
+                Assert.Null(driver.GetFileInfo("\\new.txt"));
+
+                driver.Delete("\\sub\\moved.txt");
+                Assert.False(File.Exists(Path.Combine(remote, "sub", "moved.txt")));
+                Assert.Null(driver.GetFileInfo("\\sub\\moved.txt"));
+
+                Assert.True(session.Unmount(false));
+                Assert.False(session.IsMounted());
+                Assert.Empty(component.MountPoints);
+            }
+            finally
+            {
+                Directory.Delete(remote, true);
+            }
+        }
+
+        [Fact]
+        public void CacheDriveReportsThePendingUploadAndForceSyncUploadsIt()
+        {
+            string remote = RemoteFolder();
+            VirtualDriveCore driver;
+            VirtualDriveComponent component;
+            DriveSession session = Mount(remote, true, HostKeyFingerprints(), out driver, out component);
+            try
+            {
+                driver.Write("\\cached.txt", 0, Encoding.ASCII.GetBytes("cached"), true);
+                string status = session.SendCommand("CACHE_STATUS");
+                Assert.StartsWith("6\r\nMODIFIED ", status);
+                Assert.EndsWith("cached.txt", status);
+                Assert.False(File.Exists(Path.Combine(remote, "cached.txt")));
+
+                session.SendCommand("FORCE_SYNC");
+                string uploaded = Path.Combine(remote, "cached.txt");
+                for (int i = 0; i < 100 && !(File.Exists(uploaded) && File.ReadAllText(uploaded) == "cached"); i++)
+                    Thread.Sleep(100);
+                Assert.Equal("cached", File.ReadAllText(uploaded));
+                Assert.Equal("", session.SendCommand("CACHE_STATUS"));
+            }
+            finally
+            {
+                session.Unmount(true);
+                Directory.Delete(remote, true);
+            }
+        }
+
+        [Fact]
+        public void MountRefusesAServerWhoseHostKeyIsNotTrusted()
+        {
+            VirtualDriveCore driver;
+            VirtualDriveComponent component;
+            string remote = RemoteFolder();
+            DriveSession session = Mount(remote, false, "SHA256:not-the-server-key", out driver, out component);
+            Directory.Delete(remote, true);
+            Assert.False(session.IsMounted());
+            Assert.False(session.IsConnected());
+        }
+    }
+}
