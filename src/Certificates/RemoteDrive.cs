@@ -221,9 +221,9 @@ namespace Certificates
 			connection.SetAuthMode(profile.AuthType >= 0 && profile.AuthType < AuthModes.Length ? AuthModes[profile.AuthType] : 2);
 			connection.SetPassword(context.Password);
 			if (profile.SshKeepAliveInterval > 0)
-				connection.ProcessOption(new ConfigAccessor("SSHKeepAliveInterval=" + profile.SshKeepAliveInterval));
+				connection.Config("SSHKeepAliveInterval=" + profile.SshKeepAliveInterval);
 			if (profile.SshKeepAliveCountMax > 0)
-				connection.ProcessOption(new ConfigAccessor("SSHKeepAliveCountMax=" + profile.SshKeepAliveCountMax));
+				connection.Config("SSHKeepAliveCountMax=" + profile.SshKeepAliveCountMax);
 			// Paths are used as given: no round trip to resolve each one.
 			connection.SetResolveRemotePath(false);
 			connection.Connect();
@@ -274,7 +274,6 @@ namespace Certificates
 				if (!connection.FileExistsRemote(path))
 					return null;
 				connection.SetRemoteFile(path);
-				connection.RefreshFileProperties();
 				IStringSink attributes = connection.GetFileProperties();
 				string directory, name;
 				SplitListingPath(path, out directory, out name);
@@ -325,10 +324,10 @@ namespace Certificates
 			long[] space = Use(connection =>
 			{
 				connection.SetRemotePath(RootDirectory());
-				connection.ProcessOption(new ConfigAccessor("GetSpaceInfo"));
+				connection.Config("GetSpaceInfo");
 				return new long[] {
-					long.Parse(connection.ProcessOption(new ConfigAccessor("TotalSpace")), CultureInfo.InvariantCulture),
-					long.Parse(connection.ProcessOption(new ConfigAccessor("FreeSpace")), CultureInfo.InvariantCulture) };
+					long.Parse(connection.Config("TotalSpace"), CultureInfo.InvariantCulture),
+					long.Parse(connection.Config("FreeSpace"), CultureInfo.InvariantCulture) };
 			});
 			total = space[0];
 			free = space[1];
