@@ -85,6 +85,14 @@ namespace Sftp
                 return;
             }
 
+            MountDrives(args);
+        }
+
+        /// <summary>
+        /// The part of OnStart behind the licence and channel checks.
+        /// </summary>
+        internal void MountDrives(String[] args)
+        {
             // Find out if a list of drive labels was specified
             List<String> driveLabelsToMount = new List<String>();
             // Only a single argument is read, as a comma-separated list of drive labels; with any
@@ -128,11 +136,11 @@ namespace Sftp
             // fails stay in _sessions, so OnSessionChange can retry them at logon.
             for (int i = 0; i < _settings.Drives.Count; i++)
             {
-                if (!_settings.Drives[i].isMounted)
+                if (!_settings.Drives[i].Enabled)
                 {
                     continue;
                 }
-                if (driveLabelsToMount.Count > 0 && !driveLabelsToMount.Contains(_settings.Drives[i].label))
+                if (driveLabelsToMount.Count > 0 && !driveLabelsToMount.Contains(_settings.Drives[i].Name))
                 {
                     // It is only this service instance's responsibility to mount a particular list of drives e.g Drive 1, Drive 3 and Drive 5
                     continue;
@@ -285,7 +293,7 @@ namespace Sftp
                     {
                         // Every settings entry with a matching label gets a new session, and
                         // nothing checks whether that drive is already mounted.
-                        if (_settings.Drives[i].label.Equals(driveLabel))
+                        if (_settings.Drives[i].Name.Equals(driveLabel))
                         {
                             _sessions.Add(new DriveSession(_settings, _settings.Drives[i]));
                             int t_da_index = _sessions.Count - 1;
@@ -411,7 +419,7 @@ namespace Sftp
                             // attached.
                             OnStop();
                             // A null args means no label filter, so after a settings restart every
-                            // drive marked isMounted is mounted, even if the service was first
+                            // enabled drive is mounted, even if the service was first
                             // started for a subset.
                             OnStart(null);
                         }

@@ -53,7 +53,7 @@ namespace Sftp
                     nsoftware.core.Win32.AttachConsole(-1);
                     // The cab path is taken from the current directory, not the executable's
                     // folder, so the tool must be run from its install directory.
-                    string cabPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "drivers\\cbfs.cab");
+                    string cabPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "drivers", "cbfs.cab");
                     if (!System.IO.File.Exists(cabPath))
                     {
                         Console.WriteLine("Cannot find the file: " + cabPath);
@@ -84,7 +84,7 @@ namespace Sftp
                 try
                 {
                     nsoftware.core.Win32.AttachConsole(-1);
-                    string cabPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "drivers\\cbfs.cab");
+                    string cabPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "drivers", "cbfs.cab");
                     if (!System.IO.File.Exists(cabPath))
                     {
                         Console.WriteLine("Cannot find the file: " + cabPath);
