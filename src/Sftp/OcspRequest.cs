@@ -48,7 +48,7 @@ namespace Sftp
 
         public void SetSigningCertificate(CertificateHandle2 signingCert)
         {
-            if (signingCert.IsLoaded() && signingCert.GetPrivateKey().Length <= 0)
+            if (signingCert.HasPrivateKey() && signingCert.GetPrivateKeyText().Length <= 0)
             {
                 throw new CryptoException(223, "Signing Certificate must have a private key ");
             }
@@ -279,7 +279,7 @@ namespace Sftp
                 SignerInfo df = new SignerInfo();
 
 
-                CryptoKeyStore pk = singingCertificate.GetKeyContainer().GetKeyStore();
+                CryptoKeyStore pk = singingCertificate.GetKeyContainer().GetActiveKey();
                 byte[] result = KeyFileReader.Sign(Data, "SHA1", pk, df);
 
 
