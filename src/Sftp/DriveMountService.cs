@@ -154,7 +154,7 @@ namespace Sftp
                     continue;
                 }
                 RegistryHelper.SendMessage("STATUS " + _sessions[t_da_index].Label() + " 1");
-                if (_sessions[t_da_index].GetSmartDrive().useHomeDir)
+                if (_sessions[t_da_index].GetSmartDrive().OpenRemoteFolder)
                 {
                     // It is not a problem if this fails in any way since the user can always set the home dir manually if this fails
                     String t_home_dir = _sessions[t_da_index].GetHomeDir();
@@ -304,7 +304,7 @@ namespace Sftp
                                 return;
                             }
                             RegistryHelper.SendMessage("STATUS " + driveLabel + " 1");
-                            if (_sessions[t_da_index].GetSmartDrive().useHomeDir)
+                            if (_sessions[t_da_index].GetSmartDrive().OpenRemoteFolder)
                             {
                                 String t_home_dir = _sessions[t_da_index].GetHomeDir();
                                 if (!Directory.Exists(t_home_dir))
