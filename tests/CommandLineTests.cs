@@ -14,7 +14,9 @@ namespace Security.Tests
     // The built Security.exe run from its command line under Mono, and the service under
     // mono-service. Each test gives the program its own registry: HOME (HKEY_CURRENT_USER, kept in
     // ~/.mono/registry) and MONO_REGISTRY_PATH (HKEY_LOCAL_MACHINE, else /etc/mono/registry) point
-    // into a temporary folder that Dispose deletes, so no state is left behind.
+    // into a temporary folder that Dispose deletes, so no state is left behind. In the collection
+    // because other tests change RegistryHelper's base key, which these read.
+    [Collection("process-wide program state")]
     public class CommandLineTests : IDisposable
     {
         private readonly string sandbox = Path.Combine(Path.GetTempPath(), "cmdline-" + Guid.NewGuid().ToString("N"));
@@ -108,6 +110,21 @@ namespace Security.Tests
             Assert.Equal(0, Run(out output, "/HELP"));
             Assert.Contains("Supported commands are:", output);
             Assert.Contains("/servicestart       Starts the Drive service", output);
+        }
+
+        [Fact]
+        public void InstallDriverReportsAMissingPackageAndInstallsThroughTheStandIn()
+        {
+            string package = Path.Combine(sandbox, "drivers", "cbfs.cab");
+            string output;
+            Assert.Equal(0, Run(out output, "/installdriver"));
+            Assert.Contains("Cannot find the file: " + package, output);
+
+            Directory.CreateDirectory(Path.GetDirectoryName(package));
+            File.WriteAllText(package, "");
+            Assert.Equal(0, Run(out output, "/installdriver"));
+            Assert.Contains("Driver successfully installed.", output);
+            Assert.NotEqual(0, new App.Certificates.VirtualDriveComponent("").GetFileCount(AppConstants.ProductIdentifier, 2));
         }
 
         [Fact]
