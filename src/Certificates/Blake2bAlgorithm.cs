@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace Certificates
 {
     /// <summary>
-    /// BLAKE2b (RFC 7693) with a 64-byte digest and no key.
+    /// BLAKE2b (RFC 7693) with no key; the digest is 64 bytes unless set shorter.
     /// </summary>
     internal class Blake2bAlgorithm : HashAlgorithm
     {
@@ -28,6 +28,7 @@ namespace Certificates
         private byte[] buffer = new byte[128];
         private int bufferCount;
         private ulong counter;
+        private int digestLength = 64;
 
         public Blake2bAlgorithm()
         {
@@ -38,10 +39,18 @@ namespace Certificates
         public override void Initialize()
         {
             Array.Copy(InitialVector, h, 8);
-            // Parameter block: digest length 64, no key, fan-out and depth 1.
-            h[0] ^= 0x01010040;
+            // Parameter block: the digest length, no key, fan-out and depth 1.
+            h[0] ^= 0x01010000 | (ulong)digestLength;
             bufferCount = 0;
             counter = 0;
+        }
+
+        /// <summary>Sets the digest length (1 to 64 bytes) and starts a new hash with it.</summary>
+        public void _A8c(int length)
+        {
+            digestLength = length;
+            HashSizeValue = length * 8;
+            Initialize();
         }
 
         protected override void HashCore(byte[] data, int offset, int count)
@@ -68,8 +77,8 @@ namespace Certificates
             counter += (ulong)bufferCount;
             Array.Clear(buffer, bufferCount, 128 - bufferCount);
             Compress(true);
-            byte[] digest = new byte[64];
-            for (int i = 0; i < 64; i++)
+            byte[] digest = new byte[digestLength];
+            for (int i = 0; i < digestLength; i++)
             {
                 digest[i] = (byte)(h[i >> 3] >> (8 * (i & 7)));
             }

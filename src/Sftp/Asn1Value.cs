@@ -92,6 +92,8 @@ namespace Sftp {
 
         public byte[] _hac() { return Encode(); }
 
+        public void _lwd(byte[] data) { Decode(data); }
+
         /// <summary>Decodes a whole element; data that ends early is an error here.</summary>
         public void Decode(byte[] data) {
             _zMC(data, 0);

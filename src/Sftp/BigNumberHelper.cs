@@ -194,6 +194,30 @@ namespace Sftp
         {
             return CryptoCompat.GetInputBlockSize(transform);
         }
+
+        /// <summary>An asymmetric algorithm (RSA, DSA, ECDSA) of the default provider.</summary>
+        public static AsymmetricAlgorithm CreateAlgorithm(string name)
+        {
+            return CryptoCompat.CreateAsymmetricAlgorithm(name);
+        }
+
+        /// <summary>The magnitude of a non-negative number, big-endian, without a sign byte.</summary>
+        public static byte[] ToByteArray(BigNumber value)
+        {
+            return CryptoCompat.ToMinimalBytes(value);
+        }
+
+        /// <summary>Drops one leading zero (sign) byte.</summary>
+        public static byte[] _IIB(byte[] data)
+        {
+            return CryptoCompat.StripLeadingZero(data);
+        }
+
+        /// <summary>Verifies an RSA signature of data, with PSS padding when usePss is set.</summary>
+        public static bool VerifyPss(RSAParameters key, byte[] signature, byte[] data, string hashName, bool usePss)
+        {
+            return CryptoCompat.VerifyDataInternal(key, signature, data, hashName, usePss);
+        }
     }
 }
 

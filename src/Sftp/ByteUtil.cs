@@ -682,7 +682,8 @@ namespace Sftp {
 		public static string EncodeBase64(int format, string text) { return Encode(format, text); }
 		public static string EncodeBytes(byte[] data) { return ToBase64(data); }
 		public static byte[] DecodeBytes(string text) { return Base64Decode(text); }
-		public static string ToProtectedText(byte[] data) { return ToBase64(data); }
+		/// <summary>The file name that a key store's input bytes held, as text.</summary>
+		public static string ToProtectedText(byte[] data) { return GetString(data); }
 		public static byte[] _cwc(string text) { return Base64Decode(text); }
 		public static byte[] _uTA(byte[] text) { return Base64Decode(text); }
 		/// <summary>The Base64 text of a decoded public-key body, as kept with the key.</summary>

@@ -8,6 +8,9 @@ namespace Sftp
 	/// </summary>
 	partial class CertificateStore2
 	{
+		/// <summary>The separator of the store-name lists the certificate collector gives.</summary>
+		internal string ListSeparator { get { return "\r\n"; } }
+
 		void ICertificateProvider.Load(int storeType, byte[] store, string password) { OpenStore(storeType, store, password); }
 		void ICertificateProvider.Reset() { CloseStore(); }
 		CertificateDescriptor ICertificateProvider.FindByIssuerAndSerial(string issuer, string serialNumber) { return FindByIssuerSerial(issuer, serialNumber); }

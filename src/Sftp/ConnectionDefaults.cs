@@ -12,6 +12,15 @@ namespace Sftp
 	{
 		protected internal ConnectionDefaults(object syncRoot) : base(syncRoot) {}
 
+		/// <summary>The code of "Functionality not available" and "Not implemented".</summary>
+		public const int NotAvailableErrorCode = ErrorNotSupported;
+		public const int UnsupportedError = ErrorNotSupported;
+		public const int _ADB = ErrorNotSupported;
+		/// <summary>The code of a key format refused in FIPS compliance mode.</summary>
+		public const int UnsupportedKeyErrorCode = 4001;
+		/// <summary>The code of a PBES1 algorithm refused in FIPS mode, passed on unchanged.</summary>
+		public const int _uB = 9999;
+
 		public static byte[] _IjC { get { return EmptyBytes; } }
 
 		public static byte[] EmptyByteArray { get { return EmptyBytes; } }

@@ -584,7 +584,7 @@ namespace Sftp
 					}
 					try
 					{
-						symmetricAlgorithm = BigNumberHelper.CreateAlgorithm("aes");
+						symmetricAlgorithm = BigNumberHelper.CreateSymmetric("aes");
 					}
 					catch (Exception createException)
 					{

@@ -276,7 +276,7 @@ namespace Sftp
         {
             try
             {
-                SignerInfo df = new SignerInfo();
+                AlgorithmIdentifierAsn df = new AlgorithmIdentifierAsn();
 
 
                 CryptoKeyStore pk = singingCertificate.GetKeyContainer().GetActiveKey();
@@ -515,7 +515,7 @@ namespace Sftp
                 if (r.SignatureAlgorithm.AlgorithmOid.Equals("1.2.840.113549.1.1.10"))
                 {
                     var rsaKey = (System.Security.Cryptography.RSAParameters)KeyFileReader.GetRsaParameters(x509);
-                    TaggedRecord rsaPSS = (TaggedRecord)r.SignatureAlgorithm.Parameters;
+                    TaggedRecord rsaPSS = (TaggedRecord)r.SignatureAlgorithm.ParsedParameters;
                     var dd = KeyFileReader.GetHashAlgorithmName(rsaPSS.First.AlgorithmOid);
                     BigNumberHelper.VerifyPss(rsaKey, r.Signature, r.TbsEncoding, dd, true);
                 }

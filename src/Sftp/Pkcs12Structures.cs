@@ -50,6 +50,12 @@ namespace Sftp
 
 		public Asn1Value Get(int index) { return (Asn1Value)Items[index]; }
 
+		public int _wuA() { return Items.Count; }
+
+		public Asn1Value _drA(int index) { return Get(index); }
+
+		internal ObjectList _DJc { get { return Items; } }
+
 		public void Add(Asn1Value value) { Items.Add(value); }
 
 		protected internal override void ReadContent()
@@ -138,6 +144,8 @@ namespace Sftp
 	{
 		internal new Asn1Value Value;
 
+		internal Asn1Value _Qkc { get { return Value; } set { Value = value; } }
+
 		public AsnExplicit()
 		{
 			_Bk = 0xa0;
@@ -167,6 +175,10 @@ namespace Sftp
 	{
 		internal AsnOidValue AlgorithmId = new AsnOidValue();
 		internal Asn1Value Parameters = new AsnNull();
+
+		internal AsnOidValue _KNb { get { return AlgorithmId; } }
+
+		internal Asn1Value _Oad { get { return Parameters; } set { Parameters = value; } }
 
 		internal AsnOidValue Oid
 		{
@@ -213,6 +225,11 @@ namespace Sftp
 		internal AsnOctetString PrivateKey = new AsnOctetString();
 		internal Asn1Value Attributes = new Asn1Value();
 		internal byte[] PublicKey = new byte[0];
+
+		internal AsnVersionNumber _fsA { get { return Version; } }
+		internal AlgorithmIdentifierAsn _bdd { get { return Algorithm; } set { Algorithm = value; } }
+		internal AsnOctetString _6cc { get { return PrivateKey; } }
+		internal byte[] _ucA { get { return PublicKey; } set { PublicKey = value; } }
 
 		public PrivateKeyInfo()
 		{
@@ -269,6 +286,15 @@ namespace Sftp
 		internal AsnRawInteger Coefficient = new AsnRawInteger();
 		internal Asn1Value OtherPrimeInfos = new Asn1Value();
 
+		internal AsnRawInteger _9wC { get { return Modulus; } }
+		internal AsnRawInteger _U5A { get { return PublicExponent; } }
+		internal AsnRawInteger _YSA { get { return PrivateExponent; } }
+		internal AsnRawInteger _uUd { get { return Prime1; } }
+		internal AsnRawInteger _yM { get { return Prime2; } }
+		internal AsnRawInteger _1ud { get { return Exponent1; } }
+		internal AsnRawInteger _tcC { get { return Exponent2; } }
+		internal AsnRawInteger _sMc { get { return Coefficient; } }
+
 		public PrivateKeyInfoBuilder()
 		{
 			OtherPrimeInfos._Bk = 48;
@@ -296,6 +322,10 @@ namespace Sftp
 		internal AsnRawInteger Q = new AsnRawInteger();
 		internal AsnRawInteger G = new AsnRawInteger();
 
+		internal AsnRawInteger _CqB { get { return P; } }
+		internal AsnRawInteger _8rA { get { return Q; } }
+		internal AsnRawInteger _Efc { get { return G; } }
+
 		protected internal override void WriteFields(DerStream stream)
 		{
 			P.Encode(stream);
@@ -315,6 +345,8 @@ namespace Sftp
 		internal AsnInteger Version = new AsnInteger();
 		internal Asn1Item AuthSafe = new Asn1Item();
 		internal Asn1Value MacData = new Asn1Value();
+
+		internal Asn1Item _QTd { get { return AuthSafe; } }
 
 		public PfxPacket()
 		{
@@ -350,6 +382,8 @@ namespace Sftp
 	{
 		internal AsnOidValue ContentType = new AsnOidValue();
 		internal AsnExplicit Content = new AsnExplicit();
+
+		internal AsnExplicit _g7B { get { return Content; } }
 
 		protected internal override void ReadFields(List<byte[]> elements)
 		{
@@ -402,6 +436,8 @@ namespace Sftp
 		internal AsnInteger Version = new AsnInteger();
 		internal EncryptedContentInfoAsn ContentInfo = new EncryptedContentInfoAsn();
 
+		internal EncryptedContentInfoAsn _ouC { get { return ContentInfo; } }
+
 		protected internal override void ReadFields(List<byte[]> elements)
 		{
 			Version.Decode(elements[0]);
@@ -421,6 +457,9 @@ namespace Sftp
 		internal AsnOidValue ContentType = new AsnOidValue();
 		internal AlgorithmIdentifierAsn Algorithm = new AlgorithmIdentifierAsn();
 		internal Asn1OctetString EncryptedContent = new Asn1OctetString();
+
+		internal AlgorithmIdentifierAsn _uxc { get { return Algorithm; } }
+		internal Asn1OctetString _26c { get { return EncryptedContent; } }
 
 		public EncryptedContentInfoAsn()
 		{
@@ -464,6 +503,9 @@ namespace Sftp
 		internal AsnExplicit BagValue = new AsnExplicit();
 		internal AttributeSetAsn BagAttributes = new AttributeSetAsn();
 
+		internal AsnExplicit _Fud { get { return BagValue; } }
+		internal AttributeSetAsn _VnC { get { return BagAttributes; } }
+
 		public Asn1Attribute()
 		{
 			BagAttributes.Present = false;
@@ -480,6 +522,10 @@ namespace Sftp
 			else if (BagId.Oid == "1.2.840.113549.1.12.10.1.2")
 			{
 				bag = new EncryptedKeyBag();
+			}
+			else if (BagId.Oid == "1.2.840.113549.1.12.10.1.1")
+			{
+				bag = new PlainKeyBag();
 			}
 			else
 			{
@@ -518,6 +564,9 @@ namespace Sftp
 		internal AsnOidValue AttributeType = new AsnOidValue();
 		internal AttributeValueSetAsn Values = new AttributeValueSetAsn();
 
+		internal AsnOidValue _kyC { get { return AttributeType; } }
+		internal AttributeValueSetAsn _ojC { get { return Values; } }
+
 		protected internal override void ReadFields(List<byte[]> elements)
 		{
 			AttributeType.Decode(elements[0]);
@@ -545,6 +594,9 @@ namespace Sftp
 		internal AsnOidValue CertType = new AsnOidValue();
 		internal AsnExplicit CertValue = new AsnExplicit();
 
+		internal AsnOidValue _qIC { get { return CertType; } }
+		internal AsnExplicit _5vC { get { return CertValue; } }
+
 		protected internal override void ReadFields(List<byte[]> elements)
 		{
 			CertType.Decode(elements[0]);
@@ -564,6 +616,9 @@ namespace Sftp
 		internal AlgorithmIdentifierAsn Algorithm = new AlgorithmIdentifierAsn();
 		internal Asn1OctetString EncryptedKey = new Asn1OctetString();
 
+		internal AlgorithmIdentifierAsn _68B { get { return Algorithm; } }
+		internal Asn1OctetString _kAd { get { return EncryptedKey; } }
+
 		protected internal override void ReadFields(List<byte[]> elements)
 		{
 			Algorithm.Decode(elements[0]);
@@ -582,6 +637,9 @@ namespace Sftp
 	{
 		internal Asn1OctetString Salt = new Asn1OctetString();
 		internal AsnInteger Iterations = new AsnInteger();
+
+		internal Asn1OctetString _alC { get { return Salt; } }
+		internal AsnInteger _Y9A { get { return Iterations; } }
 
 		protected internal override void ReadFields(List<byte[]> elements)
 		{

@@ -16,6 +16,8 @@ namespace Sftp
 
 		public byte[] PublicKey = EmptyArrays.Bytes;
 
+		public byte[] KeyBits { get { return PublicKey; } }
+
 
 		public void ReadFrom(AsnReader reader)
 		{

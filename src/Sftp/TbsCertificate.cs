@@ -28,6 +28,10 @@ namespace Sftp
 
 		public SubjectPublicKeyInfo SubjectPublicKey = new SubjectPublicKeyInfo();
 
+		public SubjectPublicKeyInfo PublicKeyInfo { get { return SubjectPublicKey; } }
+
+		public X509Name SubjectName { get { return Subject; } }
+
 
 		public byte[] IssuerUniqueId;
 

@@ -260,11 +260,6 @@ namespace Sftp
 			return Encode();
 		}
 
-		public void _lwd(byte[] data)
-		{
-			Decode(data);
-		}
-
 		protected internal override void ReadFields(List<byte[]> elements)
 		{
 			TbsCertificate.Decode(elements[0]);
@@ -301,6 +296,11 @@ namespace Sftp
 		internal CertificateAsn Certificate
 		{
 			get { return Structure; }
+		}
+
+		public void _lwd(byte[] data)
+		{
+			Decode(data);
 		}
 
 		public void Decode(byte[] data)
@@ -372,6 +372,11 @@ namespace Sftp
 
 		/// <summary>The DER certificate.</summary>
 		public byte[] GetEncoded()
+		{
+			return Certificate.GetEncoded();
+		}
+
+		public byte[] GetData()
 		{
 			return Certificate.GetEncoded();
 		}

@@ -440,8 +440,8 @@ namespace Sftp
 			bool[] isEncryptedPfxArray = encrypted;
 			KeyFileReader.ParseKeyDataWithLog(this, data, password, log, isEncryptedPfxArray, loadStatusArray);
 			loadStatus = loadStatusArray[0];
-			// For an encrypted PFX the stored data is rebuilt from its protected-text form and is
-			// not the raw input.
+			// When the input named a key file, the stored data is that file's contents, read again
+			// by its name, and not the raw input.
 			if (isEncryptedPfxArray[0])
 			{
 				protectedText = ByteUtil.ToProtectedText(data);

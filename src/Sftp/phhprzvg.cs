@@ -19,6 +19,7 @@ namespace Sftp {
     internal class AsnInteger : Asn1Value {
         private const int MaxLength = 4;
         internal int Value;
+        internal int _0m { get { return Value; } set { Value = value; } }
         public AsnInteger() { _Bk = 2; }
         public override void Encode(DerStream a) { a.WriteIntegerWithTag(Value, _Bk); }
         protected internal override void ReadContent() {
@@ -45,6 +46,7 @@ namespace Sftp {
     // OBJECT IDENTIFIER (5.10)
     internal class AsnObjectIdentifier : Asn1Value {
         internal string Oid;
+        internal string _pPA { get { return Oid; } set { Oid = value; } }
         public AsnObjectIdentifier() { _Bk = 6; }
         public override void Encode(DerStream a) { a.WriteOidStringWithTag(Oid, _Bk); }
         protected internal override void ReadContent() { Oid = JoinSubidentifiers(DecodeSubidentifiers()); }
@@ -559,6 +561,8 @@ namespace Sftp {
     internal class ResponseBytes {
         public string ResponseTypeOid = "";
         public BasicOcspResponse BasicResponse = new BasicOcspResponse();
+        public string ResponseType { get { return ResponseTypeOid; } }
+        public BasicOcspResponse Response { get { return BasicResponse; } }
 
         public const string BasicResponseType = "1.3.6.1.5.5.7.48.1.1";
 
@@ -719,6 +723,7 @@ namespace Sftp {
         public string ProducedAt = "";            // GeneralizedTime
         public List<SingleResponse> Responses = new List<SingleResponse>();   // SEQUENCE of SingleResponse
         public List<Extension2> ResponseExtensions = null;
+        public List<Extension2> Extensions { get { return ResponseExtensions; } }
 
         public void ReadFrom(AsnReader a) {
             a.BeginSequence();
@@ -968,6 +973,7 @@ namespace Sftp {
     internal class RevokedInfo {
         public string RevocationTime = "";
         public int RevocationReason = -1;
+        public int Reason { get { return RevocationReason; } }
 
         /// <summary>
         /// The caller passes the tag because revoked status uses implicit [1] inside CertStatus,
