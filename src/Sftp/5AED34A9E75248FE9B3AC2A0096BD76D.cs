@@ -89,13 +89,13 @@ namespace Sftp {
 			int i;
 			CertificateEntry entry;
 			Asn1Item item;
-			SignedData signedData;
+			Pkcs7SignedData signedData;
 
 			item = new Asn1Item();
 			item._lwd(blob);
 			// Anything other than SignedData content is rejected with code 271.
-			if (!(item._g7B._Qkc is SignedData)) throw new CryptoException(271, "Blob is not a correct PKCS7 structure.");
-			signedData = (SignedData)item._g7B._Qkc;
+			if (!(item._g7B._Qkc is Pkcs7SignedData)) throw new CryptoException(271, "Blob is not a correct PKCS7 structure.");
+			signedData = (Pkcs7SignedData)item._g7B._Qkc;
 			for (i = 0; i < signedData._NJc._wuA(); i++) {
 				entry = new CertificateEntry();
 				entry.Certificate = (CertificateData)signedData._NJc._drA(i);
@@ -251,7 +251,7 @@ namespace Sftp {
 		{
 			Asn1Item item = new Asn1Item();
 			item._g7B = new ContentData();
-			SignedData signedData = new SignedData();
+			Pkcs7SignedData signedData = new Pkcs7SignedData();
 			item._g7B._Qkc = signedData;
 			signedData._k4._OAd._pPA = "1.2.840.113549.1.7.1";
 			signedData._k4._OAd._WiA(false);
@@ -267,9 +267,9 @@ namespace Sftp {
 		public static void AddCertificate(Asn1Item item, byte[] encoded)
 		{
 			if(item._g7B == null) item._g7B = new ContentData();
-			SignedData signedData = (SignedData)item._g7B._Qkc;
+			Pkcs7SignedData signedData = (Pkcs7SignedData)item._g7B._Qkc;
 			if(signedData == null) {
-				signedData = new SignedData();
+				signedData = new Pkcs7SignedData();
 				item._g7B._Qkc = signedData;
 				signedData._k4._OAd._pPA = "1.2.840.113549.1.7.1";
 				signedData._k4._OAd._WiA(false);

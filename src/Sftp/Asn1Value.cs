@@ -61,6 +61,8 @@ namespace Sftp {
 
         public void SetPresent(bool present) { Present = present; }
 
+        public void _WiA(bool present) { Present = present; }
+
         internal int Tag {
             get { return _Bk; }
             set { _Bk = value; }

@@ -1,6 +1,5 @@
 // Names that the ASN.1, OCSP and key-file code of this folder uses for classes that stand under
 // another name elsewhere.
-global using IpAddressHelper = FileSystem.AddressResolver;
 global using IpAddressException = FileSystem.UnknownHostException;
 global using BufferWriter = Sftp.DataBuffer;
 global using OidMapper = Sftp.KeyFileReader;
@@ -8,6 +7,15 @@ global using CngEdDsaProvider = Certificates.CngECDsa;
 
 namespace Sftp
 {
+	/// <summary>An IP address from its text, as the Certificates code resolves it.</summary>
+	internal class IpAddressHelper : FileSystem.AddressResolver
+	{
+		internal static System.Net.IPAddress Parse(string address)
+		{
+			return Resolve(address);
+		}
+	}
+
 	/// <summary>The byte queue of the Certificates code (chunks written, read back in order).</summary>
 	internal class ByteBuffer2 : Certificates.ByteBuffer2
 	{

@@ -20,6 +20,8 @@ namespace Sftp
 		public const int UnsupportedKeyErrorCode = 4001;
 		/// <summary>The code of a PBES1 algorithm refused in FIPS mode, passed on unchanged.</summary>
 		public const int _uB = 9999;
+		/// <summary>The code of a file that cannot be read.</summary>
+		public const int _9mC = 305;
 
 		public static byte[] _IjC { get { return EmptyBytes; } }
 

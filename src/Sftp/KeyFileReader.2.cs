@@ -609,8 +609,7 @@ namespace Sftp
 					byte[] decrypted = decryptor.TransformFinalBlock(buffer.ReadRaw(encryptedLength), 0, encryptedLength);
 					// The buffer is replaced by the plaintext, so the reads below parse the
 					// decrypted section rather than the ciphertext.
-					buffer.Clear();
-					buffer.Write(decrypted, 0, decrypted.Length);
+					buffer = new DataBuffer(decrypted);
 				}
 				// These two 32-bit values are skipped without being compared to each other.
 				buffer.ReadUInt32();

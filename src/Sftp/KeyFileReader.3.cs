@@ -632,7 +632,7 @@ namespace Sftp
         public static string ConvertPemChainToText(byte[] data)
         {
             StringBuilder text = new StringBuilder();
-            global::CertificateCollection collection = new global::CertificateCollection();
+            CertificateSequence collection = new CertificateSequence();
             collection.Decode(data);
             ObjectList certificates = collection.Certificates;
             for (int i = certificates.Count - 1; i >= 0; i--)
@@ -646,7 +646,7 @@ namespace Sftp
 
         public static byte[] BuildCertificateChain(CertificateHandle2 certificate)
         {
-            global::CertificateCollection collection = new global::CertificateCollection();
+            CertificateSequence collection = new CertificateSequence();
             CertificateHandle2[] candidates = certificate.GetStoreCertificates();
             ObjectList chain = new ObjectList();
             chain.Add(certificate);

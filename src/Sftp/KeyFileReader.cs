@@ -478,11 +478,11 @@ namespace Sftp {
 		}
 
 		internal static int EvaluateClientTrust(byte[][] chain) {
-			return nsoftware.Sys.Internal.Public.CFLib.ClientTrustEvaluate(chain);
+			return Authentication.AppleNativeMethods.EvaluateTrust(true, null, chain);
 		}
 
 		internal static bool IsCfAvailable() {
-			return nsoftware.Sys.Internal.Public.CFLib.IsCFAvailable();
+			return Authentication.AppleNativeMethods.IsLoaded();
 		}
 
 		public static void QueryKeyAttributes(System.IntPtr handle, ref int status, ref int detail) {

@@ -383,7 +383,9 @@ namespace Sftp
 		internal AsnOidValue ContentType = new AsnOidValue();
 		internal AsnExplicit Content = new AsnExplicit();
 
-		internal AsnExplicit _g7B { get { return Content; } }
+		internal AsnExplicit _g7B { get { return Content; } set { Content = value; } }
+
+		internal AsnOidValue _OAd { get { return ContentType; } }
 
 		protected internal override void ReadFields(List<byte[]> elements)
 		{
@@ -398,6 +400,10 @@ namespace Sftp
 				else if (ContentType.Oid == "1.2.840.113549.1.7.6")
 				{
 					inner = new EncryptedData();
+				}
+				else if (ContentType.Oid == "1.2.840.113549.1.7.2")
+				{
+					inner = new Pkcs7SignedData();
 				}
 				else
 				{

@@ -514,10 +514,12 @@ namespace Sftp
 	}
 }
 
-/// <summary>A certificate chain encoded as a SEQUENCE OF Certificate.</summary>
-internal class CertificateCollection : Sftp.AsnList
+namespace Sftp
 {
-	public CertificateCollection() : base(48) { }
+/// <summary>A certificate chain encoded as a SEQUENCE OF Certificate.</summary>
+internal class CertificateSequence : Sftp.AsnList
+{
+	public CertificateSequence() : base(48) { }
 
 	protected internal override Sftp.Asn1Value CreateItem() { return new Sftp.CertificateAsn(); }
 
@@ -530,4 +532,5 @@ internal class CertificateCollection : Sftp.AsnList
 	{
 		return Encode();
 	}
+}
 }

@@ -1,0 +1,41 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+
+namespace Authentication
+{
+	/// <summary>Unmanaged memory for the native structures, and the text of Windows error codes.</summary>
+	internal static class MemoryApi
+	{
+		/// <summary>A zero-filled block of size bytes; released with _U9b.</summary>
+		internal static IntPtr _XSC(int size)
+		{
+			IntPtr block = Marshal.AllocHGlobal(size);
+			for (int i = 0; i < size; i++)
+			{
+				Marshal.WriteByte(block, i, 0);
+			}
+			return block;
+		}
+
+		/// <summary>Releases a block from _XSC and clears the pointer; a zero pointer is left alone.</summary>
+		internal static void _U9b(ref IntPtr block)
+		{
+			if (block != IntPtr.Zero)
+			{
+				Marshal.FreeHGlobal(block);
+				block = IntPtr.Zero;
+			}
+		}
+
+		internal static string GetErrorMessage(int code)
+		{
+			return new Win32Exception(code).Message;
+		}
+
+		internal static string GetLastErrorMessage()
+		{
+			return GetErrorMessage(Marshal.GetLastWin32Error());
+		}
+	}
+}
