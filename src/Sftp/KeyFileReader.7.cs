@@ -87,7 +87,7 @@ namespace Sftp
 			else
 			{
 				CertificateAsn issuerCertificate = new CertificateAsn();
-				issuerCertificate.Decode(issuer.GetEncoded());
+				issuerCertificate.Decode(issuer.GetRawData());
 				tbs.Issuer = issuerCertificate.TbsCertificate.Subject;
 			}
 			int[] timeTag = new int[1];
@@ -273,7 +273,7 @@ namespace Sftp
 				CertificateHandle2[] chain = issuer.GetChain();
 				for (int i = 0; i < chain.Length; i++)
 				{
-					AddCertificateBag(certificateBags, null, chain[i].GetEncoded());
+					AddCertificateBag(certificateBags, null, chain[i].GetRawData());
 				}
 			}
 			EncryptedData encryptedData = new EncryptedData();
@@ -377,7 +377,7 @@ namespace Sftp
 			byte[] key = generator.GenerateKey(iterations, tripleDes ? 24 : 5);
 			byte[] cipherIv = generator.GenerateIV(iterations, 8);
 			CryptoService crypto = new CryptoService();
-			crypto.InitializeSymmetric(tripleDes ? "tripledes" : "rc2", key, cipherIv, true, CipherMode.CBC, PaddingMode.PKCS7);
+			crypto.InitializeSymmetric(tripleDes ? "tripledes" : "rc2", key, cipherIv, false, CipherMode.CBC, PaddingMode.PKCS7);
 			output.Data = crypto.EncryptSymmetricBlock(data, 0, data.Length, true);
 			Pkcs12Params pbeParameters = new Pkcs12Params();
 			pbeParameters.Salt.Data = salt;
@@ -405,7 +405,7 @@ namespace Sftp
 		{
 			CertificateHandle2 subject = new CertificateHandle2(certificate);
 			CertificateAsn structure = new CertificateAsn();
-			structure.Decode(subject.GetEncoded());
+			structure.Decode(subject.GetRawData());
 			return VerifySignature(structure, new CertificateHandle2(issuer));
 		}
 
