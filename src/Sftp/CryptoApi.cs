@@ -346,7 +346,7 @@ namespace Sftp {
 		}
 
 		// Parses a DER-encoded RSA private key into an RsaKey
-		internal static RsaKey ParseRsaKeyFromDer(byte[] source, bool reverse) {
+		internal static CapiRsaKey ParseRsaKeyFromDer(byte[] source, bool reverse) {
 			string msg;
 			// manually parse the asn1 data
 			try {
@@ -354,7 +354,7 @@ namespace Sftp {
 
 				decoder.TrimToValue();
 				decoder.ReadBytesAt(0);
-				RsaKey key = new RsaKey();
+				CapiRsaKey key = new CapiRsaKey();
 				key.modulus = decoder.ReadBytesAt(1);
 				key.publicExponent = (uint)(decoder.ReadUnsignedIntAt(2));
 				key.privateExponent = decoder.ReadBytesAt(3);

@@ -1,0 +1,307 @@
+// The Windows security and certificate API (crypt32, advapi32, ncrypt, secur32, kernel32) under
+// the names the certificate store, key container, certificate helper and Schannel code call. They
+// run on Windows only; the callers reach them behind ConnectionDefaults.IsWindows().
+using System;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+
+/// <summary>CryptoAPI, CNG key storage and certificate-store entry points.</summary>
+internal static unsafe class WinSSL
+{
+	internal delegate bool CryptAcquireContextFn(ref IntPtr provider, string container, string providerName, uint providerType, uint flags);
+	internal delegate bool CryptReleaseContextFn(IntPtr provider, uint flags);
+	internal delegate bool CryptDestroyKeyFn(IntPtr key);
+	internal delegate bool CryptGetUserKeyFn(IntPtr provider, int keySpec, ref IntPtr key);
+	internal delegate bool CryptGenKeyFn(IntPtr provider, uint algorithm, uint flags, ref IntPtr key);
+	internal delegate bool CryptImportKeyFn(IntPtr provider, byte[] data, int length, IntPtr publicKey, uint flags, ref IntPtr key);
+	internal delegate uint NCryptSetPropertyFn(IntPtr handle, string property, byte[] value, int length, uint flags);
+	internal delegate uint NCryptExportKeyFn(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameters, byte[] output, int length, out int resultLength, uint flags);
+	internal delegate int DeleteSecurityContextFn(IntPtr context);
+
+	internal static readonly CryptAcquireContextFn CryptAcquireContext = AcquireContext;
+	internal static readonly CryptReleaseContextFn CryptReleaseContext = ReleaseContext;
+	internal static readonly CryptDestroyKeyFn CryptDestroyKey = DestroyKey;
+	internal static readonly CryptGetUserKeyFn CryptGetUserKey = GetUserKey;
+	internal static readonly CryptGenKeyFn CryptGenKey = GenKey;
+	internal static readonly CryptImportKeyFn CryptImportKey = ImportKey;
+	internal static readonly NCryptSetPropertyFn NCryptSetProperty = SetProperty;
+	internal static readonly NCryptExportKeyFn NCryptExportKey = ExportKey;
+	internal static readonly DeleteSecurityContextFn DeleteSecurityContext = DeleteContext;
+
+	[DllImport("advapi32.dll", EntryPoint = "CryptAcquireContextW", CharSet = CharSet.Unicode, SetLastError = true)]
+	private static extern bool AcquireContext(ref IntPtr provider, string container, string providerName, uint providerType, uint flags);
+
+	[DllImport("advapi32.dll", EntryPoint = "CryptReleaseContext", SetLastError = true)]
+	private static extern bool ReleaseContext(IntPtr provider, uint flags);
+
+	[DllImport("advapi32.dll", EntryPoint = "CryptDestroyKey", SetLastError = true)]
+	private static extern bool DestroyKey(IntPtr key);
+
+	[DllImport("advapi32.dll", EntryPoint = "CryptGetUserKey", SetLastError = true)]
+	private static extern bool GetUserKey(IntPtr provider, int keySpec, ref IntPtr key);
+
+	[DllImport("advapi32.dll", EntryPoint = "CryptGenKey", SetLastError = true)]
+	private static extern bool GenKey(IntPtr provider, uint algorithm, uint flags, ref IntPtr key);
+
+	[DllImport("advapi32.dll", EntryPoint = "CryptImportKey", SetLastError = true)]
+	private static extern bool ImportKey(IntPtr provider, byte[] data, int length, IntPtr publicKey, uint flags, ref IntPtr key);
+
+	[DllImport("ncrypt.dll", EntryPoint = "NCryptSetProperty", CharSet = CharSet.Unicode)]
+	private static extern uint SetProperty(IntPtr handle, string property, byte[] value, int length, uint flags);
+
+	[DllImport("ncrypt.dll", EntryPoint = "NCryptExportKey", CharSet = CharSet.Unicode)]
+	private static extern uint ExportKey(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameters, byte[] output, int length, out int resultLength, uint flags);
+
+	[DllImport("secur32.dll", EntryPoint = "DeleteSecurityContext")]
+	private static extern int DeleteContext(IntPtr context);
+
+	[DllImport("advapi32.dll", SetLastError = true)]
+	internal static extern bool CryptExportKey(IntPtr key, IntPtr exportKey, int blobType, int flags, byte[] data, ref int length);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CryptAcquireCertificatePrivateKey(IntPtr context, uint flags, IntPtr parameters, ref IntPtr provider, ref int keySpec, ref bool callerFree);
+
+	internal static bool CryptAcquireCertificatePrivateKey(IntPtr context, uint flags, ref IntPtr provider, ref int keySpec, ref bool callerFree)
+	{
+		return CryptAcquireCertificatePrivateKey(context, flags, IntPtr.Zero, ref provider, ref keySpec, ref callerFree);
+	}
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CryptDecodeObject(int encoding, int structType, byte[] encoded, int encodedLength, int flags, byte[] decoded, ref int decodedLength);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern void CertFreeCertificateChain(IntPtr chainContext);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CertFreeCertificateContext(IntPtr context);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern IntPtr CertDuplicateCertificateContext(IntPtr context);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern IntPtr CertCreateCertificateContext(int encoding, byte[] encoded, int length);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CertGetCertificateContextProperty(IntPtr context, int propertyId, IntPtr data, ref int length);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern IntPtr CertFindCertificateInStore(IntPtr store, int encoding, int flags, int findType, IntPtr findParameter, IntPtr previous);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CertDeleteCertificateFromStore(IntPtr context);
+
+	[DllImport("crypt32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+	internal static extern IntPtr CertOpenStore(int provider, int encoding, IntPtr cryptProvider, int flags, string parameter);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern IntPtr CertOpenStore(int provider, int encoding, IntPtr cryptProvider, int flags, void* parameter);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CertAddCertificateContextToStore(IntPtr store, IntPtr context, int disposition, IntPtr storeContext);
+
+	internal static bool CertAddCertificateContextToStore(IntPtr store, IntPtr context, int disposition)
+	{
+		return CertAddCertificateContextToStore(store, context, disposition, IntPtr.Zero);
+	}
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CertCloseStore(IntPtr store, int flags);
+
+	[DllImport("crypt32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+	private static extern bool PFXExportCertStoreEx(IntPtr store, ref CRYPT_BLOB pfx, string password, IntPtr reserved, int flags);
+
+	/// <summary>The store as PKCS#12, or null when the export fails.</summary>
+	internal static byte[] PFXExportCertStore(IntPtr store, string password, int flags)
+	{
+		CRYPT_BLOB blob = new CRYPT_BLOB();
+		if (!PFXExportCertStoreEx(store, ref blob, password, IntPtr.Zero, flags))
+		{
+			return null;
+		}
+		byte[] data = new byte[blob.cbData];
+		blob.pbData = Marshal.AllocHGlobal(blob.cbData);
+		try
+		{
+			if (!PFXExportCertStoreEx(store, ref blob, password, IntPtr.Zero, flags))
+			{
+				return null;
+			}
+			Marshal.Copy(blob.pbData, data, 0, data.Length);
+			return data;
+		}
+		finally
+		{
+			Marshal.FreeHGlobal(blob.pbData);
+		}
+	}
+
+	[DllImport("ncrypt.dll", CharSet = CharSet.Unicode)]
+	private static extern uint NCryptOpenStorageProvider(ref IntPtr provider, string providerName, int flags);
+
+	internal static uint NCryptOpenStorageProvider(ref IntPtr provider, string providerName)
+	{
+		return NCryptOpenStorageProvider(ref provider, providerName, 0);
+	}
+
+	[DllImport("ncrypt.dll", CharSet = CharSet.Unicode)]
+	internal static extern uint NCryptImportKey(IntPtr provider, IntPtr importKey, string blobType, NCryptBufferDesc* parameters, ref IntPtr key, byte[] data, int length, uint flags);
+
+	[DllImport("ncrypt.dll")]
+	internal static extern uint NCryptFinalizeKey(IntPtr key, int flags);
+
+	[DllImport("ncrypt.dll")]
+	internal static extern uint NCryptFreeObject(IntPtr handle);
+
+	[DllImport("ncrypt.dll", CharSet = CharSet.Unicode)]
+	internal static extern uint NCryptOpenKey(IntPtr provider, ref IntPtr key, string keyName, int legacyKeySpec, int flags);
+
+	[DllImport("ncrypt.dll")]
+	internal static extern uint NCryptDeleteKey(IntPtr key, int flags);
+
+	[DllImport("ncrypt.dll", CharSet = CharSet.Unicode)]
+	private static extern uint NCryptEnumKeys(IntPtr provider, string scope, ref IntPtr keyName, ref IntPtr enumState, int flags);
+
+	internal static uint NCryptEnumKeys(IntPtr provider, ref IntPtr keyName, ref IntPtr enumState, int flags)
+	{
+		return NCryptEnumKeys(provider, null, ref keyName, ref enumState, flags);
+	}
+
+	[DllImport("ncrypt.dll", CharSet = CharSet.Unicode)]
+	internal static extern uint NCryptGetProperty(IntPtr handle, string property, byte[] output, int length, ref int resultLength, int flags);
+}
+
+/// <summary>The error code and text of the last failed system call.</summary>
+internal static class NSSystem
+{
+	internal static int GetLastError()
+	{
+		return Marshal.GetLastWin32Error();
+	}
+
+	internal static string FormatLastError()
+	{
+		return FormatMessage(GetLastError());
+	}
+
+	internal static string FormatMessage(int code)
+	{
+		return new Win32Exception(code).Message;
+	}
+}
+
+/// <summary>System error codes and texts, the OS version and time conversion.</summary>
+internal static class RtlLib
+{
+	internal static int GetLastError()
+	{
+		return Marshal.GetLastWin32Error();
+	}
+
+	internal static string FormatLastError()
+	{
+		return NSSystem.FormatMessage(GetLastError());
+	}
+
+	/// <summary>The Windows NT version as major * 100 + minor (601 for Windows 7).</summary>
+	internal static int GetWin32NTVersion()
+	{
+		Version version = Environment.OSVersion.Version;
+		return version.Major * 100 + version.Minor;
+	}
+
+	[DllImport("kernel32.dll", SetLastError = true)]
+	internal static extern bool SystemTimeToFileTime(ref SYSTEMTIME systemTime, ref MYFILETIME fileTime);
+}
+
+/// <summary>The text of Windows error codes.</summary>
+internal static class WinErrorText
+{
+	internal static int GetLastError()
+	{
+		return Marshal.GetLastWin32Error();
+	}
+
+	internal static string GetErrorText(int code)
+	{
+		return new Win32Exception(code).Message;
+	}
+
+	internal static string GetLastErrorText()
+	{
+		return GetErrorText(GetLastError());
+	}
+}
+
+/// <summary>NCrypt buffer (NCryptBuffer/BCryptBuffer).</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct BCryptBuffer
+{
+	public uint cbBuffer;
+	public uint BufferType;
+	public IntPtr pvBuffer;
+}
+
+/// <summary>NCrypt buffer list (NCryptBufferDesc).</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct NCryptBufferDesc
+{
+	public uint ulVersion;
+	public uint cBuffers;
+	public BCryptBuffer* pBuffers;
+}
+
+/// <summary>A key name returned by NCryptEnumKeys (NCryptKeyName).</summary>
+[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+internal struct NCryptKeyName
+{
+	public string pszName;
+	public string pszAlgid;
+	public int dwLegacyKeySpec;
+	public int dwFlags;
+}
+
+/// <summary>The header of a CryptoAPI key blob (BLOBHEADER).</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct BLOBHEADER
+{
+	public byte bType;
+	public byte bVersion;
+	public short reserved;
+	public uint aiKeyAlg;
+}
+
+/// <summary>The RSA part of a CryptoAPI key blob header (RSAPUBKEY).</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct RSAPUBKEY
+{
+	public uint magic;
+	public uint bitlen;
+	public uint pubexp;
+}
+
+/// <summary>A CryptoAPI RSA private key blob, its parts in blob (little-endian) or reversed order.</summary>
+internal class KEYBLOB
+{
+	public BLOBHEADER blobheader;
+	public RSAPUBKEY rsapubkey;
+	public byte[] modulus;
+	public byte[] prime1;
+	public byte[] prime2;
+	public byte[] exponent1;
+	public byte[] exponent2;
+	public byte[] coefficient;
+	public byte[] privateExponent;
+}
+
+/// <summary>An RSA private key as the DER RSAPrivateKey fields.</summary>
+internal class CapiRsaKey
+{
+	public byte[] modulus;
+	public uint publicExponent;
+	public byte[] privateExponent;
+	public byte[] prime1;
+	public byte[] prime2;
+	public byte[] exponent1;
+	public byte[] exponent2;
+	public byte[] coefficient;
+}
