@@ -12,10 +12,10 @@ internal static unsafe class WinSSL
 	internal delegate bool CryptReleaseContextFn(IntPtr provider, uint flags);
 	internal delegate bool CryptDestroyKeyFn(IntPtr key);
 	internal delegate bool CryptGetUserKeyFn(IntPtr provider, int keySpec, ref IntPtr key);
-	internal delegate bool CryptGenKeyFn(IntPtr provider, uint algorithm, uint flags, ref IntPtr key);
+	internal delegate bool CryptGenKeyFn(IntPtr provider, int algorithm, uint flags, ref IntPtr key);
 	internal delegate bool CryptImportKeyFn(IntPtr provider, byte[] data, int length, IntPtr publicKey, uint flags, ref IntPtr key);
 	internal delegate uint NCryptSetPropertyFn(IntPtr handle, string property, byte[] value, int length, uint flags);
-	internal delegate uint NCryptExportKeyFn(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameters, byte[] output, int length, out int resultLength, uint flags);
+	internal delegate uint NCryptExportKeyFn(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameters, byte[] output, int length, out int resultLength, int flags);
 	internal delegate int DeleteSecurityContextFn(IntPtr context);
 
 	internal static readonly CryptAcquireContextFn CryptAcquireContext = AcquireContext;
@@ -41,7 +41,7 @@ internal static unsafe class WinSSL
 	private static extern bool GetUserKey(IntPtr provider, int keySpec, ref IntPtr key);
 
 	[DllImport("advapi32.dll", EntryPoint = "CryptGenKey", SetLastError = true)]
-	private static extern bool GenKey(IntPtr provider, uint algorithm, uint flags, ref IntPtr key);
+	private static extern bool GenKey(IntPtr provider, int algorithm, uint flags, ref IntPtr key);
 
 	[DllImport("advapi32.dll", EntryPoint = "CryptImportKey", SetLastError = true)]
 	private static extern bool ImportKey(IntPtr provider, byte[] data, int length, IntPtr publicKey, uint flags, ref IntPtr key);
@@ -50,7 +50,7 @@ internal static unsafe class WinSSL
 	private static extern uint SetProperty(IntPtr handle, string property, byte[] value, int length, uint flags);
 
 	[DllImport("ncrypt.dll", EntryPoint = "NCryptExportKey", CharSet = CharSet.Unicode)]
-	private static extern uint ExportKey(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameters, byte[] output, int length, out int resultLength, uint flags);
+	private static extern uint ExportKey(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameters, byte[] output, int length, out int resultLength, int flags);
 
 	[DllImport("secur32.dll", EntryPoint = "DeleteSecurityContext")]
 	private static extern int DeleteContext(IntPtr context);
@@ -95,6 +95,12 @@ internal static unsafe class WinSSL
 
 	[DllImport("crypt32.dll", SetLastError = true)]
 	internal static extern IntPtr CertOpenStore(int provider, int encoding, IntPtr cryptProvider, int flags, void* parameter);
+
+	/// <summary>Opens a store whose parameter is a data blob (a PKCS#7 or serialized store).</summary>
+	internal static IntPtr CertOpenStore(int provider, int encoding, IntPtr cryptProvider, int flags, CRYPT_BLOB parameter)
+	{
+		return CertOpenStore(provider, encoding, cryptProvider, flags, (void*)&parameter);
+	}
 
 	[DllImport("crypt32.dll", SetLastError = true)]
 	internal static extern bool CertAddCertificateContextToStore(IntPtr store, IntPtr context, int disposition, IntPtr storeContext);
@@ -144,7 +150,7 @@ internal static unsafe class WinSSL
 	}
 
 	[DllImport("ncrypt.dll", CharSet = CharSet.Unicode)]
-	internal static extern uint NCryptImportKey(IntPtr provider, IntPtr importKey, string blobType, NCryptBufferDesc* parameters, ref IntPtr key, byte[] data, int length, uint flags);
+	internal static extern uint NCryptImportKey(IntPtr provider, IntPtr importKey, string blobType, NCryptBufferDesc* parameters, ref IntPtr key, byte[] data, int length, int flags);
 
 	[DllImport("ncrypt.dll")]
 	internal static extern uint NCryptFinalizeKey(IntPtr key, int flags);
@@ -275,7 +281,7 @@ internal struct BLOBHEADER
 internal struct RSAPUBKEY
 {
 	public uint magic;
-	public uint bitlen;
+	public int bitlen;
 	public uint pubexp;
 }
 
