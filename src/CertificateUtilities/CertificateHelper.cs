@@ -4,6 +4,8 @@ using nsoftware.Sys.Internal.Public;
 
 namespace CertificateUtilities
 {
+	using SecHandle = Sftp.SecHandle;
+
 	internal class CertificateHelper
 	{
     internal const string DateFormat = "{0:D2}-{1}-{2:D4} {3:D2}:{4:D2}:{5:D2}";
@@ -655,7 +657,7 @@ namespace CertificateUtilities
     internal static unsafe bool IsExtensionCritical(IntPtr extension)
 		{
             var ext = (CERT_EXTENSION*)extension;
-            return (*ext).fCritical;
+            return (*ext).fCritical != 0;
 		}
 
     /// <summary>

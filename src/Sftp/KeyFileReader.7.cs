@@ -32,6 +32,18 @@ namespace Sftp
 			return ExportPfx(certificate, password, key, issuer, encryptionAlgorithm, macAlgorithm);
 		}
 
+		/// <summary>The PKCS#12 of a certificate and key, as the platform key loader rebuilds it.</summary>
+		public static byte[] _ioC(CertificateAsn certificate, string password, CryptoKeyStore key, CertificateHandle2 issuer, string encryptionAlgorithm, string macAlgorithm)
+		{
+			return ExportPfx(certificate, password, key, issuer, encryptionAlgorithm, macAlgorithm);
+		}
+
+		/// <summary>The key of a CryptoAPI private key blob.</summary>
+		public static CryptoKeyStore _CeB(byte[] blob)
+		{
+			return ParseCapiKeyBlob(blob);
+		}
+
 		/// <summary>A self-signed certificate for a key: one year from today, signed with SHA-1.</summary>
 		public static CertificateAsn CreateFakeCertificate(CryptoKeyStore key, string subject)
 		{

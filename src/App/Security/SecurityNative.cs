@@ -311,3 +311,136 @@ internal class CapiRsaKey
 	public byte[] exponent2;
 	public byte[] coefficient;
 }
+
+/// <summary>crypt32 certificate calls on CERT_CONTEXT pointers.</summary>
+internal static unsafe class NativeCertApi
+{
+	[DllImport("crypt32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+	internal static extern int CertNameToStr(int encoding, ref CRYPT_BLOB name, uint stringType, char* text, int length);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CertAddCertificateContextToStore(IntPtr store, CERT_CONTEXT* context, int disposition, CERT_CONTEXT** storeContext);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CertAddEncodedCertificateToStore(IntPtr store, int encoding, byte* encoded, int length, int disposition, ref CERT_CONTEXT* storeContext);
+
+	[DllImport("crypt32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+	internal static extern bool CertStrToName(int encoding, string text, int stringType, IntPtr reserved, IntPtr encoded, ref int length, IntPtr error);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern CERT_CONTEXT* CertFindCertificateInStore(IntPtr store, int encoding, int flags, int findType, IntPtr findParameter, CERT_CONTEXT* previous);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CertGetCertificateContextProperty(CERT_CONTEXT* context, int propertyId, void* data, ref int length);
+
+	[DllImport("crypt32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+	internal static extern IntPtr PFXImportCertStore(CRYPT_BLOB* pfx, string password, uint flags);
+}
+
+/// <summary>Memory copies and file-time text for the native structures.</summary>
+internal static unsafe class NativeMemory
+{
+	internal static void CopyMemory(byte* destination, byte* source, int length)
+	{
+		Buffer.MemoryCopy(source, destination, length, length);
+	}
+
+	internal static void CopyMemory(byte* destination, IntPtr source, int length)
+	{
+		CopyMemory(destination, (byte*)source, length);
+	}
+
+	/// <summary>A file time as local time in the format (day, month name, year, hour, minute, second).</summary>
+	internal static string FormatFileTime(MYFILETIME time, string format)
+	{
+		long ticks = ((long)(uint)time.dwHighDateTime << 32) | (uint)time.dwLowDateTime;
+		DateTime local = DateTime.FromFileTimeUtc(ticks).ToLocalTime();
+		return string.Format(System.Globalization.CultureInfo.InvariantCulture, format, local.Day, System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat.GetAbbreviatedMonthName(local.Month), local.Year, local.Hour, local.Minute, local.Second);
+	}
+}
+
+/// <summary>The SSPI calls that acquire and release credentials.</summary>
+internal static unsafe class SecurityBase
+{
+	[DllImport("secur32.dll", CharSet = CharSet.Unicode)]
+	internal static extern int AcquireCredentialsHandle(string principal, string package, int usage, void* logonId, void* authData, int getKeyFunction, int getKeyArgument, [In, Out] Sftp.SecHandle credential, void* expiry);
+
+	[DllImport("secur32.dll")]
+	internal static extern int FreeCredentialsHandle([In] Sftp.SecHandle credential);
+}
+
+/// <summary>Schannel credentials of TLS 1.3 capable systems (SCH_CREDENTIALS).</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct SchannelCredentials
+{
+	public uint Version;
+	public uint CredentialFormat;
+	public uint CredentialCount;
+	public CERT_CONTEXT** Credentials;
+	public void* RootStore;
+	public uint MapperCount;
+	public void** Mappers;
+	public uint SessionLifespan;
+	public uint Flags;
+	public uint TlsParameterCount;
+	public SchannelPolicy* TlsParameters;
+}
+
+/// <summary>The protocol and algorithm limits of Schannel credentials (TLS_PARAMETERS).</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct SchannelPolicy
+{
+	public uint AlpnIdCount;
+	public void* AlpnIds;
+	public uint DisabledProtocols;
+	public uint DisabledCryptoCount;
+	public IntPtr DisabledCrypto;
+	public uint Flags;
+}
+
+/// <summary>Schannel credentials of older systems (SCHANNEL_CRED).</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct TlsCredentialSettings
+{
+	public uint Version;
+	public uint CredentialCount;
+	public CERT_CONTEXT** Credentials;
+	public void* RootStore;
+	public uint MapperCount;
+	public void** Mappers;
+	public uint SupportedAlgorithmCount;
+	public uint* SupportedAlgorithms;
+	public int EnabledProtocols;
+	public uint MinimumCipherStrength;
+	public uint MaximumCipherStrength;
+	public uint SessionLifespan;
+	public uint Flags;
+	public int CredentialFormat;
+}
+
+/// <summary>
+/// The key container of a certificate (CRYPT_KEY_PROV_INFO), with room for the strings the
+/// property call writes after it.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 512)]
+internal unsafe struct KeyContainerInfo
+{
+	public char* ContainerName;
+	public char* ProviderName;
+	public uint ProviderType;
+	public uint Flags;
+	public uint ParameterCount;
+	public IntPtr Parameters;
+	public uint KeySpec;
+}
+
+namespace Sftp
+{
+	/// <summary>An SSPI credential or context handle (CredHandle, CtxtHandle) as an object.</summary>
+	[StructLayout(LayoutKind.Sequential)]
+	internal class SecHandle
+	{
+		public IntPtr dwLower;
+		public IntPtr dwUpper;
+	}
+}
