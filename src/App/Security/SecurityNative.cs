@@ -444,3 +444,29 @@ namespace Sftp
 		public IntPtr dwUpper;
 	}
 }
+
+/// <summary>The trust status of a certificate chain built by the system (CERT_CHAIN_CONTEXT).</summary>
+internal static class NativeKeychain
+{
+	/// <summary>The error and information bits of a chain's trust status.</summary>
+	internal struct KeyAttributes
+	{
+		public int Status;
+		public int Detail;
+	}
+
+	[DllImport("crypt32.dll", EntryPoint = "CertDuplicateCertificateChain")]
+	internal static extern IntPtr CopyKeyRef(IntPtr chainContext);
+
+	/// <summary>TrustStatus of the chain context: dwErrorStatus and dwInfoStatus after cbSize.</summary>
+	internal static KeyAttributes GetAttributes(IntPtr chainContext)
+	{
+		KeyAttributes attributes = new KeyAttributes();
+		attributes.Status = Marshal.ReadInt32(chainContext, 4);
+		attributes.Detail = Marshal.ReadInt32(chainContext, 8);
+		return attributes;
+	}
+
+	[DllImport("crypt32.dll", EntryPoint = "CertFreeCertificateChain")]
+	internal static extern void Release(IntPtr chainContext);
+}
