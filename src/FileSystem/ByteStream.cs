@@ -266,6 +266,8 @@ namespace Collections
 
 		internal IDataStream(System.IO.Stream stream) : base(stream) { }
 
+		public long Skip(long count) { return Seek(count); }
+
 		public static implicit operator IDataStream(TransferStream stream)
 		{
 			return stream == null ? null : new IDataStream(AsStream(stream));

@@ -53,6 +53,8 @@ internal class ByteBuffer : Certificates.ByteBuffer
 
 	public void WriteBytes(byte[] data, int start, int end) { WriteRange(data, start, end); }
 
+	public void Append(byte value) { AppendByte(value); }
+
 	public void Write(byte[] data) { Append(data); }
 
 	public void _WKA(byte[] data) { Append(data); }

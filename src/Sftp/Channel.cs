@@ -130,6 +130,17 @@ namespace Sftp
         {
             return _capacity;
         }
+        // The names SftpFileSession calls these members by.
+        public IStringSink _qiC { get { return Observer; } set { Observer = value; } }
+        public int _mhC;
+        internal int _dlB(int size) { return Enqueue(size); }
+        internal int _1Sb(int size) { return RemoveFront(size); }
+        internal int _qbA() { return Peek(); }
+        internal bool _MlA() { return IsFull(); }
+        internal int _mdA() { return GetCount(); }
+        internal int _L6A() { return GetMarker(); }
+        internal int _9uc(int marker) { return SetMarker(marker); }
+        internal int _rGd(int capacity) { return SetCapacity(capacity); }
     }
     /// <summary>
     /// Represents a file transfer request.<para/>
@@ -628,6 +639,10 @@ namespace Sftp
             _localChannelId = channelId;
             _localMaxPacket = maxPacket;
             _localWindowSize = windowSize;
+        }
+        public void _jrA(int channelId, int windowSize, int maxPacket)
+        {
+            SetLocalWindowInfo(channelId, windowSize, maxPacket);
         }
         /// <summary>
         /// Sets internal fields of a channel during the channel Open phase.

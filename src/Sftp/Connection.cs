@@ -176,6 +176,16 @@ namespace Sftp
             manager.OnCertificateCheck(connectionId, certificate, subject, issuer, status, accept);
         }
 
+        void ICertWriterBase.CertificateCheck(string id, byte[] certificate, string subject, string issuer, string status, bool[] accept)
+        {
+            ForwardSignedPayload(id, certificate, subject, issuer, status, accept);
+        }
+
+        void ICertWriterBase.FireConnectionRequest(string id, string cipherSuites, string signatureAlgorithms, int[] storeType, string[] store, string[] password, string[] subject)
+        {
+            ForwardExtendedRecord(id, cipherSuites, signatureAlgorithms, storeType, store, password, subject);
+        }
+
         public void SendTextMessage(string id, string message)
         {
             manager.OnSslLog(connectionId, message);

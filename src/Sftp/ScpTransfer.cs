@@ -158,7 +158,7 @@ namespace Sftp
 
         public override void Abort() { RunAction(ActionNone); }
 
-        protected internal override void Disconnect() { RunAction(ActionDisconnect); }
+        internal override void Disconnect() { RunAction(ActionDisconnect); }
 
         public void SetDownloadStream(Runtime2.IDataStream stream) { _downloadStream = stream; }
 

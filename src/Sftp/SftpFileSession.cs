@@ -3738,6 +3738,11 @@ namespace Sftp
 			return "";
 		}
 
+		public bool ShouldCloseStream()
+		{
+			return CloseStreams;
+		}
+
 		public void HandleError(string source, int code, string message, string localName, string remoteName)
 		{
 			ReportFileError(code, message, localName, remoteName);

@@ -1,0 +1,230 @@
+using System;
+using System.Net;
+using System.Text;
+
+namespace Sftp
+{
+    /// <summary>
+    /// A local client of a dynamic tunnel whose target is not known yet: it speaks SOCKS 4, 4a or
+    /// 5 (CONNECT, no authentication). AppendData collects its bytes, answers the SOCKS greeting
+    /// and, once the request names a host and port, grants it; from then on GetState is 0 and the
+    /// client's data is forwarded through the SSH channel opened to that target.
+    /// </summary>
+    internal class PendingForward
+    {
+        private SecureTcpClient connection;
+        private SshChannel channel;
+        private ByteBuffer received = new ByteBuffer();
+        private int state = 1;
+        private bool greeted;
+        private string host = "";
+        private int port;
+
+        public PendingForward(SecureTcpClient connection, SshChannel channel)
+        {
+            this.connection = connection;
+            this.channel = channel;
+        }
+
+        /// <summary>
+        /// 0 once the target is known.
+        /// </summary>
+        public int GetState()
+        {
+            return state;
+        }
+
+        public string GetHost()
+        {
+            return host;
+        }
+
+        public int GetPort()
+        {
+            return port;
+        }
+
+        public string GetOriginHost()
+        {
+            return connection.GetRemoteHost();
+        }
+
+        public int GetOriginPort()
+        {
+            return connection.GetRemotePort();
+        }
+
+        public SshChannel GetChannel()
+        {
+            return channel;
+        }
+
+        public SecureTcpClient GetConnection()
+        {
+            return connection;
+        }
+
+        public void AppendData(byte[] data)
+        {
+            received.Append(data);
+            byte[] b = received.ToArray();
+            if (b.Length == 0 || state != 1)
+            {
+                return;
+            }
+            if (b[0] == 4)
+            {
+                ParseSocks4(b);
+            }
+            else if (b[0] == 5)
+            {
+                ParseSocks5(b);
+            }
+            else
+            {
+                Refuse(new byte[0]);
+            }
+        }
+
+        /// <summary>
+        /// VN 4, CD 1, port, IPv4 address, user id and a NUL; SOCKS 4a gives 0.0.0.x as the address
+        /// and follows the user id with the host name and a NUL.
+        /// </summary>
+        private void ParseSocks4(byte[] b)
+        {
+            int end = Array.IndexOf(b, (byte)0, 8);
+            if (b.Length < 9 || end < 0)
+            {
+                return;
+            }
+            int targetPort = (b[2] << 8) | b[3];
+            string target;
+            if (b[4] == 0 && b[5] == 0 && b[6] == 0 && b[7] != 0)
+            {
+                int nameEnd = Array.IndexOf(b, (byte)0, end + 1);
+                if (nameEnd < 0)
+                {
+                    return;
+                }
+                target = Encoding.ASCII.GetString(b, end + 1, nameEnd - end - 1);
+            }
+            else
+            {
+                target = b[4] + "." + b[5] + "." + b[6] + "." + b[7];
+            }
+            if (b[1] != 1)
+            {
+                Refuse(new byte[] { 0, 91, b[2], b[3], b[4], b[5], b[6], b[7] });
+                return;
+            }
+            connection.SendBytes(new byte[] { 0, 90, b[2], b[3], b[4], b[5], b[6], b[7] });
+            Resolve(target, targetPort);
+        }
+
+        /// <summary>
+        /// The greeting (version, method count, methods) is answered with "no authentication";
+        /// the request is version, command 1, a reserved byte, the address (type 1 IPv4, 3 name,
+        /// 4 IPv6) and the port.
+        /// </summary>
+        private void ParseSocks5(byte[] b)
+        {
+            if (!greeted)
+            {
+                if (b.Length < 2 || b.Length < 2 + b[1])
+                {
+                    return;
+                }
+                if (Array.IndexOf(b, (byte)0, 2, b[1]) < 0)
+                {
+                    Refuse(new byte[] { 5, 0xFF });
+                    return;
+                }
+                connection.SendBytes(new byte[] { 5, 0 });
+                greeted = true;
+                received = new ByteBuffer();
+                byte[] rest = new byte[b.Length - 2 - b[1]];
+                Array.Copy(b, 2 + b[1], rest, 0, rest.Length);
+                received.Append(rest);
+                if (rest.Length > 0)
+                {
+                    ParseSocks5(rest);
+                }
+                return;
+            }
+            if (b.Length < 5)
+            {
+                return;
+            }
+            int addressLength = b[3] == 1 ? 4 : b[3] == 4 ? 16 : b[3] == 3 ? 1 + b[4] : -1;
+            if (addressLength < 0)
+            {
+                Refuse(new byte[] { 5, 8, 0, 1, 0, 0, 0, 0, 0, 0 });
+                return;
+            }
+            if (b.Length < 4 + addressLength + 2)
+            {
+                return;
+            }
+            string target;
+            if (b[3] == 3)
+            {
+                target = Encoding.ASCII.GetString(b, 5, b[4]);
+            }
+            else
+            {
+                byte[] address = new byte[addressLength];
+                Array.Copy(b, 4, address, 0, addressLength);
+                target = new IPAddress(address).ToString();
+            }
+            int targetPort = (b[4 + addressLength] << 8) | b[5 + addressLength];
+            if (b[1] != 1)
+            {
+                Refuse(new byte[] { 5, 7, 0, 1, 0, 0, 0, 0, 0, 0 });
+                return;
+            }
+            connection.SendBytes(new byte[] { 5, 0, 0, 1, 0, 0, 0, 0, 0, 0 });
+            Resolve(target, targetPort);
+        }
+
+        /// <summary>
+        /// Answers a request that cannot be served and drops the client; the state stays
+        /// unresolved, so nothing is forwarded.
+        /// </summary>
+        private void Refuse(byte[] reply)
+        {
+            state = 2;
+            if (reply.Length > 0)
+            {
+                connection.SendBytes(reply);
+            }
+            connection.ConnectInternal(false, false);
+        }
+
+        private void Resolve(string target, int targetPort)
+        {
+            host = target;
+            port = targetPort;
+            state = 0;
+        }
+    }
+
+    /// <summary>
+    /// The host-key question of ConfiguredSshTunnel.HostKeyRequested: the server's fingerprint,
+    /// and whether the handler accepts it.
+    /// </summary>
+    internal class HostKeyEventArgs : EventArgs
+    {
+        public string Fingerprint;
+        public bool Accept;
+    }
+
+    /// <summary>
+    /// The certificate callbacks a TLS handshake makes to the connection it runs on.
+    /// </summary>
+    public interface ICertWriterBase
+    {
+        void FireConnectionRequest(string id, string cipherSuites, string signatureAlgorithms, int[] storeType, string[] store, string[] password, string[] subject);
+
+        void CertificateCheck(string id, byte[] certificate, string subject, string issuer, string status, bool[] accept);
+    }
+}
