@@ -273,13 +273,23 @@ namespace Sftp
             OnChannelData(id, data, endOfLine);
         }
 
+        /// <summary>
+        /// The tunnel's hook runs while the connection is still in the table, so what it does on
+        /// the way (closing the SSH channel, whose close comes back for this connection) finds it.
+        /// </summary>
         internal void OnDisconnected(string id, int code, string description)
         {
-            lock (m_oLock)
+            try
             {
-                connections.Remove(id);
+                OnChannelClosed(id, code, description);
             }
-            OnChannelClosed(id, code, description);
+            finally
+            {
+                lock (m_oLock)
+                {
+                    connections.Remove(id);
+                }
+            }
         }
 
         internal void OnCertificateCheck(string id, byte[] certificate, string subject, string issuer, string status, bool[] accept)

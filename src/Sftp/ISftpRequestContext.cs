@@ -1844,9 +1844,13 @@ namespace Sftp
 			SendData(channel, -1, data, offset, count);
 		}
 
+		/// <summary>
+		/// Sends channel data with the configured extended data type; with none (0) it is plain
+		/// channel data, which is how SftpSession and SftpFileSession send their packets.
+		/// </summary>
 		public virtual void SendExtendedData(SshChannel channel, byte[] data, int offset, int count)
 		{
-			SendData(channel, ExtendedDataType > 0 ? ExtendedDataType : 1, data, offset, count);
+			SendData(channel, ExtendedDataType > 0 ? ExtendedDataType : -1, data, offset, count);
 		}
 
 		private void SendData(SshChannel channel, int dataType, byte[] data, int offset, int count)

@@ -158,7 +158,7 @@ namespace Sftp
 
         public override void Abort() { RunAction(ActionNone); }
 
-        internal override void Disconnect() { RunAction(ActionDisconnect); }
+        protected internal override void Connect() { RunAction(ActionDisconnect); }
 
         public void SetDownloadStream(Runtime2.IDataStream stream) { _downloadStream = stream; }
 
@@ -287,8 +287,8 @@ namespace Sftp
                     case ActionPrepare:
                         break;
                     default:
-                        // Transfers that need a session first run a disconnect cycle if the
-                        // session is not connected.
+                        // Transfers that need a session first connect (action 1) if the session
+                        // is not connected.
                         if (!IsConnected()) { ExecuteAction(ActionDisconnect); }
                         break;
                 }
@@ -304,7 +304,7 @@ namespace Sftp
                 {
                     case ActionDisconnect:
                         ReleaseChannel();
-                        base.Disconnect();
+                        base.Connect();
                         OnStateChanged();
                         break;
                     case ActionDownload:
