@@ -123,9 +123,7 @@ namespace Sftp
                 }
                 if (!listen)
                 {
-                    Socket old = listener;
-                    listener = null;
-                    old.Close();
+                    StopListening();
                     return;
                 }
                 IPAddress address = IPAddress.Any;
@@ -149,6 +147,19 @@ namespace Sftp
                 thread.IsBackground = true;
                 thread.Name = "listener " + localHost + ":" + localPort;
                 thread.Start();
+            }
+        }
+
+        private void StopListening()
+        {
+            lock (m_oLock)
+            {
+                Socket old = listener;
+                listener = null;
+                if (old != null)
+                {
+                    old.Close();
+                }
             }
         }
 
@@ -208,7 +219,7 @@ namespace Sftp
         /// </summary>
         public virtual void StopSession()
         {
-            SetConnected(false);
+            StopListening();
             ArrayList open;
             lock (m_oLock)
             {
