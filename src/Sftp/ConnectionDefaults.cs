@@ -68,6 +68,8 @@ namespace Sftp
 
 		public const int UnsupportedOperationError = ErrorNotSupported;
 
+		public const int NotSupportedErrorCode = ErrorNotSupported;
+
 		public const int _w9 = 114;
 
 		public const int FileOpenError = 303;
