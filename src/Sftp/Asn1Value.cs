@@ -61,6 +61,8 @@ namespace Sftp {
 
         public void SetPresent(bool present) { Present = present; }
 
+        public void _WiA(bool present) { Present = present; }
+
         internal int Tag {
             get { return _Bk; }
             set { _Bk = value; }
@@ -91,6 +93,8 @@ namespace Sftp {
         }
 
         public byte[] _hac() { return Encode(); }
+
+        public void _lwd(byte[] data) { Decode(data); }
 
         /// <summary>Decodes a whole element; data that ends early is an error here.</summary>
         public void Decode(byte[] data) {
