@@ -5,3 +5,5 @@ global using CommandReceivedHandler = Certificates.CommandReceivedHandler;
 global using SYSTEMTIME = Native.ShortBlock;
 global using SecBufferDesc = Native.DeviceHandle;
 global using MYFILETIME = Native.FileTime;
+global using CertLib = CertificateUtilities.CertificateHelper;
+global using CertMgrLib = Authentication.CertificateOperations;

@@ -10,7 +10,7 @@ namespace CertificateUtilities
 	{
     internal const string DateFormat = "{0:D2}-{1}-{2:D4} {3:D2}:{4:D2}:{5:D2}";
 
-	internal static unsafe string SignatureAlgorithm(IntPtr certificate)
+	internal static unsafe string GetSignatureAlgorithm(IntPtr certificate)
 		{
 			var context = (CERT_CONTEXT*)certificate;
 			// A null context or a missing certificate info gives an empty string instead of an
@@ -19,7 +19,7 @@ namespace CertificateUtilities
 			return MapAlgorithmOid(new string((sbyte*)(*(*context).pCertInfo).SignatureAlgorithm.pszObjId));
 		}
 
-	internal static unsafe string SerialNumber(IntPtr certificate)
+	internal static unsafe string GetSerialNumber(IntPtr certificate)
 		{
 			var context = (CERT_CONTEXT*)certificate;
 			if (context == null || (*context).pCertInfo == null) return "";
@@ -34,7 +34,7 @@ namespace CertificateUtilities
 			return serial;
 		}
 
-	internal static unsafe string Version(IntPtr certificate)
+	internal static unsafe string GetVersion(IntPtr certificate)
 		{
 			var context = (CERT_CONTEXT*)certificate;
 			if (context == null || (*context).pCertInfo == null) return "";
@@ -51,7 +51,7 @@ namespace CertificateUtilities
 			return version;
 		}
 
-	internal static unsafe string PublicKeyAlgorithm(IntPtr certificate)
+	internal static unsafe string GetPublicKeyAlgorithm(IntPtr certificate)
 		{
 			var context = (CERT_CONTEXT*)certificate;
 			if (context == null || (*context).pCertInfo == null) return "";
@@ -63,7 +63,7 @@ namespace CertificateUtilities
 	/// when the conversion fails. Unlike the readers above, this one does not check the context for
 	/// null.
 	/// </summary>
-	internal static unsafe string SubjectName(IntPtr certificate)
+	internal static unsafe string GetSubject(IntPtr certificate)
 		{
 			var context = (CERT_CONTEXT*)certificate;
 			string name = "";
@@ -71,7 +71,7 @@ namespace CertificateUtilities
 			fixed (char* chars = buffer)
 			{
 				// The same string-type flags are used wherever names are formatted in this class,
-				// so text from SubjectName, IssuerName and the store searches can be compared
+				// so text from GetSubject, GetIssuer and the store searches can be compared
 				// directly.
 				if (NativeCertApi.CertNameToStr((*context).dwCertEncodingType, ref (*(*context).pCertInfo).Subject,
 					536870915u, chars, buffer.Length) != 0)
@@ -86,7 +86,7 @@ namespace CertificateUtilities
     /// Returns a copy of the raw encoded subject name. The context must not be null, because there
     /// is no check here.
     /// </summary>
-    internal static unsafe byte[] SubjectBytes(IntPtr certificate)
+    internal static unsafe byte[] GetSubjectAsn(IntPtr certificate)
 		{
 			var context = (CERT_CONTEXT*)certificate;
 			var blob = (*(*context).pCertInfo).Subject;
@@ -95,7 +95,7 @@ namespace CertificateUtilities
 			return bytes;
 		}
 
-	internal static unsafe string IssuerName(IntPtr certificate)
+	internal static unsafe string GetIssuer(IntPtr certificate)
 		{
 			var context = (CERT_CONTEXT*)certificate;
 			string name = "";
@@ -114,7 +114,7 @@ namespace CertificateUtilities
 	/// <summary>
 	/// Returns a copy of the raw encoded issuer name. The context must not be null.
 	/// </summary>
-	internal static unsafe byte[] IssuerBytes(IntPtr certificate)
+	internal static unsafe byte[] GetIssuerAsn(IntPtr certificate)
 		{
 			var context = (CERT_CONTEXT*)certificate;
 			var blob = (*(*context).pCertInfo).Issuer;
@@ -123,24 +123,75 @@ namespace CertificateUtilities
 			return bytes;
 		}
 
-	internal static unsafe string NotBefore(IntPtr certificate)
+	internal static unsafe string GetEffectiveDate(IntPtr certificate)
 		{
 			var context = (CERT_CONTEXT*)certificate;
 			if (context == null || (*context).pCertInfo == null) return "";
 			return NativeMemory.FormatFileTime((*(*context).pCertInfo).NotBefore, DateFormat);
 		}
 
-	internal static unsafe string NotAfter(IntPtr certificate)
+	internal static unsafe string GetExpirationDate(IntPtr certificate)
 		{
 			var context = (CERT_CONTEXT*)certificate;
 			if (context == null || (*context).pCertInfo == null) return "";
 			return NativeMemory.FormatFileTime((*(*context).pCertInfo).NotAfter, DateFormat);
 		}
 
+	/// <summary>The public key's size in bits; 0 for a null context.</summary>
+	internal static unsafe int GetPublicKeyLength(IntPtr certificate)
+		{
+			var context = (CERT_CONTEXT*)certificate;
+			if (context == null || (*context).pCertInfo == null) return 0;
+			return NativeCertApi.CertGetPublicKeyLength((*context).dwCertEncodingType, &(*(*context).pCertInfo).SubjectPublicKeyInfo);
+		}
+
+	/// <summary>A copy of the subject public key info; its pointers point into the context.</summary>
+	internal static unsafe CERT_PUBLIC_KEY_INFO GetSubjectPublicKeyInfo(IntPtr certificate)
+		{
+			var context = (CERT_CONTEXT*)certificate;
+			return (*(*context).pCertInfo).SubjectPublicKeyInfo;
+		}
+
+	/// <summary>The friendly name property (CERT_FRIENDLY_NAME_PROP_ID), or "" when it is not set.</summary>
+	internal static unsafe string GetFriendlyName(IntPtr certificate)
+		{
+			var context = (CERT_CONTEXT*)certificate;
+			int size = 0;
+			if (context == null || !NativeCertApi.CertGetCertificateContextProperty(context, 11, null, ref size) || size < 2)
+				return "";
+			char[] buffer = new char[size / 2];
+			fixed (char* chars = buffer)
+			{
+				if (!NativeCertApi.CertGetCertificateContextProperty(context, 11, chars, ref size))
+					return "";
+			}
+			return new string(buffer).TrimEnd('\0');
+		}
+
+	/// <summary>
+	/// The key container named in the key provider property (CERT_KEY_PROV_INFO_PROP_ID), or ""
+	/// when the certificate has none.
+	/// </summary>
+	internal static unsafe string GetPrivateKeyContainer(IntPtr certificate)
+		{
+			var context = (CERT_CONTEXT*)certificate;
+			int size = 0;
+			if (context == null || !NativeCertApi.CertGetCertificateContextProperty(context, 2, null, ref size) || size == 0)
+				return "";
+			byte[] buffer = new byte[Math.Max(size, sizeof(KeyContainerInfo))];
+			fixed (byte* data = buffer)
+			{
+				if (!NativeCertApi.CertGetCertificateContextProperty(context, 2, data, ref size))
+					return "";
+				KeyContainerInfo* keyInfo = (KeyContainerInfo*)data;
+				return (*keyInfo).ContainerName == null ? "" : new string((*keyInfo).ContainerName);
+			}
+		}
+
 	/// <summary>
 	/// A null context gives an empty array, not null.
 	/// </summary>
-	internal static unsafe byte[] EncodedBytes(IntPtr certificate)
+	internal static unsafe byte[] GetDEREncoded(IntPtr certificate)
 		{
 			var context = (CERT_CONTEXT*)certificate;
 			byte[] bytes = new byte[0];
@@ -166,7 +217,7 @@ namespace CertificateUtilities
 	/// The added context is written back through the ref argument so the caller can use it and free
 	/// it later.
 	/// </summary>
-	internal static unsafe void AddEncodedToStore(IntPtr store, byte[] encoded, int disposition, ref IntPtr added)
+	internal static unsafe void AddEncodedCertToStore(IntPtr store, byte[] encoded, int disposition, ref IntPtr added)
 		{
 			var context = (CERT_CONTEXT*)added;
 			fixed (byte* bytes = encoded)
@@ -352,7 +403,7 @@ namespace CertificateUtilities
 		/// certificate in the store is preferred. Throws when nothing matches, and the caller owns
 		/// the returned context.
 		/// </summary>
-		internal static unsafe IntPtr FindCertificate(IntPtr store, string subject, byte[] encoded, bool requirePrivateKey)
+		internal static unsafe IntPtr FindCert(IntPtr store, string subject, byte[] encoded, bool requirePrivateKey = false)
 		{
 			CERT_CONTEXT* found = null;
 
@@ -500,10 +551,10 @@ namespace CertificateUtilities
 
 	/// <summary>
 	/// Matches on the issuer text exactly as CertNameToStr formats it and on the serial as
-	/// big-endian upper-case hex (see SerialNumber). Both comparisons are ordinal and
+	/// big-endian upper-case hex (see GetSerialNumber). Both comparisons are ordinal and
 	/// case-sensitive. Throws when no certificate matches.
 	/// </summary>
-	internal static unsafe IntPtr FindByIssuerAndSerial(IntPtr store, string issuer, string serialNumber)
+	internal static unsafe IntPtr FindCertIssuer(IntPtr store, string issuer, string serialNumber)
 		{
 			CERT_CONTEXT* context = null;
 			CERT_CONTEXT* previous = context;
@@ -541,7 +592,7 @@ namespace CertificateUtilities
     // if thumbprint.Length == 16 then do MD5
     // if thumbprint.Length == 20 then do SHA1
     // if thumbprint.Length == 32 then do SHA256
-		internal static unsafe IntPtr FindByThumbprint(IntPtr store, byte[] thumbprint)
+		internal static unsafe IntPtr FindCertThumbprint(IntPtr store, byte[] thumbprint)
 		{
 			CERT_CONTEXT* context = null;
             // CryptoAPI can search by SHA-1 and MD5 hashes directly, but there is no built-in
@@ -564,7 +615,7 @@ namespace CertificateUtilities
                 System.Security.Cryptography.HashAlgorithm sha256 = System.Security.Cryptography.HashAlgorithm.Create("SHA256");
                 while ((context = NativeCertApi.CertFindCertificateInStore(store, 65537, 0, 0, IntPtr.Zero, previous)) != null)
                 {
-                    byte[] hash = sha256.ComputeHash(EncodedBytes((IntPtr)context));
+                    byte[] hash = sha256.ComputeHash(GetDEREncoded((IntPtr)context));
                     int i = 0;
                     for (; i < thumbprint.Length; i++)
                     {
@@ -587,7 +638,7 @@ namespace CertificateUtilities
 			return (IntPtr)context;
 		}
 
-	internal static unsafe byte[] PublicKeyBytes(CERT_PUBLIC_KEY_INFO keyInfo)
+	internal static unsafe byte[] GetPublicKeyBlob(CERT_PUBLIC_KEY_INFO keyInfo)
 		{
 			byte[] bytes = new byte[keyInfo.PublicKey.cbData];
 			fixed (byte* destination = bytes)
@@ -597,7 +648,7 @@ namespace CertificateUtilities
 			return bytes;
 		}
 
-	internal static unsafe byte[] PublicKeyParameters(CERT_PUBLIC_KEY_INFO keyInfo)
+	internal static unsafe byte[] GetParamBuff(CERT_PUBLIC_KEY_INFO keyInfo)
 		{
 			byte[] bytes = new byte[keyInfo.Algorithm.Parameters.cbData];
 			fixed (byte* destination = bytes)
@@ -609,10 +660,10 @@ namespace CertificateUtilities
 
     /// <summary>
     /// Moves through the extension array. Pass IntPtr.Zero to get the first element, then the
-    /// previous result. No bounds check is done, so the caller must stop after ExtensionCount
+    /// previous result. No bounds check is done, so the caller must stop after GetExtensionCount
     /// elements.
     /// </summary>
-    internal static unsafe IntPtr NextExtension(IntPtr certificate, IntPtr previous)
+    internal static unsafe IntPtr GetNextExtension(IntPtr certificate, IntPtr previous)
         {
             var context = (CERT_CONTEXT*)certificate;
             var extension = (CERT_EXTENSION*)previous;
@@ -627,7 +678,7 @@ namespace CertificateUtilities
 				return IntPtr.Zero;
 		}
 
-    internal static unsafe int ExtensionCount(IntPtr certificate)
+    internal static unsafe int GetExtensionCount(IntPtr certificate)
         {
             var context = (CERT_CONTEXT*)certificate;
 			if (context != null && (*context).pCertInfo != null)
@@ -636,13 +687,13 @@ namespace CertificateUtilities
 				return 0;
 		}
 
-    internal static unsafe string ExtensionOid(IntPtr extension)
+    internal static unsafe string GetExtensionOid(IntPtr extension)
 		{
             var ext = (CERT_EXTENSION*)extension;
 			return new string((sbyte*)(*ext).pszObjId);
 		}
 
-    internal static unsafe byte[] ExtensionValue(IntPtr extension)
+    internal static unsafe byte[] GetExtensionValue(IntPtr extension)
 		{
             var ext = (CERT_EXTENSION*)extension;
 			var blob = (*ext).Value;
@@ -654,7 +705,7 @@ namespace CertificateUtilities
 			return bytes;
 		}
 
-    internal static unsafe bool IsExtensionCritical(IntPtr extension)
+    internal static unsafe bool GetExtensionCritical(IntPtr extension)
 		{
             var ext = (CERT_EXTENSION*)extension;
             return (*ext).fCritical != 0;
@@ -665,7 +716,7 @@ namespace CertificateUtilities
     /// with CRYPT_DELETEKEYSET. Failures are ignored, and the certificates themselves stay in the
     /// store.
     /// </summary>
-    internal static unsafe void DeleteCertificateKeys(IntPtr store)
+    internal static unsafe void DeleteCertificatesFromStore(IntPtr store)
 		{
             KeyContainerInfo keyInfo;
 			CERT_CONTEXT* context = null;
@@ -685,7 +736,7 @@ namespace CertificateUtilities
 			}
 		}
 
-	internal static unsafe IntPtr OpenP7bStore(byte[] data)
+	internal static unsafe IntPtr OpenP7BCertStore(byte[] data)
 		{
 			IntPtr store = IntPtr.Zero;
 			fixed (byte* bytes = data)
@@ -725,6 +776,11 @@ namespace CertificateUtilities
 			return store;
 		}
 
+		internal static IntPtr OpenPFXStore(byte[] data, string password)
+		{
+			return OpenStoreFromBytes(data, password, true);
+		}
+
 		internal static IntPtr OpenStoreFromBlob(CRYPT_BLOB blob, string password)
 		{
 			return OpenStoreFromBlobFlags(blob, password, true);
@@ -762,7 +818,7 @@ namespace CertificateUtilities
 			return store;
 		}
 
-		internal static unsafe IntPtr OpenStoreFromBytesWithFlags(byte[] data, string password, uint extraFlags)
+		internal static unsafe IntPtr OpenPFXStore(byte[] data, string password, uint extraFlags)
 		{
 			IntPtr store = IntPtr.Zero;
 			fixed (byte* bytes = data)

@@ -95,6 +95,58 @@ internal unsafe struct CERT_CONTEXT
 }
 
 [StructLayout(LayoutKind.Sequential)]
+internal unsafe struct CRYPT_ATTRIBUTE
+{
+	public byte* pszObjId;
+	public int cValue;
+	public CRYPT_BLOB* rgValue;
+}
+
+/// <summary>CERT_CHAIN_PARA with an empty requested usage (any usage).</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct CERT_CHAIN_PARA
+{
+	public int cbSize;
+	public int dwType;
+	public int cUsageIdentifier;
+	public byte** rgpszUsageIdentifier;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct CERT_TRUST_STATUS
+{
+	public int dwErrorStatus;
+	public int dwInfoStatus;
+}
+
+// The chain structures below hold only their leading fields; they are read through the pointers
+// crypt32 returns and never allocated here.
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct CERT_CHAIN_CONTEXT
+{
+	public int cbSize;
+	public CERT_TRUST_STATUS TrustStatus;
+	public int cChain;
+	public CERT_SIMPLE_CHAIN** rgpChain;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct CERT_SIMPLE_CHAIN
+{
+	public int cbSize;
+	public CERT_TRUST_STATUS TrustStatus;
+	public int cElement;
+	public CERT_CHAIN_ELEMENT** rgpElement;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct CERT_CHAIN_ELEMENT
+{
+	public int cbSize;
+	public CERT_CONTEXT* pCertContext;
+}
+
+[StructLayout(LayoutKind.Sequential)]
 internal unsafe struct CERT_CHAIN_POLICY_STATUS
 {
 	public int cbSize;

@@ -459,7 +459,7 @@ namespace Sftp
 			IHandleBase publicKey = this.GetPublicKey(context);
 			if (publicKey != null)
 			{
-				result = publicKey._I3b();
+				result = publicKey.GetEncoded();
 			}
 			return result;
 		}
@@ -584,7 +584,7 @@ namespace Sftp
 			AsymmetricKey key = this.GetPrivateKey(password);
 			if (key != null)
 			{
-				keyBytes = key._I3b();
+				keyBytes = key.GetEncoded();
 			}
 			return ByteUtil.DecodeText(ByteUtil._D3C(keyBytes, "PRIVATE KEY"));
 		}
@@ -1368,7 +1368,7 @@ namespace Sftp
 						certificateData._lwd(encoded);
 						byte[] certificateKey = null;
 						if (certificateData._Ycc != null)
-							certificateKey = certificateData._Ycc._i5A._J._Sk._m7c()._1x;
+							certificateKey = new DerStream(certificateData._Ycc._i5A._J.PublicKey.Encode()).ReadBitStringValue();
 						if (certificateKey != null && !ByteUtil._eBB(containerKey, certificateKey))
 						{
 							throw new CryptoException(282, "The public key doesn't match!");
@@ -1526,37 +1526,37 @@ namespace Sftp
 				// Construct the private key blob.
 				RsaKey rsaKey = (RsaKey)this.ActiveKey._FK;
 				// Rounds the modulus size up to whole bytes; for example, 2047 bits becomes 2048.
-				int bitLength = (rsaKey._RhC()._tzC() + 7) / 8 * 8;
+				int bitLength = (rsaKey.GetHandle()._tzC() + 7) / 8 * 8;
 				ByteBuffer blob = new ByteBuffer();
 				blob._WKA(new byte[] { 7, 2, 0, 0, 0x00, 0xa4, 0x00, 0x00 });
 				blob._WKA(ByteUtil._1zB("RSA2"));       
 				blob._WKA(BitConverter.GetBytes(bitLength));        
 				// public exponent
-				blob._WKA(BitConverter.GetBytes(rsaKey._UCd()._gW()));
+				blob._WKA(BitConverter.GetBytes(rsaKey.GetPublicExponent().IntValue()));
 				// modulus
-				WritePadded(blob, ReverseBytes(rsaKey._RhC()._lOC()), 0, bitLength / 8);
+				WritePadded(blob, ReverseBytes(rsaKey.GetHandle().ToByteArray()), 0, bitLength / 8);
 				// prime 1
-				WritePadded(blob, ReverseBytes(rsaKey._rjb()._lOC()), 0, bitLength / 16);
+				WritePadded(blob, ReverseBytes(rsaKey.GetP().ToByteArray()), 0, bitLength / 16);
 				// prime 2
-				WritePadded(blob, ReverseBytes(rsaKey._HAB()._lOC()), 0, bitLength / 16);
+				WritePadded(blob, ReverseBytes(rsaKey.GetQ().ToByteArray()), 0, bitLength / 16);
 				// exponent 1 (exponent mod (prime1 - 1)
-				WritePadded(blob, ReverseBytes(rsaKey._LmB()._lOC()), 0, bitLength / 16);
+				WritePadded(blob, ReverseBytes(rsaKey.GetDP().ToByteArray()), 0, bitLength / 16);
 				// exponent 2 (exponent mod (prime2 - 1))
-				WritePadded(blob, ReverseBytes(rsaKey._z1()._lOC()), 0, bitLength / 16);
+				WritePadded(blob, ReverseBytes(rsaKey.GetDQ().ToByteArray()), 0, bitLength / 16);
 				// coefficient 
-				WritePadded(blob, ReverseBytes(rsaKey._h8C()._lOC()), 0, bitLength / 16);
+				WritePadded(blob, ReverseBytes(rsaKey.GetInverseQ().ToByteArray()), 0, bitLength / 16);
 				// private exponent
-				WritePadded(blob, ReverseBytes(rsaKey._lAb()._lOC()), 0, bitLength / 8);
+				WritePadded(blob, ReverseBytes(rsaKey.GetCollection().ToByteArray()), 0, bitLength / 8);
 				keyBlob = blob._UbC();
 			}
 			else if (this.ActiveKey is DsaKey)
 			{
 				DsaKey dsaKey = (DsaKey)this.ActiveKey;
-				byte[] prime = BigNumberHelper._IIB(dsaKey._yv._lOC());
-				byte[] subprime = BigNumberHelper._IIB(dsaKey._OoA._lOC());
-				byte[] generator = BigNumberHelper._IIB(dsaKey._TTB._lOC());
-				byte[] publicValue = BigNumberHelper._IIB(dsaKey._q5._lOC());
-				byte[] privateValue = BigNumberHelper._IIB(dsaKey._ODC._lOC());
+				byte[] prime = BigNumberHelper._IIB(dsaKey.P.ToByteArray());
+				byte[] subprime = BigNumberHelper._IIB(dsaKey.Q.ToByteArray());
+				byte[] generator = BigNumberHelper._IIB(dsaKey.G.ToByteArray());
+				byte[] publicValue = BigNumberHelper._IIB(dsaKey.Y.ToByteArray());
+				byte[] privateValue = BigNumberHelper._IIB(dsaKey.X.ToByteArray());
 				ByteBuffer blob = new ByteBuffer();
 				blob._WKA(new byte[] { 7, 3, 0, 0, 0x00, 0x22, 0x00, 0x00 });
 				blob._WKA(ByteUtil._1zB("DSS4"));

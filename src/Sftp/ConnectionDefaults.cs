@@ -16,6 +16,8 @@ namespace Sftp
 		public const int NotAvailableErrorCode = ErrorNotSupported;
 		public const int UnsupportedError = ErrorNotSupported;
 		public const int _ADB = ErrorNotSupported;
+		/// <summary>The certificate store flag that opens only an existing store (0x4000).</summary>
+		public const int _X2 = OptionsCompat;
 		/// <summary>The code of a key format refused in FIPS compliance mode.</summary>
 		public const int UnsupportedKeyErrorCode = 4001;
 		/// <summary>The code of a PBES1 algorithm refused in FIPS mode, passed on unchanged.</summary>

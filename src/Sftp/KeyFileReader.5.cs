@@ -59,7 +59,7 @@ namespace Sftp {
 				if (y == null && x == null) {
 					throw new CryptoException(280, "DSA key data contained no public or private values.");
 				}
-				result = new KeyMaterial();
+				result = new DsaKey(p, q, g, y, x);
 				DsaParamsData domain = new DsaParamsData(p, q, g);
 				if (y != null) {
 					result.PublicKey = new DsaPublicKeyData(y, domain);

@@ -44,6 +44,35 @@ namespace Sftp
 			return ParseCapiKeyBlob(blob);
 		}
 
+		/// <summary>The CryptoAPI private key blob of an RSA or DSA key, as the platform key import takes it.</summary>
+		public static byte[] _Wfc(CryptoKeyStore key)
+		{
+			return BuildSshKeyBlob(key);
+		}
+
+		/// <summary>
+		/// The CNG name of the legacy private key blob _Wfc writes for a key type: 1 RSA, 2 DSA
+		/// (version 3 "DSS4"); null for another key type.
+		/// </summary>
+		public static string _Bfb(int keyType)
+		{
+			switch (keyType)
+			{
+				case 1:
+					return "CAPIPRIVATEBLOB";
+				case 2:
+					return "V2CAPIDSAPRIVATEBLOB";
+				default:
+					return null;
+			}
+		}
+
+		/// <summary>The signature algorithm OID for an algorithm name.</summary>
+		public static string _gxA(string signatureAlgorithm)
+		{
+			return GetSignatureOid(signatureAlgorithm);
+		}
+
 		/// <summary>A self-signed certificate for a key: one year from today, signed with SHA-1.</summary>
 		public static CertificateAsn CreateFakeCertificate(CryptoKeyStore key, string subject)
 		{

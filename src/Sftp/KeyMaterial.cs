@@ -46,4 +46,19 @@ namespace Sftp
 	internal class PrivateKeyHolder : KeyMaterial
 	{
 	}
+
+	/// <summary>A DSA key pair with its numbers: domain parameters p, q and g, public y and private x.</summary>
+	internal class DsaKey : KeyMaterial
+	{
+		internal BigNumber P, Q, G, Y, X;
+
+		public DsaKey(BigNumber p, BigNumber q, BigNumber g, BigNumber y, BigNumber x)
+		{
+			P = p;
+			Q = q;
+			G = g;
+			Y = y;
+			X = x;
+		}
+	}
 }

@@ -93,13 +93,13 @@ internal static unsafe class WinSSL
 	[DllImport("crypt32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
 	internal static extern IntPtr CertOpenStore(int provider, int encoding, IntPtr cryptProvider, int flags, string parameter);
 
-	[DllImport("crypt32.dll", SetLastError = true)]
-	internal static extern IntPtr CertOpenStore(int provider, int encoding, IntPtr cryptProvider, int flags, void* parameter);
+	[DllImport("crypt32.dll", EntryPoint = "CertOpenStore", SetLastError = true)]
+	private static extern IntPtr CertOpenStoreWithData(int provider, int encoding, IntPtr cryptProvider, int flags, void* parameter);
 
 	/// <summary>Opens a store whose parameter is a data blob (a PKCS#7 or serialized store).</summary>
 	internal static IntPtr CertOpenStore(int provider, int encoding, IntPtr cryptProvider, int flags, CRYPT_BLOB parameter)
 	{
-		return CertOpenStore(provider, encoding, cryptProvider, flags, (void*)&parameter);
+		return CertOpenStoreWithData(provider, encoding, cryptProvider, flags, (void*)&parameter);
 	}
 
 	[DllImport("crypt32.dll", SetLastError = true)]
@@ -114,7 +114,19 @@ internal static unsafe class WinSSL
 	internal static extern bool CertCloseStore(IntPtr store, int flags);
 
 	[DllImport("crypt32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-	private static extern bool PFXExportCertStoreEx(IntPtr store, ref CRYPT_BLOB pfx, string password, IntPtr reserved, int flags);
+	internal static extern bool PFXExportCertStoreEx(IntPtr store, ref CRYPT_BLOB pfx, string password, IntPtr reserved, int flags);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CertGetCertificateChain(IntPtr engine, IntPtr context, IntPtr time, IntPtr additionalStore, CERT_CHAIN_PARA* parameters, int flags, IntPtr reserved, ref IntPtr chainContext);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CryptExportPublicKeyInfo(IntPtr provider, int keySpec, int encoding, CERT_PUBLIC_KEY_INFO* info, ref int length);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CryptSignAndEncodeCertificate(IntPtr provider, int keySpec, int encoding, int structType, void* info, CRYPT_ALGORITHM_IDENTIFIER* signatureAlgorithm, IntPtr reserved, byte* encoded, ref int length);
+
+	[DllImport("crypt32.dll", SetLastError = true)]
+	internal static extern bool CertSetCertificateContextProperty(IntPtr context, int propertyId, int flags, void* data);
 
 	/// <summary>The store as PKCS#12, or null when the export fails.</summary>
 	internal static byte[] PFXExportCertStore(IntPtr store, string password, int flags)
@@ -333,6 +345,9 @@ internal static unsafe class NativeCertApi
 	[DllImport("crypt32.dll", SetLastError = true)]
 	internal static extern bool CertGetCertificateContextProperty(CERT_CONTEXT* context, int propertyId, void* data, ref int length);
 
+	[DllImport("crypt32.dll")]
+	internal static extern int CertGetPublicKeyLength(int encoding, CERT_PUBLIC_KEY_INFO* publicKey);
+
 	[DllImport("crypt32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
 	internal static extern IntPtr PFXImportCertStore(CRYPT_BLOB* pfx, string password, uint flags);
 }
@@ -446,7 +461,7 @@ namespace Sftp
 }
 
 /// <summary>The trust status of a certificate chain built by the system (CERT_CHAIN_CONTEXT).</summary>
-internal static class NativeKeychain
+internal static partial class NativeKeychain
 {
 	/// <summary>The error and information bits of a chain's trust status.</summary>
 	internal struct KeyAttributes
