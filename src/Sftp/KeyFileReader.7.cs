@@ -115,7 +115,7 @@ namespace Sftp
 			{
 				signatureOid = subjectKey.EdDsaKey.GetAlgorithmOid();
 			}
-			AsnInteger version = new AsnInteger();
+			X509Version version = new X509Version();
 			version.Value = 2;
 			CertificateAsn certificate = new CertificateAsn();
 			TbsCertificateAsn tbs = certificate.TbsCertificate;
