@@ -3,6 +3,7 @@ namespace Authentication {
     using System.Runtime.InteropServices;
     using nsoftware.Sys.Internal.Public;
     using static Authentication.MemoryApi;
+    using SecHandle = Sftp.SecHandle;
 
 
     internal class SchannelHelpers {

@@ -28,6 +28,12 @@ namespace Authentication
 			}
 		}
 
+		/// <summary>The text of a status code with the code in hexadecimal.</summary>
+		internal static string CodeToString(int code)
+		{
+			return GetErrorMessage(code) + " (0x" + code.ToString("X8") + ")";
+		}
+
 		internal static string GetErrorMessage(int code)
 		{
 			return new Win32Exception(code).Message;

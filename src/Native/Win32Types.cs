@@ -16,7 +16,7 @@ internal struct SecHandle
 internal unsafe struct SecBuffer
 {
 	public int cbBuffer;
-	public int BufferType;
+	public uint BufferType;
 	public byte* pvBuffer;
 }
 

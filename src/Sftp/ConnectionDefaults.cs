@@ -47,7 +47,7 @@ namespace Sftp
 
 		public static string _6qB { get { return BackslashText; } }
 
-		public static int DefaultCipherSet { get { return OptionsDefault; } }
+		public static bool DefaultCipherSet { get { return UseFipsCompliance; } }
 
 		public static int RandomGeneratorType { get { return RngAlgorithm; } }
 
@@ -158,7 +158,19 @@ namespace Sftp
 
 		protected internal virtual string GetFeature(ConfigAccessor a) { return ApplyConfigItem(a); }
 
-		public override void DisposeManaged(bool disposing) { OnInterruptChanged(disposing); }
+		public override void DisposeManaged(bool disposing)
+		{
+			if (disposing)
+			{
+				OnRelease();
+			}
+			OnInterruptChanged(disposing);
+		}
+
+		/// <summary>
+		/// Frees what the component holds outside the managed heap; runs on the first Dispose only.
+		/// </summary>
+		protected virtual void OnRelease() {}
 
 		public virtual void OnInterruptChanged(bool disposing) { ClearState(disposing); }
 

@@ -38,6 +38,8 @@ namespace Sftp
 
 		public void Clear() { Reset(); }
 
+		public void WriteInt16(int value) { WriteInt16Value(value); }
+
 		public void SetData(byte[] buffer) { SetBuffer(buffer); }
 
 		public void Load(byte[] buffer) { SetBuffer(buffer); }

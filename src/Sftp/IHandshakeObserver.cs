@@ -11,5 +11,10 @@ namespace Sftp
 		void HandshakeComplete(CryptoException error);
 
 		void LogMessage(string message);
+
+		/// <summary>The TLS engines' names for LogMessage and CertificateCheck.</summary>
+		void LogSslMessage(string message);
+
+		void CertificateCheckCore(byte[] certEncoded, string certSubject, string certIssuer, string certStatus, bool[] accept);
 	}
 }

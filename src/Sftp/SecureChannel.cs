@@ -13,7 +13,7 @@ namespace Sftp
     using nsoftware.Sys.Internal.Public;
     #endregion
 
-    internal class SecureChannel : ExpectSession, ISecureStream
+    internal partial class SecureChannel : ExpectSession, ISecureStream
     {
         private const int AuthTypeClient = 1;
         private const int AuthTypeServer = 2;

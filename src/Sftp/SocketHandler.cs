@@ -259,7 +259,7 @@ namespace Sftp
 
         public ISecureStream GetSecureStream() { return secureStream; }
 
-        public ISecureStream GetHandshakeContext() { return secureStream; }
+        public TlsHandshakeContext GetHandshakeContext() { return secureStream as TlsHandshakeContext; }
 
         public System.Collections.Hashtable GetNegotiatedSslInfo() { return null; }
 

@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace Sftp
 {
-    internal class TlsHandshakeContext : ISecureStream
+    internal partial class TlsHandshakeContext : ISecureStream
     {
         public TlsHandshakeContext(bool client, int flags)
         {

@@ -214,7 +214,7 @@ namespace Sftp {
 			}
 		}
 		public string GetCipherSuiteName() {
-			return global::Sftp.CipherSuite.GetName(CipherSuite);
+			return global::Cryptography.Internal.CipherSuite.GetName(CipherSuite);
 		}
 		public string GetSelectedProtocol() {
 			TlsExtension extension = ClientHello.FindExtension(Extensions, TlsExtension.ApplicationLayerProtocol);

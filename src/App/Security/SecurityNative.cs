@@ -6,7 +6,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 
 /// <summary>CryptoAPI, CNG key storage and certificate-store entry points.</summary>
-internal static unsafe class WinSSL
+internal static unsafe partial class WinSSL
 {
 	internal delegate bool CryptAcquireContextFn(ref IntPtr provider, string container, string providerName, uint providerType, uint flags);
 	internal delegate bool CryptReleaseContextFn(IntPtr provider, uint flags);
@@ -16,7 +16,7 @@ internal static unsafe class WinSSL
 	internal delegate bool CryptImportKeyFn(IntPtr provider, byte[] data, int length, IntPtr publicKey, uint flags, ref IntPtr key);
 	internal delegate uint NCryptSetPropertyFn(IntPtr handle, string property, byte[] value, int length, uint flags);
 	internal delegate uint NCryptExportKeyFn(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameters, byte[] output, int length, out int resultLength, int flags);
-	internal delegate int DeleteSecurityContextFn(IntPtr context);
+	internal delegate int DeleteSecurityContextFn(Sftp.SecHandle context);
 
 	internal static readonly CryptAcquireContextFn CryptAcquireContext = AcquireContext;
 	internal static readonly CryptReleaseContextFn CryptReleaseContext = ReleaseContext;
@@ -53,7 +53,7 @@ internal static unsafe class WinSSL
 	private static extern uint ExportKey(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameters, byte[] output, int length, out int resultLength, int flags);
 
 	[DllImport("secur32.dll", EntryPoint = "DeleteSecurityContext")]
-	private static extern int DeleteContext(IntPtr context);
+	private static extern int DeleteContext([In] Sftp.SecHandle context);
 
 	[DllImport("advapi32.dll", SetLastError = true)]
 	internal static extern bool CryptExportKey(IntPtr key, IntPtr exportKey, int blobType, int flags, byte[] data, ref int length);
@@ -208,11 +208,11 @@ internal static class RtlLib
 		return NSSystem.FormatMessage(GetLastError());
 	}
 
-	/// <summary>The Windows NT version as major * 100 + minor (601 for Windows 7).</summary>
+	/// <summary>The Windows NT version with the major number in the high 16 bits and the minor in the low (0x00060001 for Windows 7).</summary>
 	internal static int GetWin32NTVersion()
 	{
 		Version version = Environment.OSVersion.Version;
-		return version.Major * 100 + version.Minor;
+		return (version.Major << 16) | (version.Minor & 0xFFFF);
 	}
 
 	[DllImport("kernel32.dll", SetLastError = true)]
@@ -360,7 +360,7 @@ internal static unsafe class NativeMemory
 }
 
 /// <summary>The SSPI calls that acquire and release credentials.</summary>
-internal static unsafe class SecurityBase
+internal static unsafe partial class SecurityBase
 {
 	[DllImport("secur32.dll", CharSet = CharSet.Unicode)]
 	internal static extern int AcquireCredentialsHandle(string principal, string package, int usage, void* logonId, void* authData, int getKeyFunction, int getKeyArgument, [In, Out] Sftp.SecHandle credential, void* expiry);
@@ -440,13 +440,13 @@ namespace Sftp
 	[StructLayout(LayoutKind.Sequential)]
 	internal class SecHandle
 	{
-		public IntPtr dwLower;
-		public IntPtr dwUpper;
+		public nint dwLower;
+		public nint dwUpper;
 	}
 }
 
 /// <summary>The trust status of a certificate chain built by the system (CERT_CHAIN_CONTEXT).</summary>
-internal static class NativeKeychain
+internal static partial class NativeKeychain
 {
 	/// <summary>The error and information bits of a chain's trust status.</summary>
 	internal struct KeyAttributes

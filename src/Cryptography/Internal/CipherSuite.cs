@@ -4,11 +4,16 @@ using System.Globalization;
 using System.Security.Cryptography;
 
 using _3A;
+using AeadCipher = Certificates.AeadAlgorithm;
+using AeadEncryptor = Certificates.BlockCipherTransform;
+using AeadDecryptor = Certificates.CipherModeTransform;
+using IAuthenticatedTransform = Certificates.IAeadTransform;
+using ChaCha20Cipher = Certificates.AesGcmAlgorithm;
 
 namespace Cryptography.Internal
 {
 
-    internal class CipherSuite
+    internal partial class CipherSuite
     {
         // well-known constants
         internal const int TlsAes128GcmSha256Id = 4865; // TLS_AES_128_GCM_SHA256
@@ -933,7 +938,7 @@ namespace Cryptography.Internal
             return dest;
         }
 
-        public string GetName() {
+        public string GetSuiteName() {
             return suiteName;
         }
     
