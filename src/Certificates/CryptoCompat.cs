@@ -652,7 +652,6 @@ namespace Certificates
 
         public static byte[] SignDataInternal(object key, byte[] data, string hashName, bool usePss)
         {
-#if !NETFRAMEWORK && !NETSTANDARD2_0
             if (key is EcPointUtil)
             {
                 EcPointUtil ecKey = (EcPointUtil)key;
@@ -672,7 +671,6 @@ namespace Certificates
                     }
                 }
             }
-#endif
             byte[] hash = CreateHashAlgorithm(hashName).ComputeHash(data);
             return SignDigestWithOptions(key, hash, hashName, usePss);
         }
@@ -808,7 +806,6 @@ namespace Certificates
         {
             try
             {
-#if !NETFRAMEWORK && !NETSTANDARD2_0
                 if (key is EcPointUtil)
                 {
                     EcPointUtil ecKey = (EcPointUtil)key;
@@ -828,7 +825,6 @@ namespace Certificates
                         }
                     }
                 }
-#endif
                 byte[] hash;
                 hash = CreateHashAlgorithm(hashName).ComputeHash(data);
                 return VerifyDigestWithOptions(key, signature, hash, hashName, usePss, hashName, -1);

@@ -22,11 +22,20 @@ namespace Sftp
 			Value = new X509Version();
 		}
 
-		/// <summary>The version INTEGER itself.</summary>
+		/// <summary>The version INTEGER itself; a plain INTEGER set here is kept as an X509Version.</summary>
 		internal AsnInteger Content
 		{
 			get { return (AsnInteger)Value; }
-			set { Value = value; }
+			set
+			{
+				X509Version version = value as X509Version;
+				if (version == null && value != null)
+				{
+					version = new X509Version();
+					version.Number = value.Value;
+				}
+				Value = version;
+			}
 		}
 	}
 
