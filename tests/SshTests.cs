@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using App.Crypto.Support;
 using Sftp;
+using SshClient = App.Crypto.Support.SshClient;
 using Xunit;
 
 namespace Security.Tests
