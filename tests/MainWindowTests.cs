@@ -238,6 +238,8 @@ namespace Security.Tests
         private static MainForm OpenMainWindow()
         {
             MainForm form = new MainForm(new Dictionary<string, object>());
+            // its timer is no component of the form; stopped with it, also when a test fails
+            form.Disposed += (sender, e) => Field<Timer>(form, "refreshTimer").Dispose();
             form.Show();
             Application.DoEvents();
             return form;
@@ -251,7 +253,6 @@ namespace Security.Tests
             dialogs.Answer = text => text == Text("TXT_UnsavedChangesConfirm") ? unsaved : DialogResult.Yes;
             Click(form, "btnExit");
             Assert.True(form.IsDisposed);
-            Field<Timer>(form, "refreshTimer").Dispose();
         }
 
         private static T Field<T>(object target, string name)
@@ -355,6 +356,11 @@ namespace Security.Tests
                 FileDialog dialog = (FileDialog)top.GetType().GetField("owner", Private).GetValue(top);
                 action = () =>
                 {
+                    // The dialog opens in the folder Mono remembers in ~/.mono/mwf_config (the
+                    // program's C:/ is no folder here), maybe a Desktop that does not exist, where
+                    // it refuses every name; so it goes to the file's folder first, as a user would.
+                    object view = typeof(FileDialog).GetField("mwfFileView", Private).GetValue(dialog);
+                    view.GetType().GetMethod("ChangeDirectory", new[] { typeof(object), typeof(string) }).Invoke(view, new object[] { null, Path.GetDirectoryName(FilePath) });
                     ((Control)typeof(FileDialog).GetField("fileNameComboBox", Private).GetValue(dialog)).Text = FilePath;
                     ((Button)typeof(FileDialog).GetField("openSaveButton", Private).GetValue(dialog)).PerformClick();
                 };
