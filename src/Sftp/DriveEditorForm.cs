@@ -114,8 +114,9 @@ namespace Sftp
             bool folder = drive.DriveType == AppSettings.DriveType_Folder;
             radioFolder.Checked = folder;
             radioLetter.Checked = !folder;
+            // a duplicate's placeholder "Last available" is no folder: the copy needs a folder of its own
             if (folder)
-                txtFolder.Text = drive.MountPoint;
+                txtFolder.Text = drive.MountPoint == LastAvailable ? "" : drive.MountPoint;
             else if (!string.IsNullOrEmpty(drive.MountPoint) && drive.MountPoint != LastAvailable)
             {
                 string letter = FormatMountPoint(drive.MountPoint);

@@ -1,3 +1,4 @@
+using KeyMaterial = Sftp.CertificateHandle2;
 using System.Security.Cryptography.X509Certificates;
 
 namespace App.Crypto.Support

@@ -89,6 +89,8 @@ namespace App.Crypto.Support
 			RefreshTimer.Interval = 500;
 			RefreshTimer.Tick += new EventHandler( OnRefreshTimerTick );
 			RefreshTimer.Start( );
+			// the timer is no component of the form: it stops with it, not ticking on a disposed form
+			Disposed += delegate { RefreshTimer.Dispose( ); };
 		}
 
 		#endregion
