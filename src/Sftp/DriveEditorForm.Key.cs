@@ -14,7 +14,7 @@ namespace Sftp
             {
             }
 
-            public App.Crypto.Support.KeyMaterial Key
+            public CertificateHandle2 Key
             {
                 get { return CurrentKey; }
             }
@@ -27,7 +27,7 @@ namespace Sftp
                 dialog.SelectKeyFileTab();
                 if (dialog.ShowDialog(this) == DialogResult.OK && dialog.Key != null)
                 {
-                    App.Crypto.Support.KeyMaterial key = dialog.Key;
+                    CertificateHandle2 key = dialog.Key;
                     txtKey.Text = CertificateSelectorForm.BytesToString(key.GetStore());
                     txtPassword.Text = key.GetStorePassword();
                     certStoreType = key.GetStoreType();

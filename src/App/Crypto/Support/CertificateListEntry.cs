@@ -1,4 +1,5 @@
 using System.Security.Cryptography.X509Certificates;
+using KeyMaterial = Sftp.CertificateHandle2;
 
 namespace App.Crypto.Support
 {

@@ -1,4 +1,5 @@
 using System;
+using KeyMaterial = Sftp.CertificateHandle2;
 using System.Security.Cryptography.X509Certificates;
 
 namespace App.Crypto.Support
