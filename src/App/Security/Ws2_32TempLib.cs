@@ -128,7 +128,7 @@ namespace App.Security
             if (WSAStartup(257, Native.NativeHandleBase.GetPointer(wsaData)) != 0)
             {
                 // throw an exception
-                throw (new Native.NativeException(WSAGetLastError()));
+                throw (new Win32Exception(WSAGetLastError()));
             }
             #endregion
 
@@ -175,7 +175,7 @@ namespace App.Security
             if (WSAStartup(257, Native.NativeHandleBase.GetPointer(wsaData)) != 0)
             {
                 // throw an exception
-                throw (new Native.NativeException(WSAGetLastError()));
+                throw (new Win32Exception(WSAGetLastError()));
             }
             #endregion
 

@@ -89,6 +89,8 @@ namespace App.Crypto.Support
 			RefreshTimer.Interval = 500;
 			RefreshTimer.Tick += new EventHandler( OnRefreshTimerTick );
 			RefreshTimer.Start( );
+			// The timer goes with the form: disposed, the form has no tabs left to look at.
+			Disposed += delegate { RefreshTimer.Dispose( ); };
 		}
 
 		#endregion
