@@ -42,7 +42,8 @@ namespace Sftp
 
 		public void Load(byte[] buffer) { SetBuffer(buffer); }
 
-		public byte[] GetBytes() { return ToArray(); }
+		/// <summary>The next string field's bytes: the data of a channel message, as ScpTransfer reads it.</summary>
+		public byte[] GetBytes() { return ReadBlob(); }
 
 		public byte[] _TdB() { return ToArray(); }
 

@@ -27,7 +27,8 @@ namespace App.Crypto.Support
 
 		public void Clear() { Reset(); }
 
-		public byte[] GetBytes() { return ToArray(); }
+		/// <summary>The next string field's bytes: the data of a channel message, as the SCP client reads it.</summary>
+		public byte[] GetBytes() { return ReadBlob(); }
 
 		public byte[] _OXA() { return ToArray(); }
 
