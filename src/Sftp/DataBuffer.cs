@@ -44,8 +44,7 @@ namespace Sftp
 
 		public void Load(byte[] buffer) { SetBuffer(buffer); }
 
-		/// <summary>The next string field's bytes: the data of a channel message, as ScpTransfer reads it.</summary>
-		public byte[] GetBytes() { return ReadBlob(); }
+		public byte[] GetBytes() { return ToArray(); }
 
 		public byte[] _TdB() { return ToArray(); }
 

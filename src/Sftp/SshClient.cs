@@ -179,7 +179,7 @@ namespace Sftp
             extra.WriteInt(port);
             extra.WriteString(originHost, "UTF-8");
             extra.WriteInt(originPort);
-            OpenChannelOn(channel, extra.ToArray());
+            OpenChannelOn(channel, extra.GetBytes());
         }
 
         public SshChannel GetChannel(string id)
@@ -331,7 +331,7 @@ namespace Sftp
                     buffer.WriteString(value, "UTF-8");
                     break;
             }
-            return buffer.ToArray();
+            return buffer.GetBytes();
         }
     }
 }

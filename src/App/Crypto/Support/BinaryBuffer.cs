@@ -27,8 +27,7 @@ namespace App.Crypto.Support
 
 		public void Clear() { Reset(); }
 
-		/// <summary>The next string field's bytes: the data of a channel message, as the SCP client reads it.</summary>
-		public byte[] GetBytes() { return ReadBlob(); }
+		public byte[] GetBytes() { return ToArray(); }
 
 		public byte[] _OXA() { return ToArray(); }
 
