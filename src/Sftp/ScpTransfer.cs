@@ -1132,7 +1132,7 @@ namespace Sftp
 
         protected internal override void OnDataReceived(SshChannel channel, DataBuffer data)
         {
-            byte[] bytes = data.GetBytes();
+            byte[] bytes = data.ReadBlob();
             if (_state == ActionDownload && _receivingFile)
             {
                 try
