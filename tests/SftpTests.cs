@@ -345,7 +345,8 @@ namespace Security.Tests
         }
 
         // With no trusted key and no handler the tunnel asks in a message box; answering Yes
-        // stores the fingerprint for host:port in the settings.
+        // stores the fingerprint for host:port in the settings. The box's texts come from the
+        // language table, which the main window loads before it starts tunnels.
         [Fact]
         public void AcceptedHostKeyIsStoredInTheSettings()
         {
@@ -354,6 +355,7 @@ namespace Security.Tests
             RegistryHelper.SetBaseKey(@"SOFTWARE\SecurityTests\" + Guid.NewGuid().ToString("N"));
             try
             {
+                LanguageLoader.LoadLanguage("en_US");
                 var settings = new AppSettings();
                 var answer = new Thread(() => AnswerMessageBox(DialogResult.Yes)) { IsBackground = true };
                 answer.Start();
