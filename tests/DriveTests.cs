@@ -35,16 +35,18 @@ namespace Security.Tests
             }
         }
 
-        // The server's host-key fingerprints as ssh-keygen shows them, comma-separated as the
-        // settings list accepted keys.
+        // The server's host-key fingerprints (ssh-keygen's SHA-256, in the client's hex form),
+        // comma-separated as the settings list accepted keys.
         static string HostKeyFingerprints()
         {
             var prints = new StringBuilder();
             foreach (string key in Directory.GetFiles("/tmp/security-sshd/keys", "host_*.pub"))
             {
                 var info = new ProcessStartInfo("ssh-keygen", "-lf " + key) { UseShellExecute = false, RedirectStandardOutput = true };
+                string sha256;
                 using (Process process = Process.Start(info))
-                    prints.Append(prints.Length > 0 ? "," : "").Append(process.StandardOutput.ReadToEnd().Split(' ')[1]);
+                    sha256 = process.StandardOutput.ReadToEnd().Split(' ')[1].Substring("SHA256:".Length);
+                prints.Append(prints.Length > 0 ? "," : "").Append(BitConverter.ToString(Convert.FromBase64String(sha256.PadRight((sha256.Length + 3) / 4 * 4, '='))).Replace('-', ':').ToLowerInvariant());
             }
             return prints.ToString();
         }

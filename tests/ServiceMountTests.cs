@@ -38,13 +38,14 @@ namespace Security.Tests
             while (!File.Exists(Path.Combine(dir.FullName, "tests", "sshd", "start.sh")))
                 dir = dir.Parent;
             Run("bash", Path.Combine(dir.FullName, "tests", "sshd", "start.sh"));
-            // the server's host keys as the settings list trusted keys
+            // the server's host keys as the settings list trusted keys (the client's hex SHA-256 form)
             List<string> prints = new List<string>();
             foreach (string key in Directory.GetFiles("/tmp/security-sshd/keys", "host_*.pub"))
             {
                 StringBuilder line = new StringBuilder();
                 Run("ssh-keygen", "-lf " + key, line);
-                prints.Add(line.ToString().Split(' ')[1]);
+                string sha256 = line.ToString().Split(' ')[1].Substring("SHA256:".Length);
+                prints.Add(BitConverter.ToString(Convert.FromBase64String(sha256.PadRight((sha256.Length + 3) / 4 * 4, '='))).Replace('-', ':').ToLowerInvariant());
             }
             return string.Join(",", prints);
         }

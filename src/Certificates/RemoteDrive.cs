@@ -266,7 +266,7 @@ namespace Certificates
 			});
 		}
 
-		/// <summary>A remote file's information (following links), or null when it does not exist.</summary>
+		/// <summary>A remote file's information (following links), or null when it does not exist; the SFTP attributes count milliseconds since 1970.</summary>
 		private SaveState StatRemote(string path)
 		{
 			return Use(connection =>
@@ -277,11 +277,11 @@ namespace Certificates
 				IStringSink attributes = connection.GetFileProperties();
 				string directory, name;
 				SplitListingPath(path, out directory, out name);
-				return NewInfo(directory, name, attributes.IsDirectory, attributes.Size, FolderUtil.SecondsToDateTime(attributes.ModifiedTime));
+				return NewInfo(directory, name, attributes.IsDirectory, attributes.Size, FolderUtil.SecondsToDateTime(attributes.ModifiedTime / 1000));
 			});
 		}
 
-		/// <summary>Sets a remote file's size, or its times (those given as valid), on the server.</summary>
+		/// <summary>Sets a remote file's size, or its times (those given as valid), on the server; the SFTP attributes count milliseconds since 1970.</summary>
 		private void SetRemoteAttributes(string directory, string name, long size, DateTime writeTime, DateTime accessTime)
 		{
 			Use(connection =>
@@ -290,9 +290,9 @@ namespace Certificates
 				if (size >= 0)
 					attributes.SetSize(size);
 				if (FolderUtil.IsValidTime(writeTime))
-					attributes.SetModifiedTime(FolderUtil.TicksToSeconds(writeTime.ToUniversalTime().Ticks));
+					attributes.SetModifiedTime(FolderUtil.TicksToSeconds(writeTime.ToUniversalTime().Ticks) * 1000);
 				if (FolderUtil.IsValidTime(accessTime))
-					attributes.SetAccessTime(FolderUtil.TicksToSeconds(accessTime.ToUniversalTime().Ticks));
+					attributes.SetAccessTime(FolderUtil.TicksToSeconds(accessTime.ToUniversalTime().Ticks) * 1000);
 				connection.SetRemotePath(directory);
 				connection.SetRemoteFile(name);
 				connection.SetFileProperties(attributes);
