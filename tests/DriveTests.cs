@@ -16,6 +16,7 @@ namespace Security.Tests
     public class DriveTests
     {
         const string Share = "/home/sftptest/share";
+        static readonly DateTime WrittenAt = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
         static readonly string Root = FindRoot();
 
         static string FindRoot()
@@ -58,11 +59,12 @@ namespace Security.Tests
             string folder = Path.Combine(Share, "drive-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
             File.WriteAllText(Path.Combine(folder, "a.txt"), "hello world");
+            File.SetLastWriteTimeUtc(Path.Combine(folder, "a.txt"), WrittenAt);
             Run("chown", "-R sftptest: " + folder);
             return folder;
         }
 
-        static DriveSession Mount(string remote, bool cache, string trustedKeys, out VirtualDriveCore driver, out VirtualDriveComponent component)
+        static DriveSession Mount(string remote, bool cache, string trustedKeys, out VirtualDriveCore driver, out VirtualDriveComponent component, string keyFile = null)
         {
             string cab = Path.GetTempFileName();
             new VirtualDriveComponent("").CopyDriveData(cab, AppConstants.ProductIdentifier, "", 65538, 2);
@@ -74,7 +76,14 @@ namespace Security.Tests
             profile.Host = "127.0.0.1";
             profile.Port = 2222;
             profile.Username = "sftptest";
-            profile.Password = settings.DecryptValue("Password", "sftptest-pass");
+            profile.Password = settings.DecryptValue("Password", keyFile == null ? "sftptest-pass" : "not the password");
+            if (keyFile != null)
+            {
+                profile.AuthType = AppSettings.AuthType_PublicKey;
+                profile.CertStoreType = 99;
+                profile.CertStore = keyFile;
+                profile.CertStorePassword = settings.DecryptValue("CertStorePassword", "secret");
+            }
             profile.RemoteRoot = remote;
             profile.DriveType = AppSettings.DriveType_Folder;
             profile.MountPoint = Path.Combine(Path.GetTempPath(), "mount-" + Guid.NewGuid().ToString("N"));
@@ -105,7 +114,7 @@ namespace Security.Tests
 
                 var entries = driver.List("\\", "*");
                 Assert.Equal(2, entries.Count);
-                Assert.Contains(entries, e => e.Name == "a.txt" && e.Size == 11 && !e.IsDirectory);
+                Assert.Contains(entries, e => e.Name == "a.txt" && e.Size == 11 && !e.IsDirectory && e.Written == WrittenAt);
                 Assert.Contains(entries, e => e.Name == "sub" && e.IsDirectory);
                 Assert.Equal("world", Encoding.ASCII.GetString(driver.Read("\\a.txt", 6, 100)));
 
@@ -156,6 +165,25 @@ namespace Security.Tests
             finally
             {
                 session.Unmount(true);
+                Directory.Delete(remote, true);
+            }
+        }
+
+        [Fact]
+        public void KeyFileProfileLogsInWithItsKey()
+        {
+            VirtualDriveCore driver;
+            VirtualDriveComponent component;
+            string remote = RemoteFolder();
+            try
+            {
+                DriveSession session = Mount(remote, false, HostKeyFingerprints(), out driver, out component, "/tmp/security-sshd/keys/id_ed25519_pass");
+                Assert.True(session.IsMounted());
+                Assert.Equal(2, driver.List("\\", "*").Count);
+                session.Unmount(true);
+            }
+            finally
+            {
                 Directory.Delete(remote, true);
             }
         }

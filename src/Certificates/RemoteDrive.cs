@@ -220,6 +220,9 @@ namespace Certificates
 			connection.SetUserName(profile.Username);
 			connection.SetAuthMode(profile.AuthType >= 0 && profile.AuthType < AuthModes.Length ? AuthModes[profile.AuthType] : 2);
 			connection.SetPassword(context.Password);
+			// The profile's key file (or certificate store) for public-key login, as the tunnels set theirs.
+			if (profile.CertStore.Length > 0)
+				connection.SetClientKey(new CertificateHandle2(profile.CertStoreType, profile.CertStore, context.CertStorePassword, profile.CertSubject));
 			if (profile.SshKeepAliveInterval > 0)
 				connection.Config("SSHKeepAliveInterval=" + profile.SshKeepAliveInterval);
 			if (profile.SshKeepAliveCountMax > 0)
