@@ -223,6 +223,19 @@ namespace Certificates
 			// The profile's key file (or certificate store) for public-key login, as the tunnels set theirs.
 			if (profile.CertStore.Length > 0)
 				connection.SetClientKey(new CertificateHandle2(profile.CertStoreType, profile.CertStore, context.CertStorePassword, profile.CertSubject));
+			// The profile's proxy (its types as AppSettings.PROXY_TYPE_NAMES, the client's firewall types) and file-name charset.
+			if (profile.ProxyType > 0)
+			{
+				SessionState proxy = new SessionState();
+				proxy.SetType(profile.ProxyType);
+				proxy.SetHost(profile.ProxyHost);
+				proxy.SetPort(profile.ProxyPort);
+				proxy.SetUser(profile.ProxyUsername);
+				proxy.SetPassword(profile.ProxyPassword);
+				connection.SetFirewall(proxy);
+			}
+			if (profile.Charset.Length > 0)
+				connection.SetEncoding(profile.Charset);
 			if (profile.SshKeepAliveInterval > 0)
 				connection.Config("SSHKeepAliveInterval=" + profile.SshKeepAliveInterval);
 			if (profile.SshKeepAliveCountMax > 0)
