@@ -220,6 +220,22 @@ namespace Certificates
 			connection.SetUserName(profile.Username);
 			connection.SetAuthMode(profile.AuthType >= 0 && profile.AuthType < AuthModes.Length ? AuthModes[profile.AuthType] : 2);
 			connection.SetPassword(context.Password);
+			// The profile's key file (or certificate store) for public-key login, as the tunnels set theirs.
+			if (profile.CertStore.Length > 0)
+				connection.SetClientKey(new CertificateHandle2(profile.CertStoreType, profile.CertStore, context.CertStorePassword, profile.CertSubject));
+			// The profile's proxy (its types as AppSettings.PROXY_TYPE_NAMES, the client's firewall types) and file-name charset.
+			if (profile.ProxyType > 0)
+			{
+				SessionState proxy = new SessionState();
+				proxy.SetType(profile.ProxyType);
+				proxy.SetHost(profile.ProxyHost);
+				proxy.SetPort(profile.ProxyPort);
+				proxy.SetUser(profile.ProxyUsername);
+				proxy.SetPassword(profile.ProxyPassword);
+				connection.SetFirewall(proxy);
+			}
+			if (profile.Charset.Length > 0)
+				connection.SetEncoding(profile.Charset);
 			if (profile.SshKeepAliveInterval > 0)
 				connection.Config("SSHKeepAliveInterval=" + profile.SshKeepAliveInterval);
 			if (profile.SshKeepAliveCountMax > 0)
@@ -266,7 +282,7 @@ namespace Certificates
 			});
 		}
 
-		/// <summary>A remote file's information (following links), or null when it does not exist.</summary>
+		/// <summary>A remote file's information (following links), or null when it does not exist; the SFTP attributes count milliseconds since 1970.</summary>
 		private SaveState StatRemote(string path)
 		{
 			return Use(connection =>
@@ -277,11 +293,11 @@ namespace Certificates
 				IStringSink attributes = connection.GetFileProperties();
 				string directory, name;
 				SplitListingPath(path, out directory, out name);
-				return NewInfo(directory, name, attributes.IsDirectory, attributes.Size, FolderUtil.SecondsToDateTime(attributes.ModifiedTime));
+				return NewInfo(directory, name, attributes.IsDirectory, attributes.Size, FolderUtil.SecondsToDateTime(attributes.ModifiedTime / 1000));
 			});
 		}
 
-		/// <summary>Sets a remote file's size, or its times (those given as valid), on the server.</summary>
+		/// <summary>Sets a remote file's size, or its times (those given as valid), on the server; the SFTP attributes count milliseconds since 1970.</summary>
 		private void SetRemoteAttributes(string directory, string name, long size, DateTime writeTime, DateTime accessTime)
 		{
 			Use(connection =>
@@ -290,9 +306,9 @@ namespace Certificates
 				if (size >= 0)
 					attributes.SetSize(size);
 				if (FolderUtil.IsValidTime(writeTime))
-					attributes.SetModifiedTime(FolderUtil.TicksToSeconds(writeTime.ToUniversalTime().Ticks));
+					attributes.SetModifiedTime(FolderUtil.TicksToSeconds(writeTime.ToUniversalTime().Ticks) * 1000);
 				if (FolderUtil.IsValidTime(accessTime))
-					attributes.SetAccessTime(FolderUtil.TicksToSeconds(accessTime.ToUniversalTime().Ticks));
+					attributes.SetAccessTime(FolderUtil.TicksToSeconds(accessTime.ToUniversalTime().Ticks) * 1000);
 				connection.SetRemotePath(directory);
 				connection.SetRemoteFile(name);
 				connection.SetFileProperties(attributes);
