@@ -89,7 +89,7 @@ namespace App.Crypto.Support
 			RefreshTimer.Interval = 500;
 			RefreshTimer.Tick += new EventHandler( OnRefreshTimerTick );
 			RefreshTimer.Start( );
-			// the timer is no component of the form: it stops with it, not ticking on a disposed form
+			// The timer goes with the form: disposed, the form has no tabs left to look at.
 			Disposed += delegate { RefreshTimer.Dispose( ); };
 		}
 
