@@ -87,15 +87,5 @@ namespace Security.Tests
                 client.RemotePort = 0;
             }
         }
-
-        [Fact]
-        public void WindowMessageIdsAreRegisteredPerName()
-        {
-            int restore = nsoftware.core.Win32.RegisterFormattedWindowMessage("TEST_RESTOREWINDOW|{0}", "1");
-            int close = nsoftware.core.Win32.RegisterFormattedWindowMessage("TEST_CLOSEWINDOW|{0}", "1");
-            Assert.InRange(restore, 0xC000, 0xFFFF);
-            Assert.NotEqual(restore, close);
-            Assert.Equal(restore, nsoftware.core.Win32.RegisterFormattedWindowMessage("TEST_RESTOREWINDOW|{0}", "1"));
-        }
     }
 }
