@@ -1,9 +1,9 @@
-global using RandomSource = Certificates.RandomSource;
+// RandomSource: the Random over the system CSPRNG that ElGamal's key generation already has.
+global using RandomSource = Certificates.ElGamalAlgorithm.SecureRandom;
 global using IAeadTransform = Certificates.IAeadTransform;
 global using IAuthenticatedCipher = Certificates.AeadAlgorithm;
 global using SignatureParts = Certificates._8UA;
 using System;
-using System.Security.Cryptography;
 
 namespace Certificates
 {
@@ -20,42 +20,6 @@ namespace Certificates
         void Reset();
 
         byte[] GetMac();
-    }
-
-    /// <summary>
-    /// System.Random whose numbers come from the system's cryptographic generator, for the prime
-    /// and key searches that take a Random.
-    /// </summary>
-    internal class RandomSource : Random
-    {
-        private readonly RandomNumberGenerator generator = new RNGCryptoServiceProvider();
-
-        public override void NextBytes(byte[] buffer)
-        {
-            generator.GetBytes(buffer);
-        }
-
-        protected override double Sample()
-        {
-            byte[] bytes = new byte[8];
-            generator.GetBytes(bytes);
-            return (BitConverter.ToUInt64(bytes, 0) >> 11) / (double)(1UL << 53);
-        }
-
-        public override int Next()
-        {
-            return (int)(Sample() * int.MaxValue);
-        }
-
-        public override int Next(int maxValue)
-        {
-            return (int)(Sample() * maxValue);
-        }
-
-        public override int Next(int minValue, int maxValue)
-        {
-            return minValue + (int)(Sample() * ((long)maxValue - minValue));
-        }
     }
 
     /// <summary>

@@ -327,7 +327,7 @@ namespace Certificates {
         /// A Random backed by the platform CSPRNG, so the BigNumber generation above uses
         /// cryptographic randomness.
         /// </summary>
-        private sealed class SecureRandom : Random {
+        internal sealed class SecureRandom : Random {
             private readonly RandomNumberGenerator rng = RandomNumberGenerator.Create();
 
             protected override double Sample() {

@@ -19,6 +19,7 @@ namespace Certificates
         {
             state = new uint[words];
             HashSizeValue = words * 32;
+            Initialize();
         }
 
         protected abstract void ProcessBlock(uint[] x);
@@ -38,10 +39,15 @@ namespace Certificates
             return copy;
         }
 
+        /// <summary>The first four chaining words are the same in MD4, MD5 and RIPEMD-160.</summary>
         public override void Initialize()
         {
             bufferCount = 0;
             byteCount = 0;
+            state[0] = 0x67452301;
+            state[1] = 0xefcdab89;
+            state[2] = 0x98badcfe;
+            state[3] = 0x10325476;
         }
 
         protected override void HashCore(byte[] data, int offset, int count)
@@ -112,16 +118,6 @@ namespace Certificates
 
         public Md5Algorithm() : base(4)
         {
-            Initialize();
-        }
-
-        public override void Initialize()
-        {
-            base.Initialize();
-            state[0] = 0x67452301;
-            state[1] = 0xefcdab89;
-            state[2] = 0x98badcfe;
-            state[3] = 0x10325476;
         }
 
         protected override void ProcessBlock(uint[] x)
@@ -156,16 +152,6 @@ namespace Certificates
     {
         public Md4Algorithm() : base(4)
         {
-            Initialize();
-        }
-
-        public override void Initialize()
-        {
-            base.Initialize();
-            state[0] = 0x67452301;
-            state[1] = 0xefcdab89;
-            state[2] = 0x98badcfe;
-            state[3] = 0x10325476;
         }
 
         protected override void ProcessBlock(uint[] x)
@@ -233,16 +219,11 @@ namespace Certificates
 
         public RipeMd160Hasher() : base(5)
         {
-            Initialize();
         }
 
         public override void Initialize()
         {
             base.Initialize();
-            state[0] = 0x67452301;
-            state[1] = 0xefcdab89;
-            state[2] = 0x98badcfe;
-            state[3] = 0x10325476;
             state[4] = 0xc3d2e1f0;
         }
 
