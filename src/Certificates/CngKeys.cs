@@ -79,6 +79,31 @@ namespace Certificates
                 blob.AddRange(part);
             }
         }
+
+        /// <summary>Destroys a BCrypt key and frees its key object; both are cleared.</summary>
+        internal static void FreeKey(ref IntPtr key, ref IntPtr keyObject)
+        {
+            if (key != IntPtr.Zero)
+            {
+                BCryptNative.BCryptDestroyKey(key);
+                key = IntPtr.Zero;
+            }
+            if (keyObject != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(keyObject);
+                keyObject = IntPtr.Zero;
+            }
+        }
+
+        /// <summary>Closes a BCrypt algorithm handle that is set and clears it.</summary>
+        internal static void CloseAlgorithm(ref IntPtr algorithm)
+        {
+            if (algorithm != IntPtr.Zero)
+            {
+                BCryptNative.BCryptCloseAlgorithmProvider(algorithm, 0);
+                algorithm = IntPtr.Zero;
+            }
+        }
     }
 
     partial class CngDsaKey
@@ -395,26 +420,13 @@ namespace Certificates
     {
         private void ReleaseKey()
         {
-            if (keyHandle != IntPtr.Zero)
-            {
-                BCryptNative.BCryptDestroyKey(keyHandle);
-                keyHandle = IntPtr.Zero;
-            }
-            if (keyObject != IntPtr.Zero)
-            {
-                Marshal.FreeHGlobal(keyObject);
-                keyObject = IntPtr.Zero;
-            }
+            CngKeyStore.FreeKey(ref keyHandle, ref keyObject);
         }
 
         protected override void Dispose(bool disposing)
         {
             ReleaseKey();
-            if (algorithmHandle != IntPtr.Zero)
-            {
-                BCryptNative.BCryptCloseAlgorithmProvider(algorithmHandle, 0);
-                algorithmHandle = IntPtr.Zero;
-            }
+            CngKeyStore.CloseAlgorithm(ref algorithmHandle);
             base.Dispose(disposing);
         }
     }
@@ -423,27 +435,14 @@ namespace Certificates
     {
         private void ReleaseKey()
         {
-            if (_keyHandle != IntPtr.Zero)
-            {
-                BCryptNative.BCryptDestroyKey(_keyHandle);
-                _keyHandle = IntPtr.Zero;
-            }
-            if (_keyObject != IntPtr.Zero)
-            {
-                Marshal.FreeHGlobal(_keyObject);
-                _keyObject = IntPtr.Zero;
-            }
+            CngKeyStore.FreeKey(ref _keyHandle, ref _keyObject);
         }
 
         /// <summary>Frees the key and the algorithm handle; managed state is left alone.</summary>
         private void ReleaseHandles(bool disposing)
         {
             ReleaseKey();
-            if (_algorithmHandle != IntPtr.Zero)
-            {
-                BCryptNative.BCryptCloseAlgorithmProvider(_algorithmHandle, 0);
-                _algorithmHandle = IntPtr.Zero;
-            }
+            CngKeyStore.CloseAlgorithm(ref _algorithmHandle);
         }
     }
 
@@ -451,33 +450,15 @@ namespace Certificates
     {
         private void ReleaseKeys()
         {
-            foreach (IntPtr key in new[] { _keyHandle, _tweakKeyHandle })
-            {
-                if (key != IntPtr.Zero)
-                {
-                    BCryptNative.BCryptDestroyKey(key);
-                }
-            }
-            _keyHandle = _tweakKeyHandle = IntPtr.Zero;
-            foreach (IntPtr buffer in new[] { _keyObject, _tweakKeyObject })
-            {
-                if (buffer != IntPtr.Zero)
-                {
-                    Marshal.FreeHGlobal(buffer);
-                }
-            }
-            _keyObject = _tweakKeyObject = IntPtr.Zero;
+            CngKeyStore.FreeKey(ref _keyHandle, ref _keyObject);
+            CngKeyStore.FreeKey(ref _tweakKeyHandle, ref _tweakKeyObject);
         }
 
         /// <summary>Frees the native keys and the algorithm handle.</summary>
         private void Dispose(bool disposing)
         {
             ReleaseKeys();
-            if (_algorithmHandle != IntPtr.Zero)
-            {
-                BCryptNative.BCryptCloseAlgorithmProvider(_algorithmHandle, 0);
-                _algorithmHandle = IntPtr.Zero;
-            }
+            CngKeyStore.CloseAlgorithm(ref _algorithmHandle);
         }
     }
 }
