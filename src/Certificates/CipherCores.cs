@@ -42,13 +42,12 @@ namespace Certificates
             {
                 l[i] = PiTable[(l[i - 1] + l[i - length]) & 255];
             }
-            int effectiveBits = length * 8;
-            int t8 = (effectiveBits + 7) / 8;
-            int mask = 255 >> (8 * t8 - effectiveBits);
-            l[128 - t8] = PiTable[l[128 - t8] & mask];
-            for (int i = 127 - t8; i >= 0; i--)
+            // With the effective key length equal to the key length, T8 is the key length and
+            // the mask TM is 255.
+            l[128 - length] = PiTable[l[128 - length]];
+            for (int i = 127 - length; i >= 0; i--)
             {
-                l[i] = PiTable[l[i + 1] ^ l[i + t8]];
+                l[i] = PiTable[l[i + 1] ^ l[i + length]];
             }
             int[] words = new int[64];
             for (int i = 0; i < 64; i++)
@@ -136,12 +135,10 @@ namespace Certificates
     {
         private const uint Delta = 0x9E3779B9;
 
+        /// <summary>The four big-endian key words, as TEA loads them.</summary>
         internal static void LoadKey(byte[] key, uint[] schedule)
         {
-            for (int i = 0; i < 4; i++)
-            {
-                schedule[i] = (uint)(key[4 * i] << 24 | key[4 * i + 1] << 16 | key[4 * i + 2] << 8 | key[4 * i + 3]);
-            }
+            TeaCore.LoadKey(key, schedule);
         }
 
         private static uint ReadWord(byte[] block, int offset)

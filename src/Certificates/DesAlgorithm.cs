@@ -1,3 +1,4 @@
+using System;
 using System.Security.Cryptography;
 
 namespace Certificates
@@ -250,19 +251,10 @@ namespace Certificates
 
         internal static void CryptBlock(byte[] block, uint[] schedule, bool decrypt)
         {
-            uint[] words = new uint[2];
-            for (int i = 0; i < 2; i++)
-            {
-                words[i] = (uint)(block[4 * i] | (block[4 * i + 1] << 8) | (block[4 * i + 2] << 16) | (block[4 * i + 3] << 24));
-            }
+            uint[] words = { BitConverter.ToUInt32(block, 0), BitConverter.ToUInt32(block, 4) };
             Crypt(words, schedule, decrypt);
-            for (int i = 0; i < 2; i++)
-            {
-                block[4 * i] = (byte)words[i];
-                block[4 * i + 1] = (byte)(words[i] >> 8);
-                block[4 * i + 2] = (byte)(words[i] >> 16);
-                block[4 * i + 3] = (byte)(words[i] >> 24);
-            }
+            Array.Copy(BitConverter.GetBytes(words[0]), 0, block, 0, 4);
+            Array.Copy(BitConverter.GetBytes(words[1]), 0, block, 4, 4);
         }
     }
 
