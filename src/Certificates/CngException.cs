@@ -24,10 +24,6 @@ namespace Certificates
 
 		public string GetDescription() { return GetMessageText(); }
 
-		public static string _brA(Exception e) { return GetMessage(e); }
-
-		public static string Describe(Exception e) { return GetMessage(e); }
-
 		public static string GetFullMessage(Exception e) { return GetMessage(e); }
 	}
 }
