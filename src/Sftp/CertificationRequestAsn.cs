@@ -12,18 +12,9 @@ namespace Sftp
 		internal AlgorithmIdentifierAsn SignatureAlgorithm = new AlgorithmIdentifierAsn();
 		internal AsnBitString Signature = new AsnBitString();
 
-		protected internal override void ReadFields(List<byte[]> elements)
+		protected internal override Asn1Value[] Fields()
 		{
-			RequestInfo.Decode(elements[0]);
-			SignatureAlgorithm.Decode(elements[1]);
-			Signature.Decode(elements[2]);
-		}
-
-		protected internal override void WriteFields(DerStream stream)
-		{
-			RequestInfo.Encode(stream);
-			SignatureAlgorithm.Encode(stream);
-			Signature.Encode(stream);
+			return new Asn1Value[] { RequestInfo, SignatureAlgorithm, Signature };
 		}
 	}
 
@@ -47,12 +38,9 @@ namespace Sftp
 			}
 		}
 
-		protected internal override void WriteFields(DerStream stream)
+		protected internal override Asn1Value[] Fields()
 		{
-			Version.Encode(stream);
-			Subject.Encode(stream);
-			SubjectPublicKeyInfo.Encode(stream);
-			Attributes.Encode(stream);
+			return new Asn1Value[] { Version, Subject, SubjectPublicKeyInfo, Attributes };
 		}
 	}
 
@@ -61,7 +49,7 @@ namespace Sftp
 	{
 		public AsnSequenceList() : base(0xa0) { }
 
-		protected internal override Asn1Value CreateItem() { return new Asn1AttributeEntry(); }
+		protected internal override Asn1Value CreateChild() { return new Asn1AttributeEntry(); }
 
 		public int GetCount() { return Count(); }
 

@@ -20,11 +20,31 @@ namespace Sftp
 			ReadFields(SplitElements(_nRc));
 		}
 
-		protected internal virtual void ReadFields(List<byte[]> elements)
+		/// <summary>The fields in order: each is read from the element at its place and written when present.</summary>
+		protected internal virtual Asn1Value[] Fields()
 		{
+			return new Asn1Value[0];
 		}
 
-		protected internal abstract void WriteFields(DerStream stream);
+		protected internal virtual void ReadFields(List<byte[]> elements)
+		{
+			Asn1Value[] fields = Fields();
+			for (int i = 0; i < fields.Length; i++)
+			{
+				fields[i].Decode(elements[i]);
+			}
+		}
+
+		protected internal virtual void WriteFields(DerStream stream)
+		{
+			foreach (Asn1Value field in Fields())
+			{
+				if (field.Present)
+				{
+					field.Encode(stream);
+				}
+			}
+		}
 
 		public override void Encode(DerStream stream)
 		{
@@ -35,20 +55,18 @@ namespace Sftp
 	}
 
 	/// <summary>A SEQUENCE OF (or SET OF) one kind of value.</summary>
-	internal abstract class AsnList : Asn1Value
+	internal abstract class AsnList : AsnConstructed
 	{
-		internal ObjectList Items = new ObjectList();
-
 		protected AsnList(int tag)
 		{
 			_Bk = tag;
 		}
 
-		protected internal abstract Asn1Value CreateItem();
+		internal ObjectList Items { get { return children; } }
 
 		public int Count() { return Items.Count; }
 
-		public Asn1Value Get(int index) { return (Asn1Value)Items[index]; }
+		public Asn1Value Get(int index) { return GetChild(index); }
 
 		public int _wuA() { return Items.Count; }
 
@@ -57,19 +75,6 @@ namespace Sftp
 		internal ObjectList _DJc { get { return Items; } }
 
 		public void Add(Asn1Value value) { Items.Add(value); }
-
-		protected internal override void ReadContent()
-		{
-			Items.Clear();
-			foreach (byte[] element in SplitElements(_nRc))
-			{
-				Asn1Value item = CreateItem();
-				item._05(false);
-				item.Decode(element);
-				item._33c();
-				Items.Add(item);
-			}
-		}
 
 		public override void Encode(DerStream stream)
 		{
@@ -301,17 +306,9 @@ namespace Sftp
 			OtherPrimeInfos.Present = false;
 		}
 
-		protected internal override void WriteFields(DerStream stream)
+		protected internal override Asn1Value[] Fields()
 		{
-			Version.Encode(stream);
-			foreach (AsnRawInteger value in new AsnRawInteger[] { Modulus, PublicExponent, PrivateExponent, Prime1, Prime2, Exponent1, Exponent2, Coefficient })
-			{
-				value.Encode(stream);
-			}
-			if (OtherPrimeInfos.Present)
-			{
-				OtherPrimeInfos.Encode(stream);
-			}
+			return new Asn1Value[] { Version, Modulus, PublicExponent, PrivateExponent, Prime1, Prime2, Exponent1, Exponent2, Coefficient, OtherPrimeInfos };
 		}
 	}
 
@@ -326,11 +323,9 @@ namespace Sftp
 		internal AsnRawInteger _8rA { get { return Q; } }
 		internal AsnRawInteger _Efc { get { return G; } }
 
-		protected internal override void WriteFields(DerStream stream)
+		protected internal override Asn1Value[] Fields()
 		{
-			P.Encode(stream);
-			Q.Encode(stream);
-			G.Encode(stream);
+			return new Asn1Value[] { P, Q, G };
 		}
 	}
 
@@ -363,14 +358,9 @@ namespace Sftp
 			}
 		}
 
-		protected internal override void WriteFields(DerStream stream)
+		protected internal override Asn1Value[] Fields()
 		{
-			Version.Encode(stream);
-			AuthSafe.Encode(stream);
-			if (MacData.Present)
-			{
-				MacData.Encode(stream);
-			}
+			return new Asn1Value[] { Version, AuthSafe, MacData };
 		}
 	}
 
@@ -433,7 +423,7 @@ namespace Sftp
 	{
 		public Asn1Sequence() : base(48) { }
 
-		protected internal override Asn1Value CreateItem() { return new Asn1Item(); }
+		protected internal override Asn1Value CreateChild() { return new Asn1Item(); }
 	}
 
 	/// <summary>PKCS#7 EncryptedData: version and the encrypted content info.</summary>
@@ -444,16 +434,9 @@ namespace Sftp
 
 		internal EncryptedContentInfoAsn _ouC { get { return ContentInfo; } }
 
-		protected internal override void ReadFields(List<byte[]> elements)
+		protected internal override Asn1Value[] Fields()
 		{
-			Version.Decode(elements[0]);
-			ContentInfo.Decode(elements[1]);
-		}
-
-		protected internal override void WriteFields(DerStream stream)
-		{
-			Version.Encode(stream);
-			ContentInfo.Encode(stream);
+			return new Asn1Value[] { Version, ContentInfo };
 		}
 	}
 
@@ -483,11 +466,9 @@ namespace Sftp
 			}
 		}
 
-		protected internal override void WriteFields(DerStream stream)
+		protected internal override Asn1Value[] Fields()
 		{
-			ContentType.Encode(stream);
-			Algorithm.Encode(stream);
-			EncryptedContent.Encode(stream);
+			return new Asn1Value[] { ContentType, Algorithm, EncryptedContent };
 		}
 	}
 
@@ -496,7 +477,7 @@ namespace Sftp
 	{
 		public Asn1SetReader() : base(48) { }
 
-		protected internal override Asn1Value CreateItem() { return new Asn1Attribute(); }
+		protected internal override Asn1Value CreateChild() { return new Asn1Attribute(); }
 	}
 
 	/// <summary>
@@ -545,14 +526,9 @@ namespace Sftp
 			}
 		}
 
-		protected internal override void WriteFields(DerStream stream)
+		protected internal override Asn1Value[] Fields()
 		{
-			BagId.Encode(stream);
-			BagValue.Encode(stream);
-			if (BagAttributes.Present)
-			{
-				BagAttributes.Encode(stream);
-			}
+			return new Asn1Value[] { BagId, BagValue, BagAttributes };
 		}
 	}
 
@@ -561,7 +537,7 @@ namespace Sftp
 	{
 		public AttributeSetAsn() : base(49) { }
 
-		protected internal override Asn1Value CreateItem() { return new Asn1AttributeEntry(); }
+		protected internal override Asn1Value CreateChild() { return new Asn1AttributeEntry(); }
 	}
 
 	/// <summary>Attribute: the type and its SET OF values.</summary>
@@ -573,16 +549,9 @@ namespace Sftp
 		internal AsnOidValue _kyC { get { return AttributeType; } }
 		internal AttributeValueSetAsn _ojC { get { return Values; } }
 
-		protected internal override void ReadFields(List<byte[]> elements)
+		protected internal override Asn1Value[] Fields()
 		{
-			AttributeType.Decode(elements[0]);
-			Values.Decode(elements[1]);
-		}
-
-		protected internal override void WriteFields(DerStream stream)
-		{
-			AttributeType.Encode(stream);
-			Values.Encode(stream);
+			return new Asn1Value[] { AttributeType, Values };
 		}
 	}
 
@@ -591,7 +560,7 @@ namespace Sftp
 	{
 		public AttributeValueSetAsn() : base(49) { }
 
-		protected internal override Asn1Value CreateItem() { return new Asn1Value(); }
+		protected internal override Asn1Value CreateChild() { return new Asn1Value(); }
 	}
 
 	/// <summary>CertBag: the certificate type and, in [0], the certificate octets.</summary>
@@ -609,10 +578,9 @@ namespace Sftp
 			CertValue.DecodeAs(elements[1], CertType.Oid == "1.2.840.113549.1.9.22.1" ? new Asn1OctetBytes() : new Asn1Value());
 		}
 
-		protected internal override void WriteFields(DerStream stream)
+		protected internal override Asn1Value[] Fields()
 		{
-			CertType.Encode(stream);
-			CertValue.Encode(stream);
+			return new Asn1Value[] { CertType, CertValue };
 		}
 	}
 
@@ -625,16 +593,9 @@ namespace Sftp
 		internal AlgorithmIdentifierAsn _68B { get { return Algorithm; } }
 		internal Asn1OctetString _kAd { get { return EncryptedKey; } }
 
-		protected internal override void ReadFields(List<byte[]> elements)
+		protected internal override Asn1Value[] Fields()
 		{
-			Algorithm.Decode(elements[0]);
-			EncryptedKey.Decode(elements[1]);
-		}
-
-		protected internal override void WriteFields(DerStream stream)
-		{
-			Algorithm.Encode(stream);
-			EncryptedKey.Encode(stream);
+			return new Asn1Value[] { Algorithm, EncryptedKey };
 		}
 	}
 
@@ -647,16 +608,9 @@ namespace Sftp
 		internal Asn1OctetString _alC { get { return Salt; } }
 		internal AsnInteger _Y9A { get { return Iterations; } }
 
-		protected internal override void ReadFields(List<byte[]> elements)
+		protected internal override Asn1Value[] Fields()
 		{
-			Salt.Decode(elements[0]);
-			Iterations.Decode(elements[1]);
-		}
-
-		protected internal override void WriteFields(DerStream stream)
-		{
-			Salt.Encode(stream);
-			Iterations.Encode(stream);
+			return new Asn1Value[] { Salt, Iterations };
 		}
 	}
 }

@@ -51,16 +51,9 @@ namespace Sftp
 		internal AsnTimeValue NotBefore = new AsnTimeValue();
 		internal AsnTimeValue NotAfter = new AsnTimeValue();
 
-		protected internal override void ReadFields(List<byte[]> elements)
+		protected internal override Asn1Value[] Fields()
 		{
-			NotBefore.Decode(elements[0]);
-			NotAfter.Decode(elements[1]);
-		}
-
-		protected internal override void WriteFields(DerStream stream)
-		{
-			NotBefore.Encode(stream);
-			NotAfter.Encode(stream);
+			return new Asn1Value[] { NotBefore, NotAfter };
 		}
 	}
 
@@ -117,16 +110,9 @@ namespace Sftp
 			set { PublicKey = value; }
 		}
 
-		protected internal override void ReadFields(List<byte[]> elements)
+		protected internal override Asn1Value[] Fields()
 		{
-			Algorithm.Decode(elements[0]);
-			PublicKey.Decode(elements[1]);
-		}
-
-		protected internal override void WriteFields(DerStream stream)
-		{
-			Algorithm.Encode(stream);
-			PublicKey.Encode(stream);
+			return new Asn1Value[] { Algorithm, PublicKey };
 		}
 	}
 
@@ -260,18 +246,9 @@ namespace Sftp
 			return Encode();
 		}
 
-		protected internal override void ReadFields(List<byte[]> elements)
+		protected internal override Asn1Value[] Fields()
 		{
-			TbsCertificate.Decode(elements[0]);
-			SignatureAlgorithm.Decode(elements[1]);
-			SignatureValue.Decode(elements[2]);
-		}
-
-		protected internal override void WriteFields(DerStream stream)
-		{
-			TbsCertificate.Encode(stream);
-			SignatureAlgorithm.Encode(stream);
-			SignatureValue.Encode(stream);
+			return new Asn1Value[] { TbsCertificate, SignatureAlgorithm, SignatureValue };
 		}
 	}
 
@@ -505,7 +482,7 @@ namespace Sftp
 	{
 		public AsnReader2() : base(48) { }
 
-		protected internal override Asn1Value CreateItem() { return new RequestEntry(); }
+		protected internal override Asn1Value CreateChild() { return new RequestEntry(); }
 
 		public void SetData(byte[] encoded)
 		{
@@ -521,7 +498,7 @@ internal class CertificateSequence : Sftp.AsnList
 {
 	public CertificateSequence() : base(48) { }
 
-	protected internal override Sftp.Asn1Value CreateItem() { return new Sftp.CertificateAsn(); }
+	protected internal override Sftp.Asn1Value CreateChild() { return new Sftp.CertificateAsn(); }
 
 	internal Collections.ObjectList Certificates
 	{
