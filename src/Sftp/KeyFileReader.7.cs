@@ -177,22 +177,9 @@ namespace Sftp
 					throw new CryptoException("EdDSA issuing certificates are not supported.");
 				}
 			}
-			else if (subjectKey.IsRsa())
-			{
-				signature = CryptoCompat.SignData(subjectKey.ExportRsaPrivateParameters(), tbsData, HashNameFromOid(signatureOid));
-			}
-			else if (subjectKey.IsDsa())
-			{
-				signature = EncodeDsaSignature(CryptoCompat.SignData(subjectKey.ExportDsaPrivateParameters(), tbsData, "SHA1"));
-			}
-			else if (subjectKey.IsEcdsa())
-			{
-				signature = EncodeDsaSignature(CryptoCompat.SignData(subjectKey.ExportEcdsaPrivateParameters(), tbsData, EcdsaHashNameFromOid(signatureOid)));
-			}
 			else
 			{
-				certificate.SignatureAlgorithm.Parameters.Present = false;
-				signature = CryptoCompat.SignData(subjectKey.ExportEdDsaPrivateParameters(), tbsData, null);
+				signature = Sign(tbsData, signatureOid, subjectKey, certificate.SignatureAlgorithm);
 			}
 			byte[] bits = new byte[signature.Length + 1];
 			Array.Copy(signature, 0, bits, 1, signature.Length);
