@@ -360,7 +360,7 @@ namespace Sftp
 
 		public byte[] GetEncoded()
 		{
-			return KeyEncoding.SubjectPublicKeyInfoBits("1.2.840.10045.2.1", KeyEncoding.Oid(curve.GetOid()), EncodePoint());
+			return KeyEncoding.SubjectPublicKeyInfo("1.2.840.10045.2.1", KeyEncoding.Oid(curve.GetOid()), EncodePoint());
 		}
 
 		public override bool Equals(object obj)
@@ -438,7 +438,7 @@ namespace Sftp
 
 		public byte[] GetEncoded()
 		{
-			return KeyEncoding.SubjectPublicKeyInfoBits(curve.GetOid(), null, keyBytes);
+			return KeyEncoding.SubjectPublicKeyInfo(curve.GetOid(), null, keyBytes);
 		}
 
 		public override bool Equals(object obj)
@@ -515,12 +515,7 @@ namespace Sftp
 			return stream.GetEncoded();
 		}
 
-		internal static byte[] SubjectPublicKeyInfo(string oid, byte[] parameters, byte[] publicKey)
-		{
-			return SubjectPublicKeyInfoBits(oid, parameters, publicKey);
-		}
-
-		internal static byte[] SubjectPublicKeyInfoBits(string oid, byte[] parameters, byte[] keyBits)
+		internal static byte[] SubjectPublicKeyInfo(string oid, byte[] parameters, byte[] keyBits)
 		{
 			DerStream stream = new DerStream();
 			stream.BeginSequence();

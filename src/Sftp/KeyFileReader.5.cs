@@ -449,14 +449,7 @@ namespace Sftp {
 		}
 
 		internal static string ToPemText(byte[] der, string label) {
-			string body = Convert.ToBase64String(der);
-			StringBuilder text = new StringBuilder();
-			text.Append("-----BEGIN ").Append(label).Append("-----\r\n");
-			for (int i = 0; i < body.Length; i += 64) {
-				text.Append(body, i, Math.Min(64, body.Length - i)).Append("\r\n");
-			}
-			text.Append("-----END ").Append(label).Append("-----\r\n");
-			return text.ToString();
+			return ByteUtil.GetString(ByteUtil.EncodePem(der, label));
 		}
 
 		private static BigNumber ToNumber(byte[] value) {
