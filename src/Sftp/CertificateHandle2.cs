@@ -215,11 +215,6 @@ namespace Sftp
 			return certificateId;
 		}
 
-		public CertificateDescriptor GetDescriptor()
-		{
-			return certificate;
-		}
-
 		public bool IsPkcs11()
 		{
 			return storeType == 20 || storeType == 23;
@@ -887,21 +882,6 @@ namespace Sftp
 			return GetPublicKey();
 		}
 
-		public AsymmetricKey _7mC()
-		{
-			return GetPrivateKey();
-		}
-
-		public string _AB()
-		{
-			return GetPublicKeyData();
-		}
-
-		public bool _Zc()
-		{
-			return HasPrivateKey();
-		}
-
 		public bool _4lB()
 		{
 			return HasPrivateKey();
@@ -910,16 +890,6 @@ namespace Sftp
 		public int _KlA()
 		{
 			return GetKeyType();
-		}
-
-		public CertificateHandle2[] _pCb()
-		{
-			return GetChain();
-		}
-
-		public ObjectList _Rwc()
-		{
-			return GetAuthorityInfoAccess();
 		}
 
 		public object Clone()

@@ -370,10 +370,9 @@ namespace Sftp
 		}
 	}
 
-	/// <summary>BasicConstraints: whether the subject is a CA and its path length limit.</summary>
+	/// <summary>BasicConstraints: the path length limit of a CA.</summary>
 	internal class BasicConstraintsValue
 	{
-		private readonly bool isCa;
 		private readonly int pathLength;
 
 		internal BasicConstraintsValue(Asn1Value extensions)
@@ -391,16 +390,9 @@ namespace Sftp
 				{
 					continue;
 				}
-				List<byte[]> fields = SplitContent(extension.ExtensionValue._nRc);
-				foreach (byte[] field in fields)
+				foreach (byte[] field in Asn1Value.SplitElements(Asn1Value.DecodeAny(extension.ExtensionValue._nRc)._nRc))
 				{
-					if (field[0] == 1)
-					{
-						AsnBooleanValue flag = new AsnBooleanValue();
-						flag.Decode(field);
-						isCa = flag.Value;
-					}
-					else if (field[0] == 2)
+					if (field[0] == 2)
 					{
 						AsnInteger limit = new AsnInteger();
 						limit.Decode(field);
@@ -408,17 +400,6 @@ namespace Sftp
 					}
 				}
 			}
-		}
-
-		private static List<byte[]> SplitContent(byte[] sequence)
-		{
-			Asn1Value value = Asn1Value.DecodeAny(sequence);
-			return Asn1Value.SplitElements(value._nRc);
-		}
-
-		public bool IsCertificateAuthority()
-		{
-			return isCa;
 		}
 
 		public int GetPathLength()
