@@ -51,16 +51,9 @@ namespace Sftp
 		internal AsnTimeValue NotBefore = new AsnTimeValue();
 		internal AsnTimeValue NotAfter = new AsnTimeValue();
 
-		protected internal override void ReadFields(List<byte[]> elements)
+		protected internal override Asn1Value[] Fields()
 		{
-			NotBefore.Decode(elements[0]);
-			NotAfter.Decode(elements[1]);
-		}
-
-		protected internal override void WriteFields(DerStream stream)
-		{
-			NotBefore.Encode(stream);
-			NotAfter.Encode(stream);
+			return new Asn1Value[] { NotBefore, NotAfter };
 		}
 	}
 
@@ -117,16 +110,9 @@ namespace Sftp
 			set { PublicKey = value; }
 		}
 
-		protected internal override void ReadFields(List<byte[]> elements)
+		protected internal override Asn1Value[] Fields()
 		{
-			Algorithm.Decode(elements[0]);
-			PublicKey.Decode(elements[1]);
-		}
-
-		protected internal override void WriteFields(DerStream stream)
-		{
-			Algorithm.Encode(stream);
-			PublicKey.Encode(stream);
+			return new Asn1Value[] { Algorithm, PublicKey };
 		}
 	}
 
@@ -260,18 +246,9 @@ namespace Sftp
 			return Encode();
 		}
 
-		protected internal override void ReadFields(List<byte[]> elements)
+		protected internal override Asn1Value[] Fields()
 		{
-			TbsCertificate.Decode(elements[0]);
-			SignatureAlgorithm.Decode(elements[1]);
-			SignatureValue.Decode(elements[2]);
-		}
-
-		protected internal override void WriteFields(DerStream stream)
-		{
-			TbsCertificate.Encode(stream);
-			SignatureAlgorithm.Encode(stream);
-			SignatureValue.Encode(stream);
+			return new Asn1Value[] { TbsCertificate, SignatureAlgorithm, SignatureValue };
 		}
 	}
 
@@ -393,10 +370,9 @@ namespace Sftp
 		}
 	}
 
-	/// <summary>BasicConstraints: whether the subject is a CA and its path length limit.</summary>
+	/// <summary>BasicConstraints: the path length limit of a CA.</summary>
 	internal class BasicConstraintsValue
 	{
-		private readonly bool isCa;
 		private readonly int pathLength;
 
 		internal BasicConstraintsValue(Asn1Value extensions)
@@ -414,16 +390,9 @@ namespace Sftp
 				{
 					continue;
 				}
-				List<byte[]> fields = SplitContent(extension.ExtensionValue._nRc);
-				foreach (byte[] field in fields)
+				foreach (byte[] field in Asn1Value.SplitElements(Asn1Value.DecodeAny(extension.ExtensionValue._nRc)._nRc))
 				{
-					if (field[0] == 1)
-					{
-						AsnBooleanValue flag = new AsnBooleanValue();
-						flag.Decode(field);
-						isCa = flag.Value;
-					}
-					else if (field[0] == 2)
+					if (field[0] == 2)
 					{
 						AsnInteger limit = new AsnInteger();
 						limit.Decode(field);
@@ -431,17 +400,6 @@ namespace Sftp
 					}
 				}
 			}
-		}
-
-		private static List<byte[]> SplitContent(byte[] sequence)
-		{
-			Asn1Value value = Asn1Value.DecodeAny(sequence);
-			return Asn1Value.SplitElements(value._nRc);
-		}
-
-		public bool IsCertificateAuthority()
-		{
-			return isCa;
 		}
 
 		public int GetPathLength()
@@ -505,7 +463,7 @@ namespace Sftp
 	{
 		public AsnReader2() : base(48) { }
 
-		protected internal override Asn1Value CreateItem() { return new RequestEntry(); }
+		protected internal override Asn1Value CreateChild() { return new RequestEntry(); }
 
 		public void SetData(byte[] encoded)
 		{
@@ -521,7 +479,7 @@ internal class CertificateSequence : Sftp.AsnList
 {
 	public CertificateSequence() : base(48) { }
 
-	protected internal override Sftp.Asn1Value CreateItem() { return new Sftp.CertificateAsn(); }
+	protected internal override Sftp.Asn1Value CreateChild() { return new Sftp.CertificateAsn(); }
 
 	internal Collections.ObjectList Certificates
 	{
