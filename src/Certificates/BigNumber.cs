@@ -296,8 +296,6 @@ namespace Certificates
         public int IntValue() { return (int)(long)(value & uint.MaxValue); }
         public int _vr() { return IntValue(); }
 
-        public long LongValue() { return (long)(ulong)(value & ulong.MaxValue); }
-
         /// <summary>
         /// Minimal big-endian two's complement, as a DER or SSH integer carries it.
         /// </summary>
@@ -329,7 +327,6 @@ namespace Certificates
             }
             return result;
         }
-        public byte[] ToUnsignedBytes() { return ToByteArrayUnsigned(); }
 
         public override string ToString()
         {

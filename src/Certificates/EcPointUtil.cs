@@ -51,7 +51,6 @@ namespace Certificates
 
         public byte[] D { get { return d; } set { d = value; } }
         public byte[] PrivateValue { get { return d; } set { d = value; } }
-        public byte[] _CDA { get { return d; } set { d = value; } }
 
         public byte[] X { get { return x; } set { x = value; } }
         public byte[] QX { get { return x; } set { x = value; } }
@@ -62,19 +61,16 @@ namespace Certificates
         public byte[] Y { get { return y; } set { y = value; } }
         public byte[] QY { get { return y; } set { y = value; } }
         public byte[] PublicY { get { return y; } set { y = value; } }
-        public byte[] _MpB { get { return y; } set { y = value; } }
         public byte[] _Lm { get { return y; } set { y = value; } }
 
         public byte[] EdPrivateKey { get { return edPrivate; } set { edPrivate = value; } }
         public byte[] PrivateKey { get { return edPrivate; } set { edPrivate = value; } }
         public byte[] PrivateKeyBytes { get { return edPrivate; } set { edPrivate = value; } }
-        public byte[] _RTC { get { return edPrivate; } set { edPrivate = value; } }
         public byte[] _CRC { get { return edPrivate; } set { edPrivate = value; } }
 
         public byte[] EdPublicKey { get { return edPublic; } set { edPublic = value; } }
         public byte[] PublicKey { get { return edPublic; } set { edPublic = value; } }
         public byte[] PublicKeyBytes { get { return edPublic; } set { edPublic = value; } }
-        public byte[] KeyBytes { get { return edPublic; } set { edPublic = value; } }
         public byte[] _IGB { get { return edPublic; } set { edPublic = value; } }
         public byte[] _4fC { get { return edPublic; } set { edPublic = value; } }
 
@@ -90,11 +86,8 @@ namespace Certificates
         public int GetCurveId() { return curve; }
         public int GetAlgorithm() { return curve; }
         public int GetCurveCode() { return curve; }
-        public int GetCurveIndex() { return curve; }
-        public int _yt() { return curve; }
 
         public string GetCurveOid() { return GetCurveOid(curve); }
-        public string _wSb() { return GetCurveOid(); }
 
         /// <summary>
         /// The signature algorithm OID: the curve OID of an Edwards key, id-ecPublicKey otherwise.
@@ -116,11 +109,8 @@ namespace Certificates
             }
         }
         public void SetCurve(string oid) { SetCurveOid(oid); }
-        public void _KPA(string oid) { SetCurveOid(oid); }
         public void _vRB(string oid) { SetCurveOid(oid); }
 
-        public bool IsNistCurve() { return curve >= 0 && curve <= 2; }
-        public bool IsSecCurve() { return curve >= 7 && curve <= 10; }
         public bool IsEd25519() { return curve == 3; }
         public bool IsEd448() { return curve == 4; }
         public bool IsX25519() { return curve == 5; }
@@ -150,7 +140,6 @@ namespace Certificates
         public bool _wBc() { return HasPrivateKey(); }
 
         public bool HasEdPublicKey() { return Present(edPublic); }
-        public bool _oLC() { return HasEdPublicKey(); }
 
         /// <summary>
         /// True when the curve is known, so a key can be generated for it.
@@ -175,8 +164,6 @@ namespace Certificates
         }
 
         public int GetFieldSize() { return GetFieldSize(curve); }
-        public int GetFieldLength() { return GetFieldSize(); }
-        public int GetCoordinateSize() { return GetFieldSize(); }
         public int GetBlockSize() { return GetFieldSize(); }
         public int GetByteSize() { return GetFieldSize(); }
 
@@ -261,7 +248,6 @@ namespace Certificates
                 throw new CryptographicException("Invalid EC point.");
             }
         }
-        public void DecodePoint(byte[] encoded) { SetPublicPoint(encoded); }
         public void DecodePublicKey(byte[] encoded) { SetPublicPoint(encoded); }
 
         /// <summary>
@@ -284,9 +270,7 @@ namespace Certificates
             x = point[0];
             y = point[1];
         }
-        public void ComputePublicPoint() { ComputePublicKey(); }
         public void FinalizeKey() { ComputePublicKey(); }
-        public void _rTc() { ComputePublicKey(); }
         public void _4Mb() { ComputePublicKey(); }
 
         /// <summary>
@@ -562,7 +546,6 @@ namespace Certificates
             return curveId == 4 ? 57 : (GetKeySize(curveId) + 7) / 8;
         }
         public static int GetKeyLength(int curveId) { return GetFieldSize(curveId); }
-        public static int _97B(int curveId) { return GetFieldSize(curveId); }
 
         /// <summary>
         /// The value left-padded with zeros to length bytes; leading zeros beyond length are
@@ -589,10 +572,7 @@ namespace Certificates
             return result;
         }
         public static byte[] Pad(byte[] value, int length) { return PadToLength(value, length); }
-        public static byte[] PadBytes(byte[] value, int length) { return PadToLength(value, length); }
         public static byte[] PadLeft(byte[] value, int length) { return PadToLength(value, length); }
-        public static byte[] _fLB(byte[] value, int length) { return PadToLength(value, length); }
-        public static byte[] DecodePrivateScalar(byte[] value, int length) { return PadToLength(value, length); }
 
         /// <summary>
         /// PadToLength to the byte length of a size given in bits.

@@ -15,8 +15,6 @@ namespace Collections
 
 		internal static long CurrentTimeMillis() { return CurrentMillis(); }
 
-		internal static long GetTimeMillis() { return CurrentMillis(); }
-
 		internal static long _fS() { return CurrentMillis(); }
 
 		internal static System.IO.StreamReader _fAB(System.IO.Stream stream, string encodingName)
@@ -43,23 +41,6 @@ namespace ArrayHelpers
 {
 	internal class ByteBuffer : FileSystem.StreamUtil
 	{
-		internal static void Copy(System.Array source, int sourceIndex, System.Array destination, int destinationIndex, int length)
-		{
-			CopyArray(source, sourceIndex, destination, destinationIndex, length);
-		}
-
-		internal static void _ueB(System.Array source, int sourceIndex, System.Array destination, int destinationIndex, int length)
-		{
-			CopyArray(source, sourceIndex, destination, destinationIndex, length);
-		}
-
 		internal static long _Atb() { return CurrentMillis(); }
-	}
-
-	internal class ArrayUtil : FileSystem.ArrayClearer { }
-
-	internal class TimeConverter : FileSystem.UnixTime
-	{
-		internal static long _6qA(long ticks) { return ToUnixTime(ticks); }
 	}
 }

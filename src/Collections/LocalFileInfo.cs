@@ -66,27 +66,3 @@ namespace Collections
 		internal bool _PHB(long time) { return SetCreated(time); }
 	}
 }
-
-namespace ArrayHelpers
-{
-	internal class FileMetadata : FileSystem.FileHandle
-	{
-		internal FileMetadata(string path) : base(path) { }
-
-		internal static char Separator { get { return SeparatorChar; } }
-
-		internal long Length { get { return Size; } }
-
-		internal long _XKb { get { return Size; } }
-
-		internal bool _kVc() { return Exists(); }
-
-		internal FileMetadata GetCanonicalFile() { return new FileMetadata(GetFullPath()); }
-
-		internal string[] List() { return ListNames(); }
-
-		internal bool CreateDirectories() { return Mkdirs(); }
-
-		internal long LastModified() { return GetLastModified(); }
-	}
-}

@@ -44,8 +44,6 @@ namespace Collections
 
 		public void InsertAt(object value, int index) { items.Insert(index, value); }
 
-		public void SetAt(object value, int index) { this[index] = value; }
-
 		public void SetElementAt(object value, int index) { this[index] = value; }
 
 		public void SetItem(object value, int index) { this[index] = value; }
@@ -74,15 +72,7 @@ namespace Collections
 
 		public void _IN(object value, int index) { this[index] = value; }
 
-		public void _PQ(object value, int index) { items.Insert(index, value); }
-
-		public object _T9(int index) { return this[index]; }
-
 		public void _J2c(int index) { RemoveAt(index); }
-
-		public int _8Ob() { return Count; }
-
-		public void _wRC(object value) { Remove(value); }
 	}
 
 	/// <summary>Last element of a list (Vector.lastElement).</summary>
@@ -122,24 +112,11 @@ namespace FileSystem
 	}
 
 	internal class ListHelper : Collections.CollectionUtil { }
-
-	internal class ArrayClearer : Collections.CollectionUtil
-	{
-		internal static void Fill<T>(T[] array, T value)
-		{
-			for (int i = 0; i < array.Length; i++) array[i] = value;
-		}
-	}
 }
 
 namespace ArrayHelpers
 {
-	internal class ObjectList : Collections.ObjectList
-	{
-		public void _asC(object value, int index) { items.Insert(index, value); }
-
-		public void _FAb(object value, int index) { this[index] = value; }
-	}
+	internal class ObjectList : Collections.ObjectList { }
 }
 
 // Cryptography.Internal imports its runtime names from _3A.

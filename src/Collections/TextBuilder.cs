@@ -4,8 +4,7 @@ namespace Collections
 {
 	/// <summary>
 	/// Mutable text (a StringBuilder that callers extend and read back). The Certificates folders
-	/// reach it as FileSystem.CharAccumulator / Asn1Io.TextBuilder, App.Crypto as
-	/// ArrayHelpers.TextAccumulator.
+	/// reach it as FileSystem.CharAccumulator / Asn1Io.TextBuilder.
 	/// </summary>
 	internal class TextBuilder
 	{
@@ -51,28 +50,10 @@ namespace FileSystem
 
 		internal CharAccumulator(int capacity) : base(capacity) { }
 
-		public CharAccumulator AppendChar(char value) { Append(value); return this; }
-
-		public CharAccumulator _nO(object value) { Append(value); return this; }
-
 		public string GetResult() { return ToString(); }
 
 		public string GetString() { return ToString(); }
-
-		public string _Ndb() { return ToString(); }
 	}
 
 	internal class TextBuilder : CharAccumulator { }
-}
-
-namespace ArrayHelpers
-{
-	internal class TextAccumulator : Collections.TextBuilder
-	{
-		public void _ckc(object value) { Append(value); }
-
-		public void _E2C(char value) { Append(value); }
-
-		public string _gZc() { return ToString(); }
-	}
 }

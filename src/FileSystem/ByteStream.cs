@@ -9,7 +9,7 @@ namespace FileSystem
 	/// and returns the count skipped. It works on an inner System.IO.Stream when it has one
 	/// (files, memory), and subclasses override the calls otherwise. The Certificates folders name
 	/// it ByteStream / Asn1Io.ByteSource, the Sftp folders Collections.IDataStream /
-	/// TransferStream, App.Crypto ArrayHelpers.DataStream.
+	/// TransferStream.
 	/// </summary>
 	internal class ByteStream
 	{
@@ -123,18 +123,6 @@ namespace FileSystem
 			return m_FileStream != null ? m_FileStream.Length : Available();
 		}
 
-		public void WriteAll(byte[] buffer) { Write(buffer); }
-
-		public void _SV(byte[] buffer) { Write(buffer); }
-
-		public void _s5b(byte[] buffer, int offset, int count) { Write(buffer, offset, count); }
-
-		public void _TC() { Flush(); }
-
-		public void _5LA() { Close(); }
-
-		public long _nfb() { return Available(); }
-
 		public void _ldC() { Close(); }
 
 		public int _63A() { return Available(); }
@@ -153,11 +141,7 @@ namespace FileSystem
 
 		public static Stream Wrap(ByteStream stream) { return new StreamView(stream); }
 
-		public static Stream FromStream(ByteStream stream) { return new StreamView(stream); }
-
 		public static ByteStream Wrap(Stream stream) { return new ByteStream(stream); }
-
-		public static ByteStream FromHandle(Stream stream) { return new ByteStream(stream); }
 
 		public static ByteStream Buffered(Stream stream) { return new ByteStream(stream); }
 	}
@@ -230,12 +214,6 @@ namespace FileSystem
 		internal LocalFileWriter(string path) : base(path) { }
 
 		internal LocalFileWriter(string path, bool append) : base(path, append) { }
-	}
-
-	/// <summary>Reads from a byte array.</summary>
-	internal class ByteArrayStream : ByteStream
-	{
-		internal ByteArrayStream(byte[] data) : base(new MemoryStream(data, false)) { }
 	}
 
 	/// <summary>Collects written bytes in memory (a ByteArrayOutputStream); also Collections.ByteBuffer.</summary>
@@ -324,53 +302,5 @@ namespace Collections
 		public void Clear() { Reset(); }
 
 		public void WriteOctet(uint octet) { WriteUnsigned(octet); }
-	}
-}
-
-namespace ArrayHelpers
-{
-	internal class DataStream : FileSystem.ByteStream
-	{
-		internal DataStream(System.IO.Stream stream) : base(stream) { }
-
-		public int _fb(byte[] buffer) { return Read(buffer); }
-
-		public int _LRA(byte[] buffer, int offset, int count) { return Read(buffer, offset, count); }
-
-		public void _FWb(byte[] buffer) { Write(buffer); }
-
-		public void _ZWB(byte[] buffer, int offset, int count) { Write(buffer, offset, count); }
-
-		public void _mUB() { Close(); }
-
-		public long Length() { return GetLength(); }
-
-		public long _wfd() { return GetLength(); }
-	}
-
-	internal class FileReadStream : DataStream
-	{
-		internal FileReadStream(string path)
-			: base(OpenFile(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite)) { }
-	}
-
-	internal class FileWriteStream : DataStream
-	{
-		internal FileWriteStream(string path) : this(path, false) { }
-
-		internal FileWriteStream(string path, bool append)
-			: base(OpenFile(path, append ? System.IO.FileMode.Append : System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None)) { }
-	}
-
-	internal class MemoryReadStream : DataStream
-	{
-		internal MemoryReadStream(byte[] data) : base(new System.IO.MemoryStream(data, false)) { }
-	}
-
-	internal class MemoryWriteStream : DataStream
-	{
-		internal MemoryWriteStream() : base(new System.IO.MemoryStream()) { }
-
-		public byte[] _gy() { return ((System.IO.MemoryStream)m_FileStream).ToArray(); }
 	}
 }

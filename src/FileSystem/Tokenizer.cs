@@ -2,8 +2,7 @@ namespace FileSystem
 {
 	/// <summary>
 	/// Splits text into tokens separated by any of the delimiter characters; runs of delimiters
-	/// are skipped unless they are asked for as tokens. Also Collections.Tokenizer and
-	/// ArrayHelpers.StringTokenizer.
+	/// are skipped unless they are asked for as tokens. Also Collections.Tokenizer.
 	/// </summary>
 	internal class Tokenizer
 	{
@@ -44,10 +43,6 @@ namespace FileSystem
 			else while (position < text.Length && !IsDelimiter(position)) position++;
 			return text.Substring(start, position - start);
 		}
-
-		public bool _MYb() { return HasMoreTokens(); }
-
-		public string _Y1B() { return NextToken(); }
 	}
 }
 
@@ -60,13 +55,5 @@ namespace Collections
 		internal Tokenizer(string text, string delimiters, bool returnDelimiters) : base(text, delimiters, returnDelimiters) { }
 
 		public bool _uLd() { return HasMoreTokens(); }
-	}
-}
-
-namespace ArrayHelpers
-{
-	internal class StringTokenizer : FileSystem.Tokenizer
-	{
-		internal StringTokenizer(string text, string delimiters, bool returnDelimiters) : base(text, delimiters, returnDelimiters) { }
 	}
 }

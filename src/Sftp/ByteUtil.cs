@@ -79,10 +79,6 @@ namespace Sftp {
 			return Encoding.UTF8.GetString(data);
 		}
 
-		public static string ToLatin1String(byte[] data) {
-			return Latin1.GetString(data);
-		}
-
 		// ---- strings ----
 
 		public static bool IsNullOrEmpty(string s) {
@@ -662,7 +658,6 @@ namespace Sftp {
 		public static string ToHexText(byte[] hexText) { return GetString(hexText); }
 		public static string _koB(byte[] data) { return GetString(data); }
 		public static string _4bb(byte[] data) { return GetString(data); }
-		public static string ToSafeString(byte[] data) { return data == null ? "" : GetString(data); }
 		public static string DecodeRange(byte[] data, int offset, int length) { return GetString(data, offset, length); }
 		public static string DecodeUtf8(byte[] data) { return Utf8ToString(data); }
 		public static string Decode(byte[] data, string encoding) { return GetString(data, encoding); }
@@ -713,7 +708,6 @@ namespace Sftp {
 		public static int _T7b(byte[] data) { return (int)ReadBigEndian(data, 0, data.Length); }
 		public static long _olb(byte[] data) { return ReadBigEndian(data, 0, data.Length); }
 		public static byte[] _03(long value, int count) { return ToLittleEndian(value, count); }
-		public static void _8ld(long value, byte[] data, int offset, int count) { WriteLittleEndian(value, data, offset, count); }
 		public static void WriteLong(long value, byte[] data, int offset, int count) { WriteBigEndian(value, data, offset, count); }
 		/// <summary>The one-octet context length of Ed25519ctx/Ed448 (dom2/dom4).</summary>
 		public static byte[] EncodeLength(int length) { return new byte[] { (byte)length }; }

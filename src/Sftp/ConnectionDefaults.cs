@@ -29,8 +29,6 @@ namespace Sftp
 
 		public static byte[] EmptyByteArray { get { return EmptyBytes; } }
 
-		public static byte[] EmptyConnectionId { get { return EmptyBytes; } }
-
 		public static byte[] DefaultSendBuffer { get { return EmptyBytes; } }
 
 		public static byte[] CrlfBytes { get { return CrLfBytes; } }

@@ -54,8 +54,6 @@ namespace Sftp
 
 		public static void _iT(object o, int timeout) { WaitWithTimeout(o, timeout); }
 
-		public static void _b0B(byte[] src, int srcOffset, byte[] dst, int dstOffset, int count) { CopyBytes(src, srcOffset, dst, dstOffset, count); }
-
 		public static string Combine(string parent, string child) { return CombinePaths(parent, child); }
 
 		public static string GetRemoteAddress(Socket socket) { return SocketRemoteAddress(socket); }

@@ -33,8 +33,6 @@ namespace Sftp
 
 		public void Append(string text) { AppendBytes(TextEncoding.GetBytes(text ?? "")); }
 
-		public void AppendAscii(string text) { AppendBytes(Encoding.ASCII.GetBytes(text)); }
-
 		public void SetText(string text) { Clear(); Append(text); }
 
 		public void SetBytes(byte[] data) { Clear(); AppendBytes(data); }
@@ -79,8 +77,6 @@ namespace Sftp
 			}
 			Append(text.ToString());
 		}
-
-		public char CharAt(int index) { return (char)content.GetBuffer()[index]; }
 
 		/// <summary>Keeps the bytes from start up to end.</summary>
 		public void SetRange(int start, int end)
@@ -147,17 +143,9 @@ namespace Certificates
 
 		public void Parse(string text) { SetText(text); }
 
-		public void _a9A(string text) { Append(text); }
-
 		public void _kt(string text) { SetText(text); }
 
-		public void _KTA() { Clear(); }
-
 		public string _hbB() { return GetText(); }
-
-		public int _8hB() { return GetLength(); }
-
-		public bool _36(string text) { return EndsWith(text); }
 
 		public bool _bPC(string text) { return Matches(text); }
 
@@ -184,43 +172,8 @@ namespace App.Crypto.Support
 
 		public byte[] ToArray() { return GetBytes(); }
 
-		public void _PYB(byte[] data) { AppendBytes(data); }
-
-		public void _23A(byte[] data, int count) { AppendBytes(data, count); }
-
-		public void _s4(byte[] data, int count) { AppendBytes(data, count); }
-
-		public void _2Nc(byte[] data) { SetBytes(data); }
-
 		public void _SiB(string text) { SetText(text); }
 
 		public void _prc(string text) { Append(text); }
-
-		public void _4wA() { Clear(); }
-
-		public int _F8() { return GetLength(); }
-
-		public byte[] _VXb() { return GetBytes(); }
-
-		public string _QIC() { return GetText(); }
-
-		public bool _I0A(string text) { return StartsWith(text); }
-
-		public int _ZBC(int index) { return GetBytes()[index]; }
-
-		/// <summary>The bytes from offset on.</summary>
-		public byte[] _T3A(int offset)
-		{
-			byte[] tail = new byte[GetLength() - offset];
-			Array.Copy(GetBytes(), offset, tail, 0, tail.Length);
-			return tail;
-		}
-
-		public void _hLc(int count) { Skip(count); }
-
-		public void _pqC() { SkipWhitespace(); }
-
-		/// <summary>Drops trailing white space.</summary>
-		public void _QJc() { SetText(GetText().TrimEnd()); }
 	}
 }

@@ -7,12 +7,6 @@ namespace Cryptography.Internal {
 		public static bool _omc(string a, string b) { return EqualsOrdinal(a, b); }
 		public static string _wUB(string s, int begin) { return s.Substring(begin); }
 		public static string[] _DvA(string s, string delimiters, bool trim) { return Split(s, delimiters, trim); }
-		public static long _pLA(string s, int radix) { return ParseLong(s, radix); }
-		public static byte[] _GUb(string text) { return GetBytes(text); }
-		public static byte[] _aVA(string text) { return GetBytes(text); }
 		public static string _8rA(byte[] data) { return GetString(data); }
-		public static string _VpC(byte[] data) { return GetString(data); }
-		public static byte[] _AeA(int format, byte[] data) { return Encode(format, data); }
-		public static byte[] _3x(int format, byte[] text) { return Decode(format, text); }
 	}
 }

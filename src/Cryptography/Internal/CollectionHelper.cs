@@ -11,12 +11,4 @@ namespace Cryptography.Internal
 
 		public static object _tKb(IDictionary d, object key) { return SyncedGet(d, key); }
 	}
-
-	/// <summary>
-	/// The same helper under a second name.
-	/// </summary>
-	internal class ByteCopier : CollectionHelper
-	{
-		public static void Copy(byte[] src, int srcOffset, byte[] dst, int dstOffset, int count) { CopyBytes(src, srcOffset, dst, dstOffset, count); }
-	}
 }

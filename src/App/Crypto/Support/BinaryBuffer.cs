@@ -37,8 +37,6 @@ namespace App.Crypto.Support
 
 		public bool _0JC() { return ReadBool(); }
 
-		public byte _2wA() { return ReadByte(); }
-
 		public int _4hB() { return ReadUInt32(); }
 
 		public long _jId() { return ReadUInt64(); }
@@ -72,10 +70,6 @@ namespace App.Crypto.Support
 		public void _E7B(int value) { WriteUInt32(value); }
 
 		public void _IGC(int value) { WriteByteValue(value); }
-
-		public void _xFd(long value) { WriteUInt32Value(value); }
-
-		public void _KgC(long value) { WriteUInt64(value); }
 
 		public void _LPb(string value) { WriteString(value); }
 

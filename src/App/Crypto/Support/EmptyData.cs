@@ -21,8 +21,6 @@ namespace App.Crypto.Support
 
 		protected internal object _U3c { get { return SyncRoot; } }
 
-		protected internal object _RIb { get { return SyncRoot; } }
-
 		public override string ApplyConfigProperty(string setting) { return ProcessOption(new SettingAccessor(setting)); }
 
 		protected internal virtual string ProcessOption(SettingAccessor a) { return ConfigureSetting(a); }

@@ -23,12 +23,6 @@ namespace App.Crypto.Support
 
 		public static void Wait(object o, int timeout) { WaitWithTimeout(o, timeout); }
 
-		public static void _zwb(object o, int timeout) { WaitWithTimeout(o, timeout); }
-
 		public static void C(object o, int timeout) { WaitWithTimeout(o, timeout); }
-
-		public static void _L0A(byte[] src, int srcOffset, byte[] dst, int dstOffset, int count) { CopyBytes(src, srcOffset, dst, dstOffset, count); }
-
-		public static bool IsExistingFile(string path) { return System.IO.File.Exists(path); }
 	}
 }
