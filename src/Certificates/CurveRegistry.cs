@@ -1,7 +1,6 @@
 global using CurveDomain = Certificates.CurveRegistry;
 
 using System;
-using System.Globalization;
 
 namespace Certificates
 {
@@ -106,23 +105,7 @@ namespace Certificates
 
         public static int BitLength(byte[] value)
         {
-            if (value == null)
-            {
-                return 0;
-            }
-            for (int i = 0; i < value.Length; i++)
-            {
-                if (value[i] != 0)
-                {
-                    int bits = (value.Length - i - 1) * 8;
-                    for (int top = value[i]; top != 0; top >>= 1)
-                    {
-                        bits++;
-                    }
-                    return bits;
-                }
-            }
-            return 0;
+            return new BigNumber(1, value).BitLength();
         }
 
         /// <summary>
@@ -149,46 +132,12 @@ namespace Certificates
 
         private static bool SameNumber(byte[] left, byte[] right)
         {
-            if (left == null || right == null)
-            {
-                return left == right;
-            }
-            int i = 0;
-            int j = 0;
-            while (i < left.Length && left[i] == 0)
-            {
-                i++;
-            }
-            while (j < right.Length && right[j] == 0)
-            {
-                j++;
-            }
-            if (left.Length - i != right.Length - j)
-            {
-                return false;
-            }
-            for (; i < left.Length; i++, j++)
-            {
-                if (left[i] != right[j])
-                {
-                    return false;
-                }
-            }
-            return true;
+            return left == null || right == null ? left == right : new BigNumber(1, left).Equals(new BigNumber(1, right));
         }
 
         private static byte[] FromHex(string hex)
         {
-            if (hex == null)
-            {
-                return null;
-            }
-            byte[] bytes = new byte[hex.Length / 2];
-            for (int i = 0; i < bytes.Length; i++)
-            {
-                bytes[i] = byte.Parse(hex.Substring(i * 2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-            }
-            return bytes;
+            return hex == null ? null : ByteArrayHelper.FromHex(hex);
         }
 
         /// <summary>

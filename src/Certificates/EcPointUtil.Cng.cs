@@ -43,11 +43,11 @@ namespace Certificates
         public void _if(byte[] blob)
         {
             int length = BitConverter.ToInt32(blob, 4);
-            x = Slice(blob, 8, length);
-            y = Slice(blob, 8 + length, length);
+            x = ByteArrayHelper.CopyRange(blob, 8, length);
+            y = ByteArrayHelper.CopyRange(blob, 8 + length, length);
             if (blob.Length >= 8 + 3 * length)
             {
-                d = Slice(blob, 8 + 2 * length, length);
+                d = ByteArrayHelper.CopyRange(blob, 8 + 2 * length, length);
             }
         }
 
@@ -57,7 +57,7 @@ namespace Certificates
         public static byte[] _Ez(byte[] signature)
         {
             int half = signature.Length / 2;
-            return CryptoCompat.EncodeDerSignature(Slice(signature, 0, half), Slice(signature, half, signature.Length - half));
+            return CryptoCompat.EncodeDerSignature(ByteArrayHelper.CopyRange(signature, 0, half), ByteArrayHelper.CopyRange(signature, half, signature.Length - half));
         }
 
         /// <summary>

@@ -224,8 +224,8 @@ namespace Certificates
             int length = GetFieldSize();
             if (encoded[0] == 4 && encoded.Length == 1 + 2 * length)
             {
-                x = Slice(encoded, 1, length);
-                y = Slice(encoded, 1 + length, length);
+                x = ByteArrayHelper.CopyRange(encoded, 1, length);
+                y = ByteArrayHelper.CopyRange(encoded, 1 + length, length);
             }
             else if ((encoded[0] == 2 || encoded[0] == 3) && encoded.Length == 1 + length)
             {
@@ -233,14 +233,14 @@ namespace Certificates
                 FieldNumber prime = new FieldNumber();
                 FieldNumber.FromBytes(domain.P, 0, domain.P.Length, prime);
                 FieldNumber fx = null, a = null, b = null, fy = new FieldNumber();
-                CurveRegistry.ToField(Slice(encoded, 1, length), prime, ref fx);
+                CurveRegistry.ToField(ByteArrayHelper.CopyRange(encoded, 1, length), prime, ref fx);
                 CurveRegistry.ToField(domain.A, prime, ref a);
                 CurveRegistry.ToField(domain.B, prime, ref b);
                 if (!BinaryPolyMath.TrySolveWithTrace(encoded[0] - 2, fx, a, b, prime, domain.WordSize, ref fy))
                 {
                     throw new CryptographicException("Invalid EC point.");
                 }
-                x = Slice(encoded, 1, length);
+                x = ByteArrayHelper.CopyRange(encoded, 1, length);
                 y = BinaryPolyMath.ToFixedSizeBytes(fy, length);
             }
             else
@@ -305,11 +305,11 @@ namespace Certificates
         public void CopyFrom(EcPointUtil source, bool includePrivate)
         {
             curve = source.curve;
-            x = Copy(source.x);
-            y = Copy(source.y);
-            edPublic = Copy(source.edPublic);
-            d = includePrivate ? Copy(source.d) : null;
-            edPrivate = includePrivate ? Copy(source.edPrivate) : null;
+            x = ByteArrayHelper.Clone(source.x);
+            y = ByteArrayHelper.Clone(source.y);
+            edPublic = ByteArrayHelper.Clone(source.edPublic);
+            d = includePrivate ? ByteArrayHelper.Clone(source.d) : null;
+            edPrivate = includePrivate ? ByteArrayHelper.Clone(source.edPrivate) : null;
         }
         public void _BVb(EcPointUtil source, bool includePrivate) { CopyFrom(source, includePrivate); }
 
@@ -672,18 +672,6 @@ namespace Certificates
         private static bool Present(byte[] value)
         {
             return value != null && value.Length > 0;
-        }
-
-        private static byte[] Copy(byte[] value)
-        {
-            return value == null ? null : (byte[])value.Clone();
-        }
-
-        private static byte[] Slice(byte[] value, int offset, int count)
-        {
-            byte[] result = new byte[count];
-            Array.Copy(value, offset, result, 0, count);
-            return result;
         }
     }
 }

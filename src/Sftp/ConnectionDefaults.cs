@@ -152,9 +152,7 @@ namespace Sftp
 
 		protected internal virtual string ProcessOption(ConfigAccessor a) { return GetOrSetOption(a); }
 
-		protected internal virtual string GetOrSetOption(ConfigAccessor a) { return GetConfigurationOption(a); }
-
-		protected internal virtual string GetConfigurationOption(ConfigAccessor a) { return GetFeature(a); }
+		protected internal virtual string GetOrSetOption(ConfigAccessor a) { return GetFeature(a); }
 
 		protected internal virtual string GetFeature(ConfigAccessor a) { return ApplyConfigItem(a); }
 

@@ -74,7 +74,7 @@ namespace Sftp
 		private BigNumber privateKey;
 		private BigNumber publicKey;
 		private BigNumber peerPublicKey;
-		private byte[] secret;
+		protected byte[] secret;
 		protected int groupId;
 
 		public static KeyAgreement CreateDiffieHellman() { return new KeyAgreement(); }
@@ -185,7 +185,6 @@ namespace Sftp
 		private int curveIndex;
 		private EcCurveInfo localKey;
 		private EcCurveInfo peerKey;
-		private byte[] secret;
 
 		public static int CurveIdFromIndex(int index)
 		{
@@ -258,16 +257,7 @@ namespace Sftp
 			secret = EccAlgorithm.ComputeSharedSecret(localKey.GetPrivateScalar(), peerKey, false);
 		}
 
-		public override byte[] GetSecret()
-		{
-			if (secret == null)
-			{
-				ComputeSecret();
-			}
-			return secret;
-		}
-
-		public override byte[] GetSharedSecret() { return GetSecret(); }
+		public override byte[] GetSecret() { return GetSharedSecret(); }
 
 		public override int GetKeySize()
 		{

@@ -122,12 +122,7 @@ namespace Sftp
 		public void _hXC(byte[] data) { AppendHex(data); }
 
 		/// <summary>Replaces the content by the hex digits of its bytes.</summary>
-		public void _8tA()
-		{
-			var hex = new StringBuilder();
-			foreach (byte b in GetBytes()) hex.Append(b.ToString("x2"));
-			SetText(hex.ToString());
-		}
+		public void _8tA() { SetText(ByteUtil.ToHex(GetBytes())); }
 	}
 }
 

@@ -1,5 +1,3 @@
-using Certificates;
-
 namespace App.Crypto.Support
 {
 	/// <summary>
@@ -15,19 +13,11 @@ namespace App.Crypto.Support
 
 		internal BinaryBuffer(int size, bool isExpandable) : base(size, isExpandable) {}
 
-		protected internal override IntegerConverter CreateConverter() { return new BigEndianConverter(); }
-
-		public new int Length() { return GetLength(); }
-
 		public int _q2c() { return GetLength(); }
 
 		public int _tKB() { return GetPosition(); }
 
 		public void _wS() { Rewind(); }
-
-		public void Clear() { Reset(); }
-
-		public byte[] GetBytes() { return ToArray(); }
 
 		public byte[] _OXA() { return ToArray(); }
 
