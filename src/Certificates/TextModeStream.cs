@@ -27,8 +27,8 @@ namespace Certificates {
         // Set at the start of a line, cleared once a leading dot has been doubled
         private bool atLineStart = true;
         // Underlying stream
-        internal FileSystem.ByteStream source = null;
-        internal TextModeStream( FileSystem.ByteStream source ) { this.source = source; }
+        internal Asn1Io.ByteSource source = null;
+        internal TextModeStream( Asn1Io.ByteSource source ) { this.source = source; }
         public override int ReadByte()
         {
             // A one-byte read goes through Read, so dot doubling and the line-start state apply to
