@@ -71,14 +71,6 @@ namespace Sftp {
 			return Encoding.ASCII.GetString(data, offset, length);
 		}
 
-		public static byte[] GetUtf8Bytes(string text) {
-			return Encoding.UTF8.GetBytes(text);
-		}
-
-		public static string Utf8ToString(byte[] data) {
-			return Encoding.UTF8.GetString(data);
-		}
-
 		// ---- strings ----
 
 		public static bool IsNullOrEmpty(string s) {
@@ -95,10 +87,6 @@ namespace Sftp {
 
 		public static string TrimOrEmpty(string s) {
 			return s == null ? "" : s.Trim();
-		}
-
-		public static bool AreEqual(string a, string b) {
-			return string.Equals(a, b, StringComparison.Ordinal);
 		}
 
 		public static bool EqualsOrdinal(string a, string b) {
@@ -120,10 +108,6 @@ namespace Sftp {
 		/// <summary>Java substring: from begin up to, not including, end.</summary>
 		public static string Substring(string s, int begin, int end) {
 			return s.Substring(begin, end - begin);
-		}
-
-		public static string SubstringFrom(string s, int begin) {
-			return s.Substring(begin);
 		}
 
 		public static string SubstringRange(string s, int begin, int end) {
@@ -597,20 +581,17 @@ namespace Sftp {
 			return DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 		}
 
-		public static long CurrentMillis() {
-			return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-		}
-
 		public static string UniqueId() {
 			return Guid.NewGuid().ToString("N");
 		}
 
-		public static string Normalize(string s) {
-			return s ?? "";
-		}
-
 		// ---- further names used by the Sftp code (the name is the caller's; the body says what it does) ----
 
+		public static byte[] GetUtf8Bytes(string text) { return GetBytes(text); }
+		public static string Utf8ToString(byte[] data) { return GetString(data); }
+		public static bool AreEqual(string a, string b) { return EqualsOrdinal(a, b); }
+		public static string SubstringFrom(string s, int begin) { return s.Substring(begin); }
+		public static string Normalize(string s) { return NullToEmpty(s); }
 		public static bool ArraysEqual(byte[] a, byte[] b) { return BytesEqual(a, b); }
 		public static bool CertificatesMatch(byte[] a, byte[] b) { return BytesEqual(a, b); }
 		public static bool _eBB(byte[] a, byte[] b) { return BytesEqual(a, b); }

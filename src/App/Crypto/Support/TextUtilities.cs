@@ -13,7 +13,7 @@ namespace App.Crypto.Support {
 		public static string[] _72B(string s, string delimiters, bool trim, bool keepEmpty) { return Split(s, delimiters, trim, keepEmpty); }
 		public static string _Zpb(string separator, string[] parts) { return Join(parts, separator); }
 		public static long _XRB(string s) { return ParseLong(s); }
-		public static long _jKA() { return CurrentMillis(); }
+		public static long _jKA() { return FileSystem.StreamUtil.CurrentMillis(); }
 
 		public static byte[] _iTc(string text) { return GetBytes(text); }
 
