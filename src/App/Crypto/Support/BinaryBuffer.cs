@@ -55,8 +55,6 @@ namespace App.Crypto.Support
 
 		public void _hZc(int value) { WriteByteValue(value); }
 
-		public void WriteInt32(int value) { WriteUInt32(value); }
-
 		public void _E7B(int value) { WriteUInt32(value); }
 
 		public void _IGC(int value) { WriteByteValue(value); }
