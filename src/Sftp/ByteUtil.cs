@@ -71,18 +71,6 @@ namespace Sftp {
 			return Encoding.ASCII.GetString(data, offset, length);
 		}
 
-		public static byte[] GetUtf8Bytes(string text) {
-			return Encoding.UTF8.GetBytes(text);
-		}
-
-		public static string Utf8ToString(byte[] data) {
-			return Encoding.UTF8.GetString(data);
-		}
-
-		public static string ToLatin1String(byte[] data) {
-			return Latin1.GetString(data);
-		}
-
 		// ---- strings ----
 
 		public static bool IsNullOrEmpty(string s) {
@@ -99,10 +87,6 @@ namespace Sftp {
 
 		public static string TrimOrEmpty(string s) {
 			return s == null ? "" : s.Trim();
-		}
-
-		public static bool AreEqual(string a, string b) {
-			return string.Equals(a, b, StringComparison.Ordinal);
 		}
 
 		public static bool EqualsOrdinal(string a, string b) {
@@ -124,10 +108,6 @@ namespace Sftp {
 		/// <summary>Java substring: from begin up to, not including, end.</summary>
 		public static string Substring(string s, int begin, int end) {
 			return s.Substring(begin, end - begin);
-		}
-
-		public static string SubstringFrom(string s, int begin) {
-			return s.Substring(begin);
 		}
 
 		public static string SubstringRange(string s, int begin, int end) {
@@ -601,20 +581,17 @@ namespace Sftp {
 			return DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 		}
 
-		public static long CurrentMillis() {
-			return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-		}
-
 		public static string UniqueId() {
 			return Guid.NewGuid().ToString("N");
 		}
 
-		public static string Normalize(string s) {
-			return s ?? "";
-		}
-
 		// ---- further names used by the Sftp code (the name is the caller's; the body says what it does) ----
 
+		public static byte[] GetUtf8Bytes(string text) { return GetBytes(text); }
+		public static string Utf8ToString(byte[] data) { return GetString(data); }
+		public static bool AreEqual(string a, string b) { return EqualsOrdinal(a, b); }
+		public static string SubstringFrom(string s, int begin) { return s.Substring(begin); }
+		public static string Normalize(string s) { return NullToEmpty(s); }
 		public static bool ArraysEqual(byte[] a, byte[] b) { return BytesEqual(a, b); }
 		public static bool CertificatesMatch(byte[] a, byte[] b) { return BytesEqual(a, b); }
 		public static bool _eBB(byte[] a, byte[] b) { return BytesEqual(a, b); }
@@ -662,7 +639,6 @@ namespace Sftp {
 		public static string ToHexText(byte[] hexText) { return GetString(hexText); }
 		public static string _koB(byte[] data) { return GetString(data); }
 		public static string _4bb(byte[] data) { return GetString(data); }
-		public static string ToSafeString(byte[] data) { return data == null ? "" : GetString(data); }
 		public static string DecodeRange(byte[] data, int offset, int length) { return GetString(data, offset, length); }
 		public static string DecodeUtf8(byte[] data) { return Utf8ToString(data); }
 		public static string Decode(byte[] data, string encoding) { return GetString(data, encoding); }
@@ -713,7 +689,6 @@ namespace Sftp {
 		public static int _T7b(byte[] data) { return (int)ReadBigEndian(data, 0, data.Length); }
 		public static long _olb(byte[] data) { return ReadBigEndian(data, 0, data.Length); }
 		public static byte[] _03(long value, int count) { return ToLittleEndian(value, count); }
-		public static void _8ld(long value, byte[] data, int offset, int count) { WriteLittleEndian(value, data, offset, count); }
 		public static void WriteLong(long value, byte[] data, int offset, int count) { WriteBigEndian(value, data, offset, count); }
 		/// <summary>The one-octet context length of Ed25519ctx/Ed448 (dom2/dom4).</summary>
 		public static byte[] EncodeLength(int length) { return new byte[] { (byte)length }; }

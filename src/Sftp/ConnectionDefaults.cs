@@ -29,8 +29,6 @@ namespace Sftp
 
 		public static byte[] EmptyByteArray { get { return EmptyBytes; } }
 
-		public static byte[] EmptyConnectionId { get { return EmptyBytes; } }
-
 		public static byte[] DefaultSendBuffer { get { return EmptyBytes; } }
 
 		public static byte[] CrlfBytes { get { return CrLfBytes; } }
@@ -154,9 +152,7 @@ namespace Sftp
 
 		protected internal virtual string ProcessOption(ConfigAccessor a) { return GetOrSetOption(a); }
 
-		protected internal virtual string GetOrSetOption(ConfigAccessor a) { return GetConfigurationOption(a); }
-
-		protected internal virtual string GetConfigurationOption(ConfigAccessor a) { return GetFeature(a); }
+		protected internal virtual string GetOrSetOption(ConfigAccessor a) { return GetFeature(a); }
 
 		protected internal virtual string GetFeature(ConfigAccessor a) { return ApplyConfigItem(a); }
 

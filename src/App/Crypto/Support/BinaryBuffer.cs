@@ -1,5 +1,3 @@
-using Certificates;
-
 namespace App.Crypto.Support
 {
 	/// <summary>
@@ -15,19 +13,11 @@ namespace App.Crypto.Support
 
 		internal BinaryBuffer(int size, bool isExpandable) : base(size, isExpandable) {}
 
-		protected internal override IntegerConverter CreateConverter() { return new BigEndianConverter(); }
-
-		public new int Length() { return GetLength(); }
-
 		public int _q2c() { return GetLength(); }
 
 		public int _tKB() { return GetPosition(); }
 
 		public void _wS() { Rewind(); }
-
-		public void Clear() { Reset(); }
-
-		public byte[] GetBytes() { return ToArray(); }
 
 		public byte[] _OXA() { return ToArray(); }
 
@@ -36,8 +26,6 @@ namespace App.Crypto.Support
 		public int _RDA(int index) { return GetByte(index); }
 
 		public bool _0JC() { return ReadBool(); }
-
-		public byte _2wA() { return ReadByte(); }
 
 		public int _4hB() { return ReadUInt32(); }
 
@@ -67,15 +55,9 @@ namespace App.Crypto.Support
 
 		public void _hZc(int value) { WriteByteValue(value); }
 
-		public void WriteInt32(int value) { WriteUInt32(value); }
-
 		public void _E7B(int value) { WriteUInt32(value); }
 
 		public void _IGC(int value) { WriteByteValue(value); }
-
-		public void _xFd(long value) { WriteUInt32Value(value); }
-
-		public void _KgC(long value) { WriteUInt64(value); }
 
 		public void _LPb(string value) { WriteString(value); }
 
