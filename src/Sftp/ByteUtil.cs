@@ -496,10 +496,18 @@ namespace Sftp {
 			return CopyRange(data, offset, length);
 		}
 
-		public static byte[] Concat(byte[] a, byte[] b) {
-			byte[] result = new byte[a.Length + b.Length];
-			Array.Copy(a, result, a.Length);
-			Array.Copy(b, 0, result, a.Length, b.Length);
+		/// <summary>The parts one after another.</summary>
+		public static byte[] Concat(params byte[][] parts) {
+			int total = 0;
+			foreach (byte[] part in parts) {
+				total += part.Length;
+			}
+			byte[] result = new byte[total];
+			int offset = 0;
+			foreach (byte[] part in parts) {
+				Array.Copy(part, 0, result, offset, part.Length);
+				offset += part.Length;
+			}
 			return result;
 		}
 

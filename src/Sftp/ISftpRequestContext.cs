@@ -224,27 +224,13 @@ namespace Sftp
 
 		// ---- settings
 
-		public string GetClientVersion() { return ClientVersion; }
-
-		public void SetClientVersion(string value) { ClientVersion = value; }
-
-		public string GetKexAlgorithms() { return KexAlgorithms; }
-
 		public void SetKexAlgorithms(string value) { KexAlgorithms = CheckList(value, "KexAlgorithms"); }
-
-		public string GetHostKeyAlgorithms() { return HostKeyAlgorithms; }
 
 		public void SetHostKeyAlgorithms(string value) { HostKeyAlgorithms = CheckList(value, "SSHHostKeyAlgorithms"); }
 
-		public string GetCiphers() { return Ciphers; }
-
 		public void SetCiphers(string value) { Ciphers = CheckList(value, "SSHEncryptionAlgorithms"); }
 
-		public string GetMacs() { return Macs; }
-
 		public void SetMacs(string value) { Macs = CheckList(value, "SSHMacAlgorithms"); }
-
-		public string GetCompressions() { return Compressions; }
 
 		public void SetCompressions(string value) { Compressions = CheckList(value, "SSHCompressionAlgorithms"); }
 
@@ -258,27 +244,11 @@ namespace Sftp
 			return list;
 		}
 
-		public string GetServerVersion() { return ServerVersion; }
-
-		public string GetKexAlgorithm() { return KexAlgorithm; }
-
-		public string GetHostKeyAlgorithm() { return HostKeyAlgorithm; }
-
-		public string GetCipherOut() { return CipherOut; }
-
-		public string GetCipherIn() { return CipherIn; }
-
-		public string GetMacOut() { return MacOut; }
-
-		public string GetMacIn() { return MacIn; }
-
 		public bool IsFlowControlEnabled() { return FlowControl; }
 
 		public void SetFlowControlEnabled(bool value) { FlowControl = value; }
 
 		public int GetExtendedDataType() { return ExtendedDataType; }
-
-		public void SetExtendedDataType(int value) { ExtendedDataType = value; }
 
 		public bool IsAuthenticated() { return Authenticated; }
 
@@ -796,7 +766,7 @@ namespace Sftp
 		private static byte[] ComputeMac(PacketState state, byte[] packet)
 		{
 			byte[] sequence = { (byte)(state.Sequence >> 24), (byte)(state.Sequence >> 16), (byte)(state.Sequence >> 8), (byte)state.Sequence };
-			return state.Mac.ComputeHash(Concat(sequence, packet));
+			return state.Mac.ComputeHash(ByteUtil.Concat(sequence, packet));
 		}
 
 		// ---- sending
@@ -1053,19 +1023,6 @@ namespace Sftp
 		}
 
 		/// <summary>
-		/// Sends SSH_MSG_NEWKEYS and switches the outgoing direction to the new keys; messages
-		/// held during the exchange go out after it.
-		/// </summary>
-		protected internal void SendNewKeysMessage()
-		{
-			lock (SyncLock)
-			{
-				WritePacket(new byte[] { MsgNewKeys });
-				ActivateOutgoingKeys(CipherOut, IvOut, KeyOut, MacOut, MacKeyOut, CompressionOut);
-			}
-		}
-
-		/// <summary>
 		/// Switches the outgoing direction to new keys (right after our NEWKEYS); messages held
 		/// during the key exchange go out with them.
 		/// </summary>
@@ -1298,11 +1255,11 @@ namespace Sftp
 			{
 				return new byte[0];
 			}
-			byte[] seed = Concat(sharedSecret, exchangeHash, new byte[] { (byte)letter }, sessionId);
+			byte[] seed = ByteUtil.Concat(sharedSecret, exchangeHash, new byte[] { (byte)letter }, sessionId);
 			byte[] key = hash.ComputeHash(seed);
 			while (key.Length < size)
 			{
-				key = Concat(key, hash.ComputeHash(Concat(sharedSecret, exchangeHash, key)));
+				key = ByteUtil.Concat(key, hash.ComputeHash(ByteUtil.Concat(sharedSecret, exchangeHash, key)));
 			}
 			byte[] result = new byte[size];
 			Buffer.BlockCopy(key, 0, result, 0, size);
@@ -1325,23 +1282,6 @@ namespace Sftp
 			KeyIn = DeriveKey(hash, sharedSecretMpint, exchangeHash, 'D', SessionId, GetKeySize(CipherIn));
 			MacKeyOut = DeriveKey(hash, sharedSecretMpint, exchangeHash, 'E', SessionId, GetMacKeySize(MacOut));
 			MacKeyIn = DeriveKey(hash, sharedSecretMpint, exchangeHash, 'F', SessionId, GetMacKeySize(MacIn));
-		}
-
-		protected internal static byte[] Concat(params byte[][] parts)
-		{
-			int total = 0;
-			foreach (byte[] part in parts)
-			{
-				total += part.Length;
-			}
-			byte[] result = new byte[total];
-			int offset = 0;
-			foreach (byte[] part in parts)
-			{
-				Buffer.BlockCopy(part, 0, result, offset, part.Length);
-				offset += part.Length;
-			}
-			return result;
 		}
 
 		/// <summary>

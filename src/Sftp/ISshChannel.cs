@@ -127,11 +127,6 @@ namespace Sftp
 
 		public void _Roc(bool connect, bool blocking) { ConnectInternal(connect, blocking); }
 
-		protected internal override bool IsReady()
-		{
-			return base.IsReady();
-		}
-
 		/// <summary>
 		/// The start of a blocking operation: its timeout clock runs from here, and its thread is
 		/// the worker thread.

@@ -110,7 +110,7 @@ namespace Sftp
 				userName = userName.Substring(slash + 1);
 			}
 			uint serverFlags = ReadUInt32(challenge, 20);
-			byte[] serverChallenge = Slice(challenge, 24, 8);
+			byte[] serverChallenge = ByteUtil.Slice(challenge, 24, 8);
 			byte[] targetInfo = challenge.Length >= 48 ? ReadField(challenge, 40) : new byte[0];
 			flags = serverFlags & (FlagUnicode | FlagSign | FlagSeal | FlagNtlm | FlagAlwaysSign | FlagExtendedSecurity | FlagTargetInfo | Flag128 | FlagKeyExchange | Flag56);
 			if ((flags & FlagUnicode) == 0)
@@ -126,18 +126,18 @@ namespace Sftp
 			{
 				byte[] ntlmV2Hash = HmacMd5(ntHash, Encoding.Unicode.GetBytes(userName.ToUpperInvariant() + domain));
 				targetInfo = WithChannelBindings(targetInfo);
-				byte[] blob = Concat(new byte[] { 1, 1, 0, 0, 0, 0, 0, 0 }, BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()), clientChallenge, new byte[4], targetInfo, new byte[4]);
-				byte[] proof = HmacMd5(ntlmV2Hash, Concat(serverChallenge, blob));
-				ntResponse = Concat(proof, blob);
-				lmResponse = noLmResponse ? new byte[24] : Concat(HmacMd5(ntlmV2Hash, Concat(serverChallenge, clientChallenge)), clientChallenge);
+				byte[] blob = ByteUtil.Concat(new byte[] { 1, 1, 0, 0, 0, 0, 0, 0 }, BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()), clientChallenge, new byte[4], targetInfo, new byte[4]);
+				byte[] proof = HmacMd5(ntlmV2Hash, ByteUtil.Concat(serverChallenge, blob));
+				ntResponse = ByteUtil.Concat(proof, blob);
+				lmResponse = noLmResponse ? new byte[24] : ByteUtil.Concat(HmacMd5(ntlmV2Hash, ByteUtil.Concat(serverChallenge, clientChallenge)), clientChallenge);
 				keyExchangeKey = HmacMd5(ntlmV2Hash, proof);
 				Log("NTLM: NTLMv2 response for " + domain + "\\" + userName + ".");
 			}
 			else if ((flags & FlagExtendedSecurity) != 0)
 			{
-				byte[] sessionNonce = Concat(serverChallenge, clientChallenge);
-				ntResponse = DesLong(ntHash, Slice(Md5(sessionNonce), 0, 8));
-				lmResponse = Concat(clientChallenge, new byte[16]);
+				byte[] sessionNonce = ByteUtil.Concat(serverChallenge, clientChallenge);
+				ntResponse = DesLong(ntHash, ByteUtil.Slice(Md5(sessionNonce), 0, 8));
+				lmResponse = ByteUtil.Concat(clientChallenge, new byte[16]);
 				keyExchangeKey = HmacMd5(Md4(ntHash), sessionNonce);
 				Log("NTLM: NTLMv1 response with extended session security for " + domain + "\\" + userName + ".");
 			}
@@ -195,12 +195,12 @@ namespace Sftp
 			{
 				certificateHash = sha256.ComputeHash(serverCertificate.GetRawData());
 			}
-			byte[] application = Concat(Encoding.ASCII.GetBytes("tls-server-end-point:"), certificateHash);
-			byte[] bindings = Concat(new byte[16], BitConverter.GetBytes(application.Length), application);
-			byte[] pair = Concat(new byte[] { 0x0A, 0, 16, 0 }, Md5(bindings));
+			byte[] application = ByteUtil.Concat(Encoding.ASCII.GetBytes("tls-server-end-point:"), certificateHash);
+			byte[] bindings = ByteUtil.Concat(new byte[16], BitConverter.GetBytes(application.Length), application);
+			byte[] pair = ByteUtil.Concat(new byte[] { 0x0A, 0, 16, 0 }, Md5(bindings));
 			// the pair goes before MsvAvEOL (the last four bytes)
 			int end = targetInfo.Length >= 4 ? targetInfo.Length - 4 : targetInfo.Length;
-			return Concat(Slice(targetInfo, 0, end), pair, new byte[4]);
+			return ByteUtil.Concat(ByteUtil.Slice(targetInfo, 0, end), pair, new byte[4]);
 		}
 
 		/// <summary>
@@ -215,11 +215,11 @@ namespace Sftp
 				sealOut = sealIn = null;
 				return;
 			}
-			signKeyOut = Md5(Concat(sessionKey, Encoding.ASCII.GetBytes("session key to client-to-server signing key magic constant\0")));
-			signKeyIn = Md5(Concat(sessionKey, Encoding.ASCII.GetBytes("session key to server-to-client signing key magic constant\0")));
-			byte[] sealKey = (flags & Flag128) != 0 ? sessionKey : Slice(sessionKey, 0, (flags & Flag56) != 0 ? 7 : 5);
-			sealOut = Rc4(Md5(Concat(sealKey, Encoding.ASCII.GetBytes("session key to client-to-server sealing key magic constant\0"))));
-			sealIn = Rc4(Md5(Concat(sealKey, Encoding.ASCII.GetBytes("session key to server-to-client sealing key magic constant\0"))));
+			signKeyOut = Md5(ByteUtil.Concat(sessionKey, Encoding.ASCII.GetBytes("session key to client-to-server signing key magic constant\0")));
+			signKeyIn = Md5(ByteUtil.Concat(sessionKey, Encoding.ASCII.GetBytes("session key to server-to-client signing key magic constant\0")));
+			byte[] sealKey = (flags & Flag128) != 0 ? sessionKey : ByteUtil.Slice(sessionKey, 0, (flags & Flag56) != 0 ? 7 : 5);
+			sealOut = Rc4(Md5(ByteUtil.Concat(sealKey, Encoding.ASCII.GetBytes("session key to client-to-server sealing key magic constant\0"))));
+			sealIn = Rc4(Md5(ByteUtil.Concat(sealKey, Encoding.ASCII.GetBytes("session key to server-to-client sealing key magic constant\0"))));
 		}
 
 		private void CheckSessionSecurity()
@@ -236,12 +236,12 @@ namespace Sftp
 		private byte[] Sign(byte[] signKey, ICryptoTransform seal, int sequence, byte[] data)
 		{
 			byte[] sequenceBytes = BitConverter.GetBytes(sequence);
-			byte[] checksum = Slice(HmacMd5(signKey, Concat(sequenceBytes, data)), 0, 8);
+			byte[] checksum = ByteUtil.Slice(HmacMd5(signKey, ByteUtil.Concat(sequenceBytes, data)), 0, 8);
 			if ((flags & FlagKeyExchange) != 0)
 			{
 				checksum = Transform(seal, checksum);
 			}
-			return Concat(new byte[] { 1, 0, 0, 0 }, checksum, sequenceBytes);
+			return ByteUtil.Concat(new byte[] { 1, 0, 0, 0 }, checksum, sequenceBytes);
 		}
 
 		/// <summary>
@@ -251,7 +251,7 @@ namespace Sftp
 		{
 			CheckSessionSecurity();
 			byte[] body = seal ? Transform(sealOut, data) : data;
-			return Concat(Sign(signKeyOut, sealOut, sequence, data), body);
+			return ByteUtil.Concat(Sign(signKeyOut, sealOut, sequence, data), body);
 		}
 
 		/// <summary>
@@ -265,11 +265,11 @@ namespace Sftp
 			{
 				throw new CryptoException(0, "NTLM message too short.");
 			}
-			byte[] data = Transform(sealIn, Slice(input, 16, input.Length - 16));
+			byte[] data = Transform(sealIn, ByteUtil.Slice(input, 16, input.Length - 16));
 			byte[] expected = Sign(signKeyIn, sealIn, sequence, data);
 			if (result != null && result.Length > 0)
 			{
-				result[0] = ByteBuffer.ContentEquals(expected, Slice(input, 0, 16));
+				result[0] = ByteBuffer.ContentEquals(expected, ByteUtil.Slice(input, 0, 16));
 			}
 			return data;
 		}
@@ -322,7 +322,7 @@ namespace Sftp
 		{
 			byte[] padded = new byte[21];
 			Buffer.BlockCopy(key, 0, padded, 0, Math.Min(16, key.Length));
-			return Concat(Des(Slice(padded, 0, 7), value), Des(Slice(padded, 7, 7), value), Des(Slice(padded, 14, 7), value));
+			return ByteUtil.Concat(Des(ByteUtil.Slice(padded, 0, 7), value), Des(ByteUtil.Slice(padded, 7, 7), value), Des(ByteUtil.Slice(padded, 14, 7), value));
 		}
 
 		/// <summary>
@@ -350,31 +350,14 @@ namespace Sftp
 			byte[] text = Encoding.ASCII.GetBytes(password.ToUpperInvariant());
 			Buffer.BlockCopy(text, 0, key, 0, Math.Min(14, text.Length));
 			byte[] magic = Encoding.ASCII.GetBytes("KGS!@#$%");
-			return Concat(Des(Slice(key, 0, 7), magic), Des(Slice(key, 7, 7), magic));
+			return ByteUtil.Concat(Des(ByteUtil.Slice(key, 0, 7), magic), Des(ByteUtil.Slice(key, 7, 7), magic));
 		}
 
 		private static byte[] ReadField(byte[] message, int offset)
 		{
 			int length = message[offset] | (message[offset + 1] << 8);
 			int start = (int)ReadUInt32(message, offset + 4);
-			return start + length <= message.Length ? Slice(message, start, length) : new byte[0];
-		}
-
-		private static byte[] Slice(byte[] data, int offset, int count)
-		{
-			byte[] result = new byte[count];
-			Buffer.BlockCopy(data, offset, result, 0, count);
-			return result;
-		}
-
-		private static byte[] Concat(params byte[][] parts)
-		{
-			ByteBuffer joined = new ByteBuffer();
-			foreach (byte[] part in parts)
-			{
-				joined.Append(part);
-			}
-			return joined.ToArray();
+			return start + length <= message.Length ? ByteUtil.Slice(message, start, length) : new byte[0];
 		}
 
 		private static uint ReadUInt32(byte[] data, int offset)

@@ -9,12 +9,6 @@ namespace App.Crypto.Support
 	/// </summary>
 	internal class _jAA
 	{
-		private KeyMaterial key;
-		private int hashAlgorithm;
-		private byte[] input = new byte[0];
-		private byte[] signature = new byte[0];
-		private bool busy;
-
 		public _jAA(object owner, object syncRoot)
 		{
 		}
@@ -24,26 +18,21 @@ namespace App.Crypto.Support
 			throw new CacheFormatException(_rmc._0QA, "Signing through the platform key store is not available on this platform.");
 		}
 
-		public void _1cd(int algorithm) { hashAlgorithm = algorithm; }
+		public void _1cd(int algorithm) { }
 
-		public void _ioC(byte[] data) { input = data ?? new byte[0]; }
+		public void _ioC(byte[] data) { }
 
 		public void _w3B()
 		{
 			throw new CacheFormatException(_rmc._0QA, "Signing through the platform key store is not available on this platform.");
 		}
 
-		public byte[] _saC() { return signature; }
+		public byte[] _saC() { return new byte[0]; }
 
-		public bool _wDC() { return busy; }
+		public bool _wDC() { return false; }
 
-		public void _yrb() { busy = false; }
+		public void _yrb() { }
 
-		public void _pzB()
-		{
-			key = null;
-			input = new byte[0];
-			signature = new byte[0];
-		}
+		public void _pzB() { }
 	}
 }

@@ -43,7 +43,6 @@ namespace App.Crypto.Support
 		private byte[] exchangeHash = new byte[0];
 		private string gssPrincipal = "";
 		private KeyMaterial clientKey;
-		private bool delayedCompression;
 
 		public _rmc(object owner, System.Net.Sockets.Socket socket, object context) : base(owner, socket, context)
 		{
@@ -244,7 +243,6 @@ namespace App.Crypto.Support
 		/// </summary>
 		protected internal void _pRA()
 		{
-			delayedCompression = true;
 			throw new CacheFormatException(_0QA, "Compression \"zlib@openssh.com\" is not supported.");
 		}
 
@@ -631,11 +629,6 @@ namespace App.Crypto.Support
 			_1g(new BigIntegerValue(1, CryptoHelper.GenerateRandomBytes(bits / 8)));
 		}
 
-		private static void WriteMpint(BinaryBuffer buffer, BigIntegerValue value)
-		{
-			buffer.WriteBlob(ToMpint(value._yIC()));
-		}
-
 		/// <summary>
 		/// Computes the shared secret and the exchange hash H (RFC 4253 8, RFC 4419 3, RFC 5656
 		/// 4, RFC 8731 3).
@@ -658,8 +651,8 @@ namespace App.Crypto.Support
 				data.WriteUInt32(1024);
 				data.WriteUInt32(_v9A);
 				data.WriteUInt32(_cz);
-				WriteMpint(data, _ErB);
-				WriteMpint(data, _rSc);
+				data.WriteBlob(_ErB._yIC());
+				data.WriteBlob(_rSc._yIC());
 			}
 			if (_icB._VNA(_UW) || _icB._aEc(_UW))
 			{
@@ -668,10 +661,10 @@ namespace App.Crypto.Support
 			}
 			else
 			{
-				WriteMpint(data, _JTA);
-				WriteMpint(data, _DUb);
+				data.WriteBlob(_JTA._yIC());
+				data.WriteBlob(_DUb._yIC());
 			}
-			WriteMpint(data, _p1c);
+			data.WriteBlob(_p1c._yIC());
 			if (_y2 == null)
 			{
 				_y2 = CryptoHelper.CreateHashAlgorithm(_icB.GetHashName(_UW));
@@ -687,7 +680,7 @@ namespace App.Crypto.Support
 		protected internal void _vhd()
 		{
 			BinaryBuffer k = new BinaryBuffer();
-			WriteMpint(k, _p1c);
+			k.WriteBlob(_p1c._yIC());
 			DeriveKeys(_y2, k.ToArray(), exchangeHash);
 		}
 
@@ -758,7 +751,7 @@ namespace App.Crypto.Support
 				int size = EcFieldBytes(algorithm);
 				byte[] r = FixedLength(rs.ReadBlob(), size);
 				byte[] s = FixedLength(rs.ReadBlob(), size);
-				signature = Concat(r, s);
+				signature = Sftp.ByteUtil.Concat(r, s);
 				parameters = KeyConverter.GetEcParameters(key);
 			}
 			else if (algorithm == "ssh-ed25519" || algorithm == "ssh-ed448")
