@@ -126,8 +126,7 @@ namespace Sftp
 		// packet layer
 		private readonly PacketState outgoing = new PacketState();
 		private readonly PacketState incoming = new PacketState();
-		private byte[] input = new byte[4096];
-		private int inputCount;
+		private readonly ByteBuffer input = new ByteBuffer();
 		private byte[] firstBlock;
 		private long bytesSinceKex;
 
@@ -443,7 +442,7 @@ namespace Sftp
 				outgoing.Sequence = 0;
 				incoming.Clear();
 				incoming.Sequence = 0;
-				inputCount = 0;
+				input.Clear();
 				firstBlock = null;
 				bytesSinceKex = 0;
 				Channels.Clear();
@@ -564,7 +563,7 @@ namespace Sftp
 			{
 				try
 				{
-					Append(data);
+					input.Append(data);
 					if (!versionReceived)
 					{
 						ReadVersion();
@@ -605,24 +604,6 @@ namespace Sftp
 			CloseTransport();
 		}
 
-		private void Append(byte[] data)
-		{
-			if (inputCount + data.Length > input.Length)
-			{
-				byte[] grown = new byte[Math.Max(input.Length * 2, inputCount + data.Length)];
-				Buffer.BlockCopy(input, 0, grown, 0, inputCount);
-				input = grown;
-			}
-			Buffer.BlockCopy(data, 0, input, inputCount, data.Length);
-			inputCount += data.Length;
-		}
-
-		private void Consume(int count)
-		{
-			Buffer.BlockCopy(input, count, input, 0, inputCount - count);
-			inputCount -= count;
-		}
-
 		/// <summary>
 		/// Lines before the one that starts with "SSH-" are skipped (RFC 4253 4.2).
 		/// </summary>
@@ -630,18 +611,18 @@ namespace Sftp
 		{
 			while (!versionReceived)
 			{
-				int end = Array.IndexOf(input, (byte)10, 0, inputCount);
+				int end = input.FindIndex(new byte[] { 10 });
 				if (end < 0)
 				{
-					if (inputCount > 8192)
+					if (input.GetLength() > 8192)
 					{
 						throw new CryptoException(ErrorProtocol, "No SSH identification received from the server.");
 					}
 					return;
 				}
-				int length = end > 0 && input[end - 1] == 13 ? end - 1 : end;
-				string line = System.Text.Encoding.UTF8.GetString(input, 0, length);
-				Consume(end + 1);
+				int length = end > 0 && input.ByteAt(end - 1) == 13 ? end - 1 : end;
+				string line = System.Text.Encoding.UTF8.GetString(input.GetBuffer(), 0, length);
+				input.RemoveRange(0, end + 1);
 				if (!line.StartsWith("SSH-", StringComparison.Ordinal))
 				{
 					continue;
@@ -669,16 +650,18 @@ namespace Sftp
 		private BinaryBuffer ReadPacket()
 		{
 			PacketState state = incoming;
+			byte[] data = input.GetBuffer();
+			int count = input.GetLength();
 			byte[] packet;
 			int total;
 			if (state.Aead != null)
 			{
-				if (inputCount < 4)
+				if (count < 4)
 				{
 					return null;
 				}
-				byte[] output = new byte[inputCount];
-				total = state.Aead.TransformPacket(state.Nonce, input, 0, inputCount, output, 0);
+				byte[] output = new byte[count];
+				total = state.Aead.TransformPacket(state.Nonce, data, 0, count, output, 0);
 				if (total == 0)
 				{
 					return null;
@@ -698,11 +681,11 @@ namespace Sftp
 				int block = Math.Max(8, state.BlockSize);
 				if (firstBlock == null)
 				{
-					if (inputCount < block)
+					if (count < block)
 					{
 						return null;
 					}
-					firstBlock = Transform(state, input, 0, block);
+					firstBlock = Transform(state, data, 0, block);
 				}
 				int length = (firstBlock[0] << 24) | (firstBlock[1] << 16) | (firstBlock[2] << 8) | firstBlock[3];
 				if (length < 5 || length > MaxPacketLength || (state.Cipher != null && (4 + length) % block != 0))
@@ -710,7 +693,7 @@ namespace Sftp
 					throw new CryptoException(ErrorBadPacket, "Received invalid packet length from server (" + length + ").");
 				}
 				total = 4 + length + state.MacLength;
-				if (inputCount < total)
+				if (count < total)
 				{
 					return null;
 				}
@@ -718,23 +701,16 @@ namespace Sftp
 				Buffer.BlockCopy(firstBlock, 0, packet, 0, block);
 				if (4 + length > block)
 				{
-					byte[] rest = Transform(state, input, block, 4 + length - block);
+					byte[] rest = Transform(state, data, block, 4 + length - block);
 					Buffer.BlockCopy(rest, 0, packet, block, rest.Length);
 				}
 				firstBlock = null;
-				if (state.Mac != null)
+				if (state.Mac != null && !ByteBuffer.RegionEquals(ComputeMac(state, packet), 0, data, 4 + length, state.MacLength))
 				{
-					byte[] mac = ComputeMac(state, packet);
-					for (int i = 0; i < state.MacLength; i++)
-					{
-						if (mac[i] != input[4 + length + i])
-						{
-							throw new CryptoException(ErrorMac, "Received packet with an invalid MAC.");
-						}
-					}
+					throw new CryptoException(ErrorMac, "Received packet with an invalid MAC.");
 				}
 			}
-			Consume(total);
+			input.RemoveRange(0, total);
 			state.Sequence++;
 			int padding = packet[4];
 			int packetLength = packet.Length - 4;

@@ -21,8 +21,7 @@ namespace Sftp
         private Socket adopted;
         private object connectionToken;
         private readonly Queue<Action> events = new Queue<Action>();
-        private byte[] pending = new byte[0];
-        private int pendingCount;
+        private readonly ByteBuffer pending = new ByteBuffer();
         private bool delivering;
         private object subscriber;
 
@@ -308,7 +307,7 @@ namespace Sftp
                     }
                     object token = new object();
                     connectionToken = token;
-                    pendingCount = 0;
+                    pending.Clear();
                     events.Clear();
                     Socket given = adopted;
                     adopted = null;
@@ -327,7 +326,7 @@ namespace Sftp
                 bool wasOpen = connectionToken != null;
                 connectionToken = null;
                 socket = null;
-                pendingCount = 0;
+                pending.Clear();
                 if (s != null)
                 {
                     CloseSocket(s);
@@ -420,7 +419,7 @@ namespace Sftp
                 Dispatch(token, delegate
                 {
                     bytesReceived += chunk.Length;
-                    Append(chunk);
+                    pending.Append(chunk);
                     Deliver();
                 });
                 lock (sync)
@@ -437,7 +436,7 @@ namespace Sftp
                 connectionToken = null;
                 socket = null;
                 CloseSocket(s);
-                pendingCount = 0;
+                pending.Clear();
                 owner.OnConnectFailed(failure);
             });
         }
@@ -581,18 +580,6 @@ namespace Sftp
             }
         }
 
-        private void Append(byte[] data)
-        {
-            if (pendingCount + data.Length > pending.Length)
-            {
-                byte[] grown = new byte[Math.Max(pending.Length * 2, pendingCount + data.Length)];
-                Buffer.BlockCopy(pending, 0, grown, 0, pendingCount);
-                pending = grown;
-            }
-            Buffer.BlockCopy(data, 0, pending, pendingCount, data.Length);
-            pendingCount += data.Length;
-        }
-
         /// <summary>
         /// Hands what was received to the owner, piece by piece, re-reading the line settings
         /// before each piece because a piece's handler may change them. With a terminator, a piece
@@ -613,21 +600,21 @@ namespace Sftp
                 try
                 {
                     object token = connectionToken;
-                    while (receiving && pendingCount > 0 && token != null && token == connectionToken)
+                    while (receiving && pending.GetLength() > 0 && token != null && token == connectionToken)
                     {
                         int take;
                         int skip = 0;
                         bool lineComplete = false;
                         if (lineTerminator.Length > 0)
                         {
-                            int index = IndexOf(lineTerminator);
+                            int index = pending.FindIndex(lineTerminator);
                             if (index >= 0 && (maxLineLength <= 0 || index <= maxLineLength))
                             {
                                 take = index;
                                 skip = lineTerminator.Length;
                                 lineComplete = true;
                             }
-                            else if (maxLineLength > 0 && pendingCount >= maxLineLength)
+                            else if (maxLineLength > 0 && pending.GetLength() >= maxLineLength)
                             {
                                 take = maxLineLength;
                             }
@@ -638,21 +625,18 @@ namespace Sftp
                         }
                         else if (maxLineLength > 0)
                         {
-                            if (owner.IsConnecting() && pendingCount < maxLineLength)
+                            if (owner.IsConnecting() && pending.GetLength() < maxLineLength)
                             {
                                 break;
                             }
-                            take = Math.Min(pendingCount, maxLineLength);
+                            take = Math.Min(pending.GetLength(), maxLineLength);
                         }
                         else
                         {
-                            take = pendingCount;
+                            take = pending.GetLength();
                         }
-                        byte[] piece = new byte[take];
-                        Buffer.BlockCopy(pending, 0, piece, 0, take);
-                        int used = take + skip;
-                        Buffer.BlockCopy(pending, used, pending, 0, pendingCount - used);
-                        pendingCount -= used;
+                        byte[] piece = pending.Slice(0, take);
+                        pending.RemoveRange(0, take + skip);
                         owner.OnDataReceived(piece, lineComplete);
                     }
                 }
@@ -661,23 +645,6 @@ namespace Sftp
                     delivering = false;
                 }
             }
-        }
-
-        private int IndexOf(byte[] pattern)
-        {
-            for (int i = 0; i + pattern.Length <= pendingCount; i++)
-            {
-                int j = 0;
-                while (j < pattern.Length && pending[i + j] == pattern[j])
-                {
-                    j++;
-                }
-                if (j == pattern.Length)
-                {
-                    return i;
-                }
-            }
-            return -1;
         }
 
         public void Send(byte[] data, int offset, int count)
