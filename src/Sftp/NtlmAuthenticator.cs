@@ -89,8 +89,8 @@ namespace Sftp
 				Log(scheme + ": sending the NTLM negotiate message.");
 				byte[] negotiate = new byte[32];
 				Buffer.BlockCopy(Signature, 0, negotiate, 0, 8);
-				WriteUInt32(negotiate, 8, 1);
-				WriteUInt32(negotiate, 12, FlagUnicode | FlagOem | FlagRequestTarget | FlagSign | FlagSeal | FlagNtlm | FlagAlwaysSign | FlagExtendedSecurity | Flag128 | FlagKeyExchange | Flag56);
+				ByteUtil.WriteLittleEndian(1, negotiate, 8, 4);
+				ByteUtil.WriteLittleEndian(FlagUnicode | FlagOem | FlagRequestTarget | FlagSign | FlagSeal | FlagNtlm | FlagAlwaysSign | FlagExtendedSecurity | Flag128 | FlagKeyExchange | Flag56, negotiate, 12, 4);
 				return negotiate;
 			}
 			return Authenticate(user ?? "", domain ?? "", password ?? "", host ?? "", challenge);
@@ -98,7 +98,7 @@ namespace Sftp
 
 		private byte[] Authenticate(string userName, string domain, string password, string host, byte[] challenge)
 		{
-			if (challenge.Length < 32 || !ByteBuffer.RegionEquals(challenge, 0, Signature, 0, 8) || ReadUInt32(challenge, 8) != 2)
+			if (challenge.Length < 32 || !ByteBuffer.RegionEquals(challenge, 0, Signature, 0, 8) || (uint)ByteUtil.ReadLittleEndian(challenge, 8, 4) != 2)
 			{
 				throw new CryptoException(0, "Invalid NTLM challenge.");
 			}
@@ -109,7 +109,7 @@ namespace Sftp
 				domain = userName.Substring(0, slash);
 				userName = userName.Substring(slash + 1);
 			}
-			uint serverFlags = ReadUInt32(challenge, 20);
+			uint serverFlags = (uint)ByteUtil.ReadLittleEndian(challenge, 20, 4);
 			byte[] serverChallenge = ByteUtil.Slice(challenge, 24, 8);
 			byte[] targetInfo = challenge.Length >= 48 ? ReadField(challenge, 40) : new byte[0];
 			flags = serverFlags & (FlagUnicode | FlagSign | FlagSeal | FlagNtlm | FlagAlwaysSign | FlagExtendedSecurity | FlagTargetInfo | Flag128 | FlagKeyExchange | Flag56);
@@ -165,16 +165,16 @@ namespace Sftp
 			}
 			byte[] message = new byte[total];
 			Buffer.BlockCopy(Signature, 0, message, 0, 8);
-			WriteUInt32(message, 8, 3);
+			ByteUtil.WriteLittleEndian(3, message, 8, 4);
 			for (int i = 0; i < fields.Length; i++)
 			{
-				WriteUInt16(message, 12 + 8 * i, fields[i].Length);
-				WriteUInt16(message, 14 + 8 * i, fields[i].Length);
-				WriteUInt32(message, 16 + 8 * i, (uint)offset);
+				ByteUtil.WriteLittleEndian(fields[i].Length, message, 12 + 8 * i, 2);
+				ByteUtil.WriteLittleEndian(fields[i].Length, message, 14 + 8 * i, 2);
+				ByteUtil.WriteLittleEndian(offset, message, 16 + 8 * i, 4);
 				Buffer.BlockCopy(fields[i], 0, message, offset, fields[i].Length);
 				offset += fields[i].Length;
 			}
-			WriteUInt32(message, 60, flags);
+			ByteUtil.WriteLittleEndian(flags, message, 60, 4);
 			user = domain.Length > 0 ? domain + "\\" + userName : userName;
 			StartSessionSecurity();
 			return message;
@@ -355,28 +355,9 @@ namespace Sftp
 
 		private static byte[] ReadField(byte[] message, int offset)
 		{
-			int length = message[offset] | (message[offset + 1] << 8);
-			int start = (int)ReadUInt32(message, offset + 4);
+			int length = (int)ByteUtil.ReadLittleEndian(message, offset, 2);
+			int start = (int)ByteUtil.ReadLittleEndian(message, offset + 4, 4);
 			return start + length <= message.Length ? ByteUtil.Slice(message, start, length) : new byte[0];
-		}
-
-		private static uint ReadUInt32(byte[] data, int offset)
-		{
-			return (uint)(data[offset] | (data[offset + 1] << 8) | (data[offset + 2] << 16) | (data[offset + 3] << 24));
-		}
-
-		private static void WriteUInt16(byte[] data, int offset, int value)
-		{
-			data[offset] = (byte)value;
-			data[offset + 1] = (byte)(value >> 8);
-		}
-
-		private static void WriteUInt32(byte[] data, int offset, uint value)
-		{
-			data[offset] = (byte)value;
-			data[offset + 1] = (byte)(value >> 8);
-			data[offset + 2] = (byte)(value >> 16);
-			data[offset + 3] = (byte)(value >> 24);
 		}
 	}
 }
