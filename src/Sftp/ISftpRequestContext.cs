@@ -671,10 +671,7 @@ namespace Sftp
 				int length = total - 4 - 16;
 				packet = new byte[4 + length];
 				Buffer.BlockCopy(output, 4, packet, 4, length);
-				packet[0] = (byte)(length >> 24);
-				packet[1] = (byte)(length >> 16);
-				packet[2] = (byte)(length >> 8);
-				packet[3] = (byte)length;
+				ByteUtil.WriteBigEndian(length, packet, 0, 4);
 			}
 			else
 			{
@@ -687,7 +684,7 @@ namespace Sftp
 					}
 					firstBlock = Transform(state, data, 0, block);
 				}
-				int length = (firstBlock[0] << 24) | (firstBlock[1] << 16) | (firstBlock[2] << 8) | firstBlock[3];
+				int length = ByteUtil.ToInt32(firstBlock, 0, 4);
 				if (length < 5 || length > MaxPacketLength || (state.Cipher != null && (4 + length) % block != 0))
 				{
 					throw new CryptoException(ErrorBadPacket, "Received invalid packet length from server (" + length + ").");
@@ -741,7 +738,7 @@ namespace Sftp
 
 		private static byte[] ComputeMac(PacketState state, byte[] packet)
 		{
-			byte[] sequence = { (byte)(state.Sequence >> 24), (byte)(state.Sequence >> 16), (byte)(state.Sequence >> 8), (byte)state.Sequence };
+			byte[] sequence = ByteUtil.ToBigEndian(state.Sequence, 4);
 			return state.Mac.ComputeHash(ByteUtil.Concat(sequence, packet));
 		}
 
@@ -821,10 +818,7 @@ namespace Sftp
 				}
 				int length = 1 + payload.Length + padding;
 				byte[] packet = new byte[4 + length];
-				packet[0] = (byte)(length >> 24);
-				packet[1] = (byte)(length >> 16);
-				packet[2] = (byte)(length >> 8);
-				packet[3] = (byte)length;
+				ByteUtil.WriteBigEndian(length, packet, 0, 4);
 				packet[4] = (byte)padding;
 				Buffer.BlockCopy(payload, 0, packet, 5, payload.Length);
 				byte[] random = new byte[padding];
@@ -1148,12 +1142,7 @@ namespace Sftp
 				byte[] nonce;
 				if (chacha)
 				{
-					nonce = new byte[8];
-					ulong sequence = StrictKex ? 0UL : state.Sequence;
-					for (int i = 0; i < 8; i++)
-					{
-						nonce[i] = (byte)(sequence >> (56 - 8 * i));
-					}
+					nonce = ByteUtil.ToBigEndian(StrictKex ? 0 : state.Sequence, 8);
 				}
 				else
 				{
@@ -1581,7 +1570,7 @@ namespace Sftp
 			byte[] payload = Payload(request);
 			if (payload.Length >= 5 && payload[0] == MsgChannelRequest)
 			{
-				SshChannel target = GetChannelByRemote((payload[1] << 24) | (payload[2] << 16) | (payload[3] << 8) | payload[4]);
+				SshChannel target = GetChannelByRemote(ByteUtil.ToInt32(payload, 1, 4));
 				if (target != null)
 				{
 					waiter.Channel = target.GetLocalWindowSize();
