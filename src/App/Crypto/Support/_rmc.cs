@@ -502,11 +502,6 @@ namespace App.Crypto.Support
 		protected internal _oW _ABd(string channelType, byte[] extra)
 		{
 			_oW channel = new _oW(this, channelType, "");
-			channel.SetLocalWindowInfo(AllocateChannelNumber(), LocalWindow, LocalMaxPacket);
-			lock (Channels.SyncRoot)
-			{
-				Channels["" + channel.GetLocalWindowSize()] = channel;
-			}
 			OpenChannelOn(channel, extra);
 			return channel;
 		}
