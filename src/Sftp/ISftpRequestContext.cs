@@ -126,8 +126,7 @@ namespace Sftp
 		// packet layer
 		private readonly PacketState outgoing = new PacketState();
 		private readonly PacketState incoming = new PacketState();
-		private byte[] input = new byte[4096];
-		private int inputCount;
+		private readonly ByteBuffer input = new ByteBuffer();
 		private byte[] firstBlock;
 		private long bytesSinceKex;
 
@@ -224,27 +223,13 @@ namespace Sftp
 
 		// ---- settings
 
-		public string GetClientVersion() { return ClientVersion; }
-
-		public void SetClientVersion(string value) { ClientVersion = value; }
-
-		public string GetKexAlgorithms() { return KexAlgorithms; }
-
 		public void SetKexAlgorithms(string value) { KexAlgorithms = CheckList(value, "KexAlgorithms"); }
-
-		public string GetHostKeyAlgorithms() { return HostKeyAlgorithms; }
 
 		public void SetHostKeyAlgorithms(string value) { HostKeyAlgorithms = CheckList(value, "SSHHostKeyAlgorithms"); }
 
-		public string GetCiphers() { return Ciphers; }
-
 		public void SetCiphers(string value) { Ciphers = CheckList(value, "SSHEncryptionAlgorithms"); }
 
-		public string GetMacs() { return Macs; }
-
 		public void SetMacs(string value) { Macs = CheckList(value, "SSHMacAlgorithms"); }
-
-		public string GetCompressions() { return Compressions; }
 
 		public void SetCompressions(string value) { Compressions = CheckList(value, "SSHCompressionAlgorithms"); }
 
@@ -258,27 +243,11 @@ namespace Sftp
 			return list;
 		}
 
-		public string GetServerVersion() { return ServerVersion; }
-
-		public string GetKexAlgorithm() { return KexAlgorithm; }
-
-		public string GetHostKeyAlgorithm() { return HostKeyAlgorithm; }
-
-		public string GetCipherOut() { return CipherOut; }
-
-		public string GetCipherIn() { return CipherIn; }
-
-		public string GetMacOut() { return MacOut; }
-
-		public string GetMacIn() { return MacIn; }
-
 		public bool IsFlowControlEnabled() { return FlowControl; }
 
 		public void SetFlowControlEnabled(bool value) { FlowControl = value; }
 
 		public int GetExtendedDataType() { return ExtendedDataType; }
-
-		public void SetExtendedDataType(int value) { ExtendedDataType = value; }
 
 		public bool IsAuthenticated() { return Authenticated; }
 
@@ -473,7 +442,7 @@ namespace Sftp
 				outgoing.Sequence = 0;
 				incoming.Clear();
 				incoming.Sequence = 0;
-				inputCount = 0;
+				input.Clear();
 				firstBlock = null;
 				bytesSinceKex = 0;
 				Channels.Clear();
@@ -594,7 +563,7 @@ namespace Sftp
 			{
 				try
 				{
-					Append(data);
+					input.Append(data);
 					if (!versionReceived)
 					{
 						ReadVersion();
@@ -635,24 +604,6 @@ namespace Sftp
 			CloseTransport();
 		}
 
-		private void Append(byte[] data)
-		{
-			if (inputCount + data.Length > input.Length)
-			{
-				byte[] grown = new byte[Math.Max(input.Length * 2, inputCount + data.Length)];
-				Buffer.BlockCopy(input, 0, grown, 0, inputCount);
-				input = grown;
-			}
-			Buffer.BlockCopy(data, 0, input, inputCount, data.Length);
-			inputCount += data.Length;
-		}
-
-		private void Consume(int count)
-		{
-			Buffer.BlockCopy(input, count, input, 0, inputCount - count);
-			inputCount -= count;
-		}
-
 		/// <summary>
 		/// Lines before the one that starts with "SSH-" are skipped (RFC 4253 4.2).
 		/// </summary>
@@ -660,18 +611,18 @@ namespace Sftp
 		{
 			while (!versionReceived)
 			{
-				int end = Array.IndexOf(input, (byte)10, 0, inputCount);
+				int end = input.FindIndex(new byte[] { 10 });
 				if (end < 0)
 				{
-					if (inputCount > 8192)
+					if (input.GetLength() > 8192)
 					{
 						throw new CryptoException(ErrorProtocol, "No SSH identification received from the server.");
 					}
 					return;
 				}
-				int length = end > 0 && input[end - 1] == 13 ? end - 1 : end;
-				string line = System.Text.Encoding.UTF8.GetString(input, 0, length);
-				Consume(end + 1);
+				int length = end > 0 && input.ByteAt(end - 1) == 13 ? end - 1 : end;
+				string line = System.Text.Encoding.UTF8.GetString(input.GetBuffer(), 0, length);
+				input.RemoveRange(0, end + 1);
 				if (!line.StartsWith("SSH-", StringComparison.Ordinal))
 				{
 					continue;
@@ -699,16 +650,18 @@ namespace Sftp
 		private BinaryBuffer ReadPacket()
 		{
 			PacketState state = incoming;
+			byte[] data = input.GetBuffer();
+			int count = input.GetLength();
 			byte[] packet;
 			int total;
 			if (state.Aead != null)
 			{
-				if (inputCount < 4)
+				if (count < 4)
 				{
 					return null;
 				}
-				byte[] output = new byte[inputCount];
-				total = state.Aead.TransformPacket(state.Nonce, input, 0, inputCount, output, 0);
+				byte[] output = new byte[count];
+				total = state.Aead.TransformPacket(state.Nonce, data, 0, count, output, 0);
 				if (total == 0)
 				{
 					return null;
@@ -718,29 +671,26 @@ namespace Sftp
 				int length = total - 4 - 16;
 				packet = new byte[4 + length];
 				Buffer.BlockCopy(output, 4, packet, 4, length);
-				packet[0] = (byte)(length >> 24);
-				packet[1] = (byte)(length >> 16);
-				packet[2] = (byte)(length >> 8);
-				packet[3] = (byte)length;
+				ByteUtil.WriteBigEndian(length, packet, 0, 4);
 			}
 			else
 			{
 				int block = Math.Max(8, state.BlockSize);
 				if (firstBlock == null)
 				{
-					if (inputCount < block)
+					if (count < block)
 					{
 						return null;
 					}
-					firstBlock = Transform(state, input, 0, block);
+					firstBlock = Transform(state, data, 0, block);
 				}
-				int length = (firstBlock[0] << 24) | (firstBlock[1] << 16) | (firstBlock[2] << 8) | firstBlock[3];
+				int length = ByteUtil.ToInt32(firstBlock, 0, 4);
 				if (length < 5 || length > MaxPacketLength || (state.Cipher != null && (4 + length) % block != 0))
 				{
 					throw new CryptoException(ErrorBadPacket, "Received invalid packet length from server (" + length + ").");
 				}
 				total = 4 + length + state.MacLength;
-				if (inputCount < total)
+				if (count < total)
 				{
 					return null;
 				}
@@ -748,23 +698,16 @@ namespace Sftp
 				Buffer.BlockCopy(firstBlock, 0, packet, 0, block);
 				if (4 + length > block)
 				{
-					byte[] rest = Transform(state, input, block, 4 + length - block);
+					byte[] rest = Transform(state, data, block, 4 + length - block);
 					Buffer.BlockCopy(rest, 0, packet, block, rest.Length);
 				}
 				firstBlock = null;
-				if (state.Mac != null)
+				if (state.Mac != null && !ByteBuffer.RegionEquals(ComputeMac(state, packet), 0, data, 4 + length, state.MacLength))
 				{
-					byte[] mac = ComputeMac(state, packet);
-					for (int i = 0; i < state.MacLength; i++)
-					{
-						if (mac[i] != input[4 + length + i])
-						{
-							throw new CryptoException(ErrorMac, "Received packet with an invalid MAC.");
-						}
-					}
+					throw new CryptoException(ErrorMac, "Received packet with an invalid MAC.");
 				}
 			}
-			Consume(total);
+			input.RemoveRange(0, total);
 			state.Sequence++;
 			int padding = packet[4];
 			int packetLength = packet.Length - 4;
@@ -795,8 +738,8 @@ namespace Sftp
 
 		private static byte[] ComputeMac(PacketState state, byte[] packet)
 		{
-			byte[] sequence = { (byte)(state.Sequence >> 24), (byte)(state.Sequence >> 16), (byte)(state.Sequence >> 8), (byte)state.Sequence };
-			return state.Mac.ComputeHash(Concat(sequence, packet));
+			byte[] sequence = ByteUtil.ToBigEndian(state.Sequence, 4);
+			return state.Mac.ComputeHash(ByteUtil.Concat(sequence, packet));
 		}
 
 		// ---- sending
@@ -875,10 +818,7 @@ namespace Sftp
 				}
 				int length = 1 + payload.Length + padding;
 				byte[] packet = new byte[4 + length];
-				packet[0] = (byte)(length >> 24);
-				packet[1] = (byte)(length >> 16);
-				packet[2] = (byte)(length >> 8);
-				packet[3] = (byte)length;
+				ByteUtil.WriteBigEndian(length, packet, 0, 4);
 				packet[4] = (byte)padding;
 				Buffer.BlockCopy(payload, 0, packet, 5, payload.Length);
 				byte[] random = new byte[padding];
@@ -1053,19 +993,6 @@ namespace Sftp
 		}
 
 		/// <summary>
-		/// Sends SSH_MSG_NEWKEYS and switches the outgoing direction to the new keys; messages
-		/// held during the exchange go out after it.
-		/// </summary>
-		protected internal void SendNewKeysMessage()
-		{
-			lock (SyncLock)
-			{
-				WritePacket(new byte[] { MsgNewKeys });
-				ActivateOutgoingKeys(CipherOut, IvOut, KeyOut, MacOut, MacKeyOut, CompressionOut);
-			}
-		}
-
-		/// <summary>
 		/// Switches the outgoing direction to new keys (right after our NEWKEYS); messages held
 		/// during the key exchange go out with them.
 		/// </summary>
@@ -1215,12 +1142,7 @@ namespace Sftp
 				byte[] nonce;
 				if (chacha)
 				{
-					nonce = new byte[8];
-					ulong sequence = StrictKex ? 0UL : state.Sequence;
-					for (int i = 0; i < 8; i++)
-					{
-						nonce[i] = (byte)(sequence >> (56 - 8 * i));
-					}
+					nonce = ByteUtil.ToBigEndian(StrictKex ? 0 : state.Sequence, 8);
 				}
 				else
 				{
@@ -1298,11 +1220,11 @@ namespace Sftp
 			{
 				return new byte[0];
 			}
-			byte[] seed = Concat(sharedSecret, exchangeHash, new byte[] { (byte)letter }, sessionId);
+			byte[] seed = ByteUtil.Concat(sharedSecret, exchangeHash, new byte[] { (byte)letter }, sessionId);
 			byte[] key = hash.ComputeHash(seed);
 			while (key.Length < size)
 			{
-				key = Concat(key, hash.ComputeHash(Concat(sharedSecret, exchangeHash, key)));
+				key = ByteUtil.Concat(key, hash.ComputeHash(ByteUtil.Concat(sharedSecret, exchangeHash, key)));
 			}
 			byte[] result = new byte[size];
 			Buffer.BlockCopy(key, 0, result, 0, size);
@@ -1325,23 +1247,6 @@ namespace Sftp
 			KeyIn = DeriveKey(hash, sharedSecretMpint, exchangeHash, 'D', SessionId, GetKeySize(CipherIn));
 			MacKeyOut = DeriveKey(hash, sharedSecretMpint, exchangeHash, 'E', SessionId, GetMacKeySize(MacOut));
 			MacKeyIn = DeriveKey(hash, sharedSecretMpint, exchangeHash, 'F', SessionId, GetMacKeySize(MacIn));
-		}
-
-		protected internal static byte[] Concat(params byte[][] parts)
-		{
-			int total = 0;
-			foreach (byte[] part in parts)
-			{
-				total += part.Length;
-			}
-			byte[] result = new byte[total];
-			int offset = 0;
-			foreach (byte[] part in parts)
-			{
-				Buffer.BlockCopy(part, 0, result, offset, part.Length);
-				offset += part.Length;
-			}
-			return result;
 		}
 
 		/// <summary>
@@ -1665,7 +1570,7 @@ namespace Sftp
 			byte[] payload = Payload(request);
 			if (payload.Length >= 5 && payload[0] == MsgChannelRequest)
 			{
-				SshChannel target = GetChannelByRemote((payload[1] << 24) | (payload[2] << 16) | (payload[3] << 8) | payload[4]);
+				SshChannel target = GetChannelByRemote(ByteUtil.ToInt32(payload, 1, 4));
 				if (target != null)
 				{
 					waiter.Channel = target.GetLocalWindowSize();

@@ -89,8 +89,8 @@ namespace Sftp
 				Log(scheme + ": sending the NTLM negotiate message.");
 				byte[] negotiate = new byte[32];
 				Buffer.BlockCopy(Signature, 0, negotiate, 0, 8);
-				WriteUInt32(negotiate, 8, 1);
-				WriteUInt32(negotiate, 12, FlagUnicode | FlagOem | FlagRequestTarget | FlagSign | FlagSeal | FlagNtlm | FlagAlwaysSign | FlagExtendedSecurity | Flag128 | FlagKeyExchange | Flag56);
+				ByteUtil.WriteLittleEndian(1, negotiate, 8, 4);
+				ByteUtil.WriteLittleEndian(FlagUnicode | FlagOem | FlagRequestTarget | FlagSign | FlagSeal | FlagNtlm | FlagAlwaysSign | FlagExtendedSecurity | Flag128 | FlagKeyExchange | Flag56, negotiate, 12, 4);
 				return negotiate;
 			}
 			return Authenticate(user ?? "", domain ?? "", password ?? "", host ?? "", challenge);
@@ -98,7 +98,7 @@ namespace Sftp
 
 		private byte[] Authenticate(string userName, string domain, string password, string host, byte[] challenge)
 		{
-			if (challenge.Length < 32 || !ByteBuffer.RegionEquals(challenge, 0, Signature, 0, 8) || ReadUInt32(challenge, 8) != 2)
+			if (challenge.Length < 32 || !ByteBuffer.RegionEquals(challenge, 0, Signature, 0, 8) || (uint)ByteUtil.ReadLittleEndian(challenge, 8, 4) != 2)
 			{
 				throw new CryptoException(0, "Invalid NTLM challenge.");
 			}
@@ -109,8 +109,8 @@ namespace Sftp
 				domain = userName.Substring(0, slash);
 				userName = userName.Substring(slash + 1);
 			}
-			uint serverFlags = ReadUInt32(challenge, 20);
-			byte[] serverChallenge = Slice(challenge, 24, 8);
+			uint serverFlags = (uint)ByteUtil.ReadLittleEndian(challenge, 20, 4);
+			byte[] serverChallenge = ByteUtil.Slice(challenge, 24, 8);
 			byte[] targetInfo = challenge.Length >= 48 ? ReadField(challenge, 40) : new byte[0];
 			flags = serverFlags & (FlagUnicode | FlagSign | FlagSeal | FlagNtlm | FlagAlwaysSign | FlagExtendedSecurity | FlagTargetInfo | Flag128 | FlagKeyExchange | Flag56);
 			if ((flags & FlagUnicode) == 0)
@@ -126,18 +126,18 @@ namespace Sftp
 			{
 				byte[] ntlmV2Hash = HmacMd5(ntHash, Encoding.Unicode.GetBytes(userName.ToUpperInvariant() + domain));
 				targetInfo = WithChannelBindings(targetInfo);
-				byte[] blob = Concat(new byte[] { 1, 1, 0, 0, 0, 0, 0, 0 }, BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()), clientChallenge, new byte[4], targetInfo, new byte[4]);
-				byte[] proof = HmacMd5(ntlmV2Hash, Concat(serverChallenge, blob));
-				ntResponse = Concat(proof, blob);
-				lmResponse = noLmResponse ? new byte[24] : Concat(HmacMd5(ntlmV2Hash, Concat(serverChallenge, clientChallenge)), clientChallenge);
+				byte[] blob = ByteUtil.Concat(new byte[] { 1, 1, 0, 0, 0, 0, 0, 0 }, BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()), clientChallenge, new byte[4], targetInfo, new byte[4]);
+				byte[] proof = HmacMd5(ntlmV2Hash, ByteUtil.Concat(serverChallenge, blob));
+				ntResponse = ByteUtil.Concat(proof, blob);
+				lmResponse = noLmResponse ? new byte[24] : ByteUtil.Concat(HmacMd5(ntlmV2Hash, ByteUtil.Concat(serverChallenge, clientChallenge)), clientChallenge);
 				keyExchangeKey = HmacMd5(ntlmV2Hash, proof);
 				Log("NTLM: NTLMv2 response for " + domain + "\\" + userName + ".");
 			}
 			else if ((flags & FlagExtendedSecurity) != 0)
 			{
-				byte[] sessionNonce = Concat(serverChallenge, clientChallenge);
-				ntResponse = DesLong(ntHash, Slice(Md5(sessionNonce), 0, 8));
-				lmResponse = Concat(clientChallenge, new byte[16]);
+				byte[] sessionNonce = ByteUtil.Concat(serverChallenge, clientChallenge);
+				ntResponse = DesLong(ntHash, ByteUtil.Slice(Md5(sessionNonce), 0, 8));
+				lmResponse = ByteUtil.Concat(clientChallenge, new byte[16]);
 				keyExchangeKey = HmacMd5(Md4(ntHash), sessionNonce);
 				Log("NTLM: NTLMv1 response with extended session security for " + domain + "\\" + userName + ".");
 			}
@@ -165,16 +165,16 @@ namespace Sftp
 			}
 			byte[] message = new byte[total];
 			Buffer.BlockCopy(Signature, 0, message, 0, 8);
-			WriteUInt32(message, 8, 3);
+			ByteUtil.WriteLittleEndian(3, message, 8, 4);
 			for (int i = 0; i < fields.Length; i++)
 			{
-				WriteUInt16(message, 12 + 8 * i, fields[i].Length);
-				WriteUInt16(message, 14 + 8 * i, fields[i].Length);
-				WriteUInt32(message, 16 + 8 * i, (uint)offset);
+				ByteUtil.WriteLittleEndian(fields[i].Length, message, 12 + 8 * i, 2);
+				ByteUtil.WriteLittleEndian(fields[i].Length, message, 14 + 8 * i, 2);
+				ByteUtil.WriteLittleEndian(offset, message, 16 + 8 * i, 4);
 				Buffer.BlockCopy(fields[i], 0, message, offset, fields[i].Length);
 				offset += fields[i].Length;
 			}
-			WriteUInt32(message, 60, flags);
+			ByteUtil.WriteLittleEndian(flags, message, 60, 4);
 			user = domain.Length > 0 ? domain + "\\" + userName : userName;
 			StartSessionSecurity();
 			return message;
@@ -195,12 +195,12 @@ namespace Sftp
 			{
 				certificateHash = sha256.ComputeHash(serverCertificate.GetRawData());
 			}
-			byte[] application = Concat(Encoding.ASCII.GetBytes("tls-server-end-point:"), certificateHash);
-			byte[] bindings = Concat(new byte[16], BitConverter.GetBytes(application.Length), application);
-			byte[] pair = Concat(new byte[] { 0x0A, 0, 16, 0 }, Md5(bindings));
+			byte[] application = ByteUtil.Concat(Encoding.ASCII.GetBytes("tls-server-end-point:"), certificateHash);
+			byte[] bindings = ByteUtil.Concat(new byte[16], BitConverter.GetBytes(application.Length), application);
+			byte[] pair = ByteUtil.Concat(new byte[] { 0x0A, 0, 16, 0 }, Md5(bindings));
 			// the pair goes before MsvAvEOL (the last four bytes)
 			int end = targetInfo.Length >= 4 ? targetInfo.Length - 4 : targetInfo.Length;
-			return Concat(Slice(targetInfo, 0, end), pair, new byte[4]);
+			return ByteUtil.Concat(ByteUtil.Slice(targetInfo, 0, end), pair, new byte[4]);
 		}
 
 		/// <summary>
@@ -215,11 +215,11 @@ namespace Sftp
 				sealOut = sealIn = null;
 				return;
 			}
-			signKeyOut = Md5(Concat(sessionKey, Encoding.ASCII.GetBytes("session key to client-to-server signing key magic constant\0")));
-			signKeyIn = Md5(Concat(sessionKey, Encoding.ASCII.GetBytes("session key to server-to-client signing key magic constant\0")));
-			byte[] sealKey = (flags & Flag128) != 0 ? sessionKey : Slice(sessionKey, 0, (flags & Flag56) != 0 ? 7 : 5);
-			sealOut = Rc4(Md5(Concat(sealKey, Encoding.ASCII.GetBytes("session key to client-to-server sealing key magic constant\0"))));
-			sealIn = Rc4(Md5(Concat(sealKey, Encoding.ASCII.GetBytes("session key to server-to-client sealing key magic constant\0"))));
+			signKeyOut = Md5(ByteUtil.Concat(sessionKey, Encoding.ASCII.GetBytes("session key to client-to-server signing key magic constant\0")));
+			signKeyIn = Md5(ByteUtil.Concat(sessionKey, Encoding.ASCII.GetBytes("session key to server-to-client signing key magic constant\0")));
+			byte[] sealKey = (flags & Flag128) != 0 ? sessionKey : ByteUtil.Slice(sessionKey, 0, (flags & Flag56) != 0 ? 7 : 5);
+			sealOut = Rc4(Md5(ByteUtil.Concat(sealKey, Encoding.ASCII.GetBytes("session key to client-to-server sealing key magic constant\0"))));
+			sealIn = Rc4(Md5(ByteUtil.Concat(sealKey, Encoding.ASCII.GetBytes("session key to server-to-client sealing key magic constant\0"))));
 		}
 
 		private void CheckSessionSecurity()
@@ -236,12 +236,12 @@ namespace Sftp
 		private byte[] Sign(byte[] signKey, ICryptoTransform seal, int sequence, byte[] data)
 		{
 			byte[] sequenceBytes = BitConverter.GetBytes(sequence);
-			byte[] checksum = Slice(HmacMd5(signKey, Concat(sequenceBytes, data)), 0, 8);
+			byte[] checksum = ByteUtil.Slice(HmacMd5(signKey, ByteUtil.Concat(sequenceBytes, data)), 0, 8);
 			if ((flags & FlagKeyExchange) != 0)
 			{
 				checksum = Transform(seal, checksum);
 			}
-			return Concat(new byte[] { 1, 0, 0, 0 }, checksum, sequenceBytes);
+			return ByteUtil.Concat(new byte[] { 1, 0, 0, 0 }, checksum, sequenceBytes);
 		}
 
 		/// <summary>
@@ -251,7 +251,7 @@ namespace Sftp
 		{
 			CheckSessionSecurity();
 			byte[] body = seal ? Transform(sealOut, data) : data;
-			return Concat(Sign(signKeyOut, sealOut, sequence, data), body);
+			return ByteUtil.Concat(Sign(signKeyOut, sealOut, sequence, data), body);
 		}
 
 		/// <summary>
@@ -265,11 +265,11 @@ namespace Sftp
 			{
 				throw new CryptoException(0, "NTLM message too short.");
 			}
-			byte[] data = Transform(sealIn, Slice(input, 16, input.Length - 16));
+			byte[] data = Transform(sealIn, ByteUtil.Slice(input, 16, input.Length - 16));
 			byte[] expected = Sign(signKeyIn, sealIn, sequence, data);
 			if (result != null && result.Length > 0)
 			{
-				result[0] = ByteBuffer.ContentEquals(expected, Slice(input, 0, 16));
+				result[0] = ByteBuffer.ContentEquals(expected, ByteUtil.Slice(input, 0, 16));
 			}
 			return data;
 		}
@@ -322,7 +322,7 @@ namespace Sftp
 		{
 			byte[] padded = new byte[21];
 			Buffer.BlockCopy(key, 0, padded, 0, Math.Min(16, key.Length));
-			return Concat(Des(Slice(padded, 0, 7), value), Des(Slice(padded, 7, 7), value), Des(Slice(padded, 14, 7), value));
+			return ByteUtil.Concat(Des(ByteUtil.Slice(padded, 0, 7), value), Des(ByteUtil.Slice(padded, 7, 7), value), Des(ByteUtil.Slice(padded, 14, 7), value));
 		}
 
 		/// <summary>
@@ -350,50 +350,14 @@ namespace Sftp
 			byte[] text = Encoding.ASCII.GetBytes(password.ToUpperInvariant());
 			Buffer.BlockCopy(text, 0, key, 0, Math.Min(14, text.Length));
 			byte[] magic = Encoding.ASCII.GetBytes("KGS!@#$%");
-			return Concat(Des(Slice(key, 0, 7), magic), Des(Slice(key, 7, 7), magic));
+			return ByteUtil.Concat(Des(ByteUtil.Slice(key, 0, 7), magic), Des(ByteUtil.Slice(key, 7, 7), magic));
 		}
 
 		private static byte[] ReadField(byte[] message, int offset)
 		{
-			int length = message[offset] | (message[offset + 1] << 8);
-			int start = (int)ReadUInt32(message, offset + 4);
-			return start + length <= message.Length ? Slice(message, start, length) : new byte[0];
-		}
-
-		private static byte[] Slice(byte[] data, int offset, int count)
-		{
-			byte[] result = new byte[count];
-			Buffer.BlockCopy(data, offset, result, 0, count);
-			return result;
-		}
-
-		private static byte[] Concat(params byte[][] parts)
-		{
-			ByteBuffer joined = new ByteBuffer();
-			foreach (byte[] part in parts)
-			{
-				joined.Append(part);
-			}
-			return joined.ToArray();
-		}
-
-		private static uint ReadUInt32(byte[] data, int offset)
-		{
-			return (uint)(data[offset] | (data[offset + 1] << 8) | (data[offset + 2] << 16) | (data[offset + 3] << 24));
-		}
-
-		private static void WriteUInt16(byte[] data, int offset, int value)
-		{
-			data[offset] = (byte)value;
-			data[offset + 1] = (byte)(value >> 8);
-		}
-
-		private static void WriteUInt32(byte[] data, int offset, uint value)
-		{
-			data[offset] = (byte)value;
-			data[offset + 1] = (byte)(value >> 8);
-			data[offset + 2] = (byte)(value >> 16);
-			data[offset + 3] = (byte)(value >> 24);
+			int length = (int)ByteUtil.ReadLittleEndian(message, offset, 2);
+			int start = (int)ByteUtil.ReadLittleEndian(message, offset + 4, 4);
+			return start + length <= message.Length ? ByteUtil.Slice(message, start, length) : new byte[0];
 		}
 	}
 }
