@@ -6,13 +6,6 @@ using System.Runtime.InteropServices;
 // the same layouts in Native.
 
 [StructLayout(LayoutKind.Sequential)]
-internal struct SecHandle
-{
-	public nint dwLower;
-	public nint dwUpper;
-}
-
-[StructLayout(LayoutKind.Sequential)]
 internal unsafe struct SecBuffer
 {
 	public int cbBuffer;
@@ -163,22 +156,5 @@ namespace Native
 	{
 		public uint dwLowDateTime;
 		public uint dwHighDateTime;
-	}
-
-	/// <summary>
-	/// An SSPI context handle passed by reference (a class marshals as a pointer to its fields).
-	/// </summary>
-	[StructLayout(LayoutKind.Sequential)]
-	internal class ManagedHandle
-	{
-		public nint dwLower;
-		public nint dwUpper;
-	}
-
-	internal static class CryptoNative
-	{
-		internal delegate int EncryptCallback(IntPtr context, IntPtr data, IntPtr length, int final);
-
-		internal delegate bool CertEnumCallback(IntPtr systemStore, int flags, IntPtr storeInfo, IntPtr reserved, IntPtr argument);
 	}
 }

@@ -121,14 +121,11 @@ namespace Sftp
         [DllImport(Library, EntryPoint = "NCryptVerifySignature")]
         public static extern uint VerifySignature(IntPtr key, IntPtr paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, int flags);
 
-        [DllImport(Library)]
-        private static extern uint NCryptFreeObject(IntPtr handle);
-
         public static void FreeObject(ref IntPtr handle)
         {
             if (handle != IntPtr.Zero)
             {
-                NCryptFreeObject(handle);
+                WinSSL.NCryptFreeObject(handle);
                 handle = IntPtr.Zero;
             }
         }

@@ -24,8 +24,8 @@ internal static unsafe partial class WinSSL
 	internal static readonly CryptGetUserKeyFn CryptGetUserKey = GetUserKey;
 	internal static readonly CryptGenKeyFn CryptGenKey = GenKey;
 	internal static readonly CryptImportKeyFn CryptImportKey = ImportKey;
-	internal static readonly NCryptSetPropertyFn NCryptSetProperty = SetProperty;
-	internal static readonly NCryptExportKeyFn NCryptExportKey = ExportKey;
+	internal static readonly NCryptSetPropertyFn NCryptSetProperty = Sftp.BCryptApi.SetProperty;
+	internal static readonly NCryptExportKeyFn NCryptExportKey = Sftp.BCryptApi.ExportKey;
 	internal static readonly DeleteSecurityContextFn DeleteSecurityContext = DeleteContext;
 
 	[DllImport("advapi32.dll", EntryPoint = "CryptAcquireContextW", CharSet = CharSet.Unicode, SetLastError = true)]
@@ -45,12 +45,6 @@ internal static unsafe partial class WinSSL
 
 	[DllImport("advapi32.dll", EntryPoint = "CryptImportKey", SetLastError = true)]
 	private static extern bool ImportKey(IntPtr provider, byte[] data, int length, IntPtr publicKey, uint flags, ref IntPtr key);
-
-	[DllImport("ncrypt.dll", EntryPoint = "NCryptSetProperty", CharSet = CharSet.Unicode)]
-	private static extern uint SetProperty(IntPtr handle, string property, byte[] value, int length, uint flags);
-
-	[DllImport("ncrypt.dll", EntryPoint = "NCryptExportKey", CharSet = CharSet.Unicode)]
-	private static extern uint ExportKey(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameters, byte[] output, int length, out int resultLength, int flags);
 
 	[DllImport("secur32.dll", EntryPoint = "DeleteSecurityContext")]
 	private static extern int DeleteContext([In] Sftp.SecHandle context);
@@ -153,12 +147,9 @@ internal static unsafe partial class WinSSL
 		}
 	}
 
-	[DllImport("ncrypt.dll", CharSet = CharSet.Unicode)]
-	private static extern uint NCryptOpenStorageProvider(ref IntPtr provider, string providerName, int flags);
-
 	internal static uint NCryptOpenStorageProvider(ref IntPtr provider, string providerName)
 	{
-		return NCryptOpenStorageProvider(ref provider, providerName, 0);
+		return Sftp.BCryptApi.OpenStorageProvider(out provider, providerName, 0);
 	}
 
 	[DllImport("ncrypt.dll", CharSet = CharSet.Unicode)]

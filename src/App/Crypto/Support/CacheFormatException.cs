@@ -22,15 +22,11 @@ namespace App.Crypto.Support
 
 		public string GetMessage() { return GetMessageText(); }
 
-		public string _PvA() { return GetMessageText(); }
-
 		public string GetErrorMessage() { return GetMessageText(); }
 
 		public static string GetErrorMessage(Exception e) { return GetMessage(e); }
 
 		public static string _IiA(Exception e) { return GetMessage(e); }
-
-		public static string DescribeException(Exception e) { return GetMessage(e); }
 
 		public static int _xsB(Exception e) { return GetErrorCode(e); }
 	}
