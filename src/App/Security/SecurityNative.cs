@@ -1,6 +1,8 @@
 // The Windows security and certificate API (crypt32, advapi32, ncrypt, secur32, kernel32) under
 // the names the certificate store, key container, certificate helper and Schannel code call. They
 // run on Windows only; the callers reach them behind ConnectionDefaults.IsWindows().
+global using RtlLib = NSSystem;
+global using WinErrorText = NSSystem;
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
@@ -179,7 +181,10 @@ internal static unsafe partial class WinSSL
 	internal static extern uint NCryptGetProperty(IntPtr handle, string property, byte[] output, int length, ref int resultLength, int flags);
 }
 
-/// <summary>The error code and text of the last failed system call.</summary>
+/// <summary>
+/// The error code and text of the last failed system call, the OS version and time conversion
+/// (also named RtlLib and WinErrorText).
+/// </summary>
 internal static class NSSystem
 {
 	internal static int GetLastError()
@@ -192,23 +197,19 @@ internal static class NSSystem
 		return FormatMessage(GetLastError());
 	}
 
+	internal static string GetLastErrorText()
+	{
+		return FormatLastError();
+	}
+
 	internal static string FormatMessage(int code)
 	{
 		return new Win32Exception(code).Message;
 	}
-}
 
-/// <summary>System error codes and texts, the OS version and time conversion.</summary>
-internal static class RtlLib
-{
-	internal static int GetLastError()
+	internal static string GetErrorText(int code)
 	{
-		return Marshal.GetLastWin32Error();
-	}
-
-	internal static string FormatLastError()
-	{
-		return NSSystem.FormatMessage(GetLastError());
+		return FormatMessage(code);
 	}
 
 	/// <summary>The Windows NT version with the major number in the high 16 bits and the minor in the low (0x00060001 for Windows 7).</summary>
@@ -220,25 +221,6 @@ internal static class RtlLib
 
 	[DllImport("kernel32.dll", SetLastError = true)]
 	internal static extern bool SystemTimeToFileTime(ref SYSTEMTIME systemTime, ref MYFILETIME fileTime);
-}
-
-/// <summary>The text of Windows error codes.</summary>
-internal static class WinErrorText
-{
-	internal static int GetLastError()
-	{
-		return Marshal.GetLastWin32Error();
-	}
-
-	internal static string GetErrorText(int code)
-	{
-		return new Win32Exception(code).Message;
-	}
-
-	internal static string GetLastErrorText()
-	{
-		return GetErrorText(GetLastError());
-	}
 }
 
 /// <summary>NCrypt buffer (NCryptBuffer/BCryptBuffer).</summary>
