@@ -28,7 +28,7 @@ namespace Sftp
     /// The editor of an SFTP drive: name, host, port, user, login by password or by private key
     /// or certificate, remote folder, mount point (a drive letter or a folder) and enabled.
     /// </summary>
-    public partial class DriveEditorForm : DriveEditor
+    public class DriveEditorForm : DriveEditor
     {
         private const string LastAvailable = "Last available";
 
@@ -216,15 +216,39 @@ namespace Sftp
             certSubject = "*";
         }
 
-        private void btnKey_Click(object sender, EventArgs e)
+        /// <summary>
+        /// The selector shows the chosen key to subclasses only.
+        /// </summary>
+        private class KeySelector : App.Crypto.Support.CertificateSelectorForm
         {
-            ChooseKey();
+            public KeySelector() : base(true)
+            {
+            }
+
+            public CertificateHandle2 Key
+            {
+                get { return CurrentKey; }
+            }
         }
 
         /// <summary>
-        /// Opens the private key selector (DriveEditorForm.Key.cs).
+        /// Opens the private key selector.
         /// </summary>
-        partial void ChooseKey();
+        private void btnKey_Click(object sender, EventArgs e)
+        {
+            using (KeySelector dialog = new KeySelector())
+            {
+                dialog.SelectKeyFileTab();
+                if (dialog.ShowDialog(this) == DialogResult.OK && dialog.Key != null)
+                {
+                    CertificateHandle2 key = dialog.Key;
+                    txtKey.Text = App.Crypto.Support.CertificateSelectorForm.BytesToString(key.GetStore());
+                    txtPassword.Text = key.GetStorePassword();
+                    certStoreType = key.GetStoreType();
+                    certSubject = key.GetSubject();
+                }
+            }
+        }
 
         private void btnFolder_Click(object sender, EventArgs e)
         {
