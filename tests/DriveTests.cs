@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -17,50 +16,16 @@ namespace Security.Tests
     {
         const string Share = "/home/sftptest/share";
         static readonly DateTime WrittenAt = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
-        static readonly string Root = FindRoot();
-
-        static string FindRoot()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "tests", "sshd", "start.sh")))
-                dir = dir.Parent;
-            return dir.FullName;
-        }
-
-        static void Run(string file, string arguments)
-        {
-            using (Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-            }
-        }
-
-        // The server's host-key fingerprints (ssh-keygen's SHA-256, in the client's hex form),
-        // comma-separated as the settings list accepted keys.
-        static string HostKeyFingerprints()
-        {
-            var prints = new StringBuilder();
-            foreach (string key in Directory.GetFiles("/tmp/security-sshd/keys", "host_*.pub"))
-            {
-                var info = new ProcessStartInfo("ssh-keygen", "-lf " + key) { UseShellExecute = false, RedirectStandardOutput = true };
-                string sha256;
-                using (Process process = Process.Start(info))
-                    sha256 = process.StandardOutput.ReadToEnd().Split(' ')[1].Substring("SHA256:".Length);
-                prints.Append(prints.Length > 0 ? "," : "").Append(BitConverter.ToString(Convert.FromBase64String(sha256.PadRight((sha256.Length + 3) / 4 * 4, '='))).Replace('-', ':').ToLowerInvariant());
-            }
-            return prints.ToString();
-        }
 
         // A fresh folder of the test user on the server, the drive's RemoteRoot.
         static string RemoteFolder()
         {
-            Run("bash", Path.Combine(Root, "tests", "sshd", "start.sh"));
+            TestServer.Start();
             string folder = Path.Combine(Share, "drive-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
             File.WriteAllText(Path.Combine(folder, "a.txt"), "hello world");
             File.SetLastWriteTimeUtc(Path.Combine(folder, "a.txt"), WrittenAt);
-            Run("chown", "-R sftptest: " + folder);
+            TestServer.Run("chown", "-R sftptest: " + folder);
             return folder;
         }
 
@@ -109,7 +74,7 @@ namespace Security.Tests
             {
                 VirtualDriveCore driver;
                 VirtualDriveComponent component;
-                DriveSession session = Mount(remote, false, HostKeyFingerprints(), out driver, out component);
+                DriveSession session = Mount(remote, false, TestServer.HostKeyFingerprints(), out driver, out component);
                 Assert.True(session.IsMounted());
 
                 var entries = driver.List("\\", "*");
@@ -146,7 +111,7 @@ namespace Security.Tests
             string remote = RemoteFolder();
             VirtualDriveCore driver;
             VirtualDriveComponent component;
-            DriveSession session = Mount(remote, true, HostKeyFingerprints(), out driver, out component);
+            DriveSession session = Mount(remote, true, TestServer.HostKeyFingerprints(), out driver, out component);
             try
             {
                 driver.Write("\\cached.txt", 0, Encoding.ASCII.GetBytes("cached"), true);
@@ -177,7 +142,7 @@ namespace Security.Tests
             string remote = RemoteFolder();
             try
             {
-                DriveSession session = Mount(remote, false, HostKeyFingerprints(), out driver, out component, "/tmp/security-sshd/keys/id_ed25519_pass");
+                DriveSession session = Mount(remote, false, TestServer.HostKeyFingerprints(), out driver, out component, "/tmp/security-sshd/keys/id_ed25519_pass");
                 Assert.True(session.IsMounted());
                 Assert.Equal(2, driver.List("\\", "*").Count);
                 session.Unmount(true);

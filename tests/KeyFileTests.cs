@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -14,22 +13,13 @@ namespace Security.Tests
     // then "openssl pkcs12 -export -passout pass:secret"), read by the program's own key file reader.
     public class KeyFileTests
     {
-        static readonly string Root = FindRoot();
         static readonly string Keys = "/tmp/security-sshd/keys";
-
-        static string FindRoot()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "tests", "sshd", "start.sh")))
-                dir = dir.Parent;
-            return dir.FullName;
-        }
 
         static string KeyPath(string name)
         {
             string path = Path.Combine(Keys, name);
             if (!File.Exists(path))
-                Process.Start("bash", Path.Combine(Root, "tests", "sshd", "start.sh")).WaitForExit();
+                TestServer.Start();
             return path;
         }
 
@@ -136,11 +126,11 @@ namespace Security.Tests
         public void PfxGivesItsCertificateAndKey()
         {
             var collection = new CertificateCollection();
-            collection.LoadFromBytesWithPassword(File.ReadAllBytes(Path.Combine(Root, "tests", "data", "KeyFileTests.pfx")), "secret");
+            collection.LoadFromBytesWithPassword(File.ReadAllBytes(Path.Combine(TestServer.Root, "tests", "data", "KeyFileTests.pfx")), "secret");
             CertificateRecord record = collection.CurrentCertificate();
             Assert.NotNull(record);
             Assert.Contains("CN=KeyFileTests", CertificateProvider.GetSubject(record.Certificate));
-            string pem = File.ReadAllText(Path.Combine(Root, "tests", "data", "KeyFileTests.crt"));
+            string pem = File.ReadAllText(Path.Combine(TestServer.Root, "tests", "data", "KeyFileTests.crt"));
             string body = pem.Replace("-----BEGIN CERTIFICATE-----", "").Replace("-----END CERTIFICATE-----", "");
             var expected = new X509Certificate2(Convert.FromBase64String(body));
             Assert.Equal(expected.RawData, record.Certificate.GetEncoded());

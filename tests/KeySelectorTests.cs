@@ -1,11 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Sftp;
 using Xunit;
 
@@ -16,32 +14,17 @@ namespace Security.Tests
     // in and OK pressed, and the drive is saved with that file, its password and the store type the
     // selector found.
     [Collection("process-wide program state")]
-    public class KeySelectorTests : IDisposable
+    public class KeySelectorTests : ScratchSettings
     {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
         private bool exiting;
-        private readonly string oldBase = RegistryHelper.GetBaseKey();
-
-        public KeySelectorTests()
-        {
-            RegistryHelper.RootKey = Registry.CurrentUser;
-            RegistryHelper.SetBaseKey(@"SOFTWARE\SecurityTests\" + Guid.NewGuid().ToString("N"));
-        }
-
-        public void Dispose()
-        {
-            RegistryHelper.DeleteKey(RegistryHelper.GetBaseKey());
-            RegistryHelper.SetBaseKey(oldBase);
-            RegistryHelper.RootKey = Registry.LocalMachine;
-        }
-
         [Fact]
         public void KeyFileChosenInTheSelectorIsSavedAsTheDrivesKey()
         {
             string key = "/tmp/security-sshd/keys/id_ecdsa_pem";
             if (!File.Exists(key))
-                Process.Start("bash", Path.Combine(FindRoot(), "tests", "sshd", "start.sh")).WaitForExit();
+                TestServer.Start();
 
             // the UI's control channel on a free port rather than the fixed default
             AppSettings start = new AppSettings();
@@ -109,14 +92,6 @@ namespace Security.Tests
                 Field<ToolStripItem>(form, "btnExit").PerformClick();
                 Field<Timer>(form, "refreshTimer").Dispose();
             }
-        }
-
-        private static string FindRoot()
-        {
-            DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "tests", "sshd", "start.sh")))
-                dir = dir.Parent;
-            return dir.FullName;
         }
 
         private static Control Find(Form form, string name)

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Sftp;
 using Xunit;
 
@@ -13,23 +12,8 @@ namespace Security.Tests
     // The main window's jobs, run under Xvfb by clicking its own controls; the modal dialogs they
     // open (message boxes, the drive editor, file dialogs) are answered by DialogDriver.
     [Collection("process-wide program state")]
-    public class MainWindowTests : IDisposable
+    public class MainWindowTests : ScratchSettings
     {
-        private readonly string oldBase = RegistryHelper.GetBaseKey();
-
-        public MainWindowTests()
-        {
-            RegistryHelper.RootKey = Registry.CurrentUser;
-            RegistryHelper.SetBaseKey(@"SOFTWARE\SecurityTests\" + Guid.NewGuid().ToString("N"));
-        }
-
-        public void Dispose()
-        {
-            RegistryHelper.DeleteKey(RegistryHelper.GetBaseKey());
-            RegistryHelper.SetBaseKey(oldBase);
-            RegistryHelper.RootKey = Registry.LocalMachine;
-        }
-
         [Fact]
         public void NewDriveIsSavedAndDeleteRemovesIt()
         {

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Text;
 using App.Certificates;
-using Microsoft.Win32;
 using Sftp;
 using Xunit;
 
@@ -19,36 +16,6 @@ namespace Security.Tests
     public class ServiceMountTests
     {
         private static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-
-        private static void Run(string file, string arguments, StringBuilder output = null)
-        {
-            ProcessStartInfo info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process process = Process.Start(info))
-            {
-                string text = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                if (output != null)
-                    output.Append(text);
-            }
-        }
-
-        private static string StartServer()
-        {
-            DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "tests", "sshd", "start.sh")))
-                dir = dir.Parent;
-            Run("bash", Path.Combine(dir.FullName, "tests", "sshd", "start.sh"));
-            // the server's host keys as the settings list trusted keys (the client's hex SHA-256 form)
-            List<string> prints = new List<string>();
-            foreach (string key in Directory.GetFiles("/tmp/security-sshd/keys", "host_*.pub"))
-            {
-                StringBuilder line = new StringBuilder();
-                Run("ssh-keygen", "-lf " + key, line);
-                string sha256 = line.ToString().Split(' ')[1].Substring("SHA256:".Length);
-                prints.Add(BitConverter.ToString(Convert.FromBase64String(sha256.PadRight((sha256.Length + 3) / 4 * 4, '='))).Replace('-', ':').ToLowerInvariant());
-            }
-            return string.Join(",", prints);
-        }
 
         private static ConnectionProfile Drive(AppSettings settings, string name, bool enabled)
         {
@@ -68,14 +35,13 @@ namespace Security.Tests
         [Fact]
         public void ServiceMountsTheListedEnabledDrivesAndUnmountsThemOnStop()
         {
-            string hostKeys = StartServer();
+            TestServer.Start();
+            string hostKeys = TestServer.HostKeyFingerprints();
             // the driver installed as /installdriver installs it
             string cab = Path.GetTempFileName();
             new VirtualDriveComponent("").CopyDriveData(cab, AppConstants.ProductIdentifier, "", 65538, 2);
             File.Delete(cab);
-            string oldBase = RegistryHelper.GetBaseKey();
-            RegistryHelper.RootKey = Registry.CurrentUser;
-            RegistryHelper.SetBaseKey(@"SOFTWARE\SecurityTests\" + Guid.NewGuid().ToString("N"));
+            ScratchSettings scratch = new ScratchSettings();
             List<string> log = new List<string>();
             StatusUpdateHandler handler = (sender, fromPeer, level, text) =>
             {
@@ -110,9 +76,7 @@ namespace Security.Tests
             finally
             {
                 LoggerHost.ControlClient.StatusUpdated -= handler;
-                RegistryHelper.DeleteKey(RegistryHelper.GetBaseKey());
-                RegistryHelper.SetBaseKey(oldBase);
-                RegistryHelper.RootKey = Registry.LocalMachine;
+                scratch.Dispose();
             }
         }
     }

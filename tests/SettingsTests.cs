@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Win32;
 using Sftp;
 using Xunit;
 
@@ -13,10 +12,7 @@ namespace Security.Tests
         [Fact]
         public void SettingsSaveAndLoadDrivesTunnelsAndHostKeys()
         {
-            string oldBase = RegistryHelper.GetBaseKey();
-            RegistryHelper.RootKey = Registry.CurrentUser;
-            RegistryHelper.SetBaseKey(@"SOFTWARE\SecurityTests\" + Guid.NewGuid().ToString("N"));
-            try
+            using (new ScratchSettings())
             {
                 AppSettings settings = new AppSettings();
                 ConnectionProfile drive = new ConnectionProfile(Certificates.ProtocolType2.SFTP);
@@ -62,12 +58,6 @@ namespace Security.Tests
                 AppSettings empty = new AppSettings();
                 empty.LoadSettings();
                 Assert.Empty(empty.Drives);
-            }
-            finally
-            {
-                RegistryHelper.DeleteKey(RegistryHelper.GetBaseKey());
-                RegistryHelper.SetBaseKey(oldBase);
-                RegistryHelper.RootKey = Registry.LocalMachine;
             }
         }
 

@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using App.Crypto.Support;
-using Microsoft.Win32;
 using Sftp;
 using Xunit;
 
@@ -350,10 +349,7 @@ namespace Security.Tests
         [Fact]
         public void AcceptedHostKeyIsStoredInTheSettings()
         {
-            string oldBase = RegistryHelper.GetBaseKey();
-            RegistryHelper.RootKey = Registry.CurrentUser;
-            RegistryHelper.SetBaseKey(@"SOFTWARE\SecurityTests\" + Guid.NewGuid().ToString("N"));
-            try
+            using (new ScratchSettings())
             {
                 LanguageLoader.LoadLanguage("en_US");
                 var settings = new AppSettings();
@@ -362,10 +358,6 @@ namespace Security.Tests
                 var tunnel = Start(settings, Profile(Host, 9), false);
                 tunnel.StopTunnel();
                 Assert.False(string.IsNullOrEmpty(settings.GetTrustedSshHostKey(Host + ":" + Port)));
-            }
-            finally
-            {
-                RegistryHelper.SetBaseKey(oldBase);
             }
         }
 

@@ -5,14 +5,6 @@ namespace App.Crypto.Support
     /// </summary>
     internal interface ICertificateHost
     {
-        void OnPrivateKeyData(byte[] data, string subject, string issuer, string thumbprint, int index, int count);
-
-        void OnSlotInfo(string label, int slotId, string description, int flags);
-
-        void OnTokenMessage(int code, string message);
-
-        void OnTokenWarning(int code, string message, string details);
-
         /// <summary>One store name, during ListUserStores or ListSystemStores.</summary>
         void AddSlotName(string name);
 
