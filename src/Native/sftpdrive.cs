@@ -181,7 +181,7 @@ namespace Native {
 	}
 	
 	[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-	internal struct StreamInfo {
+	internal struct InterfaceReference {
 		
 		public global::Native.CryptoNative.EncryptCallback Target;
 		
