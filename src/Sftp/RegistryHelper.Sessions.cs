@@ -11,11 +11,6 @@ namespace Sftp
     /// </summary>
     internal static partial class RegistryHelper
     {
-        static partial void OfferRegistryAccess(AppSettings settings)
-        {
-            EnsureWritable(settings);
-        }
-
         /// <summary>
         /// When the settings key cannot be written, asks (unless the settings say not to ask again)
         /// whether an elevated run may give this user write access.

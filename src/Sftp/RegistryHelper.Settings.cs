@@ -28,11 +28,9 @@ namespace Sftp
         public static bool CanWriteRegistry()
         {
             if (!RegistryWritable() && currentSettings != null)
-                OfferRegistryAccess(currentSettings);
+                EnsureWritable(currentSettings);
             return RegistryWritable();
         }
-
-        static partial void OfferRegistryAccess(AppSettings settings);
 
         /// <summary>
         /// (Re)installs the trace listener that writes the log file.
