@@ -4,6 +4,6 @@ global using QuicException = Certificates.CngException;
 global using CommandReceivedHandler = Certificates.CommandReceivedHandler;
 global using SYSTEMTIME = Native.ShortBlock;
 global using SecBufferDesc = Native.DeviceHandle;
-global using MYFILETIME = Native.FileTime;
+global using MYFILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
 global using CertLib = CertificateUtilities.CertificateHelper;
 global using CertMgrLib = Authentication.CertificateOperations;

@@ -2,8 +2,8 @@ using System;
 using System.Runtime.InteropServices;
 
 // Windows API structures that the P/Invoke callers name by their Win32 names. Layouts follow the
-// Windows SDK headers. SYSTEMTIME, SecBufferDesc and FILETIME are joined in GlobalUsings.cs to
-// the same layouts in Native.
+// Windows SDK headers. SYSTEMTIME and SecBufferDesc are joined in GlobalUsings.cs to the same
+// layouts in Native, FILETIME to the framework's.
 
 [StructLayout(LayoutKind.Sequential)]
 internal unsafe struct SecBuffer
@@ -147,14 +147,4 @@ internal unsafe struct CERT_CHAIN_POLICY_STATUS
 	public int lChainIndex;
 	public int lElementIndex;
 	public void* pvExtraPolicyStatus;
-}
-
-namespace Native
-{
-	[StructLayout(LayoutKind.Sequential)]
-	internal struct FileTime
-	{
-		public uint dwLowDateTime;
-		public uint dwHighDateTime;
-	}
 }
