@@ -2,15 +2,8 @@ using System;
 using System.Runtime.InteropServices;
 
 // Windows API structures that the P/Invoke callers name by their Win32 names. Layouts follow the
-// Windows SDK headers. SYSTEMTIME, SecBufferDesc and FILETIME are joined in GlobalUsings.cs to
-// the same layouts in Native.
-
-[StructLayout(LayoutKind.Sequential)]
-internal struct SecHandle
-{
-	public nint dwLower;
-	public nint dwUpper;
-}
+// Windows SDK headers. SYSTEMTIME and SecBufferDesc are joined in GlobalUsings.cs to the same
+// layouts in Native, FILETIME to the framework's.
 
 [StructLayout(LayoutKind.Sequential)]
 internal unsafe struct SecBuffer
@@ -154,31 +147,4 @@ internal unsafe struct CERT_CHAIN_POLICY_STATUS
 	public int lChainIndex;
 	public int lElementIndex;
 	public void* pvExtraPolicyStatus;
-}
-
-namespace Native
-{
-	[StructLayout(LayoutKind.Sequential)]
-	internal struct FileTime
-	{
-		public uint dwLowDateTime;
-		public uint dwHighDateTime;
-	}
-
-	/// <summary>
-	/// An SSPI context handle passed by reference (a class marshals as a pointer to its fields).
-	/// </summary>
-	[StructLayout(LayoutKind.Sequential)]
-	internal class ManagedHandle
-	{
-		public nint dwLower;
-		public nint dwUpper;
-	}
-
-	internal static class CryptoNative
-	{
-		internal delegate int EncryptCallback(IntPtr context, IntPtr data, IntPtr length, int final);
-
-		internal delegate bool CertEnumCallback(IntPtr systemStore, int flags, IntPtr storeInfo, IntPtr reserved, IntPtr argument);
-	}
 }
