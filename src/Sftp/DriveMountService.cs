@@ -54,6 +54,7 @@ namespace Sftp
             // Load settings
             _settings.LoadSettings();
             RegistryHelper.SetupLogReading(_settings.SysLogAddress);
+            RegistryHelper.ApplyLogSettings(_settings);
             LoggerHost.ControlClient.LogMode = _settings.LogMode;
             LoggerHost.ControlClient.LogPort = _settings.LogPort;
             LoggerHost.ControlClient.StatusUpdated += new StatusUpdateHandler(proxyLogMessageForDebug);
