@@ -4,7 +4,8 @@ namespace Certificates
 {
 	/// <summary>
 	/// What the drive of one profile and its worker connections share: the program's settings, the
-	/// profile's stored secrets in the clear, and the decision on the server's host key.
+	/// profile's stored secrets in the clear, the decision on the server's host key and the answers
+	/// to the server's keyboard-interactive questions.
 	/// </summary>
 	class DriveContext
 	{
@@ -18,6 +19,12 @@ namespace Certificates
 		/// the key and answers whether to go on. Without it such a key is refused.
 		/// </summary>
 		public Func<string, string, bool> ConfirmHostKey;
+
+		/// <summary>
+		/// Asked (the server's prompt) for a keyboard-interactive answer that the profile does not
+		/// keep, such as a one-time code. Without it the answer is empty.
+		/// </summary>
+		public Func<string, string> AnswerPrompt;
 
 		/// <summary>Set once a connection has refused the server's host key.</summary>
 		public bool HostKeyRejected;
@@ -43,6 +50,17 @@ namespace Certificates
 			if (!accepted)
 				HostKeyRejected = true;
 			return accepted;
+		}
+
+		/// <summary>
+		/// A keyboard-interactive answer: the stored password to the server's password prompt,
+		/// AnswerPrompt's to any other.
+		/// </summary>
+		public string Answer(string prompt)
+		{
+			if (prompt.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0)
+				return Password;
+			return AnswerPrompt != null ? AnswerPrompt(prompt) : "";
 		}
 	}
 }

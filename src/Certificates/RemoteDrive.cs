@@ -207,10 +207,21 @@ namespace Certificates
 			{
 				accept[0] = drive.context.AcceptHostKey(drive.profile.Host + ":" + drive.profile.Port, fingerprint);
 			}
+
+			/// <summary>A keyboard-interactive question (none when the server only shows instructions) is answered by the drive's context.</summary>
+			protected internal override void OnInteractivePrompt(string name, string instructions, string prompt, string[] response, bool echo)
+			{
+				if (prompt.Length > 0)
+					response[0] = drive.context.Answer(prompt);
+			}
 		}
 
-		/// <summary>SSH login modes by the profile's AuthType (password, public key, keyboard-interactive, multi-factor).</summary>
-		private static readonly int[] AuthModes = { 2, 3, 4, 1 };
+		/// <summary>
+		/// SSH login modes by the profile's AuthType (password, public key, keyboard-interactive,
+		/// multi-factor, Pageant, security key, password and one-time code).
+		/// </summary>
+		private static readonly int[] AuthModes = { 2, 3, 4, 1, 3, 2, 4 };
+		private const int KeyboardInteractive = 4;
 
 		private SftpFileSession Connect()
 		{
@@ -218,8 +229,15 @@ namespace Certificates
 			connection.SetRemoteHost(profile.Host);
 			connection.SetRemotePort(profile.Port);
 			connection.SetUserName(profile.Username);
-			connection.SetAuthMode(profile.AuthType >= 0 && profile.AuthType < AuthModes.Length ? AuthModes[profile.AuthType] : 2);
-			connection.SetPassword(context.Password);
+			int mode = profile.AuthType >= 0 && profile.AuthType < AuthModes.Length ? AuthModes[profile.AuthType] : 2;
+			connection.SetAuthMode(mode);
+			// A keyboard-interactive login gives the stored password to the server's password prompt
+			// (OnInteractivePrompt): with a password set, the client would log in by password first.
+			if (mode != KeyboardInteractive)
+				connection.SetPassword(context.Password);
+			// Pageant's keys only (the client refuses this off Windows).
+			if (profile.AuthType == AppSettings.AuthType_Pageant)
+				connection.Config("EnablePageantAuth=2");
 			// The profile's key file (or certificate store) for public-key login, as the tunnels set theirs.
 			if (profile.CertStore.Length > 0)
 				connection.SetClientKey(new CertificateHandle2(profile.CertStoreType, profile.CertStore, context.CertStorePassword, profile.CertSubject));

@@ -56,6 +56,7 @@ namespace Sftp
 			try
 			{
 				Certificates.DriveContext context = new Certificates.DriveContext(settings, profile);
+				context.AnswerPrompt = AnswerPrompt;
 				drive = profile.CacheEnable ? new Certificates.CacheDrive(context, profile) : new RemoteDrive(context, profile);
 				drive.Start();
 				component = new VirtualDriveComponent(ByteUtil.ToText(RegistryHelper.RuntimeKey));
@@ -263,7 +264,7 @@ namespace Sftp
 
 		#endregion
 
-		#region Host key
+		#region Host key and login questions
 
 		/// <summary>
 		/// Connects to the server once, asking the user about a host key that is not the trusted one
@@ -273,6 +274,7 @@ namespace Sftp
 		{
 			Certificates.DriveContext context = new Certificates.DriveContext(settings, profile);
 			context.ConfirmHostKey = ConfirmHostKey;
+			context.AnswerPrompt = AnswerPrompt;
 			RemoteDrive probe = new RemoteDrive(context, profile);
 			try
 			{
@@ -313,6 +315,22 @@ namespace Sftp
 				settings.StoreTrustedSshHostKey(hostPort, fingerprint, true);
 			}
 			return true;
+		}
+
+		/// <summary>
+		/// A keyboard-interactive question the profile has no answer for (a one-time code), asked in
+		/// the password prompt with the server's prompt as its title where the program has a window;
+		/// the service answers nothing.
+		/// </summary>
+		private string AnswerPrompt(string prompt)
+		{
+			if (!Application.MessageLoop)
+				return "";
+			using (PasswordPromptForm form = new PasswordPromptForm())
+			{
+				form.Text = prompt;
+				return form.ShowDialog() == DialogResult.OK ? form.Password : "";
+			}
 		}
 
 		#endregion
