@@ -25,8 +25,9 @@ namespace Sftp
     }
 
     /// <summary>
-    /// The editor of an SFTP drive: name, host, port, user, login by password or by private key
-    /// or certificate, remote folder, mount point (a drive letter or a folder) and enabled.
+    /// The editor of an SFTP drive: name, host, port, user, login type (AppSettings.AuthType_*, in
+    /// their order) with the password and the private key or certificate it needs, remote folder,
+    /// mount point (a drive letter or a folder) and enabled.
     /// </summary>
     public class DriveEditorForm : DriveEditor
     {
@@ -35,9 +36,9 @@ namespace Sftp
         private AppSettings settings;
         private ConnectionProfile drive;
         private string originalName;
-        private int shownLoginIndex;
         private int certStoreType;
         private string certSubject;
+        private string certStorePassword;
 
         private TextBox txtName = new TextBox();
         private TextBox txtHost = new TextBox();
@@ -101,9 +102,10 @@ namespace Sftp
             txtHost.Text = drive.Host;
             upDownPort.Value = Math.Max(upDownPort.Minimum, Math.Min(upDownPort.Maximum, drive.Port));
             txtUser.Text = drive.Username;
-            shownLoginIndex = drive.AuthType == AppSettings.AuthType_PublicKey ? 1 : 0;
-            comboLogin.SelectedIndex = shownLoginIndex;
-            txtPassword.Text = settings.EncryptValue(shownLoginIndex == 1 ? "CertStorePassword" : "Password", shownLoginIndex == 1 ? drive.CertStorePassword : drive.Password);
+            comboLogin.SelectedIndex = drive.AuthType;
+            // The password box holds the key's password for a public-key login, else the login password.
+            certStorePassword = settings.EncryptValue("CertStorePassword", drive.CertStorePassword);
+            txtPassword.Text = drive.AuthType == AppSettings.AuthType_PublicKey ? certStorePassword : settings.EncryptValue("Password", drive.Password);
             certStoreType = drive.CertStoreType;
             certSubject = drive.CertSubject;
             txtKey.Text = drive.CertStore;
@@ -133,7 +135,9 @@ namespace Sftp
 
         private void UpdateControls(object sender, EventArgs e)
         {
-            txtKey.Enabled = btnKey.Enabled = comboLogin.SelectedIndex == 1;
+            int login = comboLogin.SelectedIndex;
+            txtKey.Enabled = btnKey.Enabled = login == AppSettings.AuthType_PublicKey || login == AppSettings.AuthType_Multifactor;
+            txtPassword.Enabled = login != AppSettings.AuthType_Pageant && login != AppSettings.AuthType_SecurityToken;
             comboLetter.Enabled = radioLetter.Checked;
             txtFolder.Enabled = btnFolder.Enabled = radioFolder.Checked;
         }
@@ -154,7 +158,7 @@ namespace Sftp
                 return Refuse(txtName, string.Format(LanguageLoader.Languages["TXT_DriveNameExists"], name));
             if (txtHost.Text.Trim().Length == 0)
                 return Refuse(txtHost, LanguageLoader.Languages["TXT_HostEmpty"]);
-            if (comboLogin.SelectedIndex == 1 && txtKey.Text.Trim().Length == 0)
+            if (txtKey.Enabled && txtKey.Text.Trim().Length == 0)
                 return Refuse(txtKey, LanguageLoader.Languages["TXT_PrivateKeyEmpty"]);
             if (radioFolder.Checked && txtFolder.Text.Trim().Length == 0)
                 return Refuse(txtFolder, LanguageLoader.Languages["TXT_MountFolderEmpty"]);
@@ -172,17 +176,16 @@ namespace Sftp
             drive.Host = txtHost.Text.Trim();
             drive.Port = (int)upDownPort.Value;
             drive.Username = txtUser.Text;
-            // A login type this dialog does not offer stays as it was unless another is chosen.
-            if (comboLogin.SelectedIndex != shownLoginIndex)
-                drive.AuthType = comboLogin.SelectedIndex == 1 ? AppSettings.AuthType_PublicKey : AppSettings.AuthType_Password;
-            if (comboLogin.SelectedIndex == 1)
+            drive.AuthType = comboLogin.SelectedIndex;
+            bool publicKey = drive.AuthType == AppSettings.AuthType_PublicKey;
+            if (txtKey.Enabled)
             {
                 drive.CertStoreType = certStoreType;
                 drive.CertStore = txtKey.Text.Trim();
                 drive.CertSubject = certSubject;
-                drive.CertStorePassword = settings.DecryptValue("CertStorePassword", txtPassword.Text);
+                drive.CertStorePassword = settings.DecryptValue("CertStorePassword", publicKey ? txtPassword.Text : certStorePassword);
             }
-            else
+            if (txtPassword.Enabled && !publicKey)
                 drive.Password = settings.DecryptValue("Password", txtPassword.Text);
 
             // The same reading of the remote folder as the settings import: "~" is the user's
@@ -243,7 +246,9 @@ namespace Sftp
                 {
                     CertificateHandle2 key = dialog.Key;
                     txtKey.Text = App.Crypto.Support.CertificateSelectorForm.BytesToString(key.GetStore());
-                    txtPassword.Text = key.GetStorePassword();
+                    certStorePassword = key.GetStorePassword();
+                    if (comboLogin.SelectedIndex == AppSettings.AuthType_PublicKey)
+                        txtPassword.Text = certStorePassword;
                     certStoreType = key.GetStoreType();
                     certSubject = key.GetSubject();
                 }
@@ -300,7 +305,9 @@ namespace Sftp
             AddLabel("TI_LoginType", 135);
             Place(comboLogin, "comboLogin", 130, 135, 295);
             comboLogin.DropDownStyle = ComboBoxStyle.DropDownList;
-            comboLogin.Items.AddRange(new object[] { LanguageLoader.Languages["TI_LoginPassword"], LanguageLoader.Languages["TI_LoginPublicKey"] });
+            comboLogin.Items.AddRange(new object[] { LanguageLoader.Languages["TI_LoginPassword"], LanguageLoader.Languages["TI_LoginPublicKey"],
+                LanguageLoader.Languages["TI_LoginKeyboardInteractive"], LanguageLoader.Languages["TI_LoginMultifactor"], LanguageLoader.Languages["TI_LoginPageant"],
+                LanguageLoader.Languages["TI_LoginSecurityKey"], LanguageLoader.Languages["TI_LoginPasswordAndOTP"] });
             comboLogin.SelectedIndexChanged += UpdateControls;
             AddLabel("TI_Password", 165);
             Place(txtPassword, "txtPassword", 130, 165, 295);
