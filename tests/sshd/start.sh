@@ -1,12 +1,17 @@
 #!/usr/bin/env bash
 # Starts Debian's openssh-server on 127.0.0.1:${SSHD_PORT:-2222} for the tests, with a test user, a password,
-# and client keys made here (RSA, ECDSA, Ed25519 in OpenSSH and PEM format, one with a passphrase).
-# Idempotent: does nothing when the server already answers. Needs root (useradd, sshd privilege separation).
+# and client keys made here (RSA, ECDSA, Ed25519 in OpenSSH and PEM format, one with a passphrase),
+# and on the next port a second server for a second user, sftpotp, whose keyboard-interactive login
+# asks a password and then a one-time code (TOTP of the secret in its ~/.google_authenticator).
+# Idempotent: does nothing when both servers already answer. Needs root (useradd, sshd privilege
+# separation, /etc/pam.d/sshd) and libpam-google-authenticator.
 set -eu
 dir=${SSHD_DIR:-/tmp/security-sshd}
 port=${SSHD_PORT:-2222}
 user=sftptest
-if [ -f "$dir/sshd.pid" ] && kill -0 "$(cat "$dir/sshd.pid")" 2>/dev/null; then exit 0; fi
+otpuser=sftpotp
+running() { [ -f "$1" ] && kill -0 "$(cat "$1")" 2>/dev/null; }
+if running "$dir/sshd.pid" && running "$dir/otp.pid"; then exit 0; fi
 mkdir -p "$dir/keys" /run/sshd
 id "$user" >/dev/null 2>&1 || useradd -m -s /bin/bash "$user"
 echo "$user:sftptest-pass" | chpasswd
@@ -46,5 +51,16 @@ AllowUsers $user
 Subsystem sftp internal-sftp
 LogLevel VERBOSE
 CONF
-/usr/sbin/sshd -f "$dir/sshd_config" -E "$dir/sshd.log"
+running "$dir/sshd.pid" || /usr/sbin/sshd -f "$dir/sshd_config" -E "$dir/sshd.log"
 for i in $(seq 50); do [ -f "$dir/sshd.pid" ] && break; sleep 0.1; done
+
+# The one-time code is PAM's second question (nullok: users without a secret, as $user, are not asked).
+id "$otpuser" >/dev/null 2>&1 || useradd -m -s /bin/bash "$otpuser"
+echo "$otpuser:sftpotp-pass" | chpasswd
+secret=$(getent passwd "$otpuser" | cut -d: -f6)/.google_authenticator
+[ -f "$secret" ] || { head -c 10 /dev/urandom | base32; echo '" TOTP_AUTH'; } > "$secret"
+chown "$otpuser:" "$secret"; chmod 400 "$secret"
+grep -q pam_google_authenticator /etc/pam.d/sshd || sed -i '/^@include common-auth/a auth required pam_google_authenticator.so nullok' /etc/pam.d/sshd
+sed -e "s/^Port .*/Port $((port + 1))/" -e "s|^PidFile .*|PidFile $dir/otp.pid|" -e "s/^AllowUsers .*/AllowUsers $otpuser/" "$dir/sshd_config" > "$dir/otp_config"
+running "$dir/otp.pid" || /usr/sbin/sshd -f "$dir/otp_config" -E "$dir/sshd.log"
+for i in $(seq 50); do [ -f "$dir/otp.pid" ] && break; sleep 0.1; done
