@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Certificates
 {
@@ -29,6 +30,9 @@ namespace Certificates
 		/// <summary>Set once a connection has refused the server's host key.</summary>
 		public bool HostKeyRejected;
 
+		/// <summary>AnswerPrompt's answers by prompt, kept for the drive's other connections.</summary>
+		private readonly Dictionary<string, string> answers = new Dictionary<string, string>();
+
 		public DriveContext(Sftp.AppSettings settings, Sftp.ConnectionProfile profile)
 		{
 			Settings = settings;
@@ -54,13 +58,18 @@ namespace Certificates
 
 		/// <summary>
 		/// A keyboard-interactive answer: the stored password to the server's password prompt,
-		/// AnswerPrompt's to any other.
+		/// AnswerPrompt's to any other, asked once for all the drive's connections.
 		/// </summary>
 		public string Answer(string prompt)
 		{
 			if (prompt.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0)
 				return Password;
-			return AnswerPrompt != null ? AnswerPrompt(prompt) : "";
+			lock (answers)
+			{
+				if (!answers.ContainsKey(prompt))
+					answers[prompt] = AnswerPrompt != null ? AnswerPrompt(prompt) : "";
+				return answers[prompt];
+			}
 		}
 	}
 }

@@ -319,12 +319,12 @@ namespace Sftp
 
 		/// <summary>
 		/// A keyboard-interactive question the profile has no answer for (a one-time code), asked in
-		/// the password prompt with the server's prompt as its title where the program has a window;
-		/// the service answers nothing.
+		/// the password prompt, titled with the server's prompt, where the program has a window; the
+		/// service has none and answers nothing.
 		/// </summary>
 		private string AnswerPrompt(string prompt)
 		{
-			if (!Application.MessageLoop)
+			if (RegistryHelper.IsRunningAsService)
 				return "";
 			using (PasswordPromptForm form = new PasswordPromptForm())
 			{
