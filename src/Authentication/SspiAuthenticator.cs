@@ -6,6 +6,7 @@ using System.Collections;
 using nsoftware.Sys.Internal.Public;
 
 namespace Authentication {
+	using SecHandle = Sftp.SecHandle;
 	// Extends the SSPI helper with the GSS-API style methods used for SSH authentication and message signatures.
 	internal partial class SspiAuthenticator : SspiHelper {
 		public bool IsKerberos() {

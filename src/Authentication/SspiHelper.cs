@@ -5,6 +5,7 @@ using System.Security;
 using nsoftware.Sys.Internal.Public;
 
 namespace Authentication {
+	using SecHandle = Sftp.SecHandle;
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	internal partial class SspiHelper : SecurityBase {
 /// <summary>
@@ -59,6 +60,35 @@ internal static void ReleaseHandles(ref SecHandle credential, ref SecHandle cont
 	{
 		SecurityBase.FreeCredentialsHandle(credential);
 		credential = null;
+	}
+}
+
+// Acquires the package's credentials, inbound for a server and outbound for a client, for the given user where
+// one is set and else for the logged-on user, and leaves an empty context handle for the first
+// InitializeSecurityContext.
+internal static unsafe void InitializeHandles(string principal, string packageName, string userName, string domain, string password, bool server, ref SecHandle credential, ref SecHandle context) {
+	ResetHandles(ref credential, ref context);
+	int usage = server ? SECPKG_CRED.SECPKG_CRED_INBOUND : SECPKG_CRED.SECPKG_CRED_OUTBOUND;
+	ulong expiry = 0;
+	int hr;
+	if (userName == null) {
+		hr = SecurityBase.AcquireCredentialsHandle(principal, packageName, usage, null, null, 0, 0, credential, &expiry);
+	} else {
+		fixed(char* userPtr = userName, domainPtr = domain, passwordPtr = password) {
+			SecWinntAuthIdentity identity;
+			identity.User = userPtr;
+			identity.UserLength = userName.Length;
+			identity.Domain = domainPtr;
+			identity.DomainLength = domain == null ? 0 : domain.Length;
+			identity.Password = passwordPtr;
+			identity.PasswordLength = password == null ? 0 : password.Length;
+			identity.Flags = 2; // SEC_WINNT_AUTH_IDENTITY_UNICODE
+			hr = SecurityBase.AcquireCredentialsHandle(principal, packageName, usage, null, &identity, 0, 0, credential, &expiry);
+		}
+	}
+	if (hr < 0) {
+		string message = string.Format("Could not acquire credentials ({0:X8}): {1}", hr, MemoryApi.GetErrorMessage(hr));
+		throw new SystemException(message);
 	}
 }
 
@@ -218,6 +248,85 @@ private static byte[] CreateInitialToken(string targetName, ref SecHandle creden
 		}
 	}
 	return token;
+}
+
+// Produces the next token of the security context from the server's token, optionally bound to the channel of an existing TLS context
+private static byte[] ContinueToken(string targetName, byte[] inputToken, bool useTargetName, ref SecHandle credential, ref SecHandle context, ref SecHandle channel, bool useBindings, uint contextFlags) {
+	byte[] token;
+	StepSecurityContext(useTargetName ? targetName : null, inputToken, false, useBindings ? channel : null, credential, context, contextFlags, out token);
+	return token;
+}
+
+// One step of the GSS-API exchange of SSH login: returns true while the peer has another token to send, and the
+// token for the peer, if any. The client asks for mutual authentication and integrity (the MIC is a
+// MakeSignature), and for delegation when wanted.
+internal static bool UpdateSecurityContext(string packageName, string targetName, bool delegation, byte[] inputToken, bool server, ref SecHandle credential, ref SecHandle context, out byte[] outputToken) {
+	uint contextFlags = MutualAuthFlag | SessionKeyFlag | (delegation ? DelegateFlag : 0);
+	return StepSecurityContext(targetName, inputToken, server, null, credential, context, contextFlags, out outputToken) == 590610; // SEC_I_CONTINUE_NEEDED
+}
+
+// One InitializeSecurityContext (for a server AcceptSecurityContext) call: it creates the context while the context
+// handle is still empty and continues it after that, with the peer's token and, when a channel is given, that TLS
+// context's channel bindings. Returns the status and the output token (null when the package wrote none).
+private static unsafe int StepSecurityContext(string targetName, byte[] inputToken, bool server, SecHandle channel, SecHandle credential, SecHandle context, uint contextFlags, out byte[] outputToken) {
+	SecBufferDesc inputDesc;
+	SecBufferDesc outputDesc;
+	SecBuffer* inputBuffers = stackalloc SecBuffer[2];
+	SecBuffer tokenBuffer;
+
+	uint attributes = 0;
+	ulong expiry = 0;
+	outputToken = null;
+	SecHandle current = (context.dwLower == 0 && context.dwUpper == 0) ? null : context;
+	byte[] buffer = new byte[16384];
+
+	int hr;
+	fixed(byte* inputPtr = inputToken, bufferPtr = buffer) {
+		inputBuffers[0].pvBuffer = inputPtr;
+		inputBuffers[0].cbBuffer = inputToken == null ? 0 : inputToken.Length;
+		inputBuffers[0].BufferType = SecurityMechanism.SECBUFFER_TOKEN;
+
+		inputDesc.cBuffers = 1;
+		inputDesc.pBuffers = inputBuffers;
+		inputDesc.ulVersion = 0;
+
+		if (channel != null) {
+			SecPkgContext_Bindings bindings;
+			hr = SecurityBase.QueryContextAttributes(channel, SECPKG_ATTR.SECPKG_ATTR_ENDPOINT_BINDINGS, &bindings);
+			if (hr < 0) {
+				string bindingsError = string.Format("Error querying Channel Bindings token for TLS ({0:X8}): {1}", hr, MemoryApi.GetErrorMessage(hr));
+				throw new SystemException(bindingsError);
+			}
+			inputBuffers[1].pvBuffer = (byte*)bindings.Bindings;
+			inputBuffers[1].cbBuffer = (int)bindings.BindingsLength;
+			inputBuffers[1].BufferType = SecurityMechanism.SECBUFFER_CHANNEL_BINDINGS;
+			inputDesc.cBuffers = 2;
+		}
+
+		tokenBuffer.pvBuffer = bufferPtr;
+		tokenBuffer.cbBuffer = buffer.Length;
+		tokenBuffer.BufferType = SecurityMechanism.SECBUFFER_TOKEN;
+
+		outputDesc.cBuffers = 1;
+		outputDesc.pBuffers = &tokenBuffer;
+		outputDesc.ulVersion = 0;
+
+		// Without a token from the peer (the client's first call) no input is passed.
+		SecBufferDesc* input = inputBuffers[0].cbBuffer == 0 ? null : &inputDesc;
+		if (server)
+			hr = SecurityBase.AcceptSecurityContext(credential, current, input, contextFlags, ConfidentialityFlag, context, &outputDesc, ref attributes, ref expiry);
+		else
+			hr = SecurityBase.InitializeSecurityContext(credential, current, targetName, contextFlags, 0, ConfidentialityFlag, input, 0, context, &outputDesc, ref attributes, ref expiry);
+		if (hr < 0) {
+			string initError = string.Format("Could not initialize security context ({0:X8}): {1}", hr, MemoryApi.GetErrorMessage(hr));
+			throw new SystemException(initError);
+		}
+		if (tokenBuffer.cbBuffer != 0) {
+			outputToken = new byte[tokenBuffer.cbBuffer];
+			Array.Copy(buffer, 0, outputToken, 0, outputToken.Length);
+		}
+	}
+	return hr;
 }
 
 // gss_sign wrapper

@@ -15,7 +15,7 @@ internal static unsafe partial class WinSSL
 	internal static extern int DecryptMessage([In] Sftp.SecHandle context, SecBufferDesc* message, uint sequence, uint* quality);
 }
 
-internal static unsafe partial class SecurityBase
+internal unsafe partial class SecurityBase
 {
 	[DllImport("secur32.dll", CharSet = CharSet.Unicode)]
 	internal static extern int InitializeSecurityContext([In] Sftp.SecHandle credential, [In] Sftp.SecHandle context, string target, uint flags, int reserved1, uint dataRepresentation, SecBufferDesc* input, int reserved2, [In, Out] Sftp.SecHandle newContext, SecBufferDesc* output, ref uint attributes, ref ulong expiry);
@@ -24,7 +24,7 @@ internal static unsafe partial class SecurityBase
 	internal static extern int AcceptSecurityContext([In] Sftp.SecHandle credential, [In] Sftp.SecHandle context, SecBufferDesc* input, uint flags, uint dataRepresentation, [In, Out] Sftp.SecHandle newContext, SecBufferDesc* output, ref uint attributes, ref ulong expiry);
 
 	[DllImport("secur32.dll")]
-	internal static extern int QueryContextAttributes([In] Sftp.SecHandle context, int attribute, void* buffer);
+	internal static extern int QueryContextAttributes([In] Sftp.SecHandle context, uint attribute, void* buffer);
 
 	[DllImport("secur32.dll")]
 	internal static extern int FreeContextBuffer(void* buffer);

@@ -348,7 +348,7 @@ internal static unsafe class NativeMemory
 }
 
 /// <summary>The SSPI calls that acquire and release credentials.</summary>
-internal static unsafe partial class SecurityBase
+internal unsafe partial class SecurityBase
 {
 	[DllImport("secur32.dll", CharSet = CharSet.Unicode)]
 	internal static extern int AcquireCredentialsHandle(string principal, string package, int usage, void* logonId, void* authData, int getKeyFunction, int getKeyArgument, [In, Out] Sftp.SecHandle credential, void* expiry);
