@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Sftp;
 
@@ -50,6 +51,12 @@ namespace Certificates
 		private long transferOffset;
 		private long bytesReceived;
 		private long bytesSent;
+
+		/// <summary>
+		/// The revision of each remote file that the copy of a caching drive holds, shared by the drive
+		/// and its workers through their context (see CheckRevision).
+		/// </summary>
+		private static readonly ConditionalWeakTable<DriveContext, Dictionary<string, long>> heldRevisions = new ConditionalWeakTable<DriveContext, Dictionary<string, long>>();
 
 		public RemoteDrive(DriveContext context, ConnectionProfile profile)
 		{
@@ -586,10 +593,41 @@ namespace Certificates
 			return true;
 		}
 
+		/// <summary>
+		/// For a caching drive: the server's revision of a file (its modification time, SFTP servers
+		/// keep no other; 0 when the file is gone) against the one its cached copy holds. With check, a
+		/// revision held that the server's copy no longer has fails with "Precondition Failed", which
+		/// the cache drive marks as a conflict. With hold, the server's revision becomes the one held
+		/// and goes to SetFileRevision; without, the one held is dropped.
+		/// </summary>
+		private void CheckRevision(string directory, string name, bool check, bool hold)
+		{
+			if (!profile.CacheEnable)
+				return;
+			SaveState info = StatRemote(directory + name);
+			long revision = info == null ? 0 : info.UpdatedAt.Ticks;
+			Dictionary<string, long> held = heldRevisions.GetOrCreateValue(context);
+			lock (held)
+			{
+				long known;
+				if (check && held.TryGetValue(directory + name, out known) && known != revision)
+					throw new CryptoException("Precondition Failed: " + directory + name + " was changed on the server.");
+				if (hold)
+					held[directory + name] = revision;
+				else
+					held.Remove(directory + name);
+			}
+			if (hold)
+				SetFileRevision(directory, name, revision);
+		}
+
+		/// <summary>A read from the start of a file takes the server's copy as it is; a later read continues that copy.</summary>
 		public virtual void ReadFile(string fileName, long offset, byte[] buffer, int count, ref int read)
 		{
 			string directory, name;
 			SplitPath(fileName, out directory, out name);
+			if (offset == 0 || profile.EnableReadConflictDetection)
+				CheckRevision(directory, name, offset > 0, true);
 			byte[] block = new byte[count];
 			int total = 0;
 			Use(connection =>
@@ -609,10 +647,12 @@ namespace Certificates
 			Interlocked.Add(ref bytesReceived, total);
 		}
 
+		/// <summary>An upload's copy must still hold the server's revision before it writes; its writes change that revision.</summary>
 		public virtual void WriteFile(string fileName, long offset, byte[] buffer, int count, ref int written, bool flush)
 		{
 			string directory, name;
 			SplitPath(fileName, out directory, out name);
+			CheckRevision(directory, name, profile.EnableWriteConflictDetection, false);
 			Use(connection => connection.SendFileData(directory, name, offset, count, buffer));
 			written = count;
 			Interlocked.Add(ref bytesSent, count);
@@ -723,7 +763,7 @@ namespace Certificates
 			fileInfo.Serial = size;
 		}
 
-		/// <summary>The revision a server keeps of a file, for conflict checks; SFTP servers keep none.</summary>
+		/// <summary>The revision of a file that a read or an upload took from the server, for the cache drive; nothing here.</summary>
 		public virtual void SetFileRevision(string directory, string name, long revision)
 		{
 		}
@@ -746,15 +786,22 @@ namespace Certificates
 				info.ExpiresAt = accessTime.ToUniversalTime();
 		}
 
-		/// <summary>Ends an upload of the cache drive: the file's times go to the server and its listed size is the uploaded length.</summary>
+		/// <summary>
+		/// Ends an upload of the cache drive: the server's file is cut or extended to the uploaded
+		/// length, its times go to the server, its listed size is the uploaded length, and its new
+		/// revision is the one the copy holds. (The copy's revision was checked before the upload
+		/// wrote, as SFTP has no conditional write.)
+		/// </summary>
 		public void FinishUpload(string fileName, DateTime creationTime, DateTime writeTime, DateTime accessTime, long attributes, long revision, long length)
 		{
-			SetFileTimes(fileName, creationTime, writeTime, accessTime, attributes);
 			string directory, name;
 			SplitPath(fileName, out directory, out name);
+			SetRemoteAttributes(directory, name, length, DateTime.MinValue, DateTime.MinValue);
+			SetFileTimes(fileName, creationTime, writeTime, accessTime, attributes);
 			SaveState info = GetFileInfo(directory, name);
 			if (info != null)
 				info.Serial = length;
+			CheckRevision(directory, name, false, true);
 		}
 
 		/// <summary>The last handle of a file is closed: a file deleted on close leaves the listing; a written one gets its write time.</summary>
