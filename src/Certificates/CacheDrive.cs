@@ -1139,6 +1139,10 @@ namespace Certificates
                 request.Offset = 0;
                 request.Size = file.Length;
                 UploadPart(request);
+                // UploadPart leaves its error in the request; UploadFile counts it (a conflict or a
+                // retry), as CheckCompletedTasks does for the parts of a large file.
+                if (request.Error != null)
+                { throw request.Error; }
             }
         }
 
