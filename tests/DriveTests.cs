@@ -135,6 +135,39 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void CacheDriveMarksAnEditOfAFileChangedOnTheServerConflictedAndUploadsNothing()
+        {
+            string remote = RemoteFolder();
+            string onServer = Path.Combine(remote, "a.txt");
+            VirtualDriveCore driver;
+            VirtualDriveComponent component;
+            DriveSession session = Mount(remote, true, TestServer.HostKeyFingerprints(), out driver, out component);
+            try
+            {
+                driver.List("\\", "*");
+                Assert.Equal("hello world", Encoding.ASCII.GetString(driver.Read("\\a.txt", 0, 100)));
+                driver.Write("\\a.txt", 0, Encoding.ASCII.GetBytes("LOCAL"), false);
+                File.WriteAllText(onServer, "changed on the server by someone else");
+
+                session.SendCommand("FORCE_SYNC");
+                string status = "";
+                for (int i = 0; i < 100 && !status.Contains("CONFLICTED"); i++)
+                {
+                    Thread.Sleep(100);
+                    status = session.SendCommand("CACHE_STATUS");
+                }
+                Assert.StartsWith("0\r\nCONFLICTED ", status);
+                Assert.EndsWith("a.txt", status);
+                Assert.Equal("changed on the server by someone else", File.ReadAllText(onServer));
+            }
+            finally
+            {
+                session.Unmount(true);
+                Directory.Delete(remote, true);
+            }
+        }
+
+        [Fact]
         public void KeyFileProfileLogsInWithItsKey()
         {
             VirtualDriveCore driver;
