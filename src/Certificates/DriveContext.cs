@@ -30,6 +30,9 @@ namespace Certificates
 		/// <summary>Set once a connection has refused the server's host key.</summary>
 		public bool HostKeyRejected;
 
+		/// <summary>The server's revision of each file that a caching drive's copy holds (RemoteDrive.CheckRevision).</summary>
+		public readonly Dictionary<string, long> Revisions = new Dictionary<string, long>();
+
 		/// <summary>AnswerPrompt's answers by prompt, kept for the drive's other connections.</summary>
 		private readonly Dictionary<string, string> answers = new Dictionary<string, string>();
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using Sftp;
 
@@ -51,12 +50,6 @@ namespace Certificates
 		private long transferOffset;
 		private long bytesReceived;
 		private long bytesSent;
-
-		/// <summary>
-		/// The revision of each remote file that the copy of a caching drive holds, shared by the drive
-		/// and its workers through their context (see CheckRevision).
-		/// </summary>
-		private static readonly ConditionalWeakTable<DriveContext, Dictionary<string, long>> heldRevisions = new ConditionalWeakTable<DriveContext, Dictionary<string, long>>();
 
 		public RemoteDrive(DriveContext context, ConnectionProfile profile)
 		{
@@ -624,7 +617,7 @@ namespace Certificates
 				return;
 			SaveState info = StatRemote(directory + name);
 			long revision = info == null ? 0 : info.UpdatedAt.Ticks;
-			Dictionary<string, long> held = heldRevisions.GetOrCreateValue(context);
+			Dictionary<string, long> held = context.Revisions;
 			lock (held)
 			{
 				long known;
