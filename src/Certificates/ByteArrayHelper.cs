@@ -24,6 +24,7 @@ namespace Certificates {
 		public static byte[] _xEc(string text, string encoding) { return GetBytes(text, encoding); }
 		public static byte[] StringToBytes(string text) { return GetBytes(text); }
 		public static byte[] _v8c(string text) { return GetBytes(text); }
+		public static byte[] StringToAsciiBytes(string text) { return GetAsciiBytes(text); }
 		public static Encoding _9lB() { return GetDefaultEncoding(); }
 		public static string GetText(byte[] data) { return GetString(data); }
 		public static string DecodeString(byte[] data, int offset, int length) { return GetString(data, offset, length); }

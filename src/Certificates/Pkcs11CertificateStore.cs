@@ -2,6 +2,8 @@
 #pragma warning disable CS1591
 
 using System.Collections;
+using CertificateEntry = Sftp.CertificateRecord;
+using CertificateEncoder = Sftp.KeyFileReader;
 
 namespace Certificates
 {
@@ -34,7 +36,7 @@ namespace Certificates
 		public Hashtable Attributes = new Hashtable();
 
 		public CertificateEntry ParsedCertificate;
-		public KeyMaterial Certificate = null;
+		public Sftp.CryptoKeyStore Certificate = null;
 
 		/// <summary>
 		/// Input is the Cryptoki library path on the first line, followed by a PEM block labelled
@@ -54,7 +56,7 @@ namespace Certificates
 
 				string dllPath = ByteArrayHelper.Substring(data, 0, lineEnd);
 
-				AsnBuffer key = new AsnBuffer(CertificateEncoder.GetPemData(ByteArrayHelper.Substring(data, lineEnd + 1, data.Length), "SECURITY KEY"));
+				AsnBuffer key = new AsnBuffer(CertificateEncoder.ExtractPemBlock(ByteArrayHelper.Substring(data, lineEnd + 1, data.Length), "SECURITY KEY"));
 				key.ParseAll();
 
 				// Fields 0 to 13 are required, and field 14 (certificate subject) is optional.
@@ -92,16 +94,16 @@ namespace Certificates
 				if (publicKeyPem.StartsWith("-----BEGIN CERTIFICATE-----", System.StringComparison.Ordinal))
 				{
 					ParsedCertificate = new CertificateEntry(ByteArrayHelper.DecodePem(ByteArrayHelper.StringToAsciiBytes(publicKeyPem), "CERTIFICATE"));
-					Certificate = ParsedCertificate.X509Cert;
+					Certificate = ParsedCertificate.PublicKey;
 				}
 				else
 				{
-					Certificate = new KeyMaterial();
-					CertificateEncoder.ImportKeyText(Certificate, publicKeyPem);
+					Certificate = new Sftp.CryptoKeyStore();
+					CertificateEncoder.LoadPublicKeyPem(Certificate, publicKeyPem);
 				}
 
 				// The key material shares this Hashtable rather than a copy.
-				Certificate.Properties = Attributes;
+				Certificate.Metadata = Attributes;
 			}
 			catch (System.Exception ex)
 			{

@@ -892,6 +892,34 @@ namespace Sftp
 			return GetKeyType();
 		}
 
+		// The names the security-key dialog (SecurityKeyForm) calls a key on a token by.
+
+		/// <summary>The key's PKCS#11 id (CKA_ID) in hex.</summary>
+		public string _pwA()
+		{
+			return ByteUtil.ToHex((byte[])GetAttributes()[ShroudedKeyEntry.KeyIdKey]);
+		}
+
+		public bool _jnA()
+		{
+			return HasPrivateKey();
+		}
+
+		public string _OKc()
+		{
+			return GetKeyAlgorithm();
+		}
+
+		public int _xuB()
+		{
+			return GetKeySize();
+		}
+
+		public string _HiB()
+		{
+			return _pwA();
+		}
+
 		public object Clone()
 		{
 			// A shallow copy: the clone shares the store and the descriptor.

@@ -71,7 +71,7 @@ namespace Sftp {
                     Attributes = _collection.GetActiveKey().Metadata;
                     // For a store that holds only a public key, PublicKey is filled in.
                     // FindCertificate then describes that key instead of a certificate.
-                    if (!_collection.GetActiveKey().HasKeyData() && _collection.HasKeyOnly()) {
+                    if (!_collection.GetActiveKey().HasKeyData() && (_collection.HasKeyOnly() || Entries.Count == 0)) {
                         PublicKey = _collection.GetActiveKey().GetPublicKeyPemBody();
                         if (PublicKey.Length == 0) {
                             // Convert PublicKey to bytes.

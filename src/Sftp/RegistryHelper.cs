@@ -272,6 +272,11 @@ namespace Sftp
             get { return AppTitle; }
         }
 
+        public static string _8jc
+        {
+            get { return AppTitle; }
+        }
+
         /// <summary>
         /// Whether another process of this program runs in this user's session.
         /// </summary>
@@ -326,6 +331,11 @@ namespace Sftp
         }
 
         public static void LogMessage(int level, string message)
+        {
+            Log(level, message);
+        }
+
+        public static void _UYc(int level, string message)
         {
             Log(level, message);
         }
@@ -429,6 +439,11 @@ namespace Sftp
         public static void ShowError(string message)
         {
             MessageBox.Show(message, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        public static void _Qtc(string message)
+        {
+            ShowError(message);
         }
 
         /// <summary>
