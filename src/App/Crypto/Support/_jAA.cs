@@ -3,36 +3,44 @@ using KeyMaterial = Sftp.CertificateHandle2;
 namespace App.Crypto.Support
 {
 	/// <summary>
-	/// Signs with a key that stays in the platform's key store (a system certificate store or a
-	/// smart card), for public-key login with such a key. This platform has no such store, so
-	/// taking a key fails and SshClient signs with the key itself instead (_rmc._5B).
+	/// Signs with a key that stays in a key store, for public-key login with such a key: a key on a
+	/// security key (a PKCS#11 token, store type 20 or 23) through a session on the token's library.
+	/// This platform has no other such store, so taking any other key fails and SshClient signs with
+	/// the key itself instead (_rmc._5B).
 	/// </summary>
-	internal class _jAA
+	internal class _jAA : Sftp.Pkcs11Session
 	{
-		public _jAA(object owner, object syncRoot)
+		private int mechanism;
+		private byte[] data;
+		private byte[] signature = new byte[0];
+
+		public _jAA(object owner, object syncRoot) : base(null, syncRoot)
 		{
 		}
 
+		/// <summary>Opens the key's token and logs in with its PIN (the store password).</summary>
 		public void _TMb(KeyMaterial value)
 		{
-			throw new CacheFormatException(_rmc._0QA, "Signing through the platform key store is not available on this platform.");
+			if (!value.IsPkcs11())
+			{
+				throw new CacheFormatException(_rmc._0QA, "Signing through the platform key store is not available on this platform.");
+			}
+			_NmA(value);
 		}
 
-		public void _1cd(int algorithm) { }
+		/// <summary>The PKCS#11 mechanism (CKM_SHA1_RSA_PKCS 6, CKM_ECDSA 0x1041).</summary>
+		public void _1cd(int algorithm) { mechanism = algorithm; }
 
-		public void _ioC(byte[] data) { }
+		public void _ioC(byte[] data) { this.data = data; }
 
-		public void _w3B()
-		{
-			throw new CacheFormatException(_rmc._0QA, "Signing through the platform key store is not available on this platform.");
-		}
+		public void _w3B() { signature = Sign(mechanism, data); }
 
-		public byte[] _saC() { return new byte[0]; }
+		public byte[] _saC() { return signature; }
 
-		public bool _wDC() { return false; }
+		public bool _wDC() { return _wT(); }
 
-		public void _yrb() { }
+		public void _yrb() { _FJb(); }
 
-		public void _pzB() { }
+		public void _pzB() { Dispose(); }
 	}
 }
