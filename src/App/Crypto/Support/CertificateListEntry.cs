@@ -19,7 +19,8 @@ namespace App.Crypto.Support
             this.storeType = storeType;
             this.store = store;
             this.storePassword = storePassword;
-            certificate = new X509Certificate2(encoded);
+            // A security key's entry (store type 20) is its key's store text; its certificate is the key's.
+            certificate = new X509Certificate2(storeType == 20 ? new KeyMaterial(storeType, store, storePassword, "*").GetRawData() : encoded);
         }
 
         public string GetSubject()

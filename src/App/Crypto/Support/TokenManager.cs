@@ -1,17 +1,24 @@
 using System;
+using System.Collections;
+using System.Text;
 using KeyMaterial = Sftp.CertificateHandle2;
+using Pkcs11CertificateStore = Certificates.Pkcs11CertificateStore;
 using System.Security.Cryptography.X509Certificates;
 
 namespace App.Crypto.Support
 {
     /// <summary>
     /// Lists the certificate stores of the user or of the system, opens a store (a store by name or
-    /// a PFX file) and reports its certificates to the host. Store types are those of
-    /// CertificateSelectorForm: 0 user store, 1 system store, 2 PFX file, 20 PKCS#11 security key.
+    /// a PFX file, or the tokens of a PKCS#11 library) and reports its certificates to the host.
+    /// Store types are those of CertificateSelectorForm: 0 user store, 1 system store, 2 PFX file,
+    /// 20 PKCS#11 security key.
     /// </summary>
-    internal class TokenManager
+    internal class TokenManager : Sftp.ISecurityKeyView
     {
         private readonly ICertificateHost host;
+        private readonly Sftp.Pkcs11Session session;
+        private readonly StringBuilder slots = new StringBuilder();
+        private readonly ArrayList tokenSlots = new ArrayList();
         private int storeType;
         private byte[] store = new byte[0];
         private string storePassword = "";
@@ -23,6 +30,7 @@ namespace App.Crypto.Support
         public TokenManager(ICertificateHost host, object owner)
         {
             this.host = host;
+            session = new Sftp.Pkcs11Session(this, owner);
         }
 
         public void SetStoreType(int value) { storeType = value; }
@@ -50,6 +58,11 @@ namespace App.Crypto.Support
 
         public void ListCertificates()
         {
+            if (storeType == 20)
+            {
+                ListSecurityKeys();
+                return;
+            }
             foreach (X509Certificate2 certificate in OpenStore())
                 host.AddCertificateEntry(certificate.RawData, certificate.Subject, certificate.Issuer, certificate.Thumbprint, certificate.HasPrivateKey);
         }
@@ -62,6 +75,11 @@ namespace App.Crypto.Support
             storeType = key.GetStoreType();
             store = key.GetStore();
             storePassword = key.GetStorePassword();
+            if (storeType == 20)
+            {
+                session._NmA(key);
+                return;
+            }
             foreach (X509Certificate2 certificate in OpenStore())
             {
                 if (certificate.Subject == key.GetSubject())
@@ -71,11 +89,76 @@ namespace App.Crypto.Support
         }
 
         /// <summary>
-        /// The PKCS#11 settings of the security key tab. No PKCS#11 library is loaded here.
+        /// The PKCS#11 settings of the security key tab: "PKCS11DllPath=path" loads the library;
+        /// "PKCS11ListSlots" answers a CRLF-terminated line per slot (id;description;manufacturer;
+        /// has token;label;model;serial); "PKCS11ParseStore=hex;PIN" answers the library path and
+        /// the slot id (path;id) of a security key's store given in hex.
         /// </summary>
         public string Config(string setting)
         {
-            throw new NotSupportedException("PKCS#11 security keys are not supported (" + setting + ").");
+            int equals = setting.IndexOf('=');
+            string value = setting.Substring(equals + 1);
+            switch (equals < 0 ? setting : setting.Substring(0, equals))
+            {
+                case "PKCS11DllPath":
+                    session._IQA(value);
+                    return "";
+                case "PKCS11ListSlots":
+                    slots.Length = 0;
+                    tokenSlots.Clear();
+                    session._mDA();
+                    return slots.ToString();
+                case "PKCS11ParseStore":
+                    int pin = value.IndexOf(';');
+                    Pkcs11CertificateStore key = new Pkcs11CertificateStore();
+                    key.Load(Sftp.ByteUtil.GetString(Sftp.ByteUtil.FromHex(value.Substring(0, pin))), value.Substring(pin + 1));
+                    return key.Attributes[Pkcs11CertificateStore.DllPathKey] + ";" + key.Attributes[Pkcs11CertificateStore.SlotIdKey];
+                default:
+                    throw new NotSupportedException("Unknown PKCS#11 setting (" + setting + ").");
+            }
+        }
+
+        /// <summary>
+        /// The certificates of every token of the library (the store), logged in with the PIN (the
+        /// store password): each goes to the host with its key's store text in place of its
+        /// encoding. Keys without a certificate are left out.
+        /// </summary>
+        private void ListSecurityKeys()
+        {
+            string path = Sftp.ByteUtil.GetString(store);
+            if (!path.Equals(session._CDC()))
+                session._IQA(path);
+            Config("PKCS11ListSlots");
+            foreach (int slot in tokenSlots)
+            {
+                session._CHC(slot);
+                if (session._wT())
+                    session._FJb();
+                session._bX(storePassword);
+                session._99C();
+                foreach (KeyMaterial key in session._SjA())
+                {
+                    if (key.GetSubject().Length > 0)
+                        host.AddCertificateEntry(key.GetStore(), key.GetSubject(), key.GetIssuer(), key.GetThumbprint(), key.HasPrivateKey());
+                }
+            }
+        }
+
+        /// <summary>A slot for PKCS11ListSlots; one with a token's serial number is listed by ListSecurityKeys.</summary>
+        public void AddSlot(int slotId, string slotDescription, string manufacturer, bool hasToken, string tokenLabel, string model, string serialNumber)
+        {
+            slots.Append(slotId + ";" + slotDescription + ";" + manufacturer + ";" + hasToken + ";" + tokenLabel + ";" + model + ";" + serialNumber + "\r\n");
+            if (serialNumber.Length > 0)
+                tokenSlots.Add(slotId);
+        }
+
+        // The tab polls the slots itself: the session's slot watch, which reports these, stays off.
+        public void RaiseSlotEvent(int slotId, int eventType)
+        {
+        }
+
+        public void LogPkcs11Error(int errorCode, string errorMessage)
+        {
         }
 
         private X509Certificate2Collection OpenStore()
