@@ -267,10 +267,25 @@ namespace Sftp
 
 		/// <summary>
 		/// Connects to the server once, asking the user about a host key that is not the trusted one
-		/// and storing the key accepted; false when the key is refused or the connection fails.
+		/// and storing the key accepted; false when the key is refused or the connection fails. A
+		/// security-key login without a saved PIN first asks the PIN (and key) in the security-key
+		/// dialog, and the profile takes them; false when the dialog is cancelled.
 		/// </summary>
 		public bool RequestHostKey()
 		{
+			if ((profile.AuthType == AppSettings.AuthType_SecurityToken || (profile.AuthType == AppSettings.AuthType_Multifactor && profile.SecurityKeyAccount.Length > 0)) && !profile.SecurityKeySavePin)
+			{
+				using (SecurityKeyForm form = new SecurityKeyForm())
+				{
+					form.LoadSettings(profile.SecurityKeyPkcs11LibPath, false, profile.SecurityKeyName, "");
+					if (form.ShowDialog() != DialogResult.OK)
+						return false;
+					profile.SecurityKeyPkcs11LibPath = form.GetLibraryPath();
+					profile.SecurityKeyName = form.GetSelectedKeyUri();
+					profile.SecurityKeySavePin = form.IsPinSaved();
+					profile.SecurityKeyPin = settings.DecryptValue("SecurityKeyPIN", form.GetPin());
+				}
+			}
 			Certificates.DriveContext context = new Certificates.DriveContext(settings, profile);
 			context.ConfirmHostKey = ConfirmHostKey;
 			RemoteDrive probe = new RemoteDrive(context, profile);
