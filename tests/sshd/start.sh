@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts Debian's openssh-server on 127.0.0.1:${SSHD_PORT:-2222} for the tests, with a test user, a password,
-# and client keys made here (RSA, ECDSA, Ed25519 in OpenSSH and PEM format, one with a passphrase).
+# and client keys made here (RSA, ECDSA, Ed25519 in OpenSSH and PEM format, one with a passphrase,
+# and EC keys on a SoftHSM token).
 # Idempotent: does nothing when the server already answers. Needs root (useradd, sshd privilege separation).
 set -eu
 dir=${SSHD_DIR:-/tmp/security-sshd}
@@ -23,6 +24,26 @@ k=$dir/keys
 [ -f "$k/id_ed25519_pass" ] || ssh-keygen -q -t ed25519 -N 'secret' -f "$k/id_ed25519_pass"
 if command -v puttygen >/dev/null && [ ! -f "$k/id_rsa.ppk" ]; then
   puttygen "$k/id_rsa" -O private -o "$k/id_rsa.ppk" --new-passphrase /dev/null
+fi
+# The security key: a SoftHSM token (user PIN 1234) in a store of its own, with two EC P-256 keys
+# put on it by OpenSC's pkcs11-tool: "ssh-key" (id 01) made on the token, and "ssh-cert" (id 02)
+# made by openssl with a self-signed certificate. The program finds the store through SOFTHSM2_CONF.
+hsm=$dir/softhsm
+if command -v softhsm2-util >/dev/null && [ ! -f "$k/id_softhsm.pub" ]; then
+  rm -rf "$hsm"; mkdir -p "$hsm/tokens"
+  printf 'directories.tokendir = %s/tokens\nobjectstore.backend = file\nlog.level = ERROR\n' "$hsm" > "$hsm/softhsm2.conf"
+  export SOFTHSM2_CONF=$hsm/softhsm2.conf
+  softhsm2-util --init-token --free --label security-test --so-pin 12345678 --pin 1234 >/dev/null
+  p11="pkcs11-tool --module /usr/lib/softhsm/libsofthsm2.so --login --pin 1234"
+  $p11 --keypairgen --key-type EC:prime256v1 --id 01 --label ssh-key >/dev/null 2>&1
+  openssl req -x509 -newkey ec -pkeyopt ec_paramgen_curve:prime256v1 -nodes -keyout "$hsm/key.pem" -subj /CN=ssh-cert -days 3650 -outform DER -out "$hsm/cert.der" 2>/dev/null
+  openssl pkey -in "$hsm/key.pem" -outform DER -out "$hsm/key.der"
+  openssl pkey -in "$hsm/key.pem" -pubout -outform DER -out "$hsm/pub.der"
+  $p11 --write-object "$hsm/key.der" --type privkey --id 02 --label ssh-cert >/dev/null 2>&1
+  $p11 --write-object "$hsm/pub.der" --type pubkey --id 02 --label ssh-cert >/dev/null 2>&1
+  $p11 --write-object "$hsm/cert.der" --type cert --id 02 --label ssh-cert >/dev/null 2>&1
+  rm "$hsm"/key.*
+  ssh-keygen -D /usr/lib/softhsm/libsofthsm2.so > "$k/id_softhsm.pub" 2>/dev/null
 fi
 chmod 600 "$k"/*; chmod 644 "$k"/*.pub
 mkdir -p "$home/.ssh" "$home/share"
