@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 
 namespace Certificates
 {
 	/// <summary>
 	/// What the drive of one profile and its worker connections share: the program's settings, the
-	/// profile's stored secrets in the clear, and the decision on the server's host key.
+	/// profile's stored secrets in the clear, the decision on the server's host key and the answers
+	/// to the server's keyboard-interactive questions.
 	/// </summary>
 	class DriveContext
 	{
@@ -19,8 +21,17 @@ namespace Certificates
 		/// </summary>
 		public Func<string, string, bool> ConfirmHostKey;
 
+		/// <summary>
+		/// Asked (the server's prompt) for a keyboard-interactive answer that the profile does not
+		/// keep, such as a one-time code. Without it the answer is empty.
+		/// </summary>
+		public Func<string, string> AnswerPrompt;
+
 		/// <summary>Set once a connection has refused the server's host key.</summary>
 		public bool HostKeyRejected;
+
+		/// <summary>AnswerPrompt's answers by prompt, kept for the drive's other connections.</summary>
+		private readonly Dictionary<string, string> answers = new Dictionary<string, string>();
 
 		public DriveContext(Sftp.AppSettings settings, Sftp.ConnectionProfile profile)
 		{
@@ -43,6 +54,22 @@ namespace Certificates
 			if (!accepted)
 				HostKeyRejected = true;
 			return accepted;
+		}
+
+		/// <summary>
+		/// A keyboard-interactive answer: the stored password to the server's password prompt,
+		/// AnswerPrompt's to any other, asked once for all the drive's connections.
+		/// </summary>
+		public string Answer(string prompt)
+		{
+			if (prompt.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0)
+				return Password;
+			lock (answers)
+			{
+				if (!answers.ContainsKey(prompt))
+					answers[prompt] = AnswerPrompt != null ? AnswerPrompt(prompt) : "";
+				return answers[prompt];
+			}
 		}
 	}
 }
