@@ -220,7 +220,7 @@ namespace Certificates
 		/// SSH login modes by the profile's AuthType (password, public key, keyboard-interactive,
 		/// multi-factor, Pageant, security key, password and one-time code).
 		/// </summary>
-		private static readonly int[] AuthModes = { 2, 3, 4, 1, 3, 2, 4 };
+		private static readonly int[] AuthModes = { 2, 3, 4, 1, 3, 3, 4 };
 		private const int KeyboardInteractive = 4;
 
 		private SftpFileSession Connect()
@@ -238,8 +238,12 @@ namespace Certificates
 			// Pageant's keys only (the client refuses this off Windows).
 			if (profile.AuthType == AppSettings.AuthType_Pageant)
 				connection.Config("EnablePageantAuth=2");
+			// A security-key login (or a multi-factor one with a security-key account) signs with the
+			// profile's key on the token: its text, as SecurityKeyForm gives it, as store type 20.
+			if (profile.AuthType == AppSettings.AuthType_SecurityToken || (profile.AuthType == AppSettings.AuthType_Multifactor && profile.SecurityKeyAccount.Length > 0))
+				connection.SetClientKey(new CertificateHandle2(20, profile.SecurityKeyName, context.SecurityKeyPin, "*"));
 			// The profile's key file (or certificate store) for public-key login, as the tunnels set theirs.
-			if (profile.CertStore.Length > 0)
+			else if (profile.CertStore.Length > 0)
 				connection.SetClientKey(new CertificateHandle2(profile.CertStoreType, profile.CertStore, context.CertStorePassword, profile.CertSubject));
 			// The profile's proxy (its types as AppSettings.PROXY_TYPE_NAMES, the client's firewall types) and file-name charset.
 			if (profile.ProxyType > 0)

@@ -136,7 +136,9 @@ namespace Sftp
         private void UpdateControls(object sender, EventArgs e)
         {
             int login = comboLogin.SelectedIndex;
-            txtKey.Enabled = btnKey.Enabled = login == AppSettings.AuthType_PublicKey || login == AppSettings.AuthType_Multifactor;
+            txtKey.Enabled = login == AppSettings.AuthType_PublicKey || login == AppSettings.AuthType_Multifactor;
+            // A security-key login's key is chosen in the security-key dialog, through the same button.
+            btnKey.Enabled = txtKey.Enabled || login == AppSettings.AuthType_SecurityToken;
             txtPassword.Enabled = login != AppSettings.AuthType_Pageant && login != AppSettings.AuthType_SecurityToken;
             comboLetter.Enabled = radioLetter.Checked;
             txtFolder.Enabled = btnFolder.Enabled = radioFolder.Checked;
@@ -235,10 +237,15 @@ namespace Sftp
         }
 
         /// <summary>
-        /// Opens the private key selector.
+        /// Opens the private key selector, or for a security-key login the security-key dialog.
         /// </summary>
         private void btnKey_Click(object sender, EventArgs e)
         {
+            if (comboLogin.SelectedIndex == AppSettings.AuthType_SecurityToken)
+            {
+                SecurityKeyForm.EditDrive(this, settings, drive);
+                return;
+            }
             using (KeySelector dialog = new KeySelector())
             {
                 dialog.SelectKeyFileTab();

@@ -274,19 +274,9 @@ namespace Sftp
 		/// </summary>
 		public bool RequestHostKey()
 		{
-			if ((profile.AuthType == AppSettings.AuthType_SecurityToken || (profile.AuthType == AppSettings.AuthType_Multifactor && profile.SecurityKeyAccount.Length > 0)) && !profile.SecurityKeySavePin)
-			{
-				using (SecurityKeyForm form = new SecurityKeyForm())
-				{
-					form.LoadSettings(profile.SecurityKeyPkcs11LibPath, false, profile.SecurityKeyName, "");
-					if (form.ShowDialog() != DialogResult.OK)
-						return false;
-					profile.SecurityKeyPkcs11LibPath = form.GetLibraryPath();
-					profile.SecurityKeyName = form.GetSelectedKeyUri();
-					profile.SecurityKeySavePin = form.IsPinSaved();
-					profile.SecurityKeyPin = settings.DecryptValue("SecurityKeyPIN", form.GetPin());
-				}
-			}
+			if ((profile.AuthType == AppSettings.AuthType_SecurityToken || (profile.AuthType == AppSettings.AuthType_Multifactor && profile.SecurityKeyAccount.Length > 0))
+				&& !profile.SecurityKeySavePin && !SecurityKeyForm.EditDrive(null, settings, profile))
+				return false;
 			Certificates.DriveContext context = new Certificates.DriveContext(settings, profile);
 			context.ConfirmHostKey = ConfirmHostKey;
 			context.AnswerPrompt = AnswerPrompt;

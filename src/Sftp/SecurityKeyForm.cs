@@ -237,6 +237,24 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
         return _session._CDC();
     }
 
+    /// <summary>
+    /// Opens the dialog on a drive's security key (library, key, PIN and whether it is saved), and
+    /// the drive takes what is chosen; false when the dialog is cancelled.
+    /// </summary>
+    public static bool EditDrive(IWin32Window owner, AppSettings settings, ConnectionProfile drive) {
+        using (SecurityKeyForm form = new SecurityKeyForm()) {
+            form.LoadSettings(drive.SecurityKeyPkcs11LibPath, drive.SecurityKeySavePin, drive.SecurityKeyName, settings.EncryptValue("SecurityKeyPIN", drive.SecurityKeyPin));
+            if (form.ShowDialog(owner) != DialogResult.OK) {
+                return false;
+            }
+            drive.SecurityKeyPkcs11LibPath = form.GetLibraryPath();
+            drive.SecurityKeyName = form.GetSelectedKeyUri();
+            drive.SecurityKeySavePin = form.IsPinSaved();
+            drive.SecurityKeyPin = settings.DecryptValue("SecurityKeyPIN", form.GetPin());
+            return true;
+        }
+    }
+
     private void OnOkClick(
         object sender,
         EventArgs e) {
