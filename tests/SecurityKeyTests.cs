@@ -53,7 +53,7 @@ namespace Security.Tests
             }
             finally
             {
-                session.Dispose();
+                session._K4c();
             }
         }
 

@@ -332,22 +332,23 @@ namespace Sftp
 			}
 		}
 
+		/// <summary>The tokens present when the watch starts are reported as put in.</summary>
 		private void WatchSlots()
 		{
-			ArrayList present = null;
+			ArrayList present = new ArrayList();
 			do
 			{
 				try
 				{
 					ArrayList now = GetSlots(true);
-					for (int i = 0; present != null && i < now.Count; i++)
+					for (int i = 0; i < now.Count; i++)
 					{
 						if (!present.Contains(now[i]))
 						{
 							view.RaiseSlotEvent((int)(long)(IntPtr)now[i], 0);
 						}
 					}
-					for (int i = 0; present != null && i < present.Count; i++)
+					for (int i = 0; i < present.Count; i++)
 					{
 						if (!now.Contains(present[i]))
 						{
@@ -397,9 +398,13 @@ namespace Sftp
 			}
 		}
 
+		/// <summary>
+		/// Closes the session (which logs the user out); the library stays loaded until _K4c, for a
+		/// closing window that still validates its controls.
+		/// </summary>
 		public void Dispose()
 		{
-			_K4c();
+			CloseSession();
 		}
 
 		private void CloseSession()

@@ -2566,8 +2566,8 @@ namespace App.Crypto.Support
 					ListViewItem item = SecurityKeyCertificatesListView.Items[ row ];
 
 					// Sub-item 3 is the thumbprint column, as added fourth in
-					// OnOpenSecurityKeyClick.
-					if( item.SubItems[ 3 ].Text == key.GetThumbprint( ) )
+					// OnOpenSecurityKeyClick: upper-case hex there, lower-case from the key.
+					if( string.Equals( item.SubItems[ 3 ].Text, key.GetThumbprint( ), StringComparison.OrdinalIgnoreCase ) )
 					{
 						SecurityKeyCertificatesListView.SelectedIndices.Clear( );
 						SecurityKeyCertificatesListView.SelectedIndices.Add( row );

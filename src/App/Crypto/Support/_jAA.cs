@@ -41,6 +41,6 @@ namespace App.Crypto.Support
 
 		public void _yrb() { _FJb(); }
 
-		public void _pzB() { Dispose(); }
+		public void _pzB() { _K4c(); }
 	}
 }
