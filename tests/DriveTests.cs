@@ -168,6 +168,26 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void DriveUnderTheUsersHomeListsAndWritesThatFolder()
+        {
+            string remote = RemoteFolder();
+            try
+            {
+                VirtualDriveCore driver;
+                VirtualDriveComponent component;
+                DriveSession session = Mount("~" + remote.Substring("/home/sftptest".Length), false, TestServer.HostKeyFingerprints(), out driver, out component);
+                Assert.Equal(2, driver.List("\\", "*").Count);
+                driver.Write("\\home.txt", 0, Encoding.ASCII.GetBytes("in the home"), true);
+                Assert.Equal("in the home", File.ReadAllText(Path.Combine(remote, "home.txt")));
+                session.Unmount(true);
+            }
+            finally
+            {
+                Directory.Delete(remote, true);
+            }
+        }
+
+        [Fact]
         public void KeyFileProfileLogsInWithItsKey()
         {
             VirtualDriveCore driver;

@@ -776,7 +776,7 @@ namespace Certificates
         {
             try
             {
-                path = path.Substring(Profile.RemoteRoot.Length);
+                path = path.Substring(RemoteRoot.Length);
             }
             catch (Exception)
             {
@@ -799,7 +799,7 @@ namespace Certificates
             if (rPath.StartsWith("/") || rPath.StartsWith("\\"))
             { rPath = rPath.Substring(1); }
 
-            return Path.Combine(Profile.RemoteRoot, rPath);
+            return Path.Combine(RemoteRoot, rPath);
         }
 
         /// <summary>

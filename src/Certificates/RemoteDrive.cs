@@ -45,6 +45,7 @@ namespace Certificates
 		private readonly object pool = new object();
 		private readonly List<SftpFileSession> connections = new List<SftpFileSession>();
 		private readonly List<SftpFileSession> idleConnections = new List<SftpFileSession>();
+		private string remoteRoot;
 		private string listingPath = "";
 		private string currentDirectory = "";
 		private long transferOffset;
@@ -67,6 +68,12 @@ namespace Certificates
 			get { return context; }
 		}
 
+		/// <summary>The profile's RemoteRoot on the server: Start reads "~" as the login folder and "~/name" as a folder in it.</summary>
+		public string RemoteRoot
+		{
+			get { return remoteRoot ?? profile.RemoteRoot; }
+		}
+
 		#region Connections
 
 		/// <summary>Opens the drive's connections to the server.</summary>
@@ -81,6 +88,9 @@ namespace Certificates
 					idleConnections.Add(connection);
 				}
 			}
+			string root = profile.RemoteRoot;
+			if (root == "~" || root.StartsWith("~/", StringComparison.Ordinal))
+				remoteRoot = ResolvePath(".").TrimEnd('/') + root.Substring(1);
 		}
 
 		/// <summary>Closes the connections; each one connects again when it is next used.</summary>
@@ -378,7 +388,7 @@ namespace Certificates
 		/// <summary>RemoteRoot as a directory ending in "/".</summary>
 		private string RootDirectory()
 		{
-			return profile.RemoteRoot.TrimEnd('/') + "/";
+			return RemoteRoot.TrimEnd('/') + "/";
 		}
 
 		/// <summary>
@@ -388,7 +398,7 @@ namespace Certificates
 		public void SplitPath(string fileName, out string directory, out string name)
 		{
 			string path = fileName.Replace('\\', '/');
-			string root = profile.RemoteRoot.TrimEnd('/');
+			string root = RemoteRoot.TrimEnd('/');
 			if (root.Length == 0 || !(path == root || path.StartsWith(root + "/", StringComparison.Ordinal)))
 				path = root + "/" + path.TrimStart('/');
 			SplitListingPath(path, out directory, out name);

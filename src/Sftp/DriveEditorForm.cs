@@ -175,6 +175,8 @@ namespace Sftp
                 return;
 
             drive.Name = txtName.Text.Trim();
+            if (originalName == null)    // a new or duplicated drive caches in a folder of its own
+                drive.CacheDirectory = System.IO.Path.Combine(ConnectionProfile.GetDefaultCacheRoot(), drive.Name);
             drive.Host = txtHost.Text.Trim();
             drive.Port = (int)upDownPort.Value;
             drive.Username = txtUser.Text;

@@ -156,7 +156,7 @@ namespace Sftp
 		/// <summary>A remote folder's local path inside the mount (the mount's root when it lies outside RemoteRoot).</summary>
 		private string HomeInMount(string remotePath)
 		{
-			string root = profile.RemoteRoot.TrimEnd('/');
+			string root = drive.RemoteRoot.TrimEnd('/');
 			string relative = "";
 			if (remotePath.StartsWith(root + "/", StringComparison.Ordinal))
 				relative = remotePath.Substring(root.Length).Trim('/');
