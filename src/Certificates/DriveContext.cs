@@ -30,6 +30,9 @@ namespace Certificates
 		/// <summary>Set once a connection has refused the server's host key.</summary>
 		public bool HostKeyRejected;
 
+		/// <summary>The profile's RemoteRoot of "~" or "~/name" as the first drive to start resolved it (RemoteDrive.RemoteRoot).</summary>
+		public string RemoteRoot;
+
 		/// <summary>The server's revision of each file that a caching drive's copy holds (RemoteDrive.CheckRevision).</summary>
 		public readonly Dictionary<string, long> Revisions = new Dictionary<string, long>();
 

@@ -45,7 +45,6 @@ namespace Certificates
 		private readonly object pool = new object();
 		private readonly List<SftpFileSession> connections = new List<SftpFileSession>();
 		private readonly List<SftpFileSession> idleConnections = new List<SftpFileSession>();
-		private string remoteRoot;
 		private string listingPath = "";
 		private string currentDirectory = "";
 		private long transferOffset;
@@ -71,7 +70,7 @@ namespace Certificates
 		/// <summary>The profile's RemoteRoot on the server: Start reads "~" as the login folder and "~/name" as a folder in it.</summary>
 		public string RemoteRoot
 		{
-			get { return remoteRoot ?? profile.RemoteRoot; }
+			get { return context.RemoteRoot ?? profile.RemoteRoot; }
 		}
 
 		#region Connections
@@ -89,8 +88,8 @@ namespace Certificates
 				}
 			}
 			string root = profile.RemoteRoot;
-			if (root == "~" || root.StartsWith("~/", StringComparison.Ordinal))
-				remoteRoot = ResolvePath(".").TrimEnd('/') + root.Substring(1);
+			if (context.RemoteRoot == null && (root == "~" || root.StartsWith("~/", StringComparison.Ordinal)))
+				context.RemoteRoot = ResolvePath(".").TrimEnd('/') + root.Substring(1);
 		}
 
 		/// <summary>Closes the connections; each one connects again when it is next used.</summary>
