@@ -318,16 +318,16 @@ namespace App.Certificates
         }
 
         /// <summary>
-        /// A deep copy: each certificate is cloned into a new ObjectList. The copy keeps the
+        /// A deep copy: each certificate is cloned into a new ArrayList. The copy keeps the
         /// read-only flag, but later changes to the original do not reach it.
         /// </summary>
         public object Clone()
         {
-            ObjectList copy = new ObjectList();
+            ArrayList copy = new ArrayList();
             for (int i = 0; i < this.Count; i++)
             {
                 // Fails with NullReferenceException if a stored entry is null.
-                copy.Add(this[i].Clone());
+                copy.Add(ToInner(this[i].Clone()));
             }
             return new CertificateList((IList)copy, _readOnly);
         }

@@ -304,10 +304,10 @@ namespace App.Certificates
         /// </summary>
         public object Clone()
         {
-            ObjectList copy = new ObjectList();
+            ArrayList copy = new ArrayList();
             for (int i = 0; i < this.Count; i++)
             {
-                copy.Add(this[i].Clone());
+                copy.Add(ToInner(this[i].Clone()));
             }
             return new ConfigItemList((IList)copy, _readOnly);
         }
