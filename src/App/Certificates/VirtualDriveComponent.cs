@@ -3152,15 +3152,18 @@ namespace App.Certificates {
 		#region Events to Invoke
 		/// <summary>
 		/// Raises the Error event synchronously on the calling thread, without SyncContext
-		/// marshalling and without pooled args. A throw from the Error handler here propagates into
-		/// the surrounding catch block.
+		/// marshalling and without pooled args. A throw from the Error handler here is caught, so
+		/// the surrounding catch block still reports the original error.
 		/// </summary>
 		private void FireErrorEvent(Sftp.CryptoException error) {
 			if (onError != null) {
 				ExceptionEventArgs errorArgs = new ExceptionEventArgs();
 				errorArgs.HResultValue = error.GetCode();
 				errorArgs.MessageValue = error.GetMessageText();
-				onError(this, errorArgs);
+				try {
+					onError(this, errorArgs);
+				} catch (Exception) {
+				}
 			}
 		}
 		#endregion

@@ -690,10 +690,15 @@ namespace callback.CBFSConnect
 				
 				((CbfsErrorEventArgs)__e).ErrorCodeValue = __ex.m();
 				((CbfsErrorEventArgs)__e).DescriptionText = __ex.q();
-				// This call is not wrapped in try/catch. An exception from the error handler
-				// leaves the Fire method's catch block, so that method's write-back of out values
-				// is skipped.
-				dac(this, (CbfsErrorEventArgs)__e);
+				// An exception from the error handler is caught, so the Fire method's catch block
+				// still reports the original error and writes back the out values.
+				try
+				{
+					dac(this, (CbfsErrorEventArgs)__e);
+				}
+				catch(Exception)
+				{
+				}
 			}
 		}
 
