@@ -90,6 +90,8 @@ namespace App.Crypto.Support {
             } catch (Exception x) {
                 // Any read failure, including running past the end of a short buffer, is reported
                 // as a format error.
+                _dataStream.Close(); _metaStream.Close();
+                _dataStream = (_metaStream = null); _blocks = null;
                 throw new CacheFormatException("Unexpected cache file structure: " + x.Message);
             }
         }
@@ -236,11 +238,20 @@ namespace App.Crypto.Support {
                 EnsureDirectories();
                 try {
                     File.Move(currentFile, _filePath);
-                }  catch (Exception) { }
+                }  catch (Exception) {
+                    _filePath = currentFile; _metaPath = currentMetaPath;
+                    OpenStreams();
+                    throw;
+                }
 
                 try {
                     File.Move(currentMetaPath, _metaPath);
-                }  catch (Exception) { }
+                }  catch (Exception) {
+                    File.Move(_filePath, currentFile);
+                    _filePath = currentFile; _metaPath = currentMetaPath;
+                    OpenStreams();
+                    throw;
+                }
                 OpenStreams();
             }
         }

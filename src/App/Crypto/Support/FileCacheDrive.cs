@@ -502,11 +502,13 @@ namespace App.Crypto.Support
 
 					for (var i = 0; i < collection.Count; i++)
 					{
-						cacheFiles.Remove(collection[i].FilePath);
+						var oldPath = collection[i].FilePath;
 						// The source prefix is replaced with the target, so files below a moved
 						// directory keep their relative paths.
 						var path = collection[i].FilePath.Replace(item, localFilePath2);
+						// A failed MoveTo keeps the file at its old path and key.
 						collection[i].MoveTo(path);
+						cacheFiles.Remove(oldPath);
 						cacheFiles[collection[i].FilePath] = collection[i];
 						collection[i].NeedsRefresh = IsLocalOnlyFile(collection[i].FilePath);
 					}
