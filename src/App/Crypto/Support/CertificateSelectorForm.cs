@@ -1904,8 +1904,8 @@ namespace App.Crypto.Support
 		{
 			PpkPasswordTextBox.ResetText( );
 			PpkDataTextBox.ResetText( );
-			// The file-change handlers clear the Key File tab's key, not their own tab's key;
-			// their data and password boxes are reset.
+			// The PEM and PPK file-change handlers clear the Key File tab's key, not their own
+			// tab's key; their data and password boxes are reset.
 			KeyFileTab.Tag = null;
 
 			UpdateButtons( );
@@ -1924,6 +1924,7 @@ namespace App.Crypto.Support
 		{
 			PfxPasswordTextBox.ResetText( );
 			PfxCertificatesListView.Items.Clear( );
+			PfxFileTab.Tag = null;
 			KeyFileTab.Tag = null;
 
 			UpdateButtons( );
