@@ -789,7 +789,7 @@ namespace App.Crypto.Support
                 }
                 if (key is AsnKeyBuilder)
                 {
-                    AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("ECDSA");
+                    AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm(((AsnKeyBuilder)key)._ph() ? "EdDSA" : "ECDSA");
                     if (algorithm is CngECDsa)
                     {
                         CngECDsa cng = (CngECDsa)algorithm;
@@ -1222,9 +1222,8 @@ namespace App.Crypto.Support
                 if (keySize >= GetKeySizeMin(keySizes) && keySize <= GetKeySizeMax(keySizes))
                 {
                     int delta = keySize - GetKeySizeMin(keySizes);
-                    // A range whose step is 0 throws DivideByZeroException here unless it is
-                    // skipped by the range test.
-                    if (delta % GetKeySizeStep(keySizes) == 0)
+                    // A range whose step is 0 allows only its minimum.
+                    if (GetKeySizeStep(keySizes) == 0 ? delta == 0 : delta % GetKeySizeStep(keySizes) == 0)
                     {
                         return true;
                     }
@@ -1316,7 +1315,7 @@ namespace App.Crypto.Support
                 {
                     tailLength = Math.Min(available, tail.Length);
                 }
-                Array.Copy(buffer, available - tailLength, tail, 0, tailLength);
+                Array.Copy(buffer, offset + available - tailLength, tail, 0, tailLength);
                 available -= tailLength;
                 hasTail = true;
                 // When offset is non-zero here, TransformBlock gets a start past the bytes copied
@@ -1324,10 +1323,9 @@ namespace App.Crypto.Support
                 written = transform.TransformBlock(buffer, offset, available, buffer, 0);
                 output.Write(buffer, 0, written);
                 total += written;
-                // Input bytes the transform did not consume are moved to the front and become the
-                // carried prefix for the next read.
-                Array.Copy(buffer, offset + available - written, buffer, 0, available - written);
-                offset = available - written;
+                // The transform consumes all input it is given, even when it writes fewer bytes,
+                // so the next read starts at the front of the buffer.
+                offset = 0;
             }
             // The held-back tail is always finished here, so padding is added on encrypt or
             // checked and removed on decrypt. An empty input never sets hasTail, so
