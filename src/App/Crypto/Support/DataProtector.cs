@@ -49,9 +49,9 @@ namespace App.Crypto.Support
         public const int ExtendedFlag = 0x20000000;
         
         public const int LocalMachineFlag = 4;
-        public const int AuditFlag = 8;
-        public const int VerifyFlag = 16;
-        public const int NoRecoveryFlag = 64;
+        public const int AuditFlag = 16;
+        public const int VerifyFlag = 64;
+        public const int NoRecoveryFlag = 32;
         public const int StreamModeFlag = 1;
 
         private const int ProtectModeFlag = 0x00000001;
@@ -716,7 +716,7 @@ namespace App.Crypto.Support
                 {
                     if (ptr2 != IntPtr.Zero)
                     {
-                        NSSystem.FreeHLocal(ref ptr2);
+                        WinSSL.NCryptCloseProtectionDescriptor(ptr2);
                     }
                 }
             }
@@ -880,7 +880,7 @@ namespace App.Crypto.Support
                         + NSSystem.GetLastError().ToString("X") + ").");
                 }
 
-                // With protectionFlags exactly 8 (AuditFlag alone), an empty array is returned and
+                // With protectionFlags exactly 8 (the credential-sync value alone), an empty array is returned and
                 // nothing is written to the output. If any other bit is combined with it, the blob
                 // is returned as usual.
                 if (this.protectionFlags != 8)
