@@ -170,8 +170,8 @@ namespace Certificates
                     { missingFiles.Remove(file); }
 
                     CacheFile cacheFile = GetCacheFile(file);
-                    // MinOffset carries the file attributes passed at creation. SetFileTimes ORs
-                    // more bits into it, and the uploads pass it on to FinishUpload and
+                    // MinOffset carries the file attributes passed at creation. SetFileTimes
+                    // replaces them, and the uploads pass it on to FinishUpload and
                     // OnFileCreated.
                     cacheFile.MinOffset = attributes;
                     cacheFile.SetMetadata(info);
@@ -331,10 +331,10 @@ namespace Certificates
                         info.ExpiresAt = FolderUtil.SecondsToDateTime(FolderUtil.TicksToSeconds(checkTime.ToUniversalTime().Ticks));
                     }
 
-                    // Attribute bits are only ever added here, never cleared. Zero or negative
-                    // means "no change".
+                    // The attributes given replace the stored ones. Zero or negative means "no
+                    // change".
                     if (attributes > 0)
-                    { cacheFile.MinOffset |= attributes; }
+                    { cacheFile.MinOffset = attributes; }
 
                     return;
                 }

@@ -143,7 +143,8 @@ namespace App.Crypto.Support
 					uploader.Shutdown();
 					workers.RemoveAt(i);
 				}
-				// Shutdown deletes every cache file, modified or not.
+				// Shutdown closes every cache file; Delete removes only files with no unsaved
+				// changes, so modified ones stay on disk.
 				foreach (var item in cacheFiles)
 				{
 					item.Value.Delete();
@@ -317,7 +318,7 @@ namespace App.Crypto.Support
 						file._9lC = FileSystemHelper._Bbc(FileSystemHelper._6wA(accessTime.ToUniversalTime().Ticks));
 					}
 					if (size > 0)
-						obj.ReadOffset |= size;
+						obj.ReadOffset = size;
 					return;
 				}
 			}
@@ -452,11 +453,12 @@ namespace App.Crypto.Support
 					if (Directory.Exists(item))
 					{
 						LogFileCacheMessage(item, "Renaming cache directory from '" + item + "' to '" + localFilePath2 + "'.");
+						var dirPrefix = item.TrimEnd('\\', '/');
 						foreach (var item3 in cacheFiles)
 						{
-							// This is a plain prefix match on the local path, so it takes every
-							// cached file below the directory.
-							if (item3.Key.StartsWith(item)) collection.Add(item3.Value);
+							// This is a prefix match on the local path followed by a separator, so
+							// it takes every cached file below the directory.
+							if (item3.Key.StartsWith(dirPrefix + "\\") || item3.Key.StartsWith(dirPrefix + "/")) collection.Add(item3.Value);
 						}
 					}
 					#endregion
@@ -505,7 +507,7 @@ namespace App.Crypto.Support
 						var oldPath = collection[i].FilePath;
 						// The source prefix is replaced with the target, so files below a moved
 						// directory keep their relative paths.
-						var path = collection[i].FilePath.Replace(item, localFilePath2);
+						var path = localFilePath2 + collection[i].FilePath.Substring(item.Length);
 						// A failed MoveTo keeps the file at its old path and key.
 						collection[i].MoveTo(path);
 						cacheFiles.Remove(oldPath);
@@ -1102,6 +1104,8 @@ namespace App.Crypto.Support
 				Obj.Offset = 0L;
 				Obj.Length = cacheObject.Length;
 				handleBigUpload(Obj);
+				if (Obj.LastError != null)
+					throw Obj.LastError;
 			}
 		}
 
