@@ -642,6 +642,7 @@ namespace App.Crypto.Support
 						else if ((spec.KeyType == 1) && ("n".Equals(name) || "e".Equals(name) || "d".Equals(name) || "p".Equals(name))) { continue; }
 						else if ("q".Equals(name) || "dp".Equals(name) || "dq".Equals(name) || "qi".Equals(name)) { continue; }
 						else if ((spec.KeyType == 3) && ("crv".Equals(name) || "x".Equals(name) || "y".Equals(name) || "d".Equals(name))) { continue; }
+						else if ((spec.KeyType == 4) && ("crv".Equals(name) || "x".Equals(name) || "d".Equals(name))) { continue; }
 						else if (valueType == 5) { builder.AppendFormat(",\"%s\":null", new object[] { name }); }
 						else if (valueType == 2) { builder.AppendFormat(",\"%s\":\"%s\"", new object[] { name, ThreadHelper.GetValue(spec.Attributes, keys.Current) }); }
 						else { builder.AppendFormat(",\"%s\":%s", new object[] { name, ThreadHelper.GetValue(spec.Attributes, keys.Current) }); }
