@@ -1162,8 +1162,8 @@ public static byte[] EncryptPemPrivateKey(byte[] data, string password, string a
   if(TextUtilities._HVA(algorithm) || algorithm.Equals("DES-EDE3-CBC") || algorithm.Equals("3des-cbc") || algorithm.Equals("DES-EDE3-CFB"))
   {
     cipherName = "3des";
-    // An empty or null algorithm selects 3DES here. The CFB check below then reads
-    // algorithm.EndsWith, so a null algorithm reaches that call.
+    // An empty or null algorithm selects 3DES here. The CFB check below treats a null algorithm
+    // as CBC.
     keyLength = GeneralizedTimeTag;
   }
   else
@@ -1202,7 +1202,7 @@ public static byte[] EncryptPemPrivateKey(byte[] data, string password, string a
   {
     throw new CacheFormatException(271, CacheFormatException._IiA(ex));
   }
-  CryptoHelper.SetCipherMode(cipher, algorithm.EndsWith("CFB", StringComparison.Ordinal) ? System.Security.Cryptography.CipherMode.CFB : System.Security.Cryptography.CipherMode.CBC);
+  CryptoHelper.SetCipherMode(cipher, algorithm != null && algorithm.EndsWith("CFB", StringComparison.Ordinal) ? System.Security.Cryptography.CipherMode.CFB : System.Security.Cryptography.CipherMode.CBC);
   // Encryption always uses PKCS7 padding, even for DES-EDE3-CFB, whereas decryption uses no
   // padding for CFB.
   CryptoHelper.SetPaddingMode(cipher, System.Security.Cryptography.PaddingMode.PKCS7);
