@@ -128,6 +128,7 @@ namespace App.Crypto.Support
 					this._ipv4Header.FragmentOffset = this._fragmentOffset;
 					this._fragmentOffset += num2 / 8;
 				}
+				this._ipv4Header.TotalLength = 20 + num2;
 				byte[] array = this._buffer._b5A(0, num2);
 				this._buffer._4jC(0, array.Length);
 				return this.BuildIpv4Packet(this._ipv4Header, array);
