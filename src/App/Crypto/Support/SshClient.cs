@@ -1507,7 +1507,7 @@ namespace App.Crypto.Support
                         return reader._uCA();
                     }
                 }
-                if (_IQb() == 4)
+                if (_IQb() == 4 && TextUtilities._wp(new BinaryBuffer(_eXb(_p0b()))._uCA(), "ssh-ed448"))
                 {
                     if (TextUtilities._HVA(preferred) || TextUtilities._wp(candidate, "ssh-ed448"))
                     {
@@ -2808,6 +2808,10 @@ namespace App.Crypto.Support
                 reader._LDb();
                 long validAfter = reader._jId();
                 long validBefore = reader._jId();
+                if (validBefore < 0)
+                {
+                    validBefore = long.MaxValue;
+                }
                 reader._LDb();
                 reader._LDb();
                 reader._LDb();
@@ -2831,15 +2835,16 @@ namespace App.Crypto.Support
                     byte[] signedData = reader._Tzc(signedLength);
                     byte[] signatureBlob = reader._LDb();
                     caReader = new BinaryBuffer(signatureBlob);
-                    caReader._uCA();
+                    string signatureAlgorithm = caReader._uCA();
                     byte[] signature = caReader._LDb();
-                    // The CA signature is checked as RSA with SHA-1, using the CA key's exponent
-                    // and modulus.
+                    string signatureHash = TextUtilities._wp(signatureAlgorithm, "rsa-sha2-256") ? "SHA256" : (TextUtilities._wp(signatureAlgorithm, "rsa-sha2-512") ? "SHA512" : "SHA1");
+                    // The CA signature is checked as RSA with the hash named by the signature
+                    // algorithm, using the CA key's exponent and modulus.
                     if (!CryptoHelper.VerifyData(new System.Security.Cryptography.RSAParameters
                     {
                         Exponent = caExponent,
                         Modulus = caModulus
-                    }, signature, signedData, "SHA1"))
+                    }, signature, signedData, signatureHash))
                     {
                         _TH("Failed to verify signed host key.");
                         ThreadHelper._FoA(hashtable, "Result", "False");
