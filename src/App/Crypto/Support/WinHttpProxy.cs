@@ -77,7 +77,7 @@ namespace App.Crypto.Support
             public uint AutoDetectFlags;
             [MarshalAs(UnmanagedType.LPWStr)]
             public string AutoConfigUrl;
-            public uint Reserved;
+            public IntPtr Reserved;
             public uint ReservedFlags;
             public bool AutoLogonIfChallenged;
         }
@@ -122,6 +122,7 @@ namespace App.Crypto.Support
         /// </summary>
         static bool _resolveCompleted = false;
         static string _resolvedProxy = "";
+        static readonly StatusCallback _statusCallback = new StatusCallback(OnStatusCallback);
 
         [DllImport("winhttp.dll", EntryPoint = "WinHttpSetStatusCallback", SetLastError = true)]
         static extern IntPtr WinHttpSetStatusCallback(IntPtr hInternet, StatusCallback lpfnInternetCallback, uint dwNotificationFlags, uint dwReserved);
@@ -223,7 +224,7 @@ namespace App.Crypto.Support
                     options.AutoConfigUrl = autoConfigUrl;
                     options.AutoDetectFlags = 0;
                     options.AutoLogonIfChallenged = false;
-                    options.Reserved = 0;
+                    options.Reserved = IntPtr.Zero;
                     options.ReservedFlags = 0;
                 }
                 else
@@ -236,7 +237,7 @@ namespace App.Crypto.Support
                     // Tries DHCP first and then DNS A records to find the WPAD script.
                     options.AutoDetectFlags = AutoDetectTypeDhcp | AutoDetectTypeDnsA;
                     options.AutoLogonIfChallenged = true;
-                    options.Reserved = 0;
+                    options.Reserved = IntPtr.Zero;
                     options.ReservedFlags = 0;
                 }
 
@@ -247,7 +248,7 @@ namespace App.Crypto.Support
                     if (resolver != IntPtr.Zero)
                     {
                         StatusCallback callback;
-                        callback = new StatusCallback(OnStatusCallback);
+                        callback = _statusCallback;
                         // Resets the shared state after registering the callback and before
                         // starting resolution, so the callback cannot be overwritten by a stale
                         // value.
