@@ -1286,7 +1286,7 @@ namespace App.Security
 
         /// <summary>
         /// An 8-byte read at offset 0 that also spans PrefixLengthOffset. PrefixLength reads from
-        /// LifetimeOffset, not PrefixLengthOffset.
+        /// PrefixLengthOffset.
         /// </summary>
         internal long Lifetime
         {
@@ -1299,7 +1299,7 @@ namespace App.Security
         {
             get
             {
-                return ReadInt32(LifetimeOffset);
+                return ReadInt32(PrefixLengthOffset);
             }
         }
         internal NativePrefixEntry NextPrefix
