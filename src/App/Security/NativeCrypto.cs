@@ -258,16 +258,31 @@ namespace App.Security
             out uint dataLength);
 
         /// <summary>
-        /// The info string is marshalled from a native LPWStr. The marshaller frees the native copy
-        /// with CoTaskMemFree after converting it.
+        /// The info string is copied from a native LPWStr. With default memory parameters the
+        /// native copy is released from the local heap after converting it.
         /// </summary>
-        [DllImport("ncrypt.dll", EntryPoint="NCryptGetProtectionDescriptorInfo", CharSet=CharSet.Unicode)]
-        internal static extern uint NCryptGetProtectionDescriptorInfo(
+        internal static uint NCryptGetProtectionDescriptorInfo(
             IntPtr descriptor,
             IntPtr memoryPara,
             uint infoType,
-            [MarshalAs(UnmanagedType.LPWStr)]
-            out string info);
+            out string info)
+        {
+            IntPtr native = IntPtr.Zero;
+            uint result = NCryptGetProtectionDescriptorInfoNative(descriptor, memoryPara, infoType, out native);
+            info = Marshal.PtrToStringUni(native);
+            if (native != IntPtr.Zero && memoryPara == IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(native);
+            }
+            return result;
+        }
+
+        [DllImport("ncrypt.dll", EntryPoint="NCryptGetProtectionDescriptorInfo", CharSet=CharSet.Unicode)]
+        private static extern uint NCryptGetProtectionDescriptorInfoNative(
+            IntPtr descriptor,
+            IntPtr memoryPara,
+            uint infoType,
+            out IntPtr info);
 
         [DllImport("ncrypt.dll", EntryPoint="NCryptStreamClose")]
         internal static extern uint NCryptStreamClose(IntPtr stream);
