@@ -197,6 +197,9 @@ namespace App.Security
 
                 // Convert the pointed data into our struct
                 entry = (Native.DeviceEntry)Marshal.PtrToStructure(pse, typeof(Native.DeviceEntry));
+
+                // Net -> host order
+                entry.Kind = (short)IPAddress.NetworkToHostOrder(entry.Kind);
             }
             finally
             {
