@@ -406,9 +406,9 @@ namespace Authentication {
 				// Walks backward so RemoveAt does not shift entries still to be visited.
 				for(index=credentials.Count - 1; index >= 0; index--) {
 					credential = (CachedCredential)credentials[index];
-					// Removes an entry that is unusable or has no current users, freeing the
+					// Removes an entry that is unusable and has no current users, freeing the
 					// credential handle it owns.
-					if (credential.IsUsable() == false || credential.IsInUse() == false) {
+					if (credential.IsUsable() == false && credential.IsInUse() == false) {
 						credentials.RemoveAt(index);
 						credential.FreeCredential();
 					}
