@@ -14,7 +14,7 @@ namespace Authentication {
 public const uint SessionKeyFlag = 0x00010000;
 
 public const uint DelegateFlag = 0x00000001;
-public const uint StreamFlag = 0x00000800;
+public const uint StreamFlag = 0x00008000;
 public const uint MutualAuthFlag = 0x00000002;
 
 public const uint ConfidentialityFlag = 0x00000010;
