@@ -95,6 +95,9 @@ internal abstract partial class CipherTransformBase : ICryptoTransform, IDisposa
 			// TransformFinalBlock. Example: 37 bytes with 16-byte blocks processes 32 and reports
 			// 32. CFB and OFB act per byte, so they keep the full count.
 			inputCount = inputCount / kf * kf;
+			if (kq != CipherMode.CTS && kr != PaddingMode.None && this is BlockDecryptorBase) {
+				return ProcessHeldBack(inputBuffer, inputOffset, inputCount, outputBuffer, outputOffset);
+			}
 		}
 		return ProcessBlocks(inputBuffer, inputOffset, inputCount, outputBuffer, outputOffset);
 	}
@@ -121,6 +124,19 @@ internal abstract partial class CipherTransformBase : ICryptoTransform, IDisposa
 			ProcessCounter(input, inputOffset, count, output, outputOffset);
 		}
 		return count;
+	}
+	private int ProcessHeldBack(byte[] input, int inputOffset, int count, byte[] output, int outputOffset) {
+		if (count == 0) {
+			return 0;
+		}
+		byte[] combined = new byte[kz + count];
+		Array.Copy(ku, 0, combined, 0, kz);
+		Array.Copy(input, inputOffset, combined, kz, count);
+		int ready = combined.Length - kf;
+		ProcessBlocks(combined, 0, ready, output, outputOffset);
+		Array.Copy(combined, ready, ku, 0, kf);
+		kz = kf;
+		return ready;
 	}
 	protected int ProcessBuffered(byte[] input, int inputOffset, int count, byte[] output, int outputOffset) {
 		int processed = 0;
@@ -516,6 +532,15 @@ internal abstract partial class BlockDecryptorBase : CipherTransformBase {
 		if (kq == CipherMode.CTS) {
 			return FinalizeCts(inputBuffer, inputOffset, inputCount);
 		}
+		if (kz > 0) {
+			byte[] joined = new byte[kz + inputCount];
+			Array.Copy(ku, 0, joined, 0, kz);
+			Array.Copy(inputBuffer, inputOffset, joined, kz, inputCount);
+			inputBuffer = joined;
+			inputOffset = 0;
+			inputCount = joined.Length;
+			kz = 0;
+		}
 		// Only OFB, and CFB without padding, may end on a partial block.
 		if (!(kq == CipherMode.OFB || kq == CipherMode.CFB && kr == PaddingMode.None)) {
 			if (inputCount % kf != 0) {
@@ -532,7 +557,7 @@ internal abstract partial class BlockDecryptorBase : CipherTransformBase {
 			case PaddingMode.ISO10126:
 				// The pad length is read from the last byte without checking the other pad bytes.
 				// A value past the data length is rejected below.
-				padLength = result[result.Length - 1];
+				padLength = result.Length > 0 ? result[result.Length - 1] : 0;
 				break;
 			case PaddingMode.Zeros:
 				// Zero padding strips every trailing zero, including zeros that were real data.
@@ -697,12 +722,14 @@ internal partial class AuthenticatedModes : AuthenticatedModeBase {
 			// The computed tag is cut to the length of the tag given before comparing.
 			byte[] computedTag = new byte[l.Length];
 			GcmCore.i(F.d, computedTag);
-			// Comparison stops at the first differing byte. Any mismatch throws, and no plaintext
+			// Every byte is compared before deciding. Any mismatch throws, and no plaintext
 			// is returned.
+			int difference = 0;
 			for (int index = 0; index < l.Length; index++) {
-				if (computedTag[index] != l[index]) {
-					throw new AeadTagException(2001, failureMessage);
-				}
+				difference |= computedTag[index] ^ l[index];
+			}
+			if (difference != 0) {
+				throw new AeadTagException(2001, failureMessage);
 			}
 			return plainText;
 		}

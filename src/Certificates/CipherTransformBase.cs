@@ -141,6 +141,10 @@ namespace Certificates
                     // For example, 40 bytes with a 16-byte block becomes 32, and the caller sees
                     // 32 as the amount processed.
                     count = (count / inputBlockSize) * inputBlockSize;
+                    if (cipherMode != CipherMode.CTS && paddingMode != PaddingMode.None && this is CipherModeTransform)
+                    {
+                        return ProcessHeldBack(input, inputOffset, count, output, outputOffset);
+                    }
                 }
             }
 
@@ -189,6 +193,25 @@ namespace Certificates
             }
 
             return count;
+        }
+
+        private int ProcessHeldBack(byte[] input, int inputOffset, int count, byte[] output, int outputOffset)
+        {
+            if (count == 0)
+            {
+                return 0;
+            }
+
+            // A padded decryptor keeps its last block back for TransformFinalBlock, which strips
+            // the padding.
+            byte[] combined = new byte[pendingCount + count];
+            Array.Copy(ctsBuffer, 0, combined, 0, pendingCount);
+            Array.Copy(input, inputOffset, combined, pendingCount, count);
+            int ready = combined.Length - inputBlockSize;
+            ProcessBlocks(combined, 0, ready, output, outputOffset);
+            Array.Copy(combined, ready, ctsBuffer, 0, inputBlockSize);
+            pendingCount = inputBlockSize;
+            return ready;
         }
 
         protected int ProcessCtsBlocks(byte[] input, int inputOffset, int count, byte[] output, int outputOffset)

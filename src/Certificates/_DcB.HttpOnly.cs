@@ -257,6 +257,15 @@ internal abstract class CipherModeTransform : CipherTransformBase {
 		if (cipherMode == System.Security.Cryptography.CipherMode.CTS) {
 			return FinalizeCts(input, inputOffset, inputCount);
 		}
+		if (pendingCount > 0) {
+			byte[] joined = new byte[pendingCount + inputCount];
+			Array.Copy(ctsBuffer, 0, joined, 0, pendingCount);
+			Array.Copy(input, inputOffset, joined, pendingCount, inputCount);
+			input = joined;
+			inputOffset = 0;
+			inputCount = joined.Length;
+			pendingCount = 0;
+		}
 		bool requiresFullBlocks = true;
 		if (cipherMode == System.Security.Cryptography.CipherMode.OFB) {
 			requiresFullBlocks = false;
@@ -290,7 +299,7 @@ internal abstract class CipherModeTransform : CipherTransformBase {
 				case System.Security.Cryptography.PaddingMode.ISO10126:
 					// These padding modes all store the pad count in the last byte. A value above
 					// the result length throws below.
-					padLength = result[result.Length - 1]; break;
+					padLength = result.Length > 0 ? result[result.Length - 1] : 0; break;
 				case System.Security.Cryptography.PaddingMode.Zeros:
 					// Trailing zero bytes are counted. An all-zero result is stripped to an empty
 					// array.
