@@ -76,7 +76,7 @@ namespace BlockCiphers
 			int num = this.ReadByteCore();
 			if (num == -1)
 			{
-				return -1;
+				return 0;
 			}
 			array[offset] = (byte)num;
 			int i = 1;
