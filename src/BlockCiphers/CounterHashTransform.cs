@@ -6,6 +6,8 @@ namespace BlockCiphers
 
     internal partial class CounterHashTransform : ICryptoTransform, IDisposable
     {
+        private long StartSector;
+        private int SectorBlock;
         /// <summary>
         /// Sector-tweaked mode with a split key. The first half keys the data cipher and the second
         /// half keys the tweak cipher. The default sector size is 512 bytes.
@@ -67,6 +69,8 @@ namespace BlockCiphers
         {
             byte[] outputBuffer = new byte[inputCount];
             this.ProcessData(inputBuffer, inputOffset, inputCount, outputBuffer, 0, true);
+            this.Tweak = null;
+            this.Sector = this.StartSector;
             return outputBuffer;
         }
 
@@ -77,6 +81,7 @@ namespace BlockCiphers
         public void SetCounter(long iv)
         {
             this.Sector = iv;
+            this.StartSector = iv;
         }
 
         public void SetCounterInterval(int size)
@@ -153,6 +158,7 @@ namespace BlockCiphers
             {
                 this.Tweak = new byte[this.BlockSize];
                 this.Increment();
+                this.SectorBlock = 0;
             }
             int num4 = length;
             int num5 = 0;
@@ -162,10 +168,11 @@ namespace BlockCiphers
                 inputOffset += this.BlockSize;
                 // A new sector starts every SectorSize/BlockSize blocks (32 with the defaults),
                 // which rebuilds the tweak from the next sector number.
-                if (((num5 % (this.SectorSize / this.BlockSize)) == 0) && (num5 != 0))
+                if (((this.SectorBlock % (this.SectorSize / this.BlockSize)) == 0) && (this.SectorBlock != 0))
                 {
                     this.Sector += 1L;
                     this.Increment();
+                    this.SectorBlock = 0;
                 }
                 for (int j = 0; j < this.BlockSize; j++)
                 {
@@ -181,13 +188,15 @@ namespace BlockCiphers
                 outputOffset += this.BlockSize;
                 num4 -= this.BlockSize;
                 num5++;
+                this.SectorBlock++;
             }
             // If the loop stopped exactly on a sector boundary, the tweak moves to the next sector
             // before the stealing step.
-            if (((num5 % (this.SectorSize / this.BlockSize)) == 0) && (num5 != 0))
+            if (((this.SectorBlock % (this.SectorSize / this.BlockSize)) == 0) && (this.SectorBlock != 0))
             {
                 this.Sector += 1L;
                 this.Increment();
+                this.SectorBlock = 0;
             }
             if (num2 > 0)
             {
