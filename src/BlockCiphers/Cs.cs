@@ -81,11 +81,11 @@ namespace BlockCiphers
                 return 0;
             }
             num = ReadNextByte();
-            // If nothing is available at the start, this returns -1 rather than the 0 that Stream
-            // callers usually expect at the end.
+            // If nothing is available at the start, this returns 0, as Stream callers expect at
+            // the end.
             if (num == -1)
             {
-                return -1;
+                return 0;
             }
             buffer[offset] = (byte)num;
             num2 = 1;
