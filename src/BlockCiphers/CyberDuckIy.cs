@@ -242,10 +242,13 @@ namespace BlockCiphers {
             if ((parameters.W != null)) {
                 this.f = new BigNumber(1, parameters.W);
             }
-            // A missing private value leaves any previous private key in place, so importing
-            // public-only parameters does not clear it.
+            // A missing private value clears any previous private key, so importing
+            // public-only parameters leaves a public-only key.
             if ((parameters.v != null)) {
                 this.o = new BigNumber(1, parameters.v);
+            }
+            else {
+                this.o = null;
             }
         }
         
