@@ -78,14 +78,16 @@ namespace BlockCiphers
 			    byte[] decrypted = this.DecryptGcmData(data);
 			    byte[] computedTag = new byte[this.m.Length];
 			    BlockCiphers.t.k(this.x, computedTag);
-			    // This compare exits on the first mismatch. No plaintext is returned unless every
+			    // This compare examines every tag byte before deciding. No plaintext is returned unless every
 			    // tag byte matches.
+			    int difference = 0;
 			    for (int index = 0; index < this.m.Length; index++)
 			    {
-			        if (computedTag[index] != this.m[index])
-			        {
-			            throw new kD(2001, failureMessage);
-			        }
+			        difference |= computedTag[index] ^ this.m[index];
+			    }
+			    if (difference != 0)
+			    {
+			        throw new kD(2001, failureMessage);
 			    }
 			    byte[] result = decrypted;
 				return result;

@@ -153,11 +153,13 @@ namespace Ciphers {
 
                 byte[] localacc = new byte[_acc.L.Length];
                 CipherCore.L(_acc.p , localacc as byte[]);
-				// Every byte of the computed tag must match; any difference throws and no
-				// plaintext is returned.
+				// Every byte of the computed tag is compared before deciding; any difference throws
+				// and no plaintext is returned.
+				int difference = 0;
 				for(int n = 0; n < _acc.L.Length; n++) 
-					if((localacc as byte[])[n] != _acc.L[n]) 
-						throw new CipherException(2001, exWarn as string);
+					difference |= (localacc as byte[])[n] ^ _acc.L[n];
+				if(difference != 0) 
+					throw new CipherException(2001, exWarn as string);
 				return holdStrip as byte[];
 			}
 
