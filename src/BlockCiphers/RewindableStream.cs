@@ -127,6 +127,12 @@ namespace BlockCiphers
 
 		public override long Seek(long offset, SeekOrigin origin)
 		{
+			if (this.w != null)
+			{
+				long target = origin == SeekOrigin.Begin ? offset : (origin == SeekOrigin.Current ? this.Position + offset : this.J.Length + offset);
+				this.Position = target;
+				return this.Position;
+			}
 			return this.J.Seek(offset, origin);
 		}
 
