@@ -161,8 +161,16 @@ namespace BlockCiphers
 
         public override long Seek(long offset, System.IO.SeekOrigin origin) //Overrides Seek()
         {
-            // Seeking bypasses the buffer, so buffer_state stays as it was while base_stream
-            // moves.
+            // Seeking drops the buffer, and every later read goes straight to base_stream.
+            // A relative seek is taken from the logical position inside the buffer.
+            if( buffer_state.R != null )
+            {
+                if( origin == System.IO.SeekOrigin.Current )
+                {
+                    offset += buffer_position - buffer_state.o;
+                }
+                buffer_state.R = null;
+            }
             long seek = base_stream.Seek( offset, origin );
             return seek;
         }
