@@ -83,12 +83,14 @@ namespace CbfsConnect
                 byte[] result = this.DecryptBuffer(segment);
                 byte[] computedTag = new byte[this.t.n.Length];
                 CipherEngine.p(this.O, computedTag);
+                int difference = 0;
                 for (int index = 0; index < this.t.n.Length; index++)
                 {
-                    if (computedTag[index] != this.t.n[index])
-                    {
-                        throw new CbfsException(0x7d1, message);
-                    }
+                    difference |= computedTag[index] ^ this.t.n[index];
+                }
+                if (difference != 0)
+                {
+                    throw new CbfsException(0x7d1, message);
                 }
                 return result;
             }
