@@ -434,6 +434,8 @@ internal partial class CbfsFileSystem: System.IDisposable {
     // Ties the managed work to the current OS thread for the duration of the callback, because the
     // driver calls in on its own worker threads.
     System.Threading.Thread.BeginThreadAffinity();
+    try {
+    obj.SetErrorInfo(null);
     switch(conn_id) {
       default:
         break;
@@ -473,8 +475,8 @@ internal partial class CbfsFileSystem: System.IDisposable {
         System.IO.SeekOrigin seekOrigin = 
           (System.IO.SeekOrigin)System.Runtime.InteropServices.Marshal.ReadInt32(
           cmd_values[2]);
-        System.Runtime.InteropServices.Marshal.WriteIntPtr(cmd_values[1], 
-          (System.IntPtr)io2.Seek(npos, seekOrigin));
+        System.Runtime.InteropServices.Marshal.WriteInt64(cmd_values[1], 
+          io2.Seek(npos, seekOrigin));
 
         break;
       }
@@ -1777,11 +1779,16 @@ internal partial class CbfsFileSystem: System.IDisposable {
         break;
       }
     }
-
-    // Pairs with BeginThreadAffinity above, on the normal path through the switch.
-    System.Threading.Thread.EndThreadAffinity();
-    // Whatever a handler stored with SetErrorInfo during this call becomes the driver's result. A
-    // stale code left from an earlier call would be returned as well.
+    } catch(CbfsException ex) {
+      obj.SetErrorInfo(ex);
+    } catch(System.Exception ex) {
+      obj.SetErrorInfo(new CbfsException(-1, ex.Message));
+    } finally {
+      // Pairs with BeginThreadAffinity above, on every path through the switch.
+      System.Threading.Thread.EndThreadAffinity();
+    }
+    // Whatever a handler stored with SetErrorInfo during this call becomes the driver's result. The
+    // code is cleared before dispatch, so one left from an earlier call is not returned.
     return (int)(obj.GetEventErrorCode(obj.state.s));
   }
 
