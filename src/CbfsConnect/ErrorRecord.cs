@@ -113,7 +113,7 @@ namespace CbfsConnect
             if (ri)
             {
                 G(input, inputOffset, count, output, outputOffset);
-                return count;
+                return this is NV ? 0 : count;
             }
             // Block modes drop a trailing partial block, e.g. a count of 37 with 16-byte blocks
             // becomes 32. CFB, OFB, and counter mode without padding keep every byte.
@@ -442,7 +442,7 @@ namespace CbfsConnect
             M = new uint[64];
             // The key schedule sets the round count, which replaces the preset of 10.
             rx = 10; int sn = NJ.l(key, 0, key.Length, M, new uint[64]); rx = sn;
-            qi = true; d = true;
+            qi = true; d = re == CipherMode.ECB;
         }
         protected override void j()
         {
@@ -590,22 +590,32 @@ namespace CbfsConnect
             return (byte[])ret;
         }
         /// <summary>
-        /// Each call starts from a new counter block, and the counter advances even after a partial
-        /// block.
+        /// rm carries the keystream offset across calls, and the counter advances only when a
+        /// keystream block is fully used.
         /// </summary>
         protected override void m(byte[] co, int ci, int cp, byte[] ro, int ri)
         {
             while (cp > 0)
             {
-                Array.Copy(rb, 0, ra, 0, qj);
-                T();
-                int usable = qj;
-                if (cp < qj)
+                if (rm == 0)
+                {
+                    Array.Copy(rb, 0, ra, 0, qj);
+                    T();
+                }
+                int start = rm;
+                int usable = qj - start;
+                if (usable > cp)
+                {
                     usable = cp;
+                    rm += usable;
+                }
+                else
+                {
+                    IncrementCounter(rb); rm = 0;
+                }
                 for (int j = 0; j < usable; j++)
-                    ro[ri++] = (byte)(ra[j] ^ co[ci++]);
+                    ro[ri++] = (byte)(ra[start + j] ^ co[ci++]);
                 cp -= usable;
-                IncrementCounter(rb);
             }
         }
         #endregion basics
@@ -622,10 +632,10 @@ namespace CbfsConnect
             }
             if (re == CipherMode.CTS)
                 return W(rp, i, n);
-            // OFB, and CFB without padding, accept any length here. All other modes need whole
+            // OFB, and CFB or counter mode without padding, accept any length here. All other modes need whole
             // blocks.
             if (re != CipherMode.OFB)
-                if ((re != CipherMode.CFB) || (rg != PaddingMode.None))
+                if (((re != CipherMode.CFB) && (re != CounterMode)) || (rg != PaddingMode.None))
                     if ((n % qj) != 0)
                         throw new Exception("Length must be a multiple of InputBlockSize.");
             Array pln = new byte[n];
@@ -688,7 +698,7 @@ namespace CbfsConnect
                 BlockDecryptor ws = this;
                 int r = NJ.l(key, 0, key.Length, new uint[64], c.s); ws.c.H = r;
             }
-            qi = true; d = true;
+            qi = true; d = re == CipherMode.ECB;
         }
         protected override void T()
         {
@@ -765,7 +775,7 @@ namespace CbfsConnect
             public override byte[] TransformFinalBlock(byte[] c, int i, int i2)
             {
                 ry.D(c, i, i2);
-                NR.E(v, ry.F(), 0, i2, false);
+                NR.E(v, ry.F(), 0, ry.X(), false);
                 return ry.D();
             }
         }
