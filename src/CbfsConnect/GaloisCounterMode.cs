@@ -5,6 +5,10 @@ namespace CbfsConnect
 
     internal partial class GaloisCounterMode : ICryptoTransform, IDisposable
     {
+        // Blocks already processed in the current sector, carried over between calls.
+        private int sectorBlockIndex;
+        private long startCounter;
+
         /// <summary>
         /// Tweaked sector mode with 16-byte blocks. The key is split in half: the first half
         /// processes data and the second encrypts the tweak. A 32-byte key gives two 16-byte
@@ -71,12 +75,15 @@ namespace CbfsConnect
         {
             byte[] output = new byte[inputCount];
             this.Process(inputBuffer, inputOffset, inputCount, output, 0, true);
+            this.vz.D = null;
+            this.vz.x = this.startCounter;
             return output;
         }
 
         public void SetCounter(long counter)
         {
             this.vz.x = counter;
+            this.startCounter = counter;
         }
 
         public void SetRekeyInterval(int interval)
@@ -146,12 +153,13 @@ namespace CbfsConnect
             // With a partial tail, the last full block is held back for ciphertext stealing. For
             // 40 bytes: 2 blocks, remainder 8, and 1 block handled in the loop.
             int fullBlocks = (remainder == 0) ? blockCount : (blockCount - 1);
-            // The tweak is created once and then carried over between calls. Sector boundaries are
-            // counted from the start of each call.
+            // The tweak is created once a message and then carried over between calls. Sector
+            // boundaries are counted across calls.
             if (this.vz.D == null)
             {
                 this.vz.D = new byte[0x10];
                 this.UpdateTweak();
+                this.sectorBlockIndex = 0;
             }
             int remaining = count;
             int block = 0;
@@ -162,11 +170,13 @@ namespace CbfsConnect
                 inputOffset += 0x10;
                 // At each sector boundary except block 0, the counter advances and the tweak is
                 // recomputed.
-                if (((block % (this.vw / 0x10)) == 0) && (block != 0))
+                if (this.sectorBlockIndex >= (this.vw / 0x10))
                 {
                     this.vz.x += 1L;
                     this.UpdateTweak();
+                    this.sectorBlockIndex = 0;
                 }
+                this.sectorBlockIndex++;
                 for (int i = 0; i < 0x10; i++)
                 {
                     this.T[i] = (byte) (this.T[i] ^ this.vz.D[i]);
@@ -182,10 +192,11 @@ namespace CbfsConnect
             }
             // Checked again after the loop so that a call ending exactly on a sector boundary
             // leaves the next sector's tweak ready.
-            if (((block % (this.vw / 0x10)) == 0) && (block != 0))
+            if (this.sectorBlockIndex >= (this.vw / 0x10))
             {
                 this.vz.x += 1L;
                 this.UpdateTweak();
+                this.sectorBlockIndex = 0;
             }
             if (remainder > 0)
             {
