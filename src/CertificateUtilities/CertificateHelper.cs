@@ -513,7 +513,7 @@ namespace CertificateUtilities
 					0x10001, encoded, encoded.Length);
 				CERT_CONTEXT* current = null;
                 CERT_CONTEXT* previous = current;
-				while ((current = NativeCertApi.CertFindCertificateInStore(store,0x10001,0,0,IntPtr.Zero, previous)) != null)
+				while (created != null && (current = NativeCertApi.CertFindCertificateInStore(store,0x10001,0,0,IntPtr.Zero, previous)) != null)
 				{
 					if ((*created).cbCertEncoded == (*current).cbCertEncoded)
 					{
@@ -968,6 +968,7 @@ namespace CertificateUtilities
 						settings.Credentials = contexts;
 					}
 				}
+				System.Runtime.InteropServices.GCHandle idHandle = new System.Runtime.InteropServices.GCHandle();
 				string algorithmList = algorithms;
 				// Entries are hex ids, with or without "0x", unless any entry contains "CALG_".
 				// Then all entries are read as names, and unknown names are skipped. An empty list
@@ -996,12 +997,10 @@ namespace CertificateUtilities
 					}
 					uint[] ids = (uint[])algorithmIds.ToArray(typeof(uint));
 					settings.SupportedAlgorithmCount = (uint)ids.Length;
-					// The pin ends with this block, but the acquire call below still reads this
+					// The array stays pinned until the acquire call below has read this
 					// pointer.
-					fixed (uint* idPointer = ids)
-					{
-						settings.SupportedAlgorithms = idPointer;
-					}
+					idHandle = System.Runtime.InteropServices.GCHandle.Alloc(ids, System.Runtime.InteropServices.GCHandleType.Pinned);
+					settings.SupportedAlgorithms = (uint*)idHandle.AddrOfPinnedObject();
 				}
 				status = SecurityBase.AcquireCredentialsHandle(
 					null,
@@ -1013,6 +1012,8 @@ namespace CertificateUtilities
 					0, //getkey arg
 					handle,
 					(void*)&expiry);
+				if (idHandle.IsAllocated)
+					idHandle.Free();
 			}
 			if (status != 0) //SEC_E_OK
 			{				
@@ -1470,7 +1471,7 @@ namespace CertificateUtilities
 			flags |= 1024;//NCRYPT_DO_NOT_FINALIZE_FLAG
 			try
 			{
-				fixed (char* nameChars = keyName.ToCharArray())
+				fixed (char* nameChars = (keyName + "\0").ToCharArray())
 				{
 					BCryptBuffer[] buffers = new BCryptBuffer[1];
 					buffers[0].BufferType = 45; //NCRYPTBUFFER_PKCS_KEY_NAME
