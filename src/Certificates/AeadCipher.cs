@@ -167,6 +167,8 @@ namespace Certificates
         {
             if (state != StateProcessing)
             {
+                dataLength = 0;
+                mac.ResetState();
                 InitializeKey(key, nonce, initialCounter);
                 ProcessAad(aad);
             }
