@@ -14,7 +14,7 @@ namespace Certificates
             _0AB = new KeySizes[1];
             LegalBlockSizesValue[0] = new KeySizes(128, 128, 0);
             LegalKeySizesValue[0] = new KeySizes(256, 256, 0);
-            // Tag sizes run from 128 to 128 in steps of 64; IsValidTagSize separately accepts only
+            // Tag sizes run from 128 to 128 in steps of 64; IsValidTagSize accepts 128 and also
             // 64 or 96.
             _0AB[0] = new KeySizes(128, 128, 64);
             KeySizeValue = 256;
@@ -26,7 +26,7 @@ namespace Certificates
 
         protected override bool IsValidTagSize(int size)
         {
-            return size == 64 || size == 96;
+            return size == 64 || size == 96 || size == 128;
         }
 
         public override void GenerateKey()
