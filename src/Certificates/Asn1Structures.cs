@@ -485,6 +485,7 @@ namespace Certificates
             {
                 return offset;
             }
+            bool resumed = this.inspected;
             if (!this.inspected)
             {
                 // The byte count consumed so far is the full size of the OID, header plus content.
@@ -494,33 +495,36 @@ namespace Certificates
             {
                 // Picks a typed parser for parameters from the OID; any OID not listed keeps the
                 // generic element.
-                if (this.AlgorithmOid.Oid.Equals("1.2.840.113549.1.1.10"))
+                if (!resumed)
                 {
-                    this.Parameters = new PssParameters();
-                }
-                else if (this.AlgorithmOid.Oid.Equals("1.2.840.10045.2.1"))
-                {
-                    this.Parameters = new Asn1ObjectIdentifier();
-                }
-                else if (this.AlgorithmOid.Oid.Equals("1.2.840.113549.1.1.7"))
-                {
-                    this.Parameters = new DigestAlgorithmParameters();
-                }
-                else if (this.AlgorithmOid.Oid.Equals("1.2.840.113549.1.1.9"))
-                {
-                    this.Parameters = new Asn1OctetString();
-                }
-                else if (this.AlgorithmOid.Oid.Equals("1.2.840.113549.3.2"))
-                {
-                    this.Parameters = new Rc2Parameters();
-                }
-                else if (this.AlgorithmOid.Oid.Equals("2.16.840.1.101.3.4.1.6") || this.AlgorithmOid.Oid.Equals("2.16.840.1.101.3.4.1.26") || this.AlgorithmOid.Oid.Equals("2.16.840.1.101.3.4.1.46"))
-                {
-                    this.Parameters = new CbcParameters();
+                    if (this.AlgorithmOid.Oid.Equals("1.2.840.113549.1.1.10"))
+                    {
+                        this.Parameters = new PssParameters();
+                    }
+                    else if (this.AlgorithmOid.Oid.Equals("1.2.840.10045.2.1"))
+                    {
+                        this.Parameters = new Asn1ObjectIdentifier();
+                    }
+                    else if (this.AlgorithmOid.Oid.Equals("1.2.840.113549.1.1.7"))
+                    {
+                        this.Parameters = new DigestAlgorithmParameters();
+                    }
+                    else if (this.AlgorithmOid.Oid.Equals("1.2.840.113549.1.1.9"))
+                    {
+                        this.Parameters = new Asn1OctetString();
+                    }
+                    else if (this.AlgorithmOid.Oid.Equals("1.2.840.113549.3.2"))
+                    {
+                        this.Parameters = new Rc2Parameters();
+                    }
+                    else if (this.AlgorithmOid.Oid.Equals("2.16.840.1.101.3.4.1.6") || this.AlgorithmOid.Oid.Equals("2.16.840.1.101.3.4.1.26") || this.AlgorithmOid.Oid.Equals("2.16.840.1.101.3.4.1.46"))
+                    {
+                        this.Parameters = new CbcParameters();
+                    }
                 }
 
-                // A parser chosen here is replaced again on the next call, so when decoding
-                // resumes it starts over with a new, empty parser.
+                // A parser chosen here is kept for later calls, so when decoding resumes it
+                // continues with the same parser.
                 offset = this.Parameters.Decode(data, offset);
                 if (!this.Parameters.IsComplete)
                 {
@@ -845,11 +849,14 @@ namespace Certificates
                 this.InspectOptionalTag161(data, offset);
             }
 
-            // When present, the attribute set is decoded with no completeness check before Mac is
-            // read.
+            // When present, the attribute set must be complete before Mac is read.
             if (this.AuthAttributes.GetAllowEncoding())
             {
                 offset = this.AuthAttributes.Decode(data, offset);
+                if (!this.AuthAttributes.IsComplete)
+                {
+                    return offset;
+                }
             }
 
             offset = this.Mac.Decode(data, offset);
@@ -1078,7 +1085,7 @@ namespace Certificates
 			else
 			{
 				// Definite length whose content is fully present in the buffer.
-				if (this.HeaderDecoded && offset + this.ContentLength <= data.Length)
+				if (this.HeaderDecoded && this.BytesWritten == 0 && offset + this.ContentLength <= data.Length)
 				{
 					// The constructed bit (0x20) means the content is itself a list of chunks that
 					// must be joined together.
@@ -1131,7 +1138,7 @@ namespace Certificates
 					}
 					offset += this.ContentLength;
 				}
-				else if (this.HeaderDecoded && this.Sink != null)
+				else if (this.HeaderDecoded && this.Sink != null && (this.DecodedTag & 32) == 0)
 				{
 					// For example ContentLength 100, BytesWritten 40 and 25 bytes left writes 25
 					// and waits for more.
@@ -1146,8 +1153,8 @@ namespace Certificates
 				}
 				else
 				{
-					// Without a sink, a partial definite value waits until all of it is in the
-					// buffer.
+					// Without a sink, or when constructed, a partial definite value waits until
+					// all of it is in the buffer.
 					return offset;
 				}
 			}
@@ -1551,6 +1558,8 @@ namespace Certificates
 
         private bool extensionsChecked;
 
+        private bool versionStarted;
+
         internal TaggedAsn1Wrapper Version = new TaggedAsn1Wrapper(160);
 
         internal OctetStringBody SerialNumber = new OctetStringBody();
@@ -1626,9 +1635,14 @@ namespace Certificates
             }
             // The version is present only when explicit tag 160 comes first; otherwise it is
             // marked absent.
-            if (this.ReadByte(data, offset) == 160)
+            if (this.versionStarted || this.ReadByte(data, offset) == 160)
             {
+                this.versionStarted = true;
                 offset = this.Version.Decode(data, offset);
+                if (!this.Version.IsComplete)
+                {
+                    return offset;
+                }
             }
             else if (!this.Version.IsComplete)
             {
