@@ -233,7 +233,7 @@ namespace Certificates
 		internal void TrimToContent()
 		{
 			ReadHeader();
-			if (Position + ContentLength > Data.Length)
+			if (ContentLength > Data.Length - Position)
 			{
 				throw new CngException(NoMoreDataCode, "No more data.");
 			}
@@ -366,7 +366,7 @@ namespace Certificates
 				}
 			}
 			value = (PeekByte() & 128) != 0 ? -1 : 0;
-			for (int i = 0; i < ContentLength; i++)
+			for (int i = 0; i < Math.Min(ContentLength, 4); i++)
 			{
 				value = value << 8 | ReadByte();
 			}
@@ -500,7 +500,7 @@ namespace Certificates
 			byte[] result;
 			if (!IsIndefiniteLength)
 			{
-				if (Position + ContentLength > Data.Length)
+				if (ContentLength > Data.Length - Position)
 				{
 					throw new CngException(NoMoreDataCode, "No more data.");
 				}
@@ -695,6 +695,7 @@ namespace Certificates
 			else
 			{
 				ContentLength = lengthByte;
+				IsIndefiniteLength = false;
 			}
 			if (ContentLength < 0)
 			{

@@ -239,7 +239,7 @@ namespace Sftp {
         /// </summary>
         internal void TrimToValue() {
             this.ReadHeader();
-            if (this.Position+this.Length > this.Data.Length) {
+            if (this.Length > this.Data.Length-this.Position) {
                 throw new CryptoException(NoMoreDataCode, "No more data.");
             }
             byte[] value = new byte[this.Length];
@@ -468,7 +468,7 @@ namespace Sftp {
         internal byte[] ReadValue() {
             this.ReadHeader();
             if (!this.IsIndefinite) {
-                if (this.Position+this.Length > this.Data.Length) {
+                if (this.Length > this.Data.Length-this.Position) {
                     throw new CryptoException(NoMoreDataCode, "No more data.");
                 }
                 byte[] value = new byte[this.Length];
