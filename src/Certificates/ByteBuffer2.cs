@@ -60,9 +60,9 @@ namespace Certificates
             // requested.
             _length -= _buffer.GetLength();
 
-            // When the internal array is exactly the requested size, it is returned without a
-            // copy. That array is then reused by the next Read.
-            if (_buffer.GetBuffer().Length == length)
+            // When the internal array is exactly the requested size and fully filled, it is returned
+            // without a copy. That array is then reused by the next Read.
+            if (_buffer.GetLength() == length && _buffer.GetBuffer().Length == length)
             {
                 return _buffer.GetBuffer();
             }
