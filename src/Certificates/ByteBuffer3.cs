@@ -98,10 +98,10 @@ namespace Certificates
 			Asn1Io.ArrayHelper.CopyArray(Data, index + count, remaining, index, remaining.Length - index);
 
 			Data = remaining;
-			// Position and Length both move to the new array end, so later appends go after all
-			// remaining bytes.
-			Position = Data.Length;
-			Length = Data.Length;
+			// Position and Length both move to the end of the remaining valid bytes, so later
+			// appends go after all remaining bytes.
+			Length -= count;
+			Position = Length;
 		}
 		
 		
@@ -613,9 +613,8 @@ namespace Certificates
 			end = Position;
 			while (end < Length && Data[end] != (byte) 0)
 				end++;
-			// This never holds after the loop above, so a missing terminator is not rejected. The
-			// string runs to Length, and Position moves to Length + 1.
-			if (end > Length)
+			// Reaching Length means no terminator was found, so the string is rejected.
+			if (end >= Length)
 			{
 				string message = "Could not find null terminator for string.";
 				throw new CngException(0, message);
