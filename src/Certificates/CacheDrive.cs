@@ -144,8 +144,8 @@ namespace Certificates
                     workers.RemoveAt(i);
                 }
 
-                // Stopping removes the local copies of every entry, modified ones included, and
-                // then the folders left empty.
+                // Stopping closes every entry; DeleteFiles removes the local copies of unmodified
+                // ones only, and then the folders left empty.
                 foreach (KeyValuePair<string, CacheFile> entry in cacheFiles)
                 { entry.Value.DeleteFiles(); }
 
@@ -433,10 +433,9 @@ namespace Certificates
                 string path = GetCachePath(fileName);
                 if (cacheFiles.ContainsKey(path))
                 {
-                    // A closed file is no longer treated as up to date. UploadLoop then uses the
-                    // upload delay for it, and expiry does not apply while it stays unmodified and
-                    // not up to date.
-                    cacheFiles[path].UpToDate = false;
+                    // A closed file is treated as up to date. UploadLoop then sends it without the
+                    // upload delay when small, and expiry applies while it stays unmodified.
+                    cacheFiles[path].UpToDate = true;
                 }
             }
         }
@@ -483,15 +482,15 @@ namespace Certificates
                     string path = RemoteToCachePath(oldDirectory + oldName);
                     string path2 = RemoteToCachePath(newDirectory + newName);
 
-                    // Renaming a directory moves every cache entry whose key starts with the old
-                    // path prefix.
+                    // Renaming a directory moves every cache entry whose key lies under the old
+                    // path.
                     if (Directory.Exists(path))
                     {
                         LogFileDebug(path, "Renaming cache directory from '" + path + "' to '" + path2 + "'.");
 
                         foreach (KeyValuePair<string, CacheFile> entry in cacheFiles)
                         {
-                            if (entry.Key.StartsWith(path))
+                            if (entry.Key.StartsWith(path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
                             { cachedFiles.Add(entry.Value); }
                         }
                     }
@@ -535,7 +534,7 @@ namespace Certificates
                         cacheFiles.Remove(cachedFiles[i].DataPath);
                         // Replaces the old prefix with the new one in the cache path. For example,
                         // ...\a\x.txt moved with a → b becomes ...\b\x.txt.
-                        string nPath = cachedFiles[i].DataPath.Replace(path, path2);
+                        string nPath = path2 + cachedFiles[i].DataPath.Substring(path.Length);
                         cachedFiles[i].MoveTo(nPath);
 
                         // Entries are re-keyed under their new DataPath after MoveTo.
@@ -1545,7 +1544,8 @@ namespace Certificates
             }
             finally
             {
-                ReleaseWorker(worker);
+                if (worker != null)
+                { ReleaseWorker(worker); }
                 lock (SyncRoot) //remove request from download list
                 {
                     request.Completed = true;

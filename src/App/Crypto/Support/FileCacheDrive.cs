@@ -1475,7 +1475,10 @@ namespace App.Crypto.Support
 			}
 			finally
 			{
-				releaseUploader(uploader);
+				if (uploader != null)
+				{
+					releaseUploader(uploader);
+				}
 				lock (_RIb)
 				{
 					nf.IsPending = true;
