@@ -531,11 +531,13 @@ namespace Certificates
 
                     for (int i = 0; i < cachedFiles.Count; i++)
                     {
-                        cacheFiles.Remove(cachedFiles[i].DataPath);
+                        string oPath = cachedFiles[i].DataPath;
                         // Replaces the old prefix with the new one in the cache path. For example,
                         // ...\a\x.txt moved with a → b becomes ...\b\x.txt.
                         string nPath = path2 + cachedFiles[i].DataPath.Substring(path.Length);
+                        // A failed MoveTo keeps the file at its old path and key.
                         cachedFiles[i].MoveTo(nPath);
+                        cacheFiles.Remove(oPath);
 
                         // Entries are re-keyed under their new DataPath after MoveTo.
                         cacheFiles[cachedFiles[i].DataPath] = cachedFiles[i];

@@ -163,6 +163,10 @@ namespace Certificates {
             } catch (Exception ex) {
                 // Any read failure, including a truncated file, is reported as one structural
                 // error; the original exception type is lost.
+                try { _dataStream.Close(); } catch (Exception) { }
+                try { _metadataStream.Close(); } catch (Exception) { }
+                _dataStream = _metadataStream = null;
+                _blocks = null;
                 throw new CngException("Unexpected cache file structure: " + ex.Message);
             }
         }
@@ -264,9 +268,9 @@ namespace Certificates {
         }
         public void ReadRange(long position, byte[] buffer, int count, ref int read) {
             // Reads are clamped to the file end; a position at or past the end yields a count of
-            // zero or less.
+            // zero.
             if (position + count > _length) 
-                count = (int)(_length - position);
+                count = (int)Math.Max(0, _length - position);
             PrepareBlocks();
             _dataStream.Seek(position, System.IO.SeekOrigin.Begin);
             read = _dataStream.Read(buffer, 0, (int)count);
@@ -288,8 +292,17 @@ namespace Certificates {
                 try { _metadataStream.Close(); } catch (Exception) { }
 
                 EnsureFolders();
-                try { File.Move(oldDataPath, _dataPath); } catch (Exception) { }
-                try { File.Move(oldMetadataPath, _metadataPath); } catch (Exception) { }
+                try { File.Move(oldDataPath, _dataPath); } catch (Exception) {
+                    _dataPath = oldDataPath; _metadataPath = oldMetadataPath;
+                    OpenStreams();
+                    throw;
+                }
+                try { File.Move(oldMetadataPath, _metadataPath); } catch (Exception) {
+                    File.Move(_dataPath, oldDataPath);
+                    _dataPath = oldDataPath; _metadataPath = oldMetadataPath;
+                    OpenStreams();
+                    throw;
+                }
 
                 OpenStreams();
             }
