@@ -32,7 +32,8 @@ namespace Certificates
 			}
 			else
 			{
-				// Only the X.509 certificate type gets a typed decoder for the value.
+				// Only the X.509 certificate type gets a typed decoder for the value; any other
+				// type is read as a generic element.
 				bool flag2 = this.CertId.Oid.Equals("1.2.840.113549.1.9.22.1");
 				if (flag2)
 				{
@@ -46,7 +47,13 @@ namespace Certificates
 				}
 				else
 				{
-					new CngException(224, "Unrecognized Content-Type object identifier " + this.CertId.Oid);
+					a = this.CertValue.DecodeWrapped(e, a, new Asn1Any());
+					bool flag4 = !this.CertValue.IsComplete;
+					if (flag4)
+					{
+						result = a;
+						return result;
+					}
 				}
 				a = this.DecodeEndOfContents(e, a);
 				result = a;
