@@ -424,7 +424,8 @@ namespace Certificates
         {
             if (certificate.GetKeyAlgorithmCode() == 1)
             {
-                return CryptoCompat.VerifyData(GetRsaKeyParameters(certificate), signature, data, HashNameFromOid(algorithmOid));
+                ByteBuffer signatureBits = new ByteBuffer(signature, 1, signature.Length - 1);
+                return CryptoCompat.VerifyData(GetRsaKeyParameters(certificate), signatureBits.ToArray(), data, HashNameFromOid(algorithmOid));
             }
             else if (certificate.GetKeyAlgorithmCode() == 2)
             {
