@@ -68,12 +68,12 @@ namespace Certificates
 					"        Attributes:\n" + FormatRequestedExtensions("        ", extensions) + FormatExtensions("        ", csr.Header.RequestAttributes) +
 					"    Signature Algorithm: {5}\n" + ToSeparatedHex(csr.Attributes.Content, "         ", ":", false, AesBlockSize, "\n");
 
-				output[0] = template.Replace("{0}", manager.GetAuthorityKeyIdentifier())
+				output[0] = template.Replace("{0}", csr.Header.Version.Value.ToString() ?? "")
 					.Replace("{1}", ByteArrayHelper.IntToHex(csr.Header.Version.Value))
 					.Replace("{2}", manager.GetIssuerDistinguishedName())
 					.Replace("{3}", manager.GetKeyAlgorithmName() + " (" + csr.Header.PublicKeyInfo.AlgorithmId.Oid.Value + ")")
 					.Replace("{4}", manager.GetKeySize().ToString() ?? "")
-					.Replace("{5}", manager.GetPublicKeyHash() + " (" + csr.Body.Oid.Value + ")");
+					.Replace("{5}", GetSignatureAlgorithmName(csr.Body.Oid.Value) + " (" + csr.Body.Oid.Value + ")");
 			}
 			return manager;
 		}
@@ -552,7 +552,8 @@ namespace Certificates
 						{
 							if ((key.KeyType == 1 && ("n".Equals(name) || "e".Equals(name) || "d".Equals(name) || "p".Equals(name))) ||
 								("q".Equals(name) || "dp".Equals(name) || "dq".Equals(name) || "qi".Equals(name)) ||
-								(key.KeyType == 3 && ("crv".Equals(name) || "x".Equals(name) || "y".Equals(name) || "d".Equals(name))))
+								(key.KeyType == 3 && ("crv".Equals(name) || "x".Equals(name) || "y".Equals(name) || "d".Equals(name))) ||
+								(key.KeyType == 4 && ("crv".Equals(name) || "x".Equals(name) || "d".Equals(name))))
 							{
 								continue;
 							}
