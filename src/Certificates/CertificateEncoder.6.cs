@@ -159,6 +159,10 @@ namespace Certificates
 				{
 					reader.ReadBlob();  // public key
 				}
+				else
+				{
+					throw new CngException(271, "Cannot open certificate store: Unrecognized SSH private key algorithm.");
+				}
 
 				// The length of the private section is read, whether or not that section is
 				// encrypted.
@@ -202,10 +206,12 @@ namespace Certificates
 					reader.SetSegment(decrypted, 0, decrypted.Length);
 				}
 				
-				// These are the two check ints, which are read and not compared. Because of this,
-				// a wrong passphrase shows up later as a parse failure rather than a mismatch.
-				reader.ReadUInt32();
-				reader.ReadUInt32();  // check ints
+				// These are the two check ints, which must match. A wrong passphrase shows up
+				// here as a mismatch.
+				int checkInt1 = reader.ReadUInt32();
+				int checkInt2 = reader.ReadUInt32();  // check ints
+				if (checkInt1 != checkInt2)
+					throw new CngException(280, "Error decoding key: Password was incorrect.");
 				
 				algorithm = reader.ReadStringDefault(); // get algorithm name
 				
@@ -271,6 +277,10 @@ namespace Certificates
 					key.EddsaData.PublicKey = publicKey;
 
 					PlatformUtil.SyncedSet(key.Properties, "comment", comment);
+				}
+				else
+				{
+					throw new CngException(271, "Cannot open certificate store: Unrecognized SSH private key algorithm.");
 				}
 			}
 			catch (CngException ex)
@@ -955,9 +965,9 @@ namespace Certificates
 			else if (ByteArrayHelper.StringEquals(format, "PEM"))
 			{
 				// PEM resolves to PKCS1 for RSA and DSA and to PKCS8 otherwise, by recursing with
-				// a concrete format. When includePrivateKey is set, an active key is assumed to
-				// exist.
-				if (includePrivateKey) return ExportKey(store, store.GetActiveKey().IsRsa() || store.GetActiveKey().IsDsa() ? "PKCS1" : "PKCS8", true, passphrase, options);
+				// a concrete format. When includePrivateKey is set and no active key exists, PKCS8
+				// is chosen, which reports the error.
+				if (includePrivateKey) return ExportKey(store, store.GetActiveKey() != null && (store.GetActiveKey().IsRsa() || store.GetActiveKey().IsDsa()) ? "PKCS1" : "PKCS8", true, passphrase, options);
 				else if (store.GetCurrentCertificate() != null) return ExportKey(store, "X509", false, passphrase, options);
 				else if (store.GetActiveKey() != null) return ExportKey(store, store.GetActiveKey().IsRsa() || store.GetActiveKey().IsDsa() ? "PKCS1" : "PKCS8", false, passphrase, options);
 			}
