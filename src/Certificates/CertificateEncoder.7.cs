@@ -236,7 +236,7 @@ namespace Certificates
             for (int i = 0; i < chain.Length; i++)
             {
                 var candidate = chain[i];
-                if (!ByteArrayHelper._X8C(current.GetCertificateBytes(), candidate.GetCertificateBytes()))
+                if (!ByteArrayHelper._X8C(current.GetCertificateBytes(), candidate.GetCertificateBytes()) && !PathContains(path, candidate))
                 {
                     try
                     {
@@ -265,6 +265,15 @@ namespace Certificates
                 signerInfos._ATb.Add(signerInfo);
             }
             return signerInfos.GetBytes();
+        }
+        private static bool PathContains(Asn1Io.ChunkList path, CertificateManager candidate)
+        {
+            for (int n = 0; n < path.Count; n++)
+            {
+                if (ByteArrayHelper._X8C(((CertificateManager)path[n]).GetCertificateBytes(), candidate.GetCertificateBytes()))
+                    return true;
+            }
+            return false;
         }
         public static void CollectChainNodes(CertificateManager certificate, string alternates, Asn1Io.ChunkList chain)
         {
@@ -428,6 +437,10 @@ namespace Certificates
                                 rsaKey.RsaData.Q = ByteArrayHelper._E1C(child.GetText());
                             else if (child.MatchesElementName("InverseQ"))
                                 rsaKey.RsaData.InverseQ = ByteArrayHelper._E1C(child.GetText());
+                            else if (child.MatchesElementName("DP"))
+                                rsaKey.RsaData.DP = ByteArrayHelper._E1C(child.GetText());
+                            else if (child.MatchesElementName("DQ"))
+                                rsaKey.RsaData.DQ = ByteArrayHelper._E1C(child.GetText());
                         }
                         keys.Add(rsaKey);
                     }
