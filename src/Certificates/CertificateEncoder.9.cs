@@ -66,10 +66,10 @@ namespace Certificates
 				}
 				return false;
 			}
-			// The name stored as issuerName is the certificate's own subject, and candidates are
-			// compared by their issuer name. Changing either side of this comparison changes which
+			// The name stored as issuerName is the certificate's issuer, and candidates are
+			// compared by their subject name. Changing either side of this comparison changes which
 			// chain member is picked.
-			string issuerName = NormalizeDistinguishedName(certificate.GetSubjectDistinguishedName());
+			string issuerName = NormalizeDistinguishedName(certificate.GetIssuerDistinguishedName());
 			CertificateManager issuer = null;
 			// The chain source is searched only when the chain holds more than one element. A
 			// single-element chain goes straight to the supplied issuer texts and then the
@@ -77,7 +77,7 @@ namespace Certificates
 			if (chain.Count > 1)
 			{
 				foreach (CertificateManager candidate in chainSource.GetChain()){
-					string candidateName = NormalizeDistinguishedName(candidate.GetIssuerDistinguishedName());
+					string candidateName = NormalizeDistinguishedName(candidate.GetSubjectDistinguishedName());
 					if (issuerName.Equals(candidateName))
 					{
 						issuer = candidate;
@@ -96,7 +96,7 @@ namespace Certificates
 					// A certificate that fails to parse here throws out of the whole check rather
 					// than being skipped.
 					CertificateManager candidate = new CertificateManager(7, issuerTexts[j], "", "*");
-					string candidateName = NormalizeDistinguishedName(candidate.GetIssuerDistinguishedName());
+					string candidateName = NormalizeDistinguishedName(candidate.GetSubjectDistinguishedName());
 					if (issuerName.Equals(candidateName))
 					{
 						issuer = candidate;
