@@ -52,6 +52,7 @@ namespace Certificates {
         }
 
 		private byte[] certificateId = LineEndings.EmptyByteArray;
+		private byte[] encodedData = LineEndings.EmptyByteArray;
 		private byte[] storeName = ByteArrayHelper.ToAsciiBytes("MY");											// StoreName
 		private String alias= "";
 
@@ -223,6 +224,7 @@ namespace Certificates {
 			storePassword = storePin;
 			subject = subjectName;
 			certificateId = ByteArrayHelper.Copy(id);
+			encodedData = LineEndings.EmptyByteArray;
 			alias = storePin;
 			CreateStore();
 			// A non-empty Thumbprint setting takes precedence over subject and id for selecting
@@ -429,6 +431,7 @@ namespace Certificates {
                     {
                     }
                 }
+                pfxStore = null;
                 throw new CngException(0x120, "Cannot export certificate.");
             }
             else
@@ -512,22 +515,22 @@ namespace Certificates {
 
         public byte[] GetRawData()
         {
-            // The encoded form is computed once and cached in certificateId. Types 13 and 10 keep
-            // DER bytes, while others store PEM. An empty certificate leaves the id empty, so the
+            // The encoded form is computed once and cached in encodedData. Types 13 and 10 keep
+            // DER bytes, while others store PEM. An empty certificate leaves the cache empty, so the
             // next call recomputes it.
-            if (certificateId == null || certificateId.Length == 0)
+            if (encodedData == null || encodedData.Length == 0)
             {
                 byte[] ab = GetCertificateBytes();
                 if (storeType == 13 || storeType == 10)
                 {
-                    certificateId = ab;
+                    encodedData = ab;
                 }
                 else if (ab.Length != 0)
                 {
-                    certificateId = ByteArrayHelper.ToPem(ab, "CERTIFICATE");
+                    encodedData = ByteArrayHelper.ToPem(ab, "CERTIFICATE");
                 }
             }
-            return certificateId;
+            return encodedData;
 		}
 
         /// <summary>
