@@ -376,9 +376,9 @@ namespace Certificates
                 }
             }
 
-            if (certificate != null)
+            if (certificate != null && certificate.HasPrivateKey)
             {
-                return ((System.Security.Cryptography.ICspAsymmetricAlgorithm)certificate.PublicKey.Key).CspKeyContainerInfo.KeyContainerName;
+                return ((System.Security.Cryptography.ICspAsymmetricAlgorithm)certificate.PrivateKey).CspKeyContainerInfo.KeyContainerName;
             }
 
             return "";
@@ -884,9 +884,8 @@ namespace Certificates
             RsaManaged signer = new RsaManaged();
             signer.ImportParameters(rsaParameters);
             byte[] signature = signer.SignMessage(certificate.TbsCertificate.GetBytes(), CryptoProvider.GetDefaultProvider().CreateHashAlgorithm(signatureAlgorithm));
-            // The signature is stored with one byte in front of it, except when it is empty or its
-            // first byte is zero.
-            if (signature != null && signature.Length != 0 && signature[0] != 0)
+            // The signature is stored with one byte in front of it, except when it is empty.
+            if (signature != null && signature.Length != 0)
             {
                 byte[] paddedSignature = new byte[signature.Length + 1];
                 Asn1Io.ArrayHelper.CopyArray(signature, 0, paddedSignature, 1, signature.Length);
