@@ -172,7 +172,7 @@ namespace Certificates
 		}
 		/// <summary>
 		/// Shutdown runs in order. First listening stops, so no new clients arrive. Then events are
-		/// pumped until every connection has reported a normal close. Then the remaining
+		/// pumped once if some connections have not reported a normal close. Then the remaining
 		/// connections are forced down. Then events are pumped until the table is empty. The
 		/// isStopping flag makes a second call return at once instead of running the sequence
 		/// again.
@@ -199,9 +199,9 @@ namespace Certificates
 			try
 			{
 				// PendingRemovals gains an id for each close with code 0 (see
-				// HandleConnectionClosed). This loop therefore waits until every connection has
-				// started a normal close.
-				while (PendingRemovals.Count < PlatformUtil.DictionaryCount(Connections))
+				// HandleConnectionClosed). Events are pumped once here, so normal closes already
+				// under way can be reported before the rest are forced down.
+				if (PendingRemovals.Count < PlatformUtil.DictionaryCount(Connections))
 				{
 					ProcessEvents();
 				}
@@ -535,7 +535,7 @@ namespace Certificates
 		protected internal override bool AcceptClient(Socket socket)
 		{
 			bool[] accept = new bool[] { Connections.Count < MaxConnections };
-			accept[0] = (!(IsClientBlocked(PlatformUtil.SocketRemoteAddress(socket))) && (IsClientAllowed(PlatformUtil.SocketRemoteAddress(socket))));
+			accept[0] = accept[0] && (!(IsClientBlocked(PlatformUtil.SocketRemoteAddress(socket))) && (IsClientAllowed(PlatformUtil.SocketRemoteAddress(socket))));
 			FilterConnection(PlatformUtil.SocketRemoteAddress(socket), PlatformUtil.SocketRemotePort(socket), accept);
 			if (accept[0])
 			{
@@ -1531,12 +1531,12 @@ namespace Certificates
 			}
 		}
 		/// <summary>
-		/// Gives -1 when done exceeds total. 50 of 200 gives 25. The integer division rounds down,
+		/// Gives -1 when done exceeds total or total is 0. 50 of 200 gives 25. The integer division rounds down,
 		/// so 199 of 200 gives 99.
 		/// </summary>
 		internal static int ComputePercent(long done, long total)
 		{
-			if ((done > total))
+			if ((done > total) || (total == 0L))
 			{
 				return -1;
 			}
