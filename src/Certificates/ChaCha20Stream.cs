@@ -51,6 +51,7 @@ namespace Certificates
         public void SetKeyNonce(byte[] key, byte[] nonce, long counter)
         {
             InitState(state, key, nonce, counter);
+            keystreamPosition = 0;
         }
 
         /// <summary>
@@ -87,8 +88,8 @@ namespace Certificates
 
             if (counter > 0 && high > 0)
             {
-                state[12] = high;
-                state[13] = low;
+                state[12] = low;
+                state[13] = high;
             }
             else
                 state[12] = low;
@@ -253,8 +254,8 @@ namespace Certificates
             }
             else if (nonce.Length == 8)
             {
-                output[12] = (uint)(counter >> 32);
-                output[13] = (uint)counter;
+                output[12] = (uint)counter;
+                output[13] = (uint)(counter >> 32);
                 output[14] = ReadLe32(nonce, 0);
                 output[15] = ReadLe32(nonce, 4);
             }
