@@ -216,8 +216,8 @@ namespace BlockCiphers
 						{
 							// When remainder is 0, padLength equals one full block, so PKCS7, ANSI
 							// X9.23 and ISO 10126 add a whole extra block; with 16-byte blocks and
-							// 10 bytes, 6 bytes of value 6 are added.
-							int padLength = this.gs - remainder;
+							// 10 bytes, 6 bytes of value 6 are added. Zeros adds no block then.
+							int padLength = (this.gy == PaddingMode.Zeros && remainder == 0) ? 0 : this.gs - remainder;
 							if (padLength > 0)
 							{
 								byte[] padded = new byte[inputCount + padLength];

@@ -329,8 +329,8 @@ internal abstract partial class BlockEncryptorBase : CipherTransformBase {
 			}
 			if (kr != PaddingMode.None) {
 				// A whole-block input gets a full block of padding (remainder 0 gives padLength
-				// kf), so the unpadder always finds at least one pad byte.
-				int padLength = kf - remainder;
+				// kf), so the unpadder always finds at least one pad byte; Zeros adds none.
+				int padLength = (kr == PaddingMode.Zeros && remainder == 0) ? 0 : kf - remainder;
 				if (padLength > 0) {
 					byte[] padded = new byte[inputCount + padLength];
 					Array.Copy(inputBuffer, inputOffset, padded, 0, inputCount);

@@ -264,9 +264,9 @@ namespace BlockCiphers
             }
             if ((this.mode != CipherMode.OFB) && (this.PaddingValue != PaddingMode.None))
             {
-                // num3 lies in 1..BlockSizeByte. An aligned input (num = 0) gets a whole extra
-                // padding block. For example, 32 bytes with a 16-byte block become 48.
-                int num3 = this.BlockSizeByte - num;
+                // num3 lies in 0..BlockSizeByte. An aligned input (num = 0) gets a whole extra
+                // padding block, except with Zeros. For example, 32 bytes with a 16-byte block become 48.
+                int num3 = ((this.PaddingValue == PaddingMode.Zeros) && (num == 0)) ? 0 : this.BlockSizeByte - num;
                 if (num3 > 0)
                 {
                     byte[] sourceArray = new byte[inputCount + num3];

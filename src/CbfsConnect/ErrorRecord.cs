@@ -379,10 +379,10 @@ namespace CbfsConnect
                 else
                     if (rg != PaddingMode.None)
                 {
-                    // When rem is 0, pad equals a full block, so every padding mode adds a whole
-                    // block. For example, with n = 20 and qj = 16, pad is 12. PKCS7 writes twelve
-                    // 0x0C bytes, and ANSIX923 writes eleven zeros then 0x0C.
-                    int pad = qj - rem;
+                    // When rem is 0, pad equals a full block, so every padding mode but Zeros adds
+                    // a whole block. For example, with n = 20 and qj = 16, pad is 12. PKCS7 writes
+                    // twelve 0x0C bytes, and ANSIX923 writes eleven zeros then 0x0C.
+                    int pad = (rg == PaddingMode.Zeros && rem == 0) ? 0 : qj - rem;
                     if (pad > 0)
                     {
                         cipher = new byte[n + pad];

@@ -523,9 +523,9 @@ namespace Certificates
                 }
                 if (paddingMode != System.Security.Cryptography.PaddingMode.None)
                 {
-                    // With padding, a block-aligned input still gets one full block of padding,
-                    // because the remainder of 0 gives padLength equal to the block size.
-                    int padLength = inputBlockSize - remainder;
+                    // With padding other than Zeros, a block-aligned input still gets one full block
+                    // of padding, because the remainder of 0 gives padLength equal to the block size.
+                    int padLength = (paddingMode == PaddingMode.Zeros && remainder == 0) ? 0 : inputBlockSize - remainder;
                     if (padLength > 0)
                     {
                         byte[] padded = new byte[count + padLength];

@@ -218,7 +218,7 @@ namespace Certificates
             }
 
 
-            if ((final == true) && (_padding != PaddingMode.None))
+            if ((final == true) && (_padding != PaddingMode.None) && !((_padding == PaddingMode.Zeros) && (tailBytes == 0)))
             {
                 block = new byte[DesBlockBytes];
                 Array.Copy(inputBuffer, inputOffset, block, 0, tailBytes);

@@ -381,9 +381,10 @@ namespace Certificates
                 outputOffset += processed;
             }
 
-            if (final && _paddingMode != System.Security.Cryptography.PaddingMode.None) {
+            if (final && _paddingMode != System.Security.Cryptography.PaddingMode.None &&
+                !(_paddingMode == System.Security.Cryptography.PaddingMode.Zeros && remainder == 0)) {
                 // The tail is copied into a zeroed 16-byte block and padded to full size. When the
-                // remainder is 0, a complete block of padding is still added.
+                // remainder is 0, a complete block of padding is still added, except for Zeros.
                 inputBlock = new byte[BlockSize];
                 Array.Copy(input, inputOffset, inputBlock, 0, remainder);
 

@@ -383,8 +383,8 @@ namespace Ciphers {
 				}
 				if (_modePadding != PaddingMode.None) {
 					// A whole extra block is added when the input is already aligned, because
-					// remainder 0 gives padLength 16.
-					int padLength = _inputBlockSize - remainder;
+					// remainder 0 gives padLength 16; Zeros adds none.
+					int padLength = (_modePadding == PaddingMode.Zeros && remainder == 0) ? 0 : _inputBlockSize - remainder;
 					if (padLength > 0) {
 						byte[] padded = new byte[inputCount + padLength];
 						global::System.Array.Copy (inputBuffer, inputOffset, padded, 0, inputCount);

@@ -360,7 +360,7 @@ namespace Sftp
 				outputOffset += bytesToWrite;
 			}
 
-			if (isFinalBlock && _padding != PaddingMode.None)//no padding then don't finalize block
+			if (isFinalBlock && _padding != PaddingMode.None && !(_padding == PaddingMode.Zeros && blockLeftover == 0))//no padding then don't finalize block
 			{
 				// The leftover bytes are padded to exactly one 16-byte block and encrypted in
 				// place.

@@ -255,7 +255,7 @@ namespace Sftp
                 
 			// The remainder, 0 to 7 bytes, is padded out to a full block and encrypted in place,
 			// so it chains on from the blocks before it.
-			if (final && _padding != PaddingMode.None)
+			if (final && _padding != PaddingMode.None && !(_padding == PaddingMode.Zeros && rem == 0))
 			{
 				tempIn = new byte[BlockSize];
 				Array.Copy(inputBuffer, inputOffset, tempIn, 0, rem);
