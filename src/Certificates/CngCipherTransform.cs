@@ -435,7 +435,7 @@ namespace Certificates
                 throw new CngException(1005, "The output buffer is too small.");
             }
 
-            if ((count % _blockSize) > 0) {
+            if ((count % _blockSize) > 0 && !(isCtr && final)) {
                 throw new CngException(1005, "Length must be a multiple of InputBlockSize.");
             }
 
