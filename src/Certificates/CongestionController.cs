@@ -86,8 +86,8 @@ namespace Certificates
                 // About one datagram is added per full window acked. For example, with a window of
                 // 12000, 12000 acked bytes add 1200.
                 if (AvoidanceAckedBytes >= CongestionWindow) {
+                    AvoidanceAckedBytes -= CongestionWindow;
                     CongestionWindow += MaxDatagramSize;
-                    AvoidanceAckedBytes -= MaxDatagramSize;
                 }
             }
 

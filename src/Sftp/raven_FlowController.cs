@@ -331,8 +331,8 @@ namespace Sftp {
                 State = StateCongestionAvoidance;
                 BytesAckedInAvoidance += a.PacketSize;
                 if (BytesAckedInAvoidance >= CongestionWindow) {
+                    BytesAckedInAvoidance -= CongestionWindow;
                     CongestionWindow += MaxDatagramSize;
-                    BytesAckedInAvoidance -= MaxDatagramSize;
                 }
             }
 
