@@ -872,7 +872,7 @@ namespace Certificates
                 }
                 else if (key is EcPointUtil)
                 {
-                    AsymmetricAlgorithm ecAlgorithm = CreateAsymmetricAlgorithm("ECDSA");
+                    AsymmetricAlgorithm ecAlgorithm = CreateAsymmetricAlgorithm(((EcPointUtil)key)._gXC() ? "EdDSA" : "ECDSA");
                     if (ecAlgorithm is CngECDsa)
                     {
                         CngECDsa cngEc = (CngECDsa)ecAlgorithm;
@@ -1371,7 +1371,7 @@ namespace Certificates
                 {
                     len = Math.Min(available, src.Length);
                 }
-                Array.Copy(buffer, available - len, src, 0, len);
+                Array.Copy(buffer, start + available - len, src, 0, len);
                 available -= len;
                 prev = true;
 
@@ -1379,8 +1379,7 @@ namespace Certificates
                 output.Write(buffer, 0, length);
                 total += length;
 
-                Array.Copy(buffer, start + available - length, buffer, 0, available - length);
-                start = available - length;
+                start = 0; // the transform consumed all input given to it
             }
 
             if (prev)
