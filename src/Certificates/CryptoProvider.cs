@@ -1073,7 +1073,7 @@ namespace Certificates
 		{
 			try
 			{
-				return (System.Security.Cryptography.HashAlgorithm) CreateByName(_provider, "getHashAlgorithm", algorithmName, "tls hash algorithm");
+				return (System.Security.Cryptography.HashAlgorithm) CreateByName(_provider, "getTLSHashAlgorithm", algorithmName, "tls hash algorithm");
 			}
 			catch (CryptographicException)
 			{
