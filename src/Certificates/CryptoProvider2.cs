@@ -1533,7 +1533,7 @@ namespace Certificates
                 max = 128;
                 step = 8;
             }
-            else if ( id == TeaCipher ) {
+            else if ( id == TeaCipher || id == XteaCipher || id == XxteaCipher ) {
                 min = 128;
                 max = 128;
                 step = 0;

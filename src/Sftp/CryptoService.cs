@@ -2530,7 +2530,7 @@ namespace Sftp
 												}
 												else
 												{
-													bool isTea = id == 9;
+													bool isTea = id == 9 || id == 10 || id == 11;
 													if (isTea)
 													{
 														minSize = 128;
