@@ -354,13 +354,13 @@ namespace Certificates {
             // relies on 2^n being congruent to _yDB, with n = 32·(_JfC - 1) + _kw.
             while (top >= mod._JfC) {
                 // The first fold can carry back into words[top - 1], so a second pass folds again.
-                // That pass also shifts in the word just above the window, or the incoming carry
+                // The first pass also shifts in the word just above the window, or the incoming carry
                 // on the first window, and clears it, so nothing is left above the window when top
                 // moves down.
                 for (pass = 0; pass <= 1; pass++) {
                     uint high = words[top - 1] >> (int)mod._kw;
                     words[top - 1] = words[top - 1] & ((1u << (int)mod._kw) - 1u);
-                    if (mod._kw > 0u && pass > 0) {
+                    if (mod._kw > 0u && pass == 0) {
                         if (top < length) {
                             high |= words[top] << (32 - (int)mod._kw);
                             words[top] = 0u;
