@@ -251,7 +251,7 @@ namespace Certificates {
             int length;
             // When incoming data would not fit, the window slides so only the last 32768 bytes
             // before the current position stay as match history.
-            if (_9RB + _n8 - _9UB >= _ilb) {
+            if (_9RB + _n8 - _9UB >= _ilb && _GkC > 32768) {
                 int offset = _GkC - 32768;
                 StreamUtil.CopyArray(_qpc, offset, _qpc, 0, _9RB - offset);
                 SlideHashTables(offset);

@@ -307,7 +307,7 @@ namespace Sftp
 			// When the new input would overflow the window, the oldest data is discarded so that
 			// only the 32768 bytes before Position remain. Hash positions are then shifted down by
 			// the same amount.
-			if (WindowEnd + InputLength - InputPosition >= WindowSize)
+			if (WindowEnd + InputLength - InputPosition >= WindowSize && Position > 32768)
 			{
 				int num = Position - 32768;
 				Runtime2.BufferOps.Copy(Window, num, Window, 0, WindowEnd - num);
