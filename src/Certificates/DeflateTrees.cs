@@ -122,7 +122,7 @@ namespace Certificates {
             // At least 4 code-length entries are sent; the count goes up to the last nonzero entry
             // in CodeLengthOrder.
             int codeLengthCount = 4;
-            for (int i = 18; i > codeLengthCount; i--) {
+            for (int i = 18; i >= codeLengthCount; i--) {
                 if (CodeLengthTree.CodeLengths[CodeLengthOrder[i]] != 0) {
                     codeLengthCount = i + 1;
                 }

@@ -1003,7 +1003,7 @@ namespace Sftp
 			// Trailing code-length codes are trimmed in transmission order, but at least 4 are
 			// always sent, as the header requires.
 			int num = 4;
-			for (int num2 = 18; num2 > num; num2--)
+			for (int num2 = 18; num2 >= num; num2--)
 			{
 				if (CodeLengthTree.CodeLengths[CodeLengthOrder[num2]] != 0)
 				{
