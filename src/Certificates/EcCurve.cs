@@ -88,7 +88,7 @@ namespace Certificates
 
             EcCurve other = (EcCurve)obj;
             return field.Equals(other.field) && coefficientA.Equals(other.coefficientA) && coefficientB.Equals(other.coefficientB)
-                && object.Equals(seed, other.seed);
+                && (seed == null ? other.seed == null : other.seed != null && System.Linq.Enumerable.SequenceEqual(seed, other.seed));
         }
 
         public override int GetHashCode()
