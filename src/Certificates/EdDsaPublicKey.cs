@@ -57,8 +57,8 @@ namespace Certificates
 		}
 
 		/// <summary>
-		/// Equality covers only the key bytes, not the algorithm, while the hash code stays the
-		/// reference hash.
+		/// Equality covers only the key bytes, not the algorithm, and the hash code is computed
+		/// from the key bytes.
 		/// </summary>
 		public override bool Equals(object other)
 		{
@@ -72,7 +72,20 @@ namespace Certificates
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			byte[] bytes = GetKeyBytes();
+			if (bytes == null)
+			{
+				return 0;
+			}
+			int hash = 17;
+			unchecked
+			{
+				foreach (byte b in bytes)
+				{
+					hash = hash * 31 + b;
+				}
+			}
+			return hash;
 		}
 	}
 }
