@@ -119,6 +119,8 @@ namespace Certificates {
             }
             if (parameters.privateKey != null) {
                 privateKey = new BigNumber(1, parameters.privateKey);
+            } else {
+                privateKey = null;
             }
         }
 
