@@ -479,6 +479,8 @@ namespace Certificates {
             child._next = next;
             if (next == null) {
                 _lastChild = child;
+            } else {
+                next._previous = child;
             }
 
             ChildCache = null;
@@ -500,7 +502,9 @@ namespace Certificates {
 
         public void RemoveSelected(string path) {
             ElementNode node = SelectNode(path);
-            RemoveChild(node);
+            if (node != null) {
+                RemoveChild(node);
+            }
         }
 
         /// <summary>
@@ -560,6 +564,7 @@ namespace Certificates {
         /// </summary>
         public void InsertBefore(ElementNode child, int index) {
             ElementNode previous = GetChildAt(index);
+            child._parent = this;
             InsertAfter(previous, child);
         }
 
@@ -587,7 +592,10 @@ namespace Certificates {
         }
 
         public override object Clone() {
-            return MemberwiseClone();
+            ElementNode clone = (ElementNode) MemberwiseClone();
+            clone._ownsName = false;
+            _ownsName = false;
+            return clone;
         }
     }
 }
