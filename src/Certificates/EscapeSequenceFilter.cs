@@ -85,9 +85,9 @@ namespace Certificates
         private bool IsSequenceComplete(byte e)
 
         {
-            // A quote byte toggles quoted mode. While quoted, no byte can end the sequence, so
-            // quoted text may contain final-byte values.
-            if (e == 34)
+            // Outside title commands, a quote byte toggles quoted mode. While quoted, no byte can
+            // end the sequence, so quoted text may contain final-byte values.
+            if (e == 34 && !(_sequence.StartsWith(OscTitle0) || _sequence.StartsWith(OscTitle2)))
             {
                 _inQuotes = (_inQuotes ? false : true);
 
