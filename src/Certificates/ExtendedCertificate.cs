@@ -8,7 +8,7 @@ namespace Certificates {
         internal Asn1BitString Content4 = new Asn1BitString();
 
         public ExtendedCertificate() {
-            Tag = 0x30; // Sequence+constructed(16)
+            Tag = 0xA0; // Context-specific [0]+constructed, implicit sequence
         }
 
         /// <summary>
