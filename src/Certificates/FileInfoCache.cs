@@ -353,73 +353,76 @@ namespace Certificates
         /// </summary>
         public void DiffDirectory(string folder, Dictionary<string, SaveState> newEntries, ref List<string> added, ref List<string> changed, ref List<string> removed)
         {
-            DirectoryCache directory = null;
-            Dictionary<string, SaveState> oldEntries = new Dictionary<string, SaveState>();
-            // An empty new listing skips the comparison, so nothing is reported as added or
-            // removed and oldEntries stays empty.
-            if (_directories.TryGetValue(folder, out directory) && newEntries.Count > 0)
+            lock (_directories)
             {
-                oldEntries = directory.GetEntryMap();
-                foreach (KeyValuePair<string, SaveState> newPair in newEntries)
+                DirectoryCache directory = null;
+                Dictionary<string, SaveState> oldEntries = new Dictionary<string, SaveState>();
+                // An empty new listing skips the comparison, so nothing is reported as added or
+                // removed and oldEntries stays empty.
+                if (_directories.TryGetValue(folder, out directory) && newEntries.Count > 0)
                 {
-                    if (!oldEntries.ContainsKey(newPair.Key))
+                    oldEntries = directory.GetEntryMap();
+                    foreach (KeyValuePair<string, SaveState> newPair in newEntries)
                     {
-                        added.Add(folder + newPair.Key);
-                    }
-                }
-                foreach (KeyValuePair<string, SaveState> oldPair in oldEntries)
-                {
-                    if (!newEntries.ContainsKey(oldPair.Key))
-                    {
-                        removed.Add(folder + oldPair.Key);
-                        continue;
-                    }
-                    SaveState newState = newEntries[oldPair.Key];
-                    SaveState oldState = oldEntries[oldPair.Key];
-                    // Only entries hidden in both the old and the new listing are compared, by
-                    // Serial; visible entries are never reported as changed here.
-                    if (!newState.Visible && !oldState.Visible && newState.Serial != oldState.Serial)
-                    {
-                        changed.Add(folder + oldPair.Key);
-                    }
-                }
-            }
-            // Cached subfolders under this folder whose path does not start with any old entry
-            // name are reported as added, so their cached listings are dropped below. With
-            // oldEntries empty, every deeper cached folder is reported.
-            foreach (KeyValuePair<string, DirectoryCache> dirPair in _directories)
-            {
-                if (dirPair.Key.Length > folder.Length && dirPair.Key.StartsWith(folder))
-                {
-                    bool found = false;
-                    foreach (KeyValuePair<string, SaveState> oldPair in oldEntries)
-                    {
-                        if (dirPair.Key.StartsWith(folder + oldPair.Key))
+                        if (!oldEntries.ContainsKey(newPair.Key))
                         {
-                            found = true;
-                            break;
+                            added.Add(folder + newPair.Key);
                         }
                     }
-                    if (!found && !added.Contains(dirPair.Key))
+                    foreach (KeyValuePair<string, SaveState> oldPair in oldEntries)
                     {
-                        added.Add(dirPair.Key);
+                        if (!newEntries.ContainsKey(oldPair.Key))
+                        {
+                            removed.Add(folder + oldPair.Key);
+                            continue;
+                        }
+                        SaveState newState = newEntries[oldPair.Key];
+                        SaveState oldState = oldEntries[oldPair.Key];
+                        // Only entries hidden in both the old and the new listing are compared, by
+                        // Serial; visible entries are never reported as changed here.
+                        if (!newState.Visible && !oldState.Visible && newState.Serial != oldState.Serial)
+                        {
+                            changed.Add(folder + oldPair.Key);
+                        }
                     }
                 }
+                // Cached subfolders under this folder whose path does not start with any old entry
+                // name are reported as added, so their cached listings are dropped below. With
+                // oldEntries empty, every deeper cached folder is reported.
+                foreach (KeyValuePair<string, DirectoryCache> dirPair in _directories)
+                {
+                    if (dirPair.Key.Length > folder.Length && dirPair.Key.StartsWith(folder))
+                    {
+                        bool found = false;
+                        foreach (KeyValuePair<string, SaveState> oldPair in oldEntries)
+                        {
+                            if (dirPair.Key.StartsWith(folder + oldPair.Key))
+                            {
+                                found = true;
+                                break;
+                            }
+                        }
+                        if (!found && !added.Contains(dirPair.Key))
+                        {
+                            added.Add(dirPair.Key);
+                        }
+                    }
+                }
+                // Every path in added, including new file paths, is removed from the cache keys, so a
+                // stale listing under that path does not survive.
+                foreach (string path in added)
+                {
+                    _directories.Remove(path);
+                }
+                // The folder always ends up cached with a fresh time stamp, even if it was not cached
+                // before; its entries are not filled in here.
+                if (directory == null)
+                {
+                    directory = new DirectoryCache();
+                    _directories.Add(folder, directory);
+                }
+                directory.LastUpdated = System.DateTime.Now;
             }
-            // Every path in added, including new file paths, is removed from the cache keys, so a
-            // stale listing under that path does not survive.
-            foreach (string path in added)
-            {
-                _directories.Remove(path);
-            }
-            // The folder always ends up cached with a fresh time stamp, even if it was not cached
-            // before; its entries are not filled in here.
-            if (directory == null)
-            {
-                directory = new DirectoryCache();
-                _directories.Add(folder, directory);
-            }
-            directory.LastUpdated = System.DateTime.Now;
         }
 
         /// <summary>
