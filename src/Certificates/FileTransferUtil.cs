@@ -216,7 +216,8 @@ namespace Certificates
             }
             path = NormalizePath(path.ToLower(System.Globalization.CultureInfo.InvariantCulture));
             root = NormalizePath(root.ToLower(System.Globalization.CultureInfo.InvariantCulture));
-            return !path.StartsWith(root, StringComparison.Ordinal);
+            return !(path.Equals(root) ||
+                     path.StartsWith(root.EndsWith("/", StringComparison.Ordinal) ? root : root + "/", StringComparison.Ordinal));
         }
 
         public static bool StartsWithSeparator(string path)
@@ -774,14 +775,14 @@ namespace Certificates
             }
             // The common case is that the last entry is already lower, so a full backward scan is
             // avoided.
-            if (((ByteBuffer3)FileSystem.ArrayClearer.GetLast(queue)).GetInt32(1) < priority)
+            if (((ByteBuffer3)FileSystem.ArrayClearer.GetLast(queue)).GetInt32(1) <= priority)
             {
                 queue.Add(packet);
                 return;
             }
             for (int i = queue.Count - 2; i >= 0; i--)
             {
-                if (((ByteBuffer3)queue[i]).GetInt32(1) < priority)
+                if (((ByteBuffer3)queue[i]).GetInt32(1) <= priority)
                 {
                     queue.InsertAt(packet, i + 1);
                     return;
@@ -897,10 +898,10 @@ namespace Certificates
                         }
                         else
                         {
-                            // Disposition for version 5 and above: 1 creates or truncates, 0
-                            // creates a new file only, and any other overwrite value gives 3, open
-                            // or create.
-                            if (overwrite == 1)
+                            // Disposition for version 5 and above: 1 at offset 0 creates or
+                            // truncates, 0 creates a new file only, and any other case gives 3,
+                            // open or create.
+                            if ((overwrite == 1) && (offset == 0))
                             {
                                 flags = 1;
                             }

@@ -232,9 +232,10 @@ namespace Sftp
             // normalized so "." and ".." segments cannot hide an escape from the root.
             path = NormalizePath(path.ToLower(CultureInfo.InvariantCulture));
             rootPath = NormalizePath(rootPath.ToLower(CultureInfo.InvariantCulture));
-            // This is a plain prefix test. A root of "/data" also accepts "/database", because
-            // nothing checks that a separator follows the prefix.
-            return !path.StartsWith(rootPath, StringComparison.Ordinal);
+            // The root must be followed by a separator, so a root of "/data" does not accept
+            // "/database".
+            return !(path.Equals(rootPath) ||
+                     path.StartsWith(rootPath.EndsWith("/", StringComparison.Ordinal) ? rootPath : rootPath + "/", StringComparison.Ordinal));
         }
 
         public static bool StartsWithSeparator(string path)
@@ -806,7 +807,7 @@ namespace Sftp
                 return;
             }
             DataBuffer last = (DataBuffer)CollectionUtil.Last(queue);
-            if (last.PeekByte(1) < priority)
+            if (last.PeekByte(1) <= priority)
             {
                 queue.Add(packet);
                 return;
@@ -814,7 +815,7 @@ namespace Sftp
             for (int i = queue.Count - 2; i >= 0; i--)
             {
                 DataBuffer current = (DataBuffer)queue[i];
-                if (current.PeekByte(1) < priority)
+                if (current.PeekByte(1) <= priority)
                 {
                     queue.Insert(packet, i + 1);
                     return;
@@ -910,7 +911,7 @@ namespace Sftp
                             }
                         }
                     }
-                    else if (overwrite == 1)
+                    else if (overwrite == 1 && startOffset == 0L)
                     {
                         flags = 1;
                     }
