@@ -78,6 +78,7 @@ namespace Certificates
             }
             offset = DecodeContent(data, offset);
             if (IsComplete) {
+                _endOffset = offset;
                 OnDecoded();
             }
             return offset;
