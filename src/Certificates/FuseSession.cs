@@ -957,6 +957,8 @@ namespace Certificates {
             // thread until EndThreadAffinity below, so the handler does not move threads partway
             // through.
             System.Threading.Thread.BeginThreadAffinity();
+            try {
+            session.SetLastError(null);
             // Ids 1 to 25 map one-to-one onto FireEvent1 to FireEvent25 on the sink, for example
             // id 7 runs FireEvent7. Any other id falls through to the stream range starting at
             // 500.
@@ -1126,10 +1128,18 @@ namespace Certificates {
                         break;
                     }
             }
-            System.Threading.Thread.EndThreadAffinity();
-            // The callback's result is whatever event error code is currently set on the native
-            // object. A handler reports failure to the native side by setting that code, for
-            // example through SetLastError.
+            }
+            catch (System.Exception ex) {
+                // The error is reported to the native side as the event error code instead of
+                // letting the exception cross into native frames.
+                session.SetLastError(((ex as CngException) ?? new CngException(-1, ex.Message)));
+            }
+            finally {
+                System.Threading.Thread.EndThreadAffinity();
+            }
+            // The callback's result is whatever event error code a handler set on the native
+            // object during this call, for example through SetLastError; the code is cleared
+            // before dispatch, so one left from an earlier call is not returned.
             return session.GetEventErrorCode(session.handle);
         }
 
