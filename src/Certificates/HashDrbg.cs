@@ -58,10 +58,17 @@ namespace Certificates {
         }
 
         /// <summary>
-        /// Calls GetBytes directly, so zero bytes can still appear in the output.
+        /// Calls GetBytes, then replaces each zero byte with newly generated non-zero bytes.
         /// </summary>
         public override void GetNonZeroBytes(byte[] data) {
             GetBytes(data);
+            byte[] single = new byte[1];
+            for (int i = 0; i < data.Length; i++) {
+                while (data[i] == 0) {
+                    GetBytes(single);
+                    data[i] = single[0];
+                }
+            }
         }
 
         public override void GetBytes(byte[] data) {
