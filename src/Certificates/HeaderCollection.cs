@@ -167,7 +167,12 @@ namespace Certificates {
                     value = ByteArrayHelper.SubstringFrom(header, index);
                     value = value.Trim();
                     // A header starting with ':' has an empty name, and its value is appended to
-                    // the previously added entry. The list must already hold one.
+                    // the previously added entry. With no earlier entry the line is reported and skipped.
+                    if (name.Length == 0 && list.Count == 0)
+                    {
+                        if (error != null) error[0]= "Invalid header line '" + header + "'.";
+                        continue;
+                    }
                     if (name.Length == 0)
                         ( (DelimitedValue)Asn1Io.ListHelper.GetLast(list) ).AppendValue(value);
                     else
