@@ -23,7 +23,7 @@ namespace Certificates {
         private int bufferCount;
 
         public static new HashAlgorithm Create() {
-            return Create("HMAC");
+            return Create("HMACSHA1");
         }
 
         public static new HashAlgorithm Create(string algorithmName) {
@@ -148,7 +148,9 @@ namespace Certificates {
                 return GetHashName();
             }
             set {
+                ConfigureBlockSize(value);
                 InitializeHash(value);
+                SetKey(KeyValue);
             }
         }
 
