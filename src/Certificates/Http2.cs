@@ -653,13 +653,16 @@ namespace Certificates
 						bufferPosition = 0;
 						bufferLength = buffer.Length;
 						compressedOutput.Reset();
-						gzipStream = new GZipStream(FileSystem.ByteStream.AsStream(compressedOutput), CompressionMode.Compress);
 					}
 
 				}
 				else
 				{
 					gzipStream.Close();
+					buffer = compressedOutput.ToArray();
+					bufferPosition = 0;
+					bufferLength = buffer.Length;
+					compressedOutput.Reset();
 					finished = true;
 					return;
 				}
@@ -759,7 +762,7 @@ namespace Certificates
 		}
 		private void WriteLoop()
 		{
-			while (!closed)
+			while (!closed || chunks.Size() > 0)
 			{
 				lock (syncRoot)
 				{
@@ -780,6 +783,12 @@ namespace Certificates
 
 				}
 
+			}
+
+			lock (syncRoot)
+			{
+				byte[] lastChunk = StringUtil.ToAsciiBytes("0\r\n\r\n");
+				sink.Write(lastChunk, 0, lastChunk.Length, 1);
 			}
 
 		}
@@ -834,7 +843,7 @@ namespace Certificates
 
 			lock (syncRoot)
 			{
-				while (!closed && total < count)
+				while ((!closed || chunks.Size() > 0) && total < count)
 				{
 					if (chunks.Size() > 0)
 					{
@@ -864,9 +873,9 @@ namespace Certificates
 
 				}
 
+				bufferedBytes -= total;
 			}
 
-			bufferedBytes -= total;
 			return total;
 		}
 		public override void Close()
@@ -1414,7 +1423,7 @@ namespace Certificates
 					table.Add(name, value);
 					table.Evict(stream.GetSession().GetHeaderTableSize());
 				}
-				else if ((first & LiteralNeverIndexBit) == LiteralNeverIndexBit)
+				else if ((first & (DynamicSizeUpdateBit | LiteralNeverIndexBit)) == LiteralNeverIndexBit)
 				{
 					if (first != LiteralNeverIndexBit)
 					{
