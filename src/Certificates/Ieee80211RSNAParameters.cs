@@ -32,8 +32,8 @@ namespace Certificates {
             // The other-primes block is written only when decoding found it or a caller allowed
             // it, so a two-prime key encodes just the nine standard integers.
             if (OtherPrimes.GetAllowEncoding()) {
-                // The block is written under context tag 160 in place of its own SEQUENCE tag 48.
-                OtherPrimes.SetTag(160);
+                // The block is written under its own SEQUENCE tag 48.
+                OtherPrimes.SetTag(48);
                 OtherPrimes.WriteTo(buffer);
             }
             buffer.SetTag2(Tag);
