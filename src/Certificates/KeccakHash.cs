@@ -70,7 +70,8 @@ namespace Certificates {
         }
 
         public virtual object Clone() {
-            var copy = new KeccakHash();
+            var copy = (KeccakHash)MemberwiseClone();
+            copy.Initialize();
             CopyStateTo(copy);
             return copy;
         }
