@@ -79,11 +79,11 @@ namespace Certificates {
         md5.TransformBlock(secret, 0, secret.Length, secret, 0);
         md5.TransformFinalBlock(sha1Digest, 0, sha1Digest.Length);
         byte[] md5Digest = CryptoCompat.GetHashValue(md5);
-        // Each round copies a full 16 bytes, so a length that is not a multiple of 16 overruns the
-        // result array.
-        System.Array.Copy(md5Digest, 0, result, offset, md5Digest.Length);
-        remaining -= md5Digest.Length;
-        offset += md5Digest.Length;
+        // Each round copies up to 16 bytes; the last round copies only the bytes still needed.
+        int count = System.Math.Min(md5Digest.Length, remaining);
+        System.Array.Copy(md5Digest, 0, result, offset, count);
+        remaining -= count;
+        offset += count;
         prefixLength++;
         fillByte++;
       }
