@@ -55,7 +55,7 @@ namespace Certificates
 			Label = label.ToDateString();
 
 			// Tag 23 is UTCTime.
-			if (body.GetChild(index).GetCurrentTag() == 23)
+			if (index < body.GetChildCount() && body.GetChild(index).GetCurrentTag() == 23)
 			{
 				Asn1Time uniqueId = new Asn1Time();
 				uniqueId.DecodeComplete(body.GetChild(index++).GetData());
@@ -64,7 +64,7 @@ namespace Certificates
 
 			// Tag 48 is a SEQUENCE of items, each holding certificate data and a time, plus an
 			// optional third value that is read and ignored.
-			if (body.GetChild(index).GetCurrentTag() == 48)
+			if (index < body.GetChildCount() && body.GetChild(index).GetCurrentTag() == 48)
 			{
 				AsnBuffer certificates = body.GetChild(index++);
 				certificates.ParseChildren();
@@ -86,7 +86,7 @@ namespace Certificates
 			}
 
 			// Tag 0xA0 is a context-specific [0] block, which is read and discarded.
-			if (body.GetChild(index).GetCurrentTag() == 0xA0)
+			if (index < body.GetChildCount() && body.GetChild(index).GetCurrentTag() == 0xA0)
 			{
 				body.GetChild(index++).ReadBytesAt(0);
 			}
