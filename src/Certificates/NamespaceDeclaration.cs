@@ -61,9 +61,9 @@ namespace Certificates {
         public override string ToXmlString() {
             FileSystem.CharAccumulator builder = new ();
             builder.Append("xmlns");
-            // The prefix "xmlns" is written as a bare xmlns= attribute. An empty prefix gives
-            // "xmlns:".
-            if (!_prefix.Equals("xmlns")) {
+            // The prefix "xmlns" is written as a bare xmlns= attribute. An empty prefix is
+            // written the same way.
+            if (_prefix.Length > 0 && !_prefix.Equals("xmlns")) {
                 builder.Append(":" + _prefix);
             }
             builder.Append("=\"" + _namespaceUri + "\"");
