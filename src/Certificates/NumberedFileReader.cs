@@ -32,6 +32,7 @@ namespace Certificates
 				throw new QuicException(304, "Error closing file \"" + fileName + "\".");
 			}
 			bool exists;
+			bool first = _sequenceIndex == 0;
 			// The "?" run is padded with zeros the same way the writer names its files, so both
 			// use the same numbering.
 			if (fileName.IndexOf("?", StringComparison.Ordinal) > 0)
@@ -57,7 +58,7 @@ namespace Certificates
 			exists = new FileSystem.FileHandle(fileName).Exists();
 			// Only the first file in the series must exist. Later misses are handled when opening
 			// fails.
-			if (_sequenceIndex == 0 && !exists)
+			if (first && !exists)
 			{
 				throw new QuicException(4, "File \"" + fileName + "\" does not exist.");
 			}
@@ -69,7 +70,7 @@ namespace Certificates
 			{
 				// A failed open after the first file ends the series: numbering stops and later
 				// reads return -1 or 0.
-				if (_sequenceIndex > 0)
+				if (!first)
 				{
 					_inner = null;
 					_numbered = false;

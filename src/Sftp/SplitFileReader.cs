@@ -44,6 +44,7 @@ namespace Sftp
 			// test for the cycle character "?"
 
 			int l;
+			bool first=(_cycle==0);
 
 			// Any "?" past index 0 turns on cycling; files are then read in sequence from index 0.
 			if (fileName.IndexOf("?",System.StringComparison.Ordinal)>0)
@@ -73,7 +74,7 @@ namespace Sftp
 
 			// Only the first open must find its file; later missing parts are left to the open
 			// below to detect.
-			if ((_cycle==0)&&(!ex))
+			if (first&&(!ex))
 			{
 				throw new CryptoException(4, "File \"" + fileName + "\" does not exist.");
 			}
@@ -86,7 +87,7 @@ namespace Sftp
 			{
 				// When a later part cannot be opened, the series is taken as finished: cycling
 				// stops and the count steps back to the last opened file.
-				if (_cycle>0)
+				if (!first)
 				{
 					_reader=null;
 					_cycling=false;
