@@ -42,9 +42,12 @@ namespace Certificates {
                 }
             }
             else {
-                // The exception is created but never thrown, so an unknown identifier leaves the
-                // value undecoded.
-                new CngException(224, "Unrecognized Content-Type object identifier " + ObjectId.Oid);
+                // An unknown identifier gives no type for the value, so it is read as a generic
+                // element.
+                offset = Value.DecodeWrapped(e, offset, new Asn1Any());
+                if (!Value.IsComplete) {
+                    return offset;
+                }
             }
             offset = DecodeEndOfContents(e, offset);
             return offset;
