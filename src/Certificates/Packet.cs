@@ -230,7 +230,7 @@ namespace Certificates
         protected internal void WriteWithLength(FrameBuffer writer, int typePos, PacketProtection keys)
         {
             byte[] pData = EncodeFrames();
-            int payloadLen = pData.Length + GetEncodedPacketNumberLength() + 16;
+            int payloadLen = pData.Length + GetPacketNumberLength(PacketNumber, keys) + 16;
 
             writer.WriteVarInt(payloadLen);
 

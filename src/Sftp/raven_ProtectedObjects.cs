@@ -179,7 +179,7 @@ namespace Sftp {
 
 		protected internal void WriteEncryptedPayload(FrameBuffer a, int b, CryptoContext c) {
 			byte[] d = SerializeFrames();
-			int e = d.Length + GetEncodedPacketNumberLength() + 16;
+			int e = d.Length + GetPacketNumberLength(PacketNumber, c) + 16;
 			a.WriteVarInt(e);
 
 			try {
