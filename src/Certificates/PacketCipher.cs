@@ -33,14 +33,15 @@ class PacketCipher : ICryptoTransform, System.IDisposable
 				{
 					_cipher = (AeadAlgorithm)CryptoCompat.CreateSymmetricAlgorithm("aes-gcm");
 				}
-				// A CryptographicException from setup is swallowed here, so _cipher may be left
-				// unset or only partly configured.
+				// A CryptographicException from setup is passed on to the caller, so _cipher is
+				// never left unset or only partly configured.
 				_cipher.SetKey(key);
 				_cipher.SetNonce(nonce);
 				_cipher.SetTagSize(tagSize);
 			}
 			catch (System.Security.Cryptography.CryptographicException)
 			{
+				throw;
 			}
 			_encrypt = encrypt;
 		}
