@@ -61,6 +61,11 @@ namespace Certificates
 					if (flag5)
 					{
 						a = this.MacData.Decode(e, a);
+						bool flag6 = !this.MacData.IsComplete;
+						if (flag6)
+						{
+							return a;
+						}
 					}
 					a = this.DecodeEndOfContents(e, a);
 					result = a;
