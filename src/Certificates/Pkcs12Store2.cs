@@ -222,20 +222,37 @@ namespace Certificates
                 }
             }
             // If no certificate matched, by is null here.
+            if (by == null)
+            {
+                return "";
+            }
             return CertificateStore.GetSignatureHash(by.Certificate);
         }
 
         /// <summary>
         /// An empty password and a single NUL password are both tried, because writers differ on
-        /// how they encode an empty password; the other form is used only when the first result is
-        /// not valid ASN.1.
+        /// how they encode an empty password; the other form is used only when the first attempt
+        /// fails or its result is not valid ASN.1.
         /// </summary>
         private Byte[] DecryptData(Byte[] e, String @as, Asn1Element by)
         {
-            Byte[] @do = this.DecryptWithPassword(e, @as, by);
+            Byte[] @do = null;
+            CngException ig = null;
+            try
+            {
+                @do = this.DecryptWithPassword(e, @as, by);
+            }
+            catch (CngException ih)
+            {
+                if (ih.GetCode() == ErrorUnknown || !(this.Password.Equals("") || this.Password.Equals("\0")))
+                {
+                    throw;
+                }
+                ig = ih;
+            }
             if (this.Password.Equals("") || this.Password.Equals("\0"))
             {
-                if (!AsnBuffer.IsValid(@do))
+                if (@do == null || !AsnBuffer.IsValid(@do))
                 {
                     String id = this.Password;
                     try
@@ -257,6 +274,10 @@ namespace Certificates
                         this.Password = id;
                     }
                 }
+            }
+            if (@do == null && ig != null)
+            {
+                throw ig;
             }
             return @do;
         }
@@ -432,7 +453,17 @@ namespace Certificates
             }
             try
             {
-                Byte[] by = this.GetPrivateKeyInfoBytes(@as.EncryptedKeyInfo);
+                Byte[] by;
+                if (@as.EncryptedKeyInfo != null)
+                {
+                    by = this.GetPrivateKeyInfoBytes(@as.EncryptedKeyInfo);
+                }
+                else
+                {
+                    CertificationRequest ij = @as.PlainKey;
+                    this.keyAlgorithmOid = ij.Subject.Algorithm.Value;
+                    by = ByteArrayHelper.CloneBytes(ij.GetBytes());
+                }
                 if (
                     this.keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") ||
                     this.keyAlgorithmOid.Equals("1.2.840.10040.4.1") ||
@@ -548,13 +579,18 @@ namespace Certificates
         {
             if (this.keyEntries.Count > 0)
             {
-                ShroudedKeyBag e = ((KeyBagEntry)this.keyEntries[0]).EncryptedKeyInfo;
-                Byte[] @as = null;
-                String by = e.Identifier.Algorithm.Value;
-                Asn1Element @do = e.Identifier.Parameters;
-                @as = DecryptData(e.Parameters.Content, by, @do);
-                CertificationRequest id = new CertificationRequest();
-                id.DecodeComplete(@as);
+                KeyBagEntry ie = (KeyBagEntry)this.keyEntries[0];
+                ShroudedKeyBag e = ie.EncryptedKeyInfo;
+                CertificationRequest id = ie.PlainKey;
+                if (e != null)
+                {
+                    Byte[] @as = null;
+                    String by = e.Identifier.Algorithm.Value;
+                    Asn1Element @do = e.Identifier.Parameters;
+                    @as = DecryptData(e.Parameters.Content, by, @do);
+                    id = new CertificationRequest();
+                    id.DecodeComplete(@as);
+                }
                 String @if = id.Subject.Algorithm.Value;
                 this.keyAlgorithmOid = @if;
                 if (@if.Equals("1.2.840.113549.1.1.1"))
@@ -601,6 +637,7 @@ namespace Certificates
                 else if (@as.PlainKey != null)
                 {
                     @do = @as.PlainKey;
+                    by = @do.GetBytes();
                 }
                 if (@do == null)
                 {
@@ -641,8 +678,8 @@ namespace Certificates
                 if (this.keyAlgorithmOid.Equals("1.2.840.10045.2.1"))
                 {
                     KeyMaterial jb = new KeyMaterial();
-                    // EC and EdDSA keys are loaded from the decrypted bytes, which are set only
-                    // for shrouded bags.
+                    // EC and EdDSA keys are loaded from the key bytes, decrypted for shrouded
+                    // bags and encoded from the plain key otherwise.
                     CertificateEncoder.LoadKeyBlob(jb, 3, by);
                     return CertificateEncoder.CreateKeyFromState(jb, this.Provider).ToPrivateKey();
                 }
