@@ -147,7 +147,7 @@ namespace Certificates
                 current = issuer;
                 chain.InsertAt(current, 0);
             }
-            current = (CertificateEntry2)chain[0];
+            current = (CertificateEntry2)chain[chain.Count - 1];
             while (true)
             {
                 CertificateEntry2 subject = FindLinked(current, list, upward: false);
@@ -158,10 +158,9 @@ namespace Certificates
                 current = subject;
                 chain.Add(current);
             }
-            list.Clear();
             for (int i = 0; i < chain.Count; i++)
             {
-                list.Add(chain[i]);
+                list.InsertAt(chain[i], i);
             }
         }
 
