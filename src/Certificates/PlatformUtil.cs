@@ -351,13 +351,13 @@ namespace Certificates
             FileSystem.FileHandle f2 = new FileSystem.FileHandle(file2);
             FileSystem.FileHandle f1 = new FileSystem.FileHandle(file1);
 
-            // A directory source is always moved into file2 under its own name, even when file2 is
-            // not an existing directory; Directory.Move throws on failure instead of returning
-            // false.
+            // A directory source is moved into file2 under its own name when file2 is an existing
+            // directory, otherwise to file2 itself; Directory.Move throws on failure instead of
+            // returning false.
             if (f1.IsDirectory())
             {
                 // transfer directory to directory
-                Directory.Move(file1, Path.Combine(file2, f1.GetName()));
+                Directory.Move(file1, f2.IsDirectory() ? Path.Combine(file2, f1.GetName()) : file2);
                 return true;
             }
 
@@ -424,7 +424,7 @@ namespace Certificates
 		public static bool IsDirectoryPath(String path)
 		{
 			FileSystem.FileHandle dir = new FileSystem.FileHandle(path);
-			return dir.Exists();
+			return dir.IsDirectory();
 		}
 		
 
