@@ -70,11 +70,10 @@ namespace Certificates {
 
     public BigNumber NextCandidate()
     {
-      for (int index = position; index < composite.Length; index++)
+      for (; position < composite.Length; position++)
       {
-        if (!composite[index])
+        if (!composite[position])
         {
-          position = index;
           break;
         }
       }
@@ -112,7 +111,8 @@ namespace Certificates {
       }
 
       // Window size is (upperBound - current)/step + 1, capped at MaxSieveSize.
-      int size = upperBound._oN(current)._LOB(step)._KVA(BigNumber._hBC)._vr();
+      BigNumber span = upperBound._oN(current)._LOB(step)._KVA(BigNumber._hBC);
+      int size = span._vFA(BigNumber._nU(MaxSieveSize)) < 0 ? span._vr() : MaxSieveSize;
       size = size < MaxSieveSize ? size : MaxSieveSize;
       composite = new bool[size];
       for (int index = 0; index < SmallPrimeCount; index++)
