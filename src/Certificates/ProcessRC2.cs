@@ -60,7 +60,7 @@ namespace Certificates
 
 					// Reads accumulate until the buffer is full; a short read leaves the loop and
 					// the remainder goes to the final block with padding.
-					while((InReadCount+=source.Read(lastblqw,InReadCount,lastblqw.Length-InReadCount))>0)
+					while((InReadCount+=Math.Max(0,source.Read(lastblqw,InReadCount,lastblqw.Length-InReadCount)))>0)
 					{
 						if(InReadCount!=lastblqw.Length)break;
 						OutReadCount = t.TransformBlock(lastblqw,0,InReadCount,lastblqr,0);
