@@ -206,7 +206,7 @@ namespace Certificates
                 headers.Add(name);
                 headers.Add(value);
             }
-            if (!usesDynamicTable && requiredInsertCount > (long)0)
+            if (usesDynamicTable && requiredInsertCount > (long)0)
             {
                 QpackCodec.EncodeInteger(decoderStream, 128, streamId, 7);
                 this.logger.Log(3, "[Decoder Instruction]: Section Acknowledgement", "Info");
