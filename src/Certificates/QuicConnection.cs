@@ -238,12 +238,12 @@ namespace Certificates
 
         public int GetIdleTimeoutMs()
         {
-            return (_localParameters.MaxAckDelay);
+            return ((int)_localParameters.MaxIdleTimeout);
         }
 
         public void SetIdleTimeoutMs(int value)
         {
-            _localParameters.MaxAckDelay = value;
+            _localParameters.MaxIdleTimeout = value;
             return;
         }
 
@@ -1108,7 +1108,7 @@ namespace Certificates
                                 if (_streams.IsClosedStream(streamFrame.StreamId))
                                 {
                                     LogVerbose("Recv STREAM frame for an old stream: " + streamFrame.StreamId + ", ignore it");
-                                    return;
+                                    break;
                                 }
                                 else
                                 {
@@ -1156,7 +1156,11 @@ namespace Certificates
                     case 17:
                         {
                             MaxStreamDataFrame maxStreamData = (MaxStreamDataFrame)frame;
-                            _streams.GetStream(maxStreamData.StreamId).GetFlowController().UpdateSendWindow(maxStreamData.MaximumStreamData);
+                            QuicStream stream = _streams.GetStream(maxStreamData.StreamId);
+                            if (stream != null)
+                            {
+                                stream.GetFlowController().UpdateSendWindow(maxStreamData.MaximumStreamData);
+                            }
                         }
                         break;
 
@@ -1466,7 +1470,7 @@ namespace Certificates
             {
                 return (0x14);
             }
-            return (System.Math.Min(0x14, (int)(FileSystem.StreamUtil.CurrentMillis() - deadline)));
+            return (System.Math.Min(0x14, (int)(deadline - FileSystem.StreamUtil.CurrentMillis())));
         }
 
         private bool TrySend(int space, bool force)
@@ -2159,8 +2163,11 @@ namespace Certificates
                         {
                             StreamFrame streamFrame = (StreamFrame)frame;
                             QuicStream stream = _streams.GetStream(streamFrame.StreamId);
-                            stream.OnFrameLost(streamFrame);
-                            ActivateStream(stream);
+                            if (stream != null)
+                            {
+                                stream.OnFrameLost(streamFrame);
+                                ActivateStream(stream);
+                            }
                         }
                         else
                         {
@@ -2265,7 +2272,7 @@ namespace Certificates
 
             if (_peerParameters.MaxIdleTimeout != 0 || _localParameters.MaxIdleTimeout != 0)
             {
-                _idleTimeout = (_peerParameters.MaxIdleTimeout < _localParameters.MaxIdleTimeout ? _peerParameters.MaxIdleTimeout : _localParameters.MaxIdleTimeout);
+                _idleTimeout = (_peerParameters.MaxIdleTimeout != 0 && (_localParameters.MaxIdleTimeout == 0 || _peerParameters.MaxIdleTimeout < _localParameters.MaxIdleTimeout) ? _peerParameters.MaxIdleTimeout : _localParameters.MaxIdleTimeout);
             }
             else
             {

@@ -1204,7 +1204,7 @@ namespace Sftp
 						if (stream == null) {
 							if (streamManager.IsClosedStream(streamFrame.StreamId)) {
 								LogVerbose("Recv STREAM frame for an old stream: " + streamFrame.StreamId + ", ignore it");
-								return;
+								break;
 							}
 							LogVerbose("Open stream: " + streamFrame.StreamId);
 							stream = streamManager.OpenRemoteStream(streamFrame.StreamId);
@@ -1520,7 +1520,7 @@ namespace Sftp
 			{
 				return 20;
 			}
-			return System.Math.Min(20, (int)(Runtime2.BufferOps.GetTimeMillis() - a));
+			return System.Math.Min(20, (int)(a - Runtime2.BufferOps.GetTimeMillis()));
 		}
 
 		/// <summary>
@@ -2258,10 +2258,13 @@ namespace Sftp
 							StreamFrame streamFrame = (StreamFrame)frame;
 
 							QuicStream stream = streamManager.GetStream(streamFrame.StreamId);
-							stream.OnFrameLost(streamFrame);
+							if (stream != null)
+							{
+								stream.OnFrameLost(streamFrame);
 
-							// 重新排队发送
-							EnqueueStream(stream);
+								// 重新排队发送
+								EnqueueStream(stream);
+							}
 						}
 						else
 						{
@@ -2360,7 +2363,7 @@ namespace Sftp
 
 			if (peerParameters.MaxIdleTimeout != 0 || localParameters.MaxIdleTimeout != 0)
 			{
-				idleTimeout = (peerParameters.MaxIdleTimeout < localParameters.MaxIdleTimeout ? peerParameters.MaxIdleTimeout : localParameters.MaxIdleTimeout);
+				idleTimeout = (peerParameters.MaxIdleTimeout != 0 && (localParameters.MaxIdleTimeout == 0 || peerParameters.MaxIdleTimeout < localParameters.MaxIdleTimeout) ? peerParameters.MaxIdleTimeout : localParameters.MaxIdleTimeout);
 			}
 			else
 			{
