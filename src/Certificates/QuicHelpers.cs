@@ -62,7 +62,7 @@ internal class QuicHelpers
 		string address = StringUtil.GetString(buffer.ReadBytes());
 		byte[] originalConnectionId = buffer.ReadBytes();
 		byte[] retryConnectionId = buffer.ReadBytes();
-		long timestamp = buffer.ReadLongAt(0);
+		long timestamp = buffer.ReadLongAt(4);
 		values.Add(flag);
 		values.Add(address);
 		values.Add(originalConnectionId);
