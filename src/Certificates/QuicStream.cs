@@ -104,7 +104,7 @@ internal class QuicStream : CloneableObject
 	public byte[] ReceiveFrame(StreamFrame frame)
 	{
 		_used = true;
-		_finReceived = frame.IsFin();
+		_finReceived = _finReceived || frame.IsFin();
 		// A frame without an offset field starts at offset 0.
 		long offset = ((!frame.HasOffset()) ? 0L : frame.Offset);
 		// The receive result -1 means duplicate data and 1 means a gap (out of order); either is
@@ -314,9 +314,9 @@ internal class QuicStream : CloneableObject
 		{
 		default:
 			return;
-		// As written, both unidirectional types may be written only in server mode.
+		// Each unidirectional type may be written only by the side that opened it.
 		case 2:
-			if (!_connection.IsServer())
+			if (_connection.IsServer())
 			{
 				throw new QuicException(1003, "Server cannot write to a Client-Initiated Unidirectional Stream");
 			}
