@@ -21,8 +21,8 @@ namespace Certificates
 
             BlockSizeValue = 64;
             FeedbackSizeValue = 64;
-            // The default 64-bit key is below the 112-bit minimum when weak keys are not allowed.
-            KeySizeValue = 64;
+            // The default key is 64 bits when weak keys are allowed, otherwise the 128-bit maximum.
+            KeySizeValue = ConfigurableProvider.AllowWeakKeyLengths ? 64 : 128;
             ModeValue = CipherMode.CBC;
             // No padding by default, so input must be whole 8-byte blocks unless padding is set.
             PaddingValue = PaddingMode.None;
