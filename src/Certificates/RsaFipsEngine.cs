@@ -15,9 +15,9 @@ namespace Certificates {
             rsa = new RSACryptoServiceProvider();
             rsa.ImportParameters(rsaParameters);
             parameters = rsaParameters;
-            // Rounds the modulus byte count to a multiple of 8, e.g. 128 bytes gives (128+4)/8*8 =
-            // 128, which is then passed as a key size.
-            keySize = (parameters.Modulus.Length + 4) / 8 * 8;
+            // Converts the modulus byte count to bits, e.g. 128 bytes gives 128*8 =
+            // 1024, which is then passed as a key size.
+            keySize = parameters.Modulus.Length * 8;
         }
 
         public RSAParameters ExportRsaKey() {
