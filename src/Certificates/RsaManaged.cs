@@ -336,7 +336,7 @@ namespace Certificates
                 labelHash = hash.ComputeHash(label);
             }
             else
-                labelHash = EmptySha1Hash;
+                labelHash = SHA1.Create().ComputeHash(label);
 
             index = 0;
             for (; index < hashLength; index++)
@@ -490,7 +490,7 @@ namespace Certificates
                 labelHash = hash.ComputeHash(label);
             }
             else
-                labelHash = EmptySha1Hash;
+                labelHash = SHA1.Create().ComputeHash(label);
 
             int offset = 0;
             Array.Copy(labelHash, 0, db, offset, labelHash.Length);
@@ -615,22 +615,22 @@ namespace Certificates
             RSAParameters rsaparams = new RSAParameters();
             rsaparams.Modulus = modulus.ToByteArrayUnsigned();
             rsaparams.Exponent = CryptoCompat.ToMinimalBytes(exponent);
-            rsaparams.P = CryptoCompat.ToMinimalBytes(primeP);
-            rsaparams.Q = CryptoCompat.ToMinimalBytes(primeQ);
-            rsaparams.DP = CryptoCompat.ToMinimalBytes(crtDp);
-            rsaparams.DQ = CryptoCompat.ToMinimalBytes(crtDq);
-            rsaparams.InverseQ = CryptoCompat.ToMinimalBytes(inverseQ);
-
             if (includePrivateParameters)
+            {
+                rsaparams.P = CryptoCompat.ToMinimalBytes(primeP);
+                rsaparams.Q = CryptoCompat.ToMinimalBytes(primeQ);
+                rsaparams.DP = CryptoCompat.ToMinimalBytes(crtDp);
+                rsaparams.DQ = CryptoCompat.ToMinimalBytes(crtDq);
+                rsaparams.InverseQ = CryptoCompat.ToMinimalBytes(inverseQ);
                 rsaparams.D = CryptoCompat.ToMinimalBytes(privateExponent);
+            }
 
             return rsaparams;
         }
 
         public override void ImportParameters(RSAParameters parameters)
         {
-            // Fields not supplied keep any earlier values, since only present parameters are
-            // assigned.
+            // Fields not supplied are cleared, or derived from the supplied ones where possible.
             BigNumber mod = null, exp = null, dParam = null;
 
             if (parameters.Modulus == null)
@@ -666,6 +666,11 @@ namespace Certificates
             modulus = mod;
             exponent = exp;
             privateExponent = dParam;
+            primeP = null;
+            primeQ = null;
+            crtDp = null;
+            crtDq = null;
+            inverseQ = null;
 
             // check P and Q for presence and length
             if (parameters.P != null && parameters.P.Length != 0)
