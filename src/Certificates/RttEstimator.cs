@@ -72,7 +72,7 @@ namespace Certificates
         public int GetRttVar()
         {
             // This default is half of InitialRtt.
-            if (RttVar == 0) {
+            if (SmoothedRtt == 0) {
                 // Initial value expressed in the core module
                 return 166;
             }
