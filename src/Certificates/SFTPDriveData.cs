@@ -174,6 +174,10 @@ namespace Certificates {
 			return MatchFromCore(text, textIndex, pattern, patternIndex, false);
 		}
 
+		private static char FoldCase(char value, bool ignoreCase) {
+			return ignoreCase ? char.ToUpper(value, System.Globalization.CultureInfo.InvariantCulture) : value;
+		}
+
 		/// <summary>
 		/// Loops over literal characters and recurses only at '*', trying each remaining split of
 		/// the text. For example, "a*c" against "abbc" retries "c" from text positions 1 through 4.
@@ -208,27 +212,29 @@ namespace Certificates {
 				} else if (pattern[patternIndex] == '[') {
 					patternIndex++;
 					while (true) {
-						if ((pattern[patternIndex] == ']') || (pattern.Length == patternIndex)) {
+						if ((pattern.Length == patternIndex) || (pattern[patternIndex] == ']')) {
 							return false;
 						}
 						bool matched = false;
-						if (pattern[patternIndex] == text[textIndex]) {
+						if (FoldCase(pattern[patternIndex], ignoreCase) == FoldCase(text[textIndex], ignoreCase)) {
 							matched = true;
-						} else if (pattern[patternIndex + 1] == '-') {
+						} else if ((pattern.Length > (patternIndex + 1)) && (pattern[patternIndex + 1] == '-')) {
 							if (pattern.Length <= (patternIndex + 2)) {
 								return false;
 							}
-							char rangeEnd = pattern[patternIndex + 2];
+							char rangeEnd = FoldCase(pattern[patternIndex + 2], ignoreCase);
+							char rangeStart = FoldCase(pattern[patternIndex], ignoreCase);
+							char textValue = FoldCase(text[textIndex], ignoreCase);
 							// Ranges work in either direction, so "[z-a]" accepts the same
 							// characters as "[a-z]".
-							if (((pattern[patternIndex] <= text[textIndex]) && (rangeEnd >= text[textIndex])) || ((pattern[patternIndex] >= text[textIndex]) && (rangeEnd <= text[textIndex]))) {
+							if (((rangeStart <= textValue) && (rangeEnd >= textValue)) || ((rangeStart >= textValue) && (rangeEnd <= textValue))) {
 								matched = true;
 							} else {
 								patternIndex += 2;
 							}
 						}
 						if (matched) {
-							while (pattern[patternIndex] != ']') {
+							while ((pattern.Length == patternIndex) || (pattern[patternIndex] != ']')) {
 								if (pattern.Length == patternIndex) {
 									patternIndex--;
 									break;
