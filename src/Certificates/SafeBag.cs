@@ -77,7 +77,13 @@ namespace Certificates
 						}
 						else
 						{
-							new CngException(224, "Unrecognized Content-Type object identifier " + this.BagId.Oid);
+							// Any other bag type is read as a generic element.
+							a = this.BagValue.DecodeWrapped(e, a, new Asn1Any());
+							bool flag11 = !this.BagValue.IsComplete;
+							if (flag11)
+							{
+								return a;
+							}
 						}
 					}
 				}
