@@ -69,6 +69,7 @@ namespace Certificates
             // place.
             variant = mode;
             rounds = roundCount;
+            position = 0;
         }
 
         /// <summary>
