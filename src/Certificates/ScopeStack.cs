@@ -25,6 +25,7 @@ namespace Certificates
 		// placeholders so the pop count still lines up.
 		if (_currentScope == null)
 		{
+			bool fillPlaceholder = _emptyScopes == 0 && _scopes.Count > 0 && _scopes[_scopes.Count - 1] == null;
 			if (_emptyScopes > 0)
 			{
 				for (int i = 0; i < _emptyScopes - 1; i++)
@@ -34,7 +35,14 @@ namespace Certificates
 				_emptyScopes = 0;
 			}
 			_currentScope = new List<NamespaceDeclaration>();
-			_scopes.Add(_currentScope);
+			if (fillPlaceholder)
+			{
+				_scopes[_scopes.Count - 1] = _currentScope;
+			}
+			else
+			{
+				_scopes.Add(_currentScope);
+			}
 		}
 		_currentScope.Add(e);
 	}
