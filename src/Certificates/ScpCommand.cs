@@ -544,7 +544,11 @@ namespace Certificates {
 								try {
 									_writeStream._TC();
 								}
-								catch (System.IO.IOException) {
+								catch (System.IO.IOException ioError) {
+									string message = "Cannot write LocalFile: " + CngException._brA(ioError);
+									_Zsc._wYB(_KY, 304, message);
+									if (_bLc == null)
+										_bLc = new CngException(304, message);
 								}
 								if (_ownsWriteStream) {
 									try {
@@ -579,7 +583,11 @@ namespace Certificates {
 							try {
 								_writeStream._TC();
 							}
-							catch (System.IO.IOException) {
+							catch (System.IO.IOException ioError) {
+								string message = "Cannot write LocalFile: " + CngException._brA(ioError);
+								_Zsc._wYB(_KY, 304, message);
+								if (_bLc == null)
+									_bLc = new CngException(304, message);
 							}
 							if (_ownsWriteStream) {
 								try {
@@ -698,7 +706,7 @@ namespace Certificates {
 							if (current._EgB) {
 								string[] modes = { _directoryMode };
 								_Zsc._duB(_KY, StepReady, current._GxB, "", current._xM, modes);
-								header = "D" + modes[0] + " 0 " + QuoteIfNeeded(current._JQB) + LineEndings.LineFeed;
+								header = "D" + modes[0] + " 0 " + current._JQB + LineEndings.LineFeed;
 								_7Ec(ByteArrayHelper._aVC(header));
 							}
 							else {
@@ -723,7 +731,7 @@ namespace Certificates {
 									throw new CngException(1103, "SCP protocol error. " + response + ".");
 								}
 							}
-							string header = "C" + modes[0] + " " + current._GGb + " " + QuoteIfNeeded(current._xM) +
+							string header = "C" + modes[0] + " " + current._GGb + " " + current._xM +
 									LineEndings.LineFeed;
 							_7Ec(ByteArrayHelper._aVC(header));
 							string reply = "";
@@ -755,11 +763,15 @@ namespace Certificates {
 							byte[] buffer = new byte[1024];
 							int len = 0;
 							try {
-								// Read failures are swallowed and leave len at 0, so an empty
-								// chunk is still sent and counted.
+								// Read failures and an early end of the stream end the transfer
+								// with an error.
 								len = current._9uB._yzb(buffer, StepReady, buffer.Length);
 							}
-							catch (Exception) {
+							catch (Exception readError) {
+								throw new CngException(readError);
+							}
+							if (len <= 0 && _bytesTransferred < _fileSize) {
+								throw new System.IO.EndOfStreamException("Unexpected end of LocalFile.");
 							}
 							if (len >= 0) {
 								_q4C(buffer, StepReady, len);
@@ -781,7 +793,7 @@ namespace Certificates {
 								// When the byte count reaches the declared size, a zero byte ends
 								// the data and the server's acknowledgement is read before the
 								// item is finished.
-								if (_bytesTransferred >= _fileSize) {
+								if (_XyB == StepTransferring && _bytesTransferred >= _fileSize) {
 									_Zsc._L5c(_KY, StepReady, current._GxB, current._xM, current._Szc);
 									_7Ec(_ackByte);
 									ReadResponse(false);

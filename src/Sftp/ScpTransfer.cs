@@ -385,7 +385,7 @@ namespace Sftp
                             NotifyFileStart(0, localPath, "", remotePath, mode);
                             // The "D<mode> 0 <name>" line enters a remote directory. Everything
                             // sent until the matching "E" line is created inside it.
-                            string line = "D" + mode[0] + " 0 " + QuotePath(name) + "\n";
+                            string line = "D" + mode[0] + " 0 " + name + "\n";
                             SendData(_channel, ByteUtil.GetBytes(line));
                             UploadDirectory(mask, localPath, remotePath);
                             line = "E\n";
@@ -456,7 +456,7 @@ namespace Sftp
             }
             // The header reads, for example, "C0600 2048 name". The size must equal the number of
             // bytes that follow, or the remote side will read too far or too little.
-            string header = "C" + mode[0] + " " + size + " " + QuotePath(fileName) + "\n";
+            string header = "C" + mode[0] + " " + size + " " + fileName + "\n";
             SendData(_channel, ByteUtil.GetBytes(header));
             string headerReply = ReadResponse();
             if (!IsEmpty(headerReply))
@@ -485,7 +485,7 @@ namespace Sftp
                     PulseWaiters();
                     byte[] buffer = new byte[1024];
                     int count = stream.Read(buffer, 0, buffer.Length);
-                    if (count < 0) { break; }
+                    if (count <= 0) { throw new System.IO.EndOfStreamException("Unexpected end of LocalFile."); }
                     WriteChannel(_channel, buffer, 0, count);
                     SetIdleTime(0);
                     sent += count;

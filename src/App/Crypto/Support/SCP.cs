@@ -518,8 +518,11 @@ namespace App.Crypto.Support
                             {
                                 currentOutput.Flush();
                             }
-                            catch (System.IO.IOException)
+                            catch (System.IO.IOException ioError)
                             {
+                                string message = "Cannot write LocalFile: " + CacheFormatException.DescribeException(ioError);
+                                host.FireError(eventId, 304, message);
+                                if (lastError == null) { lastError = new CacheFormatException(304, message); }
                             }
                             if (ownsOutput)
                             {
@@ -693,7 +696,7 @@ namespace App.Crypto.Support
                                 {
                                     string[] directoryModes = new string[1] { directoryPermissions };
                                     host.FireStartTransfer(eventId, 0, current.LocalPath, "", current.RemoteName, directoryModes);
-                                    header = "D" + directoryModes[0] + " 0 " + QuoteIfNeeded(current.DirectoryName) + ProtocolConstants.LineFeed;
+                                    header = "D" + directoryModes[0] + " 0 " + current.DirectoryName + ProtocolConstants.LineFeed;
                                     Send(TextUtilities.GetBytes(header));
                                 }
                                 else
@@ -727,8 +730,8 @@ namespace App.Crypto.Support
                             }
                             
                             // For example, mode "0600", size 1234 and name "a b.txt" give "C0600
-                            // 1234 \"a b.txt\"" followed by a linefeed.
-                            string fileHeader = "C" + fileModes[0] + " " + current.Size + " " + QuoteIfNeeded(current.RemoteName) + ProtocolConstants.LineFeed;
+                            // 1234 a b.txt" followed by a linefeed.
+                            string fileHeader = "C" + fileModes[0] + " " + current.Size + " " + current.RemoteName + ProtocolConstants.LineFeed;
                             Send(TextUtilities.GetBytes(fileHeader));
                             string reply = ReadReply(false);
                             if (!TextUtilities.IsNullOrEmpty(reply))
@@ -773,8 +776,13 @@ namespace App.Crypto.Support
                                 {
                                     read = current.Stream.Read(buffer, 0, buffer.Length);
                                 }
-                                catch (Exception)
+                                catch (Exception readError)
                                 {
+                                    throw new CacheFormatException(readError);
+                                }
+                                if (read <= 0 && bytesTransferred < fileSize)
+                                {
+                                    throw new System.IO.EndOfStreamException("Unexpected end of LocalFile.");
                                 }
                                 if (read >= 0)
                                 {
@@ -794,7 +802,7 @@ namespace App.Crypto.Support
                                     // When the whole size has been sent, a 0 byte marks the end of
                                     // the file and the remote's acknowledgement is read before the
                                     // item is dropped.
-                                    if (bytesTransferred >= fileSize)
+                                    if (state == 4 && bytesTransferred >= fileSize)
                                     {
                                         host.FireEndTransfer(eventId, 0, current.LocalPath, current.RemoteName, current.RemoteDirectory);
 
