@@ -384,22 +384,23 @@ namespace Certificates
 			// SetLastError are then raised through ThrowPendingErrors.
 			int previousAction = _currentAction;
 
+			// ActionNone is never stored as an action. It only requests cancellation of the
+			// current one, outside the lock, which the worker needs to end.
+			if (action == ActionNone) // special action: interrupt the current operation
+			{
+				CancelInternal();
+				return;
+			}
+
 			lock (SyncRoot)
 			{
-				// ActionNone is never stored as an action. It only requests cancellation of the
-				// current one.
-				if (action == ActionNone) // special action: interrupt the current operation
-				{
-					CancelInternal();
-					return;
-				}
-				else if (_currentAction != ActionNone)
+				if (_currentAction != ActionNone)
 				{
 					throw new QuicException(143, "Busy performing current action.");
 				}
 				if (!(action == ActionDisconnect || action == ActionConnect || IsConnected()))
 				{
-					StartAction(ActionDisconnect);
+					StartAction(ActionConnect);
 				}
 
 				_currentAction = action;
@@ -414,6 +415,12 @@ namespace Certificates
 					case ActionDisconnect: // disconnect
 						this.CloseSession();
 						base.Disconnect();
+						UpdateState();
+						break;
+
+					case ActionConnect: // connect
+						this.CloseSession();
+						base.Connect();
 						UpdateState();
 						break;
 
@@ -478,6 +485,7 @@ namespace Certificates
 			{
                 string message = "Cannot open LocalFile: " + QuicException.Describe(ex);
 				this.ReportFileError(ErrorBufferTooSmall, message, localDir, "", remoteDir);
+				return;
 			}
             names = directory.ListNames();
 
@@ -506,7 +514,7 @@ namespace Certificates
 							// A directory record is "D<perms> 0 <name>". It has no size. The E
 							// line after the recursive call returns the server to the parent
 							// directory.
-							string header = "D" + modes[0] + " 0 " + QuoteName(name) + "\n";
+							string header = "D" + modes[0] + " 0 " + name + "\n";
 							SendBytes(_channel, StringUtil.GetBytes(header));
 							this.UploadDirectory(pattern, localPath, remotePath);
 							header = "E" + "\n";
@@ -588,7 +596,7 @@ namespace Certificates
 
 			// The header follows the form "C<mode> <length> <name>", for example "C0600 2048
 			// report.txt". modes[ActionNone] is simply index 0.
-			string fileHeader = "C" + modes[ActionNone] + " " + length.ToString() + " " + QuoteName(fileName) + "\n";
+			string fileHeader = "C" + modes[ActionNone] + " " + length.ToString() + " " + fileName + "\n";
 			SendBytes(_channel, StringUtil.GetBytes(fileHeader));
 			string response = ReadResponse();
 
@@ -616,11 +624,10 @@ namespace Certificates
 					// is every 256 full reads.
 					byte[] buffer = new byte[1024];
 					int count = source.Read(buffer, 0, buffer.Length);
-					// A read that returns 0 is not treated as the end, so a source shorter than
-					// the announced length keeps the loop reading.
-					if (count < 0)
+					// A source shorter than the announced length ends the upload with an error.
+					if (count <= 0)
 					{
-						break;
+						throw new System.IO.EndOfStreamException("Unexpected end of LocalFile.");
 					}
 					WriteBytes(_channel, buffer, 0, count);
 					this.ResetTimer(ActionNone);

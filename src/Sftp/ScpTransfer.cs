@@ -267,15 +267,16 @@ namespace Sftp
             // The state before the action is restored when it ends, so a finished action always
             // leaves the component in that state.
             int previous = _state;
+            // ActionNone is the abort path. It goes to Process, which only flags an interrupt,
+            // and it never takes over the state. It runs outside the lock, which the worker
+            // needs to end the transfer that Process waits for.
+            if (action == ActionNone)
+            {
+                Process();
+                return;
+            }
             lock (SyncRoot)
             {
-                // ActionNone is the abort path. It goes to Process, which only flags an interrupt,
-                // and it never takes over the state.
-                if (action == ActionNone)
-                {
-                    Process();
-                    return;
-                }
                 // A second action while another is running is refused, not queued.
                 if (_state != ActionNone)
                 {
@@ -364,6 +365,7 @@ namespace Sftp
             {
                 message = "Cannot open LocalFile: " + CryptoException.GetMessage(ex);
                 ReportFileError(ErrorLocalFile, message, localDir, "", remoteDir);
+                return;
             }
             string[] names = directory.List();
             if (names == null) { return; }

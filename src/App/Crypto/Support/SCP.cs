@@ -894,6 +894,7 @@ namespace App.Crypto.Support
             {
                 string message = "Cannot open LocalFile: " + CacheFormatException.DescribeException(ex);
                 host.FireError(eventId, 303, message);
+                return;
             }
 
             string[] names = folder.List();
