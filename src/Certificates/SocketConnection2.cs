@@ -223,10 +223,17 @@ namespace Certificates
 			{
 				// A limit equal to or above the ring length could never be reached because one
 				// slot stays empty. The ring is regrown to value + 1, and any bytes it held are
-				// dropped, not copied.
+				// copied to the start of the new ring.
 				if (value >= ReceiveBuffer.Length)
 				{
-					ReceiveBuffer = new byte[value + 1];
+					byte[] grown = new byte[value + 1];
+					int count = WrapIndex(WriteEnd, -ReadStart);
+					int scanned = WrapIndex(ReadPosition, -ReadStart);
+					CopyFromReceive(grown, count);
+					ReceiveBuffer = grown;
+					ReadStart = 0;
+					ReadPosition = scanned;
+					WriteEnd = count;
 				}
 				ReceiveLimit = value;
 				if (IsAutoDispatch)
@@ -1207,13 +1214,13 @@ namespace Certificates
 						UseFilterBuffer = false;
 					}
 				}
+			}
 
-				// With CloseOnEnd set, this waits for the filter's close to clear Filter, pumping
-				// events meanwhile. This pump runs while SyncRoot is held.
-				while (Filter != null)
-				{
-					Owner.DoEvents();
-				}
+			// With CloseOnEnd set, this waits for the filter's close to clear Filter, pumping
+			// events meanwhile. This pump runs after SyncRoot is released.
+			while (Filter != null)
+			{
+				Owner.DoEvents();
 			}
 
 			if (ActiveSocket != null) {
