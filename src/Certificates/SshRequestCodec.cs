@@ -31,9 +31,9 @@ namespace Certificates
             PlatformUtil.SyncedSet(formats, "env:variablevalue", "%s,s");
             PlatformUtil.SyncedSet(formats, "exec:command", "%s");
             PlatformUtil.SyncedSet(formats, "exit-status:status", "%i");
-            PlatformUtil.SyncedSet(formats, "exit-signal:signalName", "%s");
-            PlatformUtil.SyncedSet(formats, "exit-signal:coreDumped", "%s,f");
-            PlatformUtil.SyncedSet(formats, "exit-signal:errorMessage", "%s,f,s");
+            PlatformUtil.SyncedSet(formats, "exit-signal:signalname", "%s");
+            PlatformUtil.SyncedSet(formats, "exit-signal:coredumped", "%s,f");
+            PlatformUtil.SyncedSet(formats, "exit-signal:errormessage", "%s,f,s");
             PlatformUtil.SyncedSet(formats, "exit-signal:language", "%s,f,s,s");
             PlatformUtil.SyncedSet(formats, "subsystem:subsystem", "%s");
             PlatformUtil.SyncedSet(formats, "xon-xoff:clientcando", "%f");
@@ -64,9 +64,9 @@ namespace Certificates
 	
 	            String requestType = buffer.ReadStringDefault();
 				
-				// Returns the message type byte, not the request type string.
+				// Returns the request type string.
 				if(ByteArrayHelper.AreEqual(fieldName, "requestType")) {
-				    return new byte[] { messageType };
+				    return ByteArrayHelper.GetBytes(requestType ?? "");
 				}
 	
 	            bool wantsReply = buffer.ReadBool();

@@ -71,7 +71,7 @@ namespace Sftp
 				string requestType = message.ReadUtf8 ();
 				if (ByteUtil.Equals (format, "requestType"))
 				{
-					return (new byte[]{messageType});
+					return (ByteUtil.ToBytes (requestType));
 				}
 				
 				bool wantsReply = message.ReadBool ();
