@@ -424,10 +424,10 @@ internal class TlsHandshake : HandshakeBase, IStreamReader, IConnectionSink
 
 	public void UpdateApplicationKeys()
 	{
-		// Only the server-side keys are kept as _previousKeys, so packets still using the old
-		// phase can be read during the update.
+		// Only the keys used to read the peer's packets are kept as _previousKeys, so packets still
+		// using the old phase can be read during the update.
+		_previousKeys = _connection.IsServer() ? _applicationClientKeys : _applicationServerKeys;
 		_applicationClientKeys = PacketProtection.NextKeys(_applicationClientKeys);
-		_previousKeys = _applicationServerKeys;
 		_applicationServerKeys = PacketProtection.NextKeys(_applicationServerKeys);
 	}
 
@@ -495,13 +495,15 @@ internal class TlsHandshake : HandshakeBase, IStreamReader, IConnectionSink
 	{
 		// In state 2, TLS output goes straight to the connection; before that it is buffered for
 		// StartHandshake to return.
+		byte[] slice = new byte[count];
+		Array.Copy(data, offset, slice, 0, count);
 		if (_state == 2)
 		{
-			_connection.ProcessHandshakeState(data);
+			_connection.ProcessHandshakeState(slice);
 		}
 		else
 		{
-			_handshakeBuffer.Append(data);
+			_handshakeBuffer.Append(slice);
 		}
 	}
 
