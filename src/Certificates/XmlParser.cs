@@ -1250,7 +1250,7 @@ internal class XmlParser : ConfigurableProvider {
 	}
 
 	protected internal bool IsNameStartChar(char c) {
-		return ((charTable[c] & CharWhitespace) != 0);
+		return ((charTable[c] & CharNameStart) != 0);
 	}
 
 	protected internal bool IsNameChar(char c) {
