@@ -313,6 +313,7 @@ namespace Certificates
                 asn1msg.BeginSequenceBlock();
                 asn1msg.WriteRaw(scert.GetCertificateBytes());
                 asn1msg.EndSequence();
+                asn1msg.EndContext();
                 asn1msg.EndSequence();
             }
             catch (CngException e)
@@ -583,15 +584,15 @@ namespace Certificates
                 // itself, with no further checks.
                 if (ByteArrayHelper._X8C(RE.CertificateBlock._7VC._kOb._QmB._JhB.Content, IE.CertificateBlock._7VC._kOb._QmB._JhB.Content))
                     return;
-                // When the issuer names differ, the responder must carry the OCSP-signing extended
-                // key usage and be named by the issuer. In both cases its own signature is then
-                // verified with the issuer's key.
+                // The responder must carry the OCSP-signing extended key usage. When the issuer
+                // names differ, it must also be named by the issuer. In both cases its own signature
+                // is then verified with the issuer's key.
+                if (!RX.GetExtendedKeyUsage().Contains("1.3.6.1.5.5.7.3.9"))
+                {
+                    throw new CngException(280, "Untrusted certificate is used to sign the response");
+                }
                 if (!CertificateEncoder.ContainsDistinguishedName(RX.GetIssuerDistinguishedName(), IX.GetIssuerDistinguishedName()))
                 {
-                    if (!RX.GetExtendedKeyUsage().Contains("1.3.6.1.5.5.7.3.9"))
-                    {
-                        throw new CngException(280, "Untrusted certificate is used to sign the response");
-                    }
                     if (!CertificateEncoder.ContainsDistinguishedName(RX.GetSubjectDistinguishedName(), IX.GetIssuerDistinguishedName()))
                     {
                         throw new CngException(280, "Untrusted certificate is used to sign the response");

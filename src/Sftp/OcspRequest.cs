@@ -291,6 +291,7 @@ namespace Sftp
                 Asn.WriteRawBytes(singingCertificate.GetEncoded());
 
                 Asn.EndSequence();
+                Asn.EndConstructed();
                 Asn.EndSequence();
             }
             catch (CryptoException ocsp)
