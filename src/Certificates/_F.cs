@@ -23,7 +23,7 @@ public const string PostalCodeOid="2.5.4.17";
 public const string UserIdOid="0.9.2342.19200300.100.1.1";
 public const string MailOid="0.9.2342.19200300.100.1.3";
 public const string EmailAddressOid="1.2.840.113549.1.9.1";
-public const string DomainComponentOid="0.9.2342.19200300.100.1.2.25";
+public const string DomainComponentOid="0.9.2342.19200300.100.1.25";
 public const string UnstructuredNameOid="1.2.840.113549.1.9.2";
 public const string UnstructuredAddressOid="1.2.840.113549.1.9.8";
 public const int SearchStoreFlag=16;
@@ -44,12 +44,12 @@ public int ValidateWithTimeAndOptions(CertificateManager e,string @as,int by,str
 public int RunValidation(CertificateManager e,String @as,String by){
 // Passing this twice makes the sink report back into StoreArchive and StoreFile on this instance.
 CertSink @do=new CertSink(this,this,true);@do.SetCaBundle(@as);@do.Config("SearchMachineStore="+_searchMachineStore);
-@do.Config("CertValidateTimePoint="+by);@do.SetCertificate(e);@do.Validate();return _validationResult;}
+@do.Config("CertValidateTimePoint="+by);@do.SetCertificate(e);_trusted=false;@do.Validate();return _validationResult;}
 public void SetTrustedCertificates(Asn1Io.ChunkList e){_trustedCertificates=e;}
 public Asn1Io.ChunkList LoadCertificates(){
 // The system root store is listed only once, on first call; StoreFile fills _certificates by
 // subject. Later calls only copy the cached encodings into a new list.
-if(_certificates==null){InitOidMap();CertSink e=new CertSink(this,this);_certificates=new System.Collections.Hashtable();e.ListOnly=true;e.SetStoreName(ByteArrayHelper.ToBytes("Root"));e.SetStoreType(1);e.ListCertificates();e.Reset();e.SetStoreName(ByteArrayHelper.ToBytes("Root"));e.SetStoreType(0);}Asn1Io.ChunkList @as=new Asn1Io.ChunkList();System.Collections.IEnumerator by=PlatformUtil.DictionaryKeys(_certificates);while(by.MoveNext()){@as.Add(PlatformUtil.SyncedGet(_certificates,by.Current));}return @as;}
+if(_certificates==null){InitOidMap();CertSink e=new CertSink(this,this);_certificates=new System.Collections.Hashtable();e.ListOnly=true;e.SetStoreName(ByteArrayHelper.ToBytes("Root"));e.SetStoreType(1);e.ListCertificates();e.Reset();e.SetStoreName(ByteArrayHelper.ToBytes("Root"));e.SetStoreType(0);e.ListCertificates();}Asn1Io.ChunkList @as=new Asn1Io.ChunkList();System.Collections.IEnumerator by=PlatformUtil.DictionaryKeys(_certificates);while(by.MoveNext()){@as.Add(PlatformUtil.SyncedGet(_certificates,by.Current));}return @as;}
 public void StoreArchive(byte[] e,string @as,string by,string @do,int id,int @if){if(_trusted){return;}
 // With SearchStoreFlag set, a self-issued certificate (issuer equals subject) drops bit 32 from
 // the sink's status. With MachineStoreFlag set, bit 1 is always cleared.
@@ -59,7 +59,7 @@ _validationResult=id;if((_validationFlags&SearchStoreFlag)==SearchStoreFlag){if(
 if(_trustedCertificates!=null&&!_trusted){for(int ij=0;ij<_trustedCertificates.Count;ij++){CertificateManager ik=(CertificateManager)_trustedCertificates.ItemAt(ij);
 // The loop breaks after the first verifying issuer even when the self-signature check below fails.
 // An exception on one entry is swallowed and the next entry is tried.
-try{if(MatchesCertificate(e,@as,by,@do,ik)){_trusted=true;_validationResult&=~ChainTrustFlag;break;}if(ik.GetIssuerDistinguishedName().Equals(by)){if(CertificateEncoder.VerifyCertificate(new CertificateManager(e).GetCertificateBytes(),ik.GetCertificateBytes())){bool il=true;
+try{if(MatchesCertificate(e,@as,by,@do,ik)){_trusted=true;_validationResult&=~ChainTrustFlag;break;}if(ik.GetSubjectDistinguishedName().Equals(@as)){if(CertificateEncoder.VerifyCertificate(new CertificateManager(e).GetCertificateBytes(),ik.GetCertificateBytes())){bool il=true;
 // A self-issued trusted entry must also verify its own signature before it counts as trusted.
 if(ik.GetIssuerDistinguishedName().Equals(ik.GetSubjectDistinguishedName())){il=CertificateEncoder.VerifyCertificate(ik.GetCertificateBytes(),ik.GetCertificateBytes());}if(il){_trusted=true;_validationResult&=~ChainTrustFlag;}break;}}}catch(System.Exception ex){}}}}
 public void StoreFile(byte[] e,string @as,string by,string @do,bool id){
