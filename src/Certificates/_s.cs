@@ -99,8 +99,10 @@ namespace Certificates
             {
                 data.AppendRange(input, inputOffset, inputCount);
                 state.Tag = new byte[state.TagSize];
-                CcmFormatter.ProcessCcm(state, data.GetBuffer(), 0, data.GetLength(), true);
-                return data.ToArray();
+                ByteBuffer message = data;
+                data = new ByteBuffer();
+                CcmFormatter.ProcessCcm(state, message.GetBuffer(), 0, message.GetLength(), true);
+                return message.ToArray();
             }
         }
 
@@ -149,8 +151,10 @@ namespace Certificates
             public override byte[] TransformFinalBlock(byte[] input, int inputOffset, int inputCount)
             {
                 data.AppendRange(input, inputOffset, inputCount);
-                CcmFormatter.ProcessCcm(state, data.GetBuffer(), 0, data.GetLength(), false);
-                return data.ToArray();
+                ByteBuffer message = data;
+                data = new ByteBuffer();
+                CcmFormatter.ProcessCcm(state, message.GetBuffer(), 0, message.GetLength(), false);
+                return message.ToArray();
             }
         }
     }
@@ -319,12 +323,14 @@ namespace Certificates
                 // supplied tag before the result is returned.
                 byte[] computedTag = new byte[tag.Length];
                 GcmMode.ComputeTag(state, computedTag);
+                int difference = 0;
                 for (int i = 0; i < tag.Length; i++)
                 {
-                    if (computedTag[i] != tag[i])
-                    {
-                        throw new CngException(2001, text);
-                    }
+                    difference |= computedTag[i] ^ tag[i];
+                }
+                if (difference != 0)
+                {
+                    throw new CngException(2001, text);
                 }
 
                 return result;
@@ -492,6 +498,7 @@ namespace Certificates
 
             public override void ResetState(byte[] nonce, byte[] associatedData, byte[] tag, int tagBits)
             {
+                state.tag = tag;
                 AesOcbAlgorithm._Kvc(state, false, key, nonce, associatedData, tagBits);
             }
 
@@ -523,14 +530,16 @@ namespace Certificates
                 byte[] computedTag = new byte[state.tagSize];
                 Array.Copy(input, inputOffset, result, 0, inputCount);
                 AesOcbAlgorithm._SyB(state, result, computedTag);
-                // When any byte of the tag differs, an exception is thrown instead of returning
-                // the decrypted data.
+                // Every tag byte is compared; when any differs, an exception is thrown instead of
+                // returning the decrypted data.
+                int difference = 0;
                 for (int i = 0; i < state.tagSize; i++)
                 {
-                    if (computedTag[i] != state.tag[i])
-                    {
-                        throw new CngException(2001, text);
-                    }
+                    difference |= computedTag[i] ^ state.tag[i];
+                }
+                if (difference != 0)
+                {
+                    throw new CngException(2001, text);
                 }
 
                 return result;
@@ -664,6 +673,7 @@ namespace Certificates
         public void SetSectorNumber(long sector)
         {
             sectorNumber = sector;
+            tweak = null;
         }
 
         public void SetSectorSize(int size)
@@ -741,8 +751,8 @@ namespace Certificates
             // When a tail exists, the last full block is kept back from the main loop so that it
             // can be combined with the tail.
             int fullBlocks = ((tailLength != 0) ? (blockCount - 1) : blockCount);
-            // The tweak is computed from sectorNumber on the first Transform call only. Later
-            // calls continue from the tweak and sector reached by the previous call.
+            // The tweak is computed from sectorNumber on the first Transform call after a sector
+            // number is set. Later calls continue from the tweak and sector reached by the previous call.
             if (tweak == null)
             {
                 tweak = new byte[BlockSize];
