@@ -818,9 +818,9 @@ namespace Certificates
             return _parameters;
   } 
  /// <summary>
- /// Parses an RSA key blob. After the four-byte magic come three 32-bit lengths: bit length,
- /// exponent length and modulus length, so the fixed header is 16 bytes. Private forms add two
- /// prime lengths, making it 24 bytes.
+ /// Parses an RSA key blob. After the four-byte magic come five 32-bit lengths: bit length,
+ /// exponent length, modulus length and two prime lengths, so the header is 24 bytes in every
+ /// form. Public forms carry zero prime lengths, which are skipped.
  /// </summary>
  private void ReadKeyBlob(bool includePrivate, ref RSAParameters parameters)
   {
@@ -861,6 +861,10 @@ namespace Certificates
 	  offset += 4;
 	  prime2Length = (int)ByteArrayHelper._3ob(blob, offset, 4);
 	  offset += 4;
+	}
+	else
+	{
+	  offset += 8;
 	}
 	// Fields follow the header in this order: exponent, modulus, P, Q, then for the full form DP,
 	// DQ, InverseQ and D. Example for a 2048-bit key with a 3-byte exponent and 128-byte primes:
