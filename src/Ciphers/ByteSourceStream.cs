@@ -26,7 +26,7 @@ namespace Ciphers
             {
                 if ((value = NextByte()) == -1)
                 {
-                    result = -1;
+                    result = 0;
                 }
                 else
                 {
