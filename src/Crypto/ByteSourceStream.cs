@@ -85,9 +85,8 @@ namespace Crypto
 				int nextByte = this.ReadSourceByte();
 				if ((nextByte == -1))
 				{
-					// End of data at the first byte returns -1, not the 0 that Stream.Read
-					// normally returns.
-					result = -1;
+					// End of data at the first byte returns 0, as Stream.Read normally does.
+					result = 0;
 				}
 				else
 				{
