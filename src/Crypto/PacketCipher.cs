@@ -46,10 +46,10 @@ namespace Crypto
 			}
 			catch (CryptographicException)
 			{
+				throw;
 			}
 			
-			// Set after the try block so the direction is recorded even when setup throws
-			// CryptographicException.
+			// Set after the try block, once cipher setup has completed.
 			this.state.G = encrypt;
 		}
 
