@@ -73,7 +73,12 @@ namespace Crypto
 					{
 						// The buffer is filled first so a target past the bytes read so far can
 						// still land inside the buffer.
-						this.FillBuffer();
+						int before;
+						do
+						{
+							before = this.bufferState.c;
+							this.FillBuffer();
+						} while ((value >= length + this.bufferState.c) && (this.bufferState.c != before));
 						if ((value < length + this.bufferState.c))
 						{
 							this.bufferState.w = (int) (value - length);
@@ -123,6 +128,15 @@ namespace Crypto
 
 		public override long Seek(long value, SeekOrigin origin)
 		{
+			if ((this.buffer != null))
+			{
+				if (origin == SeekOrigin.Current)
+				{
+					value += this.Position;
+					origin = SeekOrigin.Begin;
+				}
+				this.buffer = null;
+			}
 			long result = this.inner.Seek(value, origin);
 			return result;
 		}
