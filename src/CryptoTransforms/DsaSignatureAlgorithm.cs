@@ -123,8 +123,16 @@ namespace CryptoTransforms
                 else if (signatureFormat == 1)
                 {
                     // Each length takes a single byte, so this layout only holds while r, s and
-                    // their sum plus 4 stay below 128 (20+20+4 = 44). No leading zero is inserted
+                    // their sum plus 4 stay below 128 (20+20+4 = 44). A leading zero is inserted
                     // for a high bit.
+                    if ((rBytes[0] & 128) != 0)
+                    {
+                        rBytes = new byte[] { 0 }.Concat(rBytes).ToArray();
+                    }
+                    if ((sBytes[0] & 128) != 0)
+                    {
+                        sBytes = new byte[] { 0 }.Concat(sBytes).ToArray();
+                    }
                     signature = new byte[rBytes.Length + sBytes.Length + 6];
                     int position = 0;
                     signature[position++] = 48;
@@ -384,6 +392,14 @@ namespace CryptoTransforms
             {
                 privateX = new BigIntegerValue(1, parameters.X);
             }
+            else
+            {
+                privateX = null;
+            }
+            if (parameters.Y == null)
+            {
+                publicY = T.B(privateX, primeP);
+            }
         }
 
         public byte[] SignStreamData(Stream inputStream)
@@ -469,8 +485,8 @@ namespace CryptoTransforms
         }
 
         /// <summary>
-        /// Accepts DER or raw r||s. In raw form r's width is taken from the hash length, so the
-        /// signature must be longer than the hash.
+        /// Accepts DER or raw r||s. In raw form r's width is taken from q's bit length, so the
+        /// signature must be longer than that width.
         /// </summary>
         public override bool VerifySignature(byte[] rgbHash, byte[] rgbSignature)
         {
@@ -486,7 +502,7 @@ namespace CryptoTransforms
             {
                 throw new CryptographicException("DSA parameters not set.");
             }
-            if (rgbSignature.Length < rgbHash.Length)
+            if (rgbSignature.Length <= primeQ.w() / 8 && !IsDerEncoded(rgbSignature))
             {
                 return false;
             }
@@ -518,15 +534,16 @@ namespace CryptoTransforms
             }
             else
             {
-                rBytes = new byte[rgbHash.Length];
-                Array.Copy(rgbSignature, 0, rBytes, 0, rgbHash.Length);
-                sLength = rgbSignature.Length - rgbHash.Length;
+                int componentSize = primeQ.w() / 8;
+                rBytes = new byte[componentSize];
+                Array.Copy(rgbSignature, 0, rBytes, 0, componentSize);
+                sLength = rgbSignature.Length - componentSize;
                 if (sLength <= 0)
                 {
                     return false;
                 }
                 sBytes = new byte[sLength];
-                Array.Copy(rgbSignature, rgbHash.Length, sBytes, 0, rgbSignature.Length - rgbHash.Length);
+                Array.Copy(rgbSignature, componentSize, sBytes, 0, sLength);
             }
 
             BigIntegerValue rValue = new BigIntegerValue(1, rBytes);

@@ -180,7 +180,7 @@ namespace Sftp
                 sbytes = BigNumberHelper._6LA(s);
 
                 // A shorter r or s is discarded rather than padded; this keeps the concatenated
-                // layout fixed so the verifier can split it at the hash length.
+                // layout fixed so the verifier can split it at q's width.
                 if ((rbytes.Length == length) && (sbytes.Length == length))
                 {
                     break;
@@ -481,16 +481,23 @@ namespace Sftp
             this.subgroupOrder = Q;
             this.generator = new BigNumber(1, parameters.G);
 
-            // Y and X are only overwritten when supplied, so importing a public-only key keeps any
-            // earlier private key.
+            // A missing X clears any earlier private key; a missing Y is derived from X.
+            if (parameters.X != null)
+            {
+                this.privateKey = new BigNumber(1, parameters.X);
+            }
+            else
+            {
+                this.privateKey = null;
+            }
+
             if (parameters.Y != null)
             {
                 this.publicKey = new BigNumber(1, parameters.Y);
             }
-
-            if (parameters.X != null)
+            else
             {
-                this.privateKey = new BigNumber(1, parameters.X);
+                this.publicKey = this.generator._IQb(this.privateKey, this.modulus);
             }
         }
 
@@ -674,9 +681,9 @@ namespace Sftp
                 throw new CryptographicException("DSA parameters not set.");
             }
 
-            // A signature shorter than the hash cannot hold an r as long as the hash, so it is
+            // A concatenated signature no longer than q's width cannot hold both r and s, so it is
             // rejected without parsing.
-            if (rgbSignature.Length < rgbHash.Length)
+            if (rgbSignature.Length <= this.subgroupOrder._tzC() / 8 && !IsAsn1Signature(rgbSignature))
             {
                 return false;
             }
@@ -715,20 +722,21 @@ namespace Sftp
             }
             else
             {
-                // The concatenated form is split at the hash length, so with a 20-byte hash a
-                // 40-byte signature gives a 20-byte r and a 20-byte s.
-                rbytes = new Byte[rgbHash.Length];
-                Array.Copy(rgbSignature, 0, rbytes, 0, rgbHash.Length);
+                // The concatenated form is split at q's width, so with a 160-bit q a 40-byte
+                // signature gives a 20-byte r and a 20-byte s.
+                Int32 width = this.subgroupOrder._tzC() / 8;
+                rbytes = new Byte[width];
+                Array.Copy(rgbSignature, 0, rbytes, 0, width);
 
                 // only support the XmlDsigDsaFormatter type.  Other types will probably fail.
-                rlength = rgbSignature.Length - rgbHash.Length;
+                rlength = rgbSignature.Length - width;
                 if (rlength <= 0)
                 {
                     return false;
                 }
 
                 sbytes = new Byte[rlength];
-                Array.Copy(rgbSignature, rgbHash.Length, sbytes, 0, rgbSignature.Length - rgbHash.Length);
+                Array.Copy(rgbSignature, width, sbytes, 0, rlength);
             }
 
             // Verify signature.
