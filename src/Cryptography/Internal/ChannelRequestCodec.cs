@@ -49,11 +49,11 @@ namespace Cryptography.Internal
             // Exit-status carries only the status integer after the common header, so its format
             // is a single field.
             ByteCopier._Old(FieldFormats, "exit-status:status", "%i");
-            ByteCopier._Old(FieldFormats, "exit-signal:signalName", "%s");
+            ByteCopier._Old(FieldFormats, "exit-signal:signalname", "%s");
             // The core-dumped flag sits between the signal name and the error message, so later
             // fields must also step over it.
-            ByteCopier._Old(FieldFormats, "exit-signal:coreDumped", "%s,f");
-            ByteCopier._Old(FieldFormats, "exit-signal:errorMessage", "%s,f,s");
+            ByteCopier._Old(FieldFormats, "exit-signal:coredumped", "%s,f");
+            ByteCopier._Old(FieldFormats, "exit-signal:errormessage", "%s,f,s");
             ByteCopier._Old(FieldFormats, "exit-signal:language", "%s,f,s,s");
             ByteCopier._Old(FieldFormats, "subsystem:subsystem", "%s");
 
@@ -103,7 +103,7 @@ namespace Cryptography.Internal
                 // direct parameters that are integers or simple strings
                 if (ByteConverter._omc(format, "requestType"))
                 {
-                    return new byte[] { messageType };
+                    return ByteConverter._GUb(requestType);
                 }
 
                 // The want-reply flag must be consumed even when a named field is requested,
