@@ -1151,7 +1151,7 @@ namespace Cryptography.Internal
         }
     
         public CipherSuite CreateInitialized(bool preferProvider) {
-            CipherSuite copy = new CipherSuite(suiteName, suiteId, keyExchange, hashId, cipherName, keyLength * 8, signatureHash, maxVersion);
+            CipherSuite copy = new CipherSuite(suiteName, suiteId, keyExchange, hashId, cipherName, keyLength * 8, signatureHash, maxVersion, protocolVersion);
             copy.Initialize(preferProvider);
             return copy;
         }
