@@ -157,10 +157,10 @@ namespace Cryptography.Internal
 			int num = length + RateBytes - length % RateBytes;
 			byte[] array = new byte[num];
 			Array.Copy(data, 0, array, 0, length);
-			// When only one byte is free, the domain bit and the final bit share it as 0x81.
+			// When only one byte is free, the domain bits and the final bit share it.
 			if (length % RateBytes > RateBytes - 2)
 			{
-				array[length] = 129;
+				array[length] = (byte)(LegacyPadding ? 129 : 134);
 			}
 			else
 			{
