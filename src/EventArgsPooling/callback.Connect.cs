@@ -1223,6 +1223,7 @@ namespace EventArgsPooling
 				// thread stays blocked.
 				_synchronizer.Post(invocation.Execute, null);
 				while (!invocation.Completed) Certificates.PlatformUtil.WaitWithTimeout(_syncRoot, 10);
+				if (invocation.Failure != null) throw invocation.Failure;
 			}
 		}
 
@@ -1306,11 +1307,12 @@ namespace EventArgsPooling
 			public VirtualDrive Owner;
 			public object Argument;
 			public bool Completed;
+			public Exception Failure;
 
 			/// <summary>
 			/// Completed is set in finally so the waiting thread is released even when the handler
-			/// throws. That exception stays on the context's thread and does not reach the Raise
-			/// method's catch block.
+			/// throws. That exception is captured in Failure and rethrown on the waiting thread, so
+			/// it reaches the Raise method's catch block.
 			/// </summary>
 			internal void Execute(object state)
 			{
@@ -1318,6 +1320,14 @@ namespace EventArgsPooling
 				{
 					// DynamicInvoke wraps a handler's exception in TargetInvocationException.
 					Handler.DynamicInvoke(new object[] { Owner, Argument });
+				}
+				catch (System.Reflection.TargetInvocationException tie)
+				{
+					Failure = tie.InnerException ?? tie;
+				}
+				catch (Exception ex)
+				{
+					Failure = ex;
 				}
 				finally
 				{
