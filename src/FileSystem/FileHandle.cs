@@ -106,7 +106,7 @@ namespace FileSystem {
 		internal System.String GetParentPath() {
 			// Long-path entries have no parent here, so GetParent on them yields the empty-path
 			// handle.
-			if (fileInfo != null)
+			if (fileInfo != null && fileInfo.DirectoryName != null)
 				return fileInfo.DirectoryName;
 			
 			return "";
@@ -568,7 +568,7 @@ namespace FileSystem {
 		/// <summary> list names of all the files that apply to the filter specified</summary>
 		internal System.String[] ListNamesFiltered(NameFilter filter) {
 			try {
-				System.String[] fileList = System.IO.Directory.GetFileSystemEntries(fileInfo.FullName);
+				System.String[] fileList = (longPathEntry != null)?longPathEntry.ListEntries():System.IO.Directory.GetFileSystemEntries(fileInfo.FullName);
 				System.Collections.ArrayList fileNameStore = new System.Collections.ArrayList();
 				for (int i = 0;i < fileList.Length;i++)
 				{
@@ -589,7 +589,7 @@ namespace FileSystem {
 				}
 				return fileNames;
 			} catch (System.Exception ) {
-				// Unlike ListNames, failure returns null, and long-path handles are not supported.
+				// Unlike ListNames, failure returns null.
 				return null;
 			}
 		}
@@ -616,15 +616,20 @@ namespace FileSystem {
                 var jfile = new FileHandle(path);
                 if (jfile.longPathEntry != null)
                 {
-                    // Only FileMode.Open maps to read-only; every other mode opens read/write, and
-                    // the access and share arguments are ignored for long paths.
-                    if (mode == FileMode.Open)
+                    // Only FileMode.Open with read access maps to read-only; every other case opens
+                    // read/write, and the share argument is ignored for long paths.
+                    if (mode == FileMode.Open && access == FileAccess.Read)
                     {
                         return jfile.longPathEntry.Open("r");
                     }
                     else
                     {
-                        return jfile.longPathEntry.Open("rw");
+                        var stream = jfile.longPathEntry.Open("rw");
+                        if (mode == FileMode.Create || mode == FileMode.Truncate)
+                            stream.SetLength(0);
+                        else if (mode == FileMode.Append)
+                            stream.Seek(0, SeekOrigin.End);
+                        return stream;
                     }
                 }
             }
