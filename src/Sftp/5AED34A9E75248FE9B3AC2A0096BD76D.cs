@@ -127,8 +127,8 @@ namespace Sftp {
 				current = issuer;
 				chain._Mdd(current, 0);
 			}
-			// Walks down from the top, appending each certificate issued by the current one.
-			current = (CertificateEntry)chain[0];
+			// Walks down from the original entry, appending each certificate issued by the current one.
+			current = (CertificateEntry)chain[chain.Count - 1];
 			while (true) {
 				CertificateEntry issued = FindLinked(current, list, false);
 				if (issued == null) break;
