@@ -156,7 +156,7 @@ namespace Sftp {
 
 		/// <summary>
 		/// Subject "*" picks the last entry, and a hash match overrides a subject match. If nothing
-		/// matches, found stays null and the call fails.
+		/// matches, "" is returned.
 		/// </summary>
 		public override string ExportPublicKeyPem(string subject, byte[] hash)
 		{
@@ -173,21 +173,29 @@ namespace Sftp {
 				}
 				if (ByteUtil._eBB(hash, GetRawBytes(entry.Certificate))) found = entry;
 			}
+			if (found == null) return "";
 			return CertificateProvider.GetSubjectCommonName(found.Certificate);
 		}
 
 		/// <summary>
 		/// An empty password can be encoded either as "" or as "\0". If the first try does not give
-		/// well-formed DER, the other form is tried, and the stored password is always restored.
+		/// well-formed DER or fails, the other form is tried, and the stored password is always restored.
 		/// </summary>
 		private byte[] DecryptWithFallback(byte[] data, string algorithm, Asn1Value parameters)
 		{
 			string savedPassword;
-			byte[] result;
+			byte[] result = null;
+			CryptoException failure = null;
 
-			result = Decrypt(data, algorithm, parameters);
+			try {
+				result = Decrypt(data, algorithm, parameters);
+			}
+			catch(CryptoException ex) {
+				if (ex.GetCode() == _uB || !(Password.Equals("") || Password.Equals("\0"))) throw;
+				failure = ex;
+			}
 			if (Password.Equals("") || Password.Equals("\0")) {
-				if (!DerStream.IsWellFormed(result)) {
+				if (result == null || !DerStream.IsWellFormed(result)) {
 					savedPassword = Password;
 					try {
 						if(Password.Equals("")) Password = "\0"; else Password = "";
@@ -202,6 +210,7 @@ namespace Sftp {
 					}
 				}
 			}
+			if (result == null && failure != null) throw failure;
 			return result;
 		}
 
@@ -313,8 +322,8 @@ namespace Sftp {
 			if (key == null) throw new CryptoException(289, "Unable to parse private key");
 
 			try {
-				// Only KeyBag is passed, so a plain key bag reaches the parser with null.
-				keyData = NormalizePrivateKey(key.KeyBag);
+				// The encrypted bag is used when present; otherwise the plain key bag is used.
+				keyData = NormalizePrivateKey(key.KeyBag, key.PlainKey);
 				// PEM is produced only for the RSA, DSA, EC, Ed25519 and Ed448 OIDs; other
 				// algorithms give "".
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") || keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1") || keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113")) {
@@ -331,7 +340,7 @@ namespace Sftp {
 		/// Decrypts the bag and re-encodes it as PrivateKeyInfo: version 0 for RSA, DSA and EC, and
 		/// version 1 with the public key for Ed25519/Ed448. Any other algorithm returns null.
 		/// </summary>
-		private byte[] NormalizePrivateKey(EncryptedKeyBag bag)
+		private byte[] NormalizePrivateKey(EncryptedKeyBag bag, PlainKeyBag plainKey)
 		{
 			byte[] decrypted = null;
 			string algorithm;
@@ -341,6 +350,9 @@ namespace Sftp {
 				algorithm = bag._68B._KNb._pPA;
 				parameters = bag._68B._Oad;
 				decrypted = DecryptWithFallback(bag._kAd._nRc, algorithm, parameters);
+			}
+			else if (plainKey != null) {
+				decrypted = plainKey._hac();
 			}
 			PrivateKeyInfo info = new PrivateKeyInfo();
 			info._lwd(decrypted);
@@ -399,17 +411,20 @@ namespace Sftp {
 		}
 
 		/// <summary>
-		/// Reads only the first key, which must be an encrypted bag. Returns 1 for RSA, 2 for DSA,
+		/// Reads only the first key, encrypted or plain. Returns 1 for RSA, 2 for DSA,
 		/// 3 for EC and 4 for EdDSA; returns -1 when there are no keys or the algorithm is unknown.
 		/// </summary>
 		public override int GetKeyType() {
 			if (keys.Count > 0) {
 				EncryptedKeyBag bag = ((KeyEntry)keys[0]).KeyBag;
-				string algorithm = bag._68B._KNb._pPA;
-				Asn1Value parameters = bag._68B._Oad;
-				byte[] decrypted = DecryptWithFallback(bag._kAd._nRc, algorithm, parameters);
-				PrivateKeyInfo info = new PrivateKeyInfo();
-				info._lwd(decrypted);
+				PrivateKeyInfo info = ((KeyEntry)keys[0]).PlainKey;
+				if (bag != null) {
+					string algorithm = bag._68B._KNb._pPA;
+					Asn1Value parameters = bag._68B._Oad;
+					byte[] decrypted = DecryptWithFallback(bag._kAd._nRc, algorithm, parameters);
+					info = new PrivateKeyInfo();
+					info._lwd(decrypted);
+				}
 				keyAlgorithmOid = info._bdd._KNb._pPA;
 				if(keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")){
 					return 1;
@@ -449,9 +464,10 @@ namespace Sftp {
 					parameters = key.KeyBag._68B._Oad;
 					decrypted = DecryptWithFallback(key.KeyBag._kAd._nRc, algorithm, parameters);
 				} else if(key.PlainKey != null) {
-					// A plain bag is used as it is, with no decryption, but EC and Ed keys below
-					// still read decrypted, which is null for a plain bag.
+					// A plain bag is used as it is, with no decryption; its encoding is kept for
+					// the EC and Ed keys below.
 					info = key.PlainKey;
+					decrypted = key.PlainKey._hac();
 				}
 
 				if(info == null) {
