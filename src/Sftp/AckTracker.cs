@@ -152,13 +152,13 @@ namespace Sftp
 
             long now = Runtime2.BufferOps.CurrentTimeMillis();
 
-            // When onlyIfDue is set and no immediate ACK is wanted, the frame is built only while
-            // an alarm is set and not yet past now.
+            // When onlyIfDue is set and no immediate ACK is wanted, the frame is built only once
+            // an alarm is set and has been reached.
             if (onlyIfDue)
             {
                 if (!AckImmediately)
                 {
-                    if (AckAlarmTime == 0 || AckAlarmTime < now)
+                    if (AckAlarmTime == 0 || AckAlarmTime > now)
                     {
                         return null;
                     }
