@@ -24,9 +24,9 @@ namespace Sftp
 		}
 
 		public static string NormalizeAddress(string a, string b) {
-			// An angle-bracket part is only taken when "<" is not the first character. The text
+			// An angle-bracket part is taken whenever b contains "<". The text
 			// between the brackets replaces b, or everything after "<" if there is no closing ">".
-			if (b.IndexOf("<", StringComparison.Ordinal) > 0) {
+			if (b.IndexOf("<", StringComparison.Ordinal) >= 0) {
 				int startPos = b.IndexOf("<", StringComparison.Ordinal) + 1;
 				if (startPos > 0) {
 					int endPos = b.IndexOf(">", startPos, StringComparison.Ordinal);
