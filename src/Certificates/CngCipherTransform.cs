@@ -381,6 +381,10 @@ namespace Certificates
                 outputOffset += processed;
             }
 
+            if (final && isCtr && _paddingMode == System.Security.Cryptography.PaddingMode.None && remainder > 0) {
+                total += ProcessCtr(input, inputOffset, remainder, output, outputOffset);
+            }
+
             if (final && _paddingMode != System.Security.Cryptography.PaddingMode.None &&
                 !(_paddingMode == System.Security.Cryptography.PaddingMode.Zeros && remainder == 0)) {
                 // The tail is copied into a zeroed 16-byte block and padded to full size. When the

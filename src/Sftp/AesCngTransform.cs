@@ -360,6 +360,11 @@ namespace Sftp
 				outputOffset += bytesToWrite;
 			}
 
+			if (isFinalBlock && isCtr && _padding == PaddingMode.None && blockLeftover > 0)
+			{
+				totalWritten += ProcessCtr(input, inputOffset, blockLeftover, output, outputOffset);
+			}
+
 			if (isFinalBlock && _padding != PaddingMode.None && !(_padding == PaddingMode.Zeros && blockLeftover == 0))//no padding then don't finalize block
 			{
 				// The leftover bytes are padded to exactly one 16-byte block and encrypted in
@@ -409,7 +414,7 @@ namespace Sftp
 			}
 			// The modulus is _blockSize, so CFB with a smaller feedback size accepts shorter
 			// lengths than 16.
-			if (count % this._blockSize > 0)
+			if (count % this._blockSize > 0 && !(isCtr && isFinalBlock))
 			{
 				throw new CryptoException(1005, "Length must be a multiple of InputBlockSize.");
 			}
