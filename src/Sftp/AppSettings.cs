@@ -726,9 +726,8 @@ namespace Sftp {
 				if (MaxLogLines != 1000) {
 					RegistryHelper.SetValue(RegistryHelper.GetBaseKey(), "MaxLogLines", MaxLogLines);
 				}
-				if (MaskSensitive) {
-					RegistryHelper.SetValue(RegistryHelper.GetBaseKey(), "MaskSensitive", 1);
-				}
+				// Masking is written either way, so turning it off and on again both stay.
+				RegistryHelper.SetValue(RegistryHelper.GetBaseKey(), "MaskSensitive", Convert.ToInt32(MaskSensitive));
 				if (RotateLogSize > 0) {
 					RegistryHelper.SetValue(RegistryHelper.GetBaseKey(), "RotateLogSize", RotateLogSize);
 				}
@@ -925,9 +924,7 @@ namespace Sftp {
 					if (p_DriveProfile.CacheOnlyFiles.Length > 0) {
 						RegistryHelper.SetValue(p2, "CacheOnlyFiles", p_DriveProfile.CacheOnlyFiles);
 					}
-					if (p_DriveProfile.UseStrictKeyExchange != 2) {
-						RegistryHelper.SetValue(p2, "UseStrictKeyExchange", p_DriveProfile.UseStrictKeyExchange);
-					}
+					RegistryHelper.SetValue(p2, "UseStrictKeyExchange", p_DriveProfile.UseStrictKeyExchange);
 				}
 				// The older per-drive fingerprint value is removed. LoadSettings has already moved
 				// it into the TrustedSSHHostKeys map.
@@ -994,12 +991,8 @@ namespace Sftp {
 					if (p_DriveProfile.UseServerSideEncryption) {
 						RegistryHelper.SetValue(p2, "UseServerSideEncryption", p_DriveProfile.UseServerSideEncryption);
 					}
-					if (p_DriveProfile.EnableWriteConflictDetection) {
-						RegistryHelper.SetValue(p2, "EnableWriteConflictDetection", p_DriveProfile.EnableWriteConflictDetection);
-					}
-					if (p_DriveProfile.EnableReadConflictDetection) {
-						RegistryHelper.SetValue(p2, "EnableReadConflictDetection", p_DriveProfile.EnableReadConflictDetection);
-					}
+					RegistryHelper.SetValue(p2, "EnableWriteConflictDetection", Convert.ToInt32(p_DriveProfile.EnableWriteConflictDetection));
+					RegistryHelper.SetValue(p2, "EnableReadConflictDetection", Convert.ToInt32(p_DriveProfile.EnableReadConflictDetection));
 					if (p_DriveProfile.S3CacheOnlyFiles.Length > 0) {
 						RegistryHelper.SetValue(p2, "CacheOnlyFiles", p_DriveProfile.S3CacheOnlyFiles);
 					}
