@@ -137,6 +137,10 @@ namespace Sftp
                         }
                         if (found == false)
                         {
+                            if (chunk.Length < 2)
+                            {
+                                throw new CryptoException(446, "CAsnParser: Can not find the 0x00, 0x00.");
+                            }
                             // Only length-1 bytes are taken per chunk, so the last byte is
                             // searched again with the next chunk and a zero pair split across
                             // chunks is still found.
