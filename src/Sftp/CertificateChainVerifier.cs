@@ -635,6 +635,8 @@ namespace Sftp
                             {
                                 throw new CryptoException(ErrorVerificationFailed, "Failed to get a valid response from the CRL server: " + url);
                             }
+
+                            continue;
                         }
 
                         CertificateRevocationList crl = new CertificateRevocationList();
