@@ -94,7 +94,7 @@ namespace Sftp
 				return;
 			}
 
-			this.Load(this.StoreType, data, this.Password);
+			this.Load(this.StoreType, this.RawData, this.Password);
 		}
 
 		/// <summary>
@@ -1118,10 +1118,10 @@ namespace Sftp
 			{
 				string containerName = System.DateTime.Now.Ticks + "";
 				uint providerFlags = 8;
-				// Store type 1 selects the machine-level flag; every other type uses the default
+				// Store type 1 adds the machine-level flag; every other type uses the default
 				// flag.
 				if (this.GetStoreType() == 1)
-					providerFlags = 32;
+					providerFlags |= 32;
 				keyContext.AcquireContextFull(provider, containerName, providerFlags);
 				keyContext.GenerateKey(keySpec, (uint)keyFlags);
 				try
@@ -1151,6 +1151,7 @@ namespace Sftp
 					{
 						CertMgrLib.CryptSignAndEncodeCertificate(keyContext.GetProviderHandle(), keySpec, info, info.SignatureAlgorithm,
 							encoded, ref size);
+						encoded = ByteUtil._f4(encoded, 0, size);
 					}
 					catch (NSSystemException e1)
 					{
