@@ -119,6 +119,10 @@ namespace Sftp
         /// <returns>0 on success</returns>
         internal int SetCapacity(int capacity)
         {
+            if (capacity > _items.Length)
+            {
+                Array.Resize(ref _items, capacity);
+            }
             _capacity = capacity;
             return 0;
         }
