@@ -124,8 +124,8 @@ namespace Certificates
 		public override void ReceiveData(byte[] data, bool isFinal)
 		{
 			// While a skip is pending, a record starting with the four bytes 20, 0, 0, 12 is
-			// swallowed and not forwarded. The data must then hold at least four bytes.
-			if (_skipBytes > 0 && data[0] == 20 && data[1] == 0 && data[2] == 0 && data[3] == 12)
+			// swallowed and not forwarded. Shorter data is forwarded.
+			if (_skipBytes > 0 && data.Length >= 4 && data[0] == 20 && data[1] == 0 && data[2] == 0 && data[3] == 12)
 			{
 				_skipBytes = 0;
 				return;

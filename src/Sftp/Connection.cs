@@ -135,7 +135,7 @@ namespace Sftp
         /// </summary>
         public override void FireData(byte[] data, bool endOfLine)
         {
-            if (skipChangeCipherSpec > 0 && data[0] == 20 && data[1] == 0 && data[2] == 0 && data[3] == 12)
+            if (skipChangeCipherSpec > 0 && data.Length >= 4 && data[0] == 20 && data[1] == 0 && data[2] == 0 && data[3] == 12)
             {
                 skipChangeCipherSpec = 0;
                 return;
