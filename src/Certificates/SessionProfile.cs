@@ -268,8 +268,8 @@ namespace Certificates {
         }
 
         /// <summary>
-        /// Reads "MountPoint" but writes "DriveLetter"; a stored MountPoint always takes precedence
-        /// over anything set here.
+        /// Reads "MountPoint" first and writes "DriveLetter", and also "MountPoint" when that key
+        /// holds text, so the property returns the value last set.
         /// </summary>
         public string MountPoint {
             get {
@@ -281,7 +281,10 @@ namespace Certificates {
                 }
                 return GetString("DriveLetter");
             }
-            set { SetValue("DriveLetter", value); }
+            set {
+                SetValue("DriveLetter", value);
+                if (GetString("MountPoint").Length > 0) SetValue("MountPoint", value);
+            }
         }
 
         public string Host {

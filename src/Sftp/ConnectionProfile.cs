@@ -371,8 +371,8 @@ namespace Sftp
 
         /// <summary>
         /// Reads MountPoint first and falls back to DriveLetter when MountPoint is empty. Writes go
-        /// only to DriveLetter, so once a MountPoint key holds text, setting this property does not
-        /// change what it returns.
+        /// to DriveLetter, and also to MountPoint when that key holds text, so the property returns
+        /// the value last set.
         /// </summary>
         public string MountPoint { 
             get {
@@ -384,6 +384,7 @@ namespace Sftp
             }
             set {
                 SetKeyValue("DriveLetter", value);
+                if (GetString("MountPoint").Length > 0) SetKeyValue("MountPoint", value);
             }
         }
 
