@@ -147,6 +147,7 @@ namespace Sftp
 			IntPtr hashNameBuffer = IntPtr.Zero;
 			IntPtr appendBuffer = IntPtr.Zero;
 			NativeMethods.NativeBuffer[] kdfBuffers = new NativeMethods.NativeBuffer[3];
+			GCHandle kdfBuffersHandle = default(GCHandle);
 			byte[] keyBlob = null;
 			int status = NativeMethods.BCryptOpenAlgorithmProvider(out algorithmHandle, NativeMethods.DhAlgorithm, null, 0);
 			if (status != 0)
@@ -258,7 +259,8 @@ namespace Sftp
 					}
 					kdfBuffers[2].Buffer = appendBuffer;
 					bufferDescriptor.BufferCount = kdfBuffers.Length;
-					bufferDescriptor.Buffers = Marshal.UnsafeAddrOfPinnedArrayElement(kdfBuffers, 0);
+					kdfBuffersHandle = GCHandle.Alloc(kdfBuffers, GCHandleType.Pinned);
+					bufferDescriptor.Buffers = kdfBuffersHandle.AddrOfPinnedObject();
 					bufferDescriptor.Version = 0U;
 				}
 				// The first derive call has a null output and only reports the secret length; the
@@ -290,6 +292,10 @@ namespace Sftp
 				if (hashNameBuffer != IntPtr.Zero)
 				{
 					Marshal.FreeCoTaskMem(hashNameBuffer);
+				}
+				if (kdfBuffersHandle.IsAllocated)
+				{
+					kdfBuffersHandle.Free();
 				}
 				if (appendBuffer != IntPtr.Zero)
 				{
