@@ -81,7 +81,7 @@ namespace Sftp {
 		internal const string OidPkcs7EnvelopedData = "1.2.840.113549.1.7.3";
 		internal const string OidPkcs7SignedAndEnveloped = "1.2.840.113549.1.7.4";
 		internal const string OidPkcs7Digested = "1.2.840.113549.1.7.5";
-		internal const string OidPkcs7Encrypted = "1.2.840.113549.1.7.5";
+		internal const string OidPkcs7Encrypted = "1.2.840.113549.1.7.6";
 		internal const string OidPkcs7Six = "1.2.840.113549.1.7.6";
 
 		internal const string OidPkcs9Email = "1.2.840.113549.1.9.1";
