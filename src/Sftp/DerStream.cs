@@ -349,7 +349,7 @@ namespace Sftp {
             // Seeds with all ones when the first content octet has its top bit set, so shifting in
             // the octets sign-extends; for example 0xFF 0x7F gives -129.
             int value=((this.PeekByte() & '\x0080') == 0) ? 0 : -1;
-            for (int j=0; j < this.Length; j++) {
+            for (int j=0; j < Math.Min(this.Length, 4); j++) {
                 value=(value << 8) | this.ReadByte();
             }
             return value;
@@ -644,6 +644,7 @@ namespace Sftp {
                 }
             }
             else {
+                this.IsIndefinite = false;
                 this.Length=i;
             }
             // Four length octets with the top bit set wrap the int negative, which is rejected
