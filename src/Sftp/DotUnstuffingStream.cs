@@ -18,7 +18,14 @@ namespace Sftp
 		public override int ReadByte()
 		{
 			byte[] single = new byte[1];
-			if (this.Read(single, 0, 1) != -1)
+			int read;
+			// A stuffed dot is dropped, so one read can return no byte; the next byte is read then.
+			do
+			{
+				read = this.Read(single, 0, 1);
+			}
+			while (read == 0);
+			if (read != -1)
 			{
 				return (int)(single[0] & 255);
 			}
@@ -59,7 +66,7 @@ namespace Sftp
 			{
 				if (pending[position] == (byte)'.' && atLineStart)
 				{
-					buffer[written++] = (byte)'.';
+					position++;
 					atLineStart = false;
 				}
 				else
@@ -67,7 +74,7 @@ namespace Sftp
 					// The line-start state carries across calls, so a dot right after a newline is
 					// still detected when the two arrive in separate reads.
 					atLineStart = (pending[position] == (byte)'\n');
-					buffer[written++] = pending[position++];
+					buffer[offset + written++] = pending[position++];
 				}
 			}
 			// Whatever was not copied stays buffered from position for the next call.
