@@ -365,7 +365,7 @@ namespace Sftp {
             do {
                 // Random words are drawn for a few more bytes than the order holds before
                 // reducing, so the reduction mod n leaves k close to uniform.
-                FieldNumber.Randomize(k, orderLength + 3 >> 2);
+                FieldNumber.Randomize(k, (orderLength + 3 >> 2) + 2);
                 FieldNumber.Mod(k, order, ref remainder);
                 // A zero k is replaced with 1 instead of drawing again, so k always lies in the
                 // range 1 to n-1.
@@ -670,7 +670,7 @@ namespace Sftp {
                 scalarCopy = new FieldNumber();
                 FieldNumber.Assign(ref scalarCopy, scalar);
 
-                for (i = 2; i < domain.Cofactor; i++) {
+                for (i = 2; i <= domain.Cofactor; i++) {
                     FieldNumber.Add(scalar, scalarCopy, scalar);
                 }
             }
@@ -728,6 +728,7 @@ namespace Sftp {
             _kdfSharedInfo = kdfSharedInfo;
             _useCofactor = useCofactor;
             _ephemeralKey = null;
+            _pending = null;
             _truncatedKdf = truncatedKdf;
             _zeroMacKey = zeroMacKey;
             // Mode 3 (GCM) authenticates through its tag, so no HMAC is created for it. Every
