@@ -36,7 +36,7 @@ string folder,Dictionary<string,CacheItem>online,ref List<string>delete,ref List
 string>create){StringComparison c=ignoreCase?StringComparison.OrdinalIgnoreCase:StringComparison.
 Ordinal;CacheNode files=null;Dictionary<string,CacheItem>cached=new Dictionary<string,
 CacheItem>((IEqualityComparer<string>)(ignoreCase?StringComparer.OrdinalIgnoreCase:null));CacheItem
-q,m;if(cache.TryGetValue(folder,out files)&&online.Count>0){cached=files.GetItemMap();foreach(KeyValuePair
+q,m;lock(cache){if(cache.TryGetValue(folder,out files)&&online.Count>0){cached=files.GetItemMap();foreach(KeyValuePair
 <string,CacheItem>kvp in online){if(!cached.ContainsKey(kvp.Key)){delete.Add(folder+kvp.Key);}}foreach(
 KeyValuePair<string,CacheItem>kvp in cached){if(!online.ContainsKey(kvp.Key)){create.Add(folder+kvp.Key);
 }else{q=online[kvp.Key];m=cached[kvp.Key];if(!q.IsDirectory&&!m.IsDirectory&&q.Size!=m.Size){update.Add(folder+
@@ -47,7 +47,7 @@ kvp.Key)){delete.Add(kvp.Key);}}}foreach(string k in delete){cache.Remove(k);}if
 // The folder always exists after a comparison, even with an empty listing. Its LastUpdated
 // timestamp is reset, so IsExpired counts from now. For example, with 30 seconds the folder
 // expires once more than 30000 ms have passed.
-files=new CacheNode();files.IgnoreCase=ignoreCase;cache.Add(folder,files);}files.LastUpdated=DateTime.Now;}public bool ContainsEntry(
+files=new CacheNode();files.IgnoreCase=ignoreCase;cache.Add(folder,files);}files.LastUpdated=DateTime.Now;}}public bool ContainsEntry(
 string folder){bool b;lock(cache){b=cache.ContainsKey(folder);}return b;}public bool HasNoItems(string folder)
 {lock(cache){if(ContainsEntry(folder))return cache[folder].GetItemCount()==0;return true;}}public bool IsExpired(string
 folder,int seconds){if(seconds<=0)return true;CacheNode files;bool b;lock(cache){if(cache.TryGetValue(folder,
