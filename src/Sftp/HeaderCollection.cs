@@ -169,9 +169,9 @@ namespace Sftp
 						}
 						string value = ByteUtil.SubstringFrom(line, index);
 						value = value.Trim();
-						// An empty name, such as ": more", adds its value to the previous header
-						// instead of starting a new one.
-						if (name.Length == 0)
+						// An empty name, such as ": more", adds its value to the previous header,
+						// if there is one, instead of starting a new one.
+						if (name.Length == 0 && list.Count > 0)
 						{
 							((HeaderField)Runtime2.CollectionUtil.GetLast(list)).AppendValue(value);
 						}
