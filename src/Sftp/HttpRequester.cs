@@ -249,9 +249,11 @@ namespace Sftp
                     // On a short read the data is trimmed to the bytes actually read, so no stale
                     // tail from an earlier chunk is sent.
                     frame.SetData(read == buffer.Length ? buffer : ByteUtil.CopyOf(buffer, 0, read));
-                    // End of stream is flagged only on a read shorter than the buffer.
-                    SendFrame(streamId, frame, -1, read < buffer.Length);
+                    // The stream stays open here; it is finished once the body is fully read.
+                    SendFrame(streamId, frame, -1, false);
                 }
+
+                quic.QueueStreamWrite(streamId, ConnectionDefaults.EmptyBytes, 0, 0, true);
             }
             catch (Exception ex)
             {
@@ -377,7 +379,12 @@ namespace Sftp
             {
                 case Http3Frame.DataFrameType:
                     // Host events: 0 is one header pair, 1 is end of headers, 2 is body data and 3
-                    // is response complete.
+                    // is response complete. Pushed responses are not passed to the host.
+                    if (pushStreams.ContainsKey(streamId))
+                    {
+                        break;
+                    }
+
                     host.FireEvent(2, ((DataFrame)frame).GetData());
 
                     if (IsResponseComplete(streamId))
@@ -400,6 +407,12 @@ namespace Sftp
                         quic.WriteStreamInline(ourDecoderStreamId, decoderOutput.ToArray(), 0, decoderOutput.Length(), false);
                     }
 
+                    // Pushed responses are decoded for QPACK state but not passed to the host.
+                    if (pushStreams.ContainsKey(streamId))
+                    {
+                        break;
+                    }
+
                     // :status is moved to the front so the host sees the status before any other
                     // header.
                     MoveStatusToFront(headers);
@@ -415,8 +428,9 @@ namespace Sftp
                         host.FireEvent(0, header);
                     }
 
-                    // contentLength is kept for the whole connection, so the most recent
-                    // response's value is the one used.
+                    // contentLength is read again for each response, so an earlier
+                    // response's value is not carried over.
+                    contentLength = -1;
                     ReadContentLength(headers);
 
                     host.FireEvent(1, "");
@@ -636,8 +650,9 @@ namespace Sftp
                         }
                         else
                         {
-                            // This returns before a receive buffer is registered, so every later
-                            // chunk on this stream comes back here and is reported again.
+                            // An empty receive buffer marks the stream as seen, so later chunks
+                            // are ignored as data on an unknown stream.
+                            DictionaryHelper.Put(receiveBuffers, streamId, new FrameBuffer());
                             ReportConnectionError(202, "Unknown Server Initiated Unidirectional Stream: " + streamId + ", ignore the data: " + ByteUtil.ToHex(data));
                             return;
                         }
@@ -699,6 +714,7 @@ namespace Sftp
                 else
                 {
                     Log(LogLevelDebug, "Unknown stream(id=" + streamId + "), ignore the data", "Info");
+                    buffer.RemoveRange(0, buffer.Length());
                 }
             }
             catch (Exception ex)
@@ -1101,21 +1117,25 @@ namespace Sftp
 
         protected internal override void ParsePayload()
         {
-            // Reads a single identifier and value pair from the payload.
+            // Reads every identifier and value pair from the payload.
             FrameBuffer buffer = new FrameBuffer(payload);
-            long id = buffer.ReadVarInt();
+            while (buffer.Remaining() > 0)
+            {
+                long id = buffer.ReadVarInt();
+                long value = buffer.ReadVarInt();
 
-            if (id == MaxFieldSectionSizeId)
-            {
-                maxFieldSectionSize = buffer.ReadVarInt();
-            }
-            else if (id == QpackMaxTableCapacityId)
-            {
-                qpackMaxTableCapacity = buffer.ReadVarInt();
-            }
-            else if (id == QpackBlockedStreamsId)
-            {
-                qpackMaxBlockedStreams = buffer.ReadVarInt();
+                if (id == MaxFieldSectionSizeId)
+                {
+                    maxFieldSectionSize = value;
+                }
+                else if (id == QpackMaxTableCapacityId)
+                {
+                    qpackMaxTableCapacity = value;
+                }
+                else if (id == QpackBlockedStreamsId)
+                {
+                    qpackMaxBlockedStreams = value;
+                }
             }
         }
 
