@@ -1004,7 +1004,7 @@ namespace Certificates
 						}
 						else if ("X448".Equals(value))
 						{
-							key.EddsaData.Algorithm = 5;
+							key.EddsaData.Algorithm = 6;
 						}
 						else
 						{

@@ -162,7 +162,7 @@ namespace Sftp
 							{
 								throw new CryptoException(271, "Unsupported 'crv' value.");
 							}
-							keyStore.EdDsaKey.CurveId = 5;
+							keyStore.EdDsaKey.CurveId = 6;
 						}
 					}
 					else if (name.Equals("x"))
@@ -572,6 +572,10 @@ namespace Sftp
 				{
 					buffer.ReadBytes();
 				}
+				else
+				{
+					throw new CryptoException(271, "Cannot open certificate store: Unrecognized SSH private key algorithm.");
+				}
 				// This is the byte length of the private section. With the "none" KDF that section
 				// is not decrypted, and the fields that follow are read in place.
 				int encryptedLength = buffer.ReadUInt32();
@@ -611,9 +615,11 @@ namespace Sftp
 					// decrypted section rather than the ciphertext.
 					buffer = new DataBuffer(decrypted);
 				}
-				// These two 32-bit values are skipped without being compared to each other.
-				buffer.ReadUInt32();
-				buffer.ReadUInt32();
+				// These two 32-bit check values must match; a wrong passphrase shows up here as a mismatch.
+				if (buffer.ReadUInt32() != buffer.ReadUInt32())
+				{
+					throw new CryptoException(280, "Error decoding key: Password was incorrect.");
+				}
 				string keyType = buffer.ReadString();
 				if (ByteUtil.EqualsOrdinal(keyType, "ssh-rsa"))
 				{
@@ -668,6 +674,10 @@ namespace Sftp
 					keyStore.EdDsaKey.PrivateKey = privateKey;
 					keyStore.EdDsaKey.PublicKey = publicKey;
 					DictionaryHelper.SetValue(keyStore.Metadata, "comment", comment);
+				}
+				else
+				{
+					throw new CryptoException(271, "Cannot open certificate store: Unrecognized SSH private key algorithm.");
 				}
 			}
 			catch (CryptoException ex)
