@@ -871,6 +871,14 @@ namespace Sftp
                             {
                                 key.RsaKey.InverseQ = ByteUtil.Base64Decode(child.GetText());
                             }
+                            else if (child.HasName("DP"))
+                            {
+                                key.RsaKey.DP = ByteUtil.Base64Decode(child.GetText());
+                            }
+                            else if (child.HasName("DQ"))
+                            {
+                                key.RsaKey.DQ = ByteUtil.Base64Decode(child.GetText());
+                            }
                         }
                         keys.Add(key);
                     }
