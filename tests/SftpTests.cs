@@ -196,6 +196,16 @@ namespace Security.Tests
             scp.SetLocalFile(back);
             scp.BeginDownload();
             Assert.Equal("from the server", File.ReadAllText(back));
+
+            // The names of a folder upload go in the scp headers as they are: a name with a space
+            // arrives with that name.
+            string folder = local + ".dir";
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "a b.txt"), "spaced");
+            scp.SetRemoteFile("");
+            scp.SetLocalFile(Path.Combine(folder, "*.txt"));
+            scp.BeginUpload();
+            Assert.Equal("spaced", File.ReadAllText(dir + "/a b.txt"));
         }
 
         // ---- tunnels
