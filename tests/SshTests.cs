@@ -98,6 +98,17 @@ namespace Security.Tests
             AssertLoggedIn(client);
         }
 
+        // With no signature algorithm preference, an Ed25519 key signs as ssh-ed25519.
+        [Fact]
+        public void Ed25519KeyLoginWithNoSignaturePreference()
+        {
+            var client = NewClient(new Owner());
+            client.Config("SSHPubKeyAuthSigAlgorithms=");
+            client.SetClientKey(new CertificateHandle2(99, File.ReadAllBytes(Path.Combine(KeyDir, "id_ed25519")), "", "*"));
+            client.ConnectToHost(Host, Port);
+            AssertLoggedIn(client);
+        }
+
         [Fact]
         public void KeyboardInteractiveLogin()
         {
