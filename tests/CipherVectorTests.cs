@@ -52,6 +52,23 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ChaCha20Poly1305TagsRfc7539MessageTwiceWithOneCipher()
+        {
+            var key = new byte[32];
+            for (int i = 0; i < key.Length; i++) key[i] = (byte)(0x80 + i);
+            var cipher = new AeadCipher();
+            cipher.Initialize(key, Hex("070000004041424344454647"), Hex("50515253c0c1c2c3c4c5c6c7"), null, 128, 0, true);
+            var data = Encoding.ASCII.GetBytes("Ladies and Gentlemen of the class of '99: If I could offer you only one tip for the future, sunscreen would be it.");
+            // After Finish the same cipher starts the next message afresh, so it gives the same tag.
+            for (int round = 0; round < 2; round++)
+            {
+                var sealedData = cipher.Finish(data, 0, data.Length);
+                Assert.StartsWith("d31a8d34648e60db7b86afbc53ef7ec2", ToHex(sealedData));
+                Assert.Equal("1ae10b594f09e26a7e902ecbd0600691", ToHex(cipher.GetTag()));
+            }
+        }
+
+        [Fact]
         public void Sha256AndSha512HashAbc()
         {
             var abc = Encoding.ASCII.GetBytes("abc");
