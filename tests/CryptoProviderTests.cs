@@ -51,6 +51,16 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void AesCbcZeroPaddingAddsNoBlockToAlignedInput()
+        {
+            // Zero padding pads only a partial last block: two whole blocks stay two blocks.
+            byte[] key = Hex("2b7e151628aed2a6abf7158809cf4f3c");
+            byte[] plain = Hex("6bc1bee22e409f96e93d7e117393172aae2d8a571e03ac9c9eb76fac45af8e51");
+            ICryptoTransform cbc = CryptoHelper.CreateCipherTransform("aes", key, Hex("000102030405060708090a0b0c0d0e0f"), CipherMode.CBC, PaddingMode.Zeros, 0, true);
+            Assert.Equal("7649abac8119b246cee98e9b12e9197d5086cb9b507219ee95db113a917678b2", ToHex(cbc.TransformFinalBlock(plain, 0, plain.Length)));
+        }
+
+        [Fact]
         public void AesGcmEncryptsAndAuthenticatesGcmSpecTestCase4()
         {
             byte[] key = Hex("feffe9928665731c6d6a8f9467308308");
