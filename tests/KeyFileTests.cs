@@ -123,6 +123,24 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void XmlRsaKeyLoadsWithItsCrtValuesAndSigns()
+        {
+            using (var framework = new RSACryptoServiceProvider(1024))
+            {
+                var collection = new CertificateCollection();
+                collection.LoadFromBytesWithPassword(Encoding.ASCII.GetBytes(framework.ToXmlString(true)), "");
+                CryptoKeyStore key = collection.GetActiveKey();
+                RSAParameters expected = framework.ExportParameters(true);
+                Assert.Equal(Hex(expected.DP), Hex(key.RsaKey.DP));
+                Assert.Equal(Hex(expected.DQ), Hex(key.RsaKey.DQ));
+                var signer = new RSACryptoServiceProvider();
+                signer.ImportParameters(key.ExportRsaPrivateParameters());
+                byte[] data = Encoding.ASCII.GetBytes("key file test");
+                Assert.True(framework.VerifyData(data, "SHA256", signer.SignData(data, "SHA256")));
+            }
+        }
+
+        [Fact]
         public void PfxGivesItsCertificateAndKey()
         {
             var collection = new CertificateCollection();
