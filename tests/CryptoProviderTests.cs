@@ -206,5 +206,18 @@ namespace Security.Tests
                 Assert.False(CryptoHelper.VerifyData(publicKey, signature, data, "SHA1"));
             }
         }
+
+        [Fact]
+        public void DsaSignatureOverSha256VerifiesWithA160BitQ()
+        {
+            // A 1024-bit key has a 160-bit q, so r and s are 20 bytes each whatever the hash.
+            using (var framework = new DSACryptoServiceProvider(1024))
+            {
+                byte[] data = Encoding.ASCII.GetBytes("dsa signature over sha-256");
+                byte[] signature = CryptoHelper.SignData(framework.ExportParameters(true), data, "SHA256");
+                Assert.Equal(40, signature.Length);
+                Assert.True(CryptoHelper.VerifyData(framework.ExportParameters(false), signature, data, "SHA256"));
+            }
+        }
     }
 }
