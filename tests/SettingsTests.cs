@@ -62,6 +62,35 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void SettingsTurnedAwayFromTheirDefaultsStaySoAfterSaveAndLoad()
+        {
+            using (new ScratchSettings())
+            {
+                AppSettings settings = new AppSettings();
+                settings.MaskSensitive = false;
+                ConnectionProfile drive = new ConnectionProfile(Certificates.ProtocolType2.SFTP);
+                drive.Name = "strict";
+                drive.Host = "127.0.0.1";
+                drive.UseStrictKeyExchange = 2;
+                settings.Drives.Add(drive);
+                settings.WriteSettings(true);
+
+                AppSettings loaded = new AppSettings();
+                loaded.LoadSettings();
+                Assert.False(loaded.MaskSensitive);
+                Assert.Equal(2, loaded.Drives[0].UseStrictKeyExchange);
+
+                loaded.MaskSensitive = true;
+                loaded.Drives[0].UseStrictKeyExchange = 1;
+                loaded.WriteSettings(true);
+                AppSettings reloaded = new AppSettings();
+                reloaded.LoadSettings();
+                Assert.True(reloaded.MaskSensitive);
+                Assert.Equal(1, reloaded.Drives[0].UseStrictKeyExchange);
+            }
+        }
+
+        [Fact]
         public void UnlicensedFeaturesAreBlocked()
         {
             SystemUtilities.BaseLicenseState = -1;
