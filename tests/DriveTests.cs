@@ -168,6 +168,40 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void CacheDriveRenamingAFolderLeavesTheCachedFilesOfASiblingWithTheSameStart()
+        {
+            string remote = RemoteFolder();
+            Directory.CreateDirectory(Path.Combine(remote, "sub2"));
+            TestServer.Run("chown", "-R sftptest: " + remote);
+            VirtualDriveCore driver;
+            VirtualDriveComponent component;
+            DriveSession session = Mount(remote, true, TestServer.HostKeyFingerprints(), out driver, out component);
+            try
+            {
+                // Above the upload delay threshold, so it is still waiting when the folder is renamed.
+                byte[] large = new byte[2 << 20];
+                for (int i = 0; i < large.Length; i++)
+                    large[i] = (byte)'s';
+                driver.Write("\\sub2\\large.txt", 0, large, true);
+                driver.Write("\\sub\\in-sub.txt", 0, Encoding.ASCII.GetBytes("in sub"), true);
+                driver.Rename("\\sub", "\\renamed");
+
+                session.SendCommand("FORCE_SYNC");
+                string uploaded = Path.Combine(remote, "sub2", "large.txt");
+                for (int i = 0; i < 100 && !(File.Exists(uploaded) && session.SendCommand("CACHE_STATUS") == ""); i++)
+                    Thread.Sleep(100);
+                Assert.Equal(large.Length, new FileInfo(uploaded).Length);
+                Assert.Equal("in sub", File.ReadAllText(Path.Combine(remote, "renamed", "in-sub.txt")));
+                Assert.False(Directory.Exists(Path.Combine(remote, "renamed2")));
+            }
+            finally
+            {
+                session.Unmount(true);
+                Directory.Delete(remote, true);
+            }
+        }
+
+        [Fact]
         public void DriveUnderTheUsersHomeListsAndWritesThatFolder()
         {
             string remote = RemoteFolder();
