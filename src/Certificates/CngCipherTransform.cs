@@ -381,9 +381,14 @@ namespace Certificates
                 outputOffset += processed;
             }
 
-            if (final && _paddingMode != System.Security.Cryptography.PaddingMode.None) {
+            if (final && isCtr && _paddingMode == System.Security.Cryptography.PaddingMode.None && remainder > 0) {
+                total += ProcessCtr(input, inputOffset, remainder, output, outputOffset);
+            }
+
+            if (final && _paddingMode != System.Security.Cryptography.PaddingMode.None &&
+                !(_paddingMode == System.Security.Cryptography.PaddingMode.Zeros && remainder == 0)) {
                 // The tail is copied into a zeroed 16-byte block and padded to full size. When the
-                // remainder is 0, a complete block of padding is still added.
+                // remainder is 0, a complete block of padding is still added, except for Zeros.
                 inputBlock = new byte[BlockSize];
                 Array.Copy(input, inputOffset, inputBlock, 0, remainder);
 
@@ -434,7 +439,7 @@ namespace Certificates
                 throw new CngException(1005, "The output buffer is too small.");
             }
 
-            if ((count % _blockSize) > 0) {
+            if ((count % _blockSize) > 0 && !(isCtr && final)) {
                 throw new CngException(1005, "Length must be a multiple of InputBlockSize.");
             }
 

@@ -267,15 +267,16 @@ namespace Sftp
             // The state before the action is restored when it ends, so a finished action always
             // leaves the component in that state.
             int previous = _state;
+            // ActionNone is the abort path. It goes to Process, which only flags an interrupt,
+            // and it never takes over the state. It runs outside the lock, which the worker
+            // needs to end the transfer that Process waits for.
+            if (action == ActionNone)
+            {
+                Process();
+                return;
+            }
             lock (SyncRoot)
             {
-                // ActionNone is the abort path. It goes to Process, which only flags an interrupt,
-                // and it never takes over the state.
-                if (action == ActionNone)
-                {
-                    Process();
-                    return;
-                }
                 // A second action while another is running is refused, not queued.
                 if (_state != ActionNone)
                 {
@@ -364,6 +365,7 @@ namespace Sftp
             {
                 message = "Cannot open LocalFile: " + CryptoException.GetMessage(ex);
                 ReportFileError(ErrorLocalFile, message, localDir, "", remoteDir);
+                return;
             }
             string[] names = directory.List();
             if (names == null) { return; }
@@ -385,7 +387,7 @@ namespace Sftp
                             NotifyFileStart(0, localPath, "", remotePath, mode);
                             // The "D<mode> 0 <name>" line enters a remote directory. Everything
                             // sent until the matching "E" line is created inside it.
-                            string line = "D" + mode[0] + " 0 " + QuotePath(name) + "\n";
+                            string line = "D" + mode[0] + " 0 " + name + "\n";
                             SendData(_channel, ByteUtil.GetBytes(line));
                             UploadDirectory(mask, localPath, remotePath);
                             line = "E\n";
@@ -456,7 +458,7 @@ namespace Sftp
             }
             // The header reads, for example, "C0600 2048 name". The size must equal the number of
             // bytes that follow, or the remote side will read too far or too little.
-            string header = "C" + mode[0] + " " + size + " " + QuotePath(fileName) + "\n";
+            string header = "C" + mode[0] + " " + size + " " + fileName + "\n";
             SendData(_channel, ByteUtil.GetBytes(header));
             string headerReply = ReadResponse();
             if (!IsEmpty(headerReply))
@@ -485,7 +487,7 @@ namespace Sftp
                     PulseWaiters();
                     byte[] buffer = new byte[1024];
                     int count = stream.Read(buffer, 0, buffer.Length);
-                    if (count < 0) { break; }
+                    if (count <= 0) { throw new System.IO.EndOfStreamException("Unexpected end of LocalFile."); }
                     WriteChannel(_channel, buffer, 0, count);
                     SetIdleTime(0);
                     sent += count;
