@@ -42,22 +42,15 @@ namespace Security.Tests
             Assert.Equal("7649abac8119b246cee98e9b12e9197d5086cb9b507219ee95db113a917678b2", ToHex(Run(cbc, plain)));
             ICryptoTransform cbcDecrypt = CryptoHelper.CreateCipherTransform("aes", key, Hex("000102030405060708090a0b0c0d0e0f"), CipherMode.CBC, PaddingMode.None, 0, false);
             Assert.Equal(ToHex(plain), ToHex(Run(cbcDecrypt, Hex("7649abac8119b246cee98e9b12e9197d5086cb9b507219ee95db113a917678b2"))));
+            // Zero padding pads only a partial last block: two whole blocks stay two blocks.
+            ICryptoTransform zeroPadded = CryptoHelper.CreateCipherTransform("aes", key, Hex("000102030405060708090a0b0c0d0e0f"), CipherMode.CBC, PaddingMode.Zeros, 0, true);
+            Assert.Equal("7649abac8119b246cee98e9b12e9197d5086cb9b507219ee95db113a917678b2", ToHex(zeroPadded.TransformFinalBlock(plain, 0, plain.Length)));
 
             // CTR (mode 6) decrypts with the forward cipher too.
             byte[] counter = Hex("f0f1f2f3f4f5f6f7f8f9fafbfcfdfeff");
             byte[] ctrCipher = Hex("874d6191b620e3261bef6864990db6ce9806f66b7970fdff8617187bb9fffdff");
             Assert.Equal(ToHex(ctrCipher), ToHex(Run(CryptoHelper.CreateCipherTransform("aes", key, counter, (CipherMode)6, PaddingMode.None, 0, true), plain)));
             Assert.Equal(ToHex(plain), ToHex(Run(CryptoHelper.CreateCipherTransform("aes", key, counter, (CipherMode)6, PaddingMode.None, 0, false), ctrCipher)));
-        }
-
-        [Fact]
-        public void AesCbcZeroPaddingAddsNoBlockToAlignedInput()
-        {
-            // Zero padding pads only a partial last block: two whole blocks stay two blocks.
-            byte[] key = Hex("2b7e151628aed2a6abf7158809cf4f3c");
-            byte[] plain = Hex("6bc1bee22e409f96e93d7e117393172aae2d8a571e03ac9c9eb76fac45af8e51");
-            ICryptoTransform cbc = CryptoHelper.CreateCipherTransform("aes", key, Hex("000102030405060708090a0b0c0d0e0f"), CipherMode.CBC, PaddingMode.Zeros, 0, true);
-            Assert.Equal("7649abac8119b246cee98e9b12e9197d5086cb9b507219ee95db113a917678b2", ToHex(cbc.TransformFinalBlock(plain, 0, plain.Length)));
         }
 
         [Fact]
@@ -204,19 +197,11 @@ namespace Security.Tests
                 Assert.True(CryptoHelper.VerifyData(publicKey, framework.SignData(data), data, "SHA1"));
                 signature[1] ^= 1;
                 Assert.False(CryptoHelper.VerifyData(publicKey, signature, data, "SHA1"));
-            }
-        }
 
-        [Fact]
-        public void DsaSignatureOverSha256VerifiesWithA160BitQ()
-        {
-            // A 1024-bit key has a 160-bit q, so r and s are 20 bytes each whatever the hash.
-            using (var framework = new DSACryptoServiceProvider(1024))
-            {
-                byte[] data = Encoding.ASCII.GetBytes("dsa signature over sha-256");
-                byte[] signature = CryptoHelper.SignData(framework.ExportParameters(true), data, "SHA256");
-                Assert.Equal(40, signature.Length);
-                Assert.True(CryptoHelper.VerifyData(framework.ExportParameters(false), signature, data, "SHA256"));
+                // A 1024-bit key has a 160-bit q, so r and s are 20 bytes each whatever the hash.
+                byte[] overSha256 = CryptoHelper.SignData(framework.ExportParameters(true), data, "SHA256");
+                Assert.Equal(40, overSha256.Length);
+                Assert.True(CryptoHelper.VerifyData(publicKey, overSha256, data, "SHA256"));
             }
         }
     }
