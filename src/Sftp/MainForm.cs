@@ -1987,7 +1987,7 @@ namespace Sftp
             else if (tag.Equals("SERVICE_STOP"))
             {
                 FlushLog();
-                UpdateSpeed(0, 0);
+                this.BeginInvoke(new EventHandler(delegate { UpdateSpeed(0, 0); }));
                 RegistryHelper.ResetState();
                 return;
             }
