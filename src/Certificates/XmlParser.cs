@@ -2103,6 +2103,11 @@ internal class XmlParser : ConfigurableProvider {
 					ch = Buffer[position++];
 				}
 				if (ch == '&') {
+					if (! accumulatingValue) {
+						accumulatingValue = true;
+						valueBuilder.SetLength(0);
+					}
+					tokenEnd = position - 1;
 					state = StateUnquotedEntity;
 					entityStart = position;
 					break;
@@ -2220,6 +2225,7 @@ internal class XmlParser : ConfigurableProvider {
 					valueBuilder.Append(GetBufferText( tokenStart, tokenEnd));
 				}
 				valueBuilder.Append(newTmp);
+				tokenEnd = tokenStart = entityEnd;
 				state = StateUnquotedValue;
 				if (ch != ';') {
 					position--;

@@ -2709,6 +2709,12 @@ namespace Sftp
 						bool isClose = c == '>';
 						if (c == '&')
 						{
+							if (!this.valueHasEntities)
+							{
+								this.valueHasEntities = true;
+								this.valueBuilder._PAb(0);
+							}
+							this.tokenEnd = this.position - 1;
 							this.state = StateUnquotedEntity;
 							this.entityStart = this.position;
 							break;
@@ -2756,6 +2762,7 @@ namespace Sftp
 								this.valueBuilder._X6B(this.GetBufferSlice(this.tokenStart, this.tokenEnd));
 							}
 							this.valueBuilder._X6B(entityText);
+							this.tokenStart = (this.tokenEnd = this.entityEnd);
 							this.state = StateUnquotedValue;
 							if (c != ';')
 							{
