@@ -690,9 +690,9 @@ namespace Sftp
       string trustedKey = m_oSettings.GetTrustedSshHostKey(GetTargetAddress());
       bool hasTrustedKey = !ByteUtil.IsNullOrEmpty(trustedKey);
 
-      // The stored value is compared as one whole string. A stored list such as "old,new"
-      // therefore never matches here and falls through to the mismatch prompt.
-      if (trustedKey == hfstring)
+      // The stored value may be a comma-separated list such as "old,new". A match with any
+      // entry accepts the key without asking.
+      if (trustedKey == hfstring || (hasTrustedKey && Array.IndexOf(trustedKey.Split(','), hfstring) >= 0))
       {
         bCancel[0] = true;
         return;
