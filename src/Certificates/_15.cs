@@ -1025,13 +1025,15 @@ namespace Certificates
         /// </summary>
         public void SetAuthType(int value)
         {
-            // Changing the scheme drops any cached header. Switching to None (3) also clears the
-            // stored credentials.
+            // Changing the scheme drops any cached header and builds the new scheme's. Switching to
+            // None (3) also clears the stored credentials.
             if (this._authType != value)
             {
                 this.AuthorizationHeader = "";
                 if (value == 3)
                     this._userName = this._password = "";
+                this._authType = value;
+                UpdateAuthorizationHeader();
             }
 
             this._authType = value;

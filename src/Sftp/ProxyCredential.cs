@@ -154,6 +154,8 @@ namespace Sftp
                 {
                     m_userName = m_password = "";
                 }
+                m_scheme = scheme;
+                UpdateAuthorization();
             }
             m_scheme = scheme;
         }
