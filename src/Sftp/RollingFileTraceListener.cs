@@ -23,6 +23,9 @@ namespace Sftp {
             deleteDays = deleteFileMaxDays;
             filePath = fileName;
             directory = Path.GetDirectoryName(filePath);
+            if (string.IsNullOrEmpty(directory)) {
+                directory = ".";
+            }
             baseFileName = Path.GetFileNameWithoutExtension(filePath);
             extension = Path.GetExtension(filePath);
             extension = string.IsNullOrEmpty(extension)
