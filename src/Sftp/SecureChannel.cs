@@ -448,10 +448,10 @@ namespace Sftp
                         }
                         m_streamSocket.SendData(m_cbIOBufferEncrypt, 0, iLen, 1, chunk);
                         // Flag 2 records the current chunk as pending data in a buffer sized to
-                        // the whole remaining count; flag 3 clears the pending data.
+                        // that chunk; flag 3 clears the pending data.
                         if (pDataFlags == 2)
                         {
-                            byte[] pending = new byte[count];
+                            byte[] pending = new byte[chunk];
                             Array.Copy(buffer, offset, pending, 0, chunk);
                             m_streamSocket.SetPendingData(pending);
                         }
