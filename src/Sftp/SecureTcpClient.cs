@@ -3190,7 +3190,7 @@ namespace Sftp
                             {
                                 OnFirewallConnected();
                             }
-                            else if (proxyStatusLine[9] == '4')
+                            else
                             {
                                 throw new CryptoException(FirewallError, "Firewall error. " + ByteUtil.Decode(proxyStatusLine, httpErrorEncoding) + ".");
                             }
