@@ -375,11 +375,16 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
             this._session._99C();
              
             var keys = this._session._SjA();
+            var sessionKeyIndex = this._session._DxB();
+            var selectedKeyIndex = 0;
             for(int i = 0; i < keys._od(); i++) {
                 var keyInfo = (CertificateHandle2)keys._ymc(i);
                 // Only handles whose flag is set become selectable; the others are left out of the
                 // list and out of the logged count.
                 if (keyInfo._jnA() != false) {
+                    if (i == sessionKeyIndex) {
+                        selectedKeyIndex = this.comboBoxKey.Items.Count;
+                    }
                     this.comboBoxKey.Items.Add(new KeyItem(keyInfo));
                 }
             }
@@ -394,10 +399,10 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
                 this.comboBoxKey.Items.Add("(" + LanguageLoader.Languages["TXT_NoSecurityKey"] + ")");
             }
 
-            // A negative index from the session means nothing was preselected, so the first entry
-            // is chosen. The combo box always holds at least one entry here, either a key or the
-            // placeholder, so index 0 is valid.
-            this.comboBoxKey.SelectedIndex = this._session._DxB() < 0 ? 0 : this._session._DxB();
+            // A negative or filtered-out index from the session means nothing was preselected, so
+            // the first entry is chosen. The combo box always holds at least one entry here, either
+            // a key or the placeholder, so index 0 is valid.
+            this.comboBoxKey.SelectedIndex = selectedKeyIndex;
 
         } catch (Exception error) {
             this.comboBoxKey.Items.Add("(" + LanguageLoader.Languages["TXT_NoSecurityKey"] + ")");
