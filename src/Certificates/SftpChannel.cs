@@ -3255,7 +3255,7 @@ namespace Certificates
 			{
 				request._Eh();
 
-				_statusHandler._L5c(request._Hgb, 1, request._aJ, request._pEA, request._5Kc);
+				_statusHandler._L5c(request._Hgb, 0, request._aJ, request._pEA, request._5Kc);
 
 				if (!ByteArrayHelper._fwA(request._Hgb))
 				{

@@ -428,7 +428,7 @@ namespace Sftp
 			object lockObject;
 			System.Threading.Monitor.Enter(lockObject = _L6c);
 			try {
-				if (resolveRemotePath) {
+				if (_a8b() && resolveRemotePath) {
 					path = CanonicalizePath(path);
 				}
 				remotePath = path;
@@ -971,7 +971,7 @@ namespace Sftp
 							else
 							{
 								if (option._nsb("OpenFile") && option._akA()) {
-									return ByteUtil._Y0b(OpenFileHandle(session.GetWorkingDirectory(), session.GetRemoteTarget(), true));
+									return ByteUtil._Y0b(OpenFileHandle(GetRemotePath(), GetRemoteFile(), true));
 								}
 								if (option._nsb("CloseFile") && !option._akA()) {
 									CloseFileHandle(ByteUtil._D1c(option._KbA()));
@@ -3137,7 +3137,7 @@ namespace Sftp
 									ReportFileError(error.GetCode(), error.GetMessageText(), job.GetFileName(), job.GetLocalFile());
 								}
 								else if (finished) {
-									NotifyFileComplete(1, job.GetFileName(), job.GetLocalFile());
+									NotifyFileComplete(0, job.GetFileName(), job.GetLocalFile());
 								}
 							}
 						}
@@ -3408,7 +3408,7 @@ namespace Sftp
 											_z1b(1100, "Failed to set remote file times. (" + CryptoException.GetMessage(ex) + ")");
 										}
 									}
-									NotifyFileComplete(1, job.GetFileName(), job.GetLocalFile());
+									NotifyFileComplete(0, job.GetFileName(), job.GetLocalFile());
 								}
 							}
 						}

@@ -3350,7 +3350,7 @@ namespace Sftp
             {
                 request.CloseStreams();
 
-                listener.NotifyComplete(request.Id, 1, request.LocalFile, request.RemoteFile, request.RemotePath);
+                listener.NotifyComplete(request.Id, 0, request.LocalFile, request.RemoteFile, request.RemotePath);
 
                 if (!ByteUtil.IsNullOrEmpty(request.Id))
                 {
