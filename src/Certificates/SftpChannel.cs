@@ -1017,9 +1017,10 @@ namespace Certificates
 					ProcessRequests();
 				}
 			}
-			catch (CngException)
+			catch (CngException ex)
 			{
 				RemoveRequest(request);
+				throw ex;
 			}
 
 			return request._t8c;
@@ -2804,8 +2805,9 @@ namespace Certificates
 										output._SV(data);
 									}
 								}
-								catch (System.IO.IOException)
+								catch (System.IO.IOException writeError)
 								{
+									throw new CngException(writeError);
 								}
 							}
 
@@ -3131,8 +3133,9 @@ namespace Certificates
 								request._mZA += bytesRead;
 								request._Ob += bytesRead;
 							}
-							catch (System.IO.IOException)
+							catch (System.IO.IOException readError)
 							{
+								throw new CngException(readError);
 							}
 						}
 						request._C4c = 6;
@@ -3202,6 +3205,7 @@ namespace Certificates
 
 						if (request._fmC)
 						{
+							request._jad = null;
 							request._C4c = 9;
 						}
 						else
@@ -3908,7 +3912,7 @@ namespace Certificates
 			ByteBuffer3 packet = null;
 			try
 			{
-				if (_protocolVersion >= 4)
+				if (_protocolVersion >= 4 && request._jad != null)
 				{
 					packet = FileTransferUtil.CreatePacket(PacketFsetStat);
 					packet.WriteBlob(request._jad);

@@ -3446,15 +3446,9 @@ namespace Sftp
 		{
 			DataBuffer request = null;
 			try {
-				if (NegotiatedVersion >= 4) {
-					request = SshHelpers.CreateHeaderPacket(10);
-					request._5NC(job.GetData());
-				}
-				else {
-					string path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
-					request = SshHelpers.CreateHeaderPacket(9);
-					request._sfd(path, _je());
-				}
+				string path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
+				request = SshHelpers.CreateHeaderPacket(9);
+				request._sfd(path, _je());
 				IStringSink attributes = new IStringSink();
 				Runtime2.LocalFileInfo fileInfo = new Runtime2.LocalFileInfo(job.GetFileName());
 				attributes._ZMc(56);

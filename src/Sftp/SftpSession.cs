@@ -1018,9 +1018,10 @@ namespace Sftp
                     OnClose();
                 }
             }
-            catch (CryptoException)
+            catch (CryptoException ex)
             {
                 RemoveRequest(request);
+                throw ex;
             }
             return request.BytesReceived;
         }
@@ -2881,8 +2882,9 @@ namespace Sftp
                                             output.Write(data);
                                         }
                                     }
-                                    catch (IOException)
+                                    catch (IOException writeError)
                                     {
+                                        throw new CryptoException(writeError);
                                     }
                                 }
 
@@ -3215,8 +3217,9 @@ namespace Sftp
                                     request.Offset += readLength;
                                     request.BytesSent += readLength;
                                 }
-                                catch (IOException)
+                                catch (IOException readError)
                                 {
+                                    throw new CryptoException(readError);
                                 }
                             }
 
@@ -3294,6 +3297,7 @@ namespace Sftp
 
                             if (request.PreserveTimestamps)
                             {
+                                request.Handle = null;
                                 request.State = StageNine;
                             }
                             else
@@ -4136,7 +4140,7 @@ namespace Sftp
 
             try
             {
-                if (protocolVersion >= 4)
+                if (protocolVersion >= 4 && request.Handle != null)
                 {
                     packet = SshHelpers.CreateHeaderPacket(StageTen);
                     packet.WriteBlob(request.Handle);
