@@ -38,9 +38,7 @@ namespace Sftp
 			}
 			else if (SubjectKeyId != null)
 			{
-				writer.BeginElement(128);
 				writer.WriteElement(128, SubjectKeyId);
-				writer.EndElement();
 			}
 			else
 			{
