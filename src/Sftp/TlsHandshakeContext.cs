@@ -634,7 +634,7 @@ namespace Sftp
 
         private void WaitForData()
         {
-            if (handshakeObserver != null)
+            if (connectionEvents != null)
             {
                 connectionEvents.WaitForData();
             }
@@ -2837,7 +2837,7 @@ namespace Sftp
                         }
                         index--;
                     }
-                    if (index == 0)
+                    if (index < 0)
                     {
                         Fail(47, warning);
                     }
@@ -2848,6 +2848,19 @@ namespace Sftp
             int cipherSuite = (int) message.ReadInt16() & 65535;
             byte epoch = message.ReadByte();
             length -= 3;
+            bool cipherSuiteOffered = false;
+            for (int j = 0; j < offeredCipherSuites.Length; j++)
+            {
+                if (cipherSuite == offeredCipherSuites[j])
+                {
+                    cipherSuiteOffered = true;
+                    break;
+                }
+            }
+            if (!cipherSuiteOffered)
+            {
+                Fail(47, "Cipher suite invalid.");
+            }
             pendingContext.SessionId = sessionId;
             pendingContext.ReadState.SetCipherSuite(cipherSuite);
             pendingContext.ReadState.SetEpoch((int) epoch);
@@ -3749,6 +3762,7 @@ namespace Sftp
             message.WriteInt16(pendingContext.ClientVersion);
             Log(DescribeEnabledVersions());
             int[] suites = CipherSuite.GetSupported(expectedHostName, pendingContext.ClientVersion, allowWeakKeys, enabledProtocols, ConnectionDefaults.FipsMode);
+            offeredCipherSuites = suites;
             byte[] sessionId = pendingContext.SessionId;
             if (sessionId == null)
             {
