@@ -185,6 +185,12 @@ namespace Sftp
                     case 14:
                         ActiveConnectionIdLimit = (int)reader.ReadLengthPrefixedVarInt();
                         break;
+                    case 15:
+                        InitialSourceConnectionId = reader.ReadBytes(ReadParameterLength(reader));
+                        break;
+                    case 16:
+                        RetrySourceConnectionId = reader.ReadBytes(ReadParameterLength(reader));
+                        break;
                     // Unknown ids, including the reserved ids from Serialize, are skipped by their
                     // length so that parsing stays aligned.
                     default:
@@ -367,9 +373,9 @@ namespace Sftp
             for (var index = 0; index < remoteIds.Count; index++)
             {
                 ConnectionIdEntry entry = (ConnectionIdEntry)remoteIds[index];
-                // The list is sorted, so the loop can stop at the first entry above the limit.
-                // Every entry at or below it becomes StateRetired (3).
-                if (entry.SequenceNumber > sequenceNumber)
+                // The list is sorted, so the loop can stop at the first entry at or above the limit.
+                // Every entry below it becomes StateRetired (3).
+                if (entry.SequenceNumber >= sequenceNumber)
                 {
                     break;
                 }
