@@ -937,9 +937,9 @@ namespace Sftp {
                 // CertStatus ::= unknown ASN.1/NULL
                 AsnWriter c = a;
                 int d = 130;
-                // This writes one content byte for the unknown status, while the good status is
+                // This writes empty content for the unknown status, as the good status is
                 // written with empty content.
-                byte[] b = new byte[0x1];
+                byte[] b = new byte[0x0];
                 c.WriteElement(d, b);
             }
             else throw new CryptoException(445, "Unsupported CertStatus " + StatusType);
