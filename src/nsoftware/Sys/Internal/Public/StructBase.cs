@@ -155,7 +155,10 @@ namespace nsoftware.Sys.Internal.Public
             if (length == 0) return; //Setting a zero-length (C-String)... pointless
 
             // Never copies past the end of the string.
-            length = System.Math.Min(value.Length, length);
+            // Chars that fit in the byte limit, keeping room for the terminator.
+            int chars = (ansi ? length : length / CHAR_WIDTH) - 1;
+            if (chars < 0) return;
+            length = System.Math.Min(value.Length, chars);
             System.IntPtr ptr = new System.IntPtr(((System.Int64)p)+offset);
 
             if (ansi) {
