@@ -423,6 +423,7 @@ namespace Authentication {
             public byte Reserved;
         }
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         internal struct OsVersionInfo {
             public int OsVersionInfoSize;
             public int MajorVersion;
@@ -708,6 +709,7 @@ namespace Authentication {
                         {
                             RtlGetVersionDelegate osvDel = (RtlGetVersionDelegate)Marshal.GetDelegateForFunctionPointer(ptr, typeof(RtlGetVersionDelegate));
                             OsVersionInfo osvi = new OsVersionInfo();
+                            osvi.OsVersionInfoSize = Marshal.SizeOf(typeof(OsVersionInfo));
 
                             // On success this returns before FreeLibrary runs, so the module
                             // handle stays loaded.

@@ -283,7 +283,7 @@ namespace nsoftware.core
                     int queryStatus = NtQueryDirectoryObject(directoryHandle, buffer, 65536, false, restart, ref context, out qdirResultLen);
 
                     //we have some stuff in buffer
-                    if (queryStatus == 0)
+                    if (queryStatus == 0 || queryStatus == StatusMoreEntries)
                     {
                         // The entries are laid out as an array of equal-size records, so entry i
                         // starts at buffer + i * nSize.
@@ -325,6 +325,7 @@ namespace nsoftware.core
         }
 
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         internal struct Rtl_OSVersionInfo
         {
             public Int32 dwOSVersionInfoSize;
@@ -424,6 +425,7 @@ namespace nsoftware.core
                             typeof(Delegate_RtlGetVersion));
                             
                         Rtl_OSVersionInfo vInfo = new Rtl_OSVersionInfo();
+                        vInfo.dwOSVersionInfoSize = Marshal.SizeOf(typeof(Rtl_OSVersionInfo));
                         // RtlGetVersion returns 0 on success. Any other result falls through to
                         // the return of 0.
                         if (fn!=null && fn(ref vInfo) == 0)
