@@ -367,7 +367,18 @@ namespace Security.Tests
                 answer.Start();
                 var tunnel = Start(settings, Profile(Host, 9), false);
                 tunnel.StopTunnel();
-                Assert.False(string.IsNullOrEmpty(settings.GetTrustedSshHostKey(Host + ":" + Port)));
+                string key = settings.GetTrustedSshHostKey(Host + ":" + Port);
+                Assert.False(string.IsNullOrEmpty(key));
+
+                // a key accepted after a change is kept after the old one, and is not asked again
+                settings.SetTrustedSshHostKey(Host + ":" + Port, "SHA256:old," + key);
+                bool asked = false;
+                tunnel = new ConfiguredSshTunnel(settings, Profile(Host, 9));
+                tunnel.HostKeyRequested += (sender, args) => asked = true;
+                tunnel.ApplyConfiguration();
+                tunnel.RunUntilDone();
+                tunnel.StopTunnel();
+                Assert.False(asked);
             }
         }
 
