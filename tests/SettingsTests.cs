@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Sftp;
 using Xunit;
 
@@ -88,6 +89,34 @@ namespace Security.Tests
                 Assert.True(reloaded.MaskSensitive);
                 Assert.Equal(1, reloaded.Drives[0].UseStrictKeyExchange);
             }
+        }
+
+        // A log file named without a folder is in the current folder; old logs are deleted there.
+        [Fact]
+        public void LogFileWithoutAFolderIsWritten()
+        {
+            string folder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetTempPath();
+            string name = Guid.NewGuid().ToString("N") + ".log";
+            AppSettings settings = new AppSettings();
+            try
+            {
+                settings.LogToFile = true;
+                settings.LogFile = name;
+                settings.DeleteLogDays = 7;
+                RegistryHelper.ApplyLogSettings(settings);
+                System.Diagnostics.Trace.Write("logged");
+                System.Diagnostics.Trace.Flush();
+            }
+            finally
+            {
+                settings.LogToFile = false;
+                RegistryHelper.ApplyLogSettings(settings);
+                Environment.CurrentDirectory = folder;
+            }
+            string path = Path.Combine(Path.GetTempPath(), name);
+            Assert.Equal("logged", File.ReadAllText(path));
+            File.Delete(path);
         }
 
         [Fact]
