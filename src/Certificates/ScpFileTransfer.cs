@@ -49,6 +49,7 @@ namespace Certificates
         private string _directoryPermissions = "0700";
         private bool _overwrite;
 		private bool _receivingFile;
+		private QuicException _writeError;
 		private ByteBuffer _responseBuffer = new ByteBuffer();
 		private bool _recursive;
 		private bool _channelOpen;
@@ -811,6 +812,7 @@ namespace Certificates
 						_fileSize = -1;
 						_receivingFile = false;
 						_bytesReceived = 0L;
+						_writeError = null;
 						LastError = null;
 
 						string line = "";
@@ -1012,7 +1014,10 @@ namespace Certificates
 								// This acknowledges the trailing status byte the server sends
 								// after each file body.
 								SendBytes(_channel, AckBytes);
-								this.ReportFileDone(ActionDisconnect, _currentLocalFile, _currentFileName, _currentRemotePath); // File download succeeded event.
+								if (_writeError == null)
+								{
+									this.ReportFileDone(ActionDisconnect, _currentLocalFile, _currentFileName, _currentRemotePath); // File download succeeded event.
+								}
 							}
 							catch (QuicException ex)
 							{
@@ -1045,6 +1050,9 @@ namespace Certificates
 							}
 
 							this.UpdateFileTime(_currentLocalFile, false);
+							// A failed write of the local file is thrown, or only reported when
+							// more than one file is expected.
+							this.HandleError(_writeError, _currentLocalFile, _currentFileName, _currentRemotePath, multiple);
 							// Only this error code aborts the whole download. Other per-file
 							// errors stay in LastError until the next entry clears it.
 							if (LastError != null && LastError.GetCode() == 201)
@@ -1292,7 +1300,7 @@ namespace Certificates
 					// 1024 already received and a 1024-byte packet, only 476 bytes are written.
 					int count = (int) System.Math.Min(_fileSize - _bytesReceived, data.Length);
 					_bytesReceived += count;
-					if (_outputStream != null)
+					if (_outputStream != null && _writeError == null)
 					{
 						_outputStream.Write(data, 0, count);
 					}
@@ -1311,10 +1319,11 @@ namespace Certificates
 				catch (System.IO.IOException ex)
 				{
 					string message = "Cannot write LocalFile: " + QuicException.Describe(ex);
-					// The write failure is stored in LastError rather than thrown. This runs in
-					// the data callback, and the download loop picks the error up from there.
-					LastError = new QuicException(ErrorBadState, message);
-					_receivingFile = false;
+					// The write failure is kept rather than thrown. This runs in the data callback;
+					// the rest of the file's data is still read, so that it is not taken for
+					// protocol lines, and the download loop then raises the error.
+					_writeError = new QuicException(ErrorBadState, message);
+					_receivingFile = _bytesReceived < _fileSize;
 				}
 			}
 			else if (data.Length != 0)

@@ -31,6 +31,7 @@ namespace Sftp
         long _bytesReceived;
         bool _overwrite;
         bool _receivingFile;
+        CryptoException _writeError;
         bool _recursive;
         bool _channelOpen;
         int _modifiedTime;
@@ -678,6 +679,7 @@ namespace Sftp
                         _fileSize = -1L;
                         _receivingFile = false;
                         _bytesReceived = 0L;
+                        _writeError = null;
                         LastError = null;
                         response = "";
                         // Empty lines are plain acknowledgements and are skipped. Remote warnings
@@ -880,7 +882,10 @@ namespace Sftp
                                     // Acknowledges the end of the file data so the remote side
                                     // sends its status and the next header.
                                     SendData(_channel, ZeroByte);
-                                    NotifyFileComplete(1, _currentLocalPath, _currentFileName, _currentRemotePath);
+                                    if (_writeError == null)
+                                    {
+                                        NotifyFileComplete(1, _currentLocalPath, _currentFileName, _currentRemotePath);
+                                    }
                                 }
                                 catch (CryptoException ex)
                                 {
@@ -902,6 +907,9 @@ namespace Sftp
                                 // Runs after the stream is closed, so that the final writes do not
                                 // change the modified time again.
                                 UpdateFileTime(_currentLocalPath, false);
+                                // A failed write of the local file is thrown, or only reported
+                                // when more than one file is expected.
+                                HandleError(_writeError, _currentLocalPath, _currentFileName, _currentRemotePath, isMultiple);
                                 // An error with this code ends the whole download. Other errors
                                 // recorded while receiving leave the loop running for the next
                                 // entry.
@@ -1144,7 +1152,7 @@ namespace Sftp
                     // other 200 bytes of that packet are not written to the file.
                     int count = (int)System.Math.Min(_fileSize - _bytesReceived, (long)bytes.Length);
                     _bytesReceived += count;
-                    if (_writeStream != null)
+                    if (_writeStream != null && _writeError == null)
                     {
                         _writeStream.Write(bytes, 0, count);
                     }
@@ -1161,8 +1169,10 @@ namespace Sftp
                 catch (System.IO.IOException ex)
                 {
                     string message = "Cannot write LocalFile: " + CryptoException.GetMessage(ex);
-                    LastError = new CryptoException(ErrorWriteFile, message);
-                    _receivingFile = false;
+                    // The rest of the file's data is still read, so that it is not taken for
+                    // protocol lines.
+                    _writeError = new CryptoException(ErrorWriteFile, message);
+                    _receivingFile = _bytesReceived < _fileSize;
                 }
             }
             else if (bytes.Length > 0)
