@@ -96,8 +96,7 @@ namespace Certificates
             
             String[] fieldTypes = ByteArrayHelper.Split(format, ",", true);            
             byte[] result = LineEndings.EmptyByteArray;
-            // Each field type advances the buffer in order. Only the final value read survives,
-            // except for 'f', which returns at once.
+            // Each field type advances the buffer in order. Only the final value read survives.
             for(int i = 0; i < fieldTypes.Length; i++){
                 String fieldType = fieldTypes[i];
                 if (ByteArrayHelper.AreEqual(fieldType, "s") || ByteArrayHelper.AreEqual(fieldType, "m")){
@@ -110,8 +109,7 @@ namespace Certificates
                     result = ByteArrayHelper.GetBytes(buffer.ReadByte().ToString() ?? "");
                 } else{
                     if (!ByteArrayHelper.AreEqual(fieldType, "f")) throw new CngException(SshRequestCodec.ProtocolErrorCode,"Cannot read parameter: field type unknown.");
-                    // A boolean returns at once, so any field types after it are never read.
-                    return ByteArrayHelper.GetBytes(buffer.ReadBool().ToString() ?? "");
+                    result = ByteArrayHelper.GetBytes(buffer.ReadBool().ToString() ?? "");
                 }
             }
 

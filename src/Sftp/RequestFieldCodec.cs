@@ -126,7 +126,7 @@ namespace Sftp
 				}
 				else if (ByteUtil.Equals (param, "f"))
 				{
-					return (ByteUtil.ToBytes (message.ReadBool ().ToString ()));
+					retData = ByteUtil.ToBytes (message.ReadBool ().ToString ());
 				}
 				else
 				{
