@@ -206,6 +206,14 @@ namespace Security.Tests
             scp.SetLocalFile(Path.Combine(folder, "*.txt"));
             scp.BeginUpload();
             Assert.Equal("spaced", File.ReadAllText(dir + "/a b.txt"));
+
+            // A download whose local file cannot be written (a full device) fails with the write
+            // error.
+            File.WriteAllText(dir + "/big.txt", new string('x', 100000));
+            scp.SetRemoteFile("big.txt");
+            scp.SetLocalFile("/dev/full");
+            scp.SetOverwrite(true);
+            Assert.Equal(305, Assert.ThrowsAny<CryptoException>(() => scp.BeginDownload()).GetCode());
         }
 
         // ---- tunnels
