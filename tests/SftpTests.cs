@@ -167,6 +167,7 @@ namespace Security.Tests
             var error = Assert.Throws<CryptoException>(() => sftp.DeleteFile("missing.txt"));
             Assert.Equal(1103, error.GetCode());
             Assert.Contains("[2]", error.GetMessageText());
+            Assert.Throws<CryptoException>(() => sftp.ExecuteCommand(dir + "/", "missing.txt", 0, 4, new byte[4]));
             sftp.Disconnect();
         }
 
