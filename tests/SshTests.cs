@@ -212,6 +212,35 @@ namespace Security.Tests
             }
         }
 
+        // An HTTP tunnel proxy that answers the CONNECT with 503 and keeps the connection open:
+        // the connect ends with a firewall error, not a timeout.
+        [Fact]
+        public void TunnelProxyRefusalIsReported()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using (var socket = listener.AcceptSocket())
+                {
+                    socket.Receive(new byte[4096]);
+                    socket.Send(System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 503 Service Unavailable\r\n\r\n"));
+                    while (socket.Receive(new byte[4096]) > 0) { }
+                }
+            }) { IsBackground = true }.Start();
+            var firewall = new SessionState();
+            firewall.SetFirewallType(SecureTcpClient.FirewallTunnel);
+            firewall.SetHost(Host);
+            firewall.SetPort(((IPEndPoint)listener.LocalEndpoint).Port);
+            var client = NewClient(new Owner());
+            client.SetTimeoutCount(5);
+            client.SetPassword(Password);
+            client.SetFirewall(firewall);
+            var error = Assert.ThrowsAny<CryptoException>(() => client.ConnectToHost(Host, Port));
+            listener.Stop();
+            Assert.Equal(SecureTcpClient.FirewallError, error.GetCode());
+        }
+
         static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
