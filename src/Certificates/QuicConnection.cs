@@ -931,15 +931,21 @@ namespace Certificates
             }
             else if (packet is RetryPacket)
             {
-                _lossDetection = new LossDetectionManager(this);
                 RetryPacket retry = (RetryPacket)packet;
-                _connectionIds.UpdateCurrentId(retry.GetSourceConnectionId());
-
                 if (_state != StateInitialSent)
                 {
                     OnError2(ErrorRetryRepeated, "Ignore duplicated RETRY packet.");
                     return;
                 }
+
+                // Sent-packet tracking starts over, but the packet numbers (RecoveryStartTime,
+                // CongestionWindowBytes and BytesInFlight count them per space) go on.
+                LossDetectionManager oldLossDetection = _lossDetection;
+                _lossDetection = new LossDetectionManager(this);
+                _lossDetection.RecoveryStartTime = oldLossDetection.RecoveryStartTime;
+                _lossDetection.CongestionWindowBytes = oldLossDetection.CongestionWindowBytes;
+                _lossDetection.BytesInFlight = oldLossDetection.BytesInFlight;
+                _connectionIds.UpdateCurrentId(retry.GetSourceConnectionId());
 
                 byte[] retryBytes = retry.GetPacketBytes();
                 byte[] tag = retry.GetIntegrityTag();

@@ -1049,15 +1049,21 @@ namespace Sftp
             }
             else if (a is RetryPacket)
             {
-				lossDetector = new LossDetector(this);
 				RetryPacket d = (RetryPacket)a;
-                connectionIds.UpdateDestinationConnectionId(d.GetSourceConnectionId());
 				if (connectionState != StateConnecting)
                 {
                     // 只接收第一个Retry包
                     RaiseError(ErrorDuplicateRetry, "Ignore duplicated RETRY packet.");
                     return;
                 }
+				// Sent-packet tracking starts over, but the packet numbers (LatestRtt, SmoothedRtt
+				// and MinRtt count them per space) go on.
+				LossDetector g = lossDetector;
+				lossDetector = new LossDetector(this);
+				lossDetector.LatestRtt = g.LatestRtt;
+				lossDetector.SmoothedRtt = g.SmoothedRtt;
+				lossDetector.MinRtt = g.MinRtt;
+                connectionIds.UpdateDestinationConnectionId(d.GetSourceConnectionId());
 
                 byte[] e = d.GetRawBytes();
                 byte[] o = d.GetIntegrityTag();
