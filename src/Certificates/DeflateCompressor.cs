@@ -280,9 +280,9 @@ namespace Certificates {
             }
             if (_iuA == 1 || _iuA == 3) {
                 DeflateLazy(false);
-                // Data left after draining means the block filled first; it is flushed and the
-                // rest goes out on a later call.
-                if (_GkC != _9RB) {
+                // Data left in the window or the input means the block or the window filled
+                // first; it is flushed and the rest goes out on a later call.
+                if (_GkC != _9RB || _9UB < _n8) {
                     Trees.FlushBlock(_LtC, false);
                     Trees.Reset();
                     return _N7(buffer, offset, count);

@@ -343,12 +343,12 @@ namespace Sftp
 				}
 			}
 			// FlushState 1 requests a final block and 3 a sync flush. Both loop here until the
-			// window is fully consumed. After a final block the state becomes 2, in which only the
-			// remaining output is drained.
+			// window and the pending input are fully consumed. After a final block the state
+			// becomes 2, in which only the remaining output is drained.
 			if (FlushState == 1 || FlushState == 3)
 			{
 				CompressBlock(false);
-				if (Position != WindowEnd)
+				if (Position != WindowEnd || InputPosition < InputLength)
 				{
 					Encoder.FlushBlock(Output, false);
 					Encoder.Reset();
