@@ -167,6 +167,7 @@ namespace Security.Tests
             var error = Assert.Throws<CryptoException>(() => sftp.DeleteFile("missing.txt"));
             Assert.Equal(1103, error.GetCode());
             Assert.Contains("[2]", error.GetMessageText());
+            Assert.Throws<CryptoException>(() => sftp.ExecuteCommand(dir + "/", "missing.txt", 0, 4, new byte[4]));
             sftp.Disconnect();
         }
 
@@ -206,6 +207,14 @@ namespace Security.Tests
             scp.SetLocalFile(Path.Combine(folder, "*.txt"));
             scp.BeginUpload();
             Assert.Equal("spaced", File.ReadAllText(dir + "/a b.txt"));
+
+            // A download whose local file cannot be written (a full device) fails with the write
+            // error.
+            File.WriteAllText(dir + "/big.txt", new string('x', 100000));
+            scp.SetRemoteFile("big.txt");
+            scp.SetLocalFile("/dev/full");
+            scp.SetOverwrite(true);
+            Assert.Equal(305, Assert.ThrowsAny<CryptoException>(() => scp.BeginDownload()).GetCode());
         }
 
         // ---- tunnels
@@ -367,7 +376,18 @@ namespace Security.Tests
                 answer.Start();
                 var tunnel = Start(settings, Profile(Host, 9), false);
                 tunnel.StopTunnel();
-                Assert.False(string.IsNullOrEmpty(settings.GetTrustedSshHostKey(Host + ":" + Port)));
+                string key = settings.GetTrustedSshHostKey(Host + ":" + Port);
+                Assert.False(string.IsNullOrEmpty(key));
+
+                // a key accepted after a change is kept after the old one, and is not asked again
+                settings.SetTrustedSshHostKey(Host + ":" + Port, "SHA256:old," + key);
+                bool asked = false;
+                tunnel = new ConfiguredSshTunnel(settings, Profile(Host, 9));
+                tunnel.HostKeyRequested += (sender, args) => asked = true;
+                tunnel.ApplyConfiguration();
+                tunnel.RunUntilDone();
+                tunnel.StopTunnel();
+                Assert.False(asked);
             }
         }
 
