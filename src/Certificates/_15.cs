@@ -1035,8 +1035,6 @@ namespace Certificates
                 this._authType = value;
                 UpdateAuthorizationHeader();
             }
-
-            this._authType = value;
         }
         /// <summary>
         /// Sets the authorization header and switches to proprietary authentication.

@@ -157,7 +157,6 @@ namespace Sftp
                 m_scheme = scheme;
                 UpdateAuthorization();
             }
-            m_scheme = scheme;
         }
 
         public void SetAuthorization(string value)

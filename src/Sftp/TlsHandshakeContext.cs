@@ -2848,16 +2848,7 @@ namespace Sftp
             int cipherSuite = (int) message.ReadInt16() & 65535;
             byte epoch = message.ReadByte();
             length -= 3;
-            bool cipherSuiteOffered = false;
-            for (int j = 0; j < offeredCipherSuites.Length; j++)
-            {
-                if (cipherSuite == offeredCipherSuites[j])
-                {
-                    cipherSuiteOffered = true;
-                    break;
-                }
-            }
-            if (!cipherSuiteOffered)
+            if (Array.IndexOf(offeredCipherSuites, cipherSuite) < 0)
             {
                 Fail(47, "Cipher suite invalid.");
             }
