@@ -393,7 +393,7 @@ namespace Sftp {
 			DriveDisplayFormat = (int)RegistryHelper.GetValue(RegistryHelper.GetBaseKey(), "DriveDisplayFormat", 0);
 			// The current value name is read first, then the older "UseCache". If neither exists,
 			// the default is 1.
-			UseMetadataCache = Convert.ToBoolean(RegistryHelper.GetFirstValue(RegistryHelper.GetBaseKey(), new string[] { "UseMetadataCache", "UseCache" }, (object)1));
+			UseMetadataCache = Convert.ToBoolean(RegistryHelper.GetFirstValue(RegistryHelper.GetBaseKey(), new string[] { "UseMetadataCache", "UseCache" }, 1));
 			ShowDotFiles = Convert.ToBoolean(RegistryHelper.GetValue(RegistryHelper.GetBaseKey(), "ShowDotFiles", 1));
 			HideDotFiles = Convert.ToBoolean(RegistryHelper.GetValue(RegistryHelper.GetBaseKey(), "HideDotFiles", 0));
 			ForceFileClose = Convert.ToBoolean(RegistryHelper.GetValue(RegistryHelper.GetBaseKey(), "ForceFileClose", 1));

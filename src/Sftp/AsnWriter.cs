@@ -281,7 +281,7 @@ namespace Sftp
             byte[] bytes = new byte[value.Length * 2];
             for (int index = 0; index < value.Length; index++)
             {
-                int character = ((int)value[index]) & 0xffff;
+                int character = value[index] & 0xffff;
                 bytes[index * 2] = (byte)((character >> 8) & 0xff);
                 bytes[index * 2 + 1] = (byte)(character & 0xff);
             }

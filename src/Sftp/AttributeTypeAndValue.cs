@@ -142,7 +142,7 @@ namespace Sftp
 			{
 				return false;
 			}
-			if ((object)this == obj)
+			if (this == obj)
 			{
 				return true;
 			}

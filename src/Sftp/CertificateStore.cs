@@ -1019,7 +1019,7 @@ namespace Sftp
 					data = ByteUtil._cwc(text);
 				}
 				p7bStore = CertLib.OpenP7BCertStore(data);
-				context = CertLib.FindCert(p7bStore, subject, (System.Byte[])null, false);
+				context = CertLib.FindCert(p7bStore, subject, null, false);
 				this.AddToStore(context, disposition);
 			}
 			finally
@@ -1596,7 +1596,7 @@ namespace Sftp
 				context.ImportKeyWithFlags(keyBlob, 1);
 				ByteUtil._VPb(containerName);
 				CertMgrLib.CertSetCertificateContextProperty(containerName, provider, flags, keySpec, certContext);
-				memoryStore = WinSSL.CertOpenStore(2, 0, System.IntPtr.Zero, 0, (String)null);
+				memoryStore = WinSSL.CertOpenStore(2, 0, System.IntPtr.Zero, 0, null);
 				if (!WinSSL.CertAddCertificateContextToStore(memoryStore, certContext, 3))
 				{
 					throw new CryptoApiException(NSSystem.GetLastError(), "Can't add certificate to store.");
@@ -1646,7 +1646,7 @@ namespace Sftp
 			// Look it up in the store!
 			try
 			{
-				return CertLib.FindCert(this.storeHandle, subject, (byte[])null);
+				return CertLib.FindCert(this.storeHandle, subject, null);
 			}
 			catch (NSSystemException e)
 			{

@@ -766,7 +766,7 @@ namespace Sftp
         {
             // For example, with a maximum packet of 32768 and a send window of 10000, at most
             // 10000 octets can go out now.
-            return Math.Min((long)_remoteMaxPacket, _remoteWindowSize);
+            return Math.Min(_remoteMaxPacket, _remoteWindowSize);
         }
         public void ReduceRemoteWindow(int count)
         {

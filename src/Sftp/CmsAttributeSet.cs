@@ -112,7 +112,7 @@ namespace Sftp
         {
             Tag = other.Tag;
             attributes.Clear();
-            attributes.AddRange((IEnumerable<CmsAttribute>)other.attributes);
+            attributes.AddRange(other.attributes);
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace Sftp
         {
             if (handler.GetHandshakeContext() != null)
             {
-                return ((TlsHandshakeContext) handler.GetHandshakeContext()).GetExpectedHostName();
+                return handler.GetHandshakeContext().GetExpectedHostName();
             }
             else
             {

@@ -407,12 +407,12 @@ namespace Sftp
 					keyBlobType = NativeMethods.DsaPublicBlob;
 				}
 				blob.Write(magic);
-				blob.Write(ByteUtil.ToLittleEndian((long)(keySizeBits / 8), 4));
+				blob.Write(ByteUtil.ToLittleEndian(keySizeBits / 8, 4));
 				if (dsaParameters.Seed != null && dsaParameters.Seed.Length > 0)
 				{
 					// The counter is written big-endian while the length fields are little-endian;
 					// ReadKeyBlob reads it back the same way.
-					blob.Write(ByteUtil.ToBigEndian((long)dsaParameters.Counter, 4));
+					blob.Write(ByteUtil.ToBigEndian(dsaParameters.Counter, 4));
 					blob.Write(dsaParameters.Seed);
 				}
 				else
@@ -428,7 +428,7 @@ namespace Sftp
 					});
 					for (int i = 0; i < dsaParameters.Q.Length; i++)
 					{
-						blob.WriteByte((int)byte.MaxValue);
+						blob.WriteByte(byte.MaxValue);
 					}
 				}
 				blob.Write(dsaParameters.Q);
@@ -457,7 +457,7 @@ namespace Sftp
 					keyBlobType = NativeMethods.DsaPublicBlob;
 				}
 				blob.Write(magic);
-				blob.Write(ByteUtil.ToLittleEndian((long)(keySizeBits / 8), 4));
+				blob.Write(ByteUtil.ToLittleEndian(keySizeBits / 8, 4));
 				blob.Write(ByteUtil.ToLittleEndian(1L, 4));
 				blob.Write(ByteUtil.ToLittleEndian(1L, 4));
 				if (dsaParameters.Seed != null && dsaParameters.Seed.Length > 0)
@@ -465,15 +465,15 @@ namespace Sftp
 					// In the version-2 header the seed length comes before the group size (Q
 					// length). Without a seed both fields carry Q.Length, so the 0xFF filler has
 					// the size Q.
-					blob.Write(ByteUtil.ToLittleEndian((long)dsaParameters.Seed.Length, 4));
-					blob.Write(ByteUtil.ToLittleEndian((long)dsaParameters.Q.Length, 4));
-					blob.Write(ByteUtil.ToBigEndian((long)dsaParameters.Counter, 4));
+					blob.Write(ByteUtil.ToLittleEndian(dsaParameters.Seed.Length, 4));
+					blob.Write(ByteUtil.ToLittleEndian(dsaParameters.Q.Length, 4));
+					blob.Write(ByteUtil.ToBigEndian(dsaParameters.Counter, 4));
 					blob.Write(dsaParameters.Seed);
 				}
 				else
 				{
-					blob.Write(ByteUtil.ToLittleEndian((long)dsaParameters.Q.Length, 4));
-					blob.Write(ByteUtil.ToLittleEndian((long)dsaParameters.Q.Length, 4));
+					blob.Write(ByteUtil.ToLittleEndian(dsaParameters.Q.Length, 4));
+					blob.Write(ByteUtil.ToLittleEndian(dsaParameters.Q.Length, 4));
 					blob.Write(new byte[]
 					{
 						byte.MaxValue,
@@ -483,7 +483,7 @@ namespace Sftp
 					});
 					for (int j = 0; j < dsaParameters.Q.Length; j++)
 					{
-						blob.WriteByte((int)byte.MaxValue);
+						blob.WriteByte(byte.MaxValue);
 					}
 				}
 				blob.Write(dsaParameters.Q);

@@ -328,11 +328,11 @@ namespace Sftp
         {
             if (IsRsa())
             {
-                return (int)((((RsaKey.Modulus.Length + 4) / 8) * 8));
+                return (((RsaKey.Modulus.Length + 4) / 8) * 8);
             }
             else if (IsDsa())
             {
-                return (int)((((DsaKey.P.Length + 4) / 8) * 8));
+                return (((DsaKey.P.Length + 4) / 8) * 8);
             }
             else if (IsEcdsa())
             {
@@ -353,11 +353,11 @@ namespace Sftp
         {
             if (IsRsa())
             {
-                return (int)((((RsaKey.Modulus.Length + 4) / 8) * 8) * 8);
+                return (((RsaKey.Modulus.Length + 4) / 8) * 8) * 8;
             }
             else if (IsDsa())
             {
-                return (int)((((DsaKey.P.Length + 4) / 8) * 8) * 8);
+                return (((DsaKey.P.Length + 4) / 8) * 8) * 8;
             }
             else if (IsEcdsa())
             {

@@ -1290,7 +1290,7 @@ namespace Sftp
 			int value = 0;
 			for (int i = 0; i < 4; i++)
 			{
-				value = (value << 8) + (int)(random[i] & byte.MaxValue);
+				value = (value << 8) + (random[i] & byte.MaxValue);
 			}
 			return value & int.MaxValue;
 		}
@@ -1307,7 +1307,7 @@ namespace Sftp
 			bool isPowerOfTwo = (bound & mask) == 0;
 			if (isPowerOfTwo)
 			{
-				value = (int)((long)bound * (long)value >> 31);
+				value = (int)(bound * (long)value >> 31);
 			}
 			else
 			{

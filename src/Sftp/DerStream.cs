@@ -255,7 +255,7 @@ namespace Sftp {
             for (int i=0; i < count; i++) {
                 // Each arc is printed as unsigned 32 bits, so a negative int such as -1 prints as
                 // 4294967295.
-                sb.Append(((long)4294967295) & arcs[i]);
+                sb.Append(4294967295 & arcs[i]);
                 if (i < count-1) {
                     sb.Append('.');
                 }
@@ -372,7 +372,7 @@ namespace Sftp {
             }
             // The int may have wrapped negative; masking with 0xffffffff recovers the unsigned
             // value as a long.
-            return (((long)(value)) & 0xffffffff);
+            return (value & 0xffffffff);
         }
 
         /// <summary>
@@ -387,7 +387,7 @@ namespace Sftp {
             for (int i=0; i < this.Length; i++) {
                 value=(value << 8) | this.ReadByte();
             }
-            return (((long)(value)) & 0xffffffff);
+            return (value & 0xffffffff);
         }
 
         /// <summary>
@@ -401,9 +401,9 @@ namespace Sftp {
             if ((this.Length > 9) || ((this.Length == 9) && (first != 0))) {
                 throw new CryptoException(DecodeErrorCode, "Error decoding.");
             }
-            long value = (((int)(first & 0x80)) == 0) ? ((long)0) : ((long)(-1));
+            long value = ((first & 0x80) == 0) ? 0 : -1;
             for (int i = 0; i < this.Length; i++) {
-                value = (((long)(value << 8)) | ((long)this.ReadByte()));
+                value = (value << 8 | ((long)this.ReadByte()));
             }
             return value;
         }
@@ -741,7 +741,7 @@ namespace Sftp {
         /// </summary>
         internal void WriteEncodedValue(EncodedValue value) {
             if (value.PaddingLength > 0) {
-                this.ExtraLength = value.PaddingLength + (int) (this.buffer.Size());
+                this.ExtraLength = value.PaddingLength + this.buffer.Size();
             }
             try {
                 this.buffer.Write(value.Bytes);
@@ -849,7 +849,7 @@ namespace Sftp {
         /// and -1 takes one.
         /// </summary>
         internal void WriteIntegerWithTag(int value, int tag) {
-            int mask=(int) unchecked((int) 4286578688);
+            int mask= unchecked((int)4286578688);
             int octets=4;
             // remove rundundant leading octets
             for (; ((value & mask)==0 || (value & mask)==unchecked((int) 4286578688)) && octets > 1; octets--, value <<= 8);
@@ -912,7 +912,7 @@ namespace Sftp {
             int i = 8;
             uint l = (uint) (value & 0xFFFFFFFF);
             uint k = (uint) (value >> 32);
-            uint q = unchecked((uint) 0xFF000000);
+            uint q = unchecked(0xFF000000);
             if (((k & q) >> 24 & 0x80) > 0) {
                 padded = true;
                 i++;
@@ -1083,7 +1083,7 @@ namespace Sftp {
         internal void AppendEncoded(DerStream other) {
             try {
                 if (other.explicitTag != 0) {
-                    WriteHeader(this.buffer, other.explicitTag, (int) (other.buffer.Size()));
+                    WriteHeader(this.buffer, other.explicitTag, other.buffer.Size());
                 }
                 this.buffer.Write(other.buffer.ToArray());
             }
@@ -1120,7 +1120,7 @@ namespace Sftp {
                 }
                 stream.WriteByte(octets | 128);
                 for (h = octets; h > 0; h--) {
-                    stream.WriteOctet((uint) (((uint)length >> (h << 3) - 8) & 255));
+                    stream.WriteOctet(((uint)length >> (h << 3) - 8) & 255);
                 }
             }
         }
@@ -1154,7 +1154,7 @@ namespace Sftp {
                         result.PaddingLength = this.ExtraLength + 2;
                     }
                     else {
-                        WriteHeader(stream, this.explicitTag, (int) (this.buffer.Size()));
+                        WriteHeader(stream, this.explicitTag, this.buffer.Size());
                     }
                     stream.Write(this.buffer.ToArray());
                     if (result.PaddingLength != 0) {
@@ -1553,7 +1553,7 @@ namespace Sftp {
         /// FinishConstructed later patches the length. Calls must be paired.
         /// </summary>
         public void BeginConstructed(int tag) {
-            this.PushOffset((int) this.buffer.Size());
+            this.PushOffset(this.buffer.Size());
             try {
                 // The placeholder 0x80 is also the indefinite-length marker, so an indefinite
                 // finish only needs to append end-of-contents.
@@ -1579,7 +1579,7 @@ namespace Sftp {
             else {
                 // Content runs from just after the two-octet header to the end of the buffer.
                 int j = i + 2;
-                int k = (int) this.buffer.Size();
+                int k = this.buffer.Size();
                 int l = k-j;
                 byte[] buf = this.buffer.ToArray();
                 // A length below 128 fits the placeholder octet in place; otherwise the length

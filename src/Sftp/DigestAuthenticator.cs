@@ -87,7 +87,7 @@ namespace Sftp
 		private string Hash(byte[] data)
 		{
 			string name = algorithm.ToUpperInvariant();
-			using (HashAlgorithm hash = name.StartsWith("SHA-256", System.StringComparison.Ordinal) ? (HashAlgorithm)SHA256.Create() : MD5.Create())
+			using (HashAlgorithm hash = name.StartsWith("SHA-256", System.StringComparison.Ordinal) ? SHA256.Create() : MD5.Create())
 			{
 				return ByteUtil.ToHex(hash.ComputeHash(data));
 			}

@@ -27,7 +27,7 @@ namespace Sftp
 			while (read == 0);
 			if (read != -1)
 			{
-				return (int)(single[0] & 255);
+				return single[0] & 255;
 			}
 			return -1;
 		}

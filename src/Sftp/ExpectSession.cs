@@ -672,7 +672,7 @@ namespace Sftp
 						WriteRecord(single);
 						continue;
 					}
-					int code = (int) a[i];
+					int code = a[i];
 					WriteRecord(ByteUtil._1zB("\\" + ((code >> 6) & 7) + ((code >> 3) & 7) + (code & 7)));
 				}
 				else

@@ -87,7 +87,7 @@ namespace Sftp
 			writer.BeginElement(tag);
 			for (int i = 0; i < list.Count; i++)
 			{
-				Extension2 extension = (Extension2)list[i];
+				Extension2 extension = list[i];
 				extension.WriteTo(writer);
 			}
 			writer.EndElement();

@@ -231,7 +231,7 @@ namespace Sftp
                     // The cast throws if the dialog object does not support IFileDialogCustomize.
                     // The text is added as control id 0.
                     IFileDialogCustomize customize = (IFileDialogCustomize) dialog;
-                    customize.AddText((uint) 0, _description);
+                    customize.AddText(0, _description);
                 }
             }
 

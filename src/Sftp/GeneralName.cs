@@ -168,7 +168,7 @@ namespace Sftp
 			writer.BeginElement(tag);
 			for (int i = 0; i < list.Count; i++)
 			{
-				GeneralName name = (GeneralName)list[i];
+				GeneralName name = list[i];
 				name.WriteTo(writer);
 			}
 			writer.EndElement();

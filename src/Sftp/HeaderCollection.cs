@@ -9,7 +9,7 @@ namespace Sftp
 			return value == ' ' || value == '\t';
 		}
 		
-		private string text = (string)"";
+		private string text = "";
 		
 		private Runtime2.ObjectList headers = new Runtime2.ObjectList();
 		

@@ -300,8 +300,8 @@ namespace Sftp
 
                     // Step 5. q = md1h XOR md2h, and ensure
                     // that the first and last bit are set         
-                    mask[0] |= (byte)0x80;
-                    mask[19] |= (byte)(0x01);
+                    mask[0] |= 0x80;
+                    mask[19] |= 0x01;
 
                     this.subgroupOrder = new BigNumber(1, mask);
                 }
@@ -697,7 +697,7 @@ namespace Sftp
                 // it is 45: two tag bytes, two length bytes and 41 bytes of content.
                 length = rgbSignature[1];
                 offset = 3;
-                rbytes = new Byte[(Int32)rgbSignature[offset++]];
+                rbytes = new Byte[(rgbSignature[offset++])];
                 Array.Copy(rgbSignature, offset, rbytes, 0, rbytes.Length);
 
                 // This skips r and the tag byte of the second INTEGER, leaving offset on the

@@ -330,12 +330,12 @@ namespace Sftp
 
 		internal static bool IsDefaultNameStart(char c)
 		{
-			return (MarkupReader.CharClassTable[(int)c] & 2) != 0;
+			return (MarkupReader.CharClassTable[c] & 2) != 0;
 		}
 
 		internal static bool IsDefaultNameChar(char c)
 		{
-			return (MarkupReader.CharClassTable[(int)c] & 4) != 0;
+			return (MarkupReader.CharClassTable[c] & 4) != 0;
 		}
 
 		public MarkupReader(object owner, object settings) : base(settings)
@@ -895,9 +895,9 @@ namespace Sftp
 			this.detectedEncoding = "";
 			bool isUtf16 = false;
 			ByteBuffer header = new ByteBuffer();
-			int first = (int)(stream._bnB() & 255);
-			int second = (int)(stream._bnB() & 255);
-			int third = (int)(stream._bnB() & 255);
+			int first = stream._bnB() & 255;
+			int second = stream._bnB() & 255;
+			int third = stream._bnB() & 255;
 			// For a three-byte UTF-8 mark the method returns at once, so nothing is fed yet and
 			// the caller's reader starts after these bytes.
 			if (first == 239 && second == 187 && third == 191)
@@ -905,7 +905,7 @@ namespace Sftp
 				this.detectedEncoding = "UTF-8";
 				return;
 			}
-			int fourth = (int)(stream._bnB() & 255);
+			int fourth = stream._bnB() & 255;
 			if (first == 0 && second == 0 && third == 254 && fourth == 255)
 			{
 				this.detectedEncoding = "UTF-32BE";
@@ -1207,7 +1207,7 @@ namespace Sftp
 			this.EnsureOwnCharClasses();
 			for (int i = 0; i < chars.Length; i++)
 			{
-				this.charClasses[(int)chars[i]] |= 6;
+				this.charClasses[chars[i]] |= 6;
 			}
 			this.extraNameStartChars = chars;
 		}
@@ -1230,7 +1230,7 @@ namespace Sftp
 			this.EnsureOwnCharClasses();
 			for (int i = 0; i < chars.Length; i++)
 			{
-				this.charClasses[(int)chars[i]] |= 1;
+				this.charClasses[chars[i]] |= 1;
 			}
 			this.extraWhitespaceChars = chars;
 		}
@@ -1673,17 +1673,17 @@ namespace Sftp
 
 		protected internal bool IsWhitespaceChar(char c)
 		{
-			return (this.charClasses[(int)c] & 1) != 0;
+			return (this.charClasses[c] & 1) != 0;
 		}
 
 		protected internal bool IsNameChar(char c)
 		{
-			return (this.charClasses[(int)c] & 4) != 0;
+			return (this.charClasses[c] & 4) != 0;
 		}
 
 		protected internal bool IsDigitChar(char c)
 		{
-			return (this.charClasses[(int)c] & 2) != 0;
+			return (this.charClasses[c] & 2) != 0;
 		}
 
 		/// <summary>
@@ -1749,7 +1749,7 @@ namespace Sftp
 				int end = this.textEnd;
 				if (!this.preserveWhitespace)
 				{
-					while (end > this.textStart && (this.charClasses[(int)this.inputBuffer[end - 1]] & 1) != 0)
+					while (end > this.textStart && (this.charClasses[this.inputBuffer[end - 1]] & 1) != 0)
 					{
 						end--;
 					}
@@ -1772,7 +1772,7 @@ namespace Sftp
 			case 3:
 			{
 				int end = this.textEnd;
-				while (end > this.textStart && (this.charClasses[(int)this.inputBuffer[end - 1]] & 1) != 0)
+				while (end > this.textStart && (this.charClasses[this.inputBuffer[end - 1]] & 1) != 0)
 				{
 					end--;
 				}
@@ -2063,7 +2063,7 @@ namespace Sftp
 						bool onlyWhitespace = true;
 						for (int i = this.currentNode._Rjc; i < this.currentNode._X3; i++)
 						{
-							if ((this.charClasses[(int)this.inputBuffer[i]] & 1) == 0)
+							if ((this.charClasses[this.inputBuffer[i]] & 1) == 0)
 							{
 								onlyWhitespace = false;
 							}
@@ -2428,7 +2428,7 @@ namespace Sftp
 						}
 						break;
 					case StateTextEntity:
-						if ((this.charClasses[(int)c] & 4) == 0 && c != '#')
+						if ((this.charClasses[c] & 4) == 0 && c != '#')
 						{
 							this.rawEnd = this.position;
 							this.entityEnd = this.position - 1;
@@ -2448,7 +2448,7 @@ namespace Sftp
 						}
 						break;
 					case StateAfterMarkup:
-						if ((this.charClasses[(int)c] & 1) != 0)
+						if ((this.charClasses[c] & 1) != 0)
 						{
 							break;
 						}
@@ -2470,7 +2470,7 @@ namespace Sftp
 						// The '<' is two characters before position, because position has already
 						// moved past the current character.
 						this.elementStart = this.position - 2;
-						if ((this.charClasses[(int)c] & 2) == 0 && c != '/' && c != '?' && c != '!')
+						if ((this.charClasses[c] & 2) == 0 && c != '/' && c != '?' && c != '!')
 						{
 							this.textStart = this.position - 2;
 							this.state = StateText;
@@ -2491,7 +2491,7 @@ namespace Sftp
 						reprocess = true;
 						break;
 					case StateTagStart:
-						if ((this.charClasses[(int)c] & 4) != 0)
+						if ((this.charClasses[c] & 4) != 0)
 						{
 							break;
 						}
@@ -2551,7 +2551,7 @@ namespace Sftp
 						}
 						break;
 					case StateInTag:
-						if ((this.charClasses[(int)c] & 1) != 0 || c == '/')
+						if ((this.charClasses[c] & 1) != 0 || c == '/')
 						{
 							this.textStart = this.position;
 							break;
@@ -2571,7 +2571,7 @@ namespace Sftp
 							this.state = StateAfterMarkup;
 							break;
 						}
-						if (!this.IsLenient() && (this.charClasses[(int)c] & 2) == 0)
+						if (!this.IsLenient() && (this.charClasses[c] & 2) == 0)
 						{
 							throw new CryptoException(MarkupReader.ErrorInvalidCharacter, "Invalid character " + c + " used as the Attribute Name");
 						}
@@ -2580,7 +2580,7 @@ namespace Sftp
 						break;
 					case StateAttributeName:
 					{
-						bool isSpace = (this.charClasses[(int)c] & 1) != 0;
+						bool isSpace = (this.charClasses[c] & 1) != 0;
 						bool isClose = c == '>';
 						bool isEquals = c == '=';
 						bool isSlash = c == '/';
@@ -2618,14 +2618,14 @@ namespace Sftp
 							this.state = StateAfterAttributeName;
 							break;
 						}
-						if (!this.IsLenient() && (this.charClasses[(int)c] & 4) == 0)
+						if (!this.IsLenient() && (this.charClasses[c] & 4) == 0)
 						{
 							throw new CryptoException(MarkupReader.ErrorInvalidCharacter, "Invalid character " + c + " used as the Attribute Name");
 						}
 						break;
 					}
 					case StateAfterAttributeName:
-						if ((this.charClasses[(int)c] & 1) != 0)
+						if ((this.charClasses[c] & 1) != 0)
 						{
 							break;
 						}
@@ -2658,7 +2658,7 @@ namespace Sftp
 						}
 						break;
 					case StateBeforeAttributeValue:
-						if ((this.charClasses[(int)c] & 1) != 0)
+						if ((this.charClasses[c] & 1) != 0)
 						{
 							break;
 						}
@@ -2719,7 +2719,7 @@ namespace Sftp
 							this.entityStart = this.position;
 							break;
 						}
-						if ((this.charClasses[(int)c] & 1) != 0 || isClose)
+						if ((this.charClasses[c] & 1) != 0 || isClose)
 						{
 							this.tokenEnd = this.position - 1;
 							// In an unquoted value, "x/>" closes the element. The '/' is cut from
@@ -2752,7 +2752,7 @@ namespace Sftp
 						break;
 					}
 					case StateUnquotedEntity:
-						if ((this.charClasses[(int)c] & 4) == 0 && c != '#')
+						if ((this.charClasses[c] & 4) == 0 && c != '#')
 						{
 							this.rawEnd = this.position;
 							this.entityEnd = this.position - 1;
@@ -2778,7 +2778,7 @@ namespace Sftp
 						}
 						break;
 					case StateSingleQuotedEntity:
-						if ((this.charClasses[(int)c] & 4) == 0 && c != '#')
+						if ((this.charClasses[c] & 4) == 0 && c != '#')
 						{
 							this.rawEnd = this.position;
 							this.entityEnd = this.position - 1;
@@ -2801,7 +2801,7 @@ namespace Sftp
 						}
 						break;
 					case StateDoubleQuotedEntity:
-						if ((this.charClasses[(int)c] & 4) == 0 && c != '#')
+						if ((this.charClasses[c] & 4) == 0 && c != '#')
 						{
 							this.rawEnd = this.position;
 							this.entityEnd = this.position - 1;
@@ -2867,14 +2867,14 @@ namespace Sftp
 					case StateEndTagStart:
 						// "</" followed by something that cannot start a name is put back as text,
 						// the same way a bare '<' is.
-						if (this.inputBuffer[this.position - 2] == '/' && (this.charClasses[(int)c] & 2) == 0)
+						if (this.inputBuffer[this.position - 2] == '/' && (this.charClasses[c] & 2) == 0)
 						{
 							this.textStart--;
 							this.state = StateText;
 							this.position--;
 							break;
 						}
-						if ((this.charClasses[(int)c] & 4) != 0)
+						if ((this.charClasses[c] & 4) != 0)
 						{
 							break;
 						}
@@ -2883,7 +2883,7 @@ namespace Sftp
 						reprocess = true;
 						break;
 					case StateEndTagName:
-						if ((this.charClasses[(int)c] & 1) != 0)
+						if ((this.charClasses[c] & 1) != 0)
 						{
 							break;
 						}

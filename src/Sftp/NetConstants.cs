@@ -26,17 +26,17 @@ namespace Sftp
 		/// to build before them in declaration order.
 		/// </summary>
 		public static byte[]  CrBytes    = new byte[] {NetConstants.CrByte};
-		public const  byte    CrByte   = (byte)13;
+		public const  byte    CrByte   = 13;
 		public static byte[]  LfBytes    = new byte[] {NetConstants.LfByte};
-		public const  byte    LfByte   = (byte)10;
+		public const  byte    LfByte   = 10;
 		public static byte[]  SpaceBytes      = new byte[] {NetConstants.SpaceByte};
-		public const  byte    SpaceByte    = (byte)32;
+		public const  byte    SpaceByte    = 32;
 		public static byte[]  TabBytes       = new byte[] {NetConstants.TabByte};
-		public const  byte    TabByte    = (byte)9;
+		public const  byte    TabByte    = 9;
 
 		public static byte[]  CrLfBytes       = new byte[] {NetConstants.CrByte, NetConstants.LfByte};
 		public static byte[]  HeaderEndBytes     = new byte[] {NetConstants.CrByte, NetConstants.LfByte, NetConstants.CrByte, NetConstants.LfByte};
-		public const  byte    ColonByte   = (byte)58;
+		public const  byte    ColonByte   = 58;
 
 		/// <summary>
 		/// Platform dependent, unlike CrLf, which is always CR followed by LF.

@@ -384,8 +384,8 @@ namespace Sftp
                 {
                     // Flag 1 adds these messages to the filter, so an elevated instance still
                     // accepts them from a less privileged process sent by a later launch.
-                    nsoftware.core.Win32.ChangeWindowMessageFilter(((UInt32)AppConstants.RestoreWindowMessageId), ((UInt32)1));
-                    nsoftware.core.Win32.ChangeWindowMessageFilter(((UInt32)AppConstants.CloseWindowMessageId), ((UInt32)1));
+                    nsoftware.core.Win32.ChangeWindowMessageFilter(((UInt32)AppConstants.RestoreWindowMessageId), 1);
+                    nsoftware.core.Win32.ChangeWindowMessageFilter(((UInt32)AppConstants.CloseWindowMessageId), 1);
                 }
                 catch (Exception)
                 {

@@ -110,7 +110,7 @@ namespace Sftp
 				{
 					// Both "s" and "m" are read as length-prefixed strings. Only the last value
 					// read is returned.
-					retData = (byte[])message.ReadBlob ();
+					retData = message.ReadBlob();
 				}
 				else if (ByteUtil.Equals (param, "i"))
 				{
@@ -164,7 +164,7 @@ namespace Sftp
 			}
 
 			if (ByteUtil.Equals (format, "s")) {
-				message.Write ((string)value);
+				message.Write (value);
 			}else if (ByteUtil.Equals (format, "sb")) {
 				message.WriteBlob (ByteUtil.Pad(8, ByteUtil.ToBytes(value)));
 			}

@@ -171,7 +171,7 @@ namespace Sftp
             {
                 // A bool is returned as its string form, such as "True". Setters fall through and
                 // return "".
-                if (option.IsGet()) { return string.Concat((object)_recursive); }
+                if (option.IsGet()) { return string.Concat(_recursive); }
                 _recursive = option.GetBool();
             }
             else if (option.Is("DirectoryPermissions"))
@@ -181,12 +181,12 @@ namespace Sftp
             }
             else if (option.Is("IgnoreWarning"))
             {
-                if (option.IsGet()) { return string.Concat((object)_ignoreWarning); }
+                if (option.IsGet()) { return string.Concat(_ignoreWarning); }
                 _ignoreWarning = option.GetBool();
             }
             else if (option.Is("ServerResponseWindow"))
             {
-                if (option.IsGet()) { return string.Concat((object)_responseWindow); }
+                if (option.IsGet()) { return string.Concat(_responseWindow); }
                 _responseWindow = option.GetInt();
             }
             else
@@ -201,7 +201,7 @@ namespace Sftp
                 }
                 else if (option.Is("PreserveFileTime"))
                 {
-                    if (option.IsGet()) { return string.Concat((object)_preserveFileTime); }
+                    if (option.IsGet()) { return string.Concat(_preserveFileTime); }
                     _preserveFileTime = option.GetBool();
                 }
                 else
@@ -500,7 +500,7 @@ namespace Sftp
                     byte[] chunk = ByteUtil.CopyOf(buffer, 0, count);
                     // For example, 512 of 2048 bytes sent gives 25. An empty file reports -1
                     // because there is no meaningful percentage.
-                    int percent = size != 0L ? (int)((double)sent / (double)size * 100d) : -1;
+                    int percent = size != 0L ? (int)(sent / (double)size * 100d) : -1;
                     NotifyProgress(0, localPath, fileName, remoteDir, sent, percent, chunk);
                 }
                 NotifyFileComplete(0, localPath, fileName, remoteDir);
@@ -784,7 +784,7 @@ namespace Sftp
                             {
                                 // A "D" line opens a directory level. It stays on the stack until
                                 // the matching "E" line.
-                                directories.Add((object)name);
+                                directories.Add(name);
                                 _currentRemotePath = BuildPath(GetDirectoryName(remote), directories, ForwardSlash);
                                 _currentLocalPath = BuildPath(_localFile, directories, LocalSeparator);
                                 _directoryMode = mode;
@@ -1150,14 +1150,14 @@ namespace Sftp
                     // Only the bytes still owed for the current file are written. With a file size
                     // of 1000, 900 already received and a 300-byte packet, count is 100 and the
                     // other 200 bytes of that packet are not written to the file.
-                    int count = (int)System.Math.Min(_fileSize - _bytesReceived, (long)bytes.Length);
+                    int count = (int)System.Math.Min(_fileSize - _bytesReceived, bytes.Length);
                     _bytesReceived += count;
                     if (_writeStream != null && _writeError == null)
                     {
                         _writeStream.Write(bytes, 0, count);
                     }
                     bytes = ByteUtil.CopyOf(bytes, 0, count);
-                    int percent = _fileSize != 0L ? (int)((double)_bytesReceived / (double)_fileSize * 100d) : -1;
+                    int percent = _fileSize != 0L ? (int)(_bytesReceived / (double)_fileSize * 100d) : -1;
                     NotifyProgress(1, _currentLocalPath, _currentFileName, _currentRemotePath, _bytesReceived, percent, bytes);
                     // Once the declared size is reached, the wait loop in DoDownload ends, and
                     // later packets go to the response buffer again.
@@ -1202,7 +1202,7 @@ namespace Sftp
             basePath = AppendSeparator(basePath, separator);
             for (int i = 0; i < parts.Count; i++)
             {
-                basePath = string.Concat((object)basePath, (object)(string)parts[i], (object)separator);
+                basePath = string.Concat(basePath, (string)parts[i], separator);
             }
             return basePath;
         }
@@ -1217,7 +1217,7 @@ namespace Sftp
             {
                 return path;
             }
-            return string.Concat((object)path, (object)separator);
+            return string.Concat(path, separator);
         }
 
         private static string QuotePath(string path)

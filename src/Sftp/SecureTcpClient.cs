@@ -149,7 +149,7 @@ namespace Sftp
         private bool flushingBuffer;
         private bool blockingMode;
 
-        public SecureTcpClient(object owner, object context) : this(owner, (System.Net.Sockets.Socket)null, context)
+        public SecureTcpClient(object owner, object context) : this(owner, null, context)
         {
         }
 
@@ -1893,7 +1893,7 @@ namespace Sftp
             }
             else
             {
-                sslFlags &= unchecked((int)~2);
+                sslFlags &= unchecked(~2);
             }
             sslEnabledProtocols = protocols;
         }
@@ -4022,7 +4022,7 @@ namespace Sftp
                         // joined with colons. The port follows at index 15.
                         for (index = 0; index < 15; ++index)
                         {
-                            boundAddress += ByteUtil.ToHexByte((byte)(data[index]));
+                            boundAddress += ByteUtil.ToHexByte(data[index]);
                             if (index < 14)
                             {
                                 boundAddress += ":";
@@ -4031,7 +4031,7 @@ namespace Sftp
                     }
                 }
                 // The port is big-endian. The bytes 0x1F,0x90 give 8080.
-                port = (int)(((data[index] & 0xFF) << 8) | ((data[index + 1] & 0xFF)));
+                port = ((data[index] & 0xFF) << 8) | ((data[index + 1] & 0xFF));
             }
             catch (System.Exception)
             {

@@ -688,8 +688,8 @@ namespace Sftp
 			object lockObject;
 			System.Threading.Monitor.Enter(lockObject = _L6c);
 			try {
-				transferQueue.Add((object)remoteName);
-				transferQueue.Add((object)localName);
+				transferQueue.Add(remoteName);
+				transferQueue.Add(localName);
 			}
 			finally {
 				System.Threading.Monitor.Exit(lockObject);
@@ -730,43 +730,43 @@ namespace Sftp
 			}
 			else if (option._nsb("TransferMode")) {
 				if (option._akA()) {
-					return string.Concat((object)GetTransferMode());
+					return string.Concat(GetTransferMode());
 				}
 				SetTransferMode(option._m7b());
 			}
 			else if (option._nsb("DisableRealPath")) {
 				if (option._akA()) {
-					return string.Concat((object)!GetResolveRemotePath());
+					return string.Concat(!GetResolveRemotePath());
 				}
 				SetResolveRemotePath(!option._IYb());
 			}
 			else if (option._nsb("MaxFileData")) {
 				if (option._akA()) {
-					return string.Concat((object)GetMaxDataSize());
+					return string.Concat(GetMaxDataSize());
 				}
 				SetMaxDataSize(option._m7b());
 			}
 			else if (option._nsb("ProtocolVersion")) {
 				if (option._akA()) {
-					return string.Concat((object)protocolVersion);
+					return string.Concat(protocolVersion);
 				}
 				protocolVersion = option._m7b();
 			}
 			else if (option._nsb("IgnoreFileMaskCasing")) {
 				if (option._akA()) {
-					return string.Concat((object)GetIgnoreFileMaskCase());
+					return string.Concat(GetIgnoreFileMaskCase());
 				}
 				SetIgnoreFileMaskCase(option._IYb());
 			}
 			else if (option._nsb("StartByte")) {
 				if (option._akA()) {
-					return string.Concat((object)GetStartOffset());
+					return string.Concat(GetStartOffset());
 				}
 				SetStartOffset(option._ivC());
 			}
 			else if (option._nsb("TransferredDataLimit")) {
 				if (option._akA()) {
-					return string.Concat((object)GetTransferredLimit());
+					return string.Concat(GetTransferredLimit());
 				}
 				SetTransferredLimit(option._ivC());
 			}
@@ -790,19 +790,19 @@ namespace Sftp
 			}
 			else if (option._nsb("RealTimeUpload")) {
 				if (option._akA()) {
-					return string.Concat((object)realTimeUpload);
+					return string.Concat(realTimeUpload);
 				}
 				realTimeUpload = option._IYb();
 			}
 			else if (option._nsb("CheckInterrupt")) {
 				if (option._akA()) {
-					return string.Concat((object)checkInterrupt);
+					return string.Concat(checkInterrupt);
 				}
 				checkInterrupt = option._IYb();
 			}
 			else if (option._nsb("RealTimeUploadAgeLimit")) {
 				if (option._akA()) {
-					return string.Concat((object)realTimeUploadAgeLimit);
+					return string.Concat(realTimeUploadAgeLimit);
 				}
 				realTimeUploadAgeLimit = option._m7b();
 			}
@@ -814,23 +814,23 @@ namespace Sftp
 			}
 			else if (option._nsb("SimultaneousTransferLimit")) {
 				if (option._akA()) {
-					return string.Concat((object)simultaneousTransferLimit);
+					return string.Concat(simultaneousTransferLimit);
 				}
 				simultaneousTransferLimit = option._m7b();
 			}
 			else {
 				if (option._nsb("NegotiatedProtocolVersion") && option._akA()) {
-					return string.Concat((object)NegotiatedVersion);
+					return string.Concat(NegotiatedVersion);
 				}
 				if (option._nsb("RealPathControlFlag")) {
 					if (option._akA()) {
-						return string.Concat((object)realPathControlFlag);
+						return string.Concat(realPathControlFlag);
 					}
 					realPathControlFlag = option._m7b();
 				}
 				else if (option._nsb("AllowBackslashInName")) {
 					if (option._akA()) {
-						return string.Concat((object)allowBackslash);
+						return string.Concat(allowBackslash);
 					}
 					allowBackslash = option._IYb();
 				}
@@ -843,19 +843,19 @@ namespace Sftp
 					}
 					if (option._nsb("AsyncTransfer")) {
 						if (option._akA()) {
-							return string.Concat((object)asyncTransfer);
+							return string.Concat(asyncTransfer);
 						}
 						asyncTransfer = option._IYb();
 					}
 					else if (option._nsb("PreserveFileTime")) {
 						if (option._akA()) {
-							return string.Concat((object)preserveFileTime);
+							return string.Concat(preserveFileTime);
 						}
 						preserveFileTime = option._IYb();
 					}
 					else if (option._nsb("MaxOutstandingPackets")) {
 						if (option._akA()) {
-							return string.Concat((object)maxOutstandingPackets);
+							return string.Concat(maxOutstandingPackets);
 						}
 						maxOutstandingPackets = option._m7b();
 					}
@@ -877,10 +877,10 @@ namespace Sftp
 							return "True";
 						}
 						if (option._nsb("FreeSpace") && option._akA()) {
-							return string.Concat((object)freeSpace);
+							return string.Concat(freeSpace);
 						}
 						if (option._nsb("TotalSpace") && option._akA()) {
-							return string.Concat((object)totalSpace);
+							return string.Concat(totalSpace);
 						}
 						if (option._nsb("GetSpaceInfo") && option._akA()) {
 							if (useSftpChannel) {
@@ -894,7 +894,7 @@ namespace Sftp
 						}
 						else if (option._nsb("GetSymLinkAttrs")) {
 							if (option._akA()) {
-								return string.Concat((object)symLinkAttrs);
+								return string.Concat(symLinkAttrs);
 							}
 							if (symLinkAttrs != option._IYb()) {
 								symLinkAttrs = option._IYb();
@@ -903,7 +903,7 @@ namespace Sftp
 						}
 						else if (option._nsb("NormalizeRemotePath")) {
 							if (option._akA()) {
-								return string.Concat((object)normalizeRemotePath);
+								return string.Concat(normalizeRemotePath);
 							}
 							normalizeRemotePath = option._IYb();
 						}
@@ -922,7 +922,7 @@ namespace Sftp
 							}
 							if (option._nsb("AttrFileType") && option._akA()) {
 								if (currentEntryAttributes != null) {
-									return string.Concat((object)currentEntryAttributes._MeC);
+									return string.Concat(currentEntryAttributes._MeC);
 								}
 								return "-1";
 							}
@@ -934,7 +934,7 @@ namespace Sftp
 							}
 							if (option._nsb("AttrLinkCount") && option._akA()) {
 								if (currentEntryAttributes != null) {
-									return string.Concat((object)currentEntryAttributes._qgc);
+									return string.Concat(currentEntryAttributes._qgc);
 								}
 								return "-1";
 							}
@@ -946,7 +946,7 @@ namespace Sftp
 							}
 							if (option._nsb("AttrPermission") && option._akA()) {
 								if (currentEntryAttributes != null) {
-									return string.Concat((object)currentEntryAttributes._i9b);
+									return string.Concat(currentEntryAttributes._i9b);
 								}
 								return "-1";
 							}
@@ -958,13 +958,13 @@ namespace Sftp
 							}
 							else if (option._nsb("UseFxpStat")) {
 								if (option._akA()) {
-									return string.Concat((object)useFxpStat);
+									return string.Concat(useFxpStat);
 								}
 								useFxpStat = option._IYb();
 							}
 							else if (option._nsb("UseServerFileTime")) {
 								if (option._akA()) {
-									return string.Concat((object)useServerFileTime);
+									return string.Concat(useServerFileTime);
 								}
 								useServerFileTime = option._IYb();
 							}
@@ -982,13 +982,13 @@ namespace Sftp
 								}
 								else if (option._nsb("UseSFTPChannel") || option._nsb("EnableDirectUpload")) {
 									if (option._akA()) {
-										return string.Concat((object)useSftpChannel);
+										return string.Concat(useSftpChannel);
 									}
 									useSftpChannel = option._IYb();
 								}
 								else if (option._nsb("IgnoreMkdirPathErrors")) {
 									if (option._akA()) {
-										return string.Concat((object)ignoreMkdirPathErrors);
+										return string.Concat(ignoreMkdirPathErrors);
 									}
 									ignoreMkdirPathErrors = option._IYb();
 								}
@@ -1270,7 +1270,7 @@ namespace Sftp
 				_Roc(false, false);
 				return;
 			}
-			if ((object)DictionaryHelper._iXd() != (object)_i2()) {
+			if (DictionaryHelper._iXd() != _i2()) {
 				action = currentAction;
 				while (currentAction == action) {
 					_6DA();
@@ -1296,7 +1296,7 @@ namespace Sftp
 						return;
 					}
 					channelNumber = _0uA;
-					while (DictionaryHelper._rYB(_Lbd, string.Concat((object)channelNumber)) != null) {
+					while (DictionaryHelper._rYB(_Lbd, string.Concat(channelNumber)) != null) {
 						channelNumber = (channelNumber + 1) % _IUB();
 						if (channelNumber == _0uA) {
 							throw new CryptoException(_vZA, "No channels available.");
@@ -1304,9 +1304,9 @@ namespace Sftp
 					}
 					_0uA = channelNumber;
 					_w3c("Attempting to open \"session\" channel [" + channelNumber + "].");
-					session = new SftpSession(this, "session", string.Concat((object)channelNumber));
+					session = new SftpSession(this, "session", string.Concat(channelNumber));
 					session._jrA(channelNumber, _wbd(), _ym());
-					DictionaryHelper._RUd(_Lbd, string.Concat((object)channelNumber), session);
+					DictionaryHelper._RUd(_Lbd, string.Concat(channelNumber), session);
 					session.SetOverwrite(resumeSupport);
 					session.SetPermissions(transferMode);
 					session.SetWindowsPaths(allowBackslash);
@@ -2236,7 +2236,7 @@ namespace Sftp
 							}
 						}
 						if (job != null) {
-							jobs.Add((object)job);
+							jobs.Add(job);
 						}
 					}
 					catch (CryptoException ex) {
@@ -2252,7 +2252,7 @@ namespace Sftp
 		private string ReadLink(string path)
 		{
 			if (NegotiatedVersion < 3) {
-				throw new CryptoException(1103, string.Concat((object)"Not supported for SFTP version ", (object)NegotiatedVersion));
+				throw new CryptoException(1103, string.Concat("Not supported for SFTP version ", NegotiatedVersion));
 			}
 			DataBuffer request = SshHelpers.CreateHeaderPacket(19);
 			request._sfd(path, _je());
@@ -2305,7 +2305,7 @@ namespace Sftp
 						}
 						throw ex;
 					}
-					jobs.Add((object)job);
+					jobs.Add(job);
 					NotifyFileStart(1, job.GetFileName(), job.GetLocalFile());
 					startOffset = 0L;
 				}
@@ -2349,7 +2349,7 @@ namespace Sftp
 									queuedJob.Open(localName, resumeSupport);
 									NotifyFileStart(1, queuedJob.GetFileName(), queuedJob.GetLocalFile());
 									if (queuedJob != null) {
-										jobs.Add((object)queuedJob);
+										jobs.Add(queuedJob);
 									}
 								}
 								catch (CryptoException ex) {
@@ -2477,11 +2477,11 @@ namespace Sftp
 											if (ISftpRequestContext._bmC(response) == 103) {
 												bool limitReached = false;
 												byte[] data = response._fKd();
-												if (job.elapsed > 0L && (long)data.Length + job.GetResumeOffset() > job.elapsed) {
+												if (job.elapsed > 0L && data.Length + job.GetResumeOffset() > job.elapsed) {
 													data = ByteUtil._f4(data, 0, (int)(job.elapsed - job.GetResumeOffset()));
 													limitReached = true;
 												}
-												job.SetStartByte(job.GetStartByte() + (long)data.Length);
+												job.SetStartByte(job.GetStartByte() + data.Length);
 												if (job.GetStartByte() == job.GetBytesTransferred()) {
 													job.SetBytesTotal(job.GetBytesTransferred());
 												}
@@ -2495,7 +2495,7 @@ namespace Sftp
 														output._Pnd(data);
 													}
 												}
-												int percent = (job.GetBytesTransferred() != 0L) ? ((int)((double)job.GetStartByte() / (double)job.GetBytesTransferred() * 100.0)) : -1;
+												int percent = (job.GetBytesTransferred() != 0L) ? ((int)(job.GetStartByte() / (double)job.GetBytesTransferred() * 100.0)) : -1;
 												bool[] cancel = new bool[]
 												{
 													limitReached
@@ -2610,7 +2610,7 @@ namespace Sftp
 						}
 						throw ex;
 					}
-					jobs.Add((object)job);
+					jobs.Add(job);
 					NotifyFileStart(1, job.GetFileName(), job.GetLocalFile());
 					startOffset = 0L;
 				}
@@ -2657,11 +2657,11 @@ namespace Sftp
 									if (ISftpRequestContext._bmC(response) == 103) {
 										bool limitReached = false;
 										byte[] data = response._fKd();
-										if (job.elapsed > 0L && (long)data.Length + job.GetResumeOffset() > job.elapsed) {
+										if (job.elapsed > 0L && data.Length + job.GetResumeOffset() > job.elapsed) {
 											data = ByteUtil._f4(data, 0, (int)(job.elapsed - job.GetResumeOffset()));
 											limitReached = true;
 										}
-										job.SetStartByte(job.GetStartByte() + (long)data.Length);
+										job.SetStartByte(job.GetStartByte() + data.Length);
 										job.AddResumeOffset(data.Length);
 										Runtime2.IDataStream output = job.GetReader();
 										if (output != null) {
@@ -2677,7 +2677,7 @@ namespace Sftp
 											percent = -1;
 										}
 										else {
-											percent = (int)((double)job.GetStartByte() / (double)job.GetBytesTransferred() * 100.0);
+											percent = (int)(job.GetStartByte() / (double)job.GetBytesTransferred() * 100.0);
 										}
 										bool[] cancel = new bool[]
 										{
@@ -2834,7 +2834,7 @@ namespace Sftp
 						}
 						throw ex;
 					}
-					jobs.Add((object)job);
+					jobs.Add(job);
 					NotifyFileStart(0, job.GetFileName(), job.GetLocalFile());
 				}
 			}
@@ -2896,7 +2896,7 @@ namespace Sftp
 										throw ex;
 									}
 									if (queuedJob != null) {
-										jobs.Add((object)queuedJob);
+										jobs.Add(queuedJob);
 									}
 								}
 								catch (CryptoException ex) {
@@ -2981,7 +2981,7 @@ namespace Sftp
 												count = sentData.Length;
 												request._zlb(sentData, 0, count);
 												if (!realTimeUpload) {
-													job.SetBytesTransferred(job.GetBytesTransferred() + (long)(count - originalCount));
+													job.SetBytesTransferred(job.GetBytesTransferred() + (count - originalCount));
 												}
 											}
 											else {
@@ -2991,7 +2991,7 @@ namespace Sftp
 											}
 											SendPacket(request);
 											job.Queue._dlB(requestId);
-											job.SetStartByte(job.GetStartByte() + (long)count);
+											job.SetStartByte(job.GetStartByte() + count);
 											job.Advance(count);
 										}
 									}
@@ -3088,7 +3088,7 @@ namespace Sftp
 												throw ex;
 											}
 											job.Queue._1Sb(nextId);
-											job.Queue._mhC = ((job.GetBytesTransferred() != 0L && !realTimeUpload) ? ((int)((double)job.GetPosition() / (double)job.GetBytesTransferred() * 100.0)) : -1);
+											job.Queue._mhC = ((job.GetBytesTransferred() != 0L && !realTimeUpload) ? ((int)(job.GetPosition() / (double)job.GetBytesTransferred() * 100.0)) : -1);
 											bool[] cancel = new bool[]
 											{
 												false
@@ -3250,7 +3250,7 @@ namespace Sftp
 						}
 						throw ex;
 					}
-					jobs.Add((object)job);
+					jobs.Add(job);
 					NotifyFileStart(0, job.GetFileName(), job.GetLocalFile());
 					startOffset = 0L;
 				}
@@ -3306,7 +3306,7 @@ namespace Sftp
 											count = sentData.Length;
 											request._zlb(sentData, 0, count);
 											if (!realTimeUpload) {
-												job.SetBytesTransferred(job.GetBytesTransferred() + (long)(count - originalCount));
+												job.SetBytesTransferred(job.GetBytesTransferred() + (count - originalCount));
 											}
 										}
 										else {
@@ -3317,7 +3317,7 @@ namespace Sftp
 										lastStatus = 0;
 										if (pendingWrites != null) {
 											SendPacket(request);
-											pendingWrites.Add((object)requestId);
+											pendingWrites.Add(requestId);
 											if (pendingWrites._od() > 200) {
 												_0EC(0);
 											}
@@ -3340,9 +3340,9 @@ namespace Sftp
 										else {
 											SendAndReceive(request, 101, 0, "Write remote file");
 										}
-										job.SetStartByte(job.GetStartByte() + (long)count);
+										job.SetStartByte(job.GetStartByte() + count);
 										job.Advance(count);
-										int percent = (job.GetBytesTransferred() != 0L && !realTimeUpload) ? ((int)((double)job.GetPosition() / (double)job.GetBytesTransferred() * 100.0)) : -1;
+										int percent = (job.GetBytesTransferred() != 0L && !realTimeUpload) ? ((int)(job.GetPosition() / (double)job.GetBytesTransferred() * 100.0)) : -1;
 										bool[] cancel = new bool[]
 										{
 											finished
@@ -3681,7 +3681,7 @@ namespace Sftp
 					return;
 				}
 			}
-			directoryEntries.Add((object)entry);
+			directoryEntries.Add(entry);
 			if (listener != null) {
 				listener._Xyc(entry._Ufb(), entry._3Hc(), entry._BQ(), entry._3Cb(), entry._nmb(), entry._2Od());
 			}

@@ -2895,7 +2895,7 @@ namespace Sftp
                                 }
                                 else
                                 {
-                                    percent = (int)((double)request.BytesReceived / (double)request.FileSize * 100);
+                                    percent = (int)(request.BytesReceived / (double)request.FileSize * 100);
                                 }
 
                                 bool[] flags = new bool[1];
@@ -3240,7 +3240,7 @@ namespace Sftp
                             request.RemoveResponse();
                             request.RemovePendingId();
 
-                            int percent = request.FileSize != 0 && !request.AllowResume ? (int)((double)request.BytesSent / (double)request.FileSize * 100) : -1;
+                            int percent = request.FileSize != 0 && !request.AllowResume ? (int)(request.BytesSent / (double)request.FileSize * 100) : -1;
 
                             bool[] cancel = new bool[1];
 

@@ -124,7 +124,7 @@ namespace Sftp
 		}
 		public override void WriteChar(char a)
 		{			
-			WriteByte((int)a);
+			WriteByte(a);
 		}
 
 

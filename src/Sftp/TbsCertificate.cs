@@ -165,7 +165,7 @@ namespace Sftp
 			}
 			for (int i = 0; i < Extensions.Count; i++)
 			{
-				Extension2 extension = (Extension2)Extensions[i];
+				Extension2 extension = Extensions[i];
 				if (extension.ExtensionId.Equals(oid))
 				{
 					return extension;

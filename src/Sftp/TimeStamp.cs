@@ -5,7 +5,7 @@ namespace Sftp
 
     internal class TimeStamp
 	{
-		private DateTime    _value  = new DateTime((long)0);
+		private DateTime    _value  = new DateTime(0);
 		private TimeOffset    _zone = null;
 
 		// COMPLIANCE: PREDEFINED DATE FORMATS

@@ -2705,8 +2705,8 @@ namespace Sftp
                 pendingContext.WriteState.SetCipherSuite(suite);
                 byte compression = message.ReadByte();
                 length--;
-                pendingContext.ReadState.SetEpoch((int) compression);
-                pendingContext.WriteState.SetEpoch((int) compression);
+                pendingContext.ReadState.SetEpoch(compression);
+                pendingContext.WriteState.SetEpoch(compression);
                 sessionResumed = false;
                 if (length > 0)
                 {
@@ -2732,7 +2732,7 @@ namespace Sftp
                         }
                         if (type == 44)
                         {
-                            pendingContext.Cookie = message.ReadBytes((int) message.ReadInt16());
+                            pendingContext.Cookie = message.ReadBytes(message.ReadInt16());
                             continue;
                         }
                         if (type == 51)
@@ -2845,7 +2845,7 @@ namespace Sftp
             }
             byte[] sessionId = message.ReadBytes(message.ReadByte());
             length -= sessionId.Length + 1;
-            int cipherSuite = (int) message.ReadInt16() & 65535;
+            int cipherSuite = message.ReadInt16() & 65535;
             byte epoch = message.ReadByte();
             length -= 3;
             if (Array.IndexOf(offeredCipherSuites, cipherSuite) < 0)
@@ -2854,9 +2854,9 @@ namespace Sftp
             }
             pendingContext.SessionId = sessionId;
             pendingContext.ReadState.SetCipherSuite(cipherSuite);
-            pendingContext.ReadState.SetEpoch((int) epoch);
+            pendingContext.ReadState.SetEpoch(epoch);
             pendingContext.WriteState.SetCipherSuite(cipherSuite);
-            pendingContext.WriteState.SetEpoch((int) epoch);
+            pendingContext.WriteState.SetEpoch(epoch);
             pendingContext.Initialize();
             if (length > 0)
             {
@@ -3246,11 +3246,11 @@ namespace Sftp
             {
                 UnexpectedMessage("CertificateRequest");
             }
-            int count = (int) message.ReadByte() & 65535;
+            int count = message.ReadByte() & 65535;
             int[] types = new int[count];
             for (int i = 0; i < count; i++)
             {
-                types[i] = (int) message.ReadByte();
+                types[i] = message.ReadByte();
             }
             int authoritiesLength = message.ReadInt16();
             message.ReadBytes(authoritiesLength);
@@ -3261,12 +3261,12 @@ namespace Sftp
         {
             KeyAgreement keyExchange = KeyAgreement.CreateEcdh();
             int start = message.Position();
-            int curveType = (int) message.ReadByte();
+            int curveType = message.ReadByte();
             if (curveType == 3)
             {
-                int curveId = (int) message.ReadInt16() & 65535;
+                int curveId = message.ReadInt16() & 65535;
                 Log("Selected Group: " + CryptoErrorNames.GroupName(curveId));
-                var publicKey = message.ReadBytes((int) message.ReadByte() & 255);
+                var publicKey = message.ReadBytes(message.ReadByte() & 255);
                 var ecdh = (EcdhKeyExchange) keyExchange;
                 ecdh.SetCurve(curveId, false);
                 ecdh.SetPeerPublicKey(publicKey);
@@ -3284,8 +3284,8 @@ namespace Sftp
                 string hashName = pendingContext.ReadState.Cipher.IsRsa() ? "MD5SHA1" : "SHA1";
                 if (pendingContext.IsTls12())
                 {
-                    int hash = (int) message.ReadByte();
-                    int scheme = hash << 8 | (int) message.ReadByte();
+                    int hash = message.ReadByte();
+                    int scheme = hash << 8 | message.ReadByte();
                     if (hash == 1)
                     {
                         hashName = "MD5";
@@ -3599,7 +3599,7 @@ namespace Sftp
         private void ProcessClientEcdhKeyExchange(DataBuffer message)
         {
             Log("ClientKeyExchange with client's Elliptic Curve Diffie-Hellman public key received");
-            int keyLength = (int) message.ReadByte() & 255;
+            int keyLength = message.ReadByte() & 255;
             byte[] publicKey = message.ReadBytes(keyLength);
             if (publicKey.Length != 0)
             {
@@ -5280,8 +5280,8 @@ namespace Sftp
             byte[] plain = decryptor.DecryptSymmetricBlock(encrypted, 0, encrypted.Length, true);
             reader = new DataBuffer(plain);
             reader.ReadInt16();
-            cipherSuite[0] = (int) reader.ReadInt16();
-            byte[] secret = reader.ReadBytes((int) reader.ReadInt16());
+            cipherSuite[0] = reader.ReadInt16();
+            byte[] secret = reader.ReadBytes(reader.ReadInt16());
             issued[0] = reader.ReadUInt32();
             return secret;
         }

@@ -745,7 +745,7 @@ namespace Sftp
 				Asn1AttributeEntry entry = (Asn1AttributeEntry)attributes[i];
 				if (entry.AttributeType.Id.Equals(oid))
 				{
-					Asn1Value value = (Asn1Value)entry.Values.Get(0);
+					Asn1Value value = entry.Values.Get(0);
 					byte[] bytes = value.Data;
 					// The value is used only when its tag matches: OCTET STRING (4) for the local
 					// key id, which becomes hex text, and BMPString (30) for the friendly name.
