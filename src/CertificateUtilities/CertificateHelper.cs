@@ -492,7 +492,7 @@ namespace CertificateUtilities
 
             // If the found certificate is already byte-identical to the one passed in, clearing
             // encoded skips the second scan over the whole store.
-            if (found != null && encoded != null && (encoded.Length > 0) && ((long)(ulong)((*found).cbCertEncoded)) == (long)encoded.Length)
+            if (found != null && encoded != null && (encoded.Length > 0) && ((long)(ulong)((*found).cbCertEncoded)) == encoded.Length)
             {
                 bool same = true;
                 for (int i = 0; same && i < ((long)(ulong)((*found).cbCertEncoded)); i++)
@@ -790,7 +790,7 @@ namespace CertificateUtilities
 		{
 			// 0x8000 asks for keys that are not persisted, used when the imported keys must not
 			// stay on the machine.
-			uint noPersist = (persistKeys ? (uint)0 : (uint)0x8000);
+			uint noPersist = (persistKeys ? 0 : (uint)0x8000);
 			// The plain flag is tried first, and then the flag with 0x20 added. The loop ends at
 			// the first store that opens.
 			uint[] flags = new uint[]{1 | noPersist, 0x21 | noPersist};
@@ -933,12 +933,12 @@ namespace CertificateUtilities
 					package, 
 					usage,
 					null, //logon id
-                    (void*)&credentials,
+                    &credentials,
                     0, //getkey
 					0, //getkey arg
 					handle,
-                    (void*)&expiry
-					);
+                    &expiry
+                    );
 	
 			}
 			else
@@ -1007,11 +1007,11 @@ namespace CertificateUtilities
 					package, 
 					usage,
 					null, //logon id
-					(void*)&settings,
+                    &settings,
 					0, //getkey
 					0, //getkey arg
 					handle,
-					(void*)&expiry);
+                    &expiry);
 				if (idHandle.IsAllocated)
 					idHandle.Free();
 			}

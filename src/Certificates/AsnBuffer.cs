@@ -795,7 +795,7 @@ namespace Certificates
 		{
 			if (block.PrefixSize > 0)
 			{
-				PendingLength = block.PrefixSize + (int)output.GetLength();
+				PendingLength = block.PrefixSize + output.GetLength();
 			}
 			try
 			{
@@ -1208,7 +1208,7 @@ namespace Certificates
 			{
 				if (buffer.elementTag != 0)
 				{
-					WriteHeader(output, buffer.elementTag, (int)buffer.output.GetLength());
+					WriteHeader(output, buffer.elementTag, buffer.output.GetLength());
 				}
 				output.Write(buffer.output.ToArray());
 			}
@@ -1291,7 +1291,7 @@ namespace Certificates
 					}
 					else
 					{
-						WriteHeader(stream, elementTag, (int)output.GetLength());
+						WriteHeader(stream, elementTag, output.GetLength());
 					}
 					stream.Write(output.ToArray());
 					if (block.PrefixSize != 0)
@@ -1627,7 +1627,7 @@ namespace Certificates
 		/// </summary>
 		public void BeginContextTag(int tag)
 		{
-			PushBlock((int)output.GetLength());
+			PushBlock(output.GetLength());
 			try
 			{
 				output.Write(new byte[] { (byte)tag, 128 });
@@ -1665,7 +1665,7 @@ namespace Certificates
 			else
 			{
 				int contentStart = blockStart + 2;
-				int contentLength = (int)output.GetLength() - contentStart;
+				int contentLength = output.GetLength() - contentStart;
 				byte[] encoded = output.ToArray();
 				if (contentLength < 128)
 				{

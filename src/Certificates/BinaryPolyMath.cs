@@ -1680,7 +1680,7 @@ namespace Certificates
             {
                 // Of the two roots r and p − r, the one whose low bit matches parity is kept.
                 // Example with p = 7: the roots 2 and 5 give parities 0 and 1.
-                if ((long)(work._TRc[0]&1U)!=parity)
+                if ((work._TRc[0] & 1U) != parity)
                 {
                     SubtractModulo(modulus, work, modulus, ref y);
                     return found;
@@ -2288,7 +2288,7 @@ namespace Certificates
             XorInto(work, x, modulus, ref work);
             if (TryInvertViaPower(work, modulus, kind, ref root))
             {
-                if ((long)(root._TRc[0]&1U)==parity)
+                if ((root._TRc[0] & 1U) == parity)
                 {
                     MultiplyPolyLadder(root, x, modulus, kind, ref scratch, ref y);
                 }

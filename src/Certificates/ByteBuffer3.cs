@@ -382,7 +382,7 @@ namespace Certificates
 			int count = 0;
 			// The string is cut at the first embedded zero. A terminator is appended only when
 			// none was found, and in that case the zero is not copied either.
-			while (count < bytes.Length && bytes[count] != (byte) 0)
+			while (count < bytes.Length && bytes[count] != 0)
 				count++;
 			AppendBytesRange(bytes, 0, count);
 			if (count == bytes.Length)
@@ -611,7 +611,7 @@ namespace Certificates
 			
 			// Search for the null (0x00) string delimiter in the buffer
 			end = Position;
-			while (end < Length && Data[end] != (byte) 0)
+			while (end < Length && Data[end] != 0)
 				end++;
 			// Reaching Length means no terminator was found, so the string is rejected.
 			if (end >= Length)

@@ -273,7 +273,7 @@ namespace Certificates {
                 count = (int)Math.Max(0, _length - position);
             PrepareBlocks();
             _dataStream.Seek(position, System.IO.SeekOrigin.Begin);
-            read = _dataStream.Read(buffer, 0, (int)count);
+            read = _dataStream.Read(buffer, 0, count);
             _upToDate = false;
             _timestamp = DateTime.Now;
         }
@@ -372,7 +372,7 @@ namespace Certificates {
         /// </summary>
         public void ReadRaw(long position, byte[] buffer, int offset, int count) {
             _dataStream.Seek(position, System.IO.SeekOrigin.Begin);
-            _dataStream.Read(buffer, offset, (int)count);
+            _dataStream.Read(buffer, offset, count);
         }
         public long GetModifiedBytes() {
             long n = 0;
@@ -657,7 +657,7 @@ namespace Certificates {
             CacheBlock n = new CacheBlock();
             int count = bu.ReadUInt32();
             for (int i = 0; i < count; i++) {
-                n._ranges.AddLast(new ByteRange(bu.ReadUInt32(), bu.ReadUInt32(), (int)bu.ReadByte()));
+                n._ranges.AddLast(new ByteRange(bu.ReadUInt32(), bu.ReadUInt32(), bu.ReadByte()));
             }
             return n;
         }

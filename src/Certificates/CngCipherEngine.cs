@@ -109,7 +109,7 @@ namespace Certificates
             ReleaseKey();
 
             int blobSize = BitConverter.ToInt32(BCryptNative.GetProperty(_algorithmHandle, BCryptNative.ObjectLengthProperty), 0);
-            _keyObject = Marshal.AllocHGlobal((int)blobSize);
+            _keyObject = Marshal.AllocHGlobal(blobSize);
 
             byte[] blobKey = new byte[BCryptNative.KeyDataBlobMagic.Length + 4 + 4 + key.Length];
 
@@ -125,7 +125,7 @@ namespace Certificates
             offset += 4;
             PlatformUtil.CopyBytes(key, 0, blobKey, offset, key.Length);
 
-            status = (int)BCryptNative.BCryptImportKey(_algorithmHandle, IntPtr.Zero, BCryptNative.KeyDataBlob, out _keyHandle, _keyObject, blobSize, blobKey, blobKey.Length, 0);
+            status = BCryptNative.BCryptImportKey(_algorithmHandle, IntPtr.Zero, BCryptNative.KeyDataBlob, out _keyHandle, _keyObject, blobSize, blobKey, blobKey.Length, 0);
 
             if (status != 0)
             {

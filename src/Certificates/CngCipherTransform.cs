@@ -163,7 +163,7 @@ namespace Certificates
             
             // The provider reports the key object size. The unmanaged buffer must stay allocated
             // for as long as _keyHandle is in use.
-            int objectLength = (int)BitConverter.ToInt32(BCryptNative.GetProperty(
+            int objectLength = BitConverter.ToInt32(BCryptNative.GetProperty(
                 _algorithmHandle, BCryptNative.BCRYPT_OBJECT_LENGTH), 0);
             _keyObject = Marshal.AllocHGlobal(objectLength);
 
@@ -181,7 +181,7 @@ namespace Certificates
             offset += 4;
             PlatformUtil.CopyBytes(key, 0, blob, offset, key.Length);
 
-            status = (int)BCryptNative.ImportKey(
+            status = BCryptNative.ImportKey(
                 _algorithmHandle, IntPtr.Zero, BCryptNative.BCRYPT_KEY_DATA_BLOB_TYPE,
                 out _keyHandle, _keyObject, objectLength, blob, blob.Length, 0);
 
@@ -249,7 +249,7 @@ namespace Certificates
                 BCryptNative.SetProperty(
                     _algorithmHandle, BCryptNative.BCRYPT_CHAINING_MODE, Encoding.Unicode.GetBytes(BCryptNative.BCRYPT_CHAIN_MODE_ECB));
 
-                int objectLength = (int)BitConverter.ToInt32(BCryptNative.GetProperty(
+                int objectLength = BitConverter.ToInt32(BCryptNative.GetProperty(
                     _algorithmHandle, BCryptNative.BCRYPT_OBJECT_LENGTH), 0);
                 _keyObject = Marshal.AllocHGlobal(objectLength);
 
@@ -259,7 +259,7 @@ namespace Certificates
                 keyBlob.AppendRange(BitConverter.GetBytes((uint)dataKey.Length), 0, 4);
                 keyBlob.AppendRange(dataKey, 0, dataKey.Length);
 
-                status = (int)BCryptNative.ImportKey(
+                status = BCryptNative.ImportKey(
                     _algorithmHandle, IntPtr.Zero, BCryptNative.BCRYPT_KEY_DATA_BLOB_TYPE,
                     out _keyHandle, _keyObject, objectLength, keyBlob.ToArray(), keyBlob.GetLength(), 0);
                 if (status != 0) {
@@ -277,7 +277,7 @@ namespace Certificates
                 tweakBlob.AppendRange(BitConverter.GetBytes((uint)tweakKey.Length), 0, 4);
                 tweakBlob.AppendRange(tweakKey, 0, tweakKey.Length);
 
-                status = (int)BCryptNative.ImportKey(
+                status = BCryptNative.ImportKey(
                     _algorithmHandle, IntPtr.Zero, BCryptNative.BCRYPT_KEY_DATA_BLOB_TYPE,
                     out _tweakKeyHandle, _tweakKeyObject, objectLength, tweakBlob.ToArray(), tweakBlob.GetLength(), 0);
                 if (status != 0) {

@@ -91,7 +91,7 @@ internal class ConfigurableProvider: IDisposable {
 
 	public const int FlagEight   = 0x8;
 
-	public const int FlagHigh   = unchecked( (int)0x40000000 );
+	public const int FlagHigh   = unchecked(0x40000000);
 
 	public const int SizeOne   = 0x1;
 

@@ -1480,7 +1480,7 @@ namespace Certificates
             int offset = 0;
             int itemLength;
             int sequenceLength = 0;
-            if (data[offset++] != (byte)48) return false;
+            if (data[offset++] != 48) return false;
             itemLength = data[offset++] & 0xff;
             if ((itemLength & 0x80) > 0)
             {
@@ -1497,14 +1497,14 @@ namespace Certificates
                 sequenceLength = itemLength;
             }
             if (offset + sequenceLength > length) return false;
-            if (data[offset++] != (byte)0x02) return false;
+            if (data[offset++] != 0x02) return false;
             itemLength = data[offset++] & 0xff;
             if (offset + itemLength > length) return false;
             signature._GLB = new byte[itemLength];
             System.Array.Copy(data, offset, signature._GLB, 0, itemLength);
             offset += itemLength;
             if (offset >= length) return false;
-            if (data[offset++] != (byte)0x02) return false;
+            if (data[offset++] != 0x02) return false;
             itemLength = data[offset++] & 0xff;
             if (offset + itemLength > length) return false;
             signature._hg = new byte[itemLength];
@@ -1544,20 +1544,20 @@ namespace Certificates
             if ((length & 0x80) > 0)
             {
                 result = new byte[length + 3];
-                result[offset++] = (byte)0x30;
-                result[offset++] = (byte)0x81;
+                result[offset++] = 0x30;
+                result[offset++] = 0x81;
             }
             else
             {
                 result = new byte[length + 2];
-                result[offset++] = (byte)0x30;
+                result[offset++] = 0x30;
             }
             result[offset++] = (byte)(length & 0xff);
-            result[offset++] = (byte)0x02;
+            result[offset++] = 0x02;
             result[offset++] = (byte)(r.Length & 0xff);
             Array.Copy(r, 0, result, offset, r.Length);
             offset += r.Length;
-            result[offset++] = (byte)0x02;
+            result[offset++] = 0x02;
             result[offset++] = (byte)(s.Length & 0xff);
             Array.Copy(s, 0, result, offset, s.Length);
             return result;
@@ -1574,18 +1574,18 @@ namespace Certificates
         public static bool IsWeakDesKeyAt(byte[] key, int offset)
         {
             byte[][] patterns = new byte[][]{
-                new byte[]{1, (byte)254, 1, (byte)254, 1, (byte)254, 1, (byte)254},
-                new byte[]{(byte)254, 1, (byte)254, 1, (byte)254, 1, (byte)254, 1},
-                new byte[]{31, (byte)224, 31, (byte)224, 14, (byte)241, 14, (byte)241},
-                new byte[]{(byte)224, 31, (byte)224, 31, (byte)241, 14, (byte)241, 14},
-                new byte[]{ 1, (byte)224, 1, (byte)224, 1, (byte)241, 1, (byte)241},
-                new byte[]{(byte)224, 1, (byte)224, 1, (byte)241, 1, (byte)241, 1},
-                new byte[]{31, (byte)254, 31, (byte)254, 14, (byte)254, 14, (byte)254},
-                new byte[]{(byte)254, 31, (byte)254, 31, (byte)254, 14, (byte)254, 14},
+                new byte[]{1, 254, 1, 254, 1, 254, 1, 254 },
+                new byte[]{ 254, 1, 254, 1, 254, 1, 254, 1},
+                new byte[]{31, 224, 31, 224, 14, 241, 14, 241 },
+                new byte[]{ 224, 31, 224, 31, 241, 14, 241, 14},
+                new byte[]{ 1, 224, 1, 224, 1, 241, 1, 241 },
+                new byte[]{ 224, 1, 224, 1, 241, 1, 241, 1},
+                new byte[]{31, 254, 31, 254, 14, 254, 14, 254 },
+                new byte[]{ 254, 31, 254, 31, 254, 14, 254, 14},
                 new byte[]{1, 31, 1, 31, 1, 14, 1, 14},
                 new byte[]{31, 1, 31, 1, 14, 1, 14, 1},
-                new byte[]{(byte)224, (byte)254, (byte)224, (byte)254, (byte)241, (byte)254, (byte)241, (byte)254},
-                new byte[]{(byte)254, (byte)224, (byte)254, (byte)224, (byte)254, (byte)241, (byte)254, (byte)241}
+                new byte[]{224, 254, 224, 254, 241, 254, 241, 254 },
+                new byte[]{ 254, 224, 254, 224, 254, 241, 254, 241 }
             };
 
             int row = 0;
@@ -1620,9 +1620,9 @@ namespace Certificates
         {
             byte[][] patterns = new byte[][]{
                 new byte[]{1, 1, 1, 1, 1, 1, 1, 1},
-                new byte[]{(byte)254, (byte)254, (byte)254, (byte)254, (byte)254, (byte)254, (byte)254, (byte)254},
+                new byte[]{254, 254, 254, 254, 254, 254, 254, 254 },
                 new byte[]{31, 31, 31, 31, 14, 14, 14, 14},
-                new byte[]{(byte)224, (byte)224, (byte)224, (byte)224, (byte)241, (byte)241, (byte)241, (byte)241}
+                new byte[]{ 224, 224, 224, 224, 241, 241, 241, 241 }
             };
 
             int row = 0;

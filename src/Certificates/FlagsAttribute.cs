@@ -125,7 +125,7 @@ namespace Certificates
             headerBytes++;
             // A header of tag 0 and length 0, ignoring bit 0x20, is treated as an end-of-contents
             // marker and completes the element at once.
-            IsComplete = (((DecodedTag & ~(byte)0x20) == 0) && ((length & ~(byte)0x20) == 0));
+            IsComplete = (((DecodedTag & ~0x20) == 0) && ((length & ~0x20) == 0));
             if (IsComplete) {
                 return offset;
             }
@@ -180,7 +180,7 @@ namespace Certificates
         {
             // Bit 0x20 (constructed) is ignored, so primitive and constructed forms of the same
             // tag match.
-            if ((DecodedTag & ~((byte)0x20)) != (Tag & ~((byte)0x20))) {
+            if ((DecodedTag & ~0x20) != (Tag & ~0x20)) {
                 throw new QuicException(TagMismatchError, "ASN type mismatch. Expected: " + Tag.ToString() + " Found: " + DecodedTag.ToString());
             }
         }
@@ -328,7 +328,7 @@ namespace Certificates
                     if ((value & 4261412864L) != 0L) {
                         throw new QuicException(446, "Error decoding: subidentifier too loong.");
                     }
-                    value = (value << 7) + (current & ~(byte)128);
+                    value = (value << 7) + (current & ~128);
                     remaining--;
                 }
                 while ((current & 128) != 0);
@@ -351,7 +351,7 @@ namespace Certificates
             var stringBuilder = new System.Text.StringBuilder();
             for (int i = parts.Length, k = 0; k < i; k++) {
                 // Masking prints each arc as an unsigned 32-bit number.
-                stringBuilder.Append(((long)uint.MaxValue) & parts[k]);
+                stringBuilder.Append(uint.MaxValue & parts[k]);
                 if (k < (i - 1)) {
                     stringBuilder.Append('.');
                 }

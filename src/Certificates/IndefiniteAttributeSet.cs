@@ -21,7 +21,7 @@ namespace Certificates
 			{
 				// In long-form length the low seven bits give how many length bytes follow, e.g.
 				// 0x82 means tag, 0x82 and two bytes, four header bytes in all.
-				int num = (int)(e[a + 1] & byte.MaxValue);
+				int num = e[a + 1] & byte.MaxValue;
 				bool flag2 = (num & 128) > 0;
 				if (flag2)
 				{

@@ -66,10 +66,10 @@ namespace Certificates {
       // multiple of the rate.
       byte[] padded = new byte[count + RateBytes - (count % RateBytes)];
       System.Array.Copy(pending, 0, padded, 0, count);
-      padded[count] = (byte)0x1F;
+      padded[count] = 0x1F;
       // The last byte of the first rate block is XORed with 0x80. Combined with 0x1F this gives
       // 0x9F when count equals RateBytes - 1.
-      padded[RateBytes - 1] ^= (byte)0x80;
+      padded[RateBytes - 1] ^= 0x80;
       return padded;
     }
 

@@ -237,7 +237,7 @@ namespace Certificates
 			// start index is not checked.
 			for (int i = index; i < vector.Count; i++)
 			{
-				object o = (object)vector[i];
+				object o = vector[i];
 				// Two nulls count as equal; otherwise the stored element's Equals decides, so a
 				// null element never matches a non-null value.
 				if ((o == null && value == null) || (o != null && o.Equals(value)))
@@ -256,7 +256,7 @@ namespace Certificates
 		{
 			for (int i = vector.Count - 1; i >= 0; i--)
 			{
-				object o = (object)vector[i];
+				object o = vector[i];
 				if ((o == null && value == null) || (o != null && o.Equals(value)))
 					return i;
 			}

@@ -191,9 +191,9 @@ namespace Certificates
 			// Computes h + 5; if that reaches 2^130 then h is at least p = 2^130 - 5, and h - p is
 			// the low 130 bits of the sum.
 			sum[0] = (uint)(temp = (ulong)d.m_Accumulator[0] + 5);
-			sum[1] = (uint)(temp = (ulong)d.m_Accumulator[1] + (temp >> 32));
-			sum[2] = (uint)(temp = (ulong)d.m_Accumulator[2] + (temp >> 32));
-			sum[3] = (uint)(temp = (ulong)d.m_Accumulator[3] + (temp >> 32));
+			sum[1] = (uint)(temp = d.m_Accumulator[1] + (temp >> 32));
+			sum[2] = (uint)(temp = d.m_Accumulator[2] + (temp >> 32));
+			sum[3] = (uint)(temp = d.m_Accumulator[3] + (temp >> 32));
 			sum[4] = d.m_Accumulator[4] + (uint)(temp >> 32);
 
 			// mask is all ones when bit 130 of h + 5 is set, selecting the reduced value without a
@@ -212,9 +212,9 @@ namespace Certificates
 
 			// Adds the pad modulo 2^128; the carry out of the top limb and limb 4 are dropped.
 			d.m_Accumulator[0] = (uint)(temp = (ulong)d.m_Accumulator[0] + d.m_Pad[0]);
-			d.m_Accumulator[1] = (uint)(temp = (ulong)d.m_Accumulator[1] + (temp >> 32) + d.m_Pad[1]);
-			d.m_Accumulator[2] = (uint)(temp = (ulong)d.m_Accumulator[2] + (temp >> 32) + d.m_Pad[2]);
-			d.m_Accumulator[3] = (uint)(temp = (ulong)d.m_Accumulator[3] + (temp >> 32) + d.m_Pad[3]);
+			d.m_Accumulator[1] = (uint)(temp = d.m_Accumulator[1] + (temp >> 32) + d.m_Pad[1]);
+			d.m_Accumulator[2] = (uint)(temp = d.m_Accumulator[2] + (temp >> 32) + d.m_Pad[2]);
+			d.m_Accumulator[3] = (uint)(temp = d.m_Accumulator[3] + (temp >> 32) + d.m_Pad[3]);
 
 			d.m_HashValue = P_Encode16(d.m_Accumulator);
 			return d.m_HashValue;
@@ -297,11 +297,11 @@ namespace Certificates
 				temp = (uint)(block[blockPlace++] | (block[blockPlace++] << 8) | (block[blockPlace++] << 16) | (block[blockPlace++] << 24));
 				h[0] = (uint)(t0 = (ulong)h[0] + temp);
 				temp = (uint)(block[blockPlace++] | (block[blockPlace++] << 8) | (block[blockPlace++] << 16) | (block[blockPlace++] << 24));
-				h[1] = (uint)(t1 = (ulong)h[1] + (t0 >> 32) + temp);
+				h[1] = (uint)(t1 = h[1] + (t0 >> 32) + temp);
 				temp = (uint)(block[blockPlace++] | (block[blockPlace++] << 8) | (block[blockPlace++] << 16) | (block[blockPlace++] << 24));
-				h[2] = (uint)(t2 = (ulong)h[2] + (t1 >> 32) + temp);
+				h[2] = (uint)(t2 = h[2] + (t1 >> 32) + temp);
 				temp = (uint)(block[blockPlace++] | (block[blockPlace++] << 8) | (block[blockPlace++] << 16) | (block[blockPlace++] << 24));
-				h[3] = (uint)(t3 = (ulong)h[3] + (t2 >> 32) + temp);
+				h[3] = (uint)(t3 = h[3] + (t2 >> 32) + temp);
 				// hibit adds 2^128 for full blocks.
 				h[4] += (uint)(t3 >> 32) + hibit;
 

@@ -153,9 +153,9 @@ namespace Certificates
             // This slot always holds -1 whatever Tag is, and FromBytes reads it back into Tag, so
             // a restored Tag is always -1.
             stmp.WriteUInt32(-1);
-            stmp.WriteUInt64((long)this.Serial);
-            stmp.WriteUInt64((long)this.Total);
-            stmp.WriteUInt64((long)this.Checksum);
+            stmp.WriteUInt64(Serial);
+            stmp.WriteUInt64(Total);
+            stmp.WriteUInt64(Checksum);
             stmp.WriteString(this.Title);
             stmp.WriteString(this.Label);
             stmp.WriteString(this.Comment);

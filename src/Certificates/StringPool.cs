@@ -30,10 +30,10 @@ namespace Certificates
 				// Length is mixed in with the seed, then each char; the shifts afterwards spread
 				// high bits into the low bits used by the mask.
 				int num2 = this._seed + num;
-				num2 += (int)e[a] ^ num2 << 7;
+				num2 += e[a] ^ num2 << 7;
 				for (int i = a + 1; i < b; i++)
 				{
-					num2 += (int)e[i] ^ num2 << 7;
+					num2 += e[i] ^ num2 << 7;
 				}
 				num2 -= num2 >> 17;
 				num2 -= num2 >> 11;

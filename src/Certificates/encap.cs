@@ -732,7 +732,7 @@ namespace Certificates
 namespace Certificates
 {
   class CngHmacSha256 : CngHmac {
-        public CngHmacSha256() : this((byte[])null) {
+        public CngHmacSha256() : this(null) {
 	}
 	public CngHmacSha256(byte[] key) : base("SHA256", key) {
 	}
@@ -743,7 +743,7 @@ namespace Certificates
 namespace Certificates
 {
   class CngHmacSha384 : CngHmac {
-       public CngHmacSha384() : this((byte[])null)
+       public CngHmacSha384() : this(null)
 	{
 	}
 	public CngHmacSha384(byte[] key) : base("SHA384", key)
@@ -755,7 +755,7 @@ namespace Certificates
 namespace Certificates
 {
   class CngHmacSha512 : CngHmac {
-       public CngHmacSha512() : this((byte[])null) {
+       public CngHmacSha512() : this(null) {
 	}
 	public CngHmacSha512(byte[] key) : base("SHA512", key)	{
 	}
