@@ -40,7 +40,7 @@ namespace Authentication {
                 SCHANNEL_ALERT_TOKEN y = default(SCHANNEL_ALERT_TOKEN);
 
                 y.dwTokenType = 2; //SCHANNEL_ALERT
-                y.dwAlertType = (o) ? (uint)2 : (uint)1; //FATAL : WARNING
+                y.dwAlertType = (o) ? 2 : (uint)1; //FATAL : WARNING
                 y.dwAlertNumber = p;
 
                 // y lives on the stack, so the token buffer cannot outlive this method; both
@@ -558,7 +558,7 @@ namespace Authentication {
             }
             else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
                 // c of zero or less copies nothing.
-                for (int i = 0; i < (int) c; i++)
+                for (int i = 0; i < c; i++)
                     a[i] = b[i];
                 return 0;
             }

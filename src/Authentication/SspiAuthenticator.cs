@@ -322,7 +322,7 @@ namespace Authentication {
 		// Helper method to wrap the QueryContextAttributes class for public entry
 		private unsafe int QueryNativeNames(SecHandle context, uint attribute, ref SecPkgContextNativeNames names) {
 			fixed(SecPkgContextNativeNames* namesPtr = &names) {
-				return SecurityBase.QueryContextAttributes(context, attribute, unchecked((void *)namesPtr));
+				return SecurityBase.QueryContextAttributes(context, attribute, unchecked(namesPtr));
 			}
 			
 		}
@@ -330,7 +330,7 @@ namespace Authentication {
 		// Helper method to wrap the QueryContextAttributes class for public entry
 		private unsafe int QueryNames(SecHandle context, uint attribute, ref SecPkgContextNames names) {
 			fixed(SecPkgContextNames* namesPtr = &names) {
-				return SecurityBase.QueryContextAttributes(context, attribute, unchecked((void *)namesPtr));
+				return SecurityBase.QueryContextAttributes(context, attribute, unchecked(namesPtr));
 			}
 		}
 

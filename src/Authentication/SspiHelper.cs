@@ -102,7 +102,7 @@ internal static unsafe string GetContextUserName(SecHandle context) {
 	SecPkgContextNames names;
 	
 	// Query the security context for the names
-	int result = SecurityBase.QueryContextAttributes(context, SECPKG_ATTR.SECPKG_ATTR_NAMES, unchecked((void *)(&names)));
+	int result = SecurityBase.QueryContextAttributes(context, SECPKG_ATTR.SECPKG_ATTR_NAMES, unchecked(&names));
 	if (result != 0) return string.Empty;
 	
 	// Save a copy of the user name as a usable string
@@ -117,7 +117,7 @@ internal static unsafe string GetCredentialUserName(SecHandle credential) {
 	SecPkgContextNames names;
 	
 	// Query the credentials for the names
-	int result = SecurityBase.QueryCredentialsAttributes(credential, SECPKG_CRED.SECPKG_CRED_ATTR_NAMES, unchecked((void *)(&names)));
+	int result = SecurityBase.QueryCredentialsAttributes(credential, SECPKG_CRED.SECPKG_CRED_ATTR_NAMES, unchecked(&names));
 	if (result != 0) return string.Empty;
 	
 	// Save a copy of the client name as a usable string
@@ -131,7 +131,7 @@ internal static unsafe byte[] GetSessionKey(SecHandle context) {
 	
 	// Request the session key byte array from the security context
 	SecPkgContextBytes key;
-	if (context != null && SecurityBase.QueryContextAttributes(context, SECPKG_ATTR.SECPKG_ATTR_SESSION_KEY, unchecked((void *)(&key))) == 0) {
+	if (context != null && SecurityBase.QueryContextAttributes(context, SECPKG_ATTR.SECPKG_ATTR_SESSION_KEY, unchecked(&key)) == 0) {
 		ret = new byte[key.Length];
 		Marshal.Copy(key.Buffer, ret, 0, (int)key.Length);
 	}
@@ -185,7 +185,7 @@ private static byte[] CreateInitialToken(string targetName, ref SecHandle creden
 				if (useBindings && channel != null) {
 					SecPkgContext_Bindings bindings;
 					// Retrieve the channel bindings from the existing channel
-					hr = SecurityBase.QueryContextAttributes(channel, SECPKG_ATTR.SECPKG_ATTR_ENDPOINT_BINDINGS, unchecked((void *)(&bindings)));
+					hr = SecurityBase.QueryContextAttributes(channel, SECPKG_ATTR.SECPKG_ATTR_ENDPOINT_BINDINGS, unchecked(&bindings));
 					// Channel bindings are required once asked for; a failed query aborts instead
 					// of falling back to an unbound token.
 					if (hr < 0) {
@@ -412,7 +412,7 @@ public static byte[] EncryptData(SecHandle context, bool noEncrypt, byte[] data,
 						desc.pBuffers = buffersPtr;
 						desc.ulVersion = 0;
 						
-						int result = SecurityBase.EncryptMessage(context, (uint)(noEncrypt ? SecurityMechanism.KERB_WRAP_NO_ENCRYPT : 0), &desc, (uint)sequenceNumber);
+						int result = SecurityBase.EncryptMessage(context, noEncrypt ? SecurityMechanism.KERB_WRAP_NO_ENCRYPT : 0, &desc, (uint)sequenceNumber);
 						if (result < 0) {
 							string message = string.Format("Error Encrypting Data ({0:X8}): {1}", result, MemoryApi.GetLastErrorMessage());
 							throw new SystemException(message);
@@ -464,7 +464,7 @@ public static byte[] DecryptData(SecHandle context, byte[] message, int sequence
 					throw new SystemException(error);
 				}
 
-				notEncrypted = (qop & (uint) EncryptedMessageMask) != 0;
+				notEncrypted = (qop & EncryptedMessageMask) != 0;
 				
 				byte[] output = new byte[buffers[1].cbBuffer];
 				// Copies out of the caller's message array while it is still pinned; the pointer

@@ -204,7 +204,7 @@ namespace FileSystem {
 					else
 						return fileInfo.Length;
 				} catch (System.Exception ) {
-					return (long) 0;
+					return 0;
 				}
 			}
 			
@@ -523,7 +523,7 @@ namespace FileSystem {
 				{
 					fileNameList[i] = Certificates.ByteArrayHelper.Normalize(fileList[i]);
 					// Strips both separator styles so only the last segment remains.
-					System.Int32 index = fileNameList[i].LastIndexOf((System.Char) '/');
+					System.Int32 index = fileNameList[i].LastIndexOf('/');
 					fileNameList[i] = fileNameList[i].Substring(index + 1);
                     int index1 = fileNameList[i].LastIndexOf(Convert.ToChar(@"\"));
                     fileNameList[i] = fileNameList[i].Substring(index1 + 1);
@@ -573,7 +573,7 @@ namespace FileSystem {
 				for (int i = 0;i < fileList.Length;i++)
 				{
 					System.String filename = Certificates.ByteArrayHelper.Normalize(fileList[i]);
-					System.Int32 index = filename.LastIndexOf((System.Char) '/');
+					System.Int32 index = filename.LastIndexOf('/');
 					filename = filename.Substring(index + 1);
                     int index1 = filename.LastIndexOf(Convert.ToChar(@"\"));
                     filename = filename.Substring(index1 + 1);

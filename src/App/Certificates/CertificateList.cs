@@ -329,7 +329,7 @@ namespace App.Certificates
                 // Fails with NullReferenceException if a stored entry is null.
                 copy.Add(ToInner(this[i].Clone()));
             }
-            return new CertificateList((IList)copy, _readOnly);
+            return new CertificateList(copy, _readOnly);
         }
     }
 }

@@ -309,7 +309,7 @@ namespace App.Certificates
             {
                 copy.Add(ToInner(this[i].Clone()));
             }
-            return new ConfigItemList((IList)copy, _readOnly);
+            return new ConfigItemList(copy, _readOnly);
         }
     }
 }

@@ -95,7 +95,7 @@ internal static unsafe partial class WinSSL
 	/// <summary>Opens a store whose parameter is a data blob (a PKCS#7 or serialized store).</summary>
 	internal static IntPtr CertOpenStore(int provider, int encoding, IntPtr cryptProvider, int flags, CRYPT_BLOB parameter)
 	{
-		return CertOpenStoreWithData(provider, encoding, cryptProvider, flags, (void*)&parameter);
+		return CertOpenStoreWithData(provider, encoding, cryptProvider, flags, &parameter);
 	}
 
 	[DllImport("crypt32.dll", SetLastError = true)]

@@ -154,7 +154,7 @@ namespace App.Security
                 entry = (Native.DeviceEntry)Marshal.PtrToStructure(pse, typeof(Native.DeviceEntry));
 
                 // Net -> host order
-                entry.Kind = (short)IPAddress.NetworkToHostOrder(entry.Kind);
+                entry.Kind = IPAddress.NetworkToHostOrder(entry.Kind);
             }
             finally
             {
@@ -188,7 +188,7 @@ namespace App.Security
 
                 // The port is truncated to 16 bits, then swapped into network order, as
                 // getservbyport expects.
-                pse = GetServiceByPort((short)IPAddress.HostToNetworkOrder((short)port), protocol);
+                pse = GetServiceByPort(IPAddress.HostToNetworkOrder((short)port), protocol);
 
                 if (pse == IntPtr.Zero)
                 {
@@ -199,7 +199,7 @@ namespace App.Security
                 entry = (Native.DeviceEntry)Marshal.PtrToStructure(pse, typeof(Native.DeviceEntry));
 
                 // Net -> host order
-                entry.Kind = (short)IPAddress.NetworkToHostOrder(entry.Kind);
+                entry.Kind = IPAddress.NetworkToHostOrder(entry.Kind);
             }
             finally
             {

@@ -1081,9 +1081,9 @@ namespace Cryptography.Internal
             int p;
             int certificateCurve = -1;
             if(context != null && context._PI() == 3) {
-                certificateCurve = CurveRegistry._dJb(((CertificateInfo)CertificateHelper._H1b(context))._m9c);
+                certificateCurve = CurveRegistry._dJb(CertificateHelper._H1b(context)._m9c);
             } else if(context != null && context._PI() == 4) {
-                certificateCurve = CurveRegistry._dJb(((CertificateInfo)CertificateHelper._zdB(context))._m9c);
+                certificateCurve = CurveRegistry._dJb(CertificateHelper._zdB(context)._m9c);
             }
             bool curveSupported = false;
             bool certificateCurveOffered = false;

@@ -24,7 +24,7 @@ public class CbfsSetVolumeObjectIdEventArgs : EventArgs {
   public IntPtr ObjectId {
     // Raw unmanaged memory: read exactly ObjectIdLength bytes from it, for example with
     // Marshal.Copy, and never past that length.
-    get { return (IntPtr)objectIdBuffer; }
+    get { return objectIdBuffer; }
   }
 
   // Gets ObjectIdLength
@@ -46,7 +46,7 @@ public class CbfsSetVolumeObjectIdEventArgs : EventArgs {
   public IntPtr ExtendedInformation {
     // Starts as IntPtr.Zero, so a handler should check for zero before copying
     // ExtendedInformationLength bytes from it.
-    get { return (IntPtr)extendedInfoBuffer; }
+    get { return extendedInfoBuffer; }
   }
 
   // Gets ExtendedInformationLength

@@ -1543,7 +1543,7 @@ namespace App.Crypto.Support
             {
                 encoded = new byte[contentLength + 3];
                 encoded[position++] = 0x30;
-                encoded[position++] = (byte)0x81;
+                encoded[position++] = 0x81;
             }
             else
             {

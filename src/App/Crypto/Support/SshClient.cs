@@ -96,7 +96,7 @@ namespace App.Crypto.Support
 
 
         public SshClient(object owner, object context) :
-            base(owner, (System.Net.Sockets.Socket)null, context)
+            base(owner, null, context)
         {
             // An owner may implement both handler interfaces, and each is stored separately.
             if (owner is _3FB)
