@@ -26,36 +26,36 @@ namespace Sftp {
 			Runtime2.LocalFileInfo file;
 
 			if (type == 11) {
-				path = ByteUtil._koB(data);
+				path = ByteUtil.GetString(data);
 				file = new Runtime2.LocalFileInfo(path);
-				if (!file._Ut()) throw new CryptoException(_iMA, "Could not open file ("+file._WX()+").");
+				if (!file.Exists()) throw new CryptoException(_iMA, "Could not open file ("+file.GetOriginalPath()+").");
 				try
 				{
 					data = KeyFileReader.ReadAllBytes(path);
 				}
 				catch(Exception)
 				{
-					throw new CryptoException(_9mC, "Could not read file ("+file._WX()+").");
+					throw new CryptoException(_9mC, "Could not read file ("+file.GetOriginalPath()+").");
 				}
 			}
-			byte[] beginMarker = ByteUtil._9oA("-----BEGIN PKCS7-----");
-			byte[] endMarker = ByteUtil._9oA("-----END PKCS7-----");
+			byte[] beginMarker = ByteUtil.GetBytes("-----BEGIN PKCS7-----");
+			byte[] endMarker = ByteUtil.GetBytes("-----END PKCS7-----");
 			// A file that starts with the BEGIN PKCS7 marker is base64 between the markers;
 			// otherwise the text form is tried, and failing that the bytes go to the parser as
 			// DER.
-			if (ByteBuffer._Zsb(beginMarker, 0, data, 0, beginMarker.Length)) {
+			if (ByteBuffer.RegionEquals(beginMarker, 0, data, 0, beginMarker.Length)) {
 				int start = beginMarker.Length;
 				while (start < data.Length && (data[start] == 13 || data[start] == 10)) start++;
-				int end = ByteBuffer._PbB(data, endMarker);
+				int end = ByteBuffer.IndexOfBytes(data, endMarker);
 				if (end < 0) throw new CryptoException(0, "Cannot find '-----END PKCS7-----' in the P7B file.");
 				// Steps back from the first byte of the end marker, then past any line breaks; for
 				// example, a body ending "...AQ==\r\n" ends the slice at the final '='.
 				end--;
 				while (end >= 0 && (data[end] == 13 || data[end] == 10)) end--;
-				data = ByteUtil._uTA(ByteUtil._f4(data, start, end-start+1));
+				data = ByteUtil._uTA(ByteUtil.CopyRange(data, start, end-start+1));
 			}
-			else if (ByteUtil._6OA(data)) {
-				string text = ByteUtil._koB(data);
+			else if (ByteUtil.IsText(data)) {
+				string text = ByteUtil.GetString(data);
 				// The "SIGNED DATA" armour is searched anywhere in the text, so leading text
 				// before the marker is allowed.
 				int from = text.IndexOf("-----BEGIN PKCS #7 SIGNED DATA-----", StringComparison.Ordinal);
@@ -65,7 +65,7 @@ namespace Sftp {
 					// comes earlier in the file is not matched.
 					if(to > from) {
 						from += "-----BEGIN PKCS #7 SIGNED DATA-----".Length;
-						text = ByteUtil._80(text, from, to);
+						text = ByteUtil.Substring(text, from, to);
 						// Base64 may be wrapped or indented; all whitespace is removed before
 						// decoding.
 						text = text.Replace("\r", "").Replace("\n", "").Replace("\t", "").Replace(" ", "");
@@ -92,7 +92,7 @@ namespace Sftp {
 			Pkcs7SignedData signedData;
 
 			item = new Asn1Item();
-			item._lwd(blob);
+			item.Decode(blob);
 			// Anything other than SignedData content is rejected with code 271.
 			if (!(item._g7B._Qkc is Pkcs7SignedData)) throw new CryptoException(271, "Blob is not a correct PKCS7 structure.");
 			signedData = (Pkcs7SignedData)item._g7B._Qkc;
@@ -200,18 +200,18 @@ namespace Sftp {
 				if (subject.Equals("*")) {
 					found = entry;
 				}
-				else if (ByteUtil._z0C(entrySubject, subject) || ByteUtil._z0C(KeyFileReader._nN(entrySubject), KeyFileReader._nN(subject))) {
+				else if (ByteUtil.EqualsIgnoreCase(entrySubject, subject) || ByteUtil.EqualsIgnoreCase(KeyFileReader.NormalizeDistinguishedName(entrySubject), KeyFileReader.NormalizeDistinguishedName(subject))) {
 						found = entry;
 				}
 				else if (found == null) {
 						if (entrySubject.ToLower(CultureInfo.InvariantCulture).IndexOf(subject.ToLower(CultureInfo.InvariantCulture), StringComparison.Ordinal) > -1 ||
-							KeyFileReader._nN(entrySubject).ToLower(CultureInfo.InvariantCulture).IndexOf((KeyFileReader._nN(subject.ToLower(CultureInfo.InvariantCulture))), StringComparison.Ordinal) > -1) {
+							KeyFileReader.NormalizeDistinguishedName(entrySubject).ToLower(CultureInfo.InvariantCulture).IndexOf((KeyFileReader.NormalizeDistinguishedName(subject.ToLower(CultureInfo.InvariantCulture))), StringComparison.Ordinal) > -1) {
 							found = entry;
 						}
 				}
 				// The hash argument goes through DecryptIfEncrypted before it is compared with the
 				// raw certificate bytes.
-				if (ByteUtil._eBB(KeyFileReader.DecryptIfEncrypted(hash), GetRawBytes(entry.Certificate))) found = entry;
+				if (ByteUtil.BytesEqual(KeyFileReader.DecryptIfEncrypted(hash), GetRawBytes(entry.Certificate))) found = entry;
 			}
 			descriptor = new CertificateDescriptor();
 			if(found != null) {
@@ -277,7 +277,7 @@ namespace Sftp {
 			}
 			CertificateData certificate = new CertificateData();
 			CertificateAsn asn = new CertificateAsn();
-			asn._lwd(encoded);
+			asn.Decode(encoded);
 			certificate._Ycc = asn;
 			signedData._NJc._zWA(certificate);
 		}

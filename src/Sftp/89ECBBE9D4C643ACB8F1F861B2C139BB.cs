@@ -32,12 +32,12 @@ namespace Sftp {
 		public override void Load(int type, byte[] data, string password)
 		{
 			Password = password;
-			RawData = ByteUtil._TIA(data);
+			RawData = ByteUtil.Clone(data);
 			StoreType = type;
 			// Type 2 means data is a file path. An unreadable or empty file, or empty data, leaves
 			// the store empty and does not throw.
 			if (type == 2) {
-				byte[] fileData = KeyFileReader.ReadAllBytes(ByteUtil._koB(data));
+				byte[] fileData = KeyFileReader.ReadAllBytes(ByteUtil.GetString(data));
 				if (fileData == null || fileData.Length == 0) return;
 				data = fileData;
 			}
@@ -45,7 +45,7 @@ namespace Sftp {
 				if (data.Length == 0) return;
 			}
 			// Input that fails the check is converted with mode 1 before parsing.
-			if (!ByteUtil._mc(data)) data = ByteUtil._QjB(1, data);
+			if (!ByteUtil.IsDerEncoded(data)) data = ByteUtil._QjB(1, data);
 			
 			try
 			{
@@ -65,15 +65,15 @@ namespace Sftp {
 			PfxPacket pfx;
 
 			pfx = new PfxPacket();
-			pfx._lwd(data);
+			pfx.Decode(data);
 			authSafe = new Asn1Sequence();
 			// Only content that is an octet string is read; any other type leaves authSafe empty
 			// and loads nothing.
 			if (pfx._QTd._g7B._Qkc is Asn1OctetString) {
-				authSafe._lwd(((Asn1OctetString)pfx._QTd._g7B._Qkc)._nRc);
+				authSafe.Decode(((Asn1OctetString)pfx._QTd._g7B._Qkc)._nRc);
 			}
 			for (int i = 0; i < authSafe._wuA(); i++) {
-				contentInfo = (Asn1Item)authSafe._drA(i);
+				contentInfo = (Asn1Item)authSafe.Get(i);
 				if (contentInfo._g7B._Qkc is Asn1OctetString) {
 					ParseSafeContents(((Asn1OctetString)contentInfo._g7B._Qkc)._nRc);
 				}
@@ -93,16 +93,16 @@ namespace Sftp {
 			CertificateEntry entry;
 
 			bags = new Asn1SetReader();
-			bags._lwd(data);
+			bags.Decode(data);
 			for (i = 0; i < bags._wuA(); i++) {
-				Asn1Attribute bag = (Asn1Attribute)bags._drA(i);
+				Asn1Attribute bag = (Asn1Attribute)bags.Get(i);
 				if (bag._Fud._Qkc is CertificateBagValue) {
 					CertificateBagValue certBag = (CertificateBagValue)bag._Fud._Qkc;
 					// Only certificate bags of type 1.2.840.113549.1.9.22.1 are kept; other
 					// certificate types are skipped.
 					if (certBag._qIC._pPA.Equals("1.2.840.113549.1.9.22.1")) {
 						CertificateData certificate = new CertificateData();
-						certificate._lwd(((Asn1OctetBytes)certBag._5vC._Qkc)._nRc);
+						certificate.Decode(((Asn1OctetBytes)certBag._5vC._Qkc)._nRc);
 						entry = new CertificateEntry();
 						entry.LocalKeyId = GetAttribute(bag._VnC._DJc, "1.2.840.113549.1.9.21");
 						entry.FriendlyName = GetAttribute(bag._VnC._DJc, "1.2.840.113549.1.9.20");
@@ -137,7 +137,7 @@ namespace Sftp {
 			for (i = 0; i < attributes.Count; i++) {
 				attribute = (Asn1AttributeEntry)attributes[i];
 				if (attribute._kyC._pPA.Equals(oid)) {
-					value = attribute._ojC._drA(0);
+					value = attribute._ojC.Get(0);
 					bytes = value._nRc;
 					// A local key id must be an OCTET STRING (tag 4) and a friendly name a
 					// BMPString (tag 30); other tags give "".
@@ -145,8 +145,8 @@ namespace Sftp {
 						return "" + ByteUtil._dLb(bytes, 0, bytes.Length);
 					}
 					else if (oid.Equals("1.2.840.113549.1.9.20") && value._Bk == 30) {
-						name = ByteUtil._2uc(bytes, "UTF-16BE");
-						while(name.Length > 0 && name[name.Length-1] == 0) name = ByteUtil._80(name, 0, name.Length-1);
+						name = ByteUtil.GetString(bytes, "UTF-16BE");
+						while(name.Length > 0 && name[name.Length-1] == 0) name = ByteUtil.Substring(name, 0, name.Length-1);
 						return name;
 					}
 				}
@@ -168,10 +168,10 @@ namespace Sftp {
 				if (subject.Equals("*")) {
 					found = entry;
 				}
-				else if(KeyFileReader._nN(CertificateProvider.GetSubject(entry.Certificate)).IndexOf(KeyFileReader._nN(subject), StringComparison.Ordinal) > -1) {
+				else if(KeyFileReader.NormalizeDistinguishedName(CertificateProvider.GetSubject(entry.Certificate)).IndexOf(KeyFileReader.NormalizeDistinguishedName(subject), StringComparison.Ordinal) > -1) {
 						found = entry;
 				}
-				if (ByteUtil._eBB(hash, GetRawBytes(entry.Certificate))) found = entry;
+				if (ByteUtil.BytesEqual(hash, GetRawBytes(entry.Certificate))) found = entry;
 			}
 			if (found == null) return "";
 			return CertificateProvider.GetSubjectCommonName(found.Certificate);
@@ -262,19 +262,19 @@ namespace Sftp {
 			else if (algorithm.Equals("1.2.840.113549.1.12.1.5")) keyBits = 128;
 			else if(algorithm.Equals("1.2.840.113549.1.12.1.6")) keyBits = 40;
 
-			paramBytes = parameters._hac();
+			paramBytes = parameters.Encode();
 			pkcs12Params = new Pkcs12Params();
-			pkcs12Params._lwd(paramBytes);
+			pkcs12Params.Decode(paramBytes);
 
 			Pbkdf2Generator generator = new Pbkdf2Generator();
-			generator._Ood(pkcs12Params._alC._nRc);
-			generator._ZFc("SHA1");
-			generator._NiC(Password);
+			generator.SetSalt(pkcs12Params._alC._nRc);
+			generator.SetHashName("SHA1");
+			generator.SetPassword(Password);
 
 			try {
-				byte[] key = generator._VDA(pkcs12Params._Y9A._0m, keyBits/8);
+				byte[] key = generator.GenerateKey(pkcs12Params._Y9A._0m, keyBits/8);
 				// Derives an 8-byte IV with the same salt, iteration count and password.
-				byte[] keyIv = generator._hAC(pkcs12Params._Y9A._0m, 8);
+				byte[] keyIv = generator.GenerateIV(pkcs12Params._Y9A._0m, 8);
 				CryptoService service = new CryptoService();
 				string cipherName = "";
 
@@ -327,7 +327,7 @@ namespace Sftp {
 				// PEM is produced only for the RSA, DSA, EC, Ed25519 and Ed448 OIDs; other
 				// algorithms give "".
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") || keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1") || keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113")) {
-					return ByteUtil.DecodeText(ByteUtil._D3C(keyData, "PRIVATE KEY"));
+					return ByteUtil.DecodeText(ByteUtil.EncodePem(keyData, "PRIVATE KEY"));
 				}
 				else return "";
 			}
@@ -352,30 +352,30 @@ namespace Sftp {
 				decrypted = DecryptWithFallback(bag._kAd._nRc, algorithm, parameters);
 			}
 			else if (plainKey != null) {
-				decrypted = plainKey._hac();
+				decrypted = plainKey.Encode();
 			}
 			PrivateKeyInfo info = new PrivateKeyInfo();
-			info._lwd(decrypted);
+			info.Decode(decrypted);
 			keyAlgorithmOid = info._bdd._KNb._pPA;
 
 			if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) {
-				byte[] rsaKey = ByteUtil._TIA(info._6cc._nRc);
+				byte[] rsaKey = ByteUtil.Clone(info._6cc._nRc);
 				info = new PrivateKeyInfo();
 				info._fsA._0m = 0;
 				info._bdd._KNb._pPA = keyAlgorithmOid;
 				info._6cc._nRc = rsaKey;
-				return ByteUtil._TIA(info._hac());
+				return ByteUtil.Clone(info.Encode());
 			}
 			if (keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1")) {
-				byte[] keyValue = ByteUtil._TIA(info._6cc._nRc);
+				byte[] keyValue = ByteUtil.Clone(info._6cc._nRc);
 				PrivateKeyInfo rebuilt = new PrivateKeyInfo();
 				rebuilt._fsA._0m = 0;
 				rebuilt._bdd = info._bdd;
 				rebuilt._6cc._nRc = keyValue;
-				return ByteUtil._TIA(rebuilt._hac());
+				return ByteUtil.Clone(rebuilt.Encode());
 			}
 			if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113")) {
-				byte[] edKey = ByteUtil._TIA(info._6cc._nRc);
+				byte[] edKey = ByteUtil.Clone(info._6cc._nRc);
 				PrivateKeyInfo rebuilt = new PrivateKeyInfo();
 				rebuilt._fsA._0m = 1;
 				rebuilt._bdd = info._bdd;
@@ -384,16 +384,16 @@ namespace Sftp {
 				// stored in field tag 129.
 				if (info._ucA == null || info._ucA.Length == 0) {
 					EcCurveInfo curve = new EcCurveInfo();
-					curve._vRB(info._bdd._KNb._pPA);
+					curve.SetCurveOid(info._bdd._KNb._pPA);
 					DerStream keyStream = new DerStream(edKey);
 					curve._CRC = keyStream.ReadValue();
-					curve._4Mb();
+					curve.ComputePublicKey();
 					DerStream publicKey = new DerStream();
 					publicKey.WriteBytesWithTag(curve._4fC, 129);
 					info._ucA = publicKey.GetEncoded();
 				}
 				rebuilt._ucA = info._ucA;
-				return ByteUtil._TIA(rebuilt._hac());
+				return ByteUtil.Clone(rebuilt.Encode());
 			}
 			return null;
 		}
@@ -423,7 +423,7 @@ namespace Sftp {
 					Asn1Value parameters = bag._68B._Oad;
 					byte[] decrypted = DecryptWithFallback(bag._kAd._nRc, algorithm, parameters);
 					info = new PrivateKeyInfo();
-					info._lwd(decrypted);
+					info.Decode(decrypted);
 				}
 				keyAlgorithmOid = info._bdd._KNb._pPA;
 				if(keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")){
@@ -467,17 +467,17 @@ namespace Sftp {
 					// A plain bag is used as it is, with no decryption; its encoding is kept for
 					// the EC and Ed keys below.
 					info = key.PlainKey;
-					decrypted = key.PlainKey._hac();
+					decrypted = key.PlainKey.Encode();
 				}
 
 				if(info == null) {
-					info = new PrivateKeyInfo(); info._lwd(decrypted);
+					info = new PrivateKeyInfo(); info.Decode(decrypted);
 				}
 				keyAlgorithmOid = info._bdd._KNb._pPA;
 
 				if(keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) {
 					PrivateKeyInfoBuilder rsa = new PrivateKeyInfoBuilder();
-					rsa._lwd(info._6cc._nRc);
+					rsa.Decode(info._6cc._nRc);
 					BigNumber modulus = new BigNumber(1, rsa._9wC._nRc);
 					BigNumber publicExponent = new BigNumber(1, rsa._U5A._nRc);
 					BigNumber privateExponent = new BigNumber(1, rsa._YSA._nRc);
@@ -488,30 +488,30 @@ namespace Sftp {
 					BigNumber coefficient = new BigNumber(1, rsa._sMc._nRc);
 					keyParameters = new RsaKeyParameters(modulus, publicExponent, privateExponent, prime1, prime2, exponent1, exponent2, coefficient);
 					factory = AsymmetricKeyFactory.GetInstance("RSA");
-					return factory._cAC(keyParameters);
+					return factory.CreatePrivateKey(keyParameters);
 				}
 				else if (keyAlgorithmOid.Equals("1.2.840.10040.4.1")) {
 					DsaAlgorithmBuilder dsaParams = new DsaAlgorithmBuilder();
-					dsaParams._lwd(info._bdd._Oad._hac());
+					dsaParams.Decode(info._bdd._Oad.Encode());
 					DsaPrivateKeyAsn dsaKey = new DsaPrivateKeyAsn();
-					dsaKey._lwd(info._6cc._nRc);
+					dsaKey.Decode(info._6cc._nRc);
 					BigNumber privateValue = new BigNumber(1, dsaKey._nRc);
 					BigNumber p = new BigNumber(1, dsaParams._CqB._nRc);
 					BigNumber q = new BigNumber(1, dsaParams._8rA._nRc);
 					BigNumber g = new BigNumber(1, dsaParams._Efc._nRc);
 					keyParameters = new DsaKeyParameters(privateValue, p, q, g);
 					factory = AsymmetricKeyFactory.GetInstance("DSA");
-					return factory._cAC(keyParameters);
+					return factory.CreatePrivateKey(keyParameters);
 				}
 				else if (keyAlgorithmOid.Equals("1.2.840.10045.2.1")) {
 					CryptoKeyStore store = new CryptoKeyStore();
 					KeyFileReader.LoadPrivateKeyWithType(store, 3, decrypted);
-					return KeyFileReader._7IC(store, HostFilter)._QeA();
+					return KeyFileReader.CreateKeyMaterial(store, HostFilter)._QeA();
 				}
 				else if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113")) {
 					CryptoKeyStore store = new CryptoKeyStore();
 					KeyFileReader.LoadPrivateKeyWithType(store, 4, decrypted);
-					return KeyFileReader._7IC(store, HostFilter)._QeA();
+					return KeyFileReader.CreateKeyMaterial(store, HostFilter)._QeA();
 				}
 				return null;
 			}
@@ -528,7 +528,7 @@ namespace Sftp {
 
 			for(i = 0; i < Entries.Count; i++) {
 				certificate = ((CertificateEntry)Entries[i]).Certificate;
-				collector._uEc(ByteUtil._D3C(GetRawBytes(certificate), "CERTIFICATE"), CertificateProvider.GetSubject(certificate), GetIssuer(certificate), GetThumbprint(certificate), HasPrivateKey(((CertificateEntry)Entries[i]).LocalKeyId));
+				collector.AddCertificate(ByteUtil.EncodePem(GetRawBytes(certificate), "CERTIFICATE"), CertificateProvider.GetSubject(certificate), GetIssuer(certificate), GetThumbprint(certificate), HasPrivateKey(((CertificateEntry)Entries[i]).LocalKeyId));
 			}
 		}
 	
@@ -551,7 +551,7 @@ namespace Sftp {
 						found = entry;
 					}
 				}
-				if (ByteUtil._eBB(hash, GetRawBytes(entry.Certificate))) found = entry;
+				if (ByteUtil.BytesEqual(hash, GetRawBytes(entry.Certificate))) found = entry;
 			}
 			if(found == null) return null;
 			return GetKeyForCertificate(found.Certificate);
@@ -568,12 +568,12 @@ namespace Sftp {
 				// For a file store (type 2), RawData holds the path and the new encoding
 				// overwrites that file; otherwise the encoding replaces RawData in memory.
 				if(StoreType == 2) {
-					writer = new Runtime2.LocalFileWriter(ByteUtil._koB(RawData));
-					writer._Pnd(encoded);
-					writer._ldC();
+					writer = new Runtime2.LocalFileWriter(ByteUtil.GetString(RawData));
+					writer.Write(encoded);
+					writer.Close();
 				}
 				else {
-					RawData = ByteUtil._TIA(encoded);
+					RawData = ByteUtil.Clone(encoded);
 				}
 			}
 			catch(Exception ex) {

@@ -15,12 +15,12 @@ namespace Sftp
 			
 			// The seed mixes in hash codes so that repeated calls in one process give different
 			// values.
-			long seed = Runtime2.BufferOps._fS() + a.GetHashCode()
+			long seed = Runtime2.BufferOps.CurrentMillis() + a.GetHashCode()
 				+ new object().GetHashCode();
 
-			byte[] rndNum = ByteUtil._9oA(a.GetHashCode().ToString() + seed);
+			byte[] rndNum = ByteUtil.GetBytes(a.GetHashCode().ToString() + seed);
 
-			return ByteUtil._4bb( ByteUtil._J3A(8, ByteUtil._J3A(b, rndNum)) );
+			return ByteUtil.GetString( ByteUtil._J3A(8, ByteUtil._J3A(b, rndNum)) );
 		}
 
 		public static string NormalizeAddress(string a, string b) {
@@ -31,7 +31,7 @@ namespace Sftp
 				if (startPos > 0) {
 					int endPos = b.IndexOf(">", startPos, StringComparison.Ordinal);
 					if (endPos > startPos)
-						b = ByteUtil._80(b, startPos, endPos);
+						b = ByteUtil.Substring(b, startPos, endPos);
 					else
 						b = ByteUtil._fyb(b, startPos);
 				}

@@ -54,7 +54,7 @@ namespace Sftp
         private byte[] PeekAt(int offset, int count)
         {
             EnsureAvailable(offset + count);
-            return ByteUtil._f4(_data, _position + offset, count);
+            return ByteUtil.CopyRange(_data, _position + offset, count);
         }
 
         private byte[] PeekAtMost(int offset, int count)
@@ -203,7 +203,7 @@ namespace Sftp
         private byte[] ReadBytes(int count)
         {
             EnsureAvailable(count);
-            byte[] bytes = ByteUtil._f4(_data, _position, count);
+            byte[] bytes = ByteUtil.CopyRange(_data, _position, count);
             _position += count;
             AddConsumed(count);
             if (_rawData != null)
@@ -292,7 +292,7 @@ namespace Sftp
                 {
                     marks[index] = _rawDataMarks[index];
                 }
-                marks[_rawDataMarks.Length] = _rawData._y3();
+                marks[_rawDataMarks.Length] = _rawData.GetLength();
                 _rawDataMarks = marks;
             }
         }
@@ -308,7 +308,7 @@ namespace Sftp
                 throw new CryptoException(446, "CAsnParser: beginRawData() is missing.");
             }
             int mark = _rawDataMarks[_rawDataMarks.Length - 1];
-            byte[] bytes = _rawData._7Hb(mark);
+            byte[] bytes = _rawData.SliceFrom(mark);
             int[] marks = new int[_rawDataMarks.Length - 1];
             for (int index = 0; index < _rawDataMarks.Length - 1; index++)
             {
@@ -510,7 +510,7 @@ namespace Sftp
             else
             {
                 byte[] bits = new byte[bytes.Length - 1];
-                Runtime2.BufferOps._WtC(bytes, 1, bits, 0, bits.Length);
+                Runtime2.BufferOps.CopyArray(bytes, 1, bits, 0, bits.Length);
                 return bits;
             }
         }
@@ -698,13 +698,13 @@ namespace Sftp
         public string ReadSingleByteString()
         {
             byte[] bytes = ReadValueBytes();
-            return ByteUtil._4bb(bytes);
+            return ByteUtil.GetString(bytes);
         }
 
         public string ReadUtf8String()
         {
             byte[] bytes = ReadValueBytes();
-            return ByteUtil._koB(bytes);
+            return ByteUtil.GetString(bytes);
         }
 
         public string ReadBmpString()
@@ -764,13 +764,13 @@ namespace Sftp
         public string ReadUtcTimeString()
         {
             byte[] bytes = ReadValueBytes();
-            return ByteUtil._4bb(bytes);
+            return ByteUtil.GetString(bytes);
         }
 
         public string ReadGeneralizedTimeString()
         {
             byte[] bytes = ReadValueBytes();
-            return ByteUtil._4bb(bytes);
+            return ByteUtil.GetString(bytes);
         }
     }
 }

@@ -95,13 +95,13 @@ namespace Sftp
                     index--;
                 }
                 bytes[index] = (byte)(0x80 | (8 - index));
-                return ByteUtil._f4(bytes, index, 9 - index);
+                return ByteUtil.CopyRange(bytes, index, 9 - index);
             }
         }
 
         public void Reset()
         {
-            _buffer._oQC();
+            _buffer.Clear();
             _current = null;
         }
 
@@ -114,7 +114,7 @@ namespace Sftp
             WriteByte(tag);
             AsnElement element = PushElement();
             element.Tag = tag;
-            element.StartPosition = _buffer._y3();
+            element.StartPosition = _buffer.GetLength();
         }
 
         public void BeginIndefiniteElement(int tag)
@@ -242,7 +242,7 @@ namespace Sftp
             // strings are written.
             byte[] content = new byte[value.Length + 1];
             content[0] = 0x00;
-            Runtime2.BufferOps._WtC(value, 0, content, 1, value.Length);
+            Runtime2.BufferOps.CopyArray(value, 0, content, 1, value.Length);
             WriteElement(tag, content);
         }
 
@@ -253,27 +253,27 @@ namespace Sftp
 
         public void WriteOctetStringText(string value)
         {
-            WriteElement(0x04/* ASN_UNIVERSAL | ASN_PRIMITIVE | 4 */, ByteUtil._9oA(value));
+            WriteElement(0x04/* ASN_UNIVERSAL | ASN_PRIMITIVE | 4 */, ByteUtil.GetBytes(value));
         }
 
         public void WriteUtf8String(string value)
         {
-            WriteElement(0x0C/* ASN_UNIVERSAL | ASN_PRIMITIVE | 12 */, ByteUtil._9e(value));
+            WriteElement(0x0C/* ASN_UNIVERSAL | ASN_PRIMITIVE | 12 */, ByteUtil.GetUtf8Bytes(value));
         }
 
         public void WriteIa5String(string value)
         {
-            WriteElement(0x16/* ASN_UNIVERSAL | ASN_PRIMITIVE | 22 */, ByteUtil._9oA(value));
+            WriteElement(0x16/* ASN_UNIVERSAL | ASN_PRIMITIVE | 22 */, ByteUtil.GetBytes(value));
         }
 
         public void WriteT61String(string value)
         {
-            WriteElement(0x14/* ASN_UNIVERSAL | ASN_PRIMITIVE | 20 */, ByteUtil._9oA(value));
+            WriteElement(0x14/* ASN_UNIVERSAL | ASN_PRIMITIVE | 20 */, ByteUtil.GetBytes(value));
         }
 
         public void WriteVisibleString(string value)
         {
-            WriteElement(0x1a/* ASN_UNIVERSAL | ASN_PRIMITIVE | 26 */, ByteUtil._9oA(value));
+            WriteElement(0x1a/* ASN_UNIVERSAL | ASN_PRIMITIVE | 26 */, ByteUtil.GetBytes(value));
         }
 
         public void WriteBmpString(string value)
@@ -294,7 +294,7 @@ namespace Sftp
             {
                 throw new CryptoException(445, "CAsnBuilder: invalid printable string '" + value + "'");
             }
-            WriteElement(0x13/* ASN_UNIVERSAL | ASN_PRIMITIVE | 19 */, ByteUtil._9oA(value));
+            WriteElement(0x13/* ASN_UNIVERSAL | ASN_PRIMITIVE | 19 */, ByteUtil.GetBytes(value));
         }
 
         /// <summary>
@@ -314,12 +314,12 @@ namespace Sftp
 
         public void WriteUtcTime(string value)
         {
-            WriteElement(0x17/* ASN_UNIVERSAL | ASN_PRIMITIVE | 23 */, ByteUtil._9oA(value));
+            WriteElement(0x17/* ASN_UNIVERSAL | ASN_PRIMITIVE | 23 */, ByteUtil.GetBytes(value));
         }
 
         public void WriteGeneralizedTime(string value)
         {
-            WriteElement(0x18/* ASN_UNIVERSAL | ASN_PRIMITIVE | 24 */, ByteUtil._9oA(value));
+            WriteElement(0x18/* ASN_UNIVERSAL | ASN_PRIMITIVE | 24 */, ByteUtil.GetBytes(value));
         }
 
         public void WriteTimeObject(TimeStamp value)
@@ -335,13 +335,13 @@ namespace Sftp
 
         public void WriteOidWithTag(int tag, string oid)
         {
-            string[] parts = ByteUtil._8YA(oid, ".", true);
+            string[] parts = ByteUtil.Split(oid, ".", true);
             long[] values = new long[parts.Length];
             for (int index = 0; index < parts.Length; index++)
             {
                 try
                 {
-                    values[index] = ByteUtil._Md(parts[index]);
+                    values[index] = ByteUtil.ParseLong(parts[index]);
                 }
                 catch (System.Exception)
                 {
@@ -371,13 +371,13 @@ namespace Sftp
                 }
                 encoder._SAB((byte)(remaining & 0xff));
             }
-            byte[] encoded = encoder._UbC();
+            byte[] encoded = encoder.ToArray();
             WriteElement(tag, encoded);
         }
 
         public byte[] GetBytes()
         {
-            return _buffer._UbC();
+            return _buffer.ToArray();
         }
 
         public static bool IsPrintable(string value)
@@ -426,7 +426,7 @@ namespace Sftp
                     }
                     skip++;
                 }
-                return ByteUtil._f4(bytes, skip, 8 - skip);
+                return ByteUtil.CopyRange(bytes, skip, 8 - skip);
             }
             else
             {
@@ -448,7 +448,7 @@ namespace Sftp
                     bytes[index] = 0x00;
                     index--;
                 }
-                return ByteUtil._f4(bytes, index + 1, 8 - index);
+                return ByteUtil.CopyRange(bytes, index + 1, 8 - index);
             }
         }
     }

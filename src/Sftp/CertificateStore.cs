@@ -87,7 +87,7 @@ namespace Sftp
 		/// </summary>		
 		public void LoadFromBuffer(byte[] data, int offset, int length)
 		{
-			this.RawData = ByteUtil._f4(data, offset, length);
+			this.RawData = ByteUtil.CopyRange(data, offset, length);
 			if (data == null || data.Length == 0)
 			{
 				this.Reset();
@@ -263,7 +263,7 @@ namespace Sftp
 						if (readOnly)
 							flags |= 32768;
 						flags |= _X2;
-						this.storeHandle = CryptoApi.OpenCertStore(flags, ByteUtil._koB(data));
+						this.storeHandle = CryptoApi.OpenCertStore(flags, ByteUtil.GetString(data));
 						break;
 					case 2:
 					case 3:
@@ -278,9 +278,9 @@ namespace Sftp
 						byte[] pfxData = data;
 						if (storeType == 2)
 						{
-							pfxData = KeyFileReader.ReadAllBytes(ByteUtil._koB(data));
+							pfxData = KeyFileReader.ReadAllBytes(ByteUtil.GetString(data));
 						}
-						if (!ByteUtil._mc(pfxData))
+						if (!ByteUtil.IsDerEncoded(pfxData))
 						{
 							pfxData = ByteUtil._QjB(1, pfxData);
 						}
@@ -336,14 +336,14 @@ namespace Sftp
 		protected internal override CertificateDescriptor FindCertificate(string issuer, string serial, string subject, byte[] hash, string thumbprint)
 		{
 			this.SelectedSubject = subject;
-			this.LastResult = ByteUtil._TIA(hash);
+			this.LastResult = ByteUtil.Clone(hash);
 			if (StoreType >= 6)
 			{
 				return base.FindCertificate(issuer, serial, this.SelectedSubject, this.LastResult, thumbprint);
 			}
 			if (thumbprint != null && thumbprint.Length > 0)
 			{
-				byte[] thumbprintBytes = ByteUtil._D1c(thumbprint);
+				byte[] thumbprintBytes = ByteUtil.FromHex(thumbprint);
 				this.certContext = CertLib.FindCertThumbprint(this.storeHandle, thumbprintBytes);
 				return CreateCertificateInfo(this.certContext);
 			}
@@ -484,8 +484,8 @@ namespace Sftp
 				if (keyType == 1)
 				{
 					CryptoKeyStore keyStore = new CryptoKeyStore();
-					KeyFileReader.LoadPublicKeyPem(keyStore, ByteUtil.DecodeText(ByteUtil._D3C(keyBlob, "RSA PUBLIC KEY")));
-					publicKey = KeyFileReader._7IC(keyStore, "")._wIA();
+					KeyFileReader.LoadPublicKeyPem(keyStore, ByteUtil.DecodeText(ByteUtil.EncodePem(keyBlob, "RSA PUBLIC KEY")));
+					publicKey = KeyFileReader.CreateKeyMaterial(keyStore, "")._wIA();
 				}
 				else if (keyType == 2)
 				{
@@ -500,8 +500,8 @@ namespace Sftp
 					BigNumber subprime = new BigNumber(1, reader.ReadValue());
 					BigNumber generator = new BigNumber(1, reader.ReadValue());
 					AsymmetricKeyParameters keyParameters = new DsaPublicKeyParameters(publicValue, prime, subprime, generator);
-					AsymmetricKeyFactory factory = AsymmetricKeyFactory._u6B("DSA");
-					publicKey = factory._PCA(keyParameters);
+					AsymmetricKeyFactory factory = AsymmetricKeyFactory.GetInstance("DSA");
+					publicKey = factory.CreatePublicKey(keyParameters);
 
 				}
 				else if (keyType == 3)
@@ -520,8 +520,8 @@ namespace Sftp
 					writer.WriteBitStringWithTag(keyBlob, 3);
 					writer.EndSequence();
 					byte[] encoded = writer.GetEncoded();
-					KeyFileReader.LoadPublicKeyPem(ecStore, ByteUtil.DecodeText(ByteUtil._D3C(encoded, "EC PUBLIC KEY")));
-					publicKey = KeyFileReader._7IC(ecStore, "")._wIA();
+					KeyFileReader.LoadPublicKeyPem(ecStore, ByteUtil.DecodeText(ByteUtil.EncodePem(encoded, "EC PUBLIC KEY")));
+					publicKey = KeyFileReader.CreateKeyMaterial(ecStore, "")._wIA();
 				}
 			}
 
@@ -541,7 +541,7 @@ namespace Sftp
 			try
 			{
 				byte[] keyBytes = this.GetPublicKeyBytes(context);
-				return ByteUtil.DecodeText(ByteUtil._D3C(keyBytes, "PUBLIC KEY"));
+				return ByteUtil.DecodeText(ByteUtil.EncodePem(keyBytes, "PUBLIC KEY"));
 			}
 			finally
 			{
@@ -586,7 +586,7 @@ namespace Sftp
 			{
 				keyBytes = key.GetEncoded();
 			}
-			return ByteUtil.DecodeText(ByteUtil._D3C(keyBytes, "PRIVATE KEY"));
+			return ByteUtil.DecodeText(ByteUtil.EncodePem(keyBytes, "PRIVATE KEY"));
 		}
 
 		/// <summary>
@@ -611,7 +611,7 @@ namespace Sftp
 				int keyType = this.GetKeyTypeFor(this.certContext);
 				// The export policy value is set on CNG keys before exporting, so that keys not
 				// marked exportable may still be read.
-				byte[] exportPolicy = ByteUtil._03(3L, 4);
+				byte[] exportPolicy = ByteUtil.ToLittleEndian(3L, 4);
 				try
 				{
 					if (!WinSSL.CryptAcquireCertificatePrivateKey(this.certContext, 65537, ref provider, ref keySpec, ref callerFree))
@@ -632,7 +632,7 @@ namespace Sftp
 						WinSSL.NCryptExportKey.Invoke(provider, System.IntPtr.Zero, "CAPIPRIVATEBLOB", System.IntPtr.Zero, buffer, 12000, out exportedLength, 0);
 						if (exportedLength != 0)
 						{
-							blob = ByteUtil._f4(buffer, 0, exportedLength);
+							blob = ByteUtil.CopyRange(buffer, 0, exportedLength);
 						}
 						else
 						{
@@ -652,7 +652,7 @@ namespace Sftp
 											new BigNumber(+1, rsaParameters.DP),
 											new BigNumber(+1, rsaParameters.DQ),
 											new BigNumber(+1, rsaParameters.InverseQ));
-								factory = AsymmetricKeyFactory._u6B("RSA");
+								factory = AsymmetricKeyFactory.GetInstance("RSA");
 							}
 							else if (collection.HasDsaKey())
 							{
@@ -661,16 +661,16 @@ namespace Sftp
 											new BigNumber(+1, dsaParameters.P),
 											new BigNumber(+1, dsaParameters.Q),
 											new BigNumber(+1, dsaParameters.G));
-								factory = AsymmetricKeyFactory._u6B("DSA");
+								factory = AsymmetricKeyFactory.GetInstance("DSA");
 							}
 							else if (collection.HasEcdsaKey())
 							{
 								// EC keys returned by the fallback skip the blob parsing below.
-								return KeyFileReader._7IC(collection.GetActiveKey(), "")._QeA();
+								return KeyFileReader.CreateKeyMaterial(collection.GetActiveKey(), "")._QeA();
 							}
 							if (factory == null)
 								return null;
-							return factory._cAC(parameters);
+							return factory.CreatePrivateKey(parameters);
 
 						}
 					}
@@ -704,7 +704,7 @@ namespace Sftp
 					AsymmetricKeyFactory keyFactory = null;
 					// The exported blob starts with an 8-byte header, then a 4-byte magic string
 					// at offset 8 and the key length in bits at offset 12.
-					string magic = ByteUtil._Ptc(blob, 8, 4);
+					string magic = ByteUtil.GetAsciiString(blob, 8, 4);
 					int bitLength = System.BitConverter.ToInt32(blob, 12);
 					int byteLength = bitLength / 8;
 					if (keyType == 1)
@@ -729,7 +729,7 @@ namespace Sftp
 						BigNumber coefficient = new BigNumber(1, this.ReadReversed(blob, 20 + half * 6, half));								// InverseQ
 						BigNumber privateExponent = new BigNumber(1, this.ReadReversed(blob, 20 + half * 7, half * 2)); 									// D
 						keyParameters = new RsaKeyParameters(modulus, exponent, privateExponent, prime1, prime2, exponent1, exponent2, coefficient);
-						keyFactory = AsymmetricKeyFactory._u6B("RSA");
+						keyFactory = AsymmetricKeyFactory.GetInstance("RSA");
 					}
 					else if (keyType == 2)
 					{
@@ -745,10 +745,10 @@ namespace Sftp
 						BigNumber dsaG = new BigNumber(1, this.ReadReversed(blob, 16 + byteLength + 20, byteLength));													// G
 						BigNumber dsaX = new BigNumber(1, this.ReadReversed(blob, 16 + byteLength + 20 + byteLength, 20));											// X
 						keyParameters = new DsaKeyParameters(dsaX, dsaP, dsaQ, dsaG);
-						keyFactory = AsymmetricKeyFactory._u6B("DSA");
+						keyFactory = AsymmetricKeyFactory.GetInstance("DSA");
 					}
 					if (keyFactory != null)
-						result = keyFactory._cAC(keyParameters);
+						result = keyFactory.CreatePrivateKey(keyParameters);
 				}
 				finally
 				{
@@ -770,7 +770,7 @@ namespace Sftp
 		/// </summary>
 		private byte[] ReadReversed(byte[] data, int offset, int length)
 		{
-			byte[] result = ByteUtil._f4(data, offset, length);
+			byte[] result = ByteUtil.CopyRange(data, offset, length);
 			System.Array.Reverse(result);
 			return result;
 		}
@@ -898,7 +898,7 @@ namespace Sftp
 				return;
 			}
 			// iterate through cert store
-			this._oPd(null);
+			this.SetLastError(null);
 			int encoding = 65537;
 			System.IntPtr current = System.IntPtr.Zero;
 			System.IntPtr previous = System.IntPtr.Zero;
@@ -906,13 +906,13 @@ namespace Sftp
 			// Each pass continues from the previous context until the store returns zero. The size
 			// query shows whether the certificate carries a private key.
 			while (true) {
-				this._fiA();
+				this.ThrowPendingErrors();
 				current = this.FindInStore(encoding, 0, previous);
 				previous = current;
 				if (current == System.IntPtr.Zero) {
 					return;
 				}
-				this._fiA();
+				this.ThrowPendingErrors();
 				String subject = CertLib.GetSubject(current);
 				String issuer = CertLib.GetIssuer(current);
 				serial = CertLib.GetSerialNumber(current);
@@ -920,8 +920,8 @@ namespace Sftp
 				WinSSL.CertGetCertificateContextProperty(current, 6, System.IntPtr.Zero,
 					ref size);
 				byte[] encoded = CertLib.GetDEREncoded(current);
-				encoded = ByteUtil._D3C(encoded, "CERTIFICATE");
-				collector._uEc(encoded, subject, issuer, serial, (size > 0));
+				encoded = ByteUtil.EncodePem(encoded, "CERTIFICATE");
+				collector.AddCertificate(encoded, subject, issuer, serial, (size > 0));
 			}
 
 		}
@@ -1009,10 +1009,10 @@ namespace Sftp
 			{
 				// Accepts PEM with a PKCS7 header, bare base64, or raw DER, in that order of
 				// checks.
-				string text = ByteUtil._4bb(data);
+				string text = ByteUtil.GetString(data);
 				if (text.Contains("-----BEGIN PKCS7-----"))
 				{
-					data = ByteUtil._ZJc(data, "PKCS7");
+					data = ByteUtil.DecodePem(data, "PKCS7");
 				}
 				else if (KeyFileReader.IsBase64String(text))
 				{
@@ -1040,10 +1040,10 @@ namespace Sftp
 			nint context = IntPtr.Zero;
 			try
 			{
-				string text = ByteUtil._4bb(data);
+				string text = ByteUtil.GetString(data);
 				if (text.IndexOf("-----BEGIN CERTIFICATE-----") >= 0)
 				{
-					data = ByteUtil._ZJc(data, "CERTIFICATE");
+					data = ByteUtil.DecodePem(data, "CERTIFICATE");
 				}
 				this.AddEncodedToStore(data, encoding, ref context);
 			}
@@ -1059,7 +1059,7 @@ namespace Sftp
 		public void CreatePlatformCertificate(CryptoKeyStore keyStore, byte[] encoded, int disposition, string password)
 		{
 			String providerName = "Microsoft Platform Crypto Provider";
-			byte[] publicKey = KeyFileReader._Wfc(keyStore);
+			byte[] publicKey = KeyFileReader.BuildSshKeyBlob(keyStore);
 			uint flags = (uint)(StoreType == 1 ? 32 : 0);
 			int keySpec = (keyStore.IsEcdsa() ? 2 : 1);
 
@@ -1068,10 +1068,10 @@ namespace Sftp
 			IntPtr context = WinSSL.CertCreateCertificateContext(65537, encoded, encoded.Length);
 			LogBuilder session = new LogBuilder();
 			byte[] containerSeed = CryptoService.GetRandomBytes(16);
-			session._boC(containerSeed);
+			session.AppendBytes(containerSeed);
 			session._8tA();
-			CertMgrLib.CertSetCertificateContextProperty(session._BjB(), providerName, 0, 0, context);
-			NativeKeychain._6bA(session._BjB(), publicKey, flags, keySpec, providerName, KeyFileReader._Bfb(keyStore.KeyType), password);
+			CertMgrLib.CertSetCertificateContextProperty(session.GetText(), providerName, 0, 0, context);
+			NativeKeychain._6bA(session.GetText(), publicKey, flags, keySpec, providerName, KeyFileReader._Bfb(keyStore.KeyType), password);
 			this.AddToStore(context, disposition);
 		}
 
@@ -1080,8 +1080,8 @@ namespace Sftp
 			String providerName = "Microsoft Platform Crypto Provider";
 			String containerName = this.GetContainerName("");
 			byte[] keyData = NativeKeychain._Tb(containerName, providerName, keyName, keyOptions);
-			CryptoKeyStore keyStore = KeyFileReader._CeB(keyData);
-			byte[] encoded = KeyFileReader._ioC(certificate, password, keyStore, null, format, options);
+			CryptoKeyStore keyStore = KeyFileReader.ParseCapiKeyBlob(keyData);
+			byte[] encoded = KeyFileReader.ExportPfx(certificate, password, keyStore, null, format, options);
 			CertificateCollection collection = new CertificateCollection();
 			KeyFileReader.ParseKeyData(collection, encoded, password);
 			return collection;
@@ -1132,7 +1132,7 @@ namespace Sftp
 				{
 					throw new CryptoException(e1, 283, e1.Message);
 				}
-				info = this.CreateCertInfo(nameBlob.GetBlob(), serialNumber, daysOffset, validityDays, KeyFileReader._gxA(signatureAlgorithm));
+				info = this.CreateCertInfo(nameBlob.GetBlob(), serialNumber, daysOffset, validityDays, KeyFileReader.GetSignatureOid(signatureAlgorithm));
 				int size = 3000;
 				try
 				{
@@ -1151,7 +1151,7 @@ namespace Sftp
 					{
 						CertMgrLib.CryptSignAndEncodeCertificate(keyContext.GetProviderHandle(), keySpec, info, info.SignatureAlgorithm,
 							encoded, ref size);
-						encoded = ByteUtil._f4(encoded, 0, size);
+						encoded = ByteUtil.CopyRange(encoded, 0, size);
 					}
 					catch (NSSystemException e1)
 					{
@@ -1216,7 +1216,7 @@ namespace Sftp
 			info.SerialNumber.pbData = Marshal.AllocHGlobal(serialBytes.Length);
 			Marshal.Copy(serialBytes, 0, info.SerialNumber.pbData, serialBytes.Length);
 			info.SerialNumber.cbData = serialBytes.Length;
-			byte[] algorithm = ByteUtil._1zB(algorithmOid + "\0");
+			byte[] algorithm = ByteUtil.GetAsciiBytes(algorithmOid + "\0");
 			CertMgrLib.SetCertInfoSignatureAlg(algorithm, ref info);
 			DateTime notBefore = DateTime.UtcNow.AddDays(daysOffset);
 			MYFILETIME fileTime = new MYFILETIME();
@@ -1252,11 +1252,11 @@ namespace Sftp
 			{
 				// Tries the "NEW CERTIFICATE REQUEST" PEM label first, then falls back to
 				// "CERTIFICATE REQUEST".
-				requestDer = ByteUtil._ZJc(request, "NEW CERTIFICATE REQUEST");
+				requestDer = ByteUtil.DecodePem(request, "NEW CERTIFICATE REQUEST");
 			}
 			catch (Exception)
 			{
-				requestDer = ByteUtil._ZJc(request, "CERTIFICATE REQUEST");
+				requestDer = ByteUtil.DecodePem(request, "CERTIFICATE REQUEST");
 			}
 			// The decoded request must fit in 2048 bytes.
 			int size = 2048;
@@ -1296,7 +1296,7 @@ namespace Sftp
 			CERT_INFO info = this.CreateCertInfo(requestInfo.Subject, serialNumber, daysOffset, validityDays, algorithmOid);
 			info.SubjectPublicKeyInfo = requestInfo.SubjectPublicKeyInfo;
 			byte[] signed = this.SignWithIssuer(info);
-			byte[] pem = ByteUtil._D3C(signed, "CERTIFICATE");
+			byte[] pem = ByteUtil.EncodePem(signed, "CERTIFICATE");
 			return ByteUtil.DecodeText(pem);
 		}
 
@@ -1352,7 +1352,7 @@ namespace Sftp
 			try
 			{
 				keyContext.AcquireContextWithContainer(provider, container);
-				byte[] encoded = ByteUtil._ZJc(data, "CERTIFICATE");
+				byte[] encoded = ByteUtil.DecodePem(data, "CERTIFICATE");
 				// When a container is named, its public key must match the certificate's key. A
 				// native error during the comparison is ignored and the import goes ahead, but a
 				// real mismatch throws.
@@ -1366,11 +1366,11 @@ namespace Sftp
 							keyContext.GetProviderHandle(), spec, ref keyInfo);
 						byte[] containerKey = CertLib.GetPublicKeyBlob(keyInfo);
 						var certificateData = new CertificateData();
-						certificateData._lwd(encoded);
+						certificateData.Decode(encoded);
 						byte[] certificateKey = null;
 						if (certificateData._Ycc != null)
 							certificateKey = new DerStream(certificateData._Ycc._i5A._J.PublicKey.Encode()).ReadBitStringValue();
-						if (certificateKey != null && !ByteUtil._eBB(containerKey, certificateKey))
+						if (certificateKey != null && !ByteUtil.BytesEqual(containerKey, certificateKey))
 						{
 							throw new CryptoException(282, "The public key doesn't match!");
 						}
@@ -1527,10 +1527,10 @@ namespace Sftp
 				// Construct the private key blob.
 				RsaKey rsaKey = (RsaKey)this.ActiveKey._FK;
 				// Rounds the modulus size up to whole bytes; for example, 2047 bits becomes 2048.
-				int bitLength = (rsaKey.GetHandle()._tzC() + 7) / 8 * 8;
+				int bitLength = (rsaKey.GetHandle().BitLength() + 7) / 8 * 8;
 				ByteBuffer blob = new ByteBuffer();
 				blob._WKA(new byte[] { 7, 2, 0, 0, 0x00, 0xa4, 0x00, 0x00 });
-				blob._WKA(ByteUtil._1zB("RSA2"));       
+				blob._WKA(ByteUtil.GetAsciiBytes("RSA2"));       
 				blob._WKA(BitConverter.GetBytes(bitLength));        
 				// public exponent
 				blob._WKA(BitConverter.GetBytes(rsaKey.GetPublicExponent().IntValue()));
@@ -1548,7 +1548,7 @@ namespace Sftp
 				WritePadded(blob, ReverseBytes(rsaKey.GetInverseQ().ToByteArray()), 0, bitLength / 16);
 				// private exponent
 				WritePadded(blob, ReverseBytes(rsaKey.GetCollection().ToByteArray()), 0, bitLength / 8);
-				keyBlob = blob._UbC();
+				keyBlob = blob.ToArray();
 			}
 			else if (this.ActiveKey is DsaKey)
 			{
@@ -1560,19 +1560,19 @@ namespace Sftp
 				byte[] privateValue = BigNumberHelper._IIB(dsaKey.X.ToByteArray());
 				ByteBuffer blob = new ByteBuffer();
 				blob._WKA(new byte[] { 7, 3, 0, 0, 0x00, 0x22, 0x00, 0x00 });
-				blob._WKA(ByteUtil._1zB("DSS4"));
+				blob._WKA(ByteUtil.GetAsciiBytes("DSS4"));
 				blob._WKA(BitConverter.GetBytes(prime.Length * 8));
 				blob._WKA(BitConverter.GetBytes(subprime.Length * 8));
 				blob._WKA(new byte[4]);
 				blob._WKA(BitConverter.GetBytes(privateValue.Length * 8));
 				blob._WKA(new byte[] { 0xff, 0xff, 0xff, 0xff });
 				blob._WKA(new byte[20]);
-				blob._uwd(ReverseBytes(ByteUtil._TIA(prime)), 0, prime.Length);
-				blob._uwd(ReverseBytes(ByteUtil._TIA(subprime)), 0, subprime.Length);
-				blob._uwd(ReverseBytes(ByteUtil._TIA(generator)), 0, generator.Length);
-				blob._uwd(ReverseBytes(ByteUtil._TIA(publicValue)), 0, publicValue.Length);
-				blob._uwd(ReverseBytes(ByteUtil._TIA(privateValue)), 0, privateValue.Length);
-				keyBlob = blob._UbC();
+				blob._uwd(ReverseBytes(ByteUtil.Clone(prime)), 0, prime.Length);
+				blob._uwd(ReverseBytes(ByteUtil.Clone(subprime)), 0, subprime.Length);
+				blob._uwd(ReverseBytes(ByteUtil.Clone(generator)), 0, generator.Length);
+				blob._uwd(ReverseBytes(ByteUtil.Clone(publicValue)), 0, publicValue.Length);
+				blob._uwd(ReverseBytes(ByteUtil.Clone(privateValue)), 0, privateValue.Length);
+				keyBlob = blob.ToArray();
 
 				provider = "Microsoft Base DSS Cryptographic Provider";
 				keySpec = 2;

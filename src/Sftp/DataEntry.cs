@@ -31,7 +31,7 @@ namespace Sftp
 		/// stores b as given.
 		/// </summary>
 		public void SetData(byte[] a) {
-			_data = ByteUtil._TIA(a);
+			_data = ByteUtil.Clone(a);
 		}
 
 		public void SetEnabled(bool a) {

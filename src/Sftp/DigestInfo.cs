@@ -44,12 +44,12 @@ namespace Sftp
                 // 128 unless a caller changes it.
                 if (this.UseImplicitTag)
                 {
-                    writer.WriteElement(128, this.Values._UbC());
+                    writer.WriteElement(128, this.Values.ToArray());
                 }
                 else
                 {
                     writer.BeginElement(160);
-                    writer.WriteOctetString(this.Values._UbC());
+                    writer.WriteOctetString(this.Values.ToArray());
                     writer.EndElement();
                 }
             }

@@ -113,7 +113,7 @@ namespace Sftp
 		{
 			if (useMasterThread)
 			{
-				SwitchThread(DictionaryHelper._iXd());
+				SwitchThread(DictionaryHelper.CurrentThread());
 			}
 		}
 
@@ -167,119 +167,119 @@ namespace Sftp
 
 		protected internal override string GetOrSetOption(ConfigAccessor a)
 		{
-		    if (a._nsb("AbsoluteTimeout"))
+		    if (a.NameEquals("AbsoluteTimeout"))
 		    {
-                if (a._akA())
+                if (a.IsBareName())
                 {
                     return "" + GetAbsoluteTimeout();
                 }
-                SetAbsoluteTimeout(a._IYb());
+                SetAbsoluteTimeout(a.GetBoolValue());
                 return "";
 		    }
-		    if (a._nsb("UseMasterThread"))
+		    if (a.NameEquals("UseMasterThread"))
 		    {
-                if (a._akA())
+                if (a.IsBareName())
                 {
                     return "" + GetUseMasterThread();
                 }
-                SetUseMasterThread(a._IYb());
+                SetUseMasterThread(a.GetBoolValue());
                 return "";
 		    }
-		    if (a._nsb("SynchronizeEvents"))
+		    if (a.NameEquals("SynchronizeEvents"))
 		    {
-                if (a._akA())
+                if (a.IsBareName())
                 {
                     return "" + GetSynchronizeEvents();
                 }
-                SetSynchronizeEvents(a._IYb());
+                SetSynchronizeEvents(a.GetBoolValue());
                 return "";
 		    }
-		    if (a._nsb("TimeoutInMilliseconds"))
+		    if (a.NameEquals("TimeoutInMilliseconds"))
 		    {
-                if (a._akA())
+                if (a.IsBareName())
                 {
                     return "" + (TimeoutMultiplier == 1);
                 }
                 // When millisecond mode is on, timeout counts are treated as milliseconds.
                 // Otherwise they are treated as seconds.
-                TimeoutMultiplier = a._IYb() ? 1 : 1000;
+                TimeoutMultiplier = a.GetBoolValue() ? 1 : 1000;
                 return "";
 		    }
-		    if (a._nsb("GuiAvailable"))
+		    if (a.NameEquals("GuiAvailable"))
 		    {
-                if (a._akA())
+                if (a.IsBareName())
                 {
                     return "" + IsGuiAvailable();
                 }
-                SetGuiAvailable(a._IYb());
+                SetGuiAvailable(a.GetBoolValue());
                 return "";
 		    }
-		    if (a._nsb("RecordToFile"))
+		    if (a.NameEquals("RecordToFile"))
 		    {
-                if (a._akA())
+                if (a.IsBareName())
                 {
                     return GetRecordFile();
                 }
-                SetRecordFile(a._KbA());
+                SetRecordFile(a.GetRawValue());
                 return "";
 		    }
-		    if (a._nsb("RecordToString"))
+		    if (a.NameEquals("RecordToString"))
 		    {
-                if (a._akA())
+                if (a.IsBareName())
                 {
-                    return StringRecorder != null ? ByteUtil.DecodeText(StringRecorder._UbC()) : "";
+                    return StringRecorder != null ? ByteUtil.DecodeText(StringRecorder.ToArray()) : "";
                 }
                 else
                 {
                     // Any value other than "on" turns string recording off and discards the
                     // buffer.
-                    StringRecorder = ByteUtil._z0C(a._Xoc(), "on") ? new ByteBuffer() : null;
+                    StringRecorder = ByteUtil.EqualsIgnoreCase(a.GetValue(), "on") ? new ByteBuffer() : null;
                     return "";
                 }
 		    }
-		    if (a._nsb("UseCustomAWTEventQueue"))
+		    if (a.NameEquals("UseCustomAWTEventQueue"))
 		    {
-                if (a._akA())
+                if (a.IsBareName())
                 {
                     return "" + GetUseCustomAwtQueue();
                 }
-                SetUseCustomAwtQueue(a._IYb());
+                SetUseCustomAwtQueue(a.GetBoolValue());
                 return "";
 		    }
-		    if (a._nsb("ThreadCulture"))
+		    if (a.NameEquals("ThreadCulture"))
 		    {
-                if (a._akA())
+                if (a.IsBareName())
                 {
                     return GetThreadCulture();
                 }
-                SetThreadCulture(a._KbA());
+                SetThreadCulture(a.GetRawValue());
                 return "";
 		    }
-		    if (a._nsb("ThreadUICulture"))
+		    if (a.NameEquals("ThreadUICulture"))
 		    {
-                if (a._akA())
+                if (a.IsBareName())
                 {
                     return GetThreadUICulture();
                 }
-                SetThreadUICulture(a._KbA());
+                SetThreadUICulture(a.GetRawValue());
                 return "";
 		    }
-		    if (a._nsb("UseDaemonThreads"))
+		    if (a.NameEquals("UseDaemonThreads"))
 		    {
-                if (a._akA())
+                if (a.IsBareName())
                 {
                     return "" + UseDaemonThreads;
                 }
-                UseDaemonThreads = a._IYb();
+                UseDaemonThreads = a.GetBoolValue();
                 return "";
 		    }
-		    if (a._nsb("LogLevel"))
+		    if (a.NameEquals("LogLevel"))
 		    {
-                if (a._akA())
+                if (a.IsBareName())
                 {
                     return "" + GetLogLevel();
                 }
-                SetLogLevel(a._m7b());
+                SetLogLevel(a.GetIntValue());
                 return "";
 		    }
 
@@ -322,7 +322,7 @@ namespace Sftp
 					a = 2147483;
 				}
 				TimeoutCount = a;
-				DictionaryHelper._h8b(_L6c);
+				DictionaryHelper.PulseAll(_L6c);
 			}
 		}
 
@@ -383,14 +383,14 @@ namespace Sftp
 			StartMatchClock();
 			// A TimeoutCount of zero leaves LastExpectTicks at 0. Elsewhere, a value of 0 means no
 			// overall timeout is running.
-			LastExpectTicks = TimeoutCount == 0 ? 0L : Runtime2.BufferOps._fS();
+			LastExpectTicks = TimeoutCount == 0 ? 0L : Runtime2.BufferOps.CurrentMillis();
 		}
 
 
 		internal virtual void StartMatchClock()
 		{
 			// An ExpectTimeout of zero leaves the match clock at 0, which means it is disabled.
-			MatchStartTicks = ExpectTimeout == 0 ? 0L : Runtime2.BufferOps._fS();
+			MatchStartTicks = ExpectTimeout == 0 ? 0L : Runtime2.BufferOps.CurrentMillis();
 		}
 
 
@@ -463,8 +463,8 @@ namespace Sftp
 		{
 			lock (_L6c)
 			{
-				_oPd(new CryptoException(_w9, "Interrupted."));
-				DictionaryHelper._h8b(_L6c);
+				SetLastError(new CryptoException(_w9, "Interrupted."));
+				DictionaryHelper.PulseAll(_L6c);
 			}
 		}
 
@@ -509,7 +509,7 @@ namespace Sftp
 			// Works out the milliseconds left before the overall timeout expires. Example: with
 			// TimeoutCount 30 and a multiplier of 1000, the deadline is LastExpectTicks + 30000.
 			// When no timeout clock is running, the wait is a fixed 100.
-			int a = LastExpectTicks == 0L ? 100 : (int)((LastExpectTicks + (TimeoutCount * TimeoutMultiplier)) - Runtime2.BufferOps._fS());
+			int a = LastExpectTicks == 0L ? 100 : (int)((LastExpectTicks + (TimeoutCount * TimeoutMultiplier)) - Runtime2.BufferOps.CurrentMillis());
 			WaitAndPump(a);
 		}
 
@@ -524,7 +524,7 @@ namespace Sftp
 				{
 					throw new CryptoException(201, "Timeout.");
 				}
-				_fiA();
+				ThrowPendingErrors();
 				// Pumps pending window messages so the user interface stays responsive while the
 				// session waits. This only happens when a GUI is allowed and a message loop is
 				// running.
@@ -536,9 +536,9 @@ namespace Sftp
 				{
 					// Each wait is capped at 20 ms, so the caller has to loop to wait longer. Zero
 					// skips the wait entirely.
-					DictionaryHelper._iT(_L6c, a > 20 ? 20 : a);
+					DictionaryHelper.WaitWithTimeout(_L6c, a > 20 ? 20 : a);
 				}
-				_fiA();
+				ThrowPendingErrors();
 			}
 		}
 
@@ -561,7 +561,7 @@ namespace Sftp
 			}
 			if (StringRecorder != null)
 			{
-				StringRecorder._oQC();
+				StringRecorder.Clear();
 			}
 		}
 
@@ -572,7 +572,7 @@ namespace Sftp
 			{
 				try
 				{
-					recordWriter._ldC();
+					recordWriter.Close();
 				}
 				catch (IOException)
 				{
@@ -593,7 +593,7 @@ namespace Sftp
 			{
 				try
 				{
-					recordWriter._Pnd(a);
+					recordWriter.Write(a);
 				}
 				catch (IOException)
 				{
@@ -625,7 +625,7 @@ namespace Sftp
 					// whole array, the original array is used without a copy.
 					if (c != 0 || d != b.Length)
 					{
-						b = ByteUtil._f4(b, c, d);
+						b = ByteUtil.CopyRange(b, c, d);
 					}
 					// Data with any bare CR or LF is recorded in binary form, so its newlines are
 					// escaped as well.
@@ -636,14 +636,14 @@ namespace Sftp
 					// (ServerRole) as a send line. Any other role, including InfoRole, records
 					// nothing.
 					case 0:
-						WriteRecord(ByteUtil._1zB("\r\nexpect -exact \""));
+						WriteRecord(ByteUtil.GetAsciiBytes("\r\nexpect -exact \""));
 						WriteEscapedBytes(b, e);
-						WriteRecord(ByteUtil._1zB("\"\r\n"));
+						WriteRecord(ByteUtil.GetAsciiBytes("\"\r\n"));
 						break;
 					case 1:
-						WriteRecord(e ? ByteUtil._1zB("\r\nsend -binary \"") : ByteUtil._1zB("\r\nsend -nonewline \""));
+						WriteRecord(e ? ByteUtil.GetAsciiBytes("\r\nsend -binary \"") : ByteUtil.GetAsciiBytes("\r\nsend -nonewline \""));
 						WriteEscapedBytes(b, e);
-						WriteRecord(ByteUtil._1zB("\"\r\n"));
+						WriteRecord(ByteUtil.GetAsciiBytes("\"\r\n"));
 						break;
 					}
 				}
@@ -673,7 +673,7 @@ namespace Sftp
 						continue;
 					}
 					int code = a[i];
-					WriteRecord(ByteUtil._1zB("\\" + ((code >> 6) & 7) + ((code >> 3) & 7) + (code & 7)));
+					WriteRecord(ByteUtil.GetAsciiBytes("\\" + ((code >> 6) & 7) + ((code >> 3) & 7) + (code & 7)));
 				}
 				else
 				{
@@ -681,7 +681,7 @@ namespace Sftp
 					// so each one is written with a backslash in front.
 					if (c == '\\' || c == '$' || c == '"' || c == '{' || c == '}' || c == '[' || c == ']')
 					{
-						WriteRecord(ByteUtil._1zB("\\"));
+						WriteRecord(ByteUtil.GetAsciiBytes("\\"));
 					}
 					single[0] = a[i];
 					WriteRecord(single);

@@ -505,7 +505,7 @@ namespace Sftp
 			{
 				while (true)
 				{
-					_fiA();
+					ThrowPendingErrors();
 					if (condition())
 					{
 						return;
@@ -534,7 +534,7 @@ namespace Sftp
 		{
 			lock (SyncLock)
 			{
-				_fiA();
+				ThrowPendingErrors();
 				if (!IsConnected())
 				{
 					throw new CryptoException(ErrorDisconnected, "Connection closed.");
@@ -547,7 +547,7 @@ namespace Sftp
 				{
 					WaitAndPump(20);
 				}
-				_fiA();
+				ThrowPendingErrors();
 			}
 		}
 

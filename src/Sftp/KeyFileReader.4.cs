@@ -54,7 +54,7 @@ namespace Sftp
                              || appended.Length == 5)
                             && t.EndsWith(appended, StringComparison.Ordinal))
                         {
-                            t = ByteUtil._80(t, appended.Length,
+                            t = ByteUtil.Substring(t, appended.Length,
                                 t.Length - appended.Length).Trim();
                             if (t.StartsWith("BEGIN ",
                                     StringComparison.Ordinal))
@@ -96,26 +96,26 @@ namespace Sftp
                         line[0] = line[0].Trim();
                         if (line[0].Length > 0)
                         {
-                            if (!collectedRawData._R0c("\\") && IsBase64Line(line[0]))
+                            if (!collectedRawData.EndsWith("\\") && IsBase64Line(line[0]))
                             {
-                                headers = ParseHeaders(collectedRawData._BjB());
-                                collectedRawData._ygB(line[0]);
+                                headers = ParseHeaders(collectedRawData.GetText());
+                                collectedRawData.SetText(line[0]);
                                 subState = 4;
                             }
                             else
                             {
-                                if (collectedRawData._qWA() > 0)
+                                if (collectedRawData.GetLength() > 0)
                                 {
-                                    collectedRawData._5Pb("\r\n");
+                                    collectedRawData.Append("\r\n");
                                 }
 
-                                collectedRawData._5Pb(line[0]);
+                                collectedRawData.Append(line[0]);
                             }
                         }
                         else
                         {
-                            headers = ParseHeaders(collectedRawData._BjB());
-                            collectedRawData._8f();
+                            headers = ParseHeaders(collectedRawData.GetText());
+                            collectedRawData.Clear();
                             subState = 4;
                         }
 
@@ -126,7 +126,7 @@ namespace Sftp
                         line[0] = line[0].Trim();
                         if (IsBase64Line(line[0]))
                         {
-                            collectedRawData._5Pb(line[0]);
+                            collectedRawData.Append(line[0]);
                             break;
                         }
 
@@ -141,7 +141,7 @@ namespace Sftp
                             && t.EndsWith(appended,
                                 StringComparison.Ordinal))
                         {
-                            t = ByteUtil._80(t, appended.Length,
+                            t = ByteUtil.Substring(t, appended.Length,
                                 t.Length - appended.Length).Trim();
                             if (t.Equals("END " + state))
                             {
@@ -213,10 +213,10 @@ namespace Sftp
                 {
                     int delim = line[0].IndexOf(":",
                         StringComparison.Ordinal);
-                    string key = ByteUtil._80(line[0], 0, delim).Trim();
+                    string key = ByteUtil.Substring(line[0], 0, delim).Trim();
                     string value = ByteUtil._fyb(line[0],
                         delim + 1).Trim();
-                    DictionaryHelper._RUd(fields, key, value);
+                    DictionaryHelper.SyncedSet(fields, key, value);
                     if (key.Equals("Public-Lines"))
                     {
                         int lines = int.Parse(value);
@@ -228,7 +228,7 @@ namespace Sftp
                             encodedKey += line[0];
                         }
 
-                        DictionaryHelper._RUd(keyData, "Public", encodedKey);
+                        DictionaryHelper.SyncedSet(keyData, "Public", encodedKey);
                     }
 
                     if (key.Equals("Private-Lines"))
@@ -242,7 +242,7 @@ namespace Sftp
                             encodedKey += line[0];
                         }
 
-                        DictionaryHelper._RUd(keyData, "Private", encodedKey);
+                        DictionaryHelper.SyncedSet(keyData, "Private", encodedKey);
                     }
                 }
             }
@@ -259,7 +259,7 @@ namespace Sftp
                     return false;
                 }
 
-                string keyType = (string)DictionaryHelper._rYB(fields,
+                string keyType = (string)DictionaryHelper.SyncedGet(fields,
                     "PuTTY-User-Key-File-3");
                 if (!keyType.Equals(RsaKeyType)
                     && !keyType.Equals("ssh-dsa")
@@ -273,7 +273,7 @@ namespace Sftp
                     return false;
                 }
 
-                string encType = (string)(DictionaryHelper._rYB(fields, "Encryption"));
+                string encType = (string)(DictionaryHelper.SyncedGet(fields, "Encryption"));
                 if (encType.Equals("aes256-cbc"))
                 {
                     return fields.ContainsKey("Key-Derivation")
@@ -302,8 +302,8 @@ namespace Sftp
                 }
 
                 string keyType = fields.ContainsKey("PuTTY-User-Key-File-1")
-                    ? (string)DictionaryHelper._rYB(fields, "PuTTY-User-Key-File-1")
-                    : (string)DictionaryHelper._rYB(fields, "PuTTY-User-Key-File-2");
+                    ? (string)DictionaryHelper.SyncedGet(fields, "PuTTY-User-Key-File-1")
+                    : (string)DictionaryHelper.SyncedGet(fields, "PuTTY-User-Key-File-2");
                 if (!keyType.Equals(RsaKeyType)
                     && !keyType.Equals("ssh-dsa")
                     && !keyType.Equals(DsaKeyType)
@@ -316,7 +316,7 @@ namespace Sftp
                     return false;
                 }
 
-                string encType = (string)DictionaryHelper._rYB(fields, "Encryption");
+                string encType = (string)DictionaryHelper.SyncedGet(fields, "Encryption");
                 if (encType.Equals("aes256-cbc")
                     || encType.Equals("none"))
                 {
@@ -350,14 +350,14 @@ namespace Sftp
                 fileType[0] = 0;
             }
 
-            if (data.Length < 1024 && ByteUtil._6OA(data))
+            if (data.Length < 1024 && ByteUtil.IsText(data))
             {
-                string s = ByteUtil._koB(data);
-                if (new Runtime2.LocalFileInfo(s)._Ut())
+                string s = ByteUtil.GetString(data);
+                if (new Runtime2.LocalFileInfo(s).Exists())
                 {
                     if (log != null)
                     {
-                        log._5Pb(
+                        log.Append(
                             "Input data is in file format.\r\n");
                     }
 
@@ -371,7 +371,7 @@ namespace Sftp
                 }
             }
 
-            string byteString = ByteUtil._4bb(data);
+            string byteString = ByteUtil.GetString(data);
             bool isPem = ByteUtil._7G(data);
             Runtime2.ObjectList tags = new Runtime2.ObjectList();
             Runtime2.ObjectList headers = new Runtime2.ObjectList();
@@ -383,7 +383,7 @@ namespace Sftp
             {
                 if (log != null)
                 {
-                    log._5Pb(
+                    log.Append(
                         "Parsed PEM input data successfully.\r\n");
                 }
 
@@ -398,13 +398,13 @@ namespace Sftp
                     byte[] bytes = (byte[])bytess[i];
                     if (log != null)
                     {
-                        log._5Pb("current tag: " + tag + "\r\n");
+                        log.Append("current tag: " + tag + "\r\n");
                     }
 
                     if (tag.Equals("PKCS7"))
                     {
                         CertificateListEntry p7bKeyStore = new CertificateListEntry();
-                        p7bKeyStore._Ugc(bytes);
+                        p7bKeyStore.LoadPkcs7(bytes);
                         if (fileType != null)
                         {
                             fileType[0] = reportFileType ? KeyLengthOffset : ElevenTag;
@@ -425,7 +425,7 @@ namespace Sftp
 
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.certificate = certObj;
-                        fileEntry.rawBytes = ByteUtil._D3C(bytes,
+                        fileEntry.rawBytes = ByteUtil.EncodePem(bytes,
                             "CERTIFICATE");
                         store.AddEntry(fileEntry);
                         certificate = certObj;
@@ -440,7 +440,7 @@ namespace Sftp
 
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.keyHandle = curKey;
-                        fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
+                        fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
                         store.AddEntry(fileEntry);
                     }
                     else if (tag.Equals("SSH2 PUBLIC KEY"))
@@ -453,7 +453,7 @@ namespace Sftp
 
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.keyHandle = curKey;
-                        fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
+                        fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
                         fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
                         store.AddEntry(fileEntry);
                     }
@@ -467,7 +467,7 @@ namespace Sftp
 
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.keyHandle = curKey;
-                        fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
+                        fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
                         store.AddEntry(fileEntry);
                     }
                     else if (tag.Equals(
@@ -484,13 +484,13 @@ namespace Sftp
 
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.keyHandle = curKey;
-                        fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
+                        fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
                         store.AddEntry(fileEntry);
                         key = curKey;
                     }
                     else if (tag.Equals("PUBLIC KEY"))
                     {
-                        LoadPublicKeyPem(curKey, ByteUtil._4bb(ByteUtil._D3C(
+                        LoadPublicKeyPem(curKey, ByteUtil.GetString(ByteUtil.EncodePem(
                             bytes, "PUBLIC KEY")));
                         if (fileType != null)
                         {
@@ -499,7 +499,7 @@ namespace Sftp
 
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.keyHandle = curKey;
-                        fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
+                        fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
                         fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
                         store.AddEntry(fileEntry);
                     }
@@ -508,14 +508,14 @@ namespace Sftp
                         // check for encrypted seed or algorithm
                         string alg = null;
                         byte[] iv = null;
-                        if (curHeaders != null && DictionaryHelper._rYB(
+                        if (curHeaders != null && DictionaryHelper.SyncedGet(
                                 curHeaders, "DEK-Info") != null)
                         {
-                            string[] fragments = ByteUtil._8YA((System.String)
-                                DictionaryHelper._rYB(curHeaders,
+                            string[] fragments = ByteUtil.Split((System.String)
+                                DictionaryHelper.SyncedGet(curHeaders,
                                     "DEK-Info"), ",", true);
                             alg = fragments[0];
-                            iv = ByteUtil._QjB(8, ByteUtil._1zB(fragments[1]));
+                            iv = ByteUtil._QjB(8, ByteUtil.GetAsciiBytes(fragments[1]));
                         }
 
                         if (tag.Equals("RSA PRIVATE KEY"))
@@ -530,7 +530,7 @@ namespace Sftp
 
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
-                            fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
+                            fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
                             store.AddEntry(fileEntry);
                             key = curKey;
                         }
@@ -546,7 +546,7 @@ namespace Sftp
 
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
-                            fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
+                            fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
                             store.AddEntry(fileEntry);
                             key = curKey;
                         }
@@ -562,14 +562,14 @@ namespace Sftp
 
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
-                            fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
+                            fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
                             store.AddEntry(fileEntry);
                             key = curKey;
                         }
                         else if (tag.Equals("RSA PUBLIC KEY"))
                         {
                             LoadPublicKeyPem(curKey,
-                                ByteUtil._4bb(ByteUtil._D3C(bytes,
+                                ByteUtil.GetString(ByteUtil.EncodePem(bytes,
                                     "RSA PUBLIC KEY")));
                             if (fileType != null)
                             {
@@ -578,14 +578,14 @@ namespace Sftp
 
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
-                            fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
+                            fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
                             fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
                             store.AddEntry(fileEntry);
                         }
                         else if (tag.Equals("DSA PUBLIC KEY"))
                         {
                             LoadPublicKeyPem(curKey,
-                                ByteUtil._4bb(ByteUtil._D3C(bytes,
+                                ByteUtil.GetString(ByteUtil.EncodePem(bytes,
                                     "DSA PUBLIC KEY")));
                             if (fileType != null)
                             {
@@ -594,14 +594,14 @@ namespace Sftp
 
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
-                            fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
+                            fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
                             fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
                             store.AddEntry(fileEntry);
                         }
                         else if (tag.Equals("EC PUBLIC KEY"))
                         {
                             LoadPublicKeyPem(curKey,
-                                ByteUtil._4bb(ByteUtil._D3C(bytes,
+                                ByteUtil.GetString(ByteUtil.EncodePem(bytes,
                                     "EC PUBLIC KEY")));
                             if (fileType != null)
                             {
@@ -610,14 +610,14 @@ namespace Sftp
 
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
-                            fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(curKey));
+                            fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
                             fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
                             store.AddEntry(fileEntry);
                         }
                         else if (tag.Equals("SECURITY KEY"))
                         {
                             ShroudedKeyEntry skey = new ShroudedKeyEntry();
-                            skey._zXb(byteString, password);
+                            skey.Load(byteString, password);
                             if (fileType != null)
                             {
                                 fileType[0] = BcfksFormat;
@@ -630,7 +630,7 @@ namespace Sftp
                         }
                         else if (log != null)
                         {
-                            log._5Pb("Unknown PEM tag (" + tag
+                            log.Append("Unknown PEM tag (" + tag
                                                         + ") was ignored.\r\n");
                         }
                     }
@@ -676,11 +676,11 @@ namespace Sftp
 
                     CertificateEntry2 fileEntry = new CertificateEntry2();
                     fileEntry.certificate = certObj;
-                    fileEntry.rawBytes = ByteUtil._D3C(data, "CERTIFICATE");
+                    fileEntry.rawBytes = ByteUtil.EncodePem(data, "CERTIFICATE");
                     store.AddEntry(fileEntry);
                     if (log != null)
                     {
-                        log._5Pb(
+                        log.Append(
                             "Successfully parsed ASN.1 input data " +
                             "as X509 certificate.\r\n");
                     }
@@ -691,7 +691,7 @@ namespace Sftp
                 {
                     if (log != null)
                     {
-                        log._5Pb("Parsing ASN.1 input data " +
+                        log.Append("Parsing ASN.1 input data " +
                                  "as X509 certificate failed: "
                                  + CryptoException.GetMessage(exc) + "\r\n");
                     }
@@ -712,7 +712,7 @@ namespace Sftp
                     store.AddEntry(fileEntry);
                     if (log != null)
                     {
-                        log._5Pb(
+                        log.Append(
                             "Successfully parsed ASN.1 input data as PFX " +
                             "certificate.\r\n");
                     }
@@ -723,7 +723,7 @@ namespace Sftp
                 {
                     if (log != null)
                     {
-                        log._5Pb("Parsing ASN.1 input data " +
+                        log.Append("Parsing ASN.1 input data " +
                                  "as PFX certificate failed: "
                                  + CryptoException.GetMessage(exc) + "\r\n");
                     }
@@ -743,7 +743,7 @@ namespace Sftp
                 try
                 {
                     CertificateListEntry p7bKeyStore = new CertificateListEntry();
-                    p7bKeyStore._Ugc(data);
+                    p7bKeyStore.LoadPkcs7(data);
                     if (fileType != null)
                     {
                         fileType[0] = reportFileType ? KeyLengthOffset : ElevenTag;
@@ -755,7 +755,7 @@ namespace Sftp
                     store.AddEntry(fileEntry);
                     if (log != null)
                     {
-                        log._5Pb(
+                        log.Append(
                             "Successfully parsed ASN.1 input data as P7B " +
                             "certificate.\r\n");
                     }
@@ -766,7 +766,7 @@ namespace Sftp
                 {
                     if (log != null)
                     {
-                        log._5Pb("Parsing ASN.1 input data " +
+                        log.Append("Parsing ASN.1 input data " +
                                  "as P7B certificate failed: "
                                  + CryptoException.GetMessage(exc) + "\r\n");
                     }
@@ -775,7 +775,7 @@ namespace Sftp
                 try
                 {
                     CertificateBagEntry bcfksStore = new CertificateBagEntry();
-                    bcfksStore._0SA(data, password);
+                    bcfksStore.Load(data, password);
                     if (fileType != null)
                     {
                         fileType[0] = reportFileType ? BcfksProtectedFormat : BcfksFallbackFormat;
@@ -787,7 +787,7 @@ namespace Sftp
                     store.AddEntry(fileEntry);
                     if (log != null)
                     {
-                        log._5Pb(
+                        log.Append(
                             "Successfully parsed ASN.1 input data as PFX " +
                             "certificate.\r\n");
                     }
@@ -798,7 +798,7 @@ namespace Sftp
                 {
                     if (log != null)
                     {
-                        log._5Pb("Parsing ASN.1 input data " +
+                        log.Append("Parsing ASN.1 input data " +
                                  "as BCFKS certificate failed: "
                                  + CryptoException.GetMessage(exc) + "\r\n");
                     }
@@ -818,7 +818,7 @@ namespace Sftp
                 {
                     CertificateEntry2 fileEntry = new CertificateEntry2();
                     fileEntry.certificate = (CertificateRecord)listing[i];
-                    fileEntry.rawBytes = ByteUtil._D3C(
+                    fileEntry.rawBytes = ByteUtil.EncodePem(
                         fileEntry.certificate._VPB(), "CERTIFICATE");
                     store.AddEntry(fileEntry);
                 }
@@ -827,13 +827,13 @@ namespace Sftp
                 {
                     CertificateEntry2 fileEntry = new CertificateEntry2();
                     fileEntry.keyHandle = (CryptoKeyStore)unknowns[i];
-                    fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(fileEntry.keyHandle));
+                    fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(fileEntry.keyHandle));
                     store.AddEntry(fileEntry);
                 }
 
                 if (log != null)
                 {
-                    log._5Pb(
+                    log.Append(
                         "Successfully parsed ASCII input data as XML.\r\n");
                 }
 
@@ -843,7 +843,7 @@ namespace Sftp
             {
                 if (log != null)
                 {
-                    log._5Pb(
+                    log.Append(
                         "Parsing input data as XML failed: "
                         + CryptoException.GetMessage(exc) + "\r\n");
                 }
@@ -861,11 +861,11 @@ namespace Sftp
 
                 CertificateEntry2 fileEntry = new CertificateEntry2();
                 fileEntry.keyHandle = key;
-                fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(key));
+                fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(key));
                 store.AddEntry(fileEntry);
                 if (log != null)
                 {
-                    log._5Pb(
+                    log.Append(
                         "Successfully parsed ASCII input data as PPK.\r\n");
                 }
 
@@ -875,7 +875,7 @@ namespace Sftp
             {
                 if (log != null)
                 {
-                    log._5Pb(
+                    log.Append(
                         "Parsing input data as PPK failed: "
                         + CryptoException.GetMessage(exc) + "\r\n");
                 }
@@ -889,7 +889,7 @@ namespace Sftp
 
                     if (log != null)
                     {
-                        log._5Pb(
+                        log.Append(
                             "Parsing PPK failed: " + WrongPasswordError + "\r\n");
                     }
 
@@ -908,11 +908,11 @@ namespace Sftp
 
                 CertificateEntry2 fileEntry = new CertificateEntry2();
                 fileEntry.keyHandle = key;
-                fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(key));
+                fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(key));
                 store.AddEntry(fileEntry);
                 if (log != null)
                 {
-                    log._5Pb(
+                    log.Append(
                         "Successfully parsed ASCII input data as JWK.\r\n");
                 }
 
@@ -922,7 +922,7 @@ namespace Sftp
             {
                 if (log != null)
                 {
-                    log._5Pb(
+                    log.Append(
                         "Parsing input data as JWK failed: "
                         + CryptoException.GetMessage(exc) + "\r\n");
                 }
@@ -939,7 +939,7 @@ namespace Sftp
                     {
                         byteString = byteString.Replace("\r\n", "\n");
                         byteString = byteString.Replace("\r", "\n");
-                        lines = ByteUtil._pyB(byteString,
+                        lines = ByteUtil.Split(byteString,
                             "\n", true, false);
                     }
                 }
@@ -956,19 +956,19 @@ namespace Sftp
 
                     CertificateEntry2 fileEntry = new CertificateEntry2();
                     fileEntry.keyHandle = key;
-                    fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(key));
-                    string[] fragments = ByteUtil._pyB(byteString,
+                    fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(key));
+                    string[] fragments = ByteUtil.Split(byteString,
                         " ", true, false);
                     if (fragments.Length >= 2)
                     {
                         fileEntry.keyHandle.SetPublicKeyPemBody(
-                            ByteUtil._9oA(fragments[1]));
+                            ByteUtil.GetBytes(fragments[1]));
                     }
 
                     store.AddEntry(fileEntry);
                     if (log != null)
                     {
-                        log._5Pb(
+                        log.Append(
                             "Successfully parsed ASCII input data as " +
                             "OpenSSH public key.\r\n");
                     }
@@ -980,7 +980,7 @@ namespace Sftp
             {
                 if (log != null)
                 {
-                    log._5Pb(
+                    log.Append(
                         "Parsing input data as OpenSSH public key " +
                         "failed: "
                         + CryptoException.GetMessage(exc) + "\r\n");
@@ -998,11 +998,11 @@ namespace Sftp
 
                 CertificateEntry2 fileEntry = new CertificateEntry2();
                 fileEntry.keyHandle = key;
-                fileEntry.rawBytes = ByteUtil._9oA(ExportPkcs8Default(key));
+                fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(key));
                 store.AddEntry(fileEntry);
                 if (log != null)
                 {
-                    log._5Pb(
+                    log.Append(
                         "Successfully parsed ASCII input data as SSH " +
                         "public key without header.\r\n");
                 }
@@ -1013,7 +1013,7 @@ namespace Sftp
             {
                 if (log != null)
                 {
-                    log._5Pb(
+                    log.Append(
                         "Parsing input data as SSH public key without " +
                         "header failed: "
                         + CryptoException.GetMessage(exc) + "\r\n");
@@ -1022,7 +1022,7 @@ namespace Sftp
 
             if (log != null)
             {
-                log._5Pb("All attempts to parse the " +
+                log.Append("All attempts to parse the " +
                          "input data failed.\n");
             }
         }
@@ -1151,7 +1151,7 @@ namespace Sftp
                     next, StringComparison.Ordinal);
                 if (next > last)
                 {
-                    certTexts.Add(ByteUtil._80(
+                    certTexts.Add(ByteUtil.Substring(
                         pem, last, next));
                     last = next;
                 }
@@ -1224,7 +1224,7 @@ namespace Sftp
         {
             System.Collections.Generic.List<CertificateHandle2> certList =
                 new System.Collections.Generic.List<CertificateHandle2>();
-            if (ConnectionDefaults._IL())
+            if (ConnectionDefaults.IsWindows())
             {
                 return GetSystemRootCertificates(
                     isSecretLocal);

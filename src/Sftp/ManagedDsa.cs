@@ -147,7 +147,7 @@ namespace Sftp
 
             // With the 160-bit subgroup order used for keys below 2048 bits this gives 20 bytes,
             // so r and s are each 20 bytes and a concatenated signature is 40 bytes.
-            Int32 length = this.subgroupOrder._tzC() / 8;
+            Int32 length = this.subgroupOrder.BitLength() / 8;
 
             BigNumber k;
             Byte[] bytes;
@@ -161,7 +161,7 @@ namespace Sftp
                 k = new BigNumber(1, bytes);
 
                 // k must lie in the range (0, q).
-                if (k.Equals(BigNumber._6EB) || k._GTb(this.subgroupOrder) >= 0)
+                if (k.Equals(BigNumber._6EB) || k.CompareTo(this.subgroupOrder) >= 0)
                 {
                     // In a do-while, continue jumps to the while(true) test, so an out-of-range k
                     // just draws again.
@@ -171,10 +171,10 @@ namespace Sftp
                 // Now generate signature. r and s are the signature.
 
                 BigNumber nv = new BigNumber(1, rgbHash);
-                BigNumber r = this.generator._IQb(k, this.modulus)._AFC(this.subgroupOrder);
-                BigNumber kInverse = k._7ZB(this.subgroupOrder);
-                BigNumber sum = nv._bYA(this.privateKey._CbC(r));
-                BigNumber s = kInverse._CbC(sum)._AFC(this.subgroupOrder);
+                BigNumber r = this.generator.ModPow(k, this.modulus).Mod(this.subgroupOrder);
+                BigNumber kInverse = k.ModInverse(this.subgroupOrder);
+                BigNumber sum = nv.Add(this.privateKey.Multiply(r));
+                BigNumber s = kInverse.Multiply(sum).Mod(this.subgroupOrder);
 
                 rbytes = BigNumberHelper._6LA(r);
                 sbytes = BigNumberHelper._6LA(s);
@@ -226,11 +226,11 @@ namespace Sftp
                 L = (this.KeySizeValue < 2048) ? QBitLength : 256;
             }
 
-            BigNumber qMin = Two._NEb(L - 1);
-            BigNumber qMax = Two._NEb(L)._59C(BigNumber._35c);
+            BigNumber qMin = Two.Pow(L - 1);
+            BigNumber qMax = Two.Pow(L).Subtract(BigNumber._35c);
 
-            BigNumber pMin = Two._NEb(this.KeySizeValue - 1);
-            BigNumber pMax = Two._NEb(this.KeySizeValue)._59C(BigNumber._35c);
+            BigNumber pMin = Two.Pow(this.KeySizeValue - 1);
+            BigNumber pMax = Two.Pow(this.KeySizeValue).Subtract(BigNumber._35c);
 
             // A null modulus means no prime p was found for this q; a new q is drawn and the
             // search repeats.
@@ -248,13 +248,13 @@ namespace Sftp
 
             // The exponent is (p - 1) / q, so the resulting generator has order dividing q. For
             // example, for a 1024-bit p and 160-bit q it is about 864 bits.
-            BigNumber mult = this.modulus._59C(BigNumber._35c)._Tjd(this.subgroupOrder);
+            BigNumber mult = this.modulus.Subtract(BigNumber._35c).Divide(this.subgroupOrder);
             // Candidate bases are tried upward from 2; a result equal to 1 would make every public
             // key 1, so the loop stops at the first result above 1.
-            for (; gen._GTb(this.modulus._59C(BigNumber._35c)) < 0; gen = gen._bYA(BigNumber._35c))
+            for (; gen.CompareTo(this.modulus.Subtract(BigNumber._35c)) < 0; gen = gen.Add(BigNumber._35c))
             {
-                this.generator = gen._IQb(mult, this.modulus);
-                if (this.generator._GTb(BigNumber._35c) > 0)
+                this.generator = gen.ModPow(mult, this.modulus);
+                if (this.generator.CompareTo(BigNumber._35c) > 0)
                 {
                     break;
                 }
@@ -263,12 +263,12 @@ namespace Sftp
 			//Private key of this signer, must be 0 < X < Q
             this.privateKey = new BigNumber(L, pg);
             // Redraw until 0 < X < Q; drawing L random bits can give zero or a value not below q.
-            while (this.privateKey._GTb(BigNumber._6EB) <= 0 || this.privateKey._GTb(this.subgroupOrder) >= 0)
+            while (this.privateKey.CompareTo(BigNumber._6EB) <= 0 || this.privateKey.CompareTo(this.subgroupOrder) >= 0)
                  this.privateKey = new BigNumber(L, pg);
 
             // The public key is derived from the private key, so a new private key always needs
             // this step repeated.
-            this.publicKey = this.generator._IQb(this.privateKey, this.modulus);
+            this.publicKey = this.generator.ModPow(this.privateKey, this.modulus);
         }
 
         private void GenerateFipsParameters()
@@ -288,7 +288,7 @@ namespace Sftp
 
                     // The seed plus one, reduced mod 2^160, is hashed alongside the seed itself;
                     // the two digests are XORed to form q.
-                    byte[] seedh = BigNumberHelper._6LA(this.seedValue._bYA(BigNumber._35c)._AFC(TwoPower160));
+                    byte[] seedh = BigNumberHelper._6LA(this.seedValue.Add(BigNumber._35c).Mod(TwoPower160));
                     byte[] md1h = this.hashAlgorithm.ComputeHash(seed);
                     byte[] md2h = this.hashAlgorithm.ComputeHash(seedh);
 
@@ -306,7 +306,7 @@ namespace Sftp
                     this.subgroupOrder = new BigNumber(1, mask);
                 }
                 // Step 6: Check if q is prime.  Otherwise loop.
-                while (!this.subgroupOrder._ZkC(20));
+                while (!this.subgroupOrder.IsProbablePrime(20));
 
                 // In this step, we will learn which group number (called n SP 800-56A and t in FIPS 186-3) 
                 // will satisfy the specified L. Hence, we first calculate n and b (also called e in FIPS 186-3)
@@ -333,7 +333,7 @@ namespace Sftp
                     // 2.  Let W = V0 + (V1 2**outlen) + ...+ (Vn-1 2**((n-1)outlen) + ((Vn mod 2**b)2**(nlen)). 
                     for (int k = 0; k <= n; k++)
                     {
-                        byte[] seedbytes = BigNumberHelper._6LA(this.seedValue._bYA(BigNumber._1M(offset))._bYA(BigNumber._1M(k))._AFC(TwoPower160));
+                        byte[] seedbytes = BigNumberHelper._6LA(this.seedValue.Add(BigNumber.ValueOf(offset)).Add(BigNumber.ValueOf(k)).Mod(TwoPower160));
                         BigNumber Vk = new BigNumber(1, this.hashAlgorithm.ComputeHash(seedbytes));
 
                         if (k == 0)
@@ -344,26 +344,26 @@ namespace Sftp
                         {
                             // Only the last block is reduced to b bits, so W stays below
                             // 2^(KeySizeValue - 1) before the top bit is added.
-                            W = W._bYA(Vk._AFC(Two._NEb(b))._CbC(Two._NEb(k * QBitLength)));
+                            W = W.Add(Vk.Mod(Two.Pow(b)).Multiply(Two.Pow(k * QBitLength)));
                         }
                         else
                         {
-                            W = W._bYA(Vk._CbC(Two._NEb(k * QBitLength)));
+                            W = W.Add(Vk.Multiply(Two.Pow(k * QBitLength)));
                         }
                     }
                     // We get a successful probable prime for p if the following two steps are true:
                     // 1.	p = W + (1 2 * *(L - 1)) + (c x 2p + 1)
                     // 2.	p = 1(mod2q),2**(L – 1) ≤ TEMP < 2**(L)
 
-                    BigNumber X = W._bYA(Two._NEb(KeySizeValue - 1));
+                    BigNumber X = W.Add(Two.Pow(KeySizeValue - 1));
                     // Subtracting c - 1, where c = X mod 2q, makes p congruent to 1 mod 2q, so q
                     // divides p - 1 as DSA requires.
-                    BigNumber c = X._AFC(Two._CbC(this.subgroupOrder));
-                    this.modulus = X._59C(c._59C(BigNumber._35c));
+                    BigNumber c = X.Mod(Two.Multiply(this.subgroupOrder));
+                    this.modulus = X.Subtract(c.Subtract(BigNumber._35c));
 
                     // The subtraction can push p below 2^(L-1); such a p is too short and is
                     // rejected before the primality test.
-                    if (this.modulus._GTb(Two._NEb(KeySizeValue - 1)) >= 0 && this.modulus._ZkC(10))
+                    if (this.modulus.CompareTo(Two.Pow(KeySizeValue - 1)) >= 0 && this.modulus.IsProbablePrime(10))
                     {
                         success = true;
                         break;
@@ -379,23 +379,23 @@ namespace Sftp
 
             // Generator and key are derived as in GenerateParameters, but the private key is
             // always drawn from 160 bits here.
-            BigNumber mult = this.modulus._59C(BigNumber._35c)._Tjd(this.subgroupOrder);
+            BigNumber mult = this.modulus.Subtract(BigNumber._35c).Divide(this.subgroupOrder);
 
             BigNumber gen = Two;
-            for (; gen._GTb(this.modulus._59C(BigNumber._35c)) < 0; gen = gen._bYA(BigNumber._35c))
+            for (; gen.CompareTo(this.modulus.Subtract(BigNumber._35c)) < 0; gen = gen.Add(BigNumber._35c))
             {
-                this.generator = gen._IQb(mult, this.modulus);
-                if (this.generator._GTb(BigNumber._35c) > 0)
+                this.generator = gen.ModPow(mult, this.modulus);
+                if (this.generator.CompareTo(BigNumber._35c) > 0)
                 {
                     break;
                 }
             }
 
             this.privateKey = new BigNumber(QBitLength, pg);
-            while (this.privateKey._GTb(BigNumber._6EB) <= 0 || this.privateKey._GTb(this.subgroupOrder) >= 0)
+            while (this.privateKey.CompareTo(BigNumber._6EB) <= 0 || this.privateKey.CompareTo(this.subgroupOrder) >= 0)
                 this.privateKey = new BigNumber(QBitLength, pg);
 
-            this.publicKey = this.generator._IQb(this.privateKey, this.modulus);
+            this.publicKey = this.generator.ModPow(this.privateKey, this.modulus);
         }
         
         /// <summary>
@@ -460,14 +460,14 @@ namespace Sftp
 
             // P and Q are assigned inside the condition, so they are only non-null when the
             // corresponding arrays were supplied and nonzero. At least one of Y and X is required.
-            if (parameters.P == null || (P = new BigNumber(1, parameters.P))._gW() == 0 || parameters.Q == null || (Q = new BigNumber(1, parameters.Q))._gW() == 0 || parameters.G == null || (parameters.Y == null && parameters.X == null))
+            if (parameters.P == null || (P = new BigNumber(1, parameters.P)).SignValue() == 0 || parameters.Q == null || (Q = new BigNumber(1, parameters.Q)).SignValue() == 0 || parameters.G == null || (parameters.Y == null && parameters.X == null))
             {
                 throw new CryptographicException("Specified DSA parameters are invalid.");
             }
 
             // sanity check
 
-            if (this.forceLegalKeySizes && !BigNumberHelper._Hy(this.LegalKeySizesValue, P._tzC()))
+            if (this.forceLegalKeySizes && !BigNumberHelper._Hy(this.LegalKeySizesValue, P.BitLength()))
             {
                 // This is only reached when size checking was enabled in the constructor and the
                 // modulus bit length is not a legal size.
@@ -476,7 +476,7 @@ namespace Sftp
 
             // The key size is taken from the actual bit length of P, replacing any size set
             // earlier.
-            this.KeySizeValue = P._tzC();
+            this.KeySizeValue = P.BitLength();
             this.modulus = P;
             this.subgroupOrder = Q;
             this.generator = new BigNumber(1, parameters.G);
@@ -497,7 +497,7 @@ namespace Sftp
             }
             else
             {
-                this.publicKey = this.generator._IQb(this.privateKey, this.modulus);
+                this.publicKey = this.generator.ModPow(this.privateKey, this.modulus);
             }
         }
 
@@ -683,7 +683,7 @@ namespace Sftp
 
             // A concatenated signature no longer than q's width cannot hold both r and s, so it is
             // rejected without parsing.
-            if (rgbSignature.Length <= this.subgroupOrder._tzC() / 8 && !IsAsn1Signature(rgbSignature))
+            if (rgbSignature.Length <= this.subgroupOrder.BitLength() / 8 && !IsAsn1Signature(rgbSignature))
             {
                 return false;
             }
@@ -724,7 +724,7 @@ namespace Sftp
             {
                 // The concatenated form is split at q's width, so with a 160-bit q a 40-byte
                 // signature gives a 20-byte r and a 20-byte s.
-                Int32 width = this.subgroupOrder._tzC() / 8;
+                Int32 width = this.subgroupOrder.BitLength() / 8;
                 rbytes = new Byte[width];
                 Array.Copy(rgbSignature, 0, rbytes, 0, width);
 
@@ -750,25 +750,25 @@ namespace Sftp
             BigNumber s = new BigNumber(1, sbytes);
 
             // To prevent malleability, check r, s over proper range: (0,q).
-            if (BigNumber._6EB._GTb(r) >= 0 || this.subgroupOrder._GTb(r) <= 0)
+            if (BigNumber._6EB.CompareTo(r) >= 0 || this.subgroupOrder.CompareTo(r) <= 0)
             {
                 return false;
             }
 
-            if (BigNumber._6EB._GTb(s) >= 0 || this.subgroupOrder._GTb(s) <= 0)
+            if (BigNumber._6EB.CompareTo(s) >= 0 || this.subgroupOrder.CompareTo(s) <= 0)
             {
                 return false;
             }
 
             BigNumber h1 = new BigNumber(1, rgbHash);
-            BigNumber w = s._7ZB(this.subgroupOrder);
-            BigNumber u1 = h1._CbC(w)._AFC(this.subgroupOrder);
-            BigNumber u2 = r._CbC(w)._AFC(this.subgroupOrder);
+            BigNumber w = s.ModInverse(this.subgroupOrder);
+            BigNumber u1 = h1.Multiply(w).Mod(this.subgroupOrder);
+            BigNumber u2 = r.Multiply(w).Mod(this.subgroupOrder);
 
-            BigNumber t1 = this.generator._IQb(u1, this.modulus);
+            BigNumber t1 = this.generator.ModPow(u1, this.modulus);
             // The public key is required here; parameters imported with only X leave it null.
-            BigNumber t2 = this.publicKey._IQb(u2, this.modulus);
-            BigNumber t3 = t1._CbC(t2)._AFC(this.modulus)._AFC(this.subgroupOrder);
+            BigNumber t2 = this.publicKey.ModPow(u2, this.modulus);
+            BigNumber t3 = t1.Multiply(t2).Mod(this.modulus).Mod(this.subgroupOrder);
 
             // The signature is valid only when the recomputed value equals r exactly.
             return t3.Equals(r);
@@ -880,11 +880,11 @@ namespace Sftp
         /// <summary>
         /// Represents a constant so that BigIntegers don't need to be created.
         /// </summary>
-        static BigNumber Two = BigNumber._1M(2L);
+        static BigNumber Two = BigNumber.ValueOf(2L);
 
         /// <summary>
         /// Represents 2 to the power of 160.
         /// </summary>
-        static BigNumber TwoPower160 = Two._NEb(160);        
+        static BigNumber TwoPower160 = Two.Pow(160);        
     }
 }

@@ -395,149 +395,149 @@ namespace Sftp
 		/// </summary>
 		protected internal override string GetFeature(ConfigAccessor request)
 		{
-			if (request._nsb("IgnoreBadAttributePrefixes"))
+			if (request.NameEquals("IgnoreBadAttributePrefixes"))
 			{
-				if (request._akA())
+				if (request.IsBareName())
 				{
 					return this.GetIgnoreBadAttributePrefixes() + "";
 				}
-				this.SetIgnoreBadAttributePrefixes(request._IYb());
+				this.SetIgnoreBadAttributePrefixes(request.GetBoolValue());
 			}
-			else if (request._nsb("IgnoreBadElementPrefixes"))
+			else if (request.NameEquals("IgnoreBadElementPrefixes"))
 			{
-				if (request._akA())
+				if (request.IsBareName())
 				{
 					return this.GetIgnoreBadElementPrefixes() + "";
 				}
-				this.SetIgnoreBadElementPrefixes(request._IYb());
+				this.SetIgnoreBadElementPrefixes(request.GetBoolValue());
 			}
-			else if (request._nsb("CacheContent"))
+			else if (request.NameEquals("CacheContent"))
 			{
-				if (request._akA())
+				if (request.IsBareName())
 				{
 					return this.GetCacheContent() + "";
 				}
-				this.SetCacheContent(request._IYb());
+				this.SetCacheContent(request.GetBoolValue());
 			}
-			else if (request._nsb("DisableEvalEntityEvent"))
+			else if (request.NameEquals("DisableEvalEntityEvent"))
 			{
-				if (request._akA())
+				if (request.IsBareName())
 				{
 					return this.GetDisableEntityEvents() + "";
 				}
-				this.SetDisableEntityEvents(request._IYb());
+				this.SetDisableEntityEvents(request.GetBoolValue());
 			}
-			else if (request._nsb("HTMLComments"))
+			else if (request.NameEquals("HTMLComments"))
 			{
-				if (request._akA())
+				if (request.IsBareName())
 				{
 					return this.htmlComments + "";
 				}
-				this.htmlComments = request._IYb();
+				this.htmlComments = request.GetBoolValue();
 			}
-			else if (request._nsb("ResolveXPathOnSet"))
+			else if (request.NameEquals("ResolveXPathOnSet"))
 			{
-				if (request._akA())
+				if (request.IsBareName())
 				{
 					return this.resolveXPathOnSet + "";
 				}
-				this.resolveXPathOnSet = request._IYb();
+				this.resolveXPathOnSet = request.GetBoolValue();
 			}
-			else if (request._nsb("CustomNamespace"))
+			else if (request.NameEquals("CustomNamespace"))
 			{
-				if (request._akA())
+				if (request.IsBareName())
 				{
 					return "";
 				}
-				this.AddCustomNamespace(request._Xoc());
+				this.AddCustomNamespace(request.GetValue());
 			}
-			else if (request._nsb("PreserveWhitespace"))
+			else if (request.NameEquals("PreserveWhitespace"))
 			{
-				if (request._akA())
+				if (request.IsBareName())
 				{
 					return this.preserveWhitespace + "";
 				}
-				this.preserveWhitespace = request._IYb();
+				this.preserveWhitespace = request.GetBoolValue();
 			}
-			else if (request._nsb("ErrorOnEmptyAttr"))
+			else if (request.NameEquals("ErrorOnEmptyAttr"))
 			{
-				if (request._akA())
+				if (request.IsBareName())
 				{
 					return this.errorOnEmptyAttribute + "";
 				}
-				this.errorOnEmptyAttribute = request._IYb();
+				this.errorOnEmptyAttribute = request.GetBoolValue();
 			}
 			else
 			{
-				if (request._nsb("HasXPath") && !request._akA())
+				if (request.NameEquals("HasXPath") && !request.IsBareName())
 				{
-					return this.HasXPathNode(request._Xoc()) + "";
+					return this.HasXPathNode(request.GetValue()) + "";
 				}
-				if (request._nsb("CheckPendingException"))
+				if (request.NameEquals("CheckPendingException"))
 				{
-					if (request._akA())
+					if (request.IsBareName())
 					{
 						return this.checkPendingException + "";
 					}
-					this.checkPendingException = request._IYb();
+					this.checkPendingException = request.GetBoolValue();
 				}
-				else if (request._nsb("AllowLeadingDigit"))
+				else if (request.NameEquals("AllowLeadingDigit"))
 				{
-					if (request._akA())
+					if (request.IsBareName())
 					{
 						return this.GetAllowLeadingDigit() + "";
 					}
-					this.SetAllowLeadingDigit(request._IYb());
+					this.SetAllowLeadingDigit(request.GetBoolValue());
 				}
 				else
 				{
-					if (request._nsb("XContents") && request._akA())
+					if (request.NameEquals("XContents") && request.IsBareName())
 					{
 						return this.GetXContents() + "";
 					}
-					if (request._nsb("RawText") && request._akA())
+					if (request.NameEquals("RawText") && request.IsBareName())
 					{
 						return this.GetRawText() + "";
 					}
-					if (request._nsb("StringProcessingOptions"))
+					if (request.NameEquals("StringProcessingOptions"))
 					{
-						if (request._akA())
+						if (request.IsBareName())
 						{
 							return this.GetStringProcessingOptions() + "";
 						}
-						this.SetStringProcessingOptions(request._m7b());
+						this.SetStringProcessingOptions(request.GetIntValue());
 					}
 					else
 					{
-						if (request._nsb("CurrentElementOffset") && request._akA())
+						if (request.NameEquals("CurrentElementOffset") && request.IsBareName())
 						{
 							// With caching on, the buffer is never compacted, so elementStart is
 							// already absolute. Otherwise the characters dropped so far are added.
 							return (this.cacheContent ? this.elementStart : this.discardedOffset + this.elementStart) + "";
 						}
-						if (request._nsb("ValidateLessThanSign"))
+						if (request.NameEquals("ValidateLessThanSign"))
 						{
-							if (request._akA())
+							if (request.IsBareName())
 							{
 								return this.validateLessThanSign + "";
 							}
-							this.validateLessThanSign = request._IYb();
+							this.validateLessThanSign = request.GetBoolValue();
 						}
-						else if (request._nsb("AllowReservedCharacters"))
+						else if (request.NameEquals("AllowReservedCharacters"))
 						{
-							if (request._akA())
+							if (request.IsBareName())
 							{
 								return (this.allowReservedCharacters ? "True" : "False") + "";
 							}
-							this.allowReservedCharacters = request._IYb();
+							this.allowReservedCharacters = request.GetBoolValue();
 						}
-						else if (request._nsb("TreatEntityAsText"))
+						else if (request.NameEquals("TreatEntityAsText"))
 						{
-							if (request._akA())
+							if (request.IsBareName())
 							{
 								return this.GetTreatEntityAsText() + "";
 							}
-							this.SetTreatEntityAsText(request._IYb());
+							this.SetTreatEntityAsText(request.GetBoolValue());
 						}
 						else
 						{
@@ -619,7 +619,7 @@ namespace Sftp
 			int separator = declaration.IndexOf(":", StringComparison.Ordinal);
 			if (separator > -1)
 			{
-				string prefix = ByteUtil._80(declaration, 0, separator);
+				string prefix = ByteUtil.Substring(declaration, 0, separator);
 				string uri = ByteUtil._fyb(declaration, separator + 1);
 				NamespaceBinding binding = new NamespaceBinding(uri, prefix);
 				if (this.recordNamespaces)
@@ -710,7 +710,7 @@ namespace Sftp
 			{
 				if (this.tokenStart < this.tokenEnd)
 				{
-					this.valueBuilder._X6B(this.inputBuffer.ToString(this.tokenStart, this.tokenEnd - this.tokenStart));
+					this.valueBuilder.Append(this.inputBuffer.ToString(this.tokenStart, this.tokenEnd - this.tokenStart));
 				}
 				return this.valueBuilder._OKb();
 			}
@@ -760,7 +760,7 @@ namespace Sftp
 			this.namespaces.Clear();
 			this.nameTable = new NameTable();
 			this.inputBuffer = new StringBuilder();
-			this._E1c("utf-8");
+			this.SetEncoding("utf-8");
 		}
 
 		internal int GetAttributeCount()
@@ -810,7 +810,7 @@ namespace Sftp
 			for (int i = 0; i < this.attributes.Count; i++)
 			{
 				AttributeRecord record = (AttributeRecord)this.attributes[i];
-				if (ByteUtil._z0C(record._aiA(), name))
+				if (ByteUtil.EqualsIgnoreCase(record._aiA(), name))
 				{
 					return record._OGC();
 				}
@@ -895,9 +895,9 @@ namespace Sftp
 			this.detectedEncoding = "";
 			bool isUtf16 = false;
 			ByteBuffer header = new ByteBuffer();
-			int first = stream._bnB() & 255;
-			int second = stream._bnB() & 255;
-			int third = stream._bnB() & 255;
+			int first = stream.ReadByte() & 255;
+			int second = stream.ReadByte() & 255;
+			int third = stream.ReadByte() & 255;
 			// For a three-byte UTF-8 mark the method returns at once, so nothing is fed yet and
 			// the caller's reader starts after these bytes.
 			if (first == 239 && second == 187 && third == 191)
@@ -905,7 +905,7 @@ namespace Sftp
 				this.detectedEncoding = "UTF-8";
 				return;
 			}
-			int fourth = stream._bnB() & 255;
+			int fourth = stream.ReadByte() & 255;
 			if (first == 0 && second == 0 && third == 254 && fourth == 255)
 			{
 				this.detectedEncoding = "UTF-32BE";
@@ -966,15 +966,15 @@ namespace Sftp
 			byte value;
 			do
 			{
-				value = (byte)(stream._bnB() & 255);
+				value = (byte)(stream.ReadByte() & 255);
 				header._SAB(value);
 			}
-			while (value != 62 && stream._63A() > 0);
-			string text = ByteUtil._ucC(header._UbC(), this.detectedEncoding);
-			while (!text.EndsWith(">", StringComparison.Ordinal) && stream._63A() > 0)
+			while (value != 62 && stream.Available() > 0);
+			string text = ByteUtil.GetString(header.ToArray(), this.detectedEncoding);
+			while (!text.EndsWith(">", StringComparison.Ordinal) && stream.Available() > 0)
 			{
-				header._SAB((byte)(stream._bnB() & 255));
-				text = ByteUtil._ucC(header._UbC(), this.detectedEncoding);
+				header._SAB((byte)(stream.ReadByte() & 255));
+				text = ByteUtil.GetString(header.ToArray(), this.detectedEncoding);
 			}
 			this.WriteText(text);
 		}
@@ -984,8 +984,8 @@ namespace Sftp
 			try
 			{
 				this.DetectEncoding(stream);
-				this._E1c(this.detectedEncoding);
-				StreamReader streamReader = ArrayUtil._fAB(TransferStream._lEA(stream), this._je());
+				this.SetEncoding(this.detectedEncoding);
+				StreamReader streamReader = ArrayUtil.CreateReaderByName(TransferStream.AsStream(stream), this.GetEncoding());
 				char[] buffer = new char[4096];
 				int count = 0;
 				while ((count = streamReader.Read(buffer, 0, buffer.Length)) > 0)
@@ -1012,8 +1012,8 @@ namespace Sftp
 			{
 				stream = new LocalFileReader(path);
 				this.DetectEncoding(stream);
-				this._E1c(this.detectedEncoding);
-				textReader = DictionaryHelper._Lkd(TransferStream._4Xc(new ReadStreamWrapper(TransferStream._lEA(stream))), this._je());
+				this.SetEncoding(this.detectedEncoding);
+				textReader = DictionaryHelper.OpenTextReaderEncoded(TransferStream._4Xc(new ReadStreamWrapper(TransferStream.AsStream(stream))), this.GetEncoding());
 				char[] buffer = new char[MarkupReader.BufferSize];
 				int count = 0;
 				while ((count = textReader.Read(buffer, 0, buffer.Length)) > 0)
@@ -1030,7 +1030,7 @@ namespace Sftp
 					this.ProcessUpTo(this.position + count);
 					if (this.checkPendingException)
 					{
-						this._fiA();
+						this.ThrowPendingErrors();
 					}
 				}
 				if (this.rootNode != null)
@@ -1060,7 +1060,7 @@ namespace Sftp
 				{
 					try
 					{
-						stream._ldC();
+						stream.Close();
 					}
 					catch (Exception)
 					{
@@ -1406,7 +1406,7 @@ namespace Sftp
 			this.lastXPath = "";
 			this.lastSelectedPath = "";
 			this.lastSelectedNode = null;
-			this._oPd(null);
+			this.SetLastError(null);
 			this.markupFound = false;
 		}
 
@@ -1585,7 +1585,7 @@ namespace Sftp
 				node = this.currentNode;
 			}
 			Tokenizer tokenizer = new Tokenizer(path, "/");
-			if (tokenizer._uLd() && node != null)
+			if (tokenizer.HasMoreTokens() && node != null)
 			{
 				node = node._Fxc(tokenizer, absolute);
 			}
@@ -1643,11 +1643,11 @@ namespace Sftp
 		{
 			try
 			{
-				target._8f();
+				target.Clear();
 				if (this.HasXPathNode(path))
 				{
 					this.ValidateXPath(path);
-					target._ygB(this.GetAttributeValueByName(name));
+					target.SetText(this.GetAttributeValueByName(name));
 				}
 			}
 			catch (Exception)
@@ -1659,11 +1659,11 @@ namespace Sftp
 		{
 			try
 			{
-				target._8f();
+				target.Clear();
 				if (this.HasXPathNode(path))
 				{
 					this.ValidateXPath(path);
-					target._ygB(this.GetNodeTextValue());
+					target.SetText(this.GetNodeTextValue());
 				}
 			}
 			catch (Exception)
@@ -1839,7 +1839,7 @@ namespace Sftp
 				{
 					if (source[start + 1] == 'x')
 					{
-						target._MAd((char)ByteUtil._X5C(source.ToString(start + 2, end - (start + 2))));
+						target._MAd((char)ByteUtil.ParseHex(source.ToString(start + 2, end - (start + 2))));
 					}
 					else
 					{
@@ -1876,7 +1876,7 @@ namespace Sftp
 					throw new CryptoException(MarkupReader.ErrorInvalidCharacter, "Unescaped character " + this.inputBuffer[this.entityStart - 1] + " in the XML");
 				}
 				builder._MAd('&');
-				builder._X6B(text);
+				builder.Append(text);
 				if (terminator == ';')
 				{
 					builder._MAd(terminator);
@@ -1978,7 +1978,7 @@ namespace Sftp
 		/// </summary>
 		private void StartElement(bool isEmpty)
 		{
-			if (this.elementName.Length == 6 && ByteUtil._z0C(MarkupReader.ScriptTag, this.elementName))
+			if (this.elementName.Length == 6 && ByteUtil.EqualsIgnoreCase(MarkupReader.ScriptTag, this.elementName))
 			{
 				this.insideScript = true;
 			}
@@ -2028,7 +2028,7 @@ namespace Sftp
 		{
 			this.EmitText(0);
 			string name = (!isEmpty) ? this.nameTable._Bfc(this.inputBuffer, this.tokenStart, this.tokenEnd) : this.elementName;
-			if (this.insideScript && ByteUtil._z0C(name, MarkupReader.ScriptTag))
+			if (this.insideScript && ByteUtil.EqualsIgnoreCase(name, MarkupReader.ScriptTag))
 			{
 				this.insideScript = false;
 			}
@@ -2087,7 +2087,7 @@ namespace Sftp
 				{
 					// Tracked elements must close in last-opened order. A mismatch, or a close
 					// with nothing open, raises ErrorUnbalancedElement.
-					if (this.openElements._jac() || !name.Equals(CollectionUtil._YoA(this.openElements)))
+					if (this.openElements._jac() || !name.Equals(CollectionUtil.GetLast(this.openElements)))
 					{
 						throw new CryptoException(MarkupReader.ErrorUnbalancedElement, "Unbalanced element tag: " + name);
 					}
@@ -2145,7 +2145,7 @@ namespace Sftp
 					{
 						string name = match._aPB(1);
 						string value = match._aPB(3);
-						if (ByteUtil._z0C(name, "encoding"))
+						if (ByteUtil.EqualsIgnoreCase(name, "encoding"))
 						{
 							this.detectedEncoding = value;
 						}
@@ -2239,7 +2239,7 @@ namespace Sftp
 			if (separator > 0)
 			{
 				localName = ByteUtil._fyb(text, separator + 1);
-				prefix = ByteUtil._80(text, 0, separator);
+				prefix = ByteUtil.Substring(text, 0, separator);
 			}
 			else
 			{
@@ -2357,7 +2357,7 @@ namespace Sftp
 			int separator = qualifiedName.IndexOf(':');
 			if (separator > 0)
 			{
-				prefix = ByteUtil._80(qualifiedName, 0, separator);
+				prefix = ByteUtil.Substring(qualifiedName, 0, separator);
 				if (prefix.Equals("xml"))
 				{
 					uri = "http://www.w3.org/XML/1998/namespace";
@@ -2375,7 +2375,7 @@ namespace Sftp
 			this.ParseChars(end);
 			if (this.checkPendingException)
 			{
-				this._fiA();
+				this.ThrowPendingErrors();
 			}
 		}
 
@@ -2759,9 +2759,9 @@ namespace Sftp
 							string entityText = this.ResolveEntity(c);
 							if (this.tokenEnd > this.tokenStart)
 							{
-								this.valueBuilder._X6B(this.GetBufferSlice(this.tokenStart, this.tokenEnd));
+								this.valueBuilder.Append(this.GetBufferSlice(this.tokenStart, this.tokenEnd));
 							}
-							this.valueBuilder._X6B(entityText);
+							this.valueBuilder.Append(entityText);
 							this.tokenStart = (this.tokenEnd = this.entityEnd);
 							this.state = StateUnquotedValue;
 							if (c != ';')
@@ -2783,8 +2783,8 @@ namespace Sftp
 							this.rawEnd = this.position;
 							this.entityEnd = this.position - 1;
 							string entityText = this.ResolveEntity(c);
-							this.valueBuilder._X6B(this.GetBufferSlice(this.tokenStart, this.tokenEnd));
-							this.valueBuilder._X6B(entityText);
+							this.valueBuilder.Append(this.GetBufferSlice(this.tokenStart, this.tokenEnd));
+							this.valueBuilder.Append(entityText);
 							// Both offsets move to the entity end so that text already copied into
 							// valueBuilder is not copied again. On ';' tokenStart is then moved
 							// past the semicolon.
@@ -2806,8 +2806,8 @@ namespace Sftp
 							this.rawEnd = this.position;
 							this.entityEnd = this.position - 1;
 							string entityText = this.ResolveEntity(c);
-							this.valueBuilder._X6B(this.GetBufferSlice(this.tokenStart, this.tokenEnd));
-							this.valueBuilder._X6B(entityText);
+							this.valueBuilder.Append(this.GetBufferSlice(this.tokenStart, this.tokenEnd));
+							this.valueBuilder.Append(entityText);
 							this.tokenStart = (this.tokenEnd = this.entityEnd);
 							this.state = StateDoubleQuotedValue;
 							if (c != ';')
@@ -3069,7 +3069,7 @@ namespace Sftp
 			if (this.charClasses == MarkupReader.CharClassTable)
 			{
 				this.charClasses = new byte[MarkupReader.CharClassTable.Length];
-				ArrayUtil._WtC(MarkupReader.CharClassTable, 0, this.charClasses, 0, MarkupReader.CharClassTable.Length);
+				ArrayUtil.CopyArray(MarkupReader.CharClassTable, 0, this.charClasses, 0, MarkupReader.CharClassTable.Length);
 			}
 		}
 
@@ -3112,7 +3112,7 @@ namespace Sftp
 				string[] result = new string[] { value._OKb() };
 				this.handler._iiC(name, result);
 				value._PAb(0);
-				value._X6B(result[0]);
+				value.Append(result[0]);
 			}
 		}
 

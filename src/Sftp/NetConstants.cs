@@ -42,7 +42,7 @@ namespace Sftp
 		/// Platform dependent, unlike CrLf, which is always CR followed by LF.
 		/// </summary>
 		public static string  NewLine     = NetConstants.GetNewLine();
-		public static byte[]  NewLineBytes    = ByteUtil._1zB(NetConstants.NewLine);
+		public static byte[]  NewLineBytes    = ByteUtil.GetAsciiBytes(NetConstants.NewLine);
 
 		public static string  DotNetVersionTag     = NetConstants.BuildDotNetVersion();
 		public const  string  Backslash  = "\\";

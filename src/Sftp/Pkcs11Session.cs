@@ -261,7 +261,7 @@ namespace Sftp
 		/// </summary>
 		public void _NmA(CertificateHandle2 key)
 		{
-			Hashtable attributes = key._imC();
+			Hashtable attributes = key.GetAttributes();
 			string path = (string)attributes[Pkcs11CertificateStore.DllPathKey];
 			if (functions == IntPtr.Zero || !path.Equals(libraryPath))
 			{
@@ -284,7 +284,7 @@ namespace Sftp
 		/// <summary>Signs with the private key of the key chosen by _NmA, by a PKCS#11 mechanism (CKM_*) without parameters.</summary>
 		public byte[] Sign(int mechanism, byte[] data)
 		{
-			IntPtr privateKey = (IntPtr)(long)(ulong)((CertificateHandle2)keys[selectedKey])._imC()[Pkcs11CertificateStore.PrivateKeyHandleKey];
+			IntPtr privateKey = (IntPtr)(long)(ulong)((CertificateHandle2)keys[selectedKey]).GetAttributes()[Pkcs11CertificateStore.PrivateKeyHandleKey];
 			// CK_MECHANISM has the layout of CK_ATTRIBUTE: type, parameter, parameter length.
 			IntPtr mechanismData = Template(new ulong[] { (ulong)mechanism }, new byte[][] { null });
 			IntPtr input = Marshal.AllocHGlobal(data.Length);

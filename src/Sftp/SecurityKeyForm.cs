@@ -68,7 +68,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
                  try {
                      this.textBoxPIN.Text = pin;
                  } catch (Exception error) {
-                     RegistryHelper._UYc(1, error.Message);
+                     RegistryHelper.Log(1, error.Message);
                      this.textBoxPIN.Text = "";
                  }
              }
@@ -110,7 +110,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
                     this.textBoxPIN.Text = "";
                     this.checkBoxPIN.Checked = false;
 
-                    RegistryHelper._UYc(1, "Error loading key: " + error.Message);
+                    RegistryHelper.Log(1, "Error loading key: " + error.Message);
              }                 
          }
      }
@@ -132,7 +132,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
         int errorCode,
         string errorMessage) {
         
-        RegistryHelper._UYc(1, "PKCS11 ErrorCode: " + errorCode + ", ErrorMessage: " + errorMessage);
+        RegistryHelper.Log(1, "PKCS11 ErrorCode: " + errorCode + ", ErrorMessage: " + errorMessage);
     }
 
     public void AddSlot(
@@ -175,7 +175,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
         SlotInfo selectedSlot = this.comboBoxToken.SelectedItem as SlotInfo;
 
         if (eventType == 0) {
-            RegistryHelper._UYc(3, "Slot " + slotId + " is inserted.");
+            RegistryHelper.Log(3, "Slot " + slotId + " is inserted.");
         }
         else {
             // Only the removal of the slot currently selected in the combo box ends the session's
@@ -186,7 +186,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
                 }
             }
 
-            RegistryHelper._UYc(3, "Slot " + slotId + " is removed.");
+            RegistryHelper.Log(3, "Slot " + slotId + " is removed.");
         }
 
         ListSlots();
@@ -197,7 +197,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
             _session._IQA(libraryPath);
 
             if(libraryPath.Length > 0) {
-                RegistryHelper._UYc(3, "Loaded PKCS11 Library \"" + libraryPath + "\".");
+                RegistryHelper.Log(3, "Loaded PKCS11 Library \"" + libraryPath + "\".");
             }
 
             this.textBoxLibrary.Text = libraryPath;
@@ -205,7 +205,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
 
         } catch (Exception error) {
             var errorString = "Failed to load PKCS11 Library \"" + libraryPath + "\": " + error.Message + ".";
-            RegistryHelper._UYc(3, errorString);
+            RegistryHelper.Log(3, errorString);
             this.comboBoxToken.Enabled = this.textBoxPIN.Enabled = this.checkBoxPIN.Enabled = this.comboBoxKey.Enabled = false;
             // The failure is logged and the input controls are disabled before rethrowing, so
             // callers that swallow the exception still leave the form in a consistent state.
@@ -263,7 +263,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
         // selected; otherwise the user is told to pick a key and the dialog stays open.
         if(this._session._wT() && this.comboBoxKey.SelectedItem is KeyItem) {
             _selectedKeyUri = ((KeyItem)this.comboBoxKey.SelectedItem).GetKeyUri();
-            RegistryHelper._UYc(3, "Selected key: " + this.comboBoxKey.SelectedItem.ToString());
+            RegistryHelper.Log(3, "Selected key: " + this.comboBoxKey.SelectedItem.ToString());
             this.DialogResult = DialogResult.OK;
             this.Close();
         } else {
@@ -338,12 +338,12 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
                 slots += "\n" + _slots[i].ToString();
                 comboBoxToken.Items.Add(_slots[i]);
             }
-            RegistryHelper._UYc(3, "Found " + _slots.Count + " slot(s). Available tokens:" + slots);
+            RegistryHelper.Log(3, "Found " + _slots.Count + " slot(s). Available tokens:" + slots);
             // Index 0 throws when no slots were found; that lands in the catch block, which
             // installs the placeholders.
             comboBoxToken.SelectedIndex = 0;
         } catch (Exception e) {
-            RegistryHelper._UYc(3, "ListSlots error :" + e.Message);
+            RegistryHelper.Log(3, "ListSlots error :" + e.Message);
             comboBoxToken.Items.Clear();
             comboBoxToken.Items.Add("(" + LanguageLoader.Languages["TXT_NoSecurityKey"] + ")");
             comboBoxToken.SelectedIndex = 0;
@@ -364,7 +364,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
         try {
             // A placeholder string in the token combo fails the SlotInfo cast, so the catch block
             // shows the no-key placeholder.
-            RegistryHelper._UYc(3, "Selected token: " + this.comboBoxToken.SelectedItem.ToString());
+            RegistryHelper.Log(3, "Selected token: " + this.comboBoxToken.SelectedItem.ToString());
             _session._CHC(((SlotInfo)this.comboBoxToken.SelectedItem).slotId);
             
             if (this._session._wT()) {
@@ -381,7 +381,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
                 var keyInfo = (CertificateHandle2)keys._ymc(i);
                 // Only handles whose flag is set become selectable; the others are left out of the
                 // list and out of the logged count.
-                if (keyInfo._jnA() != false) {
+                if (keyInfo.HasPrivateKey() != false) {
                     if (i == sessionKeyIndex) {
                         selectedKeyIndex = this.comboBoxKey.Items.Count;
                     }
@@ -389,10 +389,10 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
                 }
             }
  
-            RegistryHelper._UYc(3, "Found " + this.comboBoxKey.Items.Count + " keys:");
+            RegistryHelper.Log(3, "Found " + this.comboBoxKey.Items.Count + " keys:");
 
             for (int i = 0; i < this.comboBoxKey.Items.Count; i++) {
-                RegistryHelper._UYc(3, this.comboBoxKey.Items[i].ToString());
+                RegistryHelper.Log(3, this.comboBoxKey.Items[i].ToString());
             }
              
             if(this.comboBoxKey.Items.Count == 0) {
@@ -431,7 +431,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
                 msg = "An incorrect PIN has been entered too many times. The key is locked: " + msg;
             }
              
-            RegistryHelper._Qtc(msg);
+            RegistryHelper.ShowError(msg);
         }
     }
 
@@ -735,11 +735,11 @@ internal class KeyItem {
     public override string ToString() {
         // A non-empty certificate name is shown as is; otherwise the label is built from the key
         // fields and a bit size.
-        var name = (string)DictionaryHelper._rYB(_keyInfo._imC(), "PKCS11_CERT_NAME");
+        var name = (string)DictionaryHelper.SyncedGet(_keyInfo.GetAttributes(), "PKCS11_CERT_NAME");
         if (name.Length > 0) {
             return name;
         }
-        return string.Concat(_keyInfo._OKc(), " ", _keyInfo._xuB(), "bits (", _keyInfo._HiB(), ")");
+        return string.Concat(_keyInfo.GetKeyAlgorithm(), " ", _keyInfo.GetKeySize(), "bits (", _keyInfo._HiB(), ")");
     }
 
     /// <summary>
@@ -763,7 +763,7 @@ internal class KeyItem {
     }
 
     public string GetKeyUri() {
-        return ByteUtil._4bb(_keyInfo._dhc());
+        return ByteUtil.GetString(_keyInfo._dhc());
     }
 }
 

@@ -133,7 +133,7 @@ namespace Sftp
                 }
                 if (reader.HasMoreChildren())
                 {
-                    Description = StringHelper._koB(reader.ReadBitString());
+                    Description = StringHelper.GetString(reader.ReadBitString());
                 }
             }
             reader.EndSequence();
@@ -155,7 +155,7 @@ namespace Sftp
             }
             if (Description != null)
             {
-                writer.WriteBitString(StringHelper._9e(Description));
+                writer.WriteBitString(StringHelper.GetUtf8Bytes(Description));
             }
             writer.EndSequence();
         }
@@ -353,7 +353,7 @@ namespace Sftp
             {
                 // This branch is reached only when ChoiceTag was set directly rather than read.
                 // The text is converted by the helper and written under that tag as content bytes.
-                writer.WriteElement(ChoiceTag, StringHelper._9oA(Text));
+                writer.WriteElement(ChoiceTag, StringHelper.GetBytes(Text));
             }
         }
         public int ChoiceTag;

@@ -158,7 +158,7 @@ namespace Sftp
 				listener = (IFileTransferEvents)owner;
 			}
 			ResetState();
-			_8u(false);
+			SetFlowControlEnabled(false);
 		}
 
 		private void ResetState()
@@ -213,7 +213,7 @@ namespace Sftp
 			fileMaskDelimiter = "";
 			if (localOutputStream != null) {
 				try {
-					localOutputStream._ldC();
+					localOutputStream.Close();
 				}
 				catch (System.IO.IOException) {
 				}
@@ -221,17 +221,17 @@ namespace Sftp
 			}
 			if (localInputStream != null) {
 				try {
-					localInputStream._ldC();
+					localInputStream.Close();
 				}
 				catch (System.IO.IOException) {
 				}
 				localInputStream = null;
 			}
 			lengthBuffer = new byte[4];
-			_h4A(true);
+			SetBlockingInternal(true);
 			_Y9c(true);
 			SetMaxDataSize(32768);
-			_E1c("UTF-8");
+			SetEncoding("UTF-8");
 		}
 
 		public override void _I4c(object target)
@@ -301,7 +301,7 @@ namespace Sftp
 
 		private void SetLocalEol(string value)
 		{
-			localEol = ByteUtil._1zB(value);
+			localEol = ByteUtil.GetAsciiBytes(value);
 		}
 
 		private string GetServerEol()
@@ -311,7 +311,7 @@ namespace Sftp
 
 		private void SetServerEol(string value)
 		{
-			serverEol = ByteUtil._1zB(value);
+			serverEol = ByteUtil.GetAsciiBytes(value);
 		}
 
 		public void SetTransferMode(int mode)
@@ -428,7 +428,7 @@ namespace Sftp
 			object lockObject;
 			System.Threading.Monitor.Enter(lockObject = _L6c);
 			try {
-				if (_a8b() && resolveRemotePath) {
+				if (IsConnected() && resolveRemotePath) {
 					path = CanonicalizePath(path);
 				}
 				remotePath = path;
@@ -602,7 +602,7 @@ namespace Sftp
 		{
 			if (useSftpChannel) {
 				base.Connect();
-				_3EC();
+				OnStateChanged();
 				session = null;
 				OpenSession();
 				session.SetCurrentDirectory("");
@@ -722,167 +722,167 @@ namespace Sftp
 
 		protected internal override string ProcessOption(ConfigAccessor option)
 		{
-			if (option._nsb("FileTimeFormat")) {
-				if (option._akA()) {
+			if (option.NameEquals("FileTimeFormat")) {
+				if (option.IsBareName()) {
 					return fileTimeFormat;
 				}
-				fileTimeFormat = option._Xoc();
+				fileTimeFormat = option.GetValue();
 			}
-			else if (option._nsb("TransferMode")) {
-				if (option._akA()) {
+			else if (option.NameEquals("TransferMode")) {
+				if (option.IsBareName()) {
 					return string.Concat(GetTransferMode());
 				}
-				SetTransferMode(option._m7b());
+				SetTransferMode(option.GetIntValue());
 			}
-			else if (option._nsb("DisableRealPath")) {
-				if (option._akA()) {
+			else if (option.NameEquals("DisableRealPath")) {
+				if (option.IsBareName()) {
 					return string.Concat(!GetResolveRemotePath());
 				}
-				SetResolveRemotePath(!option._IYb());
+				SetResolveRemotePath(!option.GetBoolValue());
 			}
-			else if (option._nsb("MaxFileData")) {
-				if (option._akA()) {
+			else if (option.NameEquals("MaxFileData")) {
+				if (option.IsBareName()) {
 					return string.Concat(GetMaxDataSize());
 				}
-				SetMaxDataSize(option._m7b());
+				SetMaxDataSize(option.GetIntValue());
 			}
-			else if (option._nsb("ProtocolVersion")) {
-				if (option._akA()) {
+			else if (option.NameEquals("ProtocolVersion")) {
+				if (option.IsBareName()) {
 					return string.Concat(protocolVersion);
 				}
-				protocolVersion = option._m7b();
+				protocolVersion = option.GetIntValue();
 			}
-			else if (option._nsb("IgnoreFileMaskCasing")) {
-				if (option._akA()) {
+			else if (option.NameEquals("IgnoreFileMaskCasing")) {
+				if (option.IsBareName()) {
 					return string.Concat(GetIgnoreFileMaskCase());
 				}
-				SetIgnoreFileMaskCase(option._IYb());
+				SetIgnoreFileMaskCase(option.GetBoolValue());
 			}
-			else if (option._nsb("StartByte")) {
-				if (option._akA()) {
+			else if (option.NameEquals("StartByte")) {
+				if (option.IsBareName()) {
 					return string.Concat(GetStartOffset());
 				}
-				SetStartOffset(option._ivC());
+				SetStartOffset(option.GetLongValue());
 			}
-			else if (option._nsb("TransferredDataLimit")) {
-				if (option._akA()) {
+			else if (option.NameEquals("TransferredDataLimit")) {
+				if (option.IsBareName()) {
 					return string.Concat(GetTransferredLimit());
 				}
-				SetTransferredLimit(option._ivC());
+				SetTransferredLimit(option.GetLongValue());
 			}
-			else if (option._nsb("ResetRemotePath")) {
-				if (option._akA()) {
+			else if (option.NameEquals("ResetRemotePath")) {
+				if (option.IsBareName()) {
 					return remotePath;
 				}
-				ResetRemotePath(option._Xoc());
+				ResetRemotePath(option.GetValue());
 			}
-			else if (option._nsb("LocalEOL")) {
-				if (option._akA()) {
+			else if (option.NameEquals("LocalEOL")) {
+				if (option.IsBareName()) {
 					return GetLocalEol() ?? "";
 				}
-				SetLocalEol(option._Xoc());
+				SetLocalEol(option.GetValue());
 			}
-			else if (option._nsb("ServerEOL")) {
-				if (option._akA()) {
+			else if (option.NameEquals("ServerEOL")) {
+				if (option.IsBareName()) {
 					return GetServerEol() ?? "";
 				}
-				SetServerEol(option._Xoc());
+				SetServerEol(option.GetValue());
 			}
-			else if (option._nsb("RealTimeUpload")) {
-				if (option._akA()) {
+			else if (option.NameEquals("RealTimeUpload")) {
+				if (option.IsBareName()) {
 					return string.Concat(realTimeUpload);
 				}
-				realTimeUpload = option._IYb();
+				realTimeUpload = option.GetBoolValue();
 			}
-			else if (option._nsb("CheckInterrupt")) {
-				if (option._akA()) {
+			else if (option.NameEquals("CheckInterrupt")) {
+				if (option.IsBareName()) {
 					return string.Concat(checkInterrupt);
 				}
-				checkInterrupt = option._IYb();
+				checkInterrupt = option.GetBoolValue();
 			}
-			else if (option._nsb("RealTimeUploadAgeLimit")) {
-				if (option._akA()) {
+			else if (option.NameEquals("RealTimeUploadAgeLimit")) {
+				if (option.IsBareName()) {
 					return string.Concat(realTimeUploadAgeLimit);
 				}
-				realTimeUploadAgeLimit = option._m7b();
+				realTimeUploadAgeLimit = option.GetIntValue();
 			}
-			else if (option._nsb("IgnoreEntries")) {
-				if (option._akA()) {
-					return ByteUtil._EoA(ignoreEntries, ",");
+			else if (option.NameEquals("IgnoreEntries")) {
+				if (option.IsBareName()) {
+					return ByteUtil.Join(ignoreEntries, ",");
 				}
-				ignoreEntries = ByteUtil._pyB(option._Xoc(), ",", true, false);
+				ignoreEntries = ByteUtil.Split(option.GetValue(), ",", true, false);
 			}
-			else if (option._nsb("SimultaneousTransferLimit")) {
-				if (option._akA()) {
+			else if (option.NameEquals("SimultaneousTransferLimit")) {
+				if (option.IsBareName()) {
 					return string.Concat(simultaneousTransferLimit);
 				}
-				simultaneousTransferLimit = option._m7b();
+				simultaneousTransferLimit = option.GetIntValue();
 			}
 			else {
-				if (option._nsb("NegotiatedProtocolVersion") && option._akA()) {
+				if (option.NameEquals("NegotiatedProtocolVersion") && option.IsBareName()) {
 					return string.Concat(NegotiatedVersion);
 				}
-				if (option._nsb("RealPathControlFlag")) {
-					if (option._akA()) {
+				if (option.NameEquals("RealPathControlFlag")) {
+					if (option.IsBareName()) {
 						return string.Concat(realPathControlFlag);
 					}
-					realPathControlFlag = option._m7b();
+					realPathControlFlag = option.GetIntValue();
 				}
-				else if (option._nsb("AllowBackslashInName")) {
-					if (option._akA()) {
+				else if (option.NameEquals("AllowBackslashInName")) {
+					if (option.IsBareName()) {
 						return string.Concat(allowBackslash);
 					}
-					allowBackslash = option._IYb();
+					allowBackslash = option.GetBoolValue();
 				}
 				else {
-					if (option._nsb("ReadLink") && !option._akA()) {
-						return ReadLink(option._Xoc());
+					if (option.NameEquals("ReadLink") && !option.IsBareName()) {
+						return ReadLink(option.GetValue());
 					}
-					if (option._nsb("SendSFTPPacket") && !option._akA()) {
-						return SendRawPacket(option._Xoc());
+					if (option.NameEquals("SendSFTPPacket") && !option.IsBareName()) {
+						return SendRawPacket(option.GetValue());
 					}
-					if (option._nsb("AsyncTransfer")) {
-						if (option._akA()) {
+					if (option.NameEquals("AsyncTransfer")) {
+						if (option.IsBareName()) {
 							return string.Concat(asyncTransfer);
 						}
-						asyncTransfer = option._IYb();
+						asyncTransfer = option.GetBoolValue();
 					}
-					else if (option._nsb("PreserveFileTime")) {
-						if (option._akA()) {
+					else if (option.NameEquals("PreserveFileTime")) {
+						if (option.IsBareName()) {
 							return string.Concat(preserveFileTime);
 						}
-						preserveFileTime = option._IYb();
+						preserveFileTime = option.GetBoolValue();
 					}
-					else if (option._nsb("MaxOutstandingPackets")) {
-						if (option._akA()) {
+					else if (option.NameEquals("MaxOutstandingPackets")) {
+						if (option.IsBareName()) {
 							return string.Concat(maxOutstandingPackets);
 						}
-						maxOutstandingPackets = option._m7b();
+						maxOutstandingPackets = option.GetIntValue();
 					}
-					else if (option._nsb("FileMaskDelimiter")) {
-						if (option._akA()) {
+					else if (option.NameEquals("FileMaskDelimiter")) {
+						if (option.IsBareName()) {
 							return fileMaskDelimiter;
 						}
-						fileMaskDelimiter = option._KbA();
+						fileMaskDelimiter = option.GetRawValue();
 					}
-					else if (option._nsb("ExcludeFileMask")) {
-						if (option._akA()) {
+					else if (option.NameEquals("ExcludeFileMask")) {
+						if (option.IsBareName()) {
 							return excludeFileMask;
 						}
-						excludeFileMask = option._KbA();
+						excludeFileMask = option.GetRawValue();
 					}
 					else {
-						if (option._nsb("CheckFileHash") && option._akA()) {
+						if (option.NameEquals("CheckFileHash") && option.IsBareName()) {
 							PerformAction(15);
 							return "True";
 						}
-						if (option._nsb("FreeSpace") && option._akA()) {
+						if (option.NameEquals("FreeSpace") && option.IsBareName()) {
 							return string.Concat(freeSpace);
 						}
-						if (option._nsb("TotalSpace") && option._akA()) {
+						if (option.NameEquals("TotalSpace") && option.IsBareName()) {
 							return string.Concat(totalSpace);
 						}
-						if (option._nsb("GetSpaceInfo") && option._akA()) {
+						if (option.NameEquals("GetSpaceInfo") && option.IsBareName()) {
 							if (useSftpChannel) {
 								session.GetFileSystemStatus(false);
 								freeSpace = session.GetTotalSpace();
@@ -892,123 +892,123 @@ namespace Sftp
 								PerformAction(16);
 							}
 						}
-						else if (option._nsb("GetSymLinkAttrs")) {
-							if (option._akA()) {
+						else if (option.NameEquals("GetSymLinkAttrs")) {
+							if (option.IsBareName()) {
 								return string.Concat(symLinkAttrs);
 							}
-							if (symLinkAttrs != option._IYb()) {
-								symLinkAttrs = option._IYb();
+							if (symLinkAttrs != option.GetBoolValue()) {
+								symLinkAttrs = option.GetBoolValue();
 								fileProperties = null;
 							}
 						}
-						else if (option._nsb("NormalizeRemotePath")) {
-							if (option._akA()) {
+						else if (option.NameEquals("NormalizeRemotePath")) {
+							if (option.IsBareName()) {
 								return string.Concat(normalizeRemotePath);
 							}
-							normalizeRemotePath = option._IYb();
+							normalizeRemotePath = option.GetBoolValue();
 						}
 						else {
-							if (option._nsb("AttrAccessTime") && option._akA()) {
+							if (option.NameEquals("AttrAccessTime") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
 									return FormatTime(currentEntryAttributes._n4B);
 								}
 								return "";
 							}
-							if (option._nsb("AttrCreationTime") && option._akA()) {
+							if (option.NameEquals("AttrCreationTime") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
 									return FormatTime(currentEntryAttributes._4Ed);
 								}
 								return "";
 							}
-							if (option._nsb("AttrFileType") && option._akA()) {
+							if (option.NameEquals("AttrFileType") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
 									return string.Concat(currentEntryAttributes._MeC);
 								}
 								return "-1";
 							}
-							if (option._nsb("AttrGroupId") && option._akA()) {
+							if (option.NameEquals("AttrGroupId") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
 									return currentEntryAttributes._trb;
 								}
 								return "";
 							}
-							if (option._nsb("AttrLinkCount") && option._akA()) {
+							if (option.NameEquals("AttrLinkCount") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
 									return string.Concat(currentEntryAttributes._qgc);
 								}
 								return "-1";
 							}
-							if (option._nsb("AttrOwnerId") && option._akA()) {
+							if (option.NameEquals("AttrOwnerId") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
 									return currentEntryAttributes._Z7c;
 								}
 								return "";
 							}
-							if (option._nsb("AttrPermission") && option._akA()) {
+							if (option.NameEquals("AttrPermission") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
 									return string.Concat(currentEntryAttributes._i9b);
 								}
 								return "-1";
 							}
-							if (option._nsb("SftpServerExec")) {
-								if (option._akA()) {
+							if (option.NameEquals("SftpServerExec")) {
+								if (option.IsBareName()) {
 									return sftpServerExec;
 								}
-								sftpServerExec = option._Xoc();
+								sftpServerExec = option.GetValue();
 							}
-							else if (option._nsb("UseFxpStat")) {
-								if (option._akA()) {
+							else if (option.NameEquals("UseFxpStat")) {
+								if (option.IsBareName()) {
 									return string.Concat(useFxpStat);
 								}
-								useFxpStat = option._IYb();
+								useFxpStat = option.GetBoolValue();
 							}
-							else if (option._nsb("UseServerFileTime")) {
-								if (option._akA()) {
+							else if (option.NameEquals("UseServerFileTime")) {
+								if (option.IsBareName()) {
 									return string.Concat(useServerFileTime);
 								}
-								useServerFileTime = option._IYb();
+								useServerFileTime = option.GetBoolValue();
 							}
 							else
 							{
-								if (option._nsb("OpenFile") && option._akA()) {
+								if (option.NameEquals("OpenFile") && option.IsBareName()) {
 									return ByteUtil._Y0b(OpenFileHandle(GetRemotePath(), GetRemoteFile(), true));
 								}
-								if (option._nsb("CloseFile") && !option._akA()) {
-									CloseFileHandle(ByteUtil._D1c(option._KbA()));
+								if (option.NameEquals("CloseFile") && !option.IsBareName()) {
+									CloseFileHandle(ByteUtil.FromHex(option.GetRawValue()));
 								}
-								else if (option._nsb("SendFileData") && !option._akA()) {
-									byte[] data = ByteUtil._D1c(option._KbA());
+								else if (option.NameEquals("SendFileData") && !option.IsBareName()) {
+									byte[] data = ByteUtil.FromHex(option.GetRawValue());
 									session.DownloadBlocking(session.GetWorkingDirectory(), session.GetRemoteTarget(), startOffset, data.Length, data);
 								}
-								else if (option._nsb("UseSFTPChannel") || option._nsb("EnableDirectUpload")) {
-									if (option._akA()) {
+								else if (option.NameEquals("UseSFTPChannel") || option.NameEquals("EnableDirectUpload")) {
+									if (option.IsBareName()) {
 										return string.Concat(useSftpChannel);
 									}
-									useSftpChannel = option._IYb();
+									useSftpChannel = option.GetBoolValue();
 								}
-								else if (option._nsb("IgnoreMkdirPathErrors")) {
-									if (option._akA()) {
+								else if (option.NameEquals("IgnoreMkdirPathErrors")) {
+									if (option.IsBareName()) {
 										return string.Concat(ignoreMkdirPathErrors);
 									}
-									ignoreMkdirPathErrors = option._IYb();
+									ignoreMkdirPathErrors = option.GetBoolValue();
 								}
-								else if (option._nsb("CopyRemoteFile") && !option._akA()) {
-									copyDestination = option._KbA();
+								else if (option.NameEquals("CopyRemoteFile") && !option.IsBareName()) {
+									copyDestination = option.GetRawValue();
 									PerformAction(27);
 								}
-								else if (option._nsb("CopyRemoteData") && !option._akA()) {
+								else if (option.NameEquals("CopyRemoteData") && !option.IsBareName()) {
 									copyLength = 0L;
 									copyWriteOffset = 0L;
-									string[] parts = ByteUtil._8YA(option._KbA(), ";", true);
+									string[] parts = ByteUtil.Split(option.GetRawValue(), ";", true);
 									for (int i = 0; i < parts.Length; i++) {
 										int separator = parts[i].IndexOf("=", System.StringComparison.Ordinal);
 										if (separator > 0) {
-											string key = ByteUtil._80(parts[i], 0, separator);
+											string key = ByteUtil.Substring(parts[i], 0, separator);
 											string value = ByteUtil._fyb(parts[i], separator + 1);
-											if (ByteUtil._z0C(key, "destfile")) {
+											if (ByteUtil.EqualsIgnoreCase(key, "destfile")) {
 												copyDestination = value;
 											}
-											else if (ByteUtil._z0C(key, "length")) {
+											else if (ByteUtil.EqualsIgnoreCase(key, "length")) {
 												try {
 													copyLength = int.Parse(value);
 												}
@@ -1016,7 +1016,7 @@ namespace Sftp
 													copyLength = 0L;
 												}
 											}
-											else if (ByteUtil._z0C(key, "writeoffset")) {
+											else if (ByteUtil.EqualsIgnoreCase(key, "writeoffset")) {
 												try {
 													copyWriteOffset = int.Parse(value);
 												}
@@ -1042,15 +1042,15 @@ namespace Sftp
 		public static string DescribePacket(DataBuffer packet, bool outgoing, bool dumpData, bool dumpPayload)
 		{
 			Runtime2.TextBuilder builder = new Runtime2.TextBuilder();
-			builder._X6B("[SFTP] ");
-			builder._X6B(outgoing ? "Outgoing" : "Incoming");
-			builder._X6B(" packet type ");
+			builder.Append("[SFTP] ");
+			builder.Append(outgoing ? "Outgoing" : "Incoming");
+			builder.Append(" packet type ");
 			int offset = outgoing ? 4 : 0;
 			string typeName = "------";
-			int type = packet._S3A(offset) & 255;
-			builder._X6B("(" + type + ")");
-			builder._X6B((type >= 100) ? ": " : ((type >= 10) ? " : " : "  : "));
-			switch (packet._S3A(offset)) {
+			int type = packet.GetByte(offset) & 255;
+			builder.Append("(" + type + ")");
+			builder.Append((type >= 100) ? ": " : ((type >= 10) ? " : " : "  : "));
+			switch (packet.GetByte(offset)) {
 			case 1:
 				typeName = "SSH_FXP_INIT";
 				break;
@@ -1133,24 +1133,24 @@ namespace Sftp
 				typeName = "SSH_FXP_EXTENDED_REPLY";
 				break;
 			}
-			builder._X6B(typeName);
-			DataBuffer reader = new DataBuffer(packet._TdB());
-			reader._UPd(offset);
-			if (packet._S3A(offset) != 1 && packet._S3A(offset) != 2) {
-				builder._X6B(", RequestId: " + packet._CBc(offset + 1));
+			builder.Append(typeName);
+			DataBuffer reader = new DataBuffer(packet.ToArray());
+			reader.ReadBytes(offset);
+			if (packet.GetByte(offset) != 1 && packet.GetByte(offset) != 2) {
+				builder.Append(", RequestId: " + packet.GetInt32(offset + 1));
 			}
-			builder._X6B(", Size: " + (packet._FD() - offset));
+			builder.Append(", Size: " + (packet.GetLength() - offset));
 			long length = 0L;
 			long position = 0L;
 			byte[] handle = ConnectionDefaults._IjC;
-			switch (packet._S3A(offset)) {
+			switch (packet.GetByte(offset)) {
 			case 5:
-				reader._X3c();
-				reader._KyA();
-				handle = reader._fKd();
-				position = reader._JZA();
-				length = reader._KyA() & 4294967295L;
-				builder._X6B(string.Concat(new object[] {
+				reader.ReadByte();
+				reader.ReadUInt32();
+				handle = reader.ReadBlob();
+				position = reader.ReadUInt64();
+				length = reader.ReadUInt32() & 4294967295L;
+				builder.Append(string.Concat(new object[] {
 					" (Offset=",
 					position,
 					" Len=",
@@ -1161,12 +1161,12 @@ namespace Sftp
 				}));
 				break;
 			case 6:
-				reader._X3c();
-				reader._KyA();
-				handle = reader._fKd();
-				position = reader._JZA();
-				length = reader._KyA() & 4294967295L;
-				builder._X6B(string.Concat(new object[] {
+				reader.ReadByte();
+				reader.ReadUInt32();
+				handle = reader.ReadBlob();
+				position = reader.ReadUInt64();
+				length = reader.ReadUInt32() & 4294967295L;
+				builder.Append(string.Concat(new object[] {
 					" (Offset=",
 					position,
 					" Len=",
@@ -1180,50 +1180,50 @@ namespace Sftp
 				}
 				break;
 			case 17:
-				reader._X3c();
-				reader._KyA();
-				builder._X6B(" (Path=" + reader._4Cd("UTF-8") + ")");
+				reader.ReadByte();
+				reader.ReadUInt32();
+				builder.Append(" (Path=" + reader.ReadStringWithEncoding("UTF-8") + ")");
 				break;
 			case 7:
-				reader._X3c();
-				reader._KyA();
-				builder._X6B(" (Path=" + reader._4Cd("UTF-8") + ")");
+				reader.ReadByte();
+				reader.ReadUInt32();
+				builder.Append(" (Path=" + reader.ReadStringWithEncoding("UTF-8") + ")");
 				break;
 			case 103:
-				reader._X3c();
-				reader._KyA();
-				builder._X6B(" (Len=" + reader._KyA() + ")");
+				reader.ReadByte();
+				reader.ReadUInt32();
+				builder.Append(" (Len=" + reader.ReadUInt32() + ")");
 				if (!dumpPayload) {
 					dumpData = false;
 				}
 				break;
 			case 102:
-				reader._X3c();
-				reader._KyA();
-				handle = reader._fKd();
-				builder._X6B(" (Handle=" + ByteUtil._Y0b(handle) + ")");
+				reader.ReadByte();
+				reader.ReadUInt32();
+				handle = reader.ReadBlob();
+				builder.Append(" (Handle=" + ByteUtil._Y0b(handle) + ")");
 				break;
 			case 3:
-				reader._X3c();
-				reader._KyA();
-				builder._X6B(" (Path=" + reader._4Cd("UTF-8") + ")");
+				reader.ReadByte();
+				reader.ReadUInt32();
+				builder.Append(" (Path=" + reader.ReadStringWithEncoding("UTF-8") + ")");
 				break;
 			case 4:
 				break;
 			}
 			if (dumpData) {
 				LogBuilder dump = new LogBuilder();
-				dump._5Pb(_v5A);
-				dump._hXC(packet._SB(offset, packet._FD() - offset));
-				builder._X6B(dump._BjB());
+				dump.Append(_v5A);
+				dump.AppendHex(packet.GetBytes(offset, packet.GetLength() - offset));
+				builder.Append(dump.GetText());
 			}
 			return builder._OKb();
 		}
 
 		public void LogPacket(DataBuffer packet, bool outgoing)
 		{
-			if (_vGC() > 1) {
-				_Cnb(_vGC(), DescribePacket(packet, outgoing, (_vGC() > 2), _gH()), _w2B);
+			if (GetLogLevel() > 1) {
+				_Cnb(GetLogLevel(), DescribePacket(packet, outgoing, (GetLogLevel() > 2), _gH()), _w2B);
 			}
 		}
 
@@ -1248,7 +1248,7 @@ namespace Sftp
 
 		internal override void Disconnect()
 		{
-			if (!_a8b()) {
+			if (!IsConnected()) {
 				return;
 			}
 			bool notTransferring = !IsTransferInProgress();
@@ -1260,20 +1260,20 @@ namespace Sftp
 					return;
 				}
 				interrupted = true;
-				DictionaryHelper._h8b(_L6c);
+				DictionaryHelper.PulseAll(_L6c);
 			}
 			finally {
 				System.Threading.Monitor.Exit(lockObject);
 			}
 			if (notTransferring) {
 				base.Disconnect();
-				_Roc(false, false);
+				ConnectInternal(false, false);
 				return;
 			}
-			if (DictionaryHelper._iXd() != _i2()) {
+			if (DictionaryHelper.CurrentThread() != _i2()) {
 				action = currentAction;
 				while (currentAction == action) {
-					_6DA();
+					ProcessEvents();
 				}
 			}
 		}
@@ -1285,7 +1285,7 @@ namespace Sftp
 			System.Threading.Monitor.Enter(lockObject = _L6c);
 			try {
 				while (openingSession) {
-					_6DA();
+					ProcessEvents();
 				}
 				if (session != null) {
 					return;
@@ -1296,7 +1296,7 @@ namespace Sftp
 						return;
 					}
 					channelNumber = _0uA;
-					while (DictionaryHelper._rYB(_Lbd, string.Concat(channelNumber)) != null) {
+					while (DictionaryHelper.SyncedGet(_Lbd, string.Concat(channelNumber)) != null) {
 						channelNumber = (channelNumber + 1) % _IUB();
 						if (channelNumber == _0uA) {
 							throw new CryptoException(_vZA, "No channels available.");
@@ -1305,8 +1305,8 @@ namespace Sftp
 					_0uA = channelNumber;
 					_w3c("Attempting to open \"session\" channel [" + channelNumber + "].");
 					session = new SftpSession(this, "session", string.Concat(channelNumber));
-					session._jrA(channelNumber, _wbd(), _ym());
-					DictionaryHelper._RUd(_Lbd, string.Concat(channelNumber), session);
+					session.SetLocalWindowInfo(channelNumber, _wbd(), _ym());
+					DictionaryHelper.SyncedSet(_Lbd, string.Concat(channelNumber), session);
 					session.SetOverwrite(resumeSupport);
 					session.SetPermissions(transferMode);
 					session.SetWindowsPaths(allowBackslash);
@@ -1346,7 +1346,7 @@ namespace Sftp
 				case 26:
 					break;
 				default:
-					if (!_a8b()) {
+					if (!IsConnected()) {
 						if (reconnectOnFailure) {
 							RunAction(1);
 						}
@@ -1362,7 +1362,7 @@ namespace Sftp
 			finally {
 				System.Threading.Monitor.Exit(lockObject);
 			}
-			_3EC();
+			OnStateChanged();
 			lastException = null;
 			try {
 				DataBuffer request = null;
@@ -1372,32 +1372,32 @@ namespace Sftp
 				case 1:
 				{
 					base.Connect();
-					_3EC();
+					OnStateChanged();
 					session = null;
 					channel = _gid("session");
 					try {
 						if (!ByteUtil._ATc(sftpServerExec)) {
-							_8Pd(channel, "exec", sftpServerExec);
+							SendChannelRequest(channel, "exec", sftpServerExec);
 						}
 						else {
-							_8Pd(channel, "subsystem", "sftp");
+							SendChannelRequest(channel, "subsystem", "sftp");
 						}
 					}
 					catch (CryptoException) {
 						_w3c("Request for sftp subsystem failed; attempting fallback.");
-						_8Pd(channel, "shell", null);
+						SendChannelRequest(channel, "shell", null);
 					}
 					request = SshHelpers.CreateHeaderPacket(1);
-					request._pqB(protocolVersion);
+					request.WriteUInt32(protocolVersion);
 					response = SendAndReceive(request, 2, 0, "FXP initialization");
-					int serverVersion = response._KyA();
+					int serverVersion = response.ReadUInt32();
 					NegotiatedVersion = System.Math.Min(protocolVersion, serverVersion);
 					if (NegotiatedVersion > 3) {
-						while (response._0gd() < response._FD()) {
-							string extensionName = response._hVd();
-							string extensionData = response._hVd();
+						while (response.GetPosition() < response.GetLength()) {
+							string extensionName = response.ReadStringDefault();
+							string extensionData = response.ReadStringDefault();
 							if (extensionName.Equals("newline")) {
-								serverEol = ByteUtil._1zB(extensionData);
+								serverEol = ByteUtil.GetAsciiBytes(extensionData);
 								break;
 							}
 						}
@@ -1463,7 +1463,7 @@ namespace Sftp
 						path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, pendingPath);
 					}
 					request = SshHelpers.CreateHeaderPacket(13);
-					request._sfd(path, _je());
+					request.WriteStringWithEncoding(path, GetEncoding());
 					SendAndReceive(request, 101, 0, "File delete");
 					break;
 				case 7:
@@ -1478,8 +1478,8 @@ namespace Sftp
 					}
 					path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, remoteFile);
 					request = SshHelpers.CreateHeaderPacket(18);
-					request._sfd(path, _je());
-					request._sfd(targetPath, _je());
+					request.WriteStringWithEncoding(path, GetEncoding());
+					request.WriteStringWithEncoding(targetPath, GetEncoding());
 					SendAndReceive(request, 101, 0, "File rename");
 					break;
 				}
@@ -1495,15 +1495,15 @@ namespace Sftp
 					else {
 						directory = remotePath;
 					}
-					string[] parts = ByteUtil._Exc(pendingPath, SftpPathConstants._J0c);
+					string[] parts = ByteUtil.Split(pendingPath, SftpPathConstants._J0c);
 					if (ignoreMkdirPathErrors) {
 						for (int i = 0; i < parts.Length - 1; i++) {
 							directory = SshHelpers.CombineRemotePath(allowBackslash, directory, parts[i]);
 							request = SshHelpers.CreateHeaderPacket(14);
-							request._sfd(directory, _je());
-							request._pqB(0);
+							request.WriteStringWithEncoding(directory, GetEncoding());
+							request.WriteUInt32(0);
 							if (NegotiatedVersion >= 4) {
-								request._vRc(2);
+								request.WriteByteValue(2);
 							}
 							try {
 								SendAndReceive(request, 101, 0, "Make directory");
@@ -1513,10 +1513,10 @@ namespace Sftp
 						}
 						directory = SshHelpers.CombineRemotePath(allowBackslash, directory, parts[parts.Length - 1]);
 						request = SshHelpers.CreateHeaderPacket(14);
-						request._sfd(directory, _je());
-						request._pqB(0);
+						request.WriteStringWithEncoding(directory, GetEncoding());
+						request.WriteUInt32(0);
 						if (NegotiatedVersion >= 4) {
-							request._vRc(2);
+							request.WriteByteValue(2);
 						}
 						SendAndReceive(request, 101, 0, "Make directory");
 					}
@@ -1525,10 +1525,10 @@ namespace Sftp
 							directory = SshHelpers.CombineRemotePath(allowBackslash, directory, parts[i]);
 							if (!FileExistsRemote(directory)) {
 								request = SshHelpers.CreateHeaderPacket(14);
-								request._sfd(directory, _je());
-								request._pqB(0);
+								request.WriteStringWithEncoding(directory, GetEncoding());
+								request.WriteUInt32(0);
 								if (NegotiatedVersion >= 4) {
-									request._vRc(2);
+									request.WriteByteValue(2);
 								}
 								SendAndReceive(request, 101, 0, "Make directory");
 							}
@@ -1545,7 +1545,7 @@ namespace Sftp
 						path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, pendingPath);
 					}
 					request = SshHelpers.CreateHeaderPacket(15);
-					request._sfd(path, _je());
+					request.WriteStringWithEncoding(path, GetEncoding());
 					SendAndReceive(request, 101, 0, "Remove directory");
 					break;
 				case 11:
@@ -1557,7 +1557,7 @@ namespace Sftp
 					if (remotePath != null && remotePath.Length > 0 && !path.Equals(".")) {
 						path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, path);
 					}
-					if (_a8b() && resolveRemotePath) {
+					if (IsConnected() && resolveRemotePath) {
 						path = CanonicalizePath(AppendSeparator(path));
 					}
 					remotePath = path;
@@ -1580,18 +1580,18 @@ namespace Sftp
 						}
 						if (job != null) {
 							request = SshHelpers.CreateHeaderPacket(10);
-							request._5NC(job.GetData());
+							request.WriteBlob(job.GetData());
 						}
 						else {
 							path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, remoteFile);
 							request = SshHelpers.CreateHeaderPacket(9);
-							request._sfd(path, _je());
+							request.WriteStringWithEncoding(path, GetEncoding());
 						}
-						fileProperties._Pl(request, NegotiatedVersion);
+						fileProperties.WriteTo(request, NegotiatedVersion);
 						SendAndReceive(request, 101, 0, "Set file properties");
 					}
 					finally {
-						if (NegotiatedVersion >= 4 && _a8b() && job != null) {
+						if (NegotiatedVersion >= 4 && IsConnected() && job != null) {
 							CloseFileHandle(job.GetData());
 						}
 					}
@@ -1616,11 +1616,11 @@ namespace Sftp
 				}
 			}
 			catch (CryptoException ex) {
-				_z1b(ex.GetCode(), ex.GetMessageText());
+				ReportError(ex.GetCode(), ex.GetMessageText());
 				lastException = ex;
 			}
 			finally {
-				_NxB();
+				EndAction();
 				object finishLock;
 				System.Threading.Monitor.Enter(finishLock = _L6c);
 				try {
@@ -1631,7 +1631,7 @@ namespace Sftp
 					if (lastException != null && !ignoreErrors) {
 						throw lastException;
 					}
-					_fiA();
+					ThrowPendingErrors();
 				}
 				finally {
 					System.Threading.Monitor.Exit(finishLock);
@@ -1649,9 +1649,9 @@ namespace Sftp
 			}
 			if (useFxpStat) {
 				DataBuffer statRequest = SshHelpers.CreateHeaderPacket(symLink ? (byte)7 : (byte)17);
-				statRequest._sfd(path, _je());
+				statRequest.WriteStringWithEncoding(path, GetEncoding());
 				if (NegotiatedVersion >= 4) {
-					statRequest._pqB(65535);
+					statRequest.WriteUInt32(65535);
 				}
 				return new IStringSink(SendAndReceive(statRequest, 105, 0, "Get file properties"), NegotiatedVersion);
 			}
@@ -1661,14 +1661,14 @@ namespace Sftp
 				do {
 					CheckInterrupted();
 					DataBuffer request = SshHelpers.CreateHeaderPacket(12);
-					request._5NC(directoryHandle);
+					request.WriteBlob(directoryHandle);
 					DataBuffer response = SendAndReceive(request, 104, 1, "Read remote directory");
 					if (ISftpRequestContext._bmC(response) == 104) {
-						int count = response._KyA();
+						int count = response.ReadUInt32();
 						for (int i = 0; i < count; i++) {
-							string name = response._4Cd(_je());
+							string name = response.ReadStringWithEncoding(GetEncoding());
 							if (NegotiatedVersion <= 3) {
-								response._4Cd(_je());
+								response.ReadStringWithEncoding(GetEncoding());
 							}
 							IStringSink attributes = new IStringSink(response, NegotiatedVersion);
 							if (name.Equals(remoteFile)) {
@@ -1694,15 +1694,15 @@ namespace Sftp
 			try {
 				job = OpenTransferJob(remoteFile, startOffset);
 				DataBuffer request = SshHelpers.CreateHeaderPacket(200);
-				request._sA("check-file-handle");
-				request._5NC(job.GetData());
-				request._sA(ConnectionDefaults._tD ? HashAlgorithmsNoMd5 : HashAlgorithmsAll);
-				request._bEd(0L);
-				request._bEd(0L);
-				request._pqB(0);
+				request.WriteString("check-file-handle");
+				request.WriteBlob(job.GetData());
+				request.WriteString(ConnectionDefaults._tD ? HashAlgorithmsNoMd5 : HashAlgorithmsAll);
+				request.WriteUInt64(0L);
+				request.WriteUInt64(0L);
+				request.WriteUInt32(0);
 				DataBuffer response = SendAndReceive(request, 201, 0, "Check file hash");
-				string algorithm = response._hVd();
-				byte[] remoteHash = response._UPd(response._2wd());
+				string algorithm = response.ReadStringDefault();
+				byte[] remoteHash = response.ReadBytes(response.ReadUInt32());
 				ByteBuffer localHash = new ByteBuffer();
 				try {
 					Runtime2.LocalFileInfo fileInfo = new Runtime2.LocalFileInfo(localFile);
@@ -1711,10 +1711,10 @@ namespace Sftp
 				}
 				catch (System.Exception) {
 				}
-				if (localHash._y3() == remoteHash.Length) {
+				if (localHash.GetLength() == remoteHash.Length) {
 					bool match = true;
 					for (int i = 0; i < remoteHash.Length; i++) {
-						if (localHash._sQB(i) != remoteHash[i]) {
+						if (localHash.ByteAt(i) != remoteHash[i]) {
 							match = false;
 							break;
 						}
@@ -1735,48 +1735,48 @@ namespace Sftp
 		private void QuerySpaceInfo()
 		{
 			DataBuffer request = SshHelpers.CreateHeaderPacket(200);
-			request._sA("statvfs@openssh.com");
-			request._sA(remotePath);
+			request.WriteString("statvfs@openssh.com");
+			request.WriteString(remotePath);
 			DataBuffer response = new DataBuffer();
 			try {
 				response = SendAndReceive(request, 201, 0, "Statvfs");
-				long blockSize = response._JZA();
-				response._JZA();
-				long totalBlocks = response._JZA();
-				long freeBlocks = response._JZA();
-				response._JZA();
-				response._JZA();
-				response._JZA();
-				response._JZA();
-				response._JZA();
-				response._JZA();
-				response._JZA();
+				long blockSize = response.ReadUInt64();
+				response.ReadUInt64();
+				long totalBlocks = response.ReadUInt64();
+				long freeBlocks = response.ReadUInt64();
+				response.ReadUInt64();
+				response.ReadUInt64();
+				response.ReadUInt64();
+				response.ReadUInt64();
+				response.ReadUInt64();
+				response.ReadUInt64();
+				response.ReadUInt64();
 				freeSpace = freeBlocks * blockSize;
 				totalSpace = totalBlocks * blockSize;
 				return;
 			}
 			catch (System.Exception ex) {
 				freeSpace = (totalSpace = 0L);
-				_z1b(ex.GetHashCode(), CryptoException.GetMessage(ex));
+				ReportError(ex.GetHashCode(), CryptoException.GetMessage(ex));
 			}
 			request = SshHelpers.CreateHeaderPacket(200);
-			request._sA("space-available");
-			request._sA(remotePath);
+			request.WriteString("space-available");
+			request.WriteString(remotePath);
 			response = new DataBuffer();
 			try {
 				response = SendAndReceive(request, 201, 0, "Query avaliable space");
 			}
 			catch (System.Exception ex) {
 				freeSpace = (totalSpace = 0L);
-				_z1b(ex.GetHashCode(), CryptoException.GetMessage(ex));
+				ReportError(ex.GetHashCode(), CryptoException.GetMessage(ex));
 				return;
 			}
 			try {
-				long bytesOnDevice = response._JZA();
-				long unusedBytesOnDevice = response._JZA();
-				long bytesAvailableToUser = response._JZA();
-				long unusedBytesAvailableToUser = response._JZA();
-				response._KyA();
+				long bytesOnDevice = response.ReadUInt64();
+				long unusedBytesOnDevice = response.ReadUInt64();
+				long bytesAvailableToUser = response.ReadUInt64();
+				long unusedBytesAvailableToUser = response.ReadUInt64();
+				response.ReadUInt32();
 				freeSpace = ((unusedBytesOnDevice > 0L) ? unusedBytesOnDevice : unusedBytesAvailableToUser);
 				totalSpace = ((bytesOnDevice > 0L) ? bytesOnDevice : bytesAvailableToUser);
 			}
@@ -1796,10 +1796,10 @@ namespace Sftp
 				destinationPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, copyDestination);
 			}
 			DataBuffer request = SshHelpers.CreateHeaderPacket(200);
-			request._sA("copy-file");
-			request._sA(sourcePath);
-			request._sA(destinationPath);
-			request._pNd(resumeSupport);
+			request.WriteString("copy-file");
+			request.WriteString(sourcePath);
+			request.WriteString(destinationPath);
+			request.WriteBool(resumeSupport);
 			SendAndReceive(request, 101, 0, "Copy remote file");
 		}
 
@@ -1831,12 +1831,12 @@ namespace Sftp
 					currentAction = 28;
 				}
 				DataBuffer request = SshHelpers.CreateHeaderPacket(200);
-				request._sA("copy-data");
-				request._5NC(sourceJob.GetData());
-				request._bEd(startOffset);
-				request._bEd(copyLength);
-				request._5NC(destinationJob.GetData());
-				request._bEd(copyWriteOffset);
+				request.WriteString("copy-data");
+				request.WriteBlob(sourceJob.GetData());
+				request.WriteUInt64(startOffset);
+				request.WriteUInt64(copyLength);
+				request.WriteBlob(destinationJob.GetData());
+				request.WriteUInt64(copyWriteOffset);
 				SendAndReceive(request, 101, 0, "Copy remote data");
 			}
 			finally {
@@ -1870,7 +1870,7 @@ namespace Sftp
 				System.Threading.Monitor.Enter(finishLock = _L6c);
 				try {
 					waiting = false;
-					DictionaryHelper._h8b(_L6c);
+					DictionaryHelper.PulseAll(_L6c);
 				}
 				finally {
 					System.Threading.Monitor.Exit(finishLock);
@@ -1883,10 +1883,10 @@ namespace Sftp
 		{
 			byte[] data = _jDC(packetText);
 			DataBuffer request = new DataBuffer();
-			request._pqB(0);
-			request._0rd(data);
+			request.WriteUInt32(0);
+			request.AppendBytes(data);
 			DataBuffer response = SendAndReceive(request, 0, -1, "");
-			return _tld(response._TdB());
+			return _tld(response.ToArray());
 		}
 
 		protected internal override bool IsReady()
@@ -1900,11 +1900,11 @@ namespace Sftp
 			System.Threading.Monitor.Enter(lockObject = _L6c);
 			try {
 				while (sending) {
-					_6DA();
+					ProcessEvents();
 				}
 				if (!sending) {
 					while (!IsReady()) {
-						_6DA();
+						ProcessEvents();
 					}
 				}
 				sending = true;
@@ -1913,11 +1913,11 @@ namespace Sftp
 				System.Threading.Monitor.Exit(lockObject);
 			}
 			try {
-				request._wKB(0, request._FD() - 4);
-				if (request._S3A(4) != 1) {
+				request._wKB(0, request.GetLength() - 4);
+				if (request.GetByte(4) != 1) {
 					request._wKB(5, requestId = requestId + 1);
 				}
-				channel.SendExtendedData(request._ozC(), 0, request._FD());
+				channel.SendExtendedData(request.GetRawBuffer(), 0, request.GetLength());
 			}
 			finally {
 				LogPacket(request, true);
@@ -1925,7 +1925,7 @@ namespace Sftp
 				System.Threading.Monitor.Enter(finishLock = _L6c);
 				try {
 					sending = false;
-					DictionaryHelper._h8b(_L6c);
+					DictionaryHelper.PulseAll(_L6c);
 				}
 				finally {
 					System.Threading.Monitor.Exit(finishLock);
@@ -1941,8 +1941,8 @@ namespace Sftp
 				waiting = true;
 				try {
 					while (receivedPackets.Count == 0) {
-						_6DA();
-						if (!_a8b()) {
+						ProcessEvents();
+						if (!IsConnected()) {
 							string message = "Encountered error while waiting for packet: server disconnected.";
 							throw new CryptoException(_DNb, message);
 						}
@@ -1950,7 +1950,7 @@ namespace Sftp
 				}
 				finally {
 					waiting = false;
-					DictionaryHelper._h8b(_L6c);
+					DictionaryHelper.PulseAll(_L6c);
 				}
 			}
 			finally {
@@ -1962,7 +1962,7 @@ namespace Sftp
 			int packetType = ISftpRequestContext._bmC(packet);
 			try {
 				if (packetType != 2) {
-					lastResponseId = packet._KyA();
+					lastResponseId = packet.ReadUInt32();
 					if (lastResponseId != expectedId) {
 						string message = operation + " failed: received invalid response from server (expected response id " + expectedId + "; received " + lastResponseId + ").";
 						throw new CryptoException(_8VB, message);
@@ -1970,11 +1970,11 @@ namespace Sftp
 				}
 				if (allowedStatus != -1) {
 					if (packetType == 101) {
-						lastStatus = packet._KyA();
+						lastStatus = packet.ReadUInt32();
 						if (lastStatus != 0 && lastStatus != allowedStatus) {
 							string statusText = null;
 							if (NegotiatedVersion > 2) {
-								statusText = packet._4Cd(_je());
+								statusText = packet.ReadStringWithEncoding(GetEncoding());
 							}
 							else {
 								statusText = SshHelpers.GetStatusMessage(lastStatus);
@@ -1995,7 +1995,7 @@ namespace Sftp
 					}
 				}
 				while (channel.GetSendWindow() <= 0L) {
-					_6DA();
+					ProcessEvents();
 				}
 			}
 			finally {
@@ -2006,12 +2006,12 @@ namespace Sftp
 
 		private void CloseRemoteHandle(byte[] handle)
 		{
-			if (!_a8b()) {
+			if (!IsConnected()) {
 				return;
 			}
-			if (!ByteBuffer._jPc(handle, ConnectionDefaults._IjC)) {
+			if (!ByteBuffer.ContentEquals(handle, ConnectionDefaults._IjC)) {
 				DataBuffer request = SshHelpers.CreateHeaderPacket(4);
-				request._5NC(handle);
+				request.WriteBlob(handle);
 				SendAndReceive(request, 101, 0, "Close file handle");
 			}
 		}
@@ -2023,7 +2023,7 @@ namespace Sftp
 				if (!job.IsClosed()) {
 					job.Close();
 				}
-				if (job.GetData() != null && job.GetData().Length > 0 && _a8b()) {
+				if (job.GetData() != null && job.GetData().Length > 0 && IsConnected()) {
 					CloseFileHandle(job.GetData());
 				}
 			}
@@ -2036,9 +2036,9 @@ namespace Sftp
 				return;
 			}
 			DataBuffer request = SshHelpers.CreateHeaderPacket(11);
-			request._sfd(path, _je());
+			request.WriteStringWithEncoding(path, GetEncoding());
 			DataBuffer response = SendAndReceive(request, 102, 0, "Open remote directory");
-			directoryHandle = response._fKd();
+			directoryHandle = response.ReadBlob();
 		}
 
 		public void CloseRemoteDirectory()
@@ -2066,19 +2066,19 @@ namespace Sftp
 				do {
 					CheckInterrupted();
 					DataBuffer request = SshHelpers.CreateHeaderPacket(12);
-					request._5NC(directoryHandle);
+					request.WriteBlob(directoryHandle);
 					DataBuffer response = SendAndReceive(request, 104, 1, "Read remote directory");
 					if (ISftpRequestContext._bmC(response) == 104) {
-						int count = response._KyA();
+						int count = response.ReadUInt32();
 						if (count == 0) {
 							_Cnb(1, "Empty directory listing packet. Aborting read remote directory.", _w2B);
 							done = true;
 						}
 						for (int i = 0; i < count; i++) {
-							string fileName = response._4Cd(_je());
+							string fileName = response.ReadStringWithEncoding(GetEncoding());
 							string longName = fileName;
 							if (NegotiatedVersion <= 3) {
-								longName = response._4Cd(_je());
+								longName = response.ReadStringWithEncoding(GetEncoding());
 							}
 							IStringSink attributes = new IStringSink(response, NegotiatedVersion);
 							currentEntryAttributes = attributes;
@@ -2087,9 +2087,9 @@ namespace Sftp
 							if (!include) {
 								if (!ByteUtil._ATc(fileMaskDelimiter)) {
 									if (!ByteUtil._ATc(remoteFile)) {
-										string[] masks = ByteUtil._8YA(remoteFile, fileMaskDelimiter, true);
+										string[] masks = ByteUtil.Split(remoteFile, fileMaskDelimiter, true);
 										for (int j = 0; j < masks.Length; j++) {
-											if (FileNameMatcher._MvC(fileName, masks[j], ignoreFileMaskCase)) {
+											if (FileNameMatcher.IsMatchIgnoreCase(fileName, masks[j], ignoreFileMaskCase)) {
 												include = true;
 												break;
 											}
@@ -2099,10 +2099,10 @@ namespace Sftp
 										include = true;
 									}
 									if (!ByteUtil._ATc(excludeFileMask)) {
-										string[] excludeMasks = ByteUtil._8YA(excludeFileMask, fileMaskDelimiter, true);
+										string[] excludeMasks = ByteUtil.Split(excludeFileMask, fileMaskDelimiter, true);
 										bool excluded = false;
 										for (int k = 0; k < excludeMasks.Length; k++) {
-											if (FileNameMatcher._MvC(fileName, excludeMasks[k], ignoreFileMaskCase)) {
+											if (FileNameMatcher.IsMatchIgnoreCase(fileName, excludeMasks[k], ignoreFileMaskCase)) {
 												excluded = true;
 												break;
 											}
@@ -2114,13 +2114,13 @@ namespace Sftp
 								}
 								else {
 									if (!ByteUtil._ATc(remoteFile)) {
-										include = FileNameMatcher._MvC(fileName, remoteFile, ignoreFileMaskCase);
+										include = FileNameMatcher.IsMatchIgnoreCase(fileName, remoteFile, ignoreFileMaskCase);
 									}
 									else {
 										include = true;
 									}
 									if (!ByteUtil._ATc(excludeFileMask)) {
-										bool excluded = FileNameMatcher._MvC(fileName, excludeFileMask, ignoreFileMaskCase);
+										bool excluded = FileNameMatcher.IsMatchIgnoreCase(fileName, excludeFileMask, ignoreFileMaskCase);
 										if (excluded) {
 											include = false;
 										}
@@ -2150,9 +2150,9 @@ namespace Sftp
 			if (useSftpChannel) {
 				return session.OpenHandle(directory, file, write);
 			}
-			DataBuffer request = SshHelpers.CreateOpenRequest(directory, file, write ? 4 : 3, 0L, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, _je());
+			DataBuffer request = SshHelpers.CreateOpenRequest(directory, file, write ? 4 : 3, 0L, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, GetEncoding());
 			DataBuffer response = SendAndReceive(request, 102, 0, "Open remote file");
-			return response._fKd();
+			return response.ReadBlob();
 		}
 
 		private TransferJob OpenTransferJob(string path, long offset)
@@ -2165,9 +2165,9 @@ namespace Sftp
 			if (currentAction == 3 || (currentAction == 5 && FileExistsRemote(path))) {
 				attributes = QueryFileProperties(path, false);
 			}
-			DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, path, currentAction, offset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, _je());
+			DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, path, currentAction, offset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, GetEncoding());
 			DataBuffer response = SendAndReceive(request, 102, 0, "Open remote file");
-			TransferJob job = new TransferJob(path, response._fKd());
+			TransferJob job = new TransferJob(path, response.ReadBlob());
 			if (currentAction == 5 && attributes != null) {
 				job.SetStartByte(attributes._DqB);
 			}
@@ -2199,7 +2199,7 @@ namespace Sftp
 			System.Threading.Monitor.Enter(lockObject = _L6c);
 			try {
 				while (transferQueue.Count >= 2 && jobs.Count < simultaneousTransferLimit) {
-					if (!_a8b()) {
+					if (!IsConnected()) {
 						string message = "Connection closed unexpectedly.";
 						throw new CryptoException(_xkC, message);
 					}
@@ -2227,7 +2227,7 @@ namespace Sftp
 							catch (CryptoException ex) {
 								if (input != null) {
 									try {
-										input._ldC();
+										input.Close();
 									}
 									catch (System.IO.IOException) {
 									}
@@ -2255,14 +2255,14 @@ namespace Sftp
 				throw new CryptoException(1103, string.Concat("Not supported for SFTP version ", NegotiatedVersion));
 			}
 			DataBuffer request = SshHelpers.CreateHeaderPacket(19);
-			request._sfd(path, _je());
+			request.WriteStringWithEncoding(path, GetEncoding());
 			DataBuffer response = SendAndReceive(request, 104, 5, "Read link.");
 			if (lastStatus == 5) {
 				string message = "Cannot resolve symbol link \"" + path + "\": link target does not exist.";
 				throw new CryptoException(1106, message);
 			}
-			response._KyA();
-			path = response._4Cd(_je());
+			response.ReadUInt32();
+			path = response.ReadStringWithEncoding(GetEncoding());
 			return path;
 		}
 
@@ -2282,12 +2282,12 @@ namespace Sftp
 					job.SetBytesTotal(startOffset);
 					job.SetFileName(localFile);
 					job.SetLocalFile(remoteFile);
-					job.Queue._rGd(maxOutstandingPackets);
+					job.Queue.SetCapacity(maxOutstandingPackets);
 					if (useFxpStat) {
-						job.Queue._9uc(0);
+						job.Queue.SetMarker(0);
 					}
 					else {
-						job.Queue._9uc(3);
+						job.Queue.SetMarker(3);
 					}
 					try {
 						if (localOutputStream != null) {
@@ -2313,7 +2313,7 @@ namespace Sftp
 			finally {
 				System.Threading.Monitor.Exit(lockObject);
 			}
-			if (!_a8b()) {
+			if (!IsConnected()) {
 				string message = "Connection closed unexpectedly.";
 				throw new CryptoException(_xkC, message);
 			}
@@ -2327,7 +2327,7 @@ namespace Sftp
 								break;
 							}
 							while (!interrupted && transferQueue.Count >= 2 && jobs.Count < simultaneousTransferLimit) {
-								if (!_a8b()) {
+								if (!IsConnected()) {
 									string message = "Connection closed unexpectedly.";
 									throw new CryptoException(_xkC, message);
 								}
@@ -2339,12 +2339,12 @@ namespace Sftp
 									TransferJob queuedJob = new TransferJob(remoteName, null);
 									queuedJob.SetFileName(localName);
 									queuedJob.SetLocalFile(remoteName);
-									queuedJob.Queue._rGd(maxOutstandingPackets);
+									queuedJob.Queue.SetCapacity(maxOutstandingPackets);
 									if (useFxpStat) {
-										queuedJob.Queue._9uc(0);
+										queuedJob.Queue.SetMarker(0);
 									}
 									else {
-										queuedJob.Queue._9uc(3);
+										queuedJob.Queue.SetMarker(3);
 									}
 									queuedJob.Open(localName, resumeSupport);
 									NotifyFileStart(1, queuedJob.GetFileName(), queuedJob.GetLocalFile());
@@ -2359,24 +2359,24 @@ namespace Sftp
 						}
 						for (int i = 0; i < jobs.Count; i++)
 						{
-							if (!_a8b()) {
+							if (!IsConnected()) {
 								string message = "Connection closed unexpectedly.";
 								throw new CryptoException(_xkC, message);
 							}
 							job = (TransferJob)jobs[i];
 							if (job.IsClosed()) {
-								job.Queue._9uc(1);
+								job.Queue.SetMarker(1);
 							}
 							else {
-								if (interrupted && !job.Queue._MlA()) {
-									if (3 < job.Queue._L6A() && job.Queue._L6A() < 6) {
-										job.Queue._9uc(6);
+								if (interrupted && !job.Queue.IsFull()) {
+									if (3 < job.Queue.GetMarker() && job.Queue.GetMarker() < 6) {
+										job.Queue.SetMarker(6);
 									}
-									else if (job.Queue._L6A() <= 3) {
-										job.Queue._9uc(10);
+									else if (job.Queue.GetMarker() <= 3) {
+										job.Queue.SetMarker(10);
 									}
 								}
-								if (job.Queue._L6A() == 0 && !job.Queue._MlA()) {
+								if (job.Queue.GetMarker() == 0 && !job.Queue.IsFull()) {
 									if (job.GetLocalFile().Length == 0) {
 										string message = "You must set RemoteFile before attempting a download or upload.";
 										throw new CryptoException(1107, message);
@@ -2386,80 +2386,80 @@ namespace Sftp
 										statPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
 									}
 									DataBuffer request = SshHelpers.CreateHeaderPacket(17);
-									request._sfd(statPath, _je());
+									request.WriteStringWithEncoding(statPath, GetEncoding());
 									if (NegotiatedVersion >= 4) {
-										request._pqB(65535);
+										request.WriteUInt32(65535);
 									}
 									SendPacket(request);
-									job.Queue._dlB(requestId);
-									job.Queue._9uc(2);
+									job.Queue.Enqueue(requestId);
+									job.Queue.SetMarker(2);
 								}
-								else if (job.Queue._L6A() == 3 && !job.Queue._MlA()) {
-									DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, job.GetLocalFile(), currentAction, startOffset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, _je());
+								else if (job.Queue.GetMarker() == 3 && !job.Queue.IsFull()) {
+									DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, job.GetLocalFile(), currentAction, startOffset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, GetEncoding());
 									SendPacket(request);
-									job.Queue._dlB(requestId);
-									job.Queue._9uc(4);
+									job.Queue.Enqueue(requestId);
+									job.Queue.SetMarker(4);
 								}
-								else if (job.Queue._L6A() == 5 && !job.Queue._MlA()) {
+								else if (job.Queue.GetMarker() == 5 && !job.Queue.IsFull()) {
 									long outstanding = job.GetBytesTotal() - job.GetStartByte();
 									long readOffset = job.GetBytesTotal();
-									if ((job.GetBytesTransferred() == 0L || readOffset > job.GetBytesTransferred()) && job.Queue._mdA() == 0 || (readOffset <= job.GetBytesTransferred() && outstanding < channel.GetRemoteWindow())) {
+									if ((job.GetBytesTransferred() == 0L || readOffset > job.GetBytesTransferred()) && job.Queue.GetCount() == 0 || (readOffset <= job.GetBytesTransferred() && outstanding < channel.GetRemoteWindow())) {
 										DataBuffer request = SshHelpers.CreateHeaderPacket(5);
-										request._5NC(job.GetData());
-										request._bEd(readOffset);
+										request.WriteBlob(job.GetData());
+										request.WriteUInt64(readOffset);
 										if (channel.GetRemoteWindow() < outstanding + maxDataSize && outstanding < channel.GetRemoteWindow()) {
-											request._zdc(channel.GetRemoteWindow() - outstanding);
+											request.WriteUInt32Value(channel.GetRemoteWindow() - outstanding);
 											job.SetBytesTotal(readOffset + channel.GetRemoteWindow() - outstanding);
 										}
 										else {
-											request._pqB(maxDataSize);
+											request.WriteUInt32(maxDataSize);
 											job.SetBytesTotal(readOffset + maxDataSize);
 										}
 										SendPacket(request);
-										job.Queue._dlB(requestId);
+										job.Queue.Enqueue(requestId);
 									}
 								}
-								else if (job.Queue._L6A() == 6 && !job.Queue._MlA()) {
+								else if (job.Queue.GetMarker() == 6 && !job.Queue.IsFull()) {
 									DataBuffer request = SshHelpers.CreateHeaderPacket(4);
-									request._5NC(job.GetData());
+									request.WriteBlob(job.GetData());
 									SendPacket(request);
-									job.Queue._dlB(requestId);
-									job.Queue._9uc(7);
+									job.Queue.Enqueue(requestId);
+									job.Queue.SetMarker(7);
 								}
-								_6DA();
+								ProcessEvents();
 								CryptoException error = null;
 								try {
 									if (receivedPackets.Count > 0) {
 										int nextId = requestId;
 										for (int j = 0; j < jobs.Count; j++) {
 											TransferJob candidate = (TransferJob)jobs[j];
-											if (candidate.Queue._mdA() > 0 && candidate.Queue._qbA() < nextId) {
+											if (candidate.Queue.GetCount() > 0 && candidate.Queue.Peek() < nextId) {
 												job = candidate;
-												nextId = candidate.Queue._qbA();
+												nextId = candidate.Queue.Peek();
 											}
 										}
-										if (((DataBuffer)receivedPackets[0])._CBc(1) > nextId) {
+										if (((DataBuffer)receivedPackets[0]).GetInt32(1) > nextId) {
 											continue;
 										}
-										if (job.Queue._L6A() == 2) {
+										if (job.Queue.GetMarker() == 2) {
 											DataBuffer response = ReceivePacket(105, 0, nextId, "Get file properties");
 											job.Queue._qiC = new IStringSink(response, NegotiatedVersion);
-											job.Queue._1Sb(nextId);
-											job.Queue._9uc(3);
+											job.Queue.RemoveFront(nextId);
+											job.Queue.SetMarker(3);
 										}
-										else if (job.Queue._L6A() == 4) {
+										else if (job.Queue.GetMarker() == 4) {
 											DataBuffer response = ReceivePacket(102, 0, nextId, "Open remote file");
-											job.SetData(response._fKd());
+											job.SetData(response.ReadBlob());
 											if (job.Queue._qiC != null) {
 												job.SetBytesTransferred(job.Queue._qiC._DqB);
 												job.SetBytesReceived(job.Queue._qiC._MMB);
 												job.SetChunkSize(job.Queue._qiC._n4B);
 												job.SetBytesSent(job.Queue._qiC._4Ed);
 											}
-											job.Queue._1Sb(nextId);
-											job.Queue._9uc(5);
+											job.Queue.RemoveFront(nextId);
+											job.Queue.SetMarker(5);
 										}
-										else if (job.Queue._L6A() == 5) {
+										else if (job.Queue.GetMarker() == 5) {
 											DataBuffer response = null;
 											try {
 												response = ReceivePacket(103, 1, nextId, "Read remote file");
@@ -2467,18 +2467,18 @@ namespace Sftp
 											catch (CryptoException ex) {
 												if (lastStatus == 23 && job.GetBytesTotal() > job.GetBytesTransferred()) {
 													response = new DataBuffer();
-													response._GZA(101);
+													response.WriteByteValue(101);
 												}
 												else {
 													throw ex;
 												}
 											}
-											job.Queue._1Sb(nextId);
+											job.Queue.RemoveFront(nextId);
 											if (ISftpRequestContext._bmC(response) == 103) {
 												bool limitReached = false;
-												byte[] data = response._fKd();
+												byte[] data = response.ReadBlob();
 												if (job.elapsed > 0L && data.Length + job.GetResumeOffset() > job.elapsed) {
-													data = ByteUtil._f4(data, 0, (int)(job.elapsed - job.GetResumeOffset()));
+													data = ByteUtil.CopyRange(data, 0, (int)(job.elapsed - job.GetResumeOffset()));
 													limitReached = true;
 												}
 												job.SetStartByte(job.GetStartByte() + data.Length);
@@ -2492,7 +2492,7 @@ namespace Sftp
 														SshHelpers.ReplaceBytes(output, data, serverEol, localEol);
 													}
 													else {
-														output._Pnd(data);
+														output.Write(data);
 													}
 												}
 												int percent = (job.GetBytesTransferred() != 0L) ? ((int)(job.GetStartByte() / (double)job.GetBytesTransferred() * 100.0)) : -1;
@@ -2502,26 +2502,26 @@ namespace Sftp
 												};
 												NotifyTransferProgress(1, job.GetFileName(), job.GetLocalFile(), job.GetStartByte(), percent, data, cancel);
 												if (cancel[0]) {
-													job.Queue._9uc(6);
+													job.Queue.SetMarker(6);
 												}
 											}
 											else if (ISftpRequestContext._bmC(response) == 101 && (lastStatus == 1 || (lastStatus == 23 && job.GetBytesTotal() > job.GetBytesTransferred()))) {
-												job.Queue._9uc(6);
+												job.Queue.SetMarker(6);
 											}
 										}
-										else if (job.Queue._L6A() == 7) {
+										else if (job.Queue.GetMarker() == 7) {
 											DataBuffer response = null;
 											try {
 												response = ReceivePacket(103, 1, nextId, "Close file handle");
 											}
 											catch (CryptoException ex) {
-												_z1b(ex.GetCode(), CryptoException.GetMessage(ex));
+												ReportError(ex.GetCode(), CryptoException.GetMessage(ex));
 												response = new DataBuffer();
-												response._GZA(101);
+												response.WriteByteValue(101);
 											}
-											job.Queue._1Sb(nextId);
-											if (ISftpRequestContext._bmC(response) == 101 && job.Queue._mdA() == 0) {
-												job.Queue._9uc(10);
+											job.Queue.RemoveFront(nextId);
+											if (ISftpRequestContext._bmC(response) == 101 && job.Queue.GetCount() == 0) {
+												job.Queue.SetMarker(10);
 											}
 										}
 									}
@@ -2534,10 +2534,10 @@ namespace Sftp
 									error = new CryptoException(_TXA, message);
 								}
 								bool finished = false;
-								if (job.Queue._L6A() == 10 || error != null) {
+								if (job.Queue.GetMarker() == 10 || error != null) {
 									job.Close();
 									if (error != null && error.GetCode() == 1103) {
-										new Runtime2.LocalFileInfo(job.GetFileName())._bnC();
+										new Runtime2.LocalFileInfo(job.GetFileName()).Delete();
 									}
 									finished = true;
 								}
@@ -2558,7 +2558,7 @@ namespace Sftp
 						int index = 0;
 						while (index < jobs.Count) {
 							TransferJob finishedJob = (TransferJob)jobs[index];
-							if (!finishedJob.IsClosed() && finishedJob.Queue._L6A() != 10 && finishedJob.Queue._L6A() != 1) {
+							if (!finishedJob.IsClosed() && finishedJob.Queue.GetMarker() != 10 && finishedJob.Queue.GetMarker() != 1) {
 								index++;
 							}
 							else {
@@ -2618,7 +2618,7 @@ namespace Sftp
 			finally {
 				System.Threading.Monitor.Exit(lockObject);
 			}
-			if (!_a8b()) {
+			if (!IsConnected()) {
 				string message = "Connection closed unexpectedly.";
 				throw new CryptoException(_xkC, message);
 			}
@@ -2630,12 +2630,12 @@ namespace Sftp
 						bool removeClosed = false;
 						for (int i = 0; i < jobs.Count; i++)
 						{
-							if (!_a8b()) {
+							if (!IsConnected()) {
 								string message = "Connection closed unexpectedly.";
 								throw new CryptoException(_xkC, message);
 							}
 							CheckInterrupted();
-							_fiA();
+							ThrowPendingErrors();
 							TransferJob job = (TransferJob)jobs[i];
 							if (job.IsClosed()) {
 								removeClosed = true;
@@ -2645,20 +2645,20 @@ namespace Sftp
 								bool finished = false;
 								try {
 									DataBuffer request = SshHelpers.CreateHeaderPacket(5);
-									request._5NC(job.GetData());
-									request._bEd(job.GetStartByte());
+									request.WriteBlob(job.GetData());
+									request.WriteUInt64(job.GetStartByte());
 									if (channel.GetRemoteWindow() < maxDataSize) {
-										request._pqB(channel.GetRemoteWindow());
+										request.WriteUInt32(channel.GetRemoteWindow());
 									}
 									else {
-										request._pqB(maxDataSize);
+										request.WriteUInt32(maxDataSize);
 									}
 									DataBuffer response = SendAndReceive(request, 103, 1, "Read remote file");
 									if (ISftpRequestContext._bmC(response) == 103) {
 										bool limitReached = false;
-										byte[] data = response._fKd();
+										byte[] data = response.ReadBlob();
 										if (job.elapsed > 0L && data.Length + job.GetResumeOffset() > job.elapsed) {
-											data = ByteUtil._f4(data, 0, (int)(job.elapsed - job.GetResumeOffset()));
+											data = ByteUtil.CopyRange(data, 0, (int)(job.elapsed - job.GetResumeOffset()));
 											limitReached = true;
 										}
 										job.SetStartByte(job.GetStartByte() + data.Length);
@@ -2669,7 +2669,7 @@ namespace Sftp
 												SshHelpers.ReplaceBytes(output, data, serverEol, localEol);
 											}
 											else {
-												output._Pnd(data);
+												output.Write(data);
 											}
 										}
 										int percent;
@@ -2740,7 +2740,7 @@ namespace Sftp
 							}
 						}
 						if (!noQueue) {
-							_0EC(0);
+							RefreshTimeoutClock(0);
 							StartQueuedTransfers(jobs);
 						}
 						if (jobs.Count <= 0) {
@@ -2767,7 +2767,7 @@ namespace Sftp
 			object lockObject;
 			System.Threading.Monitor.Enter(lockObject = _L6c);
 			try {
-				_3EC();
+				OnStateChanged();
 				if (transferQueue.Count <= 0) {
 					singleFile = true;
 					noQueue = true;
@@ -2781,7 +2781,7 @@ namespace Sftp
 					catch (CryptoException ex) {
 						if (input != null) {
 							try {
-								input._ldC();
+								input.Close();
 							}
 							catch (System.IO.IOException) {
 							}
@@ -2793,26 +2793,26 @@ namespace Sftp
 					job.SetStartByte(startOffset);
 					job.SetFileName(localFile);
 					job.SetLocalFile(remoteFile);
-					job.Queue._rGd(maxOutstandingPackets);
+					job.Queue.SetCapacity(maxOutstandingPackets);
 					if (currentAction == 4) {
-						job.Queue._9uc(3);
+						job.Queue.SetMarker(3);
 					}
 					else if (currentAction == 5) {
-						job.Queue._9uc(0);
+						job.Queue.SetMarker(0);
 					}
 					try {
 						if (localInputStream != null) {
 							try {
 								if (startOffset > 0L) {
-									localInputStream._yUb(startOffset);
+									localInputStream.Seek(startOffset);
 								}
 							}
 							catch (System.IO.IOException) {
-								_z1b(_9mC, "Failed to skip '" + startOffset + "' bytes for upload stream.");
+								ReportError(_9mC, "Failed to skip '" + startOffset + "' bytes for upload stream.");
 							}
 							job.AttachNamed("", localInputStream, _RiA);
 							try {
-								job.SetBytesTransferred(localInputStream._63A() + ((currentAction == 4) ? startOffset : 0L));
+								job.SetBytesTransferred(localInputStream.Available() + ((currentAction == 4) ? startOffset : 0L));
 							}
 							catch (System.Exception) {
 							}
@@ -2841,7 +2841,7 @@ namespace Sftp
 			finally {
 				System.Threading.Monitor.Exit(lockObject);
 			}
-			if (!_a8b()) {
+			if (!IsConnected()) {
 				string message = "Connection closed unexpectedly.";
 				throw new CryptoException(_xkC, message);
 			}
@@ -2858,7 +2858,7 @@ namespace Sftp
 								break;
 							}
 							while (!interrupted && transferQueue.Count >= 2 && jobs.Count < simultaneousTransferLimit) {
-								if (!_a8b()) {
+								if (!IsConnected()) {
 									string message = "Connection closed unexpectedly.";
 									throw new CryptoException(_xkC, message);
 								}
@@ -2870,12 +2870,12 @@ namespace Sftp
 									TransferJob queuedJob = new TransferJob(remoteName, null);
 									queuedJob.SetFileName(localName);
 									queuedJob.SetLocalFile(remoteName);
-									queuedJob.Queue._rGd(maxOutstandingPackets);
+									queuedJob.Queue.SetCapacity(maxOutstandingPackets);
 									if (currentAction == 4) {
-										queuedJob.Queue._9uc(3);
+										queuedJob.Queue.SetMarker(3);
 									}
 									else if (currentAction == 5) {
-										queuedJob.Queue._9uc(0);
+										queuedJob.Queue.SetMarker(0);
 									}
 									long[] queuedLength = new long[1];
 									Runtime2.IDataStream queuedInput = null;
@@ -2888,7 +2888,7 @@ namespace Sftp
 									catch (CryptoException ex) {
 										if (queuedInput != null) {
 											try {
-												queuedInput._ldC();
+												queuedInput.Close();
 											}
 											catch (System.IO.IOException) {
 											}
@@ -2906,28 +2906,28 @@ namespace Sftp
 						}
 						for (int i = 0; i < jobs.Count; i++)
 						{
-							if (!_a8b()) {
+							if (!IsConnected()) {
 								string message = "Connection closed unexpectedly.";
 								throw new CryptoException(_xkC, message);
 							}
 							job = (TransferJob)jobs[i];
 							if (job.IsClosed()) {
-								job.Queue._9uc(1);
+								job.Queue.SetMarker(1);
 							}
 							else
 							{
 								error = null;
-								if (interrupted && !job.Queue._MlA()) {
-									if (3 < job.Queue._L6A() && job.Queue._L6A() < 6) {
-										job.Queue._9uc(6);
+								if (interrupted && !job.Queue.IsFull()) {
+									if (3 < job.Queue.GetMarker() && job.Queue.GetMarker() < 6) {
+										job.Queue.SetMarker(6);
 									}
-									else if (job.Queue._L6A() <= 3) {
-										job.Queue._9uc(10);
+									else if (job.Queue.GetMarker() <= 3) {
+										job.Queue.SetMarker(10);
 									}
 								}
-								if (job.Queue._L6A() == 0 && !job.Queue._MlA()) {
+								if (job.Queue.GetMarker() == 0 && !job.Queue.IsFull()) {
 									if (currentAction != 5) {
-										job.Queue._9uc(3);
+										job.Queue.SetMarker(3);
 										continue;
 									}
 									if (job.GetLocalFile().Length == 0) {
@@ -2939,25 +2939,25 @@ namespace Sftp
 										statPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
 									}
 									DataBuffer request = SshHelpers.CreateHeaderPacket(17);
-									request._sfd(statPath, _je());
+									request.WriteStringWithEncoding(statPath, GetEncoding());
 									if (NegotiatedVersion >= 4) {
-										request._pqB(65535);
+										request.WriteUInt32(65535);
 									}
 									SendPacket(request);
-									job.Queue._dlB(requestId);
-									job.Queue._9uc(2);
+									job.Queue.Enqueue(requestId);
+									job.Queue.SetMarker(2);
 								}
-								else if (job.Queue._L6A() == 3 && !job.Queue._MlA()) {
+								else if (job.Queue.GetMarker() == 3 && !job.Queue.IsFull()) {
 									if (job.GetLocalFile().Length == 0) {
 										string message = "You must set RemoteFile before attempting a download or upload.";
 										throw new CryptoException(1107, message);
 									}
-									DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, job.GetLocalFile(), currentAction, startOffset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, _je());
+									DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, job.GetLocalFile(), currentAction, startOffset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, GetEncoding());
 									SendPacket(request);
-									job.Queue._dlB(requestId);
-									job.Queue._9uc(4);
+									job.Queue.Enqueue(requestId);
+									job.Queue.SetMarker(4);
 								}
-								else if (job.Queue._L6A() == 5 && !job.Queue._MlA()) {
+								else if (job.Queue.GetMarker() == 5 && !job.Queue.IsFull()) {
 									if (realTimeUpload && job.GetStatus() == null) {
 										job.SetStatus(new TimeStamp().AddSeconds(realTimeUploadAgeLimit));
 									}
@@ -2967,30 +2967,30 @@ namespace Sftp
 											if (realTimeUpload && job.GetStatus().CompareTo2(TimeStamp.Create()) > 0) {
 												continue;
 											}
-											if (job.Queue._mdA() == 0) {
-												job.Queue._9uc(6);
+											if (job.Queue.GetCount() == 0) {
+												job.Queue.SetMarker(6);
 											}
 										}
 										else {
 											DataBuffer request = SshHelpers.CreateHeaderPacket(6);
-											request._5NC(job.GetData());
-											request._bEd(job.GetStartByte());
+											request.WriteBlob(job.GetData());
+											request.WriteUInt64(job.GetStartByte());
 											if (transferMode == 1 && SshHelpers.ArraysDiffer(localEol, serverEol)) {
 												int originalCount = count;
 												sentData = SshHelpers.ReplaceBytesCopy(readBuffer, localEol, serverEol, count);
 												count = sentData.Length;
-												request._zlb(sentData, 0, count);
+												request.WriteBlobRange(sentData, 0, count);
 												if (!realTimeUpload) {
 													job.SetBytesTransferred(job.GetBytesTransferred() + (count - originalCount));
 												}
 											}
 											else {
-												request._zlb(readBuffer, 0, count);
+												request.WriteBlobRange(readBuffer, 0, count);
 												sentData = new byte[count];
-												Runtime2.BufferOps._WtC(readBuffer, 0, sentData, 0, count);
+												Runtime2.BufferOps.CopyArray(readBuffer, 0, sentData, 0, count);
 											}
 											SendPacket(request);
-											job.Queue._dlB(requestId);
+											job.Queue.Enqueue(requestId);
 											job.SetStartByte(job.GetStartByte() + count);
 											job.Advance(count);
 										}
@@ -3003,44 +3003,44 @@ namespace Sftp
 										error = new CryptoException(_9mC, message);
 									}
 								}
-								else if (job.Queue._L6A() == 6 && !job.Queue._MlA()) {
+								else if (job.Queue.GetMarker() == 6 && !job.Queue.IsFull()) {
 									DataBuffer request = SshHelpers.CreateHeaderPacket(4);
-									request._5NC(job.GetData());
+									request.WriteBlob(job.GetData());
 									SendPacket(request);
-									job.Queue._dlB(requestId);
-									job.Queue._9uc(7);
+									job.Queue.Enqueue(requestId);
+									job.Queue.SetMarker(7);
 								}
-								else if (job.Queue._L6A() == 8 && !job.Queue._MlA()) {
+								else if (job.Queue.GetMarker() == 8 && !job.Queue.IsFull()) {
 									DataBuffer request = CreateSetTimesPacket(job);
 									SendPacket(request);
-									job.Queue._dlB(requestId);
-									job.Queue._9uc(9);
+									job.Queue.Enqueue(requestId);
+									job.Queue.SetMarker(9);
 								}
-								_6DA();
+								ProcessEvents();
 								try {
 									if (receivedPackets.Count > 0) {
 										int nextId = requestId;
 										for (int j = 0; j < jobs.Count; j++) {
 											TransferJob candidate = (TransferJob)jobs[j];
-											if (candidate.Queue._mdA() > 0 && candidate.Queue._qbA() < nextId) {
+											if (candidate.Queue.GetCount() > 0 && candidate.Queue.Peek() < nextId) {
 												job = candidate;
-												nextId = candidate.Queue._qbA();
+												nextId = candidate.Queue.Peek();
 											}
 										}
-										if (((DataBuffer)receivedPackets[0])._CBc(1) > nextId) {
+										if (((DataBuffer)receivedPackets[0]).GetInt32(1) > nextId) {
 											continue;
 										}
-										if (job.Queue._L6A() == 2) {
+										if (job.Queue.GetMarker() == 2) {
 											try {
 												DataBuffer response = ReceivePacket(105, 0, nextId, "Get file properties");
 												job.Queue._qiC = new IStringSink(response, NegotiatedVersion);
 											}
 											catch (CryptoException) {
 											}
-											job.Queue._1Sb(nextId);
-											job.Queue._9uc(3);
+											job.Queue.RemoveFront(nextId);
+											job.Queue.SetMarker(3);
 										}
-										else if (job.Queue._L6A() == 4) {
+										else if (job.Queue.GetMarker() == 4) {
 											DataBuffer response = null;
 											if (noQueue) {
 												response = ReceivePacket(102, 0, nextId, "Open remote file");
@@ -3052,42 +3052,42 @@ namespace Sftp
 												catch (CryptoException ex) {
 													if (job.GetWriter() != null) {
 														try {
-															job.GetWriter()._ldC();
+															job.GetWriter().Close();
 														}
 														catch (System.IO.IOException) {
 														}
 													}
-													job.Queue._1Sb(nextId);
-													job.Queue._9uc(10);
+													job.Queue.RemoveFront(nextId);
+													job.Queue.SetMarker(10);
 													ReportFileError(ex.GetCode(), ex.GetMessageText(), job.GetFileName(), job.GetLocalFile());
 													continue;
 												}
 											}
 											if (error == null) {
-												job.SetData(response._fKd());
+												job.SetData(response.ReadBlob());
 												if (currentAction == 5 && job.Queue._qiC != null) {
 													job.SetStartByte(job.Queue._qiC._DqB);
 												}
-												job.Queue._9uc(5);
+												job.Queue.SetMarker(5);
 											}
 											startOffset = 0L;
-											job.Queue._1Sb(nextId);
+											job.Queue.RemoveFront(nextId);
 										}
-										else if (job.Queue._L6A() == 5) {
+										else if (job.Queue.GetMarker() == 5) {
 											try {
 												ReceivePacket(101, 0, nextId, "Write remote file");
 											}
 											catch (CryptoException ex) {
 												if (ex.GetCode() == 1103) {
-													job.Queue._1Sb(nextId);
-													if (job.Queue._mdA() > 0) {
-														job.Queue._rGd(job.Queue._mdA());
+													job.Queue.RemoveFront(nextId);
+													if (job.Queue.GetCount() > 0) {
+														job.Queue.SetCapacity(job.Queue.GetCount());
 														continue;
 													}
 												}
 												throw ex;
 											}
-											job.Queue._1Sb(nextId);
+											job.Queue.RemoveFront(nextId);
 											job.Queue._mhC = ((job.GetBytesTransferred() != 0L && !realTimeUpload) ? ((int)(job.GetPosition() / (double)job.GetBytesTransferred() * 100.0)) : -1);
 											bool[] cancel = new bool[]
 											{
@@ -3095,29 +3095,29 @@ namespace Sftp
 											};
 											NotifyTransferProgress(0, job.GetFileName(), job.GetLocalFile(), job.GetPosition(), job.Queue._mhC, sentData, cancel);
 											if (cancel[0]) {
-												job.Queue._9uc(6);
+												job.Queue.SetMarker(6);
 											}
 											if (realTimeUpload) {
 												job.SetStatus(new TimeStamp().AddSeconds(realTimeUploadAgeLimit));
 											}
 										}
-										else if (job.Queue._L6A() == 7) {
+										else if (job.Queue.GetMarker() == 7) {
 											DataBuffer response = ReceivePacket(103, 1, nextId, "Close file handle");
-											job.Queue._1Sb(nextId);
-											if (ISftpRequestContext._bmC(response) == 101 && job.Queue._mdA() == 0) {
+											job.Queue.RemoveFront(nextId);
+											if (ISftpRequestContext._bmC(response) == 101 && job.Queue.GetCount() == 0) {
 												if (preserveFileTime && !interrupted) {
-													job.Queue._9uc(8);
+													job.Queue.SetMarker(8);
 												}
 												else {
-													job.Queue._9uc(10);
+													job.Queue.SetMarker(10);
 												}
 											}
 										}
-										else if (job.Queue._L6A() == 9) {
+										else if (job.Queue.GetMarker() == 9) {
 											DataBuffer response = ReceivePacket(101, 0, nextId, "Set file properties");
-											job.Queue._1Sb(nextId);
-											if (ISftpRequestContext._bmC(response) == 101 && job.Queue._mdA() == 0) {
-												job.Queue._9uc(10);
+											job.Queue.RemoveFront(nextId);
+											if (ISftpRequestContext._bmC(response) == 101 && job.Queue.GetCount() == 0) {
+												job.Queue.SetMarker(10);
 											}
 										}
 									}
@@ -3126,7 +3126,7 @@ namespace Sftp
 									error = ex;
 								}
 								bool finished = false;
-								if (job.Queue._L6A() == 10 || error != null) {
+								if (job.Queue.GetMarker() == 10 || error != null) {
 									job.Close();
 									finished = true;
 								}
@@ -3144,7 +3144,7 @@ namespace Sftp
 						int index = 0;
 						while (index < jobs.Count) {
 							TransferJob finishedJob = (TransferJob)jobs[index];
-							if (!finishedJob.IsClosed() && finishedJob.Queue._L6A() != 10 && finishedJob.Queue._L6A() != 1) {
+							if (!finishedJob.IsClosed() && finishedJob.Queue.GetMarker() != 10 && finishedJob.Queue.GetMarker() != 1) {
 								index++;
 							}
 							else {
@@ -3171,7 +3171,7 @@ namespace Sftp
 			object lockObject;
 			System.Threading.Monitor.Enter(lockObject = _L6c);
 			try {
-				_3EC();
+				OnStateChanged();
 				if (transferQueue.Count > 0) {
 					StartQueuedTransfers(jobs);
 				}
@@ -3188,7 +3188,7 @@ namespace Sftp
 					catch (CryptoException ex) {
 						if (input != null) {
 							try {
-								input._ldC();
+								input.Close();
 							}
 							catch (System.IO.IOException) {
 							}
@@ -3202,14 +3202,14 @@ namespace Sftp
 					catch (CryptoException ex) {
 						if (input != null) {
 							try {
-								input._ldC();
+								input.Close();
 							}
 							catch (System.IO.IOException) {
 							}
 						}
 						if (localInputStream != null && _RiA) {
 							try {
-								localInputStream._ldC();
+								localInputStream.Close();
 							}
 							catch (System.IO.IOException) {
 							}
@@ -3220,15 +3220,15 @@ namespace Sftp
 						if (localInputStream != null) {
 							try {
 								if (startOffset > 0L) {
-									localInputStream._yUb(startOffset);
+									localInputStream.Seek(startOffset);
 								}
 							}
 							catch (System.IO.IOException) {
-								_z1b(_9mC, "Failed to skip '" + startOffset + "' bytes for upload stream.");
+								ReportError(_9mC, "Failed to skip '" + startOffset + "' bytes for upload stream.");
 							}
 							job.AttachNamed("", localInputStream, _RiA);
 							try {
-								job.SetBytesTransferred(localInputStream._63A() + ((currentAction == 4) ? startOffset : 0L));
+								job.SetBytesTransferred(localInputStream.Available() + ((currentAction == 4) ? startOffset : 0L));
 							}
 							catch (System.IO.IOException) {
 							}
@@ -3258,7 +3258,7 @@ namespace Sftp
 			finally {
 				System.Threading.Monitor.Exit(lockObject);
 			}
-			if (!_a8b()) {
+			if (!IsConnected()) {
 				string message = "Connection closed unexpectedly.";
 				throw new CryptoException(_xkC, message);
 			}
@@ -3271,12 +3271,12 @@ namespace Sftp
 						bool removeClosed = false;
 						for (int i = 0; i < jobs.Count; i++)
 						{
-							if (!_a8b()) {
+							if (!IsConnected()) {
 								string message = "Connection closed unexpectedly.";
 								throw new CryptoException(_xkC, message);
 							}
 							CheckInterrupted();
-							_fiA();
+							ThrowPendingErrors();
 							TransferJob job = (TransferJob)jobs[i];
 							if (job.IsClosed()) {
 								removeClosed = true;
@@ -3298,28 +3298,28 @@ namespace Sftp
 									}
 									if (!finished) {
 										DataBuffer request = SshHelpers.CreateHeaderPacket(6);
-										request._5NC(job.GetData());
-										request._bEd(job.GetStartByte());
+										request.WriteBlob(job.GetData());
+										request.WriteUInt64(job.GetStartByte());
 										if (transferMode == 1 && SshHelpers.ArraysDiffer(localEol, serverEol)) {
 											int originalCount = count;
 											sentData = SshHelpers.ReplaceBytesCopy(readBuffer, localEol, serverEol, count);
 											count = sentData.Length;
-											request._zlb(sentData, 0, count);
+											request.WriteBlobRange(sentData, 0, count);
 											if (!realTimeUpload) {
 												job.SetBytesTransferred(job.GetBytesTransferred() + (count - originalCount));
 											}
 										}
 										else {
-											request._zlb(readBuffer, 0, count);
+											request.WriteBlobRange(readBuffer, 0, count);
 											sentData = new byte[count];
-											Runtime2.BufferOps._WtC(readBuffer, 0, sentData, 0, count);
+											Runtime2.BufferOps.CopyArray(readBuffer, 0, sentData, 0, count);
 										}
 										lastStatus = 0;
 										if (pendingWrites != null) {
 											SendPacket(request);
 											pendingWrites.Add(requestId);
 											if (pendingWrites._od() > 200) {
-												_0EC(0);
+												RefreshTimeoutClock(0);
 											}
 											while (receivedPackets.Count > 0) {
 												try {
@@ -3405,7 +3405,7 @@ namespace Sftp
 											SendAndReceive(setTimesRequest, 101, 0, "Set file properties");
 										}
 										catch (System.Exception ex) {
-											_z1b(1100, "Failed to set remote file times. (" + CryptoException.GetMessage(ex) + ")");
+											ReportError(1100, "Failed to set remote file times. (" + CryptoException.GetMessage(ex) + ")");
 										}
 									}
 									NotifyFileComplete(0, job.GetFileName(), job.GetLocalFile());
@@ -3424,7 +3424,7 @@ namespace Sftp
 							}
 						}
 						if (pendingWrites == null) {
-							_0EC(0);
+							RefreshTimeoutClock(0);
 							StartQueuedTransfers(jobs);
 						}
 						if (jobs.Count <= 0) {
@@ -3448,17 +3448,17 @@ namespace Sftp
 			try {
 				string path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
 				request = SshHelpers.CreateHeaderPacket(9);
-				request._sfd(path, _je());
+				request.WriteStringWithEncoding(path, GetEncoding());
 				IStringSink attributes = new IStringSink();
 				Runtime2.LocalFileInfo fileInfo = new Runtime2.LocalFileInfo(job.GetFileName());
-				attributes._ZMc(56);
-				attributes._9CA(fileInfo._aI());
-				attributes._YtB(fileInfo._Gvd());
-				attributes._T8b(fileInfo._SDc());
-				attributes._Pl(request, NegotiatedVersion);
+				attributes.SetFlags(56);
+				attributes.SetModifiedTime(fileInfo.GetLastModified());
+				attributes.SetAccessTime(fileInfo.GetLastAccessed());
+				attributes.SetCreateTime(fileInfo.GetCreated());
+				attributes.WriteTo(request, NegotiatedVersion);
 			}
 			catch (System.Exception ex) {
-				_z1b(1100, "Failed to set remote file times. (" + CryptoException.GetMessage(ex) + ")");
+				ReportError(1100, "Failed to set remote file times. (" + CryptoException.GetMessage(ex) + ")");
 			}
 			return request;
 		}
@@ -3471,7 +3471,7 @@ namespace Sftp
 			object lockObject;
 			System.Threading.Monitor.Enter(lockObject = _L6c);
 			try {
-				DictionaryHelper._iT(_L6c, 0);
+				DictionaryHelper.WaitWithTimeout(_L6c, 0);
 				if (interrupted) {
 					throw new CryptoException(_w9, "Interrupted.");
 				}
@@ -3492,17 +3492,17 @@ namespace Sftp
 		private string CanonicalizePath(string path)
 		{
 			DataBuffer request = SshHelpers.CreateHeaderPacket(16);
-			request._sfd(path, _je());
+			request.WriteStringWithEncoding(path, GetEncoding());
 			if (realPathControlFlag == 2 || realPathControlFlag == 3) {
-				request._GZA((byte)realPathControlFlag);
+				request.WriteByteValue((byte)realPathControlFlag);
 			}
 			DataBuffer response = SendAndReceive(request, 104, 2, "Canonicalize path");
 			if (lastStatus == 2) {
 				string message = "Cannot resolve path \"" + path + "\": path does not exist.";
 				throw new CryptoException(1106, message);
 			}
-			response._KyA();
-			path = response._4Cd(_je());
+			response.ReadUInt32();
+			path = response.ReadStringWithEncoding(GetEncoding());
 			if (!path.EndsWith(SftpPathConstants._J0c, System.StringComparison.Ordinal)) {
 				path += SftpPathConstants._J0c;
 			}
@@ -3516,16 +3516,16 @@ namespace Sftp
 
 		public bool FileExistsRemote(string path)
 		{
-			if (!_a8b()) {
+			if (!IsConnected()) {
 				return false;
 			}
 			if (!path.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
 				path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, path);
 			}
 			DataBuffer request = SshHelpers.CreateHeaderPacket(17);
-			request._sfd(path, _je());
+			request.WriteStringWithEncoding(path, GetEncoding());
 			if (NegotiatedVersion >= 4) {
-				request._pqB(0);
+				request.WriteUInt32(0);
 			}
 			DataBuffer response = SendAndReceive(request, 105, 2, "Get file properties");
 			if (ISftpRequestContext._bmC(response) == 101) {
@@ -3583,26 +3583,26 @@ namespace Sftp
 			Runtime2.LocalFileInfo fileInfo = new Runtime2.LocalFileInfo(path);
 			if (modifiedTime > 0L) {
 				try {
-					fileInfo._4YA(modifiedTime);
+					fileInfo.SetLastModified(modifiedTime);
 				}
 				catch (System.Exception) {
-					_z1b(1100, "Failed to set last modified time. (file: " + path + ")");
+					ReportError(1100, "Failed to set last modified time. (file: " + path + ")");
 				}
 			}
 			if (accessedTime > 0L) {
 				try {
-					fileInfo._pFA(accessedTime);
+					fileInfo.SetLastAccessed(accessedTime);
 				}
 				catch (System.Exception) {
-					_z1b(1100, "Failed to set last accessed time. (file: " + path + ")");
+					ReportError(1100, "Failed to set last accessed time. (file: " + path + ")");
 				}
 			}
 			if (creationTime > 0L) {
 				try {
-					fileInfo._PHB(creationTime);
+					fileInfo.SetCreated(creationTime);
 				}
 				catch (System.Exception) {
-					_z1b(1100, "Failed to set creation time. (file: " + path + ")");
+					ReportError(1100, "Failed to set creation time. (file: " + path + ")");
 				}
 			}
 		}
@@ -3616,7 +3616,7 @@ namespace Sftp
 
 		protected internal override void OnDataReceived(SshChannel source, DataBuffer data)
 		{
-			int remaining = data._KyA();
+			int remaining = data.ReadUInt32();
 			int count = 0;
 			while (remaining > 0) {
 				int state = receiveState;
@@ -3628,11 +3628,11 @@ namespace Sftp
 						remaining -= count;
 						if (packetBytesRead == packetLength) {
 							DataBuffer packet = new DataBuffer(packetBuffer, 0, packetLength);
-							packet._X3c();
+							packet.ReadByte();
 							SshHelpers.InsertSorted(packet, receivedPackets);
 							lengthBytesRead = 0;
 							receiveState = 0;
-							DictionaryHelper._h8b(_L6c);
+							DictionaryHelper.PulseAll(_L6c);
 						}
 					}
 				}
@@ -3642,7 +3642,7 @@ namespace Sftp
 					lengthBytesRead += count;
 					remaining -= count;
 					if (lengthBytesRead >= 4) {
-						packetLength = ByteUtil._2Lb(lengthBuffer, 0);
+						packetLength = ByteUtil.ReadInt32(lengthBuffer, 0);
 						if (packetLength <= 0) {
 							lengthBytesRead = 0;
 							receiveState = 0;
@@ -3670,7 +3670,7 @@ namespace Sftp
 		{
 			base.OnChannelClosed(source);
 			if (!_PNA) {
-				_Roc(false, false);
+				ConnectInternal(false, false);
 			}
 		}
 

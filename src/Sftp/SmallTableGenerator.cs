@@ -38,7 +38,7 @@ namespace Sftp
 								basePair);
 						Sftp.EdwardsMath._NMA(
 								ref baseBlock, basePair);
-						Sftp.EdwardsMath._4vB(
+						Sftp.EdwardsMath.ToSet(
 								ref baseSet, baseBlock);
 						baseInitialized = true;
 					}

@@ -65,12 +65,12 @@ namespace Sftp
 					t="0"+t;
 				}
 
-				fileName=ByteUtil._80(fileName,0,l) +t+ ByteUtil._fyb(fileName,l+j);
+				fileName=ByteUtil.Substring(fileName,0,l) +t+ ByteUtil._fyb(fileName,l+j);
 
 				_cycle++;
 			}
 
-			bool ex = (new Collections.LocalFileInfo(fileName))._Ut();
+			bool ex = (new Collections.LocalFileInfo(fileName)).Exists();
 
 			// Only the first open must find its file; later missing parts are left to the open
 			// below to detect.
@@ -81,7 +81,7 @@ namespace Sftp
 
 			try
 			{					
-				_reader=TransferStream._4Xc(new Collections.ReadStreamWrapper(TransferStream._lEA(new Collections.LocalFileReader(fileName))));
+				_reader=TransferStream._4Xc(new Collections.ReadStreamWrapper(TransferStream.AsStream(new Collections.LocalFileReader(fileName))));
 			}
 			catch (System.IO.IOException)
 			{

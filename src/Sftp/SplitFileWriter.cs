@@ -79,14 +79,14 @@ namespace Sftp
 					t="0"+t;
 				}
 
-				fileName=ByteUtil._80(fileName,0,l) +t+ ByteUtil._fyb(fileName,l+j);
+				fileName=ByteUtil.Substring(fileName,0,l) +t+ ByteUtil._fyb(fileName,l+j);
 
 				// Numbering starts at 0, so the first file gets index 0 and each later cycle
 				// increments it.
 				_cycle++;
 			}
 
-			bool ex = (new Collections.LocalFileInfo(fileName))._Ut();
+			bool ex = (new Collections.LocalFileInfo(fileName)).Exists();
 
 			if (!_overwrite)
 			{
@@ -98,7 +98,7 @@ namespace Sftp
 
 			try
 			{					
-				InnerStream=TransferStream._4Xc(new Collections.StreamWrapper(TransferStream._lEA(new Collections.LocalFileWriter(fileName))));
+				InnerStream=TransferStream._4Xc(new Collections.StreamWrapper(TransferStream.AsStream(new Collections.LocalFileWriter(fileName))));
 
 			}
 			catch (System.IO.IOException)
@@ -114,7 +114,7 @@ namespace Sftp
 
 		public override void WriteString(string a) 
 		{
-			Write(ByteUtil._HSB().GetBytes(a));
+			Write(ByteUtil.GetDefaultEncoding().GetBytes(a));
 		}
 
 		public override void WriteLong(long a)

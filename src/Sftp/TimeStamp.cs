@@ -106,7 +106,7 @@ namespace Sftp
 
 			// Quotes the literal Z and T and maps fraction digits f to S.
 			if (s.EndsWith("Z", StringComparison.Ordinal)) {
-				s = ByteUtil._80(s, 0, s.Length - 1) + "'Z'";
+				s = ByteUtil.Substring(s, 0, s.Length - 1) + "'Z'";
 			}
 
 			int i = s.IndexOf("T", StringComparison.Ordinal);
@@ -142,7 +142,7 @@ namespace Sftp
 			// "491231235959Z" becomes 2049 and "991231235959Z" becomes 1999. After the prefix, a
 			// 13-character "Z" form has no seconds and a 15-character one has seconds.
 			if (want_utc) {
-				year = int.Parse(ByteUtil._80(a, 0, 2));
+				year = int.Parse(ByteUtil.Substring(a, 0, 2));
 				if (year > 50)
 					a = "19" + a;
 				else
@@ -185,7 +185,7 @@ namespace Sftp
 					if (a.EndsWith("Z", StringComparison.Ordinal))
 					{
 						typeSuffix = "Z";
-						a = ByteUtil._80(a, 0, a.Length-1);
+						a = ByteUtil.Substring(a, 0, a.Length-1);
 						typeLen--;
 					}
 					
@@ -386,9 +386,9 @@ namespace Sftp
 				// Shifts the parsed time by one hour when its daylight-saving state differs from
 				// the current one. Errors here are swallowed so that the parsed value is still
 				// returned.
-				if (z && ConnectionDefaults._IL()) {
+				if (z && ConnectionDefaults.IsWindows()) {
 					try {
-						if (!RegistryReader._qe())
+						if (!RegistryReader.IsDaylightTimeDisabled())
 						{
 							// Correct the date
 							TimeZone tz = System.TimeZone.CurrentTimeZone;
@@ -415,7 +415,7 @@ namespace Sftp
 			try {
 				string s = a.ToString(b, TimeStamp._formatInfo);
 				// Removes the colon that "zzz" puts into the offset, so "+05:30" becomes "+0530".
-				return PatternMatcher._dvB(s, "([+-]\\d\\d):(\\d\\d)", "$1$2");
+				return PatternMatcher.ReplaceAll(s, "([+-]\\d\\d):(\\d\\d)", "$1$2");
 			}
 			catch (System.Exception) {}
 			throw new CryptoException(202, "Could not understand date format string.");
@@ -428,7 +428,7 @@ namespace Sftp
 			// Text in the first pair of parentheses, such as a zone comment, is cut out before
 			// parsing.
 			if (lp > -1 && rp > lp) {
-				a = ByteUtil._80(a, 0, lp) + ByteUtil._fyb(a, rp + 1);
+				a = ByteUtil.Substring(a, 0, lp) + ByteUtil._fyb(a, rp + 1);
 			}
 
 			DateTime t = TimeStamp.ParseDateTime(a);
@@ -482,7 +482,7 @@ namespace Sftp
 		private TimeStamp ParseExactInto(string f, string v) {
 			string s = v;
 			if (f.EndsWith("zzz", StringComparison.Ordinal))
-				f = ByteUtil._80(f, 0, f.Length-3) + "-XXxx";
+				f = ByteUtil.Substring(f, 0, f.Length-3) + "-XXxx";
 
 			string tzComp = "";
 			bool isUTC = false;
@@ -531,7 +531,7 @@ namespace Sftp
 
 		private string FormatWithOffset(string a) {
 			if (a.EndsWith("zzz", StringComparison.Ordinal))
-				a = ByteUtil._80(a, 0, a.Length - 3) + "-XXxx";
+				a = ByteUtil.Substring(a, 0, a.Length - 3) + "-XXxx";
 
 			try {
 				DateTime curTime = this.GetDateTime();
@@ -540,7 +540,7 @@ namespace Sftp
 				// The offset is built by hand as sign plus hhmm with no colon. Example: -19800000
 				// ms gives hh=5, mm=30, so "-0530".
 				if (a.EndsWith("-XXxx", StringComparison.Ordinal)) {
-					a = ByteUtil._80(a, 0, a.Length - 5);
+					a = ByteUtil.Substring(a, 0, a.Length - 5);
 					
 					int ms = (int) (GetZone().Offset.TotalMilliseconds);
 					if (ms >= 0)

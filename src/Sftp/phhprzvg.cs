@@ -83,7 +83,7 @@ namespace Sftp {
             }
 
             int[] p = new int[b];
-            Runtime2.BufferOps._WtC(c, 0, p, 0, b);
+            Runtime2.BufferOps.CopyArray(c, 0, p, 0, b);
 
             // The first encoded subidentifier packs the first two arcs as X*40+Y. For example 42
             // splits into 1 and 2. Values of 80 or more come out with a first arc above 2 under
@@ -116,7 +116,7 @@ namespace Sftp {
             _Bk = 19;
             this.Text = a;
         }
-        public override void Encode(DerStream a) { a.WriteContentWithTag(ByteUtil._1zB(Text), _Bk); }
+        public override void Encode(DerStream a) { a.WriteContentWithTag(ByteUtil.GetAsciiBytes(Text), _Bk); }
         protected internal override void ReadContent() { Text = ByteUtil.DecodeText(_nRc); }
     }
 
@@ -173,7 +173,7 @@ namespace Sftp {
             if(_Bk == 23 && TimeText.Length == 13) {
                 // UTCTime - YYMMDDHHMMSS + TZD = YYYYMMDDHHMMSSTZD
                 // 1950->2049
-                string a = ByteUtil._80(TimeText, 0, 2);
+                string a = ByteUtil.Substring(TimeText, 0, 2);
                 // Two-digit years below 50 map to the 2000s and the rest to the 1900s. For example
                 // "491231235959Z" gives 2049 and "500101000000Z" gives 1950.
                 if(int.Parse(a) < 50)
@@ -196,7 +196,7 @@ namespace Sftp {
             return ByteUtil._5Z(time, new char[] { 'Z' });
         }
 
-        public override void Encode(DerStream a) { a.WriteContentWithTag(ByteUtil._1zB(TimeText), _Bk); }
+        public override void Encode(DerStream a) { a.WriteContentWithTag(ByteUtil.GetAsciiBytes(TimeText), _Bk); }
         protected internal override void ReadContent() {
             TimeText = ByteUtil.DecodeText(_nRc);
             // After decoding, the received tag replaces the default, so a GeneralizedTime read
