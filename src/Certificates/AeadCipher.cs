@@ -267,7 +267,7 @@ namespace Certificates
                     throw new CryptographicException("tag not exists.");
                 }
 
-                if (!ByteArrayHelper._X8C(expectedTag, mac.GetTag()))
+                if (!ByteArrayHelper.BytesEqual(expectedTag, mac.GetTag()))
                 {
                     // A mismatched tag throws after decryption, so the caller gets no plaintext.
                     throw new CngException(2001, "Failed to decrypt: invalid cipher/tag.");

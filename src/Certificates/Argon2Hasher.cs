@@ -61,15 +61,15 @@ namespace Certificates
         /// </summary>
         public void SetVariantByName(string name)
         {
-            if (ByteArrayHelper._84b(name, "Argon2d"))
+            if (ByteArrayHelper.EqualsIgnoreCase(name, "Argon2d"))
             {
                 variant = 0;
             }
-            else if (ByteArrayHelper._84b(name, "Argon2i"))
+            else if (ByteArrayHelper.EqualsIgnoreCase(name, "Argon2i"))
             {
                 variant = 1;
             }
-            else if (ByteArrayHelper._84b(name, "Argon2id"))
+            else if (ByteArrayHelper.EqualsIgnoreCase(name, "Argon2id"))
             {
                 variant = 2;
             }

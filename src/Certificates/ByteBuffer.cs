@@ -24,7 +24,7 @@ namespace Certificates
         }
 
         internal ByteBuffer(string text) :
-            this(ByteArrayHelper._v8c(text))
+            this(ByteArrayHelper.GetBytes(text))
         { }
 
         internal ByteBuffer(byte[] data) :
@@ -43,7 +43,7 @@ namespace Certificates
         /// <summary>
         /// Used by the text methods that take an encoding; GetString does not pass it.
         /// </summary>
-        string encodingName = ByteArrayHelper._9lB().WebName;
+        string encodingName = ByteArrayHelper.GetDefaultEncoding().WebName;
 
         internal ByteBuffer(int capacity)
         {
@@ -97,11 +97,11 @@ namespace Certificates
             // replaced by a new array from the helper, and the initial capacity is left unchanged.
             if (buffer.Length > count)
             {
-                Asn1Io.ArrayHelper._5lB(data, offset, buffer, 0, count);
+                Asn1Io.ArrayHelper.CopyArray(data, offset, buffer, 0, count);
             }
             else
             {
-                buffer = ByteArrayHelper._xgA(data, offset, count);
+                buffer = ByteArrayHelper.CopyRange(data, offset, count);
             }
             length = count;
             return this;
@@ -120,7 +120,7 @@ namespace Certificates
 
         public ByteBuffer AssignText(string text)
         {
-            return AssignAll(ByteArrayHelper._xEc(text, encodingName));
+            return AssignAll(ByteArrayHelper.GetBytes(text, encodingName));
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace Certificates
         */
         public ByteBuffer AppendText(string text)
         {
-            return Append(ByteArrayHelper._xEc(text, encodingName));
+            return Append(ByteArrayHelper.GetBytes(text, encodingName));
         }
 
         public ByteBuffer Append(byte[] data)
@@ -183,7 +183,7 @@ namespace Certificates
             {
                 int count = end - start;
                 EnsureCapacity(count);
-                Asn1Io.ArrayHelper._5lB(data, start, buffer, length, count);
+                Asn1Io.ArrayHelper.CopyArray(data, start, buffer, length, count);
                 length += count;
             }
 
@@ -192,7 +192,7 @@ namespace Certificates
 
         public ByteBuffer AppendInt(int value)
         {
-            return Append(ByteArrayHelper._zpA(value));
+            return Append(ByteArrayHelper.IntToBytes(value));
         }
 
         public ByteBuffer AppendIntWidth(int value, int width)
@@ -202,7 +202,7 @@ namespace Certificates
 
         public ByteBuffer AppendLong(long value)
         {
-            return Append(ByteArrayHelper._cTc(value, 8));
+            return Append(ByteArrayHelper.ToBigEndian(value, 8));
         }
 
         public ByteBuffer AppendByte(byte value)
@@ -218,7 +218,7 @@ namespace Certificates
             // shifted down to start.
             if (0 <= start && start < end && end <= length)
             {
-                Asn1Io.ArrayHelper._5lB(buffer, end, buffer, start, length - end);
+                Asn1Io.ArrayHelper.CopyArray(buffer, end, buffer, start, length - end);
                 length -= end - start;
             }
 
@@ -253,8 +253,8 @@ namespace Certificates
                     EnsureCapacity(delta);
                     // The tail is moved before the replacement is copied in, so bytes after the
                     // match are not overwritten by a longer replacement.
-                    Asn1Io.ArrayHelper._5lB(buffer, tailStart, buffer, newTailStart, length - tailStart);
-                    Asn1Io.ArrayHelper._5lB(replacement, 0, buffer, found, replacement.Length);
+                    Asn1Io.ArrayHelper.CopyArray(buffer, tailStart, buffer, newTailStart, length - tailStart);
+                    Asn1Io.ArrayHelper.CopyArray(replacement, 0, buffer, found, replacement.Length);
                     // Searching resumes after the inserted replacement, so a replacement that
                     // contains the pattern is not matched again.
                     start = found + replacement.Length;
@@ -281,7 +281,7 @@ namespace Certificates
                 // Grows to the required size plus a quarter; e.g. length 250 needing 20 more gives
                 // required 270 and a new array of 337. Only the first length bytes are copied.
                 byte[] grown = new byte[required + required / 4];
-                Asn1Io.ArrayHelper._5lB(buffer, 0, grown, 0, length);
+                Asn1Io.ArrayHelper.CopyArray(buffer, 0, grown, 0, length);
                 buffer = grown;
                 // Collection runs only when the array was actually replaced, never on appends that
                 // fit.
@@ -544,7 +544,7 @@ namespace Certificates
         public byte[] ToArray()
         {
             byte[] result = new byte[length];
-            Asn1Io.ArrayHelper._5lB(buffer, 0, result, 0, length);
+            Asn1Io.ArrayHelper.CopyArray(buffer, 0, result, 0, length);
             return result;
         }
 
@@ -558,7 +558,7 @@ namespace Certificates
             // Not limited to length, so a range past the written content returns stale array
             // bytes.
             byte[] result = new byte[end - start];
-            Asn1Io.ArrayHelper._5lB(buffer, start, result, 0, end - start);
+            Asn1Io.ArrayHelper.CopyArray(buffer, start, result, 0, end - start);
             return result;
         }
 
@@ -663,7 +663,7 @@ namespace Certificates
         */
         public string GetString()
         {
-            return ByteArrayHelper._LFC(buffer, 0, length);
+            return ByteArrayHelper.GetString(buffer, 0, length);
         }
 
         /**
@@ -671,7 +671,7 @@ namespace Certificates
         */
         public string GetStringBetween(int start, int end)
         {
-            return ByteArrayHelper._L1A(buffer, start, end - start, encodingName);
+            return ByteArrayHelper.GetString(buffer, start, end - start, encodingName);
         }
 
         /**
@@ -679,7 +679,7 @@ namespace Certificates
         */
         public string GetStringAll()
         {
-            return ByteArrayHelper._L1A(buffer, 0, length, encodingName);
+            return ByteArrayHelper.GetString(buffer, 0, length, encodingName);
         }
 
     }

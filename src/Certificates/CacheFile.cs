@@ -452,11 +452,11 @@ namespace Certificates {
             string dataFolder = Path.GetDirectoryName(_dataPath);
             string metadataFolder = Path.GetDirectoryName(_metadataPath);
             if (!Directory.Exists(dataFolder)){
-                FolderUtil._7w(dataFolder);
+                FolderUtil.CreateDirectory(dataFolder);
             }
             if (!Directory.Exists(metadataFolder)){
                 // The metadata folder is hidden only when this call creates it.
-                FolderUtil._7w(metadataFolder).Attributes |= System.IO.FileAttributes.Hidden;
+                FolderUtil.CreateDirectory(metadataFolder).Attributes |= System.IO.FileAttributes.Hidden;
             }
         }
         void OpenStreams() {

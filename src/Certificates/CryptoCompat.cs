@@ -228,7 +228,7 @@ namespace Certificates
             }
             else if (algorithm is CipherCore)
             {
-                ((CipherCore)algorithm)._Cvb((EcPointUtil)parameters);
+                ((CipherCore)algorithm).ImportParameters((EcPointUtil)parameters);
             }
             else
             {
@@ -426,7 +426,7 @@ namespace Certificates
             }
             else
             {
-                ((CipherCore)algorithm)._Fc(keySize);
+                ((CipherCore)algorithm).SetCurveSize(keySize);
             }
         }
 
@@ -655,7 +655,7 @@ namespace Certificates
             if (key is EcPointUtil)
             {
                 EcPointUtil ecKey = (EcPointUtil)key;
-                if (ecKey._gXC() && ByteArrayHelper._fwA(hashName))
+                if (ecKey.IsEdwards() && ByteArrayHelper._fwA(hashName))
                 {
                     AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("EdDSA");
                     if (algorithm is CngECDsa)
@@ -666,8 +666,8 @@ namespace Certificates
                     else
                     {
                         CipherCore managedEc = (CipherCore)algorithm;
-                        managedEc._Cvb(ecKey);
-                        return managedEc._wUB(data);
+                        managedEc.ImportParameters(ecKey);
+                        return managedEc.SignDataDefault(data);
                     }
                 }
             }
@@ -758,7 +758,7 @@ namespace Certificates
             {
                 EcPointUtil ecKey = (EcPointUtil)key;
                 AsymmetricAlgorithm ecAlgorithm;
-                if (ecKey._gXC())
+                if (ecKey.IsEdwards())
                 {
                     ecAlgorithm = CreateAsymmetricAlgorithm("EdDSA");
                 }
@@ -782,14 +782,14 @@ namespace Certificates
                 else
                 {
                     CipherCore managedEc = (CipherCore)ecAlgorithm;
-                    managedEc._Cvb(ecKey);
+                    managedEc.ImportParameters(ecKey);
 
                     if (deterministic)
                     {
-                        managedEc._GqA(1);
+                        managedEc.SetSignatureFormat(1);
                     }
 
-                    return managedEc._LmA(hash);
+                    return managedEc.SignHash(hash);
                 }
             }
             throw new CryptographicException(
@@ -809,7 +809,7 @@ namespace Certificates
                 if (key is EcPointUtil)
                 {
                     EcPointUtil ecKey = (EcPointUtil)key;
-                    if (ecKey._gXC() && ByteArrayHelper._fwA(hashName))
+                    if (ecKey.IsEdwards() && ByteArrayHelper._fwA(hashName))
                     {
                         AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("EdDSA");
                         if (algorithm is CngECDsa)
@@ -820,8 +820,8 @@ namespace Certificates
                         else
                         {
                             CipherCore managedEc = (CipherCore)algorithm;
-                            managedEc._Cvb(ecKey);
-                            return managedEc._3yc(data, signature);
+                            managedEc.ImportParameters(ecKey);
+                            return managedEc.VerifyData(data, signature);
                         }
                     }
                 }
@@ -872,7 +872,7 @@ namespace Certificates
                 }
                 else if (key is EcPointUtil)
                 {
-                    AsymmetricAlgorithm ecAlgorithm = CreateAsymmetricAlgorithm(((EcPointUtil)key)._gXC() ? "EdDSA" : "ECDSA");
+                    AsymmetricAlgorithm ecAlgorithm = CreateAsymmetricAlgorithm(((EcPointUtil)key).IsEdwards() ? "EdDSA" : "ECDSA");
                     if (ecAlgorithm is CngECDsa)
                     {
                         CngECDsa cngEc = (CngECDsa)ecAlgorithm;
@@ -882,8 +882,8 @@ namespace Certificates
                     else
                     {
                         CipherCore managedEc = (CipherCore)ecAlgorithm;
-                        managedEc._Cvb((EcPointUtil)key);
-                        return managedEc._jqc(hash, signature);
+                        managedEc.ImportParameters((EcPointUtil)key);
+                        return managedEc.VerifyHash(hash, signature);
                     }
                 }
                 else
@@ -1112,7 +1112,7 @@ namespace Certificates
             }
             else
             {
-                return CipherCore._Jvc(privateKey._KxB(), publicKey, false);
+                return CipherCore.ComputeSharedSecret(privateKey.GetPrivateScalar(), publicKey, false);
             }
 
         }
@@ -1129,14 +1129,14 @@ namespace Certificates
             else
             {
                 CipherCore managedEc = (CipherCore)algorithm;
-                managedEc._Fc(keySize);
+                managedEc.SetCurveSize(keySize);
                 return managedEc._XfC(true);
             }
         }
 
         public static byte[] ToMinimalBytes(BigNumber value)
         {
-            return StripLeadingZero(value._e3());
+            return StripLeadingZero(value.ToByteArray());
         }
 
         public static byte[] StripLeadingZero(byte[] data)
@@ -1152,7 +1152,7 @@ namespace Certificates
 
         public static byte[] ToPositiveBytes(BigNumber value)
         {
-            return AddLeadingZero(value._e3());
+            return AddLeadingZero(value.ToByteArray());
         }
 
         public static byte[] AddLeadingZero(byte[] data)
@@ -1394,24 +1394,24 @@ namespace Certificates
 
         private static BigNumber FindCandidateInRange(BigNumber lowerBound, BigNumber upperBound, BigNumber baseValue, BigNumber modulus)
         {
-            BigNumber result = baseValue._5NC(modulus);
-            BigNumber two = BigNumber._nU(2L);
+            BigNumber result = baseValue.Gcd(modulus);
+            BigNumber two = BigNumber.ValueOf(2L);
             if (!result.Equals(BigNumber._hBC))
             {
-                if (lowerBound._vFA(result) <= 0 && result._vFA(upperBound) <= 0)
+                if (lowerBound.CompareTo(result) <= 0 && result.CompareTo(upperBound) <= 0)
                 {
                     return result;
                 }
                 return null;
             }
 
-            if (modulus._8kC(0))
+            if (modulus.TestBit(0))
             {
-                return FindCandidateInRange(lowerBound, upperBound, BigNumber._hBC._oN(baseValue)._kA(modulus)._ZnA(two)._KVA(baseValue), modulus._kA(two));
+                return FindCandidateInRange(lowerBound, upperBound, BigNumber._hBC.Subtract(baseValue).Multiply(modulus).Mod(two).Add(baseValue), modulus.Multiply(two));
             }
 
-            lowerBound = baseValue._oN(lowerBound)._ZnA(modulus)._KVA(lowerBound);
-            if (lowerBound._vFA(upperBound) == 1)
+            lowerBound = baseValue.Subtract(lowerBound).Mod(modulus).Add(lowerBound);
+            if (lowerBound.CompareTo(upperBound) == 1)
             {
                 return null;
             }
@@ -1420,7 +1420,7 @@ namespace Certificates
             lowerBound = sieve.NextCandidate();
             while (lowerBound != null)
             {
-                if (lowerBound._QL(20))
+                if (lowerBound.IsProbablePrime(20))
                 {
                     return lowerBound;
                 }
@@ -1451,16 +1451,16 @@ namespace Certificates
                     }
                 }
 
-                BigNumber range = upperBound._oN(lowerBound);
+                BigNumber range = upperBound.Subtract(lowerBound);
                 do
                 {
-                    candidate = new BigNumber(range._4v(), random);
+                    candidate = new BigNumber(range.BitLength(), random);
                 }
-                while (candidate._vFA(range) > 0);
+                while (candidate.CompareTo(range) > 0);
 
-                candidate = candidate._KVA(lowerBound);
-                BigNumber limit = candidate._KVA(modulus._kA(BigNumber._nU(upperBound._4v())));
-                if (limit._vFA(upperBound) > 0)
+                candidate = candidate.Add(lowerBound);
+                BigNumber limit = candidate.Add(modulus.Multiply(BigNumber.ValueOf(upperBound.BitLength())));
+                if (limit.CompareTo(upperBound) > 0)
                 {
                     limit = upperBound;
                 }

@@ -871,7 +871,7 @@ namespace Certificates
             }
             BigNumber[] _default = new BigNumber[2];
             _default[ModeZero] = new BigNumber(ModeOne, GenerateRandomBytesStatic(bits / 8));
-            _default[ModeOne] = generator._GoA(_default[ModeZero], prime);
+            _default[ModeOne] = generator.ModPow(_default[ModeZero], prime);
             return _default;
         }
         /// <summary>
@@ -883,7 +883,7 @@ namespace Certificates
             if ( IsFipsMode() ) {
                 return new BigNumber(ModeOne, Sftp.DiffieHellmanHelper.DeriveAgreementSecret(peerPublic, privateKey, prime, other));
             }
-            return peerPublic._GoA(privateKey, prime);
+            return peerPublic.ModPow(privateKey, prime);
         }
         public byte[] GenerateRandomBytes(int count)
         {

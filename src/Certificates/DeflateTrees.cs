@@ -128,13 +128,13 @@ namespace Certificates {
                 }
             }
             // Block header: final bit, then type 2 (dynamic Huffman), then HLIT, HDIST and HCLEN.
-            writer._luB(finalBlock ? 1 : 0, 1);
-            writer._luB(2, 2);
-            writer._luB(LiteralTree.CountCodeLengths() - 257, 5);
-            writer._luB(DistanceTree.CountCodeLengths() - 1, 5);
-            writer._luB(codeLengthCount - 4, 4);
+            writer.WriteBits(finalBlock ? 1 : 0, 1);
+            writer.WriteBits(2, 2);
+            writer.WriteBits(LiteralTree.CountCodeLengths() - 257, 5);
+            writer.WriteBits(DistanceTree.CountCodeLengths() - 1, 5);
+            writer.WriteBits(codeLengthCount - 4, 4);
             for (int i = 0; i < codeLengthCount; i++) {
-                writer._luB(CodeLengthTree.CodeLengths[CodeLengthOrder[i]], 3);
+                writer.WriteBits(CodeLengthTree.CodeLengths[CodeLengthOrder[i]], 3);
             }
             LiteralTree.WriteTree(writer, CodeLengthTree);
             DistanceTree.WriteTree(writer, CodeLengthTree);
@@ -153,14 +153,14 @@ namespace Certificates {
                         // Length codes 261..284 carry (code-261)/4 extra bits; e.g. code 269
                         // carries 2.
                         int lengthExtraBits = (lengthCode - 261) / 4;
-                        writer._luB(lengthIndex & (1 << lengthExtraBits) - 1, lengthExtraBits);
+                        writer.WriteBits(lengthIndex & (1 << lengthExtraBits) - 1, lengthExtraBits);
                     }
                     DistanceTree.WriteSymbol(distanceCode);
                     if (distanceCode >= 4) {
                         // Distance codes 4 and up carry (code-2)/2 extra bits taken from
                         // distance-1; e.g. code 6 carries 2.
                         int distanceExtraBits = (distanceCode - 2) / 2;
-                        writer._luB(distance - 1 & (1 << distanceExtraBits) - 1, distanceExtraBits);
+                        writer.WriteBits(distance - 1 & (1 << distanceExtraBits) - 1, distanceExtraBits);
                     }
                 }
             }

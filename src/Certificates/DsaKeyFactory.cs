@@ -90,9 +90,9 @@ namespace Certificates
                 // Dss-Parms lists p, q, g in this order; they go inside the algorithm identifier
                 // after the OID.
                 AsnBuffer domainParams = new AsnBuffer();
-                domainParams.WriteTaggedBytes(parameters.ResolveConnection()._e3(), 2); // p
-                domainParams.WriteTaggedBytes(parameters.ResolveSession()._e3(), 2); // q
-                domainParams.WriteTaggedBytes(parameters.ResolveChannel()._e3(), 2); // g
+                domainParams.WriteTaggedBytes(parameters.ResolveConnection().ToByteArray(), 2); // p
+                domainParams.WriteTaggedBytes(parameters.ResolveSession().ToByteArray(), 2); // q
+                domainParams.WriteTaggedBytes(parameters.ResolveChannel().ToByteArray(), 2); // g
                 byte[] encodedParams = domainParams.GetEncodedBytes();
 
                 AsnBuffer algorithmId = new AsnBuffer();
@@ -103,7 +103,7 @@ namespace Certificates
                 // The subject public key is y as a DER INTEGER, wrapped in a bit string with 0
                 // unused bits.
                 AsnBuffer keyBuffer = new AsnBuffer();
-                keyBuffer.WriteTaggedBytes(publicValue._e3(), 2); // Y
+                keyBuffer.WriteTaggedBytes(publicValue.ToByteArray(), 2); // Y
                 byte[] encodedPublicKey = keyBuffer.GetEncodedBytes();
 
                 byte[] subjectPublicKey = new byte[encodedPublicKey.Length + 1]; // leading byte: number of unused bits (0)
@@ -170,9 +170,9 @@ namespace Certificates
             public byte[] GetEncoded()
             {
                 AsnBuffer domainParams = new AsnBuffer();
-                domainParams.WriteTaggedBytes(parameters.ResolveConnection()._e3(), 2); // p
-                domainParams.WriteTaggedBytes(parameters.ResolveSession()._e3(), 2); // q
-                domainParams.WriteTaggedBytes(parameters.ResolveChannel()._e3(), 2); // g
+                domainParams.WriteTaggedBytes(parameters.ResolveConnection().ToByteArray(), 2); // p
+                domainParams.WriteTaggedBytes(parameters.ResolveSession().ToByteArray(), 2); // q
+                domainParams.WriteTaggedBytes(parameters.ResolveChannel().ToByteArray(), 2); // g
                 byte[] encodedParams = domainParams.GetEncodedBytes();
 
                 AsnBuffer algorithmId = new AsnBuffer();
@@ -182,7 +182,7 @@ namespace Certificates
 
                 AsnBuffer keyBuffer = new AsnBuffer();
                 // The private key octet string holds x as a DER INTEGER.
-                keyBuffer.WriteTaggedBytes(privateValue._e3(), 2); // X
+                keyBuffer.WriteTaggedBytes(privateValue.ToByteArray(), 2); // X
                 byte[] encodedPrivateKey = keyBuffer.GetEncodedBytes();
 
                 AsnBuffer privateKeyInfo = new AsnBuffer();

@@ -36,7 +36,7 @@ namespace Certificates
             if (seedValue != null)
             {
                 // Stored as a copy so later changes to the caller's array do not alter the curve.
-                seed = ByteArrayHelper._kvA(seedValue);
+                seed = ByteArrayHelper.Clone(seedValue);
             }
         }
 
@@ -63,7 +63,7 @@ namespace Certificates
             if (seed != null)
             {
                 // Returns a copy so callers cannot change the stored seed.
-                return ByteArrayHelper._kvA(seed);
+                return ByteArrayHelper.Clone(seed);
             }
 
             return null;
@@ -109,12 +109,12 @@ namespace Certificates
             {
                 // Requires p to be greater than the coefficient, which rejects a coefficient equal
                 // to p.
-                if (((PrimeField)finiteField).GetPrime()._vFA(coefficient) != 1)
+                if (((PrimeField)finiteField).GetPrime().CompareTo(coefficient) != 1)
                 {
                     throw new System.ArgumentException(name + " is too large");
                 }
 
-                if (coefficient._W6B() < 0)
+                if (coefficient.SignValue() < 0)
                 {
                     throw new System.ArgumentException(name + " is negative");
                 }

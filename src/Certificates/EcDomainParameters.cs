@@ -29,7 +29,7 @@ namespace Certificates
             }
 
             // The sign must be exactly 1, so zero and negative orders are both rejected.
-            if (n._W6B() != 1)
+            if (n.SignValue() != 1)
             {
                 throw new System.ArgumentException("N is not positive");
             }

@@ -49,7 +49,7 @@ namespace Certificates {
                 short[] lengthCounts = LimitCodeLengths(CodeLengths);
                 AssignCodes(CodeLengths, lengthCounts);
             } catch (CngException ex) {
-                if (ex._iTB() == 132) {
+                if (ex.GetCode() == 132) {
                     AssignSingleCode();
                 } else {
                     throw ex;
@@ -60,7 +60,7 @@ namespace Certificates {
             _writer = writer;
         }
         public void WriteSymbol(int symbol) {
-            _writer._luB(Codes[symbol], CodeLengths[symbol]);
+            _writer.WriteBits(Codes[symbol], CodeLengths[symbol]);
         }
         /// <summary>
         /// Returns the count up to the last used symbol, never less than 1, which sets how many
@@ -115,7 +115,7 @@ namespace Certificates {
                     }
                 }
             } catch (CngException ex) {
-                if (ex._iTB() == 132) {
+                if (ex.GetCode() == 132) {
                     throw new CngException(199, "Unexpected trivial heap.");
                 }
                 throw ex;

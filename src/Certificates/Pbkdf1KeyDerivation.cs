@@ -93,7 +93,7 @@ namespace Certificates
             // Any name containing "hmac" goes to PBKDF2 instead.
             if (lowerName.IndexOf("hmac", StringComparison.Ordinal) >= 0)
             {
-                return CryptoProvider2.DeriveKeyPbkdf2( algorithm, ByteArrayHelper._v8c( secret), saltBytes, iterations, length);
+                return CryptoProvider2.DeriveKeyPbkdf2( algorithm, ByteArrayHelper.GetBytes( secret), saltBytes, iterations, length);
             }
             // The non-HMAC path is refused in FIPS mode.
             if (CryptoProvider2.IsFipsMode())
@@ -106,7 +106,7 @@ namespace Certificates
             byte[] passwordBytes = Empty;
             if (secret != null && secret.Length > 0)
             {
-                passwordBytes = ByteArrayHelper._v8c( secret);
+                passwordBytes = ByteArrayHelper.GetBytes( secret);
             }
 
             if (saltBytes == null)

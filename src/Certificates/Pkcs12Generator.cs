@@ -156,7 +156,7 @@ namespace Certificates
 
                 }
 
-                byte[] previous = ByteArrayHelper._kvA( result);
+                byte[] previous = ByteArrayHelper.Clone( result);
                 result = new byte[previous.Length + digest.Length];
                 Array.Copy(previous, 0, result, 0, previous.Length);
                 Array.Copy(digest, 0, result, previous.Length, digest.Length);

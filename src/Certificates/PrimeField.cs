@@ -14,7 +14,7 @@ namespace Certificates
             }
 
             // Zero and negative values are both rejected because the sign must be exactly 1.
-            if (p._W6B() != 1)
+            if (p.SignValue() != 1)
             {
                 throw new System.ArgumentException("P is not positive");
             }
@@ -24,7 +24,7 @@ namespace Certificates
 
         public int GetBitLength()
         {
-            return prime._4v();
+            return prime.BitLength();
         }
 
         public BigNumber GetPrime()

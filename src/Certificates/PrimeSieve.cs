@@ -82,8 +82,8 @@ namespace Certificates {
       // return null once past upperBound.
       if (position == composite.Length)
       {
-        current = current._KVA(step._kA(BigNumber._nU(composite.Length)));
-        if (current._vFA(upperBound) > 0)
+        current = current.Add(step.Multiply(BigNumber.ValueOf(composite.Length)));
+        if (current.CompareTo(upperBound) > 0)
         {
           return null;
         }
@@ -99,7 +99,7 @@ namespace Certificates {
         // Returns current + step*(position-1) for the unmarked slot and moves past it so the next
         // call continues after it.
         position++;
-        return current._KVA(step._kA(BigNumber._nU(position - 1)));
+        return current.Add(step.Multiply(BigNumber.ValueOf(position - 1)));
       }
     }
 
@@ -111,16 +111,16 @@ namespace Certificates {
       }
 
       // Window size is (upperBound - current)/step + 1, capped at MaxSieveSize.
-      BigNumber span = upperBound._oN(current)._LOB(step)._KVA(BigNumber._hBC);
-      int size = span._vFA(BigNumber._nU(MaxSieveSize)) < 0 ? span._vr() : MaxSieveSize;
+      BigNumber span = upperBound.Subtract(current).Divide(step).Add(BigNumber._hBC);
+      int size = span.CompareTo(BigNumber.ValueOf(MaxSieveSize)) < 0 ? span.IntValue() : MaxSieveSize;
       size = size < MaxSieveSize ? size : MaxSieveSize;
       composite = new bool[size];
       for (int index = 0; index < SmallPrimeCount; index++)
       {
         // The inverse of step modulo the prime. A non-positive result (no inverse) skips that
         // prime.
-        BigNumber inverse = step._oIc(BigNumber._nU(smallPrimes[index]));
-        MarkMultiples(composite, smallPrimes[index], current, step, inverse._vr());
+        BigNumber inverse = step.ModInverse(BigNumber.ValueOf(smallPrimes[index]));
+        MarkMultiples(composite, smallPrimes[index], current, step, inverse.IntValue());
       }
     }
 
@@ -128,13 +128,13 @@ namespace Certificates {
     {
       if (stepInverse > 0)
       {
-        BigNumber remainder = start._ZnA(BigNumber._nU(prime));
+        BigNumber remainder = start.Mod(BigNumber.ValueOf(prime));
         // First index k where current + k*step is divisible by the prime: k = (-current) * step⁻¹
         // mod prime.
-        int offset = ((prime - remainder._vr()) * stepInverse) % prime;
+        int offset = ((prime - remainder.IntValue()) * stepInverse) % prime;
         // For a start value of one 32-bit word or less, the hit may be the prime itself; that
         // entry is skipped so the small prime is not marked composite.
-        if (((start._4v() + 31) / 32) <= 1 && start._KVA(stepSize._kA(BigNumber._nU(offset)))._vr() == prime)
+        if (((start.BitLength() + 31) / 32) <= 1 && start.Add(stepSize.Multiply(BigNumber.ValueOf(offset))).IntValue() == prime)
         {
           offset += prime;
         }

@@ -87,8 +87,8 @@ namespace Certificates
                 byte[] encodedAlgorithmIdentifier = algorithmId.GetEncodedBytes();
 
                 AsnBuffer publicKey = new AsnBuffer();
-                publicKey.WriteTaggedBytes(modulus._e3(), 2); // INTEGER modulus
-                publicKey.WriteTaggedBytes(publicExponent._e3(), 2); // INTEGER publicExponent
+                publicKey.WriteTaggedBytes(modulus.ToByteArray(), 2); // INTEGER modulus
+                publicKey.WriteTaggedBytes(publicExponent.ToByteArray(), 2); // INTEGER publicExponent
                 // The sequence tag is applied after the two integers are written, so the order of
                 // these calls must stay as is.
                 publicKey.BeginSequence();
@@ -263,14 +263,14 @@ namespace Certificates
                 // both primes, both exponents, coefficient.
                 AsnBuffer rsaKey = new AsnBuffer();
                 rsaKey.WriteInteger(0); // version
-                rsaKey.WriteTaggedBytes(modulus._e3(), 2); // modulus
-                rsaKey.WriteTaggedBytes(publicExponent._e3(), 2); // publicExponent
-                rsaKey.WriteTaggedBytes(privateExponent._e3(), 2); // privateExponent
-                rsaKey.WriteTaggedBytes(prime1._e3(), 2); // prime1
-                rsaKey.WriteTaggedBytes(prime2._e3(), 2); // prime2
-                rsaKey.WriteTaggedBytes(exponent1._e3(), 2); // exponent1
-                rsaKey.WriteTaggedBytes(exponent2._e3(), 2); // exponent2
-                rsaKey.WriteTaggedBytes(coefficient._e3(), 2); // coefficient
+                rsaKey.WriteTaggedBytes(modulus.ToByteArray(), 2); // modulus
+                rsaKey.WriteTaggedBytes(publicExponent.ToByteArray(), 2); // publicExponent
+                rsaKey.WriteTaggedBytes(privateExponent.ToByteArray(), 2); // privateExponent
+                rsaKey.WriteTaggedBytes(prime1.ToByteArray(), 2); // prime1
+                rsaKey.WriteTaggedBytes(prime2.ToByteArray(), 2); // prime2
+                rsaKey.WriteTaggedBytes(exponent1.ToByteArray(), 2); // exponent1
+                rsaKey.WriteTaggedBytes(exponent2.ToByteArray(), 2); // exponent2
+                rsaKey.WriteTaggedBytes(coefficient.ToByteArray(), 2); // coefficient
                 rsaKey.BeginSequence();
 
                 byte[] encodedRsaPrivateKey = rsaKey.GetEncodedBytes();

@@ -69,7 +69,7 @@ namespace Certificates {
             for (int i = 0; i < EncodedCount; i++) {
                 codeLengthTree.WriteSymbol(EncodedSymbols[i]);
                 if (EncodedSymbols[i] > 15) {
-                    writer._luB(ExtraBitValues[i], ExtraBitLengths[i]);
+                    writer.WriteBits(ExtraBitValues[i], ExtraBitLengths[i]);
                 }
             }
         }

@@ -41,7 +41,7 @@ namespace Certificates {
 			if (length > text.Length) {
 				length = text.Length;
 			}
-			items.Add(StringUtil._YRc(text, 0, length));
+			items.Add(StringUtil.Substring(text, 0, length));
 			return 0;
 		}
 
@@ -56,12 +56,12 @@ namespace Certificates {
 		}
 
 		public int AddFormat(string format, params object[] args) {
-			AddText(DnTokenizer._xaB(format, args));
+			AddText(DnTokenizer.Format(format, args));
 			return 0;
 		}
 
 		public int RemoveAt(int index) {
-			items._J2c(index);
+			items.RemoveAt(index);
 			return 0;
 		}
 
@@ -71,7 +71,7 @@ namespace Certificates {
 		}
 
 		public int InsertFormatted(int index, DnTokenizer value) {
-			return InsertAt(index, value._hbB());
+			return InsertAt(index, value.GetText());
 		}
 
 		public int InsertNumber(int index, int value) {
@@ -84,7 +84,7 @@ namespace Certificates {
 		}
 
 		public void Clear() {
-			items._J2c(0);
+			items.RemoveAt(0);
 		}
 
 		/// <summary>

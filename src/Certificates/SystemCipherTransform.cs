@@ -50,23 +50,23 @@ namespace Certificates
 
             if (options.Length > 0)
             {
-                foreach (string option in ByteArrayHelper._BXc( options, ","))
+                foreach (string option in ByteArrayHelper.Split( options, ","))
                 {
-                    string[] pair = ByteArrayHelper._BXc( option, "=");
+                    string[] pair = ByteArrayHelper.Split( option, "=");
                     if (pair.Length == 2)
                     {
                         CipherParameter optionName = new CipherParameter();
                         CipherParameter optionValue = new CipherParameter();
-                        optionName._kt( pair[0]);
-                        optionValue._kt( pair[1]);
+                        optionName.SetText( pair[0]);
+                        optionValue.SetText( pair[1]);
 
-                        if (optionName._bPC( "BlockSize"))
+                        if (optionName.Matches( "BlockSize"))
                         {
-                            algorithm.BlockSize = optionValue._j3b();
+                            algorithm.BlockSize = optionValue.ToInt32();
                         }
-                        else if (optionName._bPC( "FeedbackSize"))
+                        else if (optionName.Matches( "FeedbackSize"))
                         {
-                            algorithm.FeedbackSize = optionValue._j3b();
+                            algorithm.FeedbackSize = optionValue.ToInt32();
                         }
                     }
                 }

@@ -685,7 +685,7 @@ namespace Certificates
         {
             // The sector number is written into the tweak block and encrypted with the tweak-key
             // schedule.
-            ByteArrayHelper._LGB(sectorNumber, tweak, 0, BlockSize);
+            ByteArrayHelper.WriteLittleEndian(sectorNumber, tweak, 0, BlockSize);
             AesCore.EncryptBlock(tweak, tweakSchedule, rounds);
         }
 

@@ -76,7 +76,7 @@ parameters = new DSAParameters();
                 int keyLength = (int)ByteArrayHelper._3ob(blob, offset, 4);
                 offset += 4;
 
-                parameters.Counter = (int)ByteArrayHelper._y4(blob, offset, 4);
+                parameters.Counter = (int)ByteArrayHelper.ReadBigEndian(blob, offset, 4);
                 offset += 4;
 
                 parameters.Seed = new byte[20];
@@ -120,7 +120,7 @@ parameters = new DSAParameters();
                 int groupSize = (int)ByteArrayHelper._3ob(blob, offset, 4);
                 offset += 4;
 
-                parameters.Counter = (int)ByteArrayHelper._y4(blob, offset, 4);
+                parameters.Counter = (int)ByteArrayHelper.ReadBigEndian(blob, offset, 4);
                 offset += 4;
 
                 parameters.Seed = new byte[seedLength];
@@ -314,7 +314,7 @@ namespace Certificates
     /// </summary>
     public EcPointUtil CreateKeyCopy(bool includePrivate)
       {
-            if (!_parameters._m0b())
+            if (!_parameters.HasPublicKey())
             {
                 if (_parameters._mNc())
                 {
@@ -327,7 +327,7 @@ namespace Certificates
                 }
             }
             EcPointUtil copy = new EcPointUtil();
-            copy._BVb(_parameters, includePrivate);
+            copy.CopyFrom(_parameters, includePrivate);
             return copy;
 
         } 
@@ -344,11 +344,11 @@ namespace Certificates
     /// </summary>
     public void ImportKeyParameters(EcPointUtil parameters)
     {
-        if (!parameters._JGc(_exportable))
+        if (!parameters.IsValid(_exportable))
             throw new CryptographicException("Specified ECC parameters are invalid.");
-        _parameters._BVb(parameters, true);
+        _parameters.CopyFrom(parameters, true);
         IntPtr providerHandle = IntPtr.Zero;
-        ImportKeyBlob(_parameters, parameters._wBc(), false, ref _keyHandle, ref providerHandle);
+        ImportKeyBlob(_parameters, parameters.HasPrivateKey(), false, ref _keyHandle, ref providerHandle);
         NCryptApi._syA(ref providerHandle);
     } 
     /// <summary>
@@ -357,7 +357,7 @@ namespace Certificates
     /// </summary>
     public byte[] SignHashCore(byte[] hash)
     {
-      if (_parameters._gXC())
+      if (_parameters.IsEdwards())
         throw new CngException("EdDSA is not available in CNG.");
       if (hash == null)
              throw new ArgumentNullException("rgbHash");
@@ -367,7 +367,7 @@ namespace Certificates
     } 
     public bool VerifyHashCore(byte[] hash, byte[] signature)
     {
-      if (_parameters._gXC())
+      if (_parameters.IsEdwards())
               throw new CngException("EdDSA is not available in CNG.");
       if (hash == null)
              throw new ArgumentNullException("rgbHash");
@@ -383,7 +383,7 @@ namespace Certificates
    /// </summary>
    public byte[] DeriveKey(EcPointUtil otherKey, int algorithm, byte[] prependData, byte[] appendData, byte[] extraData)
    {
-            if (_parameters._VqA() || _parameters._gdA())
+            if (_parameters.IsX25519() || _parameters.IsX448())
                 throw new CryptographicException("X25519/X448 is not supported by CNG.");
             string operation = HashOperation;
             if (algorithm >= 7 && algorithm <= HmacMd5Algorithm)
@@ -662,7 +662,7 @@ namespace Certificates
     {
 	  // The output length is read from the native hash-length property as a 32-bit integer, so the
 	  // buffer always matches the algorithm. For SHA256 it is 32 bytes.
-	  int length = BitConverter.ToInt32(BCryptNative._k1A(_hashHandle, BCryptNative._f4A), 0);
+	  int length = BitConverter.ToInt32(BCryptNative.GetProperty(_hashHandle, BCryptNative._f4A), 0);
 	  byte[] result = new byte[length];
 	  int status = BCryptNative._1uC(_hashHandle, result, length, 0);
 	  if (status != 0)
@@ -719,7 +719,7 @@ namespace Certificates
 
         protected override byte[] HashFinal()
         {
-          int length = BitConverter.ToInt32(BCryptNative._k1A(_hashHandle, BCryptNative._f4A), 0);
+          int length = BitConverter.ToInt32(BCryptNative.GetProperty(_hashHandle, BCryptNative._f4A), 0);
           byte[] result = new byte[length];
           int status = BCryptNative._1uC(_hashHandle, result, length, 0);
           if (status != 0)
