@@ -47,7 +47,7 @@ namespace Security.Tests
                 session._bX("1234");
                 session._99C();
                 foreach (CertificateHandle2 key in session._SjA())
-                    if ((string)key._imC()["PKCS11_CERT_NAME"] == name)
+                    if ((string)key.GetAttributes()["PKCS11_CERT_NAME"] == name)
                         return ByteUtil.GetString(key._dhc());
                 return null;
             }

@@ -27,7 +27,7 @@ namespace EventArgsPooling
         /// Initializes a new instance of the <b>InteropException</b> class.
         /// </summary>
         public InteropException(string e) : this(e, null) { }
-        internal InteropException(CngException e) : this(e._Lpb(), e) { }
+        internal InteropException(CngException e) : this(e.GetMessageText(), e) { }
 
         /// <summary>
         /// Initializes a new instance of the <b>InteropException</b> class.
@@ -36,7 +36,7 @@ namespace EventArgsPooling
           : base(e, SkipNativeExceptions(@as))
         {
           if (@as != null && (@as is CngException))
-            errorCode = ((CngException)@as)._iTB();
+            errorCode = ((CngException)@as).GetCode();
         }
 
         /// <summary>

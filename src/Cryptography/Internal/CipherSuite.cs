@@ -66,7 +66,7 @@ namespace Cryptography.Internal
         private static ObjectList recommendedSuiteNames = BuildSupportedNames();
     
         internal static string CipherSuiteName(int id) {
-            string name = (string) CollectionHelper._tKb(suiteNames, id);
+            string name = (string) CollectionHelper.SyncedGet(suiteNames, id);
             if (StringHelper._c7c(name))
                 name = "Unknown (" + id + ")";
             return name;
@@ -104,355 +104,355 @@ namespace Cryptography.Internal
         
         internal static Hashtable BuildNameTable() {
             Hashtable ht = new Hashtable();
-            CollectionHelper._Old(ht, 0x0001,  "TLS_RSA_WITH_NULL_MD5 (0x0001)");
-            CollectionHelper._Old(ht, 0x0002,  "TLS_RSA_WITH_NULL_SHA (0x0002)");
-            CollectionHelper._Old(ht, 0x0003,  "TLS_RSA_EXPORT_WITH_RC4_40_MD5 (0x0003)");
-            CollectionHelper._Old(ht, 0x0004,  "TLS_RSA_WITH_RC4_128_MD5 (0x0004)");
-            CollectionHelper._Old(ht, 0x0005,  "TLS_RSA_WITH_RC4_128_SHA (0x0005)");
-            CollectionHelper._Old(ht, 0x0006,  "TLS_RSA_EXPORT_WITH_RC2_CBC_40_MD5 (0x0006)");
-            CollectionHelper._Old(ht, 0x0007,  "TLS_RSA_WITH_IDEA_CBC_SHA (0x0007)");
-            CollectionHelper._Old(ht, 0x0008,  "TLS_RSA_EXPORT_WITH_DES40_CBC_SHA (0x0008)");
-            CollectionHelper._Old(ht, 0x0009,  "TLS_RSA_WITH_DES_CBC_SHA (0x0009)");
-            CollectionHelper._Old(ht, 0x000A,  "TLS_RSA_WITH_3DES_EDE_CBC_SHA (0x000a)");
-            CollectionHelper._Old(ht, 0x000B,  "TLS_DH_DSS_EXPORT_WITH_DES40_CBC_SHA (0x000b)");
-            CollectionHelper._Old(ht, 0x000C,  "TLS_DH_DSS_WITH_DES_CBC_SHA (0x000c)");
-            CollectionHelper._Old(ht, 0x000D,  "TLS_DH_DSS_WITH_3DES_EDE_CBC_SHA (0x000d)");
-            CollectionHelper._Old(ht, 0x000E,  "TLS_DH_RSA_EXPORT_WITH_DES40_CBC_SHA (0x000e)");
-            CollectionHelper._Old(ht, 0x000F,  "TLS_DH_RSA_WITH_DES_CBC_SHA (0x000f)");
-            CollectionHelper._Old(ht, 0x0010,  "TLS_DH_RSA_WITH_3DES_EDE_CBC_SHA (0x0010)");
-            CollectionHelper._Old(ht, 0x0011,  "TLS_DHE_DSS_EXPORT_WITH_DES40_CBC_SHA (0x0011)");
-            CollectionHelper._Old(ht, 0x0012,  "TLS_DHE_DSS_WITH_DES_CBC_SHA (0x0012)");
-            CollectionHelper._Old(ht, 0x0013,  "TLS_DHE_DSS_WITH_3DES_EDE_CBC_SHA (0x0013)");
-            CollectionHelper._Old(ht, 0x0014,  "TLS_DHE_RSA_EXPORT_WITH_DES40_CBC_SHA (0x0014)");
-            CollectionHelper._Old(ht, 0x0015,  "TLS_DHE_RSA_WITH_DES_CBC_SHA (0x0015)");
-            CollectionHelper._Old(ht, 0x0016,  "TLS_DHE_RSA_WITH_3DES_EDE_CBC_SHA (0x0016)");
-            CollectionHelper._Old(ht, 0x0017,  "TLS_DH_anon_EXPORT_WITH_RC4_40_MD5 (0x0017)");
-            CollectionHelper._Old(ht, 0x0018,  "TLS_DH_anon_WITH_RC4_128_MD5 (0x0018)");
-            CollectionHelper._Old(ht, 0x0019,  "TLS_DH_anon_EXPORT_WITH_DES40_CBC_SHA (0x0019)");
-            CollectionHelper._Old(ht, 0x001A,  "TLS_DH_anon_WITH_DES_CBC_SHA (0x001a)");
-            CollectionHelper._Old(ht, 0x001B,  "TLS_DH_anon_WITH_3DES_EDE_CBC_SHA (0x001b)");
-            CollectionHelper._Old(ht, 0x001C,  "SSL_FORTEZZA_KEA_WITH_NULL_SHA (0x001c)");
-            CollectionHelper._Old(ht, 0x001D,  "SSL_FORTEZZA_KEA_WITH_FORTEZZA_CBC_SHA (0x001d)");
-            CollectionHelper._Old(ht, 0x001E,  "TLS_KRB5_WITH_DES_CBC_SHA (0x001e)");
-            CollectionHelper._Old(ht, 0x001F,  "TLS_KRB5_WITH_3DES_EDE_CBC_SHA (0x001f)");
-            CollectionHelper._Old(ht, 0x0020,  "TLS_KRB5_WITH_RC4_128_SHA (0x0020)");
-            CollectionHelper._Old(ht, 0x0021,  "TLS_KRB5_WITH_IDEA_CBC_SHA (0x0021)");
-            CollectionHelper._Old(ht, 0x0022,  "TLS_KRB5_WITH_DES_CBC_MD5 (0x0022)");
-            CollectionHelper._Old(ht, 0x0023,  "TLS_KRB5_WITH_3DES_EDE_CBC_MD5 (0x0023)");
-            CollectionHelper._Old(ht, 0x0024,  "TLS_KRB5_WITH_RC4_128_MD5 (0x0024)");
-            CollectionHelper._Old(ht, 0x0025,  "TLS_KRB5_WITH_IDEA_CBC_MD5 (0x0025)");
-            CollectionHelper._Old(ht, 0x0026,  "TLS_KRB5_EXPORT_WITH_DES_CBC_40_SHA (0x0026)");
-            CollectionHelper._Old(ht, 0x0027,  "TLS_KRB5_EXPORT_WITH_RC2_CBC_40_SHA (0x0027)");
-            CollectionHelper._Old(ht, 0x0028,  "TLS_KRB5_EXPORT_WITH_RC4_40_SHA (0x0028)");
-            CollectionHelper._Old(ht, 0x0029,  "TLS_KRB5_EXPORT_WITH_DES_CBC_40_MD5 (0x0029)");
-            CollectionHelper._Old(ht, 0x002A,  "TLS_KRB5_EXPORT_WITH_RC2_CBC_40_MD5 (0x002a)");
-            CollectionHelper._Old(ht, 0x002B,  "TLS_KRB5_EXPORT_WITH_RC4_40_MD5 (0x002b)");
-            CollectionHelper._Old(ht, 0x002C,  "TLS_PSK_WITH_NULL_SHA (0x002c)");
-            CollectionHelper._Old(ht, 0x002D,  "TLS_DHE_PSK_WITH_NULL_SHA (0x002d)");
-            CollectionHelper._Old(ht, 0x002E,  "TLS_RSA_PSK_WITH_NULL_SHA (0x002e)");
-            CollectionHelper._Old(ht, 0x002F,  "TLS_RSA_WITH_AES_128_CBC_SHA (0x002f)");
-            CollectionHelper._Old(ht, 0x0030,  "TLS_DH_DSS_WITH_AES_128_CBC_SHA (0x0030)");
-            CollectionHelper._Old(ht, 0x0031,  "TLS_DH_RSA_WITH_AES_128_CBC_SHA (0x0031)");
-            CollectionHelper._Old(ht, 0x0032,  "TLS_DHE_DSS_WITH_AES_128_CBC_SHA (0x0032)");
-            CollectionHelper._Old(ht, 0x0033,  "TLS_DHE_RSA_WITH_AES_128_CBC_SHA (0x0033)");
-            CollectionHelper._Old(ht, 0x0034,  "TLS_DH_anon_WITH_AES_128_CBC_SHA (0x0034)");
-            CollectionHelper._Old(ht, 0x0035,  "TLS_RSA_WITH_AES_256_CBC_SHA (0x0035)");
-            CollectionHelper._Old(ht, 0x0036,  "TLS_DH_DSS_WITH_AES_256_CBC_SHA (0x0036)");
-            CollectionHelper._Old(ht, 0x0037,  "TLS_DH_RSA_WITH_AES_256_CBC_SHA (0x0037)");
-            CollectionHelper._Old(ht, 0x0038,  "TLS_DHE_DSS_WITH_AES_256_CBC_SHA (0x0038)");
-            CollectionHelper._Old(ht, 0x0039,  "TLS_DHE_RSA_WITH_AES_256_CBC_SHA (0x0039)");
-            CollectionHelper._Old(ht, 0x003A,  "TLS_DH_anon_WITH_AES_256_CBC_SHA (0x003a)");
-            CollectionHelper._Old(ht, 0x003B,  "TLS_RSA_WITH_NULL_SHA256 (0x003b)");
-            CollectionHelper._Old(ht, 0x003C,  "TLS_RSA_WITH_AES_128_CBC_SHA256 (0x003c)");
-            CollectionHelper._Old(ht, 0x003D,  "TLS_RSA_WITH_AES_256_CBC_SHA256 (0x003d)");
-            CollectionHelper._Old(ht, 0x003E,  "TLS_DH_DSS_WITH_AES_128_CBC_SHA256 (0x003e)");
-            CollectionHelper._Old(ht, 0x003F,  "TLS_DH_RSA_WITH_AES_128_CBC_SHA256 (0x003f)");
-            CollectionHelper._Old(ht, 0x0040,  "TLS_DHE_DSS_WITH_AES_128_CBC_SHA256 (0x0040)");
-            CollectionHelper._Old(ht, 0x0041,  "TLS_RSA_WITH_CAMELLIA_128_CBC_SHA (0x0041)");
-            CollectionHelper._Old(ht, 0x0042,  "TLS_DH_DSS_WITH_CAMELLIA_128_CBC_SHA (0x0042)");
-            CollectionHelper._Old(ht, 0x0043,  "TLS_DH_RSA_WITH_CAMELLIA_128_CBC_SHA (0x0043)");
-            CollectionHelper._Old(ht, 0x0044,  "TLS_DHE_DSS_WITH_CAMELLIA_128_CBC_SHA (0x0044)");
-            CollectionHelper._Old(ht, 0x0045,  "TLS_DHE_RSA_WITH_CAMELLIA_128_CBC_SHA (0x0045)");
-            CollectionHelper._Old(ht, 0x0046,  "TLS_DH_anon_WITH_CAMELLIA_128_CBC_SHA (0x0046)");
-            CollectionHelper._Old(ht, 0x0060,  "TLS_RSA_EXPORT1024_WITH_RC4_56_MD5 (0x0060)");
-            CollectionHelper._Old(ht, 0x0061,  "TLS_RSA_EXPORT1024_WITH_RC2_CBC_56_MD5 (0x0061)");
-            CollectionHelper._Old(ht, 0x0062,  "TLS_RSA_EXPORT1024_WITH_DES_CBC_SHA (0x0062)");
-            CollectionHelper._Old(ht, 0x0063,  "TLS_DHE_DSS_EXPORT1024_WITH_DES_CBC_SHA (0x0063)");
-            CollectionHelper._Old(ht, 0x0064,  "TLS_RSA_EXPORT1024_WITH_RC4_56_SHA (0x0064)");
-            CollectionHelper._Old(ht, 0x0065,  "TLS_DHE_DSS_EXPORT1024_WITH_RC4_56_SHA (0x0065)");
-            CollectionHelper._Old(ht, 0x0066,  "TLS_DHE_DSS_WITH_RC4_128_SHA (0x0066)");
-            CollectionHelper._Old(ht, 0x0067,  "TLS_DHE_RSA_WITH_AES_128_CBC_SHA256 (0x0067)");
-            CollectionHelper._Old(ht, 0x0068,  "TLS_DH_DSS_WITH_AES_256_CBC_SHA256 (0x0068)");
-            CollectionHelper._Old(ht, 0x0069,  "TLS_DH_RSA_WITH_AES_256_CBC_SHA256 (0x0069)");
-            CollectionHelper._Old(ht, 0x006A,  "TLS_DHE_DSS_WITH_AES_256_CBC_SHA256 (0x006a)");
-            CollectionHelper._Old(ht, 0x006B,  "TLS_DHE_RSA_WITH_AES_256_CBC_SHA256 (0x006b)");
-            CollectionHelper._Old(ht, 0x006C,  "TLS_DH_anon_WITH_AES_128_CBC_SHA256 (0x006c)");
-            CollectionHelper._Old(ht, 0x006D,  "TLS_DH_anon_WITH_AES_256_CBC_SHA256 (0x006d)");
-            CollectionHelper._Old(ht, 0x0080,  "TLS_GOSTR341094_WITH_28147_CNT_IMIT (0x0080)");
-            CollectionHelper._Old(ht, 0x0081,  "TLS_GOSTR341001_WITH_28147_CNT_IMIT (0x0081)");
-            CollectionHelper._Old(ht, 0x0082,  "TLS_GOSTR341094_WITH_NULL_GOSTR3411 (0x0082)");
-            CollectionHelper._Old(ht, 0x0083,  "TLS_GOSTR341001_WITH_NULL_GOSTR3411 (0x0083)");
-            CollectionHelper._Old(ht, 0x0084,  "TLS_RSA_WITH_CAMELLIA_256_CBC_SHA (0x0084)");
-            CollectionHelper._Old(ht, 0x0085,  "TLS_DH_DSS_WITH_CAMELLIA_256_CBC_SHA (0x0085)");
-            CollectionHelper._Old(ht, 0x0086,  "TLS_DH_RSA_WITH_CAMELLIA_256_CBC_SHA (0x0086)");
-            CollectionHelper._Old(ht, 0x0087,  "TLS_DHE_DSS_WITH_CAMELLIA_256_CBC_SHA (0x0087)");
-            CollectionHelper._Old(ht, 0x0088,  "TLS_DHE_RSA_WITH_CAMELLIA_256_CBC_SHA (0x0088)");
-            CollectionHelper._Old(ht, 0x0089,  "TLS_DH_anon_WITH_CAMELLIA_256_CBC_SHA (0x0089)");
-            CollectionHelper._Old(ht, 0x008A,  "TLS_PSK_WITH_RC4_128_SHA (0x008a)");
-            CollectionHelper._Old(ht, 0x008B,  "TLS_PSK_WITH_3DES_EDE_CBC_SHA (0x008b)");
-            CollectionHelper._Old(ht, 0x008C,  "TLS_PSK_WITH_AES_128_CBC_SHA (0x008c)");
-            CollectionHelper._Old(ht, 0x008D,  "TLS_PSK_WITH_AES_256_CBC_SHA (0x008d)");
-            CollectionHelper._Old(ht, 0x008E,  "TLS_DHE_PSK_WITH_RC4_128_SHA (0x008e)");
-            CollectionHelper._Old(ht, 0x008F,  "TLS_DHE_PSK_WITH_3DES_EDE_CBC_SHA (0x008f)");
-            CollectionHelper._Old(ht, 0x0090,  "TLS_DHE_PSK_WITH_AES_128_CBC_SHA (0x0090)");
-            CollectionHelper._Old(ht, 0x0091,  "TLS_DHE_PSK_WITH_AES_256_CBC_SHA (0x0091)");
-            CollectionHelper._Old(ht, 0x0092,  "TLS_RSA_PSK_WITH_RC4_128_SHA (0x0092)");
-            CollectionHelper._Old(ht, 0x0093,  "TLS_RSA_PSK_WITH_3DES_EDE_CBC_SHA (0x0093)");
-            CollectionHelper._Old(ht, 0x0094,  "TLS_RSA_PSK_WITH_AES_128_CBC_SHA (0x0094)");
-            CollectionHelper._Old(ht, 0x0095,  "TLS_RSA_PSK_WITH_AES_256_CBC_SHA (0x0095)");
-            CollectionHelper._Old(ht, 0x0096,  "TLS_RSA_WITH_SEED_CBC_SHA (0x0096)");
-            CollectionHelper._Old(ht, 0x0097,  "TLS_DH_DSS_WITH_SEED_CBC_SHA (0x0097)");
-            CollectionHelper._Old(ht, 0x0098,  "TLS_DH_RSA_WITH_SEED_CBC_SHA (0x0098)");
-            CollectionHelper._Old(ht, 0x0099,  "TLS_DHE_DSS_WITH_SEED_CBC_SHA (0x0099)");
-            CollectionHelper._Old(ht, 0x009A,  "TLS_DHE_RSA_WITH_SEED_CBC_SHA (0x009a)");
-            CollectionHelper._Old(ht, 0x009B,  "TLS_DH_anon_WITH_SEED_CBC_SHA (0x009b)");
-            CollectionHelper._Old(ht, 0x009C,  "TLS_RSA_WITH_AES_128_GCM_SHA256 (0x009c)");
-            CollectionHelper._Old(ht, 0x009D,  "TLS_RSA_WITH_AES_256_GCM_SHA384 (0x009d)");
-            CollectionHelper._Old(ht, 0x009E,  "TLS_DHE_RSA_WITH_AES_128_GCM_SHA256 (0x009e)");
-            CollectionHelper._Old(ht, 0x009F,  "TLS_DHE_RSA_WITH_AES_256_GCM_SHA384 (0x009f)");
-            CollectionHelper._Old(ht, 0x00A0,  "TLS_DH_RSA_WITH_AES_128_GCM_SHA256 (0x00a0)");
-            CollectionHelper._Old(ht, 0x00A1,  "TLS_DH_RSA_WITH_AES_256_GCM_SHA384 (0x00a1)");
-            CollectionHelper._Old(ht, 0x00A2,  "TLS_DHE_DSS_WITH_AES_128_GCM_SHA256 (0x00a2)");
-            CollectionHelper._Old(ht, 0x00A3,  "TLS_DHE_DSS_WITH_AES_256_GCM_SHA384 (0x00a3)");
-            CollectionHelper._Old(ht, 0x00A4,  "TLS_DH_DSS_WITH_AES_128_GCM_SHA256 (0x00a4)");
-            CollectionHelper._Old(ht, 0x00A5,  "TLS_DH_DSS_WITH_AES_256_GCM_SHA384 (0x00a5)");
-            CollectionHelper._Old(ht, 0x00A6,  "TLS_DH_anon_WITH_AES_128_GCM_SHA256 (0x00a6)");
-            CollectionHelper._Old(ht, 0x00A7,  "TLS_DH_anon_WITH_AES_256_GCM_SHA384 (0x00a7)");
-            CollectionHelper._Old(ht, 0x00A8,  "TLS_PSK_WITH_AES_128_GCM_SHA256 (0x00a8)");
-            CollectionHelper._Old(ht, 0x00A9,  "TLS_PSK_WITH_AES_256_GCM_SHA384 (0x00a9)");
-            CollectionHelper._Old(ht, 0x00AA,  "TLS_DHE_PSK_WITH_AES_128_GCM_SHA256 (0x00aa)");
-            CollectionHelper._Old(ht, 0x00AB,  "TLS_DHE_PSK_WITH_AES_256_GCM_SHA384 (0x00ab)");
-            CollectionHelper._Old(ht, 0x00AC,  "TLS_RSA_PSK_WITH_AES_128_GCM_SHA256 (0x00ac)");
-            CollectionHelper._Old(ht, 0x00AD,  "TLS_RSA_PSK_WITH_AES_256_GCM_SHA384 (0x00ad)");
-            CollectionHelper._Old(ht, 0x00AE,  "TLS_PSK_WITH_AES_128_CBC_SHA256 (0x00ae)");
-            CollectionHelper._Old(ht, 0x00AF,  "TLS_PSK_WITH_AES_256_CBC_SHA384 (0x00af)");
-            CollectionHelper._Old(ht, 0x00B0,  "TLS_PSK_WITH_NULL_SHA256 (0x00b0)");
-            CollectionHelper._Old(ht, 0x00B1,  "TLS_PSK_WITH_NULL_SHA384 (0x00b1)");
-            CollectionHelper._Old(ht, 0x00B2,  "TLS_DHE_PSK_WITH_AES_128_CBC_SHA256 (0x00b2)");
-            CollectionHelper._Old(ht, 0x00B3,  "TLS_DHE_PSK_WITH_AES_256_CBC_SHA384 (0x00b3)");
-            CollectionHelper._Old(ht, 0x00B4,  "TLS_DHE_PSK_WITH_NULL_SHA256 (0x00b4)");
-            CollectionHelper._Old(ht, 0x00B5,  "TLS_DHE_PSK_WITH_NULL_SHA384 (0x00b5)");
-            CollectionHelper._Old(ht, 0x00B6,  "TLS_RSA_PSK_WITH_AES_128_CBC_SHA256 (0x00b6)");
-            CollectionHelper._Old(ht, 0x00B7,  "TLS_RSA_PSK_WITH_AES_256_CBC_SHA384 (0x00b7)");
-            CollectionHelper._Old(ht, 0x00B8,  "TLS_RSA_PSK_WITH_NULL_SHA256 (0x00b8)");
-            CollectionHelper._Old(ht, 0x00B9,  "TLS_RSA_PSK_WITH_NULL_SHA384 (0x00b9)");
-            CollectionHelper._Old(ht, 0x00BA,  "TLS_RSA_WITH_CAMELLIA_128_CBC_SHA256 (0x00ba)");
-            CollectionHelper._Old(ht, 0x00BB,  "TLS_DH_DSS_WITH_CAMELLIA_128_CBC_SHA256 (0x00bb)");
-            CollectionHelper._Old(ht, 0x00BC,  "TLS_DH_RSA_WITH_CAMELLIA_128_CBC_SHA256 (0x00bc)");
-            CollectionHelper._Old(ht, 0x00BD,  "TLS_DHE_DSS_WITH_CAMELLIA_128_CBC_SHA256 (0x00bd)");
-            CollectionHelper._Old(ht, 0x00BE,  "TLS_DHE_RSA_WITH_CAMELLIA_128_CBC_SHA256 (0x00be)");
-            CollectionHelper._Old(ht, 0x00BF,  "TLS_DH_anon_WITH_CAMELLIA_128_CBC_SHA256 (0x00bf)");
-            CollectionHelper._Old(ht, 0x00C0,  "TLS_RSA_WITH_CAMELLIA_256_CBC_SHA256 (0x00c0)");
-            CollectionHelper._Old(ht, 0x00C1,  "TLS_DH_DSS_WITH_CAMELLIA_256_CBC_SHA256 (0x00c1)");
-            CollectionHelper._Old(ht, 0x00C2,  "TLS_DH_RSA_WITH_CAMELLIA_256_CBC_SHA256 (0x00c2)");
-            CollectionHelper._Old(ht, 0x00C3,  "TLS_DHE_DSS_WITH_CAMELLIA_256_CBC_SHA256 (0x00c3)");
-            CollectionHelper._Old(ht, 0x00C4,  "TLS_DHE_RSA_WITH_CAMELLIA_256_CBC_SHA256 (0x00c4)");
-            CollectionHelper._Old(ht, 0x00C5,  "TLS_DH_anon_WITH_CAMELLIA_256_CBC_SHA256 (0x00c5)");
-            CollectionHelper._Old(ht, 0xC001,  "TLS_ECDH_ECDSA_WITH_NULL_SHA (0xc001)");
-            CollectionHelper._Old(ht, 0xC002,  "TLS_ECDH_ECDSA_WITH_RC4_128_SHA (0xc002)");
-            CollectionHelper._Old(ht, 0xC003,  "TLS_ECDH_ECDSA_WITH_3DES_EDE_CBC_SHA (0xc003)");
-            CollectionHelper._Old(ht, 0xC004,  "TLS_ECDH_ECDSA_WITH_AES_128_CBC_SHA (0xc004)");
-            CollectionHelper._Old(ht, 0xC005,  "TLS_ECDH_ECDSA_WITH_AES_256_CBC_SHA (0xc005)");
-            CollectionHelper._Old(ht, 0xC006,  "TLS_ECDHE_ECDSA_WITH_NULL_SHA (0xc006)");
-            CollectionHelper._Old(ht, 0xC007,  "TLS_ECDHE_ECDSA_WITH_RC4_128_SHA (0xc007)");
-            CollectionHelper._Old(ht, 0xC008,  "TLS_ECDHE_ECDSA_WITH_3DES_EDE_CBC_SHA (0xc008)");
-            CollectionHelper._Old(ht, 0xC009,  "TLS_ECDHE_ECDSA_WITH_AES_128_CBC_SHA (0xc009)");
-            CollectionHelper._Old(ht, 0xC00A,  "TLS_ECDHE_ECDSA_WITH_AES_256_CBC_SHA (0xc00a)");
-            CollectionHelper._Old(ht, 0xC00B,  "TLS_ECDH_RSA_WITH_NULL_SHA (0xc00b)");
-            CollectionHelper._Old(ht, 0xC00C,  "TLS_ECDH_RSA_WITH_RC4_128_SHA (0xc00c)");
-            CollectionHelper._Old(ht, 0xC00D,  "TLS_ECDH_RSA_WITH_3DES_EDE_CBC_SHA (0xc00d)");
-            CollectionHelper._Old(ht, 0xC00E,  "TLS_ECDH_RSA_WITH_AES_128_CBC_SHA (0xc00e)");
-            CollectionHelper._Old(ht, 0xC00F,  "TLS_ECDH_RSA_WITH_AES_256_CBC_SHA (0xc00f)");
-            CollectionHelper._Old(ht, 0xC010,  "TLS_ECDHE_RSA_WITH_NULL_SHA (0xc010)");
-            CollectionHelper._Old(ht, 0xC011,  "TLS_ECDHE_RSA_WITH_RC4_128_SHA (0xc011)");
-            CollectionHelper._Old(ht, 0xC012,  "TLS_ECDHE_RSA_WITH_3DES_EDE_CBC_SHA (0xc012)");
-            CollectionHelper._Old(ht, 0xC013,  "TLS_ECDHE_RSA_WITH_AES_128_CBC_SHA (0xc013)");
-            CollectionHelper._Old(ht, 0xC014,  "TLS_ECDHE_RSA_WITH_AES_256_CBC_SHA (0xc014)");
-            CollectionHelper._Old(ht, 0xC015,  "TLS_ECDH_anon_WITH_NULL_SHA (0xc015)");
-            CollectionHelper._Old(ht, 0xC016,  "TLS_ECDH_anon_WITH_RC4_128_SHA (0xc016)");
-            CollectionHelper._Old(ht, 0xC017,  "TLS_ECDH_anon_WITH_3DES_EDE_CBC_SHA (0xc017)");
-            CollectionHelper._Old(ht, 0xC018,  "TLS_ECDH_anon_WITH_AES_128_CBC_SHA (0xc018)");
-            CollectionHelper._Old(ht, 0xC019,  "TLS_ECDH_anon_WITH_AES_256_CBC_SHA (0xc019)");
-            CollectionHelper._Old(ht, 0xC01A,  "TLS_SRP_SHA_WITH_3DES_EDE_CBC_SHA (0xc01a)");
-            CollectionHelper._Old(ht, 0xC01B,  "TLS_SRP_SHA_RSA_WITH_3DES_EDE_CBC_SHA (0xc01b)");
-            CollectionHelper._Old(ht, 0xC01C,  "TLS_SRP_SHA_DSS_WITH_3DES_EDE_CBC_SHA (0xc01c)");
-            CollectionHelper._Old(ht, 0xC01D,  "TLS_SRP_SHA_WITH_AES_128_CBC_SHA (0xc01d)");
-            CollectionHelper._Old(ht, 0xC01E,  "TLS_SRP_SHA_RSA_WITH_AES_128_CBC_SHA (0xc01e)");
-            CollectionHelper._Old(ht, 0xC01F,  "TLS_SRP_SHA_DSS_WITH_AES_128_CBC_SHA (0xc01f)");
-            CollectionHelper._Old(ht, 0xC020,  "TLS_SRP_SHA_WITH_AES_256_CBC_SHA (0xc020)");
-            CollectionHelper._Old(ht, 0xC021,  "TLS_SRP_SHA_RSA_WITH_AES_256_CBC_SHA (0xc021)");
-            CollectionHelper._Old(ht, 0xC022,  "TLS_SRP_SHA_DSS_WITH_AES_256_CBC_SHA (0xc022)");
-            CollectionHelper._Old(ht, 0xC023,  "TLS_ECDHE_ECDSA_WITH_AES_128_CBC_SHA256 (0xc023)");
-            CollectionHelper._Old(ht, 0xC024,  "TLS_ECDHE_ECDSA_WITH_AES_256_CBC_SHA384 (0xc024)");
-            CollectionHelper._Old(ht, 0xC025,  "TLS_ECDH_ECDSA_WITH_AES_128_CBC_SHA256 (0xc025)");
-            CollectionHelper._Old(ht, 0xC026,  "TLS_ECDH_ECDSA_WITH_AES_256_CBC_SHA384 (0xc026)");
-            CollectionHelper._Old(ht, 0xC027,  "TLS_ECDHE_RSA_WITH_AES_128_CBC_SHA256 (0xc027)");
-            CollectionHelper._Old(ht, 0xC028,  "TLS_ECDHE_RSA_WITH_AES_256_CBC_SHA384 (0xc028)");
-            CollectionHelper._Old(ht, 0xC029,  "TLS_ECDH_RSA_WITH_AES_128_CBC_SHA256 (0xc029)");
-            CollectionHelper._Old(ht, 0xC02A,  "TLS_ECDH_RSA_WITH_AES_256_CBC_SHA384 (0xc02a)");
-            CollectionHelper._Old(ht, 0xC02B,  "TLS_ECDHE_ECDSA_WITH_AES_128_GCM_SHA256 (0xc02b)");
-            CollectionHelper._Old(ht, 0xC02C,  "TLS_ECDHE_ECDSA_WITH_AES_256_GCM_SHA384 (0xc02c)");
-            CollectionHelper._Old(ht, 0xC02D,  "TLS_ECDH_ECDSA_WITH_AES_128_GCM_SHA256 (0xc02d)");
-            CollectionHelper._Old(ht, 0xC02E,  "TLS_ECDH_ECDSA_WITH_AES_256_GCM_SHA384 (0xc02e)");
-            CollectionHelper._Old(ht, 0xC02F,  "TLS_ECDHE_RSA_WITH_AES_128_GCM_SHA256 (0xc02f)");
-            CollectionHelper._Old(ht, 0xC030,  "TLS_ECDHE_RSA_WITH_AES_256_GCM_SHA384 (0xc030)");
-            CollectionHelper._Old(ht, 0xC031,  "TLS_ECDH_RSA_WITH_AES_128_GCM_SHA256 (0xc031)");
-            CollectionHelper._Old(ht, 0xC032,  "TLS_ECDH_RSA_WITH_AES_256_GCM_SHA384 (0xc032)");
-            CollectionHelper._Old(ht, 0xC033,  "TLS_ECDHE_PSK_WITH_RC4_128_SHA (0xc033)");
-            CollectionHelper._Old(ht, 0xC034,  "TLS_ECDHE_PSK_WITH_3DES_EDE_CBC_SHA (0xc034)");
-            CollectionHelper._Old(ht, 0xC035,  "TLS_ECDHE_PSK_WITH_AES_128_CBC_SHA (0xc035)");
-            CollectionHelper._Old(ht, 0xC036,  "TLS_ECDHE_PSK_WITH_AES_256_CBC_SHA (0xc036)");
-            CollectionHelper._Old(ht, 0xC037,  "TLS_ECDHE_PSK_WITH_AES_128_CBC_SHA256 (0xc037)");
-            CollectionHelper._Old(ht, 0xC038,  "TLS_ECDHE_PSK_WITH_AES_256_CBC_SHA384 (0xc038)");
-            CollectionHelper._Old(ht, 0xC039,  "TLS_ECDHE_PSK_WITH_NULL_SHA (0xc039)");
-            CollectionHelper._Old(ht, 0xC03A,  "TLS_ECDHE_PSK_WITH_NULL_SHA256 (0xc03a)");
-            CollectionHelper._Old(ht, 0xC03B,  "TLS_ECDHE_PSK_WITH_NULL_SHA384 (0xc03b)");
-            CollectionHelper._Old(ht, 0xC03C,  "TLS_RSA_WITH_ARIA_128_CBC_SHA256 (0xc03c)");
-            CollectionHelper._Old(ht, 0xC03D,  "TLS_RSA_WITH_ARIA_256_CBC_SHA384 (0xc03d)");
-            CollectionHelper._Old(ht, 0xC03E,  "TLS_DH_DSS_WITH_ARIA_128_CBC_SHA256 (0xc03e)");
-            CollectionHelper._Old(ht, 0xC03F,  "TLS_DH_DSS_WITH_ARIA_256_CBC_SHA384 (0xc03f)");
-            CollectionHelper._Old(ht, 0xC040,  "TLS_DH_RSA_WITH_ARIA_128_CBC_SHA256 (0xc040)");
-            CollectionHelper._Old(ht, 0xC041,  "TLS_DH_RSA_WITH_ARIA_256_CBC_SHA384 (0xc041)");
-            CollectionHelper._Old(ht, 0xC042,  "TLS_DHE_DSS_WITH_ARIA_128_CBC_SHA256 (0xc042)");
-            CollectionHelper._Old(ht, 0xC043,  "TLS_DHE_DSS_WITH_ARIA_256_CBC_SHA384 (0xc043)");
-            CollectionHelper._Old(ht, 0xC044,  "TLS_DHE_RSA_WITH_ARIA_128_CBC_SHA256 (0xc044)");
-            CollectionHelper._Old(ht, 0xC045,  "TLS_DHE_RSA_WITH_ARIA_256_CBC_SHA384 (0xc045)");
-            CollectionHelper._Old(ht, 0xC046,  "TLS_DH_anon_WITH_ARIA_128_CBC_SHA256 (0xc046)");
-            CollectionHelper._Old(ht, 0xC047,  "TLS_DH_anon_WITH_ARIA_256_CBC_SHA384 (0xc047)");
-            CollectionHelper._Old(ht, 0xC048,  "TLS_ECDHE_ECDSA_WITH_ARIA_128_CBC_SHA256 (0xc048)");
-            CollectionHelper._Old(ht, 0xC049,  "TLS_ECDHE_ECDSA_WITH_ARIA_256_CBC_SHA384 (0xc049)");
-            CollectionHelper._Old(ht, 0xC04A,  "TLS_ECDH_ECDSA_WITH_ARIA_128_CBC_SHA256 (0xc04a)");
-            CollectionHelper._Old(ht, 0xC04B,  "TLS_ECDH_ECDSA_WITH_ARIA_256_CBC_SHA384 (0xc04b)");
-            CollectionHelper._Old(ht, 0xC04C,  "TLS_ECDHE_RSA_WITH_ARIA_128_CBC_SHA256 (0xc04c)");
-            CollectionHelper._Old(ht, 0xC04D,  "TLS_ECDHE_RSA_WITH_ARIA_256_CBC_SHA384 (0xc04d)");
-            CollectionHelper._Old(ht, 0xC04E,  "TLS_ECDH_RSA_WITH_ARIA_128_CBC_SHA256 (0xc04e)");
-            CollectionHelper._Old(ht, 0xC04F,  "TLS_ECDH_RSA_WITH_ARIA_256_CBC_SHA384 (0xc04f)");
-            CollectionHelper._Old(ht, 0xC050,  "TLS_RSA_WITH_ARIA_128_GCM_SHA256 (0xc050)");
-            CollectionHelper._Old(ht, 0xC051,  "TLS_RSA_WITH_ARIA_256_GCM_SHA384 (0xc051)");
-            CollectionHelper._Old(ht, 0xC052,  "TLS_DHE_RSA_WITH_ARIA_128_GCM_SHA256 (0xc052)");
-            CollectionHelper._Old(ht, 0xC053,  "TLS_DHE_RSA_WITH_ARIA_256_GCM_SHA384 (0xc053)");
-            CollectionHelper._Old(ht, 0xC054,  "TLS_DH_RSA_WITH_ARIA_128_GCM_SHA256 (0xc054)");
-            CollectionHelper._Old(ht, 0xC055,  "TLS_DH_RSA_WITH_ARIA_256_GCM_SHA384 (0xc055)");
-            CollectionHelper._Old(ht, 0xC056,  "TLS_DHE_DSS_WITH_ARIA_128_GCM_SHA256 (0xc056)");
-            CollectionHelper._Old(ht, 0xC057,  "TLS_DHE_DSS_WITH_ARIA_256_GCM_SHA384 (0xc057)");
-            CollectionHelper._Old(ht, 0xC058,  "TLS_DH_DSS_WITH_ARIA_128_GCM_SHA256 (0xc058)");
-            CollectionHelper._Old(ht, 0xC059,  "TLS_DH_DSS_WITH_ARIA_256_GCM_SHA384 (0xc059)");
-            CollectionHelper._Old(ht, 0xC05A,  "TLS_DH_anon_WITH_ARIA_128_GCM_SHA256 (0xc05a)");
-            CollectionHelper._Old(ht, 0xC05B,  "TLS_DH_anon_WITH_ARIA_256_GCM_SHA384 (0xc05b)");
-            CollectionHelper._Old(ht, 0xC05C,  "TLS_ECDHE_ECDSA_WITH_ARIA_128_GCM_SHA256 (0xc05c)");
-            CollectionHelper._Old(ht, 0xC05D,  "TLS_ECDHE_ECDSA_WITH_ARIA_256_GCM_SHA384 (0xc05d)");
-            CollectionHelper._Old(ht, 0xC05E,  "TLS_ECDH_ECDSA_WITH_ARIA_128_GCM_SHA256 (0xc05e)");
-            CollectionHelper._Old(ht, 0xC05F,  "TLS_ECDH_ECDSA_WITH_ARIA_256_GCM_SHA384 (0xc05f)");
-            CollectionHelper._Old(ht, 0xC060,  "TLS_ECDHE_RSA_WITH_ARIA_128_GCM_SHA256 (0xc060)");
-            CollectionHelper._Old(ht, 0xC061,  "TLS_ECDHE_RSA_WITH_ARIA_256_GCM_SHA384 (0xc061)");
-            CollectionHelper._Old(ht, 0xC062,  "TLS_ECDH_RSA_WITH_ARIA_128_GCM_SHA256 (0xc062)");
-            CollectionHelper._Old(ht, 0xC063,  "TLS_ECDH_RSA_WITH_ARIA_256_GCM_SHA384 (0xc063)");
-            CollectionHelper._Old(ht, 0xC064,  "TLS_PSK_WITH_ARIA_128_CBC_SHA256 (0xc064)");
-            CollectionHelper._Old(ht, 0xC065,  "TLS_PSK_WITH_ARIA_256_CBC_SHA384 (0xc065)");
-            CollectionHelper._Old(ht, 0xC066,  "TLS_DHE_PSK_WITH_ARIA_128_CBC_SHA256 (0xc066)");
-            CollectionHelper._Old(ht, 0xC067,  "TLS_DHE_PSK_WITH_ARIA_256_CBC_SHA384 (0xc067)");
-            CollectionHelper._Old(ht, 0xC068,  "TLS_RSA_PSK_WITH_ARIA_128_CBC_SHA256 (0xc068)");
-            CollectionHelper._Old(ht, 0xC069,  "TLS_RSA_PSK_WITH_ARIA_256_CBC_SHA384 (0xc069)");
-            CollectionHelper._Old(ht, 0xC06A,  "TLS_PSK_WITH_ARIA_128_GCM_SHA256 (0xc06a)");
-            CollectionHelper._Old(ht, 0xC06B,  "TLS_PSK_WITH_ARIA_256_GCM_SHA384 (0xc06b)");
-            CollectionHelper._Old(ht, 0xC06C,  "TLS_DHE_PSK_WITH_ARIA_128_GCM_SHA256 (0xc06c)");
-            CollectionHelper._Old(ht, 0xC06D,  "TLS_DHE_PSK_WITH_ARIA_256_GCM_SHA384 (0xc06d)");
-            CollectionHelper._Old(ht, 0xC06E,  "TLS_RSA_PSK_WITH_ARIA_128_GCM_SHA256 (0xc06e)");
-            CollectionHelper._Old(ht, 0xC06F,  "TLS_RSA_PSK_WITH_ARIA_256_GCM_SHA384 (0xc06f)");
-            CollectionHelper._Old(ht, 0xC070,  "TLS_ECDHE_PSK_WITH_ARIA_128_CBC_SHA256 (0xc070)");
-            CollectionHelper._Old(ht, 0xC071,  "TLS_ECDHE_PSK_WITH_ARIA_256_CBC_SHA384 (0xc071)");
-            CollectionHelper._Old(ht, 0xC072,  "TLS_ECDHE_ECDSA_WITH_CAMELLIA_128_CBC_SHA256 (0xc072)");
-            CollectionHelper._Old(ht, 0xC073,  "TLS_ECDHE_ECDSA_WITH_CAMELLIA_256_CBC_SHA384 (0xc073)");
-            CollectionHelper._Old(ht, 0xC074,  "TLS_ECDH_ECDSA_WITH_CAMELLIA_128_CBC_SHA256 (0xc074)");
-            CollectionHelper._Old(ht, 0xC075,  "TLS_ECDH_ECDSA_WITH_CAMELLIA_256_CBC_SHA384 (0xc075)");
-            CollectionHelper._Old(ht, 0xC076,  "TLS_ECDHE_RSA_WITH_CAMELLIA_128_CBC_SHA256 (0xc076)");
-            CollectionHelper._Old(ht, 0xC077,  "TLS_ECDHE_RSA_WITH_CAMELLIA_256_CBC_SHA384 (0xc077)");
-            CollectionHelper._Old(ht, 0xC078,  "TLS_ECDH_RSA_WITH_CAMELLIA_128_CBC_SHA256 (0xc078)");
-            CollectionHelper._Old(ht, 0xC079,  "TLS_ECDH_RSA_WITH_CAMELLIA_256_CBC_SHA384 (0xc079)");
-            CollectionHelper._Old(ht, 0xC07A,  "TLS_RSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc07a)");
-            CollectionHelper._Old(ht, 0xC07B,  "TLS_RSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc07b)");
-            CollectionHelper._Old(ht, 0xC07C,  "TLS_DHE_RSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc07c)");
-            CollectionHelper._Old(ht, 0xC07D,  "TLS_DHE_RSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc07d)");
-            CollectionHelper._Old(ht, 0xC07E,  "TLS_DH_RSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc07e)");
-            CollectionHelper._Old(ht, 0xC07F,  "TLS_DH_RSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc07f)");
-            CollectionHelper._Old(ht, 0xC080,  "TLS_DHE_DSS_WITH_CAMELLIA_128_GCM_SHA256 (0xc080)");
-            CollectionHelper._Old(ht, 0xC081,  "TLS_DHE_DSS_WITH_CAMELLIA_256_GCM_SHA384 (0xc081)");
-            CollectionHelper._Old(ht, 0xC082,  "TLS_DH_DSS_WITH_CAMELLIA_128_GCM_SHA256 (0xc082)");
-            CollectionHelper._Old(ht, 0xC083,  "TLS_DH_DSS_WITH_CAMELLIA_256_GCM_SHA384 (0xc083)");
-            CollectionHelper._Old(ht, 0xC084,  "TLS_DH_anon_WITH_CAMELLIA_128_GCM_SHA256 (0xc084)");
-            CollectionHelper._Old(ht, 0xC085,  "TLS_DH_anon_WITH_CAMELLIA_256_GCM_SHA384 (0xc085)");
-            CollectionHelper._Old(ht, 0xC086,  "TLS_ECDHE_ECDSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc086)");
-            CollectionHelper._Old(ht, 0xC087,  "TLS_ECDHE_ECDSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc087)");
-            CollectionHelper._Old(ht, 0xC088,  "TLS_ECDH_ECDSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc088)");
-            CollectionHelper._Old(ht, 0xC089,  "TLS_ECDH_ECDSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc089)");
-            CollectionHelper._Old(ht, 0xC08A,  "TLS_ECDHE_RSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc08a)");
-            CollectionHelper._Old(ht, 0xC08B,  "TLS_ECDHE_RSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc08b)");
-            CollectionHelper._Old(ht, 0xC08C,  "TLS_ECDH_RSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc08c)");
-            CollectionHelper._Old(ht, 0xC08D,  "TLS_ECDH_RSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc08d)");
-            CollectionHelper._Old(ht, 0xC08E,  "TLS_PSK_WITH_CAMELLIA_128_GCM_SHA256 (0xc08e)");
-            CollectionHelper._Old(ht, 0xC08F,  "TLS_PSK_WITH_CAMELLIA_256_GCM_SHA384 (0xc08f)");
-            CollectionHelper._Old(ht, 0xC090,  "TLS_DHE_PSK_WITH_CAMELLIA_128_GCM_SHA256 (0xc090)");
-            CollectionHelper._Old(ht, 0xC091,  "TLS_DHE_PSK_WITH_CAMELLIA_256_GCM_SHA384 (0xc091)");
-            CollectionHelper._Old(ht, 0xC092,  "TLS_RSA_PSK_WITH_CAMELLIA_128_GCM_SHA256 (0xc092)");
-            CollectionHelper._Old(ht, 0xC093,  "TLS_RSA_PSK_WITH_CAMELLIA_256_GCM_SHA384 (0xc093)");
-            CollectionHelper._Old(ht, 0xC094,  "TLS_PSK_WITH_CAMELLIA_128_CBC_SHA256 (0xc094)");
-            CollectionHelper._Old(ht, 0xC095,  "TLS_PSK_WITH_CAMELLIA_256_CBC_SHA384 (0xc095)");
-            CollectionHelper._Old(ht, 0xC096,  "TLS_DHE_PSK_WITH_CAMELLIA_128_CBC_SHA256 (0xc096)");
-            CollectionHelper._Old(ht, 0xC097,  "TLS_DHE_PSK_WITH_CAMELLIA_256_CBC_SHA384 (0xc097)");
-            CollectionHelper._Old(ht, 0xC098,  "TLS_RSA_PSK_WITH_CAMELLIA_128_CBC_SHA256 (0xc098)");
-            CollectionHelper._Old(ht, 0xC099,  "TLS_RSA_PSK_WITH_CAMELLIA_256_CBC_SHA384 (0xc099)");
-            CollectionHelper._Old(ht, 0xC09A,  "TLS_ECDHE_PSK_WITH_CAMELLIA_128_CBC_SHA256 (0xc09a)");
-            CollectionHelper._Old(ht, 0xC09B,  "TLS_ECDHE_PSK_WITH_CAMELLIA_256_CBC_SHA384 (0xc09b)");
-            CollectionHelper._Old(ht, 0xC09C,  "TLS_RSA_WITH_AES_128_CCM (0xc09c)");
-            CollectionHelper._Old(ht, 0xC09D,  "TLS_RSA_WITH_AES_256_CCM (0xc09d)");
-            CollectionHelper._Old(ht, 0xC09E,  "TLS_DHE_RSA_WITH_AES_128_CCM (0xc09e)");
-            CollectionHelper._Old(ht, 0xC09F,  "TLS_DHE_RSA_WITH_AES_256_CCM (0xc09f)");
-            CollectionHelper._Old(ht, 0xC0A0,  "TLS_RSA_WITH_AES_128_CCM_8 (0xc0a0)");
-            CollectionHelper._Old(ht, 0xC0A1,  "TLS_RSA_WITH_AES_256_CCM_8 (0xc0a1)");
-            CollectionHelper._Old(ht, 0xC0A2,  "TLS_DHE_RSA_WITH_AES_128_CCM_8 (0xc0a2)");
-            CollectionHelper._Old(ht, 0xC0A3,  "TLS_DHE_RSA_WITH_AES_256_CCM_8 (0xc0a3)");
-            CollectionHelper._Old(ht, 0xC0A4,  "TLS_PSK_WITH_AES_128_CCM (0xc0a4)");
-            CollectionHelper._Old(ht, 0xC0A5,  "TLS_PSK_WITH_AES_256_CCM (0xc0a5)");
-            CollectionHelper._Old(ht, 0xC0A6,  "TLS_DHE_PSK_WITH_AES_128_CCM (0xc0a6)");
-            CollectionHelper._Old(ht, 0xC0A7,  "TLS_DHE_PSK_WITH_AES_256_CCM (0xc0a7)");
-            CollectionHelper._Old(ht, 0xC0A8,  "TLS_PSK_WITH_AES_128_CCM_8 (0xc0a8)");
-            CollectionHelper._Old(ht, 0xC0A9,  "TLS_PSK_WITH_AES_256_CCM_8 (0xc0a9)");
-            CollectionHelper._Old(ht, 0xC0AA,  "TLS_PSK_DHE_WITH_AES_128_CCM_8 (0xc0aa)");
-            CollectionHelper._Old(ht, 0xC0AB,  "TLS_PSK_DHE_WITH_AES_256_CCM_8 (0xc0ab)");
-            CollectionHelper._Old(ht, 0xC0AC,  "TLS_ECDHE_ECDSA_WITH_AES_128_CCM (0xc0ac)");
-            CollectionHelper._Old(ht, 0xC0AD,  "TLS_ECDHE_ECDSA_WITH_AES_256_CCM (0xc0ad)");
-            CollectionHelper._Old(ht, 0xC0AE,  "TLS_ECDHE_ECDSA_WITH_AES_128_CCM_8 (0xc0ae)");
-            CollectionHelper._Old(ht, 0xC0AF,  "TLS_ECDHE_ECDSA_WITH_AES_256_CCM_8 (0xc0af)");
-            CollectionHelper._Old(ht, 0xCC13,  "TLS_ECDHE_RSA_WITH_CHACHA20_POLY1305_SHA256 (0xcc13)");
-            CollectionHelper._Old(ht, 0xCC14,  "TLS_ECDHE_ECDSA_WITH_CHACHA20_POLY1305_SHA256 (0xcc14)");
-            CollectionHelper._Old(ht, 0xCC15,  "TLS_DHE_RSA_WITH_CHACHA20_POLY1305_SHA256 (0xcc15)");
-            CollectionHelper._Old(ht, 0xFEFE,  "SSL_RSA_FIPS_WITH_DES_CBC_SHA (0xfefe)");
-            CollectionHelper._Old(ht, 0xFEFF,  "SSL_RSA_FIPS_WITH_3DES_EDE_CBC_SHA (0xfeff)");
-            CollectionHelper._Old(ht, 0xFFE0,  "SSL_RSA_FIPS_WITH_3DES_EDE_CBC_SHA (0xffe0)");
-            CollectionHelper._Old(ht, 0xFFE1,  "SSL_RSA_FIPS_WITH_DES_CBC_SHA (0xffe1)");
-            CollectionHelper._Old(ht, 0x010080, "SSL2_RC4_128_WITH_MD5 (0x010080)");
-            CollectionHelper._Old(ht, 0x020080, "SSL2_RC4_128_EXPORT40_WITH_MD5 (0x020080)");
-            CollectionHelper._Old(ht, 0x030080, "SSL2_RC2_128_CBC_WITH_MD5 (0x030080)");
-            CollectionHelper._Old(ht, 0x040080, "SSL2_RC2_128_CBC_EXPORT40_WITH_MD5 (0x040080)");
-            CollectionHelper._Old(ht, 0x050080, "SSL2_IDEA_128_CBC_WITH_MD5 (0x050080)");
-            CollectionHelper._Old(ht, 0x060040, "SSL2_DES_64_CBC_WITH_MD5 (0x060040)");
-            CollectionHelper._Old(ht, 0x0700C0, "SSL2_DES_192_EDE3_CBC_WITH_MD5 (0x0700c0)");
+            CollectionHelper.SyncedSet(ht, 0x0001,  "TLS_RSA_WITH_NULL_MD5 (0x0001)");
+            CollectionHelper.SyncedSet(ht, 0x0002,  "TLS_RSA_WITH_NULL_SHA (0x0002)");
+            CollectionHelper.SyncedSet(ht, 0x0003,  "TLS_RSA_EXPORT_WITH_RC4_40_MD5 (0x0003)");
+            CollectionHelper.SyncedSet(ht, 0x0004,  "TLS_RSA_WITH_RC4_128_MD5 (0x0004)");
+            CollectionHelper.SyncedSet(ht, 0x0005,  "TLS_RSA_WITH_RC4_128_SHA (0x0005)");
+            CollectionHelper.SyncedSet(ht, 0x0006,  "TLS_RSA_EXPORT_WITH_RC2_CBC_40_MD5 (0x0006)");
+            CollectionHelper.SyncedSet(ht, 0x0007,  "TLS_RSA_WITH_IDEA_CBC_SHA (0x0007)");
+            CollectionHelper.SyncedSet(ht, 0x0008,  "TLS_RSA_EXPORT_WITH_DES40_CBC_SHA (0x0008)");
+            CollectionHelper.SyncedSet(ht, 0x0009,  "TLS_RSA_WITH_DES_CBC_SHA (0x0009)");
+            CollectionHelper.SyncedSet(ht, 0x000A,  "TLS_RSA_WITH_3DES_EDE_CBC_SHA (0x000a)");
+            CollectionHelper.SyncedSet(ht, 0x000B,  "TLS_DH_DSS_EXPORT_WITH_DES40_CBC_SHA (0x000b)");
+            CollectionHelper.SyncedSet(ht, 0x000C,  "TLS_DH_DSS_WITH_DES_CBC_SHA (0x000c)");
+            CollectionHelper.SyncedSet(ht, 0x000D,  "TLS_DH_DSS_WITH_3DES_EDE_CBC_SHA (0x000d)");
+            CollectionHelper.SyncedSet(ht, 0x000E,  "TLS_DH_RSA_EXPORT_WITH_DES40_CBC_SHA (0x000e)");
+            CollectionHelper.SyncedSet(ht, 0x000F,  "TLS_DH_RSA_WITH_DES_CBC_SHA (0x000f)");
+            CollectionHelper.SyncedSet(ht, 0x0010,  "TLS_DH_RSA_WITH_3DES_EDE_CBC_SHA (0x0010)");
+            CollectionHelper.SyncedSet(ht, 0x0011,  "TLS_DHE_DSS_EXPORT_WITH_DES40_CBC_SHA (0x0011)");
+            CollectionHelper.SyncedSet(ht, 0x0012,  "TLS_DHE_DSS_WITH_DES_CBC_SHA (0x0012)");
+            CollectionHelper.SyncedSet(ht, 0x0013,  "TLS_DHE_DSS_WITH_3DES_EDE_CBC_SHA (0x0013)");
+            CollectionHelper.SyncedSet(ht, 0x0014,  "TLS_DHE_RSA_EXPORT_WITH_DES40_CBC_SHA (0x0014)");
+            CollectionHelper.SyncedSet(ht, 0x0015,  "TLS_DHE_RSA_WITH_DES_CBC_SHA (0x0015)");
+            CollectionHelper.SyncedSet(ht, 0x0016,  "TLS_DHE_RSA_WITH_3DES_EDE_CBC_SHA (0x0016)");
+            CollectionHelper.SyncedSet(ht, 0x0017,  "TLS_DH_anon_EXPORT_WITH_RC4_40_MD5 (0x0017)");
+            CollectionHelper.SyncedSet(ht, 0x0018,  "TLS_DH_anon_WITH_RC4_128_MD5 (0x0018)");
+            CollectionHelper.SyncedSet(ht, 0x0019,  "TLS_DH_anon_EXPORT_WITH_DES40_CBC_SHA (0x0019)");
+            CollectionHelper.SyncedSet(ht, 0x001A,  "TLS_DH_anon_WITH_DES_CBC_SHA (0x001a)");
+            CollectionHelper.SyncedSet(ht, 0x001B,  "TLS_DH_anon_WITH_3DES_EDE_CBC_SHA (0x001b)");
+            CollectionHelper.SyncedSet(ht, 0x001C,  "SSL_FORTEZZA_KEA_WITH_NULL_SHA (0x001c)");
+            CollectionHelper.SyncedSet(ht, 0x001D,  "SSL_FORTEZZA_KEA_WITH_FORTEZZA_CBC_SHA (0x001d)");
+            CollectionHelper.SyncedSet(ht, 0x001E,  "TLS_KRB5_WITH_DES_CBC_SHA (0x001e)");
+            CollectionHelper.SyncedSet(ht, 0x001F,  "TLS_KRB5_WITH_3DES_EDE_CBC_SHA (0x001f)");
+            CollectionHelper.SyncedSet(ht, 0x0020,  "TLS_KRB5_WITH_RC4_128_SHA (0x0020)");
+            CollectionHelper.SyncedSet(ht, 0x0021,  "TLS_KRB5_WITH_IDEA_CBC_SHA (0x0021)");
+            CollectionHelper.SyncedSet(ht, 0x0022,  "TLS_KRB5_WITH_DES_CBC_MD5 (0x0022)");
+            CollectionHelper.SyncedSet(ht, 0x0023,  "TLS_KRB5_WITH_3DES_EDE_CBC_MD5 (0x0023)");
+            CollectionHelper.SyncedSet(ht, 0x0024,  "TLS_KRB5_WITH_RC4_128_MD5 (0x0024)");
+            CollectionHelper.SyncedSet(ht, 0x0025,  "TLS_KRB5_WITH_IDEA_CBC_MD5 (0x0025)");
+            CollectionHelper.SyncedSet(ht, 0x0026,  "TLS_KRB5_EXPORT_WITH_DES_CBC_40_SHA (0x0026)");
+            CollectionHelper.SyncedSet(ht, 0x0027,  "TLS_KRB5_EXPORT_WITH_RC2_CBC_40_SHA (0x0027)");
+            CollectionHelper.SyncedSet(ht, 0x0028,  "TLS_KRB5_EXPORT_WITH_RC4_40_SHA (0x0028)");
+            CollectionHelper.SyncedSet(ht, 0x0029,  "TLS_KRB5_EXPORT_WITH_DES_CBC_40_MD5 (0x0029)");
+            CollectionHelper.SyncedSet(ht, 0x002A,  "TLS_KRB5_EXPORT_WITH_RC2_CBC_40_MD5 (0x002a)");
+            CollectionHelper.SyncedSet(ht, 0x002B,  "TLS_KRB5_EXPORT_WITH_RC4_40_MD5 (0x002b)");
+            CollectionHelper.SyncedSet(ht, 0x002C,  "TLS_PSK_WITH_NULL_SHA (0x002c)");
+            CollectionHelper.SyncedSet(ht, 0x002D,  "TLS_DHE_PSK_WITH_NULL_SHA (0x002d)");
+            CollectionHelper.SyncedSet(ht, 0x002E,  "TLS_RSA_PSK_WITH_NULL_SHA (0x002e)");
+            CollectionHelper.SyncedSet(ht, 0x002F,  "TLS_RSA_WITH_AES_128_CBC_SHA (0x002f)");
+            CollectionHelper.SyncedSet(ht, 0x0030,  "TLS_DH_DSS_WITH_AES_128_CBC_SHA (0x0030)");
+            CollectionHelper.SyncedSet(ht, 0x0031,  "TLS_DH_RSA_WITH_AES_128_CBC_SHA (0x0031)");
+            CollectionHelper.SyncedSet(ht, 0x0032,  "TLS_DHE_DSS_WITH_AES_128_CBC_SHA (0x0032)");
+            CollectionHelper.SyncedSet(ht, 0x0033,  "TLS_DHE_RSA_WITH_AES_128_CBC_SHA (0x0033)");
+            CollectionHelper.SyncedSet(ht, 0x0034,  "TLS_DH_anon_WITH_AES_128_CBC_SHA (0x0034)");
+            CollectionHelper.SyncedSet(ht, 0x0035,  "TLS_RSA_WITH_AES_256_CBC_SHA (0x0035)");
+            CollectionHelper.SyncedSet(ht, 0x0036,  "TLS_DH_DSS_WITH_AES_256_CBC_SHA (0x0036)");
+            CollectionHelper.SyncedSet(ht, 0x0037,  "TLS_DH_RSA_WITH_AES_256_CBC_SHA (0x0037)");
+            CollectionHelper.SyncedSet(ht, 0x0038,  "TLS_DHE_DSS_WITH_AES_256_CBC_SHA (0x0038)");
+            CollectionHelper.SyncedSet(ht, 0x0039,  "TLS_DHE_RSA_WITH_AES_256_CBC_SHA (0x0039)");
+            CollectionHelper.SyncedSet(ht, 0x003A,  "TLS_DH_anon_WITH_AES_256_CBC_SHA (0x003a)");
+            CollectionHelper.SyncedSet(ht, 0x003B,  "TLS_RSA_WITH_NULL_SHA256 (0x003b)");
+            CollectionHelper.SyncedSet(ht, 0x003C,  "TLS_RSA_WITH_AES_128_CBC_SHA256 (0x003c)");
+            CollectionHelper.SyncedSet(ht, 0x003D,  "TLS_RSA_WITH_AES_256_CBC_SHA256 (0x003d)");
+            CollectionHelper.SyncedSet(ht, 0x003E,  "TLS_DH_DSS_WITH_AES_128_CBC_SHA256 (0x003e)");
+            CollectionHelper.SyncedSet(ht, 0x003F,  "TLS_DH_RSA_WITH_AES_128_CBC_SHA256 (0x003f)");
+            CollectionHelper.SyncedSet(ht, 0x0040,  "TLS_DHE_DSS_WITH_AES_128_CBC_SHA256 (0x0040)");
+            CollectionHelper.SyncedSet(ht, 0x0041,  "TLS_RSA_WITH_CAMELLIA_128_CBC_SHA (0x0041)");
+            CollectionHelper.SyncedSet(ht, 0x0042,  "TLS_DH_DSS_WITH_CAMELLIA_128_CBC_SHA (0x0042)");
+            CollectionHelper.SyncedSet(ht, 0x0043,  "TLS_DH_RSA_WITH_CAMELLIA_128_CBC_SHA (0x0043)");
+            CollectionHelper.SyncedSet(ht, 0x0044,  "TLS_DHE_DSS_WITH_CAMELLIA_128_CBC_SHA (0x0044)");
+            CollectionHelper.SyncedSet(ht, 0x0045,  "TLS_DHE_RSA_WITH_CAMELLIA_128_CBC_SHA (0x0045)");
+            CollectionHelper.SyncedSet(ht, 0x0046,  "TLS_DH_anon_WITH_CAMELLIA_128_CBC_SHA (0x0046)");
+            CollectionHelper.SyncedSet(ht, 0x0060,  "TLS_RSA_EXPORT1024_WITH_RC4_56_MD5 (0x0060)");
+            CollectionHelper.SyncedSet(ht, 0x0061,  "TLS_RSA_EXPORT1024_WITH_RC2_CBC_56_MD5 (0x0061)");
+            CollectionHelper.SyncedSet(ht, 0x0062,  "TLS_RSA_EXPORT1024_WITH_DES_CBC_SHA (0x0062)");
+            CollectionHelper.SyncedSet(ht, 0x0063,  "TLS_DHE_DSS_EXPORT1024_WITH_DES_CBC_SHA (0x0063)");
+            CollectionHelper.SyncedSet(ht, 0x0064,  "TLS_RSA_EXPORT1024_WITH_RC4_56_SHA (0x0064)");
+            CollectionHelper.SyncedSet(ht, 0x0065,  "TLS_DHE_DSS_EXPORT1024_WITH_RC4_56_SHA (0x0065)");
+            CollectionHelper.SyncedSet(ht, 0x0066,  "TLS_DHE_DSS_WITH_RC4_128_SHA (0x0066)");
+            CollectionHelper.SyncedSet(ht, 0x0067,  "TLS_DHE_RSA_WITH_AES_128_CBC_SHA256 (0x0067)");
+            CollectionHelper.SyncedSet(ht, 0x0068,  "TLS_DH_DSS_WITH_AES_256_CBC_SHA256 (0x0068)");
+            CollectionHelper.SyncedSet(ht, 0x0069,  "TLS_DH_RSA_WITH_AES_256_CBC_SHA256 (0x0069)");
+            CollectionHelper.SyncedSet(ht, 0x006A,  "TLS_DHE_DSS_WITH_AES_256_CBC_SHA256 (0x006a)");
+            CollectionHelper.SyncedSet(ht, 0x006B,  "TLS_DHE_RSA_WITH_AES_256_CBC_SHA256 (0x006b)");
+            CollectionHelper.SyncedSet(ht, 0x006C,  "TLS_DH_anon_WITH_AES_128_CBC_SHA256 (0x006c)");
+            CollectionHelper.SyncedSet(ht, 0x006D,  "TLS_DH_anon_WITH_AES_256_CBC_SHA256 (0x006d)");
+            CollectionHelper.SyncedSet(ht, 0x0080,  "TLS_GOSTR341094_WITH_28147_CNT_IMIT (0x0080)");
+            CollectionHelper.SyncedSet(ht, 0x0081,  "TLS_GOSTR341001_WITH_28147_CNT_IMIT (0x0081)");
+            CollectionHelper.SyncedSet(ht, 0x0082,  "TLS_GOSTR341094_WITH_NULL_GOSTR3411 (0x0082)");
+            CollectionHelper.SyncedSet(ht, 0x0083,  "TLS_GOSTR341001_WITH_NULL_GOSTR3411 (0x0083)");
+            CollectionHelper.SyncedSet(ht, 0x0084,  "TLS_RSA_WITH_CAMELLIA_256_CBC_SHA (0x0084)");
+            CollectionHelper.SyncedSet(ht, 0x0085,  "TLS_DH_DSS_WITH_CAMELLIA_256_CBC_SHA (0x0085)");
+            CollectionHelper.SyncedSet(ht, 0x0086,  "TLS_DH_RSA_WITH_CAMELLIA_256_CBC_SHA (0x0086)");
+            CollectionHelper.SyncedSet(ht, 0x0087,  "TLS_DHE_DSS_WITH_CAMELLIA_256_CBC_SHA (0x0087)");
+            CollectionHelper.SyncedSet(ht, 0x0088,  "TLS_DHE_RSA_WITH_CAMELLIA_256_CBC_SHA (0x0088)");
+            CollectionHelper.SyncedSet(ht, 0x0089,  "TLS_DH_anon_WITH_CAMELLIA_256_CBC_SHA (0x0089)");
+            CollectionHelper.SyncedSet(ht, 0x008A,  "TLS_PSK_WITH_RC4_128_SHA (0x008a)");
+            CollectionHelper.SyncedSet(ht, 0x008B,  "TLS_PSK_WITH_3DES_EDE_CBC_SHA (0x008b)");
+            CollectionHelper.SyncedSet(ht, 0x008C,  "TLS_PSK_WITH_AES_128_CBC_SHA (0x008c)");
+            CollectionHelper.SyncedSet(ht, 0x008D,  "TLS_PSK_WITH_AES_256_CBC_SHA (0x008d)");
+            CollectionHelper.SyncedSet(ht, 0x008E,  "TLS_DHE_PSK_WITH_RC4_128_SHA (0x008e)");
+            CollectionHelper.SyncedSet(ht, 0x008F,  "TLS_DHE_PSK_WITH_3DES_EDE_CBC_SHA (0x008f)");
+            CollectionHelper.SyncedSet(ht, 0x0090,  "TLS_DHE_PSK_WITH_AES_128_CBC_SHA (0x0090)");
+            CollectionHelper.SyncedSet(ht, 0x0091,  "TLS_DHE_PSK_WITH_AES_256_CBC_SHA (0x0091)");
+            CollectionHelper.SyncedSet(ht, 0x0092,  "TLS_RSA_PSK_WITH_RC4_128_SHA (0x0092)");
+            CollectionHelper.SyncedSet(ht, 0x0093,  "TLS_RSA_PSK_WITH_3DES_EDE_CBC_SHA (0x0093)");
+            CollectionHelper.SyncedSet(ht, 0x0094,  "TLS_RSA_PSK_WITH_AES_128_CBC_SHA (0x0094)");
+            CollectionHelper.SyncedSet(ht, 0x0095,  "TLS_RSA_PSK_WITH_AES_256_CBC_SHA (0x0095)");
+            CollectionHelper.SyncedSet(ht, 0x0096,  "TLS_RSA_WITH_SEED_CBC_SHA (0x0096)");
+            CollectionHelper.SyncedSet(ht, 0x0097,  "TLS_DH_DSS_WITH_SEED_CBC_SHA (0x0097)");
+            CollectionHelper.SyncedSet(ht, 0x0098,  "TLS_DH_RSA_WITH_SEED_CBC_SHA (0x0098)");
+            CollectionHelper.SyncedSet(ht, 0x0099,  "TLS_DHE_DSS_WITH_SEED_CBC_SHA (0x0099)");
+            CollectionHelper.SyncedSet(ht, 0x009A,  "TLS_DHE_RSA_WITH_SEED_CBC_SHA (0x009a)");
+            CollectionHelper.SyncedSet(ht, 0x009B,  "TLS_DH_anon_WITH_SEED_CBC_SHA (0x009b)");
+            CollectionHelper.SyncedSet(ht, 0x009C,  "TLS_RSA_WITH_AES_128_GCM_SHA256 (0x009c)");
+            CollectionHelper.SyncedSet(ht, 0x009D,  "TLS_RSA_WITH_AES_256_GCM_SHA384 (0x009d)");
+            CollectionHelper.SyncedSet(ht, 0x009E,  "TLS_DHE_RSA_WITH_AES_128_GCM_SHA256 (0x009e)");
+            CollectionHelper.SyncedSet(ht, 0x009F,  "TLS_DHE_RSA_WITH_AES_256_GCM_SHA384 (0x009f)");
+            CollectionHelper.SyncedSet(ht, 0x00A0,  "TLS_DH_RSA_WITH_AES_128_GCM_SHA256 (0x00a0)");
+            CollectionHelper.SyncedSet(ht, 0x00A1,  "TLS_DH_RSA_WITH_AES_256_GCM_SHA384 (0x00a1)");
+            CollectionHelper.SyncedSet(ht, 0x00A2,  "TLS_DHE_DSS_WITH_AES_128_GCM_SHA256 (0x00a2)");
+            CollectionHelper.SyncedSet(ht, 0x00A3,  "TLS_DHE_DSS_WITH_AES_256_GCM_SHA384 (0x00a3)");
+            CollectionHelper.SyncedSet(ht, 0x00A4,  "TLS_DH_DSS_WITH_AES_128_GCM_SHA256 (0x00a4)");
+            CollectionHelper.SyncedSet(ht, 0x00A5,  "TLS_DH_DSS_WITH_AES_256_GCM_SHA384 (0x00a5)");
+            CollectionHelper.SyncedSet(ht, 0x00A6,  "TLS_DH_anon_WITH_AES_128_GCM_SHA256 (0x00a6)");
+            CollectionHelper.SyncedSet(ht, 0x00A7,  "TLS_DH_anon_WITH_AES_256_GCM_SHA384 (0x00a7)");
+            CollectionHelper.SyncedSet(ht, 0x00A8,  "TLS_PSK_WITH_AES_128_GCM_SHA256 (0x00a8)");
+            CollectionHelper.SyncedSet(ht, 0x00A9,  "TLS_PSK_WITH_AES_256_GCM_SHA384 (0x00a9)");
+            CollectionHelper.SyncedSet(ht, 0x00AA,  "TLS_DHE_PSK_WITH_AES_128_GCM_SHA256 (0x00aa)");
+            CollectionHelper.SyncedSet(ht, 0x00AB,  "TLS_DHE_PSK_WITH_AES_256_GCM_SHA384 (0x00ab)");
+            CollectionHelper.SyncedSet(ht, 0x00AC,  "TLS_RSA_PSK_WITH_AES_128_GCM_SHA256 (0x00ac)");
+            CollectionHelper.SyncedSet(ht, 0x00AD,  "TLS_RSA_PSK_WITH_AES_256_GCM_SHA384 (0x00ad)");
+            CollectionHelper.SyncedSet(ht, 0x00AE,  "TLS_PSK_WITH_AES_128_CBC_SHA256 (0x00ae)");
+            CollectionHelper.SyncedSet(ht, 0x00AF,  "TLS_PSK_WITH_AES_256_CBC_SHA384 (0x00af)");
+            CollectionHelper.SyncedSet(ht, 0x00B0,  "TLS_PSK_WITH_NULL_SHA256 (0x00b0)");
+            CollectionHelper.SyncedSet(ht, 0x00B1,  "TLS_PSK_WITH_NULL_SHA384 (0x00b1)");
+            CollectionHelper.SyncedSet(ht, 0x00B2,  "TLS_DHE_PSK_WITH_AES_128_CBC_SHA256 (0x00b2)");
+            CollectionHelper.SyncedSet(ht, 0x00B3,  "TLS_DHE_PSK_WITH_AES_256_CBC_SHA384 (0x00b3)");
+            CollectionHelper.SyncedSet(ht, 0x00B4,  "TLS_DHE_PSK_WITH_NULL_SHA256 (0x00b4)");
+            CollectionHelper.SyncedSet(ht, 0x00B5,  "TLS_DHE_PSK_WITH_NULL_SHA384 (0x00b5)");
+            CollectionHelper.SyncedSet(ht, 0x00B6,  "TLS_RSA_PSK_WITH_AES_128_CBC_SHA256 (0x00b6)");
+            CollectionHelper.SyncedSet(ht, 0x00B7,  "TLS_RSA_PSK_WITH_AES_256_CBC_SHA384 (0x00b7)");
+            CollectionHelper.SyncedSet(ht, 0x00B8,  "TLS_RSA_PSK_WITH_NULL_SHA256 (0x00b8)");
+            CollectionHelper.SyncedSet(ht, 0x00B9,  "TLS_RSA_PSK_WITH_NULL_SHA384 (0x00b9)");
+            CollectionHelper.SyncedSet(ht, 0x00BA,  "TLS_RSA_WITH_CAMELLIA_128_CBC_SHA256 (0x00ba)");
+            CollectionHelper.SyncedSet(ht, 0x00BB,  "TLS_DH_DSS_WITH_CAMELLIA_128_CBC_SHA256 (0x00bb)");
+            CollectionHelper.SyncedSet(ht, 0x00BC,  "TLS_DH_RSA_WITH_CAMELLIA_128_CBC_SHA256 (0x00bc)");
+            CollectionHelper.SyncedSet(ht, 0x00BD,  "TLS_DHE_DSS_WITH_CAMELLIA_128_CBC_SHA256 (0x00bd)");
+            CollectionHelper.SyncedSet(ht, 0x00BE,  "TLS_DHE_RSA_WITH_CAMELLIA_128_CBC_SHA256 (0x00be)");
+            CollectionHelper.SyncedSet(ht, 0x00BF,  "TLS_DH_anon_WITH_CAMELLIA_128_CBC_SHA256 (0x00bf)");
+            CollectionHelper.SyncedSet(ht, 0x00C0,  "TLS_RSA_WITH_CAMELLIA_256_CBC_SHA256 (0x00c0)");
+            CollectionHelper.SyncedSet(ht, 0x00C1,  "TLS_DH_DSS_WITH_CAMELLIA_256_CBC_SHA256 (0x00c1)");
+            CollectionHelper.SyncedSet(ht, 0x00C2,  "TLS_DH_RSA_WITH_CAMELLIA_256_CBC_SHA256 (0x00c2)");
+            CollectionHelper.SyncedSet(ht, 0x00C3,  "TLS_DHE_DSS_WITH_CAMELLIA_256_CBC_SHA256 (0x00c3)");
+            CollectionHelper.SyncedSet(ht, 0x00C4,  "TLS_DHE_RSA_WITH_CAMELLIA_256_CBC_SHA256 (0x00c4)");
+            CollectionHelper.SyncedSet(ht, 0x00C5,  "TLS_DH_anon_WITH_CAMELLIA_256_CBC_SHA256 (0x00c5)");
+            CollectionHelper.SyncedSet(ht, 0xC001,  "TLS_ECDH_ECDSA_WITH_NULL_SHA (0xc001)");
+            CollectionHelper.SyncedSet(ht, 0xC002,  "TLS_ECDH_ECDSA_WITH_RC4_128_SHA (0xc002)");
+            CollectionHelper.SyncedSet(ht, 0xC003,  "TLS_ECDH_ECDSA_WITH_3DES_EDE_CBC_SHA (0xc003)");
+            CollectionHelper.SyncedSet(ht, 0xC004,  "TLS_ECDH_ECDSA_WITH_AES_128_CBC_SHA (0xc004)");
+            CollectionHelper.SyncedSet(ht, 0xC005,  "TLS_ECDH_ECDSA_WITH_AES_256_CBC_SHA (0xc005)");
+            CollectionHelper.SyncedSet(ht, 0xC006,  "TLS_ECDHE_ECDSA_WITH_NULL_SHA (0xc006)");
+            CollectionHelper.SyncedSet(ht, 0xC007,  "TLS_ECDHE_ECDSA_WITH_RC4_128_SHA (0xc007)");
+            CollectionHelper.SyncedSet(ht, 0xC008,  "TLS_ECDHE_ECDSA_WITH_3DES_EDE_CBC_SHA (0xc008)");
+            CollectionHelper.SyncedSet(ht, 0xC009,  "TLS_ECDHE_ECDSA_WITH_AES_128_CBC_SHA (0xc009)");
+            CollectionHelper.SyncedSet(ht, 0xC00A,  "TLS_ECDHE_ECDSA_WITH_AES_256_CBC_SHA (0xc00a)");
+            CollectionHelper.SyncedSet(ht, 0xC00B,  "TLS_ECDH_RSA_WITH_NULL_SHA (0xc00b)");
+            CollectionHelper.SyncedSet(ht, 0xC00C,  "TLS_ECDH_RSA_WITH_RC4_128_SHA (0xc00c)");
+            CollectionHelper.SyncedSet(ht, 0xC00D,  "TLS_ECDH_RSA_WITH_3DES_EDE_CBC_SHA (0xc00d)");
+            CollectionHelper.SyncedSet(ht, 0xC00E,  "TLS_ECDH_RSA_WITH_AES_128_CBC_SHA (0xc00e)");
+            CollectionHelper.SyncedSet(ht, 0xC00F,  "TLS_ECDH_RSA_WITH_AES_256_CBC_SHA (0xc00f)");
+            CollectionHelper.SyncedSet(ht, 0xC010,  "TLS_ECDHE_RSA_WITH_NULL_SHA (0xc010)");
+            CollectionHelper.SyncedSet(ht, 0xC011,  "TLS_ECDHE_RSA_WITH_RC4_128_SHA (0xc011)");
+            CollectionHelper.SyncedSet(ht, 0xC012,  "TLS_ECDHE_RSA_WITH_3DES_EDE_CBC_SHA (0xc012)");
+            CollectionHelper.SyncedSet(ht, 0xC013,  "TLS_ECDHE_RSA_WITH_AES_128_CBC_SHA (0xc013)");
+            CollectionHelper.SyncedSet(ht, 0xC014,  "TLS_ECDHE_RSA_WITH_AES_256_CBC_SHA (0xc014)");
+            CollectionHelper.SyncedSet(ht, 0xC015,  "TLS_ECDH_anon_WITH_NULL_SHA (0xc015)");
+            CollectionHelper.SyncedSet(ht, 0xC016,  "TLS_ECDH_anon_WITH_RC4_128_SHA (0xc016)");
+            CollectionHelper.SyncedSet(ht, 0xC017,  "TLS_ECDH_anon_WITH_3DES_EDE_CBC_SHA (0xc017)");
+            CollectionHelper.SyncedSet(ht, 0xC018,  "TLS_ECDH_anon_WITH_AES_128_CBC_SHA (0xc018)");
+            CollectionHelper.SyncedSet(ht, 0xC019,  "TLS_ECDH_anon_WITH_AES_256_CBC_SHA (0xc019)");
+            CollectionHelper.SyncedSet(ht, 0xC01A,  "TLS_SRP_SHA_WITH_3DES_EDE_CBC_SHA (0xc01a)");
+            CollectionHelper.SyncedSet(ht, 0xC01B,  "TLS_SRP_SHA_RSA_WITH_3DES_EDE_CBC_SHA (0xc01b)");
+            CollectionHelper.SyncedSet(ht, 0xC01C,  "TLS_SRP_SHA_DSS_WITH_3DES_EDE_CBC_SHA (0xc01c)");
+            CollectionHelper.SyncedSet(ht, 0xC01D,  "TLS_SRP_SHA_WITH_AES_128_CBC_SHA (0xc01d)");
+            CollectionHelper.SyncedSet(ht, 0xC01E,  "TLS_SRP_SHA_RSA_WITH_AES_128_CBC_SHA (0xc01e)");
+            CollectionHelper.SyncedSet(ht, 0xC01F,  "TLS_SRP_SHA_DSS_WITH_AES_128_CBC_SHA (0xc01f)");
+            CollectionHelper.SyncedSet(ht, 0xC020,  "TLS_SRP_SHA_WITH_AES_256_CBC_SHA (0xc020)");
+            CollectionHelper.SyncedSet(ht, 0xC021,  "TLS_SRP_SHA_RSA_WITH_AES_256_CBC_SHA (0xc021)");
+            CollectionHelper.SyncedSet(ht, 0xC022,  "TLS_SRP_SHA_DSS_WITH_AES_256_CBC_SHA (0xc022)");
+            CollectionHelper.SyncedSet(ht, 0xC023,  "TLS_ECDHE_ECDSA_WITH_AES_128_CBC_SHA256 (0xc023)");
+            CollectionHelper.SyncedSet(ht, 0xC024,  "TLS_ECDHE_ECDSA_WITH_AES_256_CBC_SHA384 (0xc024)");
+            CollectionHelper.SyncedSet(ht, 0xC025,  "TLS_ECDH_ECDSA_WITH_AES_128_CBC_SHA256 (0xc025)");
+            CollectionHelper.SyncedSet(ht, 0xC026,  "TLS_ECDH_ECDSA_WITH_AES_256_CBC_SHA384 (0xc026)");
+            CollectionHelper.SyncedSet(ht, 0xC027,  "TLS_ECDHE_RSA_WITH_AES_128_CBC_SHA256 (0xc027)");
+            CollectionHelper.SyncedSet(ht, 0xC028,  "TLS_ECDHE_RSA_WITH_AES_256_CBC_SHA384 (0xc028)");
+            CollectionHelper.SyncedSet(ht, 0xC029,  "TLS_ECDH_RSA_WITH_AES_128_CBC_SHA256 (0xc029)");
+            CollectionHelper.SyncedSet(ht, 0xC02A,  "TLS_ECDH_RSA_WITH_AES_256_CBC_SHA384 (0xc02a)");
+            CollectionHelper.SyncedSet(ht, 0xC02B,  "TLS_ECDHE_ECDSA_WITH_AES_128_GCM_SHA256 (0xc02b)");
+            CollectionHelper.SyncedSet(ht, 0xC02C,  "TLS_ECDHE_ECDSA_WITH_AES_256_GCM_SHA384 (0xc02c)");
+            CollectionHelper.SyncedSet(ht, 0xC02D,  "TLS_ECDH_ECDSA_WITH_AES_128_GCM_SHA256 (0xc02d)");
+            CollectionHelper.SyncedSet(ht, 0xC02E,  "TLS_ECDH_ECDSA_WITH_AES_256_GCM_SHA384 (0xc02e)");
+            CollectionHelper.SyncedSet(ht, 0xC02F,  "TLS_ECDHE_RSA_WITH_AES_128_GCM_SHA256 (0xc02f)");
+            CollectionHelper.SyncedSet(ht, 0xC030,  "TLS_ECDHE_RSA_WITH_AES_256_GCM_SHA384 (0xc030)");
+            CollectionHelper.SyncedSet(ht, 0xC031,  "TLS_ECDH_RSA_WITH_AES_128_GCM_SHA256 (0xc031)");
+            CollectionHelper.SyncedSet(ht, 0xC032,  "TLS_ECDH_RSA_WITH_AES_256_GCM_SHA384 (0xc032)");
+            CollectionHelper.SyncedSet(ht, 0xC033,  "TLS_ECDHE_PSK_WITH_RC4_128_SHA (0xc033)");
+            CollectionHelper.SyncedSet(ht, 0xC034,  "TLS_ECDHE_PSK_WITH_3DES_EDE_CBC_SHA (0xc034)");
+            CollectionHelper.SyncedSet(ht, 0xC035,  "TLS_ECDHE_PSK_WITH_AES_128_CBC_SHA (0xc035)");
+            CollectionHelper.SyncedSet(ht, 0xC036,  "TLS_ECDHE_PSK_WITH_AES_256_CBC_SHA (0xc036)");
+            CollectionHelper.SyncedSet(ht, 0xC037,  "TLS_ECDHE_PSK_WITH_AES_128_CBC_SHA256 (0xc037)");
+            CollectionHelper.SyncedSet(ht, 0xC038,  "TLS_ECDHE_PSK_WITH_AES_256_CBC_SHA384 (0xc038)");
+            CollectionHelper.SyncedSet(ht, 0xC039,  "TLS_ECDHE_PSK_WITH_NULL_SHA (0xc039)");
+            CollectionHelper.SyncedSet(ht, 0xC03A,  "TLS_ECDHE_PSK_WITH_NULL_SHA256 (0xc03a)");
+            CollectionHelper.SyncedSet(ht, 0xC03B,  "TLS_ECDHE_PSK_WITH_NULL_SHA384 (0xc03b)");
+            CollectionHelper.SyncedSet(ht, 0xC03C,  "TLS_RSA_WITH_ARIA_128_CBC_SHA256 (0xc03c)");
+            CollectionHelper.SyncedSet(ht, 0xC03D,  "TLS_RSA_WITH_ARIA_256_CBC_SHA384 (0xc03d)");
+            CollectionHelper.SyncedSet(ht, 0xC03E,  "TLS_DH_DSS_WITH_ARIA_128_CBC_SHA256 (0xc03e)");
+            CollectionHelper.SyncedSet(ht, 0xC03F,  "TLS_DH_DSS_WITH_ARIA_256_CBC_SHA384 (0xc03f)");
+            CollectionHelper.SyncedSet(ht, 0xC040,  "TLS_DH_RSA_WITH_ARIA_128_CBC_SHA256 (0xc040)");
+            CollectionHelper.SyncedSet(ht, 0xC041,  "TLS_DH_RSA_WITH_ARIA_256_CBC_SHA384 (0xc041)");
+            CollectionHelper.SyncedSet(ht, 0xC042,  "TLS_DHE_DSS_WITH_ARIA_128_CBC_SHA256 (0xc042)");
+            CollectionHelper.SyncedSet(ht, 0xC043,  "TLS_DHE_DSS_WITH_ARIA_256_CBC_SHA384 (0xc043)");
+            CollectionHelper.SyncedSet(ht, 0xC044,  "TLS_DHE_RSA_WITH_ARIA_128_CBC_SHA256 (0xc044)");
+            CollectionHelper.SyncedSet(ht, 0xC045,  "TLS_DHE_RSA_WITH_ARIA_256_CBC_SHA384 (0xc045)");
+            CollectionHelper.SyncedSet(ht, 0xC046,  "TLS_DH_anon_WITH_ARIA_128_CBC_SHA256 (0xc046)");
+            CollectionHelper.SyncedSet(ht, 0xC047,  "TLS_DH_anon_WITH_ARIA_256_CBC_SHA384 (0xc047)");
+            CollectionHelper.SyncedSet(ht, 0xC048,  "TLS_ECDHE_ECDSA_WITH_ARIA_128_CBC_SHA256 (0xc048)");
+            CollectionHelper.SyncedSet(ht, 0xC049,  "TLS_ECDHE_ECDSA_WITH_ARIA_256_CBC_SHA384 (0xc049)");
+            CollectionHelper.SyncedSet(ht, 0xC04A,  "TLS_ECDH_ECDSA_WITH_ARIA_128_CBC_SHA256 (0xc04a)");
+            CollectionHelper.SyncedSet(ht, 0xC04B,  "TLS_ECDH_ECDSA_WITH_ARIA_256_CBC_SHA384 (0xc04b)");
+            CollectionHelper.SyncedSet(ht, 0xC04C,  "TLS_ECDHE_RSA_WITH_ARIA_128_CBC_SHA256 (0xc04c)");
+            CollectionHelper.SyncedSet(ht, 0xC04D,  "TLS_ECDHE_RSA_WITH_ARIA_256_CBC_SHA384 (0xc04d)");
+            CollectionHelper.SyncedSet(ht, 0xC04E,  "TLS_ECDH_RSA_WITH_ARIA_128_CBC_SHA256 (0xc04e)");
+            CollectionHelper.SyncedSet(ht, 0xC04F,  "TLS_ECDH_RSA_WITH_ARIA_256_CBC_SHA384 (0xc04f)");
+            CollectionHelper.SyncedSet(ht, 0xC050,  "TLS_RSA_WITH_ARIA_128_GCM_SHA256 (0xc050)");
+            CollectionHelper.SyncedSet(ht, 0xC051,  "TLS_RSA_WITH_ARIA_256_GCM_SHA384 (0xc051)");
+            CollectionHelper.SyncedSet(ht, 0xC052,  "TLS_DHE_RSA_WITH_ARIA_128_GCM_SHA256 (0xc052)");
+            CollectionHelper.SyncedSet(ht, 0xC053,  "TLS_DHE_RSA_WITH_ARIA_256_GCM_SHA384 (0xc053)");
+            CollectionHelper.SyncedSet(ht, 0xC054,  "TLS_DH_RSA_WITH_ARIA_128_GCM_SHA256 (0xc054)");
+            CollectionHelper.SyncedSet(ht, 0xC055,  "TLS_DH_RSA_WITH_ARIA_256_GCM_SHA384 (0xc055)");
+            CollectionHelper.SyncedSet(ht, 0xC056,  "TLS_DHE_DSS_WITH_ARIA_128_GCM_SHA256 (0xc056)");
+            CollectionHelper.SyncedSet(ht, 0xC057,  "TLS_DHE_DSS_WITH_ARIA_256_GCM_SHA384 (0xc057)");
+            CollectionHelper.SyncedSet(ht, 0xC058,  "TLS_DH_DSS_WITH_ARIA_128_GCM_SHA256 (0xc058)");
+            CollectionHelper.SyncedSet(ht, 0xC059,  "TLS_DH_DSS_WITH_ARIA_256_GCM_SHA384 (0xc059)");
+            CollectionHelper.SyncedSet(ht, 0xC05A,  "TLS_DH_anon_WITH_ARIA_128_GCM_SHA256 (0xc05a)");
+            CollectionHelper.SyncedSet(ht, 0xC05B,  "TLS_DH_anon_WITH_ARIA_256_GCM_SHA384 (0xc05b)");
+            CollectionHelper.SyncedSet(ht, 0xC05C,  "TLS_ECDHE_ECDSA_WITH_ARIA_128_GCM_SHA256 (0xc05c)");
+            CollectionHelper.SyncedSet(ht, 0xC05D,  "TLS_ECDHE_ECDSA_WITH_ARIA_256_GCM_SHA384 (0xc05d)");
+            CollectionHelper.SyncedSet(ht, 0xC05E,  "TLS_ECDH_ECDSA_WITH_ARIA_128_GCM_SHA256 (0xc05e)");
+            CollectionHelper.SyncedSet(ht, 0xC05F,  "TLS_ECDH_ECDSA_WITH_ARIA_256_GCM_SHA384 (0xc05f)");
+            CollectionHelper.SyncedSet(ht, 0xC060,  "TLS_ECDHE_RSA_WITH_ARIA_128_GCM_SHA256 (0xc060)");
+            CollectionHelper.SyncedSet(ht, 0xC061,  "TLS_ECDHE_RSA_WITH_ARIA_256_GCM_SHA384 (0xc061)");
+            CollectionHelper.SyncedSet(ht, 0xC062,  "TLS_ECDH_RSA_WITH_ARIA_128_GCM_SHA256 (0xc062)");
+            CollectionHelper.SyncedSet(ht, 0xC063,  "TLS_ECDH_RSA_WITH_ARIA_256_GCM_SHA384 (0xc063)");
+            CollectionHelper.SyncedSet(ht, 0xC064,  "TLS_PSK_WITH_ARIA_128_CBC_SHA256 (0xc064)");
+            CollectionHelper.SyncedSet(ht, 0xC065,  "TLS_PSK_WITH_ARIA_256_CBC_SHA384 (0xc065)");
+            CollectionHelper.SyncedSet(ht, 0xC066,  "TLS_DHE_PSK_WITH_ARIA_128_CBC_SHA256 (0xc066)");
+            CollectionHelper.SyncedSet(ht, 0xC067,  "TLS_DHE_PSK_WITH_ARIA_256_CBC_SHA384 (0xc067)");
+            CollectionHelper.SyncedSet(ht, 0xC068,  "TLS_RSA_PSK_WITH_ARIA_128_CBC_SHA256 (0xc068)");
+            CollectionHelper.SyncedSet(ht, 0xC069,  "TLS_RSA_PSK_WITH_ARIA_256_CBC_SHA384 (0xc069)");
+            CollectionHelper.SyncedSet(ht, 0xC06A,  "TLS_PSK_WITH_ARIA_128_GCM_SHA256 (0xc06a)");
+            CollectionHelper.SyncedSet(ht, 0xC06B,  "TLS_PSK_WITH_ARIA_256_GCM_SHA384 (0xc06b)");
+            CollectionHelper.SyncedSet(ht, 0xC06C,  "TLS_DHE_PSK_WITH_ARIA_128_GCM_SHA256 (0xc06c)");
+            CollectionHelper.SyncedSet(ht, 0xC06D,  "TLS_DHE_PSK_WITH_ARIA_256_GCM_SHA384 (0xc06d)");
+            CollectionHelper.SyncedSet(ht, 0xC06E,  "TLS_RSA_PSK_WITH_ARIA_128_GCM_SHA256 (0xc06e)");
+            CollectionHelper.SyncedSet(ht, 0xC06F,  "TLS_RSA_PSK_WITH_ARIA_256_GCM_SHA384 (0xc06f)");
+            CollectionHelper.SyncedSet(ht, 0xC070,  "TLS_ECDHE_PSK_WITH_ARIA_128_CBC_SHA256 (0xc070)");
+            CollectionHelper.SyncedSet(ht, 0xC071,  "TLS_ECDHE_PSK_WITH_ARIA_256_CBC_SHA384 (0xc071)");
+            CollectionHelper.SyncedSet(ht, 0xC072,  "TLS_ECDHE_ECDSA_WITH_CAMELLIA_128_CBC_SHA256 (0xc072)");
+            CollectionHelper.SyncedSet(ht, 0xC073,  "TLS_ECDHE_ECDSA_WITH_CAMELLIA_256_CBC_SHA384 (0xc073)");
+            CollectionHelper.SyncedSet(ht, 0xC074,  "TLS_ECDH_ECDSA_WITH_CAMELLIA_128_CBC_SHA256 (0xc074)");
+            CollectionHelper.SyncedSet(ht, 0xC075,  "TLS_ECDH_ECDSA_WITH_CAMELLIA_256_CBC_SHA384 (0xc075)");
+            CollectionHelper.SyncedSet(ht, 0xC076,  "TLS_ECDHE_RSA_WITH_CAMELLIA_128_CBC_SHA256 (0xc076)");
+            CollectionHelper.SyncedSet(ht, 0xC077,  "TLS_ECDHE_RSA_WITH_CAMELLIA_256_CBC_SHA384 (0xc077)");
+            CollectionHelper.SyncedSet(ht, 0xC078,  "TLS_ECDH_RSA_WITH_CAMELLIA_128_CBC_SHA256 (0xc078)");
+            CollectionHelper.SyncedSet(ht, 0xC079,  "TLS_ECDH_RSA_WITH_CAMELLIA_256_CBC_SHA384 (0xc079)");
+            CollectionHelper.SyncedSet(ht, 0xC07A,  "TLS_RSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc07a)");
+            CollectionHelper.SyncedSet(ht, 0xC07B,  "TLS_RSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc07b)");
+            CollectionHelper.SyncedSet(ht, 0xC07C,  "TLS_DHE_RSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc07c)");
+            CollectionHelper.SyncedSet(ht, 0xC07D,  "TLS_DHE_RSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc07d)");
+            CollectionHelper.SyncedSet(ht, 0xC07E,  "TLS_DH_RSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc07e)");
+            CollectionHelper.SyncedSet(ht, 0xC07F,  "TLS_DH_RSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc07f)");
+            CollectionHelper.SyncedSet(ht, 0xC080,  "TLS_DHE_DSS_WITH_CAMELLIA_128_GCM_SHA256 (0xc080)");
+            CollectionHelper.SyncedSet(ht, 0xC081,  "TLS_DHE_DSS_WITH_CAMELLIA_256_GCM_SHA384 (0xc081)");
+            CollectionHelper.SyncedSet(ht, 0xC082,  "TLS_DH_DSS_WITH_CAMELLIA_128_GCM_SHA256 (0xc082)");
+            CollectionHelper.SyncedSet(ht, 0xC083,  "TLS_DH_DSS_WITH_CAMELLIA_256_GCM_SHA384 (0xc083)");
+            CollectionHelper.SyncedSet(ht, 0xC084,  "TLS_DH_anon_WITH_CAMELLIA_128_GCM_SHA256 (0xc084)");
+            CollectionHelper.SyncedSet(ht, 0xC085,  "TLS_DH_anon_WITH_CAMELLIA_256_GCM_SHA384 (0xc085)");
+            CollectionHelper.SyncedSet(ht, 0xC086,  "TLS_ECDHE_ECDSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc086)");
+            CollectionHelper.SyncedSet(ht, 0xC087,  "TLS_ECDHE_ECDSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc087)");
+            CollectionHelper.SyncedSet(ht, 0xC088,  "TLS_ECDH_ECDSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc088)");
+            CollectionHelper.SyncedSet(ht, 0xC089,  "TLS_ECDH_ECDSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc089)");
+            CollectionHelper.SyncedSet(ht, 0xC08A,  "TLS_ECDHE_RSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc08a)");
+            CollectionHelper.SyncedSet(ht, 0xC08B,  "TLS_ECDHE_RSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc08b)");
+            CollectionHelper.SyncedSet(ht, 0xC08C,  "TLS_ECDH_RSA_WITH_CAMELLIA_128_GCM_SHA256 (0xc08c)");
+            CollectionHelper.SyncedSet(ht, 0xC08D,  "TLS_ECDH_RSA_WITH_CAMELLIA_256_GCM_SHA384 (0xc08d)");
+            CollectionHelper.SyncedSet(ht, 0xC08E,  "TLS_PSK_WITH_CAMELLIA_128_GCM_SHA256 (0xc08e)");
+            CollectionHelper.SyncedSet(ht, 0xC08F,  "TLS_PSK_WITH_CAMELLIA_256_GCM_SHA384 (0xc08f)");
+            CollectionHelper.SyncedSet(ht, 0xC090,  "TLS_DHE_PSK_WITH_CAMELLIA_128_GCM_SHA256 (0xc090)");
+            CollectionHelper.SyncedSet(ht, 0xC091,  "TLS_DHE_PSK_WITH_CAMELLIA_256_GCM_SHA384 (0xc091)");
+            CollectionHelper.SyncedSet(ht, 0xC092,  "TLS_RSA_PSK_WITH_CAMELLIA_128_GCM_SHA256 (0xc092)");
+            CollectionHelper.SyncedSet(ht, 0xC093,  "TLS_RSA_PSK_WITH_CAMELLIA_256_GCM_SHA384 (0xc093)");
+            CollectionHelper.SyncedSet(ht, 0xC094,  "TLS_PSK_WITH_CAMELLIA_128_CBC_SHA256 (0xc094)");
+            CollectionHelper.SyncedSet(ht, 0xC095,  "TLS_PSK_WITH_CAMELLIA_256_CBC_SHA384 (0xc095)");
+            CollectionHelper.SyncedSet(ht, 0xC096,  "TLS_DHE_PSK_WITH_CAMELLIA_128_CBC_SHA256 (0xc096)");
+            CollectionHelper.SyncedSet(ht, 0xC097,  "TLS_DHE_PSK_WITH_CAMELLIA_256_CBC_SHA384 (0xc097)");
+            CollectionHelper.SyncedSet(ht, 0xC098,  "TLS_RSA_PSK_WITH_CAMELLIA_128_CBC_SHA256 (0xc098)");
+            CollectionHelper.SyncedSet(ht, 0xC099,  "TLS_RSA_PSK_WITH_CAMELLIA_256_CBC_SHA384 (0xc099)");
+            CollectionHelper.SyncedSet(ht, 0xC09A,  "TLS_ECDHE_PSK_WITH_CAMELLIA_128_CBC_SHA256 (0xc09a)");
+            CollectionHelper.SyncedSet(ht, 0xC09B,  "TLS_ECDHE_PSK_WITH_CAMELLIA_256_CBC_SHA384 (0xc09b)");
+            CollectionHelper.SyncedSet(ht, 0xC09C,  "TLS_RSA_WITH_AES_128_CCM (0xc09c)");
+            CollectionHelper.SyncedSet(ht, 0xC09D,  "TLS_RSA_WITH_AES_256_CCM (0xc09d)");
+            CollectionHelper.SyncedSet(ht, 0xC09E,  "TLS_DHE_RSA_WITH_AES_128_CCM (0xc09e)");
+            CollectionHelper.SyncedSet(ht, 0xC09F,  "TLS_DHE_RSA_WITH_AES_256_CCM (0xc09f)");
+            CollectionHelper.SyncedSet(ht, 0xC0A0,  "TLS_RSA_WITH_AES_128_CCM_8 (0xc0a0)");
+            CollectionHelper.SyncedSet(ht, 0xC0A1,  "TLS_RSA_WITH_AES_256_CCM_8 (0xc0a1)");
+            CollectionHelper.SyncedSet(ht, 0xC0A2,  "TLS_DHE_RSA_WITH_AES_128_CCM_8 (0xc0a2)");
+            CollectionHelper.SyncedSet(ht, 0xC0A3,  "TLS_DHE_RSA_WITH_AES_256_CCM_8 (0xc0a3)");
+            CollectionHelper.SyncedSet(ht, 0xC0A4,  "TLS_PSK_WITH_AES_128_CCM (0xc0a4)");
+            CollectionHelper.SyncedSet(ht, 0xC0A5,  "TLS_PSK_WITH_AES_256_CCM (0xc0a5)");
+            CollectionHelper.SyncedSet(ht, 0xC0A6,  "TLS_DHE_PSK_WITH_AES_128_CCM (0xc0a6)");
+            CollectionHelper.SyncedSet(ht, 0xC0A7,  "TLS_DHE_PSK_WITH_AES_256_CCM (0xc0a7)");
+            CollectionHelper.SyncedSet(ht, 0xC0A8,  "TLS_PSK_WITH_AES_128_CCM_8 (0xc0a8)");
+            CollectionHelper.SyncedSet(ht, 0xC0A9,  "TLS_PSK_WITH_AES_256_CCM_8 (0xc0a9)");
+            CollectionHelper.SyncedSet(ht, 0xC0AA,  "TLS_PSK_DHE_WITH_AES_128_CCM_8 (0xc0aa)");
+            CollectionHelper.SyncedSet(ht, 0xC0AB,  "TLS_PSK_DHE_WITH_AES_256_CCM_8 (0xc0ab)");
+            CollectionHelper.SyncedSet(ht, 0xC0AC,  "TLS_ECDHE_ECDSA_WITH_AES_128_CCM (0xc0ac)");
+            CollectionHelper.SyncedSet(ht, 0xC0AD,  "TLS_ECDHE_ECDSA_WITH_AES_256_CCM (0xc0ad)");
+            CollectionHelper.SyncedSet(ht, 0xC0AE,  "TLS_ECDHE_ECDSA_WITH_AES_128_CCM_8 (0xc0ae)");
+            CollectionHelper.SyncedSet(ht, 0xC0AF,  "TLS_ECDHE_ECDSA_WITH_AES_256_CCM_8 (0xc0af)");
+            CollectionHelper.SyncedSet(ht, 0xCC13,  "TLS_ECDHE_RSA_WITH_CHACHA20_POLY1305_SHA256 (0xcc13)");
+            CollectionHelper.SyncedSet(ht, 0xCC14,  "TLS_ECDHE_ECDSA_WITH_CHACHA20_POLY1305_SHA256 (0xcc14)");
+            CollectionHelper.SyncedSet(ht, 0xCC15,  "TLS_DHE_RSA_WITH_CHACHA20_POLY1305_SHA256 (0xcc15)");
+            CollectionHelper.SyncedSet(ht, 0xFEFE,  "SSL_RSA_FIPS_WITH_DES_CBC_SHA (0xfefe)");
+            CollectionHelper.SyncedSet(ht, 0xFEFF,  "SSL_RSA_FIPS_WITH_3DES_EDE_CBC_SHA (0xfeff)");
+            CollectionHelper.SyncedSet(ht, 0xFFE0,  "SSL_RSA_FIPS_WITH_3DES_EDE_CBC_SHA (0xffe0)");
+            CollectionHelper.SyncedSet(ht, 0xFFE1,  "SSL_RSA_FIPS_WITH_DES_CBC_SHA (0xffe1)");
+            CollectionHelper.SyncedSet(ht, 0x010080, "SSL2_RC4_128_WITH_MD5 (0x010080)");
+            CollectionHelper.SyncedSet(ht, 0x020080, "SSL2_RC4_128_EXPORT40_WITH_MD5 (0x020080)");
+            CollectionHelper.SyncedSet(ht, 0x030080, "SSL2_RC2_128_CBC_WITH_MD5 (0x030080)");
+            CollectionHelper.SyncedSet(ht, 0x040080, "SSL2_RC2_128_CBC_EXPORT40_WITH_MD5 (0x040080)");
+            CollectionHelper.SyncedSet(ht, 0x050080, "SSL2_IDEA_128_CBC_WITH_MD5 (0x050080)");
+            CollectionHelper.SyncedSet(ht, 0x060040, "SSL2_DES_64_CBC_WITH_MD5 (0x060040)");
+            CollectionHelper.SyncedSet(ht, 0x0700C0, "SSL2_DES_192_EDE3_CBC_WITH_MD5 (0x0700c0)");
             // TLS 1.3
-            CollectionHelper._Old(ht, TlsAes128GcmSha256Id,  "TLS_AES_128_GCM_SHA256 (0x1301)");
-            CollectionHelper._Old(ht, TlsAes256GcmSha384Id,  "TLS_AES_256_GCM_SHA384 (0x1302)");
-            CollectionHelper._Old(ht, TlsChaCha20Poly1305Sha256Id,  "TLS_CHACHA20_POLY1305_SHA256 (0x1303)");
-            CollectionHelper._Old(ht, TlsAes256GcmSha384Alt1304Id,  "TLS_AES_256_GCM_SHA384 (0x1304)");
-            CollectionHelper._Old(ht, TlsAes128GcmSha256Alt1305Id,  "TLS_AES_128_GCM_SHA256 (0x1305)");
+            CollectionHelper.SyncedSet(ht, TlsAes128GcmSha256Id,  "TLS_AES_128_GCM_SHA256 (0x1301)");
+            CollectionHelper.SyncedSet(ht, TlsAes256GcmSha384Id,  "TLS_AES_256_GCM_SHA384 (0x1302)");
+            CollectionHelper.SyncedSet(ht, TlsChaCha20Poly1305Sha256Id,  "TLS_CHACHA20_POLY1305_SHA256 (0x1303)");
+            CollectionHelper.SyncedSet(ht, TlsAes256GcmSha384Alt1304Id,  "TLS_AES_256_GCM_SHA384 (0x1304)");
+            CollectionHelper.SyncedSet(ht, TlsAes128GcmSha256Alt1305Id,  "TLS_AES_128_GCM_SHA256 (0x1305)");
             return ht;
         }
 
@@ -645,7 +645,7 @@ namespace Cryptography.Internal
             registeredSuites.Clear();
             suitesById.Clear();
             for(int i = 0; i < all.Length; i++) {
-                CollectionHelper._Old(suitesById, all[i].GetId(), all[i]);
+                CollectionHelper.SyncedSet(suitesById, all[i].GetId(), all[i]);
                 if((all[i].GetId() & 0xFF0000) == 0 && !all[i].IsAnonymous()) {
                     registeredSuites.Add(all[i]);
                 }
@@ -712,8 +712,8 @@ namespace Cryptography.Internal
 
             // CBC mode
             if(!IsAead()) {
-                CryptoFactory._hzA(cipher, CipherMode.CBC);
-                CryptoFactory._9PB(cipher, PaddingMode.None);
+                CryptoFactory.SetSymmetricMode(cipher, CipherMode.CBC);
+                CryptoFactory.SetSymmetricPadding(cipher, PaddingMode.None);
             } else {
                 // make sure ChaCha20 does not use the set IV
                 ChaCha20Cipher chaCha = cipher as ChaCha20Cipher;
@@ -735,7 +735,7 @@ namespace Cryptography.Internal
         }
     
         public int GetHashSize() {
-            return CryptoFactory._0(mac) / 8;
+            return CryptoFactory.GetHashSize(mac) / 8;
         }
     
         public int GetBlockSize() {
@@ -798,17 +798,17 @@ namespace Cryptography.Internal
     
         public void SetKeyAndIv(byte[] key, byte[] iv) {
             if(iv != null && iv.Length > 0) {
-                CryptoFactory._YiA(cipher, iv);
+                CryptoFactory.SetSymmetricIV(cipher, iv);
             }
-            CryptoFactory._NPb(cipher, key);
+            CryptoFactory.SetSymmetricKey(cipher, key);
         }
     
         public byte[] GetKey() {
-            return CryptoFactory._G5C(cipher);
+            return CryptoFactory.GetSymmetricKey(cipher);
         }
     
         public void SetMacKey(byte[] key) {			// master secret
-            CryptoFactory._Rxb(mac, key);
+            CryptoFactory.SetKeyedHashKey(mac, key);
             macKey = key;
         }
 
@@ -1002,7 +1002,7 @@ namespace Cryptography.Internal
             }
 
             for(int c = 0; c < registeredSuites.Count; c++) {
-                if(StringHelper._omc(((CipherSuite)registeredSuites[c]).suiteName, name)) {
+                if(StringHelper.EqualsOrdinal(((CipherSuite)registeredSuites[c]).suiteName, name)) {
                     return ((CipherSuite)registeredSuites[c]).suiteId;
                 }
             }
@@ -1019,7 +1019,7 @@ namespace Cryptography.Internal
             }
 
             if(names.IndexOf("*", StringComparison.Ordinal) == -1) {
-                string[] parts = StringHelper._DvA(names, ";", true);
+                string[] parts = StringHelper.Split(names, ";", true);
                 suites = new ObjectList();
                 for(int i = 0; i < parts.Length; i++) {
                     CipherSuite named = FindByName(parts[i]);
@@ -1066,7 +1066,7 @@ namespace Cryptography.Internal
         }
 
         public static CipherSuite GetSuite(int id, bool preferProvider) {
-            CipherSuite suite = (CipherSuite)CollectionHelper._tKb(suitesById, id);
+            CipherSuite suite = (CipherSuite)CollectionHelper.SyncedGet(suitesById, id);
             if(suite != null) {
                 return suite.CreateInitialized(preferProvider);
             }
@@ -1098,7 +1098,7 @@ namespace Cryptography.Internal
             }
 
             for(p = 0; p < offered.Length; p++) {
-                CipherSuite suite = (CipherSuite)CollectionHelper._tKb(suitesById, offered[p]);
+                CipherSuite suite = (CipherSuite)CollectionHelper.SyncedGet(suitesById, offered[p]);
                 if(suite != null) {
                     if(allowExport || !suite.IsExportGrade()) {
                         if(anyName || suite.MatchesName(names)) {
@@ -1171,25 +1171,25 @@ namespace Cryptography.Internal
         private static KeyedHashAlgorithm CreateHmacByName(string name) {
             try {
                 if(PlatformInfo._s4A()) {
-                    return CryptoFactory._GhB(name, true);
+                    return CryptoFactory.CreateKeyedHashForVariant(name, true);
                 }
             } catch {
                 //Do nothing
             }
-            return CryptoFactory._V8b(name);
+            return CryptoFactory.CreateKeyedHashAlgorithm(name);
         }
     
         private static SymmetricAlgorithm CreateCipherAlgorithm(string name, bool preferProvider) {
             SymmetricAlgorithm algorithm = null;
             if(preferProvider) {
                 try {
-                    algorithm = CryptoFactory._RzB(name, 2);
+                    algorithm = CryptoFactory.CreateSymmetricAlgorithmWithKeySize(name, 2);
                 } catch (Exception) {
                     //Do nothing - fall through to the default creation below
                 }
             }
             if(algorithm == null) {
-                algorithm = CryptoFactory._97A(name);
+                algorithm = CryptoFactory.CreateSymmetricAlgorithm(name);
             }
             return algorithm;
         }
@@ -1206,7 +1206,7 @@ namespace Cryptography.Internal
 
         public static byte[] ComputeHmac(int hash, byte[] key, byte[] data) {
             KeyedHashAlgorithm hmac = CreateHmac(hash);
-            CryptoFactory._Rxb(hmac, key);
+            CryptoFactory.SetKeyedHashKey(hmac, key);
             byte[] result = hmac.ComputeHash(data);
             return result;
         }
@@ -1216,8 +1216,8 @@ namespace Cryptography.Internal
             try {
                 KeyedHashAlgorithm hmac = CreateHmac(hash);
                 int rounds = length;
-                if(CryptoFactory._0(hmac)/8 > rounds) {
-                    rounds = CryptoFactory._0(hmac)/8;
+                if(CryptoFactory.GetHashSize(hmac)/8 > rounds) {
+                    rounds = CryptoFactory.GetHashSize(hmac)/8;
                 }
                 if(length <= 0) {
                     length = rounds;
@@ -1226,18 +1226,18 @@ namespace Cryptography.Internal
                 byte[] previous = new byte[0];
                 for(int i = 1; i <= rounds; i++) {
                     hmac = CreateHmac(hash);
-                    CryptoFactory._Rxb(hmac, secret);
+                    CryptoFactory.SetKeyedHashKey(hmac, secret);
                     ByteBuffer input = new ByteBuffer(previous);
                     input._XYb(seed);
                     input._8ib((byte)(i & 0xFF));
                     byte[] block = hmac.ComputeHash( input._su());
                     output._XYb(block);
-                    if(output._SxC() >= length) {
+                    if(output.GetLength() >= length) {
                         break;
                     }
                     previous = block;
                 } // end for
-                return output._jiB(0, length);
+                return output.Slice(0, length);
             } catch(Exception e1) {
                 throw new TlsException(e1);
             }
@@ -1245,13 +1245,13 @@ namespace Cryptography.Internal
 
         public static byte[] EncodePrfSeed(byte[] label, int length, byte[] context, byte[] prefix) {
             ByteWriter writer = new ByteWriter();
-            writer._MqB(length);
-            writer._diA(prefix.Length + label.Length);
-            writer._nwC(prefix);
-            writer._nwC(label);
-            writer._diA(context.Length);
-            writer._nwC(context);
-            return writer._WFC();
+            writer.WriteUInt16(length);
+            writer.WriteUInt8(prefix.Length + label.Length);
+            writer.WriteBytes(prefix);
+            writer.WriteBytes(label);
+            writer.WriteUInt8(context.Length);
+            writer.WriteBytes(context);
+            return writer.ToArray();
         }
 
         public static byte[] ExpandKeyBlock(int hash, byte[] secret, byte[] label, byte[] context, int length,
@@ -1264,7 +1264,7 @@ namespace Cryptography.Internal
         public static byte[] ComputeFinishedHash(int hash, byte[] secret, byte[] label, byte[] context,
             byte[] prefix) {
 
-            return ExpandKeyBlock(hash, secret, label, context, CryptoFactory._0(CreateHmac(hash))/8, prefix);
+            return ExpandKeyBlock(hash, secret, label, context, CryptoFactory.GetHashSize(CreateHmac(hash))/8, prefix);
         }
 
         public static bool IsEcdhSuiteId(int id) {

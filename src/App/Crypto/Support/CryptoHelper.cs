@@ -184,7 +184,7 @@ namespace App.Crypto.Support
             }
             else if(algorithm is CipherCore)
             {
-                ((CipherCore)algorithm)._Cvb((AsnKeyBuilder)parameters);
+                ((CipherCore)algorithm).ImportParameters((AsnKeyBuilder)parameters);
             }
             else
             {
@@ -361,7 +361,7 @@ namespace App.Crypto.Support
             }
             else
             {
-                ((CipherCore)algorithm)._Fc(keySize);
+                ((CipherCore)algorithm).SetCurveSize(keySize);
             }
         }
 
@@ -568,7 +568,7 @@ namespace App.Crypto.Support
             if (key is AsnKeyBuilder)
             {
                 AsnKeyBuilder ecKey = (AsnKeyBuilder)key;
-                if (ecKey._ph() && TextUtilities._HVA(hashName))
+                if (ecKey.IsEdwards() && TextUtilities._HVA(hashName))
                 {
                     AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("EdDSA");
                     if (algorithm is CngECDsa)
@@ -578,8 +578,8 @@ namespace App.Crypto.Support
                     else
                     {
                         CipherCore ec = (CipherCore)algorithm;
-                        ec._Cvb(ecKey);
-                        return ec._wUB(data);
+                        ec.ImportParameters(ecKey);
+                        return ec.SignDataDefault(data);
                     }
                 }
             }
@@ -671,7 +671,7 @@ namespace App.Crypto.Support
             {
                 AsnKeyBuilder ecKey = (AsnKeyBuilder)key;
                 AsymmetricAlgorithm algorithm;
-                if (ecKey._ph())
+                if (ecKey.IsEdwards())
                 {
                     algorithm = CreateAsymmetricAlgorithm("EdDSA");
                 }
@@ -692,12 +692,12 @@ namespace App.Crypto.Support
                 else
                 {
                     CipherCore ec = (CipherCore)algorithm;
-                    ec._Cvb(ecKey);
+                    ec.ImportParameters(ecKey);
                     if (deterministicNonce)
                     {
-                        ec._GqA(1);
+                        ec.SetSignatureFormat(1);
                     }
-                    return ec._LmA(digest);
+                    return ec.SignHash(digest);
                 }
             }
             // A null key reaches this line and throws NullReferenceException from ToString.
@@ -722,7 +722,7 @@ namespace App.Crypto.Support
                 if (key is AsnKeyBuilder)
                 {
                     AsnKeyBuilder ecKey = (AsnKeyBuilder)key;
-                    if (ecKey._ph() && TextUtilities._HVA(hashName))
+                    if (ecKey.IsEdwards() && TextUtilities._HVA(hashName))
                     {
                         AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("EdDSA");
                         if (algorithm is CngECDsa)
@@ -730,8 +730,8 @@ namespace App.Crypto.Support
                             throw new CacheFormatException("EdDSA is not available in CNG.");
                         }
                         CipherCore ec = (CipherCore)algorithm;
-                        ec._Cvb(ecKey);
-                        return ec._3yc(data, signature);
+                        ec.ImportParameters(ecKey);
+                        return ec.VerifyData(data, signature);
                     }
                 }
 
@@ -789,7 +789,7 @@ namespace App.Crypto.Support
                 }
                 if (key is AsnKeyBuilder)
                 {
-                    AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm(((AsnKeyBuilder)key)._ph() ? "EdDSA" : "ECDSA");
+                    AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm(((AsnKeyBuilder)key).IsEdwards() ? "EdDSA" : "ECDSA");
                     if (algorithm is CngECDsa)
                     {
                         CngECDsa cng = (CngECDsa)algorithm;
@@ -799,8 +799,8 @@ namespace App.Crypto.Support
                     else
                     {
                         CipherCore ec = (CipherCore)algorithm;
-                        ec._Cvb((AsnKeyBuilder)key);
-                        return ec._jqc(digest, signature);
+                        ec.ImportParameters((AsnKeyBuilder)key);
+                        return ec.VerifyHash(digest, signature);
                     }
                 }
                 AsymmetricAlgorithm dsaAlgorithm = CreateAsymmetricAlgorithm("DSA");
@@ -1035,7 +1035,7 @@ namespace App.Crypto.Support
             }
             else
             {
-                return CipherCore._Jvc(privateKey._ALd(), publicKey, false);
+                return CipherCore.ComputeSharedSecret(privateKey.GetPrivateScalar(), publicKey, false);
             }
         }
 
@@ -1051,14 +1051,14 @@ namespace App.Crypto.Support
             else
             {
                 CipherCore ec = (CipherCore)algorithm;
-                ec._Fc(keySize);
+                ec.SetCurveSize(keySize);
                 return ec._XfC(true);
             }
         }
 
         public static byte[] GetBigNumberBytesTrimmed(BigIntegerValue value)
         {
-            return TrimLeadingZeroByte(value._yIC());
+            return TrimLeadingZeroByte(value.ToByteArray());
         }
 
         /// <summary>
@@ -1078,7 +1078,7 @@ namespace App.Crypto.Support
 
         public static byte[] GetBigNumberBytesPadded(BigIntegerValue value)
         {
-            return PadLeadingZeroByte(value._yIC());
+            return PadLeadingZeroByte(value.ToByteArray());
         }
 
         /// <summary>
@@ -1341,23 +1341,23 @@ namespace App.Crypto.Support
 
         private static BigIntegerValue SearchModularSolution(BigIntegerValue lower, BigIntegerValue upper, BigIntegerValue numerator, BigIntegerValue divisor)
         {
-            BigIntegerValue quotient = numerator._5Ec(divisor);
-            BigIntegerValue two = BigIntegerValue._RTA(2L);
+            BigIntegerValue quotient = numerator.Gcd(divisor);
+            BigIntegerValue two = BigIntegerValue.ValueOf(2L);
             if (!quotient.Equals(BigIntegerValue._OSC))
             {
-                if (lower._bsc(quotient) <= 0 && quotient._bsc(upper) <= 0)
+                if (lower.CompareTo(quotient) <= 0 && quotient.CompareTo(upper) <= 0)
                 {
                     return quotient;
                 }
                 return null;
             }
-            if (divisor._GiB(0))
+            if (divisor.TestBit(0))
             {
-                return SearchModularSolution(lower, upper, BigIntegerValue._OSC._QTc(numerator)._20C(divisor)._sr(two)._xMA(numerator), divisor._20C(two));
+                return SearchModularSolution(lower, upper, BigIntegerValue._OSC.Subtract(numerator).Multiply(divisor).Mod(two).Add(numerator), divisor.Multiply(two));
             }
 
-            lower = numerator._QTc(lower)._sr(divisor)._xMA(lower);
-            if (lower._bsc(upper) == 1)
+            lower = numerator.Subtract(lower).Mod(divisor).Add(lower);
+            if (lower.CompareTo(upper) == 1)
             {
                 return null;
             }
@@ -1397,15 +1397,15 @@ namespace App.Crypto.Support
                         return null;
                     }
                 }
-                BigIntegerValue range = upper._QTc(lower);
+                BigIntegerValue range = upper.Subtract(lower);
                 do
                 {
-                    result = new BigIntegerValue(range._TYC(), random);
+                    result = new BigIntegerValue(range.BitLength(), random);
                 }
-                while (result._bsc(range) > 0);
-                result = result._xMA(lower);
-                BigIntegerValue limit = result._xMA(divisor._20C(BigIntegerValue._RTA(upper._TYC())));
-                if (limit._bsc(upper) > 0)
+                while (result.CompareTo(range) > 0);
+                result = result.Add(lower);
+                BigIntegerValue limit = result.Add(divisor.Multiply(BigIntegerValue.ValueOf(upper.BitLength())));
+                if (limit.CompareTo(upper) > 0)
                 {
                     limit = upper;
                 }

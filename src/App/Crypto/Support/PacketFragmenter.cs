@@ -62,8 +62,8 @@ namespace App.Crypto.Support
 				this._ipv6Header.PayloadLength = payload.Length;
 				this._ipv6Header.NextHeader = (byte)(protocol & 255);
 				this._ipv6Header.HopLimit = (byte)(timeToLive & 255);
-				this._ipv6Header.SourceAddress = TextUtilities._Ybb(sourceAddress);
-				this._ipv6Header.DestinationAddress = TextUtilities._Ybb(destinationAddress);
+				this._ipv6Header.SourceAddress = TextUtilities.Clone(sourceAddress);
+				this._ipv6Header.DestinationAddress = TextUtilities.Clone(destinationAddress);
 				return;
 			}
 			this._ipv4Header.TypeOfService = (byte)(typeOfService & 255);
@@ -73,14 +73,14 @@ namespace App.Crypto.Support
 			this._ipv4Header.FragmentOffset = 0;
 			this._ipv4Header.TimeToLive = (byte)(timeToLive & 255);
 			this._ipv4Header.Protocol = (byte)(protocol & 255);
-			this._ipv4Header.SourceAddress = TextUtilities._Ybb(sourceAddress);
-			this._ipv4Header.DestinationAddress = TextUtilities._Ybb(destinationAddress);
+			this._ipv4Header.SourceAddress = TextUtilities.Clone(sourceAddress);
+			this._ipv4Header.DestinationAddress = TextUtilities.Clone(destinationAddress);
 		}
 		public byte[] GetNextPacket()
 		{
 			// A null return means the payload has been fully sent, and every later call returns
 			// null too.
-			if (this._buffer._VyB() == 0)
+			if (this._buffer.GetLength() == 0)
 			{
 				return null;
 			}
@@ -89,22 +89,22 @@ namespace App.Crypto.Support
 				// An IPv6 payload is sent whole when fragmentation is off, or when it is the first
 				// packet and under 1024 bytes. Exactly 1024 bytes takes the fragment path as a
 				// single fragment with MoreFragments false.
-				if (this._dontFragment || (this._fragmentOffset == 0 && this._buffer._VyB() < MaxFragmentSize))
+				if (this._dontFragment || (this._fragmentOffset == 0 && this._buffer.GetLength() < MaxFragmentSize))
 				{
-					this._ipv6Header.PayloadLength = this._buffer._VyB();
-					byte[] data = this._buffer._V7c();
-					this._buffer._D2A();
+					this._ipv6Header.PayloadLength = this._buffer.GetLength();
+					byte[] data = this._buffer.ToArray();
+					this._buffer.Clear();
 					return this.BuildIpv6Packet(this._ipv6Header, data);
 				}
-				int num = (this._buffer._VyB() > MaxFragmentSize) ? MaxFragmentSize : this._buffer._VyB();
+				int num = (this._buffer.GetLength() > MaxFragmentSize) ? MaxFragmentSize : this._buffer.GetLength();
 				PacketFragmenter.FragmentHeader fragmentHeader = default(PacketFragmenter.FragmentHeader);
 				fragmentHeader.NextHeader = (byte)this._protocol;
 				fragmentHeader.FragmentOffset = this._fragmentOffset;
 				fragmentHeader.Identification = this._identification;
 				// This must be read before the sent bytes are removed from the buffer.
-				fragmentHeader.MoreFragments = (this._buffer._VyB() > MaxFragmentSize);
+				fragmentHeader.MoreFragments = (this._buffer.GetLength() > MaxFragmentSize);
 				this._fragmentOffset += num / 8;
-				byte[] fragmentData = this._buffer._b5A(0, num);
+				byte[] fragmentData = this._buffer.Slice(0, num);
 				this._buffer._4jC(0, num);
 				return this.BuildIpv6FragmentPacket(this._ipv6Header, fragmentHeader, fragmentData);
 			}
@@ -113,7 +113,7 @@ namespace App.Crypto.Support
 				int num2 = 0;
 				if (this._dontFragment)
 				{
-					num2 = this._buffer._VyB();
+					num2 = this._buffer.GetLength();
 					// Flag value 2 is Don't Fragment. The whole remaining payload goes out in one
 					// packet, however large it is.
 					this._ipv4Header.FragmentFlags = 2;
@@ -121,15 +121,15 @@ namespace App.Crypto.Support
 				}
 				else
 				{
-					num2 = ((this._buffer._VyB() > MaxFragmentSize) ? MaxFragmentSize : this._buffer._VyB());
+					num2 = ((this._buffer.GetLength() > MaxFragmentSize) ? MaxFragmentSize : this._buffer.GetLength());
 					// Flag value 1 is More Fragments. It is set only while more than 1024 bytes
 					// remain.
-					this._ipv4Header.FragmentFlags = ((this._buffer._VyB() > MaxFragmentSize) ? (byte)1 : (byte)0);
+					this._ipv4Header.FragmentFlags = ((this._buffer.GetLength() > MaxFragmentSize) ? (byte)1 : (byte)0);
 					this._ipv4Header.FragmentOffset = this._fragmentOffset;
 					this._fragmentOffset += num2 / 8;
 				}
 				this._ipv4Header.TotalLength = 20 + num2;
-				byte[] array = this._buffer._b5A(0, num2);
+				byte[] array = this._buffer.Slice(0, num2);
 				this._buffer._4jC(0, array.Length);
 				return this.BuildIpv4Packet(this._ipv4Header, array);
 			}

@@ -249,7 +249,7 @@ namespace App.Crypto.Support
         public void SetAuthMode(int mode)
         {
             // GSSAPI with MIC (mode 5) is allowed only where `EmptyData._CYB` holds.
-            if (!EmptyData._CYB() && mode == 5)
+            if (!EmptyData.IsWindows() && mode == 5)
             {
                 throw new CacheFormatException(_0QA, "GSSAPIWithMic mode is not supported on this operating system.");
             }
@@ -277,7 +277,7 @@ namespace App.Crypto.Support
             for (int i = 0; i < algorithms.Length; i++)
             {
                 string s = algorithms[i];
-                if (!TextUtilities._wp(s, "ssh-rsa-cert-v01@openssh.com"))
+                if (!TextUtilities.EqualsIgnoreCase(s, "ssh-rsa-cert-v01@openssh.com"))
                 {
                     list.Add(algorithms[i]);
                 }
@@ -321,7 +321,7 @@ namespace App.Crypto.Support
             // left after this one. For example, max 3 on attempt 1 (`_retryAttempt` 0) gives 3 - 0
             // - 1 = 2.
             int remaining = GetMaxRetryCount() <= 0 ? -1 : GetMaxRetryCount() - _retryAttempt - 1;
-            OnRetryCheck(_VsB(), _h6C(), _retryAttempt + 1, remaining, GetMaxRetryCount(), GetRetryInterval(), 0, 0, cancel);
+            OnRetryCheck(GetRemoteHost(), GetRemotePort(), _retryAttempt + 1, remaining, GetMaxRetryCount(), GetRetryInterval(), 0, 0, cancel);
             // A handler can cancel, which also stops all further automatic retries.
             if (cancel[0])
             {
@@ -343,8 +343,8 @@ namespace App.Crypto.Support
                 {
                     if (!_xbA())
                     {
-                        OnErrorRaised(CacheFormatException._xsB(ex), CacheFormatException._IiA(ex));
-                        OnReconnectFailed(CacheFormatException._xsB(ex), CacheFormatException._IiA(ex), _retryAttempt + 1, remaining);
+                        OnErrorRaised(CacheFormatException.GetErrorCode(ex), CacheFormatException.GetMessage(ex));
+                        OnReconnectFailed(CacheFormatException.GetErrorCode(ex), CacheFormatException.GetMessage(ex), _retryAttempt + 1, remaining);
                     }
                     // The error is always rethrown so `RetryReconnect` can count the failed
                     // attempt.
@@ -368,7 +368,7 @@ namespace App.Crypto.Support
             }
             // Attempts are spaced by the interval in milliseconds from the end of the last
             // attempt. For example, `RetryInterval` 5 waits 5000 ms.
-            if (ArrayHelpers.ByteBuffer._Atb() < _nextRetryTime)
+            if (ArrayHelpers.ByteBuffer.CurrentMillis() < _nextRetryTime)
             {
                 return;
             }
@@ -383,7 +383,7 @@ namespace App.Crypto.Support
                 _retryAttempt++;
                 // An error with code `_41C` ends automatic reconnection for good and resets the
                 // counter.
-                if (e is CacheFormatException && ((CacheFormatException)e)._Qo() == _41C)
+                if (e is CacheFormatException && ((CacheFormatException)e).GetCode() == _41C)
                 {
                     _reconnectActive = false;
                     _retryAttempt = 0;
@@ -401,7 +401,7 @@ namespace App.Crypto.Support
                 }
                 // The next allowed time is set after every attempt, whether it succeeded or
                 // failed.
-                _nextRetryTime = ArrayHelpers.ByteBuffer._Atb() + _retryInterval * 1000;
+                _nextRetryTime = ArrayHelpers.ByteBuffer.CurrentMillis() + _retryInterval * 1000;
                 _reconnecting = false;
             }
         }
@@ -426,7 +426,7 @@ namespace App.Crypto.Support
             {
                 if (ex != null)
                 {
-                    OnErrorRaised(CacheFormatException._xsB(ex), CacheFormatException._IiA(ex));
+                    OnErrorRaised(CacheFormatException.GetErrorCode(ex), CacheFormatException.GetMessage(ex));
                     _mnC();
                 }
                 lock (_U3c)
@@ -444,290 +444,290 @@ namespace App.Crypto.Support
         }
         protected internal override string ProcessOption(SettingAccessor setting)
         {
-            if (setting._9Ab("UseNone"))
+            if (setting.NameEquals("UseNone"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _useNone + "";
                 }
-                _useNone = setting._f1A();
+                _useNone = setting.GetBoolValue();
             }
-            else if (setting._9Ab("AcceptAnyServerCert") || setting._9Ab("SSHAcceptAnyServerHostKey"))
+            else if (setting.NameEquals("AcceptAnyServerCert") || setting.NameEquals("SSHAcceptAnyServerHostKey"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return GetAcceptAnyServerCert() + "";
                 }
-                SetAcceptAnyServerCert(setting._f1A());
+                SetAcceptAnyServerCert(setting.GetBoolValue());
             }
-            else if (setting._9Ab("SSHAcceptServerHostKeyFingerPrint"))
+            else if (setting.NameEquals("SSHAcceptServerHostKeyFingerPrint"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _acceptedFingerprints;
                 }
-                _acceptedFingerprints = setting._DSC();
+                _acceptedFingerprints = setting.GetValue();
             }
-            else if (setting._9Ab("SSHAcceptServerCAKey"))
+            else if (setting.NameEquals("SSHAcceptServerCAKey"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return GetServerCaKey();
                 }
-                SetServerCaKey(setting._DSC());
+                SetServerCaKey(setting.GetValue());
             }
-            else if (setting._9Ab("DoNotRepeatAuthMethods"))
+            else if (setting.NameEquals("DoNotRepeatAuthMethods"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _doNotRepeatAuthMethods + "";
                 }
-                _doNotRepeatAuthMethods = setting._f1A();
+                _doNotRepeatAuthMethods = setting.GetBoolValue();
             }
-            else if (setting._9Ab("ClientSSHVersion") || setting._9Ab("ClientSSHVersionString"))
+            else if (setting.NameEquals("ClientSSHVersion") || setting.NameEquals("ClientSSHVersionString"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _SJd();
                 }
-                _Y6(setting._DSC());
+                _Y6(setting.GetValue());
             }
-            else if ((setting._9Ab("ServerSSHVersion") || setting._9Ab("ServerSSHVersionString")) && setting._Umc())
+            else if ((setting.NameEquals("ServerSSHVersion") || setting.NameEquals("ServerSSHVersionString")) && setting.IsBareName())
             {
                 return GetServerVersionString();
             }
-            else if (setting._9Ab("KerberosRealm"))
+            else if (setting.NameEquals("KerberosRealm"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _kerberosRealm;
                 }
-                _kerberosRealm = setting._5S();
+                _kerberosRealm = setting.GetRawValue();
             }
-            else if (setting._9Ab("KerberosDelegation"))
+            else if (setting.NameEquals("KerberosDelegation"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _kerberosDelegation + "";
                 }
-                _kerberosDelegation = setting._f1A();
+                _kerberosDelegation = setting.GetBoolValue();
             }
-            else if (setting._9Ab("GSSAPIMechanisms"))
+            else if (setting.NameEquals("GSSAPIMechanisms"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return GetGssapiMechanisms() + "";
                 }
-                SetGssapiMechanisms(setting._BhC());
+                SetGssapiMechanisms(setting.GetIntValue());
             }
-            else if (setting._9Ab("KerberosCacheCredentials"))
+            else if (setting.NameEquals("KerberosCacheCredentials"))
             {
-                if (!EmptyData._CYB())
+                if (!EmptyData.IsWindows())
                 {
                     throw new CacheFormatException(_0QA, "KerberosCacheCredentials is not supported on this operating system.");
                 }
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
-                    return _LPA._7vb() + "";
+                    return _LPA.IsCachingEnabled() + "";
                 }
-                _LPA._m5c(setting._f1A());
+                _LPA.SetCachingEnabled(setting.GetBoolValue());
             }
-            else if (setting._9Ab("KerberosCacheExpiration"))
+            else if (setting.NameEquals("KerberosCacheExpiration"))
             {
-                if (!EmptyData._CYB())
+                if (!EmptyData.IsWindows())
                 {
                     throw new CacheFormatException(_0QA, "KerberosCacheExpiration is not supported on this operating system.");
                 }
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
-                    return _LPA._jw() + "";
+                    return _LPA.GetCacheTtl() + "";
                 }
-                _LPA._p9A(setting._BhC());
+                _LPA.SetCacheTtl(setting.GetIntValue());
             }
-            else if (setting._9Ab("KerberosReleaseCachedCredentials"))
+            else if (setting.NameEquals("KerberosReleaseCachedCredentials"))
             {
-                if (!EmptyData._CYB())
+                if (!EmptyData.IsWindows())
                 {
                     throw new CacheFormatException(_0QA, "KerberosReleaseCachedCredentials is not supported on this operating system.");
                 }
-                _LPA._YId();
+                _LPA.ClearExpiredCredentials();
             }
-            else if (setting._9Ab("PreferredDHGroupBits"))
+            else if (setting.NameEquals("PreferredDHGroupBits"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _v9A + "";
                 }
-                _v9A = _icB._qbc(setting._BhC());
+                _v9A = _icB._qbc(setting.GetIntValue());
             }
-            else if (setting._9Ab("MaxDHGroupBits"))
+            else if (setting.NameEquals("MaxDHGroupBits"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _cz + "";
                 }
-                _cz = _icB._JMC(setting._BhC());
+                _cz = _icB._JMC(setting.GetIntValue());
             }
-            else if (setting._9Ab("AllowRejectedSignature"))
+            else if (setting.NameEquals("AllowRejectedSignature"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _allowRejectedSignature + "";
                 }
-                _allowRejectedSignature = setting._f1A();
+                _allowRejectedSignature = setting.GetBoolValue();
             }
-            else if (setting._9Ab("UpdateTerminalSize") && !setting._Umc())
+            else if (setting.NameEquals("UpdateTerminalSize") && !setting.IsBareName())
             {
-                string[] parts = TextUtilities._DGA(setting._DSC(), ",");
+                string[] parts = TextUtilities.Split(setting.GetValue(), ",");
                 // Four comma-separated values are expected: channel, width, height, pixels flag.
                 // Any other count is ignored without error. Pixels are on only when the flag
                 // compares equal to "true".
                 if (parts.Length == 4)
                 {
-                    SendWindowChange(_oFC(parts[0]), (int)TextUtilities._XRB(parts[1]), (int)TextUtilities._XRB(parts[2]), _4XA(parts[3], "true") == 0);
+                    SendWindowChange(_oFC(parts[0]), (int)TextUtilities.ParseLong(parts[1]), (int)TextUtilities.ParseLong(parts[2]), _4XA(parts[3], "true") == 0);
                 }
             }
-            else if (setting._9Ab("SignedSSHCert"))
+            else if (setting.NameEquals("SignedSSHCert"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _signedSshCert != null ? _signedSshCert : "";
                 }
-                _signedSshCert = setting._DSC();
+                _signedSshCert = setting.GetValue();
             }
-            else if (setting._9Ab("SSHPubKeyAuthSigAlgorithms"))
+            else if (setting.NameEquals("SSHPubKeyAuthSigAlgorithms"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _nHb();
                 }
-                _htA(setting._DSC());
+                _htA(setting.GetValue());
             }
-            else if (setting._9Ab("PasswordPrompt"))
+            else if (setting.NameEquals("PasswordPrompt"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _passwordPrompt;
                 }
-                _passwordPrompt = setting._DSC();
+                _passwordPrompt = setting.GetValue();
             }
-            else if (setting._9Ab("AutoReconnect"))
+            else if (setting.NameEquals("AutoReconnect"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _autoReconnect + "";
                 }
-                _autoReconnect = setting._BhC();
+                _autoReconnect = setting.GetIntValue();
             }
-            else if (setting._9Ab("MaxRetryCount"))
+            else if (setting.NameEquals("MaxRetryCount"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _maxRetryCount + "";
                 }
-                _maxRetryCount = setting._BhC();
+                _maxRetryCount = setting.GetIntValue();
             }
-            else if (setting._9Ab("RetryInterval"))
+            else if (setting.NameEquals("RetryInterval"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _retryInterval + "";
                 }
-                _retryInterval = setting._BhC();
+                _retryInterval = setting.GetIntValue();
             }
-            else if (setting._9Ab("SSHFingerprintHashAlgorithm"))
+            else if (setting.NameEquals("SSHFingerprintHashAlgorithm"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return GetFingerprintHashAlgorithm();
                 }
-                SetFingerprintHashAlgorithm(setting._DSC());
+                SetFingerprintHashAlgorithm(setting.GetValue());
             }
-            else if (setting._9Ab("EnablePageantAuth"))
+            else if (setting.NameEquals("EnablePageantAuth"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _pageantAuth + "";
                 }
 
                 // Enabling Pageant is rejected where `EmptyData._CYB` is false. Setting it to 0 is
                 // always allowed.
-                if (!EmptyData._CYB() && setting._BhC() != 0)
+                if (!EmptyData.IsWindows() && setting.GetIntValue() != 0)
                 {
                     throw new CacheFormatException(_0QA, "EnablePageantAuth is not supported on this operating system.");
                 }
-                _pageantAuth = setting._BhC();
+                _pageantAuth = setting.GetIntValue();
             }
-            else if (setting._9Ab("FallbackKeyboardAuth"))
+            else if (setting.NameEquals("FallbackKeyboardAuth"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _fallbackKeyboardAuth + "";
                 }
-                _fallbackKeyboardAuth = setting._f1A();
+                _fallbackKeyboardAuth = setting.GetBoolValue();
             }
-            else if (setting._9Ab("FallbackPasswordAuth"))
+            else if (setting.NameEquals("FallbackPasswordAuth"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _fallbackPasswordAuth + "";
                 }
-                _fallbackPasswordAuth = setting._f1A();
+                _fallbackPasswordAuth = setting.GetBoolValue();
             }
-            else if (setting._9Ab("WaitForServerDisconnect"))
+            else if (setting.NameEquals("WaitForServerDisconnect"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _waitForServerDisconnect + "";
                 }
-                _waitForServerDisconnect = setting._f1A();
+                _waitForServerDisconnect = setting.GetBoolValue();
             }
-            else if (setting._9Ab("WaitForChannelClose"))
+            else if (setting.NameEquals("WaitForChannelClose"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _waitForChannelClose + "";
                 }
-                _waitForChannelClose = setting._f1A();
+                _waitForChannelClose = setting.GetBoolValue();
             }
-            else if (setting._9Ab("TryAllAvailableAuthMethods"))
+            else if (setting.NameEquals("TryAllAvailableAuthMethods"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _tryAllAuthMethods + "";
                 }
-                _tryAllAuthMethods = setting._f1A();
+                _tryAllAuthMethods = setting.GetBoolValue();
             }
-            else if (setting._9Ab("SSHFingerPrintMD5") && setting._Umc())
+            else if (setting.NameEquals("SSHFingerPrintMD5") && setting.IsBareName())
             {
                 // This has a value only during `OnHostKeyVerify`. At other times the option
                 // returns an empty string.
                 if (_fingerprintKey != null)
                 {
-                    return _fingerprintKey._LrA("MD5");
+                    return _fingerprintKey.GetHashFingerprint("MD5");
                 }
             }
-            else if (setting._9Ab("SSHFingerPrintSHA1") && setting._Umc())
+            else if (setting.NameEquals("SSHFingerPrintSHA1") && setting.IsBareName())
             {
                 if (_fingerprintKey != null)
                 {
-                    return _fingerprintKey._LrA("SHA1");
+                    return _fingerprintKey.GetHashFingerprint("SHA1");
                 }
             }
-            else if (setting._9Ab("SSHFingerPrintSHA256") && setting._Umc())
+            else if (setting.NameEquals("SSHFingerPrintSHA256") && setting.IsBareName())
             {
                 if (_fingerprintKey != null)
                 {
-                    return _fingerprintKey._LrA("SHA256");
+                    return _fingerprintKey.GetHashFingerprint("SHA256");
                 }
             }
-            else if (setting._9Ab("SendExtInfoC"))
+            else if (setting.NameEquals("SendExtInfoC"))
             {
-                if (setting._Umc())
+                if (setting.IsBareName())
                 {
                     return _ve + "";
                 }
-                _ve = setting._f1A();
+                _ve = setting.GetBoolValue();
             }
             else
             {
@@ -742,8 +742,8 @@ namespace App.Crypto.Support
             {
                 try
                 {
-                    _hUc(host);
-                    _G2C(port);
+                    SetRemoteHost(host);
+                    SetRemotePort(port);
                     ChangeConnection(true);
                 }
                 finally
@@ -784,7 +784,7 @@ namespace App.Crypto.Support
                         base.ChangeConnection(false);
                         if (e is CacheFormatException)
                         {
-                            if (connect && ((CacheFormatException)e)._Qo() == _E1B)
+                            if (connect && ((CacheFormatException)e).GetCode() == _E1B)
                             {
                                 ChangeConnection(connect);
                                 return;
@@ -792,7 +792,7 @@ namespace App.Crypto.Support
                             throw new CacheFormatException(e);
                         }
 
-                        string text = "SSH connection failed: " + CacheFormatException._IiA(e);
+                        string text = "SSH connection failed: " + CacheFormatException.GetMessage(e);
                         throw new CacheFormatException(e, ErrorConnectFailed, text);
 
                     }
@@ -809,20 +809,20 @@ namespace App.Crypto.Support
                             // Each channel is closed and its errors are ignored, so one broken
                             // channel cannot block the disconnect message.
                             Hashtable channels = _Aab();
-                            IEnumerator keys = ThreadHelper._orC(channels);
+                            IEnumerator keys = ThreadHelper.DictionaryKeys(channels);
                             while (keys.MoveNext())
                             {
                                 string key = (string)keys.Current;
                                 try
                                 {
-                                    ((_oW)ThreadHelper._6ed(channels, key))._CvC();
+                                    ((_oW)ThreadHelper.SyncedGet(channels, key)).SendClose();
                                 }
                                 catch (Exception)
                                 {
                                 }
                             }
                             // The disconnect message uses reason 11 and the text "logoff".
-                            _04C(11, "logoff");
+                            SendDisconnect(11, "logoff");
                             bool waitForClose = _sYC && (_waitForChannelClose || _waitForServerDisconnect);
                             try
                             {
@@ -834,9 +834,9 @@ namespace App.Crypto.Support
                                 {
                                     // With `WaitForChannelClose`, incoming traffic is processed
                                     // until the server has closed every channel or the link drops.
-                                    while (_xbA() && ThreadHelper._Dld(channels) > 0)
+                                    while (_xbA() && ThreadHelper.DictionaryCount(channels) > 0)
                                     {
-                                        _1wB();
+                                        ProcessEvents();
                                     }
                                 }
                             }
@@ -849,7 +849,7 @@ namespace App.Crypto.Support
                                 {
                                     while (_xbA())
                                     {
-                                        _1wB();
+                                        ProcessEvents();
                                     }
                                 }
                                 else
@@ -900,18 +900,18 @@ namespace App.Crypto.Support
 
         public void Shutdown()
         {
-            _oRb();
+            CloseTransport();
         }
 
         public string OpenChannelName(string channelType)
         {
             _oW channel = _ABd(channelType, null);
-            return channel._lWC() + "";
+            return channel.GetLocalWindowSize() + "";
         }
         public string OpenExtendedChannelName(string host, int port, string originHost, int originPort)
         {
             _oW channel = _Z9(host, port, originHost, originPort);
-            return channel._lWC() + "";
+            return channel.GetLocalWindowSize() + "";
         }
         public void RequestPseudoTerminal(string channelId, string terminalType, int width, int height, bool usePixels, string modes)
         {
@@ -932,23 +932,23 @@ namespace App.Crypto.Support
 
             _expectedHostKey = null;
 
-            _Up(0);
-            _6DB("");
-            _hUc("");
-            _G2C(22);
+            SetLocalPort(0);
+            SetLocalHost("");
+            SetRemoteHost("");
+            SetRemotePort(22);
             _gV(null);
-            _n2b("aes256-cbc,3des-cbc,aes256-ctr");
-            _HSc(null);
+            SetCiphers("aes256-cbc,3des-cbc,aes256-ctr");
+            SetFirewall(null);
         }
 
         protected internal override void OpenTransportPort()
         {
-            _QlA(22);
+            SetRemotePort(22);
         }
 
         protected internal override string CombineAlgorithms(string[] clientAlgorithms, string[] serverAlgorithms)
         {
-            return _rmc._fZA(clientAlgorithms, serverAlgorithms);
+            return _rmc.ChooseAlgorithm(clientAlgorithms, serverAlgorithms);
         }
         public override void SetClientDhPublic(BigIntegerValue value)
         {
@@ -980,7 +980,7 @@ namespace App.Crypto.Support
                 }
                 catch (Exception ex)
                 {
-                    OnErrorRaised(ErrorKeyExchangeFailed, CacheFormatException._IiA(ex));
+                    OnErrorRaised(ErrorKeyExchangeFailed, CacheFormatException.GetMessage(ex));
                 }
                 // If the computation threw, the error is reported and the secret is built from a
                 // null array.
@@ -989,7 +989,7 @@ namespace App.Crypto.Support
             else
             {
                 try {
-                    _p1c = new BigIntegerValue(1, _CGA._m1B(_DUb, _JTA, _Uwc, _ErB, _rSc));
+                    _p1c = new BigIntegerValue(1, _CGA.DeriveSecretFromParties(_DUb, _JTA, _Uwc, _ErB, _rSc));
                 }
                 catch (Exception e)
                 {
@@ -1014,7 +1014,7 @@ namespace App.Crypto.Support
                 }
                 catch (Exception ex)
                 {
-                    OnErrorRaised(ErrorKeyExchangeFailed, CacheFormatException._IiA(ex));
+                    OnErrorRaised(ErrorKeyExchangeFailed, CacheFormatException.GetMessage(ex));
                 }
                 _p1c = new BigIntegerValue(1, sharedSecret);
             }
@@ -1022,7 +1022,7 @@ namespace App.Crypto.Support
             {
                 // Without ECDH, the shared secret is the server's public value raised to the
                 // private exponent modulo p.
-                _p1c = _DUb._UAc(_Uwc, _ErB);
+                _p1c = _DUb.ModPow(_Uwc, _ErB);
             }
         }
 
@@ -1078,21 +1078,21 @@ namespace App.Crypto.Support
                 else
                 {
                     _mdc();
-                    publicValue = _GFB()._yIC();
+                    publicValue = _GFB().ToByteArray();
                 }
 
                 InitializeGssKeyExchange();
-                message = _rmc._hFc(30);
-                message._WNc(_gssToken);
-                message._WNc(publicValue);
+                message = _rmc.CreateMessage(30);
+                message.WriteBlob(_gssToken);
+                message.WriteBlob(publicValue);
                 _AHA(message, true);
             }
             else
             {
                 _mdc();
                 _TH("Sending Diffie-Hellman key exchange initialization request.");
-                message = _rmc._hFc(30);
-                message._WNc(_GFB()._yIC());
+                message = _rmc.CreateMessage(30);
+                message.WriteBlob(_GFB().ToByteArray());
                 _AHA(message, true);
             }
         }
@@ -1106,11 +1106,11 @@ namespace App.Crypto.Support
             {
                 throw new CacheFormatException(_rbC, "The DH key size should less than or equal to 4096 bits.");
             }
-            BinaryBuffer request = _rmc._hFc(34);
+            BinaryBuffer request = _rmc.CreateMessage(34);
             // The group request carries minimum 1024, then the preferred size, then the maximum.
-            request._E7B(1024);
-            request._E7B(_v9A);
-            request._E7B(_cz);
+            request.WriteUInt32(1024);
+            request.WriteUInt32(_v9A);
+            request.WriteUInt32(_cz);
             _AHA(request, true);
         }
 
@@ -1119,7 +1119,7 @@ namespace App.Crypto.Support
             _TH("Sending ECDH key exchange initialization request.");
             try
             {
-                BinaryBuffer request = _rmc._hFc(30);
+                BinaryBuffer request = _rmc.CreateMessage(30);
                 var alg = CryptoHelper.CreateAsymmetricAlgorithm("ecdh");
                 // The curve index and hash follow the algorithm: 0 with SHA-256, 1 with SHA-384, 2
                 // with SHA-512, and 5 with SHA-256 for curve25519.
@@ -1153,20 +1153,20 @@ namespace App.Crypto.Support
                 }
                 else
                 {
-                    publicKey = _cWc._Qhb(false);
+                    publicKey = _cWc.EncodePoint(false);
                 }
                 SetSharedSecret(publicKey);
                 // For a GSS exchange the point is only stored here. The GSS path sends it with its
                 // token.
                 if (!_icB._bJB(_UW))
                 {
-                    request._WNc(publicKey);
+                    request.WriteBlob(publicKey);
                     _AHA(request, true);
                 }
             }
             catch (System.Security.Cryptography.CryptographicException e)
             {
-                throw new CacheFormatException(ErrorKeyExchangeFailed, CacheFormatException._IiA(e));
+                throw new CacheFormatException(ErrorKeyExchangeFailed, CacheFormatException.GetMessage(e));
             }
         }
 
@@ -1174,9 +1174,9 @@ namespace App.Crypto.Support
         {
             // The group reply holds p and then g. The private exponent is random with bits/8
             // bytes. For example, a 2048-bit p gives 256 bytes.
-            _ErB = new BigIntegerValue(1, message._LDb());
-            _rSc = new BigIntegerValue(1, message._LDb());
-            int bits = _ErB._TYC();
+            _ErB = new BigIntegerValue(1, message.ReadBlob());
+            _rSc = new BigIntegerValue(1, message.ReadBlob());
+            int bits = _ErB.BitLength();
             try
             {
                 // Only the algorithm `_icB._wnb` hashes with SHA-256. Every other group exchange
@@ -1192,19 +1192,19 @@ namespace App.Crypto.Support
             }
             catch (System.Security.Cryptography.CryptographicException e)
             {
-                string text = "Cannot set diffie-hellman group: " + CacheFormatException._IiA(e);
+                string text = "Cannot set diffie-hellman group: " + CacheFormatException.GetMessage(e);
                 throw new CacheFormatException(_rbC, text);
             }
             _1g(new BigIntegerValue(1, CryptoHelper.GenerateRandomBytes(bits / 8)));
             _TH($"Sending Diffie-Hellman group exchange init message. Server selected safe prime with order of {bits} bits.");
-            message = _rmc._hFc(32);
-            message._WNc(_JTA._yIC());
+            message = _rmc.CreateMessage(32);
+            message.WriteBlob(_JTA.ToByteArray());
             _AHA(message, true);
         }
         protected internal void VerifyServerHostKey(BinaryBuffer message)
         {
             _TH("Verifying server's Diffie-Hellman key exchange response.");
-            byte[] hostKeyBlob = message._LDb();
+            byte[] hostKeyBlob = message.ReadBlob();
             _No(hostKeyBlob);
             byte[] caKey = EmptyData._r9;
             bool isValid = false;
@@ -1215,18 +1215,18 @@ namespace App.Crypto.Support
             // checked against its CA. When `_rmc._oMB` holds for the negotiated algorithm, the
             // blob is loaded so subject and issuer strings exist. Any other blob is wrapped as a
             // plain key.
-            if (TextUtilities._wp(_uIA, "ssh-rsa-cert-v01@openssh.com"))
+            if (TextUtilities.EqualsIgnoreCase(_uIA, "ssh-rsa-cert-v01@openssh.com"))
             {
                 Hashtable signedHostKey = ParseSignedHostKey(hostKeyBlob);
-                host = new KeyMaterial(10, (byte[])ThreadHelper._6ed(signedHostKey, "HostKey"), "", "");
-                caKey = (byte[])ThreadHelper._6ed(signedHostKey, "CAKey");
-                isValid = TextUtilities._wp("true", (string)ThreadHelper._6ed(signedHostKey, "Result"));
+                host = new KeyMaterial(10, (byte[])ThreadHelper.SyncedGet(signedHostKey, "HostKey"), "", "");
+                caKey = (byte[])ThreadHelper.SyncedGet(signedHostKey, "CAKey");
+                isValid = TextUtilities.EqualsIgnoreCase("true", (string)ThreadHelper.SyncedGet(signedHostKey, "Result"));
             }
             else if (_rmc._oMB(_uIA))
             {
                 host = new KeyMaterial(hostKeyBlob);
-                fp = host._DYb();
-                md5 = host._lzb();
+                fp = host.GetSubjectName();
+                md5 = host.GetIssuerName();
             }
             else
             {
@@ -1251,26 +1251,26 @@ namespace App.Crypto.Support
                 // either side gives null, the earlier value stays.
                 if (_expectedHostKey != null)
                 {
-                    _jYc expectedKey = _expectedHostKey._rTb();
-                    _jYc actualKey = _serverHostKey._rTb();
+                    _jYc expectedKey = _expectedHostKey.GetPublicKey();
+                    _jYc actualKey = _serverHostKey.GetPublicKey();
                     if (expectedKey != null && actualKey != null)
                     {
                         accept[0] = expectedKey.Equals(actualKey);
                     }
                 }
-                string fingerprint = _serverHostKey._LrA(GetFingerprintHashAlgorithm());
+                string fingerprint = _serverHostKey.GetHashFingerprint(GetFingerprintHashAlgorithm());
                 // Accepted fingerprints form a comma-separated list. Each entry is compared
                 // against the server key hashed with the configured algorithm.
                 if (_acceptedFingerprints != null && _acceptedFingerprints.Length > 0)
                 {
-                    string[] accepted = TextUtilities._72B(_acceptedFingerprints, ",", true, false);
+                    string[] accepted = TextUtilities.Split(_acceptedFingerprints, ",", true, false);
                     if (accepted != null && accepted.Length > 0)
                     {
                         // The loop stops at the first match, and it never runs if the key is
                         // already accepted.
                         for (int i = 0; !accept[0] && i < accepted.Length; i++)
                         {
-                            accept[0] |= TextUtilities._wp(fingerprint, accepted[i]);
+                            accept[0] |= TextUtilities.EqualsIgnoreCase(fingerprint, accepted[i]);
                         }
                         if (!accept[0])
                         {
@@ -1286,12 +1286,12 @@ namespace App.Crypto.Support
                             };
                             for (int j = 0; j < hashAlgorithms.Length; j++)
                             {
-                                if (!TextUtilities._wp(hashAlgorithms[j], GetFingerprintHashAlgorithm()))
+                                if (!TextUtilities.EqualsIgnoreCase(hashAlgorithms[j], GetFingerprintHashAlgorithm()))
                                 {
-                                    string otherFingerprint = _serverHostKey._LrA(hashAlgorithms[j]);
+                                    string otherFingerprint = _serverHostKey.GetHashFingerprint(hashAlgorithms[j]);
                                     for (int k = 0; !accept[0] && k < accepted.Length; k++)
                                     {
-                                        accept[0] |= TextUtilities._wp(otherFingerprint, accepted[k]);
+                                        accept[0] |= TextUtilities.EqualsIgnoreCase(otherFingerprint, accepted[k]);
                                     }
                                     if (accept[0])
                                     {
@@ -1314,7 +1314,7 @@ namespace App.Crypto.Support
                         {
                             // `ParseSignedCert` returns an empty array for a malformed CA string,
                             // so a bad setting never matches a non-empty CA key.
-                            if (TextUtilities._ehc(caKey, ParseSignedCert(_serverCaKey, null)))
+                            if (TextUtilities.BytesEqual(caKey, ParseSignedCert(_serverCaKey, null)))
                             {
                                 accept[0] = true;
                             }
@@ -1368,8 +1368,8 @@ namespace App.Crypto.Support
                 // During renegotiation no callback is raised. A different key, or a key that
                 // cannot give a comparable value, aborts the session.
                 _TH("Verifying that server's host key matches original.");
-                _jYc newKey = host._rTb();
-                _jYc originalKey = _serverHostKey._rTb();
+                _jYc newKey = host.GetPublicKey();
+                _jYc originalKey = _serverHostKey.GetPublicKey();
                 bool matches = false;
                 if (newKey != null && originalKey != null)
                 {
@@ -1386,13 +1386,13 @@ namespace App.Crypto.Support
             // exchange hash is computed.
             if (_icB._VNA(_UW))
             {
-                SetEcdhPublicKey(message._LDb());
+                SetEcdhPublicKey(message.ReadBlob());
             }
             else
             {
-                SetServerDhPublic(new BigIntegerValue(1, message._LDb()));
+                SetServerDhPublic(new BigIntegerValue(1, message.ReadBlob()));
             }
-            byte[] signature = message._LDb();
+            byte[] signature = message.ReadBlob();
             // The signature is read before `_5gc` runs. `_a5c` then supplies the data the
             // signature is checked against.
             _5gc();
@@ -1421,14 +1421,14 @@ namespace App.Crypto.Support
         protected internal override void SendNewKeys()
         {
             _TH("Sending new key packet to server. Setting client keys.");
-            _AHA(_rmc._hFc(21), true);
-            _HJB(_Ebb, _txC, _BKC, _Fxb, _pg, _Vcb);
+            _AHA(_rmc.CreateMessage(21), true);
+            ActivateOutgoingKeys(_Ebb, _txC, _BKC, _Fxb, _pg, _Vcb);
         }
 
         protected internal override void ReceiveNewKeys()
         {
             _TH("Received new key packet from server. Setting server keys.");
-            _vEc(_fpc, _HW, _giC, _rRC, _3Z, _CAC);
+            ActivateIncomingKeys(_fpc, _HW, _giC, _rRC, _3Z, _CAC);
         }
 
 
@@ -1444,8 +1444,8 @@ namespace App.Crypto.Support
             {
                 configured = preferred + configured;
             }
-            string[] clientAlgorithms = TextUtilities._72B(configured, ",", true, true);
-            string[] serverAlgorithms = (_fCC.Length > 0) ? TextUtilities._72B(_fCC, ",", true, true) : null;
+            string[] clientAlgorithms = TextUtilities.Split(configured, ",", true, true);
+            string[] serverAlgorithms = (_fCC.Length > 0) ? TextUtilities.Split(_fCC, ",", true, true) : null;
             for (int i = 0; i < clientAlgorithms.Length; i++)
             {
                 string candidate = clientAlgorithms[i].Trim();
@@ -1456,78 +1456,78 @@ namespace App.Crypto.Support
                     // `rsa-sha2-512`.
                     if (serverAlgorithms != null)
                     {
-                        if (TextUtilities._DuC(clientAlgorithms, "rsa-sha2-256") && TextUtilities._DuC(serverAlgorithms, "rsa-sha2-256"))
+                        if (TextUtilities.Contains(clientAlgorithms, "rsa-sha2-256") && TextUtilities.Contains(serverAlgorithms, "rsa-sha2-256"))
                         {
                             return "rsa-sha2-256";
                         }
-                        if (TextUtilities._DuC(clientAlgorithms, "rsa-sha2-512") && TextUtilities._DuC(serverAlgorithms, "rsa-sha2-512"))
+                        if (TextUtilities.Contains(clientAlgorithms, "rsa-sha2-512") && TextUtilities.Contains(serverAlgorithms, "rsa-sha2-512"))
                         {
                             return "rsa-sha2-512";
                         }
                     }
                     // With no preference configured, each key type falls back to a fixed default.
                     // For RSA that is `ssh-rsa`.
-                    if (TextUtilities._HVA(preferred) || TextUtilities._wp(candidate, "ssh-rsa"))
+                    if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-rsa"))
                     {
                         return "ssh-rsa";
                     }
-                    if (TextUtilities._wp(candidate, "rsa-sha2-256"))
+                    if (TextUtilities.EqualsIgnoreCase(candidate, "rsa-sha2-256"))
                     {
                         return "rsa-sha2-256";
                     }
-                    if (TextUtilities._wp(candidate, "rsa-sha2-512"))
+                    if (TextUtilities.EqualsIgnoreCase(candidate, "rsa-sha2-512"))
                     {
                         return "rsa-sha2-512";
                     }
-                    if (TextUtilities._wp(candidate, "rsa-sha2-256-cert-v01@openssh.com"))
+                    if (TextUtilities.EqualsIgnoreCase(candidate, "rsa-sha2-256-cert-v01@openssh.com"))
                     {
                         return "rsa-sha2-256-cert-v01@openssh.com";
                     }
-                    if (TextUtilities._wp(candidate, "rsa-sha2-512-cert-v01@openssh.com"))
+                    if (TextUtilities.EqualsIgnoreCase(candidate, "rsa-sha2-512-cert-v01@openssh.com"))
                     {
                         return "rsa-sha2-512-cert-v01@openssh.com";
                     }
                 }
                 if (_IQb() == 2)
                 {
-                    if (TextUtilities._HVA(preferred) || TextUtilities._wp(candidate, "ssh-dss"))
+                    if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-dss"))
                     {
                         return "ssh-dss";
                     }
                 }
                 if (_IQb() == 3)
                 {
-                    if (TextUtilities._HVA(preferred) || TextUtilities._wp(candidate, "ecdsa-sha2-nistp256") || TextUtilities._wp(candidate, "ecdsa-sha2-nistp384") || TextUtilities._wp(candidate, "ecdsa-sha2-nistp521"))
+                    if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ecdsa-sha2-nistp256") || TextUtilities.EqualsIgnoreCase(candidate, "ecdsa-sha2-nistp384") || TextUtilities.EqualsIgnoreCase(candidate, "ecdsa-sha2-nistp521"))
                     {
                         // For ECDSA keys the algorithm name is not chosen here. It is read as the
                         // first string of the key's own public blob, so the curve of the key
                         // decides it.
                         byte[] publicKey = _eXb(_p0b());
                         BinaryBuffer reader = new BinaryBuffer(publicKey);
-                        return reader._uCA();
+                        return reader.ReadStringDefault();
                     }
                 }
-                if (_IQb() == 4 && TextUtilities._wp(new BinaryBuffer(_eXb(_p0b()))._uCA(), "ssh-ed448"))
+                if (_IQb() == 4 && TextUtilities.EqualsIgnoreCase(new BinaryBuffer(_eXb(_p0b())).ReadStringDefault(), "ssh-ed448"))
                 {
-                    if (TextUtilities._HVA(preferred) || TextUtilities._wp(candidate, "ssh-ed448"))
+                    if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-ed448"))
                     {
                         return "ssh-ed448";
                     }
                 }
                 if (_IQb() == 4)
                 {
-                    if (TextUtilities._HVA(preferred) || TextUtilities._wp(candidate, "ssh-ed25519"))
+                    if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-ed25519"))
                     {
                         return "ssh-ed25519";
                     }
                 }
                 // The `x509v3` forms are allowed only when `_i5B` is false on the key and the name
                 // appears in the preference list. An empty preference never selects them.
-                if (_IQb() == 1 && !_p0b()._i5B() && TextUtilities._wp(candidate, "x509v3-sign-rsa"))
+                if (_IQb() == 1 && !_p0b()._i5B() && TextUtilities.EqualsIgnoreCase(candidate, "x509v3-sign-rsa"))
                 {
                     return "x509v3-sign-rsa";
                 }
-                if (_IQb() == 2 && !_p0b()._i5B() && TextUtilities._wp(candidate, "x509v3-sign-dss"))
+                if (_IQb() == 2 && !_p0b()._i5B() && TextUtilities.EqualsIgnoreCase(candidate, "x509v3-sign-dss"))
                 {
                     return "x509v3-sign-dss";
                 }
@@ -1545,22 +1545,22 @@ namespace App.Crypto.Support
 
         protected internal void AuthenticateUser(string service)
         {
-            _hOB("ssh-userauth");
+            RequestService("ssh-userauth");
             _TH("Authenticating user for service \"" + service + "\".");
-            BinaryBuffer request = _rmc._hFc(50);
-            request._Keb(_userName, "UTF-8");
-            request._Keb(service, "US-ASCII");
+            BinaryBuffer request = _rmc.CreateMessage(50);
+            request.WriteStringWithEncoding(_userName, "UTF-8");
+            request.WriteStringWithEncoding(service, "US-ASCII");
             // The first request asks for method "none" to obtain the server's method list. When
             // `_useNone` is off, an empty method name and a false flag are sent instead. A server
             // can answer success to this first request, and then the loop below never runs.
             if (_useNone)
             {
-                request._Keb("none", "US-ASCII");
+                request.WriteStringWithEncoding("none", "US-ASCII");
             }
             else
             {
-                request._LPb("");
-                request._7K(false);
+                request.WriteString("");
+                request.WriteBool(false);
             }
             _TH("Requesting user's authentication mechanism list from SSH host.");
             BinaryBuffer response;
@@ -1575,7 +1575,7 @@ namespace App.Crypto.Support
             // read.
             if (_rmc._tXA(response) != 52)
             {
-                methods = response._uCA();
+                methods = response.ReadStringDefault();
             }
             // Flags for methods already tried, by slot: 2 password, 3 public key, 4
             // keyboard-interactive, 5 GSS with MIC, 7 GSS key exchange. A slot is set only when
@@ -1596,11 +1596,11 @@ namespace App.Crypto.Support
             bool retryPassword = false;
             while (_rmc._tXA(response) != 52)
             {
-                string[] available = TextUtilities._DGA(methods, ",");
+                string[] available = TextUtilities.Split(methods, ",");
                 string methodName = "Anonymous";
-                request = _rmc._hFc(50);
-                request._Keb(_userName, "UTF-8");
-                request._Keb(service, "US-ASCII");
+                request = _rmc.CreateMessage(50);
+                request.WriteStringWithEncoding(_userName, "UTF-8");
+                request.WriteStringWithEncoding(service, "US-ASCII");
                 // Custom mode skips method selection entirely. Each server reply is handed to
                 // `OnCustomAuthentication`, and the handler's text is sent back raw. This repeats
                 // until the server sends success or failure.
@@ -1611,13 +1611,13 @@ namespace App.Crypto.Support
                     {
                         string[] customData = new string[]
                         {
-                                _qdd(response._OXA())
+                                _qdd(response.ToArray())
                         };
                         OnCustomAuthentication(customData);
                         request = new BinaryBuffer();
-                        request._E7B(0);
-                        request._IGC(0);
-                        request._mg(_liB(customData[0]));
+                        request.WriteUInt32(0);
+                        request.WriteByteValue(0);
+                        request.AppendBytes(_liB(customData[0]));
                         response = _On(request, EmptyData._r9);
                     }
                     while (_rmc._tXA(response) != 52 && _rmc._tXA(response) != 51);
@@ -1625,7 +1625,7 @@ namespace App.Crypto.Support
                 else
                 {
                     bool attempted = false;
-                    if (TextUtilities._DuC(available, "publickey"))
+                    if (TextUtilities.Contains(available, "publickey"))
                     {
                         // Public key is tried only if a local key type is set, or Pageant is
                         // forced (2), or a Pageant window exists.
@@ -1674,13 +1674,13 @@ namespace App.Crypto.Support
 
                                     _jAA signer = null;
                                     // local key which has a private key.
-                                    if (_p0b() != null && _p0b()._4lB())
+                                    if (_p0b() != null && _p0b().HasPrivateKey())
                                     {
                                         try
                                         {
                                             signer = new _jAA(null, _U3c);
                                             signer._TMb(_p0b());
-                                            keyType = _p0b()._KlA();
+                                            keyType = _p0b().GetKeyType();
                                             if (keyType == 1)
                                             {
                                                 signatureAlgorithm = "ssh-rsa";
@@ -1759,9 +1759,9 @@ namespace App.Crypto.Support
                                         {
                                             signatureAlgorithm = SelectSignatureAlgorithm();
                                             publicKey = _qxB(signatureAlgorithm);
-                                            if (_CGd() >= 2)
+                                            if (GetLogLevel() >= 2)
                                             {
-                                                _Zid(2, $"Selected public key signature algorithm: {signatureAlgorithm}");
+                                                WriteLog(2, $"Selected public key signature algorithm: {signatureAlgorithm}");
                                             }
                                         }
                                     }
@@ -1770,10 +1770,10 @@ namespace App.Crypto.Support
                                     // false). It only asks whether the server would accept this
                                     // key. A 60 reply means it would, and the signed request below
                                     // follows.
-                                    request._Keb("publickey", "US-ASCII");
-                                    request._7K(false);
-                                    request._LPb(signatureAlgorithm);
-                                    request._WNc(publicKey);
+                                    request.WriteStringWithEncoding("publickey", "US-ASCII");
+                                    request.WriteBool(false);
+                                    request.WriteString(signatureAlgorithm);
+                                    request.WriteBlob(publicKey);
                                     response = _On(request, new byte[]
                                     {
                                         60,
@@ -1782,19 +1782,19 @@ namespace App.Crypto.Support
                                     });
                                     if (_rmc._tXA(response) == 60)
                                     {
-                                        request = _rmc._hFc(50);
-                                        request._Keb(_userName, "UTF-8");
-                                        request._Keb(service, "US-ASCII");
-                                        request._Keb("publickey", "US-ASCII");
-                                        request._7K(true);
-                                        request._LPb(signatureAlgorithm);
-                                        request._WNc(publicKey);
+                                        request = _rmc.CreateMessage(50);
+                                        request.WriteStringWithEncoding(_userName, "UTF-8");
+                                        request.WriteStringWithEncoding(service, "US-ASCII");
+                                        request.WriteStringWithEncoding("publickey", "US-ASCII");
+                                        request.WriteBool(true);
+                                        request.WriteString(signatureAlgorithm);
+                                        request.WriteBlob(publicKey);
                                         // The signed data is the session identifier as a string,
                                         // followed by the request bytes from offset 5. The same
                                         // layout is used for the Pageant signature.
                                         BinaryBuffer signedData = new BinaryBuffer();
-                                        signedData._WNc(_sbc());
-                                        signedData._mg(request._D0A(5));
+                                        signedData.WriteBlob(_sbc());
+                                        signedData.AppendBytes(request.GetTail(5));
                                         if (signer != null)
                                         {
                                             try
@@ -1807,12 +1807,12 @@ namespace App.Crypto.Support
                                                     // types other than 1 and 3 reach the signer with
                                                     // neither step run here.
                                                     signer._1cd(6);
-                                                    signer._ioC(signedData._OXA());
+                                                    signer._ioC(signedData.ToArray());
                                                 }
                                                 else if (keyType == 3)
                                                 {
                                                     var dsaAlg = CryptoHelper.CreateHashAlgorithm(hashAlg);
-                                                    byte[] hashBytes = dsaAlg.ComputeHash(signedData._OXA());
+                                                    byte[] hashBytes = dsaAlg.ComputeHash(signedData.ToArray());
                                                     signer._1cd(4161);
                                                     signer._ioC(hashBytes);
 
@@ -1824,17 +1824,17 @@ namespace App.Crypto.Support
                                                     // need to convert signautre format for ECDSA.
                                                     BinaryBuffer ecdsaBlob = new BinaryBuffer();
                                                     int sLen = signBytes.Length / 2;
-                                                    ecdsaBlob._WNc(CryptoHelper.PadLeadingZeroByte(TextUtilities._ltb(signBytes, 0, sLen)));
-                                                    ecdsaBlob._WNc(CryptoHelper.PadLeadingZeroByte(TextUtilities._ltb(signBytes, sLen, sLen)));
-                                                    signBytes = ecdsaBlob._OXA();
+                                                    ecdsaBlob.WriteBlob(CryptoHelper.PadLeadingZeroByte(TextUtilities.CopyRange(signBytes, 0, sLen)));
+                                                    ecdsaBlob.WriteBlob(CryptoHelper.PadLeadingZeroByte(TextUtilities.CopyRange(signBytes, sLen, sLen)));
+                                                    signBytes = ecdsaBlob.ToArray();
                                                 }
                                                 // The signature blob length covers two 4-byte length
                                                 // prefixes plus the name and the signature bytes.
                                                 // For example, "ssh-rsa" (7) with a 256-byte
                                                 // signature gives 7 + 256 + 8 = 271.
-                                                request._E7B(signatureAlgorithm.Length + signBytes.Length + 8);
-                                                request._LPb(signatureAlgorithm);
-                                                request._WNc(signBytes);
+                                                request.WriteUInt32(signatureAlgorithm.Length + signBytes.Length + 8);
+                                                request.WriteString(signatureAlgorithm);
+                                                request.WriteBlob(signBytes);
                                             }
                                             finally
                                             {
@@ -1848,7 +1848,7 @@ namespace App.Crypto.Support
                                         }
                                         else
                                         {
-                                            _5B(request, signedData._OXA(), signatureAlgorithm);
+                                            _5B(request, signedData.ToArray(), signatureAlgorithm);
                                         }
                                         response = _On(request, new byte[]
                                         {
@@ -1859,9 +1859,9 @@ namespace App.Crypto.Support
                                         // byte (the partial-success flag) is 0 is rewritten as a
                                         // success message. The loop then ends as if authentication
                                         // had succeeded.
-                                        if (_rmc._tXA(response) == 51 && _allowRejectedSignature && response._RDA(response._q2c() - 1) == 0)
+                                        if (_rmc._tXA(response) == 51 && _allowRejectedSignature && response._RDA(response.GetLength() - 1) == 0)
                                         {
-                                            response = _rmc._hFc(52);
+                                            response = _rmc.CreateMessage(52);
                                         }
                                     }
                                 }
@@ -1879,19 +1879,19 @@ namespace App.Crypto.Support
                         // negotiated for this session, `EmptyData._QVb`, and `EmptyData._CYB`. The
                         // MIC covers the session identifier, the request type 50, the user, the
                         // service and the method name.
-                        if (EmptyData._QVb && TextUtilities._DuC(available, "gssapi-keyex") && _icB._bJB(_UW) && !tried[7] && EmptyData._CYB())
+                        if (EmptyData._QVb && TextUtilities.Contains(available, "gssapi-keyex") && _icB._bJB(_UW) && !tried[7] && EmptyData.IsWindows())
                         {
                             methodName = "GSS-API KeyExchange";
                             _TH("Attempting GSS-API KeyExchange authentication.");
-                            request._Keb("gssapi-keyex", "US-ASCII");
+                            request.WriteStringWithEncoding("gssapi-keyex", "US-ASCII");
                             BinaryBuffer micData = new BinaryBuffer();
-                            micData._WNc(_sbc());
-                            micData._hZc(50);
-                            micData._Keb(_userName, "UTF-8");
-                            micData._Keb(service, "US-ASCII");
-                            micData._LPb("gssapi-keyex");
-                            byte[] mic = SignGssKeyExchange(micData._OXA());
-                            request._WNc(mic);
+                            micData.WriteBlob(_sbc());
+                            micData.WriteByteValue(50);
+                            micData.WriteStringWithEncoding(_userName, "UTF-8");
+                            micData.WriteStringWithEncoding(service, "US-ASCII");
+                            micData.WriteString("gssapi-keyex");
+                            byte[] mic = SignGssKeyExchange(micData.ToArray());
+                            request.WriteBlob(mic);
                             response = _On(request, new byte[]
                             {
                                 52,
@@ -1903,23 +1903,23 @@ namespace App.Crypto.Support
                                 tried[7] = true;
                             }
                         }
-                        else if (EmptyData._QVb && TextUtilities._DuC(available, "gssapi-with-mic") && GetAuthMode() == 5 && !tried[5] && EmptyData._CYB())
+                        else if (EmptyData._QVb && TextUtilities.Contains(available, "gssapi-with-mic") && GetAuthMode() == 5 && !tried[5] && EmptyData.IsWindows())
                         {
                             methodName = "GSS-API with MIC";
                             _TH("Attempting GSS-API with MIC authentication.");
-                            request._Keb("gssapi-with-mic", "US-ASCII");
+                            request.WriteStringWithEncoding("gssapi-with-mic", "US-ASCII");
                             _LPA micContext = new _LPA();
                             try
                             {
                                 // Every configured mechanism OID is offered. A 60 reply means the
                                 // server chose one, and its OID selects the security package.
                                 string[] mechanisms = _icB._lpC(GetGssapiMechanisms());
-                                request._E7B(mechanisms.Length);
+                                request.WriteUInt32(mechanisms.Length);
                                 for (int i = 0; i < mechanisms.Length; i++)
                                 {
                                     Asn1Node oid = new Asn1Node();
-                                    oid._2vc(mechanisms[i]);
-                                    request._WNc(oid._ATc());
+                                    oid.WriteOidString(mechanisms[i]);
+                                    request.WriteBlob(oid.GetEncoded());
                                 }
                                 response = _On(request, new byte[]
                                 {
@@ -1930,8 +1930,8 @@ namespace App.Crypto.Support
                                 {
                                     bool useRealm = true;
                                     string realm = _kerberosRealm;
-                                    micContext._2gd(_icB._F7b(response._LDb()));
-                                    useRealm = micContext._GIC();
+                                    micContext.SetPackageName(_icB._F7b(response.ReadBlob()));
+                                    useRealm = micContext.IsKerberos();
 
                                     // The realm is looked up only when the package uses realms and
                                     // none is configured. The lookup happens only if there is no
@@ -1945,7 +1945,7 @@ namespace App.Crypto.Support
                                             if (_GC() == null || _GC().Length == 0 || hasPassword)
                                             {
                                                 _TH("Looking up default Kerberos Realm.");
-                                                realm = micContext._OoA(null);
+                                                realm = micContext.GetDomainControllerFor(null);
                                             }
                                         }
                                     }
@@ -1955,7 +1955,7 @@ namespace App.Crypto.Support
                                     }
                                     if (hasPassword)
                                     {
-                                        micContext._4(GetUserName() + (useRealm ? "@" + realm : ""), null, GetPassword());
+                                        micContext.SetIdentity(GetUserName() + (useRealm ? "@" + realm : ""), null, GetPassword());
                                     }
                                     string principal = _GC();
                                     if (useRealm)
@@ -1967,7 +1967,7 @@ namespace App.Crypto.Support
                                             principal = string.Concat(new string[]
                                             {
                                                 "host/",
-                                                _VsB(),
+                                                GetRemoteHost(),
                                                 "@",
                                                 realm
                                             });
@@ -1978,12 +1978,12 @@ namespace App.Crypto.Support
                                         _TH("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
                                     }
                                     BinaryBuffer micData = new BinaryBuffer();
-                                    micData._WNc(_sbc());
-                                    micData._hZc(50);
-                                    micData._Keb(_userName, "UTF-8");
-                                    micData._Keb(service, "US-ASCII");
-                                    micData._LPb("gssapi-with-mic");
-                                    micContext._7GA(principal, false);
+                                    micData.WriteBlob(_sbc());
+                                    micData.WriteByteValue(50);
+                                    micData.WriteStringWithEncoding(_userName, "UTF-8");
+                                    micData.WriteStringWithEncoding(service, "US-ASCII");
+                                    micData.WriteString("gssapi-with-mic");
+                                    micContext.AcquireCredentials(principal, false);
                                     byte[] serverToken = null;
                                     byte[] clientToken = null;
                                     bool continueNeeded = true;
@@ -1994,11 +1994,11 @@ namespace App.Crypto.Support
                                     while (continueNeeded)
                                     {
                                         _TH("Calling InitializeSecurityContext." + ((serverToken != null) ? (" Server Token has " + serverToken.Length + " bytes.") : ""));
-                                        continueNeeded = micContext._McA(principal, _kerberosDelegation, false, serverToken, out clientToken);
+                                        continueNeeded = micContext.TryNegotiateToken(principal, _kerberosDelegation, false, serverToken, out clientToken);
                                         if (continueNeeded)
                                         {
-                                            request = _rmc._hFc(61);
-                                            request._WNc(clientToken);
+                                            request = _rmc.CreateMessage(61);
+                                            request.WriteBlob(clientToken);
                                             response = _On(request, new byte[]
                                             {
                                                 61,
@@ -2009,22 +2009,22 @@ namespace App.Crypto.Support
                                                 _TH("GSSAPI-WITH-MIC authentication failed - invalid server response");
                                                 break;
                                             }
-                                            serverToken = response._LDb();
+                                            serverToken = response.ReadBlob();
                                         }
                                     }
                                     // The final client token, if any, is sent without waiting for
                                     // a reply. The server answers only after the MIC.
                                     if (clientToken != null && clientToken.Length > 0)
                                     {
-                                        request = _rmc._hFc(61);
-                                        request._WNc(clientToken);
+                                        request = _rmc.CreateMessage(61);
+                                        request.WriteBlob(clientToken);
                                         _e0(request);
                                     }
-                                    _TH("Authenticating with username '" + micContext._WYc() + "'.");
+                                    _TH("Authenticating with username '" + micContext.GetAuthenticatedUser() + "'.");
                                     _TH("Signing GSSAPI MIC packet.");
-                                    byte[] mic = micContext._k4c(micData._OXA());
-                                    request = _rmc._hFc(66);
-                                    request._WNc(mic);
+                                    byte[] mic = micContext.GetMessageSignature(micData.ToArray());
+                                    request = _rmc.CreateMessage(66);
+                                    request.WriteBlob(mic);
                                     response = _On(request, new byte[]
                                     {
                                         52,
@@ -2036,7 +2036,7 @@ namespace App.Crypto.Support
                             finally
                             {
                                 // The context is released even when a step throws.
-                                micContext._oV();
+                                micContext.Dispose();
                             }
                             if (_doNotRepeatAuthMethods)
                             {
@@ -2045,7 +2045,7 @@ namespace App.Crypto.Support
                         }
                         else
                         {
-                            if (TextUtilities._DuC(available, "password"))
+                            if (TextUtilities.Contains(available, "password"))
                             {
                                 // Password is tried when a password is stored, or when
                                 // `FallbackPasswordAuth` is on. In that case the user is prompted,
@@ -2063,9 +2063,9 @@ namespace App.Crypto.Support
                                             OnInteractivePrompt("", "Please enter the password.", "Password: ", passwordResponse, true);
                                             _password = ((passwordResponse[0] == null) ? "" : passwordResponse[0]);
                                         }
-                                        request._Keb("password", "US-ASCII");
-                                        request._7K(false);
-                                        request._Keb(_password, "UTF-8");
+                                        request.WriteStringWithEncoding("password", "US-ASCII");
+                                        request.WriteBool(false);
+                                        request.WriteStringWithEncoding(_password, "UTF-8");
                                         response = _On(request, new byte[]
                                         {
                                             52,
@@ -2086,13 +2086,13 @@ namespace App.Crypto.Support
                                                 newPassword[0] = "";
                                             }
                                             _TH("Requesting new user password.");
-                                            request = _rmc._hFc(50);
-                                            request._Keb(_userName, "UTF-8");
-                                            request._Keb(service, "US-ASCII");
-                                            request._Keb("password", "US-ASCII");
-                                            request._7K(true);
-                                            request._Keb(_password, "UTF-8");
-                                            request._Keb(newPassword[0], "UTF-8");
+                                            request = _rmc.CreateMessage(50);
+                                            request.WriteStringWithEncoding(_userName, "UTF-8");
+                                            request.WriteStringWithEncoding(service, "US-ASCII");
+                                            request.WriteStringWithEncoding("password", "US-ASCII");
+                                            request.WriteBool(true);
+                                            request.WriteStringWithEncoding(_password, "UTF-8");
+                                            request.WriteStringWithEncoding(newPassword[0], "UTF-8");
                                             response = _On(request, new byte[]
                                             {
                                                 52,
@@ -2113,13 +2113,13 @@ namespace App.Crypto.Support
                             }
                             if (!attempted)
                             {
-                                if (TextUtilities._DuC(available, "keyboard-interactive") && !tried[4])
+                                if (TextUtilities.Contains(available, "keyboard-interactive") && !tried[4])
                                 {
                                     methodName = "Keyboard-Interactive";
                                     _TH("Attempting keyboard-interactive authentication.");
-                                    request._Keb("keyboard-interactive", "US-ASCII");
-                                    request._LPb("");
-                                    request._LPb("");
+                                    request.WriteStringWithEncoding("keyboard-interactive", "US-ASCII");
+                                    request.WriteString("");
+                                    request.WriteString("");
                                     response = _On(request, new byte[]
                                     {
                                         52,
@@ -2132,14 +2132,14 @@ namespace App.Crypto.Support
                                     // instructions are shown, and an empty 61 is sent.
                                     while (_rmc._tXA(response) == 60)
                                     {
-                                        string promptName = response._uCA();
-                                        string instructions = response._uCA();
+                                        string promptName = response.ReadStringDefault();
+                                        string instructions = response.ReadStringDefault();
                                         // The language tag is read and skipped.
-                                        response._uCA();
-                                        int promptCount = response._4hB();
+                                        response.ReadStringDefault();
+                                        int promptCount = response.ReadUInt32();
                                         string[] answer = new string[] { "" };
-                                        request = _rmc._hFc(61);
-                                        request._E7B(promptCount);
+                                        request = _rmc.CreateMessage(61);
+                                        request.WriteUInt32(promptCount);
                                         if (promptCount == 0)
                                         {
                                             OnInteractivePrompt(promptName, instructions, "", answer, false);
@@ -2148,14 +2148,14 @@ namespace App.Crypto.Support
                                         {
                                             for (int l = 0; l < promptCount; l++)
                                             {
-                                                string prompt = response._uCA();
-                                                bool echo = response._0JC();
+                                                string prompt = response.ReadStringDefault();
+                                                bool echo = response.ReadBool();
                                                 // A prompt that matches the `PasswordPrompt`
                                                 // pattern, compared lower-case, is pre-filled with
                                                 // the stored password. The handler can still change
                                                 // it. The answer is cleared before the next prompt
                                                 // so one prompt's reply is never reused for another.
-                                                if (PathMatcher._07A(prompt.ToLower(System.Globalization.CultureInfo.InvariantCulture).Trim(), _passwordPrompt.ToLower(System.Globalization.CultureInfo.InvariantCulture)))
+                                                if (PathMatcher.IsMatch(prompt.ToLower(System.Globalization.CultureInfo.InvariantCulture).Trim(), _passwordPrompt.ToLower(System.Globalization.CultureInfo.InvariantCulture)))
                                                 {
                                                     answer[0] = _password;
                                                 }
@@ -2164,7 +2164,7 @@ namespace App.Crypto.Support
                                                 {
                                                     answer[0] = "";
                                                 }
-                                                request._LPb(answer[0]);
+                                                request.WriteString(answer[0]);
                                                 answer[0] = "";
                                             }
                                         }
@@ -2196,26 +2196,26 @@ namespace App.Crypto.Support
                 // required.
                 if (_rmc._tXA(response) == 51)
                 {
-                    methods = response._uCA();
-                    bool partialSuccess = response._0JC();
+                    methods = response.ReadStringDefault();
+                    bool partialSuccess = response.ReadBool();
                     if (!partialSuccess)
                     {
                         // The password fallback runs once per authentication. The password slot is
                         // reopened and the next attempt prompts the user.
-                        if (_fallbackKeyboardAuth && TextUtilities._DuC(available, "password") && tried[2] && !retryPassword)
+                        if (_fallbackKeyboardAuth && TextUtilities.Contains(available, "password") && tried[2] && !retryPassword)
                         {
                             tried[2] = false;
                             retryPassword = true;
                             continue;
                         }
 
-                        if (_fallbackKeyboardAuth && TextUtilities._DuC(available, "keyboard-interactive") && !tried[4])
+                        if (_fallbackKeyboardAuth && TextUtilities.Contains(available, "keyboard-interactive") && !tried[4])
                         {
                             _TH(methodName + " authentication failed. Attemping keyboard-interactive authentication.");
                             continue;
                         }
 
-                        if (_fallbackPasswordAuth && TextUtilities._DuC(available, "password") && !tried[2])
+                        if (_fallbackPasswordAuth && TextUtilities.Contains(available, "password") && !tried[2])
                         {
                             _TH(methodName + " authentication failed. Attemping Password authentication.");
                             continue;
@@ -2223,10 +2223,10 @@ namespace App.Crypto.Support
 
                         // With `TryAllAvailableAuthMethods`, the loop goes on while any allowed
                         // method is still untried and has what it needs.
-                        if (_tryAllAuthMethods && (TextUtilities._DuC(available, "password") && !tried[2] && (_password != null && _password.Length > 0) ||
-                            TextUtilities._DuC(available, "publickey") && !tried[3] && (_IQb() != 0 || _pageantAuth == 2 || pageantWindow != IntPtr.Zero) ||
-                            TextUtilities._DuC(available, "gssapi-with-mic") && !tried[5] && EmptyData._QVb && GetAuthMode() == 5 ||
-                            TextUtilities._DuC(available, "keyboard-interactive") && !tried[4]))
+                        if (_tryAllAuthMethods && (TextUtilities.Contains(available, "password") && !tried[2] && (_password != null && _password.Length > 0) ||
+                            TextUtilities.Contains(available, "publickey") && !tried[3] && (_IQb() != 0 || _pageantAuth == 2 || pageantWindow != IntPtr.Zero) ||
+                            TextUtilities.Contains(available, "gssapi-with-mic") && !tried[5] && EmptyData._QVb && GetAuthMode() == 5 ||
+                            TextUtilities.Contains(available, "keyboard-interactive") && !tried[4]))
                         {
                             _TH(methodName + " authentication failed.");
                             continue;
@@ -2238,12 +2238,12 @@ namespace App.Crypto.Support
                         if (methodName.Equals("Public key") && _fCC.Length > 0)
                         {
                             bool flagPk = false;
-                            string[] clientSigAlgs = TextUtilities._72B(_nHb(), ",", true, true);
-                            string[] serverSigAlgs = TextUtilities._72B(_fCC, ",", true, true);
+                            string[] clientSigAlgs = TextUtilities.Split(_nHb(), ",", true, true);
+                            string[] serverSigAlgs = TextUtilities.Split(_fCC, ",", true, true);
                             for (int i = 0; i < clientSigAlgs.Length; i++)
                             {
                                 string sigAlg = clientSigAlgs[i].Trim();
-                                if (TextUtilities._DuC(serverSigAlgs, sigAlg))
+                                if (TextUtilities.Contains(serverSigAlgs, sigAlg))
                                 {
                                     flagPk = true;
                                     break;
@@ -2277,21 +2277,21 @@ namespace App.Crypto.Support
 
         protected internal void SendPtyRequest(_oW channel, string terminalType, int width, int height, bool usePixels, string modes)
         {
-            int channelId = channel._lWC();
+            int channelId = channel.GetLocalWindowSize();
             _TH($"Attempting to open {terminalType} terminal for channel [{channelId}].");
-            BinaryBuffer request = _rmc._hFc(98);
-            request._E7B(channel._TD());
-            request._LPb("pty-req");
-            request._7K(true);
-            request._LPb(terminalType);
+            BinaryBuffer request = _rmc.CreateMessage(98);
+            request.WriteUInt32(channel.GetChannelNumber());
+            request.WriteString("pty-req");
+            request.WriteBool(true);
+            request.WriteString(terminalType);
             // Size goes either in characters or in pixels, and the unused pair is sent as zero.
             // For example, 80x24 in characters sends 80, 24, 0, 0. With pixels on, 640x480 sends
             // 0, 0, 640, 480.
-            request._E7B(usePixels ? 0 : width);
-            request._E7B(usePixels ? 0 : height);
-            request._E7B(usePixels ? width : 0);
-            request._E7B(usePixels ? height : 0);
-            request._WNc(TextUtilities._iTc(modes));
+            request.WriteUInt32(usePixels ? 0 : width);
+            request.WriteUInt32(usePixels ? 0 : height);
+            request.WriteUInt32(usePixels ? width : 0);
+            request.WriteUInt32(usePixels ? height : 0);
+            request.WriteBlob(TextUtilities.GetBytes(modes));
             BinaryBuffer response = _On(request, new byte[]
             {
                 99,
@@ -2307,18 +2307,18 @@ namespace App.Crypto.Support
 
         protected internal void SendWindowChange(_oW channel, int width, int height, bool usePixels)
         {
-            int channelId = channel._lWC();
+            int channelId = channel.GetLocalWindowSize();
             _TH("Attempting to update terminal size for channel [" + channelId + "].");
-            BinaryBuffer request = _rmc._hFc(98);
-            request._E7B(channel._TD());
-            request._LPb("window-change");
+            BinaryBuffer request = _rmc.CreateMessage(98);
+            request.WriteUInt32(channel.GetChannelNumber());
+            request.WriteString("window-change");
             // The window-change request asks for no reply (flag false), so it is sent without
             // waiting.
-            request._7K(false);
-            request._E7B(usePixels ? 0 : width);
-            request._E7B(usePixels ? 0 : height);
-            request._E7B(usePixels ? width : 0);
-            request._E7B(usePixels ? height : 0);
+            request.WriteBool(false);
+            request.WriteUInt32(usePixels ? 0 : width);
+            request.WriteUInt32(usePixels ? 0 : height);
+            request.WriteUInt32(usePixels ? width : 0);
+            request.WriteUInt32(usePixels ? height : 0);
             _e0(request);
             _TH("Successfully update terminal size for channel [" + channelId + "].");
         }
@@ -2328,21 +2328,21 @@ namespace App.Crypto.Support
             string text = "";
             // The log label puts a subsystem's name before the word "subsystem". The request is
             // sent with its real type either way.
-            if (TextUtilities._wp(requestType, "subsystem") && parameter != null && parameter.Length > 0)
+            if (TextUtilities.EqualsIgnoreCase(requestType, "subsystem") && parameter != null && parameter.Length > 0)
             {
                 text = text + parameter + " ";
             }
             text += requestType;
-            int channelId = channel._lWC();
+            int channelId = channel.GetLocalWindowSize();
             _TH($"Attempting to start service \"{text}\" on channel [{channelId}].");
-            BinaryBuffer request = _rmc._hFc(98);
-            request._E7B(channel._TD());
-            request._LPb(requestType);
-            request._7K(true);
+            BinaryBuffer request = _rmc.CreateMessage(98);
+            request.WriteUInt32(channel.GetChannelNumber());
+            request.WriteString(requestType);
+            request.WriteBool(true);
             // The parameter is sent only when non-empty, encoded with the `_Hpc` encoding.
             if (parameter != null && parameter.Length > 0)
             {
-                request._Keb(parameter, _Hpc());
+                request.WriteStringWithEncoding(parameter, GetEncoding());
             }
             BinaryBuffer response = _On(request, new byte[]
             {
@@ -2367,13 +2367,13 @@ namespace App.Crypto.Support
             switch (_rmc._tXA(message))
             {
                 case 53:
-                    _TH("Userauth banner: " + message._uOb("UTF-8"));
+                    _TH("Userauth banner: " + message.ReadStringWithEncoding("UTF-8"));
                     break;
                 case 64:
                     {
                         // Message 64 carries two numbers followed by a text. It is reported as an
                         // error but does not stop authentication by itself.
-                        string text = "(" + message._4hB() + "." + message._4hB() + ") " + message._uOb("UTF-8");
+                        string text = "(" + message.ReadUInt32() + "." + message.ReadUInt32() + ") " + message.ReadStringWithEncoding("UTF-8");
                         OnErrorRaised(ErrorAuthFailed, text);
                         break;
                     }
@@ -2391,7 +2391,7 @@ namespace App.Crypto.Support
                 {
                     return EmptyData._r9;
                 }
-                string[] parts = TextUtilities._72B(certificate, " ", true, false);
+                string[] parts = TextUtilities.Split(certificate, " ", true, false);
                 if (parts.Length != 3)
                 {
                     return EmptyData._r9;
@@ -2400,7 +2400,7 @@ namespace App.Crypto.Support
                 {
                     algorithm[0] = parts[0];
                 }
-                return TextUtilities._Y7(parts[1]);
+                return TextUtilities.Base64Decode(parts[1]);
             }
             catch (Exception)
             {
@@ -2412,8 +2412,8 @@ namespace App.Crypto.Support
             _gssContext = new _LPA();
             bool useRealm = true;
             string realm = _kerberosRealm;
-            _gssContext._2gd("Kerberos");
-            useRealm = _gssContext._GIC();
+            _gssContext.SetPackageName("Kerberos");
+            useRealm = _gssContext.IsKerberos();
 
             bool hasPassword = GetPassword() != null && GetPassword().Length > 0;
             if (useRealm)
@@ -2423,7 +2423,7 @@ namespace App.Crypto.Support
                     if (_GC() == null || _GC().Length == 0 || hasPassword)
                     {
                         _TH("Looking up default Kerberos Realm.");
-                        realm = _gssContext._OoA(null);
+                        realm = _gssContext.GetDomainControllerFor(null);
                     }
                 }
             }
@@ -2433,25 +2433,25 @@ namespace App.Crypto.Support
             }
             if (hasPassword)
             {
-                _gssContext._4(GetUserName() + (useRealm ? "@" + realm : ""), null, GetPassword());
+                _gssContext.SetIdentity(GetUserName() + (useRealm ? "@" + realm : ""), null, GetPassword());
             }
             string principal = _GC();
             if (useRealm)
             {
                 if (principal == null || principal.Length == 0)
                 {
-                    principal = "host/" + _VsB() + "@" + realm;
+                    principal = "host/" + GetRemoteHost() + "@" + realm;
                 }
             }
             if (useRealm)
             {
                 _TH("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
             }
-            _gssContext._7GA(principal, false);
+            _gssContext.AcquireCredentials(principal, false);
             _gssToken = null;
             _TH("Calling InitializeSecurityContext." + ((_gssServerToken != null) ? (" Server Token has " + _gssServerToken.Length + " bytes.") : ""));
-            _gssContext._McA(principal, _kerberosDelegation, false, _gssServerToken, out _gssToken);
-            _TH("Authenticating with username '" + _gssContext._WYc() + "'.");
+            _gssContext.TryNegotiateToken(principal, _kerberosDelegation, false, _gssServerToken, out _gssToken);
+            _TH("Authenticating with username '" + _gssContext.GetAuthenticatedUser() + "'.");
         }
 
         private byte[] SignGssKeyExchange(byte[] data)
@@ -2460,7 +2460,7 @@ namespace App.Crypto.Support
 
             bool useRealm = true;
             string realm = _kerberosRealm;
-            useRealm = _gssContext._GIC();
+            useRealm = _gssContext.IsKerberos();
 
             bool hasPassword = GetPassword() != null && GetPassword().Length > 0;
             if (useRealm)
@@ -2470,7 +2470,7 @@ namespace App.Crypto.Support
                     if (_GC() == null || _GC().Length == 0 || hasPassword)
                     {
                         _TH("Looking up default Kerberos Realm.");
-                        realm = _gssContext._OoA(null);
+                        realm = _gssContext.GetDomainControllerFor(null);
                     }
                 }
             }
@@ -2480,26 +2480,26 @@ namespace App.Crypto.Support
             }
             if (hasPassword)
             {
-                _gssContext._4(GetUserName() + (useRealm ? "@" + realm : ""), null, GetPassword());
+                _gssContext.SetIdentity(GetUserName() + (useRealm ? "@" + realm : ""), null, GetPassword());
             }
             string principal = _GC();
             if (useRealm)
             {
                 if (principal == null || principal.Length == 0)
                 {
-                    principal = "host/" + _VsB() + "@" + realm;
+                    principal = "host/" + GetRemoteHost() + "@" + realm;
                 }
             }
             if (useRealm)
             {
                 _TH("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
             }
-            _gssContext._7GA(principal, false);
+            _gssContext.AcquireCredentials(principal, false);
             _TH("Calling InitializeSecurityContext." + ((_gssServerToken != null) ? (" Server Token has " + _gssServerToken.Length + " bytes.") : ""));
-            _gssContext._McA(principal, _kerberosDelegation, false, _gssServerToken, out _gssToken);
-            _TH("Authenticating with username '" + _gssContext._WYc() + "'.");
+            _gssContext.TryNegotiateToken(principal, _kerberosDelegation, false, _gssServerToken, out _gssToken);
+            _TH("Authenticating with username '" + _gssContext.GetAuthenticatedUser() + "'.");
             _TH("Signing GSSAPI MIC packet.");
-            mic = _gssContext._k4c(data);
+            mic = _gssContext.GetMessageSignature(data);
             return mic;
         }
 
@@ -2611,18 +2611,18 @@ namespace App.Crypto.Support
                         comment[j] = System.Runtime.InteropServices.Marshal.ReadByte(readView, offset + j);
                     }
                     offset += commentLength;
-                    TextUtilities._LqA(comment);
+                    TextUtilities.ToBase64(comment);
                     BinaryBuffer request = new BinaryBuffer(keyBlob);
-                    keyAlgorithm = request._uCA();
+                    keyAlgorithm = request.ReadStringDefault();
                     KeyMaterial agentKey = new KeyMaterial(99, keyBlob, "", "");
                     publicKey = _eXb(agentKey);
-                    request = _rmc._hFc(50);
-                    request._Keb(_userName, "UTF-8");
-                    request._Keb(service, "US-ASCII");
-                    request._Keb("publickey", "US-ASCII");
-                    request._7K(false);
-                    request._LPb(keyAlgorithm);
-                    request._WNc(publicKey);
+                    request = _rmc.CreateMessage(50);
+                    request.WriteStringWithEncoding(_userName, "UTF-8");
+                    request.WriteStringWithEncoding(service, "US-ASCII");
+                    request.WriteStringWithEncoding("publickey", "US-ASCII");
+                    request.WriteBool(false);
+                    request.WriteString(keyAlgorithm);
+                    request.WriteBlob(publicKey);
                     // Each key gets a query without signature. The first key answered with 60 is
                     // kept in `keyBlob` and `publicKey` for signing. If none is accepted, the
                     // method ends with "does not contain the required key".
@@ -2655,17 +2655,17 @@ namespace App.Crypto.Support
             {
                 if (_rmc._tXA(response) == 60)
                 {
-                    BinaryBuffer readyData = _rmc._hFc(50);
-                    readyData._Keb(_userName, "UTF-8");
-                    readyData._Keb(service, "US-ASCII");
-                    readyData._Keb("publickey", "US-ASCII");
-                    readyData._7K(true);
-                    readyData._LPb(keyAlgorithm);
-                    readyData._WNc(publicKey);
+                    BinaryBuffer readyData = _rmc.CreateMessage(50);
+                    readyData.WriteStringWithEncoding(_userName, "UTF-8");
+                    readyData.WriteStringWithEncoding(service, "US-ASCII");
+                    readyData.WriteStringWithEncoding("publickey", "US-ASCII");
+                    readyData.WriteBool(true);
+                    readyData.WriteString(keyAlgorithm);
+                    readyData.WriteBlob(publicKey);
                     BinaryBuffer signedData = new BinaryBuffer();
-                    signedData._WNc(_sbc());
-                    signedData._mg(readyData._D0A(5));
-                    byte[] dataToSign = signedData._OXA();
+                    signedData.WriteBlob(_sbc());
+                    signedData.AppendBytes(readyData.GetTail(5));
+                    byte[] dataToSign = signedData.ToArray();
                     try
                     {
                         string name = System.IO.Path.GetRandomFileName();
@@ -2748,7 +2748,7 @@ namespace App.Crypto.Support
                         {
                             signature[i] = System.Runtime.InteropServices.Marshal.ReadByte(readView, 9 + i);
                         }
-                        readyData._WNc(signature);
+                        readyData.WriteBlob(signature);
                         response = _On(readyData, new byte[]
                         {
                             52,
@@ -2783,61 +2783,61 @@ namespace App.Crypto.Support
         {
             var epoch = new Asn1TimeCodec("19700101000000+00:00");
             var time = epoch._AtC((int)(seconds));
-            return time._Pkd("yyyy-MM-dd HH:mm:ss");
+            return time.FormatAs("yyyy-MM-dd HH:mm:ss");
         }
 
         protected internal Hashtable ParseSignedHostKey(byte[] certificate)
         {
             Hashtable hashtable = new Hashtable();
-            ThreadHelper._FoA(hashtable, "HostKey", certificate);
-            ThreadHelper._FoA(hashtable, "CAKey", EmptyData._r9);
-            ThreadHelper._FoA(hashtable, "Result", "True");
+            ThreadHelper.SyncedSet(hashtable, "HostKey", certificate);
+            ThreadHelper.SyncedSet(hashtable, "CAKey", EmptyData._r9);
+            ThreadHelper.SyncedSet(hashtable, "Result", "True");
             try
             {
                 BinaryBuffer reader = new BinaryBuffer(certificate);
                 // The fields are read in certificate order: type, nonce, e, n, serial, cert type,
                 // key id, principals, then the validity window. The remaining fields are skipped
                 // up to the CA key.
-                reader._uCA();
-                reader._LDb();
-                byte[] e = reader._LDb();
-                byte[] n = reader._LDb();
-                reader._Tzc(8);
-                reader._4hB();
-                reader._uCA();
-                reader._LDb();
-                long validAfter = reader._jId();
-                long validBefore = reader._jId();
+                reader.ReadStringDefault();
+                reader.ReadBlob();
+                byte[] e = reader.ReadBlob();
+                byte[] n = reader.ReadBlob();
+                reader.ReadBytes(8);
+                reader.ReadUInt32();
+                reader.ReadStringDefault();
+                reader.ReadBlob();
+                long validAfter = reader.ReadUInt64();
+                long validBefore = reader.ReadUInt64();
                 if (validBefore < 0)
                 {
                     validBefore = long.MaxValue;
                 }
-                reader._LDb();
-                reader._LDb();
-                reader._LDb();
-                byte[] caKey = reader._LDb();
+                reader.ReadBlob();
+                reader.ReadBlob();
+                reader.ReadBlob();
+                byte[] caKey = reader.ReadBlob();
                 BinaryBuffer caReader = new BinaryBuffer(caKey);
-                caReader._uCA();
-                byte[] caExponent = caReader._LDb();
-                byte[] caModulus = caReader._LDb();
+                caReader.ReadStringDefault();
+                byte[] caExponent = caReader.ReadBlob();
+                byte[] caModulus = caReader.ReadBlob();
                 long now = TextUtilities._jKA();
                 // Outside the validity window the signature is not checked and "Result" is
                 // "False".
                 if (now < validAfter || now > validBefore)
                 {
                     _TH($"The server host key is expired.(valid after: {FormatUnixTime(validAfter)}  valid before: {FormatUnixTime(validBefore)}).");
-                    ThreadHelper._FoA(hashtable, "Result", "False");
+                    ThreadHelper.SyncedSet(hashtable, "Result", "False");
                 }
                 else
                 {
-                    int signedLength = reader._tKB();
-                    reader._wS();
-                    byte[] signedData = reader._Tzc(signedLength);
-                    byte[] signatureBlob = reader._LDb();
+                    int signedLength = reader.GetPosition();
+                    reader.Rewind();
+                    byte[] signedData = reader.ReadBytes(signedLength);
+                    byte[] signatureBlob = reader.ReadBlob();
                     caReader = new BinaryBuffer(signatureBlob);
-                    string signatureAlgorithm = caReader._uCA();
-                    byte[] signature = caReader._LDb();
-                    string signatureHash = TextUtilities._wp(signatureAlgorithm, "rsa-sha2-256") ? "SHA256" : (TextUtilities._wp(signatureAlgorithm, "rsa-sha2-512") ? "SHA512" : "SHA1");
+                    string signatureAlgorithm = caReader.ReadStringDefault();
+                    byte[] signature = caReader.ReadBlob();
+                    string signatureHash = TextUtilities.EqualsIgnoreCase(signatureAlgorithm, "rsa-sha2-256") ? "SHA256" : (TextUtilities.EqualsIgnoreCase(signatureAlgorithm, "rsa-sha2-512") ? "SHA512" : "SHA1");
                     // The CA signature is checked as RSA with the hash named by the signature
                     // algorithm, using the CA key's exponent and modulus.
                     if (!CryptoHelper.VerifyData(new System.Security.Cryptography.RSAParameters
@@ -2847,24 +2847,24 @@ namespace App.Crypto.Support
                     }, signature, signedData, signatureHash))
                     {
                         _TH("Failed to verify signed host key.");
-                        ThreadHelper._FoA(hashtable, "Result", "False");
+                        ThreadHelper.SyncedSet(hashtable, "Result", "False");
                     }
                 }
                 // The host key is rebuilt as a plain `ssh-rsa` blob from e and n, so later
                 // comparisons and the signature check see the inner key rather than the
                 // certificate.
                 BinaryBuffer hostKey = new BinaryBuffer();
-                hostKey._LPb("ssh-rsa");
-                hostKey._WNc(e);
-                hostKey._WNc(n);
-                ThreadHelper._FoA(hashtable, "HostKey", hostKey._OXA());
-                ThreadHelper._FoA(hashtable, "CAKey", caKey);
+                hostKey.WriteString("ssh-rsa");
+                hostKey.WriteBlob(e);
+                hostKey.WriteBlob(n);
+                ThreadHelper.SyncedSet(hashtable, "HostKey", hostKey.ToArray());
+                ThreadHelper.SyncedSet(hashtable, "CAKey", caKey);
 
             }
             catch (Exception ex)
             {
-                _TH("Failed to parse signed host key: " + CacheFormatException._IiA(ex));
-                ThreadHelper._FoA(hashtable, "Result", "False");
+                _TH("Failed to parse signed host key: " + CacheFormatException.GetMessage(ex));
+                ThreadHelper.SyncedSet(hashtable, "Result", "False");
             }
             return hashtable;
         }
@@ -2913,37 +2913,37 @@ namespace App.Crypto.Support
                             {
                                 // The server's continue token is fed back into the context, and
                                 // the next client token is returned.
-                                _gssServerToken = message._LDb();
+                                _gssServerToken = message.ReadBlob();
                                 InitializeGssKeyExchange();
-                                message = _rmc._hFc(31);
-                                message._WNc(_gssToken);
+                                message = _rmc.CreateMessage(31);
+                                message.WriteBlob(_gssToken);
                                 _AHA(message, true);
                                 break;
                             }
                         case 33:
                             {
-                                _4vA = message._LDb();
+                                _4vA = message.ReadBlob();
                                 break;
                             }
                         case 32:
                             {
                                 if (_icB._aEc(_UW))
                                 {
-                                    SetEcdhPublicKey(message._LDb());
+                                    SetEcdhPublicKey(message.ReadBlob());
                                 }
                                 else
                                 {
-                                    SetServerDhPublic(new BigIntegerValue(1, message._LDb()));
+                                    SetServerDhPublic(new BigIntegerValue(1, message.ReadBlob()));
                                 }
-                                message._uCA();
-                                bool hasToken = message._0JC();
+                                message.ReadStringDefault();
+                                bool hasToken = message.ReadBool();
                                 // A GSS reply without a final token leaves the exchange
                                 // unfinished. No keys are computed and no state changes.
                                 if (!hasToken)
                                 {
                                     break;
                                 }
-                                _gssServerToken = message._LDb();
+                                _gssServerToken = message.ReadBlob();
                                 _tHC = 3;
                                 _vhd();
                                 if (_rcb)
@@ -2957,10 +2957,10 @@ namespace App.Crypto.Support
                         // message is reported, and it always aborts.
                         case 34:
                             {
-                                message._4hB();
-                                message._4hB();
-                                string errorMessage = message._uCA();
-                                message._uCA();
+                                message.ReadUInt32();
+                                message.ReadUInt32();
+                                string errorMessage = message.ReadStringDefault();
+                                message.ReadStringDefault();
                                 string text = "GSS Key exchange error: " + errorMessage;
                                 throw new CacheFormatException(_ZCC, text);
                             }
@@ -3020,7 +3020,7 @@ namespace App.Crypto.Support
             // The authenticated flag and every channel entry are cleared when the link closes.
             _1ob = false;
             Hashtable channels = _Aab();
-            IEnumerator keys = ThreadHelper._orC(channels);
+            IEnumerator keys = ThreadHelper.DictionaryKeys(channels);
             while (keys.MoveNext())
             {
                 string key = (string)keys.Current;
@@ -3039,14 +3039,14 @@ namespace App.Crypto.Support
         {
             if (_eventHandler != null)
             {
-                _eventHandler._Zib(channel._lWC() + "");
+                _eventHandler._Zib(channel.GetLocalWindowSize() + "");
             }
         }
         protected internal override void OnChannelEof(_oW channel)
         {
             if (_eventHandler != null)
             {
-                _eventHandler._8fB(channel._lWC() + "");
+                _eventHandler._8fB(channel.GetLocalWindowSize() + "");
             }
         }
 
@@ -3054,7 +3054,7 @@ namespace App.Crypto.Support
         {
             if (_eventHandler != null)
             {
-                _eventHandler._u6B(channel._lWC() + "");
+                _eventHandler._u6B(channel.GetLocalWindowSize() + "");
             }
         }
 
@@ -3062,7 +3062,7 @@ namespace App.Crypto.Support
         {
             if (_eventHandler != null)
             {
-                _eventHandler._2Vb(channel._nA(), data._LDb());
+                _eventHandler._2Vb(channel._nA(), data.ReadBlob());
             }
         }
 
@@ -3070,7 +3070,7 @@ namespace App.Crypto.Support
         {
             if (_eventHandler != null)
             {
-                _eventHandler._LHb(channel._nA(), requestType, data._OXA(), success);
+                _eventHandler._LHb(channel._nA(), requestType, data.ToArray(), success);
 
             }
         }
@@ -3079,7 +3079,7 @@ namespace App.Crypto.Support
         {
             if (_eventHandler != null)
             {
-                _eventHandler._zaC(channel._nA(), type, data._OXA());
+                _eventHandler._zaC(channel._nA(), type, data.ToArray());
             }
         }
         protected internal override void OnChannelClose(_oW channel)

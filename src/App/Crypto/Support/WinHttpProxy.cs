@@ -216,7 +216,7 @@ namespace App.Crypto.Support
             {
                 if ((autoConfigUrl != null) && (autoConfigUrl.Length > 0))
                 {
-                    log._SiB("System AutoConfigURL: " + autoConfigUrl);
+                    log.SetText("System AutoConfigURL: " + autoConfigUrl);
                     // PAC path. An async session is required, because WinHttpGetProxyForUrlEx only
                     // works with async sessions.
                     session = WinHttpOpen("", AccessTypeDefaultProxy, null, null, FlagAsync);
@@ -264,7 +264,7 @@ namespace App.Crypto.Support
                             // Polls every 10 ms for up to 5 seconds. A late callback can still
                             // write _resolvedProxy after this method returns.
                             while (!_resolveCompleted && (DateTime.Now < deadline)) { System.Threading.Thread.Sleep(10); }
-                            if (!_resolveCompleted) { log._prc("\r\nError: PACURL timeout"); }
+                            if (!_resolveCompleted) { log.Append("\r\nError: PACURL timeout"); }
                             // Returns the proxy string whether or not resolution completed, so a
                             // timeout yields an empty string.
                             return _resolvedProxy;
@@ -277,12 +277,12 @@ namespace App.Crypto.Support
                             // A named proxy with an empty server string is treated as not found.
                             if ((proxyInfo.AccessType == AccessTypeNamedProxy) && (proxyInfo.ProxyServer.Length > 0))
                             {
-                                log._prc("\r\nFound proxy for \"" + url + "\". Proxy server: " + proxyInfo.ProxyServer);
+                                log.Append("\r\nFound proxy for \"" + url + "\". Proxy server: " + proxyInfo.ProxyServer);
                                 return proxyInfo.ProxyServer;
                             }
                         }
                     }
-                    log._prc("\r\nDid not find proxy for \"" + url + "\".");
+                    log.Append("\r\nDid not find proxy for \"" + url + "\".");
                     return "";
                 }
             }

@@ -208,7 +208,7 @@ namespace App.Crypto.Support
 		public static string _F7b(byte[] oid)
 		{
 			byte[] spnego = { 0x06, 0x06, 0x2B, 0x06, 0x01, 0x05, 0x05, 0x02 };
-			if (oid != null && oid.Length == spnego.Length && TextUtilities._ehc(oid, spnego))
+			if (oid != null && oid.Length == spnego.Length && TextUtilities.BytesEqual(oid, spnego))
 			{
 				return "Negotiate";
 			}

@@ -312,22 +312,22 @@ namespace App.Crypto.Support
 
 		protected internal virtual string ProcessOption(SettingAccessor setting)
 		{
-			if (setting._9Ab("SSHPubKeyAuthSigAlgorithms") || setting._9Ab("PubKeyAlgorithms"))
+			if (setting.NameEquals("SSHPubKeyAuthSigAlgorithms") || setting.NameEquals("PubKeyAlgorithms"))
 			{
-				if (setting._Umc())
+				if (setting.IsBareName())
 				{
 					return _nHb();
 				}
-				_htA(setting._DSC());
+				_htA(setting.GetValue());
 				return "";
 			}
-			if (setting._9Ab("GSSAPIServicePrincipal"))
+			if (setting.NameEquals("GSSAPIServicePrincipal"))
 			{
-				if (setting._Umc())
+				if (setting.IsBareName())
 				{
 					return gssPrincipal;
 				}
-				gssPrincipal = setting._DSC();
+				gssPrincipal = setting.GetValue();
 				return "";
 			}
 			return base.GetOrSetOption(new Sftp.ConfigAccessor(TextOf(setting)));
@@ -366,7 +366,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// Computes the shared secret K = f^x mod p (SshClient adds ECDH).
 		/// </summary>
-		public virtual void GenerateDhKeyPair() { _p1c = _DUb._UAc(_Uwc, _ErB); }
+		public virtual void GenerateDhKeyPair() { _p1c = _DUb.ModPow(_Uwc, _ErB); }
 
 		public virtual void SetClientVersionString(string version) { _vK = version; }
 
@@ -406,13 +406,13 @@ namespace App.Crypto.Support
 		/// </summary>
 		protected internal virtual void SendNewKeys()
 		{
-			_AHA(_hFc(21), true);
-			_HJB(_Ebb, _txC, _BKC, _Fxb, _pg, _Vcb);
+			_AHA(CreateMessage(21), true);
+			ActivateOutgoingKeys(_Ebb, _txC, _BKC, _Fxb, _pg, _Vcb);
 		}
 
 		protected internal virtual void ReceiveNewKeys()
 		{
-			_vEc(_fpc, _HW, _giC, _rRC, _3Z, _CAC);
+			ActivateIncomingKeys(_fpc, _HW, _giC, _rRC, _3Z, _CAC);
 		}
 
 		protected internal override void OnNewKeysReceived() { ReceiveNewKeys(); }
@@ -603,7 +603,7 @@ namespace App.Crypto.Support
 		protected internal void _1g(BigIntegerValue x)
 		{
 			_Uwc = x;
-			SetClientDhPublic(_rSc._UAc(x, _ErB));
+			SetClientDhPublic(_rSc.ModPow(x, _ErB));
 		}
 
 		/// <summary>
@@ -646,8 +646,8 @@ namespace App.Crypto.Support
 				data.WriteUInt32(1024);
 				data.WriteUInt32(_v9A);
 				data.WriteUInt32(_cz);
-				data.WriteBlob(_ErB._yIC());
-				data.WriteBlob(_rSc._yIC());
+				data.WriteBlob(_ErB.ToByteArray());
+				data.WriteBlob(_rSc.ToByteArray());
 			}
 			if (_icB._VNA(_UW) || _icB._aEc(_UW))
 			{
@@ -656,10 +656,10 @@ namespace App.Crypto.Support
 			}
 			else
 			{
-				data.WriteBlob(_JTA._yIC());
-				data.WriteBlob(_DUb._yIC());
+				data.WriteBlob(_JTA.ToByteArray());
+				data.WriteBlob(_DUb.ToByteArray());
 			}
-			data.WriteBlob(_p1c._yIC());
+			data.WriteBlob(_p1c.ToByteArray());
 			if (_y2 == null)
 			{
 				_y2 = CryptoHelper.CreateHashAlgorithm(_icB.GetHashName(_UW));
@@ -675,7 +675,7 @@ namespace App.Crypto.Support
 		protected internal void _vhd()
 		{
 			BinaryBuffer k = new BinaryBuffer();
-			k.WriteBlob(_p1c._yIC());
+			k.WriteBlob(_p1c.ToByteArray());
 			DeriveKeys(_y2, k.ToArray(), exchangeHash);
 		}
 
@@ -783,11 +783,11 @@ namespace App.Crypto.Support
 		/// </summary>
 		protected internal int _IQb()
 		{
-			if (clientKey == null || !clientKey._4lB())
+			if (clientKey == null || !clientKey.HasPrivateKey())
 			{
 				return 0;
 			}
-			return clientKey._KlA();
+			return clientKey.GetKeyType();
 		}
 
 		/// <summary>
@@ -796,7 +796,7 @@ namespace App.Crypto.Support
 		protected internal byte[] _eXb(KeyMaterial key)
 		{
 			BinaryBuffer blob = new BinaryBuffer();
-			switch (key._KlA())
+			switch (key.GetKeyType())
 			{
 				case 1:
 					{
@@ -822,7 +822,7 @@ namespace App.Crypto.Support
 						string curve = ec._TCd == 0 ? "nistp256" : ec._TCd == 1 ? "nistp384" : "nistp521";
 						blob.WriteString("ecdsa-sha2-" + curve);
 						blob.WriteString(curve);
-						blob.WriteBlob(ec._Qhb(false));
+						blob.WriteBlob(ec.EncodePoint(false));
 						break;
 					}
 				case 4:
@@ -871,8 +871,8 @@ namespace App.Crypto.Support
 						byte[] rs = CryptoHelper.SignData(KeyConverter.GetEcParameters(clientKey), data, hash);
 						int half = rs.Length / 2;
 						BinaryBuffer ecdsa = new BinaryBuffer();
-						ecdsa.WriteBlob(ToMpint(TextUtilities._ltb(rs, 0, half)));
-						ecdsa.WriteBlob(ToMpint(TextUtilities._ltb(rs, half, half)));
+						ecdsa.WriteBlob(ToMpint(TextUtilities.CopyRange(rs, 0, half)));
+						ecdsa.WriteBlob(ToMpint(TextUtilities.CopyRange(rs, half, half)));
 						signature = ecdsa.ToArray();
 						break;
 					}
