@@ -5,7 +5,7 @@ namespace Certificates
     /// <summary>
     /// Modular arithmetic on BinaryPolynomial values. One half works over a prime modulus and uses
     /// carries and borrows. The other half works over a binary field polynomial and adds with XOR.
-    /// Throughout, an x coordinate whose _R7B is 0 stands for the point at infinity, and each
+    /// Throughout, an x coordinate whose Length is 0 stands for the point at infinity, and each
     /// routine checks for that before doing any arithmetic.
     /// </summary>
     internal class BinaryPolyMath
@@ -19,55 +19,55 @@ namespace Certificates
         {
             // Zero-fills words from the current length up to 12. The fold then reads zeros, not
             // leftovers, when the product is shorter than two full halves.
-            int index = value._R7B;
+            int index = value.Length;
             for (; index<12; ++index)
             {
-                value._TRc[index] = 0;
+                value.Words[index] = 0;
             }
             // The low six words seed the running sum, and each following block adds one rearranged
             // copy of the upper words.
-            sum._TRc[0] = value._TRc[0];
-            sum._TRc[1] = value._TRc[1];
-            sum._TRc[2] = value._TRc[2];
-            sum._TRc[3] = value._TRc[3];
-            sum._TRc[4] = value._TRc[4];
-            sum._TRc[5] = value._TRc[5];
-            sum._R7B = 6;
-            term._TRc[0] = value._TRc[6];
-            term._TRc[1] = value._TRc[7];
-            term._TRc[2] = value._TRc[6];
-            term._TRc[3] = value._TRc[7];
-            term._R7B = 4;
+            sum.Words[0] = value.Words[0];
+            sum.Words[1] = value.Words[1];
+            sum.Words[2] = value.Words[2];
+            sum.Words[3] = value.Words[3];
+            sum.Words[4] = value.Words[4];
+            sum.Words[5] = value.Words[5];
+            sum.Length = 6;
+            term.Words[0] = value.Words[6];
+            term.Words[1] = value.Words[7];
+            term.Words[2] = value.Words[6];
+            term.Words[3] = value.Words[7];
+            term.Length = 4;
             BinaryPolynomial._m6b(sum, term, sum);
-            term._TRc[0] = 0;
-            term._TRc[1] = 0;
-            term._TRc[2] = value._TRc[8];
-            term._TRc[3] = value._TRc[9];
-            term._TRc[4] = value._TRc[8];
-            term._TRc[5] = value._TRc[9];
-            term._R7B = 6;
+            term.Words[0] = 0;
+            term.Words[1] = 0;
+            term.Words[2] = value.Words[8];
+            term.Words[3] = value.Words[9];
+            term.Words[4] = value.Words[8];
+            term.Words[5] = value.Words[9];
+            term.Length = 6;
             BinaryPolynomial._m6b(sum, term, sum);
-            term._TRc[0] = value._TRc[10];
-            term._TRc[1] = value._TRc[11];
-            term._TRc[2] = value._TRc[10];
-            term._TRc[3] = value._TRc[11];
-            term._TRc[4] = value._TRc[10];
-            term._TRc[5] = value._TRc[11];
-            term._R7B = 6;
+            term.Words[0] = value.Words[10];
+            term.Words[1] = value.Words[11];
+            term.Words[2] = value.Words[10];
+            term.Words[3] = value.Words[11];
+            term.Words[4] = value.Words[10];
+            term.Words[5] = value.Words[11];
+            term.Length = 6;
             BinaryPolynomial._m6b(sum, term, sum);
-            // Drops leading zero words so _R7B no longer counts them. The index > 0 test always
+            // Drops leading zero words so Length no longer counts them. The index > 0 test always
             // keeps at least one word, so zero stays a 1-word value.
-            index = sum._R7B - 1;
-            for (; index>0&&sum._TRc[index]==0; index--)
+            index = sum.Length - 1;
+            for (; index>0&&sum.Words[index]==0; index--)
             {
             }
 
-            sum._R7B = index + 1;
+            sum.Length = index + 1;
             // Each fold adds several terms, so the sum can exceed the modulus more than once. The
             // loop repeats until _Cyb no longer holds.
             while (BinaryPolynomial._Cyb(sum, modulus))
             {
-                BinaryPolynomial._RLb(sum, modulus, sum);
+                BinaryPolynomial.Subtract(sum, modulus, sum);
             }
 
             // The result is written back into value, so the caller's product buffer ends up
@@ -82,46 +82,46 @@ namespace Certificates
         public static void MulKaratsuba7(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial sum, BinaryPolynomial term)
         {
             // Pads to 14 words for the same reason as in MulKaratsuba6.
-            int index = value._R7B;
+            int index = value.Length;
             for (; index<14; ++index)
             {
-                value._TRc[index] = 0;
+                value.Words[index] = 0;
             }
-            sum._R7B = 7;
-            term._R7B = 7;
-            sum._TRc[0] = value._TRc[0];
-            sum._TRc[1] = value._TRc[1];
-            sum._TRc[2] = value._TRc[2];
-            sum._TRc[3] = value._TRc[3];
-            sum._TRc[4] = value._TRc[4];
-            sum._TRc[5] = value._TRc[5];
-            sum._TRc[6] = value._TRc[6];
-            term._TRc[0] = 0;
-            term._TRc[1] = 0;
-            term._TRc[2] = 0;
-            term._TRc[3] = value._TRc[7];
-            term._TRc[4] = value._TRc[8];
-            term._TRc[5] = value._TRc[9];
-            term._TRc[6] = value._TRc[10];
+            sum.Length = 7;
+            term.Length = 7;
+            sum.Words[0] = value.Words[0];
+            sum.Words[1] = value.Words[1];
+            sum.Words[2] = value.Words[2];
+            sum.Words[3] = value.Words[3];
+            sum.Words[4] = value.Words[4];
+            sum.Words[5] = value.Words[5];
+            sum.Words[6] = value.Words[6];
+            term.Words[0] = 0;
+            term.Words[1] = 0;
+            term.Words[2] = 0;
+            term.Words[3] = value.Words[7];
+            term.Words[4] = value.Words[8];
+            term.Words[5] = value.Words[9];
+            term.Words[6] = value.Words[10];
             BinaryPolynomial._m6b(sum, term, sum);
-            term._TRc[3] = value._TRc[11];
-            term._TRc[4] = value._TRc[12];
-            term._TRc[5] = value._TRc[13];
-            term._TRc[6] = 0;
+            term.Words[3] = value.Words[11];
+            term.Words[4] = value.Words[12];
+            term.Words[5] = value.Words[13];
+            term.Words[6] = 0;
             BinaryPolynomial._m6b(sum, term, sum);
-            term._TRc[0] = value._TRc[7];
-            term._TRc[1] = value._TRc[8];
-            term._TRc[2] = value._TRc[9];
-            term._TRc[3] = value._TRc[10];
-            term._TRc[4] = value._TRc[11];
-            term._TRc[5] = value._TRc[12];
-            term._TRc[6] = value._TRc[13];
-            index = term._R7B - 1;
-            for (; index>0&&term._TRc[index]==0; index--)
+            term.Words[0] = value.Words[7];
+            term.Words[1] = value.Words[8];
+            term.Words[2] = value.Words[9];
+            term.Words[3] = value.Words[10];
+            term.Words[4] = value.Words[11];
+            term.Words[5] = value.Words[12];
+            term.Words[6] = value.Words[13];
+            index = term.Length - 1;
+            for (; index>0&&term.Words[index]==0; index--)
             {
             }
 
-            term._R7B = index + 1;
+            term.Length = index + 1;
             // When _Cyb(term, sum) holds, the modulus is added to sum before term is removed. This
             // keeps the subtraction from going below zero.
             if (BinaryPolynomial._Cyb(term, sum))
@@ -129,37 +129,37 @@ namespace Certificates
                 BinaryPolynomial._m6b(sum, modulus, sum);
             }
 
-            BinaryPolynomial._RLb(sum, term, sum);
-            term._TRc[0] = value._TRc[11];
-            term._TRc[1] = value._TRc[12];
-            term._TRc[2] = value._TRc[13];
-            term._TRc[3] = 0;
-            term._TRc[4] = 0;
-            term._TRc[5] = 0;
-            term._TRc[6] = 0;
+            BinaryPolynomial.Subtract(sum, term, sum);
+            term.Words[0] = value.Words[11];
+            term.Words[1] = value.Words[12];
+            term.Words[2] = value.Words[13];
+            term.Words[3] = 0;
+            term.Words[4] = 0;
+            term.Words[5] = 0;
+            term.Words[6] = 0;
             // Only words 0..2 of term can be nonzero here, so trimming starts at index 2 instead
             // of 6.
             index = 2;
-            for (; index>0&&term._TRc[index]==0; index--)
+            for (; index>0&&term.Words[index]==0; index--)
             {
             }
 
-            term._R7B = index + 1;
+            term.Length = index + 1;
             if (BinaryPolynomial._Cyb(term, sum))
             {
                 BinaryPolynomial._m6b(sum, modulus, sum);
             }
 
-            BinaryPolynomial._RLb(sum, term, sum);
-            index = sum._R7B - 1;
-            for (; index>0&&sum._TRc[index]==0; index--)
+            BinaryPolynomial.Subtract(sum, term, sum);
+            index = sum.Length - 1;
+            for (; index>0&&sum.Words[index]==0; index--)
             {
             }
 
-            sum._R7B = index + 1;
+            sum.Length = index + 1;
             while (BinaryPolynomial._Cyb(sum, modulus))
             {
-                BinaryPolynomial._RLb(sum, modulus, sum);
+                BinaryPolynomial.Subtract(sum, modulus, sum);
             }
 
             BinaryPolynomial._Po(ref value, sum);
@@ -172,152 +172,152 @@ namespace Certificates
         /// </summary>
         public static void MulKaratsuba8(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial sum, BinaryPolynomial term)
         {
-            int index = value._R7B;
+            int index = value.Length;
             for (; index<16; ++index)
             {
-                value._TRc[index] = 0;
+                value.Words[index] = 0;
             }
-            sum._R7B = 8;
-            term._R7B = 8;
-            sum._TRc[0] = value._TRc[0];
-            sum._TRc[1] = value._TRc[1];
-            sum._TRc[2] = value._TRc[2];
-            sum._TRc[3] = value._TRc[3];
-            sum._TRc[4] = value._TRc[4];
-            sum._TRc[5] = value._TRc[5];
-            sum._TRc[6] = value._TRc[6];
-            sum._TRc[7] = value._TRc[7];
-            term._TRc[0] = 0;
-            term._TRc[1] = 0;
-            term._TRc[2] = 0;
-            term._TRc[3] = value._TRc[11];
-            term._TRc[4] = value._TRc[12];
-            term._TRc[5] = value._TRc[13];
-            term._TRc[6] = value._TRc[14];
-            term._TRc[7] = value._TRc[15];
+            sum.Length = 8;
+            term.Length = 8;
+            sum.Words[0] = value.Words[0];
+            sum.Words[1] = value.Words[1];
+            sum.Words[2] = value.Words[2];
+            sum.Words[3] = value.Words[3];
+            sum.Words[4] = value.Words[4];
+            sum.Words[5] = value.Words[5];
+            sum.Words[6] = value.Words[6];
+            sum.Words[7] = value.Words[7];
+            term.Words[0] = 0;
+            term.Words[1] = 0;
+            term.Words[2] = 0;
+            term.Words[3] = value.Words[11];
+            term.Words[4] = value.Words[12];
+            term.Words[5] = value.Words[13];
+            term.Words[6] = value.Words[14];
+            term.Words[7] = value.Words[15];
             // Deliberately repeated, so this term is added twice.
             BinaryPolynomial._m6b(sum, term, sum);
             BinaryPolynomial._m6b(sum, term, sum);
-            term._TRc[0] = 0;
-            term._TRc[1] = 0;
-            term._TRc[2] = 0;
-            term._TRc[3] = value._TRc[12];
-            term._TRc[4] = value._TRc[13];
-            term._TRc[5] = value._TRc[14];
-            term._TRc[6] = value._TRc[15];
-            term._TRc[7] = 0;
+            term.Words[0] = 0;
+            term.Words[1] = 0;
+            term.Words[2] = 0;
+            term.Words[3] = value.Words[12];
+            term.Words[4] = value.Words[13];
+            term.Words[5] = value.Words[14];
+            term.Words[6] = value.Words[15];
+            term.Words[7] = 0;
             // Also added twice.
             BinaryPolynomial._m6b(sum, term, sum);
             BinaryPolynomial._m6b(sum, term, sum);
-            term._TRc[0] = value._TRc[8];
-            term._TRc[1] = value._TRc[9];
-            term._TRc[2] = value._TRc[10];
-            term._TRc[3] = 0;
-            term._TRc[4] = 0;
-            term._TRc[5] = 0;
-            term._TRc[6] = value._TRc[14];
-            term._TRc[7] = value._TRc[15];
+            term.Words[0] = value.Words[8];
+            term.Words[1] = value.Words[9];
+            term.Words[2] = value.Words[10];
+            term.Words[3] = 0;
+            term.Words[4] = 0;
+            term.Words[5] = 0;
+            term.Words[6] = value.Words[14];
+            term.Words[7] = value.Words[15];
             BinaryPolynomial._m6b(sum, term, sum);
-            term._TRc[0] = value._TRc[9];
-            term._TRc[1] = value._TRc[10];
-            term._TRc[2] = value._TRc[11];
-            term._TRc[3] = value._TRc[13];
-            term._TRc[4] = value._TRc[14];
-            term._TRc[5] = value._TRc[15];
-            term._TRc[6] = value._TRc[13];
-            term._TRc[7] = value._TRc[8];
+            term.Words[0] = value.Words[9];
+            term.Words[1] = value.Words[10];
+            term.Words[2] = value.Words[11];
+            term.Words[3] = value.Words[13];
+            term.Words[4] = value.Words[14];
+            term.Words[5] = value.Words[15];
+            term.Words[6] = value.Words[13];
+            term.Words[7] = value.Words[8];
             BinaryPolynomial._m6b(sum, term, sum);
-            term._TRc[0] = value._TRc[11];
-            term._TRc[1] = value._TRc[12];
-            term._TRc[2] = value._TRc[13];
-            term._TRc[3] = 0;
-            term._TRc[4] = 0;
-            term._TRc[5] = 0;
-            term._TRc[6] = value._TRc[8];
-            term._TRc[7] = value._TRc[10];
+            term.Words[0] = value.Words[11];
+            term.Words[1] = value.Words[12];
+            term.Words[2] = value.Words[13];
+            term.Words[3] = 0;
+            term.Words[4] = 0;
+            term.Words[5] = 0;
+            term.Words[6] = value.Words[8];
+            term.Words[7] = value.Words[10];
             // Trims term before the comparison, since several of its upper words may be zero.
             index = 7;
-            for (; index>0&&term._TRc[index]==0; index--)
+            for (; index>0&&term.Words[index]==0; index--)
             {
             }
 
-            term._R7B = index + 1;
+            term.Length = index + 1;
             // Adds the modulus ahead of the subtraction, for the same reason as in MulKaratsuba7.
             if (BinaryPolynomial._Cyb(term, sum))
             {
                 BinaryPolynomial._m6b(sum, modulus, sum);
             }
 
-            BinaryPolynomial._RLb(sum, term, sum);
-            term._TRc[0] = value._TRc[12];
-            term._TRc[1] = value._TRc[13];
-            term._TRc[2] = value._TRc[14];
-            term._TRc[3] = value._TRc[15];
-            term._TRc[4] = 0;
-            term._TRc[5] = 0;
-            term._TRc[6] = value._TRc[9];
-            term._TRc[7] = value._TRc[11];
+            BinaryPolynomial.Subtract(sum, term, sum);
+            term.Words[0] = value.Words[12];
+            term.Words[1] = value.Words[13];
+            term.Words[2] = value.Words[14];
+            term.Words[3] = value.Words[15];
+            term.Words[4] = 0;
+            term.Words[5] = 0;
+            term.Words[6] = value.Words[9];
+            term.Words[7] = value.Words[11];
             index = 7;
-            for (; index>0&&term._TRc[index]==0; index--)
+            for (; index>0&&term.Words[index]==0; index--)
             {
             }
 
-            term._R7B = index + 1;
+            term.Length = index + 1;
             if (BinaryPolynomial._Cyb(term, sum))
             {
                 BinaryPolynomial._m6b(sum, modulus, sum);
             }
 
-            BinaryPolynomial._RLb(sum, term, sum);
-            term._TRc[0] = value._TRc[13];
-            term._TRc[1] = value._TRc[14];
-            term._TRc[2] = value._TRc[15];
-            term._TRc[3] = value._TRc[8];
-            term._TRc[4] = value._TRc[9];
-            term._TRc[5] = value._TRc[10];
-            term._TRc[6] = 0;
-            term._TRc[7] = value._TRc[12];
+            BinaryPolynomial.Subtract(sum, term, sum);
+            term.Words[0] = value.Words[13];
+            term.Words[1] = value.Words[14];
+            term.Words[2] = value.Words[15];
+            term.Words[3] = value.Words[8];
+            term.Words[4] = value.Words[9];
+            term.Words[5] = value.Words[10];
+            term.Words[6] = 0;
+            term.Words[7] = value.Words[12];
             index = 7;
-            for (; index>0&&term._TRc[index]==0; index--)
+            for (; index>0&&term.Words[index]==0; index--)
             {
             }
 
-            term._R7B = index + 1;
+            term.Length = index + 1;
             if (BinaryPolynomial._Cyb(term, sum))
             {
                 BinaryPolynomial._m6b(sum, modulus, sum);
             }
 
-            BinaryPolynomial._RLb(sum, term, sum);
-            term._TRc[0] = value._TRc[14];
-            term._TRc[1] = value._TRc[15];
-            term._TRc[2] = 0;
-            term._TRc[3] = value._TRc[9];
-            term._TRc[4] = value._TRc[10];
-            term._TRc[5] = value._TRc[11];
-            term._TRc[6] = 0;
-            term._TRc[7] = value._TRc[13];
+            BinaryPolynomial.Subtract(sum, term, sum);
+            term.Words[0] = value.Words[14];
+            term.Words[1] = value.Words[15];
+            term.Words[2] = 0;
+            term.Words[3] = value.Words[9];
+            term.Words[4] = value.Words[10];
+            term.Words[5] = value.Words[11];
+            term.Words[6] = 0;
+            term.Words[7] = value.Words[13];
             index = 7;
-            for (; index>0&&term._TRc[index]==0; index--)
+            for (; index>0&&term.Words[index]==0; index--)
             {
             }
 
-            term._R7B = index + 1;
+            term.Length = index + 1;
             if (BinaryPolynomial._Cyb(term, sum))
             {
                 BinaryPolynomial._m6b(sum, modulus, sum);
             }
 
-            BinaryPolynomial._RLb(sum, term, sum);
-            index = sum._R7B - 1;
-            for (; index>0&&sum._TRc[index]==0; index--)
+            BinaryPolynomial.Subtract(sum, term, sum);
+            index = sum.Length - 1;
+            for (; index>0&&sum.Words[index]==0; index--)
             {
             }
 
-            sum._R7B = index + 1;
+            sum.Length = index + 1;
             while (BinaryPolynomial._Cyb(sum, modulus))
             {
-                BinaryPolynomial._RLb(sum, modulus, sum);
+                BinaryPolynomial.Subtract(sum, modulus, sum);
             }
 
             BinaryPolynomial._Po(ref value, sum);
@@ -329,186 +329,186 @@ namespace Certificates
         /// </summary>
         public static void MulKaratsuba12(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial sum, BinaryPolynomial term)
         {
-            int index = value._R7B;
+            int index = value.Length;
             for (; index<24; ++index)
             {
-                value._TRc[index] = 0;
+                value.Words[index] = 0;
             }
-            sum._R7B = 12;
-            term._R7B = 12;
-            sum._TRc[0] = value._TRc[0];
-            sum._TRc[1] = value._TRc[1];
-            sum._TRc[2] = value._TRc[2];
-            sum._TRc[3] = value._TRc[3];
-            sum._TRc[4] = value._TRc[4];
-            sum._TRc[5] = value._TRc[5];
-            sum._TRc[6] = value._TRc[6];
-            sum._TRc[7] = value._TRc[7];
-            sum._TRc[8] = value._TRc[8];
-            sum._TRc[9] = value._TRc[9];
-            sum._TRc[10] = value._TRc[10];
-            sum._TRc[11] = value._TRc[11];
-            term._TRc[0] = 0;
-            term._TRc[1] = 0;
-            term._TRc[2] = 0;
-            term._TRc[3] = 0;
-            term._TRc[4] = value._TRc[21];
-            term._TRc[5] = value._TRc[22];
-            term._TRc[6] = value._TRc[23];
-            term._TRc[7] = 0;
-            term._TRc[8] = 0;
-            term._TRc[9] = 0;
-            term._TRc[10] = 0;
-            term._TRc[11] = 0;
+            sum.Length = 12;
+            term.Length = 12;
+            sum.Words[0] = value.Words[0];
+            sum.Words[1] = value.Words[1];
+            sum.Words[2] = value.Words[2];
+            sum.Words[3] = value.Words[3];
+            sum.Words[4] = value.Words[4];
+            sum.Words[5] = value.Words[5];
+            sum.Words[6] = value.Words[6];
+            sum.Words[7] = value.Words[7];
+            sum.Words[8] = value.Words[8];
+            sum.Words[9] = value.Words[9];
+            sum.Words[10] = value.Words[10];
+            sum.Words[11] = value.Words[11];
+            term.Words[0] = 0;
+            term.Words[1] = 0;
+            term.Words[2] = 0;
+            term.Words[3] = 0;
+            term.Words[4] = value.Words[21];
+            term.Words[5] = value.Words[22];
+            term.Words[6] = value.Words[23];
+            term.Words[7] = 0;
+            term.Words[8] = 0;
+            term.Words[9] = 0;
+            term.Words[10] = 0;
+            term.Words[11] = 0;
             // Added twice, as in MulKaratsuba8.
             BinaryPolynomial._m6b(sum, term, sum);
             BinaryPolynomial._m6b(sum, term, sum);
-            term._TRc[0] = value._TRc[12];
-            term._TRc[1] = value._TRc[13];
-            term._TRc[2] = value._TRc[14];
-            term._TRc[3] = value._TRc[15];
-            term._TRc[4] = value._TRc[16];
-            term._TRc[5] = value._TRc[17];
-            term._TRc[6] = value._TRc[18];
-            term._TRc[7] = value._TRc[19];
-            term._TRc[8] = value._TRc[20];
-            term._TRc[9] = value._TRc[21];
-            term._TRc[10] = value._TRc[22];
-            term._TRc[11] = value._TRc[23];
+            term.Words[0] = value.Words[12];
+            term.Words[1] = value.Words[13];
+            term.Words[2] = value.Words[14];
+            term.Words[3] = value.Words[15];
+            term.Words[4] = value.Words[16];
+            term.Words[5] = value.Words[17];
+            term.Words[6] = value.Words[18];
+            term.Words[7] = value.Words[19];
+            term.Words[8] = value.Words[20];
+            term.Words[9] = value.Words[21];
+            term.Words[10] = value.Words[22];
+            term.Words[11] = value.Words[23];
             BinaryPolynomial._m6b(sum, term, sum);
-            term._TRc[0] = value._TRc[21];
-            term._TRc[1] = value._TRc[22];
-            term._TRc[2] = value._TRc[23];
-            term._TRc[3] = value._TRc[12];
-            term._TRc[4] = value._TRc[13];
-            term._TRc[5] = value._TRc[14];
-            term._TRc[6] = value._TRc[15];
-            term._TRc[7] = value._TRc[16];
-            term._TRc[8] = value._TRc[17];
-            term._TRc[9] = value._TRc[18];
-            term._TRc[10] = value._TRc[19];
-            term._TRc[11] = value._TRc[20];
+            term.Words[0] = value.Words[21];
+            term.Words[1] = value.Words[22];
+            term.Words[2] = value.Words[23];
+            term.Words[3] = value.Words[12];
+            term.Words[4] = value.Words[13];
+            term.Words[5] = value.Words[14];
+            term.Words[6] = value.Words[15];
+            term.Words[7] = value.Words[16];
+            term.Words[8] = value.Words[17];
+            term.Words[9] = value.Words[18];
+            term.Words[10] = value.Words[19];
+            term.Words[11] = value.Words[20];
             BinaryPolynomial._m6b(sum, term, sum);
-            term._TRc[0] = 0;
-            term._TRc[1] = value._TRc[23];
-            term._TRc[2] = 0;
-            term._TRc[3] = value._TRc[20];
-            term._TRc[4] = value._TRc[12];
-            term._TRc[5] = value._TRc[13];
-            term._TRc[6] = value._TRc[14];
-            term._TRc[7] = value._TRc[15];
-            term._TRc[8] = value._TRc[16];
-            term._TRc[9] = value._TRc[17];
-            term._TRc[10] = value._TRc[18];
-            term._TRc[11] = value._TRc[19];
+            term.Words[0] = 0;
+            term.Words[1] = value.Words[23];
+            term.Words[2] = 0;
+            term.Words[3] = value.Words[20];
+            term.Words[4] = value.Words[12];
+            term.Words[5] = value.Words[13];
+            term.Words[6] = value.Words[14];
+            term.Words[7] = value.Words[15];
+            term.Words[8] = value.Words[16];
+            term.Words[9] = value.Words[17];
+            term.Words[10] = value.Words[18];
+            term.Words[11] = value.Words[19];
             BinaryPolynomial._m6b(sum, term, sum);
             // Words 0 and 2 keep the values set in the previous block, and only the listed words
             // change. Reordering these blocks would change what term holds.
-            term._TRc[1] = 0;
-            term._TRc[3] = 0;
-            term._TRc[4] = value._TRc[20];
-            term._TRc[5] = value._TRc[21];
-            term._TRc[6] = value._TRc[22];
-            term._TRc[7] = value._TRc[23];
-            term._TRc[8] = 0;
-            term._TRc[9] = 0;
-            term._TRc[10] = 0;
-            term._TRc[11] = 0;
+            term.Words[1] = 0;
+            term.Words[3] = 0;
+            term.Words[4] = value.Words[20];
+            term.Words[5] = value.Words[21];
+            term.Words[6] = value.Words[22];
+            term.Words[7] = value.Words[23];
+            term.Words[8] = 0;
+            term.Words[9] = 0;
+            term.Words[10] = 0;
+            term.Words[11] = 0;
             BinaryPolynomial._m6b(sum, term, sum);
             // Words 1 and 2 carry over from the block above.
-            term._TRc[0] = value._TRc[20];
-            term._TRc[3] = value._TRc[21];
-            term._TRc[4] = value._TRc[22];
-            term._TRc[5] = value._TRc[23];
-            term._TRc[6] = 0;
-            term._TRc[7] = 0;
-            term._TRc[8] = 0;
-            term._TRc[9] = 0;
-            term._TRc[10] = 0;
-            term._TRc[11] = 0;
+            term.Words[0] = value.Words[20];
+            term.Words[3] = value.Words[21];
+            term.Words[4] = value.Words[22];
+            term.Words[5] = value.Words[23];
+            term.Words[6] = 0;
+            term.Words[7] = 0;
+            term.Words[8] = 0;
+            term.Words[9] = 0;
+            term.Words[10] = 0;
+            term.Words[11] = 0;
             BinaryPolynomial._m6b(sum, term, sum);
-            term._TRc[0] = value._TRc[23];
-            term._TRc[1] = value._TRc[12];
-            term._TRc[2] = value._TRc[13];
-            term._TRc[3] = value._TRc[14];
-            term._TRc[4] = value._TRc[15];
-            term._TRc[5] = value._TRc[16];
-            term._TRc[6] = value._TRc[17];
-            term._TRc[7] = value._TRc[18];
-            term._TRc[8] = value._TRc[19];
-            term._TRc[9] = value._TRc[20];
-            term._TRc[10] = value._TRc[21];
-            term._TRc[11] = value._TRc[22];
+            term.Words[0] = value.Words[23];
+            term.Words[1] = value.Words[12];
+            term.Words[2] = value.Words[13];
+            term.Words[3] = value.Words[14];
+            term.Words[4] = value.Words[15];
+            term.Words[5] = value.Words[16];
+            term.Words[6] = value.Words[17];
+            term.Words[7] = value.Words[18];
+            term.Words[8] = value.Words[19];
+            term.Words[9] = value.Words[20];
+            term.Words[10] = value.Words[21];
+            term.Words[11] = value.Words[22];
             index = 11;
-            for (; index>0&&term._TRc[index]==0; index--)
+            for (; index>0&&term.Words[index]==0; index--)
             {
             }
 
-            term._R7B = index + 1;
+            term.Length = index + 1;
             if (BinaryPolynomial._Cyb(term, sum))
             {
                 BinaryPolynomial._m6b(sum, modulus, sum);
             }
 
-            BinaryPolynomial._RLb(sum, term, sum);
-            term._TRc[0] = 0;
-            term._TRc[1] = value._TRc[20];
-            term._TRc[2] = value._TRc[21];
-            term._TRc[3] = value._TRc[22];
-            term._TRc[4] = value._TRc[23];
-            term._TRc[5] = 0;
-            term._TRc[6] = 0;
-            term._TRc[7] = 0;
-            term._TRc[8] = 0;
-            term._TRc[9] = 0;
-            term._TRc[10] = 0;
-            term._TRc[11] = 0;
+            BinaryPolynomial.Subtract(sum, term, sum);
+            term.Words[0] = 0;
+            term.Words[1] = value.Words[20];
+            term.Words[2] = value.Words[21];
+            term.Words[3] = value.Words[22];
+            term.Words[4] = value.Words[23];
+            term.Words[5] = 0;
+            term.Words[6] = 0;
+            term.Words[7] = 0;
+            term.Words[8] = 0;
+            term.Words[9] = 0;
+            term.Words[10] = 0;
+            term.Words[11] = 0;
             index = 11;
-            for (; index>0&&term._TRc[index]==0; index--)
+            for (; index>0&&term.Words[index]==0; index--)
             {
             }
 
-            term._R7B = index + 1;
+            term.Length = index + 1;
             if (BinaryPolynomial._Cyb(term, sum))
             {
                 BinaryPolynomial._m6b(sum, modulus, sum);
             }
 
-            BinaryPolynomial._RLb(sum, term, sum);
-            // Word 0 still holds value._TRc[23] from the block that filled word 0 earlier. Only
+            BinaryPolynomial.Subtract(sum, term, sum);
+            // Word 0 still holds value.Words[23] from the block that filled word 0 earlier. Only
             // words 1..11 are rewritten here.
-            term._TRc[1] = 0;
-            term._TRc[2] = 0;
-            term._TRc[3] = value._TRc[23];
-            term._TRc[4] = value._TRc[23];
-            term._TRc[5] = 0;
-            term._TRc[6] = 0;
-            term._TRc[7] = 0;
-            term._TRc[8] = 0;
-            term._TRc[9] = 0;
-            term._TRc[10] = 0;
-            term._TRc[11] = 0;
+            term.Words[1] = 0;
+            term.Words[2] = 0;
+            term.Words[3] = value.Words[23];
+            term.Words[4] = value.Words[23];
+            term.Words[5] = 0;
+            term.Words[6] = 0;
+            term.Words[7] = 0;
+            term.Words[8] = 0;
+            term.Words[9] = 0;
+            term.Words[10] = 0;
+            term.Words[11] = 0;
             index = 11;
-            for (; index>0&&term._TRc[index]==0; index--)
+            for (; index>0&&term.Words[index]==0; index--)
             {
             }
 
-            term._R7B = index + 1;
+            term.Length = index + 1;
             if (BinaryPolynomial._Cyb(term, sum))
             {
                 BinaryPolynomial._m6b(sum, modulus, sum);
             }
 
-            BinaryPolynomial._RLb(sum, term, sum);
-            index = sum._R7B - 1;
-            for (; index>0&&sum._TRc[index]==0; index--)
+            BinaryPolynomial.Subtract(sum, term, sum);
+            index = sum.Length - 1;
+            for (; index>0&&sum.Words[index]==0; index--)
             {
             }
 
-            sum._R7B = index + 1;
+            sum.Length = index + 1;
             while (BinaryPolynomial._Cyb(sum, modulus))
             {
-                BinaryPolynomial._RLb(sum, modulus, sum);
+                BinaryPolynomial.Subtract(sum, modulus, sum);
             }
 
             BinaryPolynomial._Po(ref value, sum);
@@ -520,43 +520,43 @@ namespace Certificates
         /// </summary>
         public static void FoldReduce17(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial high)
         {
-            // Pads to 35 words so that reading value._TRc[index + 17] for index 16 (word 33) stays
+            // Pads to 35 words so that reading value.Words[index + 17] for index 16 (word 33) stays
             // inside zeroed data.
-            int index = value._R7B;
+            int index = value.Length;
             for (; index<35; ++index)
             {
-                value._TRc[index] = 0;
+                value.Words[index] = 0;
             }
-            high._R7B = 17;
+            high.Length = 17;
             index = 0;
             for (; index<17; index++)
             {
                 // Gathers bits 521 + 32·index onward. The top 23 bits come from the next word,
                 // since 32 − 9 = 23.
-                high._TRc[index] = value._TRc[index + 16]>>9|value._TRc[index + 17]<<23;
+                high.Words[index] = value.Words[index + 16]>>9|value.Words[index + 17]<<23;
             }
 
             // Keeps only the 9 bits of word 16 that lie below bit 521. The mask 511 equals 2^9 −
             // 1.
-            value._TRc[16] = value._TRc[16]&511U;
+            value.Words[16] = value.Words[16]&511U;
             index = 17;
             for (; index<34; index++)
             {
-                value._TRc[index] = 0;
+                value.Words[index] = 0;
             }
-            value._R7B = 17;
+            value.Length = 17;
             BinaryPolynomial._m6b(value, high, value);
-            index = value._R7B - 1;
-            for (; index>0&&value._TRc[index]==0; index--)
+            index = value.Length - 1;
+            for (; index>0&&value.Words[index]==0; index--)
             {
             }
 
-            value._R7B = index + 1;
+            value.Length = index + 1;
             // A single addition of two values below 2^521 can exceed the modulus, so the loop
             // subtracts it until the value is in range.
             while (BinaryPolynomial._Cyb(value, modulus))
             {
-                BinaryPolynomial._RLb(value, modulus, value);
+                BinaryPolynomial.Subtract(value, modulus, value);
             }
         }
 
@@ -577,24 +577,24 @@ namespace Certificates
             // Those words are folded later if they are still at or above word 6.
             for (; index >= 6; index--)
             {
-                word = value._TRc[index];
-                value._TRc[index - 6] = value._TRc[index - 6]^word<<29;
-                value._TRc[index - 5] = value._TRc[index - 5]^word<<4^word<<3^word^word>>3;
-                value._TRc[index - 4] = value._TRc[index - 4]^word>>28^word>>29;
+                word = value.Words[index];
+                value.Words[index - 6] = value.Words[index - 6]^word<<29;
+                value.Words[index - 5] = value.Words[index - 5]^word<<4^word<<3^word^word>>3;
+                value.Words[index - 4] = value.Words[index - 4]^word>>28^word>>29;
             }
             // Bits 163 and up of word 5 are the last to fold, directly into words 0 and 1.
-            word = value._TRc[5]>>3;
-            value._TRc[0] = value._TRc[0]^word<<7^word<<6^word<<3^word;
-            value._TRc[1] = value._TRc[1]^word>>25^word>>26;
+            word = value.Words[5]>>3;
+            value.Words[0] = value.Words[0]^word<<7^word<<6^word<<3^word;
+            value.Words[1] = value.Words[1]^word>>25^word>>26;
             // The mask 7 keeps bits 160..162, the top of a 163-bit element.
-            value._TRc[5] = value._TRc[5]&7U;
+            value.Words[5] = value.Words[5]&7U;
             // Clears the folded words so that a later read past word 5 sees zeros.
             index = 6;
-            for (; index<value._R7B; index++)
+            for (; index<value.Length; index++)
             {
-                value._TRc[index] = 0;
+                value.Words[index] = 0;
             }
-            value._R7B = 6;
+            value.Length = 6;
         }
 
         /// <summary>
@@ -611,25 +611,25 @@ namespace Certificates
             uint word;
             for (; index >= 8; index--)
             {
-                word = value._TRc[index];
-                value._TRc[index - 8] = value._TRc[index - 8]^word<<23;
-                value._TRc[index - 7] = value._TRc[index - 7]^word>>9;
-                value._TRc[index - 5] = value._TRc[index - 5]^word<<1;
-                value._TRc[index - 4] = value._TRc[index - 4]^word>>31;
+                word = value.Words[index];
+                value.Words[index - 8] = value.Words[index - 8]^word<<23;
+                value.Words[index - 7] = value.Words[index - 7]^word>>9;
+                value.Words[index - 5] = value.Words[index - 5]^word<<1;
+                value.Words[index - 4] = value.Words[index - 4]^word>>31;
             }
             // Bits 233 and up of word 7 fold to bit 0 and bit 74, which is bit 10 of word 2.
-            word = value._TRc[7]>>9;
-            value._TRc[0] = value._TRc[0]^word;
-            value._TRc[2] = value._TRc[2]^word<<10;
-            value._TRc[3] = value._TRc[3]^word>>22;
+            word = value.Words[7]>>9;
+            value.Words[0] = value.Words[0]^word;
+            value.Words[2] = value.Words[2]^word<<10;
+            value.Words[3] = value.Words[3]^word>>22;
             // The mask 511 keeps the 9 bits of word 7 below bit 233.
-            value._TRc[7] = value._TRc[7]&511U;
+            value.Words[7] = value.Words[7]&511U;
             index = 8;
-            for (; index<value._R7B; index++)
+            for (; index<value.Length; index++)
             {
-                value._TRc[index] = 0;
+                value.Words[index] = 0;
             }
-            value._R7B = 8;
+            value.Length = 8;
         }
 
         /// <summary>
@@ -646,20 +646,20 @@ namespace Certificates
             uint word;
             for (; index >= 9; index--)
             {
-                word = value._TRc[index];
-                value._TRc[index - 9] = value._TRc[index - 9]^word<<5^word<<10^word<<12^word<<17;
-                value._TRc[index - 8] = value._TRc[index - 8]^word>>27^word>>22^word>>20^word>>15;
+                word = value.Words[index];
+                value.Words[index - 9] = value.Words[index - 9]^word<<5^word<<10^word<<12^word<<17;
+                value.Words[index - 8] = value.Words[index - 8]^word>>27^word>>22^word>>20^word>>15;
             }
             // Bits 283 and up sit in the top 5 bits of word 8.
-            word = value._TRc[8]>>27;
-            value._TRc[0] = value._TRc[0]^word^word<<5^word<<7^word<<12;
-            value._TRc[8] = value._TRc[8]&134217727U;//0x7ffffff;
+            word = value.Words[8]>>27;
+            value.Words[0] = value.Words[0]^word^word<<5^word<<7^word<<12;
+            value.Words[8] = value.Words[8]&134217727U;//0x7ffffff;
             index = 9;
-            for (; index<value._R7B; index++)
+            for (; index<value.Length; index++)
             {
-                value._TRc[index] = 0;
+                value.Words[index] = 0;
             }
-            value._R7B = 9;
+            value.Length = 9;
         }
 
         /// <summary>
@@ -676,24 +676,24 @@ namespace Certificates
             uint word;
             for (; index >= 13; index--)
             {
-                word = value._TRc[index];
-                value._TRc[index - 13] = value._TRc[index - 13]^word<<7;
-                value._TRc[index - 12] = value._TRc[index - 12]^word>>25;
-                value._TRc[index - 11] = value._TRc[index - 11]^word<<30;
-                value._TRc[index - 10] = value._TRc[index - 10]^word>>2;
+                word = value.Words[index];
+                value.Words[index - 13] = value.Words[index - 13]^word<<7;
+                value.Words[index - 12] = value.Words[index - 12]^word>>25;
+                value.Words[index - 11] = value.Words[index - 11]^word<<30;
+                value.Words[index - 10] = value.Words[index - 10]^word>>2;
             }
             // The bits of word 12 from bit 25 up (bit 409 and above) fold to bit 0 and to bit 87,
             // which is bit 23 of word 2.
-            word = value._TRc[12]>>25;
-            value._TRc[0] = value._TRc[0]^word;
-            value._TRc[2] = value._TRc[2]^word<<23;
-            value._TRc[12] = value._TRc[12]&33554431U;//0x1ffffff;
+            word = value.Words[12]>>25;
+            value.Words[0] = value.Words[0]^word;
+            value.Words[2] = value.Words[2]^word<<23;
+            value.Words[12] = value.Words[12]&33554431U;//0x1ffffff;
             index = 13;
-            for (; index<value._R7B; index++)
+            for (; index<value.Length; index++)
             {
-                value._TRc[index] = 0;
+                value.Words[index] = 0;
             }
-            value._R7B = 13;
+            value.Length = 13;
         }
 
         /// <summary>
@@ -710,69 +710,69 @@ namespace Certificates
             uint word;
             for (; index >= 18; index--)
             {
-                word = value._TRc[index];
-                value._TRc[index - 18] = value._TRc[index - 18]^word<<5^word<<7^word<<10^word<<15;
-                value._TRc[index - 17] = value._TRc[index - 17]^word>>27^word>>25^word>>22^word>>17;
+                word = value.Words[index];
+                value.Words[index - 18] = value.Words[index - 18]^word<<5^word<<7^word<<10^word<<15;
+                value.Words[index - 17] = value.Words[index - 17]^word>>27^word>>25^word>>22^word>>17;
             }
             // Bits 571 and up are the top 5 bits of word 17.
-            word = value._TRc[17]>>27;
-            value._TRc[0] = value._TRc[0]^word^word<<2^word<<5^word<<10;
-            value._TRc[17] = value._TRc[17]&134217727U;//0x7ffffff;
+            word = value.Words[17]>>27;
+            value.Words[0] = value.Words[0]^word^word<<2^word<<5^word<<10;
+            value.Words[17] = value.Words[17]&134217727U;//0x7ffffff;
             index = 18;
-            for (; index<value._R7B; index++)
+            for (; index<value.Length; index++)
             {
-                value._TRc[index] = 0;
+                value.Words[index] = 0;
             }
-            value._R7B = 18;
+            value.Length = 18;
         }
 
         /// <summary>
         /// Sets target to zero at the modulus's word length, so later word-by-word loops over
-        /// modulus._R7B read only zeros.
+        /// modulus.Length read only zeros.
         /// </summary>
         public static void ResetToZero(ref BinaryPolynomial target, BinaryPolynomial modulus)
         {
-            target._R7B = modulus._R7B;
-            for (int index = 0; index<target._R7B; index++)
+            target.Length = modulus.Length;
+            for (int index = 0; index<target.Length; index++)
             {
-                target._TRc[index] = 0;
+                target.Words[index] = 0;
             }
         }
 
         public static void SetToOne(ref BinaryPolynomial target, BinaryPolynomial modulus)
         {
-            target._R7B = modulus._R7B;
-            target._TRc[0] = 1U;
-            for (int index = 1; index<target._R7B; index++)
+            target.Length = modulus.Length;
+            target.Words[0] = 1U;
+            for (int index = 1; index<target.Length; index++)
             {
-                target._TRc[index] = 0;
+                target.Words[index] = 0;
             }
         }
 
         /// <summary>
-        /// Words 1.. are copied from BinaryPolynomial._L7B and word 0 is set to lowWord. Target
-        /// must hold modulus._R7B words.
+        /// Words 1.. are copied from BinaryPolynomial.Zero and word 0 is set to lowWord. Target
+        /// must hold modulus.Length words.
         /// </summary>
         public static void SetShiftedWord(ref BinaryPolynomial target, BinaryPolynomial modulus, uint lowWord)
         {
-            target._R7B = modulus._R7B;
-            Array.Copy(BinaryPolynomial._L7B._TRc, 0, target._TRc, 1, target._R7B - 1);
-            target._TRc[0] = lowWord;
+            target.Length = modulus.Length;
+            Array.Copy(BinaryPolynomial.Zero.Words, 0, target.Words, 1, target.Length - 1);
+            target.Words[0] = lowWord;
         }
 
         /// <summary>
-        /// Only the first modulus._R7B words are inspected. Words beyond that are ignored even if
+        /// Only the first modulus.Length words are inspected. Words beyond that are ignored even if
         /// they are nonzero.
         /// </summary>
         public static bool IsOneUpTo(BinaryPolynomial value, BinaryPolynomial modulus)
         {
-            if (value._TRc[0]!=1)
+            if (value.Words[0]!=1)
             {
                 return false;
             }
-            for (int index = 1; index<modulus._R7B; index++)
+            for (int index = 1; index<modulus.Length; index++)
             {
-                if (value._TRc[index]!=0)
+                if (value.Words[index]!=0)
                 {
                     return false;
                 }
@@ -782,9 +782,9 @@ namespace Certificates
 
         public static bool IsZeroUpTo(BinaryPolynomial value, BinaryPolynomial modulus)
         {
-            for (int index = 0; index<modulus._R7B; index++)
+            for (int index = 0; index<modulus.Length; index++)
             {
-                if (value._TRc[index]!=0)
+                if (value.Words[index]!=0)
                 {
                     return false;
                 }
@@ -855,25 +855,25 @@ namespace Certificates
                 }
             }
             // Pads the result to the modulus's word length. Every word loop in this class runs to
-            // modulus._R7B, so a shorter result would otherwise expose stale words.
-            for (int index = value._R7B; index<modulus._R7B; index++)
+            // modulus.Length, so a shorter result would otherwise expose stale words.
+            for (int index = value.Length; index<modulus.Length; index++)
             {
-                value._TRc[index] = 0;
+                value.Words[index] = 0;
             }
-            value._R7B = modulus._R7B;
+            value.Length = modulus.Length;
         }
 
         /// <summary>
         /// Compares as unsigned multiword numbers from the most significant word down, using only
-        /// modulus._R7B words.
+        /// modulus.Length words.
         /// </summary>
         public static int Compare(BinaryPolynomial left, BinaryPolynomial right, BinaryPolynomial modulus)
         {
-            for (int index = modulus._R7B - 1; index >= 0; index--)
+            for (int index = modulus.Length - 1; index >= 0; index--)
             {
-                if (left._TRc[index]!=right._TRc[index])
+                if (left.Words[index]!=right.Words[index])
                 {
-                    if (left._TRc[index]>right._TRc[index])
+                    if (left.Words[index]>right.Words[index])
                     {
                         return 1;
                     }
@@ -889,12 +889,12 @@ namespace Certificates
         /// </summary>
         public static void MultiplyPlain(BinaryPolynomial value, BinaryPolynomial exponent, BinaryPolynomial modulus, ref BinaryPolynomial result)
         {
-            BinaryPolynomial._oeA(value, exponent, modulus, ref result);
-            for (int index = result._R7B; index<modulus._R7B; index++)
+            BinaryPolynomial.ModPow(value, exponent, modulus, ref result);
+            for (int index = result.Length; index<modulus.Length; index++)
             {
-                result._TRc[index] = 0;
+                result.Words[index] = 0;
             }
-            result._R7B = modulus._R7B;
+            result.Length = modulus.Length;
         }
 
         /// <summary>
@@ -906,13 +906,13 @@ namespace Certificates
             uint carry = 0;
             uint sum;
             int index = 0;
-            for (; index<modulus._R7B; index++)
+            for (; index<modulus.Length; index++)
             {
                 // The two 31-bit halves plus a carry of at most 1 stay below 2^32, so this
                 // addition cannot wrap.
-                sum = (left._TRc[index]&2147483647U)+(right._TRc[index]&2147483647U)+carry;
-                carry = (left._TRc[index]>>31)+(right._TRc[index]>>31)+(sum>>31);
-                result._TRc[index] = (sum&2147483647U)|carry<<31;
+                sum = (left.Words[index]&2147483647U)+(right.Words[index]&2147483647U)+carry;
+                carry = (left.Words[index]>>31)+(right.Words[index]>>31)+(sum>>31);
+                result.Words[index] = (sum&2147483647U)|carry<<31;
                 carry >>= 1;
             }
             // A carry out of the top word, or a sum at or above the modulus, means exactly one
@@ -921,28 +921,28 @@ namespace Certificates
             {
                 carry = 0;
                 index = 0;
-                for (; index<modulus._R7B; index++)
+                for (; index<modulus.Length; index++)
                 {
-                    sum = modulus._TRc[index];
+                    sum = modulus.Words[index];
                     if (carry!=0)
                     {
-                        if (result._TRc[index]>sum)
+                        if (result.Words[index]>sum)
                         {
                             carry = 0;
                         }
-                        result._TRc[index] = result._TRc[index] - sum - 1;
+                        result.Words[index] = result.Words[index] - sum - 1;
                     }
                     else
                     {
-                        if (result._TRc[index]<sum)
+                        if (result.Words[index]<sum)
                         {
                             carry = ~carry;
                         }
-                        result._TRc[index] -= sum;
+                        result.Words[index] -= sum;
                     }
                 }
             }
-            result._R7B = modulus._R7B;
+            result.Length = modulus.Length;
         }
 
         /// <summary>
@@ -962,20 +962,20 @@ namespace Certificates
                 carry = 0;
                 borrow = 0;
                 index = 0;
-                for (; index<modulus._R7B; index++)
+                for (; index<modulus.Length; index++)
                 {
-                    word = (left._TRc[index]&2147483647U)+(modulus._TRc[index]&2147483647U)+carry;
-                    carry = (left._TRc[index]>>31)+(modulus._TRc[index]>>31)+(word>>31);
+                    word = (left.Words[index]&2147483647U)+(modulus.Words[index]&2147483647U)+carry;
+                    carry = (left.Words[index]>>31)+(modulus.Words[index]>>31)+(word>>31);
                     word = (word&2147483647U)|carry<<31;
                     carry >>= 1;
-                    subtrahend = right._TRc[index];
+                    subtrahend = right.Words[index];
                     if (borrow!=0)
                     {
                         if (word>subtrahend)
                         {
                             borrow = 0;
                         }
-                        result._TRc[index] = word - subtrahend - 1;
+                        result.Words[index] = word - subtrahend - 1;
                     }
                     else
                     {
@@ -983,7 +983,7 @@ namespace Certificates
                         {
                             borrow = ~borrow;
                         }
-                        result._TRc[index] = word - subtrahend;
+                        result.Words[index] = word - subtrahend;
                     }
                 }
             }
@@ -991,28 +991,28 @@ namespace Certificates
             {
                 carry = 0;
                 index = 0;
-                for (; index<modulus._R7B; index++)
+                for (; index<modulus.Length; index++)
                 {
-                    word = right._TRc[index];
+                    word = right.Words[index];
                     if (carry!=0)
                     {
-                        if (left._TRc[index]>word)
+                        if (left.Words[index]>word)
                         {
                             carry = 0;
                         }
-                        result._TRc[index] = left._TRc[index] - word - 1;
+                        result.Words[index] = left.Words[index] - word - 1;
                     }
                     else
                     {
-                        if (left._TRc[index]<word)
+                        if (left.Words[index]<word)
                         {
                             carry = ~carry;
                         }
-                        result._TRc[index] = left._TRc[index] - word;
+                        result.Words[index] = left.Words[index] - word;
                     }
                 }
             }
-            result._R7B = modulus._R7B;
+            result.Length = modulus.Length;
         }
 
         /// <summary>
@@ -1023,36 +1023,36 @@ namespace Certificates
         public static void HalfAddModulo(BinaryPolynomial value, BinaryPolynomial modulus, ref BinaryPolynomial result)
         {
             int index;
-            if ((value._TRc[0]&1)!=0U)
+            if ((value.Words[0]&1)!=0U)
             {
                 uint carry = 0;
                 index = 0;
-                for (; index<modulus._R7B; index++)
+                for (; index<modulus.Length; index++)
                 {
-                    uint sum = (value._TRc[index]&2147483647U)+(modulus._TRc[index]&2147483647U)+carry;
-                    carry = (value._TRc[index]>>31)+(modulus._TRc[index]>>31)+(sum>>31);
-                    result._TRc[index] = (sum&2147483647U)|carry<<31;
+                    uint sum = (value.Words[index]&2147483647U)+(modulus.Words[index]&2147483647U)+carry;
+                    carry = (value.Words[index]>>31)+(modulus.Words[index]>>31)+(sum>>31);
+                    result.Words[index] = (sum&2147483647U)|carry<<31;
                     carry >>= 1;
                 }
                 // The carry is stored one word past the modulus length so the shift can move it
-                // into the top bit. Result therefore needs capacity for modulus._R7B + 1 words.
-                result._TRc[modulus._R7B] = carry;
+                // into the top bit. Result therefore needs capacity for modulus.Length + 1 words.
+                result.Words[modulus.Length] = carry;
                 index = 0;
-                for (; index<modulus._R7B; index++)
+                for (; index<modulus.Length; index++)
                 {
-                    result._TRc[index] = result._TRc[index]>>1|result._TRc[index + 1]<<31;
+                    result.Words[index] = result.Words[index]>>1|result.Words[index + 1]<<31;
                 }
             }
             else
             {
                 index = 0;
-                for (; index<modulus._R7B - 1; index++)
+                for (; index<modulus.Length - 1; index++)
                 {
-                    result._TRc[index] = value._TRc[index]>>1|value._TRc[index + 1]<<31;
+                    result.Words[index] = value.Words[index]>>1|value.Words[index + 1]<<31;
                 }
-                result._TRc[modulus._R7B - 1] = value._TRc[modulus._R7B - 1]>>1;
+                result.Words[modulus.Length - 1] = value.Words[modulus.Length - 1]>>1;
             }
-            result._R7B = modulus._R7B;
+            result.Length = modulus.Length;
         }
 
         /// <summary>
@@ -1072,12 +1072,12 @@ namespace Certificates
             {
                 // Each halving of u is matched by a halving of x1, which keeps the invariant. The
                 // same holds for v and x2.
-                while ((u._TRc[0]&1)==0)
+                while ((u.Words[0]&1)==0)
                 {
                     HalfAddModulo(u, modulus, ref u);
                     HalfAddModulo(x1, modulus, ref x1);
                 }
-                while ((v._TRc[0]&1)==0)
+                while ((v.Words[0]&1)==0)
                 {
                     HalfAddModulo(v, modulus, ref v);
                     HalfAddModulo(x2, modulus, ref x2);
@@ -1103,7 +1103,7 @@ namespace Certificates
             {
                 BinaryPolynomial._Po(ref result, x2);
             }
-            result._R7B = modulus._R7B;
+            result.Length = modulus.Length;
         }
 
         /// <summary>
@@ -1117,8 +1117,8 @@ namespace Certificates
             bool found = false;
             BinaryPolynomial candidate, temp, scratch1, scratch2, work;
             // Modulus ≡ 3 mod 4: the candidate is value raised to an exponent derived from the
-            // modulus by _lpb and _zAc.
-            if ((modulus._TRc[0]&3U)==3U)
+            // modulus by _lpb and Increment.
+            if ((modulus.Words[0]&3U)==3U)
             {
                 candidate = new BinaryPolynomial();
                 temp = new BinaryPolynomial();
@@ -1127,7 +1127,7 @@ namespace Certificates
                 work = new BinaryPolynomial();
                 BinaryPolynomial._Po(ref temp, modulus);
                 BinaryPolynomial._lpb(temp, 2);
-                BinaryPolynomial._zAc(temp);
+                BinaryPolynomial.Increment(temp);
                 MultiplyPlain(value, temp, modulus, ref candidate);
                 MultiplyMod(candidate, modulus, scratch1, scratch2, kind, ref work);
                 found = Compare(value, work, modulus)==0;
@@ -1136,7 +1136,7 @@ namespace Certificates
                     BinaryPolynomial._Po(ref root, candidate);
                 }
             }
-            else if ((modulus._TRc[0]&7U)==5U)
+            else if ((modulus.Words[0]&7U)==5U)
             {
                 temp = new BinaryPolynomial();
                 scratch1 = new BinaryPolynomial();
@@ -1161,7 +1161,7 @@ namespace Certificates
                     BinaryPolynomial._Po(ref root, work);
                 }
             }
-            else if ((modulus._TRc[0]&3U)==1U)
+            else if ((modulus.Words[0]&3U)==1U)
             {
                 temp = new BinaryPolynomial();
                 scratch1 = new BinaryPolynomial();
@@ -1174,12 +1174,12 @@ namespace Certificates
                 BinaryPolynomial loopExponent = new BinaryPolynomial();
                 while (true)
                 {
-                    BinaryPolynomial._wFC(randomValue, modulus._R7B);
+                    BinaryPolynomial._wFC(randomValue, modulus.Length);
                     ApplyMultiplyKernel(ref randomValue, modulus, scratch1, scratch2, kind);
                     BinaryPolynomial._Po(ref valueCopy, value);
                     BinaryPolynomial._Po(ref loopExponent, modulus);
-                    BinaryPolynomial._yL(loopExponent);
-                    BinaryPolynomial._zAc(loopExponent);
+                    BinaryPolynomial.ShiftRightOneBit(loopExponent);
+                    BinaryPolynomial.Increment(loopExponent);
                     if (SolveQuadraticStep(loopExponent, randomValue, valueCopy, modulus, kind, ref candidate, ref partial))
                     {
                         // Tests whether V² equals 4·value. If it does, V/2 is a square root.
@@ -1228,12 +1228,12 @@ namespace Certificates
 
             while (!IsOneUpTo(u, modulus)&&!IsOneUpTo(v, modulus))
             {
-                while ((u._TRc[0]&1)==0)
+                while ((u.Words[0]&1)==0)
                 {
                     HalfAddModulo(u, modulus, ref u);
                     HalfAddModulo(x1, modulus, ref x1);
                 }
-                while ((v._TRc[0]&1)==0)
+                while ((v.Words[0]&1)==0)
                 {
                     HalfAddModulo(v, modulus, ref v);
                     HalfAddModulo(x2, modulus, ref x2);
@@ -1258,7 +1258,7 @@ namespace Certificates
             {
                 BinaryPolynomial._Po(ref result, x2);
             }
-            result._R7B = modulus._R7B;
+            result.Length = modulus.Length;
         }
 
         /// <summary>
@@ -1298,7 +1298,7 @@ namespace Certificates
                 // Increment step on a set bit: U = (P·U + V)/2 and V = (D·U + P·V)/2. Both use the
                 // values from before the update, so the outputs are written only after both are
                 // computed.
-                if (BinaryPolynomial._qOb(exponent, bit))
+                if (BinaryPolynomial.TestBit(exponent, bit))
                 {
                     MultiplyModInto(discriminant, first, modulus, temp1, temp2, kind, ref square);
                     MultiplyModInto(candidate, second, modulus, temp1, temp2, kind, ref product);
@@ -1320,9 +1320,9 @@ namespace Certificates
         /// </summary>
         public static void ScalarLadderStep(BinaryPolynomial x, BinaryPolynomial y, BinaryPolynomial z, BinaryPolynomial modulus, BinaryPolynomial curveA, int kind, BinaryPolynomial[] temps, ref BinaryPolynomial outX, ref BinaryPolynomial outY, ref BinaryPolynomial outZ)
         {
-            if (x._R7B==0)
+            if (x.Length==0)
             {
-                outX._R7B = 0;
+                outX.Length = 0;
                 return;
             }
             BinaryPolynomial work0 = temps[0];
@@ -1370,9 +1370,9 @@ namespace Certificates
         public static void ScalarLadderStepAlt(BinaryPolynomial x, BinaryPolynomial y, BinaryPolynomial z, BinaryPolynomial modulus, int kind, BinaryPolynomial[] temps, ref BinaryPolynomial outX, ref BinaryPolynomial outY, ref BinaryPolynomial outZ)
         {
 
-            if (x._R7B==0)
+            if (x.Length==0)
             {
-                outX._R7B = 0;
+                outX.Length = 0;
                 return;
             }
             BinaryPolynomial work0 = temps[0];
@@ -1408,7 +1408,7 @@ namespace Certificates
         /// </summary>
         public static void ProjectiveAddStep(BinaryPolynomial x1, BinaryPolynomial y1, BinaryPolynomial z1, BinaryPolynomial x2, BinaryPolynomial y2, BinaryPolynomial modulus, int kind, BinaryPolynomial[] temps, ref BinaryPolynomial outX, ref BinaryPolynomial outY, ref BinaryPolynomial outZ)
         {
-            if (x2._R7B==0)
+            if (x2.Length==0)
             {
                 BinaryPolynomial._Po(ref outX, x1);
                 BinaryPolynomial._Po(ref outY, y1);
@@ -1416,7 +1416,7 @@ namespace Certificates
                 return;
             }
             // Adding to infinity returns the affine point with Z set to 1.
-            if (x1._R7B==0)
+            if (x1.Length==0)
             {
                 BinaryPolynomial._Po(ref outX, x2);
                 BinaryPolynomial._Po(ref outY, y2);
@@ -1447,7 +1447,7 @@ namespace Certificates
                     ScalarLadderStepAlt(x2, y2, one, modulus, kind, temps, ref outX, ref outY, ref outZ);
                     return;
                 }
-                outX._R7B = 0;
+                outX.Length = 0;
                 return;
             }
             // Z3 = Z1·H, X3 = R² − 2·X1·H² − H³ and Y3 = R(X1·H² − X3) − Y1·H³.
@@ -1472,9 +1472,9 @@ namespace Certificates
         /// </summary>
         public static void PointDoubleProjective(BinaryPolynomial x, BinaryPolynomial y, BinaryPolynomial modulus, BinaryPolynomial curveA, int kind, ref BinaryPolynomial outX, ref BinaryPolynomial outY)
         {
-            if (x._R7B==0||IsZeroUpTo(y, modulus))
+            if (x.Length==0||IsZeroUpTo(y, modulus))
             {
-                outX._R7B = 0;
+                outX.Length = 0;
                 return;
             }
             BinaryPolynomial work1 = new BinaryPolynomial();
@@ -1502,13 +1502,13 @@ namespace Certificates
         /// </summary>
         public static void PointAddProjective(BinaryPolynomial x1, BinaryPolynomial y1, BinaryPolynomial x2, BinaryPolynomial y2, BinaryPolynomial modulus, BinaryPolynomial curveA, int kind, ref BinaryPolynomial outX, ref BinaryPolynomial outY)
         {
-            if (x1._R7B==0)
+            if (x1.Length==0)
             {
                 BinaryPolynomial._Po(ref outX, x2);
                 BinaryPolynomial._Po(ref outY, y2);
                 return;
             }
-            if (x2._R7B==0)
+            if (x2.Length==0)
             {
                 BinaryPolynomial._Po(ref outX, x1);
                 BinaryPolynomial._Po(ref outY, y1);
@@ -1530,7 +1530,7 @@ namespace Certificates
                 }
                 else
                 {
-                    outX._R7B = 0;
+                    outX.Length = 0;
                 }
                 return;
             }
@@ -1586,10 +1586,10 @@ namespace Certificates
             aIsMinusThree = IsZeroUpTo(accX, modulus);
             // The accumulator starts at infinity. This has to happen after the flag test, because
             // that test borrows accX as scratch.
-            accX._R7B = 0;
+            accX.Length = 0;
             for (int bit = BinaryPolynomial._Lgb(scalar)-1; bit>=1; bit--)
             {
-                if (BinaryPolynomial._qOb(scalar, bit))
+                if (BinaryPolynomial.TestBit(scalar, bit))
                 {
                     ProjectiveAddStep(accX, accY, accZ, pointX, pointY, modulus, kind, temps, ref nextX, ref nextY, ref nextZ);
                 }
@@ -1606,7 +1606,7 @@ namespace Certificates
                 }
                 ScalarLadderStep(nextX, nextY, nextZ, modulus, curveA, kind, temps, ref accX, ref accY, ref accZ);
             }
-            if (BinaryPolynomial._qOb(scalar, 0))
+            if (BinaryPolynomial.TestBit(scalar, 0))
             {
                 ProjectiveAddStep(accX, accY, accZ, pointX, pointY, modulus, kind, temps, ref nextX, ref nextY, ref nextZ);
                 BinaryPolynomial._Po(ref accX, nextX);
@@ -1614,9 +1614,9 @@ namespace Certificates
                 BinaryPolynomial._Po(ref accZ, nextZ);
             }
             // An infinity result, or Z = 0, gives x marked as infinity and y set to zero.
-            if (accX._R7B==0||IsZeroUpTo(accZ, modulus))
+            if (accX.Length==0||IsZeroUpTo(accZ, modulus))
             {
-                outX._R7B = 0;
+                outX.Length = 0;
                 ResetToZero(ref outY, modulus);
             }
             else
@@ -1635,10 +1635,10 @@ namespace Certificates
             BinaryPolynomial accY = new BinaryPolynomial();
             BinaryPolynomial nextX = new BinaryPolynomial();
             BinaryPolynomial nextY = new BinaryPolynomial();
-            accX._R7B = 0;
+            accX.Length = 0;
             for (int bit = BinaryPolynomial._Lgb(scalar)-1; bit>=1; bit--)
             {
-                if (BinaryPolynomial._qOb(scalar, bit))
+                if (BinaryPolynomial.TestBit(scalar, bit))
                 {
                     PointAddProjective(accX, accY, pointX, pointY, modulus, curveA, kind, ref nextX, ref nextY);
                 }
@@ -1649,7 +1649,7 @@ namespace Certificates
                 }
                 PointDoubleProjective(nextX, nextY, modulus, curveA, kind, ref accX, ref accY);
             }
-            if (BinaryPolynomial._qOb(scalar, 0))
+            if (BinaryPolynomial.TestBit(scalar, 0))
             {
                 PointAddProjective(accX, accY, pointX, pointY, modulus, curveA, kind, ref nextX, ref nextY);
                 BinaryPolynomial._Po(ref accX, nextX);
@@ -1680,7 +1680,7 @@ namespace Certificates
             {
                 // Of the two roots r and p − r, the one whose low bit matches parity is kept.
                 // Example with p = 7: the roots 2 and 5 give parities 0 and 1.
-                if ((work._TRc[0] & 1U) != parity)
+                if ((work.Words[0] & 1U) != parity)
                 {
                     SubtractModulo(modulus, work, modulus, ref y);
                     return found;
@@ -1744,10 +1744,10 @@ namespace Certificates
         /// </summary>
         public static void XorInto(BinaryPolynomial left, BinaryPolynomial right, BinaryPolynomial modulus, ref BinaryPolynomial result)
         {
-            result._R7B = modulus._R7B;
-            for (int index = 0; index<result._R7B; index++)
+            result.Length = modulus.Length;
+            for (int index = 0; index<result.Length; index++)
             {
-                result._TRc[index] = left._TRc[index]^right._TRc[index];
+                result.Words[index] = left.Words[index]^right.Words[index];
             }
         }
 
@@ -1813,31 +1813,31 @@ namespace Certificates
             // A value already below the modulus degree needs only its length set.
             if (degreeDifference<0)
             {
-                value._R7B = modulus._R7B;
+                value.Length = modulus.Length;
                 return;
             }
             // The copy is aligned to the highest bit to clear. It is then moved down by one bit
             // position per iteration with _lpb.
-            BinaryPolynomial._u4A(modulus, degreeDifference, shifted);
+            BinaryPolynomial.ShiftLeft(modulus, degreeDifference, shifted);
             for (shift = degreeDifference; shift>=1; shift--)
             {
-                if (BinaryPolynomial._qOb(value, shift + degree - 1))
+                if (BinaryPolynomial.TestBit(value, shift + degree - 1))
                 {
-                    for (index = 0; index<shifted._R7B; index++)
+                    for (index = 0; index<shifted.Length; index++)
                     {
-                        value._TRc[index] = value._TRc[index]^shifted._TRc[index];
+                        value.Words[index] = value.Words[index]^shifted.Words[index];
                     }
                 }
                 BinaryPolynomial._lpb(shifted, 1);
             }
-            if (BinaryPolynomial._qOb(value, degree - 1))
+            if (BinaryPolynomial.TestBit(value, degree - 1))
             {
-                for (index = 0; index<shifted._R7B; index++)
+                for (index = 0; index<shifted.Length; index++)
                 {
-                    value._TRc[index] = value._TRc[index]^shifted._TRc[index];
+                    value.Words[index] = value.Words[index]^shifted.Words[index];
                 }
             }
-            value._R7B = modulus._R7B;
+            value.Length = modulus.Length;
         }
 
         /// <summary>
@@ -1854,28 +1854,28 @@ namespace Certificates
             AssignCopy(ref product, modulus);
             // The product needs 2n + 1 words because the shifted copy of left grows by up to one
             // word. For example, 6-word inputs need 13 words.
-            product._R7B = (left._R7B<<1)+1;
+            product.Length = (left.Length<<1)+1;
             int index = 0;
-            for (; index<product._R7B; index++)
+            for (; index<product.Length; index++)
             {
-                product._TRc[index] = 0;
+                product.Words[index] = 0;
             }
             BinaryPolynomial._Po(ref shifted, left);
             uint mask = 1U;
             index = 0;
             for (; index<32; index++)
             {
-                for (int rightIndex = 0; rightIndex<right._R7B; rightIndex++)
+                for (int rightIndex = 0; rightIndex<right.Length; rightIndex++)
                 {
-                    if ((right._TRc[rightIndex]&mask)!=0)
+                    if ((right.Words[rightIndex]&mask)!=0)
                     {
-                        for (int leftIndex = 0; leftIndex<shifted._R7B; leftIndex++)
+                        for (int leftIndex = 0; leftIndex<shifted.Length; leftIndex++)
                         {
-                            product._TRc[leftIndex + rightIndex] = product._TRc[leftIndex + rightIndex]^shifted._TRc[leftIndex];
+                            product.Words[leftIndex + rightIndex] = product.Words[leftIndex + rightIndex]^shifted.Words[leftIndex];
                         }
                     }
                 }
-                BinaryPolynomial._hXc(shifted);
+                BinaryPolynomial.ShiftLeftOneBit(shifted);
                 mask <<= 1;
             }
             ReduceByDegree(ref product, modulus, kind);
@@ -1892,11 +1892,11 @@ namespace Certificates
         {
             // Squaring over F₂ has no cross terms. Each input word becomes two output words
             // through per-byte lookups in SquareSpreadTable, then the result is reduced.
-            result._R7B = value._R7B<<1;
-            for (int index = 0; index<value._R7B; index++)
+            result.Length = value.Length<<1;
+            for (int index = 0; index<value.Length; index++)
             {
-                result._TRc[index<<1] = SquareSpreadTable[(int)(value._TRc[index]&255U)]|SquareSpreadTable[(int)(value._TRc[index]>>8&255U)]<<16;
-                result._TRc[(index<<1)+1] = SquareSpreadTable[(int)(value._TRc[index]>>16&255U)]|SquareSpreadTable[(int)(value._TRc[index]>>24&255U)]<<16;
+                result.Words[index<<1] = SquareSpreadTable[(int)(value.Words[index]&255U)]|SquareSpreadTable[(int)(value.Words[index]>>8&255U)]<<16;
+                result.Words[(index<<1)+1] = SquareSpreadTable[(int)(value.Words[index]>>16&255U)]|SquareSpreadTable[(int)(value.Words[index]>>24&255U)]<<16;
             }
             ReduceByDegree(ref result, modulus, kind);
         }
@@ -1910,23 +1910,23 @@ namespace Certificates
         public static void HalfModulo(BinaryPolynomial value, BinaryPolynomial modulus, ref BinaryPolynomial result)
         {
             int index;
-            if ((value._TRc[0]&1)==0)
+            if ((value.Words[0]&1)==0)
             {
                 index = 0;
-                for (; index<modulus._R7B - 1; index++)
+                for (; index<modulus.Length - 1; index++)
                 {
-                    result._TRc[index] = value._TRc[index]>>1|value._TRc[index + 1]<<31;
+                    result.Words[index] = value.Words[index]>>1|value.Words[index + 1]<<31;
                 }
-                result._TRc[modulus._R7B - 1] = value._TRc[modulus._R7B - 1]>>1;
+                result.Words[modulus.Length - 1] = value.Words[modulus.Length - 1]>>1;
             }
             else
             {
                 index = 0;
-                for (; index<modulus._R7B - 1; index++)
+                for (; index<modulus.Length - 1; index++)
                 {
-                    result._TRc[index] = ((value._TRc[index]^modulus._TRc[index])>>1)|((value._TRc[index + 1]^modulus._TRc[index + 1])<<31);
+                    result.Words[index] = ((value.Words[index]^modulus.Words[index])>>1)|((value.Words[index + 1]^modulus.Words[index + 1])<<31);
                 }
-                result._TRc[modulus._R7B - 1] = (value._TRc[modulus._R7B - 1]^modulus._TRc[modulus._R7B - 1])>>1;
+                result.Words[modulus.Length - 1] = (value.Words[modulus.Length - 1]^modulus.Words[modulus.Length - 1])>>1;
             }
         }
 
@@ -1943,16 +1943,16 @@ namespace Certificates
             BinaryPolynomial._Po(ref u, denominator);
             BinaryPolynomial._Po(ref v, modulus);
             BinaryPolynomial._Po(ref x1, numerator);
-            x1._R7B = modulus._R7B;
+            x1.Length = modulus.Length;
             AssignCopy(ref x2, modulus);
             while (!IsOne(u, modulus)&&!IsOne(v, modulus))
             {
-                while ((u._TRc[0]&1)==0)
+                while ((u.Words[0]&1)==0)
                 {
                     HalfModulo(u, modulus, ref u);
                     HalfModulo(x1, modulus, ref x1);
                 }
-                while ((v._TRc[0]&1)==0)
+                while ((v.Words[0]&1)==0)
                 {
                     HalfModulo(v, modulus, ref v);
                     HalfModulo(x2, modulus, ref x2);
@@ -1998,12 +1998,12 @@ namespace Certificates
             AssignCopy(ref x2, modulus);
             while (!IsOne(u, modulus)&&!IsOne(v, modulus))
             {
-                while ((u._TRc[0]&1)==0)
+                while ((u.Words[0]&1)==0)
                 {
                     HalfModulo(u, modulus, ref u);
                     HalfModulo(x1, modulus, ref x1);
                 }
-                while ((v._TRc[0]&1)==0)
+                while ((v.Words[0]&1)==0)
                 {
                     HalfModulo(v, modulus, ref v);
                     HalfModulo(x2, modulus, ref x2);
@@ -2062,7 +2062,7 @@ namespace Certificates
             for (int bit = BinaryPolynomial._Lgb(exponent)-2; bit>=0; bit--)
             {
                 SquareMod(result, modulus, kind, ref square);
-                if (BinaryPolynomial._qOb(exponent, bit))
+                if (BinaryPolynomial.TestBit(exponent, bit))
                 {
                     MultiplyPolyLadder(square, value, modulus, kind, ref scratch, ref result);
                 }
@@ -2101,7 +2101,7 @@ namespace Certificates
                 BinaryPolynomial power = new BinaryPolynomial();
                 do
                 {
-                    BinaryPolynomial._wFC(check, modulus._R7B);
+                    BinaryPolynomial._wFC(check, modulus.Length);
                     ReduceByDegree(ref check, modulus, kind);
                     AssignCopy(ref candidate, modulus);
                     BinaryPolynomial._Po(ref power, value);
@@ -2132,13 +2132,13 @@ namespace Certificates
         /// </summary>
         public static void ProjectiveAddGeneric(BinaryPolynomial x1, BinaryPolynomial y1, BinaryPolynomial x2, BinaryPolynomial y2, BinaryPolynomial curveA, BinaryPolynomial modulus, int kind, ref BinaryPolynomial outX, ref BinaryPolynomial outY)
         {
-            if (x2._R7B==0)
+            if (x2.Length==0)
             {
                 BinaryPolynomial._Po(ref outX, x1);
                 BinaryPolynomial._Po(ref outY, y1);
                 return;
             }
-            if (x1._R7B==0)
+            if (x1.Length==0)
             {
                 BinaryPolynomial._Po(ref outX, x2);
                 BinaryPolynomial._Po(ref outY, y2);
@@ -2156,7 +2156,7 @@ namespace Certificates
                 }
                 else
                 {
-                    outX._R7B = 0;
+                    outX.Length = 0;
                 }
                 return;
             }
@@ -2179,9 +2179,9 @@ namespace Certificates
         /// </summary>
         public static void ProjectiveDoubleGeneric(BinaryPolynomial x, BinaryPolynomial y, BinaryPolynomial curveA, BinaryPolynomial modulus, int kind, ref BinaryPolynomial outX, ref BinaryPolynomial outY)
         {
-            if (x._R7B==0||IsZero(x, modulus))
+            if (x.Length==0||IsZero(x, modulus))
             {
-                outX._R7B = 0;
+                outX.Length = 0;
                 return;
             }
             BinaryPolynomial slope = new BinaryPolynomial();
@@ -2204,10 +2204,10 @@ namespace Certificates
             BinaryPolynomial accY = new BinaryPolynomial();
             BinaryPolynomial nextX = new BinaryPolynomial();
             BinaryPolynomial nextY = new BinaryPolynomial();
-            accX._R7B = 0;
+            accX.Length = 0;
             for (int bit = BinaryPolynomial._Lgb(scalar)-1; bit>=1; bit--)
             {
-                if (BinaryPolynomial._qOb(scalar, bit))
+                if (BinaryPolynomial.TestBit(scalar, bit))
                 {
                     ProjectiveAddGeneric(accX, accY, pointX, pointY, curveA, modulus, kind, ref nextX, ref nextY);
                 }
@@ -2218,7 +2218,7 @@ namespace Certificates
                 }
                 ProjectiveDoubleGeneric(nextX, nextY, curveA, modulus, kind, ref accX, ref accY);
             }
-            if (BinaryPolynomial._qOb(scalar, 0))
+            if (BinaryPolynomial.TestBit(scalar, 0))
             {
                 ProjectiveAddGeneric(accX, accY, pointX, pointY, curveA, modulus, kind, ref nextX, ref nextY);
                 BinaryPolynomial._Po(ref accX, nextX);
@@ -2263,7 +2263,7 @@ namespace Certificates
             }
             InvertOddModulusInto(x, modulus, ref inverse);
             MultiplyPolyLadder(y, inverse, modulus, kind, ref scratch, ref product);
-            return (int)product._TRc[0]&1;
+            return (int)product.Words[0]&1;
         }
 
         /// <summary>
@@ -2275,7 +2275,7 @@ namespace Certificates
             BinaryPolynomial work = new BinaryPolynomial();
             if (IsZero(x, modulus))
             {
-                BinaryPolynomial._qzC(work, BinaryPolynomial._Lgb(modulus) - 1);
+                BinaryPolynomial.SetPowerOfTwo(work, BinaryPolynomial._Lgb(modulus) - 1);
                 ExponentiateBinary(curveB, work, modulus, kind, ref y);
                 return true;
             }
@@ -2288,7 +2288,7 @@ namespace Certificates
             XorInto(work, x, modulus, ref work);
             if (TryInvertViaPower(work, modulus, kind, ref root))
             {
-                if ((root._TRc[0] & 1U) == parity)
+                if ((root.Words[0] & 1U) == parity)
                 {
                     MultiplyPolyLadder(root, x, modulus, kind, ref scratch, ref y);
                 }
@@ -2311,9 +2311,9 @@ namespace Certificates
         /// </summary>
         public static void LadderAddStep(BinaryPolynomial x, BinaryPolynomial y, BinaryPolynomial z, BinaryPolynomial curveA, BinaryPolynomial curveB, BinaryPolynomial modulus, int kind, ref BinaryPolynomial outX, ref BinaryPolynomial outY, ref BinaryPolynomial outZ)
         {
-            if (x._R7B==0)
+            if (x.Length==0)
             {
-                outX._R7B = 0;
+                outX.Length = 0;
                 return;
             }
             BinaryPolynomial work3 = new BinaryPolynomial();
@@ -2350,14 +2350,14 @@ namespace Certificates
         /// </summary>
         public static void LadderDoubleStep(BinaryPolynomial x1, BinaryPolynomial y1, BinaryPolynomial z1, BinaryPolynomial x2, BinaryPolynomial y2, BinaryPolynomial curveA, BinaryPolynomial curveB, BinaryPolynomial modulus, int kind, ref BinaryPolynomial outX, ref BinaryPolynomial outY, ref BinaryPolynomial outZ)
         {
-            if (x2._R7B==0)
+            if (x2.Length==0)
             {
                 BinaryPolynomial._Po(ref outX, x1);
                 BinaryPolynomial._Po(ref outY, y1);
                 BinaryPolynomial._Po(ref outZ, z1);
                 return;
             }
-            if (x1._R7B==0)
+            if (x1.Length==0)
             {
                 BinaryPolynomial._Po(ref outX, x2);
                 BinaryPolynomial._Po(ref outY, y2);
@@ -2384,7 +2384,7 @@ namespace Certificates
                 }
                 else
                 {
-                    outX._R7B = 0;
+                    outX.Length = 0;
                 }
                 return;
             }
@@ -2416,9 +2416,9 @@ namespace Certificates
 
         public static void ProjectiveDoubleStep(BinaryPolynomial x, BinaryPolynomial y, BinaryPolynomial curveA, BinaryPolynomial modulus, int kind, ref BinaryPolynomial outX, ref BinaryPolynomial outY)
         {
-            if (x._R7B==0||IsZero(x, modulus))
+            if (x.Length==0||IsZero(x, modulus))
             {
-                outX._R7B = 0;
+                outX.Length = 0;
                 return;
             }
             BinaryPolynomial slope = new BinaryPolynomial();
@@ -2460,10 +2460,10 @@ namespace Certificates
             BinaryPolynomial nextX = new BinaryPolynomial();
             BinaryPolynomial nextY = new BinaryPolynomial();
             BinaryPolynomial nextZ = new BinaryPolynomial();
-            accX._R7B = 0;
+            accX.Length = 0;
             for (int bit = BinaryPolynomial._Lgb(scalar)-1; bit>0; bit--)
             {
-                if (BinaryPolynomial._qOb(scalar, bit))
+                if (BinaryPolynomial.TestBit(scalar, bit))
                 {
                     LadderDoubleStep(accX, accY, accZ, pointX, pointY, curveA, curveB, modulus, kind, ref nextX, ref nextY, ref nextZ);
                 }
@@ -2475,16 +2475,16 @@ namespace Certificates
                 }
                 LadderAddStep(nextX, nextY, nextZ, curveA, curveB, modulus, kind, ref accX, ref accY, ref accZ);
             }
-            if (BinaryPolynomial._qOb(scalar, 0))
+            if (BinaryPolynomial.TestBit(scalar, 0))
             {
                 LadderDoubleStep(accX, accY, accZ, pointX, pointY, curveA, curveB, modulus, kind, ref nextX, ref nextY, ref nextZ);
                 BinaryPolynomial._Po(ref accX, nextX);
                 BinaryPolynomial._Po(ref accY, nextY);
                 BinaryPolynomial._Po(ref accZ, nextZ);
             }
-            if (accX._R7B==0||IsZeroUpTo(accZ, modulus))
+            if (accX.Length==0||IsZeroUpTo(accZ, modulus))
             {
-                outX._R7B = 0;
+                outX.Length = 0;
                 AssignCopy(ref outY, modulus);
             }
             else
@@ -2494,19 +2494,19 @@ namespace Certificates
         }
 
         /// <summary>
-        /// Emits 4 bytes per word, most significant word first, so the length is always _R7B × 4
+        /// Emits 4 bytes per word, most significant word first, so the length is always Length × 4
         /// and may include leading zero bytes.
         /// </summary>
         public static byte[] ToBigEndianBytes(BinaryPolynomial value)
         {
-            byte[] bytes = new byte[value._R7B<<2];
+            byte[] bytes = new byte[value.Length<<2];
             int offset = 0;
-            for (int index = value._R7B - 1; index >= 0; index--)
+            for (int index = value.Length - 1; index >= 0; index--)
             {
-                bytes[offset] = (byte)(value._TRc[index]>>24&255U);
-                bytes[offset + 1] = (byte)(value._TRc[index]>>16&255U);
-                bytes[offset + 2] = (byte)(value._TRc[index]>>8&255U);
-                bytes[offset + 3] = (byte)(value._TRc[index]&255U);
+                bytes[offset] = (byte)(value.Words[index]>>24&255U);
+                bytes[offset + 1] = (byte)(value.Words[index]>>16&255U);
+                bytes[offset + 2] = (byte)(value.Words[index]>>8&255U);
+                bytes[offset + 3] = (byte)(value.Words[index]&255U);
                 offset += 4;
             }
             return bytes;
@@ -2554,26 +2554,26 @@ namespace Certificates
         {
             // The number of words needed to hold bit degree. For example, degree 163 gives (163 +
             // 32) >> 5 = 6.
-            target._R7B = degree + 32>>5;
-            for (int index = 0; index<target._R7B; index++)
+            target.Length = degree + 32>>5;
+            for (int index = 0; index<target.Length; index++)
             {
-                target._TRc[index] = 0;
+                target.Words[index] = 0;
             }
-            BinaryPolynomial._h3B(target, degree, true);
-            BinaryPolynomial._h3B(target, 0, true);
+            BinaryPolynomial.SetBit(target, degree, true);
+            BinaryPolynomial.SetBit(target, 0, true);
             // An exponent of 0 or below means the term is absent. ExtractIrreducibleTerms reports
             // missing terms the same way.
             if (first>0)
             {
-                BinaryPolynomial._h3B(target, first, true);
+                BinaryPolynomial.SetBit(target, first, true);
             }
             if (second>0)
             {
-                BinaryPolynomial._h3B(target, second, true);
+                BinaryPolynomial.SetBit(target, second, true);
             }
             if (third>0)
             {
-                BinaryPolynomial._h3B(target, third, true);
+                BinaryPolynomial.SetBit(target, third, true);
             }
         }
 
@@ -2597,7 +2597,7 @@ namespace Certificates
             int start = 0;
             for (bit = 1; bit<top; bit++)
             {
-                if (BinaryPolynomial._qOb(value, bit))
+                if (BinaryPolynomial.TestBit(value, bit))
                 {
                     firstTerm = bit;
                     start = bit + 1;
@@ -2606,7 +2606,7 @@ namespace Certificates
             }
             for (bit = start; bit<top; bit++)
             {
-                if (BinaryPolynomial._qOb(value, bit))
+                if (BinaryPolynomial.TestBit(value, bit))
                 {
                     secondTerm = bit;
                     start = bit + 1;
@@ -2615,7 +2615,7 @@ namespace Certificates
             }
             for (bit = start; bit<top; bit++)
             {
-                if (BinaryPolynomial._qOb(value, bit))
+                if (BinaryPolynomial.TestBit(value, bit))
                 {
                     thirdTerm = bit;
                     break;

@@ -7,7 +7,7 @@ namespace Certificates
 {
     /// <summary>
     /// Mutable multi-word unsigned number, also read as a polynomial over GF(2) by the binary-field
-    /// half of BinaryPolyMath. _TRc holds the 32-bit words, least significant first, and _R7B the
+    /// half of BinaryPolyMath. Words holds the 32-bit words, least significant first, and Length the
     /// number of words in use. A length of 0 marks the point at infinity in an x coordinate. Words
     /// past the length are kept zero by every operation here, because BinaryPolyMath reads them up
     /// to the modulus length. The Sftp files reach this class as FieldNumber, with readable names.
@@ -20,17 +20,17 @@ namespace Certificates
         /// </summary>
         private const int Capacity = 40;
 
-        public uint[] _TRc = new uint[Capacity];
-        public int _R7B;
+        public uint[] Words = new uint[Capacity];
+        public int Length;
 
         /// <summary>
         /// Zero; BinaryPolyMath copies its words under a low word of its own.
         /// </summary>
-        public static readonly BinaryPolynomial _L7B = new BinaryPolynomial();
+        public static readonly BinaryPolynomial Zero = new BinaryPolynomial();
 
         public int WordCount
         {
-            get { return _R7B; }
+            get { return Length; }
         }
 
         /// <summary>
@@ -46,12 +46,12 @@ namespace Certificates
             {
                 return;
             }
-            if (dst._TRc.Length != src._TRc.Length)
+            if (dst.Words.Length != src.Words.Length)
             {
-                dst._TRc = new uint[src._TRc.Length];
+                dst.Words = new uint[src.Words.Length];
             }
-            Array.Copy(src._TRc, dst._TRc, src._TRc.Length);
-            dst._R7B = src._R7B;
+            Array.Copy(src.Words, dst.Words, src.Words.Length);
+            dst.Length = src.Length;
         }
         public static void Assign(ref BinaryPolynomial dst, BinaryPolynomial src) { _Po(ref dst, src); }
 
@@ -60,7 +60,7 @@ namespace Certificates
         /// </summary>
         public static void _m6b(BinaryPolynomial left, BinaryPolynomial right, BinaryPolynomial result)
         {
-            int length = Math.Max(left._R7B, right._R7B);
+            int length = Math.Max(left.Length, right.Length);
             uint[] sum = new uint[length + 1];
             ulong carry = 0;
             for (int i = 0; i < length; i++)
@@ -77,17 +77,17 @@ namespace Certificates
         public static void AddWord(BinaryPolynomial value, uint word, BinaryPolynomial result)
         {
             BinaryPolynomial addend = new BinaryPolynomial();
-            addend._TRc[0] = word;
-            addend._R7B = 1;
+            addend.Words[0] = word;
+            addend.Length = 1;
             _m6b(value, addend, result);
         }
 
         /// <summary>
         /// result = left - right for left >= right, trimmed to its significant words.
         /// </summary>
-        public static void _RLb(BinaryPolynomial left, BinaryPolynomial right, BinaryPolynomial result)
+        public static void Subtract(BinaryPolynomial left, BinaryPolynomial right, BinaryPolynomial result)
         {
-            int length = Math.Max(left._R7B, right._R7B);
+            int length = Math.Max(left.Length, right.Length);
             uint[] difference = new uint[length];
             long borrow = 0;
             for (int i = 0; i < length; i++)
@@ -115,7 +115,7 @@ namespace Certificates
 
         public static bool IsZero(BinaryPolynomial value)
         {
-            return Significant(value._TRc, value._R7B) == 0;
+            return Significant(value.Words, value.Length) == 0;
         }
 
         /// <summary>
@@ -123,13 +123,13 @@ namespace Certificates
         /// </summary>
         public static int _Lgb(BinaryPolynomial value)
         {
-            int words = Significant(value._TRc, value._R7B);
+            int words = Significant(value.Words, value.Length);
             if (words == 0)
             {
                 return 0;
             }
             int bits = (words - 1) * 32;
-            for (uint top = value._TRc[words - 1]; top != 0; top >>= 1)
+            for (uint top = value.Words[words - 1]; top != 0; top >>= 1)
             {
                 bits++;
             }
@@ -137,41 +137,41 @@ namespace Certificates
         }
         public static int BitLength(BinaryPolynomial value) { return _Lgb(value); }
 
-        public static bool _qOb(BinaryPolynomial value, int bit)
+        public static bool TestBit(BinaryPolynomial value, int bit)
         {
             int word = bit >> 5;
-            return word < value._R7B && (value._TRc[word] >> (bit & 31) & 1) != 0;
+            return word < value.Length && (value.Words[word] >> (bit & 31) & 1) != 0;
         }
 
         /// <summary>
         /// Sets or clears one bit, lengthening the value when the bit lies above it.
         /// </summary>
-        public static void _h3B(BinaryPolynomial value, int bit, bool set)
+        public static void SetBit(BinaryPolynomial value, int bit, bool set)
         {
             int word = bit >> 5;
             Grow(value, word + 1);
-            if (word >= value._R7B)
+            if (word >= value.Length)
             {
-                value._R7B = word + 1;
+                value.Length = word + 1;
             }
             if (set)
             {
-                value._TRc[word] |= 1u << (bit & 31);
+                value.Words[word] |= 1u << (bit & 31);
             }
             else
             {
-                value._TRc[word] &= ~(1u << (bit & 31));
+                value.Words[word] &= ~(1u << (bit & 31));
             }
         }
 
         /// <summary>
         /// value = 2^bit.
         /// </summary>
-        public static void _qzC(BinaryPolynomial value, int bit)
+        public static void SetPowerOfTwo(BinaryPolynomial value, int bit)
         {
-            Array.Clear(value._TRc, 0, value._TRc.Length);
-            value._R7B = 0;
-            _h3B(value, bit, true);
+            Array.Clear(value.Words, 0, value.Words.Length);
+            value.Length = 0;
+            SetBit(value, bit, true);
         }
 
         /// <summary>
@@ -183,7 +183,7 @@ namespace Certificates
         }
         public static void ShiftRight(BinaryPolynomial value, int bits) { _lpb(value, bits); }
 
-        public static void _yL(BinaryPolynomial value)
+        public static void ShiftRightOneBit(BinaryPolynomial value)
         {
             _lpb(value, 1);
         }
@@ -191,28 +191,28 @@ namespace Certificates
         /// <summary>
         /// Shifts left in place by one bit; a bit carried out of the top word adds a word.
         /// </summary>
-        public static void _hXc(BinaryPolynomial value)
+        public static void ShiftLeftOneBit(BinaryPolynomial value)
         {
-            _u4A(value, 1, value);
+            ShiftLeft(value, 1, value);
         }
 
         /// <summary>
         /// result = value shifted left by the given number of bits.
         /// </summary>
-        public static void _u4A(BinaryPolynomial value, int bits, BinaryPolynomial result)
+        public static void ShiftLeft(BinaryPolynomial value, int bits, BinaryPolynomial result)
         {
-            int length = value._R7B + (bits >> 5) + 1;
+            int length = value.Length + (bits >> 5) + 1;
             uint[] shifted = new uint[length];
             int words = bits >> 5;
             int rest = bits & 31;
-            for (int i = 0; i < value._R7B; i++)
+            for (int i = 0; i < value.Length; i++)
             {
-                ulong part = (ulong)value._TRc[i] << rest;
+                ulong part = (ulong)value.Words[i] << rest;
                 shifted[i + words] |= (uint)part;
                 shifted[i + words + 1] |= (uint)(part >> 32);
             }
             int used = length;
-            while (used > value._R7B + words && shifted[used - 1] == 0)
+            while (used > value.Length + words && shifted[used - 1] == 0)
             {
                 used--;
             }
@@ -222,7 +222,7 @@ namespace Certificates
         /// <summary>
         /// Adds one in place.
         /// </summary>
-        public static void _zAc(BinaryPolynomial value)
+        public static void Increment(BinaryPolynomial value)
         {
             AddWord(value, 1u, value);
         }
@@ -264,7 +264,7 @@ namespace Certificates
         /// <summary>
         /// result = value^exponent mod modulus.
         /// </summary>
-        public static void _oeA(BinaryPolynomial value, BinaryPolynomial exponent, BinaryPolynomial modulus, ref BinaryPolynomial result)
+        public static void ModPow(BinaryPolynomial value, BinaryPolynomial exponent, BinaryPolynomial modulus, ref BinaryPolynomial result)
         {
             SetNumber(ref result, System.Numerics.BigInteger.ModPow(ToNumber(value), ToNumber(exponent), ToNumber(modulus)));
         }
@@ -298,7 +298,7 @@ namespace Certificates
 
         private static uint Word(BinaryPolynomial value, int index)
         {
-            return index < value._R7B ? value._TRc[index] : 0u;
+            return index < value.Length ? value.Words[index] : 0u;
         }
 
         private static int Significant(uint[] words, int length)
@@ -312,17 +312,17 @@ namespace Certificates
 
         private static int CompareNumbers(BinaryPolynomial left, BinaryPolynomial right)
         {
-            int leftLength = Significant(left._TRc, left._R7B);
-            int rightLength = Significant(right._TRc, right._R7B);
+            int leftLength = Significant(left.Words, left.Length);
+            int rightLength = Significant(right.Words, right.Length);
             if (leftLength != rightLength)
             {
                 return leftLength > rightLength ? 1 : -1;
             }
             for (int i = leftLength - 1; i >= 0; i--)
             {
-                if (left._TRc[i] != right._TRc[i])
+                if (left.Words[i] != right.Words[i])
                 {
-                    return left._TRc[i] > right._TRc[i] ? 1 : -1;
+                    return left.Words[i] > right.Words[i] ? 1 : -1;
                 }
             }
             return 0;
@@ -332,14 +332,14 @@ namespace Certificates
         {
             int words = bits >> 5;
             int rest = bits & 31;
-            int length = Math.Max(value._R7B - words, 0);
+            int length = Math.Max(value.Length - words, 0);
             uint[] shifted = new uint[Math.Max(length, 1)];
             for (int i = 0; i < length; i++)
             {
-                ulong part = value._TRc[i + words];
-                if (i + words + 1 < value._R7B)
+                ulong part = value.Words[i + words];
+                if (i + words + 1 < value.Length)
                 {
-                    part |= (ulong)value._TRc[i + words + 1] << 32;
+                    part |= (ulong)value.Words[i + words + 1] << 32;
                 }
                 shifted[i] = (uint)(part >> rest);
             }
@@ -348,11 +348,11 @@ namespace Certificates
 
         private static void Grow(BinaryPolynomial value, int words)
         {
-            if (value._TRc.Length < words)
+            if (value.Words.Length < words)
             {
                 uint[] larger = new uint[Math.Max(words, Capacity)];
-                Array.Copy(value._TRc, larger, value._TRc.Length);
-                value._TRc = larger;
+                Array.Copy(value.Words, larger, value.Words.Length);
+                value.Words = larger;
             }
         }
 
@@ -367,15 +367,15 @@ namespace Certificates
                 length = Math.Max(Significant(words, words.Length), 1);
             }
             Grow(value, length);
-            Array.Copy(words, value._TRc, Math.Min(words.Length, length));
-            Array.Clear(value._TRc, length, value._TRc.Length - length);
-            value._R7B = length;
+            Array.Copy(words, value.Words, Math.Min(words.Length, length));
+            Array.Clear(value.Words, length, value.Words.Length - length);
+            value.Length = length;
         }
 
         private static System.Numerics.BigInteger ToNumber(BinaryPolynomial value)
         {
-            byte[] little = new byte[value._R7B * 4 + 1];
-            Buffer.BlockCopy(value._TRc, 0, little, 0, value._R7B * 4);
+            byte[] little = new byte[value.Length * 4 + 1];
+            Buffer.BlockCopy(value.Words, 0, little, 0, value.Length * 4);
             return new System.Numerics.BigInteger(little);
         }
 
@@ -393,14 +393,14 @@ namespace Certificates
 
         private static byte[] ToBytes(BinaryPolynomial value)
         {
-            byte[] bytes = new byte[value._R7B * 4];
-            for (int i = 0; i < value._R7B; i++)
+            byte[] bytes = new byte[value.Length * 4];
+            for (int i = 0; i < value.Length; i++)
             {
                 int position = bytes.Length - 4 - i * 4;
-                bytes[position] = (byte)(value._TRc[i] >> 24);
-                bytes[position + 1] = (byte)(value._TRc[i] >> 16);
-                bytes[position + 2] = (byte)(value._TRc[i] >> 8);
-                bytes[position + 3] = (byte)value._TRc[i];
+                bytes[position] = (byte)(value.Words[i] >> 24);
+                bytes[position + 1] = (byte)(value.Words[i] >> 16);
+                bytes[position + 2] = (byte)(value.Words[i] >> 8);
+                bytes[position + 3] = (byte)value.Words[i];
             }
             return bytes;
         }

@@ -32,51 +32,51 @@ namespace Certificates
         public static readonly byte[] BCRYPT_KEY_DATA_BLOB = BitConverter.GetBytes(0x4d42444b);
         public static readonly byte[] KeyDataBlobMagic = BCRYPT_KEY_DATA_BLOB;
         /// <summary>The hash-length property.</summary>
-        public const string _f4A = "HashDigestLength";
+        public const string HashLengthProperty = "HashDigestLength";
 
         // DSA key blobs: types and magics (v1 and v2 layouts).
-        public const string _GeC = "DSAPRIVATEBLOB";
-        public const string _ExC = "DSAPUBLICBLOB";
-        public static readonly byte[] _5RC = BitConverter.GetBytes(0x42505344);
-        public static readonly byte[] _TYA = BitConverter.GetBytes(0x56505344);
-        public static readonly byte[] _mUC = BitConverter.GetBytes(0x32425044);
-        public static readonly byte[] _pPc = BitConverter.GetBytes(0x32565044);
+        public const string DsaPrivateBlob = "DSAPRIVATEBLOB";
+        public const string DsaPublicBlob = "DSAPUBLICBLOB";
+        public static readonly byte[] DsaPublicMagic = BitConverter.GetBytes(0x42505344);
+        public static readonly byte[] DsaPrivateMagic = BitConverter.GetBytes(0x56505344);
+        public static readonly byte[] DsaPublicMagicV2 = BitConverter.GetBytes(0x32425044);
+        public static readonly byte[] DsaPrivateMagicV2 = BitConverter.GetBytes(0x32565044);
 
         // RSA key blobs: full private, private and public, with their magics.
-        public const string _Atc = "RSAFULLPRIVATEBLOB";
-        public const string _phC = "RSAPRIVATEBLOB";
-        public const string _R7 = "RSAPUBLICBLOB";
-        public static readonly byte[] _d7B = BitConverter.GetBytes(0x33415352);
-        public static readonly byte[] _zGc = BitConverter.GetBytes(0x32415352);
-        public static readonly byte[] _2kc = BitConverter.GetBytes(0x31415352);
+        public const string RsaFullPrivateBlob = "RSAFULLPRIVATEBLOB";
+        public const string RsaPrivateBlob = "RSAPRIVATEBLOB";
+        public const string RsaPublicBlob = "RSAPUBLICBLOB";
+        public static readonly byte[] RsaFullPrivateMagic = BitConverter.GetBytes(0x33415352);
+        public static readonly byte[] RsaPrivateMagic = BitConverter.GetBytes(0x32415352);
+        public static readonly byte[] RsaPublicMagic = BitConverter.GetBytes(0x31415352);
 
         // PBKDF2 pseudo-random functions (HMAC algorithm handles).
-        public const string _zhB = "SHA1";
-        public const string _I1c = "SHA256";
-        public const string _F5C = "SHA384";
-        public const string _ZSb = "SHA512";
+        public const string Sha1Algorithm = "SHA1";
+        public const string Sha256Algorithm = "SHA256";
+        public const string Sha384Algorithm = "SHA384";
+        public const string Sha512Algorithm = "SHA512";
 
         /// <summary>BCRYPT_OAEP_PADDING_INFO: hash algorithm and label.</summary>
-        public struct _gN
+        public struct OaepPadding
         {
-            public string _xnB;
-            public byte[] _06c;
-            public int _oVC;
+            public string pszAlgId;
+            public byte[] pbLabel;
+            public int cbLabel;
         }
 
         /// <summary>BCRYPT_PSS_PADDING_INFO: hash algorithm and salt length.</summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public struct _dRB
+        public struct PssPaddingInfo
         {
-            [MarshalAs(UnmanagedType.LPWStr)] public string _xEA;
-            public int _VdB;
+            [MarshalAs(UnmanagedType.LPWStr)] public string pszAlgId;
+            public int cbSalt;
         }
 
         /// <summary>BCRYPT_PKCS1_PADDING_INFO: hash algorithm.</summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public struct _sIb
+        public struct Pkcs1PaddingInfo
         {
-            [MarshalAs(UnmanagedType.LPWStr)] public string _UJC;
+            [MarshalAs(UnmanagedType.LPWStr)] public string pszAlgId;
         }
 
         [StructLayout(LayoutKind.Sequential)]
@@ -210,13 +210,13 @@ namespace Certificates
         public static extern int BCryptDecrypt(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] iv, int ivLength, byte[] output, int outputLength, out int result, int flags);
 
         [DllImport(Library, EntryPoint = "BCryptHashData")]
-        public static extern int _ZK(IntPtr hash, byte[] input, int inputLength, int flags);
+        public static extern int BCryptHashData(IntPtr hash, byte[] input, int inputLength, int flags);
 
         [DllImport(Library, EntryPoint = "BCryptFinishHash")]
-        public static extern int _1uC(IntPtr hash, byte[] output, int outputLength, int flags);
+        public static extern int BCryptFinishHash(IntPtr hash, byte[] output, int outputLength, int flags);
 
         [DllImport(Library, EntryPoint = "BCryptDeriveKeyPBKDF2")]
-        public static extern int _oQb(IntPtr prf, byte[] password, int passwordLength, byte[] salt, int saltLength, long iterations, byte[] derivedKey, int derivedKeyLength, int flags);
+        public static extern int BCryptDeriveKeyPBKDF2(IntPtr prf, byte[] password, int passwordLength, byte[] salt, int saltLength, long iterations, byte[] derivedKey, int derivedKeyLength, int flags);
 
         [DllImport(Library)]
         public static extern int BCryptCreateHash(IntPtr algorithm, out IntPtr hash, IntPtr hashObject, int hashObjectLength, byte[] secret, int secretLength, int flags);
@@ -354,10 +354,10 @@ namespace Certificates
     {
         private const string Library = "ncrypt.dll";
 
-        public const string _Uyc = "Microsoft Software Key Storage Provider";
-        public const int _h7A = 2;
-        public const int _1lC = 4;
-        public const int _Cg = 8;
+        public const string SoftwareKeyStorageProvider = "Microsoft Software Key Storage Provider";
+        public const int PadPkcs1Flag = 2;
+        public const int PadOaepFlag = 4;
+        public const int PadPssFlag = 8;
 
         [StructLayout(LayoutKind.Sequential)]
         private struct OaepPaddingInfo
@@ -368,22 +368,22 @@ namespace Certificates
         }
 
         [DllImport(Library, CharSet = CharSet.Unicode, EntryPoint = "NCryptOpenStorageProvider")]
-        public static extern uint _R9c(out IntPtr provider, string providerName, int flags);
+        public static extern uint NCryptOpenStorageProvider(out IntPtr provider, string providerName, int flags);
 
         [DllImport(Library, CharSet = CharSet.Unicode, EntryPoint = "NCryptImportKey")]
-        public static extern uint _9bb(IntPtr provider, IntPtr importKey, string blobType, IntPtr parameterList, out IntPtr key, byte[] data, int dataLength, int flags);
+        public static extern uint NCryptImportKey(IntPtr provider, IntPtr importKey, string blobType, IntPtr parameterList, out IntPtr key, byte[] data, int dataLength, int flags);
 
         [DllImport(Library, CharSet = CharSet.Unicode, EntryPoint = "NCryptExportKey")]
-        public static extern uint _nfc(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameterList, byte[] output, int outputLength, out int result, int flags);
+        public static extern uint NCryptExportKey(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameterList, byte[] output, int outputLength, out int result, int flags);
 
         [DllImport(Library, EntryPoint = "NCryptSignHash")]
-        public static extern uint _eWC(IntPtr key, IntPtr paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int result, int flags);
+        public static extern uint NCryptSignHash(IntPtr key, IntPtr paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int result, int flags);
 
         [DllImport(Library, EntryPoint = "NCryptVerifySignature")]
-        public static extern uint _VQB(IntPtr key, IntPtr paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, int flags);
+        public static extern uint NCryptVerifySignature(IntPtr key, IntPtr paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, int flags);
 
         [DllImport(Library, EntryPoint = "NCryptSecretAgreement")]
-        public static extern uint _bAA(IntPtr privateKey, IntPtr publicKey, out IntPtr secret, int flags);
+        public static extern uint NCryptSecretAgreement(IntPtr privateKey, IntPtr publicKey, out IntPtr secret, int flags);
 
         [DllImport(Library, CharSet = CharSet.Unicode)]
         public static extern uint NCryptDeriveKey(IntPtr secret, string kdf, IntPtr parameterList, byte[] output, int outputLength, out int result, int flags);
@@ -401,25 +401,25 @@ namespace Certificates
         private static extern uint NCryptFreeObject(IntPtr handle);
 
         [DllImport(Library, EntryPoint = "NCryptEncrypt")]
-        public static extern uint _jXC(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int result, int flags);
+        public static extern uint NCryptEncrypt(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int result, int flags);
 
         [DllImport(Library, EntryPoint = "NCryptDecrypt")]
-        public static extern uint _6OB(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int result, int flags);
+        public static extern uint NCryptDecrypt(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int result, int flags);
 
         [DllImport(Library, EntryPoint = "NCryptSignHash")]
-        public static extern uint _x6C(IntPtr key, ref BCryptNative._dRB paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int result, int flags);
+        public static extern uint NCryptSignHash(IntPtr key, ref BCryptNative.PssPaddingInfo paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int result, int flags);
 
         [DllImport(Library, EntryPoint = "NCryptSignHash")]
-        public static extern uint _j2A(IntPtr key, ref BCryptNative._sIb paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int result, int flags);
+        public static extern uint NCryptSignHash(IntPtr key, ref BCryptNative.Pkcs1PaddingInfo paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int result, int flags);
 
         [DllImport(Library, EntryPoint = "NCryptVerifySignature")]
-        public static extern uint _Qe(IntPtr key, ref BCryptNative._dRB paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, int flags);
+        public static extern uint NCryptVerifySignature(IntPtr key, ref BCryptNative.PssPaddingInfo paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, int flags);
 
         [DllImport(Library, EntryPoint = "NCryptVerifySignature")]
-        public static extern uint _y5c(IntPtr key, ref BCryptNative._sIb paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, int flags);
+        public static extern uint NCryptVerifySignature(IntPtr key, ref BCryptNative.Pkcs1PaddingInfo paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, int flags);
 
         /// <summary>Frees a handle that is set and clears it.</summary>
-        public static void _syA(ref IntPtr handle)
+        public static void FreeHandle(ref IntPtr handle)
         {
             if (handle != IntPtr.Zero)
             {
@@ -429,31 +429,31 @@ namespace Certificates
         }
 
         /// <summary>NCryptEncrypt with OAEP padding.</summary>
-        public static uint _V4(IntPtr key, byte[] input, int inputLength, ref BCryptNative._gN padding, byte[] output, int outputLength, out int result, int flags)
+        public static uint EncryptOaep(IntPtr key, byte[] input, int inputLength, ref BCryptNative.OaepPadding padding, byte[] output, int outputLength, out int result, int flags)
         {
             return CryptOaep(true, key, input, inputLength, padding, output, outputLength, out result, flags);
         }
 
         /// <summary>NCryptDecrypt with OAEP padding.</summary>
-        public static uint _SqB(IntPtr key, byte[] input, int inputLength, ref BCryptNative._gN padding, byte[] output, int outputLength, out int result, int flags)
+        public static uint DecryptOaep(IntPtr key, byte[] input, int inputLength, ref BCryptNative.OaepPadding padding, byte[] output, int outputLength, out int result, int flags)
         {
             return CryptOaep(false, key, input, inputLength, padding, output, outputLength, out result, flags);
         }
 
-        private static uint CryptOaep(bool encrypt, IntPtr key, byte[] input, int inputLength, BCryptNative._gN padding, byte[] output, int outputLength, out int result, int flags)
+        private static uint CryptOaep(bool encrypt, IntPtr key, byte[] input, int inputLength, BCryptNative.OaepPadding padding, byte[] output, int outputLength, out int result, int flags)
         {
             OaepPaddingInfo info = new OaepPaddingInfo();
-            info.pszAlgId = Marshal.StringToHGlobalUni(padding._xnB);
-            GCHandle label = GCHandle.Alloc(padding._06c ?? new byte[0], GCHandleType.Pinned);
+            info.pszAlgId = Marshal.StringToHGlobalUni(padding.pszAlgId);
+            GCHandle label = GCHandle.Alloc(padding.pbLabel ?? new byte[0], GCHandleType.Pinned);
             IntPtr native = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(OaepPaddingInfo)));
             try
             {
-                info.pbLabel = padding._oVC > 0 ? label.AddrOfPinnedObject() : IntPtr.Zero;
-                info.cbLabel = padding._oVC;
+                info.pbLabel = padding.cbLabel > 0 ? label.AddrOfPinnedObject() : IntPtr.Zero;
+                info.cbLabel = padding.cbLabel;
                 Marshal.StructureToPtr(info, native, false);
                 return encrypt
-                    ? _jXC(key, input, inputLength, native, output, outputLength, out result, flags)
-                    : _6OB(key, input, inputLength, native, output, outputLength, out result, flags);
+                    ? NCryptEncrypt(key, input, inputLength, native, output, outputLength, out result, flags)
+                    : NCryptDecrypt(key, input, inputLength, native, output, outputLength, out result, flags);
             }
             finally
             {
@@ -473,7 +473,7 @@ namespace Certificates
         private readonly System.Collections.Generic.Dictionary<string, IntPtr> handles = new System.Collections.Generic.Dictionary<string, IntPtr>();
 
         /// <summary>The HMAC algorithm handle of the hash named.</summary>
-        public IntPtr _aSA(string algorithmId)
+        public IntPtr GetHmacAlgorithmHandle(string algorithmId)
         {
             lock (handles)
             {

@@ -18,7 +18,7 @@ namespace Certificates
             IntPtr key = IntPtr.Zero;
             try
             {
-                Check(NCryptApi._R9c(out provider, NCryptApi._Uyc, 0));
+                Check(NCryptApi.NCryptOpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0));
                 Check(NCryptApi.NCryptCreatePersistedKey(provider, out key, algorithm, null, 0, 0));
                 // NCRYPT_ALLOW_EXPORT_FLAG | NCRYPT_ALLOW_PLAINTEXT_EXPORT_FLAG
                 byte[] policy = BitConverter.GetBytes(3);
@@ -32,12 +32,12 @@ namespace Certificates
             }
             catch
             {
-                NCryptApi._syA(ref key);
+                NCryptApi.FreeHandle(ref key);
                 throw;
             }
             finally
             {
-                NCryptApi._syA(ref provider);
+                NCryptApi.FreeHandle(ref provider);
             }
         }
 
@@ -47,14 +47,14 @@ namespace Certificates
             IntPtr provider = IntPtr.Zero;
             try
             {
-                Check(NCryptApi._R9c(out provider, NCryptApi._Uyc, 0));
+                Check(NCryptApi.NCryptOpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0));
                 IntPtr key;
-                Check(NCryptApi._9bb(provider, IntPtr.Zero, blobType, IntPtr.Zero, out key, blob, blob.Length, 0));
+                Check(NCryptApi.NCryptImportKey(provider, IntPtr.Zero, blobType, IntPtr.Zero, out key, blob, blob.Length, 0));
                 return key;
             }
             finally
             {
-                NCryptApi._syA(ref provider);
+                NCryptApi.FreeHandle(ref provider);
             }
         }
 
@@ -110,7 +110,7 @@ namespace Certificates
     {
         public void ClearKey()
         {
-            NCryptApi._syA(ref _keyHandle);
+            NCryptApi.FreeHandle(ref _keyHandle);
             _parameters = new DSAParameters();
         }
 
@@ -118,15 +118,15 @@ namespace Certificates
         /// Imports the parameters as a DSA key blob: the first layout up to 1024 bits, the second
         /// (FIPS 186-3, SHA-256) above; X present makes it a private blob.
         /// </summary>
-        private void _5Ic(DSAParameters parameters)
+        private void ImportKeyBlob(DSAParameters parameters)
         {
-            NCryptApi._syA(ref _keyHandle);
+            NCryptApi.FreeHandle(ref _keyHandle);
             bool isPrivate = parameters.X != null && parameters.X.Length > 0;
             int keyLength = parameters.P.Length;
             List<byte> blob = new List<byte>();
             if (keyLength <= 128)
             {
-                CngKeyStore.Append(blob, isPrivate ? BCryptNative._TYA : BCryptNative._5RC, BitConverter.GetBytes(keyLength),
+                CngKeyStore.Append(blob, isPrivate ? BCryptNative.DsaPrivateMagic : BCryptNative.DsaPublicMagic, BitConverter.GetBytes(keyLength),
                     BitConverter.GetBytes(parameters.Seed == null ? -1 : parameters.Counter),
                     CngKeyStore.Fit(parameters.Seed, 20), CngKeyStore.Fit(parameters.Q, 20),
                     parameters.P, CngKeyStore.Fit(parameters.G, keyLength), CngKeyStore.Fit(parameters.Y, keyLength));
@@ -139,7 +139,7 @@ namespace Certificates
             {
                 int groupSize = parameters.Q.Length;
                 byte[] seed = parameters.Seed ?? new byte[groupSize];
-                CngKeyStore.Append(blob, isPrivate ? BCryptNative._pPc : BCryptNative._mUC, BitConverter.GetBytes(keyLength),
+                CngKeyStore.Append(blob, isPrivate ? BCryptNative.DsaPrivateMagicV2 : BCryptNative.DsaPublicMagicV2, BitConverter.GetBytes(keyLength),
                     BitConverter.GetBytes(1), BitConverter.GetBytes(1), BitConverter.GetBytes(seed.Length), BitConverter.GetBytes(groupSize),
                     BitConverter.GetBytes(parameters.Seed == null ? -1 : parameters.Counter),
                     seed, parameters.Q, parameters.P, CngKeyStore.Fit(parameters.G, keyLength), CngKeyStore.Fit(parameters.Y, keyLength));
@@ -148,12 +148,12 @@ namespace Certificates
                     blob.AddRange(CngKeyStore.Fit(parameters.X, groupSize));
                 }
             }
-            _keyHandle = CngKeyStore.ImportKey(isPrivate ? BCryptNative._GeC : BCryptNative._ExC, blob.ToArray());
+            _keyHandle = CngKeyStore.ImportKey(isPrivate ? BCryptNative.DsaPrivateBlob : BCryptNative.DsaPublicBlob, blob.ToArray());
             _parameters = parameters;
         }
 
         /// <summary>Generates a key of keySize bits.</summary>
-        private void _JiB(int keySize)
+        private void GenerateKey(int keySize)
         {
             Dictionary<string, byte[]> properties = new Dictionary<string, byte[]>();
             properties["Length"] = BitConverter.GetBytes(keySize);
@@ -165,18 +165,18 @@ namespace Certificates
     {
         public void ClearRsaKey()
         {
-            NCryptApi._syA(ref _keyHandle);
+            NCryptApi.FreeHandle(ref _keyHandle);
             _parameters = new RSAParameters();
         }
 
         /// <summary>Imports the parameters as an RSA key blob: full private, or public without D.</summary>
-        private void _YZc(RSAParameters parameters)
+        private void ImportKeyBlob(RSAParameters parameters)
         {
-            NCryptApi._syA(ref _keyHandle);
+            NCryptApi.FreeHandle(ref _keyHandle);
             bool isPrivate = parameters.D != null && parameters.P != null && parameters.Q != null;
             List<byte> blob = new List<byte>();
             int primeLength = isPrivate ? parameters.P.Length : 0;
-            CngKeyStore.Append(blob, isPrivate ? BCryptNative._d7B : BCryptNative._2kc, BitConverter.GetBytes(parameters.Modulus.Length * 8),
+            CngKeyStore.Append(blob, isPrivate ? BCryptNative.RsaFullPrivateMagic : BCryptNative.RsaPublicMagic, BitConverter.GetBytes(parameters.Modulus.Length * 8),
                 BitConverter.GetBytes(parameters.Exponent.Length), BitConverter.GetBytes(parameters.Modulus.Length),
                 BitConverter.GetBytes(primeLength), BitConverter.GetBytes(isPrivate ? parameters.Q.Length : 0),
                 parameters.Exponent, parameters.Modulus);
@@ -186,12 +186,12 @@ namespace Certificates
                     CngKeyStore.Fit(parameters.DQ, parameters.Q.Length), CngKeyStore.Fit(parameters.InverseQ, primeLength),
                     CngKeyStore.Fit(parameters.D, parameters.Modulus.Length));
             }
-            _keyHandle = CngKeyStore.ImportKey(isPrivate ? BCryptNative._Atc : BCryptNative._R7, blob.ToArray());
+            _keyHandle = CngKeyStore.ImportKey(isPrivate ? BCryptNative.RsaFullPrivateBlob : BCryptNative.RsaPublicBlob, blob.ToArray());
             _parameters = parameters;
         }
 
         /// <summary>Generates a key of keySize bits.</summary>
-        private void _0bb(int keySize)
+        private void GenerateKey(int keySize)
         {
             Dictionary<string, byte[]> properties = new Dictionary<string, byte[]>();
             properties["Length"] = BitConverter.GetBytes(keySize);
@@ -203,14 +203,14 @@ namespace Certificates
     {
         public void Reset()
         {
-            NCryptApi._syA(ref _keyHandle);
+            NCryptApi.FreeHandle(ref _keyHandle);
             _parameters = new EcPointUtil();
         }
 
         /// <summary>Generates a key on the current curve.</summary>
-        private void _8q()
+        private void GenerateKey()
         {
-            NCryptApi._syA(ref _keyHandle);
+            NCryptApi.FreeHandle(ref _keyHandle);
             Dictionary<string, byte[]> properties = new Dictionary<string, byte[]>();
             string curveName = GetCurveName();
             if (curveName.Length > 0)
@@ -221,15 +221,15 @@ namespace Certificates
         }
 
         /// <summary>Takes over a key handle and reads its parameters.</summary>
-        public void _fWb(IntPtr keyHandle, string keyName)
+        public void ImportKeyHandle(IntPtr keyHandle, string keyName)
         {
-            NCryptApi._syA(ref _keyHandle);
+            NCryptApi.FreeHandle(ref _keyHandle);
             _keyHandle = keyHandle;
             ExportKeyBlob(true, _keyHandle, ref _parameters);
         }
 
         /// <summary>Key agreement with the peer, then the operation named with its parameters.</summary>
-        private byte[] _Oq(EcPointUtil otherKey, string operation, int algorithm, byte[] prependData, byte[] appendData, byte[] extraData)
+        private byte[] DeriveWithOperation(EcPointUtil otherKey, string operation, int algorithm, byte[] prependData, byte[] appendData, byte[] extraData)
         {
             List<KeyValuePair<int, byte[]>> parameters = new List<KeyValuePair<int, byte[]>>();
             string hashName = GetHashName(algorithm);
@@ -252,7 +252,7 @@ namespace Certificates
         }
 
         /// <summary>Key agreement, then the SP 800-56A concatenation KDF with SHA-256.</summary>
-        private byte[] _XnA(EcPointUtil otherKey, byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo)
+        private byte[] DeriveSp80056AConcat(EcPointUtil otherKey, byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo)
         {
             List<KeyValuePair<int, byte[]>> parameters = new List<KeyValuePair<int, byte[]>>();
             parameters.Add(new KeyValuePair<int, byte[]>(0, System.Text.Encoding.Unicode.GetBytes("SHA256\0")));
@@ -318,7 +318,7 @@ namespace Certificates
                 {
                     Marshal.FreeHGlobal(descriptor);
                 }
-                NCryptApi._syA(ref secret);
+                NCryptApi.FreeHandle(ref secret);
             }
         }
     }
@@ -379,9 +379,9 @@ namespace Certificates
         }
 
         /// <summary>Creates the HMAC hash handle with the key.</summary>
-        private void _HhB(string algorithmName, byte[] key)
+        private void CreateKeyedHash(string algorithmName, byte[] key)
         {
-            if (BCryptNative.BCryptCreateHash(_provider._aSA(algorithmName), out _hashHandle, IntPtr.Zero, 0, key, key.Length, 0) != 0)
+            if (BCryptNative.BCryptCreateHash(_provider.GetHmacAlgorithmHandle(algorithmName), out _hashHandle, IntPtr.Zero, 0, key, key.Length, 0) != 0)
             {
                 throw new CngException(1005, "Cannot create keyed hash.");
             }
@@ -397,20 +397,20 @@ namespace Certificates
         public void CompleteParameters(ref RSAParameters parameters)
         {
             List<byte> blob = new List<byte>();
-            CngKeyStore.Append(blob, BCryptNative._zGc, BitConverter.GetBytes(parameters.Modulus.Length * 8),
+            CngKeyStore.Append(blob, BCryptNative.RsaPrivateMagic, BitConverter.GetBytes(parameters.Modulus.Length * 8),
                 BitConverter.GetBytes(parameters.Exponent.Length), BitConverter.GetBytes(parameters.Modulus.Length),
                 BitConverter.GetBytes(parameters.P.Length), BitConverter.GetBytes(parameters.Q.Length),
                 parameters.Exponent, parameters.Modulus, parameters.P, parameters.Q);
-            NCryptApi._syA(ref _keyHandle);
-            _keyHandle = CngKeyStore.ImportKey(BCryptNative._phC, blob.ToArray());
+            NCryptApi.FreeHandle(ref _keyHandle);
+            _keyHandle = CngKeyStore.ImportKey(BCryptNative.RsaPrivateBlob, blob.ToArray());
             ReadKeyBlob(true, ref parameters);
             _parameters = parameters;
         }
 
         /// <summary>Takes over a key handle and reads its parameters.</summary>
-        public void _QaC(IntPtr keyHandle, string keyName)
+        public void ImportKeyHandle(IntPtr keyHandle, string keyName)
         {
-            NCryptApi._syA(ref _keyHandle);
+            NCryptApi.FreeHandle(ref _keyHandle);
             _keyHandle = keyHandle;
             ReadKeyBlob(true, ref _parameters);
         }

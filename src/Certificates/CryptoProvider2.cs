@@ -384,7 +384,7 @@ namespace Certificates
         {
             impl = new CngRsa();
             algorithmId = RsaState;
-            ((CngRsa)impl)._QaC(handle, name);
+            ((CngRsa)impl).ImportKeyHandle(handle, name);
         }
         /// <summary>
         /// In FIPS mode, a private key that has P and Q but lacks any of DP, DQ or InverseQ goes to
@@ -646,7 +646,7 @@ namespace Certificates
         {
             impl = new CngECDsa();
             algorithmId = EdDsaState;
-            ((CngECDsa)impl)._fWb(handle, name);
+            ((CngECDsa)impl).ImportKeyHandle(handle, name);
         }
         public void SetEdDsaKey(EcPointUtil key)
         {

@@ -123,11 +123,11 @@ namespace Certificates
             {
                 FieldNumber.Mod(result, modulus, ref result);
             }
-            for (int index = result._R7B; index < modulus._R7B; index++)
+            for (int index = result.Length; index < modulus.Length; index++)
             {
-                result._TRc[index] = 0;
+                result.Words[index] = 0;
             }
-            result._R7B = modulus._R7B;
+            result.Length = modulus.Length;
         }
 
         private static bool SameNumber(byte[] left, byte[] right)

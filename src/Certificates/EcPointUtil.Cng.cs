@@ -13,7 +13,7 @@ namespace Certificates
         /// The blob of the key; the magic says ECDSA or ECDH, public or private, and the NIST curve
         /// (the generic magic for the others).
         /// </summary>
-        public static byte[] _Nc(EcPointUtil key, bool isPrivate, bool forAgreement)
+        public static byte[] ToCngKeyBlob(EcPointUtil key, bool isPrivate, bool forAgreement)
         {
             int length = key.GetFieldSize();
             uint magic;
@@ -54,7 +54,7 @@ namespace Certificates
         /// <summary>
         /// The raw r||s signature as DER.
         /// </summary>
-        public static byte[] _Ez(byte[] signature)
+        public static byte[] RawSignatureToDer(byte[] signature)
         {
             int half = signature.Length / 2;
             return CryptoCompat.EncodeDerSignature(ByteArrayHelper.CopyRange(signature, 0, half), ByteArrayHelper.CopyRange(signature, half, signature.Length - half));
@@ -64,7 +64,7 @@ namespace Certificates
         /// A DER signature as raw r||s of the curve's field length; anything else is returned as
         /// it is.
         /// </summary>
-        public static byte[] _BAC(byte[] signature, int curveId)
+        public static byte[] DerSignatureToRaw(byte[] signature, int curveId)
         {
             _8UA parts = new _8UA();
             if (!CryptoCompat.TryParseDerSignature(signature, parts))

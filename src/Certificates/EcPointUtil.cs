@@ -144,7 +144,7 @@ namespace Certificates
         /// <summary>
         /// True when the curve is known, so a key can be generated for it.
         /// </summary>
-        public bool _mNc() { return curve >= 0 && curve < Names.Length; }
+        public bool IsKnownCurve() { return curve >= 0 && curve < Names.Length; }
 
         /// <summary>
         /// The private value key agreement uses: the raw key of X25519 and X448, D otherwise.
@@ -337,7 +337,7 @@ namespace Certificates
         /// </summary>
         public bool IsValid(bool strict)
         {
-            if (!_mNc() || (!HasPublicKey() && !HasPrivateKey()))
+            if (!IsKnownCurve() || (!HasPublicKey() && !HasPrivateKey()))
             {
                 return false;
             }

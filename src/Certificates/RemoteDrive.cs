@@ -301,12 +301,12 @@ namespace Certificates
 				foreach (object item in connection.GetDirectoryEntries())
 				{
 					DirectoryEntryInfo entry = (DirectoryEntryInfo)item;
-					string name = entry._3Hc();
+					string name = entry.GetFileName();
 					if (name == "." || name == "..")
 						continue;
-					SaveState info = NewInfo(directory, name, entry._BQ(), entry._3Cb(), ParseListingTime(entry._nmb()));
-					info.Label = entry._Ufb();
-					info.Archived = entry._2Od();
+					SaveState info = NewInfo(directory, name, entry.IsDirectory(), entry.GetSize(), ParseListingTime(entry.GetFileTime()));
+					info.Label = entry.GetLongName();
+					info.Archived = entry.IsLink();
 					entries.Add(info);
 				}
 				return entries;

@@ -8,7 +8,7 @@ namespace Certificates
    private DSAParameters _parameters;
  public void ImportKey(DSAParameters parameters)
   {
-   _5Ic(parameters);
+   ImportKeyBlob(parameters);
   }
  public DSAParameters ExportParameters()
   {
@@ -25,7 +25,7 @@ namespace Certificates
 public DSAParameters ExportParametersCore(int keySize, bool includePrivate)
       {
             //DSA params
-            if (_keyHandle == IntPtr.Zero) { _JiB(keySize); }
+            if (_keyHandle == IntPtr.Zero) { GenerateKey(keySize); }
             ReadKeyBlob(includePrivate, ref _parameters);
             return _parameters;
   } 
@@ -38,31 +38,31 @@ public DSAParameters ExportParametersCore(int keySize, bool includePrivate)
   {
    uint status = 0;
       int blobSize = 0;
-      string  blobType = includePrivate ? BCryptNative._GeC : BCryptNative._ExC;
+      string  blobType = includePrivate ? BCryptNative.DsaPrivateBlob : BCryptNative.DsaPublicBlob;
 // Two-call pattern: query the blob size first, then export into a buffer of that size. Both calls
 // must use the same blob type or the parsed layout will not match.
-status = NCryptApi._nfc(_keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, null, 0, out blobSize, 0);
+status = NCryptApi.NCryptExportKey(_keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, null, 0, out blobSize, 0);
 if (status != 0) { CheckStatus(status); }
 byte[] blob = new byte[blobSize];
-status = NCryptApi._nfc(_keyHandle, IntPtr.Zero, blobType, IntPtr.Zero,  blob, blob.Length, out blobSize, 0);
+status = NCryptApi.NCryptExportKey(_keyHandle, IntPtr.Zero, blobType, IntPtr.Zero,  blob, blob.Length, out blobSize, 0);
 if (status != 0) { CheckStatus(status); }
 parameters = new DSAParameters();
             string keyType = "";
             int offset = 0;
       bool isVersion2 = false;
-     if (ByteBuffer.RegionEquals(blob, 0, BCryptNative._5RC, offset, 4))
-              keyType = BCryptNative._ExC;
-          else if (ByteBuffer.RegionEquals(blob, 0, BCryptNative._TYA, offset, 4))
-              keyType = BCryptNative._GeC;
-          else if (ByteBuffer.RegionEquals(blob, 0, BCryptNative._mUC, offset, 4))
+     if (ByteBuffer.RegionEquals(blob, 0, BCryptNative.DsaPublicMagic, offset, 4))
+              keyType = BCryptNative.DsaPublicBlob;
+          else if (ByteBuffer.RegionEquals(blob, 0, BCryptNative.DsaPrivateMagic, offset, 4))
+              keyType = BCryptNative.DsaPrivateBlob;
+          else if (ByteBuffer.RegionEquals(blob, 0, BCryptNative.DsaPublicMagicV2, offset, 4))
           {
                 isVersion2 = true;
-                keyType = BCryptNative._ExC;
+                keyType = BCryptNative.DsaPublicBlob;
           }
-          else if (ByteBuffer.RegionEquals(blob, 0, BCryptNative._pPc, offset, 4))
+          else if (ByteBuffer.RegionEquals(blob, 0, BCryptNative.DsaPrivateMagicV2, offset, 4))
           {
                 isVersion2 = true;
-                keyType = BCryptNative._GeC;
+                keyType = BCryptNative.DsaPrivateBlob;
           }
           else
               throw new CngException("Specified DSA keys are invalid.");
@@ -99,7 +99,7 @@ parameters = new DSAParameters();
                 Array.Copy(blob, offset, parameters.Y, 0, keyLength);
                 offset += keyLength;
 
-                if (keyType == BCryptNative._GeC)
+                if (keyType == BCryptNative.DsaPrivateBlob)
                 {
                     parameters.X = new byte[20];
                     Array.Copy(blob, offset, parameters.X, 0, 20);
@@ -143,7 +143,7 @@ parameters = new DSAParameters();
                 Array.Copy(blob, offset, parameters.Y, 0, keyLength);
                 offset += keyLength;
 
-                if (keyType == BCryptNative._GeC)
+                if (keyType == BCryptNative.DsaPrivateBlob)
                 {
                     parameters.X = new byte[groupSize];
                     Array.Copy(blob, offset, parameters.X, 0, groupSize);
@@ -172,11 +172,11 @@ parameters = new DSAParameters();
 
       // The first call passes a null output buffer so the provider reports the signature size; the
       // second call fills a buffer of exactly that size.
-      status = NCryptApi._eWC(_keyHandle, IntPtr.Zero, hash, hash.Length, null, 0, out signatureSize, 0);
+      status = NCryptApi.NCryptSignHash(_keyHandle, IntPtr.Zero, hash, hash.Length, null, 0, out signatureSize, 0);
       if (status != 0) 
         CheckStatus(status);
  signature = new byte[signatureSize];
- status = NCryptApi._eWC(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, out signatureSize, 0);
+ status = NCryptApi.NCryptSignHash(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, out signatureSize, 0);
  if (status != 0) 
      CheckStatus(status);
  return signature;
@@ -187,7 +187,7 @@ parameters = new DSAParameters();
      throw new CngException("Specified DSA keys are invalid.");
     // Any non-zero native status, including a malformed signature, is reported as false rather
     // than thrown.
-    return (NCryptApi._VQB(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, 0) == 0);
+    return (NCryptApi.NCryptVerifySignature(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, 0) == 0);
   } 
   /// <summary>
   /// Maps the four status codes named below to readable messages; any other non-zero status is
@@ -316,9 +316,9 @@ namespace Certificates
       {
             if (!_parameters.HasPublicKey())
             {
-                if (_parameters._mNc())
+                if (_parameters.IsKnownCurve())
                 {
-                    _8q();
+                    GenerateKey();
                     ExportKeyBlob(true, _keyHandle, ref _parameters);
                 }
                 else
@@ -333,7 +333,7 @@ namespace Certificates
         } 
         public void ImportKeyHandle(IntPtr keyHandle)
     {
-        _fWb(keyHandle, "");
+        ImportKeyHandle(keyHandle, "");
     } 
 
     
@@ -349,7 +349,7 @@ namespace Certificates
         _parameters.CopyFrom(parameters, true);
         IntPtr providerHandle = IntPtr.Zero;
         ImportKeyBlob(_parameters, parameters.HasPrivateKey(), false, ref _keyHandle, ref providerHandle);
-        NCryptApi._syA(ref providerHandle);
+        NCryptApi.FreeHandle(ref providerHandle);
     } 
     /// <summary>
     /// Edwards curves are refused here because this path signs only through CNG ECDSA. Both key
@@ -392,11 +392,11 @@ namespace Certificates
                 operation = TlsPrfOperation;
             else if (algorithm == 99)
                 operation = TruncateOperation;
-            return _Oq(otherKey, operation, algorithm, prependData, appendData, extraData);
+            return DeriveWithOperation(otherKey, operation, algorithm, prependData, appendData, extraData);
    } 
     public byte[] WrapKey(EcPointUtil otherKey, string algorithmName, byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo)
     {
-        return _XnA(otherKey, algorithmId, partyUInfo, partyVInfo, suppPubInfo, suppPrivInfo);
+        return DeriveSp80056AConcat(otherKey, algorithmId, partyUInfo, partyVInfo, suppPubInfo, suppPrivInfo);
     }
     #region Private Methods
     private byte[] SignHashWithKey(byte[] hash)
@@ -407,18 +407,18 @@ namespace Certificates
       if (_keyHandle == IntPtr.Zero)
                 throw new CngException("Specified ECC keys are invalid.");
 
-			  status = NCryptApi._eWC(_keyHandle, IntPtr.Zero, hash, hash.Length, null, 0, out signatureSize, 0);
+			  status = NCryptApi.NCryptSignHash(_keyHandle, IntPtr.Zero, hash, hash.Length, null, 0, out signatureSize, 0);
 			  if (status != 0) CheckStatus(status);
 
 			  signature = new byte[signatureSize];
-			  status = NCryptApi._eWC(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, out signatureSize, 0);
+			  status = NCryptApi.NCryptSignHash(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, out signatureSize, 0);
 			  if (status != 0) CheckStatus(status);
 
-			// In mode 1 the native signature is converted by EcPointUtil._Ez before it is
+			// In mode 1 the native signature is converted by EcPointUtil.RawSignatureToDer before it is
 			// returned; other modes return the provider output unchanged.
 			if (_mode == 1)
 			{
-				signature =EcPointUtil._Ez(signature);
+				signature =EcPointUtil.RawSignatureToDer(signature);
 			}
 	  return signature;
 } 
@@ -429,8 +429,8 @@ namespace Certificates
                 throw new CngException("Specified ECC keys are invalid.");
 			// The incoming signature is converted for the current curve before verification,
 			// whatever the mode.
-			signature=EcPointUtil._BAC(signature, _parameters._jnb);
-			return (NCryptApi._VQB(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, 0) == 0);
+			signature=EcPointUtil.DerSignatureToRaw(signature, _parameters._jnb);
+			return (NCryptApi.NCryptVerifySignature(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, 0) == 0);
     } 
 
     /// <summary>
@@ -450,15 +450,15 @@ namespace Certificates
 						// The same provider handle is reused; EnsureProvider opens it only on the
 						// first import.
 						ImportKeyBlob(otherKey, false, true, ref publicKeyHandle, ref providerHandle);
-						uint status = NCryptApi._bAA(privateKeyHandle, publicKeyHandle, out secretHandle, 0);
+						uint status = NCryptApi.NCryptSecretAgreement(privateKeyHandle, publicKeyHandle, out secretHandle, 0);
 			if (status != 0) CheckStatus(status);
 			return secretHandle;
 	  }
 	  finally
 	  {
-			NCryptApi._syA(ref providerHandle);
-			NCryptApi._syA(ref publicKeyHandle);
-			NCryptApi._syA(ref privateKeyHandle);
+			NCryptApi.FreeHandle(ref providerHandle);
+			NCryptApi.FreeHandle(ref publicKeyHandle);
+			NCryptApi.FreeHandle(ref privateKeyHandle);
 	  }
     } 
     /// <summary>
@@ -470,10 +470,10 @@ namespace Certificates
 	  uint status = 0;
 	  int blobSize = 0;
 	  string blobType = includePrivate ? "ECCPRIVATEBLOB" : "ECCPUBLICBLOB";
-	  status = NCryptApi._nfc(keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, null, 0, out blobSize, 0);
+	  status = NCryptApi.NCryptExportKey(keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, null, 0, out blobSize, 0);
 	  if (status != 0) CheckStatus(status);
 	  byte[] blob = new byte[blobSize];
-	  status = NCryptApi._nfc(keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, blob, blob.Length, out blobSize, 0);
+	  status = NCryptApi.NCryptExportKey(keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, blob, blob.Length, out blobSize, 0);
 	  if (status != 0) CheckStatus(status);
 	  parameters._if(blob);
 	} 
@@ -483,10 +483,10 @@ namespace Certificates
         /// </summary>
         private void ImportKeyBlob(EcPointUtil parameters, bool isPrivate, bool forAgreement, ref IntPtr keyHandle, ref IntPtr providerHandle)
     {
-	  byte[] blob = EcPointUtil._Nc(parameters, isPrivate, forAgreement);
+	  byte[] blob = EcPointUtil.ToCngKeyBlob(parameters, isPrivate, forAgreement);
 	  EnsureProvider(ref providerHandle); 
-	  NCryptApi._syA(ref keyHandle);
-	  uint status = NCryptApi._9bb(providerHandle, IntPtr.Zero, isPrivate ? "ECCPRIVATEBLOB" : "ECCPUBLICBLOB", IntPtr.Zero, out keyHandle, blob, blob.Length, 0);
+	  NCryptApi.FreeHandle(ref keyHandle);
+	  uint status = NCryptApi.NCryptImportKey(providerHandle, IntPtr.Zero, isPrivate ? "ECCPRIVATEBLOB" : "ECCPUBLICBLOB", IntPtr.Zero, out keyHandle, blob, blob.Length, 0);
 	  if (status != 0) CheckStatus(status);
 	} 
     /// <summary>
@@ -498,7 +498,7 @@ namespace Certificates
 	  uint status = 0;
 	  if (providerHandle.Equals(IntPtr.Zero))
 	  {
-					status = NCryptApi._R9c(out providerHandle, NCryptApi._Uyc, 0);
+					status = NCryptApi.NCryptOpenStorageProvider(out providerHandle, NCryptApi.SoftwareKeyStorageProvider, 0);
 					if (status != 0)
 						CheckStatus(status);
 	  }
@@ -652,7 +652,7 @@ namespace Certificates
 					Array.Copy(data, offset, input, 0, count);
 	  }
 
-	  int status = BCryptNative._ZK(_hashHandle, input, count, 0);
+	  int status = BCryptNative.BCryptHashData(_hashHandle, input, count, 0);
 
 	  if (status != 0)
 					throw new CngException(1005, "Cannot hash data. Error: " + status);
@@ -662,9 +662,9 @@ namespace Certificates
     {
 	  // The output length is read from the native hash-length property as a 32-bit integer, so the
 	  // buffer always matches the algorithm. For SHA256 it is 32 bytes.
-	  int length = BitConverter.ToInt32(BCryptNative.GetProperty(_hashHandle, BCryptNative._f4A), 0);
+	  int length = BitConverter.ToInt32(BCryptNative.GetProperty(_hashHandle, BCryptNative.HashLengthProperty), 0);
 	  byte[] result = new byte[length];
-	  int status = BCryptNative._1uC(_hashHandle, result, length, 0);
+	  int status = BCryptNative.BCryptFinishHash(_hashHandle, result, length, 0);
 	  if (status != 0)
 					throw new CngException(1005, "Cannot finish hash. Error: " + status);
 	  return result;
@@ -707,21 +707,21 @@ namespace Certificates
         {
             // The native HMAC handle is created lazily on the first block, using the key that is
             // current at that moment.
-            if (_hashHandle == IntPtr.Zero) { _HhB(_algorithmName, Key); };
+            if (_hashHandle == IntPtr.Zero) { CreateKeyedHash(_algorithmName, Key); };
             byte[] input;
             if (offset == 0 && data.Length == count) { input = data; } else
             {
               input = new byte[count];
               Array.Copy(data, offset, input, 0, count);
 }
-          int status = BCryptNative._ZK(_hashHandle, input, count, 0);if (status != 0) { throw new CngException(1005, "Cannot hash data. Error: " + status); };
+          int status = BCryptNative.BCryptHashData(_hashHandle, input, count, 0);if (status != 0) { throw new CngException(1005, "Cannot hash data. Error: " + status); };
         } 
 
         protected override byte[] HashFinal()
         {
-          int length = BitConverter.ToInt32(BCryptNative.GetProperty(_hashHandle, BCryptNative._f4A), 0);
+          int length = BitConverter.ToInt32(BCryptNative.GetProperty(_hashHandle, BCryptNative.HashLengthProperty), 0);
           byte[] result = new byte[length];
-          int status = BCryptNative._1uC(_hashHandle, result, length, 0);
+          int status = BCryptNative.BCryptFinishHash(_hashHandle, result, length, 0);
           if (status != 0)
             throw new CngException(1005, "Cannot finish hash. Error: " + status);
           return result;
@@ -775,12 +775,12 @@ namespace Certificates
         public static byte[] DeriveKeyPbkdf2(int iterations, string hashAlgorithm, byte[] password, byte[] salt, int keyLength)
         {
             string algorithmId;
-            switch (hashAlgorithm) { case "HMACSHA1": algorithmId = BCryptNative._zhB; break; case "HMACSHA384": algorithmId = BCryptNative._F5C; break; case "HMACSHA256": algorithmId = BCryptNative._I1c; break; case "HMACSHA512": algorithmId = BCryptNative._ZSb; break; default: throw new CryptographicException("Unsupported PBKDF2 hash algorithm in FIPS compliant mode: " + hashAlgorithm); }
+            switch (hashAlgorithm) { case "HMACSHA1": algorithmId = BCryptNative.Sha1Algorithm; break; case "HMACSHA384": algorithmId = BCryptNative.Sha384Algorithm; break; case "HMACSHA256": algorithmId = BCryptNative.Sha256Algorithm; break; case "HMACSHA512": algorithmId = BCryptNative.Sha512Algorithm; break; default: throw new CryptographicException("Unsupported PBKDF2 hash algorithm in FIPS compliant mode: " + hashAlgorithm); }
       byte[] derivedKey = new byte[keyLength];
       int status;
       // Password and salt are passed with their full lengths. A non-zero status throws, so a
       // partly filled key is never returned.
-      status = BCryptNative._oQb(_provider._aSA(algorithmId), password, password.Length, salt, salt.Length, iterations, derivedKey, keyLength, 0);
+      status = BCryptNative.BCryptDeriveKeyPBKDF2(_provider.GetHmacAlgorithmHandle(algorithmId), password, password.Length, salt, salt.Length, iterations, derivedKey, keyLength, 0);
       if (status != 0)
         throw new CngException(1005, "Derive Key Error: " + status);
       return derivedKey;
@@ -797,7 +797,7 @@ namespace Certificates
     private RSAParameters _parameters;
     public void ImportRsaKey(RSAParameters parameters)
     {
-        _YZc(parameters);
+        ImportKeyBlob(parameters);
     }
     public RSAParameters ExportRsaKey()
     {
@@ -813,7 +813,7 @@ namespace Certificates
     /// </summary>
     public RSAParameters ExportParametersCore(int keySize, bool includePrivate)
     {
-            if (_keyHandle == IntPtr.Zero) { _0bb(keySize); }
+            if (_keyHandle == IntPtr.Zero) { GenerateKey(keySize); }
             ReadKeyBlob(includePrivate, ref _parameters);
             return _parameters;
   } 
@@ -827,23 +827,23 @@ namespace Certificates
     uint status = 0;
 	  int blobSize = 0;
 	  string blobType = 	  includePrivate ? "RSAFULLPRIVATEBLOB" : "RSAPUBLICBLOB";
-	  status = NCryptApi._nfc(_keyHandle, IntPtr.Zero,blobType,IntPtr.Zero, null, 0, out blobSize, 0);
+	  status = NCryptApi.NCryptExportKey(_keyHandle, IntPtr.Zero,blobType,IntPtr.Zero, null, 0, out blobSize, 0);
 	  if (status != 0) CheckStatus(status);
 	byte[] blob = new byte[blobSize];
-	status = NCryptApi._nfc(_keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, blob, blob.Length, out blobSize, 0);
+	status = NCryptApi.NCryptExportKey(_keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, blob, blob.Length, out blobSize, 0);
 	if (status != 0) CheckStatus(status);
 	parameters = new RSAParameters();
 
     string keyType = "";
 					int offset = 0;
-	if (ByteBuffer.RegionEquals(blob, 0, BCryptNative._d7B, offset, 4))
-						keyType = BCryptNative._Atc;
+	if (ByteBuffer.RegionEquals(blob, 0, BCryptNative.RsaFullPrivateMagic, offset, 4))
+						keyType = BCryptNative.RsaFullPrivateBlob;
 					else
-						if (ByteBuffer.RegionEquals(blob, 0, BCryptNative._zGc, offset, 4))
-							keyType = BCryptNative._phC;
+						if (ByteBuffer.RegionEquals(blob, 0, BCryptNative.RsaPrivateMagic, offset, 4))
+							keyType = BCryptNative.RsaPrivateBlob;
 						else
-							if (ByteBuffer.RegionEquals(blob, 0, BCryptNative._2kc, offset, 4))
-								keyType = BCryptNative._R7;
+							if (ByteBuffer.RegionEquals(blob, 0, BCryptNative.RsaPublicMagic, offset, 4))
+								keyType = BCryptNative.RsaPublicBlob;
 	// If none of the three magics matches, keyType stays empty and only the exponent and modulus
 	// are read.
 	offset += 4;
@@ -855,7 +855,7 @@ namespace Certificates
 	int modulusLength = (int)ByteArrayHelper._3ob(blob, offset, 4);
 	offset += 4;
 	int prime1Length=0, prime2Length=0;
-	if (keyType == BCryptNative._Atc || keyType == BCryptNative._phC)
+	if (keyType == BCryptNative.RsaFullPrivateBlob || keyType == BCryptNative.RsaPrivateBlob)
 	{
 	  prime1Length = (int)ByteArrayHelper._3ob(blob, offset, 4);
 	  offset += 4;
@@ -877,7 +877,7 @@ namespace Certificates
 	offset += modulusLength;
 	// P and Q are present in both private forms; the CRT values and D appear only in the full
 	// form, so the shorter private form leaves them null.
-	if (keyType == BCryptNative._Atc || keyType == BCryptNative._phC)
+	if (keyType == BCryptNative.RsaFullPrivateBlob || keyType == BCryptNative.RsaPrivateBlob)
 	{
 	  parameters.P = new byte[prime1Length];
 	  Array.Copy(blob, offset, parameters.P, 0, prime1Length);
@@ -885,7 +885,7 @@ namespace Certificates
 	  parameters.Q = new byte[prime2Length];
 	  Array.Copy(blob, offset, parameters.Q, 0, prime2Length);
 	  offset += prime2Length;
-	  if (keyType == BCryptNative._Atc)
+	  if (keyType == BCryptNative.RsaFullPrivateBlob)
 	  {
 				parameters.DP = new byte[prime1Length];
 				Array.Copy(blob, offset, parameters.DP, 0, prime1Length);
@@ -916,27 +916,27 @@ namespace Certificates
 
           if (useOaep)
           {
-            BCryptNative._gN paddingInfo;
-            paddingInfo = new BCryptNative._gN();
+            BCryptNative.OaepPadding paddingInfo;
+            paddingInfo = new BCryptNative.OaepPadding();
             // The hash name goes through NormalizeHashAlgorithm, so an empty or null name becomes
             // SHA1 and an unknown name becomes an empty string.
-            paddingInfo._xnB = NormalizeHashAlgorithm(hashAlgorithm);
-            paddingInfo._06c = label;
-            paddingInfo._oVC = label.Length;
+            paddingInfo.pszAlgId = NormalizeHashAlgorithm(hashAlgorithm);
+            paddingInfo.pbLabel = label;
+            paddingInfo.cbLabel = label.Length;
             // The first call gets only the output size; the padding info is passed by reference to
             // both calls so they use the same settings.
-            status = NCryptApi._V4(_keyHandle, data, data.Length, ref paddingInfo, null, 0, out resultSize, NCryptApi._1lC);
+            status = NCryptApi.EncryptOaep(_keyHandle, data, data.Length, ref paddingInfo, null, 0, out resultSize, NCryptApi.PadOaepFlag);
             if (status != 0) CheckStatus(status);
             result = new byte[resultSize];
-            status = NCryptApi._V4(_keyHandle, data, data.Length, ref paddingInfo, result, result.Length, out resultSize, NCryptApi._1lC);
+            status = NCryptApi.EncryptOaep(_keyHandle, data, data.Length, ref paddingInfo, result, result.Length, out resultSize, NCryptApi.PadOaepFlag);
             if (status != 0) CheckStatus(status);
           }
           else
           {
-            status = NCryptApi._jXC(_keyHandle, data, data.Length, IntPtr.Zero, null, 0, out resultSize, NCryptApi._h7A);
+            status = NCryptApi.NCryptEncrypt(_keyHandle, data, data.Length, IntPtr.Zero, null, 0, out resultSize, NCryptApi.PadPkcs1Flag);
             if (status != 0) CheckStatus(status);
            result = new byte[resultSize];
-           status = NCryptApi._jXC(_keyHandle, data, data.Length, IntPtr.Zero, result, result.Length, out resultSize, NCryptApi._h7A);
+           status = NCryptApi.NCryptEncrypt(_keyHandle, data, data.Length, IntPtr.Zero, result, result.Length, out resultSize, NCryptApi.PadPkcs1Flag);
             if (status != 0) CheckStatus(status);
           }
           return result;
@@ -955,23 +955,23 @@ namespace Certificates
 
           if (useOaep)
           {
-            BCryptNative._gN paddingInfo;
-            paddingInfo = new BCryptNative._gN();
-            paddingInfo._xnB = NormalizeHashAlgorithm(hashAlgorithm);
-            paddingInfo._06c = label;
-            paddingInfo._oVC = label.Length;
-            status = NCryptApi._SqB(_keyHandle, data, data.Length, ref paddingInfo, null, 0, out resultSize, NCryptApi._1lC);
+            BCryptNative.OaepPadding paddingInfo;
+            paddingInfo = new BCryptNative.OaepPadding();
+            paddingInfo.pszAlgId = NormalizeHashAlgorithm(hashAlgorithm);
+            paddingInfo.pbLabel = label;
+            paddingInfo.cbLabel = label.Length;
+            status = NCryptApi.DecryptOaep(_keyHandle, data, data.Length, ref paddingInfo, null, 0, out resultSize, NCryptApi.PadOaepFlag);
             if (status != 0) CheckStatus(status);
             result = new byte[resultSize];
-            status = NCryptApi._SqB(_keyHandle, data, data.Length, ref paddingInfo, result, result.Length, out resultSize, NCryptApi._1lC);
+            status = NCryptApi.DecryptOaep(_keyHandle, data, data.Length, ref paddingInfo, result, result.Length, out resultSize, NCryptApi.PadOaepFlag);
             if (status != 0) CheckStatus(status);
           }
           else
           {
-            status = NCryptApi._6OB(_keyHandle, data, data.Length, IntPtr.Zero, null, 0, out resultSize, NCryptApi._h7A);
+            status = NCryptApi.NCryptDecrypt(_keyHandle, data, data.Length, IntPtr.Zero, null, 0, out resultSize, NCryptApi.PadPkcs1Flag);
             if (status != 0) CheckStatus(status);
            result = new byte[resultSize];
-           status = NCryptApi._6OB(_keyHandle, data, data.Length, IntPtr.Zero, result, result.Length, out resultSize, NCryptApi._h7A);
+           status = NCryptApi.NCryptDecrypt(_keyHandle, data, data.Length, IntPtr.Zero, result, result.Length, out resultSize, NCryptApi.PadPkcs1Flag);
             if (status != 0) CheckStatus(status);
           }
           return result;
@@ -988,31 +988,31 @@ namespace Certificates
             throw new CngException("Specified RSA keys are invalid.");
          if (usePss)
           {
-            BCryptNative._dRB pssInfo;
-            pssInfo = new BCryptNative._dRB();
+            BCryptNative.PssPaddingInfo pssInfo;
+            pssInfo = new BCryptNative.PssPaddingInfo();
             // A salt length of -1 means "same as the hash length". For example, a 32-byte SHA256
             // hash gets a 32-byte salt. Verification applies the same rule, so both sides must
             // pass the same value.
             if (saltLength == -1)
               saltLength = hash.Length;
 
-            pssInfo._VdB = saltLength;
-            pssInfo._xEA = NormalizeHashAlgorithm(hashAlgorithm);
-            status = NCryptApi._x6C(_keyHandle, ref pssInfo, hash, hash.Length, null, 0, out signatureSize, NCryptApi._Cg);
+            pssInfo.cbSalt = saltLength;
+            pssInfo.pszAlgId = NormalizeHashAlgorithm(hashAlgorithm);
+            status = NCryptApi.NCryptSignHash(_keyHandle, ref pssInfo, hash, hash.Length, null, 0, out signatureSize, NCryptApi.PadPssFlag);
             if (status != 0) CheckStatus(status);
             signature = new byte[signatureSize];
-            status = NCryptApi._x6C(_keyHandle, ref pssInfo, hash, hash.Length, signature, signature.Length, out signatureSize, NCryptApi._Cg);
+            status = NCryptApi.NCryptSignHash(_keyHandle, ref pssInfo, hash, hash.Length, signature, signature.Length, out signatureSize, NCryptApi.PadPssFlag);
             if (status != 0) CheckStatus(status);
           }
           else
           {
-            BCryptNative._sIb pkcs1Info;
-            pkcs1Info = new BCryptNative._sIb();
-            pkcs1Info._UJC = NormalizeHashAlgorithm(hashAlgorithm);
-            status = NCryptApi._j2A(_keyHandle, ref pkcs1Info, hash, hash.Length, null, 0, out signatureSize, NCryptApi._h7A);
+            BCryptNative.Pkcs1PaddingInfo pkcs1Info;
+            pkcs1Info = new BCryptNative.Pkcs1PaddingInfo();
+            pkcs1Info.pszAlgId = NormalizeHashAlgorithm(hashAlgorithm);
+            status = NCryptApi.NCryptSignHash(_keyHandle, ref pkcs1Info, hash, hash.Length, null, 0, out signatureSize, NCryptApi.PadPkcs1Flag);
             if (status != 0) CheckStatus(status);
            signature = new byte[signatureSize];
-           status = NCryptApi._j2A(_keyHandle, ref pkcs1Info, hash, hash.Length, signature, signature.Length, out signatureSize, NCryptApi._h7A);
+           status = NCryptApi.NCryptSignHash(_keyHandle, ref pkcs1Info, hash, hash.Length, signature, signature.Length, out signatureSize, NCryptApi.PadPkcs1Flag);
             if (status != 0) CheckStatus(status);
           }
           return signature;
@@ -1028,20 +1028,20 @@ namespace Certificates
           uint status = 0;
                 if (usePss)
                 {
-                    BCryptNative._dRB pssInfo;
-                    pssInfo = new BCryptNative._dRB();
+                    BCryptNative.PssPaddingInfo pssInfo;
+                    pssInfo = new BCryptNative.PssPaddingInfo();
                     if (saltLength == -1)
                         saltLength = hash.Length;
-                    pssInfo._VdB = saltLength;
-                    pssInfo._xEA = NormalizeHashAlgorithm(hashAlgorithm);
-                    status = NCryptApi._Qe(_keyHandle, ref pssInfo, hash, hash.Length, signature, signature.Length, NCryptApi._Cg);
+                    pssInfo.cbSalt = saltLength;
+                    pssInfo.pszAlgId = NormalizeHashAlgorithm(hashAlgorithm);
+                    status = NCryptApi.NCryptVerifySignature(_keyHandle, ref pssInfo, hash, hash.Length, signature, signature.Length, NCryptApi.PadPssFlag);
                 }
                 else
                 {
-                    BCryptNative._sIb pkcs1Info;
-                    pkcs1Info = new BCryptNative._sIb();
-                    pkcs1Info._UJC = NormalizeHashAlgorithm(hashAlgorithm);
-                    status = NCryptApi._y5c(_keyHandle, ref pkcs1Info, hash, hash.Length, signature, signature.Length, NCryptApi._h7A);
+                    BCryptNative.Pkcs1PaddingInfo pkcs1Info;
+                    pkcs1Info = new BCryptNative.Pkcs1PaddingInfo();
+                    pkcs1Info.pszAlgId = NormalizeHashAlgorithm(hashAlgorithm);
+                    status = NCryptApi.NCryptVerifySignature(_keyHandle, ref pkcs1Info, hash, hash.Length, signature, signature.Length, NCryptApi.PadPkcs1Flag);
                 }
                 return (status == 0);
             }
