@@ -52,7 +52,7 @@ namespace Sftp {
 				// example, a body ending "...AQ==\r\n" ends the slice at the final '='.
 				end--;
 				while (end >= 0 && (data[end] == 13 || data[end] == 10)) end--;
-				data = ByteUtil._uTA(ByteUtil.CopyRange(data, start, end-start+1));
+				data = ByteUtil.Base64ToBytes(ByteUtil.CopyRange(data, start, end-start+1));
 			}
 			else if (ByteUtil.IsText(data)) {
 				string text = ByteUtil.GetString(data);
@@ -73,7 +73,7 @@ namespace Sftp {
 						{
 							// If decoding fails, data keeps the original bytes and the PKCS#7
 							// parse below reports the error.
-							byte[] decoded = ByteUtil._cwc(text);
+							byte[] decoded = ByteUtil.Base64ToBytes(text);
 							data = decoded;
 						}
 						catch(Exception)
@@ -94,11 +94,11 @@ namespace Sftp {
 			item = new Asn1Item();
 			item.Decode(blob);
 			// Anything other than SignedData content is rejected with code 271.
-			if (!(item._g7B._Qkc is Pkcs7SignedData)) throw new CryptoException(271, "Blob is not a correct PKCS7 structure.");
-			signedData = (Pkcs7SignedData)item._g7B._Qkc;
-			for (i = 0; i < signedData._NJc._wuA(); i++) {
+			if (!(item.ExplicitContent.InnerValue is Pkcs7SignedData)) throw new CryptoException(271, "Blob is not a correct PKCS7 structure.");
+			signedData = (Pkcs7SignedData)item.ExplicitContent.InnerValue;
+			for (i = 0; i < signedData.CertificateSet.ItemCount(); i++) {
 				entry = new CertificateEntry();
-				entry.Certificate = (CertificateData)signedData._NJc._drA(i);
+				entry.Certificate = (CertificateData)signedData.CertificateSet.ItemAt(i);
 				// With no local key id in PKCS#7, the subject stands in as the entry's id.
 				entry.LocalKeyId = CertificateProvider.GetSubject(entry.Certificate);
 				Entries.Add(entry);
@@ -250,13 +250,13 @@ namespace Sftp {
 		public static Asn1Item CreateEmpty()
 		{
 			Asn1Item item = new Asn1Item();
-			item._g7B = new ContentData();
+			item.ExplicitContent = new ContentData();
 			Pkcs7SignedData signedData = new Pkcs7SignedData();
-			item._g7B._Qkc = signedData;
-			signedData._k4._OAd._pPA = "1.2.840.113549.1.7.1";
-			signedData._k4._OAd._WiA(false);
-			signedData._k4._g7B._WiA(false);
-			item._OAd._pPA = "1.2.840.113549.1.7.2";
+			item.ExplicitContent.InnerValue = signedData;
+			signedData.SignedContentInfo.ContentTypeOid._pPA = "1.2.840.113549.1.7.1";
+			signedData.SignedContentInfo.ContentTypeOid.SetAllowEncoding(false);
+			signedData.SignedContentInfo.ExplicitContent.SetAllowEncoding(false);
+			item.ContentTypeOid._pPA = "1.2.840.113549.1.7.2";
 			return item;
 		}
 
@@ -266,20 +266,20 @@ namespace Sftp {
 		/// </summary>
 		public static void AddCertificate(Asn1Item item, byte[] encoded)
 		{
-			if(item._g7B == null) item._g7B = new ContentData();
-			Pkcs7SignedData signedData = (Pkcs7SignedData)item._g7B._Qkc;
+			if(item.ExplicitContent == null) item.ExplicitContent = new ContentData();
+			Pkcs7SignedData signedData = (Pkcs7SignedData)item.ExplicitContent.InnerValue;
 			if(signedData == null) {
 				signedData = new Pkcs7SignedData();
-				item._g7B._Qkc = signedData;
-				signedData._k4._OAd._pPA = "1.2.840.113549.1.7.1";
-				signedData._k4._OAd._WiA(false);
-				signedData._k4._g7B._WiA(false);
+				item.ExplicitContent.InnerValue = signedData;
+				signedData.SignedContentInfo.ContentTypeOid._pPA = "1.2.840.113549.1.7.1";
+				signedData.SignedContentInfo.ContentTypeOid.SetAllowEncoding(false);
+				signedData.SignedContentInfo.ExplicitContent.SetAllowEncoding(false);
 			}
 			CertificateData certificate = new CertificateData();
 			CertificateAsn asn = new CertificateAsn();
 			asn.Decode(encoded);
-			certificate._Ycc = asn;
-			signedData._NJc._zWA(certificate);
+			certificate.CertificateStructure = asn;
+			signedData.CertificateSet.AddCertificate(certificate);
 		}
 
 		/// <summary>

@@ -45,7 +45,7 @@ namespace Sftp {
 				if (data.Length == 0) return;
 			}
 			// Input that fails the check is converted with mode 1 before parsing.
-			if (!ByteUtil.IsDerEncoded(data)) data = ByteUtil._QjB(1, data);
+			if (!ByteUtil.IsDerEncoded(data)) data = ByteUtil.DecodeFormat(1, data);
 			
 			try
 			{
@@ -69,19 +69,19 @@ namespace Sftp {
 			authSafe = new Asn1Sequence();
 			// Only content that is an octet string is read; any other type leaves authSafe empty
 			// and loads nothing.
-			if (pfx._QTd._g7B._Qkc is Asn1OctetString) {
-				authSafe.Decode(((Asn1OctetString)pfx._QTd._g7B._Qkc)._nRc);
+			if (pfx.AuthenticatedSafe.ExplicitContent.InnerValue is Asn1OctetString) {
+				authSafe.Decode(((Asn1OctetString)pfx.AuthenticatedSafe.ExplicitContent.InnerValue).ContentOctets);
 			}
-			for (int i = 0; i < authSafe._wuA(); i++) {
+			for (int i = 0; i < authSafe.ItemCount(); i++) {
 				contentInfo = (Asn1Item)authSafe.Get(i);
-				if (contentInfo._g7B._Qkc is Asn1OctetString) {
-					ParseSafeContents(((Asn1OctetString)contentInfo._g7B._Qkc)._nRc);
+				if (contentInfo.ExplicitContent.InnerValue is Asn1OctetString) {
+					ParseSafeContents(((Asn1OctetString)contentInfo.ExplicitContent.InnerValue).ContentOctets);
 				}
-				else if (contentInfo._g7B._Qkc is EncryptedData) {
-					EncryptedData encrypted = (EncryptedData)contentInfo._g7B._Qkc;
-					string algorithm = encrypted._ouC._uxc._KNb._pPA;
-					Asn1Value parameters = encrypted._ouC._uxc._Oad;
-					byte[] decrypted = DecryptWithFallback(encrypted._ouC._26c._nRc, algorithm, parameters);
+				else if (contentInfo.ExplicitContent.InnerValue is EncryptedData) {
+					EncryptedData encrypted = (EncryptedData)contentInfo.ExplicitContent.InnerValue;
+					string algorithm = encrypted.EncryptedContentInfo.ContentEncryptionAlgorithm.AlgorithmOid._pPA;
+					Asn1Value parameters = encrypted.EncryptedContentInfo.ContentEncryptionAlgorithm.Params;
+					byte[] decrypted = DecryptWithFallback(encrypted.EncryptedContentInfo.EncryptedOctets.ContentOctets, algorithm, parameters);
 					ParseSafeContents(decrypted);
 				}
 			}
@@ -94,34 +94,34 @@ namespace Sftp {
 
 			bags = new Asn1SetReader();
 			bags.Decode(data);
-			for (i = 0; i < bags._wuA(); i++) {
+			for (i = 0; i < bags.ItemCount(); i++) {
 				Asn1Attribute bag = (Asn1Attribute)bags.Get(i);
-				if (bag._Fud._Qkc is CertificateBagValue) {
-					CertificateBagValue certBag = (CertificateBagValue)bag._Fud._Qkc;
+				if (bag.BagContent.InnerValue is CertificateBagValue) {
+					CertificateBagValue certBag = (CertificateBagValue)bag.BagContent.InnerValue;
 					// Only certificate bags of type 1.2.840.113549.1.9.22.1 are kept; other
 					// certificate types are skipped.
-					if (certBag._qIC._pPA.Equals("1.2.840.113549.1.9.22.1")) {
+					if (certBag.CertTypeOid._pPA.Equals("1.2.840.113549.1.9.22.1")) {
 						CertificateData certificate = new CertificateData();
-						certificate.Decode(((Asn1OctetBytes)certBag._5vC._Qkc)._nRc);
+						certificate.Decode(((Asn1OctetBytes)certBag.CertificateValue.InnerValue).ContentOctets);
 						entry = new CertificateEntry();
-						entry.LocalKeyId = GetAttribute(bag._VnC._DJc, "1.2.840.113549.1.9.21");
-						entry.FriendlyName = GetAttribute(bag._VnC._DJc, "1.2.840.113549.1.9.20");
+						entry.LocalKeyId = GetAttribute(bag.Attributes.ItemList, "1.2.840.113549.1.9.21");
+						entry.FriendlyName = GetAttribute(bag.Attributes.ItemList, "1.2.840.113549.1.9.20");
 						entry.Certificate = certificate;
 						Entries.Add(entry);
 					}
 				}
-				else if (bag._Fud._Qkc is EncryptedKeyBag) {
+				else if (bag.BagContent.InnerValue is EncryptedKeyBag) {
 					KeyEntry encryptedKey = new KeyEntry();
-					encryptedKey.LocalKeyId = GetAttribute(bag._VnC._DJc, "1.2.840.113549.1.9.21");
-					encryptedKey.FriendlyName = GetAttribute(bag._VnC._DJc, "1.2.840.113549.1.9.20");
-					encryptedKey.KeyBag = (EncryptedKeyBag)bag._Fud._Qkc;
+					encryptedKey.LocalKeyId = GetAttribute(bag.Attributes.ItemList, "1.2.840.113549.1.9.21");
+					encryptedKey.FriendlyName = GetAttribute(bag.Attributes.ItemList, "1.2.840.113549.1.9.20");
+					encryptedKey.KeyBag = (EncryptedKeyBag)bag.BagContent.InnerValue;
 					keys.Add(encryptedKey);
 				}
-				else if (bag._Fud._Qkc is PlainKeyBag) {
+				else if (bag.BagContent.InnerValue is PlainKeyBag) {
 					KeyEntry plainKey = new KeyEntry();
-					plainKey.LocalKeyId = GetAttribute(bag._VnC._DJc, "1.2.840.113549.1.9.21");
-					plainKey.FriendlyName = GetAttribute(bag._VnC._DJc, "1.2.840.113549.1.9.20");
-					plainKey.PlainKey = (PlainKeyBag)bag._Fud._Qkc;
+					plainKey.LocalKeyId = GetAttribute(bag.Attributes.ItemList, "1.2.840.113549.1.9.21");
+					plainKey.FriendlyName = GetAttribute(bag.Attributes.ItemList, "1.2.840.113549.1.9.20");
+					plainKey.PlainKey = (PlainKeyBag)bag.BagContent.InnerValue;
 					keys.Add(plainKey);
 				}
 			}
@@ -136,15 +136,15 @@ namespace Sftp {
 
 			for (i = 0; i < attributes.Count; i++) {
 				attribute = (Asn1AttributeEntry)attributes[i];
-				if (attribute._kyC._pPA.Equals(oid)) {
-					value = attribute._ojC.Get(0);
-					bytes = value._nRc;
+				if (attribute.TypeOid._pPA.Equals(oid)) {
+					value = attribute.ValueSet.Get(0);
+					bytes = value.ContentOctets;
 					// A local key id must be an OCTET STRING (tag 4) and a friendly name a
 					// BMPString (tag 30); other tags give "".
-					if (oid.Equals("1.2.840.113549.1.9.21") && value._Bk == 4) {
-						return "" + ByteUtil._dLb(bytes, 0, bytes.Length);
+					if (oid.Equals("1.2.840.113549.1.9.21") && value.TagValue == 4) {
+						return "" + ByteUtil.ReadIntBigEndian(bytes, 0, bytes.Length);
 					}
-					else if (oid.Equals("1.2.840.113549.1.9.20") && value._Bk == 30) {
+					else if (oid.Equals("1.2.840.113549.1.9.20") && value.TagValue == 30) {
 						name = ByteUtil.GetString(bytes, "UTF-16BE");
 						while(name.Length > 0 && name[name.Length-1] == 0) name = ByteUtil.Substring(name, 0, name.Length-1);
 						return name;
@@ -223,7 +223,7 @@ namespace Sftp {
 			Pkcs12Params pkcs12Params;
 
 			if(algorithm.Equals("1.2.840.113549.1.5.13")) {
-				pbes2 = new DerStream(parameters._nRc);
+				pbes2 = new DerStream(parameters.ContentOctets);
 				// Reads the salt and iteration count from the PBKDF2 parameters; the optional key
 				// length, tagged INTEGER (2), is read and skipped.
 				kdfParams = pbes2.ReadSubAt(0).ReadSubAt(1);
@@ -267,14 +267,14 @@ namespace Sftp {
 			pkcs12Params.Decode(paramBytes);
 
 			Pbkdf2Generator generator = new Pbkdf2Generator();
-			generator.SetSalt(pkcs12Params._alC._nRc);
+			generator.SetSalt(pkcs12Params.SaltOctets.ContentOctets);
 			generator.SetHashName("SHA1");
 			generator.SetPassword(Password);
 
 			try {
-				byte[] key = generator.GenerateKey(pkcs12Params._Y9A._0m, keyBits/8);
+				byte[] key = generator.GenerateKey(pkcs12Params.IterationCount._0m, keyBits/8);
 				// Derives an 8-byte IV with the same salt, iteration count and password.
-				byte[] keyIv = generator.GenerateIV(pkcs12Params._Y9A._0m, 8);
+				byte[] keyIv = generator.GenerateIV(pkcs12Params.IterationCount._0m, 8);
 				CryptoService service = new CryptoService();
 				string cipherName = "";
 
@@ -347,52 +347,52 @@ namespace Sftp {
 			Asn1Value parameters;
 
 			if (bag != null) {
-				algorithm = bag._68B._KNb._pPA;
-				parameters = bag._68B._Oad;
-				decrypted = DecryptWithFallback(bag._kAd._nRc, algorithm, parameters);
+				algorithm = bag.EncryptionAlgorithm.AlgorithmOid._pPA;
+				parameters = bag.EncryptionAlgorithm.Params;
+				decrypted = DecryptWithFallback(bag.EncryptedKeyOctets.ContentOctets, algorithm, parameters);
 			}
 			else if (plainKey != null) {
 				decrypted = plainKey.Encode();
 			}
 			PrivateKeyInfo info = new PrivateKeyInfo();
 			info.Decode(decrypted);
-			keyAlgorithmOid = info._bdd._KNb._pPA;
+			keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid._pPA;
 
 			if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) {
-				byte[] rsaKey = ByteUtil.Clone(info._6cc._nRc);
+				byte[] rsaKey = ByteUtil.Clone(info.PrivateKeyOctets.ContentOctets);
 				info = new PrivateKeyInfo();
-				info._fsA._0m = 0;
-				info._bdd._KNb._pPA = keyAlgorithmOid;
-				info._6cc._nRc = rsaKey;
+				info.KeyVersion._0m = 0;
+				info.PrivateKeyAlgorithm.AlgorithmOid._pPA = keyAlgorithmOid;
+				info.PrivateKeyOctets.ContentOctets = rsaKey;
 				return ByteUtil.Clone(info.Encode());
 			}
 			if (keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1")) {
-				byte[] keyValue = ByteUtil.Clone(info._6cc._nRc);
+				byte[] keyValue = ByteUtil.Clone(info.PrivateKeyOctets.ContentOctets);
 				PrivateKeyInfo rebuilt = new PrivateKeyInfo();
-				rebuilt._fsA._0m = 0;
-				rebuilt._bdd = info._bdd;
-				rebuilt._6cc._nRc = keyValue;
+				rebuilt.KeyVersion._0m = 0;
+				rebuilt.PrivateKeyAlgorithm = info.PrivateKeyAlgorithm;
+				rebuilt.PrivateKeyOctets.ContentOctets = keyValue;
 				return ByteUtil.Clone(rebuilt.Encode());
 			}
 			if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113")) {
-				byte[] edKey = ByteUtil.Clone(info._6cc._nRc);
+				byte[] edKey = ByteUtil.Clone(info.PrivateKeyOctets.ContentOctets);
 				PrivateKeyInfo rebuilt = new PrivateKeyInfo();
-				rebuilt._fsA._0m = 1;
-				rebuilt._bdd = info._bdd;
-				rebuilt._6cc._nRc = edKey;
+				rebuilt.KeyVersion._0m = 1;
+				rebuilt.PrivateKeyAlgorithm = info.PrivateKeyAlgorithm;
+				rebuilt.PrivateKeyOctets.ContentOctets = edKey;
 				// When the Ed key carries no public key, it is derived from the private value and
 				// stored in field tag 129.
-				if (info._ucA == null || info._ucA.Length == 0) {
+				if (info.EncodedPublicKey == null || info.EncodedPublicKey.Length == 0) {
 					EcCurveInfo curve = new EcCurveInfo();
-					curve.SetCurveOid(info._bdd._KNb._pPA);
+					curve.SetCurveOid(info.PrivateKeyAlgorithm.AlgorithmOid._pPA);
 					DerStream keyStream = new DerStream(edKey);
 					curve._CRC = keyStream.ReadValue();
 					curve.ComputePublicKey();
 					DerStream publicKey = new DerStream();
 					publicKey.WriteBytesWithTag(curve._4fC, 129);
-					info._ucA = publicKey.GetEncoded();
+					info.EncodedPublicKey = publicKey.GetEncoded();
 				}
-				rebuilt._ucA = info._ucA;
+				rebuilt.EncodedPublicKey = info.EncodedPublicKey;
 				return ByteUtil.Clone(rebuilt.Encode());
 			}
 			return null;
@@ -419,13 +419,13 @@ namespace Sftp {
 				EncryptedKeyBag bag = ((KeyEntry)keys[0]).KeyBag;
 				PrivateKeyInfo info = ((KeyEntry)keys[0]).PlainKey;
 				if (bag != null) {
-					string algorithm = bag._68B._KNb._pPA;
-					Asn1Value parameters = bag._68B._Oad;
-					byte[] decrypted = DecryptWithFallback(bag._kAd._nRc, algorithm, parameters);
+					string algorithm = bag.EncryptionAlgorithm.AlgorithmOid._pPA;
+					Asn1Value parameters = bag.EncryptionAlgorithm.Params;
+					byte[] decrypted = DecryptWithFallback(bag.EncryptedKeyOctets.ContentOctets, algorithm, parameters);
 					info = new PrivateKeyInfo();
 					info.Decode(decrypted);
 				}
-				keyAlgorithmOid = info._bdd._KNb._pPA;
+				keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid._pPA;
 				if(keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")){
 					return 1;
 				}
@@ -460,9 +460,9 @@ namespace Sftp {
 				decrypted = null;
 				info = null;
 				if (key.KeyBag != null) {
-					algorithm = key.KeyBag._68B._KNb._pPA;
-					parameters = key.KeyBag._68B._Oad;
-					decrypted = DecryptWithFallback(key.KeyBag._kAd._nRc, algorithm, parameters);
+					algorithm = key.KeyBag.EncryptionAlgorithm.AlgorithmOid._pPA;
+					parameters = key.KeyBag.EncryptionAlgorithm.Params;
+					decrypted = DecryptWithFallback(key.KeyBag.EncryptedKeyOctets.ContentOctets, algorithm, parameters);
 				} else if(key.PlainKey != null) {
 					// A plain bag is used as it is, with no decryption; its encoding is kept for
 					// the EC and Ed keys below.
@@ -473,32 +473,32 @@ namespace Sftp {
 				if(info == null) {
 					info = new PrivateKeyInfo(); info.Decode(decrypted);
 				}
-				keyAlgorithmOid = info._bdd._KNb._pPA;
+				keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid._pPA;
 
 				if(keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) {
 					PrivateKeyInfoBuilder rsa = new PrivateKeyInfoBuilder();
-					rsa.Decode(info._6cc._nRc);
-					BigNumber modulus = new BigNumber(1, rsa._9wC._nRc);
-					BigNumber publicExponent = new BigNumber(1, rsa._U5A._nRc);
-					BigNumber privateExponent = new BigNumber(1, rsa._YSA._nRc);
-					BigNumber prime1 = new BigNumber(1, rsa._uUd._nRc);
-					BigNumber prime2 = new BigNumber(1, rsa._yM._nRc);
-					BigNumber exponent1 = new BigNumber(1, rsa._1ud._nRc);
-					BigNumber exponent2 = new BigNumber(1, rsa._tcC._nRc);
-					BigNumber coefficient = new BigNumber(1, rsa._sMc._nRc);
+					rsa.Decode(info.PrivateKeyOctets.ContentOctets);
+					BigNumber modulus = new BigNumber(1, rsa.N.ContentOctets);
+					BigNumber publicExponent = new BigNumber(1, rsa.E.ContentOctets);
+					BigNumber privateExponent = new BigNumber(1, rsa.D.ContentOctets);
+					BigNumber prime1 = new BigNumber(1, rsa.P.ContentOctets);
+					BigNumber prime2 = new BigNumber(1, rsa.Q.ContentOctets);
+					BigNumber exponent1 = new BigNumber(1, rsa.DP.ContentOctets);
+					BigNumber exponent2 = new BigNumber(1, rsa.DQ.ContentOctets);
+					BigNumber coefficient = new BigNumber(1, rsa.InverseQ.ContentOctets);
 					keyParameters = new RsaKeyParameters(modulus, publicExponent, privateExponent, prime1, prime2, exponent1, exponent2, coefficient);
 					factory = AsymmetricKeyFactory.GetInstance("RSA");
 					return factory.CreatePrivateKey(keyParameters);
 				}
 				else if (keyAlgorithmOid.Equals("1.2.840.10040.4.1")) {
 					DsaAlgorithmBuilder dsaParams = new DsaAlgorithmBuilder();
-					dsaParams.Decode(info._bdd._Oad.Encode());
+					dsaParams.Decode(info.PrivateKeyAlgorithm.Params.Encode());
 					DsaPrivateKeyAsn dsaKey = new DsaPrivateKeyAsn();
-					dsaKey.Decode(info._6cc._nRc);
-					BigNumber privateValue = new BigNumber(1, dsaKey._nRc);
-					BigNumber p = new BigNumber(1, dsaParams._CqB._nRc);
-					BigNumber q = new BigNumber(1, dsaParams._8rA._nRc);
-					BigNumber g = new BigNumber(1, dsaParams._Efc._nRc);
+					dsaKey.Decode(info.PrivateKeyOctets.ContentOctets);
+					BigNumber privateValue = new BigNumber(1, dsaKey.ContentOctets);
+					BigNumber p = new BigNumber(1, dsaParams.Prime.ContentOctets);
+					BigNumber q = new BigNumber(1, dsaParams.Subprime.ContentOctets);
+					BigNumber g = new BigNumber(1, dsaParams.Generator.ContentOctets);
 					keyParameters = new DsaKeyParameters(privateValue, p, q, g);
 					factory = AsymmetricKeyFactory.GetInstance("DSA");
 					return factory.CreatePrivateKey(keyParameters);

@@ -16,7 +16,7 @@ namespace Sftp
 
 		public AccessDescription()
 		{
-			_Bk = 0xa0;
+			TagValue = 0xa0;
 		}
 
 		internal string Location
@@ -34,7 +34,7 @@ namespace Sftp
 		/// <summary>Only tags 1, 2, 6 and 7 can be encoded.</summary>
 		public override void Encode(DerStream stream)
 		{
-			TagNumber = _Bk & 0xf;
+			TagNumber = TagValue & 0xf;
 			byte[] content;
 			switch (TagNumber)
 			{
@@ -56,37 +56,37 @@ namespace Sftp
 					}
 					break;
 				default:
-					throw new CryptoException("SubjectAltName:" + _Bk + " not supported.");
+					throw new CryptoException("SubjectAltName:" + TagValue + " not supported.");
 			}
-			stream.WriteContentWithTag(content, _Bk);
+			stream.WriteContentWithTag(content, TagValue);
 		}
 
 		/// <summary>
 		/// Decodes one name; a name that is not yet all there consumes nothing and is decoded again
 		/// from its tag.
 		/// </summary>
-		public override int _zMC(byte[] data, int offset)
+		public override int Decode(byte[] data, int offset)
 		{
 			if (offset >= data.Length)
 			{
 				return offset;
 			}
 			int start = offset;
-			TagNumber = _Ivc(data, offset) & 0xf;
+			TagNumber = ReadByte(data, offset) & 0xf;
 			if (TagNumber != 0 && TagNumber != 1 && TagNumber != 2 && TagNumber != 6 && TagNumber != 7)
 			{
 				throw new CryptoException(446, "Error decoding.");
 			}
 			Asn1Value element = new Asn1Value();
-			element._05(false);
-			offset = element._zMC(data, offset);
-			if (!element._2gc)
+			element.SetCheckTagOnDecode(false);
+			offset = element.Decode(data, offset);
+			if (!element.IsComplete)
 			{
 				return start;
 			}
 			// Kept as a primitive context tag, so 0xA0 from the input becomes 0x80.
-			_Bk = TagNumber | 128;
-			byte[] content = element._nRc;
+			TagValue = TagNumber | 128;
+			byte[] content = element.ContentOctets;
 			if (TagNumber == 0)
 			{
 				// OtherName ::= SEQUENCE { type-id OID, value [0] EXPLICIT ANY }; a user principal
@@ -116,10 +116,10 @@ namespace Sftp
 			{
 				Name = Encoding.UTF8.GetString(content);
 			}
-			_nRc = content;
-			_qH = element._qH;
-			_Gwc = element._Gwc;
-			_2gc = true;
+			ContentOctets = content;
+			HeaderLength = element.HeaderLength;
+			ContentLength = element.ContentLength;
+			IsComplete = true;
 			return offset;
 		}
 	}

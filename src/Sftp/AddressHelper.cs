@@ -20,7 +20,7 @@ namespace Sftp
 
 			byte[] rndNum = ByteUtil.GetBytes(a.GetHashCode().ToString() + seed);
 
-			return ByteUtil.GetString( ByteUtil._J3A(8, ByteUtil._J3A(b, rndNum)) );
+			return ByteUtil.GetString( ByteUtil.EncodeFormat(8, ByteUtil.EncodeFormat(b, rndNum)) );
 		}
 
 		public static string NormalizeAddress(string a, string b) {
@@ -33,7 +33,7 @@ namespace Sftp
 					if (endPos > startPos)
 						b = ByteUtil.Substring(b, startPos, endPos);
 					else
-						b = ByteUtil._fyb(b, startPos);
+						b = ByteUtil.SubstringStartingAt(b, startPos);
 				}
 			}
             
@@ -42,7 +42,7 @@ namespace Sftp
 			if (a.IndexOf("@", StringComparison.Ordinal) < 0) {
 				int atSignIndex = b.IndexOf("@", StringComparison.Ordinal);
 				if (atSignIndex > 0)
-					b = ByteUtil._fyb(b, atSignIndex);
+					b = ByteUtil.SubstringStartingAt(b, atSignIndex);
 				else
 					b = "@" + b;
 

@@ -9,13 +9,13 @@ namespace Sftp {
     ///     call with more data resumes.
     /// </summary>
     internal class Asn1Value {
-        internal int _Bk = 5;                       // tag to encode and to expect
-        internal byte[] _nRc = new byte[0];         // content octets
-        internal int _qH;                           // header length of the decoded element
-        internal int _ONC;                          // tag that was decoded
-        internal int _Gwc;                          // content length of the decoded element
-        internal bool _N4b;                         // indefinite length
-        internal bool _2gc;                         // decoding finished
+        internal int TagValue = 5;                       // tag to encode and to expect
+        internal byte[] ContentOctets = new byte[0];         // content octets
+        internal int HeaderLength;                           // header length of the decoded element
+        internal int DecodedTag;                          // tag that was decoded
+        internal int ContentLength;                          // content length of the decoded element
+        internal bool IsIndefinite;                         // indefinite length
+        internal bool IsComplete;                         // decoding finished
         private bool headerDone;
         private bool checkTag = true;
         private int startOffset;
@@ -45,7 +45,7 @@ namespace Sftp {
         }
 
         /// <summary>The short name of an attribute type OID, or null when it has none.</summary>
-        internal static string _uyA(string oid) {
+        internal static string LookupOidName(string oid) {
             lock (OidNames.SyncRoot) {
                 return (string)OidNames[oid];
             }
@@ -61,29 +61,29 @@ namespace Sftp {
 
         public void SetPresent(bool present) { Present = present; }
 
-        public void _WiA(bool present) { Present = present; }
+        public void SetAllowEncoding(bool present) { Present = present; }
 
         internal int Tag {
-            get { return _Bk; }
-            set { _Bk = value; }
+            get { return TagValue; }
+            set { TagValue = value; }
         }
 
         internal byte[] Value {
-            get { return _nRc; }
-            set { _nRc = value; }
+            get { return ContentOctets; }
+            set { ContentOctets = value; }
         }
 
         internal byte[] Data {
-            get { return _nRc; }
-            set { _nRc = value; }
+            get { return ContentOctets; }
+            set { ContentOctets = value; }
         }
 
-        public void SetTag(int tag) { _Bk = tag; }
+        public void SetTag(int tag) { TagValue = tag; }
 
         /// <summary>Whether the decoded tag must equal the expected one.</summary>
-        public void _05(bool check) { checkTag = check; }
+        public void SetCheckTagOnDecode(bool check) { checkTag = check; }
 
-        public virtual void Encode(DerStream stream) { stream.WriteContentWithTag(_nRc, _Bk); }
+        public virtual void Encode(DerStream stream) { stream.WriteContentWithTag(ContentOctets, TagValue); }
 
         /// <summary>The DER encoding of this value.</summary>
         public byte[] Encode() {
@@ -98,37 +98,37 @@ namespace Sftp {
 
         /// <summary>Decodes a whole element; data that ends early is an error here.</summary>
         public void Decode(byte[] data) {
-            _zMC(data, 0);
-            if (!_2gc) throw new CryptoException(447, "No more data.");
+            Decode(data, 0);
+            if (!IsComplete) throw new CryptoException(447, "No more data.");
         }
 
         /// <summary>Decodes from offset and returns the offset after the bytes consumed.</summary>
-        public virtual int _zMC(byte[] data, int offset) {
-            if (_2gc) return offset;
+        public virtual int Decode(byte[] data, int offset) {
+            if (IsComplete) return offset;
             if (!headerDone) {
                 startOffset = offset;
                 offset = DecodeHeader(data, offset);
                 if (!headerDone) return offset;
                 // A definite length of zero completes the element without reading content.
-                if (!_N4b && _Gwc == 0) {
-                    _2gc = true;
+                if (!IsIndefinite && ContentLength == 0) {
+                    IsComplete = true;
                     return offset;
                 }
-                if (checkTag && (_ONC & ~0x20) != (_Bk & ~0x20))
-                    throw new CryptoException(222, "ASN type mismatch. Expected: " + _Bk + " Found: " + _ONC);
+                if (checkTag && (DecodedTag & ~0x20) != (TagValue & ~0x20))
+                    throw new CryptoException(222, "ASN type mismatch. Expected: " + TagValue + " Found: " + DecodedTag);
             }
             offset = DecodeValue(data, offset);
-            if (_2gc) ReadContent();
+            if (IsComplete) ReadContent();
             return offset;
         }
 
         protected internal virtual int DecodeValue(byte[] data, int offset) {
-            if (_N4b) throw new CryptoException(702, "Not implemented.");
-            if (!headerDone || _Gwc < 0 || _Gwc > data.Length - offset) return offset;
-            _nRc = new byte[_Gwc];
-            Array.Copy(data, offset, _nRc, 0, _Gwc);
-            offset += _Gwc;
-            _2gc = true;
+            if (IsIndefinite) throw new CryptoException(702, "Not implemented.");
+            if (!headerDone || ContentLength < 0 || ContentLength > data.Length - offset) return offset;
+            ContentOctets = new byte[ContentLength];
+            Array.Copy(data, offset, ContentOctets, 0, ContentLength);
+            offset += ContentLength;
+            IsComplete = true;
             return EndOfContents(data, offset);
         }
 
@@ -136,9 +136,9 @@ namespace Sftp {
         protected internal virtual void ReadContent() { }
 
         /// <summary>Takes the decoded tag as the tag of this value.</summary>
-        public void _33c() { _Bk = _ONC; }
+        public void UseDecodedTag() { TagValue = DecodedTag; }
 
-        protected internal int _Ivc(byte[] data, int offset) { return data[offset] & 255; }
+        protected internal int ReadByte(byte[] data, int offset) { return data[offset] & 255; }
 
         /// <summary>The encoded bytes this value was decoded from.</summary>
         public byte[] GetSourceBytes(byte[] data) {
@@ -178,54 +178,54 @@ namespace Sftp {
         /// <summary>Any one element, keeping the tag it was read with.</summary>
         internal static Asn1Value DecodeAny(byte[] element) {
             Asn1Value value = new Asn1Value();
-            value._05(false);
+            value.SetCheckTagOnDecode(false);
             value.Decode(element);
-            value._33c();
+            value.UseDecodedTag();
             return value;
         }
 
         private int DecodeHeader(byte[] data, int offset) {
             if (data.Length - offset < 2) return offset;
-            _ONC = _Ivc(data, offset++);
+            DecodedTag = ReadByte(data, offset++);
             int headerLength = 1;
-            if ((_ONC & 31) == 31) throw new CryptoException(305, "Unsupported version.");
-            int length = _Ivc(data, offset++);
+            if ((DecodedTag & 31) == 31) throw new CryptoException(305, "Unsupported version.");
+            int length = ReadByte(data, offset++);
             headerLength++;
             // Tag 0 with length 0 is an end-of-contents marker.
-            _2gc = (_ONC & ~0x20) == 0 && (length & ~0x20) == 0;
-            if (_2gc) return offset;
+            IsComplete = (DecodedTag & ~0x20) == 0 && (length & ~0x20) == 0;
+            if (IsComplete) return offset;
             if ((length & 128) != 0) {
                 length &= 127;
-                _N4b = length == 0;
-                if (_N4b) {
+                IsIndefinite = length == 0;
+                if (IsIndefinite) {
                     headerDone = true;
                     return offset;
                 }
                 if (length > 4) throw new CryptoException(446, "Error decoding.");
                 // Not all length octets are here yet: the whole header is read again later.
                 if (offset + length > data.Length) return offset - 2;
-                _Gwc = 0;
+                ContentLength = 0;
                 for (int i = 0; i < length; i++) {
-                    _Gwc = (_Gwc << 8) | _Ivc(data, offset++);
+                    ContentLength = (ContentLength << 8) | ReadByte(data, offset++);
                     headerLength++;
                 }
-                if (_Gwc < 0) throw new CryptoException(446, "Error decoding.");
+                if (ContentLength < 0) throw new CryptoException(446, "Error decoding.");
             }
             else {
-                _Gwc = length;
+                ContentLength = length;
             }
             headerDone = true;
-            _qH = headerLength;
+            HeaderLength = headerLength;
             return offset;
         }
 
         private int EndOfContents(byte[] data, int offset) {
-            if (_N4b) {
+            if (IsIndefinite) {
                 if (offset + 1 >= data.Length) return offset;
-                if (_Ivc(data, offset) == 0 && _Ivc(data, offset + 1) == 0) offset += 2;
+                if (ReadByte(data, offset) == 0 && ReadByte(data, offset + 1) == 0) offset += 2;
                 else throw new CryptoException(446, "Error decoding.");
             }
-            _2gc = true;
+            IsComplete = true;
             endOffset = offset;
             return offset;
         }

@@ -162,7 +162,7 @@ namespace Sftp
             header = PeekAt(offset, 2 + lengthCount);
             // Long form: the low seven bits gave the byte count, e.g. 0x82 0x01 0x00 means two
             // length bytes and 256 content bytes.
-            lengthByte = ByteUtil._dLb(header, 2, lengthCount);
+            lengthByte = ByteUtil.ReadIntBigEndian(header, 2, lengthCount);
             headerLength[0] = 2 + lengthCount;
             trailerLength[0] = 0;
             contentLength[0] = lengthByte;
@@ -542,7 +542,7 @@ namespace Sftp
                 }
                 bytes = padded;
             }
-            return ByteUtil._T7b(bytes);
+            return ByteUtil.ReadIntBigEndian(bytes);
         }
 
         public long ReadInt64()
@@ -570,7 +570,7 @@ namespace Sftp
                 }
                 bytes = padded;
             }
-            return ByteUtil._olb(bytes);
+            return ByteUtil.ReadLongBigEndian(bytes);
         }
 
         /// <summary>

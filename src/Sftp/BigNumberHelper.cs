@@ -47,17 +47,17 @@ namespace Sftp
         /// A probable prime in [lowerBound, upperBound] congruent to baseValue modulo modulus, or
         /// null when none is found.
         /// </summary>
-        public static BigNumber _IQC(BigNumber lowerBound, BigNumber upperBound, BigNumber baseValue, BigNumber modulus, Random random)
+        public static BigNumber FindPrimeInRange(BigNumber lowerBound, BigNumber upperBound, BigNumber baseValue, BigNumber modulus, Random random)
         {
             return CryptoCompat.FindModularSquareRoot(lowerBound, upperBound, baseValue, modulus, random);
         }
 
-        public static bool _Hy(KeySizes[] legalSizes, int keySize)
+        public static bool IsValidKeySize(KeySizes[] legalSizes, int keySize)
         {
             return CryptoCompat.IsValidKeySize(legalSizes, keySize);
         }
 
-        public static void _A4b(KeySizes[] legalSizes)
+        public static void ThrowInvalidKeySize(KeySizes[] legalSizes)
         {
             CryptoCompat.ThrowInvalidKeySize(legalSizes);
         }

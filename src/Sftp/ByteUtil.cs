@@ -604,13 +604,13 @@ namespace Sftp {
 		public static bool CertificatesMatch(byte[] a, byte[] b) { return BytesEqual(a, b); }
 		public static bool _eBB(byte[] a, byte[] b) { return BytesEqual(a, b); }
 		public static bool IsEmpty(string s) { return string.IsNullOrEmpty(s); }
-		public static bool _ATc(string s) { return string.IsNullOrEmpty(s); }
+		public static bool IsNullOrEmptyText(string s) { return string.IsNullOrEmpty(s); }
 		public static bool TextEquals(string a, string b) { return EqualsIgnoreCase(a, b); }
 		public static bool _z0C(string a, string b) { return EqualsIgnoreCase(a, b); }
 		public static string Trim(string s, int begin) { return s.Substring(begin); }
-		public static string _fyb(string s, int begin) { return s.Substring(begin); }
+		public static string SubstringStartingAt(string s, int begin) { return s.Substring(begin); }
 		public static string _80(string s, int begin, int end) { return Substring(s, begin, end); }
-		public static string _5Z(string s, char[] chars) { return s.TrimEnd(chars); }
+		public static string TrimTrailing(string s, char[] chars) { return s.TrimEnd(chars); }
 		public static string[] SplitFields(string s, string delimiters, bool trim, bool keepEmpty) { return Split(s, delimiters, trim, keepEmpty); }
 		public static string[] SplitLines(string s, string delimiters, bool trim, bool keepEmpty) { return Split(s, delimiters, trim, keepEmpty); }
 		public static string[] SplitList(string s, string delimiters) { return Split(s, delimiters); }
@@ -625,7 +625,7 @@ namespace Sftp {
 		/// <summary>The number of an XML character reference "&amp;#x..;" (hex digits).</summary>
 		public static long _X5C(string hex) { return ParseHex(hex); }
 		public static string FormatNumber(long value, int width) { return ToHexString(value, width); }
-		public static string _Y0b(byte[] data) { return ToHex(data); }
+		public static string BytesToHex(byte[] data) { return ToHex(data); }
 		public static byte[] _D1c(string hex) { return FromHex(hex); }
 
 		public static byte[] DecodeBase64(string text) { return GetBytes(text); }
@@ -658,9 +658,9 @@ namespace Sftp {
 
 		public static byte[] Pad(int format, byte[] text) { return Decode(format, text); }
 		public static byte[] PadLeft(int format, byte[] text) { return Decode(format, text); }
-		public static byte[] _QjB(int format, byte[] text) { return Decode(format, text); }
+		public static byte[] DecodeFormat(int format, byte[] text) { return Decode(format, text); }
 		public static byte[] SubArray(int format, byte[] data) { return Encode(format, data); }
-		public static byte[] _J3A(int format, byte[] data) { return Encode(format, data); }
+		public static byte[] EncodeFormat(int format, byte[] data) { return Encode(format, data); }
 		public static byte[] EncodeWithCase(int format, byte[] data, bool upper) { return Encode(format, data, upper); }
 		public static byte[] EncodeBase64(byte[] data, bool wrap) { return Base64Encode(data, wrap); }
 		public static string EncodeBase64(int format, string text) { return Encode(format, text); }
@@ -668,10 +668,10 @@ namespace Sftp {
 		public static byte[] DecodeBytes(string text) { return Base64Decode(text); }
 		/// <summary>The file name that a key store's input bytes held, as text.</summary>
 		public static string ToProtectedText(byte[] data) { return GetString(data); }
-		public static byte[] _cwc(string text) { return Base64Decode(text); }
-		public static byte[] _uTA(byte[] text) { return Base64Decode(text); }
+		public static byte[] Base64ToBytes(string text) { return Base64Decode(text); }
+		public static byte[] Base64ToBytes(byte[] text) { return Base64Decode(text); }
 		/// <summary>The Base64 text of a decoded public-key body, as kept with the key.</summary>
-		public static byte[] _TEc(byte[] data) { return Base64Encode(data, false); }
+		public static byte[] Base64EncodeUnwrapped(byte[] data) { return Base64Encode(data, false); }
 		public static byte[] PemEncode(byte[] data, string label) { return EncodePem(data, label); }
 		public static byte[] ToPem(byte[] data, string label) { return EncodePem(data, label); }
 		public static byte[] _D3C(byte[] data, string label) { return EncodePem(data, label); }
@@ -681,7 +681,7 @@ namespace Sftp {
 		public static bool _mc(byte[] data) { return IsDerEncoded(data); }
 		public static bool _6OA(byte[] data) { return IsText(data); }
 		/// <summary>True when the data holds a PEM or SSH2 BEGIN line.</summary>
-		public static bool _7G(byte[] data) {
+		public static bool HasPemBeginLine(byte[] data) {
 			string text = Latin1.GetString(data);
 			return text.Contains("-----BEGIN ") || text.Contains("---- BEGIN ");
 		}
@@ -693,9 +693,9 @@ namespace Sftp {
 
 		public static int ReadUInt(byte[] data, int offset, int count) { return (int)ReadBigEndian(data, offset, count); }
 		public static int _2Lb(byte[] data, int offset) { return ReadInt32(data, offset); }
-		public static int _dLb(byte[] data, int offset, int count) { return (int)ReadBigEndian(data, offset, count); }
-		public static int _T7b(byte[] data) { return (int)ReadBigEndian(data, 0, data.Length); }
-		public static long _olb(byte[] data) { return ReadBigEndian(data, 0, data.Length); }
+		public static int ReadIntBigEndian(byte[] data, int offset, int count) { return (int)ReadBigEndian(data, offset, count); }
+		public static int ReadIntBigEndian(byte[] data) { return (int)ReadBigEndian(data, 0, data.Length); }
+		public static long ReadLongBigEndian(byte[] data) { return ReadBigEndian(data, 0, data.Length); }
 		public static byte[] _03(long value, int count) { return ToLittleEndian(value, count); }
 		public static void WriteLong(long value, byte[] data, int offset, int count) { WriteBigEndian(value, data, offset, count); }
 		/// <summary>The one-octet context length of Ed25519ctx/Ed448 (dom2/dom4).</summary>

@@ -166,7 +166,7 @@ namespace Sftp
 			return useInternalSecurityApi || !ConnectionDefaults.UsePlatformSecurityApi;
 		}
 
-		public ICertificateProvider _6HB()
+		public ICertificateProvider GetProvider()
 		{
 			return store;
 		}
@@ -190,7 +190,7 @@ namespace Sftp
 			return storeName;
 		}
 
-		public byte[] _dhc()
+		public byte[] GetStoreName()
 		{
 			return storeName;
 		}
@@ -205,12 +205,12 @@ namespace Sftp
 			return storeType;
 		}
 
-		public string _Vr()
+		public string GetSelectedSubject()
 		{
 			return subject;
 		}
 
-		public byte[] _Cdc()
+		public byte[] GetCertificateId()
 		{
 			return certificateId;
 		}
@@ -385,7 +385,7 @@ namespace Sftp
 		/// True when the store made the certificate itself for a key that came without one, as
 		/// for a key file; such an entry is no X.509 credential.
 		/// </summary>
-		public bool _i5B()
+		public bool IsBareKey()
 		{
 			return certificate != null && certificate.IsSelected();
 		}
@@ -472,7 +472,7 @@ namespace Sftp
 				DerStream item = accessList.GetChild(k);
 				AccessDescription description = new AccessDescription();
 				description.Method = item.GetChild(0).ReadOid();
-				description._zMC(item.GetChild(1).GetData(), 0);
+				description.Decode(item.GetChild(1).GetData(), 0);
 				result.Add(description.Method);
 				result.Add(description);
 			}
@@ -895,7 +895,7 @@ namespace Sftp
 		// The names the security-key dialog (SecurityKeyForm) calls a key on a token by.
 
 		/// <summary>The key's PKCS#11 id (CKA_ID) in hex.</summary>
-		public string _pwA()
+		public string GetKeyId()
 		{
 			return ByteUtil.ToHex((byte[])GetAttributes()[ShroudedKeyEntry.KeyIdKey]);
 		}
@@ -917,7 +917,7 @@ namespace Sftp
 
 		public string _HiB()
 		{
-			return _pwA();
+			return GetKeyId();
 		}
 
 		public object Clone()

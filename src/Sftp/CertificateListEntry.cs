@@ -27,13 +27,13 @@ namespace Sftp
 				throw new CryptoException(271, "Blob is not a correct PKCS7 structure.");
 			}
 			// SignedData: version, digest algorithms, content, [0] IMPLICIT certificates, ...
-			foreach (byte[] field in Asn1Value.SplitElements(contentInfo.Content.Value._nRc))
+			foreach (byte[] field in Asn1Value.SplitElements(contentInfo.Content.Value.ContentOctets))
 			{
 				if ((field[0] & 0xff) != 0xa0)
 				{
 					continue;
 				}
-				foreach (byte[] element in Asn1Value.SplitElements(Asn1Value.DecodeAny(field)._nRc))
+				foreach (byte[] element in Asn1Value.SplitElements(Asn1Value.DecodeAny(field).ContentOctets))
 				{
 					// Only plain certificates are taken; extended and other certificate formats
 					// are tagged and left out.

@@ -21,9 +21,9 @@ namespace Sftp
 
 		public void Decode(byte[] data)
 		{
-			List<byte[]> outer = Asn1Value.SplitElements(Asn1Value.DecodeAny(data)._nRc);
+			List<byte[]> outer = Asn1Value.SplitElements(Asn1Value.DecodeAny(data).ContentOctets);
 			TbsData = outer[0];
-			List<byte[]> body = Asn1Value.SplitElements(Asn1Value.DecodeAny(outer[0])._nRc);
+			List<byte[]> body = Asn1Value.SplitElements(Asn1Value.DecodeAny(outer[0]).ContentOctets);
 			int index = 0;
 			if (body[index][0] == 2)
 			{
@@ -42,16 +42,16 @@ namespace Sftp
 			}
 			if (index < body.Count && body[index][0] == 48)
 			{
-				foreach (byte[] entry in Asn1Value.SplitElements(Asn1Value.DecodeAny(body[index++])._nRc))
+				foreach (byte[] entry in Asn1Value.SplitElements(Asn1Value.DecodeAny(body[index++]).ContentOctets))
 				{
-					List<byte[]> fields = Asn1Value.SplitElements(Asn1Value.DecodeAny(entry)._nRc);
+					List<byte[]> fields = Asn1Value.SplitElements(Asn1Value.DecodeAny(entry).ContentOctets);
 					AsnRawInteger serial = new AsnRawInteger();
 					serial.Decode(fields[0]);
 					RevokedSerialNumbers.Add(serial.Data);
 					RevocationDates.Add(ReadTime(fields[1]));
 				}
 			}
-			byte[] bits = Asn1Value.DecodeAny(outer[2])._nRc;
+			byte[] bits = Asn1Value.DecodeAny(outer[2]).ContentOctets;
 			Signature = ByteUtil.CopyRange(bits, 1, bits.Length - 1);
 		}
 
@@ -59,7 +59,7 @@ namespace Sftp
 		private static string ReadTime(byte[] element)
 		{
 			Asn1Value time = Asn1Value.DecodeAny(element);
-			string text = ByteUtil.GetAsciiString(time._nRc);
+			string text = ByteUtil.GetAsciiString(time.ContentOctets);
 			if (time.Tag == 23)
 			{
 				text = (int.Parse(text.Substring(0, 2)) < 50 ? "20" : "19") + text;

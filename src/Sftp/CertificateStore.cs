@@ -282,7 +282,7 @@ namespace Sftp
 						}
 						if (!ByteUtil.IsDerEncoded(pfxData))
 						{
-							pfxData = ByteUtil._QjB(1, pfxData);
+							pfxData = ByteUtil.DecodeFormat(1, pfxData);
 						}
 						try
 						{
@@ -1016,7 +1016,7 @@ namespace Sftp
 				}
 				else if (KeyFileReader.IsBase64String(text))
 				{
-					data = ByteUtil._cwc(text);
+					data = ByteUtil.Base64ToBytes(text);
 				}
 				p7bStore = CertLib.OpenP7BCertStore(data);
 				context = CertLib.FindCert(p7bStore, subject, null, false);
@@ -1069,9 +1069,9 @@ namespace Sftp
 			LogBuilder session = new LogBuilder();
 			byte[] containerSeed = CryptoService.GetRandomBytes(16);
 			session.AppendBytes(containerSeed);
-			session._8tA();
+			session.ConvertToHex();
 			CertMgrLib.CertSetCertificateContextProperty(session.GetText(), providerName, 0, 0, context);
-			NativeKeychain._6bA(session.GetText(), publicKey, flags, keySpec, providerName, KeyFileReader._Bfb(keyStore.KeyType), password);
+			NativeKeychain._6bA(session.GetText(), publicKey, flags, keySpec, providerName, KeyFileReader.GetLegacyBlobType(keyStore.KeyType), password);
 			this.AddToStore(context, disposition);
 		}
 
@@ -1096,8 +1096,8 @@ namespace Sftp
 		public override void SaveCertificate(string subject, int serialNumber, int daysOffset, int validityDays, CertificateHandle2 issuer, CertificateDescriptor info, ObjectList extensions,
 			string provider, int keyFlags, string signatureAlgorithm, string reserved1, string reserved2)
 		{
-			this.SelectedSubject = issuer._Vr();
-			this.LastResult = issuer._Cdc();
+			this.SelectedSubject = issuer.GetSelectedSubject();
+			this.LastResult = issuer.GetCertificateId();
 			this.issuerCertificate = issuer;
 			this.CreateCertificateCore(subject, serialNumber, daysOffset, validityDays, provider, keyFlags, false, signatureAlgorithm);
 		}
@@ -1310,7 +1310,7 @@ namespace Sftp
 		{
 			int size = 3000;
 			byte[] buffer = new byte[size];
-			CertificateStore issuerStore = this.issuerCertificate != null ? this.issuerCertificate._6HB() as CertificateStore : this;
+			CertificateStore issuerStore = this.issuerCertificate != null ? this.issuerCertificate.GetProvider() as CertificateStore : this;
 			IntPtr issuerContext = IntPtr.Zero;
 			if (issuerStore != null)
 			{
@@ -1356,7 +1356,7 @@ namespace Sftp
 				// When a container is named, its public key must match the certificate's key. A
 				// native error during the comparison is ignored and the import goes ahead, but a
 				// real mismatch throws.
-				if (!ByteUtil._ATc(container))
+				if (!ByteUtil.IsNullOrEmptyText(container))
 				{
 					try
 					{
@@ -1368,8 +1368,8 @@ namespace Sftp
 						var certificateData = new CertificateData();
 						certificateData.Decode(encoded);
 						byte[] certificateKey = null;
-						if (certificateData._Ycc != null)
-							certificateKey = new DerStream(certificateData._Ycc._i5A._J.PublicKey.Encode()).ReadBitStringValue();
+						if (certificateData.CertificateStructure != null)
+							certificateKey = new DerStream(certificateData.CertificateStructure.ToBeSigned.SubjectKeyInfo.PublicKey.Encode()).ReadBitStringValue();
 						if (certificateKey != null && !ByteUtil.BytesEqual(containerKey, certificateKey))
 						{
 							throw new CryptoException(282, "The public key doesn't match!");
@@ -1525,7 +1525,7 @@ namespace Sftp
 			if (this.ActiveKey is PrivateKeyHolder)
 			{
 				// Construct the private key blob.
-				RsaKey rsaKey = (RsaKey)this.ActiveKey._FK;
+				RsaKey rsaKey = (RsaKey)this.ActiveKey.PrivateKey;
 				// Rounds the modulus size up to whole bytes; for example, 2047 bits becomes 2048.
 				int bitLength = (rsaKey.GetHandle().BitLength() + 7) / 8 * 8;
 				ByteBuffer blob = new ByteBuffer();

@@ -33,7 +33,7 @@ namespace Sftp
 			SubjectPublicKeyInfo.Decode(elements[2]);
 			if (elements.Count > 3)
 			{
-				Attributes._05(false);
+				Attributes.SetCheckTagOnDecode(false);
 				Attributes.Decode(elements[3]);
 			}
 		}

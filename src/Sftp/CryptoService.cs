@@ -434,7 +434,7 @@ namespace Sftp
 			// is left holding an empty CNG RSA provider.
 			this._provider = new CngRsa();
 			this._stateId = 17;
-			((CngRsa)this._provider)._QaC(handle, name);
+			((CngRsa)this._provider).ImportKeyHandle(handle, name);
 		}
 
 		/// <summary>
@@ -836,7 +836,7 @@ namespace Sftp
 		{
 			this._provider = new CngECDsa();
 			this._stateId = 22;
-			((CngECDsa)this._provider)._fWb(handle, name);
+			((CngECDsa)this._provider).ImportKeyHandle(handle, name);
 		}
 
 		public void ImportEdDsaParameters(EcCurveInfo parameters)

@@ -13,10 +13,10 @@ namespace Sftp
 	/// encryption, MAC, sequence numbers), NEWKEYS and rekeying, the service request, the channel
 	/// table with its windows, and the message loop that routes what arrives. The key exchange
 	/// itself (its messages, the exchange hash and the host-key check) belongs to the client
-	/// class above, which App.Crypto.Support names _rmc and SshClient.
+	/// class above, which App.Crypto.Support names SshTransport and SshClient.
 	///
 	/// Messages are buffers whose payload (the message type first) starts after the five bytes of
-	/// the packet header: received packets are read in place, and _rmc._hFc starts new ones that
+	/// the packet header: received packets are read in place, and SshTransport._hFc starts new ones that
 	/// way. RequestFieldCodec.CreateFromByte starts its messages after eight reserved bytes.
 	/// Received messages reach their handlers positioned after the message type.
 	/// </summary>
@@ -194,7 +194,7 @@ namespace Sftp
 		/// <summary>
 		/// The first byte of a buffer that holds a bare packet (an SFTP packet, for instance).
 		/// </summary>
-		public static int _bmC(DataBuffer packet)
+		public static int GetPacketType(DataBuffer packet)
 		{
 			return packet.GetByte(0) & 0xFF;
 		}

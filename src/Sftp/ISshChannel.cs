@@ -300,7 +300,7 @@ namespace Sftp
 		public SshChannel OpenChannel(string channelType)
 		{
 			LogInfo("Attempting to open \"" + channelType + "\" channel.");
-			return _ABd(channelType, null);
+			return OpenChannelWithData(channelType, null);
 		}
 
 		public SshChannel _gid(string channelType) { return OpenChannel(channelType); }

@@ -335,7 +335,7 @@ namespace Sftp
 
         public void _Pl(DataBuffer packet, int version) { WriteTo(packet, version); }
 
-        public int _MeC { get { return fileType; } }
+        public int FileType { get { return fileType; } }
 
         public void SetType(int value) { fileType = value; }
 
@@ -353,15 +353,15 @@ namespace Sftp
 
         public void SetSize(long value) { size = value; flags |= FlagSize; }
 
-        public int _i9b { get { return permissions; } }
+        public int Permissions { get { return permissions; } }
 
         public void SetPermissions(int value) { permissions = value; flags |= FlagPermissions; }
 
-        public string _Z7c { get { return owner; } }
+        public string Owner { get { return owner; } }
 
         public void SetOwner(string value) { owner = value; flags |= FlagOwnerGroup; }
 
-        public string _trb { get { return group; } }
+        public string Group { get { return group; } }
 
         public void SetGroup(string value) { group = value; flags |= FlagOwnerGroup; }
 
@@ -417,7 +417,7 @@ namespace Sftp
 
         public void SetMimeType(string value) { mimeType = value; flags |= FlagMimeType; }
 
-        public int _qgc { get { return linkCount; } }
+        public int LinkCount { get { return linkCount; } }
 
         public int GetLinkCount() { return linkCount; }
 

@@ -59,7 +59,7 @@ namespace Sftp
                             if (t.StartsWith("BEGIN ",
                                     StringComparison.Ordinal))
                             {
-                                state = ByteUtil._fyb(t,
+                                state = ByteUtil.SubstringStartingAt(t,
                                     "BEGIN ".Length).Trim();
                                 subState = 2;
                                 break;
@@ -130,7 +130,7 @@ namespace Sftp
                             break;
                         }
 
-                        binaryData = ByteUtil._cwc(collectedRawData.ToString());
+                        binaryData = ByteUtil.Base64ToBytes(collectedRawData.ToString());
                         subState = 5;
                         goto case 5;
                     case 5:
@@ -214,7 +214,7 @@ namespace Sftp
                     int delim = line[0].IndexOf(":",
                         StringComparison.Ordinal);
                     string key = ByteUtil.Substring(line[0], 0, delim).Trim();
-                    string value = ByteUtil._fyb(line[0],
+                    string value = ByteUtil.SubstringStartingAt(line[0],
                         delim + 1).Trim();
                     DictionaryHelper.SyncedSet(fields, key, value);
                     if (key.Equals("Public-Lines"))
@@ -372,7 +372,7 @@ namespace Sftp
             }
 
             string byteString = ByteUtil.GetString(data);
-            bool isPem = ByteUtil._7G(data);
+            bool isPem = ByteUtil.HasPemBeginLine(data);
             Runtime2.ObjectList tags = new Runtime2.ObjectList();
             Runtime2.ObjectList headers = new Runtime2.ObjectList();
             Runtime2.ObjectList bytess = new Runtime2.ObjectList();
@@ -454,7 +454,7 @@ namespace Sftp
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.keyHandle = curKey;
                         fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
-                        fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
+                        fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil.Base64EncodeUnwrapped(bytes));
                         store.AddEntry(fileEntry);
                     }
                     else if (tag.Equals("OPENSSH PRIVATE KEY"))
@@ -500,7 +500,7 @@ namespace Sftp
                         CertificateEntry2 fileEntry = new CertificateEntry2();
                         fileEntry.keyHandle = curKey;
                         fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
-                        fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
+                        fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil.Base64EncodeUnwrapped(bytes));
                         store.AddEntry(fileEntry);
                     }
                     else
@@ -515,7 +515,7 @@ namespace Sftp
                                 DictionaryHelper.SyncedGet(curHeaders,
                                     "DEK-Info"), ",", true);
                             alg = fragments[0];
-                            iv = ByteUtil._QjB(8, ByteUtil.GetAsciiBytes(fragments[1]));
+                            iv = ByteUtil.DecodeFormat(8, ByteUtil.GetAsciiBytes(fragments[1]));
                         }
 
                         if (tag.Equals("RSA PRIVATE KEY"))
@@ -579,7 +579,7 @@ namespace Sftp
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
                             fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
-                            fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
+                            fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil.Base64EncodeUnwrapped(bytes));
                             store.AddEntry(fileEntry);
                         }
                         else if (tag.Equals("DSA PUBLIC KEY"))
@@ -595,7 +595,7 @@ namespace Sftp
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
                             fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
-                            fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
+                            fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil.Base64EncodeUnwrapped(bytes));
                             store.AddEntry(fileEntry);
                         }
                         else if (tag.Equals("EC PUBLIC KEY"))
@@ -611,7 +611,7 @@ namespace Sftp
                             CertificateEntry2 fileEntry = new CertificateEntry2();
                             fileEntry.keyHandle = curKey;
                             fileEntry.rawBytes = ByteUtil.GetBytes(ExportPkcs8Default(curKey));
-                            fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil._TEc(bytes));
+                            fileEntry.keyHandle.SetPublicKeyPemBody(ByteUtil.Base64EncodeUnwrapped(bytes));
                             store.AddEntry(fileEntry);
                         }
                         else if (tag.Equals("SECURITY KEY"))
@@ -640,7 +640,7 @@ namespace Sftp
                                     && key != null)
                 {
                     byte[] pfxData = ExportPfx(
-                        certificate._bcb._Ycc, password,
+                        certificate.ParsedCertificate.CertificateStructure, password,
                         key, null, "2.16.840.1.101.3.4.1.42",
                         "2.16.840.1.101.3.4.1.42");
                     ParseKeyData(store, pfxData, password);
@@ -660,7 +660,7 @@ namespace Sftp
 
             if (isPem && IsBase64String(byteString))
             {
-                data = ByteUtil._cwc(byteString);
+                data = ByteUtil.Base64ToBytes(byteString);
                 // now try all other parse methods with this raw data
             }
 
@@ -819,7 +819,7 @@ namespace Sftp
                     CertificateEntry2 fileEntry = new CertificateEntry2();
                     fileEntry.certificate = (CertificateRecord)listing[i];
                     fileEntry.rawBytes = ByteUtil.EncodePem(
-                        fileEntry.certificate._VPB(), "CERTIFICATE");
+                        fileEntry.certificate.GetDerBytes(), "CERTIFICATE");
                     store.AddEntry(fileEntry);
                 }
 
@@ -1136,7 +1136,7 @@ namespace Sftp
         public static System.Collections.Generic.List<CertificateHandle2> SplitCertificatesFromPem(
             string pem)
         {
-            if (ByteUtil._ATc(pem))
+            if (ByteUtil.IsNullOrEmptyText(pem))
             {
                 return new System.Collections.Generic.List<CertificateHandle2>();
             }
@@ -1162,7 +1162,7 @@ namespace Sftp
                         break;
                     }
 
-                    certTexts.Add(ByteUtil._fyb(pem,
+                    certTexts.Add(ByteUtil.SubstringStartingAt(pem,
                         last));
                     break;
                 }
@@ -1232,7 +1232,7 @@ namespace Sftp
             else if (!IsCfAvailable())
             {
                 if (System.Environment.OSVersion.Platform ==
-                    PlatformID.Unix && !ByteUtil._ATc(storePath))
+                    PlatformID.Unix && !ByteUtil.IsNullOrEmptyText(storePath))
                 {
                     return LoadCertificateFiles(storePath);
                 }
@@ -1360,16 +1360,16 @@ namespace Sftp
             Runtime2.ObjectList candidates, bool prepend)
         {
             System.String subject = EncodeBuffer(
-                current._Ycc._i5A._D7A._P4b);
+                current.CertificateStructure.ToBeSigned.SubjectName.NameData);
             System.String issuer = EncodeBuffer(
-                current._Ycc._i5A._89c._P4b);
+                current.CertificateStructure.ToBeSigned.IssuerName.NameData);
             if (prepend)
             {
                 for (int i = 0; i < candidates.Count; ++i)
                 {
                     CertificateData candidate = (CertificateData)candidates[i];
                     System.String g = EncodeBuffer(
-                        candidate._Ycc._i5A._D7A._P4b);
+                        candidate.CertificateStructure.ToBeSigned.SubjectName.NameData);
                     if (issuer.Equals(g))
                     {
                         candidates.RemoveAt(i);
@@ -1383,7 +1383,7 @@ namespace Sftp
                 {
                     CertificateData candidate = (CertificateData)candidates[i];
                     System.String g = EncodeBuffer(
-                        candidate._Ycc._i5A._89c._P4b);
+                        candidate.CertificateStructure.ToBeSigned.IssuerName.NameData);
                     if (subject.Equals(g))
                     {
                         candidates.RemoveAt(i);

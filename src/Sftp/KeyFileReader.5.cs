@@ -39,10 +39,10 @@ namespace Sftp {
 							if (inverseQ == null) {
 								inverseQ = q.ModInverse(p);
 							}
-							result._FK = new RsaKey(n, e, d, p, q, dp, dq, inverseQ);
+							result.PrivateKey = new RsaKey(n, e, d, p, q, dp, dq, inverseQ);
 						}
 						else {
-							result._FK = new RsaKey(n, e, d, null, null, null, null, null);
+							result.PrivateKey = new RsaKey(n, e, d, null, null, null, null, null);
 						}
 					}
 				}
@@ -65,7 +65,7 @@ namespace Sftp {
 					result.PublicKey = new DsaPublicKeyData(y, domain);
 				}
 				if (x != null) {
-					result._FK = new DsaPrivateKeyData(x, domain);
+					result.PrivateKey = new DsaPrivateKeyData(x, domain);
 				}
 			}
 			else if (key.KeyType == 3) {
@@ -87,7 +87,7 @@ namespace Sftp {
 					point = publicKey.EncodePoint();
 				}
 				if (hasPrivate) {
-					result._FK = new EcPrivateKeyData(new BigNumber(1, ec.D), curve, point);
+					result.PrivateKey = new EcPrivateKeyData(new BigNumber(1, ec.D), curve, point);
 				}
 			}
 			else if (key.KeyType == 4) {
@@ -101,7 +101,7 @@ namespace Sftp {
 					result.PublicKey = new EdPublicKeyData(curve, ed.PublicKey);
 				}
 				if (ed.PrivateKey != null && ed.PrivateKey.Length > 0) {
-					result._FK = new EdPrivateKeyData(curve, ed.PrivateKey);
+					result.PrivateKey = new EdPrivateKeyData(curve, ed.PrivateKey);
 				}
 			}
 			else {
@@ -487,8 +487,8 @@ namespace Sftp {
 					if (type.StartsWith("OID.", StringComparison.OrdinalIgnoreCase) && IsOidText(type.Substring(4))) {
 						type = type.Substring(4);
 					}
-					if (IsOidText(type) && Asn1Value._uyA(type) != null) {
-						type = Asn1Value._uyA(type);
+					if (IsOidText(type) && Asn1Value.LookupOidName(type) != null) {
+						type = Asn1Value.LookupOidName(type);
 					}
 					type = type.ToUpper(CultureInfo.InvariantCulture);
 					if (type.Equals("S")) {
@@ -502,9 +502,9 @@ namespace Sftp {
 					}
 					if (value.StartsWith("#", StringComparison.Ordinal)) {
 						Asn1Value element = new Asn1Value();
-						element._05(false);
+						element.SetCheckTagOnDecode(false);
 						element.Decode(HexToBytes(value.Substring(1)));
-						element._33c();
+						element.UseDecodedTag();
 						value = DecodeStringByKind(element);
 					}
 					types.Add(type);

@@ -55,18 +55,18 @@ namespace Sftp {
 			string oid = keyInfo.Algorithm.AlgorithmId.Oid;
 			if (oid == "1.2.840.113549.1.1.1") {
 				// RSAPublicKey ::= SEQUENCE { modulus, publicExponent } in the key bits.
-				byte[] bits = keyInfo.PublicKey._nRc;
+				byte[] bits = keyInfo.PublicKey.ContentOctets;
 				byte[] key = new byte[bits.Length - 1];
 				Array.Copy(bits, 1, key, 0, key.Length);
-				return PaddedBitLength(Asn1Value.DecodeAny(Asn1Value.SplitElements(Asn1Value.DecodeAny(key)._nRc)[0])._nRc);
+				return PaddedBitLength(Asn1Value.DecodeAny(Asn1Value.SplitElements(Asn1Value.DecodeAny(key).ContentOctets)[0]).ContentOctets);
 			}
 			if (oid == "1.2.840.10040.4.1") {
-				return PaddedBitLength(Asn1Value.DecodeAny(Asn1Value.SplitElements(keyInfo.Algorithm.Parameters._nRc)[0])._nRc);
+				return PaddedBitLength(Asn1Value.DecodeAny(Asn1Value.SplitElements(keyInfo.Algorithm.Parameters.ContentOctets)[0]).ContentOctets);
 			}
 			if (oid == "1.2.840.10045.2.1" || oid == "1.3.101.112" || oid == "1.3.101.113") {
 				// A named curve's OID is in the parameters; an Edwards key's algorithm names it.
 				Asn1Value parameters = keyInfo.Algorithm.Parameters;
-				string curveOid = parameters.Present && parameters._Bk == 6 ? new DerStream(parameters.Encode()).ReadOid() : oid;
+				string curveOid = parameters.Present && parameters.TagValue == 6 ? new DerStream(parameters.Encode()).ReadOid() : oid;
 				EcCurveInfo curve = new EcCurveInfo();
 				curve.SetCurveOid(curveOid);
 				return curve.GetKeySize();
@@ -101,7 +101,7 @@ namespace Sftp {
 			ObjectList result = new ObjectList();
 			for (int i = 0; i < extensions.Count(); i++) {
 				RequestEntry extension = (RequestEntry)extensions.Get(i);
-				result.Add(new DataEntry(extension.ExtensionId.Oid, extension.ExtensionValue._nRc, extension.Critical.Value));
+				result.Add(new DataEntry(extension.ExtensionId.Oid, extension.ExtensionValue.ContentOctets, extension.Critical.Value));
 			}
 			return result;
 		}

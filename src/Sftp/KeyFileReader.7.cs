@@ -54,7 +54,7 @@ namespace Sftp
 		/// The CNG name of the legacy private key blob _Wfc writes for a key type: 1 RSA, 2 DSA
 		/// (version 3 "DSS4"); null for another key type.
 		/// </summary>
-		public static string _Bfb(int keyType)
+		public static string GetLegacyBlobType(int keyType)
 		{
 			switch (keyType)
 			{
@@ -522,7 +522,7 @@ namespace Sftp
 		/// <summary>The raw r||s, each padded to size bytes, of a DER SEQUENCE { r, s }.</summary>
 		private static byte[] DecodeDsaSignature(byte[] der, int size)
 		{
-			List<byte[]> parts = Asn1Value.SplitElements(Asn1Value.DecodeAny(der)._nRc);
+			List<byte[]> parts = Asn1Value.SplitElements(Asn1Value.DecodeAny(der).ContentOctets);
 			byte[] raw = new byte[2 * size];
 			for (int i = 0; i < 2; i++)
 			{

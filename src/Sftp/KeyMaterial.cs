@@ -6,19 +6,19 @@ namespace Sftp
 	/// </summary>
 	internal class KeyMaterial
 	{
-		protected internal AsymmetricKey _FK;
+		protected internal AsymmetricKey PrivateKey;
 		protected internal IHandleBase PublicKey;
 		protected internal int KeyType;
 		protected internal int KeySize;
 
 		public AsymmetricKey GetPrivateKey()
 		{
-			return _FK;
+			return PrivateKey;
 		}
 
 		public AsymmetricKey _QeA()
 		{
-			return _FK;
+			return PrivateKey;
 		}
 
 		public IHandleBase GetPublicKey()

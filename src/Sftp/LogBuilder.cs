@@ -122,7 +122,7 @@ namespace Sftp
 		public void _hXC(byte[] data) { AppendHex(data); }
 
 		/// <summary>Replaces the content by the hex digits of its bytes.</summary>
-		public void _8tA() { SetText(ByteUtil.ToHex(GetBytes())); }
+		public void ConvertToHex() { SetText(ByteUtil.ToHex(GetBytes())); }
 	}
 }
 

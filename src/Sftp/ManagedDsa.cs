@@ -238,8 +238,8 @@ namespace Sftp
             {
                 // Generate a new q
 
-                this.subgroupOrder = BigNumberHelper._IQC(qMin, qMax, BigNumber._6EB, BigNumber._35c, pg);
-                this.modulus = BigNumberHelper._IQC(pMin, pMax, BigNumber._35c, this.subgroupOrder, pg);
+                this.subgroupOrder = BigNumberHelper.FindPrimeInRange(qMin, qMax, BigNumber._6EB, BigNumber._35c, pg);
+                this.modulus = BigNumberHelper.FindPrimeInRange(pMin, pMax, BigNumber._35c, this.subgroupOrder, pg);
             }
             while (this.modulus == null);
 
@@ -467,11 +467,11 @@ namespace Sftp
 
             // sanity check
 
-            if (this.forceLegalKeySizes && !BigNumberHelper._Hy(this.LegalKeySizesValue, P.BitLength()))
+            if (this.forceLegalKeySizes && !BigNumberHelper.IsValidKeySize(this.LegalKeySizesValue, P.BitLength()))
             {
                 // This is only reached when size checking was enabled in the constructor and the
                 // modulus bit length is not a legal size.
-                BigNumberHelper._A4b(this.LegalKeySizesValue);
+                BigNumberHelper.ThrowInvalidKeySize(this.LegalKeySizesValue);
             }
 
             // The key size is taken from the actual bit length of P, replacing any size set

@@ -21,61 +21,61 @@ namespace Sftp
 		private ObjectList childCache;
 		private readonly ElementInfo name;
 
-		internal ObjectList _20C;
-		internal ObjectList _ZTd;
-		internal string _6lC = "";
-		internal int _JZB;
-		internal int _VeC;
-		internal int _Rjc;
-		internal int _X3;
+		internal ObjectList Attributes;
+		internal ObjectList Namespaces;
+		internal string Text = "";
+		internal int TagStart;
+		internal int TagEnd;
+		internal int ContentStart;
+		internal int ContentEnd;
 
 		public DomElement(DomElement parent, ElementInfo name, ObjectList attributes, ObjectList namespaces, int tagStart, int contentStart)
 		{
 			this.parent = parent;
 			this.name = name;
-			_20C = attributes;
-			_ZTd = namespaces;
-			_JZB = tagStart;
-			_Rjc = contentStart;
+			Attributes = attributes;
+			Namespaces = namespaces;
+			TagStart = tagStart;
+			ContentStart = contentStart;
 		}
 
-		public DomElement _pEA() { return parent; }
+		public DomElement GetParent() { return parent; }
 
 		/// <summary>The name with its namespace URI ("uri/local", or the local name with no URI).</summary>
-		public string _2Sd()
+		public string GetExpandedName()
 		{
-			string uri = name._MCb;
-			return uri.Length > 0 && !uri.EndsWith("/", StringComparison.Ordinal) ? uri + "/" + name._X0 : uri + name._X0;
+			string uri = name.NamespaceUri;
+			return uri.Length > 0 && !uri.EndsWith("/", StringComparison.Ordinal) ? uri + "/" + name.LocalName : uri + name.LocalName;
 		}
 
 		/// <summary>The name as written (with its prefix).</summary>
-		public string _vbC() { return name._eJd; }
+		public string GetQualifiedName() { return name.QualifiedName; }
 
-		public string _M1c() { return name._X0; }
+		public string GetLocalName() { return name.LocalName; }
 
-		public string _ggB() { return name._MCb; }
+		public string GetNamespaceUri() { return name.NamespaceUri; }
 
-		public string _ubb() { return name._vcB; }
+		public string GetPrefix() { return name.Prefix; }
 
-		public int _4rb() { return childCount; }
+		public int CountChildren() { return childCount; }
 
-		public int _BUc() { return childCount; }
+		public int GetChildCount() { return childCount; }
 
 		public int ChildCount() { return childCount; }
 
-		public string _sPB() { return _6lC; }
+		public string GetTextValue() { return Text; }
 
-		public string GetText() { return _6lC; }
+		public string GetText() { return Text; }
 
-		public void _bwb(string text) { _6lC = text; }
+		public void SetText(string text) { Text = text; }
 
 		/// <summary>The path from the root, "/a/b/c".</summary>
-		public string _mEd()
+		public string GetPath()
 		{
-			return (parent != null ? parent._mEd() : "") + "/" + _vbC();
+			return (parent != null ? parent.GetPath() : "") + "/" + GetQualifiedName();
 		}
 
-		public ObjectList _RM()
+		public ObjectList GetChildren()
 		{
 			if (childCache == null)
 			{
@@ -89,7 +89,7 @@ namespace Sftp
 		}
 
 		/// <summary>The child at index (the first for a negative index, null past the end).</summary>
-		public DomElement _p5C(int index)
+		public DomElement ChildAt(int index)
 		{
 			DomElement child = firstChild;
 			while (index-- > 0 && child != null)
@@ -99,11 +99,11 @@ namespace Sftp
 			return child;
 		}
 
-		public DomElement GetChild(int index) { return _p5C(index); }
+		public DomElement GetChild(int index) { return ChildAt(index); }
 
 		public bool HasName(string text)
 		{
-			return text.Length == 0 || text.Equals("*") || string.Equals(name._eJd, text, StringComparison.OrdinalIgnoreCase) || string.Equals(name._X0, text, StringComparison.OrdinalIgnoreCase) || string.Equals(_2Sd(), text, StringComparison.OrdinalIgnoreCase);
+			return text.Length == 0 || text.Equals("*") || string.Equals(name.QualifiedName, text, StringComparison.OrdinalIgnoreCase) || string.Equals(name.LocalName, text, StringComparison.OrdinalIgnoreCase) || string.Equals(GetExpandedName(), text, StringComparison.OrdinalIgnoreCase);
 		}
 
 		public DomElement FindChild(string text)
@@ -119,20 +119,20 @@ namespace Sftp
 		}
 
 		/// <summary>The URI of a prefix (or the URI itself) declared here or on an ancestor; "" when none.</summary>
-		public string _w4A(string prefixOrUri)
+		public string LookupNamespaceUri(string prefixOrUri)
 		{
-			for (int i = 0; i < _ZTd.Count; i++)
+			for (int i = 0; i < Namespaces.Count; i++)
 			{
-				NamespaceBinding binding = (NamespaceBinding)_ZTd[i];
-				if (binding._vcB.Equals(prefixOrUri) || binding._qwB().Equals(prefixOrUri))
+				NamespaceBinding binding = (NamespaceBinding)Namespaces[i];
+				if (binding.Prefix.Equals(prefixOrUri) || binding.GetUri().Equals(prefixOrUri))
 				{
-					return binding._qwB();
+					return binding.GetUri();
 				}
 			}
-			return parent == null ? "" : parent._w4A(prefixOrUri);
+			return parent == null ? "" : parent.LookupNamespaceUri(prefixOrUri);
 		}
 
-		public void _LgB(DomElement child)
+		public void AppendChild(DomElement child)
 		{
 			child.parent = this;
 			childCount++;
@@ -151,7 +151,7 @@ namespace Sftp
 		}
 
 		/// <summary>Removes a direct child; the child keeps its own links.</summary>
-		public void _cbb(DomElement child)
+		public void RemoveChild(DomElement child)
 		{
 			if (child.parent != this)
 			{
@@ -177,7 +177,7 @@ namespace Sftp
 			childCache = null;
 		}
 
-		public void _ChB()
+		public void ClearChildren()
 		{
 			for (DomElement child = firstChild; child != null; child = child.next)
 			{
@@ -193,7 +193,7 @@ namespace Sftp
 		/// ("prefix:local", "*"), and one predicate: a position "[2]", an attribute "[@a='v']" or
 		/// "[last()-n]". With matchSelf the step is checked against this element itself.
 		/// </summary>
-		public DomElement _Fxc(Tokenizer tokenizer, bool matchSelf)
+		public DomElement SelectPath(Tokenizer tokenizer, bool matchSelf)
 		{
 			DomElement result = null;
 			string step = tokenizer.NextToken();
@@ -218,7 +218,7 @@ namespace Sftp
 				index = step.IndexOf(":", StringComparison.Ordinal);
 				if (index != -1)
 				{
-					string uri = _w4A(step.Substring(0, index).Trim());
+					string uri = LookupNamespaceUri(step.Substring(0, index).Trim());
 					if (uri.Length == 0)
 					{
 						return null;
@@ -252,7 +252,7 @@ namespace Sftp
 			}
 			if (tokenizer.HasMoreTokens() && result != null)
 			{
-				return result._Fxc(tokenizer, false);
+				return result.SelectPath(tokenizer, false);
 			}
 			return result;
 		}
@@ -330,10 +330,10 @@ namespace Sftp
 				prefix = attribute.Substring(0, colon);
 				attribute = attribute.Substring(colon + 1);
 			}
-			for (int i = 0; i < _20C.Count; i++)
+			for (int i = 0; i < Attributes.Count; i++)
 			{
-				AttributeRecord record = (AttributeRecord)_20C[i];
-				if ((prefix.Length == 0 || record._APA().Equals(prefix)) && record._aiA().Equals(attribute) && record._OGC().Equals(value))
+				AttributeRecord record = (AttributeRecord)Attributes[i];
+				if ((prefix.Length == 0 || record.GetPrefix().Equals(prefix)) && record.GetLocalName().Equals(attribute) && record.GetValue().Equals(value))
 				{
 					return true;
 				}
@@ -345,10 +345,10 @@ namespace Sftp
 	/// <summary>The name of an element or attribute: prefix, local name, namespace URI and the name as written.</summary>
 	internal class ElementInfo
 	{
-		internal string _vcB;
-		internal string _X0;
-		internal string _MCb;
-		internal string _eJd;
+		internal string Prefix;
+		internal string LocalName;
+		internal string NamespaceUri;
+		internal string QualifiedName;
 
 		public ElementInfo(string name) : this("", name, "", name)
 		{
@@ -356,10 +356,10 @@ namespace Sftp
 
 		public ElementInfo(string prefix, string localName, string namespaceUri, string qualifiedName)
 		{
-			_vcB = prefix;
-			_X0 = localName;
-			_MCb = namespaceUri;
-			_eJd = qualifiedName;
+			Prefix = prefix;
+			LocalName = localName;
+			NamespaceUri = namespaceUri;
+			QualifiedName = qualifiedName;
 		}
 	}
 
@@ -379,28 +379,28 @@ namespace Sftp
 			this.value = value;
 		}
 
-		public string _aiA() { return localName; }
+		public string GetLocalName() { return localName; }
 
-		public string _OGC() { return value; }
+		public string GetValue() { return value; }
 
-		public string _APA() { return prefix; }
+		public string GetPrefix() { return prefix; }
 
-		public void _UNA(string uri) { namespaceUri = uri; }
+		public void SetNamespaceUri(string uri) { namespaceUri = uri; }
 	}
 
 	/// <summary>A namespace declaration: the URI and the prefix bound to it.</summary>
 	internal class NamespaceBinding
 	{
 		private readonly string uri;
-		internal string _vcB;
+		internal string Prefix;
 
 		public NamespaceBinding(string uri, string prefix)
 		{
 			this.uri = uri;
-			_vcB = prefix;
+			Prefix = prefix;
 		}
 
-		public string _qwB() { return uri; }
+		public string GetUri() { return uri; }
 	}
 
 	/// <summary>
@@ -413,16 +413,16 @@ namespace Sftp
 		private IList<NamespaceBinding> current;
 		private int emptyScopes;
 
-		public void _P0B()
+		public void Clear()
 		{
 			scopes.Clear();
 			current = null;
 			emptyScopes = 0;
 		}
 
-		public IList<NamespaceBinding> _nqB() { return current; }
+		public IList<NamespaceBinding> GetCurrentBindings() { return current; }
 
-		public void _8ib(NamespaceBinding binding)
+		public void AddBinding(NamespaceBinding binding)
 		{
 			if (current == null)
 			{
@@ -438,14 +438,14 @@ namespace Sftp
 		}
 
 		/// <summary>Opens the scope of an element.</summary>
-		public void _ctc()
+		public void OpenScope()
 		{
 			current = null;
 			emptyScopes++;
 		}
 
 		/// <summary>Closes the scope of the innermost element.</summary>
-		public void _MaA()
+		public void CloseScope()
 		{
 			if (emptyScopes > 0)
 			{
@@ -463,7 +463,7 @@ namespace Sftp
 		}
 
 		/// <summary>The nearest declaration of a prefix, or null.</summary>
-		public NamespaceBinding _i2c(string prefix)
+		public NamespaceBinding FindBinding(string prefix)
 		{
 			prefix = prefix ?? "";
 			for (int i = scopes.Count - 1; i >= 0; i--)
@@ -474,7 +474,7 @@ namespace Sftp
 				}
 				foreach (NamespaceBinding binding in scopes[i])
 				{
-					if (prefix.Equals(binding._vcB))
+					if (prefix.Equals(binding.Prefix))
 					{
 						return binding;
 					}
@@ -489,7 +489,7 @@ namespace Sftp
 	{
 		private readonly Dictionary<string, string> names = new Dictionary<string, string>();
 
-		public string _Bfc(StringBuilder buffer, int start, int end)
+		public string Intern(StringBuilder buffer, int start, int end)
 		{
 			string text = buffer.ToString(start, end - start);
 			string known;
@@ -505,18 +505,18 @@ namespace Sftp
 	/// <summary>The receiver of the markup reader's events, handed in as its owner.</summary>
 	internal interface MarkupHandler
 	{
-		void _8z(string text);
-		void _Xhd(string prefix, string uri);
-		void _vSA(string uri);
-		void _QEc(string text);
-		void _iiC(string name, string[] value);
-		void _dkc(string namespaceUri, string localName, string qualifiedName, bool isEmpty);
-		void _l0(string namespaceUri, string localName, string qualifiedName, bool isEmpty);
-		void _tud(string text);
-		void _EsA(string text);
-		void _E9C(string name, string content);
-		void _t9A(string text);
-		void _TDA(int code, string message);
+		void OnText(string text);
+		void OnNamespaceDeclared(string prefix, string uri);
+		void OnNamespaceEnd(string uri);
+		void OnIgnorableText(string text);
+		void OnEntity(string name, string[] value);
+		void OnStartElement(string namespaceUri, string localName, string qualifiedName, bool isEmpty);
+		void OnEndElement(string namespaceUri, string localName, string qualifiedName, bool isEmpty);
+		void OnXmlDeclaration(string text);
+		void OnComment(string text);
+		void OnDoctype(string name, string content);
+		void OnDoctypeName(string text);
+		void OnError(int code, string message);
 	}
 
 	/// <summary>The matches of a pattern in one input, walked one after another.</summary>
@@ -530,18 +530,18 @@ namespace Sftp
 		}
 
 		/// <summary>Whether there is a match.</summary>
-		public bool _6Zc() { return cursor.IsMatched(); }
+		public bool IsMatched() { return cursor.IsMatched(); }
 
-		public string _aPB(int group) { return cursor.GetGroupValue(group); }
+		public string GetGroupValue(int group) { return cursor.GetGroupValue(group); }
 
 		/// <summary>Moves to the next match.</summary>
-		public bool _7IA() { return cursor.MoveNext(); }
+		public bool MoveNext() { return cursor.MoveNext(); }
 	}
 
 	internal static class PatternMatcherExtensions
 	{
 		/// <summary>The matches of the pattern in input.</summary>
-		public static RegexMatch _P7b(this PatternMatcher pattern, string input)
+		public static RegexMatch FindMatches(this PatternMatcher pattern, string input)
 		{
 			return new RegexMatch(pattern.Match(input));
 		}
@@ -553,13 +553,13 @@ namespace Sftp
 	/// <summary>Runs a path over the reader's document: the element it selects becomes current.</summary>
 	internal class XPathExecutor
 	{
-		public void _Po(MarkupReader reader, string path)
+		public void Execute(MarkupReader reader, string path)
 		{
 			reader.ValidateXPath(path);
 		}
 
 		/// <summary>Reads the document from the stream, then the reader's path applies to it.</summary>
-		public void _G3(MarkupReader reader, Collections.TransferStream stream, bool keepState)
+		public void ExecuteStream(MarkupReader reader, Collections.TransferStream stream, bool keepState)
 		{
 			reader.ParseStream(stream);
 		}
@@ -568,7 +568,7 @@ namespace Sftp
 	/// <summary>Selects the element of a path in the reader's document tree.</summary>
 	internal class XPathNodeSelector
 	{
-		public void _vFB(MarkupReader reader, string path)
+		public void Select(MarkupReader reader, string path)
 		{
 			reader.ValidateXPath(path);
 		}

@@ -620,7 +620,7 @@ namespace Sftp
 			if (separator > -1)
 			{
 				string prefix = ByteUtil.Substring(declaration, 0, separator);
-				string uri = ByteUtil._fyb(declaration, separator + 1);
+				string uri = ByteUtil.SubstringStartingAt(declaration, separator + 1);
 				NamespaceBinding binding = new NamespaceBinding(uri, prefix);
 				if (this.recordNamespaces)
 				{
@@ -631,15 +631,15 @@ namespace Sftp
 				{
 					foreach (ElementInfo current in this.elementStack)
 					{
-						if (current._vcB.Equals(prefix) && current._MCb.Equals(""))
+						if (current.Prefix.Equals(prefix) && current.NamespaceUri.Equals(""))
 						{
-							current._MCb = uri;
+							current.NamespaceUri = uri;
 						}
 					}
 				}
 				else
 				{
-					this.namespaceScope._8ib(binding);
+					this.namespaceScope.AddBinding(binding);
 				}
 			}
 		}
@@ -753,7 +753,7 @@ namespace Sftp
 			this.entityStart = 0;
 			this.entityEnd = 0;
 			this.openElements.Clear();
-			this.namespaceScope._P0B();
+			this.namespaceScope.Clear();
 			this.rootNode = null;
 			this.currentNode = null;
 			this.attributes.Clear();
@@ -771,13 +771,13 @@ namespace Sftp
 		internal string GetAttributeName(int index)
 		{
 			AttributeRecord record = (AttributeRecord)this.attributes[index];
-			return record._aiA();
+			return record.GetLocalName();
 		}
 
 		internal string GetAttributeValue(int index)
 		{
 			AttributeRecord record = (AttributeRecord)this.attributes[index];
-			return record._OGC();
+			return record.GetValue();
 		}
 
 		/// <summary>
@@ -789,9 +789,9 @@ namespace Sftp
 			for (int i = 0; i < this.attributes.Count; i++)
 			{
 				AttributeRecord record = (AttributeRecord)this.attributes[i];
-				if (record._aiA().Equals(name))
+				if (record.GetLocalName().Equals(name))
 				{
-					return record._OGC();
+					return record.GetValue();
 				}
 			}
 			if (this.errorOnEmptyAttribute)
@@ -810,9 +810,9 @@ namespace Sftp
 			for (int i = 0; i < this.attributes.Count; i++)
 			{
 				AttributeRecord record = (AttributeRecord)this.attributes[i];
-				if (ByteUtil.EqualsIgnoreCase(record._aiA(), name))
+				if (ByteUtil.EqualsIgnoreCase(record.GetLocalName(), name))
 				{
-					return record._OGC();
+					return record.GetValue();
 				}
 			}
 			if (this.errorOnEmptyAttribute)
@@ -834,20 +834,20 @@ namespace Sftp
 			}
 			if (remove)
 			{
-				if (this.currentNode._pEA() == null)
+				if (this.currentNode.GetParent() == null)
 				{
 					this.currentNode = null;
 				}
 				else
 				{
-					DomElement parent = this.currentNode._pEA();
-					parent._cbb(this.currentNode);
+					DomElement parent = this.currentNode.GetParent();
+					parent.RemoveChild(this.currentNode);
 					this.currentNode = parent;
 				}
 			}
 			else
 			{
-				this.currentNode._ChB();
+				this.currentNode.ClearChildren();
 			}
 			this.lastSelectedNode = null;
 			this.lastSelectedPath = "";
@@ -877,11 +877,11 @@ namespace Sftp
 		{
 			if (this.currentNode != null)
 			{
-				return this.currentNode._w4A(name);
+				return this.currentNode.LookupNamespaceUri(name);
 			}
 			if (this.rootNode != null)
 			{
-				return this.rootNode._w4A(name);
+				return this.rootNode.LookupNamespaceUri(name);
 			}
 			return "";
 		}
@@ -927,7 +927,7 @@ namespace Sftp
 			// The branch depends on the result of ByteUtil._ATc for the encoding found so far. If
 			// a 32-bit mark matched, nothing is fed. For a 16-bit mark the two bytes after it
 			// start the header.
-			if (!ByteUtil._ATc(this.detectedEncoding))
+			if (!ByteUtil.IsNullOrEmptyText(this.detectedEncoding))
 			{
 				if (!isUtf16)
 				{
@@ -1077,13 +1077,13 @@ namespace Sftp
 		public void ExecuteXPath(string path)
 		{
 			XPathExecutor executor = new XPathExecutor();
-			executor._Po(this, path);
+			executor.Execute(this, path);
 		}
 
 		public void ExecuteXPathStream(TransferStream stream)
 		{
 			XPathExecutor executor = new XPathExecutor();
-			executor._G3(this, stream, false);
+			executor.ExecuteStream(this, stream, false);
 		}
 
 		public virtual bool HasNode(string path)
@@ -1103,7 +1103,7 @@ namespace Sftp
 				throw new CryptoException(MarkupReader.ErrorDomUnavailable, "BuildDOM must have been enabled when parsing the file");
 			}
 			XPathNodeSelector selector = new XPathNodeSelector();
-			selector._vFB(this, path);
+			selector.Select(this, path);
 		}
 
 		public void SetCacheContent(bool value)
@@ -1129,7 +1129,7 @@ namespace Sftp
 		public DomElement GetElementNode(int index)
 		{
 			this.CheckElementIndex(index);
-			return this.currentNode._p5C(index);
+			return this.currentNode.ChildAt(index);
 		}
 
 		/// <summary>
@@ -1137,7 +1137,7 @@ namespace Sftp
 		/// </summary>
 		internal void CheckElementIndex(int index)
 		{
-			if (index < 0 || index >= this.currentNode._BUc())
+			if (index < 0 || index >= this.currentNode.GetChildCount())
 			{
 				throw new CryptoException(202, "Invalid ElementIndex.");
 			}
@@ -1149,7 +1149,7 @@ namespace Sftp
 			{
 				return new ObjectList();
 			}
-			return this.currentNode._RM();
+			return this.currentNode.GetChildren();
 		}
 
 		public int GetElementCount()
@@ -1158,7 +1158,7 @@ namespace Sftp
 			{
 				return 0;
 			}
-			return this.currentNode._BUc();
+			return this.currentNode.GetChildCount();
 		}
 
 		public NamespaceBinding GetNamespace(int index)
@@ -1453,7 +1453,7 @@ namespace Sftp
 			{
 				return "";
 			}
-			return this.GetSubstring(this.currentNode._JZB, this.currentNode._VeC);
+			return this.GetSubstring(this.currentNode.TagStart, this.currentNode.TagEnd);
 		}
 
 		public string GetXContents()
@@ -1462,7 +1462,7 @@ namespace Sftp
 			{
 				return "";
 			}
-			return this.GetSubstring(this.currentNode._Rjc, this.currentNode._X3);
+			return this.GetSubstring(this.currentNode.ContentStart, this.currentNode.ContentEnd);
 		}
 
 		public string GetSubstring(int start, int end)
@@ -1476,7 +1476,7 @@ namespace Sftp
 			{
 				return "";
 			}
-			return this.currentNode._2Sd();
+			return this.currentNode.GetExpandedName();
 		}
 
 		public string GetNodeNamespaceUri()
@@ -1485,7 +1485,7 @@ namespace Sftp
 			{
 				return "";
 			}
-			return this.currentNode._vbC();
+			return this.currentNode.GetQualifiedName();
 		}
 
 		public string GetNodeSource()
@@ -1494,7 +1494,7 @@ namespace Sftp
 			{
 				return "";
 			}
-			return this.currentNode._M1c();
+			return this.currentNode.GetLocalName();
 		}
 
 		public string GetNodeParentName()
@@ -1503,16 +1503,16 @@ namespace Sftp
 			{
 				return "";
 			}
-			return this.currentNode._ggB();
+			return this.currentNode.GetNamespaceUri();
 		}
 
 		public string GetParentNamespaceUri()
 		{
-			if (this.currentNode == null || this.currentNode._pEA() == null)
+			if (this.currentNode == null || this.currentNode.GetParent() == null)
 			{
 				return "";
 			}
-			return this.currentNode._pEA()._vbC();
+			return this.currentNode.GetParent().GetQualifiedName();
 		}
 
 		public int GetNodeLineNumber()
@@ -1521,7 +1521,7 @@ namespace Sftp
 			{
 				return 0;
 			}
-			return this.currentNode._4rb();
+			return this.currentNode.CountChildren();
 		}
 
 		public string GetNodeTag()
@@ -1530,7 +1530,7 @@ namespace Sftp
 			{
 				return "";
 			}
-			return this.currentNode._ubb();
+			return this.currentNode.GetPrefix();
 		}
 
 		public string GetNodeTextValue()
@@ -1539,7 +1539,7 @@ namespace Sftp
 			{
 				return "";
 			}
-			return this.currentNode._6lC.ToString();
+			return this.currentNode.Text.ToString();
 		}
 
 		public string GetLastXPathResult()
@@ -1572,7 +1572,7 @@ namespace Sftp
 			if (path.StartsWith("/", StringComparison.Ordinal))
 			{
 				absolute = true;
-				path = ByteUtil._fyb(path, 1);
+				path = ByteUtil.SubstringStartingAt(path, 1);
 			}
 			DomElement node = null;
 			// A relative path starts from the current node, or from the root when there is none.
@@ -1587,7 +1587,7 @@ namespace Sftp
 			Tokenizer tokenizer = new Tokenizer(path, "/");
 			if (tokenizer.HasMoreTokens() && node != null)
 			{
-				node = node._Fxc(tokenizer, absolute);
+				node = node.SelectPath(tokenizer, absolute);
 			}
 			this.lastSelectedNode = node;
 			return node;
@@ -1624,11 +1624,11 @@ namespace Sftp
 			if (node != null)
 			{
 				this.currentNode = node;
-				this.attributes = this.currentNode._20C;
-				this.namespaces = this.currentNode._ZTd;
+				this.attributes = this.currentNode.Attributes;
+				this.namespaces = this.currentNode.Namespaces;
 				if (this.resolveXPathOnSet)
 				{
-					path = node._mEd();
+					path = node.GetPath();
 				}
 				this.lastXPath = path;
 			}
@@ -1704,7 +1704,7 @@ namespace Sftp
 			this.OnText(text);
 			if (this.buildDom && this.currentNode != null)
 			{
-				this.currentNode._6lC += text;
+				this.currentNode.Text += text;
 			}
 			this.rawStart = this.rawEnd;
 			this.textStart = this.textEnd;
@@ -1736,7 +1736,7 @@ namespace Sftp
 				this.OnText(text);
 				if (this.buildDom && this.currentNode != null)
 				{
-					this.currentNode._6lC += text;
+					this.currentNode.Text += text;
 					break;
 				}
 				break;
@@ -1760,7 +1760,7 @@ namespace Sftp
 					this.OnText(text);
 					if (this.buildDom && this.currentNode != null)
 					{
-						this.currentNode._6lC += text;
+						this.currentNode.Text += text;
 					}
 				}
 				if (end < this.textEnd)
@@ -1783,7 +1783,7 @@ namespace Sftp
 					this.rawStart = this.rawEnd;
 					if (this.buildDom && this.currentNode != null)
 					{
-						this.currentNode._6lC += text;
+						this.currentNode.Text += text;
 					}
 				}
 				// In mode 3 the trimmed whitespace stays pending by leaving textStart at the trim
@@ -1871,7 +1871,7 @@ namespace Sftp
 				// In strict mode an entity that yields no decoded text is refused when
 				// ByteUtil._ATc holds for its name, and the message shows the character before the
 				// name.
-				if (!this.IsLenient() && ByteUtil._ATc(text))
+				if (!this.IsLenient() && ByteUtil.IsNullOrEmptyText(text))
 				{
 					throw new CryptoException(MarkupReader.ErrorInvalidCharacter, "Unescaped character " + this.inputBuffer[this.entityStart - 1] + " in the XML");
 				}
@@ -1894,19 +1894,19 @@ namespace Sftp
 
 		private void EndElementName()
 		{
-			this.elementName = this.nameTable._Bfc(this.inputBuffer, this.tokenStart, this.tokenEnd);
+			this.elementName = this.nameTable.Intern(this.inputBuffer, this.tokenStart, this.tokenEnd);
 			this.tokenStart = this.position;
 			this.attributeName = "";
 			if (this.trackElements)
 			{
-				this.namespaceScope._ctc();
+				this.namespaceScope.OpenScope();
 				this.openElements.Add(this.elementName);
 			}
 		}
 
 		private void EndAttributeName()
 		{
-			this.attributeName = this.nameTable._Bfc(this.inputBuffer, this.tokenStart, this.tokenEnd);
+			this.attributeName = this.nameTable.Intern(this.inputBuffer, this.tokenStart, this.tokenEnd);
 			this.tokenStart = this.position;
 		}
 
@@ -1923,7 +1923,7 @@ namespace Sftp
 				int separator = this.attributeName.IndexOf(":", StringComparison.Ordinal);
 				if (separator > 0)
 				{
-					prefix = ByteUtil._fyb(this.attributeName, separator + 1);
+					prefix = ByteUtil.SubstringStartingAt(this.attributeName, separator + 1);
 				}
 				string uri = this.GetNameToken();
 				NamespaceBinding binding = new NamespaceBinding(uri, prefix);
@@ -1931,13 +1931,13 @@ namespace Sftp
 				{
 					this.namespaces.Add(binding);
 				}
-				this.namespaceScope._8ib(binding);
+				this.namespaceScope.AddBinding(binding);
 				for (int i = 0; i < this.attributes.Count; i++)
 				{
 					AttributeRecord record = (AttributeRecord)this.attributes[i];
-					if (record != null && prefix.Equals(record._APA()))
+					if (record != null && prefix.Equals(record.GetPrefix()))
 					{
-						record._UNA(uri);
+						record.SetNamespaceUri(uri);
 					}
 				}
 				this.OnNamespaceDeclared(prefix, uri);
@@ -1959,7 +1959,7 @@ namespace Sftp
 				{
 					info = new ElementInfo(this.attributeName);
 				}
-				this.AddAttribute(info._X0, info._MCb, info._vcB, this.GetValueToken());
+				this.AddAttribute(info.LocalName, info.NamespaceUri, info.Prefix, this.GetValueToken());
 			}
 			this.attributeName = "";
 			this.tokenStart = this.position;
@@ -1993,17 +1993,17 @@ namespace Sftp
 				{
 					info = new ElementInfo(this.keepPrefixes ? this.elementName : this.StripPrefix(this.elementName));
 				}
-				this.OnStartElement(info._MCb, info._X0, this.elementName, isEmpty);
+				this.OnStartElement(info.NamespaceUri, info.LocalName, this.elementName, isEmpty);
 				if (this.buildDom)
 				{
 					this.currentNode = new DomElement(this.currentNode, info, this.attributes, this.namespaces, this.elementStart, this.position);
-					if (this.currentNode._pEA() == null)
+					if (this.currentNode.GetParent() == null)
 					{
 						this.rootNode = this.currentNode;
 					}
 					else
 					{
-						this.currentNode._pEA()._LgB(this.currentNode);
+						this.currentNode.GetParent().AppendChild(this.currentNode);
 					}
 					// A cached lookup that found nothing is cleared when a node is added, so the
 					// same path is evaluated again against the larger tree.
@@ -2027,7 +2027,7 @@ namespace Sftp
 		private void EndElement(bool isEmpty)
 		{
 			this.EmitText(0);
-			string name = (!isEmpty) ? this.nameTable._Bfc(this.inputBuffer, this.tokenStart, this.tokenEnd) : this.elementName;
+			string name = (!isEmpty) ? this.nameTable.Intern(this.inputBuffer, this.tokenStart, this.tokenEnd) : this.elementName;
 			if (this.insideScript && ByteUtil.EqualsIgnoreCase(name, MarkupReader.ScriptTag))
 			{
 				this.insideScript = false;
@@ -2045,40 +2045,40 @@ namespace Sftp
 				}
 				if (this.buildDom && this.currentNode != null)
 				{
-					// The node keeps where its end tag finishes (_VeC) and where its inner content
-					// ends (_X3). An empty element gets zero-length content.
-					this.currentNode._VeC = this.position;
+					// The node keeps where its end tag finishes (TagEnd) and where its inner content
+					// ends (ContentEnd). An empty element gets zero-length content.
+					this.currentNode.TagEnd = this.position;
 					if (isEmpty)
 					{
-						this.currentNode._X3 = this.currentNode._Rjc;
+						this.currentNode.ContentEnd = this.currentNode.ContentStart;
 					}
 					else
 					{
-						this.currentNode._X3 = this.elementStart;
+						this.currentNode.ContentEnd = this.elementStart;
 					}
 					// When whitespace is preserved and a node has no text of its own, content made
 					// only of whitespace is stored as its text.
-					if (this.preserveWhitespace && this.currentNode._sPB().Length == 0 && this.currentNode._X3 > this.currentNode._Rjc)
+					if (this.preserveWhitespace && this.currentNode.GetTextValue().Length == 0 && this.currentNode.ContentEnd > this.currentNode.ContentStart)
 					{
 						bool onlyWhitespace = true;
-						for (int i = this.currentNode._Rjc; i < this.currentNode._X3; i++)
+						for (int i = this.currentNode.ContentStart; i < this.currentNode.ContentEnd; i++)
 						{
 							if ((this.charClasses[this.inputBuffer[i]] & 1) == 0)
 							{
 								onlyWhitespace = false;
 							}
 						}
-						string content = this.GetSubstring(this.currentNode._Rjc, this.currentNode._X3);
+						string content = this.GetSubstring(this.currentNode.ContentStart, this.currentNode.ContentEnd);
 						if (onlyWhitespace)
 						{
-							this.currentNode._bwb(content);
+							this.currentNode.SetText(content);
 						}
 					}
 				}
 				// The parent is taken before OnEndElement so the handler still sees this node as
 				// current. The tree then moves back up one level.
-				DomElement parent = (this.currentNode == null) ? null : this.currentNode._pEA();
-				this.OnEndElement(info._MCb, info._X0, name, isEmpty);
+				DomElement parent = (this.currentNode == null) ? null : this.currentNode.GetParent();
+				this.OnEndElement(info.NamespaceUri, info.LocalName, name, isEmpty);
 				if (this.buildDom && parent != null)
 				{
 					this.currentNode = parent;
@@ -2092,7 +2092,7 @@ namespace Sftp
 						throw new CryptoException(MarkupReader.ErrorUnbalancedElement, "Unbalanced element tag: " + name);
 					}
 					this.openElements.RemoveAt(this.openElements.Count - 1);
-					IList<NamespaceBinding> list = this.namespaceScope._nqB();
+					IList<NamespaceBinding> list = this.namespaceScope.GetCurrentBindings();
 					if (list != null)
 					{
 						NamespaceBinding binding = null;
@@ -2101,10 +2101,10 @@ namespace Sftp
 							binding = list[j];
 							// Each namespace bound by the closing element is reported as ended
 							// before its scope is popped.
-							this.OnElementEnd(binding._qwB());
+							this.OnElementEnd(binding.GetUri());
 						}
 					}
-					this.namespaceScope._MaA();
+					this.namespaceScope.CloseScope();
 				}
 			}
 			else
@@ -2137,14 +2137,14 @@ namespace Sftp
 			int space = declaration.IndexOf(" ", StringComparison.Ordinal);
 			if (space > -1)
 			{
-				string pairs = ByteUtil._fyb(declaration, space + 1);
-				RegexMatch match = MarkupReader.attributePattern._P7b(pairs);
-				if (match._6Zc())
+				string pairs = ByteUtil.SubstringStartingAt(declaration, space + 1);
+				RegexMatch match = MarkupReader.attributePattern.FindMatches(pairs);
+				if (match.IsMatched())
 				{
 					do
 					{
-						string name = match._aPB(1);
-						string value = match._aPB(3);
+						string name = match.GetGroupValue(1);
+						string value = match.GetGroupValue(3);
 						if (ByteUtil.EqualsIgnoreCase(name, "encoding"))
 						{
 							this.detectedEncoding = value;
@@ -2158,7 +2158,7 @@ namespace Sftp
 							this.attributes.Add(new AttributeRecord(name, "", "", value));
 						}
 					}
-					while (match._7IA());
+					while (match.MoveNext());
 				}
 			}
 			this.OnXmlDeclaration(declaration);
@@ -2188,7 +2188,7 @@ namespace Sftp
 			this.OnDoctype(name.Trim(), content);
 			if (this.buildDom && name.Equals("CDATA") && this.currentNode != null)
 			{
-				this.currentNode._6lC += content;
+				this.currentNode.Text += content;
 			}
 			this.rawStart = this.rawEnd;
 			this.textStart = this.position;
@@ -2218,7 +2218,7 @@ namespace Sftp
 				{
 					throw new CryptoException(MarkupReader.ErrorUnbalancedElement, "Unbalanced element tag: " + name);
 				}
-				if (info._eJd.Equals(name))
+				if (info.QualifiedName.Equals(name))
 				{
 					this.elementStack.Pop();
 				}
@@ -2238,7 +2238,7 @@ namespace Sftp
 			string prefix;
 			if (separator > 0)
 			{
-				localName = ByteUtil._fyb(text, separator + 1);
+				localName = ByteUtil.SubstringStartingAt(text, separator + 1);
 				prefix = ByteUtil.Substring(text, 0, separator);
 			}
 			else
@@ -2252,7 +2252,7 @@ namespace Sftp
 
 		private string LookupElementNamespace(string prefix)
 		{
-			NamespaceBinding binding = this.namespaceScope._i2c(prefix);
+			NamespaceBinding binding = this.namespaceScope.FindBinding(prefix);
 			if (binding == null)
 			{
 				string message = "Unknown element prefix (can't find namespace).";
@@ -2265,7 +2265,7 @@ namespace Sftp
 			}
 			else
 			{
-				return binding._qwB();
+				return binding.GetUri();
 			}
 		}
 
@@ -2275,7 +2275,7 @@ namespace Sftp
 			{
 				return "";
 			}
-			NamespaceBinding binding = this.namespaceScope._i2c(prefix);
+			NamespaceBinding binding = this.namespaceScope.FindBinding(prefix);
 			if (binding == null)
 			{
 				string message = "Unknown attribute prefix (can't find namespace).";
@@ -2288,7 +2288,7 @@ namespace Sftp
 			}
 			else
 			{
-				return binding._qwB();
+				return binding.GetUri();
 			}
 		}
 
@@ -2297,7 +2297,7 @@ namespace Sftp
 			int separator = name.IndexOf(':');
 			if (separator > 0)
 			{
-				return ByteUtil._fyb(name, separator + 1);
+				return ByteUtil.SubstringStartingAt(name, separator + 1);
 			}
 			return name;
 		}
@@ -2339,11 +2339,11 @@ namespace Sftp
 				this.entityStart = ((this.entityStart < this.rawStart) ? 0 : (this.entityStart - this.rawStart));
 				this.entityEnd = ((this.entityEnd < this.rawStart) ? 0 : (this.entityEnd - this.rawStart));
 				// Only an open node whose content start is still after the cut is adjusted.
-				// Whitespace-only content checks in EndElement depend on _Rjc pointing into the
+				// Whitespace-only content checks in EndElement depend on ContentStart pointing into the
 				// current buffer.
-				if (this.preserveWhitespace && this.buildDom && this.currentNode != null && this.currentNode._X3 == 0 && this.currentNode._Rjc >= this.rawStart)
+				if (this.preserveWhitespace && this.buildDom && this.currentNode != null && this.currentNode.ContentEnd == 0 && this.currentNode.ContentStart >= this.rawStart)
 				{
-					this.currentNode._Rjc -= this.rawStart;
+					this.currentNode.ContentStart -= this.rawStart;
 				}
 				this.rawStart = 0;
 			}
@@ -2362,7 +2362,7 @@ namespace Sftp
 				{
 					uri = "http://www.w3.org/XML/1998/namespace";
 				}
-				localName = ByteUtil._fyb(qualifiedName, separator + 1);
+				localName = ByteUtil.SubstringStartingAt(qualifiedName, separator + 1);
 			}
 			// The "xml" URI set above is always replaced by this lookup, so the prefix has to be
 			// declared in scope like any other.
@@ -3077,7 +3077,7 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				this.handler._8z(text);
+				this.handler.OnText(text);
 			}
 		}
 
@@ -3085,7 +3085,7 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				this.handler._Xhd(prefix, uri);
+				this.handler.OnNamespaceDeclared(prefix, uri);
 			}
 		}
 
@@ -3093,7 +3093,7 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				this.handler._vSA(uri);
+				this.handler.OnNamespaceEnd(uri);
 			}
 		}
 
@@ -3101,7 +3101,7 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				this.handler._QEc(text);
+				this.handler.OnIgnorableText(text);
 			}
 		}
 
@@ -3110,7 +3110,7 @@ namespace Sftp
 			if (this.handler != null)
 			{
 				string[] result = new string[] { value._OKb() };
-				this.handler._iiC(name, result);
+				this.handler.OnEntity(name, result);
 				value._PAb(0);
 				value.Append(result[0]);
 			}
@@ -3120,7 +3120,7 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				this.handler._dkc(namespaceUri, localName, qualifiedName, isEmpty);
+				this.handler.OnStartElement(namespaceUri, localName, qualifiedName, isEmpty);
 			}
 		}
 
@@ -3128,7 +3128,7 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				this.handler._l0(namespaceUri, localName, qualifiedName, isEmpty);
+				this.handler.OnEndElement(namespaceUri, localName, qualifiedName, isEmpty);
 			}
 		}
 
@@ -3140,7 +3140,7 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				this.handler._tud(text);
+				this.handler.OnXmlDeclaration(text);
 			}
 		}
 
@@ -3148,7 +3148,7 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				this.handler._EsA(text);
+				this.handler.OnComment(text);
 			}
 		}
 
@@ -3156,7 +3156,7 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				this.handler._E9C(name, content);
+				this.handler.OnDoctype(name, content);
 			}
 		}
 
@@ -3164,7 +3164,7 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				this.handler._t9A(text);
+				this.handler.OnDoctypeName(text);
 			}
 		}
 
@@ -3172,7 +3172,7 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				this.handler._TDA(code, message);
+				this.handler.OnError(code, message);
 			}
 		}
 	}

@@ -84,36 +84,36 @@ namespace Sftp
 		}
 
 		/// <summary>The library loaded last, or "".</summary>
-		public string _CDC()
+		public string GetLibraryPath()
 		{
 			return libraryPath;
 		}
 
 		/// <summary>The slot chosen, -1 before one is.</summary>
-		public int _P8C()
+		public int GetSlotId()
 		{
 			return slotId;
 		}
 
-		public bool _wT()
+		public bool IsLoggedIn()
 		{
 			return loggedIn;
 		}
 
 		/// <summary>False when the token is gone: its session went with it.</summary>
-		public void _45A(bool value)
+		public void SetLoggedIn(bool value)
 		{
 			loggedIn = value;
 		}
 
 		/// <summary>The keys of the last listing (CertificateHandle2, store type 20).</summary>
-		public ObjectList _SjA()
+		public ObjectList GetKeys()
 		{
 			return keys;
 		}
 
-		/// <summary>The index in the listing of the key chosen by _NmA, -1 when none.</summary>
-		public int _DxB()
+		/// <summary>The index in the listing of the key chosen by SelectKey, -1 when none.</summary>
+		public int GetSelectedKeyIndex()
 		{
 			return selectedKey;
 		}
@@ -122,9 +122,9 @@ namespace Sftp
 		/// Loads the library (its C_GetFunctionList) and initializes it; the library loaded before
 		/// is let go first, and "" leaves none.
 		/// </summary>
-		public void _IQA(string path)
+		public void OpenLibrary(string path)
 		{
-			_K4c();
+			CloseLibrary();
 			libraryPath = "";
 			if (path.Length == 0)
 			{
@@ -138,7 +138,7 @@ namespace Sftp
 			IntPtr getFunctionList = Windows ? Authentication.NativeMethods.GetProcAddress(library, "C_GetFunctionList") : dlsym(library, "C_GetFunctionList");
 			if (getFunctionList == IntPtr.Zero)
 			{
-				_K4c();
+				CloseLibrary();
 				throw new CryptoException("The library is no PKCS#11 library: it has no C_GetFunctionList.");
 			}
 			IntPtr list = Marshal.AllocHGlobal(IntPtr.Size);
@@ -162,7 +162,7 @@ namespace Sftp
 		}
 
 		/// <summary>Reports every slot of the library to the view, with its token's fields when it has one.</summary>
-		public void _mDA()
+		public void ListSlots()
 		{
 			foreach (IntPtr slot in GetSlots(false))
 			{
@@ -174,7 +174,7 @@ namespace Sftp
 		}
 
 		/// <summary>Chooses the slot the next login goes to; a session on another slot is closed.</summary>
-		public void _CHC(int slot)
+		public void SelectSlot(int slot)
 		{
 			if (slot != slotId)
 			{
@@ -184,7 +184,7 @@ namespace Sftp
 		}
 
 		/// <summary>Opens a session on the chosen slot, unless one is open, and logs the user in with the PIN.</summary>
-		public void _bX(string pin)
+		public void Login(string pin)
 		{
 			if (session == IntPtr.Zero)
 			{
@@ -219,7 +219,7 @@ namespace Sftp
 			this.pin = pin;
 		}
 
-		public void _FJb()
+		public void Logout()
 		{
 			loggedIn = false;
 			Check(Call(C_Logout, session), "C_Logout");
@@ -229,7 +229,7 @@ namespace Sftp
 		/// Lists the token's keys: one per certificate, then one per public key of an id no
 		/// certificate has, each with the private key of its id (handle 0 when there is none).
 		/// </summary>
-		public void _99C()
+		public void ListKeys()
 		{
 			keys.Clear();
 			selectedKey = -1;
@@ -259,29 +259,29 @@ namespace Sftp
 		/// with its PIN (the store password), and its place in the listing; throws when the token does
 		/// not hold it.
 		/// </summary>
-		public void _NmA(CertificateHandle2 key)
+		public void SelectKey(CertificateHandle2 key)
 		{
 			Hashtable attributes = key.GetAttributes();
 			string path = (string)attributes[Pkcs11CertificateStore.DllPathKey];
 			if (functions == IntPtr.Zero || !path.Equals(libraryPath))
 			{
-				_IQA(path);
+				OpenLibrary(path);
 			}
-			_CHC((int)attributes[Pkcs11CertificateStore.SlotIdKey]);
+			SelectSlot((int)attributes[Pkcs11CertificateStore.SlotIdKey]);
 			if (loggedIn)
 			{
-				_FJb();
+				Logout();
 			}
-			_bX(key.GetStorePassword());
+			Login(key.GetStorePassword());
 			selectedKeyId = (byte[])attributes[Pkcs11CertificateStore.KeyIdKey];
-			_99C();
+			ListKeys();
 			if (selectedKey < 0)
 			{
 				throw new CryptoException("The security key does not hold the key " + ByteUtil.ToHex(selectedKeyId) + ".");
 			}
 		}
 
-		/// <summary>Signs with the private key of the key chosen by _NmA, by a PKCS#11 mechanism (CKM_*) without parameters.</summary>
+		/// <summary>Signs with the private key of the key chosen by SelectKey, by a PKCS#11 mechanism (CKM_*) without parameters.</summary>
 		public byte[] Sign(int mechanism, byte[] data)
 		{
 			IntPtr privateKey = (IntPtr)(long)(ulong)((CertificateHandle2)keys[selectedKey]).GetAttributes()[Pkcs11CertificateStore.PrivateKeyHandleKey];
@@ -316,7 +316,7 @@ namespace Sftp
 		/// Turns the slot watch on or off: while on, a thread compares the slots holding a token
 		/// every half second and raises the view's slot event for each token put in or taken out.
 		/// </summary>
-		public void _92(bool value)
+		public void SetSlotWatch(bool value)
 		{
 			if (value && watch == null)
 			{
@@ -367,9 +367,9 @@ namespace Sftp
 
 		/// <summary>
 		/// Closes the session and lets the library go (finalized when this session initialized it);
-		/// its path stays for _CDC.
+		/// its path stays for GetLibraryPath.
 		/// </summary>
-		public void _K4c()
+		public void CloseLibrary()
 		{
 			lock (syncRoot)
 			{
@@ -399,7 +399,7 @@ namespace Sftp
 		}
 
 		/// <summary>
-		/// Closes the session (which logs the user out); the library stays loaded until _K4c, for a
+		/// Closes the session (which logs the user out); the library stays loaded until CloseLibrary, for a
 		/// closing window that still validates its controls.
 		/// </summary>
 		public void Dispose()

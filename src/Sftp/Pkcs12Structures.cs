@@ -12,12 +12,12 @@ namespace Sftp
 	{
 		protected AsnStructure()
 		{
-			_Bk = 48;
+			TagValue = 48;
 		}
 
 		protected internal override void ReadContent()
 		{
-			ReadFields(SplitElements(_nRc));
+			ReadFields(SplitElements(ContentOctets));
 		}
 
 		/// <summary>The fields in order: each is read from the element at its place and written when present.</summary>
@@ -50,7 +50,7 @@ namespace Sftp
 		{
 			DerStream content = new DerStream();
 			WriteFields(content);
-			stream.WriteContentWithTag(content.GetEncoded(), _Bk);
+			stream.WriteContentWithTag(content.GetEncoded(), TagValue);
 		}
 	}
 
@@ -59,7 +59,7 @@ namespace Sftp
 	{
 		protected AsnList(int tag)
 		{
-			_Bk = tag;
+			TagValue = tag;
 		}
 
 		internal ObjectList Items { get { return children; } }
@@ -68,11 +68,11 @@ namespace Sftp
 
 		public Asn1Value Get(int index) { return GetChild(index); }
 
-		public int _wuA() { return Items.Count; }
+		public int ItemCount() { return Items.Count; }
 
 		public Asn1Value _drA(int index) { return Get(index); }
 
-		internal ObjectList _DJc { get { return Items; } }
+		internal ObjectList ItemList { get { return Items; } }
 
 		public void Add(Asn1Value value) { Items.Add(value); }
 
@@ -83,7 +83,7 @@ namespace Sftp
 			{
 				Get(i).Encode(content);
 			}
-			stream.WriteContentWithTag(content.GetEncoded(), _Bk);
+			stream.WriteContentWithTag(content.GetEncoded(), TagValue);
 		}
 	}
 
@@ -114,25 +114,25 @@ namespace Sftp
 	{
 		public Asn1OctetString()
 		{
-			_Bk = 4;
+			TagValue = 4;
 		}
 
 		protected internal override void ReadContent()
 		{
-			if ((_ONC & 0x20) == 0)
+			if ((DecodedTag & 0x20) == 0)
 			{
 				return;
 			}
 			List<byte> joined = new List<byte>();
-			foreach (byte[] piece in SplitElements(_nRc))
+			foreach (byte[] piece in SplitElements(ContentOctets))
 			{
 				Asn1Value chunk = new Asn1OctetString();
-				chunk._05(false);
+				chunk.SetCheckTagOnDecode(false);
 				chunk.Decode(piece);
-				joined.AddRange(chunk._nRc);
+				joined.AddRange(chunk.ContentOctets);
 			}
-			_nRc = joined.ToArray();
-			_ONC &= ~0x20;
+			ContentOctets = joined.ToArray();
+			DecodedTag &= ~0x20;
 		}
 	}
 
@@ -149,21 +149,21 @@ namespace Sftp
 	{
 		internal new Asn1Value Value;
 
-		internal Asn1Value _Qkc { get { return Value; } set { Value = value; } }
+		internal Asn1Value InnerValue { get { return Value; } set { Value = value; } }
 
 		public AsnExplicit()
 		{
-			_Bk = 0xa0;
+			TagValue = 0xa0;
 		}
 
 		/// <summary>Decodes the wrapper and the one element inside it as the given value.</summary>
 		internal void DecodeAs(byte[] element, Asn1Value inner)
 		{
-			_05(false);
+			SetCheckTagOnDecode(false);
 			Decode(element);
-			inner._05(false);
-			inner.Decode(SplitElements(_nRc)[0]);
-			inner._33c();
+			inner.SetCheckTagOnDecode(false);
+			inner.Decode(SplitElements(ContentOctets)[0]);
+			inner.UseDecodedTag();
 			Value = inner;
 		}
 
@@ -171,7 +171,7 @@ namespace Sftp
 		{
 			DerStream content = new DerStream();
 			Value.Encode(content);
-			stream.WriteContentWithTag(content.GetEncoded(), _Bk);
+			stream.WriteContentWithTag(content.GetEncoded(), TagValue);
 		}
 	}
 
@@ -181,9 +181,9 @@ namespace Sftp
 		internal AsnOidValue AlgorithmId = new AsnOidValue();
 		internal Asn1Value Parameters = new AsnNull();
 
-		internal AsnOidValue _KNb { get { return AlgorithmId; } }
+		internal AsnOidValue AlgorithmOid { get { return AlgorithmId; } }
 
-		internal Asn1Value _Oad { get { return Parameters; } set { Parameters = value; } }
+		internal Asn1Value Params { get { return Parameters; } set { Parameters = value; } }
 
 		internal AsnOidValue Oid
 		{
@@ -231,14 +231,14 @@ namespace Sftp
 		internal Asn1Value Attributes = new Asn1Value();
 		internal byte[] PublicKey = new byte[0];
 
-		internal AsnVersionNumber _fsA { get { return Version; } }
-		internal AlgorithmIdentifierAsn _bdd { get { return Algorithm; } set { Algorithm = value; } }
-		internal AsnOctetString _6cc { get { return PrivateKey; } }
-		internal byte[] _ucA { get { return PublicKey; } set { PublicKey = value; } }
+		internal AsnVersionNumber KeyVersion { get { return Version; } }
+		internal AlgorithmIdentifierAsn PrivateKeyAlgorithm { get { return Algorithm; } set { Algorithm = value; } }
+		internal AsnOctetString PrivateKeyOctets { get { return PrivateKey; } }
+		internal byte[] EncodedPublicKey { get { return PublicKey; } set { PublicKey = value; } }
 
 		public PrivateKeyInfo()
 		{
-			Attributes._Bk = 0xa0;
+			Attributes.TagValue = 0xa0;
 			Attributes.Present = false;
 		}
 
@@ -291,18 +291,18 @@ namespace Sftp
 		internal AsnRawInteger Coefficient = new AsnRawInteger();
 		internal Asn1Value OtherPrimeInfos = new Asn1Value();
 
-		internal AsnRawInteger _9wC { get { return Modulus; } }
-		internal AsnRawInteger _U5A { get { return PublicExponent; } }
-		internal AsnRawInteger _YSA { get { return PrivateExponent; } }
-		internal AsnRawInteger _uUd { get { return Prime1; } }
-		internal AsnRawInteger _yM { get { return Prime2; } }
-		internal AsnRawInteger _1ud { get { return Exponent1; } }
-		internal AsnRawInteger _tcC { get { return Exponent2; } }
-		internal AsnRawInteger _sMc { get { return Coefficient; } }
+		internal AsnRawInteger N { get { return Modulus; } }
+		internal AsnRawInteger E { get { return PublicExponent; } }
+		internal AsnRawInteger D { get { return PrivateExponent; } }
+		internal AsnRawInteger P { get { return Prime1; } }
+		internal AsnRawInteger Q { get { return Prime2; } }
+		internal AsnRawInteger DP { get { return Exponent1; } }
+		internal AsnRawInteger DQ { get { return Exponent2; } }
+		internal AsnRawInteger InverseQ { get { return Coefficient; } }
 
 		public PrivateKeyInfoBuilder()
 		{
-			OtherPrimeInfos._Bk = 48;
+			OtherPrimeInfos.TagValue = 48;
 			OtherPrimeInfos.Present = false;
 		}
 
@@ -319,9 +319,9 @@ namespace Sftp
 		internal AsnRawInteger Q = new AsnRawInteger();
 		internal AsnRawInteger G = new AsnRawInteger();
 
-		internal AsnRawInteger _CqB { get { return P; } }
-		internal AsnRawInteger _8rA { get { return Q; } }
-		internal AsnRawInteger _Efc { get { return G; } }
+		internal AsnRawInteger Prime { get { return P; } }
+		internal AsnRawInteger Subprime { get { return Q; } }
+		internal AsnRawInteger Generator { get { return G; } }
 
 		protected internal override Asn1Value[] Fields()
 		{
@@ -341,7 +341,7 @@ namespace Sftp
 		internal Asn1Item AuthSafe = new Asn1Item();
 		internal Asn1Value MacData = new Asn1Value();
 
-		internal Asn1Item _QTd { get { return AuthSafe; } }
+		internal Asn1Item AuthenticatedSafe { get { return AuthSafe; } }
 
 		public PfxPacket()
 		{
@@ -373,9 +373,9 @@ namespace Sftp
 		internal AsnOidValue ContentType = new AsnOidValue();
 		internal AsnExplicit Content = new AsnExplicit();
 
-		internal AsnExplicit _g7B { get { return Content; } set { Content = value; } }
+		internal AsnExplicit ExplicitContent { get { return Content; } set { Content = value; } }
 
-		internal AsnOidValue _OAd { get { return ContentType; } }
+		internal AsnOidValue ContentTypeOid { get { return ContentType; } }
 
 		protected internal override void ReadFields(List<byte[]> elements)
 		{
@@ -432,7 +432,7 @@ namespace Sftp
 		internal AsnInteger Version = new AsnInteger();
 		internal EncryptedContentInfoAsn ContentInfo = new EncryptedContentInfoAsn();
 
-		internal EncryptedContentInfoAsn _ouC { get { return ContentInfo; } }
+		internal EncryptedContentInfoAsn EncryptedContentInfo { get { return ContentInfo; } }
 
 		protected internal override Asn1Value[] Fields()
 		{
@@ -447,12 +447,12 @@ namespace Sftp
 		internal AlgorithmIdentifierAsn Algorithm = new AlgorithmIdentifierAsn();
 		internal Asn1OctetString EncryptedContent = new Asn1OctetString();
 
-		internal AlgorithmIdentifierAsn _uxc { get { return Algorithm; } }
-		internal Asn1OctetString _26c { get { return EncryptedContent; } }
+		internal AlgorithmIdentifierAsn ContentEncryptionAlgorithm { get { return Algorithm; } }
+		internal Asn1OctetString EncryptedOctets { get { return EncryptedContent; } }
 
 		public EncryptedContentInfoAsn()
 		{
-			EncryptedContent._Bk = 0x80;
+			EncryptedContent.TagValue = 0x80;
 		}
 
 		protected internal override void ReadFields(List<byte[]> elements)
@@ -461,7 +461,7 @@ namespace Sftp
 			Algorithm.Decode(elements[1]);
 			if (elements.Count > 2)
 			{
-				EncryptedContent._05(false);
+				EncryptedContent.SetCheckTagOnDecode(false);
 				EncryptedContent.Decode(elements[2]);
 			}
 		}
@@ -490,8 +490,8 @@ namespace Sftp
 		internal AsnExplicit BagValue = new AsnExplicit();
 		internal AttributeSetAsn BagAttributes = new AttributeSetAsn();
 
-		internal AsnExplicit _Fud { get { return BagValue; } }
-		internal AttributeSetAsn _VnC { get { return BagAttributes; } }
+		internal AsnExplicit BagContent { get { return BagValue; } }
+		internal AttributeSetAsn Attributes { get { return BagAttributes; } }
 
 		public Asn1Attribute()
 		{
@@ -546,8 +546,8 @@ namespace Sftp
 		internal AsnOidValue AttributeType = new AsnOidValue();
 		internal AttributeValueSetAsn Values = new AttributeValueSetAsn();
 
-		internal AsnOidValue _kyC { get { return AttributeType; } }
-		internal AttributeValueSetAsn _ojC { get { return Values; } }
+		internal AsnOidValue TypeOid { get { return AttributeType; } }
+		internal AttributeValueSetAsn ValueSet { get { return Values; } }
 
 		protected internal override Asn1Value[] Fields()
 		{
@@ -569,8 +569,8 @@ namespace Sftp
 		internal AsnOidValue CertType = new AsnOidValue();
 		internal AsnExplicit CertValue = new AsnExplicit();
 
-		internal AsnOidValue _qIC { get { return CertType; } }
-		internal AsnExplicit _5vC { get { return CertValue; } }
+		internal AsnOidValue CertTypeOid { get { return CertType; } }
+		internal AsnExplicit CertificateValue { get { return CertValue; } }
 
 		protected internal override void ReadFields(List<byte[]> elements)
 		{
@@ -590,8 +590,8 @@ namespace Sftp
 		internal AlgorithmIdentifierAsn Algorithm = new AlgorithmIdentifierAsn();
 		internal Asn1OctetString EncryptedKey = new Asn1OctetString();
 
-		internal AlgorithmIdentifierAsn _68B { get { return Algorithm; } }
-		internal Asn1OctetString _kAd { get { return EncryptedKey; } }
+		internal AlgorithmIdentifierAsn EncryptionAlgorithm { get { return Algorithm; } }
+		internal Asn1OctetString EncryptedKeyOctets { get { return EncryptedKey; } }
 
 		protected internal override Asn1Value[] Fields()
 		{
@@ -605,8 +605,8 @@ namespace Sftp
 		internal Asn1OctetString Salt = new Asn1OctetString();
 		internal AsnInteger Iterations = new AsnInteger();
 
-		internal Asn1OctetString _alC { get { return Salt; } }
-		internal AsnInteger _Y9A { get { return Iterations; } }
+		internal Asn1OctetString SaltOctets { get { return Salt; } }
+		internal AsnInteger IterationCount { get { return Iterations; } }
 
 		protected internal override Asn1Value[] Fields()
 		{

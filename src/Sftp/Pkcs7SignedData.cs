@@ -18,18 +18,18 @@ namespace Sftp
 
 		public Pkcs7SignedData()
 		{
-			DigestAlgorithms._Bk = 49;
-			Crls._Bk = 0xa1;
+			DigestAlgorithms.TagValue = 49;
+			Crls.TagValue = 0xa1;
 			Crls.Present = false;
-			SignerInfos._Bk = 49;
+			SignerInfos.TagValue = 49;
 		}
 
-		internal Asn1Item _k4
+		internal Asn1Item SignedContentInfo
 		{
 			get { return ContentInfo; }
 		}
 
-		internal Pkcs7CertificateList _NJc
+		internal Pkcs7CertificateList CertificateSet
 		{
 			get { return Certificates; }
 		}
@@ -43,7 +43,7 @@ namespace Sftp
 			Certificates.Present = false;
 			if (i < elements.Count && (elements[i][0] & 0xdf) == 0x80)
 			{
-				Certificates._05(false);
+				Certificates.SetCheckTagOnDecode(false);
 				Certificates.Decode(elements[i++]);
 				Certificates.Present = true;
 			}
@@ -85,19 +85,19 @@ namespace Sftp
 
 		public Pkcs7CertificateList()
 		{
-			_Bk = 0xa0;
+			TagValue = 0xa0;
 		}
 
-		public int _wuA() { return items.Count; }
+		public int ItemCount() { return items.Count; }
 
-		public object _drA(int index) { return items[index]; }
+		public object ItemAt(int index) { return items[index]; }
 
-		public void _zWA(CertificateData certificate) { items.Add(certificate); }
+		public void AddCertificate(CertificateData certificate) { items.Add(certificate); }
 
 		protected internal override void ReadContent()
 		{
 			items.Clear();
-			foreach (byte[] element in SplitElements(_nRc))
+			foreach (byte[] element in SplitElements(ContentOctets))
 			{
 				if (element[0] == 48)
 				{
@@ -115,7 +115,7 @@ namespace Sftp
 			{
 				content.WriteRawBytes(((CertificateData)items[i]).GetEncoded());
 			}
-			stream.WriteContentWithTag(content.GetEncoded(), _Bk);
+			stream.WriteContentWithTag(content.GetEncoded(), TagValue);
 		}
 	}
 

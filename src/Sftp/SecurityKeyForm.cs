@@ -61,7 +61,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
             this.comboBoxToken.Enabled = this.textBoxPIN.Enabled = this.checkBoxPIN.Enabled = this.comboBoxKey.Enabled = false;
         }
 
-        if (_session._CDC().Length > 0) {
+        if (_session.GetLibraryPath().Length > 0) {
              ListSlots();
              
              if(savePin) {
@@ -80,15 +80,15 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
              // a stale PIN is not kept.
              if(savePin && pin.Length > 0 && keyUri.Length > 0) {
                  try {
-                    this._session._NmA(new CertificateHandle2(20, keyUri, this.textBoxPIN.Text, "*"));
-                    var keyIndex = this._session._DxB();
+                    this._session.SelectKey(new CertificateHandle2(20, keyUri, this.textBoxPIN.Text, "*"));
+                    var keyIndex = this._session.GetSelectedKeyIndex();
 
                     for(int j = 0; j < this.comboBoxToken.Items.Count; j++) {
                         SlotInfo info = this.comboBoxToken.Items[j] as SlotInfo;
                         // The token combo is moved to the slot the session resolved from the URI
                         // before ListKeys runs, because ListKeys reads the selected slot to open
                         // it.
-                        if(info != null && info.slotId == this._session._P8C()) {
+                        if(info != null && info.slotId == this._session.GetSlotId()) {
                             this.comboBoxToken.SelectedIndex = j;
                             break;
                         }
@@ -100,8 +100,8 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
                     // by position, because ListKeys may filter or reorder entries.
                     for(int k = 0; k < this.comboBoxKey.Items.Count; k++) {
                         KeyItem keystruct = this.comboBoxKey.Items[k] as KeyItem;
-                        var keystore = (CertificateHandle2)_session._SjA()._ymc(keyIndex);
-                        if (keystruct != null && keystruct.GetKeyId().Equals(keystore._pwA())) {
+                        var keystore = (CertificateHandle2)_session.GetKeys()._ymc(keyIndex);
+                        if (keystruct != null && keystruct.GetKeyId().Equals(keystore.GetKeyId())) {
                             this.comboBoxKey.SelectedIndex = k;
                             break;
                         }
@@ -146,7 +146,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
         
         // Slots for which the check on the serial number passes are skipped and never reach the
         // token list.
-        if (ByteUtil._ATc(serialNumber)) {
+        if (ByteUtil.IsNullOrEmptyText(serialNumber)) {
             return;
         }
 
@@ -181,8 +181,8 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
             // Only the removal of the slot currently selected in the combo box ends the session's
             // logged-in state; removing any other slot just refreshes the list.
             if (selectedSlot != null && slotId == selectedSlot.slotId) {
-                if (_session._wT()) {
-                    _session._45A(false);
+                if (_session.IsLoggedIn()) {
+                    _session.SetLoggedIn(false);
                 }
             }
 
@@ -194,7 +194,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
 
     public void LoadLibrary(string libraryPath) {
         try {
-            _session._IQA(libraryPath);
+            _session.OpenLibrary(libraryPath);
 
             if(libraryPath.Length > 0) {
                 RegistryHelper.Log(3, "Loaded PKCS11 Library \"" + libraryPath + "\".");
@@ -234,7 +234,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
     }
 
     public string GetLibraryPath() {
-        return _session._CDC();
+        return _session.GetLibraryPath();
     }
 
     /// <summary>
@@ -261,7 +261,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
 
         // OK closes the dialog only when the session reports a logged-in state and a real key is
         // selected; otherwise the user is told to pick a key and the dialog stays open.
-        if(this._session._wT() && this.comboBoxKey.SelectedItem is KeyItem) {
+        if(this._session.IsLoggedIn() && this.comboBoxKey.SelectedItem is KeyItem) {
             _selectedKeyUri = ((KeyItem)this.comboBoxKey.SelectedItem).GetKeyUri();
             RegistryHelper.Log(3, "Selected key: " + this.comboBoxKey.SelectedItem.ToString());
             this.DialogResult = DialogResult.OK;
@@ -297,8 +297,8 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
         object sender,
         EventArgs e) {
             
-        if(this._session._CDC().Length > 0) {
-            _session._92(true);
+        if(this._session.GetLibraryPath().Length > 0) {
+            _session.SetSlotWatch(true);
         }
     }
 
@@ -307,7 +307,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
         
         // The slot-event watch is turned off before the session is disposed so no event is queued
         // for a closing form.
-        _session._92(false);
+        _session.SetSlotWatch(false);
         _session.Dispose();
     }
 
@@ -317,7 +317,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
             
             // Switching to a different slot clears the PIN so a PIN typed for one token is not
             // sent to another. Reselecting the active slot keeps it.
-            if(this.comboBoxToken.SelectedItem is SlotInfo && this._session._P8C() != ((SlotInfo)this.comboBoxToken.SelectedItem).slotId) {
+            if(this.comboBoxToken.SelectedItem is SlotInfo && this._session.GetSlotId() != ((SlotInfo)this.comboBoxToken.SelectedItem).slotId) {
                 this.textBoxPIN.Text = "";
             }
     }
@@ -331,7 +331,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
 
         try {
             string slots = "";
-            _session._mDA();
+            _session.ListSlots();
 
             comboBoxToken.Items.Clear();
             for (int i = 0; i < _slots.Count; i++) {
@@ -365,17 +365,17 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
             // A placeholder string in the token combo fails the SlotInfo cast, so the catch block
             // shows the no-key placeholder.
             RegistryHelper.Log(3, "Selected token: " + this.comboBoxToken.SelectedItem.ToString());
-            _session._CHC(((SlotInfo)this.comboBoxToken.SelectedItem).slotId);
+            _session.SelectSlot(((SlotInfo)this.comboBoxToken.SelectedItem).slotId);
             
-            if (this._session._wT()) {
-                this._session._FJb();            
+            if (this._session.IsLoggedIn()) {
+                this._session.Logout();            
             } 
 
-            this._session._bX(this.textBoxPIN.Text);            
-            this._session._99C();
+            this._session.Login(this.textBoxPIN.Text);            
+            this._session.ListKeys();
              
-            var keys = this._session._SjA();
-            var sessionKeyIndex = this._session._DxB();
+            var keys = this._session.GetKeys();
+            var sessionKeyIndex = this._session.GetSelectedKeyIndex();
             var selectedKeyIndex = 0;
             for(int i = 0; i < keys._od(); i++) {
                 var keyInfo = (CertificateHandle2)keys._ymc(i);
@@ -448,7 +448,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
         if (openFileDialog.ShowDialog() == DialogResult.OK) {
             try {
                 LoadLibrary(openFileDialog.FileName);
-                _session._92(true);
+                _session.SetSlotWatch(true);
             } catch (Exception error) {
                 MessageBox.Show(error.Message, LanguageLoader.Languages["TI_Error"], MessageBoxButtons.OK, MessageBoxIcon.Error);
                 openFileDialog.FileName = "";
@@ -482,7 +482,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
 
         // This runs whether or not disposing is true, so the session is touched from the finalizer
         // path as well.
-        _session._K4c();
+        _session.CloseLibrary();
 
         base.Dispose(disposing);
     }
@@ -751,19 +751,19 @@ internal class KeyItem {
             return false;
         }
 
-        return this._keyInfo._pwA().Equals(keyInfo._keyInfo._pwA());
+        return this._keyInfo.GetKeyId().Equals(keyInfo._keyInfo.GetKeyId());
     }
 
     public override int GetHashCode() {
-        return _keyInfo._pwA().GetHashCode();
+        return _keyInfo.GetKeyId().GetHashCode();
     }
 
     public string GetKeyId() {
-        return _keyInfo._pwA();
+        return _keyInfo.GetKeyId();
     }
 
     public string GetKeyUri() {
-        return ByteUtil.GetString(_keyInfo._dhc());
+        return ByteUtil.GetString(_keyInfo.GetStoreName());
     }
 }
 

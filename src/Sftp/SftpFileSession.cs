@@ -922,31 +922,31 @@ namespace Sftp
 							}
 							if (option.NameEquals("AttrFileType") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
-									return string.Concat(currentEntryAttributes._MeC);
+									return string.Concat(currentEntryAttributes.FileType);
 								}
 								return "-1";
 							}
 							if (option.NameEquals("AttrGroupId") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
-									return currentEntryAttributes._trb;
+									return currentEntryAttributes.Group;
 								}
 								return "";
 							}
 							if (option.NameEquals("AttrLinkCount") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
-									return string.Concat(currentEntryAttributes._qgc);
+									return string.Concat(currentEntryAttributes.LinkCount);
 								}
 								return "-1";
 							}
 							if (option.NameEquals("AttrOwnerId") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
-									return currentEntryAttributes._Z7c;
+									return currentEntryAttributes.Owner;
 								}
 								return "";
 							}
 							if (option.NameEquals("AttrPermission") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
-									return string.Concat(currentEntryAttributes._i9b);
+									return string.Concat(currentEntryAttributes.Permissions);
 								}
 								return "-1";
 							}
@@ -971,7 +971,7 @@ namespace Sftp
 							else
 							{
 								if (option.NameEquals("OpenFile") && option.IsBareName()) {
-									return ByteUtil._Y0b(OpenFileHandle(GetRemotePath(), GetRemoteFile(), true));
+									return ByteUtil.BytesToHex(OpenFileHandle(GetRemotePath(), GetRemoteFile(), true));
 								}
 								if (option.NameEquals("CloseFile") && !option.IsBareName()) {
 									CloseFileHandle(ByteUtil.FromHex(option.GetRawValue()));
@@ -1004,7 +1004,7 @@ namespace Sftp
 										int separator = parts[i].IndexOf("=", System.StringComparison.Ordinal);
 										if (separator > 0) {
 											string key = ByteUtil.Substring(parts[i], 0, separator);
-											string value = ByteUtil._fyb(parts[i], separator + 1);
+											string value = ByteUtil.SubstringStartingAt(parts[i], separator + 1);
 											if (ByteUtil.EqualsIgnoreCase(key, "destfile")) {
 												copyDestination = value;
 											}
@@ -1156,7 +1156,7 @@ namespace Sftp
 					" Len=",
 					length,
 					" Handle=",
-					ByteUtil._Y0b(handle),
+					ByteUtil.BytesToHex(handle),
 					")"
 				}));
 				break;
@@ -1172,7 +1172,7 @@ namespace Sftp
 					" Len=",
 					length,
 					" Handle=",
-					ByteUtil._Y0b(handle),
+					ByteUtil.BytesToHex(handle),
 					")"
 				}));
 				if (!dumpPayload) {
@@ -1201,7 +1201,7 @@ namespace Sftp
 				reader.ReadByte();
 				reader.ReadUInt32();
 				handle = reader.ReadBlob();
-				builder.Append(" (Handle=" + ByteUtil._Y0b(handle) + ")");
+				builder.Append(" (Handle=" + ByteUtil.BytesToHex(handle) + ")");
 				break;
 			case 3:
 				reader.ReadByte();
@@ -1376,7 +1376,7 @@ namespace Sftp
 					session = null;
 					channel = _gid("session");
 					try {
-						if (!ByteUtil._ATc(sftpServerExec)) {
+						if (!ByteUtil.IsNullOrEmptyText(sftpServerExec)) {
 							SendChannelRequest(channel, "exec", sftpServerExec);
 						}
 						else {
@@ -1663,7 +1663,7 @@ namespace Sftp
 					DataBuffer request = SshHelpers.CreateHeaderPacket(12);
 					request.WriteBlob(directoryHandle);
 					DataBuffer response = SendAndReceive(request, 104, 1, "Read remote directory");
-					if (ISftpRequestContext._bmC(response) == 104) {
+					if (ISftpRequestContext.GetPacketType(response) == 104) {
 						int count = response.ReadUInt32();
 						for (int i = 0; i < count; i++) {
 							string name = response.ReadStringWithEncoding(GetEncoding());
@@ -1676,7 +1676,7 @@ namespace Sftp
 							}
 						}
 					}
-					else if (ISftpRequestContext._bmC(response) == 101) {
+					else if (ISftpRequestContext.GetPacketType(response) == 101) {
 						done = true;
 					}
 				}
@@ -1959,7 +1959,7 @@ namespace Sftp
 			DataBuffer packet = null;
 			packet = (DataBuffer)receivedPackets[0];
 			receivedPackets.RemoveAt(0);
-			int packetType = ISftpRequestContext._bmC(packet);
+			int packetType = ISftpRequestContext.GetPacketType(packet);
 			try {
 				if (packetType != 2) {
 					lastResponseId = packet.ReadUInt32();
@@ -2068,7 +2068,7 @@ namespace Sftp
 					DataBuffer request = SshHelpers.CreateHeaderPacket(12);
 					request.WriteBlob(directoryHandle);
 					DataBuffer response = SendAndReceive(request, 104, 1, "Read remote directory");
-					if (ISftpRequestContext._bmC(response) == 104) {
+					if (ISftpRequestContext.GetPacketType(response) == 104) {
 						int count = response.ReadUInt32();
 						if (count == 0) {
 							_Cnb(1, "Empty directory listing packet. Aborting read remote directory.", _w2B);
@@ -2083,10 +2083,10 @@ namespace Sftp
 							IStringSink attributes = new IStringSink(response, NegotiatedVersion);
 							currentEntryAttributes = attributes;
 							DirectoryEntryInfo entry = new DirectoryEntryInfo(longName, fileName, attributes._ViB, attributes._t0b, attributes._DqB, FormatTime(attributes._MMB));
-							bool include = ByteUtil._ATc(remoteFile) && ByteUtil._ATc(excludeFileMask);
+							bool include = ByteUtil.IsNullOrEmptyText(remoteFile) && ByteUtil.IsNullOrEmptyText(excludeFileMask);
 							if (!include) {
-								if (!ByteUtil._ATc(fileMaskDelimiter)) {
-									if (!ByteUtil._ATc(remoteFile)) {
+								if (!ByteUtil.IsNullOrEmptyText(fileMaskDelimiter)) {
+									if (!ByteUtil.IsNullOrEmptyText(remoteFile)) {
 										string[] masks = ByteUtil.Split(remoteFile, fileMaskDelimiter, true);
 										for (int j = 0; j < masks.Length; j++) {
 											if (FileNameMatcher.IsMatchIgnoreCase(fileName, masks[j], ignoreFileMaskCase)) {
@@ -2098,7 +2098,7 @@ namespace Sftp
 									else {
 										include = true;
 									}
-									if (!ByteUtil._ATc(excludeFileMask)) {
+									if (!ByteUtil.IsNullOrEmptyText(excludeFileMask)) {
 										string[] excludeMasks = ByteUtil.Split(excludeFileMask, fileMaskDelimiter, true);
 										bool excluded = false;
 										for (int k = 0; k < excludeMasks.Length; k++) {
@@ -2113,13 +2113,13 @@ namespace Sftp
 									}
 								}
 								else {
-									if (!ByteUtil._ATc(remoteFile)) {
+									if (!ByteUtil.IsNullOrEmptyText(remoteFile)) {
 										include = FileNameMatcher.IsMatchIgnoreCase(fileName, remoteFile, ignoreFileMaskCase);
 									}
 									else {
 										include = true;
 									}
-									if (!ByteUtil._ATc(excludeFileMask)) {
+									if (!ByteUtil.IsNullOrEmptyText(excludeFileMask)) {
 										bool excluded = FileNameMatcher.IsMatchIgnoreCase(fileName, excludeFileMask, ignoreFileMaskCase);
 										if (excluded) {
 											include = false;
@@ -2133,7 +2133,7 @@ namespace Sftp
 							currentEntryAttributes = null;
 						}
 					}
-					else if (ISftpRequestContext._bmC(response) == 101) {
+					else if (ISftpRequestContext.GetPacketType(response) == 101) {
 						done = true;
 					}
 				}
@@ -2474,7 +2474,7 @@ namespace Sftp
 												}
 											}
 											job.Queue.RemoveFront(nextId);
-											if (ISftpRequestContext._bmC(response) == 103) {
+											if (ISftpRequestContext.GetPacketType(response) == 103) {
 												bool limitReached = false;
 												byte[] data = response.ReadBlob();
 												if (job.elapsed > 0L && data.Length + job.GetResumeOffset() > job.elapsed) {
@@ -2505,7 +2505,7 @@ namespace Sftp
 													job.Queue.SetMarker(6);
 												}
 											}
-											else if (ISftpRequestContext._bmC(response) == 101 && (lastStatus == 1 || (lastStatus == 23 && job.GetBytesTotal() > job.GetBytesTransferred()))) {
+											else if (ISftpRequestContext.GetPacketType(response) == 101 && (lastStatus == 1 || (lastStatus == 23 && job.GetBytesTotal() > job.GetBytesTransferred()))) {
 												job.Queue.SetMarker(6);
 											}
 										}
@@ -2520,7 +2520,7 @@ namespace Sftp
 												response.WriteByteValue(101);
 											}
 											job.Queue.RemoveFront(nextId);
-											if (ISftpRequestContext._bmC(response) == 101 && job.Queue.GetCount() == 0) {
+											if (ISftpRequestContext.GetPacketType(response) == 101 && job.Queue.GetCount() == 0) {
 												job.Queue.SetMarker(10);
 											}
 										}
@@ -2654,7 +2654,7 @@ namespace Sftp
 										request.WriteUInt32(maxDataSize);
 									}
 									DataBuffer response = SendAndReceive(request, 103, 1, "Read remote file");
-									if (ISftpRequestContext._bmC(response) == 103) {
+									if (ISftpRequestContext.GetPacketType(response) == 103) {
 										bool limitReached = false;
 										byte[] data = response.ReadBlob();
 										if (job.elapsed > 0L && data.Length + job.GetResumeOffset() > job.elapsed) {
@@ -2686,7 +2686,7 @@ namespace Sftp
 										NotifyTransferProgress(1, job.GetFileName(), job.GetLocalFile(), job.GetStartByte(), percent, data, cancel);
 										finished = cancel[0];
 									}
-									else if (ISftpRequestContext._bmC(response) == 101) {
+									else if (ISftpRequestContext.GetPacketType(response) == 101) {
 										finished = (lastStatus == 1);
 									}
 								}
@@ -3104,7 +3104,7 @@ namespace Sftp
 										else if (job.Queue.GetMarker() == 7) {
 											DataBuffer response = ReceivePacket(103, 1, nextId, "Close file handle");
 											job.Queue.RemoveFront(nextId);
-											if (ISftpRequestContext._bmC(response) == 101 && job.Queue.GetCount() == 0) {
+											if (ISftpRequestContext.GetPacketType(response) == 101 && job.Queue.GetCount() == 0) {
 												if (preserveFileTime && !interrupted) {
 													job.Queue.SetMarker(8);
 												}
@@ -3116,7 +3116,7 @@ namespace Sftp
 										else if (job.Queue.GetMarker() == 9) {
 											DataBuffer response = ReceivePacket(101, 0, nextId, "Set file properties");
 											job.Queue.RemoveFront(nextId);
-											if (ISftpRequestContext._bmC(response) == 101 && job.Queue.GetCount() == 0) {
+											if (ISftpRequestContext.GetPacketType(response) == 101 && job.Queue.GetCount() == 0) {
 												job.Queue.SetMarker(10);
 											}
 										}
@@ -3483,7 +3483,7 @@ namespace Sftp
 
 		private string AppendSeparator(string path)
 		{
-			if (!ByteUtil._ATc(path) && normalizeRemotePath && !path.EndsWith("/", System.StringComparison.Ordinal) && !path.EndsWith(".", System.StringComparison.Ordinal) && !path.EndsWith("..", System.StringComparison.Ordinal)) {
+			if (!ByteUtil.IsNullOrEmptyText(path) && normalizeRemotePath && !path.EndsWith("/", System.StringComparison.Ordinal) && !path.EndsWith(".", System.StringComparison.Ordinal) && !path.EndsWith("..", System.StringComparison.Ordinal)) {
 				return path + "/";
 			}
 			return path;
@@ -3528,10 +3528,10 @@ namespace Sftp
 				request.WriteUInt32(0);
 			}
 			DataBuffer response = SendAndReceive(request, 105, 2, "Get file properties");
-			if (ISftpRequestContext._bmC(response) == 101) {
+			if (ISftpRequestContext.GetPacketType(response) == 101) {
 				return lastStatus != 2;
 			}
-			return ISftpRequestContext._bmC(response) == 105;
+			return ISftpRequestContext.GetPacketType(response) == 105;
 		}
 
 		public void RefreshFileProperties()
@@ -3610,7 +3610,7 @@ namespace Sftp
 		public override void OnStatus(int code, string message)
 		{
 			if (listener != null) {
-				listener._8Jb(code, message);
+				listener.OnStatus(code, message);
 			}
 		}
 
@@ -3662,7 +3662,7 @@ namespace Sftp
 		public override void OnPrompt(string source, int code, string message, string detail)
 		{
 			if (listener != null) {
-				listener._YQb(source, code, message);
+				listener.OnPrompt(source, code, message);
 			}
 		}
 
@@ -3677,27 +3677,27 @@ namespace Sftp
 		public void AddDirectoryEntry(DirectoryEntryInfo entry)
 		{
 			for (int i = 0; i < ignoreEntries.Length; i++) {
-				if (entry._3Hc().Equals(ignoreEntries[i].ToLower(System.Globalization.CultureInfo.InvariantCulture))) {
+				if (entry.GetFileName().Equals(ignoreEntries[i].ToLower(System.Globalization.CultureInfo.InvariantCulture))) {
 					return;
 				}
 			}
 			directoryEntries.Add(entry);
 			if (listener != null) {
-				listener._Xyc(entry._Ufb(), entry._3Hc(), entry._BQ(), entry._3Cb(), entry._nmb(), entry._2Od());
+				listener.OnDirectoryEntry(entry.GetLongName(), entry.GetFileName(), entry.IsDirectory(), entry.GetSize(), entry.GetFileTime(), entry.IsLink());
 			}
 		}
 
 		public override void OnWarning(int code, string message)
 		{
 			if (listener != null) {
-				listener._Om(code, message);
+				listener.OnWarning(code, message);
 			}
 		}
 
 		public void NotifyFileComplete(int direction, string localName, string remoteName)
 		{
 			if (listener != null) {
-				listener._imb(direction, localName, remoteName);
+				listener.OnFileComplete(direction, localName, remoteName);
 			}
 		}
 
@@ -3709,21 +3709,21 @@ namespace Sftp
 		public void ReportFileError(int code, string message, string localName, string remoteName)
 		{
 			if (listener != null) {
-				listener._o6b(code, message, localName, remoteName);
+				listener.OnError(code, message, localName, remoteName);
 			}
 		}
 
 		public void NotifyFileStart(int direction, string localName, string remoteName)
 		{
 			if (listener != null) {
-				listener._mYc(direction, localName, remoteName);
+				listener.OnFileStart(direction, localName, remoteName);
 			}
 		}
 
 		public void NotifyTransferProgress(int direction, string localName, string remoteName, long position, int percent, byte[] data, bool[] cancel)
 		{
 			if (listener != null) {
-				listener._Ieb(direction, localName, remoteName, position, percent, data, cancel);
+				listener.OnProgress(direction, localName, remoteName, position, percent, data, cancel);
 			}
 		}
 

@@ -50,28 +50,28 @@ namespace Sftp
     internal interface IFileTransferEvents
     {
         /// <summary>A directory entry: long name, file name, is a directory, size, time, is a link.</summary>
-        void _Xyc(string longName, string fileName, bool isDirectory, long size, string fileTime, bool isLink);
+        void OnDirectoryEntry(string longName, string fileName, bool isDirectory, long size, string fileTime, bool isLink);
 
         /// <summary>An error of a transfer or operation.</summary>
-        void _o6b(int code, string message, string localName, string remoteName);
+        void OnError(int code, string message, string localName, string remoteName);
 
         /// <summary>A transfer starts.</summary>
-        void _mYc(int direction, string localName, string remoteName);
+        void OnFileStart(int direction, string localName, string remoteName);
 
         /// <summary>A transfer ends.</summary>
-        void _imb(int direction, string localName, string remoteName);
+        void OnFileComplete(int direction, string localName, string remoteName);
 
         /// <summary>Transfer progress; setting cancel[0] stops the transfer.</summary>
-        void _Ieb(int direction, string localName, string remoteName, long position, int percent, byte[] data, bool[] cancel);
+        void OnProgress(int direction, string localName, string remoteName, long position, int percent, byte[] data, bool[] cancel);
 
         /// <summary>A status message.</summary>
-        void _8Jb(int code, string message);
+        void OnStatus(int code, string message);
 
         /// <summary>A warning.</summary>
-        void _Om(int code, string message);
+        void OnWarning(int code, string message);
 
         /// <summary>A prompt from the server.</summary>
-        void _YQb(string source, int code, string message);
+        void OnPrompt(string source, int code, string message);
     }
 
     /// <summary>
@@ -117,17 +117,17 @@ namespace Sftp
             this.fileTime = fileTime;
         }
 
-        public string _Ufb() { return longName; }
+        public string GetLongName() { return longName; }
 
-        public string _3Hc() { return fileName; }
+        public string GetFileName() { return fileName; }
 
-        public bool _BQ() { return isDirectory; }
+        public bool IsDirectory() { return isDirectory; }
 
-        public long _3Cb() { return size; }
+        public long GetSize() { return size; }
 
-        public string _nmb() { return fileTime; }
+        public string GetFileTime() { return fileTime; }
 
-        public bool _2Od() { return isLink; }
+        public bool IsLink() { return isLink; }
     }
 
     /// <summary>

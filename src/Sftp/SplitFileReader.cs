@@ -65,7 +65,7 @@ namespace Sftp
 					t="0"+t;
 				}
 
-				fileName=ByteUtil.Substring(fileName,0,l) +t+ ByteUtil._fyb(fileName,l+j);
+				fileName=ByteUtil.Substring(fileName,0,l) +t+ ByteUtil.SubstringStartingAt(fileName,l+j);
 
 				_cycle++;
 			}

@@ -79,7 +79,7 @@ namespace Sftp
 					t="0"+t;
 				}
 
-				fileName=ByteUtil.Substring(fileName,0,l) +t+ ByteUtil._fyb(fileName,l+j);
+				fileName=ByteUtil.Substring(fileName,0,l) +t+ ByteUtil.SubstringStartingAt(fileName,l+j);
 
 				// Numbering starts at 0, so the first file gets index 0 and each later cycle
 				// increments it.

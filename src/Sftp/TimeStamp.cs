@@ -239,7 +239,7 @@ namespace Sftp
 			if (want_utc) {
 				TimeStamp t = this.ToUtc();
 				string v = t.FormatAs("yyyyMMddHHmmssZ");
-				return ByteUtil._fyb(v, 2);
+				return ByteUtil.SubstringStartingAt(v, 2);
 			} else {
 				TimeStamp t = this.ToUtc();
 				return t.FormatAs("yyyyMMddHHmmssZ");
@@ -428,7 +428,7 @@ namespace Sftp
 			// Text in the first pair of parentheses, such as a zone comment, is cut out before
 			// parsing.
 			if (lp > -1 && rp > lp) {
-				a = ByteUtil.Substring(a, 0, lp) + ByteUtil._fyb(a, rp + 1);
+				a = ByteUtil.Substring(a, 0, lp) + ByteUtil.SubstringStartingAt(a, rp + 1);
 			}
 
 			DateTime t = TimeStamp.ParseDateTime(a);

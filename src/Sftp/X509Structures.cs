@@ -64,7 +64,7 @@ namespace Sftp
 
 		public NameAsn()
 		{
-			_Bk = 48;
+			TagValue = 48;
 		}
 
 		internal global::ByteBuffer RawData
@@ -73,7 +73,7 @@ namespace Sftp
 			set { Name = value; }
 		}
 
-		internal global::ByteBuffer _P4b
+		internal global::ByteBuffer NameData
 		{
 			get { return Name; }
 			set { Name = value; }
@@ -88,7 +88,7 @@ namespace Sftp
 		protected internal override void ReadContent()
 		{
 			DerStream encoding = new DerStream();
-			encoding.WriteContentWithTag(_nRc, _Bk);
+			encoding.WriteContentWithTag(ContentOctets, TagValue);
 			Name = new global::ByteBuffer(encoding.GetEncoded());
 		}
 
@@ -135,7 +135,7 @@ namespace Sftp
 		{
 			IssuerUniqueId.Present = false;
 			SubjectUniqueId.Present = false;
-			Extensions._Bk = 0xa3;
+			Extensions.TagValue = 0xa3;
 			Extensions.Present = false;
 		}
 
@@ -151,17 +151,17 @@ namespace Sftp
 			set { Extensions = value; }
 		}
 
-		internal NameAsn _D7A
+		internal NameAsn SubjectName
 		{
 			get { return Subject; }
 		}
 
-		internal NameAsn _89c
+		internal NameAsn IssuerName
 		{
 			get { return Issuer; }
 		}
 
-		internal PublicKeyInfoAsn _J
+		internal PublicKeyInfoAsn SubjectKeyInfo
 		{
 			get { return PublicKeyInfo; }
 		}
@@ -231,7 +231,7 @@ namespace Sftp
 			get { return TbsCertificate; }
 		}
 
-		internal TbsCertificateAsn _i5A
+		internal TbsCertificateAsn ToBeSigned
 		{
 			get { return TbsCertificate; }
 		}
@@ -264,7 +264,7 @@ namespace Sftp
 			set { Structure = value; encoded = null; }
 		}
 
-		internal CertificateAsn _Ycc
+		internal CertificateAsn CertificateStructure
 		{
 			get { return Structure; }
 			set { Structure = value; encoded = null; }
@@ -337,7 +337,7 @@ namespace Sftp
 			get { return Certificate; }
 		}
 
-		internal CertificateData _bcb
+		internal CertificateData ParsedCertificate
 		{
 			get { return Certificate; }
 		}
@@ -358,7 +358,7 @@ namespace Sftp
 			return Certificate.GetEncoded();
 		}
 
-		public byte[] _VPB()
+		public byte[] GetDerBytes()
 		{
 			return Certificate.GetEncoded();
 		}
@@ -377,12 +377,12 @@ namespace Sftp
 
 		internal BasicConstraintsValue(Asn1Value extensions)
 		{
-			if (!extensions.Present || extensions._nRc.Length == 0)
+			if (!extensions.Present || extensions.ContentOctets.Length == 0)
 			{
 				return;
 			}
 			AsnReader2 list = new AsnReader2();
-			list.SetData(extensions._nRc);
+			list.SetData(extensions.ContentOctets);
 			for (int i = 0; i < list.Count(); i++)
 			{
 				RequestEntry extension = (RequestEntry)list.Get(i);
@@ -390,7 +390,7 @@ namespace Sftp
 				{
 					continue;
 				}
-				foreach (byte[] field in Asn1Value.SplitElements(Asn1Value.DecodeAny(extension.ExtensionValue._nRc)._nRc))
+				foreach (byte[] field in Asn1Value.SplitElements(Asn1Value.DecodeAny(extension.ExtensionValue.ContentOctets).ContentOctets))
 				{
 					if (field[0] == 2)
 					{
@@ -415,17 +415,17 @@ namespace Sftp
 
 		public AsnBooleanValue()
 		{
-			_Bk = 1;
+			TagValue = 1;
 		}
 
 		protected internal override void ReadContent()
 		{
-			Value = _nRc.Length > 0 && _nRc[0] != 0;
+			Value = ContentOctets.Length > 0 && ContentOctets[0] != 0;
 		}
 
 		public override void Encode(DerStream stream)
 		{
-			stream.WriteBooleanWithTag(Value, _Bk);
+			stream.WriteBooleanWithTag(Value, TagValue);
 		}
 	}
 

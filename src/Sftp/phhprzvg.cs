@@ -7,10 +7,10 @@ namespace Sftp {
 
     // NULL (5.2)
     internal class AsnNull : Asn1Value {
-        public AsnNull() { _Bk = 5; }
-        public override void Encode(DerStream a) { a.WriteTagOnly(_Bk); }
+        public AsnNull() { TagValue = 5; }
+        public override void Encode(DerStream a) { a.WriteTagOnly(TagValue); }
         protected internal override int DecodeValue(byte[] a, int b) {
-            if(_Gwc != 0) throw new CryptoException(446, "Error decoding: malformed NULL.");
+            if(ContentLength != 0) throw new CryptoException(446, "Error decoding: malformed NULL.");
             return b;
         }
     }
@@ -20,35 +20,35 @@ namespace Sftp {
         private const int MaxLength = 4;
         internal int Value;
         internal int _0m { get { return Value; } set { Value = value; } }
-        public AsnInteger() { _Bk = 2; }
-        public override void Encode(DerStream a) { a.WriteIntegerWithTag(Value, _Bk); }
+        public AsnInteger() { TagValue = 2; }
+        public override void Encode(DerStream a) { a.WriteIntegerWithTag(Value, TagValue); }
         protected internal override void ReadContent() {
             // Content longer than four bytes cannot fit in an int, so it is rejected rather than
             // silently truncated.
-            if(_Gwc > MaxLength) throw new CryptoException(446, "Error decoding.");
+            if(ContentLength > MaxLength) throw new CryptoException(446, "Error decoding.");
             // A set top bit in the first content byte makes the value negative, so the accumulator
             // starts as all ones for sign extension. An empty content would index past the buffer
             // here.
-            Value = (_nRc[0] & 128) != 0 ? -1 : 0;
+            Value = (ContentOctets[0] & 128) != 0 ? -1 : 0;
             // Big-endian accumulation, for example content 0x01 0x00 gives 256 and content 0xFF
             // alone gives -1. The four-byte limit above keeps the result within an int.
-            for(int a = 0; a < _Gwc; ++a) Value = Value << 8 | _nRc[a] & 255;
+            for(int a = 0; a < ContentLength; ++a) Value = Value << 8 | ContentOctets[a] & 255;
         }
     }
 
     // INTEGER, kept as raw bytes
     internal class AsnRawInteger : Asn1Value {
-        public BigNumber ToBitStringData() { return new BigNumber(1, _nRc); }
-        public AsnRawInteger() { _Bk = 2; }
-        public override void Encode(DerStream a) { a.WriteIntegerBytesWithTag(_nRc, _Bk); }
+        public BigNumber ToBitStringData() { return new BigNumber(1, ContentOctets); }
+        public AsnRawInteger() { TagValue = 2; }
+        public override void Encode(DerStream a) { a.WriteIntegerBytesWithTag(ContentOctets, TagValue); }
     }
 
     // OBJECT IDENTIFIER (5.10)
     internal class AsnObjectIdentifier : Asn1Value {
         internal string Oid;
         internal string _pPA { get { return Oid; } set { Oid = value; } }
-        public AsnObjectIdentifier() { _Bk = 6; }
-        public override void Encode(DerStream a) { a.WriteOidStringWithTag(Oid, _Bk); }
+        public AsnObjectIdentifier() { TagValue = 6; }
+        public override void Encode(DerStream a) { a.WriteOidStringWithTag(Oid, TagValue); }
         protected internal override void ReadContent() { Oid = JoinSubidentifiers(DecodeSubidentifiers()); }
         private int[] DecodeSubidentifiers() {
             int a;
@@ -59,15 +59,15 @@ namespace Sftp {
             int[] c = new int[255];
             // An empty identifier has no first subidentifier to split, so it is refused before any
             // reading starts.
-            if(_Gwc == 0) throw new CryptoException(446, "Error decoding.");
+            if(ContentLength == 0) throw new CryptoException(446, "Error decoding.");
 
             int d = 0;
-            int e = _Gwc;
+            int e = ContentLength;
             int o;
             while(e > 0) {
                 a = 0;
                 do {
-                    o = _nRc[d++] & 255;
+                    o = ContentOctets[d++] & 255;
                     // Rejects a subidentifier whose top seven bits are already set, since one more
                     // seven-bit shift would overflow the int accumulator.
                     if((a & 4261412864L) != 0) throw new CryptoException(446, "Error decoding: subidentifier too loong.");
@@ -111,13 +111,13 @@ namespace Sftp {
     // PrintableString
     internal class AsnPrintableString : Asn1Value {
         internal string Text = "";
-        public AsnPrintableString() { _Bk = 19; }
+        public AsnPrintableString() { TagValue = 19; }
         public AsnPrintableString(string a) {
-            _Bk = 19;
+            TagValue = 19;
             this.Text = a;
         }
-        public override void Encode(DerStream a) { a.WriteContentWithTag(ByteUtil.GetAsciiBytes(Text), _Bk); }
-        protected internal override void ReadContent() { Text = ByteUtil.DecodeText(_nRc); }
+        public override void Encode(DerStream a) { a.WriteContentWithTag(ByteUtil.GetAsciiBytes(Text), TagValue); }
+        protected internal override void ReadContent() { Text = ByteUtil.DecodeText(ContentOctets); }
     }
 
     // UTCTIME/GENERALIZEDTIME (5.23/5.24)
@@ -126,13 +126,13 @@ namespace Sftp {
         internal string TimeText = "";
 
         public AsnUtcTime() {
-            _Bk = 23;
-            _05(false);
+            TagValue = 23;
+            SetCheckTagOnDecode(false);
         }
         public AsnUtcTime(string a) {
-            _Bk = 23;
+            TagValue = 23;
             this.TimeText = a;
-            _05(false);
+            SetCheckTagOnDecode(false);
         }
 
         public void SetToCurrentTime() {
@@ -141,9 +141,9 @@ namespace Sftp {
             // Thirteen characters is the YYMMDDHHMMSSZ form, which must carry the UTCTime tag. Any
             // other length is written as GeneralizedTime.
             if(TimeText.Length == 13)
-                _Bk = 23;
+                TagValue = 23;
             else
-                _Bk = 24;
+                TagValue = 24;
         }
 
         private static string GetCurrentTimeText() {
@@ -170,7 +170,7 @@ namespace Sftp {
 
             // The UTCTime branch only accepts the exact 13-character form. Any other UTCTime
             // length falls through to the exception.
-            if(_Bk == 23 && TimeText.Length == 13) {
+            if(TagValue == 23 && TimeText.Length == 13) {
                 // UTCTime - YYMMDDHHMMSS + TZD = YYYYMMDDHHMMSSTZD
                 // 1950->2049
                 string a = ByteUtil.Substring(TimeText, 0, 2);
@@ -181,7 +181,7 @@ namespace Sftp {
                 else
                     time = "19" + TimeText;
             }
-            else if(_Bk == 24) {
+            else if(TagValue == 24) {
                 // GeneralisedTime = YYYYMMDDHHMMSSfffTZD
                 time = TimeText;
             }
@@ -193,60 +193,60 @@ namespace Sftp {
             if(!time.EndsWith("Z", StringComparison.Ordinal))
                 return time;
 
-            return ByteUtil._5Z(time, new char[] { 'Z' });
+            return ByteUtil.TrimTrailing(time, new char[] { 'Z' });
         }
 
-        public override void Encode(DerStream a) { a.WriteContentWithTag(ByteUtil.GetAsciiBytes(TimeText), _Bk); }
+        public override void Encode(DerStream a) { a.WriteContentWithTag(ByteUtil.GetAsciiBytes(TimeText), TagValue); }
         protected internal override void ReadContent() {
-            TimeText = ByteUtil.DecodeText(_nRc);
+            TimeText = ByteUtil.DecodeText(ContentOctets);
             // After decoding, the received tag replaces the default, so a GeneralizedTime read
             // here keeps tag 24 when it is encoded again.
-            _Bk = _ONC;
+            TagValue = DecodedTag;
         }
     }
 
     // OCTET STRING (5.8)
     internal class AsnOctetString : Asn1Value {
-        public AsnOctetString() { _Bk = 4; }
+        public AsnOctetString() { TagValue = 4; }
         public AsnOctetString(byte[] a) {
-            _Bk = 4;
-            _nRc = a;
+            TagValue = 4;
+            ContentOctets = a;
         }
-        public override void Encode(DerStream a) { a.WriteContentWithTag(_nRc, _Bk); }
+        public override void Encode(DerStream a) { a.WriteContentWithTag(ContentOctets, TagValue); }
     }
 
     // IA5String
-    internal class AsnIa5String : AsnOctetString { public AsnIa5String() { _Bk = 22; } }
+    internal class AsnIa5String : AsnOctetString { public AsnIa5String() { TagValue = 22; } }
 
     // UTF8String (5.18)
     // the character set of UTF-8 is effectively limitless
     internal class AsnUtf8String : Asn1Value
     {
         public AsnUtf8String() {
-            _Bk = 12;
+            TagValue = 12;
         }
         public AsnUtf8String(byte[] a) {
-            _Bk = 12;
-            _nRc = a;
+            TagValue = 12;
+            ContentOctets = a;
         }
 
         public override void Encode(DerStream a) {
-            a.WriteContentWithTag(_nRc, _Bk);
+            a.WriteContentWithTag(ContentOctets, TagValue);
         }
     }
 
     // BIT STRING (5.6)
     internal class AsnBitString : Asn1Value {
         public AsnBitString() {
-            _Bk = 3;
+            TagValue = 3;
         }
         public AsnBitString(byte[] a) {
-            _Bk = 3;
-            _nRc = a;
+            TagValue = 3;
+            ContentOctets = a;
         }
 
         public override void Encode(DerStream a) {
-            a.WriteBitStringBytes(_nRc, _Bk);
+            a.WriteBitStringBytes(ContentOctets, TagValue);
         }
     }
 
@@ -261,7 +261,7 @@ namespace Sftp {
         protected internal abstract Asn1Value CreateChild();
 
         internal Runtime2.ObjectList children = new Runtime2.ObjectList();
-        public AsnConstructed() { _Bk = 49; }
+        public AsnConstructed() { TagValue = 49; }
         public void AddChild(Asn1Value a) { children.Add(a); }
         public int GetChildCount() { return children.Count; }
         public Asn1Value GetChild(int a) { return (Asn1Value)children[a]; }
@@ -270,13 +270,13 @@ namespace Sftp {
             // Decoding may arrive in several chunks. When a child is not yet complete the method
             // returns early, and the next call resumes that same last child instead of creating a
             // new one.
-            while(!_2gc) {
+            while(!IsComplete) {
                 Asn1Value c;
 
                 int d = children.Count;
                 // A last child that is still unfinished is resumed rather than replaced, so
                 // partial state carries across calls.
-                if(d > 0 && !GetChild(d - 1)._2gc) {
+                if(d > 0 && !GetChild(d - 1).IsComplete) {
                     c = GetChild(d - 1);
                 }
                 else {
@@ -284,14 +284,14 @@ namespace Sftp {
                     children.Add(c);
                 }
 
-                c._05(false);
-                b = c._zMC(a, b);
-                if(!c._2gc) return b;
+                c.SetCheckTagOnDecode(false);
+                b = c.Decode(a, b);
+                if(!c.IsComplete) return b;
 
                 // The child is finished, so its header plus content length is added to this set's
                 // running total.
-                c._33c();
-                b = AdvanceLength(c._qH + c._Gwc, a, b);
+                c.UseDecodedTag();
+                b = AdvanceLength(c.HeaderLength + c.ContentLength, a, b);
             }
 
             return b;
@@ -301,16 +301,16 @@ namespace Sftp {
             consumedLength += a;
             // With indefinite length the set ends only at two zero bytes, which are consumed here.
             // With definite length it ends once the consumed bytes reach the declared length.
-            if(_N4b) {
+            if(IsIndefinite) {
                 // The bounds check stops the read from running off the buffer when the end marker
                 // has not arrived yet.
-                if(b.Length > c + 1 && _Ivc(b, c) == 0 && _Ivc(b, c + 1) == 0) {
-                    _2gc = true;
+                if(b.Length > c + 1 && ReadByte(b, c) == 0 && ReadByte(b, c + 1) == 0) {
+                    IsComplete = true;
                     c += 2;
                 }
             }
-            else if(consumedLength >= _Gwc)
-                _2gc = true;
+            else if(consumedLength >= ContentLength)
+                IsComplete = true;
             return c;
         }
     }
@@ -1325,14 +1325,14 @@ namespace Sftp {
 
                     // Known type identifiers are replaced by their short label, and their value is
                     // always printed as text.
-                    if(Asn1Value._uyA(@as) != null) {
-                        @as = Asn1Value._uyA(@as);
+                    if(Asn1Value.LookupOidName(@as) != null) {
+                        @as = Asn1Value.LookupOidName(@as);
                         @do = true;
                     }
                     // With the first flag set, unknown types print their raw value in hex with a #
                     // prefix. Otherwise the decoded text is used.
                     if(!@do && a != false)
-                        by = "#" + ByteUtil._Y0b(y.RawValue);
+                        by = "#" + ByteUtil.BytesToHex(y.RawValue);
                     else
                         by = y.Value;
                     // Several attributes in one set are joined with single spaces, not plus signs.
