@@ -41,19 +41,19 @@ namespace Security.Tests
             Pkcs11Session session = new Pkcs11Session(slots, new object());
             try
             {
-                session._IQA(Library);
-                session._mDA();
-                session._CHC(slots.Ids[0]);
-                session._bX("1234");
-                session._99C();
-                foreach (CertificateHandle2 key in session._SjA())
+                session.OpenLibrary(Library);
+                session.ListSlots();
+                session.SelectSlot(slots.Ids[0]);
+                session.Login("1234");
+                session.ListKeys();
+                foreach (CertificateHandle2 key in session.GetKeys())
                     if ((string)key.GetAttributes()["PKCS11_CERT_NAME"] == name)
-                        return ByteUtil.GetString(key._dhc());
+                        return ByteUtil.GetString(key.GetStoreName());
                 return null;
             }
             finally
             {
-                session._K4c();
+                session.CloseLibrary();
             }
         }
 

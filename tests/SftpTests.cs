@@ -27,29 +27,29 @@ namespace Security.Tests
         const string Share = "/home/sftptest/share";
 
         // The owner of a session: accepts the host key, records directory entries and errors.
-        internal class Owner : _o8c, IFileTransferEvents
+        internal class Owner : ISshPromptHandler, IFileTransferEvents
         {
             public string Fingerprint;
             public List<string> Names = new List<string>();
 
-            public void _uKb(string[] data) { }
-            public void _nnb(byte[] hostKey, string fingerprint, string algorithm, string certSubject, string certIssuer, string rawCertData, bool[] accept)
+            public void OnCustomAuthentication(string[] data) { }
+            public void OnHostKeyVerify(byte[] hostKey, string fingerprint, string algorithm, string certSubject, string certIssuer, string rawCertData, bool[] accept)
             {
                 Fingerprint = fingerprint;
                 accept[0] = true;
             }
-            public void _ToA(string message) { }
-            public void _4xA(int code, string description, string detail) { }
-            public void _EHc(string name, string instructions, string prompt, string[] response, bool echo) { }
+            public void OnLogMessage(string message) { }
+            public void OnMessageReceived(int code, string description, string detail) { }
+            public void OnInteractivePrompt(string name, string instructions, string prompt, string[] response, bool echo) { }
 
-            public void _Xyc(string longName, string fileName, bool isDirectory, long size, string fileTime, bool isLink) { Names.Add(fileName); }
-            public void _o6b(int code, string message, string localName, string remoteName) { }
-            public void _mYc(int direction, string localName, string remoteName) { }
-            public void _imb(int direction, string localName, string remoteName) { }
-            public void _Ieb(int direction, string localName, string remoteName, long position, int percent, byte[] data, bool[] cancel) { }
-            public void _8Jb(int code, string message) { }
-            public void _Om(int code, string message) { }
-            public void _YQb(string source, int code, string message) { }
+            public void OnDirectoryEntry(string longName, string fileName, bool isDirectory, long size, string fileTime, bool isLink) { Names.Add(fileName); }
+            public void OnError(int code, string message, string localName, string remoteName) { }
+            public void OnFileStart(int direction, string localName, string remoteName) { }
+            public void OnFileComplete(int direction, string localName, string remoteName) { }
+            public void OnProgress(int direction, string localName, string remoteName, long position, int percent, byte[] data, bool[] cancel) { }
+            public void OnStatus(int code, string message) { }
+            public void OnWarning(int code, string message) { }
+            public void OnPrompt(string source, int code, string message) { }
         }
 
         // A fresh directory in the share, owned by the test user, with the session in it.
@@ -137,7 +137,7 @@ namespace Security.Tests
             IStringSink attributes = sftp.GetFileProperties();
             Assert.Equal(5L, attributes._DqB);
             Assert.False(attributes._ViB);
-            Assert.Equal(Convert.ToInt32("100644", 8), attributes._i9b);
+            Assert.Equal(Convert.ToInt32("100644", 8), attributes.Permissions);
 
             attributes.SetPermissions(Convert.ToInt32("600", 8));
             sftp.SetFileProperties(attributes);

@@ -23,26 +23,26 @@ namespace Security.Tests
 
         // Answers the client's questions: the host key (accepted or not) and keyboard-interactive
         // prompts; records what the client reported.
-        internal class Owner : _o8c
+        internal class Owner : ISshPromptHandler
         {
             public bool AcceptHostKey = true;
             public string KeyboardAnswer = "";
             public string Fingerprint;
             public int Prompts;
 
-            public void _uKb(string[] data) { }
+            public void OnCustomAuthentication(string[] data) { }
 
-            public void _nnb(byte[] hostKey, string fingerprint, string algorithm, string certSubject, string certIssuer, string rawCertData, bool[] accept)
+            public void OnHostKeyVerify(byte[] hostKey, string fingerprint, string algorithm, string certSubject, string certIssuer, string rawCertData, bool[] accept)
             {
                 Fingerprint = fingerprint;
                 accept[0] = AcceptHostKey;
             }
 
-            public void _ToA(string message) { }
+            public void OnLogMessage(string message) { }
 
-            public void _4xA(int code, string description, string detail) { }
+            public void OnMessageReceived(int code, string description, string detail) { }
 
-            public void _EHc(string name, string instructions, string prompt, string[] response, bool echo)
+            public void OnInteractivePrompt(string name, string instructions, string prompt, string[] response, bool echo)
             {
                 Prompts++;
                 response[0] = KeyboardAnswer;

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace App.Crypto.Support
 {
-    internal class SshClient : _rmc
+    internal class SshClient : SshTransport
     {
         private const string PageantWindowName = "Pageant";
         private const int AgentMaxMessageLength = 8 * 1024;
@@ -91,21 +91,21 @@ namespace App.Crypto.Support
         private byte[] _gssToken;
         private byte[] _gssServerToken;
         private _LPA _gssContext = new _LPA();
-        private _o8c _promptHandler;
-        private _3FB _eventHandler;
+        private ISshPromptHandler _promptHandler;
+        private ISshEventHandler _eventHandler;
 
 
         public SshClient(object owner, object context) :
             base(owner, null, context)
         {
             // An owner may implement both handler interfaces, and each is stored separately.
-            if (owner is _3FB)
+            if (owner is ISshEventHandler)
             {
-                _eventHandler = (_3FB)owner;
+                _eventHandler = (ISshEventHandler)owner;
             }
-            if (owner is _o8c)
+            if (owner is ISshPromptHandler)
             {
-                _promptHandler = (_o8c)owner;
+                _promptHandler = (ISshPromptHandler)owner;
             }
             InitializeDefaults();
         }
@@ -140,18 +140,18 @@ namespace App.Crypto.Support
             _reconnectActive = false;
             _reconnecting = false;
 
-            _Y6("SSH-2.0-IPWorks SSH Client 2022");
-            _v9A = 2048;
+            SetClientVersion("SSH-2.0-IPWorks SSH Client 2022");
+            preferredDhGroupBits = 2048;
         }
         public override void SetHandlers(object handler)
         {
-            if (handler is _3FB)
+            if (handler is ISshEventHandler)
             {
-                _eventHandler = (_3FB)handler;
+                _eventHandler = (ISshEventHandler)handler;
             }
-            if (handler is _o8c)
+            if (handler is ISshPromptHandler)
             {
-                _promptHandler = (_o8c)handler;
+                _promptHandler = (ISshPromptHandler)handler;
             }
             base.SetHandlers(handler);
         }
@@ -164,7 +164,7 @@ namespace App.Crypto.Support
         }
         public bool IsAuthenticated()
         {
-            return _1ob;
+            return LoggedIn;
         }
 
         public int GetAutoReconnect()
@@ -251,7 +251,7 @@ namespace App.Crypto.Support
             // GSSAPI with MIC (mode 5) is allowed only where `EmptyData._CYB` holds.
             if (!EmptyData.IsWindows() && mode == 5)
             {
-                throw new CacheFormatException(_0QA, "GSSAPIWithMic mode is not supported on this operating system.");
+                throw new CacheFormatException(NotSupportedError, "GSSAPIWithMic mode is not supported on this operating system.");
             }
             _authMode = mode;
         }
@@ -268,7 +268,7 @@ namespace App.Crypto.Support
         public void SetServerCaKey(string caKey)
         {
             _serverCaKey = caKey;
-            string[] algorithms = _g4b();
+            string[] algorithms = GetHostKeyAlgorithmList();
             ArrayHelpers.ObjectList list = new ArrayHelpers.ObjectList();
             if (!TextUtilities._HVA(caKey))
             {
@@ -287,7 +287,7 @@ namespace App.Crypto.Support
             {
                 algorithms[i] = (string)list[i];
             }
-            _SaC(algorithms);
+            SetHostKeyAlgorithmList(algorithms);
         }
 
         public void SetFingerprintHashAlgorithm(string algorithm)
@@ -312,7 +312,7 @@ namespace App.Crypto.Support
         protected internal virtual void AttemptReconnect()
         {
             // If the connection is already back, nothing is done.
-            if (_xbA())
+            if (IsSessionEstablished())
             {
                 return;
             }
@@ -328,12 +328,12 @@ namespace App.Crypto.Support
                 _reconnectActive = false;
                 return;
             }
-            lock (_U3c)
+            lock (TransportLock)
             {
                 try
                 {
                     ChangeConnection(true);
-                    if (_xbA())
+                    if (IsSessionEstablished())
                     {
                         _retryAttempt = 0;
                         OnReconnected();
@@ -341,7 +341,7 @@ namespace App.Crypto.Support
                 }
                 catch (Exception ex)
                 {
-                    if (!_xbA())
+                    if (!IsSessionEstablished())
                     {
                         OnErrorRaised(CacheFormatException.GetErrorCode(ex), CacheFormatException.GetMessage(ex));
                         OnReconnectFailed(CacheFormatException.GetErrorCode(ex), CacheFormatException.GetMessage(ex), _retryAttempt + 1, remaining);
@@ -381,9 +381,9 @@ namespace App.Crypto.Support
             catch (Exception e)
             {
                 _retryAttempt++;
-                // An error with code `_41C` ends automatic reconnection for good and resets the
+                // An error with code `HostKeyRejectedError` ends automatic reconnection for good and resets the
                 // counter.
-                if (e is CacheFormatException && ((CacheFormatException)e).GetCode() == _41C)
+                if (e is CacheFormatException && ((CacheFormatException)e).GetCode() == HostKeyRejectedError)
                 {
                     _reconnectActive = false;
                     _retryAttempt = 0;
@@ -394,7 +394,7 @@ namespace App.Crypto.Support
                 if (_reconnectActive && GetMaxRetryCount() > 0 && _retryAttempt >= GetMaxRetryCount())
                 {
                     _reconnectActive = false;
-                    if (!_xbA())
+                    if (!IsSessionEstablished())
                     {
                         OnErrorRaised(ErrorReconnectStopped, "Reconnection attempts stopped. MaxRetryCount reached.");
                     }
@@ -420,16 +420,16 @@ namespace App.Crypto.Support
             }
 
             // With reconnection active, a timeout error is reported and the connection is torn
-            // down (`_mnC`). A retry is then tried instead of rethrowing. Otherwise the error
+            // down (`TearDown`). A retry is then tried instead of rethrowing. Otherwise the error
             // propagates.
             if (!_reconnecting && _reconnectActive && GetAutoReconnect() > 0)
             {
                 if (ex != null)
                 {
                     OnErrorRaised(CacheFormatException.GetErrorCode(ex), CacheFormatException.GetMessage(ex));
-                    _mnC();
+                    TearDown();
                 }
-                lock (_U3c)
+                lock (TransportLock)
                 {
                     RetryReconnect();
                 }
@@ -488,9 +488,9 @@ namespace App.Crypto.Support
             {
                 if (setting.IsBareName())
                 {
-                    return _SJd();
+                    return GetClientVersion();
                 }
-                _Y6(setting.GetValue());
+                SetClientVersion(setting.GetValue());
             }
             else if ((setting.NameEquals("ServerSSHVersion") || setting.NameEquals("ServerSSHVersionString")) && setting.IsBareName())
             {
@@ -524,7 +524,7 @@ namespace App.Crypto.Support
             {
                 if (!EmptyData.IsWindows())
                 {
-                    throw new CacheFormatException(_0QA, "KerberosCacheCredentials is not supported on this operating system.");
+                    throw new CacheFormatException(NotSupportedError, "KerberosCacheCredentials is not supported on this operating system.");
                 }
                 if (setting.IsBareName())
                 {
@@ -536,7 +536,7 @@ namespace App.Crypto.Support
             {
                 if (!EmptyData.IsWindows())
                 {
-                    throw new CacheFormatException(_0QA, "KerberosCacheExpiration is not supported on this operating system.");
+                    throw new CacheFormatException(NotSupportedError, "KerberosCacheExpiration is not supported on this operating system.");
                 }
                 if (setting.IsBareName())
                 {
@@ -548,7 +548,7 @@ namespace App.Crypto.Support
             {
                 if (!EmptyData.IsWindows())
                 {
-                    throw new CacheFormatException(_0QA, "KerberosReleaseCachedCredentials is not supported on this operating system.");
+                    throw new CacheFormatException(NotSupportedError, "KerberosReleaseCachedCredentials is not supported on this operating system.");
                 }
                 _LPA.ClearExpiredCredentials();
             }
@@ -556,17 +556,17 @@ namespace App.Crypto.Support
             {
                 if (setting.IsBareName())
                 {
-                    return _v9A + "";
+                    return preferredDhGroupBits + "";
                 }
-                _v9A = _icB._qbc(setting.GetIntValue());
+                preferredDhGroupBits = _icB._qbc(setting.GetIntValue());
             }
             else if (setting.NameEquals("MaxDHGroupBits"))
             {
                 if (setting.IsBareName())
                 {
-                    return _cz + "";
+                    return maxDhGroupBits + "";
                 }
-                _cz = _icB._JMC(setting.GetIntValue());
+                maxDhGroupBits = _icB._JMC(setting.GetIntValue());
             }
             else if (setting.NameEquals("AllowRejectedSignature"))
             {
@@ -584,7 +584,7 @@ namespace App.Crypto.Support
                 // compares equal to "true".
                 if (parts.Length == 4)
                 {
-                    SendWindowChange(_oFC(parts[0]), (int)TextUtilities.ParseLong(parts[1]), (int)TextUtilities.ParseLong(parts[2]), _4XA(parts[3], "true") == 0);
+                    SendWindowChange(FindChannel(parts[0]), (int)TextUtilities.ParseLong(parts[1]), (int)TextUtilities.ParseLong(parts[2]), CompareOrdinalIgnoreCase(parts[3], "true") == 0);
                 }
             }
             else if (setting.NameEquals("SignedSSHCert"))
@@ -599,9 +599,9 @@ namespace App.Crypto.Support
             {
                 if (setting.IsBareName())
                 {
-                    return _nHb();
+                    return GetPubKeyAlgorithms();
                 }
-                _htA(setting.GetValue());
+                SetPubKeyAlgorithms(setting.GetValue());
             }
             else if (setting.NameEquals("PasswordPrompt"))
             {
@@ -654,7 +654,7 @@ namespace App.Crypto.Support
                 // always allowed.
                 if (!EmptyData.IsWindows() && setting.GetIntValue() != 0)
                 {
-                    throw new CacheFormatException(_0QA, "EnablePageantAuth is not supported on this operating system.");
+                    throw new CacheFormatException(NotSupportedError, "EnablePageantAuth is not supported on this operating system.");
                 }
                 _pageantAuth = setting.GetIntValue();
             }
@@ -738,7 +738,7 @@ namespace App.Crypto.Support
 
         public virtual void ConnectToHost(string host, int port)
         {
-            lock (_U3c)
+            lock (TransportLock)
             {
                 try
                 {
@@ -754,7 +754,7 @@ namespace App.Crypto.Support
                     {
                         _reconnectActive = true;
                     }
-                    _Fs();
+                    EndTimeoutClock();
                     AfterConnect();
                 }
             }
@@ -762,12 +762,12 @@ namespace App.Crypto.Support
 
         public override void ChangeConnection(bool connect)
         {
-            lock (_U3c)
+            lock (TransportLock)
             {
                 if (connect)
                 {
                     // A connect while connected throws instead of reconnecting.
-                    if (_xbA())
+                    if (IsSessionEstablished())
                     {
                         string message = "Already connected. If you want to reconnect, close the current connection first.";
                         throw new CacheFormatException(104, message);
@@ -780,11 +780,11 @@ namespace App.Crypto.Support
                     catch (Exception e)
                     {
                         // A failed session is torn down before the error is examined. An error
-                        // with code `_E1B` makes the connect start over.
+                        // with code `ReconnectStoppedError` makes the connect start over.
                         base.ChangeConnection(false);
                         if (e is CacheFormatException)
                         {
-                            if (connect && ((CacheFormatException)e).GetCode() == _E1B)
+                            if (connect && ((CacheFormatException)e).GetCode() == ReconnectStoppedError)
                             {
                                 ChangeConnection(connect);
                                 return;
@@ -799,7 +799,7 @@ namespace App.Crypto.Support
                 }
                 else
                 {
-                    if (_xbA())
+                    if (IsSessionEstablished())
                     {
                         BeforeDisconnect();
                         _reconnectActive = false;
@@ -808,14 +808,14 @@ namespace App.Crypto.Support
                         {
                             // Each channel is closed and its errors are ignored, so one broken
                             // channel cannot block the disconnect message.
-                            Hashtable channels = _Aab();
+                            Hashtable channels = GetChannelTable();
                             IEnumerator keys = ThreadHelper.DictionaryKeys(channels);
                             while (keys.MoveNext())
                             {
                                 string key = (string)keys.Current;
                                 try
                                 {
-                                    ((_oW)ThreadHelper.SyncedGet(channels, key)).SendClose();
+                                    ((SshClientChannel)ThreadHelper.SyncedGet(channels, key)).SendClose();
                                 }
                                 catch (Exception)
                                 {
@@ -823,18 +823,18 @@ namespace App.Crypto.Support
                             }
                             // The disconnect message uses reason 11 and the text "logoff".
                             SendDisconnect(11, "logoff");
-                            bool waitForClose = _sYC && (_waitForChannelClose || _waitForServerDisconnect);
+                            bool waitForClose = HasTimeout && (_waitForChannelClose || _waitForServerDisconnect);
                             try
                             {
                                 if (waitForClose)
                                 {
-                                    _NI();
+                                    BeginTimeoutClock();
                                 }
                                 if (_waitForChannelClose)
                                 {
                                     // With `WaitForChannelClose`, incoming traffic is processed
                                     // until the server has closed every channel or the link drops.
-                                    while (_xbA() && ThreadHelper.DictionaryCount(channels) > 0)
+                                    while (IsSessionEstablished() && ThreadHelper.DictionaryCount(channels) > 0)
                                     {
                                         ProcessEvents();
                                     }
@@ -847,7 +847,7 @@ namespace App.Crypto.Support
                                 // link. Otherwise the client closes it immediately.
                                 if (_waitForServerDisconnect)
                                 {
-                                    while (_xbA())
+                                    while (IsSessionEstablished())
                                     {
                                         ProcessEvents();
                                     }
@@ -858,7 +858,7 @@ namespace App.Crypto.Support
                                 }
                                 if (waitForClose)
                                 {
-                                    _Fs();
+                                    EndTimeoutClock();
                                 }
                             }
                         }
@@ -877,16 +877,16 @@ namespace App.Crypto.Support
         }
         protected internal override void EstablishSession()
         {
-            _mnC();
+            TearDown();
             // Clearing the stored host key makes every new connection run the full acceptance
             // checks again instead of comparing with the previous server.
             _serverHostKey = null;
-            _CDd(EmptyData._2Bd);
-            _7Ld(true);
-            base._slb(true, true);
+            SetServerSignatureAlgorithms(EmptyData._2Bd);
+            SetFirstKex(true);
+            base.ClearSessionState(true, true);
             base.EstablishSession();
             AuthenticateUser("ssh-connection");
-            _Fs();
+            EndTimeoutClock();
         }
 
         private void AfterConnect()
@@ -905,22 +905,22 @@ namespace App.Crypto.Support
 
         public string OpenChannelName(string channelType)
         {
-            _oW channel = _ABd(channelType, null);
+            SshClientChannel channel = OpenChannelWithData(channelType, null);
             return channel.GetLocalWindowSize() + "";
         }
         public string OpenExtendedChannelName(string host, int port, string originHost, int originPort)
         {
-            _oW channel = _Z9(host, port, originHost, originPort);
+            SshClientChannel channel = OpenDirectTcpipChannel(host, port, originHost, originPort);
             return channel.GetLocalWindowSize() + "";
         }
         public void RequestPseudoTerminal(string channelId, string terminalType, int width, int height, bool usePixels, string modes)
         {
-            SendPtyRequest(_oFC(channelId), terminalType, width, height, usePixels, modes);
+            SendPtyRequest(FindChannel(channelId), terminalType, width, height, usePixels, modes);
         }
 
         public void StartChannelService(string channelId, string requestType, string parameter)
         {
-            SendChannelRequest(_oFC(channelId), requestType, parameter);
+            SendChannelRequest(FindChannel(channelId), requestType, parameter);
         }
 
         protected internal void ResetConnectionSettings()
@@ -948,35 +948,35 @@ namespace App.Crypto.Support
 
         protected internal override string CombineAlgorithms(string[] clientAlgorithms, string[] serverAlgorithms)
         {
-            return _rmc.ChooseAlgorithm(clientAlgorithms, serverAlgorithms);
+            return SshTransport.ChooseAlgorithm(clientAlgorithms, serverAlgorithms);
         }
         public override void SetClientDhPublic(BigIntegerValue value)
         {
-            _JTA = value;
+            clientDhPublic = value;
         }
 
         public override void SetServerDhPublic(BigIntegerValue value)
         {
-            _DUb = value;
+            serverDhPublic = value;
         }
         public override void SetSharedSecret(byte[] value)
         {
-            _IYB = value;
+            clientEcdhPublicKey = value;
         }
         public override void SetEcdhPublicKey(byte[] value)
         {
-            _F4C = value;
+            serverEcdhPublicKey = value;
         }
 
         private void ComputeSharedSecretFallback()
         {
-            if (_icB._VNA(_UW))
+            if (_icB._VNA(NegotiatedKexAlgorithm))
             {
                 byte[] sharedSecret = null;
-                AsnKeyBuilder serverKey = new AsnKeyBuilder(_cWc._TCd, _F4C);
+                AsnKeyBuilder serverKey = new AsnKeyBuilder(ecdhKeyPair._TCd, serverEcdhPublicKey);
                 try
                 {
-                    sharedSecret = CryptoHelper.ComputeEcdhSharedSecret(_cWc, serverKey);
+                    sharedSecret = CryptoHelper.ComputeEcdhSharedSecret(ecdhKeyPair, serverKey);
                 }
                 catch (Exception ex)
                 {
@@ -984,12 +984,12 @@ namespace App.Crypto.Support
                 }
                 // If the computation threw, the error is reported and the secret is built from a
                 // null array.
-                _p1c = new BigIntegerValue(1, sharedSecret);
+                kexSharedSecret = new BigIntegerValue(1, sharedSecret);
             }
             else
             {
                 try {
-                    _p1c = new BigIntegerValue(1, _CGA.DeriveSecretFromParties(_DUb, _JTA, _Uwc, _ErB, _rSc));
+                    kexSharedSecret = new BigIntegerValue(1, DiffieHellmanAgreement.DeriveSecretFromParties(serverDhPublic, clientDhPublic, dhPrivateExponent, dhPrime, dhGenerator));
                 }
                 catch (Exception e)
                 {
@@ -1004,51 +1004,51 @@ namespace App.Crypto.Support
                 ComputeSharedSecretFallback();
                 return;
             }
-            if (_icB._VNA(_UW) || _icB._aEc(_UW))
+            if (_icB._VNA(NegotiatedKexAlgorithm) || _icB._aEc(NegotiatedKexAlgorithm))
             {
                 byte[] sharedSecret = null;
-                AsnKeyBuilder serverKey = new AsnKeyBuilder(_cWc._TCd, _F4C);
+                AsnKeyBuilder serverKey = new AsnKeyBuilder(ecdhKeyPair._TCd, serverEcdhPublicKey);
                 try
                 {
-                    sharedSecret = CryptoHelper.ComputeEcdhSharedSecret(_cWc, serverKey);
+                    sharedSecret = CryptoHelper.ComputeEcdhSharedSecret(ecdhKeyPair, serverKey);
                 }
                 catch (Exception ex)
                 {
                     OnErrorRaised(ErrorKeyExchangeFailed, CacheFormatException.GetMessage(ex));
                 }
-                _p1c = new BigIntegerValue(1, sharedSecret);
+                kexSharedSecret = new BigIntegerValue(1, sharedSecret);
             }
             else
             {
                 // Without ECDH, the shared secret is the server's public value raised to the
                 // private exponent modulo p.
-                _p1c = _DUb.ModPow(_Uwc, _ErB);
+                kexSharedSecret = serverDhPublic.ModPow(dhPrivateExponent, dhPrime);
             }
         }
 
         public override void SetClientVersionString(string version)
         {
-            _vK = version;
+            clientVersionString = version;
         }
 
         public override void SetServerVersionString(string version)
         {
-            _GW = version;
+            serverVersionString = version;
         }
 
         public override string GetServerVersionString()
         {
-            return _GW;
+            return serverVersionString;
         }
 
         public override void SetServerKexInit(byte[] payload)
         {
-            _5rb = payload;
+            serverKexInitPayload = payload;
         }
 
         public override void SetClientKexInit(byte[] payload)
         {
-            _nmc = payload;
+            clientKexInitPayload = payload;
         }
 
         protected internal override void SendKexInitRequest(BinaryBuffer message)
@@ -1057,111 +1057,111 @@ namespace App.Crypto.Support
             // Group exchange first sends its size request. ECDH sends its point. GSS key exchange
             // sends a token together with the public value in message 30. Classic Diffie-Hellman
             // sends e.
-            if (_icB._uqB(_UW))
+            if (_icB._uqB(NegotiatedKexAlgorithm))
             {
                 SendGroupKexInitRequest();
             }
-            else if (_icB._VNA(_UW))
+            else if (_icB._VNA(NegotiatedKexAlgorithm))
             {
                 SendEcdhInitRequest();
             }
-            else if (_icB._bJB(_UW))
+            else if (_icB._bJB(NegotiatedKexAlgorithm))
             {
                 // The ECDH-based GSS variant makes its point first, because `SendEcdhInitRequest`
-                // stores it in `_IYB` without sending it.
+                // stores it in `clientEcdhPublicKey` without sending it.
                 byte[] publicValue = EmptyData._r9;
-                if (_icB._aEc(_UW))
+                if (_icB._aEc(NegotiatedKexAlgorithm))
                 {
                     SendEcdhInitRequest();
-                    publicValue = _IYB;
+                    publicValue = clientEcdhPublicKey;
                 }
                 else
                 {
-                    _mdc();
-                    publicValue = _GFB().ToByteArray();
+                    SetUpFixedDhGroup();
+                    publicValue = GetClientDhPublic().ToByteArray();
                 }
 
                 InitializeGssKeyExchange();
-                message = _rmc.CreateMessage(30);
+                message = SshTransport.CreateMessage(30);
                 message.WriteBlob(_gssToken);
                 message.WriteBlob(publicValue);
-                _AHA(message, true);
+                SendMessageNoKexWait(message, true);
             }
             else
             {
-                _mdc();
-                _TH("Sending Diffie-Hellman key exchange initialization request.");
-                message = _rmc.CreateMessage(30);
-                message.WriteBlob(_GFB().ToByteArray());
-                _AHA(message, true);
+                SetUpFixedDhGroup();
+                LogVerbose("Sending Diffie-Hellman key exchange initialization request.");
+                message = SshTransport.CreateMessage(30);
+                message.WriteBlob(GetClientDhPublic().ToByteArray());
+                SendMessageNoKexWait(message, true);
             }
         }
 
         protected internal void SendGroupKexInitRequest()
         {
-            _TH("Sending Diffie-Hellman Group key exchange initialization request.");
+            LogVerbose("Sending Diffie-Hellman Group key exchange initialization request.");
             // Where `EmptyData._xGC` holds, a preferred size above 4096 bits is refused before
             // anything is sent.
-            if (EmptyData._xGC && _v9A > 4096)
+            if (EmptyData._xGC && preferredDhGroupBits > 4096)
             {
-                throw new CacheFormatException(_rbC, "The DH key size should less than or equal to 4096 bits.");
+                throw new CacheFormatException(KeyExchangeFailedError, "The DH key size should less than or equal to 4096 bits.");
             }
-            BinaryBuffer request = _rmc.CreateMessage(34);
+            BinaryBuffer request = SshTransport.CreateMessage(34);
             // The group request carries minimum 1024, then the preferred size, then the maximum.
             request.WriteUInt32(1024);
-            request.WriteUInt32(_v9A);
-            request.WriteUInt32(_cz);
-            _AHA(request, true);
+            request.WriteUInt32(preferredDhGroupBits);
+            request.WriteUInt32(maxDhGroupBits);
+            SendMessageNoKexWait(request, true);
         }
 
         protected internal void SendEcdhInitRequest()
         {
-            _TH("Sending ECDH key exchange initialization request.");
+            LogVerbose("Sending ECDH key exchange initialization request.");
             try
             {
-                BinaryBuffer request = _rmc.CreateMessage(30);
+                BinaryBuffer request = SshTransport.CreateMessage(30);
                 var alg = CryptoHelper.CreateAsymmetricAlgorithm("ecdh");
                 // The curve index and hash follow the algorithm: 0 with SHA-256, 1 with SHA-384, 2
                 // with SHA-512, and 5 with SHA-256 for curve25519.
-                if (_UW.Equals("ecdh-sha2-nistp256") || _UW.Equals(_icB._Ro))
+                if (NegotiatedKexAlgorithm.Equals("ecdh-sha2-nistp256") || NegotiatedKexAlgorithm.Equals(_icB._Ro))
                 {
                     CryptoHelper.SetAsymmetricKeySizeForProvider(alg, 0);
-                    _y2 = CryptoHelper.CreateHashAlgorithm("SHA256");
+                    kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm("SHA256");
                 }
-                else if (_UW.Equals("ecdh-sha2-nistp384"))
+                else if (NegotiatedKexAlgorithm.Equals("ecdh-sha2-nistp384"))
                 {
                     CryptoHelper.SetAsymmetricKeySizeForProvider(alg, 1);
-                    _y2 = CryptoHelper.CreateHashAlgorithm("SHA384");
+                    kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm("SHA384");
                 }
-                else if (_UW.Equals("ecdh-sha2-nistp521"))
+                else if (NegotiatedKexAlgorithm.Equals("ecdh-sha2-nistp521"))
                 {
                     CryptoHelper.SetAsymmetricKeySizeForProvider(alg, 2);
-                    _y2 = CryptoHelper.CreateHashAlgorithm("SHA512");
+                    kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm("SHA512");
                 }
-                else if (_UW.Equals("curve25519-sha256") || _UW.Equals("curve25519-sha256@libssh.org") || _UW.Equals(_icB._RUA))
+                else if (NegotiatedKexAlgorithm.Equals("curve25519-sha256") || NegotiatedKexAlgorithm.Equals("curve25519-sha256@libssh.org") || NegotiatedKexAlgorithm.Equals(_icB._RUA))
                 {
                     CryptoHelper.SetAsymmetricKeySizeForProvider(alg, 5);
-                    _y2 = CryptoHelper.CreateHashAlgorithm("SHA256");
+                    kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm("SHA256");
                 }
 
-                _cWc = (AsnKeyBuilder)CryptoHelper.ExportAsymmetricKey(alg, true);
+                ecdhKeyPair = (AsnKeyBuilder)CryptoHelper.ExportAsymmetricKey(alg, true);
                 byte[] publicKey = EmptyData._r9;
-                if (_UW.Equals("curve25519-sha256") || _UW.Equals("curve25519-sha256@libssh.org") || _UW.Equals(_icB._RUA))
+                if (NegotiatedKexAlgorithm.Equals("curve25519-sha256") || NegotiatedKexAlgorithm.Equals("curve25519-sha256@libssh.org") || NegotiatedKexAlgorithm.Equals(_icB._RUA))
                 {
                     // Curve25519 sends the raw public key. NIST curves send the encoded point.
-                    publicKey = _cWc._IGB;
+                    publicKey = ecdhKeyPair._IGB;
                 }
                 else
                 {
-                    publicKey = _cWc.EncodePoint(false);
+                    publicKey = ecdhKeyPair.EncodePoint(false);
                 }
                 SetSharedSecret(publicKey);
                 // For a GSS exchange the point is only stored here. The GSS path sends it with its
                 // token.
-                if (!_icB._bJB(_UW))
+                if (!_icB._bJB(NegotiatedKexAlgorithm))
                 {
                     request.WriteBlob(publicKey);
-                    _AHA(request, true);
+                    SendMessageNoKexWait(request, true);
                 }
             }
             catch (System.Security.Cryptography.CryptographicException e)
@@ -1174,55 +1174,55 @@ namespace App.Crypto.Support
         {
             // The group reply holds p and then g. The private exponent is random with bits/8
             // bytes. For example, a 2048-bit p gives 256 bytes.
-            _ErB = new BigIntegerValue(1, message.ReadBlob());
-            _rSc = new BigIntegerValue(1, message.ReadBlob());
-            int bits = _ErB.BitLength();
+            dhPrime = new BigIntegerValue(1, message.ReadBlob());
+            dhGenerator = new BigIntegerValue(1, message.ReadBlob());
+            int bits = dhPrime.BitLength();
             try
             {
                 // Only the algorithm `_icB._wnb` hashes with SHA-256. Every other group exchange
                 // uses SHA-1.
-                if (_UW.Equals(_icB._wnb))
+                if (NegotiatedKexAlgorithm.Equals(_icB._wnb))
                 {
-                    _y2 = CryptoHelper.CreateHashAlgorithm("SHA256");
+                    kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm("SHA256");
                 }
                 else
                 {
-                    _y2 = CryptoHelper.CreateHashAlgorithm("SHA1");
+                    kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm("SHA1");
                 }
             }
             catch (System.Security.Cryptography.CryptographicException e)
             {
                 string text = "Cannot set diffie-hellman group: " + CacheFormatException.GetMessage(e);
-                throw new CacheFormatException(_rbC, text);
+                throw new CacheFormatException(KeyExchangeFailedError, text);
             }
-            _1g(new BigIntegerValue(1, CryptoHelper.GenerateRandomBytes(bits / 8)));
-            _TH($"Sending Diffie-Hellman group exchange init message. Server selected safe prime with order of {bits} bits.");
-            message = _rmc.CreateMessage(32);
-            message.WriteBlob(_JTA.ToByteArray());
-            _AHA(message, true);
+            SetDhPrivateExponent(new BigIntegerValue(1, CryptoHelper.GenerateRandomBytes(bits / 8)));
+            LogVerbose($"Sending Diffie-Hellman group exchange init message. Server selected safe prime with order of {bits} bits.");
+            message = SshTransport.CreateMessage(32);
+            message.WriteBlob(clientDhPublic.ToByteArray());
+            SendMessageNoKexWait(message, true);
         }
         protected internal void VerifyServerHostKey(BinaryBuffer message)
         {
-            _TH("Verifying server's Diffie-Hellman key exchange response.");
+            LogVerbose("Verifying server's Diffie-Hellman key exchange response.");
             byte[] hostKeyBlob = message.ReadBlob();
-            _No(hostKeyBlob);
+            SetServerHostKeyBlob(hostKeyBlob);
             byte[] caKey = EmptyData._r9;
             bool isValid = false;
             string fp = "";
             string md5 = "";
             KeyMaterial host = null;
             // The host key blob is read three ways. An OpenSSH RSA certificate is parsed and
-            // checked against its CA. When `_rmc._oMB` holds for the negotiated algorithm, the
+            // checked against its CA. When `SshTransport.IsX509HostKeyAlgorithm` holds for the negotiated algorithm, the
             // blob is loaded so subject and issuer strings exist. Any other blob is wrapped as a
             // plain key.
-            if (TextUtilities.EqualsIgnoreCase(_uIA, "ssh-rsa-cert-v01@openssh.com"))
+            if (TextUtilities.EqualsIgnoreCase(NegotiatedHostKeyAlgorithm, "ssh-rsa-cert-v01@openssh.com"))
             {
                 Hashtable signedHostKey = ParseSignedHostKey(hostKeyBlob);
                 host = new KeyMaterial(10, (byte[])ThreadHelper.SyncedGet(signedHostKey, "HostKey"), "", "");
                 caKey = (byte[])ThreadHelper.SyncedGet(signedHostKey, "CAKey");
                 isValid = TextUtilities.EqualsIgnoreCase("true", (string)ThreadHelper.SyncedGet(signedHostKey, "Result"));
             }
-            else if (_rmc._oMB(_uIA))
+            else if (SshTransport.IsX509HostKeyAlgorithm(NegotiatedHostKeyAlgorithm))
             {
                 host = new KeyMaterial(hostKeyBlob);
                 fp = host.GetSubjectName();
@@ -1322,10 +1322,10 @@ namespace App.Crypto.Support
                     }
                 }
                 string authKeyRawData = "";
-                // For algorithms where `_rmc._oMB` holds, the status from `KeyConverter._GuC`
+                // For algorithms where `SshTransport.IsX509HostKeyAlgorithm` holds, the status from `KeyConverter._GuC`
                 // replaces the acceptance decided above. A status of 0 accepts and anything else
                 // rejects. An exception counts as a non-zero status.
-                if (_rmc._oMB(_uIA))
+                if (SshTransport.IsX509HostKeyAlgorithm(NegotiatedHostKeyAlgorithm))
                 {
                     string[] chainInfo = new string[1];
                     string[] rawData = new string[1];
@@ -1354,7 +1354,7 @@ namespace App.Crypto.Support
                 // return values from inside the handler. Outside it those options return an empty
                 // string.
                 _fingerprintKey = _serverHostKey;
-                OnHostKeyVerify(hostKeyBlob, fingerprint, _uIA, fp, md5, authKeyRawData, accept);
+                OnHostKeyVerify(hostKeyBlob, fingerprint, NegotiatedHostKeyAlgorithm, fp, md5, authKeyRawData, accept);
                 _fingerprintKey = null;
                 // The handler has the final say. If `accept[0]` is still false after it returns,
                 // the connection fails with `ErrorHostKeyRejected`.
@@ -1367,7 +1367,7 @@ namespace App.Crypto.Support
             {
                 // During renegotiation no callback is raised. A different key, or a key that
                 // cannot give a comparable value, aborts the session.
-                _TH("Verifying that server's host key matches original.");
+                LogVerbose("Verifying that server's host key matches original.");
                 _jYc newKey = host.GetPublicKey();
                 _jYc originalKey = _serverHostKey.GetPublicKey();
                 bool matches = false;
@@ -1379,12 +1379,12 @@ namespace App.Crypto.Support
                 {
                     throw new CacheFormatException(ErrorHostKeyRejected, "Server's host key was different during key renegotiation.");
                 }
-                _TH("Verified server's host key matched original.");
+                LogVerbose("Verified server's host key matched original.");
             }
             // The server's ephemeral public value follows the host key in the reply. It is a raw
             // point for ECDH and an mpint for classic Diffie-Hellman. It must be stored before the
             // exchange hash is computed.
-            if (_icB._VNA(_UW))
+            if (_icB._VNA(NegotiatedKexAlgorithm))
             {
                 SetEcdhPublicKey(message.ReadBlob());
             }
@@ -1393,26 +1393,26 @@ namespace App.Crypto.Support
                 SetServerDhPublic(new BigIntegerValue(1, message.ReadBlob()));
             }
             byte[] signature = message.ReadBlob();
-            // The signature is read before `_5gc` runs. `_a5c` then supplies the data the
+            // The signature is read before `ComputeExchangeHash` runs. `GetExchangeHash` then supplies the data the
             // signature is checked against.
-            _5gc();
-            string algorithm = _uIA;
-            if (_uIA.Equals("ssh-rsa-cert-v01@openssh.com"))
+            ComputeExchangeHash();
+            string algorithm = NegotiatedHostKeyAlgorithm;
+            if (NegotiatedHostKeyAlgorithm.Equals("ssh-rsa-cert-v01@openssh.com"))
             {
                 algorithm = "ssh-rsa";
             }
             // The signature is always checked against the key stored at the first exchange, even
             // during renegotiation. The match check above has already tied the two keys together.
-            bool verified = _As(_serverHostKey, algorithm, signature, _a5c());
+            bool verified = VerifyHostKeySignature(_serverHostKey, algorithm, signature, GetExchangeHash());
             if (!verified)
             {
                 throw new CacheFormatException(ErrorHostKeyVerify, "Cannot verify server host key.");
             }
-            _TH("Diffie-Hellman key exchange complete. Calculating key sets.");
-            _vhd();
-            // When `_rcb` is set, `SendNewKeys` is not called from here and the key packet is left
+            LogVerbose("Diffie-Hellman key exchange complete. Calculating key sets.");
+            DeriveSessionKeys();
+            // When `deferNewKeys` is set, `SendNewKeys` is not called from here and the key packet is left
             // to other code.
-            if (!_rcb)
+            if (!deferNewKeys)
             {
                 SendNewKeys();
             }
@@ -1420,15 +1420,15 @@ namespace App.Crypto.Support
 
         protected internal override void SendNewKeys()
         {
-            _TH("Sending new key packet to server. Setting client keys.");
-            _AHA(_rmc.CreateMessage(21), true);
-            ActivateOutgoingKeys(_Ebb, _txC, _BKC, _Fxb, _pg, _Vcb);
+            LogVerbose("Sending new key packet to server. Setting client keys.");
+            SendMessageNoKexWait(SshTransport.CreateMessage(21), true);
+            ActivateOutgoingKeys(OutgoingCipher, OutgoingIv, OutgoingKey, OutgoingMac, OutgoingMacKey, OutgoingCompression);
         }
 
         protected internal override void ReceiveNewKeys()
         {
-            _TH("Received new key packet from server. Setting server keys.");
-            ActivateIncomingKeys(_fpc, _HW, _giC, _rRC, _3Z, _CAC);
+            LogVerbose("Received new key packet from server. Setting server keys.");
+            ActivateIncomingKeys(IncomingCipher, IncomingIv, IncomingKey, IncomingMac, IncomingMacKey, IncomingCompression);
         }
 
 
@@ -1439,17 +1439,17 @@ namespace App.Crypto.Support
             // at least one entry. That way the loop body runs once and the key-type defaults below
             // apply.
             string configured = separator;
-            string preferred = _nHb();
+            string preferred = GetPubKeyAlgorithms();
             if (preferred != null)
             {
                 configured = preferred + configured;
             }
             string[] clientAlgorithms = TextUtilities.Split(configured, ",", true, true);
-            string[] serverAlgorithms = (_fCC.Length > 0) ? TextUtilities.Split(_fCC, ",", true, true) : null;
+            string[] serverAlgorithms = (ServerSignatureAlgorithms.Length > 0) ? TextUtilities.Split(ServerSignatureAlgorithms, ",", true, true) : null;
             for (int i = 0; i < clientAlgorithms.Length; i++)
             {
                 string candidate = clientAlgorithms[i].Trim();
-                if (_IQb() == 1)
+                if (GetClientKeyType() == 1)
                 {
                     // For RSA keys, when the server advertised its algorithms, a SHA-2 algorithm
                     // both sides list wins over list order. `rsa-sha2-256` is checked before
@@ -1488,46 +1488,46 @@ namespace App.Crypto.Support
                         return "rsa-sha2-512-cert-v01@openssh.com";
                     }
                 }
-                if (_IQb() == 2)
+                if (GetClientKeyType() == 2)
                 {
                     if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-dss"))
                     {
                         return "ssh-dss";
                     }
                 }
-                if (_IQb() == 3)
+                if (GetClientKeyType() == 3)
                 {
                     if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ecdsa-sha2-nistp256") || TextUtilities.EqualsIgnoreCase(candidate, "ecdsa-sha2-nistp384") || TextUtilities.EqualsIgnoreCase(candidate, "ecdsa-sha2-nistp521"))
                     {
                         // For ECDSA keys the algorithm name is not chosen here. It is read as the
                         // first string of the key's own public blob, so the curve of the key
                         // decides it.
-                        byte[] publicKey = _eXb(_p0b());
+                        byte[] publicKey = GetPublicKeyBlob(_p0b());
                         BinaryBuffer reader = new BinaryBuffer(publicKey);
                         return reader.ReadStringDefault();
                     }
                 }
-                if (_IQb() == 4 && TextUtilities.EqualsIgnoreCase(new BinaryBuffer(_eXb(_p0b())).ReadStringDefault(), "ssh-ed448"))
+                if (GetClientKeyType() == 4 && TextUtilities.EqualsIgnoreCase(new BinaryBuffer(GetPublicKeyBlob(_p0b())).ReadStringDefault(), "ssh-ed448"))
                 {
                     if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-ed448"))
                     {
                         return "ssh-ed448";
                     }
                 }
-                if (_IQb() == 4)
+                if (GetClientKeyType() == 4)
                 {
                     if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-ed25519"))
                     {
                         return "ssh-ed25519";
                     }
                 }
-                // The `x509v3` forms are allowed only when `_i5B` is false on the key and the name
+                // The `x509v3` forms are allowed only when `IsBareKey` is false on the key and the name
                 // appears in the preference list. An empty preference never selects them.
-                if (_IQb() == 1 && !_p0b()._i5B() && TextUtilities.EqualsIgnoreCase(candidate, "x509v3-sign-rsa"))
+                if (GetClientKeyType() == 1 && !_p0b().IsBareKey() && TextUtilities.EqualsIgnoreCase(candidate, "x509v3-sign-rsa"))
                 {
                     return "x509v3-sign-rsa";
                 }
-                if (_IQb() == 2 && !_p0b()._i5B() && TextUtilities.EqualsIgnoreCase(candidate, "x509v3-sign-dss"))
+                if (GetClientKeyType() == 2 && !_p0b().IsBareKey() && TextUtilities.EqualsIgnoreCase(candidate, "x509v3-sign-dss"))
                 {
                     return "x509v3-sign-dss";
                 }
@@ -1546,8 +1546,8 @@ namespace App.Crypto.Support
         protected internal void AuthenticateUser(string service)
         {
             RequestService("ssh-userauth");
-            _TH("Authenticating user for service \"" + service + "\".");
-            BinaryBuffer request = _rmc.CreateMessage(50);
+            LogVerbose("Authenticating user for service \"" + service + "\".");
+            BinaryBuffer request = SshTransport.CreateMessage(50);
             request.WriteStringWithEncoding(_userName, "UTF-8");
             request.WriteStringWithEncoding(service, "US-ASCII");
             // The first request asks for method "none" to obtain the server's method list. When
@@ -1562,10 +1562,10 @@ namespace App.Crypto.Support
                 request.WriteString("");
                 request.WriteBool(false);
             }
-            _TH("Requesting user's authentication mechanism list from SSH host.");
+            LogVerbose("Requesting user's authentication mechanism list from SSH host.");
             BinaryBuffer response;
             string methods;
-            response = _On(request, new byte[]
+            response = SendAndReceive(request, new byte[]
             {
                 52,
                 51
@@ -1573,7 +1573,7 @@ namespace App.Crypto.Support
             methods = "";
             // A 51 reply carries the comma-separated method list. After a 52 the list is never
             // read.
-            if (_rmc._tXA(response) != 52)
+            if (SshTransport.MessageTypeOf(response) != 52)
             {
                 methods = response.ReadStringDefault();
             }
@@ -1594,11 +1594,11 @@ namespace App.Crypto.Support
             // Set once a password attempt has failed and keyboard fallback is enabled. The next
             // password attempt then prompts the user instead of resending the stored password.
             bool retryPassword = false;
-            while (_rmc._tXA(response) != 52)
+            while (SshTransport.MessageTypeOf(response) != 52)
             {
                 string[] available = TextUtilities.Split(methods, ",");
                 string methodName = "Anonymous";
-                request = _rmc.CreateMessage(50);
+                request = SshTransport.CreateMessage(50);
                 request.WriteStringWithEncoding(_userName, "UTF-8");
                 request.WriteStringWithEncoding(service, "US-ASCII");
                 // Custom mode skips method selection entirely. Each server reply is handed to
@@ -1606,21 +1606,21 @@ namespace App.Crypto.Support
                 // until the server sends success or failure.
                 if (GetAuthMode() == 6)
                 {
-                    _TH("Attempting custom authentication.");
+                    LogVerbose("Attempting custom authentication.");
                     do
                     {
                         string[] customData = new string[]
                         {
-                                _qdd(response.ToArray())
+                                ToHexText(response.ToArray())
                         };
                         OnCustomAuthentication(customData);
                         request = new BinaryBuffer();
                         request.WriteUInt32(0);
                         request.WriteByteValue(0);
-                        request.AppendBytes(_liB(customData[0]));
-                        response = _On(request, EmptyData._r9);
+                        request.AppendBytes(FromHexText(customData[0]));
+                        response = SendAndReceive(request, EmptyData._r9);
                     }
-                    while (_rmc._tXA(response) != 52 && _rmc._tXA(response) != 51);
+                    while (SshTransport.MessageTypeOf(response) != 52 && SshTransport.MessageTypeOf(response) != 51);
                 }
                 else
                 {
@@ -1629,26 +1629,26 @@ namespace App.Crypto.Support
                     {
                         // Public key is tried only if a local key type is set, or Pageant is
                         // forced (2), or a Pageant window exists.
-                        if (_IQb() != 0 || _pageantAuth == 2 || pageantWindow != IntPtr.Zero)
+                        if (GetClientKeyType() != 0 || _pageantAuth == 2 || pageantWindow != IntPtr.Zero)
                         {
                             if (!tried[3])
                             {
                                 methodName = "Public key";
-                                _TH("Attempting public key authentication.");
+                                LogVerbose("Attempting public key authentication.");
                                 // Pageant is used when forced, or when no local key is configured
                                 // and the agent is running. Otherwise the local key or the signed
                                 // certificate is used.
-                                if (_pageantAuth == 2 || (_IQb() == 0 && pageantWindow != IntPtr.Zero))
+                                if (_pageantAuth == 2 || (GetClientKeyType() == 0 && pageantWindow != IntPtr.Zero))
                                 {
-                                    _TH("PageantAuth is enabled, attempting Pageant authentication.");
+                                    LogVerbose("PageantAuth is enabled, attempting Pageant authentication.");
                                     try
                                     {
                                         response = AuthenticateWithPageant(service, response);
-                                        _TH("Pageant authentication succeeded.");
+                                        LogVerbose("Pageant authentication succeeded.");
                                     }
                                     catch (Exception e)
                                     {
-                                        _TH("Pageant authentication falied: " + e.Message);
+                                        LogVerbose("Pageant authentication falied: " + e.Message);
                                         // In Pageant-only-when-forced mode (2) the failure ends
                                         // authentication. In mode 1 public key is marked tried and
                                         // the loop restarts with the unchanged previous response,
@@ -1678,7 +1678,7 @@ namespace App.Crypto.Support
                                     {
                                         try
                                         {
-                                            signer = new _jAA(null, _U3c);
+                                            signer = new _jAA(null, TransportLock);
                                             signer._TMb(_p0b());
                                             keyType = _p0b().GetKeyType();
                                             if (keyType == 1)
@@ -1724,7 +1724,7 @@ namespace App.Crypto.Support
                                                     signatureAlgorithm = "ssh-ed448";
                                                 }
                                             }
-                                            publicKey = _eXb(_p0b());
+                                            publicKey = GetPublicKeyBlob(_p0b());
                                         }
                                         catch (Exception)
                                         {
@@ -1752,13 +1752,13 @@ namespace App.Crypto.Support
                                             signatureAlgorithm = certAlgorithm[0];
                                             if (publicKey.Length == 0)
                                             {
-                                                _TH($"Failed to parse \'SignedSSHCert\': \"{_signedSshCert}\".");
+                                                LogVerbose($"Failed to parse \'SignedSSHCert\': \"{_signedSshCert}\".");
                                             }
                                         }
                                         else
                                         {
                                             signatureAlgorithm = SelectSignatureAlgorithm();
-                                            publicKey = _qxB(signatureAlgorithm);
+                                            publicKey = GetClientPublicKeyBlob(signatureAlgorithm);
                                             if (GetLogLevel() >= 2)
                                             {
                                                 WriteLog(2, $"Selected public key signature algorithm: {signatureAlgorithm}");
@@ -1774,15 +1774,15 @@ namespace App.Crypto.Support
                                     request.WriteBool(false);
                                     request.WriteString(signatureAlgorithm);
                                     request.WriteBlob(publicKey);
-                                    response = _On(request, new byte[]
+                                    response = SendAndReceive(request, new byte[]
                                     {
                                         60,
                                         51,
                                         52
                                     });
-                                    if (_rmc._tXA(response) == 60)
+                                    if (SshTransport.MessageTypeOf(response) == 60)
                                     {
-                                        request = _rmc.CreateMessage(50);
+                                        request = SshTransport.CreateMessage(50);
                                         request.WriteStringWithEncoding(_userName, "UTF-8");
                                         request.WriteStringWithEncoding(service, "US-ASCII");
                                         request.WriteStringWithEncoding("publickey", "US-ASCII");
@@ -1793,7 +1793,7 @@ namespace App.Crypto.Support
                                         // followed by the request bytes from offset 5. The same
                                         // layout is used for the Pageant signature.
                                         BinaryBuffer signedData = new BinaryBuffer();
-                                        signedData.WriteBlob(_sbc());
+                                        signedData.WriteBlob(GetSshSessionId());
                                         signedData.AppendBytes(request.GetTail(5));
                                         if (signer != null)
                                         {
@@ -1848,9 +1848,9 @@ namespace App.Crypto.Support
                                         }
                                         else
                                         {
-                                            _5B(request, signedData.ToArray(), signatureAlgorithm);
+                                            AppendClientSignature(request, signedData.ToArray(), signatureAlgorithm);
                                         }
-                                        response = _On(request, new byte[]
+                                        response = SendAndReceive(request, new byte[]
                                         {
                                             52,
                                             51
@@ -1859,9 +1859,9 @@ namespace App.Crypto.Support
                                         // byte (the partial-success flag) is 0 is rewritten as a
                                         // success message. The loop then ends as if authentication
                                         // had succeeded.
-                                        if (_rmc._tXA(response) == 51 && _allowRejectedSignature && response._RDA(response.GetLength() - 1) == 0)
+                                        if (SshTransport.MessageTypeOf(response) == 51 && _allowRejectedSignature && response._RDA(response.GetLength() - 1) == 0)
                                         {
-                                            response = _rmc.CreateMessage(52);
+                                            response = SshTransport.CreateMessage(52);
                                         }
                                     }
                                 }
@@ -1879,20 +1879,20 @@ namespace App.Crypto.Support
                         // negotiated for this session, `EmptyData._QVb`, and `EmptyData._CYB`. The
                         // MIC covers the session identifier, the request type 50, the user, the
                         // service and the method name.
-                        if (EmptyData._QVb && TextUtilities.Contains(available, "gssapi-keyex") && _icB._bJB(_UW) && !tried[7] && EmptyData.IsWindows())
+                        if (EmptyData._QVb && TextUtilities.Contains(available, "gssapi-keyex") && _icB._bJB(NegotiatedKexAlgorithm) && !tried[7] && EmptyData.IsWindows())
                         {
                             methodName = "GSS-API KeyExchange";
-                            _TH("Attempting GSS-API KeyExchange authentication.");
+                            LogVerbose("Attempting GSS-API KeyExchange authentication.");
                             request.WriteStringWithEncoding("gssapi-keyex", "US-ASCII");
                             BinaryBuffer micData = new BinaryBuffer();
-                            micData.WriteBlob(_sbc());
+                            micData.WriteBlob(GetSshSessionId());
                             micData.WriteByteValue(50);
                             micData.WriteStringWithEncoding(_userName, "UTF-8");
                             micData.WriteStringWithEncoding(service, "US-ASCII");
                             micData.WriteString("gssapi-keyex");
                             byte[] mic = SignGssKeyExchange(micData.ToArray());
                             request.WriteBlob(mic);
-                            response = _On(request, new byte[]
+                            response = SendAndReceive(request, new byte[]
                             {
                                 52,
                                 51,
@@ -1906,7 +1906,7 @@ namespace App.Crypto.Support
                         else if (EmptyData._QVb && TextUtilities.Contains(available, "gssapi-with-mic") && GetAuthMode() == 5 && !tried[5] && EmptyData.IsWindows())
                         {
                             methodName = "GSS-API with MIC";
-                            _TH("Attempting GSS-API with MIC authentication.");
+                            LogVerbose("Attempting GSS-API with MIC authentication.");
                             request.WriteStringWithEncoding("gssapi-with-mic", "US-ASCII");
                             _LPA micContext = new _LPA();
                             try
@@ -1921,12 +1921,12 @@ namespace App.Crypto.Support
                                     oid.WriteOidString(mechanisms[i]);
                                     request.WriteBlob(oid.GetEncoded());
                                 }
-                                response = _On(request, new byte[]
+                                response = SendAndReceive(request, new byte[]
                                 {
                                     60,
                                     51
                                 });
-                                if (_rmc._tXA(response) == 60)
+                                if (SshTransport.MessageTypeOf(response) == 60)
                                 {
                                     bool useRealm = true;
                                     string realm = _kerberosRealm;
@@ -1942,22 +1942,22 @@ namespace App.Crypto.Support
                                     {
                                         if (realm == null || realm.Length == 0)
                                         {
-                                            if (_GC() == null || _GC().Length == 0 || hasPassword)
+                                            if (GetGssPrincipal() == null || GetGssPrincipal().Length == 0 || hasPassword)
                                             {
-                                                _TH("Looking up default Kerberos Realm.");
+                                                LogVerbose("Looking up default Kerberos Realm.");
                                                 realm = micContext.GetDomainControllerFor(null);
                                             }
                                         }
                                     }
                                     if (realm != null && realm.Length != 0)
                                     {
-                                        _TH("Using Kerberos Realm '" + realm + "'.");
+                                        LogVerbose("Using Kerberos Realm '" + realm + "'.");
                                     }
                                     if (hasPassword)
                                     {
                                         micContext.SetIdentity(GetUserName() + (useRealm ? "@" + realm : ""), null, GetPassword());
                                     }
-                                    string principal = _GC();
+                                    string principal = GetGssPrincipal();
                                     if (useRealm)
                                     {
                                         // Without an override, the service principal defaults to
@@ -1975,10 +1975,10 @@ namespace App.Crypto.Support
                                     }
                                     if (useRealm)
                                     {
-                                        _TH("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
+                                        LogVerbose("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
                                     }
                                     BinaryBuffer micData = new BinaryBuffer();
-                                    micData.WriteBlob(_sbc());
+                                    micData.WriteBlob(GetSshSessionId());
                                     micData.WriteByteValue(50);
                                     micData.WriteStringWithEncoding(_userName, "UTF-8");
                                     micData.WriteStringWithEncoding(service, "US-ASCII");
@@ -1993,20 +1993,20 @@ namespace App.Crypto.Support
                                     // that.
                                     while (continueNeeded)
                                     {
-                                        _TH("Calling InitializeSecurityContext." + ((serverToken != null) ? (" Server Token has " + serverToken.Length + " bytes.") : ""));
+                                        LogVerbose("Calling InitializeSecurityContext." + ((serverToken != null) ? (" Server Token has " + serverToken.Length + " bytes.") : ""));
                                         continueNeeded = micContext.TryNegotiateToken(principal, _kerberosDelegation, false, serverToken, out clientToken);
                                         if (continueNeeded)
                                         {
-                                            request = _rmc.CreateMessage(61);
+                                            request = SshTransport.CreateMessage(61);
                                             request.WriteBlob(clientToken);
-                                            response = _On(request, new byte[]
+                                            response = SendAndReceive(request, new byte[]
                                             {
                                                 61,
                                                 51
                                             });
-                                            if (_rmc._tXA(response) != 61)
+                                            if (SshTransport.MessageTypeOf(response) != 61)
                                             {
-                                                _TH("GSSAPI-WITH-MIC authentication failed - invalid server response");
+                                                LogVerbose("GSSAPI-WITH-MIC authentication failed - invalid server response");
                                                 break;
                                             }
                                             serverToken = response.ReadBlob();
@@ -2016,16 +2016,16 @@ namespace App.Crypto.Support
                                     // a reply. The server answers only after the MIC.
                                     if (clientToken != null && clientToken.Length > 0)
                                     {
-                                        request = _rmc.CreateMessage(61);
+                                        request = SshTransport.CreateMessage(61);
                                         request.WriteBlob(clientToken);
-                                        _e0(request);
+                                        SendOrHoldMessage(request);
                                     }
-                                    _TH("Authenticating with username '" + micContext.GetAuthenticatedUser() + "'.");
-                                    _TH("Signing GSSAPI MIC packet.");
+                                    LogVerbose("Authenticating with username '" + micContext.GetAuthenticatedUser() + "'.");
+                                    LogVerbose("Signing GSSAPI MIC packet.");
                                     byte[] mic = micContext.GetMessageSignature(micData.ToArray());
-                                    request = _rmc.CreateMessage(66);
+                                    request = SshTransport.CreateMessage(66);
                                     request.WriteBlob(mic);
-                                    response = _On(request, new byte[]
+                                    response = SendAndReceive(request, new byte[]
                                     {
                                         52,
                                         51,
@@ -2056,7 +2056,7 @@ namespace App.Crypto.Support
                                     if (!tried[2])
                                     {
                                         methodName = "Password";
-                                        _TH("Attempting password authentication.");
+                                        LogVerbose("Attempting password authentication.");
                                         if (retryPassword || _fallbackPasswordAuth)
                                         {
                                             string[] passwordResponse = new string[] { "" };
@@ -2066,7 +2066,7 @@ namespace App.Crypto.Support
                                         request.WriteStringWithEncoding("password", "US-ASCII");
                                         request.WriteBool(false);
                                         request.WriteStringWithEncoding(_password, "UTF-8");
-                                        response = _On(request, new byte[]
+                                        response = SendAndReceive(request, new byte[]
                                         {
                                             52,
                                             51,
@@ -2076,29 +2076,29 @@ namespace App.Crypto.Support
                                         // The old and new passwords are sent together. The stored
                                         // password becomes the new one unless the reply is a
                                         // failure.
-                                        if (_rmc._tXA(response) == 60)
+                                        if (SshTransport.MessageTypeOf(response) == 60)
                                         {
-                                            _TH("SSHHost has requested that the user change their password.");
+                                            LogVerbose("SSHHost has requested that the user change their password.");
                                             string[] newPassword = new string[] { "" };
                                             OnInteractivePrompt("", "Please enter a new password.", "New password: ", newPassword, true);
                                             if (newPassword[0] == null)
                                             {
                                                 newPassword[0] = "";
                                             }
-                                            _TH("Requesting new user password.");
-                                            request = _rmc.CreateMessage(50);
+                                            LogVerbose("Requesting new user password.");
+                                            request = SshTransport.CreateMessage(50);
                                             request.WriteStringWithEncoding(_userName, "UTF-8");
                                             request.WriteStringWithEncoding(service, "US-ASCII");
                                             request.WriteStringWithEncoding("password", "US-ASCII");
                                             request.WriteBool(true);
                                             request.WriteStringWithEncoding(_password, "UTF-8");
                                             request.WriteStringWithEncoding(newPassword[0], "UTF-8");
-                                            response = _On(request, new byte[]
+                                            response = SendAndReceive(request, new byte[]
                                             {
                                                 52,
                                                 51
                                             });
-                                            if (_rmc._tXA(response) != 51)
+                                            if (SshTransport.MessageTypeOf(response) != 51)
                                             {
                                                 _password = newPassword[0];
                                             }
@@ -2116,11 +2116,11 @@ namespace App.Crypto.Support
                                 if (TextUtilities.Contains(available, "keyboard-interactive") && !tried[4])
                                 {
                                     methodName = "Keyboard-Interactive";
-                                    _TH("Attempting keyboard-interactive authentication.");
+                                    LogVerbose("Attempting keyboard-interactive authentication.");
                                     request.WriteStringWithEncoding("keyboard-interactive", "US-ASCII");
                                     request.WriteString("");
                                     request.WriteString("");
-                                    response = _On(request, new byte[]
+                                    response = SendAndReceive(request, new byte[]
                                     {
                                         52,
                                         60,
@@ -2130,7 +2130,7 @@ namespace App.Crypto.Support
                                     // single 61 message, in prompt order, and this repeats until
                                     // success or failure. Zero prompts still raise one call, so
                                     // instructions are shown, and an empty 61 is sent.
-                                    while (_rmc._tXA(response) == 60)
+                                    while (SshTransport.MessageTypeOf(response) == 60)
                                     {
                                         string promptName = response.ReadStringDefault();
                                         string instructions = response.ReadStringDefault();
@@ -2138,7 +2138,7 @@ namespace App.Crypto.Support
                                         response.ReadStringDefault();
                                         int promptCount = response.ReadUInt32();
                                         string[] answer = new string[] { "" };
-                                        request = _rmc.CreateMessage(61);
+                                        request = SshTransport.CreateMessage(61);
                                         request.WriteUInt32(promptCount);
                                         if (promptCount == 0)
                                         {
@@ -2168,7 +2168,7 @@ namespace App.Crypto.Support
                                                 answer[0] = "";
                                             }
                                         }
-                                        response = _On(request, new byte[]
+                                        response = SendAndReceive(request, new byte[]
                                         {
                                             52,
                                             60,
@@ -2194,7 +2194,7 @@ namespace App.Crypto.Support
                 // On failure the server's new method list replaces the old one. A partial success
                 // (flag true) continues the loop directly because another method is still
                 // required.
-                if (_rmc._tXA(response) == 51)
+                if (SshTransport.MessageTypeOf(response) == 51)
                 {
                     methods = response.ReadStringDefault();
                     bool partialSuccess = response.ReadBool();
@@ -2211,35 +2211,35 @@ namespace App.Crypto.Support
 
                         if (_fallbackKeyboardAuth && TextUtilities.Contains(available, "keyboard-interactive") && !tried[4])
                         {
-                            _TH(methodName + " authentication failed. Attemping keyboard-interactive authentication.");
+                            LogVerbose(methodName + " authentication failed. Attemping keyboard-interactive authentication.");
                             continue;
                         }
 
                         if (_fallbackPasswordAuth && TextUtilities.Contains(available, "password") && !tried[2])
                         {
-                            _TH(methodName + " authentication failed. Attemping Password authentication.");
+                            LogVerbose(methodName + " authentication failed. Attemping Password authentication.");
                             continue;
                         }
 
                         // With `TryAllAvailableAuthMethods`, the loop goes on while any allowed
                         // method is still untried and has what it needs.
                         if (_tryAllAuthMethods && (TextUtilities.Contains(available, "password") && !tried[2] && (_password != null && _password.Length > 0) ||
-                            TextUtilities.Contains(available, "publickey") && !tried[3] && (_IQb() != 0 || _pageantAuth == 2 || pageantWindow != IntPtr.Zero) ||
+                            TextUtilities.Contains(available, "publickey") && !tried[3] && (GetClientKeyType() != 0 || _pageantAuth == 2 || pageantWindow != IntPtr.Zero) ||
                             TextUtilities.Contains(available, "gssapi-with-mic") && !tried[5] && EmptyData._QVb && GetAuthMode() == 5 ||
                             TextUtilities.Contains(available, "keyboard-interactive") && !tried[4]))
                         {
-                            _TH(methodName + " authentication failed.");
+                            LogVerbose(methodName + " authentication failed.");
                             continue;
                         }
 
                         string reason = "";
                         // After a public key failure, the error names a likely cause if the client
                         // and server share no signature algorithm.
-                        if (methodName.Equals("Public key") && _fCC.Length > 0)
+                        if (methodName.Equals("Public key") && ServerSignatureAlgorithms.Length > 0)
                         {
                             bool flagPk = false;
-                            string[] clientSigAlgs = TextUtilities.Split(_nHb(), ",", true, true);
-                            string[] serverSigAlgs = TextUtilities.Split(_fCC, ",", true, true);
+                            string[] clientSigAlgs = TextUtilities.Split(GetPubKeyAlgorithms(), ",", true, true);
+                            string[] serverSigAlgs = TextUtilities.Split(ServerSignatureAlgorithms, ",", true, true);
                             for (int i = 0; i < clientSigAlgs.Length; i++)
                             {
                                 string sigAlg = clientSigAlgs[i].Trim();
@@ -2252,7 +2252,7 @@ namespace App.Crypto.Support
 
                             if (!flagPk)
                             {
-                                reason = "no mutually supported public key signature algorithms (client: " + TextUtilities._Zpb(",", clientSigAlgs) + " server: " + _fCC + ")";
+                                reason = "no mutually supported public key signature algorithms (client: " + TextUtilities._Zpb(",", clientSigAlgs) + " server: " + ServerSignatureAlgorithms + ")";
                             }
                         }
 
@@ -2261,25 +2261,25 @@ namespace App.Crypto.Support
                         {
                             message = message + " Possible reason: " + reason;
                         }
-                        _TH(message);
+                        LogVerbose(message);
                         throw new CacheFormatException(ErrorAuthFailed, message);
                     }
                 }
-                _TH(methodName + " authentication succeeded.");
+                LogVerbose(methodName + " authentication succeeded.");
             }
-            if (_CAC.Equals("zlib@openssh.com"))
+            if (IncomingCompression.Equals("zlib@openssh.com"))
             {
-                _pRA();
+                RejectDelayedCompression();
             }
-            _TH("Successfully authenticated user for service \"" + service + "\".");
-            _1ob = true;
+            LogVerbose("Successfully authenticated user for service \"" + service + "\".");
+            LoggedIn = true;
         }
 
-        protected internal void SendPtyRequest(_oW channel, string terminalType, int width, int height, bool usePixels, string modes)
+        protected internal void SendPtyRequest(SshClientChannel channel, string terminalType, int width, int height, bool usePixels, string modes)
         {
             int channelId = channel.GetLocalWindowSize();
-            _TH($"Attempting to open {terminalType} terminal for channel [{channelId}].");
-            BinaryBuffer request = _rmc.CreateMessage(98);
+            LogVerbose($"Attempting to open {terminalType} terminal for channel [{channelId}].");
+            BinaryBuffer request = SshTransport.CreateMessage(98);
             request.WriteUInt32(channel.GetChannelNumber());
             request.WriteString("pty-req");
             request.WriteBool(true);
@@ -2292,24 +2292,24 @@ namespace App.Crypto.Support
             request.WriteUInt32(usePixels ? width : 0);
             request.WriteUInt32(usePixels ? height : 0);
             request.WriteBlob(TextUtilities.GetBytes(modes));
-            BinaryBuffer response = _On(request, new byte[]
+            BinaryBuffer response = SendAndReceive(request, new byte[]
             {
                 99,
                 100
             });
-            if (_rmc._tXA(response) == 100)
+            if (SshTransport.MessageTypeOf(response) == 100)
             {
                 string text = $"Could not open {terminalType} terminal for channel [{channelId}].";
                 throw new CacheFormatException(ErrorChannelRequestFailed, text);
             }
-            _TH($"Successfully opened {terminalType} terminal for channel [{channelId}].");
+            LogVerbose($"Successfully opened {terminalType} terminal for channel [{channelId}].");
         }
 
-        protected internal void SendWindowChange(_oW channel, int width, int height, bool usePixels)
+        protected internal void SendWindowChange(SshClientChannel channel, int width, int height, bool usePixels)
         {
             int channelId = channel.GetLocalWindowSize();
-            _TH("Attempting to update terminal size for channel [" + channelId + "].");
-            BinaryBuffer request = _rmc.CreateMessage(98);
+            LogVerbose("Attempting to update terminal size for channel [" + channelId + "].");
+            BinaryBuffer request = SshTransport.CreateMessage(98);
             request.WriteUInt32(channel.GetChannelNumber());
             request.WriteString("window-change");
             // The window-change request asks for no reply (flag false), so it is sent without
@@ -2319,11 +2319,11 @@ namespace App.Crypto.Support
             request.WriteUInt32(usePixels ? 0 : height);
             request.WriteUInt32(usePixels ? width : 0);
             request.WriteUInt32(usePixels ? height : 0);
-            _e0(request);
-            _TH("Successfully update terminal size for channel [" + channelId + "].");
+            SendOrHoldMessage(request);
+            LogVerbose("Successfully update terminal size for channel [" + channelId + "].");
         }
 
-        protected internal void SendChannelRequest(_oW channel, string requestType, string parameter)
+        protected internal void SendChannelRequest(SshClientChannel channel, string requestType, string parameter)
         {
             string text = "";
             // The log label puts a subsystem's name before the word "subsystem". The request is
@@ -2334,8 +2334,8 @@ namespace App.Crypto.Support
             }
             text += requestType;
             int channelId = channel.GetLocalWindowSize();
-            _TH($"Attempting to start service \"{text}\" on channel [{channelId}].");
-            BinaryBuffer request = _rmc.CreateMessage(98);
+            LogVerbose($"Attempting to start service \"{text}\" on channel [{channelId}].");
+            BinaryBuffer request = SshTransport.CreateMessage(98);
             request.WriteUInt32(channel.GetChannelNumber());
             request.WriteString(requestType);
             request.WriteBool(true);
@@ -2344,30 +2344,30 @@ namespace App.Crypto.Support
             {
                 request.WriteStringWithEncoding(parameter, GetEncoding());
             }
-            BinaryBuffer response = _On(request, new byte[]
+            BinaryBuffer response = SendAndReceive(request, new byte[]
             {
                 99,
                 100
             });
-            if (_rmc._tXA(response) == 100)
+            if (SshTransport.MessageTypeOf(response) == 100)
             {
                 string failure = "Channel request failed: could not start \"" + text + "\".";
                 throw new CacheFormatException(ErrorChannelRequestFailed, failure);
             }
-            _TH($"Successfully started service \"{text}\" on channel [{channelId}].");
+            LogVerbose($"Successfully started service \"{text}\" on channel [{channelId}].");
         }
 
         protected internal override bool HandleUserAuthMessage(BinaryBuffer message)
         {
             // Until the state is 4, incoming messages belong to key exchange and are routed there.
-            if (_tHC != 4)
+            if (KeyExchangeState != 4)
             {
                 return HandleKeyExchangeMessage(message);
             }
-            switch (_rmc._tXA(message))
+            switch (SshTransport.MessageTypeOf(message))
             {
                 case 53:
-                    _TH("Userauth banner: " + message.ReadStringWithEncoding("UTF-8"));
+                    LogVerbose("Userauth banner: " + message.ReadStringWithEncoding("UTF-8"));
                     break;
                 case 64:
                     {
@@ -2420,22 +2420,22 @@ namespace App.Crypto.Support
             {
                 if (realm == null || realm.Length == 0)
                 {
-                    if (_GC() == null || _GC().Length == 0 || hasPassword)
+                    if (GetGssPrincipal() == null || GetGssPrincipal().Length == 0 || hasPassword)
                     {
-                        _TH("Looking up default Kerberos Realm.");
+                        LogVerbose("Looking up default Kerberos Realm.");
                         realm = _gssContext.GetDomainControllerFor(null);
                     }
                 }
             }
             if (realm != null && realm.Length != 0)
             {
-                _TH("Using Kerberos Realm '" + realm + "'.");
+                LogVerbose("Using Kerberos Realm '" + realm + "'.");
             }
             if (hasPassword)
             {
                 _gssContext.SetIdentity(GetUserName() + (useRealm ? "@" + realm : ""), null, GetPassword());
             }
-            string principal = _GC();
+            string principal = GetGssPrincipal();
             if (useRealm)
             {
                 if (principal == null || principal.Length == 0)
@@ -2445,13 +2445,13 @@ namespace App.Crypto.Support
             }
             if (useRealm)
             {
-                _TH("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
+                LogVerbose("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
             }
             _gssContext.AcquireCredentials(principal, false);
             _gssToken = null;
-            _TH("Calling InitializeSecurityContext." + ((_gssServerToken != null) ? (" Server Token has " + _gssServerToken.Length + " bytes.") : ""));
+            LogVerbose("Calling InitializeSecurityContext." + ((_gssServerToken != null) ? (" Server Token has " + _gssServerToken.Length + " bytes.") : ""));
             _gssContext.TryNegotiateToken(principal, _kerberosDelegation, false, _gssServerToken, out _gssToken);
-            _TH("Authenticating with username '" + _gssContext.GetAuthenticatedUser() + "'.");
+            LogVerbose("Authenticating with username '" + _gssContext.GetAuthenticatedUser() + "'.");
         }
 
         private byte[] SignGssKeyExchange(byte[] data)
@@ -2467,22 +2467,22 @@ namespace App.Crypto.Support
             {
                 if (realm == null || realm.Length == 0)
                 {
-                    if (_GC() == null || _GC().Length == 0 || hasPassword)
+                    if (GetGssPrincipal() == null || GetGssPrincipal().Length == 0 || hasPassword)
                     {
-                        _TH("Looking up default Kerberos Realm.");
+                        LogVerbose("Looking up default Kerberos Realm.");
                         realm = _gssContext.GetDomainControllerFor(null);
                     }
                 }
             }
             if (realm != null && realm.Length != 0)
             {
-                _TH("Using Kerberos Realm '" + realm + "'.");
+                LogVerbose("Using Kerberos Realm '" + realm + "'.");
             }
             if (hasPassword)
             {
                 _gssContext.SetIdentity(GetUserName() + (useRealm ? "@" + realm : ""), null, GetPassword());
             }
-            string principal = _GC();
+            string principal = GetGssPrincipal();
             if (useRealm)
             {
                 if (principal == null || principal.Length == 0)
@@ -2492,13 +2492,13 @@ namespace App.Crypto.Support
             }
             if (useRealm)
             {
-                _TH("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
+                LogVerbose("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
             }
             _gssContext.AcquireCredentials(principal, false);
-            _TH("Calling InitializeSecurityContext." + ((_gssServerToken != null) ? (" Server Token has " + _gssServerToken.Length + " bytes.") : ""));
+            LogVerbose("Calling InitializeSecurityContext." + ((_gssServerToken != null) ? (" Server Token has " + _gssServerToken.Length + " bytes.") : ""));
             _gssContext.TryNegotiateToken(principal, _kerberosDelegation, false, _gssServerToken, out _gssToken);
-            _TH("Authenticating with username '" + _gssContext.GetAuthenticatedUser() + "'.");
-            _TH("Signing GSSAPI MIC packet.");
+            LogVerbose("Authenticating with username '" + _gssContext.GetAuthenticatedUser() + "'.");
+            LogVerbose("Signing GSSAPI MIC packet.");
             mic = _gssContext.GetMessageSignature(data);
             return mic;
         }
@@ -2547,32 +2547,32 @@ namespace App.Crypto.Support
                         writeView = IntPtr.Zero;
                     }
                 }
-                _gdA copyData = default(_gdA);
+                CopyDataStruct copyData = default(CopyDataStruct);
                 // The identifier does not fit a 32-bit signed int, so on a 32-bit process it is
                 // cast unchecked and the bits are kept.
                 if (IntPtr.Size == 4)
                 {
-                    copyData._CJd = new IntPtr(unchecked((int)AgentCopyDataId));
+                    copyData.DataId = new IntPtr(unchecked((int)AgentCopyDataId));
                 }
                 else
                 {
-                    copyData._CJd = new IntPtr(AgentCopyDataId);
+                    copyData.DataId = new IntPtr(AgentCopyDataId);
                 }
                 // The size counts the terminating null of the ANSI name.
-                copyData._cUC = name.Length + 1;
+                copyData.DataLength = name.Length + 1;
                 try
                 {
-                    copyData._zEA = System.Runtime.InteropServices.Marshal.StringToCoTaskMemAnsi(name);
+                    copyData.DataPointer = System.Runtime.InteropServices.Marshal.StringToCoTaskMemAnsi(name);
                     // `SendMessage` is synchronous, so the agent's reply is already in the mapping
                     // when the read view is opened.
                     SendMessage(pageantWindow, WmCopyData, IntPtr.Zero, ref copyData);
                 }
                 finally
                 {
-                    if (copyData._zEA != IntPtr.Zero)
+                    if (copyData.DataPointer != IntPtr.Zero)
                     {
-                        System.Runtime.InteropServices.Marshal.FreeCoTaskMem(copyData._zEA);
-                        copyData._zEA = IntPtr.Zero;
+                        System.Runtime.InteropServices.Marshal.FreeCoTaskMem(copyData.DataPointer);
+                        copyData.DataPointer = IntPtr.Zero;
                     }
                 }
                 readView = MapViewOfFile(mapping, FileMapRead, 0u, 0u, AgentMaxMessageLength);
@@ -2615,8 +2615,8 @@ namespace App.Crypto.Support
                     BinaryBuffer request = new BinaryBuffer(keyBlob);
                     keyAlgorithm = request.ReadStringDefault();
                     KeyMaterial agentKey = new KeyMaterial(99, keyBlob, "", "");
-                    publicKey = _eXb(agentKey);
-                    request = _rmc.CreateMessage(50);
+                    publicKey = GetPublicKeyBlob(agentKey);
+                    request = SshTransport.CreateMessage(50);
                     request.WriteStringWithEncoding(_userName, "UTF-8");
                     request.WriteStringWithEncoding(service, "US-ASCII");
                     request.WriteStringWithEncoding("publickey", "US-ASCII");
@@ -2626,13 +2626,13 @@ namespace App.Crypto.Support
                     // Each key gets a query without signature. The first key answered with 60 is
                     // kept in `keyBlob` and `publicKey` for signing. If none is accepted, the
                     // method ends with "does not contain the required key".
-                    response = _On(request, new byte[]
+                    response = SendAndReceive(request, new byte[]
                     {
                         60,
                         51,
                         52
                     });
-                    if (_rmc._tXA(response) == 60)
+                    if (SshTransport.MessageTypeOf(response) == 60)
                     {
                         break;
                     }
@@ -2653,9 +2653,9 @@ namespace App.Crypto.Support
             }
             if (response != null)
             {
-                if (_rmc._tXA(response) == 60)
+                if (SshTransport.MessageTypeOf(response) == 60)
                 {
-                    BinaryBuffer readyData = _rmc.CreateMessage(50);
+                    BinaryBuffer readyData = SshTransport.CreateMessage(50);
                     readyData.WriteStringWithEncoding(_userName, "UTF-8");
                     readyData.WriteStringWithEncoding(service, "US-ASCII");
                     readyData.WriteStringWithEncoding("publickey", "US-ASCII");
@@ -2663,7 +2663,7 @@ namespace App.Crypto.Support
                     readyData.WriteString(keyAlgorithm);
                     readyData.WriteBlob(publicKey);
                     BinaryBuffer signedData = new BinaryBuffer();
-                    signedData.WriteBlob(_sbc());
+                    signedData.WriteBlob(GetSshSessionId());
                     signedData.AppendBytes(readyData.GetTail(5));
                     byte[] dataToSign = signedData.ToArray();
                     try
@@ -2707,28 +2707,28 @@ namespace App.Crypto.Support
                                 writeView = IntPtr.Zero;
                             }
                         }
-                        _gdA copyData;
-                        copyData = default(_gdA);
+                        CopyDataStruct copyData;
+                        copyData = default(CopyDataStruct);
                         if (IntPtr.Size == 4)
                         {
-                            copyData._CJd = new IntPtr(unchecked((int)AgentCopyDataId));
+                            copyData.DataId = new IntPtr(unchecked((int)AgentCopyDataId));
                         }
                         else
                         {
-                            copyData._CJd = new IntPtr(AgentCopyDataId);
+                            copyData.DataId = new IntPtr(AgentCopyDataId);
                         }
-                        copyData._cUC = name.Length + 1;
+                        copyData.DataLength = name.Length + 1;
                         try
                         {
-                            copyData._zEA = System.Runtime.InteropServices.Marshal.StringToCoTaskMemAnsi(name);
+                            copyData.DataPointer = System.Runtime.InteropServices.Marshal.StringToCoTaskMemAnsi(name);
                             SendMessage(pageantWindow, WmCopyData, IntPtr.Zero, ref copyData);
                         }
                         finally
                         {
-                            if (copyData._zEA != IntPtr.Zero)
+                            if (copyData.DataPointer != IntPtr.Zero)
                             {
-                                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(copyData._zEA);
-                                copyData._zEA = IntPtr.Zero;
+                                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(copyData.DataPointer);
+                                copyData.DataPointer = IntPtr.Zero;
                             }
                         }
                         readView = MapViewOfFile(mapping, FileMapRead, 0u, 0u, AgentMaxMessageLength);
@@ -2749,14 +2749,14 @@ namespace App.Crypto.Support
                             signature[i] = System.Runtime.InteropServices.Marshal.ReadByte(readView, 9 + i);
                         }
                         readyData.WriteBlob(signature);
-                        response = _On(readyData, new byte[]
+                        response = SendAndReceive(readyData, new byte[]
                         {
                             52,
                             51
                         });
                         // Any reply other than success is turned into an exception, so the
                         // caller's Pageant error handling decides what happens next.
-                        if (_rmc._tXA(response) == 52)
+                        if (SshTransport.MessageTypeOf(response) == 52)
                         {
                             return response;
                         }
@@ -2825,7 +2825,7 @@ namespace App.Crypto.Support
                 // "False".
                 if (now < validAfter || now > validBefore)
                 {
-                    _TH($"The server host key is expired.(valid after: {FormatUnixTime(validAfter)}  valid before: {FormatUnixTime(validBefore)}).");
+                    LogVerbose($"The server host key is expired.(valid after: {FormatUnixTime(validAfter)}  valid before: {FormatUnixTime(validBefore)}).");
                     ThreadHelper.SyncedSet(hashtable, "Result", "False");
                 }
                 else
@@ -2846,7 +2846,7 @@ namespace App.Crypto.Support
                         Modulus = caModulus
                     }, signature, signedData, signatureHash))
                     {
-                        _TH("Failed to verify signed host key.");
+                        LogVerbose("Failed to verify signed host key.");
                         ThreadHelper.SyncedSet(hashtable, "Result", "False");
                     }
                 }
@@ -2863,7 +2863,7 @@ namespace App.Crypto.Support
             }
             catch (Exception ex)
             {
-                _TH("Failed to parse signed host key: " + CacheFormatException.GetMessage(ex));
+                LogVerbose("Failed to parse signed host key: " + CacheFormatException.GetMessage(ex));
                 ThreadHelper.SyncedSet(hashtable, "Result", "False");
             }
             return hashtable;
@@ -2873,30 +2873,30 @@ namespace App.Crypto.Support
         {
             // A state guards the group-exchange replies. 31 is valid only in state 1 and moves to
             // 2. 33 is valid only in state 2 and moves to 3. An out-of-order message aborts.
-            if (_icB._uqB(_UW))
+            if (_icB._uqB(NegotiatedKexAlgorithm))
             {
-                switch (_rmc._tXA(message))
+                switch (SshTransport.MessageTypeOf(message))
                 {
                     case 31:
                         {
-                            if (_tHC != 1)
+                            if (KeyExchangeState != 1)
                             {
                                 string text = "Received unexpected message SSH_MSG_KEX_DH_GEX_GROUP from server.";
-                                throw new CacheFormatException(_ZCC, text);
+                                throw new CacheFormatException(ProtocolError, text);
                             }
                             ProcessGroupParameters(message);
-                            _tHC = 2;
+                            KeyExchangeState = 2;
                             break;
                         }
                     case 33:
                         {
-                            if (_tHC != 2)
+                            if (KeyExchangeState != 2)
                             {
                                 string text = "Received unexpected message SSH_MSG_KEX_DH_GEX_REPLY from server.";
-                                throw new CacheFormatException(_ZCC, text);
+                                throw new CacheFormatException(ProtocolError, text);
                             }
                             VerifyServerHostKey(message);
-                            _tHC = 3;
+                            KeyExchangeState = 3;
                             break;
                         }
                     default:
@@ -2905,9 +2905,9 @@ namespace App.Crypto.Support
             }
             else
             {
-                if (_icB._bJB(_UW))
+                if (_icB._bJB(NegotiatedKexAlgorithm))
                 {
-                    switch (_rmc._tXA(message))
+                    switch (SshTransport.MessageTypeOf(message))
                     {
                         case 31:
                             {
@@ -2915,19 +2915,19 @@ namespace App.Crypto.Support
                                 // the next client token is returned.
                                 _gssServerToken = message.ReadBlob();
                                 InitializeGssKeyExchange();
-                                message = _rmc.CreateMessage(31);
+                                message = SshTransport.CreateMessage(31);
                                 message.WriteBlob(_gssToken);
-                                _AHA(message, true);
+                                SendMessageNoKexWait(message, true);
                                 break;
                             }
                         case 33:
                             {
-                                _4vA = message.ReadBlob();
+                                gssHostKey = message.ReadBlob();
                                 break;
                             }
                         case 32:
                             {
-                                if (_icB._aEc(_UW))
+                                if (_icB._aEc(NegotiatedKexAlgorithm))
                                 {
                                     SetEcdhPublicKey(message.ReadBlob());
                                 }
@@ -2944,9 +2944,9 @@ namespace App.Crypto.Support
                                     break;
                                 }
                                 _gssServerToken = message.ReadBlob();
-                                _tHC = 3;
-                                _vhd();
-                                if (_rcb)
+                                KeyExchangeState = 3;
+                                DeriveSessionKeys();
+                                if (deferNewKeys)
                                 {
                                     break;
                                 }
@@ -2962,7 +2962,7 @@ namespace App.Crypto.Support
                                 string errorMessage = message.ReadStringDefault();
                                 message.ReadStringDefault();
                                 string text = "GSS Key exchange error: " + errorMessage;
-                                throw new CacheFormatException(_ZCC, text);
+                                throw new CacheFormatException(ProtocolError, text);
                             }
                         default:
                             return base.HandleUserAuthMessage(message);
@@ -2970,17 +2970,17 @@ namespace App.Crypto.Support
                 }
                 else
                 {
-                    switch (_rmc._tXA(message))
+                    switch (SshTransport.MessageTypeOf(message))
                     {
                         case 31:
                             {
-                                if (_tHC != 1)
+                                if (KeyExchangeState != 1)
                                 {
                                     string text = "Received unexpected message SSH_MSG_KEXDH_REPLY from server.";
-                                    throw new CacheFormatException(_ZCC, text);
+                                    throw new CacheFormatException(ProtocolError, text);
                                 }
                                 VerifyServerHostKey(message);
-                                _tHC = 3;
+                                KeyExchangeState = 3;
                                 break;
                             }
                         default:
@@ -2999,7 +2999,7 @@ namespace App.Crypto.Support
             base.OnDisconnectMessage(code, description);
             if (_eventHandler != null)
             {
-                _eventHandler._pTC(code, description);
+                _eventHandler.OnServerDisconnect(code, description);
             }
         }
 
@@ -3007,7 +3007,7 @@ namespace App.Crypto.Support
         {
             if (_eventHandler != null)
             {
-                _eventHandler._DwB(source, code, text);
+                _eventHandler.OnStatus(source, code, text);
             }
         }
         public override void OnConnectionClosed(int code, string description)
@@ -3015,11 +3015,11 @@ namespace App.Crypto.Support
             base.OnConnectionClosed(code, description);
             if (_eventHandler != null)
             {
-                _eventHandler._4cB(code, description);
+                _eventHandler.OnDisconnected(code, description);
             }
             // The authenticated flag and every channel entry are cleared when the link closes.
-            _1ob = false;
-            Hashtable channels = _Aab();
+            LoggedIn = false;
+            Hashtable channels = GetChannelTable();
             IEnumerator keys = ThreadHelper.DictionaryKeys(channels);
             while (keys.MoveNext())
             {
@@ -3032,61 +3032,61 @@ namespace App.Crypto.Support
         {
             if (_eventHandler != null)
             {
-                _eventHandler._OJA(code, description);
+                _eventHandler.OnError(code, description);
             }
         }
-        protected internal override void OnChannelOpened(_oW channel)
+        protected internal override void OnChannelOpened(SshClientChannel channel)
         {
             if (_eventHandler != null)
             {
-                _eventHandler._Zib(channel.GetLocalWindowSize() + "");
+                _eventHandler.OnChannelOpened(channel.GetLocalWindowSize() + "");
             }
         }
-        protected internal override void OnChannelEof(_oW channel)
+        protected internal override void OnChannelEof(SshClientChannel channel)
         {
             if (_eventHandler != null)
             {
-                _eventHandler._8fB(channel.GetLocalWindowSize() + "");
-            }
-        }
-
-        protected internal override void OnChannelDone(_oW channel)
-        {
-            if (_eventHandler != null)
-            {
-                _eventHandler._u6B(channel.GetLocalWindowSize() + "");
+                _eventHandler.OnChannelEof(channel.GetLocalWindowSize() + "");
             }
         }
 
-        protected internal override void OnChannelDataIn(_oW channel, BinaryBuffer data)
+        protected internal override void OnChannelDone(SshClientChannel channel)
         {
             if (_eventHandler != null)
             {
-                _eventHandler._2Vb(channel._nA(), data.ReadBlob());
+                _eventHandler.OnChannelDone(channel.GetLocalWindowSize() + "");
             }
         }
 
-        protected internal override void OnChannelRequest(_oW channel, string requestType, BinaryBuffer data, bool[] success)
+        protected internal override void OnChannelDataIn(SshClientChannel channel, BinaryBuffer data)
         {
             if (_eventHandler != null)
             {
-                _eventHandler._LHb(channel._nA(), requestType, data.ToArray(), success);
+                _eventHandler.OnChannelData(channel.GetChannelId(), data.ReadBlob());
+            }
+        }
+
+        protected internal override void OnChannelRequest(SshClientChannel channel, string requestType, BinaryBuffer data, bool[] success)
+        {
+            if (_eventHandler != null)
+            {
+                _eventHandler.OnChannelRequest(channel.GetChannelId(), requestType, data.ToArray(), success);
 
             }
         }
 
-        protected internal override void OnExtendedData(_oW channel, string type, BinaryBuffer data)
+        protected internal override void OnExtendedData(SshClientChannel channel, string type, BinaryBuffer data)
         {
             if (_eventHandler != null)
             {
-                _eventHandler._zaC(channel._nA(), type, data.ToArray());
+                _eventHandler.OnExtendedData(channel.GetChannelId(), type, data.ToArray());
             }
         }
-        protected internal override void OnChannelClose(_oW channel)
+        protected internal override void OnChannelClose(SshClientChannel channel)
         {
             if (_eventHandler != null)
             {
-                _eventHandler._KLB(channel._nA());
+                _eventHandler.OnChannelClose(channel.GetChannelId());
             }
         }
 
@@ -3094,7 +3094,7 @@ namespace App.Crypto.Support
         {
             if (_promptHandler != null)
             {
-                _promptHandler._uKb(data);
+                _promptHandler.OnCustomAuthentication(data);
             }
         }
 
@@ -3102,7 +3102,7 @@ namespace App.Crypto.Support
         {
             if (_promptHandler != null)
             {
-                _promptHandler._nnb(hostKey, fingerprint, algorithm, certSubject, certIssuer, rawCertData, accept);
+                _promptHandler.OnHostKeyVerify(hostKey, fingerprint, algorithm, certSubject, certIssuer, rawCertData, accept);
             }
         }
 
@@ -3110,14 +3110,14 @@ namespace App.Crypto.Support
         {
             if (_promptHandler != null)
             {
-                _promptHandler._ToA(message);
+                _promptHandler.OnLogMessage(message);
             }
         }
         public override void OnMessageReceived(int code, string description, string detail)
         {
             if (_promptHandler != null)
             {
-                _promptHandler._4xA(code, description, detail);
+                _promptHandler.OnMessageReceived(code, description, detail);
             }
         }
 
@@ -3125,14 +3125,14 @@ namespace App.Crypto.Support
         {
             if (_promptHandler != null)
             {
-                _promptHandler._EHc(name, instructions, prompt, response, echo);
+                _promptHandler.OnInteractivePrompt(name, instructions, prompt, response, echo);
             }
         }
         protected internal override void OnSignatureRequest(string name, string type, byte[] data, bool[] accept)
         {
             if (_eventHandler != null)
             {
-                _eventHandler._jhB(name, type, data, accept);
+                _eventHandler.OnSignatureRequest(name, type, data, accept);
             }
         }
         #region "Unmanaged functions"
@@ -3149,7 +3149,7 @@ namespace App.Crypto.Support
         [System.Runtime.InteropServices.DllImport("user32")]
         private static extern IntPtr FindWindow(string p, string p1);
         [System.Runtime.InteropServices.DllImport("user32")]
-        private static extern IntPtr SendMessage(IntPtr hWnd, int Msg, IntPtr wParam, ref _gdA lParam);
+        private static extern IntPtr SendMessage(IntPtr hWnd, int Msg, IntPtr wParam, ref CopyDataStruct lParam);
         #endregion
     }
 }

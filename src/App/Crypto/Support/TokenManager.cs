@@ -77,7 +77,7 @@ namespace App.Crypto.Support
             storePassword = key.GetStorePassword();
             if (storeType == 20)
             {
-                session._NmA(key);
+                session.SelectKey(key);
                 return;
             }
             foreach (X509Certificate2 certificate in OpenStore())
@@ -101,12 +101,12 @@ namespace App.Crypto.Support
             switch (equals < 0 ? setting : setting.Substring(0, equals))
             {
                 case "PKCS11DllPath":
-                    session._IQA(value);
+                    session.OpenLibrary(value);
                     return "";
                 case "PKCS11ListSlots":
                     slots.Length = 0;
                     tokenSlots.Clear();
-                    session._mDA();
+                    session.ListSlots();
                     return slots.ToString();
                 case "PKCS11ParseStore":
                     int pin = value.IndexOf(';');
@@ -126,17 +126,17 @@ namespace App.Crypto.Support
         private void ListSecurityKeys()
         {
             string path = Sftp.ByteUtil.GetString(store);
-            if (!path.Equals(session._CDC()))
-                session._IQA(path);
+            if (!path.Equals(session.GetLibraryPath()))
+                session.OpenLibrary(path);
             Config("PKCS11ListSlots");
             foreach (int slot in tokenSlots)
             {
-                session._CHC(slot);
-                if (session._wT())
-                    session._FJb();
-                session._bX(storePassword);
-                session._99C();
-                foreach (KeyMaterial key in session._SjA())
+                session.SelectSlot(slot);
+                if (session.IsLoggedIn())
+                    session.Logout();
+                session.Login(storePassword);
+                session.ListKeys();
+                foreach (KeyMaterial key in session.GetKeys())
                 {
                     if (key.GetSubject().Length > 0)
                         host.AddCertificateEntry(key.GetStore(), key.GetSubject(), key.GetIssuer(), key.GetThumbprint(), key.HasPrivateKey());

@@ -5,7 +5,7 @@ namespace App.Crypto.Support
 	/// folder's name: the shared secret from the server's value f, our value e, our exponent x,
 	/// the prime p and the generator g.
 	/// </summary>
-	internal class _CGA : Sftp.DiffieHellmanHelper
+	internal class DiffieHellmanAgreement : Sftp.DiffieHellmanHelper
 	{
 		public static byte[] _m1B(BigIntegerValue f, BigIntegerValue e, BigIntegerValue x, BigIntegerValue p, BigIntegerValue g)
 		{

@@ -7,10 +7,10 @@ namespace App.Crypto.Support
 	/// COPYDATASTRUCT, the WM_COPYDATA argument that SshClient sends to the key agent's window.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential)]
-	internal struct _gdA
+	internal struct CopyDataStruct
 	{
-		public IntPtr _CJd;
-		public int _cUC;
-		public IntPtr _zEA;
+		public IntPtr DataId;
+		public int DataLength;
+		public IntPtr DataPointer;
 	}
 }

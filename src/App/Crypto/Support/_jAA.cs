@@ -6,7 +6,7 @@ namespace App.Crypto.Support
 	/// Signs with a key that stays in a key store, for public-key login with such a key: a key on a
 	/// security key (a PKCS#11 token, store type 20 or 23) through a session on the token's library.
 	/// This platform has no other such store, so taking any other key fails and SshClient signs with
-	/// the key itself instead (_rmc._5B).
+	/// the key itself instead (SshTransport.AppendClientSignature).
 	/// </summary>
 	internal class _jAA : Sftp.Pkcs11Session
 	{
@@ -23,9 +23,9 @@ namespace App.Crypto.Support
 		{
 			if (!value.IsPkcs11())
 			{
-				throw new CacheFormatException(_rmc._0QA, "Signing through the platform key store is not available on this platform.");
+				throw new CacheFormatException(SshTransport.NotSupportedError, "Signing through the platform key store is not available on this platform.");
 			}
-			_NmA(value);
+			SelectKey(value);
 		}
 
 		/// <summary>The PKCS#11 mechanism (CKM_SHA1_RSA_PKCS 6, CKM_ECDSA 0x1041).</summary>
@@ -37,10 +37,10 @@ namespace App.Crypto.Support
 
 		public byte[] _saC() { return signature; }
 
-		public bool _wDC() { return _wT(); }
+		public bool _wDC() { return IsLoggedIn(); }
 
-		public void _yrb() { _FJb(); }
+		public void _yrb() { Logout(); }
 
-		public void _pzB() { _K4c(); }
+		public void _pzB() { CloseLibrary(); }
 	}
 }

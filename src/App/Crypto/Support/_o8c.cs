@@ -4,16 +4,16 @@ namespace App.Crypto.Support
 	/// An owner of SshClient that answers its questions: custom authentication, the server's
 	/// host key, keyboard-interactive prompts; and receives its log lines.
 	/// </summary>
-	internal interface _o8c
+	internal interface ISshPromptHandler
 	{
-		void _uKb(string[] data);
+		void OnCustomAuthentication(string[] data);
 
-		void _nnb(byte[] hostKey, string fingerprint, string algorithm, string certSubject, string certIssuer, string rawCertData, bool[] accept);
+		void OnHostKeyVerify(byte[] hostKey, string fingerprint, string algorithm, string certSubject, string certIssuer, string rawCertData, bool[] accept);
 
-		void _ToA(string message);
+		void OnLogMessage(string message);
 
-		void _4xA(int code, string description, string detail);
+		void OnMessageReceived(int code, string description, string detail);
 
-		void _EHc(string name, string instructions, string prompt, string[] response, bool echo);
+		void OnInteractivePrompt(string name, string instructions, string prompt, string[] response, bool echo);
 	}
 }

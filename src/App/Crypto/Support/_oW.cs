@@ -3,9 +3,9 @@ namespace App.Crypto.Support
 	/// <summary>
 	/// An SSH channel (Sftp.SshChannel) under the names that SshClient uses.
 	/// </summary>
-	internal class _oW : Sftp.SshChannel
+	internal class SshClientChannel : Sftp.SshChannel
 	{
-		internal _oW(Sftp.ISftpRequestContext host, string channelType, string channelData) : base(host, channelType, channelData)
+		internal SshClientChannel(Sftp.ISftpRequestContext host, string channelType, string channelData) : base(host, channelType, channelData)
 		{
 		}
 
@@ -17,7 +17,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// Our channel number as the id the events and the channel table use.
 		/// </summary>
-		public string _nA() { return "" + GetLocalWindowSize(); }
+		public string GetChannelId() { return "" + GetLocalWindowSize(); }
 
 		/// <summary>
 		/// The server's channel number, which the messages we send are addressed to.

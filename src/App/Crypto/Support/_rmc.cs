@@ -7,44 +7,44 @@ namespace App.Crypto.Support
 {
 	/// <summary>
 	/// The SSH transport under the names that SshClient uses: Sftp.ISftpRequestContext with this
-	/// folder's message buffer (BinaryBuffer) and channel (_oW), the key-exchange state that
+	/// folder's message buffer (BinaryBuffer) and channel (SshClientChannel), the key-exchange state that
 	/// SshClient fills (DH and ECDH values, the exchange hash, the derived keys), the host-key
 	/// signature check and the client-key signature of public-key login, and the hooks that
 	/// SshClient overrides.
 	/// </summary>
-	internal class _rmc : Sftp.ISftpRequestContext
+	internal class SshTransport : Sftp.ISftpRequestContext
 	{
 		// error codes
-		protected internal const int _0QA = 702;
-		protected internal const int _41C = 1030;
-		protected internal const int _E1B = 1037;
-		protected internal const int _rbC = 1038;
-		protected internal const int _ZCC = 1100;
+		protected internal const int NotSupportedError = 702;
+		protected internal const int HostKeyRejectedError = 1030;
+		protected internal const int ReconnectStoppedError = 1037;
+		protected internal const int KeyExchangeFailedError = 1038;
+		protected internal const int ProtocolError = 1100;
 
 		// key exchange values that SshClient reads and writes
-		protected internal HashAlgorithm _y2;
-		protected internal AsnKeyBuilder _cWc;
-		protected internal byte[] _F4C = new byte[0];
-		protected internal byte[] _IYB = new byte[0];
-		protected internal BigIntegerValue _p1c;
-		protected internal BigIntegerValue _JTA;
-		protected internal BigIntegerValue _DUb;
-		protected internal BigIntegerValue _Uwc;
-		protected internal BigIntegerValue _ErB;
-		protected internal BigIntegerValue _rSc;
-		protected internal string _vK = "";
-		protected internal string _GW = "";
-		protected internal byte[] _5rb = new byte[0];
-		protected internal byte[] _nmc = new byte[0];
-		protected internal int _v9A = 2048;
-		protected internal int _cz = 8192;
-		protected internal bool _rcb;
-		protected internal byte[] _4vA;
+		protected internal HashAlgorithm kexHashAlgorithm;
+		protected internal AsnKeyBuilder ecdhKeyPair;
+		protected internal byte[] serverEcdhPublicKey = new byte[0];
+		protected internal byte[] clientEcdhPublicKey = new byte[0];
+		protected internal BigIntegerValue kexSharedSecret;
+		protected internal BigIntegerValue clientDhPublic;
+		protected internal BigIntegerValue serverDhPublic;
+		protected internal BigIntegerValue dhPrivateExponent;
+		protected internal BigIntegerValue dhPrime;
+		protected internal BigIntegerValue dhGenerator;
+		protected internal string clientVersionString = "";
+		protected internal string serverVersionString = "";
+		protected internal byte[] serverKexInitPayload = new byte[0];
+		protected internal byte[] clientKexInitPayload = new byte[0];
+		protected internal int preferredDhGroupBits = 2048;
+		protected internal int maxDhGroupBits = 8192;
+		protected internal bool deferNewKeys;
+		protected internal byte[] gssHostKey;
 		private byte[] exchangeHash = new byte[0];
 		private string gssPrincipal = "";
 		private KeyMaterial clientKey;
 
-		public _rmc(object owner, System.Net.Sockets.Socket socket, object context) : base(owner, socket, context)
+		public SshTransport(object owner, System.Net.Sockets.Socket socket, object context) : base(owner, socket, context)
 		{
 		}
 
@@ -52,23 +52,23 @@ namespace App.Crypto.Support
 
 		public static BinaryBuffer _hFc(int type) { return CreateMessage(type); }
 
-		public static int _tXA(BinaryBuffer message) { return GetMessageType(message); }
+		public static int MessageTypeOf(BinaryBuffer message) { return GetMessageType(message); }
 
 		public static string _fZA(string[] client, string[] server) { return ChooseAlgorithm(client, server); }
 
 		/// <summary>
 		/// Host-key algorithms whose key comes as an X.509 certificate.
 		/// </summary>
-		public static bool _oMB(string algorithm)
+		public static bool IsX509HostKeyAlgorithm(string algorithm)
 		{
 			return algorithm != null && algorithm.StartsWith("x509v3-", StringComparison.Ordinal);
 		}
 
-		protected internal void _AHA(BinaryBuffer message, bool immediate) { SendMessageWith(message, immediate, false); }
+		protected internal void SendMessageNoKexWait(BinaryBuffer message, bool immediate) { SendMessageWith(message, immediate, false); }
 
-		protected internal void _e0(BinaryBuffer message) { SendMessage(message); }
+		protected internal void SendOrHoldMessage(BinaryBuffer message) { SendMessage(message); }
 
-		protected internal BinaryBuffer _On(BinaryBuffer request, byte[] types)
+		protected internal BinaryBuffer SendAndReceive(BinaryBuffer request, byte[] types)
 		{
 			Sftp.DataBuffer reply = SendAndWait(request, types);
 			if (!(reply is BinaryBuffer))
@@ -86,53 +86,53 @@ namespace App.Crypto.Support
 
 		// ---- state under this folder's names
 
-		protected internal string _UW { get { return KexAlgorithm; } set { KexAlgorithm = value; } }
+		protected internal string NegotiatedKexAlgorithm { get { return KexAlgorithm; } set { KexAlgorithm = value; } }
 
-		protected internal string _uIA { get { return HostKeyAlgorithm; } set { HostKeyAlgorithm = value; } }
+		protected internal string NegotiatedHostKeyAlgorithm { get { return HostKeyAlgorithm; } set { HostKeyAlgorithm = value; } }
 
-		protected internal int _tHC { get { return KexState; } set { KexState = value; } }
+		protected internal int KeyExchangeState { get { return KexState; } set { KexState = value; } }
 
-		protected internal bool _1ob { get { return Authenticated; } set { Authenticated = value; } }
+		protected internal bool LoggedIn { get { return Authenticated; } set { Authenticated = value; } }
 
-		protected internal string _fCC { get { return ServerSigAlgs; } set { ServerSigAlgs = value; } }
+		protected internal string ServerSignatureAlgorithms { get { return ServerSigAlgs; } set { ServerSigAlgs = value; } }
 
 		protected internal bool _ve { get { return SendExtInfo; } set { SendExtInfo = value; } }
 
-		protected internal object _U3c { get { return SyncLock; } }
+		protected internal object TransportLock { get { return SyncLock; } }
 
-		protected internal bool _sYC { get { return TimeoutCount > 0; } }
+		protected internal bool HasTimeout { get { return TimeoutCount > 0; } }
 
-		protected internal string _Ebb { get { return CipherOut; } }
+		protected internal string OutgoingCipher { get { return CipherOut; } }
 
-		protected internal byte[] _txC { get { return IvOut; } }
+		protected internal byte[] OutgoingIv { get { return IvOut; } }
 
-		protected internal byte[] _BKC { get { return KeyOut; } }
+		protected internal byte[] OutgoingKey { get { return KeyOut; } }
 
-		protected internal string _Fxb { get { return MacOut; } }
+		protected internal string OutgoingMac { get { return MacOut; } }
 
-		protected internal byte[] _pg { get { return MacKeyOut; } }
+		protected internal byte[] OutgoingMacKey { get { return MacKeyOut; } }
 
-		protected internal string _Vcb { get { return CompressionOut; } }
+		protected internal string OutgoingCompression { get { return CompressionOut; } }
 
-		protected internal string _fpc { get { return CipherIn; } }
+		protected internal string IncomingCipher { get { return CipherIn; } }
 
-		protected internal byte[] _HW { get { return IvIn; } }
+		protected internal byte[] IncomingIv { get { return IvIn; } }
 
-		protected internal byte[] _giC { get { return KeyIn; } }
+		protected internal byte[] IncomingKey { get { return KeyIn; } }
 
-		protected internal string _rRC { get { return MacIn; } }
+		protected internal string IncomingMac { get { return MacIn; } }
 
-		protected internal byte[] _3Z { get { return MacKeyIn; } }
+		protected internal byte[] IncomingMacKey { get { return MacKeyIn; } }
 
-		protected internal string _CAC { get { return CompressionIn; } }
+		protected internal string IncomingCompression { get { return CompressionIn; } }
 
-		protected internal byte[] _sbc() { return SessionId; }
+		protected internal byte[] GetSshSessionId() { return SessionId; }
 
-		protected internal bool _xbA() { return IsConnected() && KexState == 4; }
+		protected internal bool IsSessionEstablished() { return IsConnected() && KexState == 4; }
 
-		protected internal void _Y6(string version) { ClientVersion = version; }
+		protected internal void SetClientVersion(string version) { ClientVersion = version; }
 
-		protected internal string _SJd() { return ClientVersion; }
+		protected internal string GetClientVersion() { return ClientVersion; }
 
 		protected internal string _VsB() { return GetRemoteHost(); }
 
@@ -152,32 +152,32 @@ namespace App.Crypto.Support
 
 		protected internal void _n2b(string ciphers) { SetCiphers(ciphers); }
 
-		protected internal string[] _g4b() { return SplitList(HostKeyAlgorithms); }
+		protected internal string[] GetHostKeyAlgorithmList() { return SplitList(HostKeyAlgorithms); }
 
-		protected internal void _SaC(string[] algorithms) { HostKeyAlgorithms = string.Join(",", algorithms); }
+		protected internal void SetHostKeyAlgorithmList(string[] algorithms) { HostKeyAlgorithms = string.Join(",", algorithms); }
 
-		protected internal string _nHb() { return PubKeyAlgorithms; }
+		protected internal string GetPubKeyAlgorithms() { return PubKeyAlgorithms; }
 
-		protected internal void _htA(string algorithms) { PubKeyAlgorithms = algorithms ?? ""; }
+		protected internal void SetPubKeyAlgorithms(string algorithms) { PubKeyAlgorithms = algorithms ?? ""; }
 
-		protected internal string _GC() { return gssPrincipal; }
+		protected internal string GetGssPrincipal() { return gssPrincipal; }
 
 		protected internal string _Hpc() { return GetEncoding(); }
 
 		protected internal int _CGd() { return GetLogLevel(); }
 
-		protected internal void _TH(string message) { WriteLog(2, message); }
+		protected internal void LogVerbose(string message) { WriteLog(2, message); }
 
 		protected internal void _Zid(int level, string message) { WriteLog(level, message); }
 
-		protected internal Hashtable _Aab() { return Channels; }
+		protected internal Hashtable GetChannelTable() { return Channels; }
 
 		protected internal void _1wB() { ProcessEvents(); }
 
 		/// <summary>
-		/// Starts a blocking operation's timeout clock (_NI) and ends it (_Fs).
+		/// Starts a blocking operation's timeout clock (BeginTimeoutClock) and ends it (EndTimeoutClock).
 		/// </summary>
-		protected internal void _NI()
+		protected internal void BeginTimeoutClock()
 		{
 			if (TimeoutCount > 0 && LastExpectTicks == 0L)
 			{
@@ -185,7 +185,7 @@ namespace App.Crypto.Support
 			}
 		}
 
-		protected internal void _Fs()
+		protected internal void EndTimeoutClock()
 		{
 			LastExpectTicks = 0L;
 			if (SynchronizeEvents)
@@ -197,7 +197,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// Tears a connection down and clears the transport for the next one.
 		/// </summary>
-		protected internal void _mnC()
+		protected internal void TearDown()
 		{
 			if (IsConnected() || IsConnecting())
 			{
@@ -214,21 +214,21 @@ namespace App.Crypto.Support
 			CloseTransport();
 		}
 
-		protected internal void _CDd(string serverSigAlgs) { ServerSigAlgs = serverSigAlgs ?? ""; }
+		protected internal void SetServerSignatureAlgorithms(string serverSigAlgs) { ServerSigAlgs = serverSigAlgs ?? ""; }
 
-		protected internal void _7Ld(bool first) { FirstKex = first; }
+		protected internal void SetFirstKex(bool first) { FirstKex = first; }
 
 		/// <summary>
 		/// Before a new session: drops what an earlier key exchange negotiated (first flag) and
 		/// what an earlier login left (second flag).
 		/// </summary>
-		protected internal void _slb(bool clearKex, bool clearLogin)
+		protected internal void ClearSessionState(bool clearKex, bool clearLogin)
 		{
 			if (clearKex)
 			{
 				KexState = 0;
 				KexInProgress = false;
-				_p1c = null;
+				kexSharedSecret = null;
 				exchangeHash = new byte[0];
 			}
 			if (clearLogin)
@@ -241,18 +241,18 @@ namespace App.Crypto.Support
 		/// zlib@openssh.com starts after login; no compression is offered by this client, so it
 		/// is negotiated only when configured, and then refused.
 		/// </summary>
-		protected internal void _pRA()
+		protected internal void RejectDelayedCompression()
 		{
-			throw new CacheFormatException(_0QA, "Compression \"zlib@openssh.com\" is not supported.");
+			throw new CacheFormatException(NotSupportedError, "Compression \"zlib@openssh.com\" is not supported.");
 		}
 
 		// text forms of raw packets (custom authentication)
 
-		protected internal string _qdd(byte[] data) { return Sftp.ByteUtil.ToHex(data); }
+		protected internal string ToHexText(byte[] data) { return Sftp.ByteUtil.ToHex(data); }
 
-		protected internal byte[] _liB(string text) { return Sftp.ByteUtil.FromHex(text); }
+		protected internal byte[] FromHexText(string text) { return Sftp.ByteUtil.FromHex(text); }
 
-		protected internal int _4XA(string a, string b) { return string.Compare(a, b, StringComparison.OrdinalIgnoreCase); }
+		protected internal int CompareOrdinalIgnoreCase(string a, string b) { return string.Compare(a, b, StringComparison.OrdinalIgnoreCase); }
 
 		// ---- hooks that SshClient overrides
 
@@ -273,8 +273,8 @@ namespace App.Crypto.Support
 			Macs = DefaultMacs;
 			Compressions = DefaultCompression;
 			PubKeyAlgorithms = DefaultPubKeyAlgorithms;
-			_v9A = 2048;
-			_cz = 8192;
+			preferredDhGroupBits = 2048;
+			maxDhGroupBits = 8192;
 		}
 
 		public override void Reset()
@@ -316,9 +316,9 @@ namespace App.Crypto.Support
 			{
 				if (setting.IsBareName())
 				{
-					return _nHb();
+					return GetPubKeyAlgorithms();
 				}
-				_htA(setting.GetValue());
+				SetPubKeyAlgorithms(setting.GetValue());
 				return "";
 			}
 			if (setting.NameEquals("GSSAPIServicePrincipal"))
@@ -355,28 +355,28 @@ namespace App.Crypto.Support
 
 		protected internal override string CombineAlgorithmLists(string[] client, string[] server) { return CombineAlgorithms(client, server); }
 
-		public virtual void SetClientDhPublic(BigIntegerValue value) { _JTA = value; }
+		public virtual void SetClientDhPublic(BigIntegerValue value) { clientDhPublic = value; }
 
-		public virtual void SetServerDhPublic(BigIntegerValue value) { _DUb = value; }
+		public virtual void SetServerDhPublic(BigIntegerValue value) { serverDhPublic = value; }
 
-		public virtual void SetSharedSecret(byte[] value) { _IYB = value; }
+		public virtual void SetSharedSecret(byte[] value) { clientEcdhPublicKey = value; }
 
-		public virtual void SetEcdhPublicKey(byte[] value) { _F4C = value; }
+		public virtual void SetEcdhPublicKey(byte[] value) { serverEcdhPublicKey = value; }
 
 		/// <summary>
 		/// Computes the shared secret K = f^x mod p (SshClient adds ECDH).
 		/// </summary>
-		public virtual void GenerateDhKeyPair() { _p1c = _DUb.ModPow(_Uwc, _ErB); }
+		public virtual void GenerateDhKeyPair() { kexSharedSecret = serverDhPublic.ModPow(dhPrivateExponent, dhPrime); }
 
-		public virtual void SetClientVersionString(string version) { _vK = version; }
+		public virtual void SetClientVersionString(string version) { clientVersionString = version; }
 
-		public virtual void SetServerVersionString(string version) { _GW = version; }
+		public virtual void SetServerVersionString(string version) { serverVersionString = version; }
 
-		public virtual string GetServerVersionString() { return _GW; }
+		public virtual string GetServerVersionString() { return serverVersionString; }
 
-		public virtual void SetServerKexInit(byte[] payload) { _5rb = payload; }
+		public virtual void SetServerKexInit(byte[] payload) { serverKexInitPayload = payload; }
 
-		public virtual void SetClientKexInit(byte[] payload) { _nmc = payload; }
+		public virtual void SetClientKexInit(byte[] payload) { clientKexInitPayload = payload; }
 
 		protected internal override void OnClientVersion(string version) { SetClientVersionString(version); }
 
@@ -388,7 +388,7 @@ namespace App.Crypto.Support
 
 		protected internal override void StartKeyExchange()
 		{
-			BinaryBuffer message = new BinaryBuffer(_5rb);
+			BinaryBuffer message = new BinaryBuffer(serverKexInitPayload);
 			SendKexInitRequest(message);
 		}
 
@@ -397,8 +397,8 @@ namespace App.Crypto.Support
 		/// </summary>
 		protected internal virtual void SendKexInitRequest(BinaryBuffer message)
 		{
-			_y2 = null;
-			_p1c = null;
+			kexHashAlgorithm = null;
+			kexSharedSecret = null;
 		}
 
 		/// <summary>
@@ -406,13 +406,13 @@ namespace App.Crypto.Support
 		/// </summary>
 		protected internal virtual void SendNewKeys()
 		{
-			_AHA(CreateMessage(21), true);
-			ActivateOutgoingKeys(_Ebb, _txC, _BKC, _Fxb, _pg, _Vcb);
+			SendMessageNoKexWait(CreateMessage(21), true);
+			ActivateOutgoingKeys(OutgoingCipher, OutgoingIv, OutgoingKey, OutgoingMac, OutgoingMacKey, OutgoingCompression);
 		}
 
 		protected internal virtual void ReceiveNewKeys()
 		{
-			ActivateIncomingKeys(_fpc, _HW, _giC, _rRC, _3Z, _CAC);
+			ActivateIncomingKeys(IncomingCipher, IncomingIv, IncomingKey, IncomingMac, IncomingMacKey, IncomingCompression);
 		}
 
 		protected internal override void OnNewKeysReceived() { ReceiveNewKeys(); }
@@ -480,28 +480,28 @@ namespace App.Crypto.Support
 
 		protected internal virtual void OnSignatureRequest(string name, string type, byte[] data, bool[] accept) { }
 
-		protected internal virtual void OnChannelOpened(_oW channel) { }
+		protected internal virtual void OnChannelOpened(SshClientChannel channel) { }
 
-		protected internal virtual void OnChannelEof(_oW channel) { }
+		protected internal virtual void OnChannelEof(SshClientChannel channel) { }
 
-		protected internal virtual void OnChannelDone(_oW channel) { }
+		protected internal virtual void OnChannelDone(SshClientChannel channel) { }
 
-		protected internal virtual void OnChannelDataIn(_oW channel, BinaryBuffer data) { }
+		protected internal virtual void OnChannelDataIn(SshClientChannel channel, BinaryBuffer data) { }
 
-		protected internal virtual void OnChannelRequest(_oW channel, string requestType, BinaryBuffer data, bool[] success) { }
+		protected internal virtual void OnChannelRequest(SshClientChannel channel, string requestType, BinaryBuffer data, bool[] success) { }
 
-		protected internal virtual void OnExtendedData(_oW channel, string type, BinaryBuffer data) { }
+		protected internal virtual void OnExtendedData(SshClientChannel channel, string type, BinaryBuffer data) { }
 
-		protected internal virtual void OnChannelClose(_oW channel) { }
+		protected internal virtual void OnChannelClose(SshClientChannel channel) { }
 
 		// ---- channels under this folder's names
 
 		/// <summary>
 		/// Opens a channel of a type ("session") with extra open data.
 		/// </summary>
-		protected internal _oW _ABd(string channelType, byte[] extra)
+		protected internal SshClientChannel OpenChannelWithData(string channelType, byte[] extra)
 		{
-			_oW channel = new _oW(this, channelType, "");
+			SshClientChannel channel = new SshClientChannel(this, channelType, "");
 			OpenChannelOn(channel, extra);
 			return channel;
 		}
@@ -510,17 +510,17 @@ namespace App.Crypto.Support
 		/// A "direct-tcpip" channel to host:port for a connection from originHost:originPort
 		/// (RFC 4254 7.2).
 		/// </summary>
-		protected internal _oW _Z9(string host, int port, string originHost, int originPort)
+		protected internal SshClientChannel OpenDirectTcpipChannel(string host, int port, string originHost, int originPort)
 		{
 			BinaryBuffer extra = new BinaryBuffer();
 			extra.WriteString(host);
 			extra.WriteUInt32(port);
 			extra.WriteString(originHost);
 			extra.WriteUInt32(originPort);
-			return _ABd("direct-tcpip", extra.ToArray());
+			return OpenChannelWithData("direct-tcpip", extra.ToArray());
 		}
 
-		protected internal _oW _oFC(string channelId)
+		protected internal SshClientChannel FindChannel(string channelId)
 		{
 			object channel;
 			lock (Channels.SyncRoot)
@@ -531,31 +531,31 @@ namespace App.Crypto.Support
 			{
 				throw new CacheFormatException(ErrorInvalidArgument, "Invalid channel id: " + channelId + ".");
 			}
-			return (_oW)channel;
+			return (SshClientChannel)channel;
 		}
 
 		protected internal override void OnChannelOpenedEvent(Sftp.SshChannel channel)
 		{
-			if (channel is _oW)
+			if (channel is SshClientChannel)
 			{
-				OnChannelOpened((_oW)channel);
+				OnChannelOpened((SshClientChannel)channel);
 			}
 		}
 
 		protected internal override void OnChannelMessage(Sftp.SshChannel channel, Sftp.DataBuffer message, bool extended)
 		{
-			if (channel is _oW)
+			if (channel is SshClientChannel)
 			{
 				BinaryBuffer copy = (BinaryBuffer)message;
 				int position = copy.GetPosition();
 				if (extended)
 				{
 					string type = "" + copy.ReadUInt32();
-					OnExtendedData((_oW)channel, type, copy);
+					OnExtendedData((SshClientChannel)channel, type, copy);
 				}
 				else
 				{
-					OnChannelDataIn((_oW)channel, copy);
+					OnChannelDataIn((SshClientChannel)channel, copy);
 				}
 				copy.SetPosition(position);
 			}
@@ -563,27 +563,27 @@ namespace App.Crypto.Support
 
 		protected internal override void OnChannelEndOfFile(Sftp.SshChannel channel)
 		{
-			if (channel is _oW)
+			if (channel is SshClientChannel)
 			{
-				OnChannelEof((_oW)channel);
+				OnChannelEof((SshClientChannel)channel);
 			}
 		}
 
 		protected internal override void OnChannelClosing(Sftp.SshChannel channel)
 		{
-			if (channel is _oW)
+			if (channel is SshClientChannel)
 			{
-				OnChannelClose((_oW)channel);
-				OnChannelDone((_oW)channel);
+				OnChannelClose((SshClientChannel)channel);
+				OnChannelDone((SshClientChannel)channel);
 			}
 		}
 
 		protected internal override void OnChannelRequestReceived(Sftp.SshChannel channel, string request, Sftp.DataBuffer message, bool[] success)
 		{
-			if (channel is _oW)
+			if (channel is SshClientChannel)
 			{
 				int position = message.GetPosition();
-				OnChannelRequest((_oW)channel, request, (BinaryBuffer)message, success);
+				OnChannelRequest((SshClientChannel)channel, request, (BinaryBuffer)message, success);
 				message.SetPosition(position);
 			}
 		}
@@ -593,90 +593,90 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// The exchange hash input's K_S: the server's host key blob.
 		/// </summary>
-		protected internal void _No(byte[] hostKeyBlob) { ServerHostKey = hostKeyBlob; }
+		protected internal void SetServerHostKeyBlob(byte[] hostKeyBlob) { ServerHostKey = hostKeyBlob; }
 
-		protected internal BigIntegerValue _GFB() { return _JTA; }
+		protected internal BigIntegerValue GetClientDhPublic() { return clientDhPublic; }
 
 		/// <summary>
 		/// Takes the private exponent x and sends no message: e = g^x mod p.
 		/// </summary>
-		protected internal void _1g(BigIntegerValue x)
+		protected internal void SetDhPrivateExponent(BigIntegerValue x)
 		{
-			_Uwc = x;
-			SetClientDhPublic(_rSc.ModPow(x, _ErB));
+			dhPrivateExponent = x;
+			SetClientDhPublic(dhGenerator.ModPow(x, dhPrime));
 		}
 
 		/// <summary>
 		/// The fixed groups of RFC 4253 and RFC 8268: p, g and the hash, then a private exponent
 		/// twice as long as the group's security strength.
 		/// </summary>
-		protected internal void _mdc()
+		protected internal void SetUpFixedDhGroup()
 		{
-			byte[] prime = _icB.GetGroupPrime(_UW);
+			byte[] prime = _icB.GetGroupPrime(NegotiatedKexAlgorithm);
 			if (prime == null)
 			{
-				throw new CacheFormatException(_rbC, "Unknown Diffie-Hellman group " + _UW + ".");
+				throw new CacheFormatException(KeyExchangeFailedError, "Unknown Diffie-Hellman group " + NegotiatedKexAlgorithm + ".");
 			}
-			_ErB = new BigIntegerValue(1, prime);
-			_rSc = new BigIntegerValue(1, new byte[] { 2 });
-			_y2 = CryptoHelper.CreateHashAlgorithm(_icB.GetHashName(_UW));
+			dhPrime = new BigIntegerValue(1, prime);
+			dhGenerator = new BigIntegerValue(1, new byte[] { 2 });
+			kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm(_icB.GetHashName(NegotiatedKexAlgorithm));
 			int bits = Math.Min(prime.Length * 8 - 1, 512);
-			_1g(new BigIntegerValue(1, CryptoHelper.GenerateRandomBytes(bits / 8)));
+			SetDhPrivateExponent(new BigIntegerValue(1, CryptoHelper.GenerateRandomBytes(bits / 8)));
 		}
 
 		/// <summary>
 		/// Computes the shared secret and the exchange hash H (RFC 4253 8, RFC 4419 3, RFC 5656
 		/// 4, RFC 8731 3).
 		/// </summary>
-		protected internal void _5gc()
+		protected internal void ComputeExchangeHash()
 		{
 			GenerateDhKeyPair();
-			if (_p1c == null)
+			if (kexSharedSecret == null)
 			{
-				throw new CacheFormatException(_rbC, "The key exchange produced no shared secret.");
+				throw new CacheFormatException(KeyExchangeFailedError, "The key exchange produced no shared secret.");
 			}
 			BinaryBuffer data = new BinaryBuffer();
-			data.WriteString(_vK);
-			data.WriteString(_GW);
-			data.WriteBlob(_nmc);
-			data.WriteBlob(_5rb);
+			data.WriteString(clientVersionString);
+			data.WriteString(serverVersionString);
+			data.WriteBlob(clientKexInitPayload);
+			data.WriteBlob(serverKexInitPayload);
 			data.WriteBlob(ServerHostKey);
-			if (_icB._uqB(_UW))
+			if (_icB._uqB(NegotiatedKexAlgorithm))
 			{
 				data.WriteUInt32(1024);
-				data.WriteUInt32(_v9A);
-				data.WriteUInt32(_cz);
-				data.WriteBlob(_ErB.ToByteArray());
-				data.WriteBlob(_rSc.ToByteArray());
+				data.WriteUInt32(preferredDhGroupBits);
+				data.WriteUInt32(maxDhGroupBits);
+				data.WriteBlob(dhPrime.ToByteArray());
+				data.WriteBlob(dhGenerator.ToByteArray());
 			}
-			if (_icB._VNA(_UW) || _icB._aEc(_UW))
+			if (_icB._VNA(NegotiatedKexAlgorithm) || _icB._aEc(NegotiatedKexAlgorithm))
 			{
-				data.WriteBlob(_IYB);
-				data.WriteBlob(_F4C);
+				data.WriteBlob(clientEcdhPublicKey);
+				data.WriteBlob(serverEcdhPublicKey);
 			}
 			else
 			{
-				data.WriteBlob(_JTA.ToByteArray());
-				data.WriteBlob(_DUb.ToByteArray());
+				data.WriteBlob(clientDhPublic.ToByteArray());
+				data.WriteBlob(serverDhPublic.ToByteArray());
 			}
-			data.WriteBlob(_p1c.ToByteArray());
-			if (_y2 == null)
+			data.WriteBlob(kexSharedSecret.ToByteArray());
+			if (kexHashAlgorithm == null)
 			{
-				_y2 = CryptoHelper.CreateHashAlgorithm(_icB.GetHashName(_UW));
+				kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm(_icB.GetHashName(NegotiatedKexAlgorithm));
 			}
-			exchangeHash = _y2.ComputeHash(data.ToArray());
+			exchangeHash = kexHashAlgorithm.ComputeHash(data.ToArray());
 		}
 
-		protected internal byte[] _a5c() { return exchangeHash; }
+		protected internal byte[] GetExchangeHash() { return exchangeHash; }
 
 		/// <summary>
 		/// Derives the six keys from K and H.
 		/// </summary>
-		protected internal void _vhd()
+		protected internal void DeriveSessionKeys()
 		{
 			BinaryBuffer k = new BinaryBuffer();
-			k.WriteBlob(_p1c.ToByteArray());
-			DeriveKeys(_y2, k.ToArray(), exchangeHash);
+			k.WriteBlob(kexSharedSecret.ToByteArray());
+			DeriveKeys(kexHashAlgorithm, k.ToArray(), exchangeHash);
 		}
 
 		// ---- signatures
@@ -724,7 +724,7 @@ namespace App.Crypto.Support
 		/// Verifies a signature blob (string algorithm, string signature) made by the key over the
 		/// data, for the named host-key algorithm.
 		/// </summary>
-		protected internal bool _As(KeyMaterial key, string algorithm, byte[] signatureBlob, byte[] data)
+		protected internal bool VerifyHostKeySignature(KeyMaterial key, string algorithm, byte[] signatureBlob, byte[] data)
 		{
 			BinaryBuffer reader = new BinaryBuffer(signatureBlob);
 			string signedWith = reader.ReadStringDefault();
@@ -735,7 +735,7 @@ namespace App.Crypto.Support
 			}
 			if (signedWith != algorithm)
 			{
-				_TH("Signature algorithm " + signedWith + " does not match " + algorithm + ".");
+				LogVerbose("Signature algorithm " + signedWith + " does not match " + algorithm + ".");
 				return false;
 			}
 			string hash = HashOf(algorithm);
@@ -781,7 +781,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// The client key's type: 0 none, 1 RSA, 2 DSA, 3 ECDSA, 4 EdDSA.
 		/// </summary>
-		protected internal int _IQb()
+		protected internal int GetClientKeyType()
 		{
 			if (clientKey == null || !clientKey.HasPrivateKey())
 			{
@@ -793,7 +793,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// The SSH public key blob of a key (RFC 4253 6.6, RFC 5656 3.1, RFC 8709 4).
 		/// </summary>
-		protected internal byte[] _eXb(KeyMaterial key)
+		protected internal byte[] GetPublicKeyBlob(KeyMaterial key)
 		{
 			BinaryBuffer blob = new BinaryBuffer();
 			switch (key.GetKeyType())
@@ -841,24 +841,24 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// The public key blob sent with a signature algorithm: the client key's blob.
 		/// </summary>
-		protected internal byte[] _qxB(string signatureAlgorithm)
+		protected internal byte[] GetClientPublicKeyBlob(string signatureAlgorithm)
 		{
 			if (clientKey == null)
 			{
 				throw new CacheFormatException(ErrorInvalidArgument, "No client key is set.");
 			}
-			return _eXb(clientKey);
+			return GetPublicKeyBlob(clientKey);
 		}
 
 		/// <summary>
 		/// Signs data with the client key for the signature algorithm and appends the signature
 		/// field (string algorithm, string signature) to the request.
 		/// </summary>
-		protected internal void _5B(BinaryBuffer request, byte[] data, string signatureAlgorithm)
+		protected internal void AppendClientSignature(BinaryBuffer request, byte[] data, string signatureAlgorithm)
 		{
 			string hash = HashOf(signatureAlgorithm);
 			byte[] signature;
-			switch (_IQb())
+			switch (GetClientKeyType())
 			{
 				case 1:
 					signature = CryptoHelper.SignData(KeyConverter.GetRsaParameters(clientKey), data, hash);
