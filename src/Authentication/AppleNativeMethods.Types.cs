@@ -3,7 +3,7 @@ namespace Authentication
 	partial class AppleNativeMethods
 	{
 		/// <summary>A certificate object (SecCertificateRef) of DER data; the caller releases it.</summary>
-		private static unsafe System.IntPtr _P5(byte[] data)
+		private static unsafe System.IntPtr CreateSecCertificate(byte[] data)
 		{
 			System.IntPtr bytes;
 			fixed (byte* pointer = data)

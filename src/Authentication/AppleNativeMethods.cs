@@ -92,7 +92,7 @@ namespace Authentication
 			IntPtr zero = IntPtr.Zero;
 			try {
 				for (int i = 0; i < dat.Length; i++) {
-					array [i] = _P5 (dat [i]);
+					array [i] = CreateSecCertificate (dat [i]);
 				}
 				intPtr = CreateCFArray (array);
 				intPtr2 = CreateSslPolicy (b, str);

@@ -7,8 +7,8 @@ namespace Authentication
 	/// <summary>Unmanaged memory for the native structures, and the text of Windows error codes.</summary>
 	internal static class MemoryApi
 	{
-		/// <summary>A zero-filled block of size bytes; released with _U9b.</summary>
-		internal static IntPtr _XSC(int size)
+		/// <summary>A zero-filled block of size bytes; released with FreeBlock.</summary>
+		internal static IntPtr AllocZeroed(int size)
 		{
 			IntPtr block = Marshal.AllocHGlobal(size);
 			for (int i = 0; i < size; i++)
@@ -18,8 +18,8 @@ namespace Authentication
 			return block;
 		}
 
-		/// <summary>Releases a block from _XSC and clears the pointer; a zero pointer is left alone.</summary>
-		internal static void _U9b(ref IntPtr block)
+		/// <summary>Releases a block from AllocZeroed and clears the pointer; a zero pointer is left alone.</summary>
+		internal static void FreeBlock(ref IntPtr block)
 		{
 			if (block != IntPtr.Zero)
 			{

@@ -6,7 +6,7 @@ namespace BlockCiphers
     /// A forward-only, read-only stream built on ReadNextByte, where -1 marks the end. Subclasses
     /// supply the byte source and the available count.
     /// </summary>
-    internal class Cs : System.IO.Stream
+    internal class ForwardOnlyReadStream : System.IO.Stream
     {
         public override bool CanRead
         {

@@ -4,11 +4,11 @@ namespace BlockCiphers
     /// Forwards every member to the wrapped stream and adds no state. It is a base for overriding
     /// single calls.
     /// </summary>
-    internal class Yb : System.IO.Stream
+    internal class ForwardingStream : System.IO.Stream
     {
         private System.IO.Stream _stream;
 
-        public Yb( System.IO.Stream  stream )
+        public ForwardingStream( System.IO.Stream  stream )
         {
             _stream = stream;
         }

@@ -350,7 +350,7 @@ namespace Sftp
 			for (int i = rules.Count - 1; i >= 0; i--)
 			{
 				AccessRule rule = (AccessRule)rules[i];
-				if (rule._tMc() == process && rule._OUb() == processId)
+				if (rule.GetProcessName() == process && rule.GetProcessId() == processId)
 					rules.RemoveAt(i);
 			}
 		}
@@ -416,11 +416,11 @@ namespace Sftp
 				this.access = access;
 			}
 
-			public int _OUb() { return processId; }
-			public bool _AtA() { return children; }
-			public int _Fkb() { return access; }
-			public string _tMc() { return process; }
-			public object _wiA() { return new AccessRule(process, processId, children, access); }
+			public int GetProcessId() { return processId; }
+			public bool IncludesChildProcesses() { return children; }
+			public int GetDesiredAccess() { return access; }
+			public string GetProcessName() { return process; }
+			public object CloneSource() { return new AccessRule(process, processId, children, access); }
 		}
 
 		#endregion

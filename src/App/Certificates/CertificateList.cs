@@ -193,7 +193,7 @@ namespace App.Certificates
                 return item;
             }
 
-            return ((Certificate)item)._2Zc();
+            return ((Certificate)item).GetHandle();
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace App.Certificates
             get {
                 try {
                     // Every read calls the source again; no value is cached.
-                    return _source._OUb();
+                    return _source.GetProcessId();
                 } catch (CryptoException ex) {
                     throw new ProviderException(ex);
                 }
@@ -44,7 +44,7 @@ namespace App.Certificates
         {
             get {
                 try {
-                    return _source._AtA();
+                    return _source.IncludesChildProcesses();
                 } catch (CryptoException ex) {
                     throw new ProviderException(ex);
                 }
@@ -57,7 +57,7 @@ namespace App.Certificates
         {
             get {
                 try {
-                    return _source._Fkb();
+                    return _source.GetDesiredAccess();
                 } catch (CryptoException ex) {
                     throw new ProviderException(ex);
                 }
@@ -70,7 +70,7 @@ namespace App.Certificates
         {
             get {
                 try {
-                    return _source._tMc();
+                    return _source.GetProcessName();
                 } catch (CryptoException ex) {
                     throw new ProviderException(ex);
                 }
@@ -97,7 +97,7 @@ namespace App.Certificates
         /// </summary>
         public object Clone()
         {
-            return new ConfigItem((IConfigSource)_source._wiA());
+            return new ConfigItem((IConfigSource)_source.CloneSource());
         }
 
         [EditorBrowsable(EditorBrowsableState.Never)]

@@ -67,11 +67,11 @@ namespace App.Certificates {
 	/// processes are included, desired access), read by ConfigItem.
 	/// </summary>
 	internal interface IConfigSource {
-		int _OUb();
-		bool _AtA();
-		int _Fkb();
-		string _tMc();
-		object _wiA();
+		int GetProcessId();
+		bool IncludesChildProcesses();
+		int GetDesiredAccess();
+		string GetProcessName();
+		object CloneSource();
 	}
 
 	/// <summary>A core object that can name its own properties.</summary>
@@ -92,7 +92,7 @@ namespace App.Certificates {
 			this.handle = handle;
 		}
 
-		internal CertificateHandle _2Zc() {
+		internal CertificateHandle GetHandle() {
 			return handle;
 		}
 

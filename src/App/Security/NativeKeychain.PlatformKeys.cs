@@ -11,7 +11,7 @@ internal static partial class NativeKeychain
 	/// (AT_SIGNATURE) or every use otherwise, sets the password as its PIN when there is one,
 	/// and finalizes it.
 	/// </summary>
-	internal static unsafe void _6bA(string keyName, byte[] keyBlob, uint flags, int keySpec, string providerName, string blobType, string password)
+	internal static unsafe void ImportPersistedKey(string keyName, byte[] keyBlob, uint flags, int keySpec, string providerName, string blobType, string password)
 	{
 		IntPtr provider = IntPtr.Zero;
 		IntPtr key = IntPtr.Zero;
@@ -48,7 +48,7 @@ internal static partial class NativeKeychain
 	/// Exports the persisted key keyName of a provider as a blob of the given CNG blob type,
 	/// giving the PIN first when there is one.
 	/// </summary>
-	internal static byte[] _Tb(string keyName, string providerName, string blobType, string pin)
+	internal static byte[] ExportPersistedKey(string keyName, string providerName, string blobType, string pin)
 	{
 		IntPtr provider = IntPtr.Zero;
 		IntPtr key = IntPtr.Zero;

@@ -23,7 +23,7 @@ namespace App.Crypto.Support
 
 		public byte[] _D0A(int offset) { return GetTail(offset); }
 
-		public int _RDA(int index) { return GetByte(index); }
+		public int ByteAt(int index) { return GetByte(index); }
 
 		public bool _0JC() { return ReadBool(); }
 

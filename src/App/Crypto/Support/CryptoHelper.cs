@@ -220,7 +220,7 @@ namespace App.Crypto.Support
             }
             else if (algorithm is CipherCore)
             {
-                return ((CipherCore)algorithm)._XfC(includePrivate);
+                return ((CipherCore)algorithm).ExportKey(includePrivate);
             }
             else
             {
@@ -568,7 +568,7 @@ namespace App.Crypto.Support
             if (key is AsnKeyBuilder)
             {
                 AsnKeyBuilder ecKey = (AsnKeyBuilder)key;
-                if (ecKey.IsEdwards() && TextUtilities._HVA(hashName))
+                if (ecKey.IsEdwards() && TextUtilities.IsNullOrEmptyString(hashName))
                 {
                     AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("EdDSA");
                     if (algorithm is CngECDsa)
@@ -711,7 +711,7 @@ namespace App.Crypto.Support
         }
 
         /// <summary>
-        /// An EdDSA key used with a hash name that passes TextUtilities._HVA signs or verifies the
+        /// An EdDSA key used with a hash name that passes TextUtilities.IsNullOrEmptyString signs or verifies the
         /// whole message. Every other case hashes the data first and verifies the digest.
         /// Cryptographic failures come back as false.
         /// </summary>
@@ -722,7 +722,7 @@ namespace App.Crypto.Support
                 if (key is AsnKeyBuilder)
                 {
                     AsnKeyBuilder ecKey = (AsnKeyBuilder)key;
-                    if (ecKey.IsEdwards() && TextUtilities._HVA(hashName))
+                    if (ecKey.IsEdwards() && TextUtilities.IsNullOrEmptyString(hashName))
                     {
                         AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("EdDSA");
                         if (algorithm is CngECDsa)
@@ -1052,7 +1052,7 @@ namespace App.Crypto.Support
             {
                 CipherCore ec = (CipherCore)algorithm;
                 ec.SetCurveSize(keySize);
-                return ec._XfC(true);
+                return ec.ExportKey(true);
             }
         }
 
@@ -1421,7 +1421,7 @@ namespace App.Crypto.Support
         /// The sequence may use a long-form length of up to 4 bytes; each INTEGER must use a single
         /// short-form length byte.
         /// </summary>
-        public static bool TryParseDerSignature(byte[] data, _8UA parts)
+        public static bool TryParseDerSignature(byte[] data, SignatureParts parts)
         {
             int length = (data == null) ? 0 : data.Length;
             // The smallest possible encoding is 30 len 02 01 x 02 01 y, which is 8 bytes; anything
@@ -1474,8 +1474,8 @@ namespace App.Crypto.Support
             {
                 return false;
             }
-            parts._GLB = new byte[fieldLength];
-            Array.Copy(data, position, parts._GLB, 0, fieldLength);
+            parts.RValue = new byte[fieldLength];
+            Array.Copy(data, position, parts.RValue, 0, fieldLength);
             position += fieldLength;
             // A second INTEGER tag must follow the first integer's content.
             if (position >= length)
@@ -1491,8 +1491,8 @@ namespace App.Crypto.Support
             {
                 return false;
             }
-            parts._hg = new byte[fieldLength];
-            Array.Copy(data, position, parts._hg, 0, fieldLength);
+            parts.SValue = new byte[fieldLength];
+            Array.Copy(data, position, parts.SValue, 0, fieldLength);
             return true;
         }
 

@@ -9,17 +9,17 @@ namespace App.Crypto.Support
 	{
 		protected internal EmptyData(object syncRoot) : base(syncRoot) {}
 
-		public static byte[] _r9 { get { return EmptyBytes; } }
+		public static byte[] EmptyByteArray { get { return EmptyBytes; } }
 
-		public static string _2Bd { get { return EmptyText; } }
+		public static string EmptyString { get { return EmptyText; } }
 
-		public static bool _xGC { get { return UseFipsCompliance; } }
+		public static bool FipsMode { get { return UseFipsCompliance; } }
 
-		public static bool _QVb { get { return UsePlatformSecurityApi; } }
+		public static bool UsePlatformSecurity { get { return UsePlatformSecurityApi; } }
 
 		public static bool _CYB() { return IsWindows(); }
 
-		protected internal object _U3c { get { return SyncRoot; } }
+		protected internal object SyncLock { get { return SyncRoot; } }
 
 		public override string ApplyConfigProperty(string setting) { return ProcessOption(new SettingAccessor(setting)); }
 

@@ -22,7 +22,7 @@ namespace App.Crypto.Support
 		/// allowed signature algorithms. Returns 0 when the chain is trusted; errors[0] tells why
 		/// the check could not run and messages[0] why the chain was refused.
 		/// </summary>
-		public static uint _GuC(KeyMaterial certificate, ArrayHelpers.ObjectList chain, string trustedCertificates, string policy, int options, string hostName, string signatureAlgorithms, string[] errors, string[] messages)
+		public static uint VerifyCertificateChain(KeyMaterial certificate, ArrayHelpers.ObjectList chain, string trustedCertificates, string policy, int options, string hostName, string signatureAlgorithms, string[] errors, string[] messages)
 		{
 			string chainText = "";
 			for (int i = 0; i < chain.Count; i++)
@@ -57,7 +57,7 @@ namespace App.Crypto.Support
 		public Asn1TimeCodec(string text) : base(text) {}
 
 		/// <summary>Adds seconds and returns this time.</summary>
-		public Asn1TimeCodec _AtC(int seconds)
+		public Asn1TimeCodec PlusSeconds(int seconds)
 		{
 			AddSeconds(seconds);
 			return this;

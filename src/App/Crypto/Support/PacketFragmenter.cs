@@ -52,7 +52,7 @@ namespace App.Crypto.Support
 			this._protocol = protocol;
 			// Only the low 16 bits go into the IPv4 header. The IPv6 fragment header carries all
 			// 32.
-			this._identification = (int)(TextUtilities._jKA() & 4294967295L);
+			this._identification = (int)(TextUtilities.CurrentUnixMillis() & 4294967295L);
 			// A 16-byte source address selects IPv6. Any other length is treated as IPv4, and only
 			// its first four bytes are read.
 			this._isIpv6 = (sourceAddress.Length == 16);

@@ -90,7 +90,7 @@ namespace App.Crypto.Support
 
         private byte[] _gssToken;
         private byte[] _gssServerToken;
-        private _LPA _gssContext = new _LPA();
+        private GssContext _gssContext = new GssContext();
         private ISshPromptHandler _promptHandler;
         private ISshEventHandler _eventHandler;
 
@@ -270,7 +270,7 @@ namespace App.Crypto.Support
             _serverCaKey = caKey;
             string[] algorithms = GetHostKeyAlgorithmList();
             ArrayHelpers.ObjectList list = new ArrayHelpers.ObjectList();
-            if (!TextUtilities._HVA(caKey))
+            if (!TextUtilities.IsNullOrEmptyString(caKey))
             {
                 list.Add("ssh-rsa-cert-v01@openssh.com");
             }
@@ -528,9 +528,9 @@ namespace App.Crypto.Support
                 }
                 if (setting.IsBareName())
                 {
-                    return _LPA.IsCachingEnabled() + "";
+                    return GssContext.IsCachingEnabled() + "";
                 }
-                _LPA.SetCachingEnabled(setting.GetBoolValue());
+                GssContext.SetCachingEnabled(setting.GetBoolValue());
             }
             else if (setting.NameEquals("KerberosCacheExpiration"))
             {
@@ -540,9 +540,9 @@ namespace App.Crypto.Support
                 }
                 if (setting.IsBareName())
                 {
-                    return _LPA.GetCacheTtl() + "";
+                    return GssContext.GetCacheTtl() + "";
                 }
-                _LPA.SetCacheTtl(setting.GetIntValue());
+                GssContext.SetCacheTtl(setting.GetIntValue());
             }
             else if (setting.NameEquals("KerberosReleaseCachedCredentials"))
             {
@@ -550,7 +550,7 @@ namespace App.Crypto.Support
                 {
                     throw new CacheFormatException(NotSupportedError, "KerberosReleaseCachedCredentials is not supported on this operating system.");
                 }
-                _LPA.ClearExpiredCredentials();
+                GssContext.ClearExpiredCredentials();
             }
             else if (setting.NameEquals("PreferredDHGroupBits"))
             {
@@ -558,7 +558,7 @@ namespace App.Crypto.Support
                 {
                     return preferredDhGroupBits + "";
                 }
-                preferredDhGroupBits = _icB._qbc(setting.GetIntValue());
+                preferredDhGroupBits = KeyExchangeNames.ValidatePreferredGroupBits(setting.GetIntValue());
             }
             else if (setting.NameEquals("MaxDHGroupBits"))
             {
@@ -566,7 +566,7 @@ namespace App.Crypto.Support
                 {
                     return maxDhGroupBits + "";
                 }
-                maxDhGroupBits = _icB._JMC(setting.GetIntValue());
+                maxDhGroupBits = KeyExchangeNames.ValidateMaxGroupBits(setting.GetIntValue());
             }
             else if (setting.NameEquals("AllowRejectedSignature"))
             {
@@ -881,7 +881,7 @@ namespace App.Crypto.Support
             // Clearing the stored host key makes every new connection run the full acceptance
             // checks again instead of comparing with the previous server.
             _serverHostKey = null;
-            SetServerSignatureAlgorithms(EmptyData._2Bd);
+            SetServerSignatureAlgorithms(EmptyData.EmptyString);
             SetFirstKex(true);
             base.ClearSessionState(true, true);
             base.EstablishSession();
@@ -970,7 +970,7 @@ namespace App.Crypto.Support
 
         private void ComputeSharedSecretFallback()
         {
-            if (_icB._VNA(NegotiatedKexAlgorithm))
+            if (KeyExchangeNames.IsEcdh(NegotiatedKexAlgorithm))
             {
                 byte[] sharedSecret = null;
                 AsnKeyBuilder serverKey = new AsnKeyBuilder(ecdhKeyPair._TCd, serverEcdhPublicKey);
@@ -999,12 +999,12 @@ namespace App.Crypto.Support
         }
         public override void GenerateDhKeyPair()
         {
-            if (EmptyData._xGC)
+            if (EmptyData.FipsMode)
             {
                 ComputeSharedSecretFallback();
                 return;
             }
-            if (_icB._VNA(NegotiatedKexAlgorithm) || _icB._aEc(NegotiatedKexAlgorithm))
+            if (KeyExchangeNames.IsEcdh(NegotiatedKexAlgorithm) || KeyExchangeNames.IsGssEcdh(NegotiatedKexAlgorithm))
             {
                 byte[] sharedSecret = null;
                 AsnKeyBuilder serverKey = new AsnKeyBuilder(ecdhKeyPair._TCd, serverEcdhPublicKey);
@@ -1057,20 +1057,20 @@ namespace App.Crypto.Support
             // Group exchange first sends its size request. ECDH sends its point. GSS key exchange
             // sends a token together with the public value in message 30. Classic Diffie-Hellman
             // sends e.
-            if (_icB._uqB(NegotiatedKexAlgorithm))
+            if (KeyExchangeNames.IsGroupExchange(NegotiatedKexAlgorithm))
             {
                 SendGroupKexInitRequest();
             }
-            else if (_icB._VNA(NegotiatedKexAlgorithm))
+            else if (KeyExchangeNames.IsEcdh(NegotiatedKexAlgorithm))
             {
                 SendEcdhInitRequest();
             }
-            else if (_icB._bJB(NegotiatedKexAlgorithm))
+            else if (KeyExchangeNames.IsGssKeyExchange(NegotiatedKexAlgorithm))
             {
                 // The ECDH-based GSS variant makes its point first, because `SendEcdhInitRequest`
                 // stores it in `clientEcdhPublicKey` without sending it.
-                byte[] publicValue = EmptyData._r9;
-                if (_icB._aEc(NegotiatedKexAlgorithm))
+                byte[] publicValue = EmptyData.EmptyByteArray;
+                if (KeyExchangeNames.IsGssEcdh(NegotiatedKexAlgorithm))
                 {
                     SendEcdhInitRequest();
                     publicValue = clientEcdhPublicKey;
@@ -1100,9 +1100,9 @@ namespace App.Crypto.Support
         protected internal void SendGroupKexInitRequest()
         {
             LogVerbose("Sending Diffie-Hellman Group key exchange initialization request.");
-            // Where `EmptyData._xGC` holds, a preferred size above 4096 bits is refused before
+            // Where `EmptyData.FipsMode` holds, a preferred size above 4096 bits is refused before
             // anything is sent.
-            if (EmptyData._xGC && preferredDhGroupBits > 4096)
+            if (EmptyData.FipsMode && preferredDhGroupBits > 4096)
             {
                 throw new CacheFormatException(KeyExchangeFailedError, "The DH key size should less than or equal to 4096 bits.");
             }
@@ -1123,7 +1123,7 @@ namespace App.Crypto.Support
                 var alg = CryptoHelper.CreateAsymmetricAlgorithm("ecdh");
                 // The curve index and hash follow the algorithm: 0 with SHA-256, 1 with SHA-384, 2
                 // with SHA-512, and 5 with SHA-256 for curve25519.
-                if (NegotiatedKexAlgorithm.Equals("ecdh-sha2-nistp256") || NegotiatedKexAlgorithm.Equals(_icB._Ro))
+                if (NegotiatedKexAlgorithm.Equals("ecdh-sha2-nistp256") || NegotiatedKexAlgorithm.Equals(KeyExchangeNames.GssNistp256Sha256Krb5))
                 {
                     CryptoHelper.SetAsymmetricKeySizeForProvider(alg, 0);
                     kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm("SHA256");
@@ -1138,15 +1138,15 @@ namespace App.Crypto.Support
                     CryptoHelper.SetAsymmetricKeySizeForProvider(alg, 2);
                     kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm("SHA512");
                 }
-                else if (NegotiatedKexAlgorithm.Equals("curve25519-sha256") || NegotiatedKexAlgorithm.Equals("curve25519-sha256@libssh.org") || NegotiatedKexAlgorithm.Equals(_icB._RUA))
+                else if (NegotiatedKexAlgorithm.Equals("curve25519-sha256") || NegotiatedKexAlgorithm.Equals("curve25519-sha256@libssh.org") || NegotiatedKexAlgorithm.Equals(KeyExchangeNames.GssCurve25519Sha256Krb5))
                 {
                     CryptoHelper.SetAsymmetricKeySizeForProvider(alg, 5);
                     kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm("SHA256");
                 }
 
                 ecdhKeyPair = (AsnKeyBuilder)CryptoHelper.ExportAsymmetricKey(alg, true);
-                byte[] publicKey = EmptyData._r9;
-                if (NegotiatedKexAlgorithm.Equals("curve25519-sha256") || NegotiatedKexAlgorithm.Equals("curve25519-sha256@libssh.org") || NegotiatedKexAlgorithm.Equals(_icB._RUA))
+                byte[] publicKey = EmptyData.EmptyByteArray;
+                if (NegotiatedKexAlgorithm.Equals("curve25519-sha256") || NegotiatedKexAlgorithm.Equals("curve25519-sha256@libssh.org") || NegotiatedKexAlgorithm.Equals(KeyExchangeNames.GssCurve25519Sha256Krb5))
                 {
                     // Curve25519 sends the raw public key. NIST curves send the encoded point.
                     publicKey = ecdhKeyPair._IGB;
@@ -1158,7 +1158,7 @@ namespace App.Crypto.Support
                 SetSharedSecret(publicKey);
                 // For a GSS exchange the point is only stored here. The GSS path sends it with its
                 // token.
-                if (!_icB._bJB(NegotiatedKexAlgorithm))
+                if (!KeyExchangeNames.IsGssKeyExchange(NegotiatedKexAlgorithm))
                 {
                     request.WriteBlob(publicKey);
                     SendMessageNoKexWait(request, true);
@@ -1179,9 +1179,9 @@ namespace App.Crypto.Support
             int bits = dhPrime.BitLength();
             try
             {
-                // Only the algorithm `_icB._wnb` hashes with SHA-256. Every other group exchange
+                // Only the algorithm `KeyExchangeNames.DhGroupExchangeSha256` hashes with SHA-256. Every other group exchange
                 // uses SHA-1.
-                if (NegotiatedKexAlgorithm.Equals(_icB._wnb))
+                if (NegotiatedKexAlgorithm.Equals(KeyExchangeNames.DhGroupExchangeSha256))
                 {
                     kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm("SHA256");
                 }
@@ -1206,7 +1206,7 @@ namespace App.Crypto.Support
             LogVerbose("Verifying server's Diffie-Hellman key exchange response.");
             byte[] hostKeyBlob = message.ReadBlob();
             SetServerHostKeyBlob(hostKeyBlob);
-            byte[] caKey = EmptyData._r9;
+            byte[] caKey = EmptyData.EmptyByteArray;
             bool isValid = false;
             string fp = "";
             string md5 = "";
@@ -1310,7 +1310,7 @@ namespace App.Crypto.Support
                 {
                     if (isValid)
                     {
-                        if (caKey.Length > 0 && !TextUtilities._HVA(_serverCaKey))
+                        if (caKey.Length > 0 && !TextUtilities.IsNullOrEmptyString(_serverCaKey))
                         {
                             // `ParseSignedCert` returns an empty array for a malformed CA string,
                             // so a bad setting never matches a non-empty CA key.
@@ -1322,7 +1322,7 @@ namespace App.Crypto.Support
                     }
                 }
                 string authKeyRawData = "";
-                // For algorithms where `SshTransport.IsX509HostKeyAlgorithm` holds, the status from `KeyConverter._GuC`
+                // For algorithms where `SshTransport.IsX509HostKeyAlgorithm` holds, the status from `KeyConverter.VerifyCertificateChain`
                 // replaces the acceptance decided above. A status of 0 accepts and anything else
                 // rejects. An exception counts as a non-zero status.
                 if (SshTransport.IsX509HostKeyAlgorithm(NegotiatedHostKeyAlgorithm))
@@ -1332,7 +1332,7 @@ namespace App.Crypto.Support
                     uint status = 0;
                     try
                     {
-                        status = KeyConverter._GuC(_serverHostKey, new ArrayHelpers.ObjectList(), "", "", 0, "", "", chainInfo, rawData);
+                        status = KeyConverter.VerifyCertificateChain(_serverHostKey, new ArrayHelpers.ObjectList(), "", "", 0, "", "", chainInfo, rawData);
                     }
                     catch (Exception)
                     {
@@ -1343,7 +1343,7 @@ namespace App.Crypto.Support
                     accept[0] = (status == 0);
                     // Raw data from the check is passed to the callback only when it is non-empty.
                     // Otherwise the callback gets an empty string.
-                    if (!TextUtilities._HVA(rawData[0]))
+                    if (!TextUtilities.IsNullOrEmptyString(rawData[0]))
                     {
                         authKeyRawData = rawData[0];
                     }
@@ -1384,7 +1384,7 @@ namespace App.Crypto.Support
             // The server's ephemeral public value follows the host key in the reply. It is a raw
             // point for ECDH and an mpint for classic Diffie-Hellman. It must be stored before the
             // exchange hash is computed.
-            if (_icB._VNA(NegotiatedKexAlgorithm))
+            if (KeyExchangeNames.IsEcdh(NegotiatedKexAlgorithm))
             {
                 SetEcdhPublicKey(message.ReadBlob());
             }
@@ -1467,7 +1467,7 @@ namespace App.Crypto.Support
                     }
                     // With no preference configured, each key type falls back to a fixed default.
                     // For RSA that is `ssh-rsa`.
-                    if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-rsa"))
+                    if (TextUtilities.IsNullOrEmptyString(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-rsa"))
                     {
                         return "ssh-rsa";
                     }
@@ -1490,14 +1490,14 @@ namespace App.Crypto.Support
                 }
                 if (GetClientKeyType() == 2)
                 {
-                    if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-dss"))
+                    if (TextUtilities.IsNullOrEmptyString(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-dss"))
                     {
                         return "ssh-dss";
                     }
                 }
                 if (GetClientKeyType() == 3)
                 {
-                    if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ecdsa-sha2-nistp256") || TextUtilities.EqualsIgnoreCase(candidate, "ecdsa-sha2-nistp384") || TextUtilities.EqualsIgnoreCase(candidate, "ecdsa-sha2-nistp521"))
+                    if (TextUtilities.IsNullOrEmptyString(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ecdsa-sha2-nistp256") || TextUtilities.EqualsIgnoreCase(candidate, "ecdsa-sha2-nistp384") || TextUtilities.EqualsIgnoreCase(candidate, "ecdsa-sha2-nistp521"))
                     {
                         // For ECDSA keys the algorithm name is not chosen here. It is read as the
                         // first string of the key's own public blob, so the curve of the key
@@ -1509,14 +1509,14 @@ namespace App.Crypto.Support
                 }
                 if (GetClientKeyType() == 4 && TextUtilities.EqualsIgnoreCase(new BinaryBuffer(GetPublicKeyBlob(_p0b())).ReadStringDefault(), "ssh-ed448"))
                 {
-                    if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-ed448"))
+                    if (TextUtilities.IsNullOrEmptyString(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-ed448"))
                     {
                         return "ssh-ed448";
                     }
                 }
                 if (GetClientKeyType() == 4)
                 {
-                    if (TextUtilities._HVA(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-ed25519"))
+                    if (TextUtilities.IsNullOrEmptyString(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-ed25519"))
                     {
                         return "ssh-ed25519";
                     }
@@ -1534,7 +1534,7 @@ namespace App.Crypto.Support
             }
             // An empty preference means no rule matched the key type. A non-empty one means none
             // of the listed names fits the key.
-            if (TextUtilities._HVA(preferred))
+            if (TextUtilities.IsNullOrEmptyString(preferred))
             {
                 string noAlgorithm = "Cannot find a valid client signing algorithm.";
                 throw new CacheFormatException(ErrorAuthFailed, noAlgorithm);
@@ -1618,7 +1618,7 @@ namespace App.Crypto.Support
                         request.WriteUInt32(0);
                         request.WriteByteValue(0);
                         request.AppendBytes(FromHexText(customData[0]));
-                        response = SendAndReceive(request, EmptyData._r9);
+                        response = SendAndReceive(request, EmptyData.EmptyByteArray);
                     }
                     while (SshTransport.MessageTypeOf(response) != 52 && SshTransport.MessageTypeOf(response) != 51);
                 }
@@ -1666,20 +1666,20 @@ namespace App.Crypto.Support
                                 }
                                 else
                                 {
-                                    byte[] publicKey = EmptyData._r9;
+                                    byte[] publicKey = EmptyData.EmptyByteArray;
 
                                     string signatureAlgorithm = "";
                                     int keyType = 0;
                                     string hashAlg = "";
 
-                                    _jAA signer = null;
+                                    KeyStoreSigner signer = null;
                                     // local key which has a private key.
                                     if (_p0b() != null && _p0b().HasPrivateKey())
                                     {
                                         try
                                         {
-                                            signer = new _jAA(null, TransportLock);
-                                            signer._TMb(_p0b());
+                                            signer = new KeyStoreSigner(null, TransportLock);
+                                            signer.OpenTokenKey(_p0b());
                                             keyType = _p0b().GetKeyType();
                                             if (keyType == 1)
                                             {
@@ -1728,11 +1728,11 @@ namespace App.Crypto.Support
                                         }
                                         catch (Exception)
                                         {
-                                            if (signer._wDC())
+                                            if (signer.IsTokenLoggedIn())
                                             {
-                                                signer._yrb();
+                                                signer.LogoutToken();
                                             }
-                                            signer._pzB();
+                                            signer.UnloadLibrary();
                                             signer = null;
                                         }
                                     }
@@ -1743,7 +1743,7 @@ namespace App.Crypto.Support
                                     // empty key blob.
                                     if (signer == null)
                                     {
-                                        if (!TextUtilities._HVA(_signedSshCert))
+                                        if (!TextUtilities.IsNullOrEmptyString(_signedSshCert))
                                         {
                                             string[] certAlgorithm = new string[1];
 
@@ -1806,19 +1806,19 @@ namespace App.Crypto.Support
                                                     // ECDSA it is given the hash computed here. Key
                                                     // types other than 1 and 3 reach the signer with
                                                     // neither step run here.
-                                                    signer._1cd(6);
-                                                    signer._ioC(signedData.ToArray());
+                                                    signer.SetMechanism(6);
+                                                    signer.SetDataToSign(signedData.ToArray());
                                                 }
                                                 else if (keyType == 3)
                                                 {
                                                     var dsaAlg = CryptoHelper.CreateHashAlgorithm(hashAlg);
                                                     byte[] hashBytes = dsaAlg.ComputeHash(signedData.ToArray());
-                                                    signer._1cd(4161);
-                                                    signer._ioC(hashBytes);
+                                                    signer.SetMechanism(4161);
+                                                    signer.SetDataToSign(hashBytes);
 
                                                 }
-                                                signer._w3B();
-                                                byte[] signBytes = signer._saC();
+                                                signer.SignData();
+                                                byte[] signBytes = signer.GetSignature();
                                                 if (keyType == 3)
                                                 {
                                                     // need to convert signautre format for ECDSA.
@@ -1838,11 +1838,11 @@ namespace App.Crypto.Support
                                             }
                                             finally
                                             {
-                                                if (signer._wDC())
+                                                if (signer.IsTokenLoggedIn())
                                                 {
-                                                    signer._yrb();
+                                                    signer.LogoutToken();
                                                 }
-                                                signer._pzB();
+                                                signer.UnloadLibrary();
                                                 signer = null;
                                             }
                                         }
@@ -1859,7 +1859,7 @@ namespace App.Crypto.Support
                                         // byte (the partial-success flag) is 0 is rewritten as a
                                         // success message. The loop then ends as if authentication
                                         // had succeeded.
-                                        if (SshTransport.MessageTypeOf(response) == 51 && _allowRejectedSignature && response._RDA(response.GetLength() - 1) == 0)
+                                        if (SshTransport.MessageTypeOf(response) == 51 && _allowRejectedSignature && response.ByteAt(response.GetLength() - 1) == 0)
                                         {
                                             response = SshTransport.CreateMessage(52);
                                         }
@@ -1876,10 +1876,10 @@ namespace App.Crypto.Support
                     if (!attempted)
                     {
                         // GSS key-exchange authentication needs three things: a GSS key exchange
-                        // negotiated for this session, `EmptyData._QVb`, and `EmptyData._CYB`. The
+                        // negotiated for this session, `EmptyData.UsePlatformSecurity`, and `EmptyData._CYB`. The
                         // MIC covers the session identifier, the request type 50, the user, the
                         // service and the method name.
-                        if (EmptyData._QVb && TextUtilities.Contains(available, "gssapi-keyex") && _icB._bJB(NegotiatedKexAlgorithm) && !tried[7] && EmptyData.IsWindows())
+                        if (EmptyData.UsePlatformSecurity && TextUtilities.Contains(available, "gssapi-keyex") && KeyExchangeNames.IsGssKeyExchange(NegotiatedKexAlgorithm) && !tried[7] && EmptyData.IsWindows())
                         {
                             methodName = "GSS-API KeyExchange";
                             LogVerbose("Attempting GSS-API KeyExchange authentication.");
@@ -1903,17 +1903,17 @@ namespace App.Crypto.Support
                                 tried[7] = true;
                             }
                         }
-                        else if (EmptyData._QVb && TextUtilities.Contains(available, "gssapi-with-mic") && GetAuthMode() == 5 && !tried[5] && EmptyData.IsWindows())
+                        else if (EmptyData.UsePlatformSecurity && TextUtilities.Contains(available, "gssapi-with-mic") && GetAuthMode() == 5 && !tried[5] && EmptyData.IsWindows())
                         {
                             methodName = "GSS-API with MIC";
                             LogVerbose("Attempting GSS-API with MIC authentication.");
                             request.WriteStringWithEncoding("gssapi-with-mic", "US-ASCII");
-                            _LPA micContext = new _LPA();
+                            GssContext micContext = new GssContext();
                             try
                             {
                                 // Every configured mechanism OID is offered. A 60 reply means the
                                 // server chose one, and its OID selects the security package.
-                                string[] mechanisms = _icB._lpC(GetGssapiMechanisms());
+                                string[] mechanisms = KeyExchangeNames.GetMechanismOids(GetGssapiMechanisms());
                                 request.WriteUInt32(mechanisms.Length);
                                 for (int i = 0; i < mechanisms.Length; i++)
                                 {
@@ -1930,7 +1930,7 @@ namespace App.Crypto.Support
                                 {
                                     bool useRealm = true;
                                     string realm = _kerberosRealm;
-                                    micContext.SetPackageName(_icB._F7b(response.ReadBlob()));
+                                    micContext.SetPackageName(KeyExchangeNames.GetSecurityPackage(response.ReadBlob()));
                                     useRealm = micContext.IsKerberos();
 
                                     // The realm is looked up only when the package uses realms and
@@ -2225,7 +2225,7 @@ namespace App.Crypto.Support
                         // method is still untried and has what it needs.
                         if (_tryAllAuthMethods && (TextUtilities.Contains(available, "password") && !tried[2] && (_password != null && _password.Length > 0) ||
                             TextUtilities.Contains(available, "publickey") && !tried[3] && (GetClientKeyType() != 0 || _pageantAuth == 2 || pageantWindow != IntPtr.Zero) ||
-                            TextUtilities.Contains(available, "gssapi-with-mic") && !tried[5] && EmptyData._QVb && GetAuthMode() == 5 ||
+                            TextUtilities.Contains(available, "gssapi-with-mic") && !tried[5] && EmptyData.UsePlatformSecurity && GetAuthMode() == 5 ||
                             TextUtilities.Contains(available, "keyboard-interactive") && !tried[4]))
                         {
                             LogVerbose(methodName + " authentication failed.");
@@ -2252,7 +2252,7 @@ namespace App.Crypto.Support
 
                             if (!flagPk)
                             {
-                                reason = "no mutually supported public key signature algorithms (client: " + TextUtilities._Zpb(",", clientSigAlgs) + " server: " + ServerSignatureAlgorithms + ")";
+                                reason = "no mutually supported public key signature algorithms (client: " + TextUtilities.JoinUsing(",", clientSigAlgs) + " server: " + ServerSignatureAlgorithms + ")";
                             }
                         }
 
@@ -2387,14 +2387,14 @@ namespace App.Crypto.Support
         {
             try
             {
-                if (TextUtilities._HVA(certificate))
+                if (TextUtilities.IsNullOrEmptyString(certificate))
                 {
-                    return EmptyData._r9;
+                    return EmptyData.EmptyByteArray;
                 }
                 string[] parts = TextUtilities.Split(certificate, " ", true, false);
                 if (parts.Length != 3)
                 {
-                    return EmptyData._r9;
+                    return EmptyData.EmptyByteArray;
                 }
                 if (algorithm != null && algorithm.Length > 0)
                 {
@@ -2404,12 +2404,12 @@ namespace App.Crypto.Support
             }
             catch (Exception)
             {
-                return EmptyData._r9;
+                return EmptyData.EmptyByteArray;
             }
         }
         private void InitializeGssKeyExchange()
         {
-            _gssContext = new _LPA();
+            _gssContext = new GssContext();
             bool useRealm = true;
             string realm = _kerberosRealm;
             _gssContext.SetPackageName("Kerberos");
@@ -2782,7 +2782,7 @@ namespace App.Crypto.Support
         private string FormatUnixTime(long seconds)
         {
             var epoch = new Asn1TimeCodec("19700101000000+00:00");
-            var time = epoch._AtC((int)(seconds));
+            var time = epoch.PlusSeconds((int)(seconds));
             return time.FormatAs("yyyy-MM-dd HH:mm:ss");
         }
 
@@ -2790,7 +2790,7 @@ namespace App.Crypto.Support
         {
             Hashtable hashtable = new Hashtable();
             ThreadHelper.SyncedSet(hashtable, "HostKey", certificate);
-            ThreadHelper.SyncedSet(hashtable, "CAKey", EmptyData._r9);
+            ThreadHelper.SyncedSet(hashtable, "CAKey", EmptyData.EmptyByteArray);
             ThreadHelper.SyncedSet(hashtable, "Result", "True");
             try
             {
@@ -2820,7 +2820,7 @@ namespace App.Crypto.Support
                 caReader.ReadStringDefault();
                 byte[] caExponent = caReader.ReadBlob();
                 byte[] caModulus = caReader.ReadBlob();
-                long now = TextUtilities._jKA();
+                long now = TextUtilities.CurrentUnixMillis();
                 // Outside the validity window the signature is not checked and "Result" is
                 // "False".
                 if (now < validAfter || now > validBefore)
@@ -2873,7 +2873,7 @@ namespace App.Crypto.Support
         {
             // A state guards the group-exchange replies. 31 is valid only in state 1 and moves to
             // 2. 33 is valid only in state 2 and moves to 3. An out-of-order message aborts.
-            if (_icB._uqB(NegotiatedKexAlgorithm))
+            if (KeyExchangeNames.IsGroupExchange(NegotiatedKexAlgorithm))
             {
                 switch (SshTransport.MessageTypeOf(message))
                 {
@@ -2905,7 +2905,7 @@ namespace App.Crypto.Support
             }
             else
             {
-                if (_icB._bJB(NegotiatedKexAlgorithm))
+                if (KeyExchangeNames.IsGssKeyExchange(NegotiatedKexAlgorithm))
                 {
                     switch (SshTransport.MessageTypeOf(message))
                     {
@@ -2927,7 +2927,7 @@ namespace App.Crypto.Support
                             }
                         case 32:
                             {
-                                if (_icB._aEc(NegotiatedKexAlgorithm))
+                                if (KeyExchangeNames.IsGssEcdh(NegotiatedKexAlgorithm))
                                 {
                                     SetEcdhPublicKey(message.ReadBlob());
                                 }

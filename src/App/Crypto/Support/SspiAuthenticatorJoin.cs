@@ -5,7 +5,7 @@ namespace App.Crypto.Support
 	/// under the names the SSH client uses. It is Authentication.SspiAuthenticator, over SSPI;
 	/// SshClient reaches it only where EmptyData._CYB() holds.
 	/// </summary>
-	internal class _LPA : Authentication.SspiAuthenticator
+	internal class GssContext : Authentication.SspiAuthenticator
 	{
 		public static bool _7vb() { return IsCachingEnabled(); }
 

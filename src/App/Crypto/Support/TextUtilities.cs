@@ -6,14 +6,14 @@ namespace App.Crypto.Support {
 
 		public static bool _wp(string a, string b) { return EqualsIgnoreCase(a, b); }
 		public static bool _ehc(byte[] a, byte[] b) { return BytesEqual(a, b); }
-		public static bool _HVA(string s) { return string.IsNullOrEmpty(s); }
+		public static bool IsNullOrEmptyString(string s) { return string.IsNullOrEmpty(s); }
 		public static bool _DuC(string[] values, string value) { return Contains(values, value); }
 		public static string _X0(string s, int begin, int end) { return Substring(s, begin, end); }
 		public static string[] _DGA(string s, string delimiters) { return Split(s, delimiters); }
 		public static string[] _72B(string s, string delimiters, bool trim, bool keepEmpty) { return Split(s, delimiters, trim, keepEmpty); }
-		public static string _Zpb(string separator, string[] parts) { return Join(parts, separator); }
+		public static string JoinUsing(string separator, string[] parts) { return Join(parts, separator); }
 		public static long _XRB(string s) { return ParseLong(s); }
-		public static long _jKA() { return FileSystem.StreamUtil.CurrentMillis(); }
+		public static long CurrentUnixMillis() { return FileSystem.StreamUtil.CurrentMillis(); }
 
 		public static byte[] _iTc(string text) { return GetBytes(text); }
 

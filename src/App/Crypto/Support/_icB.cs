@@ -8,11 +8,11 @@ namespace App.Crypto.Support
 	/// 4253 and RFC 8268), the group-exchange size limits (RFC 4419) and the GSS-API mechanisms
 	/// (RFC 4462).
 	/// </summary>
-	internal static class _icB
+	internal static class KeyExchangeNames
 	{
-		public const string _wnb = "diffie-hellman-group-exchange-sha256";
-		public const string _Ro = "gss-nistp256-sha256-toWM5Slw5Ew8Mqkay+al2g==";
-		public const string _RUA = "gss-curve25519-sha256-toWM5Slw5Ew8Mqkay+al2g==";
+		public const string DhGroupExchangeSha256 = "diffie-hellman-group-exchange-sha256";
+		public const string GssNistp256Sha256Krb5 = "gss-nistp256-sha256-toWM5Slw5Ew8Mqkay+al2g==";
+		public const string GssCurve25519Sha256Krb5 = "gss-curve25519-sha256-toWM5Slw5Ew8Mqkay+al2g==";
 		public const string KerberosOid = "1.2.840.113554.1.2.2";
 		public const string SpnegoOid = "1.3.6.1.5.5.2";
 
@@ -87,7 +87,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// Diffie-Hellman group exchange (the server picks the group).
 		/// </summary>
-		public static bool _uqB(string name)
+		public static bool IsGroupExchange(string name)
 		{
 			return name != null && name.StartsWith("diffie-hellman-group-exchange-", StringComparison.Ordinal);
 		}
@@ -95,7 +95,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// Elliptic-curve Diffie-Hellman, including curve25519.
 		/// </summary>
-		public static bool _VNA(string name)
+		public static bool IsEcdh(string name)
 		{
 			return name != null && (name.StartsWith("ecdh-sha2-", StringComparison.Ordinal) || name.StartsWith("curve25519-sha256", StringComparison.Ordinal));
 		}
@@ -103,7 +103,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// A GSS-API key exchange.
 		/// </summary>
-		public static bool _bJB(string name)
+		public static bool IsGssKeyExchange(string name)
 		{
 			return name != null && name.StartsWith("gss-", StringComparison.Ordinal);
 		}
@@ -111,7 +111,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// A GSS-API key exchange over an elliptic curve.
 		/// </summary>
-		public static bool _aEc(string name)
+		public static bool IsGssEcdh(string name)
 		{
 			return name != null && (name.StartsWith("gss-nistp256-", StringComparison.Ordinal) || name.StartsWith("gss-curve25519-", StringComparison.Ordinal));
 		}
@@ -165,7 +165,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// The preferred group size of a group exchange: between 1024 and 8192 bits.
 		/// </summary>
-		public static int _qbc(int bits)
+		public static int ValidatePreferredGroupBits(int bits)
 		{
 			if (bits < 1024 || bits > 8192)
 			{
@@ -177,7 +177,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// The largest group size a group exchange accepts: between 1024 and 8192 bits.
 		/// </summary>
-		public static int _JMC(int bits)
+		public static int ValidateMaxGroupBits(int bits)
 		{
 			if (bits < 1024 || bits > 8192)
 			{
@@ -189,7 +189,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// The mechanism OIDs for the GSSAPIMechanisms setting: 0 Kerberos 5, 1 SPNEGO, 2 both.
 		/// </summary>
-		public static string[] _lpC(int mechanisms)
+		public static string[] GetMechanismOids(int mechanisms)
 		{
 			if (mechanisms == 1)
 			{
@@ -205,7 +205,7 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// The security package for a DER-encoded mechanism OID that the server chose.
 		/// </summary>
-		public static string _F7b(byte[] oid)
+		public static string GetSecurityPackage(byte[] oid)
 		{
 			byte[] spnego = { 0x06, 0x06, 0x2B, 0x06, 0x01, 0x05, 0x05, 0x02 };
 			if (oid != null && oid.Length == spnego.Length && TextUtilities.BytesEqual(oid, spnego))

@@ -8,18 +8,18 @@ namespace App.Crypto.Support
 	/// This platform has no other such store, so taking any other key fails and SshClient signs with
 	/// the key itself instead (SshTransport.AppendClientSignature).
 	/// </summary>
-	internal class _jAA : Sftp.Pkcs11Session
+	internal class KeyStoreSigner : Sftp.Pkcs11Session
 	{
 		private int mechanism;
 		private byte[] data;
 		private byte[] signature = new byte[0];
 
-		public _jAA(object owner, object syncRoot) : base(null, syncRoot)
+		public KeyStoreSigner(object owner, object syncRoot) : base(null, syncRoot)
 		{
 		}
 
 		/// <summary>Opens the key's token and logs in with its PIN (the store password).</summary>
-		public void _TMb(KeyMaterial value)
+		public void OpenTokenKey(KeyMaterial value)
 		{
 			if (!value.IsPkcs11())
 			{
@@ -29,18 +29,18 @@ namespace App.Crypto.Support
 		}
 
 		/// <summary>The PKCS#11 mechanism (CKM_SHA1_RSA_PKCS 6, CKM_ECDSA 0x1041).</summary>
-		public void _1cd(int algorithm) { mechanism = algorithm; }
+		public void SetMechanism(int algorithm) { mechanism = algorithm; }
 
-		public void _ioC(byte[] data) { this.data = data; }
+		public void SetDataToSign(byte[] data) { this.data = data; }
 
-		public void _w3B() { signature = Sign(mechanism, data); }
+		public void SignData() { signature = Sign(mechanism, data); }
 
-		public byte[] _saC() { return signature; }
+		public byte[] GetSignature() { return signature; }
 
-		public bool _wDC() { return IsLoggedIn(); }
+		public bool IsTokenLoggedIn() { return IsLoggedIn(); }
 
-		public void _yrb() { Logout(); }
+		public void LogoutToken() { Logout(); }
 
-		public void _pzB() { CloseLibrary(); }
+		public void UnloadLibrary() { CloseLibrary(); }
 	}
 }

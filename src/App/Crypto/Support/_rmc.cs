@@ -612,14 +612,14 @@ namespace App.Crypto.Support
 		/// </summary>
 		protected internal void SetUpFixedDhGroup()
 		{
-			byte[] prime = _icB.GetGroupPrime(NegotiatedKexAlgorithm);
+			byte[] prime = KeyExchangeNames.GetGroupPrime(NegotiatedKexAlgorithm);
 			if (prime == null)
 			{
 				throw new CacheFormatException(KeyExchangeFailedError, "Unknown Diffie-Hellman group " + NegotiatedKexAlgorithm + ".");
 			}
 			dhPrime = new BigIntegerValue(1, prime);
 			dhGenerator = new BigIntegerValue(1, new byte[] { 2 });
-			kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm(_icB.GetHashName(NegotiatedKexAlgorithm));
+			kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm(KeyExchangeNames.GetHashName(NegotiatedKexAlgorithm));
 			int bits = Math.Min(prime.Length * 8 - 1, 512);
 			SetDhPrivateExponent(new BigIntegerValue(1, CryptoHelper.GenerateRandomBytes(bits / 8)));
 		}
@@ -641,7 +641,7 @@ namespace App.Crypto.Support
 			data.WriteBlob(clientKexInitPayload);
 			data.WriteBlob(serverKexInitPayload);
 			data.WriteBlob(ServerHostKey);
-			if (_icB._uqB(NegotiatedKexAlgorithm))
+			if (KeyExchangeNames.IsGroupExchange(NegotiatedKexAlgorithm))
 			{
 				data.WriteUInt32(1024);
 				data.WriteUInt32(preferredDhGroupBits);
@@ -649,7 +649,7 @@ namespace App.Crypto.Support
 				data.WriteBlob(dhPrime.ToByteArray());
 				data.WriteBlob(dhGenerator.ToByteArray());
 			}
-			if (_icB._VNA(NegotiatedKexAlgorithm) || _icB._aEc(NegotiatedKexAlgorithm))
+			if (KeyExchangeNames.IsEcdh(NegotiatedKexAlgorithm) || KeyExchangeNames.IsGssEcdh(NegotiatedKexAlgorithm))
 			{
 				data.WriteBlob(clientEcdhPublicKey);
 				data.WriteBlob(serverEcdhPublicKey);
@@ -662,7 +662,7 @@ namespace App.Crypto.Support
 			data.WriteBlob(kexSharedSecret.ToByteArray());
 			if (kexHashAlgorithm == null)
 			{
-				kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm(_icB.GetHashName(NegotiatedKexAlgorithm));
+				kexHashAlgorithm = CryptoHelper.CreateHashAlgorithm(KeyExchangeNames.GetHashName(NegotiatedKexAlgorithm));
 			}
 			exchangeHash = kexHashAlgorithm.ComputeHash(data.ToArray());
 		}

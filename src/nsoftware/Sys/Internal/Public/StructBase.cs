@@ -104,7 +104,7 @@ namespace nsoftware.Sys.Internal.Public
         /// <summary>Clean up the memory occupied by the structure.</summary>
         public virtual void Dispose()
         {
-	        MemoryApi._U9b(ref p);
+	        MemoryApi.FreeBlock(ref p);
         }
 
         /// <summary>
@@ -136,8 +136,8 @@ namespace nsoftware.Sys.Internal.Public
         /// </summary>
         internal void ReAlloc(int size)
         {
-	        MemoryApi._U9b(ref p);
-	        p = MemoryApi._XSC(size);
+	        MemoryApi.FreeBlock(ref p);
+	        p = MemoryApi.AllocZeroed(size);
         }
 
 
