@@ -22,7 +22,7 @@ namespace Certificates
     internal abstract class AeadAlgorithm : SymmetricAlgorithmBase
     {
         /// <summary>Legal tag sizes in bits.</summary>
-        protected KeySizes[] _0AB;
+        protected KeySizes[] LegalTagSizesValue;
 
         private int tagSize;
         private byte[] associatedData = new byte[0];
@@ -30,11 +30,11 @@ namespace Certificates
 
         protected virtual bool IsValidTagSize(int size)
         {
-            if (_0AB == null)
+            if (LegalTagSizesValue == null)
             {
                 return false;
             }
-            foreach (KeySizes sizes in _0AB)
+            foreach (KeySizes sizes in LegalTagSizesValue)
             {
                 if (size == sizes.MinSize || (size > sizes.MinSize && size <= sizes.MaxSize && sizes.SkipSize > 0 && (size - sizes.MinSize) % sizes.SkipSize == 0))
                 {
@@ -45,20 +45,20 @@ namespace Certificates
         }
 
         /// <summary>Sets the tag size in bits.</summary>
-        public void _9eA(int bits)
+        public void SetTagSizeBits(int bits)
         {
             tagSize = bits;
         }
 
         /// <summary>The tag size in bits.</summary>
-        public int _n4B()
+        public int GetTagSizeBits()
         {
             return tagSize;
         }
 
         public void SetTagSize(int bits)
         {
-            _9eA(bits);
+            SetTagSizeBits(bits);
         }
 
         public int GetTagSize()

@@ -11,17 +11,17 @@ namespace Certificates
         {
             LegalBlockSizesValue = new KeySizes[1];
             LegalKeySizesValue = new KeySizes[1];
-            _0AB = new KeySizes[1];
+            LegalTagSizesValue = new KeySizes[1];
             LegalBlockSizesValue[0] = new KeySizes(128, 128, 0);
             LegalKeySizesValue[0] = new KeySizes(256, 256, 0);
             // Tag sizes run from 128 to 128 in steps of 64; IsValidTagSize accepts 128 and also
             // 64 or 96.
-            _0AB[0] = new KeySizes(128, 128, 64);
+            LegalTagSizesValue[0] = new KeySizes(128, 128, 64);
             KeySizeValue = 256;
             BlockSizeValue = 128;
             FeedbackSizeValue = 128;
             streamingMode = false;
-            _9eA(128);
+            SetTagSizeBits(128);
         }
 
         protected override bool IsValidTagSize(int size)
@@ -64,7 +64,7 @@ namespace Certificates
         {
             // The encryptor is given the MAC size, while the decryptor below always passes 16 and
             // takes the expected tag instead.
-            return new GcmEncryptor(key, nonce, associatedData, _n4B(), tagLength, streamingMode);
+            return new GcmEncryptor(key, nonce, associatedData, GetTagSizeBits(), tagLength, streamingMode);
         }
 
         public override IAeadTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag)

@@ -332,7 +332,7 @@ namespace Certificates
 
             // The digest size is capped at 64 bytes, but the full requested size is still hashed
             // as a 4-byte prefix.
-            hash._A8c(outputSize > 64 ? 64 : outputSize);
+            hash.SetDigestLength(outputSize > 64 ? 64 : outputSize);
             hash.TransformBlock(IntToBytes(outputSize), 0, 4, null, 0);
 
             return hash;
@@ -356,7 +356,7 @@ namespace Certificates
                 outputSize -= 32;
 
                 hash.Initialize();
-                hash._A8c(outputSize > 64 ? 64 : outputSize);
+                hash.SetDigestLength(outputSize > 64 ? 64 : outputSize);
                 hash.TransformFinalBlock(digest, 0, 64);
             }
 

@@ -46,7 +46,7 @@ namespace Certificates
         }
 
         /// <summary>Sets the digest length (1 to 64 bytes) and starts a new hash with it.</summary>
-        public void _A8c(int length)
+        public void SetDigestLength(int length)
         {
             digestLength = length;
             HashSizeValue = length * 8;

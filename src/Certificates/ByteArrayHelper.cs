@@ -11,7 +11,7 @@ namespace Certificates {
 
 		public static bool _84b(string a, string b) { return EqualsIgnoreCase(a, b); }
 		public static bool _X8C(byte[] a, byte[] b) { return BytesEqual(a, b); }
-		public static bool _fwA(string s) { return string.IsNullOrEmpty(s); }
+		public static bool IsEmptyOrNull(string s) { return string.IsNullOrEmpty(s); }
 		public static string _YRc(string s, int begin, int end) { return Substring(s, begin, end); }
 		public static string[] _BXc(string s, string delimiters) { return Split(s, delimiters); }
 
@@ -40,9 +40,9 @@ namespace Certificates {
 		public static byte[] _xgA(byte[] data, int offset, int length) { return CopyRange(data, offset, length); }
 
 		public static long _y4(byte[] data, int offset, int count) { return ReadBigEndian(data, offset, count); }
-		public static uint _3ob(byte[] data, int offset, int count) { return (uint)ReadLittleEndian(data, offset, count); }
+		public static uint ReadLittleEndianUInt(byte[] data, int offset, int count) { return (uint)ReadLittleEndian(data, offset, count); }
 		public static byte[] _zpA(int value) { return IntToBytes(value); }
-		public static byte[] _9MC(int value, int count) { return ToBigEndian(value, count); }
+		public static byte[] BigEndianBytes(int value, int count) { return ToBigEndian(value, count); }
 		public static byte[] _cTc(long value, int count) { return ToBigEndian(value, count); }
 		/// <summary>Little-endian: the CAPI key-blob fields.</summary>
 		public static new byte[] IntToBytes(int value, int count) { return ToLittleEndian(value, count); }

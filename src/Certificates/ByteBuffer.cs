@@ -197,7 +197,7 @@ namespace Certificates
 
         public ByteBuffer AppendIntWidth(int value, int width)
         {
-            return Append(ByteArrayHelper._9MC(value, width));
+            return Append(ByteArrayHelper.BigEndianBytes(value, width));
         }
 
         public ByteBuffer AppendLong(long value)

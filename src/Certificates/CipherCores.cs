@@ -30,7 +30,7 @@ namespace Certificates
         private static readonly int[] Shifts = { 1, 2, 3, 5 };
 
         /// <summary>Expands the key into the 64 round words.</summary>
-        internal static int[] _3Dc(byte[] key)
+        internal static int[] ExpandKey(byte[] key)
         {
             int length = key.Length;
             int[] l = new int[128];
@@ -77,7 +77,7 @@ namespace Certificates
         }
 
         /// <summary>Encrypts one 8-byte block in place.</summary>
-        internal static void _Mwb(byte[] block, int[] k)
+        internal static void EncryptBlock(byte[] block, int[] k)
         {
             int[] r = ReadWords(block);
             int j = 0;
@@ -102,7 +102,7 @@ namespace Certificates
         }
 
         /// <summary>Decrypts one 8-byte block in place.</summary>
-        internal static void _EuA(byte[] block, int[] k)
+        internal static void DecryptBlock(byte[] block, int[] k)
         {
             int[] r = ReadWords(block);
             int j = 63;
@@ -533,7 +533,7 @@ namespace Certificates
         }
 
         /// <summary>Builds the round keys and the four key-dependent tables.</summary>
-        internal static void _MLC(byte[] key, uint[] subKeys, uint[] sBoxes)
+        internal static void ExpandKey(byte[] key, uint[] subKeys, uint[] sBoxes)
         {
             int k = key.Length / 8;
             uint[] even = new uint[k];
@@ -579,7 +579,7 @@ namespace Certificates
         }
 
         /// <summary>Encrypts one 16-byte block in place.</summary>
-        internal static void _31b(byte[] block, uint[] k, uint[] sBoxes)
+        internal static void EncryptBlock(byte[] block, uint[] k, uint[] sBoxes)
         {
             uint[] r = new uint[4];
             for (int i = 0; i < 4; i++)
@@ -603,7 +603,7 @@ namespace Certificates
         }
 
         /// <summary>Decrypts one 16-byte block in place.</summary>
-        internal static void _QFb(byte[] block, uint[] k, uint[] sBoxes)
+        internal static void DecryptBlock(byte[] block, uint[] k, uint[] sBoxes)
         {
             uint[] r = new uint[4];
             for (int i = 0; i < 4; i++)
@@ -763,7 +763,7 @@ namespace Certificates
         }
 
         /// <summary>Starts a message: key, nonce, associated data and tag size.</summary>
-        internal static void _Kvc(GcmState state, bool encrypt, byte[] key, byte[] nonce, byte[] associatedData, int tagBits)
+        internal static void StartMessage(GcmState state, bool encrypt, byte[] key, byte[] nonce, byte[] associatedData, int tagBits)
         {
             state.encrypting = encrypt;
             state.tagSize = tagBits / 8;
@@ -852,7 +852,7 @@ namespace Certificates
         }
 
         /// <summary>Encrypts or decrypts whole blocks.</summary>
-        internal static void _NBA(GcmState state, byte[] input, int inputOffset, int inputCount, byte[] output, int outputOffset)
+        internal static void ProcessBlocks(GcmState state, byte[] input, int inputOffset, int inputCount, byte[] output, int outputOffset)
         {
             if (inputCount % 16 != 0)
             {
@@ -865,7 +865,7 @@ namespace Certificates
         }
 
         /// <summary>Processes the final data in place and writes the tag.</summary>
-        internal static void _SyB(GcmState state, byte[] data, byte[] tag)
+        internal static void ProcessFinal(GcmState state, byte[] data, byte[] tag)
         {
             int blocks = data.Length / 16;
             for (int i = 0; i < blocks; i++)

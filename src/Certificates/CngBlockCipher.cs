@@ -52,7 +52,7 @@ abstract partial class CngBlockCipher : AeadAlgorithm {
 		LegalKeySizesValue = new KeySizes[1] {
 			new KeySizes( 128, 256, 64)
 		};
-		_0AB = new KeySizes[1] {
+		LegalTagSizesValue = new KeySizes[1] {
 			new KeySizes( 96, 128, 8)
 		};
 		BlockSizeValue = 128;

@@ -270,7 +270,7 @@ namespace Certificates
             }
             else if (algorithm is CipherCore)
             {
-                return ((CipherCore)algorithm)._XfC(includePrivate);
+                return ((CipherCore)algorithm).ExportKey(includePrivate);
             }
 
             throw new CryptographicException("Invalid asymmetric algorithm");
@@ -655,7 +655,7 @@ namespace Certificates
             if (key is EcPointUtil)
             {
                 EcPointUtil ecKey = (EcPointUtil)key;
-                if (ecKey.IsEdwards() && ByteArrayHelper._fwA(hashName))
+                if (ecKey.IsEdwards() && ByteArrayHelper.IsEmptyOrNull(hashName))
                 {
                     AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("EdDSA");
                     if (algorithm is CngECDsa)
@@ -809,7 +809,7 @@ namespace Certificates
                 if (key is EcPointUtil)
                 {
                     EcPointUtil ecKey = (EcPointUtil)key;
-                    if (ecKey.IsEdwards() && ByteArrayHelper._fwA(hashName))
+                    if (ecKey.IsEdwards() && ByteArrayHelper.IsEmptyOrNull(hashName))
                     {
                         AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm("EdDSA");
                         if (algorithm is CngECDsa)
@@ -1130,7 +1130,7 @@ namespace Certificates
             {
                 CipherCore managedEc = (CipherCore)algorithm;
                 managedEc.SetCurveSize(keySize);
-                return managedEc._XfC(true);
+                return managedEc.ExportKey(true);
             }
         }
 
@@ -1473,7 +1473,7 @@ namespace Certificates
         /// <summary>
         /// Parse a DER encoded signature sequence into its two integers r and s.
         /// </summary>
-        public static bool TryParseDerSignature(byte[] data, _8UA signature)
+        public static bool TryParseDerSignature(byte[] data, SignatureParts signature)
         {
             int length = data == null ? 0 : data.Length;
             if (length < 6) { return false; }
@@ -1500,15 +1500,15 @@ namespace Certificates
             if (data[offset++] != 0x02) return false;
             itemLength = data[offset++] & 0xff;
             if (offset + itemLength > length) return false;
-            signature._GLB = new byte[itemLength];
-            System.Array.Copy(data, offset, signature._GLB, 0, itemLength);
+            signature.RValue = new byte[itemLength];
+            System.Array.Copy(data, offset, signature.RValue, 0, itemLength);
             offset += itemLength;
             if (offset >= length) return false;
             if (data[offset++] != 0x02) return false;
             itemLength = data[offset++] & 0xff;
             if (offset + itemLength > length) return false;
-            signature._hg = new byte[itemLength];
-            System.Array.Copy(data, offset, signature._hg, 0, itemLength);
+            signature.SValue = new byte[itemLength];
+            System.Array.Copy(data, offset, signature.SValue, 0, itemLength);
             return true;
         }
 

@@ -2,7 +2,7 @@
 global using RandomSource = Certificates.ElGamalAlgorithm.SecureRandom;
 global using IAeadTransform = Certificates.IAeadTransform;
 global using IAuthenticatedCipher = Certificates.AeadAlgorithm;
-global using SignatureParts = Certificates._8UA;
+global using SignatureParts = Certificates.SignatureParts;
 using System;
 
 namespace Certificates
@@ -86,16 +86,16 @@ namespace Certificates
 namespace Certificates
 {
     /// <summary>
-    /// The two integers r (_GLB) and s (_hg) of a DSA or ECDSA signature, as big-endian bytes.
+    /// The two integers r (RValue) and s (SValue) of a DSA or ECDSA signature, as big-endian bytes.
     /// </summary>
-    internal class _8UA
+    internal class SignatureParts
     {
-        public byte[] _GLB;
-        public byte[] _hg;
+        public byte[] RValue;
+        public byte[] SValue;
 
-        public byte[] R { get { return _GLB; } set { _GLB = value; } }
+        public byte[] R { get { return RValue; } set { RValue = value; } }
 
-        public byte[] S { get { return _hg; } set { _hg = value; } }
+        public byte[] S { get { return SValue; } set { SValue = value; } }
     }
 
     /// <summary>
@@ -116,7 +116,7 @@ namespace Certificates
     {
         public static byte[] _Jvc(byte[] privateKey, EcPointUtil peerKey, bool useCofactor) { return ComputeSharedSecret(privateKey, peerKey, useCofactor); }
         public void _Cvb(EcPointUtil parameters) { ImportParameters(parameters); }
-        public object _XfC(bool includePrivate) { return ExportParameters(includePrivate); }
+        public object ExportKey(bool includePrivate) { return ExportParameters(includePrivate); }
         public void _Fc(int curveSize) { SetCurveSize(curveSize); }
         public void SetKeySize(int curveSize) { SetCurveSize(curveSize); }
         public void _GqA(int format) { SetSignatureFormat(format); }

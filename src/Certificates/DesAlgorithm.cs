@@ -6,9 +6,9 @@ namespace Certificates
     /// <summary>
     /// Base of the Triple DES algorithms: 64-bit blocks, CBC without padding by default.
     /// </summary>
-    internal abstract class _lYc : SymmetricAlgorithmBase
+    internal abstract class DesAlgorithmBase : SymmetricAlgorithmBase
     {
-        protected _lYc()
+        protected DesAlgorithmBase()
         {
             LegalBlockSizesValue = new KeySizes[] { new KeySizes(64, 64, 0) };
             BlockSizeValue = 64;
@@ -30,7 +30,7 @@ namespace Certificates
         /// <summary>
         /// Sets odd parity on the 8 key bytes at offset; DES ignores the parity bits.
         /// </summary>
-        internal static void _Gob(byte[] key, int offset)
+        internal static void SetOddParity(byte[] key, int offset)
         {
             for (int i = offset; i < offset + 8; i++)
             {
@@ -50,7 +50,7 @@ namespace Certificates
     /// (as TripleDesCore loads them) and on a schedule of 32 words: two per round, each holding
     /// four of the round key's 6-bit groups.
     /// </summary>
-    internal class DesAlgorithm : _lYc
+    internal class DesAlgorithm : DesAlgorithmBase
     {
         private static readonly byte[] InitialPermutation = {
             58, 50, 42, 34, 26, 18, 10, 2, 60, 52, 44, 36, 28, 20, 12, 4,
@@ -171,7 +171,7 @@ namespace Certificates
         /// <summary>
         /// Builds the encryption schedule of the 8-byte key at offset.
         /// </summary>
-        internal static void _iQc(byte[] key, int offset, uint[] schedule)
+        internal static void ExpandKey(byte[] key, int offset, uint[] schedule)
         {
             ulong keyBits = 0;
             for (int i = 0; i < 8; i++)
@@ -238,13 +238,13 @@ namespace Certificates
         }
 
         /// <summary>Encrypts one block in place.</summary>
-        internal static void _lrC(uint[] words, uint[] schedule)
+        internal static void EncryptBlock(uint[] words, uint[] schedule)
         {
             Crypt(words, schedule, false);
         }
 
         /// <summary>Decrypts one block in place with the encryption schedule.</summary>
-        internal static void _0xB(uint[] words, uint[] schedule)
+        internal static void DecryptBlock(uint[] words, uint[] schedule)
         {
             Crypt(words, schedule, true);
         }
@@ -264,7 +264,7 @@ namespace Certificates
 
         internal DesEncryptor(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize) : base(iv, 8, 8, mode, padding, feedbackSize)
         {
-            DesAlgorithm._iQc(key, 0, schedule);
+            DesAlgorithm.ExpandKey(key, 0, schedule);
             supportsReuse = true;
             supportsMultipleBlocks = true;
         }
@@ -281,7 +281,7 @@ namespace Certificates
 
         internal DesDecryptor(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize) : base(iv, 8, 8, mode, padding, feedbackSize)
         {
-            DesAlgorithm._iQc(key, 0, schedule);
+            DesAlgorithm.ExpandKey(key, 0, schedule);
             supportsReuse = true;
             supportsMultipleBlocks = true;
         }

@@ -9,7 +9,7 @@ namespace Certificates
 
         internal DsaKeyFactory(string algorithm) : base(algorithm) { }
 
-        public override IPublicKey _wE(EdDsaKeyBase spec)
+        public override IPublicKey GeneratePublicCore(EdDsaKeyBase spec)
         {
             if (!(spec is DsaPublicKeySpec))
             {
@@ -19,7 +19,7 @@ namespace Certificates
             return new DsaPublicKey((DsaPublicKeySpec)spec);
         }
 
-        public override IPrivateKey _CfC(EdDsaKeyBase spec)
+        public override IPrivateKey GeneratePrivateCore(EdDsaKeyBase spec)
         {
             if (!(spec is DsaPrivateKeySpec))
             {

@@ -66,15 +66,15 @@ namespace Certificates
         /// </summary>
         public static byte[] DerSignatureToRaw(byte[] signature, int curveId)
         {
-            _8UA parts = new _8UA();
+            SignatureParts parts = new SignatureParts();
             if (!CryptoCompat.TryParseDerSignature(signature, parts))
             {
                 return signature;
             }
             int length = GetFieldSize(curveId);
             byte[] raw = new byte[2 * length];
-            PadToLength(parts._GLB, length).CopyTo(raw, 0);
-            PadToLength(parts._hg, length).CopyTo(raw, length);
+            PadToLength(parts.RValue, length).CopyTo(raw, 0);
+            PadToLength(parts.SValue, length).CopyTo(raw, length);
             return raw;
         }
     }

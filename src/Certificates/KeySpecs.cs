@@ -68,12 +68,12 @@ namespace Certificates
             this.publicExponent = publicExponent;
         }
 
-        public BigNumber _0OB()
+        public BigNumber GetModulus()
         {
             return modulus;
         }
 
-        public BigNumber _ftb()
+        public BigNumber GetPublicExponent()
         {
             return publicExponent;
         }
@@ -90,12 +90,12 @@ namespace Certificates
             this.privateExponent = privateExponent;
         }
 
-        public BigNumber _5pC()
+        public BigNumber GetModulus()
         {
             return modulus;
         }
 
-        public BigNumber _U7()
+        public BigNumber GetPrivateExponent()
         {
             return privateExponent;
         }
@@ -125,12 +125,12 @@ namespace Certificates
             this.coefficient = coefficient;
         }
 
-        public BigNumber _2FA() { return publicExponent; }
-        public BigNumber _BOC() { return prime1; }
-        public BigNumber _ocd() { return prime2; }
-        public BigNumber _AOC() { return exponent1; }
-        public BigNumber _taC() { return exponent2; }
-        public BigNumber _JR() { return coefficient; }
+        public BigNumber GetPublicExponent() { return publicExponent; }
+        public BigNumber GetPrimeP() { return prime1; }
+        public BigNumber GetPrimeQ() { return prime2; }
+        public BigNumber GetPrimeExponentP() { return exponent1; }
+        public BigNumber GetPrimeExponentQ() { return exponent2; }
+        public BigNumber GetCrtCoefficient() { return coefficient; }
     }
 
     /// <summary>
@@ -151,18 +151,18 @@ namespace Certificates
             return algorithm;
         }
 
-        public abstract IPublicKey _wE(EdDsaKeyBase spec);
+        public abstract IPublicKey GeneratePublicCore(EdDsaKeyBase spec);
 
-        public abstract IPrivateKey _CfC(EdDsaKeyBase spec);
+        public abstract IPrivateKey GeneratePrivateCore(EdDsaKeyBase spec);
 
         public IPublicKey GeneratePublic(EdDsaKeyBase spec)
         {
-            return _wE(spec);
+            return GeneratePublicCore(spec);
         }
 
         public IPrivateKey GeneratePrivate(EdDsaKeyBase spec)
         {
-            return _CfC(spec);
+            return GeneratePrivateCore(spec);
         }
 
         public static AsymmetricKeyFactory GetInstance(string algorithm)

@@ -8,7 +8,7 @@ namespace Certificates
             int feedbackSize)
             : base(iv, 8, 8, mode, padding, feedbackSize)
         {
-            expandedKey = Rc2Engine._3Dc(key);
+            expandedKey = Rc2Engine.ExpandKey(key);
             supportsReuse = true;
             supportsMultipleBlocks = true;
         }
@@ -20,11 +20,11 @@ namespace Certificates
             if (cipherMode == System.Security.Cryptography.CipherMode.CFB ||
                 cipherMode == System.Security.Cryptography.CipherMode.OFB)
             {
-                Rc2Engine._Mwb(chainBlock, expandedKey);
+                Rc2Engine.EncryptBlock(chainBlock, expandedKey);
             }
             else
             {
-                Rc2Engine._EuA(chainBlock, expandedKey);
+                Rc2Engine.DecryptBlock(chainBlock, expandedKey);
             }
         }
     }

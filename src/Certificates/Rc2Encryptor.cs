@@ -9,14 +9,14 @@ namespace Certificates
             : base(iv, 8, 8, mode, padding, feedbackSize)
         {
             // The key schedule is computed once per transform and reused for every block.
-            expandedKey = Rc2Engine._3Dc(key);
+            expandedKey = Rc2Engine.ExpandKey(key);
             supportsReuse = true;
             supportsMultipleBlocks = true;
         }
 
         protected override void TransformCurrentBlock()
         {
-            Rc2Engine._Mwb(chainBlock, expandedKey);
+            Rc2Engine.EncryptBlock(chainBlock, expandedKey);
         }
     }
 }

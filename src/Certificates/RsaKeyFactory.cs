@@ -20,7 +20,7 @@ namespace Certificates
         /// Accepts only RsaPublicKeySpec; the resulting key encodes as an X.509
         /// SubjectPublicKeyInfo.
         /// </summary>
-        public override IPublicKey _wE(EdDsaKeyBase spec)
+        public override IPublicKey GeneratePublicCore(EdDsaKeyBase spec)
         {
             if (!(spec is RsaPublicKeySpec))
             {
@@ -34,7 +34,7 @@ namespace Certificates
         /// A CRT spec must be tested before the plain private spec so the extra CRT values are kept
         /// and the key can produce a PKCS#8 encoding.
         /// </summary>
-        public override IPrivateKey _CfC(EdDsaKeyBase spec)
+        public override IPrivateKey GeneratePrivateCore(EdDsaKeyBase spec)
         {
             if (!(spec is RsaPrivateKeySpec))
             {
@@ -60,8 +60,8 @@ namespace Certificates
 
             internal RsaPublicKey(RsaPublicKeySpec spec)
             {
-                modulus = spec._0OB();
-                publicExponent = spec._ftb();
+                modulus = spec.GetModulus();
+                publicExponent = spec.GetPublicExponent();
             }
 
             public BigNumber GetPublicExponent()
@@ -141,8 +141,8 @@ namespace Certificates
 
             internal RsaPrivateKey(RsaPrivateKeySpec spec)
             {
-                modulus = spec._5pC();
-                privateExponent = spec._U7();
+                modulus = spec.GetModulus();
+                privateExponent = spec.GetPrivateExponent();
             }
 
             public BigNumber GetSessionHandle()
@@ -201,14 +201,14 @@ namespace Certificates
 
             internal RsaPrivateCrtKey(RsaCrtKeySpec spec)
             {
-                modulus = spec._5pC();
-                privateExponent = spec._U7();
-                publicExponent = spec._2FA();
-                prime1 = spec._BOC();
-                prime2 = spec._ocd();
-                exponent1 = spec._AOC();
-                exponent2 = spec._taC();
-                coefficient = spec._JR();
+                modulus = spec.GetModulus();
+                privateExponent = spec.GetPrivateExponent();
+                publicExponent = spec.GetPublicExponent();
+                prime1 = spec.GetPrimeP();
+                prime2 = spec.GetPrimeQ();
+                exponent1 = spec.GetPrimeExponentP();
+                exponent2 = spec.GetPrimeExponentQ();
+                coefficient = spec.GetCrtCoefficient();
             }
 
             public BigNumber GetSourceHandle()

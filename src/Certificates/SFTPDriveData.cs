@@ -51,7 +51,7 @@ namespace Certificates {
 		public int AppendToLast(string text) {
 			int last = (items.Count - 1);
 			string combined = (((string)(items[last]))) + text;
-			items._IN(combined, last);
+			items.StoreAt(combined, last);
 			return 0;
 		}
 
@@ -66,7 +66,7 @@ namespace Certificates {
 		}
 
 		public int InsertAt(int index, string text) {
-			items._IN(text, index);
+			items.StoreAt(text, index);
 			return 0;
 		}
 
@@ -75,7 +75,7 @@ namespace Certificates {
 		}
 
 		public int InsertNumber(int index, int value) {
-			items._IN((value.ToString() ?? ""), index);
+			items.StoreAt((value.ToString() ?? ""), index);
 			return 0;
 		}
 

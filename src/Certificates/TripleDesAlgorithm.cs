@@ -4,7 +4,7 @@ namespace Certificates {
   /// <summary>
   /// Triple DES with 16-byte (two-key) or 24-byte (three-key) keys over 8-byte blocks.
   /// </summary>
-  internal class TripleDesAlgorithm : _lYc
+  internal class TripleDesAlgorithm : DesAlgorithmBase
   {
 
     public TripleDesAlgorithm()
@@ -31,11 +31,11 @@ namespace Certificates {
       // After the base setter stores the key, each 8-byte DES subkey is processed in place,
       // including the third one for a 24-byte key.
       base.SetKey(key);
-      _lYc._Gob(KeyValue, 0);
-      _lYc._Gob(KeyValue, 8);
+      DesAlgorithmBase.SetOddParity(KeyValue, 0);
+      DesAlgorithmBase.SetOddParity(KeyValue, 8);
       if (KeyValue.Length == 24)
       {
-        _lYc._Gob(KeyValue, 16);
+        DesAlgorithmBase.SetOddParity(KeyValue, 16);
       }
     }
 

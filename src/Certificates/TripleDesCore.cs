@@ -18,9 +18,9 @@ namespace Certificates {
         words[i] = ((uint)(block[j++] & 0xFF | (block[j++] << 8) & 0xFF00 | (block[j++] << 16) & 0xFF0000)) | (((uint)block[j++] << 24) & 0xFF000000);
       }
 
-      DesAlgorithm._lrC(words, firstKey);
-      DesAlgorithm._0xB(words, secondKey);
-      DesAlgorithm._lrC(words, thirdKey);
+      DesAlgorithm.EncryptBlock(words, firstKey);
+      DesAlgorithm.DecryptBlock(words, secondKey);
+      DesAlgorithm.EncryptBlock(words, thirdKey);
       for (i = j = 0; i < 2; i++)
       {
         block[j++] = (byte)words[i];
@@ -40,9 +40,9 @@ namespace Certificates {
       }
 
       // Reverses EncryptCore by applying K3 inverse, then K2 forward, then K1 inverse.
-      DesAlgorithm._0xB(words, thirdKey);
-      DesAlgorithm._lrC(words, secondKey);
-      DesAlgorithm._0xB(words, firstKey);
+      DesAlgorithm.DecryptBlock(words, thirdKey);
+      DesAlgorithm.EncryptBlock(words, secondKey);
+      DesAlgorithm.DecryptBlock(words, firstKey);
       for (i = j = 0; i < 2; i++)
       {
         block[j++] = (byte)words[i];

@@ -15,12 +15,12 @@ namespace Certificates {
 
     internal TripleDesDecryptor(byte[] key, byte[] iv, System.Security.Cryptography.CipherMode mode, System.Security.Cryptography.PaddingMode padding, int feedbackSize) : base(iv, 8, 8, mode, padding, feedbackSize)
     {
-      DesAlgorithm._iQc(key, 0, firstKeySchedule);
-      DesAlgorithm._iQc(key, 8, secondKeySchedule);
+      DesAlgorithm.ExpandKey(key, 0, firstKeySchedule);
+      DesAlgorithm.ExpandKey(key, 8, secondKeySchedule);
       if (key.Length == 24)
       {
         thirdKeySchedule = new uint[32];
-        DesAlgorithm._iQc(key, 16, thirdKeySchedule);
+        DesAlgorithm.ExpandKey(key, 16, thirdKeySchedule);
       }
       else
       {

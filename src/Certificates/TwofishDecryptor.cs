@@ -13,7 +13,7 @@ namespace Certificates {
 
     internal TwofishDecryptor(byte[] key, byte[] iv, System.Security.Cryptography.CipherMode mode, System.Security.Cryptography.PaddingMode padding, int feedbackSize) : base(iv, 16, 16, mode, padding, feedbackSize)
     {
-      TwofishAlgorithm._MLC(key, subKeys, sBoxes);
+      TwofishAlgorithm.ExpandKey(key, subKeys, sBoxes);
       supportsReuse = true;
       supportsMultipleBlocks = true;
     }
@@ -23,11 +23,11 @@ namespace Certificates {
       // CFB and OFB decryption also needs the forward Twofish transform to produce the keystream.
       if (cipherMode == System.Security.Cryptography.CipherMode.CFB || cipherMode == System.Security.Cryptography.CipherMode.OFB)
       {
-        TwofishAlgorithm._31b(chainBlock, subKeys, sBoxes);
+        TwofishAlgorithm.EncryptBlock(chainBlock, subKeys, sBoxes);
       }
       else
       {
-        TwofishAlgorithm._QFb(chainBlock, subKeys, sBoxes);
+        TwofishAlgorithm.DecryptBlock(chainBlock, subKeys, sBoxes);
       }
     }
 

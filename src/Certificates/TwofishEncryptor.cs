@@ -14,14 +14,14 @@ namespace Certificates {
 
     internal TwofishEncryptor(byte[] key, byte[] iv, System.Security.Cryptography.CipherMode mode, System.Security.Cryptography.PaddingMode padding, int feedbackSize) : base(iv, 16, 16, mode, padding, feedbackSize)
     {
-      TwofishAlgorithm._MLC(key, subKeys, sBoxes);
+      TwofishAlgorithm.ExpandKey(key, subKeys, sBoxes);
       supportsReuse = true;
       supportsMultipleBlocks = true;
     }
 
     protected override void TransformCurrentBlock()
     {
-      TwofishAlgorithm._31b(chainBlock, subKeys, sBoxes);
+      TwofishAlgorithm.EncryptBlock(chainBlock, subKeys, sBoxes);
     }
 
   }

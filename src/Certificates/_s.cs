@@ -12,21 +12,21 @@ namespace Certificates
         {
             LegalBlockSizesValue = new KeySizes[1] { new KeySizes(128, 128, 0) };
             LegalKeySizesValue = new KeySizes[1] { new KeySizes(128, 256, 64) };
-            _0AB = new KeySizes[1] { new KeySizes(8, 128, 8) };
+            LegalTagSizesValue = new KeySizes[1] { new KeySizes(8, 128, 8) };
             KeySizeValue = 256;
             BlockSizeValue = 128;
             FeedbackSizeValue = 128;
-            _9eA(128);
+            SetTagSizeBits(128);
         }
 
         public override IAeadTransform CreateEncryptor(byte[] key, byte[] nonce, byte[] associatedData)
         {
-            return new CcmEncryptor(key, nonce, associatedData, _n4B(), FeedbackSizeValue);
+            return new CcmEncryptor(key, nonce, associatedData, GetTagSizeBits(), FeedbackSizeValue);
         }
 
         public override IAeadTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag)
         {
-            return new CcmDecryptor(key, nonce, associatedData, tag, _n4B(), FeedbackSizeValue);
+            return new CcmDecryptor(key, nonce, associatedData, tag, GetTagSizeBits(), FeedbackSizeValue);
         }
 
         public override void GenerateKey()
@@ -356,11 +356,11 @@ namespace Certificates
         {
             LegalBlockSizesValue = new KeySizes[1] { new KeySizes(128, 128, 0) };
             LegalKeySizesValue = new KeySizes[1] { new KeySizes(128, 256, 8) };
-            _0AB = new KeySizes[1] { new KeySizes(96, 128, 8) };
+            LegalTagSizesValue = new KeySizes[1] { new KeySizes(96, 128, 8) };
             KeySizeValue = 256;
             BlockSizeValue = 128;
             FeedbackSizeValue = 128;
-            _9eA(96);
+            SetTagSizeBits(96);
         }
 
         public override void GenerateKey()
@@ -375,12 +375,12 @@ namespace Certificates
 
         public override IAeadTransform CreateEncryptor(byte[] key, byte[] nonce, byte[] associatedData)
         {
-            return new CbcMacEncryptor(key, nonce, associatedData, _n4B(), FeedbackSizeValue);
+            return new CbcMacEncryptor(key, nonce, associatedData, GetTagSizeBits(), FeedbackSizeValue);
         }
 
         public override IAeadTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag)
         {
-            return new CbcMacDecryptor(key, nonce, associatedData, tag, _n4B(), FeedbackSizeValue);
+            return new CbcMacDecryptor(key, nonce, associatedData, tag, GetTagSizeBits(), FeedbackSizeValue);
         }
     }
     internal class GcmAlgorithm : AeadAlgorithm
@@ -440,12 +440,12 @@ namespace Certificates
                 supportsMultipleBlocks = true;
                 directMode = true;
                 this.key = key;
-                AesOcbAlgorithm._Kvc(state, true, key, nonce, associatedData, tagBits);
+                AesOcbAlgorithm.StartMessage(state, true, key, nonce, associatedData, tagBits);
             }
 
             public override void ProcessAad(byte[] nonce, byte[] associatedData, int tagBits)
             {
-                AesOcbAlgorithm._Kvc(state, true, key, nonce, associatedData, tagBits);
+                AesOcbAlgorithm.StartMessage(state, true, key, nonce, associatedData, tagBits);
             }
 
             protected override void TransformCurrentBlock()
@@ -454,7 +454,7 @@ namespace Certificates
 
             protected override void TransformDirect(byte[] input, int inputOffset, int inputCount, byte[] output, int outputOffset)
             {
-                AesOcbAlgorithm._NBA(state, input, inputOffset, inputCount, output, outputOffset);
+                AesOcbAlgorithm.ProcessBlocks(state, input, inputOffset, inputCount, output, outputOffset);
             }
 
             /// <summary>
@@ -466,7 +466,7 @@ namespace Certificates
                 byte[] result = new byte[inputCount];
                 state.tag = new byte[state.tagSize];
                 Array.Copy(input, inputOffset, result, 0, inputCount);
-                AesOcbAlgorithm._SyB(state, result, state.tag);
+                AesOcbAlgorithm.ProcessFinal(state, result, state.tag);
                 return result;
             }
 
@@ -493,13 +493,13 @@ namespace Certificates
                 directMode = true;
                 this.key = key;
                 state.tag = tag;
-                AesOcbAlgorithm._Kvc(state, false, key, nonce, associatedData, tagBits);
+                AesOcbAlgorithm.StartMessage(state, false, key, nonce, associatedData, tagBits);
             }
 
             public override void ResetState(byte[] nonce, byte[] associatedData, byte[] tag, int tagBits)
             {
                 state.tag = tag;
-                AesOcbAlgorithm._Kvc(state, false, key, nonce, associatedData, tagBits);
+                AesOcbAlgorithm.StartMessage(state, false, key, nonce, associatedData, tagBits);
             }
 
             protected override void TransformBlock2()
@@ -508,7 +508,7 @@ namespace Certificates
 
             protected override void TransformDirect(byte[] input, int inputOffset, int inputCount, byte[] output, int outputOffset)
             {
-                AesOcbAlgorithm._NBA(state, input, inputOffset, inputCount, output, outputOffset);
+                AesOcbAlgorithm.ProcessBlocks(state, input, inputOffset, inputCount, output, outputOffset);
             }
 
             public override byte[] TransformFinalBlock(byte[] input, int inputOffset, int inputCount)
@@ -529,7 +529,7 @@ namespace Certificates
                 byte[] result = new byte[inputCount];
                 byte[] computedTag = new byte[state.tagSize];
                 Array.Copy(input, inputOffset, result, 0, inputCount);
-                AesOcbAlgorithm._SyB(state, result, computedTag);
+                AesOcbAlgorithm.ProcessFinal(state, result, computedTag);
                 // Every tag byte is compared; when any differs, an exception is thrown instead of
                 // returning the decrypted data.
                 int difference = 0;
@@ -560,21 +560,21 @@ namespace Certificates
         {
             LegalBlockSizesValue = new KeySizes[1] { new KeySizes(128, 128, 0) };
             LegalKeySizesValue = new KeySizes[1] { new KeySizes(128, 256, 64) };
-            _0AB = new KeySizes[1] { new KeySizes(8, 128, 8) };
+            LegalTagSizesValue = new KeySizes[1] { new KeySizes(8, 128, 8) };
             KeySizeValue = 256;
             BlockSizeValue = 128;
             FeedbackSizeValue = 128;
-            _9eA(96);
+            SetTagSizeBits(96);
         }
 
         public override IAeadTransform CreateEncryptor(byte[] key, byte[] nonce, byte[] associatedData)
         {
-            return new GcmEncryptor(key, nonce, associatedData, _n4B(), FeedbackSizeValue);
+            return new GcmEncryptor(key, nonce, associatedData, GetTagSizeBits(), FeedbackSizeValue);
         }
 
         public override IAeadTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag)
         {
-            return new GcmDecryptor(key, nonce, associatedData, tag, _n4B(), FeedbackSizeValue);
+            return new GcmDecryptor(key, nonce, associatedData, tag, GetTagSizeBits(), FeedbackSizeValue);
         }
 
         public override void GenerateKey()

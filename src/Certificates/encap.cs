@@ -73,7 +73,7 @@ parameters = new DSAParameters();
             offset += 4;
             if (!isVersion2) 
             {
-                int keyLength = (int)ByteArrayHelper._3ob(blob, offset, 4);
+                int keyLength = (int)ByteArrayHelper.ReadLittleEndianUInt(blob, offset, 4);
                 offset += 4;
 
                 parameters.Counter = (int)ByteArrayHelper.ReadBigEndian(blob, offset, 4);
@@ -111,13 +111,13 @@ parameters = new DSAParameters();
                 // the seed length at 16, the group size at 20 and the counter at 24, so variable
                 // data starts at 28. Seed, Q and X take their sizes from these header fields
                 // instead of being fixed at 20.
-                int keyLength = (int)ByteArrayHelper._3ob(blob, offset, 4);
+                int keyLength = (int)ByteArrayHelper.ReadLittleEndianUInt(blob, offset, 4);
                 offset += 12;
 
-                int seedLength = (int)ByteArrayHelper._3ob(blob, offset, 4);
+                int seedLength = (int)ByteArrayHelper.ReadLittleEndianUInt(blob, offset, 4);
                 offset += 4;
 
-                int groupSize = (int)ByteArrayHelper._3ob(blob, offset, 4);
+                int groupSize = (int)ByteArrayHelper.ReadLittleEndianUInt(blob, offset, 4);
                 offset += 4;
 
                 parameters.Counter = (int)ByteArrayHelper.ReadBigEndian(blob, offset, 4);
@@ -848,18 +848,18 @@ namespace Certificates
 	// are read.
 	offset += 4;
 	uint bitLength;
-	bitLength = ByteArrayHelper._3ob(blob, offset, 4);
+	bitLength = ByteArrayHelper.ReadLittleEndianUInt(blob, offset, 4);
 	offset += 4;
-	int exponentLength = (int)ByteArrayHelper._3ob(blob, offset, 4);
+	int exponentLength = (int)ByteArrayHelper.ReadLittleEndianUInt(blob, offset, 4);
 	offset += 4;
-	int modulusLength = (int)ByteArrayHelper._3ob(blob, offset, 4);
+	int modulusLength = (int)ByteArrayHelper.ReadLittleEndianUInt(blob, offset, 4);
 	offset += 4;
 	int prime1Length=0, prime2Length=0;
 	if (keyType == BCryptNative.RsaFullPrivateBlob || keyType == BCryptNative.RsaPrivateBlob)
 	{
-	  prime1Length = (int)ByteArrayHelper._3ob(blob, offset, 4);
+	  prime1Length = (int)ByteArrayHelper.ReadLittleEndianUInt(blob, offset, 4);
 	  offset += 4;
-	  prime2Length = (int)ByteArrayHelper._3ob(blob, offset, 4);
+	  prime2Length = (int)ByteArrayHelper.ReadLittleEndianUInt(blob, offset, 4);
 	  offset += 4;
 	}
 	else
@@ -1052,7 +1052,7 @@ namespace Certificates
         /// </summary>
         public string NormalizeHashAlgorithm(string hashAlgorithm)
         {
-            if (ByteArrayHelper._fwA(hashAlgorithm))
+            if (ByteArrayHelper.IsEmptyOrNull(hashAlgorithm))
                 return "SHA1";
             hashAlgorithm = hashAlgorithm.ToUpper();
             if (hashAlgorithm.Equals("SHA1"))

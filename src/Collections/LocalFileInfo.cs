@@ -11,7 +11,7 @@ namespace Collections
 
 		internal long Length { get { return Size; } }
 
-		internal long _TLA { get { return Size; } }
+		internal long FileLength { get { return Size; } }
 
 		/// <summary>True for a directory, or a file that can be opened for reading.</summary>
 		internal bool CanRead()

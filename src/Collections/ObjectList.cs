@@ -60,17 +60,17 @@ namespace Collections
 
 		public bool IsEmpty() { return Count == 0; }
 
-		public void _3lc(object value, int index) { this[index] = value; }
+		public void ReplaceAt(object value, int index) { this[index] = value; }
 
-		public void _Mdd(object value, int index) { items.Insert(index, value); }
+		public void InsertElementAt(object value, int index) { items.Insert(index, value); }
 
-		public object _ymc(int index) { return this[index]; }
+		public object ElementAt(int index) { return this[index]; }
 
-		public int _od() { return Count; }
+		public int GetCount() { return Count; }
 
-		public bool _jac() { return Count == 0; }
+		public bool HasNoItems() { return Count == 0; }
 
-		public void _IN(object value, int index) { this[index] = value; }
+		public void StoreAt(object value, int index) { this[index] = value; }
 
 		public void _J2c(int index) { RemoveAt(index); }
 	}

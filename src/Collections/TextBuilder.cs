@@ -22,15 +22,15 @@ namespace Collections
 
 		public TextBuilder _X6B(object value) { return Append(value); }
 
-		public TextBuilder _MAd(char value) { return Append(value); }
+		public TextBuilder AppendChar(char value) { return Append(value); }
 
 		public int Length { get { return text.Length; } }
 
-		public int _AgB { get { return text.Length; } }
+		public int TextLength { get { return text.Length; } }
 
 		public void SetLength(int length) { text.Length = length; }
 
-		public void _PAb(int length) { text.Length = length; }
+		public void SetTextLength(int length) { text.Length = length; }
 
 		public override string ToString() { return text.ToString(); }
 
@@ -38,7 +38,7 @@ namespace Collections
 
 		public string ToText() { return text.ToString(); }
 
-		public string _OKb() { return text.ToString(); }
+		public string GetContents() { return text.ToString(); }
 	}
 }
 

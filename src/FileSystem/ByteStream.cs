@@ -265,7 +265,7 @@ namespace Collections
 
 		public static TransferStream Wrap(System.IO.Stream stream) { return new TransferStream(stream); }
 
-		public static TransferStream _4Xc(System.IO.Stream stream) { return new TransferStream(stream); }
+		public static TransferStream WrapStream(System.IO.Stream stream) { return new TransferStream(stream); }
 
 		public static System.IO.Stream _lEA(FileSystem.ByteStream stream) { return AsStream(stream); }
 

@@ -125,7 +125,7 @@ namespace Sftp {
 				CertificateEntry issuer = FindLinked(current, list, true);
 				if (issuer == null) break;
 				current = issuer;
-				chain._Mdd(current, 0);
+				chain.InsertElementAt(current, 0);
 			}
 			// Walks down from the original entry, appending each certificate issued by the current one.
 			current = (CertificateEntry)chain[chain.Count - 1];

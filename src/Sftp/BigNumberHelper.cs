@@ -38,7 +38,7 @@ namespace Sftp
             return CryptoCompat.EncodeDerSignature(r, s);
         }
 
-        public static bool DecodeDerSignature(byte[] data, _8UA parts)
+        public static bool DecodeDerSignature(byte[] data, SignatureParts parts)
         {
             return CryptoCompat.TryParseDerSignature(data, parts);
         }

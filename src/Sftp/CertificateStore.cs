@@ -1071,7 +1071,7 @@ namespace Sftp
 			session.AppendBytes(containerSeed);
 			session.ConvertToHex();
 			CertMgrLib.CertSetCertificateContextProperty(session.GetText(), providerName, 0, 0, context);
-			NativeKeychain._6bA(session.GetText(), publicKey, flags, keySpec, providerName, KeyFileReader.GetLegacyBlobType(keyStore.KeyType), password);
+			NativeKeychain.ImportPersistedKey(session.GetText(), publicKey, flags, keySpec, providerName, KeyFileReader.GetLegacyBlobType(keyStore.KeyType), password);
 			this.AddToStore(context, disposition);
 		}
 
@@ -1079,7 +1079,7 @@ namespace Sftp
 		{
 			String providerName = "Microsoft Platform Crypto Provider";
 			String containerName = this.GetContainerName("");
-			byte[] keyData = NativeKeychain._Tb(containerName, providerName, keyName, keyOptions);
+			byte[] keyData = NativeKeychain.ExportPersistedKey(containerName, providerName, keyName, keyOptions);
 			CryptoKeyStore keyStore = KeyFileReader.ParseCapiKeyBlob(keyData);
 			byte[] encoded = KeyFileReader.ExportPfx(certificate, password, keyStore, null, format, options);
 			CertificateCollection collection = new CertificateCollection();
@@ -1449,7 +1449,7 @@ namespace Sftp
 				CertificateEntry found = null;
 				for (int i = 0; i < Entries.Count; i++)
 				{
-					CertificateEntry entry = (CertificateEntry)Entries._ymc(i);
+					CertificateEntry entry = (CertificateEntry)Entries.ElementAt(i);
 					if (CertificateProvider.GetSubject(entry.Certificate).Equals(SelectedSubject))
 					{
 						found = entry;

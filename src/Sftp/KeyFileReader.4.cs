@@ -1281,7 +1281,7 @@ namespace Sftp
             for (int i = 0; i < logs.Count; ++i)
             {
                 int pos = orders.IndexOf(((CertificateEntry)actors[i]).Certificate);
-                logs._3lc(actors[i], pos);
+                logs.ReplaceAt(actors[i], pos);
             }
         }
 
@@ -1305,7 +1305,7 @@ namespace Sftp
                 }
 
                 current = nc;
-                ordered._Mdd(current, 0);
+                ordered.InsertElementAt(current, 0);
                 chain.Remove(nc);
             }
 

@@ -712,7 +712,7 @@ namespace Sftp
 				{
 					this.valueBuilder.Append(this.inputBuffer.ToString(this.tokenStart, this.tokenEnd - this.tokenStart));
 				}
-				return this.valueBuilder._OKb();
+				return this.valueBuilder.GetContents();
 			}
 			if (this.tokenEnd > this.tokenStart)
 			{
@@ -1013,7 +1013,7 @@ namespace Sftp
 				stream = new LocalFileReader(path);
 				this.DetectEncoding(stream);
 				this.SetEncoding(this.detectedEncoding);
-				textReader = DictionaryHelper.OpenTextReaderEncoded(TransferStream._4Xc(new ReadStreamWrapper(TransferStream.AsStream(stream))), this.GetEncoding());
+				textReader = DictionaryHelper.OpenTextReaderEncoded(TransferStream.WrapStream(new ReadStreamWrapper(TransferStream.AsStream(stream))), this.GetEncoding());
 				char[] buffer = new char[MarkupReader.BufferSize];
 				int count = 0;
 				while ((count = textReader.Read(buffer, 0, buffer.Length)) > 0)
@@ -1807,27 +1807,27 @@ namespace Sftp
 			int length = end - start;
 			if (length == 2 && source[start] == 'l' && source[start + 1] == 't')
 			{
-				target._MAd('<');
+				target.AppendChar('<');
 				return;
 			}
 			if (length == 2 && source[start] == 'g' && source[start + 1] == 't')
 			{
-				target._MAd('>');
+				target.AppendChar('>');
 				return;
 			}
 			if (length == 3 && source[start] == 'a' && source[start + 1] == 'm' && source[start + 2] == 'p')
 			{
-				target._MAd('&');
+				target.AppendChar('&');
 				return;
 			}
 			if (length == 4 && source[start] == 'a' && source[start + 1] == 'p' && source[start + 2] == 'o' && source[start + 3] == 's')
 			{
-				target._MAd('\'');
+				target.AppendChar('\'');
 				return;
 			}
 			if (length == 4 && source[start] == 'q' && source[start + 1] == 'u' && source[start + 2] == 'o' && source[start + 3] == 't')
 			{
-				target._MAd('"');
+				target.AppendChar('"');
 				return;
 			}
 			// A numeric reference that fails to parse appends nothing, because the exception is
@@ -1839,11 +1839,11 @@ namespace Sftp
 				{
 					if (source[start + 1] == 'x')
 					{
-						target._MAd((char)ByteUtil.ParseHex(source.ToString(start + 2, end - (start + 2))));
+						target.AppendChar((char)ByteUtil.ParseHex(source.ToString(start + 2, end - (start + 2))));
 					}
 					else
 					{
-						target._MAd((char)int.Parse(source.ToString(start + 1, end - (start + 1))));
+						target.AppendChar((char)int.Parse(source.ToString(start + 1, end - (start + 1))));
 					}
 				}
 				catch (Exception)
@@ -1865,7 +1865,7 @@ namespace Sftp
 			{
 				this.DecodeEntity(this.inputBuffer, this.entityStart, this.entityEnd, builder);
 			}
-			if (builder._AgB == 0)
+			if (builder.TextLength == 0)
 			{
 				string text = this.GetBufferSlice(this.entityStart, this.entityEnd);
 				// In strict mode an entity that yields no decoded text is refused when
@@ -1875,11 +1875,11 @@ namespace Sftp
 				{
 					throw new CryptoException(MarkupReader.ErrorInvalidCharacter, "Unescaped character " + this.inputBuffer[this.entityStart - 1] + " in the XML");
 				}
-				builder._MAd('&');
+				builder.AppendChar('&');
 				builder.Append(text);
 				if (terminator == ';')
 				{
-					builder._MAd(terminator);
+					builder.AppendChar(terminator);
 				}
 			}
 			// The handler may replace the entity text. OnEntity writes the handler's result back
@@ -1889,7 +1889,7 @@ namespace Sftp
 				string name = this.GetBufferSlice(this.entityStart, this.entityEnd);
 				this.OnEntity(name, builder);
 			}
-			return builder._OKb();
+			return builder.GetContents();
 		}
 
 		private void EndElementName()
@@ -2087,7 +2087,7 @@ namespace Sftp
 				{
 					// Tracked elements must close in last-opened order. A mismatch, or a close
 					// with nothing open, raises ErrorUnbalancedElement.
-					if (this.openElements._jac() || !name.Equals(CollectionUtil.GetLast(this.openElements)))
+					if (this.openElements.HasNoItems() || !name.Equals(CollectionUtil.GetLast(this.openElements)))
 					{
 						throw new CryptoException(MarkupReader.ErrorUnbalancedElement, "Unbalanced element tag: " + name);
 					}
@@ -2677,7 +2677,7 @@ namespace Sftp
 							this.state = StateUnquotedEntity;
 							this.entityStart = this.position;
 							this.valueHasEntities = true;
-							this.valueBuilder._PAb(0);
+							this.valueBuilder.SetTextLength(0);
 						}
 						else if (c == '>')
 						{
@@ -2712,7 +2712,7 @@ namespace Sftp
 							if (!this.valueHasEntities)
 							{
 								this.valueHasEntities = true;
-								this.valueBuilder._PAb(0);
+								this.valueBuilder.SetTextLength(0);
 							}
 							this.tokenEnd = this.position - 1;
 							this.state = StateUnquotedEntity;
@@ -2828,7 +2828,7 @@ namespace Sftp
 								if (!this.valueHasEntities)
 								{
 									this.valueHasEntities = true;
-									this.valueBuilder._PAb(0);
+									this.valueBuilder.SetTextLength(0);
 								}
 								this.tokenEnd = this.position - 1;
 								this.entityStart = this.position;
@@ -2850,7 +2850,7 @@ namespace Sftp
 								if (!this.valueHasEntities)
 								{
 									this.valueHasEntities = true;
-									this.valueBuilder._PAb(0);
+									this.valueBuilder.SetTextLength(0);
 								}
 								this.tokenEnd = this.position - 1;
 								this.entityStart = this.position;
@@ -3109,9 +3109,9 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				string[] result = new string[] { value._OKb() };
+				string[] result = new string[] { value.GetContents() };
 				this.handler.OnEntity(name, result);
-				value._PAb(0);
+				value.SetTextLength(0);
 				value.Append(result[0]);
 			}
 		}

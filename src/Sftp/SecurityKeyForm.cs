@@ -100,7 +100,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
                     // by position, because ListKeys may filter or reorder entries.
                     for(int k = 0; k < this.comboBoxKey.Items.Count; k++) {
                         KeyItem keystruct = this.comboBoxKey.Items[k] as KeyItem;
-                        var keystore = (CertificateHandle2)_session.GetKeys()._ymc(keyIndex);
+                        var keystore = (CertificateHandle2)_session.GetKeys().ElementAt(keyIndex);
                         if (keystruct != null && keystruct.GetKeyId().Equals(keystore.GetKeyId())) {
                             this.comboBoxKey.SelectedIndex = k;
                             break;
@@ -377,8 +377,8 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
             var keys = this._session.GetKeys();
             var sessionKeyIndex = this._session.GetSelectedKeyIndex();
             var selectedKeyIndex = 0;
-            for(int i = 0; i < keys._od(); i++) {
-                var keyInfo = (CertificateHandle2)keys._ymc(i);
+            for(int i = 0; i < keys.GetCount(); i++) {
+                var keyInfo = (CertificateHandle2)keys.ElementAt(i);
                 // Only handles whose flag is set become selectable; the others are left out of the
                 // list and out of the logged count.
                 if (keyInfo.HasPrivateKey() != false) {

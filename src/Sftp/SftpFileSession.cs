@@ -1217,7 +1217,7 @@ namespace Sftp
 				dump.AppendHex(packet.GetBytes(offset, packet.GetLength() - offset));
 				builder.Append(dump.GetText());
 			}
-			return builder._OKb();
+			return builder.GetContents();
 		}
 
 		public void LogPacket(DataBuffer packet, bool outgoing)
@@ -1706,7 +1706,7 @@ namespace Sftp
 				ByteBuffer localHash = new ByteBuffer();
 				try {
 					Runtime2.LocalFileInfo fileInfo = new Runtime2.LocalFileInfo(localFile);
-					long fileLength = fileInfo._TLA;
+					long fileLength = fileInfo.FileLength;
 					localHash._WKA(SshHelpers.ComputeFileHash(localFile, 0L, fileLength, algorithm));
 				}
 				catch (System.Exception) {
@@ -3318,7 +3318,7 @@ namespace Sftp
 										if (pendingWrites != null) {
 											SendPacket(request);
 											pendingWrites.Add(requestId);
-											if (pendingWrites._od() > 200) {
+											if (pendingWrites.GetCount() > 200) {
 												RefreshTimeoutClock(0);
 											}
 											while (receivedPackets.Count > 0) {

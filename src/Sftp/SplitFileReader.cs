@@ -81,7 +81,7 @@ namespace Sftp
 
 			try
 			{					
-				_reader=TransferStream._4Xc(new Collections.ReadStreamWrapper(TransferStream.AsStream(new Collections.LocalFileReader(fileName))));
+				_reader=TransferStream.WrapStream(new Collections.ReadStreamWrapper(TransferStream.AsStream(new Collections.LocalFileReader(fileName))));
 			}
 			catch (System.IO.IOException)
 			{

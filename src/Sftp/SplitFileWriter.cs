@@ -98,7 +98,7 @@ namespace Sftp
 
 			try
 			{					
-				InnerStream=TransferStream._4Xc(new Collections.StreamWrapper(TransferStream.AsStream(new Collections.LocalFileWriter(fileName))));
+				InnerStream=TransferStream.WrapStream(new Collections.StreamWrapper(TransferStream.AsStream(new Collections.LocalFileWriter(fileName))));
 
 			}
 			catch (System.IO.IOException)

@@ -1362,7 +1362,7 @@ namespace Sftp {
                     if(s == '=')
                         d = false;
                     else if(s != ' ')
-                        b._MAd(s);
+                        b.AppendChar(s);
                 }
                 else {
                     // Inside quotes a comma does not end the entry, and the quote characters
@@ -1370,21 +1370,21 @@ namespace Sftp {
                     if(e) {
                         if(s == '"') {
                             e = false;
-                            c._MAd(s);
+                            c.AppendChar(s);
                         }
                         else
-                            c._MAd(s);
+                            c.AppendChar(s);
                     }
                     else if(s == '"') {
                         e = true;
-                        c._MAd(s);
+                        c.AppendChar(s);
                     }
                     else if(s == ',') {
                         d = true;
                         o = true;
                     }
                     else
-                        c._MAd(s);
+                        c.AppendChar(s);
                     // The last character closes the final entry, so an input with no trailing
                     // comma still adds its last pair. Each pair becomes its own single-attribute
                     // set.
@@ -1393,8 +1393,8 @@ namespace Sftp {
                     if(o) {
                         RelativeNameSet x = new RelativeNameSet();
                         AttributeTypeAndValue y = new AttributeTypeAndValue();
-                        y.TypeOid = b._OKb();
-                        y.Value = c._OKb();
+                        y.TypeOid = b.GetContents();
+                        y.Value = c.GetContents();
                         x.Attributes.Add(y);
                         NameEntries.Add(x);
                         o = false;

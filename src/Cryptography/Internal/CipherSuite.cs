@@ -718,7 +718,7 @@ namespace Cryptography.Internal
                 // make sure ChaCha20 does not use the set IV
                 ChaCha20Cipher chaCha = cipher as ChaCha20Cipher;
                 if(chaCha != null) {
-                    chaCha._g6c(true);
+                    chaCha.UsePerRecordNonce(true);
                 }
             }
     
@@ -908,10 +908,10 @@ namespace Cryptography.Internal
             }
             if(tag != null && tag.Length > 0) {
                 AeadDecryptor aeadDecryptor = (AeadDecryptor)GetDecryptor();
-                aeadDecryptor._ajd(nonce, associatedData, tag, 16 * 8);
+                aeadDecryptor.BeginRecord(nonce, associatedData, tag, 16 * 8);
             } else {
                 AeadEncryptor aeadEncryptor = (AeadEncryptor) GetEncryptor();
-                aeadEncryptor._jyc(nonce, associatedData, 16 * 8);
+                aeadEncryptor.BeginRecord(nonce, associatedData, 16 * 8);
             }
         }
 
@@ -920,7 +920,7 @@ namespace Cryptography.Internal
             byte[] dest = data;
             if(IsAead()) {
                 byte[] encrypted = transform.TransformFinalBlock(data, 0, data.Length);
-                dest = MacUtils._msb(encrypted, ((IAuthenticatedTransform)transform)._J9());
+                dest = MacUtils.Concat(encrypted, ((IAuthenticatedTransform)transform).ReadTag());
             } else {
                 transform.TransformBlock(data, 0, data.Length, dest, 0);
             }
@@ -984,7 +984,7 @@ namespace Cryptography.Internal
         }
 
         public int GetSignatureHash(int version) {
-            if(version == 0x0303 || ExtensionRegistry._UNc((short)(version & 0xFFFF))
+            if(version == 0x0303 || ExtensionRegistry.IsTls13Version((short)(version & 0xFFFF))
                 || (version & 0xFFFF) == 0xFEFD) {
                 return signatureHash;
             } else {
@@ -1080,16 +1080,16 @@ namespace Cryptography.Internal
             ObjectList candidates = new ObjectList();
             int p;
             int certificateCurve = -1;
-            if(context != null && context._PI() == 3) {
-                certificateCurve = CurveRegistry._dJb(CertificateHelper._H1b(context)._m9c);
-            } else if(context != null && context._PI() == 4) {
-                certificateCurve = CurveRegistry._dJb(CertificateHelper._zdB(context)._m9c);
+            if(context != null && context.GetKeyAlgorithmId() == 3) {
+                certificateCurve = CurveRegistry.CurveIdFromIndex(CertificateHelper.GetEcCurveInfo(context).CurveIndex);
+            } else if(context != null && context.GetKeyAlgorithmId() == 4) {
+                certificateCurve = CurveRegistry.CurveIdFromIndex(CertificateHelper.GetEdCurveInfo(context).CurveIndex);
             }
             bool curveSupported = false;
             bool certificateCurveOffered = false;
             for(p = 0; curves != null && p < curves.Count; p++) {
                 int curve = (int)curves[p];
-                if(SuiteRegistry._6FB(curve)) {
+                if(SuiteRegistry.IsSupportedEcGroup(curve)) {
                     curveSupported = true;
                 }
                 if(curve == certificateCurve) {
@@ -1107,12 +1107,12 @@ namespace Cryptography.Internal
                             } else if(context != null) {
                                 if(allowTls13 && suite.protocolVersion == 0x0304) {
                                     candidates.Add(suite);
-                                } else if(context._PI() == 1 && suite.IsRsaKeyExchange()) {
+                                } else if(context.GetKeyAlgorithmId() == 1 && suite.IsRsaKeyExchange()) {
                                     candidates.Add(suite);
-                                } else if(context._PI() == 2 && suite.IsDhKeyExchange()) {
+                                } else if(context.GetKeyAlgorithmId() == 2 && suite.IsDhKeyExchange()) {
                                     candidates.Add(suite);
-                                } else if(context._PI() == 3 
-                                    || context._PI() == 4) {
+                                } else if(context.GetKeyAlgorithmId() == 3 
+                                    || context.GetKeyAlgorithmId() == 4) {
                                     if(suite.IsEcdhKeyExchange()) {
                                         if(curveSupported) {
                                             if(!suite.IsEcdhStatic() || certificateCurveOffered) {
@@ -1170,7 +1170,7 @@ namespace Cryptography.Internal
     
         private static KeyedHashAlgorithm CreateHmacByName(string name) {
             try {
-                if(PlatformInfo._s4A()) {
+                if(PlatformInfo.IsFipsMode()) {
                     return CryptoFactory.CreateKeyedHashForVariant(name, true);
                 }
             } catch {

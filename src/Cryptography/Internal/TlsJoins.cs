@@ -37,13 +37,13 @@ namespace Cryptography.Internal
 	/// <summary>Whether the FIPS provider is used.</summary>
 	internal static class PlatformInfo
 	{
-		public static bool _s4A() { return ConfigurableProvider.UseFipsCompliance; }
+		public static bool IsFipsMode() { return ConfigurableProvider.UseFipsCompliance; }
 	}
 
 	internal static class MacUtils
 	{
 		/// <summary>The two arrays one after the other (the cipher text and its tag).</summary>
-		public static byte[] _msb(byte[] first, byte[] second)
+		public static byte[] Concat(byte[] first, byte[] second)
 		{
 			byte[] result = new byte[first.Length + second.Length];
 			Buffer.BlockCopy(first, 0, result, 0, first.Length);
@@ -54,37 +54,37 @@ namespace Cryptography.Internal
 
 	internal static class ExtensionRegistry
 	{
-		public static bool _UNc(short version) { return SecurityContext.IsTls13Version(version); }
+		public static bool IsTls13Version(short version) { return SecurityContext.IsTls13Version(version); }
 	}
 
 	internal static class SuiteRegistry
 	{
 		/// <summary>The group is an elliptic curve the engine supports.</summary>
-		public static bool _6FB(int group) { return TlsHandshakeContext.IsSupportedEcGroup(group); }
+		public static bool IsSupportedEcGroup(int group) { return TlsHandshakeContext.IsSupportedEcGroup(group); }
 	}
 
 	internal static class CurveRegistry
 	{
 		/// <summary>The TLS named-group id of a curve index.</summary>
-		public static int _dJb(int curveIndex) { return EcdhKeyExchange.CurveIdFromIndex(curveIndex); }
+		public static int CurveIdFromIndex(int curveIndex) { return EcdhKeyExchange.CurveIdFromIndex(curveIndex); }
 	}
 
 	/// <summary>The curve of a certificate's key.</summary>
 	internal class CertificateInfo
 	{
-		public int _m9c;
+		public int CurveIndex;
 
 		public CertificateInfo(object parameters)
 		{
-			_m9c = ((EcCurveInfo)parameters).CurveIndex;
+			CurveIndex = ((EcCurveInfo)parameters).CurveIndex;
 		}
 	}
 
 	internal static class CertificateHelper
 	{
-		public static CertificateInfo _H1b(CertificateHandle2 certificate) { return new CertificateInfo(KeyFileReader.GetEcParameters(certificate)); }
+		public static CertificateInfo GetEcCurveInfo(CertificateHandle2 certificate) { return new CertificateInfo(KeyFileReader.GetEcParameters(certificate)); }
 
-		public static CertificateInfo _zdB(CertificateHandle2 certificate) { return new CertificateInfo(KeyFileReader.GetEdParameters(certificate)); }
+		public static CertificateInfo GetEdCurveInfo(CertificateHandle2 certificate) { return new CertificateInfo(KeyFileReader.GetEdParameters(certificate)); }
 	}
 
 	internal class TlsException : CryptoException
@@ -110,19 +110,19 @@ namespace Cryptography.Internal
 	/// </summary>
 	internal static class AeadTransformExtensions
 	{
-		public static void _jyc(this BlockCipherTransform encryptor, byte[] nonce, byte[] associatedData, int tagBits) { encryptor.ProcessAad(nonce, associatedData, tagBits); }
+		public static void BeginRecord(this BlockCipherTransform encryptor, byte[] nonce, byte[] associatedData, int tagBits) { encryptor.ProcessAad(nonce, associatedData, tagBits); }
 
-		public static void _ajd(this CipherModeTransform decryptor, byte[] nonce, byte[] associatedData, byte[] tag, int tagBits) { decryptor.ResetState(nonce, associatedData, tag, tagBits); }
+		public static void BeginRecord(this CipherModeTransform decryptor, byte[] nonce, byte[] associatedData, byte[] tag, int tagBits) { decryptor.ResetState(nonce, associatedData, tag, tagBits); }
 
-		public static byte[] _J9(this IAeadTransform transform) { return transform.GetTag(); }
+		public static byte[] ReadTag(this IAeadTransform transform) { return transform.GetTag(); }
 
 		/// <summary>
-		/// The nonce of each record comes through _jyc/_ajd, never from the algorithm's IV, so
+		/// The nonce of each record comes through BeginRecord/BeginRecord, never from the algorithm's IV, so
 		/// there is nothing to switch on the ChaCha20-Poly1305 algorithm.
 		/// </summary>
-		public static void _g6c(this AesGcmAlgorithm algorithm, bool perRecordNonce) {}
+		public static void UsePerRecordNonce(this AesGcmAlgorithm algorithm, bool perRecordNonce) {}
 
 		/// <summary>1 RSA, 2 DSA, 3 ECDSA, 4 EdDSA.</summary>
-		public static int _PI(this CertificateHandle2 certificate) { return certificate.GetKeyType(); }
+		public static int GetKeyAlgorithmId(this CertificateHandle2 certificate) { return certificate.GetKeyType(); }
 	}
 }
