@@ -4,7 +4,7 @@ namespace Sftp {
     using System.Collections.Generic;
 
     /// <summary>
-    ///     Base of the generic ASN.1 values in phhprzvg.cs: one BER element with its tag and raw
+    ///     Base of the generic ASN.1 values in OcspStructures.cs: one BER element with its tag and raw
     ///     content. Decoding may arrive in pieces: Decode returns the offset it reached and a later
     ///     call with more data resumes.
     /// </summary>
