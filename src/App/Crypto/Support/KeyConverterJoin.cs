@@ -5,8 +5,8 @@ namespace App.Crypto.Support
 	/// <summary>
 	/// The key and certificate reader under the names the SSH client uses: the key parts of a
 	/// KeyMaterial for signing and host-key checks, and the certificate chain check of X.509 host
-	/// keys. It is Sftp.KeyFileReader; this folder's own copy (KeyConverter.cs, .2, .3) stays out
-	/// of the build.
+	/// keys. It is Sftp.KeyFileReader; this folder's own copy (KeyConverter.cs, KeyConverter.Writers.cs,
+	/// KeyConverter.Ocsp.cs) stays out of the build.
 	/// </summary>
 	internal class KeyConverter : Sftp.KeyFileReader
 	{
