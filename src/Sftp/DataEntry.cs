@@ -27,7 +27,7 @@ namespace Sftp
 		}
 
 		/// <summary>
-		/// Stores the result of ByteUtil._TIA, not the given reference itself. The constructor
+		/// Stores the result of ByteUtil.Clone, not the given reference itself. The constructor
 		/// stores b as given.
 		/// </summary>
 		public void SetData(byte[] a) {

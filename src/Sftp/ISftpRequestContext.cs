@@ -16,7 +16,7 @@ namespace Sftp
 	/// class above, which App.Crypto.Support names SshTransport and SshClient.
 	///
 	/// Messages are buffers whose payload (the message type first) starts after the five bytes of
-	/// the packet header: received packets are read in place, and SshTransport._hFc starts new ones that
+	/// the packet header: received packets are read in place, and SshTransport.CreateMessage starts new ones that
 	/// way. RequestFieldCodec.CreateFromByte starts its messages after eight reserved bytes.
 	/// Received messages reach their handlers positioned after the message type.
 	/// </summary>

@@ -51,7 +51,7 @@ namespace Sftp
 		}
 
 		/// <summary>
-		/// The CNG name of the legacy private key blob _Wfc writes for a key type: 1 RSA, 2 DSA
+		/// The CNG name of the legacy private key blob BuildSshKeyBlob writes for a key type: 1 RSA, 2 DSA
 		/// (version 3 "DSS4"); null for another key type.
 		/// </summary>
 		public static string GetLegacyBlobType(int keyType)

@@ -390,7 +390,7 @@ namespace Sftp
 
 		/// <summary>
 		/// Each option name either returns its value as text or sets it from the request, depending
-		/// on request._akA(). Names not listed here go to the base class. After a set the method
+		/// on request.IsBareName(). Names not listed here go to the base class. After a set the method
 		/// returns "".
 		/// </summary>
 		protected internal override string GetFeature(ConfigAccessor request)
@@ -924,7 +924,7 @@ namespace Sftp
 				this.detectedEncoding = "UTF-16LE";
 				isUtf16 = true;
 			}
-			// The branch depends on the result of ByteUtil._ATc for the encoding found so far. If
+			// The branch depends on the result of ByteUtil.IsNullOrEmptyText for the encoding found so far. If
 			// a 32-bit mark matched, nothing is fed. For a 16-bit mark the two bytes after it
 			// start the header.
 			if (!ByteUtil.IsNullOrEmptyText(this.detectedEncoding))
@@ -1869,7 +1869,7 @@ namespace Sftp
 			{
 				string text = this.GetBufferSlice(this.entityStart, this.entityEnd);
 				// In strict mode an entity that yields no decoded text is refused when
-				// ByteUtil._ATc holds for its name, and the message shows the character before the
+				// ByteUtil.IsNullOrEmptyText holds for its name, and the message shows the character before the
 				// name.
 				if (!this.IsLenient() && ByteUtil.IsNullOrEmptyText(text))
 				{

@@ -1,5 +1,5 @@
 // The SSPI calls of the GSS-API (Kerberos/SPNEGO) context of SSH login (Authentication.SspiHelper
-// and SspiAuthenticator). Windows only; the SSH client reaches them behind EmptyData._CYB().
+// and SspiAuthenticator). Windows only; the SSH client reaches them behind EmptyData.IsWindows().
 using System;
 using System.Runtime.InteropServices;
 

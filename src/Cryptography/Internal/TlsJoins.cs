@@ -117,7 +117,7 @@ namespace Cryptography.Internal
 		public static byte[] ReadTag(this IAeadTransform transform) { return transform.GetTag(); }
 
 		/// <summary>
-		/// The nonce of each record comes through BeginRecord/BeginRecord, never from the algorithm's IV, so
+		/// The nonce of each record comes through BeginRecord, never from the algorithm's IV, so
 		/// there is nothing to switch on the ChaCha20-Poly1305 algorithm.
 		/// </summary>
 		public static void UsePerRecordNonce(this AesGcmAlgorithm algorithm, bool perRecordNonce) {}

@@ -248,7 +248,7 @@ namespace App.Crypto.Support
 
         public void SetAuthMode(int mode)
         {
-            // GSSAPI with MIC (mode 5) is allowed only where `EmptyData._CYB` holds.
+            // GSSAPI with MIC (mode 5) is allowed only where `EmptyData.IsWindows` holds.
             if (!EmptyData.IsWindows() && mode == 5)
             {
                 throw new CacheFormatException(NotSupportedError, "GSSAPIWithMic mode is not supported on this operating system.");
@@ -650,7 +650,7 @@ namespace App.Crypto.Support
                     return _pageantAuth + "";
                 }
 
-                // Enabling Pageant is rejected where `EmptyData._CYB` is false. Setting it to 0 is
+                // Enabling Pageant is rejected where `EmptyData.IsWindows` is false. Setting it to 0 is
                 // always allowed.
                 if (!EmptyData.IsWindows() && setting.GetIntValue() != 0)
                 {
@@ -1876,7 +1876,7 @@ namespace App.Crypto.Support
                     if (!attempted)
                     {
                         // GSS key-exchange authentication needs three things: a GSS key exchange
-                        // negotiated for this session, `EmptyData.UsePlatformSecurity`, and `EmptyData._CYB`. The
+                        // negotiated for this session, `EmptyData.UsePlatformSecurity`, and `EmptyData.IsWindows`. The
                         // MIC covers the session identifier, the request type 50, the user, the
                         // service and the method name.
                         if (EmptyData.UsePlatformSecurity && TextUtilities.Contains(available, "gssapi-keyex") && KeyExchangeNames.IsGssKeyExchange(NegotiatedKexAlgorithm) && !tried[7] && EmptyData.IsWindows())
@@ -2339,7 +2339,7 @@ namespace App.Crypto.Support
             request.WriteUInt32(channel.GetChannelNumber());
             request.WriteString(requestType);
             request.WriteBool(true);
-            // The parameter is sent only when non-empty, encoded with the `_Hpc` encoding.
+            // The parameter is sent only when non-empty, encoded with the `GetEncoding` encoding.
             if (parameter != null && parameter.Length > 0)
             {
                 request.WriteStringWithEncoding(parameter, GetEncoding());

@@ -3,7 +3,7 @@ namespace App.Crypto.Support
 	/// <summary>
 	/// The GSS-API (Kerberos/SPNEGO) security context of gssapi-with-mic and gssapi-keyex login
 	/// under the names the SSH client uses. It is Authentication.SspiAuthenticator, over SSPI;
-	/// SshClient reaches it only where EmptyData._CYB() holds.
+	/// SshClient reaches it only where EmptyData.IsWindows() holds.
 	/// </summary>
 	internal class GssContext : Authentication.SspiAuthenticator
 	{
