@@ -23,9 +23,7 @@ namespace Authentication {
                 c.pBuffers = e;
                 c.ulVersion = 0;
 
-                int ret = WinSSL.ApplyControlToken(b, ref c);
-
-                return ret;
+                return WinSSL.ApplyControlToken(b, ref c);
             }
         }
 
@@ -268,24 +266,21 @@ namespace Authentication {
         internal static unsafe int QueryConnectionInfo(SecHandle a, ref SecPkgContext_ConnectionInfo b) {
             fixed(SecPkgContext_ConnectionInfo* c = &b)
             {
-                int ret = SecurityBase.QueryContextAttributes(a, 90, c); //SECPKG_ATTR_CONNECTION_INFO
-                return ret;
+                return SecurityBase.QueryContextAttributes(a, 90, c); //SECPKG_ATTR_CONNECTION_INFO
             }
         }
 
         internal static unsafe int QuerySessionInfo(SecHandle a, ref SecPkgContext_SessionInfo b) {
             fixed(SecPkgContext_SessionInfo* c = &b)
             {
-                int ret = SecurityBase.QueryContextAttributes(a, 93, c); //SECPKG_ATTR_SESSION_INFO
-                return ret;
+                return SecurityBase.QueryContextAttributes(a, 93, c); //SECPKG_ATTR_SESSION_INFO
             }
         }
 
         internal static unsafe int QueryStreamSizes(SecHandle a, ref SecPkgContext_StreamSizes b) {
             fixed(SecPkgContext_StreamSizes* c = &b)
             {
-                int ret = SecurityBase.QueryContextAttributes(a, 4, c); //SECPKG_ATTR_STREAM_SIZES
-                return ret;
+                return SecurityBase.QueryContextAttributes(a, 4, c); //SECPKG_ATTR_STREAM_SIZES
             }
         }
 
@@ -322,11 +317,10 @@ namespace Authentication {
                 {
                     // The return value only tells whether the policy check ran; the chain verdict
                     // is in e.dwError.
-                    bool ret = CryptApi.CertVerifyCertificateChainPolicy((void*)4, //CERT_CHAIN_POLICY_SSL,
+                    return CryptApi.CertVerifyCertificateChainPolicy((void*)4, //CERT_CHAIN_POLICY_SSL,
                                         (void*)b,
                                         &cert_chain_policy_para,
                                         policystatus);
-                    return ret;
                 }
             }
         }
@@ -358,8 +352,7 @@ namespace Authentication {
                 fixed(SecBuffer* ai = a)
                 {
                     f.pBuffers = ai;
-                    int ret = WinSSL.DecryptMessage(b, &f, 0, null);
-                    return ret;
+                    return WinSSL.DecryptMessage(b, &f, 0, null);
                 }
             }
         }

@@ -12,8 +12,7 @@ namespace BlockCiphers
         {
             get
             {
-                bool can_read = true;
-                return can_read;
+                return true;
             }
         }
 
@@ -21,8 +20,7 @@ namespace BlockCiphers
         {
             get
             {
-                bool can_seek = false;
-                return can_seek;
+                return false;
             }
         }
 
@@ -30,8 +28,7 @@ namespace BlockCiphers
         {
             get
             {
-                bool can_write = false;
-                return can_write;
+                return false;
             }
         }
 
@@ -45,8 +42,7 @@ namespace BlockCiphers
             {
                 // Length is the number of bytes available now, not a total size, so it can change
                 // between calls.
-                long length = GetAvailableBytes();
-                return length;
+                return GetAvailableBytes();
             }
         }
 
@@ -130,22 +126,19 @@ namespace BlockCiphers
         /// </summary>
         public virtual int GetAvailableBytes()
         {
-            int available = 0;
-            return available;
+            return 0;
         }
 
         public virtual int ReadNextByte()
         {
             // The base returns 0 and never -1, so an instance that does not override this fills
             // every requested byte with zero.
-            int next_byte = 0;
-            return next_byte;
+            return 0;
         }
 
         public override int ReadByte()
         {
-            int number = ReadNextByte();
-            return number;
+            return ReadNextByte();
         }
     }
 }

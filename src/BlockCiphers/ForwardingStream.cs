@@ -46,8 +46,7 @@ namespace BlockCiphers
         {
             get
             {
-                long length = _stream.Length;
-                return length;
+                return _stream.Length;
             }
         }
 
@@ -55,8 +54,7 @@ namespace BlockCiphers
         {
             get
             {
-                long position = _stream.Position;
-                return position;
+                return _stream.Position;
             }
             set
             {
@@ -66,14 +64,12 @@ namespace BlockCiphers
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            int result = _stream.Read(buffer, offset, count);
-            return result;
+            return _stream.Read(buffer, offset, count);
         }
 
         public override long Seek(long offset, System.IO.SeekOrigin origin)
         {
-            long result = _stream.Seek(offset, origin);
-            return result;
+            return _stream.Seek(offset, origin);
         }
 
         public override void SetLength(long length)

@@ -548,8 +548,7 @@ namespace Certificates
 		{
 			if (fileName.Trim('/', '\\').Length == 0)
 			{
-				SaveState root = NewInfo(RootDirectory(), "", true, 0, DateTime.UtcNow);
-				return root;
+				return NewInfo(RootDirectory(), "", true, 0, DateTime.UtcNow);
 			}
 			string directory, name;
 			SplitPath(fileName, out directory, out name);

@@ -57,8 +57,7 @@ namespace Ciphers
         {
             get
             {
-                bool result = true;
-                return result;
+                return true;
             }
         }
 
@@ -66,8 +65,7 @@ namespace Ciphers
         {
             get
             {
-                bool result = false;
-                return result;
+                return false;
             }
         }
 
@@ -75,27 +73,23 @@ namespace Ciphers
         {
             get
             {
-                bool result = false;
-                return result;
+                return false;
             }
         }
 
         public virtual int SourceLength()
         {
-            int result = 0;
-            return result;
+            return 0;
         }
 
         public virtual int NextByte()
         {
-            int result = 0;
-            return result;
+            return 0;
         }
 
         public override int ReadByte()
         {
-            int result = NextByte();
-            return result;
+            return NextByte();
         }
 
         public override void Flush()
@@ -106,8 +100,7 @@ namespace Ciphers
         {
             get
             {
-                long result = SourceLength();
-                return result;
+                return SourceLength();
             }
         }
 

@@ -20,24 +20,21 @@ namespace Crypto
 		{
 			get
 			{
-				bool result = true;
-				return result;
+				return true;
 			}
 		}
 		public override bool CanSeek
 		{
 			get
 			{
-				bool result = false;
-				return result;
+				return false;
 			}
 		}
 		public override bool CanWrite
 		{
 			get
 			{
-				bool result = false;
-				return result;
+				return false;
 			}
 		}
 		public override void Flush()
@@ -47,8 +44,7 @@ namespace Crypto
 		{
 			get
 			{
-				long result = this.ComputeLength();
-				return result;
+				return this.ComputeLength();
 			}
 		}
 		public override long Position
@@ -127,21 +123,18 @@ namespace Crypto
 		}
 		public virtual int ComputeLength()
 		{
-			int result = 0;
-			return result;
+			return 0;
 		}
 		/// <summary>
 		/// The base returns 0 and never -1, so a subclass must override this to signal end of data.
 		/// </summary>
 		public virtual int ReadSourceByte()
 		{
-			int result = 0;
-			return result;
+			return 0;
 		}
 		public override int ReadByte()
 		{
-			int result = this.ReadSourceByte();
-			return result;
+			return this.ReadSourceByte();
 		}
 	}
 }

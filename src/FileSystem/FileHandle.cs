@@ -328,8 +328,7 @@ namespace FileSystem {
 
         private static System.String CreateRandomFileName()
         {
-            System.String creat_random_path = System.IO.Path.GetRandomFileName();
-            return creat_random_path;
+            return System.IO.Path.GetRandomFileName();
         }
 		
 		/// <summary> creates a temporary file in the system temporary directory</summary>

@@ -14,9 +14,7 @@ namespace FileSystem {
 			System.DateTime currentTime = System.DateTime.UtcNow;
             long currentTimeTicks = currentTime.Ticks;
             //621355968000000000
-            long taskStartTime = (currentTimeTicks - 621355968000000000) / 10000;
-            
-			return taskStartTime;
+            return (currentTimeTicks - 621355968000000000) / 10000;
 		}
 		
 		internal static void CopyArray(System.Array source, int sourceIndex, System.Array destination, int destinationIndex, int length) {

@@ -540,8 +540,7 @@ namespace Sftp {
             this.ReadHeader();
             // An empty value yields a single arc of zero.
             if (this.Length == 0) {
-                int[] empty = new int[1];
-                return empty;
+                return new int[1];
             }
             //
             // The first two subidentifiers are encoded into a single subidentifier 

@@ -127,8 +127,7 @@ namespace Sftp
 			TimeZone tz = System.TimeZone.CurrentTimeZone;
 			// The zero DateTime stands for "no value" and is replaced by the current time before
 			// looking up the offset.
-			int offset = tz.GetUtcOffset(TimeStamp.IsMinValue(a) ? DateTime.Now : a).Hours;
-			return offset;
+			return tz.GetUtcOffset(TimeStamp.IsMinValue(a) ? DateTime.Now : a).Hours;
 		}
 
 		/// <summary> Parses an ASN.1 UTCTime or GeneralizedTime string. </summary>

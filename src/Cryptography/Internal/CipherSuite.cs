@@ -1207,8 +1207,7 @@ namespace Cryptography.Internal
         public static byte[] ComputeHmac(int hash, byte[] key, byte[] data) {
             KeyedHashAlgorithm hmac = CreateHmac(hash);
             CryptoFactory.SetKeyedHashKey(hmac, key);
-            byte[] result = hmac.ComputeHash(data);
-            return result;
+            return hmac.ComputeHash(data);
         }
         
         // take the prf function
