@@ -86,20 +86,20 @@ namespace Authentication
 			}
 			// Slots start zero, so if a conversion throws partway, the finally block releases only
 			// the certificates already created.
-			IntPtr[] array = new IntPtr[dat.Length];
-			IntPtr intPtr = IntPtr.Zero;
-			IntPtr intPtr2 = IntPtr.Zero;
+			IntPtr[] certificates = new IntPtr[dat.Length];
+			IntPtr certificateArray = IntPtr.Zero;
+			IntPtr policy = IntPtr.Zero;
 			IntPtr zero = IntPtr.Zero;
 			try {
 				for (int i = 0; i < dat.Length; i++) {
-					array [i] = CreateSecCertificate (dat [i]);
+					certificates [i] = CreateSecCertificate (dat [i]);
 				}
-				intPtr = CreateCFArray (array);
-				intPtr2 = CreateSslPolicy (b, str);
+				certificateArray = CreateCFArray (certificates);
+				policy = CreateSslPolicy (b, str);
 				// A success status with a zero trust reference is also treated as failure.
-				SecStatus num = SecTrustCreateWithCertificates (intPtr, intPtr2, out zero);
-				if (num != SecStatus.errSecSuccess || zero == IntPtr.Zero) {
-					throw new NSSystemException ("Create SecTrust with certificates failed: " + num + ".");
+				SecStatus createStatus = SecTrustCreateWithCertificates (certificateArray, policy, out zero);
+				if (createStatus != SecStatus.errSecSuccess || zero == IntPtr.Zero) {
+					throw new NSSystemException ("Create SecTrust with certificates failed: " + createStatus + ".");
 				}
 				TrustResultType result;
 				SecStatus evalStatus = SecTrustEvaluate (zero, out result);
@@ -111,10 +111,10 @@ namespace Authentication
 				// Everything created here is released on every path, including after a successful
 				// return.
 				for (int j = 0; j < dat.Length; j++) {
-					SafeRelease (array [j]);
+					SafeRelease (certificates [j]);
 				}
-				SafeRelease (intPtr);
-				SafeRelease (intPtr2);
+				SafeRelease (certificateArray);
+				SafeRelease (policy);
 				SafeRelease (zero);
 			}
 		}

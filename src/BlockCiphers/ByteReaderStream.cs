@@ -56,13 +56,13 @@ namespace BlockCiphers
 			}
 		}
 
-		public override int Read(byte[] array, int offset, int count)
+		public override int Read(byte[] buffer, int offset, int count)
 		{
-			if (array == null)
+			if (buffer == null)
 			{
 				throw new NullReferenceException();
 			}
-			if (offset < 0 || count < 0 || count > array.Length - offset)
+			if (offset < 0 || count < 0 || count > buffer.Length - offset)
 			{
 				throw new IndexOutOfRangeException();
 			}
@@ -73,23 +73,23 @@ namespace BlockCiphers
 
 			// The first byte is read outside the try block, so an IOException on it reaches the
 			// caller.
-			int num = this.ReadByteCore();
-			if (num == -1)
+			int nextByte = this.ReadByteCore();
+			if (nextByte == -1)
 			{
 				return 0;
 			}
-			array[offset] = (byte)num;
+			buffer[offset] = (byte)nextByte;
 			int i = 1;
 			try
 			{
 				for (; i < count; i++)
 				{
-					num = this.ReadByteCore();
-					if (num == -1)
+					nextByte = this.ReadByteCore();
+					if (nextByte == -1)
 					{
 						break;
 					}
-					array[offset + i] = (byte)num;
+					buffer[offset + i] = (byte)nextByte;
 				}
 			}
 			catch (IOException)

@@ -60,8 +60,8 @@ namespace BlockCiphers
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            int num;
-            int num2;
+            int nextByte;
+            int bytesRead;
 
             if( buffer == null)
             {
@@ -76,34 +76,34 @@ namespace BlockCiphers
             {
                 return 0;
             }
-            num = ReadNextByte();
+            nextByte = ReadNextByte();
             // If nothing is available at the start, this returns 0, as Stream callers expect at
             // the end.
-            if (num == -1)
+            if (nextByte == -1)
             {
                 return 0;
             }
-            buffer[offset] = (byte)num;
-            num2 = 1;
+            buffer[offset] = (byte)nextByte;
+            bytesRead = 1;
             // An IOException after the first byte ends the read early and returns the bytes
             // already copied. An IOException on the first byte is not caught here.
             try
             {
-                while (num2 < count)
+                while (bytesRead < count)
                 {
-                    num = ReadNextByte();
-                    if (num == -1)
+                    nextByte = ReadNextByte();
+                    if (nextByte == -1)
                     {
                         break;
                     }
-                    buffer[offset + num2] = (byte)num;
-                    num2++;
+                    buffer[offset + bytesRead] = (byte)nextByte;
+                    bytesRead++;
                 }
             }
             catch (System.IO.IOException)
             {
             }
-            return num2;
+            return bytesRead;
         }
 
         public override long Seek(long offset, System.IO.SeekOrigin origin)

@@ -22,17 +22,17 @@ namespace Certificates
 		protected internal override int DecodeContent(byte[] e, int a)
 		{
 			a = this.Algorithm.Decode(e, a);
-			bool flag = !this.Algorithm.IsComplete;
+			bool algorithmIncomplete = !this.Algorithm.IsComplete;
 			int result;
-			if (flag)
+			if (algorithmIncomplete)
 			{
 				result = a;
 			}
 			else
 			{
 				a = this.Parameters.Decode(e, a);
-				bool flag2 = !this.Parameters.IsComplete;
-				if (flag2)
+				bool parametersIncomplete = !this.Parameters.IsComplete;
+				if (parametersIncomplete)
 				{
 					result = a;
 				}

@@ -49,14 +49,14 @@ namespace Certificates
             return core.VerifyHash(hash, signature);
         }
 
-        public byte[] Decrypt(byte[] data, bool flag, byte[] extra)
+        public byte[] Decrypt(byte[] data, bool preHashed, byte[] extra)
         {
-            return core.Decrypt(data, flag, extra);
+            return core.Decrypt(data, preHashed, extra);
         }
 
-        public bool VerifySignature(byte[] data, byte[] signature, bool flag, byte[] extra)
+        public bool VerifySignature(byte[] data, byte[] signature, bool preHashed, byte[] extra)
         {
-            return core.VerifySignature(data, signature, flag, extra);
+            return core.VerifySignature(data, signature, preHashed, extra);
         }
 
         public byte[] DeriveKey(EcPointUtil publicKey, int length, byte[] first, byte[] second, byte[] third)

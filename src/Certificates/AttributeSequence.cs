@@ -22,17 +22,17 @@ namespace Certificates
 		protected internal override int DecodeContent(byte[] e, int a)
 		{
 			a = this.AttributeType.Decode(e, a);
-			bool flag = !this.AttributeType.IsComplete;
+			bool typeIncomplete = !this.AttributeType.IsComplete;
 			int result;
-			if (flag)
+			if (typeIncomplete)
 			{
 				result = a;
 			}
 			else
 			{
 				a = this.AttributeValues.Decode(e, a);
-				bool flag2 = !this.AttributeValues.IsComplete;
-				if (flag2)
+				bool valuesIncomplete = !this.AttributeValues.IsComplete;
+				if (valuesIncomplete)
 				{
 					result = a;
 				}

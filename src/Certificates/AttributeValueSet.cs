@@ -17,8 +17,8 @@ namespace Certificates
 			AsnBuffer xuc = new AsnBuffer();
 			for (int i = 0; i < this.Elements.Count; i++)
 			{
-				bool flag = !(this.Elements[i] is Asn1Element);
-				if (flag)
+				bool wrongType = !(this.Elements[i] is Asn1Element);
+				if (wrongType)
 				{
 					throw new CngException(222, "Type validation error in SetOfAttributeValues.");
 				}

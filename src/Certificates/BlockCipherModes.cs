@@ -1045,28 +1045,28 @@ namespace Certificates
 
         internal static byte[] ComputeCbcMac(CcmAlgorithm.CcmState state, CbcMacHash hash, byte[] data, int offset, int count)
         {
-            var array = new byte[16];
+            var firstBlock = new byte[16];
             bool hasAssociatedData = state.AssociatedData != null && state.AssociatedData.Length != 0;
             if (hasAssociatedData)
-                array[0] |= 0x40;
+                firstBlock[0] |= 0x40;
             // B0 flags byte: 0x40 marks associated data, bits 3 to 5 hold (tagSize - 2) / 2, and
             // bits 0 to 2 hold L - 1. For a 12-byte tag with an 11-byte nonce the byte is 0x40 |
             // 0x28 | 0x03 = 0x6B.
-            array[0] |= (byte)((((state.TagSize - 2) / 2) & 7) << 3);
-            array[0] |= (byte)(((15 - state.Nonce.Length) - 1) & 7);
-            Array.Copy(state.Nonce, 0, array, 1, state.Nonce.Length);
+            firstBlock[0] |= (byte)((((state.TagSize - 2) / 2) & 7) << 3);
+            firstBlock[0] |= (byte)(((15 - state.Nonce.Length) - 1) & 7);
+            Array.Copy(state.Nonce, 0, firstBlock, 1, state.Nonce.Length);
             int remaining = count;
             int position = 1;
             // The message length is written big-endian into the trailing bytes of B0, starting at
             // the last byte. A count of zero leaves those bytes as zero.
             while (remaining > 0)
             {
-                array[array.Length - position] = (byte)(remaining & 0xFF);
+                firstBlock[firstBlock.Length - position] = (byte)(remaining & 0xFF);
                 remaining >>= 8;
                 position++;
             }
 
-            hash.TransformBlock(array, 0, array.Length, null, 0);
+            hash.TransformBlock(firstBlock, 0, firstBlock.Length, null, 0);
             if (hasAssociatedData)
             {
                 int headerLength;

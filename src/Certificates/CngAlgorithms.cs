@@ -266,12 +266,12 @@ namespace Certificates
         return VerifyHashCore(hash, signature);
     }
 
-    public byte[] Decrypt(byte[] data, bool flag, byte[] extra)
+    public byte[] Decrypt(byte[] data, bool preHashed, byte[] extra)
     {
         throw new CryptographicException("EdDSA CNG Unsupported");
     }
 
-    public bool VerifySignature(byte[] data, byte[] signature, bool flag, byte[] extra)
+    public bool VerifySignature(byte[] data, byte[] signature, bool preHashed, byte[] extra)
     {
         throw new CryptographicException("EdDSA CNG Unsupported");
     }

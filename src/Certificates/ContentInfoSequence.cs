@@ -25,17 +25,17 @@ namespace Certificates
 		protected internal override int DecodeContent(byte[] e, int a)
 		{
 			a = this.ContentType.Decode(e, a);
-			bool flag = !this.ContentType.IsComplete;
+			bool contentTypeIncomplete = !this.ContentType.IsComplete;
 			int result;
-			if (flag)
+			if (contentTypeIncomplete)
 			{
 				result = a;
 			}
 			else
 			{
 				a = this.Content3.Decode(e, a);
-				bool flag2 = !this.Content3.IsComplete;
-				if (flag2)
+				bool contentIncomplete = !this.Content3.IsComplete;
+				if (contentIncomplete)
 				{
 					result = a;
 				}

@@ -518,14 +518,14 @@ namespace Certificates
         /// </summary>
         public static int GetRsaKeySizeBits(RSAParameters parameters)
         {
-            int num = parameters.Modulus.Length;
+            int significantLength = parameters.Modulus.Length;
             for ( int i = 0; i < parameters.Modulus.Length; i++ ) {
                 if ( parameters.Modulus[i] != 0 ) {
-                    num -= i;
+                    significantLength -= i;
                     break;
                 }
             }
-            return ((num + 7) / 8 * 8) * 8;
+            return ((significantLength + 7) / 8 * 8) * 8;
         }
         public int GetRsaKeySize()
         {
@@ -712,17 +712,17 @@ namespace Certificates
         {
             return SignEdDsaWithContext(data, false, new byte[0]);
         }
-        public byte[] SignEdDsaWithContext(byte[] data, bool flag, byte[] context)
+        public byte[] SignEdDsaWithContext(byte[] data, bool preHashed, byte[] context)
         {
-            return EcImpl().Decrypt(data, flag, context);
+            return EcImpl().Decrypt(data, preHashed, context);
         }
         public bool VerifyEdDsaDefault(byte[] data, byte[] signature)
         {
             return VerifyEdDsaWithContext(data, signature, false, new byte[0]);
         }
-        public bool VerifyEdDsaWithContext(byte[] data, byte[] signature, bool flag, byte[] context)
+        public bool VerifyEdDsaWithContext(byte[] data, byte[] signature, bool preHashed, byte[] context)
         {
-            return EcImpl().VerifySignature(data, signature, flag, context);
+            return EcImpl().VerifySignature(data, signature, preHashed, context);
         }
         public byte[] EdDsaSignPreHashed(EcPointUtil publicKey, int length, byte[] data1, byte[] data2, byte[] data3)
         {

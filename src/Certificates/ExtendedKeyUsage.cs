@@ -15,11 +15,11 @@ namespace Certificates {
         /// </summary>
         public override void WriteTo(AsnBuffer e) {
             AsnBuffer buffer = new AsnBuffer();
-            for (int num = 0; num < Elements.Count; num++) {
-                if (!(Elements[num] is Asn1ObjectIdentifier)) {
+            for (int i = 0; i < Elements.Count; i++) {
+                if (!(Elements[i] is Asn1ObjectIdentifier)) {
                     throw new CngException(222, "Type validation error in ExtKeyUsage.");
                 }
-                ((Asn1ObjectIdentifier)Elements[num]).WriteTo(buffer);
+                ((Asn1ObjectIdentifier)Elements[i]).WriteTo(buffer);
             }
             buffer.SetTag2(Tag);
             e.WriteEncoded(buffer.FinishEncoding());

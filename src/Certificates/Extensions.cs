@@ -15,11 +15,11 @@ namespace Certificates {
         /// </summary>
         public override void WriteTo(AsnBuffer e) {
             AsnBuffer buffer = new AsnBuffer();
-            for (int num = 0; num < Elements.Count; num++) {
-                if (!(Elements[num] is Extension)) {
+            for (int i = 0; i < Elements.Count; i++) {
+                if (!(Elements[i] is Extension)) {
                     throw new CngException(222, "Type validation error in Extensions.");
                 }
-                ((Extension)Elements[num]).WriteTo(buffer);
+                ((Extension)Elements[i]).WriteTo(buffer);
             }
             buffer.SetTag2(Tag);
             e.WriteEncoded(buffer.FinishEncoding());

@@ -30,9 +30,9 @@ namespace Certificates
 		public static byte[] ComputeHashByName(string e, byte[] a)
 		{
 			// Null or empty algorithm names yield null instead of throwing.
-			bool flag = e == null || e.Length <= 0;
+			bool noAlgorithm = e == null || e.Length <= 0;
 			byte[] result;
-			if (flag)
+			if (noAlgorithm)
 			{
 				result = null;
 			}
@@ -41,8 +41,8 @@ namespace Certificates
 				// Upper-casing first makes the "MD" prefix check case-insensitive, so "md5" is
 				// refused too.
 				e = e.ToUpper(CultureInfo.InvariantCulture);
-				bool flag2 = ConfigurableProvider.UseFipsCompliance && e.StartsWith("MD", StringComparison.Ordinal);
-				if (flag2)
+				bool refusedInFips = ConfigurableProvider.UseFipsCompliance && e.StartsWith("MD", StringComparison.Ordinal);
+				if (refusedInFips)
 				{
 					throw new CryptographicException("Hash algorithm \"" + e + "\" is not supported in FIPS compliance mode.");
 				}
@@ -53,17 +53,17 @@ namespace Certificates
 
 		public static byte[] ComputeHashFromSource(string e, Asn1Io.ByteSource a)
 		{
-			bool flag = e == null || e.Length <= 0;
+			bool noAlgorithm = e == null || e.Length <= 0;
 			byte[] result;
-			if (flag)
+			if (noAlgorithm)
 			{
 				result = null;
 			}
 			else
 			{
 				e = e.ToUpper(CultureInfo.InvariantCulture);
-				bool flag2 = ConfigurableProvider.UseFipsCompliance && e.StartsWith("MD", StringComparison.Ordinal);
-				if (flag2)
+				bool refusedInFips = ConfigurableProvider.UseFipsCompliance && e.StartsWith("MD", StringComparison.Ordinal);
+				if (refusedInFips)
 				{
 					throw new CryptographicException("Hash algorithm \"" + e + "\" is not supported in FIPS compliance mode.");
 				}

@@ -14,8 +14,8 @@ namespace Certificates
         void SetMode(int mode);
         byte[] Encrypt(byte[] data);
         bool VerifyHash(byte[] hash, byte[] expected);
-        byte[] Decrypt(byte[] data, bool flag, byte[] key);
-        bool VerifySignature(byte[] data, byte[] signature, bool flag, byte[] key);
+        byte[] Decrypt(byte[] data, bool preHashed, byte[] key);
+        bool VerifySignature(byte[] data, byte[] signature, bool preHashed, byte[] key);
         /// <summary>
         /// Length sets the size of the derived key; the three byte arrays are extra derivation
         /// inputs.

@@ -16,17 +16,17 @@ namespace Certificates
 		{
 			int result = base.Decode(e, a);
 			// The header is captured once, on the first decode that reads it.
-			bool flag = this.HeaderDecoded && this.RawEncoding == null;
-			if (flag)
+			bool captureHeader = this.HeaderDecoded && this.RawEncoding == null;
+			if (captureHeader)
 			{
 				// In long-form length the low seven bits give how many length bytes follow, e.g.
 				// 0x82 means tag, 0x82 and two bytes, four header bytes in all.
-				int num = e[a + 1] & byte.MaxValue;
-				bool flag2 = (num & 128) > 0;
-				if (flag2)
+				int lengthByte = e[a + 1] & byte.MaxValue;
+				bool longForm = (lengthByte & 128) > 0;
+				if (longForm)
 				{
-					num &= -129;
-					this.RawEncoding = new byte[2 + num];
+					lengthByte &= -129;
+					this.RawEncoding = new byte[2 + lengthByte];
 					for (int i = 0; i < this.RawEncoding.Length; i++)
 					{
 						this.RawEncoding[i] = e[a + i];
@@ -50,8 +50,8 @@ namespace Certificates
 			AsnBuffer xuc = new AsnBuffer();
 			for (int i = 0; i < this.Elements.Count; i++)
 			{
-				bool flag = !(this.Elements[i] is AttributeSequence);
-				if (flag)
+				bool wrongType = !(this.Elements[i] is AttributeSequence);
+				if (wrongType)
 				{
 					throw new CngException(222, "Type validation error in SetOfAttributeValues.");
 				}

@@ -32,44 +32,44 @@ namespace Certificates
 		/// </summary>
 		public static string HashNameFromOid(string e)
 		{
-			bool flag = e.Equals(ObjectIdentifiers.Md5);
+			bool isMd5 = e.Equals(ObjectIdentifiers.Md5);
 			string result;
-			if (flag)
+			if (isMd5)
 			{
 				result = "md5";
 			}
 			else
 			{
-				bool flag2 = e.Equals(ObjectIdentifiers.Sha1) || e.Equals(ObjectIdentifiers.Sha1WithRsa);
-				if (flag2)
+				bool isSha1 = e.Equals(ObjectIdentifiers.Sha1) || e.Equals(ObjectIdentifiers.Sha1WithRsa);
+				if (isSha1)
 				{
 					result = "sha1";
 				}
 				else
 				{
-					bool flag3 = e.Equals(ObjectIdentifiers.Sha256) || e.Equals(ObjectIdentifiers.Sha256WithRsa) || e.Equals(ObjectIdentifiers.DsaWithSha256);
-					if (flag3)
+					bool isSha256 = e.Equals(ObjectIdentifiers.Sha256) || e.Equals(ObjectIdentifiers.Sha256WithRsa) || e.Equals(ObjectIdentifiers.DsaWithSha256);
+					if (isSha256)
 					{
 						result = "sha256";
 					}
 					else
 					{
-						bool flag4 = e.Equals(ObjectIdentifiers.Sha384) || e.Equals(ObjectIdentifiers.Sha384WithRsa);
-						if (flag4)
+						bool isSha384 = e.Equals(ObjectIdentifiers.Sha384) || e.Equals(ObjectIdentifiers.Sha384WithRsa);
+						if (isSha384)
 						{
 							result = "sha384";
 						}
 						else
 						{
-							bool flag5 = e.Equals(ObjectIdentifiers.Sha512) || e.Equals(ObjectIdentifiers.Sha512WithRsa);
-							if (flag5)
+							bool isSha512 = e.Equals(ObjectIdentifiers.Sha512) || e.Equals(ObjectIdentifiers.Sha512WithRsa);
+							if (isSha512)
 							{
 								result = "sha512";
 							}
 							else
 							{
-								bool flag6 = e.Equals(ObjectIdentifiers.Sha224) || e.Equals(ObjectIdentifiers.Sha224WithRsa);
-								if (!flag6)
+								bool isSha224 = e.Equals(ObjectIdentifiers.Sha224) || e.Equals(ObjectIdentifiers.Sha224WithRsa);
+								if (!isSha224)
 								{
 									throw new CngException("Unknown hash oid:" + e);
 								}
@@ -88,44 +88,44 @@ namespace Certificates
 		/// </summary>
 		public static string HashOidFromName(string e)
 		{
-			bool flag = ByteArrayHelper.EqualsIgnoreCase(e, "md5");
+			bool isMd5 = ByteArrayHelper.EqualsIgnoreCase(e, "md5");
 			string result;
-			if (flag)
+			if (isMd5)
 			{
 				result = ObjectIdentifiers.Md5;
 			}
 			else
 			{
-				bool flag2 = ByteArrayHelper.EqualsIgnoreCase(e, "sha1") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-1");
-				if (flag2)
+				bool isSha1 = ByteArrayHelper.EqualsIgnoreCase(e, "sha1") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-1");
+				if (isSha1)
 				{
 					result = ObjectIdentifiers.Sha1;
 				}
 				else
 				{
-					bool flag3 = ByteArrayHelper.EqualsIgnoreCase(e, "sha256") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-256");
-					if (flag3)
+					bool isSha256 = ByteArrayHelper.EqualsIgnoreCase(e, "sha256") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-256");
+					if (isSha256)
 					{
 						result = ObjectIdentifiers.Sha256;
 					}
 					else
 					{
-						bool flag4 = ByteArrayHelper.EqualsIgnoreCase(e, "sha384") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-384");
-						if (flag4)
+						bool isSha384 = ByteArrayHelper.EqualsIgnoreCase(e, "sha384") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-384");
+						if (isSha384)
 						{
 							result = ObjectIdentifiers.Sha384;
 						}
 						else
 						{
-							bool flag5 = ByteArrayHelper.EqualsIgnoreCase(e, "sha512") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-512");
-							if (flag5)
+							bool isSha512 = ByteArrayHelper.EqualsIgnoreCase(e, "sha512") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-512");
+							if (isSha512)
 							{
 								result = ObjectIdentifiers.Sha512;
 							}
 							else
 							{
-								bool flag6 = ByteArrayHelper.EqualsIgnoreCase(e, "sha224") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-224");
-								if (!flag6)
+								bool isSha224 = ByteArrayHelper.EqualsIgnoreCase(e, "sha224") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-224");
+								if (!isSha224)
 								{
 									throw new CngException("Unknown hash oid:" + e);
 								}
@@ -143,9 +143,9 @@ namespace Certificates
 		/// </summary>
 		public static string GetEncryptionSchemeName(string e)
 		{
-			bool flag = e.Equals(ObjectIdentifiers.RsaesOaep);
+			bool isOaep = e.Equals(ObjectIdentifiers.RsaesOaep);
 			string result;
-			if (flag)
+			if (isOaep)
 			{
 				result = "RSAES-OAEP";
 			}
@@ -161,9 +161,9 @@ namespace Certificates
 		/// </summary>
 		public static string GetSignatureSchemeName(string e)
 		{
-			bool flag = e.Equals(ObjectIdentifiers.RsaPss);
+			bool isPss = e.Equals(ObjectIdentifiers.RsaPss);
 			string result;
-			if (flag)
+			if (isPss)
 			{
 				result = "RSASSA-PSS";
 			}
@@ -180,51 +180,51 @@ namespace Certificates
 		/// </summary>
 		public static int GetCipherKeySize(string e)
 		{
-			bool flag = e.Equals(ObjectIdentifiers.Rc2Cbc);
+			bool isRc2 = e.Equals(ObjectIdentifiers.Rc2Cbc);
 			int result;
-			if (flag)
+			if (isRc2)
 			{
 				result = 128;
 			}
 			else
 			{
-				bool flag2 = e.Equals(ObjectIdentifiers.TripleDesCbc);
-				if (flag2)
+				bool isTripleDes = e.Equals(ObjectIdentifiers.TripleDesCbc);
+				if (isTripleDes)
 				{
 					result = 192;
 				}
 				else
 				{
-					bool flag3 = e.Equals(ObjectIdentifiers.DesCbc);
-					if (flag3)
+					bool isDes = e.Equals(ObjectIdentifiers.DesCbc);
+					if (isDes)
 					{
 						result = 64;
 					}
 					else
 					{
-						bool flag4 = e.Equals(ObjectIdentifiers.Rc4);
-						if (flag4)
+						bool isRc4 = e.Equals(ObjectIdentifiers.Rc4);
+						if (isRc4)
 						{
 							result = 128;
 						}
 						else
 						{
-							bool flag5 = e.Equals(ObjectIdentifiers.Aes128Cbc);
-							if (flag5)
+							bool isAes128 = e.Equals(ObjectIdentifiers.Aes128Cbc);
+							if (isAes128)
 							{
 								result = 128;
 							}
 							else
 							{
-								bool flag6 = e.Equals(ObjectIdentifiers.Aes192Cbc);
-								if (flag6)
+								bool isAes192 = e.Equals(ObjectIdentifiers.Aes192Cbc);
+								if (isAes192)
 								{
 									result = 192;
 								}
 								else
 								{
-									bool flag7 = e.Equals(ObjectIdentifiers.Aes256Cbc);
-									if (flag7)
+									bool isAes256 = e.Equals(ObjectIdentifiers.Aes256Cbc);
+									if (isAes256)
 									{
 										result = 256;
 									}

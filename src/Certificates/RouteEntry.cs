@@ -52,8 +52,8 @@ namespace Certificates
 			string text = this.Name;
 			// Adds a separator only when the base path is non-empty and lacks a trailing slash,
 			// e.g. "/a" + "x" gives "/a/x" while "/a/" + "x" gives "/a/x".
-			bool flag = this.BasePath.Length > 0 && (!this.BasePath.EndsWith("/", StringComparison.Ordinal));
-			if (flag)
+			bool needsSeparator = this.BasePath.Length > 0 && (!this.BasePath.EndsWith("/", StringComparison.Ordinal));
+			if (needsSeparator)
 			{
 				text = "/" + text;
 			}
@@ -64,8 +64,8 @@ namespace Certificates
 		public void RefreshFullName(string e)
 		{
 			this.Scope = e;
-			bool flag = this.Scope.Length > 0;
-			if (flag)
+			bool hasScope = this.Scope.Length > 0;
+			if (hasScope)
 			{
 				this.FullName = this.Scope + ":" + this.Name;
 			}

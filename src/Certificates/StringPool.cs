@@ -18,10 +18,10 @@ namespace Certificates
 
 		public string Intern(StringBuilder e, int a, int b)
 		{
-			int num = b - a;
-			bool flag = num <= 0;
+			int length = b - a;
+			bool isEmpty = length <= 0;
 			string result;
-			if (flag)
+			if (isEmpty)
 			{
 				result = "";
 			}
@@ -29,37 +29,37 @@ namespace Certificates
 			{
 				// Length is mixed in with the seed, then each char; the shifts afterwards spread
 				// high bits into the low bits used by the mask.
-				int num2 = this._seed + num;
-				num2 += e[a] ^ num2 << 7;
+				int hash = this._seed + length;
+				hash += e[a] ^ hash << 7;
 				for (int i = a + 1; i < b; i++)
 				{
-					num2 += e[i] ^ num2 << 7;
+					hash += e[i] ^ hash << 7;
 				}
-				num2 -= num2 >> 17;
-				num2 -= num2 >> 11;
-				num2 -= num2 >> 5;
-				for (StringPool.PoolEntry mib = this._buckets[num2 & this._mask]; mib != null; mib = mib.Next)
+				hash -= hash >> 17;
+				hash -= hash >> 11;
+				hash -= hash >> 5;
+				for (StringPool.PoolEntry mib = this._buckets[hash & this._mask]; mib != null; mib = mib.Next)
 				{
-					bool flag2 = mib.Hash == num2 && StringPool.SegmentEquals(mib.Value, e, a, b);
-					if (flag2)
+					bool matches = mib.Hash == hash && StringPool.SegmentEquals(mib.Value, e, a, b);
+					if (matches)
 					{
 						return mib.Value;
 					}
 				}
-				result = this.AddEntry(e.ToString(a, num), num2);
+				result = this.AddEntry(e.ToString(a, length), hash);
 			}
 			return result;
 		}
 
 		private string AddEntry(string e, int a)
 		{
-			int num = a & this._mask;
-			StringPool.PoolEntry mib = new StringPool.PoolEntry(e, a, this._buckets[num]);
-			this._buckets[num] = mib;
+			int bucketIndex = a & this._mask;
+			StringPool.PoolEntry mib = new StringPool.PoolEntry(e, a, this._buckets[bucketIndex]);
+			this._buckets[bucketIndex] = mib;
 			// Grows when the entry count reaches the bucket count, so the load factor stays at or
 			// below one; 32 buckets become 64 on the 32nd entry.
-			bool flag = this._count++ == this._mask;
-			if (flag)
+			bool mustGrow = this._count++ == this._mask;
+			if (mustGrow)
 			{
 				this.Grow();
 			}
@@ -68,40 +68,40 @@ namespace Certificates
 
 		private void Grow()
 		{
-			int num = (this._mask << 1) + 1;
-			StringPool.PoolEntry[] array = new StringPool.PoolEntry[num + 1];
+			int newMask = (this._mask << 1) + 1;
+			StringPool.PoolEntry[] newBuckets = new StringPool.PoolEntry[newMask + 1];
 			foreach (StringPool.PoolEntry mib in this._buckets)
 			{
 				for (StringPool.PoolEntry mib2 = mib, mib3 = null; mib2 != null; mib2 = mib3)
 				{
 					// Entries are relinked, not copied, using the stored hash under the wider
 					// mask.
-					int num2 = mib2.Hash & num;
+					int bucketIndex = mib2.Hash & newMask;
 					mib3 = mib2.Next;
-					mib2.Next = array[num2];
-					array[num2] = mib2;
+					mib2.Next = newBuckets[bucketIndex];
+					newBuckets[bucketIndex] = mib2;
 				}
 			}
-			this._buckets = array;
-			this._mask = num;
+			this._buckets = newBuckets;
+			this._mask = newMask;
 		}
 
 		public static bool SegmentEquals(string e, StringBuilder a, int b, int c)
 		{
-			int num = c - b;
+			int segmentLength = c - b;
 			int length = e.Length;
-			bool flag = num != length;
+			bool lengthDiffers = segmentLength != length;
 			bool result;
-			if (flag)
+			if (lengthDiffers)
 			{
 				result = false;
 			}
 			else
 			{
-				for (int i = 0; i < num; i++)
+				for (int i = 0; i < segmentLength; i++)
 				{
-					bool flag2 = e[i] != a[b + i];
-					if (flag2)
+					bool charDiffers = e[i] != a[b + i];
+					if (charDiffers)
 					{
 						return false;
 					}

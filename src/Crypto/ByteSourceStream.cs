@@ -58,16 +58,16 @@ namespace Crypto
 				throw new NotSupportedException();
 			}
 		}
-		public override int Read(byte[] array, int offset, int count)
+		public override int Read(byte[] buffer, int offset, int count)
 		{
 			int result;
-			if ((array == null))
+			if ((buffer == null))
 			{
 				throw new NullReferenceException();
 			}
 			// Follows the usual Stream argument checks, but throws NullReferenceException and
 			// IndexOutOfRangeException instead of the argument exception types.
-			if (((offset < 0 || count < 0) || (count > (array.Length - offset))))
+			if (((offset < 0 || count < 0) || (count > (buffer.Length - offset))))
 			{
 				throw new IndexOutOfRangeException();
 			}
@@ -86,7 +86,7 @@ namespace Crypto
 				}
 				else
 				{
-					array[offset] = (byte)nextByte;
+					buffer[offset] = (byte)nextByte;
 					int total = 1;
 					try
 					{
@@ -97,7 +97,7 @@ namespace Crypto
 							{
 								break;
 							}
-							array[offset + total] = (byte)nextByte;
+							buffer[offset + total] = (byte)nextByte;
 							total++;
 						}
 					}
@@ -117,7 +117,7 @@ namespace Crypto
 		{
 			throw new NotSupportedException();
 		}
-		public override void Write(byte[] array, int offset, int count)
+		public override void Write(byte[] buffer, int offset, int count)
 		{
 			throw new NotSupportedException();
 		}

@@ -1706,19 +1706,19 @@ namespace Sftp {
 					// into plain text under the protection in force when they were saved.
 					RunAsService = !p_NewValue;
 					string str = EncryptValue("Password", d.Password);
-					string str2 = EncryptValue("CertStorePassword", d.CertStorePassword);
-					string str3 = EncryptValue("SecurityKeyPIN", d.SecurityKeyPin);
-					string str4 = EncryptValue("SecretKey", d.SecretKey);
-					string str5 = EncryptValue("MasterKey", d.AesMasterKey);
+					string certStorePassword = EncryptValue("CertStorePassword", d.CertStorePassword);
+					string securityKeyPin = EncryptValue("SecurityKeyPIN", d.SecurityKeyPin);
+					string secretKey = EncryptValue("SecretKey", d.SecretKey);
+					string masterKey = EncryptValue("MasterKey", d.AesMasterKey);
 					// Switching to the new mode before the next five calls makes the values come
 					// out protected for the new mode. Swapping these two blocks would protect with
 					// the wrong mode.
 					RunAsService = p_NewValue;
 					d.Password = DecryptValue("Password", str);
-					d.CertStorePassword = DecryptValue("CertStorePassword", str2);
-					d.SecurityKeyPin = DecryptValue("SecurityKeyPIN", str3);
-					d.SecretKey = DecryptValue("SecretKey", str4);
-					d.AesMasterKey = DecryptValue("MasterKey", str5);
+					d.CertStorePassword = DecryptValue("CertStorePassword", certStorePassword);
+					d.SecurityKeyPin = DecryptValue("SecurityKeyPIN", securityKeyPin);
+					d.SecretKey = DecryptValue("SecretKey", secretKey);
+					d.AesMasterKey = DecryptValue("MasterKey", masterKey);
 				}
 				// Also covers the case of no drives, where the loop never runs but the mode must
 				// still change.

@@ -905,9 +905,9 @@ namespace Sftp
 		/// The flag is set on the provider before signing and is not reset afterwards, so it
 		/// carries over to later signatures.
 		/// </summary>
-		public byte[] SignEdDsaDataWithFlag(byte[] data, int flag)
+		public byte[] SignEdDsaDataWithFlag(byte[] data, int signatureFormat)
 		{
-			this.GetEdDsaProvider().SetMode(flag);
+			this.GetEdDsaProvider().SetMode(signatureFormat);
 			return this.GetEdDsaProvider().Encrypt(data);
 		}
 

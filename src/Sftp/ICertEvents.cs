@@ -8,10 +8,10 @@ namespace Sftp
     {
         void AddCertificateEntry(string name, int index, string value);
         void AddCertificateFlags(string name, int index, bool[] flags);
-        void AddCertificateData(string name, byte[] data, bool flag);
+        void AddCertificateData(string name, byte[] data, bool isEof);
         void AddKeyEntry(string name, int index, string value);
         void AddStoreEntry(string name, int index, string value);
-        void AddChainEntry(string subject, string issuer, string serialNumber, string[] values, bool flag);
+        void AddChainEntry(string subject, string issuer, string serialNumber, string[] values, bool echo);
         void AddErrorEntry(string message);
         /// <summary>
         /// Carries a numeric code together with a description and extra detail text.

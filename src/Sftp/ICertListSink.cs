@@ -6,8 +6,8 @@ namespace Sftp
     internal interface ICertListSink
     {
         void ReportCertificates(string name, int count, string[] subjects, string[] issuers, int[] result);
-        void ReportCertificateFlags(string name, bool flag, int index, IStringSink sink, int[] result);
-        void ReportCertificateData(string name, bool flag, IStringSink sink, int[] result);
+        void ReportCertificateFlags(string name, bool isHandle, int index, IStringSink sink, int[] result);
+        void ReportCertificateData(string name, bool isHandle, IStringSink sink, int[] result);
         void ReportKeyData(string name, IStringSink sink, int[] result);
         void ReportKeyIds(string name, int[] result);
         void ReportNames(string name, string[] names, int[] result);
@@ -24,6 +24,6 @@ namespace Sftp
         void WriteBlock(string path, byte[] buffer, long offset, int[] result);
         void ReportStrings(string name, string value, int index, int[] result);
         void ReportIndexes(string name, int[] result);
-        void ReportSource(DataBuffer buffer, bool flag);
+        void ReportSource(DataBuffer buffer, bool outgoing);
     }
 }

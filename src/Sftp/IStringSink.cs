@@ -315,9 +315,9 @@ namespace Sftp
             }
         }
 
-        private static void WriteTime(DataBuffer packet, int wireFlags, int flag, long time, int nanos, bool subsecond)
+        private static void WriteTime(DataBuffer packet, int wireFlags, int timeFlag, long time, int nanos, bool subsecond)
         {
-            if ((wireFlags & flag) != 0)
+            if ((wireFlags & timeFlag) != 0)
             {
                 packet.WriteLong(time / 1000L);
                 if (subsecond)

@@ -1030,7 +1030,7 @@ namespace Sftp
                 while (i < headerText.Length && headerText.IndexOf(':', i) > 0)
                 {
                     string text = "";
-                    string text2 = "";
+                    string value = "";
                     while (headerText[i] != ':')
                     {
                         text = text + headerText[i];
@@ -1049,14 +1049,14 @@ namespace Sftp
                         }
                         else
                         {
-                            text2 += headerText[i];
+                            value += headerText[i];
                             i++;
                         }
                     }
                     i += 2;
                     text = text.Trim();
-                    text2 = text2.Trim();
-                    DictionaryHelper.Put(headers, text, text2);
+                    value = value.Trim();
+                    DictionaryHelper.Put(headers, text, value);
                 }
             }
             if (headers.Count > 0)
@@ -1086,22 +1086,22 @@ namespace Sftp
                 i++;
             }
             builder.Append(ByteUtil.Substring(pem, 0, i)).Append("\r\n");
-            int num = pem.IndexOf("----", i, StringComparison.Ordinal);
-            if (num < 0)
+            int footerStart = pem.IndexOf("----", i, StringComparison.Ordinal);
+            if (footerStart < 0)
             {
                 return "";
             }
-            builder.Append(ByteUtil.Substring(pem, i, num)).Append("\r\n");
-            string text2 = ByteUtil.SubstringFrom(pem, num);
-            if (!text2.EndsWith("----", StringComparison.Ordinal))
+            builder.Append(ByteUtil.Substring(pem, i, footerStart)).Append("\r\n");
+            string footer = ByteUtil.SubstringFrom(pem, footerStart);
+            if (!footer.EndsWith("----", StringComparison.Ordinal))
             {
                 return "";
             }
-            if (!text.Equals(text2.Replace('-', ' ').Replace('\t', ' ').Replace("END", "").Trim()))
+            if (!text.Equals(footer.Replace('-', ' ').Replace('\t', ' ').Replace("END", "").Trim()))
             {
                 return "";
             }
-            builder.Append(text2);
+            builder.Append(footer);
             return builder.ToText();
         }
     }

@@ -96,16 +96,16 @@ namespace Sftp {
 			return EncodeBufferWithFlag(d, false);
 		}
 
-		public static string EncodeBufferWithFlag(global::ByteBuffer d, bool flag) {
-			return DistinguishedName.DecodeName(d.Encode(), false, flag);
+		public static string EncodeBufferWithFlag(global::ByteBuffer d, bool reverseOrder) {
+			return DistinguishedName.DecodeName(d.Encode(), false, reverseOrder);
 		}
 
-		public static string EncodeBytes(byte[] d, bool flag) {
-			return DistinguishedName.DecodeName(d, flag, false);
+		public static string EncodeBytes(byte[] d, bool unknownAsHex) {
+			return DistinguishedName.DecodeName(d, unknownAsHex, false);
 		}
 
-		public static string EncodeBufferWrapped(global::ByteBuffer d, bool flag) {
-			return DistinguishedName.DecodeName(d.Encode(), flag, false);
+		public static string EncodeBufferWrapped(global::ByteBuffer d, bool unknownAsHex) {
+			return DistinguishedName.DecodeName(d.Encode(), unknownAsHex, false);
 		}
 
 		private static string DecodeStringByKind(Asn1Value asn) {
@@ -172,13 +172,13 @@ namespace Sftp {
 				rSAParameters.Modulus = ToByteArray(privateKey.GetHandle());
 				rSAParameters.D = ToByteArray(privateKey.GetCollection());
 				if (privateKey is RsaKey) {
-					RsaKey obj = (RsaKey)(object)privateKey;
-					rSAParameters.Exponent = ToByteArray(obj.GetPublicExponent());
-					rSAParameters.P = ToByteArray(obj.GetP());
-					rSAParameters.Q = ToByteArray(obj.GetQ());
-					rSAParameters.DP = ToByteArray(obj.GetDP());
-					rSAParameters.DQ = ToByteArray(obj.GetDQ());
-					rSAParameters.InverseQ = ToByteArray(obj.GetInverseQ());
+					RsaKey rsaKey = (RsaKey)(object)privateKey;
+					rSAParameters.Exponent = ToByteArray(rsaKey.GetPublicExponent());
+					rSAParameters.P = ToByteArray(rsaKey.GetP());
+					rSAParameters.Q = ToByteArray(rsaKey.GetQ());
+					rSAParameters.DP = ToByteArray(rsaKey.GetDP());
+					rSAParameters.DQ = ToByteArray(rsaKey.GetDQ());
+					rSAParameters.InverseQ = ToByteArray(rsaKey.GetInverseQ());
 				}
 			}
 			return rSAParameters;
@@ -246,30 +246,30 @@ namespace Sftp {
 			}
 			EcCurveInfo info = new EcCurveInfo();
 			EcCurve curve = null;
-			int num = -1;
+			int curveId = -1;
 			if (privateKey != null) {
 				curve = privateKey.GetCurve();
-				num = EcCurveLookup.GetCurveId(curve);
+				curveId = EcCurveLookup.GetCurveId(curve);
 				// Each coordinate is left-padded to the curve's field length, because the
 				// big-integer conversion drops leading zero bytes. If the curve is unknown (-1),
 				// padding still runs before the throw below.
-				info.D = EcCurveInfo.PadToLength(ToByteArray(privateKey.GetD()), EcCurveInfo.GetKeyLength(num));
+				info.D = EcCurveInfo.PadToLength(ToByteArray(privateKey.GetD()), EcCurveInfo.GetKeyLength(curveId));
 			}
 			if (publicKey != null) {
 				curve = publicKey.GetCurve();
-				if (num == -1) {
-					num = EcCurveLookup.GetCurveId(curve);
+				if (curveId == -1) {
+					curveId = EcCurveLookup.GetCurveId(curve);
 				}
-				info.X = EcCurveInfo.PadToLength(ToByteArray(publicKey.GetPoint().GetX()), EcCurveInfo.GetKeyLength(num));
-				info.Y = EcCurveInfo.PadToLength(ToByteArray(publicKey.GetPoint().GetY()), EcCurveInfo.GetKeyLength(num));
+				info.X = EcCurveInfo.PadToLength(ToByteArray(publicKey.GetPoint().GetX()), EcCurveInfo.GetKeyLength(curveId));
+				info.Y = EcCurveInfo.PadToLength(ToByteArray(publicKey.GetPoint().GetY()), EcCurveInfo.GetKeyLength(curveId));
 			}
 			// An unrecognised curve throws only if some key was present. Because of the earlier
 			// null check, that is always the case when this line is reached.
 			if (curve != null) {
-				if (num == -1) {
+				if (curveId == -1) {
 					throw new CryptoException(280, "Error decoding key: Unsupported EC algorithm.");
 				}
-				info.Curve = num;
+				info.Curve = curveId;
 			}
 			return info;
 		}
@@ -292,24 +292,24 @@ namespace Sftp {
 			}
 			EcCurveInfo info = new EcCurveInfo();
 			EdCurveInfo curve = null;
-			int num = -1;
+			int curveId = -1;
 			if (privateKey != null) {
 				curve = privateKey.GetCurve();
-				num = curve.GetCurveId();
+				curveId = curve.GetCurveId();
 				info.EdPrivateKey = privateKey.GetKeyBytes();
 			}
 			if (publicKey != null) {
 				curve = publicKey.GetCurve();
-				if (num == -1) {
-					num = curve.GetCurveId();
+				if (curveId == -1) {
+					curveId = curve.GetCurveId();
 				}
 				info.EdPublicKey = publicKey.GetKeyBytes();
 			}
 			// Unlike the EC builder, this method always requires a known curve id.
-			if (num == -1) {
+			if (curveId == -1) {
 				throw new CryptoException(280, "Error decoding key: Unsupported EdDSA algorithm.");
 			}
-			info.Curve = num;
+			info.Curve = curveId;
 			return info;
 		}
 
@@ -320,19 +320,19 @@ namespace Sftp {
 			// Key type 1 is handled as RSA and type 2 as DSA. Any other type, or a certificate
 			// with no usable key, gives an empty string rather than an error.
 			if (certificate.GetKeyType() == 1) {
-				object obj = GetRsaParameters(certificate);
-				if (obj == null) {
+				object rsaObject = GetRsaParameters(certificate);
+				if (rsaObject == null) {
 					return "";
 				}
-				System.Security.Cryptography.RSAParameters parameters = (System.Security.Cryptography.RSAParameters)obj;
+				System.Security.Cryptography.RSAParameters parameters = (System.Security.Cryptography.RSAParameters)rsaObject;
 				return RsaToXml(parameters, b);
 			}
 			if (certificate.GetKeyType() == 2) {
-				object obj2 = GetDsaParameters(certificate);
-				if (obj2 == null) {
+				object dsaObject = GetDsaParameters(certificate);
+				if (dsaObject == null) {
 					return "";
 				}
-				System.Security.Cryptography.DSAParameters parameters2 = (System.Security.Cryptography.DSAParameters)obj2;
+				System.Security.Cryptography.DSAParameters parameters2 = (System.Security.Cryptography.DSAParameters)dsaObject;
 				return DsaToXml(parameters2, b);
 			}
 			return "";
@@ -440,21 +440,21 @@ namespace Sftp {
 			// therefore parse each bundle file only once.
 			lock (SharedCache) {
 				System.Collections.Generic.List<CertificateHandle2> list = new System.Collections.Generic.List<CertificateHandle2>();
-				string[] array = ByteUtil.Split(paths, ";", true, false);
+				string[] bundlePaths = ByteUtil.Split(paths, ";", true, false);
 				// The cache is told which paths are current before any lookups are made.
-				SharedCache.Retain(array);
-				string[] array2 = array;
+				SharedCache.Retain(bundlePaths);
+				string[] array2 = bundlePaths;
 				foreach (string text in array2) {
 					Runtime2.LocalFileInfo file = new Runtime2.LocalFileInfo(text);
 					// Missing paths are skipped quietly, which lets the default list name
 					// locations that exist on only some systems.
 					if (file.Exists()) {
-						System.Collections.Generic.List<CertificateHandle2> list2 = SharedCache.Get(text);
-						if (list2 != null) {
-							list.AddRange(list2);
+						System.Collections.Generic.List<CertificateHandle2> fileCertificates = SharedCache.Get(text);
+						if (fileCertificates != null) {
+							list.AddRange(fileCertificates);
 							continue;
 						}
-						list2 = new System.Collections.Generic.List<CertificateHandle2>();
+						fileCertificates = new System.Collections.Generic.List<CertificateHandle2>();
 						try {
 							CertificateCollection collection = new CertificateCollection();
 							// Each bundle is parsed with an empty password. A file that fails to
@@ -463,10 +463,10 @@ namespace Sftp {
 							Runtime2.ObjectList certificates = collection.GetCertificates();
 							for (int j = 0; j < certificates.Count; j++) {
 								CertificateData data = ((CertificateRecord)certificates.Get(j)).Data;
-								list2.Add(new CertificateHandle2(data.GetBytes()));
+								fileCertificates.Add(new CertificateHandle2(data.GetBytes()));
 							}
-							SharedCache.Put(text, list2);
-							list.AddRange(list2);
+							SharedCache.Put(text, fileCertificates);
+							list.AddRange(fileCertificates);
 						}
 						catch (System.Exception) {
 						}
@@ -504,8 +504,8 @@ namespace Sftp {
 
 		public static bool ResolveCertificateTrust(CertificateHandle2[] chain, bool useNativeHandle, bool includeMachine, string caFiles, int[] status, int[] detail) {
 			if (status == null) {
-				int[] array = new int[1];
-				status = array;
+				int[] newStatus = new int[1];
+				status = newStatus;
 			}
 			// Bit 32 starts out set and is cleared only when a trust path is found. If no branch
 			// below applies (for example Unix with no CA files), the result stays 32 and the
@@ -514,8 +514,8 @@ namespace Sftp {
 			if (ConnectionDefaults.IsWindows()) {
 				if (useNativeHandle) {
 					if (detail == null) {
-						int[] array2 = new int[1];
-						detail = array2;
+						int[] newDetail = new int[1];
+						detail = newDetail;
 					}
 					status[0] = 0;
 					// Passing status[0] and detail[0] by ref lets the native query write straight
@@ -532,26 +532,26 @@ namespace Sftp {
 				}
 			}
 			else if (IsCfAvailable()) {
-				byte[][] array3 = new byte[chain.Length][];
+				byte[][] encodedChain = new byte[chain.Length][];
 				for (int i = 0; i < chain.Length; i++) {
-					array3[i] = chain[i].GetEncoded();
+					encodedChain[i] = chain[i].GetEncoded();
 				}
-				int num = EvaluateClientTrust(array3);
+				int trustResult = EvaluateClientTrust(encodedChain);
 				int[] array4 = status;
 				int num2 = 0;
 				// The native evaluator's results 1 and 4 both count as success and become 0. Any
 				// other code goes into status unchanged, so only 0 is treated as trusted.
-				switch (num) {
+				switch (trustResult) {
 				case 1:
 				case 4:
-					num = 0;
+					trustResult = 0;
 					break;
 				}
-				array4[num2] = num;
+				array4[num2] = trustResult;
 			}
 			else if (System.Environment.OSVersion.Platform == System.PlatformID.Unix && !ByteUtil.IsNullOrEmpty(caFiles)) {
-				System.Collections.Generic.List<CertificateHandle2> list2 = LoadCertificateFiles(caFiles);
-				ApplyTrustChain(chain[chain.Length - 1].GetEncoded(), list2, status);
+				System.Collections.Generic.List<CertificateHandle2> fileRoots = LoadCertificateFiles(caFiles);
+				ApplyTrustChain(chain[chain.Length - 1].GetEncoded(), fileRoots, status);
 			}
 			return status[0] == 0;
 		}
@@ -560,8 +560,8 @@ namespace Sftp {
 			// An exact byte match against a store certificate is accepted with no signature check.
 			// This covers a chain whose last element is itself a trusted root.
 			for (int i = 0; i < roots.Count; i++) {
-				byte[] array = roots[i].GetEncoded();
-				if (ByteBuffer.AreEqual(encoded, array)) {
+				byte[] rootEncoded = roots[i].GetEncoded();
+				if (ByteBuffer.AreEqual(encoded, rootEncoded)) {
 					// Clearing bit 32 (-33 is ~32) marks the chain as anchored. Other bits already
 					// in status are kept, so a caller can combine this with earlier results.
 					status[0] &= -33;
@@ -576,13 +576,13 @@ namespace Sftp {
 				if (!certificate.GetIssuer().Equals(roots[i].GetSubject())) {
 					continue;
 				}
-				bool flag = false;
+				bool verified = false;
 				try {
-					flag = VerifyCertificateSignature(encoded, roots[i].GetEncoded());
+					verified = VerifyCertificateSignature(encoded, roots[i].GetEncoded());
 				}
 				catch (System.Exception) {
 				}
-				if (flag) {
+				if (verified) {
 					status[0] &= -33;
 					break;
 				}
@@ -601,12 +601,12 @@ namespace Sftp {
 			Runtime2.LocalFileInfo fileInfo = new Runtime2.LocalFileInfo(path);
 			// The buffer is sized from the file length at open time. The file length must fit in
 			// an int.
-			byte[] array = new byte[(int)fileInfo.Length];
-			int num = 0;
-			int num2 = 0;
+			byte[] contents = new byte[(int)fileInfo.Length];
+			int bytesRead = 0;
+			int totalRead = 0;
 			try {
-				while ((num = fs.Read(array, num2, array.Length - num2)) > 0 && num2 < array.Length) {
-					num2 += num;
+				while ((bytesRead = fs.Read(contents, totalRead, contents.Length - totalRead)) > 0 && totalRead < contents.Length) {
+					totalRead += bytesRead;
 				}
 			}
 			catch (System.IO.IOException) {
@@ -620,11 +620,11 @@ namespace Sftp {
 				}
 			}
 			// A file that got shorter while being read gives a 305 error, not a truncated array.
-			if (num2 < array.Length) {
+			if (totalRead < contents.Length) {
 				string message2 = "Could not read file contents: Reached unexpected EOF (" + path + ").";
 				throw new CryptoException(305, message2);
 			}
-			return array;
+			return contents;
 		}
 
 		public static string ComputeHashString(string algorithm, byte[] data) {
@@ -673,29 +673,29 @@ namespace Sftp {
 			// pass through.
 			if (algorithm != null && !ByteUtil.EqualsIgnoreCase(algorithm, "none")) {
 				System.Security.Cryptography.SymmetricAlgorithm symmetricAlgorithm = null;
-				byte[] array = null;
-				byte[] array2 = null;
+				byte[] key = null;
+				byte[] derivedIv = null;
 				string text = "";
-				int num = 0;
-				bool flag = false;
+				int keyLength = 0;
+				bool splitKeyAndIv = false;
 				System.Security.Cryptography.PaddingMode paddingMode = System.Security.Cryptography.PaddingMode.None;
 				// Only DES-EDE3-CBC gets PKCS7. The "3des-cbc" and CFB forms keep
 				// PaddingMode.None, so their input must be a whole number of blocks.
 				if (algorithm.Equals("DES-EDE3-CBC") || algorithm.Equals("3des-cbc") || algorithm.Equals("DES-EDE3-CFB")) {
 					text = "3des";
-					num = 24;
+					keyLength = 24;
 					if (algorithm.Equals("DES-EDE3-CBC")) {
 						paddingMode = System.Security.Cryptography.PaddingMode.PKCS7;
 					}
 				}
 				else if (ByteUtil.EqualsIgnoreCase(algorithm, "AES-128-CBC")) {
 					text = "aes";
-					num = 16;
+					keyLength = 16;
 					paddingMode = System.Security.Cryptography.PaddingMode.PKCS7;
 				}
 				else if (ByteUtil.EqualsIgnoreCase(algorithm, "AES-256-CBC")) {
 					text = "aes";
-					num = 32;
+					keyLength = 32;
 					paddingMode = System.Security.Cryptography.PaddingMode.PKCS7;
 				}
 				else {
@@ -704,13 +704,13 @@ namespace Sftp {
 						throw new CryptoException(271, message);
 					}
 					text = ((!ByteUtil.EqualsIgnoreCase(algorithm, "DES-CBC")) ? "rc2" : "des");
-					num = 16;
+					keyLength = 16;
 					paddingMode = System.Security.Cryptography.PaddingMode.PKCS7;
-					flag = true;
+					splitKeyAndIv = true;
 				}
-				array = new byte[num];
+				key = new byte[keyLength];
 				if (separateIv) {
-					array2 = new byte[8];
+					derivedIv = new byte[8];
 				}
 				try {
 					symmetricAlgorithm = BigNumberHelper.CreateSymmetric(text);
@@ -726,7 +726,7 @@ namespace Sftp {
 					// value, including null, falls through to PBKDF1, which is refused in FIPS
 					// mode.
 					if (!ByteUtil.IsNullOrEmpty(hashAlgorithm) && hashAlgorithm.Contains("hmac")) {
-						array = CryptoService.DerivePbkdf2Key(hashAlgorithm, ByteUtil.GetBytes(password), rgbSalt, iterations, array.Length);
+						key = CryptoService.DerivePbkdf2Key(hashAlgorithm, ByteUtil.GetBytes(password), rgbSalt, iterations, key.Length);
 					}
 					else {
 						if (ConnectionDefaults.FipsMode) {
@@ -744,25 +744,25 @@ namespace Sftp {
 						}
 						deriver.SetPassword(password);
 						deriver.SetSalt(rgbSalt);
-						deriver.DeriveKey(iterations, array, null, separateIv);
+						deriver.DeriveKey(iterations, key, null, separateIv);
 					}
 					// With separateIv, the IV buffer was filled by the key derivation. Otherwise
 					// the full salt (not the 8-byte truncated one) serves as the IV. An explicit
 					// iv argument overrides both.
-					byte[] array3 = (separateIv ? array2 : salt);
+					byte[] effectiveIv = (separateIv ? derivedIv : salt);
 					if (iv != null && iv.Length > 0) {
-						array3 = iv;
+						effectiveIv = iv;
 					}
 					// For DES-CBC and RC2-CBC, 16 bytes are derived and then split. The first 8
 					// bytes become the key and the next 8 the IV, so any IV chosen earlier is
 					// overridden here.
-					if (flag) {
-						array3 = ByteUtil.Slice(array, 8, 8);
-						array = ByteUtil.Slice(array, 0, 8);
+					if (splitKeyAndIv) {
+						effectiveIv = ByteUtil.Slice(key, 8, 8);
+						key = ByteUtil.Slice(key, 0, 8);
 					}
 					System.Security.Cryptography.ICryptoTransform cryptoTransform;
 					lock (KeyFileReader.SyncLock()) {
-						cryptoTransform = symmetricAlgorithm.CreateDecryptor(array, array3);
+						cryptoTransform = symmetricAlgorithm.CreateDecryptor(key, effectiveIv);
 						data = cryptoTransform.TransformFinalBlock(data, 0, data.Length);
 					}
 				}
@@ -786,31 +786,31 @@ namespace Sftp {
 
 		public static byte[] EncryptPemPayload(byte[] data, string password, string algorithm, byte[] salt, bool separateIv, string hashAlgorithm, int iterations, byte[] iv) {
 			System.Security.Cryptography.SymmetricAlgorithm symmetricAlgorithm = null;
-			byte[] array = null;
-			byte[] array2 = null;
+			byte[] key = null;
+			byte[] derivedIv = null;
 			string text = "";
-			int num = 0;
+			int keyLength = 0;
 			// An empty or null algorithm defaults to 3DES with a 24-byte key. Unlike decryption,
 			// every mode here uses PKCS7 padding.
 			if (ByteUtil.IsNullOrEmpty(algorithm) || algorithm.Equals("DES-EDE3-CBC") || algorithm.Equals("3des-cbc") || algorithm.Equals("DES-EDE3-CFB")) {
 				text = "3des";
-				num = 24;
+				keyLength = 24;
 			}
 			else if (ByteUtil.EqualsIgnoreCase(algorithm, "AES-128-CBC")) {
 				text = "aes";
-				num = 16;
+				keyLength = 16;
 			}
 			else {
 				if (!ByteUtil.EqualsIgnoreCase(algorithm, "AES-256-CBC")) {
-					string text2 = "Cannot open certificate store: Unknown algorithm identifer \"" + algorithm + "\".";
-					throw new CryptoException(271, text2);
+					string message = "Cannot open certificate store: Unknown algorithm identifer \"" + algorithm + "\".";
+					throw new CryptoException(271, message);
 				}
 				text = "aes";
-				num = 32;
+				keyLength = 32;
 			}
-			array = new byte[num];
+			key = new byte[keyLength];
 			if (separateIv) {
-				array2 = new byte[8];
+				derivedIv = new byte[8];
 			}
 			try {
 				symmetricAlgorithm = BigNumberHelper.CreateSymmetric(text);
@@ -834,28 +834,28 @@ namespace Sftp {
 				else {
 					deriver.SetSalt(salt);
 				}
-				deriver.DeriveKey(iterations, array, null, separateIv);
-				byte[] array3 = (separateIv ? array2 : salt);
+				deriver.DeriveKey(iterations, key, null, separateIv);
+				byte[] effectiveIv = (separateIv ? derivedIv : salt);
 				if (iv != null && iv.Length > 0) {
-					array3 = iv;
+					effectiveIv = iv;
 				}
-				System.Security.Cryptography.ICryptoTransform cryptoTransform = symmetricAlgorithm.CreateEncryptor(array, array3);
+				System.Security.Cryptography.ICryptoTransform cryptoTransform = symmetricAlgorithm.CreateEncryptor(key, effectiveIv);
 				data = cryptoTransform.TransformFinalBlock(data, 0, data.Length);
 			}
 			catch (System.Exception e) {
-				string text2 = "Could not encrypt data (" + CryptoException.GetMessage(e) + ").";
-				throw new CryptoException(271, text2);
+				string message = "Could not encrypt data (" + CryptoException.GetMessage(e) + ").";
+				throw new CryptoException(271, message);
 			}
 			return data;
 		}
 
 		public static byte[] EncryptPemWithHeader(byte[] data, string header, string password) {
-			byte[] array = BigNumberHelper.RandomBytes(8);
-			byte[] array2 = EncryptPem(data, password, array);
+			byte[] salt = BigNumberHelper.RandomBytes(8);
+			byte[] encrypted = EncryptPem(data, password, salt);
 			// The random 8-byte salt is written into the DEK-Info header as hex. Decryption must
 			// reuse that same value as both the salt and the CBC IV.
-			string prefix = "Proc-Type: 4,ENCRYPTED\r\nDEK-Info: DES-EDE3-CBC," + ByteUtil.ToText(ByteUtil.EncodeWithCase(8, array, true)) + "\r\n\r\n";
-			return ByteUtil.WrapPem(array2, header, 5, 64, prefix);
+			string prefix = "Proc-Type: 4,ENCRYPTED\r\nDEK-Info: DES-EDE3-CBC," + ByteUtil.ToText(ByteUtil.EncodeWithCase(8, salt, true)) + "\r\n\r\n";
+			return ByteUtil.WrapPem(encrypted, header, 5, 64, prefix);
 		}
 
 		public static byte[] DecryptAes256Payload(byte[] data, byte[] keyMaterial, string password, string algorithm) {
@@ -888,24 +888,24 @@ namespace Sftp {
 						else {
 							byte[] bytes = ByteUtil.GetBytes(password);
 							System.Security.Cryptography.HashAlgorithm hashAlgorithm = BigNumberHelper.CreateHash("SHA1");
-							byte[] array = new byte[4];
+							byte[] firstCounter = new byte[4];
 							// The key is two SHA-1 passes over a 4-byte big-endian counter
 							// followed by the password. Counter 0 gives bytes 0..19 and counter 1
 							// gives bytes 20..31, which is 20 + 12 = 32 bytes for AES-256. In this
 							// branch the IV stays all zeros.
-							hashAlgorithm.TransformBlock(array, 0, 4, rgbKey, 0);
+							hashAlgorithm.TransformBlock(firstCounter, 0, 4, rgbKey, 0);
 							hashAlgorithm.TransformFinalBlock(bytes, 0, bytes.Length);
 							DictionaryHelper.CopyBytes(BigNumberHelper.GetHash(hashAlgorithm), 0, rgbKey, 0, 20);
 							// The hash is reset so the second block does not continue from the
 							// first digest.
 							hashAlgorithm.Initialize();
-							byte[] array2 = new byte[4] {
+							byte[] secondCounter = new byte[4] {
 								0,
 								0,
 								0,
 								1
 							};
-							hashAlgorithm.TransformBlock(array2, 0, 4, rgbKey, 20);
+							hashAlgorithm.TransformBlock(secondCounter, 0, 4, rgbKey, 20);
 							hashAlgorithm.TransformFinalBlock(bytes, 0, bytes.Length);
 							DictionaryHelper.CopyBytes(BigNumberHelper.GetHash(hashAlgorithm), 0, rgbKey, 20, 12);
 						}
@@ -929,38 +929,38 @@ namespace Sftp {
 		}
 
 		private static PrivateKeyInfo BuildRsaPrivateKeyInfo(System.Security.Cryptography.RSAParameters rsa) {
-			PrivateKeyInfoBuilder obj = new PrivateKeyInfoBuilder();
-			obj.Version.IntValue = 0;
-			obj.Modulus.Value = ToAsnInteger(rsa.Modulus);
-			obj.PublicExponent.Value = ToAsnInteger(rsa.Exponent);
-			obj.PrivateExponent.Value = ToAsnInteger(rsa.D);
-			obj.Prime1.Value = ToAsnInteger(rsa.P);
-			obj.Prime2.Value = ToAsnInteger(rsa.Q);
-			obj.Exponent1.Value = ToAsnInteger(rsa.DP);
-			obj.Exponent2.Value = ToAsnInteger(rsa.DQ);
-			obj.Coefficient.Value = ToAsnInteger(rsa.InverseQ);
+			PrivateKeyInfoBuilder rsaPrivateKey = new PrivateKeyInfoBuilder();
+			rsaPrivateKey.Version.IntValue = 0;
+			rsaPrivateKey.Modulus.Value = ToAsnInteger(rsa.Modulus);
+			rsaPrivateKey.PublicExponent.Value = ToAsnInteger(rsa.Exponent);
+			rsaPrivateKey.PrivateExponent.Value = ToAsnInteger(rsa.D);
+			rsaPrivateKey.Prime1.Value = ToAsnInteger(rsa.P);
+			rsaPrivateKey.Prime2.Value = ToAsnInteger(rsa.Q);
+			rsaPrivateKey.Exponent1.Value = ToAsnInteger(rsa.DP);
+			rsaPrivateKey.Exponent2.Value = ToAsnInteger(rsa.DQ);
+			rsaPrivateKey.Coefficient.Value = ToAsnInteger(rsa.InverseQ);
 			// The RSA key is written as a two-prime key, with no other-prime entries.
-			obj.OtherPrimeInfos.IsSet = false;
+			rsaPrivateKey.OtherPrimeInfos.IsSet = false;
 			PrivateKeyInfo info = new PrivateKeyInfo();
 			info.Version.IntValue = 0;
 			info.Algorithm.AlgorithmId.Oid = "1.2.840.113549.1.1.1";
-			info.PrivateKey.Value = obj.Encode();
+			info.PrivateKey.Value = rsaPrivateKey.Encode();
 			info.Attributes.IsSet = true;
 			return info;
 		}
 
 		private static PrivateKeyInfo BuildDsaPrivateKeyInfo(System.Security.Cryptography.DSAParameters dsa) {
-			DsaAlgorithmBuilder obj = new DsaAlgorithmBuilder();
-			obj.G.Value = ToAsnInteger(dsa.G);
-			obj.P.Value = ToAsnInteger(dsa.P);
-			obj.Q.Value = ToAsnInteger(dsa.Q);
-			DsaPrivateKeyAsn obj2 = new DsaPrivateKeyAsn();
-			obj2.Value = ToAsnInteger(dsa.X);
+			DsaAlgorithmBuilder dsaParameters = new DsaAlgorithmBuilder();
+			dsaParameters.G.Value = ToAsnInteger(dsa.G);
+			dsaParameters.P.Value = ToAsnInteger(dsa.P);
+			dsaParameters.Q.Value = ToAsnInteger(dsa.Q);
+			DsaPrivateKeyAsn dsaPrivateKey = new DsaPrivateKeyAsn();
+			dsaPrivateKey.Value = ToAsnInteger(dsa.X);
 			PrivateKeyInfo info = new PrivateKeyInfo();
 			info.Version.IntValue = 0;
 			info.Algorithm.AlgorithmId.Oid = "1.2.840.10040.4.1";
-			info.Algorithm.Parameters = obj;
-			info.PrivateKey.Value = obj2.Encode();
+			info.Algorithm.Parameters = dsaParameters;
+			info.PrivateKey.Value = dsaPrivateKey.Encode();
 			info.Attributes.IsSet = true;
 			return info;
 		}
@@ -999,11 +999,11 @@ namespace Sftp {
 				stream.EndConstructed();
 				stream.EndSequence();
 				info.PrivateKey.Value = stream.GetEncoded();
-				AsnObjectIdentifier obj = new AsnObjectIdentifier();
-				obj.Oid = key.GetCurveOid();
+				AsnObjectIdentifier curveOid = new AsnObjectIdentifier();
+				curveOid.Oid = key.GetCurveOid();
 				// Generic EC public key OID. The named curve goes in the algorithm parameters.
 				info.Algorithm.AlgorithmId.Oid = "1.2.840.10045.2.1";
-				info.Algorithm.Parameters = obj;
+				info.Algorithm.Parameters = curveOid;
 				info.Attributes.IsSet = true;
 			}
 			return info;

@@ -534,7 +534,7 @@ namespace Sftp
         /// <summary>
         /// Creates a signature for the specified portion of the byte array as a value of the public property of the hash algorithm.        
         /// </summary>
-        /// <param name="array">
+        /// <param name="rgbData">
         /// A byte array of arbitrary length.
         /// </param>
         /// <param name="offset">
@@ -546,9 +546,9 @@ namespace Sftp
         /// <returns>
         /// The signature for the value of the hash byte array.
         /// </returns>
-        public Byte[] CreateSignatureForSegment(Byte[] array, Int32 offset, Int32 count)
+        public Byte[] CreateSignatureForSegment(Byte[] rgbData, Int32 offset, Int32 count)
         {
-            return this.CreateSignature(this.hashAlgorithm.ComputeHash(array, offset, count));
+            return this.CreateSignature(this.hashAlgorithm.ComputeHash(rgbData, offset, count));
         }
 
         /// <summary>

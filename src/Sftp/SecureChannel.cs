@@ -362,8 +362,8 @@ namespace Sftp
                 }
                 // The loop runs only while a handshake is in progress or records are being
                 // decrypted; before either has started the raw bytes are passed through unchanged.
-                bool flag = m_bDecryptStarted || m_bNeedChallenge;
-                while(flag)
+                bool keepProcessing = m_bDecryptStarted || m_bNeedChallenge;
+                while(keepProcessing)
                 {
                     // A renegotiation signalled by the previous decrypt pass switches this loop
                     // back to handshake processing before the next iteration, so the following
@@ -375,11 +375,11 @@ namespace Sftp
                     }
                     if(m_bNeedChallenge)
                     {
-                        flag = ProcessHandshake();
+                        keepProcessing = ProcessHandshake();
                     }
                     else if(m_bDecryptStarted)
                     {
-                        flag = DecryptRecord();
+                        keepProcessing = DecryptRecord();
                     }
                 }
             }
@@ -1286,33 +1286,33 @@ namespace Sftp
             // algorithm is logged, for example 256 for SHA256.
             strText += " Hash strength: " + (connectionInfo.dwHashStrength == 0 ? hashBits : connectionInfo.dwHashStrength);
             strText += " Key exchange: ";
-            string str4 = "";
+            string exchangeName = "";
             switch(connectionInfo.aiExch)
             {
                 case 9216:
                 case 41984:
-                    str4 = "RSA";
+                    exchangeName = "RSA";
                     break;
                 case 43522:
-                    str4 = "DH Ephemeral";
+                    exchangeName = "DH Ephemeral";
                     break;
                 case 43524:
-                    str4 = "KEA";
+                    exchangeName = "KEA";
                     break;
                 case 44550:
-                    str4 = "ECDH Ephemeral RSA";
+                    exchangeName = "ECDH Ephemeral RSA";
                     break;
                 default:
-                    str4 = connectionInfo.aiExch.ToString("X4");
+                    exchangeName = connectionInfo.aiExch.ToString("X4");
                     break;
             }
-            strText += str4 + " Key exchange strength: " + (int) connectionInfo.dwExchStrength;
+            strText += exchangeName + " Key exchange strength: " + (int) connectionInfo.dwExchStrength;
             // These entries feed GetNegotiationProperties, and GetNegotiatedVersion reads the
             // version entry when deciding on renegotiation.
             DictionaryHelper.Put(m_hshExtendedInfo, "SSLNegotiatedVersion", strVersion);
             DictionaryHelper.Put(m_hshExtendedInfo, "SSLNegotiatedCipher", strResultCipherName);
             DictionaryHelper.Put(m_hshExtendedInfo, "SSLNegotiatedKeySize", String.Concat((int)connectionInfo.dwCipherStrength));
-            DictionaryHelper.Put(m_hshExtendedInfo, "SSLNegotiatedKeyExchange", str4);
+            DictionaryHelper.Put(m_hshExtendedInfo, "SSLNegotiatedKeyExchange", exchangeName);
             DictionaryHelper.Put(m_hshExtendedInfo, "SSLNegotiatedKeyExchangeSize", String.Concat((int)connectionInfo.dwExchStrength));
 
             return strText;

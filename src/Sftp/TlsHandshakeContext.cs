@@ -513,12 +513,12 @@ namespace Sftp
 
         private HashAlgorithm CreateSignatureHash(string hashName)
         {
-            bool flag = activeContext != null && activeContext.IsTls() && !activeContext.IsSsl3() && !activeContext.IsTls12();
-            if (!flag)
+            bool isTls10Or11 = activeContext != null && activeContext.IsTls() && !activeContext.IsSsl3() && !activeContext.IsTls12();
+            if (!isTls10Or11)
             {
-                flag = pendingContext != null && pendingContext.IsTls() && !pendingContext.IsSsl3() && !pendingContext.IsTls12();
+                isTls10Or11 = pendingContext != null && pendingContext.IsTls() && !pendingContext.IsSsl3() && !pendingContext.IsTls12();
             }
-            if (flag)
+            if (isTls10Or11)
             {
                 return BigNumberHelper.CreateHash(hashName);
             }

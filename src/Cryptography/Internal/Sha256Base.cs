@@ -88,11 +88,11 @@ namespace Cryptography.Internal
 			if (!_finalized)
 			{
 				PadMessage();
-				int num = 0;
-				while (num < _buffer.Length)
+				int index = 0;
+				while (index < _buffer.Length)
 				{
-					_buffer[num] = 0;
-					num++;
+					_buffer[index] = 0;
+					index++;
 				}
 				_bitCountLow = 0u;
 				_bitCountHigh = 0u;
