@@ -14,13 +14,13 @@ namespace Sftp
         private int[] _rawDataMarks = null;
         private ByteBuffer _rawData = null;
 
-        private byte[] _data = ConnectionDefaults._IjC;
+        private byte[] _data = ConnectionDefaults.NoBytes;
 
         public AsnReader(byte[] data)
         {
             if (data == null)
             {
-                data = ConnectionDefaults._IjC;
+                data = ConnectionDefaults.NoBytes;
             }
             _data = data;
             _position = 0;
@@ -61,7 +61,7 @@ namespace Sftp
         {
             if (offset >= Remaining())
             {
-                return ConnectionDefaults._IjC;
+                return ConnectionDefaults.NoBytes;
             }
             if (offset + count > Remaining())
             {
@@ -208,7 +208,7 @@ namespace Sftp
             AddConsumed(count);
             if (_rawData != null)
             {
-                _rawData._WKA(bytes);
+                _rawData.Put(bytes);
             }
             return bytes;
         }
@@ -505,7 +505,7 @@ namespace Sftp
             }
             else if (bytes.Length == 1)
             {
-                return ConnectionDefaults._IjC;
+                return ConnectionDefaults.NoBytes;
             }
             else
             {

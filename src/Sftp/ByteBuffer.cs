@@ -49,7 +49,7 @@ internal class ByteBuffer : Certificates.ByteBuffer
 
 	public void Append(byte[] data, int start, int end) { AppendRange(data, start, end); }
 
-	public void _uwd(byte[] data, int start, int end) { AppendRange(data, start, end); }
+	public void AddRange(byte[] data, int start, int end) { AppendRange(data, start, end); }
 
 	public void WriteBytes(byte[] data, int start, int end) { WriteRange(data, start, end); }
 
@@ -57,19 +57,19 @@ internal class ByteBuffer : Certificates.ByteBuffer
 
 	public void Write(byte[] data) { Append(data); }
 
-	public void _WKA(byte[] data) { Append(data); }
+	public void Put(byte[] data) { Append(data); }
 
-	public void _EjA(byte[] data) { Append(data); }
+	public void Add(byte[] data) { Append(data); }
 
-	public void _XYb(byte[] data) { Append(data); }
+	public void AppendBytes(byte[] data) { Append(data); }
 
 	public void AppendByte(int value) { base.AppendByte((byte)value); }
 
 	public void WriteByte(int value) { base.AppendByte((byte)value); }
 
-	public void _SAB(int value) { base.AppendByte((byte)value); }
+	public void PutByte(int value) { base.AppendByte((byte)value); }
 
-	public void _8ib(byte value) { base.AppendByte(value); }
+	public void AddByte(byte value) { base.AppendByte(value); }
 
 	public void AppendString(string text) { AppendText(text); }
 
@@ -89,12 +89,12 @@ internal class ByteBuffer : Certificates.ByteBuffer
 
 	public new ByteBuffer RemoveRange(int start, int end) { base.RemoveRange(start, end); return this; }
 
-	public void _4jC(int start, int end) { base.RemoveRange(start, end); }
+	public void DeleteRange(int start, int end) { base.RemoveRange(start, end); }
 
 	/// <summary>
 	/// Puts the bytes in at the given position, moving the bytes after it along.
 	/// </summary>
-	public void _RrC(byte[] data, int position)
+	public void Insert(byte[] data, int position)
 	{
 		byte[] tail = SliceFrom(position);
 		RemoveFrom(position);

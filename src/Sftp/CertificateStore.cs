@@ -244,7 +244,7 @@ namespace Sftp
 			if ((storeType == 4 || storeType == 5))
 			{
 				string message = "Functionality not available: cannot open certificate store type \"" + storeType + "\" in Windows.";
-				throw new CryptoException(_ADB, message);
+				throw new CryptoException(FeatureUnavailableError, message);
 			}
 
 			if (data != null)
@@ -262,7 +262,7 @@ namespace Sftp
 							flags |= 131072;
 						if (readOnly)
 							flags |= 32768;
-						flags |= _X2;
+						flags |= OpenExistingStoreFlag;
 						this.storeHandle = CryptoApi.OpenCertStore(flags, ByteUtil.GetString(data));
 						break;
 					case 2:
@@ -271,7 +271,7 @@ namespace Sftp
 						if (((os.Platform == System.PlatformID.WinCE) && (os.Version.Major < 5)))
 						{
 							string message = "Functionality not available: PFX stores are not supported on Windows CE before version 5.0.";
-							throw new CryptoException(_ADB, message);
+							throw new CryptoException(FeatureUnavailableError, message);
 						}
 						// Type 2 treats data as a file name and reads the PFX bytes from it; type
 						// 3 takes data as the PFX bytes themselves.
@@ -455,7 +455,7 @@ namespace Sftp
 
 		private byte[] GetPublicKeyBytes(System.IntPtr context)
 		{
-			byte[] result = ConnectionDefaults._IjC;
+			byte[] result = ConnectionDefaults.NoBytes;
 			IHandleBase publicKey = this.GetPublicKey(context);
 			if (publicKey != null)
 			{
@@ -580,7 +580,7 @@ namespace Sftp
 				return base.ExportPrivateKey(password);
 			}
 
-			byte[] keyBytes = ConnectionDefaults._IjC;
+			byte[] keyBytes = ConnectionDefaults.NoBytes;
 			AsymmetricKey key = this.GetPrivateKey(password);
 			if (key != null)
 			{
@@ -946,7 +946,7 @@ namespace Sftp
 			{
 				byte[] pfx;
 				CRYPT_BLOB blob = new CRYPT_BLOB();
-				pfx = ConnectionDefaults._IjC;
+				pfx = ConnectionDefaults.NoBytes;
 				try
 				{
 					pfx = CertMgrLib.GetPFXExportCertStore(CertLib.GetPublicKeyLength(context) * 2, store, blob, password, 4u);
@@ -1493,10 +1493,10 @@ namespace Sftp
 				padding = length - (data.Length - offset);
 				length -= padding;
 			}
-			buffer._uwd(data, offset, length);
+			buffer.AddRange(data, offset, length);
 			for (int i = 0; i < padding; i++)
 			{
-				buffer._SAB(0);
+				buffer.PutByte(0);
 			}
 		}
 
@@ -1529,11 +1529,11 @@ namespace Sftp
 				// Rounds the modulus size up to whole bytes; for example, 2047 bits becomes 2048.
 				int bitLength = (rsaKey.GetHandle().BitLength() + 7) / 8 * 8;
 				ByteBuffer blob = new ByteBuffer();
-				blob._WKA(new byte[] { 7, 2, 0, 0, 0x00, 0xa4, 0x00, 0x00 });
-				blob._WKA(ByteUtil.GetAsciiBytes("RSA2"));       
-				blob._WKA(BitConverter.GetBytes(bitLength));        
+				blob.Put(new byte[] { 7, 2, 0, 0, 0x00, 0xa4, 0x00, 0x00 });
+				blob.Put(ByteUtil.GetAsciiBytes("RSA2"));       
+				blob.Put(BitConverter.GetBytes(bitLength));        
 				// public exponent
-				blob._WKA(BitConverter.GetBytes(rsaKey.GetPublicExponent().IntValue()));
+				blob.Put(BitConverter.GetBytes(rsaKey.GetPublicExponent().IntValue()));
 				// modulus
 				WritePadded(blob, ReverseBytes(rsaKey.GetHandle().ToByteArray()), 0, bitLength / 8);
 				// prime 1
@@ -1559,19 +1559,19 @@ namespace Sftp
 				byte[] publicValue = BigNumberHelper._IIB(dsaKey.Y.ToByteArray());
 				byte[] privateValue = BigNumberHelper._IIB(dsaKey.X.ToByteArray());
 				ByteBuffer blob = new ByteBuffer();
-				blob._WKA(new byte[] { 7, 3, 0, 0, 0x00, 0x22, 0x00, 0x00 });
-				blob._WKA(ByteUtil.GetAsciiBytes("DSS4"));
-				blob._WKA(BitConverter.GetBytes(prime.Length * 8));
-				blob._WKA(BitConverter.GetBytes(subprime.Length * 8));
-				blob._WKA(new byte[4]);
-				blob._WKA(BitConverter.GetBytes(privateValue.Length * 8));
-				blob._WKA(new byte[] { 0xff, 0xff, 0xff, 0xff });
-				blob._WKA(new byte[20]);
-				blob._uwd(ReverseBytes(ByteUtil.Clone(prime)), 0, prime.Length);
-				blob._uwd(ReverseBytes(ByteUtil.Clone(subprime)), 0, subprime.Length);
-				blob._uwd(ReverseBytes(ByteUtil.Clone(generator)), 0, generator.Length);
-				blob._uwd(ReverseBytes(ByteUtil.Clone(publicValue)), 0, publicValue.Length);
-				blob._uwd(ReverseBytes(ByteUtil.Clone(privateValue)), 0, privateValue.Length);
+				blob.Put(new byte[] { 7, 3, 0, 0, 0x00, 0x22, 0x00, 0x00 });
+				blob.Put(ByteUtil.GetAsciiBytes("DSS4"));
+				blob.Put(BitConverter.GetBytes(prime.Length * 8));
+				blob.Put(BitConverter.GetBytes(subprime.Length * 8));
+				blob.Put(new byte[4]);
+				blob.Put(BitConverter.GetBytes(privateValue.Length * 8));
+				blob.Put(new byte[] { 0xff, 0xff, 0xff, 0xff });
+				blob.Put(new byte[20]);
+				blob.AddRange(ReverseBytes(ByteUtil.Clone(prime)), 0, prime.Length);
+				blob.AddRange(ReverseBytes(ByteUtil.Clone(subprime)), 0, subprime.Length);
+				blob.AddRange(ReverseBytes(ByteUtil.Clone(generator)), 0, generator.Length);
+				blob.AddRange(ReverseBytes(ByteUtil.Clone(publicValue)), 0, publicValue.Length);
+				blob.AddRange(ReverseBytes(ByteUtil.Clone(privateValue)), 0, privateValue.Length);
 				keyBlob = blob.ToArray();
 
 				provider = "Microsoft Base DSS Cryptographic Provider";

@@ -135,8 +135,8 @@ namespace Sftp
             return _capacity;
         }
         // The names SftpFileSession calls these members by.
-        public IStringSink _qiC { get { return Observer; } set { Observer = value; } }
-        public int _mhC;
+        public IStringSink Attributes { get { return Observer; } set { Observer = value; } }
+        public int ProgressPercent;
         internal int _dlB(int size) { return Enqueue(size); }
         internal int _1Sb(int size) { return RemoveFront(size); }
         internal int _qbA() { return Peek(); }

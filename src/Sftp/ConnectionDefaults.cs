@@ -15,17 +15,17 @@ namespace Sftp
 		/// <summary>The code of "Functionality not available" and "Not implemented".</summary>
 		public const int NotAvailableErrorCode = ErrorNotSupported;
 		public const int UnsupportedError = ErrorNotSupported;
-		public const int _ADB = ErrorNotSupported;
+		public const int FeatureUnavailableError = ErrorNotSupported;
 		/// <summary>The certificate store flag that opens only an existing store (0x4000).</summary>
-		public const int _X2 = OptionsCompat;
+		public const int OpenExistingStoreFlag = OptionsCompat;
 		/// <summary>The code of a key format refused in FIPS compliance mode.</summary>
 		public const int UnsupportedKeyErrorCode = 4001;
 		/// <summary>The code of a PBES1 algorithm refused in FIPS mode, passed on unchanged.</summary>
-		public const int _uB = 9999;
+		public const int FipsPbes1ErrorCode = 9999;
 		/// <summary>The code of a file that cannot be read.</summary>
-		public const int _9mC = 305;
+		public const int FileReadError = 305;
 
-		public static byte[] _IjC { get { return EmptyBytes; } }
+		public static byte[] NoBytes { get { return EmptyBytes; } }
 
 		public static byte[] EmptyByteArray { get { return EmptyBytes; } }
 
@@ -39,13 +39,13 @@ namespace Sftp
 
 		public static byte[] DefaultFileNameEncoding { get { return NewLineBytes; } }
 
-		public static byte[] _tN { get { return NewLineBytes; } }
+		public static byte[] DefaultServerEol { get { return NewLineBytes; } }
 
 		public static byte[] DefaultNewline { get { return CrLfBytes; } }
 
-		public static byte[] _pBC { get { return CrLfBytes; } }
+		public static byte[] DefaultLocalEol { get { return CrLfBytes; } }
 
-		public static string _6qB { get { return BackslashText; } }
+		public static string Backslash { get { return BackslashText; } }
 
 		public static bool DefaultCipherSet { get { return UseFipsCompliance; } }
 
@@ -55,7 +55,7 @@ namespace Sftp
 
 		public static bool FipsMode { get { return UseFipsCompliance; } }
 
-		public static bool _tD { get { return UseFipsCompliance; } }
+		public static bool FipsEnabled { get { return UseFipsCompliance; } }
 
 		public static bool UseFips { get { return UseFipsCompliance; } set { UseFipsCompliance = value; } }
 
@@ -63,7 +63,7 @@ namespace Sftp
 
 		public static bool UseCng { get { return UsePlatformSecurityApi; } }
 
-		public static bool _N2b { get { return UsePlatformSecurityApi; } }
+		public static bool UseSystemApi { get { return UsePlatformSecurityApi; } }
 
 		public static bool IsWindowsPlatform() { return IsWindows(); }
 
@@ -81,15 +81,15 @@ namespace Sftp
 
 		public const int NotSupportedErrorCode = ErrorNotSupported;
 
-		public const int _w9 = 114;
+		public const int InterruptedError = 114;
 
 		public const int FileOpenError = 303;
 
-		public const int _iMA = 303;
+		public const int FileOpenErrorCode = 303;
 
 		public const int StreamReadError = 304;
 
-		public const int _TXA = 305;
+		public const int FileWriteError = 305;
 
 		protected internal CryptoException lastError { get { return LastError; } }
 
@@ -99,7 +99,7 @@ namespace Sftp
 		/// </summary>
 		protected internal int sslFlags { get { return Flags; } set { Flags = value; } }
 
-		protected internal CngException _vud { get { return PendingError; } set { PendingError = value; } }
+		protected internal CngException pendingError { get { return PendingError; } set { PendingError = value; } }
 
 		/// <summary>
 		/// Raises the error event for an error that does not end the current call.
@@ -120,11 +120,11 @@ namespace Sftp
 
 		protected internal object SyncLock { get { return SyncRoot; } }
 
-		protected internal object _L6c { get { return SyncRoot; } }
+		protected internal object syncObject { get { return SyncRoot; } }
 
 		protected internal object CloseEvent { get { return SyncRoot; } }
 
-		protected internal bool _hhA { get { return IsDisposed; } }
+		protected internal bool isDisposed { get { return IsDisposed; } }
 
 		public void _oPd(Exception error) { SetLastError(error); }
 

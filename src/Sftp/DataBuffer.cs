@@ -74,7 +74,7 @@ namespace Sftp
 
 		public void SetInt32At(int index, int value) { SetUInt32(index, value); }
 
-		public void _wKB(int index, int value) { SetUInt32(index, value); }
+		public void PutInt32At(int index, int value) { SetUInt32(index, value); }
 
 		public void SetUInt16At(int index, int value) { SetUInt16(index, value); }
 
@@ -116,7 +116,7 @@ namespace Sftp
 
 		public void ReadInto(byte[] buffer, int offset, int count) { ReadBytesInto(buffer, offset, count); }
 
-		public void _NAC(byte[] buffer, int offset, int count) { ReadBytesInto(buffer, offset, count); }
+		public void ReadIntoArray(byte[] buffer, int offset, int count) { ReadBytesInto(buffer, offset, count); }
 
 		public byte[] ReadMpInt() { return ReadMpint(); }
 

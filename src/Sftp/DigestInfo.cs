@@ -21,13 +21,13 @@ namespace Sftp
                     reader.BeginElement(160);
                     while (reader.HasMoreChildren())
                     {
-                        this.Values._WKA(reader.ReadOctetString());
+                        this.Values.Put(reader.ReadOctetString());
                     }
                     reader.FinishElement();
                 }
                 else
                 {
-                    this.Values._WKA(reader.ReadOctetString());
+                    this.Values.Put(reader.ReadOctetString());
                 }
             }
             reader.EndSequence();

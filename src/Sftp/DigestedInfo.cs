@@ -40,7 +40,7 @@ namespace Sftp
         }
 
         public AlgorithmIdentifier Algorithm = new AlgorithmIdentifier();
-        public byte[] Digest = ConnectionDefaults._IjC;
+        public byte[] Digest = ConnectionDefaults.NoBytes;
         public IssuerSerial Parameters;
     }
 }

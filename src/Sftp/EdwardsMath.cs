@@ -374,12 +374,12 @@ namespace Sftp
 
         public static void ToComposite(ref CompositeElement composite, ElementBlockSet5 point)
         {
-            _lNd(ref composite, point);
+            SetComposite(ref composite, point);
         }
 
         public static void AddComposite(ref ElementBlockSet5 point, CompositeElement composite)
         {
-            _Trd(ref point, composite);
+            AddPoint(ref point, composite);
         }
 
         /// <summary>
@@ -589,24 +589,24 @@ namespace Sftp
         /// <summary>
         /// The Ed448 base point of RFC 8032, affine.
         /// </summary>
-        public static void _EMb(DualVector16 pair)
+        public static void SetBase448(DualVector16 pair)
         {
             SetFieldInPlace(pair.Vector0, Base448X);
             SetFieldInPlace(pair.Vector1, Base448Y);
         }
 
         /// <summary>
-        /// The base point of the double-scalar table; the same generator as _EMb.
+        /// The base point of the double-scalar table; the same generator as SetBase448.
         /// </summary>
-        public static void _IHC(DualVector16 pair)
+        public static void SetDoubleScalarBase448(DualVector16 pair)
         {
-            _EMb(pair);
+            SetBase448(pair);
         }
 
         /// <summary>
         /// Affine (x, y) to extended coordinates.
         /// </summary>
-        public static void _NMA(ref ElementBlock5 block, DualVector16 pair)
+        public static void FromAffine(ref ElementBlock5 block, DualVector16 pair)
         {
             Number x = Field(pair.Vector0);
             Number y = Field(pair.Vector1);
@@ -622,7 +622,7 @@ namespace Sftp
             ToSet(ref set, block);
         }
 
-        public static void _1nb(ref ElementBlock5 target, ElementBlock5 source)
+        public static void CopyBlock(ref ElementBlock5 target, ElementBlock5 source)
         {
             if (target == null)
             {
@@ -634,13 +634,13 @@ namespace Sftp
         /// <summary>
         /// Doubles the point in place.
         /// </summary>
-        public static void _0CB(ElementBlock5 block)
+        public static void DoubleBlock(ElementBlock5 block)
         {
             Number[] p = Block(block);
             SetBlock(block, Add448(p, p));
         }
 
-        public static void _C6A(ref ElementBlockSet5 target, ElementBlockSet5 source)
+        public static void CopySet(ref ElementBlockSet5 target, ElementBlockSet5 source)
         {
             SetSet(ref target, Set(source));
         }
@@ -648,7 +648,7 @@ namespace Sftp
         /// <summary>
         /// Doubles the point in place.
         /// </summary>
-        public static void _9Id(ElementBlockSet5 set)
+        public static void DoubleSet(ElementBlockSet5 set)
         {
             Number[] p = Set(set);
             SetSetInPlace(set, Add448(p, p));
@@ -657,7 +657,7 @@ namespace Sftp
         /// <summary>
         /// The point as (X, Y, T) over the denominator Z.
         /// </summary>
-        public static void _lNd(ref CompositeElement composite, ElementBlockSet5 set)
+        public static void SetComposite(ref CompositeElement composite, ElementBlockSet5 set)
         {
             Number[] p = Set(set);
             if (composite == null)
@@ -670,17 +670,17 @@ namespace Sftp
             SetFieldInPlace(composite.Single, p[2]);
         }
 
-        public static void _Trd(ref ElementBlockSet5 set, CompositeElement composite)
+        public static void AddPoint(ref ElementBlockSet5 set, CompositeElement composite)
         {
             SetSet(ref set, Add448(Set(set), Composite(composite, false)));
         }
 
-        public static void _Yhc(ref ElementBlockSet5 set, CompositeElement composite)
+        public static void SubtractPoint(ref ElementBlockSet5 set, CompositeElement composite)
         {
             SetSet(ref set, Add448(Set(set), Composite(composite, true)));
         }
 
-        public static void _lpC(ref TripleElement target, TripleElement source)
+        public static void CopyTriple(ref TripleElement target, TripleElement source)
         {
             if (target == null)
             {
@@ -691,7 +691,7 @@ namespace Sftp
             SetFieldInPlace(target.Vector2, Field(source.Vector2));
         }
 
-        public static void _5YA(ref UIntVector16 target, UIntVector16 source)
+        public static void CopyVector(ref UIntVector16 target, UIntVector16 source)
         {
             SetField(ref target, Field(source));
         }
@@ -699,7 +699,7 @@ namespace Sftp
         /// <summary>
         /// target = left * right in the field.
         /// </summary>
-        public static void _Zvc(ref UIntVector16 target, UIntVector16 left, UIntVector16 right)
+        public static void FieldMultiply(ref UIntVector16 target, UIntVector16 left, UIntVector16 right)
         {
             SetField(ref target, Field(left) * Field(right));
         }
@@ -707,7 +707,7 @@ namespace Sftp
         /// <summary>
         /// Brings the element to its canonical residue.
         /// </summary>
-        public static void _lb(ref UIntVector16 value)
+        public static void NormalizeVector(ref UIntVector16 value)
         {
             SetField(ref value, Field(value));
         }
@@ -715,7 +715,7 @@ namespace Sftp
         /// <summary>
         /// -1 when the element is zero, 0 otherwise.
         /// </summary>
-        public static int _qyc(UIntVector16 value)
+        public static int VectorIsZero(UIntVector16 value)
         {
             return Field(value).IsZero ? -1 : 0;
         }
@@ -723,7 +723,7 @@ namespace Sftp
         /// <summary>
         /// Inverts the first count elements with one field inversion (Montgomery's trick).
         /// </summary>
-        public static void _igc(ref UIntVector16[] inverses, UIntVector16[] values, int count)
+        public static void BatchInvert(ref UIntVector16[] inverses, UIntVector16[] values, int count)
         {
             Number[] prefix = new Number[count];
             Number running = Number.One;
@@ -744,7 +744,7 @@ namespace Sftp
         /// Reduces the count-word number plus carry * 2^(32 count) modulo the order described by
         /// the parameters, 2^(32 (Offset - 1) + Mask) minus the Words, into words[0..Offset).
         /// </summary>
-        public static void _Ekc(ref uint[] words, int count, uint carry, KeyParameters parameters)
+        public static void ReduceModOrder(ref uint[] words, int count, uint carry, KeyParameters parameters)
         {
             Number order = (Number.One << (32 * (parameters.Offset - 1) + (int)parameters.Mask)) - FromWords(parameters.Words, parameters.Count);
             Number value = FromWords(words, count) + ((Number)carry << (32 * count));
@@ -759,7 +759,7 @@ namespace Sftp
         /// target[offset..offset+aLength) = a - (b and mask), b zero-extended; the borrow out of the
         /// top word is dropped.
         /// </summary>
-        public static void _dKC(ref uint[] target, int offset, uint[] a, int aLength, uint[] b, int bLength, int mask)
+        public static void SubtractMasked(ref uint[] target, int offset, uint[] a, int aLength, uint[] b, int bLength, int mask)
         {
             long borrow = 0;
             for (int i = 0; i < aLength; i++)

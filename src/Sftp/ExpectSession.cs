@@ -313,7 +313,7 @@ namespace Sftp
 
 		public virtual void SetTimeoutCount(int a)
 		{
-			lock (_L6c)
+			lock (syncObject)
 			{
 				// The value is clamped at 2147483 so that multiplying it by the default multiplier
 				// of 1000 still fits in an int.
@@ -322,7 +322,7 @@ namespace Sftp
 					a = 2147483;
 				}
 				TimeoutCount = a;
-				DictionaryHelper.PulseAll(_L6c);
+				DictionaryHelper.PulseAll(syncObject);
 			}
 		}
 
@@ -366,14 +366,14 @@ namespace Sftp
 
 		internal virtual void ResetSession()
 		{
-			lock (_L6c)
+			lock (syncObject)
 			{
 				if (SynchronizeEvents)
 				{
 					AttachCurrentThread();
 				}
 				StartTimeoutClock();
-				_vud = null;
+				pendingError = null;
 			}
 		}
 
@@ -451,8 +451,8 @@ namespace Sftp
 
 		public override void OnInterruptChanged(bool a)
 		{
-			// Interrupts only when the flag is being set and _hhA is false.
-			if (a && !_hhA)
+			// Interrupts only when the flag is being set and isDisposed is false.
+			if (a && !isDisposed)
 			{
 				InterruptSession();
 			}
@@ -461,17 +461,17 @@ namespace Sftp
 
 		internal virtual void InterruptSession()
 		{
-			lock (_L6c)
+			lock (syncObject)
 			{
-				SetLastError(new CryptoException(_w9, "Interrupted."));
-				DictionaryHelper.PulseAll(_L6c);
+				SetLastError(new CryptoException(InterruptedError, "Interrupted."));
+				DictionaryHelper.PulseAll(syncObject);
 			}
 		}
 
 
 		public override void SetGuiAvailable(bool a)
 		{
-			lock (_L6c)
+			lock (syncObject)
 			{
 			    // A GUI is never reported as available when an HttpContext exists, even if the
 			    // caller asks for one.
@@ -516,7 +516,7 @@ namespace Sftp
 
 		internal virtual void WaitAndPump(int a)
 		{
-			lock (_L6c)
+			lock (syncObject)
 			{
 				// A negative wait means the deadline has already passed, so this raises a timeout
 				// error (code 201) instead of waiting.
@@ -536,7 +536,7 @@ namespace Sftp
 				{
 					// Each wait is capped at 20 ms, so the caller has to loop to wait longer. Zero
 					// skips the wait entirely.
-					DictionaryHelper.WaitWithTimeout(_L6c, a > 20 ? 20 : a);
+					DictionaryHelper.WaitWithTimeout(syncObject, a > 20 ? 20 : a);
 				}
 				ThrowPendingErrors();
 			}
@@ -556,7 +556,7 @@ namespace Sftp
 				}
 				catch (IOException)
 				{
-					throw new CryptoException(_iMA, "Error opening file specified by RecordToFile.");
+					throw new CryptoException(FileOpenErrorCode, "Error opening file specified by RecordToFile.");
 				}
 			}
 			if (StringRecorder != null)
@@ -597,12 +597,12 @@ namespace Sftp
 				}
 				catch (IOException)
 				{
-					throw new CryptoException(_TXA, "Error writing recorded data to file.");
+					throw new CryptoException(FileWriteError, "Error writing recorded data to file.");
 				}
 			}
 			if (StringRecorder != null)
 			{
-				StringRecorder._WKA(a);
+				StringRecorder.Put(a);
 			}
 		}
 

@@ -28,7 +28,7 @@ namespace Sftp
             writer.EndSequence();
         }
 
-        public byte[] Data = ConnectionDefaults._IjC;
+        public byte[] Data = ConnectionDefaults.NoBytes;
         public IssuerSerial Parameters;
     }
 }

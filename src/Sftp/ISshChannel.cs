@@ -14,20 +14,20 @@ namespace Sftp
 	/// </summary>
 	internal class ISshChannel : App.Crypto.Support.SshClient
 	{
-		public const int ErrorInterrupted = _w9;
+		public const int ErrorInterrupted = InterruptedError;
 		public const int ErrorLocalFile = 303;
 		public const int ErrorReadFile = 304;
 		public const int ErrorWriteFile = 305;
 		public const int ErrorCreateFile = 306;
 		public const int WarningCode = 1110;
 		public const int IoErrorCode = 1111;
-		public const int _xkC = ErrorDisconnected;
-		public const int _DNb = ErrorDisconnected;
-		public const int _vZA = ErrorNoChannels;
-		public const int _8VB = ErrorBadPacket;
-		public const int _9mC = ErrorReadFile;
-		protected internal const string _w2B = "Info";
-		protected internal static string _v5A = "\r\n";
+		public const int DisconnectedError = ErrorDisconnected;
+		public const int ServerDisconnectedError = ErrorDisconnected;
+		public const int NoChannelsError = ErrorNoChannels;
+		public const int BadPacketError = ErrorBadPacket;
+		public const int LocalFileReadError = ErrorReadFile;
+		protected internal const string InfoCategory = "Info";
+		protected internal static string LineBreak = "\r\n";
 
 		private Thread workerThread;
 		private bool autoClose = true;
@@ -41,24 +41,24 @@ namespace Sftp
 
 		// ---- names of shared state
 
-		protected internal Hashtable _Lbd { get { return Channels; } }
+		protected internal Hashtable ChannelTable { get { return Channels; } }
 
-		protected internal int _0uA { get { return NextChannel; } set { NextChannel = value; } }
+		protected internal int NextChannelNumber { get { return NextChannel; } set { NextChannel = value; } }
 
-		protected internal int _IUB() { return MaxChannels; }
+		protected internal int GetMaxChannels() { return MaxChannels; }
 
-		protected internal int _wbd() { return LocalWindow; }
+		protected internal int GetLocalWindow() { return LocalWindow; }
 
-		protected internal int _ym() { return LocalMaxPacket; }
+		protected internal int GetLocalMaxPacket() { return LocalMaxPacket; }
 
-		protected internal bool _PNA { get { return loggingOff; } }
+		protected internal bool IsLoggingOff { get { return loggingOff; } }
 
 		/// <summary>
 		/// A key re-exchange is running; channel traffic waits for it.
 		/// </summary>
-		protected internal bool _PN { get { return KexInProgress && !FirstKex; } }
+		protected internal bool IsRekeying { get { return KexInProgress && !FirstKex; } }
 
-		protected internal bool _RiA { get { return CloseStreams; } set { CloseStreams = value; } }
+		protected internal bool AutoCloseStreams { get { return CloseStreams; } set { CloseStreams = value; } }
 
 		protected internal new CryptoException LastError
 		{
@@ -163,7 +163,7 @@ namespace Sftp
 
 		public Thread GetWorkerThread() { return workerThread; }
 
-		public Thread _i2() { return workerThread; }
+		public Thread CurrentWorkerThread() { return workerThread; }
 
 		public void PulseWaiters() { Monitor.PulseAll(SyncLock); }
 
@@ -186,7 +186,7 @@ namespace Sftp
 
 		public void SetAutoClose(bool value) { autoClose = value; }
 
-		public void _Y9c(bool value) { autoClose = value; }
+		public void EnableAutoClose(bool value) { autoClose = value; }
 
 		public bool GetAutoClose() { return autoClose; }
 
@@ -217,7 +217,7 @@ namespace Sftp
 
 		public void LogInfo(string message) { WriteLog(1, message); }
 
-		public void _w3c(string message) { WriteLog(1, message); }
+		public void WriteInfo(string message) { WriteLog(1, message); }
 
 		public void Log(string message) { WriteLog(2, message); }
 
@@ -225,9 +225,9 @@ namespace Sftp
 
 		public int _vGC() { return GetLogLevel(); }
 
-		public bool _gH() { return dumpPayloads; }
+		public bool DumpsPayloads() { return dumpPayloads; }
 
-		public void _Cnb(int level, string message, string category)
+		public void LogDetailAtLevel(int level, string message, string category)
 		{
 			if (level <= GetLogLevel())
 			{
@@ -288,7 +288,7 @@ namespace Sftp
 
 		public virtual void OnTransferStatus(string source, int code, string message, string detail) { }
 
-		public virtual void _I4c(object target) { SetListener(target); }
+		public virtual void SetEventTarget(object target) { SetListener(target); }
 
 		public virtual void SetListener(object listener) { SetHandlers(listener); }
 
@@ -389,9 +389,9 @@ namespace Sftp
 
 		// raw SFTP packet text (the SendSFTPPacket setting)
 
-		public byte[] _jDC(string hex) { return ByteUtil.FromHex(hex); }
+		public byte[] HexToBytes(string hex) { return ByteUtil.FromHex(hex); }
 
-		public string _tld(byte[] data) { return ByteUtil.ToHex(data); }
+		public string BytesToHex(byte[] data) { return ByteUtil.ToHex(data); }
 
 		// ---- the transport's channel events under the subclasses' names
 

@@ -30,6 +30,6 @@ namespace Sftp
         public int Version;
         public OctetChoice Choice = new OctetChoice();
         public AlgorithmIdentifier Algorithm = new AlgorithmIdentifier();
-        public byte[] Payload = ConnectionDefaults._IjC;
+        public byte[] Payload = ConnectionDefaults.NoBytes;
     }
 }

@@ -22,6 +22,6 @@ namespace Sftp
         }
 
         public KeyInfoChoice Choice = new KeyInfoChoice();
-        public byte[] Wrapped = ConnectionDefaults._IjC;
+        public byte[] Wrapped = ConnectionDefaults.NoBytes;
     }
 }

@@ -1214,7 +1214,7 @@ namespace Sftp
             verifier.SetRevocationFlags(revocationFlags);
             verifier.SetAllowOnlineDownload(allowOnlineDownload);
             verifier.SetPolicyOid(policyOid);
-            verifier.SetUseSystemVerifier(ConnectionDefaults._N2b);
+            verifier.SetUseSystemVerifier(ConnectionDefaults.UseSystemApi);
             return verifier.VerifyCertificateChain(certificate, rootCertificates,
                 intermediateCertificates);
         }

@@ -39,7 +39,7 @@ namespace Sftp
             writer.EndSequence();
         }
 
-        public byte[] Id = ConnectionDefaults._IjC;
+        public byte[] Id = ConnectionDefaults.NoBytes;
         public string Label;
         public NamedBlob Info;
     }

@@ -30,6 +30,6 @@ namespace Sftp
         public int Version = 4;
         public KeyHandle Handle = new KeyHandle();
         public AlgorithmIdentifier Algorithm = new AlgorithmIdentifier();
-        public byte[] Payload = ConnectionDefaults._IjC;
+        public byte[] Payload = ConnectionDefaults.NoBytes;
     }
 }

@@ -933,7 +933,7 @@ namespace Sftp
 				{
 					return;
 				}
-				header._WKA(new byte[]
+				header.Put(new byte[]
 				{
 					(byte)third,
 					(byte)fourth
@@ -955,7 +955,7 @@ namespace Sftp
 				{
 					this.detectedEncoding = "UTF-8";
 				}
-				header._WKA(new byte[]
+				header.Put(new byte[]
 				{
 					(byte)first,
 					(byte)second,
@@ -967,13 +967,13 @@ namespace Sftp
 			do
 			{
 				value = (byte)(stream.ReadByte() & 255);
-				header._SAB(value);
+				header.PutByte(value);
 			}
 			while (value != 62 && stream.Available() > 0);
 			string text = ByteUtil.GetString(header.ToArray(), this.detectedEncoding);
 			while (!text.EndsWith(">", StringComparison.Ordinal) && stream.Available() > 0)
 			{
-				header._SAB((byte)(stream.ReadByte() & 255));
+				header.PutByte((byte)(stream.ReadByte() & 255));
 				text = ByteUtil.GetString(header.ToArray(), this.detectedEncoding);
 			}
 			this.WriteText(text);
@@ -995,7 +995,7 @@ namespace Sftp
 			}
 			catch (IOException ex)
 			{
-				throw new CryptoException(ex, _9mC, CryptoException.GetMessage(ex));
+				throw new CryptoException(ex, FileReadError, CryptoException.GetMessage(ex));
 			}
 		}
 
@@ -1040,7 +1040,7 @@ namespace Sftp
 			}
 			catch (IOException ex)
 			{
-				throw new CryptoException(ex, _iMA, "Could not parse XML file: " + CryptoException.GetMessage(ex));
+				throw new CryptoException(ex, FileOpenErrorCode, "Could not parse XML file: " + CryptoException.GetMessage(ex));
 			}
 			finally
 			{

@@ -21,6 +21,6 @@ namespace Sftp
             writer.EndSequence();
         }
         public string Name = "";
-        public byte[] Value = ConnectionDefaults._IjC;
+        public byte[] Value = ConnectionDefaults.NoBytes;
     }
 }

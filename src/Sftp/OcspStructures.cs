@@ -425,8 +425,8 @@ namespace Sftp {
     internal class SingleRequest {
         public TbsRequest CertId = new TbsRequest();
         public AlgorithmIdentifier HashAlgorithm = new AlgorithmIdentifier();
-        public byte[] IssuerKeyHash = ConnectionDefaults._IjC;
-        public byte[] RawEncoding = ConnectionDefaults._IjC;
+        public byte[] IssuerKeyHash = ConnectionDefaults.NoBytes;
+        public byte[] RawEncoding = ConnectionDefaults.NoBytes;
 
         public void ReadFrom(AsnReader a) {
             // The raw bytes are captured around the whole sequence so WriteTo can replay them
@@ -520,7 +520,7 @@ namespace Sftp {
             }
         }
 
-        public byte[] RawEncoding = ConnectionDefaults._IjC;
+        public byte[] RawEncoding = ConnectionDefaults.NoBytes;
     }
 
     /**
@@ -533,7 +533,7 @@ namespace Sftp {
     */
     internal class Extension {
         public string ExtensionId = "";
-        public byte[] ExtensionValue = ConnectionDefaults._IjC;
+        public byte[] ExtensionValue = ConnectionDefaults.NoBytes;
 
         public void ReadFrom(AsnReader a) {
             a.BeginSequence();
@@ -680,8 +680,8 @@ namespace Sftp {
 
         public ResponseData ResponseData = new ResponseData();
         public AlgorithmIdentifier SignatureAlgorithm = new AlgorithmIdentifier();
-        public byte[] Signature = ConnectionDefaults._IjC;
-        public byte[] CachedTbsBytes = ConnectionDefaults._IjC;
+        public byte[] Signature = ConnectionDefaults.NoBytes;
+        public byte[] CachedTbsBytes = ConnectionDefaults.NoBytes;
     }
 
     /**
@@ -1026,9 +1026,9 @@ namespace Sftp {
     internal class CertificateId {
         public AlgorithmIdentifier HashAlgorithm = new AlgorithmIdentifier();      // AlgorithmIdentifier
 
-        public byte[] IssuerNameHash = ConnectionDefaults._IjC;     // Hash of Issuer's DN
-        public byte[] IssuerKeyHash = ConnectionDefaults._IjC;     // Hash of Issuer's public key
-        public byte[] SerialNumber = ConnectionDefaults._IjC;     // Certificate Serial Number
+        public byte[] IssuerNameHash = ConnectionDefaults.NoBytes;     // Hash of Issuer's DN
+        public byte[] IssuerKeyHash = ConnectionDefaults.NoBytes;     // Hash of Issuer's public key
+        public byte[] SerialNumber = ConnectionDefaults.NoBytes;     // Certificate Serial Number
 
         public void ReadFrom(AsnReader a) {
             a.BeginSequence();
@@ -1188,7 +1188,7 @@ namespace Sftp {
                 // absent parameters are stored as null. WriteWithTag keeps the two apart.
                 if(a.PeekTag() == 5) {
                     a.ReadNull();
-                    Parameters = ConnectionDefaults._IjC;
+                    Parameters = ConnectionDefaults.NoBytes;
                 }
                 else {
                     Parameters = a.ReadWholeElement();

@@ -33,6 +33,6 @@ namespace Sftp
         }
 
         public string FormatOid = "";
-        public byte[] Data = ConnectionDefaults._IjC;
+        public byte[] Data = ConnectionDefaults.NoBytes;
     }
 }

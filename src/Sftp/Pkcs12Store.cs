@@ -52,9 +52,9 @@ namespace Sftp {
 				ParsePfx(data);
 			}
 			catch(CryptoException e){
-				// Errors with code _uB are passed through unchanged; all others are reworded as a
+				// Errors with code FipsPbes1ErrorCode are passed through unchanged; all others are reworded as a
 				// bad format or a wrong password.
-				if(e.GetCode() == _uB) throw e;
+				if(e.GetCode() == FipsPbes1ErrorCode) throw e;
 				throw new CryptoException(e, "Cannot open certificate store: Invalid format or the specified password is not correct.");
 			}
 		}
@@ -191,7 +191,7 @@ namespace Sftp {
 				result = Decrypt(data, algorithm, parameters);
 			}
 			catch(CryptoException ex) {
-				if (ex.GetCode() == _uB || !(Password.Equals("") || Password.Equals("\0"))) throw;
+				if (ex.GetCode() == FipsPbes1ErrorCode || !(Password.Equals("") || Password.Equals("\0"))) throw;
 				failure = ex;
 			}
 			if (Password.Equals("") || Password.Equals("\0")) {
@@ -248,9 +248,9 @@ namespace Sftp {
 				
 				return KeyFileReader.DecryptPemPayload(data, Password, cipher, salt, false, prf, iterations, iv);
 			}
-			// PBES1 schemes are refused in FIPS mode with code _uB, which callers pass through
+			// PBES1 schemes are refused in FIPS mode with code FipsPbes1ErrorCode, which callers pass through
 			// unchanged.
-			if (ConnectionDefaults._tD) throw new CryptoException(_uB, "PBES1 algorithm " + algorithm + " is not supported in FIPS mode.");
+			if (ConnectionDefaults.FipsEnabled) throw new CryptoException(FipsPbes1ErrorCode, "PBES1 algorithm " + algorithm + " is not supported in FIPS mode.");
 
 			// Key size by PKCS#12 PBE OID: for example, .1.3 (3-key triple DES) needs 192 bits,
 			// which is 24 key bytes. An unknown OID leaves 0.
@@ -281,20 +281,20 @@ namespace Sftp {
 				if(algorithm.Equals("1.2.840.113549.1.12.1.1") || algorithm.Equals("1.2.840.113549.1.12.1.2")) cipherName = "rc4";
 				else if(algorithm.Equals("1.2.840.113549.1.12.1.3") || algorithm.Equals("1.2.840.113549.1.12.1.4")) cipherName = "tripledes";
 				else if(algorithm.Equals("1.2.840.113549.1.12.1.5") || algorithm.Equals("1.2.840.113549.1.12.1.6")) cipherName = "rc2";
-				else return ConnectionDefaults._IjC;
+				else return ConnectionDefaults.NoBytes;
 				
 				service.InitializeSymmetric(cipherName, key, keyIv, true, CipherMode.CBC, PaddingMode.PKCS7);
 				return service.DecryptSymmetricBlock(data, 0, data.Length, true);
 			}
 			catch(Exception ex) {
 				// Any other failure is reported as a wrong password with code 271.
-				if (ex is CryptoException && ((CryptoException)ex).GetCode() == _uB) throw (CryptoException) ex;
+				if (ex is CryptoException && ((CryptoException)ex).GetCode() == FipsPbes1ErrorCode) throw (CryptoException) ex;
 				throw new CryptoException(ex, 271, "Cannot open certificate store: The specified password is not correct.");
 			}
 		}
 
 		public override void SetPassword(string password) {
-			throw new CryptoException(_ADB, "Not implemented.");
+			throw new CryptoException(FeatureUnavailableError, "Not implemented.");
 		}
 
 		private KeyEntry FindKey(string localKeyId)

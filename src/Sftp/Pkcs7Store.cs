@@ -28,14 +28,14 @@ namespace Sftp {
 			if (type == 11) {
 				path = ByteUtil.GetString(data);
 				file = new Runtime2.LocalFileInfo(path);
-				if (!file.Exists()) throw new CryptoException(_iMA, "Could not open file ("+file.GetOriginalPath()+").");
+				if (!file.Exists()) throw new CryptoException(FileOpenErrorCode, "Could not open file ("+file.GetOriginalPath()+").");
 				try
 				{
 					data = KeyFileReader.ReadAllBytes(path);
 				}
 				catch(Exception)
 				{
-					throw new CryptoException(_9mC, "Could not read file ("+file.GetOriginalPath()+").");
+					throw new CryptoException(FileReadError, "Could not read file ("+file.GetOriginalPath()+").");
 				}
 			}
 			byte[] beginMarker = ByteUtil.GetBytes("-----BEGIN PKCS7-----");

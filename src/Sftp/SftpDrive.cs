@@ -216,8 +216,8 @@ namespace Sftp
             writer.EndSequence();
         }
         public string Label = "";
-        public byte[] Payload = EmptyArrays._IjC;
-        public byte[] Checksum = EmptyArrays._IjC;
+        public byte[] Payload = EmptyArrays.NoBytes;
+        public byte[] Checksum = EmptyArrays.NoBytes;
     } // LabeledBlob
 
     internal class AlternativeSet
@@ -451,7 +451,7 @@ namespace Sftp
             writer.EndSequence();
         }
         public string Key = "";
-        public byte[] Value = EmptyArrays._IjC;
+        public byte[] Value = EmptyArrays.NoBytes;
     } // KeyValue
 
     internal class NonceBlock
@@ -475,7 +475,7 @@ namespace Sftp
             writer.EndSequence();
         }
         public AlgorithmIdentifier Header = new AlgorithmIdentifier();
-        public byte[] Nonce = EmptyArrays._IjC;
+        public byte[] Nonce = EmptyArrays.NoBytes;
     } // NonceBlock
 
     internal class NamedPairSet
@@ -532,7 +532,7 @@ namespace Sftp
             if (reader.PeekTag() == 5)
             {
                 reader.ReadNull();
-                NullValue = EmptyArrays._IjC;
+                NullValue = EmptyArrays.NoBytes;
             }
             else
             {

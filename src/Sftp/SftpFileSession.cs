@@ -94,7 +94,7 @@ namespace Sftp
 
 		private Runtime2.ObjectList receivedPackets = new Runtime2.ObjectList();
 
-		private byte[] directoryHandle = ConnectionDefaults._IjC;
+		private byte[] directoryHandle = ConnectionDefaults.NoBytes;
 
 		private string fileTimeFormat = "";
 
@@ -118,9 +118,9 @@ namespace Sftp
 
 		private int maxOutstandingPackets = 8;
 
-		private byte[] serverEol = ConnectionDefaults._tN;
+		private byte[] serverEol = ConnectionDefaults.DefaultServerEol;
 
-		private byte[] localEol = ConnectionDefaults._pBC;
+		private byte[] localEol = ConnectionDefaults.DefaultLocalEol;
 
 		private bool checkInterrupt = true;
 
@@ -192,7 +192,7 @@ namespace Sftp
 			receivedPackets = new Runtime2.ObjectList();
 			receiveState = 0;
 			requestId = 0;
-			directoryHandle = ConnectionDefaults._IjC;
+			directoryHandle = ConnectionDefaults.NoBytes;
 			fileProperties = null;
 			fileTimeFormat = "";
 			directoryEntries = new Runtime2.ObjectList();
@@ -201,8 +201,8 @@ namespace Sftp
 			asyncTransfer = true;
 			preserveFileTime = false;
 			maxOutstandingPackets = 8;
-			serverEol = ConnectionDefaults._tN;
-			localEol = ConnectionDefaults._pBC;
+			serverEol = ConnectionDefaults.DefaultServerEol;
+			localEol = ConnectionDefaults.DefaultLocalEol;
 			realTimeUpload = false;
 			checkInterrupt = true;
 			realTimeUploadAgeLimit = 1;
@@ -229,17 +229,17 @@ namespace Sftp
 			}
 			lengthBuffer = new byte[4];
 			SetBlockingInternal(true);
-			_Y9c(true);
+			EnableAutoClose(true);
 			SetMaxDataSize(32768);
 			SetEncoding("UTF-8");
 		}
 
-		public override void _I4c(object target)
+		public override void SetEventTarget(object target)
 		{
 			if (target is IFileTransferEvents) {
 				listener = (IFileTransferEvents)target;
 			}
-			base._I4c(target);
+			base.SetEventTarget(target);
 		}
 
 		public void RunAction(int action)
@@ -426,7 +426,7 @@ namespace Sftp
 				return;
 			}
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				if (IsConnected() && resolveRemotePath) {
 					path = CanonicalizePath(path);
@@ -450,7 +450,7 @@ namespace Sftp
 				return;
 			}
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				SetPendingPath(path);
 				PerformAction(11);
@@ -467,7 +467,7 @@ namespace Sftp
 			}
 			string path;
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				path = remotePath;
 			}
@@ -686,7 +686,7 @@ namespace Sftp
 		public void EnqueueTransfer(string localName, string remoteName)
 		{
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				transferQueue.Add(remoteName);
 				transferQueue.Add(localName);
@@ -699,7 +699,7 @@ namespace Sftp
 		public void ClearQueue()
 		{
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				transferQueue.Clear();
 			}
@@ -1142,7 +1142,7 @@ namespace Sftp
 			builder.Append(", Size: " + (packet.GetLength() - offset));
 			long length = 0L;
 			long position = 0L;
-			byte[] handle = ConnectionDefaults._IjC;
+			byte[] handle = ConnectionDefaults.NoBytes;
 			switch (packet.GetByte(offset)) {
 			case 5:
 				reader.ReadByte();
@@ -1213,7 +1213,7 @@ namespace Sftp
 			}
 			if (dumpData) {
 				LogBuilder dump = new LogBuilder();
-				dump.Append(_v5A);
+				dump.Append(LineBreak);
 				dump.AppendHex(packet.GetBytes(offset, packet.GetLength() - offset));
 				builder.Append(dump.GetText());
 			}
@@ -1223,7 +1223,7 @@ namespace Sftp
 		public void LogPacket(DataBuffer packet, bool outgoing)
 		{
 			if (GetLogLevel() > 1) {
-				_Cnb(GetLogLevel(), DescribePacket(packet, outgoing, (GetLogLevel() > 2), _gH()), _w2B);
+				LogDetailAtLevel(GetLogLevel(), DescribePacket(packet, outgoing, (GetLogLevel() > 2), DumpsPayloads()), InfoCategory);
 			}
 		}
 
@@ -1236,7 +1236,7 @@ namespace Sftp
 		{
 			bool result;
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				result = (currentAction == 3 || currentAction == 4 || currentAction == 8);
 			}
@@ -1253,14 +1253,14 @@ namespace Sftp
 			}
 			bool notTransferring = !IsTransferInProgress();
 			int action;
-			object lockObject = _L6c;
+			object lockObject = syncObject;
 			System.Threading.Monitor.Enter(lockObject);
 			try {
 				if (interrupted) {
 					return;
 				}
 				interrupted = true;
-				DictionaryHelper.PulseAll(_L6c);
+				DictionaryHelper.PulseAll(syncObject);
 			}
 			finally {
 				System.Threading.Monitor.Exit(lockObject);
@@ -1270,7 +1270,7 @@ namespace Sftp
 				ConnectInternal(false, false);
 				return;
 			}
-			if (DictionaryHelper.CurrentThread() != _i2()) {
+			if (DictionaryHelper.CurrentThread() != CurrentWorkerThread()) {
 				action = currentAction;
 				while (currentAction == action) {
 					ProcessEvents();
@@ -1282,7 +1282,7 @@ namespace Sftp
 		{
 			int channelNumber;
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				while (openingSession) {
 					ProcessEvents();
@@ -1295,18 +1295,18 @@ namespace Sftp
 					if (session != null) {
 						return;
 					}
-					channelNumber = _0uA;
-					while (DictionaryHelper.SyncedGet(_Lbd, string.Concat(channelNumber)) != null) {
-						channelNumber = (channelNumber + 1) % _IUB();
-						if (channelNumber == _0uA) {
-							throw new CryptoException(_vZA, "No channels available.");
+					channelNumber = NextChannelNumber;
+					while (DictionaryHelper.SyncedGet(ChannelTable, string.Concat(channelNumber)) != null) {
+						channelNumber = (channelNumber + 1) % GetMaxChannels();
+						if (channelNumber == NextChannelNumber) {
+							throw new CryptoException(NoChannelsError, "No channels available.");
 						}
 					}
-					_0uA = channelNumber;
-					_w3c("Attempting to open \"session\" channel [" + channelNumber + "].");
+					NextChannelNumber = channelNumber;
+					WriteInfo("Attempting to open \"session\" channel [" + channelNumber + "].");
 					session = new SftpSession(this, "session", string.Concat(channelNumber));
-					session.SetLocalWindowInfo(channelNumber, _wbd(), _ym());
-					DictionaryHelper.SyncedSet(_Lbd, string.Concat(channelNumber), session);
+					session.SetLocalWindowInfo(channelNumber, GetLocalWindow(), GetLocalMaxPacket());
+					DictionaryHelper.SyncedSet(ChannelTable, string.Concat(channelNumber), session);
 					session.SetOverwrite(resumeSupport);
 					session.SetPermissions(transferMode);
 					session.SetWindowsPaths(allowBackslash);
@@ -1330,7 +1330,7 @@ namespace Sftp
 		{
 			int previousAction = currentAction;
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				if (action == 0) {
 					Disconnect();
@@ -1351,7 +1351,7 @@ namespace Sftp
 							RunAction(1);
 						}
 						else {
-							throw new CryptoException(_xkC, "Connection disconnected.");
+							throw new CryptoException(DisconnectedError, "Connection disconnected.");
 						}
 					}
 					break;
@@ -1384,7 +1384,7 @@ namespace Sftp
 						}
 					}
 					catch (CryptoException) {
-						_w3c("Request for sftp subsystem failed; attempting fallback.");
+						WriteInfo("Request for sftp subsystem failed; attempting fallback.");
 						SendChannelRequest(channel, "shell", null);
 					}
 					request = SshHelpers.CreateHeaderPacket(1);
@@ -1402,7 +1402,7 @@ namespace Sftp
 							}
 						}
 					}
-					_w3c("Negotiated SFTP protocol draft version: " + NegotiatedVersion);
+					WriteInfo("Negotiated SFTP protocol draft version: " + NegotiatedVersion);
 					if (resolveRemotePath) {
 						try {
 							remotePath = CanonicalizePath(AppendSeparator(remotePath));
@@ -1436,7 +1436,7 @@ namespace Sftp
 					break;
 				case 14:
 					path = "";
-					if (pendingPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+					if (pendingPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults.Backslash), System.StringComparison.Ordinal)) {
 						path = pendingPath;
 					}
 					else {
@@ -1456,7 +1456,7 @@ namespace Sftp
 					}
 				case 6:
 					path = "";
-					if (pendingPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+					if (pendingPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults.Backslash), System.StringComparison.Ordinal)) {
 						path = pendingPath;
 					}
 					else {
@@ -1469,7 +1469,7 @@ namespace Sftp
 				case 7:
 				{
 					string targetPath = pendingPath;
-					if (!pendingPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+					if (!pendingPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults.Backslash), System.StringComparison.Ordinal)) {
 						targetPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, targetPath);
 					}
 					if (NegotiatedVersion == 1) {
@@ -1622,7 +1622,7 @@ namespace Sftp
 			finally {
 				EndAction();
 				object finishLock;
-				System.Threading.Monitor.Enter(finishLock = _L6c);
+				System.Threading.Monitor.Enter(finishLock = syncObject);
 				try {
 					if (currentAction != 1) {
 						pendingPath = "";
@@ -1644,7 +1644,7 @@ namespace Sftp
 
 		private IStringSink QueryFileProperties(string path, bool symLink)
 		{
-			if (!path.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+			if (!path.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults.Backslash), System.StringComparison.Ordinal)) {
 				path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, path);
 			}
 			if (useFxpStat) {
@@ -1696,7 +1696,7 @@ namespace Sftp
 				DataBuffer request = SshHelpers.CreateHeaderPacket(200);
 				request.WriteString("check-file-handle");
 				request.WriteBlob(job.GetData());
-				request.WriteString(ConnectionDefaults._tD ? HashAlgorithmsNoMd5 : HashAlgorithmsAll);
+				request.WriteString(ConnectionDefaults.FipsEnabled ? HashAlgorithmsNoMd5 : HashAlgorithmsAll);
 				request.WriteUInt64(0L);
 				request.WriteUInt64(0L);
 				request.WriteUInt32(0);
@@ -1707,7 +1707,7 @@ namespace Sftp
 				try {
 					Runtime2.LocalFileInfo fileInfo = new Runtime2.LocalFileInfo(localFile);
 					long fileLength = fileInfo.FileLength;
-					localHash._WKA(SshHelpers.ComputeFileHash(localFile, 0L, fileLength, algorithm));
+					localHash.Put(SshHelpers.ComputeFileHash(localFile, 0L, fileLength, algorithm));
 				}
 				catch (System.Exception) {
 				}
@@ -1788,11 +1788,11 @@ namespace Sftp
 		public void CopyRemoteFile()
 		{
 			string sourcePath = remoteFile;
-			if (!sourcePath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+			if (!sourcePath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults.Backslash), System.StringComparison.Ordinal)) {
 				sourcePath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, remoteFile);
 			}
 			string destinationPath = copyDestination;
-			if (!destinationPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+			if (!destinationPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults.Backslash), System.StringComparison.Ordinal)) {
 				destinationPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, copyDestination);
 			}
 			DataBuffer request = SshHelpers.CreateHeaderPacket(200);
@@ -1809,7 +1809,7 @@ namespace Sftp
 			TransferJob destinationJob = null;
 			try {
 				string sourcePath = remoteFile;
-				if (!sourcePath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+				if (!sourcePath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults.Backslash), System.StringComparison.Ordinal)) {
 					sourcePath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, remoteFile);
 				}
 				try {
@@ -1820,7 +1820,7 @@ namespace Sftp
 					currentAction = 28;
 				}
 				string destinationPath = copyDestination;
-				if (!destinationPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+				if (!destinationPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults.Backslash), System.StringComparison.Ordinal)) {
 					destinationPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, copyDestination);
 				}
 				try {
@@ -1854,7 +1854,7 @@ namespace Sftp
 			DataBuffer result;
 			try {
 				object lockObject;
-				System.Threading.Monitor.Enter(lockObject = _L6c);
+				System.Threading.Monitor.Enter(lockObject = syncObject);
 				try {
 					waiting = true;
 					lastStatus = 0;
@@ -1867,10 +1867,10 @@ namespace Sftp
 			}
 			finally {
 				object finishLock;
-				System.Threading.Monitor.Enter(finishLock = _L6c);
+				System.Threading.Monitor.Enter(finishLock = syncObject);
 				try {
 					waiting = false;
-					DictionaryHelper.PulseAll(_L6c);
+					DictionaryHelper.PulseAll(syncObject);
 				}
 				finally {
 					System.Threading.Monitor.Exit(finishLock);
@@ -1881,23 +1881,23 @@ namespace Sftp
 
 		private string SendRawPacket(string packetText)
 		{
-			byte[] data = _jDC(packetText);
+			byte[] data = HexToBytes(packetText);
 			DataBuffer request = new DataBuffer();
 			request.WriteUInt32(0);
 			request.AppendBytes(data);
 			DataBuffer response = SendAndReceive(request, 0, -1, "");
-			return _tld(response.ToArray());
+			return BytesToHex(response.ToArray());
 		}
 
 		protected internal override bool IsReady()
 		{
-			return base.IsReady() && !_PN;
+			return base.IsReady() && !IsRekeying;
 		}
 
 		private void SendPacket(DataBuffer request)
 		{
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				while (sending) {
 					ProcessEvents();
@@ -1913,19 +1913,19 @@ namespace Sftp
 				System.Threading.Monitor.Exit(lockObject);
 			}
 			try {
-				request._wKB(0, request.GetLength() - 4);
+				request.PutInt32At(0, request.GetLength() - 4);
 				if (request.GetByte(4) != 1) {
-					request._wKB(5, requestId = requestId + 1);
+					request.PutInt32At(5, requestId = requestId + 1);
 				}
 				channel.SendExtendedData(request.GetRawBuffer(), 0, request.GetLength());
 			}
 			finally {
 				LogPacket(request, true);
 				object finishLock;
-				System.Threading.Monitor.Enter(finishLock = _L6c);
+				System.Threading.Monitor.Enter(finishLock = syncObject);
 				try {
 					sending = false;
-					DictionaryHelper.PulseAll(_L6c);
+					DictionaryHelper.PulseAll(syncObject);
 				}
 				finally {
 					System.Threading.Monitor.Exit(finishLock);
@@ -1936,7 +1936,7 @@ namespace Sftp
 		protected internal DataBuffer ReceivePacket(int expectedType, int allowedStatus, int expectedId, string operation)
 		{
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				waiting = true;
 				try {
@@ -1944,13 +1944,13 @@ namespace Sftp
 						ProcessEvents();
 						if (!IsConnected()) {
 							string message = "Encountered error while waiting for packet: server disconnected.";
-							throw new CryptoException(_DNb, message);
+							throw new CryptoException(ServerDisconnectedError, message);
 						}
 					}
 				}
 				finally {
 					waiting = false;
-					DictionaryHelper.PulseAll(_L6c);
+					DictionaryHelper.PulseAll(syncObject);
 				}
 			}
 			finally {
@@ -1965,7 +1965,7 @@ namespace Sftp
 					lastResponseId = packet.ReadUInt32();
 					if (lastResponseId != expectedId) {
 						string message = operation + " failed: received invalid response from server (expected response id " + expectedId + "; received " + lastResponseId + ").";
-						throw new CryptoException(_8VB, message);
+						throw new CryptoException(BadPacketError, message);
 					}
 				}
 				if (allowedStatus != -1) {
@@ -1991,7 +1991,7 @@ namespace Sftp
 					}
 					else if (packetType != expectedType) {
 						string message = operation + " failed: received invalid response from server (expected response type " + expectedType + "; received " + packetType + ").";
-						throw new CryptoException(_8VB, message);
+						throw new CryptoException(BadPacketError, message);
 					}
 				}
 				while (channel.GetSendWindow() <= 0L) {
@@ -2009,7 +2009,7 @@ namespace Sftp
 			if (!IsConnected()) {
 				return;
 			}
-			if (!ByteBuffer.ContentEquals(handle, ConnectionDefaults._IjC)) {
+			if (!ByteBuffer.ContentEquals(handle, ConnectionDefaults.NoBytes)) {
 				DataBuffer request = SshHelpers.CreateHeaderPacket(4);
 				request.WriteBlob(handle);
 				SendAndReceive(request, 101, 0, "Close file handle");
@@ -2048,7 +2048,7 @@ namespace Sftp
 			}
 			else {
 				CloseRemoteHandle(directoryHandle);
-				directoryHandle = ConnectionDefaults._IjC;
+				directoryHandle = ConnectionDefaults.NoBytes;
 			}
 		}
 
@@ -2071,7 +2071,7 @@ namespace Sftp
 					if (ISftpRequestContext.GetPacketType(response) == 104) {
 						int count = response.ReadUInt32();
 						if (count == 0) {
-							_Cnb(1, "Empty directory listing packet. Aborting read remote directory.", _w2B);
+							LogDetailAtLevel(1, "Empty directory listing packet. Aborting read remote directory.", InfoCategory);
 							done = true;
 						}
 						for (int i = 0; i < count; i++) {
@@ -2150,7 +2150,7 @@ namespace Sftp
 			if (useSftpChannel) {
 				return session.OpenHandle(directory, file, write);
 			}
-			DataBuffer request = SshHelpers.CreateOpenRequest(directory, file, write ? 4 : 3, 0L, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, GetEncoding());
+			DataBuffer request = SshHelpers.CreateOpenRequest(directory, file, write ? 4 : 3, 0L, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults.Backslash, GetEncoding());
 			DataBuffer response = SendAndReceive(request, 102, 0, "Open remote file");
 			return response.ReadBlob();
 		}
@@ -2165,7 +2165,7 @@ namespace Sftp
 			if (currentAction == 3 || (currentAction == 5 && FileExistsRemote(path))) {
 				attributes = QueryFileProperties(path, false);
 			}
-			DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, path, currentAction, offset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, GetEncoding());
+			DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, path, currentAction, offset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults.Backslash, GetEncoding());
 			DataBuffer response = SendAndReceive(request, 102, 0, "Open remote file");
 			TransferJob job = new TransferJob(path, response.ReadBlob());
 			if (currentAction == 5 && attributes != null) {
@@ -2196,12 +2196,12 @@ namespace Sftp
 		private void StartQueuedTransfers(Runtime2.ObjectList jobs)
 		{
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				while (transferQueue.Count >= 2 && jobs.Count < simultaneousTransferLimit) {
 					if (!IsConnected()) {
 						string message = "Connection closed unexpectedly.";
-						throw new CryptoException(_xkC, message);
+						throw new CryptoException(DisconnectedError, message);
 					}
 					string remoteName = (string)transferQueue[0];
 					string localName = (string)transferQueue[1];
@@ -2272,7 +2272,7 @@ namespace Sftp
 			bool singleFile = false;
 			TransferJob job;
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				if (transferQueue.Count <= 0) {
 					singleFile = true;
@@ -2291,7 +2291,7 @@ namespace Sftp
 					}
 					try {
 						if (localOutputStream != null) {
-							job.Attach(localOutputStream, _RiA);
+							job.Attach(localOutputStream, AutoCloseStreams);
 						}
 						else {
 							job.Open(localFile, resumeSupport);
@@ -2315,10 +2315,10 @@ namespace Sftp
 			}
 			if (!IsConnected()) {
 				string message = "Connection closed unexpectedly.";
-				throw new CryptoException(_xkC, message);
+				throw new CryptoException(DisconnectedError, message);
 			}
 			object loopLock;
-			System.Threading.Monitor.Enter(loopLock = _L6c);
+			System.Threading.Monitor.Enter(loopLock = syncObject);
 			try {
 				try {
 					while (transferQueue.Count > 0 || jobs.Count > 0) {
@@ -2329,7 +2329,7 @@ namespace Sftp
 							while (!interrupted && transferQueue.Count >= 2 && jobs.Count < simultaneousTransferLimit) {
 								if (!IsConnected()) {
 									string message = "Connection closed unexpectedly.";
-									throw new CryptoException(_xkC, message);
+									throw new CryptoException(DisconnectedError, message);
 								}
 								string remoteName = (string)transferQueue[0];
 								string localName = (string)transferQueue[1];
@@ -2361,7 +2361,7 @@ namespace Sftp
 						{
 							if (!IsConnected()) {
 								string message = "Connection closed unexpectedly.";
-								throw new CryptoException(_xkC, message);
+								throw new CryptoException(DisconnectedError, message);
 							}
 							job = (TransferJob)jobs[i];
 							if (job.IsClosed()) {
@@ -2382,7 +2382,7 @@ namespace Sftp
 										throw new CryptoException(1107, message);
 									}
 									string statPath = job.GetLocalFile();
-									if (!statPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+									if (!statPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults.Backslash), System.StringComparison.Ordinal)) {
 										statPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
 									}
 									DataBuffer request = SshHelpers.CreateHeaderPacket(17);
@@ -2395,7 +2395,7 @@ namespace Sftp
 									job.Queue.SetMarker(2);
 								}
 								else if (job.Queue.GetMarker() == 3 && !job.Queue.IsFull()) {
-									DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, job.GetLocalFile(), currentAction, startOffset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, GetEncoding());
+									DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, job.GetLocalFile(), currentAction, startOffset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults.Backslash, GetEncoding());
 									SendPacket(request);
 									job.Queue.Enqueue(requestId);
 									job.Queue.SetMarker(4);
@@ -2443,18 +2443,18 @@ namespace Sftp
 										}
 										if (job.Queue.GetMarker() == 2) {
 											DataBuffer response = ReceivePacket(105, 0, nextId, "Get file properties");
-											job.Queue._qiC = new IStringSink(response, NegotiatedVersion);
+											job.Queue.Attributes = new IStringSink(response, NegotiatedVersion);
 											job.Queue.RemoveFront(nextId);
 											job.Queue.SetMarker(3);
 										}
 										else if (job.Queue.GetMarker() == 4) {
 											DataBuffer response = ReceivePacket(102, 0, nextId, "Open remote file");
 											job.SetData(response.ReadBlob());
-											if (job.Queue._qiC != null) {
-												job.SetBytesTransferred(job.Queue._qiC._DqB);
-												job.SetBytesReceived(job.Queue._qiC._MMB);
-												job.SetChunkSize(job.Queue._qiC._n4B);
-												job.SetBytesSent(job.Queue._qiC._4Ed);
+											if (job.Queue.Attributes != null) {
+												job.SetBytesTransferred(job.Queue.Attributes._DqB);
+												job.SetBytesReceived(job.Queue.Attributes._MMB);
+												job.SetChunkSize(job.Queue.Attributes._n4B);
+												job.SetBytesSent(job.Queue.Attributes._4Ed);
 											}
 											job.Queue.RemoveFront(nextId);
 											job.Queue.SetMarker(5);
@@ -2531,7 +2531,7 @@ namespace Sftp
 								}
 								catch (System.IO.IOException ex) {
 									string message = "Cannot write LocalFile: " + CryptoException.GetMessage(ex);
-									error = new CryptoException(_TXA, message);
+									error = new CryptoException(FileWriteError, message);
 								}
 								bool finished = false;
 								if (job.Queue.GetMarker() == 10 || error != null) {
@@ -2583,7 +2583,7 @@ namespace Sftp
 			bool singleFile = false;
 			bool noQueue = false;
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				if (transferQueue.Count > 0) {
 					StartQueuedTransfers(jobs);
@@ -2595,7 +2595,7 @@ namespace Sftp
 					job.elapsed = transferredLimit;
 					try {
 						if (localOutputStream != null) {
-							job.Attach(localOutputStream, _RiA);
+							job.Attach(localOutputStream, AutoCloseStreams);
 						}
 						else {
 							job.Open(localFile, resumeSupport);
@@ -2620,10 +2620,10 @@ namespace Sftp
 			}
 			if (!IsConnected()) {
 				string message = "Connection closed unexpectedly.";
-				throw new CryptoException(_xkC, message);
+				throw new CryptoException(DisconnectedError, message);
 			}
 			object loopLock;
-			System.Threading.Monitor.Enter(loopLock = _L6c);
+			System.Threading.Monitor.Enter(loopLock = syncObject);
 			try {
 				try {
 					while (true) {
@@ -2632,7 +2632,7 @@ namespace Sftp
 						{
 							if (!IsConnected()) {
 								string message = "Connection closed unexpectedly.";
-								throw new CryptoException(_xkC, message);
+								throw new CryptoException(DisconnectedError, message);
 							}
 							CheckInterrupted();
 							ThrowPendingErrors();
@@ -2695,7 +2695,7 @@ namespace Sftp
 								}
 								catch (System.IO.IOException ex) {
 									string message = "Cannot write LocalFile: " + CryptoException.GetMessage(ex);
-									error = new CryptoException(_TXA, message);
+									error = new CryptoException(FileWriteError, message);
 								}
 								if (finished || error != null) {
 									removeClosed = true;
@@ -2765,7 +2765,7 @@ namespace Sftp
 			bool noQueue = false;
 			TransferJob job;
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				OnStateChanged();
 				if (transferQueue.Count <= 0) {
@@ -2808,9 +2808,9 @@ namespace Sftp
 								}
 							}
 							catch (System.IO.IOException) {
-								ReportError(_9mC, "Failed to skip '" + startOffset + "' bytes for upload stream.");
+								ReportError(LocalFileReadError, "Failed to skip '" + startOffset + "' bytes for upload stream.");
 							}
-							job.AttachNamed("", localInputStream, _RiA);
+							job.AttachNamed("", localInputStream, AutoCloseStreams);
 							try {
 								job.SetBytesTransferred(localInputStream.Available() + ((currentAction == 4) ? startOffset : 0L));
 							}
@@ -2843,13 +2843,13 @@ namespace Sftp
 			}
 			if (!IsConnected()) {
 				string message = "Connection closed unexpectedly.";
-				throw new CryptoException(_xkC, message);
+				throw new CryptoException(DisconnectedError, message);
 			}
 			byte[] readBuffer = new byte[maxDataSize];
 			byte[] sentData = null;
 			CryptoException error = null;
 			object loopLock;
-			System.Threading.Monitor.Enter(loopLock = _L6c);
+			System.Threading.Monitor.Enter(loopLock = syncObject);
 			try {
 				try {
 					while (transferQueue.Count > 0 || jobs.Count > 0) {
@@ -2860,7 +2860,7 @@ namespace Sftp
 							while (!interrupted && transferQueue.Count >= 2 && jobs.Count < simultaneousTransferLimit) {
 								if (!IsConnected()) {
 									string message = "Connection closed unexpectedly.";
-									throw new CryptoException(_xkC, message);
+									throw new CryptoException(DisconnectedError, message);
 								}
 								string remoteName = (string)transferQueue[0];
 								string localName = (string)transferQueue[1];
@@ -2908,7 +2908,7 @@ namespace Sftp
 						{
 							if (!IsConnected()) {
 								string message = "Connection closed unexpectedly.";
-								throw new CryptoException(_xkC, message);
+								throw new CryptoException(DisconnectedError, message);
 							}
 							job = (TransferJob)jobs[i];
 							if (job.IsClosed()) {
@@ -2935,7 +2935,7 @@ namespace Sftp
 										throw new CryptoException(1107, message);
 									}
 									string statPath = job.GetLocalFile();
-									if (!statPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+									if (!statPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults.Backslash), System.StringComparison.Ordinal)) {
 										statPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
 									}
 									DataBuffer request = SshHelpers.CreateHeaderPacket(17);
@@ -2952,7 +2952,7 @@ namespace Sftp
 										string message = "You must set RemoteFile before attempting a download or upload.";
 										throw new CryptoException(1107, message);
 									}
-									DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, job.GetLocalFile(), currentAction, startOffset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, GetEncoding());
+									DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, job.GetLocalFile(), currentAction, startOffset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults.Backslash, GetEncoding());
 									SendPacket(request);
 									job.Queue.Enqueue(requestId);
 									job.Queue.SetMarker(4);
@@ -3000,7 +3000,7 @@ namespace Sftp
 									}
 									catch (System.IO.IOException ex) {
 										string message = "Cannot read LocalFile: " + CryptoException.GetMessage(ex);
-										error = new CryptoException(_9mC, message);
+										error = new CryptoException(LocalFileReadError, message);
 									}
 								}
 								else if (job.Queue.GetMarker() == 6 && !job.Queue.IsFull()) {
@@ -3033,7 +3033,7 @@ namespace Sftp
 										if (job.Queue.GetMarker() == 2) {
 											try {
 												DataBuffer response = ReceivePacket(105, 0, nextId, "Get file properties");
-												job.Queue._qiC = new IStringSink(response, NegotiatedVersion);
+												job.Queue.Attributes = new IStringSink(response, NegotiatedVersion);
 											}
 											catch (CryptoException) {
 											}
@@ -3065,8 +3065,8 @@ namespace Sftp
 											}
 											if (error == null) {
 												job.SetData(response.ReadBlob());
-												if (currentAction == 5 && job.Queue._qiC != null) {
-													job.SetStartByte(job.Queue._qiC._DqB);
+												if (currentAction == 5 && job.Queue.Attributes != null) {
+													job.SetStartByte(job.Queue.Attributes._DqB);
 												}
 												job.Queue.SetMarker(5);
 											}
@@ -3088,12 +3088,12 @@ namespace Sftp
 												throw ex;
 											}
 											job.Queue.RemoveFront(nextId);
-											job.Queue._mhC = ((job.GetBytesTransferred() != 0L && !realTimeUpload) ? ((int)(job.GetPosition() / (double)job.GetBytesTransferred() * 100.0)) : -1);
+											job.Queue.ProgressPercent = ((job.GetBytesTransferred() != 0L && !realTimeUpload) ? ((int)(job.GetPosition() / (double)job.GetBytesTransferred() * 100.0)) : -1);
 											bool[] cancel = new bool[]
 											{
 												false
 											};
-											NotifyTransferProgress(0, job.GetFileName(), job.GetLocalFile(), job.GetPosition(), job.Queue._mhC, sentData, cancel);
+											NotifyTransferProgress(0, job.GetFileName(), job.GetLocalFile(), job.GetPosition(), job.Queue.ProgressPercent, sentData, cancel);
 											if (cancel[0]) {
 												job.Queue.SetMarker(6);
 											}
@@ -3169,7 +3169,7 @@ namespace Sftp
 			bool singleFile = false;
 			Runtime2.ObjectList pendingWrites = null;
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
 				OnStateChanged();
 				if (transferQueue.Count > 0) {
@@ -3207,7 +3207,7 @@ namespace Sftp
 							catch (System.IO.IOException) {
 							}
 						}
-						if (localInputStream != null && _RiA) {
+						if (localInputStream != null && AutoCloseStreams) {
 							try {
 								localInputStream.Close();
 							}
@@ -3224,9 +3224,9 @@ namespace Sftp
 								}
 							}
 							catch (System.IO.IOException) {
-								ReportError(_9mC, "Failed to skip '" + startOffset + "' bytes for upload stream.");
+								ReportError(LocalFileReadError, "Failed to skip '" + startOffset + "' bytes for upload stream.");
 							}
-							job.AttachNamed("", localInputStream, _RiA);
+							job.AttachNamed("", localInputStream, AutoCloseStreams);
 							try {
 								job.SetBytesTransferred(localInputStream.Available() + ((currentAction == 4) ? startOffset : 0L));
 							}
@@ -3260,10 +3260,10 @@ namespace Sftp
 			}
 			if (!IsConnected()) {
 				string message = "Connection closed unexpectedly.";
-				throw new CryptoException(_xkC, message);
+				throw new CryptoException(DisconnectedError, message);
 			}
 			object loopLock;
-			System.Threading.Monitor.Enter(loopLock = _L6c);
+			System.Threading.Monitor.Enter(loopLock = syncObject);
 			try {
 				try {
 					byte[] readBuffer = new byte[maxDataSize];
@@ -3273,7 +3273,7 @@ namespace Sftp
 						{
 							if (!IsConnected()) {
 								string message = "Connection closed unexpectedly.";
-								throw new CryptoException(_xkC, message);
+								throw new CryptoException(DisconnectedError, message);
 							}
 							CheckInterrupted();
 							ThrowPendingErrors();
@@ -3359,7 +3359,7 @@ namespace Sftp
 								}
 								catch (System.IO.IOException ex) {
 									string message = "Cannot read LocalFile: " + CryptoException.GetMessage(ex);
-									error = new CryptoException(_9mC, message);
+									error = new CryptoException(LocalFileReadError, message);
 								}
 								DataBuffer setTimesRequest = null;
 								if (finished || error != null) {
@@ -3469,11 +3469,11 @@ namespace Sftp
 				return;
 			}
 			object lockObject;
-			System.Threading.Monitor.Enter(lockObject = _L6c);
+			System.Threading.Monitor.Enter(lockObject = syncObject);
 			try {
-				DictionaryHelper.WaitWithTimeout(_L6c, 0);
+				DictionaryHelper.WaitWithTimeout(syncObject, 0);
 				if (interrupted) {
-					throw new CryptoException(_w9, "Interrupted.");
+					throw new CryptoException(InterruptedError, "Interrupted.");
 				}
 			}
 			finally {
@@ -3519,7 +3519,7 @@ namespace Sftp
 			if (!IsConnected()) {
 				return false;
 			}
-			if (!path.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
+			if (!path.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults.Backslash), System.StringComparison.Ordinal)) {
 				path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, path);
 			}
 			DataBuffer request = SshHelpers.CreateHeaderPacket(17);
@@ -3623,7 +3623,7 @@ namespace Sftp
 				if (state != 0) {
 					if (state == 1) {
 						count = System.Math.Min(remaining, packetLength - packetBytesRead);
-						data._NAC(packetBuffer, packetBytesRead, count);
+						data.ReadIntoArray(packetBuffer, packetBytesRead, count);
 						packetBytesRead += count;
 						remaining -= count;
 						if (packetBytesRead == packetLength) {
@@ -3632,13 +3632,13 @@ namespace Sftp
 							SshHelpers.InsertSorted(packet, receivedPackets);
 							lengthBytesRead = 0;
 							receiveState = 0;
-							DictionaryHelper.PulseAll(_L6c);
+							DictionaryHelper.PulseAll(syncObject);
 						}
 					}
 				}
 				else {
 					count = System.Math.Min(remaining, 4 - lengthBytesRead);
-					data._NAC(lengthBuffer, lengthBytesRead, count);
+					data.ReadIntoArray(lengthBuffer, lengthBytesRead, count);
 					lengthBytesRead += count;
 					remaining -= count;
 					if (lengthBytesRead >= 4) {
@@ -3647,7 +3647,7 @@ namespace Sftp
 							lengthBytesRead = 0;
 							receiveState = 0;
 							string message = "Received invalid packet length from server (" + packetLength + ").";
-							throw new CryptoException(_8VB, message);
+							throw new CryptoException(BadPacketError, message);
 						}
 						if (packetLength > packetBuffer.Length) {
 							packetBuffer = new byte[packetLength];
@@ -3669,7 +3669,7 @@ namespace Sftp
 		protected internal override void OnChannelClosed(SshChannel source)
 		{
 			base.OnChannelClosed(source);
-			if (!_PNA) {
+			if (!IsLoggingOff) {
 				ConnectInternal(false, false);
 			}
 		}

@@ -45,7 +45,7 @@ namespace Sftp
 
     /// <summary>
     /// The events of SftpFileSession, delivered to its owner (the object given to its constructor
-    /// or to _I4c) when the owner implements this interface.
+    /// or to SetEventTarget) when the owner implements this interface.
     /// </summary>
     internal interface IFileTransferEvents
     {

@@ -22,6 +22,6 @@ namespace Sftp
         }
 
         public AlgorithmIdentifier Algorithm = new AlgorithmIdentifier();
-        public byte[] Digest = ConnectionDefaults._IjC;
+        public byte[] Digest = ConnectionDefaults.NoBytes;
     }
 }

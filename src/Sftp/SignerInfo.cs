@@ -90,7 +90,7 @@ namespace Sftp
         public int Version = 1;
         public string DigestOid = "";
         public SignatureAlgorithmInfo SignatureAlgorithm = new SignatureAlgorithmInfo();
-        public byte[] Signature = ConnectionDefaults._IjC;
+        public byte[] Signature = ConnectionDefaults.NoBytes;
         public string Identifier = "";
         public SignerOptions Options;
         public bool Flag;

@@ -21,8 +21,8 @@ namespace Sftp
 		private static object baseLock = new object();
 		
 		/// <summary>
-		/// Same double-checked pattern as InitializePairs, but the pair is seeded by _IHC rather
-		/// than _EMb.
+		/// Same double-checked pattern as InitializePairs, but the pair is seeded by SetDoubleScalarBase448 rather
+		/// than SetBase448.
 		/// </summary>
 		public static void InitializeBase()
 		{
@@ -34,9 +34,9 @@ namespace Sftp
 					if (!baseInitialized)
 					{
 						// Compute the precomputed elements
-						Sftp.EdwardsMath._IHC(
+						Sftp.EdwardsMath.SetDoubleScalarBase448(
 								basePair);
-						Sftp.EdwardsMath._NMA(
+						Sftp.EdwardsMath.FromAffine(
 								ref baseBlock, basePair);
 						Sftp.EdwardsMath.ToSet(
 								ref baseSet, baseBlock);
@@ -67,7 +67,7 @@ namespace Sftp
 		
 		/// <summary>
 		/// Builds 1 &lt;&lt; bits entries. With bits = 0 only entry 0 is filled. Entry 1 comes from
-		/// current after _9Id combined with the base, and each later entry adds 'doubled' to the
+		/// current after DoubleSet combined with the base, and each later entry adds 'doubled' to the
 		/// previous one.
 		/// </summary>
 		public static TripleElement[] BuildSmallTable(int bits)
@@ -87,66 +87,66 @@ namespace Sftp
 				new UIntVector16[1 << bits];
 			UIntVector16[] inverses =
 				new UIntVector16[1 << bits];
-			Sftp.EdwardsMath._C6A(ref current,
+			Sftp.EdwardsMath.CopySet(ref current,
 							baseSet);
-			Sftp.EdwardsMath._lNd(ref composite,
+			Sftp.EdwardsMath.SetComposite(ref composite,
 							current);
-			Sftp.EdwardsMath._5YA(
+			Sftp.EdwardsMath.CopyVector(
 							ref denominators[0], composite.Single);
-			Sftp.EdwardsMath._lpC(
+			Sftp.EdwardsMath.CopyTriple(
 							ref table[0], composite.Triple);
 			if (bits > 0)
 			{
-				Sftp.EdwardsMath._9Id(current);
-				Sftp.EdwardsMath._lNd(ref doubled,
+				Sftp.EdwardsMath.DoubleSet(current);
+				Sftp.EdwardsMath.SetComposite(ref doubled,
 								current);
-				Sftp.EdwardsMath._Trd(ref current,
+				Sftp.EdwardsMath.AddPoint(ref current,
 								composite);
-				Sftp.EdwardsMath._lNd(ref composite,
+				Sftp.EdwardsMath.SetComposite(ref composite,
 								current);
-				Sftp.EdwardsMath._5YA(
+				Sftp.EdwardsMath.CopyVector(
 								ref denominators[1], composite.Single);
-				Sftp.EdwardsMath._lpC(
+				Sftp.EdwardsMath.CopyTriple(
 								ref table[1], composite.Triple);
 				i = 2;
 				for (; i <= (1 << bits) - 1; i++)
 				{
-					Sftp.EdwardsMath._Trd(
+					Sftp.EdwardsMath.AddPoint(
 									ref current, doubled);
-					Sftp.EdwardsMath._lNd(ref composite,
+					Sftp.EdwardsMath.SetComposite(ref composite,
 									current);
-					Sftp.EdwardsMath._5YA(
+					Sftp.EdwardsMath.CopyVector(
 									ref denominators[i], composite.Single);
-					Sftp.EdwardsMath._lpC(
+					Sftp.EdwardsMath.CopyTriple(
 									ref table[i], composite.Triple);
 				}
 			}
 			// A single batch inversion covers every denominator; the coordinates are then scaled
 			// by these inverses below.
-			Sftp.EdwardsMath._igc(ref inverses, denominators,
+			Sftp.EdwardsMath.BatchInvert(ref inverses, denominators,
 							(1 << bits));
 			for (i = 0; i <= (1 << bits) - 1; i++)
 			{
-				Sftp.EdwardsMath._Zvc(ref normalized,
+				Sftp.EdwardsMath.FieldMultiply(ref normalized,
 								table[i].Vector0,
 								inverses[i]);
-				Sftp.EdwardsMath._lb(ref normalized);
-				Sftp.EdwardsMath._5YA(
+				Sftp.EdwardsMath.NormalizeVector(ref normalized);
+				Sftp.EdwardsMath.CopyVector(
 								ref table[i].Vector0,
 								normalized);
 				
-				Sftp.EdwardsMath._Zvc(ref normalized,
+				Sftp.EdwardsMath.FieldMultiply(ref normalized,
 								table[i].Vector1,
 								inverses[i]);
-				Sftp.EdwardsMath._lb(ref normalized);
-				Sftp.EdwardsMath._5YA(
+				Sftp.EdwardsMath.NormalizeVector(ref normalized);
+				Sftp.EdwardsMath.CopyVector(
 								ref table[i].Vector1,
 								normalized);
 				
-				Sftp.EdwardsMath._Zvc(ref normalized,
+				Sftp.EdwardsMath.FieldMultiply(ref normalized,
 								table[i].Vector2, inverses[i]);
-				Sftp.EdwardsMath._lb(ref normalized);
-				Sftp.EdwardsMath._5YA(ref table[i].Vector2,
+				Sftp.EdwardsMath.NormalizeVector(ref normalized);
+				Sftp.EdwardsMath.CopyVector(ref table[i].Vector2,
 								normalized);
 			}
 			return table;

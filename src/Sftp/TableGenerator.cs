@@ -46,9 +46,9 @@ namespace Sftp
 					if (!pairsInitialized)
 					{
 						// Compute the precomputed elements
-						Sftp.EdwardsMath._EMb(
+						Sftp.EdwardsMath.SetBase448(
 								basePair);
-						Sftp.EdwardsMath._NMA(
+						Sftp.EdwardsMath.FromAffine(
 								ref baseBlock, basePair);
 						Sftp.EdwardsMath.ToSet(
 								ref baseSet, baseBlock);
@@ -101,7 +101,7 @@ namespace Sftp
 		
 		/// <summary>
 		/// Returns the existing cache when there is one. Otherwise it builds 448 blocks: blocks[0]
-		/// is a copy of baseBlock, and each later block is the previous one after one more _0CB
+		/// is a copy of baseBlock, and each later block is the previous one after one more DoubleBlock
 		/// step.
 		/// </summary>
 		public static ElementBlock5[] BuildElementCache()
@@ -113,18 +113,18 @@ namespace Sftp
 			}
 			
 			ElementBlock5 current = new ElementBlock5();
-			Sftp.EdwardsMath._1nb(ref current, baseBlock);
+			Sftp.EdwardsMath.CopyBlock(ref current, baseBlock);
 			ElementBlock5[] blocks = new ElementBlock5[448];
 			int i;
 			for (i = 0; i < blocks.Length; i++)
 			{
 				blocks[i] = new ElementBlock5();
 			}
-			Sftp.EdwardsMath._1nb(ref blocks[0], current);
+			Sftp.EdwardsMath.CopyBlock(ref blocks[0], current);
 			for (i = 1; i <= (blocks.Length - 1); i++)
 			{
-				Sftp.EdwardsMath._0CB(current);
-				Sftp.EdwardsMath._1nb(ref blocks[i], current);
+				Sftp.EdwardsMath.DoubleBlock(current);
+				Sftp.EdwardsMath.CopyBlock(ref blocks[i], current);
 			}
 			return blocks;
 		}
@@ -147,7 +147,7 @@ namespace Sftp
 			{
 				EnsureKeyParams();
 			}
-			Sftp.EdwardsMath._C6A(ref current, baseSet);
+			Sftp.EdwardsMath.CopySet(ref current, baseSet);
 			CompositeElement[] steps = new CompositeElement[(columns - 1)];
 			for (i = 0; i < steps.Length; i++)
 			{
@@ -187,7 +187,7 @@ namespace Sftp
 			}
 			// Adds 1 << (448 % 32) = 1 << 0 to the top word, which wraps 0xFFFFFFFF to 0.
 			words[p - 1] = words[p - 1] + (unchecked((uint) (1 << ((((rows * columns) * limit) % 32)))));
-			Sftp.EdwardsMath._Ekc(ref words, p, 0u, KeyParams);
+			Sftp.EdwardsMath.ReduceModOrder(ref words, p, 0u, KeyParams);
 			int index, target;
 			// index and target are always 0 and 14 in some order, chosen by the low bit of
 			// words[0]. They select the two 14-word halves of the 28-word buffer.
@@ -200,7 +200,7 @@ namespace Sftp
 				resultWords[(index + i)] = words[i];
 			}
 			
-			Sftp.EdwardsMath._dKC(ref resultWords, target, words, 14,
+			Sftp.EdwardsMath.SubtractMasked(ref resultWords, target, words, 14,
 							KeyParams.Words, KeyParams.Count, -1);
 			if (KeyParams.Mask > 0)
 			{
@@ -218,31 +218,31 @@ namespace Sftp
 				{
 					if (j > 0)
 					{
-						Sftp.EdwardsMath._lNd(ref composite,
+						Sftp.EdwardsMath.SetComposite(ref composite,
 										current);
-						Sftp.EdwardsMath._Trd(
+						Sftp.EdwardsMath.AddPoint(
 										ref accumulator, composite);
 					}
 					else
 					{
-						Sftp.EdwardsMath._C6A(
+						Sftp.EdwardsMath.CopySet(
 										ref accumulator, current);
 					}
-					// The very last position needs no further _9Id steps, so the loop stops here.
+					// The very last position needs no further DoubleSet steps, so the loop stops here.
 					if (j == (columns - 1) && i == (rows - 1))
 					{
 						break;
 					}
-					Sftp.EdwardsMath._9Id(current);
+					Sftp.EdwardsMath.DoubleSet(current);
 					if (j < (columns - 1))
 					{
-						Sftp.EdwardsMath._lNd(ref steps[j], current);
+						Sftp.EdwardsMath.SetComposite(ref steps[j], current);
 					}
-					// Together with the call above, current goes through _9Id limit times for
+					// Together with the call above, current goes through DoubleSet limit times for
 					// every column.
 					for (k = 0; k <= ((limit - 1) - 1); k++)
 					{
-						Sftp.EdwardsMath._9Id(current);
+						Sftp.EdwardsMath.DoubleSet(current);
 					}
 				}
 				for (j = 0; j < (1 << (columns - 1)); j++)
@@ -253,11 +253,11 @@ namespace Sftp
 					// Maps index into row i's block of 2^(columns-1) slots, in reverse order: for
 					// i = 0 and index 0, l = 7.
 					l = ((((i + 1) << (columns - 1)) - 1) ^ index);
-					Sftp.EdwardsMath._lNd(ref composite, accumulator);
-					Sftp.EdwardsMath._lpC(
+					Sftp.EdwardsMath.SetComposite(ref composite, accumulator);
+					Sftp.EdwardsMath.CopyTriple(
 									ref table[l], composite.Triple);
 					
-					Sftp.EdwardsMath._5YA(
+					Sftp.EdwardsMath.CopyVector(
 									ref denominators[l], composite.Single);
 					if (j < ((1 << (columns - 1)) - 1))
 					{
@@ -268,16 +268,16 @@ namespace Sftp
 						{
 							changed = (int) (((uint) changed) >> 1);
 						}
-						// If the changed bit is set in the current code, the update uses _Trd;
-						// otherwise it uses _Yhc.
+						// If the changed bit is set in the current code, the update uses AddPoint;
+						// otherwise it uses SubtractPoint.
 						if ((index & (1 << k)) > 0)
 						{
-							Sftp.EdwardsMath._Trd(
+							Sftp.EdwardsMath.AddPoint(
 											ref accumulator, steps[k]);
 						}
 						else
 						{
-							Sftp.EdwardsMath._Yhc(
+							Sftp.EdwardsMath.SubtractPoint(
 											ref accumulator, steps[k]);
 						}
 					}
@@ -285,34 +285,34 @@ namespace Sftp
 			}
 			// Converts all denominators in a single batch call, then multiplies each coordinate by
 			// its entry's inverse.
-			Sftp.EdwardsMath._igc(
+			Sftp.EdwardsMath.BatchInvert(
 							ref inverses, denominators, (rows << (columns - 1)));
 			for (i = 0; i <= (rows << (columns - 1)) - 1; i++)
 			{
-				Sftp.EdwardsMath._Zvc(ref normalized,
+				Sftp.EdwardsMath.FieldMultiply(ref normalized,
 								table[i].Vector0,
 								inverses[i]);
-				Sftp.EdwardsMath._lb(ref normalized);
-				Sftp.EdwardsMath._5YA(
+				Sftp.EdwardsMath.NormalizeVector(ref normalized);
+				Sftp.EdwardsMath.CopyVector(
 								ref table[i].Vector0, normalized);
 				
-				Sftp.EdwardsMath._Zvc(ref normalized,
+				Sftp.EdwardsMath.FieldMultiply(ref normalized,
 								table[i].Vector1,
 								inverses[i]);
-				Sftp.EdwardsMath._lb(ref normalized);
-				Sftp.EdwardsMath._5YA(
+				Sftp.EdwardsMath.NormalizeVector(ref normalized);
+				Sftp.EdwardsMath.CopyVector(
 								ref table[i].Vector1, normalized);
 				
-				Sftp.EdwardsMath._Zvc(ref normalized,
+				Sftp.EdwardsMath.FieldMultiply(ref normalized,
 								table[i].Vector2,
 								inverses[i]);
-				Sftp.EdwardsMath._lb(ref normalized);
-				Sftp.EdwardsMath._5YA(
+				Sftp.EdwardsMath.NormalizeVector(ref normalized);
+				Sftp.EdwardsMath.CopyVector(
 								ref table[i].Vector2, normalized);
 			}
-			// A nonzero result from _qyc on the first inverse aborts the build instead of
+			// A nonzero result from VectorIsZero on the first inverse aborts the build instead of
 			// returning a table.
-			if (Sftp.EdwardsMath._qyc(inverses[0]) != 0)
+			if (Sftp.EdwardsMath.VectorIsZero(inverses[0]) != 0)
 			{
 				throw new System.Security.Cryptography.CryptographicException("Should not happen.");
 			}

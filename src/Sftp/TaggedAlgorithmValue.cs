@@ -23,6 +23,6 @@ namespace Sftp
         }
 
         public AlgorithmIdentifier Algorithm = new AlgorithmIdentifier();
-        public byte[] Value = ConnectionDefaults._IjC;
+        public byte[] Value = ConnectionDefaults.NoBytes;
     }
 }

@@ -39,7 +39,7 @@ namespace Sftp
             writer.EndElement();
         }
 
-        public byte[] Data = ConnectionDefaults._IjC;
+        public byte[] Data = ConnectionDefaults.NoBytes;
         public string Label;
         public NamedBlob Named;
     }

@@ -24,6 +24,6 @@ namespace Sftp
         }
 
         public string Oid = "";
-        public byte[] Value = ConnectionDefaults._IjC;
+        public byte[] Value = ConnectionDefaults.NoBytes;
     }
 }

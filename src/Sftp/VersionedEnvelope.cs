@@ -39,6 +39,6 @@ namespace Sftp
         public int Version;
         public AlgorithmIdentifier OptionalAlgorithm;
         public AlgorithmIdentifier Algorithm = new AlgorithmIdentifier();
-        public byte[] Payload = ConnectionDefaults._IjC;
+        public byte[] Payload = ConnectionDefaults.NoBytes;
     }
 }

@@ -1227,10 +1227,10 @@ namespace Cryptography.Internal
                     hmac = CreateHmac(hash);
                     CryptoFactory.SetKeyedHashKey(hmac, secret);
                     ByteBuffer input = new ByteBuffer(previous);
-                    input._XYb(seed);
-                    input._8ib((byte)(i & 0xFF));
+                    input.AppendBytes(seed);
+                    input.AddByte((byte)(i & 0xFF));
                     byte[] block = hmac.ComputeHash( input._su());
-                    output._XYb(block);
+                    output.AppendBytes(block);
                     if(output.GetLength() >= length) {
                         break;
                     }

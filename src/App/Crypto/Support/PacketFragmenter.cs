@@ -48,7 +48,7 @@ namespace App.Crypto.Support
 		public PacketFragmenter(byte[] payload, int typeOfService, bool dontFragment, int timeToLive, int protocol, byte[] sourceAddress, byte[] destinationAddress)
 		{
 			this._dontFragment = dontFragment;
-			this._buffer._EjA(payload);
+			this._buffer.Add(payload);
 			this._protocol = protocol;
 			// Only the low 16 bits go into the IPv4 header. The IPv6 fragment header carries all
 			// 32.
@@ -105,7 +105,7 @@ namespace App.Crypto.Support
 				fragmentHeader.MoreFragments = (this._buffer.GetLength() > MaxFragmentSize);
 				this._fragmentOffset += fragmentLength / 8;
 				byte[] fragmentData = this._buffer.Slice(0, fragmentLength);
-				this._buffer._4jC(0, fragmentLength);
+				this._buffer.DeleteRange(0, fragmentLength);
 				return this.BuildIpv6FragmentPacket(this._ipv6Header, fragmentHeader, fragmentData);
 			}
 			else
@@ -130,7 +130,7 @@ namespace App.Crypto.Support
 				}
 				this._ipv4Header.TotalLength = 20 + dataLength;
 				byte[] data = this._buffer.Slice(0, dataLength);
-				this._buffer._4jC(0, data.Length);
+				this._buffer.DeleteRange(0, data.Length);
 				return this.BuildIpv4Packet(this._ipv4Header, data);
 			}
 		}
