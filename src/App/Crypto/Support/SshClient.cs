@@ -1421,7 +1421,7 @@ namespace App.Crypto.Support
         protected internal override void SendNewKeys()
         {
             LogVerbose("Sending new key packet to server. Setting client keys.");
-            SendMessageNoKexWait(SshTransport.CreateMessage(21), true);
+            SendMessageNoKexWait(SshTransport.CreateMessage(MsgNewKeys), true);
             ActivateOutgoingKeys(OutgoingCipher, OutgoingIv, OutgoingKey, OutgoingMac, OutgoingMacKey, OutgoingCompression);
         }
 
@@ -1567,13 +1567,13 @@ namespace App.Crypto.Support
             string methods;
             response = SendAndReceive(request, new byte[]
             {
-                52,
+                MsgUserAuthSuccess,
                 51
             });
             methods = "";
             // A 51 reply carries the comma-separated method list. After a 52 the list is never
             // read.
-            if (SshTransport.MessageTypeOf(response) != 52)
+            if (SshTransport.MessageTypeOf(response) != MsgUserAuthSuccess)
             {
                 methods = response.ReadStringDefault();
             }
@@ -1594,7 +1594,7 @@ namespace App.Crypto.Support
             // Set once a password attempt has failed and keyboard fallback is enabled. The next
             // password attempt then prompts the user instead of resending the stored password.
             bool retryPassword = false;
-            while (SshTransport.MessageTypeOf(response) != 52)
+            while (SshTransport.MessageTypeOf(response) != MsgUserAuthSuccess)
             {
                 string[] available = TextUtilities.Split(methods, ",");
                 string methodName = "Anonymous";
@@ -1620,7 +1620,7 @@ namespace App.Crypto.Support
                         request.AppendBytes(FromHexText(customData[0]));
                         response = SendAndReceive(request, EmptyData.EmptyByteArray);
                     }
-                    while (SshTransport.MessageTypeOf(response) != 52 && SshTransport.MessageTypeOf(response) != 51);
+                    while (SshTransport.MessageTypeOf(response) != MsgUserAuthSuccess && SshTransport.MessageTypeOf(response) != 51);
                 }
                 else
                 {
@@ -1778,7 +1778,7 @@ namespace App.Crypto.Support
                                     {
                                         60,
                                         51,
-                                        52
+                                        MsgUserAuthSuccess
                                     });
                                     if (SshTransport.MessageTypeOf(response) == 60)
                                     {
@@ -1852,7 +1852,7 @@ namespace App.Crypto.Support
                                         }
                                         response = SendAndReceive(request, new byte[]
                                         {
-                                            52,
+                                            MsgUserAuthSuccess,
                                             51
                                         });
                                         // With `AllowRejectedSignature` on, a failure whose last
@@ -1861,7 +1861,7 @@ namespace App.Crypto.Support
                                         // had succeeded.
                                         if (SshTransport.MessageTypeOf(response) == 51 && _allowRejectedSignature && response.ByteAt(response.GetLength() - 1) == 0)
                                         {
-                                            response = SshTransport.CreateMessage(52);
+                                            response = SshTransport.CreateMessage(MsgUserAuthSuccess);
                                         }
                                     }
                                 }
@@ -1894,7 +1894,7 @@ namespace App.Crypto.Support
                             request.WriteBlob(mic);
                             response = SendAndReceive(request, new byte[]
                             {
-                                52,
+                                MsgUserAuthSuccess,
                                 51,
                                 64
                             });
@@ -2027,7 +2027,7 @@ namespace App.Crypto.Support
                                     request.WriteBlob(mic);
                                     response = SendAndReceive(request, new byte[]
                                     {
-                                        52,
+                                        MsgUserAuthSuccess,
                                         51,
                                         64
                                     });
@@ -2068,7 +2068,7 @@ namespace App.Crypto.Support
                                         request.WriteStringWithEncoding(_password, "UTF-8");
                                         response = SendAndReceive(request, new byte[]
                                         {
-                                            52,
+                                            MsgUserAuthSuccess,
                                             51,
                                             60
                                         });
@@ -2095,7 +2095,7 @@ namespace App.Crypto.Support
                                             request.WriteStringWithEncoding(newPassword[0], "UTF-8");
                                             response = SendAndReceive(request, new byte[]
                                             {
-                                                52,
+                                                MsgUserAuthSuccess,
                                                 51
                                             });
                                             if (SshTransport.MessageTypeOf(response) != 51)
@@ -2122,7 +2122,7 @@ namespace App.Crypto.Support
                                     request.WriteString("");
                                     response = SendAndReceive(request, new byte[]
                                     {
-                                        52,
+                                        MsgUserAuthSuccess,
                                         60,
                                         51
                                     });
@@ -2170,7 +2170,7 @@ namespace App.Crypto.Support
                                         }
                                         response = SendAndReceive(request, new byte[]
                                         {
-                                            52,
+                                            MsgUserAuthSuccess,
                                             60,
                                             51
                                         });
@@ -2279,7 +2279,7 @@ namespace App.Crypto.Support
         {
             int channelId = channel.GetLocalWindowSize();
             LogVerbose($"Attempting to open {terminalType} terminal for channel [{channelId}].");
-            BinaryBuffer request = SshTransport.CreateMessage(98);
+            BinaryBuffer request = SshTransport.CreateMessage(MsgChannelRequest);
             request.WriteUInt32(channel.GetChannelNumber());
             request.WriteString("pty-req");
             request.WriteBool(true);
@@ -2294,10 +2294,10 @@ namespace App.Crypto.Support
             request.WriteBlob(TextUtilities.GetBytes(modes));
             BinaryBuffer response = SendAndReceive(request, new byte[]
             {
-                99,
-                100
+                MsgChannelSuccess,
+                MsgChannelFailure
             });
-            if (SshTransport.MessageTypeOf(response) == 100)
+            if (SshTransport.MessageTypeOf(response) == MsgChannelFailure)
             {
                 string text = $"Could not open {terminalType} terminal for channel [{channelId}].";
                 throw new CacheFormatException(ErrorChannelRequestFailed, text);
@@ -2309,7 +2309,7 @@ namespace App.Crypto.Support
         {
             int channelId = channel.GetLocalWindowSize();
             LogVerbose("Attempting to update terminal size for channel [" + channelId + "].");
-            BinaryBuffer request = SshTransport.CreateMessage(98);
+            BinaryBuffer request = SshTransport.CreateMessage(MsgChannelRequest);
             request.WriteUInt32(channel.GetChannelNumber());
             request.WriteString("window-change");
             // The window-change request asks for no reply (flag false), so it is sent without
@@ -2335,7 +2335,7 @@ namespace App.Crypto.Support
             text += requestType;
             int channelId = channel.GetLocalWindowSize();
             LogVerbose($"Attempting to start service \"{text}\" on channel [{channelId}].");
-            BinaryBuffer request = SshTransport.CreateMessage(98);
+            BinaryBuffer request = SshTransport.CreateMessage(MsgChannelRequest);
             request.WriteUInt32(channel.GetChannelNumber());
             request.WriteString(requestType);
             request.WriteBool(true);
@@ -2346,10 +2346,10 @@ namespace App.Crypto.Support
             }
             BinaryBuffer response = SendAndReceive(request, new byte[]
             {
-                99,
-                100
+                MsgChannelSuccess,
+                MsgChannelFailure
             });
-            if (SshTransport.MessageTypeOf(response) == 100)
+            if (SshTransport.MessageTypeOf(response) == MsgChannelFailure)
             {
                 string failure = "Channel request failed: could not start \"" + text + "\".";
                 throw new CacheFormatException(ErrorChannelRequestFailed, failure);
@@ -2630,7 +2630,7 @@ namespace App.Crypto.Support
                     {
                         60,
                         51,
-                        52
+                        MsgUserAuthSuccess
                     });
                     if (SshTransport.MessageTypeOf(response) == 60)
                     {
@@ -2751,12 +2751,12 @@ namespace App.Crypto.Support
                         readyData.WriteBlob(signature);
                         response = SendAndReceive(readyData, new byte[]
                         {
-                            52,
+                            MsgUserAuthSuccess,
                             51
                         });
                         // Any reply other than success is turned into an exception, so the
                         // caller's Pageant error handling decides what happens next.
-                        if (SshTransport.MessageTypeOf(response) == 52)
+                        if (SshTransport.MessageTypeOf(response) == MsgUserAuthSuccess)
                         {
                             return response;
                         }

@@ -406,7 +406,7 @@ namespace App.Crypto.Support
 		/// </summary>
 		protected internal virtual void SendNewKeys()
 		{
-			SendMessageNoKexWait(CreateMessage(21), true);
+			SendMessageNoKexWait(CreateMessage(MsgNewKeys), true);
 			ActivateOutgoingKeys(OutgoingCipher, OutgoingIv, OutgoingKey, OutgoingMac, OutgoingMacKey, OutgoingCompression);
 		}
 
