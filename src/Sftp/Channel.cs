@@ -897,7 +897,7 @@ namespace Sftp
                 ISftpRequestContext host = _host;
                 _host = null;
                 _closed = true;
-                DataBuffer message = RequestFieldCodec.CreateFromByte(97);
+                DataBuffer message = RequestFieldCodec.CreateFromByte(ISftpRequestContext.MsgChannelClose);
                 message.WriteInt(_remoteChannelId);
                 if (host.IsConnected())
                 {
@@ -917,7 +917,7 @@ namespace Sftp
         {
             if ((!_eofSent) && (_host != null))
             {
-                DataBuffer message = RequestFieldCodec.CreateFromByte(96);
+                DataBuffer message = RequestFieldCodec.CreateFromByte(ISftpRequestContext.MsgChannelEof);
                 message.WriteInt(_remoteChannelId);
                 if (_host.IsConnected())
                 {
