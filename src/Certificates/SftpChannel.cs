@@ -615,7 +615,7 @@ namespace Certificates
 		{
 			SftpRequest request = new SftpRequest();
 			request._yOb = 19;
-			ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(4);
+			ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(PacketClose);
 			closePacket.WriteBlob(handle);
 			int closeId = SendPacket(closePacket);
 			request._eeC(closeId);
@@ -705,7 +705,7 @@ namespace Certificates
 
 					switch (packetType)
 					{
-						case 1:
+						case PacketInit:
 							HandleInit(packet);
 							break;
 
@@ -721,12 +721,12 @@ namespace Certificates
 							HandleReadDirectory(packet);
 							break;
 
-						case 4:
+						case PacketClose:
 							HandleClose(packet);
 							break;
 
-						case 7:
-						case 8:
+						case PacketLstat:
+						case PacketFstat:
 						case 17:
 							HandleStat(packet);
 							break;
@@ -747,20 +747,20 @@ namespace Certificates
 							HandleMakeDirectory(packet);
 							break;
 
-						case 9:
-						case 10:
+						case PacketSetStat:
+						case PacketFsetStat:
 							HandleSetStat(packet);
 							break;
 
-						case 3:
+						case PacketOpen:
 							HandleOpen(packet);
 							break;
 
-						case 5:
+						case PacketRead:
 							HandleRead(packet);
 							break;
 
-						case 6:
+						case PacketWrite:
 							HandleWrite(packet);
 							break;
 
@@ -1151,7 +1151,7 @@ namespace Certificates
 						goto case 7;
 
 					case 7: // Closing handle.
-						ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(4);
+						ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(PacketClose);
 						closePacket.WriteBlob(request._jad);
 						int closeId = SendPacket(closePacket);
 						request._eeC(closeId);
@@ -1496,7 +1496,7 @@ namespace Certificates
 							path = FileTransferUtil.CombinePath(request._cwb, request._5Kc, path);
 						}
 
-						ByteBuffer3 statPacket = FileTransferUtil.CreatePacket(request._mHc ? (byte)7 : (byte)17);
+						ByteBuffer3 statPacket = FileTransferUtil.CreatePacket(request._mHc ? (byte)PacketLstat : (byte)17);
 						statPacket.WriteStringWithEncoding(path, _Kv().GetEncoding());
 						if (_protocolVersion >= 4)
 						{
@@ -1618,7 +1618,7 @@ namespace Certificates
 						else
 						{
 							string remotePath = FileTransferUtil.CombinePath(_windowsPathStyle, _remoteWorkingDirectory, _remoteFilePath);
-							setPacket = FileTransferUtil.CreatePacket(9); // Remote path.
+							setPacket = FileTransferUtil.CreatePacket(PacketSetStat); // Remote path.
 							setPacket.WriteStringWithEncoding(remotePath, _6yb());
 						}
 
@@ -1652,7 +1652,7 @@ namespace Certificates
 						goto case 7;
 
 					case 7: // Closing handle.
-						ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(4);
+						ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(PacketClose);
 						closePacket.WriteBlob(request._jad);
 
 						int closeId = SendPacket(closePacket);
@@ -2090,7 +2090,7 @@ namespace Certificates
 						goto case 1;
 
 					case 7: // Closing handle.
-						ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(4);
+						ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(PacketClose);
 						closePacket.WriteBlob(request._jad);
 
 						int closeId = SendPacket(closePacket);
@@ -2384,7 +2384,7 @@ namespace Certificates
 				switch (state)
 				{
 					case 0:
-						ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(4);
+						ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(PacketClose);
 						closePacket.WriteBlob(request._HYC);
 
 						int closeId = SendPacket(closePacket);
@@ -2688,7 +2688,7 @@ namespace Certificates
 						{
 							statPath = FileTransferUtil.CombinePath(request._cwb, request._5Kc, statPath);
 						}
-						ByteBuffer3 statPacket = FileTransferUtil.CreatePacket(request._mHc ? (byte)7 : (byte)17);
+						ByteBuffer3 statPacket = FileTransferUtil.CreatePacket(request._mHc ? (byte)PacketLstat : (byte)17);
 						statPacket.WriteStringWithEncoding(statPath, _Kv().GetEncoding());
 						if (_protocolVersion >= 4)
 						{
@@ -2838,7 +2838,7 @@ namespace Certificates
 						goto case 7;
 
 					case 7: // Closing handle.
-						ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(4);
+						ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(PacketClose);
 						closePacket.WriteBlob(request._jad);
 
 						int closeId = SendPacket(closePacket);
@@ -3178,7 +3178,7 @@ namespace Certificates
 						goto case 7;
 
 					case 7: // Closing handle.
-						ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(4);
+						ByteBuffer3 closePacket = FileTransferUtil.CreatePacket(PacketClose);
 						closePacket.WriteBlob(request._jad);
 
 						int closeId = SendPacket(closePacket);
@@ -3308,7 +3308,7 @@ namespace Certificates
 
 			_Kv()._uEA("Negotiated SFTP protocol draft version: " + _serverSessionVersion);
 
-			ByteBuffer3 versionPacket = FileTransferUtil.CreatePacket(2);
+			ByteBuffer3 versionPacket = FileTransferUtil.CreatePacket(PacketVersion);
 			versionPacket.WriteUInt32(_serverSessionVersion);
 			if (_serverSessionVersion > 3)
 			{
@@ -3372,7 +3372,7 @@ namespace Certificates
 				flags = packet.ReadUInt32();
 			}
 
-			bool isHandle = GetPacketType(packet) == 8;
+			bool isHandle = GetPacketType(packet) == PacketFstat;
 			int[] status = new int[1];
 			FileStat attributes = new FileStat();
 			if (_fileEventHandler != null)
@@ -3920,7 +3920,7 @@ namespace Certificates
 				else
 				{
 					string remotePath = FileTransferUtil.CombinePath(_windowsPathStyle, _remoteWorkingDirectory, request._pEA);
-					packet = FileTransferUtil.CreatePacket(9); // Remote path.
+					packet = FileTransferUtil.CreatePacket(PacketSetStat); // Remote path.
 					packet.WriteStringWithEncoding(remotePath, _Kv().GetEncoding());
 				}
 				FileHandle localFile = new FileHandle(request._aJ);
@@ -4241,7 +4241,7 @@ namespace Certificates
 				session._HvC(this, "shell", null);
 			}
 
-			ByteBuffer3 requestAcquisition = FileTransferUtil.CreatePacket(1);
+			ByteBuffer3 requestAcquisition = FileTransferUtil.CreatePacket(PacketInit);
 			requestAcquisition.WriteUInt32(this._requestedVersion);
 			int lRequestAcquisitionHandle = SendPacket(requestAcquisition);
 
