@@ -628,7 +628,7 @@ namespace Sftp
             {
                 string msg = string.Format("Error during handshake: {0}", NSSystem.FormatMessage(scRet));
                 m_bNeedChallenge = false;
-                CompleteHandshake(new CryptoException(276, msg));
+                CompleteHandshake(new CryptoException(TlsHandshakeContext.ErrorHandshakeFailure, msg));
                 CloseConnection();
             }
             // Keeps the unconsumed bytes that the provider reported as extra after the decrypted
@@ -654,7 +654,7 @@ namespace Sftp
                         {
                             string message = String.Concat("Can't find ", partner, " certificate. Error ", verifyResult.ToString("X8"));
                             m_logger.LogSslMessage(message);
-                            ReportError(new CryptoException(280, message));
+                            ReportError(new CryptoException(TlsHandshakeContext.ErrorCertificateValidation, message));
                         }
                         else
                         {
@@ -705,7 +705,7 @@ namespace Sftp
                                         verifyResult = 1359;
                                         localStatus = statusArray[0];
                                         m_logger.LogSslMessage(localStatus);
-                                        ReportError(new CryptoException(280, "OCSP/CRL check failed"));
+                                        ReportError(new CryptoException(TlsHandshakeContext.ErrorCertificateValidation, "OCSP/CRL check failed"));
                                     }
                                 }
                             }
@@ -739,7 +739,7 @@ namespace Sftp
                             {
                                 string local = String.Concat("Error verifying ", partner, " certificate: ", verifyResult.ToString("X8"));
                                 m_logger.LogSslMessage(local);
-                                ReportError(new CryptoException(280, local));
+                                ReportError(new CryptoException(TlsHandshakeContext.ErrorCertificateValidation, local));
                             }
                         }
                         // The observer receives the verdict in a one-element array and may
