@@ -1038,16 +1038,16 @@ namespace Sftp
                 read += 4 + length;
                 switch (type)
                 {
-                    case 0:
+                    case TlsExtension.ServerName:
                         buffer.Skip(length);
                         break;
 
-                    case 1:
+                    case TlsExtension.MaxFragmentLength:
                         buffer.Skip(length);
                         Fail(47, "Unsupported extension: EXT_MAX_FRAGMENT_LENGTH");
                         break;
 
-                    case 10:
+                    case TlsExtension.SupportedGroups:
                     {
                         var groups = new Runtime2.ObjectList();
                         int size = ReadIntList(buffer, 2, 2, groups);
@@ -1058,17 +1058,17 @@ namespace Sftp
                         break;
                     }
 
-                    case 14:
+                    case TlsExtension.UseSrtp:
                         buffer.Skip(length);
                         Fail(47, "Unsupported extension: EXT_USE_SRTP");
                         break;
 
-                    case 15:
+                    case TlsExtension.Heartbeat:
                         buffer.Skip(length);
                         Fail(47, "Unsupported extension: EXT_HEARTBEAT");
                         break;
 
-                    case 16:
+                    case TlsExtension.ApplicationLayerProtocol:
                     {
                         buffer.ReadInt16();
                         int position = 2;
@@ -1089,17 +1089,17 @@ namespace Sftp
                         break;
                     }
 
-                    case 19:
+                    case TlsExtension.ClientCertificateType:
                         buffer.Skip(length);
                         Fail(47, "Unsupported extension: EXT_CLIENT_CERTIFICATE_TYPE");
                         break;
 
-                    case 42:
+                    case TlsExtension.EarlyData:
                         buffer.Skip(length);
                         Fail(47, "Unsupported extension: EXT_EARLY_DATA");
                         break;
 
-                    case 57:
+                    case TlsExtension.QuicTransportParameters:
                         quicTransportParameters = buffer.ReadBytes(length);
                         break;
 
@@ -1746,7 +1746,7 @@ namespace Sftp
                     ProcessCertificate(message, length);
                     return;
 
-                case 12:
+                case ServerKeyExchangeType:
                     RecordHandshake(messageType, message, start, totalLength);
                     ProcessServerKeyExchange(message, length);
                     return;
@@ -1892,7 +1892,7 @@ namespace Sftp
             for (int i = 0; i < types.Count; i++)
             {
                 int type = (int) types[i];
-                if (type == 51)
+                if (type == TlsExtension.KeyShare)
                 {
                     var data = (byte[]) items[i];
                     groupId = data[0] & 255;
@@ -2004,7 +2004,7 @@ namespace Sftp
                 var extension = (byte[]) extensionData[k];
                 switch (type)
                 {
-                    case 10:
+                    case TlsExtension.SupportedGroups:
                     {
                         var groups = new Runtime2.ObjectList();
                         int read = ReadIntList(new DataBuffer(extension), 2, 2, groups);
@@ -2042,7 +2042,7 @@ namespace Sftp
                         break;
                     }
 
-                    case 51:
+                    case TlsExtension.KeyShare:
                     {
                         var keyShare = new DataBuffer(extension);
                         int read = ReadItemList(keyShare, 2, 2, 2, keyShareIds, keyShareKeys);
@@ -2053,7 +2053,7 @@ namespace Sftp
                         break;
                     }
 
-                    case 45:
+                    case TlsExtension.PskKeyExchangeModes:
                     {
                         var modes = new DataBuffer(extension);
                         for (int count = modes.ReadByte(); count > 0; count--)
@@ -2067,7 +2067,7 @@ namespace Sftp
                         break;
                     }
 
-                    case 13:
+                    case TlsExtension.SignatureAlgorithms:
                     {
                         int read = ReadIntList(new DataBuffer(extension), 2, 2, signatureSchemes);
                         if (read != extension.Length)
@@ -2077,7 +2077,7 @@ namespace Sftp
                         break;
                     }
 
-                    case 65281:
+                    case TlsExtension.RenegotiationInfo:
                     {
                         var renegotiation = new DataBuffer(extension);
                         int infoLength = renegotiation.ReadByte();
@@ -2107,7 +2107,7 @@ namespace Sftp
                         break;
                     }
 
-                    case 41:
+                    case TlsExtension.PreSharedKey:
                     {
                         byte[] helloBytes = message.Slice(5, length + 4);
                         int[] pskIndex = new[] { 0 };
@@ -2119,7 +2119,7 @@ namespace Sftp
                         break;
                     }
 
-                    case 23:
+                    case TlsExtension.ExtendedMasterSecret:
                         if (validationOptions.AllowRetry)
                         {
                             extendedMasterSecret = true;
@@ -2417,10 +2417,10 @@ namespace Sftp
             message.WriteUInt16(cipherSuite);
             message.WriteUInt8(context.ReadState.GetEpoch());
             var extensions = new DataBuffer();
-            extensions.WriteUInt16(51);
+            extensions.WriteUInt16(TlsExtension.KeyShare);
             extensions.WriteUInt16(2);
             extensions.WriteUInt16(group);
-            extensions.WriteUInt16(43);
+            extensions.WriteUInt16(TlsExtension.SupportedVersions);
             extensions.WriteUInt16(2);
             extensions.WriteInt16(context.Version);
             message.WriteUInt16(extensions.Length());
@@ -2719,7 +2719,7 @@ namespace Sftp
                         int type = message.ReadInt16();
                         int extensionLength = message.ReadInt16();
                         extensionsLength -= 4 + extensionLength;
-                        if (type == 41)
+                        if (type == TlsExtension.PreSharedKey)
                         {
                             int pskIndex = message.ReadInt16();
                             if (pskIndex == 0)
@@ -2730,12 +2730,12 @@ namespace Sftp
                             Fail(47, "Invalid EXT_PRE_SHARED_KEY.");
                             continue;
                         }
-                        if (type == 44)
+                        if (type == TlsExtension.Cookie)
                         {
                             pendingContext.Cookie = message.ReadBytes(message.ReadInt16());
                             continue;
                         }
-                        if (type == 51)
+                        if (type == TlsExtension.KeyShare)
                         {
                             if (helloRetry)
                             {
@@ -2894,9 +2894,9 @@ namespace Sftp
             {
                 int type = message.ReadInt16();
                 int extensionLength = message.ReadInt16();
-                if (type != 16)
+                if (type != TlsExtension.ApplicationLayerProtocol)
                 {
-                    if (type == 23)
+                    if (type == TlsExtension.ExtendedMasterSecret)
                     {
                         if (validationOptions.AllowRetry)
                         {
@@ -2947,7 +2947,7 @@ namespace Sftp
                     {
                         int type = message.ReadInt16();
                         int extensionLength = message.ReadInt16();
-                        if (type == 43)
+                        if (type == TlsExtension.SupportedVersions)
                         {
                             version[0] = message.ReadInt16();
                             return true;
@@ -3181,7 +3181,7 @@ namespace Sftp
                     Fail(40, "Invalid extension: bad length.");
                     return;
                 }
-                if (type != 13 && type != 50)
+                if (type != TlsExtension.SignatureAlgorithms && type != TlsExtension.SignatureAlgorithmsCert)
                 {
                     extensions.Skip(extensionLength);
                     Log("Unknown extention \"" + type + "\" in the CertificateRequest, ignore it.");
@@ -3216,7 +3216,7 @@ namespace Sftp
                     {
                         Fail(109, "No matching signature scheme.");
                     }
-                    if (type == 50)
+                    if (type == TlsExtension.SignatureAlgorithmsCert)
                     {
                         if (debugLogging)
                         {
@@ -3890,7 +3890,7 @@ namespace Sftp
                     versions.WriteUInt16(Ssl2Version);
                     offeredVersions.Add(Ssl2Version);
                 }
-                WriteExtension(extensions, 43, versions.ToArray(), 1);
+                WriteExtension(extensions, TlsExtension.SupportedVersions, versions.ToArray(), 1);
                 if (keyShares.Count == 0 || offeredGroups.Count == 0)
                 {
                     string[] groupNames = ByteUtil.Split(tls13SupportedGroups, ",", true, false);
@@ -3945,20 +3945,20 @@ namespace Sftp
                     keyShareList.WriteBytes(publicKey);
                     LogHexDump("send keyshare pbk", publicKey);
                 }
-                WriteExtension(extensions, 10, groupList.ToArray(), 2);
-                WriteExtension(extensions, 51, keyShareList.ToArray(), 2);
+                WriteExtension(extensions, TlsExtension.SupportedGroups, groupList.ToArray(), 2);
+                WriteExtension(extensions, TlsExtension.KeyShare, keyShareList.ToArray(), 2);
                 if (IsTls13Enabled() && pendingContext.HelloRetried && pendingContext.Cookie != null)
                 {
-                    WriteExtension(extensions, 44, pendingContext.Cookie, 2);
+                    WriteExtension(extensions, TlsExtension.Cookie, pendingContext.Cookie, 2);
                 }
                 var pskModes = new DataBuffer();
                 pskModes.WriteUInt8(1);
-                WriteExtension(extensions, 45, pskModes.ToArray(), 1);
+                WriteExtension(extensions, TlsExtension.PskKeyExchangeModes, pskModes.ToArray(), 1);
             }
             if (IsIpAddress(targetHost))
             {
                 byte[] hostBytes = ByteUtil.GetHostBytes(targetHost);
-                extensions.WriteUInt16(0);
+                extensions.WriteUInt16(TlsExtension.ServerName);
                 extensions.WriteUInt16(hostBytes.Length + 1 + 2 + 2);
                 extensions.WriteUInt16(hostBytes.Length + 1 + 2);
                 extensions.WriteUInt8(0);
@@ -3973,7 +3973,7 @@ namespace Sftp
                 {
                     schemes.WriteUInt16(CryptoErrorNames.ParseSignatureScheme(schemeNames[i]));
                 }
-                WriteExtension(extensions, 13, schemes.ToArray(), 2);
+                WriteExtension(extensions, TlsExtension.SignatureAlgorithms, schemes.ToArray(), 2);
             }
             else
             {
@@ -3987,20 +3987,20 @@ namespace Sftp
                         int groupId = CryptoErrorNames.ParseGroup(groupNames[i]);
                         groups.WriteUInt16(groupId);
                     }
-                    WriteExtension(extensions, 10, groups.ToArray(), 2);
+                    WriteExtension(extensions, TlsExtension.SupportedGroups, groups.ToArray(), 2);
                     groups.Clear();
                     for (int i = 0; i < clientCertificateTypes.Length; i++)
                     {
                         groups.WriteUInt8(clientCertificateTypes[i]);
                     }
-                    WriteExtension(extensions, 11, groups.ToArray(), 1);
+                    WriteExtension(extensions, TlsExtension.EcPointFormats, groups.ToArray(), 1);
                 }
                 if (IsTls12Enabled() && !ByteUtil.IsEmpty(tls12SignatureAlgorithms))
                 {
                     byte[] algorithms = ParseSignatureAlgorithms(tls12SignatureAlgorithms);
                     if (algorithms.Length > 0)
                     {
-                        extensions.WriteUInt16(13);
+                        extensions.WriteUInt16(TlsExtension.SignatureAlgorithms);
                         extensions.WriteUInt16(algorithms.Length + 2);
                         extensions.WriteUInt16(algorithms.Length);
                         extensions.WriteBytes(algorithms);
@@ -4022,7 +4022,7 @@ namespace Sftp
                         }
                     }
                     byte[] protocolBytes = protocolList.ToArray();
-                    extensions.WriteUInt16(16);
+                    extensions.WriteUInt16(TlsExtension.ApplicationLayerProtocol);
                     extensions.WriteUInt16(protocolBytes.Length + 2);
                     extensions.WriteUInt16(protocolBytes.Length);
                     extensions.WriteBytes(protocolBytes);
@@ -4034,11 +4034,11 @@ namespace Sftp
             }
             if (secureRenegotiation && !IsTls13Enabled())
             {
-                WriteExtension(extensions, 65281, clientVerifyData, 1);
+                WriteExtension(extensions, TlsExtension.RenegotiationInfo, clientVerifyData, 1);
             }
             if (deferRecords && quicTransportParameters != null)
             {
-                extensions.WriteUInt16(57);
+                extensions.WriteUInt16(TlsExtension.QuicTransportParameters);
                 extensions.WriteUInt16(quicTransportParameters.Length);
                 extensions.WriteBytes(quicTransportParameters);
             }
@@ -4059,13 +4059,13 @@ namespace Sftp
                     preSharedKey.WriteUInt16(1 + pskBinder.Length);
                     preSharedKey.WriteUInt8(pskBinder.Length);
                     preSharedKey.WriteBytes(pskBinder);
-                    extensions.WriteUInt16(41);
+                    extensions.WriteUInt16(TlsExtension.PreSharedKey);
                     extensions.WriteUInt16(preSharedKey.Length());
                     extensions.WriteBytes(preSharedKey.ToArray());
                 }
                 else
                 {
-                    extensions.WriteUInt16(35);
+                    extensions.WriteUInt16(TlsExtension.SessionTicket);
                     extensions.WriteUInt16(session.GetPeerCertificate().Length);
                     extensions.WriteBytes(session.GetPeerCertificate());
                 }
@@ -4098,7 +4098,7 @@ namespace Sftp
             if (isTls13)
             {
                 message.WriteUInt8(context.ReadState.GetEpoch());
-                extensions.WriteUInt16(51);
+                extensions.WriteUInt16(TlsExtension.KeyShare);
                 var keyShare = new DataBuffer();
                 keyShare.WriteUInt16(context.KeyExchange.GetGroupId());
                 byte[] publicKey = context.KeyExchange.GetPublicKey();
@@ -4108,12 +4108,12 @@ namespace Sftp
                 extensions.WriteBytes(keyShare.ToArray());
                 keyShare.Clear();
                 keyShare.WriteInt16(context.Version);
-                extensions.WriteUInt16(43);
+                extensions.WriteUInt16(TlsExtension.SupportedVersions);
                 extensions.WriteUInt16(keyShare.Length());
                 extensions.WriteBytes(keyShare.ToArray());
                 if (selectedPskIndex >= 0)
                 {
-                    extensions.WriteUInt16(41);
+                    extensions.WriteUInt16(TlsExtension.PreSharedKey);
                     extensions.WriteUInt16(2);
                     extensions.WriteUInt16(selectedPskIndex);
                 }
@@ -4128,17 +4128,17 @@ namespace Sftp
                     {
                         formats.WriteUInt8(clientCertificateTypes[i]);
                     }
-                    WriteExtension(extensions, 11, formats.ToArray(), 1);
+                    WriteExtension(extensions, TlsExtension.EcPointFormats, formats.ToArray(), 1);
                 }
                 if (secureRenegotiation)
                 {
                     if (clientVerifyData.Length == 0)
                     {
-                        WriteExtension(extensions, 65281, ConnectionDefaults.EmptyBytes, 1);
+                        WriteExtension(extensions, TlsExtension.RenegotiationInfo, ConnectionDefaults.EmptyBytes, 1);
                     }
                     else
                     {
-                        WriteExtension(extensions, 65281, ByteUtil.Concat(clientVerifyData, serverVerifyData), 1);
+                        WriteExtension(extensions, TlsExtension.RenegotiationInfo, ByteUtil.Concat(clientVerifyData, serverVerifyData), 1);
                     }
                 }
                 if (extendedMasterSecret)
@@ -4211,7 +4211,7 @@ namespace Sftp
                 message.WriteBytes(pendingContext.CertificateRequestContext);
             }
             DataBuffer extensions = new DataBuffer();
-            extensions.WriteUInt16(13);
+            extensions.WriteUInt16(TlsExtension.SignatureAlgorithms);
             string[] schemeNames = ByteUtil.Split(tls13SignatureAlgorithms, ",", true, false);
             extensions.WriteUInt16(schemeNames.Length * 2 + 2);
             extensions.WriteUInt16(schemeNames.Length * 2);
@@ -5603,7 +5603,7 @@ namespace Sftp
                         description.Append("Handshake Protocol: Certificate");
                         break;
 
-                    case 12:
+                    case ServerKeyExchangeType:
                         description.Append("Handshake Protocol: Server Key Exchange");
                         break;
 
