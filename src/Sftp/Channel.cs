@@ -373,7 +373,7 @@ namespace Sftp
                 catch (System.IO.IOException ex)
                 {
                     string message = "Cannot create file: " + CryptoException.GetMessage(ex);
-                    throw new CryptoException(306, message);
+                    throw new CryptoException(ISshChannel.ErrorCreateFile, message);
                 }
             }
             // With an empty path no stream is opened, yet the job is still marked open with an
@@ -407,7 +407,7 @@ namespace Sftp
             catch (System.IO.IOException ex)
             {
                 string message = "Cannot open LocalFile: " + CryptoException.GetMessage(ex);
-                throw new CryptoException(303, message);
+                throw new CryptoException(ISshChannel.ErrorLocalFile, message);
             }
             // An offset of zero or below reads from the start without seeking.
             if (offset > 0)
@@ -419,7 +419,7 @@ namespace Sftp
                 catch (System.IO.IOException ex)
                 {
                     string message = "Cannot seek into LocalFile: " + CryptoException.GetMessage(ex);
-                    throw new CryptoException(303, message);
+                    throw new CryptoException(ISshChannel.ErrorLocalFile, message);
                 }
 	        }
 	        return stream;

@@ -612,7 +612,7 @@ namespace Sftp
                             int invalidLength = packetLength;
                             lengthBytesRead = 0;
                             packetLength = 0;
-                            throw new CryptoException(1105, "Received invalid SFTP packet length: " + invalidLength + ".");
+                            throw new CryptoException(ISftpRequestContext.ErrorBadPacket, "Received invalid SFTP packet length: " + invalidLength + ".");
                         }
                         if (packetLength > packetBuffer.Length)
                         {
@@ -2716,7 +2716,7 @@ namespace Sftp
                                     {
                                         string createMessage = "Cannot create file: " + CryptoException.GetMessage(ioError);
 
-                                        throw new CryptoException(306, createMessage);
+                                        throw new CryptoException(ISshChannel.ErrorCreateFile, createMessage);
                                     }
                                 }
                             }
@@ -4278,7 +4278,7 @@ namespace Sftp
                     if (id != expectedId)
                     {
                         message = operation + " failed: received invalid response from server (expected response id " + expectedId + "; received " + id + ").";
-                        throw new CryptoException(1105, message);
+                        throw new CryptoException(ISftpRequestContext.ErrorBadPacket, message);
                     }
                 }
 
@@ -4316,7 +4316,7 @@ namespace Sftp
                     else if (type != expectedType)
                     {
                         string invalid = operation + " failed: received invalid response from server (expected response type " + expectedType + "; received " + type + ").";
-                        throw new CryptoException(1105, invalid);
+                        throw new CryptoException(ISftpRequestContext.ErrorBadPacket, invalid);
                     }
                 }
 
