@@ -833,7 +833,7 @@ namespace Sftp
             DataBuffer packet = new DataBuffer();
             packet.WriteInt(0);
             packet.WriteByte(packetType);
-            if (packetType != 1)
+            if (packetType != SftpInit)
             {
                 packet.WriteInt(0);
             }
@@ -858,7 +858,7 @@ namespace Sftp
             {
                 fullPath = CombineRemotePath(useUnixPaths, basePath, path);
             }
-            DataBuffer packet = CreateHeaderPacket(3);
+            DataBuffer packet = CreateHeaderPacket(SftpOpen);
             packet.WriteString(fullPath, encoding);
             int flags = 0;
             switch (operation)
@@ -964,7 +964,7 @@ namespace Sftp
 
         public static DataBuffer CreateDataPacket(byte[] handle, long offset, int length)
         {
-            DataBuffer packet = CreateHeaderPacket(5);
+            DataBuffer packet = CreateHeaderPacket(SftpRead);
             packet.WriteBlob(handle);
             packet.WriteLong(offset);
             packet.WriteInt(length);
@@ -973,7 +973,7 @@ namespace Sftp
 
         public static DataBuffer CreateWritePacket(byte[] handle, long offset, byte[] data, int dataOffset, int count, int textMode, byte[] search, byte[] replacement)
         {
-            DataBuffer packet = CreateHeaderPacket(6);
+            DataBuffer packet = CreateHeaderPacket(SftpWrite);
             packet.WriteBlob(handle);
             packet.WriteLong(offset);
             if (textMode == 1 && ArraysDiffer(search, replacement))

@@ -1387,9 +1387,9 @@ namespace Sftp
 						_w3c("Request for sftp subsystem failed; attempting fallback.");
 						SendChannelRequest(channel, "shell", null);
 					}
-					request = SshHelpers.CreateHeaderPacket(1);
+					request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpInit);
 					request.WriteUInt32(protocolVersion);
-					response = SendAndReceive(request, 2, 0, "FXP initialization");
+					response = SendAndReceive(request, SshHelpers.SftpVersion, 0, "FXP initialization");
 					int serverVersion = response.ReadUInt32();
 					NegotiatedVersion = System.Math.Min(protocolVersion, serverVersion);
 					if (NegotiatedVersion > 3) {
@@ -1462,9 +1462,9 @@ namespace Sftp
 					else {
 						path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, pendingPath);
 					}
-					request = SshHelpers.CreateHeaderPacket(13);
+					request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRemove);
 					request.WriteStringWithEncoding(path, GetEncoding());
-					SendAndReceive(request, 101, 0, "File delete");
+					SendAndReceive(request, SshHelpers.PacketStatus, 0, "File delete");
 					break;
 				case 7:
 				{
@@ -1477,10 +1477,10 @@ namespace Sftp
 						throw new CryptoException(1104, message);
 					}
 					path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, remoteFile);
-					request = SshHelpers.CreateHeaderPacket(18);
+					request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRename);
 					request.WriteStringWithEncoding(path, GetEncoding());
 					request.WriteStringWithEncoding(targetPath, GetEncoding());
-					SendAndReceive(request, 101, 0, "File rename");
+					SendAndReceive(request, SshHelpers.PacketStatus, 0, "File rename");
 					break;
 				}
 				case 8:
@@ -1499,38 +1499,38 @@ namespace Sftp
 					if (ignoreMkdirPathErrors) {
 						for (int i = 0; i < parts.Length - 1; i++) {
 							directory = SshHelpers.CombineRemotePath(allowBackslash, directory, parts[i]);
-							request = SshHelpers.CreateHeaderPacket(14);
+							request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpMkdir);
 							request.WriteStringWithEncoding(directory, GetEncoding());
 							request.WriteUInt32(0);
 							if (NegotiatedVersion >= 4) {
 								request.WriteByteValue(2);
 							}
 							try {
-								SendAndReceive(request, 101, 0, "Make directory");
+								SendAndReceive(request, SshHelpers.PacketStatus, 0, "Make directory");
 							}
 							catch (CryptoException) {
 							}
 						}
 						directory = SshHelpers.CombineRemotePath(allowBackslash, directory, parts[parts.Length - 1]);
-						request = SshHelpers.CreateHeaderPacket(14);
+						request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpMkdir);
 						request.WriteStringWithEncoding(directory, GetEncoding());
 						request.WriteUInt32(0);
 						if (NegotiatedVersion >= 4) {
 							request.WriteByteValue(2);
 						}
-						SendAndReceive(request, 101, 0, "Make directory");
+						SendAndReceive(request, SshHelpers.PacketStatus, 0, "Make directory");
 					}
 					else {
 						for (int i = 0; i < parts.Length; i++) {
 							directory = SshHelpers.CombineRemotePath(allowBackslash, directory, parts[i]);
 							if (!FileExistsRemote(directory)) {
-								request = SshHelpers.CreateHeaderPacket(14);
+								request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpMkdir);
 								request.WriteStringWithEncoding(directory, GetEncoding());
 								request.WriteUInt32(0);
 								if (NegotiatedVersion >= 4) {
 									request.WriteByteValue(2);
 								}
-								SendAndReceive(request, 101, 0, "Make directory");
+								SendAndReceive(request, SshHelpers.PacketStatus, 0, "Make directory");
 							}
 						}
 					}
@@ -1544,9 +1544,9 @@ namespace Sftp
 					else {
 						path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, pendingPath);
 					}
-					request = SshHelpers.CreateHeaderPacket(15);
+					request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRmdir);
 					request.WriteStringWithEncoding(path, GetEncoding());
-					SendAndReceive(request, 101, 0, "Remove directory");
+					SendAndReceive(request, SshHelpers.PacketStatus, 0, "Remove directory");
 					break;
 				case 11:
 				{
@@ -1579,16 +1579,16 @@ namespace Sftp
 							job = OpenTransferJob(remoteFile, startOffset);
 						}
 						if (job != null) {
-							request = SshHelpers.CreateHeaderPacket(10);
+							request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpFsetstat);
 							request.WriteBlob(job.GetData());
 						}
 						else {
 							path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, remoteFile);
-							request = SshHelpers.CreateHeaderPacket(9);
+							request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpSetstat);
 							request.WriteStringWithEncoding(path, GetEncoding());
 						}
 						fileProperties.WriteTo(request, NegotiatedVersion);
-						SendAndReceive(request, 101, 0, "Set file properties");
+						SendAndReceive(request, SshHelpers.PacketStatus, 0, "Set file properties");
 					}
 					finally {
 						if (NegotiatedVersion >= 4 && IsConnected() && job != null) {
@@ -1648,22 +1648,22 @@ namespace Sftp
 				path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, path);
 			}
 			if (useFxpStat) {
-				DataBuffer statRequest = SshHelpers.CreateHeaderPacket(symLink ? (byte)7 : (byte)17);
+				DataBuffer statRequest = SshHelpers.CreateHeaderPacket(symLink ? SshHelpers.SftpLstat : SshHelpers.SftpStat);
 				statRequest.WriteStringWithEncoding(path, GetEncoding());
 				if (NegotiatedVersion >= 4) {
 					statRequest.WriteUInt32(65535);
 				}
-				return new IStringSink(SendAndReceive(statRequest, 105, 0, "Get file properties"), NegotiatedVersion);
+				return new IStringSink(SendAndReceive(statRequest, SshHelpers.PacketAttrs, 0, "Get file properties"), NegotiatedVersion);
 			}
 			OpenRemoteDirectory(remotePath);
 			bool done = false;
 			try {
 				do {
 					CheckInterrupted();
-					DataBuffer request = SshHelpers.CreateHeaderPacket(12);
+					DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpReaddir);
 					request.WriteBlob(directoryHandle);
-					DataBuffer response = SendAndReceive(request, 104, 1, "Read remote directory");
-					if (ISftpRequestContext.GetPacketType(response) == 104) {
+					DataBuffer response = SendAndReceive(request, SshHelpers.PacketName, 1, "Read remote directory");
+					if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketName) {
 						int count = response.ReadUInt32();
 						for (int i = 0; i < count; i++) {
 							string name = response.ReadStringWithEncoding(GetEncoding());
@@ -1676,7 +1676,7 @@ namespace Sftp
 							}
 						}
 					}
-					else if (ISftpRequestContext.GetPacketType(response) == 101) {
+					else if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketStatus) {
 						done = true;
 					}
 				}
@@ -1693,14 +1693,14 @@ namespace Sftp
 			TransferJob job = null;
 			try {
 				job = OpenTransferJob(remoteFile, startOffset);
-				DataBuffer request = SshHelpers.CreateHeaderPacket(200);
+				DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.PacketExtended);
 				request.WriteString("check-file-handle");
 				request.WriteBlob(job.GetData());
 				request.WriteString(ConnectionDefaults._tD ? HashAlgorithmsNoMd5 : HashAlgorithmsAll);
 				request.WriteUInt64(0L);
 				request.WriteUInt64(0L);
 				request.WriteUInt32(0);
-				DataBuffer response = SendAndReceive(request, 201, 0, "Check file hash");
+				DataBuffer response = SendAndReceive(request, SshHelpers.PacketExtendedReply, 0, "Check file hash");
 				string algorithm = response.ReadStringDefault();
 				byte[] remoteHash = response.ReadBytes(response.ReadUInt32());
 				ByteBuffer localHash = new ByteBuffer();
@@ -1734,12 +1734,12 @@ namespace Sftp
 
 		private void QuerySpaceInfo()
 		{
-			DataBuffer request = SshHelpers.CreateHeaderPacket(200);
+			DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.PacketExtended);
 			request.WriteString("statvfs@openssh.com");
 			request.WriteString(remotePath);
 			DataBuffer response = new DataBuffer();
 			try {
-				response = SendAndReceive(request, 201, 0, "Statvfs");
+				response = SendAndReceive(request, SshHelpers.PacketExtendedReply, 0, "Statvfs");
 				long blockSize = response.ReadUInt64();
 				response.ReadUInt64();
 				long totalBlocks = response.ReadUInt64();
@@ -1759,12 +1759,12 @@ namespace Sftp
 				freeSpace = (totalSpace = 0L);
 				ReportError(ex.GetHashCode(), CryptoException.GetMessage(ex));
 			}
-			request = SshHelpers.CreateHeaderPacket(200);
+			request = SshHelpers.CreateHeaderPacket(SshHelpers.PacketExtended);
 			request.WriteString("space-available");
 			request.WriteString(remotePath);
 			response = new DataBuffer();
 			try {
-				response = SendAndReceive(request, 201, 0, "Query avaliable space");
+				response = SendAndReceive(request, SshHelpers.PacketExtendedReply, 0, "Query avaliable space");
 			}
 			catch (System.Exception ex) {
 				freeSpace = (totalSpace = 0L);
@@ -1795,12 +1795,12 @@ namespace Sftp
 			if (!destinationPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
 				destinationPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, copyDestination);
 			}
-			DataBuffer request = SshHelpers.CreateHeaderPacket(200);
+			DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.PacketExtended);
 			request.WriteString("copy-file");
 			request.WriteString(sourcePath);
 			request.WriteString(destinationPath);
 			request.WriteBool(resumeSupport);
-			SendAndReceive(request, 101, 0, "Copy remote file");
+			SendAndReceive(request, SshHelpers.PacketStatus, 0, "Copy remote file");
 		}
 
 		public void CopyRemoteData()
@@ -1830,14 +1830,14 @@ namespace Sftp
 				finally {
 					currentAction = 28;
 				}
-				DataBuffer request = SshHelpers.CreateHeaderPacket(200);
+				DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.PacketExtended);
 				request.WriteString("copy-data");
 				request.WriteBlob(sourceJob.GetData());
 				request.WriteUInt64(startOffset);
 				request.WriteUInt64(copyLength);
 				request.WriteBlob(destinationJob.GetData());
 				request.WriteUInt64(copyWriteOffset);
-				SendAndReceive(request, 101, 0, "Copy remote data");
+				SendAndReceive(request, SshHelpers.PacketStatus, 0, "Copy remote data");
 			}
 			finally {
 				if (sourceJob != null) {
@@ -1961,7 +1961,7 @@ namespace Sftp
 			receivedPackets.RemoveAt(0);
 			int packetType = ISftpRequestContext.GetPacketType(packet);
 			try {
-				if (packetType != 2) {
+				if (packetType != SshHelpers.SftpVersion) {
 					lastResponseId = packet.ReadUInt32();
 					if (lastResponseId != expectedId) {
 						string message = operation + " failed: received invalid response from server (expected response id " + expectedId + "; received " + lastResponseId + ").";
@@ -1969,7 +1969,7 @@ namespace Sftp
 					}
 				}
 				if (allowedStatus != -1) {
-					if (packetType == 101) {
+					if (packetType == SshHelpers.PacketStatus) {
 						lastStatus = packet.ReadUInt32();
 						if (lastStatus != 0 && lastStatus != allowedStatus) {
 							string statusText = null;
@@ -2010,9 +2010,9 @@ namespace Sftp
 				return;
 			}
 			if (!ByteBuffer.ContentEquals(handle, ConnectionDefaults._IjC)) {
-				DataBuffer request = SshHelpers.CreateHeaderPacket(4);
+				DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
 				request.WriteBlob(handle);
-				SendAndReceive(request, 101, 0, "Close file handle");
+				SendAndReceive(request, SshHelpers.PacketStatus, 0, "Close file handle");
 			}
 		}
 
@@ -2035,9 +2035,9 @@ namespace Sftp
 				session.CanonicalizeRequest(path);
 				return;
 			}
-			DataBuffer request = SshHelpers.CreateHeaderPacket(11);
+			DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpOpendir);
 			request.WriteStringWithEncoding(path, GetEncoding());
-			DataBuffer response = SendAndReceive(request, 102, 0, "Open remote directory");
+			DataBuffer response = SendAndReceive(request, SshHelpers.PacketHandle, 0, "Open remote directory");
 			directoryHandle = response.ReadBlob();
 		}
 
@@ -2065,10 +2065,10 @@ namespace Sftp
 				NotifyFileStart(1, "", remotePath);
 				do {
 					CheckInterrupted();
-					DataBuffer request = SshHelpers.CreateHeaderPacket(12);
+					DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpReaddir);
 					request.WriteBlob(directoryHandle);
-					DataBuffer response = SendAndReceive(request, 104, 1, "Read remote directory");
-					if (ISftpRequestContext.GetPacketType(response) == 104) {
+					DataBuffer response = SendAndReceive(request, SshHelpers.PacketName, 1, "Read remote directory");
+					if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketName) {
 						int count = response.ReadUInt32();
 						if (count == 0) {
 							_Cnb(1, "Empty directory listing packet. Aborting read remote directory.", _w2B);
@@ -2133,7 +2133,7 @@ namespace Sftp
 							currentEntryAttributes = null;
 						}
 					}
-					else if (ISftpRequestContext.GetPacketType(response) == 101) {
+					else if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketStatus) {
 						done = true;
 					}
 				}
@@ -2151,7 +2151,7 @@ namespace Sftp
 				return session.OpenHandle(directory, file, write);
 			}
 			DataBuffer request = SshHelpers.CreateOpenRequest(directory, file, write ? 4 : 3, 0L, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, GetEncoding());
-			DataBuffer response = SendAndReceive(request, 102, 0, "Open remote file");
+			DataBuffer response = SendAndReceive(request, SshHelpers.PacketHandle, 0, "Open remote file");
 			return response.ReadBlob();
 		}
 
@@ -2166,7 +2166,7 @@ namespace Sftp
 				attributes = QueryFileProperties(path, false);
 			}
 			DataBuffer request = SshHelpers.CreateOpenRequest(remotePath, path, currentAction, offset, NegotiatedVersion, transferMode, resumeSupport, allowBackslash, ConnectionDefaults._6qB, GetEncoding());
-			DataBuffer response = SendAndReceive(request, 102, 0, "Open remote file");
+			DataBuffer response = SendAndReceive(request, SshHelpers.PacketHandle, 0, "Open remote file");
 			TransferJob job = new TransferJob(path, response.ReadBlob());
 			if (currentAction == 5 && attributes != null) {
 				job.SetStartByte(attributes._DqB);
@@ -2254,9 +2254,9 @@ namespace Sftp
 			if (NegotiatedVersion < 3) {
 				throw new CryptoException(1103, string.Concat("Not supported for SFTP version ", NegotiatedVersion));
 			}
-			DataBuffer request = SshHelpers.CreateHeaderPacket(19);
+			DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpReadlink);
 			request.WriteStringWithEncoding(path, GetEncoding());
-			DataBuffer response = SendAndReceive(request, 104, 5, "Read link.");
+			DataBuffer response = SendAndReceive(request, SshHelpers.PacketName, 5, "Read link.");
 			if (lastStatus == 5) {
 				string message = "Cannot resolve symbol link \"" + path + "\": link target does not exist.";
 				throw new CryptoException(1106, message);
@@ -2385,7 +2385,7 @@ namespace Sftp
 									if (!statPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
 										statPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
 									}
-									DataBuffer request = SshHelpers.CreateHeaderPacket(17);
+									DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpStat);
 									request.WriteStringWithEncoding(statPath, GetEncoding());
 									if (NegotiatedVersion >= 4) {
 										request.WriteUInt32(65535);
@@ -2404,7 +2404,7 @@ namespace Sftp
 									long outstanding = job.GetBytesTotal() - job.GetStartByte();
 									long readOffset = job.GetBytesTotal();
 									if ((job.GetBytesTransferred() == 0L || readOffset > job.GetBytesTransferred()) && job.Queue.GetCount() == 0 || (readOffset <= job.GetBytesTransferred() && outstanding < channel.GetRemoteWindow())) {
-										DataBuffer request = SshHelpers.CreateHeaderPacket(5);
+										DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRead);
 										request.WriteBlob(job.GetData());
 										request.WriteUInt64(readOffset);
 										if (channel.GetRemoteWindow() < outstanding + maxDataSize && outstanding < channel.GetRemoteWindow()) {
@@ -2420,7 +2420,7 @@ namespace Sftp
 									}
 								}
 								else if (job.Queue.GetMarker() == 6 && !job.Queue.IsFull()) {
-									DataBuffer request = SshHelpers.CreateHeaderPacket(4);
+									DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
 									request.WriteBlob(job.GetData());
 									SendPacket(request);
 									job.Queue.Enqueue(requestId);
@@ -2474,7 +2474,7 @@ namespace Sftp
 												}
 											}
 											job.Queue.RemoveFront(nextId);
-											if (ISftpRequestContext.GetPacketType(response) == 103) {
+											if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketData) {
 												bool limitReached = false;
 												byte[] data = response.ReadBlob();
 												if (job.elapsed > 0L && data.Length + job.GetResumeOffset() > job.elapsed) {
@@ -2505,7 +2505,7 @@ namespace Sftp
 													job.Queue.SetMarker(6);
 												}
 											}
-											else if (ISftpRequestContext.GetPacketType(response) == 101 && (lastStatus == 1 || (lastStatus == 23 && job.GetBytesTotal() > job.GetBytesTransferred()))) {
+											else if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketStatus && (lastStatus == 1 || (lastStatus == 23 && job.GetBytesTotal() > job.GetBytesTransferred()))) {
 												job.Queue.SetMarker(6);
 											}
 										}
@@ -2520,7 +2520,7 @@ namespace Sftp
 												response.WriteByteValue(101);
 											}
 											job.Queue.RemoveFront(nextId);
-											if (ISftpRequestContext.GetPacketType(response) == 101 && job.Queue.GetCount() == 0) {
+											if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketStatus && job.Queue.GetCount() == 0) {
 												job.Queue.SetMarker(10);
 											}
 										}
@@ -2644,7 +2644,7 @@ namespace Sftp
 								CryptoException error = null;
 								bool finished = false;
 								try {
-									DataBuffer request = SshHelpers.CreateHeaderPacket(5);
+									DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRead);
 									request.WriteBlob(job.GetData());
 									request.WriteUInt64(job.GetStartByte());
 									if (channel.GetRemoteWindow() < maxDataSize) {
@@ -2653,8 +2653,8 @@ namespace Sftp
 									else {
 										request.WriteUInt32(maxDataSize);
 									}
-									DataBuffer response = SendAndReceive(request, 103, 1, "Read remote file");
-									if (ISftpRequestContext.GetPacketType(response) == 103) {
+									DataBuffer response = SendAndReceive(request, SshHelpers.PacketData, 1, "Read remote file");
+									if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketData) {
 										bool limitReached = false;
 										byte[] data = response.ReadBlob();
 										if (job.elapsed > 0L && data.Length + job.GetResumeOffset() > job.elapsed) {
@@ -2686,7 +2686,7 @@ namespace Sftp
 										NotifyTransferProgress(1, job.GetFileName(), job.GetLocalFile(), job.GetStartByte(), percent, data, cancel);
 										finished = cancel[0];
 									}
-									else if (ISftpRequestContext.GetPacketType(response) == 101) {
+									else if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketStatus) {
 										finished = (lastStatus == 1);
 									}
 								}
@@ -2938,7 +2938,7 @@ namespace Sftp
 									if (!statPath.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
 										statPath = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
 									}
-									DataBuffer request = SshHelpers.CreateHeaderPacket(17);
+									DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpStat);
 									request.WriteStringWithEncoding(statPath, GetEncoding());
 									if (NegotiatedVersion >= 4) {
 										request.WriteUInt32(65535);
@@ -2972,7 +2972,7 @@ namespace Sftp
 											}
 										}
 										else {
-											DataBuffer request = SshHelpers.CreateHeaderPacket(6);
+											DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpWrite);
 											request.WriteBlob(job.GetData());
 											request.WriteUInt64(job.GetStartByte());
 											if (transferMode == 1 && SshHelpers.ArraysDiffer(localEol, serverEol)) {
@@ -3004,7 +3004,7 @@ namespace Sftp
 									}
 								}
 								else if (job.Queue.GetMarker() == 6 && !job.Queue.IsFull()) {
-									DataBuffer request = SshHelpers.CreateHeaderPacket(4);
+									DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
 									request.WriteBlob(job.GetData());
 									SendPacket(request);
 									job.Queue.Enqueue(requestId);
@@ -3104,7 +3104,7 @@ namespace Sftp
 										else if (job.Queue.GetMarker() == 7) {
 											DataBuffer response = ReceivePacket(103, 1, nextId, "Close file handle");
 											job.Queue.RemoveFront(nextId);
-											if (ISftpRequestContext.GetPacketType(response) == 101 && job.Queue.GetCount() == 0) {
+											if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketStatus && job.Queue.GetCount() == 0) {
 												if (preserveFileTime && !interrupted) {
 													job.Queue.SetMarker(8);
 												}
@@ -3116,7 +3116,7 @@ namespace Sftp
 										else if (job.Queue.GetMarker() == 9) {
 											DataBuffer response = ReceivePacket(101, 0, nextId, "Set file properties");
 											job.Queue.RemoveFront(nextId);
-											if (ISftpRequestContext.GetPacketType(response) == 101 && job.Queue.GetCount() == 0) {
+											if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketStatus && job.Queue.GetCount() == 0) {
 												job.Queue.SetMarker(10);
 											}
 										}
@@ -3297,7 +3297,7 @@ namespace Sftp
 										finished = true;
 									}
 									if (!finished) {
-										DataBuffer request = SshHelpers.CreateHeaderPacket(6);
+										DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpWrite);
 										request.WriteBlob(job.GetData());
 										request.WriteUInt64(job.GetStartByte());
 										if (transferMode == 1 && SshHelpers.ArraysDiffer(localEol, serverEol)) {
@@ -3338,7 +3338,7 @@ namespace Sftp
 											}
 										}
 										else {
-											SendAndReceive(request, 101, 0, "Write remote file");
+											SendAndReceive(request, SshHelpers.PacketStatus, 0, "Write remote file");
 										}
 										job.SetStartByte(job.GetStartByte() + count);
 										job.Advance(count);
@@ -3402,7 +3402,7 @@ namespace Sftp
 								else if (finished) {
 									if (setTimesRequest != null) {
 										try {
-											SendAndReceive(setTimesRequest, 101, 0, "Set file properties");
+											SendAndReceive(setTimesRequest, SshHelpers.PacketStatus, 0, "Set file properties");
 										}
 										catch (System.Exception ex) {
 											ReportError(1100, "Failed to set remote file times. (" + CryptoException.GetMessage(ex) + ")");
@@ -3447,7 +3447,7 @@ namespace Sftp
 			DataBuffer request = null;
 			try {
 				string path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, job.GetLocalFile());
-				request = SshHelpers.CreateHeaderPacket(9);
+				request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpSetstat);
 				request.WriteStringWithEncoding(path, GetEncoding());
 				IStringSink attributes = new IStringSink();
 				Runtime2.LocalFileInfo fileInfo = new Runtime2.LocalFileInfo(job.GetFileName());
@@ -3491,12 +3491,12 @@ namespace Sftp
 
 		private string CanonicalizePath(string path)
 		{
-			DataBuffer request = SshHelpers.CreateHeaderPacket(16);
+			DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRealpath);
 			request.WriteStringWithEncoding(path, GetEncoding());
 			if (realPathControlFlag == 2 || realPathControlFlag == 3) {
 				request.WriteByteValue((byte)realPathControlFlag);
 			}
-			DataBuffer response = SendAndReceive(request, 104, 2, "Canonicalize path");
+			DataBuffer response = SendAndReceive(request, SshHelpers.PacketName, 2, "Canonicalize path");
 			if (lastStatus == 2) {
 				string message = "Cannot resolve path \"" + path + "\": path does not exist.";
 				throw new CryptoException(1106, message);
@@ -3522,16 +3522,16 @@ namespace Sftp
 			if (!path.StartsWith(SshHelpers.NormalizeSeparator(allowBackslash, ConnectionDefaults._6qB), System.StringComparison.Ordinal)) {
 				path = SshHelpers.CombineRemotePath(allowBackslash, remotePath, path);
 			}
-			DataBuffer request = SshHelpers.CreateHeaderPacket(17);
+			DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpStat);
 			request.WriteStringWithEncoding(path, GetEncoding());
 			if (NegotiatedVersion >= 4) {
 				request.WriteUInt32(0);
 			}
-			DataBuffer response = SendAndReceive(request, 105, 2, "Get file properties");
-			if (ISftpRequestContext.GetPacketType(response) == 101) {
+			DataBuffer response = SendAndReceive(request, SshHelpers.PacketAttrs, 2, "Get file properties");
+			if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketStatus) {
 				return lastStatus != 2;
 			}
-			return ISftpRequestContext.GetPacketType(response) == 105;
+			return ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketAttrs;
 		}
 
 		public void RefreshFileProperties()

@@ -582,7 +582,7 @@ namespace Sftp
         {
             SftpRequest request = new SftpRequest();
             request.Type = 19;
-            DataBuffer packet = SshHelpers.CreateHeaderPacket(4);
+            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
             packet.WriteBlob(handle);
             int id = SendPacket(packet);
             request.AddPendingId(id);
@@ -676,75 +676,75 @@ namespace Sftp
                                 HandleInit(packet);
                                 break;
                             }
-                        case 16:
+                        case SshHelpers.SftpRealpath:
                             {
                                 HandleRealPath(packet);
                                 break;
                             }
-                        case 11:
+                        case SshHelpers.SftpOpendir:
                             {
                                 HandleOpenDir(packet);
                                 break;
                             }
-                        case 12:
+                        case SshHelpers.SftpReaddir:
                             {
                                 HandleReadDir(packet);
                                 break;
                             }
-                        case 4:
+                        case SshHelpers.SftpClose:
                             {
                                 HandleClose(packet);
                                 break;
                             }
-                        case 7:
-                        case 8:
-                        case 17:
+                        case SshHelpers.SftpLstat:
+                        case SshHelpers.SftpFstat:
+                        case SshHelpers.SftpStat:
                             {
                                 HandleStat(packet);
                                 break;
                             }
-                        case 13:
+                        case SshHelpers.SftpRemove:
                             {
                                 HandleRemove(packet);
                                 break;
                             }
-                        case 18:
+                        case SshHelpers.SftpRename:
                             {
                                 HandleRename(packet);
                                 break;
                             }
-                        case 15:
+                        case SshHelpers.SftpRmdir:
                             {
                                 HandleRemoveDir(packet);
                                 break;
                             }
-                        case 14:
+                        case SshHelpers.SftpMkdir:
                             {
                                 HandleMakeDir(packet);
                                 break;
                             }
-                        case 9:
-                        case 10:
+                        case SshHelpers.SftpSetstat:
+                        case SshHelpers.SftpFsetstat:
                             {
                                 HandleSetStat(packet);
                                 break;
                             }
-                        case 3:
+                        case SshHelpers.SftpOpen:
                             {
                                 HandleOpen(packet);
                                 break;
                             }
-                        case 5:
+                        case SshHelpers.SftpRead:
                             {
                                 HandleRead(packet);
                                 break;
                             }
-                        case 6:
+                        case SshHelpers.SftpWrite:
                             {
                                 HandleWrite(packet);
                                 break;
                             }
-                        case 200:
+                        case SshHelpers.PacketExtended:
                             {
                                 HandleExtended(packet);
                                 break;
@@ -1148,7 +1148,7 @@ namespace Sftp
                         }
                     case StageSeven:
                         {
-                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(4);
+                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
                             closePacket.WriteBlob(request.Handle);
                             int closeId = SendPacket(closePacket);
                             request.AddPendingId(closeId);
@@ -1234,7 +1234,7 @@ namespace Sftp
                                 path = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, request.RemoteFile);
                             }
 
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(13);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRemove);
                             packet.WriteString(path, GetHost().GetEncoding());
                             int id = SendPacket(packet);
                             request.AddPendingId(id);
@@ -1322,7 +1322,7 @@ namespace Sftp
                                 newPath = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, request.NewName);
                             }
                             string oldPath = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, request.RemoteFile);
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(18);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRename);
                             packet.WriteString(oldPath, GetHost().GetEncoding());
                             packet.WriteString(newPath, GetHost().GetEncoding());
                             int id = SendPacket(packet);
@@ -1407,7 +1407,7 @@ namespace Sftp
                                 path = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, path);
                             }
 
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(17);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpStat);
                             packet.WriteString(path, GetHost().GetEncoding());
                             if (protocolVersion >= 4)
                             {
@@ -1431,13 +1431,13 @@ namespace Sftp
                                 DataBuffer response = request.GetResponse();
                                 CheckResponse(response, 105, 2, pendingId, "Get file properties");
 
-                                if (GetPacketType(response) == 101)
+                                if (GetPacketType(response) == SshHelpers.PacketStatus)
                                 {
                                     request.Exists = !(response.GetInt32At(5) == 2);
                                 }
                                 else
                                 {
-                                    request.Exists = GetPacketType(response) == 105;
+                                    request.Exists = GetPacketType(response) == SshHelpers.PacketAttrs;
                                 }
                                 request.RemoveResponse();
                                 request.RemovePendingId();
@@ -1500,7 +1500,7 @@ namespace Sftp
                             {
                                 path = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, path);
                             }
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(request.TextMode ? (byte)7 : (byte)17);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(request.TextMode ? SshHelpers.SftpLstat : SshHelpers.SftpStat);
                             packet.WriteString(path, GetHost().GetEncoding());
                             if (protocolVersion >= 4)
                             {
@@ -1629,7 +1629,7 @@ namespace Sftp
                             else
                             {
                                 path = SshHelpers.CombineRemotePath(windowsPaths, workingDirectory, remoteTarget);
-                                packet = SshHelpers.CreateHeaderPacket(9);
+                                packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpSetstat);
                                 packet.WriteString(path, GetLabel());
                             }
                             request.Attributes.WriteTo(packet, protocolVersion);
@@ -1667,7 +1667,7 @@ namespace Sftp
                         }
                     case StageSeven:
                         {
-                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(4);
+                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
                             closePacket.WriteBlob(request.Handle);
                             int closeId = SendPacket(closePacket);
                             request.AddPendingId(closeId);
@@ -1787,7 +1787,7 @@ namespace Sftp
                                 request.TargetPath = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, request.TargetPath);
                             }
 
-                            DataBuffer statPacket = SshHelpers.CreateHeaderPacket(17);
+                            DataBuffer statPacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpStat);
                             statPacket.WriteString(request.TargetPath, GetHost().GetEncoding());
                             if (protocolVersion >= 4)
                             {
@@ -1812,7 +1812,7 @@ namespace Sftp
                             request.RemoveResponse();
                             request.RemovePendingId();
 
-                            if (GetPacketType(response) == 101)
+                            if (GetPacketType(response) == SshHelpers.PacketStatus)
                             {
                                 if (response.GetInt32At(5) != 2)
                                 {
@@ -1823,7 +1823,7 @@ namespace Sftp
                             }
                             else
                             {
-                                if (GetPacketType(response) == 105)
+                                if (GetPacketType(response) == SshHelpers.PacketAttrs)
                                 {
                                     request.State = StepOne;
                                     goto case StepOne;
@@ -1834,7 +1834,7 @@ namespace Sftp
                         }
                     case LevelFive:
                         {
-                            DataBuffer mkdirPacket = SshHelpers.CreateHeaderPacket(14);
+                            DataBuffer mkdirPacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpMkdir);
                             mkdirPacket.WriteString(request.TargetPath, GetHost().GetEncoding());
                             mkdirPacket.WriteInt32(0);
 
@@ -1934,7 +1934,7 @@ namespace Sftp
                                 path = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, request.TargetPath);
                             }
 
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(15);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRmdir);
                             packet.WriteString(path, GetHost().GetEncoding());
                             int id = SendPacket(packet);
                             request.AddPendingId(id);
@@ -2049,7 +2049,7 @@ namespace Sftp
                         }
                     case StepOne:
                         {
-                            DataBuffer readPacket = SshHelpers.CreateHeaderPacket(12);
+                            DataBuffer readPacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpReaddir);
                             readPacket.WriteBlob(request.Handle);
                             int readId = SendPacket(readPacket);
                             request.AddPendingId(readId);
@@ -2071,7 +2071,7 @@ namespace Sftp
                                 request.RemoveResponse();
                                 request.RemovePendingId();
 
-                                if (GetPacketType(response) == 104)
+                                if (GetPacketType(response) == SshHelpers.PacketName)
                                 {
                                     int count = response.ReadInt32();
                                     for (int i = 0; i < count; i++)
@@ -2116,7 +2116,7 @@ namespace Sftp
                                         currentEntryAttributes = null;
                                     }
                                 }
-                                else if (GetPacketType(response) == 101)
+                                else if (GetPacketType(response) == SshHelpers.PacketStatus)
                                 {
                                     request.State = StageSeven;
                                     goto case StageSeven;
@@ -2127,7 +2127,7 @@ namespace Sftp
                         }
                     case StageSeven:
                         {
-                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(4);
+                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
                             closePacket.WriteBlob(request.Handle);
                             int closeId = SendPacket(closePacket);
                             request.AddPendingId(closeId);
@@ -2207,7 +2207,7 @@ namespace Sftp
                                 throw new CryptoException(1103, "Not supported for SFTP version " + protocolVersion);
                             }
 
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(19);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpReadlink);
                             packet.WriteString(request.RemotePath, GetLabel());
                             int id = SendPacket(packet);
                             request.AddPendingId(id);
@@ -2423,7 +2423,7 @@ namespace Sftp
                 {
                     case 0:
                         {
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(4);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
                             packet.WriteBlob(request.FileHandle);
                             int id = SendPacket(packet);
                             request.AddPendingId(id);
@@ -2493,7 +2493,7 @@ namespace Sftp
                 {
                     case 0:
                         {
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(200);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.PacketExtended);
                             packet.WriteText("statvfs@openssh.com");
 
                             packet.WriteString(request.RemotePath, GetLabel());
@@ -2562,7 +2562,7 @@ namespace Sftp
                         }
                     case FailedState:
                         {
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(200);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.PacketExtended);
                             packet.WriteText("space-available");
 
                             packet.WriteString(request.RemotePath, GetLabel());
@@ -2747,7 +2747,7 @@ namespace Sftp
                                 path = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, path);
                             }
 
-                            DataBuffer statPacket = SshHelpers.CreateHeaderPacket(request.TextMode ? (byte)7 : (byte)17);
+                            DataBuffer statPacket = SshHelpers.CreateHeaderPacket(request.TextMode ? SshHelpers.SftpLstat : SshHelpers.SftpStat);
                             statPacket.WriteString(path, GetHost().GetEncoding());
 
                             if (protocolVersion >= 4)
@@ -2904,7 +2904,7 @@ namespace Sftp
 
                                 listener.NotifyProgress(request.Id, 1, request.LocalFile, request.RemoteFile, request.RemotePath, request.BytesReceived, percent, data, cancel);
                             }
-                            else if (GetPacketType(response) == 101 && response.GetInt32At(5) == 1)
+                            else if (GetPacketType(response) == SshHelpers.PacketStatus && response.GetInt32At(5) == 1)
                             {
                                 request.State = StageSeven;
                                 goto case StageSeven;
@@ -2928,7 +2928,7 @@ namespace Sftp
                         }
                     case StageSeven:
                         {
-                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(4);
+                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
                             closePacket.WriteBlob(request.Handle);
                             int closeId = SendPacket(closePacket);
                             request.AddPendingId(closeId);
@@ -3107,7 +3107,7 @@ namespace Sftp
                                 path = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, request.RemoteFile);
                             }
 
-                            DataBuffer statPacket = SshHelpers.CreateHeaderPacket(17);
+                            DataBuffer statPacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpStat);
                             statPacket.WriteString(path, GetHost().GetEncoding());
 
                             if (protocolVersion >= 4)
@@ -3269,7 +3269,7 @@ namespace Sftp
                         }
                     case StageSeven:
                         {
-                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(4);
+                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
                             closePacket.WriteBlob(request.Handle);
                             int closeId = SendPacket(closePacket);
                             request.AddPendingId(closeId);
@@ -3290,7 +3290,7 @@ namespace Sftp
                             request.RemoveResponse();
                             request.RemovePendingId();
 
-                            if (GetPacketType(response) != 101)
+                            if (GetPacketType(response) != SshHelpers.PacketStatus)
                             {
                                 break;
                             }
@@ -3383,7 +3383,7 @@ namespace Sftp
         private void SendStatus(int id, int status)
         {
             string message = SshHelpers.GetStatusMessage(status);
-            DataBuffer packet = SshHelpers.CreateHeaderPacket(101);
+            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.PacketStatus);
             packet.SetInt32At(5, id);
             packet.WriteInt32(status);
             packet.WriteString(message, "UTF-8");
@@ -3401,7 +3401,7 @@ namespace Sftp
 
             serverVersion = System.Math.Min(clientVersion, maxProtocolVersion);
             GetHost().LogMessage("Negotiated SFTP protocol draft version: " + serverVersion);
-            packet = SshHelpers.CreateHeaderPacket(2);
+            packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpVersion);
             packet.WriteInt32(serverVersion);
             if (serverVersion > 3)
             {
@@ -3432,7 +3432,7 @@ namespace Sftp
 
             if (status[0] == 0)
             {
-                DataBuffer reply = SshHelpers.CreateHeaderPacket(102);
+                DataBuffer reply = SshHelpers.CreateHeaderPacket(SshHelpers.PacketHandle);
                 reply.SetInt32At(5, id);
                 reply.WriteText(handle[0]);
                 SendPacket(reply);
@@ -3476,7 +3476,7 @@ namespace Sftp
                 flags = packet.ReadInt32();
             }
 
-            bool isHandle = GetPacketType(packet) == 8;
+            bool isHandle = GetPacketType(packet) == SshHelpers.SftpFstat;
 
             int[] status;
             IStringSink attributes;
@@ -3493,7 +3493,7 @@ namespace Sftp
 
             if (status[0] == 0)
             {
-                reply = SshHelpers.CreateHeaderPacket(105);
+                reply = SshHelpers.CreateHeaderPacket(SshHelpers.PacketAttrs);
                 reply.SetInt32At(5, id);
                 attributes.WriteTo(reply, serverVersion);
                 SendPacket(reply);
@@ -3634,7 +3634,7 @@ namespace Sftp
 
             if (status[0] == 0)
             {
-                reply = SshHelpers.CreateHeaderPacket(102);
+                reply = SshHelpers.CreateHeaderPacket(SshHelpers.PacketHandle);
                 reply.SetInt32At(5, id);
                 reply.WriteText(handle[0]);
                 SendPacket(reply);
@@ -3669,7 +3669,7 @@ namespace Sftp
 
             if (status[0] == 0)
             {
-                reply = SshHelpers.CreateHeaderPacket(103);
+                reply = SshHelpers.CreateHeaderPacket(SshHelpers.PacketData);
                 reply.SetInt32At(5, id);
                 reply.WriteBlobRange(data, 0, count);
                 SendPacket(reply);
@@ -4043,7 +4043,7 @@ namespace Sftp
                 {
                     case 0:
                         {
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(16);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRealpath);
                             packet.WriteString(request.RemotePath, GetHost().GetEncoding());
 
                             if (request.ResolveMode == PhaseTwo || request.ResolveMode == PhaseThree)
@@ -4148,7 +4148,7 @@ namespace Sftp
                 else
                 {
                     string path = SshHelpers.CombineRemotePath(windowsPaths, workingDirectory, request.RemoteFile);
-                    packet = SshHelpers.CreateHeaderPacket(9);
+                    packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpSetstat);
                     packet.WriteString(path, GetHost().GetEncoding());
                 }
 
@@ -4470,7 +4470,7 @@ namespace Sftp
                 channel.SendRequest(this, "shell", null);
             }
 
-            DataBuffer init = SshHelpers.CreateHeaderPacket(1);
+            DataBuffer init = SshHelpers.CreateHeaderPacket(SshHelpers.SftpInit);
 
             init.WriteInt32(maxProtocolVersion);
 
