@@ -2505,7 +2505,7 @@ namespace Sftp
 													job.Queue.SetMarker(6);
 												}
 											}
-											else if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketStatus && (lastStatus == 1 || (lastStatus == 23 && job.GetBytesTotal() > job.GetBytesTransferred()))) {
+											else if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketStatus && (lastStatus == SshHelpers.StatusEndOfFile || (lastStatus == 23 && job.GetBytesTotal() > job.GetBytesTransferred()))) {
 												job.Queue.SetMarker(6);
 											}
 										}
@@ -2687,7 +2687,7 @@ namespace Sftp
 										finished = cancel[0];
 									}
 									else if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketStatus) {
-										finished = (lastStatus == 1);
+										finished = (lastStatus == SshHelpers.StatusEndOfFile);
 									}
 								}
 								catch (CryptoException ex) {
@@ -3497,7 +3497,7 @@ namespace Sftp
 				request.WriteByteValue((byte)realPathControlFlag);
 			}
 			DataBuffer response = SendAndReceive(request, SshHelpers.PacketName, 2, "Canonicalize path");
-			if (lastStatus == 2) {
+			if (lastStatus == SshHelpers.StatusNoFile) {
 				string message = "Cannot resolve path \"" + path + "\": path does not exist.";
 				throw new CryptoException(1106, message);
 			}
@@ -3529,7 +3529,7 @@ namespace Sftp
 			}
 			DataBuffer response = SendAndReceive(request, SshHelpers.PacketAttrs, 2, "Get file properties");
 			if (ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketStatus) {
-				return lastStatus != 2;
+				return lastStatus != SshHelpers.StatusNoFile;
 			}
 			return ISftpRequestContext.GetPacketType(response) == SshHelpers.PacketAttrs;
 		}

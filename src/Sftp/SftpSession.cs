@@ -1138,7 +1138,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                                CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                                 request.Handle = response.ReadBlob();
                             }
                             request.RemoveResponse();
@@ -1165,7 +1165,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Close file handle");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Close file handle");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -1253,7 +1253,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "File delete");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "File delete");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -1342,7 +1342,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "File rename");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "File rename");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -1429,11 +1429,11 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 105, 2, pendingId, "Get file properties");
+                                CheckResponse(response, SshHelpers.PacketAttrs, 2, pendingId, "Get file properties");
 
                                 if (GetPacketType(response) == SshHelpers.PacketStatus)
                                 {
-                                    request.Exists = !(response.GetInt32At(5) == 2);
+                                    request.Exists = !(response.GetInt32At(5) == SshHelpers.StatusNoFile);
                                 }
                                 else
                                 {
@@ -1521,7 +1521,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 105, 0, pendingId, "Get file properties");
+                                CheckResponse(response, SshHelpers.PacketAttrs, 0, pendingId, "Get file properties");
                                 request.Attributes = new IStringSink(response, protocolVersion);
                                 request.RemoveResponse();
                                 request.RemovePendingId();
@@ -1609,7 +1609,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                                CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                                 request.Handle = response.ReadBlob();
                             }
                             request.RemoveResponse();
@@ -1649,7 +1649,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Set file properties");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Set file properties");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                             }
@@ -1684,7 +1684,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Close file handle");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Close file handle");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -1808,13 +1808,13 @@ namespace Sftp
 
                             int pendingId = request.GetPendingId();
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 105, 2, pendingId, "Get file properties");
+                            CheckResponse(response, SshHelpers.PacketAttrs, 2, pendingId, "Get file properties");
                             request.RemoveResponse();
                             request.RemovePendingId();
 
                             if (GetPacketType(response) == SshHelpers.PacketStatus)
                             {
-                                if (response.GetInt32At(5) != 2)
+                                if (response.GetInt32At(5) != SshHelpers.StatusNoFile)
                                 {
                                     request.State = StepOne;
                                     goto case StepOne;
@@ -1857,7 +1857,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Make directory");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Make directory");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StepOne;
@@ -1951,7 +1951,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Remove directory");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Remove directory");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -2036,7 +2036,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 102, 0, pendingId, "Open remote directory");
+                                CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote directory");
                                 request.Handle = response.ReadBlob();
                                 request.RemoveResponse();
                                 request.RemovePendingId();
@@ -2067,7 +2067,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 104, 1, pendingId, "Read remote directory");
+                                CheckResponse(response, SshHelpers.PacketName, 1, pendingId, "Read remote directory");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
 
@@ -2144,7 +2144,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Close file handle");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Close file handle");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -2224,7 +2224,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 104, 5, pendingId, "Read link.");
+                                CheckResponse(response, SshHelpers.PacketName, 5, pendingId, "Read link.");
 
                                 if (response.GetInt32At(5) == 5)
                                 {
@@ -2298,7 +2298,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 102, 0, pendingId, "Open remote directory");
+                                CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote directory");
                                 cachedHandle = response.ReadBlob();
                                 request.RemoveResponse();
                                 request.RemovePendingId();
@@ -2367,7 +2367,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                                CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                                 request.FileHandle = response.ReadBlob();
                                 request.RemoveResponse();
                                 request.RemovePendingId();
@@ -2440,7 +2440,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Close Handle");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Close Handle");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -2517,7 +2517,7 @@ namespace Sftp
 
                                 try
                                 {
-                                    CheckResponse(response, 201, 0, pendingId, "Statvfs");
+                                    CheckResponse(response, SshHelpers.PacketExtendedReply, 0, pendingId, "Statvfs");
                                     long blockSize = 0;
                                     long freeBlocks = 0;
                                     long totalBlocks = 0;
@@ -2587,7 +2587,7 @@ namespace Sftp
 
                                 try
                                 {
-                                    CheckResponse(response, 201, 0, pendingId, "Query avaliable space");
+                                    CheckResponse(response, SshHelpers.PacketExtendedReply, 0, pendingId, "Query avaliable space");
                                     long bytesOnDevice = 0;
                                     long unusedBytesOnDevice = 0;
                                     long bytesAvailableToUser = 0;
@@ -2770,7 +2770,7 @@ namespace Sftp
                             }
 
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 105, 0, request.GetPendingId(), "Get file properties");
+                            CheckResponse(response, SshHelpers.PacketAttrs, 0, request.GetPendingId(), "Get file properties");
                             request.Attributes = new IStringSink(response, protocolVersion);
 
                             if (request.Attributes != null)
@@ -2802,7 +2802,7 @@ namespace Sftp
 
                             int pendingId = request.GetPendingId();
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                            CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                             request.Handle = response.ReadBlob();
                             request.RemoveResponse();
                             request.RemovePendingId();
@@ -2849,7 +2849,7 @@ namespace Sftp
 
                             int pendingId = request.GetPendingId();
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 103, 1, pendingId, "Read remote file");
+                            CheckResponse(response, SshHelpers.PacketData, 1, pendingId, "Read remote file");
                             request.RemoveResponse();
                             request.RemovePendingId();
                             bool[] cancel = null;
@@ -2904,7 +2904,7 @@ namespace Sftp
 
                                 listener.NotifyProgress(request.Id, 1, request.LocalFile, request.RemoteFile, request.RemotePath, request.BytesReceived, percent, data, cancel);
                             }
-                            else if (GetPacketType(response) == SshHelpers.PacketStatus && response.GetInt32At(5) == 1)
+                            else if (GetPacketType(response) == SshHelpers.PacketStatus && response.GetInt32At(5) == SshHelpers.StatusEndOfFile)
                             {
                                 request.State = StageSeven;
                                 goto case StageSeven;
@@ -2945,7 +2945,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Close file handle");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Close file handle");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -3134,7 +3134,7 @@ namespace Sftp
 
                             try
                             {
-                                CheckResponse(response, 105, 0, pendingId, "Get file properties");
+                                CheckResponse(response, SshHelpers.PacketAttrs, 0, pendingId, "Get file properties");
                                 request.Attributes = new IStringSink(response, protocolVersion);
                             }
                             catch (CryptoException)
@@ -3165,7 +3165,7 @@ namespace Sftp
 
                             DataBuffer response = request.GetResponse();
                             int pendingId = request.GetPendingId();
-                            CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                            CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                             request.Handle = response.ReadBlob();
 
                             if (request.Type == 5 && request.Attributes != null)
@@ -3236,7 +3236,7 @@ namespace Sftp
 
                             int pendingId = request.GetPendingId();
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 101, 0, pendingId, "Write remote file");
+                            CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Write remote file");
                             request.RemoveResponse();
                             request.RemovePendingId();
 
@@ -3286,7 +3286,7 @@ namespace Sftp
 
                             int pendingId = request.GetPendingId();
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 101, 0, pendingId, "Close file handle");
+                            CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Close file handle");
                             request.RemoveResponse();
                             request.RemovePendingId();
 
@@ -3325,7 +3325,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Set file properties");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Set file properties");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
 
@@ -3747,7 +3747,7 @@ namespace Sftp
 
                         try
                         {
-                            CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                            CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                         }
                         catch (CryptoException ex)
                         {
@@ -3821,7 +3821,7 @@ namespace Sftp
                         else
                         {
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 101, 0, pendingId, "Write remote file");
+                            CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Write remote file");
                             request.RemoveResponse();
                             request.RemovePendingId();
 
@@ -3913,7 +3913,7 @@ namespace Sftp
 
                         try
                         {
-                            CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                            CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                         }
                         catch (CryptoException ex)
                         {
@@ -3985,7 +3985,7 @@ namespace Sftp
                         else
                         {
                             DataBuffer data = request.GetResponse();
-                            CheckResponse(data, 103, 1, expectedId, "Read remote file");
+                            CheckResponse(data, SshHelpers.PacketData, 1, expectedId, "Read remote file");
 
                             if (data.GetByteAt(0) == 103)
                             {
@@ -4066,10 +4066,10 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 104, 2, pendingId, "Canonicalize path");
+                                CheckResponse(response, SshHelpers.PacketName, 2, pendingId, "Canonicalize path");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
-                                if (response.GetInt32At(5) == 2)
+                                if (response.GetInt32At(5) == SshHelpers.StatusNoFile)
                                 {
                                     string message = "Cannot resolve path \"" + request.RemotePath + "\": path does not exist.";
                                     throw new CryptoException(1106, message);
@@ -4127,7 +4127,7 @@ namespace Sftp
             }
 
             DataBuffer response = request.GetResponse();
-            CheckResponse(response, 101, 0, request.GetPendingId(), "Close file handle");
+            CheckResponse(response, SshHelpers.PacketStatus, 0, request.GetPendingId(), "Close file handle");
             request.RemoveResponse();
             request.RemovePendingId();
 
@@ -4272,7 +4272,7 @@ namespace Sftp
                 int id;
                 string message;
 
-                if (type != 2)
+                if (type != SshHelpers.SftpVersion)
                 {
                     id = response.ReadInt32();
                     if (id != expectedId)
@@ -4284,7 +4284,7 @@ namespace Sftp
 
                 if (allowedStatus != -1)
                 {
-                    if (type == 101)
+                    if (type == SshHelpers.PacketStatus)
                     {
                         int status = response.ReadInt32();
                         if (status != 0 && status != allowedStatus)
@@ -4484,7 +4484,7 @@ namespace Sftp
             DataBuffer version = PeekResponse();
             RemoveFirstResponse();
 
-            CheckResponse(version, 2, 0, initId, "FXP initialization");
+            CheckResponse(version, SshHelpers.SftpVersion, 0, initId, "FXP initialization");
 
             protocolVersion = version.ReadInt32();
             protocolVersion = System.Math.Min(maxProtocolVersion, protocolVersion);
