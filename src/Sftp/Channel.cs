@@ -373,7 +373,7 @@ namespace Sftp
                 catch (System.IO.IOException ex)
                 {
                     string message = "Cannot create file: " + CryptoException.GetMessage(ex);
-                    throw new CryptoException(306, message);
+                    throw new CryptoException(ISshChannel.ErrorCreateFile, message);
                 }
             }
             // With an empty path no stream is opened, yet the job is still marked open with an
@@ -407,7 +407,7 @@ namespace Sftp
             catch (System.IO.IOException ex)
             {
                 string message = "Cannot open LocalFile: " + CryptoException.GetMessage(ex);
-                throw new CryptoException(303, message);
+                throw new CryptoException(ISshChannel.ErrorLocalFile, message);
             }
             // An offset of zero or below reads from the start without seeking.
             if (offset > 0)
@@ -419,7 +419,7 @@ namespace Sftp
                 catch (System.IO.IOException ex)
                 {
                     string message = "Cannot seek into LocalFile: " + CryptoException.GetMessage(ex);
-                    throw new CryptoException(303, message);
+                    throw new CryptoException(ISshChannel.ErrorLocalFile, message);
                 }
 	        }
 	        return stream;
@@ -897,7 +897,7 @@ namespace Sftp
                 ISftpRequestContext host = _host;
                 _host = null;
                 _closed = true;
-                DataBuffer message = RequestFieldCodec.CreateFromByte(97);
+                DataBuffer message = RequestFieldCodec.CreateFromByte(ISftpRequestContext.MsgChannelClose);
                 message.WriteInt(_remoteChannelId);
                 if (host.IsConnected())
                 {
@@ -917,7 +917,7 @@ namespace Sftp
         {
             if ((!_eofSent) && (_host != null))
             {
-                DataBuffer message = RequestFieldCodec.CreateFromByte(96);
+                DataBuffer message = RequestFieldCodec.CreateFromByte(ISftpRequestContext.MsgChannelEof);
                 message.WriteInt(_remoteChannelId);
                 if (_host.IsConnected())
                 {

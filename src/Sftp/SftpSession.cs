@@ -582,7 +582,7 @@ namespace Sftp
         {
             SftpRequest request = new SftpRequest();
             request.Type = 19;
-            DataBuffer packet = SshHelpers.CreateHeaderPacket(4);
+            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
             packet.WriteBlob(handle);
             int id = SendPacket(packet);
             request.AddPendingId(id);
@@ -612,7 +612,7 @@ namespace Sftp
                             int invalidLength = packetLength;
                             lengthBytesRead = 0;
                             packetLength = 0;
-                            throw new CryptoException(1105, "Received invalid SFTP packet length: " + invalidLength + ".");
+                            throw new CryptoException(ISftpRequestContext.ErrorBadPacket, "Received invalid SFTP packet length: " + invalidLength + ".");
                         }
                         if (packetLength > packetBuffer.Length)
                         {
@@ -676,75 +676,75 @@ namespace Sftp
                                 HandleInit(packet);
                                 break;
                             }
-                        case 16:
+                        case SshHelpers.SftpRealpath:
                             {
                                 HandleRealPath(packet);
                                 break;
                             }
-                        case 11:
+                        case SshHelpers.SftpOpendir:
                             {
                                 HandleOpenDir(packet);
                                 break;
                             }
-                        case 12:
+                        case SshHelpers.SftpReaddir:
                             {
                                 HandleReadDir(packet);
                                 break;
                             }
-                        case 4:
+                        case SshHelpers.SftpClose:
                             {
                                 HandleClose(packet);
                                 break;
                             }
-                        case 7:
-                        case 8:
-                        case 17:
+                        case SshHelpers.SftpLstat:
+                        case SshHelpers.SftpFstat:
+                        case SshHelpers.SftpStat:
                             {
                                 HandleStat(packet);
                                 break;
                             }
-                        case 13:
+                        case SshHelpers.SftpRemove:
                             {
                                 HandleRemove(packet);
                                 break;
                             }
-                        case 18:
+                        case SshHelpers.SftpRename:
                             {
                                 HandleRename(packet);
                                 break;
                             }
-                        case 15:
+                        case SshHelpers.SftpRmdir:
                             {
                                 HandleRemoveDir(packet);
                                 break;
                             }
-                        case 14:
+                        case SshHelpers.SftpMkdir:
                             {
                                 HandleMakeDir(packet);
                                 break;
                             }
-                        case 9:
-                        case 10:
+                        case SshHelpers.SftpSetstat:
+                        case SshHelpers.SftpFsetstat:
                             {
                                 HandleSetStat(packet);
                                 break;
                             }
-                        case 3:
+                        case SshHelpers.SftpOpen:
                             {
                                 HandleOpen(packet);
                                 break;
                             }
-                        case 5:
+                        case SshHelpers.SftpRead:
                             {
                                 HandleRead(packet);
                                 break;
                             }
-                        case 6:
+                        case SshHelpers.SftpWrite:
                             {
                                 HandleWrite(packet);
                                 break;
                             }
-                        case 200:
+                        case SshHelpers.PacketExtended:
                             {
                                 HandleExtended(packet);
                                 break;
@@ -1138,7 +1138,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                                CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                                 request.Handle = response.ReadBlob();
                             }
                             request.RemoveResponse();
@@ -1148,7 +1148,7 @@ namespace Sftp
                         }
                     case StageSeven:
                         {
-                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(4);
+                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
                             closePacket.WriteBlob(request.Handle);
                             int closeId = SendPacket(closePacket);
                             request.AddPendingId(closeId);
@@ -1165,7 +1165,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Close file handle");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Close file handle");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -1234,7 +1234,7 @@ namespace Sftp
                                 path = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, request.RemoteFile);
                             }
 
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(13);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRemove);
                             packet.WriteString(path, GetHost().GetEncoding());
                             int id = SendPacket(packet);
                             request.AddPendingId(id);
@@ -1253,7 +1253,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "File delete");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "File delete");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -1322,7 +1322,7 @@ namespace Sftp
                                 newPath = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, request.NewName);
                             }
                             string oldPath = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, request.RemoteFile);
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(18);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRename);
                             packet.WriteString(oldPath, GetHost().GetEncoding());
                             packet.WriteString(newPath, GetHost().GetEncoding());
                             int id = SendPacket(packet);
@@ -1342,7 +1342,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "File rename");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "File rename");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -1407,7 +1407,7 @@ namespace Sftp
                                 path = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, path);
                             }
 
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(17);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpStat);
                             packet.WriteString(path, GetHost().GetEncoding());
                             if (protocolVersion >= 4)
                             {
@@ -1429,15 +1429,15 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 105, 2, pendingId, "Get file properties");
+                                CheckResponse(response, SshHelpers.PacketAttrs, 2, pendingId, "Get file properties");
 
-                                if (GetPacketType(response) == 101)
+                                if (GetPacketType(response) == SshHelpers.PacketStatus)
                                 {
-                                    request.Exists = !(response.GetInt32At(5) == 2);
+                                    request.Exists = !(response.GetInt32At(5) == SshHelpers.StatusNoFile);
                                 }
                                 else
                                 {
-                                    request.Exists = GetPacketType(response) == 105;
+                                    request.Exists = GetPacketType(response) == SshHelpers.PacketAttrs;
                                 }
                                 request.RemoveResponse();
                                 request.RemovePendingId();
@@ -1500,7 +1500,7 @@ namespace Sftp
                             {
                                 path = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, path);
                             }
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(request.TextMode ? (byte)7 : (byte)17);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(request.TextMode ? SshHelpers.SftpLstat : SshHelpers.SftpStat);
                             packet.WriteString(path, GetHost().GetEncoding());
                             if (protocolVersion >= 4)
                             {
@@ -1521,7 +1521,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 105, 0, pendingId, "Get file properties");
+                                CheckResponse(response, SshHelpers.PacketAttrs, 0, pendingId, "Get file properties");
                                 request.Attributes = new IStringSink(response, protocolVersion);
                                 request.RemoveResponse();
                                 request.RemovePendingId();
@@ -1609,7 +1609,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                                CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                                 request.Handle = response.ReadBlob();
                             }
                             request.RemoveResponse();
@@ -1629,7 +1629,7 @@ namespace Sftp
                             else
                             {
                                 path = SshHelpers.CombineRemotePath(windowsPaths, workingDirectory, remoteTarget);
-                                packet = SshHelpers.CreateHeaderPacket(9);
+                                packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpSetstat);
                                 packet.WriteString(path, GetLabel());
                             }
                             request.Attributes.WriteTo(packet, protocolVersion);
@@ -1649,7 +1649,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Set file properties");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Set file properties");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                             }
@@ -1667,7 +1667,7 @@ namespace Sftp
                         }
                     case StageSeven:
                         {
-                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(4);
+                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
                             closePacket.WriteBlob(request.Handle);
                             int closeId = SendPacket(closePacket);
                             request.AddPendingId(closeId);
@@ -1684,7 +1684,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Close file handle");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Close file handle");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -1787,7 +1787,7 @@ namespace Sftp
                                 request.TargetPath = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, request.TargetPath);
                             }
 
-                            DataBuffer statPacket = SshHelpers.CreateHeaderPacket(17);
+                            DataBuffer statPacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpStat);
                             statPacket.WriteString(request.TargetPath, GetHost().GetEncoding());
                             if (protocolVersion >= 4)
                             {
@@ -1808,13 +1808,13 @@ namespace Sftp
 
                             int pendingId = request.GetPendingId();
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 105, 2, pendingId, "Get file properties");
+                            CheckResponse(response, SshHelpers.PacketAttrs, 2, pendingId, "Get file properties");
                             request.RemoveResponse();
                             request.RemovePendingId();
 
-                            if (GetPacketType(response) == 101)
+                            if (GetPacketType(response) == SshHelpers.PacketStatus)
                             {
-                                if (response.GetInt32At(5) != 2)
+                                if (response.GetInt32At(5) != SshHelpers.StatusNoFile)
                                 {
                                     request.State = StepOne;
                                     goto case StepOne;
@@ -1823,7 +1823,7 @@ namespace Sftp
                             }
                             else
                             {
-                                if (GetPacketType(response) == 105)
+                                if (GetPacketType(response) == SshHelpers.PacketAttrs)
                                 {
                                     request.State = StepOne;
                                     goto case StepOne;
@@ -1834,7 +1834,7 @@ namespace Sftp
                         }
                     case LevelFive:
                         {
-                            DataBuffer mkdirPacket = SshHelpers.CreateHeaderPacket(14);
+                            DataBuffer mkdirPacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpMkdir);
                             mkdirPacket.WriteString(request.TargetPath, GetHost().GetEncoding());
                             mkdirPacket.WriteInt32(0);
 
@@ -1857,7 +1857,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Make directory");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Make directory");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StepOne;
@@ -1934,7 +1934,7 @@ namespace Sftp
                                 path = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, request.TargetPath);
                             }
 
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(15);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRmdir);
                             packet.WriteString(path, GetHost().GetEncoding());
                             int id = SendPacket(packet);
                             request.AddPendingId(id);
@@ -1951,7 +1951,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Remove directory");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Remove directory");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -2036,7 +2036,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 102, 0, pendingId, "Open remote directory");
+                                CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote directory");
                                 request.Handle = response.ReadBlob();
                                 request.RemoveResponse();
                                 request.RemovePendingId();
@@ -2049,7 +2049,7 @@ namespace Sftp
                         }
                     case StepOne:
                         {
-                            DataBuffer readPacket = SshHelpers.CreateHeaderPacket(12);
+                            DataBuffer readPacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpReaddir);
                             readPacket.WriteBlob(request.Handle);
                             int readId = SendPacket(readPacket);
                             request.AddPendingId(readId);
@@ -2067,11 +2067,11 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 104, 1, pendingId, "Read remote directory");
+                                CheckResponse(response, SshHelpers.PacketName, 1, pendingId, "Read remote directory");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
 
-                                if (GetPacketType(response) == 104)
+                                if (GetPacketType(response) == SshHelpers.PacketName)
                                 {
                                     int count = response.ReadInt32();
                                     for (int i = 0; i < count; i++)
@@ -2116,7 +2116,7 @@ namespace Sftp
                                         currentEntryAttributes = null;
                                     }
                                 }
-                                else if (GetPacketType(response) == 101)
+                                else if (GetPacketType(response) == SshHelpers.PacketStatus)
                                 {
                                     request.State = StageSeven;
                                     goto case StageSeven;
@@ -2127,7 +2127,7 @@ namespace Sftp
                         }
                     case StageSeven:
                         {
-                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(4);
+                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
                             closePacket.WriteBlob(request.Handle);
                             int closeId = SendPacket(closePacket);
                             request.AddPendingId(closeId);
@@ -2144,7 +2144,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Close file handle");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Close file handle");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -2207,7 +2207,7 @@ namespace Sftp
                                 throw new CryptoException(1103, "Not supported for SFTP version " + protocolVersion);
                             }
 
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(19);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpReadlink);
                             packet.WriteString(request.RemotePath, GetLabel());
                             int id = SendPacket(packet);
                             request.AddPendingId(id);
@@ -2224,7 +2224,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 104, 5, pendingId, "Read link.");
+                                CheckResponse(response, SshHelpers.PacketName, 5, pendingId, "Read link.");
 
                                 if (response.GetInt32At(5) == 5)
                                 {
@@ -2298,7 +2298,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 102, 0, pendingId, "Open remote directory");
+                                CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote directory");
                                 cachedHandle = response.ReadBlob();
                                 request.RemoveResponse();
                                 request.RemovePendingId();
@@ -2367,7 +2367,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                                CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                                 request.FileHandle = response.ReadBlob();
                                 request.RemoveResponse();
                                 request.RemovePendingId();
@@ -2423,7 +2423,7 @@ namespace Sftp
                 {
                     case 0:
                         {
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(4);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
                             packet.WriteBlob(request.FileHandle);
                             int id = SendPacket(packet);
                             request.AddPendingId(id);
@@ -2440,7 +2440,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Close Handle");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Close Handle");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -2493,7 +2493,7 @@ namespace Sftp
                 {
                     case 0:
                         {
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(200);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.PacketExtended);
                             packet.WriteText("statvfs@openssh.com");
 
                             packet.WriteString(request.RemotePath, GetLabel());
@@ -2517,7 +2517,7 @@ namespace Sftp
 
                                 try
                                 {
-                                    CheckResponse(response, 201, 0, pendingId, "Statvfs");
+                                    CheckResponse(response, SshHelpers.PacketExtendedReply, 0, pendingId, "Statvfs");
                                     long blockSize = 0;
                                     long freeBlocks = 0;
                                     long totalBlocks = 0;
@@ -2562,7 +2562,7 @@ namespace Sftp
                         }
                     case FailedState:
                         {
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(200);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.PacketExtended);
                             packet.WriteText("space-available");
 
                             packet.WriteString(request.RemotePath, GetLabel());
@@ -2587,7 +2587,7 @@ namespace Sftp
 
                                 try
                                 {
-                                    CheckResponse(response, 201, 0, pendingId, "Query avaliable space");
+                                    CheckResponse(response, SshHelpers.PacketExtendedReply, 0, pendingId, "Query avaliable space");
                                     long bytesOnDevice = 0;
                                     long unusedBytesOnDevice = 0;
                                     long bytesAvailableToUser = 0;
@@ -2716,7 +2716,7 @@ namespace Sftp
                                     {
                                         string createMessage = "Cannot create file: " + CryptoException.GetMessage(ioError);
 
-                                        throw new CryptoException(306, createMessage);
+                                        throw new CryptoException(ISshChannel.ErrorCreateFile, createMessage);
                                     }
                                 }
                             }
@@ -2747,7 +2747,7 @@ namespace Sftp
                                 path = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, path);
                             }
 
-                            DataBuffer statPacket = SshHelpers.CreateHeaderPacket(request.TextMode ? (byte)7 : (byte)17);
+                            DataBuffer statPacket = SshHelpers.CreateHeaderPacket(request.TextMode ? SshHelpers.SftpLstat : SshHelpers.SftpStat);
                             statPacket.WriteString(path, GetHost().GetEncoding());
 
                             if (protocolVersion >= 4)
@@ -2770,7 +2770,7 @@ namespace Sftp
                             }
 
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 105, 0, request.GetPendingId(), "Get file properties");
+                            CheckResponse(response, SshHelpers.PacketAttrs, 0, request.GetPendingId(), "Get file properties");
                             request.Attributes = new IStringSink(response, protocolVersion);
 
                             if (request.Attributes != null)
@@ -2802,7 +2802,7 @@ namespace Sftp
 
                             int pendingId = request.GetPendingId();
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                            CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                             request.Handle = response.ReadBlob();
                             request.RemoveResponse();
                             request.RemovePendingId();
@@ -2849,7 +2849,7 @@ namespace Sftp
 
                             int pendingId = request.GetPendingId();
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 103, 1, pendingId, "Read remote file");
+                            CheckResponse(response, SshHelpers.PacketData, 1, pendingId, "Read remote file");
                             request.RemoveResponse();
                             request.RemovePendingId();
                             bool[] cancel = null;
@@ -2904,7 +2904,7 @@ namespace Sftp
 
                                 listener.NotifyProgress(request.Id, 1, request.LocalFile, request.RemoteFile, request.RemotePath, request.BytesReceived, percent, data, cancel);
                             }
-                            else if (GetPacketType(response) == 101 && response.GetInt32At(5) == 1)
+                            else if (GetPacketType(response) == SshHelpers.PacketStatus && response.GetInt32At(5) == SshHelpers.StatusEndOfFile)
                             {
                                 request.State = StageSeven;
                                 goto case StageSeven;
@@ -2928,7 +2928,7 @@ namespace Sftp
                         }
                     case StageSeven:
                         {
-                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(4);
+                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
                             closePacket.WriteBlob(request.Handle);
                             int closeId = SendPacket(closePacket);
                             request.AddPendingId(closeId);
@@ -2945,7 +2945,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Close file handle");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Close file handle");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
                                 request.State = StageEleven;
@@ -3107,7 +3107,7 @@ namespace Sftp
                                 path = SshHelpers.CombineRemotePath(request.WindowsPaths, request.RemotePath, request.RemoteFile);
                             }
 
-                            DataBuffer statPacket = SshHelpers.CreateHeaderPacket(17);
+                            DataBuffer statPacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpStat);
                             statPacket.WriteString(path, GetHost().GetEncoding());
 
                             if (protocolVersion >= 4)
@@ -3134,7 +3134,7 @@ namespace Sftp
 
                             try
                             {
-                                CheckResponse(response, 105, 0, pendingId, "Get file properties");
+                                CheckResponse(response, SshHelpers.PacketAttrs, 0, pendingId, "Get file properties");
                                 request.Attributes = new IStringSink(response, protocolVersion);
                             }
                             catch (CryptoException)
@@ -3165,7 +3165,7 @@ namespace Sftp
 
                             DataBuffer response = request.GetResponse();
                             int pendingId = request.GetPendingId();
-                            CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                            CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                             request.Handle = response.ReadBlob();
 
                             if (request.Type == 5 && request.Attributes != null)
@@ -3236,7 +3236,7 @@ namespace Sftp
 
                             int pendingId = request.GetPendingId();
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 101, 0, pendingId, "Write remote file");
+                            CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Write remote file");
                             request.RemoveResponse();
                             request.RemovePendingId();
 
@@ -3269,7 +3269,7 @@ namespace Sftp
                         }
                     case StageSeven:
                         {
-                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(4);
+                            DataBuffer closePacket = SshHelpers.CreateHeaderPacket(SshHelpers.SftpClose);
                             closePacket.WriteBlob(request.Handle);
                             int closeId = SendPacket(closePacket);
                             request.AddPendingId(closeId);
@@ -3286,11 +3286,11 @@ namespace Sftp
 
                             int pendingId = request.GetPendingId();
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 101, 0, pendingId, "Close file handle");
+                            CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Close file handle");
                             request.RemoveResponse();
                             request.RemovePendingId();
 
-                            if (GetPacketType(response) != 101)
+                            if (GetPacketType(response) != SshHelpers.PacketStatus)
                             {
                                 break;
                             }
@@ -3325,7 +3325,7 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 101, 0, pendingId, "Set file properties");
+                                CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Set file properties");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
 
@@ -3383,7 +3383,7 @@ namespace Sftp
         private void SendStatus(int id, int status)
         {
             string message = SshHelpers.GetStatusMessage(status);
-            DataBuffer packet = SshHelpers.CreateHeaderPacket(101);
+            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.PacketStatus);
             packet.SetInt32At(5, id);
             packet.WriteInt32(status);
             packet.WriteString(message, "UTF-8");
@@ -3401,7 +3401,7 @@ namespace Sftp
 
             serverVersion = System.Math.Min(clientVersion, maxProtocolVersion);
             GetHost().LogMessage("Negotiated SFTP protocol draft version: " + serverVersion);
-            packet = SshHelpers.CreateHeaderPacket(2);
+            packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpVersion);
             packet.WriteInt32(serverVersion);
             if (serverVersion > 3)
             {
@@ -3432,7 +3432,7 @@ namespace Sftp
 
             if (status[0] == 0)
             {
-                DataBuffer reply = SshHelpers.CreateHeaderPacket(102);
+                DataBuffer reply = SshHelpers.CreateHeaderPacket(SshHelpers.PacketHandle);
                 reply.SetInt32At(5, id);
                 reply.WriteText(handle[0]);
                 SendPacket(reply);
@@ -3476,7 +3476,7 @@ namespace Sftp
                 flags = packet.ReadInt32();
             }
 
-            bool isHandle = GetPacketType(packet) == 8;
+            bool isHandle = GetPacketType(packet) == SshHelpers.SftpFstat;
 
             int[] status;
             IStringSink attributes;
@@ -3493,7 +3493,7 @@ namespace Sftp
 
             if (status[0] == 0)
             {
-                reply = SshHelpers.CreateHeaderPacket(105);
+                reply = SshHelpers.CreateHeaderPacket(SshHelpers.PacketAttrs);
                 reply.SetInt32At(5, id);
                 attributes.WriteTo(reply, serverVersion);
                 SendPacket(reply);
@@ -3634,7 +3634,7 @@ namespace Sftp
 
             if (status[0] == 0)
             {
-                reply = SshHelpers.CreateHeaderPacket(102);
+                reply = SshHelpers.CreateHeaderPacket(SshHelpers.PacketHandle);
                 reply.SetInt32At(5, id);
                 reply.WriteText(handle[0]);
                 SendPacket(reply);
@@ -3669,7 +3669,7 @@ namespace Sftp
 
             if (status[0] == 0)
             {
-                reply = SshHelpers.CreateHeaderPacket(103);
+                reply = SshHelpers.CreateHeaderPacket(SshHelpers.PacketData);
                 reply.SetInt32At(5, id);
                 reply.WriteBlobRange(data, 0, count);
                 SendPacket(reply);
@@ -3747,7 +3747,7 @@ namespace Sftp
 
                         try
                         {
-                            CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                            CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                         }
                         catch (CryptoException ex)
                         {
@@ -3821,7 +3821,7 @@ namespace Sftp
                         else
                         {
                             DataBuffer response = request.GetResponse();
-                            CheckResponse(response, 101, 0, pendingId, "Write remote file");
+                            CheckResponse(response, SshHelpers.PacketStatus, 0, pendingId, "Write remote file");
                             request.RemoveResponse();
                             request.RemovePendingId();
 
@@ -3913,7 +3913,7 @@ namespace Sftp
 
                         try
                         {
-                            CheckResponse(response, 102, 0, pendingId, "Open remote file");
+                            CheckResponse(response, SshHelpers.PacketHandle, 0, pendingId, "Open remote file");
                         }
                         catch (CryptoException ex)
                         {
@@ -3985,7 +3985,7 @@ namespace Sftp
                         else
                         {
                             DataBuffer data = request.GetResponse();
-                            CheckResponse(data, 103, 1, expectedId, "Read remote file");
+                            CheckResponse(data, SshHelpers.PacketData, 1, expectedId, "Read remote file");
 
                             if (data.GetByteAt(0) == 103)
                             {
@@ -4043,7 +4043,7 @@ namespace Sftp
                 {
                     case 0:
                         {
-                            DataBuffer packet = SshHelpers.CreateHeaderPacket(16);
+                            DataBuffer packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRealpath);
                             packet.WriteString(request.RemotePath, GetHost().GetEncoding());
 
                             if (request.ResolveMode == PhaseTwo || request.ResolveMode == PhaseThree)
@@ -4066,10 +4066,10 @@ namespace Sftp
                             {
                                 int pendingId = request.GetPendingId();
                                 DataBuffer response = request.GetResponse();
-                                CheckResponse(response, 104, 2, pendingId, "Canonicalize path");
+                                CheckResponse(response, SshHelpers.PacketName, 2, pendingId, "Canonicalize path");
                                 request.RemoveResponse();
                                 request.RemovePendingId();
-                                if (response.GetInt32At(5) == 2)
+                                if (response.GetInt32At(5) == SshHelpers.StatusNoFile)
                                 {
                                     string message = "Cannot resolve path \"" + request.RemotePath + "\": path does not exist.";
                                     throw new CryptoException(1106, message);
@@ -4127,7 +4127,7 @@ namespace Sftp
             }
 
             DataBuffer response = request.GetResponse();
-            CheckResponse(response, 101, 0, request.GetPendingId(), "Close file handle");
+            CheckResponse(response, SshHelpers.PacketStatus, 0, request.GetPendingId(), "Close file handle");
             request.RemoveResponse();
             request.RemovePendingId();
 
@@ -4148,7 +4148,7 @@ namespace Sftp
                 else
                 {
                     string path = SshHelpers.CombineRemotePath(windowsPaths, workingDirectory, request.RemoteFile);
-                    packet = SshHelpers.CreateHeaderPacket(9);
+                    packet = SshHelpers.CreateHeaderPacket(SshHelpers.SftpSetstat);
                     packet.WriteString(path, GetHost().GetEncoding());
                 }
 
@@ -4272,19 +4272,19 @@ namespace Sftp
                 int id;
                 string message;
 
-                if (type != 2)
+                if (type != SshHelpers.SftpVersion)
                 {
                     id = response.ReadInt32();
                     if (id != expectedId)
                     {
                         message = operation + " failed: received invalid response from server (expected response id " + expectedId + "; received " + id + ").";
-                        throw new CryptoException(1105, message);
+                        throw new CryptoException(ISftpRequestContext.ErrorBadPacket, message);
                     }
                 }
 
                 if (allowedStatus != -1)
                 {
-                    if (type == 101)
+                    if (type == SshHelpers.PacketStatus)
                     {
                         int status = response.ReadInt32();
                         if (status != 0 && status != allowedStatus)
@@ -4316,7 +4316,7 @@ namespace Sftp
                     else if (type != expectedType)
                     {
                         string invalid = operation + " failed: received invalid response from server (expected response type " + expectedType + "; received " + type + ").";
-                        throw new CryptoException(1105, invalid);
+                        throw new CryptoException(ISftpRequestContext.ErrorBadPacket, invalid);
                     }
                 }
 
@@ -4470,7 +4470,7 @@ namespace Sftp
                 channel.SendRequest(this, "shell", null);
             }
 
-            DataBuffer init = SshHelpers.CreateHeaderPacket(1);
+            DataBuffer init = SshHelpers.CreateHeaderPacket(SshHelpers.SftpInit);
 
             init.WriteInt32(maxProtocolVersion);
 
@@ -4484,7 +4484,7 @@ namespace Sftp
             DataBuffer version = PeekResponse();
             RemoveFirstResponse();
 
-            CheckResponse(version, 2, 0, initId, "FXP initialization");
+            CheckResponse(version, SshHelpers.SftpVersion, 0, initId, "FXP initialization");
 
             protocolVersion = version.ReadInt32();
             protocolVersion = System.Math.Min(maxProtocolVersion, protocolVersion);
