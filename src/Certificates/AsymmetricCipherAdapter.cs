@@ -39,7 +39,7 @@ namespace Certificates
             core.SetMode(mode);
         }
 
-        public byte[] Encrypt(byte[] data)
+        public byte[] SignHash(byte[] data)
         {
             return core.Encrypt(data);
         }
@@ -49,7 +49,7 @@ namespace Certificates
             return core.VerifyHash(hash, signature);
         }
 
-        public byte[] Decrypt(byte[] data, bool preHashed, byte[] extra)
+        public byte[] SignEddsa(byte[] data, bool preHashed, byte[] extra)
         {
             return core.Decrypt(data, preHashed, extra);
         }

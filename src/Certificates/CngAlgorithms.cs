@@ -256,7 +256,7 @@ namespace Certificates
         return CreateKeyCopy(true);
     }
 
-    public byte[] Encrypt(byte[] hash)
+    public byte[] SignHash(byte[] hash)
     {
         return SignHashCore(hash);
     }
@@ -266,7 +266,7 @@ namespace Certificates
         return VerifyHashCore(hash, signature);
     }
 
-    public byte[] Decrypt(byte[] data, bool preHashed, byte[] extra)
+    public byte[] SignEddsa(byte[] data, bool preHashed, byte[] extra)
     {
         throw new CryptographicException("EdDSA CNG Unsupported");
     }

@@ -464,7 +464,7 @@ namespace Certificates
         /// <summary>
         /// Create symmetric algorithm object (Symmetric Cipher) using the specified algorithm name and provider type.
         /// </summary>
-        public static SymmetricAlgorithm CreateSymmetricAlgorithmWithKeySize(string name, int providerType)
+        public static SymmetricAlgorithm CreateSymmetricAlgorithmWithProvider(string name, int providerType)
         {
             MatchCursor match = CipherNamePattern.Match(name);
             if (match.IsMatched())
@@ -546,7 +546,7 @@ namespace Certificates
             return CryptoProvider.GetDefaultProvider().CreateHashAlgorithm(name);
         }
 
-        public static HashAlgorithm CreateHashAlgorithmWithSize(string name, int providerType)
+        public static HashAlgorithm CreateHashAlgorithmWithProvider(string name, int providerType)
         {
             return CryptoProvider.CreateProvider(providerType).CreateHashAlgorithm(name);
         }
@@ -596,7 +596,7 @@ namespace Certificates
             return CryptoProvider.GetDefaultProvider().CreateAsymmetricAlgorithm(name);
         }
 
-        public static AsymmetricAlgorithm CreateAsymmetricAlgorithmWithSize(string name, int providerType)
+        public static AsymmetricAlgorithm CreateAsymmetricAlgorithmWithProvider(string name, int providerType)
         {
             return CryptoProvider.CreateProvider(providerType).CreateAsymmetricAlgorithm(name);
         }
@@ -1429,7 +1429,7 @@ namespace Certificates
             return null;
         }
 
-        public static BigNumber FindModularSquareRoot(BigNumber lowerBound, BigNumber upperBound, BigNumber baseValue, BigNumber modulus, Random random)
+        public static BigNumber FindPrimeInRange(BigNumber lowerBound, BigNumber upperBound, BigNumber baseValue, BigNumber modulus, Random random)
         {
             BigNumber candidate;
             int attempts = 0;

@@ -699,7 +699,7 @@ namespace Certificates
         public byte[] EdDsaSignWithContext(byte[] data, int mode)
         {
             EcImpl().SetMode(mode);
-            return EcImpl().Encrypt(data);
+            return EcImpl().SignHash(data);
         }
         public bool EdDsaVerify(byte[] data, byte[] signature)
         {
@@ -714,7 +714,7 @@ namespace Certificates
         }
         public byte[] SignEdDsaWithContext(byte[] data, bool preHashed, byte[] context)
         {
-            return EcImpl().Decrypt(data, preHashed, context);
+            return EcImpl().SignEddsa(data, preHashed, context);
         }
         public bool VerifyEdDsaDefault(byte[] data, byte[] signature)
         {

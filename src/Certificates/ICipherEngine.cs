@@ -12,9 +12,9 @@ namespace Certificates
         EcPointUtil GetState();
         EcPointUtil GetStateAt(int index);
         void SetMode(int mode);
-        byte[] Encrypt(byte[] data);
+        byte[] SignHash(byte[] data);
         bool VerifyHash(byte[] hash, byte[] expected);
-        byte[] Decrypt(byte[] data, bool preHashed, byte[] key);
+        byte[] SignEddsa(byte[] data, bool preHashed, byte[] key);
         bool VerifySignature(byte[] data, byte[] signature, bool preHashed, byte[] key);
         /// <summary>
         /// Length sets the size of the derived key; the three byte arrays are extra derivation

@@ -1137,7 +1137,7 @@ namespace Certificates
             // reach the full key size.
             BigNumber lowerBound = BigNumber.ValueOf(182L).ShiftLeft(KeySizeValue / 2 - 8);
             BigNumber upperBound = two.Pow(KeySizeValue / 2).Subtract(BigNumber.One);
-            primeP = CryptoCompat.FindModularSquareRoot(lowerBound, upperBound, BigNumber.Zero, BigNumber.One, prng);
+            primeP = CryptoCompat.FindPrimeInRange(lowerBound, upperBound, BigNumber.Zero, BigNumber.One, prng);
             BigNumber pMinusOne, qMinusOne, phi;
             while (true)
             {

@@ -49,7 +49,7 @@ namespace Sftp
         /// </summary>
         public static BigNumber FindPrimeInRange(BigNumber lowerBound, BigNumber upperBound, BigNumber baseValue, BigNumber modulus, Random random)
         {
-            return CryptoCompat.FindModularSquareRoot(lowerBound, upperBound, baseValue, modulus, random);
+            return CryptoCompat.FindPrimeInRange(lowerBound, upperBound, baseValue, modulus, random);
         }
 
         public static bool IsValidKeySize(KeySizes[] legalSizes, int keySize)

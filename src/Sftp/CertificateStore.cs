@@ -1059,7 +1059,7 @@ namespace Sftp
 		public void CreatePlatformCertificate(CryptoKeyStore keyStore, byte[] encoded, int disposition, string password)
 		{
 			String providerName = "Microsoft Platform Crypto Provider";
-			byte[] publicKey = KeyFileReader.BuildSshKeyBlob(keyStore);
+			byte[] privateKeyBlob = KeyFileReader.BuildCapiKeyBlob(keyStore);
 			uint flags = (uint)(StoreType == 1 ? 32 : 0);
 			int keySpec = (keyStore.IsEcdsa() ? 2 : 1);
 
@@ -1071,7 +1071,7 @@ namespace Sftp
 			session.AppendBytes(containerSeed);
 			session.ConvertToHex();
 			CertMgrLib.CertSetCertificateContextProperty(session.GetText(), providerName, 0, 0, context);
-			NativeKeychain.ImportPersistedKey(session.GetText(), publicKey, flags, keySpec, providerName, KeyFileReader.GetLegacyBlobType(keyStore.KeyType), password);
+			NativeKeychain.ImportPersistedKey(session.GetText(), privateKeyBlob, flags, keySpec, providerName, KeyFileReader.GetLegacyBlobType(keyStore.KeyType), password);
 			this.AddToStore(context, disposition);
 		}
 

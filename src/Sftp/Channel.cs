@@ -157,9 +157,9 @@ namespace Sftp
         private long _bytesTotal;
         private long _position;
         private long _resumeOffset;
-        private long _bytesReceived;
-        private long _chunkSize;
-        private long _bytesSent;
+        private long _modifiedTime;
+        private long _accessTime;
+        private long _createTime;
         private Runtime2.IDataStream _outputStream;
         private Runtime2.IDataStream _inputStream;
         private TimeStamp _status;
@@ -212,29 +212,29 @@ namespace Sftp
         {
             _bytesTotal = value;
         }
-        public long GetChunkSize()
+        public long GetAccessTime()
         {
-            return _chunkSize;
+            return _accessTime;
         }
-        public void SetChunkSize(long value)
+        public void SetAccessTime(long value)
         {
-            _chunkSize = value;
+            _accessTime = value;
         }
-        public long GetBytesSent()
+        public long GetCreateTime()
         {
-            return _bytesSent;
+            return _createTime;
         }
-        public void SetBytesSent(long value)
+        public void SetCreateTime(long value)
         {
-            _bytesSent = value;
+            _createTime = value;
         }
-        public long GetBytesReceived()
+        public long GetModifiedTime()
         {
-            return _bytesReceived;
+            return _modifiedTime;
         }
-        public void SetBytesReceived(long value)
+        public void SetModifiedTime(long value)
         {
-            _bytesReceived = value;
+            _modifiedTime = value;
         }
         public Runtime2.IDataStream GetReader()
         {
@@ -726,19 +726,19 @@ namespace Sftp
         {
             return _channelData;
         }
-        public int GetLocalWindowSize()
+        public int GetLocalChannelId()
         {
             return _localChannelId;
         }
-        public int GetRemoteWindow()
+        public int GetLocalWindow()
         {
             return _localWindowSize;
         }
         /// <summary>
-        /// Maximum packet size, as received from the server during the channel open request.
+        /// Our maximum packet size, as sent to the server in the channel open request.
         /// </summary>
         /// <returns>Maximal packet size</returns>
-        public int GetRemoteMaxPacket()
+        public int GetLocalMaxPacket()
         {
             return _localMaxPacket;
         }
@@ -768,7 +768,7 @@ namespace Sftp
             // 10000 octets can go out now.
             return Math.Min(_remoteMaxPacket, _remoteWindowSize);
         }
-        public void ReduceRemoteWindow(int count)
+        public void ReduceLocalWindow(int count)
         {
             _localWindowSize -= count;
         }
@@ -776,7 +776,7 @@ namespace Sftp
         {
             _remoteWindowSize -= count;
         }
-        public void IncreaseRemoteWindow(int count)
+        public void IncreaseLocalWindow(int count)
         {
             _localWindowSize += count;
         }
@@ -808,9 +808,9 @@ namespace Sftp
             if (_host.IsFlowControlEnabled())
             {
                 _receiveEnabled = enabled;
-                // GetRemoteWindow reads the local window size here. Re-enabling receive when it
+                // GetLocalWindow reads the local window size here. Re-enabling receive when it
                 // has run out asks the host to adjust the window.
-                if ((_receiveEnabled) && (GetRemoteWindow() <= 0))
+                if ((_receiveEnabled) && (GetLocalWindow() <= 0))
                 {
                     Unregister();
                 }

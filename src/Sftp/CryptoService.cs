@@ -908,7 +908,7 @@ namespace Sftp
 		public byte[] SignEdDsaDataWithFlag(byte[] data, int signatureFormat)
 		{
 			this.GetEdDsaProvider().SetMode(signatureFormat);
-			return this.GetEdDsaProvider().Encrypt(data);
+			return this.GetEdDsaProvider().SignHash(data);
 		}
 
 		public bool VerifyEdDsaData(byte[] data, byte[] signature)
@@ -926,7 +926,7 @@ namespace Sftp
 
 		public byte[] SignEdDsaMessageWithContext(byte[] message, bool useContext, byte[] context)
 		{
-			return this.GetEdDsaProvider().Decrypt(message, useContext, context);
+			return this.GetEdDsaProvider().SignEddsa(message, useContext, context);
 		}
 
 		public bool VerifyEdDsaMessage(byte[] message, byte[] signature)

@@ -1508,8 +1508,8 @@ namespace Sftp
 		/// </summary>
 		private void ConsumeWindow(SshChannel channel, int length)
 		{
-			channel.ReduceRemoteWindow(length);
-			if (channel.GetRemoteWindow() < LocalWindow / 2 && (!FlowControl || channel.IsReceiveEnabled()))
+			channel.ReduceLocalWindow(length);
+			if (channel.GetLocalWindow() < LocalWindow / 2 && (!FlowControl || channel.IsReceiveEnabled()))
 			{
 				AdjustWindow(channel);
 			}
@@ -1520,12 +1520,12 @@ namespace Sftp
 		/// </summary>
 		public virtual void AdjustWindow(SshChannel channel)
 		{
-			int add = LocalWindow - channel.GetRemoteWindow();
+			int add = LocalWindow - channel.GetLocalWindow();
 			if (add <= 0 || channel.IsClosedChannel())
 			{
 				return;
 			}
-			channel.IncreaseRemoteWindow(add);
+			channel.IncreaseLocalWindow(add);
 			BinaryBuffer message = CreateMessage(MsgChannelWindowAdjust);
 			message.WriteUInt32(channel.GetChannelNumber());
 			message.WriteUInt32(add);
@@ -1573,7 +1573,7 @@ namespace Sftp
 				SshChannel target = GetChannelByRemote(ByteUtil.ToInt32(payload, 1, 4));
 				if (target != null)
 				{
-					waiter.Channel = target.GetLocalWindowSize();
+					waiter.Channel = target.GetLocalChannelId();
 				}
 			}
 			lock (SyncLock)
@@ -1669,10 +1669,10 @@ namespace Sftp
 				{
 					throw new CryptoException(ErrorDisconnected, "Connection closed.");
 				}
-				int local = channel.GetLocalWindowSize();
+				int local = channel.GetLocalChannelId();
 				if (GetChannelById(local) != channel)
 				{
-					if (Channels.ContainsKey("" + local) || channel.GetRemoteWindow() == 0)
+					if (Channels.ContainsKey("" + local) || channel.GetLocalWindow() == 0)
 					{
 						local = AllocateChannelNumber();
 					}
@@ -1684,8 +1684,8 @@ namespace Sftp
 				BinaryBuffer request = CreateMessage(MsgChannelOpen);
 				request.WriteString(channel.GetChannelType());
 				request.WriteUInt32(local);
-				request.WriteUInt32(channel.GetRemoteWindow());
-				request.WriteUInt32(channel.GetRemoteMaxPacket());
+				request.WriteUInt32(channel.GetLocalWindow());
+				request.WriteUInt32(channel.GetLocalMaxPacket());
 				if (extra != null)
 				{
 					request.AppendBytes(extra);

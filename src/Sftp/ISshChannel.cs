@@ -275,10 +275,10 @@ namespace Sftp
 		/// <summary>
 		/// A connection status line (SftpFileSession: OnPrompt, ScpTransfer: OnTransferStatus).
 		/// </summary>
-		public override void OnChannelData(string source, int code, string text, string detail)
+		public override void OnConnectionStatus(string source, int code, string text, string detail)
 		{
 			OnPrompt(source, code, text, detail);
-			base.OnChannelData(source, code, text, detail);
+			base.OnConnectionStatus(source, code, text, detail);
 		}
 
 		public virtual void OnPrompt(string source, int code, string message, string detail)
@@ -321,7 +321,7 @@ namespace Sftp
 		public void SendChannelRequest(SshChannel channel, string requestType, string parameter)
 		{
 			string label = (requestType == "subsystem" && !string.IsNullOrEmpty(parameter) ? parameter + " " : "") + requestType;
-			LogInfo("Attempting to start service \"" + label + "\" on channel [" + channel.GetLocalWindowSize() + "].");
+			LogInfo("Attempting to start service \"" + label + "\" on channel [" + channel.GetLocalChannelId() + "].");
 			BinaryBuffer data = new BinaryBuffer();
 			if (!string.IsNullOrEmpty(parameter))
 			{
@@ -331,7 +331,7 @@ namespace Sftp
 			{
 				throw new CryptoException(ErrorChannelRequestFailed, "Channel request failed: could not start \"" + label + "\".");
 			}
-			LogInfo("Successfully started service \"" + label + "\" on channel [" + channel.GetLocalWindowSize() + "].");
+			LogInfo("Successfully started service \"" + label + "\" on channel [" + channel.GetLocalChannelId() + "].");
 		}
 
 		public void SendRequest(SshChannel channel, string requestType, string parameter) { SendChannelRequest(channel, requestType, parameter); }
@@ -360,7 +360,7 @@ namespace Sftp
 				channel.SendClose();
 				lock (Channels.SyncRoot)
 				{
-					Channels.Remove("" + channel.GetLocalWindowSize());
+					Channels.Remove("" + channel.GetLocalChannelId());
 				}
 			}
 		}

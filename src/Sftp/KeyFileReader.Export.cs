@@ -10,7 +10,7 @@ namespace Sftp
 {
     internal partial class KeyFileReader
     {
-        public static byte[] BuildSshKeyBlob(CryptoKeyStore key)
+        public static byte[] BuildCapiKeyBlob(CryptoKeyStore key)
         {
             ByteBuffer buffer = new ByteBuffer();
             if (key.IsRsa())

@@ -47,11 +47,11 @@ namespace Sftp
 		/// <summary>The CryptoAPI private key blob of an RSA or DSA key, as the platform key import takes it.</summary>
 		public static byte[] _Wfc(CryptoKeyStore key)
 		{
-			return BuildSshKeyBlob(key);
+			return BuildCapiKeyBlob(key);
 		}
 
 		/// <summary>
-		/// The CNG name of the legacy private key blob BuildSshKeyBlob writes for a key type: 1 RSA, 2 DSA
+		/// The CNG name of the legacy private key blob BuildCapiKeyBlob writes for a key type: 1 RSA, 2 DSA
 		/// (version 3 "DSS4"); null for another key type.
 		/// </summary>
 		public static string GetLegacyBlobType(int keyType)

@@ -1470,7 +1470,7 @@ namespace Sftp
 			return this.inputBuffer.ToString(start, end - start);
 		}
 
-		public string GetLocalNameOfNode()
+		public string GetNodeExpandedName()
 		{
 			if (this.currentNode == null)
 			{
@@ -1479,7 +1479,7 @@ namespace Sftp
 			return this.currentNode.GetExpandedName();
 		}
 
-		public string GetNodeNamespaceUri()
+		public string GetNodeQualifiedName()
 		{
 			if (this.currentNode == null)
 			{
@@ -1488,7 +1488,7 @@ namespace Sftp
 			return this.currentNode.GetQualifiedName();
 		}
 
-		public string GetNodeSource()
+		public string GetNodeLocalName()
 		{
 			if (this.currentNode == null)
 			{
@@ -1497,7 +1497,7 @@ namespace Sftp
 			return this.currentNode.GetLocalName();
 		}
 
-		public string GetNodeParentName()
+		public string GetNodeNamespace()
 		{
 			if (this.currentNode == null)
 			{
@@ -1506,7 +1506,7 @@ namespace Sftp
 			return this.currentNode.GetNamespaceUri();
 		}
 
-		public string GetParentNamespaceUri()
+		public string GetParentQualifiedName()
 		{
 			if (this.currentNode == null || this.currentNode.GetParent() == null)
 			{
@@ -1515,7 +1515,7 @@ namespace Sftp
 			return this.currentNode.GetParent().GetQualifiedName();
 		}
 
-		public int GetNodeLineNumber()
+		public int GetNodeChildCount()
 		{
 			if (this.currentNode == null)
 			{
@@ -1524,7 +1524,7 @@ namespace Sftp
 			return this.currentNode.CountChildren();
 		}
 
-		public string GetNodeTag()
+		public string GetNodePrefix()
 		{
 			if (this.currentNode == null)
 			{
@@ -1742,7 +1742,7 @@ namespace Sftp
 				break;
 			}
 			case 1:
-				this.OnProcessing(this.GetTextToken());
+				this.OnIgnorableText(this.GetTextToken());
 				break;
 			case 2:
 			{
@@ -1765,7 +1765,7 @@ namespace Sftp
 				}
 				if (end < this.textEnd)
 				{
-					this.OnProcessing(this.inputBuffer.ToString(end, this.textEnd - end));
+					this.OnIgnorableText(this.inputBuffer.ToString(end, this.textEnd - end));
 				}
 				break;
 			}
@@ -2101,7 +2101,7 @@ namespace Sftp
 							binding = list[j];
 							// Each namespace bound by the closing element is reported as ended
 							// before its scope is popped.
-							this.OnElementEnd(binding.GetUri());
+							this.OnNamespaceEnd(binding.GetUri());
 						}
 					}
 					this.namespaceScope.CloseScope();
@@ -2453,7 +2453,7 @@ namespace Sftp
 							break;
 						}
 						// Whitespace between markup is held back. When the next real character
-						// arrives it is reported through OnProcessing as ignorable text, unless
+						// arrives it is reported through OnIgnorableText as ignorable text, unless
 						// PreserveWhitespace is set and the character is not '<'. In that case it
 						// stays part of the text run.
 						if (c == '<' || !this.preserveWhitespace)
@@ -3089,7 +3089,7 @@ namespace Sftp
 			}
 		}
 
-		public virtual void OnElementEnd(string uri)
+		public virtual void OnNamespaceEnd(string uri)
 		{
 			if (this.handler != null)
 			{
@@ -3097,7 +3097,7 @@ namespace Sftp
 			}
 		}
 
-		public virtual void OnProcessing(string text)
+		public virtual void OnIgnorableText(string text)
 		{
 			if (this.handler != null)
 			{

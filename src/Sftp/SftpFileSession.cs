@@ -2177,9 +2177,9 @@ namespace Sftp
 			job.elapsed = transferredLimit;
 			if (attributes != null) {
 				job.SetBytesTransferred(attributes._DqB);
-				job.SetBytesReceived(attributes._MMB);
-				job.SetChunkSize(attributes._n4B);
-				job.SetBytesSent(attributes._4Ed);
+				job.SetModifiedTime(attributes._MMB);
+				job.SetAccessTime(attributes._n4B);
+				job.SetCreateTime(attributes._4Ed);
 			}
 			return job;
 		}
@@ -2403,13 +2403,13 @@ namespace Sftp
 								else if (job.Queue.GetMarker() == 5 && !job.Queue.IsFull()) {
 									long outstanding = job.GetBytesTotal() - job.GetStartByte();
 									long readOffset = job.GetBytesTotal();
-									if ((job.GetBytesTransferred() == 0L || readOffset > job.GetBytesTransferred()) && job.Queue.GetCount() == 0 || (readOffset <= job.GetBytesTransferred() && outstanding < channel.GetRemoteWindow())) {
+									if ((job.GetBytesTransferred() == 0L || readOffset > job.GetBytesTransferred()) && job.Queue.GetCount() == 0 || (readOffset <= job.GetBytesTransferred() && outstanding < channel.GetLocalWindow())) {
 										DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRead);
 										request.WriteBlob(job.GetData());
 										request.WriteUInt64(readOffset);
-										if (channel.GetRemoteWindow() < outstanding + maxDataSize && outstanding < channel.GetRemoteWindow()) {
-											request.WriteUInt32Value(channel.GetRemoteWindow() - outstanding);
-											job.SetBytesTotal(readOffset + channel.GetRemoteWindow() - outstanding);
+										if (channel.GetLocalWindow() < outstanding + maxDataSize && outstanding < channel.GetLocalWindow()) {
+											request.WriteUInt32Value(channel.GetLocalWindow() - outstanding);
+											job.SetBytesTotal(readOffset + channel.GetLocalWindow() - outstanding);
 										}
 										else {
 											request.WriteUInt32(maxDataSize);
@@ -2452,9 +2452,9 @@ namespace Sftp
 											job.SetData(response.ReadBlob());
 											if (job.Queue.Attributes != null) {
 												job.SetBytesTransferred(job.Queue.Attributes._DqB);
-												job.SetBytesReceived(job.Queue.Attributes._MMB);
-												job.SetChunkSize(job.Queue.Attributes._n4B);
-												job.SetBytesSent(job.Queue.Attributes._4Ed);
+												job.SetModifiedTime(job.Queue.Attributes._MMB);
+												job.SetAccessTime(job.Queue.Attributes._n4B);
+												job.SetCreateTime(job.Queue.Attributes._4Ed);
 											}
 											job.Queue.RemoveFront(nextId);
 											job.Queue.SetMarker(5);
@@ -2550,7 +2550,7 @@ namespace Sftp
 								else if (finished) {
 									NotifyFileComplete(1, job.GetFileName(), job.GetLocalFile());
 									if (preserveFileTime) {
-										SetLocalFileTimes(job.GetFileName(), job.GetBytesReceived(), job.GetChunkSize(), job.GetBytesSent());
+										SetLocalFileTimes(job.GetFileName(), job.GetModifiedTime(), job.GetAccessTime(), job.GetCreateTime());
 									}
 								}
 							}
@@ -2647,8 +2647,8 @@ namespace Sftp
 									DataBuffer request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpRead);
 									request.WriteBlob(job.GetData());
 									request.WriteUInt64(job.GetStartByte());
-									if (channel.GetRemoteWindow() < maxDataSize) {
-										request.WriteUInt32(channel.GetRemoteWindow());
+									if (channel.GetLocalWindow() < maxDataSize) {
+										request.WriteUInt32(channel.GetLocalWindow());
 									}
 									else {
 										request.WriteUInt32(maxDataSize);
@@ -2723,7 +2723,7 @@ namespace Sftp
 								else if (finished) {
 									NotifyFileComplete(1, job.GetFileName(), job.GetLocalFile());
 									if (preserveFileTime) {
-										SetLocalFileTimes(job.GetFileName(), job.GetBytesReceived(), job.GetChunkSize(), job.GetBytesSent());
+										SetLocalFileTimes(job.GetFileName(), job.GetModifiedTime(), job.GetAccessTime(), job.GetCreateTime());
 									}
 								}
 							}

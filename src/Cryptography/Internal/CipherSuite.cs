@@ -1183,7 +1183,7 @@ namespace Cryptography.Internal
             SymmetricAlgorithm algorithm = null;
             if(preferProvider) {
                 try {
-                    algorithm = CryptoFactory.CreateSymmetricAlgorithmWithKeySize(name, 2);
+                    algorithm = CryptoFactory.CreateSymmetricAlgorithmWithProvider(name, 2);
                 } catch (Exception) {
                     //Do nothing - fall through to the default creation below
                 }

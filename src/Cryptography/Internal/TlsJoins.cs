@@ -29,7 +29,7 @@ namespace Cryptography.Internal
 
 		public static KeyedHashAlgorithm _V8b(string name) { return CreateKeyedHashAlgorithm(name); }
 
-		public static SymmetricAlgorithm _RzB(string name, int provider) { return CreateSymmetricAlgorithmWithKeySize(name, provider); }
+		public static SymmetricAlgorithm _RzB(string name, int provider) { return CreateSymmetricAlgorithmWithProvider(name, provider); }
 
 		public static SymmetricAlgorithm _97A(string name) { return CreateSymmetricAlgorithm(name); }
 	}

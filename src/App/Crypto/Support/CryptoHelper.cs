@@ -388,7 +388,7 @@ namespace App.Crypto.Support
             }
         }
 
-        public static SymmetricAlgorithm CreateSymmetricAlgorithmWithSize(string name, int providerMode)
+        public static SymmetricAlgorithm CreateSymmetricAlgorithmWithProvider(string name, int providerMode)
         {
             MatchCursor spec = SymmetricNamePattern.Match(name);
             if (spec.IsMatched())
@@ -458,7 +458,7 @@ namespace App.Crypto.Support
             return CryptoProvider.GetDefaultProvider().CreateHashAlgorithm(name);
         }
 
-        public static HashAlgorithm CreateHashAlgorithmWithSize(string name, int providerMode)
+        public static HashAlgorithm CreateHashAlgorithmWithProvider(string name, int providerMode)
         {
             return CryptoProvider.CreateProvider(providerMode).CreateHashAlgorithm(name);
         }
@@ -505,7 +505,7 @@ namespace App.Crypto.Support
             return CryptoProvider.GetDefaultProvider().CreateAsymmetricAlgorithm(name);
         }
 
-        public static AsymmetricAlgorithm CreateAsymmetricAlgorithmWithSize(string name, int providerMode)
+        public static AsymmetricAlgorithm CreateAsymmetricAlgorithmWithProvider(string name, int providerMode)
         {
             return CryptoProvider.CreateProvider(providerMode).CreateAsymmetricAlgorithm(name);
         }

@@ -906,12 +906,12 @@ namespace App.Crypto.Support
         public string OpenChannelName(string channelType)
         {
             SshClientChannel channel = OpenChannelWithData(channelType, null);
-            return channel.GetLocalWindowSize() + "";
+            return channel.GetLocalChannelId() + "";
         }
         public string OpenExtendedChannelName(string host, int port, string originHost, int originPort)
         {
             SshClientChannel channel = OpenDirectTcpipChannel(host, port, originHost, originPort);
-            return channel.GetLocalWindowSize() + "";
+            return channel.GetLocalChannelId() + "";
         }
         public void RequestPseudoTerminal(string channelId, string terminalType, int width, int height, bool usePixels, string modes)
         {
@@ -959,7 +959,7 @@ namespace App.Crypto.Support
         {
             serverDhPublic = value;
         }
-        public override void SetSharedSecret(byte[] value)
+        public override void SetClientEcdhPublic(byte[] value)
         {
             clientEcdhPublicKey = value;
         }
@@ -1155,7 +1155,7 @@ namespace App.Crypto.Support
                 {
                     publicKey = ecdhKeyPair.EncodePoint(false);
                 }
-                SetSharedSecret(publicKey);
+                SetClientEcdhPublic(publicKey);
                 // For a GSS exchange the point is only stored here. The GSS path sends it with its
                 // token.
                 if (!KeyExchangeNames.IsGssKeyExchange(NegotiatedKexAlgorithm))
@@ -1208,8 +1208,8 @@ namespace App.Crypto.Support
             SetServerHostKeyBlob(hostKeyBlob);
             byte[] caKey = EmptyData.EmptyByteArray;
             bool isValid = false;
-            string fp = "";
-            string md5 = "";
+            string certSubject = "";
+            string certIssuer = "";
             KeyMaterial host = null;
             // The host key blob is read three ways. An OpenSSH RSA certificate is parsed and
             // checked against its CA. When `SshTransport.IsX509HostKeyAlgorithm` holds for the negotiated algorithm, the
@@ -1225,8 +1225,8 @@ namespace App.Crypto.Support
             else if (SshTransport.IsX509HostKeyAlgorithm(NegotiatedHostKeyAlgorithm))
             {
                 host = new KeyMaterial(hostKeyBlob);
-                fp = host.GetSubjectName();
-                md5 = host.GetIssuerName();
+                certSubject = host.GetSubjectName();
+                certIssuer = host.GetIssuerName();
             }
             else
             {
@@ -1354,7 +1354,7 @@ namespace App.Crypto.Support
                 // return values from inside the handler. Outside it those options return an empty
                 // string.
                 _fingerprintKey = _serverHostKey;
-                OnHostKeyVerify(hostKeyBlob, fingerprint, NegotiatedHostKeyAlgorithm, fp, md5, authKeyRawData, accept);
+                OnHostKeyVerify(hostKeyBlob, fingerprint, NegotiatedHostKeyAlgorithm, certSubject, certIssuer, authKeyRawData, accept);
                 _fingerprintKey = null;
                 // The handler has the final say. If `accept[0]` is still false after it returns,
                 // the connection fails with `ErrorHostKeyRejected`.
@@ -2277,7 +2277,7 @@ namespace App.Crypto.Support
 
         protected internal void SendPtyRequest(SshClientChannel channel, string terminalType, int width, int height, bool usePixels, string modes)
         {
-            int channelId = channel.GetLocalWindowSize();
+            int channelId = channel.GetLocalChannelId();
             LogVerbose($"Attempting to open {terminalType} terminal for channel [{channelId}].");
             BinaryBuffer request = SshTransport.CreateMessage(MsgChannelRequest);
             request.WriteUInt32(channel.GetChannelNumber());
@@ -2307,7 +2307,7 @@ namespace App.Crypto.Support
 
         protected internal void SendWindowChange(SshClientChannel channel, int width, int height, bool usePixels)
         {
-            int channelId = channel.GetLocalWindowSize();
+            int channelId = channel.GetLocalChannelId();
             LogVerbose("Attempting to update terminal size for channel [" + channelId + "].");
             BinaryBuffer request = SshTransport.CreateMessage(MsgChannelRequest);
             request.WriteUInt32(channel.GetChannelNumber());
@@ -2333,7 +2333,7 @@ namespace App.Crypto.Support
                 text = text + parameter + " ";
             }
             text += requestType;
-            int channelId = channel.GetLocalWindowSize();
+            int channelId = channel.GetLocalChannelId();
             LogVerbose($"Attempting to start service \"{text}\" on channel [{channelId}].");
             BinaryBuffer request = SshTransport.CreateMessage(MsgChannelRequest);
             request.WriteUInt32(channel.GetChannelNumber());
@@ -3003,7 +3003,7 @@ namespace App.Crypto.Support
             }
         }
 
-        public override void OnChannelData(string source, int code, string text, string detail)
+        public override void OnConnectionStatus(string source, int code, string text, string detail)
         {
             if (_eventHandler != null)
             {
@@ -3039,14 +3039,14 @@ namespace App.Crypto.Support
         {
             if (_eventHandler != null)
             {
-                _eventHandler.OnChannelOpened(channel.GetLocalWindowSize() + "");
+                _eventHandler.OnChannelOpened(channel.GetLocalChannelId() + "");
             }
         }
         protected internal override void OnChannelEof(SshClientChannel channel)
         {
             if (_eventHandler != null)
             {
-                _eventHandler.OnChannelEof(channel.GetLocalWindowSize() + "");
+                _eventHandler.OnChannelEof(channel.GetLocalChannelId() + "");
             }
         }
 
@@ -3054,7 +3054,7 @@ namespace App.Crypto.Support
         {
             if (_eventHandler != null)
             {
-                _eventHandler.OnChannelDone(channel.GetLocalWindowSize() + "");
+                _eventHandler.OnChannelDone(channel.GetLocalChannelId() + "");
             }
         }
 

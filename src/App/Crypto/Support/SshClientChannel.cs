@@ -12,12 +12,12 @@ namespace App.Crypto.Support
 		/// <summary>
 		/// Our channel number.
 		/// </summary>
-		public int _lWC() { return GetLocalWindowSize(); }
+		public int _lWC() { return GetLocalChannelId(); }
 
 		/// <summary>
 		/// Our channel number as the id the events and the channel table use.
 		/// </summary>
-		public string GetChannelId() { return "" + GetLocalWindowSize(); }
+		public string GetChannelId() { return "" + GetLocalChannelId(); }
 
 		/// <summary>
 		/// The server's channel number, which the messages we send are addressed to.

@@ -359,7 +359,7 @@ namespace App.Crypto.Support
 
 		public virtual void SetServerDhPublic(BigIntegerValue value) { serverDhPublic = value; }
 
-		public virtual void SetSharedSecret(byte[] value) { clientEcdhPublicKey = value; }
+		public virtual void SetClientEcdhPublic(byte[] value) { clientEcdhPublicKey = value; }
 
 		public virtual void SetEcdhPublicKey(byte[] value) { serverEcdhPublicKey = value; }
 
@@ -444,12 +444,12 @@ namespace App.Crypto.Support
 
 		protected internal override void OnServerDisconnect(int reason, string description) { OnDisconnectMessage(reason, description); }
 
-		public virtual void OnChannelData(string source, int code, string text, string detail) { }
+		public virtual void OnConnectionStatus(string source, int code, string text, string detail) { }
 
 		public override void FireStatus(string message, int code, string description, string detail)
 		{
 			base.FireStatus(message, code, description, detail);
-			OnChannelData(message, code, description, detail);
+			OnConnectionStatus(message, code, description, detail);
 		}
 
 		public virtual void OnConnectionClosed(int code, string description) { }
