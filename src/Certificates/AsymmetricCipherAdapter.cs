@@ -41,7 +41,7 @@ namespace Certificates
 
         public byte[] SignHash(byte[] data)
         {
-            return core.Encrypt(data);
+            return core.SignHash(data);
         }
 
         public bool VerifyHash(byte[] hash, byte[] signature)
@@ -51,7 +51,7 @@ namespace Certificates
 
         public byte[] SignEddsa(byte[] data, bool preHashed, byte[] extra)
         {
-            return core.Decrypt(data, preHashed, extra);
+            return core.SignEddsa(data, preHashed, extra);
         }
 
         public bool VerifySignature(byte[] data, byte[] signature, bool preHashed, byte[] extra)

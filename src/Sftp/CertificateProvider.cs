@@ -103,7 +103,7 @@ namespace Sftp {
             if (Entries.Count == 0 && ActiveKey != null && ActiveKey.GetPrivateKey() != null) {
                 CertificateEntry tcd1 = new CertificateEntry();
                 tcd1.Certificate = CreateSelfSignedCertificate(ActiveKey);
-                ByteUtil.CheckBytes(GetRawBytes(tcd1.Certificate));
+                ByteUtil.Clone(GetRawBytes(tcd1.Certificate));
                 tcd1.LocalKeyId = GetSubject(tcd1.Certificate);
                 tcd1.Selected = true;
                 Entries.Add(tcd1);

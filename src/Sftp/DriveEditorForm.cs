@@ -254,7 +254,7 @@ namespace Sftp
                 if (dialog.ShowDialog(this) == DialogResult.OK && dialog.Key != null)
                 {
                     CertificateHandle2 key = dialog.Key;
-                    txtKey.Text = App.Crypto.Support.CertificateSelectorForm.BytesToString(key.GetStore());
+                    txtKey.Text = App.Crypto.Support.CertificateSelectorForm.BytesToString(key.GetStoreName());
                     certStorePassword = key.GetStorePassword();
                     if (comboLogin.SelectedIndex == AppSettings.AuthType_PublicKey)
                         txtPassword.Text = certStorePassword;

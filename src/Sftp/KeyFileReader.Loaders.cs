@@ -433,7 +433,7 @@ namespace Sftp
 				}
 				// Without a second space, the key runs to the end of the line.
 				line = ByteUtil.Substring(line, keyStart, (spaceIndex > 0) ? spaceIndex : line.Length);
-				LoadSshPublicBlob(keyStore, ByteUtil.DecodeBase64(line));
+				LoadSshPublicBlob(keyStore, ByteUtil.GetBytes(line));
 				return;
 			}
 			string message = "Cannot open certificate store: Unrecognized SSH public key algorithm.";
@@ -702,17 +702,17 @@ namespace Sftp
 			// generic form is tried last, and its algorithm OID picks the type.
 			if (pem.Contains("RSA PUBLIC"))
 			{
-				der = ByteUtil.ExtractPemBody(ByteUtil.DecodeBase64(pem), "RSA PUBLIC KEY");
+				der = ByteUtil.ExtractPemBody(ByteUtil.GetBytes(pem), "RSA PUBLIC KEY");
 				keyStore.KeyType = 1;
 			}
 			else if (pem.Contains("DSA PUBLIC"))
 			{
-				der = ByteUtil.ExtractPemBody(ByteUtil.DecodeBase64(pem), "DSA PUBLIC KEY");
+				der = ByteUtil.ExtractPemBody(ByteUtil.GetBytes(pem), "DSA PUBLIC KEY");
 				keyStore.KeyType = 2;
 			}
 			else if (pem.Contains("EC PUBLIC"))
 			{
-				der = ByteUtil.ExtractPemBody(ByteUtil.DecodeBase64(pem), "EC PUBLIC KEY");
+				der = ByteUtil.ExtractPemBody(ByteUtil.GetBytes(pem), "EC PUBLIC KEY");
 				keyStore.KeyType = 3;
 			}
 			else
@@ -722,7 +722,7 @@ namespace Sftp
 					throw new CryptoException(271, "Unknown key format.");
 				}
 				isPkcs8 = true;
-				der = ByteUtil.ExtractPemBody(ByteUtil.DecodeBase64(pem), "PUBLIC KEY");
+				der = ByteUtil.ExtractPemBody(ByteUtil.GetBytes(pem), "PUBLIC KEY");
 				string algorithmOid = ReadCurveOid(der);
 				if (algorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
@@ -850,17 +850,17 @@ namespace Sftp
 			// each of them also contains.
 			if (pem.Contains("RSA PRIVATE"))
 			{
-				der = ByteUtil.ExtractPemBody(ByteUtil.DecodeBase64(pem), "RSA PRIVATE KEY");
+				der = ByteUtil.ExtractPemBody(ByteUtil.GetBytes(pem), "RSA PRIVATE KEY");
 				keyStore.KeyType = 1;
 			}
 			else if (pem.Contains("DSA PRIVATE"))
 			{
-				der = ByteUtil.ExtractPemBody(ByteUtil.DecodeBase64(pem), "DSA PRIVATE KEY");
+				der = ByteUtil.ExtractPemBody(ByteUtil.GetBytes(pem), "DSA PRIVATE KEY");
 				keyStore.KeyType = 2;
 			}
 			else if (pem.Contains("EC PRIVATE"))
 			{
-				der = ByteUtil.ExtractPemBody(ByteUtil.DecodeBase64(pem), "EC PRIVATE KEY");
+				der = ByteUtil.ExtractPemBody(ByteUtil.GetBytes(pem), "EC PRIVATE KEY");
 				keyStore.KeyType = 3;
 			}
 			else
@@ -870,7 +870,7 @@ namespace Sftp
 					throw new CryptoException(271, "Unknown key format.");
 				}
 				isPkcs8 = true;
-				der = ByteUtil.ExtractPemBody(ByteUtil.DecodeBase64(pem), "PRIVATE KEY");
+				der = ByteUtil.ExtractPemBody(ByteUtil.GetBytes(pem), "PRIVATE KEY");
 				string algorithmOid = ReadAlgorithmOid(der);
 				if (algorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{

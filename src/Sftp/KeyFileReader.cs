@@ -658,7 +658,7 @@ namespace Sftp {
 		public static byte[] EnsureDerPadding(byte[] data) {
 			// A leading zero byte is added when the sign check fails, so the value is read as a
 			// non-negative DER integer.
-			if (!ByteUtil.HasSignPadding(data)) {
+			if (!ByteUtil.IsDerEncoded(data)) {
 				data = ByteUtil.PadLeft(1, data);
 			}
 			return data;

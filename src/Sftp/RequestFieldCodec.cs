@@ -197,7 +197,7 @@ namespace Sftp
 		}
 
 		public static string DecodeString (byte[] data) {
-			return ByteUtil.ToHexText(ByteUtil.SubArray(8, data));
+			return ByteUtil.GetString(ByteUtil.SubArray(8, data));
 		}
 
 		public static byte[] EncodeString(string data) {

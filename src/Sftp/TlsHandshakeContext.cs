@@ -2158,7 +2158,7 @@ namespace Sftp
                     schemeNames += schemeName;
                 }
             }
-            string store = ByteUtil.DecodeText(localCertificate.GetStore());
+            string store = ByteUtil.DecodeText(localCertificate.GetStoreName());
             int[] storeTypes = new[] { localCertificate.GetStoreType() };
             string[] stores = new[] { store };
             string[] passwords = new[] { localCertificate.GetStorePassword() };
@@ -3660,7 +3660,7 @@ namespace Sftp
             if (!cipher.IsAead())
             {
                 text += " Hash: " + cipher.GetHashName();
-                text = text + " Hash Strength: " + ByteUtil.FormatNumber(cipher.GetMacLength(), 4);
+                text = text + " Hash Strength: " + ByteUtil.ToHexString(cipher.GetMacLength(), 4);
             }
             string keyExchange = "";
             if (isTls13)

@@ -2204,7 +2204,7 @@ namespace App.Crypto.Support
 								break;
 
 							case StorePfxFile:
-								PfxFileTextBox.Text = BytesToString( value.GetStore( ) );
+								PfxFileTextBox.Text = BytesToString( value.GetStoreName( ) );
 								PfxPasswordTextBox.Text = value.GetStorePassword( );
 								// 2 is StorePfxFile; the PFX path is kept as bytes in the key's
 								// store and turned back into text for the file box.
@@ -2317,7 +2317,7 @@ namespace App.Crypto.Support
 
 		private void ShowPemKey( KeyMaterial key )
 		{
-			PemFileTextBox.Text = BytesToString( key.GetStore( ) );
+			PemFileTextBox.Text = BytesToString( key.GetStoreName( ) );
 			PemPasswordTextBox.Text = key.GetStorePassword( );
 
 			PemDataTextBox.Text = key.GetPrivateKeyText( );
@@ -2334,7 +2334,7 @@ namespace App.Crypto.Support
 
 		private void ShowPpkKey( KeyMaterial key )
 		{
-			PpkFileTextBox.Text = BytesToString( key.GetStore( ) );
+			PpkFileTextBox.Text = BytesToString( key.GetStoreName( ) );
 			PpkPasswordTextBox.Text = key.GetStorePassword( );
 
 			PpkDataTextBox.Text = key.GetPrivateKeyText( );
@@ -2379,13 +2379,13 @@ namespace App.Crypto.Support
 			{
 				if( key.GetStoreType( ) == StorePublicKeyFile )
 				{
-					PublicKeyFileTextBox.Text = BytesToString( key.GetStore( ) );
+					PublicKeyFileTextBox.Text = BytesToString( key.GetStoreName( ) );
 					PublicKeyDataTextBox.Text = BytesToString( key.GetEncoded( ) );
 				}
 				else
 				{
 					PublicKeyFileTextBox.Text = "";
-					PublicKeyDataTextBox.Text = BytesToString( key.GetStore( ) );
+					PublicKeyDataTextBox.Text = BytesToString( key.GetStoreName( ) );
 				}
 			}
 			else
@@ -2456,7 +2456,7 @@ namespace App.Crypto.Support
 		{
 			int storeType = key.GetStoreType( );
 
-			KeyFileTextBox.Text = BytesToString( key.GetStore( ) );
+			KeyFileTextBox.Text = BytesToString( key.GetStoreName( ) );
 			KeyFilePasswordTextBox.Text = key.GetStorePassword( );
 
 			if( storeType == StorePfxFile )
@@ -2502,7 +2502,7 @@ namespace App.Crypto.Support
 
 				// Load library, log on and try to load specified certificate
 
-				byte[] store = key.GetStore( );
+				byte[] store = key.GetStoreName( );
 				// Builds an upper-case hex string of the store bytes, two characters per byte: the
 				// byte 0x3F becomes "3F". Values 10 to 15 map to 'A' to 'F' by adding 55, values 0
 				// to 9 map to '0' to '9' by adding 48.

@@ -73,7 +73,7 @@ namespace App.Crypto.Support
         public void LoadCertificate(KeyMaterial key)
         {
             storeType = key.GetStoreType();
-            store = key.GetStore();
+            store = key.GetStoreName();
             storePassword = key.GetStorePassword();
             if (storeType == 20)
             {
@@ -139,7 +139,7 @@ namespace App.Crypto.Support
                 foreach (KeyMaterial key in session.GetKeys())
                 {
                     if (key.GetSubject().Length > 0)
-                        host.AddCertificateEntry(key.GetStore(), key.GetSubject(), key.GetIssuer(), key.GetThumbprint(), key.HasPrivateKey());
+                        host.AddCertificateEntry(key.GetStoreName(), key.GetSubject(), key.GetIssuer(), key.GetThumbprint(), key.HasPrivateKey());
                 }
             }
         }
