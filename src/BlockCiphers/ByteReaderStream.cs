@@ -108,7 +108,7 @@ namespace BlockCiphers
 			throw new NotSupportedException();
 		}
 
-		public override void Write(byte[] b, int offset, int count)
+		public override void Write(byte[] buffer, int offset, int count)
 		{
 			throw new NotSupportedException();
 		}

@@ -10,36 +10,36 @@ namespace Certificates
 			this.Tag = 48;
 		}
 
-		public override void WriteTo(AsnBuffer e)
+		public override void WriteTo(AsnBuffer output)
 		{
 			AsnBuffer xuc = new AsnBuffer();
 			this.Algorithm.WriteTo(xuc);
 			this.Parameters.WriteTo(xuc);
 			xuc.SetTag2(this.Tag);
-			e.WriteEncoded(xuc.FinishEncoding());
+			output.WriteEncoded(xuc.FinishEncoding());
 		}
 
-		protected internal override int DecodeContent(byte[] e, int a)
+		protected internal override int DecodeContent(byte[] data, int offset)
 		{
-			a = this.Algorithm.Decode(e, a);
+			offset = this.Algorithm.Decode(data, offset);
 			bool algorithmIncomplete = !this.Algorithm.IsComplete;
 			int result;
 			if (algorithmIncomplete)
 			{
-				result = a;
+				result = offset;
 			}
 			else
 			{
-				a = this.Parameters.Decode(e, a);
+				offset = this.Parameters.Decode(data, offset);
 				bool parametersIncomplete = !this.Parameters.IsComplete;
 				if (parametersIncomplete)
 				{
-					result = a;
+					result = offset;
 				}
 				else
 				{
-					a = this.DecodeEndOfContents(e, a);
-					result = a;
+					offset = this.DecodeEndOfContents(data, offset);
+					result = offset;
 				}
 			}
 			return result;

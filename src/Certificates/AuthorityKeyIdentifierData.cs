@@ -17,18 +17,18 @@ namespace Certificates {
         /// <summary>
         /// Optional parts are detected only from whether data remains, not from their tags.
         /// </summary>
-        protected internal override int DecodeContent(byte[] e, int offset) {
-            offset = Serial.Decode(e, offset);
-            if (HasMoreData(e, offset)) {
+        protected internal override int DecodeContent(byte[] data, int offset) {
+            offset = Serial.Decode(data, offset);
+            if (HasMoreData(data, offset)) {
                 KeyIdentifierList keyIds = new KeyIdentifierList();
-                offset = keyIds.Decode(e, offset);
+                offset = keyIds.Decode(data, offset);
                 KeyIdentifierValue = keyIds.JoinAsString("\r\n");
             }
-            if (HasMoreData(e, offset)) {
+            if (HasMoreData(data, offset)) {
                 Name = new Asn1BitString();
-                offset = Name.Decode(e, offset);
+                offset = Name.Decode(data, offset);
             }
-            offset = DecodeEndOfContents(e, offset);
+            offset = DecodeEndOfContents(data, offset);
             return offset;
         }
     }

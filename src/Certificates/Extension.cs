@@ -16,7 +16,7 @@ namespace Certificates {
             Critical.SetTag(1);
         }
 
-        public override void WriteTo(AsnBuffer e) {
+        public override void WriteTo(AsnBuffer output) {
             AsnBuffer buffer = new AsnBuffer();
             Identifier.WriteTo(buffer);
             if (Critical.GetAllowEncoding()) {
@@ -24,39 +24,39 @@ namespace Certificates {
             }
             Value.WriteTo(buffer);
             buffer.SetTag2(Tag);
-            e.WriteEncoded(buffer.FinishEncoding());
+            output.WriteEncoded(buffer.FinishEncoding());
         }
 
         /// <summary>
         /// Decoding resumes at the first incomplete field.
         /// </summary>
-        protected internal override int DecodeContent(byte[] e, int offset) {
-            offset = Identifier.Decode(e, offset);
+        protected internal override int DecodeContent(byte[] data, int offset) {
+            offset = Identifier.Decode(data, offset);
             if (!Identifier.IsComplete) {
                 return offset;
             }
             // The critical flag is detected from the next byte once that byte exists, and the
             // result is remembered across calls.
             if (!criticalParsed) {
-                if (offset >= e.Length) {
+                if (offset >= data.Length) {
                     return offset;
                 }
-                ParseCriticalTag(e, offset);
+                ParseCriticalTag(data, offset);
             }
             if (Critical.GetAllowEncoding()) {
                 // Whether the flag is complete is not checked before the value is decoded.
-                offset = Critical.Decode(e, offset);
+                offset = Critical.Decode(data, offset);
             }
-            offset = Value.Decode(e, offset);
+            offset = Value.Decode(data, offset);
             if (!Value.IsComplete) {
                 return offset;
             }
-            offset = DecodeEndOfContents(e, offset);
+            offset = DecodeEndOfContents(data, offset);
             return offset;
         }
 
-        private void ParseCriticalTag(byte[] e, int offset) {
-            if (ReadByte(e, offset) == 1) {
+        private void ParseCriticalTag(byte[] data, int offset) {
+            if (ReadByte(data, offset) == 1) {
                 Critical.SetAllowEncoding(true);
             }
             else {

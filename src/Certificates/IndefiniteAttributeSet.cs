@@ -12,16 +12,16 @@ namespace Certificates
 			this.Tag = 49;
 		}
 
-		public override int Decode(byte[] e, int a)
+		public override int Decode(byte[] data, int offset)
 		{
-			int result = base.Decode(e, a);
+			int result = base.Decode(data, offset);
 			// The header is captured once, on the first decode that reads it.
 			bool captureHeader = this.HeaderDecoded && this.RawEncoding == null;
 			if (captureHeader)
 			{
 				// In long-form length the low seven bits give how many length bytes follow, e.g.
 				// 0x82 means tag, 0x82 and two bytes, four header bytes in all.
-				int lengthByte = e[a + 1] & byte.MaxValue;
+				int lengthByte = data[offset + 1] & byte.MaxValue;
 				bool longForm = (lengthByte & 128) > 0;
 				if (longForm)
 				{
@@ -29,7 +29,7 @@ namespace Certificates
 					this.RawEncoding = new byte[2 + lengthByte];
 					for (int i = 0; i < this.RawEncoding.Length; i++)
 					{
-						this.RawEncoding[i] = e[a + i];
+						this.RawEncoding[i] = data[offset + i];
 					}
 				}
 				else
@@ -37,15 +37,15 @@ namespace Certificates
 					// Short-form length: the header is just the tag and one length byte.
 					this.RawEncoding = new byte[]
 					{
-						e[a],
-						e[a + 1]
+						data[offset],
+						data[offset + 1]
 					};
 				}
 			}
 			return result;
 		}
 
-		public override void WriteTo(AsnBuffer e)
+		public override void WriteTo(AsnBuffer output)
 		{
 			AsnBuffer xuc = new AsnBuffer();
 			for (int i = 0; i < this.Elements.Count; i++)
@@ -58,14 +58,14 @@ namespace Certificates
 				((AttributeSequence)this.Elements[i]).WriteTo(xuc);
 			}
 			xuc.SetTag2(this.Tag);
-			e.WriteEncoded(xuc.FinishEncoding());
+			output.WriteEncoded(xuc.FinishEncoding());
 		}
 
-		protected internal override int DecodeContent(byte[] e, int a)
+		protected internal override int DecodeContent(byte[] data, int offset)
 		{
 			// The raw content is copied before the elements are decoded.
-			this.Content = ByteArrayHelper.CopyRange(e, a, this.ContentLength);
-			return base.DecodeContent(e, a);
+			this.Content = ByteArrayHelper.CopyRange(data, offset, this.ContentLength);
+			return base.DecodeContent(data, offset);
 		}
 
 		protected internal override Asn1Element CreateNextElement()

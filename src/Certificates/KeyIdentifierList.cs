@@ -15,13 +15,13 @@ namespace Certificates {
         /// <summary>
         /// Reads strings until the content ends, and each string must be complete in this buffer.
         /// </summary>
-        protected internal override int DecodeContent(byte[] e, int offset) {
-            while (HasMoreData(e, offset)) {
+        protected internal override int DecodeContent(byte[] data, int offset) {
+            while (HasMoreData(data, offset)) {
                 Asn1Utf8String utf8String = new Asn1Utf8String();
-                offset = utf8String.Decode(e, offset);
+                offset = utf8String.Decode(data, offset);
                 items.Add(utf8String);
             }
-            offset = DecodeEndOfContents(e, offset);
+            offset = DecodeEndOfContents(data, offset);
             return offset;
         }
 

@@ -12,12 +12,12 @@ namespace Certificates
 		/// Returns "" instead of throwing for unknown identifiers; a null argument also ends up as
 		/// "".
 		/// </summary>
-		public static string TryHashNameFromOid(string e)
+		public static string TryHashNameFromOid(string oid)
 		{
 			string result;
 			try
 			{
-				result = ObjectIdentifiers.HashNameFromOid(e);
+				result = ObjectIdentifiers.HashNameFromOid(oid);
 			}
 			catch (Exception)
 			{
@@ -30,9 +30,9 @@ namespace Certificates
 		/// Both plain digest identifiers and signature-with-digest identifiers map to the digest
 		/// name, e.g. Sha256WithRsa gives "sha256". Unknown identifiers throw.
 		/// </summary>
-		public static string HashNameFromOid(string e)
+		public static string HashNameFromOid(string oid)
 		{
-			bool isMd5 = e.Equals(ObjectIdentifiers.Md5);
+			bool isMd5 = oid.Equals(ObjectIdentifiers.Md5);
 			string result;
 			if (isMd5)
 			{
@@ -40,38 +40,38 @@ namespace Certificates
 			}
 			else
 			{
-				bool isSha1 = e.Equals(ObjectIdentifiers.Sha1) || e.Equals(ObjectIdentifiers.Sha1WithRsa);
+				bool isSha1 = oid.Equals(ObjectIdentifiers.Sha1) || oid.Equals(ObjectIdentifiers.Sha1WithRsa);
 				if (isSha1)
 				{
 					result = "sha1";
 				}
 				else
 				{
-					bool isSha256 = e.Equals(ObjectIdentifiers.Sha256) || e.Equals(ObjectIdentifiers.Sha256WithRsa) || e.Equals(ObjectIdentifiers.DsaWithSha256);
+					bool isSha256 = oid.Equals(ObjectIdentifiers.Sha256) || oid.Equals(ObjectIdentifiers.Sha256WithRsa) || oid.Equals(ObjectIdentifiers.DsaWithSha256);
 					if (isSha256)
 					{
 						result = "sha256";
 					}
 					else
 					{
-						bool isSha384 = e.Equals(ObjectIdentifiers.Sha384) || e.Equals(ObjectIdentifiers.Sha384WithRsa);
+						bool isSha384 = oid.Equals(ObjectIdentifiers.Sha384) || oid.Equals(ObjectIdentifiers.Sha384WithRsa);
 						if (isSha384)
 						{
 							result = "sha384";
 						}
 						else
 						{
-							bool isSha512 = e.Equals(ObjectIdentifiers.Sha512) || e.Equals(ObjectIdentifiers.Sha512WithRsa);
+							bool isSha512 = oid.Equals(ObjectIdentifiers.Sha512) || oid.Equals(ObjectIdentifiers.Sha512WithRsa);
 							if (isSha512)
 							{
 								result = "sha512";
 							}
 							else
 							{
-								bool isSha224 = e.Equals(ObjectIdentifiers.Sha224) || e.Equals(ObjectIdentifiers.Sha224WithRsa);
+								bool isSha224 = oid.Equals(ObjectIdentifiers.Sha224) || oid.Equals(ObjectIdentifiers.Sha224WithRsa);
 								if (!isSha224)
 								{
-									throw new CngException("Unknown hash oid:" + e);
+									throw new CngException("Unknown hash oid:" + oid);
 								}
 								result = "sha224";
 							}
@@ -86,9 +86,9 @@ namespace Certificates
 		/// Accepts names with or without a hyphen, in any case, e.g. "SHA-256" gives Sha256. Only
 		/// the plain digest identifiers are returned, never the signature forms.
 		/// </summary>
-		public static string HashOidFromName(string e)
+		public static string HashOidFromName(string name)
 		{
-			bool isMd5 = ByteArrayHelper.EqualsIgnoreCase(e, "md5");
+			bool isMd5 = ByteArrayHelper.EqualsIgnoreCase(name, "md5");
 			string result;
 			if (isMd5)
 			{
@@ -96,38 +96,38 @@ namespace Certificates
 			}
 			else
 			{
-				bool isSha1 = ByteArrayHelper.EqualsIgnoreCase(e, "sha1") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-1");
+				bool isSha1 = ByteArrayHelper.EqualsIgnoreCase(name, "sha1") || ByteArrayHelper.EqualsIgnoreCase(name, "sha-1");
 				if (isSha1)
 				{
 					result = ObjectIdentifiers.Sha1;
 				}
 				else
 				{
-					bool isSha256 = ByteArrayHelper.EqualsIgnoreCase(e, "sha256") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-256");
+					bool isSha256 = ByteArrayHelper.EqualsIgnoreCase(name, "sha256") || ByteArrayHelper.EqualsIgnoreCase(name, "sha-256");
 					if (isSha256)
 					{
 						result = ObjectIdentifiers.Sha256;
 					}
 					else
 					{
-						bool isSha384 = ByteArrayHelper.EqualsIgnoreCase(e, "sha384") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-384");
+						bool isSha384 = ByteArrayHelper.EqualsIgnoreCase(name, "sha384") || ByteArrayHelper.EqualsIgnoreCase(name, "sha-384");
 						if (isSha384)
 						{
 							result = ObjectIdentifiers.Sha384;
 						}
 						else
 						{
-							bool isSha512 = ByteArrayHelper.EqualsIgnoreCase(e, "sha512") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-512");
+							bool isSha512 = ByteArrayHelper.EqualsIgnoreCase(name, "sha512") || ByteArrayHelper.EqualsIgnoreCase(name, "sha-512");
 							if (isSha512)
 							{
 								result = ObjectIdentifiers.Sha512;
 							}
 							else
 							{
-								bool isSha224 = ByteArrayHelper.EqualsIgnoreCase(e, "sha224") || ByteArrayHelper.EqualsIgnoreCase(e, "sha-224");
+								bool isSha224 = ByteArrayHelper.EqualsIgnoreCase(name, "sha224") || ByteArrayHelper.EqualsIgnoreCase(name, "sha-224");
 								if (!isSha224)
 								{
-									throw new CngException("Unknown hash oid:" + e);
+									throw new CngException("Unknown hash oid:" + name);
 								}
 								result = ObjectIdentifiers.Sha224;
 							}
@@ -141,9 +141,9 @@ namespace Certificates
 		/// <summary>
 		/// Anything other than the OAEP identifier is reported as PKCS#1 v1.5.
 		/// </summary>
-		public static string GetEncryptionSchemeName(string e)
+		public static string GetEncryptionSchemeName(string oid)
 		{
-			bool isOaep = e.Equals(ObjectIdentifiers.RsaesOaep);
+			bool isOaep = oid.Equals(ObjectIdentifiers.RsaesOaep);
 			string result;
 			if (isOaep)
 			{
@@ -159,9 +159,9 @@ namespace Certificates
 		/// <summary>
 		/// Anything other than the PSS identifier is reported as PKCS#1 v1.5 signatures.
 		/// </summary>
-		public static string GetSignatureSchemeName(string e)
+		public static string GetSignatureSchemeName(string oid)
 		{
-			bool isPss = e.Equals(ObjectIdentifiers.RsaPss);
+			bool isPss = oid.Equals(ObjectIdentifiers.RsaPss);
 			string result;
 			if (isPss)
 			{
@@ -178,9 +178,9 @@ namespace Certificates
 		/// Key size in bits for a content cipher, or -1 when the identifier is not listed. Triple
 		/// DES and DES report 192 and 64, the full key widths including parity bits.
 		/// </summary>
-		public static int GetCipherKeySize(string e)
+		public static int GetCipherKeySize(string oid)
 		{
-			bool isRc2 = e.Equals(ObjectIdentifiers.Rc2Cbc);
+			bool isRc2 = oid.Equals(ObjectIdentifiers.Rc2Cbc);
 			int result;
 			if (isRc2)
 			{
@@ -188,42 +188,42 @@ namespace Certificates
 			}
 			else
 			{
-				bool isTripleDes = e.Equals(ObjectIdentifiers.TripleDesCbc);
+				bool isTripleDes = oid.Equals(ObjectIdentifiers.TripleDesCbc);
 				if (isTripleDes)
 				{
 					result = 192;
 				}
 				else
 				{
-					bool isDes = e.Equals(ObjectIdentifiers.DesCbc);
+					bool isDes = oid.Equals(ObjectIdentifiers.DesCbc);
 					if (isDes)
 					{
 						result = 64;
 					}
 					else
 					{
-						bool isRc4 = e.Equals(ObjectIdentifiers.Rc4);
+						bool isRc4 = oid.Equals(ObjectIdentifiers.Rc4);
 						if (isRc4)
 						{
 							result = 128;
 						}
 						else
 						{
-							bool isAes128 = e.Equals(ObjectIdentifiers.Aes128Cbc);
+							bool isAes128 = oid.Equals(ObjectIdentifiers.Aes128Cbc);
 							if (isAes128)
 							{
 								result = 128;
 							}
 							else
 							{
-								bool isAes192 = e.Equals(ObjectIdentifiers.Aes192Cbc);
+								bool isAes192 = oid.Equals(ObjectIdentifiers.Aes192Cbc);
 								if (isAes192)
 								{
 									result = 192;
 								}
 								else
 								{
-									bool isAes256 = e.Equals(ObjectIdentifiers.Aes256Cbc);
+									bool isAes256 = oid.Equals(ObjectIdentifiers.Aes256Cbc);
 									if (isAes256)
 									{
 										result = 256;

@@ -99,10 +99,10 @@ namespace Certificates
         /// <summary>
         /// dkLen is in bits; a value not divisible by 8 is truncated, so 100 bits yields 12 bytes.
         /// </summary>
-        public byte[] DeriveBytes(KeyedHashAlgorithm a, byte[] password, byte[] salt, int iterations, int dkLen)
+        public byte[] DeriveBytes(KeyedHashAlgorithm hmac, byte[] password, byte[] salt, int iterations, int dkLen)
         {
             dkLen /= 8;
-            var hashLen = CryptoCompat.GetHashSize(a) / 8;
+            var hashLen = CryptoCompat.GetHashSize(hmac) / 8;
 
             // Generate the Derived Key
             derivedKey = new byte[dkLen];
@@ -125,7 +125,7 @@ namespace Certificates
             var place = 0;
             for (var i = 0; i < blocks; i++)
             {
-                Compute(a, password, salt, iterations, i, derivedBlocks, place);
+                Compute(hmac, password, salt, iterations, i, derivedBlocks, place);
                 place += hashLen;
             }
             // Only the first dkLen bytes are kept; the tail of the last block is discarded.
@@ -137,7 +137,7 @@ namespace Certificates
         /// The main closing function for all block work
         /// </summary>
         private static void Compute(
-                    KeyedHashAlgorithm d,
+                    KeyedHashAlgorithm hmac,
                     byte[] password,
                     byte[] salt,
                     int iterations,
@@ -158,17 +158,17 @@ namespace Certificates
             s2[salt.Length + 3] = (byte)((blockNum & 0x000000FF) >> 0);
 
             // Starts at zero, so zero iterations produce an all-zero block.
-            var temp = new byte[CryptoCompat.GetHashSize(d) / 8];
+            var temp = new byte[CryptoCompat.GetHashSize(hmac) / 8];
             for (var iteration = 0; iteration < iterations; iteration++)
             {
                 // The key is reset each iteration because the HMAC is reinitialised before every
                 // round.
-                d.Initialize();
-                CryptoCompat.SetKeyedHashKey(d, password);
-                d.TransformFinalBlock(s2, 0, s2.Length);
+                hmac.Initialize();
+                CryptoCompat.SetKeyedHashKey(hmac, password);
+                hmac.TransformFinalBlock(s2, 0, s2.Length);
                 // Each round hashes the previous round's output, and all rounds are XORed into
                 // temp.
-                s2 = CryptoCompat.GetHashValue(d);
+                s2 = CryptoCompat.GetHashValue(hmac);
 
                 // XOR the result
                 XorBytes(temp, s2);

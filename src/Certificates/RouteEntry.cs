@@ -16,35 +16,35 @@ namespace Certificates
 			this.FullName = "";
 		}
 
-		public RouteEntry(string e)
+		public RouteEntry(string name)
 		{
-			this.Name = e;
+			this.Name = name;
 			this.Scope = "";
 			this.BasePath = "";
-			this.FullName = e;
+			this.FullName = name;
 		}
 
-		public RouteEntry(string e, string a, string b)
+		public RouteEntry(string scope, string name, string basePath)
 		{
-			this.Name = a;
-			this.BasePath = b;
-			this.RefreshFullName(e);
+			this.Name = name;
+			this.BasePath = basePath;
+			this.RefreshFullName(scope);
 		}
 
-		public RouteEntry(string e, string a, string b, string c)
+		public RouteEntry(string scope, string name, string basePath, string fullName)
 		{
-			this.Name = a;
-			this.Scope = e;
-			this.BasePath = b;
-			this.FullName = c;
+			this.Name = name;
+			this.Scope = scope;
+			this.BasePath = basePath;
+			this.FullName = fullName;
 		}
 
-		public RouteEntry(RouteEntry e)
+		public RouteEntry(RouteEntry other)
 		{
-			this.Name = e.Name;
-			this.Scope = e.Scope;
-			this.BasePath = e.BasePath;
-			this.FullName = e.FullName;
+			this.Name = other.Name;
+			this.Scope = other.Scope;
+			this.BasePath = other.BasePath;
+			this.FullName = other.FullName;
 		}
 
 		public string BuildPath()
@@ -61,9 +61,9 @@ namespace Certificates
 			return text;
 		}
 
-		public void RefreshFullName(string e)
+		public void RefreshFullName(string scope)
 		{
-			this.Scope = e;
+			this.Scope = scope;
 			bool hasScope = this.Scope.Length > 0;
 			if (hasScope)
 			{
@@ -75,9 +75,9 @@ namespace Certificates
 			}
 		}
 
-		public void SetName(string e)
+		public void SetName(string name)
 		{
-			this.Name = e;
+			this.Name = name;
 			this.RefreshFullName(this.Scope);
 		}
 
@@ -85,9 +85,9 @@ namespace Certificates
 		/// Case-insensitive match against the scoped name, the bare name, or the built path, in
 		/// that order.
 		/// </summary>
-		public bool Matches(string e)
+		public bool Matches(string name)
 		{
-			return ByteArrayHelper.EqualsIgnoreCase(this.FullName, e) || ByteArrayHelper.EqualsIgnoreCase(this.Name, e) || ByteArrayHelper.EqualsIgnoreCase(e, this.BuildPath());
+			return ByteArrayHelper.EqualsIgnoreCase(this.FullName, name) || ByteArrayHelper.EqualsIgnoreCase(this.Name, name) || ByteArrayHelper.EqualsIgnoreCase(name, this.BuildPath());
 		}
 
 		public string Name;

@@ -109,20 +109,20 @@ namespace Certificates {
 			}
 		}
 
-		public override int Read(byte[] b, int offset, int count) {
+		public override int Read(byte[] buffer, int offset, int count) {
 			if (byteEnumerator == null) {
 				byteEnumerator = EnumerateBytes();
 			}
 			int n = 0;
-			if (b != null) {
+			if (buffer != null) {
 				// Buffer slots outside the array are skipped rather than throwing. The return
 				// value is the number of bytes filled, which is 0 once all sources are exhausted.
 				for (int i = 0; i < count; i++) {
 					int p = offset + i;
-					if ((p >= 0) && (p < b.Length)) {
+					if ((p >= 0) && (p < buffer.Length)) {
 						if (byteEnumerator.MoveNext()) {
 							n++;
-							b[p] = (byte)byteEnumerator.Current;
+							buffer[p] = (byte)byteEnumerator.Current;
 						}
 					}
 				}

@@ -5,6 +5,6 @@ namespace Ciphers {
 		}
 
 		public static byte[] D(byte[] data, int offset, int length) { return CopyRange(data, offset, length); }
-		public static int g(byte[] data, int offset, int count) { return (int)ReadBigEndian(data, offset, count); }
+		public static int ReadBigEndianInt(byte[] data, int offset, int count) { return (int)ReadBigEndian(data, offset, count); }
 	}
 }

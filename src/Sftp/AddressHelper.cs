@@ -7,49 +7,49 @@ namespace Sftp
 	{
 		public AddressHelper() {}
 
-		public static string GenerateId(ConnectionDefaults a) {
-			return AddressHelper.GenerateToken(a, 6);
+		public static string GenerateId(ConnectionDefaults connection) {
+			return AddressHelper.GenerateToken(connection, 6);
 		}
 
-		public static string GenerateToken(ConnectionDefaults a, int b) {
+		public static string GenerateToken(ConnectionDefaults connection, int format) {
 			
 			// The seed mixes in hash codes so that repeated calls in one process give different
 			// values.
-			long seed = Runtime2.BufferOps.CurrentMillis() + a.GetHashCode()
+			long seed = Runtime2.BufferOps.CurrentMillis() + connection.GetHashCode()
 				+ new object().GetHashCode();
 
-			byte[] rndNum = ByteUtil.GetBytes(a.GetHashCode().ToString() + seed);
+			byte[] rndNum = ByteUtil.GetBytes(connection.GetHashCode().ToString() + seed);
 
-			return ByteUtil.GetString( ByteUtil.EncodeFormat(8, ByteUtil.EncodeFormat(b, rndNum)) );
+			return ByteUtil.GetString( ByteUtil.EncodeFormat(8, ByteUtil.EncodeFormat(format, rndNum)) );
 		}
 
-		public static string NormalizeAddress(string a, string b) {
+		public static string NormalizeAddress(string address, string domain) {
 			// An angle-bracket part is taken whenever b contains "<". The text
 			// between the brackets replaces b, or everything after "<" if there is no closing ">".
-			if (b.IndexOf("<", StringComparison.Ordinal) >= 0) {
-				int startPos = b.IndexOf("<", StringComparison.Ordinal) + 1;
+			if (domain.IndexOf("<", StringComparison.Ordinal) >= 0) {
+				int startPos = domain.IndexOf("<", StringComparison.Ordinal) + 1;
 				if (startPos > 0) {
-					int endPos = b.IndexOf(">", startPos, StringComparison.Ordinal);
+					int endPos = domain.IndexOf(">", startPos, StringComparison.Ordinal);
 					if (endPos > startPos)
-						b = ByteUtil.Substring(b, startPos, endPos);
+						domain = ByteUtil.Substring(domain, startPos, endPos);
 					else
-						b = ByteUtil.SubstringStartingAt(b, startPos);
+						domain = ByteUtil.SubstringStartingAt(domain, startPos);
 				}
 			}
             
 			// A domain is only appended when a has no "@". It comes from b's "@" part, or from all
 			// of b with "@" in front, and is skipped if a already contains it.
-			if (a.IndexOf("@", StringComparison.Ordinal) < 0) {
-				int atSignIndex = b.IndexOf("@", StringComparison.Ordinal);
+			if (address.IndexOf("@", StringComparison.Ordinal) < 0) {
+				int atSignIndex = domain.IndexOf("@", StringComparison.Ordinal);
 				if (atSignIndex > 0)
-					b = ByteUtil.SubstringStartingAt(b, atSignIndex);
+					domain = ByteUtil.SubstringStartingAt(domain, atSignIndex);
 				else
-					b = "@" + b;
+					domain = "@" + domain;
 
-				if (a.IndexOf(b, StringComparison.Ordinal) < 0)
-					a += b;
+				if (address.IndexOf(domain, StringComparison.Ordinal) < 0)
+					address += domain;
 			}
-			return a;
+			return address;
 		}
 	}
 } // namespace

@@ -417,84 +417,84 @@ namespace Sftp {
 			string p = RegistryHelper.GetBaseKey() + "\\Drives";
 			string[] drives = RegistryHelper.GetSubKeyNames(p);
 			for (int i = 0; drives != null && i < drives.Length; i++) {
-				string d = p + "\\" + drives[i];
+				string driveKey = p + "\\" + drives[i];
 				// Drives saved without a Protocol value load as SFTP.
-				ProtocolType l = (ProtocolType)RegistryHelper.GetValue(d, "Protocol", ProtocolType.SFTP);
+				ProtocolType l = (ProtocolType)RegistryHelper.GetValue(driveKey, "Protocol", ProtocolType.SFTP);
 				// In the AES build every drive is treated as AES, whatever protocol was stored.
 				if (AppConstants.Transport == ProtocolType.AES) {
 					l = ProtocolType.AES;
 				}
 				ConnectionProfile f2 = new ConnectionProfile(l);
-				f2.Name = (string)RegistryHelper.GetValue(d, "DriveName", "");
-				f2.MountPoint = (string)RegistryHelper.GetValue(d, "DriveLetter", "");
-				f2.DriveType = (int)RegistryHelper.GetValue(d, "DriveType", DriveType_Network);
-				f2.AuthType = (int)RegistryHelper.GetValue(d, "AuthType", AuthType_Password);
-				f2.Username = (string)RegistryHelper.GetValue(d, "Username", "");
-				f2.Password = (string)RegistryHelper.GetValue(d, "Password", "");
-				f2.RemoteRootType = (int)RegistryHelper.GetValue(d, "RemoteRootType", ROOT_TYPE_SERVER_ROOT);
-				f2.RemoteRoot = (string)RegistryHelper.GetValue(d, "RemoteRoot", "");
-				f2.CertStoreType = (int)RegistryHelper.GetValue(d, "CertStoreType", 99);
-				f2.CertStore = (string)RegistryHelper.GetValue(d, "CertStore", "");
-				f2.CertStorePassword = (string)RegistryHelper.GetValue(d, "CertStorePassword", "");
-				f2.CertSubject = (string)RegistryHelper.GetValue(d, "CertSubject", "*");
-				f2.OpenSpecifiedFolder = (string)RegistryHelper.GetValue(d, "OpenSpecifiedFolder", "");
-				f2.ReadOnly = Convert.ToBoolean(RegistryHelper.GetValue(d, "ReadOnly", 0));
-				f2.Enabled = Convert.ToBoolean(RegistryHelper.GetValue(d, "Enabled", 0));
-				f2.Index = (int)RegistryHelper.GetValue(d, "Index", 0);
-				f2.UseIPv6 = (int)RegistryHelper.GetValue(d, "UseIPv6", 0);
-				f2.QueryAvailableSpace = Convert.ToBoolean(RegistryHelper.GetValue(d, "QueryAvailableSpace", 1));
-				f2.CaseSensitiveNames = Convert.ToBoolean(RegistryHelper.GetValue(d, "CaseSensitiveNames", 0));
-				f2.CacheInfoValidityTime = (int)RegistryHelper.GetValue(d, "CacheInfoValidityTime", 30);
-				f2.Charset = (string)RegistryHelper.GetValue(d, "Charset", "");
-				f2.ProxyUsername = (string)RegistryHelper.GetValue(d, "ProxyUsername", "");
-				f2.ProxyHost = (string)RegistryHelper.GetValue(d, "ProxyHost", "");
-				f2.ProxyPassword = (string)RegistryHelper.GetValue(d, "ProxyPassword", "");
-				f2.ProxyPort = (int)RegistryHelper.GetValue(d, "ProxyPort", 0);
-				f2.ProxyType = (int)RegistryHelper.GetValue(d, "ProxyType", 0);
-				f2.PromptForProxyPassword = Convert.ToBoolean(RegistryHelper.GetValue(d, "PromptForProxyPassword", 0));
-				f2.AutoFixCase = Convert.ToBoolean(RegistryHelper.GetValue(d, "AutoFixCase", 0));
+				f2.Name = (string)RegistryHelper.GetValue(driveKey, "DriveName", "");
+				f2.MountPoint = (string)RegistryHelper.GetValue(driveKey, "DriveLetter", "");
+				f2.DriveType = (int)RegistryHelper.GetValue(driveKey, "DriveType", DriveType_Network);
+				f2.AuthType = (int)RegistryHelper.GetValue(driveKey, "AuthType", AuthType_Password);
+				f2.Username = (string)RegistryHelper.GetValue(driveKey, "Username", "");
+				f2.Password = (string)RegistryHelper.GetValue(driveKey, "Password", "");
+				f2.RemoteRootType = (int)RegistryHelper.GetValue(driveKey, "RemoteRootType", ROOT_TYPE_SERVER_ROOT);
+				f2.RemoteRoot = (string)RegistryHelper.GetValue(driveKey, "RemoteRoot", "");
+				f2.CertStoreType = (int)RegistryHelper.GetValue(driveKey, "CertStoreType", 99);
+				f2.CertStore = (string)RegistryHelper.GetValue(driveKey, "CertStore", "");
+				f2.CertStorePassword = (string)RegistryHelper.GetValue(driveKey, "CertStorePassword", "");
+				f2.CertSubject = (string)RegistryHelper.GetValue(driveKey, "CertSubject", "*");
+				f2.OpenSpecifiedFolder = (string)RegistryHelper.GetValue(driveKey, "OpenSpecifiedFolder", "");
+				f2.ReadOnly = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "ReadOnly", 0));
+				f2.Enabled = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "Enabled", 0));
+				f2.Index = (int)RegistryHelper.GetValue(driveKey, "Index", 0);
+				f2.UseIPv6 = (int)RegistryHelper.GetValue(driveKey, "UseIPv6", 0);
+				f2.QueryAvailableSpace = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "QueryAvailableSpace", 1));
+				f2.CaseSensitiveNames = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "CaseSensitiveNames", 0));
+				f2.CacheInfoValidityTime = (int)RegistryHelper.GetValue(driveKey, "CacheInfoValidityTime", 30);
+				f2.Charset = (string)RegistryHelper.GetValue(driveKey, "Charset", "");
+				f2.ProxyUsername = (string)RegistryHelper.GetValue(driveKey, "ProxyUsername", "");
+				f2.ProxyHost = (string)RegistryHelper.GetValue(driveKey, "ProxyHost", "");
+				f2.ProxyPassword = (string)RegistryHelper.GetValue(driveKey, "ProxyPassword", "");
+				f2.ProxyPort = (int)RegistryHelper.GetValue(driveKey, "ProxyPort", 0);
+				f2.ProxyType = (int)RegistryHelper.GetValue(driveKey, "ProxyType", 0);
+				f2.PromptForProxyPassword = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "PromptForProxyPassword", 0));
+				f2.AutoFixCase = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "AutoFixCase", 0));
 				if (f2.Protocol == ProtocolType.SFTP) {
-					f2.Host = (string)RegistryHelper.GetValue(d, "Host", "");
-					f2.Port = (int)RegistryHelper.GetValue(d, "Port", 0);
-					f2.SecurityKeyAccount = (string)RegistryHelper.GetValue(d, "SecurityKeyAccount", "");
-					f2.SecurityKeyPkcs11LibPath = (string)RegistryHelper.GetValue(d, "SecurityKeyPKCS11LibPath", "");
-					f2.SecurityKeyName = (string)RegistryHelper.GetValue(d, "SecurityKeyName", "");
-					f2.SecurityKeyPin = (string)RegistryHelper.GetValue(d, "SecurityKeyPIN", "");
-					string f3 = (string)RegistryHelper.GetValue(d, "ServerKeyFingerprint", "");
-					f2.SignedSshCert = (string)RegistryHelper.GetValue(d, "SignedSSHCert", "");
-					f2.SecurityKeySavePin = Convert.ToBoolean(RegistryHelper.GetValue(d, "SecurityKeySavePIN", 0));
-					f2.ConfirmPermissions = Convert.ToBoolean(RegistryHelper.GetValue(d, "ConfirmPermissions", 0));
-					f2.ForceRename = Convert.ToBoolean(RegistryHelper.GetValue(d, "ForceRename", 0));
-					f2.UseSingleChannel = Convert.ToBoolean(RegistryHelper.GetValue(d, "UseSingleChannel", 0));
-					f2.Shared = Convert.ToBoolean(RegistryHelper.GetValue(d, "Shared", 1));
-					f2.OpenRemoteFolder = Convert.ToBoolean(RegistryHelper.GetValue(d, "OpenRemoteFolder", 1));
-					f2.ServerProfile = (string)RegistryHelper.GetValue(d, "ServerProfile", "");
-					f2.SshEncryptionAlgorithms = (string)RegistryHelper.GetValue(d, "SSHEncryptionAlgorithms", "");
-					f2.SshMacAlgorithms = (string)RegistryHelper.GetValue(d, "SSHMacAlgorithms", "");
-					f2.SshKeyExchangeAlgorithms = (string)RegistryHelper.GetValue(d, "SSHKeyExchangeAlgorithms", "");
-					f2.SshKeepAliveInterval = (int)RegistryHelper.GetValue(d, "SSHKeepAliveInterval", -1);
-					f2.SshKeepAliveCountMax = (int)RegistryHelper.GetValue(d, "SSHKeepAliveCountMax", -1);
-					f2.SshPubKeyAuthSigAlgorithms = (string)RegistryHelper.GetValue(d, "SSHPubKeyAuthSigAlgorithms", "");
-					f2.KeyRenegotiationThreshold = (long)RegistryHelper.GetValue(d, "KeyRenegotiationThreshold", -1L);
-					f2.DefaultFilePermissions = (string)RegistryHelper.GetValue(d, "DefaultFilePermissions", "");
-					f2.DefaultFolderPermissions = (string)RegistryHelper.GetValue(d, "DefaultFolderPermissions", "");
-					f2.SftpServerExec = (string)RegistryHelper.GetValue(d, "SftpServerExec", "");
-					f2.UseFipsCompliantApi = Convert.ToBoolean(RegistryHelper.GetValue(d, "UseFIPSCompliantAPI", 0));
-					f2.CacheEnable = Convert.ToBoolean(RegistryHelper.GetValue(d, "CacheEnable", 0));
-					f2.CacheDirectory = (string)RegistryHelper.GetValue(d, "CacheDirectory", "");
-					f2.CacheConcurrentUploadFilesMax = (int)RegistryHelper.GetValue(d, "CacheConcurrentUploadFilesMax", 4);
-					f2.CacheConcurrentDownloadFilesMax = (int)RegistryHelper.GetValue(d, "CacheConcurrentDownloadFilesMax", 4);
-					f2.CacheEnabledForRead = Convert.ToBoolean(RegistryHelper.GetValue(d, "CacheEnabledForRead", 1));
-					f2.CacheFileUploadDelay = (int)RegistryHelper.GetValue(d, "CacheFileUploadDelay", 5);
-					f2.CacheMaxUploadRetries = (int)RegistryHelper.GetValue(d, "CacheMaxUploadRetries", 3);
-					f2.CacheFileUploadDelayThreshold = (int)RegistryHelper.GetValue(d, "CacheFileUploadDelayThreshold", 0x100000);
-					f2.CacheConcurrentUploadThreadsPerFile = (int)RegistryHelper.GetValue(d, "CacheConcurrentUploadThreadsPerFile", 4);
-					f2.CacheConcurrentDownloadThreadsPerFile = (int)RegistryHelper.GetValue(d, "CacheConcurrentDownloadThreadsPerFile", 4);
-					f2.CacheFileDeleteDelay = (int)RegistryHelper.GetValue(d, "CacheFileDeleteDelay", 5);
-					f2.CachePreDownloadSmallFileCount = (int)RegistryHelper.GetValue(d, "CachePreDownloadSmallFileCount", 4);
-					f2.CachePreDownloadSmallFileSizeLimit = (int)RegistryHelper.GetValue(d, "CachePreDownloadSmallFileSizeLimit", 0x100000);
-					f2.CacheOnlyFiles = (string)RegistryHelper.GetValue(d, "CacheOnlyFiles", "");
-					f2.UseStrictKeyExchange = (int)RegistryHelper.GetValue(d, "UseStrictKeyExchange", 1);
+					f2.Host = (string)RegistryHelper.GetValue(driveKey, "Host", "");
+					f2.Port = (int)RegistryHelper.GetValue(driveKey, "Port", 0);
+					f2.SecurityKeyAccount = (string)RegistryHelper.GetValue(driveKey, "SecurityKeyAccount", "");
+					f2.SecurityKeyPkcs11LibPath = (string)RegistryHelper.GetValue(driveKey, "SecurityKeyPKCS11LibPath", "");
+					f2.SecurityKeyName = (string)RegistryHelper.GetValue(driveKey, "SecurityKeyName", "");
+					f2.SecurityKeyPin = (string)RegistryHelper.GetValue(driveKey, "SecurityKeyPIN", "");
+					string f3 = (string)RegistryHelper.GetValue(driveKey, "ServerKeyFingerprint", "");
+					f2.SignedSshCert = (string)RegistryHelper.GetValue(driveKey, "SignedSSHCert", "");
+					f2.SecurityKeySavePin = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "SecurityKeySavePIN", 0));
+					f2.ConfirmPermissions = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "ConfirmPermissions", 0));
+					f2.ForceRename = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "ForceRename", 0));
+					f2.UseSingleChannel = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "UseSingleChannel", 0));
+					f2.Shared = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "Shared", 1));
+					f2.OpenRemoteFolder = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "OpenRemoteFolder", 1));
+					f2.ServerProfile = (string)RegistryHelper.GetValue(driveKey, "ServerProfile", "");
+					f2.SshEncryptionAlgorithms = (string)RegistryHelper.GetValue(driveKey, "SSHEncryptionAlgorithms", "");
+					f2.SshMacAlgorithms = (string)RegistryHelper.GetValue(driveKey, "SSHMacAlgorithms", "");
+					f2.SshKeyExchangeAlgorithms = (string)RegistryHelper.GetValue(driveKey, "SSHKeyExchangeAlgorithms", "");
+					f2.SshKeepAliveInterval = (int)RegistryHelper.GetValue(driveKey, "SSHKeepAliveInterval", -1);
+					f2.SshKeepAliveCountMax = (int)RegistryHelper.GetValue(driveKey, "SSHKeepAliveCountMax", -1);
+					f2.SshPubKeyAuthSigAlgorithms = (string)RegistryHelper.GetValue(driveKey, "SSHPubKeyAuthSigAlgorithms", "");
+					f2.KeyRenegotiationThreshold = (long)RegistryHelper.GetValue(driveKey, "KeyRenegotiationThreshold", -1L);
+					f2.DefaultFilePermissions = (string)RegistryHelper.GetValue(driveKey, "DefaultFilePermissions", "");
+					f2.DefaultFolderPermissions = (string)RegistryHelper.GetValue(driveKey, "DefaultFolderPermissions", "");
+					f2.SftpServerExec = (string)RegistryHelper.GetValue(driveKey, "SftpServerExec", "");
+					f2.UseFipsCompliantApi = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "UseFIPSCompliantAPI", 0));
+					f2.CacheEnable = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "CacheEnable", 0));
+					f2.CacheDirectory = (string)RegistryHelper.GetValue(driveKey, "CacheDirectory", "");
+					f2.CacheConcurrentUploadFilesMax = (int)RegistryHelper.GetValue(driveKey, "CacheConcurrentUploadFilesMax", 4);
+					f2.CacheConcurrentDownloadFilesMax = (int)RegistryHelper.GetValue(driveKey, "CacheConcurrentDownloadFilesMax", 4);
+					f2.CacheEnabledForRead = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "CacheEnabledForRead", 1));
+					f2.CacheFileUploadDelay = (int)RegistryHelper.GetValue(driveKey, "CacheFileUploadDelay", 5);
+					f2.CacheMaxUploadRetries = (int)RegistryHelper.GetValue(driveKey, "CacheMaxUploadRetries", 3);
+					f2.CacheFileUploadDelayThreshold = (int)RegistryHelper.GetValue(driveKey, "CacheFileUploadDelayThreshold", 0x100000);
+					f2.CacheConcurrentUploadThreadsPerFile = (int)RegistryHelper.GetValue(driveKey, "CacheConcurrentUploadThreadsPerFile", 4);
+					f2.CacheConcurrentDownloadThreadsPerFile = (int)RegistryHelper.GetValue(driveKey, "CacheConcurrentDownloadThreadsPerFile", 4);
+					f2.CacheFileDeleteDelay = (int)RegistryHelper.GetValue(driveKey, "CacheFileDeleteDelay", 5);
+					f2.CachePreDownloadSmallFileCount = (int)RegistryHelper.GetValue(driveKey, "CachePreDownloadSmallFileCount", 4);
+					f2.CachePreDownloadSmallFileSizeLimit = (int)RegistryHelper.GetValue(driveKey, "CachePreDownloadSmallFileSizeLimit", 0x100000);
+					f2.CacheOnlyFiles = (string)RegistryHelper.GetValue(driveKey, "CacheOnlyFiles", "");
+					f2.UseStrictKeyExchange = (int)RegistryHelper.GetValue(driveKey, "UseStrictKeyExchange", 1);
 					// A fingerprint stored on the drive itself moves into the shared trusted key
 					// map under "host:port". For host h and port 22 the key is "h:22". WriteDrive
 					// later deletes the per-drive value.
@@ -503,69 +503,69 @@ namespace Sftp {
 					}
 				}
 				else if (f2.Protocol == ProtocolType.CALLBACK) {
-					f2.Shared = Convert.ToBoolean(RegistryHelper.GetValue(d, "Shared", 1));
-					f2.OpenRemoteFolder = Convert.ToBoolean(RegistryHelper.GetValue(d, "OpenRemoteFolder", 1));
-					f2.HdfsUrl = (string)RegistryHelper.GetValue(d, "URL", "");
-					f2.HdfsAuthorization = (string)RegistryHelper.GetValue(d, "Authorization", "");
+					f2.Shared = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "Shared", 1));
+					f2.OpenRemoteFolder = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "OpenRemoteFolder", 1));
+					f2.HdfsUrl = (string)RegistryHelper.GetValue(driveKey, "URL", "");
+					f2.HdfsAuthorization = (string)RegistryHelper.GetValue(driveKey, "Authorization", "");
 				}
 				else if (f2.Protocol == ProtocolType.S3) {
-					f2.Shared = Convert.ToBoolean(RegistryHelper.GetValue(d, "Shared", 1));
-					f2.OpenRemoteFolder = Convert.ToBoolean(RegistryHelper.GetValue(d, "OpenRemoteFolder", 1));
-					f2.Url = (string)RegistryHelper.GetValue(d, "URL", "");
-					f2.AccessKey = (string)RegistryHelper.GetValue(d, "AccessKey", "");
-					f2.SecretKey = (string)RegistryHelper.GetValue(d, "SecretKey", "");
-					f2.Region = (string)RegistryHelper.GetValue(d, "Region", "");
-					f2.ProviderName = (string)RegistryHelper.GetValue(d, "Provider", "Amazon S3");
-					f2.StorageNamespace = (string)RegistryHelper.GetValue(d, "Namespace", "");
-					f2.AccountId = (string)RegistryHelper.GetValue(d, "AccountID", "");
-					f2.SignatureVersion = (string)RegistryHelper.GetValue(d, "SignatureVersion", "");
-					f2.UseSsl = Convert.ToBoolean(RegistryHelper.GetValue(d, "UseSSL", 1));
-					f2.UseVirtualHosting = Convert.ToBoolean(RegistryHelper.GetValue(d, "UseVirtualHosting", 1));
-					f2.ObjectLockEnabled = Convert.ToBoolean(RegistryHelper.GetValue(d, "ObjectLockEnabled", 0));
-					f2.UseAwsProfile = Convert.ToBoolean(RegistryHelper.GetValue(d, "UseAWSProfile", 0));
-					f2.AwsProfile = (string)RegistryHelper.GetValue(d, "AWSProfile", "");
-					f2.AwsProfileDir = (string)RegistryHelper.GetValue(d, "AWSProfileDir", "");
-					f2.UseEc2RoleCredentials = Convert.ToBoolean(RegistryHelper.GetValue(d, "UseEC2RoleCredentials", 0));
-					f2.UseEcsInternalEndpoint = Convert.ToBoolean(RegistryHelper.GetValue(d, "UseECSInternalEndpoint", 0));
-					f2.UseAnonymousAuthentication = Convert.ToBoolean(RegistryHelper.GetValue(d, "UseAnonymousAuthentication", 0));
-					f2.ImdsVersion = (int)RegistryHelper.GetValue(d, "IMDSVersion", 2);
-					f2.ImdsSessionDuration = (int)RegistryHelper.GetValue(d, "IMDSSessionDuration", 21600);
-					f2.UseServerSideEncryption = Convert.ToBoolean(RegistryHelper.GetValue(d, "UseServerSideEncryption", 0));
-					f2.EnableWriteConflictDetection = Convert.ToBoolean(RegistryHelper.GetValue(d, "EnableWriteConflictDetection", 1));
-					f2.EnableReadConflictDetection = Convert.ToBoolean(RegistryHelper.GetValue(d, "EnableReadConflictDetection", 1));
-					f2.CacheFolder = (string)RegistryHelper.GetValue(d, "CacheDirectory", "");
-					f2.S3CacheFileUploadDelay = (int)RegistryHelper.GetValue(d, "CacheFileUploadDelay", 5);
-					f2.S3CacheMaxUploadRetries = (int)RegistryHelper.GetValue(d, "CacheMaxUploadRetries", 3);
-					f2.S3CacheEnabledForRead = Convert.ToBoolean(RegistryHelper.GetValue(d, "CacheEnabledForRead", 0));
-					f2.S3CacheFileUploadDelayThreshold = (int)RegistryHelper.GetValue(d, "CacheFileUploadDelayThreshold", 0x100000);
-					f2.S3CacheConcurrentUploadFilesMax = (int)RegistryHelper.GetValue(d, "CacheConcurrentUploadFilesMax", 8);
-					f2.S3CacheConcurrentDownloadFilesMax = (int)RegistryHelper.GetValue(d, "CacheConcurrentDownloadFilesMax", 8);
-					f2.S3CacheConcurrentUploadThreadsPerFile = (int)RegistryHelper.GetValue(d, "CacheConcurrentUploadThreadsPerFile", 8);
-					f2.S3CacheConcurrentDownloadThreadsPerFile = (int)RegistryHelper.GetValue(d, "CacheConcurrentDownloadThreadsPerFile", 8);
-					f2.S3CacheFileDeleteDelay = (int)RegistryHelper.GetValue(d, "CacheFileDeleteDelay", 5);
-					f2.S3CachePreDownloadSmallFileCount = (int)RegistryHelper.GetValue(d, "CachePreDownloadSmallFileCount", 4);
-					f2.S3CachePreDownloadSmallFileSizeLimit = (int)RegistryHelper.GetValue(d, "CachePreDownloadSmallFileSizeLimit", 0x100000);
-					f2.S3CacheLargeFileSizeMinimum = (int)RegistryHelper.GetValue(d, "CacheLargeFileSizeMinimum", 5);
-					f2.S3CacheOnlyFiles = (string)RegistryHelper.GetValue(d, "CacheOnlyFiles", "");
-					f2.FragmentSize = (int)RegistryHelper.GetValue(d, "FragmentSize", 5242880);
-					f2.UseTransferAcceleration = Convert.ToBoolean(RegistryHelper.GetValue(d, "UseTransferAcceleration", 0));
-					f2.AdfsStsEndpoint = (string)RegistryHelper.GetValue(d, "ADFSSTSEndpoint", "");
-					f2.AdfsRelyingParty = (string)RegistryHelper.GetValue(d, "ADFSRelyingParty", "");
-					f2.AdfsAuthScheme = (int)RegistryHelper.GetValue(d, "ADFSAuthScheme", 5);
-					f2.AdfsUser = (string)RegistryHelper.GetValue(d, "ADFSUser", "");
-					f2.AdfsPassword = (string)RegistryHelper.GetValue(d, "ADFSPassword", "");
-					f2.AssumeRoleArn = (string)RegistryHelper.GetValue(d, "AssumeRoleARN", "");
-					f2.AssumeRolePrincipalArn = (string)RegistryHelper.GetValue(d, "AssumeRolePrincipalARN", "");
-					f2.AssumeRoleDuration = (int)RegistryHelper.GetValue(d, "AssumeRoleDuration", 0);
-					f2.UseLegacyListObjectsApi = Convert.ToBoolean(RegistryHelper.GetValue(d, "UseLegacyListObjectsAPI", 0));
+					f2.Shared = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "Shared", 1));
+					f2.OpenRemoteFolder = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "OpenRemoteFolder", 1));
+					f2.Url = (string)RegistryHelper.GetValue(driveKey, "URL", "");
+					f2.AccessKey = (string)RegistryHelper.GetValue(driveKey, "AccessKey", "");
+					f2.SecretKey = (string)RegistryHelper.GetValue(driveKey, "SecretKey", "");
+					f2.Region = (string)RegistryHelper.GetValue(driveKey, "Region", "");
+					f2.ProviderName = (string)RegistryHelper.GetValue(driveKey, "Provider", "Amazon S3");
+					f2.StorageNamespace = (string)RegistryHelper.GetValue(driveKey, "Namespace", "");
+					f2.AccountId = (string)RegistryHelper.GetValue(driveKey, "AccountID", "");
+					f2.SignatureVersion = (string)RegistryHelper.GetValue(driveKey, "SignatureVersion", "");
+					f2.UseSsl = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "UseSSL", 1));
+					f2.UseVirtualHosting = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "UseVirtualHosting", 1));
+					f2.ObjectLockEnabled = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "ObjectLockEnabled", 0));
+					f2.UseAwsProfile = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "UseAWSProfile", 0));
+					f2.AwsProfile = (string)RegistryHelper.GetValue(driveKey, "AWSProfile", "");
+					f2.AwsProfileDir = (string)RegistryHelper.GetValue(driveKey, "AWSProfileDir", "");
+					f2.UseEc2RoleCredentials = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "UseEC2RoleCredentials", 0));
+					f2.UseEcsInternalEndpoint = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "UseECSInternalEndpoint", 0));
+					f2.UseAnonymousAuthentication = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "UseAnonymousAuthentication", 0));
+					f2.ImdsVersion = (int)RegistryHelper.GetValue(driveKey, "IMDSVersion", 2);
+					f2.ImdsSessionDuration = (int)RegistryHelper.GetValue(driveKey, "IMDSSessionDuration", 21600);
+					f2.UseServerSideEncryption = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "UseServerSideEncryption", 0));
+					f2.EnableWriteConflictDetection = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "EnableWriteConflictDetection", 1));
+					f2.EnableReadConflictDetection = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "EnableReadConflictDetection", 1));
+					f2.CacheFolder = (string)RegistryHelper.GetValue(driveKey, "CacheDirectory", "");
+					f2.S3CacheFileUploadDelay = (int)RegistryHelper.GetValue(driveKey, "CacheFileUploadDelay", 5);
+					f2.S3CacheMaxUploadRetries = (int)RegistryHelper.GetValue(driveKey, "CacheMaxUploadRetries", 3);
+					f2.S3CacheEnabledForRead = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "CacheEnabledForRead", 0));
+					f2.S3CacheFileUploadDelayThreshold = (int)RegistryHelper.GetValue(driveKey, "CacheFileUploadDelayThreshold", 0x100000);
+					f2.S3CacheConcurrentUploadFilesMax = (int)RegistryHelper.GetValue(driveKey, "CacheConcurrentUploadFilesMax", 8);
+					f2.S3CacheConcurrentDownloadFilesMax = (int)RegistryHelper.GetValue(driveKey, "CacheConcurrentDownloadFilesMax", 8);
+					f2.S3CacheConcurrentUploadThreadsPerFile = (int)RegistryHelper.GetValue(driveKey, "CacheConcurrentUploadThreadsPerFile", 8);
+					f2.S3CacheConcurrentDownloadThreadsPerFile = (int)RegistryHelper.GetValue(driveKey, "CacheConcurrentDownloadThreadsPerFile", 8);
+					f2.S3CacheFileDeleteDelay = (int)RegistryHelper.GetValue(driveKey, "CacheFileDeleteDelay", 5);
+					f2.S3CachePreDownloadSmallFileCount = (int)RegistryHelper.GetValue(driveKey, "CachePreDownloadSmallFileCount", 4);
+					f2.S3CachePreDownloadSmallFileSizeLimit = (int)RegistryHelper.GetValue(driveKey, "CachePreDownloadSmallFileSizeLimit", 0x100000);
+					f2.S3CacheLargeFileSizeMinimum = (int)RegistryHelper.GetValue(driveKey, "CacheLargeFileSizeMinimum", 5);
+					f2.S3CacheOnlyFiles = (string)RegistryHelper.GetValue(driveKey, "CacheOnlyFiles", "");
+					f2.FragmentSize = (int)RegistryHelper.GetValue(driveKey, "FragmentSize", 5242880);
+					f2.UseTransferAcceleration = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "UseTransferAcceleration", 0));
+					f2.AdfsStsEndpoint = (string)RegistryHelper.GetValue(driveKey, "ADFSSTSEndpoint", "");
+					f2.AdfsRelyingParty = (string)RegistryHelper.GetValue(driveKey, "ADFSRelyingParty", "");
+					f2.AdfsAuthScheme = (int)RegistryHelper.GetValue(driveKey, "ADFSAuthScheme", 5);
+					f2.AdfsUser = (string)RegistryHelper.GetValue(driveKey, "ADFSUser", "");
+					f2.AdfsPassword = (string)RegistryHelper.GetValue(driveKey, "ADFSPassword", "");
+					f2.AssumeRoleArn = (string)RegistryHelper.GetValue(driveKey, "AssumeRoleARN", "");
+					f2.AssumeRolePrincipalArn = (string)RegistryHelper.GetValue(driveKey, "AssumeRolePrincipalARN", "");
+					f2.AssumeRoleDuration = (int)RegistryHelper.GetValue(driveKey, "AssumeRoleDuration", 0);
+					f2.UseLegacyListObjectsApi = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "UseLegacyListObjectsAPI", 0));
 				}
 				else if (f2.Protocol == ProtocolType.AES) {
-					f2.OpenRemoteFolder = Convert.ToBoolean(RegistryHelper.GetValue(d, "OpenRemoteFolder", 0));
-					f2.AesLocation = (string)RegistryHelper.GetValue(d, "Location", "");
-					f2.AesObscureFilename = (int)RegistryHelper.GetValue(d, "ObscureFilename", AES_OFN_NONE);
-					f2.AesPasswordVerifier = (string)RegistryHelper.GetValue(d, "PasswordVerifier", "");
-					f2.AesSalt = (string)RegistryHelper.GetValue(d, "Salt", "");
-					f2.AesMasterKey = (string)RegistryHelper.GetValue(d, "MasterKey", "");
+					f2.OpenRemoteFolder = Convert.ToBoolean(RegistryHelper.GetValue(driveKey, "OpenRemoteFolder", 0));
+					f2.AesLocation = (string)RegistryHelper.GetValue(driveKey, "Location", "");
+					f2.AesObscureFilename = (int)RegistryHelper.GetValue(driveKey, "ObscureFilename", AES_OFN_NONE);
+					f2.AesPasswordVerifier = (string)RegistryHelper.GetValue(driveKey, "PasswordVerifier", "");
+					f2.AesSalt = (string)RegistryHelper.GetValue(driveKey, "Salt", "");
+					f2.AesMasterKey = (string)RegistryHelper.GetValue(driveKey, "MasterKey", "");
 				}
 
 				Drives.Add(f2);
@@ -1190,8 +1190,8 @@ namespace Sftp {
 			if (p_IncludeDriveSettings) {
 				for (int i = 0; i < Drives.Count; i++) {
 					if (Drives[i].Status == 1) {
-						ConnectionProfile f = p_Profile.FindDrive(Drives[i].Name);
-						if (f == null || !f.IsSameAs(Drives[i])) {
+						ConnectionProfile drive = p_Profile.FindDrive(Drives[i].Name);
+						if (drive == null || !drive.IsSameAs(Drives[i])) {
 							return false;
 						}
 					}
@@ -1271,8 +1271,8 @@ namespace Sftp {
 					// The RunAsService value stored in the map decides which protection mode the
 					// drive secrets are read out with. If it is absent, false is used.
 					bool as2 = (bool)SystemUtilities.GetNestedValue(rr, "RunAsService", false);
-					Dictionary<string, object> d = (Dictionary<string, object>)rr["Drives"];
-					foreach (KeyValuePair<string, object> e in d)
+					Dictionary<string, object> drives = (Dictionary<string, object>)rr["Drives"];
+					foreach (KeyValuePair<string, object> e in drives)
 					{
 						Dictionary<string, object> vals = (Dictionary<string, object>)e.Value;
 						List<string> fields = new List<string>(vals.Keys);
@@ -1294,10 +1294,10 @@ namespace Sftp {
 						// inside the loop. Names are matched without regard to case, so "password"
 						// is treated like "Password".
 						for (int i = 0; i < fields.Count; i++) {
-							string f = fields[i];
+							string field = fields[i];
 							for (int j = 0; j < VALUES_TO_DECRYPT.Length; j++) {
-								if (ByteUtil.EqualsIgnoreCase(f, VALUES_TO_DECRYPT[j])) {
-									vals[f] = ConfigStore.UnprotectString(f, (string)vals[f], as2);
+								if (ByteUtil.EqualsIgnoreCase(field, VALUES_TO_DECRYPT[j])) {
+									vals[field] = ConfigStore.UnprotectString(field, (string)vals[field], as2);
 								}
 							}
 						}
@@ -1342,8 +1342,8 @@ namespace Sftp {
 			if (len.ContainsKey("Drives"))
 			{
 				bool as2 = (bool)SystemUtilities.GetNestedValue(len, "RunAsService", false);
-				Dictionary<string, object> d = (Dictionary<string, object>)len["Drives"];
-				foreach (KeyValuePair<string, object> elem in d)
+				Dictionary<string, object> drives = (Dictionary<string, object>)len["Drives"];
+				foreach (KeyValuePair<string, object> elem in drives)
 				{
 					Dictionary<string, object> vals = (Dictionary<string, object>)elem.Value;
 					List<string> fields = new List<string>(vals.Keys);
@@ -1701,24 +1701,24 @@ namespace Sftp {
 			{
 				for (int i = 0; i < Drives.Count; i++)
 				{
-					ConnectionProfile d = Drives[i];
+					ConnectionProfile drive = Drives[i];
 					// Must be the old mode here. The five calls below turn the stored values back
 					// into plain text under the protection in force when they were saved.
 					RunAsService = !p_NewValue;
-					string str = EncryptValue("Password", d.Password);
-					string certStorePassword = EncryptValue("CertStorePassword", d.CertStorePassword);
-					string securityKeyPin = EncryptValue("SecurityKeyPIN", d.SecurityKeyPin);
-					string secretKey = EncryptValue("SecretKey", d.SecretKey);
-					string masterKey = EncryptValue("MasterKey", d.AesMasterKey);
+					string str = EncryptValue("Password", drive.Password);
+					string certStorePassword = EncryptValue("CertStorePassword", drive.CertStorePassword);
+					string securityKeyPin = EncryptValue("SecurityKeyPIN", drive.SecurityKeyPin);
+					string secretKey = EncryptValue("SecretKey", drive.SecretKey);
+					string masterKey = EncryptValue("MasterKey", drive.AesMasterKey);
 					// Switching to the new mode before the next five calls makes the values come
 					// out protected for the new mode. Swapping these two blocks would protect with
 					// the wrong mode.
 					RunAsService = p_NewValue;
-					d.Password = DecryptValue("Password", str);
-					d.CertStorePassword = DecryptValue("CertStorePassword", certStorePassword);
-					d.SecurityKeyPin = DecryptValue("SecurityKeyPIN", securityKeyPin);
-					d.SecretKey = DecryptValue("SecretKey", secretKey);
-					d.AesMasterKey = DecryptValue("MasterKey", masterKey);
+					drive.Password = DecryptValue("Password", str);
+					drive.CertStorePassword = DecryptValue("CertStorePassword", certStorePassword);
+					drive.SecurityKeyPin = DecryptValue("SecurityKeyPIN", securityKeyPin);
+					drive.SecretKey = DecryptValue("SecretKey", secretKey);
+					drive.AesMasterKey = DecryptValue("MasterKey", masterKey);
 				}
 				// Also covers the case of no drives, where the loop never runs but the mode must
 				// still change.

@@ -11,8 +11,8 @@ namespace Sftp
 			return MemberwiseClone();
 		}
 
-		public virtual bool Equals2(object a) {
-			return base.Equals(a);
+		public virtual bool Equals2(object obj) {
+			return base.Equals(obj);
 		}
 
 		public override int GetHashCode() {
@@ -27,6 +27,6 @@ namespace Sftp
 		}
 		
 		/// <summary> Copies the properties from the given object. </summary>
-		public virtual void CopyFrom(CloneableBase a) {}
+		public virtual void CopyFrom(CloneableBase source) {}
 	}
 }

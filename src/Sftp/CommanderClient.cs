@@ -373,10 +373,10 @@ namespace Sftp
         message += System.Environment.NewLine;
       }
       string dt,ll;
-      DateTime d = System.DateTime.Now;
+      DateTime now = System.DateTime.Now;
       // "/" in a custom format is the current culture's date separator, so the separator can
       // differ by machine. The time is local time.
-      dt = d.ToString("[MM/dd/yyyy HH:mm:ss]");
+      dt = now.ToString("[MM/dd/yyyy HH:mm:ss]");
       ll = (logLevel >= 0 && logLevel < LevelPrefixes.Length ? LevelPrefixes[logLevel] : "");
       // The thread id is zero-padded to 3 digits: 7 gives [TID=007], while 1234 stays 1234.
       // Example: "[MM/dd/yyyy HH:mm:ss] [TID=007] [INFO ] text" followed by a newline.

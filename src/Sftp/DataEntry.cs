@@ -8,10 +8,10 @@ namespace Sftp
 
 		public DataEntry() {}
 
-		public DataEntry(string a, byte[] b, bool c) {
-			_name = a;
-			_data = b;
-			_enabled = c;
+		public DataEntry(string name, byte[] data, bool enabled) {
+			_name = name;
+			_data = data;
+			_enabled = enabled;
 		}
 
 		public string GetName() {
@@ -30,16 +30,16 @@ namespace Sftp
 		/// Stores the result of ByteUtil.Clone, not the given reference itself. The constructor
 		/// stores b as given.
 		/// </summary>
-		public void SetData(byte[] a) {
-			_data = ByteUtil.Clone(a);
+		public void SetData(byte[] data) {
+			_data = ByteUtil.Clone(data);
 		}
 
-		public void SetEnabled(bool a) {
-			_enabled = a;
+		public void SetEnabled(bool enabled) {
+			_enabled = enabled;
 		}
 
-		public void SetName(string a) {
-			_name = a;
+		public void SetName(string name) {
+			_name = name;
 		}
 
 		/// <summary>

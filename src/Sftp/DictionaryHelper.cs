@@ -10,35 +10,35 @@ namespace Sftp
 	/// </summary>
 	internal class DictionaryHelper : Certificates.PlatformUtil
 	{
-		public static void Put(IDictionary d, object key, object value) { SyncedSet(d, key, value); }
+		public static void Put(IDictionary dictionary, object key, object value) { SyncedSet(dictionary, key, value); }
 
-		public static void Set(IDictionary d, object key, object value) { SyncedSet(d, key, value); }
+		public static void Set(IDictionary dictionary, object key, object value) { SyncedSet(dictionary, key, value); }
 
-		public static void SetValue(IDictionary d, object key, object value) { SyncedSet(d, key, value); }
+		public static void SetValue(IDictionary dictionary, object key, object value) { SyncedSet(dictionary, key, value); }
 
-		public static void SetHashtableValue(IDictionary d, object key, object value) { SyncedSet(d, key, value); }
+		public static void SetHashtableValue(IDictionary dictionary, object key, object value) { SyncedSet(dictionary, key, value); }
 
-		public static void Add(IDictionary d, object key, object value) { SyncedSet(d, key, value); }
+		public static void Add(IDictionary dictionary, object key, object value) { SyncedSet(dictionary, key, value); }
 
-		public static void _RUd(IDictionary d, object key, object value) { SyncedSet(d, key, value); }
+		public static void _RUd(IDictionary dictionary, object key, object value) { SyncedSet(dictionary, key, value); }
 
-		public static object Get(IDictionary d, object key) { return SyncedGet(d, key); }
+		public static object Get(IDictionary dictionary, object key) { return SyncedGet(dictionary, key); }
 
-		public static object GetValue(IDictionary d, object key) { return SyncedGet(d, key); }
+		public static object GetValue(IDictionary dictionary, object key) { return SyncedGet(dictionary, key); }
 
-		public static object GetHashtableValue(IDictionary d, object key) { return SyncedGet(d, key); }
+		public static object GetHashtableValue(IDictionary dictionary, object key) { return SyncedGet(dictionary, key); }
 
-		public static object _rYB(IDictionary d, object key) { return SyncedGet(d, key); }
+		public static object _rYB(IDictionary dictionary, object key) { return SyncedGet(dictionary, key); }
 
-		public static bool ContainsKey(IDictionary d, object key) { return SyncedContains(d, key); }
+		public static bool ContainsKey(IDictionary dictionary, object key) { return SyncedContains(dictionary, key); }
 
-		public static int Count(IDictionary d) { return DictionaryCount(d); }
+		public static int Count(IDictionary dictionary) { return DictionaryCount(dictionary); }
 
-		public static IEnumerator GetKeys(IDictionary d) { return DictionaryKeys(d); }
+		public static IEnumerator GetKeys(IDictionary dictionary) { return DictionaryKeys(dictionary); }
 
-		public static IEnumerator Keys(IDictionary d) { return DictionaryKeys(d); }
+		public static IEnumerator Keys(IDictionary dictionary) { return DictionaryKeys(dictionary); }
 
-		public static IEnumerator GetKeyEnumerator(IDictionary d) { return DictionaryKeys(d); }
+		public static IEnumerator GetKeyEnumerator(IDictionary dictionary) { return DictionaryKeys(dictionary); }
 
 		public static Thread _iXd() { return CurrentThread(); }
 

@@ -37,9 +37,9 @@ namespace Sftp
 		private int logLevel = 1;
 
 
-		protected internal void SetUseMasterThread(bool a)
+		protected internal void SetUseMasterThread(bool value)
 		{
-			useMasterThread = a;
+			useMasterThread = value;
 		}
 
 
@@ -53,19 +53,19 @@ namespace Sftp
 		/// Pushes the current master thread onto the stack before replacing it, so
 		/// RestorePreviousThread can bring it back. Switching to the same thread pushes nothing.
 		/// </summary>
-		internal void SwitchThread(Thread a)
+		internal void SwitchThread(Thread thread)
 		{
-			if (MasterThread != a)
+			if (MasterThread != thread)
 			{
 				threadStack.Add(MasterThread);
-				MasterThread = a;
+				MasterThread = thread;
 			}
 		}
 
 
-		protected internal void SetSynchronizeEvents(bool a)
+		protected internal void SetSynchronizeEvents(bool value)
 		{
-			SynchronizeEvents = a;
+			SynchronizeEvents = value;
 		}
 
 
@@ -81,12 +81,12 @@ namespace Sftp
 		}
 
 
-		public virtual void SetLogLevel(int a)
+		public virtual void SetLogLevel(int value)
 		{
-			logLevel = a;
+			logLevel = value;
 		}
 
-		internal ExpectSession(object a) : base(a)
+		internal ExpectSession(object syncRoot) : base(syncRoot)
 		{
 			try
 			{
@@ -147,9 +147,9 @@ namespace Sftp
 		}
 
 
-		public void SetThreadCulture(string a)
+		public void SetThreadCulture(string value)
 		{
-			threadCulture = a;
+			threadCulture = value;
 		}
 
 
@@ -159,73 +159,73 @@ namespace Sftp
 		}
 
 
-		public void SetThreadUICulture(string a)
+		public void SetThreadUICulture(string value)
 		{
-			threadUICulture = a;
+			threadUICulture = value;
 		}
 
 
-		protected internal override string GetOrSetOption(ConfigAccessor a)
+		protected internal override string GetOrSetOption(ConfigAccessor option)
 		{
-		    if (a.NameEquals("AbsoluteTimeout"))
+		    if (option.NameEquals("AbsoluteTimeout"))
 		    {
-                if (a.IsBareName())
+                if (option.IsBareName())
                 {
                     return "" + GetAbsoluteTimeout();
                 }
-                SetAbsoluteTimeout(a.GetBoolValue());
+                SetAbsoluteTimeout(option.GetBoolValue());
                 return "";
 		    }
-		    if (a.NameEquals("UseMasterThread"))
+		    if (option.NameEquals("UseMasterThread"))
 		    {
-                if (a.IsBareName())
+                if (option.IsBareName())
                 {
                     return "" + GetUseMasterThread();
                 }
-                SetUseMasterThread(a.GetBoolValue());
+                SetUseMasterThread(option.GetBoolValue());
                 return "";
 		    }
-		    if (a.NameEquals("SynchronizeEvents"))
+		    if (option.NameEquals("SynchronizeEvents"))
 		    {
-                if (a.IsBareName())
+                if (option.IsBareName())
                 {
                     return "" + GetSynchronizeEvents();
                 }
-                SetSynchronizeEvents(a.GetBoolValue());
+                SetSynchronizeEvents(option.GetBoolValue());
                 return "";
 		    }
-		    if (a.NameEquals("TimeoutInMilliseconds"))
+		    if (option.NameEquals("TimeoutInMilliseconds"))
 		    {
-                if (a.IsBareName())
+                if (option.IsBareName())
                 {
                     return "" + (TimeoutMultiplier == 1);
                 }
                 // When millisecond mode is on, timeout counts are treated as milliseconds.
                 // Otherwise they are treated as seconds.
-                TimeoutMultiplier = a.GetBoolValue() ? 1 : 1000;
+                TimeoutMultiplier = option.GetBoolValue() ? 1 : 1000;
                 return "";
 		    }
-		    if (a.NameEquals("GuiAvailable"))
+		    if (option.NameEquals("GuiAvailable"))
 		    {
-                if (a.IsBareName())
+                if (option.IsBareName())
                 {
                     return "" + IsGuiAvailable();
                 }
-                SetGuiAvailable(a.GetBoolValue());
+                SetGuiAvailable(option.GetBoolValue());
                 return "";
 		    }
-		    if (a.NameEquals("RecordToFile"))
+		    if (option.NameEquals("RecordToFile"))
 		    {
-                if (a.IsBareName())
+                if (option.IsBareName())
                 {
                     return GetRecordFile();
                 }
-                SetRecordFile(a.GetRawValue());
+                SetRecordFile(option.GetRawValue());
                 return "";
 		    }
-		    if (a.NameEquals("RecordToString"))
+		    if (option.NameEquals("RecordToString"))
 		    {
-                if (a.IsBareName())
+                if (option.IsBareName())
                 {
                     return StringRecorder != null ? ByteUtil.DecodeText(StringRecorder.ToArray()) : "";
                 }
@@ -233,63 +233,63 @@ namespace Sftp
                 {
                     // Any value other than "on" turns string recording off and discards the
                     // buffer.
-                    StringRecorder = ByteUtil.EqualsIgnoreCase(a.GetValue(), "on") ? new ByteBuffer() : null;
+                    StringRecorder = ByteUtil.EqualsIgnoreCase(option.GetValue(), "on") ? new ByteBuffer() : null;
                     return "";
                 }
 		    }
-		    if (a.NameEquals("UseCustomAWTEventQueue"))
+		    if (option.NameEquals("UseCustomAWTEventQueue"))
 		    {
-                if (a.IsBareName())
+                if (option.IsBareName())
                 {
                     return "" + GetUseCustomAwtQueue();
                 }
-                SetUseCustomAwtQueue(a.GetBoolValue());
+                SetUseCustomAwtQueue(option.GetBoolValue());
                 return "";
 		    }
-		    if (a.NameEquals("ThreadCulture"))
+		    if (option.NameEquals("ThreadCulture"))
 		    {
-                if (a.IsBareName())
+                if (option.IsBareName())
                 {
                     return GetThreadCulture();
                 }
-                SetThreadCulture(a.GetRawValue());
+                SetThreadCulture(option.GetRawValue());
                 return "";
 		    }
-		    if (a.NameEquals("ThreadUICulture"))
+		    if (option.NameEquals("ThreadUICulture"))
 		    {
-                if (a.IsBareName())
+                if (option.IsBareName())
                 {
                     return GetThreadUICulture();
                 }
-                SetThreadUICulture(a.GetRawValue());
+                SetThreadUICulture(option.GetRawValue());
                 return "";
 		    }
-		    if (a.NameEquals("UseDaemonThreads"))
+		    if (option.NameEquals("UseDaemonThreads"))
 		    {
-                if (a.IsBareName())
+                if (option.IsBareName())
                 {
                     return "" + UseDaemonThreads;
                 }
-                UseDaemonThreads = a.GetBoolValue();
+                UseDaemonThreads = option.GetBoolValue();
                 return "";
 		    }
-		    if (a.NameEquals("LogLevel"))
+		    if (option.NameEquals("LogLevel"))
 		    {
-                if (a.IsBareName())
+                if (option.IsBareName())
                 {
                     return "" + GetLogLevel();
                 }
-                SetLogLevel(a.GetIntValue());
+                SetLogLevel(option.GetIntValue());
                 return "";
 		    }
 
-		    return base.GetOrSetOption(a);
+		    return base.GetOrSetOption(option);
 		}
 
 
-		public virtual void SetAbsoluteTimeout(bool a)
+		public virtual void SetAbsoluteTimeout(bool value)
 		{
-			AbsoluteTimeoutEnabled = a;
+			AbsoluteTimeoutEnabled = value;
 		}
 
 
@@ -299,9 +299,9 @@ namespace Sftp
 		}
 
 
-		public void SetRecordFile(string a)
+		public void SetRecordFile(string value)
 		{
-			recordFile = a;
+			recordFile = value;
 		}
 
 
@@ -311,17 +311,17 @@ namespace Sftp
 		}
 
 
-		public virtual void SetTimeoutCount(int a)
+		public virtual void SetTimeoutCount(int value)
 		{
 			lock (syncObject)
 			{
 				// The value is clamped at 2147483 so that multiplying it by the default multiplier
 				// of 1000 still fits in an int.
-				if (a > 2147483)
+				if (value > 2147483)
 				{
-					a = 2147483;
+					value = 2147483;
 				}
-				TimeoutCount = a;
+				TimeoutCount = value;
 				DictionaryHelper.PulseAll(syncObject);
 			}
 		}
@@ -333,15 +333,15 @@ namespace Sftp
 		}
 
 
-		public void SetExpectTimeout(int a)
+		public void SetExpectTimeout(int value)
 		{
-			ExpectTimeout = a;
+			ExpectTimeout = value;
 			StartMatchClock();
-			OnTimeoutChanged(a);
+			OnTimeoutChanged(value);
 		}
 
 
-		protected internal virtual void OnTimeoutChanged(int a)
+		protected internal virtual void OnTimeoutChanged(int timeout)
 		{
 		}
 
@@ -358,9 +358,9 @@ namespace Sftp
 		}
 
 
-		public void SetUseCustomAwtQueue(bool a)
+		public void SetUseCustomAwtQueue(bool value)
 		{
-			useCustomAwtQueue = a;
+			useCustomAwtQueue = value;
 		}
 
 
@@ -449,10 +449,10 @@ namespace Sftp
 		internal static string[] RoleNames = new string[]{"CLIENT", "SERVER", "INFO"};
 
 
-		public override void OnInterruptChanged(bool a)
+		public override void OnInterruptChanged(bool disposing)
 		{
 			// Interrupts only when the flag is being set and isDisposed is false.
-			if (a && !isDisposed)
+			if (disposing && !isDisposed)
 			{
 				InterruptSession();
 			}
@@ -469,13 +469,13 @@ namespace Sftp
 		}
 
 
-		public override void SetGuiAvailable(bool a)
+		public override void SetGuiAvailable(bool value)
 		{
 			lock (syncObject)
 			{
 			    // A GUI is never reported as available when an HttpContext exists, even if the
 			    // caller asks for one.
-			    guiAvailable = a && GetCachedHttpContext() == null;
+			    guiAvailable = value && GetCachedHttpContext() == null;
 			}
 		}
 
@@ -509,18 +509,18 @@ namespace Sftp
 			// Works out the milliseconds left before the overall timeout expires. Example: with
 			// TimeoutCount 30 and a multiplier of 1000, the deadline is LastExpectTicks + 30000.
 			// When no timeout clock is running, the wait is a fixed 100.
-			int a = LastExpectTicks == 0L ? 100 : (int)((LastExpectTicks + (TimeoutCount * TimeoutMultiplier)) - Runtime2.BufferOps.CurrentMillis());
-			WaitAndPump(a);
+			int millisecondsLeft = LastExpectTicks == 0L ? 100 : (int)((LastExpectTicks + (TimeoutCount * TimeoutMultiplier)) - Runtime2.BufferOps.CurrentMillis());
+			WaitAndPump(millisecondsLeft);
 		}
 
 
-		internal virtual void WaitAndPump(int a)
+		internal virtual void WaitAndPump(int timeout)
 		{
 			lock (syncObject)
 			{
 				// A negative wait means the deadline has already passed, so this raises a timeout
 				// error (code 201) instead of waiting.
-				if (a < 0)
+				if (timeout < 0)
 				{
 					throw new CryptoException(201, "Timeout.");
 				}
@@ -532,11 +532,11 @@ namespace Sftp
 				{
 					Application.DoEvents();
 				}
-				if (a > 0)
+				if (timeout > 0)
 				{
 					// Each wait is capped at 20 ms, so the caller has to loop to wait longer. Zero
 					// skips the wait entirely.
-					DictionaryHelper.WaitWithTimeout(syncObject, a > 20 ? 20 : a);
+					DictionaryHelper.WaitWithTimeout(syncObject, timeout > 20 ? 20 : timeout);
 				}
 				ThrowPendingErrors();
 			}
@@ -587,13 +587,13 @@ namespace Sftp
 		}
 
 
-		internal void WriteRecord(byte[] a)
+		internal void WriteRecord(byte[] data)
 		{
 			if (recordWriter != null)
 			{
 				try
 				{
-					recordWriter.Write(a);
+					recordWriter.Write(data);
 				}
 				catch (IOException)
 				{
@@ -602,47 +602,47 @@ namespace Sftp
 			}
 			if (StringRecorder != null)
 			{
-				StringRecorder.Put(a);
+				StringRecorder.Put(data);
 			}
 		}
 
 
-		internal void SendBytes(int a, byte[] b)
+		internal void SendBytes(int role, byte[] data)
 		{
-			SendBytesSegment(a, b, 0, b.Length);
+			SendBytesSegment(role, data, 0, data.Length);
 		}
 
 
-		internal void SendBytesSegment(int a, byte[] b, int c, int d)
+		internal void SendBytesSegment(int role, byte[] data, int offset, int length)
 		{
 			// When neither a record file nor a string recorder is active, nothing is built and
 			// nothing is written.
 			if (!(recordWriter == null && StringRecorder == null))
 			{
-				if (d > 0)
+				if (length > 0)
 				{
 					// Copies only the requested slice before recording. When the slice covers the
 					// whole array, the original array is used without a copy.
-					if (c != 0 || d != b.Length)
+					if (offset != 0 || length != data.Length)
 					{
-						b = ByteUtil.CopyRange(b, c, d);
+						data = ByteUtil.CopyRange(data, offset, length);
 					}
 					// Data with any bare CR or LF is recorded in binary form, so its newlines are
 					// escaped as well.
-					bool e = !HasOnlyCrLfNewlines(b);
-					switch (a)
+					bool binary = !HasOnlyCrLfNewlines(data);
+					switch (role)
 					{
 					// Role 0 (ClientRole) records the traffic as an expect line and role 1
 					// (ServerRole) as a send line. Any other role, including InfoRole, records
 					// nothing.
 					case 0:
 						WriteRecord(ByteUtil.GetAsciiBytes("\r\nexpect -exact \""));
-						WriteEscapedBytes(b, e);
+						WriteEscapedBytes(data, binary);
 						WriteRecord(ByteUtil.GetAsciiBytes("\"\r\n"));
 						break;
 					case 1:
-						WriteRecord(e ? ByteUtil.GetAsciiBytes("\r\nsend -binary \"") : ByteUtil.GetAsciiBytes("\r\nsend -nonewline \""));
-						WriteEscapedBytes(b, e);
+						WriteRecord(binary ? ByteUtil.GetAsciiBytes("\r\nsend -binary \"") : ByteUtil.GetAsciiBytes("\r\nsend -nonewline \""));
+						WriteEscapedBytes(data, binary);
 						WriteRecord(ByteUtil.GetAsciiBytes("\"\r\n"));
 						break;
 					}
@@ -651,14 +651,14 @@ namespace Sftp
 		}
 
 
-		internal void WriteEscapedBytes(byte[] a, bool b)
+		internal void WriteEscapedBytes(byte[] data, bool binary)
 		{
 			byte[] single = new byte[1];
-			for (int i = 0; i < a.Length; i++)
+			for (int i = 0; i < data.Length; i++)
 			{
 				// Each byte is widened to a char, so the range test below works on raw byte values
 				// 0–255 rather than on decoded text.
-				char c = (char) a[i];
+				char c = (char) data[i];
 				// Only printable ASCII from space up to 'z' is written as is; bytes outside that
 				// range become octal escapes. Example: 0x1B gives "\033", 0xFF gives "\377".
 				if (c < ' ' || c > 'z')
@@ -666,13 +666,13 @@ namespace Sftp
 					// In text mode, CR and LF are kept as literal bytes so the recorded script
 					// keeps its line breaks. In binary mode they are escaped like any other
 					// control byte.
-					if (!b && (c == '\r' || c == '\n'))
+					if (!binary && (c == '\r' || c == '\n'))
 					{
-						single[0] = a[i];
+						single[0] = data[i];
 						WriteRecord(single);
 						continue;
 					}
-					int code = a[i];
+					int code = data[i];
 					WriteRecord(ByteUtil.GetAsciiBytes("\\" + ((code >> 6) & 7) + ((code >> 3) & 7) + (code & 7)));
 				}
 				else
@@ -683,7 +683,7 @@ namespace Sftp
 					{
 						WriteRecord(ByteUtil.GetAsciiBytes("\\"));
 					}
-					single[0] = a[i];
+					single[0] = data[i];
 					WriteRecord(single);
 				}
 			}
@@ -694,20 +694,20 @@ namespace Sftp
 		/// Returns true only when every LF directly follows a CR. A lone CR, a CR as the last byte,
 		/// or a bare LF all return false. An empty array returns true.
 		/// </summary>
-		private bool HasOnlyCrLfNewlines(byte[] a)
+		private bool HasOnlyCrLfNewlines(byte[] data)
 		{
-			for (int i = 0; i < a.Length; i++)
+			for (int i = 0; i < data.Length; i++)
 			{
-				if (a[i] == 13)
+				if (data[i] == 13)
 				{
-					if (i + 1 >= a.Length || a[i + 1] != 10)
+					if (i + 1 >= data.Length || data[i + 1] != 10)
 					{
 						return false;
 					}
 					// Skips the LF that has just been matched to its CR.
 					i++;
 				}
-				else if (a[i] == 10)
+				else if (data[i] == 10)
 				{
 					return false;
 				}

@@ -8,10 +8,10 @@ namespace Sftp {
     // NULL (5.2)
     internal class AsnNull : Asn1Value {
         public AsnNull() { TagValue = 5; }
-        public override void Encode(DerStream a) { a.WriteTagOnly(TagValue); }
-        protected internal override int DecodeValue(byte[] a, int b) {
+        public override void Encode(DerStream stream) { stream.WriteTagOnly(TagValue); }
+        protected internal override int DecodeValue(byte[] data, int offset) {
             if(ContentLength != 0) throw new CryptoException(446, "Error decoding: malformed NULL.");
-            return b;
+            return offset;
         }
     }
 
@@ -21,7 +21,7 @@ namespace Sftp {
         internal int Value;
         internal int _0m { get { return Value; } set { Value = value; } }
         public AsnInteger() { TagValue = 2; }
-        public override void Encode(DerStream a) { a.WriteIntegerWithTag(Value, TagValue); }
+        public override void Encode(DerStream stream) { stream.WriteIntegerWithTag(Value, TagValue); }
         protected internal override void ReadContent() {
             // Content longer than four bytes cannot fit in an int, so it is rejected rather than
             // silently truncated.
@@ -40,7 +40,7 @@ namespace Sftp {
     internal class AsnRawInteger : Asn1Value {
         public BigNumber ToBitStringData() { return new BigNumber(1, ContentOctets); }
         public AsnRawInteger() { TagValue = 2; }
-        public override void Encode(DerStream a) { a.WriteIntegerBytesWithTag(ContentOctets, TagValue); }
+        public override void Encode(DerStream stream) { stream.WriteIntegerBytesWithTag(ContentOctets, TagValue); }
     }
 
     // OBJECT IDENTIFIER (5.10)
@@ -48,63 +48,63 @@ namespace Sftp {
         internal string Oid;
         internal string _pPA { get { return Oid; } set { Oid = value; } }
         public AsnObjectIdentifier() { TagValue = 6; }
-        public override void Encode(DerStream a) { a.WriteOidStringWithTag(Oid, TagValue); }
+        public override void Encode(DerStream stream) { stream.WriteOidStringWithTag(Oid, TagValue); }
         protected internal override void ReadContent() { Oid = JoinSubidentifiers(DecodeSubidentifiers()); }
         private int[] DecodeSubidentifiers() {
-            int a;
+            int value;
 
             // Slot zero is left free so that the first encoded value, which packs two arcs, can be
             // split into slots zero and one afterwards.
-            int b = 1;
-            int[] c = new int[255];
+            int count = 1;
+            int[] subidentifiers = new int[255];
             // An empty identifier has no first subidentifier to split, so it is refused before any
             // reading starts.
             if(ContentLength == 0) throw new CryptoException(446, "Error decoding.");
 
-            int d = 0;
-            int e = ContentLength;
+            int position = 0;
+            int remaining = ContentLength;
             int o;
-            while(e > 0) {
-                a = 0;
+            while(remaining > 0) {
+                value = 0;
                 do {
-                    o = ContentOctets[d++] & 255;
+                    o = ContentOctets[position++] & 255;
                     // Rejects a subidentifier whose top seven bits are already set, since one more
                     // seven-bit shift would overflow the int accumulator.
-                    if((a & 4261412864L) != 0) throw new CryptoException(446, "Error decoding: subidentifier too loong.");
+                    if((value & 4261412864L) != 0) throw new CryptoException(446, "Error decoding: subidentifier too loong.");
                     // Each byte contributes its low seven bits, and the high bit only marks that
                     // another byte follows. For example 0x81 0x00 decodes to 128.
-                    a = (a << 7) + (o & -129);
-                    e--;
+                    value = (value << 7) + (o & -129);
+                    remaining--;
                 } while((o & 128) != 0);
                 // The buffer holds 255 slots including the reserved first one, so at most 254
                 // encoded subidentifiers are accepted.
-                if(b == 255) throw new CryptoException(446, "Error decoding: MaxObjID value (" + 255 + ") has been reached.");
-                c[b++] = a;
+                if(count == 255) throw new CryptoException(446, "Error decoding: MaxObjID value (" + 255 + ") has been reached.");
+                subidentifiers[count++] = value;
             }
 
-            int[] p = new int[b];
-            Runtime2.BufferOps.CopyArray(c, 0, p, 0, b);
+            int[] p = new int[count];
+            Runtime2.BufferOps.CopyArray(subidentifiers, 0, p, 0, count);
 
             // The first encoded subidentifier packs the first two arcs as X*40+Y. For example 42
             // splits into 1 and 2. Values of 80 or more come out with a first arc above 2 under
             // this arithmetic.
-            a = p[1];
-            p[0] = a / 40;
-            p[1] = a % 40;
+            value = p[1];
+            p[0] = value / 40;
+            p[1] = value % 40;
 
             return p;
         }
-        private static string JoinSubidentifiers(int[] a) {
-            StringBuilder b = new StringBuilder();
+        private static string JoinSubidentifiers(int[] subidentifiers) {
+            StringBuilder builder = new StringBuilder();
 
-            for(int c = a.Length, d = 0; d < c; ++d) {
+            for(int count = subidentifiers.Length, d = 0; d < count; ++d) {
                 // Masking with 0xFFFFFFFF prints the int as an unsigned value, so no minus sign
                 // appears.
-                b.Append(4294967295L & a[d]);
-                if(d < c - 1) b.Append('.');
+                builder.Append(4294967295L & subidentifiers[d]);
+                if(d < count - 1) builder.Append('.');
             }
 
-            return b.ToString();
+            return builder.ToString();
         }
     }
 
@@ -112,11 +112,11 @@ namespace Sftp {
     internal class AsnPrintableString : Asn1Value {
         internal string Text = "";
         public AsnPrintableString() { TagValue = 19; }
-        public AsnPrintableString(string a) {
+        public AsnPrintableString(string text) {
             TagValue = 19;
-            this.Text = a;
+            this.Text = text;
         }
-        public override void Encode(DerStream a) { a.WriteContentWithTag(ByteUtil.GetAsciiBytes(Text), TagValue); }
+        public override void Encode(DerStream stream) { stream.WriteContentWithTag(ByteUtil.GetAsciiBytes(Text), TagValue); }
         protected internal override void ReadContent() { Text = ByteUtil.DecodeText(ContentOctets); }
     }
 
@@ -129,9 +129,9 @@ namespace Sftp {
             TagValue = 23;
             SetCheckTagOnDecode(false);
         }
-        public AsnUtcTime(string a) {
+        public AsnUtcTime(string timeText) {
             TagValue = 23;
-            this.TimeText = a;
+            this.TimeText = timeText;
             SetCheckTagOnDecode(false);
         }
 
@@ -147,21 +147,21 @@ namespace Sftp {
         }
 
         private static string GetCurrentTimeText() {
-            string a, b;
+            string utcTime, generalizedTime;
 
-            DateTime c = DateTime.UtcNow;
-            a = c.ToString("yyMMddHHmmss", System.Globalization.DateTimeFormatInfo.InvariantInfo) + "Z";
+            DateTime utcTimeNow = DateTime.UtcNow;
+            utcTime = utcTimeNow.ToString("yyMMddHHmmss", System.Globalization.DateTimeFormatInfo.InvariantInfo) + "Z";
 
-            DateTime d = DateTime.UtcNow;
-            b = d.ToString("yyyyMMddHHmmss", System.Globalization.DateTimeFormatInfo.InvariantInfo) + "Z";
+            DateTime generalizedTimeNow = DateTime.UtcNow;
+            generalizedTime = generalizedTimeNow.ToString("yyyyMMddHHmmss", System.Globalization.DateTimeFormatInfo.InvariantInfo) + "Z";
 
             // Before 2050 the two-digit UTCTime form is returned, and from 2050 on the four-digit
             // GeneralizedTime form is used. SetToCurrentTime relies on the length, 13 or 15
             // characters, to pick tag 23 or 24.
             if (DateTime.UtcNow.Year < 2050)
-                return a;
+                return utcTime;
 
-            return b;
+            return generalizedTime;
         }
 
 
@@ -173,10 +173,10 @@ namespace Sftp {
             if(TagValue == 23 && TimeText.Length == 13) {
                 // UTCTime - YYMMDDHHMMSS + TZD = YYYYMMDDHHMMSSTZD
                 // 1950->2049
-                string a = ByteUtil.Substring(TimeText, 0, 2);
+                string twoDigitYear = ByteUtil.Substring(TimeText, 0, 2);
                 // Two-digit years below 50 map to the 2000s and the rest to the 1900s. For example
                 // "491231235959Z" gives 2049 and "500101000000Z" gives 1950.
-                if(int.Parse(a) < 50)
+                if(int.Parse(twoDigitYear) < 50)
                     time = "20" + TimeText;
                 else
                     time = "19" + TimeText;
@@ -196,7 +196,7 @@ namespace Sftp {
             return ByteUtil.TrimTrailing(time, new char[] { 'Z' });
         }
 
-        public override void Encode(DerStream a) { a.WriteContentWithTag(ByteUtil.GetAsciiBytes(TimeText), TagValue); }
+        public override void Encode(DerStream stream) { stream.WriteContentWithTag(ByteUtil.GetAsciiBytes(TimeText), TagValue); }
         protected internal override void ReadContent() {
             TimeText = ByteUtil.DecodeText(ContentOctets);
             // After decoding, the received tag replaces the default, so a GeneralizedTime read
@@ -208,11 +208,11 @@ namespace Sftp {
     // OCTET STRING (5.8)
     internal class AsnOctetString : Asn1Value {
         public AsnOctetString() { TagValue = 4; }
-        public AsnOctetString(byte[] a) {
+        public AsnOctetString(byte[] content) {
             TagValue = 4;
-            ContentOctets = a;
+            ContentOctets = content;
         }
-        public override void Encode(DerStream a) { a.WriteContentWithTag(ContentOctets, TagValue); }
+        public override void Encode(DerStream stream) { stream.WriteContentWithTag(ContentOctets, TagValue); }
     }
 
     // IA5String
@@ -225,13 +225,13 @@ namespace Sftp {
         public AsnUtf8String() {
             TagValue = 12;
         }
-        public AsnUtf8String(byte[] a) {
+        public AsnUtf8String(byte[] content) {
             TagValue = 12;
-            ContentOctets = a;
+            ContentOctets = content;
         }
 
-        public override void Encode(DerStream a) {
-            a.WriteContentWithTag(ContentOctets, TagValue);
+        public override void Encode(DerStream stream) {
+            stream.WriteContentWithTag(ContentOctets, TagValue);
         }
     }
 
@@ -240,13 +240,13 @@ namespace Sftp {
         public AsnBitString() {
             TagValue = 3;
         }
-        public AsnBitString(byte[] a) {
+        public AsnBitString(byte[] content) {
             TagValue = 3;
-            ContentOctets = a;
+            ContentOctets = content;
         }
 
-        public override void Encode(DerStream a) {
-            a.WriteBitStringBytes(ContentOctets, TagValue);
+        public override void Encode(DerStream stream) {
+            stream.WriteBitStringBytes(ContentOctets, TagValue);
         }
     }
 
@@ -262,56 +262,56 @@ namespace Sftp {
 
         internal Runtime2.ObjectList children = new Runtime2.ObjectList();
         public AsnConstructed() { TagValue = 49; }
-        public void AddChild(Asn1Value a) { children.Add(a); }
+        public void AddChild(Asn1Value child) { children.Add(child); }
         public int GetChildCount() { return children.Count; }
-        public Asn1Value GetChild(int a) { return (Asn1Value)children[a]; }
+        public Asn1Value GetChild(int index) { return (Asn1Value)children[index]; }
 
-        protected internal override int DecodeValue(byte[] a, int b) {
+        protected internal override int DecodeValue(byte[] data, int offset) {
             // Decoding may arrive in several chunks. When a child is not yet complete the method
             // returns early, and the next call resumes that same last child instead of creating a
             // new one.
             while(!IsComplete) {
-                Asn1Value c;
+                Asn1Value child;
 
-                int d = children.Count;
+                int childCount = children.Count;
                 // A last child that is still unfinished is resumed rather than replaced, so
                 // partial state carries across calls.
-                if(d > 0 && !GetChild(d - 1).IsComplete) {
-                    c = GetChild(d - 1);
+                if(childCount > 0 && !GetChild(childCount - 1).IsComplete) {
+                    child = GetChild(childCount - 1);
                 }
                 else {
-                    c = CreateChild();
-                    children.Add(c);
+                    child = CreateChild();
+                    children.Add(child);
                 }
 
-                c.SetCheckTagOnDecode(false);
-                b = c.Decode(a, b);
-                if(!c.IsComplete) return b;
+                child.SetCheckTagOnDecode(false);
+                offset = child.Decode(data, offset);
+                if(!child.IsComplete) return offset;
 
                 // The child is finished, so its header plus content length is added to this set's
                 // running total.
-                c.UseDecodedTag();
-                b = AdvanceLength(c.HeaderLength + c.ContentLength, a, b);
+                child.UseDecodedTag();
+                offset = AdvanceLength(child.HeaderLength + child.ContentLength, data, offset);
             }
 
-            return b;
+            return offset;
         }
 
-        protected internal int AdvanceLength(int a, byte[] b, int c) {
-            consumedLength += a;
+        protected internal int AdvanceLength(int length, byte[] data, int offset) {
+            consumedLength += length;
             // With indefinite length the set ends only at two zero bytes, which are consumed here.
             // With definite length it ends once the consumed bytes reach the declared length.
             if(IsIndefinite) {
                 // The bounds check stops the read from running off the buffer when the end marker
                 // has not arrived yet.
-                if(b.Length > c + 1 && ReadByte(b, c) == 0 && ReadByte(b, c + 1) == 0) {
+                if(data.Length > offset + 1 && ReadByte(data, offset) == 0 && ReadByte(data, offset + 1) == 0) {
                     IsComplete = true;
-                    c += 2;
+                    offset += 2;
                 }
             }
             else if(consumedLength >= ContentLength)
                 IsComplete = true;
-            return c;
+            return offset;
         }
     }
 
@@ -326,52 +326,52 @@ namespace Sftp {
         public List<OcspResponse> Responses;
         public List<Extension> Extensions;
 
-        public void ReadFrom(AsnReader a) {
-            a.BeginSequence();
-            while(a.HasMoreChildren()) {
-                int b = a.PeekTag();
+        public void ReadFrom(AsnReader reader) {
+            reader.BeginSequence();
+            while(reader.HasMoreChildren()) {
+                int tag = reader.PeekTag();
                 // Context tags 160, 161 and 162 are [0], [1] and [2] constructed. Any other tag
                 // aborts the whole message.
-                switch(b) {
+                switch(tag) {
                     // [0] requests
                     case 160: {
                             // A list is created only when its tag is seen. A repeated tag appends
                             // to the same list.
                             if(Requests == null) Requests = new List<SingleRequest>();
-                            a.BeginElement(b);
-                            a.BeginSequence();
-                            while(a.HasMoreChildren()) {
-                                SingleRequest c = new SingleRequest();
-                                c.ReadFrom(a);
-                                Requests.Add(c);
+                            reader.BeginElement(tag);
+                            reader.BeginSequence();
+                            while(reader.HasMoreChildren()) {
+                                SingleRequest request = new SingleRequest();
+                                request.ReadFrom(reader);
+                                Requests.Add(request);
                             }
-                            a.EndSequence();
+                            reader.EndSequence();
                             break;
                         }
                     // [1] responses
                     case 161: {
                             if(Responses == null) Responses = new List<OcspResponse>();
-                            a.BeginElement(b);
-                            a.BeginSequence();
-                            while(a.HasMoreChildren()) {
-                                OcspResponse d = new OcspResponse();
-                                d.ReadFrom(a);
-                                Responses.Add(d);
+                            reader.BeginElement(tag);
+                            reader.BeginSequence();
+                            while(reader.HasMoreChildren()) {
+                                OcspResponse response = new OcspResponse();
+                                response.ReadFrom(reader);
+                                Responses.Add(response);
                             }
-                            a.EndSequence();
+                            reader.EndSequence();
                             break;
                         }
                     // [2] extensions
                     case 162: {
                             if(Extensions == null) Extensions = new List<Extension>();
-                            a.BeginElement(b);
-                            a.BeginSequence();
-                            while(a.HasMoreChildren()) {
-                                Extension e = new Extension();
-                                e.ReadFrom(a);
-                                Extensions.Add(e);
+                            reader.BeginElement(tag);
+                            reader.BeginSequence();
+                            while(reader.HasMoreChildren()) {
+                                Extension extension = new Extension();
+                                extension.ReadFrom(reader);
+                                Extensions.Add(extension);
                             }
-                            a.EndSequence();
+                            reader.EndSequence();
                             break;
                         }
                     default:
@@ -379,46 +379,46 @@ namespace Sftp {
                 }
                 // Each tagged element is closed after its inner sequence so the reader is back at
                 // the outer sequence level.
-                a.FinishElement();
+                reader.FinishElement();
             }
-            a.EndSequence();
+            reader.EndSequence();
         }
-        public void WriteTo(AsnWriter a) {
-            a.BeginSequence();
+        public void WriteTo(AsnWriter writer) {
+            writer.BeginSequence();
             // Requests
             if(Requests != null) {
-                a.BeginElement(160);
-                a.BeginSequence();
+                writer.BeginElement(160);
+                writer.BeginSequence();
                 for(int b = 0; b < Requests.Count; ++b) {
-                    SingleRequest c = Requests[b];
-                    c.WriteTo(a);
+                    SingleRequest request = Requests[b];
+                    request.WriteTo(writer);
                 }
-                a.EndSequence();
-                a.EndElement();
+                writer.EndSequence();
+                writer.EndElement();
             }
             // Responses
             if(Responses != null) {
-                a.BeginElement(161);
-                a.BeginSequence();
+                writer.BeginElement(161);
+                writer.BeginSequence();
                 for(int d = 0; d < Responses.Count; ++d) {
-                    OcspResponse e = Responses[d];
-                    e.WriteTo(a);
+                    OcspResponse response = Responses[d];
+                    response.WriteTo(writer);
                 }
-                a.EndSequence();
-                a.EndElement();
+                writer.EndSequence();
+                writer.EndElement();
             }
             // Extensions
             if(Extensions != null) {
-                a.BeginElement(162);
-                a.BeginSequence();
+                writer.BeginElement(162);
+                writer.BeginSequence();
                 for(int o = 0; o < Extensions.Count; ++o) {
                     Extension p = Extensions[o];
-                    p.WriteTo(a);
+                    p.WriteTo(writer);
                 }
-                a.EndSequence();
-                a.EndElement();
+                writer.EndSequence();
+                writer.EndElement();
             }
-            a.EndSequence();
+            writer.EndSequence();
         }
     }
 
@@ -428,35 +428,35 @@ namespace Sftp {
         public byte[] IssuerKeyHash = ConnectionDefaults.NoBytes;
         public byte[] RawEncoding = ConnectionDefaults.NoBytes;
 
-        public void ReadFrom(AsnReader a) {
+        public void ReadFrom(AsnReader reader) {
             // The raw bytes are captured around the whole sequence so WriteTo can replay them
             // exactly.
-            a.BeginRawData();
-            a.BeginSequence();
+            reader.BeginRawData();
+            reader.BeginSequence();
 
-            CertId.ReadFrom(a);
+            CertId.ReadFrom(reader);
 
-            HashAlgorithm.ReadFrom(a);
+            HashAlgorithm.ReadFrom(reader);
 
-            IssuerKeyHash = a.ReadBitString();
+            IssuerKeyHash = reader.ReadBitString();
 
-            a.EndSequence();
+            reader.EndSequence();
 
-            RawEncoding = a.EndRawData();
+            RawEncoding = reader.EndRawData();
         }
-        public void WriteTo(AsnWriter a) {
+        public void WriteTo(AsnWriter writer) {
             // If raw bytes were captured on read they are written unchanged. The fields are only
             // re-encoded when no raw form exists, for example on an object built in code.
             if(RawEncoding.Length > 0) {
-                a.WriteRaw(RawEncoding);
+                writer.WriteRaw(RawEncoding);
                 return;
             }
 
-            a.BeginSequence();
-            CertId.WriteTo(a);
-            HashAlgorithm.WriteTo(a);
-            a.WriteBitString(IssuerKeyHash);
-            a.EndSequence();
+            writer.BeginSequence();
+            CertId.WriteTo(writer);
+            HashAlgorithm.WriteTo(writer);
+            writer.WriteBitString(IssuerKeyHash);
+            writer.EndSequence();
         }
     }
 
@@ -471,40 +471,40 @@ namespace Sftp {
         public int Status;
         public ResponseBytes ResponseBytes;
 
-        public void ReadFrom(AsnReader a) {
-            a.BeginRawData();
-            a.BeginSequence();
-            Status = a.ReadInteger();
+        public void ReadFrom(AsnReader reader) {
+            reader.BeginRawData();
+            reader.BeginSequence();
+            Status = reader.ReadInteger();
 
             // responseBytes is optional. A child with a tag other than [0] is left unread, and the
             // sequence end is then left to the reader.
-            if (a.HasMoreChildren()) {
-                int b = a.PeekTag();
-                if (b == 160) {
-                    a.BeginElement(b);
+            if (reader.HasMoreChildren()) {
+                int tag = reader.PeekTag();
+                if (tag == 160) {
+                    reader.BeginElement(tag);
                     ResponseBytes = new ResponseBytes();
-                    ResponseBytes.ReadFrom(a);
-                    a.FinishElement();
+                    ResponseBytes.ReadFrom(reader);
+                    reader.FinishElement();
                 }
             }
 
-            a.EndSequence();
-            RawEncoding = a.EndRawData();
+            reader.EndSequence();
+            RawEncoding = reader.EndRawData();
         }
-        public void WriteTo(AsnWriter a) {
-            a.BeginSequence();
+        public void WriteTo(AsnWriter writer) {
+            writer.BeginSequence();
 
             // The status is written as ENUMERATED even though it is read with ReadInteger.
-            a.WriteEnumerated(Status);
+            writer.WriteEnumerated(Status);
 
             if(ResponseBytes != null) {
                 // [0] explicit ResponseBytes.
-                a.BeginElement(160);
-                ResponseBytes.WriteTo(a);
-                a.EndElement();
+                writer.BeginElement(160);
+                ResponseBytes.WriteTo(writer);
+                writer.EndElement();
             }
 
-            a.EndSequence();
+            writer.EndSequence();
         }
 
         public string GetStatusMessage() {
@@ -535,20 +535,20 @@ namespace Sftp {
         public string ExtensionId = "";
         public byte[] ExtensionValue = ConnectionDefaults.NoBytes;
 
-        public void ReadFrom(AsnReader a) {
-            a.BeginSequence();
-            ExtensionId = a.ReadObjectIdentifier();
+        public void ReadFrom(AsnReader reader) {
+            reader.BeginSequence();
+            ExtensionId = reader.ReadObjectIdentifier();
             // The whole remaining element is kept raw, so an optional critical flag stays inside
             // these bytes and is replayed by WriteRaw.
-            ExtensionValue = a.ReadWholeElement();
-            a.EndSequence();
+            ExtensionValue = reader.ReadWholeElement();
+            reader.EndSequence();
         }
 
-        public void WriteTo(AsnWriter a) {
-            a.BeginSequence();
-            a.WriteOid(ExtensionId);
-            a.WriteRaw(ExtensionValue);
-            a.EndSequence();
+        public void WriteTo(AsnWriter writer) {
+            writer.BeginSequence();
+            writer.WriteOid(ExtensionId);
+            writer.WriteRaw(ExtensionValue);
+            writer.EndSequence();
         }
     }
 
@@ -566,28 +566,28 @@ namespace Sftp {
 
         public const string BasicResponseType = "1.3.6.1.5.5.7.48.1.1";
 
-        public void ReadFrom(AsnReader a) {
-            a.BeginSequence();
-            ResponseTypeOid = a.ReadObjectIdentifier();
+        public void ReadFrom(AsnReader reader) {
+            reader.BeginSequence();
+            ResponseTypeOid = reader.ReadObjectIdentifier();
             // Only the basic response type is understood. Any other type stops parsing with an
             // exception rather than skipping the content.
             if(ResponseTypeOid.Equals(BasicResponseType)) {
                 // Tag 4 is OCTET STRING, whose content is the encoded basic response read in
                 // place.
-                a.BeginElement(4);
-                BasicResponse.ReadFrom(a);
-                a.FinishElement();
+                reader.BeginElement(4);
+                BasicResponse.ReadFrom(reader);
+                reader.FinishElement();
             }
             else throw new CryptoException(446, "Unsupported OCSP response type: " + ResponseTypeOid);
-            a.EndSequence();
+            reader.EndSequence();
         }
-        public void WriteTo(AsnWriter a) {
-            a.BeginSequence();
-            a.WriteOid(ResponseTypeOid);
-            a.BeginElement(4);
-            BasicResponse.WriteTo(a);
-            a.EndElement();
-            a.EndSequence();
+        public void WriteTo(AsnWriter writer) {
+            writer.BeginSequence();
+            writer.WriteOid(ResponseTypeOid);
+            writer.BeginElement(4);
+            BasicResponse.WriteTo(writer);
+            writer.EndElement();
+            writer.EndSequence();
         }
     }
 
@@ -615,67 +615,67 @@ namespace Sftp {
         public byte[] TbsEncoding;          // encoded tbsResponseData
         public List<Certificate> Certificates;         // certs
 
-        public void ReadFrom(AsnReader a) {
-            a.BeginRawData();
-            a.BeginSequence();
+        public void ReadFrom(AsnReader reader) {
+            reader.BeginRawData();
+            reader.BeginSequence();
 
             // BasicOCSPResponse: tbsResponseData
-            a.BeginRawData();
-            ResponseData.ReadFrom(a);
-            TbsEncoding = a.EndRawData();
+            reader.BeginRawData();
+            ResponseData.ReadFrom(reader);
+            TbsEncoding = reader.EndRawData();
 
             // BasicOCSPResponse: signatureAlgorithm
-            SignatureAlgorithm.ReadFrom(a);
+            SignatureAlgorithm.ReadFrom(reader);
 
             // BasicOCSPResponse: signature
-            Signature = a.ReadBitString();
+            Signature = reader.ReadBitString();
 
-            if(a.HasMoreChildren()) {
+            if(reader.HasMoreChildren()) {
                 // The only optional trailing element is [0] certs. BeginElement(160) expects that
                 // tag on whatever child follows.
-                a.BeginElement(160);
+                reader.BeginElement(160);
                 Certificates = new List<Certificate>();
-                a.BeginSequence();
-                while(a.HasMoreChildren()) {
-                    Certificate b = new Certificate();
-                    b.ReadFrom(a);
-                    Certificates.Add(b);
+                reader.BeginSequence();
+                while(reader.HasMoreChildren()) {
+                    Certificate certificate = new Certificate();
+                    certificate.ReadFrom(reader);
+                    Certificates.Add(certificate);
                 }
-                a.EndSequence();
-                a.FinishElement();
+                reader.EndSequence();
+                reader.FinishElement();
             }
-            a.EndSequence();
+            reader.EndSequence();
 
             // Despite its name, this field holds the encoding of the whole BasicOCSPResponse, and
             // WriteTo replays it in full when it is not empty.
-            CachedTbsBytes = a.EndRawData();
+            CachedTbsBytes = reader.EndRawData();
         }
-        public void WriteTo(AsnWriter a) {
+        public void WriteTo(AsnWriter writer) {
             // Replaying the cached bytes keeps the signed content exactly as received. Field edits
             // after a read are not written out.
             if(CachedTbsBytes.Length > 0) {
-                a.WriteRaw(CachedTbsBytes);
+                writer.WriteRaw(CachedTbsBytes);
                 return;
             }
 
-            a.BeginSequence();
+            writer.BeginSequence();
 
-            ResponseData.WriteTo(a);
-            SignatureAlgorithm.WriteTo(a);
-            a.WriteBitString(Signature);
+            ResponseData.WriteTo(writer);
+            SignatureAlgorithm.WriteTo(writer);
+            writer.WriteBitString(Signature);
 
             if(Certificates != null) {
-                a.BeginElement(160);
-                a.BeginSequence();
+                writer.BeginElement(160);
+                writer.BeginSequence();
                 for(int b = 0; b < Certificates.Count; ++b) {
-                    Certificate c = Certificates[b];
-                    c.WriteTo(a);
+                    Certificate certificate = Certificates[b];
+                    certificate.WriteTo(writer);
                 }
-                a.EndSequence();
-                a.EndElement();
+                writer.EndSequence();
+                writer.EndElement();
             }
 
-            a.EndSequence();
+            writer.EndSequence();
         }
 
         public ResponseData ResponseData = new ResponseData();
@@ -725,102 +725,102 @@ namespace Sftp {
         public List<Extension2> ResponseExtensions = null;
         public List<Extension2> Extensions { get { return ResponseExtensions; } }
 
-        public void ReadFrom(AsnReader a) {
-            a.BeginSequence();
+        public void ReadFrom(AsnReader reader) {
+            reader.BeginSequence();
 
-            int b = a.PeekTag();
+            int tag = reader.PeekTag();
             // The version is present only with tag [0]. Without it v1, stored as 0, is assumed and
             // the current tag is reused for the responder check.
-            if(b == 160) {
+            if(tag == 160) {
                 // Version : INTEGER value of 0 <=> v1
-                a.BeginElement(b);
-                Version = a.ReadInt32();
-                a.FinishElement();
+                reader.BeginElement(tag);
+                Version = reader.ReadInt32();
+                reader.FinishElement();
 
-                b = a.PeekTag();
+                tag = reader.PeekTag();
             }
             else Version = 0;
 
             // ResponderID
-            if(b == 161) {
+            if(tag == 161) {
                 // Name
-                a.BeginElement(b);
+                reader.BeginElement(tag);
                 ResponderName = new X509Name();
-                ResponderName.ReadFrom(a);
-                a.FinishElement();
+                ResponderName.ReadFrom(reader);
+                reader.FinishElement();
             }
-            else if(b == 162) {
+            else if(tag == 162) {
                 // KeyHash
-                a.BeginElement(b);
-                ResponderKeyHash = a.ReadValueBytes();
-                a.FinishElement();
+                reader.BeginElement(tag);
+                ResponderKeyHash = reader.ReadValueBytes();
+                reader.FinishElement();
             }
-            else throw new CryptoException(446, "Unsupported ResponderID type: " + b);
+            else throw new CryptoException(446, "Unsupported ResponderID type: " + tag);
 
-            ProducedAt = a.ReadGeneralizedTimeString();
+            ProducedAt = reader.ReadGeneralizedTimeString();
 
-            a.BeginSequence();
+            reader.BeginSequence();
             // SingleResponse: one per certificate whose status is reported
-            while(a.HasMoreChildren()) {
-                SingleResponse c = new SingleResponse();
-                c.ReadFrom(a);
-                Responses.Add(c);
+            while(reader.HasMoreChildren()) {
+                SingleResponse response = new SingleResponse();
+                response.ReadFrom(reader);
+                Responses.Add(response);
             }
-            a.EndSequence();
+            reader.EndSequence();
 
             // Only [1] is recognised as trailing extensions. Another trailing tag is left for
             // EndSequence to handle.
-            if(a.HasMoreChildren()) {
-                b = a.PeekTag();
-                if(b == 161) {
+            if(reader.HasMoreChildren()) {
+                tag = reader.PeekTag();
+                if(tag == 161) {
                     ResponseExtensions = new List<Extension2>();
-                    a.BeginElement(b);
-                    Extension2.ReadExtensions(a, ResponseExtensions);
-                    a.FinishElement();
+                    reader.BeginElement(tag);
+                    Extension2.ReadExtensions(reader, ResponseExtensions);
+                    reader.FinishElement();
                 }
             }
 
-            a.EndSequence();
+            reader.EndSequence();
         }
-        public void WriteTo(AsnWriter a) {
-            a.BeginSequence();
+        public void WriteTo(AsnWriter writer) {
+            writer.BeginSequence();
 
             // Version 0 is the default and is omitted, as DER requires for DEFAULT values.
             if(Version != 0) {
-                a.BeginElement(160);
-                a.WriteInt32(Version);
-                a.EndElement();
+                writer.BeginElement(160);
+                writer.WriteInt32(Version);
+                writer.EndElement();
             }
             // The name takes precedence when both responder forms are set. When neither is set, no
             // ResponderID is written at all.
             if(ResponderName != null) {
                 // Name
-                a.BeginElement(161);
-                ResponderName.WriteTo(a);
-                a.EndElement();
+                writer.BeginElement(161);
+                ResponderName.WriteTo(writer);
+                writer.EndElement();
             }
             else if(ResponderKeyHash != null) {
-                a.BeginElement(162);
-                a.WriteOctetString(ResponderKeyHash);
-                a.EndElement();
+                writer.BeginElement(162);
+                writer.WriteOctetString(ResponderKeyHash);
+                writer.EndElement();
             }
 
-            a.WriteGeneralizedTime(ProducedAt);
+            writer.WriteGeneralizedTime(ProducedAt);
 
-            a.BeginSequence();
+            writer.BeginSequence();
             for(int b = 0; b < Responses.Count; ++b) {
-                SingleResponse c = Responses[b];
-                c.WriteTo(a);
+                SingleResponse response = Responses[b];
+                response.WriteTo(writer);
             }
-            a.EndSequence();
+            writer.EndSequence();
 
             if(ResponseExtensions != null) {
-                a.BeginElement(161);
-                Extension2.WriteExtensions(ResponseExtensions, a);
-                a.EndElement();
+                writer.BeginElement(161);
+                Extension2.WriteExtensions(ResponseExtensions, writer);
+                writer.EndElement();
             }
 
-            a.EndSequence();
+            writer.EndSequence();
         }
     }
 
@@ -864,102 +864,102 @@ namespace Sftp {
         public CertificateId CertId = new CertificateId();      // CertID
         public string ThisUpdate = "";               // GeneralizedTime
 
-        public void ReadFrom(AsnReader a) {
-            a.BeginSequence();
+        public void ReadFrom(AsnReader reader) {
+            reader.BeginSequence();
 
             // CertID
-            CertId.ReadFrom(a);
+            CertId.ReadFrom(reader);
 
             // CertStatus
-            int b = a.PeekTag();
+            int tag = reader.PeekTag();
             // Tags 128, 161 and 130 are good [0] primitive NULL, revoked [1] constructed and
             // unknown [2] primitive. The good and unknown forms carry no content worth keeping.
-            if(b == 128) {
-                a.BeginElement(b);
-                a.FinishElement();
+            if(tag == 128) {
+                reader.BeginElement(tag);
+                reader.FinishElement();
                 StatusType = StatusGood;
             }
-            else if(b == 161) {
+            else if(tag == 161) {
                 StatusType = StatusRevoked;
                 RevokedDetails = new RevokedInfo();
-                RevokedDetails.ReadFrom(a, b);
+                RevokedDetails.ReadFrom(reader, tag);
             }
-            else if(b == 130) {
-                a.BeginElement(b);
-                a.FinishElement();
+            else if(tag == 130) {
+                reader.BeginElement(tag);
+                reader.FinishElement();
                 StatusType = StatusUnknown;
             }
-            else throw new CryptoException(446, "Unsupported CertStatus type " + b);
+            else throw new CryptoException(446, "Unsupported CertStatus type " + tag);
 
             // Valid; lifetime value in GeneralizedTime; Parsed as string in temporary format
-            ThisUpdate = a.ReadGeneralizedTimeString();
+            ThisUpdate = reader.ReadGeneralizedTimeString();
 
-            if(a.HasMoreChildren()) {
-                b = a.PeekTag();
+            if(reader.HasMoreChildren()) {
+                tag = reader.PeekTag();
                 // nextUpdate
-                if(b == 160) {
-                    a.BeginElement(b);
-                    NextUpdate = a.ReadGeneralizedTimeString();
-                    a.FinishElement();
+                if(tag == 160) {
+                    reader.BeginElement(tag);
+                    NextUpdate = reader.ReadGeneralizedTimeString();
+                    reader.FinishElement();
                 }
 
                 // The tag is re-peeked only when another child exists. Otherwise the previous
                 // value is kept, and it can only match 161 if nextUpdate was absent, which is the
                 // extensions case.
-                if(a.HasMoreChildren())
-                    b = a.PeekTag();
-                if(b == 161) {
-                    a.BeginElement(b);
+                if(reader.HasMoreChildren())
+                    tag = reader.PeekTag();
+                if(tag == 161) {
+                    reader.BeginElement(tag);
                     Extensions = new List<Extension2>();
-                    Extension2.ReadExtensions(a, Extensions);
-                    a.FinishElement();
+                    Extension2.ReadExtensions(reader, Extensions);
+                    reader.FinishElement();
                 }
             }
-            a.EndSequence();
+            reader.EndSequence();
         }
-        public void WriteTo(AsnWriter a) {
-            a.BeginSequence();
+        public void WriteTo(AsnWriter writer) {
+            writer.BeginSequence();
 
             // CertID
-            CertId.WriteTo(a);
+            CertId.WriteTo(writer);
 
             if(StatusType == StatusGood) {
                 // ASN.Implicit/null CertStatus ::= NULL
-                a.BeginElement(128);
-                a.EndElement();
+                writer.BeginElement(128);
+                writer.EndElement();
             }
             else if(StatusType == StatusRevoked) {
                 if(RevokedDetails == null) throw new CryptoException(445, "RevokedInfo must be specified.");
                 // CertStatus
-                RevokedDetails.WriteTagged(a, 161);
+                RevokedDetails.WriteTagged(writer, 161);
             }
             else if(StatusType == StatusUnknown) {
                 // CertStatus ::= unknown ASN.1/NULL
-                AsnWriter c = a;
-                int d = 130;
+                AsnWriter c = writer;
+                int tag = 130;
                 // This writes empty content for the unknown status, as the good status is
                 // written with empty content.
-                byte[] b = new byte[0x0];
-                c.WriteElement(d, b);
+                byte[] content = new byte[0x0];
+                c.WriteElement(tag, content);
             }
             else throw new CryptoException(445, "Unsupported CertStatus " + StatusType);
 
             // Valid; lifetime value in GeneralizedTime; Unparsed as string in temporary format
-            a.WriteGeneralizedTime(ThisUpdate);
+            writer.WriteGeneralizedTime(ThisUpdate);
 
             if(NextUpdate != null) {
-                a.BeginElement(160);
-                a.WriteGeneralizedTime(NextUpdate);
-                a.EndElement();
+                writer.BeginElement(160);
+                writer.WriteGeneralizedTime(NextUpdate);
+                writer.EndElement();
             }
 
             if(Extensions != null) {
-                a.BeginElement(161);
-                Extension2.WriteExtensions(Extensions, a);
-                a.EndElement();
+                writer.BeginElement(161);
+                Extension2.WriteExtensions(Extensions, writer);
+                writer.EndElement();
             }
 
-            a.EndSequence();
+            writer.EndSequence();
         }
     }
 
@@ -979,31 +979,31 @@ namespace Sftp {
         /// The caller passes the tag because revoked status uses implicit [1] inside CertStatus,
         /// while the standalone form uses SEQUENCE (48).
         /// </summary>
-        public void ReadFrom(AsnReader a, int b) {
-            a.BeginElement(b);
-            RevocationTime = a.ReadGeneralizedTimeString();
-            if(a.HasMoreChildren()) {
-                a.BeginElement(160);
+        public void ReadFrom(AsnReader reader, int tag) {
+            reader.BeginElement(tag);
+            RevocationTime = reader.ReadGeneralizedTimeString();
+            if(reader.HasMoreChildren()) {
+                reader.BeginElement(160);
                 // A reason that was absent stays at -1, which WriteTagged treats as "do not
                 // write".
-                RevocationReason = a.ReadInteger();
-                a.FinishElement();
+                RevocationReason = reader.ReadInteger();
+                reader.FinishElement();
             }
-            a.FinishElement();
+            reader.FinishElement();
         }
-        public void ReadSequence(AsnReader a) { ReadFrom(a, 48); }
-        public void WriteSequence(AsnWriter a) { WriteTagged(a, 48); }
-        public void WriteTagged(AsnWriter a, int b) {
-            a.BeginElement(b);
-            a.WriteGeneralizedTime(RevocationTime);
+        public void ReadSequence(AsnReader reader) { ReadFrom(reader, 48); }
+        public void WriteSequence(AsnWriter writer) { WriteTagged(writer, 48); }
+        public void WriteTagged(AsnWriter writer, int tag) {
+            writer.BeginElement(tag);
+            writer.WriteGeneralizedTime(RevocationTime);
             // A negative reason, the default being -1, means no reason was given, so the optional
             // [0] element is omitted.
             if(RevocationReason >= 0) {
-                a.BeginElement(160);
-                a.WriteEnumerated(RevocationReason);
-                a.EndElement();
+                writer.BeginElement(160);
+                writer.WriteEnumerated(RevocationReason);
+                writer.EndElement();
             }
-            a.EndElement();
+            writer.EndElement();
         }
     }
 
@@ -1030,30 +1030,30 @@ namespace Sftp {
         public byte[] IssuerKeyHash = ConnectionDefaults.NoBytes;     // Hash of Issuer's public key
         public byte[] SerialNumber = ConnectionDefaults.NoBytes;     // Certificate Serial Number
 
-        public void ReadFrom(AsnReader a) {
-            a.BeginSequence();
+        public void ReadFrom(AsnReader reader) {
+            reader.BeginSequence();
 
-            HashAlgorithm.ReadFrom(a);
+            HashAlgorithm.ReadFrom(reader);
 
-            IssuerNameHash = a.ReadValueBytes();
-            IssuerKeyHash = a.ReadValueBytes();
+            IssuerNameHash = reader.ReadValueBytes();
+            IssuerKeyHash = reader.ReadValueBytes();
             // The serial number is kept as raw content bytes and written back as INTEGER content,
             // so leading zero or sign bytes survive a round-trip.
-            SerialNumber = a.ReadValueBytes();
+            SerialNumber = reader.ReadValueBytes();
 
-            a.EndSequence();
+            reader.EndSequence();
         }
-        public void WriteTo(AsnWriter a) {
-            a.BeginSequence();
+        public void WriteTo(AsnWriter writer) {
+            writer.BeginSequence();
 
-            HashAlgorithm.WriteTo(a);
+            HashAlgorithm.WriteTo(writer);
 
-            a.WriteOctetString(IssuerNameHash);
-            a.WriteOctetString(IssuerKeyHash);
+            writer.WriteOctetString(IssuerNameHash);
+            writer.WriteOctetString(IssuerKeyHash);
 
-            a.WriteIntegerBytes(SerialNumber);
+            writer.WriteIntegerBytes(SerialNumber);
 
-            a.EndSequence();
+            writer.EndSequence();
         }
     }
 
@@ -1081,84 +1081,84 @@ namespace Sftp {
         public List<ExtensionContainer> Requests;              // SEQUENCE OF entries
         public List<Extension2> ExtensionList;               // Extensions with an explicit tag of [0]
 
-        public void ReadFrom(AsnReader a) {
-            a.BeginSequence();
+        public void ReadFrom(AsnReader reader) {
+            reader.BeginSequence();
 
             // INTEGER
-            int b = a.PeekTag();
+            int tag = reader.PeekTag();
             // Tag 2 is INTEGER. The version is optional and is read only when it comes first.
-            if(b == 2)
-                Version = a.ReadInt32();
+            if(tag == 2)
+                Version = reader.ReadInt32();
 
-            SignatureAlgorithm.ReadFrom(a);
-            RequestorName.ReadFrom(a);
+            SignatureAlgorithm.ReadFrom(reader);
+            RequestorName.ReadFrom(reader);
 
-            RequestorTime = a.ReadTimeValue();
+            RequestorTime = reader.ReadTimeValue();
 
-            if(a.HasMoreChildren()) {
-                b = a.PeekTag();
+            if(reader.HasMoreChildren()) {
+                tag = reader.PeekTag();
                 // UTCTime/GeneralizedTime
-                if(b == 23 || b == 24)
-                    ValidityTime = a.ReadTimeValue();
+                if(tag == 23 || tag == 24)
+                    ValidityTime = reader.ReadTimeValue();
 
-                if(a.HasMoreChildren()) {
-                    b = a.PeekTag();
+                if(reader.HasMoreChildren()) {
+                    tag = reader.PeekTag();
                     // SEQUENCE
-                    if(b == 48) {
+                    if(tag == 48) {
                         Requests = new List<ExtensionContainer>();
-                        a.BeginSequence();
-                        while(a.HasMoreChildren()) {
-                            ExtensionContainer c = new ExtensionContainer();
-                            c.ReadFrom(a);
-                            Requests.Add(c);
+                        reader.BeginSequence();
+                        while(reader.HasMoreChildren()) {
+                            ExtensionContainer request = new ExtensionContainer();
+                            request.ReadFrom(reader);
+                            Requests.Add(request);
                         }
-                        a.EndSequence();
+                        reader.EndSequence();
                     }
 
-                    if(a.HasMoreChildren()) {
-                        b = a.PeekTag();
-                        if(b == 160) {
-                            a.BeginElement(b);
+                    if(reader.HasMoreChildren()) {
+                        tag = reader.PeekTag();
+                        if(tag == 160) {
+                            reader.BeginElement(tag);
                             ExtensionList = new List<Extension2>();
-                            Extension2.ReadExtensions(a, ExtensionList);
-                            a.FinishElement();
+                            Extension2.ReadExtensions(reader, ExtensionList);
+                            reader.FinishElement();
                         }
                     }
                 }
             }
-            a.EndSequence();
+            reader.EndSequence();
         }
-        public void WriteTo(AsnWriter a) {
-            a.BeginSequence();
+        public void WriteTo(AsnWriter writer) {
+            writer.BeginSequence();
 
             // The default -1 means the version was absent, so nothing is written and the original
             // layout is kept.
             if(Version >= 0)
-                a.WriteInt32(Version);
+                writer.WriteInt32(Version);
 
-            SignatureAlgorithm.WriteTo(a);
-            RequestorName.WriteTo(a);
+            SignatureAlgorithm.WriteTo(writer);
+            RequestorName.WriteTo(writer);
 
-            a.WriteTimeObject(RequestorTime);
+            writer.WriteTimeObject(RequestorTime);
             if(ValidityTime != null)
-                a.WriteTimeObject(ValidityTime);
+                writer.WriteTimeObject(ValidityTime);
 
             if(Requests != null) {
-                a.BeginSequence();
+                writer.BeginSequence();
                 for(int b = 0; b < Requests.Count; ++b) {
-                    ExtensionContainer c = Requests[b];
-                    c.WriteTo(a);
+                    ExtensionContainer request = Requests[b];
+                    request.WriteTo(writer);
                 }
-                a.EndSequence();
+                writer.EndSequence();
             }
 
             if(ExtensionList != null) {
-                a.BeginElement(160);
-                Extension2.WriteExtensions(ExtensionList, a);
-                a.EndElement();
+                writer.BeginElement(160);
+                Extension2.WriteExtensions(ExtensionList, writer);
+                writer.EndElement();
             }
 
-            a.EndSequence();
+            writer.EndSequence();
         }
     }
 
@@ -1178,61 +1178,61 @@ namespace Sftp {
         public byte[] Parameters; // parameters ANY DEFINED BY algorithm OPTIONAL
         public object ParsedParameters;
 
-        public void ReadFrom(AsnReader a) { ReadWithTag(a, 48); }
-        public void ReadWithTag(AsnReader a, int b) {
-            a.BeginElement(b);
+        public void ReadFrom(AsnReader reader) { ReadWithTag(reader, 48); }
+        public void ReadWithTag(AsnReader reader, int tag) {
+            reader.BeginElement(tag);
 
-            AlgorithmOid = a.ReadObjectIdentifier();
-            if(a.HasMoreChildren()) {
+            AlgorithmOid = reader.ReadObjectIdentifier();
+            if(reader.HasMoreChildren()) {
                 // Tag 5 is NULL. Explicit NULL parameters are stored as an empty array, while
                 // absent parameters are stored as null. WriteWithTag keeps the two apart.
-                if(a.PeekTag() == 5) {
-                    a.ReadNull();
+                if(reader.PeekTag() == 5) {
+                    reader.ReadNull();
                     Parameters = ConnectionDefaults.NoBytes;
                 }
                 else {
-                    Parameters = a.ReadWholeElement();
+                    Parameters = reader.ReadWholeElement();
                     // Only this algorithm identifier gets its parameters parsed into a structured
                     // record. Other algorithms keep raw bytes only.
                     if(AlgorithmOid.Equals("1.2.840.113549.1.1.10")) {
 
-                        TaggedRecord c = new TaggedRecord();
-                        c.ReadFrom(new AsnReader(Parameters));
+                        TaggedRecord pssParameters = new TaggedRecord();
+                        pssParameters.ReadFrom(new AsnReader(Parameters));
 
-                        ParsedParameters = c;
+                        ParsedParameters = pssParameters;
                     }
                 }
             }
             else Parameters = null;
 
-            a.FinishElement();
+            reader.FinishElement();
         }
 
-        public void WriteTo(AsnWriter a) { WriteWithTag(a, 48); }
-        public void WriteWithTag(AsnWriter a, int b) {
-            a.BeginElement(b);
-            a.WriteOid(AlgorithmOid);
+        public void WriteTo(AsnWriter writer) { WriteWithTag(writer, 48); }
+        public void WriteWithTag(AsnWriter writer, int tag) {
+            writer.BeginElement(tag);
+            writer.WriteOid(AlgorithmOid);
 
             // Parsed parameters, when present, are re-encoded and override the raw bytes, so edits
             // to the record are written out.
             if(ParsedParameters != null) {
-                AsnWriter c = new AsnWriter();
+                AsnWriter parametersWriter = new AsnWriter();
                 if(AlgorithmOid.Equals("1.2.840.113549.1.1.10")) {
                     if(ParsedParameters is TaggedRecord)
-                        ((TaggedRecord)ParsedParameters).WriteTo(c);
-                    Parameters = c.GetBytes();
+                        ((TaggedRecord)ParsedParameters).WriteTo(parametersWriter);
+                    Parameters = parametersWriter.GetBytes();
                 }
             }
 
             // Null writes no parameters, empty writes a NULL, and anything else is replayed raw.
             if(Parameters != null) {
                 if(Parameters.Length == 0)
-                    a.WriteNull();
+                    writer.WriteNull();
                 else
-                    a.WriteRaw(Parameters);
+                    writer.WriteRaw(Parameters);
             }
 
-            a.EndElement();
+            writer.EndElement();
         }
     }
 
@@ -1257,52 +1257,52 @@ namespace Sftp {
     internal class DistinguishedName {
         public List<RelativeNameSet> NameEntries = new List<RelativeNameSet>();
 
-        public void ReadFrom(AsnReader a) { ReadWithTag(a, 48); }
-        public void ReadWithTag(AsnReader a, int b) {
-            a.BeginElement(b);
-            while(a.HasMoreChildren()) {
-                RelativeNameSet c = new RelativeNameSet();
-                c.ReadFrom(a);
-                NameEntries.Add(c);
+        public void ReadFrom(AsnReader reader) { ReadWithTag(reader, 48); }
+        public void ReadWithTag(AsnReader reader, int tag) {
+            reader.BeginElement(tag);
+            while(reader.HasMoreChildren()) {
+                RelativeNameSet entry = new RelativeNameSet();
+                entry.ReadFrom(reader);
+                NameEntries.Add(entry);
             }
-            a.FinishElement();
+            reader.FinishElement();
         }
-        public void WriteTo(AsnWriter a) { WriteWithTag(a, 48); }
-        public void WriteWithTag(AsnWriter a, int b) {
-            a.BeginElement(b);
+        public void WriteTo(AsnWriter writer) { WriteWithTag(writer, 48); }
+        public void WriteWithTag(AsnWriter writer, int tag) {
+            writer.BeginElement(tag);
             for(int c = 0; c < NameEntries.Count; ++c) {
-                RelativeNameSet d = NameEntries[c];
-                d.WriteTo(a);
+                RelativeNameSet entry = NameEntries[c];
+                entry.WriteTo(writer);
             }
-            a.EndElement();
+            writer.EndElement();
         }
-        public override bool Equals(object a) {
-            if(!(a is DistinguishedName))
+        public override bool Equals(object obj) {
+            if(!(obj is DistinguishedName))
                 return false;
 
-            DistinguishedName b = (DistinguishedName)a;
+            DistinguishedName other = (DistinguishedName)obj;
 
-            int c = NameEntries.Count;
-            if(b.NameEntries.Count != c)
+            int count = NameEntries.Count;
+            if(other.NameEntries.Count != count)
                 return false;
 
             {
-                bool d;
+                bool found;
                 int e = 0;
-                for(; e < c; ++e) {
+                for(; e < count; ++e) {
                     RelativeNameSet o = NameEntries[e];
 
-                    d = false;
+                    found = false;
                     // The match ignores order: each entry must equal some entry in the other name.
                     // Duplicates are not counted, so [A,A] equals [A,B] only if B equals A.
-                    for(int p = 0; p < c; ++p) {
-                        RelativeNameSet s = b.NameEntries[p];
+                    for(int p = 0; p < count; ++p) {
+                        RelativeNameSet s = other.NameEntries[p];
                         if(o.Equals(s)) {
-                            d = true;
+                            found = true;
                             break;
                         }
                     }
-                    if(!d)
+                    if(!found)
                         return false;
                 }
             }
@@ -1310,11 +1310,11 @@ namespace Sftp {
             return true;
         }
         public override string ToString() { return FormatName(false, false); }
-        public string FormatName(bool a, bool b) {
-            List<RelativeNameSet> c = NameEntries;
-            string d = "";
-            for(int e = 0; e < c.Count; ++e) {
-                RelativeNameSet o = c[e];
+        public string FormatName(bool unknownAsHex, bool reverseOrder) {
+            List<RelativeNameSet> entries = NameEntries;
+            string result = "";
+            for(int e = 0; e < entries.Count; ++e) {
+                RelativeNameSet o = entries[e];
                 List<AttributeTypeAndValue> p = o.Attributes;
                 string s = "";
                 for(int x = 0; x < p.Count; ++x) {
@@ -1331,7 +1331,7 @@ namespace Sftp {
                     }
                     // With the first flag set, unknown types print their raw value in hex with a #
                     // prefix. Otherwise the decoded text is used.
-                    if(!@do && a != false)
+                    if(!@do && unknownAsHex != false)
                         by = "#" + ByteUtil.BytesToHex(y.RawValue);
                     else
                         by = y.Value;
@@ -1341,80 +1341,80 @@ namespace Sftp {
 
                 // The second flag reverses the entry order. For example entries C, O with reversal
                 // print "O, C" instead of "C, O".
-                if(b)
-                    d = s + (d.Length > 0 ? ", " : "") + d;
+                if(reverseOrder)
+                    result = s + (result.Length > 0 ? ", " : "") + result;
                 else
-                    d = d + (d.Length > 0 ? ", " : "") + s;
+                    result = result + (result.Length > 0 ? ", " : "") + s;
             }
-            return d;
+            return result;
         }
 
-        public void ParseName(string a) {
-            Runtime2.TextBuilder b = new Runtime2.TextBuilder();
-            Runtime2.TextBuilder c = new Runtime2.TextBuilder();
-            bool d = true;
-            bool e = false;
+        public void ParseName(string name) {
+            Runtime2.TextBuilder key = new Runtime2.TextBuilder();
+            Runtime2.TextBuilder value = new Runtime2.TextBuilder();
+            bool readingKey = true;
+            bool inQuotes = false;
             bool o = false;
-            for(int p = 0; p < a.Length; ++p) {
-                char s = a[p];
+            for(int p = 0; p < name.Length; ++p) {
+                char s = name[p];
                 // While reading a key, spaces are dropped and the first = switches to value mode.
-                if(d) {
+                if(readingKey) {
                     if(s == '=')
-                        d = false;
+                        readingKey = false;
                     else if(s != ' ')
-                        b.AppendChar(s);
+                        key.AppendChar(s);
                 }
                 else {
                     // Inside quotes a comma does not end the entry, and the quote characters
                     // themselves are kept in the value.
-                    if(e) {
+                    if(inQuotes) {
                         if(s == '"') {
-                            e = false;
-                            c.AppendChar(s);
+                            inQuotes = false;
+                            value.AppendChar(s);
                         }
                         else
-                            c.AppendChar(s);
+                            value.AppendChar(s);
                     }
                     else if(s == '"') {
-                        e = true;
-                        c.AppendChar(s);
+                        inQuotes = true;
+                        value.AppendChar(s);
                     }
                     else if(s == ',') {
-                        d = true;
+                        readingKey = true;
                         o = true;
                     }
                     else
-                        c.AppendChar(s);
+                        value.AppendChar(s);
                     // The last character closes the final entry, so an input with no trailing
                     // comma still adds its last pair. Each pair becomes its own single-attribute
                     // set.
-                    if(p == a.Length - 1)
+                    if(p == name.Length - 1)
                         o = true;
                     if(o) {
                         RelativeNameSet x = new RelativeNameSet();
                         AttributeTypeAndValue y = new AttributeTypeAndValue();
-                        y.TypeOid = b.GetContents();
-                        y.Value = c.GetContents();
+                        y.TypeOid = key.GetContents();
+                        y.Value = value.GetContents();
                         x.Attributes.Add(y);
                         NameEntries.Add(x);
                         o = false;
-                        b = new Runtime2.TextBuilder();
-                        c = new Runtime2.TextBuilder();
+                        key = new Runtime2.TextBuilder();
+                        value = new Runtime2.TextBuilder();
                     }
                 }
             }
         }
-        public static byte[] EncodeName(string a) {
-            DistinguishedName b = new DistinguishedName();
-            b.ParseName(a);
-            AsnWriter c = new AsnWriter();
-            b.WriteWithTag(c, 48);
-            return c.GetBytes();
+        public static byte[] EncodeName(string name) {
+            DistinguishedName distinguishedName = new DistinguishedName();
+            distinguishedName.ParseName(name);
+            AsnWriter writer = new AsnWriter();
+            distinguishedName.WriteWithTag(writer, 48);
+            return writer.GetBytes();
         }
-        public static string DecodeName(byte[] a, bool b, bool c) {
-            DistinguishedName d = new DistinguishedName();
-            d.ReadFrom(new AsnReader(a));
-            return d.FormatName(b, c);
+        public static string DecodeName(byte[] encoded, bool unknownAsHex, bool reverseOrder) {
+            DistinguishedName distinguishedName = new DistinguishedName();
+            distinguishedName.ReadFrom(new AsnReader(encoded));
+            return distinguishedName.FormatName(unknownAsHex, reverseOrder);
         }
     }
 
@@ -1439,22 +1439,22 @@ namespace Sftp {
     internal class RelativeNameSet {
         public List<AttributeTypeAndValue> Attributes = new List<AttributeTypeAndValue>();
 
-        public void ReadFrom(AsnReader a) {
-            a.BeginSet();
-            while(a.HasMoreChildren()) {
-                AttributeTypeAndValue b = new AttributeTypeAndValue();
-                b.ReadFrom(a);
-                Attributes.Add(b);
+        public void ReadFrom(AsnReader reader) {
+            reader.BeginSet();
+            while(reader.HasMoreChildren()) {
+                AttributeTypeAndValue attribute = new AttributeTypeAndValue();
+                attribute.ReadFrom(reader);
+                Attributes.Add(attribute);
             }
-            a.EndSet();
+            reader.EndSet();
         }
-        public void WriteTo(AsnWriter a) {
-            a.BeginSet();
+        public void WriteTo(AsnWriter writer) {
+            writer.BeginSet();
             for(int b = 0; b < Attributes.Count; ++b) {
-                AttributeTypeAndValue c = Attributes[b];
-                c.WriteTo(a);
+                AttributeTypeAndValue attribute = Attributes[b];
+                attribute.WriteTo(writer);
             }
-            a.EndSet();
+            writer.EndSet();
         }
         /// <summary>
         /// Equality Comparer.
@@ -1468,34 +1468,34 @@ namespace Sftp {
         /// 
         /// Note: Does Not verify ordering.
         /// </remarks>
-        public override bool Equals(object a) {
-            if(!(a is RelativeNameSet))
+        public override bool Equals(object obj) {
+            if(!(obj is RelativeNameSet))
                 return false;
 
             // Reference equality is checked only after the type test, so the same instance returns
             // true without scanning.
-            if(this == a)
+            if(this == obj)
                 return true;
 
-            RelativeNameSet b = (RelativeNameSet)a;
+            RelativeNameSet other = (RelativeNameSet)obj;
 
-            int c = Attributes.Count;
-            if(c != b.Attributes.Count)
+            int count = Attributes.Count;
+            if(count != other.Attributes.Count)
                 return false;
             {
-                bool d;
+                bool found;
                 int e = 0;
-                for(; e < c; ++e) {
+                for(; e < count; ++e) {
                     AttributeTypeAndValue o = Attributes[e];
 
-                    d = false;
-                    for(int p = 0; p < c; ++p)
-                        if(o.Equals(b.Attributes[p])) {
-                            d = true;
+                    found = false;
+                    for(int p = 0; p < count; ++p)
+                        if(o.Equals(other.Attributes[p])) {
+                            found = true;
                             break;
                         }
 
-                    if(!d)
+                    if(!found)
                         return false;
                 }
             }

@@ -320,9 +320,9 @@ namespace Sftp
       return base.GetOption(option);
     }
 
-    public byte[] Encrypt( byte[] a, string ktype )
+    public byte[] Encrypt( byte[] payload, string ktype )
     {
-      return m_oSTC.Encrypt(a, ktype);
+      return m_oSTC.Encrypt(payload, ktype);
     }
 
     public string DecryptToString( byte[] publickey, string ktype )
@@ -550,10 +550,10 @@ namespace Sftp
         m_oSW.AddLogEntry(hostkey, hfstring, bbstring, fpstring, ktype, ksize, bCancel);
     }
 
-    public void OnChallenge(string a, string b, string c, string[] d, bool f)
+    public void OnChallenge(string name, string instructions, string prompt, string[] response, bool echo)
     {
       if ( m_oSW != null )
-        m_oSW.AddChainEntry( a, b, c, d, f);
+        m_oSW.AddChainEntry( name, instructions, prompt, response, echo);
     }
 
     public void OnMessageList( string[] v )

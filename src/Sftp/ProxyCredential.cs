@@ -193,9 +193,9 @@ namespace Sftp
             UpdateAuthorization();
         }
 
-        public void SetBypassLocal(bool a)
+        public void SetBypassLocal(bool bypassLocal)
         {
-            m_bypassLocal = a;
+            m_bypassLocal = bypassLocal;
         }
 
         public bool GetBypassLocal()

@@ -83,26 +83,26 @@ namespace Sftp
 
 		/// <summary> 
 		/// Attempts to parse a given string and convert it to DateTime.
-		/// <param name="a">String in one of: Date, Time or DateTime formats</param>
+		/// <param name="text">String in one of: Date, Time or DateTime formats</param>
 		/// </summary>
-		internal static object ParseOrNull(string a) {
+		internal static object ParseOrNull(string text) {
 			try {
 				// Any parse failure returns null instead of throwing. The caller must check for
 				// null.
-				return DateTime.ParseExact(a, TimeStamp.ParseFormats, TimeStamp._formatInfo, DateTimeStyles.AllowWhiteSpaces);
+				return DateTime.ParseExact(text, TimeStamp.ParseFormats, TimeStamp._formatInfo, DateTimeStyles.AllowWhiteSpaces);
 			}
 			catch {
 				return null;
 			}
 		}
 
-		private static bool IsMinValue(DateTime a) {
-			return (a == TimeStamp._minValue);
+		private static bool IsMinValue(DateTime value) {
+			return (value == TimeStamp._minValue);
 		}
 
 		/// <summary> Converts a .NET date mask to its Java-style equivalent </summary>
-		private static string ToJavaMask(string a) {
-			string s = a;
+		private static string ToJavaMask(string mask) {
+			string s = mask;
 
 			// Quotes the literal Z and T and maps fraction digits f to S.
 			if (s.EndsWith("Z", StringComparison.Ordinal)) {
@@ -123,11 +123,11 @@ namespace Sftp
 		}
 
 		/// <summary>Returns the local time zone offset from UTC</summary>
-		public static int OffsetHoursOf(DateTime a) {
+		public static int OffsetHoursOf(DateTime time) {
 			TimeZone tz = System.TimeZone.CurrentTimeZone;
 			// The zero DateTime stands for "no value" and is replaced by the current time before
 			// looking up the offset.
-			return tz.GetUtcOffset(TimeStamp.IsMinValue(a) ? DateTime.Now : a).Hours;
+			return tz.GetUtcOffset(TimeStamp.IsMinValue(time) ? DateTime.Now : time).Hours;
 		}
 
 		/// <summary> Parses an ASN.1 UTCTime or GeneralizedTime string. </summary>
@@ -251,8 +251,8 @@ namespace Sftp
 		}
 
 		/// <summary> Returns current time in the specified time format. </summary>
-		public static string FormatCurrent(string a) {
-			return new TimeStamp().FormatAs(a);
+		public static string FormatCurrent(string format) {
+			return new TimeStamp().FormatAs(format);
 		}
 
 		internal static DateTime ParseDateTime(string v) {
@@ -410,9 +410,9 @@ namespace Sftp
 			throw new CryptoException(202, "Date string is in an unknown format.");
 		}
 
-		internal static string FormatDate(DateTime a, string b) {
+		internal static string FormatDate(DateTime time, string format) {
 			try {
-				string s = a.ToString(b, TimeStamp._formatInfo);
+				string s = time.ToString(format, TimeStamp._formatInfo);
 				// Removes the colon that "zzz" puts into the offset, so "+05:30" becomes "+0530".
 				return PatternMatcher.ReplaceAll(s, "([+-]\\d\\d):(\\d\\d)", "$1$2");
 			}
@@ -420,17 +420,17 @@ namespace Sftp
 			throw new CryptoException(202, "Could not understand date format string.");
 		}
 
-		internal static string ToLocalTimeString(string a) {
-			int lp = a.IndexOf('(');
-			int rp = a.IndexOf(')');
+		internal static string ToLocalTimeString(string text) {
+			int lp = text.IndexOf('(');
+			int rp = text.IndexOf(')');
 
 			// Text in the first pair of parentheses, such as a zone comment, is cut out before
 			// parsing.
 			if (lp > -1 && rp > lp) {
-				a = ByteUtil.Substring(a, 0, lp) + ByteUtil.SubstringStartingAt(a, rp + 1);
+				text = ByteUtil.Substring(text, 0, lp) + ByteUtil.SubstringStartingAt(text, rp + 1);
 			}
 
-			DateTime t = TimeStamp.ParseDateTime(a);
+			DateTime t = TimeStamp.ParseDateTime(text);
 			t = t.ToLocalTime();
 			return TimeStamp.FormatDate(t, TimeStamp.UsDateTimeFormat);
 		}
@@ -440,8 +440,8 @@ namespace Sftp
 			return TimeStamp.FormatCurrent(TimeStamp.RfcDateFormat);
 		}
 
-		public static string FormatNowAs(string a) {
-			return TimeStamp.FormatCurrent(a);
+		public static string FormatNowAs(string format) {
+			return TimeStamp.FormatCurrent(format);
 		}
 
 		public static TimeStamp Create() {
@@ -528,9 +528,9 @@ namespace Sftp
 			return this;
 		}
 
-		private string FormatWithOffset(string a) {
-			if (a.EndsWith("zzz", StringComparison.Ordinal))
-				a = ByteUtil.Substring(a, 0, a.Length - 3) + "-XXxx";
+		private string FormatWithOffset(string format) {
+			if (format.EndsWith("zzz", StringComparison.Ordinal))
+				format = ByteUtil.Substring(format, 0, format.Length - 3) + "-XXxx";
 
 			try {
 				DateTime curTime = this.GetDateTime();
@@ -538,8 +538,8 @@ namespace Sftp
 
 				// The offset is built by hand as sign plus hhmm with no colon. Example: -19800000
 				// ms gives hh=5, mm=30, so "-0530".
-				if (a.EndsWith("-XXxx", StringComparison.Ordinal)) {
-					a = ByteUtil.Substring(a, 0, a.Length - 5);
+				if (format.EndsWith("-XXxx", StringComparison.Ordinal)) {
+					format = ByteUtil.Substring(format, 0, format.Length - 5);
 					
 					int ms = (int) (GetZone().Offset.TotalMilliseconds);
 					if (ms >= 0)
@@ -562,11 +562,11 @@ namespace Sftp
 							+ (mm < 10 ? "0" + mm : mm.ToString());
 					}
 					
-				} else if (a.EndsWith("Z", StringComparison.Ordinal)) {
+				} else if (format.EndsWith("Z", StringComparison.Ordinal)) {
 						curTime = this.ToUtc().GetDateTime();
 				}
 
-				string dt = curTime.ToString(a, TimeStamp._formatInfo);
+				string dt = curTime.ToString(format, TimeStamp._formatInfo);
 
 				dt = dt + tzStr;
 
@@ -599,12 +599,12 @@ namespace Sftp
 		}
 
 		/// <summary> Returns this date-time in the given format </summary>
-		public string FormatAs(string a) {
-			return TimeStamp.FormatDate(GetDateTime(), a);
+		public string FormatAs(string format) {
+			return TimeStamp.FormatDate(GetDateTime(), format);
 		}
 
-		public string FormatOffset(string a) {
-			return this.FormatWithOffset(a);
+		public string FormatOffset(string format) {
+			return this.FormatWithOffset(format);
 		}
 
 		public DateTime GetDateTime() {
@@ -625,8 +625,8 @@ namespace Sftp
 			return (long) ((this._value - dt).TotalMilliseconds);
 		}
 
-		public string FormatUtc(string a) {
-			return TimeStamp.FormatDate(_value.ToUniversalTime(), a);
+		public string FormatUtc(string format) {
+			return TimeStamp.FormatDate(_value.ToUniversalTime(), format);
 		}
 
 		/// <summary> Converts local to UTC time </summary>

@@ -13,11 +13,11 @@ namespace App.Crypto.Support
 		/// Clicking the same column again toggles the direction, while a new column starts
 		/// ascending. Throws if the ListView already has a sorter of a different type.
 		/// </summary>
-		public static void SortByColumn(ListView b, int idx)
+		public static void SortByColumn(ListView listView, int idx)
 		{
 			ListViewColumnSorter sorter = null;
 
-			if (b.ListViewItemSorter == null)
+			if (listView.ListViewItemSorter == null)
 			{
 				sorter = new ListViewColumnSorter();
 
@@ -25,11 +25,11 @@ namespace App.Crypto.Support
 
 				sorter._order = SortOrder.Ascending;
 
-				b.ListViewItemSorter = sorter;
+				listView.ListViewItemSorter = sorter;
 			}
 			else
 			{
-				sorter = (ListViewColumnSorter) b.ListViewItemSorter;
+				sorter = (ListViewColumnSorter) listView.ListViewItemSorter;
 
 				if (idx == sorter._column)
 				{
@@ -45,7 +45,7 @@ namespace App.Crypto.Support
 
 			sorter._lastOrder = sorter._order;
 
-			b.Sort();
+			listView.Sort();
 			
 			//many members reported that list will have wrong order once they restarted app.
 			//so let's not support remember order between restart.

@@ -7,19 +7,19 @@ namespace App.Crypto.Support
 	/// </summary>
 	internal class ThreadHelper : global::Certificates.PlatformUtil
 	{
-		public static void _FoA(IDictionary d, object key, object value) { SyncedSet(d, key, value); }
+		public static void _FoA(IDictionary dictionary, object key, object value) { SyncedSet(dictionary, key, value); }
 
-		public static object GetValue(IDictionary d, object key) { return SyncedGet(d, key); }
+		public static object GetValue(IDictionary dictionary, object key) { return SyncedGet(dictionary, key); }
 
-		public static object _6ed(IDictionary d, object key) { return SyncedGet(d, key); }
+		public static object _6ed(IDictionary dictionary, object key) { return SyncedGet(dictionary, key); }
 
-		public static int GetCount(IDictionary d) { return DictionaryCount(d); }
+		public static int GetCount(IDictionary dictionary) { return DictionaryCount(dictionary); }
 
-		public static int _Dld(IDictionary d) { return DictionaryCount(d); }
+		public static int _Dld(IDictionary dictionary) { return DictionaryCount(dictionary); }
 
-		public static IEnumerator GetKeys(IDictionary d) { return DictionaryKeys(d); }
+		public static IEnumerator GetKeys(IDictionary dictionary) { return DictionaryKeys(dictionary); }
 
-		public static IEnumerator _orC(IDictionary d) { return DictionaryKeys(d); }
+		public static IEnumerator _orC(IDictionary dictionary) { return DictionaryKeys(dictionary); }
 
 		public static void Wait(object o, int timeout) { WaitWithTimeout(o, timeout); }
 
