@@ -24,8 +24,8 @@ namespace Sftp
 		}
 
 		public static string NormalizeAddress(string address, string domain) {
-			// An angle-bracket part is taken whenever b contains "<". The text
-			// between the brackets replaces b, or everything after "<" if there is no closing ">".
+			// An angle-bracket part is taken whenever domain contains "<". The text
+			// between the brackets replaces domain, or everything after "<" if there is no closing ">".
 			if (domain.IndexOf("<", StringComparison.Ordinal) >= 0) {
 				int startPos = domain.IndexOf("<", StringComparison.Ordinal) + 1;
 				if (startPos > 0) {
@@ -37,8 +37,8 @@ namespace Sftp
 				}
 			}
             
-			// A domain is only appended when a has no "@". It comes from b's "@" part, or from all
-			// of b with "@" in front, and is skipped if a already contains it.
+			// A domain is only appended when address has no "@". It comes from domain's "@" part, or from all
+			// of domain with "@" in front, and is skipped if address already contains it.
 			if (address.IndexOf("@", StringComparison.Ordinal) < 0) {
 				int atSignIndex = domain.IndexOf("@", StringComparison.Ordinal);
 				if (atSignIndex > 0)

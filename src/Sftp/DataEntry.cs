@@ -28,7 +28,7 @@ namespace Sftp
 
 		/// <summary>
 		/// Stores the result of ByteUtil.Clone, not the given reference itself. The constructor
-		/// stores b as given.
+		/// stores data as given.
 		/// </summary>
 		public void SetData(byte[] data) {
 			_data = ByteUtil.Clone(data);
