@@ -79,7 +79,7 @@ namespace Authentication
 		/// Returns the raw trust result as an int for the caller to interpret. b and str go to the
 		/// SSL policy, and a null str passes no host name. A null certificate list throws.
 		/// </summary>
-		internal static int EvaluateTrust (bool b, string str, params byte[][] dat)
+		internal static int EvaluateTrust (bool server, string str, params byte[][] dat)
 		{
 			if (dat == null) {
 				throw new NSSystemException ("Certificates should not be null.");
@@ -95,7 +95,7 @@ namespace Authentication
 					certificates [i] = CreateSecCertificate (dat [i]);
 				}
 				certificateArray = CreateCFArray (certificates);
-				policy = CreateSslPolicy (b, str);
+				policy = CreateSslPolicy (server, str);
 				// A success status with a zero trust reference is also treated as failure.
 				SecStatus createStatus = SecTrustCreateWithCertificates (certificateArray, policy, out zero);
 				if (createStatus != SecStatus.errSecSuccess || zero == IntPtr.Zero) {
@@ -147,13 +147,13 @@ namespace Authentication
 			return CFStringCreateWithCharacters (IntPtr.Zero, str, str.Length);
 		}
 
-		internal static IntPtr CreateSslPolicy (bool b, string str)
+		internal static IntPtr CreateSslPolicy (bool server, string str)
 		{
 			// The host string is released right after the policy is created, whether or not
 			// creation succeeds.
 			IntPtr p = (str == null) ? IntPtr.Zero : CreateCFString (str);
 			try {
-				return SecPolicyCreateSSL (b, p);
+				return SecPolicyCreateSSL (server, p);
 			} finally {
 				SafeRelease (p);
 			}

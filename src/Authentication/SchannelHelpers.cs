@@ -8,22 +8,22 @@ namespace Authentication {
 
     internal class SchannelHelpers {
 
-        internal static unsafe int ApplyShutdownToken(ref SecBuffer a, ref SecHandle b) {
-            SecBufferDesc c = default(SecBufferDesc);
-            uint d = 1; //SCHANNEL_SHUTDOWN = 1
-            fixed(SecBuffer* e = &a) {
+        internal static unsafe int ApplyShutdownToken(ref SecBuffer token, ref SecHandle context) {
+            SecBufferDesc bufferDesc = default(SecBufferDesc);
+            uint shutdownToken = 1; //SCHANNEL_SHUTDOWN = 1
+            fixed(SecBuffer* pToken = &token) {
 
                 // The token points at a stack local, so it is only valid while this call runs;
                 // ApplyControlToken must finish before returning.
-                a.pvBuffer = (byte*)&d;
-                a.BufferType = 2; //SECBUFFER_TOKEN
-                a.cbBuffer = 4;
+                token.pvBuffer = (byte*)&shutdownToken;
+                token.BufferType = 2; //SECBUFFER_TOKEN
+                token.cbBuffer = 4;
 
-                c.cBuffers = 1;
-                c.pBuffers = e;
-                c.ulVersion = 0;
+                bufferDesc.cBuffers = 1;
+                bufferDesc.pBuffers = pToken;
+                bufferDesc.ulVersion = 0;
 
-                return WinSSL.ApplyControlToken(b, ref c);
+                return WinSSL.ApplyControlToken(context, ref bufferDesc);
             }
         }
 
@@ -31,10 +31,10 @@ namespace Authentication {
         /// Returns the first negative status, so a failed ApplyControlToken skips building the
         /// alert message.
         /// </summary>
-        internal static unsafe int SendTlsAlert(ref SecBuffer a, SecHandle b, SecHandle c, uint d, bool e, bool o, uint p) {
+        internal static unsafe int SendTlsAlert(ref SecBuffer token, SecHandle credential, SecHandle context, uint flags, bool server, bool o, uint p) {
             SecBufferDesc s = default(SecBufferDesc);
 
-            fixed(SecBuffer* x = &a) {
+            fixed(SecBuffer* x = &token) {
                 SCHANNEL_ALERT_TOKEN y = default(SCHANNEL_ALERT_TOKEN);
 
                 y.dwTokenType = 2; //SCHANNEL_ALERT
@@ -43,15 +43,15 @@ namespace Authentication {
 
                 // y lives on the stack, so the token buffer cannot outlive this method; both
                 // ApplyControlToken and the following context call use it inside the fixed block.
-                a.pvBuffer = (byte*)&y;
-                a.BufferType = 2; //SECBUFFER_TOKEN
-                a.cbBuffer = sizeof(SCHANNEL_ALERT_TOKEN);
+                token.pvBuffer = (byte*)&y;
+                token.BufferType = 2; //SECBUFFER_TOKEN
+                token.cbBuffer = sizeof(SCHANNEL_ALERT_TOKEN);
 
                 s.cBuffers = 1;
                 s.pBuffers = x;
                 s.ulVersion = 0;
 
-                int ret = WinSSL.ApplyControlToken(c, ref s);
+                int ret = WinSSL.ApplyControlToken(context, ref s);
                 if (ret < 0) {
                     return ret;
                 }
@@ -65,35 +65,35 @@ namespace Authentication {
                 // After the alert token is applied, the context call builds the alert record into
                 // s; the server side uses AcceptSecurityContext and the client side
                 // InitializeSecurityContext.
-                if(e) {
-                    ret = SecurityBase.AcceptSecurityContext(b, c, null, d, 16, null, &s, ref ctxrReq, ref ctxrStamp);
+                if(server) {
+                    ret = SecurityBase.AcceptSecurityContext(credential, context, null, flags, 16, null, &s, ref ctxrReq, ref ctxrStamp);
                 }
                 else {
-                    ret = SecurityBase.InitializeSecurityContext(b, c, null, d, 0, 16, null, 0, null, &s, ref ctxrReq, ref ctxrStamp);
+                    ret = SecurityBase.InitializeSecurityContext(credential, context, null, flags, 0, 16, null, 0, null, &s, ref ctxrReq, ref ctxrStamp);
                 }
 
                 return ret;
             }
         }
 
-        internal static unsafe int EncryptRecord(byte[] a, int b, int c, int d, SecHandle e) {
+        internal static unsafe int EncryptRecord(byte[] buffer, int headerSize, int trailerSize, int count, SecHandle context) {
             SecBufferDesc o;
             SecBuffer[] p = new SecBuffer[4];
 
-            fixed(byte* s = a) {
+            fixed(byte* s = buffer) {
                 p[0].pvBuffer = s;
-                p[0].cbBuffer = b;
+                p[0].cbBuffer = headerSize;
                 p[0].BufferType = 7; //SECBUFFER_STREAM_HEADER
 
-                // Header, data and trailer must sit back to back in a; the caller places plaintext
-                // at offset b and leaves c bytes free after it, so a needs at least b + d + c
+                // Header, data and trailer must sit back to back in buffer; the caller places plaintext
+                // at offset headerSize and leaves trailerSize bytes free after it, so buffer needs at least headerSize + count + trailerSize
                 // bytes.
-                p[1].pvBuffer = s + b;
-                p[1].cbBuffer = d;
+                p[1].pvBuffer = s + headerSize;
+                p[1].cbBuffer = count;
                 p[1].BufferType = 1; //SECBUFFER_DATA
 
-                p[2].pvBuffer = s + b + d;
-                p[2].cbBuffer = c;
+                p[2].pvBuffer = s + headerSize + count;
+                p[2].cbBuffer = trailerSize;
                 p[2].BufferType = 6; //SECBUFFER_STREAM_TRAILER
 
                 // The fourth buffer is left empty for the provider to use as it needs.
@@ -107,7 +107,7 @@ namespace Authentication {
                 {
                     o.pBuffers = x;
 
-                    var ret = WinSSL.EncryptMessage(e, 0, &o, 0);
+                    var ret = WinSSL.EncryptMessage(context, 0, &o, 0);
                     if(ret < 0) {
                         string msg = "Error encrypting data: " + CodeToString(ret);
                         throw new NSSystemException(msg);
@@ -122,7 +122,7 @@ namespace Authentication {
             }
         }
 
-        internal static unsafe int StepHandshake(SecHandle a, string b, uint c, ref uint d, ref ulong e, ref SecHandle o, byte[] p, uint s, ref SecBuffer x) {
+        internal static unsafe int StepHandshake(SecHandle credential, string targetHost, uint flags, ref uint outFlags, ref ulong expiry, ref SecHandle o, byte[] p, uint s, ref SecBuffer x) {
             SecBufferDesc y = default(SecBufferDesc);
 
             x.pvBuffer = null;
@@ -146,7 +146,7 @@ namespace Authentication {
                 // With no input token this is the first handshake step, and no input buffer
                 // description is passed.
                 if (p == null) {
-                    rc = SecurityBase.InitializeSecurityContext(a, o, b, c, 0, dataRep, null, 0, clientctxh, &y, ref d, ref e);
+                    rc = SecurityBase.InitializeSecurityContext(credential, o, targetHost, flags, 0, dataRep, null, 0, clientctxh, &y, ref outFlags, ref expiry);
                 }
                 else {
                     var bi0 = new SecBuffer();
@@ -163,7 +163,7 @@ namespace Authentication {
                         inbufs.pBuffers = &bi0;
                         inbufs.ulVersion = 0;
 
-                        rc = SecurityBase.InitializeSecurityContext(a, o, b, c, 0, dataRep, &inbufs, 0, clientctxh, &y, ref d, ref e);
+                        rc = SecurityBase.InitializeSecurityContext(credential, o, targetHost, flags, 0, dataRep, &inbufs, 0, clientctxh, &y, ref outFlags, ref expiry);
                     }
                 }
 
@@ -175,22 +175,22 @@ namespace Authentication {
             }
         }
 
-        internal static unsafe IntPtr GetBufferPointer(SecBuffer a) {
-            return (IntPtr) a.pvBuffer;
+        internal static unsafe IntPtr GetBufferPointer(SecBuffer buffer) {
+            return (IntPtr) buffer.pvBuffer;
         }
 
-        internal static unsafe void FreeBuffer(SecBuffer a) {
-            SecurityBase.FreeContextBuffer(a.pvBuffer);
+        internal static unsafe void FreeBuffer(SecBuffer buffer) {
+            SecurityBase.FreeContextBuffer(buffer.pvBuffer);
         }
 
         /// <summary>
         /// A zero-length buffer yields an empty array and copies nothing.
         /// </summary>
-        internal static unsafe byte[] CopyBufferBytes(SecBuffer a) {
-            byte[] ret = new byte[a.cbBuffer];
+        internal static unsafe byte[] CopyBufferBytes(SecBuffer buffer) {
+            byte[] ret = new byte[buffer.cbBuffer];
             fixed(byte* bytes = ret)
             {
-                NativeMethods.CopyMemory(bytes, a.pvBuffer, a.cbBuffer);
+                NativeMethods.CopyMemory(bytes, buffer.pvBuffer, buffer.cbBuffer);
             }
             return ret;
         }
@@ -263,127 +263,127 @@ namespace Authentication {
             }
         }
 
-        internal static unsafe int QueryConnectionInfo(SecHandle a, ref SecPkgContext_ConnectionInfo b) {
-            fixed(SecPkgContext_ConnectionInfo* c = &b)
+        internal static unsafe int QueryConnectionInfo(SecHandle context, ref SecPkgContext_ConnectionInfo info) {
+            fixed(SecPkgContext_ConnectionInfo* pInfo = &info)
             {
-                return SecurityBase.QueryContextAttributes(a, 90, c); //SECPKG_ATTR_CONNECTION_INFO
+                return SecurityBase.QueryContextAttributes(context, 90, pInfo); //SECPKG_ATTR_CONNECTION_INFO
             }
         }
 
-        internal static unsafe int QuerySessionInfo(SecHandle a, ref SecPkgContext_SessionInfo b) {
-            fixed(SecPkgContext_SessionInfo* c = &b)
+        internal static unsafe int QuerySessionInfo(SecHandle context, ref SecPkgContext_SessionInfo info) {
+            fixed(SecPkgContext_SessionInfo* pInfo = &info)
             {
-                return SecurityBase.QueryContextAttributes(a, 93, c); //SECPKG_ATTR_SESSION_INFO
+                return SecurityBase.QueryContextAttributes(context, 93, pInfo); //SECPKG_ATTR_SESSION_INFO
             }
         }
 
-        internal static unsafe int QueryStreamSizes(SecHandle a, ref SecPkgContext_StreamSizes b) {
-            fixed(SecPkgContext_StreamSizes* c = &b)
+        internal static unsafe int QueryStreamSizes(SecHandle context, ref SecPkgContext_StreamSizes sizes) {
+            fixed(SecPkgContext_StreamSizes* pSizes = &sizes)
             {
-                return SecurityBase.QueryContextAttributes(a, 4, c); //SECPKG_ATTR_STREAM_SIZES
+                return SecurityBase.QueryContextAttributes(context, 4, pSizes); //SECPKG_ATTR_STREAM_SIZES
             }
         }
 
-        internal static unsafe int QueryRemoteCertificate(SecHandle a, ref IntPtr b) {
-            CERT_CONTEXT* ceContext = (CERT_CONTEXT*)b;
+        internal static unsafe int QueryRemoteCertificate(SecHandle context, ref IntPtr remoteCertificate) {
+            CERT_CONTEXT* ceContext = (CERT_CONTEXT*)remoteCertificate;
             // The provider writes a certificate context pointer into ceContext, and that pointer
-            // is handed back through b.
-            int ret = SecurityBase.QueryContextAttributes(a, 83, &ceContext); //SECPKG_ATTR_REMOTE_CERT_CONTEXT
-            b = (IntPtr)ceContext;
+            // is handed back through remoteCertificate.
+            int ret = SecurityBase.QueryContextAttributes(context, 83, &ceContext); //SECPKG_ATTR_REMOTE_CERT_CONTEXT
+            remoteCertificate = (IntPtr)ceContext;
             return ret;
         }
 
-        internal static unsafe bool VerifyCertificateChain(string a, IntPtr b, uint c, int d, ref CERT_CHAIN_POLICY_STATUS e) {
+        internal static unsafe bool VerifyCertificateChain(string serverName, IntPtr chainContext, uint authType, int flags, ref CERT_CHAIN_POLICY_STATUS status) {
             SSL_EXTRA_CERT_CHAIN_POLICY_PARA ssl_extra_cert_chain_policy_para; //extended properties
             CERT_CHAIN_POLICY_PARA cert_chain_policy_para; //global properties
-            fixed(char* str = a) {
+            fixed(char* str = serverName) {
                 ssl_extra_cert_chain_policy_para.cbSize = sizeof(SSL_EXTRA_CERT_CHAIN_POLICY_PARA);
-                ssl_extra_cert_chain_policy_para.dwAuthType = c;
+                ssl_extra_cert_chain_policy_para.dwAuthType = authType;
                 ssl_extra_cert_chain_policy_para.fdwChecks = 0;
-                // When the high bit of d is set, the server name is left out so the chain check
-                // skips the name match; otherwise the name in a is checked.
-                ssl_extra_cert_chain_policy_para.pwszServerName = ((d & 0x80000000L) != 0) ? null : str; //CERT_CHAIN_POLICY_SSL_F_NO_COMMON_NAME_CERTIFICATE_CHECK
+                // When the high bit of flags is set, the server name is left out so the chain check
+                // skips the name match; otherwise the name in serverName is checked.
+                ssl_extra_cert_chain_policy_para.pwszServerName = ((flags & 0x80000000L) != 0) ? null : str; //CERT_CHAIN_POLICY_SSL_F_NO_COMMON_NAME_CERTIFICATE_CHECK
                 cert_chain_policy_para.cbSize = sizeof(CERT_CHAIN_POLICY_PARA);
-                cert_chain_policy_para.dwFlags = d;
+                cert_chain_policy_para.dwFlags = flags;
                 cert_chain_policy_para.pvExtraPolicyPara = &ssl_extra_cert_chain_policy_para;
                 // The status fields are reset before the call so the values read afterwards come
                 // only from this check.
-                e.cbSize = sizeof(CERT_CHAIN_POLICY_STATUS);
-                e.dwError = 0;
-                e.lChainIndex = 0;
-                e.lElementIndex = 0;
-                e.pvExtraPolicyStatus = null;
-                fixed(CERT_CHAIN_POLICY_STATUS* policystatus = &e)
+                status.cbSize = sizeof(CERT_CHAIN_POLICY_STATUS);
+                status.dwError = 0;
+                status.lChainIndex = 0;
+                status.lElementIndex = 0;
+                status.pvExtraPolicyStatus = null;
+                fixed(CERT_CHAIN_POLICY_STATUS* policystatus = &status)
                 {
                     // The return value only tells whether the policy check ran; the chain verdict
-                    // is in e.dwError.
+                    // is in status.dwError.
                     return CryptApi.CertVerifyCertificateChainPolicy((void*)4, //CERT_CHAIN_POLICY_SSL,
-                                        (void*)b,
+                                        (void*)chainContext,
                                         &cert_chain_policy_para,
                                         policystatus);
                 }
             }
         }
 
-        internal static unsafe int DecryptRecord(SecBuffer[] a, SecHandle b, byte[] c, int d, int e) {
-            SecBufferDesc f;
-            fixed (byte* bytes = c) {
-                // The whole span from d to e is passed as one data buffer; decryption happens in
+        internal static unsafe int DecryptRecord(SecBuffer[] buffers, SecHandle context, byte[] data, int start, int end) {
+            SecBufferDesc bufferDesc;
+            fixed (byte* bytes = data) {
+                // The whole span from start to end is passed as one data buffer; decryption happens in
                 // place and the other three buffers come back filled with header, data, trailer or
                 // extra parts.
-                a[0].pvBuffer = bytes + d;
-                a[0].cbBuffer = e - d;
-                a[0].BufferType = 1; //SECBUFFER_DATA
+                buffers[0].pvBuffer = bytes + start;
+                buffers[0].cbBuffer = end - start;
+                buffers[0].BufferType = 1; //SECBUFFER_DATA
 
-                a[1].pvBuffer = null;
-                a[1].cbBuffer = 0;
-                a[1].BufferType = 0; //SECBUFFER_EMPTY
+                buffers[1].pvBuffer = null;
+                buffers[1].cbBuffer = 0;
+                buffers[1].BufferType = 0; //SECBUFFER_EMPTY
 
-                a[2].pvBuffer = null;
-                a[2].cbBuffer = 0;
-                a[2].BufferType = 0; //SECBUFFER_EMPTY
+                buffers[2].pvBuffer = null;
+                buffers[2].cbBuffer = 0;
+                buffers[2].BufferType = 0; //SECBUFFER_EMPTY
 
-                a[3].pvBuffer = null;
-                a[3].cbBuffer = 0;
-                a[3].BufferType = 0; //SECBUFFER_EMPTY
+                buffers[3].pvBuffer = null;
+                buffers[3].cbBuffer = 0;
+                buffers[3].BufferType = 0; //SECBUFFER_EMPTY
 
-                f.ulVersion = 0;
-                f.cBuffers = 4;
-                fixed(SecBuffer* ai = a)
+                bufferDesc.ulVersion = 0;
+                bufferDesc.cBuffers = 4;
+                fixed(SecBuffer* ai = buffers)
                 {
-                    f.pBuffers = ai;
-                    return WinSSL.DecryptMessage(b, &f, 0, null);
+                    bufferDesc.pBuffers = ai;
+                    return WinSSL.DecryptMessage(context, &bufferDesc, 0, null);
                 }
             }
         }
 
         /// <summary>
-        /// Decrypted data is appended at c, and any extra bytes are placed right after it, ending
-        /// at d; both copies write into a, which may overlap the source, so CopyMemory must
+        /// Decrypted data is appended at decrypted, and any extra bytes are placed right after it, ending
+        /// at total; both copies write into data, which may overlap the source, so CopyMemory must
         /// tolerate overlap.
         /// </summary>
-        internal static unsafe void ExtractMessageParts(byte[] a, SecBuffer[] b, ref int c, ref int d) {
-            fixed (byte* e = a) {
+        internal static unsafe void ExtractMessageParts(byte[] data, SecBuffer[] buffers, ref int decrypted, ref int total) {
+            fixed (byte* bytes = data) {
                 //check if there's a buffer type SECBUFFER_DATA
-                for(int o = 1; o < b.Length; o++) {
-                    if (b[o].BufferType == 1 && (long)b[o].pvBuffer != 0) {
+                for(int o = 1; o < buffers.Length; o++) {
+                    if (buffers[o].BufferType == 1 && (long)buffers[o].pvBuffer != 0) {
                         //for data types this is a leftover
                         //for the handshake operation this could
                         //technically have data but this is disregarded
-                       NativeMethods.CopyMemory(e + c, b[o].pvBuffer, b[o].cbBuffer);
-                       c += b[o].cbBuffer;
+                       NativeMethods.CopyMemory(bytes + decrypted, buffers[o].pvBuffer, buffers[o].cbBuffer);
+                       decrypted += buffers[o].cbBuffer;
                        break;
                     }
                 }
 
-                // Extra bytes start right after the copied plaintext, so d begins at the new value
-                // of c.
-                d = c;
-                for(int p = 1; p < b.Length; p++) {
+                // Extra bytes start right after the copied plaintext, so total begins at the new value
+                // of decrypted.
+                total = decrypted;
+                for(int p = 1; p < buffers.Length; p++) {
                     //check if there's a buffer type SECBUFFER_EXTRA
-                    if (b[p].BufferType == 5 && (long)b[p].pvBuffer != 0) {
-                        NativeMethods.CopyMemory(e + d, b[p].pvBuffer, b[p].cbBuffer);
-                        d += b[p].cbBuffer;
+                    if (buffers[p].BufferType == 5 && (long)buffers[p].pvBuffer != 0) {
+                        NativeMethods.CopyMemory(bytes + total, buffers[p].pvBuffer, buffers[p].cbBuffer);
+                        total += buffers[p].cbBuffer;
                         break;
                     }
                 }
@@ -519,40 +519,40 @@ namespace Authentication {
             "", "Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec"
         };
 
-        internal static unsafe string FormatFileTime(MYFILETIME a, string b) {
-            SYSTEMTIME c;
-            MYFILETIME d;
+        internal static unsafe string FormatFileTime(MYFILETIME time, string format) {
+            SYSTEMTIME systemTime;
+            MYFILETIME localTime;
             // Either failed conversion yields an empty string rather than a throw.
-            if (!ConvertFileTimeToLocalFileTime(&a, &d)) {
+            if (!ConvertFileTimeToLocalFileTime(&time, &localTime)) {
                 return "";
             }
 
-            if (!ConvertFileTimeToSystemTime(&d, &c)) {
+            if (!ConvertFileTimeToSystemTime(&localTime, &systemTime)) {
                 return "";
             }
-            // The format string b receives day, month name, year, hour, minute and second as
+            // The format string format receives day, month name, year, hour, minute and second as
             // arguments 0 to 5.
-            return string.Format(b,
-                c.wDay,
-                MonthNames[c.wMonth],
-                c.wYear,
-                c.wHour,
-                c.wMinute,
-                c.wSecond);
+            return string.Format(format,
+                systemTime.wDay,
+                MonthNames[systemTime.wMonth],
+                systemTime.wYear,
+                systemTime.wHour,
+                systemTime.wMinute,
+                systemTime.wSecond);
         }
 
         /// <summary>
         /// RtlMoveMemory handles overlapping ranges; the byte loop used on the other platform
         /// copies forward only.
         /// </summary>
-        internal static unsafe int CopyMemory(byte* a, byte* b, int c) {
+        internal static unsafe int CopyMemory(byte* destination, byte* source, int length) {
             if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
-                return RtlMoveMemory(a, b, c);
+                return RtlMoveMemory(destination, source, length);
             }
             else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
-                // c of zero or less copies nothing.
-                for (int i = 0; i < c; i++)
-                    a[i] = b[i];
+                // A length of zero or less copies nothing.
+                for (int i = 0; i < length; i++)
+                    destination[i] = source[i];
                 return 0;
             }
             else
@@ -563,12 +563,12 @@ namespace Authentication {
             }
         }
 
-        internal static unsafe bool ConvertFileTimeToLocalFileTime(MYFILETIME* a, MYFILETIME* b) {
+        internal static unsafe bool ConvertFileTimeToLocalFileTime(MYFILETIME* fileTime, MYFILETIME* localFileTime) {
             if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
-                return FileTimeToLocalFileTimeNt(a, b);
+                return FileTimeToLocalFileTimeNt(fileTime, localFileTime);
             }
             else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
-                return FileTimeToLocalFileTimeCe(a, b);
+                return FileTimeToLocalFileTimeCe(fileTime, localFileTime);
             }
             else
             {
@@ -578,12 +578,12 @@ namespace Authentication {
             }
         }
 
-        internal static unsafe bool ConvertFileTimeToSystemTime(MYFILETIME* a, SYSTEMTIME* b) {
+        internal static unsafe bool ConvertFileTimeToSystemTime(MYFILETIME* fileTime, SYSTEMTIME* systemTime) {
             if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
-                return FileTimeToSystemTimeNt(a, b);
+                return FileTimeToSystemTimeNt(fileTime, systemTime);
             }
             else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
-                return FileTimeToSystemTimeCe(a, b);
+                return FileTimeToSystemTimeCe(fileTime, systemTime);
             }
             else
             {
@@ -593,12 +593,12 @@ namespace Authentication {
             }
         }
 
-        internal static bool TryGetSystemTime(ref SYSTEMTIME a) {
+        internal static bool TryGetSystemTime(ref SYSTEMTIME systemTime) {
             if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
-                return GetSystemTimeNt(ref a);
+                return GetSystemTimeNt(ref systemTime);
             }
             else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
-                return GetSystemTimeCe(ref a);
+                return GetSystemTimeCe(ref systemTime);
             }
             else
             {
@@ -608,12 +608,12 @@ namespace Authentication {
             }
         }
 
-        internal static bool ConvertSystemTimeToFileTime(ref SYSTEMTIME a, ref MYFILETIME b) {
+        internal static bool ConvertSystemTimeToFileTime(ref SYSTEMTIME systemTime, ref MYFILETIME fileTime) {
             if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
-                return SystemTimeToFileTimeNt(ref a, ref b);
+                return SystemTimeToFileTimeNt(ref systemTime, ref fileTime);
             }
             else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
-                return SystemTimeToFileTimeCe(ref a, ref b);
+                return SystemTimeToFileTimeCe(ref systemTime, ref fileTime);
             }
             else
             {
@@ -638,14 +638,14 @@ namespace Authentication {
             }
         }
 
-        static int FormatMessage(int a,
-                            IntPtr b,
-                            int c, int d, ref string e, int o, IntPtr p) {
+        static int FormatMessage(int flags,
+                            IntPtr source,
+                            int messageId, int languageId, ref string buffer, int o, IntPtr p) {
             if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
-                return FormatMessageNt(a, b, c, d, ref e, o, p);
+                return FormatMessageNt(flags, source, messageId, languageId, ref buffer, o, p);
             }
             else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
-                return FormatMessageCe(a, b, c, d, ref e, o, p);
+                return FormatMessageCe(flags, source, messageId, languageId, ref buffer, o, p);
             }
             else
             {
@@ -656,11 +656,11 @@ namespace Authentication {
         }
 
         internal static string GetLastErrorMessage() {
-            int f = (FORMAT_MESSAGE_ALLOCATE_BUFFER | FORMAT_MESSAGE_IGNORE_INSERTS | FORMAT_MESSAGE_FROM_SYSTEM);
+            int flags = (FORMAT_MESSAGE_ALLOCATE_BUFFER | FORMAT_MESSAGE_IGNORE_INSERTS | FORMAT_MESSAGE_FROM_SYSTEM);
             string sBuffer = "";
 
             // The return value is ignored, so a failed lookup yields the empty string.
-            FormatMessage(f, IntPtr.Zero, GetLastErrorCode(), 0, ref sBuffer, 0, IntPtr.Zero);
+            FormatMessage(flags, IntPtr.Zero, GetLastErrorCode(), 0, ref sBuffer, 0, IntPtr.Zero);
             return sBuffer;
         }
 

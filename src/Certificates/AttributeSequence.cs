@@ -10,36 +10,36 @@ namespace Certificates
 			this.Tag = 48;
 		}
 
-		public override void WriteTo(AsnBuffer e)
+		public override void WriteTo(AsnBuffer buffer)
 		{
 			AsnBuffer xuc = new AsnBuffer();
 			this.AttributeType.WriteTo(xuc);
 			this.AttributeValues.WriteTo(xuc);
 			xuc.BeginSequence();
-			e.WriteEncoded(xuc.FinishEncoding());
+			buffer.WriteEncoded(xuc.FinishEncoding());
 		}
 
-		protected internal override int DecodeContent(byte[] e, int a)
+		protected internal override int DecodeContent(byte[] data, int offset)
 		{
-			a = this.AttributeType.Decode(e, a);
+			offset = this.AttributeType.Decode(data, offset);
 			bool typeIncomplete = !this.AttributeType.IsComplete;
 			int result;
 			if (typeIncomplete)
 			{
-				result = a;
+				result = offset;
 			}
 			else
 			{
-				a = this.AttributeValues.Decode(e, a);
+				offset = this.AttributeValues.Decode(data, offset);
 				bool valuesIncomplete = !this.AttributeValues.IsComplete;
 				if (valuesIncomplete)
 				{
-					result = a;
+					result = offset;
 				}
 				else
 				{
-					a = this.DecodeEndOfContents(e, a);
-					result = a;
+					offset = this.DecodeEndOfContents(data, offset);
+					result = offset;
 				}
 			}
 			return result;

@@ -12,7 +12,7 @@ namespace Certificates
 			this.Tag = 49;
 		}
 
-		public override void WriteTo(AsnBuffer e)
+		public override void WriteTo(AsnBuffer buffer)
 		{
 			AsnBuffer xuc = new AsnBuffer();
 			for (int i = 0; i < this.Elements.Count; i++)
@@ -25,7 +25,7 @@ namespace Certificates
 				((Asn1Element)this.Elements[i]).WriteTo(xuc);
 			}
 			xuc.SetTag2(this.Tag);
-			e.WriteEncoded(xuc.FinishEncoding());
+			buffer.WriteEncoded(xuc.FinishEncoding());
 		}
 
 		protected internal override Asn1Element CreateNextElement()

@@ -442,11 +442,11 @@ namespace Certificates {
             return sb;
         }
         string GetMetadataPath(string path) {
-            string d = Path.GetDirectoryName(path);
+            string directory = Path.GetDirectoryName(path);
             string file = Path.GetFileName(path);
             // The metadata lives in a .metadata subfolder beside the data file, named after it
             // with a .meta suffix.
-            return Path.Combine(d, MetadataFolder + "\\" + file + MetadataExtension);
+            return Path.Combine(directory, MetadataFolder + "\\" + file + MetadataExtension);
         }
         void EnsureFolders() {
             string dataFolder = Path.GetDirectoryName(_dataPath);

@@ -15,9 +15,9 @@ namespace Certificates
 			return this._label;
 		}
 
-		public void SetLabel(string e)
+		public void SetLabel(string label)
 		{
-			this._label = e;
+			this._label = label;
 		}
 
 		public string GetAlias()
@@ -25,9 +25,9 @@ namespace Certificates
 			return this._alias;
 		}
 
-		public void SetAlias(string e)
+		public void SetAlias(string alias)
 		{
-			this._alias = e;
+			this._alias = alias;
 		}
 
 		public byte[] GetSalt()
@@ -35,11 +35,11 @@ namespace Certificates
 			return this._salt;
 		}
 
-		public void SetSalt(byte[] e)
+		public void SetSalt(byte[] salt)
 		{
 			// The salt is copied on the way in, so later changes to the caller's array do not
 			// reach this object; the getter returns the stored array itself.
-			this._salt = ByteArrayHelper.CloneBytes(e);
+			this._salt = ByteArrayHelper.CloneBytes(salt);
 		}
 
 		public string GetFriendlyName()
@@ -47,9 +47,9 @@ namespace Certificates
 			return this._friendlyName;
 		}
 
-		public void SetFriendlyName(string e)
+		public void SetFriendlyName(string friendlyName)
 		{
-			this._friendlyName = e;
+			this._friendlyName = friendlyName;
 		}
 
 		public string GetIssuer()
@@ -57,9 +57,9 @@ namespace Certificates
 			return this._issuer;
 		}
 
-		public void SetIssuer(string e)
+		public void SetIssuer(string issuer)
 		{
-			this._issuer = e;
+			this._issuer = issuer;
 		}
 
 		public Asn1Io.ChunkList GetKeyInfo()
@@ -67,9 +67,9 @@ namespace Certificates
 			return this._keyInfo;
 		}
 
-		public void SetKeyInfo(Asn1Io.ChunkList e)
+		public void SetKeyInfo(Asn1Io.ChunkList keyInfo)
 		{
-			this._keyInfo = e;
+			this._keyInfo = keyInfo;
 		}
 
 		public string GetSubject()
@@ -77,9 +77,9 @@ namespace Certificates
 			return this._subject;
 		}
 
-		public void SetSubject(string e)
+		public void SetSubject(string subject)
 		{
-			this._subject = e;
+			this._subject = subject;
 		}
 
 		public string GetSerialNumber()
@@ -87,9 +87,9 @@ namespace Certificates
 			return this._serialNumber;
 		}
 
-		public void SetSerialNumber(string e)
+		public void SetSerialNumber(string serialNumber)
 		{
-			this._serialNumber = e;
+			this._serialNumber = serialNumber;
 		}
 
 		public string GetThumbprint()
@@ -97,9 +97,9 @@ namespace Certificates
 			return this._thumbprint;
 		}
 
-		public void SetThumbprint(string e)
+		public void SetThumbprint(string thumbprint)
 		{
-			this._thumbprint = e;
+			this._thumbprint = thumbprint;
 		}
 
 		public int GetIterationCount()
@@ -107,9 +107,9 @@ namespace Certificates
 			return this._iterationCount;
 		}
 
-		public void SetIterationCount(int e)
+		public void SetIterationCount(int iterationCount)
 		{
-			this._iterationCount = e;
+			this._iterationCount = iterationCount;
 		}
 
 		public string GetOrganization()
@@ -117,9 +117,9 @@ namespace Certificates
 			return this._organization;
 		}
 
-		public void SetOrganization(string e)
+		public void SetOrganization(string organization)
 		{
-			this._organization = e;
+			this._organization = organization;
 		}
 
 		public string GetCommonName()
@@ -127,9 +127,9 @@ namespace Certificates
 			return this._commonName;
 		}
 
-		public void SetCommonName(string e)
+		public void SetCommonName(string commonName)
 		{
-			this._commonName = e;
+			this._commonName = commonName;
 		}
 
 		public string GetEmail()
@@ -137,9 +137,9 @@ namespace Certificates
 			return this._email;
 		}
 
-		public void SetEmail(string e)
+		public void SetEmail(string email)
 		{
-			this._email = e;
+			this._email = email;
 		}
 
 		public string GetCountry()
@@ -147,9 +147,9 @@ namespace Certificates
 			return this._country;
 		}
 
-		public void SetCountry(string e)
+		public void SetCountry(string country)
 		{
-			this._country = e;
+			this._country = country;
 		}
 
 		public string GetLocality()
@@ -157,9 +157,9 @@ namespace Certificates
 			return this._locality;
 		}
 
-		public void SetLocality(string e)
+		public void SetLocality(string locality)
 		{
-			this._locality = e;
+			this._locality = locality;
 		}
 
 		public string GetState()
@@ -167,9 +167,9 @@ namespace Certificates
 			return this._state;
 		}
 
-		public void SetState(string e)
+		public void SetState(string state)
 		{
-			this._state = e;
+			this._state = state;
 		}
 
 		public string GetDescription()
@@ -177,9 +177,9 @@ namespace Certificates
 			return this._description;
 		}
 
-		public void SetDescription(string e)
+		public void SetDescription(string description)
 		{
-			this._description = e;
+			this._description = description;
 		}
 
 		public string GetTitle()
@@ -187,9 +187,9 @@ namespace Certificates
 			return this._title;
 		}
 
-		public void SetTitle(string e)
+		public void SetTitle(string title)
 		{
-			this._title = e;
+			this._title = title;
 		}
 
 		public bool IsImported()
@@ -197,9 +197,9 @@ namespace Certificates
 			return this._imported;
 		}
 
-		public void SetImported(bool e)
+		public void SetImported(bool imported)
 		{
-			this._imported = e;
+			this._imported = imported;
 		}
 
 		private int _iterationCount;

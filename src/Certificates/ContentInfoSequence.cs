@@ -13,37 +13,37 @@ namespace Certificates
 			this.Content3.SetCheckTagOnDecode(false);
 		}
 
-		public override void WriteTo(AsnBuffer e)
+		public override void WriteTo(AsnBuffer buffer)
 		{
 			AsnBuffer xuc = new AsnBuffer();
 			this.ContentType.WriteTo(xuc);
 			this.Content3.WriteTo(xuc);
 			xuc.BeginSequence();
-			e.WriteEncoded(xuc.FinishEncoding());
+			buffer.WriteEncoded(xuc.FinishEncoding());
 		}
 
-		protected internal override int DecodeContent(byte[] e, int a)
+		protected internal override int DecodeContent(byte[] data, int offset)
 		{
-			a = this.ContentType.Decode(e, a);
+			offset = this.ContentType.Decode(data, offset);
 			bool contentTypeIncomplete = !this.ContentType.IsComplete;
 			int result;
 			if (contentTypeIncomplete)
 			{
-				result = a;
+				result = offset;
 			}
 			else
 			{
-				a = this.Content3.Decode(e, a);
+				offset = this.Content3.Decode(data, offset);
 				bool contentIncomplete = !this.Content3.IsComplete;
 				if (contentIncomplete)
 				{
-					result = a;
+					result = offset;
 				}
 				else
 				{
 					this.Content3.UseDecodedTag();
-					a = this.DecodeEndOfContents(e, a);
-					result = a;
+					offset = this.DecodeEndOfContents(data, offset);
+					result = offset;
 				}
 			}
 			return result;

@@ -29,14 +29,14 @@ namespace Certificates
         /// Sequence state persists between calls, so an escape sequence split across chunks keeps
         /// being consumed at the start of the next chunk. Only _segmentStart is per call.
         /// </summary>
-        public byte[] Filter(byte[] e)
+        public byte[] Filter(byte[] data)
 
         {
             ByteBuffer @as = new ByteBuffer();
             // Each chunk's text starts at index 0 unless a sequence carried over from the previous
             // chunk ends partway in. In that case, text resumes just after its final byte.
             _segmentStart = 0;
-            for (int by = 0; by < e.Length; by++)
+            for (int by = 0; by < data.Length; by++)
 
             {
                 if (_inSequence)
@@ -44,8 +44,8 @@ namespace Certificates
                 {
                     // The escape byte itself is never stored, so _sequence holds only what follows
                     // it, e.g. "[2J". All SequenceEquals patterns rely on this.
-                    _sequence.AppendByte(e[by]);
-                    if (IsSequenceComplete(e[by]))
+                    _sequence.AppendByte(data[by]);
+                    if (IsSequenceComplete(data[by]))
                     {
                         // Text resumes after the final byte, so the whole sequence, including any
                         // part from an earlier chunk, is dropped from the output.
@@ -55,13 +55,13 @@ namespace Certificates
 
                 }
 
-                else if (e[by] == 27)
+                else if (data[by] == 27)
 
 
                 {
                     // Flush the plain text gathered since the last sequence ended, stopping before
                     // the escape byte.
-                    @as.AppendRange(e, _segmentStart, by);
+                    @as.AppendRange(data, _segmentStart, by);
                     // Clears any leftover bytes and quote state so the new sequence starts empty.
                     ResetState(true);
                 }
@@ -71,7 +71,7 @@ namespace Certificates
             // Nothing after it is emitted until the sequence completes in a later chunk.
             if (!_inSequence)
             {
-                @as.AppendRange(e, _segmentStart, e.Length);
+                @as.AppendRange(data, _segmentStart, data.Length);
 
             }
             return @as.ToArray();
@@ -82,12 +82,12 @@ namespace Certificates
         /// Returning false keeps consuming bytes, so an unrecognised final byte means the following
         /// bytes are swallowed until one matches.
         /// </summary>
-        private bool IsSequenceComplete(byte e)
+        private bool IsSequenceComplete(byte current)
 
         {
             // Outside title commands, a quote byte toggles quoted mode. While quoted, no byte can
             // end the sequence, so quoted text may contain final-byte values.
-            if (e == 34 && !(_sequence.StartsWith(OscTitle0) || _sequence.StartsWith(OscTitle2)))
+            if (current == 34 && !(_sequence.StartsWith(OscTitle0) || _sequence.StartsWith(OscTitle2)))
             {
                 _inQuotes = (_inQuotes ? false : true);
 
@@ -101,11 +101,11 @@ namespace Certificates
             if (_sequence.StartsWith(OscTitle0) || _sequence.StartsWith(OscTitle2))
 
             {
-                return e == 7;
+                return current == 7;
 
             }
             string @as = "";
-            if (e == 99)
+            if (current == 99)
 
             {
                 if (SequenceEquals("c"))
@@ -126,7 +126,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 110)
+            else if (current == 110)
 
             {
                 if (SequenceEquals("[5n"))
@@ -151,7 +151,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 82)
+            else if (current == 82)
 
             {
                 if (HasParameters())
@@ -161,7 +161,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 104)
+            else if (current == 104)
 
             {
                 if (SequenceEquals("[7h"))
@@ -186,7 +186,7 @@ namespace Certificates
 
 
 
-            else if (e == 108)
+            else if (current == 108)
 
             {
                 if (SequenceEquals("[7l"))
@@ -212,7 +212,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 40)
+            else if (current == 40)
 
             {
                 if (SequenceEquals("("))
@@ -223,7 +223,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 41)
+            else if (current == 41)
 
             {
                 if (SequenceEquals(")"))
@@ -234,7 +234,7 @@ namespace Certificates
                 }
             }
 
-            else if (e == 72)
+            else if (current == 72)
 
             {
                 if (SequenceEquals("H"))
@@ -249,7 +249,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 65)
+            else if (current == 65)
 
             {
                 if (HasParameters())
@@ -258,7 +258,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 66)
+            else if (current == 66)
 
             {
                 if (HasParameters())
@@ -267,7 +267,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 67)
+            else if (current == 67)
 
             {
                 if (HasParameters())
@@ -276,7 +276,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 68)
+            else if (current == 68)
 
             {
                 if (SequenceEquals("D"))
@@ -291,7 +291,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 102)
+            else if (current == 102)
 
             {
                 if (HasParameters())
@@ -300,7 +300,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 115)
+            else if (current == 115)
 
             {
                 if (SequenceEquals("[s"))
@@ -309,7 +309,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 117)
+            else if (current == 117)
 
             {
                 if (SequenceEquals("[u"))
@@ -318,7 +318,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 55)
+            else if (current == 55)
 
             {
                 // A digit that is not the whole sequence may be a parameter, as in "[7h".
@@ -339,7 +339,7 @@ namespace Certificates
 
                 }
             }
-            else if (e == 56)
+            else if (current == 56)
 
             {
                 if (SequenceEquals("8"))
@@ -359,7 +359,7 @@ namespace Certificates
 
                 }
             }
-            else if (e == 114)
+            else if (current == 114)
 
             {
                 if (SequenceEquals("[r"))
@@ -375,7 +375,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 77)
+            else if (current == 77)
 
             {
                 if (SequenceEquals("M"))
@@ -385,7 +385,7 @@ namespace Certificates
                 }
 
             }
-            else if (e == 103)
+            else if (current == 103)
 
             {
                 if (SequenceEquals("[g"))
@@ -400,7 +400,7 @@ namespace Certificates
 
                 }
             }
-            else if (e == 75)
+            else if (current == 75)
 
             {
                 if (SequenceEquals("[K"))
@@ -422,7 +422,7 @@ namespace Certificates
 
                 }
             }
-            else if (e == 74)
+            else if (current == 74)
 
             {
                 if (SequenceEquals("[J"))
@@ -444,7 +444,7 @@ namespace Certificates
 
                 }
             }
-            else if (e == 105)
+            else if (current == 105)
 
             {
                 if (SequenceEquals("[i"))
@@ -469,11 +469,11 @@ namespace Certificates
                     @as = "Start Print Log";
                 }
             }
-            else if (e != 112)
+            else if (current != 112)
 
 
             {
-                if (e == 109)
+                if (current == 109)
 
                 {
                     if (HasParameters())
@@ -482,7 +482,7 @@ namespace Certificates
                     }
 
                 }
-                else if (e == 88)
+                else if (current == 88)
 
                 {
                     if (HasParameters())
@@ -519,13 +519,13 @@ namespace Certificates
         private bool HasParameters()
 
         {
-            byte[] e = _sequence.ToArray();
-            if (e[0] != 91)
+            byte[] bytes = _sequence.ToArray();
+            if (bytes[0] != 91)
             {
                 return false;
 
             }
-            string[] @as = ByteArrayHelper.Split(ByteArrayHelper.GetString(e, 1, e.Length - 1), ";");
+            string[] @as = ByteArrayHelper.Split(ByteArrayHelper.GetString(bytes, 1, bytes.Length - 1), ";");
 
 
             if (@as.Length == 0)
@@ -540,18 +540,18 @@ namespace Certificates
         /// Notification hook for each completed sequence. The label describes it and does not
         /// affect filtering.
         /// </summary>
-        private void OnSequence(string e)
+        private void OnSequence(string label)
         {
         }
-        private bool SequenceEquals(string e)
+        private bool SequenceEquals(string pattern)
         {
             // A length mismatch rejects the pattern before any arrays are built.
-            if (_sequence.GetLength() != e.Length)
+            if (_sequence.GetLength() != pattern.Length)
             {
                 return false;
             }
             byte[] by = _sequence.ToArray();
-            byte[] @as = ByteArrayHelper.GetBytes(e);
+            byte[] @as = ByteArrayHelper.GetBytes(pattern);
             return ByteArrayHelper.AreEqual(by, @as);
         }
 
@@ -559,10 +559,10 @@ namespace Certificates
         /// Pass true when an escape byte has just started a sequence, and false when one has ended
         /// or on Reset. The quote state must not leak into the next sequence.
         /// </summary>
-        private void ResetState(bool e)
+        private void ResetState(bool inSequence)
         {
             _sequence.Reset();
-            _inSequence = e;
+            _inSequence = inSequence;
             _inQuotes = false;
         }
     }

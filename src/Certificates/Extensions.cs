@@ -13,7 +13,7 @@ namespace Certificates {
         /// <summary>
         /// Every element must be an Extension, or encoding throws error 222.
         /// </summary>
-        public override void WriteTo(AsnBuffer e) {
+        public override void WriteTo(AsnBuffer output) {
             AsnBuffer buffer = new AsnBuffer();
             for (int i = 0; i < Elements.Count; i++) {
                 if (!(Elements[i] is Extension)) {
@@ -22,7 +22,7 @@ namespace Certificates {
                 ((Extension)Elements[i]).WriteTo(buffer);
             }
             buffer.SetTag2(Tag);
-            e.WriteEncoded(buffer.FinishEncoding());
+            output.WriteEncoded(buffer.FinishEncoding());
         }
 
         protected internal override Asn1Element CreateNextElement() {

@@ -15,7 +15,7 @@ namespace Certificates {
         /// Optional fields are written only when they are non-null, and each gets its implicit
         /// context tag again.
         /// </summary>
-        public override void WriteTo(AsnBuffer e) {
+        public override void WriteTo(AsnBuffer output) {
             AsnBuffer buffer = new AsnBuffer();
             Prefix.WriteTo(buffer);
             if (Optional0 != null) {
@@ -27,28 +27,28 @@ namespace Certificates {
                 Optional1.WriteTo(buffer);
             }
             buffer.SetTag2(Tag);
-            e.WriteEncoded(buffer.FinishEncoding());
+            output.WriteEncoded(buffer.FinishEncoding());
         }
 
         /// <summary>
         /// Each part is read only when its exact tag byte appears, so the order 2, 0x80, 0x81 is
         /// required.
         /// </summary>
-        protected internal override int DecodeContent(byte[] e, int offset) {
-            if (HasMoreData(e, offset) && ReadByte(e, offset) == 2) {
-                offset = Prefix.Decode(e, offset);
+        protected internal override int DecodeContent(byte[] data, int offset) {
+            if (HasMoreData(data, offset) && ReadByte(data, offset) == 2) {
+                offset = Prefix.Decode(data, offset);
             }
-            if (HasMoreData(e, offset) && ReadByte(e, offset) == 0x80) {
+            if (HasMoreData(data, offset) && ReadByte(data, offset) == 0x80) {
                 Optional0 = new Asn1Integer();
                 Optional0.SetTag(0x80);
-                offset = Optional0.Decode(e, offset);
+                offset = Optional0.Decode(data, offset);
             }
-            if (HasMoreData(e, offset) && ReadByte(e, offset) == 129) {
+            if (HasMoreData(data, offset) && ReadByte(data, offset) == 129) {
                 Optional1 = new Asn1Integer();
                 Optional1.SetTag(129);
-                offset = Optional1.Decode(e, offset);
+                offset = Optional1.Decode(data, offset);
             }
-            offset = DecodeEndOfContents(e, offset);
+            offset = DecodeEndOfContents(data, offset);
             return offset;
         }
     }

@@ -492,9 +492,9 @@ namespace Certificates
             return 0;
         }
 
-        internal static object CreateInstance(Type e)
+        internal static object CreateInstance(Type type)
 		{
-			return Activator.CreateInstance(e);
+			return Activator.CreateInstance(type);
 		}
 
 		public static bool IsValidPath(string s)
@@ -507,8 +507,8 @@ namespace Certificates
 			if (s.IndexOf('\0') >= 0)
 				return false;
 
-			FileHandle d = new FileHandle(s);
-			return d.Exists();
+			FileHandle file = new FileHandle(s);
+			return file.Exists();
 		}
     }
 }

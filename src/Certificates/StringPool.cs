@@ -16,9 +16,9 @@ namespace Certificates
 			this._seed = Environment.TickCount;
 		}
 
-		public string Intern(StringBuilder e, int a, int b)
+		public string Intern(StringBuilder buffer, int start, int end)
 		{
-			int length = b - a;
+			int length = end - start;
 			bool isEmpty = length <= 0;
 			string result;
 			if (isEmpty)
@@ -30,31 +30,31 @@ namespace Certificates
 				// Length is mixed in with the seed, then each char; the shifts afterwards spread
 				// high bits into the low bits used by the mask.
 				int hash = this._seed + length;
-				hash += e[a] ^ hash << 7;
-				for (int i = a + 1; i < b; i++)
+				hash += buffer[start] ^ hash << 7;
+				for (int i = start + 1; i < end; i++)
 				{
-					hash += e[i] ^ hash << 7;
+					hash += buffer[i] ^ hash << 7;
 				}
 				hash -= hash >> 17;
 				hash -= hash >> 11;
 				hash -= hash >> 5;
 				for (StringPool.PoolEntry mib = this._buckets[hash & this._mask]; mib != null; mib = mib.Next)
 				{
-					bool matches = mib.Hash == hash && StringPool.SegmentEquals(mib.Value, e, a, b);
+					bool matches = mib.Hash == hash && StringPool.SegmentEquals(mib.Value, buffer, start, end);
 					if (matches)
 					{
 						return mib.Value;
 					}
 				}
-				result = this.AddEntry(e.ToString(a, length), hash);
+				result = this.AddEntry(buffer.ToString(start, length), hash);
 			}
 			return result;
 		}
 
-		private string AddEntry(string e, int a)
+		private string AddEntry(string value, int hash)
 		{
-			int bucketIndex = a & this._mask;
-			StringPool.PoolEntry mib = new StringPool.PoolEntry(e, a, this._buckets[bucketIndex]);
+			int bucketIndex = hash & this._mask;
+			StringPool.PoolEntry mib = new StringPool.PoolEntry(value, hash, this._buckets[bucketIndex]);
 			this._buckets[bucketIndex] = mib;
 			// Grows when the entry count reaches the bucket count, so the load factor stays at or
 			// below one; 32 buckets become 64 on the 32nd entry.
@@ -63,7 +63,7 @@ namespace Certificates
 			{
 				this.Grow();
 			}
-			return e;
+			return value;
 		}
 
 		private void Grow()
@@ -86,10 +86,10 @@ namespace Certificates
 			this._mask = newMask;
 		}
 
-		public static bool SegmentEquals(string e, StringBuilder a, int b, int c)
+		public static bool SegmentEquals(string value, StringBuilder buffer, int start, int end)
 		{
-			int segmentLength = c - b;
-			int length = e.Length;
+			int segmentLength = end - start;
+			int length = value.Length;
 			bool lengthDiffers = segmentLength != length;
 			bool result;
 			if (lengthDiffers)
@@ -100,7 +100,7 @@ namespace Certificates
 			{
 				for (int i = 0; i < segmentLength; i++)
 				{
-					bool charDiffers = e[i] != a[b + i];
+					bool charDiffers = value[i] != buffer[start + i];
 					if (charDiffers)
 					{
 						return false;
@@ -121,11 +121,11 @@ namespace Certificates
 
 		internal class PoolEntry
 		{
-			public PoolEntry(string e, int a, StringPool.PoolEntry b)
+			public PoolEntry(string value, int hash, StringPool.PoolEntry next)
 			{
-				this.Value = e;
-				this.Hash = a;
-				this.Next = b;
+				this.Value = value;
+				this.Hash = hash;
+				this.Next = next;
 			}
 
 			public string Value;

@@ -14,7 +14,7 @@ namespace Certificates {
         /// Assumes the whole content is present and reports completion without checking the buffer
         /// length.
         /// </summary>
-        protected internal override int DecodeContent(byte[] e, int offset) {
+        protected internal override int DecodeContent(byte[] data, int offset) {
             IsComplete = true;
             return offset + ContentLength;
         }

@@ -26,14 +26,14 @@ namespace EventArgsPooling
         /// <summary>
         /// Initializes a new instance of the <b>InteropException</b> class.
         /// </summary>
-        public InteropException(string e) : this(e, null) { }
+        public InteropException(string message) : this(message, null) { }
         internal InteropException(CngException e) : this(e.GetMessageText(), e) { }
 
         /// <summary>
         /// Initializes a new instance of the <b>InteropException</b> class.
         /// </summary>
-        public InteropException(string e, Exception @as)
-          : base(e, SkipNativeExceptions(@as))
+        public InteropException(string message, Exception @as)
+          : base(message, SkipNativeExceptions(@as))
         {
           if (@as != null && (@as is CngException))
             errorCode = ((CngException)@as).GetCode();

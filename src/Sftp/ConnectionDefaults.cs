@@ -144,17 +144,17 @@ namespace Sftp
 
 		public override string ApplyConfigProperty(string setting) { return GetOption(new ConfigAccessor(setting)); }
 
-		protected internal virtual string GetOption(ConfigAccessor a) { return HandleOption(a); }
+		protected internal virtual string GetOption(ConfigAccessor option) { return HandleOption(option); }
 
-		protected internal virtual string HandleOption(ConfigAccessor a) { return ProcessRequest(a); }
+		protected internal virtual string HandleOption(ConfigAccessor option) { return ProcessRequest(option); }
 
-		protected internal virtual string ProcessRequest(ConfigAccessor a) { return ProcessOption(a); }
+		protected internal virtual string ProcessRequest(ConfigAccessor option) { return ProcessOption(option); }
 
-		protected internal virtual string ProcessOption(ConfigAccessor a) { return GetOrSetOption(a); }
+		protected internal virtual string ProcessOption(ConfigAccessor option) { return GetOrSetOption(option); }
 
-		protected internal virtual string GetOrSetOption(ConfigAccessor a) { return GetFeature(a); }
+		protected internal virtual string GetOrSetOption(ConfigAccessor option) { return GetFeature(option); }
 
-		protected internal virtual string GetFeature(ConfigAccessor a) { return ApplyConfigItem(a); }
+		protected internal virtual string GetFeature(ConfigAccessor option) { return ApplyConfigItem(option); }
 
 		public override void DisposeManaged(bool disposing)
 		{

@@ -8,9 +8,9 @@ namespace Sftp
 		/// <summary>
 		/// Flagged starts as false.
 		/// </summary>
-		internal CounterFlag(int a)
+		internal CounterFlag(int count)
 		{
-			this.Count = a;
+			this.Count = count;
 		}
 
 		public int GetCount()
@@ -23,9 +23,9 @@ namespace Sftp
 			return Flagged;
 		}
 
-		public void SetFlagged(bool a)
+		public void SetFlagged(bool flagged)
 		{
-			Flagged = a;
+			Flagged = flagged;
 		}
 	}
 }

@@ -190,18 +190,18 @@ namespace Sftp
                     }
                     else
                     {
-                        var d = dict;
+                        var node = dict;
                         for (int j = 0; j < ida.Length; j++)
                         {
-                            if (!d.ContainsKey(ida[j]))
+                            if (!node.ContainsKey(ida[j]))
                             {
-                                d[ida[j]] = new Dictionary<string, object>();
+                                node[ida[j]] = new Dictionary<string, object>();
                             }
                             // If a key of the same name already holds a scalar, this cast throws.
-                            d = (Dictionary<string, object>)d[ida[j]];
+                            node = (Dictionary<string, object>)node[ida[j]];
                         }
 
-                        section = d;
+                        section = node;
                     }
 
                     continue;

@@ -1368,9 +1368,9 @@ namespace Sftp
                 for (int i = 0; i < candidates.Count; ++i)
                 {
                     CertificateData candidate = (CertificateData)candidates[i];
-                    System.String g = EncodeBuffer(
+                    System.String candidateSubject = EncodeBuffer(
                         candidate.CertificateStructure.ToBeSigned.SubjectName.NameData);
-                    if (issuer.Equals(g))
+                    if (issuer.Equals(candidateSubject))
                     {
                         candidates.RemoveAt(i);
                         return candidate;
@@ -1382,9 +1382,9 @@ namespace Sftp
                 for (int i = 0; i < candidates.Count; ++i)
                 {
                     CertificateData candidate = (CertificateData)candidates[i];
-                    System.String g = EncodeBuffer(
+                    System.String candidateIssuer = EncodeBuffer(
                         candidate.CertificateStructure.ToBeSigned.IssuerName.NameData);
-                    if (subject.Equals(g))
+                    if (subject.Equals(candidateIssuer))
                     {
                         candidates.RemoveAt(i);
                         return candidate;

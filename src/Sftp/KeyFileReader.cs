@@ -87,25 +87,25 @@ namespace Sftp {
 		}
 
 		public static global::ByteBuffer CreateDataBuffer(string s) {
-			global::ByteBuffer d = new global::ByteBuffer();
-			d.Load(DistinguishedName.EncodeName(s));
-			return d;
+			global::ByteBuffer encodedName = new global::ByteBuffer();
+			encodedName.Load(DistinguishedName.EncodeName(s));
+			return encodedName;
 		}
 
-		public static string EncodeBuffer(global::ByteBuffer d) {
-			return EncodeBufferWithFlag(d, false);
+		public static string EncodeBuffer(global::ByteBuffer encodedName) {
+			return EncodeBufferWithFlag(encodedName, false);
 		}
 
-		public static string EncodeBufferWithFlag(global::ByteBuffer d, bool reverseOrder) {
-			return DistinguishedName.DecodeName(d.Encode(), false, reverseOrder);
+		public static string EncodeBufferWithFlag(global::ByteBuffer encodedName, bool reverseOrder) {
+			return DistinguishedName.DecodeName(encodedName.Encode(), false, reverseOrder);
 		}
 
-		public static string EncodeBytes(byte[] d, bool unknownAsHex) {
-			return DistinguishedName.DecodeName(d, unknownAsHex, false);
+		public static string EncodeBytes(byte[] encodedName, bool unknownAsHex) {
+			return DistinguishedName.DecodeName(encodedName, unknownAsHex, false);
 		}
 
-		public static string EncodeBufferWrapped(global::ByteBuffer d, bool unknownAsHex) {
-			return DistinguishedName.DecodeName(d.Encode(), unknownAsHex, false);
+		public static string EncodeBufferWrapped(global::ByteBuffer encodedName, bool unknownAsHex) {
+			return DistinguishedName.DecodeName(encodedName.Encode(), unknownAsHex, false);
 		}
 
 		private static string DecodeStringByKind(Asn1Value asn) {
@@ -313,7 +313,7 @@ namespace Sftp {
 			return info;
 		}
 
-		public static string ToXmlKeyString(CertificateHandle2 certificate, bool b) {
+		public static string ToXmlKeyString(CertificateHandle2 certificate, bool includePrivate) {
 			if (certificate == null) {
 				return "";
 			}
@@ -325,7 +325,7 @@ namespace Sftp {
 					return "";
 				}
 				System.Security.Cryptography.RSAParameters parameters = (System.Security.Cryptography.RSAParameters)rsaObject;
-				return RsaToXml(parameters, b);
+				return RsaToXml(parameters, includePrivate);
 			}
 			if (certificate.GetKeyType() == 2) {
 				object dsaObject = GetDsaParameters(certificate);
@@ -333,7 +333,7 @@ namespace Sftp {
 					return "";
 				}
 				System.Security.Cryptography.DSAParameters parameters2 = (System.Security.Cryptography.DSAParameters)dsaObject;
-				return DsaToXml(parameters2, b);
+				return DsaToXml(parameters2, includePrivate);
 			}
 			return "";
 		}

@@ -67,18 +67,18 @@ namespace Sftp
         public void AppendData(byte[] data)
         {
             received.Append(data);
-            byte[] b = received.ToArray();
-            if (b.Length == 0 || state != 1)
+            byte[] buffered = received.ToArray();
+            if (buffered.Length == 0 || state != 1)
             {
                 return;
             }
-            if (b[0] == 4)
+            if (buffered[0] == 4)
             {
-                ParseSocks4(b);
+                ParseSocks4(buffered);
             }
-            else if (b[0] == 5)
+            else if (buffered[0] == 5)
             {
-                ParseSocks5(b);
+                ParseSocks5(buffered);
             }
             else
             {
@@ -90,34 +90,34 @@ namespace Sftp
         /// VN 4, CD 1, port, IPv4 address, user id and a NUL; SOCKS 4a gives 0.0.0.x as the address
         /// and follows the user id with the host name and a NUL.
         /// </summary>
-        private void ParseSocks4(byte[] b)
+        private void ParseSocks4(byte[] request)
         {
-            int end = Array.IndexOf(b, (byte)0, 8);
-            if (b.Length < 9 || end < 0)
+            int end = Array.IndexOf(request, (byte)0, 8);
+            if (request.Length < 9 || end < 0)
             {
                 return;
             }
-            int targetPort = (b[2] << 8) | b[3];
+            int targetPort = (request[2] << 8) | request[3];
             string target;
-            if (b[4] == 0 && b[5] == 0 && b[6] == 0 && b[7] != 0)
+            if (request[4] == 0 && request[5] == 0 && request[6] == 0 && request[7] != 0)
             {
-                int nameEnd = Array.IndexOf(b, (byte)0, end + 1);
+                int nameEnd = Array.IndexOf(request, (byte)0, end + 1);
                 if (nameEnd < 0)
                 {
                     return;
                 }
-                target = Encoding.ASCII.GetString(b, end + 1, nameEnd - end - 1);
+                target = Encoding.ASCII.GetString(request, end + 1, nameEnd - end - 1);
             }
             else
             {
-                target = b[4] + "." + b[5] + "." + b[6] + "." + b[7];
+                target = request[4] + "." + request[5] + "." + request[6] + "." + request[7];
             }
-            if (b[1] != 1)
+            if (request[1] != 1)
             {
-                Refuse(new byte[] { 0, 91, b[2], b[3], b[4], b[5], b[6], b[7] });
+                Refuse(new byte[] { 0, 91, request[2], request[3], request[4], request[5], request[6], request[7] });
                 return;
             }
-            connection.SendBytes(new byte[] { 0, 90, b[2], b[3], b[4], b[5], b[6], b[7] });
+            connection.SendBytes(new byte[] { 0, 90, request[2], request[3], request[4], request[5], request[6], request[7] });
             Resolve(target, targetPort);
         }
 
@@ -126,15 +126,15 @@ namespace Sftp
         /// the request is version, command 1, a reserved byte, the address (type 1 IPv4, 3 name,
         /// 4 IPv6) and the port.
         /// </summary>
-        private void ParseSocks5(byte[] b)
+        private void ParseSocks5(byte[] message)
         {
             if (!greeted)
             {
-                if (b.Length < 2 || b.Length < 2 + b[1])
+                if (message.Length < 2 || message.Length < 2 + message[1])
                 {
                     return;
                 }
-                if (Array.IndexOf(b, (byte)0, 2, b[1]) < 0)
+                if (Array.IndexOf(message, (byte)0, 2, message[1]) < 0)
                 {
                     Refuse(new byte[] { 5, 0xFF });
                     return;
@@ -142,8 +142,8 @@ namespace Sftp
                 connection.SendBytes(new byte[] { 5, 0 });
                 greeted = true;
                 received = new ByteBuffer();
-                byte[] rest = new byte[b.Length - 2 - b[1]];
-                Array.Copy(b, 2 + b[1], rest, 0, rest.Length);
+                byte[] rest = new byte[message.Length - 2 - message[1]];
+                Array.Copy(message, 2 + message[1], rest, 0, rest.Length);
                 received.Append(rest);
                 if (rest.Length > 0)
                 {
@@ -151,33 +151,33 @@ namespace Sftp
                 }
                 return;
             }
-            if (b.Length < 5)
+            if (message.Length < 5)
             {
                 return;
             }
-            int addressLength = b[3] == 1 ? 4 : b[3] == 4 ? 16 : b[3] == 3 ? 1 + b[4] : -1;
+            int addressLength = message[3] == 1 ? 4 : message[3] == 4 ? 16 : message[3] == 3 ? 1 + message[4] : -1;
             if (addressLength < 0)
             {
                 Refuse(new byte[] { 5, 8, 0, 1, 0, 0, 0, 0, 0, 0 });
                 return;
             }
-            if (b.Length < 4 + addressLength + 2)
+            if (message.Length < 4 + addressLength + 2)
             {
                 return;
             }
             string target;
-            if (b[3] == 3)
+            if (message[3] == 3)
             {
-                target = Encoding.ASCII.GetString(b, 5, b[4]);
+                target = Encoding.ASCII.GetString(message, 5, message[4]);
             }
             else
             {
                 byte[] address = new byte[addressLength];
-                Array.Copy(b, 4, address, 0, addressLength);
+                Array.Copy(message, 4, address, 0, addressLength);
                 target = new IPAddress(address).ToString();
             }
-            int targetPort = (b[4 + addressLength] << 8) | b[5 + addressLength];
-            if (b[1] != 1)
+            int targetPort = (message[4 + addressLength] << 8) | message[5 + addressLength];
+            if (message[1] != 1)
             {
                 Refuse(new byte[] { 5, 7, 0, 1, 0, 0, 0, 0, 0, 0 });
                 return;

@@ -112,19 +112,19 @@ namespace Sftp
 		// see TransferStream for more information about the implementations
 
 
-		public override void WriteString(string a) 
+		public override void WriteString(string value) 
 		{
-			Write(ByteUtil.GetDefaultEncoding().GetBytes(a));
+			Write(ByteUtil.GetDefaultEncoding().GetBytes(value));
 		}
 
-		public override void WriteLong(long a)
+		public override void WriteLong(long value)
 		{			
 			// Only the low byte of the value is written.
-			WriteByte((int)a);
+			WriteByte((int)value);
 		}
-		public override void WriteChar(char a)
+		public override void WriteChar(char value)
 		{			
-			WriteByte(a);
+			WriteByte(value);
 		}
 
 
@@ -185,7 +185,7 @@ namespace Sftp
 		}
 
 
-		public override void WriteByte(int a) 
+		public override void WriteByte(int value) 
 		{
 			// Here the check comes before the write, so a full file is only cycled when another
 			// byte actually arrives.
@@ -195,7 +195,7 @@ namespace Sftp
 			}
 			try
 			{
-				InnerStream.WriteByte(a);			
+				InnerStream.WriteByte(value);			
 			}
 			catch (System.IO.IOException)
 			{

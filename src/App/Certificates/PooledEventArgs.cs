@@ -107,13 +107,13 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    ProcessEventArgs2 d;
+                    ProcessEventArgs2 item;
                     // Taking from the end makes the pool last-in, first-out, and RemoveAt on the
                     // last index moves no other elements. With ProcessorCount 4 and a full pool of
                     // 8, Rent reads index 7 and leaves Count at 7.
-                    d = (ProcessEventArgs2)this._pool[this._pool.Count - 1];
+                    item = (ProcessEventArgs2)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             // Construction happens after the lock is released, so an empty pool never blocks other
@@ -232,10 +232,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    ThreadEventArgs2 d;
-                    d = (ThreadEventArgs2)this._pool[this._pool.Count - 1];
+                    ThreadEventArgs2 item;
+                    item = (ThreadEventArgs2)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new ThreadEventArgs2();
@@ -300,10 +300,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    ModuleEventArgs2 d;
-                    d = (ModuleEventArgs2)this._pool[this._pool.Count - 1];
+                    ModuleEventArgs2 item;
+                    item = (ModuleEventArgs2)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new ModuleEventArgs2();
@@ -441,10 +441,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    ImageEventArgs2 d;
-                    d = (ImageEventArgs2)this._pool[this._pool.Count - 1];
+                    ImageEventArgs2 item;
+                    item = (ImageEventArgs2)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new ImageEventArgs2();
@@ -546,10 +546,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    RegistryEventArgs d;
-                    d = (RegistryEventArgs)this._pool[this._pool.Count - 1];
+                    RegistryEventArgs item;
+                    item = (RegistryEventArgs)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new RegistryEventArgs();
@@ -626,10 +626,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    ServiceEventArgs d;
-                    d = (ServiceEventArgs)this._pool[this._pool.Count - 1];
+                    ServiceEventArgs item;
+                    item = (ServiceEventArgs)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new ServiceEventArgs();
@@ -741,10 +741,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    NetworkEventArgs2 d;
-                    d = (NetworkEventArgs2)this._pool[this._pool.Count - 1];
+                    NetworkEventArgs2 item;
+                    item = (NetworkEventArgs2)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new NetworkEventArgs2();
@@ -800,10 +800,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    CounterEventArgs d;
-                    d = (CounterEventArgs)this._pool[this._pool.Count - 1];
+                    CounterEventArgs item;
+                    item = (CounterEventArgs)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new CounterEventArgs();
@@ -1101,10 +1101,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    FileEventArgs2 d;
-                    d = (FileEventArgs2)this._pool[this._pool.Count - 1];
+                    FileEventArgs2 item;
+                    item = (FileEventArgs2)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new FileEventArgs2();
@@ -1251,10 +1251,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    HandleEventArgs2 d;
-                    d = (HandleEventArgs2)this._pool[this._pool.Count - 1];
+                    HandleEventArgs2 item;
+                    item = (HandleEventArgs2)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new HandleEventArgs2();
@@ -1415,10 +1415,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    DiskEventArgs d;
-                    d = (DiskEventArgs)this._pool[this._pool.Count - 1];
+                    DiskEventArgs item;
+                    item = (DiskEventArgs)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new DiskEventArgs();
@@ -1474,10 +1474,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    ExceptionEventArgs d;
-                    d = (ExceptionEventArgs)this._pool[this._pool.Count - 1];
+                    ExceptionEventArgs item;
+                    item = (ExceptionEventArgs)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new ExceptionEventArgs();
@@ -1546,10 +1546,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    SocketEventArgs2 d;
-                    d = (SocketEventArgs2)this._pool[this._pool.Count - 1];
+                    SocketEventArgs2 item;
+                    item = (SocketEventArgs2)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new SocketEventArgs2();
@@ -1668,10 +1668,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    WindowEventArgs d;
-                    d = (WindowEventArgs)this._pool[this._pool.Count - 1];
+                    WindowEventArgs item;
+                    item = (WindowEventArgs)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new WindowEventArgs();
@@ -1767,10 +1767,10 @@ namespace App.Certificates
             {
                 if (this._pool.Count > 0)
                 {
-                    TimingEventArgs d;
-                    d = (TimingEventArgs)this._pool[this._pool.Count - 1];
+                    TimingEventArgs item;
+                    item = (TimingEventArgs)this._pool[this._pool.Count - 1];
                     this._pool.RemoveAt(this._pool.Count - 1);
-                    return d;
+                    return item;
                 }
             }
             return new TimingEventArgs();

@@ -7,8 +7,8 @@ namespace Cryptography.Internal
 	/// </summary>
 	internal class CollectionHelper : global::Certificates.PlatformUtil
 	{
-		public static void _Old(IDictionary d, object key, object value) { SyncedSet(d, key, value); }
+		public static void _Old(IDictionary hashtable, object key, object value) { SyncedSet(hashtable, key, value); }
 
-		public static object _tKb(IDictionary d, object key) { return SyncedGet(d, key); }
+		public static object _tKb(IDictionary hashtable, object key) { return SyncedGet(hashtable, key); }
 	}
 }

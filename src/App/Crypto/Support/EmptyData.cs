@@ -23,7 +23,7 @@ namespace App.Crypto.Support
 
 		public override string ApplyConfigProperty(string setting) { return ProcessOption(new SettingAccessor(setting)); }
 
-		protected internal virtual string ProcessOption(SettingAccessor a) { return ApplyConfigItem(a); }
+		protected internal virtual string ProcessOption(SettingAccessor setting) { return ApplyConfigItem(setting); }
 
 		public override void OnStatus(int code, string message) { OnErrorRaised(code, message); }
 
