@@ -135,8 +135,8 @@ namespace Security.Tests
             Run("chmod", "644 " + dir + "/attr.txt");
             sftp.SetRemoteFile("attr.txt");
             IStringSink attributes = sftp.GetFileProperties();
-            Assert.Equal(5L, attributes._DqB);
-            Assert.False(attributes._ViB);
+            Assert.Equal(5L, attributes.Size);
+            Assert.False(attributes.IsDirectory);
             Assert.Equal(Convert.ToInt32("100644", 8), attributes.Permissions);
 
             attributes.SetPermissions(Convert.ToInt32("600", 8));

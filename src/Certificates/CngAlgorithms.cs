@@ -252,7 +252,7 @@ namespace Certificates
     /// </summary>
     public EcPointUtil GetStateAt(int curve)
     {
-        _parameters._jnb = curve;
+        _parameters.CurveId = curve;
         return CreateKeyCopy(true);
     }
 
@@ -283,12 +283,12 @@ namespace Certificates
 
     public void SetCurve(int curve)
     {
-        _parameters._jnb = curve;
+        _parameters.CurveId = curve;
     }
 
     public int GetCurve()
     {
-        return _parameters._jnb;
+        return _parameters.CurveId;
     }
 
     public void SetExportable(bool exportable)
@@ -361,7 +361,7 @@ namespace Certificates
         throw new CngException("EdDSA is not available in CNG.");
       if (hash == null)
              throw new ArgumentNullException("rgbHash");
-      if ((_parameters._vCA == null) || (_parameters._Lm == null))
+      if ((_parameters.X == null) || (_parameters.Y == null))
            throw new CryptographicException("Specified ECC parameters are invalid.");
      return SignHashWithKey(hash);
     } 
@@ -373,7 +373,7 @@ namespace Certificates
              throw new ArgumentNullException("rgbHash");
       if (signature == null)
              throw new ArgumentNullException("rgbSignature");
-      if ((_parameters._vCA == null) || (_parameters._Lm == null))
+      if ((_parameters.X == null) || (_parameters.Y == null))
            throw new CryptographicException("Specified ECC parameters are invalid.");
      return VerifyHashWithKey(hash, signature);
    } 
@@ -429,7 +429,7 @@ namespace Certificates
                 throw new CngException("Specified ECC keys are invalid.");
 			// The incoming signature is converted for the current curve before verification,
 			// whatever the mode.
-			signature=EcPointUtil.DerSignatureToRaw(signature, _parameters._jnb);
+			signature=EcPointUtil.DerSignatureToRaw(signature, _parameters.CurveId);
 			return (NCryptApi.NCryptVerifySignature(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, 0) == 0);
     } 
 
@@ -526,11 +526,11 @@ namespace Certificates
     /// </summary>
     private string GetAlgorithmName()
     {
-	  if (_parameters._jnb == 0)
+	  if (_parameters.CurveId == 0)
 		return _ecdsaP256;
-	  if (_parameters._jnb == 1)
+	  if (_parameters.CurveId == 1)
 			  return _ecdsaP384;
-	  if (_parameters._jnb == 2)
+	  if (_parameters.CurveId == 2)
 			  return _ecdsaP521;
 	  return _ecdsa;
 	} 
@@ -539,13 +539,13 @@ namespace Certificates
 	/// </summary>
 	private string GetCurveName()
     {
-	  if (_parameters._jnb == 7)
+	  if (_parameters.CurveId == 7)
 			  return _secP160k1;
-	  if (_parameters._jnb == 8)
+	  if (_parameters.CurveId == 8)
 			  return _secP192k1;
-	  if (_parameters._jnb == 9)
+	  if (_parameters.CurveId == 9)
 			  return _secP224k1;
-	  if (_parameters._jnb == HmacSha512Algorithm)
+	  if (_parameters.CurveId == HmacSha512Algorithm)
 			  return _secP256k1;
 	  return "";
 	} 

@@ -1098,7 +1098,7 @@ namespace Certificates
                         "Private key is missing. Should not happen.");
             }
 
-            if (privateKey._jnb != publicKey._jnb)
+            if (privateKey.CurveId != publicKey.CurveId)
             {
                 throw new CryptographicException(
                         "Not on the same curve. Should not happen.");
@@ -1396,7 +1396,7 @@ namespace Certificates
         {
             BigNumber result = baseValue.Gcd(modulus);
             BigNumber two = BigNumber.ValueOf(2L);
-            if (!result.Equals(BigNumber._hBC))
+            if (!result.Equals(BigNumber.One))
             {
                 if (lowerBound.CompareTo(result) <= 0 && result.CompareTo(upperBound) <= 0)
                 {
@@ -1407,7 +1407,7 @@ namespace Certificates
 
             if (modulus.TestBit(0))
             {
-                return FindCandidateInRange(lowerBound, upperBound, BigNumber._hBC.Subtract(baseValue).Multiply(modulus).Mod(two).Add(baseValue), modulus.Multiply(two));
+                return FindCandidateInRange(lowerBound, upperBound, BigNumber.One.Subtract(baseValue).Multiply(modulus).Mod(two).Add(baseValue), modulus.Multiply(two));
             }
 
             lowerBound = baseValue.Subtract(lowerBound).Mod(modulus).Add(lowerBound);

@@ -661,14 +661,14 @@ namespace Certificates
         {
             algorithmId = EdDsaState;
             if ( IsFipsMode() ) {
-                if ( key._jnb ==  3 || key._jnb ==  4 ) {
+                if ( key.CurveId ==  3 || key.CurveId ==  4 ) {
                     throw new CryptographicException("EdDSA is unsupported in FIPS mode.");
                 }
                 impl = new CngECDsa();
             }
             else {
                 if ( provider ==  ModeOne ) {
-                    if ( key._jnb ==  3 || key._jnb ==  4 ) {
+                    if ( key.CurveId ==  3 || key.CurveId ==  4 ) {
                         throw new CryptographicException("EdDSA is unsupported in CNG.");
                     }
                     impl = new CngECDsa();
@@ -687,7 +687,7 @@ namespace Certificates
         /// assigned.
         /// </summary>
         public int SetEdDsaCurveId(int curveId) {
-            return EcImpl().GetState()._jnb = curveId;
+            return EcImpl().GetState().CurveId = curveId;
         }
         public byte[] EdDsaSign(byte[] data)
         {

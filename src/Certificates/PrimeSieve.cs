@@ -105,13 +105,13 @@ namespace Certificates {
 
     private void BuildSieve()
     {
-      if (step.Equals(BigNumber._x2b))
+      if (step.Equals(BigNumber.Zero))
       {
         throw new CryptographicException("m_Step should not be ZERO.");
       }
 
       // Window size is (upperBound - current)/step + 1, capped at MaxSieveSize.
-      BigNumber span = upperBound.Subtract(current).Divide(step).Add(BigNumber._hBC);
+      BigNumber span = upperBound.Subtract(current).Divide(step).Add(BigNumber.One);
       int size = span.CompareTo(BigNumber.ValueOf(MaxSieveSize)) < 0 ? span.IntValue() : MaxSieveSize;
       size = size < MaxSieveSize ? size : MaxSieveSize;
       composite = new bool[size];

@@ -161,7 +161,7 @@ namespace Sftp
                 k = new BigNumber(1, bytes);
 
                 // k must lie in the range (0, q).
-                if (k.Equals(BigNumber._6EB) || k.CompareTo(this.subgroupOrder) >= 0)
+                if (k.Equals(BigNumber.Zero) || k.CompareTo(this.subgroupOrder) >= 0)
                 {
                     // In a do-while, continue jumps to the while(true) test, so an out-of-range k
                     // just draws again.
@@ -227,10 +227,10 @@ namespace Sftp
             }
 
             BigNumber qMin = Two.Pow(L - 1);
-            BigNumber qMax = Two.Pow(L).Subtract(BigNumber._35c);
+            BigNumber qMax = Two.Pow(L).Subtract(BigNumber.One);
 
             BigNumber pMin = Two.Pow(this.KeySizeValue - 1);
-            BigNumber pMax = Two.Pow(this.KeySizeValue).Subtract(BigNumber._35c);
+            BigNumber pMax = Two.Pow(this.KeySizeValue).Subtract(BigNumber.One);
 
             // A null modulus means no prime p was found for this q; a new q is drawn and the
             // search repeats.
@@ -238,8 +238,8 @@ namespace Sftp
             {
                 // Generate a new q
 
-                this.subgroupOrder = BigNumberHelper.FindPrimeInRange(qMin, qMax, BigNumber._6EB, BigNumber._35c, pg);
-                this.modulus = BigNumberHelper.FindPrimeInRange(pMin, pMax, BigNumber._35c, this.subgroupOrder, pg);
+                this.subgroupOrder = BigNumberHelper.FindPrimeInRange(qMin, qMax, BigNumber.Zero, BigNumber.One, pg);
+                this.modulus = BigNumberHelper.FindPrimeInRange(pMin, pMax, BigNumber.One, this.subgroupOrder, pg);
             }
             while (this.modulus == null);
 
@@ -248,13 +248,13 @@ namespace Sftp
 
             // The exponent is (p - 1) / q, so the resulting generator has order dividing q. For
             // example, for a 1024-bit p and 160-bit q it is about 864 bits.
-            BigNumber mult = this.modulus.Subtract(BigNumber._35c).Divide(this.subgroupOrder);
+            BigNumber mult = this.modulus.Subtract(BigNumber.One).Divide(this.subgroupOrder);
             // Candidate bases are tried upward from 2; a result equal to 1 would make every public
             // key 1, so the loop stops at the first result above 1.
-            for (; gen.CompareTo(this.modulus.Subtract(BigNumber._35c)) < 0; gen = gen.Add(BigNumber._35c))
+            for (; gen.CompareTo(this.modulus.Subtract(BigNumber.One)) < 0; gen = gen.Add(BigNumber.One))
             {
                 this.generator = gen.ModPow(mult, this.modulus);
-                if (this.generator.CompareTo(BigNumber._35c) > 0)
+                if (this.generator.CompareTo(BigNumber.One) > 0)
                 {
                     break;
                 }
@@ -263,7 +263,7 @@ namespace Sftp
 			//Private key of this signer, must be 0 < X < Q
             this.privateKey = new BigNumber(L, pg);
             // Redraw until 0 < X < Q; drawing L random bits can give zero or a value not below q.
-            while (this.privateKey.CompareTo(BigNumber._6EB) <= 0 || this.privateKey.CompareTo(this.subgroupOrder) >= 0)
+            while (this.privateKey.CompareTo(BigNumber.Zero) <= 0 || this.privateKey.CompareTo(this.subgroupOrder) >= 0)
                  this.privateKey = new BigNumber(L, pg);
 
             // The public key is derived from the private key, so a new private key always needs
@@ -288,7 +288,7 @@ namespace Sftp
 
                     // The seed plus one, reduced mod 2^160, is hashed alongside the seed itself;
                     // the two digests are XORed to form q.
-                    byte[] seedh = BigNumberHelper._6LA(this.seedValue.Add(BigNumber._35c).Mod(TwoPower160));
+                    byte[] seedh = BigNumberHelper._6LA(this.seedValue.Add(BigNumber.One).Mod(TwoPower160));
                     byte[] md1h = this.hashAlgorithm.ComputeHash(seed);
                     byte[] md2h = this.hashAlgorithm.ComputeHash(seedh);
 
@@ -359,7 +359,7 @@ namespace Sftp
                     // Subtracting c - 1, where c = X mod 2q, makes p congruent to 1 mod 2q, so q
                     // divides p - 1 as DSA requires.
                     BigNumber c = X.Mod(Two.Multiply(this.subgroupOrder));
-                    this.modulus = X.Subtract(c.Subtract(BigNumber._35c));
+                    this.modulus = X.Subtract(c.Subtract(BigNumber.One));
 
                     // The subtraction can push p below 2^(L-1); such a p is too short and is
                     // rejected before the primality test.
@@ -379,20 +379,20 @@ namespace Sftp
 
             // Generator and key are derived as in GenerateParameters, but the private key is
             // always drawn from 160 bits here.
-            BigNumber mult = this.modulus.Subtract(BigNumber._35c).Divide(this.subgroupOrder);
+            BigNumber mult = this.modulus.Subtract(BigNumber.One).Divide(this.subgroupOrder);
 
             BigNumber gen = Two;
-            for (; gen.CompareTo(this.modulus.Subtract(BigNumber._35c)) < 0; gen = gen.Add(BigNumber._35c))
+            for (; gen.CompareTo(this.modulus.Subtract(BigNumber.One)) < 0; gen = gen.Add(BigNumber.One))
             {
                 this.generator = gen.ModPow(mult, this.modulus);
-                if (this.generator.CompareTo(BigNumber._35c) > 0)
+                if (this.generator.CompareTo(BigNumber.One) > 0)
                 {
                     break;
                 }
             }
 
             this.privateKey = new BigNumber(QBitLength, pg);
-            while (this.privateKey.CompareTo(BigNumber._6EB) <= 0 || this.privateKey.CompareTo(this.subgroupOrder) >= 0)
+            while (this.privateKey.CompareTo(BigNumber.Zero) <= 0 || this.privateKey.CompareTo(this.subgroupOrder) >= 0)
                 this.privateKey = new BigNumber(QBitLength, pg);
 
             this.publicKey = this.generator.ModPow(this.privateKey, this.modulus);
@@ -750,12 +750,12 @@ namespace Sftp
             BigNumber s = new BigNumber(1, sbytes);
 
             // To prevent malleability, check r, s over proper range: (0,q).
-            if (BigNumber._6EB.CompareTo(r) >= 0 || this.subgroupOrder.CompareTo(r) <= 0)
+            if (BigNumber.Zero.CompareTo(r) >= 0 || this.subgroupOrder.CompareTo(r) <= 0)
             {
                 return false;
             }
 
-            if (BigNumber._6EB.CompareTo(s) >= 0 || this.subgroupOrder.CompareTo(s) <= 0)
+            if (BigNumber.Zero.CompareTo(s) >= 0 || this.subgroupOrder.CompareTo(s) <= 0)
             {
                 return false;
             }

@@ -386,10 +386,10 @@ namespace Sftp {
 					EcCurveInfo curve = new EcCurveInfo();
 					curve.SetCurveOid(info.PrivateKeyAlgorithm.AlgorithmOid._pPA);
 					DerStream keyStream = new DerStream(edKey);
-					curve._CRC = keyStream.ReadValue();
+					curve.EdPrivateKey = keyStream.ReadValue();
 					curve.ComputePublicKey();
 					DerStream publicKey = new DerStream();
-					publicKey.WriteBytesWithTag(curve._4fC, 129);
+					publicKey.WriteBytesWithTag(curve.EdPublicKey, 129);
 					info.EncodedPublicKey = publicKey.GetEncoded();
 				}
 				rebuilt.EncodedPublicKey = info.EncodedPublicKey;

@@ -267,7 +267,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
             this.DialogResult = DialogResult.OK;
             this.Close();
         } else {
-            MessageBox.Show(LanguageLoader.Languages["TXT_SelectSecurityKey"], RegistryHelper._8jc, MessageBoxButtons.OK, MessageBoxIcon.Error);            
+            MessageBox.Show(LanguageLoader.Languages["TXT_SelectSecurityKey"], RegistryHelper.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);            
         }
     }
 

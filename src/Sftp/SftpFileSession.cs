@@ -910,13 +910,13 @@ namespace Sftp
 						else {
 							if (option.NameEquals("AttrAccessTime") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
-									return FormatTime(currentEntryAttributes._n4B);
+									return FormatTime(currentEntryAttributes.AccessTime);
 								}
 								return "";
 							}
 							if (option.NameEquals("AttrCreationTime") && option.IsBareName()) {
 								if (currentEntryAttributes != null) {
-									return FormatTime(currentEntryAttributes._4Ed);
+									return FormatTime(currentEntryAttributes.CreationTime);
 								}
 								return "";
 							}
@@ -2082,7 +2082,7 @@ namespace Sftp
 							}
 							IStringSink attributes = new IStringSink(response, NegotiatedVersion);
 							currentEntryAttributes = attributes;
-							DirectoryEntryInfo entry = new DirectoryEntryInfo(longName, fileName, attributes._ViB, attributes._t0b, attributes._DqB, FormatTime(attributes._MMB));
+							DirectoryEntryInfo entry = new DirectoryEntryInfo(longName, fileName, attributes.IsDirectory, attributes.IsLink, attributes.Size, FormatTime(attributes.ModifiedTime));
 							bool include = ByteUtil.IsNullOrEmptyText(remoteFile) && ByteUtil.IsNullOrEmptyText(excludeFileMask);
 							if (!include) {
 								if (!ByteUtil.IsNullOrEmptyText(fileMaskDelimiter)) {
@@ -2169,17 +2169,17 @@ namespace Sftp
 			DataBuffer response = SendAndReceive(request, SshHelpers.PacketHandle, 0, "Open remote file");
 			TransferJob job = new TransferJob(path, response.ReadBlob());
 			if (currentAction == 5 && attributes != null) {
-				job.SetStartByte(attributes._DqB);
+				job.SetStartByte(attributes.Size);
 			}
 			else {
 				job.SetStartByte(offset);
 			}
 			job.elapsed = transferredLimit;
 			if (attributes != null) {
-				job.SetBytesTransferred(attributes._DqB);
-				job.SetModifiedTime(attributes._MMB);
-				job.SetAccessTime(attributes._n4B);
-				job.SetCreateTime(attributes._4Ed);
+				job.SetBytesTransferred(attributes.Size);
+				job.SetModifiedTime(attributes.ModifiedTime);
+				job.SetAccessTime(attributes.AccessTime);
+				job.SetCreateTime(attributes.CreationTime);
 			}
 			return job;
 		}
@@ -2451,10 +2451,10 @@ namespace Sftp
 											DataBuffer response = ReceivePacket(102, 0, nextId, "Open remote file");
 											job.SetData(response.ReadBlob());
 											if (job.Queue.Attributes != null) {
-												job.SetBytesTransferred(job.Queue.Attributes._DqB);
-												job.SetModifiedTime(job.Queue.Attributes._MMB);
-												job.SetAccessTime(job.Queue.Attributes._n4B);
-												job.SetCreateTime(job.Queue.Attributes._4Ed);
+												job.SetBytesTransferred(job.Queue.Attributes.Size);
+												job.SetModifiedTime(job.Queue.Attributes.ModifiedTime);
+												job.SetAccessTime(job.Queue.Attributes.AccessTime);
+												job.SetCreateTime(job.Queue.Attributes.CreationTime);
 											}
 											job.Queue.RemoveFront(nextId);
 											job.Queue.SetMarker(5);
@@ -3066,7 +3066,7 @@ namespace Sftp
 											if (error == null) {
 												job.SetData(response.ReadBlob());
 												if (currentAction == 5 && job.Queue.Attributes != null) {
-													job.SetStartByte(job.Queue.Attributes._DqB);
+													job.SetStartByte(job.Queue.Attributes.Size);
 												}
 												job.Queue.SetMarker(5);
 											}

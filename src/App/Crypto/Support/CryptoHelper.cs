@@ -1023,7 +1023,7 @@ namespace App.Crypto.Support
             {
                 throw new CryptographicException("Private key is missing. Should not happen.");
             }
-            if (privateKey._TCd != publicKey._TCd)
+            if (privateKey.CurveId != publicKey.CurveId)
             {
                 throw new CryptographicException("Not on the same curve. Should not happen.");
             }
@@ -1343,7 +1343,7 @@ namespace App.Crypto.Support
         {
             BigIntegerValue quotient = numerator.Gcd(divisor);
             BigIntegerValue two = BigIntegerValue.ValueOf(2L);
-            if (!quotient.Equals(BigIntegerValue._OSC))
+            if (!quotient.Equals(BigIntegerValue.One))
             {
                 if (lower.CompareTo(quotient) <= 0 && quotient.CompareTo(upper) <= 0)
                 {
@@ -1353,7 +1353,7 @@ namespace App.Crypto.Support
             }
             if (divisor.TestBit(0))
             {
-                return SearchModularSolution(lower, upper, BigIntegerValue._OSC.Subtract(numerator).Multiply(divisor).Mod(two).Add(numerator), divisor.Multiply(two));
+                return SearchModularSolution(lower, upper, BigIntegerValue.One.Subtract(numerator).Multiply(divisor).Mod(two).Add(numerator), divisor.Multiply(two));
             }
 
             lower = numerator.Subtract(lower).Mod(divisor).Add(lower);

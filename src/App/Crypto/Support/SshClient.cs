@@ -973,7 +973,7 @@ namespace App.Crypto.Support
             if (KeyExchangeNames.IsEcdh(NegotiatedKexAlgorithm))
             {
                 byte[] sharedSecret = null;
-                AsnKeyBuilder serverKey = new AsnKeyBuilder(ecdhKeyPair._TCd, serverEcdhPublicKey);
+                AsnKeyBuilder serverKey = new AsnKeyBuilder(ecdhKeyPair.CurveId, serverEcdhPublicKey);
                 try
                 {
                     sharedSecret = CryptoHelper.ComputeEcdhSharedSecret(ecdhKeyPair, serverKey);
@@ -1007,7 +1007,7 @@ namespace App.Crypto.Support
             if (KeyExchangeNames.IsEcdh(NegotiatedKexAlgorithm) || KeyExchangeNames.IsGssEcdh(NegotiatedKexAlgorithm))
             {
                 byte[] sharedSecret = null;
-                AsnKeyBuilder serverKey = new AsnKeyBuilder(ecdhKeyPair._TCd, serverEcdhPublicKey);
+                AsnKeyBuilder serverKey = new AsnKeyBuilder(ecdhKeyPair.CurveId, serverEcdhPublicKey);
                 try
                 {
                     sharedSecret = CryptoHelper.ComputeEcdhSharedSecret(ecdhKeyPair, serverKey);
@@ -1149,7 +1149,7 @@ namespace App.Crypto.Support
                 if (NegotiatedKexAlgorithm.Equals("curve25519-sha256") || NegotiatedKexAlgorithm.Equals("curve25519-sha256@libssh.org") || NegotiatedKexAlgorithm.Equals(KeyExchangeNames.GssCurve25519Sha256Krb5))
                 {
                     // Curve25519 sends the raw public key. NIST curves send the encoded point.
-                    publicKey = ecdhKeyPair._IGB;
+                    publicKey = ecdhKeyPair.EdPublicKey;
                 }
                 else
                 {
@@ -1695,7 +1695,7 @@ namespace App.Crypto.Support
                                                 // nistp384 and nistp521, each with its matching
                                                 // SHA-2 hash. The ECDSA path signs that hash rather
                                                 // than the raw data.
-                                                int type = ((AsnKeyBuilder)KeyConverter.GetEcParameters(_p0b()))._TCd;
+                                                int type = ((AsnKeyBuilder)KeyConverter.GetEcParameters(_p0b())).CurveId;
                                                 if (type == 0)
                                                 {
                                                     hashAlg = "SHA256";
@@ -1714,7 +1714,7 @@ namespace App.Crypto.Support
                                             }
                                             else if (keyType == 4)
                                             {
-                                                int type = ((AsnKeyBuilder)KeyConverter.GetEdParameters(_p0b()))._TCd;
+                                                int type = ((AsnKeyBuilder)KeyConverter.GetEdParameters(_p0b())).CurveId;
                                                 if (type == 3)
                                                 {
                                                     signatureAlgorithm = "ssh-ed25519";

@@ -819,7 +819,7 @@ namespace App.Crypto.Support
 				case 3:
 					{
 						AsnKeyBuilder ec = (AsnKeyBuilder)KeyConverter.GetEcParameters(key);
-						string curve = ec._TCd == 0 ? "nistp256" : ec._TCd == 1 ? "nistp384" : "nistp521";
+						string curve = ec.CurveId == 0 ? "nistp256" : ec.CurveId == 1 ? "nistp384" : "nistp521";
 						blob.WriteString("ecdsa-sha2-" + curve);
 						blob.WriteString(curve);
 						blob.WriteBlob(ec.EncodePoint(false));
@@ -828,8 +828,8 @@ namespace App.Crypto.Support
 				case 4:
 					{
 						AsnKeyBuilder ed = (AsnKeyBuilder)KeyConverter.GetEdParameters(key);
-						blob.WriteString(ed._TCd == 4 ? "ssh-ed448" : "ssh-ed25519");
-						blob.WriteBlob(ed._IGB);
+						blob.WriteString(ed.CurveId == 4 ? "ssh-ed448" : "ssh-ed25519");
+						blob.WriteBlob(ed.EdPublicKey);
 						break;
 					}
 				default:
