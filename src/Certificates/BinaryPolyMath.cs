@@ -38,7 +38,7 @@ namespace Certificates
             term.Words[2] = value.Words[6];
             term.Words[3] = value.Words[7];
             term.Length = 4;
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             term.Words[0] = 0;
             term.Words[1] = 0;
             term.Words[2] = value.Words[8];
@@ -46,7 +46,7 @@ namespace Certificates
             term.Words[4] = value.Words[8];
             term.Words[5] = value.Words[9];
             term.Length = 6;
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             term.Words[0] = value.Words[10];
             term.Words[1] = value.Words[11];
             term.Words[2] = value.Words[10];
@@ -54,7 +54,7 @@ namespace Certificates
             term.Words[4] = value.Words[10];
             term.Words[5] = value.Words[11];
             term.Length = 6;
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             // Drops leading zero words so Length no longer counts them. The index > 0 test always
             // keeps at least one word, so zero stays a 1-word value.
             index = sum.Length - 1;
@@ -65,14 +65,14 @@ namespace Certificates
             sum.Length = index + 1;
             // Each fold adds several terms, so the sum can exceed the modulus more than once. The
             // loop repeats until _Cyb no longer holds.
-            while (BinaryPolynomial._Cyb(sum, modulus))
+            while (BinaryPolynomial.GreaterOrEqual(sum, modulus))
             {
                 BinaryPolynomial.Subtract(sum, modulus, sum);
             }
 
             // The result is written back into value, so the caller's product buffer ends up
             // holding the reduced residue.
-            BinaryPolynomial._Po(ref value, sum);
+            BinaryPolynomial.Assign(ref value, sum);
         }
 
         /// <summary>
@@ -103,12 +103,12 @@ namespace Certificates
             term.Words[4] = value.Words[8];
             term.Words[5] = value.Words[9];
             term.Words[6] = value.Words[10];
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             term.Words[3] = value.Words[11];
             term.Words[4] = value.Words[12];
             term.Words[5] = value.Words[13];
             term.Words[6] = 0;
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             term.Words[0] = value.Words[7];
             term.Words[1] = value.Words[8];
             term.Words[2] = value.Words[9];
@@ -124,9 +124,9 @@ namespace Certificates
             term.Length = index + 1;
             // When _Cyb(term, sum) holds, the modulus is added to sum before term is removed. This
             // keeps the subtraction from going below zero.
-            if (BinaryPolynomial._Cyb(term, sum))
+            if (BinaryPolynomial.GreaterOrEqual(term, sum))
             {
-                BinaryPolynomial._m6b(sum, modulus, sum);
+                BinaryPolynomial.Add(sum, modulus, sum);
             }
 
             BinaryPolynomial.Subtract(sum, term, sum);
@@ -145,9 +145,9 @@ namespace Certificates
             }
 
             term.Length = index + 1;
-            if (BinaryPolynomial._Cyb(term, sum))
+            if (BinaryPolynomial.GreaterOrEqual(term, sum))
             {
-                BinaryPolynomial._m6b(sum, modulus, sum);
+                BinaryPolynomial.Add(sum, modulus, sum);
             }
 
             BinaryPolynomial.Subtract(sum, term, sum);
@@ -157,12 +157,12 @@ namespace Certificates
             }
 
             sum.Length = index + 1;
-            while (BinaryPolynomial._Cyb(sum, modulus))
+            while (BinaryPolynomial.GreaterOrEqual(sum, modulus))
             {
                 BinaryPolynomial.Subtract(sum, modulus, sum);
             }
 
-            BinaryPolynomial._Po(ref value, sum);
+            BinaryPolynomial.Assign(ref value, sum);
         }
 
         /// <summary>
@@ -196,8 +196,8 @@ namespace Certificates
             term.Words[6] = value.Words[14];
             term.Words[7] = value.Words[15];
             // Deliberately repeated, so this term is added twice.
-            BinaryPolynomial._m6b(sum, term, sum);
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             term.Words[0] = 0;
             term.Words[1] = 0;
             term.Words[2] = 0;
@@ -207,8 +207,8 @@ namespace Certificates
             term.Words[6] = value.Words[15];
             term.Words[7] = 0;
             // Also added twice.
-            BinaryPolynomial._m6b(sum, term, sum);
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             term.Words[0] = value.Words[8];
             term.Words[1] = value.Words[9];
             term.Words[2] = value.Words[10];
@@ -217,7 +217,7 @@ namespace Certificates
             term.Words[5] = 0;
             term.Words[6] = value.Words[14];
             term.Words[7] = value.Words[15];
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             term.Words[0] = value.Words[9];
             term.Words[1] = value.Words[10];
             term.Words[2] = value.Words[11];
@@ -226,7 +226,7 @@ namespace Certificates
             term.Words[5] = value.Words[15];
             term.Words[6] = value.Words[13];
             term.Words[7] = value.Words[8];
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             term.Words[0] = value.Words[11];
             term.Words[1] = value.Words[12];
             term.Words[2] = value.Words[13];
@@ -243,9 +243,9 @@ namespace Certificates
 
             term.Length = index + 1;
             // Adds the modulus ahead of the subtraction, for the same reason as in MulKaratsuba7.
-            if (BinaryPolynomial._Cyb(term, sum))
+            if (BinaryPolynomial.GreaterOrEqual(term, sum))
             {
-                BinaryPolynomial._m6b(sum, modulus, sum);
+                BinaryPolynomial.Add(sum, modulus, sum);
             }
 
             BinaryPolynomial.Subtract(sum, term, sum);
@@ -263,9 +263,9 @@ namespace Certificates
             }
 
             term.Length = index + 1;
-            if (BinaryPolynomial._Cyb(term, sum))
+            if (BinaryPolynomial.GreaterOrEqual(term, sum))
             {
-                BinaryPolynomial._m6b(sum, modulus, sum);
+                BinaryPolynomial.Add(sum, modulus, sum);
             }
 
             BinaryPolynomial.Subtract(sum, term, sum);
@@ -283,9 +283,9 @@ namespace Certificates
             }
 
             term.Length = index + 1;
-            if (BinaryPolynomial._Cyb(term, sum))
+            if (BinaryPolynomial.GreaterOrEqual(term, sum))
             {
-                BinaryPolynomial._m6b(sum, modulus, sum);
+                BinaryPolynomial.Add(sum, modulus, sum);
             }
 
             BinaryPolynomial.Subtract(sum, term, sum);
@@ -303,9 +303,9 @@ namespace Certificates
             }
 
             term.Length = index + 1;
-            if (BinaryPolynomial._Cyb(term, sum))
+            if (BinaryPolynomial.GreaterOrEqual(term, sum))
             {
-                BinaryPolynomial._m6b(sum, modulus, sum);
+                BinaryPolynomial.Add(sum, modulus, sum);
             }
 
             BinaryPolynomial.Subtract(sum, term, sum);
@@ -315,12 +315,12 @@ namespace Certificates
             }
 
             sum.Length = index + 1;
-            while (BinaryPolynomial._Cyb(sum, modulus))
+            while (BinaryPolynomial.GreaterOrEqual(sum, modulus))
             {
                 BinaryPolynomial.Subtract(sum, modulus, sum);
             }
 
-            BinaryPolynomial._Po(ref value, sum);
+            BinaryPolynomial.Assign(ref value, sum);
         }
 
         /// <summary>
@@ -361,8 +361,8 @@ namespace Certificates
             term.Words[10] = 0;
             term.Words[11] = 0;
             // Added twice, as in MulKaratsuba8.
-            BinaryPolynomial._m6b(sum, term, sum);
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             term.Words[0] = value.Words[12];
             term.Words[1] = value.Words[13];
             term.Words[2] = value.Words[14];
@@ -375,7 +375,7 @@ namespace Certificates
             term.Words[9] = value.Words[21];
             term.Words[10] = value.Words[22];
             term.Words[11] = value.Words[23];
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             term.Words[0] = value.Words[21];
             term.Words[1] = value.Words[22];
             term.Words[2] = value.Words[23];
@@ -388,7 +388,7 @@ namespace Certificates
             term.Words[9] = value.Words[18];
             term.Words[10] = value.Words[19];
             term.Words[11] = value.Words[20];
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             term.Words[0] = 0;
             term.Words[1] = value.Words[23];
             term.Words[2] = 0;
@@ -401,7 +401,7 @@ namespace Certificates
             term.Words[9] = value.Words[17];
             term.Words[10] = value.Words[18];
             term.Words[11] = value.Words[19];
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             // Words 0 and 2 keep the values set in the previous block, and only the listed words
             // change. Reordering these blocks would change what term holds.
             term.Words[1] = 0;
@@ -414,7 +414,7 @@ namespace Certificates
             term.Words[9] = 0;
             term.Words[10] = 0;
             term.Words[11] = 0;
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             // Words 1 and 2 carry over from the block above.
             term.Words[0] = value.Words[20];
             term.Words[3] = value.Words[21];
@@ -426,7 +426,7 @@ namespace Certificates
             term.Words[9] = 0;
             term.Words[10] = 0;
             term.Words[11] = 0;
-            BinaryPolynomial._m6b(sum, term, sum);
+            BinaryPolynomial.Add(sum, term, sum);
             term.Words[0] = value.Words[23];
             term.Words[1] = value.Words[12];
             term.Words[2] = value.Words[13];
@@ -445,9 +445,9 @@ namespace Certificates
             }
 
             term.Length = index + 1;
-            if (BinaryPolynomial._Cyb(term, sum))
+            if (BinaryPolynomial.GreaterOrEqual(term, sum))
             {
-                BinaryPolynomial._m6b(sum, modulus, sum);
+                BinaryPolynomial.Add(sum, modulus, sum);
             }
 
             BinaryPolynomial.Subtract(sum, term, sum);
@@ -469,9 +469,9 @@ namespace Certificates
             }
 
             term.Length = index + 1;
-            if (BinaryPolynomial._Cyb(term, sum))
+            if (BinaryPolynomial.GreaterOrEqual(term, sum))
             {
-                BinaryPolynomial._m6b(sum, modulus, sum);
+                BinaryPolynomial.Add(sum, modulus, sum);
             }
 
             BinaryPolynomial.Subtract(sum, term, sum);
@@ -494,9 +494,9 @@ namespace Certificates
             }
 
             term.Length = index + 1;
-            if (BinaryPolynomial._Cyb(term, sum))
+            if (BinaryPolynomial.GreaterOrEqual(term, sum))
             {
-                BinaryPolynomial._m6b(sum, modulus, sum);
+                BinaryPolynomial.Add(sum, modulus, sum);
             }
 
             BinaryPolynomial.Subtract(sum, term, sum);
@@ -506,12 +506,12 @@ namespace Certificates
             }
 
             sum.Length = index + 1;
-            while (BinaryPolynomial._Cyb(sum, modulus))
+            while (BinaryPolynomial.GreaterOrEqual(sum, modulus))
             {
                 BinaryPolynomial.Subtract(sum, modulus, sum);
             }
 
-            BinaryPolynomial._Po(ref value, sum);
+            BinaryPolynomial.Assign(ref value, sum);
         }
 
         /// <summary>
@@ -545,7 +545,7 @@ namespace Certificates
                 value.Words[index] = 0;
             }
             value.Length = 17;
-            BinaryPolynomial._m6b(value, high, value);
+            BinaryPolynomial.Add(value, high, value);
             index = value.Length - 1;
             for (; index>0&&value.Words[index]==0; index--)
             {
@@ -554,7 +554,7 @@ namespace Certificates
             value.Length = index + 1;
             // A single addition of two values below 2^521 can exceed the modulus, so the loop
             // subtracts it until the value is in range.
-            while (BinaryPolynomial._Cyb(value, modulus))
+            while (BinaryPolynomial.GreaterOrEqual(value, modulus))
             {
                 BinaryPolynomial.Subtract(value, modulus, value);
             }
@@ -805,7 +805,7 @@ namespace Certificates
         /// </summary>
         public static void MultiplyModInto(BinaryPolynomial left, BinaryPolynomial right, BinaryPolynomial modulus, BinaryPolynomial temp1, BinaryPolynomial temp2, int kind, ref BinaryPolynomial result)
         {
-            BinaryPolynomial._TzA(left, right, ref result);
+            BinaryPolynomial.Multiply(left, right, ref result);
             ApplyMultiplyKernel(ref result, modulus, temp1, temp2, kind);
         }
 
@@ -849,8 +849,8 @@ namespace Certificates
 
                 default:
                 {
-                    BinaryPolynomial._JUA(value, modulus, ref temp1);
-                    BinaryPolynomial._Po(ref value, temp1);
+                    BinaryPolynomial.Mod(value, modulus, ref temp1);
+                    BinaryPolynomial.Assign(ref value, temp1);
                     break;
                 }
             }
@@ -1064,9 +1064,9 @@ namespace Certificates
             BinaryPolynomial v = new BinaryPolynomial();
             BinaryPolynomial x1 = new BinaryPolynomial();
             BinaryPolynomial x2 = new BinaryPolynomial();
-            BinaryPolynomial._Po(ref u, denominator);
-            BinaryPolynomial._Po(ref v, modulus);
-            BinaryPolynomial._Po(ref x1, numerator);
+            BinaryPolynomial.Assign(ref u, denominator);
+            BinaryPolynomial.Assign(ref v, modulus);
+            BinaryPolynomial.Assign(ref x1, numerator);
             ResetToZero(ref x2, modulus);
             while (!IsOneUpTo(u, modulus)&&!IsOneUpTo(v, modulus))
             {
@@ -1097,11 +1097,11 @@ namespace Certificates
             }
             if (IsOneUpTo(u, modulus))
             {
-                BinaryPolynomial._Po(ref result, x1);
+                BinaryPolynomial.Assign(ref result, x1);
             }
             else
             {
-                BinaryPolynomial._Po(ref result, x2);
+                BinaryPolynomial.Assign(ref result, x2);
             }
             result.Length = modulus.Length;
         }
@@ -1125,15 +1125,15 @@ namespace Certificates
                 scratch1 = new BinaryPolynomial();
                 scratch2 = new BinaryPolynomial();
                 work = new BinaryPolynomial();
-                BinaryPolynomial._Po(ref temp, modulus);
-                BinaryPolynomial._lpb(temp, 2);
+                BinaryPolynomial.Assign(ref temp, modulus);
+                BinaryPolynomial.ShiftRight(temp, 2);
                 BinaryPolynomial.Increment(temp);
                 MultiplyPlain(value, temp, modulus, ref candidate);
                 MultiplyMod(candidate, modulus, scratch1, scratch2, kind, ref work);
                 found = Compare(value, work, modulus)==0;
                 if (found)
                 {
-                    BinaryPolynomial._Po(ref root, candidate);
+                    BinaryPolynomial.Assign(ref root, candidate);
                 }
             }
             else if ((modulus.Words[0]&7U)==5U)
@@ -1144,8 +1144,8 @@ namespace Certificates
                 work = new BinaryPolynomial();
                 BinaryPolynomial doubled = new BinaryPolynomial();
                 BinaryPolynomial factor = new BinaryPolynomial();
-                BinaryPolynomial._Po(ref temp, modulus);
-                BinaryPolynomial._lpb(temp, 3);
+                BinaryPolynomial.Assign(ref temp, modulus);
+                BinaryPolynomial.ShiftRight(temp, 3);
                 AddModulo(value, value, modulus, ref doubled);
                 MultiplyPlain(doubled, temp, modulus, ref work);
                 MultiplyMod(work, modulus, scratch1, scratch2, kind, ref temp);
@@ -1158,7 +1158,7 @@ namespace Certificates
                 found = Compare(temp, value, modulus)==0;
                 if (found)
                 {
-                    BinaryPolynomial._Po(ref root, work);
+                    BinaryPolynomial.Assign(ref root, work);
                 }
             }
             else if ((modulus.Words[0]&3U)==1U)
@@ -1174,10 +1174,10 @@ namespace Certificates
                 BinaryPolynomial loopExponent = new BinaryPolynomial();
                 while (true)
                 {
-                    BinaryPolynomial._wFC(randomValue, modulus.Length);
+                    BinaryPolynomial.Randomize(randomValue, modulus.Length);
                     ApplyMultiplyKernel(ref randomValue, modulus, scratch1, scratch2, kind);
-                    BinaryPolynomial._Po(ref valueCopy, value);
-                    BinaryPolynomial._Po(ref loopExponent, modulus);
+                    BinaryPolynomial.Assign(ref valueCopy, value);
+                    BinaryPolynomial.Assign(ref loopExponent, modulus);
                     BinaryPolynomial.ShiftRightOneBit(loopExponent);
                     BinaryPolynomial.Increment(loopExponent);
                     if (SolveQuadraticStep(loopExponent, randomValue, valueCopy, modulus, kind, ref candidate, ref partial))
@@ -1221,8 +1221,8 @@ namespace Certificates
             BinaryPolynomial v = new BinaryPolynomial();
             BinaryPolynomial x1 = new BinaryPolynomial();
             BinaryPolynomial x2 = new BinaryPolynomial();
-            BinaryPolynomial._Po(ref u, value);
-            BinaryPolynomial._Po(ref v, modulus);
+            BinaryPolynomial.Assign(ref u, value);
+            BinaryPolynomial.Assign(ref v, modulus);
             SetToOne(ref x1, modulus);
             ResetToZero(ref x2, modulus);
 
@@ -1252,11 +1252,11 @@ namespace Certificates
 
             if (IsOneUpTo(u, modulus))
             {
-                BinaryPolynomial._Po(ref result, x1);
+                BinaryPolynomial.Assign(ref result, x1);
             }
             else
             {
-                BinaryPolynomial._Po(ref result, x2);
+                BinaryPolynomial.Assign(ref result, x2);
             }
             result.Length = modulus.Length;
         }
@@ -1275,7 +1275,7 @@ namespace Certificates
             BinaryPolynomial discriminant = new BinaryPolynomial();
             // Starts from U1 = 1 and V1 = P.
             SetToOne(ref first, modulus);
-            BinaryPolynomial._Po(ref second, candidate);
+            BinaryPolynomial.Assign(ref second, candidate);
             MultiplyMod(candidate, modulus, temp1, temp2, kind, ref discriminant);
             AddModulo(value, value, modulus, ref temp1);
             AddModulo(temp1, temp1, modulus, ref temp1);
@@ -1284,7 +1284,7 @@ namespace Certificates
             {
                 return false;
             }
-            for (int bit = BinaryPolynomial._Lgb(exponent)-2; bit>=0; bit--)
+            for (int bit = BinaryPolynomial.BitLength(exponent)-2; bit>=0; bit--)
             {
                 // Doubling step: U2k = Uk·Vk and V2k = (Vk² + D·Uk²)/2.
                 MultiplyMod(first, modulus, temp1, temp2, kind, ref square);
@@ -1293,8 +1293,8 @@ namespace Certificates
                 AddModulo(square, product, modulus, ref temp1);
                 HalfAddModulo(temp1, modulus, ref square);
                 MultiplyModInto(first, second, modulus, temp1, temp2, kind, ref product);
-                BinaryPolynomial._Po(ref first, product);
-                BinaryPolynomial._Po(ref second, square);
+                BinaryPolynomial.Assign(ref first, product);
+                BinaryPolynomial.Assign(ref second, square);
                 // Increment step on a set bit: U = (P·U + V)/2 and V = (D·U + P·V)/2. Both use the
                 // values from before the update, so the outputs are written only after both are
                 // computed.
@@ -1307,8 +1307,8 @@ namespace Certificates
                     MultiplyModInto(candidate, first, modulus, temp1, temp2, kind, ref square);
                     AddModulo(square, second, modulus, ref temp1);
                     HalfAddModulo(temp1, modulus, ref square);
-                    BinaryPolynomial._Po(ref first, square);
-                    BinaryPolynomial._Po(ref second, product);
+                    BinaryPolynomial.Assign(ref first, square);
+                    BinaryPolynomial.Assign(ref second, product);
                 }
             }
             return true;
@@ -1360,7 +1360,7 @@ namespace Certificates
             SubtractModulo(work3, outX, modulus, ref work0);
             MultiplyModInto(work0, work2, modulus, scratch1, scratch2, kind, ref work1);
             SubtractModulo(work1, outY, modulus, ref work0);
-            BinaryPolynomial._Po(ref outY, work0);
+            BinaryPolynomial.Assign(ref outY, work0);
         }
 
         /// <summary>
@@ -1399,7 +1399,7 @@ namespace Certificates
             SubtractModulo(work3, outX, modulus, ref work0);
             MultiplyModInto(work0, work2, modulus, scratch1, scratch2, kind, ref work1);
             SubtractModulo(work1, outY, modulus, ref work0);
-            BinaryPolynomial._Po(ref outY, work0);
+            BinaryPolynomial.Assign(ref outY, work0);
         }
 
         /// <summary>
@@ -1410,16 +1410,16 @@ namespace Certificates
         {
             if (x2.Length==0)
             {
-                BinaryPolynomial._Po(ref outX, x1);
-                BinaryPolynomial._Po(ref outY, y1);
-                BinaryPolynomial._Po(ref outZ, z1);
+                BinaryPolynomial.Assign(ref outX, x1);
+                BinaryPolynomial.Assign(ref outY, y1);
+                BinaryPolynomial.Assign(ref outZ, z1);
                 return;
             }
             // Adding to infinity returns the affine point with Z set to 1.
             if (x1.Length==0)
             {
-                BinaryPolynomial._Po(ref outX, x2);
-                BinaryPolynomial._Po(ref outY, y2);
+                BinaryPolynomial.Assign(ref outX, x2);
+                BinaryPolynomial.Assign(ref outY, y2);
                 SetToOne(ref outZ, modulus);
                 return;
             }
@@ -1455,7 +1455,7 @@ namespace Certificates
             MultiplyMod(work1, modulus, scratch1, scratch2, kind, ref work3);
             MultiplyModInto(work3, work1, modulus, scratch1, scratch2, kind, ref work4);
             MultiplyModInto(work3, x1, modulus, scratch1, scratch2, kind, ref work0);
-            BinaryPolynomial._Po(ref work3, work0);
+            BinaryPolynomial.Assign(ref work3, work0);
             AddModulo(work3, work3, modulus, ref work1);
             MultiplyMod(work2, modulus, scratch1, scratch2, kind, ref outX);
             SubtractModulo(outX, work1, modulus, ref work0);
@@ -1504,14 +1504,14 @@ namespace Certificates
         {
             if (x1.Length==0)
             {
-                BinaryPolynomial._Po(ref outX, x2);
-                BinaryPolynomial._Po(ref outY, y2);
+                BinaryPolynomial.Assign(ref outX, x2);
+                BinaryPolynomial.Assign(ref outY, y2);
                 return;
             }
             if (x2.Length==0)
             {
-                BinaryPolynomial._Po(ref outX, x1);
-                BinaryPolynomial._Po(ref outY, y1);
+                BinaryPolynomial.Assign(ref outX, x1);
+                BinaryPolynomial.Assign(ref outY, y1);
                 return;
             }
             BinaryPolynomial work = new BinaryPolynomial();
@@ -1587,7 +1587,7 @@ namespace Certificates
             // The accumulator starts at infinity. This has to happen after the flag test, because
             // that test borrows accX as scratch.
             accX.Length = 0;
-            for (int bit = BinaryPolynomial._Lgb(scalar)-1; bit>=1; bit--)
+            for (int bit = BinaryPolynomial.BitLength(scalar)-1; bit>=1; bit--)
             {
                 if (BinaryPolynomial.TestBit(scalar, bit))
                 {
@@ -1595,9 +1595,9 @@ namespace Certificates
                 }
                 else
                 {
-                    BinaryPolynomial._Po(ref nextX, accX);
-                    BinaryPolynomial._Po(ref nextY, accY);
-                    BinaryPolynomial._Po(ref nextZ, accZ);
+                    BinaryPolynomial.Assign(ref nextX, accX);
+                    BinaryPolynomial.Assign(ref nextY, accY);
+                    BinaryPolynomial.Assign(ref nextZ, accZ);
                 }
                 if (aIsMinusThree)
                 {
@@ -1609,9 +1609,9 @@ namespace Certificates
             if (BinaryPolynomial.TestBit(scalar, 0))
             {
                 ProjectiveAddStep(accX, accY, accZ, pointX, pointY, modulus, kind, temps, ref nextX, ref nextY, ref nextZ);
-                BinaryPolynomial._Po(ref accX, nextX);
-                BinaryPolynomial._Po(ref accY, nextY);
-                BinaryPolynomial._Po(ref accZ, nextZ);
+                BinaryPolynomial.Assign(ref accX, nextX);
+                BinaryPolynomial.Assign(ref accY, nextY);
+                BinaryPolynomial.Assign(ref accZ, nextZ);
             }
             // An infinity result, or Z = 0, gives x marked as infinity and y set to zero.
             if (accX.Length==0||IsZeroUpTo(accZ, modulus))
@@ -1636,7 +1636,7 @@ namespace Certificates
             BinaryPolynomial nextX = new BinaryPolynomial();
             BinaryPolynomial nextY = new BinaryPolynomial();
             accX.Length = 0;
-            for (int bit = BinaryPolynomial._Lgb(scalar)-1; bit>=1; bit--)
+            for (int bit = BinaryPolynomial.BitLength(scalar)-1; bit>=1; bit--)
             {
                 if (BinaryPolynomial.TestBit(scalar, bit))
                 {
@@ -1644,19 +1644,19 @@ namespace Certificates
                 }
                 else
                 {
-                    BinaryPolynomial._Po(ref nextX, accX);
-                    BinaryPolynomial._Po(ref nextY, accY);
+                    BinaryPolynomial.Assign(ref nextX, accX);
+                    BinaryPolynomial.Assign(ref nextY, accY);
                 }
                 PointDoubleProjective(nextX, nextY, modulus, curveA, kind, ref accX, ref accY);
             }
             if (BinaryPolynomial.TestBit(scalar, 0))
             {
                 PointAddProjective(accX, accY, pointX, pointY, modulus, curveA, kind, ref nextX, ref nextY);
-                BinaryPolynomial._Po(ref accX, nextX);
-                BinaryPolynomial._Po(ref accY, nextY);
+                BinaryPolynomial.Assign(ref accX, nextX);
+                BinaryPolynomial.Assign(ref accY, nextY);
             }
-            BinaryPolynomial._Po(ref outX, accX);
-            BinaryPolynomial._Po(ref outY, accY);
+            BinaryPolynomial.Assign(ref outX, accX);
+            BinaryPolynomial.Assign(ref outY, accY);
         }
 
         /// <summary>
@@ -1685,7 +1685,7 @@ namespace Certificates
                     SubtractModulo(modulus, work, modulus, ref y);
                     return found;
                 }
-                BinaryPolynomial._Po(ref y, work);
+                BinaryPolynomial.Assign(ref y, work);
             }
             return found;
         }
@@ -1808,8 +1808,8 @@ namespace Certificates
             int shift;
             int index;
             int degreeDifference;
-            int degree = BinaryPolynomial._Lgb(modulus);
-            degreeDifference = BinaryPolynomial._Lgb(value)-degree;
+            int degree = BinaryPolynomial.BitLength(modulus);
+            degreeDifference = BinaryPolynomial.BitLength(value)-degree;
             // A value already below the modulus degree needs only its length set.
             if (degreeDifference<0)
             {
@@ -1828,7 +1828,7 @@ namespace Certificates
                         value.Words[index] = value.Words[index]^shifted.Words[index];
                     }
                 }
-                BinaryPolynomial._lpb(shifted, 1);
+                BinaryPolynomial.ShiftRight(shifted, 1);
             }
             if (BinaryPolynomial.TestBit(value, degree - 1))
             {
@@ -1860,7 +1860,7 @@ namespace Certificates
             {
                 product.Words[index] = 0;
             }
-            BinaryPolynomial._Po(ref shifted, left);
+            BinaryPolynomial.Assign(ref shifted, left);
             uint mask = 1U;
             index = 0;
             for (; index<32; index++)
@@ -1940,9 +1940,9 @@ namespace Certificates
             BinaryPolynomial v = new BinaryPolynomial();
             BinaryPolynomial x1 = new BinaryPolynomial();
             BinaryPolynomial x2 = new BinaryPolynomial();
-            BinaryPolynomial._Po(ref u, denominator);
-            BinaryPolynomial._Po(ref v, modulus);
-            BinaryPolynomial._Po(ref x1, numerator);
+            BinaryPolynomial.Assign(ref u, denominator);
+            BinaryPolynomial.Assign(ref v, modulus);
+            BinaryPolynomial.Assign(ref x1, numerator);
             x1.Length = modulus.Length;
             AssignCopy(ref x2, modulus);
             while (!IsOne(u, modulus)&&!IsOne(v, modulus))
@@ -1972,11 +1972,11 @@ namespace Certificates
             }
             if (IsOne(u, modulus))
             {
-                BinaryPolynomial._Po(ref result, x1);
+                BinaryPolynomial.Assign(ref result, x1);
             }
             else
             {
-                BinaryPolynomial._Po(ref result, x2);
+                BinaryPolynomial.Assign(ref result, x2);
             }
         }
 
@@ -1992,8 +1992,8 @@ namespace Certificates
             BinaryPolynomial v = new BinaryPolynomial();
             BinaryPolynomial x1 = new BinaryPolynomial();
             BinaryPolynomial x2 = new BinaryPolynomial();
-            BinaryPolynomial._Po(ref u, value);
-            BinaryPolynomial._Po(ref v, modulus);
+            BinaryPolynomial.Assign(ref u, value);
+            BinaryPolynomial.Assign(ref v, modulus);
             AssignOne(ref x1, modulus);
             AssignCopy(ref x2, modulus);
             while (!IsOne(u, modulus)&&!IsOne(v, modulus))
@@ -2021,11 +2021,11 @@ namespace Certificates
             }
             if (IsOne(u, modulus))
             {
-                BinaryPolynomial._Po(ref result, x1);
+                BinaryPolynomial.Assign(ref result, x1);
             }
             else
             {
-                BinaryPolynomial._Po(ref result, x2);
+                BinaryPolynomial.Assign(ref result, x2);
             }
         }
 
@@ -2036,11 +2036,11 @@ namespace Certificates
         public static void SquareRepeated(BinaryPolynomial value, BinaryPolynomial modulus, int kind, ref BinaryPolynomial result)
         {
             int index;
-            int count = BinaryPolynomial._Lgb(modulus);
+            int count = BinaryPolynomial.BitLength(modulus);
             // Computes (bitLength − 1) >> 1. Since − binds tighter than >>, this is (m − 1)/2 when
             // the bit length is m + 1.
             count = count - 1>>1;
-            BinaryPolynomial._Po(ref result, value);
+            BinaryPolynomial.Assign(ref result, value);
             for (index = 0; index<count; index++)
             {
                 BinaryPolynomial square = new BinaryPolynomial();
@@ -2058,8 +2058,8 @@ namespace Certificates
         {
             BinaryPolynomial square = new BinaryPolynomial();
             BinaryPolynomial scratch = new BinaryPolynomial();
-            BinaryPolynomial._Po(ref result, value);
-            for (int bit = BinaryPolynomial._Lgb(exponent)-2; bit>=0; bit--)
+            BinaryPolynomial.Assign(ref result, value);
+            for (int bit = BinaryPolynomial.BitLength(exponent)-2; bit>=0; bit--)
             {
                 SquareMod(result, modulus, kind, ref square);
                 if (BinaryPolynomial.TestBit(exponent, bit))
@@ -2068,7 +2068,7 @@ namespace Certificates
                 }
                 else
                 {
-                    BinaryPolynomial._Po(ref result, square);
+                    BinaryPolynomial.Assign(ref result, square);
                 }
             }
         }
@@ -2079,7 +2079,7 @@ namespace Certificates
         /// </summary>
         public static bool TryInvertViaPower(BinaryPolynomial value, BinaryPolynomial modulus, int kind, ref BinaryPolynomial result)
         {
-            int degree = BinaryPolynomial._Lgb(modulus) - 1;
+            int degree = BinaryPolynomial.BitLength(modulus) - 1;
             BinaryPolynomial candidate = new BinaryPolynomial();
             BinaryPolynomial check = new BinaryPolynomial();
             if ((degree&1)==1)
@@ -2089,7 +2089,7 @@ namespace Certificates
                 XorInto(check, candidate, modulus, ref check);
                 if (CompareValues(value, check, modulus)==0)
                 {
-                    BinaryPolynomial._Po(ref result, candidate);
+                    BinaryPolynomial.Assign(ref result, candidate);
                     return true;
                 }
             }
@@ -2101,10 +2101,10 @@ namespace Certificates
                 BinaryPolynomial power = new BinaryPolynomial();
                 do
                 {
-                    BinaryPolynomial._wFC(check, modulus.Length);
+                    BinaryPolynomial.Randomize(check, modulus.Length);
                     ReduceByDegree(ref check, modulus, kind);
                     AssignCopy(ref candidate, modulus);
-                    BinaryPolynomial._Po(ref power, value);
+                    BinaryPolynomial.Assign(ref power, value);
                     for (int index = 1; index<=degree - 1; index++)
                     {
                         SquareMod(power, modulus, kind, ref square);
@@ -2120,7 +2120,7 @@ namespace Certificates
                     SquareMod(candidate, modulus, kind, ref scratch);
                     XorInto(scratch, candidate, modulus, ref scratch);
                 } while (IsZero(scratch, modulus));
-                BinaryPolynomial._Po(ref result, candidate);
+                BinaryPolynomial.Assign(ref result, candidate);
                 return true;
             }
             return false;
@@ -2134,14 +2134,14 @@ namespace Certificates
         {
             if (x2.Length==0)
             {
-                BinaryPolynomial._Po(ref outX, x1);
-                BinaryPolynomial._Po(ref outY, y1);
+                BinaryPolynomial.Assign(ref outX, x1);
+                BinaryPolynomial.Assign(ref outY, y1);
                 return;
             }
             if (x1.Length==0)
             {
-                BinaryPolynomial._Po(ref outX, x2);
-                BinaryPolynomial._Po(ref outY, y2);
+                BinaryPolynomial.Assign(ref outX, x2);
+                BinaryPolynomial.Assign(ref outY, y2);
                 return;
             }
             BinaryPolynomial dx = new BinaryPolynomial();
@@ -2205,7 +2205,7 @@ namespace Certificates
             BinaryPolynomial nextX = new BinaryPolynomial();
             BinaryPolynomial nextY = new BinaryPolynomial();
             accX.Length = 0;
-            for (int bit = BinaryPolynomial._Lgb(scalar)-1; bit>=1; bit--)
+            for (int bit = BinaryPolynomial.BitLength(scalar)-1; bit>=1; bit--)
             {
                 if (BinaryPolynomial.TestBit(scalar, bit))
                 {
@@ -2213,19 +2213,19 @@ namespace Certificates
                 }
                 else
                 {
-                    BinaryPolynomial._Po(ref nextX, accX);
-                    BinaryPolynomial._Po(ref nextY, accY);
+                    BinaryPolynomial.Assign(ref nextX, accX);
+                    BinaryPolynomial.Assign(ref nextY, accY);
                 }
                 ProjectiveDoubleGeneric(nextX, nextY, curveA, modulus, kind, ref accX, ref accY);
             }
             if (BinaryPolynomial.TestBit(scalar, 0))
             {
                 ProjectiveAddGeneric(accX, accY, pointX, pointY, curveA, modulus, kind, ref nextX, ref nextY);
-                BinaryPolynomial._Po(ref accX, nextX);
-                BinaryPolynomial._Po(ref accY, nextY);
+                BinaryPolynomial.Assign(ref accX, nextX);
+                BinaryPolynomial.Assign(ref accY, nextY);
             }
-            BinaryPolynomial._Po(ref outX, accX);
-            BinaryPolynomial._Po(ref outY, accY);
+            BinaryPolynomial.Assign(ref outX, accX);
+            BinaryPolynomial.Assign(ref outY, accY);
         }
 
         /// <summary>
@@ -2275,7 +2275,7 @@ namespace Certificates
             BinaryPolynomial work = new BinaryPolynomial();
             if (IsZero(x, modulus))
             {
-                BinaryPolynomial.SetPowerOfTwo(work, BinaryPolynomial._Lgb(modulus) - 1);
+                BinaryPolynomial.SetPowerOfTwo(work, BinaryPolynomial.BitLength(modulus) - 1);
                 ExponentiateBinary(curveB, work, modulus, kind, ref y);
                 return true;
             }
@@ -2352,15 +2352,15 @@ namespace Certificates
         {
             if (x2.Length==0)
             {
-                BinaryPolynomial._Po(ref outX, x1);
-                BinaryPolynomial._Po(ref outY, y1);
-                BinaryPolynomial._Po(ref outZ, z1);
+                BinaryPolynomial.Assign(ref outX, x1);
+                BinaryPolynomial.Assign(ref outY, y1);
+                BinaryPolynomial.Assign(ref outZ, z1);
                 return;
             }
             if (x1.Length==0)
             {
-                BinaryPolynomial._Po(ref outX, x2);
-                BinaryPolynomial._Po(ref outY, y2);
+                BinaryPolynomial.Assign(ref outX, x2);
+                BinaryPolynomial.Assign(ref outY, y2);
                 AssignOne(ref outZ, modulus);
                 return;
             }
@@ -2461,7 +2461,7 @@ namespace Certificates
             BinaryPolynomial nextY = new BinaryPolynomial();
             BinaryPolynomial nextZ = new BinaryPolynomial();
             accX.Length = 0;
-            for (int bit = BinaryPolynomial._Lgb(scalar)-1; bit>0; bit--)
+            for (int bit = BinaryPolynomial.BitLength(scalar)-1; bit>0; bit--)
             {
                 if (BinaryPolynomial.TestBit(scalar, bit))
                 {
@@ -2469,18 +2469,18 @@ namespace Certificates
                 }
                 else
                 {
-                    BinaryPolynomial._Po(ref nextX, accX);
-                    BinaryPolynomial._Po(ref nextY, accY);
-                    BinaryPolynomial._Po(ref nextZ, accZ);
+                    BinaryPolynomial.Assign(ref nextX, accX);
+                    BinaryPolynomial.Assign(ref nextY, accY);
+                    BinaryPolynomial.Assign(ref nextZ, accZ);
                 }
                 LadderAddStep(nextX, nextY, nextZ, curveA, curveB, modulus, kind, ref accX, ref accY, ref accZ);
             }
             if (BinaryPolynomial.TestBit(scalar, 0))
             {
                 LadderDoubleStep(accX, accY, accZ, pointX, pointY, curveA, curveB, modulus, kind, ref nextX, ref nextY, ref nextZ);
-                BinaryPolynomial._Po(ref accX, nextX);
-                BinaryPolynomial._Po(ref accY, nextY);
-                BinaryPolynomial._Po(ref accZ, nextZ);
+                BinaryPolynomial.Assign(ref accX, nextX);
+                BinaryPolynomial.Assign(ref accY, nextY);
+                BinaryPolynomial.Assign(ref accZ, nextZ);
             }
             if (accX.Length==0||IsZeroUpTo(accZ, modulus))
             {
@@ -2592,7 +2592,7 @@ namespace Certificates
             int thirdTerm = 0;
             // Scans only between bit 1 and the top bit, so the constant term and the leading term
             // are never reported as middle terms.
-            int top = BinaryPolynomial._Lgb(value) - 1;
+            int top = BinaryPolynomial.BitLength(value) - 1;
             int bit;
             int start = 0;
             for (bit = 1; bit<top; bit++)

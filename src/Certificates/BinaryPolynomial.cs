@@ -79,7 +79,7 @@ namespace Certificates
             BinaryPolynomial addend = new BinaryPolynomial();
             addend.Words[0] = word;
             addend.Length = 1;
-            _m6b(value, addend, result);
+            Add(value, addend, result);
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace Certificates
 
         public static void ShiftRightOneBit(BinaryPolynomial value)
         {
-            _lpb(value, 1);
+            ShiftRight(value, 1);
         }
 
         /// <summary>
@@ -274,7 +274,7 @@ namespace Certificates
         /// </summary>
         public static void ModInverse(BinaryPolynomial value, BinaryPolynomial modulus, ref BinaryPolynomial scratch, ref BinaryPolynomial result)
         {
-            _JUA(value, modulus, ref scratch);
+            Mod(value, modulus, ref scratch);
             BigNumber inverse = new BigNumber(1, ToBytes(scratch)).ModInverse(new BigNumber(1, ToBytes(modulus)));
             byte[] bytes = inverse.ToByteArrayUnsigned();
             FromBytes(bytes, 0, bytes.Length, result);
