@@ -1553,11 +1553,11 @@ namespace Sftp
 			else if (this.ActiveKey is DsaKey)
 			{
 				DsaKey dsaKey = (DsaKey)this.ActiveKey;
-				byte[] prime = BigNumberHelper._IIB(dsaKey.P.ToByteArray());
-				byte[] subprime = BigNumberHelper._IIB(dsaKey.Q.ToByteArray());
-				byte[] generator = BigNumberHelper._IIB(dsaKey.G.ToByteArray());
-				byte[] publicValue = BigNumberHelper._IIB(dsaKey.Y.ToByteArray());
-				byte[] privateValue = BigNumberHelper._IIB(dsaKey.X.ToByteArray());
+				byte[] prime = BigNumberHelper.TrimLeadingZeros(dsaKey.P.ToByteArray());
+				byte[] subprime = BigNumberHelper.TrimLeadingZeros(dsaKey.Q.ToByteArray());
+				byte[] generator = BigNumberHelper.TrimLeadingZeros(dsaKey.G.ToByteArray());
+				byte[] publicValue = BigNumberHelper.TrimLeadingZeros(dsaKey.Y.ToByteArray());
+				byte[] privateValue = BigNumberHelper.TrimLeadingZeros(dsaKey.X.ToByteArray());
 				ByteBuffer blob = new ByteBuffer();
 				blob.Put(new byte[] { 7, 3, 0, 0, 0x00, 0x22, 0x00, 0x00 });
 				blob.Put(ByteUtil.GetAsciiBytes("DSS4"));
@@ -1634,7 +1634,7 @@ namespace Sftp
 		{
 			if (this.storeHandle == System.IntPtr.Zero)
 			{
-				if (this.certContext != System.IntPtr.Zero && ActiveKey._QeA() != null)
+				if (this.certContext != System.IntPtr.Zero && ActiveKey.GetPrivateKey() != null)
 				{
 					this.ImportActiveKeyIntoStore(); // Workaround to enable use of private key.
 				}

@@ -157,7 +157,7 @@ namespace Sftp
             // and s encode to exactly the target width.
             do
             {
-                bytes = BigNumberHelper._vy(length);
+                bytes = BigNumberHelper.RandomBytes(length);
                 k = new BigNumber(1, bytes);
 
                 // k must lie in the range (0, q).
@@ -176,8 +176,8 @@ namespace Sftp
                 BigNumber sum = nv.Add(this.privateKey.Multiply(r));
                 BigNumber s = kInverse.Multiply(sum).Mod(this.subgroupOrder);
 
-                rbytes = BigNumberHelper._6LA(r);
-                sbytes = BigNumberHelper._6LA(s);
+                rbytes = BigNumberHelper.ToByteArray(r);
+                sbytes = BigNumberHelper.ToByteArray(s);
 
                 // A shorter r or s is discarded rather than padded; this keeps the concatenated
                 // layout fixed so the verifier can split it at q's width.
@@ -200,7 +200,7 @@ namespace Sftp
             }
             else if (this.signatureFormat == ManagedDsa.Asn1Format)
             {
-                signature = BigNumberHelper._qvA(rbytes, sbytes);
+                signature = BigNumberHelper.EncodeDerSignature(rbytes, sbytes);
             }
             else
             {
@@ -288,7 +288,7 @@ namespace Sftp
 
                     // The seed plus one, reduced mod 2^160, is hashed alongside the seed itself;
                     // the two digests are XORed to form q.
-                    byte[] seedh = BigNumberHelper._6LA(this.seedValue.Add(BigNumber.One).Mod(TwoPower160));
+                    byte[] seedh = BigNumberHelper.ToByteArray(this.seedValue.Add(BigNumber.One).Mod(TwoPower160));
                     byte[] md1h = this.hashAlgorithm.ComputeHash(seed);
                     byte[] md2h = this.hashAlgorithm.ComputeHash(seedh);
 
@@ -333,7 +333,7 @@ namespace Sftp
                     // 2.  Let W = V0 + (V1 2**outlen) + ...+ (Vn-1 2**((n-1)outlen) + ((Vn mod 2**b)2**(nlen)). 
                     for (int k = 0; k <= n; k++)
                     {
-                        byte[] seedbytes = BigNumberHelper._6LA(this.seedValue.Add(BigNumber.ValueOf(offset)).Add(BigNumber.ValueOf(k)).Mod(TwoPower160));
+                        byte[] seedbytes = BigNumberHelper.ToByteArray(this.seedValue.Add(BigNumber.ValueOf(offset)).Add(BigNumber.ValueOf(k)).Mod(TwoPower160));
                         BigNumber Vk = new BigNumber(1, this.hashAlgorithm.ComputeHash(seedbytes));
 
                         if (k == 0)
@@ -417,19 +417,19 @@ namespace Sftp
             }
 
             DSAParameters parms = new DSAParameters();
-            parms.P = BigNumberHelper._6LA(this.modulus);
-            parms.Q = BigNumberHelper._6LA(this.subgroupOrder);
-            parms.G = BigNumberHelper._6LA(this.generator);
+            parms.P = BigNumberHelper.ToByteArray(this.modulus);
+            parms.Q = BigNumberHelper.ToByteArray(this.subgroupOrder);
+            parms.G = BigNumberHelper.ToByteArray(this.generator);
             if (this.publicKey != null)
             {
-                parms.Y = BigNumberHelper._6LA(this.publicKey);
+                parms.Y = BigNumberHelper.ToByteArray(this.publicKey);
             }
 
             if (includePrivateParameters)
             {
                 // Requesting private parameters for a key imported with only Y exports X from a
                 // null private key.
-                parms.X = BigNumberHelper._6LA(this.privateKey);
+                parms.X = BigNumberHelper.ToByteArray(this.privateKey);
             }
             return parms;
         }

@@ -79,7 +79,7 @@ namespace Sftp {
 				}
 				else if (contentInfo.ExplicitContent.InnerValue is EncryptedData) {
 					EncryptedData encrypted = (EncryptedData)contentInfo.ExplicitContent.InnerValue;
-					string algorithm = encrypted.EncryptedContentInfo.ContentEncryptionAlgorithm.AlgorithmOid._pPA;
+					string algorithm = encrypted.EncryptedContentInfo.ContentEncryptionAlgorithm.AlgorithmOid.Oid;
 					Asn1Value parameters = encrypted.EncryptedContentInfo.ContentEncryptionAlgorithm.Params;
 					byte[] decrypted = DecryptWithFallback(encrypted.EncryptedContentInfo.EncryptedOctets.ContentOctets, algorithm, parameters);
 					ParseSafeContents(decrypted);
@@ -100,7 +100,7 @@ namespace Sftp {
 					CertificateBagValue certBag = (CertificateBagValue)bag.BagContent.InnerValue;
 					// Only certificate bags of type 1.2.840.113549.1.9.22.1 are kept; other
 					// certificate types are skipped.
-					if (certBag.CertTypeOid._pPA.Equals("1.2.840.113549.1.9.22.1")) {
+					if (certBag.CertTypeOid.Oid.Equals("1.2.840.113549.1.9.22.1")) {
 						CertificateData certificate = new CertificateData();
 						certificate.Decode(((Asn1OctetBytes)certBag.CertificateValue.InnerValue).ContentOctets);
 						entry = new CertificateEntry();
@@ -136,7 +136,7 @@ namespace Sftp {
 
 			for (i = 0; i < attributes.Count; i++) {
 				attribute = (Asn1AttributeEntry)attributes[i];
-				if (attribute.TypeOid._pPA.Equals(oid)) {
+				if (attribute.TypeOid.Oid.Equals(oid)) {
 					value = attribute.ValueSet.Get(0);
 					bytes = value.ContentOctets;
 					// A local key id must be an OCTET STRING (tag 4) and a friendly name a
@@ -272,9 +272,9 @@ namespace Sftp {
 			generator.SetPassword(Password);
 
 			try {
-				byte[] key = generator.GenerateKey(pkcs12Params.IterationCount._0m, keyBits/8);
+				byte[] key = generator.GenerateKey(pkcs12Params.IterationCount.Value, keyBits/8);
 				// Derives an 8-byte IV with the same salt, iteration count and password.
-				byte[] keyIv = generator.GenerateIV(pkcs12Params.IterationCount._0m, 8);
+				byte[] keyIv = generator.GenerateIV(pkcs12Params.IterationCount.Value, 8);
 				CryptoService service = new CryptoService();
 				string cipherName = "";
 
@@ -347,7 +347,7 @@ namespace Sftp {
 			Asn1Value parameters;
 
 			if (bag != null) {
-				algorithm = bag.EncryptionAlgorithm.AlgorithmOid._pPA;
+				algorithm = bag.EncryptionAlgorithm.AlgorithmOid.Oid;
 				parameters = bag.EncryptionAlgorithm.Params;
 				decrypted = DecryptWithFallback(bag.EncryptedKeyOctets.ContentOctets, algorithm, parameters);
 			}
@@ -356,20 +356,20 @@ namespace Sftp {
 			}
 			PrivateKeyInfo info = new PrivateKeyInfo();
 			info.Decode(decrypted);
-			keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid._pPA;
+			keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid.Oid;
 
 			if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) {
 				byte[] rsaKey = ByteUtil.Clone(info.PrivateKeyOctets.ContentOctets);
 				info = new PrivateKeyInfo();
-				info.KeyVersion._0m = 0;
-				info.PrivateKeyAlgorithm.AlgorithmOid._pPA = keyAlgorithmOid;
+				info.KeyVersion.Value = 0;
+				info.PrivateKeyAlgorithm.AlgorithmOid.Oid = keyAlgorithmOid;
 				info.PrivateKeyOctets.ContentOctets = rsaKey;
 				return ByteUtil.Clone(info.Encode());
 			}
 			if (keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1")) {
 				byte[] keyValue = ByteUtil.Clone(info.PrivateKeyOctets.ContentOctets);
 				PrivateKeyInfo rebuilt = new PrivateKeyInfo();
-				rebuilt.KeyVersion._0m = 0;
+				rebuilt.KeyVersion.Value = 0;
 				rebuilt.PrivateKeyAlgorithm = info.PrivateKeyAlgorithm;
 				rebuilt.PrivateKeyOctets.ContentOctets = keyValue;
 				return ByteUtil.Clone(rebuilt.Encode());
@@ -377,14 +377,14 @@ namespace Sftp {
 			if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113")) {
 				byte[] edKey = ByteUtil.Clone(info.PrivateKeyOctets.ContentOctets);
 				PrivateKeyInfo rebuilt = new PrivateKeyInfo();
-				rebuilt.KeyVersion._0m = 1;
+				rebuilt.KeyVersion.Value = 1;
 				rebuilt.PrivateKeyAlgorithm = info.PrivateKeyAlgorithm;
 				rebuilt.PrivateKeyOctets.ContentOctets = edKey;
 				// When the Ed key carries no public key, it is derived from the private value and
 				// stored in field tag 129.
 				if (info.EncodedPublicKey == null || info.EncodedPublicKey.Length == 0) {
 					EcCurveInfo curve = new EcCurveInfo();
-					curve.SetCurveOid(info.PrivateKeyAlgorithm.AlgorithmOid._pPA);
+					curve.SetCurveOid(info.PrivateKeyAlgorithm.AlgorithmOid.Oid);
 					DerStream keyStream = new DerStream(edKey);
 					curve.EdPrivateKey = keyStream.ReadValue();
 					curve.ComputePublicKey();
@@ -419,13 +419,13 @@ namespace Sftp {
 				EncryptedKeyBag bag = ((KeyEntry)keys[0]).KeyBag;
 				PrivateKeyInfo info = ((KeyEntry)keys[0]).PlainKey;
 				if (bag != null) {
-					string algorithm = bag.EncryptionAlgorithm.AlgorithmOid._pPA;
+					string algorithm = bag.EncryptionAlgorithm.AlgorithmOid.Oid;
 					Asn1Value parameters = bag.EncryptionAlgorithm.Params;
 					byte[] decrypted = DecryptWithFallback(bag.EncryptedKeyOctets.ContentOctets, algorithm, parameters);
 					info = new PrivateKeyInfo();
 					info.Decode(decrypted);
 				}
-				keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid._pPA;
+				keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid.Oid;
 				if(keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")){
 					return 1;
 				}
@@ -460,7 +460,7 @@ namespace Sftp {
 				decrypted = null;
 				info = null;
 				if (key.KeyBag != null) {
-					algorithm = key.KeyBag.EncryptionAlgorithm.AlgorithmOid._pPA;
+					algorithm = key.KeyBag.EncryptionAlgorithm.AlgorithmOid.Oid;
 					parameters = key.KeyBag.EncryptionAlgorithm.Params;
 					decrypted = DecryptWithFallback(key.KeyBag.EncryptedKeyOctets.ContentOctets, algorithm, parameters);
 				} else if(key.PlainKey != null) {
@@ -473,7 +473,7 @@ namespace Sftp {
 				if(info == null) {
 					info = new PrivateKeyInfo(); info.Decode(decrypted);
 				}
-				keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid._pPA;
+				keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid.Oid;
 
 				if(keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) {
 					PrivateKeyInfoBuilder rsa = new PrivateKeyInfoBuilder();

@@ -253,10 +253,10 @@ namespace Sftp {
 			item.ExplicitContent = new ContentData();
 			Pkcs7SignedData signedData = new Pkcs7SignedData();
 			item.ExplicitContent.InnerValue = signedData;
-			signedData.SignedContentInfo.ContentTypeOid._pPA = "1.2.840.113549.1.7.1";
+			signedData.SignedContentInfo.ContentTypeOid.Oid = "1.2.840.113549.1.7.1";
 			signedData.SignedContentInfo.ContentTypeOid.SetAllowEncoding(false);
 			signedData.SignedContentInfo.ExplicitContent.SetAllowEncoding(false);
-			item.ContentTypeOid._pPA = "1.2.840.113549.1.7.2";
+			item.ContentTypeOid.Oid = "1.2.840.113549.1.7.2";
 			return item;
 		}
 
@@ -271,7 +271,7 @@ namespace Sftp {
 			if(signedData == null) {
 				signedData = new Pkcs7SignedData();
 				item.ExplicitContent.InnerValue = signedData;
-				signedData.SignedContentInfo.ContentTypeOid._pPA = "1.2.840.113549.1.7.1";
+				signedData.SignedContentInfo.ContentTypeOid.Oid = "1.2.840.113549.1.7.1";
 				signedData.SignedContentInfo.ContentTypeOid.SetAllowEncoding(false);
 				signedData.SignedContentInfo.ExplicitContent.SetAllowEncoding(false);
 			}

@@ -1489,13 +1489,13 @@ namespace Sftp
 				case 9:
 				{
 					string directory = null;
-					if (pendingPath.StartsWith(SftpPathConstants._J0c, System.StringComparison.Ordinal)) {
+					if (pendingPath.StartsWith(SftpPathConstants.Separator, System.StringComparison.Ordinal)) {
 						directory = "/";
 					}
 					else {
 						directory = remotePath;
 					}
-					string[] parts = ByteUtil.Split(pendingPath, SftpPathConstants._J0c);
+					string[] parts = ByteUtil.Split(pendingPath, SftpPathConstants.Separator);
 					if (ignoreMkdirPathErrors) {
 						for (int i = 0; i < parts.Length - 1; i++) {
 							directory = SshHelpers.CombineRemotePath(allowBackslash, directory, parts[i]);
@@ -1538,7 +1538,7 @@ namespace Sftp
 				}
 				case 10:
 					path = "";
-					if (pendingPath.StartsWith(SftpPathConstants._J0c, System.StringComparison.Ordinal)) {
+					if (pendingPath.StartsWith(SftpPathConstants.Separator, System.StringComparison.Ordinal)) {
 						path = pendingPath;
 					}
 					else {
@@ -3503,8 +3503,8 @@ namespace Sftp
 			}
 			response.ReadUInt32();
 			path = response.ReadStringWithEncoding(GetEncoding());
-			if (!path.EndsWith(SftpPathConstants._J0c, System.StringComparison.Ordinal)) {
-				path += SftpPathConstants._J0c;
+			if (!path.EndsWith(SftpPathConstants.Separator, System.StringComparison.Ordinal)) {
+				path += SftpPathConstants.Separator;
 			}
 			return path;
 		}

@@ -936,7 +936,7 @@ namespace App.Crypto.Support
             SetLocalHost("");
             SetRemoteHost("");
             SetRemotePort(22);
-            _gV(null);
+            SetClientKey(null);
             SetCiphers("aes256-cbc,3des-cbc,aes256-ctr");
             SetFirewall(null);
         }
@@ -1502,12 +1502,12 @@ namespace App.Crypto.Support
                         // For ECDSA keys the algorithm name is not chosen here. It is read as the
                         // first string of the key's own public blob, so the curve of the key
                         // decides it.
-                        byte[] publicKey = GetPublicKeyBlob(_p0b());
+                        byte[] publicKey = GetPublicKeyBlob(GetClientKey());
                         BinaryBuffer reader = new BinaryBuffer(publicKey);
                         return reader.ReadStringDefault();
                     }
                 }
-                if (GetClientKeyType() == 4 && TextUtilities.EqualsIgnoreCase(new BinaryBuffer(GetPublicKeyBlob(_p0b())).ReadStringDefault(), "ssh-ed448"))
+                if (GetClientKeyType() == 4 && TextUtilities.EqualsIgnoreCase(new BinaryBuffer(GetPublicKeyBlob(GetClientKey())).ReadStringDefault(), "ssh-ed448"))
                 {
                     if (TextUtilities.IsNullOrEmptyString(preferred) || TextUtilities.EqualsIgnoreCase(candidate, "ssh-ed448"))
                     {
@@ -1523,11 +1523,11 @@ namespace App.Crypto.Support
                 }
                 // The `x509v3` forms are allowed only when `IsBareKey` is false on the key and the name
                 // appears in the preference list. An empty preference never selects them.
-                if (GetClientKeyType() == 1 && !_p0b().IsBareKey() && TextUtilities.EqualsIgnoreCase(candidate, "x509v3-sign-rsa"))
+                if (GetClientKeyType() == 1 && !GetClientKey().IsBareKey() && TextUtilities.EqualsIgnoreCase(candidate, "x509v3-sign-rsa"))
                 {
                     return "x509v3-sign-rsa";
                 }
-                if (GetClientKeyType() == 2 && !_p0b().IsBareKey() && TextUtilities.EqualsIgnoreCase(candidate, "x509v3-sign-dss"))
+                if (GetClientKeyType() == 2 && !GetClientKey().IsBareKey() && TextUtilities.EqualsIgnoreCase(candidate, "x509v3-sign-dss"))
                 {
                     return "x509v3-sign-dss";
                 }
@@ -1674,13 +1674,13 @@ namespace App.Crypto.Support
 
                                     KeyStoreSigner signer = null;
                                     // local key which has a private key.
-                                    if (_p0b() != null && _p0b().HasPrivateKey())
+                                    if (GetClientKey() != null && GetClientKey().HasPrivateKey())
                                     {
                                         try
                                         {
                                             signer = new KeyStoreSigner(null, TransportLock);
-                                            signer.OpenTokenKey(_p0b());
-                                            keyType = _p0b().GetKeyType();
+                                            signer.OpenTokenKey(GetClientKey());
+                                            keyType = GetClientKey().GetKeyType();
                                             if (keyType == 1)
                                             {
                                                 signatureAlgorithm = "ssh-rsa";
@@ -1695,7 +1695,7 @@ namespace App.Crypto.Support
                                                 // nistp384 and nistp521, each with its matching
                                                 // SHA-2 hash. The ECDSA path signs that hash rather
                                                 // than the raw data.
-                                                int type = ((AsnKeyBuilder)KeyConverter.GetEcParameters(_p0b())).CurveId;
+                                                int type = ((AsnKeyBuilder)KeyConverter.GetEcParameters(GetClientKey())).CurveId;
                                                 if (type == 0)
                                                 {
                                                     hashAlg = "SHA256";
@@ -1714,7 +1714,7 @@ namespace App.Crypto.Support
                                             }
                                             else if (keyType == 4)
                                             {
-                                                int type = ((AsnKeyBuilder)KeyConverter.GetEdParameters(_p0b())).CurveId;
+                                                int type = ((AsnKeyBuilder)KeyConverter.GetEdParameters(GetClientKey())).CurveId;
                                                 if (type == 3)
                                                 {
                                                     signatureAlgorithm = "ssh-ed25519";
@@ -1724,7 +1724,7 @@ namespace App.Crypto.Support
                                                     signatureAlgorithm = "ssh-ed448";
                                                 }
                                             }
-                                            publicKey = GetPublicKeyBlob(_p0b());
+                                            publicKey = GetPublicKeyBlob(GetClientKey());
                                         }
                                         catch (Exception)
                                         {
