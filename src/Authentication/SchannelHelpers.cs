@@ -31,27 +31,27 @@ namespace Authentication {
         /// Returns the first negative status, so a failed ApplyControlToken skips building the
         /// alert message.
         /// </summary>
-        internal static unsafe int SendTlsAlert(ref SecBuffer token, SecHandle credential, SecHandle context, uint flags, bool server, bool o, uint p) {
-            SecBufferDesc s = default(SecBufferDesc);
+        internal static unsafe int SendTlsAlert(ref SecBuffer token, SecHandle credential, SecHandle context, uint flags, bool server, bool fatal, uint alert) {
+            SecBufferDesc bufferDesc = default(SecBufferDesc);
 
-            fixed(SecBuffer* x = &token) {
-                SCHANNEL_ALERT_TOKEN y = default(SCHANNEL_ALERT_TOKEN);
+            fixed(SecBuffer* pToken = &token) {
+                SCHANNEL_ALERT_TOKEN alertToken = default(SCHANNEL_ALERT_TOKEN);
 
-                y.dwTokenType = 2; //SCHANNEL_ALERT
-                y.dwAlertType = (o) ? 2 : (uint)1; //FATAL : WARNING
-                y.dwAlertNumber = p;
+                alertToken.dwTokenType = 2; //SCHANNEL_ALERT
+                alertToken.dwAlertType = (fatal) ? 2 : (uint)1; //FATAL : WARNING
+                alertToken.dwAlertNumber = alert;
 
-                // y lives on the stack, so the token buffer cannot outlive this method; both
+                // alertToken lives on the stack, so the token buffer cannot outlive this method; both
                 // ApplyControlToken and the following context call use it inside the fixed block.
-                token.pvBuffer = (byte*)&y;
+                token.pvBuffer = (byte*)&alertToken;
                 token.BufferType = 2; //SECBUFFER_TOKEN
                 token.cbBuffer = sizeof(SCHANNEL_ALERT_TOKEN);
 
-                s.cBuffers = 1;
-                s.pBuffers = x;
-                s.ulVersion = 0;
+                bufferDesc.cBuffers = 1;
+                bufferDesc.pBuffers = pToken;
+                bufferDesc.ulVersion = 0;
 
-                int ret = WinSSL.ApplyControlToken(context, ref s);
+                int ret = WinSSL.ApplyControlToken(context, ref bufferDesc);
                 if (ret < 0) {
                     return ret;
                 }
@@ -63,13 +63,13 @@ namespace Authentication {
                 ctxrStamp = 0;
 
                 // After the alert token is applied, the context call builds the alert record into
-                // s; the server side uses AcceptSecurityContext and the client side
+                // bufferDesc; the server side uses AcceptSecurityContext and the client side
                 // InitializeSecurityContext.
                 if(server) {
-                    ret = SecurityBase.AcceptSecurityContext(credential, context, null, flags, 16, null, &s, ref ctxrReq, ref ctxrStamp);
+                    ret = SecurityBase.AcceptSecurityContext(credential, context, null, flags, 16, null, &bufferDesc, ref ctxrReq, ref ctxrStamp);
                 }
                 else {
-                    ret = SecurityBase.InitializeSecurityContext(credential, context, null, flags, 0, 16, null, 0, null, &s, ref ctxrReq, ref ctxrStamp);
+                    ret = SecurityBase.InitializeSecurityContext(credential, context, null, flags, 0, 16, null, 0, null, &bufferDesc, ref ctxrReq, ref ctxrStamp);
                 }
 
                 return ret;
@@ -77,37 +77,37 @@ namespace Authentication {
         }
 
         internal static unsafe int EncryptRecord(byte[] buffer, int headerSize, int trailerSize, int count, SecHandle context) {
-            SecBufferDesc o;
-            SecBuffer[] p = new SecBuffer[4];
+            SecBufferDesc bufferDesc;
+            SecBuffer[] buffers = new SecBuffer[4];
 
-            fixed(byte* s = buffer) {
-                p[0].pvBuffer = s;
-                p[0].cbBuffer = headerSize;
-                p[0].BufferType = 7; //SECBUFFER_STREAM_HEADER
+            fixed(byte* bytes = buffer) {
+                buffers[0].pvBuffer = bytes;
+                buffers[0].cbBuffer = headerSize;
+                buffers[0].BufferType = 7; //SECBUFFER_STREAM_HEADER
 
                 // Header, data and trailer must sit back to back in buffer; the caller places plaintext
                 // at offset headerSize and leaves trailerSize bytes free after it, so buffer needs at least headerSize + count + trailerSize
                 // bytes.
-                p[1].pvBuffer = s + headerSize;
-                p[1].cbBuffer = count;
-                p[1].BufferType = 1; //SECBUFFER_DATA
+                buffers[1].pvBuffer = bytes + headerSize;
+                buffers[1].cbBuffer = count;
+                buffers[1].BufferType = 1; //SECBUFFER_DATA
 
-                p[2].pvBuffer = s + headerSize + count;
-                p[2].cbBuffer = trailerSize;
-                p[2].BufferType = 6; //SECBUFFER_STREAM_TRAILER
+                buffers[2].pvBuffer = bytes + headerSize + count;
+                buffers[2].cbBuffer = trailerSize;
+                buffers[2].BufferType = 6; //SECBUFFER_STREAM_TRAILER
 
                 // The fourth buffer is left empty for the provider to use as it needs.
-                p[3].pvBuffer = null;
-                p[3].cbBuffer = 0;
-                p[3].BufferType = 0;
+                buffers[3].pvBuffer = null;
+                buffers[3].cbBuffer = 0;
+                buffers[3].BufferType = 0;
 
-                o.ulVersion = 0;
-                o.cBuffers = 4;
-                fixed(SecBuffer* x = p)
+                bufferDesc.ulVersion = 0;
+                bufferDesc.cBuffers = 4;
+                fixed(SecBuffer* pBuffers = buffers)
                 {
-                    o.pBuffers = x;
+                    bufferDesc.pBuffers = pBuffers;
 
-                    var ret = WinSSL.EncryptMessage(context, 0, &o, 0);
+                    var ret = WinSSL.EncryptMessage(context, 0, &bufferDesc, 0);
                     if(ret < 0) {
                         string msg = "Error encrypting data: " + CodeToString(ret);
                         throw new NSSystemException(msg);
@@ -116,46 +116,46 @@ namespace Authentication {
                     // EncryptMessage may shrink the header, data or trailer lengths, so the total
                     // is read from the buffers after the call; with header 5, data 100 and trailer
                     // 36 the record is 141 bytes.
-                    return (p[0].cbBuffer + p[1].cbBuffer + p[2].cbBuffer);
+                    return (buffers[0].cbBuffer + buffers[1].cbBuffer + buffers[2].cbBuffer);
                 }
 
             }
         }
 
-        internal static unsafe int StepHandshake(SecHandle credential, string targetHost, uint flags, ref uint outFlags, ref ulong expiry, ref SecHandle o, byte[] p, uint s, ref SecBuffer x) {
-            SecBufferDesc y = default(SecBufferDesc);
+        internal static unsafe int StepHandshake(SecHandle credential, string targetHost, uint flags, ref uint outFlags, ref ulong expiry, ref SecHandle context, byte[] input, uint inputType, ref SecBuffer output) {
+            SecBufferDesc outBufferDesc = default(SecBufferDesc);
 
-            x.pvBuffer = null;
-            x.BufferType = 2; // SECBUFFER_TOKEN
-            x.cbBuffer = 0;
+            output.pvBuffer = null;
+            output.BufferType = 2; // SECBUFFER_TOKEN
+            output.cbBuffer = 0;
 
-            fixed(SecBuffer* ai = &x) {
+            fixed(SecBuffer* pOutput = &output) {
 
-                y.cBuffers = 1;
-                y.pBuffers = ai;
-                y.ulVersion = 0;
+                outBufferDesc.cBuffers = 1;
+                outBufferDesc.pBuffers = pOutput;
+                outBufferDesc.ulVersion = 0;
 
                 uint dataRep = 16; //SECURITY_NATIVE_DREP
 
-                // A new handle is used on the first call when o is null; later calls pass the same
+                // A new handle is used on the first call when context is null; later calls pass the same
                 // handle as both input and output context.
-                SecHandle clientctxh = (o == null) ? new SecHandle() : o;
+                SecHandle clientctxh = (context == null) ? new SecHandle() : context;
 
                 int rc = 0;
 
                 // With no input token this is the first handshake step, and no input buffer
                 // description is passed.
-                if (p == null) {
-                    rc = SecurityBase.InitializeSecurityContext(credential, o, targetHost, flags, 0, dataRep, null, 0, clientctxh, &y, ref outFlags, ref expiry);
+                if (input == null) {
+                    rc = SecurityBase.InitializeSecurityContext(credential, context, targetHost, flags, 0, dataRep, null, 0, clientctxh, &outBufferDesc, ref outFlags, ref expiry);
                 }
                 else {
                     var bi0 = new SecBuffer();
-                    fixed(byte* pBuffer = p)
+                    fixed(byte* pBuffer = input)
                     {
-                        // The caller chooses the input buffer type through s, so the same path
+                        // The caller chooses the input buffer type through inputType, so the same path
                         // serves both token and other input kinds.
-                        bi0.BufferType = s;
-                        bi0.cbBuffer = p.Length;
+                        bi0.BufferType = inputType;
+                        bi0.cbBuffer = input.Length;
                         bi0.pvBuffer = pBuffer;
 
                         SecBufferDesc inbufs = default(SecBufferDesc);
@@ -163,13 +163,13 @@ namespace Authentication {
                         inbufs.pBuffers = &bi0;
                         inbufs.ulVersion = 0;
 
-                        rc = SecurityBase.InitializeSecurityContext(credential, o, targetHost, flags, 0, dataRep, &inbufs, 0, clientctxh, &y, ref outFlags, ref expiry);
+                        rc = SecurityBase.InitializeSecurityContext(credential, context, targetHost, flags, 0, dataRep, &inbufs, 0, clientctxh, &outBufferDesc, ref outFlags, ref expiry);
                     }
                 }
 
                 // The handle is written back even when rc is an error, so callers must check rc
-                // before relying on o.
-                o = clientctxh;
+                // before relying on context.
+                context = clientctxh;
 
                 return rc;
             }
@@ -212,10 +212,10 @@ namespace Authentication {
                 inBufferSec[1].pvBuffer = null;
                 inBufferSec[1].cbBuffer = 0;
                 inBufferSec[1].BufferType = 0; //SECBUFFER_EMPTY
-                fixed(SecBuffer* bi = inBufferSec)
+                fixed(SecBuffer* pInBuffers = inBufferSec)
                 {
                     inBufferDesc.cBuffers = 2;
-                    inBufferDesc.pBuffers = bi;
+                    inBufferDesc.pBuffers = pInBuffers;
                     inBufferDesc.ulVersion = 0;
 
                     // The output token is allocated by the provider; the caller frees it with
@@ -224,10 +224,10 @@ namespace Authentication {
                     _outBuffer.BufferType = 2; //SECBUFFER_TOKEN
                     _outBuffer.cbBuffer = 0;
 
-                    fixed(SecBuffer* ob = &_outBuffer)
+                    fixed(SecBuffer* pOutBuffer = &_outBuffer)
                     {
                         outBufferDesc.cBuffers = 1;
-                        outBufferDesc.pBuffers = ob;
+                        outBufferDesc.pBuffers = pOutBuffer;
                         outBufferDesc.ulVersion = 0;
 
                         SecHandle ctxh = (_clientContext == null) ? new SecHandle() : _clientContext;
@@ -349,9 +349,9 @@ namespace Authentication {
 
                 bufferDesc.ulVersion = 0;
                 bufferDesc.cBuffers = 4;
-                fixed(SecBuffer* ai = buffers)
+                fixed(SecBuffer* pBuffers = buffers)
                 {
-                    bufferDesc.pBuffers = ai;
+                    bufferDesc.pBuffers = pBuffers;
                     return WinSSL.DecryptMessage(context, &bufferDesc, 0, null);
                 }
             }
@@ -365,13 +365,13 @@ namespace Authentication {
         internal static unsafe void ExtractMessageParts(byte[] data, SecBuffer[] buffers, ref int decrypted, ref int total) {
             fixed (byte* bytes = data) {
                 //check if there's a buffer type SECBUFFER_DATA
-                for(int o = 1; o < buffers.Length; o++) {
-                    if (buffers[o].BufferType == 1 && (long)buffers[o].pvBuffer != 0) {
+                for(int i = 1; i < buffers.Length; i++) {
+                    if (buffers[i].BufferType == 1 && (long)buffers[i].pvBuffer != 0) {
                         //for data types this is a leftover
                         //for the handshake operation this could
                         //technically have data but this is disregarded
-                       NativeMethods.CopyMemory(bytes + decrypted, buffers[o].pvBuffer, buffers[o].cbBuffer);
-                       decrypted += buffers[o].cbBuffer;
+                       NativeMethods.CopyMemory(bytes + decrypted, buffers[i].pvBuffer, buffers[i].cbBuffer);
+                       decrypted += buffers[i].cbBuffer;
                        break;
                     }
                 }
@@ -379,11 +379,11 @@ namespace Authentication {
                 // Extra bytes start right after the copied plaintext, so total begins at the new value
                 // of decrypted.
                 total = decrypted;
-                for(int p = 1; p < buffers.Length; p++) {
+                for(int i = 1; i < buffers.Length; i++) {
                     //check if there's a buffer type SECBUFFER_EXTRA
-                    if (buffers[p].BufferType == 5 && (long)buffers[p].pvBuffer != 0) {
-                        NativeMethods.CopyMemory(bytes + total, buffers[p].pvBuffer, buffers[p].cbBuffer);
-                        total += buffers[p].cbBuffer;
+                    if (buffers[i].BufferType == 5 && (long)buffers[i].pvBuffer != 0) {
+                        NativeMethods.CopyMemory(bytes + total, buffers[i].pvBuffer, buffers[i].cbBuffer);
+                        total += buffers[i].cbBuffer;
                         break;
                     }
                 }
@@ -640,12 +640,12 @@ namespace Authentication {
 
         static int FormatMessage(int flags,
                             IntPtr source,
-                            int messageId, int languageId, ref string buffer, int o, IntPtr p) {
+                            int messageId, int languageId, ref string buffer, int size, IntPtr arguments) {
             if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) {
-                return FormatMessageNt(flags, source, messageId, languageId, ref buffer, o, p);
+                return FormatMessageNt(flags, source, messageId, languageId, ref buffer, size, arguments);
             }
             else if (System.Environment.OSVersion.Platform == PlatformID.WinCE) {
-                return FormatMessageCe(flags, source, messageId, languageId, ref buffer, o, p);
+                return FormatMessageCe(flags, source, messageId, languageId, ref buffer, size, arguments);
             }
             else
             {
@@ -681,10 +681,10 @@ namespace Authentication {
         }
 
         internal static int GetWindowsVersionNumber() {
-            int[] v = GetWindowsVersionParts();
+            int[] parts = GetWindowsVersionParts();
             // Major goes in the high 16 bits and minor in the low 16; version 6.1 gives
             // 0x00060001.
-            return ((v[0] << 16) | (v[1] & 0xFFFF));
+            return ((parts[0] << 16) | (parts[1] & 0xFFFF));
         }
 
         internal static int[] GetWindowsVersionParts() {
@@ -743,12 +743,12 @@ namespace Authentication {
                  System.Environment.OSVersion.Version.Minor >= 1)
                  || System.Environment.OSVersion.Version.Major >= 6)
             {
-                using (System.Diagnostics.Process p = System.Diagnostics.Process.GetCurrentProcess())
+                using (System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess())
                 {
                     //if we are 32-bit process, we may be 64-bit running w/WOW64
                     bool bIsWow64;
                     // A failed IsWow64Process call is treated as a 32-bit system.
-                    if (!IsWow64Process(p.Handle, out bIsWow64)) return false;
+                    if (!IsWow64Process(process.Handle, out bIsWow64)) return false;
                     return bIsWow64;
                 }
             }

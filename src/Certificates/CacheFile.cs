@@ -223,8 +223,8 @@ namespace Certificates {
                 }
                 while (_length < length) {
                     int iAddLen = (int)Math.Min(length - _length, BlockSize);
-                    CacheBlock sb = new CacheBlock(iAddLen, ByteRange.Dirty);
-                    _blocks.Add(sb);
+                    CacheBlock block = new CacheBlock(iAddLen, ByteRange.Dirty);
+                    _blocks.Add(block);
                     _length += iAddLen;
                 }
             }else {
@@ -353,15 +353,15 @@ namespace Certificates {
                 return;
             }
             for (int iA = 0; iA < missings.Count; iA++) {
-                ByteRange sj = missings[iA];
+                ByteRange range = missings[iA];
                 // data starts at position, so each missing range's offset into data is its
                 // distance from position.
-                int dataOffset = (int)(sj.Start - position);
-                _dataStream.Seek(sj.Start, SeekOrigin.Begin);
-                _dataStream.Write(data, dataOffset, (int)(sj.Length));
-                MarkRange(sj.Start, sj.Length, ByteRange.Filled);
+                int dataOffset = (int)(range.Start - position);
+                _dataStream.Seek(range.Start, SeekOrigin.Begin);
+                _dataStream.Write(data, dataOffset, (int)(range.Length));
+                MarkRange(range.Start, range.Length, ByteRange.Filled);
 
-                scached += string.Format("[{0}, {1})", sj.Start, sj.End);
+                scached += string.Format("[{0}, {1})", range.Start, range.End);
             }
             _drive.LogFileDebug(_dataPath, "WriteLocalFile: Following ranges have been filled: " + scached);
             _timestamp = DateTime.Now;
@@ -375,11 +375,11 @@ namespace Certificates {
             _dataStream.Read(buffer, offset, count);
         }
         public long GetModifiedBytes() {
-            long n = 0;
+            long total = 0;
             for (int iA = 0; iA < _blocks.Count; iA++) {
-                n += _blocks[iA].GetModifiedSize();
+                total += _blocks[iA].GetModifiedSize();
             }
-            return n;
+            return total;
         }
         /// <summary>
         /// Targets the block containing position; a baseline affects only GetModifiedSize of that
@@ -393,19 +393,19 @@ namespace Certificates {
         /// 返回数据尚未填充的区块
         /// </summary>
         public List<ByteRange> GetRanges(long position, long length) {
-            List<ByteRange> rt = new List<ByteRange>();
+            List<ByteRange> result = new List<ByteRange>();
             if (_blocks == null) {
-                rt.Add(new ByteRange(position, position + length));
-                return rt;
+                result.Add(new ByteRange(position, position + length));
+                return result;
             }
             long from = position;
             long to = position + length;
-            int si = (int)(from / BlockSize);
-            // Block start of the first touched block; e.g. position 6 MB gives si 1, thisStart 5
+            int blockIndex = (int)(from / BlockSize);
+            // Block start of the first touched block; e.g. position 6 MB gives blockIndex 1, thisStart 5
             // MB.
-            long thisStart = si * BlockSize;
+            long thisStart = blockIndex * BlockSize;
             while (from < to) {
-                CacheBlock t = _blocks[si];
+                CacheBlock block = _blocks[blockIndex];
 
                 long localFrom = 0;
                 long localEnd = BlockSize;
@@ -414,32 +414,32 @@ namespace Certificates {
                 if (localEnd + thisStart > to)
                     localEnd = to - thisStart;
 
-                ByteRange[] aj = t.GetRangesAt(localFrom, localEnd, thisStart);
-                rt.AddRange(aj);
+                ByteRange[] missingRanges = block.GetRangesAt(localFrom, localEnd, thisStart);
+                result.AddRange(missingRanges);
 
                 from = thisStart + localEnd;
-                si++;
+                blockIndex++;
                 thisStart += BlockSize;
             }
-            return rt;
+            return result;
         }
         /// <summary>
         /// Returns a copy of the block layout: clean blocks become all missing, dirty blocks one
         /// dirty range, and each dirty block's missing ranges are appended to ranges.
         /// </summary>
         public List<CacheBlock> CollectBlocks(List<ByteRange> ranges) {
-            List<CacheBlock> sb = new List<CacheBlock>();
-            if (_blocks == null) return sb;
+            List<CacheBlock> blocks = new List<CacheBlock>();
+            if (_blocks == null) return blocks;
             for (int iA = 0; iA < _blocks.Count; iA++) {
                 if (!_blocks[iA].IsDirty) {
-                    sb.Add(new CacheBlock(_blocks[iA].Size, ByteRange.Missing));
+                    blocks.Add(new CacheBlock(_blocks[iA].Size, ByteRange.Missing));
                 } else {
-                    sb.Add(new CacheBlock(_blocks[iA].Size, ByteRange.Dirty));
-                    ByteRange[] aj = _blocks[iA].GetRangesAt(0, _blocks[iA].Size, iA * BlockSize);
-                    ranges.AddRange(aj);
+                    blocks.Add(new CacheBlock(_blocks[iA].Size, ByteRange.Dirty));
+                    ByteRange[] missingRanges = _blocks[iA].GetRangesAt(0, _blocks[iA].Size, iA * BlockSize);
+                    ranges.AddRange(missingRanges);
                 }
             }
-            return sb;
+            return blocks;
         }
         string GetMetadataPath(string path) {
             string directory = Path.GetDirectoryName(path);
@@ -471,11 +471,11 @@ namespace Certificates {
             if (_blocks == null) {
                 _drive.LogFileDebug(_dataPath, "Prepare the cache file for write: File length =" + _length);
                 _blocks = new List<CacheBlock>();
-                long rl = 0;
-                while (rl < _length) {
-                    int bl = (int)Math.Min(_length - rl, BlockSize);
-                    _blocks.Add(new CacheBlock(bl, ByteRange.Missing));
-                    rl += bl;
+                long offset = 0;
+                while (offset < _length) {
+                    int size = (int)Math.Min(_length - offset, BlockSize);
+                    _blocks.Add(new CacheBlock(size, ByteRange.Missing));
+                    offset += size;
                 }
                 EnsureFolders();
                 OpenStreams();
@@ -484,13 +484,13 @@ namespace Certificates {
         void MarkRange(long position, long length, int kind) {
             long from = position, to = position + length;
             while (from < to) {
-                int si = (int)(from / BlockSize);
-                CacheBlock section = _blocks[si];
+                int blockIndex = (int)(from / BlockSize);
+                CacheBlock section = _blocks[blockIndex];
                 // Offset inside the block; subLen stops at the block end or at to, whichever is
                 // first.
-                int subFrom = (int)(from - si * BlockSize);
+                int subFrom = (int)(from - blockIndex * BlockSize);
                 int subLen = (int)(
-                    (si + 1) * BlockSize > to ? to - from : BlockSize - subFrom
+                    (blockIndex + 1) * BlockSize > to ? to - from : BlockSize - subFrom
                     );
                 if (kind == ByteRange.Filled)
                     section.MarkFilled(subFrom, subLen);
@@ -506,24 +506,24 @@ namespace Certificates {
         void SaveMetadata() {
             if (_metadataStream == null) return;
 
-            ByteBuffer3 bs = new ByteBuffer3(256, true);
-            bs.WriteByteValue(1);
-            bs.WriteByteValue(_modified ? 1 : 0);
-            bs.WriteUInt64(_timestamp.Ticks);
-            bs.WriteString("");
-            bs.WriteByteValue(_revision);
+            ByteBuffer3 buffer = new ByteBuffer3(256, true);
+            buffer.WriteByteValue(1);
+            buffer.WriteByteValue(_modified ? 1 : 0);
+            buffer.WriteUInt64(_timestamp.Ticks);
+            buffer.WriteString("");
+            buffer.WriteByteValue(_revision);
 
-            bs.WriteByteValue(HasMetadata ? 1 : 0);
+            buffer.WriteByteValue(HasMetadata ? 1 : 0);
             if (HasMetadata) {
                 byte[] dec = ((SaveState)_metadata).ToBytes();
-                bs.WriteBlob(dec);
+                buffer.WriteBlob(dec);
             }
 
-            bs.WriteUInt32(_blocks.Count);
+            buffer.WriteUInt32(_blocks.Count);
             for (int i = 0; i < _blocks.Count; i++)
-                _blocks[i].WriteTo(bs);
+                _blocks[i].WriteTo(buffer);
 
-            byte[] data = bs.ToArray();
+            byte[] data = buffer.ToArray();
             _metadataStream.Seek(0, System.IO.SeekOrigin.Begin);
             _metadataStream.Write(data, 0, data.Length);
             // Truncates after writing so a shorter record leaves no stale tail bytes.
@@ -555,14 +555,14 @@ namespace Certificates {
                 if (_ranges.Last.Value.End == value)
                     return;
                 int end = value;
-                ByteRange n = _ranges.Last.Value;
-                if (n.End < end) {
-                    if (n.Kind != ByteRange.Dirty) {
-                        if (n.Length == 0)
+                ByteRange last = _ranges.Last.Value;
+                if (last.End < end) {
+                    if (last.Kind != ByteRange.Dirty) {
+                        if (last.Length == 0)
                             _ranges.RemoveLast();
-                        _ranges.AddLast(new ByteRange(n.End, end, ByteRange.Dirty));
+                        _ranges.AddLast(new ByteRange(last.End, end, ByteRange.Dirty));
                     } else {
-                        n.End = end;
+                        last.End = end;
                     }
                 }else {
                     while (_ranges.Last.Value.Start > end) {
@@ -589,27 +589,27 @@ namespace Certificates {
         public ByteRange[] GetRangesAt(long from, long to, long baseOffset) {
             // Collects overlapping missing ranges, then clips the first and last to from/to so
             // results stay inside the requested window.
-            List<ByteRange> rt = new List<ByteRange>();
+            List<ByteRange> result = new List<ByteRange>();
             for (var iter = _ranges.First; iter != null; iter = iter.Next) {
                 if (iter.Value.Kind != ByteRange.Missing) continue;
                 if (to <= iter.Value.Start || from >= iter.Value.End) continue;
-                rt.Add(new ByteRange(iter.Value.Start + baseOffset, iter.Value.End + baseOffset));
+                result.Add(new ByteRange(iter.Value.Start + baseOffset, iter.Value.End + baseOffset));
             }
 
-            if(rt.Count > 0) {
+            if(result.Count > 0) {
                 from += baseOffset;
                 to += baseOffset;
 
-                int last = rt.Count - 1;
-                if (rt[0].Start < from) {
-                    rt[0].Start = from;
+                int last = result.Count - 1;
+                if (result[0].Start < from) {
+                    result[0].Start = from;
                 }
-                if (rt[last].End > to) {
-                    rt[last].End = to;
+                if (result[last].End > to) {
+                    result[last].End = to;
                 }
             }
 
-            return rt.ToArray();
+            return result.ToArray();
         }
         public void MarkDirty(int from, int length) {
             SetRange(from, length, ByteRange.Dirty);
@@ -653,20 +653,20 @@ namespace Certificates {
                 fiter = next;
             }
         }
-        public static CacheBlock ReadFrom(ByteBuffer3 bu) {
-            CacheBlock n = new CacheBlock();
-            int count = bu.ReadUInt32();
+        public static CacheBlock ReadFrom(ByteBuffer3 buffer) {
+            CacheBlock block = new CacheBlock();
+            int count = buffer.ReadUInt32();
             for (int i = 0; i < count; i++) {
-                n._ranges.AddLast(new ByteRange(bu.ReadUInt32(), bu.ReadUInt32(), bu.ReadByte()));
+                block._ranges.AddLast(new ByteRange(buffer.ReadUInt32(), buffer.ReadUInt32(), buffer.ReadByte()));
             }
-            return n;
+            return block;
         }
-        public void WriteTo(ByteBuffer3 bu) {
-            bu.WriteUInt32(_ranges.Count);
+        public void WriteTo(ByteBuffer3 buffer) {
+            buffer.WriteUInt32(_ranges.Count);
             for (var iter = _ranges.First; iter != null; iter = iter.Next) {
-                bu.WriteUInt32Value(iter.Value.Start);
-                bu.WriteUInt32Value(iter.Value.End);
-                bu.WriteByteValue(iter.Value.Kind);
+                buffer.WriteUInt32Value(iter.Value.Start);
+                buffer.WriteUInt32Value(iter.Value.End);
+                buffer.WriteByteValue(iter.Value.Kind);
             }
         }
         public void SetBaseline(long value) {

@@ -32,11 +32,11 @@ namespace Certificates
         public byte[] Filter(byte[] data)
 
         {
-            ByteBuffer @as = new ByteBuffer();
+            ByteBuffer output = new ByteBuffer();
             // Each chunk's text starts at index 0 unless a sequence carried over from the previous
             // chunk ends partway in. In that case, text resumes just after its final byte.
             _segmentStart = 0;
-            for (int by = 0; by < data.Length; by++)
+            for (int i = 0; i < data.Length; i++)
 
             {
                 if (_inSequence)
@@ -44,24 +44,24 @@ namespace Certificates
                 {
                     // The escape byte itself is never stored, so _sequence holds only what follows
                     // it, e.g. "[2J". All SequenceEquals patterns rely on this.
-                    _sequence.AppendByte(data[by]);
-                    if (IsSequenceComplete(data[by]))
+                    _sequence.AppendByte(data[i]);
+                    if (IsSequenceComplete(data[i]))
                     {
                         // Text resumes after the final byte, so the whole sequence, including any
                         // part from an earlier chunk, is dropped from the output.
-                        _segmentStart = by + 1;
+                        _segmentStart = i + 1;
                         ResetState(false);
                     }
 
                 }
 
-                else if (data[by] == 27)
+                else if (data[i] == 27)
 
 
                 {
                     // Flush the plain text gathered since the last sequence ended, stopping before
                     // the escape byte.
-                    @as.AppendRange(data, _segmentStart, by);
+                    output.AppendRange(data, _segmentStart, i);
                     // Clears any leftover bytes and quote state so the new sequence starts empty.
                     ResetState(true);
                 }
@@ -71,10 +71,10 @@ namespace Certificates
             // Nothing after it is emitted until the sequence completes in a later chunk.
             if (!_inSequence)
             {
-                @as.AppendRange(data, _segmentStart, data.Length);
+                output.AppendRange(data, _segmentStart, data.Length);
 
             }
-            return @as.ToArray();
+            return output.ToArray();
         }
 
         /// <summary>
@@ -104,24 +104,24 @@ namespace Certificates
                 return current == 7;
 
             }
-            string @as = "";
+            string label = "";
             if (current == 99)
 
             {
                 if (SequenceEquals("c"))
                 {
-                    @as = "Reset Device";
+                    label = "Reset Device";
                 }
                 else if (SequenceEquals("[c"))
 
                 {
-                    @as = "Query Device Code";
+                    label = "Query Device Code";
 
                 }
                 else if (HasParameters())
 
                 {
-                    @as = "Report Device Code";
+                    label = "Report Device Code";
 
                 }
 
@@ -131,22 +131,22 @@ namespace Certificates
             {
                 if (SequenceEquals("[5n"))
                 {
-                    @as = "Query Device Status";
+                    label = "Query Device Status";
 
                 }
                 if (SequenceEquals("[0n"))
                 {
-                    @as = "Report Device OK";
+                    label = "Report Device OK";
 
                 }
                 if (SequenceEquals("[3n"))
                 {
-                    @as = "Report Device Failure";
+                    label = "Report Device Failure";
 
                 }
                 if (SequenceEquals("[6n"))
                 {
-                    @as = "Query Cursor Position";
+                    label = "Query Cursor Position";
 
                 }
 
@@ -156,7 +156,7 @@ namespace Certificates
             {
                 if (HasParameters())
                 {
-                    @as = "Report Cursor Position";
+                    label = "Report Cursor Position";
 
                 }
 
@@ -166,20 +166,20 @@ namespace Certificates
             {
                 if (SequenceEquals("[7h"))
                 {
-                    @as = "Enable Line Wrap";
+                    label = "Enable Line Wrap";
 
 
                 }
                 else if (SequenceEquals("[?12h"))
                 {
-                    @as = "Text Cursor Enable Blinking";
+                    label = "Text Cursor Enable Blinking";
 
 
                 }
                 else if (SequenceEquals("[?25h"))
                 {
 
-                    @as = "Text Cursor Enable Mode Show";
+                    label = "Text Cursor Enable Mode Show";
                 }
             }
 
@@ -191,7 +191,7 @@ namespace Certificates
             {
                 if (SequenceEquals("[7l"))
                 {
-                    @as = "Disable Line Wrap";
+                    label = "Disable Line Wrap";
 
 
 
@@ -199,7 +199,7 @@ namespace Certificates
                 }
                 else if (SequenceEquals("[?12l"))
                 {
-                    @as = "Text Cursor Disable Blinking";
+                    label = "Text Cursor Disable Blinking";
 
 
 
@@ -207,7 +207,7 @@ namespace Certificates
                 else if (SequenceEquals("[?25l"))
 
                 {
-                    @as = "Text Cursor Enable Mode Hide";
+                    label = "Text Cursor Enable Mode Hide";
 
                 }
 
@@ -217,7 +217,7 @@ namespace Certificates
             {
                 if (SequenceEquals("("))
                 {
-                    @as = "Font Set G0";
+                    label = "Font Set G0";
 
 
                 }
@@ -228,7 +228,7 @@ namespace Certificates
             {
                 if (SequenceEquals(")"))
                 {
-                    @as = "Font Set G1";
+                    label = "Font Set G1";
 
 
                 }
@@ -239,12 +239,12 @@ namespace Certificates
             {
                 if (SequenceEquals("H"))
                 {
-                    @as = "Set Tab";
+                    label = "Set Tab";
                 }
                 else if (HasParameters())
 
                 {
-                    @as = "Cursor Home";
+                    label = "Cursor Home";
 
                 }
 
@@ -254,7 +254,7 @@ namespace Certificates
             {
                 if (HasParameters())
                 {
-                    @as = "Cursor Up";
+                    label = "Cursor Up";
                 }
 
             }
@@ -263,7 +263,7 @@ namespace Certificates
             {
                 if (HasParameters())
                 {
-                    @as = "Cursor Down";
+                    label = "Cursor Down";
                 }
 
             }
@@ -272,7 +272,7 @@ namespace Certificates
             {
                 if (HasParameters())
                 {
-                    @as = "Cursor Forward";
+                    label = "Cursor Forward";
                 }
 
             }
@@ -281,12 +281,12 @@ namespace Certificates
             {
                 if (SequenceEquals("D"))
                 {
-                    @as = "Scroll Down";
+                    label = "Scroll Down";
                 }
                 else if (HasParameters())
 
                 {
-                    @as = "Cursor Backward";
+                    label = "Cursor Backward";
 
                 }
 
@@ -296,7 +296,7 @@ namespace Certificates
             {
                 if (HasParameters())
                 {
-                    @as = "Force Cursor Position";
+                    label = "Force Cursor Position";
                 }
 
             }
@@ -305,7 +305,7 @@ namespace Certificates
             {
                 if (SequenceEquals("[s"))
                 {
-                    @as = "Save Cursor";
+                    label = "Save Cursor";
                 }
 
             }
@@ -314,7 +314,7 @@ namespace Certificates
             {
                 if (SequenceEquals("[u"))
                 {
-                    @as = "Unsave Cursor";
+                    label = "Unsave Cursor";
                 }
 
             }
@@ -325,7 +325,7 @@ namespace Certificates
                 // Returning false keeps reading instead of ending early.
                 if (SequenceEquals("7"))
                 {
-                    @as = "Save Cursor & Attrs";
+                    label = "Save Cursor & Attrs";
 
 
                 }
@@ -345,7 +345,7 @@ namespace Certificates
                 if (SequenceEquals("8"))
                 {
 
-                    @as = "Restore Cursor & Attrs";
+                    label = "Restore Cursor & Attrs";
                 }
 
                 else
@@ -365,12 +365,12 @@ namespace Certificates
                 if (SequenceEquals("[r"))
                 {
 
-                    @as = "Scroll Screen";
+                    label = "Scroll Screen";
                 }
                 else if (HasParameters())
 
                 {
-                    @as = "Scroll Screen";
+                    label = "Scroll Screen";
 
                 }
 
@@ -381,7 +381,7 @@ namespace Certificates
                 if (SequenceEquals("M"))
                 {
 
-                    @as = "Scroll Up";
+                    label = "Scroll Up";
                 }
 
             }
@@ -390,13 +390,13 @@ namespace Certificates
             {
                 if (SequenceEquals("[g"))
                 {
-                    @as = "Clear Tab";
+                    label = "Clear Tab";
 
                 }
                 else if (SequenceEquals("[3g"))
 
                 {
-                    @as = "Clear All Tabs";
+                    label = "Clear All Tabs";
 
                 }
             }
@@ -405,20 +405,20 @@ namespace Certificates
             {
                 if (SequenceEquals("[K"))
                 {
-                    @as = "Erase End of Line";
+                    label = "Erase End of Line";
 
 
                 }
                 else if (SequenceEquals("[1K"))
                 {
-                    @as = "Erase Start of Line";
+                    label = "Erase Start of Line";
 
 
                 }
                 else if (SequenceEquals("[2K"))
 
                 {
-                    @as = "Erase Line";
+                    label = "Erase Line";
 
                 }
             }
@@ -427,20 +427,20 @@ namespace Certificates
             {
                 if (SequenceEquals("[J"))
                 {
-                    @as = "Erase Down";
+                    label = "Erase Down";
 
 
                 }
                 else if (SequenceEquals("[1J"))
                 {
-                    @as = "Erase Up";
+                    label = "Erase Up";
 
 
                 }
                 else if (SequenceEquals("[2J"))
 
                 {
-                    @as = "Erase Screen";
+                    label = "Erase Screen";
 
                 }
             }
@@ -449,24 +449,24 @@ namespace Certificates
             {
                 if (SequenceEquals("[i"))
                 {
-                    @as = "Print Screen";
+                    label = "Print Screen";
 
 
                 }
                 else if (SequenceEquals("[1i"))
                 {
-                    @as = "Print Line";
+                    label = "Print Line";
 
 
                 }
                 else if (SequenceEquals("[4i"))
                 {
-                    @as = "Stop Print Log";
+                    label = "Stop Print Log";
                 }
                 else if (SequenceEquals("[5i"))
                 {
 
-                    @as = "Start Print Log";
+                    label = "Start Print Log";
                 }
             }
             else if (current != 112)
@@ -478,7 +478,7 @@ namespace Certificates
                 {
                     if (HasParameters())
                     {
-                        @as = "Set Attribute Mode";
+                        label = "Set Attribute Mode";
                     }
 
                 }
@@ -487,7 +487,7 @@ namespace Certificates
                 {
                     if (HasParameters())
                     {
-                        @as = "Erase Character";
+                        label = "Erase Character";
                     }
 
                 }
@@ -501,14 +501,14 @@ namespace Certificates
             }
             // A recognised final byte with no matching pattern still ends the sequence. Only the
             // label differs.
-            if (@as.Length == 0)
+            if (label.Length == 0)
             {
-                @as = "Unknown Escape sequence '" + _sequence.GetStringAll() + "'";
+                label = "Unknown Escape sequence '" + _sequence.GetStringAll() + "'";
 
             }
             // The label exists only for this hook, which currently does nothing. Filtering does
             // not depend on it.
-            OnSequence(@as);
+            OnSequence(label);
             return true;
         }
 
@@ -525,10 +525,10 @@ namespace Certificates
                 return false;
 
             }
-            string[] @as = ByteArrayHelper.Split(ByteArrayHelper.GetString(bytes, 1, bytes.Length - 1), ";");
+            string[] parameters = ByteArrayHelper.Split(ByteArrayHelper.GetString(bytes, 1, bytes.Length - 1), ";");
 
 
-            if (@as.Length == 0)
+            if (parameters.Length == 0)
             {
                 return false;
 
@@ -550,9 +550,9 @@ namespace Certificates
             {
                 return false;
             }
-            byte[] by = _sequence.ToArray();
-            byte[] @as = ByteArrayHelper.GetBytes(pattern);
-            return ByteArrayHelper.AreEqual(by, @as);
+            byte[] sequenceBytes = _sequence.ToArray();
+            byte[] patternBytes = ByteArrayHelper.GetBytes(pattern);
+            return ByteArrayHelper.AreEqual(sequenceBytes, patternBytes);
         }
 
         /// <summary>

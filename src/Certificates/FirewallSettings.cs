@@ -27,8 +27,8 @@ namespace Certificates{internal class FirewallSettings : CloneableObject{
 		/// SetPort runs before SetFirewallType, so an explicit nonzero port is not replaced by the
 		/// type's default.
 		/// </summary>
-		public FirewallSettings(string host,string @as,int by,int @do,string id){SetHost(host);
-		SetPassword(@as);SetPort(by);SetFirewallType(@do);SetUserName(id);}
+		public FirewallSettings(string host,string password,int port,int firewallType,string userName){SetHost(host);
+		SetPassword(password);SetPort(port);SetFirewallType(firewallType);SetUserName(userName);}
 		public string GetAuthorization(){return _authorization;}
 		public string GetHost(){return _host;}
 		public string GetPassword(){return _password;}
@@ -79,20 +79,20 @@ namespace Certificates{internal class FirewallSettings : CloneableObject{
 		/// fields, so equal objects hash alike.
 		/// </summary>
 		public override bool Equals3(object value){ if(this==value){return true;}if(!(value is FirewallSettings)){return false;}
-		FirewallSettings @as=(FirewallSettings)value;return _authorization.Equals(@as._authorization)&&_host.Equals(@as._host)&&_password.Equals(@as._password)&&_userName.Equals(@as._userName)&&_realm.Equals(@as._realm)&&_workstation.Equals(@as._workstation)&&_autoDetect==@as._autoDetect&&_port==@as._port&&_firewallType==@as._firewallType&&_bypassLocal==@as._bypassLocal;
+		FirewallSettings other=(FirewallSettings)value;return _authorization.Equals(other._authorization)&&_host.Equals(other._host)&&_password.Equals(other._password)&&_userName.Equals(other._userName)&&_realm.Equals(other._realm)&&_workstation.Equals(other._workstation)&&_autoDetect==other._autoDetect&&_port==other._port&&_firewallType==other._firewallType&&_bypassLocal==other._bypassLocal;
 		}
 		public override int GetHashCode(){return
 		_authorization.GetHashCode()^_host.GetHashCode()^_password.GetHashCode()^_userName.GetHashCode()^_realm.GetHashCode()^_workstation.GetHashCode()^_autoDetect.GetHashCode()^_port.GetHashCode()^_firewallType.GetHashCode()^_bypassLocal.GetHashCode();
 		}
 }
 internal class DelimitedValue : CloneableObject{public DelimitedValue():this("",""){}private string _name="";private string _value="";
-public DelimitedValue(string name,string @as){_name=name;_value=@as;}public void SetName(string name){_name=name;}
+public DelimitedValue(string name,string value){_name=name;_value=value;}public void SetName(string name){_name=name;}
 public string GetName(){return _name;}public void SetValue(string value){_value=value;}
 /// <summary>
 /// Non-empty values are joined with one space. AppendWithSeparator adds the space only when asked.
 /// </summary>
 public string GetValue(){return _value;}public void AppendValue(string value){if(_value.Length>0){_value+=" ";}
-_value+=value;}public void AppendWithSeparator(string value,bool @as){if(_value.Length>0&@as){_value+=" ";}
+_value+=value;}public void AppendWithSeparator(string value,bool useSeparator){if(_value.Length>0&useSeparator){_value+=" ";}
 _value+=value;}
 public bool MatchesName(string name){return ByteArrayHelper.EqualsIgnoreCase(name,_name);}
 }
@@ -100,70 +100,70 @@ internal class NameValuePair{private const int NameState=0;private const int Val
 /// <summary>
 /// Trimming happens before quote removal, and at most one quote is stripped from each end.
 /// </summary>
-private static string ExtractToken(char[] chars,int @as,int by,bool @do,bool id){
-if(@do){while(@as<chars.Length&&char.IsWhiteSpace(chars[@as])){@as++;}while(by>@as&&char.IsWhiteSpace(chars[by-1])){by--;}}
-if(id){if(@as<by&&chars[@as]==(char)34){@as++;}if(@as<by&&chars[by-1]==(char)34){by--;}}
-return new String(chars,@as,by-@as);}
+private static string ExtractToken(char[] chars,int start,int end,bool trim,bool unquote){
+if(trim){while(start<chars.Length&&char.IsWhiteSpace(chars[start])){start++;}while(end>start&&char.IsWhiteSpace(chars[end-1])){end--;}}
+if(unquote){if(start<end&&chars[start]==(char)34){start++;}if(start<end&&chars[end-1]==(char)34){end--;}}
+return new String(chars,start,end-start);}
 public static Asn1Io.ChunkList ParseSemicolonList(String text){return ParseList(text,(char)59);}
 /// <summary>
 /// Names always end at '=' and are skipped past ';', whatever separator is passed. Values end at
 /// the separator only outside double quotes. A name with no '=' is dropped, and a final value
 /// without a separator is still added.
 /// </summary>
-public static Asn1Io.ChunkList ParseList(String text,char @as){Asn1Io.ChunkList by=new Asn1Io.ChunkList();
-bool @do=false;int id=NameState;int @if=0;int ij=0;String ik="";String il="";bool im=false;
-char[]@in=new char[0];if(text!=null&&text.Length>0){@in= text.ToCharArray();}@if=ij=0;
-while(ij<@in.Length){char io=@in[ij];switch(id){case NameState:if(io==(char)59){@if=ij+1;
-}else if(io==(char)61){ik=ExtractToken(@in,@if,ij,true,false);@if=ij+1;id=ValueState;if(ik.EndsWith("*",System.StringComparison.Ordinal)||ik.IndexOf("*0",System.StringComparison.Ordinal)>=0){@do=true;}}
-break;case ValueState:if(io==(char)34){im=!im;}else if(io==@as&&!im){il=ExtractToken(@in,@if,ij,true,true);
-by.Add(new NameValuePair(ik,il));@if=ij+1;id=NameState;}break;}ij++;}if(id
-==ValueState){il=ExtractToken(@in,@if,ij,true,true);by.Add(new NameValuePair(ik,il));}
-if(@do){by=MergeContinuations(by);}return by;}
+public static Asn1Io.ChunkList ParseList(String text,char separator){Asn1Io.ChunkList pairs=new Asn1Io.ChunkList();
+bool hasContinuations=false;int state=NameState;int start=0;int i=0;String name="";String value="";bool inQuotes=false;
+char[]chars=new char[0];if(text!=null&&text.Length>0){chars= text.ToCharArray();}start=i=0;
+while(i<chars.Length){char c=chars[i];switch(state){case NameState:if(c==(char)59){start=i+1;
+}else if(c==(char)61){name=ExtractToken(chars,start,i,true,false);start=i+1;state=ValueState;if(name.EndsWith("*",System.StringComparison.Ordinal)||name.IndexOf("*0",System.StringComparison.Ordinal)>=0){hasContinuations=true;}}
+break;case ValueState:if(c==(char)34){inQuotes=!inQuotes;}else if(c==separator&&!inQuotes){value=ExtractToken(chars,start,i,true,true);
+pairs.Add(new NameValuePair(name,value));start=i+1;state=NameState;}break;}i++;}if(state
+==ValueState){value=ExtractToken(chars,start,i,true,true);pairs.Add(new NameValuePair(name,value));}
+if(hasContinuations){pairs=MergeContinuations(pairs);}return pairs;}
 /// <summary>
 /// Pieces sharing a base name are gathered, sorted by full name and joined. For example,
 /// title*0="a" and title*1="b" become title="ab". Items are removed from the input as they are
 /// consumed, so the loop index steps back after each removal.
 /// </summary>
-private static Asn1Io.ChunkList MergeContinuations(Asn1Io.ChunkList pairs){Asn1Io.ChunkList @as=new Asn1Io.ChunkList();while(pairs.Count>0){
-NameValuePair by=(NameValuePair)pairs[NameState];if(by._name.IndexOf("*")<0){@as.Add(by);pairs.RemoveAt(NameState);}
-else{string @do=GetBaseName(by._name);Asn1Io.ChunkList id=new Asn1Io.ChunkList();int @if=pairs.Count;for(int ij=0;ij<@if;ij++){String ik=((NameValuePair)pairs[ij])._name;
-if(@do.Equals(GetBaseName(ik))){id.Add(pairs[ij]);pairs.RemoveAt(ij);@if--;ij--;}}
-SortByName(id);@as.Add(new NameValuePair(@do,DecodeExtendedValue(id)));}}return @as;}
+private static Asn1Io.ChunkList MergeContinuations(Asn1Io.ChunkList pairs){Asn1Io.ChunkList merged=new Asn1Io.ChunkList();while(pairs.Count>0){
+NameValuePair pair=(NameValuePair)pairs[NameState];if(pair._name.IndexOf("*")<0){merged.Add(pair);pairs.RemoveAt(NameState);}
+else{string baseName=GetBaseName(pair._name);Asn1Io.ChunkList pieces=new Asn1Io.ChunkList();int count=pairs.Count;for(int i=0;i<count;i++){String name=((NameValuePair)pairs[i])._name;
+if(baseName.Equals(GetBaseName(name))){pieces.Add(pairs[i]);pairs.RemoveAt(i);count--;i--;}}
+SortByName(pieces);merged.Add(new NameValuePair(baseName,DecodeExtendedValue(pieces)));}}return merged;}
 /// <summary>
 /// The base name is cut only at a '*' after the first character, so a name starting with '*' stays
 /// whole.
 /// </summary>
-private static string GetBaseName(string name){int @as=name.IndexOf('*');
-if(@as>0){name=ByteArrayHelper.Substring(name,0,@as);}return name;}
+private static string GetBaseName(string name){int starIndex=name.IndexOf('*');
+if(starIndex>0){name=ByteArrayHelper.Substring(name,0,starIndex);}return name;}
 private static void SortByName(Asn1Io.ChunkList pairs){
-for(int @as=0;@as<pairs.Count-1;@as++){for(int by=@as+1;by<pairs.Count;by++){
-string @if=((NameValuePair)pairs[@as]).GetName();
+for(int i=0;i<pairs.Count-1;i++){for(int j=i+1;j<pairs.Count;j++){
+string leftName=((NameValuePair)pairs[i]).GetName();
 // Ordering is ordinal on the full name.
-string @do=((NameValuePair)pairs[by]).GetName();if(string.Compare(@if,@do,System.StringComparison.Ordinal)>0){
-object id=pairs[@as];pairs.SetItem(pairs[by],@as);
-pairs.SetItem(id,by);}}}}
+string rightName=((NameValuePair)pairs[j]).GetName();if(string.Compare(leftName,rightName,System.StringComparison.Ordinal)>0){
+object temp=pairs[i];pairs.SetItem(pairs[j],i);
+pairs.SetItem(temp,j);}}}}
 /// <summary>
 /// The joined value may take the form charset'language'text. The charset selects the byte decoding,
 /// and the language part is discarded. %XX sequences become single bytes, so "utf-8''%41b" decodes
 /// to "Ab". The prefix is honoured only when the first apostrophe is not at position 0.
 /// </summary>
-private static string DecodeExtendedValue(Asn1Io.ChunkList pairs){string @as="";string by="";
-int @do,id;byte[] @if;ByteBuffer ij;int ik;for(int il=0;il<pairs.Count;il++){@as+=((NameValuePair)pairs[il]).GetValue();}
-@do=@as.IndexOf((char)0x27,0);id=@as.IndexOf((char)0x27,@do+1);if(@do>0&&id>@do){by=ByteArrayHelper.Substring(@as,0,@do);
-ByteArrayHelper.Substring(@as,@do+1,id);@as=ByteArrayHelper.SubstringFrom(@as,id+1);}@if=ByteArrayHelper.ToBytes(@as);ij=new ByteBuffer();ij.WithEncoding(by);
-ik=0;while(ik<@if.Length){byte im=@if[ik++];if(im==37){im=Base64.HexToByte(@if,ik);ik+=2;
-}ij.AppendByte(im);}return ij.GetStringAll();}
-public static bool ContainsName(Asn1Io.ChunkList pairs,string @as){for(int by=0;by<pairs.Count;by++){if(((NameValuePair)pairs[by]).NameMatches(@as)){return true;
+private static string DecodeExtendedValue(Asn1Io.ChunkList pairs){string value="";string charset="";
+int firstQuote,secondQuote;byte[] bytes;ByteBuffer decoded;int index;for(int i=0;i<pairs.Count;i++){value+=((NameValuePair)pairs[i]).GetValue();}
+firstQuote=value.IndexOf((char)0x27,0);secondQuote=value.IndexOf((char)0x27,firstQuote+1);if(firstQuote>0&&secondQuote>firstQuote){charset=ByteArrayHelper.Substring(value,0,firstQuote);
+ByteArrayHelper.Substring(value,firstQuote+1,secondQuote);value=ByteArrayHelper.SubstringFrom(value,secondQuote+1);}bytes=ByteArrayHelper.ToBytes(value);decoded=new ByteBuffer();decoded.WithEncoding(charset);
+index=0;while(index<bytes.Length){byte b=bytes[index++];if(b==37){b=Base64.HexToByte(bytes,index);index+=2;
+}decoded.AppendByte(b);}return decoded.GetStringAll();}
+public static bool ContainsName(Asn1Io.ChunkList pairs,string name){for(int i=0;i<pairs.Count;i++){if(((NameValuePair)pairs[i]).NameMatches(name)){return true;
 }}return false;}
 /// <summary>
 /// Lookup ignores case; a missing name yields an empty string rather than null.
 /// </summary>
-public static string FindValue(Asn1Io.ChunkList pairs,string @as){for(int by=0;by<pairs.Count;by++){
-NameValuePair @do=(NameValuePair)pairs[by];if(@do.NameMatches(@as)){return @do.GetValue();}}
+public static string FindValue(Asn1Io.ChunkList pairs,string name){for(int i=0;i<pairs.Count;i++){
+NameValuePair pair=(NameValuePair)pairs[i];if(pair.NameMatches(name)){return pair.GetValue();}}
 return "";}
 
 private string _name="";private string _value="";
-public NameValuePair(string name,string @as){_name=name;_value=@as;}
+public NameValuePair(string name,string value){_name=name;_value=value;}
 public void SetName(string name){_name=name;}public string GetName(){return _name;}
 public void SetValue(string value){_value=value;}public string GetValue(){return _value;}
 public bool NameMatches(string name){return ByteArrayHelper.EqualsIgnoreCase(name,_name);}

@@ -223,8 +223,8 @@ namespace Sftp {
                     tb.SetKeySize(ActiveKey.GetKeySize());
                 }
             } else if (tcd != null) {
-                byte[] hr = GetRawBytes(tcd.Certificate);
-                tb.SetEncoded(hr);
+                byte[] certificateBytes = GetRawBytes(tcd.Certificate);
+                tb.SetEncoded(certificateBytes);
                 SelectedSubject = GetSubject(tcd.Certificate);
                 // Selecting an entry also switches the active key to the one for that subject, so
                 // later private key and signing calls use the chosen certificate.
@@ -245,9 +245,9 @@ namespace Sftp {
                 tb.SetKeyAlgorithm(GetKeyAlgorithm(tcd.Certificate));
                 tb.SetSubject(SelectedSubject);
                 tb.SetSubjectHex(GetSubjectHex(tcd.Certificate));
-                tb.SetMd5Thumbprint(KeyFileReader.ComputeHashString("MD5", hr));
-                tb.SetSha1Thumbprint(KeyFileReader.ComputeHashString("SHA1", hr));
-                tb.SetSha256Thumbprint(KeyFileReader.ComputeHashString("SHA256", hr));
+                tb.SetMd5Thumbprint(KeyFileReader.ComputeHashString("MD5", certificateBytes));
+                tb.SetSha1Thumbprint(KeyFileReader.ComputeHashString("SHA1", certificateBytes));
+                tb.SetSha256Thumbprint(KeyFileReader.ComputeHashString("SHA256", certificateBytes));
                 tb.SetVersion(GetVersionName(tcd.Certificate));
                 tb.SetFriendlyName(tcd.FriendlyName);
                 tb.SetSelected(tcd.Selected);

@@ -1314,37 +1314,37 @@ namespace Sftp {
             List<RelativeNameSet> entries = NameEntries;
             string result = "";
             for(int e = 0; e < entries.Count; ++e) {
-                RelativeNameSet o = entries[e];
-                List<AttributeTypeAndValue> p = o.Attributes;
-                string s = "";
-                for(int x = 0; x < p.Count; ++x) {
-                    AttributeTypeAndValue y = p[x];
-                    string @as = y.TypeOid;
-                    string by = "";
-                    bool @do = false;
+                RelativeNameSet entry = entries[e];
+                List<AttributeTypeAndValue> attributes = entry.Attributes;
+                string text = "";
+                for(int x = 0; x < attributes.Count; ++x) {
+                    AttributeTypeAndValue attribute = attributes[x];
+                    string type = attribute.TypeOid;
+                    string value = "";
+                    bool known = false;
 
                     // Known type identifiers are replaced by their short label, and their value is
                     // always printed as text.
-                    if(Asn1Value.LookupOidName(@as) != null) {
-                        @as = Asn1Value.LookupOidName(@as);
-                        @do = true;
+                    if(Asn1Value.LookupOidName(type) != null) {
+                        type = Asn1Value.LookupOidName(type);
+                        known = true;
                     }
                     // With the first flag set, unknown types print their raw value in hex with a #
                     // prefix. Otherwise the decoded text is used.
-                    if(!@do && unknownAsHex != false)
-                        by = "#" + ByteUtil.BytesToHex(y.RawValue);
+                    if(!known && unknownAsHex != false)
+                        value = "#" + ByteUtil.BytesToHex(attribute.RawValue);
                     else
-                        by = y.Value;
+                        value = attribute.Value;
                     // Several attributes in one set are joined with single spaces, not plus signs.
-                    s = s + (s.Length > 0 ? " " : "") + @as + "=" + by;
+                    text = text + (text.Length > 0 ? " " : "") + type + "=" + value;
                 }
 
                 // The second flag reverses the entry order. For example entries C, O with reversal
                 // print "O, C" instead of "C, O".
                 if(reverseOrder)
-                    result = s + (result.Length > 0 ? ", " : "") + result;
+                    result = text + (result.Length > 0 ? ", " : "") + result;
                 else
-                    result = result + (result.Length > 0 ? ", " : "") + s;
+                    result = result + (result.Length > 0 ? ", " : "") + text;
             }
             return result;
         }
