@@ -64,7 +64,7 @@ namespace Certificates
 
             sum.Length = index + 1;
             // Each fold adds several terms, so the sum can exceed the modulus more than once. The
-            // loop repeats until _Cyb no longer holds.
+            // loop repeats until GreaterOrEqual no longer holds.
             while (BinaryPolynomial.GreaterOrEqual(sum, modulus))
             {
                 BinaryPolynomial.Subtract(sum, modulus, sum);
@@ -122,7 +122,7 @@ namespace Certificates
             }
 
             term.Length = index + 1;
-            // When _Cyb(term, sum) holds, the modulus is added to sum before term is removed. This
+            // When GreaterOrEqual(term, sum) holds, the modulus is added to sum before term is removed. This
             // keeps the subtraction from going below zero.
             if (BinaryPolynomial.GreaterOrEqual(term, sum))
             {
@@ -167,7 +167,7 @@ namespace Certificates
 
         /// <summary>
         /// Reduces a 16-word product to 8 words (256 bits). Some terms are added twice, which is
-        /// why some _m6b calls appear back to back. Each subtracted term is preceded by the same
+        /// why some Add calls appear back to back. Each subtracted term is preceded by the same
         /// conditional add of the modulus.
         /// </summary>
         public static void MulKaratsuba8(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial sum, BinaryPolynomial term)
@@ -811,7 +811,7 @@ namespace Certificates
 
         /// <summary>
         /// The kind codes 24833..24837 choose the fixed-shape folds. Any other code falls back to
-        /// the general routine _JUA.
+        /// the general routine Mod.
         /// </summary>
         public static void ApplyMultiplyKernel(ref BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial temp1, BinaryPolynomial temp2, int kind)
         {
