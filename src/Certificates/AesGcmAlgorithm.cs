@@ -138,7 +138,7 @@ namespace Certificates
                 cipher.InitializeWithNonce(key, nonce, tag, macSize);
             }
 
-            protected override void TransformBlock2()
+            protected override void TransformCurrentBlock()
             {
                 chainBlock = cipher.Decrypt(chainBlock);
             }

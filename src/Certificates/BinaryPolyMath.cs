@@ -15,7 +15,7 @@ namespace Certificates
         /// onto the lower six in fixed word patterns. Those patterns are tied to one specific
         /// modulus shape, so they must not be reused for another modulus.
         /// </summary>
-        public static void MulKaratsuba6(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial sum, BinaryPolynomial term)
+        public static void ReduceP192(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial sum, BinaryPolynomial term)
         {
             // Zero-fills words from the current length up to 12. The fold then reads zeros, not
             // leftovers, when the product is shorter than two full halves.
@@ -79,9 +79,9 @@ namespace Certificates
         /// Reduces a 14-word product to 7 words (224 bits). It mixes folds that add and folds that
         /// subtract, so the order of the steps matters.
         /// </summary>
-        public static void MulKaratsuba7(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial sum, BinaryPolynomial term)
+        public static void ReduceP224(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial sum, BinaryPolynomial term)
         {
-            // Pads to 14 words for the same reason as in MulKaratsuba6.
+            // Pads to 14 words for the same reason as in ReduceP192.
             int index = value.Length;
             for (; index<14; ++index)
             {
@@ -170,7 +170,7 @@ namespace Certificates
         /// why some Add calls appear back to back. Each subtracted term is preceded by the same
         /// conditional add of the modulus.
         /// </summary>
-        public static void MulKaratsuba8(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial sum, BinaryPolynomial term)
+        public static void ReduceP256(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial sum, BinaryPolynomial term)
         {
             int index = value.Length;
             for (; index<16; ++index)
@@ -242,7 +242,7 @@ namespace Certificates
             }
 
             term.Length = index + 1;
-            // Adds the modulus ahead of the subtraction, for the same reason as in MulKaratsuba7.
+            // Adds the modulus ahead of the subtraction, for the same reason as in ReduceP224.
             if (BinaryPolynomial.GreaterOrEqual(term, sum))
             {
                 BinaryPolynomial.Add(sum, modulus, sum);
@@ -327,7 +327,7 @@ namespace Certificates
         /// Reduces a 24-word product to 12 words (384 bits). It follows the same pattern of added
         /// blocks followed by subtracted blocks guarded by a conditional modulus add.
         /// </summary>
-        public static void MulKaratsuba12(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial sum, BinaryPolynomial term)
+        public static void ReduceP384(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial sum, BinaryPolynomial term)
         {
             int index = value.Length;
             for (; index<24; ++index)
@@ -360,7 +360,7 @@ namespace Certificates
             term.Words[9] = 0;
             term.Words[10] = 0;
             term.Words[11] = 0;
-            // Added twice, as in MulKaratsuba8.
+            // Added twice, as in ReduceP256.
             BinaryPolynomial.Add(sum, term, sum);
             BinaryPolynomial.Add(sum, term, sum);
             term.Words[0] = value.Words[12];
@@ -518,7 +518,7 @@ namespace Certificates
         /// Reduces modulo a modulus of the form 2^521 − 1, where 521 = 16 × 32 + 9. Because 2^521 ≡
         /// 1, everything above bit 521 is shifted down and added to the low 521 bits.
         /// </summary>
-        public static void FoldReduce17(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial high)
+        public static void ReduceP521(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial high)
         {
             // Pads to 35 words so that reading value.Words[index + 17] for index 16 (word 33) stays
             // inside zeroed data.
@@ -819,31 +819,31 @@ namespace Certificates
             {
                 case 24833:
                 {
-                    MulKaratsuba6(value, modulus, temp1, temp2);
+                    ReduceP192(value, modulus, temp1, temp2);
                     break;
                 }
 
                 case 24834:
                 {
-                    MulKaratsuba7(value, modulus, temp1, temp2);
+                    ReduceP224(value, modulus, temp1, temp2);
                     break;
                 }
 
                 case 24835:
                 {
-                    MulKaratsuba8(value, modulus, temp1, temp2);
+                    ReduceP256(value, modulus, temp1, temp2);
                     break;
                 }
 
                 case 24836:
                 {
-                    MulKaratsuba12(value, modulus, temp1, temp2);
+                    ReduceP384(value, modulus, temp1, temp2);
                     break;
                 }
 
                 case 24837:
                 {
-                    FoldReduce17(value, modulus, temp1);
+                    ReduceP521(value, modulus, temp1);
                     break;
                 }
 

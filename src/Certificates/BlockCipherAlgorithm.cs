@@ -88,7 +88,7 @@ namespace Certificates
             supportsMultipleBlocks = true;
         }
 
-        protected override void TransformBlock2()
+        protected override void TransformCurrentBlock()
         {
             if(cipherMode == CipherMode.CFB || cipherMode == CipherMode.OFB)
             {

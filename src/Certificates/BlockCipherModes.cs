@@ -125,7 +125,7 @@ namespace Certificates
                 state.Tag = tag;
             }
 
-            protected override void TransformBlock2()
+            protected override void TransformCurrentBlock()
             {
             }
 
@@ -277,7 +277,7 @@ namespace Certificates
                 this.tagBits = tagBits;
             }
 
-            protected override void TransformBlock2()
+            protected override void TransformCurrentBlock()
             {
                 chainBlock = ProcessBlock(chainBlock);
             }
@@ -502,7 +502,7 @@ namespace Certificates
                 AesOcbAlgorithm.StartMessage(state, false, key, nonce, associatedData, tagBits);
             }
 
-            protected override void TransformBlock2()
+            protected override void TransformCurrentBlock()
             {
             }
 

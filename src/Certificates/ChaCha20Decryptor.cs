@@ -17,7 +17,7 @@ namespace Certificates {
             supportsMultipleBlocks = true;
         }
 
-        protected override void TransformBlock2() {
+        protected override void TransformCurrentBlock() {
             stream.ProcessInput(chainBlock);
         }
     }

@@ -22,7 +22,7 @@ namespace Certificates
             supportsMultipleBlocks = true;
         }
 
-        protected override void TransformBlock2()
+        protected override void TransformCurrentBlock()
         {
             // CFB and OFB build their keystream from the forward cipher, so decryption also
             // encrypts here.

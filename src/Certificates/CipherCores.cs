@@ -306,7 +306,7 @@ namespace Certificates
             supportsMultipleBlocks = true;
         }
 
-        protected override void TransformBlock2()
+        protected override void TransformCurrentBlock()
         {
             bool forward = cipherMode == CipherMode.CFB || cipherMode == CipherMode.OFB || cipherMode == (CipherMode)6;
             XxteaAlgorithm.CryptBlock(chainBlock, key, !forward);
@@ -710,7 +710,7 @@ namespace Certificates
             supportsMultipleBlocks = true;
         }
 
-        protected override void TransformBlock2()
+        protected override void TransformCurrentBlock()
         {
             Cast5Algorithm.CryptBlock(engine, chainBlock);
         }

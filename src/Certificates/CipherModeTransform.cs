@@ -26,7 +26,7 @@ internal abstract class CipherModeTransform : CipherTransformBase {
 				blockSize) {
 	}
 
-	protected abstract void TransformBlock2();
+	protected abstract void TransformCurrentBlock();
 
 	protected override void EncryptEcb(
 			byte[] input,
@@ -39,7 +39,7 @@ internal abstract class CipherModeTransform : CipherTransformBase {
 		while (inputCount > 0) {
 			Array.Copy(input, inputOffset, chainBlock, 0, inputBlockSize);
 			inputOffset += inputBlockSize;
-			TransformBlock2();
+			TransformCurrentBlock();
 			Array.Copy(chainBlock, 0, output, outputOffset, inputBlockSize);
 			outputOffset += inputBlockSize;
 			inputCount -= inputBlockSize;
@@ -54,7 +54,7 @@ internal abstract class CipherModeTransform : CipherTransformBase {
 			int outputOffset) {
 		while (inputCount > 0) {
 			Array.Copy(input, inputOffset, chainBlock, 0, inputBlockSize);
-			TransformBlock2();
+			TransformCurrentBlock();
 			for (int i = 0; i < inputBlockSize; i++) {
 				chainBlock[i] ^= iv[i];
 				// The input byte is kept as the next chaining value, and this must happen after
@@ -75,7 +75,7 @@ internal abstract class CipherModeTransform : CipherTransformBase {
 			int outputOffset) {
 		Array.Copy(iv, 0, chainBlock, 0, inputBlockSize);
 		while (inputCount > 0) {
-			TransformBlock2();
+			TransformCurrentBlock();
 			int chunk = Math.Min(inputCount, inputBlockSize);
 			for (int i = 0; i < chunk; i++) {
 				output[outputOffset++] = (byte)(chainBlock[i] ^ input[inputOffset++]);
@@ -96,7 +96,7 @@ internal abstract class CipherModeTransform : CipherTransformBase {
 		byte[] previous = new byte[inputBlockSize];
 		while (inputCount > 0) {
 			Array.Copy(chainBlock, 0, previous, 0, inputBlockSize);
-			TransformBlock2();
+			TransformCurrentBlock();
 			output[outputOffset++] = (byte)(chainBlock[0] ^ input[inputOffset++]);
 			inputCount--;
 			// Eight-bit feedback: the register shifts left one byte and the new last byte is
@@ -117,7 +117,7 @@ internal abstract class CipherModeTransform : CipherTransformBase {
 		byte[] previous = new byte[inputBlockSize];
 		while (inputCount > 0) {
 			Array.Copy(chainBlock, 0, previous, 0, inputBlockSize);
-			TransformBlock2();
+			TransformCurrentBlock();
 			byte value = (byte)(chainBlock[0] ^ input[inputOffset]);
 			// The input byte, not the output, is fed into the register's last position.
 			chainBlock[inputBlockSize - 1] = input[inputOffset++];
@@ -136,7 +136,7 @@ internal abstract class CipherModeTransform : CipherTransformBase {
 			int outputOffset) {
 		Array.Copy(iv, 0, chainBlock, 0, inputBlockSize);
 		while (inputCount > 0) {
-			TransformBlock2();
+			TransformCurrentBlock();
 			int chunk = Math.Min(inputCount, inputBlockSize);
 			for (int i = 0; i < chunk; i++) {
 				byte value = (byte)(chainBlock[i] ^ input[inputOffset]);
@@ -161,7 +161,7 @@ internal abstract class CipherModeTransform : CipherTransformBase {
 			chainBlock = new byte[inputCount];
 		}
 		Array.Copy(input, inputOffset, chainBlock, 0, inputCount);
-		TransformBlock2();
+		TransformCurrentBlock();
 		Array.Copy(chainBlock, 0, output, outputOffset, inputCount);
 	}
 
@@ -215,7 +215,7 @@ internal abstract class CipherModeTransform : CipherTransformBase {
 			int outputOffset) {
 		while (inputCount > 0) {
 			Array.Copy(iv, 0, chainBlock, 0, inputBlockSize);
-			TransformBlock2();
+			TransformCurrentBlock();
 			int chunk = inputBlockSize;
 			if (inputCount < inputBlockSize) {
 				chunk = inputCount;

@@ -13,7 +13,7 @@ namespace Certificates
 			return this.MemberwiseClone();
 		}
 
-		public virtual bool Equals3(object value)
+		public virtual bool IsEqualTo(object value)
 		{
 			return base.Equals(value);
 		}

@@ -420,7 +420,7 @@ abstract partial class CngBlockCipher : AeadAlgorithm {
 			transform.Restart( nonce, authData, tag, tagSize );
 		}
 
-		protected override void TransformBlock2() {
+		protected override void TransformCurrentBlock() {
 			transform.TransformBlock( chainBlock, 0, chainBlock.Length, chainBlock, 0 );
 		}
 

@@ -10,14 +10,14 @@ namespace Certificates
 			this.Tag = 48;
 			// The content may carry any tag, so the tag is not checked on decode and the decoded
 			// tag is kept afterwards so writing reproduces it.
-			this.Content3.SetCheckTagOnDecode(false);
+			this.ContentElement.SetCheckTagOnDecode(false);
 		}
 
 		public override void WriteTo(AsnBuffer buffer)
 		{
 			AsnBuffer xuc = new AsnBuffer();
 			this.ContentType.WriteTo(xuc);
-			this.Content3.WriteTo(xuc);
+			this.ContentElement.WriteTo(xuc);
 			xuc.BeginSequence();
 			buffer.WriteEncoded(xuc.FinishEncoding());
 		}
@@ -33,15 +33,15 @@ namespace Certificates
 			}
 			else
 			{
-				offset = this.Content3.Decode(data, offset);
-				bool contentIncomplete = !this.Content3.IsComplete;
+				offset = this.ContentElement.Decode(data, offset);
+				bool contentIncomplete = !this.ContentElement.IsComplete;
 				if (contentIncomplete)
 				{
 					result = offset;
 				}
 				else
 				{
-					this.Content3.UseDecodedTag();
+					this.ContentElement.UseDecodedTag();
 					offset = this.DecodeEndOfContents(data, offset);
 					result = offset;
 				}
@@ -51,6 +51,6 @@ namespace Certificates
 
 		internal ContentTypeId ContentType = new ContentTypeId();
 
-		internal Asn1Element Content3 = new Asn1Element();
+		internal Asn1Element ContentElement = new Asn1Element();
 	}
 }

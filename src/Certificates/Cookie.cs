@@ -78,7 +78,7 @@ namespace Certificates
         {
             return this.session;
         }
-        public override bool Equals3(object other)
+        public override bool IsEqualTo(object other)
         {
             if (other is string)
             {
@@ -89,7 +89,7 @@ namespace Certificates
                 Cookie cookie = (Cookie)other;
                 return this.name.Equals(cookie.name) && this.domain.Equals(cookie.domain) && this.path.Equals(cookie.path);
             }
-            return base.Equals3(other);
+            return base.IsEqualTo(other);
         }
         public override int GetHashCode()
         {

@@ -561,7 +561,7 @@ namespace Certificates
             return CreateHashAlgorithm(name).ComputeHash(data, offset, count);
         }
 
-        public static byte[] ComputeHash2(string name, byte[] data)
+        public static byte[] ComputeHash(string name, byte[] data)
         {
             return ComputeHashRange(name, data, 0, data.Length);
         }

@@ -286,7 +286,7 @@ namespace Certificates
             supportsMultipleBlocks = true;
         }
 
-        protected override void TransformBlock2()
+        protected override void TransformCurrentBlock()
         {
             // The feedback and counter modes run the cipher forward in both directions.
             bool forward = cipherMode == CipherMode.CFB || cipherMode == CipherMode.OFB || cipherMode == (CipherMode)6;

@@ -78,7 +78,7 @@ namespace Certificates{internal class FirewallSettings : CloneableObject{
 		/// Connection state and AuthorizationEnabled are not compared. GetHashCode uses the same
 		/// fields, so equal objects hash alike.
 		/// </summary>
-		public override bool Equals3(object value){ if(this==value){return true;}if(!(value is FirewallSettings)){return false;}
+		public override bool IsEqualTo(object value){ if(this==value){return true;}if(!(value is FirewallSettings)){return false;}
 		FirewallSettings other=(FirewallSettings)value;return _authorization.Equals(other._authorization)&&_host.Equals(other._host)&&_password.Equals(other._password)&&_userName.Equals(other._userName)&&_realm.Equals(other._realm)&&_workstation.Equals(other._workstation)&&_autoDetect==other._autoDetect&&_port==other._port&&_firewallType==other._firewallType&&_bypassLocal==other._bypassLocal;
 		}
 		public override int GetHashCode(){return

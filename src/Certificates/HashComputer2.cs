@@ -46,7 +46,7 @@ namespace Certificates
 				{
 					throw new CryptographicException("Hash algorithm \"" + e + "\" is not supported in FIPS compliance mode.");
 				}
-				result = CryptoCompat.ComputeHash2(e, a);
+				result = CryptoCompat.ComputeHash(e, a);
 			}
 			return result;
 		}

@@ -20,7 +20,7 @@ namespace Certificates {
         /// Runs in place on the chaining block the base class prepared; the subkeys stay fixed, so
         /// the instance can be reused.
         /// </summary>
-        protected override void TransformBlock2() {
+        protected override void TransformCurrentBlock() {
             IdeaAlgorithm.ProcessBlock(chainBlock, subKeys);
         }
 

@@ -68,7 +68,7 @@ namespace Certificates {
         /// A string is matched by name. Another attribute is equal when namespace URI and local
         /// name match, whatever the prefixes and values are.
         /// </summary>
-        public override bool Equals3(object other) {
+        public override bool IsEqualTo(object other) {
             if (other is string s) {
                 return MatchesName(s);
             }
@@ -76,7 +76,7 @@ namespace Certificates {
                 QualifiedAttribute attribute = (QualifiedAttribute) (other);
                 return NamespaceUri.Equals(attribute.NamespaceUri) && LocalName.Equals(attribute.LocalName);
             }
-            return base.Equals3(other);
+            return base.IsEqualTo(other);
         }
 
         public override int GetHashCode() {

@@ -13,7 +13,7 @@ namespace Certificates
             supportsMultipleBlocks = true;
         }
 
-        protected override void TransformBlock2()
+        protected override void TransformCurrentBlock()
         {
             // CFB and OFB build the keystream with the forward cipher, so decrypting them still
             // encrypts the chain block.

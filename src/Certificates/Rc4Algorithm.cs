@@ -84,7 +84,7 @@ namespace Certificates
             supportsMultipleBlocks = true;
         }
 
-        protected override void TransformBlock2()
+        protected override void TransformCurrentBlock()
         {
             // Decryption uses the same XOR as encryption; the two sides only agree when both
             // keystreams start from the same key and consume the same number of bytes.

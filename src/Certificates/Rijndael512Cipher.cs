@@ -118,7 +118,7 @@ namespace Certificates
             supportsMultipleBlocks = true;
         }
 
-        protected override void TransformBlock2()
+        protected override void TransformCurrentBlock()
         {
             stream.DecryptBytes(chainBlock);
         }

@@ -138,7 +138,7 @@ namespace Certificates {
 		/// Produces "[a,b,c]", or "[]" when empty. Commas inside items are not escaped, so the
 		/// output cannot be split back reliably.
 		/// </summary>
-		public string ToString6() {
+		public string ToBracketedString() {
 			StringBuilder builder = new StringBuilder("[");
 			if (items.Count > 0) {
 				builder.Append(items[0].ToString());

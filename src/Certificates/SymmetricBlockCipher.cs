@@ -80,7 +80,7 @@ namespace Certificates
             supportsMultipleBlocks = true;
         }
 
-        protected override void TransformBlock2()
+        protected override void TransformCurrentBlock()
         {
             if (forward)
             {

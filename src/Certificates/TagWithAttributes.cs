@@ -42,7 +42,7 @@ namespace Certificates {
             return true;
         }
 
-        public string ToString2() {
+        public string FormatTag() {
             string result = "[" + _tagName;
             for (int i = 0; i < _names.Count; i++) {
                 result += " " + _names[i] + "=\"" + _values[i] + "\"";

@@ -19,7 +19,7 @@ namespace Certificates {
       supportsMultipleBlocks = true;
     }
 
-    protected override void TransformBlock2()
+    protected override void TransformCurrentBlock()
     {
       // CFB and OFB produce their keystream with the forward cipher, so decryption in those modes
       // calls Encrypt as well.

@@ -33,7 +33,7 @@ namespace Certificates {
       supportsMultipleBlocks = true;
     }
 
-    protected override void TransformBlock2()
+    protected override void TransformCurrentBlock()
     {
       // In CFB, OFB and CTR (mode 6) the keystream comes from forward encryption, so decryption
       // runs EncryptCore here.

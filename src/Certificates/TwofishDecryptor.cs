@@ -18,7 +18,7 @@ namespace Certificates {
       supportsMultipleBlocks = true;
     }
 
-    protected override void TransformBlock2()
+    protected override void TransformCurrentBlock()
     {
       // CFB and OFB decryption also needs the forward Twofish transform to produce the keystream.
       if (cipherMode == System.Security.Cryptography.CipherMode.CFB || cipherMode == System.Security.Cryptography.CipherMode.OFB)

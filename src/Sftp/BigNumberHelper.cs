@@ -95,7 +95,7 @@ namespace Sftp
 
         public static byte[] ComputeHash(string name, byte[] data)
         {
-            return CryptoCompat.ComputeHash2(name, data);
+            return CryptoCompat.ComputeHash(name, data);
         }
 
         public static void SetKeySize(ref AsymmetricAlgorithm algorithm, int keySize)

@@ -108,7 +108,7 @@ namespace Sftp
 		/// <summary>
 		/// Sets the store password.
 		/// </summary>		
-		public void SetPassword2(string password)
+		public void SetStorePassword(string password)
 		{
 			this.Password = password;
 		}

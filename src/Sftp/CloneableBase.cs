@@ -11,7 +11,7 @@ namespace Sftp
 			return MemberwiseClone();
 		}
 
-		public virtual bool Equals2(object obj) {
+		public virtual bool IsEqualTo(object obj) {
 			return base.Equals(obj);
 		}
 

@@ -61,19 +61,19 @@ namespace Sftp {
 		internal const string OidPkcs12 = "1.2.840.113549.1.12";
 		
 		internal const string OidRsaEncryption = "1.2.840.113549.1.1.1";
-		internal const string OidRsaDigest2 = "1.2.840.113549.1.1.2";
-		internal const string OidRsaDigest3 = "1.2.840.113549.1.1.3";
-		internal const string OidRsaDigest4 = "1.2.840.113549.1.1.4";
-		internal const string OidRsaDigest5 = "1.2.840.113549.1.1.5";
-		internal const string OidRsaDigest6 = "1.2.840.113549.1.1.6";
-		internal const string OidRsaDigest7 = "1.2.840.113549.1.1.7";
-		internal const string OidRsaDigest8 = "1.2.840.113549.1.1.8";
-		internal const string OidRsaDigest9 = "1.2.840.113549.1.1.9";
-		internal const string OidRsaDigest10 = "1.2.840.113549.1.1.10";
-		internal const string OidRsaDigest11 = "1.2.840.113549.1.1.11";
-		internal const string OidRsaDigest12 = "1.2.840.113549.1.1.12";
-		internal const string OidRsaDigest13 = "1.2.840.113549.1.1.13";
-		internal const string OidRsaDigest14 = "1.2.840.113549.1.1.14";
+		internal const string OidMd2WithRsa = "1.2.840.113549.1.1.2";
+		internal const string OidMd4WithRsa = "1.2.840.113549.1.1.3";
+		internal const string OidMd5WithRsa = "1.2.840.113549.1.1.4";
+		internal const string OidSha1WithRsa = "1.2.840.113549.1.1.5";
+		internal const string OidRsaOaepEncryptionSet = "1.2.840.113549.1.1.6";
+		internal const string OidRsaesOaep = "1.2.840.113549.1.1.7";
+		internal const string OidMgf1 = "1.2.840.113549.1.1.8";
+		internal const string OidPSpecified = "1.2.840.113549.1.1.9";
+		internal const string OidRsaPss = "1.2.840.113549.1.1.10";
+		internal const string OidSha256WithRsa = "1.2.840.113549.1.1.11";
+		internal const string OidSha384WithRsa = "1.2.840.113549.1.1.12";
+		internal const string OidSha512WithRsa = "1.2.840.113549.1.1.13";
+		internal const string OidSha224WithRsa = "1.2.840.113549.1.1.14";
 		internal const string OidPkcs1Three1 = "1.2.840.113549.1.3.1";
 
 		internal const string OidPkcs7Data = "1.2.840.113549.1.7.1";

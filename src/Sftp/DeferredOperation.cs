@@ -74,7 +74,7 @@ namespace Sftp
 
 		public void ScheduleSendText(string message) { Schedule(() => owner.LogSslMessage(message)); }
 
-		public void ScheduleDispose(CryptoException error) { Schedule(() => owner.HandshakeComplete2(error)); }
+		public void ScheduleDispose(CryptoException error) { Schedule(() => owner.HandshakeCompleteCore(error)); }
 
 		public void ScheduleRead(CryptoException error, object state, object context) { Schedule(() => owner.HandshakeFailed(error, state, context)); }
 

@@ -6,8 +6,8 @@ namespace Sftp
 	/// </summary>
 	internal class DualVector16
 	{
-		public UIntVector16 Vector0 = new UIntVector16();
-		public UIntVector16 Vector1 = new UIntVector16();
+		public UIntVector16 X = new UIntVector16();
+		public UIntVector16 Y = new UIntVector16();
 		
 		public DualVector16()
 		{

@@ -9,8 +9,8 @@ namespace Sftp
     /// containers EccAlgorithm and the table generators hand in. The arithmetic is done on
     /// System.Numerics.BigInteger; the containers hold reduced field elements:
     /// IntVector10 in radix 2^25.5 (limbs of 26 and 25 bits), UIntVector16 in radix 2^28.
-    /// Points are in extended coordinates (X:Y:Z:T) with x = X/Z, y = Y/Z and T = XY/Z: Point0..3
-    /// of ExtendedPoint, Vector0..3 of ElementBlock5 and ElementBlockSet5. ProjectiveTriple holds
+    /// Points are in extended coordinates (X:Y:Z:T) with x = X/Z, y = Y/Z and T = XY/Z: the fields X, Y, Z, T
+    /// of ExtendedPoint, ElementBlock5 and ElementBlockSet5. ProjectiveTriple holds
     /// (X:Y:Z). A CompositeElement holds (X, Y, T) in its Triple and Z in Single; the finished
     /// tables hold them divided by Z. DualVector16 holds an affine (x, y). Scalars of the 448
     /// part are 14 little-endian 32-bit words.
@@ -70,9 +70,9 @@ namespace Sftp
             {
                 result = new ProjectiveTriple();
             }
-            SetInt(result.Point0, sum[0]);
-            SetInt(result.Point1, sum[1]);
-            SetInt(result.Point2, sum[2]);
+            SetInt(result.X, sum[0]);
+            SetInt(result.Y, sum[1]);
+            SetInt(result.Z, sum[2]);
         }
 
         /// <summary>
@@ -101,12 +101,12 @@ namespace Sftp
 
         public static void Encode(byte[] output, ExtendedPoint point)
         {
-            Encode25519(output, Int(point.Point0), Int(point.Point1), Int(point.Point2));
+            Encode25519(output, Int(point.X), Int(point.Y), Int(point.Z));
         }
 
         public static void EncodeProjective(byte[] output, ProjectiveTriple point)
         {
-            Encode25519(output, Int(point.Point0), Int(point.Point1), Int(point.Point2));
+            Encode25519(output, Int(point.X), Int(point.Y), Int(point.Z));
         }
 
         /// <summary>
@@ -186,15 +186,15 @@ namespace Sftp
             {
                 point = new ExtendedPoint();
             }
-            SetInt(point.Point0, value[0]);
-            SetInt(point.Point1, value[1]);
-            SetInt(point.Point2, value[2]);
-            SetInt(point.Point3, value[3]);
+            SetInt(point.X, value[0]);
+            SetInt(point.Y, value[1]);
+            SetInt(point.Z, value[2]);
+            SetInt(point.T, value[3]);
         }
 
         private static Number[] GetExtended(ExtendedPoint point)
         {
-            return new Number[] { Int(point.Point0), Int(point.Point1), Int(point.Point2), Int(point.Point3) };
+            return new Number[] { Int(point.X), Int(point.Y), Int(point.Z), Int(point.T) };
         }
 
         private static readonly int[] LimbShift = { 0, 26, 51, 77, 102, 128, 153, 179, 204, 230 };
@@ -305,9 +305,9 @@ namespace Sftp
                     }
                     tab &= (1 << (columns - 1)) - 1;
                     TripleElement entry = TableGenerator.TripleCache[(j << (columns - 1)) + tab];
-                    Number x = Field(entry.Vector0);
-                    Number y = Field(entry.Vector1);
-                    Number[] addend = negate ? new Number[] { Mod(-x, P448), y, Number.One, Mod(-Field(entry.Vector2), P448) } : new Number[] { x, y, Number.One, Field(entry.Vector2) };
+                    Number x = Field(entry.X);
+                    Number y = Field(entry.Y);
+                    Number[] addend = negate ? new Number[] { Mod(-x, P448), y, Number.One, Mod(-Field(entry.T), P448) } : new Number[] { x, y, Number.One, Field(entry.T) };
                     result = result == null ? addend : Add448(result, addend);
                 }
             }
@@ -346,14 +346,14 @@ namespace Sftp
                 if (digits[i] != 0)
                 {
                     TripleElement entry = SmallTableGenerator.SmallTable[(Math.Abs(digits[i]) - 1) >> 1];
-                    Number x = Field(entry.Vector0);
-                    Number t = Field(entry.Vector2);
+                    Number x = Field(entry.X);
+                    Number t = Field(entry.T);
                     if (digits[i] < 0)
                     {
                         x = Mod(-x, P448);
                         t = Mod(-t, P448);
                     }
-                    right = Add448(right, new Number[] { x, Field(entry.Vector1), Number.One, t });
+                    right = Add448(right, new Number[] { x, Field(entry.Y), Number.One, t });
                 }
             }
             SetSetInPlace(point, Add448(left, right));
@@ -591,8 +591,8 @@ namespace Sftp
         /// </summary>
         public static void SetBase448(DualVector16 pair)
         {
-            SetFieldInPlace(pair.Vector0, Base448X);
-            SetFieldInPlace(pair.Vector1, Base448Y);
+            SetFieldInPlace(pair.X, Base448X);
+            SetFieldInPlace(pair.Y, Base448Y);
         }
 
         /// <summary>
@@ -608,8 +608,8 @@ namespace Sftp
         /// </summary>
         public static void FromAffine(ref ElementBlock5 block, DualVector16 pair)
         {
-            Number x = Field(pair.Vector0);
-            Number y = Field(pair.Vector1);
+            Number x = Field(pair.X);
+            Number y = Field(pair.Y);
             if (block == null)
             {
                 block = new ElementBlock5();
@@ -664,9 +664,9 @@ namespace Sftp
             {
                 composite = new CompositeElement();
             }
-            SetFieldInPlace(composite.Triple.Vector0, p[0]);
-            SetFieldInPlace(composite.Triple.Vector1, p[1]);
-            SetFieldInPlace(composite.Triple.Vector2, p[3]);
+            SetFieldInPlace(composite.Triple.X, p[0]);
+            SetFieldInPlace(composite.Triple.Y, p[1]);
+            SetFieldInPlace(composite.Triple.T, p[3]);
             SetFieldInPlace(composite.Single, p[2]);
         }
 
@@ -686,9 +686,9 @@ namespace Sftp
             {
                 target = new TripleElement();
             }
-            SetFieldInPlace(target.Vector0, Field(source.Vector0));
-            SetFieldInPlace(target.Vector1, Field(source.Vector1));
-            SetFieldInPlace(target.Vector2, Field(source.Vector2));
+            SetFieldInPlace(target.X, Field(source.X));
+            SetFieldInPlace(target.Y, Field(source.Y));
+            SetFieldInPlace(target.T, Field(source.T));
         }
 
         public static void CopyVector(ref UIntVector16 target, UIntVector16 source)
@@ -846,14 +846,14 @@ namespace Sftp
 
         private static Number[] Composite(CompositeElement composite, bool negate)
         {
-            Number x = Field(composite.Triple.Vector0);
-            Number t = Field(composite.Triple.Vector2);
+            Number x = Field(composite.Triple.X);
+            Number t = Field(composite.Triple.T);
             if (negate)
             {
                 x = Mod(-x, P448);
                 t = Mod(-t, P448);
             }
-            return new Number[] { x, Field(composite.Triple.Vector1), Field(composite.Single), t };
+            return new Number[] { x, Field(composite.Triple.Y), Field(composite.Single), t };
         }
 
         /// <summary>
@@ -880,17 +880,17 @@ namespace Sftp
 
         private static Number[] Block(ElementBlock5 block)
         {
-            return Coordinates(block.Vector0, block.Vector1, block.Vector2, block.Vector3);
+            return Coordinates(block.X, block.Y, block.Z, block.T);
         }
 
         private static void SetBlock(ElementBlock5 block, Number[] value)
         {
-            SetCoordinates(value, block.Vector0, block.Vector1, block.Vector2, block.Vector3, block.Vector4);
+            SetCoordinates(value, block.X, block.Y, block.Z, block.T, block.Vector4);
         }
 
         private static Number[] Set(ElementBlockSet5 set)
         {
-            return Coordinates(set.Vector0, set.Vector1, set.Vector2, set.Vector3);
+            return Coordinates(set.X, set.Y, set.Z, set.T);
         }
 
         private static void SetSet(ref ElementBlockSet5 set, Number[] value)
@@ -904,7 +904,7 @@ namespace Sftp
 
         private static void SetSetInPlace(ElementBlockSet5 set, Number[] value)
         {
-            SetCoordinates(value, set.Vector0, set.Vector1, set.Vector2, set.Vector3, set.Vector4);
+            SetCoordinates(value, set.X, set.Y, set.Z, set.T, set.Vector4);
         }
 
         private static Number[] Coordinates(params UIntVector16[] vectors)

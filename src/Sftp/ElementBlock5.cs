@@ -7,10 +7,10 @@ namespace Sftp
 	/// </summary>
 	internal class ElementBlock5
 	{
-		public UIntVector16 Vector0 = new UIntVector16();
-		public UIntVector16 Vector1 = new UIntVector16();
-		public UIntVector16 Vector2 = new UIntVector16();
-		public UIntVector16 Vector3 = new UIntVector16();
+		public UIntVector16 X = new UIntVector16();
+		public UIntVector16 Y = new UIntVector16();
+		public UIntVector16 Z = new UIntVector16();
+		public UIntVector16 T = new UIntVector16();
 		public UIntVector16 Vector4 = new UIntVector16();
 		
 		public ElementBlock5()

@@ -8,10 +8,10 @@ namespace Sftp
 	/// </summary>
 	internal class ExtendedPoint
 	{
-		public IntVector10 Point0 = new IntVector10();
-		public IntVector10 Point1 = new IntVector10();
-		public IntVector10 Point2 = new IntVector10();
-		public IntVector10 Point3 = new IntVector10();
+		public IntVector10 X = new IntVector10();
+		public IntVector10 Y = new IntVector10();
+		public IntVector10 Z = new IntVector10();
+		public IntVector10 T = new IntVector10();
 		
 		public ExtendedPoint()
 		{

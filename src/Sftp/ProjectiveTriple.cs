@@ -8,9 +8,9 @@ namespace Sftp
 	/// </summary>
 	internal class ProjectiveTriple
 	{
-		public IntVector10 Point0 = new IntVector10();
-		public IntVector10 Point1 = new IntVector10();
-		public IntVector10 Point2 = new IntVector10();
+		public IntVector10 X = new IntVector10();
+		public IntVector10 Y = new IntVector10();
+		public IntVector10 Z = new IntVector10();
 		
 		public ProjectiveTriple()
 		{

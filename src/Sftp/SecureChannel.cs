@@ -1339,7 +1339,7 @@ namespace Sftp
             }
             if (m_logger != null && m_logger is SecureTcpClient)
             {
-                ((SecureTcpClient)m_logger).HandshakeComplete2(cryptoExc);
+                ((SecureTcpClient)m_logger).HandshakeCompleteCore(cryptoExc);
             }
             if (m_streamSocket != null)
             {

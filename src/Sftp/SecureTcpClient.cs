@@ -4913,7 +4913,7 @@ namespace Sftp
         /// previously owned ones are disposed only if they differ. On failure the error is recorded
         /// and the connection closed.
         /// </summary>
-        public virtual void HandshakeComplete2(CryptoException error)
+        public virtual void HandshakeCompleteCore(CryptoException error)
         {
             if (MasterThread != null && DictionaryHelper.CurrentThread() != MasterThread)
             {
@@ -4964,7 +4964,7 @@ namespace Sftp
 
         void IHandshakeObserver.HandshakeComplete(CryptoException error)
         {
-            HandshakeComplete2(error);
+            HandshakeCompleteCore(error);
         }
 
         internal void ResetQueue()

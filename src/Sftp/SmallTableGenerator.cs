@@ -128,25 +128,25 @@ namespace Sftp
 			for (i = 0; i <= (1 << bits) - 1; i++)
 			{
 				Sftp.EdwardsMath.FieldMultiply(ref normalized,
-								table[i].Vector0,
+								table[i].X,
 								inverses[i]);
 				Sftp.EdwardsMath.NormalizeVector(ref normalized);
 				Sftp.EdwardsMath.CopyVector(
-								ref table[i].Vector0,
+								ref table[i].X,
 								normalized);
 				
 				Sftp.EdwardsMath.FieldMultiply(ref normalized,
-								table[i].Vector1,
+								table[i].Y,
 								inverses[i]);
 				Sftp.EdwardsMath.NormalizeVector(ref normalized);
 				Sftp.EdwardsMath.CopyVector(
-								ref table[i].Vector1,
+								ref table[i].Y,
 								normalized);
 				
 				Sftp.EdwardsMath.FieldMultiply(ref normalized,
-								table[i].Vector2, inverses[i]);
+								table[i].T, inverses[i]);
 				Sftp.EdwardsMath.NormalizeVector(ref normalized);
-				Sftp.EdwardsMath.CopyVector(ref table[i].Vector2,
+				Sftp.EdwardsMath.CopyVector(ref table[i].T,
 								normalized);
 			}
 			return table;

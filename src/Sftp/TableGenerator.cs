@@ -290,25 +290,25 @@ namespace Sftp
 			for (i = 0; i <= (rows << (columns - 1)) - 1; i++)
 			{
 				Sftp.EdwardsMath.FieldMultiply(ref normalized,
-								table[i].Vector0,
+								table[i].X,
 								inverses[i]);
 				Sftp.EdwardsMath.NormalizeVector(ref normalized);
 				Sftp.EdwardsMath.CopyVector(
-								ref table[i].Vector0, normalized);
+								ref table[i].X, normalized);
 				
 				Sftp.EdwardsMath.FieldMultiply(ref normalized,
-								table[i].Vector1,
+								table[i].Y,
 								inverses[i]);
 				Sftp.EdwardsMath.NormalizeVector(ref normalized);
 				Sftp.EdwardsMath.CopyVector(
-								ref table[i].Vector1, normalized);
+								ref table[i].Y, normalized);
 				
 				Sftp.EdwardsMath.FieldMultiply(ref normalized,
-								table[i].Vector2,
+								table[i].T,
 								inverses[i]);
 				Sftp.EdwardsMath.NormalizeVector(ref normalized);
 				Sftp.EdwardsMath.CopyVector(
-								ref table[i].Vector2, normalized);
+								ref table[i].T, normalized);
 			}
 			// A nonzero result from VectorIsZero on the first inverse aborts the build instead of
 			// returning a table.

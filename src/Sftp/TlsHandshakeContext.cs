@@ -376,7 +376,7 @@ namespace Sftp
             }
         }
 
-        public void Close2()
+        public void Close()
         {
             if (state != StateClosed)
             {
@@ -601,7 +601,7 @@ namespace Sftp
             {
                 var client = (SecureTcpClient) handshakeObserver;
                 fatalError = error;
-                client.HandshakeComplete2(error);
+                client.HandshakeCompleteCore(error);
             }
             if (connectionEvents != null)
             {

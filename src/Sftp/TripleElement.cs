@@ -6,9 +6,9 @@ namespace Sftp
 	/// </summary>
 	internal class TripleElement
 	{
-		public UIntVector16 Vector0 = new UIntVector16();
-		public UIntVector16 Vector1 = new UIntVector16();
-		public UIntVector16 Vector2 = new UIntVector16();
+		public UIntVector16 X = new UIntVector16();
+		public UIntVector16 Y = new UIntVector16();
+		public UIntVector16 T = new UIntVector16();
 		
 		public TripleElement()
 		{

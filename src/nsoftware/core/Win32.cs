@@ -85,8 +85,8 @@ namespace nsoftware.core
         
         public struct LsaString
         {
-            public UInt16 Length2;
-            public UInt16 MaximumLength2;
+            public UInt16 Length;
+            public UInt16 MaximumLength;
             public IntPtr Buffer;
         }
 
