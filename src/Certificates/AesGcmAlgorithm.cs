@@ -64,7 +64,7 @@ namespace Certificates
         {
             // The encryptor is given the MAC size, while the decryptor below always passes 16 and
             // takes the expected tag instead.
-            return new GcmEncryptor(key, nonce, associatedData, GetTagSizeBits(), tagLength, streamingMode);
+            return new GcmEncryptor(key, nonce, associatedData, GetTagSize(), tagLength, streamingMode);
         }
 
         public override IAeadTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag)

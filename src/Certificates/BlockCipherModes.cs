@@ -21,12 +21,12 @@ namespace Certificates
 
         public override IAeadTransform CreateEncryptor(byte[] key, byte[] nonce, byte[] associatedData)
         {
-            return new CcmEncryptor(key, nonce, associatedData, GetTagSizeBits(), FeedbackSizeValue);
+            return new CcmEncryptor(key, nonce, associatedData, GetTagSize(), FeedbackSizeValue);
         }
 
         public override IAeadTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag)
         {
-            return new CcmDecryptor(key, nonce, associatedData, tag, GetTagSizeBits(), FeedbackSizeValue);
+            return new CcmDecryptor(key, nonce, associatedData, tag, GetTagSize(), FeedbackSizeValue);
         }
 
         public override void GenerateKey()
@@ -375,12 +375,12 @@ namespace Certificates
 
         public override IAeadTransform CreateEncryptor(byte[] key, byte[] nonce, byte[] associatedData)
         {
-            return new CbcMacEncryptor(key, nonce, associatedData, GetTagSizeBits(), FeedbackSizeValue);
+            return new CbcMacEncryptor(key, nonce, associatedData, GetTagSize(), FeedbackSizeValue);
         }
 
         public override IAeadTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag)
         {
-            return new CbcMacDecryptor(key, nonce, associatedData, tag, GetTagSizeBits(), FeedbackSizeValue);
+            return new CbcMacDecryptor(key, nonce, associatedData, tag, GetTagSize(), FeedbackSizeValue);
         }
     }
     internal class GcmAlgorithm : AeadAlgorithm
@@ -569,12 +569,12 @@ namespace Certificates
 
         public override IAeadTransform CreateEncryptor(byte[] key, byte[] nonce, byte[] associatedData)
         {
-            return new GcmEncryptor(key, nonce, associatedData, GetTagSizeBits(), FeedbackSizeValue);
+            return new GcmEncryptor(key, nonce, associatedData, GetTagSize(), FeedbackSizeValue);
         }
 
         public override IAeadTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag)
         {
-            return new GcmDecryptor(key, nonce, associatedData, tag, GetTagSizeBits(), FeedbackSizeValue);
+            return new GcmDecryptor(key, nonce, associatedData, tag, GetTagSize(), FeedbackSizeValue);
         }
 
         public override void GenerateKey()

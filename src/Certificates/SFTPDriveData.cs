@@ -51,7 +51,7 @@ namespace Certificates {
 		public int AppendToLast(string text) {
 			int last = (items.Count - 1);
 			string combined = (((string)(items[last]))) + text;
-			items.StoreAt(combined, last);
+			items.SetElementAt(combined, last);
 			return 0;
 		}
 
@@ -66,7 +66,7 @@ namespace Certificates {
 		}
 
 		public int InsertAt(int index, string text) {
-			items.StoreAt(text, index);
+			items.SetElementAt(text, index);
 			return 0;
 		}
 
@@ -75,7 +75,7 @@ namespace Certificates {
 		}
 
 		public int InsertNumber(int index, int value) {
-			items.StoreAt((value.ToString() ?? ""), index);
+			items.SetElementAt((value.ToString() ?? ""), index);
 			return 0;
 		}
 

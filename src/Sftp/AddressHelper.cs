@@ -33,7 +33,7 @@ namespace Sftp
 					if (endPos > startPos)
 						domain = ByteUtil.Substring(domain, startPos, endPos);
 					else
-						domain = ByteUtil.SubstringStartingAt(domain, startPos);
+						domain = ByteUtil.Substring(domain, startPos);
 				}
 			}
             
@@ -42,7 +42,7 @@ namespace Sftp
 			if (address.IndexOf("@", StringComparison.Ordinal) < 0) {
 				int atSignIndex = domain.IndexOf("@", StringComparison.Ordinal);
 				if (atSignIndex > 0)
-					domain = ByteUtil.SubstringStartingAt(domain, atSignIndex);
+					domain = ByteUtil.Substring(domain, atSignIndex);
 				else
 					domain = "@" + domain;
 

@@ -162,7 +162,7 @@ namespace Sftp
             header = PeekAt(offset, 2 + lengthCount);
             // Long form: the low seven bits gave the byte count, e.g. 0x82 0x01 0x00 means two
             // length bytes and 256 content bytes.
-            lengthByte = ByteUtil.ReadIntBigEndian(header, 2, lengthCount);
+            lengthByte = ByteUtil.ToInt32(header, 2, lengthCount);
             headerLength[0] = 2 + lengthCount;
             trailerLength[0] = 0;
             contentLength[0] = lengthByte;
@@ -208,7 +208,7 @@ namespace Sftp
             AddConsumed(count);
             if (_rawData != null)
             {
-                _rawData.Put(bytes);
+                _rawData.Write(bytes);
             }
             return bytes;
         }

@@ -47,13 +47,13 @@ namespace Sftp
 
         private void WriteByte(int value)
         {
-            _buffer.PutByte((byte)(value & 0xff));
+            _buffer.AppendByte((byte)(value & 0xff));
             AddConsumed(1);
         }
 
         private void WriteBytes(byte[] bytes)
         {
-            _buffer.Put(bytes);
+            _buffer.Write(bytes);
             AddConsumed(bytes.Length);
         }
 
@@ -351,7 +351,7 @@ namespace Sftp
             ByteBuffer encoder = new ByteBuffer();
             // The first two arcs share one byte as 40 * first + second, e.g. 1.2 becomes 42; two
             // or more arcs are needed.
-            encoder.PutByte((byte)((values[0] * 40 + values[1]) & 0xff));
+            encoder.AppendByte((byte)((values[0] * 40 + values[1]) & 0xff));
             for (int index = 2; index < values.Length; index++)
             {
                 long remaining = values[index];
@@ -365,11 +365,11 @@ namespace Sftp
                 while (divisor > 1)
                 {
                     long digit = remaining / divisor;
-                    encoder.PutByte((byte)(digit | 0x80));
+                    encoder.AppendByte((byte)(digit | 0x80));
                     remaining -= digit * divisor;
                     divisor /= 0x80;
                 }
-                encoder.PutByte((byte)(remaining & 0xff));
+                encoder.AppendByte((byte)(remaining & 0xff));
             }
             byte[] encoded = encoder.ToArray();
             WriteElement(tag, encoded);

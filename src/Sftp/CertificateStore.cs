@@ -1016,7 +1016,7 @@ namespace Sftp
 				}
 				else if (KeyFileReader.IsBase64String(text))
 				{
-					data = ByteUtil.Base64ToBytes(text);
+					data = ByteUtil.FromBase64(text);
 				}
 				p7bStore = CertLib.OpenP7BCertStore(data);
 				context = CertLib.FindCert(p7bStore, subject, null, false);
@@ -1356,7 +1356,7 @@ namespace Sftp
 				// When a container is named, its public key must match the certificate's key. A
 				// native error during the comparison is ignored and the import goes ahead, but a
 				// real mismatch throws.
-				if (!ByteUtil.IsNullOrEmptyText(container))
+				if (!ByteUtil.IsNullOrEmpty(container))
 				{
 					try
 					{
@@ -1493,10 +1493,10 @@ namespace Sftp
 				padding = length - (data.Length - offset);
 				length -= padding;
 			}
-			buffer.AddRange(data, offset, length);
+			buffer.Append(data, offset, length);
 			for (int i = 0; i < padding; i++)
 			{
-				buffer.PutByte(0);
+				buffer.AppendByte(0);
 			}
 		}
 
@@ -1529,11 +1529,11 @@ namespace Sftp
 				// Rounds the modulus size up to whole bytes; for example, 2047 bits becomes 2048.
 				int bitLength = (rsaKey.GetHandle().BitLength() + 7) / 8 * 8;
 				ByteBuffer blob = new ByteBuffer();
-				blob.Put(new byte[] { 7, 2, 0, 0, 0x00, 0xa4, 0x00, 0x00 });
-				blob.Put(ByteUtil.GetAsciiBytes("RSA2"));       
-				blob.Put(BitConverter.GetBytes(bitLength));        
+				blob.Write(new byte[] { 7, 2, 0, 0, 0x00, 0xa4, 0x00, 0x00 });
+				blob.Write(ByteUtil.GetAsciiBytes("RSA2"));       
+				blob.Write(BitConverter.GetBytes(bitLength));        
 				// public exponent
-				blob.Put(BitConverter.GetBytes(rsaKey.GetPublicExponent().IntValue()));
+				blob.Write(BitConverter.GetBytes(rsaKey.GetPublicExponent().IntValue()));
 				// modulus
 				WritePadded(blob, ReverseBytes(rsaKey.GetHandle().ToByteArray()), 0, bitLength / 8);
 				// prime 1
@@ -1559,19 +1559,19 @@ namespace Sftp
 				byte[] publicValue = BigNumberHelper.TrimLeadingZeros(dsaKey.Y.ToByteArray());
 				byte[] privateValue = BigNumberHelper.TrimLeadingZeros(dsaKey.X.ToByteArray());
 				ByteBuffer blob = new ByteBuffer();
-				blob.Put(new byte[] { 7, 3, 0, 0, 0x00, 0x22, 0x00, 0x00 });
-				blob.Put(ByteUtil.GetAsciiBytes("DSS4"));
-				blob.Put(BitConverter.GetBytes(prime.Length * 8));
-				blob.Put(BitConverter.GetBytes(subprime.Length * 8));
-				blob.Put(new byte[4]);
-				blob.Put(BitConverter.GetBytes(privateValue.Length * 8));
-				blob.Put(new byte[] { 0xff, 0xff, 0xff, 0xff });
-				blob.Put(new byte[20]);
-				blob.AddRange(ReverseBytes(ByteUtil.Clone(prime)), 0, prime.Length);
-				blob.AddRange(ReverseBytes(ByteUtil.Clone(subprime)), 0, subprime.Length);
-				blob.AddRange(ReverseBytes(ByteUtil.Clone(generator)), 0, generator.Length);
-				blob.AddRange(ReverseBytes(ByteUtil.Clone(publicValue)), 0, publicValue.Length);
-				blob.AddRange(ReverseBytes(ByteUtil.Clone(privateValue)), 0, privateValue.Length);
+				blob.Write(new byte[] { 7, 3, 0, 0, 0x00, 0x22, 0x00, 0x00 });
+				blob.Write(ByteUtil.GetAsciiBytes("DSS4"));
+				blob.Write(BitConverter.GetBytes(prime.Length * 8));
+				blob.Write(BitConverter.GetBytes(subprime.Length * 8));
+				blob.Write(new byte[4]);
+				blob.Write(BitConverter.GetBytes(privateValue.Length * 8));
+				blob.Write(new byte[] { 0xff, 0xff, 0xff, 0xff });
+				blob.Write(new byte[20]);
+				blob.Append(ReverseBytes(ByteUtil.Clone(prime)), 0, prime.Length);
+				blob.Append(ReverseBytes(ByteUtil.Clone(subprime)), 0, subprime.Length);
+				blob.Append(ReverseBytes(ByteUtil.Clone(generator)), 0, generator.Length);
+				blob.Append(ReverseBytes(ByteUtil.Clone(publicValue)), 0, publicValue.Length);
+				blob.Append(ReverseBytes(ByteUtil.Clone(privateValue)), 0, privateValue.Length);
 				keyBlob = blob.ToArray();
 
 				provider = "Microsoft Base DSS Cryptographic Provider";

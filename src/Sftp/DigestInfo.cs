@@ -21,13 +21,13 @@ namespace Sftp
                     reader.BeginElement(160);
                     while (reader.HasMoreChildren())
                     {
-                        this.Values.Put(reader.ReadOctetString());
+                        this.Values.Write(reader.ReadOctetString());
                     }
                     reader.FinishElement();
                 }
                 else
                 {
-                    this.Values.Put(reader.ReadOctetString());
+                    this.Values.Write(reader.ReadOctetString());
                 }
             }
             reader.EndSequence();

@@ -602,7 +602,7 @@ namespace Sftp
 			}
 			if (StringRecorder != null)
 			{
-				StringRecorder.Put(data);
+				StringRecorder.Write(data);
 			}
 		}
 

@@ -59,7 +59,7 @@ namespace Sftp
                             if (t.StartsWith("BEGIN ",
                                     StringComparison.Ordinal))
                             {
-                                state = ByteUtil.SubstringStartingAt(t,
+                                state = ByteUtil.Substring(t,
                                     "BEGIN ".Length).Trim();
                                 subState = 2;
                                 break;
@@ -130,7 +130,7 @@ namespace Sftp
                             break;
                         }
 
-                        binaryData = ByteUtil.Base64ToBytes(collectedRawData.ToString());
+                        binaryData = ByteUtil.FromBase64(collectedRawData.ToString());
                         subState = 5;
                         goto case 5;
                     case 5:
@@ -214,7 +214,7 @@ namespace Sftp
                     int delim = line[0].IndexOf(":",
                         StringComparison.Ordinal);
                     string key = ByteUtil.Substring(line[0], 0, delim).Trim();
-                    string value = ByteUtil.SubstringStartingAt(line[0],
+                    string value = ByteUtil.Substring(line[0],
                         delim + 1).Trim();
                     DictionaryHelper.SyncedSet(fields, key, value);
                     if (key.Equals("Public-Lines"))
@@ -660,7 +660,7 @@ namespace Sftp
 
             if (isPem && IsBase64String(byteString))
             {
-                data = ByteUtil.Base64ToBytes(byteString);
+                data = ByteUtil.FromBase64(byteString);
                 // now try all other parse methods with this raw data
             }
 
@@ -819,7 +819,7 @@ namespace Sftp
                     CertificateEntry2 fileEntry = new CertificateEntry2();
                     fileEntry.certificate = (CertificateRecord)listing[i];
                     fileEntry.rawBytes = ByteUtil.EncodePem(
-                        fileEntry.certificate.GetDerBytes(), "CERTIFICATE");
+                        fileEntry.certificate.GetEncoded(), "CERTIFICATE");
                     store.AddEntry(fileEntry);
                 }
 
@@ -1136,7 +1136,7 @@ namespace Sftp
         public static System.Collections.Generic.List<CertificateHandle2> SplitCertificatesFromPem(
             string pem)
         {
-            if (ByteUtil.IsNullOrEmptyText(pem))
+            if (ByteUtil.IsNullOrEmpty(pem))
             {
                 return new System.Collections.Generic.List<CertificateHandle2>();
             }
@@ -1162,7 +1162,7 @@ namespace Sftp
                         break;
                     }
 
-                    certTexts.Add(ByteUtil.SubstringStartingAt(pem,
+                    certTexts.Add(ByteUtil.Substring(pem,
                         last));
                     break;
                 }
@@ -1232,7 +1232,7 @@ namespace Sftp
             else if (!IsCfAvailable())
             {
                 if (System.Environment.OSVersion.Platform ==
-                    PlatformID.Unix && !ByteUtil.IsNullOrEmptyText(storePath))
+                    PlatformID.Unix && !ByteUtil.IsNullOrEmpty(storePath))
                 {
                     return LoadCertificateFiles(storePath);
                 }
@@ -1281,7 +1281,7 @@ namespace Sftp
             for (int i = 0; i < logs.Count; ++i)
             {
                 int pos = orders.IndexOf(((CertificateEntry)actors[i]).Certificate);
-                logs.ReplaceAt(actors[i], pos);
+                logs.SetElementAt(actors[i], pos);
             }
         }
 
@@ -1305,7 +1305,7 @@ namespace Sftp
                 }
 
                 current = nc;
-                ordered.InsertElementAt(current, 0);
+                ordered.InsertAt(current, 0);
                 chain.Remove(nc);
             }
 

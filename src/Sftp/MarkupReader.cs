@@ -620,7 +620,7 @@ namespace Sftp
 			if (separator > -1)
 			{
 				string prefix = ByteUtil.Substring(declaration, 0, separator);
-				string uri = ByteUtil.SubstringStartingAt(declaration, separator + 1);
+				string uri = ByteUtil.Substring(declaration, separator + 1);
 				NamespaceBinding binding = new NamespaceBinding(uri, prefix);
 				if (this.recordNamespaces)
 				{
@@ -712,7 +712,7 @@ namespace Sftp
 				{
 					this.valueBuilder.Append(this.inputBuffer.ToString(this.tokenStart, this.tokenEnd - this.tokenStart));
 				}
-				return this.valueBuilder.GetContents();
+				return this.valueBuilder.ToString();
 			}
 			if (this.tokenEnd > this.tokenStart)
 			{
@@ -927,13 +927,13 @@ namespace Sftp
 			// The branch depends on the result of ByteUtil.IsNullOrEmptyText for the encoding found so far. If
 			// a 32-bit mark matched, nothing is fed. For a 16-bit mark the two bytes after it
 			// start the header.
-			if (!ByteUtil.IsNullOrEmptyText(this.detectedEncoding))
+			if (!ByteUtil.IsNullOrEmpty(this.detectedEncoding))
 			{
 				if (!isUtf16)
 				{
 					return;
 				}
-				header.Put(new byte[]
+				header.Write(new byte[]
 				{
 					(byte)third,
 					(byte)fourth
@@ -955,7 +955,7 @@ namespace Sftp
 				{
 					this.detectedEncoding = "UTF-8";
 				}
-				header.Put(new byte[]
+				header.Write(new byte[]
 				{
 					(byte)first,
 					(byte)second,
@@ -967,13 +967,13 @@ namespace Sftp
 			do
 			{
 				value = (byte)(stream.ReadByte() & 255);
-				header.PutByte(value);
+				header.AppendByte(value);
 			}
 			while (value != 62 && stream.Available() > 0);
 			string text = ByteUtil.GetString(header.ToArray(), this.detectedEncoding);
 			while (!text.EndsWith(">", StringComparison.Ordinal) && stream.Available() > 0)
 			{
-				header.PutByte((byte)(stream.ReadByte() & 255));
+				header.AppendByte((byte)(stream.ReadByte() & 255));
 				text = ByteUtil.GetString(header.ToArray(), this.detectedEncoding);
 			}
 			this.WriteText(text);
@@ -1013,7 +1013,7 @@ namespace Sftp
 				stream = new LocalFileReader(path);
 				this.DetectEncoding(stream);
 				this.SetEncoding(this.detectedEncoding);
-				textReader = DictionaryHelper.OpenTextReaderEncoded(TransferStream.WrapStream(new ReadStreamWrapper(TransferStream.AsStream(stream))), this.GetEncoding());
+				textReader = DictionaryHelper.OpenTextReaderEncoded(TransferStream.Wrap(new ReadStreamWrapper(TransferStream.AsStream(stream))), this.GetEncoding());
 				char[] buffer = new char[MarkupReader.BufferSize];
 				int count = 0;
 				while ((count = textReader.Read(buffer, 0, buffer.Length)) > 0)
@@ -1572,7 +1572,7 @@ namespace Sftp
 			if (path.StartsWith("/", StringComparison.Ordinal))
 			{
 				absolute = true;
-				path = ByteUtil.SubstringStartingAt(path, 1);
+				path = ByteUtil.Substring(path, 1);
 			}
 			DomElement node = null;
 			// A relative path starts from the current node, or from the root when there is none.
@@ -1871,7 +1871,7 @@ namespace Sftp
 				// In strict mode an entity that yields no decoded text is refused when
 				// ByteUtil.IsNullOrEmptyText holds for its name, and the message shows the character before the
 				// name.
-				if (!this.IsLenient() && ByteUtil.IsNullOrEmptyText(text))
+				if (!this.IsLenient() && ByteUtil.IsNullOrEmpty(text))
 				{
 					throw new CryptoException(MarkupReader.ErrorInvalidCharacter, "Unescaped character " + this.inputBuffer[this.entityStart - 1] + " in the XML");
 				}
@@ -1889,7 +1889,7 @@ namespace Sftp
 				string name = this.GetBufferSlice(this.entityStart, this.entityEnd);
 				this.OnEntity(name, builder);
 			}
-			return builder.GetContents();
+			return builder.ToString();
 		}
 
 		private void EndElementName()
@@ -1923,7 +1923,7 @@ namespace Sftp
 				int separator = this.attributeName.IndexOf(":", StringComparison.Ordinal);
 				if (separator > 0)
 				{
-					prefix = ByteUtil.SubstringStartingAt(this.attributeName, separator + 1);
+					prefix = ByteUtil.Substring(this.attributeName, separator + 1);
 				}
 				string uri = this.GetNameToken();
 				NamespaceBinding binding = new NamespaceBinding(uri, prefix);
@@ -2058,7 +2058,7 @@ namespace Sftp
 					}
 					// When whitespace is preserved and a node has no text of its own, content made
 					// only of whitespace is stored as its text.
-					if (this.preserveWhitespace && this.currentNode.GetTextValue().Length == 0 && this.currentNode.ContentEnd > this.currentNode.ContentStart)
+					if (this.preserveWhitespace && this.currentNode.GetText().Length == 0 && this.currentNode.ContentEnd > this.currentNode.ContentStart)
 					{
 						bool onlyWhitespace = true;
 						for (int i = this.currentNode.ContentStart; i < this.currentNode.ContentEnd; i++)
@@ -2087,7 +2087,7 @@ namespace Sftp
 				{
 					// Tracked elements must close in last-opened order. A mismatch, or a close
 					// with nothing open, raises ErrorUnbalancedElement.
-					if (this.openElements.HasNoItems() || !name.Equals(CollectionUtil.GetLast(this.openElements)))
+					if (this.openElements.IsEmpty() || !name.Equals(CollectionUtil.GetLast(this.openElements)))
 					{
 						throw new CryptoException(MarkupReader.ErrorUnbalancedElement, "Unbalanced element tag: " + name);
 					}
@@ -2137,7 +2137,7 @@ namespace Sftp
 			int space = declaration.IndexOf(" ", StringComparison.Ordinal);
 			if (space > -1)
 			{
-				string pairs = ByteUtil.SubstringStartingAt(declaration, space + 1);
+				string pairs = ByteUtil.Substring(declaration, space + 1);
 				RegexMatch match = MarkupReader.attributePattern.FindMatches(pairs);
 				if (match.IsMatched())
 				{
@@ -2238,7 +2238,7 @@ namespace Sftp
 			string prefix;
 			if (separator > 0)
 			{
-				localName = ByteUtil.SubstringStartingAt(text, separator + 1);
+				localName = ByteUtil.Substring(text, separator + 1);
 				prefix = ByteUtil.Substring(text, 0, separator);
 			}
 			else
@@ -2297,7 +2297,7 @@ namespace Sftp
 			int separator = name.IndexOf(':');
 			if (separator > 0)
 			{
-				return ByteUtil.SubstringStartingAt(name, separator + 1);
+				return ByteUtil.Substring(name, separator + 1);
 			}
 			return name;
 		}
@@ -2362,7 +2362,7 @@ namespace Sftp
 				{
 					uri = "http://www.w3.org/XML/1998/namespace";
 				}
-				localName = ByteUtil.SubstringStartingAt(qualifiedName, separator + 1);
+				localName = ByteUtil.Substring(qualifiedName, separator + 1);
 			}
 			// The "xml" URI set above is always replaced by this lookup, so the prefix has to be
 			// declared in scope like any other.
@@ -2677,7 +2677,7 @@ namespace Sftp
 							this.state = StateUnquotedEntity;
 							this.entityStart = this.position;
 							this.valueHasEntities = true;
-							this.valueBuilder.SetTextLength(0);
+							this.valueBuilder.SetLength(0);
 						}
 						else if (c == '>')
 						{
@@ -2712,7 +2712,7 @@ namespace Sftp
 							if (!this.valueHasEntities)
 							{
 								this.valueHasEntities = true;
-								this.valueBuilder.SetTextLength(0);
+								this.valueBuilder.SetLength(0);
 							}
 							this.tokenEnd = this.position - 1;
 							this.state = StateUnquotedEntity;
@@ -2828,7 +2828,7 @@ namespace Sftp
 								if (!this.valueHasEntities)
 								{
 									this.valueHasEntities = true;
-									this.valueBuilder.SetTextLength(0);
+									this.valueBuilder.SetLength(0);
 								}
 								this.tokenEnd = this.position - 1;
 								this.entityStart = this.position;
@@ -2850,7 +2850,7 @@ namespace Sftp
 								if (!this.valueHasEntities)
 								{
 									this.valueHasEntities = true;
-									this.valueBuilder.SetTextLength(0);
+									this.valueBuilder.SetLength(0);
 								}
 								this.tokenEnd = this.position - 1;
 								this.entityStart = this.position;
@@ -3109,9 +3109,9 @@ namespace Sftp
 		{
 			if (this.handler != null)
 			{
-				string[] result = new string[] { value.GetContents() };
+				string[] result = new string[] { value.ToString() };
 				this.handler.OnEntity(name, result);
-				value.SetTextLength(0);
+				value.SetLength(0);
 				value.Append(result[0]);
 			}
 		}

@@ -193,7 +193,7 @@ namespace Sftp {
             if(!time.EndsWith("Z", StringComparison.Ordinal))
                 return time;
 
-            return ByteUtil.TrimTrailing(time, new char[] { 'Z' });
+            return ByteUtil.TrimEnd(time, new char[] { 'Z' });
         }
 
         public override void Encode(DerStream stream) { stream.WriteContentWithTag(ByteUtil.GetAsciiBytes(TimeText), TagValue); }
@@ -1393,8 +1393,8 @@ namespace Sftp {
                     if(o) {
                         RelativeNameSet x = new RelativeNameSet();
                         AttributeTypeAndValue y = new AttributeTypeAndValue();
-                        y.TypeOid = key.GetContents();
-                        y.Value = value.GetContents();
+                        y.TypeOid = key.ToString();
+                        y.Value = value.ToString();
                         x.Attributes.Add(y);
                         NameEntries.Add(x);
                         o = false;

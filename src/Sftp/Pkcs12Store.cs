@@ -72,7 +72,7 @@ namespace Sftp {
 			if (pfx.AuthenticatedSafe.ExplicitContent.InnerValue is Asn1OctetString) {
 				authSafe.Decode(((Asn1OctetString)pfx.AuthenticatedSafe.ExplicitContent.InnerValue).ContentOctets);
 			}
-			for (int i = 0; i < authSafe.ItemCount(); i++) {
+			for (int i = 0; i < authSafe.Count(); i++) {
 				contentInfo = (Asn1Item)authSafe.Get(i);
 				if (contentInfo.ExplicitContent.InnerValue is Asn1OctetString) {
 					ParseSafeContents(((Asn1OctetString)contentInfo.ExplicitContent.InnerValue).ContentOctets);
@@ -94,7 +94,7 @@ namespace Sftp {
 
 			bags = new Asn1SetReader();
 			bags.Decode(data);
-			for (i = 0; i < bags.ItemCount(); i++) {
+			for (i = 0; i < bags.Count(); i++) {
 				Asn1Attribute bag = (Asn1Attribute)bags.Get(i);
 				if (bag.BagContent.InnerValue is CertificateBagValue) {
 					CertificateBagValue certBag = (CertificateBagValue)bag.BagContent.InnerValue;
@@ -142,7 +142,7 @@ namespace Sftp {
 					// A local key id must be an OCTET STRING (tag 4) and a friendly name a
 					// BMPString (tag 30); other tags give "".
 					if (oid.Equals("1.2.840.113549.1.9.21") && value.TagValue == 4) {
-						return "" + ByteUtil.ReadIntBigEndian(bytes, 0, bytes.Length);
+						return "" + ByteUtil.ToInt32(bytes, 0, bytes.Length);
 					}
 					else if (oid.Equals("1.2.840.113549.1.9.20") && value.TagValue == 30) {
 						name = ByteUtil.GetString(bytes, "UTF-16BE");

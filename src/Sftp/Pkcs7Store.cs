@@ -73,7 +73,7 @@ namespace Sftp {
 						{
 							// If decoding fails, data keeps the original bytes and the PKCS#7
 							// parse below reports the error.
-							byte[] decoded = ByteUtil.Base64ToBytes(text);
+							byte[] decoded = ByteUtil.FromBase64(text);
 							data = decoded;
 						}
 						catch(Exception)
@@ -125,7 +125,7 @@ namespace Sftp {
 				CertificateEntry issuer = FindLinked(current, list, true);
 				if (issuer == null) break;
 				current = issuer;
-				chain.InsertElementAt(current, 0);
+				chain.InsertAt(current, 0);
 			}
 			// Walks down from the original entry, appending each certificate issued by the current one.
 			current = (CertificateEntry)chain[chain.Count - 1];
@@ -254,8 +254,8 @@ namespace Sftp {
 			Pkcs7SignedData signedData = new Pkcs7SignedData();
 			item.ExplicitContent.InnerValue = signedData;
 			signedData.SignedContentInfo.ContentTypeOid.Oid = "1.2.840.113549.1.7.1";
-			signedData.SignedContentInfo.ContentTypeOid.SetAllowEncoding(false);
-			signedData.SignedContentInfo.ExplicitContent.SetAllowEncoding(false);
+			signedData.SignedContentInfo.ContentTypeOid.SetPresent(false);
+			signedData.SignedContentInfo.ExplicitContent.SetPresent(false);
 			item.ContentTypeOid.Oid = "1.2.840.113549.1.7.2";
 			return item;
 		}
@@ -272,8 +272,8 @@ namespace Sftp {
 				signedData = new Pkcs7SignedData();
 				item.ExplicitContent.InnerValue = signedData;
 				signedData.SignedContentInfo.ContentTypeOid.Oid = "1.2.840.113549.1.7.1";
-				signedData.SignedContentInfo.ContentTypeOid.SetAllowEncoding(false);
-				signedData.SignedContentInfo.ExplicitContent.SetAllowEncoding(false);
+				signedData.SignedContentInfo.ContentTypeOid.SetPresent(false);
+				signedData.SignedContentInfo.ExplicitContent.SetPresent(false);
 			}
 			CertificateData certificate = new CertificateData();
 			CertificateAsn asn = new CertificateAsn();

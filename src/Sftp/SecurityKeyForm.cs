@@ -146,7 +146,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
         
         // Slots for which the check on the serial number passes are skipped and never reach the
         // token list.
-        if (ByteUtil.IsNullOrEmptyText(serialNumber)) {
+        if (ByteUtil.IsNullOrEmpty(serialNumber)) {
             return;
         }
 
@@ -377,7 +377,7 @@ public class SecurityKeyForm : Form, ISecurityKeyView {
             var keys = this._session.GetKeys();
             var sessionKeyIndex = this._session.GetSelectedKeyIndex();
             var selectedKeyIndex = 0;
-            for(int i = 0; i < keys.GetCount(); i++) {
+            for(int i = 0; i < keys.Size(); i++) {
                 var keyInfo = (CertificateHandle2)keys.ElementAt(i);
                 // Only handles whose flag is set become selectable; the others are left out of the
                 // list and out of the logged count.

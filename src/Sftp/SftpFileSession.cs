@@ -229,7 +229,7 @@ namespace Sftp
 			}
 			lengthBuffer = new byte[4];
 			SetBlockingInternal(true);
-			EnableAutoClose(true);
+			SetAutoClose(true);
 			SetMaxDataSize(32768);
 			SetEncoding("UTF-8");
 		}
@@ -1004,7 +1004,7 @@ namespace Sftp
 										int separator = parts[i].IndexOf("=", System.StringComparison.Ordinal);
 										if (separator > 0) {
 											string key = ByteUtil.Substring(parts[i], 0, separator);
-											string value = ByteUtil.SubstringStartingAt(parts[i], separator + 1);
+											string value = ByteUtil.Substring(parts[i], separator + 1);
 											if (ByteUtil.EqualsIgnoreCase(key, "destfile")) {
 												copyDestination = value;
 											}
@@ -1217,7 +1217,7 @@ namespace Sftp
 				dump.AppendHex(packet.GetBytes(offset, packet.GetLength() - offset));
 				builder.Append(dump.GetText());
 			}
-			return builder.GetContents();
+			return builder.ToString();
 		}
 
 		public void LogPacket(DataBuffer packet, bool outgoing)
@@ -1270,7 +1270,7 @@ namespace Sftp
 				ConnectInternal(false, false);
 				return;
 			}
-			if (DictionaryHelper.CurrentThread() != CurrentWorkerThread()) {
+			if (DictionaryHelper.CurrentThread() != GetWorkerThread()) {
 				action = currentAction;
 				while (currentAction == action) {
 					ProcessEvents();
@@ -1303,7 +1303,7 @@ namespace Sftp
 						}
 					}
 					NextChannelNumber = channelNumber;
-					WriteInfo("Attempting to open \"session\" channel [" + channelNumber + "].");
+					LogInfo("Attempting to open \"session\" channel [" + channelNumber + "].");
 					session = new SftpSession(this, "session", string.Concat(channelNumber));
 					session.SetLocalWindowInfo(channelNumber, GetLocalWindow(), GetLocalMaxPacket());
 					DictionaryHelper.SyncedSet(ChannelTable, string.Concat(channelNumber), session);
@@ -1376,7 +1376,7 @@ namespace Sftp
 					session = null;
 					channel = _gid("session");
 					try {
-						if (!ByteUtil.IsNullOrEmptyText(sftpServerExec)) {
+						if (!ByteUtil.IsNullOrEmpty(sftpServerExec)) {
 							SendChannelRequest(channel, "exec", sftpServerExec);
 						}
 						else {
@@ -1384,7 +1384,7 @@ namespace Sftp
 						}
 					}
 					catch (CryptoException) {
-						WriteInfo("Request for sftp subsystem failed; attempting fallback.");
+						LogInfo("Request for sftp subsystem failed; attempting fallback.");
 						SendChannelRequest(channel, "shell", null);
 					}
 					request = SshHelpers.CreateHeaderPacket(SshHelpers.SftpInit);
@@ -1402,7 +1402,7 @@ namespace Sftp
 							}
 						}
 					}
-					WriteInfo("Negotiated SFTP protocol draft version: " + NegotiatedVersion);
+					LogInfo("Negotiated SFTP protocol draft version: " + NegotiatedVersion);
 					if (resolveRemotePath) {
 						try {
 							remotePath = CanonicalizePath(AppendSeparator(remotePath));
@@ -1707,7 +1707,7 @@ namespace Sftp
 				try {
 					Runtime2.LocalFileInfo fileInfo = new Runtime2.LocalFileInfo(localFile);
 					long fileLength = fileInfo.FileLength;
-					localHash.Put(SshHelpers.ComputeFileHash(localFile, 0L, fileLength, algorithm));
+					localHash.Write(SshHelpers.ComputeFileHash(localFile, 0L, fileLength, algorithm));
 				}
 				catch (System.Exception) {
 				}
@@ -1913,9 +1913,9 @@ namespace Sftp
 				System.Threading.Monitor.Exit(lockObject);
 			}
 			try {
-				request.PutInt32At(0, request.GetLength() - 4);
+				request.SetInt32At(0, request.GetLength() - 4);
 				if (request.GetByte(4) != 1) {
-					request.PutInt32At(5, requestId = requestId + 1);
+					request.SetInt32At(5, requestId = requestId + 1);
 				}
 				channel.SendExtendedData(request.GetRawBuffer(), 0, request.GetLength());
 			}
@@ -2083,10 +2083,10 @@ namespace Sftp
 							IStringSink attributes = new IStringSink(response, NegotiatedVersion);
 							currentEntryAttributes = attributes;
 							DirectoryEntryInfo entry = new DirectoryEntryInfo(longName, fileName, attributes.IsDirectory, attributes.IsLink, attributes.Size, FormatTime(attributes.ModifiedTime));
-							bool include = ByteUtil.IsNullOrEmptyText(remoteFile) && ByteUtil.IsNullOrEmptyText(excludeFileMask);
+							bool include = ByteUtil.IsNullOrEmpty(remoteFile) && ByteUtil.IsNullOrEmpty(excludeFileMask);
 							if (!include) {
-								if (!ByteUtil.IsNullOrEmptyText(fileMaskDelimiter)) {
-									if (!ByteUtil.IsNullOrEmptyText(remoteFile)) {
+								if (!ByteUtil.IsNullOrEmpty(fileMaskDelimiter)) {
+									if (!ByteUtil.IsNullOrEmpty(remoteFile)) {
 										string[] masks = ByteUtil.Split(remoteFile, fileMaskDelimiter, true);
 										for (int j = 0; j < masks.Length; j++) {
 											if (FileNameMatcher.IsMatchIgnoreCase(fileName, masks[j], ignoreFileMaskCase)) {
@@ -2098,7 +2098,7 @@ namespace Sftp
 									else {
 										include = true;
 									}
-									if (!ByteUtil.IsNullOrEmptyText(excludeFileMask)) {
+									if (!ByteUtil.IsNullOrEmpty(excludeFileMask)) {
 										string[] excludeMasks = ByteUtil.Split(excludeFileMask, fileMaskDelimiter, true);
 										bool excluded = false;
 										for (int k = 0; k < excludeMasks.Length; k++) {
@@ -2113,13 +2113,13 @@ namespace Sftp
 									}
 								}
 								else {
-									if (!ByteUtil.IsNullOrEmptyText(remoteFile)) {
+									if (!ByteUtil.IsNullOrEmpty(remoteFile)) {
 										include = FileNameMatcher.IsMatchIgnoreCase(fileName, remoteFile, ignoreFileMaskCase);
 									}
 									else {
 										include = true;
 									}
-									if (!ByteUtil.IsNullOrEmptyText(excludeFileMask)) {
+									if (!ByteUtil.IsNullOrEmpty(excludeFileMask)) {
 										bool excluded = FileNameMatcher.IsMatchIgnoreCase(fileName, excludeFileMask, ignoreFileMaskCase);
 										if (excluded) {
 											include = false;
@@ -3318,7 +3318,7 @@ namespace Sftp
 										if (pendingWrites != null) {
 											SendPacket(request);
 											pendingWrites.Add(requestId);
-											if (pendingWrites.GetCount() > 200) {
+											if (pendingWrites.Size() > 200) {
 												RefreshTimeoutClock(0);
 											}
 											while (receivedPackets.Count > 0) {
@@ -3483,7 +3483,7 @@ namespace Sftp
 
 		private string AppendSeparator(string path)
 		{
-			if (!ByteUtil.IsNullOrEmptyText(path) && normalizeRemotePath && !path.EndsWith("/", System.StringComparison.Ordinal) && !path.EndsWith(".", System.StringComparison.Ordinal) && !path.EndsWith("..", System.StringComparison.Ordinal)) {
+			if (!ByteUtil.IsNullOrEmpty(path) && normalizeRemotePath && !path.EndsWith("/", System.StringComparison.Ordinal) && !path.EndsWith(".", System.StringComparison.Ordinal) && !path.EndsWith("..", System.StringComparison.Ordinal)) {
 				return path + "/";
 			}
 			return path;
@@ -3623,7 +3623,7 @@ namespace Sftp
 				if (state != 0) {
 					if (state == 1) {
 						count = System.Math.Min(remaining, packetLength - packetBytesRead);
-						data.ReadIntoArray(packetBuffer, packetBytesRead, count);
+						data.ReadInto(packetBuffer, packetBytesRead, count);
 						packetBytesRead += count;
 						remaining -= count;
 						if (packetBytesRead == packetLength) {
@@ -3638,7 +3638,7 @@ namespace Sftp
 				}
 				else {
 					count = System.Math.Min(remaining, 4 - lengthBytesRead);
-					data.ReadIntoArray(lengthBuffer, lengthBytesRead, count);
+					data.ReadInto(lengthBuffer, lengthBytesRead, count);
 					lengthBytesRead += count;
 					remaining -= count;
 					if (lengthBytesRead >= 4) {

@@ -65,7 +65,7 @@ namespace Sftp
 					t="0"+t;
 				}
 
-				fileName=ByteUtil.Substring(fileName,0,l) +t+ ByteUtil.SubstringStartingAt(fileName,l+j);
+				fileName=ByteUtil.Substring(fileName,0,l) +t+ ByteUtil.Substring(fileName,l+j);
 
 				_cycle++;
 			}
@@ -81,7 +81,7 @@ namespace Sftp
 
 			try
 			{					
-				_reader=TransferStream.WrapStream(new Collections.ReadStreamWrapper(TransferStream.AsStream(new Collections.LocalFileReader(fileName))));
+				_reader=TransferStream.Wrap(new Collections.ReadStreamWrapper(TransferStream.AsStream(new Collections.LocalFileReader(fileName))));
 			}
 			catch (System.IO.IOException)
 			{

@@ -79,7 +79,7 @@ namespace Sftp
 					t="0"+t;
 				}
 
-				fileName=ByteUtil.Substring(fileName,0,l) +t+ ByteUtil.SubstringStartingAt(fileName,l+j);
+				fileName=ByteUtil.Substring(fileName,0,l) +t+ ByteUtil.Substring(fileName,l+j);
 
 				// Numbering starts at 0, so the first file gets index 0 and each later cycle
 				// increments it.
@@ -98,7 +98,7 @@ namespace Sftp
 
 			try
 			{					
-				InnerStream=TransferStream.WrapStream(new Collections.StreamWrapper(TransferStream.AsStream(new Collections.LocalFileWriter(fileName))));
+				InnerStream=TransferStream.Wrap(new Collections.StreamWrapper(TransferStream.AsStream(new Collections.LocalFileWriter(fileName))));
 
 			}
 			catch (System.IO.IOException)

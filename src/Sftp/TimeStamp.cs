@@ -238,7 +238,7 @@ namespace Sftp
 			if (want_utc) {
 				TimeStamp t = this.ToUtc();
 				string v = t.FormatAs("yyyyMMddHHmmssZ");
-				return ByteUtil.SubstringStartingAt(v, 2);
+				return ByteUtil.Substring(v, 2);
 			} else {
 				TimeStamp t = this.ToUtc();
 				return t.FormatAs("yyyyMMddHHmmssZ");
@@ -427,7 +427,7 @@ namespace Sftp
 			// Text in the first pair of parentheses, such as a zone comment, is cut out before
 			// parsing.
 			if (lp > -1 && rp > lp) {
-				text = ByteUtil.Substring(text, 0, lp) + ByteUtil.SubstringStartingAt(text, rp + 1);
+				text = ByteUtil.Substring(text, 0, lp) + ByteUtil.Substring(text, rp + 1);
 			}
 
 			DateTime t = TimeStamp.ParseDateTime(text);

@@ -1227,10 +1227,10 @@ namespace Cryptography.Internal
                     hmac = CreateHmac(hash);
                     CryptoFactory.SetKeyedHashKey(hmac, secret);
                     ByteBuffer input = new ByteBuffer(previous);
-                    input.AppendBytes(seed);
+                    input.Write(seed);
                     input.AddByte((byte)(i & 0xFF));
                     byte[] block = hmac.ComputeHash( input._su());
-                    output.AppendBytes(block);
+                    output.Write(block);
                     if(output.GetLength() >= length) {
                         break;
                     }

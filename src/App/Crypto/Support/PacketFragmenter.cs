@@ -48,7 +48,7 @@ namespace App.Crypto.Support
 		public PacketFragmenter(byte[] payload, int typeOfService, bool dontFragment, int timeToLive, int protocol, byte[] sourceAddress, byte[] destinationAddress)
 		{
 			this._dontFragment = dontFragment;
-			this._buffer.Add(payload);
+			this._buffer.Write(payload);
 			this._protocol = protocol;
 			// Only the low 16 bits go into the IPv4 header. The IPv6 fragment header carries all
 			// 32.
