@@ -924,7 +924,7 @@ namespace Sftp
 				this.detectedEncoding = "UTF-16LE";
 				isUtf16 = true;
 			}
-			// The branch depends on the result of ByteUtil.IsNullOrEmptyText for the encoding found so far. If
+			// The branch depends on the result of ByteUtil.IsNullOrEmpty for the encoding found so far. If
 			// a 32-bit mark matched, nothing is fed. For a 16-bit mark the two bytes after it
 			// start the header.
 			if (!ByteUtil.IsNullOrEmpty(this.detectedEncoding))
@@ -1869,7 +1869,7 @@ namespace Sftp
 			{
 				string text = this.GetBufferSlice(this.entityStart, this.entityEnd);
 				// In strict mode an entity that yields no decoded text is refused when
-				// ByteUtil.IsNullOrEmptyText holds for its name, and the message shows the character before the
+				// ByteUtil.IsNullOrEmpty holds for its name, and the message shows the character before the
 				// name.
 				if (!this.IsLenient() && ByteUtil.IsNullOrEmpty(text))
 				{
