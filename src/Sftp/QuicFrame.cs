@@ -588,7 +588,7 @@ namespace Sftp
             StreamId = buf.ReadVarInt();
             Offset = HasOffset() ? buf.ReadVarInt() : 0;
             Length = HasLength() ? (int)buf.ReadVarInt() : -1;
-            if (Length > 0)
+            if (Length >= 0)
             {
                 Data = buf.ReadBytes(Length);
             }
