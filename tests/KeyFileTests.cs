@@ -158,5 +158,16 @@ namespace Security.Tests
             Assert.True(key.HasKeyData());
             Assert.Equal(Hex(publicKey.Modulus), Hex(key.RsaKey.Modulus));
         }
+
+        [Fact]
+        public void Ed25519PrivateKeyExportsItsPrivatePart()
+        {
+            var collection = new CertificateCollection();
+            collection.LoadFromBytesWithPassword(File.ReadAllBytes(KeyPath("id_ed25519")), "");
+            var exported = collection.ExportEdDsaPrivateKey();
+            Assert.NotNull(exported.PrivateKey);
+            Assert.Equal(Hex(collection.GetActiveKey().EdDsaKey.PrivateKey), Hex(exported.PrivateKey));
+            Assert.Equal(Hex(PublicBlobFields("id_ed25519")[0]), Hex(exported.PublicKey));
+        }
     }
 }

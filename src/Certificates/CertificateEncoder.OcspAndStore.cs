@@ -600,7 +600,7 @@ namespace Certificates
 			{
 				{throw new CngException(288, "Cannot export EdDSA key.");}
 			}
-			return GetActiveKey().ExportEddsaPublicParameters();
+			return GetActiveKey().ExportEddsaPrivateParameters();
 		}
 		/// <summary>
 		/// Priority order: a bare key, the bag's primary key, the pair's key, and then the

@@ -357,16 +357,15 @@ namespace Sftp
 			return GetActiveKey().ExportEdDsaPublicParameters();
 		}
 
-		/// <summary>Returns the public key</summary>
-		/// <returns>Public key</returns>
+		/// <summary>Returns the private key</summary>
+		/// <returns>Private key</returns>
 		public EcCurveInfo ExportEdDsaPrivateKey()
 		{
 			if (!HasEdDsaKey())
 			{
 				throw new CryptoException(288, "Cannot export EdDSA key.");
 			}
-			// This returns the public parameters as well, the same as ExportEdDsaPublicKey.
-			return GetActiveKey().ExportEdDsaPublicParameters();
+			return GetActiveKey().ExportEdDsaPrivateParameters();
 		}
 
 		/// <summary>

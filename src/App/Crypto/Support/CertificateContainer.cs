@@ -353,7 +353,7 @@ internal class CertificateContainer
 		    if (!HasEdDsaKey()) {
 				throw new CacheFormatException(288, "Cannot export EdDSA key.");
 			}
-			return GetActiveKey()._opC();
+			return GetActiveKey().GetEdPrivateKey();
 		}
 		
 		/// <summary>
