@@ -1180,11 +1180,18 @@ namespace Sftp
 				{
 					WinSSL.CertFreeCertificateContext(context);
 				}
-				// The serial number buffer is allocated with AllocHGlobal in CreateCertInfo and
-				// must be freed here.
+				// The serial number and signature algorithm OID buffers are allocated with
+				// AllocHGlobal in CreateCertInfo and must be freed here.
 				if (info.SerialNumber.pbData != IntPtr.Zero)
 				{
 					Marshal.FreeHGlobal(info.SerialNumber.pbData);
+				}
+				unsafe
+				{
+					if (info.SignatureAlgorithm.pszObjId != null)
+					{
+						Marshal.FreeHGlobal((IntPtr)info.SignatureAlgorithm.pszObjId);
+					}
 				}
 			}
 		}
