@@ -251,5 +251,24 @@ namespace Security.Tests
             Assert.False(session.IsMounted());
             Assert.False(session.IsConnected());
         }
+
+        [Fact]
+        public void CreateNewFileCreatesAFileWhosePathIsOverTheLengthLimit()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "long-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                string path = Path.Combine(folder, new string('f', 220) + ".txt");
+                FileSystem.FileHandle file = new FileSystem.FileHandle(path);
+                Assert.True(file.CreateNewFile());
+                Assert.True(File.Exists(path));
+                Assert.False(file.CreateNewFile());
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }

@@ -363,9 +363,17 @@ namespace FileSystem {
 		/// </summary>
 		internal bool CreateNewFile() {
 			// Only the empty or invalid path state throws here; long-path handles have null
-			// fileInfo and no exception, and fail on the next line.
+			// fileInfo and no exception, and create the file through their entry.
 			if (fileInfo == null && notFoundException != null)
 				throw notFoundException;
+			
+			if (longPathEntry != null)
+			{
+				if (longPathEntry.Exists)
+					return false;
+				longPathEntry.Open("rw").Close();
+				return true;
+			}
 			
 			if (fileInfo.Exists)
 				return false;
