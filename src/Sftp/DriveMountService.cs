@@ -34,11 +34,14 @@ namespace Sftp
             {
                 // Only sessions that already exist are remounted; drives not mounted at start are
                 // not added here.
-                for (int i = _sessions.Count - 1; i >= 0; i--)
+                lock (_sessions)
                 {
-                    if (!_sessions[i].IsMount())
+                    for (int i = _sessions.Count - 1; i >= 0; i--)
                     {
-                        _sessions[i].Mount();
+                        if (!_sessions[i].IsMount())
+                        {
+                            _sessions[i].Mount();
+                        }
                     }
                 }
             }
@@ -135,41 +138,44 @@ namespace Sftp
 
             // The service counts as started if at least one drive mounts. Sessions whose Mount
             // fails stay in _sessions, so OnSessionChange can retry them at logon.
-            for (int i = 0; i < _settings.Drives.Count; i++)
+            lock (_sessions)
             {
-                if (!_settings.Drives[i].Enabled)
+                for (int i = 0; i < _settings.Drives.Count; i++)
                 {
-                    continue;
-                }
-                if (driveLabelsToMount.Count > 0 && !driveLabelsToMount.Contains(_settings.Drives[i].Name))
-                {
-                    // It is only this service instance's responsibility to mount a particular list of drives e.g Drive 1, Drive 3 and Drive 5
-                    continue;
-                }
-                _sessions.Add(new DriveSession(_settings, _settings.Drives[i]));
-                int t_da_index = _sessions.Count - 1;
-                // A failed mount is skipped rather than removed, unlike START_SINGLE, which drops
-                // the new session when Mount fails.
-                if (!_sessions[t_da_index].Mount())
-                {
-                    continue;
-                }
-                RegistryHelper.SendMessage("STATUS " + _sessions[t_da_index].Label() + " 1");
-                if (_sessions[t_da_index].GetSmartDrive().OpenRemoteFolder)
-                {
-                    // It is not a problem if this fails in any way since the user can always set the home dir manually if this fails
-                    String t_home_dir = _sessions[t_da_index].GetHomeDir();
-                    // If the home directory is missing on the mounted drive, the UI is sent the
-                    // drive root instead.
-                    if (!Directory.Exists(t_home_dir))
+                    if (!_settings.Drives[i].Enabled)
                     {
-                        Log(1, "Directory path '" + t_home_dir + "' does not exists. Open Root '" + _sessions[t_da_index].RootDir() + "' instead");
-                        t_home_dir = _sessions[t_da_index].RootDir();
+                        continue;
                     }
-                    RegistryHelper.SendMessage("HOME_DIR " + t_home_dir);
-                }
+                    if (driveLabelsToMount.Count > 0 && !driveLabelsToMount.Contains(_settings.Drives[i].Name))
+                    {
+                        // It is only this service instance's responsibility to mount a particular list of drives e.g Drive 1, Drive 3 and Drive 5
+                        continue;
+                    }
+                    _sessions.Add(new DriveSession(_settings, _settings.Drives[i]));
+                    int t_da_index = _sessions.Count - 1;
+                    // A failed mount is skipped rather than removed, unlike START_SINGLE, which drops
+                    // the new session when Mount fails.
+                    if (!_sessions[t_da_index].Mount())
+                    {
+                        continue;
+                    }
+                    RegistryHelper.SendMessage("STATUS " + _sessions[t_da_index].Label() + " 1");
+                    if (_sessions[t_da_index].GetSmartDrive().OpenRemoteFolder)
+                    {
+                        // It is not a problem if this fails in any way since the user can always set the home dir manually if this fails
+                        String t_home_dir = _sessions[t_da_index].GetHomeDir();
+                        // If the home directory is missing on the mounted drive, the UI is sent the
+                        // drive root instead.
+                        if (!Directory.Exists(t_home_dir))
+                        {
+                            Log(1, "Directory path '" + t_home_dir + "' does not exists. Open Root '" + _sessions[t_da_index].RootDir() + "' instead");
+                            t_home_dir = _sessions[t_da_index].RootDir();
+                        }
+                        RegistryHelper.SendMessage("HOME_DIR " + t_home_dir);
+                    }
 
-                everythingOk = true;
+                    everythingOk = true;
+                }
             }
 
             // Stop if nothing was mounted             
@@ -202,11 +208,14 @@ namespace Sftp
             Log(0, "Stopping " + AppConstants.DriveTypeName + " service.");
 
             // Unmount all the drives and free up the drive letters
-            for (int i = _sessions.Count - 1; i >= 0; i--)
+            lock (_sessions)
             {
-                _sessions[i].Unmount(true);
-                RegistryHelper.SendMessage("STATUS " + _sessions[i].Label() + " 0");
-                _sessions.RemoveAt(i);
+                for (int i = _sessions.Count - 1; i >= 0; i--)
+                {
+                    _sessions[i].Unmount(true);
+                    RegistryHelper.SendMessage("STATUS " + _sessions[i].Label() + " 0");
+                    _sessions.RemoveAt(i);
+                }
             }
 
             // Stop the timer
@@ -263,23 +272,26 @@ namespace Sftp
             {
                 // Mount, unmount and home-dir queries run on their own threads so the command
                 // callback returns at once. These threads read and change _sessions alongside the
-                // timer thread.
+                // timer thread, so every use of the list holds its lock.
                 new Thread(delegate()
                 {
                     String driveLabel = message.Substring(message.IndexOf(" ") + 1);
-                    for (int i = _sessions.Count - 1; i >= 0; i--)
+                    lock (_sessions)
                     {
-                        if (_sessions[i].IsMount() && _sessions[i].Label().Equals(driveLabel))
+                        for (int i = _sessions.Count - 1; i >= 0; i--)
                         {
-                            String t_home_dir = _sessions[i].GetHomeDir();
-                            if (!Directory.Exists(t_home_dir))
+                            if (_sessions[i].IsMount() && _sessions[i].Label().Equals(driveLabel))
                             {
-                                Log(1, "Directory path '" + t_home_dir + "' does not exists. Open Root '" + _sessions[i].RootDir() + "' instead");
-                                t_home_dir = _sessions[i].RootDir();
-                            }
-                            RegistryHelper.SendMessage("HOME_DIR " + t_home_dir);
+                                String t_home_dir = _sessions[i].GetHomeDir();
+                                if (!Directory.Exists(t_home_dir))
+                                {
+                                    Log(1, "Directory path '" + t_home_dir + "' does not exists. Open Root '" + _sessions[i].RootDir() + "' instead");
+                                    t_home_dir = _sessions[i].RootDir();
+                                }
+                                RegistryHelper.SendMessage("HOME_DIR " + t_home_dir);
 
-                            return;
+                                return;
+                            }
                         }
                     }
                 }).Start();
@@ -290,31 +302,34 @@ namespace Sftp
                 new Thread(delegate()
                 {
                     String driveLabel = message.Substring(message.IndexOf(" ") + 1);
-                    for (int i = 0; i < _settings.Drives.Count; i++)
+                    lock (_sessions)
                     {
-                        // Every settings entry with a matching label gets a new session, and
-                        // nothing checks whether that drive is already mounted.
-                        if (_settings.Drives[i].Name.Equals(driveLabel))
+                        for (int i = 0; i < _settings.Drives.Count; i++)
                         {
-                            _sessions.Add(new DriveSession(_settings, _settings.Drives[i]));
-                            int t_da_index = _sessions.Count - 1;
+                            // Every settings entry with a matching label gets a new session, and
+                            // nothing checks whether that drive is already mounted.
+                            if (_settings.Drives[i].Name.Equals(driveLabel))
+                            {
+                                _sessions.Add(new DriveSession(_settings, _settings.Drives[i]));
+                                int t_da_index = _sessions.Count - 1;
 
-                            if (!_sessions[t_da_index].Mount())
-                            {
-                                _sessions.RemoveAt(_sessions.Count - 1);
-                                return;
-                            }
-                            RegistryHelper.SendMessage("STATUS " + driveLabel + " 1");
-                            if (_sessions[t_da_index].GetSmartDrive().OpenRemoteFolder)
-                            {
-                                String t_home_dir = _sessions[t_da_index].GetHomeDir();
-                                if (!Directory.Exists(t_home_dir))
+                                if (!_sessions[t_da_index].Mount())
                                 {
-                                    Log(1, "Directory path '" + t_home_dir + "' does not exists. Open Root '" + _sessions[t_da_index].RootDir() +
-                                        "' instead");
-                                    t_home_dir = _sessions[t_da_index].RootDir();
+                                    _sessions.RemoveAt(_sessions.Count - 1);
+                                    return;
                                 }
-                                RegistryHelper.SendMessage("HOME_DIR " + t_home_dir);
+                                RegistryHelper.SendMessage("STATUS " + driveLabel + " 1");
+                                if (_sessions[t_da_index].GetSmartDrive().OpenRemoteFolder)
+                                {
+                                    String t_home_dir = _sessions[t_da_index].GetHomeDir();
+                                    if (!Directory.Exists(t_home_dir))
+                                    {
+                                        Log(1, "Directory path '" + t_home_dir + "' does not exists. Open Root '" + _sessions[t_da_index].RootDir() +
+                                            "' instead");
+                                        t_home_dir = _sessions[t_da_index].RootDir();
+                                    }
+                                    RegistryHelper.SendMessage("HOME_DIR " + t_home_dir);
+                                }
                             }
                         }
                     }
@@ -326,15 +341,18 @@ namespace Sftp
                 new Thread(delegate()
                 {
                     String driveLabel = message.Substring(message.IndexOf(" ") + 1);
-                    for (int i = _sessions.Count - 1; i >= 0; i--)
+                    lock (_sessions)
                     {
-                        // Every session with this label is removed, and the loop runs backwards so
-                        // RemoveAt does not skip entries.
-                        if (_sessions[i].Label().Equals(driveLabel))
+                        for (int i = _sessions.Count - 1; i >= 0; i--)
                         {
-                            _sessions[i].Unmount(true);
-                            RegistryHelper.SendMessage("STATUS " + driveLabel + " 0");
-                            _sessions.RemoveAt(i);
+                            // Every session with this label is removed, and the loop runs backwards so
+                            // RemoveAt does not skip entries.
+                            if (_sessions[i].Label().Equals(driveLabel))
+                            {
+                                _sessions[i].Unmount(true);
+                                RegistryHelper.SendMessage("STATUS " + driveLabel + " 0");
+                                _sessions.RemoveAt(i);
+                            }
                         }
                     }
                 }).Start();
@@ -347,9 +365,12 @@ namespace Sftp
             }
             if (message.Equals("FORCE_SYNC"))
             {
-                for (int i = _sessions.Count - 1; i >= 0; i--)
+                lock (_sessions)
                 {
-                    _sessions[i].SendInternalMessage("FORCE_SYNC");
+                    for (int i = _sessions.Count - 1; i >= 0; i--)
+                    {
+                        _sessions[i].SendInternalMessage("FORCE_SYNC");
+                    }
                 }
                 return;
             }
@@ -358,11 +379,14 @@ namespace Sftp
                 // The payload is "label|params"; only the session whose label equals the first
                 // field is sent the second field.
                 String[] driveLabelAndParams = ByteUtil.SplitFields(message.Substring(message.IndexOf(" ") + 1), "|", true, false);
-                for (int i = 0; i < _sessions.Count; i++)
+                lock (_sessions)
                 {
-                    if (_sessions[i].Label() == driveLabelAndParams[0])
+                    for (int i = 0; i < _sessions.Count; i++)
                     {
-                        _sessions[i].SendInternalMessage("CLEAN_CACHE " + driveLabelAndParams[1]);
+                        if (_sessions[i].Label() == driveLabelAndParams[0])
+                        {
+                            _sessions[i].SendInternalMessage("CLEAN_CACHE " + driveLabelAndParams[1]);
+                        }
                     }
                 }
             }
@@ -429,18 +453,21 @@ namespace Sftp
                     _timerTickCount = 0;
                 }
 
-                // Send the transfer speed to the UI
-                if (RegistryHelper.isUIOpen)
+                lock (_sessions)
                 {
-                    long bytesReceivedPerSec = 0;
-                    long bytesSentPerSec = 0;
-                    RegistryHelper.GetAdapterInfo(_sessions, ref bytesReceivedPerSec, ref bytesSentPerSec);
-                    RegistryHelper.SendMessage("SPEED " + bytesReceivedPerSec + " " + bytesSentPerSec);
+                    // Send the transfer speed to the UI
+                    if (RegistryHelper.isUIOpen)
+                    {
+                        long bytesReceivedPerSec = 0;
+                        long bytesSentPerSec = 0;
+                        RegistryHelper.GetAdapterInfo(_sessions, ref bytesReceivedPerSec, ref bytesSentPerSec);
+                        RegistryHelper.SendMessage("SPEED " + bytesReceivedPerSec + " " + bytesSentPerSec);
+                    }
+
+                    RegistryHelper.SendKeepAliveIfNecessary(_settings.KeepAliveInterval, _sessions);
+
+                    RegistryHelper.ReconnectIfNecessary(_settings.ReconnectAttempts, _sessions);
                 }
-
-                RegistryHelper.SendKeepAliveIfNecessary(_settings.KeepAliveInterval, _sessions);
-
-                RegistryHelper.ReconnectIfNecessary(_settings.ReconnectAttempts, _sessions);
 
                 // If no more drives are mounted, stop the service
                 if (_sessions.Count == 0)
@@ -504,15 +531,18 @@ namespace Sftp
         private void sendAllMountedDriveLabels()
         {
             String t_label = "";
-            for (int i = 0; i < _sessions.Count; i++)
+            lock (_sessions)
             {
-                if (!_sessions[i].IsMount())
+                for (int i = 0; i < _sessions.Count; i++)
                 {
-                    continue;
+                    if (!_sessions[i].IsMount())
+                    {
+                        continue;
+                    }
+                    // The UI expects one root directory per line after the DRIVE_LETTER keyword; with
+                    // nothing mounted it gets the bare keyword.
+                    t_label += "\n" + _sessions[i].RootDir();
                 }
-                // The UI expects one root directory per line after the DRIVE_LETTER keyword; with
-                // nothing mounted it gets the bare keyword.
-                t_label += "\n" + _sessions[i].RootDir();
             }
             RegistryHelper.SendMessage("DRIVE_LETTER" + t_label);
         }
@@ -520,13 +550,16 @@ namespace Sftp
         private void sendAllMountedDriveStatus()
         {
             String t_drive_states = "";
-            for (int i = 0; i < _sessions.Count; i++)
+            lock (_sessions)
             {
-                if (!_sessions[i].IsMount())
+                for (int i = 0; i < _sessions.Count; i++)
                 {
-                    continue;
+                    if (!_sessions[i].IsMount())
+                    {
+                        continue;
+                    }
+                    t_drive_states += "\n" + _sessions[i].Label() + " 1";
                 }
-                t_drive_states += "\n" + _sessions[i].Label() + " 1";
             }
             // Unlike the drive letters, the status message is skipped entirely when no drive is
             // mounted.
