@@ -270,5 +270,13 @@ namespace Security.Tests
                 Directory.Delete(folder, true);
             }
         }
+
+        [Fact]
+        public void AnAbsolutePathOverTheLengthLimitIsRooted()
+        {
+            string path = Path.Combine(Path.GetTempPath(), new string('f', 250));
+            Assert.True(new FileSystem.FileHandle(path).IsRooted());
+            Assert.False(new FileSystem.FileHandle(new string('f', 250)).IsRooted());
+        }
     }
 }

@@ -466,7 +466,7 @@ namespace FileSystem {
         /// </summary>
         /// <returns>returns true if the specified file is a full path else false</returns>
 		internal bool IsRooted() {
-			if (fileInfo == null)
+			if (fileInfo == null && longPathEntry == null)
 				return false;
 
 			// Uses the path as given, not the expanded one, so "dir\file" is unrooted even though
