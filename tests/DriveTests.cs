@@ -251,5 +251,32 @@ namespace Security.Tests
             Assert.False(session.IsMounted());
             Assert.False(session.IsConnected());
         }
+
+        [Fact]
+        public void CreateNewFileCreatesAFileWhosePathIsOverTheLengthLimit()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "long-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                string path = Path.Combine(folder, new string('f', 220) + ".txt");
+                FileSystem.FileHandle file = new FileSystem.FileHandle(path);
+                Assert.True(file.CreateNewFile());
+                Assert.True(File.Exists(path));
+                Assert.False(file.CreateNewFile());
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void AnAbsolutePathOverTheLengthLimitIsRooted()
+        {
+            string path = Path.Combine(Path.GetTempPath(), new string('f', 250));
+            Assert.True(new FileSystem.FileHandle(path).IsRooted());
+            Assert.False(new FileSystem.FileHandle(new string('f', 250)).IsRooted());
+        }
     }
 }

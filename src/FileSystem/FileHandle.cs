@@ -363,9 +363,17 @@ namespace FileSystem {
 		/// </summary>
 		internal bool CreateNewFile() {
 			// Only the empty or invalid path state throws here; long-path handles have null
-			// fileInfo and no exception, and fail on the next line.
+			// fileInfo and no exception, and create the file through their entry.
 			if (fileInfo == null && notFoundException != null)
 				throw notFoundException;
+			
+			if (longPathEntry != null)
+			{
+				if (longPathEntry.Exists)
+					return false;
+				longPathEntry.Open("rw").Close();
+				return true;
+			}
 			
 			if (fileInfo.Exists)
 				return false;
@@ -458,7 +466,7 @@ namespace FileSystem {
         /// </summary>
         /// <returns>returns true if the specified file is a full path else false</returns>
 		internal bool IsRooted() {
-			if (fileInfo == null)
+			if (fileInfo == null && longPathEntry == null)
 				return false;
 
 			// Uses the path as given, not the expanded one, so "dir\file" is unrooted even though
