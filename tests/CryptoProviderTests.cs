@@ -204,5 +204,15 @@ namespace Security.Tests
                 Assert.True(CryptoHelper.VerifyData(publicKey, overSha256, data, "SHA256"));
             }
         }
+
+        [Fact]
+        public void TeaMatchesReferenceVectorAndDecrypts()
+        {
+            // Standard TEA (32 cycles) takes the all-zero block under the all-zero key to
+            // 41ea3a0a 94baa940.
+            Assert.Equal("41ea3a0a94baa940", ToHex(Run(CryptoHelper.CreateCipherTransform("tea", new byte[16], new byte[8], CipherMode.ECB, PaddingMode.None, 0, true), new byte[8])));
+            Assert.Equal("0000000000000000", ToHex(Run(CryptoHelper.CreateCipherTransform("tea", new byte[16], new byte[8], CipherMode.ECB, PaddingMode.None, 0, false), Hex("41ea3a0a94baa940"))));
+        }
+
     }
 }

@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 
 namespace Certificates {
   /// <summary>
-  /// TEA over 64-bit blocks with a 128-bit key; it defaults to CBC without padding and to 64
+  /// TEA over 64-bit blocks with a 128-bit key; it defaults to CBC without padding and to 32
   /// rounds.
   /// </summary>
   internal class TeaAlgorithm : SymmetricAlgorithmBase
@@ -16,9 +16,9 @@ namespace Certificates {
       LegalKeySizesValue[0] = new System.Security.Cryptography.KeySizes(128, 128, 0);
       LegalBlockSizesValue = new System.Security.Cryptography.KeySizes[1];
       LegalBlockSizesValue[0] = new System.Security.Cryptography.KeySizes(64, 64, 0);
-      // TeaCore counts each loop of both half-updates as one round, so 64 here means 64 such
-      // loops, not the 32 that the encryptor and decryptor default to.
-      rounds = 64;
+      // TeaCore counts each loop of both half-updates as one round, so 32 here means the 32
+      // cycles of standard TEA, the same as the encryptor and decryptor default.
+      rounds = 32;
       BlockSizeValue = 64;
       FeedbackSizeValue = 64;
       KeySizeValue = 128;
