@@ -214,5 +214,18 @@ namespace Security.Tests
             Assert.Equal("0000000000000000", ToHex(Run(CryptoHelper.CreateCipherTransform("tea", new byte[16], new byte[8], CipherMode.ECB, PaddingMode.None, 0, false), Hex("41ea3a0a94baa940"))));
         }
 
+        [Fact]
+        public void RandomBytesIncludeZero()
+        {
+            // Plain random bytes take all 256 values; 8192 of them without a single zero would
+            // happen about once in 10^14 runs.
+            Assert.Contains((byte)0, CryptoHelper.GenerateRandomBytes(8192));
+            Assert.Contains((byte)0, CryptoCompat.GenerateRandomBytes(8192));
+            Assert.Contains((byte)0, CryptoProvider2.GenerateRandomBytesStatic(8192));
+            Assert.Contains((byte)0, Sftp.CryptoService.GetRandomBytes(8192));
+            var packet = new Certificates.ByteBuffer3(0, true);
+            packet.WriteRandomBytes(8192);
+            Assert.Contains((byte)0, packet.ToArray());
+        }
     }
 }

@@ -530,7 +530,7 @@ namespace Certificates
 		{
 			EnsureCapacity(count);
 			
-			CryptoCompat.FillRandomBytesInternal(Data, Position, count);
+			CryptoCompat.TryCreateRandomGenerator().GetBytes(Data, Position, count);
 			Position += count;
 			Length += count;
 		}

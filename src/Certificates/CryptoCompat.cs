@@ -607,25 +607,25 @@ namespace Certificates
         public static byte[] GenerateRandomBytes(int count)
         {
             byte[] result = new byte[count];
-            FillRandomBytesInternal(result, 0, count);
+            TryCreateRandomGenerator().GetBytes(result);
             return result;
         }
 
         public static byte[] GenerateRandomBytesFrom(RandomNumberGenerator generator, int count)
         {
             byte[] result = new byte[count];
-            CopyNonZeroRandomBytes(generator, result, 0, count);
+            generator.GetBytes(result);
             return result;
         }
 
         public static void FillRandomBytes(byte[] buffer)
         {
-            FillRandomBytesInternal(buffer, 0, buffer.Length);
+            TryCreateRandomGenerator().GetBytes(buffer);
         }
 
         public static void FillRandomBytesFrom(RandomNumberGenerator generator, byte[] buffer)
         {
-            CopyNonZeroRandomBytes(generator, buffer, 0, buffer.Length);
+            generator.GetBytes(buffer);
         }
 
         public static void FillRandomBytesInternal(byte[] buffer, int offset, int count)

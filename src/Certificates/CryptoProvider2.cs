@@ -893,15 +893,15 @@ namespace Certificates
         }
         /// <summary>
         /// count is clamped to the space left after offset. When no generator is set, the buffer is
-        /// left unchanged and no error is raised. Bytes are drawn with GetNonZeroBytes, so none of
-        /// the copied bytes is zero.
+        /// left unchanged and no error is raised. Bytes are drawn with GetBytes, so every value,
+        /// zero included, can come out.
         /// </summary>
         public void FillRandomBytes(byte[] buffer, int offset, int count)
         {
             count = Math.Min(count, buffer.Length - offset);
             byte[] bytes = new byte[count];
             if ( RandomImpl() != null ) {
-                RandomImpl().GetNonZeroBytes(bytes);
+                RandomImpl().GetBytes(bytes);
                 Array.Copy(bytes, 0, buffer, offset, count);
             }
         }

@@ -1190,7 +1190,7 @@ namespace Sftp
 		/// <summary>
 		/// count is clipped to the space after offset, so a request that runs past the end fills
 		/// only to the end of the buffer. With no generator set, nothing is written and the buffer
-		/// keeps its contents. GetNonZeroBytes means no output byte is ever 0.
+		/// keeps its contents. Every byte value, 0 included, can come out.
 		/// </summary>
 		public void FillRandomBytes(byte[] buffer, int offset, int count)
 		{
@@ -1199,7 +1199,7 @@ namespace Sftp
 			bool hasGenerator = this.GetRandomGenerator() != null;
 			if (hasGenerator)
 			{
-				this.GetRandomGenerator().GetNonZeroBytes(random);
+				this.GetRandomGenerator().GetBytes(random);
 				Array.Copy(random, 0, buffer, offset, count);
 			}
 		}

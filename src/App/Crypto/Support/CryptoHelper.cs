@@ -542,15 +542,14 @@ namespace App.Crypto.Support
         }
 
         /// <summary>
-        /// Fills buffer at offset with random nonzero bytes. count is clamped to the space left in
-        /// the buffer. Zero bytes never appear, so the output is not uniform over all 256 byte
-        /// values.
+        /// Fills buffer at offset with random bytes. count is clamped to the space left in the
+        /// buffer. The output is uniform over all 256 byte values, zero included.
         /// </summary>
         public static void CopyRandomNonZeroBytes(RandomNumberGenerator generator, byte[] buffer, int offset, int count)
         {
             count = Math.Min(count, buffer.Length - offset);
             byte[] random = new byte[count];
-            generator.GetNonZeroBytes(random);
+            generator.GetBytes(random);
             Array.Copy(random, 0, buffer, offset, count);
         }
 
