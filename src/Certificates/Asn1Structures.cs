@@ -1296,8 +1296,8 @@ namespace Certificates
     }
 
     /// <summary>
-    /// A sequence of SignerInfo2 items read until the buffer ends, with no end marker checked
-    /// between items.
+    /// A sequence of SignerInfo2 items read until the list's own content ends. A buffer that ends
+    /// inside an item leaves the list incomplete, so a later call starts that item again.
     /// </summary>
     internal class SignerInfoList : Asn1Element
     {
@@ -1310,12 +1310,16 @@ namespace Certificates
 
         protected internal override int DecodeContent(byte[] data, int offset)
         {
-            // Each item is added whether or not it finished decoding, and the loop only ends when
-            // the buffer is used up.
-            while (offset < data.Length)
+            // Only finished items are added, and the loop ends with the list's content.
+            while (base.HasMoreData(data, offset))
             {
                 SignerInfo2 item = new SignerInfo2();
+                int start = offset;
                 offset = item.Decode(data, offset);
+                if (!item.IsComplete)
+                {
+                    return start;
+                }
                 this.Items.Add(item);
             }
             offset = base.DecodeEndOfContents(data, offset);
