@@ -91,6 +91,7 @@ namespace App.Crypto.Support
         private byte[] _gssToken;
         private byte[] _gssServerToken;
         private GssContext _gssContext = new GssContext();
+        private string _gssPrincipal;
         private ISshPromptHandler _promptHandler;
         private ISshEventHandler _eventHandler;
 
@@ -2448,6 +2449,7 @@ namespace App.Crypto.Support
                 LogVerbose("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
             }
             _gssContext.AcquireCredentials(principal, false);
+            _gssPrincipal = principal;
             _gssToken = null;
             LogVerbose("Calling InitializeSecurityContext." + ((_gssServerToken != null) ? (" Server Token has " + _gssServerToken.Length + " bytes.") : ""));
             _gssContext.TryNegotiateToken(principal, _kerberosDelegation, false, _gssServerToken, out _gssToken);
@@ -2495,8 +2497,7 @@ namespace App.Crypto.Support
                 LogVerbose("Acquiring client Kerberos credentials with service principal '" + principal + "'.");
             }
             _gssContext.AcquireCredentials(principal, false);
-            LogVerbose("Calling InitializeSecurityContext." + ((_gssServerToken != null) ? (" Server Token has " + _gssServerToken.Length + " bytes.") : ""));
-            _gssContext.TryNegotiateToken(principal, _kerberosDelegation, false, _gssServerToken, out _gssToken);
+            // The key exchange fed the server's final token to the context, so it is complete here.
             LogVerbose("Authenticating with username '" + _gssContext.GetAuthenticatedUser() + "'.");
             LogVerbose("Signing GSSAPI MIC packet.");
             mic = _gssContext.GetMessageSignature(data);
@@ -2923,6 +2924,7 @@ namespace App.Crypto.Support
                         case 33:
                             {
                                 gssHostKey = message.ReadBlob();
+                                SetServerHostKeyBlob(gssHostKey);
                                 break;
                             }
                         case 32:
@@ -2935,7 +2937,7 @@ namespace App.Crypto.Support
                                 {
                                     SetServerDhPublic(new BigIntegerValue(1, message.ReadBlob()));
                                 }
-                                message.ReadStringDefault();
+                                byte[] mic = message.ReadBlob();
                                 bool hasToken = message.ReadBool();
                                 // A GSS reply without a final token leaves the exchange
                                 // unfinished. No keys are computed and no state changes.
@@ -2945,6 +2947,11 @@ namespace App.Crypto.Support
                                 }
                                 _gssServerToken = message.ReadBlob();
                                 KeyExchangeState = 3;
+                                // The final token completes the context, and the server's MIC over
+                                // H must verify under it (RFC 4462 2.1); a bad MIC throws.
+                                ComputeExchangeHash();
+                                _gssContext.TryNegotiateToken(_gssPrincipal, _kerberosDelegation, false, _gssServerToken, out _gssToken);
+                                _gssContext.VerifyMessageSignature(GetExchangeHash(), mic);
                                 DeriveSessionKeys();
                                 if (deferNewKeys)
                                 {
