@@ -493,7 +493,7 @@ namespace Certificates
         /// Marks the current channel closed and wakes every thread waiting on SyncRoot. With
         /// DisconnectOnChannelClose set, the whole connection is dropped too.
         /// </summary>
-        protected internal override void OnOpen(SshChannel channel)
+        protected internal override void OnChannelClose(SshChannel channel)
         {
             if (Object.ReferenceEquals(channel, Channel))
             {
