@@ -2478,9 +2478,9 @@ namespace Certificates
 							long blocks = 0L;
 							long freeBlocks = 0L;
 
-							blockSize = statvfsReply.ReadUInt64();
+							statvfsReply.ReadUInt64(); // f_bsize
 
-							statvfsReply.ReadUInt64(); // f_frsize
+							blockSize = statvfsReply.ReadUInt64(); // f_frsize, the unit of the block counts
 							blocks = statvfsReply.ReadUInt64();
 							freeBlocks = statvfsReply.ReadUInt64();
 							statvfsReply.ReadUInt64(); // f_bavail

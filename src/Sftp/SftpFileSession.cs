@@ -1740,8 +1740,8 @@ namespace Sftp
 			DataBuffer response = new DataBuffer();
 			try {
 				response = SendAndReceive(request, SshHelpers.PacketExtendedReply, 0, "Statvfs");
-				long blockSize = response.ReadUInt64();
 				response.ReadUInt64();
+				long blockSize = response.ReadUInt64();
 				long totalBlocks = response.ReadUInt64();
 				long freeBlocks = response.ReadUInt64();
 				response.ReadUInt64();

@@ -2521,8 +2521,8 @@ namespace Sftp
                                     long blockSize = 0;
                                     long freeBlocks = 0;
                                     long totalBlocks = 0;
-                                    blockSize = response.ReadInt64();
                                     response.ReadInt64();
+                                    blockSize = response.ReadInt64();
                                     freeBlocks = response.ReadInt64();
                                     totalBlocks = response.ReadInt64();
                                     response.ReadInt64();
