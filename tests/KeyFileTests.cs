@@ -158,5 +158,35 @@ namespace Security.Tests
             Assert.True(key.HasKeyData());
             Assert.Equal(Hex(publicKey.Modulus), Hex(key.RsaKey.Modulus));
         }
+
+        // OCSP responses for one certificate that openssl made ("openssl ocsp -index ... -CA ca.crt
+        // -rsigner ... -ndays 36500"): signed by the CA (OcspCa.cer) itself, by a responder that the
+        // CA issued with the OCSP-signing usage, by a second key under the CA's name, and by a
+        // responder issued by that second key. The program's OCSP reader checks each against the CA.
+        static void DecodeOcspResponse(byte[] response)
+        {
+            var request = new OcspRequest();
+            request.SetCertificate(File.ReadAllBytes(Path.Combine(TestServer.Root, "tests", "data", "OcspCa.cer")));
+            request.Decode(response);
+        }
+
+        static byte[] OcspResponse(string name)
+        {
+            return File.ReadAllBytes(Path.Combine(TestServer.Root, "tests", "data", name + ".der"));
+        }
+
+        [Fact]
+        public void OcspResponseOfTheCaOrItsResponderIsAccepted()
+        {
+            DecodeOcspResponse(OcspResponse("OcspByCa"));
+            DecodeOcspResponse(OcspResponse("OcspByResponder"));
+        }
+
+        [Fact]
+        public void OcspResponseSignedWithoutTheCasKeyIsRefused()
+        {
+            Assert.ThrowsAny<CryptoException>(() => DecodeOcspResponse(OcspResponse("OcspBySameNamedCa")));
+            Assert.ThrowsAny<CryptoException>(() => DecodeOcspResponse(OcspResponse("OcspByResponderOfSameNamedCa")));
+        }
     }
 }

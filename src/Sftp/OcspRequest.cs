@@ -550,7 +550,8 @@ namespace Sftp
                 CertificateHandle2 x509 = new CertificateHandle2(respCert);
                 CertificateHandle2 x509Local = new CertificateHandle2(reqCert);
 
-                if (KeyFileReader.NamesEqual(x509.GetSubject(), x509Local.GetSubject()))
+                // The CA itself signed the response when the signing certificate carries the CA's key.
+                if (ByteUtil.BytesEqual(new CertificateRecord(respCert).Content.Certificate.Info.SubjectPublicKeyInfo.PublicKey.Encode(), new CertificateRecord(reqCert).Content.Certificate.Info.SubjectPublicKeyInfo.PublicKey.Encode()))
                     return;
 
                 string s = x509.GetExtendedKeyUsage();
@@ -560,8 +561,8 @@ namespace Sftp
                     throw new CryptoException(280, "Untrusted certificate is used to sign the response");
                 }
 
-                // check the certificate issuer
-                if (!KeyFileReader.NamesEqual(x509.GetIssuer(), x509Local.GetSubject()))
+                // check the certificate issuer, and that the issuer's key signed it
+                if (!KeyFileReader.NamesEqual(x509.GetIssuer(), x509Local.GetSubject()) || !KeyFileReader.VerifyCertificateSignature(respCert, reqCert))
                 {
                     throw new CryptoException(280, "Untrusted certificate is used to sign the response");
                 }
