@@ -188,5 +188,14 @@ namespace Security.Tests
             Assert.ThrowsAny<CryptoException>(() => DecodeOcspResponse(OcspResponse("OcspBySameNamedCa")));
             Assert.ThrowsAny<CryptoException>(() => DecodeOcspResponse(OcspResponse("OcspByResponderOfSameNamedCa")));
         }
+
+        [Fact]
+        public void OcspResponseWithAlteredSignatureIsRefused()
+        {
+            // the response carries no certificates, so it ends with the CA's signature
+            byte[] response = OcspResponse("OcspByCa");
+            response[response.Length - 1] ^= 1;
+            Assert.ThrowsAny<CryptoException>(() => DecodeOcspResponse(response));
+        }
     }
 }

@@ -520,9 +520,9 @@ namespace Sftp
                     var dd = KeyFileReader.GetHashAlgorithmName(rsaPSS.First.AlgorithmOid);
                     BigNumberHelper.VerifyPss(rsaKey, r.Signature, r.TbsEncoding, dd, true);
                 }
-                else
+                else if (!KeyFileReader.VerifySignature(r.Signature, r.TbsEncoding, r.SignatureAlgorithm.AlgorithmOid, x509))
                 {
-                    KeyFileReader.VerifySignature(r.Signature, r.TbsEncoding, r.SignatureAlgorithm.AlgorithmOid, x509);
+                    throw new CryptoException(280, "Invalid signature value");
                 }
                 
             }
