@@ -833,10 +833,9 @@ namespace Sftp
 			RsaSigner signer = new RsaSigner();
 			signer.ImportParameters(parameters);
 			byte[] signature = signer.Sign(certificate.TbsCertificate.Encode(), Certificates.CryptoProvider.GetDefaultProvider().CreateHashAlgorithm(algorithm));
-			// A zero byte is prepended as the BIT STRING unused-bits count when the signature's
-			// first byte is non-zero. A signature that already starts with zero is stored
-			// unchanged.
-			if (signature != null && signature.Length > 0 && signature[0] != 0)
+			// A zero byte is prepended as the BIT STRING unused-bits count, also when the
+			// signature itself starts with zero.
+			if (signature != null && signature.Length > 0)
 			{
 				byte[] padded = new byte[signature.Length + 1];
 				Runtime2.BufferOps.Copy(signature, 0, padded, 1, signature.Length);
