@@ -558,7 +558,8 @@ namespace Certificates
                 CertificateManager cert = new CertificateManager(csp);
                 try
                 {
-                    CertificateEncoder.VerifySignatureData(sv, tbs, alg._FTC._UEA, cert);
+                    if (!CertificateEncoder.VerifySignatureData(sv, tbs, alg._FTC._UEA, cert))
+                        throw new CngException(280, "Invalid signature value");
                 }
                 catch (CngException ex)
                 {
@@ -602,7 +603,8 @@ namespace Certificates
                 cb.ParseChildren();
                 AlgorithmIdentifier2 calg = new AlgorithmIdentifier2();
                 calg.DecodeComplete(cb.GetChild(1).Data);
-                CertificateEncoder.VerifySignatureData(cb.GetChild(2).Data, cb.GetChild(0).Data, calg._FTC._UEA, IX);
+                if (!CertificateEncoder.VerifySignatureData(cb.GetChild(2).Data, cb.GetChild(0).Data, calg._FTC._UEA, IX))
+                    throw new CngException(280, "Failed to verify the signing certificate");
             }
             catch (Exception)
             {
