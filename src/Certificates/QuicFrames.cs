@@ -321,7 +321,7 @@ namespace Certificates
         public const int FrameTypePadding = 0x00;          //Padding Frame
         public const int FrameTypePing = 0x01;          //Ping Frame
         public const int FrameTypeAck = 0x02;          //ACK Frame type 02 or 03
-                                               //ACK Frame type 03 is not supported
+                                               //ACK Frame type 03 is not supported; its ECN counts are read and skipped
         public const int FrameTypeAckEcn = 0x03;//ACK Frame - 0x03: Indicates ACK Frames with ECN Counts
         public const int FrameTypeResetStream = 0x04;          //Reset Stream Frame
         public const int FrameTypeStopSending = 0x05;          //Stop Sending Frame
@@ -584,6 +584,12 @@ namespace Certificates
                 AckRanges[i * 2] = smallest;
                 AckRanges[i * 2 + 1] = largest;
             }
+            if (FrameType == FrameTypeAckEcn)
+            {
+                buffer.ReadVarInt();
+                buffer.ReadVarInt();
+                buffer.ReadVarInt();
+            }
         }
 
         public override void WriteTo(FrameBuffer buffer)
@@ -647,12 +653,12 @@ namespace Certificates
 
         public static long DecodeAckDelay(long delay, int exponent)
         {
-            return delay * 1000 / (1 << exponent);
+            return delay * (1 << exponent) / 1000;
         }
 
         public static long EncodeAckDelay(long delay, int exponent)
         {
-            return delay * (1 << exponent) / 1000;
+            return delay * 1000 / (1 << exponent);
         }
 
         public bool ContainsPacket(long packetNumber)
@@ -1311,7 +1317,7 @@ namespace Certificates
 
         public override void WriteTo(FrameBuffer buffer)
         {
-            if (FrameType2 == 0)
+            if (FrameType != FrameTypeConnectionCloseQuic)
             {
                 buffer.WriteByteValue(FrameTypeConnectionCloseApp);
                 buffer.WriteVarInt(ErrorCode);

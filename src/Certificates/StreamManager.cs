@@ -9,7 +9,7 @@ namespace Certificates;
 /// </summary>
 internal class StreamManager
 {
-	private long _nextStreamIndex;
+	private long[] _nextStreamIndex = new long[4];
 
 	private QuicConnection _connection;
 
@@ -181,9 +181,9 @@ internal class StreamManager
 	private long NextStreamId(bool bidirectional, bool clientInitiated)
 	{
 		// id = index*4 + 1 if server-opened + 2 if unidirectional. For example, index 3 for a
-		// server unidirectional stream gives 12+1+2 = 15. One counter serves all four types, so
-		// ids of one type skip indices.
-		long streamId = (_nextStreamIndex << 2) & long.MaxValue;
+		// server unidirectional stream gives 12+1+2 = 15. Each of the four types counts its own
+		// index from 0.
+		long streamId = 0L;
 		if (!clientInitiated)
 		{
 			streamId += 1L;
@@ -192,7 +192,8 @@ internal class StreamManager
 		{
 			streamId += 2L;
 		}
-		_nextStreamIndex++;
+		streamId += (_nextStreamIndex[streamId] << 2) & long.MaxValue;
+		_nextStreamIndex[streamId & 3L]++;
 		return streamId;
 	}
 }

@@ -283,6 +283,14 @@ namespace Sftp
                 AckRanges[arrIndex * 2] = smallestVal;
                 AckRanges[arrIndex * 2 + 1] = largestVal;
             }
+
+            // ACK_ECN: skip the ECT0, ECT1 and ECN-CE counts
+            if (FrameType == AckEcnFrameType)
+            {
+                buf.ReadVarInt();
+                buf.ReadVarInt();
+                buf.ReadVarInt();
+            }
         }
 
         public override void WritePayload(FrameBuffer buf)
@@ -999,7 +1007,7 @@ namespace Sftp
 
         public override void WritePayload(FrameBuffer buf)
         {
-            if (TriggeringFrameType == 0)
+            if (FrameType != 0x1c)
             {
                 buf.WriteByte(0x1D);
                 buf.WriteVarInt(ErrorCode);
