@@ -420,5 +420,30 @@ namespace Security.Tests
             process.WaitForExit();
             return output.Trim();
         }
+
+        // Text mode converts only the bytes given: an upload's last chunk ending in "\r" keeps it
+        // (the read buffer still holds "\n" after it), and a write converts the bytes at its offset.
+        [Fact]
+        public void TextModeConvertsOnlyTheBytesGiven()
+        {
+            var sftp = Connect(new Owner(), out string dir);
+            sftp.SetTransferMode(1);
+            sftp.SetMaxDataSize(4096);
+            sftp.Config("ServerEOL=\"\n\"");
+            string text = "aa\n" + new string('a', 4093) + "b\r";
+            string local = Path.GetTempFileName();
+            File.WriteAllText(local, text);
+            sftp.SetLocalFile(local);
+            sftp.SetRemoteFile("up.txt");
+            sftp.RunUploadQueue();
+            File.Delete(local);
+            Assert.Equal(text, File.ReadAllText(dir + "/up.txt"));
+
+            sftp.Config("LocalEOL=\"\n\"");
+            Put(dir + "/w.txt", "");
+            sftp.SendFileData(dir + "/", "w.txt", 0, 4099, Encoding.ASCII.GetBytes(new string('a', 4096) + "b\nc"));
+            Assert.Equal(new string('a', 4096) + "b\r\nc", File.ReadAllText(dir + "/w.txt"));
+            sftp.Disconnect();
+        }
     }
 }

@@ -718,9 +718,8 @@ namespace Certificates
             while (index < count)
             {
                 bool matches = true;
-                // A match may read past count, up to the end of data, since only data.Length is
-                // checked here.
-                if (index + search.Length > data.Length)
+                // A match must end within count, so bytes after count never complete one.
+                if (index + search.Length > count)
                 {
                     matches = false;
                 }
@@ -988,8 +987,8 @@ namespace Certificates
         }
 
         /// <summary>
-        /// In text mode with a usable replacement pair, the first length bytes are rewritten before
-        /// they are sent, so the sent length can differ from the length passed in.
+        /// In text mode with a usable replacement pair, the length bytes at start are rewritten
+        /// before they are sent, so the sent length can differ from the length passed in.
         /// </summary>
         public static ByteBuffer3 CreateDataPacket(byte[] handle, long offset, byte[] data, int start, int length, int transferMode, byte[] search, byte[] replacement)
         {
@@ -999,9 +998,11 @@ namespace Certificates
             byte[] payload = null;
             if ((transferMode == 1) && (NeedsReplacement(search, replacement)))
             {
-                payload = ReplaceBytes(data, search, replacement, length);
+                payload = new byte[length];
+                FileSystem.StreamUtil.CopyArray(data, start, payload, 0, length);
+                payload = ReplaceBytes(payload, search, replacement, length);
                 length = payload.Length;
-                packet.WriteBlobRange(payload, start, length);
+                packet.WriteBlobRange(payload, 0, length);
             }
             else
             {

@@ -751,9 +751,8 @@ namespace Sftp
             while (position < count)
             {
                 bool found = true;
-                // The match test is bounded by data.Length, not count, so a match may start before
-                // count and run past it.
-                if (position + search.Length > data.Length)
+                // The match test is bounded by count, so bytes after count never complete a match.
+                if (position + search.Length > count)
                 {
                     found = false;
                 }
@@ -979,11 +978,12 @@ namespace Sftp
             if (textMode == 1 && ArraysDiffer(search, replacement))
             {
                 // Only in text mode are line endings converted, and count is updated to the
-                // converted length. DataOffset still indexes the converted array, so it is only
-                // correct when it is 0.
-                byte[] converted = ReplaceBytesCopy(data, search, replacement, count);
+                // converted length. The count bytes at dataOffset are converted.
+                byte[] converted = new byte[count];
+                ArrayUtil.Copy(data, dataOffset, converted, 0, count);
+                converted = ReplaceBytesCopy(converted, search, replacement, count);
                 count = converted.Length;
-                packet.WriteBlobRange(converted, dataOffset, count);
+                packet.WriteBlobRange(converted, 0, count);
             }
             else
             {
