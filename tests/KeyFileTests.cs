@@ -208,5 +208,29 @@ namespace Security.Tests
             response[response.Length - 1] ^= 1;
             Assert.ThrowsAny<CryptoException>(() => DecodeOcspResponse(response));
         }
+
+        // A system store (store type 0) that exported its certificate still finds it afterwards.
+        [Fact]
+        public void SystemStoreFindsItsCertificateAfterAnExport()
+        {
+            var certificate = new X509Certificate2(Path.Combine(TestServer.Root, "tests", "data", "KeyFileTests.crt"));
+            var system = new X509Store("SecurityTests", StoreLocation.CurrentUser);
+            system.Open(OpenFlags.ReadWrite);
+            system.Add(certificate);
+            var store = new CertificateStore2();
+            try
+            {
+                store.OpenStore(0, Encoding.ASCII.GetBytes("SecurityTests"), "");
+                store.FindBySubjectAndKey(certificate.Subject, new byte[0]);
+                Assert.NotEmpty(store.ExportPkcs12(""));
+                Assert.Equal(certificate.RawData, store.FindBySubjectAndKey(certificate.Subject, new byte[0]).GetEncoded());
+            }
+            finally
+            {
+                store.CloseStore();
+                system.Remove(certificate);
+                system.Close();
+            }
+        }
     }
 }

@@ -575,18 +575,18 @@ namespace Certificates
 			{
 				{throw new CngException(288, "Cannot export ECDSA key.");}
 			}
-			return GetActiveKey().ExportEcdsaPublicParameters();
+			return GetActiveKey().ExportEcdsaPrivateParameters();
 		}
 		/// <summary>
-		/// This method returns the private parameters, while ExportEcdsaParameters returns the
-		/// public ones.
+		/// This method returns the public parameters, while ExportEcdsaParameters returns the
+		/// private ones.
 		/// </summary>
 		public EcPointUtil ExportEcdsaPublicParameters(){
 			if (!HasEcdsaKey())
 			{
 				{throw new CngException(288, "Cannot export ECDSA key.");}
 			}
-			return GetActiveKey().ExportEcdsaPrivateParameters();
+			return GetActiveKey().ExportEcdsaPublicParameters();
 		}
 		public EcPointUtil ExportEdDsaPublicKey(){
 			if (!HasEdDsaKey())

@@ -541,8 +541,8 @@ namespace Certificates {
             CertificateManager[] leaf = GetChain();
 
             ContentInfoBody ms = Pkcs7Certificates.CreateEmptyMessage();
-            // GetChain returns null when no store is open, so this loop needs a store.
-            for (int i = 0; i < leaf.Length; i++) {
+            // GetChain returns null when no store is open; the message then holds no certificates.
+            for (int i = 0; leaf != null && i < leaf.Length; i++) {
                 byte[] der = leaf[i].GetCertificateBytes();
 
                  Pkcs7Certificates.AddCertificate(ms, der);

@@ -202,8 +202,8 @@ namespace Certificates
         }
 
         /// <summary>
-        /// Removes every certificate whose friendly name or subject equals the name, then closes
-        /// the store. Any later call that reads the store must reopen it first.
+        /// Removes every certificate whose friendly name or subject equals the name, then opens
+        /// the store read-only again as SendRequest left it.
         /// </summary>
         public virtual void CloseChannel(string name)
         {
@@ -217,6 +217,7 @@ namespace Certificates
             }
 
             store.Close();
+            store.Open(OpenFlags.ReadOnly);
         }
 
         protected internal string FormatValidFrom(X509Certificate2 certificate)
@@ -753,6 +754,7 @@ namespace Certificates
             store.Open(OpenFlags.ReadWrite);
             store.Add(certificate);
             store.Close();
+            store.Open(OpenFlags.ReadOnly);
         }
 
         /// <summary>
@@ -773,6 +775,7 @@ namespace Certificates
             }
 
             store.Close();
+            store.Open(OpenFlags.ReadOnly);
             return exported;
         }
 
@@ -790,6 +793,7 @@ namespace Certificates
             X509Certificate2 certificate = new X509Certificate2(data, password.Length == 0 ? null : password, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet | (store.Location == StoreLocation.CurrentUser ? X509KeyStorageFlags.UserKeySet : X509KeyStorageFlags.MachineKeySet));
             store.Add(certificate);
             store.Close();
+            store.Open(OpenFlags.ReadOnly);
         }
 
         public void OpenSession(string subject, int serialNumber, int startDays, int validityDays, CertificateManager issuer, CertificateAttributes attributes, Asn1Io.ChunkList extensions, string label, int keyUsage, string signatureAlgorithm)
@@ -808,6 +812,7 @@ namespace Certificates
             store.Open(OpenFlags.ReadWrite);
             store.Add(certificate);
             store.Close();
+            store.Open(OpenFlags.ReadOnly);
         }
 
         /// <summary>
@@ -931,6 +936,7 @@ namespace Certificates
             store.Open(OpenFlags.ReadWrite);
             store.Add(certificate);
             store.Close();
+            store.Open(OpenFlags.ReadOnly);
         }
 
         private static byte[] ToBytes(BigNumber value)

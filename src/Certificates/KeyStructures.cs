@@ -130,13 +130,12 @@ namespace Certificates {
     }
 
     /// <summary>
-    /// One extra prime with its CRT exponent and coefficient, held as plain integers instead of big
-    /// integers.
+    /// One extra prime with its CRT exponent and coefficient, held as big integers.
     /// </summary>
     internal class OtherPrimeInfo : Asn1Element {
-        internal Asn1Integer Prime = new Asn1Integer();
-        internal Asn1Integer Exponent = new Asn1Integer();
-        internal Asn1Integer CrtCoefficient = new Asn1Integer();
+        internal Asn1BigInteger Prime = new Asn1BigInteger();
+        internal Asn1BigInteger Exponent = new Asn1BigInteger();
+        internal Asn1BigInteger CrtCoefficient = new Asn1BigInteger();
         public OtherPrimeInfo() {
             Tag = 48;
         }

@@ -183,8 +183,8 @@ namespace Sftp
 
 		public virtual void RemoveCertificate(string name)
 		{
-			// The store is reopened for writing and left closed afterwards, so it is no longer in
-			// the read-only state set by OpenStore.
+			// The store is reopened for writing, then closed and opened read-only again as
+			// OpenStore left it.
 			store.Open(OpenFlags.ReadWrite);
 			X509Certificate2 current;
 			X509Certificate2Enumerator enumerator = store.Certificates.GetEnumerator();
@@ -199,6 +199,7 @@ namespace Sftp
 				}
 			}
 			store.Close();
+			store.Open(OpenFlags.ReadOnly);
 		}
 
 		protected internal string FormatValidFrom(X509Certificate2 certificate)
@@ -335,9 +336,9 @@ namespace Sftp
 					found = current;
 				}
 			}
-			if (found != null)
+			if (found != null && found.HasPrivateKey)
 			{
-				return ((ICspAsymmetricAlgorithm)found.PublicKey.Key).CspKeyContainerInfo.KeyContainerName;
+				return ((ICspAsymmetricAlgorithm)found.PrivateKey).CspKeyContainerInfo.KeyContainerName;
 			}
 			return "";
 		}
@@ -700,6 +701,7 @@ namespace Sftp
 			store.Open(OpenFlags.ReadWrite);
 			store.Add(certificate);
 			store.Close();
+			store.Open(OpenFlags.ReadOnly);
 		}
 
 		/// <summary>
@@ -725,6 +727,7 @@ namespace Sftp
 				}
 			}
 			store.Close();
+			store.Open(OpenFlags.ReadOnly);
 			return exported;
 		}
 
@@ -741,6 +744,7 @@ namespace Sftp
 			X509Certificate2 certificate = new X509Certificate2(data, (password.Length == 0) ? null : password, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet | ((this.store.Location == StoreLocation.CurrentUser) ? X509KeyStorageFlags.UserKeySet : X509KeyStorageFlags.MachineKeySet));
 			store.Add(certificate);
 			store.Close();
+			store.Open(OpenFlags.ReadOnly);
 		}
 
 		public void AddCertificate(string subject, int serialNumber, int startOffset, int validDays, CertificateHandle2 signer, CertificateDescriptor signerInfo, Runtime2.ObjectList extensions, string name, int keyLength, string algorithm, string option1, string option2)
@@ -758,6 +762,7 @@ namespace Sftp
 			store.Open(OpenFlags.ReadWrite);
 			store.Add(certificate);
 			store.Close();
+			store.Open(OpenFlags.ReadOnly);
 		}
 
 		/// <summary>
@@ -877,6 +882,7 @@ namespace Sftp
 			store.Open(OpenFlags.ReadWrite);
 			store.Add(certificate);
 			store.Close();
+			store.Open(OpenFlags.ReadOnly);
 		}
 
 		static byte[] ToBytes(BigNumber number)
