@@ -227,5 +227,20 @@ namespace Security.Tests
             packet.WriteRandomBytes(8192);
             Assert.Contains((byte)0, packet.ToArray());
         }
+
+        [Fact]
+        public void RsaPssSignatureOfARawHashVerifies()
+        {
+            // With no hash name the MGF1 hash is the PSS hash, so the signature verifies as
+            // RSASSA-PSS with SHA-256 throughout.
+            using (var framework = new RSACryptoServiceProvider(1024))
+            {
+                byte[] hash = CryptoCompat.ComputeHash("SHA256", Encoding.ASCII.GetBytes("rsa pss raw hash"));
+                byte[] signature = CryptoCompat.SignDigestCore(framework.ExportParameters(true), hash, null, true, "SHA256", -1, false, false);
+                var rsa = new RsaManaged();
+                rsa.ImportParameters(framework.ExportParameters(false));
+                Assert.True(rsa.VerifyByNameWithPadding(hash, "SHA256", signature, true, "SHA256", -1));
+            }
+        }
     }
 }

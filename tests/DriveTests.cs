@@ -278,5 +278,13 @@ namespace Security.Tests
             Assert.True(new FileSystem.FileHandle(path).IsRooted());
             Assert.False(new FileSystem.FileHandle(new string('f', 250)).IsRooted());
         }
+
+        [Fact]
+        public void RemainingLengthOfAPipeFallsBackToWhatIsAvailable()
+        {
+            // A pipe or socket has no length; the seekable count gives way to Available, here 0.
+            using (var pipe = new System.IO.Pipes.AnonymousPipeServerStream(System.IO.Pipes.PipeDirection.Out))
+                Assert.Equal(0, Certificates.PlatformUtil.RemainingLength(new FileSystem.ByteStream(pipe)));
+        }
     }
 }

@@ -208,5 +208,16 @@ namespace Security.Tests
             response[response.Length - 1] ^= 1;
             Assert.ThrowsAny<CryptoException>(() => DecodeOcspResponse(response));
         }
+
+        [Fact]
+        public void TripleDesCfbPemPayloadDecryptsToWhatWasEncrypted()
+        {
+            // CFB is a stream mode: OpenSSL writes DES-EDE3-CFB key data unpadded, as the reader
+            // expects, so the writer must not add PKCS7 padding either.
+            byte[] data = Encoding.ASCII.GetBytes("key data of 20 bytes");
+            byte[] salt = { 1, 2, 3, 4, 5, 6, 7, 8 };
+            byte[] encrypted = KeyFileReader.EncryptPemPayload(data, "secret", "DES-EDE3-CFB", salt, false, null, 0, null);
+            Assert.Equal(data, KeyFileReader.DecryptPemPayload(encrypted, "secret", "DES-EDE3-CFB", salt, false, null, 0, null));
+        }
     }
 }

@@ -279,7 +279,7 @@ namespace Certificates {
         }
         /// <summary>
         /// Only repaths when the blocks are unloaded; streams are closed before moving because they
-        /// hold the files open, and move failures are silently ignored.
+        /// hold the files open, and a failed move restores the old paths and streams and rethrows.
         /// </summary>
         public void MoveTo(string path) {
             string metadataPath = GetMetadataPath(path);

@@ -943,7 +943,7 @@ internal partial class CertificateEncoder
 			throw new QuicException(271, QuicException.GetMessage(ex));
 		}
 		CryptoCompat.SetSymmetricMode(cipher, (algorithm != null && algorithm.EndsWith("CFB", StringComparison.Ordinal)) ? CipherMode.CFB : CipherMode.CBC);
-		CryptoCompat.SetSymmetricPadding(cipher, PaddingMode.PKCS7);
+		CryptoCompat.SetSymmetricPadding(cipher, (algorithm != null && algorithm.EndsWith("CFB", StringComparison.Ordinal)) ? PaddingMode.None : PaddingMode.PKCS7);
 		try
 		{
 			Pbkdf1KeyDerivation derivation = new Pbkdf1KeyDerivation();

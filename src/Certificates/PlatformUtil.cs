@@ -467,8 +467,9 @@ namespace Certificates
         }
 
         /// <summary>
-        /// Tries the seekable length minus position first, then Available(), and returns 0 when
-        /// both raise IOException; other exception types are not caught.
+        /// Tries the seekable length minus position first, then Available() when that raises
+        /// IOException or NotSupportedException (a pipe or socket), and returns 0 when Available()
+        /// raises IOException; other exception types are not caught.
         /// </summary>
         public static long RemainingLength(FileSystem.ByteStream stream)
         {
@@ -478,6 +479,9 @@ namespace Certificates
                 return s.Length - s.Position;
             }
             catch (System.IO.IOException)
+            {
+            }
+            catch (NotSupportedException)
             {
             }
 

@@ -890,7 +890,7 @@ namespace Certificates
         {
             if (usePss)
             {
-                return SignPssHash(hash, EmptyPrefix, mgfHashName, saltLength);
+                return SignPssHash(hash, mgfHashName, mgfHashName, saltLength);
             }
             return SignPkcs1Hash(hash, EmptyPrefix);
         }

@@ -458,7 +458,7 @@ internal class XmlParser : ConfigurableProvider {
 	public bool GetIgnoreBadElementPrefix() {
 		return (parseOptions & OptionIgnoreBadElementPrefix) != 0;
 	}
-	public void SetCacheContent(bool newValue) {
+	public void SetCollectNamespaces(bool newValue) {
 		collectNamespaces = newValue;
 	}
 

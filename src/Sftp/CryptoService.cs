@@ -1235,14 +1235,15 @@ namespace Sftp
 					bool needsDrbg = this._provider == null || !(this._provider is HashDrbg);
 					if (needsDrbg)
 					{
-						// If the DRBG cannot be created, the error is swallowed and the previous
-						// provider, possibly null, stays. FillRandomBytes then writes nothing.
+						// If the DRBG cannot be created, the error is passed on, as for the other
+						// generators, and the previous provider, possibly null, stays.
 						try
 						{
 							this._provider = new HashDrbg();
 						}
 						catch (CryptographicException)
 						{
+							throw;
 						}
 					}
 				}

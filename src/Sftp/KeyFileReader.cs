@@ -791,7 +791,7 @@ namespace Sftp {
 			string text = "";
 			int keyLength = 0;
 			// An empty or null algorithm defaults to 3DES with a 24-byte key. Unlike decryption,
-			// every mode here uses PKCS7 padding.
+			// every mode here but CFB uses PKCS7 padding.
 			if (ByteUtil.IsNullOrEmpty(algorithm) || algorithm.Equals("DES-EDE3-CBC") || algorithm.Equals("3des-cbc") || algorithm.Equals("DES-EDE3-CFB")) {
 				text = "3des";
 				keyLength = 24;
@@ -821,7 +821,7 @@ namespace Sftp {
 			// This call is reached only with a non-null algorithm. A null algorithm passes the
 			// check above but would fail here, so EncryptPem passes "" rather than null.
 			BigNumberHelper.SetMode(symmetricAlgorithm, algorithm.EndsWith("CFB", System.StringComparison.Ordinal) ? System.Security.Cryptography.CipherMode.CFB : System.Security.Cryptography.CipherMode.CBC);
-			BigNumberHelper.SetPadding(symmetricAlgorithm, System.Security.Cryptography.PaddingMode.PKCS7);
+			BigNumberHelper.SetPadding(symmetricAlgorithm, algorithm.EndsWith("CFB", System.StringComparison.Ordinal) ? System.Security.Cryptography.PaddingMode.None : System.Security.Cryptography.PaddingMode.PKCS7);
 			try {
 				KeyDeriver deriver = new KeyDeriver();
 				if (hashAlgorithm != null) {

@@ -1203,9 +1203,9 @@ public static byte[] EncryptPemPrivateKey(byte[] data, string password, string a
     throw new CacheFormatException(271, CacheFormatException._IiA(ex));
   }
   CryptoHelper.SetCipherMode(cipher, algorithm != null && algorithm.EndsWith("CFB", StringComparison.Ordinal) ? System.Security.Cryptography.CipherMode.CFB : System.Security.Cryptography.CipherMode.CBC);
-  // Encryption always uses PKCS7 padding, even for DES-EDE3-CFB, whereas decryption uses no
-  // padding for CFB.
-  CryptoHelper.SetPaddingMode(cipher, System.Security.Cryptography.PaddingMode.PKCS7);
+  // Encryption uses PKCS7 padding, except for DES-EDE3-CFB, which like decryption uses no
+  // padding.
+  CryptoHelper.SetPaddingMode(cipher, algorithm != null && algorithm.EndsWith("CFB", StringComparison.Ordinal) ? System.Security.Cryptography.PaddingMode.None : System.Security.Cryptography.PaddingMode.PKCS7);
   try
   {
     PbeCipher pbe = new PbeCipher();
