@@ -192,8 +192,7 @@ internal class StreamManager
 		{
 			streamId += 2L;
 		}
-		streamId += (_nextStreamIndex[streamId] << 2) & long.MaxValue;
-		_nextStreamIndex[streamId & 3L]++;
+		streamId += (_nextStreamIndex[streamId]++ << 2) & long.MaxValue;
 		return streamId;
 	}
 }

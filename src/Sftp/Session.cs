@@ -979,9 +979,7 @@ namespace Sftp
             {
                 // Only in text mode are line endings converted, and count is updated to the
                 // converted length. The count bytes at dataOffset are converted.
-                byte[] converted = new byte[count];
-                ArrayUtil.Copy(data, dataOffset, converted, 0, count);
-                converted = ReplaceBytesCopy(converted, search, replacement, count);
+                byte[] converted = ReplaceBytesCopy(ByteUtil.CopyRange(data, dataOffset, count), search, replacement, count);
                 count = converted.Length;
                 packet.WriteBlobRange(converted, 0, count);
             }
