@@ -445,5 +445,25 @@ namespace Security.Tests
             Assert.Equal(new string('a', 4096) + "b\r\nc", File.ReadAllText(dir + "/w.txt"));
             sftp.Disconnect();
         }
+
+        // A download that the server refuses deletes the local file it began, but one resumed
+        // past byte zero keeps what the local file already held.
+        [Fact]
+        public void AFailedDownloadKeepsTheDataOfAResumedFile()
+        {
+            var sftp = Connect(new Owner(), out string dir);
+            string local = Path.GetTempFileName();
+            File.WriteAllText(local, "012");
+            sftp.SetLocalFile(local);
+            sftp.SetRemoteFile("missing.txt");
+            sftp.SetStartOffset(3);
+            Assert.Equal(1103, Assert.Throws<CryptoException>(() => sftp.RunTransferQueue()).GetCode());
+            Assert.Equal("012", File.ReadAllText(local));
+
+            File.Delete(local);
+            Assert.Equal(1103, Assert.Throws<CryptoException>(() => sftp.RunTransferQueue()).GetCode());
+            Assert.False(File.Exists(local));
+            sftp.Disconnect();
+        }
     }
 }

@@ -2884,7 +2884,7 @@ namespace Certificates
 				request._Eh();
 				if (request._tXb != null)
 				{
-					if (request._tXb._iTB() == 1103)
+					if (request._tXb._iTB() == 1103 && request._FOA == 0L)
 					{
 						FileHandle file = new FileHandle(request._aJ);
 						file.Delete();

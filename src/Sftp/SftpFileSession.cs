@@ -2536,7 +2536,8 @@ namespace Sftp
 								bool finished = false;
 								if (job.Queue.GetMarker() == 10 || error != null) {
 									job.Close();
-									if (error != null && error.GetCode() == 1103) {
+									// A file resumed past byte zero (its start byte less the bytes received) keeps its data.
+									if (error != null && error.GetCode() == 1103 && job.GetStartByte() == job.GetResumeOffset()) {
 										new Runtime2.LocalFileInfo(job.GetFileName()).Delete();
 									}
 									finished = true;

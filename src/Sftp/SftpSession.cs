@@ -2973,7 +2973,7 @@ namespace Sftp
             {
                 request.CloseStreams();
 
-                if (request.Error != null && request.Error.GetCode() == 1103)
+                if (request.Error != null && request.Error.GetCode() == 1103 && request.StartByte == 0L)
                 {
                     Runtime2.LocalFileInfo partialFile = new Runtime2.LocalFileInfo(request.LocalFile);
                     partialFile.Delete();
