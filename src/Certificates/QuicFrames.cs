@@ -321,7 +321,7 @@ namespace Certificates
         public const int FrameTypePadding = 0x00;          //Padding Frame
         public const int FrameTypePing = 0x01;          //Ping Frame
         public const int FrameTypeAck = 0x02;          //ACK Frame type 02 or 03
-                                               //ACK Frame type 03 is not supported; its ECN counts are read and skipped
+                                               //ACK Frame type 03: its ECN counts are read and skipped
         public const int FrameTypeAckEcn = 0x03;//ACK Frame - 0x03: Indicates ACK Frames with ECN Counts
         public const int FrameTypeResetStream = 0x04;          //Reset Stream Frame
         public const int FrameTypeStopSending = 0x05;          //Stop Sending Frame
